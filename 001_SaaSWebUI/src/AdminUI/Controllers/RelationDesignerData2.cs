@@ -1,0 +1,11 @@
+using SaaS.WebUI.Services;
+
+namespace SaaS.WebUI.AdminUI.Controllers
+{
+    public class RelationDesignerData2
+    {
+        public FieldsTreeData fieldsTree;
+        public string strOtherFieldsDef;
+        public string strOtherRelationshipsDef;
+    }
+}

@@ -1,0 +1,8 @@
+using SaaS.WebUI.Handlers;
+
+namespace SaaS.WebUI.BPE.handlers
+{
+    public class Workflow : SaaSWebHandler
+    {
+    }
+}

@@ -1,0 +1,5 @@
+using DataLayer.Mapping;
+
+namespace SaaS.WebUI.Common.BO
+{
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.WebUI.Common.BO
+{
+    public class FieldOrder
+    {
+        public int Index { get; set; }
+        public string FieldName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.Common.BO
+{
+    public class IPCMServiceResponse
+    {
+        public string ErrorMessage { get; set; }
+        public string ResponseData { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+using ServiceManager.DataLayer.DynamicData;
+using ServiceManager.DataLayer.DynamicData.SchemaItems;
+using System;
+
+namespace SaaS.WebUI.Common.BO
+{
+    public class SpendIntelligenceConfig
+    {
+        public string Type { get; set; }
+        public bool Enabled { get; set; }
+
+        public static string CreateConfigCacheItemKey(string tenantId, string type)
+        {
+            return string.Format("{0}|SpendIntelligenceConfig|{1}", tenantId, type);
+        }
+    }
+}

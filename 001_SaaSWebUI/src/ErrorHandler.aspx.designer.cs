@@ -1,0 +1,7 @@
+namespace SaaS.WebUI
+{
+    public partial class ErrorHandler
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using HEAT.Cache;
+using HEAT.Cache.Contract;
+using HEAT.Cache.InMemory.Configuration;
+using HEAT.Hub;
+using ServiceManager.Logging;
+using ServiceManager.Logging.Config;
+
+namespace SaaS.WebUI
+{
+    public class InMemoryCacheConfigurationProvider : IInMemoryCacheConfigurationProvider
+    {
+        public ICacheNotificationStrategy GetConfiguration()
+        {
+           var config = new InMemoryCacheConfiguration()
+           {
+              PerformanceMonitorEnabled = false
+           };
+           return config; 
+        }
+    }
+
+    public class InMemoryCacheConfiguration : ICacheNotificationStrategy
+    {
+      public bool PerformanceMonitorEnabled { get; set; }
+      public Action<IEnumerable<string>> NotifyServersByKey => Global.ResetRuntimeCacheByKey;
+      public Action<IEnumerable<HeatCacheResetRule>> NotifyServersByRule => Global.ResetRuntimeCacheByRule;
+  }
+}

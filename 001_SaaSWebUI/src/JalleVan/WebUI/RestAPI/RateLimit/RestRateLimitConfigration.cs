@@ -1,0 +1,66 @@
+using JalleVan.Shared.Configuration;
+using System;
+
+namespace JalleVan.WebUI.RestAPI.RateLimit
+{
+    public class RestRateLimitConfigration : IRestRateLimitConfigration
+    {
+        #region Keys Constants
+        // Web.Config app level settings
+        private const string MaxApiCounterPerSessionKey = "MaxApiCounterPerSession";
+
+        // Web.Config app level settings
+        private const string ApiCounterTimeoutIntervalKey = "ApiCounterTimeoutInterval";
+
+        private const string EnableRestApiThrotlingKey = "EnableRestApiThrotling";
+        #endregion
+
+        private readonly IConfigurationManagerWrapper _configurationManager;
+
+        private Int32 parsedResult;
+        private Boolean IsparsedResult;
+
+        public RestRateLimitConfigration(IConfigurationManagerWrapper configurationManager)
+        {
+            Jallevan.Shared.Argument.IsNotNull(nameof(configurationManager), configurationManager);
+            _configurationManager = configurationManager;
+        }
+
+        public int AllowedApiCountPerUser
+        {
+            get
+            {
+
+                if (Int32.TryParse(_configurationManager.AppSettings[MaxApiCounterPerSessionKey], out parsedResult)) {
+                    return parsedResult;
+                }
+                return 0;
+            }
+        }
+
+
+        public int ResetAllowedApiCountDuration
+        {
+            get {
+                if (Int32.TryParse(_configurationManager.AppSettings[ApiCounterTimeoutIntervalKey], out parsedResult))
+                {
+                    return parsedResult;
+                }
+                return 0;
+            }
+        }
+
+
+        public bool EnableApiRateLimit
+        {
+            get
+            {
+                if (bool.TryParse(_configurationManager.AppSettings[EnableRestApiThrotlingKey], out IsparsedResult))
+                {
+                    return IsparsedResult;
+                }
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.Maintenance
+{
+    public partial class LoggingDiagnostics
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,8 @@
+using System.Web;
+
+namespace SaaS.WebUI
+{
+    public class NTLMHelper
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace SaaS.WebUI.Report.handlers
+{
+    public partial class ReportErrorHandler : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}

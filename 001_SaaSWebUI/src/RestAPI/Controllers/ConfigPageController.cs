@@ -1,0 +1,16 @@
+using System.Net.Http;
+using System.Web;
+using System.Web.Http;
+using Common;
+using DataLayer;
+using DataLayer.Security;
+
+namespace SaaS.WebUI.RestAPI.Controllers
+{
+    /// <summary>
+    /// Controller class to serve the config page
+    /// </summary>
+    public class ConfigPageController : ApiController
+    {
+    }
+}

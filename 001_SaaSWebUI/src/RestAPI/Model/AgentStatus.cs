@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public enum AgentStatus
+    {
+        Pending, Failed, Success
+    }
+}

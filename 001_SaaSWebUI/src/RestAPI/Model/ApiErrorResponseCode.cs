@@ -1,0 +1,33 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public enum ApiErrorResponseCode
+    {
+        ISM_2000,
+        ISM_2001,
+        ISM_2002,
+        ISM_2003,
+        ISM_2004,
+        ISM_3000,
+        ISM_3001,
+        ISM_3002,
+        ISM_3003,
+        ISM_4000,
+        ISM_4001,
+        ISM_4002,
+        ISM_4003,
+        ISM_4004,
+        ISM_4005,
+        ISM_4006,
+        ISM_4007,
+        ISM_4008,
+        ISM_4009,
+        ISM_4010,
+        ISM_4011,
+        ISM_4012,
+        ISM_4013,
+        ISM_5000,
+        ISM_5001,
+        ISM_5002,
+        ISM_5003
+    }
+}

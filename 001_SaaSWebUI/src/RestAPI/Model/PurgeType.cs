@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public enum PurgeType
+    {
+        None,
+        Full,
+        Increamental
+    }
+}

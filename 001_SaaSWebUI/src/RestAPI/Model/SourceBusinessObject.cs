@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public enum SourceBusinessObject
+    {
+        ChatConfig
+    }
+}

@@ -1,0 +1,12 @@
+using ServiceManager.AppServer.Contract;
+
+namespace SaaS.WebUI.Services
+{
+    public class OBTATECIntegrationCreateBOResponse
+    {
+        public string status { get; set; }
+        public string exceptionReason { get; set; }
+        public string recId { get; set; }
+        public WebServiceBusinessObject obj { get; set; }
+    }
+}

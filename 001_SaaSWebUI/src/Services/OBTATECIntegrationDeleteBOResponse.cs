@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.Services
+{
+    public class OBTATECIntegrationDeleteBOResponse
+    {
+        public string status { get; set; }
+        public string exceptionReason { get; set; }
+    }
+}

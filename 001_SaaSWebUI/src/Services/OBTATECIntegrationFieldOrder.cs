@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.Services
+{
+    public class OBTATECIntegrationFieldOrder
+    {
+        public int Index { get; set; }
+        public string FieldName { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Web;
+using DataLayer.Mapping;
+using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
+
+namespace SaaS.WebUI.Services
+{
+    public class OBTATECServiceReqTemplateParam
+    {
+        public string strName;
+        public string strLabel;
+        public string strDescription;
+        public string strType;
+        public bool bAllowSelectByUser;
+        public bool bDBValidated;
+        public string strRequiredExpression;
+        public bool isCalculated;
+        public bool autoFillOnlyWhenEmpty;
+        public string strValidationListRecId;
+        public string strValidationListTableRef;
+        public bool bIsHidden;
+        public string strRecId;
+
+        public List<ValidationConstraint> validationConstraints;
+        public string strValidationConstraints;
+        public string strAutoFillExpression;
+        public List<string> triggerFields;
+        public string strTriggerFields;
+        public string strDefaultValue;
+    }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.Services
+{
+    public class OBTATECUserCanAccessReqOfferingResponse
+    {
+        public string status { get; set; }
+        public string exceptionReason { get; set; }
+        public bool canAccess { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.Services;
+using SaaS.WebUI.Api.Controllers;
+using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.Models.AdminUI;
+using SaaS.WebUI.ObjectMatching;
+using SaaS.WebUI.Services;
+
+namespace SaaS.WebUI.Tests
+{
+    public class ObjectMatchingEditorTest : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+        }
+
+    }
+}

@@ -1,0 +1,11 @@
+namespace DataLayer
+{
+	public class AfterCommitParams
+	{
+		public object data;
+		public string AppId;
+		public string UserId;
+		public string Url;
+		public string RecId;
+	}
+}

@@ -1,0 +1,11 @@
+using System.Collections.Concurrent;
+
+namespace DataLayer
+{
+	public class ArchiveFormat
+	{
+		public string RecId;
+
+		public ConcurrentDictionary<string, object> data;
+	}
+}

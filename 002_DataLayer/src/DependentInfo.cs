@@ -1,0 +1,10 @@
+namespace DataLayer
+{
+	public class DependentInfo
+	{
+		public string MasterObjectTableRef;
+		public string MasterObjectId;
+		public string RelationshipTag;
+		public string DependentRel2Name;
+	}
+}

@@ -1,0 +1,11 @@
+using SaaS.Exceptions;
+
+namespace DataLayer.Exceptions
+{
+    public class GoToRecordException : ExceptionBase
+    {
+        public GoToRecordException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace DataLayer
+{
+    internal class ExecuteAction : ExecuteActionBase
+    {
+         #region Constructor
+        public ExecuteAction()
+        {
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using DataLayer.Extensions;
+using MetaDataDefinition;
+using ExpressionStatus;
+using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+
+namespace DataLayer.Expressions.DateFunctions
+{
+    class IsValidDateFunction : BaseValidDateFunction
+    {
+        public override string Name => "IsValidDate";
+
+        protected override bool DoesScheduleContain(DateTime utcDateTime, HOPdefinition hopDefinition)
+        {
+            return  HoursOfOperation.ScheduleContainsDate(hopDefinition, utcDateTime);
+        }
+    }
+}

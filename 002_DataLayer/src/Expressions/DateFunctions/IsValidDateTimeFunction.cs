@@ -1,0 +1,18 @@
+using DataLayer.Extensions;
+using ExpressionStatus;
+using MetaDataDefinition;
+using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using System;
+
+namespace DataLayer.Expressions.DateFunctions
+{
+    class IsValidDateTimeFunction : BaseValidDateFunction
+    {
+        public override string Name => "IsValidDateTime";
+
+        protected override bool DoesScheduleContain(DateTime utcDateTime, HOPdefinition hopDefinition)
+        {
+            return HoursOfOperation.ScheduleContains(hopDefinition, utcDateTime);
+        }
+    }
+}

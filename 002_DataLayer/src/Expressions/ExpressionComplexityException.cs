@@ -1,0 +1,12 @@
+using System;
+
+namespace DataLayer.Expressions
+{
+	public class ExpressionComplexityException : Exception
+	{
+		public ExpressionComplexityException()
+		{
+
+		}
+	}
+}

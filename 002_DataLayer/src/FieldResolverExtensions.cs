@@ -1,0 +1,10 @@
+namespace DataLayer
+{
+    public static class FieldResolverExtensions
+    {
+        public static bool IsNullFieldResolver(this IFieldResolver fieldResolver)
+        {
+            return fieldResolver == null || fieldResolver is NullFieldResolver;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DataLayer
+{
+	public interface IPromptResolver
+	{
+		PromptData FindPromptData(String name, IExpressionEvalContext ec);
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace DataLayer
+{
+	public interface ISelectorQualifier
+	{
+		SelectorQualifierType Qualifier { get; }
+		IEnumerable<Object> Arguments { get; }
+	}
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace DataLayer
+{
+	public interface IValidator
+	{
+		List<MessageLog> Validate(ValidatorParams validatorParams, ISessionContext sessionContext, IConnection connection);
+
+        event UpdateMetadataValidatorRunProgressDelegate UpdateProgress;
+    }
+}

@@ -1,0 +1,12 @@
+namespace DataLayer
+{
+	/// <summary>
+	/// Represents SQL index types.
+	/// </summary>
+	public enum IndexType
+	{
+		Clustered,
+		Nonclustered,
+		Unsupported
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace DataLayer
+{
+	public enum InstallParameterType
+	{
+		Int32,
+		String,
+	}
+}

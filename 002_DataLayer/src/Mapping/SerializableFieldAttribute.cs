@@ -1,0 +1,8 @@
+namespace DataLayer.Mapping{
+	using System;
+    
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SerializableFieldAttribute: Attribute
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace DataLayer.MaterializedViews
+{
+    public enum ViewPartStatus
+    {
+        Inactive = 0,
+        Active = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace DataLayer.MaterializedViews
+{
+    public enum ViewPartSyncStatus
+    {
+        Nop = 0,
+        Synchronising = 1
+    }
+}

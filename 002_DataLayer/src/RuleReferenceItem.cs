@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace DataLayer
+{
+    public class RuleReferenceItem
+    {
+        public string RuleDefType { get; set; }
+        public HashSet<string> ReferencedFields { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DataLayer.StoredPrompts.Requests;
+
+public class DeleteStoredPromptRequest
+{
+    public string RecId;
+}

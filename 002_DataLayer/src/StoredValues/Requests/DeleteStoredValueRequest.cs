@@ -1,0 +1,6 @@
+namespace DataLayer.StoredValues.Requests;
+
+public class DeleteStoredValueRequest
+{
+    public string RecId;
+}

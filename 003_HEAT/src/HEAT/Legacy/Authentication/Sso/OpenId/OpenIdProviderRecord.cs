@@ -1,0 +1,8 @@
+using DataLayer;
+
+namespace HEAT.Legacy.Authentication.Sso.OpenId
+{
+    public class OpenIdProviderRecord : SsoProviderRecord
+    {
+    }
+}
