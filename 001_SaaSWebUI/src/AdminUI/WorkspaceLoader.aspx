@@ -1,0 +1,3 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.AdminUI.WorkspaceLoader" MasterPageFile="~/Main.Master" %>
+<asp:Content ContentPlaceHolderID="Content" runat="server">
+</asp:Content>

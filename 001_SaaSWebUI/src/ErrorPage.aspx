@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.LicenseError" %>
+<html>
+<body>
+</body>
+</html>

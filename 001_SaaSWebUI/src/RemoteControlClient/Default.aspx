@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.RemoteControlClient.Default" %>
+<html>
+<body>
+</body>
+</html>

@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.SaaSIntro" %>
+<html>
+<body>
+</body>
+</html>

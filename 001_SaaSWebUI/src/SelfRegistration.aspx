@@ -1,0 +1,7 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.SelfRegistration" %>
+<html>
+<body>
+<img id="AjaxIndicator" runat="server" />
+<asp:Literal ID="LoaderProduct" runat="server" />
+</body>
+</html>

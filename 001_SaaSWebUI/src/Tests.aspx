@@ -1,0 +1,6 @@
+<%@ Page Language="C#" Inherits="Tests" %>
+<html>
+<head runat="server"></head>
+<body>
+</body>
+</html>

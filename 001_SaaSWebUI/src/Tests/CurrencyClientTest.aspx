@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.Tests.CurrencyClientTest" %>
+<html>
+<body>
+</body>
+</html>

@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.Tests.LovComboTest" %>
+<html>
+<body>
+</body>
+</html>

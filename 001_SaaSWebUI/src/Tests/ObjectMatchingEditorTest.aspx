@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.Tests.ObjectMatchingEditorTest" %>
+<html>
+<body>
+</body>
+</html>

@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.ThumbnailGenerator.FormRenderer" %>
+<html>
+<body>
+</body>
+</html>

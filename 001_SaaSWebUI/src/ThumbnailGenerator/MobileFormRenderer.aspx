@@ -1,0 +1,6 @@
+<%@ Page Language="C#" Inherits="SaaS.WebUI.ThumbnailGenerator.MobileFormRenderer" %>
+<html>
+<head id="Head1" runat="server"></head>
+<body>
+</body>
+</html>
