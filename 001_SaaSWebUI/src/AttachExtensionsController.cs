@@ -5,6 +5,7 @@ using DataLayer.Attachments;
 using DataLayer.Html;
 using ServiceManager.Security.Authorization;
 using SaaS.WebUI.MetadataServices;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.src
 {

@@ -9,7 +9,7 @@ using SaaS.Security;
 using SaaS.WebUI.Utils;
 using ServiceManager.Platform.Shared;
 using ServiceManager.Security;
-using SessionContext = DataLayer.SessionContext;
+using SessionContext = SaaS.WebUI.SessionContext;
 
 namespace SaaS.WebUI
 {

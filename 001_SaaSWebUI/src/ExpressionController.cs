@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using DataLayer;
-using DataLayer.ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using DataLayer.Expressions;
 using HEAT.Form;
 using HEAT.ServiceCatalog.Models.ServiceReq;

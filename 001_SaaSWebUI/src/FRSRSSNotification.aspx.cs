@@ -17,7 +17,7 @@ namespace SaaS.WebUI
             // well-formed RSS document is always written.
             try
             {
-                feedData = src.NotificationController.GetFRSFeed(new DataLayer.SessionContext(ContextConverter.Convert(context)));
+                feedData = src.NotificationController.GetFRSFeed(new SaaS.WebUI.SessionContext(ContextConverter.Convert(context)));
             }
             catch (Exception ex)
             {

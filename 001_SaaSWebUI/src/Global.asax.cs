@@ -383,7 +383,7 @@ namespace SaaS.WebUI
 
 			SingleTaskController.PoolStartDateTime = DateTime.UtcNow;
 			Connection.EnableConnectionLeakTracking();
-			SaaS.Shared.S.StringLocalizator = new S();
+			SaaS.Shared.SMString.StringLocalizator = new S();
 			XmlConfigurator.Configure();
 			log4net.GlobalContext.Properties["ServerRoot"] = System.Web.Hosting.HostingEnvironment.MapPath("~/");
 			_logger.LogInfo(SubSystemID.AppServer_100, new LoggingContext(LogAccess.SystemLoggingAppName), "Server startup");

@@ -21,7 +21,7 @@ namespace SaaS.WebUI
         }
     }
 
-    public class InMemoryCacheConfiguration : ICacheNotificationStrategy
+    public partial class InMemoryCacheConfiguration : ICacheNotificationStrategy
     {
       public bool PerformanceMonitorEnabled { get; set; }
       public Action<IEnumerable<string>> NotifyServersByKey => Global.ResetRuntimeCacheByKey;

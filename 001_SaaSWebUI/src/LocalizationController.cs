@@ -30,7 +30,7 @@ using SaaS.WebUI.Search;
 using SaaS.WebUI.Action;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI.RestAPI.Model;
-using SaaS.WebUI.Services.AdminAPI;
+using static SaaS.WebUI.Services.AdminAPI;
 using SaaS.WebUI.localization.src;
 using Context=SaaS.WebUI.Context;
 

@@ -10,6 +10,7 @@ using DataLayer.Features;
 using DataLayer.GenericQuery;
 using DataLayer.Security;
 using DataLayer.Security.SaaS;
+using DataLayer.Extensions;
 using HEAT.ServiceHelpers.Security;
 using SaaS.WebUI.Context;
 using Ninject;
@@ -136,7 +137,7 @@ namespace SaaS.WebUI
                 if (config != null)
                 {
                     bool pendoEnabled = false;
-                    List<DataLayer.Features.FeatureFlag> featureList = FeatureFactory.Instance.NewService(sessionContext).AllFeatures();
+                    IEnumerable<DataLayer.Features.FeatureFlag> featureList = FeatureFactory.Instance.NewService(sessionContext).AllFeatures();
                     foreach (DataLayer.Features.FeatureFlag feature in featureList)
                     {
                         if (feature.Key == "EnablePendoIntegration" && feature.State == CentralConfig.Contract.UserFeatureState.Enabled)

@@ -376,7 +376,7 @@ namespace SaaS.WebUI {
       int total = 0;
       string objectType = null, objectName = null;
       foreach (T meta in Meta.Readonly.GetAll<T>(ctx, (IConnection)null)) {
-        MetaDataTranslationTable.GetObjectTypeAndName(meta, ref objectType, ref objectName);
+        MetaDataTranslationTable.GetObjectTypeAndName(meta, out objectType, out objectName);
         foreach (LocalizedPropertyInfo propInfo in MetaDataLocalization.CollectLocalizableValues(meta).Where(item => !string.IsNullOrEmpty(item.Value))) {
           ++total;
           this.LocalizationStrings.AddUniqueString(propInfo.Value, new DbLocationDef {

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Xml.Serialization;
 using ServiceManager.MetaDataDefinition.Revisions.R1;
 using ServiceManager.MetaDataDefinition.Revisions.R1.ReadOnly;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace SaaS.WebUI
 {
@@ -11,7 +13,7 @@ namespace SaaS.WebUI
     // from the default toolbar. These default values are used in the same way that action items
     // are, allowing the item to be toggled between a menu item or button or even just text.
     // </summary>
-    public class ObjectToolbarItemDef 
+    public partial class ObjectToolbarItemDef 
     {
         public ObjectToolbarItemKind Kind;
         public bool HideText;

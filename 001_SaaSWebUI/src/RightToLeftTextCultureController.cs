@@ -8,6 +8,7 @@ using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Web;
+using HttpCookie = System.Web.HttpCookie;
 
 namespace SaaS.WebUI
 {

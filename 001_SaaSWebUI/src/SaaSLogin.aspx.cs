@@ -51,6 +51,7 @@ using DataLayer.Security.ChangePassword;
 using Ninject;
 using HEAT.ProxyForLegacyWebUI;
 using HEAT.TenantUI.Models.ExternalAuthentication;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI
 {

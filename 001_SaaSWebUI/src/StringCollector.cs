@@ -1,4 +1,4 @@
-using DataLayer.Query;
+using static DataLayer.Query;
 using System;
 using System.Collections.Generic;
 using System.Linq;

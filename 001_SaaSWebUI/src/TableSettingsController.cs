@@ -3,6 +3,7 @@ using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using ProactiveServicesAccelerator.Scripts;
 using SaaS.WebUI.MetadataServices;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.src
 {

@@ -3,6 +3,7 @@ using SaaS.Shared;
 using SaaS.WebUI.RestAPI.Handlers;
 using SaaS.WebUI.RestAPI.Odata;
 using SaaS.WebUI.RestAPI.Odata.Infrastructure;
+using DynamicModelHelper = JalleVan.WebUI.RestAPI.Odata.DynamicModelHelper;
 using System;
 using System.Net.Http;
 

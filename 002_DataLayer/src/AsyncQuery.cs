@@ -9,7 +9,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DataLayer.EncryptedConfiguration;
-using ExpressionConversion;
+using static DataLayer.ExpressionConversion;
 using JsonReadWrite;
 using MetaDataDefinition.Errors;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Attributes;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using System.Linq;
 using CentralConfig.Contract;
 using ServiceManager.Service.Common;

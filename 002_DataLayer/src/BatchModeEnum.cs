@@ -9,6 +9,17 @@ namespace DataLayer
         MetaData = 1,
         SqlSchema = 2,
         Settings = 3,
-        Expressions = 4
+        Expressions = 4,
+        AlwaysWrite,
+        BatchOnly,
+        CreateOnly,
+        DBSettings,
+        Deploy,
+        Full,
+        IISRestart,
+        Locking,
+        Metadata,
+        MetadataValidator,
+        Test,
     }
 }

@@ -1,6 +1,6 @@
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using SaaS.Shared.Cache.MemoryCacheProvider;
 using SaaS.Shared.Extensions;
 using SaaS.StandardizedMetadata;

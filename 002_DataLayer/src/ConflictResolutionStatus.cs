@@ -8,6 +8,13 @@ namespace DataLayer
         Conflict = 0,
         TakeSource = 1,
         TakeTarget = 2,
-        Merge = 3
+        Merge = 3,
+        Conflicting,
+        Unresolved,
+        UseSource,
+        UseSourceChange,
+        UseSourceDeletion,
+        UseTarget,
+        UseTargetChange,
     }
 }

@@ -438,7 +438,8 @@ namespace DataLayer
 		public enum State : int
 		{
 			Open,
-			Closed
+			Closed,
+			NeedOpen = Open
 		}
 
 		#endregion

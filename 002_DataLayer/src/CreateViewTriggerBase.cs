@@ -11,7 +11,7 @@ using MetaDataDefinition.Common.Extensions;
 using MetaDataDefinition.Query;
 using MetaDataDefinition.Revisions;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

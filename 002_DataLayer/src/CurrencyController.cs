@@ -10,6 +10,7 @@ using HEAT.Cache.Configuration;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Logging;
+using SubSystem = ServiceManager.Logging.SubSystemID;
 
 namespace DataLayer
 {

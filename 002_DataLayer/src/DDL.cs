@@ -12,7 +12,7 @@ namespace DataLayer
 	using MetaDataDefinition.Revisions.R1;
 	using MetaDataDefinition.Revisions.R1.ReadOnly;
 	using Microsoft.Data.SqlClient;
-	using QuerySyntax;
+	using static QuerySyntax;
 
 	/// <summary>
 	/// These are limits used when validating user-supplied schema names. Table and column names

@@ -40,7 +40,9 @@ namespace DataLayer
         Error = 0,
         Warning,
         Information,
-        Validation
+        Validation,
+        Low,
+        Notset,
     }
 
     /// <summary>
@@ -73,6 +75,9 @@ namespace DataLayer
     {
         Log,
         SimplifyExpression,
+        IsRunnable,
+        Regenerate,
+        Update,
     }
 
     public delegate void UpdateStatusDelegate(int count, int currentItemCount);

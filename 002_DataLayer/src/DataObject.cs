@@ -8,6 +8,7 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 using IObjectWithId = JsonReadWrite.IObjectWithId;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

@@ -5,7 +5,7 @@ using System.Data;
 using System.Linq;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

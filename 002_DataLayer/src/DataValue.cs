@@ -90,6 +90,11 @@ namespace DataLayer
             DBDataTypeConversion.PromoteToCommonType(ref a, ref b, context);
         }
 
+        public string AsString()
+        {
+            return GetString();
+        }
+
         public virtual string GetString()
         {
             string value = (GetValue()?.ToString()) ?? "";

@@ -6,7 +6,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ExpressionConversion;
+using static DataLayer.ExpressionConversion;
 using MSSQLServer;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -332,9 +332,9 @@ namespace DataLayer
                     {
                         foreach (var fld in idx.Fields)
                         {
-                            if (field.FieldType == FieldType.ObjectLink)
+                            if (field.FieldType == global::MetaDataDefinition.Revisions.R1.FieldType.ObjectLink)
                             {
-                                if (((field.FieldType & FieldType.ToOne) == FieldType.ToOne) || (( field.FieldType & FieldType.ToMany) == FieldType.ToMany))
+                                if (((field.FieldType & global::MetaDataDefinition.Revisions.R1.FieldType.ToOne) == global::MetaDataDefinition.Revisions.R1.FieldType.ToOne) || (( field.FieldType & global::MetaDataDefinition.Revisions.R1.FieldType.ToMany) == global::MetaDataDefinition.Revisions.R1.FieldType.ToMany))
                                 {
                                     continue;
                                 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Dynamic;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using JsonDictionary = System.Collections.Generic.Dictionary<string, dynamic>;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.CompositeObjects;
 using DataLayer.Expressions;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using JsonReadWrite;
 using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -386,7 +386,7 @@ namespace DataLayer
                 }
             }
 
-            foreach (var field in fields.Where(w => w.Value.FieldType == FieldType.Simple && w.Key.EndsWith("_Valid")))
+            foreach (var field in fields.Where(w => w.Value.FieldType == global::MetaDataDefinition.Revisions.R1.FieldType.Simple && w.Key.EndsWith("_Valid")))
             {
                 var srcField = field.Value.FieldName.Replace("_Valid", "");
                 if (fields.ContainsKey(srcField))

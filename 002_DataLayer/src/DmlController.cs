@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
+using OperationStatusType = DataLayer.ExecutionMode;
 using SaaS.Shared.Expressions.Extensions;
 
 namespace DataLayer

@@ -1,6 +1,6 @@
 namespace DataLayer
 {
-    internal class ExecuteAction : ExecuteActionBase
+    public class ExecuteAction : ExecuteActionBase
     {
          #region Constructor
         public ExecuteAction()

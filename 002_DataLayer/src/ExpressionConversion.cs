@@ -168,8 +168,8 @@ namespace DataLayer
 
         private static NestedExpressionResult BinaryOperatorToSQLNode(SQLExpression.Operator op, NestedExpressionResult left, NestedExpressionResult right, IExpressionConversionContext conversionContext)
         {
-            bool l_is_null = left.Expr.Kind == SQLExpression.SQLNodeKind.Literal && ((SQLExpression.LiteralSQLNode)left.Expr).Value == null;
-            bool r_is_null = right.Expr.Kind == SQLExpression.SQLNodeKind.Literal && ((SQLExpression.LiteralSQLNode)right.Expr).Value == null;
+            bool l_is_null = left.Expr.Kind == SQLExpression.NodeKind.Literal && ((SQLExpression.LiteralSQLNode)left.Expr).Value == null;
+            bool r_is_null = right.Expr.Kind == SQLExpression.NodeKind.Literal && ((SQLExpression.LiteralSQLNode)right.Expr).Value == null;
             SQLExpression.Operator is_null_op = (op == SQLExpression.Operator.Equal ? SQLExpression.Operator.IsNull : SQLExpression.Operator.IsNotNull);
             if (l_is_null && !r_is_null)
             {

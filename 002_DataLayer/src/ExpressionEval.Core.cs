@@ -6,7 +6,7 @@ using DataLayer.Expressions.Constants;
 using DataLayer.QueryElements;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Exceptions;
 using SaaS.Shared;
@@ -342,7 +342,7 @@ namespace DataLayer
             return GetBinaryNodeValue(node.Op, left, right, ec, currencyfn);
         }
 
-        internal static object GetBinaryNodeValue(BinaryOp op, object left, object right, IExpressionEvalContext ec, Func<string> currencyfn)
+        internal static object GetBinaryNodeValue(BinaryOp op, object left, object right, IExpressionEvalContext ec, Func<string> currencyfn = null)
         {
             try
             {

@@ -126,23 +126,23 @@ namespace DataLayer
         }
 
 
-        public static object GetValueOrPrompt(MetaDataDefinition.Revisions.R1.ReadOnly.IExpressionMetaData expressionMetaData, IFieldResolver thisRecord, IFieldResolver otherRecord, ISessionContext sessionContext, IConnection connection,
-            string actionId=null, string objectType=null, PromptData.FieldInfo fieldInfo=null, ExpressionEvals expressionEvals=null, ICachedRecordResolver cachedRecordResolver=null, string ruleName = default, ISelectionResolver recordSelector = null,
-            string promptObjectType=null, string promptObjectId=null, string compositeActionRecId = null, string currentCollectionItem=null, string parentActionExecutionInstanceId=null)
+        public static object GetValueOrPrompt(MetaDataDefinition.Revisions.R1.ReadOnly.IExpressionMetaData expressionMetaData, IFieldResolver thisRecord, IFieldResolver otherRecord, ISessionContext sessionContext, IConnection dbConnection,
+            string actionId=null, string actionObjectType=null, PromptData.FieldInfo fieldInfo=null, ExpressionEvals expressionEvals=null, ICachedRecordResolver cachedRecordResolver=null, string ruleName = default, ISelectionResolver recordSelector = null,
+            string promptObjectType=null, string promptObjectId=null, string compositeActionRecId = null, string collectionItem=null, string parentActionExecutionInstanceId=null)
         {
             Guid? guidActionId = actionId == null ? (Guid?)null : new Guid(actionId);
-            var preparedExp = new Expressions.ExpressionPreparer(connection).PrepareExpressionForServer(expressionMetaData, sessionContext);
+            var preparedExp = new Expressions.ExpressionPreparer(dbConnection).PrepareExpressionForServer(expressionMetaData, sessionContext);
             if (preparedExp == null)
             {
                 return null;
             }
 
-            var evalContext = new ExpressionEvalContext(preparedExp?.FieldRefs?.ToList(), thisRecord: thisRecord, otherRecord: otherRecord, null, sessionContext: sessionContext, connection: connection, actionId: guidActionId, fieldInfo: fieldInfo, objectType: objectType, cachedRecordResolver,
+            var evalContext = new ExpressionEvalContext(preparedExp?.FieldRefs?.ToList(), thisRecord: thisRecord, otherRecord: otherRecord, null, sessionContext: sessionContext, connection: dbConnection, actionId: guidActionId, fieldInfo: fieldInfo, objectType: actionObjectType, cachedRecordResolver,
                 ruleName: ruleName, promptObjectType: promptObjectType, promptObjectId: promptObjectId, compositeActionRecId: compositeActionRecId, parentActionExecutionInstanceId: parentActionExecutionInstanceId);
 
-            if (currentCollectionItem != null)
+            if (collectionItem != null)
             {
-                evalContext.CurrentCollectionItem = currentCollectionItem;
+                evalContext.CurrentCollectionItem = collectionItem;
             }
             if (recordSelector != null)
             {

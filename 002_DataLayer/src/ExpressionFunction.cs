@@ -8,7 +8,7 @@ using DataLayer.Exceptions;
 using ExpressionNode = MetaDataDefinition.Revisions.R1.ExpressionMetaData.ExpressionNode;
 using FunctionNode = MetaDataDefinition.Revisions.R1.ExpressionMetaData.FunctionNode;
 using ExpressionMetaData = MetaDataDefinition.Revisions.R1.ExpressionMetaData;
-using ExpressionExtensions = MetaDataDefinition.Revisions.R1.ExpressionExtensions;
+using ExpressionExtensions = DataLayer.Expressions.ExpressionExtensions;
 
 namespace DataLayer
 {
@@ -71,7 +71,26 @@ namespace DataLayer
 			Client,
 			Server,
 			Mobile,
-			Filter
+			Filter,
+			Autofill,
+			Set,
+			Constraint,
+			Property,
+			Calendar,
+			ObjectPermissions,
+			Designer,
+			Default,
+			LDAP,
+			Grid,
+			FunctionsAndFields,
+			Relationship,
+			ProgramError,
+			toolbarDisabledExpression,
+			NotSet,
+			ManagerPortal,
+			TestForValidationList,
+			Real,
+			All,
 		}
 
 		[Flags]
@@ -107,6 +126,7 @@ namespace DataLayer
 			DataSegregation = 1 << 3,
 			Reports = 1 << 4,
 			Ldap = 1 << 5,
+			LinqServerFilter = 1 << 6,
 		}
 
 		internal const DesignerVisibility DesignerVisibilityAll = DesignerVisibility.RuleEditor | DesignerVisibility.ActionEditor | DesignerVisibility.Search | DesignerVisibility.DataSegregation | DesignerVisibility.Reports;
@@ -135,6 +155,12 @@ namespace DataLayer
 			RequiredRule,
 			BeforeSaveRule,
 			ValidationRule,
+			AutoFill,
+			BeforeSave,
+			Calculate,
+			Default,
+			IsMandatory,
+			ReadOnly,
 		}
 
 		public enum QuickActionType
@@ -145,6 +171,7 @@ namespace DataLayer
 
 
 		internal delegate object Combine(object a, object b);
+		public delegate object SpecialEvalImplementation(object a, object b, IExpressionEvalContext ec);
 
 		public delegate Boolean FunctionValidatorDelegate(object[] args, ref string errorMsg,
 	ISessionContext context);

@@ -8,8 +8,9 @@ using System.Text;
 using Metadef = MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition;
 using SaaS.Shared;
-using SaaS.Shared.TokenReader;
-using SaaS.Shared.ParserStatus;
+using DALSATIAExpressionType = DataLayer.Expressions.HEATExpressionType;
+using static SaaS.Shared.TokenReader;
+using static SaaS.Shared.ParserStatus;
 using DataLayer.Expressions;
 using DataLayer.StoredExpressions;
 
@@ -905,7 +906,7 @@ namespace DataLayer
                                     t = ExpressionLexer.Next(reader, ref c, status);
                                 }
                             }
-                            Metadef.ExpressionMetaData.SelectionNode selectionNode = new Metadef.ExpressionMetaData.SelectionNode()
+                            Metadef.ExpressionMetaData.SelectionNode selectorNode = new Metadef.ExpressionMetaData.SelectionNode()
                             {
                                 Kind = Metadef.ExpressionMetaData.NodeKind.Selection,
                                 Container = contextNode,
@@ -913,7 +914,7 @@ namespace DataLayer
                                 SubSelector = subselectorName,
                                 IsObjectSelector = isPeriodAccess
                             };
-                            contextNode = selectionNode;
+                            contextNode = selectorNode;
                         }
                         break;
                     default:

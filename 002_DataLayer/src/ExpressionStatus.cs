@@ -6,7 +6,7 @@ using System.Text;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Revisions.R1;
 using SaaS.Shared;
-using SaaS.Shared.TokenReader;
+using static SaaS.Shared.TokenReader;
 
 namespace DataLayer
 {
@@ -57,6 +57,11 @@ namespace DataLayer
 
             public Status()
             {}
+
+            public Status(ISessionContext icontext)
+                : this(icontext, null)
+            {
+            }
 
             public Status(ISessionContext icontext, string itableRef, string otherTableRef = null, string iThisTableRef = null, IConnection outerConnection = null)
             {

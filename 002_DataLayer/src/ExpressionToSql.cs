@@ -18,7 +18,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 #endregion

@@ -8,6 +8,11 @@ namespace DataLayer
 {
     public static class FieldRefOrigin
     {
+        public enum Kind
+        {
+            AutoFillRule
+        }
+
         public static void ChooseRecord<T> (ref string fieldRef, ref T thisRecord, T otherRecord)
         {
             if (IsOtherObjectField(fieldRef))
@@ -43,7 +48,7 @@ namespace DataLayer
             a(fr, r);
         }
 
-        public static void IfInThisRecord(string fr, Action<string> a)
+        public static void IfInThisRecord(this string fr, Action<string> a)
         {
             if (fr != null && !IsOtherObjectField(fr))
             {
@@ -51,7 +56,7 @@ namespace DataLayer
             }
         }
 
-        public static void IfInThisRecord(string fr, Action<string> a, Action<string> e)
+        public static void IfInThisRecord(this string fr, Action<string> a, Action<string> e)
         {
             if (IsOtherObjectField(fr))
             {
@@ -63,7 +68,7 @@ namespace DataLayer
             }
         }
 
-        public static void IfInOtherRecord(string fr, Action<string> a)
+        public static void IfInOtherRecord(this string fr, Action<string> a)
         {
             if (fr != null && IsOtherObjectField(fr))
             {
@@ -120,7 +125,7 @@ namespace DataLayer
             }
         }
 
-        public static string ToThisRecord(string fr)
+        public static string ToThisRecord(this string fr)
         {
             if (fr is null)
             {
@@ -133,7 +138,7 @@ namespace DataLayer
             return fr;
         }
 
-        public static string ToOtherRecord(string fr)
+        public static string ToOtherRecord(this string fr)
         {
             if (fr is null)
             {
@@ -142,7 +147,7 @@ namespace DataLayer
             return "(other)"+fr;
         }
 
-        public static bool IsOtherObjectField(string fieldRef)
+        public static bool IsOtherObjectField(this string fieldRef)
         {
             return fieldRef.StartsWith("(other)");
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using MetaDataDefinition;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

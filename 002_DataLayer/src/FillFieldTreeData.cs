@@ -4,7 +4,7 @@ using System.Linq;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Mindbox.Data.Linq;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

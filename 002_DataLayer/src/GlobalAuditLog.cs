@@ -7,7 +7,7 @@ using System.Text;
 using System.Linq.Expressions;
 using System.Threading;
 using Microsoft.AspNetCore.Http;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 

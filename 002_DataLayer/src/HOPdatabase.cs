@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataAccess;
 
 namespace DataLayer

@@ -2,7 +2,7 @@ using MetaDataDefinition;
 using MetaDataDefinition.ExpressionConversion.ValidatorExpression;
 using MetaDataDefinition.QueryResult;
 using MetaDataDefinition.Revisions;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

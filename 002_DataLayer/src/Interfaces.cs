@@ -37,7 +37,15 @@ namespace DataLayer
         /// UI is 0, so an unassigned PasswordFieldBehavior reads as UI, which the summary maps to
         /// ClearText.
         /// </summary>
-        UI, Services
+        UI, Services,
+        Default,
+        Exclude,
+        ExcludePasswords,
+        Include,
+        Mask,
+        NoPassword,
+        None,
+        ReturnOriginalValue,
     }
 
     public enum MetaDataTypeEnum
@@ -62,6 +70,16 @@ namespace DataLayer
         DashboardPart,
         DashboardGrid,
         Calendar,
+        BusinessObjectLayouts,
+        DashboardGridPart,
+        FieldMetaData,
+        Osaca,
+        Other,
+        Others,
+        QuickActions,
+        RuleOverrides,
+        RuleSelector,
+        Settings,
         /// <summary>
         /// Unknown is pinned at 51; a member added just above it would take 28.
         /// </summary>
@@ -123,7 +141,44 @@ namespace DataLayer
         JsonSerialization,
         GridRelation,
         SearchAndUnlink,
-        RestWebService
+        RestWebService,
+        ActionTypeBaseline,
+        ActionTypeCloneObject,
+        ActionTypeGscSearchAndLink,
+        ActionTypeInsertChild,
+        ActionTypeLicenseManagement,
+        ActionTypeRFCForVariance,
+        ActionTypeRestWebService,
+        ActionTypeRunForChild,
+        ActionTypeRunReport,
+        ActionTypeSearchAndLink,
+        ActionTypeSearchAndUnlink,
+        ActionTypeSendEmail,
+        ActionTypeTemplate,
+        ActionTypeUpdate,
+        ActionTypeWebService,
+        AutoFill,
+        BeforeSave,
+        Default,
+        Editing,
+        Expression,
+        Field,
+        FieldCalculated,
+        FieldRelatedCondition,
+        Filter,
+        FullTextIndex,
+        Generic,
+        Index,
+        IsMandatory,
+        JsonText,
+        Menu,
+        None,
+        Other,
+        Others,
+        PrimaryKey,
+        ReadOnly,
+        Required,
+        Table,
     }
 
     public static class SystemSettingsNames
@@ -158,7 +213,9 @@ namespace DataLayer
     public enum MessageLevels
     {
         Group = 0x0,
-        Normal = 0x1
+        Normal = 0x1,
+        Full,
+        Metadata,
     }
 
     [Flags]
@@ -184,5 +241,6 @@ namespace DataLayer
         Rijndael,
         TripleDES,
         AES,
+        Aes = AES,
     }
 }

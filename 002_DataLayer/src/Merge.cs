@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {
@@ -47,11 +47,11 @@ namespace DataLayer
 
             // declare merge operation and target table
             builder.AddString(Tag.Merge);
-            builder.AddText(_targetTable.GetSQL(LockType.Default));
+            builder.AddText(_targetTable.GetSQL(QuerySyntax.LockType.Default));
 
             // specify source table
             builder.AddString(Tag.Using);
-            builder.AddText(_sourceTable.GetSQL(LockType.Default));
+            builder.AddText(_sourceTable.GetSQL(QuerySyntax.LockType.Default));
 
             // specify join condition
             builder.AddString(Tag.On);

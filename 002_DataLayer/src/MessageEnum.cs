@@ -1116,5 +1116,189 @@ namespace DataLayer
 		EmptyRuleName,
 		[StringSeverity(MessageLogSeverityEnum.Information), StringValue("Self Relationship: '{0}', do not exist on business object: '{1}'.")]
         SelfRelationshipNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Action relevant field datatype mismatch")]
+		ActionRelevantFieldDatatypeMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Action rule expression has data type error")]
+		ActionRuleExpressionHasDataTypeError,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Cannot deserialise json definition: {name}")]
+		CannotDeserialiseJsonDefinition,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Concrete object database schema not followed")]
+		ConcreteObjectDatabaseSchemaNotFollowed,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Dashboard grid part ref not found: {name}")]
+		DashboardGridPartRefNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Dashboard part ref not found: {name}")]
+		DashboardPartRefNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Dashboard part runtime field not found: {name}")]
+		DashboardPartRuntimeFieldNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Db col nullable mismatch")]
+		DbColNullableMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Empty expression: {field}")]
+		EmptyExpression,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Empty expression tree")]
+		EmptyExpressionTree,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Exception caught message: {table}")]
+		ExceptionCaughtMessage,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Expression name empty: {field}")]
+		ExpressionNameEmpty,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Expression status: '{name}' {message}")]
+		ExpressionStatus,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Expressions size limit")]
+		ExpressionsSizeLimit,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Field has database size mismatch")]
+		FieldHasDatabaseSizeMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Field has database type mismatch")]
+		FieldHasDatabaseTypeMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Field has rdbms size mismatch")]
+		FieldHasRdbmsSizeMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Field not found: {field}")]
+		FieldNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Formula transform applied: {name}")]
+		FormulaTransformApplied,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Formula type conversion: '{name}' {message}")]
+		FormulaTypeConversion,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Group object field not found")]
+		GroupObjectFieldNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Group object mctfields not found")]
+		GroupObjectMCTFieldsNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Index metadata missing")]
+		IndexMetadataMissing,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Item not found: {name}")]
+		ItemNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Layout child tab not found")]
+		LayoutChildTabNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Layout in desktop not found: {page}")]
+		Layout_in_desktop_not_found,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Miss mat layout tableref in desktop: {page}")]
+		Miss_mat_layout_Tableref_in_desktop,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing clustered index")]
+		MissingClusteredIndex,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing full text index")]
+		MissingFullTextIndex,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing index")]
+		MissingIndex,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing unique constraint")]
+		MissingUniqueConstraint,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing unique field constraint on1 to1 relationship")]
+		MissingUniqueFieldConstraintOn1To1Relationship,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missing unique field index")]
+		MissingUniqueFieldIndex,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missmatch table ref: {page}")]
+		MissmatchTableRef,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missmatch bo role: {role}")]
+		Missmatch_bo_role,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Missmatch row condition: {role}")]
+		Missmatch_row_condition,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("No relationship in formula: '{name}' {message}")]
+		NoRelationshipInFormula,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Both db missing metadata for full text index: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_BothDB_MissingMetadataForFullTextIndex,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Feild issue full text metadata: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_FeildIssueFullTextMetadata,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Feild not null validation issue: {table}")]
+		Osaclog_MetadataSchemaValidator_FeildNotNullValidationIssue,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Feild type validation issue: {field}")]
+		Osaclog_MetadataSchemaValidator_FeildTypeValidationIssue,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Feild type validation issue converting sql type to dbdatatype: {field}")]
+		Osaclog_MetadataSchemaValidator_FeildTypeValidationIssueConvertingSqlTypeToDBDatatype,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Field length issue password field: {field}")]
+		Osaclog_MetadataSchemaValidator_FieldLengthIssuePasswordField,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Field length issue text: {field}")]
+		Osaclog_MetadataSchemaValidator_FieldLengthIssueText,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Field not found: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_FieldNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Full text metadata schema field mis match: {table}")]
+		Osaclog_MetadataSchemaValidator_FullText_MetadataSchema_FieldMisMatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Generic error: {table}")]
+		Osaclog_MetadataSchemaValidator_GenericError,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Index not found: {table}")]
+		Osaclog_MetadataSchemaValidator_IndexNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Index unique mismatch: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_IndexUniqueMismatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Link field not found: {linkfield}")]
+		Osaclog_MetadataSchemaValidator_LinkFieldNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Link field relationship not found: {linkfield}")]
+		Osaclog_MetadataSchemaValidator_LinkFieldRelationshipNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Link table not found: {linkfield}")]
+		Osaclog_MetadataSchemaValidator_LinkTableNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Metadata not found rev table: {table}")]
+		Osaclog_MetadataSchemaValidator_MetadataNotFoundRevTable,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Primary key db metadata mis match: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_PrimaryKeyDbMetadataMisMatch,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Primary key not defined: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_PrimaryKeyNotDefined,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Primary key not defined in database: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_PrimaryKeyNotDefinedInDatabase,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Primary key not defined in metadata: {table}")]
+		Osaclog_MetadataSchemaValidator_PrimaryKeyNotDefinedInMetadata,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Remove from metadata possible: {table}")]
+		Osaclog_MetadataSchemaValidator_RemoveFromMetadataPossible,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Remove full text metadata possible: {table}")]
+		Osaclog_MetadataSchemaValidator_RemoveFullTextMetadataPossible,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Remove index from metadata possible: {table}")]
+		Osaclog_MetadataSchemaValidator_RemoveIndexFromMetadataPossible,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("System table not found: {table}")]
+		Osaclog_MetadataSchemaValidator_SystemTableNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Table does not exist: {tableRef}")]
+		Osaclog_MetadataSchemaValidator_TableDoesNotExist,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Unique index validation issue: {table}")]
+		Osaclog_MetadataSchemaValidator_UniqueIndexValidationIssue,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Redundant form")]
+		RedundantForm,
+		[StringSeverity(MessageLogSeverityEnum.Warning), StringValue("Redundant layout")]
+		RedundantLayout,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Role ref not exist error: {role}")]
+		RoleRefNotExistError,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Rule has data type error")]
+		RuleHasDataTypeError,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Search table ref not found: {search}")]
+		SearchTableRefNotFound,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("System error code: {message}, {table}")]
+		SystemErrorCode,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150106")]
+		U150106,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150111")]
+		U150111,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150115")]
+		U150115,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150116")]
+		U150116,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150117")]
+		U150117,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150119")]
+		U150119,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150126")]
+		U150126,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150127")]
+		U150127,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150129")]
+		U150129,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150131")]
+		U150131,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150134")]
+		U150134,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150140")]
+		U150140,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150141")]
+		U150141,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150142")]
+		U150142,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150146")]
+		U150146,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150252")]
+		U150252,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150253")]
+		U150253,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150254")]
+		U150254,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150257")]
+		U150257,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150264")]
+		U150264,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150265")]
+		U150265,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation rule U150385")]
+		U150385,
+		[StringSeverity(MessageLogSeverityEnum.Error), StringValue("Validation failed: {name}")]
+		ValidationFailed,
     }
 }

@@ -1,5 +1,6 @@
 using System.Configuration;
 using ServiceManager.MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1;
 using DataLayer.Revisions.R1;
 
 namespace DataLayer

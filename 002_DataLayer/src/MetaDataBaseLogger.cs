@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using SaaS.Shared;
 using MetaDataDefinition.Access;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

@@ -1,5 +1,6 @@
 using System;
 using MetaDataDefinition.Revisions.R1;
+using DataLayer.Expressions;
 
 namespace DataLayer
 {

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Text;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.Shared;
-using SaaS.Shared.ReflectionUtils;
+using static SaaS.Shared.ReflectionUtils;
 using SaaS.Shared.Extensions;
 
 namespace DataLayer

@@ -7,7 +7,7 @@ using System.Reflection;
 using Microsoft.Data.SqlClient;
 using MetaDataDefinition;
 using MetaDataDefinition.Fields;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using JALVEDORExtension;
 using MetaDataDefinition.Revisions.R1;
 using DataLayer.Localization;

@@ -774,7 +774,7 @@ namespace DataLayer
         }
 
         public static bool TryGetLinkTableFieldName(
-            MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData table,
+            this MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData table,
             IReadOnlyDictionary<string, string> linkFieldMapping,
             out string fieldName
         )

@@ -17,7 +17,7 @@ namespace DataLayer
     /// <summary>
     /// Object DataBase
     /// </summary>
-    public static class ODB
+    public static partial class ODB
     {
         public const string FrsAdminLogin = "frs.admin";
         public const string FrsAdminEmail = "frs.admin@vendor.example";

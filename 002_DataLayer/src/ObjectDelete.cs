@@ -1,6 +1,7 @@
 namespace DataLayer
 {
     using System;
+    using System.Linq;
     using System.Linq.Expressions;
     using MetaDataDefinition.Revisions.R1.Table;
     using SaaS.Shared.Extensions;

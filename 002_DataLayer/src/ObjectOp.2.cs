@@ -5,12 +5,13 @@ using DataLayer.Security;
 using DataLayer.Transaction;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using MetaDataDefinition.Revisions.R1.Writable;
+using static MetaDataDefinition.Revisions.R1.Writable;
 using ServiceManager.Logging;
 using ServiceManager.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ObjectType = MetaDataDefinition.Revisions.R1.ObjectType;
 
 namespace DataLayer
 {
@@ -321,7 +322,7 @@ namespace DataLayer
             internal void EnsureReferredValueForField(string fieldName, string refObjectId = null)
             {
                 // Our current version of data is not usable if this is being deleted.
-                if (this.OpKind == OpKind.Delete)
+                if (this.OpKind == Kind.Delete)
                 {
                     return;
                 }
@@ -432,7 +433,7 @@ namespace DataLayer
             {
                 try
                 {
-                    if (ValuesQuery == null || this.Id.IsNullRecordId() || this.Id.IsNewRecordId() || this.OpKind == OpKind.Delete)
+                    if (ValuesQuery == null || this.Id.IsNullRecordId() || this.Id.IsNewRecordId() || this.OpKind == Kind.Delete)
                     {
                         return;
                     }
@@ -458,7 +459,7 @@ namespace DataLayer
 
             internal string FetchSingleRelatedObjectIdOrNull(IRelationshipMetaData relMeta, string refObjectId = null)
             {
-                if (this.OpKind == OpKind.Delete)
+                if (this.OpKind == Kind.Delete)
                 {
                     return null;
                 }

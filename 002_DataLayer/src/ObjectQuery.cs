@@ -3,14 +3,12 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Utilities;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using SaaS.Shared;
 using SaaS.Shared.Extensions;
-using DataLayer.File;
 using DataLayer.Localization;
 using DataLayer.QueryCache;
 using Mindbox.Data.Linq;
-using LogManager;
 
 using System;
 using System.Reflection;
@@ -380,7 +378,7 @@ namespace DataLayer
             if (m_tables.ContainsKey(key))
             {
                 //to avoid Record gets construct with 0 field.
-                m_tables[key].Fields = new Dictionary<string, ObjectTableMap.ObjectField>();
+                m_tables[key].Fields = new Dictionary<string, ObjectField>();
             }
             else
             {
@@ -996,13 +994,13 @@ namespace DataLayer
 
                 ObjectField of = null;
                 object[] args = ExpressionConversion.GetArgumentExpressionValues(callExpr.Arguments);
-                if (args.Length == 1 && args[0].GetType() == typeof(ObjectTableMap.ObjectField))
+                if (args.Length == 1 && args[0].GetType() == typeof(ObjectField))
                 {
                     of = (ObjectField)args[0];
                 }
                 else if (args.Length == 2)
                 {
-                    var tableStr = args[0].GetType() == typeof(ObjectTableMap.ObjectTable)
+                    var tableStr = args[0].GetType() == typeof(ObjectTable)
                         ? ((ObjectTable)args[0]).TableKey
                         : args[0] as string;
 

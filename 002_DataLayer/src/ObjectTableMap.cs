@@ -1,4 +1,3 @@
-using DataLayer.Data.DataLayer;
 using DataLayer.Extensions;
 using DataLayer.Security;
 using DataLayer.SimpleParser;
@@ -14,10 +13,11 @@ using System.Linq;
 using System.Linq.Expressions;
 using XMLLib;
 using static DataLayer.ObjectTableMap;
+using Perks = DataLayer.SessionPerks;
 
 namespace DataLayer
 {
-	public abstract class ObjectTableMap
+	public abstract partial class ObjectTableMap
 	{
 		private const int MaximumCallDepth = 150;
 
@@ -576,7 +576,7 @@ namespace DataLayer
 			}
 		}
 
-		protected void AddRequestedJoins(RequestedJoins requestedJoins, int iterations = 0, bool applyRowCondition = true)
+		protected void AddRequestedJoins(RequestedJoins requestedJoins, int iterations = 0, bool applyRowCondition = true, bool interobjectRequest = false)
 		{
 			if (requestedJoins == null) return;
 
@@ -1678,6 +1678,7 @@ namespace DataLayer
 		protected enum FindStatus
 		{
 			ok,
+			fieldFound = ok,
 			notInResultSet,
 			noAccess,
 			notInCompositeObject,

@@ -7,7 +7,7 @@ using Mindbox.Data.Linq.Framework;
 using MetaDataDefinition;
 using MetaDataDefinition.Extensions;
 using Newtonsoft.Json;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Common;

@@ -37,6 +37,7 @@ using SaaS.StandardizedMetadata;
 using SaaS.Messages;
 using System.Drawing.Imaging;
 using Notification = SaaS.Data.DataTypes.Notification;
+using ObjectTransactionState = DataLayer.ObjectTransaction.TransactionState;
 
 namespace DataLayer
 {

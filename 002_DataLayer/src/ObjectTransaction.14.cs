@@ -7,6 +7,7 @@ using DataLayer.Transaction;
 using ServiceManager.Encryption;
 using MetaDataDefinition.Revisions.R1.ReadOnly.Extension;
 using DataLayer.TableBase;
+using LinkOpKind = DataLayer.Transaction.LinkOp.Kind;
 
 namespace DataLayer
 {

@@ -30,6 +30,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using static MetaDataDefinition.DBDataTypeExtensions;
 
 namespace DataLayer
 {

@@ -11,7 +11,7 @@ using SM.DataLayer;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using DataLayer.Expressions;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Data.DBQueries;
 using System.Globalization;

@@ -352,10 +352,16 @@ namespace DataLayer
         Uninitialized,
         Initialization,
         Initialized,
+        Fetched = Initialized,
+        Loaded = Initialized,
+        Preprocessed = Initialized,
         ServerUpdate,
         BeforeSave,
+        PreProcessed = BeforeSave,
+        Ready = BeforeSave,
         Validation,
         AfterCommit,
+        Read = AfterCommit,
       }
 
       /// <summary>
@@ -367,6 +373,10 @@ namespace DataLayer
         /// Represents an object insertion
         /// </summary>
         Insert,
+
+        Create = Insert,
+
+        Add = Insert,
 
         /// <summary>
         /// Represents an object update
@@ -381,7 +391,9 @@ namespace DataLayer
         /// <summary>
         /// Represents an object deletion
         /// </summary>
-        Delete
+        Delete,
+
+        Unlink
       }
 
       internal struct FieldError

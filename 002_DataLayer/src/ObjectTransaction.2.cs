@@ -14,7 +14,7 @@ using DataLayer.Transaction;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using SaaSFramework;
 using SaaSFramework.Logging;
 using SaaSFramework.Security;

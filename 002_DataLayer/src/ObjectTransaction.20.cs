@@ -34,9 +34,10 @@ namespace DataLayer
 {
 	public partial class ObjectTransaction : IObjectTransaction, IDisposable
 	{
-		private enum TransactionState
+		internal enum TransactionState
 		{
 			Initialization,
+			Initialized = Initialization,
 			ServerUpdate,
 			BeforeSave,
 			Validation,

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DataLayer.Extensions;
 using MetaDataDefinition.Revisions.R1;
 using static MetaDataDefinition.Revisions.R1.ReadOnly.ValidationNumber;
 using Logging = ServiceManager.Logging;
+using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;
+using DatabaseOp = DataLayer.ObjectTransaction.ObjectOp.Kind;
 using S = DataLayer.Helper.StringAndResourceExtension;
 
 namespace DataLayer
@@ -338,11 +341,11 @@ namespace DataLayer
 
                         if (logSeverityErrorForRels)
                         {
-                            _logger.LogError(noErrMsg, Logging.SubSystemID.BDL_gbl_base_Related,_loggingContext, errMsg);
+                            _logger.LogError(noErrMsg, global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related,_loggingContext, errMsg);
                         }
                         else
                         {
-                            _logger.LogWarn(noErrMsgAuth, Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, errMsg);
+                            _logger.LogWarn(noErrMsgAuth, global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, errMsg);
                         }
                     }
                     else
@@ -378,7 +381,7 @@ namespace DataLayer
                                                 if (!relatedTableMetaData.IsSameType(validationObject))
                                                 {
                                                     objId = null;
-                                                    _logger.LogError("DAT-LYR-000965", Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext,
+                                                    _logger.LogError("DAT-LYR-000965", global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext,
                                                         S._S("Unable to resolve field reference '{0}' in {1}, " +
                                                         "the validated foreign key field type '{2}' does not match with the related object type '{3}'.",
                                                         null, fieldReference, currentOp.Table.DesignerName, validationObject.DesignerName, relatedTableMetaData.DesignerName));
@@ -401,7 +404,7 @@ namespace DataLayer
                                             }
                                             else
                                             {
-                                                _logger.LogWarn("DAT-LYR-000966", Logging.SubSystemID.BDL_gbl_base_Related, null, S._S("Unable to verify related object type for field reference '{0}' in {1}, either relationship '{2}' ForeignKey.FKCategoryField is not defined or field '{3}' does not exist in {1}.",
+                                                _logger.LogWarn("DAT-LYR-000966", global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related, null, S._S("Unable to verify related object type for field reference '{0}' in {1}, either relationship '{2}' ForeignKey.FKCategoryField is not defined or field '{3}' does not exist in {1}.",
                                                         null, fieldReference, currentOp.Table.DesignerName, rel.DesignerName, fieldMetaData.ComplexFieldName() + "_Category"));
                                             }
                                         }
@@ -453,14 +456,14 @@ namespace DataLayer
             }
             if (string.IsNullOrEmpty(fieldReference))
             {
-                _logger.LogError("DAT-LYR-000967", Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, S._S("Field '{0}' was not found in business object definition '{1}'.", null, fieldReference == null ? "<null>" : "", currentOp == null ? "<null>" : currentOp.Table.DesignerName));
+                _logger.LogError("DAT-LYR-000967", global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, S._S("Field '{0}' was not found in business object definition '{1}'.", null, fieldReference == null ? "<null>" : "", currentOp == null ? "<null>" : currentOp.Table.DesignerName));
                 return null;
             }
 
             if (currentOp != null && !fieldReference.IsRelatedFieldReference() && !currentOp.Table.Fields.TryGetValue(fieldReference, out fieldMetaData))
             {
                 string errMsg = S._S("Field '{0}' was not found in business object definition '{1}'.", null, fieldReference, currentOp.Table.DesignerName);
-                _logger.LogError("DAT-LYR-000968", Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, errMsg);
+                _logger.LogError("DAT-LYR-000968", global::ServiceManager.Logging.SubSystemID.BDL_gbl_base_Related, _loggingContext, errMsg);
             }
             return currentOp;
         }

@@ -15,6 +15,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using SubSystemIDContainer = ServiceManager.Logging.SubSystemID;
 
 namespace DataLayer
 {

@@ -9,7 +9,7 @@ using DataLayer.Helpers;
 using DataLayer.IncidentAssociation.DataModels;
 using DataLayer.Layer;
 using DataLayer.ObjectData;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Recurrences;
 using DataLayer.Transaction;
 using DataLayer.Transaction.DataModel;

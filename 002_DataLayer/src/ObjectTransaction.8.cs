@@ -20,7 +20,9 @@ using ServiceManager.Telemetry.Mindbox.PagedMetrics;
 using ServiceManager.Telemetry.Mindbox.ProfileLogging;
 using ServiceManager.Utils.Logic.Record;
 using ServiceManager.Utils.Logic.Table;
-using DataValue = QuerySyntax.DataValue;
+using DataValue = DataLayer.DataValue;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace DataLayer
 {

@@ -10,7 +10,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using Newtonsoft.Json;
 using DataLayer.Extensions;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayerContract;
 
 namespace DataLayer

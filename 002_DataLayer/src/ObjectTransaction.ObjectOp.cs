@@ -27,6 +27,7 @@ using CommonTelemetry;
 using DataLayer.DAO;
 using System.Buffers;
 using System.Text;
+using ICalculatedRule = MetaDataDefinition.Revisions.R1.ReadOnly.IFieldCalculateRule;
 
 namespace DataLayer
 {

@@ -1,6 +1,6 @@
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using SaaS.Shared.Expressions.Extensions;
 using System;
 using System.Collections.Generic;
@@ -9,6 +9,7 @@ using System.Linq.Expressions;
 using DataLayer.ObjectGraph;
 using DataLayer.Transaction;
 using ServiceManager.Logging;
+using DataLayer.Extensions;
 
 namespace DataLayer
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using MetaDataDefinition;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {

@@ -6,11 +6,11 @@ using System.Linq;
 using JetBrains.Annotations;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
-using DmlController = ServiceManager.ExpressionConversion.DmlController;
-using ExpressionConversion = ServiceManager.ExpressionConversion;
-using DdlController = ServiceManager.ExpressionConversion.DdlController;
-using IDdl = ServiceManager.ExpressionConversion.IDdl;
+using static DataLayer.QuerySyntax;
+using DmlController = DataLayer.DmlController;
+using ExpressionConversion = DataLayer.ExpressionConversion;
+using DdlController = DataLayer.DdlController;
+using IDdl = DataLayer.IDdl;
 using ServiceManager.Logging;
 using ServiceManager;
 using System.Configuration;
@@ -132,7 +132,7 @@ namespace DataLayer
             ApplyParameters(Connection.UseServerTimeZone);
             DbCommand.Transaction = Connection.Transaction;
 
-            if (ExpressionConversion.DmlController.IsConnectionInMemoryTracker(this.Connection, InMemoryValidator))
+            if (DmlController.IsConnectionInMemoryTracker(this.Connection, InMemoryValidator))
             {
                 int rows=0;
                 if (!IsDmlCacheExecution)

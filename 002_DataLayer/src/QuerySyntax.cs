@@ -448,11 +448,11 @@ namespace DataLayer
 		}
 
 		public void AddFreeOrFullTextWhere(string tableName, string alias, string key, string queryString, string notWords, string languagePack,
-			bool includeRank = true, HashSet<string> noiseWords = null, string searchFields = "*", bool useFreeText = false)
+			bool includeRank = true, HashSet<string> noiseWords = null, string searchFields = "*", bool useFreeTextMode = false)
 		{
 			FullTextSearch fullSearch = null;
 			List<string> fullTexts;
-			if (useFreeText)
+			if (useFreeTextMode)
 			{
 				fullTexts = new List<string>();
 				fullTexts.Add(queryString);
@@ -467,7 +467,7 @@ namespace DataLayer
 			foreach (var fullText in fullTexts)
 			{
 				SQLText ft = new SQLText();
-				ft.AddText(string.Format("{0}({1}, {2}, ", useFreeText ? "FREETEXTTABLE" : "CONTAINSTABLE", tableName, searchFields.Contains(',') ? "(" + searchFields + ")" : searchFields));
+				ft.AddText(string.Format("{0}({1}, {2}, ", useFreeTextMode ? "FREETEXTTABLE" : "CONTAINSTABLE", tableName, searchFields.Contains(',') ? "(" + searchFields + ")" : searchFields));
 				ft.AddParameter(fullText);
 				AddLanguageToQuery(ft, languagePack);
 				ft.AddText(") AS ");
@@ -583,7 +583,7 @@ namespace DataLayer
 			this.AddField(localizedQueryFieldName);
 		}
 
-		public void AddSubstitutionField(string name, string substitutedName, bool isDbStringType, bool avoidNulls)
+		public void AddSubstitutionField(string name, string substitutedName, bool isDbStringType, bool avoidNulls = false)
 		{
 			VerifyChangeSQL();
 			var field = new Field { ResultName = name, SubstitutedName = avoidNulls ? substitutedName : null, SQL = new SQLText(name) };
@@ -672,6 +672,11 @@ namespace DataLayer
 			AddWhere(whereText, where);
 		}
 
+		public void AddWhere<T>(System.Linq.Expressions.Expression<Func<T, Boolean>> where) where T : Record
+		{
+			AddWhere(System.Linq.Expressions.Expression.Lambda<Func<Record, Boolean>>(where.Body, where.Parameters));
+		}
+
 		internal void AddWhere(SQLText where, System.Linq.Expressions.Expression<Func<Record, Boolean>> whereExpression = null)
 		{
 			VerifyChangeSQL();
@@ -715,6 +720,12 @@ namespace DataLayer
 			VerifyChangeSQL();
 			SQLText sql = ExpressionConversion.ExpressionToSQLNode(e, null).ToSQLText(false);
 			m_orderBys.Add(sql);
+		}
+
+		public void AddOrderBy<T, TValue>(System.Linq.Expressions.Expression<Func<T, TValue>> e, MetaDataDefinition.Revisions.R1.QuerySyntax.OrderByDirection dir) where T : Record where TValue : DataValue
+		{
+			AddOrderBy(System.Linq.Expressions.Expression.Lambda<Func<Record, DataValue>>(e.Body, e.Parameters),
+				dir == MetaDataDefinition.Revisions.R1.QuerySyntax.OrderByDirection.Descending ? OrderByDirection.Descending : OrderByDirection.Ascending);
 		}
 
 		public void AddOrderBy(System.Linq.Expressions.Expression<Func<Record, DataValue>> e, OrderByDirection dir)
@@ -821,7 +832,7 @@ namespace DataLayer
 		}
 
 		/////////////////////////////////////////////////////////////////////////////
-		internal static void AddList(SQLBuilder b, List<SQLText> lst, string prefix, string separator, string beforeEach, string afterEach)
+		internal static void AddList(SQLBuilder b, List<SQLText> lst, string prefix, string separator, string beforeEach = null, string afterEach = null)
 		{
 			if (prefix != null && lst.Count > 0)
 				b.AddString(prefix);
@@ -1718,12 +1729,17 @@ namespace DataLayer
 		/////////////////////////////////////////////////////////////////////////////
 		public class Table
 		{
-			public readonly string TableName;
+			public string TableName;
 			public readonly string Schema;
 			public readonly string Database;
-			public readonly string Alias;
+			public string Alias;
 			private readonly SQLText SQL;
 			public string PrimaryKeyFieldRef { get; set; }
+			public string TableAlias { get { return Alias; } set { Alias = value; } }
+
+			public Table()
+			{
+			}
 
 			public static implicit operator Table(string s)
 			{

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {
@@ -18,6 +18,8 @@ namespace DataLayer
         public readonly TableRecord tf;
         public readonly TableRecord original_tf;
         internal readonly bool useServerTimeZone;
+
+        public DataValue this[string queryFieldName] => tf[queryFieldName];
         public int GetFieldCount()
         {
             return tf.FieldNames.Length;

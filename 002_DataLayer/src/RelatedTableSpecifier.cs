@@ -77,12 +77,12 @@ namespace DataLayer
             };
         }
 
-        public static RelatedTableSpecifier MakeRel2Data(IRel2MetaData rel2, bool bReverse)
+        public static RelatedTableSpecifier MakeRel2Data(IRel2MetaData rel2, bool descend)
         {
             return new RelatedTableSpecifier(null)
             {
                 TableRef = rel2.LinkTable.LinkDataTableRef,
-                Rel2Name = (bReverse ? rel2.ThereName : rel2.HereName) + ":LinkData",
+                Rel2Name = (descend ? rel2.ThereName : rel2.HereName) + ":LinkData",
                 Rel2Subtype = string.Empty
             };
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DataLayer.Extensions;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Shared.Collections.Extensions;
 

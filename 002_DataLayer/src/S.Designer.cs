@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Http;
 namespace DataLayer {
     using SaaS.Shared;
 
-    public class S : SaaS.Shared.BaseLocalizationResourceWrapper, SaaS.Shared.IStringLocalizator
+    public partial class S : SaaS.Shared.BaseLocalizationResourceWrapper, SaaS.Shared.IStringLocalizator
     {
         public static String _S(String str, HttpRequest request)
         {

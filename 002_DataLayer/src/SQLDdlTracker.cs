@@ -1,4 +1,5 @@
-using ExpressionConversion;
+using static DataLayer.ExpressionConversion;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Microsoft.Data.SqlClient;
 using MSSQLServer;

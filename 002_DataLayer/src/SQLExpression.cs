@@ -99,6 +99,9 @@ namespace DataLayer {
 			public FieldSQLNode(string f, string t) : base(NodeKind.Field) {
 				this.FieldName = f; this.TableKey = t;
 			}
+
+			public FieldSQLNode(string f) : this(f, null) {
+			}
 		}
 		/// <summary>
 		/// Unary operation node

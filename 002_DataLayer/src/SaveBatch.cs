@@ -12,6 +12,7 @@ using DataLayer.Exceptions;
 using DataLayer.Extensions;
 using DataLayer.Log;
 using DataLayer.Utils;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Newtonsoft.Json;
@@ -23,7 +24,7 @@ using ServiceManager.Logging;
 using ServiceManager.Service.Common;
 using SaaS.Shared.Extensions;
 using SaaS.WebUI.Exceptions;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Localization;
 
 namespace DataLayer

@@ -89,6 +89,11 @@ namespace DataLayer
     /// </summary>
     public static class SchemaQuery
     {
+        public static Dictionary<string, SchemaTableInfo> GetAllSchemaTableInfo(IConnection connection)
+        {
+            return GetAllSchemaTableInfo(connection, global::MSSQLServer.Schema.DboSchemaName);
+        }
+
         public static Dictionary<string, SchemaTableInfo> GetAllSchemaTableInfo(IConnection connection, string schema, bool includeConstraints = true)
         {
             return DdlController.GetDdl(connection).GetAllSchemaTableInfo(connection, schema, includeConstraints);

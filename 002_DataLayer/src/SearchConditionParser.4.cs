@@ -11,7 +11,7 @@ using MetaDataDefinition;
 using DataLayer.Common;
 using DataLayer.Exceptions;
 using DataLayer.Catalog;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using DataLayer.Html;
 using SearchParser = System.Linq.Expressions;
 using MetaDataDefinition.Revisions.R1;

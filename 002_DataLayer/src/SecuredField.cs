@@ -4,8 +4,10 @@ using System.IO;
 using System.Security.Cryptography;
 using ServiceManager.MetaDataDefinition.Revisions.R1.ReadOnly;
 using System.Collections.Generic;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using ServiceManager.MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System.Text;
 
 namespace DataLayer

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using FrsDefDSMSoftware = DataLayer.BradalinDefDSMSoftware;
 using static DataLayer.SRDSMConst;
 
 namespace DataLayer

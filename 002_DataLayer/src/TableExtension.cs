@@ -1128,7 +1128,7 @@ namespace DataLayer
         /// <param name="tableRefHere"></param>
         /// <param name="rel"></param>
         /// <returns></returns>
-        public static Rel2MetaData MirrorRel2(string tableRefHere, Rel2MetaData rel)
+        public static Rel2MetaData MirrorRel2(this string tableRefHere, Rel2MetaData rel)
         {
             Rel2MetaData mirrorRel = new Rel2MetaData
             {
@@ -1392,7 +1392,7 @@ namespace DataLayer
 
         public static bool IsComplexLinkField(this IFieldMetaData fieldMeta)
         {
-            return fieldMeta.FieldType == FieldType.Link;
+            return fieldMeta.FieldType == global::MetaDataDefinition.Revisions.R1.FieldType.Link;
         }
 
         public static IFieldMetaData GetLinkIdFieldMeta(this ITableMetaData tableMeta, string linkFieldName)
@@ -1619,7 +1619,7 @@ namespace DataLayer
             EmptyTagHeuristic = 16   // When relationship tag is empty, look for relationships whose key starts with the '<tableref>.' prefix
         }
 
-        public static string MirrorFieldRef(string f)
+        public static string MirrorFieldRef(this string f)
         {
             if (string.IsNullOrEmpty(f))
                 return f;

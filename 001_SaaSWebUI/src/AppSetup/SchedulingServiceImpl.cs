@@ -12,7 +12,7 @@ using SaaS.Web.UI.Core.Utilities;
 
 namespace SaaS.WebUI.AppSetup
 {
-    public class SchedulingServiceImpl : ISchedulingService
+    public partial class SchedulingServiceImpl : ISchedulingService
     {
         public SerializableDictionary<string, ValidationListClientDataContainer> GetValidationData(string scheduleEntryType)
         {

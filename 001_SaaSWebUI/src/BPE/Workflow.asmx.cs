@@ -21,7 +21,7 @@ using HEAT.WebUI.ChangeLogger;
 using SaaS.WebUI.Action;
 using SaaS.WebUI.Controllers;
 using SaaS.WebUI.Extensions;
-using SaaS.WebUI.Global;
+using static SaaS.WebUI.Global;
 using SaaS.WebUI.MetadataServices;
 using SaaS.WebUI.Services;
 using ServiceManager.Logging;

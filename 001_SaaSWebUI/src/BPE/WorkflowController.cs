@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using SaaS.WebUI.Exceptions;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.Services;
 
 
 namespace SaaS.WebUI.BPE

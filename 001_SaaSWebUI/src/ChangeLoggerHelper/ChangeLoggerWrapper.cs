@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using DataLayer;
 using SaaS.WebUI.MetadataServices;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.ChangeLoggerHelper
 {

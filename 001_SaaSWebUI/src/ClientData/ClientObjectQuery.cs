@@ -11,6 +11,7 @@ using SaaS.WebUI.Handlers;
 using SaaS.WebUI.Services;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 namespace SaaS.WebUI.ClientData
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.Modularization;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
@@ -24,7 +24,7 @@ using static DataLayer.Helpers.PrivilegeHelper;
 
 namespace SaaS.WebUI.Dashboard
 {
-    public static class CommandListController
+    public static partial class CommandListController
     {
         public static List<string[]> GetBusinessObjects(ISessionContext sessionContext)
         {

@@ -29,7 +29,7 @@ using DataLayer;
 using DataLayer.Logging;
 using DataLayer.Localization;
 using DataLayer.Mapping;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.MaterializedViews;
 using DataLayer.Modularization;
 using DataLayer.Html;

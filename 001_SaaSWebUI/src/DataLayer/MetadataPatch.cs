@@ -1,8 +1,8 @@
 using CentralConfig.Contract;
 using DataLayer.Localization;
 using DataLayer.MetaData.ReverseIndex;
-using DataLayer.MetaDataDefinition;
-using DataLayer.MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition;
+using MetaDataDefinition.Revisions.R1;
 using DataLayer.MetadataPatches;
 using JsonReadWrite;
 using SaaS.Shared;
@@ -2366,7 +2366,7 @@ namespace DataLayer
 
         private static string[] ApplyFix_CreateSCAccessRecords(ISessionContext sessionContext, List<string> args)
         {
-            return HEAT.ServiceCatalog.Models.Migration.AccessRights.MigrateToAccessRights(sessionContext, () => new SaaS.WebUI.Action.ExecuteAction()).errorMessages.ToArray();
+            return HEAT.ServiceCatalog.Models.Migration.AccessRights.MigrateToAccessRights(sessionContext, () => new global::DataLayer.ExecuteAction()).errorMessages.ToArray();
         }
 
         private static string[] ApplyFix_CreateDashboardDataDomain(ISessionContext sessionContext, List<string> args)

@@ -16,6 +16,7 @@ using System.Text;
 using System.Linq;
 using SaaS.WebUI.Context;
 using System.Web;
+using EnumExtensions = global::SaaS.Shared.Extensions.EnumExtensions;
 
 namespace SaaS.WebUI.Extensions
 {

@@ -10,12 +10,12 @@ namespace SaaS.WebUI.Extensions
     /// </summary>
     public static class ConfigServiceAPIExtensions
     {
-        public static AttachmentsConfiguration GetAttachmentsConfiguration(string applicationId)
+        public static AttachmentsConfiguration GetAttachmentsConfiguration(this string applicationId)
         {
             return AttachsHelper.GetAttachmentsConfiguration(applicationId);
         }
 
-        public static AttachmentsConfiguration GetDLAttachmentsConfiguration(string applicationId)
+        public static AttachmentsConfiguration GetDLAttachmentsConfiguration(this string applicationId)
         {
             var attachmentsConfiguration = AttachsHelper.GetAttachmentsConfiguration(applicationId);
 

@@ -6,6 +6,8 @@ using GBU.ServiceApi;
 using ServiceManager.AppServer.Contract;
 using System.Data;
 using ServiceManager.MetaDataDefinition.Revisions.R1.ReadOnly;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.Common.BO;
 
 namespace SaaS.WebUI.GenericBulkUpload
 {

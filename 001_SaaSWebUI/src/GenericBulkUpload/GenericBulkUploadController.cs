@@ -10,10 +10,7 @@ using System.Web;
 using System.Web.Security;
 using System.Xml;
 using System.Xml.Serialization;
-using DataLayer = ServiceManager.DataLayer;
-using MetaDataDefinition = ServiceManager.MetaDataDefinition;
 
-using GBU = ServiceManager.GenericBulkUpload;
 using ServiceManager.Logging;
 using ServiceManager.Authentication.Sso;
 using SaaS.WebUI.AdminUI.Controllers;
@@ -25,6 +22,10 @@ using SaaS.WebUI.MetadataServices;
 
 namespace SaaS.WebUI.GenericBulkUpload
 {
+	using DataLayer = global::DataLayer;
+	using MetaDataDefinition = global::MetaDataDefinition;
+	using GBU = global::ServiceManager.GenericBulkUpload;
+
 	public sealed partial class GenericBulkUploadController
 	{
 		private static readonly LogAccess _logger = new LogAccess();

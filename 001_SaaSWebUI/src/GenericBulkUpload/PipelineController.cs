@@ -7,6 +7,7 @@ using ServiceManager.QueryParameters;
 using ServiceManager.Logging;
 using System.Data.SqlTypes;
 using ServiceManager.CentralConfig.Contract;
+using DataLayer;
 
 
 namespace SaaS.WebUI.GenericBulkUpload

@@ -7,7 +7,7 @@ namespace SaaS.WebUI.handlers
 {
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-    public class DownloadValidationReportHandler : IHttpHandler
+    public partial class DownloadValidationReportHandler : IHttpHandler
     {
         public bool IsReusable => false;
     }

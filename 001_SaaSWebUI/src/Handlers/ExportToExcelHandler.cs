@@ -7,7 +7,7 @@ using DataLayer;
 using HEAT.ServiceHelpers;
 using ServiceManager.Logging;
 using SaaS.Shared.Extensions;
-using static MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1;
 using SaaS.WebUI.Context;
 
 namespace SaaS.WebUI.Handlers

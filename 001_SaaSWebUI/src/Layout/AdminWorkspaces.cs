@@ -6,7 +6,7 @@ using System.Web;
 using DataLayer;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.IoC;
-using SaaS.WebUI.Licensing.License;
+using static SaaS.WebUI.Licensing.License;
 using SaaS.WebUI.Management;
 using SaaS.WebUI.src;
 

@@ -9,11 +9,12 @@ using System.Web;
 using System.Web.SessionState;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.IoC;
-using SaaS.WebUI.Licensing.License;
+using static SaaS.WebUI.Licensing.License;
 using SaaS.WebUI.Management;
 using DataLayer;
 using DataLayer.Security;
 using JsonReadWrite;
+using IWorkspaceDefinitions = System.Collections.Generic.IReadOnlyList<HEAT.WebUI.Workspace.WorkspaceDefinition>;
 
 namespace SaaS.WebUI.Layout
 {

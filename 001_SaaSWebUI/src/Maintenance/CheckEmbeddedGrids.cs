@@ -5,6 +5,7 @@ using ServiceManager.Service.Common;
 using HEAT.DataLayer;
 using HEAT.DataLayer.Meta;
 using System.IO;
+using DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

@@ -8,6 +8,7 @@ using ServiceManager.Logging;
 using Microsoft.AspNetCore.Http;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Management;
+using DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

@@ -9,10 +9,11 @@ using Microsoft.Web.Administration;
 using ServiceManager.Service.Common;
 using SaaS.WebUI.Services;
 using DataLayer = HEAT.DataLayer;
-using CentralConfig = CentralConfig.Contract;
 
 namespace SaaS.WebUI.Maintenance
 {
+    using CentralConfig = global::CentralConfig.Contract;
+
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [System.Web.Script.Services.ScriptService]
     public class MaintenanceService : System.Web.Services.WebService

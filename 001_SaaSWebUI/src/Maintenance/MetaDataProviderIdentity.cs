@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 
 using HEAT.DataLayer;
+using DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

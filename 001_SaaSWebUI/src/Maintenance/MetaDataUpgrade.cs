@@ -4,6 +4,7 @@ using System.Threading;
 using HEAT.DataLayer;
 using SystemTableUpgrade;
 using SaaS.WebUI.Context;
+using DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

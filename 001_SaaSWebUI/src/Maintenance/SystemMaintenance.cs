@@ -9,6 +9,7 @@ using HEAT.DataLayer;
 using CentralConfig.Contract;
 using HEAT.Cache;
 using SaaS.WebUI.Services;
+using DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

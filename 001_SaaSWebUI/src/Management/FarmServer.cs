@@ -492,7 +492,7 @@ namespace SaaS.WebUI.Management
                 {
                     //if centralconfig is not accessible, cache null for 1 minute
                     //so we try to read later again and can repair after a while if centralconfig is online again
-                    ICacheConfiguration cacheConfig = new InMemoryCacheConfiguration();
+                    ICacheConfiguration cacheConfig = new global::HEAT.Cache.InMemory.Configuration.InMemoryCacheConfiguration();
                     cacheConfig.Expiration = TimeSpan.FromSeconds(60);
                     HeatCacheController.Cache.Insert<TenantConfig>(key, null, cacheConfig);
                     config = null;

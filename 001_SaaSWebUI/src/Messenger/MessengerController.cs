@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 
 namespace SaaS.WebUI.Messenger
 {
-    public class MessengerController
+    public partial class MessengerController
     {
         public static SinkMessage postMessage(string userId, string sentTo, string msgBody, string msgDesc, ISessionContext context)
         {

@@ -165,7 +165,7 @@ namespace SaaS.WebUI.MetaObject {
 
         public static List<Array> GetFilteredObjectsList(string name, SessionContext context) {
             List<System.Array> filteredObjectsList = new List<System.Array>();
-            List<NameDisplayPair> result = MetadataUtils.GetAllTableDisplayNames(context);
+            List<NameDisplayPair> result = new List<NameDisplayPair>(MetadataUtils.GetAllTableDisplayNames(context));
 
             foreach (var item in result) {
                 bool removeFromFilteredObjectsList = false;

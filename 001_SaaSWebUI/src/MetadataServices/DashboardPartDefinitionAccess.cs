@@ -74,7 +74,7 @@ namespace SaaS.WebUI.MetadataServices
                             }
                             break;
                         case MetadataType.GridPart:
-                            var gridpart = GridpartMetadata.Get(connection, locales, id, Dashboard.DashboardPartType.dashboardobjectgrid.ToString());
+                            var gridpart = GridpartMetadata.Get(connection, locales, id, WebUI.Dashboard.DashboardPartType.dashboardobjectgrid.ToString());
                             if (gridpart != null)
                             {
                                 metadata = MetadataStandardizer.NativeToStandard(gridpart).ToOption();
@@ -96,7 +96,7 @@ namespace SaaS.WebUI.MetadataServices
                             }
                             break;
                         case MetadataType.GridPartMSP:
-                            var gridpartMSP = GridpartMetadata.Get(connection, locales, id, Dashboard.DashboardPartType.dashboardmspgridpart.ToString());
+                            var gridpartMSP = GridpartMetadata.Get(connection, locales, id, WebUI.Dashboard.DashboardPartType.dashboardmspgridpart.ToString());
                             if (gridpartMSP != null)
                             {
                                 metadata = MetadataStandardizer.NativeToStandard(gridpartMSP).ToOption();
@@ -156,7 +156,7 @@ namespace SaaS.WebUI.MetadataServices
             try
             {
 
-                results.AddRange(GridpartMetadata.GetAll(_sessionContext, locales, Dashboard.DashboardPartType.dashboardobjectgrid.ToString()).Select(p => MetadataStandardizer.NativeToStandard(p).ToOption()));
+                results.AddRange(GridpartMetadata.GetAll(_sessionContext, locales, WebUI.Dashboard.DashboardPartType.dashboardobjectgrid.ToString()).Select(p => MetadataStandardizer.NativeToStandard(p).ToOption()));
             }
             catch (Exception ex)
             {
@@ -165,7 +165,7 @@ namespace SaaS.WebUI.MetadataServices
             }
             try
             {
-                results.AddRange(GridpartMetadata.GetAll(_sessionContext, locales, Dashboard.DashboardPartType.dashboardmspgridpart.ToString()).Select(p => MetadataStandardizer.NativeToStandard(p).ToOption()));
+                results.AddRange(GridpartMetadata.GetAll(_sessionContext, locales, WebUI.Dashboard.DashboardPartType.dashboardmspgridpart.ToString()).Select(p => MetadataStandardizer.NativeToStandard(p).ToOption()));
             }
             catch (Exception ex)
             {

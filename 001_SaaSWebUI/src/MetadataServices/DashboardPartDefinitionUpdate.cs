@@ -93,7 +93,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.GridPart:
                         var gridpart = (GridpartMetadata)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        GridpartMetadata.getInsert(_actions, gridpart, _sessionContext, Dashboard.DashboardPartType.dashboardobjectgrid.ToString(), definition, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getInsert(_actions, gridpart, _sessionContext, WebUI.Dashboard.DashboardPartType.dashboardobjectgrid.ToString(), definition, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                     case MetadataType.Dashboard:
                         var dashboard = (Dashboard)MetadataStandardizer.StandardToNative(definition, _sessionContext);
@@ -105,7 +105,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.GridPartMSP:
                         var msp = (GridpartMetadata)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        GridpartMetadata.getInsert(_actions, msp, _sessionContext, Dashboard.DashboardPartType.dashboardmspgridpart.ToString(), definition, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getInsert(_actions, msp, _sessionContext, WebUI.Dashboard.DashboardPartType.dashboardmspgridpart.ToString(), definition, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                 }
 
@@ -153,7 +153,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.GridPart:
                         var gridpart = (GridpartMetadata)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        GridpartMetadata.getUpdate(_actions, gridpart, _sessionContext, Dashboard.DashboardPartType.dashboardobjectgrid.ToString(), original, definition, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getUpdate(_actions, gridpart, _sessionContext, WebUI.Dashboard.DashboardPartType.dashboardobjectgrid.ToString(), original, definition, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                     case MetadataType.SpecialPart:
                         var mailpart = (SpecialpartMetadata)MetadataStandardizer.StandardToNative(definition, _sessionContext);
@@ -170,7 +170,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.GridPartMSP:
                         var msp = (GridpartMetadata)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        GridpartMetadata.getUpdate(_actions, msp, _sessionContext, Dashboard.DashboardPartType.dashboardmspgridpart.ToString(), original, definition, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getUpdate(_actions, msp, _sessionContext, WebUI.Dashboard.DashboardPartType.dashboardmspgridpart.ToString(), original, definition, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                 }
 
@@ -221,13 +221,13 @@ namespace SaaS.WebUI.MetadataServices
                         SpecialpartMetadata.getDelete(_actions, _sessionContext, id, original, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                     case MetadataType.GridPart:
-                        GridpartMetadata.getDelete(_actions, _sessionContext, id, original, Dashboard.DashboardPartType.dashboardobjectgrid, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getDelete(_actions, _sessionContext, id, original, WebUI.Dashboard.DashboardPartType.dashboardobjectgrid, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                     case MetadataType.Dashboard:
                         Dashboard.getDelete(_actions, _sessionContext, id, original, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                     case MetadataType.GridPartMSP:
-                        GridpartMetadata.getDelete(_actions, _sessionContext, id, original, Dashboard.DashboardPartType.dashboardmspgridpart, InMemoryValidator, ValidatorSqlSchemaState);
+                        GridpartMetadata.getDelete(_actions, _sessionContext, id, original, WebUI.Dashboard.DashboardPartType.dashboardmspgridpart, InMemoryValidator, ValidatorSqlSchemaState);
                         break;
                 }
             }

@@ -4,7 +4,7 @@ using SaaS.StandardizedMetadata;
 
 namespace SaaS.WebUI.MetadataServices
 {
-    public class DashboardpartDefinitionProvider : IMetadataProvider, ISupportedMetadataTypes
+    public partial class DashboardpartDefinitionProvider : IMetadataProvider, ISupportedMetadataTypes
     {
         private readonly DashboardPartDefinitionAccess _accessor;
         private readonly DashboardPartDefinitionUpdate _updater;

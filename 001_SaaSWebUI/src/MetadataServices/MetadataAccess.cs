@@ -2,14 +2,10 @@ using BusinessRules = SaaS.BusinessRules;
 using ComponentConfigDefinition = SaaS.ComponentConfigDefinition;
 using SaaS.Shared;
 using SaaS.StandardizedMetadata;
-using Extensions = SaaS.Shared.Extensions;
 using StandardizedMetadata = SaaS.StandardizedMetadata;
 using WebUI = SaaS.WebUI;
 using WorkflowMetadataServices = SaaS.WebUI.WorkflowMetadataServices;
 
-using DataLayer = global::DataLayer;
-using Logging = global::ServiceManager.Logging;
-using MetaDataDefinition = global::MetaDataDefinition;
 using ObjectMatching = global::HEAT.ObjectMatching;
 
 using System;
@@ -19,7 +15,10 @@ using System.Xml.Linq;
 
 namespace SaaS.WebUI.MetadataServices
 {
-	public class MetadataAccess : StandardizedMetadata.IMetadataAccess
+	using Logging = global::ServiceManager.Logging;
+	using Extensions = global::SaaS.Shared.Extensions;
+
+	public partial class MetadataAccess : StandardizedMetadata.IMetadataAccess
 	{
 		public DataLayer.ISessionContext SessionContext { get; private set; }
 		public bool InMemoryValidator { get; set; }

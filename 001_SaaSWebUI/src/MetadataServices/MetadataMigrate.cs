@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ReflectionEx;
 using SaaS;
+using SaaS.Exceptions;
 using SaaS.ComponentConfigDefinition;
 using SaaS.StandardizedMetadata;
 using SaaS.WebUI.AdminUI.Business;

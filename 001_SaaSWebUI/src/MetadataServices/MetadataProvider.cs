@@ -2,7 +2,7 @@ using SaaS.StandardizedMetadata;
 
 namespace SaaS.WebUI.MetadataServices
 {
-    public class MetadataProvider : IMetadataProvider, ISupportedMetadataTypes
+    public partial class MetadataProvider : IMetadataProvider, ISupportedMetadataTypes
     {
         readonly MetadataAccess _metadataAccess = new MetadataAccess();
         readonly MetadataUpdate _metadataUpdate = new MetadataUpdate(null);

@@ -24,7 +24,7 @@ namespace SaaS.WebUI.MetadataServices
         private List<TableMetaData> InsertedBusinessObjectDefinitions { get; set; }
         private List<TableMetaData> InsertedAuditBusinessObjectDefinitions { get; set; }
         private List<TableMetaData> UpdatedBusinessObjectDefinitions { get; set; }
-        private List<Action> CommitActions { get; set; }
+        private List<global::System.Action> CommitActions { get; set; }
         // define that validator runs in memory
 
         public bool InMemoryValidator { get; set; }
@@ -37,7 +37,7 @@ namespace SaaS.WebUI.MetadataServices
             InsertedBusinessObjectDefinitions = new List<TableMetaData>();
             InsertedAuditBusinessObjectDefinitions = new List<TableMetaData>();
             UpdatedBusinessObjectDefinitions = new List<TableMetaData>();
-            CommitActions = new List<Action>();
+            CommitActions = new List<global::System.Action>();
         }
 
         private IEnumerable<TransactionalResult> DoOperation(string methodName, object[] parameters, Type type)
@@ -212,7 +212,7 @@ namespace SaaS.WebUI.MetadataServices
                 }
             }
 
-            foreach (Action ca in CommitActions)
+            foreach (global::System.Action ca in CommitActions)
             {
                 try
                 {

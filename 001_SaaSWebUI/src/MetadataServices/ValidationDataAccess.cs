@@ -6,8 +6,6 @@ using SaaS.Shared.Extensions;
 
 using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;
 
-using DataLayer = global::DataLayer;
-using MetaDataDefinition = global::MetaDataDefinition;
 
 namespace SaaS.WebUI.MetadataServices
 {

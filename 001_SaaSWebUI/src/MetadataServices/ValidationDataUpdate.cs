@@ -3,7 +3,6 @@ using SaaS.StandardizedMetadata;
 using System.Collections.Generic;
 using System.Xml.Linq;
 
-using DataLayer = global::DataLayer;
 
 namespace SaaS.WebUI.MetadataServices
 {

@@ -1,6 +1,6 @@
 using DataLayer;
 using DataLayer.Expressions;
-using DataLayer.ExpressionFunction;
+using static DataLayer.ExpressionFunction;
 using JsonReadWrite;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;

@@ -10,6 +10,7 @@ using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.Extension;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 
 namespace SaaS.WebUI.MetadataValidation

@@ -1,5 +1,6 @@
 using ServiceManager.Logging;
 using ServiceManager.MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1;
 using System.Collections.Generic;
 
 namespace SaaS.WebUI.MetadataValidation

@@ -17,7 +17,7 @@ using IdentityServer3;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using HEAT.Cache;
 using HEAT.Cache.Configuration;
 using HEAT.Cache.InMemory.Configuration;

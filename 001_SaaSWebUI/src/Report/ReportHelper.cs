@@ -33,6 +33,8 @@ using System.Text.RegularExpressions;
 using static System.Xml.Schema.Extensions;
 using ServiceManager.Localization.Infrastructure;
 using HeatReportHelper = HEAT.ServiceHelpers.Report.ReportHelper;
+using Authorization = global::DataLayer.Security.Authorization;
+using SearchCondition = ServiceManager.SSRS.RptProvisioning.ReportServices.SearchCondition;
 
 #endregion
 

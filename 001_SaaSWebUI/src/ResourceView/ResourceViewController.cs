@@ -111,7 +111,7 @@ namespace SaaS.WebUI.ResourceView
                 originalStart = DateTimeConversions.ToUtc(originalStart.AddMinutes(-offSetMins), context);
                 originalEnd = DateTimeConversions.ToUtc(originalEnd.AddMinutes(-offSetMins), context);
 
-                var action = new SaaS.WebUI.Action.ExecuteAction();
+                var action = new global::DataLayer.ExecuteAction();
                 DataLayer.SaveResponseErrors errors = new DataLayer.SaveResponseErrors();
                 using (var trans = new ObjectTransaction(context))
                 {
@@ -587,7 +587,7 @@ namespace SaaS.WebUI.ResourceView
 
         public static string deleteSchedule(string changeRecId, ISessionContext context)
         {
-            SaaS.WebUI.Action.ExecuteAction action = new SaaS.WebUI.Action.ExecuteAction();
+            SaaS.WebUI.Action.ExecuteAction action = new global::DataLayer.ExecuteAction();
             DataLayer.SaveResponseErrors errors = new DataLayer.SaveResponseErrors();
             JSObject result = new JSObject();
 

@@ -1,5 +1,5 @@
 using DataLayer;
-using DataLayer.BulkInsert;
+using static DataLayer.BulkInsert;
 using DataLayer.MappedConnection;
 using DataLayer.Queries;
 using DataLayer.Security;

@@ -1,6 +1,7 @@
 using DataLayer;
 using SaaS.WebUI.MetadataServices;
 using ServiceManager.Logging;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.Search
 {

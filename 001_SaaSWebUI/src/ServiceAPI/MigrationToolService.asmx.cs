@@ -15,6 +15,7 @@ namespace SaaS.WebUI.ServiceAPI
     using System.ServiceModel;
     using CentralConfig.Contract;
     using ServiceManager.Service.Common;
+    using DataLayer.Expressions;
 
     [DataContract]
     public class BusinessObjectBriefDef

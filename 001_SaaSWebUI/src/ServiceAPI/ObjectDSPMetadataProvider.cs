@@ -8,6 +8,7 @@ namespace SaaS.WebUI.ServiceAPI
 
     using DataLayer.QuerySupport;
     using SaaS.Shared.Collections.Extensions;
+    using ObjectDSPBradalinLinkProperty = ObjectDSPFrsLinkProperty;
 
 	/// <summary>
 	/// Provides the in memory metadata implementation of the dynamic oData service.

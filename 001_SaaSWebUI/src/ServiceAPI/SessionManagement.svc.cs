@@ -9,7 +9,7 @@ using System.Web;
 using DataLayer;
 using DataLayer.NetMessages;
 using DataLayer.Security;
-using DataLayer.Meta.Readonly;
+using static DataLayer.Meta;
  
 using HEAT.ServiceHelpers.Security;
 

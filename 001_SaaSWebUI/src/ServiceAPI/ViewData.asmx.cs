@@ -29,6 +29,7 @@ using SaaS.WebUI.ServiceAPI.WebDisplay;
 using SaaS.Mobile.Model.Models;
 using SaaS.Mobile.Model.ServiceProxies;
 using System.Net;
+using BusinessObject = SaaS.Mobile.Model.Models.BusinessObject;
 
 namespace SaaS.WebUI.ServiceAPI
 {
@@ -791,7 +792,7 @@ namespace SaaS.WebUI.ServiceAPI
 				{
 					tableRef = allRules.TableRef;
 				}
-				if (!Security.Authorization.HasFieldRight(sessionContext, tableRef, fieldRef, SecurityRight.Modify))
+				if (!DataLayer.Security.Authorization.HasFieldRight(sessionContext, tableRef, fieldRef, SecurityRight.Modify))
 				{
 					if (!read_onlyReferencedFields.Contains(fieldRef))
 					{
@@ -2496,7 +2497,7 @@ namespace SaaS.WebUI.ServiceAPI
 			{
 				return GetContext(sessionToken);
 			}
-			catch (Security.ValidateSessionException ex)
+			catch (DataLayer.Security.ValidateSessionException ex)
 			{
 				int httpErrCode;
 				if (ex.ExceptionReason == Security.AuthenticationStatus.NotLoggedIn ||

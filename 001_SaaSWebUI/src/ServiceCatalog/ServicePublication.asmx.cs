@@ -53,10 +53,10 @@ using SaaS.WebUI.Session;
 using DataLayer;
 using DataLayer.Expression;
 using DataLayer.ExpressionParsing;
-using DataLayer.ExpressionStatus;
-using DataLayer.ExpressionFunction;
+using static DataLayer.ExpressionStatus;
+using static DataLayer.ExpressionFunction;
 using DataLayer.Mapping;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.MetaTranslator;
 using DataLayer.Modeling;
 using DataLayer.Modeling.MetaMeta.Associations;
@@ -101,6 +101,7 @@ using SaaS.WebUI.Context;
 using DataTypes = DataLayer.Modeling.StandardTypes.DataTypes;
 using HEAT.ServiceCatalog.Utility;
 using AppServer.Contract;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.ServiceCatalog
 {
@@ -1262,7 +1263,7 @@ namespace SaaS.WebUI.ServiceCatalog
 
 		private static IExecuteAction CreatExecuteAction()
 		{
-			return new SaaS.WebUI.Action.ExecuteAction();
+			return new global::DataLayer.ExecuteAction();
 		}
 
 		private DataLayer.AttachmentsConfiguration GetAttachmentsConfiguration()

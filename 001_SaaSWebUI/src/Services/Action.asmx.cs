@@ -8,7 +8,7 @@ using System.Web.Script.Services;
 using SaaS.WebUI.Action;
 using SaaS.WebUI.Services;
 using DataLayer;
-using DataLayer.ExpressionFunction;
+using static DataLayer.ExpressionFunction;
 using HEAT.ObjectMatching.Controllers;
 using MetaDataDefinition.Revisions.R1;
 using System.Web.Services.Protocols;

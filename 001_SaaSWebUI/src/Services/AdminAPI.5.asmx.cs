@@ -77,7 +77,7 @@ namespace SaaS.WebUI.Services
       DataLayer.ChangeLogger.SetTxIdInSessionContext(SessionContext);
       var attachmentOp = new SaaS.WebUI.Handlers.AttachmentOp(SessionContext, null, fileName);
       var dlAttachmentsConfiguration = SessionContext.ApplicationID().GetDLAttachmentsConfiguration();
-      var fid = DataLayer.AttachmentsController.InsertAttachment(new SaaS.WebUI.Action.ExecuteAction(), attachmentOp, dlAttachmentsConfiguration, new ObjectAttachmentCommandData() {
+      var fid = DataLayer.AttachmentsController.InsertAttachment(new global::DataLayer.ExecuteAction(), attachmentOp, dlAttachmentsConfiguration, new ObjectAttachmentCommandData() {
         fileData = System.Text.Encoding.Default.GetBytes(data),
         fileName = fileName,
         hostName = hostName,
@@ -536,7 +536,7 @@ namespace SaaS.WebUI.Services
 
         txn.AddDelete(tableRef, recId);
         SaveAndActionResponse resp = new SaveAndActionResponse();
-        ObjectSave.ExecuteAndCommit(txn, resp.errors, new SaaS.WebUI.Action.ExecuteAction());
+        ObjectSave.ExecuteAndCommit(txn, resp.errors, new global::DataLayer.ExecuteAction());
         SaveBatch.BuildResponse(txn, opId => null, resp);
         if (!resp.OK())
         {
@@ -568,7 +568,7 @@ namespace SaaS.WebUI.Services
 
         txn.AddDelete(def.TableRef, recId);
         SaveAndActionResponse resp = new SaveAndActionResponse();
-        ObjectSave.ExecuteAndCommit(txn, resp.errors, new SaaS.WebUI.Action.ExecuteAction());
+        ObjectSave.ExecuteAndCommit(txn, resp.errors, new global::DataLayer.ExecuteAction());
         Func<string, IDictionary<string, object>> g = opId => { return null; };
         SaveBatch.BuildResponse(txn, g, resp);
         if (!resp.OK())

@@ -20,7 +20,7 @@ using HEAT.ObjectMatching.Controllers;
 using HEAT.StandardizedMetaData;
 using HEAT.ValidationList.Controllers;
 using DataLayer.Converters.Field;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 using ServiceManager.Platform.Shared.EnhanceAccessPolicy;
 using ServiceManager.DataLayer.SecurityAccessMapping;
 using System.Diagnostics;

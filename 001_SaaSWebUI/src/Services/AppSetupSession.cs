@@ -38,7 +38,7 @@ using SaaS.MetaDataDefinition;
 using SaaS.MetaDataDefinition.Revisions.R1;
 using SaaS.MetadataDefinition.Rev1.Design;
 using SaaS.WebUI.Action;
-using SaaS.WebUI.Global;
+using static SaaS.WebUI.Global;
 using SaaS.WebUI.Services.BOTransformation;
 using SaaS.WebUI.V2;
 using ServiceManager.Data.DataTypes;

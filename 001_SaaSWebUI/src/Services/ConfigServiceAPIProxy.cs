@@ -5,6 +5,7 @@ namespace SaaS.WebUI.Services
 	using DataLayer.Security;
 	using HEAT.Cache;
 	using Exceptions;
+	using global::SaaS.Exceptions;
 	using ServiceManager.ElasticSearch;
 	using ServiceManager.Logging;
 	using ServiceManager.Service.Common;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Services;
 using System.Web.Script.Serialization;
+using System.Web.Script.Services;
 
 using SaaS.WebUI.src;
 using JSObject = System.Collections.Generic.Dictionary<string, object>;

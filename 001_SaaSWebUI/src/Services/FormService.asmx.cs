@@ -24,6 +24,7 @@ namespace SaaS.WebUI.Services
    using Logging;
    using SaaS.LM;
    using SaaS.WebUI.Action;
+   using SaaS.WebUI.Handlers;
    using SaaS.WebUI.Escalation.src.controllers;
    using SaaS.WebUI.Excel;
    using SaaS.WebUI.MetadataServices;
@@ -52,6 +53,8 @@ namespace SaaS.WebUI.Services
    using CentralConfig.Contract;
    using DataLayer.Localization;
    using DataLayer.Module;
+   using Authorization = global::DataLayer.Security.Authorization;
+   using DataAccess = global::DataLayer.DataAccess;
 
    [ScriptService]
    [GenerateScriptType(typeof(MetaDataDefinition.Revisions.R1.Currency))]
@@ -1366,7 +1369,7 @@ namespace SaaS.WebUI.Services
                trans.AddLink(false, objectType, objectRecId, matchedObjectType, matchedRecId, string.Empty);
 
                SaveResponseErrors errors = new SaveResponseErrors();
-               trans.Execute(errors, new SaaS.WebUI.Action.ExecuteAction(), new SaveAndActionResponse());
+               trans.Execute(errors, new global::DataLayer.ExecuteAction(), new SaveAndActionResponse());
                trans.Commit();
 
                if (errors.HasErrors())
@@ -1388,7 +1391,7 @@ namespace SaaS.WebUI.Services
                trans.AddLink(false, objectType, objectRecId, matchedObjectType, matchedRecId, string.Empty);
 
                SaveResponseErrors errors = new SaveResponseErrors();
-               trans.Execute(errors, new SaaS.WebUI.Action.ExecuteAction(), new SaveAndActionResponse());
+               trans.Execute(errors, new global::DataLayer.ExecuteAction(), new SaveAndActionResponse());
                trans.Commit();
 
                if (errors.HasErrors())

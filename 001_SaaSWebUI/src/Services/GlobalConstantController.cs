@@ -12,10 +12,11 @@ using HEAT.Cache;
 using HEAT.Cache.Configuration;
 using SaaS.WebUI.MetadataServices;
 using SaaS.Exceptions;
-using DataLayer.Query;
+using static DataLayer.Query;
 using Autofac;
 using DataLayer.Query.Query;
 using SaaS.WebUI.Domain.MetadataServices;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.Services
 {

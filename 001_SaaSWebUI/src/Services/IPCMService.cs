@@ -31,6 +31,7 @@ namespace SaaS.WebUI.Services
 {
     using System;
     using System.Web.Services;
+    using SaaS.WebUI.Common.BO;
 
     [WebService(Namespace = "SaaS.Services")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]

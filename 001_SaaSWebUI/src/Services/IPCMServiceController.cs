@@ -48,6 +48,9 @@ using ServiceManager.Service.Common;
 using ServiceManager.ServiceCatalog.SharedModels;
 
 using ReadOnlyMeta = MetaDataDefinition.Revisions.R1.ReadOnly;
+using IPCMServiceResponse = SaaS.WebUI.Common.BO.IPCMServiceResponse;
+using FieldOrder = SaaS.WebUI.Common.BO.FieldOrder;
+using _FindBOResponse = SaaS.WebUI.Common.BO._FindBOResponse;
 
 namespace SaaS.WebUI.Services
 {

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.ServiceModel;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.Services
 {

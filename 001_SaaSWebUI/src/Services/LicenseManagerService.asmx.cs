@@ -218,7 +218,7 @@ namespace SaaS.WebUI.Services
                 string recId = ODB.NewGuid(context.ApplicationID());
 
                 trans.AddInsert(true, tableRef, recId, values, response.errors);
-                trans.Execute(response.errors, new SaaS.WebUI.Action.ExecuteAction(), response);
+                trans.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
 
                 if (response.OK() && !response.errors.HasErrors())
                 {
@@ -236,7 +236,7 @@ namespace SaaS.WebUI.Services
             {
                 var response = new SaveAndActionResponse();
                 trans.AddUpdate(tableRef, recId, values, response.errors);
-                trans.Execute(response.errors, new SaaS.WebUI.Action.ExecuteAction(), response);
+                trans.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
 
                 if (response.OK() && !response.errors.HasErrors())
                 {
@@ -254,7 +254,7 @@ namespace SaaS.WebUI.Services
             {
                 var response = new SaveAndActionResponse();
                 trans.AddLink(true, tableRef, id, parentTableRef, parentId, relationship);
-                trans.Execute(response.errors, new SaaS.WebUI.Action.ExecuteAction(), response);
+                trans.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
 
                 if (response.OK() && !response.errors.HasErrors())
                 {

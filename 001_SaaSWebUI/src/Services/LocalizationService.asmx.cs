@@ -9,7 +9,7 @@ using AppServer.Model.LocalizationData;
 using AppServer.Model.WorkSpaceJson;
 using Core.Monitor;
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.Meta.Readonly;
 using Microsoft.AspNetCore.Http;
 using MetaDataDefinition;

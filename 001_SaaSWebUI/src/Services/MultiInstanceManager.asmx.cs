@@ -22,7 +22,7 @@ using SaaS.WebUI.Extensions;
 using SaaS.WebUI.Staging;
 using ServiceManager.Service.Common;
 using CentralConfig.Contract;
-using SessionContext = DataLayer.SessionContext;
+using SessionContext = SaaS.WebUI.SessionContext;
 
 namespace SaaS.WebUI.Services
 {

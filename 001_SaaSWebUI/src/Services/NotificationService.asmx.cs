@@ -11,7 +11,7 @@ using AppServer.CacheNotifications;
 using HEAT.FilesSupport;
 using HEAT.Form;
 using HEAT.MsgAttach;
-using SessionContext = DataLayer.SessionContext;
+using SessionContext = SaaS.WebUI.SessionContext;
 
 namespace SaaS.WebUI.Services
 {

@@ -37,7 +37,7 @@ using SaaS.WebUI.ServiceAPI;
 using SaaS.WebUI.Document;
 using SaaS.WebUI.Extensions;
 using SaaS.WebUI.BRADALIN;
-using SaaS.WebUI.Global;
+using static SaaS.WebUI.Global;
 using SaaS.WebUI.Handlers;
 using SaaS.WebUI.HttpContextCore;
 using SaaS.WebUI.LogHelper;
@@ -55,7 +55,7 @@ using System.Text.RegularExpressions;
 using System.Web.Services;
 using System.Xml;
 using System.Web;
-using DataLayer.Security.SaaS.AuthorizationSaaS;
+using static DataLayer.Security.SaaS.AuthorizationSaaS;
 using DataLayer.TableDependency;
 using System.Reflection.Emit;
 using System.Web.Script.Serialization;
@@ -2913,7 +2913,7 @@ namespace SaaS.WebUI.Services
                         //remove role association from user
                         t.AddUnlink(true, userTableRef, userRecId, "Bradalin_def_role#", newRoleRecId, "");
                         
-                        IExecuteAction nullExecuteAction = new SaaS.WebUI.Action.ExecuteAction();
+                        IExecuteAction nullExecuteAction = new global::DataLayer.ExecuteAction();
                         SaveAndActionResponse response = new SaveAndActionResponse();
 
                         t.Execute(response.errors, nullExecuteAction, response);
@@ -2941,7 +2941,7 @@ namespace SaaS.WebUI.Services
                 {
                     //add role association to user
                     t.AddLink(true, userTableRef, userRecId, "Bradalin_def_role#", newRoleRecId, "");
-                    IExecuteAction nullExecuteAction = new SaaS.WebUI.Action.ExecuteAction();
+                    IExecuteAction nullExecuteAction = new global::DataLayer.ExecuteAction();
                     SaveAndActionResponse response = new SaveAndActionResponse();
 
                     t.Execute(response.errors, nullExecuteAction, response);
@@ -3103,7 +3103,7 @@ namespace SaaS.WebUI.Services
 
         static DataLayer.IExecuteAction CreatExecuteAction()
         {
-            return new SaaS.WebUI.Action.ExecuteAction();
+            return new global::DataLayer.ExecuteAction();
         }
         static byte[] GetAttachmentContent(DataLayer.ISessionContext context, string attachmentId, string attachmentName, string contentType)
         {

@@ -15,13 +15,11 @@ namespace SaaS.WebUI.Services
 	using Newtonsoft.Json.Linq;
 	using CentralConfig.Contract;
 	using DataLayer;
-	using DataLayer.ChangeLog;
+	using static DataLayer.ChangeLog;
 	using DataLayer.Conversions;
 	using DataLayer.Exceptions;
 	using DataLayer.Filter;
 	using DataLayer.Form;
-	using DataLayer.QueryModel.Filter;
-	using DataLayer.QueryModel;
 	using MetaDataDefinition.Revisions.R1;
 	using MetaDataDefinition.Revisions.R1.ReadOnly;
 	using ServiceManager.ActionService.Client;

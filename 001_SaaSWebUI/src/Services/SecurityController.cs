@@ -39,6 +39,7 @@ namespace SaaS.WebUI.Services
 
     using HttpCookie = System.Web.HttpCookie;
     using HttpContext = System.Web.HttpContext;
+    using ILogAccess = ServiceManager.Logging.LogAccess;
 
 
     public class SecurityController : IHttpModule

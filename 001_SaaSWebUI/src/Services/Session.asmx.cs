@@ -21,7 +21,7 @@ using SaaS.WebUI.Management;
 using SaaS.WebUI.Models;
 using SaaS.WebUI.Security;
 using ServiceManager.Service.Common;
-using SaaS.WebUI.Global;
+using static SaaS.WebUI.Global;
 using SaaS.WebUI.Context;
 using ServiceManager.Logging;
 using HEAT.MetricsServer.Cache.Abstract;

@@ -22,7 +22,7 @@ using System.Net.Http;
 using SaaS.WebUI.Management;
 using ServiceManager.Logging;
 using System.ServiceModel;
-using SaaS.WebUI.Licensing.License;
+using static SaaS.WebUI.Licensing.License;
 using AppServer;
 using System.Web.Services.Protocols;
 using System.Text;
@@ -62,7 +62,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net http context</param>
         /// <param name="sendCookies">Container for send cookies</param>
         /// <param name="appPath">Web application path</param>
-        public static Session.AuthStatus Authorize(string username, string password, string appId, int tzoffset, string timezoneName,
+        public static HEAT.WebUI.Security.Session.AuthStatus Authorize(string username, string password, string appId, int tzoffset, string timezoneName,
        HttpContext httpContext, List<HttpCookie> sendCookies, string appPath)
         {
             bool temppassword;
@@ -80,7 +80,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net http context.</param>
         /// <param name="sendCookies">Container for send cookies</param>
         /// <param name="appPath">Web application path</param>
-        public static Session.AuthStatus Authorize(string username, string password, string appId, int tzoffset, string timezoneName,
+        public static HEAT.WebUI.Security.Session.AuthStatus Authorize(string username, string password, string appId, int tzoffset, string timezoneName,
             HttpContext httpContext, List<HttpCookie> sendCookies, string appPath, out bool tempPassword, string role)
         {
             return AuthorizeInternal(username, password, appId, tzoffset, timezoneName, new HttpContextWrapper(httpContext), sendCookies, appPath, null, null, out tempPassword, role);
@@ -97,7 +97,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net http context</param>
         /// <param name="sendCookies">Container for send cookies</param>
         /// <param name="appPath">Web application path</param>
-        public static Session.AuthStatus AuthorizeForUI(string username, string password, string appId,
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeForUI(string username, string password, string appId,
             int tzoffset, string timezoneName, HttpContext httpContext, List<HttpCookie> sendCookies,
             string appPath, out bool tempPassword)
         {
@@ -123,7 +123,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net http context</param>
         /// <param name="sendCookies">Container for send cookies</param>
         /// <param name="appPath">Web application path</param>
-        public static Session.AuthStatus AuthorizeWithBioMetric(string deviceId, string username, string bioMetricToken, string appId, int tzoffset, string timezoneName,
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeWithBioMetric(string deviceId, string username, string bioMetricToken, string appId, int tzoffset, string timezoneName,
             HttpContext httpContext, List<HttpCookie> sendCookies, string appPath, out bool tempPassword)
         {
             if (ManagementInstance.GetConfiguration(appId).IsInMaintenanceMode)
@@ -198,7 +198,7 @@ namespace SaaS.WebUI.Services
         /// <param name="sendCookies">The send cookies.</param>
         /// <param name="appPath">The application path.</param>
         /// <returns></returns>
-        public static Session.AuthStatus AuthorizeAPIKey(string key, HttpContext httpContext,
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeAPIKey(string key, HttpContext httpContext,
             List<HttpCookie> sendCookies, string appPath, string tenant = null, string loginId = null, string role = null)
         {
             try
@@ -252,7 +252,7 @@ namespace SaaS.WebUI.Services
         /// Authorizes an authenticated external user by username only;
         /// password not checked at this point.
         /// </summary>
-        public static Session.AuthStatus AuthorizeExternal(
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeExternal(
             string username
             , string appId
             , int tzoffset
@@ -266,7 +266,7 @@ namespace SaaS.WebUI.Services
         {
             role = role ?? GetUserRole(username, httpContext);
             bool tempPassword;
-            Session.AuthStatus authStatus = AuthorizeInternal(
+            HEAT.WebUI.Security.Session.AuthStatus authStatus = AuthorizeInternal(
                 username, string.Empty, appId, tzoffset, timezoneName
                 , httpContext, sendCookies, appPath, ssoAuthInfo, ssoSessionIndex, out tempPassword
                 , role);
@@ -289,7 +289,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net HTTP context.</param>
         /// <param name="sendCookies">Container for send cookies.</param>
         /// <param name="appPath">Web application path.</param>
-        public static Session.AuthStatus AuthorizeAnonymousUser( TenantConfig tenantConfig
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeAnonymousUser( TenantConfig tenantConfig
                                                                 , int tzoffset
                                                                 , HttpContext httpContext
                                                                 , List<HttpCookie> sendCookies
@@ -338,7 +338,7 @@ namespace SaaS.WebUI.Services
         /// <param name="httpContext">Asp.Net http context</param>
         /// <param name="sendCookies">Container for send cookies</param>
         /// <param name="appPath">Web application path</param>
-        public static Session.AuthStatus AuthorizeDomainUser(string username, string appId, int tzoffset, string timezoneName,
+        public static HEAT.WebUI.Security.Session.AuthStatus AuthorizeDomainUser(string username, string appId, int tzoffset, string timezoneName,
             HttpContext httpContext, List<HttpCookie> sendCookies, string appPath)
         {
             if (string.IsNullOrEmpty(username)) { AppWebService.SendError(403, S._S("Authorize: Username is empty!"), null); }
@@ -511,7 +511,7 @@ namespace SaaS.WebUI.Services
                 {
                     data.ActiveRoleDisplayName = S._S(selectedRole.DisplayName);
                 }
-                var cultures = LocalizationController.GetEnabledCultures(request.SessionContext);
+                IEnumerable<DataLayer.Localization.CultureRecord> cultures = LocalizationController.GetEnabledCultures(request.SessionContext);
                 if (!request.SelfServiceRole)
                     cultures = cultures.Where(l => !l.SelfServiceOnly);
                 data.AvailableLanguages = cultures
@@ -617,7 +617,7 @@ namespace SaaS.WebUI.Services
         /// <param name="ssoAuthInfo">SSO provider specific login data collected through SAML ws-federation data or such.</param>
         /// <param name="ssoSessionIndex">Single Login will provide session index for the original authentication request</param>
         /// <returns>Status information structure.</returns>
-        private static Session.AuthStatus AuthorizeInternal(string username, string password, string appId, int tzoffset, string timezoneName,
+        private static HEAT.WebUI.Security.Session.AuthStatus AuthorizeInternal(string username, string password, string appId, int tzoffset, string timezoneName,
    HttpContextBase httpContext, List<HttpCookie> sendCookies, string appPath, HEAT.Legacy.Authentication.Sso.SsoLogin ssoAuthInfo, string ssoSessionIndex, out bool tempPassword, string role)
         {
             if (string.IsNullOrEmpty(username))
@@ -723,7 +723,7 @@ namespace SaaS.WebUI.Services
         /// <param name="ssoAuthInfo">SSO provider specific login data collected through SAML ws-federation data or such.</param>
         /// <param name="ssoSessionIndex">Single Login will provide session index for the original authentication request</param>
         /// <returns>Status information structure.</returns>
-        private static Session.AuthStatus AuthorizeInternalWithBioMetric(string deviceId, string username, string bioMetricToken, string appId, int tzoffset, string timezoneName,
+        private static HEAT.WebUI.Security.Session.AuthStatus AuthorizeInternalWithBioMetric(string deviceId, string username, string bioMetricToken, string appId, int tzoffset, string timezoneName,
             HttpContextBase httpContext, List<HttpCookie> sendCookies, string appPath, HEAT.Legacy.Authentication.Sso.SsoLogin ssoAuthInfo, string ssoSessionIndex, out bool tempPassword, string role)
         {
             if (string.IsNullOrEmpty(username))
@@ -820,10 +820,10 @@ namespace SaaS.WebUI.Services
             return roleName;
         }
 
-        private static Session.AuthStatus InitializeTempAuthData(SessionInfo si, int tzoffset, string timezoneName,
+        private static HEAT.WebUI.Security.Session.AuthStatus InitializeTempAuthData(SessionInfo si, int tzoffset, string timezoneName,
      HttpContextBase httpContext, List<HttpCookie> sendCookies, string appPath)
         {
-            Session.AuthStatus result = new Session.AuthStatus { Authenticated = true };
+            HEAT.WebUI.Security.Session.AuthStatus result = new HEAT.WebUI.Security.Session.AuthStatus { Authenticated = true };
             httpContext.Items[ContextConst.SessionUserLogin] = si.LoginId;
             httpContext.Items[ContextConst.ApplicationId] = si.TenantId;
             httpContext.Items[ContextConst.SessionToken] = si.SessionId;
@@ -854,10 +854,10 @@ namespace SaaS.WebUI.Services
             return result;
         }
 
-        internal static Session.AuthStatus InitializeAuthData(SessionInfo si, int tzoffset, string timezoneName, HttpContextBase httpContext, List<HttpCookie> sendCookies,
+        internal static HEAT.WebUI.Security.Session.AuthStatus InitializeAuthData(SessionInfo si, int tzoffset, string timezoneName, HttpContextBase httpContext, List<HttpCookie> sendCookies,
             string appPath, HEAT.Legacy.Authentication.Sso.SsoLogin ssoAuthInfo, string ssoSessionIndex, string role)
         {
-            Session.AuthStatus result = new Session.AuthStatus { Authenticated = true };
+            HEAT.WebUI.Security.Session.AuthStatus result = new HEAT.WebUI.Security.Session.AuthStatus { Authenticated = true };
             si.Update(timezoneName, tzoffset, false, ssoAuthInfo?.LoginId, ssoAuthInfo?.ProviderName, ssoSessionIndex);
             result.Authorized = !string.IsNullOrEmpty(si.LoginId);
             DataLayer.IdentityStore.DeleteUserTableNameCache(si.LoginId, si.TenantId);
@@ -938,7 +938,7 @@ namespace SaaS.WebUI.Services
                         result.IsNewUI = defaultRole.EnableNewUI;
                         result.IsSuperAdmin = SaaS.WebUI.AdminUI.Controllers.AppDesignCtrl.IsSuperAdmin(sessionContext);
                         result.IsBRADALINAdmin = (si.KeyInfo.Perks & DataLayer.Security.LoginPerks.BRADALINAdmin) == DataLayer.Security.LoginPerks.BRADALINAdmin;
-                        var cultures = LocalizationController.GetEnabledCultures(sessionContext);
+                        IEnumerable<DataLayer.Localization.CultureRecord> cultures = LocalizationController.GetEnabledCultures(sessionContext);
                         if (!si.KeyInfo.IsSelfService)
                             cultures = cultures.Where(l => !l.SelfServiceOnly);
                         result.AvailableLanguages = cultures

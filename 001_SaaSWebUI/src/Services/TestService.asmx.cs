@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 
 using HEAT.MsgAttach;
 using ServiceManager.Logging;
-using SessionContext = DataLayer.SessionContext;
+using SessionContext = SaaS.WebUI.SessionContext;
 
 
 namespace SaaS.WebUI.Services

@@ -8,7 +8,7 @@ using System.Web;
 using System.Xml;
 using System.Xml.Serialization;
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.MetaData.ReverseIndex;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -4,7 +4,7 @@ namespace SaaS.WebUI.Services
     using DataLayer;
     using DataLayer.Features;
     using DataLayer.Financial;
-    using DataLayer.Meta;
+    using static DataLayer.Meta;
     using DataLayer.MetaLibrary;
     using DataLayer.Security;
     using HEAT.BrandingSettings.Controllers;
@@ -112,7 +112,7 @@ namespace SaaS.WebUI.Services
 
             try
             {
-                return AttachmentsController.InsertAttachment(new SaaS.WebUI.Action.ExecuteAction(),
+                return AttachmentsController.InsertAttachment(new global::DataLayer.ExecuteAction(),
                     new AttachmentEntity { Name = url, SessionContext = SessionContext, URL = url,},
                     attachConfig,
                     new ObjectAttachmentCommandData()

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web;
 using DataLayer;
 using DataLayer.Html;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Security;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

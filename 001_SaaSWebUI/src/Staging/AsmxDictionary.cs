@@ -5,10 +5,8 @@ using System.Linq;
 namespace SaaS.WebUI.Staging
 {
     [Serializable]
-    public class AsmxDictionaryEntry<TKey, TValue>
+    public partial class AsmxDictionaryEntry<TKey, TValue>
     {
-        public TKey Key { get; set; }
-        public TValue Value { get; set; }
     }
 
     public class AsmxDictionary<TKey, TValue> : IEnumerable<AsmxDictionaryEntry<TKey, TValue>>, IDictionary<TKey, TValue>

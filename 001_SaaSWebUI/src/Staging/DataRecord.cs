@@ -8,6 +8,7 @@ using JsonReadWrite;
 using System.Linq;
 using System.IO;
 using System.IO.Compression;
+using DataLayer;
 
 namespace SaaS.WebUI.Staging
 {

@@ -156,7 +156,7 @@ namespace SaaS.WebUI.Staging
         }
     }
 
-    public class AsmxDictionaryEntry<TKey, TValue>
+    public partial class AsmxDictionaryEntry<TKey, TValue>
     {
         public TKey Key { get; set; }
         public TValue Value { get; set; }

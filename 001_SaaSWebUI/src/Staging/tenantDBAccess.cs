@@ -10,7 +10,7 @@ using SaaS.WebUI.StagingTableLogic;
 
 namespace SaaS.WebUI.Staging
 {
-    public class tenantDBAccess
+    public partial class tenantDBAccess
     {
         /// <summary>
         /// This method puts a record in the staging history table of the tenant database.

@@ -8,7 +8,7 @@ using System.Web;
 using System.Text;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Security;
 using System.Security.Cryptography;
 using DataLayer.DWTranslation;

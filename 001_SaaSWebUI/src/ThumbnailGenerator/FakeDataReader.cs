@@ -5,6 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using  DataLayer;
+using DBDataType = MetaDataDefinition.DBDataType;
 
 namespace SaaS.WebUI.ThumbnailGenerator
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using Field = DataLayer.QuerySyntax.Field;
 
 namespace SaaS.WebUI.ThumbnailGenerator

@@ -9,7 +9,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using MetaDataDefinition.Revisions.R1.ReadOnly;
     using SaaS.WebUI.Handlers;
 
-    public class GridThumbGenerator : ThumbStrategy
+    public partial class GridThumbGenerator : ThumbStrategy
     {
         private string _revision;
 

@@ -10,7 +10,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using SaaS.WebUI.ObjectWorkspace;
     using SaaS.WebUI.Services;
 
-    public class LayoutFormViewThumbGenerator : ThumbStrategy
+    public partial class LayoutFormViewThumbGenerator : ThumbStrategy
     {
         private string _revision;
 

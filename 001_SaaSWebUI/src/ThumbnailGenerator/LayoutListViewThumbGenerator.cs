@@ -11,7 +11,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using SaaS.WebUI.ObjectWorkspace;
     using SaaS.WebUI.Services;
 
-    public class LayoutListViewThumbGenerator : ThumbStrategy
+    public partial class LayoutListViewThumbGenerator : ThumbStrategy
     {
         private string _revision;
 

@@ -11,7 +11,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using SaaS.WebUI.ObjectWorkspace;
     using SaaS.WebUI.Services;
 
-    public class LayoutToolbarThumbGenerator : ThumbStrategy
+    public partial class LayoutToolbarThumbGenerator : ThumbStrategy
     {
         public LayoutToolbarThumbGenerator(ThumbGeneratorRequest thumbRequest)
         {

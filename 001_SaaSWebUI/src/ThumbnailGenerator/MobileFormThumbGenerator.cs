@@ -7,7 +7,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using MetaDataDefinition.Revisions.R1.ReadOnly;
     using SaaS.WebUI.Handlers;
 
-    public class MobileFormThumbGenerator : ThumbStrategy
+    public partial class MobileFormThumbGenerator : ThumbStrategy
     {
         public MobileFormThumbGenerator(ThumbGeneratorRequest thumbRequest)
         {

@@ -7,7 +7,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using MetaDataDefinition.Revisions.R1.ReadOnly;
     using SaaS.WebUI.Handlers;
 
-    public class MobileListThumbGenerator : ThumbStrategy
+    public partial class MobileListThumbGenerator : ThumbStrategy
     {
         public MobileListThumbGenerator(ThumbGeneratorRequest thumbRequest)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Web;
 using DataLayer;
+using HttpCookie = System.Web.HttpCookie;
 
 namespace SaaS.WebUI.ThumbnailGenerator
 {

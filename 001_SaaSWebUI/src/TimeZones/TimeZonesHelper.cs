@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using HEAT.Data.DataTypes;
 using HEAT.Data.DataTypes.Interfaces;
-using HEAT.Form.FormServiceController;
-using SaaS.WebUI.Services.HoursOfOperation;
+using static HEAT.Form.FormServiceController;
+using static SaaS.WebUI.Services.HoursOfOperation;
 
 namespace SaaS.WebUI.TimeZones
 {

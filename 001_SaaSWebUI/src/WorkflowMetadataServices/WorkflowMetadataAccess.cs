@@ -189,9 +189,9 @@ namespace SaaS.WebUI.WorkflowMetadataServices
 
         public string Path(MetadataType metadataType, string id)
         {
-            var name = Extensions.Name(metadataType).Pluralize();
+            var name = global::SaaS.StandardizedMetadata.MetadataExtensions.Name(metadataType).Pluralize();
             id = (Get(metadataType, id) as Just<XElement>).Value.Id();
-            return string.Format("/{0}/{1}[@{2}=\"{3}\"/{4}]", name, Extensions.Name(metadataType), "BRADALIN_ID", id, "value");
+            return string.Format("/{0}/{1}[@{2}=\"{3}\"/{4}]", name, global::SaaS.StandardizedMetadata.MetadataExtensions.Name(metadataType), "BRADALIN_ID", id, "value");
         }
 
         public MetadataDefinition Definition(MetadataType metadataType, string id)

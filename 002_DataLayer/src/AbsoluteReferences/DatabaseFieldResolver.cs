@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using DataLayer.Localization;
 using MetaDataDefinition;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace DataLayer.AbsoluteReferences
 {

@@ -6,6 +6,7 @@ using ServiceManager.Logging;
 using System;
 using System.IO;
 using SaaS.Exceptions;
+using SaaS.Shared.Extensions;
 using System.Net;
 
 namespace DataLayer.Attachments

@@ -620,7 +620,18 @@ namespace DataLayer.DbMaintenance
 			/// Sync the schema indexes with the metadata indexes. This is the default behaviour of the class
 			/// and the new preferred setting.
 			/// </summary>
-			SyncSchemaIndexesWithMetadataIndexes
+			SyncSchemaIndexesWithMetadataIndexes,
+			AddNewForAllTables,
+			AddToMetadata,
+			DoNotSync,
+			Field,
+			Full,
+			None,
+			Noop,
+			SyncIndexOnly,
+			SyncWithExisting,
+			SyncWithMetaData,
+			ToDefinition,
 		}
 	}
 }

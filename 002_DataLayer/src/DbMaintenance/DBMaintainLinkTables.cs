@@ -5,7 +5,7 @@ using System.Linq;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using DDL = QuerySyntax.DDL_Translation;
+using DDL = DataLayer.DDL;
 using Meta = DataLayer.MetaDataOperations;
 
 namespace DataLayer.DbMaintenance

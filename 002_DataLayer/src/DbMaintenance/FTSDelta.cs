@@ -3,7 +3,7 @@ using System.Linq;
 using DataLayer.Localization;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 namespace DataLayer.DbMaintenance
 {
 	public class FTSDelta

@@ -1,5 +1,6 @@
 using DataLayer.Email.Interfaces;
 using HEAT.Email;
+using DALSATIA.Email;
 using System.Net.Mail;
 
 namespace DataLayer.Email

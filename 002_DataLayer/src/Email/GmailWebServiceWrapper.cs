@@ -4,6 +4,7 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Gmail.v1;
 using Google.Apis.Services;
 using HEAT.Email;
+using DALSATIA.Email;
 using System;
 using System.Collections.Generic;
 using System.Net.Mail;

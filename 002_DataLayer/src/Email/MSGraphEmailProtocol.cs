@@ -8,6 +8,7 @@ using Graph = Microsoft.Graph;
 using SysMail = System.Net.Mail;
 using System.Net.Mail;
 using HEAT.Email;
+using DALSATIA.Email;
 using System.Collections.Generic;
 
 namespace DataLayer.Email

@@ -172,7 +172,7 @@ namespace DataLayer.EncryptedConfiguration
 
             public string SurveyURL() => throw new System.NotImplementedException();
 
-            public SaaS.Shared.SessionPerks SessionPerks() => throw new System.NotImplementedException();
+            public DataLayer.SessionPerks SessionPerks() => throw new System.NotImplementedException();
 
             public string SsoLoginId() => throw new System.NotImplementedException();
             

@@ -21,8 +21,6 @@ namespace DataLayer.Expressions
 {
     public static partial class ExpressionFunctionImpl
     {
-        internal static readonly FunctionDictionary Functions;
-
         private static FunctionImpl GetDefaultCurrencySymbolFuncImpl() => new FunctionImpl()
         {
             Category = "System Functions",

@@ -2,12 +2,11 @@ using DataLayer.Cache;
 using DataLayer.ContextObjects;
 using DataLayer.Extensions;
 using DataLayer.MiscWebFuncs;
-using DataLayer.Shared;
 using DataLayer.SubSystems.Expressions.Functions.Table;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
 using MetaDataDefinition.Interface;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using HEAT.DataCore;
 using ServiceManager.Logging;
@@ -23,6 +22,7 @@ using System.Text.RegularExpressions;
 using DataLayer.SubSystems.Expressions;
 using DataLayer.SessionContext;
 using DataLayer.Expressions;
+using DataLayer.Expressions.Constants;
 
 namespace DataLayer.Expressions
 {
@@ -75,6 +75,11 @@ namespace DataLayer.Expressions
          return DBDataTypeConversion.ConvertValueToType(DBDataType.Boolean, inputValue, null, ec.SessionContext);
       }
 
+      private static Func<object[], ExpressionEvalContext, object> v(object value)
+      {
+         return (args, ec) => value;
+      }
+
       public class SignatureType
       {
          public string Name;
@@ -88,6 +93,11 @@ namespace DataLayer.Expressions
          {
             return new SignatureType { Type = new TypeDescriptor(type) };
          }
+
+         public static SignatureType String => HEATExpressionType.Text;
+         public static SignatureType Decimal => HEATExpressionType.Number;
+         public static SignatureType Object => HEATExpressionType.Any;
+         public static SignatureType Unknown => HEATExpressionType.Any;
       }
 
       public class ArgumentDetails
@@ -113,6 +123,105 @@ namespace DataLayer.Expressions
          public SQLFunction SqlFunction;
          public bool IsStatic;
          public bool PureFunction = true;
+         public string InternalCategory;
+         public string[] Keywords;
+         public Action<TestExtensionArguments, FunctionImpl> TestExtension;
+
+         public FunctionImpl()
+         {
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, string notes)
+            : this(resultType, minArgs, maxArgs, check, signature, notes, null, null, false, null, ExpressionFunction.DesignerVisibility.None, ExpressionFunction.ImplementationScope.Server)
+         {
+            Visibility = ExpressionFunction.DesignerVisibilityAll;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, string internalCategory, string category, ExpressionFunction.DesignerVisibility visibility)
+            : this(resultType, minArgs, maxArgs, null, null, (string)null, internalCategory, category, false, null, visibility, ExpressionFunction.ImplementationScopeAll)
+         {
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, string internalCategory, string category, ExpressionFunction.DesignerVisibility visibility, ExpressionFunction.ImplementationScope scope)
+            : this(resultType, minArgs, maxArgs, null, null, (string)null, internalCategory, category, false, null, visibility, scope)
+         {
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<object[], ExpressionEvalContext, object> eval, string internalCategory, string category, bool isStatic)
+            : this(resultType, minArgs, maxArgs, null, null, (string)null, internalCategory, category, isStatic, null, ExpressionFunction.DesignerVisibilityAll, ExpressionFunction.ImplementationScopeAll)
+         {
+            Eval = eval;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, Func<object[], ExpressionEvalContext, object> eval, string internalCategory, string category, string[] keywords = null)
+            : this(resultType, minArgs, maxArgs, check, signature, (string)null, internalCategory, category, false, keywords, ExpressionFunction.DesignerVisibilityAll, ExpressionFunction.ImplementationScopeAll)
+         {
+            Eval = eval;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, string notes, string internalCategory, string category, ExpressionFunction.DesignerVisibility visibility)
+            : this(resultType, minArgs, maxArgs, check, signature, notes, internalCategory, category, false, null, visibility, ExpressionFunction.ImplementationScopeAll)
+         {
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, Func<object[], ExpressionEvalContext, object> eval, string internalCategory, string category, bool isStatic, ExpressionFunction.DesignerVisibility visibility)
+            : this(resultType, minArgs, maxArgs, check, signature, (string)null, internalCategory, category, isStatic, null, visibility, ExpressionFunction.ImplementationScopeAll)
+         {
+            Eval = eval;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, Func<object[], ExpressionEvalContext, object> eval, string internalCategory, string category, Action<TestExtensionArguments, FunctionImpl> testExtension, ExpressionFunction.DesignerVisibility visibility)
+            : this(resultType, minArgs, maxArgs, check, signature, (string)null, internalCategory, category, true, null, visibility, ExpressionFunction.ImplementationScopeAll)
+         {
+            Eval = eval;
+            TestExtension = testExtension;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, Func<object[], ExpressionEvalContext, object> eval, string internalCategory, string category, bool isStatic, string[] keywords, ExpressionFunction.DesignerVisibility visibility, ExpressionFunction.ImplementationScope scope)
+            : this(resultType, minArgs, maxArgs, check, signature, (string)null, internalCategory, category, isStatic, keywords, visibility, scope)
+         {
+            Eval = eval;
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, ExpressionFunction.SpecialEvalImplementation special, RuleVariables.TriState pure, string internalCategory, string category, string[] keywords, ExpressionFunction.DesignerVisibility visibility, ExpressionFunction.ImplementationScope scope)
+            : this(resultType, minArgs, maxArgs, check, signature, (string)null, internalCategory, category, false, keywords, visibility, scope)
+         {
+            Eval = (args, ec) => special(args.Length > 0 ? args[0] : null, args.Length > 1 ? args[1] : null, ec);
+            if (pure != RuleVariables.TriState.Unknown)
+            {
+               PureFunction = pure == RuleVariables.TriState.True;
+            }
+         }
+
+         public FunctionImpl(TypeDescriptor resultType, int minArgs, int maxArgs, Func<FunctionNode, IList<TypedValue>, TypeDescriptor, Status, bool> check, SignatureType signature, string notes, string internalCategory, string category, bool isStatic, string[] keywords, ExpressionFunction.DesignerVisibility visibility, ExpressionFunction.ImplementationScope scope)
+         {
+            var argumentType = signature ?? SignatureType.Unknown;
+            var count = maxArgs < 0 ? Math.Max(minArgs, 1) : maxArgs;
+            ResultExpressionType = new SignatureType { Type = resultType ?? TypeDescriptor.Any };
+            ArgumentTypes = new List<SignatureType>();
+            for (int i = 0; i < count; i++)
+            {
+               ArgumentTypes.Add(new SignatureType
+               {
+                  Name = argumentType.Name,
+                  TypeFunc = argumentType.TypeFunc,
+                  Type = argumentType.Type,
+                  RequireConstant = argumentType.RequireConstant,
+                  Optional = i >= minArgs,
+                  Repeats = maxArgs < 0 && i == count - 1
+               });
+            }
+            MinimumArgumentCount = minArgs;
+            MaximumArgumentCount = maxArgs;
+            CheckFunc = check;
+            Notes = notes;
+            InternalCategory = internalCategory;
+            Category = category ?? internalCategory;
+            IsStatic = isStatic;
+            Keywords = keywords;
+            Visibility = visibility;
+            Scope = scope;
+         }
 
          public string GetSignature()
          {

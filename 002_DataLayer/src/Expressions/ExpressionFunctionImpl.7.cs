@@ -6,7 +6,7 @@ using System.Text;
 
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 using DataLayer.Security;
 using DataLayer.Utilities;

@@ -19,14 +19,13 @@ using DataLayer.MongoUtil;
 
 using DataLayer.Exceptions;
 using ServiceManager.Logging;
-using ServiceManager.Security.Permissions;
 using ServiceManager.Settings;
 
 
 namespace DataLayer.Expressions
 {
 	using MetaDataDefinition.Revisions.R1.ReadOnly;
-	using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+	using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 	public static partial class ExpressionFunctionImpl
 	{
@@ -54,7 +53,7 @@ namespace DataLayer.Expressions
 
 			string parentRelationship = "$(Parent(" + parentRelationshipName + "))";
 			// Get parent object reference
-			ObjectReference parentRef = ResolveObjectReference(parentRelationship, ec);
+			IObjectReference parentRef = ResolveObjectReference(parentRelationship, ec);
 
 			// Without a parent object the condition is treated as satisfied
 			if (parentRef == null)

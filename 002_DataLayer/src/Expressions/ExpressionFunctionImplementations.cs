@@ -11,18 +11,16 @@ using System.Web;
 using System.Linq.Expressions;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Configurations;
 using DataLayer.Context.Contract;
-using DataLayer.DataLayerException;
 using DataLayer.Deployment;
 using DataLayer.Exceptions;
 using DataLayer.Expressions.Constants;
 using DataLayer.Expressions.Contract;
 using DataLayer.Logging;
 using DataLayer.Modularization;
-using DataLayer.ReadOnly;
 using DataLayer.Security;
 using DataLayer.ThreadManagement;
 using DataLayer.VirtualMachine;
@@ -30,6 +28,7 @@ using HeroUtil;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
+using static DataLayer.ExpressionFunction;
 
 namespace DataLayer.Expressions
 {
@@ -41,7 +40,9 @@ namespace DataLayer.Expressions
   /// </remarks>
   public static partial class ExpressionFunctionImpl
   {
-    internal static readonly FunctionDictionary Functions = new FunctionDictionary
+    private static void AddExpressionFunctionImpl()
+    {
+      var functions = new Dictionary<string, FunctionImpl>(StringComparer.OrdinalIgnoreCase)
     {
       //------------------ Context Info -------------
       {"GetContextInfo", new FunctionImpl (TypeDescriptor.Object, 0, 0, Is.ContextInfo, SignatureType.Object, RuleVariables.ContextInformationRelatedVariables.ContextInfo,
@@ -284,6 +285,11 @@ namespace DataLayer.Expressions
       { "Min", new FunctionImpl(TypeDescriptor.Numeric, 2, 2, Is.NumericToNumeric, SignatureType.Decimal, new ExpressionFunction.SpecialEvalImplementation(Min), RuleVariables.TriState.Unknown,FunctionInternalCategory.NumericFunctions,TokenConstants.FunctionCategoryNumericFunction, new[] { "min","numeric" },DesignerVisibility.None, ImplementationScope.Browser)},
       { "Max", new FunctionImpl(TypeDescriptor.Numeric, 2, 2, Is.NumericToNumeric, SignatureType.Decimal, new ExpressionFunction.SpecialEvalImplementation(Max), RuleVariables.TriState.Unknown,FunctionInternalCategory.NumericFunctions,TokenConstants.FunctionCategoryNumericFunction, new[] { "max","numeric" },DesignerVisibility.None, ImplementationScope.Browser)}
     };
+      foreach (var function in functions)
+      {
+        Functions.Add(function.Key, function.Value);
+      }
+    }
 
     /// <summary>
     /// Finds function with the given name; if found, returns its <see cref="ExpressionFunction.FunctionInfo">info record</see> or null

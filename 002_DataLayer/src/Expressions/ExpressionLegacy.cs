@@ -1,4 +1,5 @@
 using MetaDataDefinition.Revisions;
+using R1 = MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Shared;
 using SaaS.Shared.Types;

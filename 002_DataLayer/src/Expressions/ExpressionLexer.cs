@@ -202,7 +202,8 @@ namespace DataLayer.Expressions
 			};
 
 		public static Token Next(TextReader reader, ref int c,
-		  ExpressionStatus.Status status, bool regexOk = false, bool signOk = false, Token pervToken = null)
+		  ExpressionStatus.Status status, bool regexOk = false, bool signOk = false, Token originalToken = null,
+		  bool allowNewLine = false, bool considerPeriodDcolonAsOperator = false)
 		{
 			if (status.IgnoreComments)
 				TokenReader.SkipSpaceAndComments(reader, ref c, status);
@@ -216,6 +217,8 @@ namespace DataLayer.Expressions
 			  case '"': case '“':
 			  case '\'': case '‘':
 				var str = TokenReader.ReadQuotedString(reader, ref c, status);
+				if (!allowNewLine && str.IndexOf('\n') >= 0)
+					status.AddParseError(reader, S._S("A line break is not allowed in the text <code>{0}</code> here.", str));
 				return new Token {Kind = TokenKind.Literal, Value = str, Image = str};
 			  case '@':
 				var verbatim = TokenReader.ReadVerbatimString(reader, ref c, status, false);
@@ -227,6 +230,9 @@ namespace DataLayer.Expressions
 				}
 				else
 				  return ReadOperatorToken(reader, ref c);
+			  case ':' when !considerPeriodDcolonAsOperator:
+				c = reader.Read();
+				return new Token { Kind = TokenKind.Colon, Value = ":", Image = ":" };
 			  case '#': case '$': case '%': case '&':
 			  case '*': case ':': case ';':
 			  case '<': case '=': case '>': case '?':
@@ -306,15 +312,15 @@ namespace DataLayer.Expressions
 				while (c != delimiter && c != -1);
 
 				c = reader.Read();
-				return Next(reader, ref c, status, regexOk, signOk, pervToken);
+				return Next(reader, ref c, status, regexOk, signOk, originalToken, allowNewLine, considerPeriodDcolonAsOperator);
 			  case '²': case '³': case '¹':
 			  case '⁰': case '⁴': case '⁵': case '⁶':
 			  case '⁷': case '⁸': case '⁹':
 			  case '⁽': case '⁾':
 				c = reader.Read();
-				return Next(reader, ref c, status, regexOk, signOk, pervToken);
+				return Next(reader, ref c, status, regexOk, signOk, originalToken, allowNewLine, considerPeriodDcolonAsOperator);
 				default:
-					if (char.IsLetter((char)c) || (c == '_') || (char.IsDigit((char)c) && pervToken!=null && pervToken.Kind == TokenKind.Hash))
+					if (char.IsLetter((char)c) || (c == '_') || (char.IsDigit((char)c) && originalToken!=null && originalToken.Kind == TokenKind.Hash))
 					{
 					
 						var word = TokenReader.ReadWord(reader, ref c, "_");

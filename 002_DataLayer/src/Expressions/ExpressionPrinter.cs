@@ -1,6 +1,6 @@
 using Mindbox.Data.Linq;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Shared;
 using System;
@@ -102,7 +102,7 @@ namespace DataLayer.Expressions
         /// Format expression preserving as much of the original text formatting as possible.
         /// </summary>
         public static string ExpressionToString(this IExpressionMetaData expression,
-            SaaS.Shared.ISessionContext context,
+            DataLayer.ISessionContext context,
             string otherObjectDesignator = null,
             int width = DefaultWidth,
             ExpressionStatus.Status status = null)
@@ -230,7 +230,7 @@ namespace DataLayer.Expressions
                             var name = (FieldNode)node;
                             var details = ExpressionParser2.GetSelectionNode(name, new List<string>(fieldRefs ?? Enumerable.Empty<string>()));
                             if (null == details)
-                                details = name.Details;
+                                details = name.Details as ISelectionNode;
                             if (null != details)
                             {
                                 additionalPositions += PrintExpressionNode(sb, details, fieldRefs, otherObjectDesignator, position + 2);

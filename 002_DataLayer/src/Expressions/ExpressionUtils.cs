@@ -1,6 +1,7 @@
 using DataLayer.Exceptions;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using ExpressionMetaData = MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +76,7 @@ namespace DataLayer.Expressions
             return System.Linq.Expressions.Expression.Call(null, funcInfo, funcCallParams);
         }
 
-        public static ExpressionNode ProcessExpression(IExpressionNode expressionNode, Func<IExpressionNode, IExpressionNode> recreateHandler)
+        public static ExpressionNode ProcessExpression(this IExpressionNode expressionNode, Func<IExpressionNode, IExpressionNode> recreateHandler)
         {
             return ProcessExpression(expressionNode, (n, _) => recreateHandler.Invoke(n), 0);
         }

@@ -6,8 +6,8 @@ using System.Linq;
 
 using SaaS.Shared.Collections.Extensions;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData.FunctionImpl;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static DataLayer.Expressions.ExpressionFunctionImpl;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Service;
 

@@ -3,7 +3,7 @@ using DataLayer.Definitions;
 using DataLayer.MetaDataGraph;
 using HEAT;
 using HEAT.Core;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions;
 using static MetaDataDefinition.Revisions.R1.StandardFields;

@@ -4,7 +4,7 @@ using System.Linq;
 using System;
 using DataLayer.Revisions.R1.ActionEngine.ActionRuleExpressions;
 using MetaDataDefinition.Revisions.R1.Actions;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.Reporting;
 using Revisions.R1.Administration;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using SaaS.Shared.Collections.Extensions;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using R = MetaDataDefinition.Revisions.R1.ReadOnly;
 
 

@@ -1,7 +1,7 @@
 using DataLayer.Expressions.TypeInformation;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System;
 using System.Collections.Generic;
@@ -133,7 +133,7 @@ namespace DataLayer.Expressions
 
                     // Convert the numeric types so that we can operate on them.
 
-                    this.ConvertToCommonType(binary, opInfo, left, right, status, ref not);
+                    ConvertToCommonType(binary, opInfo, left, right, status, ref not);
                     result = TypeDescriptor.Boolean;
 
                     // Replace binary expressions that have a constant value on both sides with the corresponding Boolean equivalent.  We aren't
@@ -235,7 +235,7 @@ namespace DataLayer.Expressions
                         status.AddSimplificationMessage(node, S._S("A <b>not</b>(!) operator has been eliminated by inverting this operator."));
                     }
 
-                    this.ConvertToCommonType(binary, opInfo, left, right, status, ref not);
+                    ConvertToCommonType(binary, opInfo, left, right, status, ref not);
                     result = TypeDescriptor.Boolean;
                     break;
                 

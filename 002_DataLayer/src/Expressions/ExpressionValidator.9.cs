@@ -2,7 +2,7 @@ using MetaDataDefinition.Revisions.R1;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using SaaS.Shared.Extensions;
 using DataLayer.StoredExpressions;
 

@@ -1,10 +1,10 @@
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.ObjectModel.Meta;
-using DataLayer.Query;
+using static DataLayer.Query;
 using DataLayer.Transaction;
 using HEAT.ObjectModel;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Shared;
 using System;

@@ -26,6 +26,8 @@ namespace DataLayer.Expressions
         BusinessObject = 0x800,
         Default = 0x1000,
         Guid = 0x2000,
+        Integer = Number,
+        String = Text,
         /// <summary>
         /// 0x2FFF sets Number through BusinessObject (0x001 to 0x800) and Guid (0x2000), but not
         /// Default (0x1000).

@@ -4,6 +4,8 @@ using System.Linq;
 using SaaS.Shared.Collections.Extensions;
 using ServiceManager.MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using ServiceManager.MetaDataDefinition.Revisions.R1.ReadOnly;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 namespace DataLayer.Expressions
 {
@@ -11,6 +13,7 @@ namespace DataLayer.Expressions
     {
         public HEATExpressionType ExpressionType;
         public bool IsSubExpression;
+        public bool IsCTERequired;
         public TypeDescriptor ElementType;
         public ITableMetaData TableMetaData;
         public bool IsNullable;
@@ -31,14 +34,18 @@ namespace DataLayer.Expressions
         public static readonly TypeDescriptor RegularExpression = new TypeDescriptor(HEATExpressionType.RegularExpression);
         public static readonly TypeDescriptor BusinessObject = new TypeDescriptor(HEATExpressionType.BusinessObject);
         public static readonly TypeDescriptor Guid = new TypeDescriptor(HEATExpressionType.Guid);
+        public static readonly TypeDescriptor String = new TypeDescriptor(HEATExpressionType.Text);
+        public static readonly TypeDescriptor Numeric = new TypeDescriptor(HEATExpressionType.Number);
+        public static readonly TypeDescriptor Object = new TypeDescriptor(HEATExpressionType.Any);
 
         public TypeDescriptor()
         { }
 
-        public TypeDescriptor(HEATExpressionType expressionType, bool isSubExpression = false, bool isNullable = true)
+        public TypeDescriptor(HEATExpressionType expressionType, bool isSubExpression = false, bool isNullable = true, bool cteRequired = false)
         {
             ExpressionType = expressionType;
             IsSubExpression = isSubExpression;
+            IsCTERequired = cteRequired;
             TableMetaData = null;
             IsNullable = isNullable;
             ValidatedFieldMetaData = null;
@@ -52,6 +59,7 @@ namespace DataLayer.Expressions
             ExpressionType = td.ExpressionType;
             ElementType = td.ElementType;
             IsSubExpression = td.IsSubExpression;
+            IsCTERequired = td.IsCTERequired;
             TableMetaData = td.TableMetaData;
             IsNullable = td.IsNullable;
             ValidatedFieldMetaData = td.ValidatedFieldMetaData;

@@ -203,7 +203,7 @@ namespace DataLayer.Localization
         /// </summary>
         /// <param name="culture">The culture/locale.</param>
         /// <param name="sessionContext">The session context.</param>
-        public static string GetLanguagePackByCulture(string culture, ISessionContext sessionContext)
+        public static string GetLanguagePackByCulture(this string culture, ISessionContext sessionContext)
         {
             return LocalizationCultureRetriever.GetLanguagePackByCulture(culture, sessionContext);
         }

@@ -1,3 +1,4 @@
+using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Logging;
 using System;

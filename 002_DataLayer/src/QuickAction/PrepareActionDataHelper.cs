@@ -5,12 +5,12 @@ namespace DataLayer.QuickAction
     using System.Linq;
     using global::DataLayer.Designers;
     using global::DataLayer.Expressions;
-    using global::DataLayer.ExpressionStatus;
+    using static global::DataLayer.ExpressionStatus;
     using global::DataLayer.Extensions;
     using global::MetaDataDefinition.Revisions.R1;
     using global::MetaDataDefinition.Revisions.R1.ReadOnly;
     using global::SaaS.Shared.Collections.Extensions;
-    using QuerySyntax;
+    using static DataLayer.QuerySyntax;
 
     public static class PrepareActionDataHelper
     {

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using DataLayer.MetaData;
 using JsonReadWrite;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.Definitions;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Authorization;
+using static DataLayer.Security.Authorization;
 using SaaS;
 
 using DataLayer;
@@ -9,6 +9,7 @@ using DataLayer;
 namespace DataLayer.Security
 {
     using DefinitionR1 = MetaDataDefinition.Revisions.R1;
+    using FusionSettings = global::SaaS.FusionSettings;
 
     #region class AccessPolicy
 

@@ -1,4 +1,4 @@
-using Authorization;
+using static DataLayer.Security.Authorization;
 using System;
 using System.Security.Principal;
 using System.DirectoryServices.Protocols;

@@ -1,13 +1,14 @@
 using System;
 using System.Linq;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using HEAT.Legacy.Authentication.Sso;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using DataLayer.Meta;
+using static DataLayer.Meta;
+using Writable = MetaDataDefinition.Revisions.R1.Writable;
 using HEAT.Cache;
 using HEAT.Cache.Configuration;
 

@@ -1,5 +1,5 @@
 using System;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using MetaDataDefinition;
 using System.Collections.Generic;
 

@@ -30,7 +30,7 @@ namespace DataLayer.SimpleParser
         /// <returns>
         /// True, if the type is an integer type; otherwise false.
         /// </returns>
-        public static Boolean IsInteger(TypeCode tc)
+        public static Boolean IsInteger(this TypeCode tc)
         {
             switch (tc)
             {
@@ -55,7 +55,7 @@ namespace DataLayer.SimpleParser
         /// <returns>
         /// True, if the type is a numeric type; otherwise false.
         /// </returns>
-        public static Boolean IsNumeric(TypeCode tc)
+        public static Boolean IsNumeric(this TypeCode tc)
         {
             switch (tc)
             {

@@ -2,7 +2,7 @@ using DataLayer.Expressions;
 using DataLayer.Revisions.R1;
 using DataLayer.Transaction;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Logging;
 using System.Collections.Generic;

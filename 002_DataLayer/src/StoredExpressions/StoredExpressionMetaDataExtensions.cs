@@ -1,6 +1,6 @@
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.Logic;
 
 namespace DataLayer.StoredExpressions

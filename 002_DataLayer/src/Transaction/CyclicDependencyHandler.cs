@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using MetaDataDefinition.Revisions.R1.DTO;
+using FieldValue = MetaDataDefinition.Revisions.R1.FieldValue;
 using SaaS.Shared.Extensions;
 
 namespace DataLayer.Transaction

@@ -8,7 +8,12 @@ namespace DataLayer.Transaction
         public enum Kind
         {
             Link,
-            Unlink
+            Unlink,
+            Insert = Link,
+            Add = Link,
+            AddChild = Link,
+            Create = Link,
+            NormalLink = Link
         }
 
         /// <summary>

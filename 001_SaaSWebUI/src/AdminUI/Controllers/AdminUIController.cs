@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using SaaS.WebUI.Services;
 using DataLayer;
 using JsonReadWrite;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using System.Web.Script.Serialization;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

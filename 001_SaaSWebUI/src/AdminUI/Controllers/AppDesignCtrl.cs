@@ -14,6 +14,7 @@ using HEAT.ObjectMatching.Models;
 
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 using DataLayer;
@@ -25,7 +26,7 @@ using DataLayer.Utility.Infrastructure;
 using DataLayer.MetaData.ReverseIndex;
 using DataLayer.Validation.Infrastructure;
 using DataLayer.Expressions;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 
 using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.MetadataServices;
@@ -35,6 +36,7 @@ using SaaS.WebUI.Services;
 using SaaS.WebUI.ThumbnailGenerator.controllers;
 
 using ServiceManager.Logging;
+using DataAccess = global::DataLayer.DataAccess;
 
 
 namespace SaaS.WebUI.AdminUI.Controllers

@@ -13,6 +13,7 @@ using DataLayer.MetaData.ReverseIndex;
 using DataLayer.Security.SaaS;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Shared;
 using SaaS.Shared.Collections.Extensions;

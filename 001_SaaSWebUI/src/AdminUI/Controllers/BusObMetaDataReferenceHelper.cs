@@ -20,7 +20,7 @@ using SaaS.WebUI.Models;
 using SaaS.WebUI.Services;
 using SaaS.WebUI.StandardContracts;
 using DataLayer.Caching;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 using DataLayer.ModuleAccess;
 using DataLayer.Revisions.Metaqueries;
 using DataLayer.Revisions.R1;

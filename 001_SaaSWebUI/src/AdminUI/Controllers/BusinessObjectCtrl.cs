@@ -25,9 +25,11 @@ namespace SaaS.WebUI.AdminUI.Controllers
 	using ServiceManager.Data.DataTypes;
 	using ServiceManager.HttpContextCore;
 	using ServiceManager.JsonReadWrite;
+	using global::JsonReadWrite;
 	using ServiceManager.Logging;
 	using ServiceManager.MetaDataDefinition;
-	using MDR = ServiceManager.MetaDataDefinition.Revisions.R1;
+	using global::MetaDataDefinition;
+	using MDR = global::MetaDataDefinition.Revisions.R1;
 	using ServiceManager.ObjectMatching;
 	using ServiceManager.Platform.Shared;
 	using SaaS.WebUI.Action;

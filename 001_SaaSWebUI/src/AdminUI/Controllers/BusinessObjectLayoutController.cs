@@ -7,7 +7,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using System.Data.SqlClient;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using SaaS.WebUI.AdminUI.Controllers;
 using JsonReadWrite;
 using HEAT.ObjectMatching.Repositories;

@@ -7,7 +7,7 @@ using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Extensions;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {

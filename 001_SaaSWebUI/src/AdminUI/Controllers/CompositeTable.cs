@@ -12,6 +12,7 @@ using SaaS.Resources;
 using SaaS.Shared;
 using RevisionM = MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using SaaS.Shared.Collections.Extensions;
 using SaaS.WebUI.RelationDesigner.src;
 using SaaS.WebUI.Context;

@@ -13,6 +13,7 @@ using DataLayer.Modularization;
 using HEAT.ObjectMatching.Controllers;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.BusinessRules;
 using SaaS.ComponentConfigDefinition;

@@ -1,5 +1,6 @@
 using DataLayer;
 using DataLayer.MaterializedViews;
+using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 

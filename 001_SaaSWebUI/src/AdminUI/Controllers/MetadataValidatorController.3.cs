@@ -7,7 +7,7 @@ using MetaDataDefinition;
 using System.Text;
 using ServiceManager.Logging;
 using System.Linq;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.DbMaintenance;
 using System.Data;
 using System.Data.Common;

@@ -14,7 +14,7 @@ using ServiceManager.Logging;
 using HEAT.Services.AppServerCommunicationManager;
 using WebUI.Code.Authentication;
 using ServiceManager.Authentication.Sso;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using System.Collections.Generic;
 using System.Linq;
 using WebUI.Code;

@@ -7,6 +7,7 @@ using DataLayer.MetaData.ReverseIndex;
 using HEAT.ObjectMatching.Controllers;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using SaaS.WebUI.App;
 using SaaS.WebUI.Filters;
 using SaaS.WebUI.Helper;

@@ -5,6 +5,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 	using System.Linq;
 	using DataLayer;
 	using MetaDataDefinition.Revisions.R1;
+	using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 	using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 	public partial class MetadataValidatorController

@@ -1,5 +1,5 @@
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

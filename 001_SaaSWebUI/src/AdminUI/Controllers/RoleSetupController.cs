@@ -1,7 +1,7 @@
 using DataLayer;
 using DataLayer.Caching;
 using DataLayer.DataAccessAPI.DataDefinitions;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 using DataLayer.Revisions.Metaqueries;
 using DataLayer.Revisions.R1;
 using DataLayer.Scripting;

@@ -1,5 +1,5 @@
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.Modularization;
 using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1;

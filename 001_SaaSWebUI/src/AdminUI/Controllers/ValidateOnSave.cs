@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DataLayer;
 using DataLayer.CompositeObjects;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 using static DataLayer.QuerySyntax;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;

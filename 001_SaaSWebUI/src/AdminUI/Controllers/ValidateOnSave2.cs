@@ -1,5 +1,5 @@
 using DataLayer;
-using DataLayer.DbMaintenance.DBMaintain;
+using static DataLayer.DbMaintenance.DBMaintain;
 using DataLayer.MetaData.ReverseIndex;
 using DataLayer.ObjectLayer.Read;
 using DataLayer.ObjectLayer.Read.ObjectToTable;

@@ -11,6 +11,7 @@ using System.Web;
 using System.Web.Services;
 
 using SaaS.DataLayer.Extensions;
+using DataLayer.Extensions;
 
 using ExceptionMessage = SaaS.Shared.ExceptionMessage;
 

@@ -37,7 +37,7 @@ namespace SaaS.WebUI.AdminUI.handlers
         public void ProcessRequest(HttpContext context)
         {
             SessionAssert();
-            var httpContext = Context.ContextConverter.Convert(context);
+            var httpContext = global::SaaS.WebUI.Context.ContextConverter.Convert(context);
             HttpResponse response = context.Response;
             response.BufferOutput = true;
             response.Clear();
@@ -485,7 +485,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 catch (Exception gex)
                 {
                     logAccess.LogError(SubSystemID.SYSTEM, new LoggingContext(
-                        (new SessionContext(Context.ContextConverter.Convert(HttpContext.Current))).ApplicationID()), gex);
+                        (new SessionContext(global::SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current))).ApplicationID()), gex);
                     errors.Add(gex.Message);
 
                     returnObject = new JSObject
@@ -619,7 +619,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 catch (Exception gex)
                 {
                     logAccess.LogError(SubSystemID.SYSTEM, new LoggingContext(
-                        (new SessionContext(Context.ContextConverter.Convert(HttpContext.Current))).ApplicationID()), gex);
+                        (new SessionContext(global::SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current))).ApplicationID()), gex);
                     warnings.Add(gex.Message);
 
                     returnObject = new JSObject
@@ -670,7 +670,7 @@ namespace SaaS.WebUI.AdminUI.handlers
     }
 
 
-    public class LogConstants
+    public partial class LogConstants
     {
         public const string applied = "applied";
         public const string completed = "completed";

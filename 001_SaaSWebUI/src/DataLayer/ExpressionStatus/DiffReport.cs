@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace DataLayer.ExpressionStatus
+namespace DataLayer
 {
     public class DiffReport : List<string[]>
     {

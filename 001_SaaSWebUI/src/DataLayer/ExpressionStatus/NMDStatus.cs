@@ -2,9 +2,9 @@ using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using System;
 
-namespace DataLayer.ExpressionStatus
+namespace DataLayer
 {
-    public class NMDStatus : Status
+    public class NMDStatus : ExpressionStatus.Status
     {
         private MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData m_md;
 

@@ -7,6 +7,8 @@ using ServiceCatalog.Shared.MigrationUtils;
 
 namespace DataLayer.MetadataPatches
 {
+    using FieldType = global::MetaDataDefinition.Revisions.R1.FieldType;
+
 	public class AutoFillOtherObjectFieldPatch
 	{
 		#region Public methods

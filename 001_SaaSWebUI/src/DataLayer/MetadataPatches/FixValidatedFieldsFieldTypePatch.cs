@@ -4,7 +4,7 @@ namespace DataLayer.MetadataPatches
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using ISessionContext = ServiceManager.DataLayer.Shared.Contract.ISessionContext;
+    using ISessionContext = global::DataLayer.ISessionContext;
 
     internal static class FixValidatedFieldsFieldTypePatch
     {

@@ -4,7 +4,7 @@ namespace DataLayer.MetadataPatches
     using MetaDataDefinition.Revisions.R1.ReadOnly;
     using System;
     using System.Collections.Generic;
-    using ISessionContext = ServiceManager.DataLayer.Shared.Contract.ISessionContext;
+    using ISessionContext = global::DataLayer.ISessionContext;
 
     /// <summary>
     /// Патчи для актуализации метаданных правил для форм.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceCatalog.Shared.MigrationUtils;
 
 namespace DataLayer.MetadataPatches

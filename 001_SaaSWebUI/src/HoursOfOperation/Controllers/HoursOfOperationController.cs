@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DataLayer;
-using DataLayer.HOPdefinition;
+using static DataLayer.HOPdefinition;
 
 namespace SaaS.WebUI.HoursOfOperation.Controllers
 {

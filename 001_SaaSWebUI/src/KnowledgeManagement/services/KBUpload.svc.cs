@@ -18,6 +18,7 @@ using SaaS.WebUI.ServiceAPI;
 using ServiceManager.AppServer.Contract;
 using ServiceManager.Logging;
 using SaaS.WebUI.Services;
+using ForeignKeyConstraint = DataLayer.ForeignKeyConstraint;
 
 namespace SaaS.WebUI.KnowledgeManagement.services
 {

@@ -14,7 +14,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.Security;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using AppServer;
 using HEAT.BrandingSettings;
 using HEAT.WebUI.Analytics.TypeDefinition;

@@ -5,7 +5,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1;
 using System.Collections.Generic;
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using Ext.Direct.Mvc;
 using Ext.Direct.Mvc.Attributes;
 using HEAT.WebUI.MetadataMetaQuery;

@@ -1,6 +1,6 @@
 using HEAT.WebUI.Security.Attributes;
 using DataLayer.Expressions;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using Ext.Direct.Mvc;
 using Ext.Direct.Mvc.Attributes;
 using JsonReadWrite;
@@ -11,6 +11,7 @@ using HEAT.WebUI;
 
 using System;
 using System.Collections.Generic;
+using Writable = MetaDataDefinition.Revisions.R1.Writable;
 
 namespace SaaS.WebUI.MVC.DirectControllers
 {

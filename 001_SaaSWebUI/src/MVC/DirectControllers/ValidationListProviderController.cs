@@ -21,6 +21,7 @@ using Ninject;
 
 using ServiceManager.DataLayer;
 using ServiceManager.GridData;
+using Ext.Direct.Mvc;
 
 namespace SaaS.WebUI.MVC.DirectControllers
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using DataLayer;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using DataLayer.Syntax;
 using DataLayer.Utils;
 using MetaDataDefinition.Revisions.R1;

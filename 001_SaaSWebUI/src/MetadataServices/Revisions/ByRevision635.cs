@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using DataLayer;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System.Xml.XPath;
 

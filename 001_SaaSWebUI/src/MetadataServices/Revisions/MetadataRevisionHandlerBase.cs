@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
+using SaaS.StandardizedMetadata;
 
 namespace SaaS.WebUI.MetadataServices.Revisions
 {

@@ -14,6 +14,7 @@ using SaaS.WebUI.HandlersAssistant.report;
 using SaaS.WebUI.Report.HandlersAssistant;
 using HEAT.ServiceHelpers.Report;
 using HEAT.SessionCacheHelpers;
+using HttpCookie = System.Web.HttpCookie;
 
 namespace SaaS.WebUI.Report.handlers
 {

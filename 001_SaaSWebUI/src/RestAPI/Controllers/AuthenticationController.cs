@@ -17,7 +17,7 @@ using SaaS.WebUI.RestAPI.Handlers;
 using SaaS.WebUI.RestAPI.Helpers;
 using SaaS.WebUI.RestAPI.Interfaces;
 using SaaS.WebUI.RestAPI.Model;
-using SessionContext = SaaS.WebUI.Context.SessionContext;
+using SessionContext = SaaS.WebUI.SessionContext;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

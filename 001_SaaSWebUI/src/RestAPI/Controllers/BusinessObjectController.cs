@@ -21,7 +21,7 @@ using Microsoft.AspNet.OData.Routing;
 
 using DataLayer;
 using CentralConfig.Contract;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using HEAT.ObjectMatching.Controllers;
 using HEAT.ObjectMatching.Models;
 using JsonReadWrite;
@@ -50,6 +50,8 @@ using System.Web;
 using System.Security.Principal;
 using Logging;
 using ServiceManager.Reporting.Data.Contract;
+using JalleVan.WebUI.RestAPI.RateLimit;
+using ODataConstants = SaaS.WebUI.RestAPI.Odata.Infrastructure.ODataConstants;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {
@@ -1559,7 +1561,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 if (!string.IsNullOrWhiteSpace(body))
                 {
                     var request = JsonConvert.DeserializeObject<Dictionary<string, Object>>(body);
-                    overrideSearchDefinition = SearchController.GetSearchDefinitionWithConditions(actionId, sessionContext);
+                    overrideSearchDefinition = global::HEAT.ObjectMatching.Controllers.SearchController.GetSearchDefinitionWithConditions(actionId, sessionContext);
                     if (overrideSearchDefinition == null)
                         return new CustomExceptionHandler("ISM_4000", "Unable to find search defination.").response;
 

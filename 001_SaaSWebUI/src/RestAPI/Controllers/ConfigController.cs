@@ -20,6 +20,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Web.Http;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

@@ -10,6 +10,7 @@ using SaaS.WebUI.RestAPI.Handlers;
 using SaaS.WebUI.RestAPI.RateLimit;
 using ServiceManager.ElasticSearch;
 using ServiceManager.Logging;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

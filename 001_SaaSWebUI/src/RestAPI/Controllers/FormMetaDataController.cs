@@ -27,6 +27,8 @@ using System.Net.Http;
 using System.Text;
 using System.Web.Http;
 using Log = Common.Log;
+using JalleVan.WebUI.RestAPI.RateLimit;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

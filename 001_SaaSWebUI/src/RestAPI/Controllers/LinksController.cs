@@ -19,6 +19,7 @@ using System.Data.SqlClient;
 using HEAT.ServiceHelpers.Data.Links;
 using HEAT.ServiceHelpers.Data.Links.Utils;
 using Newtonsoft.Json.Linq;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

@@ -19,6 +19,7 @@ using System.Linq;
 using Microsoft.AspNet.OData.Extensions;
 using Microsoft.OData.Edm;
 using System.Configuration;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

@@ -6,6 +6,7 @@ using SaaS.WebUI.RestAPI.Interfaces;
 using SaaS.WebUI.RestAPI.RateLimit;
 using System;
 using System.Web.Http;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

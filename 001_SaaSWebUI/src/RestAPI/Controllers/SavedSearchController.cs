@@ -12,6 +12,7 @@ using ServiceManager.Logging;
 using SaaS.Shared.Constants;
 using ServiceManager.CentralConfig.Contract;
 using SaaS.WebUI.RestAPI.RateLimit;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

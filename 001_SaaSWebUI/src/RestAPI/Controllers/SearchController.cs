@@ -11,6 +11,7 @@ using System;
 using System.Net;
 using System.Web.Http;
 using static HEAT.ObjectMatching.Controllers.ObjectMatchingController;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

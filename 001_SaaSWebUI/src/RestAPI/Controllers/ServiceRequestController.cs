@@ -42,6 +42,8 @@ using SaaS.WebUI.RestAPI.RateLimit;
 using SaaS.WebUI.ServiceCatalog;
 using ServiceManager.Logging;
 using ServiceManager.ServiceCatalog.Helpers;
+using JalleVan.WebUI.RestAPI.RateLimit;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {
@@ -727,7 +729,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     submitModel.saveReqState,
                     connection,
                     sessionContext,
-                    () => { return new SaaS.WebUI.Action.ExecuteAction(); },
+                    () => { return new global::DataLayer.ExecuteAction(); },
                     () => { return ConfigServiceAPIExtensions.GetDLAttachmentsConfiguration(sessionContext.ApplicationID()); },
                     appId => ManagementInstance.GetSmtpConfig(appId),
                     (context, attachmentId, attachmentName, contentType) =>
@@ -795,7 +797,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                 submitModel.saveReqState,
                                 connection,
                                 sessionContext,
-                                () => { return new SaaS.WebUI.Action.ExecuteAction(); },
+                                () => { return new global::DataLayer.ExecuteAction(); },
                                 () => { return ConfigServiceAPIExtensions.GetDLAttachmentsConfiguration(sessionContext.ApplicationID()); },
                                 appId => ManagementInstance.GetSmtpConfig(appId),
                                 (context, attachmentId, attachmentName, contentType) =>

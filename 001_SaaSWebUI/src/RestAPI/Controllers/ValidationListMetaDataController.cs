@@ -18,6 +18,8 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Web.Http;
 using System.Web.Http.Filters;
+using JalleVan.WebUI.RestAPI.RateLimit;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

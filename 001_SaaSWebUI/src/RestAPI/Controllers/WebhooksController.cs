@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using ISessionContext = DataLayer.ISessionContext;
+using JalleVan.WebUI.Webhooks.Exceptions;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

@@ -8,7 +8,7 @@ using SaaS.WebUI.RestAPI.Helpers;
 
 namespace SaaS.WebUI.RestAPI.Handlers
 {
-    public class CustomExceptionHandler:Exception
+    public partial class CustomExceptionHandler:Exception
     {
         public IHttpActionResult response;
 

@@ -10,7 +10,6 @@ using SaaS.WebUI.RestAPI.Container;
 using SaaS.WebUI.RestAPI.Model;
 using ServiceManager.Logging;
 using ServiceManager.Service.Common;
-using DataLayer = global::DataLayer;
 using System.Configuration;
 
 

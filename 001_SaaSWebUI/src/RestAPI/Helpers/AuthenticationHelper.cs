@@ -6,6 +6,7 @@ using SaaS.WebUI.RestAPI.Interfaces;
 using ServiceManager.Logging;
 using SaaS.WebUI.Management;
 using DataLayer.Security;
+using SaaS.WebUI.Services;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using DataLayer = global::DataLayer;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {

@@ -12,6 +12,7 @@ using ServiceManager.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {

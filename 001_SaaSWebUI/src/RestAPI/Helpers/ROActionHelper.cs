@@ -1,5 +1,6 @@
 using DataLayer;
 using HEAT.Email;
+using DALSATIA.Email;
 using HEAT.ServiceCatalog.Controllers;
 using HEAT.ServiceCatalog.Models.ServiceReq;
 using SaaS.WebUI.Action;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DataLayer = global::DataLayer;
 using DataLayerCorrelationMapping = global::DataLayer.CorrelationMapping.Repository; 
 using ServiceManager.Service.Common;
 using SaaS.Shared.Extensions;

@@ -7,6 +7,7 @@ using System.Web;
 using DataLayer;
 using SaaS.WebUI.RestAPI.Model;
 using SaaS.Shared;
+using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 
 namespace SaaS.WebUI.RestAPI.Helpers

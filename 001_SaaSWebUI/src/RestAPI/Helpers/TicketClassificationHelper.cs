@@ -25,9 +25,10 @@ using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using JsonReadWrite;
 using MetaDataDefinition;
-using DataLayer.Meta;
+using static DataLayer.Meta;
 using SaaS.WebUI.RestAPI.Resources;
 using SaaS.WebUI.RestAPI.Container;
+using Writable = MetaDataDefinition.Revisions.R1.Writable;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {

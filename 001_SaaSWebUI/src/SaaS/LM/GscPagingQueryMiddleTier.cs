@@ -6,8 +6,6 @@ using System.Text;
 using DataLayer;
 using DataLayer.Catalog;
 using DataLayer.Extensions;
-using DataLayer.MetaDataDefinition.Search;
-using DataLayer.MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1;
 using Microsoft.Xml.Serialization.GeneratedAssembly;
 using SaaS.Exceptions;

@@ -125,7 +125,7 @@ namespace SaaS.WebUI.SelfService.Handlers
                         attachmentOp.SaveType = AttachmentsSaveType.Database;
                     }
 
-                    MetadataProjectController.ApplyCurrentMetadataProject(context, new SaaS.WebUI.Context.SessionContext(context));
+                    MetadataProjectController.ApplyCurrentMetadataProject(context, new SaaS.WebUI.SessionContext(context));
 
                     System.Threading.ThreadPool.QueueUserWorkItem(DoRequest, attachmentOp);
                 }

@@ -14,6 +14,7 @@ using DataLayer.Security.APIKeys;
 using SaaS.WebUI.Controllers;
 using SaaS.WebUI.Services;
 using SaaS.WebUI.Action;
+using Authorization = DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.ServiceAPI.DSM
 {

@@ -7,6 +7,7 @@ using DataLayer;
 using DataLayer.Security;
 using DataLayer.Security.APIKeys;
 using SaaS.WebUI.Action;
+using Authorization = global::DataLayer.Security.Authorization;
 
 namespace SaaS.WebUI.ServiceAPI.EPM
 {

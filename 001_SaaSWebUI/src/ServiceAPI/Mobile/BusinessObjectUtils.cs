@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
-using DataLayer.Meta.Readonly;
+using static DataLayer.Meta;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Mobile.Model.Models;
 using SaaS.Shared;

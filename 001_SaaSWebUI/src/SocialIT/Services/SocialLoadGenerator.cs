@@ -10,6 +10,7 @@ using DataLayer.Cache.Implementation;
 using HEAT.ServiceHelpers.Security;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Services;
+using HttpCookie = System.Web.HttpCookie;
 
 namespace SaaS.WebUI.SocialIT.Services
 {

@@ -11,7 +11,7 @@ using ServiceManager.Service.Common;
 using DataLayer.Mongo.Repository;
 using ServiceManager.Shared;
 using CentralConfig.Contract;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer.CorrelationMapping.Repository
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 namespace DataLayer.Expressions.CollectionFunctions
 {

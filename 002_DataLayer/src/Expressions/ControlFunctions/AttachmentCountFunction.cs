@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using ServiceManager.Service.Common;
 
 namespace DataLayer.Expressions.ControlFunctions

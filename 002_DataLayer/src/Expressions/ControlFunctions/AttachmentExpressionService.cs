@@ -1,7 +1,7 @@
 using System.Linq;
 using DataLayer.Revisions.R1;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace DataLayer.Expressions.ControlFunctions

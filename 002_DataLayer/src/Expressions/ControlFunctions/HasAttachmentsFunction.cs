@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using DataLayer.Revisions.R1;
 
 namespace DataLayer.Expressions.ControlFunctions

@@ -1,8 +1,8 @@
 using System;
 using DataLayer.Extensions;
 using MetaDataDefinition;
-using ExpressionStatus;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static DataLayer.ExpressionStatus;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 namespace DataLayer.Expressions.DateFunctions
 {

@@ -1,7 +1,7 @@
 using DataLayer.Extensions;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using System;
 
 namespace DataLayer.Expressions.DateFunctions

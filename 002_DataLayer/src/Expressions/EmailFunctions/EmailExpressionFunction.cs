@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Email;
 using DataLayer.Repositories.EmailConfig;

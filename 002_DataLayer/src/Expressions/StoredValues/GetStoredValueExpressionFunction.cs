@@ -1,9 +1,9 @@
 using DataLayer.StoredValues;
 using DataLayer.StoredValues.Definition;
 using DataLayer.StoredValues.Migration;
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
-using ExpressionStatus;
+using static DataLayer.ExpressionStatus;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using ServiceManager.Encryption;
 using ServiceManager.Encryption.Interfaces;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using MetaDataDefinition;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using DataLayer.Localization;
 using System.Collections.Generic;
 

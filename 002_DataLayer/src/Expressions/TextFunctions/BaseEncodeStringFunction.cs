@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using SharedLocalization;
+using static DataLayer.ExpressionStatus;
+using SaaS.Shared.Collections.Extensions;
 using Strings;
 
 namespace DataLayer.Expressions.TextFunctions

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 
 namespace DataLayer.Expressions.TextFunctions
 {

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using DataLayer.Expressions.Constants;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace DataLayer.Expressions.TextFunctions

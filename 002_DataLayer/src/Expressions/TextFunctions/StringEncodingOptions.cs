@@ -6,6 +6,7 @@ namespace DataLayer.Expressions.TextFunctions
     {
         public const string Base64 = "BASE64";
         public const string BackslashCrlf = "BACKSLASHCRLF";
+        public const string BackslashCRLF = BackslashCrlf;
         public const string BackslashQuote = "BACKSLASHQUOTE";
         public const string DoubleQuote = "DOUBLEQUOTE";
 

@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using MetaDataDefinition.Revisions.R1;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.SqlPredicateMetaData;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
+using static DataLayer.ExpressionStatus;
 using SharedLocalization;
 
 namespace DataLayer.Expressions.Variables

@@ -304,6 +304,7 @@ public sealed class HtmlParser {
 		}
 
 		currentTag = null;
+		currentAttributes.Clear();
 	}
 
 	/// <summary>

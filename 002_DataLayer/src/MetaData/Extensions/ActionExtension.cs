@@ -1,4 +1,4 @@
-using SaaS.ComponentConfigDefinition.SystemActionDef;
+using static SaaS.ComponentConfigDefinition.SystemActionDef;
 
 namespace DataLayer.MetaData.Extensions
 {

@@ -21,6 +21,8 @@ using DataLayer.StoredExpressions;
 
 namespace DataLayer.MetaData.ReverseIndex
 {
+    using FieldType = global::MetaDataDefinition.Revisions.R1.FieldType;
+
     public class MetaDataReverseIndex
     {
         public const Int32 QuickActionNameTruncateLength = 100;

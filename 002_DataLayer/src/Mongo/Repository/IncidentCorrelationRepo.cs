@@ -9,7 +9,7 @@ using System.Reflection;
 using ServiceManager.Service.Common;
 using SaaS.Shared.Extensions;
 using DataLayer.Seedwork;
-using static ObjectTransaction.ObjectOp;
+using static DataLayer.ObjectTransaction.ObjectOp;
 using DataLayer.Extensions;
 
 namespace DataLayer.Mongo.Repository

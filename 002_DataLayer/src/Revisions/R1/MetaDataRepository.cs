@@ -27,7 +27,7 @@ using ServiceManager.Logging;
 
 namespace DataLayer.Revisions.R1
 {
-    internal class MetaDataRepository : IMetaDataRegistry, IMetaDataRepository
+    internal partial class MetaDataRepository : IMetaDataRegistry, IMetaDataRepository
     {
         internal const string IDsCacheKeySuffix = "IDs";
         internal const string BriefCacheKeySuffix = "Brief";
@@ -52,13 +52,13 @@ namespace DataLayer.Revisions.R1
             }
         }
 
-        public static MetaDataRepository CreateForWeb(IMetaDataProcessor[] filterChain)
+        public static MetaDataRepository CreateForWeb(params IMetaDataProcessor[] filterChain)
         {
             return new MetaDataRepository(new DbDataStrategy(), new WebCachingStrategy(), filterChain);
         }
 
         public static MetaDataRepository CreateForInternalServices(int absoluteCacheExpirationInMinutes,
-            IMetaDataProcessor[] filterChain)
+            params IMetaDataProcessor[] filterChain)
         {
             var cachingStrategy = new InternalServicesCachingStrategy(absoluteCacheExpirationInMinutes);
 
@@ -72,7 +72,7 @@ namespace DataLayer.Revisions.R1
 
         
         public MetaDataRepository(IMetaDataDataStrategy dataStrategy, IMetaDataCachingStrategy cachingStrategy,
-            IMetaDataProcessor[] filterChain)
+            params IMetaDataProcessor[] filterChain)
         {
             if (dataStrategy == null) throw new ArgumentNullException("dataStrategy");
             if (cachingStrategy == null) throw new ArgumentNullException("cachingStrategy");
@@ -1824,7 +1824,7 @@ namespace DataLayer.Revisions.R1
 
         }
 
-        private class WebCachingStrategy : IMetaDataCachingStrategy
+        private partial class WebCachingStrategy : IMetaDataCachingStrategy
         {
             private static readonly ServiceManager.Logging.LogAccess _logger = new ServiceManager.Logging.LogAccess();
             private static readonly ICacheConfiguration _cacheConfig = new DefaultCacheConfiguration();

@@ -13,7 +13,8 @@ using JsonReadWrite.Extensions;
 using DataLayer.Extensions;
 using DataLayer.Expressions;
 using DataLayer;
-using DataLayer.ExpressionStatus;
+using static DataLayer.ExpressionStatus;
+using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 
 namespace SaaS.ComponentConfigDefinition
 {
@@ -75,7 +76,22 @@ namespace SaaS.ComponentConfigDefinition
             Update = 16,
             InitializeField = 32,
             Link = 64,
-            Unlink = 128
+            Unlink = 128,
+            BeforeInsert = 256,
+            AfterInsert = 512,
+            AfterUpdate = 1024,
+            Modify = 2048,
+            Remove = 4096,
+            RelationshipInsert = 8192,
+            RelationshipDelete = 16384,
+            AfterCreateRecordRelationship = 32768,
+            AfterRemoveRecordRelationship = 65536,
+            AfterCommitCreatedRecord = 131072,
+            AfterCommitUpdatedRecord = 262144,
+            AfterCommitDeletedRecord = 524288,
+            AfterCreatedRecordInQueue = 1048576,
+            AfterUpdatedRecordInQueue = 2097152,
+            AfterUpdatedRecordInQueueAsync = 4194304
         }
 
         [IdAttribute]
@@ -241,7 +257,7 @@ namespace SaaS.ComponentConfigDefinition
                     ActionDefinition = businessRule.ActionDefinition.Clone() as QuickActionMetaData,
                     ConditionalExpression = businessRule.ConditionalExpression == null ? null : businessRule.ConditionalExpression.Clone() as ExpressionMetaData,
                     ConditionalExpressionText = businessRule.ConditionalExpression == null ? string.Empty : 
-                    ExpressionPrinter.ExpressionToString(businessRule.ConditionalExpression, sessionContext, maxLength: 80, statusHandler: new Status(sessionContext, businessRule.TableRef) { doDetailedValidation = false })
+                    ExpressionPrinter.ExpressionToString(businessRule.ConditionalExpression, sessionContext, width: 80, status: new Status(sessionContext, businessRule.TableRef) { doDetailedValidation = false })
                 };
             }
             return null;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using MetaDataDefinition;
 using DataLayer;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer.Security.APIKeys
 {

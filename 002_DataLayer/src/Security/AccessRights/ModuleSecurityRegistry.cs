@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using SaaS.Shared;
 using SaaS.Shared.Collections;
+using SaaS.Shared.Collections.Extensions;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Logging;

@@ -21,6 +21,7 @@ using ServiceManager.DataLayer.Contract;
 using ServiceManager.Logging;
 using ServiceManager.Service.Common;
 using ServiceManager.Telemetry.EventsAndCounters;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer.Security.SaaS
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using DataLayer.EncryptedConfiguration;
 using DataLayer.Exceptions;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Security.Password;
 using Heat.Authentication.Sso.Contracts;
 using HEAT.Legacy.Authentication.Sso;
@@ -477,21 +477,6 @@ namespace DataLayer.Security.SaaS
         {
             PasswordPolicy policy = PasswordPolicy.ReadFromDB(connection);
             return policy.MinimumPasswordAge;
-        }
-
-        async Task<bool> CheckForMinimumPasswordAgeCondition(string loginId,
-            int minPwdAge,
-            IConnection conn)
-        {
-            bool result = true;
-            DateTime? lastChangeDate = await GetLastPasswordChangeDate(loginId, conn);
-            if (lastChangeDate.HasValue)
-            {
-                TimeSpan interval = DateTime.Now - lastChangeDate.Value;
-                result = interval.TotalDays >= minPwdAge;
-            }
-
-            return result;
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 #region using directives
 using System;
 using System.Threading.Tasks;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using DataLayer.Security.Sso;
 using HEAT.Legacy.Authentication.Sso;
 #endregion // using directives

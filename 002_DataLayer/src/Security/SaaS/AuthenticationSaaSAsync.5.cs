@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DataLayer.QuerySyntax;
+using static DataLayer.QuerySyntax;
 using Heat.Authentication.Sso.Contracts;
 using HEAT.Legacy.Authentication.Sso;
 

@@ -9,7 +9,7 @@ namespace DataLayer.Security.SaaS
 
 	using DataLayer.FilteringAdapters;
 	using DataLayer.FilteringAdapters.Entity;
-	using DataLayer.QuerySyntax;
+	using static DataLayer.QuerySyntax;
 
 	using global::Security.Authentication;
 	using global::Security.Core;

@@ -7,7 +7,7 @@ namespace DataLayer.Security.SaaS
 	using System.Linq.Expressions;
 	using DataLayer.Authentication;
 	using DataLayer.OAuth;
-	using DataLayer.QuerySyntax;
+	using static DataLayer.QuerySyntax;
 	using MetaDataDefinition;
 	using QuerySyntax = DataLayer.QuerySyntax;
 	using System.Threading.Tasks;

@@ -1,8 +1,8 @@
 namespace DataLayer.Security.SaaS
 {
     using DataLayer.Exceptions;
-    using DataLayer.Meta;
-    using DataLayer.QuerySyntax;
+    using static DataLayer.Meta;
+    using static DataLayer.QuerySyntax;
     using DataLayer.Security.AccessRights;
     using MetaDataDefinition;
     using MetaDataDefinition.Attributes;

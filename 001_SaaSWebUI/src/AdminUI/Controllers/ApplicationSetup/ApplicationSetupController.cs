@@ -27,6 +27,7 @@ using SaaS.WebUI.Compression;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Dashboard;
 using SaaS.WebUI.Dashboard.Definition;
+using Query = DataLayer.Query;
 using SaaS.WebUI.Management;
 using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.QuickActions.Actions;

@@ -70,7 +70,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.Webhooks
         public string ModifiedBy { get; set; }
     }
 
-    public class WebhookResponseModel
+    public partial class WebhookResponseModel
     {
         public WebhookResponseModel()
         {

@@ -13,6 +13,7 @@ using SaaS.WebUI.Webhooks.Exceptions;
 using SaaS.WebUI.Webhooks.Interfaces;
 using SaaS.WebUI.Webhooks.Models;
 using ServiceManager.Logging;
+using JalleVan.WebUI.Webhooks.Exceptions;
 
 namespace SaaS.WebUI.AdminUI.Controllers.Webhooks
 {

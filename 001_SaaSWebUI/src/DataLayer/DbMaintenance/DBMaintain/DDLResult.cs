@@ -1,6 +1,7 @@
 using MetaDataDefinition.Revisions.R1;
+using SyncResult = DataLayer.DbMaintenance.DBMaintain.SyncResult;
 
-namespace DataLayer.DbMaintenance.DBMaintain
+namespace SaaS.WebUI.AdminUI.Controllers
 {
     public class DDLResult : SyncResult
     {

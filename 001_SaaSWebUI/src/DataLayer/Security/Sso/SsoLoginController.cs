@@ -15,15 +15,15 @@ namespace DataLayer.Security.Sso
     using HEAT.Legacy.Authentication.Configuration;
     using HEAT.Legacy.Authentication.Sso;
     using HEAT.CoreLogic.Authentication;
-    using SaaS.Exceptions;
-    using SaaS.Shared;
-    using SaaS.Shared.Collections.Extensions;
-    using SaaS.WebUI.Context;
+    using global::SaaS.Exceptions;
+    using global::SaaS.Shared;
+    using global::SaaS.Shared.Collections.Extensions;
+    using global::SaaS.WebUI.Context;
     using SsoLogin = HEAT.Legacy.Authentication.Sso.SsoLogin;
     using SsoLoginParameters = HEAT.Legacy.Authentication.Sso.SsoLoginParameters;
-    using SaaS.WebUI;
-    using SaaS.WebUI.ContextProvider;
-    using SaaS.WebUI.Handlers.Sso;
+    using global::SaaS.WebUI;
+    using global::SaaS.WebUI.ContextProvider;
+    using global::SaaS.WebUI.Handlers.Sso;
 
     public partial class SsoLoginController
     {

@@ -12,6 +12,7 @@ using SaaS.Shared;
 using SaaS.WebUI.Action;
 
 using System.Linq.Expressions;
+using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.Escalation.src.controllers
 {

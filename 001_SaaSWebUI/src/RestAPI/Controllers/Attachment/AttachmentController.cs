@@ -18,6 +18,7 @@ using ServiceManager.Logging;
 using Uno.Authentication.Common;
 using SaaS.WebUI.Extensions;
 using SaaS.WebUI.RestAPI.Interfaces;
+using JalleVan.WebUI.RestAPI.RateLimit;
 
 namespace SaaS.WebUI.RestAPI.Controllers.Attachment
 {

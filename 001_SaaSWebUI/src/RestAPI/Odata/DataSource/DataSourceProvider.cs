@@ -7,6 +7,8 @@ using ServiceManager.CentralConfig.Contract;
 using ServiceManager.DataLayer;
 using ServiceManager.EDM.Interfaces;
 using ServiceManager.Logging;
+using CentralConfig.Contract;
+using DataLayer;
 
 namespace SaaS.WebUI.RestAPI.Odata.DataSource
 {
@@ -72,7 +74,7 @@ namespace SaaS.WebUI.RestAPI.Odata.DataSource
                 try
                 {
                     var serviceRoot = request.RequestUri.GetLeftPart(System.UriPartial.Path);
-                    var matchedValues = Odata.DataSource.ODataPathRouteConstraintEx.Current;
+                    var matchedValues = global::JalleVan.WebUI.RestAPI.Odata.ODataPathRouteConstraintEx.Current;
                     if (matchedValues != null)
                     {
                         matchedValues.Values.TryGetValue(Microsoft.AspNet.OData.Routing.ODataRouteConstants.ODataPath, out object oDataPathValue);

@@ -18,6 +18,7 @@ using SaaS.WebUI.Extensions;
 using SaaS.WebUI.Handlers;
 using SaaS.WebUI.MetadataServices;
 using SaaS.WebUI.ServiceCatalog;
+using S = SaaS.WebUI.S;
 
 namespace SaaS.ServiceCatalog.Handlers
 {

@@ -1,5 +1,6 @@
 using Google.Apis.Gmail.v1.Data;
 using HEAT.Email;
+using DALSATIA.Email;
 using System;
 using System.Linq;
 using System.Net.Mail;

@@ -18,6 +18,7 @@ using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Utils;
 using Microsoft.AspNetCore.Http;
 using WebUtility = System.Net.WebUtility;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 
 namespace DataLayer.Security.Sso
 {

@@ -5,7 +5,6 @@ using HEAT.Attachments.Controllers;
 using HEAT.MyItems.Models;
 using HEAT.MyItems.Models.Approval;
 using HEAT.MyItems.Models.Incident;
-using HEAT.MyItems.Models.Inputs;
 using HEAT.ObjectMatching.Controllers;
 using HEAT.ObjectMatching.Models;
 using HEAT.Reporting.Data.Contract.Enums;

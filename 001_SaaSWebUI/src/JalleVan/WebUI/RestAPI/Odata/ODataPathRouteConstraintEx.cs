@@ -9,6 +9,8 @@ using System.Net.Http;
 using System.Threading;
 using System.Web.Http;
 using System.Web.Http.Routing;
+using SaaS.WebUI.RestAPI.Handlers;
+using ContextConst = SaaS.WebUI.ContextConst;
 
 namespace JalleVan.WebUI.RestAPI.Odata
 {

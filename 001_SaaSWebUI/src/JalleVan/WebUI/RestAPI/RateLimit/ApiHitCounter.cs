@@ -3,6 +3,8 @@ using JalleVan.Shared.Extensions;
 using System;
 using System.Collections.Concurrent;
 using System.Reactive.Linq;
+using IRestRateLimitConfigration = SaaS.WebUI.RestAPI.RateLimit.IRestRateLimitConfigration;
+using StaticConfigurationManagerWrapper = SaaS.Shared.Configuration.StaticConfigurationManagerWrapper;
 
 namespace JalleVan.WebUI.RestAPI.RateLimit
 {

@@ -1,5 +1,8 @@
 using JalleVan.Shared.Configuration;
 using System;
+using IRestRateLimitConfigration = SaaS.WebUI.RestAPI.RateLimit.IRestRateLimitConfigration;
+using IConfigurationManagerWrapper = SaaS.Shared.Configuration.IConfigurationManager;
+using Jallevan = Saas;
 
 namespace JalleVan.WebUI.RestAPI.RateLimit
 {

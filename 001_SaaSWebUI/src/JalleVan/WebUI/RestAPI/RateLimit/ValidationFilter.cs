@@ -9,6 +9,9 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
+using SaaS.WebUI.Services;
+using ContextConst = SaaS.WebUI.ContextConst;
+using static SaaS.Shared.Extensions.StringExtensions;
 
 namespace JalleVan.WebUI.RestAPI.RateLimit
 {

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using DataLayer.Expressions;
-using MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace SaaS.Mobile.Model.Metadata {

@@ -5,7 +5,7 @@ namespace HEAT.Legacy.Authentication.Sso
     /// <summary>
     /// Database specific SSO provider record source.
     /// </summary>
-    public class DatabaseProviderSource : ISsoProviderSource
+    public partial class DatabaseProviderSource : ISsoProviderSource
     {
         private IConnection connection;
 

@@ -3,7 +3,6 @@ using System;
 using Microsoft.AspNetCore.Http;
 using HEAT.Legacy.Authentication.Sso.Utils;
 using HEAT.Legacy.Authentication.Sso.Logging;
-using HEAT.Legacy.Authentication.Sso.Exceptions;
 
 namespace HEAT.Legacy.Authentication.Sso
 {

@@ -1,7 +1,7 @@
 using JetBrains.Annotations;
 using System;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Logging
+namespace HEAT.Legacy.Authentication.Sso.Logging
 {
     public class ClientSsoLogItem
     {

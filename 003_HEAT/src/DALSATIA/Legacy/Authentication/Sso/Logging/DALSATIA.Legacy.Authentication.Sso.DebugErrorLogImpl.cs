@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
+using DataLayer.Extensions;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Logging
+namespace HEAT.Legacy.Authentication.Sso.Logging
 {
     public class DebugErrorLogImpl : ISsoLogger
     {

@@ -1,8 +1,10 @@
-using DALSATIA.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Base;
 using JetBrains.Annotations;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
+using Severity = Uno.Authentication.Logging.Severity;
+using DataLayer.Extensions;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Logging
+namespace HEAT.Legacy.Authentication.Sso.Logging
 {
     public class SsoErrorLogImpl : ISsoLogger
     {

@@ -1,5 +1,5 @@
-using DALSATIA.Legacy.Authentication.Sso.Base;
-using DALSATIA.Legacy.Authentication.Sso.Logging;
+using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using JetBrains.Annotations;
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using System.Xml;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
 using DataLayer.Security.Sso;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     public class CentralConfigXmlDecryptor : IXmlDecryptor
     {

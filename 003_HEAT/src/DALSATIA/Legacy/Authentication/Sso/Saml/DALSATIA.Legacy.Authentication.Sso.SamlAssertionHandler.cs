@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
-using DALSATIA.Legacy.Authentication.Sso.Base;
-using DALSATIA.Legacy.Authentication.Sso.Logging;
+using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using JetBrains.Annotations;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
 using Microsoft.AspNetCore.Http;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     public class SamlAssertionHandler : BaseAuthenticationResultHandler<SamlRawResponse, SamlResponse, SamlProviderRecord>
     {

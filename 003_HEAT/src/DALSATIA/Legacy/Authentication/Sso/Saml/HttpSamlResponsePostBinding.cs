@@ -1,8 +1,8 @@
-using DALSATIA.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Base;
 using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 using HttpRequest = Microsoft.AspNetCore.Http.HttpRequest;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     internal class HttpSamlResponsePostBinding : SamlResponsePostBinding
     {

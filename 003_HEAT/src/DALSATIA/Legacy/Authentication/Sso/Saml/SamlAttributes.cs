@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using JetBrains.Annotations;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     public static class SamlAttributes
     {

@@ -5,7 +5,7 @@ using JetBrains.Annotations;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
 using Microsoft.AspNetCore.Http;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     public class SamlHttpPostLogoutHandler
     {

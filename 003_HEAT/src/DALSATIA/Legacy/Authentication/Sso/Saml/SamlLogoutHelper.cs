@@ -8,7 +8,7 @@ using ComponentSpace.Saml2.Assertions;
 using ComponentSpace.Saml2.Protocols;
 using DataLayer;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Saml
+namespace HEAT.Legacy.Authentication.Sso.Saml
 {
     public class SamlLogoutHelper
     {

@@ -6,17 +6,16 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using CentralConfig.Contract;
 using DALSATIA.Cache;
-using DALSATIA.Legacy.Authentication.Sso.Base;
-using DALSATIA.Legacy.Authentication.Sso.Common.SsoUrlParser;
-using DALSATIA.Legacy.Authentication.Sso.Logging;
-using DALSATIA.Legacy.Authentication.Sso.Oidc;
-using DALSATIA.Legacy.Authentication.Sso.Saml;
+using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
+using HEAT.Legacy.Authentication.Sso.Oidc;
+using HEAT.Legacy.Authentication.Sso.Saml;
 using JetBrains.Annotations;
 using LanguageResource = ServiceManager.Authentication.Localization.S;
 using Microsoft.AspNetCore.Http;
 using ServiceManager.Service.Common;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Utils
+namespace HEAT.Legacy.Authentication.Sso.Utils
 {
     public class CommonUtils
     {

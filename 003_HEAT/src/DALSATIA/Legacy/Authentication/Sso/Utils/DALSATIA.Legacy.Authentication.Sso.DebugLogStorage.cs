@@ -1,9 +1,9 @@
-using DALSATIA.Legacy.Authentication.Sso.Logging;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using JetBrains.Annotations;
 using DataLayer;
 
 
-namespace DALSATIA.Legacy.Authentication.Sso.Utils
+namespace HEAT.Legacy.Authentication.Sso.Utils
 {
     public static class DebugLogStorage
     {

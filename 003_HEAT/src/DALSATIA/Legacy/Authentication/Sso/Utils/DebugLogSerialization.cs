@@ -1,10 +1,10 @@
-using DALSATIA.Legacy.Authentication.Sso.Logging;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using JetBrains.Annotations;
 
 using Newtonsoft.Json;
 using ServiceManager.JsonReadWrite;
 
-namespace DALSATIA.Legacy.Authentication.Sso.Utils
+namespace HEAT.Legacy.Authentication.Sso.Utils
 {
     public static class DebugLogSerialization
     {

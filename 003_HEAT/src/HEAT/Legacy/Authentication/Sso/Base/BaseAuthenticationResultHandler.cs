@@ -19,6 +19,9 @@ using HttpPostForm = HEAT.Legacy.Authentication.Sso.Utils.HttpPostForm;
 using DataLayer.Extensions;
 using ServiceManager.Authentication.Localization;
 using System.Text.Json;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
+using Severity = Uno.Authentication.Logging.Severity;
+using S = ServiceManager.Authentication.Localization.S;
 
 namespace HEAT.Legacy.Authentication.Sso.Base
 {

@@ -10,6 +10,7 @@ using HEAT.Legacy.Authentication.Sso.Base;
 using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Utils;
 using DataLayer.Security.Sso;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 
 namespace HEAT.Legacy.Authentication.Sso.Oidc
 {

@@ -26,6 +26,7 @@ using HEAT.Cache;
 using HEAT.Legacy.Authentication.Sso.Base;
 using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Utils;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 
 namespace HEAT.Legacy.Authentication.Sso.Oidc
 {

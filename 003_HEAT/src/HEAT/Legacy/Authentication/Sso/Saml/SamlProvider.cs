@@ -9,6 +9,8 @@ using HEAT.Legacy.Authentication.Sso.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using SaaS.WebUI;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
+using HttpRequest = Microsoft.AspNetCore.Http.HttpRequest;
 
 namespace HEAT.Legacy.Authentication.Sso.Saml
 {

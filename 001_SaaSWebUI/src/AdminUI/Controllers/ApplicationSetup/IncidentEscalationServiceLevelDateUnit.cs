@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
+{
+    public enum IncidentEscalationServiceLevelDateUnit
+    {
+        Minutes,
+        Hours,
+        Days
+    }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.AdminUI.Controllers
+{
+    internal enum RebuildStatus
+    {
+        Running,
+        Completed,
+        Failed
+    }
+}

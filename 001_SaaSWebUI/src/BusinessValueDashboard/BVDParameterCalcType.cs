@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.BusinessValueDashboard
+{
+    public enum BVDParameterCalcType
+    {
+        None,
+        Metric,
+        Expression
+    }
+}

@@ -1,0 +1,9 @@
+using DataLayer;
+
+namespace SaaS.WebUI.Context
+{
+	public interface IChangeRoleSessionContext : ISessionContext
+	{
+		void ChangeRole(string role);
+	}
+}

@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.Extensions
+{
+	public enum HttpAuthSchemeType
+	{
+		Basic
+	}
+}

@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.IdentityServer
+{
+    public interface IOIDCUrlResolver
+    {
+        string ResolveUrl(string url);
+    }
+}

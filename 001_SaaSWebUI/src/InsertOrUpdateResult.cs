@@ -1,0 +1,9 @@
+namespace SaaS.WebUI
+{
+	public enum InsertOrUpdateResult
+	{
+		Nothing,
+		Insert,
+		Update
+	}
+}

@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.KnowledgeManagement.services
+{
+    public enum KnowledgeImportOperationStatus
+    {
+        New,
+        Update
+    }
+}

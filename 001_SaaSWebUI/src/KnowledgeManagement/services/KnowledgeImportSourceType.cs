@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.KnowledgeManagement.services
+{
+    public enum KnowledgeImportSourceType
+    {
+        NXT
+    }
+}

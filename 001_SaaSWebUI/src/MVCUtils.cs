@@ -1,0 +1,58 @@
+using System.Web.Http;
+using System.Web.Mvc;
+using System.Web.Optimization;
+using System.Web.Routing;
+using Microsoft.AspNet.OData.Extensions;
+
+namespace SaaS.WebUI
+{
+	public static class MVCUtils
+	{
+		private static bool _modulesSupportEnabled;
+
+		public static void EnableModulesSupport()
+		{
+			if (_modulesSupportEnabled)
+			{
+				return;
+			}
+
+			_modulesSupportEnabled = true;
+			ViewEngines.Engines.Clear();
+			ViewEngines.Engines.Add(new RazorViewEngine());
+		}
+
+		public static void RegisterODataRoutes(HttpConfiguration configuration)
+		{
+			configuration.EnableDependencyInjection();
+		}
+
+		public static void RegisterGlobalFilters(GlobalFilterCollection filters)
+		{
+			filters.Add(new HandleErrorAttribute());
+		}
+
+		public static void RegisterRoutes(RouteCollection routes)
+		{
+			routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+			routes.IgnoreRoute("{resource}.asmx/{*pathInfo}");
+			routes.IgnoreRoute("{resource}.ashx/{*pathInfo}");
+			routes.IgnoreRoute("{resource}.aspx/{*pathInfo}");
+
+			routes.MapRoute(
+				name: "Default",
+				url: "{controller}/{action}/{id}",
+				defaults: new { action = "Index", id = UrlParameter.Optional });
+		}
+
+		public static void RegisterBundles(BundleCollection bundles)
+		{
+			BundleTable.EnableOptimizations = !System.Web.HttpContext.Current?.IsDebuggingEnabled ?? true;
+		}
+
+		public static void Configure(HttpConfiguration configuration)
+		{
+			configuration.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.LocalOnly;
+		}
+	}
+}

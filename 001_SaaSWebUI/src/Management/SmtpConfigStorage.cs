@@ -1,0 +1,6 @@
+namespace SaaS.WebUI.Management
+{
+	public class SmtpConfigStorage
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.MetadataServices
+{
+	public partial class MetadataAccess
+	{
+		public MetadataAccess()
+		{
+		}
+	}
+}

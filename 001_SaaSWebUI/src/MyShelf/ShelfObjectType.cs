@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.MyShelf
+{
+    public enum ShelfObjectType
+    {
+        Regular,
+        Recent
+    }
+}

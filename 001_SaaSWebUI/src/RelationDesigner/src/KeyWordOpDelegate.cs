@@ -1,0 +1,4 @@
+namespace SaaS.WebUI.RelationDesigner.src
+{
+    public delegate string KeyWordOpDelegate(string key);
+}

@@ -1,0 +1,6 @@
+namespace SaaS.WebUI.RestAPI.Base
+{
+    public static class Constants
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class PatchRequestDTO
+    {
+        public string PatchApi { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class ResponseOutput
+    {
+        public List<BusinessObjectDetail> value { get; set; }
+    }
+}

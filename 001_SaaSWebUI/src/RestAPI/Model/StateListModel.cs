@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class StateListModel
+    {
+        public List<State> States { get; set; }
+    }
+}

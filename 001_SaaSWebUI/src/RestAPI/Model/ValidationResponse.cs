@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class ValidationResponse
+    {
+        public string fieldName { get; set; }
+        public string message { get; set; }
+    }
+}

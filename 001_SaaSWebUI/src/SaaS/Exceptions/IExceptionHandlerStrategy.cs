@@ -1,0 +1,11 @@
+using System;
+
+namespace SaaS.Exceptions
+{
+	public interface IExceptionHandlerStrategy
+	{
+		void HandleException(ref Exception ex);
+
+		void HandleException(ref ExceptionData exData);
+	}
+}

@@ -1,0 +1,8 @@
+namespace SaaS.Mobile.Model.Models
+{
+    public enum EditOperator
+    {
+        Create,
+        Update
+    }
+}

@@ -1,0 +1,11 @@
+namespace SaaS.WebUI.Services
+{
+    public enum Op
+    {
+        Create,
+        Insert,
+        Update,
+        Modify,
+        Delete
+    }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.Staging
+{
+    public enum MetadataMergeOperation
+    {
+        Overwrite,
+        Merge,
+        Ignore
+    }
+}

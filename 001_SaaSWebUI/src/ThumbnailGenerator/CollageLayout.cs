@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.ThumbnailGenerator
+{
+    public enum CollageLayout
+    {
+        Diagonal
+    }
+}

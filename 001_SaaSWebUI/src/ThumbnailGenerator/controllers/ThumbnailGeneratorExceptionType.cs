@@ -1,0 +1,6 @@
+namespace SaaS.WebUI.ThumbnailGenerator.controllers
+{
+    public enum ThumbnailGeneratorExceptionType
+    {
+    }
+}

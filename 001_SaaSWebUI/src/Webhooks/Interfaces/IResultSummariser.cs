@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.Webhooks.Interfaces
+{
+    public interface IResultSummariser
+    {
+        string GetResultSummary();
+    }
+}

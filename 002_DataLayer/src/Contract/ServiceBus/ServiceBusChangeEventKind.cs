@@ -1,0 +1,9 @@
+namespace DataLayer.Contract.ServiceBus
+{
+    public enum ServiceBusChangeEventKind
+    {
+        Insert,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,8 @@
+namespace DataLayer.Contract.ServiceBus
+{
+    public enum ServiceBusEventKind
+    {
+        DataChange,
+        MetadataChange
+    }
+}

@@ -1,0 +1,10 @@
+namespace DALSATIA.Email
+{
+    public enum EmailProtocolType
+    {
+        Smtp,
+        ExchangeWebServices,
+        MicrosoftGraph,
+        Gmail
+    }
+}

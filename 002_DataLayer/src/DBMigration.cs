@@ -1,0 +1,6 @@
+namespace DataLayer
+{
+    public static class DBMigration
+    {
+    }
+}

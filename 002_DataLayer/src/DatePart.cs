@@ -1,0 +1,20 @@
+namespace DataLayer
+{
+    public enum DatePart
+    {
+        Year,
+        Quarter,
+        Month,
+        DayOfYear,
+        Day,
+        Week,
+        WeekDay,
+        Hour,
+        Minute,
+        Second,
+        MilliSecond,
+        MicroSecond,
+        NanoSecond,
+        ISO_Week
+    }
+}

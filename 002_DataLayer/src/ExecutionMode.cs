@@ -1,0 +1,12 @@
+namespace DataLayer
+{
+	public enum ExecutionMode
+	{
+		Execute,
+		Tracking,
+		Simulated,
+		Immediate,
+		Insert,
+		SmokeTest
+	}
+}

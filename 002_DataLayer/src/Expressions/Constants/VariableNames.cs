@@ -1,0 +1,70 @@
+namespace DataLayer.Expressions.Constants
+{
+    public static class VariableNames
+    {
+        public const string ADM_CoverageGuarantees = "ADM_CoverageGuarantees";
+        public const string ADM_ServiceLevelSequencing = "ADM_ServiceLevelSequencing";
+        public const string Aux_ChangeDefaultApprovalAgreemtFive = "Aux_ChangeDefaultApprovalAgreemtFive";
+        public const string CR_BusinessProcessChangeApproval = "CR_BusinessProcessChangeApproval";
+        public const string CR_BusinessProcessChangeApprovalPhysicalContactSite = "CR_BusinessProcessChangeApprovalPhysicalContactSite";
+        public const string SR_CommentCategoryInternal = "SR_CommentCategoryInternal";
+        public const string SR_CommunicationGuarantees = "SR_CommunicationGuarantees";
+        public const string SR_CustomerCommunication = "SR_CustomerCommunication";
+        public const string SR_ResolutionContactSiteFromPhysicalDimension = "SR_ResolutionContactSiteFromPhysicalDimension";
+        public const string SR_ResolutionSiteFromPhysicalDimension = "SR_ResolutionSiteFromPhysicalDimension";
+        public const string SR_ServiceCatalogChangeSubmission = "SR_ServiceCatalogChangeSubmission";
+        public const string SR_ServiceLevel = "SR_ServiceLevel";
+        public const string SR_ServiceLevelSequencingSla = "SR_ServiceLevelSequencingSla";
+        public const string SR_ServiceLevelSequencingSlaCustomer = "SR_ServiceLevelSequencingSlaCustomer";
+        public const string SR_ServiceLevelSequencingSlaDisplay = "SR_ServiceLevelSequencingSlaDisplay";
+        public const string SR_ServiceLevelSequencingSlaExternal = "SR_ServiceLevelSequencingSlaExternal";
+        public const string SR_ServiceLevelSequencingSlaOwnership = "SR_ServiceLevelSequencingSlaOwnership";
+        public const string SR_SupplierCommunication = "SR_SupplierCommunication";
+        public const string VarNameChangeStatusCustomerAppToCustomerNA = "ChangeStatusCustomerAppToCustomerNA";
+        public const string VarNameChangeStatusCustomerApplicationSlaSuspend = "ChangeStatusCustomerApplicationSlaSuspend";
+        public const string VarNameChangeStatusCustomerGeneralSlaResume = "ChangeStatusCustomerGeneralSlaResume";
+        public const string VarNameChangeStatusOwnershipSlaPause = "ChangeStatusOwnershipSlaPause";
+        public const string VarNameChangeTypeFollowUp = "ChangeTypeFollowUp";
+        public const string VarNameCommentCategoryApproval = "CommentCategoryApproval";
+        public const string VarNameCommentCategoryCustomer = "CommentCategoryCustomer";
+        public const string VarNameCommentCategoryExternal = "CommentCategoryExternal";
+        public const string VarNameCommentCategoryInternal = "CommentCategoryInternal";
+        public const string VarNameCommentCategoryInventory = "CommentCategoryInventory";
+        public const string VarNameCommentCategoryLogging = "CommentCategoryLogging";
+        public const string VarNameCommentTypeChangeApproval = "CommentTypeChangeApproval";
+        public const string VarNameCommentTypeChangeSchedule = "CommentTypeChangeSchedule";
+        public const string VarNameCommentTypeCompletionCode = "CommentTypeCompletionCode";
+        public const string VarNameCommentTypeFile = "CommentTypeFile";
+        public const string VarNameCommentTypeTimeBooking = "CommentTypeTimeBooking";
+        public const string VarNameCompletionTypeClosed = "CompletionTypeClosed";
+        public const string VarNameCompletionTypeFailure = "CompletionTypeFailure";
+        public const string VarNameCompletionTypeSuccessful = "CompletionTypeSuccessful";
+        public const string VarNameCurrentlyLinkedField = "CurrentlyLinkedField";
+        public const string VarNameCustomerTab = "CustomerTab";
+        public const string VarNameDatesTab = "DatesTab";
+        public const string VarNameEscalationAction = "EscalationAction";
+        public const string VarNameEscalationAssignToOwner = "EscalationAssignToOwner";
+        public const string VarNameEscalationTime = "EscalationTime";
+        public const string VarNameExternalStatusGeneral = "ExternalStatusGeneral";
+        public const string VarNameExternalStatusSuspend = "ExternalStatusSuspend";
+        public const string VarNameImpactElse = "ImpactElse";
+        public const string VarNameImpactNo = "ImpactNo";
+        public const string VarNameImpactNonUser = "ImpactNonUser";
+        public const string VarNameImpactYes = "ImpactYes";
+        public const string VarNameInternalStatusCustomerSuspend = "InternalStatusCustomerSuspend";
+        public const string VarNameInternalStatusDefinitionEnd = "InternalStatusDefinitionEnd";
+        public const string VarNameInternalStatusDefinitionResume = "InternalStatusDefinitionResume";
+        public const string VarNameInternalStatusDefinitionSuspend = "InternalStatusDefinitionSuspend";
+        public const string VarNameInternalStatusOwnershipSuspend = "InternalStatusOwnershipSuspend";
+        public const string VarNameInternalStatusReset = "InternalStatusReset";
+        public const string VarNameMaintenanceEscalationClosed = "MaintenanceEscalationClosed";
+        public const string VarNameMaintenanceEscalationInformation = "MaintenanceEscalationInformation";
+        public const string VarNameOtherChangeActionLog = "OtherChangeActionLog";
+        public const string VarNameOwnerTab = "OwnerTab";
+        public const string VarNamePersonalInformationIdType = "PersonalInformationIdType";
+        public const string VarNameScheduleDays = "ScheduleDays";
+        public const string VarNameScheduledMaintenancePlanning = "ScheduledMaintenancePlanning";
+        public const string VarNameServiceLevelAvailability = "ServiceLevelAvailability";
+        public const string VarNameServiceLevelMessage = "ServiceLevelMessage";
+    }
+}

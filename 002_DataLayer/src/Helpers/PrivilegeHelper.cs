@@ -1,0 +1,6 @@
+namespace DataLayer.Helpers
+{
+    public static class PrivilegeHelper
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+	public interface ISendAttachment
+	{
+		void SendBytes(byte[] bytes);
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DataLayer
+{
+	public interface ITransaction : IDisposable
+	{
+		void Commit();
+
+		void Rollback();
+	}
+}

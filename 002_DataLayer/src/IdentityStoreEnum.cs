@@ -1,0 +1,9 @@
+namespace DataLayer
+{
+	public enum IdentityStoreEnum
+	{
+		NotVerified = 0,
+		Exists,
+		NotExist
+	}
+}

@@ -1,0 +1,10 @@
+namespace MSSQLServer
+{
+    public enum DdlOperation
+    {
+        Create,
+        Alter,
+        Drop,
+        Rename
+    }
+}

@@ -1,0 +1,10 @@
+namespace MSSQLServer
+{
+    public enum DmlOperation
+    {
+        None,
+        Insert,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,15 @@
+namespace MSSQLServer
+{
+    public enum TableMember
+    {
+        Member,
+        Column,
+        PrimaryKey,
+        UniqueKey,
+        ForeignKey,
+        DefaultConstraint,
+        Index,
+        FulltextIndex,
+        Trigger
+    }
+}

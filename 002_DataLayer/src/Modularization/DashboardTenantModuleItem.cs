@@ -1,0 +1,6 @@
+namespace DataLayer.Modularization
+{
+	public class DashboardTenantModuleItem : TenantModuleItem
+	{
+	}
+}

@@ -1,0 +1,8 @@
+using MetaDataDefinition.Revisions.R1;
+
+namespace DataLayer.Modularization
+{
+	public class HideRoleModuleItem : TenantModuleItem
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.Modularization
+{
+    internal interface IConstrainedMetaDataFilter<in TMetaData> : IMetaDataFilter
+        where TMetaData : class
+    {
+    }
+}

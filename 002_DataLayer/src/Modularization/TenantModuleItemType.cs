@@ -1,0 +1,11 @@
+namespace DataLayer.Modularization
+{
+	public enum TenantModuleItemType
+	{
+		BusinessObject,
+		Workspace,
+		Dashboard,
+		ChildTabPlugin,
+		HideRole
+	}
+}

@@ -1,0 +1,6 @@
+namespace DataLayer.QuerySupport
+{
+	public interface IObjectQueryContext
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace SaaS.ComponentConfigDefinition
+{
+    public interface IBusinessRuleDef
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.Security
+{
+	public interface IConcurrentSessionProvider
+	{
+		ConcurrentSessionConfiguration GetConfiguration();
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.Security.SecurityHistory
+{
+	public interface IAnonymousSecurityHistoryController
+	{
+		void InsertEvent(SecurityEvent value);
+	}
+}

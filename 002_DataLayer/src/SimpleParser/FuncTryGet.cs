@@ -1,0 +1,4 @@
+namespace DataLayer.SimpleParser
+{
+  public delegate bool FuncTryGet<T>(out T value);
+}

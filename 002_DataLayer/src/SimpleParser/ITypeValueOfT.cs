@@ -1,0 +1,7 @@
+namespace DataLayer.SimpleParser
+{
+  public interface ITypeValue<T> : ITypeValue
+  {
+    bool GetValue(out T value);
+  }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+	public static class TenantTelemetryConst
+	{
+		public const string TELEMETRY_CONFIG_OPTION_NAME = "$Default$TenantTelemetryConfig";
+	}
+}

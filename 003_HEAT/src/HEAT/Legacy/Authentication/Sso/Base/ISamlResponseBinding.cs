@@ -1,0 +1,7 @@
+namespace HEAT.Legacy.Authentication.Sso.Base
+{
+    public interface ISamlResponseBinding
+    {
+        SamlRawResponse ReadResponse();
+    }
+}

@@ -1,0 +1,9 @@
+namespace HEAT.Legacy.Authentication.Sso.Base
+{
+    public enum SamlSignatureVerificationResult
+    {
+        Passed,
+        NotPassed,
+        NotPassedNoCertificateError
+    }
+}

@@ -1,0 +1,8 @@
+namespace HEAT.Legacy.Authentication.Sso
+{
+    public class LdapProviderRecord : SsoProviderRecord
+    {
+        public bool UseSsl;
+        public bool LdapBasicAuth;
+    }
+}

@@ -1,0 +1,7 @@
+namespace HEAT.Legacy.Authentication.Sso.Logging
+{
+    public interface ISsoLogger
+    {
+        void Log(SsoLogEntry logEntry);
+    }
+}

@@ -1,0 +1,8 @@
+namespace HEAT.Legacy.Authentication.Sso.Saml
+{
+    public enum ResponseActionType
+    {
+        RedirectUrl,
+        PostData
+    }
+}

@@ -1,0 +1,11 @@
+namespace MetaDataDefinition
+{
+	public enum AlterColumnOperations
+	{
+		DecimalToDecimal,
+		Explicit,
+		FomNtextNotSupported,
+		Implicit,
+		NotSupported
+	}
+}

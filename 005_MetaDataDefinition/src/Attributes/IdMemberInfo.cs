@@ -1,0 +1,9 @@
+using System.Reflection;
+
+namespace MetaDataDefinition.Attributes
+{
+	public class IdMemberInfo
+	{
+		public MemberInfo mi;
+	}
+}

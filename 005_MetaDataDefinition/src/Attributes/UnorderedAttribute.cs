@@ -1,0 +1,9 @@
+using System;
+
+namespace MetaDataDefinition.Attributes
+{
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+	public class UnorderedAttribute : Attribute
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition
+{
+	public enum DBDataTypeConversionMethod
+	{
+		None,
+		Conversion
+	}
+}

@@ -1,0 +1,7 @@
+namespace MetaDataDefinition
+{
+	public static class MDPerspectives
+	{
+		public const string Base = "(Base)";
+	}
+}

@@ -1,0 +1,9 @@
+namespace MetaDataDefinition
+{
+	public enum ObjectTypeChangeType
+	{
+		CompositeViewToSimple,
+		None,
+		SimpleToCompositeView
+	}
+}

@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum AggregateType
+	{
+		none,
+		list,
+		set,
+		dictionary
+	}
+}

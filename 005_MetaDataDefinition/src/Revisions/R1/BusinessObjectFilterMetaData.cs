@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	[MetaDataType("Frs_def_businessobjectfilters", "TableRef")]
+	public class BusinessObjectFilterMetaData : IMetaData, IBusinessObjectFilterMetaData
+	{
+		public string Name { get; set; }
+		public string TableRef { get; set; }
+		public List<IFilterElement> FilterElements { get; set; }
+		public bool IsBradalinOwned { get; set; }
+		public bool IsInChangeControl { get; set; }
+		public string Id { get; set; }
+		public DateTime LastModified { get; set; }
+		public string ModifiedBy { get; set; }
+		public int Revision { get; set; }
+		public int TenantMetaRevision { get; set; }
+
+		IReadOnlyList<IFilterElement> IBusinessObjectFilterMetaData.FilterElements => FilterElements;
+	}
+}

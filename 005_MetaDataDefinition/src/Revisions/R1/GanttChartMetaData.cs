@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class GanttChartMetaData : IMetaData, IGanttChartMetaData
+	{
+		public string GanttChartName { get; set; }
+		public string TableRef { get; set; }
+		public string DisplayName { get; set; }
+		public string Description { get; set; }
+		public bool IsBradalinOwned { get; set; }
+		public bool IsInChangeControl { get; set; }
+		public DateTime LastModified { get; set; }
+		public string ModifiedBy { get; set; }
+		public string TaskTableRef { get; set; }
+		public string TaskRelationship { get; set; }
+		public string TaskEditFormName { get; set; }
+		public string TaskStartDateFieldRef { get; set; }
+		public string TaskEndDateFieldRef { get; set; }
+		public string TaskPercentCompleteFieldRef { get; set; }
+		public string TaskPredecessorTag { get; set; }
+		public string TaskSuccessorTag { get; set; }
+		public string TaskSubject { get; set; }
+		public string TaskLabel { get; set; }
+		public string TaskPopupBody { get; set; }
+		public bool IsTaskDependent { get; set; }
+		public List<ExpressionMetaData> TaskExpressions { get; set; }
+		public string MilestoneTableRef { get; set; }
+		public string MilestoneRelationship { get; set; }
+		public string MilestoneEditFormName { get; set; }
+		public string MilestoneStartDateFieldRef { get; set; }
+		public string MilestoneEndDateFieldRef { get; set; }
+		public string MilestonePercentCompleteFieldRef { get; set; }
+		public string MilestonePredecessorTag { get; set; }
+		public string MilestoneSuccessorTag { get; set; }
+		public string MilestoneSubject { get; set; }
+		public string MilestoneLabel { get; set; }
+		public string MilestonePopupBody { get; set; }
+		public bool IsMilestoneDependent { get; set; }
+		public List<ExpressionMetaData> MilestoneExpressions { get; set; }
+		public string TaskRightLabel { get; set; }
+		public string MilestoneImage { get; set; }
+		public string MilestoneSequenceOrderFieldRef { get; set; }
+		public string Id { get; set; }
+		public int Revision { get; set; }
+		public int TenantMetaRevision { get; set; }
+
+		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.TaskExpressions => TaskExpressions;
+		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.MilestoneExpressions => MilestoneExpressions;
+	}
+}

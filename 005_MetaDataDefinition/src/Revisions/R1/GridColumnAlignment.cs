@@ -1,0 +1,9 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum GridColumnAlignment
+	{
+		Left,
+		Center,
+		Right
+	}
+}

@@ -1,0 +1,7 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IChildTableRefMetaData
+	{
+		string ChildTableRef { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IDisplayField
+	{
+		string FieldRef { get; }
+		string DisplayName { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IFullTextSearchIndexField
+	{
+		string TypeColumn { get; }
+		string LanguageTerm { get; }
+	}
+}

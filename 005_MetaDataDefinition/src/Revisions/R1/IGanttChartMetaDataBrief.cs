@@ -1,0 +1,13 @@
+using System;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IGanttChartMetaDataBrief : IReadOnlyMetaDataBrief
+	{
+		string Id { get; }
+		string Name { get; }
+		string TableRef { get; }
+		DateTime LastModified { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IObjectModalForms
+	{
+		string CreationForm { get; }
+		string EditForm { get; }
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IReadOnlyMetaData
+	{
+		string Id { get; }
+		DateTime LastModified { get; set; }
+		string ModifiedBy { get; }
+		int Revision { get; }
+		int TenantMetaRevision { get; set; }
+	}
+}

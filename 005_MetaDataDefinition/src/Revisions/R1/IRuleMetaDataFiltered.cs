@@ -1,0 +1,8 @@
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IRuleMetaDataFiltered : IRuleMetaData
+	{
+	}
+}

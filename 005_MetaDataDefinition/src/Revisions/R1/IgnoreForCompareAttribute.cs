@@ -1,0 +1,9 @@
+using System;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+	public class IgnoreForCompareAttribute : Attribute
+	{
+	}
+}

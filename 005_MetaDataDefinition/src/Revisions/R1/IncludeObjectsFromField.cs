@@ -1,0 +1,7 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class IncludeObjectsFromField
+	{
+		public string Field { get; set; }
+	}
+}

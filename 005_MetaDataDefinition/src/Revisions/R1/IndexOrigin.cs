@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum IndexOrigin
+	{
+		Changed,
+		System
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1.QuerySyntax
+{
+	public enum OrderByDirection
+	{
+		Ascending,
+		Descending
+	}
+}

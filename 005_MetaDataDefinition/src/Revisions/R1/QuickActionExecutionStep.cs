@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum QuickActionExecutionStep
+	{
+		AfterCommit,
+		BeforeCommit,
+		Regular,
+		Step0
+	}
+}

@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public enum ExpressionValidationStatus
+	{
+		NotValidated,
+		Ok,
+		Warning,
+		Error
+	}
+}

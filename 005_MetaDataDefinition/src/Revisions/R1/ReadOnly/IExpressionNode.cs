@@ -1,0 +1,9 @@
+using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
+
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface IExpressionNode
+	{
+		NodeKind Kind { get; }
+	}
+}

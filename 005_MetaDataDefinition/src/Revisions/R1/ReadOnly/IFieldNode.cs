@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface IFieldNode : IExpressionNode
+	{
+		int FieldIndex { get; }
+		IExpressionNode Details { get; }
+	}
+}

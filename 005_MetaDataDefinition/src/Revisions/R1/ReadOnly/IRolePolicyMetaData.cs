@@ -1,0 +1,10 @@
+using MetaDataDefinition.Revisions.R1;
+
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface IRolePolicyMetaData : IReadOnlyMetaData
+	{
+		string RoleID { get; }
+		IAccessPolicyDefinition Policy { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface ISectionMetaData
+	{
+		string Name { get; }
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface ITemplateNode : IExpressionNode
+	{
+		IReadOnlyList<IExpressionNode> TemplateItems { get; }
+	}
+}

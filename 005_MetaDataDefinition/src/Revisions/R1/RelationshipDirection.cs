@@ -1,0 +1,29 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum RelationshipDirection
+	{
+		Away,
+		Backward,
+		Bidirectional,
+		Foreign,
+		Forward,
+		From,
+		Inbound,
+		ManyToOne,
+		MasterToDetail,
+		Normal,
+		OneToMany,
+		OtherTable,
+		Outbound,
+		Primary,
+		Regular,
+		Reverse,
+		Reversed,
+		Same,
+		SourceToTarget,
+		ThisTable,
+		To,
+		SensableToRequested,
+		RequestedToSensable
+	}
+}

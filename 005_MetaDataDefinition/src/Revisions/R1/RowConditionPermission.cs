@@ -1,0 +1,9 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum RowConditionPermission
+	{
+		Read,
+		Write,
+		Allow
+	}
+}

@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class RptParameterValue
+	{
+		public string Parameter { get; set; }
+		public string ParameterType { get; set; }
+		public string ExpressionText { get; set; }
+		public ExpressionMetaData Expression { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class SearchSortField : ISearchSortField
+	{
+		public string Field { get; set; }
+		public OrderByDirection Direction { get; set; }
+	}
+}

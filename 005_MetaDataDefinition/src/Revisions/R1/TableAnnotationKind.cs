@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum TableAnnotationKind
+	{
+		Audit,
+		CurrentUserOrganizationalUnit,
+		HeatAuditHistory,
+		Metadata
+	}
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class TreeSelectBOContainer : TreeNode, ITreeContainer
+	{
+		public ExpressionMetaData DisplayName { get; set; }
+		public List<TreeFetchFieldMapping> FetchFields { get; set; }
+		public string TableRef { get; set; }
+
+		IReadOnlyList<TreeFetchFieldMapping> ITreeContainer.FetchFields => FetchFields;
+	}
+}

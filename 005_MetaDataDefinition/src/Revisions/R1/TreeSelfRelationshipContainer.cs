@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class TreeSelfRelationshipContainer : TreeNode, ITreeContainer
+	{
+		public ExpressionMetaData DisplayName { get; set; }
+		public List<TreeFetchFieldMapping> FetchFields { get; set; }
+		public string TableRef { get; set; }
+		public string TreeRelationshipTag { get; set; }
+		public string ParentIdProperty { get; set; }
+		public int FetchDepth { get; set; }
+
+		IReadOnlyList<TreeFetchFieldMapping> ITreeContainer.FetchFields => FetchFields;
+	}
+}

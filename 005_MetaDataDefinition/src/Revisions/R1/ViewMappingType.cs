@@ -1,0 +1,10 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public enum ViewMappingType
+	{
+		ExpressionMapping,
+		FieldMapping,
+		UseGridReference,
+		UseGridSynonim
+	}
+}

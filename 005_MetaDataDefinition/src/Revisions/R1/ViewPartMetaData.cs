@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class ViewPartMetaData : IMetaData, IViewPartMetaData
+	{
+		public string Id { get; set; }
+		public DateTime LastModified { get; set; }
+		public string ModifiedBy { get; set; }
+		public int Revision { get; set; }
+		public int TenantMetaRevision { get; set; }
+		public string Name { get; set; }
+		public string ViewRef { get; set; }
+		public string TableRef { get; set; }
+		public string TenantUrl { get; set; }
+		public Dictionary<string, ViewMapping> Mappings { get; set; }
+
+		IReadOnlyDictionary<string, ViewMapping> IViewPartMetaData.Mappings => Mappings;
+	}
+}

@@ -1,0 +1,6 @@
+namespace ServiceManager.CentralConfig.Contract
+{
+    public interface IConfigServiceAPI : global::CentralConfig.Contract.IConfigServiceAPI
+    {
+    }
+}

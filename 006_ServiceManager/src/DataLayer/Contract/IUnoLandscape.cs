@@ -1,0 +1,11 @@
+namespace ServiceManager.DataLayer.Contract
+{
+    public interface IUnoLandscape
+    {
+        string HubWebAppURI { get; }
+
+        string APIBaseURI { get; }
+
+        string JWTSignatureVerificationCertificate { get; }
+    }
+}

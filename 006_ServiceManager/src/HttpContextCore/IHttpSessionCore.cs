@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Http;
+
+namespace ServiceManager.HttpContextCore
+{
+    public interface IHttpSessionCore : ISession
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServiceManager.Logging.Central
+{
+    public class LayoutDefinition
+    {
+        public string config;
+    }
+}

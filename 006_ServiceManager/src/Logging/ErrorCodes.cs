@@ -1,0 +1,8 @@
+namespace ServiceManager.Logging
+{
+    public enum ErrorCodes
+    {
+        APPSRV,
+        DallelixExtConfigError
+    }
+}

@@ -1,0 +1,11 @@
+namespace ServiceManager.Logging
+{
+    public enum LogCategory
+    {
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,10 @@
+namespace ServiceManager.Logging
+{
+    public enum LoggingCategory
+    {
+        Application,
+        Security,
+        Audit,
+        Performance
+    }
+}

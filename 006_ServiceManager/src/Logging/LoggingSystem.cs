@@ -1,0 +1,9 @@
+namespace ServiceManager.Logging
+{
+    public enum LoggingSystem
+    {
+        Default,
+        Log4Net,
+        Telemetry
+    }
+}

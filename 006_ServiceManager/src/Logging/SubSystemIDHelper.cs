@@ -1,0 +1,7 @@
+namespace ServiceManager.Logging
+{
+    public static class SubSystemIDHelper
+    {
+        public const SubSystemID AppServer = SubSystemID.AppServer;
+    }
+}

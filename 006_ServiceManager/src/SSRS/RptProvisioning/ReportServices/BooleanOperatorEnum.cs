@@ -1,0 +1,9 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public enum BooleanOperatorEnum
+    {
+        And,
+        Or
+    }
+}

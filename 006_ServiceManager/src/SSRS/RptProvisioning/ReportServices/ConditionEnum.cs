@@ -1,0 +1,9 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public enum ConditionEnum
+    {
+        Contains,
+        Equals
+    }
+}

@@ -1,0 +1,11 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public enum CredentialRetrievalEnum
+    {
+        Prompt,
+        Store,
+        Integrated,
+        None
+    }
+}

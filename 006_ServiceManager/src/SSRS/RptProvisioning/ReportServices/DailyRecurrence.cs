@@ -1,0 +1,8 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public class DailyRecurrence : RecurrencePattern
+    {
+        public int DaysInterval { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public class DataSourceDefinitionOrReference
+    {
+    }
+}

@@ -1,0 +1,14 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public enum ItemTypeEnum
+    {
+        Unknown,
+        Folder,
+        Report,
+        Resource,
+        LinkedReport,
+        DataSource,
+        Model
+    }
+}

@@ -1,0 +1,11 @@
+
+namespace ServiceManager.SSRS.RptProvisioning.ReportServices
+{
+    public enum ParameterStateEnum
+    {
+        HasValidValue,
+        MissingValidValue,
+        HasOutstandingDependencies,
+        DynamicValuesUnavailable
+    }
+}

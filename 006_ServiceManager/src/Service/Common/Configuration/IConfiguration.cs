@@ -1,0 +1,7 @@
+namespace ServiceManager.Service.Common.Configuration
+{
+    public interface IConfiguration
+    {
+        string GetValue(string key);
+    }
+}

@@ -1,0 +1,10 @@
+namespace ServiceManager.XSLBuilder.Enums
+{
+    public enum TransactionType
+    {
+        Insert,
+        Update,
+        Upsert,
+        Delete
+    }
+}

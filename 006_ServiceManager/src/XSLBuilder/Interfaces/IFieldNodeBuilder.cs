@@ -1,0 +1,9 @@
+namespace ServiceManager.XSLBuilder.Interfaces
+{
+    public interface IFieldNodeBuilder
+    {
+        IFieldBuilder AddField(string name);
+
+        IImportTemplateBuilder Build();
+    }
+}

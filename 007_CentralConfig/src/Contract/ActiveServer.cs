@@ -1,0 +1,10 @@
+using System;
+
+namespace CentralConfig.Contract
+{
+	[Serializable]
+	public class ActiveServer
+	{
+		public string HostName { get; set; }
+	}
+}

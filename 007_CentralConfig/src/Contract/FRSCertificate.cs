@@ -1,0 +1,12 @@
+using System;
+
+namespace CentralConfig.Contract
+{
+	[Serializable]
+	public class FRSCertificate
+	{
+		public byte[] Certificate { get; set; }
+
+		public string CertificatePassword { get; set; }
+	}
+}

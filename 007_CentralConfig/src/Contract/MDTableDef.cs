@@ -1,0 +1,10 @@
+using System;
+
+namespace CentralConfig.Contract
+{
+	[Serializable]
+	public class MDTableDef
+	{
+		public string Name { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace CentralConfig.Contract
+{
+	public enum MaintenanceTypeDetails
+	{
+		Maintenance = 0,
+		Release = 1
+	}
+}

@@ -1,0 +1,10 @@
+namespace CentralConfig.Contract
+{
+	public enum MetaReadOnlyExclusionComponentKey
+	{
+		Workflows,
+		WorkflowDefinitions,
+		WorkflowManager,
+		RulesSystem
+	}
+}

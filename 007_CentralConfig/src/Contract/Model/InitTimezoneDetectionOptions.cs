@@ -1,0 +1,7 @@
+namespace CentralConfig.Contract.Model
+{
+	public class InitTimezoneDetectionOptions
+	{
+		public string JstzSourceUrl { get; set; }
+	}
+}

@@ -1,0 +1,14 @@
+namespace CentralConfig.Contract
+{
+	public enum TenantFeatureState
+	{
+		unavailable,
+		on,
+		unlimited,
+		On,
+		Off,
+		Enabled,
+		Disabled,
+		Pilot
+	}
+}

@@ -1,0 +1,6 @@
+namespace JsonReadWrite
+{
+	public interface IObjectWithId
+	{
+	}
+}

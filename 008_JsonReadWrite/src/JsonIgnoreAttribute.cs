@@ -1,0 +1,9 @@
+using System;
+
+namespace JsonReadWrite
+{
+	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false)]
+	public sealed class JsonIgnoreAttribute : Attribute
+	{
+	}
+}

@@ -1,0 +1,11 @@
+namespace SaaS.FusionSettings
+{
+    public enum Scope
+    {
+        Global,
+        LevelBase,
+        Role,
+        Team,
+        User
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class AcceptIncidentProcessingResponse
+    {
+        public IctError[] Errors { get; set; }
+
+        public IctPersonMap[] PersonMaps { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class AddInfoRequest : SAPRequestBase
+    {
+        public AddInfo AddInfo { get; set; }
+
+        public override IctIncidentHead GetIctHead()
+        {
+            return AddInfo?.IctHead ?? IctHead;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class CloseIncidentResponse1
+    {
+        public CloseIncidentResponse CloseIncidentResponse { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class GetPossibleValuesResponse
+    {
+        public IctPriority[] Priorities { get; set; }
+
+        public IctAdditionalInfoValue[] AdditionalInfoValues { get; set; }
+
+        public IctTextType[] TextTypes { get; set; }
+    }
+}

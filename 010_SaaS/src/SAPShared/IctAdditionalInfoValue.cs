@@ -1,0 +1,12 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class IctAdditionalInfoValue
+    {
+        public string Name { get; set; }
+
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class IctIncident
+    {
+        public string IncidentGuid { get; set; }
+
+        public string IctId { get; set; }
+
+        public string ShortDescription { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class IctIncidentHead
+    {
+        public string IncidentGuid { get; set; }
+
+        public string ShortDescription { get; set; }
+
+        public string Priority { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class IctIncidentPerson
+    {
+        public string PersonId { get; set; }
+
+        public string PersonIdExt { get; set; }
+
+        public string FirstName { get; set; }
+
+        public string LastName { get; set; }
+
+        public string Email { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class IctPriority
+    {
+        public string Priority { get; set; }
+
+        public string Description { get; set; }
+    }
+}

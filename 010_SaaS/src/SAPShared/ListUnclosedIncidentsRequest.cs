@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class ListUnclosedIncidentsRequest
+    {
+        public string IctId { get; set; }
+    }
+}

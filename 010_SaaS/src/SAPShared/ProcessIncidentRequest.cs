@@ -1,0 +1,9 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class ProcessIncidentRequest : WebServiceInsertIncidentRequestBase
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class ProcessIncidentResponse1
+    {
+        public ProcessIncidentResponse ProcessIncidentResponse { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class ReadCompleteIncidentResponse
+    {
+        public IctError[] Errors { get; set; }
+    }
+}

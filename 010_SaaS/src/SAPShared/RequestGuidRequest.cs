@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class RequestGuidRequest
+    {
+        public string IctId { get; set; }
+    }
+}

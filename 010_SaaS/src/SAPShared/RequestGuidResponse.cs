@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class RequestGuidResponse
+    {
+        public string Guid { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class RequestGuidResponse1
+    {
+        public RequestGuidResponse RequestGuidResponse { get; set; }
+    }
+}

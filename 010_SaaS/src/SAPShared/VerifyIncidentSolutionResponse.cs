@@ -1,0 +1,12 @@
+using System;
+
+namespace SaaS.SAPShared
+{
+    [Serializable]
+    public class VerifyIncidentSolutionResponse
+    {
+        public IctError[] Errors { get; set; }
+
+        public IctPersonMap[] PersonMaps { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SaaS.Shared.Configuration
+{
+    public interface IConfigurationProvider
+    {
+        string GetValue(string name);
+    }
+}

@@ -1,0 +1,14 @@
+namespace SaaS.Shared
+{
+    public enum DALSATIAExpressionType
+    {
+        Any,
+        Text,
+        Number,
+        Currency,
+        Boolean,
+        DateTime,
+        Guid,
+        List
+    }
+}

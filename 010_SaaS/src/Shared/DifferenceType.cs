@@ -1,0 +1,10 @@
+namespace SaaS.Shared
+{
+    public enum DifferenceType
+    {
+        None,
+        Added,
+        Removed,
+        Changed
+    }
+}

@@ -1,0 +1,8 @@
+namespace SaaS.Shared.DirectoryServices
+{
+    public enum SupportedServerTypes
+    {
+        ActiveDirectory,
+        OpenLDAP
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using HEAT.WebUI.UISwitch;
+
+namespace SaaS.Shared
+{
+    public interface IUIProvider
+    {
+        List<UISwitchDefinition> GetUISwitchDefinitions();
+    }
+}

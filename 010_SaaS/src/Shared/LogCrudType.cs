@@ -1,0 +1,10 @@
+namespace SaaS.Shared
+{
+    public enum LogCrudType
+    {
+        Create,
+        Read,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace SaaS.Shared.Thumbnails
+{
+    [Serializable]
+    public class ThumbMarkup
+    {
+    }
+}

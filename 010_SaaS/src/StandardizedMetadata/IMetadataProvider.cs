@@ -1,0 +1,9 @@
+namespace SaaS.StandardizedMetadata
+{
+    public interface IMetadataProvider
+    {
+        IMetadataAccess GetAccessor();
+
+        IMetadataUpdate GetUpdater();
+    }
+}

@@ -1,0 +1,10 @@
+namespace HEAT.BrandingSettings.Enums
+{
+    public enum ApplicationType
+    {
+        Core,
+        ITSM,
+        Login,
+        StandaloneUI
+    }
+}

@@ -1,0 +1,11 @@
+namespace HEAT.Cache
+{
+    public enum CacheUpdateKind
+    {
+        Add,
+        Update,
+        Remove,
+        UpdateAll,
+        Deleted
+    }
+}

@@ -1,0 +1,7 @@
+namespace HEAT.Cache.Contract
+{
+    public interface ICacheResolver
+    {
+        ICache Resolve();
+    }
+}

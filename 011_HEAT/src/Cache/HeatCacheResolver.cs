@@ -1,0 +1,12 @@
+using HEAT.Cache.Contract;
+
+namespace HEAT.Cache
+{
+    public class HeatCacheResolver : ICacheResolver
+    {
+        public ICache Resolve()
+        {
+            return HeatCacheController.Cache;
+        }
+    }
+}

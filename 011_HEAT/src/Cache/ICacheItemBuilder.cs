@@ -1,0 +1,7 @@
+namespace HEAT.Cache
+{
+    public interface ICacheItemBuilder
+    {
+        T Build<T>();
+    }
+}

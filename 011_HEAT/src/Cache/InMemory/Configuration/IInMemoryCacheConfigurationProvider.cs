@@ -1,0 +1,9 @@
+using HEAT.Cache.Contract;
+
+namespace HEAT.Cache.InMemory.Configuration
+{
+    public interface IInMemoryCacheConfigurationProvider
+    {
+        ICacheNotificationStrategy GetConfiguration();
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using DataLayer;
+using HEAT.Data.DataTypes.Interfaces;
+
+namespace HEAT.Data.DataTypes
+{
+    public class TimeZoneHelper : ITimeZoneHelper
+    {
+        public IEnumerable<string> GetAllIANATimeZones()
+        {
+            return DateTimeConversions.GetAllIANATimeZones();
+        }
+
+        public TimeZoneInfo GetTimeZoneInfo(string timeZoneId)
+        {
+            return DateTimeConversions.GetTimeZoneInfoForIANAOrWindowsId(timeZoneId);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace HEAT
+{
+    public enum HeatErrorCode
+    {
+        Error0135 = 135
+    }
+}

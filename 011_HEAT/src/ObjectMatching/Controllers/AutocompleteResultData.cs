@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace HEAT.ObjectMatching.Controllers
+{
+    [Serializable]
+    public class AutocompleteResultData
+    {
+        public string searchText { get; set; }
+
+        public string keyRef { get; set; }
+
+        public List<Dictionary<string, object>> data { get; set; } = new List<Dictionary<string, object>>();
+
+        public object metaData { get; set; }
+
+        public int totalRows { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HEAT.Reporting.Data.Contract.Enums
+{
+    public enum DataSourceType
+    {
+        Collectiion,
+        TableBase
+    }
+}

@@ -1,0 +1,11 @@
+namespace HEAT.ServiceCatalog.Models.Access
+{
+    public enum AccessControlSelectorType
+    {
+        None,
+        Validation,
+        ValidationCheckedTree,
+        Tree,
+        CheckedTree
+    }
+}

@@ -1,0 +1,9 @@
+namespace HEAT.ServiceCatalog.Models.ServiceReqTemplate
+{
+    public enum ServiceReqTemplateType
+    {
+        ServiceReqTemplate,
+        Draft,
+        Publication
+    }
+}

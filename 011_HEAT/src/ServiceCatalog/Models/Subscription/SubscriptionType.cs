@@ -1,0 +1,10 @@
+namespace HEAT.ServiceCatalog.Models.Subscription
+{
+    public enum SubscriptionType
+    {
+        Subscription,
+        SubscriptionWithFulfillment,
+        OrgUnit,
+        Location
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace HEAT.WebUI.ChangeLogger
+{
+    [Serializable]
+    public class ChangeLoggerRecord
+    {
+    }
+}

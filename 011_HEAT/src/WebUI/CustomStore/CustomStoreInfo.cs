@@ -1,0 +1,9 @@
+using System;
+
+namespace HEAT.WebUI.CustomStore
+{
+    [Serializable]
+    public class CustomStoreInfo
+    {
+    }
+}

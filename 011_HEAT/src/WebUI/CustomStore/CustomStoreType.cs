@@ -1,0 +1,7 @@
+namespace HEAT.WebUI.CustomStore
+{
+    public enum CustomStoreType
+    {
+        TimeZones
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace HEAT.WebUI.Workspace
+{
+    public interface IWorkspaceProvider
+    {
+        List<WorkspaceDefinition> GetWorkspaceDefinitions();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Uno.Authentication.Logging
+{
+    public class TenantLogEntry : SsoLogEntry
+    {
+        public string TenantId { get; set; }
+    }
+}

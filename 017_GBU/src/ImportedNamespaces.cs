@@ -1,0 +1,3 @@
+// Namespaces that first-commit files import with `using` while none of their types is in the program yet.
+namespace GBU { }
+namespace GBU.ServiceApi { }

@@ -1,0 +1,7 @@
+namespace ScriptActionInterpreter
+{
+    public class ScriptJobConnection
+    {
+        public ScriptConnectionDefinition Connection { get; set; }
+    }
+}

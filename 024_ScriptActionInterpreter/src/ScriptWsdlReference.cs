@@ -1,0 +1,11 @@
+using ActionShared.IntegrationService;
+
+namespace ScriptActionInterpreter
+{
+    public class ScriptWsdlReference
+    {
+        public string Url { get; set; }
+
+        public WebServiceConnection Service { get; set; }
+    }
+}

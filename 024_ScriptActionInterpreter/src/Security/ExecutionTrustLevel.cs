@@ -1,0 +1,9 @@
+namespace ScriptActionInterpreter.Security
+{
+    public enum ExecutionTrustLevel
+    {
+        Restricted,
+        PartialTrust,
+        FullTrust
+    }
+}

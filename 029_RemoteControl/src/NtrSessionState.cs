@@ -1,0 +1,10 @@
+namespace RemoteControl
+{
+    public enum NtrSessionState
+    {
+        Unknown,
+        Pending,
+        Active,
+        Inactive
+    }
+}

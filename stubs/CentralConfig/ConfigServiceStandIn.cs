@@ -1,0 +1,998 @@
+// Stands in for the central configuration service (CentralConfig.Contract.IConfigServiceAPI) of the server farm.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using CentralConfig.Contract;
+using DataLayer;
+using DataLayer.Security;
+using DataLayer.Security.SecurityHistory;
+using HEAT.Legacy.Authentication.Sso;
+using LicenseServerCommon.DTO;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using ServiceManager.Logging;
+using ServiceManager.Service.Common;
+
+namespace CentralConfig.StandIn
+{
+	/// <summary>
+	/// A single-tenant, in-process answer to the central configuration service. The tenant is read from the
+	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
+	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
+	/// StandIn.BackupLocation, StandIn.SurveyUrl). Sessions, OpenID tokens, feature states and security events are
+	/// kept in memory. Licence calls always refuse.
+	/// </summary>
+	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
+	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
+	{
+		public const string TenantIdKey = "StandIn.TenantId";
+		public const string TenantUrlKey = "StandIn.TenantUrl";
+		public const string ConnectionStringKey = "StandIn.ConnectionString";
+		public const string ProviderNameKey = "StandIn.ProviderName";
+		public const string DisplayNameKey = "StandIn.DisplayName";
+		public const string UseServerTimeZoneKey = "StandIn.UseServerTimeZone";
+		public const string SessionTimeoutKey = "StandIn.SessionTimeout";
+		public const string EncryptionKeyKey = "StandIn.EncryptionKey";
+		public const string BackupLocationKey = "StandIn.BackupLocation";
+		public const string SurveyUrlKey = "StandIn.SurveyUrl";
+
+		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
+
+		private readonly object _sync = new object();
+		private readonly ConcurrentDictionary<string, StandInSession> _sessions = new ConcurrentDictionary<string, StandInSession>(StringComparer.OrdinalIgnoreCase);
+		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
+		private readonly ConcurrentDictionary<string, TenantFeatureState> _tenantFeatures = new ConcurrentDictionary<string, TenantFeatureState>(StringComparer.OrdinalIgnoreCase);
+		private readonly ConcurrentDictionary<string, bool> _userFeatures = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+		private readonly ConcurrentQueue<SecurityEvent> _securityEvents = new ConcurrentQueue<SecurityEvent>();
+		private readonly ConcurrentQueue<PatchLog> _patchLogs = new ConcurrentQueue<PatchLog>();
+		private TenantConfig _tenant;
+		private bool _externalLoginFirst;
+		private bool _selfRegistration;
+
+		private static readonly Lazy<ConfigServiceStandIn> SharedInstance = new Lazy<ConfigServiceStandIn>(() => new ConfigServiceStandIn());
+
+		public ConfigServiceStandIn()
+		{
+		}
+
+		/// <summary>The one instance the application should use, so that sessions and tokens kept in memory are shared.</summary>
+		public static ConfigServiceStandIn Instance
+		{
+			get { return SharedInstance.Value; }
+		}
+
+		/// <summary>Registers the shared instance as the IConfigServiceAPI of the ServiceFactory unless another implementation is registered.</summary>
+		public static void Register()
+		{
+			if (!ServiceFactory.IsRegistered<IConfigServiceAPI>())
+			{
+				ServiceFactory.Register<IConfigServiceAPI>(Instance);
+			}
+		}
+
+		#region Settings
+
+		private static string Setting(string key)
+		{
+			var value = ConfigurationManager.AppSettings[key];
+			return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+		}
+
+		private static string TenantId
+		{
+			get { return Setting(TenantIdKey); }
+		}
+
+		private static string TenantUrl
+		{
+			get { return Setting(TenantUrlKey) ?? TenantId; }
+		}
+
+		private static bool UseServerTimeZone
+		{
+			get
+			{
+				bool value;
+				return bool.TryParse(Setting(UseServerTimeZoneKey), out value) && value;
+			}
+		}
+
+		private static int ConfiguredSessionTimeout
+		{
+			get
+			{
+				int value;
+				return int.TryParse(Setting(SessionTimeoutKey), out value) && value > 0 ? value : 30;
+			}
+		}
+
+		private TenantConfig Tenant
+		{
+			get
+			{
+				if (TenantId == null)
+				{
+					return null;
+				}
+
+				lock (_sync)
+				{
+					if (_tenant == null)
+					{
+						_tenant = new TenantConfig
+						{
+							TenantRecordID = TenantId,
+							TenantUrl = TenantUrl,
+							DisplayName = Setting(DisplayNameKey) ?? TenantUrl,
+							Status = "Active",
+							AlternateUrls = new string[0],
+							CorsUrls = new string[0],
+							MetaReadOnlyExclusionList = new List<string>(),
+							AttachmentSaveType = "Database",
+							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout
+						};
+					}
+
+					return _tenant;
+				}
+			}
+		}
+
+		private bool IsTenant(string tenantId)
+		{
+			var tenant = Tenant;
+			return tenant != null && !string.IsNullOrEmpty(tenantId)
+				&& (string.Equals(tenantId, tenant.TenantUrl, StringComparison.OrdinalIgnoreCase)
+					|| string.Equals(tenantId, tenant.TenantRecordID, StringComparison.OrdinalIgnoreCase));
+		}
+
+		private TenantConfig RequireTenant(string tenantId)
+		{
+			if (!IsTenant(tenantId))
+			{
+				throw new ArgumentException(string.Format("Tenant '{0}' is not configured ({1}).", tenantId, TenantIdKey), "tenantId");
+			}
+
+			return Tenant;
+		}
+
+		#endregion
+
+		#region Tenants
+
+		public TenantConfig[] GetActiveTenants()
+		{
+			var tenant = Tenant;
+			return tenant == null ? new TenantConfig[0] : new[] { tenant };
+		}
+
+		public TenantConfig GetActiveTenantById(string tenantId)
+		{
+			return IsTenant(tenantId) ? Tenant : null;
+		}
+
+		public TenantConfig[] GetActiveTenantsWithSelfRegistration()
+		{
+			return _selfRegistration ? GetActiveTenants() : new TenantConfig[0];
+		}
+
+		public TenantDisplayName[] GetActiveTenantDisplayNames()
+		{
+			return GetActiveTenants().Select(t => new TenantDisplayName { TenantUrl = t.TenantUrl, DisplayName = t.DisplayName }).ToArray();
+		}
+
+		public TenantDbConnection[] GetActiveTenantDbConnections()
+		{
+			return GetActiveTenants().Select(t => new TenantDbConnection { TenantId = t.TenantUrl, DBConnectionString = Setting(ConnectionStringKey) }).ToArray();
+		}
+
+		public TenantSetting GetTenant(string tenantId)
+		{
+			if (!IsTenant(tenantId))
+			{
+				return null;
+			}
+
+			var tenant = Tenant;
+			return new TenantSetting
+			{
+				RecId = tenant.TenantRecordID,
+				TenantRecord = GetTenantRecord(tenantId),
+				CreatedDateTime = DateTime.UtcNow,
+				SessionTimeout = GetTenantTimeout(tenantId)
+			};
+		}
+
+		public TenantRecord GetTenantRecord(string tenantId)
+		{
+			var tenant = RequireTenant(tenantId);
+			return new TenantRecord
+			{
+				TenantId = tenant.TenantUrl,
+				ProviderName = Setting(ProviderNameKey) ?? "System.Data.SqlClient",
+				DBConnectionString = Setting(ConnectionStringKey),
+				UseServerTimeZone = UseServerTimeZone,
+				IsInMaintenanceMode = tenant.IsInMaintenanceMode
+			};
+		}
+
+		public string GetAnonymousInfo(string tenantId)
+		{
+			return null;
+		}
+
+		public bool GetTenantSelfRegistration(string tenantId)
+		{
+			return IsTenant(tenantId) && _selfRegistration;
+		}
+
+		public void SetTenantSelfRegistration(string tenantId, string loginId, string role, string sessionId, string buildVersion, bool enabled)
+		{
+			RequireTenant(tenantId);
+			_selfRegistration = enabled;
+		}
+
+		public void SetTenantStatus(string tenantId, string loginId, string role, string sessionId, string buildVersion, string status)
+		{
+			RequireTenant(tenantId).Status = status;
+		}
+
+		public void SetTenantDisplayName(string tenantId, string loginId, string role, string sessionId, string buildVersion, string displayName)
+		{
+			RequireTenant(tenantId).DisplayName = displayName;
+		}
+
+		public TenantContact GetTenantContact(string tenantId)
+		{
+			RequireTenant(tenantId);
+			return new TenantContact();
+		}
+
+		public void SaveTenantContact(string tenantId, string loginId, string role, string sessionId, string buildVersion, TenantContact contact)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UpdateTenantAttachmentPath(string tenantId, string attachmentPath)
+		{
+			RequireTenant(tenantId).AttachmentPath = attachmentPath;
+		}
+
+		public void UpdateTenantRemoteControlData(string tenantRecordId, TenantRemoteControlData data)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SetMetaRevision(string tenantId, int metaRevision)
+		{
+			RequireTenant(tenantId).MetaRevision = metaRevision;
+		}
+
+		public string ActiveTenantBackupLocation(string tenantId)
+		{
+			return Setting(BackupLocationKey);
+		}
+
+		public void ProvisionTenant(string tenantId, bool overrideExistingReports)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DeProvisionTenant(string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void ProvisionTenantReports(string tenantId, bool overrideExistingReports, string[] reportNames)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void PatchLog(string tenantId, PatchLog[] logItems)
+		{
+			if (logItems == null)
+			{
+				return;
+			}
+
+			foreach (var item in logItems)
+			{
+				_patchLogs.Enqueue(item);
+			}
+		}
+
+		public TenantCulture[] GetTenantCultures(string tenantId)
+		{
+			return new[] { new TenantCulture { CultureId = "en-US", DisplayName = "English (United States)", LanguagePack = "en-US", Enabled = true } };
+		}
+
+		public string[] GetListOfHiddenRoles(string tenantId)
+		{
+			return new string[0];
+		}
+
+		public string GetActiveEula(string language)
+		{
+			return string.Empty;
+		}
+
+		public void AcceptEulaForTenant(string tenantRecordId, string loginId)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+
+		#region Staging
+
+		public string StagingTenantApplicationId(string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public string StagingTenantId(string databaseName)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SetStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void ClearStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SetStagingIsInMaintenanceMode(string tenantId, string loginId, string role, string sessionId, string buildVersion, bool isInMaintenanceMode)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantReportsDatabase GetReportProvisionInfo(string tenantId, string loginId, string role, string sessionId, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+
+		#region Authentication and sessions
+
+		/// <summary>Records a session created elsewhere, so that the session calls of the contract can answer for it.</summary>
+		public void RegisterSession(string tenantId, string loginId, string sessionId)
+		{
+			var session = new StandInSession { TenantId = tenantId, LoginId = loginId, SessionId = sessionId, LastSeenUtc = DateTime.UtcNow };
+			_sessions[SessionMapKey(tenantId, sessionId)] = session;
+		}
+
+		public TenantDbAuth AuthenticateAPI(string loginId, string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateAPIWithBuildVersion(string loginId, string tenantId, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateAnonymousUserWithBuildVersion(string tenantUrl, string loginId, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateDomainUserWithBuildVersion(string tenantId, string userName, string buildVersion)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateUserWithBuildVersion(string userName, string password, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateBioMetricUserWithBuildVersion(string deviceId, string userName, string bioMetricToken, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateUserExternal(string userName, string tenantId, string buildVersion, string userIpAddress, AccountLockingTenantData accountLockingTenantData)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateByClientAuthenticationKeyAPI(string userName, string clientAuthenticationKey)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateWithAPIKeyAndUser(string apiKey, string userHostAddress, string userAgent, string tenantId, string loginId = null, string role = null)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth AuthenticateWithTenantAPIKey(string apiKey, string userHostAddress, string userAgent, string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public SAPIdentityData AuthenticateSAPUser(string userId, string password)
+		{
+			throw new NotImplementedException();
+		}
+
+		public TenantDbAuth GetCredentials(string sessionKey)
+		{
+			return GetCredentialsWithBuildVersion(sessionKey, null);
+		}
+
+		public TenantDbAuth GetCredentialsWithBuildVersion(string sessionKey, string buildVersion)
+		{
+			var parts = (sessionKey ?? string.Empty).Split('#');
+			var auth = new TenantDbAuth { SessionKey = sessionKey };
+			if (parts.Length < 2 || string.IsNullOrEmpty(parts[0]) || string.IsNullOrEmpty(parts[1]))
+			{
+				auth.AuthenticationStatus = AuthenticationStatus.WrongSessionKeyFormat;
+				return auth;
+			}
+
+			auth.TenantId = parts[0];
+			auth.SessionId = parts[1];
+			if (!IsTenant(parts[0]))
+			{
+				auth.AuthenticationStatus = AuthenticationStatus.TenantNotFound;
+				return auth;
+			}
+
+			StandInSession session;
+			if (!_sessions.TryGetValue(SessionMapKey(parts[0], parts[1]), out session))
+			{
+				auth.AuthenticationStatus = AuthenticationStatus.SessionNotFound;
+				return auth;
+			}
+
+			session.LastSeenUtc = DateTime.UtcNow;
+			auth.AuthenticationStatus = AuthenticationStatus.Success;
+			auth.TenantId = Tenant.TenantUrl;
+			auth.LoginId = session.LoginId;
+			auth.ProviderName = Setting(ProviderNameKey) ?? "System.Data.SqlClient";
+			auth.ConnectionString = Setting(ConnectionStringKey);
+			auth.UseServerTimeZone = UseServerTimeZone;
+			return auth;
+		}
+
+		public string GetLoginId(string deviceId, string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public ChangePasswordResult ChangeExpiredPassword(string userName, string oldPassword, string newPassword, string confirmPassword, string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public bool IsForgotPasswordAllowed(string tenantId)
+		{
+			return false;
+		}
+
+		public List<string> GetUserSessions(string tenantId, string loginId)
+		{
+			return _sessions.Values
+				.Where(s => string.Equals(s.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && string.Equals(s.LoginId, loginId, StringComparison.OrdinalIgnoreCase))
+				.Select(s => s.SessionId)
+				.ToList();
+		}
+
+		public bool TerminateSession(string tenantId, string sessionId)
+		{
+			StandInSession removed;
+			return _sessions.TryRemove(SessionMapKey(tenantId, sessionId), out removed);
+		}
+
+		public void RemoveSession(string tenantId, string sessionId)
+		{
+			TerminateSession(tenantId, sessionId);
+		}
+
+		public void RemoveAllExpiredSessions(string tenantId)
+		{
+			var limit = DateTime.UtcNow.AddMinutes(-GetTenantTimeout(tenantId));
+			foreach (var pair in _sessions.ToArray())
+			{
+				if (string.Equals(pair.Value.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && pair.Value.LastSeenUtc < limit)
+				{
+					StandInSession removed;
+					_sessions.TryRemove(pair.Key, out removed);
+				}
+			}
+		}
+
+		public int GetTenantTimeout(string tenantId)
+		{
+			var tenant = Tenant;
+			return tenant != null ? tenant.SecondaryKeyExpirationTimeoutMinutes : ConfiguredSessionTimeout;
+		}
+
+		public void SetTenantTimeout(string tenantId, int timeout)
+		{
+			RequireTenant(tenantId).SecondaryKeyExpirationTimeoutMinutes = timeout;
+		}
+
+		public bool GetTenantExternalAuthenticationPriority(string tenantId)
+		{
+			return _externalLoginFirst;
+		}
+
+		public void SetTenantExternalAuthenticationPriority(string tenantId, bool externalLoginFirst)
+		{
+			RequireTenant(tenantId);
+			_externalLoginFirst = externalLoginFirst;
+		}
+
+		public bool GetFramingConfiguration(string tenantId)
+		{
+			return false;
+		}
+
+		public AccountLockingConfiguration GetAccountLockingConfiguration(string tenantId)
+		{
+			return AccountLockingConfiguration.Empty;
+		}
+
+		public AccountLockInfo[] GetLockedUsers(string tenantId)
+		{
+			return new AccountLockInfo[0];
+		}
+
+		public ConcurrentSessionConfiguration GetConcurrentSessionConfiguration(string tenantId)
+		{
+			return ConcurrentSessionConfiguration.Empty;
+		}
+
+		public void InsertSecurityEvent(SecurityEvent securityEvent)
+		{
+			if (securityEvent == null)
+			{
+				return;
+			}
+
+			_securityEvents.Enqueue(securityEvent);
+			SecurityEvent dropped;
+			while (_securityEvents.Count > 1000 && _securityEvents.TryDequeue(out dropped))
+			{
+			}
+		}
+
+		public ExternalLoginInfo[] GetUserExternalLogins(string tenantId, string userName, ExternalAuthenticationType providerType)
+		{
+			return new ExternalLoginInfo[0];
+		}
+
+		public string[] GetSaaSLoginFromExternalLogin(string tenantId, string externalLoginId, ExternalAuthenticationType providerType, string emailForExistingProfile, string providerName)
+		{
+			return null;
+		}
+
+		public SerializablePairOfStringBoolean<string, bool>[] GetIdentityInitiatedProviderNames(string tenantId)
+		{
+			return new SerializablePairOfStringBoolean<string, bool>[0];
+		}
+
+		public SerializablePairOfStringBoolean<string, bool>[] GetIdentityInitiatedProviderNamesForMSP(string host, string tenantId)
+		{
+			return new SerializablePairOfStringBoolean<string, bool>[0];
+		}
+
+		public SerializablePairOfStringString<string, string>[] GetAuthenticationProviderInfo(string providerName, string tenantId)
+		{
+			return new SerializablePairOfStringString<string, string>[0];
+		}
+
+		public string GetSurveyURL()
+		{
+			return Setting(SurveyUrlKey);
+		}
+
+		private static string SessionMapKey(string tenantId, string sessionId)
+		{
+			return (tenantId ?? string.Empty) + "#" + (sessionId ?? string.Empty);
+		}
+
+		private sealed class StandInSession
+		{
+			public string TenantId;
+			public string LoginId;
+			public string SessionId;
+			public DateTime LastSeenUtc;
+		}
+
+		#endregion
+
+		#region Encryption and certificates
+
+		public string Encrypt(string value, string tenantId)
+		{
+			if (value == null)
+			{
+				return null;
+			}
+
+			using (var aes = CreateAes(tenantId))
+			{
+				aes.GenerateIV();
+				using (var encryptor = aes.CreateEncryptor())
+				{
+					var plain = Encoding.UTF8.GetBytes(value);
+					var cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+					var result = new byte[aes.IV.Length + cipher.Length];
+					Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);
+					Buffer.BlockCopy(cipher, 0, result, aes.IV.Length, cipher.Length);
+					return Convert.ToBase64String(result);
+				}
+			}
+		}
+
+		public string Decrypt(string value, string tenantId)
+		{
+			if (string.IsNullOrEmpty(value))
+			{
+				return value;
+			}
+
+			var data = Convert.FromBase64String(value);
+			using (var aes = CreateAes(tenantId))
+			{
+				var iv = new byte[aes.BlockSize / 8];
+				if (data.Length <= iv.Length)
+				{
+					throw new CryptographicException("The value is not a stand-in cipher text.");
+				}
+
+				Buffer.BlockCopy(data, 0, iv, 0, iv.Length);
+				aes.IV = iv;
+				using (var decryptor = aes.CreateDecryptor())
+				{
+					var plain = decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length);
+					return Encoding.UTF8.GetString(plain);
+				}
+			}
+		}
+
+		private static Aes CreateAes(string tenantId)
+		{
+			var secret = Setting(EncryptionKeyKey);
+			if (secret == null)
+			{
+				throw new InvalidOperationException(string.Format("No encryption key is configured (appSettings key {0}).", EncryptionKeyKey));
+			}
+
+			var aes = Aes.Create();
+			using (var sha = SHA256.Create())
+			{
+				aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(secret + "|" + (tenantId ?? string.Empty).ToLowerInvariant()));
+			}
+
+			return aes;
+		}
+
+		public EncryptionKey GetEncryptionKey(string tenantId)
+		{
+			var secret = Setting(EncryptionKeyKey);
+			if (secret == null)
+			{
+				throw new InvalidOperationException(string.Format("No encryption key is configured (appSettings key {0}).", EncryptionKeyKey));
+			}
+
+			using (var sha = SHA256.Create())
+			{
+				var tenantKey = sha.ComputeHash(Encoding.UTF8.GetBytes(secret + "|" + (tenantId ?? string.Empty).ToLowerInvariant()));
+				return new EncryptionKey { cKey = secret, tkey = BitConverter.ToString(tenantKey).Replace("-", string.Empty) };
+			}
+		}
+
+		public FRSCertificate GetFRSCertificateByID(string certificateId)
+		{
+			return null;
+		}
+
+		public byte[] GetTenantPublicCertificate(string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public string GetTenantCertificateStatus(string tenantId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public SignedString SignXmlWithTenantCertificate(string tenantId, string xml, string signatureAlgorithm)
+		{
+			throw new NotImplementedException();
+		}
+
+		public SignedString SignQueryStringWithTenantCertificate(string tenantId, string queryString, string signatureAlgorithm)
+		{
+			throw new NotImplementedException();
+		}
+
+		public SignedString DecryptXmlSymmetricKey(string tenantId, string keyAlgorithm, byte[] cipherValue)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+
+		#region Features
+
+		public FeatureForUser[] GetUserFeatures(string tenantId, string loginId)
+		{
+			var prefix = (tenantId ?? string.Empty) + "|" + (loginId ?? string.Empty) + "|";
+			return _userFeatures
+				.Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+				.Select(p => new FeatureForUser { FeatureName = p.Key.Substring(prefix.Length), state = p.Value ? UserFeatureState.ON : UserFeatureState.OFF })
+				.ToArray();
+		}
+
+		public void SetFeatureUserSetting(string tenantId, string loginId, string featureName, bool value)
+		{
+			_userFeatures[(tenantId ?? string.Empty) + "|" + (loginId ?? string.Empty) + "|" + featureName] = value;
+		}
+
+		public FeatureForTenant[] GetTenantFeatures(string tenantId)
+		{
+			var prefix = (tenantId ?? string.Empty) + "|";
+			return _tenantFeatures
+				.Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+				.Select(p => new FeatureForTenant { FeatureName = p.Key.Substring(prefix.Length), state = p.Value })
+				.ToArray();
+		}
+
+		public FeatureForTenant[] GetTenantFeatureStates(string tenantId)
+		{
+			return GetTenantFeatures(tenantId);
+		}
+
+		public void SetTenantFeatureState(string tenantId, string featureName, TenantFeatureState state)
+		{
+			_tenantFeatures[(tenantId ?? string.Empty) + "|" + featureName] = state;
+		}
+
+		#endregion
+
+		#region Modules and licences
+
+		public TenantModule[] GetTenantModules()
+		{
+			return new TenantModule[0];
+		}
+
+		public TenantModuleState[] GetTenantModuleStates(string tenantId)
+		{
+			return new TenantModuleState[0];
+		}
+
+		public void InsertTenantModule(string tenantRecordId, string moduleId, bool enabled)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UpdateTenantModuleState(string tenantId, string moduleStateId, bool enabled)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void RemoveTenantModuleState(string tenantId, string moduleId)
+		{
+			throw new NotImplementedException();
+		}
+
+		public DisabledModuleItem[] GetTenantDisabledModuleItems(string tenantId, AccessPolicyLicenseInfo licenseInfo)
+		{
+			return new DisabledModuleItem[0];
+		}
+
+		public LicensedModule[] GetLicensedModules()
+		{
+			return new LicensedModule[0];
+		}
+
+		public LicenseBundle[] GetBundles(string tenantId)
+		{
+			return new LicenseBundle[0];
+		}
+
+		public LicenseResult VerifyAndTakeLicense(string tenantId, string sessionId, string loginId, string role, string bundleName, string[] addOns, bool isNamedUser, string namedLicenseBundle)
+		{
+			return new LicenseResult { Success = false, ErrorMessage = LicenceRefusal };
+		}
+
+		public void ReleaseLicense(string tenantId, string sessionId)
+		{
+		}
+
+		#endregion
+
+		#region OpenID Connect
+
+		public OpenIDClient GetOpenIDClient(string clientId)
+		{
+			return null;
+		}
+
+		public string[] GetOpenIDClientsForISMTenant(string tenantId)
+		{
+			return new string[0];
+		}
+
+		public string GetISMTenantForOpenIDClient(string clientId)
+		{
+			return null;
+		}
+
+		public SerializablePairOfStringString<string, string>[] GetUserClaims(string tenantId, string userName, string[] fieldList)
+		{
+			throw new NotImplementedException();
+		}
+
+		public OpenIDToken GetOpenIDToken(string key)
+		{
+			OpenIDToken token;
+			if (key == null || !_tokens.TryGetValue(key, out token))
+			{
+				return null;
+			}
+
+			if (token.Expiry < DateTime.UtcNow)
+			{
+				_tokens.TryRemove(key, out token);
+				return null;
+			}
+
+			return token;
+		}
+
+		public OpenIDToken[] GetOpenIDTokens(string subjectId, string clientId, short tokenType)
+		{
+			return _tokens.Values.Where(t => Matches(t, subjectId, clientId, tokenType) && t.Expiry >= DateTime.UtcNow).ToArray();
+		}
+
+		public void UpsertOpenIDToken(OpenIDToken token)
+		{
+			if (token == null || token.Key == null)
+			{
+				throw new ArgumentNullException("token");
+			}
+
+			_tokens[token.Key] = token;
+		}
+
+		public void DeleteOpenIDToken(string key)
+		{
+			OpenIDToken removed;
+			if (key != null)
+			{
+				_tokens.TryRemove(key, out removed);
+			}
+		}
+
+		public void DeleteOpenIDTokens(string subjectId, string clientId, short tokenType)
+		{
+			foreach (var token in _tokens.Values.Where(t => Matches(t, subjectId, clientId, tokenType)).ToArray())
+			{
+				DeleteOpenIDToken(token.Key);
+			}
+		}
+
+		public void CleanUpOpenIDTokens()
+		{
+			var now = DateTime.UtcNow;
+			foreach (var token in _tokens.Values.Where(t => t.Expiry < now).ToArray())
+			{
+				DeleteOpenIDToken(token.Key);
+			}
+		}
+
+		private static bool Matches(OpenIDToken token, string subjectId, string clientId, short tokenType)
+		{
+			return token.TokenType == tokenType
+				&& string.Equals(token.SubjectId, subjectId, StringComparison.Ordinal)
+				&& (clientId == null || string.Equals(token.ClientId, clientId, StringComparison.Ordinal));
+		}
+
+		#endregion
+
+		#region Farm and integrations
+
+		public ActiveServer[] GetActiveServers()
+		{
+			return new ActiveServer[0];
+		}
+
+		public string[] GetServers()
+		{
+			return new string[0];
+		}
+
+		public bool BypassRemoteHostExecution(string tenantId)
+		{
+			return false;
+		}
+
+		public string GetClientAuthenticationKey(string tenantId)
+		{
+			return null;
+		}
+
+		public string GetClientRequestBaseAddress(string tenantId)
+		{
+			return null;
+		}
+
+		public string GetClientAgentVersionByPlatform(string tenantId, string platform)
+		{
+			return null;
+		}
+
+		public byte[] GetInstallerByInstallerTypePlatformVersion(string version, string platform, string installerType)
+		{
+			return null;
+		}
+
+		public TelemetryConfig GetTelemetryConfig()
+		{
+			return new TelemetryConfig { EnableApplicationInsights = false };
+		}
+
+		public string GetFCMClientConfig(string platform)
+		{
+			return null;
+		}
+
+		public TicketClassificationConfiguration GetTicketClassificationConfiguration()
+		{
+			return null;
+		}
+
+		public DSMIntegrationConfig GetDSMIntegrationConfig()
+		{
+			return null;
+		}
+
+		public SerializablePairOfStringString<string, string>[] GetSCWStates()
+		{
+			return new SerializablePairOfStringString<string, string>[0];
+		}
+
+		public UnoLandscape[] GetUnoLandscapes()
+		{
+			return new UnoLandscape[0];
+		}
+
+		public UnoAssetImportConfiguration[] GetUnoAssetImportConfigurations()
+		{
+			return new UnoAssetImportConfiguration[0];
+		}
+
+		public SAPIdentityData GetSAPIdentityDataForTenant(string tenantId)
+		{
+			return null;
+		}
+
+		public void SetSAPIdentityData(SAPIdentityData data)
+		{
+			throw new NotImplementedException();
+		}
+
+		public BRADALINNotificationItem[] GetBRADALINNotifications()
+		{
+			return new BRADALINNotificationItem[0];
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,9 @@
+// Stands in for IdentityServer3 (no NuGet package here): IdentityServer3.Core.Services.IRefreshTokenStore.
+using IdentityServer3.Core.Models;
+
+namespace IdentityServer3.Core.Services
+{
+	public interface IRefreshTokenStore : ITransientDataRepository<RefreshToken>
+	{
+	}
+}
