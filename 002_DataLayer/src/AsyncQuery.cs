@@ -220,7 +220,7 @@ namespace DataLayer {
                             whereQueryAlias.Any() ? null : trackerWhereExpression;
 
                         if (DmlController.CacheRowIfExist(ddl, tableName, renameExprDic, tempExpression,
-                                Connection) != DdlAction.NoAction)
+                                Connection) != DmlController.RowExistEnum.NotExist)
                         {
                             DataReader =
                                 DmlController.CachedDataReader(ddl, tableName, Fields.Select(s => s.ResultName).ToArray(), renameExprDic,

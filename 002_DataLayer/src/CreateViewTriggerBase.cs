@@ -8,7 +8,6 @@ using DataLayer.Extensions;
 using DataLayer.Localization;
 using MetaDataDefinition;
 using MetaDataDefinition.Common.Extensions;
-using MetaDataDefinition.Query;
 using MetaDataDefinition.Revisions;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using static DataLayer.QuerySyntax;

@@ -13,8 +13,6 @@ using ServiceManager.Shared.StringExtensions;
 using SaaS;
 using DataLayer.LDAP;
 using DataLayer.LDAP.API;
-using ServiceManager.DataLayer.Utils;
-using ObjectReference = DataLayer.AbsoluteReferences.ObjectReference;
 using DataLayer.AbsoluteReferences;
 using DataLayer.Notifications;
 using DataLayer.Response.API;

@@ -11,7 +11,6 @@ using MSSQLServer;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.DB.MSSQL;
-using StringExtensions;
 
 namespace DataLayer
 {

@@ -322,7 +322,7 @@ namespace DataLayer
         // obtain an index for a field if one exists that is unique
         // may return a clustered index which will be returned even if it is not ideal, but "clustered" cannot
         // reasonably be exclusively defined by "unique"
-        private static IndexMetaData IndexFoundForUniqueField(ITableMetaData table, IFieldMetaData field)
+        private static IIndexMetaData IndexFoundForUniqueField(ITableMetaData table, IFieldMetaData field)
         {
             foreach (var idx in table.Indexes.Values)
             {

@@ -7,7 +7,7 @@ using System.Text;
 using MetaDataDefinition.Revisions.R1;
 using System.Linq;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using MetadataUtils = MetaDataDefinition.MetadataUtils;
+using MetadataUtils = DataLayer.MetadataUtils;
 using IValidationListDefinition = MetaDataDefinition.Revisions.R1.ReadOnly.IValidationListDefinition;
 using ValidationListDefinition = MetaDataDefinition.Revisions.R1.ValidationListDefinition;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 

@@ -147,11 +147,11 @@ namespace DataLayer
 						string layoutName = rec.tf["Name"].FetchString();
 
 						// iterate the form views contained in this layout
-						foreach (Metadata.ReadOnly.IFormViewMetaData formView in Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ILayoutMetaData>(layoutName, context).Views.Where(t => t is Metadata.ReadOnly.IFormViewMetaData).Cast<Metadata.ReadOnly.IFormViewMetaData>())
+						foreach (MetaDataDefinition.Revisions.R1.ReadOnly.IFormViewMetaData formView in Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ILayoutMetaData>(layoutName, context).Views.Where(t => t is MetaDataDefinition.Revisions.R1.ReadOnly.IFormViewMetaData).Cast<MetaDataDefinition.Revisions.R1.ReadOnly.IFormViewMetaData>())
 						{
 
 							// iterate each child-panel found in the current form-view
-							foreach (Metadata.ReadOnly.IFormViewChildPanelMetaData childPanel in formView.ChildPanels)
+							foreach (MetaDataDefinition.Revisions.R1.ReadOnly.IFormViewChildPanelMetaData childPanel in formView.ChildPanels)
 							{
 								//Skip childPanels that uses RollupRel
 								var rollupRels = childPanel.RollupRels;
@@ -263,7 +263,7 @@ namespace DataLayer
 						return $"Field {field}, relationship not found";
 					}
 
-					if (relationship.HereCardinality == Metadata.RelationshipCardinality.Many && relationship.ThereCardinality == Metadata.RelationshipCardinality.Many)
+					if (relationship.HereCardinality == MetaDataDefinition.Revisions.R1.RelationshipCardinality.Many && relationship.ThereCardinality == MetaDataDefinition.Revisions.R1.RelationshipCardinality.Many)
 					{
 						return $"Field {field}, relationship should have cardinality N:1 or 1:1";
 					}

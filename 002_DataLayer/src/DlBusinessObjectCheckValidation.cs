@@ -12,7 +12,7 @@ using DataLayer.CompositeObjects;
 using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using FieldInfo = DataLayer.DataLayerMDS.FieldInfo;
+using CheckValidationLevel = DataLayer.MessageLevels;
 using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;
 using System.Linq.Expressions;
 using DataLayer.BusinessRules;
@@ -90,7 +90,7 @@ namespace DataLayer
             if (UpdateProgress != null)
                 UpdateProgress(BatchModeEnum.MetaData);
             var iLoginIdField = Meta.Readonly.Get<ReadOnly.ITableMetaData>(new IdentityStore(context).CurrentUserTableRef, context).Fields["LoginID"];
-            using (IConnection connection2 = new DataLayer.DataLayerMDS.Connection(context))
+            using (IConnection connection2 = new Connection(context))
             {
                 Dictionary<string, SchemaTableInfo> auditTableCache = new Dictionary<string, SchemaTableInfo>();
                 IList<string> usedFormFields;

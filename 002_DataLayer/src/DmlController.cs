@@ -18,7 +18,7 @@ namespace DataLayer
             "Bradalin_MetaDataRefs"
         };
 
-        internal static bool IsConnectionInMemoryTracker(IConnection connection, bool inMemoryValidator)
+        internal static bool IsConnectionInMemoryTracker(IConnection connection, bool inMemoryValidator = false)
         {
             if (connection == null && inMemoryValidator)
             {

@@ -31,7 +31,7 @@ namespace DataLayer
             }
         }
 
-        public static SQLExpression ExpressionToSQLNode(Expression expression, IExpressionConversionContext conversionContext = null)
+        public static SQLExpression ExpressionToSQLNode(this Expression expression, IExpressionConversionContext conversionContext = null)
         {
             if (expression.NodeType != ExpressionType.Lambda)
                 throw new Exception(S._S("Only lambda expressions may appear as top-level arguments to Query functions"));

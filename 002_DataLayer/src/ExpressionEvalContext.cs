@@ -15,6 +15,11 @@ namespace DataLayer
         private IFieldResolver outerRecord;
         private ISelectionResolver selectionEval;
 
+        public ExpressionEvalContext(List<string> fieldRefs, IFieldResolver thisRecord, IFieldResolver otherRecord, IFieldResolver outerRecord, ISessionContext sessionContext, IConnection connection)
+            : this(fieldRefs, thisRecord, otherRecord, outerRecord, sessionContext, connection, false, null)
+        {
+        }
+
         public ExpressionEvalContext(List<string> fieldRefs, IFieldResolver thisRecord, IFieldResolver otherRecord, IFieldResolver outerRecord, ISessionContext sessionContext, IConnection connection,
             bool nullsAreEquals = false, string ruleName = default)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static DataLayer.QuerySyntax;
-using DataAccess;
 
 namespace DataLayer
 {

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using QueryNode = DataLayer.SQLExpression;
 
 namespace DataLayer
 {

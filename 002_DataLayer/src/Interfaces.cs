@@ -216,6 +216,7 @@ namespace DataLayer
         Normal = 0x1,
         Full,
         Metadata,
+        PublicMetadataType = Metadata,
     }
 
     [Flags]

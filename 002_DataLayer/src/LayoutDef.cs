@@ -3,7 +3,6 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.Idioms;
 using SaaS.Shared;
-using ServiceManager.DataLayer.CommonLayout;
 using ServiceManager.DataLayer.Contract;
 using System;
 using System.Linq;

@@ -40,6 +40,14 @@ namespace DataLayer
 
         public static IMetaDataRepository Writable => repository;
 
+        public static class WebForms
+        {
+            public static ObjectTableMap Get(ISessionContext session)
+            {
+                return new ObjectQuery(session);
+            }
+        }
+
         public static T Get<T>(this IMetaDataRepository repository, string id1, string id2, ISessionContext session, IConnection outerConnection = null)
             where T : class, IReadOnlyMetaData, IMetaData
         {

@@ -11,7 +11,6 @@ using DataLayer.Logging;
 using MetaDataVisitor;
 using ThirdParty;
 using SaaS.ActiveDirectoryDefinition;
-using SaaS.Authentication.Sso;
 using System.Reflection;
 using SaaS.Error;
 using HEAT.Cache;

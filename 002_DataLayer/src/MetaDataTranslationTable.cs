@@ -703,6 +703,17 @@ namespace DataLayer
             }
         }
 
+        public static Query GetTranslations(string culture, string objectType, string objectName, string propertyName, IConnection connection)
+        {
+            return GetTranslations(culture, objectType, objectName, propertyName, null, null, connection);
+        }
+
+        public static InsertUpdate InsertQuery(string culture, string objectType, string objectName, string propertyName,
+            string original, IConnection connection)
+        {
+            return InsertQuery(culture, objectType, objectName, propertyName, original, null, connection);
+        }
+
         public static InsertUpdate InsertQuery(string culture, string objectType, string objectName, string propertyName,
             string original, string translation, IConnection conn)
         {

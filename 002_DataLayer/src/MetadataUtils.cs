@@ -104,7 +104,7 @@ namespace DataLayer
         }
 
         public static FieldValidationTable ValidatedFieldMetaData2FieldValidationTable(
-            MetaDataDefinition.Revisions.R1.ReadOnly.IValidatedFieldMetaData validatedFieldMeta,
+            this MetaDataDefinition.Revisions.R1.ReadOnly.IValidatedFieldMetaData validatedFieldMeta,
             ISessionContext sessionContext)
         {
             var valListDef = Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IValidationListDefinition>(validatedFieldMeta.ValidatorRef, sessionContext);

@@ -236,6 +236,11 @@ namespace DataLayer
             return acp != null ? SessionInfo.GetExpiredSessions(cp, acp.SessionConnectionsMap.Keys) : new string[0];
         }
 
+        public static DataModel FindAllById(string objectId, ObjectQuery q)
+        {
+            return FindAllById(objectId, q, null, false);
+        }
+
         public static DataModel FindAllById(string objectId, ObjectQuery q, Action<Record> fetchAction, bool fetchPureValues, List<string> pureFields = null)
         {
             using (Connection connection = new Connection(q.m_session))

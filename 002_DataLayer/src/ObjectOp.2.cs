@@ -482,7 +482,7 @@ namespace DataLayer
                 }
 
                 var destTableRef = relKey.TableRefFromRelationshipKey();
-                var destTableMetaData = this.Meta.Readonly.Get<ITableMetaData>(destTableRef, _sessionContext);
+                var destTableMetaData = Meta.Readonly.Get<ITableMetaData>(destTableRef, _sessionContext);
 
                 if (destTableMetaData == null)
                 {

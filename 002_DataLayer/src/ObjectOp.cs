@@ -3,7 +3,6 @@ using DataLayer.Extensions;
 using DataLayer.Base;
 using DataLayer.Initialization;
 using DataLayer.MetaData;
-using DataLayer.Caching;
 using MetaDataDefinition.PropertySet.CustomExtensions;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Shared.Extensions;

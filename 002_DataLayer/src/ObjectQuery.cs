@@ -23,8 +23,12 @@ using HEAT.Cache.Configuration;
 namespace DataLayer
 {
     public class ObjectQuery : ObjectTableMap
-        , IEnumerable<Record>
+        , IEnumerable<Record>, IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         public class ValidatedFieldInfo
         {
             public string ValidatedIdFieldRef;
@@ -63,6 +67,22 @@ namespace DataLayer
                 _isLocalized = LocalizationCultureRetriever.GetSupportedCultures(session).Any(c => (c.CultureId == currentCulture || currentCulture == null) && c.LanguagePack == LanguagePack);
             }
         }
+
+        public ObjectQuery(ISessionContext session, bool? includeArchived, PasswordFieldBehavior passwordFieldBehavior = PasswordFieldBehavior.UI)
+            : this(session, false, passwordFieldBehavior)
+        {
+            IncludeArchived = includeArchived ?? false;
+        }
+
+        public ObjectQuery(ISessionContext session, bool? nullAsEmpty, string languagePack = null)
+            : this(session, false, PasswordFieldBehavior.UI, languagePack)
+        {
+            NullAsEmpty = nullAsEmpty ?? false;
+        }
+
+        public bool IncludeArchived { get; set; }
+
+        public bool NullAsEmpty { get; set; }
 
         public ObjectQuery(ISessionContext session, Connection connection)
             : this(session)
@@ -848,6 +868,13 @@ namespace DataLayer
             }
 
             _query.AddOrderBy(text);
+        }
+
+        public void AddOrderBy(Expression<Func<Record, DataValue>> expression, MetaDataDefinition.OrderByDirection dir, bool? acceptAliasedNames)
+        {
+            bool descending = dir == MetaDataDefinition.OrderByDirection.Descending || dir == MetaDataDefinition.OrderByDirection.Desc
+                || dir == MetaDataDefinition.OrderByDirection.desc || dir == MetaDataDefinition.OrderByDirection.OrderByDesc;
+            AddOrderBy(expression, descending ? MetaDataDefinition.OrderByDirection.Descending : MetaDataDefinition.OrderByDirection.Ascending);
         }
 
         public void ClearOrderBy()

@@ -843,7 +843,7 @@ namespace DataLayer
 		/// <param name="fieldRef">Path to the field, related field, link data field, etc.</param>
 		/// <param name="otherTableKey">TableKey references used by Script SDK into ObjectQuery</param>
 		/// <returns>The located <see cref="ObjectField"/>, or an exception if the field is not found.</returns>
-		public ObjectField FindField(string tableKey, string fieldRef, string otherTableKey)
+		public ObjectField FindField(string tableKey, string fieldRef, string otherTableKey = null)
 		{
 			ObjectTable ot;
 			ObjectField ofield;

@@ -5,8 +5,6 @@ using DataLayer.Extensions;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using ServiceManager.Logging;
-using ServiceManager.Metadata;
-using Meta = ServiceManager.Metadata.Meta;
 using RelationshipCardinality = MetaDataDefinition.Revisions.R1.RelationshipCardinality;
 using RelationshipImplementation = MetaDataDefinition.Revisions.R1.RelationshipImplementation;
 using RelationshipType = MetaDataDefinition.Revisions.R1.RelationshipType;
@@ -196,7 +194,7 @@ namespace DataLayer
                         // relationship v2
                         if (linkOp.OpRel2.LinkTable != null)
                         {
-                            if (linkOp.OpKind == ObjectOp.Kind.Insert)
+                            if (linkOp.OpKind == global::DataLayer.Transaction.LinkOp.Kind.Insert)
                             {
                                 EnforceRel2LinkTableCardinality(linkOp.OpRel2, target.RealId, op.RealId);
 
@@ -232,7 +230,7 @@ namespace DataLayer
                         var rel = op.Table.FindRelationship(SessionContext, target.Table, linkOp.Relationship.Tag);
                         if (rel.Implementation == RelationshipImplementation.LinkTable)
                         {
-                            if (linkOp.OpKind == ObjectOp.Kind.Insert)
+                            if (linkOp.OpKind == global::DataLayer.Transaction.LinkOp.Kind.Insert)
                             {
                                 EnforceLinkTableCardinality(rel, target.RealId, op.RealId);
                                 if (op.OpKind == ObjectOp.Kind.Insert ||
@@ -255,7 +253,7 @@ namespace DataLayer
 
                         if (!HasAuditHistoryAlreadyLogged(op, target) || rel.Implementation == RelationshipImplementation.LinkTable)
                         {
-                            var eventType = linkOp.OpKind == ObjectOp.Kind.Insert
+                            var eventType = linkOp.OpKind == global::DataLayer.Transaction.LinkOp.Kind.Insert
                                 ? AuditEventType.Link
                                 : AuditEventType.Unlink;
 

@@ -292,7 +292,7 @@ namespace DataLayer
 
             private bool HasPushRelationshipsToProcess()
             {
-                return LinkOps.Any(l => l.OpKind == Kind.Refer && l.IsConstraintFieldsAssigned
+                return LinkOps.Any(l => l.OpKind == global::DataLayer.Transaction.LinkOp.Kind.Refer && l.IsConstraintFieldsAssigned
                     && (_dirtyRelationshipPushFields.Any(p => p.RuleName == l.RelationshipName && p.TargetId == l.TargetId)
                         || PushRelationships.Contains(l.RelationshipName) && !l.IsRelationshipPushFieldsAssigned));
             }

@@ -10,7 +10,6 @@ using DataLayer.MultiLanguageExtentions;
 using DataLayer.ObjectTransactionManagement;
 using DataLayer.SQL;
 using DataLayer.Transaction;
-using DataLayer.Uri;
 using DataLayer.Utilities;
 using LogicalOperators;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

@@ -7,7 +7,6 @@ using SaaS.Shared.Expressions;
 using SaaS.Shared.Expressions.Extensions;
 using System.Linq.Expressions;
 using DataLayer.Contract;
-using SM.DataLayer;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using DataLayer.Expressions;

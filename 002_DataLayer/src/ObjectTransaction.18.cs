@@ -7,7 +7,6 @@ using DataLayer.Model;
 using DataLayer.Transaction;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using Query.Linq;
 using static DataLayer.QuerySyntax;
 
 namespace DataLayer

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using DataLayer;
 using DataLayer.BusinessRules;
-using DataLayer.Caching;
 using DataLayer.Cryptography;
 using DataLayer.Extensions;
 using DataLayer.SaaSEntity.API;

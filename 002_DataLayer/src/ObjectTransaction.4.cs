@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using DataLayer.Extensions;
 using MetaDataDefinition.Revisions.R1;
-using static MetaDataDefinition.Revisions.R1.ReadOnly.ValidationNumber;
 using Logging = ServiceManager.Logging;
 using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;
 using DatabaseOp = DataLayer.ObjectTransaction.ObjectOp.Kind;
-using S = DataLayer.Helper.StringAndResourceExtension;
 
 namespace DataLayer
 {

@@ -1,5 +1,4 @@
 using DataLayer.Analytics;
-using DataLayer.Authorization;
 using DataLayer.Features;
 using DataLayer.Mongo.DBScripts;
 using DataLayer.Mongo.Repository;
@@ -21,7 +20,6 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ActionArgument.ReadOnly;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.ReadOnly.Scripts;
-using S = ServiceManager.Logging.S;
 using Newtonsoft.Json.Linq;
 using ServiceManager.Cache;
 using ServiceManager.DataLayer;
@@ -422,7 +420,7 @@ namespace DataLayer
                     {
                         try
                         {
-                            ScriptUtility.SynchronizeDataAsync(SessionContext, ScriptUtility.GetScriptId(SessionContext, table.Key.DesignerName), ScriptUtility.GetScriptArguments(table.Value), ScriptType.GetData);
+                            ScriptUtility.SynchronizeDataAsync(SessionContext, ScriptUtility.GetScriptId(SessionContext, table.Key.DesignerName), ScriptUtility.GetScriptArguments(table.Value), ScriptUtility.GetScriptWaitTime());
                         }
                         catch (Exception e)
                         {

@@ -290,7 +290,7 @@ namespace DataLayer
                         {
                             var scriptId = DataLayer.Scripts.ScriptUtility.GetScriptId(SessionContext, keyValuePair.Key.DesignerName);
                             var scriptArguments = DataLayer.Scripts.ScriptUtility.GetScriptArguments(keyValuePair.Value);
-                            DataLayer.Scripts.ScriptUtility.SynchronizeDataAsync(this.SessionContext, scriptId, scriptArguments);
+                            DataLayer.Scripts.ScriptUtility.SynchronizeDataAsync(this.SessionContext, scriptId, scriptArguments, DataLayer.Scripts.ScriptUtility.GetScriptWaitTime());
                         }
                         catch (Exception ex)
                         {
@@ -436,7 +436,7 @@ namespace DataLayer
                 IFieldResolver resolver = ta.OtherObjectId == null ? NullFieldResolver.Instance : new ObjectTransactionFieldResolver(this, ta.OtherObjectId);
                 ExecuteQuickAction(false, ta.ObjectId, actionDef, response, postActions,
                     new SystemActionDef.RelatedObjectContext(otherObjectType, resolver), null, null);
-                actionDef.PostAction(errors, postActions, this.SessionContext);
+                actionDef.PostAction(errors, postActions, this.SessionContext, true);
                 invokedActions.Add(ta);
             }
             catch (PromptException prmptEx)

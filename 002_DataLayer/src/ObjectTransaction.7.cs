@@ -1,7 +1,6 @@
 using AngleSharp.Common;
 using DataLayer.AuditLog;
 using DataLayer.Audits;
-using DataLayer.Caching;
 using DataLayer.DataConstant;
 using DataLayer.Db;
 using DataLayer.Extensions;
@@ -13,8 +12,6 @@ using static DataLayer.QuerySyntax;
 using DataLayer.Recurrences;
 using DataLayer.Transaction;
 using DataLayer.Transaction.DataModel;
-using DataLayer.Tuple;
-using DataLayer.Tuple.DataModel;
 using DataLayer.Utils;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
@@ -28,11 +25,6 @@ using SecurityData.SecurityFramework.DataModels;
 using ServiceManager.Authentication.Sso.Contract;
 using ServiceManager.Cache;
 using ServiceManager.CentralConfig.Contract;
-using ServiceManager.CentralConfig.Contract.DataModels;
-using ServiceManager.CentralConfig.DataModels;
-using ServiceManager.CentralConfig.Manifest;
-using ServiceManager.CentralConfig.Models.Application;
-using ServiceManager.Data.QrtzBusModels;
 using ServiceManager.Encryption;
 using ServiceManager.JsonReadWrite;
 using ServiceManager.Logging;
@@ -60,10 +52,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Net.Mail;
-using SystemException = Sanitizer.CompileTime.SanitizeException.SystemException;
 using RelationshipExtension = DataLayer.Extensions.RelationshipExtension;
 using StringExtensions = DataLayer.Extensions.StringExtensions;
-using TableExtension = DataLayer.Extensions.TableExtension;
 
 namespace DataLayer
 {

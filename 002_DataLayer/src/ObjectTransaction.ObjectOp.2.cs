@@ -162,7 +162,7 @@ namespace DataLayer
                 {
                     validationRecord = FindValidationRecord(fieldValidationTable, fieldMeta.FieldName, fieldMeta.ComplexFieldName(), byId ? id : value, byId, reportErrors);
                 }
-                if (!validationRecord.IsNullRecord() && validationRecord.NeutralValue != null && !Common.DataModel.IsNewRecordId(validationRecord.Id))
+                if (!validationRecord.IsNullRecord() && validationRecord.NeutralValue != null && !global::DataLayer.DataModel.IsNewRecordId(validationRecord.Id))
                 {
                     AddUpdateCachedValidationRecord(ref validationRecord, fieldValidationTable);
                 }

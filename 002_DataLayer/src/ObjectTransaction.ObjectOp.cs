@@ -7,7 +7,6 @@ using ServiceManager.Logging;
 using SaaS.Shared.Extensions;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using MetaDataDefinition.Query;
 
 using MetaDataDefinition;
 using DataLayer.Criteria.Rule;

@@ -21,10 +21,10 @@ namespace DataLayer
             IsNewPrompt = false;
         }
 
-        public PromptData(bool isNewPrompt, bool isHtmlPrompt = false)
+        public PromptData(bool isOpen, bool hasMore = false)
         {
-            IsNewPrompt = isNewPrompt;
-            IsHtmlPrompt = isHtmlPrompt;
+            IsNewPrompt = isOpen;
+            IsHtmlPrompt = hasMore;
         }
 
         public static PromptData CreateNewClientPrompt(

@@ -43,6 +43,16 @@ namespace DataLayer
             _objectTableMap = objectTableMap;
         }
 
+        public Query(ISessionContext sessionContext, IConnection connection)
+        {
+            Connection = connection;
+        }
+
+        public bool In(DataValue v, IEnumerable<string> c)
+        {
+            throw new Exception(S._S("Query.In is not intended to be called at run time"));
+        }
+
         internal ObjectTableMap ObjectTableMap => _objectTableMap;
 
         internal bool IsBradalinAdminRecordFilterContext
@@ -355,6 +365,8 @@ namespace DataLayer
                     _readResult = _query.DataReader.Read();
                 }
 
+                if (_readResult)
+                    _query._record.RecordIndex++;
                 return _readResult;
             }
 

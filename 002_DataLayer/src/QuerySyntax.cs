@@ -19,6 +19,16 @@ namespace DataLayer
 			public string Database;
 		}
 
+		public class Database
+		{
+			public string Name;
+
+			public static implicit operator string(Database database)
+			{
+				return database?.Name;
+			}
+		}
+
 		private bool _isUnionAllMode = true;
 		private List<CommonTableExpression> m_CTETables;
 		private List<Table> m_tables;
@@ -726,6 +736,13 @@ namespace DataLayer
 		{
 			AddOrderBy(System.Linq.Expressions.Expression.Lambda<Func<Record, DataValue>>(e.Body, e.Parameters),
 				dir == MetaDataDefinition.Revisions.R1.QuerySyntax.OrderByDirection.Descending ? OrderByDirection.Descending : OrderByDirection.Ascending);
+		}
+
+		public void AddOrderBy<T>(System.Linq.Expressions.Expression<Func<T, DataValue>> e, OrderByDirection dir) where T : Record
+		{
+			bool descending = dir == OrderByDirection.Desc || dir == OrderByDirection.desc || dir == OrderByDirection.OrderByDesc;
+			AddOrderBy(System.Linq.Expressions.Expression.Lambda<Func<Record, DataValue>>(e.Body, e.Parameters),
+				descending ? OrderByDirection.Descending : dir);
 		}
 
 		public void AddOrderBy(System.Linq.Expressions.Expression<Func<Record, DataValue>> e, OrderByDirection dir)
@@ -1744,6 +1761,11 @@ namespace DataLayer
 			public static implicit operator Table(string s)
 			{
 				return new Table(s);
+			}
+
+			public static implicit operator Table(SQLText sql)
+			{
+				return new Table(null, sql: sql);
 			}
 
 			public Table(string alias, Query q)

@@ -11,6 +11,9 @@ namespace DataLayer
     {
         internal readonly IDataRecord m_dataRecord;
         internal readonly ObjectDataValue[] m_valuesByIndex;
+        public int RecordIndex { get; internal set; } = -1;
+
+        public static explicit operator string(Record record) => record?.m_valuesByIndex[0].GetString();
         internal readonly Dictionary<int, int> m_substituted_fields;
         internal readonly ObjectTableMap m_objectTableMap;
         public readonly ObjectRecord of;

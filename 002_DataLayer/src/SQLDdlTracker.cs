@@ -253,7 +253,7 @@ internal sealed class SQLDdlTracker : IDdl
 
   public void CreateFullTextSearchIndex(IConnection conn, string tableName, FullTextSearchIndex index)
   {
-    this.Schema.CreateFullTextSearchIndex(tableName, new FulltextSearchIndex(0, tableName, 0, index.KeyIndex, ((IEnumerable<FulltextIndexColumn>) index.Columns.Select<FullTextSearchIndexColumn, FulltextIndexColumn>((Func<FullTextSearchIndexColumn, FulltextIndexColumn>) (c => new FulltextIndexColumn(c.ColumnName, c.TypeColumn, c.LanguageTerm)))).ToArray<FulltextIndexColumn>(), index.StopList, (string[]) null, SQLDdlTracker.Convert(index.ChangeTracking), FulltextSearchIndex.eCrawlType.Unknown, true), (QuerySyntax.Database) null);
+    this.Schema.CreateFullTextSearchIndex(tableName, new FulltextSearchIndex(0, tableName, 0, index.KeyIndex, ((IEnumerable<FulltextIndexColumn>) index.Columns.Select<FullTextSearchIndexColumn, FulltextIndexColumn>((Func<FullTextSearchIndexColumn, FulltextIndexColumn>) (c => new FulltextIndexColumn(c.ColumnName, c.TypeColumn, c.LanguageTerm)))).ToArray<FulltextIndexColumn>(), index.StopList, (string) null, SQLDdlTracker.Convert(index.ChangeTracking), FulltextSearchIndex.eCrawlType.Unknown, true), (QuerySyntax.Database) null);
   }
 
   public void AlterFullTextSearchIndex(

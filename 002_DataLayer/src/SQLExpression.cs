@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq.Expressions;
 using DataLayer.SimpleParser;
-using Trace = DataLayer.Tracing;
 using MetaDataDefinition;
 using System.Linq;
 using DataLayer.Expressions;

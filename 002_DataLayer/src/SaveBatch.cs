@@ -825,7 +825,7 @@ namespace DataLayer
 		        if (!response.errors.HasErrors())
 		        {
                     transaction.Commit();
-                    BuildResponse(transaction, null, response);
+                    BuildResponse(transaction, (Dictionary<string, SaveDataItem>)null, response);
                 }
 		        return response;
 		    }
@@ -1049,7 +1049,7 @@ namespace DataLayer
 			        {
 			            throw new Exception(S._S("Unable to find business object '{0}' by relationship by name '{1}'.", commandData.ObjectType, lte.RelationshipName));
 			        }
-                    lte.Relation = relationshipMetaData;
+                    lte.Relation = relationshipMetaData.Tag;
 				    // check relation tables in current objects - maybe it does not exists in DB
 				    ObjectTransaction.ObjectOp relatedObjectOp;
 				    if (transaction.Ops.TryGetValue(lte.RelatedObjectId, out relatedObjectOp))

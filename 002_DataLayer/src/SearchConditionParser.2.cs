@@ -22,7 +22,7 @@ namespace DataLayer
         static IEnumerable<AdvancedSearchCondition> GetAdvancedSearchCondition(
             string searchTableRef, string currentObjectTableRef, IFieldResolver currentObjectData, ISessionContext context, 
             string otherObjectTableRef, IFieldResolver otherObjectData, string outerObjectTableRef, IFieldResolver outerObjectData,
-            IPromptResolver prompt, ISearchCondition condition,	Dictionary<string, string> relatedObjectRefs, bool doDetailedValidation,
+            IPromptResolver prompt, ISearchCondition condition,	Dictionary<string, string> relatedObjectRefs = null, bool doDetailedValidation = false,
             string compositeActionId = null, string parentActionExecutionInstanceId = null)
         {
             var resultConditions = new List<AdvancedSearchCondition>();

@@ -92,7 +92,7 @@ namespace DataLayer
         {
             bool queryNotEquals = c.Condition == "{{}}";
             string searchFor;
-            string lcid = ObjectQuery.GetFourDigitLCID(context.LanguagePack());
+            string lcid = ObjectQuery.GetFourDigitLCID(context.LanguagePack()).ToString();
             HashSet<string> textStopWords = ObjectQuery.RetrieveFullTextStopWordsFromServer(context, context.LanguagePack());
 
             FullTextSearch fullTextSearch = new FullTextSearch(c.FieldValue.ToString(), null, FullTextSearchOptions.StemAll, textStopWords);

@@ -352,6 +352,24 @@ namespace DataLayer
             return true;
         }
 
+        public static bool FindRelationshipByDesignerName(ISessionContext sessionContext,
+            string tableRef, string designerName, out string relatedTableRef, out IRelationshipMetaData relationship,
+            IConnection outerConnection = null)
+        {
+            ITableMetaData tableMeta = Meta.Readonly.Get<ITableMetaData>(tableRef, sessionContext, outerConnection);
+            if (tableMeta == null)
+                throw new DataLayerException(S._E("Business object definition '{0}' is not found.", tableRef));
+
+            relatedTableRef = null;
+            string relationshipKey;
+            relationship = tableMeta.FindRelationshipByDesignerName(sessionContext, designerName, out relationshipKey, outerConnection);
+            if (relationship == null)
+                return false;
+
+            relatedTableRef = relationshipKey.TableRefFromRelationshipKey();
+            return true;
+        }
+
         public static IRelationshipMetaData FindRelationshipByDesignerName(this ITableMetaData tableMeta,
             ISessionContext context, string designerName, out string relKey,
             IConnection outerConnection = null)

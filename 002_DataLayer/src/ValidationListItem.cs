@@ -42,7 +42,7 @@ namespace DataLayer
         }
 
         public Dictionary<string, int> PrepareFieldMap(MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData tableMetaData,
-            DataLayer.Modules.FieldValidation.FieldValidationTable fieldValidationTable, DataLayer.ISessionContext sessionContext)
+            DataLayer.FieldValidationTable fieldValidationTable, DataLayer.ISessionContext sessionContext)
         {
             // Validation list record definition.
             var fieldMap = new Dictionary<string, int> { { fieldValidationTable.StoreFieldRef.Replace("(other)",string.Empty), 0} }; // validation fields
@@ -66,7 +66,7 @@ namespace DataLayer
         }
 
         public object[] PrepareForClient(MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData tableMetaData,
-            DataLayer.Modules.FieldValidation.FieldValidationTable fieldValidationTable,
+            DataLayer.FieldValidationTable fieldValidationTable,
             DataLayer.ISessionContext sessionContext)
         {
             // Validation list record data array definition.

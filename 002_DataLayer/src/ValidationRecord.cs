@@ -5,7 +5,9 @@ namespace DataLayer
 {
     internal struct ValidationRecord
     {
+        public int Index;
         public string Id;
+        public object Display;
         public object Value; //This value is not to be shared. Use the NeutralValue instead
         public object NeutralValue; //This is a locale independent storage respresentation for use in the validation logic and stores.
         public IFieldResolver FieldResolver;

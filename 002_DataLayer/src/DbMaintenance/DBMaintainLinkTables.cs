@@ -6,7 +6,6 @@ using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DDL = DataLayer.DDL;
-using Meta = DataLayer.MetaDataOperations;
 
 namespace DataLayer.DbMaintenance
 {

@@ -80,7 +80,7 @@ namespace DataLayer.DbMaintenance
         /// <param name="connection">connection</param>
         public static IEnumerable<string> GetMustHaveLocalizedColumnNames(string realColumnName, ISessionContext context, IConnection connection)
         {
-            return LocalizationUtils.GetSupportedLanguagePacks(includeDefault: false, context, connection)
+            return LocalizationUtils.GetSupportedLanguagePacks(enabledOnly: false, context, connection)
                                     .Select(languagePack => LocalizationUtils.GetLocalizedColumnName(realColumnName, languagePack));
         }
 

@@ -57,7 +57,7 @@ internal sealed partial class DbTableSchemaChange_Alter : DbTableSchemaChange {
         if (NewAuditTable != null && currentAuditTable != null && currentAuditTable.Relationships != null) {
             //Copy the related system auto audit tables settings
             foreach (var key in currentAuditTable.Relationships.Keys) {
-                NewAuditTable.Relationships.Add(key, currentAuditTable.Relationships[key]);
+                NewAuditTable.Relationships.Add(key, (RelationshipMetaData)currentAuditTable.Relationships[key]);
             }
         }
         _syncIndexMethod = DBMaintain.SyncIndexMethod.SyncSchemaIndexesWithMetadataIndexes;

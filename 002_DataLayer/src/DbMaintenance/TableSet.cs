@@ -425,7 +425,7 @@ namespace DataLayer.DbMaintenance
 					fullTextSearchIndexMeta.StopList = tableMeta.FullTextSearchIndex.StopList;
 				}
 
-				foreach (KeyValuePair<string, IFullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
+				foreach (KeyValuePair<string, FullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
 				{
 					if (!fullTextSearchIndexMeta.Fields.ContainsKey(fieldPair.Key))
 					{
@@ -441,7 +441,7 @@ namespace DataLayer.DbMaintenance
 					fullTextSearchIndexMeta.StopList = tableMeta.FullTextSearchIndex.StopList;
 				}
 
-				foreach (KeyValuePair<string, IFullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
+				foreach (KeyValuePair<string, FullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
 				{
 					if (!fullTextSearchIndexMeta.Fields.ContainsKey(fieldPair.Key))
 					{
@@ -457,7 +457,7 @@ namespace DataLayer.DbMaintenance
 					fullTextSearchIndexMeta.StopList = tableMeta.FullTextSearchIndex.StopList;
 				}
 
-				foreach (KeyValuePair<string, IFullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
+				foreach (KeyValuePair<string, FullTextSearchIndexField> fieldPair in tableMeta.FullTextSearchIndex.Fields)
 				{
 					if (!fullTextSearchIndexMeta.Fields.ContainsKey(fieldPair.Key))
 					{

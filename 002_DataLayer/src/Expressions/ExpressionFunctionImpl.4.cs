@@ -6,9 +6,6 @@ using System.Linq.Expressions;
 using System.Text;
 using DataLayer.Actions;
 using DataLayer.BusinessIncidents;
-using DataLayer.Caching;
-using DataLayer.CentralConfig;
-using DataLayer.Data.Search;
 using DataLayer.Email;
 using DataLayer.Exceptions;
 using DataLayer.Expressions.NamedExpressions;
@@ -47,7 +44,7 @@ using MetaDataDefinition.Revisions.R1.UIMetaData;
 using MetaDataDefinition.Revisions.R1.ViewData;
 using MetadataRead;
 using ObjectLock.Common;
-using QuerySyntax;
+using static DataLayer.QuerySyntax;
 using RecordOperations;
 using SaaS.Communications.Connection;
 using SaaS.Communications.Interface;
@@ -63,8 +60,7 @@ using SaaS.Shared.Utilities.Common;
 using SaaS.Shared.Utilities.CTE;
 using Shared.Utilities;
 using Regex = System.Text.RegularExpressions.Regex;
-using TypeDescriptor = MetaDataDefinition.Revisions.R1.TypeDescriptor.TypeDescriptor;
-using ValueType = MetaDataDefinition.Revisions.R1.TypeDescriptor.TypeDescriptor.ValueType;
+using TypeDescriptor = DataLayer.Expressions.TypeDescriptor;
 
 namespace DataLayer.Expressions
 {

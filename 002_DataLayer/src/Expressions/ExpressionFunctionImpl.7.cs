@@ -101,7 +101,7 @@ namespace DataLayer.Expressions
             var ct = q.AddRelatedTable(null, relationAttributeName, pt, relatedTableFieldRef, QueryJoinKind.LeftOuter);
             var ctId = ct.Table.PrimaryKeyFieldRef;
             string relatedTableRef = ((ITableMetaDataBrief)ct.Table).TableRef;
-            ExpressionMetaData expressionMeta = GetSubExpressionArg(args, 3, "ForEachChild", relatedTableRef, null, ec);
+            IExpressionMetaData expressionMeta = GetSubExpressionArg(args, 3, "ForEachChild", relatedTableRef, null, ec);
             q.AddFields(ct.TableKey, expressionMeta.FieldRefs);
             q.AddWhere(r => r.of[pt, ptId] == parentRecId);
 
@@ -201,10 +201,10 @@ namespace DataLayer.Expressions
             {
                 return null;
             }
-            string expression = Convert.ToString(fieldValue);
+            string expression = Convert.ToString((object)fieldValue);
 
             var expStatus = new ExpressionStatus.Status(ec.SessionContext, objTableRef, null, null) { functionEvalContext = ExpressionFunction.EvalContext.Server, doDetailedValidation = false };
-             var expressionMetadata = ExpressionParser2.ParseExpression(expression, expStatus) as MetaDataDefinition.Revisions.R1.ExpressionMetaData.ExpressionMetaData;
+             var expressionMetadata = ExpressionParser2.ParseExpression(expression, expStatus) as MetaDataDefinition.Revisions.R1.ExpressionMetaData;
             if (!expStatus.Ok())
                 throw new ApplicationException("EvalField: expression error: " + expStatus.ErrorMessages[0].ToString());
 
@@ -236,7 +236,7 @@ namespace DataLayer.Expressions
             var ct = q.AddRelatedTable(null, relationAttributeName, pt, relatedTableFieldRef, QueryJoinKind.LeftOuter);
             string relatedTableRef = ((ITableMetaDataBrief)ct.Table).TableRef;
             var ctId = ct.Table.PrimaryKeyFieldRef;
-            ExpressionMetaData expressionMetadata = GetSubExpressionArg(args, 3, "IsTrueForAllChildren", relatedTableRef, null, ec);
+            IExpressionMetaData expressionMetadata = GetSubExpressionArg(args, 3, "IsTrueForAllChildren", relatedTableRef, null, ec);
             q.AddFields(ct.TableKey, expressionMetadata.FieldRefs);
             q.AddWhere(r => r.of[pt, ptId] == parentRecId);
 

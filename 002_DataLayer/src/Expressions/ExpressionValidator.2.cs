@@ -10,6 +10,7 @@ using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using static DataLayer.Expressions.ExpressionFunctionImpl;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Service;
+using Relationship = MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData;
 
 using SaaS.Data.MultiLanguage;
 
@@ -237,7 +238,7 @@ namespace DataLayer.Expressions
 
 									if (valListBOMetaData != null && valListBOMetaData.PureValidationObject)
 									{
-										ValidationListClientDataContainer valListClientContainer = ValidationListDataController.GetValidationListDataWithoutCondition(selectedTableMetaData.TableRef, selectNode.Selector, "", null, context: status.context);
+										ValidationListClientDataContainer valListClientContainer = ValidationListDataController.GetValidationListDataWithoutCondition(selectedTableMetaData.TableRef, selectNode.Selector, "", null, status.context);
 
 										targetType.Type.ValidatedFieldMetaData = validatedTargetField;
 										targetType.Type.ValidationListClientDataContainer = valListClientContainer;

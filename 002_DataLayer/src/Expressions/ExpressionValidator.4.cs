@@ -9,7 +9,6 @@ using MetaDataDefinition.Revisions.R1;
 using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions;
-using static MetaDataDefinition.Revisions.R1.StandardFields;
 using SerializationHelper;
 using Infrastructure;
 

@@ -123,7 +123,7 @@ namespace DataLayer.Expressions
                                     status.AddInfo(node, S._S("The relationship reference <code>[{0}.{1}]</code> refers to the relationship <code>{2}</code> from <code>{3}</code> to <code>{4}</code>.  Make sure this is what you intend.", current_business_object_table_ref, rdnode.Tag, match.RelationshipMeta.DesignerName, match.SourceTableMeta.TableRef, match.RelatedTableMeta.TableRef));
                                 if (matchRelationshipMetaData.ThereCardinality == RelationshipCardinality.ManyValues && !ExpressionLegacy.IsOtherTable(current_business_object_table_ref, status))
                                 {
-                                    status.AddInfo(node, S._S("The relationship <code>[{0}.{1}]</code> is {2} .  Selection will fail with an ambiguous result set error if there is more than one related object.", current_business_object_table_ref, rdnode.Tag, matchRelationshipMetaData.Cardinality()));
+                                    status.AddInfo(node, S._S("The relationship <code>[{0}.{1}]</code> is {2} .  Selection will fail with an ambiguous result set error if there is more than one related object.", current_business_object_table_ref, rdnode.Tag, matchRelationshipMetaData.Cardinality));
                                 }
                                 rdnodeResult = new TypedValue
                                 {
@@ -325,7 +325,7 @@ namespace DataLayer.Expressions
                                 {
                                     if (relationship.ThereCardinality == RelationshipCardinality.ManyValues && !ExpressionLegacy.IsOtherTable(current_business_object_table_ref, status))
                                     {
-                                        status.AddWarning(node, S._S("The link reference [<b>link</b>:<code>{3}</code>] identifies the relationship [<code>{0}.{1}</code>] (<code>{2}</code>) which is {4}.  This selector will choose a single object from among the ones available.", current_business_object_table_ref, rdnode.Tag, relationship.DesignerName, rdnode.Field, relationship.Cardinality()));
+                                        status.AddWarning(node, S._S("The link reference [<b>link</b>:<code>{3}</code>] identifies the relationship [<code>{0}.{1}</code>] (<code>{2}</code>) which is {4}.  This selector will choose a single object from among the ones available.", current_business_object_table_ref, rdnode.Tag, relationship.DesignerName, rdnode.Field, relationship.Cardinality));
                                     }
                                     rdnodeResult = new TypedValue
                                     {

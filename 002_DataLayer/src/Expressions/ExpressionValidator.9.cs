@@ -443,7 +443,7 @@ namespace DataLayer.Expressions
                         var rows = requiredType.ValidationListClientDataContainer.Data;
                         if (literalValue.Value != null && !ValidationListDataController.ContainerHasValidationListItem(requiredType.ValidationListClientDataContainer, literalValue.Value.ToString()))
                         {
-                            var containedValidationList = status.Registry.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IValidationListDefinition>(requiredType.ValidatedFieldMetaData.ValidatorRef, context: status.context, connection: status.outerConnection);
+                            var containedValidationList = status.Registry.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IValidationListDefinition>(requiredType.ValidatedFieldMetaData.ValidatorRef, status.context, status.outerConnection);
                             if (literalValue.Value is string)
                             {
                                 foreach (string val in (literalValue.Value as string).Split(new char[] { ',' }))

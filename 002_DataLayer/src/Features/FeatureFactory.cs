@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DataLayer.Features.Providers;
-using SaaS.Configuration;
 
 namespace DataLayer.Features
 {

@@ -752,6 +752,17 @@ namespace MSSQLServer
 			return deleteRow.Count();
 		}
 
+		public void AddConstraint(System.String tableName, Constraint constraint, System.String schema = null)
+		{
+			switch (constraint)
+			{
+				case KeyConstraint key: AddConstraint(tableName, key, schema); break;
+				case DefaultConstraint def: AddConstraint(tableName, def, schema); break;
+				case ForeignKeyConstraint fk: AddConstraint(tableName, fk, schema); break;
+				default: throw new ArgumentException("Unsupported constraint type", nameof(constraint));
+			}
+		}
+
 		public void AddConstraint(System.String tableName, KeyConstraint constraint, System.String schema = null)
         {
             var table = ValidateConstraint(tableName, constraint, schema);

@@ -35,6 +35,10 @@ namespace MSSQLServer
             this.ParentId = parentId;
             this.FullName = SchemaUtility.GetScopedName(name, schemaName);
         }
+        public DbName(string name, string schemaName, DbObject.ObjectType type)
+            : this(name, schemaName, (int)type)
+        {
+        }
         public DbName(DbName name)
         {
             this.Name = name.Name;
@@ -75,6 +79,7 @@ namespace MSSQLServer
         {
             Unknown = 0,
             Table,
+            UserTable = Table,
             View,
             SystemTable,
             DefaultConstraint,
@@ -379,7 +384,7 @@ namespace MSSQLServer
             this.IsUserDefinedName = isUserDefinedName;
         }
 
-        public ForeignKeyConstraint(string name, int id, string schemaName, ObjectType objectType, int parentId, DateTime creationDate, DateTime modificationDate, string[] columns, string referencedTable, string referencedTableSchema, string[] referencedColumns, ReferenceAction onUpdate, ReferenceAction onDelete, bool isDisabled, bool isUserDefinedName
+        public ForeignKeyConstraint(string name, int id, string schemaName, ObjectType objectType, int parentId, DateTime creationDate, DateTime modificationDate, string[] columns, string referencedTable, string referencedTableSchema, string[] referencedColumns, ReferenceAction onUpdate, ReferenceAction onDelete, bool isDisabled, bool isUserDefinedName = true, bool isNotForReplication = false
         )
             : base(name, id, schemaName, objectType, parentId, creationDate, modificationDate)
         {
@@ -392,7 +397,9 @@ namespace MSSQLServer
             this.OnDelete = onDelete;
             this.IsDisabled = isDisabled;
             this.IsUserDefinedName = isUserDefinedName;
+            this.IsNotForReplication = isNotForReplication;
         }
+        public readonly bool IsNotForReplication;
         public override DbObject Clone()
         {
             return new ForeignKeyConstraint(this, (string[])this.Columns.Clone(), this.ReferencedTable, this.ReferencedTableSchema, (string[])this.ReferencedColumns.Clone(), this.OnUpdate, this.OnDelete, this.IsDisabled, this.IsUserDefinedName);
@@ -429,6 +436,7 @@ namespace MSSQLServer
             Heap,
             Clustered,
             Nonclustered,
+            NonClustered = Nonclustered,
             XML,
             Spatial,
             ClusteredColumnStore,

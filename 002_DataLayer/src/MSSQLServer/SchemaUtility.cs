@@ -792,7 +792,7 @@ namespace MSSQLServer
             return (index != null) && (IndexOf(index.Columns, name) >= 0);
         }
 
-        public static bool IsColumnReferenced(Table table, string name, bool checkFulltextIndex = true)
+        public static bool IsColumnReferenced(Table table, string name, bool keepTypeAligned = true)
         {
             if (table == null) return false;
             foreach (Constraint constraint in table.Constraints)
@@ -804,7 +804,7 @@ namespace MSSQLServer
             {
                 if (IsColumnReferenced(index, name)) return true;
             }
-            if ((checkFulltextIndex) && (table.FulltextSearchIndex != null))
+            if ((keepTypeAligned) && (table.FulltextSearchIndex != null))
             {
                 if (IsColumnReferenced(table.FulltextSearchIndex, name)) return true;
             }

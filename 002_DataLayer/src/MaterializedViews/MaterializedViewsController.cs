@@ -486,7 +486,7 @@ namespace DataLayer.MaterializedViews
                     query.AddTable("FRS_GlobalAuditLog");
                     query.AddFields("ParentLink_RecID");
                     query.AddWhere(r => r.tf["ParentLink_Category"] == viewPartMeta.TableRef);
-                    query.AddWhere(r => r.tf["EventDateTime"] >= from);
+                    query.AddWhere(r => r.tf["EventDateTime"] >= (DataValue)from);
                     return query.Select(r => r.tf["ParentLink_RecID"].FetchString()).ToList();
                 }
             }

@@ -32,7 +32,7 @@ namespace DataLayer.QuerySupport
 
 		protected virtual ObjectQuery CreateObjectQuery(QueryModel queryModel, out IObjectQueryModelVisitor objectQueryModelVisitor)
 		{
-			ObjectQuery objectQuery = new ObjectQuery(SessionContext, false, MetaDataDefinition.PasswordFieldBehavior.UI, null);
+			ObjectQuery objectQuery = new ObjectQuery(SessionContext, false, PasswordFieldBehavior.UI, null);
 			objectQueryModelVisitor = CreateQueryModelVisitor(objectQuery);
 			queryModel.Accept(objectQueryModelVisitor);
 

@@ -13,7 +13,8 @@ namespace DataLayer.Transaction
             Add = Link,
             AddChild = Link,
             Create = Link,
-            NormalLink = Link
+            NormalLink = Link,
+            Refer = Link
         }
 
         /// <summary>

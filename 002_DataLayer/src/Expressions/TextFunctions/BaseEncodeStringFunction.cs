@@ -4,7 +4,6 @@ using static MetaDataDefinition.Revisions.R1.ExpressionMetaData;
 using SharedLocalization;
 using static DataLayer.ExpressionStatus;
 using SaaS.Shared.Collections.Extensions;
-using Strings;
 
 namespace DataLayer.Expressions.TextFunctions
 {

@@ -14,7 +14,7 @@ namespace DataLayer.Extensions.Email
                 return null;
             }
             return DataLayer.Email.EmailFieldResolver.SupportedEmailFieldPropertyInfos
-                .ToDictionary(x => x.Name, x => emailData[x.Name]);
+                .ToDictionary(x => x.Name, x => (object)emailData[x.Name]);
         }
     }
 }

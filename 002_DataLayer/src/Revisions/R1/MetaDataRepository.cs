@@ -160,7 +160,7 @@ namespace DataLayer.Revisions.R1
         public IEnumerable<T> GetAll<T>(ISessionContext session, IConnection outerConnection = null) 
             where T : class, IReadOnlyMetaData
         {
-            return GetAll<T>(session, null, outerConnection);
+            return GetAll<T>(session, (System.Linq.Expressions.Expression<Func<Record, bool>>)null, outerConnection);
         }
 
         public IEnumerable<T> GetAll<T>(ISessionContext session, System.Linq.Expressions.Expression<Func<Record, bool>> dbWhere, IConnection outerConnection = null) 
@@ -1999,7 +1999,7 @@ namespace DataLayer.Revisions.R1
                         Definition = JsonObject.ObjectToJson(data),
                         LastModified = data.LastModified,
                         ModifiedBy = data.ModifiedBy,
-                        Revision = data.Revision,
+                        Revision = data.Revision.ToString(),
                         CreatedBy = data.ModifiedBy
                     };
                 }

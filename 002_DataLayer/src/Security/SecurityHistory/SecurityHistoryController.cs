@@ -584,7 +584,7 @@ namespace DataLayer.Security.SecurityHistory
         {
             if (providerInfo == null)
             {
-                return SaaS.Shared.S._S("Internal");
+                return S._S("Internal");
             }
             return GetProviderTypeString(providerInfo.ProviderType);
         }

@@ -5,6 +5,19 @@ namespace SaaS.Shared.Extensions
 {
     public static class ExceptionExtensions
     {
+        public static IEnumerable<Exception> GetNestedExceptions(this Exception exception)
+        {
+            if (exception == null)
+                yield break;
+            yield return exception;
+            var inner = exception is AggregateException aggregate ? aggregate.InnerExceptions : (IEnumerable<Exception>)new[] { exception.InnerException };
+            foreach (var ex in inner)
+            {
+                foreach (var nested in GetNestedExceptions(ex))
+                    yield return nested;
+            }
+        }
+
         public static string GetNestedMessages(this Exception exception)
         {
             var messages = new List<string>();

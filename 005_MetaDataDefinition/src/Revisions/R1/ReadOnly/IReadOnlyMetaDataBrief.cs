@@ -1,6 +1,6 @@
 namespace MetaDataDefinition.Revisions.R1.ReadOnly
 {
-	public interface IReadOnlyMetaDataBrief
+	public interface IReadOnlyMetaDataBrief : IReadOnlyMetaData
 	{
 
 	}
