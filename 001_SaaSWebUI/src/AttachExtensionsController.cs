@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DataLayer;
 using DataLayer.Attachments;
 using DataLayer.Html;
-using ServiceManager.Security.Authorization;
 using SaaS.WebUI.MetadataServices;
 using DataAccess = global::DataLayer.DataAccess;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using DataLayer;
-using HEAT.HttpContext;
 using HEAT.Services.HEATTimeZoneMetaData;
 using HEAT.WebUI;
 using HEAT.WebUI.CustomStore;

@@ -6,9 +6,7 @@ using System.Web.UI.WebControls;
 using DataLayer;
 using MetaDataDefinition.Resource;
 using SaaS.Security;
-using SaaS.WebUI.Utils;
 using ServiceManager.Platform.Shared;
-using ServiceManager.Security;
 using SessionContext = SaaS.WebUI.SessionContext;
 
 namespace SaaS.WebUI

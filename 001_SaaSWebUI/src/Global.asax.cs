@@ -421,6 +421,7 @@ namespace SaaS.WebUI
 				| UpperMidCodeCharts.Katakana | UpperMidCodeCharts.KatakanaPhoneticExtensions | UpperMidCodeCharts.CjkUnifiedIdeographs | UpperMidCodeCharts.CyrillicExtendedB
 				| UpperMidCodeCharts.ModifierToneLetters | UpperMidCodeCharts.LatinExtendedD,
 				UpperCodeCharts.None);
+			_logger.LogInfo(SubSystemID.AppServer_100, new LoggingContext(LogAccess.SystemLoggingAppName), "Application_Start completed");
 		}
 
 		private void RegisterMVC()

@@ -32,6 +32,7 @@ namespace SaaS.WebUI.Area.Design { }
 namespace SaaS.WebUI.Area.Locale { }
 namespace SaaS.WebUI.Area.Setup { }
 namespace SaaS.WebUI.AttachmentBrowser { }
+namespace SaaS.WebUI.BRADALIN { }
 namespace SaaS.WebUI.Attachments { }
 namespace SaaS.WebUI.Bundles { }
 namespace SaaS.WebUI.C._the_UI_Preferences { }
@@ -197,3 +198,5 @@ namespace SaaS.WebUI.XsdGeneration { }
 namespace JalleVan.Shared.Configuration { }
 namespace JalleVan.Shared.Extensions { }
 namespace SaaS.WebUI.RemoteControl.Forms.Helpers { }
+namespace SaaS.WebUI.Action.Models { }
+namespace SaaS.WebUI.ScriptBuilder { }

@@ -5,7 +5,6 @@ using HEAT.Cache.Contract;
 using HEAT.Cache.InMemory.Configuration;
 using HEAT.Hub;
 using ServiceManager.Logging;
-using ServiceManager.Logging.Config;
 
 namespace SaaS.WebUI
 {

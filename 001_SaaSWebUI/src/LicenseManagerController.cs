@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Data;
 using ServiceManager.ScriptBuilder.DataQuery;
-using ServiceManager.AppServer.Common;
 using DataLayer.Extensions;
 using DataLayer;
 using MetaDataDefinition;

@@ -17,7 +17,6 @@ using Uno.Authentication;
 using Uno.Authentication.Middleware;
 using HEAT.Owin;
 using HEAT.Owin.Logging;
-using HEAT.Owin.Utils;
 using HEAT.ServiceHelpers;
 using Microsoft.Owin.Logging;
 using Uno.Authentication.Middleware.Authentication;
@@ -27,7 +26,6 @@ using Uno.Authentication.Middleware.OidcParameters;
 using Uno.Authentication.Middleware.SecureUrl;
 using Heat.Owin;
 using Heat.Owin.SessionMapping;
-using ConfigEditor = Global.ConfigEditor;
 using System.Configuration;
 using System.Net;
 using SaaS.WebUI.Services;
@@ -68,7 +66,7 @@ namespace SaaS.WebUI
             app.SetLoggerFactory(new HeatOwinLoggerFactory());
 
             Func<IOwinRequest, string> identityServerUrl = OwinStartupHelper.GetIdentityServerUrl;
-            List<string> pathPatternExclusions = new List<string>(ConfigEditor.SecurityControllerConfiguration.AuthorizeExclusions);
+            List<string> pathPatternExclusions = new List<string>(Global.ConfigEditor.SecurityControllerConfiguration.AuthorizeExclusions);
             pathPatternExclusions.Add("CacheControl.asmx");
             // the following .asmx is allowed to access anonymously, because it is used for
             // logout in the renewal popup. It cannot logout when the session is invalid,

@@ -3,7 +3,6 @@ using HEAT.WebUI.ControllerHelpers.src;
 using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
-using ServiceManager.AppServer.Contract.WebService;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;

@@ -204,7 +204,7 @@ namespace SaaS.WebUI
             try
             {
                 DateTime currentUTCTime = DateTime.UtcNow;
-                DataLayer.Insert insert = new DataLayer.Insert("Bradalin_SingleTask", "");
+                DataLayer.Insert insert = new DataLayer.Insert("Bradalin_SingleTask", "", null);
                 insert.SetValue("TaskKey", taskKey);
                 insert.SetValue("HostName", Dns.GetHostName());
                 insert.SetValue("LastModDateTime", currentUTCTime);

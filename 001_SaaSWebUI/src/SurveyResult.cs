@@ -20,7 +20,7 @@ namespace SaaS.WebUI.src
         
     }
 	
-    public class SurveyController
+    public partial class SurveyController
     {
     }
 }

@@ -7,7 +7,7 @@ using DataAccess = global::DataLayer.DataAccess;
 
 namespace SaaS.WebUI.src
 {
-    public static class TableSettingsController
+    public static partial class TableSettingsController
     {
         public static void CreateTableSettings(TableMetaDataSettings tableSettings, string tableRef, ISessionContextEx ctx)
         {

@@ -1,5 +1,6 @@
 using Heat;
 using Resources;
+using SaaS.WebUI;
 using System;
 
 public partial class Tests : Main

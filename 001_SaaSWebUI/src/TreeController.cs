@@ -21,7 +21,7 @@ namespace SaaS.WebUI.src
     /// <summary>
     /// A tree controller for the tree hierarchy.
     /// </summary>
-    public class TreeController
+    public partial class TreeController
     {
         private static List<ObjectTreeData> ProcessQueryResult(DataLayer.ISessionContext context, DataLayer.ObjectTable locationTbl, DataLayer.ObjectTable tbl,
             DataLayer.ObjectQuery query, string ouRecId)

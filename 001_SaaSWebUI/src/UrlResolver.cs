@@ -42,6 +42,17 @@ namespace SaaS.WebUI
             return new Uri(new Uri(clientUrl.GetLeftPart(UriPartial.Authority)), resolved).ToString();
         }
 
+        public static string ResolveServerUrl(HttpRequest request, string relativeUrl, int port)
+        {
+            var resolved = ResolveServerUrl(request, relativeUrl);
+            if (port <= 0 || !Uri.IsWellFormedUriString(resolved, UriKind.Absolute))
+            {
+                return resolved;
+            }
+
+            return new UriBuilder(resolved) { Port = port }.Uri.ToString();
+        }
+
         public static Uri GetClientRequestUrl(HttpRequest request)
         {
             if (request == null)

@@ -11,7 +11,7 @@ using HEAT.WebUI.ValidationList;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace SaaS.WebUI {
-    public class ValidationListProvider: IValidationListProvider {
+    public partial class ValidationListProvider: IValidationListProvider {
         private IAccountService accountService;
 
         public ValidationListProvider(IAccountService accountService) {

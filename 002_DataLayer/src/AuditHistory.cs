@@ -292,7 +292,7 @@ namespace DataLayer
                     object? value;
                     if (!otherOp.TryGetCurrentValue(otherOp.Table.DisplayFieldRef, out value, null))
                     {
-                        if (otherOp.OpKind == ObjectTransaction.ObjectOp.ChangeKind.Create)
+                        if (otherOp.OpKind == ObjectTransaction.ObjectOp.Kind.Create)
                             value = "";
                         else
                             value = transaction.GetCurrentValue(otherOp.Id, otherOp.Table.DisplayFieldRef, null);

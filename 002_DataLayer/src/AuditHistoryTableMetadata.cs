@@ -13,7 +13,7 @@ namespace DataLayer
   /// <summary>
   ///  Метаданные полей HeatAuditHistory таблиц
   /// </summary>
-  public static class AuditHistoryTableMetadata
+  public static partial class AuditHistoryTableMetadata
   {
     public static FieldMetaData FieldRecId(ISessionContext context)
     {

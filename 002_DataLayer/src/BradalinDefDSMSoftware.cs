@@ -41,7 +41,7 @@ namespace DataLayer
                 // the following code was added to be executed when the validation is being executed while the parent BO hasn't yet been created
                 foreach (LinkEntry linkEntry in existingLinks)
                 {
-                    t.AddLink(linkOnSave: true, relatedObjectType: linkEntry.RelatedObjectType, relatedObjectId: linkEntry.RelatedObjectId, "BRADALIN_data_dsm_software#", onChangeDSMDataId[sessionContext.SessionId()], linkEntry.Relation);
+                    t.AddLink(true, linkEntry.RelatedObjectType, linkEntry.RelatedObjectId, "BRADALIN_data_dsm_software#", onChangeDSMDataId[sessionContext.SessionId()], linkEntry.Relation);
                 }
                 onChangeDSMDataId.Remove(sessionContext.SessionId());
                 onChangeResultId.Remove(sessionContext.SessionId());
@@ -67,8 +67,8 @@ namespace DataLayer
                         {
                             if (!string.IsNullOrEmpty(dsmDataID))
                             {
-                                t.AddLink(linkOnSave: true, relatedObjectType: linkEntry.RelatedObjectType,
-                                          relatedObjectId: linkEntry.RelatedObjectId,
+                                t.AddLink(true, linkEntry.RelatedObjectType,
+                                          linkEntry.RelatedObjectId,
                                           "BRADALIN_data_dsm_software#", dsmDataID, linkEntry.Relation);
                             }
                         }

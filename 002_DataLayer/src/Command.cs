@@ -19,7 +19,7 @@ using ServiceManager.Logging;
 
 namespace DataLayer
 {
-    public abstract class Command
+    public abstract partial class Command
       : IDisposable
     {
         private ConcurrentDictionary<Int16, ConcurrentDictionary<Int32, SqlServerError>> s_SqlServerError

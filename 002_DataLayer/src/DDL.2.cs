@@ -820,6 +820,8 @@ namespace DataLayer
             Cascade,
             SetNull,
             SetDefault,
+            CASCADE = Cascade,
+            NO_ACTION = NoAction,
         }
 
         public ForeignKeyConstraint()

@@ -186,7 +186,7 @@ public static class DefinitionMerge
                 // If we got list diff then target element value must by of IList<T> type, and
                 // element count, as well as T  in target must match count and type in list diff
                 Type listElementType = null;
-                if (currentValue != null && ReflectionUtils.IsList(currentValue.GetType(), ref listElementType))
+                if (currentValue != null && ReflectionUtils.IsList(currentValue.GetType(), out listElementType))
                 {
                     IList   currentList = currentValue as IList;
                     ListDiff listDiff    = kvp.NewValue as ListDiff;

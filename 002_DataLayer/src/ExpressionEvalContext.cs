@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace DataLayer
 {
-    public class ExpressionEvalContext : IExpressionEvalContext
+    public partial class ExpressionEvalContext : IExpressionEvalContext
     {
         private IFieldResolver thisRecord;
         private IFieldResolver otherRecord;

@@ -91,6 +91,7 @@ namespace DataLayer
 			TestForValidationList,
 			Real,
 			All,
+			PATH_ENV,
 		}
 
 		[Flags]

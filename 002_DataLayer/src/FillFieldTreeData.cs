@@ -8,7 +8,7 @@ using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {
-    public static class FillFieldTreeData
+    public static partial class FillFieldTreeData
     {
         /// <summary>
         /// For backward compatibility in local server code.

@@ -12,7 +12,7 @@ using JsonReadWrite;
 
 namespace DataLayer
 {
-    public class FormDef
+    public partial class FormDef
     {
         /// <summary>
         /// A referenced RuleMetaData object will be serialized by ClientConfigController.SetupClientConfigVars.

@@ -8,6 +8,7 @@ namespace DataLayer
         Create = 1,
         View = 2,
         Update = 3,
-        Delete = 4
+        Delete = 4,
+        LAYOUT = 5
     }
 }

@@ -7,6 +7,7 @@ namespace DataLayer
     {
         None = 0,
         Form = 1,
-        FormView = 2
+        FormView = 2,
+        LAYOUT = 3
     }
 }

@@ -31,7 +31,6 @@ namespace DataLayer
                 throw new ApplicationException(TR.Get("iCalendarParser::GetOccurences: Incorrect DateTime kind"));
             }
 
-            m_calendar.ClearEvaluation();
             utcStartDateTime = utcStartDateTime.Date.AddDays(-2);
             utcEndDateTime = utcEndDateTime.Date.AddDays(1);
 
@@ -39,46 +38,36 @@ namespace DataLayer
 
             foreach (var calendarItem in m_calendar.RecurringItems)
             {
-                HashSet<Ical.Net.DataTypes.Period> periods;
-                RecurringEvaluator revaluator = new RecurringEvaluator(calendarItem);
+                List<Ical.Net.DataTypes.Period> periods = new List<Ical.Net.DataTypes.Period>();
                 CalendarEvent eventItem = (CalendarEvent)calendarItem;
 
-                CalDateTime calDtStart = new CalDateTime(eventItem.DtStart);
-
-                if (m_bIsICalendarString)
+                foreach (Occurrence occurrence in eventItem.GetOccurrences(ToCalDateTime(utcStartDateTime)).TakeWhileBefore(ToCalDateTime(utcEndDateTime)))
                 {
-                    periods = revaluator.Evaluate(calDtStart, utcStartDateTime, utcEndDateTime, false);
+                    periods.Add(occurrence.Period);
                 }
-                else
+
+                if (!m_bIsICalendarString)
                 {
-                    periods = revaluator.Evaluate(calDtStart, utcStartDateTime, utcEndDateTime, false);
-                    foreach (var p in periods)
+                    for (int i = 0; i < periods.Count; i++)
                     {
-                        if (!(p.StartTime.HasTime) && eventItem.DtStart.HasTime)
+                        CalDateTime startTime = periods[i].StartTime;
+                        if (!(startTime.HasTime) && eventItem.DtStart.HasTime)
                         {
-                            p.StartTime = p.StartTime.AddHours(eventItem.DtStart.Hour).AddMinutes(eventItem.DtStart.Minute).AddSeconds(eventItem.DtStart.Second);
+                            startTime = new CalDateTime(startTime.Year, startTime.Month, startTime.Day, eventItem.DtStart.Hour, eventItem.DtStart.Minute, eventItem.DtStart.Second, eventItem.DtStart.TzId);
                         }
-                        if (p.EndTime != null && !(p.EndTime.HasTime) && eventItem.DtEnd.HasTime)
-                        {
-                            p.EndTime = p.EndTime.AddHours(eventItem.DtEnd.Hour).AddMinutes(eventItem.DtEnd.Minute).AddSeconds(eventItem.DtEnd.Second);
-                        }
-                        if (p.EndTime == null)
-                        {
-                            p.Duration = eventItem.Duration;
-                        }
-                        _ = p.Duration;//to calculate the duration
-                        p.EndTime = p.StartTime.Add(eventItem.Duration);
+                        periods[i] = new Ical.Net.DataTypes.Period(startTime, startTime.Add(eventItem.EffectiveDuration));
                     }
                 }
 
                 foreach (var p in periods)
                 {
-                    if (!p.StartTime.Equals(p.EndTime))
+                    CalDateTime endTime = p.EffectiveEndTime;
+                    if (endTime is object && !p.StartTime.Equals(endTime))
                     {
                         lstResult.Add(new TimePeriod()
                         {
                             StartTime = DateTime.SpecifyKind(p.StartTime.Value, DateTimeKind.Utc),
-                            EndTime = DateTime.SpecifyKind(p.EndTime.Value, DateTimeKind.Utc)
+                            EndTime = DateTime.SpecifyKind(endTime.Value, DateTimeKind.Utc)
                         });
                     }
                 }
@@ -92,8 +81,8 @@ namespace DataLayer
             CalendarEvent evt1 = new CalendarEvent()
             {
                 Summary = "evt1",
-                DtStart = new CalDateTime(recurringEvent.DTStart),
-                DtEnd = new CalDateTime(recurringEvent.DTEnd),
+                DtStart = ToCalDateTime(recurringEvent.DTStart),
+                DtEnd = ToCalDateTime(recurringEvent.DTEnd),
                 Uid = Guid.NewGuid().ToString(),
                 RecurrenceRules = new Ical.Net.DataTypes.RecurrencePattern[] {
 					RecurrencePatternToParserFormat(recurringEvent.RRule)
@@ -117,7 +106,7 @@ namespace DataLayer
 
             if (recurrencePattern.Until != null)
             {
-                result.Until = recurrencePattern.Until.Value;
+                result.Until = ToCalDateTime(recurrencePattern.Until.Value);
             }
             if (recurrencePattern.Count != null)
             {
@@ -175,6 +164,11 @@ namespace DataLayer
                 default:
                     throw new ApplicationException(TR.Get("ConvertFrequencyType: Unknown FrequencyType: {0}", frequency.ToString()));
             }
+        }
+
+        private static CalDateTime ToCalDateTime(DateTime value)
+        {
+            return new CalDateTime(value.Year, value.Month, value.Day, value.Hour, value.Minute, value.Second, value.Kind == DateTimeKind.Utc ? "UTC" : null);
         }
     }
 }

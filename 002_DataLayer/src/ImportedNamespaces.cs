@@ -280,3 +280,6 @@ namespace DataLayer.OAuth { }
 namespace DataLayer.ScriptBuilder { }
 namespace DataLayer.Sso { }
 namespace DataLayer.Sso.Uno { }
+namespace DataLayer.Caching { }
+namespace DataLayer.ObjectMatching { }
+namespace DataLayer.Revisions.SignificantContent { }

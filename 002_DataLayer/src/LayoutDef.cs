@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace DataLayer
 {
-    public static class LayoutDef
+    public static partial class LayoutDef
     {
         /// <summary>
         /// Creates ChildPanelData using the values from the passed-in childPanel.

@@ -27,7 +27,7 @@ namespace DataLayer
     /// <item>Holds functions which may need to be integrated within MetaDataDefinition, once we are done with modernizing that library.</item>
     /// </list>
     /// </remarks>
-    public static class MetadataUtils
+    public static partial class MetadataUtils
     {
         /// <summary>
         /// This function searches for the correct metadata given a tableRef that can have the '#', '.' wild cards
@@ -182,7 +182,7 @@ namespace DataLayer
             };
         }
 
-        public static MetaDataDefinition.Revisions.R1.ExpressionMetaData TransposeExpressionMetaData(MetaDataDefinition.Revisions.R1.ReadOnly.IExpressionMetaData expr)
+        public static MetaDataDefinition.Revisions.R1.ExpressionMetaData TransposeExpressionMetaData(this MetaDataDefinition.Revisions.R1.ReadOnly.IExpressionMetaData expr)
         {
             var transposedExpr = (MetaDataDefinition.Revisions.R1.ExpressionMetaData)((ICloneable)expr).Clone();
             var fieldRefs = new List<string>();

@@ -22,7 +22,7 @@ using HEAT.Cache.Configuration;
 
 namespace DataLayer
 {
-    public class ObjectQuery : ObjectTableMap
+    public partial class ObjectQuery : ObjectTableMap
         , IEnumerable<Record>, IDisposable
     {
         public void Dispose()

@@ -49,11 +49,11 @@ namespace DataLayer
                     if (calcRule.Calculated == CalculatedType.OnReadOnly ||
                         calcRule.RecalculateOnLoad)
                     {
-                        System.Linq.Expressions.Expression exp = calcRule.CalculatedExpression;
+                        IExpressionMetaData exp = calcRule.CalculatedExpression;
                         var queryFieldResolver = new QueryFieldResolver(_r, of.ObjectTable.TableKey);
                         var val = ExpressionEvalContext.GetValue(exp, queryFieldResolver, null,
                             _r.m_objectTableMap.m_session, _connection, expressionEvals, of.ObjectTable.Table.TableRef,
-                            calculatedFieldName: calcRule.Name);
+                            ruleName: calcRule.Name);
                         object outputval, outpuvalOriginal = val;
 
                         if (DBDataTypeConversion.TryConvertValueToType(

@@ -15,7 +15,7 @@ namespace DataLayer
         /// <param name="masterData">
         /// Add all master values, it will faster processing, because it doesn't neew to get references for master fields in expressions.
         /// </param>
-        public static DataModel GetDefaultValues(ISessionContext sessionContext, string tableRef, string objectId, IEnumerable<string> formFields, DependentInfo dependentInfo, DataModel masterData, Dictionary<string, string> overridings = null, params string[] formNames)
+        public static DataModel GetDefaultValues(ISessionContext sessionContext, string tableRef, string objectId, IEnumerable<string> formFields, DependentInfo dependentInfo = null, DataModel masterData = null, Dictionary<string, string> overridings = null, params string[] formNames)
         {
             var errors = new SaveResponseErrors();
             var defaultsValues = new DataModel();
@@ -235,7 +235,7 @@ namespace DataLayer
             return response;
         }
 
-        public static SaveAndActionResponse ExecuteAndCommit(ObjectTransaction t, SaveResponseErrors errors, IExecuteAction executeAction)
+        public static SaveAndActionResponse ExecuteAndCommit(this ObjectTransaction t, SaveResponseErrors errors, IExecuteAction executeAction)
         {
             var response = new SaveAndActionResponse();
 

@@ -21,6 +21,7 @@ using ServiceManager.Utils.Logic.Table;
 using DataValue = DataLayer.DataValue;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using FieldRef = System.String;
 
 namespace DataLayer
 {

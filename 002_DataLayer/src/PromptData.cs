@@ -58,6 +58,18 @@ namespace DataLayer
             };
         }
 
+        public static PromptData CreateNewClientPrompt(string fieldName, string fieldType, string actionObjectType, string actionObjectId,
+            string actionParentObjectRelationship, string actionParentObjectRecId, string actionId, object defaultValue, string promptLabel,
+            bool required, bool password, string validList)
+        {
+            var prompt = CreateNewClientPrompt(fieldName, fieldType, actionObjectType, actionObjectId, null, null, actionId, defaultValue, promptLabel, false, validList, required);
+            prompt.DefaultValue = defaultValue;
+            prompt.Password = password;
+            prompt.ActionParentObjectRelationship = actionParentObjectRelationship;
+            prompt.ActionParentObjectRecId = actionParentObjectRecId;
+            return prompt;
+        }
+
         public static PromptData FromPromptField(PromptField promptField)
         {
             return new PromptData
@@ -72,6 +84,8 @@ namespace DataLayer
         }
 
         public string Label { get; set; }
+        public string ActionParentObjectRelationship { get; set; }
+        public string ActionParentObjectRecId { get; set; }
         public string ActionId { get; set; }
         public string ActionObjectId { get; set; }
         public string PromptObjectId { get; set; }

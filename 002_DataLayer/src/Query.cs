@@ -17,7 +17,7 @@ using System.Configuration;
 
 namespace DataLayer
 {
-    public class Query : QuerySyntax, IQueryResult
+    public partial class Query : QuerySyntax, IQueryResult
     {
         protected Record _record;
         protected ObjectTableMap _objectTableMap;

@@ -7,7 +7,7 @@ using static DataLayer.QuerySyntax;
 
 namespace DataLayer
 {
-    public class Record
+    public partial class Record
     {
         internal readonly IDataRecord m_dataRecord;
         internal readonly ObjectDataValue[] m_valuesByIndex;

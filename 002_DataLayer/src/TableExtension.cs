@@ -334,7 +334,7 @@ namespace DataLayer
         }
 
 
-        public static bool FindRelationshipByDesignerName(ISessionContext sessionContext,
+        public static bool FindRelationshipByDesignerName(this ISessionContext sessionContext,
             string tableRef, string designerName, out string relatedTableRef, out string relationshipTag)
         {
             ITableMetaData tableMeta = Meta.Readonly.Get<ITableMetaData>(tableRef, sessionContext);

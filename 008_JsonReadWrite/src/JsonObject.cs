@@ -149,7 +149,7 @@ namespace JsonReadWrite
 			return token.ToObject<List<T>>(CreateSerializer());
 		}
 
-		public static Dictionary<string, object> JsonToDictionary(string json)
+		public static Dictionary<string, object> JsonToDictionary(this string json)
 		{
 			JToken token = Parse(json);
 			if (token == null || token.Type == JTokenType.Null)
@@ -164,14 +164,14 @@ namespace JsonReadWrite
 			return result;
 		}
 
-		public static string ObjectToJson(object value)
+		public static string ObjectToJson(this object value)
 		{
 			var writer = new StringWriter(CultureInfo.InvariantCulture);
 			CreateSerializer().Serialize(writer, value);
 			return writer.ToString();
 		}
 
-		public static string DictionaryToJson(IEnumerable dictionary)
+		public static string DictionaryToJson(this IEnumerable dictionary)
 		{
 			return ObjectToJson(dictionary);
 		}

@@ -44,6 +44,7 @@ namespace SaaS.Shared.Contracts { }
 namespace SaaS.Shared.Controllers { }
 namespace SaaS.Shared.DataContracts { }
 namespace SaaS.Shared.DatabaseAbstraction { }
+namespace SaaS.Shared.DataLayer { }
 namespace SaaS.Shared.Dynamics { }
 namespace SaaS.Shared.ExceptionHandling { }
 namespace SaaS.Shared.Exceptions { }
@@ -91,3 +92,8 @@ namespace SaaS.Data.DBQueries { }
 namespace SaaS.Data.MultiLanguage { }
 namespace SaaS.ScriptBuilder { }
 namespace SaaS.Search.Contract.Query { }
+namespace SaaS.Data.DataTypes { }
+namespace SaaS.Json { }
+namespace SaaS.Core.Authorization { }
+namespace SaaS.Core.Forms.Notifications.Types { }
+namespace SaaS.Core.BulkUpload { }

@@ -41,6 +41,7 @@ namespace HEAT.NavigationLink.Controllers { }
 namespace HEAT.Notification.SL { }
 namespace HEAT.ObjectModel { }
 namespace HEAT.ParameterValidation { }
+namespace HEAT.Permissions.Models { }
 namespace HEAT.ProxyForLegacyWebUI { }
 namespace HEAT.ScDataObjects.Controllers { }
 namespace HEAT.ScriptEditor { }
@@ -127,3 +128,6 @@ namespace HEAT.WebUI.ObjectTransaction { }
 namespace HEAT.WebUI.ValidationList { }
 namespace HEAT.Email { }
 namespace HEAT.Form.Model { }
+namespace HEAT.Email.Submit { }
+namespace HEAT.ObjectMatching.Repositories { }
+namespace HEAT.Action { }

@@ -27,12 +27,15 @@ namespace DataTypes.Expressions { }
 namespace Desktop.Layout { }
 namespace ExpressionParser { }
 namespace ExpressionTree { }
+namespace Expressions.ObjectType { }
 namespace ExtensionModule { }
 namespace Fusion { }
 namespace Fusion.Common { }
 namespace GalaxyBase { }
 namespace GlobalFunctions { }
 namespace GlobalFunctions.Exceptions { }
+namespace HEAT.Legacy.Authentication.Configuration { }
+namespace HEAT.ValidationList.Models.Revisions.R1 { }
 namespace HardCodedTables { }
 namespace Heat.Authentication.Sso.Contracts { }
 namespace HeroUtil { }
@@ -49,6 +52,7 @@ namespace LocalizationManager.TranslationTable { }
 namespace LogicalOperators { }
 namespace MOSS { }
 namespace MetaDataCompiler { }
+namespace MetaDataDefinition.Revisions.R1.Action { }
 namespace MetaDataDefinitionLib { }
 namespace MetaDataRules { }
 namespace MetaDataVisitor { }
@@ -77,6 +81,8 @@ namespace SecurityData.SecurityFramework.DataModels { }
 namespace SerializationHelper { }
 namespace ServiceDomain.Financial { }
 namespace ServiceHelpers { }
+namespace ServiceManager.DataLayer.Metadata.Common { }
+namespace ServiceManager.DataLayer.Shared.Contract.Exceptions { }
 namespace ServiceManagerServiceCommon { }
 namespace ServiceMangerWebService { }
 namespace SharedContract { }

@@ -18,6 +18,8 @@ namespace SaaS.WebUI.Action
 
         public string ObjectId { get; set; }
 
+        public string TenantUrl { get; set; }
+
         public string ActionType { get; set; }
 
         public ExpressionMetaData DisabledExpression { get; set; }

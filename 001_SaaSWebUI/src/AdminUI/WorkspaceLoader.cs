@@ -8,6 +8,7 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using AppServerContext = Microsoft.AspNetCore.Http.HttpRequest;
 
 namespace SaaS.WebUI.AdminUI
 {

@@ -110,7 +110,7 @@ namespace SaaS.WebUI.AppSetup
         {
             var context = new SessionContext(ContextConverter.Convert(HttpContext.Current));
             var errors = new SaveResponseErrors();
-            var action = new Action.ExecuteAction();
+            var action = new global::DataLayer.ExecuteAction();
 
             using (var ot = new ObjectTransaction(context))
             {
@@ -281,8 +281,8 @@ namespace SaaS.WebUI.AppSetup
 
                 var id = ODB.NewGuid(context.ApplicationID());
                 ot.AddInsert(true, Tags.EscScheduleTable, id, fields, response.errors);
-                ot.AddLink(true, Tags.EscSettingTable, record.EscSettingRecId, Tags.EscScheduleTable, id);
-                ot.Execute(response.errors, new Action.ExecuteAction(), response);
+                ot.AddLink(true, Tags.EscSettingTable, record.EscSettingRecId, Tags.EscScheduleTable, id, string.Empty);
+                ot.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
                 if (response.OK() && !response.errors.HasErrors())
                 {
                     transaction.Commit();
@@ -320,7 +320,7 @@ namespace SaaS.WebUI.AppSetup
                 fields.Add(Tags.IsActive, isActive);
 
                 ot.AddUpdate(Tags.EscScheduleTable, recid, fields, response.errors);
-                ot.Execute(response.errors, new Action.ExecuteAction(), response);
+                ot.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
                 transaction.Commit();
             }
 

@@ -498,7 +498,7 @@ namespace SaaS.WebUI.BPE
                 return new List<DropdownItem>();
 
             ITableMetaData table = Meta.Readonly.Get<ITableMetaData>(BOType, context);
-            SaaS.Shared.SaasDictionary<String, IFieldMetaData> fields = table.Fields;
+            IReadOnlyDictionary<String, IFieldMetaData> fields = table.Fields;
             IFieldMetaData field;
             string fieldType = "Text";
             if (fields.TryGetValue(Field, out field))
@@ -659,7 +659,7 @@ namespace SaaS.WebUI.BPE
             {
                 foreach (var item in table.Relationships)
                 {
-                    SaaS.Shared.SaasDictionary<String, IFieldMetaData> childFields;
+                    IReadOnlyDictionary<String, IFieldMetaData> childFields;
                     string relatedObj = item.Key.Remove(item.Key.IndexOf("."));
                     if (item.Value.ThereCardinality.ToString().Equals("One") && table.GetRelatedTableRefs().ContainsValue(relatedObj))
                     {
@@ -712,7 +712,7 @@ namespace SaaS.WebUI.BPE
 
             if (fields)
             {
-                SaaS.Shared.SaasDictionary<String, IFieldMetaData> fieldsMeta = table.Fields;
+                IReadOnlyDictionary<String, IFieldMetaData> fieldsMeta = table.Fields;
                 foreach (var item in fieldsMeta)
                 {
                     bo.Fields.Add(new FieldType { n = item.Value.DisplayName, i = item.Value.FieldName, r = item.Value.Nullable, t = item.Value.DataType.ToString(), l = item.Value.Length });
@@ -744,7 +744,7 @@ namespace SaaS.WebUI.BPE
 
             ITableMetaData table = Meta.Readonly.Get<ITableMetaData>(BOType, context);
 
-            SaaS.Shared.SaasDictionary<String, IFieldMetaData> fieldsMeta = table.Fields;
+            IReadOnlyDictionary<String, IFieldMetaData> fieldsMeta = table.Fields;
             foreach (var item in fieldsMeta)
             {
                 if (fieldType.Contains(item.Value.DataType.ToString()))
@@ -811,7 +811,7 @@ namespace SaaS.WebUI.BPE
                 if (validConstraint)
                 {
                     Expression<Func<Record, bool>> filterByCondition = ExpressionToSQL.GetSQLExpression<bool>(vldef.Condition,
-                                                                                                 new QueryFieldResolver(null, vlQuery.FirstTable.TableKey), new ObjectFieldResolver(om), sessionContext);
+                                                                                                 new QueryFieldResolver(null, vlQuery.FirstTable.TableKey), new ObjectFieldResolver(om, string.Empty), sessionContext);
                     vlQuery.AddWhere(filterByCondition);
                 }
             }

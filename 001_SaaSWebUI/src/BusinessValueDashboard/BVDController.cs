@@ -8,7 +8,6 @@ using BuildVersion;
 using DataLayer;
 using HEAT.ServiceCatalog.Internal;
 using MetaDataDefinition;
-using ServerPlatformRevisions = HEAT.ServiceCatalog.ServerPlatformRevisions;
 
 #endregion
 

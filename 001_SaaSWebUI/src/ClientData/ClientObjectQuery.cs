@@ -15,6 +15,8 @@ using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 namespace SaaS.WebUI.ClientData
 {
+    using Query = HEAT.WebUI.ClientObjectQuery.Query;
+    using SortField = SaaS.WebUI.Handlers.SortField;
     public class ClientObjectQuery : IClientObjectQuery
     {
         private readonly ISimpleSessionService _sessionService;

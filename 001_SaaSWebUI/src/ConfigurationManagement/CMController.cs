@@ -17,7 +17,7 @@ namespace SaaS.WebUI.ConfigurationManagement
     using SaaS.WebUI.Services;
     using HEAT.ServiceHelpers.ConfigurationManagement;
 
-    public class CMController
+    public partial class CMController
     {
         /// <summary>
         /// V4SP-123530; 17-May-23; Added this function to help prevent showing Baseline tab.
@@ -97,10 +97,10 @@ namespace SaaS.WebUI.ConfigurationManagement
 
         public static CommandList GetVaianceList(string displayField, ISessionContext SessionContext)
         {
-            QuerySyntax.Table varianceTable;
+            ObjectTable varianceTable;
             ObjectQuery objectQuery = new ObjectQuery(SessionContext, false, PasswordFieldBehavior.None);
             varianceTable = objectQuery.AddTable("Frs_data_Variance#");
-            string CILink_RecID = objectQuery.AddJoin("CITable", "CI#", varianceTable, QueryJoinKind.Inner, (DataLayer.Record r) => r["CITable", "RecId"] == varianceTable["CILink_RecID"]).Table.TypeSelectorFieldRef;
+            string CILink_RecID = objectQuery.AddJoin("CITable", "CI#", varianceTable, QueryJoinKind.Inner, (DataLayer.Record r) => r["CITable", "RecId"] == r[varianceTable, "CILink_RecID"]).Table.TypeSelectorFieldRef;
             objectQuery.AddField(varianceTable.TableKey, varianceTable.Table.PrimaryKeyFieldRef, null);
             objectQuery.AddField("CITable", displayField, null);
             objectQuery.AddField("CITable", CILink_RecID, null);
@@ -112,8 +112,8 @@ namespace SaaS.WebUI.ConfigurationManagement
             {
                 foreach (Record rec in objectQuery)
                 {
-                    string recordObjectId = objectId + rec["CITable"][CILink_RecID].GetString();
-                    string objectName = FormatDashboardField(rec["CITable"][displayField].GetString(), rec["CITable"][CILink_RecID].GetString());
+                    string recordObjectId = objectId + rec["CITable", CILink_RecID].GetString();
+                    string objectName = FormatDashboardField(rec["CITable", displayField].GetString(), rec["CITable", CILink_RecID].GetString());
                     varianceList.AddCommand(objectName, "",
                                          new ClientCommand
                                          {

@@ -131,6 +131,16 @@ namespace SaaS.WebUI.Context
             throw new NotImplementedException();
         }
 
+        public static ISessionContext Convert(ISession session)
+        {
+            if (session == null)
+            {
+                return null;
+            }
+
+            return new SaaS.WebUI.SessionContext(Convert(CurrentSystemWebContext));
+        }
+
         public static System.Web.HttpCookie Convert(this DataLayer.HttpCookie cookie)
         {
             if (cookie == null)

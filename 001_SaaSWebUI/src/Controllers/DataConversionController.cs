@@ -107,7 +107,7 @@ namespace SaaS.WebUI.Controllers
             task.ContinueWith(t =>
             {
                 _logger.LogInfo(SubSystemID.SERVICE_API, logContext, new Exception($"The Data Conversion for field \"{fieldName}\" of business object \"{tableMeta.TableName}\" if finished."));
-                SetDataConversionCacheItem(DataConversionState.Completed, 100, t.Result, conversionId, sessionContext);
+                SetDataConversionCacheItem(DataConversionState.Finished, 100, t.Result, conversionId, sessionContext);
                 RemoveBusinessObjectFromDataConversionsList(tableRef, sessionContext);
             }, TaskContinuationOptions.OnlyOnRanToCompletion);
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using ServiceManager.DataLayer.Contract;
 using ServiceManager.DataLayer.FieldResolvers;
-using SaaS.Shared.Expression;
 using SaaS.Shared;
 using ServiceManager.DataLayer.SessionContext;
 using ServiceManager.DataLayer.Expression;

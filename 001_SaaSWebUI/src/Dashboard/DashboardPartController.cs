@@ -37,7 +37,6 @@ using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using MetaDataDefinition.Revisions.R1.Builder;
-using SaaS.Configuration;
 using ServiceManager.HttpContextCore;
 using SaaS.Shared;
 using SaaS.Shared.Collections.Extensions;
@@ -55,7 +54,6 @@ using System.Net;
 using System.Web.UI.WebControls;
 
 using SaaS.WebUI.AdminUI.Controllers;
-using SaaS.WebUI.Authentication;
 using SaaS.WebUI.Charts;
 using SaaS.WebUI.Kendo;
 using SaaS.WebUI.MetaObject;

@@ -32,7 +32,7 @@ using SaaS.WebUI.Dashboard.Datasource.Tables;
 using SaaS.WebUI.Dashboard.DrillDown;
 using SaaS.WebUI.Dashboard.Serializers;
 using SaaS.WebUI.MetaObject;
-using SaaS.WebUI.Resources.Services;
+using ExtJs;
 using SaaS.WebUI.Services;
 using ServiceManager.Logging;
 

@@ -28,7 +28,7 @@ namespace SaaS.WebUI.Dashboard
     }
 
     [Serializable]
-    public static class UniversalWorkListController
+    public static partial class UniversalWorkListController
     {
         public static TenantSetting GetActiveTenantByUrl(string url)
         {

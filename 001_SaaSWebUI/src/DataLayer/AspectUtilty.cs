@@ -9,7 +9,6 @@ namespace DataLayer
 {
     using CentralConfig.Contract;
 
-    using global::DataLayer.CentralConfig.Contract;
 
     using ServiceManager.Service.Common;
 

@@ -31,7 +31,7 @@ namespace DataLayer
     /// <summary>
     /// Provide helper method used in the package import or the upgrade of an on-prem installation
     /// </summary>
-    public static class MetadataPatch
+    public static partial class MetadataPatch
     {
         private static readonly LogAccess _logger = new LogAccess();
         private static string[] _patchOrder = new string[]

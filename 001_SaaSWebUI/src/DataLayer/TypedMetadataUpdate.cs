@@ -29,7 +29,6 @@ using System.Web.Http;
 using SaaS.WebUI.Controllers;
 using SaaS.ComponentConfig.Services.BusinessRuleComponentService;
 using SaaS.WebUI.Models;
-using HEAT.DataLayer;
 using SaaS.ScriptBuilder;
 using Microsoft.Data.SqlClient;
 

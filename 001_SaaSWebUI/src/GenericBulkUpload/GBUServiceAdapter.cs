@@ -127,7 +127,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 			}
 
 			var fieldsOrder = commandData.FieldsOrder.Select(fi => new FieldOrder { FieldName = fi.FieldName, Index = fi.Index }).ToList();
-			global::IPCMServiceResponse response = ServiceController.CreateObjectOrdered(sessionKey, tenantId, createCommand, fieldsOrder);
+			IPCMServiceResponse response = ServiceController.CreateObjectOrdered(sessionKey, tenantId, createCommand, fieldsOrder);
 			return new GBU.ServiceApi.CommandResponse { Response = response.ResponseData, Error = response.ErrorMessage };
 		}
 
@@ -318,7 +318,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 				updateCommand.Fields.Add(new DataLayer.ObjectCommandDataFieldValue { Name = field.Key, Value = field.Value });
 			}
 
-			global::IPCMServiceResponse response = ServiceController.UpdateObject(sessionKey, tenantId, updateCommand);
+			IPCMServiceResponse response = ServiceController.UpdateObject(sessionKey, tenantId, updateCommand);
 			return new GBU.ServiceApi.CommandResponse { Response = response.ResponseData, Error = response.ErrorMessage };
 		}
 

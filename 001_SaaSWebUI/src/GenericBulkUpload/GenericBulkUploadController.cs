@@ -24,7 +24,6 @@ namespace SaaS.WebUI.GenericBulkUpload
 {
 	using DataLayer = global::DataLayer;
 	using MetaDataDefinition = global::MetaDataDefinition;
-	using GBU = global::ServiceManager.GenericBulkUpload;
 
 	public sealed partial class GenericBulkUploadController
 	{

@@ -1,6 +1,5 @@
 using System.Web.Mvc;
 using ServiceManager.DataLayer;
-using GBU = ServiceManager.Platform.GenericBulkUpload;
 using QP = ServiceManager.QueryParameters;
 using ServiceManager.Platform;
 using ServiceManager.QueryParameters;

@@ -31,7 +31,7 @@ namespace SaaS.WebUI.Handlers
         }
     }
 
-    public class AttachmentInsert : AttachmentOp
+    public partial class AttachmentInsert : AttachmentOp
     {
         #region Member Vars
 

@@ -248,7 +248,7 @@ namespace SaaS.WebUI.handlers
             tag = null;
 
             string relatedTableIdentifier = null;
-            if (RelatedTableSpecifier.TryParseIdentifier(ref fieldRef, ref relatedTableIdentifier))
+            if (RelatedTableSpecifier.TryParseIdentifier(ref fieldRef, out relatedTableIdentifier))
             {
                 if (relatedTableIdentifier.Count(m => m == '.') == 1)
                 {

@@ -4,11 +4,9 @@ using System.Web.Services;
 using DataLayer;
 using ServiceManager.Shared;
 using HEAT.ServiceHelpers.Attachment;
-using ContractTypes = DataLayer.ContractTypes;
 using SaaS.WebUI.Translations;
 using Newtonsoft.Json;
 using SaaS.WebUI.Handlers;
-using HttpPostedFileAdaptor = SaaS.WebUI.BPExecution.HttpPostedFileAdaptor;
 
 namespace SaaS.WebUI.handlers
 {

@@ -121,8 +121,8 @@ namespace SaaS.WebUI.Handlers
                 var globalConstants = GlobalConstants.getGlobalConstantByName("AntiMalwareScanForAttachmentsEnabled", sessionContext);
                 if (globalConstants != null && globalConstants.Value.Equals("True", StringComparison.OrdinalIgnoreCase))
                 {
-                    using var defender = Security.Antimalware.Defender.Initialize("AppServer");
-                    using var session = Security.Antimalware.DefenderSession.OpenSession(defender);
+                    using var defender = global::Security.Antimalware.Defender.Initialize("AppServer");
+                    using var session = global::Security.Antimalware.DefenderSession.OpenSession(defender);
                     for (int i = 0; i < httpContext.Request.Files.Count; i++)
                     {
                         var uploadedFile = httpContext.Request.Files[i];
@@ -135,7 +135,7 @@ namespace SaaS.WebUI.Handlers
                         }
                         var scanResult = session.ScanStream(uploadedFile.InputStream, fileName);
 
-                        if (scanResult == Security.Antimalware.DefenderScanResult.Success)
+                        if (scanResult == global::Security.Antimalware.DefenderScanResult.Success)
                         {
                             var attachmentInsert = new AttachmentInsert(uploadedFile.InputStream, fileName, httpContext.Request.UserHostName, objectId, objectType, relationshipTag, sessionContext) { Name = fileName };
                             if (!DataLayer.AttachmentsController.ValidateAttachmentType(fileName, sessionContext))

@@ -72,7 +72,7 @@ namespace SaaS.WebUI.IPCM
         public String IPCMClientInstallerURL; // Quamenia CM URL
     }
 
-   public class IPCMController
+   public partial class IPCMController
    {
       public static String dispatchCall(string number, string objectType, string objectId, ISessionContext context)
       {

@@ -410,10 +410,10 @@ namespace SaaS.WebUI.IdentityServer
 
                     if (!string.IsNullOrEmpty(pickRoleName))
                     {
-                        string roleResult = SessionController.EnsureRoleIsAvailable(pickRoleName, new SessionContext(existingSessionInfo, context));
+                        var roleResult = SessionController.EnsureRoleIsAvailable(pickRoleName, new SessionContext(existingSessionInfo, context));
                         if (roleResult != null)
                         {
-                            existingSessionInfo.ChangeRole(pickRoleName);
+                            existingSessionInfo.ChangeRole(pickRoleName, roleResult.SelfServiceRole);
                         }
                     }
                 }

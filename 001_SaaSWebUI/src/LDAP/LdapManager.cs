@@ -4,6 +4,7 @@ using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Web;
 using SaaS.Shared.DirectoryServices;
+using ServiceManager.DirectoryService.LdapConnectionService;
 
 namespace SaaS.WebUI.LDAP
 {

@@ -18,7 +18,7 @@ using IWorkspaceDefinitions = System.Collections.Generic.IReadOnlyList<HEAT.WebU
 
 namespace SaaS.WebUI.Layout
 {
-    public class Workspaces
+    public partial class Workspaces
     {
         static bool IsCheckPermissionsForWorkspaceEnabled = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["CheckPermissionsForWorkspace"]);
         /// <summary>

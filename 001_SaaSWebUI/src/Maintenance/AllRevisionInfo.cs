@@ -4,7 +4,6 @@ using System.Web.Services.Protocols;
 using System.Web.Script.Serialization;
 using JsonReadWrite;
 using ServiceManager.Service.Common;
-using HEAT.DataLayer;
 using CentralConfig.Contract;
 using HEAT.Cache;
 using SaaS.WebUI.Services;

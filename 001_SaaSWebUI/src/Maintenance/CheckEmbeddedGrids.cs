@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using ServiceManager.Service.Common;
-using HEAT.DataLayer;
-using HEAT.DataLayer.Meta;
+using JsonReadWrite;
+using static DataLayer.Meta;
 using System.IO;
 using DataLayer;
 

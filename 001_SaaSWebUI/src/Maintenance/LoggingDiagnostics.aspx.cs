@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Web;
 using System.Data;
-using HEAT.DataLayer;
 using SaaS.WebUI.LogHelper;
 using ServiceManager.Logging;
 using Microsoft.AspNetCore.Http;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using SaaS.WebUI.Management;
 using System.Web;
-using SaaS.WebUI.Session;
 using SaaS.WebUI.AdminUI.Controllers;
 using ServiceManager.Shared;
 using CacheServices;

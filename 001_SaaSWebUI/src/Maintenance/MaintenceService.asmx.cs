@@ -8,7 +8,6 @@ using AppServer.CacheNotifications.MessageContent;
 using Microsoft.Web.Administration;
 using ServiceManager.Service.Common;
 using SaaS.WebUI.Services;
-using DataLayer = HEAT.DataLayer;
 
 namespace SaaS.WebUI.Maintenance
 {

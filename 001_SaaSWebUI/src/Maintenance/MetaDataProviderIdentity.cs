@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 
-using HEAT.DataLayer;
 using DataLayer;
 
 namespace SaaS.WebUI.Maintenance

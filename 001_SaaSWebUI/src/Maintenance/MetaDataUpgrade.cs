@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 
-using HEAT.DataLayer;
 using SystemTableUpgrade;
 using SaaS.WebUI.Context;
 using DataLayer;

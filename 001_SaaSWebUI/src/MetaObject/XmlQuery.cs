@@ -197,7 +197,7 @@ namespace SaaS.WebUI.MetaObject
             string upper = xattribute == null ? "" : xattribute.Value.ToUpper();
             SearchCondition searchCondition = new SearchCondition() {
                 JoinRule = upper,
-                SubQuery = (ICollection<SearchCondition>)new List<SearchCondition>()
+                SubQuery = new List<SearchCondition>()
             };
             foreach (XElement xelement in f.Elements())
             {

@@ -97,7 +97,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.Dashboard:
                         var dashboard = (Dashboard)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        if (!string.IsNullOrEmpty(Dashboard.DashboardController.GetDashboardId(dashboard.Name, dashboard.OwnerId, _sessionContext)))
+                        if (!string.IsNullOrEmpty(WebUI.Dashboard.DashboardController.GetDashboardId(dashboard.Name, dashboard.OwnerId, _sessionContext)))
                         {
                             throw new Exception(S._S("Dashboard with the same name already exists: {0}.", dashboard.Name));
                         }
@@ -161,7 +161,7 @@ namespace SaaS.WebUI.MetadataServices
                         break;
                     case MetadataType.Dashboard:
                         var dashboard = (Dashboard)MetadataStandardizer.StandardToNative(definition, _sessionContext);
-                        var previousDashbardId = Dashboard.DashboardController.GetDashboardId(dashboard.Name, dashboard.OwnerId, _sessionContext);
+                        var previousDashbardId = WebUI.Dashboard.DashboardController.GetDashboardId(dashboard.Name, dashboard.OwnerId, _sessionContext);
                         if (!string.IsNullOrEmpty(previousDashbardId) && previousDashbardId != dashboard.Id)
                         {
                             throw new Exception(S._S("Dashboard with the same name already exists: {0}.", dashboard.Name));

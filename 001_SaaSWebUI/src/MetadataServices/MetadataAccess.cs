@@ -122,21 +122,19 @@ namespace SaaS.WebUI.MetadataServices
 		// Gathers all existing Search Definitions
 		private static IEnumerable<ObjectMatching.Models.SearchDefinition> GetAllSearchDefinitions(DataLayer.ISessionContext sessionContext, DataLayer.IConnection connection)
 		{
-			return
-				new DataLayer.Query() { Connection = connection }
-				.AddTable("Frs_def_searches")
-				.AddFields("Id")
-				.Select(r => ObjectMatching.Controllers.SearchController.GetSearchDefinitionWithConditions(r.tf["Id"].GetValue().ToString(), sessionContext, connection));
+			var query = new DataLayer.Query() { Connection = connection };
+			query.AddTable("Frs_def_searches");
+			query.AddFields("Id");
+			return query.Select(r => ObjectMatching.Controllers.SearchController.GetSearchDefinitionWithConditions(r.tf["Id"].GetValue().ToString(), sessionContext, connection));
 		}
 
 		// Gathers all existing Business Rules
 		private static IEnumerable<ComponentConfigDefinition.BusinessRuleDef> GetAllBusinessRules(DataLayer.ISessionContext sessionContext, DataLayer.IConnection connection)
 		{
-			return
-				new DataLayer.Query() { Connection = connection }
-				.AddTable("Frs_def_businessrules")
-				.AddFields("Name")
-				.Select(r => BusinessRules.BusinessRule.GetBusinessRule(sessionContext, r.tf["Name"].GetString(), connection));
+			var query = new DataLayer.Query() { Connection = connection };
+			query.AddTable("Frs_def_businessrules");
+			query.AddFields("Name");
+			return query.Select(r => BusinessRules.BusinessRule.GetBusinessRule(sessionContext, r.tf["Name"].GetString(), connection));
 		}
 
 		public string Path(StandardizedMetadata.MetadataType metadataType, string id)

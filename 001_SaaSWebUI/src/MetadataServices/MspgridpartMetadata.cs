@@ -1,7 +1,6 @@
 using System;
 using DataLayer;
 using DataLayer.Backups;
-using StringExtensions;
 using MetaDataDefinition.Attributes;
 using Newtonsoft.Json;
 using SaaS.IMWeb.Server.MetadataServices;

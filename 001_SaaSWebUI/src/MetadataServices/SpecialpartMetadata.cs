@@ -161,9 +161,9 @@ namespace SaaS.WebUI.MetadataServices
 
         public static void getUpdate(List<Action<IConnection, List<TransactionalResult>>> _actions, SpecialpartMetadata specialpart, SpecialpartMetadata oldSpecialpart, ISessionContext _sessionContext, XElement newXml, XElement oldXml, bool inMemoryValidator, object validatorSqlSchemaState)
         {
-            DataLayer.Update update = new DataLayer.Update("Bradalin_def_DashboardPart").
-                SetValue("Name", specialpart.Name).
-                SetValue("Description", specialpart.Description);
+            DataLayer.Update update = new DataLayer.Update("Bradalin_def_DashboardPart");
+                update.SetValue("Name", specialpart.Name);
+                update.SetValue("Description", specialpart.Description);
 
             if (!string.IsNullOrEmpty(specialpart.Type))
             {
@@ -175,8 +175,8 @@ namespace SaaS.WebUI.MetadataServices
             }
             
 
-            update.SetValue("LastModDateTime", specialpart.LastModified < new DateTime(2000, 1, 1) ? DateTime.UtcNow : specialpart.LastModified).
-                 SetValue("LastModBy", specialpart.LastModBy);
+            update.SetValue("LastModDateTime", specialpart.LastModified < new DateTime(2000, 1, 1) ? DateTime.UtcNow : specialpart.LastModified);
+                 update.SetValue("LastModBy", specialpart.LastModBy);
             update.Where("RecId= '" + (specialpart.Id ?? string.Empty).Replace("'", "''") + "'");
 
             ChangeLogState changeLogState = new ChangeLogState()

@@ -9,7 +9,6 @@ using static SaaS.Shared.ParserStatus;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SaaS.WebUI.Utility;
 
 namespace SaaS.WebUI.MetadataValidation
 {

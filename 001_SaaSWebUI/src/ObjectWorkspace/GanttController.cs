@@ -11,6 +11,7 @@ using ServiceManager.Data.DataTypes;
 using ServiceManager.Logging;
 using ServiceManager.Shared.Serialization;
 using SaaS.WebUI.Exceptions;
+using FieldValue = DataLayer.ObjectDataValue;
 
 
 namespace SaaS.WebUI.ObjectWorkspace

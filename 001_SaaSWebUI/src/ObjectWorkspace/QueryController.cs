@@ -12,7 +12,7 @@ using AppServer.Common;
 
 namespace SaaS.WebUI.ObjectWorkspace
 {
-    public class QueryController
+    public partial class QueryController
     {
         public static List<string[]> QueryValidationList(string validationListId, ISessionContext context)
         {

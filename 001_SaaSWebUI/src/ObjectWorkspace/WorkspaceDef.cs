@@ -29,7 +29,6 @@ using ServiceManager.Platform.Shared;
 using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Exceptions;
-using SaaS.WebUI.Localization;
 using SaaS.WebUI.Management;
 using SaaS.WebUI.Search;
 using JSObject = System.Collections.Generic.Dictionary<string, object>;

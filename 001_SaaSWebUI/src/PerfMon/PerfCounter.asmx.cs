@@ -30,7 +30,7 @@ namespace SaaS.WebUI.PerfMon
 				{
 					return null;
 				}
-				return SaaS.Logging.Counters.RollupTenantCounter.GetCounters(0);
+				return global::Logging.Counters.RollupTenantCounter.GetCounters(0);
 			}
 			catch (Exception xx)
 			{
@@ -51,7 +51,7 @@ namespace SaaS.WebUI.PerfMon
 				{
 					return null;
 				}
-				return SaaS.Logging.Counters.RollupTenantCounter.GetCounters(hourTime);
+				return global::Logging.Counters.RollupTenantCounter.GetCounters(hourTime);
 			}
 			catch (Exception xx)
 			{
@@ -72,7 +72,7 @@ namespace SaaS.WebUI.PerfMon
 				{
 					return null;
 				}
-				return SaaS.Logging.Counters.RollupTenantCounter.GetCounters(tenantId);
+				return global::Logging.Counters.RollupTenantCounter.GetCounters(tenantId);
 			}
 			catch (Exception xx)
 			{
@@ -93,7 +93,7 @@ namespace SaaS.WebUI.PerfMon
 				{
 					return null;
 				}
-				return SaaS.Logging.Counters.RollupTenantCounter.GetCounters(hourTime, tenantId);
+				return global::Logging.Counters.RollupTenantCounter.GetCounters(hourTime, tenantId);
 			}
 			catch (Exception xx)
 			{

@@ -19,7 +19,6 @@ using ServiceManager.StandardizedMetadata;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Dashboard;
 using SaaS.WebUI.Exceptions;
-using SaaS.WebUI.Policy;
 using SaaS.WebUI.Services;
 using HEAT.Form;
 using HEAT.ServiceHelpers;

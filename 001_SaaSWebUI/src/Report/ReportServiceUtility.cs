@@ -20,7 +20,6 @@ using ServiceManager.Server.Environment;
 using Uno.Authentication;
 using Uno.Authentication.Common;
 using Uno.Configuration;
-using SaaS.WebUI.Controller.LoginController;
 using SaaS.WebUI.Services;
 
 namespace SaaS.WebUI.Report

@@ -587,7 +587,7 @@ namespace SaaS.WebUI.ResourceView
 
         public static string deleteSchedule(string changeRecId, ISessionContext context)
         {
-            SaaS.WebUI.Action.ExecuteAction action = new global::DataLayer.ExecuteAction();
+            global::DataLayer.ExecuteAction action = new global::DataLayer.ExecuteAction();
             DataLayer.SaveResponseErrors errors = new DataLayer.SaveResponseErrors();
             JSObject result = new JSObject();
 

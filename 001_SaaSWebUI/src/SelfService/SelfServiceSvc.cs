@@ -142,7 +142,7 @@ namespace SaaS.WebUI.SelfService
                 string question = StripHTML(listItem.Question ?? "");
                 string answer = StripHTML(listItem.Answer ?? "");
 
-                model.AddCommand(question, answer, new Models.ClientCommand
+                model.AddCommand(question, answer, new global::HEAT.SelfService.Models.Services.ClientCommand
                 {
                     CommandId = "ShowRecord",
                     Confirmation = null,
@@ -218,7 +218,7 @@ namespace SaaS.WebUI.SelfService
                             auxData.Add(field, r.of[vl.TableRef, field].GetValue());
                         }
                     }
-                    model.AddCommand(vvl.Display(r), vvl.Display(r), new Models.ClientCommand
+                    model.AddCommand(vvl.Display(r), vvl.Display(r), new global::HEAT.SelfService.Models.Services.ClientCommand
                     {
                         CommandId = "ShowRecord",
                         Confirmation = null,

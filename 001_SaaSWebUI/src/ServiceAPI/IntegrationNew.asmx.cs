@@ -30,7 +30,6 @@ using ServiceManager.Logging;
 using ServiceManager.WebUI.Helper.RBVMControls;
 using Uno.Authentication.Common;
 using BrideRa.Integration.Adapter.Files;
-using SaaS.WebUI.CentralConfig;
 using System.Net.Sockets;
 using ServiceManager.Authentication.Sso.Helpers;
 using SaaS.WebUI.Extensions;

@@ -207,7 +207,7 @@ namespace SaaS.WebUI.ServiceAPI
             {
                 objTrans.AddNamedRel2Link(true, tableRef, recID1, tableRef, recID2, rel2Name, rel2LinkDataID);
                 SaveAndActionResponse responseSave = new SaveAndActionResponse();
-                objTrans.Execute(responseSave.errors, new Action.ExecuteAction(), responseSave);
+                objTrans.Execute(responseSave.errors, new global::DataLayer.ExecuteAction(), responseSave);
                 if (responseSave.errors.HasErrors())
                     throw new Exception(responseSave.errors.GetMessageText());
                 objTrans.Commit();
@@ -220,7 +220,7 @@ namespace SaaS.WebUI.ServiceAPI
             {
                 objTrans.AddNamedRel2Unlink(true, tableRef, recID1, tableRef, recID2, rel2Name, rel2LinkDataID);
                 SaveAndActionResponse responseSave = new SaveAndActionResponse();
-                objTrans.Execute(responseSave.errors, new Action.ExecuteAction(), responseSave);
+                objTrans.Execute(responseSave.errors, new global::DataLayer.ExecuteAction(), responseSave);
                 if (responseSave.errors.HasErrors())
                     throw new Exception(responseSave.errors.GetMessageText());
                 objTrans.Commit();

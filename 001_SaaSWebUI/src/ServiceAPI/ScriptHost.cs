@@ -123,7 +123,7 @@ namespace SaaS.WebUI.ServiceAPI
 			WebServiceConnection[] connections = scriptJob.Connection == null || scriptJob.Connection.Connection == null ? WebServiceConnection.EmptySet : scriptJob.Connection.Connection.Wsdl.Select(r => r.Service).ToArray();
 			using (var connection = new DataLayer.Connection(sessionContext))
 			{
-				var dataTable = interpreter.GetRecords(new ScriptExecutionContext(sessionContext, connection, new Action.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptJob.Script, connections, new Dictionary<string, string>(),
+				var dataTable = interpreter.GetRecords(new ScriptExecutionContext(sessionContext, connection, new global::DataLayer.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptJob.Script, connections, new Dictionary<string, string>(),
 														boDefinition, null, masterObjectName, masterObject);
 
 				return dataTable;
@@ -182,7 +182,7 @@ namespace SaaS.WebUI.ServiceAPI
 				DataTable dataTable;
 				using (var connection = new DataLayer.Connection(sessionContext))
 				{
-					dataTable = interpreter.GetRecords(new ScriptExecutionContext(sessionContext, connection, new Action.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptJob.Script, connections, new Dictionary<string, string>(),
+					dataTable = interpreter.GetRecords(new ScriptExecutionContext(sessionContext, connection, new global::DataLayer.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptJob.Script, connections, new Dictionary<string, string>(),
 															boDefinition, validator, masterObjectName, masterObject);
 				}
 				return dataTable;
@@ -230,7 +230,7 @@ namespace SaaS.WebUI.ServiceAPI
 			try
 			{
 				using (var connection = new DataLayer.Connection(sessionContext))
-					SynchronizationScriptInterpreter.ExecuteScript(new ScriptExecutionContext(sessionContext, connection, new Action.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptId, scriptArgs == null ? null : new Dictionary<string, object>(scriptArgs));
+					SynchronizationScriptInterpreter.ExecuteScript(new ScriptExecutionContext(sessionContext, connection, new global::DataLayer.ExecuteAction(), ScriptHostHelper.GetWSDLFolder()), scriptId, scriptArgs == null ? null : new Dictionary<string, object>(scriptArgs));
 			}
 			catch (Exception ex)
 			{
@@ -353,7 +353,7 @@ namespace SaaS.WebUI.ServiceAPI
 		public static string ToXml(IDictionary<string, object> dict)
 		{
 			if (dict == null) return null;
-			return ToXml(ToSerializableDictionary(dict));
+			return ToXml((IXmlSerializable)ToSerializableDictionary(dict));
 		}
 		public static string ToXml(IXmlSerializable o)
 		{

@@ -19,8 +19,6 @@ using SaaS.Shared.Extensions;
 using SaaS.WebUI.Extensions;
 using SaaS.WebUI.Services;
 using ServiceManager.Logging;
-using ConnectionInfo = DataLayer.ConnectionInfo;
-using IDataLayer = DataLayer.IDataLayer;
 using SaaS.WebUI.Context;
 using ContextConverter = SaaS.WebUI.Context.ContextConverter;
 

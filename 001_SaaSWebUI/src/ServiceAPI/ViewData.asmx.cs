@@ -179,7 +179,7 @@ namespace SaaS.WebUI.ServiceAPI
 						ListUIMetadata newGrid = CreateListMetadata(grid.Name, session, metaCollector);
 						string fullFieldRef = linkGridData.Key;
 						string tableRef = null;
-						RelatedTableSpecifier.TryParseIdentifier(ref fullFieldRef, ref tableRef);
+						RelatedTableSpecifier.TryParseIdentifier(ref fullFieldRef, out tableRef);
 						if (newGrid is TemplatedListMetadata templatedListMetadata)
 						{
 							if (templatedListMetadata.Fields.Contains(fullFieldRef))
@@ -330,7 +330,7 @@ namespace SaaS.WebUI.ServiceAPI
 						var tableMeta1 = tableMeta;
 						var fieldRef = displayField.FieldRef;
 						string recordRef = null;
-						if (RelatedTableSpecifier.TryParseIdentifier(ref fieldRef, ref recordRef))
+						if (RelatedTableSpecifier.TryParseIdentifier(ref fieldRef, out recordRef))
 						{
 							var relatedsTableRef = recordRef.Substring(0, recordRef.LastIndexOf('.'));
 							tableMeta1 = Meta.Readonly.Get<ITableMetaData>(relatedsTableRef, sessionContext);
@@ -437,7 +437,7 @@ namespace SaaS.WebUI.ServiceAPI
 
 					string relatedTable = childPanel.TableRef;
 					string relationName = null;
-					if (RelatedTableSpecifier.TryParseIdentifier(ref relatedTable, ref relationName))
+					if (RelatedTableSpecifier.TryParseIdentifier(ref relatedTable, out relationName))
 					{
 						tabMetaData.AllowCreateNewObject = false;
 						tabMetaData.AllowOnlyOneRecord = true;
@@ -788,7 +788,7 @@ namespace SaaS.WebUI.ServiceAPI
 			{
 				string fieldRecordRef = fieldRef;
 				string tableRef = null;
-				if (!RelatedTableSpecifier.TryParseIdentifier(ref fieldRecordRef, ref tableRef))
+				if (!RelatedTableSpecifier.TryParseIdentifier(ref fieldRecordRef, out tableRef))
 				{
 					tableRef = allRules.TableRef;
 				}
@@ -2100,7 +2100,7 @@ namespace SaaS.WebUI.ServiceAPI
 			var sessionContext = GetContextFromSessionToken(sessionToken);
 			try
 			{
-				Session.Logout(sessionContext, true);
+				global::SaaS.WebUI.Services.Session.Logout(sessionContext, true);
 				return new object();
 			}
 			catch (System.Threading.ThreadAbortException)
@@ -2141,7 +2141,7 @@ namespace SaaS.WebUI.ServiceAPI
 				}, gridName, preferableMaxPageSize: 100);
 				string metaField = displayField;
 				string metaRecord = null;
-				RelatedTableSpecifier.TryParseIdentifier(ref metaField, ref metaRecord);
+				RelatedTableSpecifier.TryParseIdentifier(ref metaField, out metaRecord);
 
 				WorkspaceDataResult result = new WorkspaceDataResult();
 				MobileMetadataCollector globalCollector = new MobileMetadataCollector(new DateTime(lastWorkspaceMetaSyncDateTicks));
@@ -2178,9 +2178,9 @@ namespace SaaS.WebUI.ServiceAPI
 				if (sortField == null)
 				{
 					sortField = new SortField()
-					{ Field = new DisplayField { FieldRef = metaField }, Direction = OrderByDirection.Asc };
+					{ Field = new DisplayField { FieldRef = metaField }, Direction = global::MetaDataDefinition.OrderByDirection.Asc };
 				}
-				if (sortField.Direction == OrderByDirection.Asc)
+				if (sortField.Direction == global::MetaDataDefinition.OrderByDirection.Asc)
 				{
 					boList = boList.OrderBy(bo => bo.GetValue(sortField.Field.FieldRef)).ToList();
 				}
@@ -2500,10 +2500,10 @@ namespace SaaS.WebUI.ServiceAPI
 			catch (DataLayer.Security.ValidateSessionException ex)
 			{
 				int httpErrCode;
-				if (ex.ExceptionReason == Security.AuthenticationStatus.NotLoggedIn ||
-					ex.ExceptionReason == Security.AuthenticationStatus.NotFoundSessionObject ||
-					ex.ExceptionReason == Security.AuthenticationStatus.InvalidSession ||
-					ex.ExceptionReason == Security.AuthenticationStatus.Expired
+				if (ex.ExceptionReason == global::DataLayer.Security.AuthenticationStatus.NotLoggedIn ||
+					ex.ExceptionReason == global::DataLayer.Security.AuthenticationStatus.NotFoundSessionObject ||
+					ex.ExceptionReason == global::DataLayer.Security.AuthenticationStatus.InvalidSession ||
+					ex.ExceptionReason == global::DataLayer.Security.AuthenticationStatus.Expired
 					)
 				{
 					httpErrCode = SessionExpiredStatusCode;

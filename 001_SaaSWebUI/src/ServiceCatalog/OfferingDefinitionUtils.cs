@@ -34,7 +34,7 @@ using ServiceReqTemplate = HEAT.ServiceCatalog.Models.ServiceReqTemplate;
 
 namespace SaaS.WebUI.ServiceCatalog
 {
-    public static class OfferingDefinitionUtils
+    public static partial class OfferingDefinitionUtils
     {
         public static string UpdateWorkflow(ISessionContext context, IConnection conn, string _workflowDef, string typeName, string workflowTypeId, string workflowId)
         {

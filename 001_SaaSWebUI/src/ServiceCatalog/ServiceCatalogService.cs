@@ -28,7 +28,7 @@ namespace SaaS.WebUI.ServiceCatalog
     /// <summary>
     /// Provides Methods for ServiceCatalog
     /// </summary>
-    public class ServiceCatalogService : AppWebService
+    public partial class ServiceCatalogService : AppWebService
     {
         public ServiceCatalogService()
           : base()

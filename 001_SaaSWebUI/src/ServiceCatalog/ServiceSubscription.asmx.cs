@@ -28,7 +28,6 @@ using SaaS.WebUI.ObjectWorkspace;
 using SaaS.WebUI.ScriptBuilder;
 using SaaS.WebUI.Grids;
 using SaaS.WebUI.Handlers;
-using SaaS.WebUI.Logging;
 using SaaS.WebUI.src;
 using SaaS.WebUI.Security;
 using SaaS.WebUI.Attachments;
@@ -39,7 +38,6 @@ using SaaS.WebUI.VueServices;
 using System.Linq.Expressions;
 using SaaS.WebUI.Extensions;
 using SaaS.WebUI.ServiceCatalog;
-using SaaS.WebUI.ValidationList;
 using DataLayer.Financial.Actions;
 using DataLayer.Products.UIbinding;
 using DataLayer.Products;
@@ -1295,7 +1293,7 @@ namespace SaaS.WebUI.ServiceCatalog
             return send.Read(contentType);
         }
 
-        private static HEAT.Email.SmtpConfig GetSmtpConfig(string appId)
+        private static DALSATIA.Email.SmtpConfig GetSmtpConfig(string appId)
         {
             return Management.ManagementInstance.GetSmtpConfig(appId);
         }

@@ -34,6 +34,7 @@ using Microsoft.Web.Administration;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SaaS.WebUI.Services.Utilities;
 
 namespace SaaS.WebUI.Services
 {
@@ -343,7 +344,7 @@ namespace SaaS.WebUI.Services
             if (!ValidateValidationListName(name))
                 throw new Exceptions.UserInterfaceException(S._E(nameErrorTemplate, "Pick list"));
 
-            if (def.IsBradalinOwned && (SessionContext.SessionPerks() & ISessionContext.Perks.SecAdmin) != ISessionContext.Perks.SecAdmin)
+            if (def.IsBradalinOwned && (SessionContext.SessionPerks() & SessionPerks.SecAdmin) != SessionPerks.SecAdmin)
                 throw new Exceptions.UserInterfaceException(S._E("Invalid ownership specified."));
 
             // bug 385 - Should perform metadata permissions validation for Insert/Update of validation list
@@ -406,7 +407,7 @@ namespace SaaS.WebUI.Services
 
             // The frontend can't supply an ownership property
             var valList = getbusobject("Bradalin_def_validation_lists", id, new string[] {"IsBradalinOwned"});
-            if (def.IsBradalinOwned && ((bool)valList["IsBradalinOwned"]) == false && (SessionContext.SessionPerks() & ISessionContext.Perks.SecAdmin) != ISessionContext.Perks.SecAdmin) 
+            if (def.IsBradalinOwned && ((bool)valList["IsBradalinOwned"]) == false && (SessionContext.SessionPerks() & SessionPerks.SecAdmin) != SessionPerks.SecAdmin) 
                 throw new Exceptions.UserInterfaceException(S._E("Invalid ownership specified."));
 
             // bug 385 - Should perform metadata permissions validation for Insert/Update of validation list

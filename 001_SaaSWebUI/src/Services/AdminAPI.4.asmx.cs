@@ -29,7 +29,6 @@ using ServiceManager.ActionShared.Helpers;
 using ServiceManager.ActionShared.Helpers.Services;
 using ServiceManager.Authentication.Sso;
 using ServiceManager.ObjectMatching.Contract;
-using ServiceManager.ServiceCatalog.SharedModels.ServiceNotifications;
 using SaaS.WebUI.AdminUI.Controllers;
 using ServiceManager.LicenseService.Contract.RemoteLicensingManagement;
 
@@ -136,7 +135,7 @@ namespace SaaS.WebUI.Services
         {
             SessionAssert(500);
             AdminRightsAssert();
-            if (global::ReadOnlySettings.disableSystemSettingsInROMode)
+            if (ReadOnlySettings.disableSystemSettingsInROMode)
             {
                 MetaDataChangeAssert();
             }

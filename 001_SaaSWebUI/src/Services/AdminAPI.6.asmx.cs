@@ -27,10 +27,7 @@ using System.Web.Script.Services;
 
 namespace SaaS.WebUI.Services
 {
-    [WebService(Namespace = "SaaS.WebUI.Services")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-    [ToolboxItem(false)]
-    [ScriptService]
     [GenerateScriptType(typeof(MetaDataDefinition.Revisions.R1.Currency))]
     public partial class AdminAPI : AdminUiWebService
     {
@@ -477,7 +474,7 @@ namespace SaaS.WebUI.Services
 
         #endregion
 
-        private class Pair<firstT, secondT>
+        private partial class Pair<firstT, secondT>
         {
             public Pair() { }
             public Pair(Pair<firstT, secondT> o)

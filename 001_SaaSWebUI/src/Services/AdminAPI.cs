@@ -437,7 +437,7 @@ namespace SaaS.WebUI.Services
             SessionAssert(500);
             AdminRightsAssert();
 
-            return Controllers.BusinessObjectCtrl.GetObjectGrids(tableRef, false, "", isMobile, SessionContext).Select(arr => arr[0]).ToList();
+            return BusinessObjectCtrl.GetObjectGrids(tableRef, false, "", isMobile, SessionContext).Select(arr => arr[0]).ToList();
         }
 
         [WebMethod(Description = "Return list of forms for object", EnableSession = false)]
@@ -487,7 +487,7 @@ namespace SaaS.WebUI.Services
             SessionAssert(500);
             AdminRightsAssert();
 
-            return Controllers.BusinessObjectCtrl.GetObjectForms(tableRefs, false, "", isMobile, SessionContext).Select(arr => arr[0]).ToList();
+            return BusinessObjectCtrl.GetObjectForms(tableRefs, false, "", isMobile, SessionContext).Select(arr => arr[0]).ToList();
         }
 
         [WebMethod(Description = "Return list of forms for object", EnableSession = false)]

@@ -8,7 +8,7 @@ namespace SaaS.WebUI.Services {
     using HEAT.ServiceHelpers;
     using MetaDataDefinition.Revisions.R1;
     using MetaDataDefinition.Revisions.R1.ReadOnly;
-    using Models.AdminUI.JSONDefs;
+    using global::Models.AdminUI.JSONDefs;
     using Newtonsoft.Json;
     using SaaS.WebUI.AdminUI.Controllers;
     using SaaS.WebUI.Exceptions;
@@ -38,7 +38,7 @@ namespace SaaS.WebUI.Services {
             this.AdminRightsAssert();
             this.MetaDataChangeAssert();
 
-            return ObjectMatchingController.UpdateObjectMatching(objectMatching, this.SessionContext, Search.ObjectMatchingChangeLoggerHelper.UpdateObjectMatching, ObjectMatchingLocalizationHelper.Instance);
+            return ObjectMatchingController.UpdateObjectMatching(objectMatching, this.SessionContext, ObjectMatchingChangeLoggerHelper.UpdateObjectMatching, ObjectMatchingLocalizationHelper.Instance);
         }
 
         [WebMethod]
@@ -48,7 +48,7 @@ namespace SaaS.WebUI.Services {
             this.MetaDataChangeAssert();
 
             ChangeLogger.SetTxIdInSessionContext(SessionContext);
-            ObjectMatchingController.DeleteObjectMatching(name, this.SessionContext, Search.ObjectMatchingChangeLoggerHelper.DeleteObjectMatching);
+            ObjectMatchingController.DeleteObjectMatching(name, this.SessionContext, ObjectMatchingChangeLoggerHelper.DeleteObjectMatching);
         }
 
         [WebMethod]
@@ -649,7 +649,7 @@ namespace SaaS.WebUI.Services {
         }
 
         [WebMethod]
-        public bool IsSharepointSearchServiceAvailiable(string sharepointUrl, SharePointSearch.AuthentificationParameters parameters) {
+        public bool IsSharepointSearchServiceAvailiable(string sharepointUrl, SaaS.WebUI.Search.SharePointSearch.AuthentificationParameters parameters) {
             if(!Global.WindowsAuthentication) {
                 throw new Exception("SharePoint search service is not availiable in non-windows authentification mode");
             }

@@ -22,7 +22,6 @@ using HEAT.ValidationList.Controllers;
 using DataLayer.Converters.Field;
 using static DataLayer.DbMaintenance.DBMaintain;
 using ServiceManager.Platform.Shared.EnhanceAccessPolicy;
-using ServiceManager.DataLayer.SecurityAccessMapping;
 using System.Diagnostics;
 using NewRelic.Api.Agent;
 using SaaS.WebUI.QuickActions;
@@ -34,7 +33,7 @@ namespace SaaS.WebUI.Services
     [System.ComponentModel.ToolboxItem(false)]
     [System.Web.Script.Services.ScriptService]
     [System.Web.Script.Services.GenerateScriptType(typeof(MetaDataDefinition.Revisions.R1.Currency))]
-    public class AppDesign : AdminUiWebService
+    public partial class AppDesign : AdminUiWebService
     {
         public AppDesign() { }
         public AppDesign(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext) { }
@@ -760,7 +759,7 @@ namespace SaaS.WebUI.Services
             MetaDataChangeAssert();
             ChangeLogger.SetTxIdInSessionContext(SessionContext);
             ObjectMatchingController
-                .DeleteObjectMatching(id, SessionContext, Search.ObjectMatchingChangeLoggerHelper.DeleteObjectMatching);
+                .DeleteObjectMatching(id, SessionContext, global::SaaS.WebUI.Search.ObjectMatchingChangeLoggerHelper.DeleteObjectMatching);
         }
 
 

@@ -153,7 +153,7 @@ namespace SaaS.WebUI.Services
         public CompanyInformation GetCompanyInformation()
         {
             SessionRightsAssert();
-            CompanyInformation companyInformation = ApplicationSetupController.CompanyInformationController.GetCompanyInformation(SessionContext);
+            CompanyInformation companyInformation = CompanyInformationController.GetCompanyInformation(SessionContext);
             HoursOfOperation hoursOfOperation = new HoursOfOperation(ContextConverter.Convert(HttpContext.Current));
             companyInformation.timezones = hoursOfOperation.GetTimeZones();
             return companyInformation;
@@ -163,7 +163,7 @@ namespace SaaS.WebUI.Services
         public void SetCompanyInformation(CompanyInformation info, string pageId)
         {
             SessionRightsAssert();
-            ApplicationSetupController.CompanyInformationController.SetCompanyInformation(info, pageId, SessionContext);
+            CompanyInformationController.SetCompanyInformation(info, pageId, SessionContext);
         }
 
         //Customer Classification Functionality

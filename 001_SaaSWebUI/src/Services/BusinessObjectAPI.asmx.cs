@@ -33,7 +33,7 @@ namespace SaaS.WebUI.Services
 		}
 
 
-		public BusinessObjectAPI(HttpContext httpContext) : base(httpContext)
+		public BusinessObjectAPI(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext)
 		{
 
 		}

@@ -6,8 +6,6 @@ using System.Web.Services;
 using System.Xml.Xsl;
 using DataLayer;
 using DataLayer.Scripts;
-using ServiceManager.AppServer.Contract.Scripts;
-using ServiceManager.AppServer.Platform;
 using ServiceManager.Logging;
 using SaaS.WebUI;
 

@@ -10,7 +10,6 @@ using SaaS.WebUI.src;
 using JSObject = System.Collections.Generic.Dictionary<string, object>;
 using SaaS.WebUI.ModelSerializer;
 using SaaS.WebUI.ObjectWorkspace;
-using SaaS.Logger;
 using Dapper;
 using DataLayer;
 using ODBC;

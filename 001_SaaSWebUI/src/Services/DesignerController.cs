@@ -25,7 +25,6 @@ using System.Text.RegularExpressions;
 using HEAT.ScriptEditor;
 using SaaS.StandardizedMetadata;
 using SaaS.WebUI.C._the_UI_Preferences;
-using HEAT.DataLayer;
 using SaaS.WebUI.AdminUI.Controllers;
 using DataLayer.Exceptions;
 

@@ -11,7 +11,7 @@ using ComponentConfigDefinition = SaaS.ComponentConfigDefinition;
 
 namespace SaaS.WebUI.Services
 {
-    public class EventSubscriptionController
+    public partial class EventSubscriptionController
     {
         private const char SEPARATOR = ',';
 

@@ -12,7 +12,6 @@ using DataLayer.Builders.Validator;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using DataLayer.Extensions;
-using Sql = DataLayer.SqlBuilders;
 using MetaDataDefinition;
 
 namespace SaaS.WebUI.Services

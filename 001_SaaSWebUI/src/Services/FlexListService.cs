@@ -10,10 +10,8 @@ using DataLayer.Extensions;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.Extensions;
 using SaaS.WebUI;
-using cons = Shared.Client.Constants;
 using DataLayer.Presentation;
 using MetaDataDefinition.Extensions;
-using DataLayer.Caching;
 using HEAT.Form;
 
 namespace SaaS.WebUI.Services

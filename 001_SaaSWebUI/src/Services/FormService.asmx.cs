@@ -45,6 +45,8 @@ namespace SaaS.WebUI.Services
    using System.Web.Script.Services;
    using HttpCookie = DataLayer.HttpCookie;
    using Central.Logging;
+   using Central = ServiceManager.Logging.Central;
+   using MetaDataDefinition.Revisions.R1.ReadOnly;
    using SaaS.WebUI.src;
    using Newtonsoft.Json.Linq;
    using System.Xml.Linq;
@@ -54,6 +56,7 @@ namespace SaaS.WebUI.Services
    using DataLayer.Localization;
    using DataLayer.Module;
    using Authorization = global::DataLayer.Security.Authorization;
+   using RowConditionQuery = global::DataLayer.Security.RowConditionQuery;
    using DataAccess = global::DataLayer.DataAccess;
 
    [ScriptService]
@@ -86,7 +89,7 @@ namespace SaaS.WebUI.Services
 
          List<ExpressionMetaData> toolbarExpressions = ActionController.GetToolbarExpressions(formMeta.TableRef, SessionContext);
          IEnumerable<string> toolbarExprFields = toolbarExpressions?.SelectMany(e => e.FieldRefs).Distinct();
-         return new FormDef(SessionContext, formName, formMeta, toolbarExprFields);
+         return new FormDef(SessionContext, formName, formMeta, toolbarExprFields, null);
       }
 
       [WebMethod]
@@ -277,8 +280,8 @@ namespace SaaS.WebUI.Services
 
          if (formMeta.AuditObjectViews)
          {
-            GlobalAuditLog.InsertGlobalAuditLogRecord(sessionContext, DataLayer.Security.GALEventType.Secondary,
-                                                      result.Def.TableMeta.TableRef, objectId, subObjectClass: DataLayer.Security.GALSubObjectClass.Form, subObjectDisplayName: formMeta.Name);
+            GlobalAuditLog.InsertGlobalAuditLogRecord(sessionContext, global::DataLayer.GALEventType.View,
+                                                      result.Def.TableMeta.TableRef, objectId, null, global::DataLayer.GALSubObjectClass.Form, formMeta.Name);
          }
 
          return result;
@@ -922,19 +925,7 @@ namespace SaaS.WebUI.Services
             constraintTable = Meta.Readonly.Get<ITableMetaData>(rel2.LinkTable.LinkConstraintsTableRef, SessionContext);
             if(constraintTable == null)
                throw new Exception(string.Format(S._S("Buisiness object is not found: {0}"), rel2.LinkTable.LinkConstraintsTableRef));
-            onBeforeQuery = (query, t) =>
-            {
-               query.AddOrderBy(query2 => ((DataLayer.DataValue)query2.FirstTable[Rel2Definition.LinkTable.OrdinalFieldRef(rel2.Name)]).Mod(int.MaxValue), OrderByDirection.ASC);
-               var endJoin = query.AddJoinIfNotNull(ObjectJoin.LeftOuter, t, parentTable.TableRef, rel2.LinkTable.RelationshipRefs[parentTableRef].FieldRefOfRowsTo());
-               var cj = endJoin.Join();
-               var tip = cj.LastSubJoinOn();
-               tip.join.TargetTableKey = constraintTable.TableRef;
-               tip.refField = RelationshipDefinition.NewFieldRef(tip.refField.Records, tip.refField.Fields, constraintTable.TableRef);
-
-               tip = cj.LastSubJoinOn();
-               tip.join.TargetTableKey = rel2.LinkTable.LinkTableRef;
-               tip.refField = RelationshipDefinition.NewFieldRef(tip.refField.Records, tip.refField.Fields, rel2.LinkTable.LinkTableRef);
-            };
+            onBeforeQuery = (query, t) => JoinRel2LinkConstraints(query, t, parentTable, rel2, constraintTable);
          }
 
          return GetObjectSearchDataImpl(SessionContext, linkDataTableRef, onBeforeQuery);
@@ -1050,7 +1041,7 @@ namespace SaaS.WebUI.Services
             IRelationshipMetaData dependentRelationship = TableExtension.FindRelationship(masterFormMeta, sessionContext, linkTable, excludeRelTag);
             if (dependentRelationship != null)
             {
-               filterExpression = filterExpression == null ? dependentRelationship.Condition : MetadataUtils.Combine(filterExpression, dependentRelationship.Condition, IfObjectFieldResolver.BinaryOp.Or);
+               filterExpression = filterExpression == null ? dependentRelationship.Condition : global::DataLayer.Expressions.ExpressionUtils.Combine(filterExpression, dependentRelationship.Condition, MetaDataDefinition.Revisions.R1.ExpressionMetaData.BinaryOp.Or);
             }
          }
 
@@ -1476,7 +1467,7 @@ namespace SaaS.WebUI.Services
          string ticket = null;
          if (sidCook != null)
          {
-            var key = new SymmetricKey("<upload-ticket-key>", "<upload-ticket-iv>", SymmetricKeyType.InitializationVector);
+            var key = new SymmetricKey("<upload-ticket-key>", "<upload-ticket-iv>", SymmetricKeyType.Aes);
             string content = "{0}|{1}|{2}";
             ticket = SecuredField.EncryptString(string.Format(content, sidCook.Value, uploadHandlerUrl, DateTime.Now.ToUniversalTime().ToString("o")), key);
          }
@@ -1668,7 +1659,7 @@ namespace SaaS.WebUI.Services
                throw new Exceptions.UserInterfaceException(S._E("Relationship to {0}. was not found in {1}.", new object[] { linkObjectRef, ownerTableMeta.TableRef }));
             }
 
-            List<string> compositeTypes = relMeta.GetCompositeTypes(linkTableMeta.TableRef, SessionContext).Where(t => Authorization.HasObjectRight(SessionContext, linkTableMeta, SecurityRight.View)).ToList();
+            List<string> compositeTypes = global::DataLayer.Extensions.RelationshipExtension.GetCompositeTypes(relMeta, linkTableMeta.TableRef, SessionContext).Where(t => Authorization.HasObjectRight(SessionContext, linkTableMeta, SecurityRight.View)).ToList();
             if (compositeTypes.Count == 1)
             {
                linkTableMeta = linkTableMeta.GetCompositeViewTableMetaByCompositeType(compositeTypes[0], SessionContext);

@@ -14,7 +14,6 @@ using SaaS.WebUI.MetadataServices;
 using SaaS.Exceptions;
 using static DataLayer.Query;
 using Autofac;
-using DataLayer.Query.Query;
 using SaaS.WebUI.Domain.MetadataServices;
 using DataAccess = global::DataLayer.DataAccess;
 

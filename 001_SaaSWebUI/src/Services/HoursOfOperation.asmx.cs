@@ -19,7 +19,7 @@ namespace SaaS.WebUI.Services
     /// </summary>
     [ToolboxItem(false)]
     [ScriptService]
-    public class HoursOfOperation : AppWebService
+    public partial class HoursOfOperation : AppWebService
     {
         /// <summary>
         /// The default constructor

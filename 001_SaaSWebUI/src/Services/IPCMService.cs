@@ -11,7 +11,6 @@ using ServiceManager.Logging;
 using DataLayer;
 using SaaS.WebUI.SSO;
 using System.Linq;
-using static SaaS.WebUI.Report.ReportComponentModel;
 using SaaS.WebUI.Management;
 using System.Web;
 using SaaS.WebUI.Report;
@@ -22,8 +21,6 @@ using ServiceManager.AppServer;
 using ServiceManager.Telemetry.Contract;
 using ServiceManager.DataLayer.Contract;
 using DataLayer.Identity;
-using RefreshTokenResponse = Uno.Authentication.Sso.ServiceModel.RefreshTokenResponse;
-using TokenResponse = Uno.Authentication.Sso.ServiceModel.TokenResponse;
 using DataLayer.Scripts;
 using SaaS.WebUI.MetaObject;
 
@@ -304,7 +301,7 @@ namespace SaaS.WebUI.Services
         {
             try
             {
-                DataLayer.GlobalConstant[] gloabalConstants = DataLayer.GlobalConstantController.getAllGlobalConstants(GetContext(tenantId, sessionKey));
+                DataLayer.GlobalConstant[] gloabalConstants = DataLayer.GlobalConstants.getAllGlobalConstants(GetContext(tenantId, sessionKey)).ToArray();
                 foreach (DataLayer.GlobalConstant item in gloabalConstants)
                 {
                     if (item.Name == name)

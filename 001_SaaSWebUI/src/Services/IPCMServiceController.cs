@@ -51,6 +51,9 @@ using ReadOnlyMeta = MetaDataDefinition.Revisions.R1.ReadOnly;
 using IPCMServiceResponse = SaaS.WebUI.Common.BO.IPCMServiceResponse;
 using FieldOrder = SaaS.WebUI.Common.BO.FieldOrder;
 using _FindBOResponse = SaaS.WebUI.Common.BO._FindBOResponse;
+using BusinessObjectBriefDef = SaaS.WebUI.Common.BO.BusinessObjectBriefDef;
+using RelationshipBriefDef = SaaS.WebUI.Common.BO.RelationshipBriefDef;
+using ExecuteAction = DataLayer.ExecuteAction;
 
 namespace SaaS.WebUI.Services
 {
@@ -1417,7 +1420,7 @@ namespace SaaS.WebUI.Services
                                 ? fl.HtmlValue
                                 : fl.Value
                         });
-                        transaction.SetUpdateLocalizedField(validate: true, objectId, translation, result.errors);
+                        transaction.SetUpdateLocalizedField(true, objectId, translation, result.errors);
                     }
                     else
                     {
@@ -1719,7 +1722,7 @@ namespace SaaS.WebUI.Services
                 IConfigServiceAPI _configService = ServiceFactory.GetService<IConfigServiceAPI>();
 
                 RestClient clientTokenRequest = new RestClient(clientRegistration.ClientRegistrationUrl);
-                RestRequest restGetTokenRequest = new RestRequest(method: Method.Post);
+                RestRequest restGetTokenRequest = new RestRequest(string.Empty, Method.Post);
                 restGetTokenRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 restGetTokenRequest.AddParameter("client_id", clientRegistration.ClientId);
                 // if scope is null or empty assign eventstore.write   
@@ -1763,7 +1766,7 @@ namespace SaaS.WebUI.Services
             try
             {
                 RestClient clientTokenRequest = new RestClient(clientRegistration.ClientRegistrationUrl);
-                RestRequest restGetTokenRequest = new RestRequest(method: Method.Post);
+                RestRequest restGetTokenRequest = new RestRequest(string.Empty, Method.Post);
                 restGetTokenRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 restGetTokenRequest.AddParameter("client_id", clientRegistration.ClientId);
                 restGetTokenRequest.AddParameter("device_code", clientRegistration.DeviceCode);
@@ -1832,7 +1835,7 @@ namespace SaaS.WebUI.Services
                 RestClient clientRequest = new
                     RestClient(neuronsClientRegistrationUrl.AbsoluteUri.Replace("/connect/token",
                         "") + "/connect/deviceauthorization");
-                RestRequest restPostRequest = new RestRequest(method: Method.Post);
+                RestRequest restPostRequest = new RestRequest(string.Empty, Method.Post);
                 restPostRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 restPostRequest.AddParameter("client_id", clientRegistration.ClientId);
 

@@ -3,7 +3,6 @@ using System.Web.Services;
 using wsi = System.Web.Services.WsiProfiles;
 using ServiceManager.Logging;
 using SaaS.WebUI;
-using SaaS.MetaDataDefinition.Revisions.R1;
 using HEAT;
 using System.ComponentModel;
 using SaaS.WebUI.Http;

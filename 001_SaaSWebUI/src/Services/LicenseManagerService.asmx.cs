@@ -6,6 +6,7 @@ using System.Web;
 using System.ComponentModel;
 using System.Web.Services;
 using System.Web.Script.Serialization;
+using System.Web.Script.Services;
 using System.Data.SqlClient;
 using Metadata = DataLayer.Metadata;
 using ODBC;
@@ -15,10 +16,8 @@ using DataLayer.MetadataServices;
 using ServiceManager.Logging;
 using SaaS.WebUI.src;
 using JSObject = System.Collections.Generic.Dictionary<string, object>;
-using SaaS.Logger;
 using ServiceManager.CatalogServiceBroker.Contract;
 using SaaS.WebUI.LicenseManager;
-using DataLayer.CentralConfig.Detail;
 using DataLayer.CatalogServiceBroker;
 using SaaS.WebUI.LicenseManagerErrorHandling;
 

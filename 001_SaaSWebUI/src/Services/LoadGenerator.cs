@@ -6,7 +6,6 @@ using System.Web.Script.Services;
 using System.Security;
 using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.ObjectWorkspace;
-using SaaS.WebUI.Configuration;
 using System.Web;
 using SaaS.WebUI;
 using SaaS.WebUI.Extensions;

@@ -10,7 +10,6 @@ using AppServer.Model.WorkSpaceJson;
 using Core.Monitor;
 using DataLayer;
 using static DataLayer.Meta;
-using DataLayer.Meta.Readonly;
 using Microsoft.AspNetCore.Http;
 using MetaDataDefinition;
 using ServiceManager.LicenseService.Contract;

@@ -63,8 +63,8 @@ using HEAT.Legacy.Authentication.Sso.Providers;
 using System.Collections.Concurrent;
 using SaaS.WebUI.AdminUI;
 using SaaS.WebUI.AdminUI.Controllers;
-using SaaS.WebUI.Global.Runtime;
-using ReadOnly = DataLayer.Meta.Readonly;
+using ReadOnly = DataLayer.MetaReadonly;
+using static DataLayer.Extensions.StringComparisonExtensions;
 #endregion
 
 namespace SaaS.WebUI.Services
@@ -1345,7 +1345,7 @@ namespace SaaS.WebUI.Services
         public void TrackMessageforsearch(double counter, ObjectQueryDefinition query, string tenantId, SessionContext context)
         {
 
-            TenantConfig tenantConfig = TelemetryAPI.GetTelemetryConfigCached(context.ApplicationID(), context.LoginID());
+            var tenantConfig = TelemetryAPI.GetTelemetryConfigCached(context.ApplicationID(), context.LoginID());
 
             if (tenantConfig != null)
             {
@@ -3111,7 +3111,7 @@ namespace SaaS.WebUI.Services
             return attachFile.Read(contentType);
         }
 
-        static HEAT.Email.SmtpConfig GetSmtpConfig(string appId)
+        static DALSATIA.Email.SmtpConfig GetSmtpConfig(string appId)
         {
             return Management.ManagementInstance.GetSmtpConfig(appId);
         }

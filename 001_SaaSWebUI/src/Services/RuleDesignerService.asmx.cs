@@ -2259,7 +2259,7 @@ namespace SaaS.WebUI.Services{
             }
 
             if (businessRuleDef.Permissions == null) {
-                businessRuleDef.Permissions = DataLayer.Permissions.Record.DEFAULT;
+                businessRuleDef.Permissions = MetaDataDefinition.Revisions.R1.Permissions.R;
             }
 
             MetaDataPermissionsController.ValidateMetaPermissions<BusinessRuleDef>(businessRuleDef, null,
@@ -2295,7 +2295,7 @@ namespace SaaS.WebUI.Services{
             SessionAssert(500);
             AdminRightsAssert();
             BusinessRuleXmlValidationResponse response = BusinessRuleXmlValidator.ValidateBusinessRuleXml(xmlBlock, type, SessionContext);
-            return JsonWriter.ObjectToJson(response);
+            return JsonObject.ObjectToJson(response);
         }
 
         [WebMethod]

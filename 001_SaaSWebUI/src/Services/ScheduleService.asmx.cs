@@ -22,7 +22,7 @@ namespace SaaS.WebUI.Services
     [WebService(Namespace = "SaaS.WebUI.Services")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [ScriptService]
-    public class ScheduleService : AppWebService
+    public partial class ScheduleService : AppWebService
     {
         private const string ScheduleObjectType = "ScheduleEntry#";
         private const string MonthNameObjectType = "MonthName#";

@@ -11,11 +11,9 @@ using System.Web.Script.Serialization;
 using System.Web.Services;
 using System.Xml;
 using SaaS.ComponentConfigDefinition;
-using SaaS.Services.Resources;
 using SaaS.WebUI;
 using SaaS.WebUI.Action;
 using SaaS.WebUI.ServiceAPI;
-using ServiceManager.AppServer.Platform;
 using ServiceManager.DataLayer;
 using ServiceManager.Logging;
 using DataLayer;
@@ -207,9 +205,7 @@ namespace SaaS.WebUI.Services
 
         private ISessionContext GetSessionContext(string sessionKey)
         {
-            Management mgmt = SaaS.WebUI.Management.ManagementInstance;
-
-            SessionInfo info = mgmt.ValidateSession(sessionKey, true, null);
+            SessionInfo info = SaaS.WebUI.Management.ManagementInstance.ValidateSession(sessionKey, true, null);
 
             Microsoft.AspNetCore.Http.HttpContext httpContext = SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current);
 

@@ -42,7 +42,7 @@ namespace SaaS.WebUI.Services
     using ILogAccess = ServiceManager.Logging.LogAccess;
 
 
-    public class SecurityController : IHttpModule
+    public partial class SecurityController : IHttpModule
     {
         public string ModuleName => "SecurityController";
         public enum ChangePasswordAndClearTempOneResult

@@ -148,7 +148,7 @@ namespace SaaS.WebUI.Services
         /// <returns></returns>
         public static ObjectQueryReader BuildObjectQuery(ISessionContext context, ObjectQueryDefinition queryDefinition)
         {
-            ObjectQueryReader xq = new ObjectQueryReader(context, queryDefinition);
+            ObjectQueryReader xq = new ObjectQueryReader(context, queryDefinition, null);
 
             if (xq.Errors.Count > 0)
             {

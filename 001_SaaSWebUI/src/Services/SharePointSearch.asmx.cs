@@ -12,7 +12,7 @@ namespace SaaS.WebUI.Services
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [ToolboxItem(false)]
-    public class SharePointSearch : WebService
+    public partial class SharePointSearch : WebService
     {
         /// <summary>
         /// Verifică dacă site-ul este online

@@ -6,7 +6,6 @@ using System.Web.Services;
 using System.Web;
 using DataLayer;
 using SaaS.Administration.Manager;
-using SaaS.DataLayer;
 using JsonReadWrite;
 using SaaS.WebUI.Management;
 using SaaS.WebUI.Staging;
@@ -17,7 +16,7 @@ namespace SaaS.WebUI.Services
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [System.ComponentModel.ToolboxItem(false)]
     [System.Web.Script.Services.ScriptService]
-    public class StagingAPI : AppWebService
+    public partial class StagingAPI : AppWebService
     {
         public StagingAPI()
         {
@@ -196,7 +195,7 @@ namespace SaaS.WebUI.Services
                 SaaS.WebUI.Staging.Column.PushToProductionUserId.FieldName 
             };
             // retreive most recent staging history record
-            Query q = new Query(conn);
+            Query q = new Query(null, conn);
             q.AddTable(table);
             q.AddField(columns[0]);
             q.AddField(columns[1]);

@@ -10,7 +10,6 @@ using Controllers = SaaS.WebUI.AdminUI.Controllers;
 using DataLayer.StoredPrompts;
 using DataLayer.StoredPrompts.Requests;
 using SaaS.WebUI.AdminUI.StoredPrompts;
-using SaaS.WebUI.Logging.RequestLogging;
 using SaaS.WebUI.ChangeLoggerHelper;
 using StoredPrompts = SaaS.WebUI.AdminUI.StoredPrompts;
 

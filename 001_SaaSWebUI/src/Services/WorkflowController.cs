@@ -34,7 +34,7 @@ namespace SaaS.WebUI.Services
         }
 
         public static string importWorkflowXML(string wfXML, string wfTypeRecId, ISessionContext context,
-            IConnection outerConnection, string workflowId, bool toValidate)
+            IConnection outerConnection, string workflowId, bool toValidate = false)
         {
             var workflowReader = new StringReader(wfXML);
 

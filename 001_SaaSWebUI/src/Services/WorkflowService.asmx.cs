@@ -114,7 +114,7 @@ namespace SaaS.WebUI.Services
             try
             {
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("+WorkflowService.ExecuteRemoteQuickActionById Tenant:{0}", tenantId));
-                response = RunAction.Run(QuickActionId, ContextBusObId, context, new Action.ExecuteAction());
+                response = RunAction.Run(QuickActionId, ContextBusObId, context, new global::DataLayer.ExecuteAction());
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("-WorkflowService.ExecuteRemoteQuickActionById Tenant:{0}", tenantId));
             }
             catch (Exception ex)
@@ -164,7 +164,7 @@ namespace SaaS.WebUI.Services
             try
             {
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("+WorkflowService.ExecuteQuickActionById Tenant:{0}", tenantId));
-                response = RunAction.Run(QuickActionId, ContextBusObId, context, new Action.ExecuteAction());
+                response = RunAction.Run(QuickActionId, ContextBusObId, context, new global::DataLayer.ExecuteAction());
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("-WorkflowService.ExecuteQuickActionById Tenant:{0}", tenantId));
             }
             catch (Exception ex)
@@ -212,7 +212,7 @@ namespace SaaS.WebUI.Services
             try
             {
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("+WorkflowService.ExecuteQuickActionByMultiIds Tenant:{0}", tenantId));
-                response = RunAction.Run(QuickActionId, ContextBusObId, context, new Action.ExecuteAction(), OtherBusObId);
+                response = RunAction.Run(QuickActionId, ContextBusObId, context, new global::DataLayer.ExecuteAction(), OtherBusObId);
                 _logger.LogDebug(SubSystemID.WEBUI, LoggingContext.FromSessionContext(context), string.Format("-WorkflowService.ExecuteQuickActionByMultiIds Tenant:{0}", tenantId));
             }
             catch (Exception ex)

@@ -50,7 +50,7 @@ namespace SaaS.WebUI.Staging
             productionServer.ReportsSuperUserPassword = tenantReportServer.ReportsSuperUserPassword;    
             productionServer.TenantId = tenantReportServer.TenantId;
           
-            protocol = ReportHelper.GetProtocol();
+            protocol = global::HEAT.ServiceHelpers.Report.ReportHelper.GetProtocol();
         }
 
         public void provisionReport()

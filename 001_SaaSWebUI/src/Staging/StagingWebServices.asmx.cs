@@ -23,7 +23,7 @@ namespace SaaS.WebUI.Staging
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [ToolboxItem(false)]
-    public class StagingWebServices : System.Web.Services.WebService
+    public partial class StagingWebServices : System.Web.Services.WebService
     {
 
         /// <summary>

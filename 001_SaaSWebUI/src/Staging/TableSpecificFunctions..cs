@@ -8,7 +8,7 @@ using R1 = MetaDataDefinition.Revisions.R1;
 
 namespace SaaS.WebUI.Staging
 {
-    public static class TableSpecificFunctions
+    public static partial class TableSpecificFunctions
     {
         public static Action<IConnection, ISessionContext> BuildUpdateAction(DataRecord sourceRecord, DataRecord targetRecord)
         {

@@ -5,8 +5,6 @@ using System.Web.UI.WebControls;
 using System.Web.Services;
 using SaaS.WebUI.Api.Controllers;
 using SaaS.WebUI.AdminUI.Controllers;
-using SaaS.WebUI.Models.AdminUI;
-using SaaS.WebUI.ObjectMatching;
 using SaaS.WebUI.Services;
 
 namespace SaaS.WebUI.Tests

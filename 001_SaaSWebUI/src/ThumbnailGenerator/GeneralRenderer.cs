@@ -3,7 +3,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
     using System.IO;
     using System.Web;
 
-    public class GeneralRenderer : BaseRenderer
+    public partial class GeneralRenderer : BaseRenderer
     {
         private SaaS.Shared.Thumbnails.ThumbMarkup GetThumbMarkup(byte[] bin)
         {

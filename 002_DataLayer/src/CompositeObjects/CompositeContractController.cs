@@ -415,23 +415,19 @@ namespace DataLayer.CompositeObjects
                 var contractMeta = Meta.Readonly.Get<ITableMetaData>(obsoleteContract, context, connection);
                 if (ids == null)
                 {
-                    using (var q1 = new Query(connection)
+                    using (var q1 = new Query { Connection = connection })
                     {
-                        Tables = { new QuerySyntax.Table(cliTable.CompositeBase ?? cliTable.TableName, "ct") { } },
-                        Fields = { cliTable.PrimaryKeyFieldRef }
-                    })
-                    {
+                        q1.AddTable(new QuerySyntax.Table(cliTable.CompositeBase ?? cliTable.TableName, "ct") { });
+                        q1.AddField(cliTable.PrimaryKeyFieldRef);
                         ids = q1.Select(r => r.tf[cliTable.PrimaryKeyFieldRef].GetString()).ToList(); // actual data, only if not tracking DDL for upgrade
                     }
                 }
 
                 if (ids.Any())
                 {
-                    using (var delete = new Delete(contractMeta.TableName, connection)
+                    using (var delete = new Delete(contractMeta.TableName) { Connection = connection })
                     {
-                        Expression = r => ids.In(r.tf[contractMeta.PrimaryKeyFieldRef])
-                    })
-                    {
+                        delete.AddWhere(r => r.tf[contractMeta.PrimaryKeyFieldRef].In(ids));
                         delete.Execute();
                     }                    
                 }
@@ -555,7 +551,7 @@ namespace DataLayer.CompositeObjects
             {
                 foreach (var contractTableRef in contractMappings)
                 {
-                    using (var delete = new Delete("Bradalin_CompositeContract_Mapping", connection))
+                    using (var delete = new Delete("Bradalin_CompositeContract_Mapping") { Connection = connection })
                     {
                         delete.AddWhere(r => r.tf["CompositeViewRef"] == (DataValue)compositeViewRef);
                         delete.AddWhere(r => r.tf["ContractTableRef"] == (DataValue)contractTableRef);

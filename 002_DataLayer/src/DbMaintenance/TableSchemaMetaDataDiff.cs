@@ -136,7 +136,7 @@ namespace DataLayer.DbMaintenance
         {
             if (!ftsIndex.KeyIndex.Equals(DBMaintainOperations.TableMetaData2GetColumnConstraint(tableMeta).name, StringComparison.OrdinalIgnoreCase))
                 return false;
-            return tableMeta.FullTextSearchIndex.Fields.Count == ftsIndex.Columns.Count && tableMeta.FullTextSearchIndex.Fields.All<KeyValuePair<string, IFullTextSearchIndexField>>((Func<KeyValuePair<string, IFullTextSearchIndexField>, bool>)(f => ftsIndex.Columns.Any<FullTextSearchIndexColumn>((Func<FullTextSearchIndexColumn, bool>)(sc =>
+            return tableMeta.FullTextSearchIndex.Fields.Count == ftsIndex.Columns.Count && tableMeta.FullTextSearchIndex.Fields.All<KeyValuePair<string, FullTextSearchIndexField>>((Func<KeyValuePair<string, FullTextSearchIndexField>, bool>)(f => ftsIndex.Columns.Any<FullTextSearchIndexColumn>((Func<FullTextSearchIndexColumn, bool>)(sc =>
             {
                 if (sc.ColumnName.Equals(f.Key, StringComparison.OrdinalIgnoreCase))
                     return f.Value.TypeColumn.Equals(sc.TypeColumn, StringComparison.OrdinalIgnoreCase);

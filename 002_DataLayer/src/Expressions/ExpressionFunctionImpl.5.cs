@@ -16,6 +16,7 @@ using System.Text.RegularExpressions;
 using DataLayer.Exceptions;
 using DataLayer.Expressions;
 using MetaDataDefinition.Revisions.R1.Entities;
+using CaseElementSubExpression = MetaDataDefinition.Revisions.R1.ReadOnly.IExpressionMetaData;
 
 namespace DataLayer.Expressions
 {
@@ -289,7 +290,7 @@ namespace DataLayer.Expressions
             }
 
             // Execute the SQL Query and get the list of values computed in each record.
-            var resultSetLocal = query.Where(r => r.of[ct.Table, ctRecIdField.QueryFieldTag] != DataValue.Null).ToList();
+            var resultSetLocal = query.Where(r => !r.of[ctRecIdField].IsNull()).ToList();
             List<object> valuesInLocalDB = resultSetLocal
                 .Select(row =>
                     EvaluateFoldExpression(subExpressionRecord, subFilterMask, row, previousResolver, ecLocal))
@@ -318,7 +319,7 @@ namespace DataLayer.Expressions
 
             if (subFilterMask != null)
             {
-                activeRecordIds = activeRecordIds.Where(id => ecLocal.TransactionRecords.IsFilterMatch(id, subFilterMask)).ToList();
+                activeRecordIds = activeRecordIds.Where(id => IsFilterMatch(ecLocal, id, subFilterMask)).ToList();
             }
 
             if (activeRecordIds.Any())

@@ -10,7 +10,7 @@ using SaaS.Shared;
 
 namespace DataLayer.Financial
 {
-    public class PriceController
+    public partial class PriceController
     {
         public const string Default = "Default";
 

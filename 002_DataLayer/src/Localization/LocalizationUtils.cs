@@ -143,9 +143,9 @@ namespace DataLayer.Localization
 		{
 			using (var query = new Query() { Connection = conn })
 			{
-				query.AddTable("bradalin_def_Languages")
-					.AddField("Count", r => SQLFunctions.Count(r))
-					.AddWhere(r => r.tf["LanguagePack"] == languagePackId);
+				query.AddTable("bradalin_def_Languages");
+				query.AddField("Count", r => SQLFunctions.Count(r));
+				query.AddWhere(r => r.tf["LanguagePack"] == languagePackId);
 
                 return query.First(r => (int)((IConvertible)r.tf[0].GetValue()).ToInt64(null));
 			}
@@ -171,9 +171,9 @@ namespace DataLayer.Localization
 
             using (var query = new Query() { Connection = connection })
             {
-                query.AddTable("Bradalin_def_translations")
-                    .AddFields("Translation", "InEnglish", "PropertyName")
-                    .AddWhere(r => r.tf["ObjectType"] == "Bradalin_def_quick_actions" &&
+                query.AddTable("Bradalin_def_translations");
+                query.AddFields("Translation", "InEnglish", "PropertyName");
+                query.AddWhere(r => r.tf["ObjectType"] == "Bradalin_def_quick_actions" &&
                                    r.tf["Culture"] == culture &&
                                    SQLFunctions.Like(r.tf["InEnglish"], eng));
 

@@ -17,7 +17,7 @@ using SecurityRight = DataLayer.SecurityRight;
 
 namespace DataLayer.Security
 {
-    public static class Authorization
+    public static partial class Authorization
     {
         private static readonly ServiceManager.Logging.LogAccess _logger = new ServiceManager.Logging.LogAccess();
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> _tenantSyncObject = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
@@ -626,6 +626,12 @@ namespace DataLayer.Security
             Dashboards,
             AutoTasks,
             SearchGroups,
+            Internal,
+            Action,
+            QuickAction,
+            Searches,
+            Dashboard,
+            DashboardPart,
         }
     }
 }

@@ -120,7 +120,7 @@ namespace DataLayer.Security
                         {
                             exprStr = exprStr.Replace("EmptyString()", "NumericEmpty()");
                         }
-                        Expression parsedExpr = ExpressionParser2.ParseExpression(exprStr, status);
+                        var parsedExpr = ExpressionParser2.ParseExpression(exprStr, status);
                         (rowCondition as ExpressionRowCondition).Expression = parsedExpr;
                     }
 

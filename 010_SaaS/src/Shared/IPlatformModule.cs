@@ -13,5 +13,7 @@ namespace SaaS.Shared
         string[] DisableCSRFValidation { get; }
 
         void Initialize(IPlatformApplication application);
+
+        string[] CreateOrUpgradeDataDomains(string connectionString, string tenantId);
     }
 }

@@ -42,7 +42,7 @@ namespace SaaS.Shared
 
         public bool IgnoreComments { get; set; } = true;
 
-        public bool AllowUndefinedFunctions { get; set; }
+        public virtual bool AllowUndefinedFunctions { get; set; }
 
         public IEnumerable<string> Errors => ErrorMessages.Where(IsError).Select(m => m.Message);
 

@@ -37,11 +37,12 @@ using SaaS.WebUI.ThumbnailGenerator.controllers;
 
 using ServiceManager.Logging;
 using DataAccess = global::DataLayer.DataAccess;
+using ExpressionHelper = HEAT.Form.FormServiceController.ExpressionHelper;
 
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {
-    public static class AppDesignCtrl
+    public static partial class AppDesignCtrl
     {
         private static List<DBDataType> dateTypes = new List<DBDataType>()
         {
@@ -165,6 +166,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 }
 
                 brief.pureValidationObject = table.PureValidationObject;
+                brief.isFrsOwned = table.IsFrsOwned;
                 brief.commonlyUsed = table.CommonlyUsed;
                 brief.IsInChangeControl = table.IsInChangeControl;
                 brief.modifiedBy = table.ModifiedBy;
@@ -2652,7 +2654,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             var response = new CalenderDeleteData();
             var foundAppRolesList = new ArrayList();
 
-            string[] roleIDs = new AppDesignRoleController().GetAllRolesIDs(session);
+            string[] roleIDs = new AppDesignRoleController().GetAllRolesIDs(session).ToArray();
 
             foreach (string roleID in roleIDs)
             {

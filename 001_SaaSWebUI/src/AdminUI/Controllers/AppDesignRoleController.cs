@@ -451,7 +451,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     {
                         var functionInfo = ExpressionFunction.FindFunction(functionNode.FunctionName, includeHiddenFunctions: false);
                         throw new UserInterfaceException(
-                            functionInfo?.Deprecation == FunctionInfo.DeprecationStatus.Removed
+                            functionInfo?.Deprecation == FunctionInfo.DeprecationStatus.IsDeprecated
                                 ? S._E("Function '{0}' has been deprecated. {1}", functionNode.FunctionName, functionInfo.Notes ?? String.Empty)
                                 : functionInfo == null
                                     ? S._E("Unknown function '{0}'.", functionNode.FunctionName)

@@ -22,7 +22,7 @@ using System.Text.RegularExpressions;
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {
-    public class BoMetadataController
+    public partial class BoMetadataController
     {
         private readonly ISessionContext _context;
         private readonly IConnection _connection;
@@ -1845,7 +1845,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             {
                 column.Nullable = true;
                 DataLayer.DDL.AddColumn(_connection, tableName, column);
-                DataLayer.DbMaintenance.DBMaintainOperations.GenerateValues(field.DataType, field.Length, field.DataType, ref insertValue1, ref insertValue2);
+                DataLayer.DbMaintenance.DBMaintainOperations.GenerateValues(field.DataType, field.Length, field.DataType, out insertValue1, out insertValue2);
                 DataLayer.SimpleCommand updateCommand = new DataLayer.SimpleCommand(string.Format("update {0} set {1}={2}", tableName, column.Name, insertValue1));
                 updateCommand.Connection = _connection;
                 updateCommand.Timeout = DataLayer.DDL.GetQueryTimeout();
@@ -1929,7 +1929,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 if (oldField.Nullable & !newField.Nullable & existingData)
                 {
                     newFieldNullSwitch = true;
-                    DataLayer.DbMaintenance.DBMaintainOperations.GenerateValues(oldField.DataType, oldField.Length, oldField.DataType, ref insertValue1, ref insertValue2);
+                    DataLayer.DbMaintenance.DBMaintainOperations.GenerateValues(oldField.DataType, oldField.Length, oldField.DataType, out insertValue1, out insertValue2);
                     DataLayer.SimpleCommand updateCommand =
                         new DataLayer.SimpleCommand(string.Format("update {0} set {1}={2} where {3} is null", tableName, column.Name, insertValue1, column.Name));
                     updateCommand.Connection = _connection;

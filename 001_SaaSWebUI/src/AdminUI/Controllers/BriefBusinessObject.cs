@@ -6,7 +6,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
     /// <summary>
     /// Object that has objects' name, description, id, display name, and the last modification date time.
     /// </summary>
-    public class BriefBusinessObject
+    public partial class BriefBusinessObject
     {
         /// <summary>
         /// Object's identification.

@@ -232,7 +232,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
 		public static IEnumerable<object> GetBusinessObjectListForAdressBook(ISessionContext context)
 		{
-			var objectsList = DataLayer.AppDesignCtrl.GetBriefBusinessObjects(context);
+			var objectsList = AppDesignCtrl.GetBriefBusinessObjects(context);
 			var returnObjectList = new List<object>();
 			foreach (var obj in objectsList)
 			{

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace SaaS.WebUI.AdminUI.Controllers
 {
 
-    public class BusinessObjectLayout
+    public partial class BusinessObjectLayout
     {
         public string Name { get; set; }
         public string TableRef { get; set; }

@@ -28,7 +28,7 @@ using SaaS.WebUI.AdminUI.Controllers.BusinessObjectLayouts;
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {
-    static class BusinessObjectLayoutController
+    static partial class BusinessObjectLayoutController
     {
         #region layouts
         /// <summary>Return list of recently modified layouts.</summary>
@@ -602,7 +602,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                 string backupTableRef = tableRefFieldValue;
                                 string relName = null;
 
-                                RelatedTableSpecifier.TryParseIdentifier(ref backupTableRef, ref relName);
+                                RelatedTableSpecifier.TryParseIdentifier(ref backupTableRef, out relName);
                                 if (ModuleMetaDataFilter.Instance.IsDisabledObject(backupTableRef, sessionContext))
                                 {
                                     childPanelsDone.Add(cp); continue;

@@ -189,7 +189,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					functionEvalContext = ExpressionFunction.EvalContext.FunctionsAndFields,
 					doDetailedValidation = false
 				};
-				ExpressionNode x = ExpressionParser2.ParseExpression(fpm.EncryptionPublicKeyRule, status);
+				var x = ExpressionParser2.ParseExpression(fpm.EncryptionPublicKeyRule, status);
 				foreach (var fieldRef in x.FieldRefs.Where(f => !md.Fields.ContainsKey(f)))
 				{
 					validationHandler.Handle(o, ValidationResultObjectType.FieldsEncryption, ValidationResultObjectType.Expression, fieldRef,

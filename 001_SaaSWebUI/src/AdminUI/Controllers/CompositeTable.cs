@@ -8,7 +8,6 @@ using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.BusinessRules;
 using SaaS.ComponentConfigDefinition;
-using SaaS.Resources;
 using SaaS.Shared;
 using RevisionM = MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1;

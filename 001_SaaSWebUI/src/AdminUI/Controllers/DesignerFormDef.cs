@@ -10,7 +10,7 @@ using ServiceManager.Localization.Infrastructure;
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {
-    public class DesignerFormDef : DataLayer.FormDef
+    public partial class DesignerFormDef : DataLayer.FormDef
     {
         public RuleOverrideMetaData FormRuleOverrides;
         public DesignerFormDef()

@@ -13,7 +13,6 @@ namespace SaaS.WebUI.AdminUI.Controllers
 	using ServiceManager.DataLayer;
 	using ServiceManager.DataLayer.Session;
 	using DataLayer;
-	using DataLayer.MetaDataDefinition;
 	using SaaS.WebUI.Helpers;
 	using ServiceManager.ServiceCatalog.SharedModels;
 	using ServiceManager.Platform.Location;

@@ -13,7 +13,7 @@ using ObjectType = MetaDataDefinition.Revisions.R1.ObjectType;
 
 namespace SaaS.WebUI.AdminUI.Controllers
 {
-	public class FormDesignerController
+	public partial class FormDesignerController
 	{
 		public class TableBrief
 		{

@@ -10,7 +10,6 @@ using MetaDataDefinition.Revisions.R1;
 using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 using SaaS.WebUI.App;
 using SaaS.WebUI.Filters;
-using SaaS.WebUI.Helper;
 using SaaS.WebUI.Models;
 using SaaS.WebUI.MetadataValidation;
 using ServiceManager.Logging;
@@ -580,10 +579,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                 {
                                     Connection = connection,
                                     Top = 1
-                                }
-                                .AddTable("Frs_MetadataValidation_Run")
-                                .AddFields(new[] { "RecId", "LastModDateTime", "Status", "Progress", "FixStatus", "FixRunDateTime" })
-                                .AddOrderBy(r => r.tf["LastModDateTime"]);
+                                };
+                validatorParams.AddTable("Frs_MetadataValidation_Run");
+                validatorParams.AddFields(new[] { "RecId", "LastModDateTime", "Status", "Progress", "FixStatus", "FixRunDateTime" });
+                validatorParams.AddOrderBy(r => r.tf["LastModDateTime"]);
                 return (from r in validatorParams
                         select new ValidatorRun
                         {

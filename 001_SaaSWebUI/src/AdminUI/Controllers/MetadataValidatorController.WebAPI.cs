@@ -811,7 +811,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                 }
                                 else
                                 {
-                                    return index;
+                                    return (IndexMetaData)index;
                                 }
                             }
                         }
@@ -820,7 +820,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             //The field ref has to be the same as the field name
                             if (field.FieldName == indexField.FieldRef)
                             {
-                                return index;
+                                return (IndexMetaData)index;
                             }
                         }
                     }

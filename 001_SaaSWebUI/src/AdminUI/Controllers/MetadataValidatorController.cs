@@ -128,7 +128,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             try
             {
                 SetRunningAutofixCache(messageType, sessionContext);
-                UpdateMetadataValidatorFixStatus(batchLinkRecId, ValidatorFixStateEnum.InProgress, sessionContext);
+                UpdateMetadataValidatorFixStatus(batchLinkRecId, ValidatorFixStateEnum.Running, sessionContext);
 
                 var validatorDatas = GetMetadataRunLog(batchLinkRecId, messageType, sessionContext);
                 if (validatorDatas.Length == 0)

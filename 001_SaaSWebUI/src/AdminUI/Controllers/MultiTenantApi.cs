@@ -70,7 +70,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             SessionInfo sessionInfo = null;
             try
             {
-                sessionInfo = SessionController.AuthorizeAPIKey(key, tenantUrl);
+                sessionInfo = SessionController.AuthorizeAPIKey(key, tenantUrl, null, null);
             }
             catch (System.Web.Services.Protocols.SoapException)
             {

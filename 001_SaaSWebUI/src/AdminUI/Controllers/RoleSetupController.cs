@@ -15,7 +15,6 @@ using SaaS.WebUI.Helpers;
 using SaaS.WebUI.Metadata;
 using SaaS.WebUI.Models;
 using SaaS.WebUI.Services;
-using SaaS.WebUI.Shared.Services;
 using SaaS.WebUI.StandardContracts;
 using SaaS.WebUI.StandardContracts.Metadata.Filters;
 using Ninject;
@@ -153,7 +152,7 @@ namespace SaaS.WebUI.AdminUI.Controllers {
         public string Theme;
     }
 
-    public class BusinessObjectValidatorOverride : DataLayer.Revisions.R1.BusinessObjectValidator
+    public class BusinessObjectValidatorOverride : BusinessObjectValidator
     {
         private List<ValidationListDefinition> _validationListDefinitions;
         private RuleMetaData _rules;

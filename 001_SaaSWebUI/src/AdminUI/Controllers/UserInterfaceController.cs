@@ -153,7 +153,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		public static void UpdateWorkspaceConfig(string roleId, string tabTitle, WorkspaceConfig wc, bool isMobile, ISessionContext session)
 		{
 			bool found = false;
-			RoleWindowOptions roleWindowOptions = Writable.Get<RoleWindowOptions>(roleId, session, null);
+			RoleWindowOptions roleWindowOptions = DataLayer.Meta.Writable.Get<RoleWindowOptions>(roleId, session, null);
 			List<WorkspaceConfig> workspaces = isMobile ? roleWindowOptions.MobileWorkspaces : roleWindowOptions.Workspaces;
 			for (int i = 0; i < workspaces.Count; i++)
 			{
@@ -176,7 +176,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		}
 		public static void AddNewWorkspaceConfig(string roleId, WorkspaceConfig wc, bool isMobile, ISessionContext session)
 		{
-			RoleWindowOptions roleWindowOptions = Writable.Get<RoleWindowOptions>(roleId, session, null);
+			RoleWindowOptions roleWindowOptions = DataLayer.Meta.Writable.Get<RoleWindowOptions>(roleId, session, null);
 			if (isMobile && roleWindowOptions.MobileWorkspaces == null)
 			{
 				roleWindowOptions.MobileWorkspaces = new List<WorkspaceConfig>();
@@ -195,7 +195,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 			{
 				AppDesignRoleController appDesignRoleController = new AppDesignRoleController();
 				System.Xml.Linq.XElement oldXml = DataLayer.MetadataStandardizer.NativeToStandard(appDesignRoleController.GetRoleWritable(roleId, session, connection));
-				Writable.Update<RoleWindowOptions>(rwo, session, connection);
+				DataLayer.Meta.Writable.Update<RoleWindowOptions>(rwo, session, connection);
 				System.Xml.Linq.XElement newXml = DataLayer.MetadataStandardizer.NativeToStandard(appDesignRoleController.GetRoleWritable(roleId, session, connection));
 				DataLayer.ChangeLogState[] changeLogs = new DataLayer.ChangeLogState[]
 				{
@@ -214,7 +214,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		}
 		public static void DeleteWorkspaceConfig(string roleId, string tabTitle, bool isMobile, ISessionContext session)
 		{
-			RoleWindowOptions roleWindowOptions = Writable.Get<RoleWindowOptions>(roleId, session, null);
+			RoleWindowOptions roleWindowOptions = DataLayer.Meta.Writable.Get<RoleWindowOptions>(roleId, session, null);
 			List<WorkspaceConfig> workspaces = isMobile ? roleWindowOptions.MobileWorkspaces : roleWindowOptions.Workspaces;
 			if (workspaces != null)
 			{
@@ -238,7 +238,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				tabTitle
 			});
 			HashSet<string> existingClonedTitles = new HashSet<string>();
-			RoleWindowOptions roleWindowOptions = Writable.Get<RoleWindowOptions>(roleId, session, null);
+			RoleWindowOptions roleWindowOptions = DataLayer.Meta.Writable.Get<RoleWindowOptions>(roleId, session, null);
 			foreach (WorkspaceConfig workspace in roleWindowOptions.Workspaces)
 			{
 				if (workspace.tabTitle == tabTitle)
@@ -284,7 +284,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		}
 		public static void SaveUserInterfacesOrder(string RoleID, List<OrderedUserInterface> userInterfaces, bool isMobile, ISessionContext session)
 		{
-			RoleWindowOptions roleWindowOptions = Writable.Get<RoleWindowOptions>(RoleID, session, null);
+			RoleWindowOptions roleWindowOptions = DataLayer.Meta.Writable.Get<RoleWindowOptions>(RoleID, session, null);
 			int orderedIndex = 0;
 			List<WorkspaceConfig> orderedWorkspaces = new List<WorkspaceConfig>();
 			userInterfaces.Sort((OrderedUserInterface x, OrderedUserInterface y) => x.orderIndex - y.orderIndex);

@@ -877,7 +877,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             List<ExpressionMetaData> expList = null;
             var actionDef = SystemActionDef.GetRuntimeInstance(meta);
             var originalCliTable = cliTable;
-            actionDef.CollectionOfExpressionList(ref expList, ref cliTable, _context);
+            actionDef.CollectionOfExpressionList(out expList, ref cliTable, _context);
 
             if (meta.ActionType == "RunForChild")
             {

@@ -26,6 +26,8 @@ namespace SaaS.WebUI.AdminUI.Controllers {
         private readonly IConnection _connection;
         private SyncResult _result;
 
+        public ValidateOnSave2(ISessionContext ctx, IConnection conn) : this(ctx, conn, new SyncResult()) { }
+
         public ValidateOnSave2(ISessionContext ctx, IConnection conn, SyncResult rslt){
             _context = ctx;
             _connection = conn;

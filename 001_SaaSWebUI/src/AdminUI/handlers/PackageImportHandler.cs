@@ -8,7 +8,6 @@ using DataLayer.Security;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Handlers;
 using Newtonsoft.Json;
-using SaaS.WebUI.Utils;
 using System.Xml;
 using System.Xml.Linq;
 

@@ -19,7 +19,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using ServiceManager.Logging;
 using ServiceManager.Service.Common;
 using SaaS.Shared.Extensions;
-using SaaS.WebUI.UIFramework.HybridHost.Configuration;
 using HEAT.Native.Configuration;
 
 

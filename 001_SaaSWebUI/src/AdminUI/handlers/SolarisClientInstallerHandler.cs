@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Services;
 
-using SaaS.DataLayer.Extensions;
 using DataLayer.Extensions;
 
 using ExceptionMessage = SaaS.Shared.ExceptionMessage;

@@ -10,7 +10,7 @@ using HEAT.Cache;
 using ServiceManager.Logging;
 using SaaS.Shared.Configuration;
 using SaaS.WebUI.Context;
-using static SaaS.WebUI.Logging.LogHelper;
+using static SaaS.WebUI.LogHelper.LogHelper;
 
 namespace SaaS.WebUI.AdminUI.services
 {

@@ -10,6 +10,7 @@ using SaaS.WebUI.Telemetry;
 using SaaS.WebUI.Webhooks.Factories;
 using SaaS.WebUI.Webhooks.Models;
 using SaaS.WebUI.ChangeLoggerHelper;
+using WebhooksFactory = JalleVan.WebUI.Webhooks.Factories.WebhooksFactory;
 
 namespace SaaS.WebUI.AdminUI.services
 {

@@ -1,5 +1,4 @@
 using SaaS.Shared;
-using SaaS.Services.Integrations;
 using System;
 using Data = ServiceManager.Data;
 using System.Linq;
@@ -13,12 +12,10 @@ using SaaS.WebUI.Services;
 using System.Web.Modularity;
 using SaaS.WebUI.LoadModules;
 using System.Collections.Generic;
-using ServiceManager.AppServer.Communication;
 using SaaS.WebUI.Licensing;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using Newtonsoft.Json;
-using SaaS.WebUI.Integration;
 using ServiceManager.Shared.ApplicationDataManagement;
 using FRS.Integration.Metadata;
 using SaaS.CommonComponents.JsonCommonObjects;

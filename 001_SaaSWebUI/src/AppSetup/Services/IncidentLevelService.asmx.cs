@@ -22,7 +22,6 @@ using MetaDataDefinition;
 
 using SaaS.WebUI.AdminControllers;
 using SaaS.WebUI.AdminUI.Controllers;
-using SaaS.WebUI.Constants;
 using SaaS.WebUI.Context;
 using SaaS.WebUI.Services;
 

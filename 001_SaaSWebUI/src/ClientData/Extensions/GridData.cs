@@ -21,6 +21,7 @@ using HEAT.WebUI.ClientObjectQuery;
 
 namespace SaaS.WebUI.ClientData.Extensions
 {
+    using ClientObjectQuery = HEAT.WebUI.ClientObjectQuery;
 
     /// <summary>
     /// Provides support for sending paged object query results to JavaScript in
@@ -127,7 +128,7 @@ namespace SaaS.WebUI.ClientData.Extensions
                                 Renderer = column.ColumnRenderer,
                                 Type = DBDataTypeConversion.DBTypeToJavaScriptType(fieldDef.DataType, fieldDef.Scale),
                                 Format = fieldDef.Scale.ToString(),
-                                IsValidated = ClientObjectQuery.GetFieldFilterType(fieldDef) == "list", //API mapping needs detailed info on field list element but grid info has it
+                                IsValidated = SaaS.WebUI.ClientData.ClientObjectQuery.GetFieldFilterType(fieldDef) == "list", //API mapping needs detailed info on field list element but grid info has it
                                 StyleExpression = column.StyleExpression != null ? column.StyleExpression.ToString() : null
                             });
                     }

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using ServiceManager.DataLayer.DynamicData;
-using ServiceManager.DataLayer.DynamicData.SchemaItems;
 using System;
 
 namespace SaaS.WebUI.Common.BO

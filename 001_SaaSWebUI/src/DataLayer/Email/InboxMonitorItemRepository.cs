@@ -7,7 +7,7 @@ namespace DataLayer.Email
     using Definition;
     using DataLayer.Exceptions;
     using Newtonsoft.Json;
-    using SaaS.Platform.Shared.Extensions;
+    using static DataLayer.Extensions.RecordExtensions;
     using SaaS.WebUI.Extensions;
 
     public class InboxMonitorItemRepository : IInboxMonitorItemRepository
@@ -52,10 +52,7 @@ namespace DataLayer.Email
                     query.AddFields(s_monitorItemPropNames);
 
                     // Condition IN filtering
-                    var inCondition = new DataLayer.Filters.InCondition.InFilter() { IsNegative = false };
-                    inCondition.Field = new DataLayer.SQLLiteralField(MonitorItemTableName, "ParentID");
-                    inCondition.AddValue(mailboxId);
-                    query.Filter.AppendWithLogical(inCondition);
+                    query.AddWhere(r => SQLFunctions.In(r.tf["ParentID"], mailboxId));
 
                     monitorItems = query.Select(r => r.MapToModel<InboxMonitorItem>()).ToList();
                 });
@@ -78,10 +75,7 @@ namespace DataLayer.Email
                     query.AddField("RecId");
 
                     // Condition IN filtering
-                    var inCondition = new DataLayer.Filters.InCondition.InFilter { IsNegative = false };
-                    inCondition.Field = new DataLayer.SQLLiteralField(ActionTableName, "ParentID");
-                    inCondition.AddValue(monitorId);
-                    query.Filter.AppendWithLogical(inCondition);
+                    query.AddWhere(r => SQLFunctions.In(r.tf["ParentID"], monitorId));
                 }).Any();
             }
             catch (Exception ex)
@@ -164,12 +158,9 @@ namespace DataLayer.Email
                 query.AddField("Name");
 
                 // Condition IN filtering
-                var inCondition = new DataLayer.Filters.InCondition.InFilter { IsNegative = false };
-                inCondition.Field = new DataLayer.SQLLiteralField("TenantEmailMailbox", "RecID");
-                inCondition.AddValue(mailboxId);
-                query.Filter.AppendWithLogical(inCondition);
+                query.AddWhere(r => SQLFunctions.In(r.tf["RecID"], mailboxId));
 
-                query.Limit(1);
+                query.Top = 1;
 
                 mailboxName = query.Select(r => r.tf["MonitorName"].FetchString()).Single();
             });
@@ -181,14 +172,12 @@ namespace DataLayer.Email
         {
             this.ExecuteQuery((DataLayer.Update update) =>
             {
-                update.SetTable(TableCategory.IntegrationConnection);
+                update.SetTable("Frs_def_integration_connection");
                 update.SetValue("LastModBy", userId);
                 update.SetValue("LastModDateTime", DateTime.UtcNow);
                 update.SetValue("Version", version + 1);
                 update.SetValue("XSLT", xslt);
-                update.Filter = new DataLayer.Filters.ComparisonFilter(field: new DataLayer.SQLLiteralField(TableCategory.IntegrationConnection, "CommonLink_RecID"),
-                    @operator: DataLayer.Filters.ComparisonFilter.Operator.Equals,
-                    param: new DataLayer.SQLLiteralParameter(arg: mailboxId));
+                update.AddWhere(r => r.tf["CommonLink_RecID"] == mailboxId);
             });
         }
 
@@ -205,11 +194,8 @@ namespace DataLayer.Email
                     query.AddField("RecId");
 
                     // Condition IN filtering
-                    var inCondition = new DataLayer.Filters.InCondition.InFilter() { IsNegative = false };
-                    inCondition.Field = new DataLayer.SQLLiteralField(incidentTableName, "Name");
-                    inCondition.AddValue(databaseName);
-                    query.Filter.AppendWithLogical(inCondition);
-                    query.Limit(1);
+                    query.AddWhere(r => SQLFunctions.In(r.tf["Name"], databaseName));
+                    query.Top = 1;
 
                     var result = query.FirstOrDefault();
                     if (result != null)
@@ -237,10 +223,7 @@ namespace DataLayer.Email
                     query.AddField("Version");
 
                     // Condition IN filtering
-                    var inCondition = new DataLayer.Filters.InCondition.InFilter() { IsNegative = false };
-                    inCondition.Field = new DataLayer.SQLLiteralField(integrationConnectionTableName, "CommonLink_RecID");
-                    inCondition.AddValue(mailboxId);
-                    query.Filter.AppendWithLogical(inCondition);
+                    query.AddWhere(r => SQLFunctions.In(r.tf["CommonLink_RecID"], mailboxId));
                 }).Select(r => r.tf["Version"].FetchShort());
                 version = integrationConnectionVersions.SingleOrDefault().GetValueOrDefault();
                 return version != 0;
@@ -281,9 +264,7 @@ namespace DataLayer.Email
             {
                 update.SetTable("TenantEmailMailbox");
                 update.SetValue("IntegrationName", integrationName);
-                update.Filter = new DataLayer.Filters.ComparisonFilter(new DataLayer.SQLLiteralField("TenantEmailMailbox", "RecID"),
-                    DataLayer.Filters.ComparisonFilter.Operator.Equals,
-                    new DataLayer.SQLLiteralParameter(mailboxId));
+                update.AddWhere(r => r.tf["RecID"] == mailboxId);
             });
         }
 

@@ -123,7 +123,8 @@ namespace DataLayer.MetadataPatches
         {
             using var connection = new Connection(sessionContext);
             var query = new Query { Connection = connection };
-            query.AddTable("Bradalin_def_tables").AddFields("TableRef", "Definition");
+            query.AddTable("Bradalin_def_tables");
+            query.AddFields("TableRef", "Definition");
             var definitions = new Dictionary<string, TableMetaData>();
             foreach (var record in query)
             {

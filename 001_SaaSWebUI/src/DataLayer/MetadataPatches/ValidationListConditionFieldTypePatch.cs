@@ -72,7 +72,7 @@ namespace DataLayer.MetadataPatches
                 logger.Log("Object \"{0}\" used for validation list \"{1}\" does not contain field \"{2}\".", tableMeta.TableName, validationListMeta.Name, condition.FieldName);
                 return;
             }
-            var expressionType = Shared.ExpressionParser2.ToExpressionType(fieldMeta.DataType);
+            var expressionType = ExpressionParser2.ToExpressionType(fieldMeta.DataType);
             if (string.Equals(expressionType, "any", StringComparison.Ordinal))
             {
                 logger.Log("\"any\" is not a valid expression field type.");

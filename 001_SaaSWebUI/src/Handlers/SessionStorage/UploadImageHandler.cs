@@ -7,7 +7,6 @@ using JsonReadWrite;
 using SaaS.WebUI.Context;
 using DataLayer;
 using Char = ServiceManager.Shared.Char;
-using SaaS.WebUI.BPExecution;
 using HEAT.ServiceHelpers.Attachment;
 using Newtonsoft.Json;
 

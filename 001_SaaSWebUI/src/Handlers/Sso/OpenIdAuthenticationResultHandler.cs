@@ -11,7 +11,6 @@ using ServiceManager.Logging;
 
 using DataLayer;
 using DataLayer.Security.Sso;
-using DataLayer.Filters;
 
 using HEAT.Legacy.Authentication.Sso;
 using SaaS.WebUI.Context;

@@ -33,7 +33,7 @@ namespace SaaS.WebUI.Handlers.Sso
             
             string returnUrl = new SamlAssertionHandler(new SsoResponseServerActions()).ProcessAuthResponse(httpContext);
 
-            SsoLoginParameters loginParameters = SamlUtils.GetRelayStateCookie(httpContext);
+            SsoLoginParameters loginParameters = SamlUtils.GetRelayStateCookie(httpContext, null);
 
             if (loginParameters != null && loginParameters.IsDebugMode)
             {
@@ -41,8 +41,8 @@ namespace SaaS.WebUI.Handlers.Sso
 
                 // debugInfo[0] contains URI; debugInfo[1] contains exception message, when it exists.
                 handlers.Sso.OIDC.HttpPostForm f = new handlers.Sso.OIDC.HttpPostForm(debugInfo[0], true);
-                f.AddValue("ctl00$Content$logData", debugInfo[1], runAt: true);
-                f.AddValue("ctl00$Content$isResponseMode", true.ToString(), runAt: true);
+                f.AddValue("ctl00$Content$logData", debugInfo[1], urlEncode: true);
+                f.AddValue("ctl00$Content$isResponseMode", true.ToString(), urlEncode: true);
                 f.Write(context, true);
                 return;
             }

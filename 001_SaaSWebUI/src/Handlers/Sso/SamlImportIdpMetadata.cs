@@ -3,7 +3,6 @@ using System.Web;
 using Owin;
 
 using DataLayer;
-using HEAT.Legacy.Authentication.Sso.Configuration;
 using HEAT.Legacy.Authentication.Sso.Saml.Metadata;
 
 namespace SaaS.WebUI.Handlers.Sso
@@ -54,7 +53,7 @@ namespace SaaS.WebUI.Handlers.Sso
 
 			}
 			
-			string providerName = SamlMetadataImporter.CreateAuthenticationProvider(metadataXml, new Action.ExecuteAction(), 
+			string providerName = SamlMetadataImporter.CreateAuthenticationProvider(metadataXml, new global::DataLayer.ExecuteAction(), 
 				Services.LdapService.InsertCertificateAttachment, sessionContext);
 
 			string searchUrlRelPath = System.Web.HttpUtility.UrlEncode(string.Format("Name,=,0,{0},string,AND", providerName));

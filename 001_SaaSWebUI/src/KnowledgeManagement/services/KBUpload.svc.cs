@@ -266,7 +266,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
             var context = GetContext(tenantId, sessionKey);
             var attachmentConfiguration = context.ApplicationID().GetDLAttachmentsConfiguration();
             var attachmentEntity = new AttachmentEntity { SessionContext = context, SaveDirectory = System.IO.Path.GetFileName(commandData.fileName) };
-            AttachmentsController.InsertAttachment(new Action.ExecuteAction(), attachmentEntity, attachmentConfiguration, commandData);
+            AttachmentsController.InsertAttachment(new global::DataLayer.ExecuteAction(), attachmentEntity, attachmentConfiguration, commandData);
             var currentObjectId = commandData.ObjectId;
             if (creationMode == KnowledgeImportCreationMode.Update)
             {
@@ -283,7 +283,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
                         SessionContext = context,
                         SaveDirectory = System.IO.Path.GetFileName(commandData.fileName)
                     };
-                    AttachmentsController.InsertAttachment(new Action.ExecuteAction(), newAttachmentEntity,
+                    AttachmentsController.InsertAttachment(new global::DataLayer.ExecuteAction(), newAttachmentEntity,
                         attachmentConfiguration, commandData);
                 }
             }
@@ -497,7 +497,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
                 throw new System.Web.Services.Protocols.SoapException(S._S("Role is not assigned to Your session !"), code);
             }
 
-            var httpContext = Context.ContextConverter.Convert(System.Web.HttpContext.Current);
+            var httpContext = global::SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current);
 
             return new SessionContext(session, httpContext);
         }
@@ -512,7 +512,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
                 throw new System.Web.Services.Protocols.SoapException(S._S("Role is not assigned to Your session !"), code);
             }
 
-            var httpContext = Context.ContextConverter.Convert(System.Web.HttpContext.Current);
+            var httpContext = global::SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current);
             return new SessionContext(session, httpContext);
         }
 
@@ -635,7 +635,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
 
             #endregion
 
-            ObjectSave.ExecuteAndCommit(t, result.errors, new Action.ExecuteAction());
+            ObjectSave.ExecuteAndCommit(t, result.errors, new global::DataLayer.ExecuteAction());
 
             // Create the response
             Func<string, IDictionary<string, object>> getFields = opId =>

@@ -72,7 +72,7 @@ namespace SaaS.WebUI.MVC.DirectControllers
         [ExtDirectAuthorize]
         public DirectResult SetLanguage(string culture)
         {
-            var result = LocalizationController.CheckNChangeLanguage(culture, GetHttpContextFromHttpContextBase());
+            var result = global::SaaS.WebUI.LocalizationController.CheckNChangeLanguage(culture, GetHttpContextFromHttpContextBase());
             return Json(result);
         }
 

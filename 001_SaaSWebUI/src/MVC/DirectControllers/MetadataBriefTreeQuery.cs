@@ -12,6 +12,7 @@ using HEAT.WebUI.MetadataMetaQuery;
 using Newtonsoft.Json;
 using System.Reflection;
 using System.Linq;
+using TreeNode = HEAT.WebUI.ClientObjectQuery.TreeNode;
 
 namespace SaaS.WebUI.MVC.DirectControllers
 {

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using SaaS.WebUI.MVC.Exceptions;
 using ServerLoggerLogCategory = ServiceManager.Logging.LogCategory;
 using ServerLoggerLoggingCategory = ServiceManager.Logging.LoggingCategory;
-using LogCategory = HEAT.WebUI.Models.LogCategory;
 using HEAT.WebUI;
 
 namespace SaaS.WebUI.MVC.DirectControllers

@@ -62,7 +62,7 @@ namespace SaaS.WebUI.MVC.DirectControllers
             try
             {
                 var treeMeta = JsonObject.JsonToObject<TreeMetaData>(treeMetaJson);
-                treeMeta.Id = ODB.NewGuid(SessionContext.ApplicationID());
+                treeMeta.Id = global::DataLayer.ODB.NewGuid(SessionContext.ApplicationID());
                 var newMeta = Writable.Insert(treeMeta, SessionContext);
                 return Json(new TreeListItem { Id = newMeta.Id, Name = newMeta.Name, Definition = GetIndentedJson(newMeta) });
             }

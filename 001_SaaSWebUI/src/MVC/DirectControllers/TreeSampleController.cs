@@ -110,7 +110,7 @@ namespace SaaS.WebUI.MVC.DirectControllers
                         DisplayName = ParseExpression("$('OrgUnit')", SessionContext),
                         FetchFields = new List<TreeFetchFieldMapping>
                         {
-                            new TreeFetchFieldMapping("IdForChild", null)
+                            new TreeFetchFieldMapping("IdForChild", (ExpressionMetaData)null)
                         },
                         Children = new List<TreeNode>
                         {

@@ -17,13 +17,13 @@ namespace SaaS.WebUI.MetadataServices.Revisions
         }
         protected override void HandleInsert(XElement xml, ValidationListDefinition validationListMeta,ISessionContext sessionContext)
         {
-            var tableMeta = Writable.Get<TableMetaData>(validationListMeta.TableRef, sessionContext);
+            var tableMeta = global::DataLayer.Meta.Writable.Get<TableMetaData>(validationListMeta.TableRef, sessionContext);
             this.ProcessValidationListConditions(xml.XPathSelectElements("./Queries/Query/."),validationListMeta, tableMeta);
         }
 
         protected override void HandleUpdate(XElement xml,ValidationListDefinition oldValidationListMeta, ValidationListDefinition patchedValidationListMeta, ISessionContext sessionContext)
         {
-            var tableMeta = Writable.Get<TableMetaData>(patchedValidationListMeta.TableRef, sessionContext);
+            var tableMeta = global::DataLayer.Meta.Writable.Get<TableMetaData>(patchedValidationListMeta.TableRef, sessionContext);
             this.ProcessValidationListConditions(xml.XPathSelectElements("./Updates/Queries/Inserts/Query/."),patchedValidationListMeta, tableMeta);
             this.ProcessValidationListConditions(xml.XPathSelectElements("./Updates/Queries/Updates/Query/."),patchedValidationListMeta, tableMeta, false, oldValidationListMeta);
         }

@@ -29,7 +29,7 @@ namespace SaaS.WebUI.MetadataServices.Revisions
 				}
 			}
 
-			var dbFormMeta = formMeta.NativeToStandardAnyObject("Form");
+			var dbFormMeta = MetadataStandardizer.NativeToStandardAnyObject(formMeta, "Form");
 			xml.RemoveNodes();
 			foreach (var anotherXmlElement in dbFormMeta.Elements().ToArray())
 			{

@@ -64,7 +64,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                     var roleName = userRoles.FirstOrDefault(r => r.Name == authReqModel.Role)?.Name;
                                     if (!String.IsNullOrEmpty(roleName))
                                     {
-                                        sessionInfo.ChangeRole(roleName);
+                                        sessionInfo.ChangeRole(roleName, false);
                                         return Ok(token);
                                     }
 

@@ -158,7 +158,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
                 var oDataQueryOptions = new ODataQueryOptions(new ODataQueryContext(edmModel, itemType, path), Request);
                 var requiredFields = itemType.DeclaredProperties
-                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Property)
+                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
                 Dictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
@@ -725,7 +725,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 string queryString;
                 reqestParams.TryGetValue("$search", out queryString);
                 var requiredFields = TentityType.DeclaredProperties
-                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Property)
+                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
                 try
                 {
@@ -1384,7 +1384,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 var itemType = (IEdmEntityType)edmModel.FindType(entityType.AsElementType().FullTypeName());
                 var oDataQueryOptions = new ODataQueryOptions(new ODataQueryContext(edmModel, itemType, path), Request);
                 var requiredFields = ((IEdmStructuredType)itemType).DeclaredProperties
-                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Property)
+                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
 
                 try
@@ -1479,7 +1479,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
                 var oDataQueryOptions = new ODataQueryOptions(new ODataQueryContext(edmModel, itemType, path), Request);
                 var requiredFields = ((IEdmStructuredType)itemType).DeclaredProperties
-                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Property)
+                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
 
                 try
@@ -1582,7 +1582,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
                 var oDataQueryOptions = new ODataQueryOptions(new ODataQueryContext(edmModel, itemType, path), Request);
                 var requiredFields = ((IEdmStructuredType)itemType).DeclaredProperties
-                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Property)
+                                    .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
 
                 try

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using Common;
 using DataLayer;
 using DataLayer.Security;
 

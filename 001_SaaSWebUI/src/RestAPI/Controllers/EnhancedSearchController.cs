@@ -37,7 +37,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             }
             catch (Exception e)
             {
-                new LogAccess().LogError("APP-ODA-05414", Constants.SubSystemIds.ClientPortalRestapi,
+                new LogAccess().LogError("APP-ODA-05414", SubSystemIds.ClientPortalRestapi,
                     new LoggingContext(sessionContext.ApplicationID()), e, "EnhancedSearchController - Exception found at EnhancedSearchRecentSearchResults");
                 return new CustomExceptionHandler("ISM_5000").response;
             }
@@ -68,7 +68,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             }
             catch (Exception e)
             {
-                new LogAccess().LogError("APP-ODA-05415", Constants.SubSystemIds.ClientPortalRestapi,
+                new LogAccess().LogError("APP-ODA-05415", SubSystemIds.ClientPortalRestapi,
                     new LoggingContext(sessionContext.ApplicationID()), e, "EnhancedSearchController - Exception found at EnhancedSearchUpdateRecentResults");
                 return new CustomExceptionHandler("ISM_5000").response;
             }

@@ -20,7 +20,7 @@ using SaaS.WebUI.RestAPI.Container;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {
-    public class ExternalIntegrationsController : ApiController
+    public partial class ExternalIntegrationsController : ApiController
     {
         private static IContainer s_container = IoCBuilder.GetContainer();
         private readonly LogAccess _logAccess = new LogAccess();

@@ -26,7 +26,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Web.Http;
-using Log = Common.Log;
 using JalleVan.WebUI.RestAPI.RateLimit;
 using Authorization = global::DataLayer.Security.Authorization;
 

@@ -1,5 +1,4 @@
 using Autofac;
-using Common;
 using DataLayer;
 using DataLayer.Security;
 using HEAT.Form;

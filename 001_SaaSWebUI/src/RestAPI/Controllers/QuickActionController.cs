@@ -23,7 +23,6 @@ using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.RestAPI.Helpers;
 using ServiceManager.MyItems;
 using SaaS.WebUI.RestAPI.Container;
-using SaaS.WebUI.RestAPI.Query;
 using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;

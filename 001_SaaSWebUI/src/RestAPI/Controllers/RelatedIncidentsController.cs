@@ -5,7 +5,6 @@ using Castle.Core.Internal;
 using DataLayer;
 using ServiceManager.Logging;
 using ServiceManager.Service.Common;
-using SaaS.WebUI.RestAPI.Constants;
 using SaaS.WebUI.RestAPI.Interfaces;
 using SaaS.WebUI.RestAPI.Responses;
 

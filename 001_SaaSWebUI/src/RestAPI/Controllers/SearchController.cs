@@ -9,6 +9,7 @@ using SaaS.WebUI.Services;
 using ServiceManager.Logging;
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Web.Http;
 using static HEAT.ObjectMatching.Controllers.ObjectMatchingController;
 using JalleVan.WebUI.RestAPI.RateLimit;

@@ -44,6 +44,7 @@ using ServiceManager.Logging;
 using ServiceManager.ServiceCatalog.Helpers;
 using JalleVan.WebUI.RestAPI.RateLimit;
 using Authorization = global::DataLayer.Security.Authorization;
+using SearchFilterCriteria = HEAT.Search.Models.SearchFilterCriteria;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {
@@ -1013,7 +1014,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         submitModel.saveReqState,
                         connection,
                         sessionContext,
-                        () => { return new BRADALIN.Integration.Connection.ExecuteAction(); },
+                        () => { return new global::DataLayer.ExecuteAction(); },
                         () => { return ConfigServiceAPIExtensions.GetDLAttachmentsConfiguration(sessionContext.ApplicationID()); },
                         appId => ManagementInstance.GetSmtpConfig(appId),
                         (context, attachmentId, attachmentName, contentType) => { var service = new AttachmentSend(context, attachmentId, attachmentName); var byteArray = service.Read(contentType); return byteArray; },
@@ -1646,7 +1647,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         SaveDirectory = string.Empty,
                         SaveType = string.Empty,
                         SessionContext = sessionContext
-                    }, attachmentConfig, new BRADALIN.Integration.Connection.ExecuteAction(), postedFile.FileName, hostName, postedFile.InputStream, objectId, bo);
+                    }, attachmentConfig, new global::DataLayer.ExecuteAction(), postedFile.FileName, hostName, postedFile.InputStream, objectId, bo);
                     result = new UploadResult
                     {
                         FileName = postedFile.FileName,

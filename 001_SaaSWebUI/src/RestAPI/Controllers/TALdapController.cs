@@ -3,7 +3,6 @@ using SaaS.WebUI.RestAPI.Handlers;
 using SaaS.WebUI.RestAPI.Helpers;
 using SaaS.WebUI.RestAPI.Model;
 using DataLayer;
-using ServiceManager.DataLayer.CrudEngine;
 using ServiceManager.DirectoryService.Ldap.Library.Model;
 using ServiceManager.DirectoryService.LdapConnectionService;
 using ServiceManager.DirectoryService.Model;

@@ -1,6 +1,5 @@
 using Autofac;
 using DataLayer.Expressions;
-using DataLayer.Message.Messages.MetaDataRegistry;
 using DataLayer.MetaData.Derived;
 using DataLayer.Security;
 using Newtonsoft.Json;

@@ -13,6 +13,7 @@ using System.Web;
 using System.Web.Http;
 using ISessionContext = DataLayer.ISessionContext;
 using JalleVan.WebUI.Webhooks.Exceptions;
+using JalleVan.WebUI.Webhooks.Factories;
 
 namespace SaaS.WebUI.RestAPI.Controllers
 {

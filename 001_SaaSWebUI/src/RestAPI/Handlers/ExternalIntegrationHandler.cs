@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace SaaS.WebUI.RestAPI.Handlers
 {
-    public class ExternalIntegrationHandler : IExternalIntegrationHandler
+    public partial class ExternalIntegrationHandler : IExternalIntegrationHandler
     {
         #region Constants
         private const string ExternalConfigBO = "dallelix_ExternalIntegrationConfiguration";

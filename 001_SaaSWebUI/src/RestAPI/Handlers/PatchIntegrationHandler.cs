@@ -7,6 +7,7 @@ using BrideRa.Integration.Adapter.ExceptionBase;
 using BrideRa.Integration.Adapter.Helper;
 using BrideRa.Integration.Adapter.Manager;
 using BrideRa.Integration.Adapter.UnoServiceAccessToken;
+using FrontRange.Integration.Adapter.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Polly;

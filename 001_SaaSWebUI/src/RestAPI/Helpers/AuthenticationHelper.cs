@@ -47,7 +47,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
         public void setTokenEndPoint(string tokenEndPoint)
         {
-            tokenclient = new TokenClient(tokenEndPoint);
+            tokenclient = new TokenClient(new System.Net.Http.HttpClient(), new TokenClientOptions { Address = tokenEndPoint });
         }
 
         public string RequestToken(string userName,string password, string scope,string cid,string gtype,string c_secret, string c_audience, string TokenEndPoint)

@@ -16,7 +16,7 @@ using FieldType = MetaDataDefinition.Revisions.R1.FieldType;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {
-    public class FormMetaDataHelper : IFormMetaDataHelper
+    public partial class FormMetaDataHelper : IFormMetaDataHelper
     {
 
         private static readonly LogAccess _logger = new LogAccess();
@@ -100,7 +100,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
             IEnumerable<string> toolbarExpressionFields = toolbarExpressions == null ? null : toolbarExpressions.SelectMany(e => e.FieldRefs).Distinct();
 
-            return new FormDef(sessionContext, FormName, form, toolbarExpressionFields);
+            return new FormDef(sessionContext, FormName, form, toolbarExpressionFields, null);
 
         }
 

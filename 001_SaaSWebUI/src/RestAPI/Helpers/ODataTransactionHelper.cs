@@ -229,9 +229,9 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 }
             }
             if (shouldSave)
-                ObjectSave.ExecuteAndCommit(t, errors, new Action.ExecuteAction());
+                ObjectSave.ExecuteAndCommit(t, errors, new global::DataLayer.ExecuteAction());
             else
-                result = ObjectSave.ExecuteWithoutCommit(t, errors, new Action.ExecuteAction());
+                result = ObjectSave.ExecuteWithoutCommit(t, errors, new global::DataLayer.ExecuteAction());
 
             Func<string, IDictionary<string, object>> getValues = opId =>
             {

@@ -13,7 +13,6 @@ using SaaS.WebUI.MetaObject;
 using Microsoft.OData.UriParser;
 using Microsoft.OData.Edm;
 using ServiceManager.ProcessEngine.Shared;
-using SaaS.WebUI.RestAPI.Resources.Translations;
 using SaaS.WebUI.RestAPI.Interfaces;
 using SaaS.WebUI.RestAPI.Model;
 using HEAT.ObjectMatching.Models;

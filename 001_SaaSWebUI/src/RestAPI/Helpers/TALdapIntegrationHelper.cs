@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {
-    public class TALdapIntegrationHelper : ITALdapIntegrationHelper
+    public partial class TALdapIntegrationHelper : ITALdapIntegrationHelper
     {
         private string _serviceUrl;
         private RestClient _client;

@@ -23,7 +23,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
     /// <summary>
     /// Helper object to update Business Object
     /// </summary>
-    public class UpdateBusinessObjectHelper : IUpdateBusinessObjectInstance
+    public partial class UpdateBusinessObjectHelper : IUpdateBusinessObjectInstance
     {
         private readonly ICommonServiceAPI commonServiceAPIHelper;
         private static readonly LogAccess _logger = new LogAccess();

@@ -143,9 +143,9 @@ namespace SaaS.WebUI.RestAPI.Helpers
                                     tx.IsCallerHandlingSqlConstraintExceptions = retries == 0;
                                     commandData.ObjectId = DataModel.GetNewRecordId();
                                     tx.AddInsert(
-                                        serverCreateTimeAndBy: true,
-                                        busDef: commandData.ObjectType,
-                                        recId: commandData.ObjectId);
+                                        initializeFields: true,
+                                        tableRef: commandData.ObjectType,
+                                        objectId: commandData.ObjectId);
                                     try
                                     {
                                         dataTransaction.ProcessData(context, tx, commandData, saveAndActionResponse, "Upsert");

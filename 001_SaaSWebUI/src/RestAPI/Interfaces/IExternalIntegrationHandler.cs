@@ -15,5 +15,13 @@ namespace SaaS.WebUI.RestAPI.Interfaces
 		/// <param name="logger"></param>
 		/// <returns></returns>     
 		Task UpdateExternalConfigData(ISessionContext context, ExternalIntegrationDTO externalIntegrationDTO, LogAccess logger);
+
+		Task ValidateAzureHubUrlAsync(ISessionContext context, string azureHubUrl);
+
+		Node GetNode();
+
+		string GetProtocol();
+
+		void SaveGitHubConfigurations(ISessionContext context, ExternalIntegrationDTO externalIntegrationDTO);
 	}
 }

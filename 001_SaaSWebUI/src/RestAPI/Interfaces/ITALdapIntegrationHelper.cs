@@ -4,7 +4,7 @@ using SaaS.WebUI.RestAPI.Model;
 
 namespace SaaS.WebUI.RestAPI.Interfaces
 {
-    public interface ITALdapIntegrationHelper
+    public partial interface ITALdapIntegrationHelper
     {
         /// <summary>
         /// Method to process Ldap Requests.

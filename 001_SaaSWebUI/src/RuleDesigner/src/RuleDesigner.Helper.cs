@@ -6,10 +6,11 @@ using MetaDataDefinition.Revisions.R1;
 using SaaS.WebUI.RuleDesigner.src.enitites;
 using SaaS.WebUI.RuleDesigner.src.entities;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using ExpressionHelper = HEAT.Form.FormServiceController.ExpressionHelper;
 
 namespace SaaS.WebUI.RuleDesigner.src
 {
-    public static class RuleDesignerHelper 
+    public static partial class RuleDesignerHelper 
     {
         public const string DuplicateValidationRuleExceptionTpl = "Validation rule with expression '{0}' already exists.";
         public static List<InitializationRuleEntity> ParseInitRules(IRuleMetaData allRules, ITableMetaData table, int expressionWidth, DataLayer.ISessionContext context) 

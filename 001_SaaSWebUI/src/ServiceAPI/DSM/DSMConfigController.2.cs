@@ -135,7 +135,7 @@ namespace SaaS.WebUI.ServiceAPI.DSM
                     if (currentConfig == null) {
                         //recid is auto generated
                         string recId = "NewDSMConfig";
-                        transaction.AddInsert(generateRecId: true, tableRef: DSMConfigTableRef, recId: recId, values: fieldValues, errors: errors);
+                        transaction.AddInsert(initializeFields: true, tableRef: DSMConfigTableRef, objectId: recId, values: fieldValues, errors: errors);
                     }
                     else {
                         string recId = currentConfig.RecId;
@@ -369,8 +369,8 @@ namespace SaaS.WebUI.ServiceAPI.DSM
                                         { "Name", host },
                                         { "StartIP", address },
                                         { "EndIP", address }};
-                            transaction.AddInsert(generateRecId: true, tableRef: IntegrationTrustedHostRef,
-                                recId: recId, values: fieldValues, errors: errors);
+                            transaction.AddInsert(initializeFields: true, tableRef: IntegrationTrustedHostRef,
+                                objectId: recId, values: fieldValues, errors: errors);
                         }
                     }
                 }
@@ -458,7 +458,7 @@ namespace SaaS.WebUI.ServiceAPI.DSM
             string address, string serviceId) {
             if (!string.IsNullOrEmpty(serviceId)) {
                 var fieldValues = new Dictionary<string, object> { { "Address", address } };
-                transaction.AddUpdate(tableRef: CommonConnectionSettingRef, recId: serviceId,
+                transaction.AddUpdate(tableRef: CommonConnectionSettingRef, objectId: serviceId,
                     values: fieldValues, errors: errors);
             }
         }

@@ -10,7 +10,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
 {
     internal static class BusinessObjectUtils
     {
-        public static DataModel CreateDataModelFromBusinessObject(BusinessObject businessObject, ISessionContext sessionContext)
+        public static DataModel CreateDataModelFromBusinessObject(this BusinessObject businessObject, ISessionContext sessionContext)
         {
             var dataModel = new DataModel();
             dataModel.Objects[businessObject.RecId] = CreateDataObject(businessObject, sessionContext);
@@ -64,7 +64,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
             return dataObject;
         }
 
-        public static SerializableDictionary<string, object> GetValueDictionary(List<Field> list, string substituteRecId)
+        public static SerializableDictionary<string, object> GetValueDictionary(this List<Field> list, string substituteRecId)
         {
             var createdDictionary = new SerializableDictionary<string, object>();
             bool foundRecIdField = false;
@@ -82,7 +82,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
             return createdDictionary;
         }
 
-        public static BusinessObject CreateBusinessObject(DataObject dataObject)
+        public static BusinessObject CreateBusinessObject(this DataObject dataObject)
         {
             var businessObject = new BusinessObject() { TableRef = dataObject.TableRef, RecId = dataObject.RecordId };
             var list = new List<Field>(dataObject.Values.Count);

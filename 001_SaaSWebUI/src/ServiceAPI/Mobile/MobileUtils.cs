@@ -204,7 +204,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
             if (!table.Fields.TryGetValue(fieldName, out fieldMeta))
             {
                 string relationName = null;
-                if (RelatedTableSpecifier.TryParseIdentifier(ref fieldName, ref relationName))
+                if (RelatedTableSpecifier.TryParseIdentifier(ref fieldName, out relationName))
                 {
                     string relTableRef, relRelationshipTag;
                     SaaS.WebUI.ServiceAPI.Mobile.MobileUtils.ParseRelationName(relationName, out relTableRef, out relRelationshipTag);
@@ -237,7 +237,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
                     .FirstOrDefault(cp => cp.TableRef == localTableRef && cp.RelationshipTag == localRelationshipTag);
 
                 string form = null;
-                RelatedTableSpecifier.TryParseIdentifier(ref tableRef, ref form);
+                RelatedTableSpecifier.TryParseIdentifier(ref tableRef, out form);
                 currentFormName = childPanelMetaData.MainForms[tableRef];
             }
             return currentFormName;

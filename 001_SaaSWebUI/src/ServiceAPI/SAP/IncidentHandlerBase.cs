@@ -79,7 +79,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                 // apply the quick action template to the object
                 ApplyIncidentTemplate(transaction, newIncidentId);
 
-                transaction.Execute(response.errors, new WebUI.Action.ExecuteAction(), response);
+                transaction.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
                 if (response.errors.HasErrors())
                 {
                     throw new SAPInternalException(response.errors.GetMessageText());
@@ -107,7 +107,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                 var sysAction = SystemActionDef.GetRuntimeInstance(dto.CloneToWritable());
                 sysAction.Prepare(transaction, newIncidentId, new FormActionParams());
                 sysAction.ObjectOpKey = newIncidentId;
-                var response = SaveBatch.ExecuteSingleQuickAction(transaction, new WebUI.Action.ExecuteAction(), sysAction, newIncidentId);
+                var response = SaveBatch.ExecuteSingleQuickAction(transaction, new global::DataLayer.ExecuteAction(), sysAction, newIncidentId);
                 if (response.errors.HasErrors())
                 {
                     throw new SAPInternalException(response.errors.GetMessageText());

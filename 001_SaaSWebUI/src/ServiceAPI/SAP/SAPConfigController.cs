@@ -178,7 +178,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                     transaction.AddUpdate("Bradalin_def_integration_sap_config#", configRec, updates, errors);
                 }
 
-                transaction.Execute(response.errors, new WebUI.Action.ExecuteAction(), response);
+                transaction.Execute(response.errors, new global::DataLayer.ExecuteAction(), response);
                 if (response.errors.HasErrors())
                 {
                     throw new Exception(DataLayer.S._S("Error saving SAP Configuration. {0}", response.errors.GetMessageText()));

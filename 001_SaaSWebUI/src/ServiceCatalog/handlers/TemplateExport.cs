@@ -1,4 +1,5 @@
 using DataLayer;
+using ExpressionHelper = HEAT.Form.FormServiceController.ExpressionHelper;
 using HEAT.Common;
 using HEAT.Common.MultiDB;
 using HEAT.ExpressionServices;
@@ -263,7 +264,7 @@ namespace SaaS.WebUI.ServiceCatalog.handlers
                                 }
 
                                 SessionContext sessionContext1 = new SessionContext(section);
-                                string id = od.SaveCopy(new LocalizationBaseController(), newTemplateName, new Func<IExecuteAction>(() => new ExecuteAction()), new Func<string, DataLayer.ISessionContext, MetaDataDefinition.Revisions.R1.ExpressionMetaData>((expression, _) => ExpressionHelper.ParseExpression(expression, string.Empty, "ServiceReqTemplate#", (string)null, sessionContext1, false, DataLayer.ExpressionFunction.EvalContext.TELEMETRY_SAAS_WEB_SERVICECATALOG_SERVICES_TEMPLATEEXPORT)), new System.Action<string, DataLayer.IConnection, DataLayer.ISessionContext>(OfferingDefinitionUtils.UpdateWorkflowTrigger), new Func<DataLayer.ISessionContext, DataLayer.IConnection, string, string, string, string, string>(OfferingDefinitionUtils.UpdateWorkflow), sessionContext1, contextShim);
+                                string id = od.SaveCopy(new LocalizationBaseController(), newTemplateName, new Func<IExecuteAction>(() => new ExecuteAction()), new Func<string, DataLayer.ISessionContext, MetaDataDefinition.Revisions.R1.ExpressionMetaData>((expression, _) => ExpressionHelper.ParseExpression(expression, string.Empty, "ServiceReqTemplate#", (string)null, sessionContext1, false, DataLayer.ExpressionFunction.EvalContext.ManagerPortal)), new System.Action<string, DataLayer.IConnection, DataLayer.ISessionContext>(OfferingDefinitionUtils.UpdateWorkflowTrigger), new Func<DataLayer.ISessionContext, DataLayer.IConnection, string, string, string, string, string>(OfferingDefinitionUtils.UpdateWorkflow), sessionContext1, contextShim);
                                 JSObject jsObject = new JSObject()
                                 {
                                     {

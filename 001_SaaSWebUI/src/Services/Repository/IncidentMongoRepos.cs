@@ -12,6 +12,7 @@ using SaaS.Shared.Extensions;
 using ServiceManager.Logging;
 using ServiceManager.Service.Common;
 using SaaS.WebUI.Services.Helpers;
+using Query = SaaS.WebUI.Services.Repository.SqlTextQuery;
 
 namespace SaaS.WebUI.Services.Repository
 {
@@ -242,7 +243,7 @@ namespace SaaS.WebUI.Services.Repository
                     }
 
                     query.From = "Incident";
-                    query.Where = ($"[RecId] = '{saveDataItem.recId?.Replace("'", "''")}'");
+                    query.Where = ($"[RecId] = '{saveDataItem.objectId?.Replace("'", "''")}'");
                     using (var queryReader = query.Execute())
                     {
                         while (queryReader.Read())
@@ -252,7 +253,7 @@ namespace SaaS.WebUI.Services.Repository
                                 PropertyInfo propertyInfo = mappingConfig.GetType().GetProperty($"Mapping{i}");
                                 if (!propertyInfo.GetValue(mappingConfig).IsNull())
                                 {
-                                    documentToUpdate.Add(propertyInfo.GetValue(mappingConfig).ToString(), ((string) queryReader["RecId"] == saveDataItem.recId) ?
+                                    documentToUpdate.Add(propertyInfo.GetValue(mappingConfig).ToString(), ((string) queryReader["RecId"] == saveDataItem.objectId) ?
                                         queryReader[propertyInfo.GetValue(mappingConfig).ToString()] : saveDataItem.values[propertyInfo.GetValue(mappingConfig).ToString()]);
                                 }
                             }

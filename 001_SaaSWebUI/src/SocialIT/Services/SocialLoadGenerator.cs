@@ -87,7 +87,7 @@ namespace SaaS.WebUI.SocialIT.Services
                 SessionInfo sessionInfo = SessionInfo.Get(sessionKey.TenantID, sessionKey.SessionID);
                 if (sessionInfo != null)
                 {
-                    SecurityController.SetSessionContextForRequest(System.Web.HttpContext.Current, sessionInfo, isSessionCheck: true);
+                    SecurityController.SetSessionContextForRequest(System.Web.HttpContext.Current, sessionInfo, true);
                 }
             }
 

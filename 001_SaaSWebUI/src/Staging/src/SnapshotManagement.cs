@@ -49,7 +49,7 @@ namespace SaaS.WebUI.Staging.src
         public SnapshotManagement(SqlConnection sqlConnection)
         {
             SqlConnection = sqlConnection;
-            ServerConnection = new ServerConnection(SqlConnection);
+            ServerConnection = new ServerConnection(new Microsoft.Data.SqlClient.SqlConnection(SqlConnection.ConnectionString));
             Server = new Microsoft.SqlServer.Management.Smo.Server(ServerConnection);
         }
 

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using SaaS.WebUI.Utils;
 using DataLayer;
 using System.Web;
 using HEAT.Base;

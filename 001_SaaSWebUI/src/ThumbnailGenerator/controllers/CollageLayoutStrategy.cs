@@ -2,7 +2,6 @@ using ServiceManager.CommonIntegration;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using SaaS.WebUI.Utils;
 using DataLayer;
 using System.Web;
 using HEAT.Base;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.IO;
 using System.Web;
 using System.Runtime.Serialization.Formatters.Binary;
-using SaaS.WebUI.Utils;
 using SaaS.Shared.Thumbnails;
 using ServiceManager.Data.DataTypes;
 

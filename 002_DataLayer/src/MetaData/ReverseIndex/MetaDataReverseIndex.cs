@@ -629,7 +629,7 @@ namespace DataLayer.MetaData.ReverseIndex
 
         private static void AddLayoutsServiceReq(MetaDataReverseIndexContext context)
         {
-            if (DataLayer.Revisions.R1.SchemaQuery.TableExists(context.Connection, "ServiceReqTemplate"))
+            if (global::DataLayer.SchemaQuery.TableExists(context.Connection, "ServiceReqTemplate"))
             {
                 context.ResetRefs();
 

@@ -137,7 +137,7 @@ namespace DataLayer.Security.SaaS
         /// <returns>System.string.</returns>
         public static async Task<string> GetBioMetricToken(string deviceId, IConnection connection)
         {
-           return await BioMetric.GetBioMetricToken(deviceId, connection);
+           return await Task.FromResult(AuthenticationSaaS.GetBioMetricToken(deviceId, connection));
            
         }
         
@@ -151,12 +151,12 @@ namespace DataLayer.Security.SaaS
         public static async Task<string> GetLoginIdWithDeviceId(string deviceId, string tenantId,
             ConnectionParams connParams)
         {
-            using (var query = new AsyncQuery())
+            using (var connection = await Connection.CreateAsync(connParams))
+            using (var query = new AsyncQuery() { Connection = connection })
             {
-                query.AddTable(IdentityStore.GetIdentityStoreTableName(connParams));
-                query.AddField(new Field("LoginID", IdentityStore.GetIdentityStoreTableName(connParams)));
-                query.AddWhere(new Expression(new Field("BrivinorBioMetricToken"), new Value(deviceId),
-                    DataLayer.QuerySyntax.Operator.Equal));
+                query.AddTable(IdentityStore.GetIdentityStoreTableName(connection));
+                query.AddField("LoginID");
+                query.AddWhere(r => r.tf["BrivinorBioMetricToken"] == deviceId);
                 await foreach (var r in query)
                 {
                     if (!r.tf["LoginID"].IsNull())
@@ -176,7 +176,7 @@ namespace DataLayer.Security.SaaS
         /// <param name="connection">The connection to administration database.</param>
         public static async Task RevokeBioMetricToken( string deviceId, IConnection connection)
         {
-            await BioMetric.ClearBioMetricToken(deviceId,connection);
+            await Task.Run(() => AuthenticationSaaS.RevokeBioMetricToken(deviceId, connection));
         }
         
         
@@ -198,10 +198,8 @@ namespace DataLayer.Security.SaaS
             query.AddField(UserRecIdFieldName, tableName);
             query.AddField(LoginIDFieldName, tableName);
             query.AddField(UserLastExternalLoginIdFieldName, tableName);
-            query.AddJoin(new Field(LoginIDFieldName, tableName),
-                new Field(LoginIDFieldName, IdentityStore.GetIdentityStoreTableName(connection)), false);
-            query.AddWhere(new Expression(new Field("StoreIsActive", IdentityStore.GetIdentityStoreTableName(connection)),
-                new Value(true), DataLayer.QuerySyntax.Operator.Equal));
+            query.AddWhere(r => r.tf[tableName + "." + LoginIDFieldName] == r.tf[IdentityStore.GetIdentityStoreTableName(connection) + "." + LoginIDFieldName]);
+            query.AddWhere(r => r.tf[IdentityStore.GetIdentityStoreTableName(connection) + ".StoreIsActive"] == true);
             if (accountLockingConfiguration is {Enabled: true} && identityStoreInfo.StoreExists)
             {
                 query.AddField("LockType", tableName);
@@ -215,20 +213,17 @@ namespace DataLayer.Security.SaaS
             // look to the loginid field in the db for password validation.
             if (!string.IsNullOrEmpty(loginId))
             {
-                query.AddWhere(new Expression(new Field(LoginIDFieldName, IdentityStore.GetIdentityStoreTableName(connection)),
-                    new Value(loginId), DataLayer.QuerySyntax.Operator.Equal));
+                query.AddWhere(r => r.tf[IdentityStore.GetIdentityStoreTableName(connection) + "." + LoginIDFieldName] == loginId);
             }
             else
             {
                 if (isExternalLogin)
                 {
-                    query.AddWhere(new Expression(new Field(UserLastExternalLoginIdFieldName, identityStoreInfo.TableName),
-                        new Value(loginId), DataLayer.QuerySyntax.Operator.Equal));
+                    query.AddWhere(r => r.tf[identityStoreInfo.IdentityStoreTableName + "." + UserLastExternalLoginIdFieldName] == loginId);
                 }
                 else if (!string.IsNullOrEmpty(primaryEmail))
                 {
-                    query.AddWhere(new Expression(new Field(PrimaryEmailFieldName, identityStoreInfo.TableName),
-                        new Value(primaryEmail), DataLayer.QuerySyntax.Operator.Equal));
+                    query.AddWhere(r => r.tf[identityStoreInfo.IdentityStoreTableName + "." + PrimaryEmailFieldName] == primaryEmail);
                 }
             }
 
@@ -266,20 +261,17 @@ namespace DataLayer.Security.SaaS
             // look to the loginid field in the db for password validation.
             if (!string.IsNullOrEmpty(loginId))
             {
-                query.AddWhere(new Expression(new Field(LoginIDFieldName, "store"),
-                    new Value(loginId), DataLayer.QuerySyntax.Operator.Equal));
+                query.AddWhere(r => r.tf["store." + LoginIDFieldName] == loginId);
             }
             else
             {
                 if (isExternalLogin)
                 {
-                    query.AddWhere(new Expression(new Field(UserLastExternalLoginIdFieldName, "store"),
-                        new Value(loginId), DataLayer.QuerySyntax.Operator.Equal));
+                    query.AddWhere(r => r.tf["store." + UserLastExternalLoginIdFieldName] == loginId);
                 }
                 else if (!string.IsNullOrEmpty(primaryEmail))
                 {
-                    query.AddWhere(new Expression(new Field(PrimaryEmailFieldName, "store"),
-                        new Value(primaryEmail), DataLayer.QuerySyntax.Operator.Equal));
+                    query.AddWhere(r => r.tf["store." + PrimaryEmailFieldName] == primaryEmail);
                 }
             }
 
@@ -293,12 +285,11 @@ namespace DataLayer.Security.SaaS
             using (AsyncQuery query = new AsyncQuery())
             {
                 query.Connection = connection;
-                string receivedIdentityDataProviderTableName = GetIdentityDataProviderTableName(connection);
+                string receivedIdentityDataProviderTableName = "Frs_AuthenticationProvider";
 
                 query.AddTable(receivedIdentityDataProviderTableName);
                 query.AddField("RecID", receivedIdentityDataProviderTableName);
-                query.AddWhere(new Expression(new Field("Name"), new Value(providerName),
-                    DataLayer.QuerySyntax.Operator.Equal));
+                query.AddWhere(r => r.tf["Name"] == providerName);
 
                 string identityDataProviderExternalID = null;
                 await foreach (var r in query)
@@ -309,24 +300,19 @@ namespace DataLayer.Security.SaaS
 
                 Insert insert;
                 // Insert identities
-                if (connection.Protocol == ServiceManagerProtocols.SData)
-                {
-                    connection.BeginTransaction();
-                }
+                ITransaction transaction = connection.StartTransaction();
 
                 insert = new Insert();
                 insert.Connection = connection;
-                insert.TableName = Mobject.GetAssociationBusObName<HR.Association.UserDataProvider>(connection);
-                insert.AddField("UserLink", employeeRecId);
-                // ExternalIdentityDataProviderLink field is protected and cannot be inserted.
-                insert.AddField("ExternalIdentityDataProviderLink_DisplayName", providerName);
-                insert.AddField("ExternalLoginId", externalLoginId);
+                insert.SetTable("Frs_ExternalLogin");
+                insert.SetValue("RecId", ODB.NewGuid(connection.ApplicationID));
+                insert.SetValue("OwnerId", employeeRecId);
+                insert.SetValue("AuthProvider_RecID", identityDataProviderExternalID);
+                insert.SetValue("AuthProvider_Category", receivedIdentityDataProviderTableName);
+                insert.SetValue("Login", externalLoginId);
                 await insert.ExecuteAsync();
 
-                if (connection.Protocol == ServiceManagerProtocols.SData)
-                {
-                    connection.CommitTransaction();
-                }
+                transaction.Commit();
 
                 SsoLogin ssoLogin = new SsoLogin
                 {
@@ -429,7 +415,14 @@ namespace DataLayer.Security.SaaS
         {
             try
             {
-                return await LicenseUsageManager.CountActiveConcurrentSessions(LoginId);
+                using (AsyncQuery query = new AsyncQuery() { Connection = conn })
+                {
+                    query.AddTable("Bradalin_ops_session_secondary_key WITH(NOLOCK)");
+                    query.AddField("Count", r => SQLFunctions.Count(r));
+                    query.AddWhere(r => r.tf["LoginId"] == LoginId);
+                    query.AddWhere(r => r.tf["Expiration"] > DateTime.UtcNow.Ticks);
+                    return await query.First(r => (int)((IConvertible)r.tf[0].GetValue()).ToInt64(null));
+                }
             }
             catch (Exception error)
             {
@@ -518,12 +511,10 @@ namespace DataLayer.Security.SaaS
             using (var queryIdentityStoreTable = new AsyncQuery())
             {
                 queryIdentityStoreTable.AddTable(IdentityStore.GetIdentityStoreTableName(connection));
-                queryIdentityStoreTable.AddField(new Field(LoginIDFieldName), "l");
+                queryIdentityStoreTable.AddField(LoginIDFieldName);
+                string upperEmailID = emailID.ToUpper();
                 queryIdentityStoreTable.AddWhere(
-                    new Expression(
-                        new Field(PrimaryEmailFieldName,IdentityStore.GetIdentityStoreTableName(connection), DbFunctionType.Upper),
-                        new Value(emailID.ToUpper()),
-                        DataLayer.QuerySyntax.Operator.Equal));
+                    r => r.tf[IdentityStore.GetIdentityStoreTableName(connection) + "." + PrimaryEmailFieldName].ToUpperCase() == upperEmailID);
                 queryIdentityStoreTable.Connection = connection;
                 loginID = await queryIdentityStoreTable.ExecuteQueryAsync(r => r.tf[LoginIDFieldName].FetchString()
                     ).ContinueWith(
@@ -550,14 +541,13 @@ namespace DataLayer.Security.SaaS
         /// <exception cref="DataLayer.Exceptions.LoginFailedException"></exception>
         private async Task<DateTime?> GetLastPasswordChangeDate(string loginID, IConnection connection)
         {
-            string storageTable = await IdentityStore.GetViewOrTableNameAsync(connection);
+            string storageTable = IdentityStore.GetIdentityStoreTableName(connection);
 
             using (var query = new AsyncQuery())
             {
                 query.AddTable(storageTable);
                 query.AddField(InternalPwdDateTimeFieldName);
-                query.AddWhere(new Expression(new Field(LoginIDFieldName), new Value(loginID),
-                    DataLayer.QuerySyntax.Operator.Equal));
+                query.AddWhere(r => r.tf[LoginIDFieldName] == loginID);
                 query.Connection = connection;
                 try
                 {
@@ -589,14 +579,13 @@ namespace DataLayer.Security.SaaS
         /// <exception cref="DataLayer.Exceptions.LoginFailedException"></exception>
         private async Task<DateTime?> GetInternalPwdDateTime(string loginID, IConnection connection)
         {
-                 string storageTable = await IdentityStore.GetViewOrTableNameAsync(connection);
+                 string storageTable = IdentityStore.GetIdentityStoreTableName(connection);
 
             using (var query = new AsyncQuery())
             {
                 query.AddTable(storageTable);
                 query.AddField(InternalPwdDateTimeFieldName);
-                query.AddWhere(new Expression(new Field(LoginIDFieldName), new Value(loginID),
-                    DataLayer.QuerySyntax.Operator.Equal));
+                query.AddWhere(r => r.tf[LoginIDFieldName] == loginID);
                 query.Connection = connection;
                 try
                 {

@@ -134,7 +134,7 @@ namespace DataLayer.Security.SaaS
 		{
 			#region Check new password validity
 
-			Security.Password.PasswordPolicy passwordPolicy = Security.Password.PasswordPolicy.GetPasswordPolicy(context.Connection);
+			Security.Password.PasswordPolicy passwordPolicy = Security.Password.PasswordPolicy.GetPasswordPolicy(context.GetConnection());
 
 			ChangePasswordResult result;
 
@@ -155,17 +155,15 @@ namespace DataLayer.Security.SaaS
 			if (passwordPolicy?.PreventReuse == true)
 			{
 
-				UserPasswordHistory userPasswordHistory = new UserPasswordHistory(context.Connection);
-				bool alreadyUsed = await userPasswordHistory.PasswordAlreadyUsedAsync(
-						context.UserRecId, 
-						newPassword, 
-						algorithm, 
-						passwordPolicy.PreventReuseCount);
+				UserPasswordHistory userPasswordHistory = new UserPasswordHistory(context.LoginID(), passwordPolicy.PreventReuseCount);
+				bool alreadyUsed = !userPasswordHistory.IsPasswordUniqueToPasswordHistory(
+						context.GetConnection(), 
+						newPassword);
 				if (alreadyUsed)
 				{
 					result = new ChangePasswordResult(
 						result: false, 
-						message: S._T("Password already used.", PhraseID: "PasswordAlreadyUsed"));
+						message: S._S("Password already used."));
 					return result;
 				}
 			}
@@ -174,19 +172,17 @@ namespace DataLayer.Security.SaaS
 
 			#region Check if authentication backend needs loading...
 
-			IdentityStoreInfo identityStoreInfo = await IdentityStoreInfo.LoadAsync(context.Connection);
-			if (identityStoreInfo is null || identityStoreInfo.LoginModule == LoginModule.Frs)
+			IdentityStoreInfo identityStoreInfo = IdentityStore.GetIdentitystoreInfo(context.GetConnection());
+			if (identityStoreInfo is null || identityStoreInfo.StoreExists)
 			{
-				return await ChangePasswordFRSAsync(context, oldPassword, newPassword, algorithm);
+				return await ChangePassword(oldPassword, newPassword, confirm, algorithm, context, null);
 			}
 
 			#endregion // Check if authentication backend needs loading...
 
 			#region Get new password hash (may depend on algorithm)
 
-			await UserAuthentication.MakeNewSaltAsync(context.Connection);
-
-			string newHash = await UserAuthentication.GetPasswordHashAsync(context, newPassword, algorithm);
+			string newHash = PasswordField.CreateSaltedPassword(algorithm, newPassword);
 
 			#endregion // Get new password hash (may depend on algorithm)
 			
@@ -195,13 +191,13 @@ namespace DataLayer.Security.SaaS
 			try
 			{
 
-				using (Update update = new Update(context.Connection, T._("Profile")))
+				using (Update update = new Update(T._("Profile")) { Connection = context.GetConnection() })
 				{
-					update.Chemistry = Chemistry.Ignore;
-					update.AddField(PasswdFieldName, newHash);
+					update.SetValue(InternalPasswdFieldName, newHash);
 					DateTime currentTime = DateTime.UtcNow;
-					update.AddField(LastPassChangeTimeFieldName, currentTime);
-					update.AddWhere(RecordIDColumnName, context.UserRecId);
+					update.SetValue(InternalPwdDateTimeFieldName, currentTime);
+					string loginId = context.LoginID();
+					update.AddWhere(r => r.tf[LoginIDFieldName] == loginId);
 					await update.ExecuteAsync();
 				}
 
@@ -209,12 +205,11 @@ namespace DataLayer.Security.SaaS
 				
 				if (passwordPolicy is not null && passwordPolicy.PreventReuse == true)
 				{
-					UserPasswordHistory userPasswordHistory = new UserPasswordHistory(context.Connection);
+					UserPasswordHistory userPasswordHistory = new UserPasswordHistory(context.LoginID(), passwordPolicy.PreventReuseCount);
 
-					await userPasswordHistory.AddUserHistoryAsync(
-						password: newPassword, 
-						userRecId: context.UserRecId,
-						algorithm: algorithm);
+					userPasswordHistory.AddCurrentPasswordToHistory(
+						context.GetConnection(), 
+						newHash);
 				}
 
 				#endregion // Save/update user password history
@@ -225,7 +220,7 @@ namespace DataLayer.Security.SaaS
 				AuthenticationSaaSException authEx = new AuthenticationSaaSException(
 						S._E("Failed to change user password in profile table."),
 						dbEx);
-				SsoErrorLog.Error(ConfigDbName, authEx);
+				SsoErrorLog.Error("ConfigDB", authEx);
 
 				result = new ChangePasswordResult(result: false);
 				return result;

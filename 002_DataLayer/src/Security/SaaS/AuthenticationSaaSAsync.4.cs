@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using static DataLayer.QuerySyntax;
-using DataLayer.Security.Authentication.Sso;
 using DataLayer.Security.Password;
 using DataLayer.Security.SecurityHistory;
 using ServiceManager.Shared;

@@ -11,10 +11,6 @@ namespace DataLayer.Security.SaaS
 	using DataLayer.FilteringAdapters.Entity;
 	using static DataLayer.QuerySyntax;
 
-	using global::Security.Authentication;
-	using global::Security.Core;
-	using global::Security.Core.Interfaces;
-	using global::Security.ExternalLogin;
 
 	using HEAT.Legacy.Authentication.Sso;
 	using HEAT.Legacy.Authorization;
@@ -173,7 +169,7 @@ namespace DataLayer.Security.SaaS
 				query.AddTable("Bradalin_CompositeContract_Identity");
 				query.AddWhere(r => r.tf[LoginIDFieldName] == loginID);
 
-				return await query.Select(r => (DateTime?)r.tf[InternalPwdDateTimeFieldName].GetDateTime()).FirstOrDefaultAsync();
+				return await query.Select(r => r.tf[InternalPwdDateTimeFieldName].FetchDateTime()).FirstOrDefaultAsync();
 			}
 		}
 	}

@@ -11,7 +11,6 @@ namespace DataLayer.Security.SaaS
 	using MetaDataDefinition;
 	using QuerySyntax = DataLayer.QuerySyntax;
 	using System.Threading.Tasks;
-	using LookupItemExtension = DataLayer.OAuth.LookupItemExtension;
 
 	public partial class AuthenticationSaaSAsync : IAuthenticationAsync
 	{

@@ -243,7 +243,7 @@ namespace DataLayer.Security.SaaS
         public async Task<Dictionary<string, bool>> GetIdentityInitiatedProviderNames(IConnection connection)
         {
             // This overload takes the tenant from the connection and is never in MSP mode.
-            return await GetIdentityInitiatedProviderNames(connection, connection.TenantId);
+            return await GetIdentityInitiatedProviderNames(connection, connection.ApplicationID);
         }
 
         //This method is consumed by past-contracts like v19.3 in Common area used for getting federation information 
@@ -267,7 +267,8 @@ namespace DataLayer.Security.SaaS
             {
                 foreach (string orgRecId in orgRecIdTable)
                 {
-                    Query query = new Query(SsoTable.LogonMethodTableName);
+                    AsyncQuery query = new AsyncQuery();
+                    query.AddTable(new QuerySyntax.Table(SsoTable.LogonMethodTableName, "lm"));
                     query.Connection = connection;
                     // When the tenant and organisation map to a single identity employee, the
                     // query filters on that employee directly. Otherwise it joins Employee and
@@ -276,38 +277,27 @@ namespace DataLayer.Security.SaaS
 
                     if (isMultiOrganizationSsoMap)
                     {
-                        query.AddWhere(new ConditionInfo(query.LayoutTable["EmployeeRecId"],
-                        ConditionInfo.CompareOperator.Equal, userRecId));
+                        query.AddWhere(r => r.tf["lm.EmployeeRecId"] == userRecId);
                     }
                     else
                     {
-                        Link userLink = new Link("Employee", "EmployeeRecId");
-                        userLink.DataLayerJoinType = DataLayerJoinType.DataLayerInnerJoin;
-                        userLink.AddConditionInfo(new ConditionInfo(query.JoinTable["RecID"],
-                            ConditionInfo.CompareOperator.Equal, query.LayoutTable["EmployeeRecId"]));
-                        query.AddJoin(userLink);
+                        query.AddJoin("lm", new QuerySyntax.Table("Employee", "e"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["e.RecID"] == r.tf["lm.EmployeeRecId"]);
 
-                        Link orgLink = new Link("OrgInfo", "RecId");
-                        orgLink.DataLayerJoinType = DataLayerJoinType.DataLayerInnerJoin;
-                        orgLink.ParentTableName = "Employee";
-                        orgLink.ParentLinkFieldName = "EmployeeRecId";
-                        query.AddJoin(orgLink);
+                        query.AddJoin("e", new QuerySyntax.Table("OrgInfo", "o"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["o.RecId"] == r.tf["e.EmployeeRecId"]);
 
-                        query.AddWhere(new ConditionInfo(query.JoinTable["OrgRecId"],
-                            ConditionInfo.CompareOperator.Equal, orgRecId));
+                        query.AddWhere(r => r.tf["o.OrgRecId"] == orgRecId);
                     }
-                    Case disabled = new Case("Disabled", "IsDisabled", DataValue.False);
-                    query.DistinctColumns = false;
-                    query.SelectColumn(new Aggregate("ProviderName", "ProviderName", query.LayoutTable["ProviderName"]));
-                    query.SelectColumn(new Aggregate("Disabled", "Disabled", disabled));
+                    query.Distinct = false;
+                    query.AddField("lm.ProviderName", "ProviderName");
+                    query.AddField("lm.IsDisabled", "Disabled");
                     IAsyncEnumerator<Record> rs = query.GetAsyncEnumerator();
                     try
                     {
                         while (await rs.MoveNextAsync().ConfigureAwait(false))
                         {
                             Record r = rs.Current;
-                            string prov = r.tf["ProviderName"].GetD<string>();
-                            bool disableRecord = r.tf["Disabled"].GetD<bool>();
+                            string prov = r.tf["ProviderName"].GetString();
+                            bool disableRecord = r.tf["Disabled"].FetchBool() ?? false;
 
                             // A provider seen under several organisations shares one dictionary
                             // entry. Later rows can only change it from disabled to enabled.
@@ -338,31 +328,27 @@ namespace DataLayer.Security.SaaS
 
             if (IdentityEnviroment)
             {
-                UserContext uc = connection.SessionContext.UserContext;
+                UserContext uc = UserContext.Load(connection);
                 // The split is at the first dot only, so "a.b.c" gives "b.c" as the domain. A
                 // DomainName without a dot makes domainSplit[1] throw.
                 string[] domainSplit = uc.DomainName.Split(new char[] { '.' }, 2);
-                Query srq = new Query("IdentityDomainDetails");
-                srq.AddCondition("Domain", ConditionInfo.CompareOperator.Equal, domainSplit[1]);
-                return new string[] { DataValue.GetPlainString(await srq.FetchValueAsync("OrgRecId", null, false, connection).ConfigureAwait(false)) };
+                string domain = domainSplit[1];
+                AsyncQuery srq = new AsyncQuery() { Connection = connection };
+                srq.AddTable("IdentityDomainDetails");
+                srq.AddWhere(r => r.tf["Domain"] == domain);
+                srq.AddField("OrgRecId");
+                return new string[] { await srq.FirstOrDefault(r => r.tf["OrgRecId"].GetString()).ConfigureAwait(false) };
             }
             else
             {
-                Query srq = new Query("SamlDomainDetails");
-                srq.AddCondition("Domain", ConditionInfo.CompareOperator.Equal, "tenant.example");
+                AsyncQuery srq = new AsyncQuery() { Connection = connection };
+                srq.AddTable("SamlDomainDetails");
+                srq.AddWhere(r => r.tf["Domain"] == "tenant.example");
+                srq.AddField("OrgRecId");
 
-                QueryBatch qb1 = new QueryBatch();
-                qb1.SelectColumn(new Column("OrgRecId"));
-                qb1.SelectFrom = srq;
-
-                DataTable dt = await qb1.FetchDataAsync(connection);
-                if (dt.Rows.Count > 0)
+                string[] orgRecIds = await srq.Select(r => r.tf["OrgRecId"].GetString()).ToArrayAsync().ConfigureAwait(false);
+                if (orgRecIds.Length > 0)
                 {
-                    string[] orgRecIds = new string[dt.Rows.Count];
-                    for(int i = 0; i < dt.Rows.Count; i++)
-                    {
-                        orgRecIds[i] = dt.Rows[i]["OrgRecId"].ToString();
-                    }
                     return orgRecIds;
                 }
             }
@@ -411,7 +397,7 @@ namespace DataLayer.Security.SaaS
                             "DataLayer.Security.PasswordExpiredException, DataLayer");
                     }
 
-                    PasswordHashAlgorithm hashAlgorithm = TenantUtility.GetPasswordHashAlgorithm(connParams.TenantId, "Frs_CompositeContract_Identity");
+                    PasswordHashAlgorithm hashAlgorithm = MetaDataDefinition.TenantUtility.GetPasswordHashAlgorithm(connParams.TenantId, "Frs_CompositeContract_Identity");
                     PasswordHash passwordHash;
                     PasswordHash.TryCreate(loginInformation.InternalPassword, out passwordHash);
 
@@ -622,7 +608,7 @@ namespace DataLayer.Security.SaaS
             PasswordPolicy policy = PasswordPolicy.ReadFromDB(context.GetConnection()).EffectivePolicyNeutralisedWithAttributes(context);
             ChangePasswordResult result = new ChangePasswordResult();
 
-            UserContext uc = context.UserContext;
+            UserContext uc = UserContext.Load(context);
             // Changing the internal password can be disabled per profile. That case returns
             // Validation true together with the exception state and skips all checks.
             if (UserContext.GetInternalAuthentication(uc.Profile)
@@ -641,8 +627,8 @@ namespace DataLayer.Security.SaaS
             // login id.
             if (identityStoreInfo.StoreExists)
             {
-                dataTableName = IdentityStore.IdentityStoreTableName;
-                passwordFieldName = IdentityStore.PasswordFieldName;
+                dataTableName = identityStoreInfo.IdentityStoreTableName;
+                passwordFieldName = identityStoreInfo.PasswordFieldName;
                 whereClauseFieldName = "RecId";
             }
             else
@@ -667,7 +653,7 @@ namespace DataLayer.Security.SaaS
                 else
                 {
                     string passwordToUpdate;
-                    PasswordHashAlgorithm hashAlgorithm = TenantUtility.GetPasswordHashAlgorithm(con.TenantId, Strings.FullAccessAppIDForIdentityInitiated);
+                    PasswordHashAlgorithm hashAlgorithm = MetaDataDefinition.TenantUtility.GetPasswordHashAlgorithm(con.ApplicationID, "Frs_CompositeContract_Identity");
 
                     // When the tenant uses the Default algorithm, the caller's algorithm argument
                     // is ignored.
@@ -680,7 +666,7 @@ namespace DataLayer.Security.SaaS
 
                     // The history object is created before SetPassword updates the stored
                     // password.
-                    UserPasswordHistory history = new UserPasswordHistory(uc, policy.HistoryDepth);
+                    UserPasswordHistory history = new UserPasswordHistory(uc.LoginId, policy.HistoryDepth);
 
                     //Change the password in DB
                     result.Validation = UserContext.SetPassword(
@@ -710,7 +696,7 @@ namespace DataLayer.Security.SaaS
             {
                 // Non-Soap failures are logged and swallowed. The result is returned with whatever
                 // fields were set before the failure.
-                Log.HandleException(S._E("Error occurred while changing the password of user" + uc.UserRecId), exc);
+                DataLayer.Security.Sso.SsoErrorLog.Error(con.ApplicationID, S._S("Error occurred while changing the password of user" + uc.UserRecId), exc);
             }
             return result;
         }

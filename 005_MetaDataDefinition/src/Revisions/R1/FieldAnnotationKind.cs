@@ -14,6 +14,9 @@ namespace MetaDataDefinition.Revisions.R1
 		CloudUserBusinessObjectId,
 		UserBusinessObjectDisplayName,
 		UserBusinessObject,
-		Email
+		Email,
+		TypeReference,
+		ConversionTarget,
+		ConversionSource
 	}
 }

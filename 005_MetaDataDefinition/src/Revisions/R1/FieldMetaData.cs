@@ -6,6 +6,7 @@ namespace MetaDataDefinition.Revisions.R1
 	public class FieldMetaData : IFieldMetaData, IPermission
 	{
 		public string FieldName { get; set; }
+		string IFieldMetaData.Name => FieldName;
 		public DBDataType DataType { get; set; }
 		public int Length { get; set; }
 		public int Scale { get; set; }

@@ -21,6 +21,14 @@ namespace MetaDataDefinition.Revisions.R1
 			return Conditions != null && Conditions.Count > 0;
 		}
 
+		public object Clone()
+		{
+			var clone = (IndexMetaData)MemberwiseClone();
+			clone.Fields = Fields == null ? null : new List<IndexField>(Fields);
+			clone.Conditions = Conditions == null ? null : new List<IndexCondition>(Conditions);
+			return clone;
+		}
+
 		IReadOnlyList<IIndexField> IIndexMetaData.Fields => Fields;
 		IReadOnlyList<IIndexCondition> IIndexMetaData.Conditions => Conditions;
 	}

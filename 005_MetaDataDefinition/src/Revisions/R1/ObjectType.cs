@@ -78,6 +78,7 @@ namespace MetaDataDefinition.Revisions.R1
 		GroupBaseTable,
 		GroupMemberTable,
 		Unknown,
-		Business
+		Business,
+		CompositeSubObject
 	}
 }

@@ -33,6 +33,13 @@ namespace MetaDataDefinition.Revisions.R1
 			Relationships = permissions;
 		}
 
+		public PermissionMetaData(string tableRef, Permissions permissions, Permissions memberPermissions)
+			: this(tableRef, permissions)
+		{
+			Fields = memberPermissions;
+			Relationships = memberPermissions;
+		}
+
 		public string Id { get; set; }
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }

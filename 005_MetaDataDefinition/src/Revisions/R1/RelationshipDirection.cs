@@ -24,6 +24,8 @@ namespace MetaDataDefinition.Revisions.R1
 		ThisTable,
 		To,
 		SensableToRequested,
-		RequestedToSensable
+		RequestedToSensable,
+		Forwards,
+		Backwards
 	}
 }

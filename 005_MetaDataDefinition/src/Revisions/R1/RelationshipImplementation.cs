@@ -19,6 +19,7 @@ namespace MetaDataDefinition.Revisions.R1
 		Within,
 		Tag,
 		OneToMany,
-		Stored
+		Stored,
+		Embedded
 	}
 }

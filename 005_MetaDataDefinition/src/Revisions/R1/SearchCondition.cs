@@ -29,6 +29,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public SearchConditionType ConditionType { get; set; }
 		public List<SearchCondition> SubQuery { get; set; }
 		public List<SearchConditionRelatedObject> RelatedObjects { get; set; }
+		public string SearchFieldName { get; set; }
+		public Comparator CompareOperator { get; set; }
+		public string ConditionValue { get; set; }
+		public ConditionParameters ExtraParameter { get; set; }
 
 		IReadOnlyList<ISearchCondition> ISearchCondition.SubQuery => SubQuery;
 	}

@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class TreeRelationshipContainer : TreeNode, ITreeContainer
+	public class TreeRelationshipContainer : TreeNode, ITreeContainer, ITreeRelationshipContainer
 	{
 		public ExpressionMetaData DisplayName { get; set; }
 		public List<TreeFetchFieldMapping> FetchFields { get; set; }

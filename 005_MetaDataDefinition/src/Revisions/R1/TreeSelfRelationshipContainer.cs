@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class TreeSelfRelationshipContainer : TreeNode, ITreeContainer
+	public class TreeSelfRelationshipContainer : TreeNode, ITreeContainer, ITreeRelationshipContainer
 	{
 		public ExpressionMetaData DisplayName { get; set; }
 		public List<TreeFetchFieldMapping> FetchFields { get; set; }

@@ -16,5 +16,10 @@ namespace HEAT.Data.DataTypes
         {
             return DateTimeConversions.GetTimeZoneInfoForIANAOrWindowsId(timeZoneId);
         }
+
+        public string ConvertIANAToWindowsTimeZone(string timeZoneId)
+        {
+            return DateTimeConversions.TryGetWindowsTimeZone(timeZoneId);
+        }
     }
 }

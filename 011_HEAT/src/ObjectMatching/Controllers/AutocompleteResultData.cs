@@ -12,7 +12,7 @@ namespace HEAT.ObjectMatching.Controllers
 
         public List<Dictionary<string, object>> data { get; set; } = new List<Dictionary<string, object>>();
 
-        public object metaData { get; set; }
+        public List<TypedDisplayField> metaData { get; set; } = new List<TypedDisplayField>();
 
         public int totalRows { get; set; }
     }

@@ -8,7 +8,7 @@ namespace HEAT.ServiceHelpers.Security
 {
 	public static class SecurityHelper
 	{
-		public static HttpCookie GetSidCookie(HttpContext context)
+		public static HttpCookie GetSidCookie(this HttpContext context)
 		{
 			var cookies = context?.Request?.Cookies;
 			if (cookies == null)

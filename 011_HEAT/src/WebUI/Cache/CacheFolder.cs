@@ -15,6 +15,8 @@ namespace HEAT.WebUI.Cache
 
 		public string Path { get; }
 
+		public string FolderPath => Path;
+
 		public string CacheFilePath(string fileName)
 		{
 			if (string.IsNullOrEmpty(fileName) || fileName.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)

@@ -5,5 +5,6 @@ namespace HEAT.WebUI.CustomStore
     [Serializable]
     public class CustomStoreInfo
     {
+        public object Data { get; set; }
     }
 }

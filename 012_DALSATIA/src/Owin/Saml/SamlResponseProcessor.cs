@@ -18,6 +18,7 @@ namespace DALSATIA.Owin.Saml
         private const string XmlEncNs = "http://www.w3.org/2001/04/xmlenc#";
         private const string SuccessStatus = "urn:oasis:names:tc:SAML:2.0:status:Success";
         private const string LoginIdClaim = "loginId";
+        private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
 
         private readonly ISsoLogger logger;
 
@@ -144,7 +145,28 @@ namespace DALSATIA.Owin.Saml
                 return SamlSignatureVerificationResult.NotPassed;
             }
 
+            if (!IsWithinConditions(samlResponse.Assertion?.AssertionElement, DateTime.UtcNow))
+            {
+                logger?.LogDebug("Signature verification", "Assertion is outside of its validity period.");
+                return SamlSignatureVerificationResult.NotPassed;
+            }
+
             return SamlSignatureVerificationResult.Passed;
+        }
+
+        private static bool IsWithinConditions(XmlElement assertionElement, DateTime now)
+        {
+            var conditions = assertionElement?.ChildNodes.OfType<XmlElement>()
+                .FirstOrDefault(e => e.LocalName == "Conditions" && e.NamespaceURI == AssertionNs);
+            if (conditions == null)
+            {
+                return true;
+            }
+
+            var notBefore = conditions.GetAttribute("NotBefore");
+            var notOnOrAfter = conditions.GetAttribute("NotOnOrAfter");
+            return (notBefore.Length == 0 || now >= XmlConvert.ToDateTime(notBefore, XmlDateTimeSerializationMode.Utc) - ClockSkew)
+                && (notOnOrAfter.Length == 0 || now < XmlConvert.ToDateTime(notOnOrAfter, XmlDateTimeSerializationMode.Utc) + ClockSkew);
         }
 
         private bool CheckSignature(XmlElement signedElement, XmlElement signature, X509Certificate2 cert)

@@ -217,7 +217,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
                         }
 
                         // Save.
-                        os.Execute(resp.errors, new Action.ExecuteAction(), resp);
+                        os.Execute(resp.errors, new global::DataLayer.ExecuteAction(), resp);
                         if (resp.errors.HasErrors())
                         {
                             throw new Exception(resp.errors.GetMessageText());
@@ -294,7 +294,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
                         }
 
                         // Save.
-                        os.Execute(resp.errors, new Action.ExecuteAction(), resp);
+                        os.Execute(resp.errors, new global::DataLayer.ExecuteAction(), resp);
                         if (resp.errors.HasErrors())
                         {
                             throw new Exception(resp.errors.GetMessageText());

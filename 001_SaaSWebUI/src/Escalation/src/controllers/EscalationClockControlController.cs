@@ -8,7 +8,7 @@ using SaaS.WebUI.Action;
 
 namespace SaaS.WebUI.Escalation.src.controllers
 {
-    public class EscalationClockControlController
+    public partial class EscalationClockControlController
     {
         private ISessionContext context;
         public const string ClockControlTableRef = "Bradalin_def_escalation_clock_ctrl#";

@@ -7,7 +7,7 @@ using DataValue = DataLayer.DataValue;
 
 namespace SaaS.WebUI.Escalation.src.controllers
 {
-  public class EscalationSettingController
+  public partial class EscalationSettingController
   {
     private readonly ISessionContext context;
 
@@ -20,7 +20,7 @@ namespace SaaS.WebUI.Escalation.src.controllers
     public void DeleteSettingByScheduleId(string scheduleId)
     {
       var responseErrors = new SaveResponseErrors();
-      var actionQueue = new Action.ExecuteAction();
+      var actionQueue = new global::DataLayer.ExecuteAction();
       var escalationClockControlController = new EscalationClockControlController(context);
       var escalationScheduleController = new EscalationScheduleController(context);
       var escalationSettingId =

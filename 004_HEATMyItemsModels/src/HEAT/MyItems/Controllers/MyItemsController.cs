@@ -84,9 +84,9 @@ namespace HEAT.MyItems.Controllers
                     Connection = conn,
                 };
 
-                table = query.FillObjectQuery<IncidentType>();
+                table = BusinessObject.FillObjectQuery<IncidentType>(query);
 
-                output.Types.AddRange(query.Select(r => r.Fetch<IncidentType>(table.TableKey, context, true, "RecId")));
+                output.Types.AddRange(query.Select(r => BusinessObject.Fetch<IncidentType>(r, table.TableKey, context, true, "RecId")));
             }
 
             getActionsListByType(output, context);
@@ -163,7 +163,7 @@ namespace HEAT.MyItems.Controllers
                     Top = maxRecordsCount < MinRecordsCount ? MinRecordsCount : maxRecordsCount,
                 };
 
-                var table = q.FillObjectQuery<MyItem>();
+                var table = BusinessObject.FillObjectQuery<MyItem>(q);
 
                 // we need to use static because otherwise we can't know if the record is closed. easier to search for the display order than to change seach def access to apapt per role type of item
                 q.AddField(table.TableKey, "Status");
@@ -200,7 +200,7 @@ namespace HEAT.MyItems.Controllers
 
                 return q.Select(r =>
                 {
-                    var data = r.Fetch<MyItem>(table.TableKey, sessionContext, true, "RecId");
+                    var data = BusinessObject.Fetch<MyItem>(r, table.TableKey, sessionContext, true, "RecId");
                     ProcessMyItemData(data, r, table, templateTable, serviceReqTable, myItemsConfig, conn, sessionContext);
 
                     // Get message from incident since BRADALIN_MyItem#.Summary is generated once in Analytic and doesn't change afterwards.
@@ -717,7 +717,7 @@ namespace HEAT.MyItems.Controllers
         {
             if (searchDefinition != null)
             {
-                var list = searchDefinition.Query.JsonToTypedList<SearchCondition>();
+                var list = JsonObject.JsonToTypedList<SearchCondition>(searchDefinition.Query);
 
                 if (list != null)
                 {

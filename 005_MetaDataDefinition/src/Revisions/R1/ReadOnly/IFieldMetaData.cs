@@ -5,6 +5,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 	public interface IFieldMetaData
 	{
 		string FieldName { get; }
+		string Name { get; }
 		DBDataType DataType { get; }
 		int Length { get; }
 		int Scale { get; }

@@ -19,6 +19,8 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		IExpressionMetaData FormStyleExpression { get; }
 		bool AuditObjectViews { get; }
 		bool IsBradalinOwned { get; }
+		bool IsFrsOwned { get; }
+		bool IsMobile { get; }
 		bool IsOutOfTheBox { get; }
 		bool IsCommonlyUsed { get; }
 		bool NativeToStandardAnyObject { get; }

@@ -12,7 +12,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		bool NotSortable { get; }
 		bool AllowTips { get; }
 		bool WordWrap { get; }
-		bool FollowGridResize { get; }
+		int FollowGridResize { get; }
 		string ColumnRenderer { get; }
 		string LinkColumnConfig { get; }
 		IExpressionMetaData HiddenExpression { get; }

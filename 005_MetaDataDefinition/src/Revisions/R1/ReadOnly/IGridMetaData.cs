@@ -18,7 +18,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		string DefaultSortDir { get; }
 		IReadOnlyList<ISortField> DefaultSortFields { get; }
 		string DefaultGroupByName { get; }
-		IReadOnlyList<string> FilterFields { get; }
+		IReadOnlyList<IGridFilterField> FilterFields { get; }
 		IReadOnlyList<JoinMetaData> Joins { get; }
 		string RowFormattingExpr { get; }
 		IExpressionMetaData Condition { get; }
@@ -29,6 +29,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		bool IsOutOfTheBox { get; }
 		bool IsCommonlyUsed { get; }
 		bool IsBradalinOwned { get; }
+		bool IsFrsOwned { get; }
 		string Perspective { get; }
 		Permissions? Permissions { get; }
 		int Revision { get; }

@@ -28,6 +28,6 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		string ModifiedBy { get; }
 		IEnumerable<IFormViewMetaData> GetFormViews();
 
-		IEnumerable<IObjectToolbarItemMetaData> GetToolbarList();
+		IEnumerable<string> GetToolbarList();
 	}
 }

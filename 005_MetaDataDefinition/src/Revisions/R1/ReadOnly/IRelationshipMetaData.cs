@@ -25,6 +25,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		bool IsASymmetric { get; }
 		string OwnerTargetSubtypeFieldRef { get; }
 		bool IsCommonlyUsed { get; }
+		bool IsDeprecated { get; }
 		string TargetDefaultSubtype { get; }
 		IReadOnlyList<IncludeObjectsFromField> IncludeObjectsFromFields { get; }
 		Permissions? Permissions { get; }

@@ -15,6 +15,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		string Name { get; }
 		IReadOnlyDictionary<string, IFieldMetaData> Fields { get; }
 		string PrimaryKeyFieldRef { get; }
+		IReadOnlyDictionary<string, string> FieldNamesToRef { get; }
 		IReadOnlyDictionary<string, IValidatedFieldMetaData> ValidatedFields { get; }
 		IReadOnlyDictionary<string, IRelationshipMetaData> Relationships { get; }
 		IReadOnlyDictionary<string, IRel2MetaData> Rel2 { get; }
@@ -24,6 +25,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		IReadOnlyList<string> CompositeContracts { get; }
 		IReadOnlyDictionary<string, IFieldCalculateRule> CalculatedRules { get; }
 		string DisplayFieldRef { get; }
+		string StateFieldRef { get; }
 		string SubtypeName { get; }
 		IReadOnlyDictionary<string, IIndexMetaData> Indexes { get; }
 		IReadOnlyList<string> AuditedFieldsAndRelationships { get; }

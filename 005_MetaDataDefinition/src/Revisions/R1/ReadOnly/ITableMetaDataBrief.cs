@@ -14,6 +14,7 @@ namespace MetaDataDefinition.Revisions.R1.ReadOnly
 		bool System { get; }
 		bool CommonlyUsed { get; }
 		bool IsBradalinOwned { get; }
+		bool IsFrsOwned { get; }
 		bool IsInChangeControl { get; }
 		bool PureValidationObject { get; }
 		DateTime LastModified { get; }

@@ -24,6 +24,18 @@ namespace SaaS.Shared.Collections.Extensions
             collection.AddRange(items);
         }
 
+        public static void ForEach<T, TResult>(this IEnumerable<T> source, Func<T, TResult> func)
+        {
+            if (source == null)
+            {
+                return;
+            }
+            foreach (var item in source.ToList())
+            {
+                func(item);
+            }
+        }
+
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
             if (source == null)

@@ -8,5 +8,7 @@ namespace HEAT.Data.DataTypes.Interfaces
         IEnumerable<string> GetAllIANATimeZones();
 
         TimeZoneInfo GetTimeZoneInfo(string timeZoneId);
+
+        string ConvertIANAToWindowsTimeZone(string timeZoneId);
     }
 }

@@ -2,7 +2,6 @@ using JalleVan.Shared.Configuration;
 using System;
 using IRestRateLimitConfigration = SaaS.WebUI.RestAPI.RateLimit.IRestRateLimitConfigration;
 using IConfigurationManagerWrapper = SaaS.Shared.Configuration.IConfigurationManager;
-using Jallevan = Saas;
 
 namespace JalleVan.WebUI.RestAPI.RateLimit
 {
@@ -25,7 +24,7 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
 
         public RestRateLimitConfigration(IConfigurationManagerWrapper configurationManager)
         {
-            Jallevan.Shared.Argument.IsNotNull(nameof(configurationManager), configurationManager);
+            Saas.Shared.Argument.IsNotNull(nameof(configurationManager), configurationManager);
             _configurationManager = configurationManager;
         }
 

@@ -7,6 +7,11 @@ using JalleVan.WebUI.Webhooks.Interfaces;
 using JalleVan.WebUI.Webhooks.Validators;
 using JalleVan.WebUI.Webhooks.Wrappers;
 using JalleVan.WebUI.Wrappers;
+using SaaS.WebUI.LogHelper;
+using SaaS.WebUI.Webhooks.Interfaces;
+using SaaS.WebUI.Webhooks.Validators;
+using SaaS.WebUI.Webhooks.Wrappers;
+using SaaS.WebUI.Wrappers;
 
 namespace JalleVan.WebUI.Webhooks.Factories
 {

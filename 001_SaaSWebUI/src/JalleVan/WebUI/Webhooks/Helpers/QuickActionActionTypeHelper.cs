@@ -11,6 +11,10 @@ using JalleVan.WebUI.Webhooks.Exceptions;
 using JalleVan.WebUI.Webhooks.Interfaces;
 using JalleVan.WebUI.Webhooks.Models;
 using ServiceManager.Logging;
+using SaaS.WebUI.LogHelper;
+using SaaS.WebUI.QuickActions;
+using SaaS.WebUI.Webhooks.Interfaces;
+using SaaS.WebUI.Webhooks.Models;
 using System.Linq;
 
 namespace JalleVan.WebUI.Webhooks.Helpers

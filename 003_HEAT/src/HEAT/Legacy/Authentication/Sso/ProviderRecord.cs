@@ -34,7 +34,18 @@ namespace HEAT.Legacy.Authentication.Sso
         /// is true and cached record exists.
         /// </summary>        
         public static SsoProviderRecord GetProviderRecord
-            (string providerName, ISsoProviderSource source, bool useCache = true)
+            (string providerName, ISsoProviderSource source, bool useCache = true, bool errorIfNoProvider = false)
+        {
+            var provider = GetProviderRecordOrNull(providerName, source, useCache);
+            if (provider == null && errorIfNoProvider)
+            {
+                throw new InvalidOperationException($"Authentication provider '{providerName}' was not found.");
+            }
+
+            return provider;
+        }
+
+        private static SsoProviderRecord GetProviderRecordOrNull(string providerName, ISsoProviderSource source, bool useCache)
         {
             if (string.IsNullOrEmpty(providerName))
             {

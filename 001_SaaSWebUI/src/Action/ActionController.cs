@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using DataLayer.Security;
+using IntegrationConnector.DataContract;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace SaaS.WebUI.Action
+{
+    public static class ActionController
+    {
+        public class Scope
+        {
+            public string id;
+
+            public string role;
+
+            public bool enabled;
+        }
+
+        public static List<ActionListItem> GetActionsList(string tableRef, string appUser, ISessionContext sessionContext, bool includeDisabled = false, bool includeAll = false)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<ActionListItem> GetActionsListByType(string tableRef, string appUser, string actionType, ISessionContext sessionContext)
+        {
+            return GetActionsList(tableRef, appUser, sessionContext)
+                .Where(a => string.Equals(a.ActionType, actionType, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+        }
+
+        public static IEnumerable<QuickActionMetaData> GetQuickActionsListAll(string tableRef, ISessionContext sessionContext)
+        {
+            return GetQuickActionsListAll(tableRef, null, sessionContext);
+        }
+
+        public static IEnumerable<QuickActionMetaData> GetQuickActionsListAll(string tableRef, string quickActionType, ISessionContext sessionContext)
+        {
+            return Meta.Readonly.GetAll<IQuickActionMetaData>(sessionContext)
+                .Where(a => string.Equals(a.TableRef, tableRef, StringComparison.OrdinalIgnoreCase)
+                    && (string.IsNullOrEmpty(quickActionType) || string.Equals(a.ActionType, quickActionType, StringComparison.OrdinalIgnoreCase)))
+                .Select(a => a.CloneToWritable())
+                .ToList();
+        }
+
+        public static List<ExpressionMetaData> GetToolbarExpressions(string tableRef, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<ToolbarItem> GetToolbarItems(string tableRef, string appUser, string scope, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static void UpdateToolbarDefinition(string objectId, string ownerId, string scope, List<ToolbarItem> data, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static void DeleteGroup(string groupName, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Scope> GetActionScopes(string permissionName, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Scope> GetSearchScopes(ISessionContext sessionContext)
+        {
+            return GetActionScopes("Publish.Search", sessionContext);
+        }
+
+        public static bool CheckActionModifyPermissions(string ownerId, ISessionContext sessionContext, SecurityRight requiredRight)
+        {
+            if (sessionContext == null)
+            {
+                return false;
+            }
+
+            if (string.IsNullOrEmpty(ownerId) || string.Equals(ownerId, sessionContext.LoginID(), StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+
+            return Authorization.CanRunAdminTool(sessionContext);
+        }
+
+        public static bool CheckActionPublishPermissions(IEnumerable<string> roleScopes, ISessionContext sessionContext)
+        {
+            if (roleScopes == null || !roleScopes.Any())
+            {
+                return true;
+            }
+
+            var enabled = new HashSet<string>(GetActionScopes("Publish.QuickAction", sessionContext).Where(s => s.enabled).Select(s => s.id), StringComparer.OrdinalIgnoreCase);
+            return roleScopes.All(enabled.Contains);
+        }
+
+        public static string GetOtherTableRef(QuickActionMetaData action, string otherTableRef)
+        {
+            if (!string.IsNullOrEmpty(otherTableRef))
+            {
+                return otherTableRef;
+            }
+
+            return action?.TableRef;
+        }
+
+        public static List<Array> GetChildObjects(string tableRef, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<List<object>> GetAllObjects(ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> GetBusinessObjects(ISessionContext sessionContext, string tableRef = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> GetOLACatalogValues(string catalogId, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> GetObjectEditableFields(string tableRef, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Dictionary<string, List<WSParameterValue>> ValidateWSParameters(string tableRef, List<WSParameterValue> inputParams, List<WSParameterValue> outputParams, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Dictionary<string, object> ParseExpressions(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Dictionary<string, object> ParseEmailExpressions(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Dictionary<string, object> ParseMobileAddressBookExpression(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> GetValidEmails(string fieldValue, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> ParseWSDL(string wsdl, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<Array> ParseWSDLUseBasicAuth(string wsdl, string name, string password, string domainName, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<RptParameterValue> ValidateReportParameters(string tableRef, List<RptParameterValue> inputParams, bool canRunForGroup, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<BaselineParameter> ValidateBaselineParameters(string tableRef, List<BaselineParameter> inputParams, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static ExportDataDef GetExportDataDef(string quickActionId, ISessionContext sessionContext)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using DataLayer;
+
+namespace SaaS.WebUI.Action
+{
+    [Serializable]
+    public class SaveActionAndContextResponse : SaveAndActionResponse
+    {
+        public string ContextId { get; set; }
+    }
+}

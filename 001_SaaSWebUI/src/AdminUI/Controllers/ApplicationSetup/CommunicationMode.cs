@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
+{
+	public enum CommunicationMode
+	{
+		Email,
+		Phone
+	}
+}

@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.AdminUI.Controllers
+{
+    public partial class BriefBusinessObject
+    {
+        public bool? isFrsOwned;
+    }
+}

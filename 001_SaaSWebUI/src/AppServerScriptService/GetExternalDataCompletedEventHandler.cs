@@ -1,0 +1,4 @@
+namespace SaaS.WebUI.AppServerScriptService
+{
+    public delegate void GetExternalDataCompletedEventHandler(object sender, GetExternalDataCompletedEventArgs e);
+}

@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using HEAT.Permissions.Controllers;
+using MetaDataDefinition;
+using SaaS.WebUI.Services;
+using static DataLayer.Security.Authorization;
+
+namespace SaaS.WebUI.Dashboard
+{
+    public partial class DashboardController
+    {
+        private const string FavoritesOption = "Dashboard.Favorites";
+        private const string DefaultOption = "Dashboard.Default";
+        private const string PersonalizationOptionPrefix = "Dashboard.Personalization.";
+        private const string Yes = "Yes";
+        private const string No = "No";
+
+        private static readonly string[] DashboardFields =
+        {
+            "Id", "Name", "Description", "OwnerId", "GroupName", "RoleScope", "RoleDefault", "Layout", "Render", "Definition",
+            "CreatedBy", "LastModBy", "LastModDateTime"
+        };
+
+        public static DashboardDefinition getDashboard(string Id, bool Full, bool WithParts, bool WithList, ISessionContext context)
+        {
+            using (var connection = new Connection(context))
+            {
+                DashboardRow record = ReadDashboards(connection, r => r.tf["Id"] == Id).FirstOrDefault();
+                if (record == null)
+                {
+                    throw new Exception(S._S("Dashboard {0} was not found.", Id));
+                }
+
+                string loginId = context.LoginID();
+                var favorites = GetIdList(UserOptionController.GetOption(connection, FavoritesOption, loginId));
+                string defaultId = UserOptionController.GetOption(connection, DefaultOption, loginId);
+
+                var definition = new DashboardDefinition
+                {
+                    Id = record.GetString("Id"),
+                    Name = record.GetString("Name"),
+                    Description = record.GetString("Description"),
+                    OwnerId = record.GetString("OwnerId"),
+                    GroupId = record.GetString("GroupName"),
+                    GroupName = record.GetString("GroupName"),
+                    RoleScope = record.GetString("RoleScope"),
+                    RoleDefault = record.GetString("RoleDefault"),
+                    Layout = record.IsNull("Layout") ? 0 : Convert.ToInt32(record.GetValue("Layout")),
+                    Render = record.IsNull("Render") ? 0 : Convert.ToInt32(record.GetValue("Render")),
+                    Favorite = favorites.Contains(Id),
+                    Default = string.Equals(defaultId, Id, StringComparison.OrdinalIgnoreCase),
+                    Personal = !string.IsNullOrEmpty(record.GetString("OwnerId")),
+                    DashboardRights = SystemPermissionController.GetObjectSecurityRight(SystemModule.Dashboard, context, record.GetString("OwnerId"))
+                };
+
+                if (WithParts || Full)
+                {
+                    definition.ItemsXML = record.GetString("Definition");
+                    definition.Items = new List<DashboardPart>();
+                }
+
+                if (Full)
+                {
+                    string personalization = UserOptionController.GetOption(connection, PersonalizationOptionPrefix + Id, loginId);
+                    definition.DashBrdPersonalization = personalization == null
+                        ? new List<DashboardPersonalization>()
+                        : new List<DashboardPersonalization> { new DashboardPersonalization { OptionName = PersonalizationOptionPrefix + Id, OptionData = personalization } };
+                }
+
+                return definition;
+            }
+        }
+
+        public static void PersistUserSettings(string Id, string Definition, ISessionContext context)
+        {
+            using (var connection = new Connection(context))
+            {
+                UserOptionController.SaveDefaultOption(PersonalizationOptionPrefix + Id, Definition, context.LoginID(), connection);
+            }
+        }
+
+        public static DashboardDefinition UpdateDashboard(DashboardDefinition def, string appUser, ISessionContext context)
+        {
+            DateTime now = DateTime.UtcNow;
+            using (var connection = new Connection(context))
+            {
+                bool isNew = string.IsNullOrEmpty(def.Id) || !ReadDashboards(connection, r => r.tf["Id"] == def.Id).Any();
+                if (isNew)
+                {
+                    if (string.IsNullOrEmpty(def.Id))
+                    {
+                        def.Id = ODB.NewGuid(context.ApplicationID());
+                    }
+
+                    using (var insert = new Insert(DashboardDefinitionTable) { Connection = connection })
+                    {
+                        insert.SetValue("Id", def.Id);
+                        SetDashboardValues(insert, def, appUser, now);
+                        insert.SetValue("CreatedBy", appUser);
+                        insert.Execute();
+                    }
+                }
+                else
+                {
+                    string id = def.Id;
+                    using (var update = new Update(DashboardDefinitionTable) { Connection = connection })
+                    {
+                        SetDashboardValues(update, def, appUser, now);
+                        update.AddWhere(r => r.tf["Id"] == id);
+                        update.Execute();
+                    }
+                }
+
+                UpdateRoleDefaults(def.Id, def.RoleDefault, connection);
+            }
+
+            return def;
+        }
+
+        public static void UpdateDashboardList(string Action, string Ids, ISessionContext context)
+        {
+            var ids = GetIdList(Ids);
+            string loginId = context.LoginID();
+            using (var connection = new Connection(context))
+            {
+                var favorites = GetIdList(UserOptionController.GetOption(connection, FavoritesOption, loginId));
+                switch ((Action ?? string.Empty).ToLowerInvariant())
+                {
+                    case "addfavorite":
+                    case "favorite":
+                        favorites.AddRange(ids.Where(id => !favorites.Contains(id)));
+                        break;
+                    case "removefavorite":
+                    case "unfavorite":
+                        favorites.RemoveAll(ids.Contains);
+                        break;
+                    case "setdefault":
+                    case "default":
+                        UserOptionController.SaveDefaultOption(DefaultOption, ids.FirstOrDefault(), loginId, connection);
+                        return;
+                    case "removedefault":
+                        UserOptionController.SaveDefaultOption(DefaultOption, null, loginId, connection);
+                        return;
+                    default:
+                        throw new ArgumentException(S._S("Unknown dashboard list action '{0}'.", Action));
+                }
+
+                UserOptionController.SaveDefaultOption(FavoritesOption, favorites.Count == 0 ? null : string.Join(",", favorites), loginId, connection);
+            }
+        }
+
+        public static DashboardLists getDashboardList(string user, ISessionContext context)
+        {
+            var rights = SystemPermissionController.GetObjectSecurityRight(SystemModule.Dashboard, context);
+            var result = new DashboardLists
+            {
+                DBListItem = new List<DashboardListItem>(),
+                Groups = getGroups(context),
+                CanCreate = rights != null
+            };
+
+            using (var connection = new Connection(context))
+            {
+                string loginId = context.LoginID();
+                var favorites = GetIdList(UserOptionController.GetOption(connection, FavoritesOption, loginId));
+                string defaultId = UserOptionController.GetOption(connection, DefaultOption, loginId);
+
+                foreach (DashboardRow r in ReadDashboards(connection, null))
+                {
+                    string ownerId = r.GetString("OwnerId");
+                    if (!string.IsNullOrEmpty(ownerId) && !string.Equals(ownerId, user, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
+                    string id = r.GetString("Id");
+                    result.DBListItem.Add(new DashboardListItem(
+                        id,
+                        r.GetString("Name"),
+                        r.GetString("Description"),
+                        r.GetString("GroupName"),
+                        r.GetString("RoleScope"),
+                        favorites.Contains(id) ? Yes : No,
+                        string.Equals(defaultId, id, StringComparison.OrdinalIgnoreCase) ? Yes : No,
+                        SystemPermissionController.GetObjectSecurityRight(SystemModule.Dashboard, context, ownerId),
+                        r.GetString("CreatedBy"),
+                        r.GetString("LastModBy"),
+                        r.IsNull("LastModDateTime") ? DateTime.MinValue : (DateTime)r.GetValue("LastModDateTime")));
+                }
+            }
+
+            return result;
+        }
+
+        public static void DeleteDashboard(string Id, ISessionContext context)
+        {
+            using (var connection = new Connection(context))
+            {
+                using (var delete = new Delete(DashboardDefinitionTable) { Connection = connection })
+                {
+                    delete.AddWhere(r => r.tf["Id"] == Id);
+                    delete.Execute();
+                }
+
+                string loginId = context.LoginID();
+                var favorites = GetIdList(UserOptionController.GetOption(connection, FavoritesOption, loginId));
+                if (favorites.Remove(Id))
+                {
+                    UserOptionController.SaveDefaultOption(FavoritesOption, favorites.Count == 0 ? null : string.Join(",", favorites), loginId, connection);
+                }
+
+                UserOptionController.SaveDefaultOption(PersonalizationOptionPrefix + Id, null, loginId, connection);
+            }
+        }
+
+        public static List<TreeItem> getDashboardTree(string user, ISessionContext context)
+        {
+            var groups = new Dictionary<string, TreeItem>(StringComparer.OrdinalIgnoreCase);
+            var result = new List<TreeItem>();
+            foreach (DashboardListItem item in getDashboardList(user, context).DBListItem.OrderBy(i => i.Name))
+            {
+                var node = new TreeItem { Id = item.Id, Name = item.Name };
+                if (string.IsNullOrEmpty(item.Category))
+                {
+                    result.Add(node);
+                    continue;
+                }
+
+                TreeItem group;
+                if (!groups.TryGetValue(item.Category, out group))
+                {
+                    group = new TreeItem { Id = item.Category, Name = context.IsDefaultLanguagePack() ? item.Category : S._S(item.Category) };
+                    groups.Add(item.Category, group);
+                    result.Add(group);
+                }
+
+                group.appendChild(node);
+            }
+
+            return result;
+        }
+
+        public static string GetDefaultRoleList(string Id, IConnection connection)
+        {
+            DashboardRow record = ReadDashboards(connection, r => r.tf["Id"] == Id).FirstOrDefault();
+            return record == null ? null : record.GetString("RoleDefault");
+        }
+
+        private static List<DashboardRow> ReadDashboards(IConnection connection, System.Linq.Expressions.Expression<Func<Record, bool>> where)
+        {
+            var query = new Query { Connection = connection };
+            query.AddTable(DashboardDefinitionTable);
+            query.AddFields(DashboardFields);
+            if (where != null)
+            {
+                query.AddWhere(where);
+            }
+            query.AddOrderBy(r => r.tf["Name"]);
+
+            var rows = new List<DashboardRow>();
+            foreach (Record r in query)
+            {
+                var row = new DashboardRow();
+                foreach (string field in DashboardFields)
+                {
+                    row.Values[field] = r.tf[field].IsNull() ? null : r.tf[field].GetValue();
+                }
+                rows.Add(row);
+            }
+            return rows;
+        }
+
+        private class DashboardRow
+        {
+            public readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+            public bool IsNull(string field)
+            {
+                object value;
+                return !Values.TryGetValue(field, out value) || value == null;
+            }
+
+            public object GetValue(string field)
+            {
+                object value;
+                return Values.TryGetValue(field, out value) ? value : null;
+            }
+
+            public string GetString(string field)
+            {
+                object value = GetValue(field);
+                return value == null ? null : Convert.ToString(value).Trim();
+            }
+        }
+
+        private static void SetDashboardValues(InsertUpdate command, DashboardDefinition def, string appUser, DateTime now)
+        {
+            command.SetValue("Name", def.Name == null ? null : def.Name.Trim());
+            command.SetValue("Description", def.Description);
+            command.SetValue("OwnerId", def.OwnerId);
+            command.SetValue("GroupName", def.GroupName ?? def.GroupId);
+            command.SetValue("RoleScope", def.RoleScope);
+            command.SetValue("RoleDefault", def.RoleDefault);
+            command.SetValue("Layout", def.Layout);
+            command.SetValue("Render", def.Render);
+            command.SetValue("Definition", def.ItemsXML);
+            command.SetValue("LastModBy", appUser);
+            command.SetValue("LastModDateTime", now);
+        }
+
+        private static List<string> GetIdList(string ids)
+        {
+            return string.IsNullOrEmpty(ids)
+                ? new List<string>()
+                : ids.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(i => i.Trim()).ToList();
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Collections;
+using System.Collections.Generic;
+
+namespace SaaS.WebUI.Escalation.src
+{
+    public class eo<TKey, TValue> : IEnumerable<object>
+    {
+        public eo(TKey key, TValue value)
+        {
+            Key = key;
+            Value = value;
+        }
+
+        public TKey Key { get; }
+
+        public TValue Value { get; }
+
+        public IEnumerator<object> GetEnumerator()
+        {
+            yield return Key;
+            yield return Value;
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SaaS.WebUI.FusionSettings
+{
+    public class LicenseServerSettings
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.Handlers
+{
+    public class SortField
+    {
+        public string Field { get; set; }
+
+        public string Direction { get; set; }
+    }
+}

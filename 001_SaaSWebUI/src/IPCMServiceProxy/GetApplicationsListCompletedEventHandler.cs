@@ -1,0 +1,4 @@
+namespace SaaS.WebUI.IPCMServiceProxy
+{
+    public delegate void GetApplicationsListCompletedEventHandler(object sender, GetApplicationsListCompletedEventArgs e);
+}

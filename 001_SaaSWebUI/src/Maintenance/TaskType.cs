@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.Maintenance
+{
+    public enum TaskType
+    {
+        CheckIntegrity,
+        SyncDBWithMetadata,
+        Upgrade
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Ninject;
+using Ninject.Modules;
+using SaaS.Shared;
+using SaaS.WebUI.IoC;
+
+namespace SaaS.WebUI
+{
+    public static class NinjectUtils
+    {
+        private static readonly object SyncRoot = new object();
+
+        public static IKernel Kernel { get; private set; }
+
+        public static IPlatformApplication Application { get; private set; }
+
+        public static void RegisterModules(IEnumerable<INinjectModule> modules)
+        {
+            lock (SyncRoot)
+            {
+                var moduleList = (modules ?? Enumerable.Empty<INinjectModule>()).ToArray();
+                Kernel = new StandardKernel(moduleList);
+
+                var application = new ApplicationConnector();
+                foreach (var moduleType in FindPlatformModuleTypes())
+                {
+                    var module = (IPlatformModule)Kernel.Get(moduleType);
+                    application.RegisterModule(module);
+                    module.Initialize(application);
+                }
+
+                Kernel.Bind<IPlatformApplication>().ToConstant(application);
+                Application = application;
+            }
+        }
+
+        private static IEnumerable<Type> FindPlatformModuleTypes()
+        {
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (System.Reflection.ReflectionTypeLoadException ex)
+                {
+                    types = ex.Types.Where(t => t != null).ToArray();
+                }
+
+                foreach (var type in types.Where(t => t.IsClass && !t.IsAbstract && typeof(IPlatformModule).IsAssignableFrom(t)))
+                {
+                    yield return type;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using JsonReadWrite;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.src.CostItem.model;
+
+namespace SaaS.WebUI.ObjectWorkspace
+{
+    public static class ItfmCostController
+    {
+        private const string BudgetItemCostSummaryDefOption = "$Default$BudgetItemCostSummaryDef";
+
+        public static string GetSummaryConfig(string layoutName, ISessionContext context)
+        {
+            ILayoutMetaData layout = Meta.Readonly.Get<ILayoutMetaData>(layoutName, context);
+            if (layout == null)
+            {
+                return null;
+            }
+            return layout.Views.OfType<IFormViewMetaData>()
+                .Select(v => v.TransactionsSummaryDef)
+                .FirstOrDefault(def => !string.IsNullOrEmpty(def));
+        }
+
+        public static List<ItfmCostSummaryItem> GetCostItemSummary(string parentRecId, string layoutName, IDictionary<string, object> gridState, IDictionary<string, object> filterState, bool groupByCostDriver, ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool LinkCostDriver(string parentBOName, string parentRecId, string costDriverName, string relationshipKey, ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool AllowAggregateByCostDriver(string mainBusObName, ISessionContext context)
+        {
+            ITableMetaData table = Meta.Readonly.Get<ITableMetaData>(mainBusObName, context);
+            return table != null && table.Fields.Keys.Any(name => name.IndexOf("CostDriver", StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        public static string CreateTransactionFromPrice(DependentInfo dependentInfo, string priceId, ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool CalculateServiceRollup(ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<ItfmBudgetCostItem> GetBudgetCostItems(BudgetItemCostDef def, IDictionary<string, object> gridState, IDictionary<string, object> filterState, ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static BudgetItemSummaryDef GetBudgetItemCostSummaryDef(ISessionContext context)
+        {
+            string json;
+            using (IConnection connection = new Connection(context))
+            {
+                json = UserOptionController.GetDefaultOption(connection, BudgetItemCostSummaryDefOption);
+            }
+            return string.IsNullOrEmpty(json) ? new BudgetItemSummaryDef() : json.JsonToObject<BudgetItemSummaryDef>();
+        }
+
+        public static bool SaveBudgetItemCostSummaryDef(string definition, ISessionContext context)
+        {
+            using (IConnection connection = new Connection(context))
+            {
+                UserOptionController.SaveDefaultOption(BudgetItemCostSummaryDefOption, definition, connection);
+            }
+            return true;
+        }
+
+        public static bool CreateBudgetItemFromCostItem(string budgetPlanId, ItfmBudgetCostItem costItem, DependentInfo dependentInfo, ISessionContext context)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

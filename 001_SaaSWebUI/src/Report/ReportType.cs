@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.Report
+{
+    public enum ReportType
+    {
+        Run,
+        Print
+    }
+}

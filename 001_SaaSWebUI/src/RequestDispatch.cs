@@ -1,0 +1,6 @@
+namespace SaaS.WebUI
+{
+    public static class RequestDispatch
+    {
+    }
+}

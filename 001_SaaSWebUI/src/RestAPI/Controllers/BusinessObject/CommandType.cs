@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.RestAPI.Controllers.BusinessObject
+{
+    public enum CommandType
+    {
+        Create,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,8 @@
+namespace SaaS.WebUI.RestAPI.Controllers.BusinessObject
+{
+    public enum ResponseStatus
+    {
+        Success,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.RestAPI.Interfaces
+{
+    public interface IRequestResponse
+    {
+        string status { get; }
+
+        string message { get; }
+    }
+}

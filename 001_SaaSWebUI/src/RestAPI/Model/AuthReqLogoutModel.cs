@@ -1,0 +1,7 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class AuthReqLogoutModel
+    {
+        public string Tenant { get; set; }
+    }
+}

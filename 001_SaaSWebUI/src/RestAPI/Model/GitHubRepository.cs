@@ -1,0 +1,9 @@
+namespace SaaS.WebUI.RestAPI.Model
+{
+    public class GitHubRepository
+    {
+        public string Owner { get; set; }
+
+        public string Name { get; set; }
+    }
+}

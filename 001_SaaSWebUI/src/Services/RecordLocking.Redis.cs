@@ -1,0 +1,17 @@
+using System;
+using HEAT.Cache.Redis;
+
+namespace SaaS.WebUI.Services
+{
+    public partial class RecordLocking
+    {
+        private RedisCache GetRedisInstance()
+        {
+            if (!isRedisEnabled)
+            {
+                return null;
+            }
+            throw new NotImplementedException();
+        }
+    }
+}

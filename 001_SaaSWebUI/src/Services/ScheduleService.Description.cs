@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace SaaS.WebUI.Services
+{
+    public partial class ScheduleService
+    {
+        private static readonly string[] WeekDayFieldNames = { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" };
+
+        public static string GetScheduleDescription(ISessionContext context, string scheduleId, string scheduleType)
+        {
+            string objectType = ScheduleObjectType + scheduleType;
+            ITableMetaData table = Meta.Readonly.Get<ITableMetaData>(objectType, context, null);
+            if (table == null)
+            {
+                return scheduleType;
+            }
+
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            using (var connection = new Connection(context))
+            {
+                var query = new ObjectQuery(context) { Connection = connection };
+                query.AddFields(objectType, table.Fields.Keys);
+                query.AddWhere(r => r.of[objectType, RecIdFieldName] == (DataValue)scheduleId);
+                foreach (var record in query)
+                {
+                    foreach (string fieldName in table.Fields.Keys)
+                    {
+                        values[fieldName] = record.of[objectType, fieldName].GetString();
+                    }
+                    break;
+                }
+            }
+
+            return DescribeSchedule(scheduleType, values);
+        }
+
+        private static string DescribeSchedule(string scheduleType, IDictionary<string, string> values)
+        {
+            string type = scheduleType ?? string.Empty;
+            if (type.StartsWith("Daily", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Every day";
+            }
+
+            if (type.StartsWith("Weekly", StringComparison.OrdinalIgnoreCase))
+            {
+                var days = WeekDayFieldNames.Where(d => IsSet(values, d)).ToList();
+                return days.Count == 0 ? "Every week" : "Every week on " + string.Join(", ", days);
+            }
+
+            if (type.StartsWith("Monthly", StringComparison.OrdinalIgnoreCase))
+            {
+                return IsSet(values, "UseMethod1")
+                    ? string.Format("Day {0} of every month", Value(values, "DayNumber"))
+                    : string.Format("The {0} {1} of every month", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"));
+            }
+
+            if (type.StartsWith("Yearly", StringComparison.OrdinalIgnoreCase))
+            {
+                return string.Format("Every year on the {0} {1} of {2}", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"), Value(values, "MonthNumberDisplay"));
+            }
+
+            return type;
+        }
+
+        private static string Value(IDictionary<string, string> values, string fieldName)
+        {
+            string value;
+            return values.TryGetValue(fieldName, out value) ? value : string.Empty;
+        }
+
+        private static bool IsSet(IDictionary<string, string> values, string fieldName)
+        {
+            string value = Value(values, fieldName);
+            bool flag;
+            return value == "1" || (bool.TryParse(value, out flag) && flag);
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Net.Mail;
+using CentralConfig.Contract;
+using DataLayer;
+
+namespace SaaS.WebUI.Services
+{
+    public static partial class SelfRegistrationController
+    {
+        private const string RoleTable = "Frs_def_role";
+
+        private static void CheckWhetherRegisterDataIsOk(IConnection connection, SelfRegisterData userdata, IdentityStoreInfo identityStoreInfo)
+        {
+            if (userdata == null)
+            {
+                throw new ApplicationException("Registration data is missing");
+            }
+            if (string.IsNullOrWhiteSpace(userdata.LoginId))
+            {
+                throw new ApplicationException("Login ID is required");
+            }
+            if (string.IsNullOrWhiteSpace(userdata.FirstName) || string.IsNullOrWhiteSpace(userdata.LastName))
+            {
+                throw new ApplicationException("First and last name are required");
+            }
+            if (string.IsNullOrWhiteSpace(userdata.PrimaryEmail) || !IsValidEmail(userdata.PrimaryEmail))
+            {
+                throw new ApplicationException("A valid e-mail address is required");
+            }
+            if (identityStoreInfo == null || !identityStoreInfo.StoreExists)
+            {
+                throw new ApplicationException("The identity store is not configured");
+            }
+
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddTable(identityStoreInfo.IdentityStoreTableName);
+                query.AddField("LoginID");
+                query.AddWhere(r => r.tf["LoginID"] == (DataValue)userdata.LoginId);
+                foreach (Record r in query)
+                {
+                    throw new ApplicationException("The Login ID is already in use");
+                }
+            }
+        }
+
+        private static bool IsValidEmail(string email)
+        {
+            try
+            {
+                return new MailAddress(email).Address == email.Trim();
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+        }
+
+        private static string GetRoleId(IConnection connection, string role)
+        {
+            string roleName = (role ?? string.Empty).Trim();
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddTable(RoleTable);
+                query.AddField("RecId");
+                query.AddWhere(r => r.tf["Name"] == (DataValue)roleName || r.tf["RecId"] == (DataValue)roleName);
+                foreach (Record r in query)
+                {
+                    return r.tf["RecId"].GetString();
+                }
+            }
+            throw new ApplicationException("Role " + roleName + " was not found");
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SaaS.WebUI.SocialIT
+{
+    public enum NotificationType
+    {
+        Insert,
+        Update,
+        Delete,
+        NewRecord
+    }
+}

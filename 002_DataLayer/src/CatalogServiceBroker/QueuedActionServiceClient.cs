@@ -1,0 +1,28 @@
+using System;
+using DataLayer.Catalog;
+
+namespace DataLayer.CatalogServiceBroker
+{
+    public class QueuedActionServiceClient : IDisposable
+    {
+        public void VerifySearchResultObjectGraph(CatalogSearchResult[] searchResults, string applicationId, string loginId, string role)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void FindMatchingCatalogObjectAndVerifyObjectGraph(CatalogObject.Type type, string recId, GscSearchCondition[] uniqueSearchConditions,
+            string applicationId, string loginId, string role)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ImportPurchaseData(string applicationId, string loginId, string role, string dataImportRecId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

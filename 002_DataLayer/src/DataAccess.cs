@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using SaaS.Shared;
+
+namespace DataLayer
+{
+	public class DataAccess
+	{
+		public static readonly object DbNull = new object();
+
+		public static readonly string[] AuditColumns = { "CreatedBy", "CreatedDateTime", "LastModBy", "LastModDateTime", "LastModified", "ModifiedBy" };
+
+		private int _threshold = int.MaxValue;
+
+		public void SetThreashold(int threshold)
+		{
+			_threshold = threshold > 0 ? threshold : int.MaxValue;
+		}
+
+		public XElement Get(IConnection connection, BusinessObjectDefinition bo, object objectId)
+		{
+			if (bo == null)
+			{
+				throw new ArgumentNullException(nameof(bo));
+			}
+			return Get(connection, bo, new Dictionary<string, object> { { bo.PkField, objectId } });
+		}
+
+		public XElement Get(IConnection connection, BusinessObjectDefinition bo, Dictionary<string, object> keyValues)
+		{
+			if (bo == null)
+			{
+				throw new ArgumentNullException(nameof(bo));
+			}
+
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(bo.TableName);
+				query.AddFields(bo.FieldNameTypes.Keys.ToArray());
+				foreach (KeyValuePair<string, object> key in keyValues)
+				{
+					string column = key.Key;
+					DataValue value = ToDataValue(key.Value);
+					query.AddWhere(r => r.tf[column] == value);
+				}
+
+				foreach (Record record in query)
+				{
+					return ToElement(bo, record);
+				}
+			}
+			return null;
+		}
+
+		public static List<string> GetServiceList(ISessionContext sessionContext)
+		{
+			throw new NotImplementedException();
+		}
+
+		public static List<string> GetCategoryList(ISessionContext sessionContext)
+		{
+			throw new NotImplementedException();
+		}
+
+		public IEnumerable<Option<XElement>> GetDataRows(BusinessObjectDefinition bo, IConnection connection, Dictionary<string, BusinessObjectDefinition> boDefinitions)
+		{
+			throw new NotImplementedException();
+		}
+
+		private XElement ToElement(BusinessObjectDefinition bo, Record record)
+		{
+			var element = new XElement(bo.DesignerName ?? bo.TableName);
+			foreach (string field in bo.FieldNameTypes.Keys.Take(_threshold))
+			{
+				DataValue value = record.tf[field];
+				element.Add(new XElement(field, value.IsNull() ? null : Format(value.GetValue())));
+			}
+			return element;
+		}
+
+		private static DataValue ToDataValue(object value)
+		{
+			if (value == null || value == DbNull)
+			{
+				return (DataValue)(string)null;
+			}
+			if (value is int)
+			{
+				return (int)value;
+			}
+			if (value is long)
+			{
+				return (long)value;
+			}
+			if (value is decimal)
+			{
+				return (decimal)value;
+			}
+			if (value is bool)
+			{
+				return (bool)value;
+			}
+			if (value is DateTime)
+			{
+				return (DateTime)value;
+			}
+			return (DataValue)Convert.ToString(value, CultureInfo.InvariantCulture);
+		}
+
+		private static string Format(object value)
+		{
+			if (value is DateTime)
+			{
+				return ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
+			}
+			if (value is bool)
+			{
+				return (bool)value ? "true" : "false";
+			}
+			return Convert.ToString(value, CultureInfo.InvariantCulture);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+    public interface ITriggerEventConsumer
+    {
+        SaaS.ComponentConfigDefinition.BusinessRuleDef.Event TriggerEvent { get; set; }
+    }
+}

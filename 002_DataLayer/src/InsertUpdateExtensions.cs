@@ -1,0 +1,10 @@
+namespace DataLayer
+{
+    public static class InsertUpdateExtensions
+    {
+        public static void SetValue(this InsertUpdate statement, string columnName)
+        {
+            statement.SetValue(columnName, (object)null);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.Logging
+{
+    public static class Counters
+    {
+        public static readonly FormCounterSet Form = new FormCounterSet();
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+    public partial class ObjectQuery
+    {
+        public bool UsePureObjectCount { get; set; } = true;
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+    public partial class S
+    {
+        public const string TagKey = "#";
+    }
+}

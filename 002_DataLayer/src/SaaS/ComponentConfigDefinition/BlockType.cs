@@ -1,0 +1,9 @@
+namespace SaaS.ComponentConfigDefinition
+{
+	public enum BlockType
+	{
+		Trigger,
+		Condition,
+		Action
+	}
+}

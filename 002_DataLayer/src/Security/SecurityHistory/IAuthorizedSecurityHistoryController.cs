@@ -1,0 +1,7 @@
+namespace DataLayer.Security.SecurityHistory
+{
+	public interface IAuthorizedSecurityHistoryController
+	{
+		int InsertEvent(AuthorizedSecurityEvent value);
+	}
+}

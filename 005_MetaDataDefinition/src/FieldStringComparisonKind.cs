@@ -1,0 +1,13 @@
+namespace MetaDataDefinition
+{
+	public enum FieldStringComparisonKind
+	{
+		Equal,
+		NotEqual,
+		In,
+		NotIn,
+		StartsWith,
+		EndsWith,
+		Contains
+	}
+}

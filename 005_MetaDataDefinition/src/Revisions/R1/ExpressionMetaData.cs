@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public partial class ExpressionMetaData : IExpressionMetaData
+	{
+		public ExpressionNode Tree { get; set; }
+		public List<string> FieldRefs { get; set; }
+		public string Source { get; set; }
+		public string Name { get; set; }
+		public string Description { get; set; }
+		public bool IsFullExpression { get; set; }
+		public ExpressionValidationStatus ValidationStatus { get; set; }
+
+		IExpressionNode IExpressionMetaData.Tree => Tree;
+		IReadOnlyList<string> IExpressionMetaData.FieldRefs => FieldRefs;
+
+		public ExpressionMetaData()
+		{
+		}
+
+		public ExpressionMetaData(ExpressionNode tree)
+		{
+			Tree = tree;
+			FieldRefs = new List<string>();
+		}
+
+		public object Clone()
+		{
+			var clone = (ExpressionMetaData)MemberwiseClone();
+			clone.Tree = Tree?.CloneNode();
+			if (FieldRefs != null)
+				clone.FieldRefs = new List<string>(FieldRefs);
+			return clone;
+		}
+
+		public static ExpressionMetaData Parse(string tableRef, string expression)
+		{
+			return DataLayer.ExpressionParser2.ParseExpression(expression, new DataLayer.ExpressionStatus.Status(null, tableRef));
+		}
+
+		public bool ExpressionEquals(IExpressionMetaData other)
+		{
+			if (other == null)
+				return false;
+			return ExpressionNode.NodesEqual(Tree, other.Tree);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class FormFlexUploadListControlMetaData : FormControlMetaData
+	{
+	}
+}

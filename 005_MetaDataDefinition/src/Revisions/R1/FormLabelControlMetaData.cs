@@ -1,0 +1,7 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class FormLabelControlMetaData : FormControlMetaData
+	{
+		public ExpressionMetaData LabelExpression { get; set; }
+	}
+}

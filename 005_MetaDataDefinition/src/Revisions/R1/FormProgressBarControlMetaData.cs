@@ -1,0 +1,7 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class FormProgressBarControlMetaData : FormControlMetaData
+	{
+		public FormProgressBarSettings ProgressBar { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class FormURLButtonControlMetaData : FormControlMetaData
+	{
+		public ExpressionMetaData ActionURLExpression { get; set; }
+		public ExpressionMetaData PictureExpression { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public interface IFieldValuesList
+	{
+		List<FieldValue> FieldValues { get; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace MetaDataDefinition.Revisions.R1.ReadOnly
+{
+	public interface IObjectDef
+	{
+	}
+}

@@ -1,0 +1,23 @@
+using System;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	public class ShelfObjectMetadata : IMetaData, IShelfObjectMetadata
+	{
+		public string Id
+		{
+			get { return TableRef; }
+			set { TableRef = value; }
+		}
+		public string DisplayName { get; set; }
+		public string TableRef { get; set; }
+		public ExpressionMetaData CalculatedTitleExpression { get; set; }
+		public DateTime LastModified { get; set; }
+		public string ModifiedBy { get; set; }
+		public int Revision { get; set; }
+		public int TenantMetaRevision { get; set; }
+
+		IExpressionMetaData IShelfObjectMetadata.CalculatedTitleExpression => CalculatedTitleExpression;
+	}
+}

@@ -1,0 +1,23 @@
+using System;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace MetaDataDefinition.Revisions.R1
+{
+	[MetaDataType("Frs_def_stored_expressions", "Name", "TableRef")]
+	public class StoredExpressionMetaData : IMetaData, IStoredExpressionMetaData
+	{
+		public string Id { get; set; }
+		public string Name { get; set; }
+		public string TableRef { get; set; }
+		public string Description { get; set; }
+		public string DataType { get; set; }
+		public ExpressionMetaData Expression { get; set; }
+		public string ExpressionPrettyText { get; set; }
+		public DateTime LastModified { get; set; }
+		public string ModifiedBy { get; set; }
+		public int Revision { get; set; }
+		public int TenantMetaRevision { get; set; }
+
+		IExpressionMetaData IStoredExpressionMetaData.Expression => Expression;
+	}
+}

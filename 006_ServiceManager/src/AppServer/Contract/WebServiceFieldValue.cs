@@ -1,0 +1,6 @@
+namespace ServiceManager.AppServer.Contract
+{
+    public class WebServiceFieldValue : global::DataLayer.Utility.WebServiceFieldValue
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+
+namespace SaaS.Shared.Extensions
+{
+    public static class ObjectExtensions
+    {
+        public static T With<T>(this T obj, Action<T> action)
+        {
+            if (action == null)
+                throw new ArgumentNullException(nameof(action));
+            if (obj != null)
+                action(obj);
+            return obj;
+        }
+
+        public static bool IsNotNull<T>(this T obj)
+        {
+            return obj != null;
+        }
+
+        public static bool IsNull<T>(this T obj)
+        {
+            return obj == null;
+        }
+
+        public static bool IsNotNull(this global::DataLayer.DataValue value)
+        {
+            return value != null && !value.IsNull();
+        }
+    }
+}

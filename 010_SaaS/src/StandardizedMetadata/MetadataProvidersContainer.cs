@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using SaaS.Shared;
+
+namespace SaaS.StandardizedMetadata
+{
+    public class MetadataProvidersContainer : IMetadataProvider
+    {
+        private readonly List<IMetadataProvider> _providers = new List<IMetadataProvider>();
+
+        public IEnumerable<IMetadataProvider> Providers => _providers;
+
+        public void AddProvider(IMetadataProvider provider)
+        {
+            if (provider != null)
+            {
+                _providers.Add(provider);
+            }
+        }
+
+        public IEnumerable<IMetadataProvider> ActiveProviders()
+        {
+            return _providers.Where(p => !(p is ISupportedMetadataTypes) || ((ISupportedMetadataTypes)p).SupportedMetadataTypes().Any());
+        }
+
+        public IEnumerable<IMetadataProvider> ProvidersFor(MetadataType metadataType)
+        {
+            var typed = _providers.Where(p => (p as ISupportedMetadataTypes)?.SupportedMetadataTypes().Contains(metadataType) == true).ToList();
+            return typed.Count > 0 ? typed : _providers.Where(p => !(p is ISupportedMetadataTypes));
+        }
+
+        public IMetadataAccess GetAccessor()
+        {
+            return new ContainerAccess(this);
+        }
+
+        public IMetadataUpdate GetUpdater()
+        {
+            return new ContainerUpdate(this);
+        }
+
+        private sealed class ContainerAccess : IMetadataAccess
+        {
+            private readonly MetadataProvidersContainer _container;
+
+            public ContainerAccess(MetadataProvidersContainer container)
+            {
+                _container = container;
+            }
+
+            public bool InMemoryValidator
+            {
+                get => _container.ActiveProviders().Any(p => p.GetAccessor().InMemoryValidator);
+                set => _container.ActiveProviders().ToList().ForEach(p => p.GetAccessor().InMemoryValidator = value);
+            }
+
+            public object ValidatorSqlSchemaState { get; set; }
+
+            public Option<XElement> Get(MetadataType metadataType, string id)
+            {
+                foreach (var provider in _container.ProvidersFor(metadataType))
+                {
+                    var result = provider.GetAccessor().Get(metadataType, id);
+                    if (result != null && result.HasValue)
+                    {
+                        return result;
+                    }
+                }
+
+                return new Nothing<XElement>();
+            }
+
+            public IEnumerable<Option<XElement>> GetAll()
+            {
+                return _container.ActiveProviders().SelectMany(p => p.GetAccessor().GetAll() ?? Enumerable.Empty<Option<XElement>>());
+            }
+
+            public string Path(MetadataType metadataType, string id)
+            {
+                return _container.ProvidersFor(metadataType).Select(p => p.GetAccessor().Path(metadataType, id)).FirstOrDefault(p => !string.IsNullOrEmpty(p));
+            }
+
+            public MetadataDefinition Definition(MetadataType metadataType, string id)
+            {
+                return _container.ProvidersFor(metadataType).Select(p => p.GetAccessor().Definition(metadataType, id)).FirstOrDefault(d => d != null);
+            }
+
+            public Option<XElement> GetField(string tableRef, string fieldRef)
+            {
+                foreach (var provider in _container.ProvidersFor(MetadataType.BusinessObjectField))
+                {
+                    var result = provider.GetAccessor().GetField(tableRef, fieldRef);
+                    if (result != null && result.HasValue)
+                    {
+                        return result;
+                    }
+                }
+
+                return new Nothing<XElement>();
+            }
+        }
+
+        private sealed class ContainerUpdate : IMetadataUpdate
+        {
+            private readonly MetadataProvidersContainer _container;
+
+            public ContainerUpdate(MetadataProvidersContainer container)
+            {
+                _container = container;
+            }
+
+            public bool InMemoryValidator
+            {
+                get => _container.ActiveProviders().Any(p => p.GetUpdater().InMemoryValidator);
+                set => _container.ActiveProviders().ToList().ForEach(p => p.GetUpdater().InMemoryValidator = value);
+            }
+
+            public object ValidatorSqlSchemaState { get; set; }
+
+            public IEnumerable<TransactionalResult> Insert(MetadataType metadataType, XElement definition)
+            {
+                return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Insert(metadataType, definition)).ToList();
+            }
+
+            public IEnumerable<TransactionalResult> Update(MetadataType metadataType, XElement definition)
+            {
+                return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Update(metadataType, definition)).ToList();
+            }
+
+            public IEnumerable<TransactionalResult> Delete(MetadataType metadataType, string id)
+            {
+                return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Delete(metadataType, id)).ToList();
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace HEAT.ObjectMatching.Controllers
+{
+    [Serializable]
+    public class TypedDisplayField
+    {
+        public string FieldRef { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public string DataType { get; set; }
+    }
+}

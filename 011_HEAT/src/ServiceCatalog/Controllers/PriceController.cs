@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using DataLayer;
+using DataLayer.Financial;
+
+namespace HEAT.ServiceCatalog.Controllers
+{
+    public static class PriceController
+    {
+        public static List<PriceListItem> GetPriceListItems(ISessionContext sessionContext, List<string> recIds, IList<string> currencies, IList<string> categories,
+            bool? isRecurring, string searchString, int howMany, bool includeDisabled, bool onlyDefaultRegion)
+        {
+            return DataLayer.Financial.PriceController.GetPriceListItems(sessionContext, recIds, null, GetRegions(onlyDefaultRegion), currencies, categories,
+                isRecurring, searchString, howMany, includeDisabled);
+        }
+
+        public static PriceListItem GetPriceListItemById(ISessionContext sessionContext, string recId, bool includeDisabled)
+        {
+            return DataLayer.Financial.PriceController.GetPriceListItemById(sessionContext, null, recId, includeDisabled);
+        }
+
+        private static IList<string> GetRegions(bool onlyDefaultRegion)
+        {
+            if (onlyDefaultRegion)
+                throw new NotImplementedException("The tenant's default price region is a tenant setting not known here.");
+            return null;
+        }
+    }
+}

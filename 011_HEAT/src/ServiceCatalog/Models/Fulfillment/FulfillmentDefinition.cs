@@ -1,0 +1,13 @@
+using System;
+using DataLayer.Mapping;
+
+namespace HEAT.ServiceCatalog.Models.Fulfillment
+{
+    [Serializable]
+    public abstract class FulfillmentDefinition : BusinessObjectRecord
+    {
+        public abstract string FulfillmentPlanType { get; }
+
+        public string strServiceReqTemplateId { get; set; }
+    }
+}

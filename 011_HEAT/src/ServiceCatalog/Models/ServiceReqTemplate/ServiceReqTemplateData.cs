@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+namespace HEAT.ServiceCatalog.Models.ServiceReqTemplate
+{
+    [Serializable]
+    public class ServiceReqTemplateData
+    {
+        public string strRecId;
+        public string strName;
+        public string strDescription;
+        public string strIcon;
+        public string strStatus;
+        public Fulfillment.FulfillmentDefinition FulfillmentAction;
+    }
+}

@@ -1,0 +1,7 @@
+namespace HEAT.WebUI.ClientObjectQuery
+{
+	public interface IClientObjectQuery
+	{
+		Response Run(Query query, int start, int limit);
+	}
+}

@@ -1,0 +1,11 @@
+namespace HEAT.WebUI.ClientObjectQuery
+{
+	public class QueryRollupChainItem
+	{
+		public string Rel2Name { get; set; }
+
+		public string RelationshipTag { get; set; }
+
+		public string ToObjectRef { get; set; }
+	}
+}

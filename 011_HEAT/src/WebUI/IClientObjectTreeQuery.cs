@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using HEAT.WebUI.ClientObjectQuery;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace HEAT.WebUI
+{
+    public interface IClientObjectTreeQuery
+    {
+        TreeResponse GetTreeData(string nodeId, Dictionary<string, object> fieldValues, ITreeContainer treeContainer);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Uno.Authentication.CentralConfigSession
+{
+    public class CentralConfigSessionStoreOptions
+    {
+        public OdbConnectionRegistry ConnectionRegistry { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Uno.Authentication.CentralConfigSession
+{
+    /// <summary>
+    /// Gives the session store the connection of the central configuration database.
+    /// </summary>
+    public class OdbConnectionRegistry
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Uno.Authentication.Middleware
+{
+    public class InitSsoBrowserAuthOptions
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrideRa.Integration.Adapter.Connection
+{
+	public interface IAdapter
+	{
+		void Connect();
+	}
+}

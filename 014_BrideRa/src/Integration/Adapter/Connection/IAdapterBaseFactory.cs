@@ -1,0 +1,9 @@
+namespace BrideRa.Integration.Adapter.Connection
+{
+	public interface IAdapterBaseFactory
+	{
+		IAdapter CreateAdapter();
+
+		IAdapterContainer CreateContainer();
+	}
+}

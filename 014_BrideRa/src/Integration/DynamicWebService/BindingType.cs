@@ -1,0 +1,8 @@
+namespace BrideRa.Integration.DynamicWebService
+{
+	public enum BindingType
+	{
+		Default,
+		Builder
+	}
+}

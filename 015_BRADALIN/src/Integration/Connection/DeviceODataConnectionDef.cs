@@ -1,0 +1,9 @@
+using System;
+
+namespace BRADALIN.Integration.Connection
+{
+	[Serializable]
+	public class DeviceODataConnectionDef : ODataConnectionDef
+	{
+	}
+}

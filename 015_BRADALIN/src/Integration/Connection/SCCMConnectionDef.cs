@@ -1,0 +1,10 @@
+using System;
+using BrideRa.Integration.Adapter.Configuration;
+
+namespace BRADALIN.Integration.Connection
+{
+	[Serializable]
+	public class SCCMConnectionDef : ConnectionDef
+	{
+	}
+}

@@ -1,0 +1,10 @@
+namespace GBU
+{
+    public enum DataProcessorTypes
+    {
+        XlsOledb,
+        XmlReader,
+        ExcelSpreadsheet,
+        CsvOdbc
+    }
+}

@@ -1,0 +1,10 @@
+namespace GBU.Downloaders
+{
+    public enum DownloaderTypes
+    {
+        FTP,
+        Web,
+        Shared,
+        Manual
+    }
+}

@@ -1,0 +1,9 @@
+namespace GBU
+{
+    public interface IGbuSessionContext
+    {
+        string ApplicationID { get; }
+
+        string SessionKey { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace GBU
+{
+    public interface IPipelineController
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IntegrationConnector.DataContract
+{
+    [Serializable]
+    public class ExportDataDef
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stands in for the Microsoft Graph v4 client (Microsoft.Graph 4.x is not served for net48 with its Microsoft.Graph.Core 2.x): Microsoft.Graph.ItemBody.
+namespace Microsoft.Graph
+{
+	public class ItemBody
+	{
+		public BodyType? ContentType { get; set; }
+
+		public string Content { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+// Stands in for the Microsoft Graph v4 client (Microsoft.Graph 4.x is not served for net48 with its Microsoft.Graph.Core 2.x): Microsoft.Graph.MessageAttachmentsCollectionPage.
+using System.Collections.Generic;
+
+namespace Microsoft.Graph
+{
+	public class MessageAttachmentsCollectionPage : List<FileAttachment>
+	{
+	}
+}
