@@ -293,7 +293,7 @@ namespace SaaS.WebUI
 							var response = httpContext.Response;
 							response.Cache.SetCacheability(HttpCacheability.NoCache);
 							response.Cache.AppendCacheExtension("no-store, must-revalidate");
-							if (!response.HeadersWritten)
+							if (!HttpResponseCompat.HeadersWritten(response))
 							{
 								response.AppendHeader("Pragma", "no-cache");
 								response.AppendHeader("Expires", "0");
@@ -309,7 +309,7 @@ namespace SaaS.WebUI
 			}
 
 			// If authentication succeeded then apply Header Access-Control-Allow-Origin to support crossdomain ajax requests
-			if (!string.IsNullOrEmpty(applicationID) && !httpContext.Response.HeadersWritten)
+			if (!string.IsNullOrEmpty(applicationID) && !HttpResponseCompat.HeadersWritten(httpContext.Response))
 			{
 				try
 				{

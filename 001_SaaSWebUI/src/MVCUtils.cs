@@ -24,7 +24,7 @@ namespace SaaS.WebUI
 
 		public static void RegisterODataRoutes(HttpConfiguration configuration)
 		{
-			configuration.EnableDependencyInjection();
+			configuration.Select().Expand().Filter().OrderBy().MaxTop(null).Count();
 		}
 
 		public static void RegisterGlobalFilters(GlobalFilterCollection filters)

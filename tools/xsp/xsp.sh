@@ -1,4 +1,4 @@
-#!/bin/sh
+#!/bin/bash
 # usage: tools/xsp/xsp.sh start|stop [port]
 # Serves the web root 001_SaaSWebUI/src with Debian's xsp4, patched for Mono 6.8 (make-xsp4.sh), on 127.0.0.1.
 # Log: tools/xsp/out/xsp-PORT.log. Build first (tools/test.sh or dotnet build SaaS.WebUI.csproj); xsp4 stops
@@ -14,7 +14,7 @@ start)
   MONO_IOMAP=all nohup "$OUT/xsp4" --port "$PORT" --address 127.0.0.1 --root "$ROOT" --applications "/:$ROOT" \
         --nonstop --pidfile "$PIDF" > "$LOG" 2>&1 < /dev/null &
   for i in $(seq 1 100); do
-    curl -s -o /dev/null -m 60 "http://127.0.0.1:$PORT/" && { echo "xsp4 serves $ROOT on http://127.0.0.1:$PORT/"; exit 0; }
+    (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && { echo "xsp4 serves $ROOT on http://127.0.0.1:$PORT/"; exit 0; }
     sleep 0.3
   done
   echo "xsp4 did not come up"; cat "$LOG"; exit 1 ;;
