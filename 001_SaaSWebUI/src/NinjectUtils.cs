@@ -22,6 +22,7 @@ namespace SaaS.WebUI
             {
                 var moduleList = (modules ?? Enumerable.Empty<INinjectModule>()).ToArray();
                 Kernel = new StandardKernel(moduleList);
+                Kernel.Bind<HEAT.WebUI.IAccountService>().To<SaaS.WebUI.Account.AccountService>();
 
                 var application = new ApplicationConnector();
                 foreach (var moduleType in FindPlatformModuleTypes())
@@ -33,6 +34,8 @@ namespace SaaS.WebUI
 
                 Kernel.Bind<IPlatformApplication>().ToConstant(application);
                 Application = application;
+
+                System.Web.Mvc.DependencyResolver.SetResolver(new NinjectDependencyResolver(Kernel));
             }
         }
 
