@@ -19,7 +19,11 @@ namespace SaaS.WebUI
 
 			_modulesSupportEnabled = true;
 			ViewEngines.Engines.Clear();
-			ViewEngines.Engines.Add(new RazorViewEngine());
+			var razor = new RazorViewEngine();
+			// the program's views live in ~/MVC/Views (the controllers name ~/MVC/Views/Account/... themselves)
+			razor.ViewLocationFormats = razor.MasterLocationFormats = razor.PartialViewLocationFormats =
+				new[] { "~/MVC/Views/{1}/{0}.cshtml", "~/MVC/Views/Shared/{0}.cshtml" };
+			ViewEngines.Engines.Add(razor);
 		}
 
 		public static void RegisterODataRoutes(HttpConfiguration configuration)
