@@ -35,7 +35,9 @@ namespace SaaS.WebUI
                 Kernel.Bind<IPlatformApplication>().ToConstant(application);
                 Application = application;
 
-                System.Web.Mvc.DependencyResolver.SetResolver(new NinjectDependencyResolver(Kernel));
+                var resolver = new NinjectDependencyResolver(Kernel);
+                System.Web.Mvc.DependencyResolver.SetResolver(resolver);
+                System.Web.Http.GlobalConfiguration.Configuration.DependencyResolver = resolver;
             }
         }
 

@@ -6,10 +6,11 @@ using Ninject;
 namespace SaaS.WebUI.IoC
 {
     /// <summary>
-    /// Lets MVC build controllers (and the services it asks for) from the application kernel, so that constructor
-    /// dependencies such as IAccountService are injected. Types the kernel cannot provide are left to MVC's defaults.
+    /// Lets MVC and Web API build controllers (and the services they ask for) from the application kernel, so that
+    /// constructor dependencies such as IAccountService are injected. Types the kernel cannot provide are left to the
+    /// frameworks' defaults.
     /// </summary>
-    public class NinjectDependencyResolver : IDependencyResolver
+    public class NinjectDependencyResolver : IDependencyResolver, System.Web.Http.Dependencies.IDependencyResolver
     {
         private readonly IKernel _kernel;
 
@@ -25,12 +26,23 @@ namespace SaaS.WebUI.IoC
                 return _kernel.TryGet(serviceType);
             }
 
-            return typeof(IController).IsAssignableFrom(serviceType) ? _kernel.Get(serviceType) : _kernel.TryGet(serviceType);
+            return typeof(IController).IsAssignableFrom(serviceType) || typeof(System.Web.Http.Controllers.IHttpController).IsAssignableFrom(serviceType)
+                ? _kernel.Get(serviceType)
+                : _kernel.TryGet(serviceType);
         }
 
         public IEnumerable<object> GetServices(Type serviceType)
         {
             return _kernel.GetAll(serviceType);
+        }
+
+        public System.Web.Http.Dependencies.IDependencyScope BeginScope()
+        {
+            return this;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
