@@ -96,8 +96,10 @@ namespace SaaS.WebUI.Handlers
 
         public List<RollupRelationship> RollupRels { get; set; }
 
+        [System.Xml.Serialization.XmlIgnore]
         public IGridMetaData InMemoryGrid { get; set; }
 
+        [System.Xml.Serialization.XmlIgnore]
         public Action<ObjectQuery, ObjectTable> OnBeforeQuery { get; set; }
 
         public SearchTree SearchTree { get; set; }

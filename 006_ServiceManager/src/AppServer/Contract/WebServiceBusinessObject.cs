@@ -8,6 +8,7 @@ namespace ServiceManager.AppServer.Contract
         public string Alias;
         public string BusinessObjectName;
         public string TableRef;
+        [System.Xml.Serialization.XmlArrayItem("WebServiceFieldValue")]
         public List<WebServiceFieldValue> FieldValues;
     }
 }

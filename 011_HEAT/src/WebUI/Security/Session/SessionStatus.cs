@@ -40,6 +40,7 @@ namespace HEAT.WebUI.Security.Session
         public string IPCMKey1 { get; set; }
         public string IPCMKey2 { get; set; }
         public string updateObjectMaxRow { get; set; }
+        [System.Xml.Serialization.XmlIgnore]
         public Dictionary<string, string> AppSettings { get; set; } = new Dictionary<string, string>();
     }
 }
