@@ -1,7 +1,0 @@
-
-namespace ServiceManager.SSRS.RptProvisioning.ReportServices
-{
-    public class InvalidDataSourceReference : DataSourceDefinitionOrReference
-    {
-    }
-}
