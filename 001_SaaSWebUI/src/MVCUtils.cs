@@ -38,10 +38,6 @@ namespace SaaS.WebUI
 
 		public static void RegisterRoutes(RouteCollection routes)
 		{
-			routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
-			routes.IgnoreRoute("{resource}.asmx/{*pathInfo}");
-			routes.IgnoreRoute("{resource}.ashx/{*pathInfo}");
-			routes.IgnoreRoute("{resource}.aspx/{*pathInfo}");
 			// entry points at any depth, including those registered in web.config whose URL is not a file
 			// (e.g. ~/AdminUI/handlers/DataImportUpload.asmx, ~/RunWorkspaceLink.go): without this the Default
 			// route takes them as {controller}/{action} and MVC answers 404
