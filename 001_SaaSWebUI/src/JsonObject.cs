@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace SaaS.WebUI
 {
     /// <summary>
-    /// A JSON object with a single property: the key becomes the property name, the value its value.
+    /// A JSON object with a single property: the key becomes the property name, the value its value (no property when the key is null).
     /// </summary>
     public class JsonObject<TKey, TValue> : Dictionary<TKey, TValue>
     {
@@ -13,7 +13,10 @@ namespace SaaS.WebUI
 
         public JsonObject(TKey key, TValue value)
         {
-            Add(key, value);
+            if (key != null)
+            {
+                Add(key, value);
+            }
         }
     }
 }

@@ -3,9 +3,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Web;
+using System.Xml;
 using CentralConfig.Contract;
 using DataLayer;
 using DataLayer.Security;
@@ -23,8 +28,8 @@ namespace CentralConfig.StandIn
 	/// A single-tenant, in-process answer to the central configuration service. The tenant is read from the
 	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
-	/// StandIn.BackupLocation, StandIn.SurveyUrl). Sessions, OpenID tokens, feature states and security events are
-	/// kept in memory. Licence calls always refuse.
+	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
+	/// Sessions, OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
 	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
@@ -39,6 +44,8 @@ namespace CentralConfig.StandIn
 		public const string EncryptionKeyKey = "StandIn.EncryptionKey";
 		public const string BackupLocationKey = "StandIn.BackupLocation";
 		public const string SurveyUrlKey = "StandIn.SurveyUrl";
+		public const string TenantCertificateKey = "StandIn.TenantCertificate";
+		public const string TenantCertificatePasswordKey = "StandIn.TenantCertificatePassword";
 
 		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
 
@@ -52,6 +59,8 @@ namespace CentralConfig.StandIn
 		private TenantConfig _tenant;
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
+		private X509Certificate2 _tenantCertificate;
+		private string _tenantCertificateSource;
 
 		private static readonly Lazy<ConfigServiceStandIn> SharedInstance = new Lazy<ConfigServiceStandIn>(() => new ConfigServiceStandIn());
 
@@ -702,27 +711,178 @@ namespace CentralConfig.StandIn
 
 		public byte[] GetTenantPublicCertificate(string tenantId)
 		{
-			throw new NotImplementedException();
+			return RequireTenantCertificate(tenantId).RawData;
 		}
 
 		public string GetTenantCertificateStatus(string tenantId)
 		{
-			throw new NotImplementedException();
+			var certificate = FindTenantCertificate(tenantId);
+			if (certificate == null)
+			{
+				return "NotConfigured";
+			}
+
+			var now = DateTime.Now;
+			return now < certificate.NotBefore ? "NotYetValid" : now > certificate.NotAfter ? "Expired" : "Valid";
 		}
 
 		public SignedString SignXmlWithTenantCertificate(string tenantId, string xml, string signatureAlgorithm)
 		{
-			throw new NotImplementedException();
+			var certificate = RequireTenantCertificate(tenantId);
+			var algorithm = signatureAlgorithm ?? SignedXml.XmlDsigRSASHA256Url;
+			string digestMethod;
+			SignatureHash(algorithm, out digestMethod);
+
+			var document = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
+			document.LoadXml(xml);
+			var root = document.DocumentElement;
+			var id = root.GetAttribute("ID");
+			using (var rsa = certificate.GetRSAPrivateKey())
+			{
+				var signedXml = new SignedXml(document) { SigningKey = rsa };
+				signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
+				signedXml.SignedInfo.SignatureMethod = algorithm;
+				var reference = new Reference(string.IsNullOrEmpty(id) ? string.Empty : "#" + id) { DigestMethod = digestMethod };
+				reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+				reference.AddTransform(new XmlDsigExcC14NTransform());
+				signedXml.AddReference(reference);
+				signedXml.KeyInfo = new KeyInfo();
+				signedXml.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+				signedXml.ComputeSignature();
+
+				var signature = document.ImportNode(signedXml.GetXml(), true);
+				var issuer = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == "Issuer" && e.NamespaceURI == "urn:oasis:names:tc:SAML:2.0:assertion");
+				if (issuer != null)
+				{
+					root.InsertAfter(signature, issuer);
+				}
+				else
+				{
+					root.PrependChild(signature);
+				}
+			}
+
+			return new SignedString { CertificateThumbprint = certificate.Thumbprint, Value = document.OuterXml };
 		}
 
 		public SignedString SignQueryStringWithTenantCertificate(string tenantId, string queryString, string signatureAlgorithm)
 		{
-			throw new NotImplementedException();
+			var certificate = RequireTenantCertificate(tenantId);
+			var algorithm = signatureAlgorithm ?? SignedXml.XmlDsigRSASHA256Url;
+			string digestMethod;
+			var hash = SignatureHash(algorithm, out digestMethod);
+
+			var query = (queryString ?? string.Empty).TrimStart('?');
+			var named = HttpUtility.ParseQueryString(query)["SigAlg"];
+			if (named == null)
+			{
+				query += (query.Length == 0 ? string.Empty : "&") + "SigAlg=" + HttpUtility.UrlEncode(algorithm);
+			}
+			else if (named != algorithm)
+			{
+				throw new ArgumentException(string.Format("The query string names the signature algorithm '{0}', not '{1}'.", named, algorithm), "queryString");
+			}
+
+			using (var rsa = certificate.GetRSAPrivateKey())
+			{
+				var signature = rsa.SignData(Encoding.UTF8.GetBytes(query), hash, RSASignaturePadding.Pkcs1);
+				return new SignedString { CertificateThumbprint = certificate.Thumbprint, Value = query + "&Signature=" + HttpUtility.UrlEncode(Convert.ToBase64String(signature)) };
+			}
 		}
 
+		/// <summary>Answers without a thumbprint when no certificate is configured: the caller reports that to the user.</summary>
 		public SignedString DecryptXmlSymmetricKey(string tenantId, string keyAlgorithm, byte[] cipherValue)
 		{
-			throw new NotImplementedException();
+			var certificate = FindTenantCertificate(tenantId);
+			if (certificate == null)
+			{
+				return new SignedString();
+			}
+
+			RSAEncryptionPadding padding;
+			switch (keyAlgorithm)
+			{
+				case EncryptedXml.XmlEncRSA15Url:
+					padding = RSAEncryptionPadding.Pkcs1;
+					break;
+				case EncryptedXml.XmlEncRSAOAEPUrl:
+					padding = RSAEncryptionPadding.OaepSHA1;
+					break;
+				default:
+					throw new ArgumentException(string.Format("Key transport algorithm '{0}' is not supported.", keyAlgorithm), "keyAlgorithm");
+			}
+
+			using (var rsa = certificate.GetRSAPrivateKey())
+			{
+				return new SignedString { CertificateThumbprint = certificate.Thumbprint, Value = Convert.ToBase64String(rsa.Decrypt(cipherValue, padding)) };
+			}
+		}
+
+		private X509Certificate2 RequireTenantCertificate(string tenantId)
+		{
+			var certificate = FindTenantCertificate(tenantId);
+			if (certificate == null)
+			{
+				throw new InvalidOperationException(string.Format("No tenant certificate is configured (appSettings key {0}).", TenantCertificateKey));
+			}
+
+			return certificate;
+		}
+
+		private X509Certificate2 FindTenantCertificate(string tenantId)
+		{
+			RequireTenant(tenantId);
+			var path = Setting(TenantCertificateKey);
+			if (path == null)
+			{
+				return null;
+			}
+
+			path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.StartsWith("~/") ? path.Substring(2) : path));
+			var password = Setting(TenantCertificatePasswordKey);
+			lock (_sync)
+			{
+				var source = path + "|" + password;
+				if (_tenantCertificate == null || _tenantCertificateSource != source)
+				{
+					if (!File.Exists(path))
+					{
+						throw new InvalidOperationException(string.Format("The tenant certificate {0} does not exist (appSettings key {1}).", path, TenantCertificateKey));
+					}
+
+					var certificate = new X509Certificate2(path, password, X509KeyStorageFlags.MachineKeySet);
+					if (!certificate.HasPrivateKey)
+					{
+						throw new InvalidOperationException(string.Format("The tenant certificate {0} holds no private key (appSettings key {1}).", path, TenantCertificateKey));
+					}
+
+					_tenantCertificate = certificate;
+					_tenantCertificateSource = source;
+				}
+
+				return _tenantCertificate;
+			}
+		}
+
+		private static HashAlgorithmName SignatureHash(string signatureAlgorithm, out string digestMethod)
+		{
+			switch (signatureAlgorithm)
+			{
+				case SignedXml.XmlDsigRSASHA1Url:
+					digestMethod = SignedXml.XmlDsigSHA1Url;
+					return HashAlgorithmName.SHA1;
+				case SignedXml.XmlDsigRSASHA256Url:
+					digestMethod = SignedXml.XmlDsigSHA256Url;
+					return HashAlgorithmName.SHA256;
+				case SignedXml.XmlDsigRSASHA384Url:
+					digestMethod = SignedXml.XmlDsigSHA384Url;
+					return HashAlgorithmName.SHA384;
+				case SignedXml.XmlDsigRSASHA512Url:
+					digestMethod = SignedXml.XmlDsigSHA512Url;
+					return HashAlgorithmName.SHA512;
+				default:
+					throw new ArgumentException(string.Format("Signature algorithm '{0}' is not supported.", signatureAlgorithm), "signatureAlgorithm");
+			}
 		}
 
 		#endregion
