@@ -823,7 +823,8 @@ namespace CentralConfig.StandIn
 			var certificate = FindTenantCertificate(tenantId);
 			if (certificate == null)
 			{
-				throw new InvalidOperationException(string.Format("No tenant certificate is configured (appSettings key {0}).", TenantCertificateKey));
+				// arrives as the remote service's fault would: RelyingPartyMetadata handles SoapException
+				throw new System.Web.Services.Protocols.SoapException(string.Format("No tenant certificate is configured (appSettings key {0}).", TenantCertificateKey), System.Web.Services.Protocols.SoapException.ServerFaultCode);
 			}
 
 			return certificate;
