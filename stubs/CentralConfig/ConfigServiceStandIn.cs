@@ -60,7 +60,6 @@ namespace CentralConfig.StandIn
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
 		private X509Certificate2 _tenantCertificate;
-		private string _tenantCertificateSource;
 
 		private static readonly Lazy<ConfigServiceStandIn> SharedInstance = new Lazy<ConfigServiceStandIn>(() => new ConfigServiceStandIn());
 
@@ -843,8 +842,7 @@ namespace CentralConfig.StandIn
 			var password = Setting(TenantCertificatePasswordKey);
 			lock (_sync)
 			{
-				var source = path + "|" + password;
-				if (_tenantCertificate == null || _tenantCertificateSource != source)
+				if (_tenantCertificate == null)
 				{
 					if (!File.Exists(path))
 					{
@@ -858,7 +856,6 @@ namespace CentralConfig.StandIn
 					}
 
 					_tenantCertificate = certificate;
-					_tenantCertificateSource = source;
 				}
 
 				return _tenantCertificate;
@@ -875,12 +872,6 @@ namespace CentralConfig.StandIn
 				case SignedXml.XmlDsigRSASHA256Url:
 					digestMethod = SignedXml.XmlDsigSHA256Url;
 					return HashAlgorithmName.SHA256;
-				case SignedXml.XmlDsigRSASHA384Url:
-					digestMethod = SignedXml.XmlDsigSHA384Url;
-					return HashAlgorithmName.SHA384;
-				case SignedXml.XmlDsigRSASHA512Url:
-					digestMethod = SignedXml.XmlDsigSHA512Url;
-					return HashAlgorithmName.SHA512;
 				default:
 					throw new ArgumentException(string.Format("Signature algorithm '{0}' is not supported.", signatureAlgorithm), "signatureAlgorithm");
 			}
