@@ -57,6 +57,7 @@ namespace CentralConfig.StandIn
 		private readonly ConcurrentQueue<SecurityEvent> _securityEvents = new ConcurrentQueue<SecurityEvent>();
 		private readonly ConcurrentQueue<PatchLog> _patchLogs = new ConcurrentQueue<PatchLog>();
 		private TenantConfig _tenant;
+		private readonly Lazy<string> _processKey = new Lazy<string>(() => Guid.NewGuid().ToString("N"));
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
 		private X509Certificate2 _tenantCertificate;
@@ -378,54 +379,111 @@ namespace CentralConfig.StandIn
 			_sessions[SessionMapKey(tenantId, sessionId)] = session;
 		}
 
+		/// <summary>Signs in a user that needs no password (internal services, or a user named by a trusted caller).</summary>
 		public TenantDbAuth AuthenticateAPI(string loginId, string tenantId)
 		{
-			throw new NotImplementedException();
+			return AuthenticateAPIWithBuildVersion(loginId, tenantId, SessionInfo.NO_BUILD_VERSION);
 		}
 
 		public TenantDbAuth AuthenticateAPIWithBuildVersion(string loginId, string tenantId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => SecurityAdministration.IsInternalLoginId(loginId)
+				? new AuthResult { LoginID = loginId }
+				: Authentication.FindUserByName(context, loginId, cps));
 		}
 
 		public TenantDbAuth AuthenticateAnonymousUserWithBuildVersion(string tenantUrl, string loginId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantUrl, buildVersion, (cps, context) => Authentication.FindUserByName(context, loginId, cps), isAnonymous: true);
 		}
 
 		public TenantDbAuth AuthenticateDomainUserWithBuildVersion(string tenantId, string userName, string buildVersion)
 		{
-			throw new NotImplementedException();
+#pragma warning disable 0618
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateDomainUser(context, userName, SecondaryKeyParams(tenantId), cps));
+#pragma warning restore 0618
 		}
 
+		/// <summary>
+		/// Checks the password through the data layer (Authentication.AuthenticateUser). A wrong password or an unknown
+		/// user answers AccessDenied; a user who signs in elsewhere gets the list of external logins to try.
+		/// </summary>
 		public TenantDbAuth AuthenticateUserWithBuildVersion(string userName, string password, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateUser(context, userName, password, SecondaryKeyParams(tenantId), cps,
+				null, _externalLoginFirst, false, accountLockingTenantData ?? new AccountLockingTenantData { Configuration = AccountLockingConfiguration.Empty }));
 		}
 
 		public TenantDbAuth AuthenticateBioMetricUserWithBuildVersion(string deviceId, string userName, string bioMetricToken, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateBioMetricUser(context, tenantId, deviceId, userName, bioMetricToken, SecondaryKeyParams(tenantId), cps,
+				null, _externalLoginFirst, false, accountLockingTenantData ?? new AccountLockingTenantData { Configuration = AccountLockingConfiguration.Empty }));
 		}
 
+		/// <summary>The user was authenticated by an external provider (SAML, OpenID, LDAP): only the tenant's user is looked up.</summary>
 		public TenantDbAuth AuthenticateUserExternal(string userName, string tenantId, string buildVersion, string userIpAddress, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.FindUserByName(context, userName, cps));
 		}
 
+		/// <summary>Client authentication keys belong to the farm's remote-control agents; this installation has none.</summary>
 		public TenantDbAuth AuthenticateByClientAuthenticationKeyAPI(string userName, string clientAuthenticationKey)
 		{
-			throw new NotImplementedException();
+			return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, LoginId = userName };
 		}
 
+		/// <summary>
+		/// Signs in with an API key of the tenant (Bradalin_data_api_key): the key must be active and, when it names computers,
+		/// be used from one of them. The key's user and role are used unless the caller names others; a live session already
+		/// attached to the key is handed out again.
+		/// </summary>
 		public TenantDbAuth AuthenticateWithAPIKeyAndUser(string apiKey, string userHostAddress, string userAgent, string tenantId, string loginId = null, string role = null)
 		{
-			throw new NotImplementedException();
+			if (!IsTenant(tenantId))
+			{
+				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
+			}
+
+			var cps = TenantConnectionParams();
+			using (var connection = new Connection(cps, Connection.State.Open))
+			{
+				string keyLoginId = null;
+				string keyRoleId = null;
+				var key = string.IsNullOrEmpty(apiKey) ? null : DataLayer.Security.APIKeys.APIKeysManagement.GetAPIKey(apiKey, Tenant.TenantUrl, connection, true, out keyLoginId, out keyRoleId);
+				if (key == null || !key.Activated
+					|| (key.Computers.Count > 0 && !key.Computers.Any(c => string.Equals(c.IPAddress, userHostAddress, StringComparison.OrdinalIgnoreCase))))
+				{
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+				}
+
+				var sessionLoginId = string.IsNullOrEmpty(loginId) ? keyLoginId : loginId;
+				var sessionRole = string.IsNullOrEmpty(role) ? keyRoleId : role;
+				if (string.IsNullOrEmpty(sessionLoginId))
+				{
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+				}
+
+				var existing = key.SessionInfo;
+				if (existing != null && !existing.IsExpired && string.Equals(existing.LoginId, sessionLoginId, StringComparison.OrdinalIgnoreCase)
+					&& string.Equals(existing.KeyInfo.Role ?? string.Empty, sessionRole ?? string.Empty, StringComparison.OrdinalIgnoreCase))
+				{
+					RegisterSession(Tenant.TenantUrl, existing.LoginId, existing.SessionId);
+					return SuccessAuth(existing, cps);
+				}
+
+				var si = NewSession(sessionLoginId, SessionInfo.NO_BUILD_VERSION, sessionRole, false, false, cps);
+				if (string.IsNullOrEmpty(loginId) && string.IsNullOrEmpty(role))
+				{
+					DataLayer.Security.APIKeys.APIKeysManagement.AttachSession(key, si, connection);
+				}
+
+				return SuccessAuth(si, cps);
+			}
 		}
 
 		public TenantDbAuth AuthenticateWithTenantAPIKey(string apiKey, string userHostAddress, string userAgent, string tenantId)
 		{
-			throw new NotImplementedException();
+			return AuthenticateWithAPIKeyAndUser(apiKey, userHostAddress, userAgent, tenantId);
 		}
 
 		public SAPIdentityData AuthenticateSAPUser(string userId, string password)
@@ -456,31 +514,63 @@ namespace CentralConfig.StandIn
 				return auth;
 			}
 
-			StandInSession session;
-			if (!_sessions.TryGetValue(SessionMapKey(parts[0], parts[1]), out session))
+			// the session row is the record of the session: it is renewed there, as the farm's server does
+			var cps = TenantConnectionParams();
+			var si = SessionInfo.Select(Tenant.TenantUrl, parts[1], cps);
+			if (si == null)
 			{
+				TerminateSession(parts[0], parts[1]);
 				auth.AuthenticationStatus = AuthenticationStatus.SessionNotFound;
 				return auth;
 			}
 
-			session.LastSeenUtc = DateTime.UtcNow;
-			auth.AuthenticationStatus = AuthenticationStatus.Success;
-			auth.TenantId = Tenant.TenantUrl;
-			auth.LoginId = session.LoginId;
-			auth.ProviderName = Setting(ProviderNameKey) ?? "System.Data.SqlClient";
-			auth.ConnectionString = Setting(ConnectionStringKey);
-			auth.UseServerTimeZone = UseServerTimeZone;
+			if (si.IsExpired)
+			{
+				TerminateSession(parts[0], parts[1]);
+				auth.AuthenticationStatus = AuthenticationStatus.SessionExpired;
+				return auth;
+			}
+
+			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			si.Renew(TimeSpan.FromTicks(keyParams.ExpirationTimeOut), keyParams.RenewTimeOut, cps);
+			RegisterSession(Tenant.TenantUrl, si.LoginId, si.SessionId);
+			auth = SuccessAuth(si, cps);
+			auth.SessionKey = sessionKey;
 			return auth;
 		}
 
 		public string GetLoginId(string deviceId, string tenantId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			return Authentication.GetLoginId(deviceId, tenantId, TenantConnectionParams());
 		}
 
+		/// <summary>
+		/// Changes the password of a user who cannot sign in because it expired: the data layer's ChangePassword runs in a
+		/// session of that user that ends with the call (it checks the old password, the policy and the history).
+		/// </summary>
 		public ChangePasswordResult ChangeExpiredPassword(string userName, string oldPassword, string newPassword, string confirmPassword, string tenantId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			var cps = TenantConnectionParams();
+			var user = Authentication.FindUserByName(CallerContext(), userName, cps);
+			if (user == null)
+			{
+				return ChangePasswordResult.Unknown;
+			}
+
+			var si = NewSession(user.LoginID, SessionInfo.NO_BUILD_VERSION, null, false, false, cps);
+			try
+			{
+				var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(si.TenantId, si.SessionId, cps, false), CallerHttpContext());
+				var algorithm = MetaDataDefinition.TenantUtility.GetPasswordHashAlgorithm(si.TenantId, "Frs_CompositeContract_Identity");
+				return Authentication.ChangePassword(oldPassword, newPassword, confirmPassword, algorithm, context, null);
+			}
+			finally
+			{
+				SessionInfo.CleanUpSessionRecord(si.TenantId, si.SessionId, cps);
+				TerminateSession(si.TenantId, si.SessionId);
+			}
 		}
 
 		public bool IsForgotPasswordAllowed(string tenantId)
@@ -604,6 +694,112 @@ namespace CentralConfig.StandIn
 		public string GetSurveyURL()
 		{
 			return Setting(SurveyUrlKey);
+		}
+
+		private ConnectionParams TenantConnectionParams()
+		{
+			return new ConnectionParams(Setting(ProviderNameKey) ?? "System.Data.SqlClient", Setting(ConnectionStringKey), UseServerTimeZone, Tenant.TenantUrl);
+		}
+
+		/// <summary>The session key parameters of the tenant: its encryption key (or one made for this process) and its timeout.</summary>
+		private TenantSecondaryKeyParams SecondaryKeyParams(string tenantId)
+		{
+			var timeout = TimeSpan.FromMinutes(GetTenantTimeout(tenantId));
+			return new TenantSecondaryKeyParams
+			{
+				PrimaryEncryptionKey = Setting(EncryptionKeyKey) ?? _processKey.Value,
+				ExpirationTimeOut = timeout.Ticks,
+				RenewTimeOut = TimeSpan.FromTicks(timeout.Ticks / 2)
+			};
+		}
+
+		private static Microsoft.AspNetCore.Http.HttpContext CallerHttpContext()
+		{
+			return SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current);
+		}
+
+		private static ISessionContext CallerContext()
+		{
+			return new SaaS.WebUI.SessionContext(CallerHttpContext());
+		}
+
+		/// <summary>Writes the session row (Frs_ops_session_secondary_key) of a new session and keeps the session in memory.</summary>
+		private SessionInfo NewSession(string loginId, string buildVersion, string role, bool isAnonymous, bool isTempPassword, ConnectionParams cps)
+		{
+			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			var sessionId = SessionInfo.GenerateId(keyParams.PrimaryEncryptionKey, loginId);
+			var si = SessionInfo.GenerateNew(Tenant.TenantUrl, loginId, sessionId, keyParams, buildVersion ?? SessionInfo.NO_BUILD_VERSION, role, isAnonymous, isTempPassword, 1);
+			si.Insert(cps);
+			RegisterSession(Tenant.TenantUrl, loginId, sessionId);
+			return si;
+		}
+
+		private TenantDbAuth SuccessAuth(SessionInfo si, ConnectionParams cps)
+		{
+			return new TenantDbAuth
+			{
+				AuthenticationStatus = AuthenticationStatus.Success,
+				TenantId = si.TenantId,
+				LoginId = si.LoginId,
+				SessionId = si.SessionId,
+				SessionKey = si.GetSessionKey().ToString(),
+				ProviderName = cps.Provider,
+				ConnectionString = cps.ConnectionString,
+				UseServerTimeZone = cps.UseServerTimeZone
+			};
+		}
+
+		/// <summary>
+		/// Runs a data-layer check and opens a session for the user it answers. No user: AccessDenied; a user who signs
+		/// in with an external provider: AccessDenied with the logins to try; too many sessions: MaximumConcurrentSessionReached.
+		/// </summary>
+		private TenantDbAuth SignIn(string tenantId, string buildVersion, Func<ConnectionParams, ISessionContext, AuthResult> check, bool isAnonymous = false)
+		{
+			if (!IsTenant(tenantId))
+			{
+				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
+			}
+
+			var cps = TenantConnectionParams();
+			var auth = new TenantDbAuth
+			{
+				AuthenticationStatus = AuthenticationStatus.AccessDenied,
+				TenantId = Tenant.TenantUrl,
+				ProviderName = cps.Provider,
+				ConnectionString = cps.ConnectionString,
+				UseServerTimeZone = cps.UseServerTimeZone
+			};
+			var result = check(cps, CallerContext());
+			if (result == null)
+			{
+				return auth;
+			}
+
+			if (string.IsNullOrEmpty(result.LoginID))
+			{
+				auth.SsoLoginList = (result.SsoAuthInfo ?? new HEAT.Legacy.Authentication.Sso.SsoLogin[0])
+					.Select(l => new ExternalLoginInfo { LoginId = l.LoginId, ProviderName = l.ProviderName }).ToArray();
+				return auth;
+			}
+
+			using (var connection = new Connection(cps, Connection.State.Open))
+			{
+				if (!Authentication.IsFurtherConcurrentSessionPossible(result.LoginID, connection, result.IsAuthenticatingUserNamed, null))
+				{
+					auth.AuthenticationStatus = AuthenticationStatus.MaximumConcurrentSessionReached;
+					auth.LoginId = result.LoginID;
+					return auth;
+				}
+			}
+
+			var session = SuccessAuth(NewSession(result.LoginID, buildVersion, null, isAnonymous, result.TempPassword, cps), cps);
+			if (Tenant.IsInMaintenanceMode)
+			{
+				// the caller lets only the maintenance users through
+				session.AuthenticationStatus = AuthenticationStatus.TenantMaintenance;
+			}
+
+			return session;
 		}
 
 		private static string SessionMapKey(string tenantId, string sessionId)
@@ -986,9 +1182,23 @@ namespace CentralConfig.StandIn
 			return null;
 		}
 
+		/// <summary>The named fields of the user's identity record (Profile, or the identity store where it exists), as text.</summary>
 		public SerializablePairOfStringString<string, string>[] GetUserClaims(string tenantId, string userName, string[] fieldList)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(IdentityStore.GetIdentityStoreTableName(connection));
+				query.AddFields(fieldList);
+				query.AddWhere(r => r.tf["LoginID"] == userName);
+				foreach (Record record in query)
+				{
+					return fieldList.Select(f => new SerializablePairOfStringString<string, string>(f, record.tf[f].IsNull() ? null : record.tf[f].GetString())).ToArray();
+				}
+			}
+
+			return new SerializablePairOfStringString<string, string>[0];
 		}
 
 		public OpenIDToken GetOpenIDToken(string key)

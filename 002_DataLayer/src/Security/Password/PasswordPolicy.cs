@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 
@@ -12,6 +13,8 @@ namespace DataLayer.Security.Password
 		private const string UpperChars = "ABCDEFGHJKLMNPQRSTUVWXYZ";
 		private const string DigitChars = "23456789";
 		private const string SpecialChars = "!@#$%^&*()-_=+[]{};:,.?";
+
+		private const string SettingsCategory = "PasswordPolicy";
 
 		public static bool skipCheck;
 
@@ -55,9 +58,20 @@ namespace DataLayer.Security.Password
 			throw new NotImplementedException();
 		}
 
+		/// <summary>The tenant's policy: the settings of category PasswordPolicy (one per property), defaults for the others.</summary>
 		public static PasswordPolicy ReadFromDB(IConnection connection)
 		{
-			throw new NotImplementedException();
+			var policy = new PasswordPolicy();
+			var settings = SystemSettingsController.Get(connection, SettingsCategory);
+			foreach (var property in typeof(PasswordPolicy).GetProperties())
+			{
+				object value;
+				if (settings.TryGetValue(property.Name, out value) && value != null)
+				{
+					property.SetValue(policy, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+				}
+			}
+			return policy;
 		}
 
 		public static PasswordPolicy ReadFromDB(ISessionContext sessionContext)
@@ -80,7 +94,13 @@ namespace DataLayer.Security.Password
 
 		public void SaveToDB(ISessionContext sessionContext, ChangeLogState complexityChangeLogState, ChangeLogState policyChangeLogState)
 		{
-			throw new NotImplementedException();
+			using (var connection = new Connection(sessionContext))
+			{
+				foreach (var property in typeof(PasswordPolicy).GetProperties())
+				{
+					SystemSettingsController.Update(connection, SettingsCategory, property.Name, property.GetValue(this));
+				}
+			}
 		}
 
 		public PasswordPolicy EffectivePolicyNeutralisedWithAttributes(ISessionContext sessionContext)
