@@ -29,7 +29,8 @@ namespace CentralConfig.StandIn
 	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
 	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
-	/// Sessions, OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
+	/// Sign-in and sessions answer from the tenant database through the data layer (Authentication, SessionInfo,
+	/// APIKeysManagement); OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
 	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
@@ -50,7 +51,6 @@ namespace CentralConfig.StandIn
 		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
 
 		private readonly object _sync = new object();
-		private readonly ConcurrentDictionary<string, StandInSession> _sessions = new ConcurrentDictionary<string, StandInSession>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
 		private readonly ConcurrentDictionary<string, TenantFeatureState> _tenantFeatures = new ConcurrentDictionary<string, TenantFeatureState>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentDictionary<string, bool> _userFeatures = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
@@ -372,13 +372,6 @@ namespace CentralConfig.StandIn
 
 		#region Authentication and sessions
 
-		/// <summary>Records a session created elsewhere, so that the session calls of the contract can answer for it.</summary>
-		public void RegisterSession(string tenantId, string loginId, string sessionId)
-		{
-			var session = new StandInSession { TenantId = tenantId, LoginId = loginId, SessionId = sessionId, LastSeenUtc = DateTime.UtcNow };
-			_sessions[SessionMapKey(tenantId, sessionId)] = session;
-		}
-
 		/// <summary>Signs in a user that needs no password (internal services, or a user named by a trusted caller).</summary>
 		public TenantDbAuth AuthenticateAPI(string loginId, string tenantId)
 		{
@@ -467,7 +460,6 @@ namespace CentralConfig.StandIn
 				if (existing != null && !existing.IsExpired && string.Equals(existing.LoginId, sessionLoginId, StringComparison.OrdinalIgnoreCase)
 					&& string.Equals(existing.KeyInfo.Role ?? string.Empty, sessionRole ?? string.Empty, StringComparison.OrdinalIgnoreCase))
 				{
-					RegisterSession(Tenant.TenantUrl, existing.LoginId, existing.SessionId);
 					return SuccessAuth(existing, cps);
 				}
 
@@ -519,21 +511,18 @@ namespace CentralConfig.StandIn
 			var si = SessionInfo.Select(Tenant.TenantUrl, parts[1], cps);
 			if (si == null)
 			{
-				TerminateSession(parts[0], parts[1]);
 				auth.AuthenticationStatus = AuthenticationStatus.SessionNotFound;
 				return auth;
 			}
 
 			if (si.IsExpired)
 			{
-				TerminateSession(parts[0], parts[1]);
 				auth.AuthenticationStatus = AuthenticationStatus.SessionExpired;
 				return auth;
 			}
 
 			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
 			si.Renew(TimeSpan.FromTicks(keyParams.ExpirationTimeOut), keyParams.RenewTimeOut, cps);
-			RegisterSession(Tenant.TenantUrl, si.LoginId, si.SessionId);
 			auth = SuccessAuth(si, cps);
 			auth.SessionKey = sessionKey;
 			return auth;
@@ -568,8 +557,7 @@ namespace CentralConfig.StandIn
 			}
 			finally
 			{
-				SessionInfo.CleanUpSessionRecord(si.TenantId, si.SessionId, cps);
-				TerminateSession(si.TenantId, si.SessionId);
+				RemoveSession(si.TenantId, si.SessionId);
 			}
 		}
 
@@ -578,36 +566,47 @@ namespace CentralConfig.StandIn
 			return false;
 		}
 
+		/// <summary>The live sessions of a user, from the session rows of the tenant.</summary>
 		public List<string> GetUserSessions(string tenantId, string loginId)
 		{
-			return _sessions.Values
-				.Where(s => string.Equals(s.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && string.Equals(s.LoginId, loginId, StringComparison.OrdinalIgnoreCase))
-				.Select(s => s.SessionId)
-				.ToList();
+			if (!IsTenant(tenantId))
+			{
+				return new List<string>();
+			}
+
+			var now = DateTime.UtcNow.Ticks;
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_ops_session_secondary_key");
+				query.AddField("SessionId");
+				query.AddWhere(r => r.tf["LoginId"] == loginId && r.tf["Expiration"] > now);
+				return query.Select(r => r.tf["SessionId"].GetString()).ToList();
+			}
 		}
 
+		/// <summary>Ends a live session: its row goes (SessionInfo.TerminateSession); false when there was none.</summary>
 		public bool TerminateSession(string tenantId, string sessionId)
 		{
-			StandInSession removed;
-			return _sessions.TryRemove(SessionMapKey(tenantId, sessionId), out removed);
+			return IsTenant(tenantId) && SessionInfo.TerminateSession(Tenant.TenantUrl, sessionId, TenantConnectionParams());
 		}
 
 		public void RemoveSession(string tenantId, string sessionId)
 		{
-			TerminateSession(tenantId, sessionId);
+			if (IsTenant(tenantId))
+			{
+				SessionInfo.CleanUpSessionRecord(Tenant.TenantUrl, sessionId, TenantConnectionParams());
+			}
 		}
 
 		public void RemoveAllExpiredSessions(string tenantId)
 		{
-			var limit = DateTime.UtcNow.AddMinutes(-GetTenantTimeout(tenantId));
-			foreach (var pair in _sessions.ToArray())
+			if (!IsTenant(tenantId))
 			{
-				if (string.Equals(pair.Value.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && pair.Value.LastSeenUtc < limit)
-				{
-					StandInSession removed;
-					_sessions.TryRemove(pair.Key, out removed);
-				}
+				return;
 			}
+
+			SessionInfo.CleanUpExpiredRecords(Tenant.TenantUrl, TenantConnectionParams());
 		}
 
 		public int GetTenantTimeout(string tenantId)
@@ -730,7 +729,6 @@ namespace CentralConfig.StandIn
 			var sessionId = SessionInfo.GenerateId(keyParams.PrimaryEncryptionKey, loginId);
 			var si = SessionInfo.GenerateNew(Tenant.TenantUrl, loginId, sessionId, keyParams, buildVersion ?? SessionInfo.NO_BUILD_VERSION, role, isAnonymous, isTempPassword, 1);
 			si.Insert(cps);
-			RegisterSession(Tenant.TenantUrl, loginId, sessionId);
 			return si;
 		}
 
@@ -800,19 +798,6 @@ namespace CentralConfig.StandIn
 			}
 
 			return session;
-		}
-
-		private static string SessionMapKey(string tenantId, string sessionId)
-		{
-			return (tenantId ?? string.Empty) + "#" + (sessionId ?? string.Empty);
-		}
-
-		private sealed class StandInSession
-		{
-			public string TenantId;
-			public string LoginId;
-			public string SessionId;
-			public DateTime LastSeenUtc;
 		}
 
 		#endregion
