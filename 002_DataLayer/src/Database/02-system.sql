@@ -1,0 +1,1 @@
+-- System tables of the tenant database (sessions, logon history, counters, logs, ...), loaded by tools/db/db.sh.
