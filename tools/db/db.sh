@@ -8,7 +8,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 SQL=$(cd "$here/../../002_DataLayer/src/Database" && pwd); PORT=${2:-55433}
 BIN=/usr/lib/postgresql/15/bin; OUT="$here/out"; DATA="$OUT/$PORT/data"; LOG="$OUT/$PORT/postgres.log"
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
-psql_() { "$BIN/psql" -X -q -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 "$@"; }
+psql_() { PGOPTIONS="-c client_min_messages=warning" "$BIN/psql" -X -q -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 "$@"; }
 running() { as_pg "$BIN/pg_ctl" -D "$DATA" status >/dev/null 2>&1; }
 start() {
   if running; then echo "PostgreSQL runs on 127.0.0.1:$PORT (database tenant)"; return 0; fi
