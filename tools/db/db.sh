@@ -6,27 +6,29 @@
 # already running is fine). reset: stops it, drops it and makes and loads it again. As root it runs as user postgres.
 here=$(cd "$(dirname "$0")" && pwd)
 SQL=$(cd "$here/../../002_DataLayer/src/Database" && pwd); PORT=${2:-55433}
-BIN=/usr/lib/postgresql/15/bin; OUT="$here/out"; DATA="$OUT/$PORT/data"; LOG="$OUT/$PORT/postgres.log"
+BIN=/usr/lib/postgresql/15/bin; OUT="$here/out"; BASE="$OUT/$PORT"
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
+mkdir -p "$OUT"   # a checkout that user postgres can't enter (say under /root) keeps the cluster under /var/tmp
+as_pg test -x "$OUT" || BASE="/var/tmp/tenant-db-$(echo "$OUT" | md5sum | cut -c1-8)-$PORT"
+DATA="$BASE/data"; LOG="$BASE/postgres.log"
 psql_() { PGOPTIONS="-c client_min_messages=warning" "$BIN/psql" -X -q -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 "$@"; }
 running() { as_pg "$BIN/pg_ctl" -D "$DATA" status >/dev/null 2>&1; }
 start() {
-  if running; then echo "PostgreSQL runs on 127.0.0.1:$PORT (database tenant)"; return 0; fi
   if [ ! -f "$DATA/PG_VERSION" ]; then
-    mkdir -p "$OUT/$PORT"; [ "$(id -u)" = 0 ] && chown -R postgres: "$OUT/$PORT"
-    as_pg "$BIN/initdb" -D "$DATA" -U postgres -A trust -E UTF8 --locale=C.UTF-8 >"$OUT/$PORT/initdb.log" 2>&1 ||
-      { cat "$OUT/$PORT/initdb.log"; return 1; }
+    mkdir -p "$BASE"; [ "$(id -u)" = 0 ] && chown -R postgres: "$BASE"
+    as_pg "$BIN/initdb" -D "$DATA" -U postgres -A trust -E UTF8 --locale=C.UTF-8 >"$BASE/initdb.log" 2>&1 ||
+      { cat "$BASE/initdb.log"; return 1; }
     printf "listen_addresses = '127.0.0.1'\nport = %s\nunix_socket_directories = ''\nfsync = off\n" "$PORT" >>"$DATA/postgresql.conf"
     printf "host all all 127.0.0.1/32 trust\n" >"$DATA/pg_hba.conf"
   fi
-  as_pg "$BIN/pg_ctl" -D "$DATA" -l "$LOG" -w -t 60 start >/dev/null || { tail -20 "$LOG"; return 1; }
-  if [ ! -f "$OUT/$PORT/loaded" ]; then   # first start, or a load that failed: load again
+  running || as_pg "$BIN/pg_ctl" -D "$DATA" -l "$LOG" -w -t 60 start >/dev/null || { tail -20 "$LOG"; return 1; }
+  if [ ! -f "$BASE/loaded" ]; then   # first start, or a load that failed: load again
     psql_ -d postgres -c "DROP DATABASE IF EXISTS tenant" -c "CREATE DATABASE tenant" || return 1
     for f in "$SQL"/*.sql; do
       [ -f "$f" ] || continue
       psql_ -d tenant -f "$f" >/dev/null || { echo "loading $(basename "$f") failed"; return 1; }
     done
-    touch "$OUT/$PORT/loaded"
+    touch "$BASE/loaded"
   fi
   echo "PostgreSQL runs on 127.0.0.1:$PORT (database tenant)"
 }
@@ -34,6 +36,6 @@ stop() { if running; then as_pg "$BIN/pg_ctl" -D "$DATA" -m fast -w stop >/dev/n
 case "$1" in
 start) start ;;
 stop) stop ;;
-reset) stop; rm -rf "${OUT:?}/$PORT"; start ;;
+reset) stop; rm -rf "${BASE:?}"; start ;;
 *) echo "usage: $0 start|stop|reset [port]"; exit 2 ;;
 esac
