@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using System.Collections.Generic;
 using static DataLayer.QuerySyntax;
@@ -9,16 +10,16 @@ namespace DataLayer
     public class BulkInsert : IDisposable
     {
         private ISessionContext m_Context;
-        private SqlConnection m_connection;
+        private DbConnection m_connection;
         private IConnection m_outerConnection;
-        private SqlTransaction m_transaction;
+        private DbTransaction m_transaction;
         private DataTable m_table;
         private bool useServerTimeZone;
         public BulkInsert(string sDatabaseId)
         {
             ConnectionParams connectionParams = ODB.GetConnectionParams(sDatabaseId);
             useServerTimeZone = connectionParams.UseServerTimeZone;
-            m_connection = new SqlConnection(connectionParams.ConnectionString);
+            m_connection = DbProviderFactoryUtils.CreateConnection(connectionParams);
             m_transaction = null;
             m_outerConnection = null;
         }
@@ -35,7 +36,7 @@ namespace DataLayer
         {
             this.m_Context = context;
             ConnectionParams connectionParams = ODB.GetConnectionParams(context.ApplicationID());
-            this.m_connection = new SqlConnection(connectionParams.ConnectionString);
+            this.m_connection = DbProviderFactoryUtils.CreateConnection(connectionParams);
             this.m_transaction = null;
             this.m_outerConnection = null;
             useServerTimeZone = connectionParams.UseServerTimeZone;
@@ -61,7 +62,7 @@ namespace DataLayer
             m_table = new DataTable(sTable);
             if (m_connection.State == System.Data.ConnectionState.Closed)
                 DataLayer.Connection.OpenConnection(m_connection, m_Context);
-            SqlDataAdapter adapter = new SqlDataAdapter("SELECT * FROM " + QuoteTableName(sTable), m_connection);
+            DbDataAdapter adapter = DbProviderFactoryUtils.CreateDataAdapter(m_connection, "SELECT * FROM " + QuoteTableName(sTable));
             adapter.SelectCommand.Transaction = m_transaction;
             adapter.FillSchema(m_table, SchemaType.Source);
         }
@@ -99,14 +100,20 @@ namespace DataLayer
             if (m_table == null)
                 throw new ApplicationException("BulkInsert::Insert - table is not set");
 
+            if (m_connection is SqlServerStandIn.StandInConnection)
+            {
+                SqlServerStandIn.StandInBulkCopy.WriteToServer(m_connection, m_transaction, m_table);
+                m_table.Rows.Clear();
+                return;
+            }
             SqlBulkCopy objectBulkCopy;
             if (this.m_transaction != null)
             {
-                objectBulkCopy = new SqlBulkCopy(m_connection, SqlBulkCopyOptions.KeepIdentity, m_transaction);
+                objectBulkCopy = new SqlBulkCopy((SqlConnection)m_connection, SqlBulkCopyOptions.KeepIdentity, (SqlTransaction)m_transaction);
             }
             else
             {
-                objectBulkCopy = new SqlBulkCopy(m_connection);
+                objectBulkCopy = new SqlBulkCopy((SqlConnection)m_connection);
             }
 
             objectBulkCopy.DestinationTableName = m_table.TableName;

@@ -82,7 +82,7 @@ namespace DataLayer
 
 			_connectionString = connectionParams.ConnectionString;
 
-			DbProviderFactory dbFactory = DbProviderFactoryUtils.GetDbProviderFactory(DbProviderFactoryUtils.DataAccessProviderTypes.SqlServer);
+			DbProviderFactory dbFactory = DbProviderFactoryUtils.GetDbProviderFactory(provider);
 			_dbConnection = dbFactory.CreateConnection();
 			_dbConnection.ConnectionString = _connectionString;
 			
@@ -558,14 +558,14 @@ namespace DataLayer
 
 		#endregion
 
-		public SqlConnection GetSQLConnection()
+		public DbConnection GetSQLConnection()
 		{
-			return _dbConnection as SqlConnection;
+			return _dbConnection;
 		}
 
-		public SqlTransaction GetSQLTransaction()
+		public DbTransaction GetSQLTransaction()
 		{
-			return _transaction as SqlTransaction;
+			return _transaction;
 		}
 
 		public static void OpenConnection(DbConnection dbConnection, ISessionContext context)
@@ -768,7 +768,7 @@ namespace DataLayer
 
 			_connectionString = connectionParams.ConnectionString;
 
-			DbProviderFactory dbFactory = DbProviderFactoryUtils.GetDbProviderFactory(DbProviderFactoryUtils.DataAccessProviderTypes.SqlServer);
+			DbProviderFactory dbFactory = DbProviderFactoryUtils.GetDbProviderFactory(provider);
 			_dbConnection = dbFactory.CreateConnection();
 			_dbConnection.ConnectionString = _connectionString;
 

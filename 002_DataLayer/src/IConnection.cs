@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Microsoft.Data.SqlClient;
 
 namespace DataLayer
 {
@@ -53,8 +52,8 @@ namespace DataLayer
 
 		bool SetExecutionMode(ExecutionMode mode);
 
-		SqlConnection GetSQLConnection();
+		DbConnection GetSQLConnection();
 
-		SqlTransaction GetSQLTransaction();
+		DbTransaction GetSQLTransaction();
 	}
 }

@@ -2904,12 +2904,12 @@ namespace DataLayer
             List<string> tableRefs = new List<string>();
 
             string connectionString = ODB.GetConnectionParams(sessionContext).ConnectionString;
-            using (SqlConnection conn = new SqlConnection(connectionString))
+            using (DbConnection conn = DbProviderFactoryUtils.CreateConnection(ODB.GetConnectionParams(sessionContext)))
             {
                 conn.Open();
-                SqlCommand cmd = conn.CreateCommand();
+                DbCommand cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT TableRef FROM Bradalin_def_tables WHERE Definition LIKE '%Password%'";
-                SqlDataReader sqlReader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess);
+                DbDataReader sqlReader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess);
                 while (sqlReader.Read())
                 {
                     tableRefs.Add(sqlReader.GetString(0));

@@ -1,0 +1,188 @@
+-- Stands in for SQL Server's built-ins in the tenant database (PostgreSQL 15), for the T-SQL that the data layer
+-- writes and that stubs/SqlServerStandIn translates at execute time: case-insensitive strings (citext), string '+',
+-- bit compared with 0/1, ISNULL, GETUTCDATE/GETDATE, DATEADD/DATEDIFF/DATEPART (the translator quotes the date part),
+-- LEN, CHARINDEX, NEWID, full-text CONTAINS/FREETEXT as a substring match. Loaded first, as the superuser.
+
+CREATE EXTENSION IF NOT EXISTS citext;
+
+-- SQL Server's dbo schema: the translator drops the "dbo." prefix, objects live in public.
+CREATE SCHEMA IF NOT EXISTS dbo;
+
+-- bit: SQL Server stores 0/1 into bit columns and reads bit as 0/1; the data layer writes bools as the ints 0 and 1.
+UPDATE pg_cast SET castcontext = 'a'
+ WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
+UPDATE pg_cast SET castcontext = 'a'
+ WHERE castsource = 'boolean'::regtype AND casttarget = 'integer'::regtype;
+
+CREATE FUNCTION tsql_bool_eq_int(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = ($2 <> 0)';
+CREATE FUNCTION tsql_bool_ne_int(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 <> ($2 <> 0)';
+CREATE FUNCTION tsql_int_eq_bool(integer, boolean) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT ($1 <> 0) = $2';
+CREATE FUNCTION tsql_int_ne_bool(integer, boolean) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT ($1 <> 0) <> $2';
+CREATE OPERATOR = (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = tsql_bool_eq_int, COMMUTATOR = =, NEGATOR = <>);
+CREATE OPERATOR <> (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = tsql_bool_ne_int, COMMUTATOR = <>, NEGATOR = =);
+CREATE OPERATOR = (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql_int_eq_bool, COMMUTATOR = =, NEGATOR = <>);
+CREATE OPERATOR <> (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql_int_ne_bool, COMMUTATOR = <>, NEGATOR = =);
+
+-- string concatenation with '+' (NULL + 'x' is NULL, as with CONCAT_NULL_YIELDS_NULL)
+CREATE FUNCTION tsql_concat(text, text) RETURNS text LANGUAGE sql IMMUTABLE AS 'SELECT $1 || $2';
+CREATE FUNCTION tsql_concat(citext, citext) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1::text || $2::text)::citext';
+CREATE FUNCTION tsql_concat(citext, text) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1::text || $2)::citext';
+CREATE FUNCTION tsql_concat(text, citext) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1 || $2::text)::citext';
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_concat);
+CREATE OPERATOR + (LEFTARG = citext, RIGHTARG = citext, FUNCTION = tsql_concat);
+CREATE OPERATOR + (LEFTARG = citext, RIGHTARG = text, FUNCTION = tsql_concat);
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = citext, FUNCTION = tsql_concat);
+
+-- ISNULL(a, b)
+CREATE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'SELECT coalesce($1, $2)';
+CREATE FUNCTION isnull(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT coalesce($1, $2 <> 0)';
+CREATE FUNCTION iif(boolean, anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE
+  AS 'SELECT CASE WHEN $1 THEN $2 ELSE $3 END';
+
+-- dates: datetime is timestamp (without time zone)
+CREATE FUNCTION getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS $$SELECT statement_timestamp() AT TIME ZONE 'UTC'$$;
+CREATE FUNCTION sysutcdatetime() RETURNS timestamp LANGUAGE sql STABLE AS $$SELECT statement_timestamp() AT TIME ZONE 'UTC'$$;
+CREATE FUNCTION getdate() RETURNS timestamp LANGUAGE sql STABLE AS 'SELECT statement_timestamp()::timestamp';
+CREATE FUNCTION sysdatetime() RETURNS timestamp LANGUAGE sql STABLE AS 'SELECT statement_timestamp()::timestamp';
+
+-- the date part names and abbreviations of DATEADD/DATEDIFF/DATEPART
+CREATE FUNCTION tsql_datepart_name(part text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
+SELECT CASE lower(trim(part))
+  WHEN 'year' THEN 'year' WHEN 'yy' THEN 'year' WHEN 'yyyy' THEN 'year'
+  WHEN 'quarter' THEN 'quarter' WHEN 'qq' THEN 'quarter' WHEN 'q' THEN 'quarter'
+  WHEN 'month' THEN 'month' WHEN 'mm' THEN 'month' WHEN 'm' THEN 'month'
+  WHEN 'dayofyear' THEN 'dayofyear' WHEN 'dy' THEN 'dayofyear' WHEN 'y' THEN 'dayofyear'
+  WHEN 'day' THEN 'day' WHEN 'dd' THEN 'day' WHEN 'd' THEN 'day'
+  WHEN 'week' THEN 'week' WHEN 'wk' THEN 'week' WHEN 'ww' THEN 'week'
+  WHEN 'weekday' THEN 'weekday' WHEN 'dw' THEN 'weekday' WHEN 'w' THEN 'weekday'
+  WHEN 'hour' THEN 'hour' WHEN 'hh' THEN 'hour'
+  WHEN 'minute' THEN 'minute' WHEN 'mi' THEN 'minute' WHEN 'n' THEN 'minute'
+  WHEN 'second' THEN 'second' WHEN 'ss' THEN 'second' WHEN 's' THEN 'second'
+  WHEN 'millisecond' THEN 'millisecond' WHEN 'ms' THEN 'millisecond'
+  WHEN 'microsecond' THEN 'microsecond' WHEN 'mcs' THEN 'microsecond'
+  WHEN 'nanosecond' THEN 'nanosecond' WHEN 'ns' THEN 'nanosecond'
+  WHEN 'iso_week' THEN 'iso_week' WHEN 'isowk' THEN 'iso_week' WHEN 'isoww' THEN 'iso_week'
+  ELSE lower(trim(part)) END
+$$;
+
+CREATE FUNCTION dateadd(part text, n double precision, d timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$
+SELECT CASE tsql_datepart_name(part)
+  WHEN 'year' THEN d + make_interval(years => trunc(n)::int)
+  WHEN 'quarter' THEN d + make_interval(months => 3 * trunc(n)::int)
+  WHEN 'month' THEN d + make_interval(months => trunc(n)::int)
+  WHEN 'dayofyear' THEN d + make_interval(days => trunc(n)::int)
+  WHEN 'day' THEN d + make_interval(days => trunc(n)::int)
+  WHEN 'weekday' THEN d + make_interval(days => trunc(n)::int)
+  WHEN 'week' THEN d + make_interval(weeks => trunc(n)::int)
+  WHEN 'hour' THEN d + trunc(n) * interval '1 hour'
+  WHEN 'minute' THEN d + trunc(n) * interval '1 minute'
+  WHEN 'second' THEN d + trunc(n) * interval '1 second'
+  WHEN 'millisecond' THEN d + trunc(n) * interval '1 millisecond'
+  WHEN 'microsecond' THEN d + trunc(n) * interval '1 microsecond'
+  WHEN 'nanosecond' THEN d + trunc(n / 1000) * interval '1 microsecond'
+  END
+$$;
+
+CREATE FUNCTION datepart(part text, d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS $$
+SELECT CASE tsql_datepart_name(part)
+  WHEN 'year' THEN extract(year FROM d)::int
+  WHEN 'quarter' THEN extract(quarter FROM d)::int
+  WHEN 'month' THEN extract(month FROM d)::int
+  WHEN 'dayofyear' THEN extract(doy FROM d)::int
+  WHEN 'day' THEN extract(day FROM d)::int
+  WHEN 'week' THEN ((extract(doy FROM d)::int - 1 + extract(dow FROM date_trunc('year', d))::int) / 7) + 1
+  WHEN 'weekday' THEN extract(dow FROM d)::int + 1
+  WHEN 'hour' THEN extract(hour FROM d)::int
+  WHEN 'minute' THEN extract(minute FROM d)::int
+  WHEN 'second' THEN floor(extract(second FROM d))::int
+  WHEN 'millisecond' THEN (floor(extract(milliseconds FROM d))::int % 1000)
+  WHEN 'microsecond' THEN (floor(extract(microseconds FROM d))::int % 1000000)
+  WHEN 'nanosecond' THEN (floor(extract(microseconds FROM d))::int % 1000000) * 1000
+  WHEN 'iso_week' THEN extract(week FROM d)::int
+  END
+$$;
+
+CREATE FUNCTION datename(part text, d timestamp) RETURNS text LANGUAGE sql IMMUTABLE AS $$
+SELECT CASE tsql_datepart_name(part)
+  WHEN 'month' THEN trim(to_char(d, 'FMMonth'))
+  WHEN 'weekday' THEN trim(to_char(d, 'FMDay'))
+  ELSE datepart(part, d)::text END
+$$;
+
+-- DATEDIFF counts the boundaries of the part crossed between a and b
+CREATE FUNCTION datediff(part text, a timestamp, b timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS $$
+SELECT (CASE tsql_datepart_name(part)
+  WHEN 'year' THEN extract(year FROM b) - extract(year FROM a)
+  WHEN 'quarter' THEN (extract(year FROM b) * 4 + extract(quarter FROM b)) - (extract(year FROM a) * 4 + extract(quarter FROM a))
+  WHEN 'month' THEN (extract(year FROM b) * 12 + extract(month FROM b)) - (extract(year FROM a) * 12 + extract(month FROM a))
+  WHEN 'dayofyear' THEN b::date - a::date
+  WHEN 'day' THEN b::date - a::date
+  WHEN 'weekday' THEN b::date - a::date
+  WHEN 'week' THEN ((b::date - extract(dow FROM b)::int) - (a::date - extract(dow FROM a)::int)) / 7
+  WHEN 'iso_week' THEN ((b::date - extract(dow FROM b)::int) - (a::date - extract(dow FROM a)::int)) / 7
+  WHEN 'hour' THEN (extract(epoch FROM date_trunc('hour', b)) - extract(epoch FROM date_trunc('hour', a))) / 3600
+  WHEN 'minute' THEN (extract(epoch FROM date_trunc('minute', b)) - extract(epoch FROM date_trunc('minute', a))) / 60
+  WHEN 'second' THEN extract(epoch FROM date_trunc('second', b)) - extract(epoch FROM date_trunc('second', a))
+  WHEN 'millisecond' THEN floor(extract(epoch FROM b) * 1000) - floor(extract(epoch FROM a) * 1000)
+  WHEN 'microsecond' THEN floor(extract(epoch FROM b) * 1000000) - floor(extract(epoch FROM a) * 1000000)
+  END)::integer
+$$;
+
+CREATE FUNCTION year(d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS 'SELECT extract(year FROM d)::int';
+CREATE FUNCTION month(d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS 'SELECT extract(month FROM d)::int';
+CREATE FUNCTION day(d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS 'SELECT extract(day FROM d)::int';
+
+-- strings (case-insensitive like SQL Server's default collation)
+CREATE FUNCTION len(s text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$SELECT length(rtrim(s, ' '))$$;
+CREATE FUNCTION charindex(needle text, haystack text) RETURNS integer LANGUAGE sql IMMUTABLE
+  AS 'SELECT strpos(lower(haystack), lower(needle))';
+CREATE FUNCTION charindex(needle text, haystack text, start integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$
+SELECT CASE WHEN start IS NULL OR start <= 1 THEN strpos(lower(haystack), lower(needle))
+  ELSE (SELECT CASE WHEN p = 0 THEN 0 ELSE p + start - 1 END FROM strpos(lower(substr(haystack, start)), lower(needle)) AS p)
+  END
+$$;
+CREATE FUNCTION isnumeric(s text) RETURNS integer LANGUAGE sql IMMUTABLE
+  AS $$SELECT CASE WHEN s ~ '^\s*[-+]?([0-9]+\.?[0-9]*|\.[0-9]+)([eE][-+]?[0-9]+)?\s*$' THEN 1 ELSE 0 END$$;
+CREATE FUNCTION round(v double precision, digits integer) RETURNS double precision LANGUAGE sql IMMUTABLE
+  AS 'SELECT round(v::numeric, digits)::double precision';
+
+CREATE FUNCTION newid() RETURNS citext LANGUAGE sql VOLATILE AS 'SELECT upper(gen_random_uuid()::text)::citext';
+
+-- OBJECT_ID('dbo.Table'): the table's oid, or NULL
+CREATE FUNCTION object_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$
+SELECT to_regclass(lower(replace(replace(regexp_replace(name, '^(\[?dbo\]?\.)', '', 'i'), '[', ''), ']', '')))::oid::integer
+$$;
+CREATE FUNCTION object_id(name text, kind text) RETURNS integer LANGUAGE sql STABLE AS 'SELECT object_id(name)';
+
+-- full text: CONTAINS/CONTAINSTABLE (every term) and FREETEXT/FREETEXTTABLE (any term) as a case-insensitive substring
+-- match of the terms of the search condition ("word*", FORMSOF(INFLECTIONAL, "word"), plain words)
+CREATE FUNCTION tsql_fulltext_match(doc text, query text, match_all boolean) RETURNS boolean LANGUAGE plpgsql IMMUTABLE AS $$
+DECLARE
+  terms text[];
+  t text;
+  hit boolean;
+BEGIN
+  IF doc IS NULL OR query IS NULL THEN
+    RETURN false;
+  END IF;
+  SELECT array_agg(m[1]) INTO terms FROM regexp_matches(query, '"([^"]+)"', 'g') AS m;
+  IF terms IS NULL THEN
+    SELECT array_agg(w) INTO terms FROM regexp_split_to_table(query, '[\s,()]+') AS w
+     WHERE w <> '' AND upper(w) NOT IN ('AND', 'OR', 'NOT', 'NEAR', 'FORMSOF', 'INFLECTIONAL', 'THESAURUS', '&', '|', '~', '&!');
+  END IF;
+  IF terms IS NULL THEN
+    RETURN false;
+  END IF;
+  FOREACH t IN ARRAY terms LOOP
+    t := trim(trailing '*' FROM trim(t));
+    hit := t = '' OR strpos(lower(doc), lower(t)) > 0;
+    IF match_all AND NOT hit THEN
+      RETURN false;
+    END IF;
+    IF NOT match_all AND hit THEN
+      RETURN true;
+    END IF;
+  END LOOP;
+  RETURN match_all;
+END
+$$;

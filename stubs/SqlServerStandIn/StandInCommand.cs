@@ -1,0 +1,233 @@
+// Stands in for SQL Server's command (SqlCommand): translates its T-SQL to PostgreSQL when it runs (TSqlTranslator),
+// hands the parameters over in the tenant database's types, reads through StandInDataReader and raises PostgreSQL
+// errors as the SqlException that SQL Server would raise. Inside a transaction a failed INSERT/UPDATE/DELETE leaves
+// the transaction usable, as in SQL Server (a savepoint around the statement).
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using Npgsql;
+using NpgsqlTypes;
+
+namespace SqlServerStandIn
+{
+	public sealed class StandInCommand : DbCommand
+	{
+		private readonly StandInParameterCollection _parameters = new StandInParameterCollection();
+		private StandInConnection _connection;
+		private StandInTransaction _transaction;
+
+		public override string CommandText { get; set; }
+
+		public override int CommandTimeout { get; set; } = 30;
+
+		public override CommandType CommandType { get; set; } = CommandType.Text;
+
+		public override bool DesignTimeVisible { get; set; }
+
+		public override UpdateRowSource UpdatedRowSource { get; set; }
+
+		protected override DbConnection DbConnection
+		{
+			get => _connection;
+			set => _connection = (StandInConnection)value;
+		}
+
+		protected override DbParameterCollection DbParameterCollection => _parameters;
+
+		protected override DbTransaction DbTransaction
+		{
+			get => _transaction;
+			set => _transaction = (StandInTransaction)value;
+		}
+
+		public new StandInParameterCollection Parameters => _parameters;
+
+		public override void Cancel()
+		{
+			// the data layer cancels every command it disposes; a statement that has finished needs nothing
+		}
+
+		public override void Prepare()
+		{
+		}
+
+		protected override DbParameter CreateDbParameter()
+		{
+			return new StandInParameter();
+		}
+
+		public override int ExecuteNonQuery()
+		{
+			return Run(cmd => cmd.ExecuteNonQuery(), IsWrite());
+		}
+
+		public override object ExecuteScalar()
+		{
+			return Run(cmd =>
+			{
+				using (var reader = new StandInDataReader(cmd.ExecuteReader()))
+				{
+					return reader.Read() && reader.FieldCount > 0 ? reader.GetValue(0) : null;
+				}
+			}, false);
+		}
+
+		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+		{
+			return Run(cmd => new StandInDataReader(cmd.ExecuteReader(behavior)), false);
+		}
+
+		private bool IsWrite()
+		{
+			string text = (CommandText ?? "").TrimStart();
+			return text.StartsWith("insert", StringComparison.OrdinalIgnoreCase)
+				|| text.StartsWith("update", StringComparison.OrdinalIgnoreCase)
+				|| text.StartsWith("delete", StringComparison.OrdinalIgnoreCase);
+		}
+
+		private T Run<T>(Func<NpgsqlCommand, T> execute, bool savepoint)
+		{
+			if (_connection == null)
+				throw new InvalidOperationException("The command has no connection.");
+			var translated = CommandType == CommandType.StoredProcedure
+				? new TranslatedSql(CommandText, new string[0])
+				: TSqlTranslator.Translate(CommandText);
+			bool inTransaction = _transaction != null && _transaction.Connection != null;
+			bool untypedStrings = true;
+			while (true)
+			{
+				using (var cmd = new NpgsqlCommand(translated.Sql, _connection.Inner))
+				{
+					cmd.CommandType = CommandType;
+					cmd.CommandTimeout = CommandTimeout;
+					if (inTransaction)
+						cmd.Transaction = _transaction.Inner;
+					foreach (var p in _parameters.Items)
+						cmd.Parameters.Add(ToNpgsql(p, translated, untypedStrings));
+					bool useSavepoint = savepoint && inTransaction;
+					if (useSavepoint)
+						Simple("SAVEPOINT tsql_statement");
+					try
+					{
+						T result = execute(cmd);
+						if (useSavepoint)
+							Simple("RELEASE SAVEPOINT tsql_statement");
+						return result;
+					}
+					catch (PostgresException pex)
+					{
+						if (useSavepoint)
+							Simple("ROLLBACK TO SAVEPOINT tsql_statement");
+						// a string parameter whose type PostgreSQL can't infer from its place (SELECT @p0 ...): send it as text
+						if (pex.SqlState == "42P18" && untypedStrings && !inTransaction)
+						{
+							untypedStrings = false;
+							continue;
+						}
+						throw StandInErrors.Translate(pex);
+					}
+					catch (NpgsqlException nex)
+					{
+						throw StandInErrors.Translate(nex);
+					}
+				}
+			}
+		}
+
+		private void Simple(string sql)
+		{
+			using (var cmd = new NpgsqlCommand(sql, _connection.Inner, _transaction.Inner))
+				cmd.ExecuteNonQuery();
+		}
+
+		/// <summary>The value as PostgreSQL takes it in the tenant database's types (strings for uniqueidentifier,
+		/// strings as untyped literals so that they take the type of their column).</summary>
+		private static NpgsqlParameter ToNpgsql(StandInParameter p, TranslatedSql translated, bool untypedStrings)
+		{
+			string name = (p.ParameterName ?? "").StartsWith("@") ? p.ParameterName.Substring(1) : p.ParameterName;
+			var np = new NpgsqlParameter { ParameterName = name, Direction = p.Direction };
+			object v = p.Value;
+			if (v == null || v is DBNull)
+			{
+				np.Value = DBNull.Value;
+				if (p.IsDbTypeSet && p.DbType != DbType.String && p.DbType != DbType.AnsiString)
+					np.DbType = p.DbType;
+				else
+					np.NpgsqlDbType = NpgsqlDbType.Unknown;
+				return np;
+			}
+			if (v is Enum)
+				v = Convert.ChangeType(v, Enum.GetUnderlyingType(v.GetType()), CultureInfo.InvariantCulture);
+			switch (v)
+			{
+				case string s:
+					if (translated.LikeParameters.Contains(p.ParameterName) || translated.LikeParameters.Contains("@" + name))
+						s = TSqlTranslator.ConvertLikePattern(s);
+					np.Value = s;
+					np.NpgsqlDbType = untypedStrings ? NpgsqlDbType.Unknown : NpgsqlDbType.Text;
+					break;
+				case char c:
+					np.Value = c.ToString();
+					np.NpgsqlDbType = untypedStrings ? NpgsqlDbType.Unknown : NpgsqlDbType.Text;
+					break;
+				case Guid g:
+					np.Value = g.ToString("D").ToUpperInvariant();
+					np.NpgsqlDbType = untypedStrings ? NpgsqlDbType.Unknown : NpgsqlDbType.Text;
+					break;
+				case bool b:
+					np.Value = b;
+					np.NpgsqlDbType = NpgsqlDbType.Boolean;
+					break;
+				case byte _:
+				case sbyte _:
+					np.Value = Convert.ToInt16(v, CultureInfo.InvariantCulture);
+					np.NpgsqlDbType = NpgsqlDbType.Smallint;
+					break;
+				case ushort _:
+					np.Value = Convert.ToInt32(v, CultureInfo.InvariantCulture);
+					np.NpgsqlDbType = NpgsqlDbType.Integer;
+					break;
+				case uint _:
+					np.Value = Convert.ToInt64(v, CultureInfo.InvariantCulture);
+					np.NpgsqlDbType = NpgsqlDbType.Bigint;
+					break;
+				case ulong _:
+					np.Value = Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+					np.NpgsqlDbType = NpgsqlDbType.Numeric;
+					break;
+				case DateTime d:
+					np.Value = d;
+					np.NpgsqlDbType = p.IsDbTypeSet && p.DbType == DbType.Date ? NpgsqlDbType.Date : NpgsqlDbType.Timestamp;
+					break;
+				case DateTimeOffset dto:
+					np.Value = dto.UtcDateTime;
+					np.NpgsqlDbType = NpgsqlDbType.Timestamp;
+					break;
+				case short _:
+				case int _:
+				case long _:
+				case decimal _:
+				case float _:
+				case double _:
+				case byte[] _:
+				case TimeSpan _:
+					np.Value = v;
+					break;
+				default:
+					if (v is IConvertible conv && conv.GetTypeCode() == TypeCode.DateTime)
+					{
+						np.Value = conv.ToDateTime(CultureInfo.InvariantCulture);
+						np.NpgsqlDbType = NpgsqlDbType.Timestamp;
+					}
+					else
+					{
+						np.Value = Convert.ToString(v, CultureInfo.InvariantCulture);
+						np.NpgsqlDbType = untypedStrings ? NpgsqlDbType.Unknown : NpgsqlDbType.Text;
+					}
+					break;
+			}
+			return np;
+		}
+	}
+}

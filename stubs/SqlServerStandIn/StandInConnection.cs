@@ -1,0 +1,82 @@
+// Stands in for SQL Server's connection (SqlConnection): a PostgreSQL connection (Npgsql) to the tenant database.
+using System.Data;
+using System.Data.Common;
+using System.Threading;
+using System.Threading.Tasks;
+using Npgsql;
+
+namespace SqlServerStandIn
+{
+	public sealed class StandInConnection : DbConnection
+	{
+		private readonly NpgsqlConnection _inner;
+
+		public StandInConnection()
+		{
+			_inner = new NpgsqlConnection();
+		}
+
+		public StandInConnection(string connectionString)
+		{
+			_inner = new NpgsqlConnection(connectionString);
+		}
+
+		public NpgsqlConnection Inner => _inner;
+
+		public override string ConnectionString
+		{
+			get => _inner.ConnectionString;
+			set => _inner.ConnectionString = value;
+		}
+
+		public override int ConnectionTimeout => _inner.ConnectionTimeout;
+
+		public override string Database => _inner.Database;
+
+		public override string DataSource => _inner.DataSource;
+
+		public override string ServerVersion => _inner.ServerVersion;
+
+		public override ConnectionState State => _inner.State;
+
+		public override void ChangeDatabase(string databaseName)
+		{
+			_inner.ChangeDatabase(databaseName);
+		}
+
+		public override void Open()
+		{
+			_inner.Open();
+		}
+
+		public override Task OpenAsync(CancellationToken cancellationToken)
+		{
+			return _inner.OpenAsync(cancellationToken);
+		}
+
+		public override void Close()
+		{
+			_inner.Close();
+		}
+
+		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+		{
+			// SQL Server's READ UNCOMMITTED reads are READ COMMITTED in PostgreSQL
+			return new StandInTransaction(this, _inner.BeginTransaction(isolationLevel == IsolationLevel.Unspecified
+				|| isolationLevel == IsolationLevel.ReadUncommitted || isolationLevel == IsolationLevel.Chaos
+				|| isolationLevel == IsolationLevel.Snapshot ? IsolationLevel.ReadCommitted : isolationLevel));
+		}
+
+		protected override DbCommand CreateDbCommand()
+		{
+			return new StandInCommand { Connection = this };
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				_inner.Dispose();
+			base.Dispose(disposing);
+		}
+	}
+}

@@ -1,0 +1,578 @@
+// Stands in for SQL Server: translates the T-SQL that the data layer writes into PostgreSQL at execute time.
+// [x] and "x" become lower-case "x"; N'..' becomes '..'; the dbo. prefix, table hints (WITH (NOLOCK), (NOLOCK),
+// UPDLOCK, ROWLOCK, READPAST ...), join hints (INNER MERGE JOIN), OPTION (...) and SET NOCOUNT/XACT_ABORT/ANSI_*/
+// TRANSACTION ISOLATION LEVEL statements are dropped; TOP n / TOP (n) becomes LIMIT at the end of its SELECT;
+// DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
+// types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
+// match (tsql_fulltext_match in 01-compat.sql). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
+// 01-compat.sql accept them).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace SqlServerStandIn
+{
+	public static class TSqlTranslator
+	{
+		private const int CacheLimit = 10000;
+		private static readonly ConcurrentDictionary<string, TranslatedSql> _cache = new ConcurrentDictionary<string, TranslatedSql>();
+
+		private static readonly HashSet<string> _tableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"NOLOCK", "READUNCOMMITTED", "UPDLOCK", "ROWLOCK", "READPAST", "HOLDLOCK", "NOWAIT", "PAGLOCK", "TABLOCK",
+			"TABLOCKX", "XLOCK", "READCOMMITTED", "READCOMMITTEDLOCK", "REPEATABLEREAD", "SERIALIZABLE", "SNAPSHOT",
+			"FORCESEEK", "FORCESCAN", "NOEXPAND", "INDEX", "KEEPIDENTITY", "KEEPDEFAULTS", "IGNORE_CONSTRAINTS", "IGNORE_TRIGGERS"
+		};
+
+		private static readonly HashSet<string> _onOffOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"NOCOUNT", "XACT_ABORT", "ANSI_NULLS", "ANSI_WARNINGS", "ANSI_PADDING", "ANSI_NULL_DFLT_ON", "QUOTED_IDENTIFIER",
+			"ARITHABORT", "ARITHIGNORE", "CONCAT_NULL_YIELDS_NULL", "NUMERIC_ROUNDABORT", "IMPLICIT_TRANSACTIONS", "FMTONLY"
+		};
+
+		private static readonly HashSet<string> _valueOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"DEADLOCK_PRIORITY", "LOCK_TIMEOUT", "DATEFIRST", "DATEFORMAT", "LANGUAGE"
+		};
+
+		private static readonly HashSet<string> _datePartFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"DATEADD", "DATEDIFF", "DATEDIFF_BIG", "DATEPART", "DATENAME"
+		};
+
+		public static TranslatedSql Translate(string sql)
+		{
+			if (string.IsNullOrEmpty(sql))
+				return new TranslatedSql(sql, new string[0]);
+			if (_cache.TryGetValue(sql, out var cached))
+				return cached;
+			var tokens = TSqlLexer.Tokenize(sql);
+			DropDboPrefix(tokens);
+			DropSetOptions(tokens);
+			DropHints(tokens);
+			RewriteFullText(tokens);
+			RewriteFunctions(tokens);
+			RewriteTop(tokens);
+			var likeParameters = RewriteLikePatterns(tokens);
+			var result = new TranslatedSql(Render(tokens), likeParameters);
+			if (_cache.Count > CacheLimit)
+				_cache.Clear();
+			_cache[sql] = result;
+			return result;
+		}
+
+		/// <summary>T-SQL LIKE pattern to PostgreSQL's: [x] escapes of one character become \x, a backslash is escaped.</summary>
+		public static string ConvertLikePattern(string pattern)
+		{
+			if (pattern == null || (pattern.IndexOf('[') < 0 && pattern.IndexOf('\\') < 0))
+				return pattern;
+			var sb = new StringBuilder(pattern.Length + 8);
+			for (int i = 0; i < pattern.Length; i++)
+			{
+				char c = pattern[i];
+				if (c == '[' && i + 2 < pattern.Length && pattern[i + 2] == ']')
+				{
+					char x = pattern[i + 1];
+					if (x == '%' || x == '_' || x == '\\')
+						sb.Append('\\');
+					sb.Append(x);
+					i += 2;
+				}
+				else if (c == '\\')
+				{
+					sb.Append("\\\\");
+				}
+				else
+				{
+					sb.Append(c);
+				}
+			}
+			return sb.ToString();
+		}
+
+		private static string Render(List<TSqlToken> tokens)
+		{
+			var sb = new StringBuilder();
+			foreach (var t in tokens)
+			{
+				if (sb.Length > 0 && t.SpaceBefore)
+					sb.Append(' ');
+				sb.Append(t.Text);
+			}
+			return sb.ToString();
+		}
+
+		private static void Remove(List<TSqlToken> tokens, int start, int count)
+		{
+			if (count <= 0)
+				return;
+			bool space = tokens[start].SpaceBefore;
+			tokens.RemoveRange(start, count);
+			if (start < tokens.Count && space)
+				tokens[start].SpaceBefore = true;
+		}
+
+		private static TSqlToken Word(string text, bool space = true)
+		{
+			return new TSqlToken(TSqlTokenKind.Word, text, space);
+		}
+
+		private static TSqlToken Symbol(string text, bool space = true)
+		{
+			return new TSqlToken(TSqlTokenKind.Symbol, text, space);
+		}
+
+		private static int FindClose(List<TSqlToken> tokens, int open)
+		{
+			int depth = 0;
+			for (int i = open; i < tokens.Count; i++)
+			{
+				if (tokens[i].IsSymbol("(")) depth++;
+				else if (tokens[i].IsSymbol(")") && --depth == 0) return i;
+			}
+			return -1;
+		}
+
+		/// <summary>Argument ranges [start, end) of the call whose parentheses are at open and close.</summary>
+		private static List<KeyValuePair<int, int>> SplitArguments(List<TSqlToken> tokens, int open, int close)
+		{
+			var args = new List<KeyValuePair<int, int>>();
+			int depth = 0, start = open + 1;
+			for (int i = open + 1; i < close; i++)
+			{
+				if (tokens[i].IsSymbol("(")) depth++;
+				else if (tokens[i].IsSymbol(")")) depth--;
+				else if (depth == 0 && tokens[i].IsSymbol(","))
+				{
+					args.Add(new KeyValuePair<int, int>(start, i));
+					start = i + 1;
+				}
+			}
+			if (close > open + 1)
+				args.Add(new KeyValuePair<int, int>(start, close));
+			return args;
+		}
+
+		private static bool IsCall(List<TSqlToken> tokens, int i, string name)
+		{
+			return tokens[i].IsWord(name) && i + 1 < tokens.Count && tokens[i + 1].IsSymbol("(")
+				&& (i == 0 || !tokens[i - 1].IsSymbol("."));
+		}
+
+		private static void DropDboPrefix(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i + 2 < tokens.Count; i++)
+			{
+				var t = tokens[i];
+				if ((t.IsWord("dbo") || (t.Kind == TSqlTokenKind.QuotedIdentifier && t.Text == "\"dbo\""))
+					&& tokens[i + 1].IsSymbol(".") && (i == 0 || !tokens[i - 1].IsSymbol(".")))
+				{
+					Remove(tokens, i, 2);
+				}
+			}
+		}
+
+		private static void DropSetOptions(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i + 1 < tokens.Count; i++)
+			{
+				if (!tokens[i].IsWord("SET") || tokens[i + 1].Kind != TSqlTokenKind.Word)
+					continue;
+				string option = tokens[i + 1].Text;
+				int count = 0;
+				if (_onOffOptions.Contains(option) || _valueOptions.Contains(option))
+				{
+					count = 3;
+				}
+				else if (option.Equals("TRANSACTION", StringComparison.OrdinalIgnoreCase)
+					&& i + 3 < tokens.Count && tokens[i + 2].IsWord("ISOLATION") && tokens[i + 3].IsWord("LEVEL"))
+				{
+					count = 5;
+					if (i + 5 < tokens.Count && (tokens[i + 4].IsWord("READ") || tokens[i + 4].IsWord("REPEATABLE")))
+						count = 6;
+				}
+				if (count == 0)
+					continue;
+				count = Math.Min(count, tokens.Count - i);
+				if (i + count < tokens.Count && tokens[i + count].IsSymbol(";"))
+					count++;
+				Remove(tokens, i, count);
+				i--;
+			}
+			while (tokens.Count > 0 && tokens[0].IsSymbol(";"))
+				tokens.RemoveAt(0);
+		}
+
+		private static bool IsHintList(List<TSqlToken> tokens, int open, int close)
+		{
+			if (close <= open + 1)
+				return false;
+			for (int i = open + 1; i < close; i++)
+			{
+				var t = tokens[i];
+				if (t.IsSymbol(","))
+					continue;
+				if (t.Kind == TSqlTokenKind.Word && _tableHints.Contains(t.Text))
+				{
+					if (t.IsWord("INDEX") && i + 1 < close && tokens[i + 1].IsSymbol("("))
+						i = FindClose(tokens, i + 1);
+					else if (t.IsWord("INDEX") && i + 2 < close && tokens[i + 1].IsSymbol("="))
+						i += 2;
+					continue;
+				}
+				return false;
+			}
+			return true;
+		}
+
+		private static void DropHints(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				var t = tokens[i];
+				int open = -1, start = i;
+				if (t.IsWord("WITH") && i + 1 < tokens.Count && tokens[i + 1].IsSymbol("("))
+				{
+					open = i + 1;
+				}
+				else if (t.IsSymbol("(") && i > 0
+					&& (tokens[i - 1].Kind == TSqlTokenKind.Word || tokens[i - 1].Kind == TSqlTokenKind.QuotedIdentifier))
+				{
+					open = i;
+				}
+				else if (t.IsWord("OPTION") && i + 1 < tokens.Count && tokens[i + 1].IsSymbol("(") && i > 0 && !tokens[i - 1].IsSymbol("."))
+				{
+					int end = FindClose(tokens, i + 1);
+					if (end > 0)
+					{
+						Remove(tokens, i, end - i + 1);
+						i--;
+					}
+					continue;
+				}
+				else if ((t.IsWord("MERGE") || t.IsWord("HASH") || t.IsWord("LOOP") || t.IsWord("REMOTE"))
+					&& i > 0 && i + 1 < tokens.Count && tokens[i + 1].IsWord("JOIN")
+					&& (tokens[i - 1].IsWord("INNER") || tokens[i - 1].IsWord("OUTER") || tokens[i - 1].IsWord("LEFT")
+						|| tokens[i - 1].IsWord("RIGHT") || tokens[i - 1].IsWord("FULL")))
+				{
+					Remove(tokens, i, 1);
+					i--;
+					continue;
+				}
+				if (open < 0)
+					continue;
+				int close = FindClose(tokens, open);
+				if (close > 0 && IsHintList(tokens, open, close))
+				{
+					Remove(tokens, start, close - start + 1);
+					i--;
+				}
+			}
+		}
+
+		private static List<TSqlToken> Slice(List<TSqlToken> tokens, int start, int end)
+		{
+			return tokens.GetRange(start, end - start).Select(t => new TSqlToken(t.Kind, t.Text, t.SpaceBefore)).ToList();
+		}
+
+		/// <summary>The searched text of a CONTAINS column list: (a, b) → concat_ws(' ', a, b), x.* → CAST(x AS text).</summary>
+		private static List<TSqlToken> FullTextDocument(List<TSqlToken> column, string rowAlias)
+		{
+			var doc = new List<TSqlToken>();
+			if (column.Count == 1 && column[0].IsSymbol("*"))
+			{
+				doc.AddRange(new[] { Word("CAST"), Symbol("(", false), Word(rowAlias, false), Word("AS"), Word("text"), Symbol(")", false) });
+			}
+			else if (column.Count == 3 && column[1].IsSymbol(".") && column[2].IsSymbol("*"))
+			{
+				doc.AddRange(new[] { Word("CAST"), Symbol("(", false), new TSqlToken(column[0].Kind, column[0].Text, false), Word("AS"), Word("text"), Symbol(")", false) });
+			}
+			else
+			{
+				doc.AddRange(new[] { Word("concat_ws"), Symbol("(", false), new TSqlToken(TSqlTokenKind.String, "' '", false), Symbol(",", false) });
+				var inner = column;
+				if (column.Count > 1 && column[0].IsSymbol("(") && FindClose(column, 0) == column.Count - 1)
+					inner = column.GetRange(1, column.Count - 2);
+				foreach (var t in inner)
+				{
+					if (rowAlias != null && (t.Kind == TSqlTokenKind.Word || t.Kind == TSqlTokenKind.QuotedIdentifier))
+					{
+						doc.Add(Word(rowAlias));
+						doc.Add(Symbol(".", false));
+						doc.Add(new TSqlToken(t.Kind, t.Text, false));
+					}
+					else
+					{
+						doc.Add(t);
+					}
+				}
+				doc.Add(Symbol(")", false));
+			}
+			return doc;
+		}
+
+		private static void RewriteFullText(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				bool table = IsCall(tokens, i, "CONTAINSTABLE") || IsCall(tokens, i, "FREETEXTTABLE");
+				bool predicate = IsCall(tokens, i, "CONTAINS") || IsCall(tokens, i, "FREETEXT");
+				if (!table && !predicate)
+					continue;
+				bool matchAll = tokens[i].IsWord("CONTAINSTABLE") || tokens[i].IsWord("CONTAINS");
+				int close = FindClose(tokens, i + 1);
+				if (close < 0)
+					continue;
+				var args = SplitArguments(tokens, i + 1, close);
+				var replacement = new List<TSqlToken>();
+				if (table && args.Count >= 3)
+				{
+					var tableName = Slice(tokens, args[0].Key, args[0].Value);
+					var doc = FullTextDocument(Slice(tokens, args[1].Key, args[1].Value), "tsql_ft");
+					replacement.AddRange(new[] { Symbol("("), Word("SELECT", false), Word("tsql_ft"), Symbol(".", false), Word("recid", false),
+						Word("AS"), new TSqlToken(TSqlTokenKind.QuotedIdentifier, "\"key\""), Symbol(",", false), Word("1000"), Word("AS"), Word("rank"), Word("FROM") });
+					replacement.AddRange(tableName);
+					replacement.AddRange(new[] { Word("AS"), Word("tsql_ft"), Word("WHERE"), Word("tsql_fulltext_match"), Symbol("(", false) });
+					replacement.AddRange(doc);
+					replacement.Add(Symbol(",", false));
+					replacement.AddRange(Slice(tokens, args[2].Key, args[2].Value));
+					replacement.AddRange(new[] { Symbol(",", false), Word(matchAll ? "true" : "false"), Symbol(")", false), Symbol(")", false) });
+				}
+				else if (predicate && args.Count >= 2)
+				{
+					replacement.AddRange(new[] { Word("tsql_fulltext_match"), Symbol("(", false) });
+					replacement.AddRange(FullTextDocument(Slice(tokens, args[0].Key, args[0].Value), null));
+					replacement.Add(Symbol(",", false));
+					replacement.AddRange(Slice(tokens, args[1].Key, args[1].Value));
+					replacement.AddRange(new[] { Symbol(",", false), Word(matchAll ? "true" : "false"), Symbol(")", false) });
+				}
+				else
+				{
+					continue;
+				}
+				replacement[0].SpaceBefore = tokens[i].SpaceBefore;
+				tokens.RemoveRange(i, close - i + 1);
+				tokens.InsertRange(i, replacement);
+				i += replacement.Count - 1;
+			}
+		}
+
+		/// <summary>A T-SQL type name (with its length) as the PostgreSQL type of the tenant database.</summary>
+		public static string MapType(string name, string size)
+		{
+			switch (name.ToLowerInvariant())
+			{
+				case "nvarchar":
+				case "varchar":
+				case "nchar":
+				case "char":
+				case "ntext":
+				case "text":
+				case "sysname":
+				case "uniqueidentifier":
+				case "xml":
+				case "sql_variant":
+					return "citext";
+				case "bit":
+					return "boolean";
+				case "datetime":
+				case "datetime2":
+				case "smalldatetime":
+					return "timestamp";
+				case "datetimeoffset":
+					return "timestamptz";
+				case "money":
+				case "smallmoney":
+					return "numeric(19,4)";
+				case "tinyint":
+					return "smallint";
+				case "float":
+					return "double precision";
+				case "varbinary":
+				case "binary":
+				case "image":
+				case "rowversion":
+					return "bytea";
+				case "decimal":
+				case "numeric":
+					return name + (size ?? "");
+				default:
+					return name;
+			}
+		}
+
+		/// <summary>Replaces the type tokens [start, end) by the mapped PostgreSQL type.</summary>
+		private static void ReplaceType(List<TSqlToken> tokens, int start, int end)
+		{
+			if (end <= start || tokens[start].Kind != TSqlTokenKind.Word)
+				return;
+			string size = end > start + 1 ? string.Concat(tokens.GetRange(start + 1, end - start - 1).Select(t => t.Text)) : null;
+			var type = Word(MapType(tokens[start].Text, size), tokens[start].SpaceBefore);
+			tokens.RemoveRange(start, end - start);
+			tokens.Insert(start, type);
+		}
+
+		private static void RewriteFunctions(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				var t = tokens[i];
+				if (t.Kind != TSqlTokenKind.Word || i + 1 >= tokens.Count || !tokens[i + 1].IsSymbol("(") || (i > 0 && tokens[i - 1].IsSymbol(".")))
+					continue;
+				int close = FindClose(tokens, i + 1);
+				if (close < 0)
+					continue;
+				if (_datePartFunctions.Contains(t.Text))
+				{
+					if (t.IsWord("DATEDIFF_BIG"))
+						t.Text = "datediff";
+					if (tokens[i + 2].Kind == TSqlTokenKind.Word && i + 3 < close && tokens[i + 3].IsSymbol(","))
+						tokens[i + 2] = new TSqlToken(TSqlTokenKind.String, "'" + tokens[i + 2].Text.ToLowerInvariant() + "'", tokens[i + 2].SpaceBefore);
+				}
+				else if (t.IsWord("CONVERT") || t.IsWord("TRY_CONVERT"))
+				{
+					var args = SplitArguments(tokens, i + 1, close);
+					if (args.Count < 2)
+						continue;
+					var type = Slice(tokens, args[0].Key, args[0].Value);
+					var value = Slice(tokens, args[1].Key, args[1].Value);
+					var cast = new List<TSqlToken> { Word("CAST", t.SpaceBefore), Symbol("(", false) };
+					cast.AddRange(value);
+					cast.Add(Word("AS"));
+					int typeStart = cast.Count;
+					cast.AddRange(type);
+					ReplaceType(cast, typeStart, cast.Count);
+					cast.Add(Symbol(")", false));
+					tokens.RemoveRange(i, close - i + 1);
+					tokens.InsertRange(i, cast);
+				}
+				else if (t.IsWord("CAST") || t.IsWord("TRY_CAST"))
+				{
+					t.Text = "CAST";
+					int depth = 0, asIndex = -1;
+					for (int j = i + 2; j < close; j++)
+					{
+						if (tokens[j].IsSymbol("(")) depth++;
+						else if (tokens[j].IsSymbol(")")) depth--;
+						else if (depth == 0 && tokens[j].IsWord("AS")) asIndex = j;
+					}
+					if (asIndex > 0)
+						ReplaceType(tokens, asIndex + 1, close);
+				}
+				else if (t.IsWord("COUNT_BIG"))
+				{
+					t.Text = "count";
+				}
+				else if (t.IsWord("COUNT") && !(close + 1 < tokens.Count && tokens[close + 1].IsWord("OVER")))
+				{
+					tokens.Insert(close + 1, Word("AS"));
+					tokens.Insert(close + 2, Word("integer"));
+					tokens.Insert(close + 3, Symbol(")", false));
+					tokens.Insert(i, Word("CAST", t.SpaceBefore));
+					tokens.Insert(i + 1, Symbol("(", false));
+					t.SpaceBefore = false;
+					i += 2;
+				}
+			}
+		}
+
+		private static void RewriteTop(List<TSqlToken> tokens)
+		{
+			for (int i = tokens.Count - 1; i > 0; i--)
+			{
+				if (!tokens[i].IsWord("TOP"))
+					continue;
+				int select = i - 1;
+				if (tokens[select].IsWord("DISTINCT") || tokens[select].IsWord("ALL"))
+					select--;
+				if (select < 0 || !tokens[select].IsWord("SELECT"))
+					continue;
+
+				// the count: TOP n, TOP @p, TOP (expr); PERCENT and WITH TIES are dropped
+				List<TSqlToken> count;
+				int after;
+				if (i + 1 < tokens.Count && tokens[i + 1].IsSymbol("("))
+				{
+					int close = FindClose(tokens, i + 1);
+					if (close < 0)
+						continue;
+					count = Slice(tokens, i + 1, close + 1);
+					after = close + 1;
+				}
+				else if (i + 1 < tokens.Count)
+				{
+					count = Slice(tokens, i + 1, i + 2);
+					after = i + 2;
+				}
+				else
+				{
+					continue;
+				}
+				bool percent = false;
+				if (after < tokens.Count && tokens[after].IsWord("PERCENT"))
+				{
+					percent = true;
+					after++;
+				}
+				if (after + 1 < tokens.Count && tokens[after].IsWord("WITH") && tokens[after + 1].IsWord("TIES"))
+					after += 2;
+				Remove(tokens, i, after - i);
+				if (percent)
+					continue;
+
+				// the end of this SELECT: a closing parenthesis, ';', UNION/EXCEPT/INTERSECT at its depth, or the end
+				int depth = 0, end = tokens.Count;
+				bool union = false;
+				for (int j = i; j < tokens.Count; j++)
+				{
+					var t = tokens[j];
+					if (t.IsSymbol("(")) depth++;
+					else if (t.IsSymbol(")"))
+					{
+						if (depth == 0) { end = j; break; }
+						depth--;
+					}
+					else if (depth == 0 && t.IsSymbol(";")) { end = j; break; }
+					else if (depth == 0 && (t.IsWord("UNION") || t.IsWord("EXCEPT") || t.IsWord("INTERSECT"))) { end = j; union = true; break; }
+				}
+				var limit = new List<TSqlToken> { Word("LIMIT") };
+				count[0].SpaceBefore = true;
+				limit.AddRange(count);
+				if (union)
+					limit.Add(Symbol(")", false));
+				tokens.InsertRange(end, limit);
+				if (union)
+				{
+					tokens.Insert(select, Symbol("(", tokens[select].SpaceBefore));
+					tokens[select + 1].SpaceBefore = false;
+				}
+			}
+		}
+
+		private static List<string> RewriteLikePatterns(List<TSqlToken> tokens)
+		{
+			var parameters = new List<string>();
+			for (int i = 0; i + 1 < tokens.Count; i++)
+			{
+				if (!tokens[i].IsWord("LIKE"))
+					continue;
+				if (i + 3 < tokens.Count && tokens[i + 2].IsWord("ESCAPE"))
+					continue;
+				var pattern = tokens[i + 1];
+				if (pattern.Kind == TSqlTokenKind.Parameter)
+				{
+					parameters.Add(pattern.Text);
+				}
+				else if (pattern.Kind == TSqlTokenKind.String && pattern.Text.Length >= 2)
+				{
+					string inner = pattern.Text.Substring(1, pattern.Text.Length - 2);
+					pattern.Text = "'" + ConvertLikePattern(inner) + "'";
+				}
+			}
+			return parameters;
+		}
+	}
+}
