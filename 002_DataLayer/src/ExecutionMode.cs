@@ -2,10 +2,10 @@ namespace DataLayer
 {
 	public enum ExecutionMode
 	{
+		Immediate,
 		Execute,
 		Tracking,
 		Simulated,
-		Immediate,
 		Insert,
 		SmokeTest
 	}

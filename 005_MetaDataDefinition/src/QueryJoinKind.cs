@@ -2,21 +2,21 @@ namespace MetaDataDefinition
 {
 	public enum QueryJoinKind
 	{
-		Cross,
 		CrossJoin,
+		Cross = CrossJoin,
 		Default,
-		Inner,
 		InnerJoin,
+		Inner = InnerJoin,
 		InnerMergeJoin,
 		InnerOuter,
-		Left,
-		LeftJoin,
-		LeftOuter,
 		LeftOuterJoin,
+		Left = LeftOuterJoin,
+		LeftJoin = LeftOuterJoin,
+		LeftOuter = LeftOuterJoin,
 		OpeningOuter,
 		Outer,
-		Right,
-		RightOuter,
-		RightOuterJoin
+		RightOuterJoin,
+		Right = RightOuterJoin,
+		RightOuter = RightOuterJoin
 	}
 }
