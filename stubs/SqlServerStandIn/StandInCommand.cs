@@ -1,11 +1,13 @@
 // Stands in for SQL Server's command (SqlCommand): translates its T-SQL to PostgreSQL when it runs (TSqlTranslator),
 // hands the parameters over in the tenant database's types, reads through StandInDataReader and raises PostgreSQL
 // errors as the SqlException that SQL Server would raise. Inside a transaction a failed INSERT/UPDATE/DELETE leaves
-// the transaction usable, as in SQL Server (a savepoint around the statement).
+// the transaction usable, as in SQL Server (a savepoint around the statement). The command timeout is the server's
+// statement_timeout, so that a timeout cancels the statement and leaves the connection usable.
 using System;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using Microsoft.Data.SqlClient;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -54,7 +56,7 @@ namespace SqlServerStandIn
 
 		protected override DbParameter CreateDbParameter()
 		{
-			return new StandInParameter();
+			return new SqlParameter();
 		}
 
 		public override int ExecuteNonQuery()
@@ -100,11 +102,16 @@ namespace SqlServerStandIn
 				using (var cmd = new NpgsqlCommand(translated.Sql, _connection.Inner))
 				{
 					cmd.CommandType = CommandType;
-					cmd.CommandTimeout = CommandTimeout;
+					cmd.CommandTimeout = CommandTimeout == 0 ? 0 : CommandTimeout + 30;
 					if (inTransaction)
 						cmd.Transaction = _transaction.Inner;
 					foreach (var p in _parameters.Items)
 						cmd.Parameters.Add(ToNpgsql(p, translated, untypedStrings));
+					if (_connection.StatementTimeout != CommandTimeout)
+					{
+						Simple("SET statement_timeout = " + (CommandTimeout * 1000).ToString(CultureInfo.InvariantCulture));
+						_connection.StatementTimeout = CommandTimeout;
+					}
 					bool useSavepoint = savepoint && inTransaction;
 					if (useSavepoint)
 						Simple("SAVEPOINT tsql_statement");
@@ -137,13 +144,13 @@ namespace SqlServerStandIn
 
 		private void Simple(string sql)
 		{
-			using (var cmd = new NpgsqlCommand(sql, _connection.Inner, _transaction.Inner))
+			using (var cmd = new NpgsqlCommand(sql, _connection.Inner, _transaction != null && _transaction.Connection != null ? _transaction.Inner : null))
 				cmd.ExecuteNonQuery();
 		}
 
 		/// <summary>The value as PostgreSQL takes it in the tenant database's types (strings for uniqueidentifier,
 		/// strings as untyped literals so that they take the type of their column).</summary>
-		private static NpgsqlParameter ToNpgsql(StandInParameter p, TranslatedSql translated, bool untypedStrings)
+		private static NpgsqlParameter ToNpgsql(SqlParameter p, TranslatedSql translated, bool untypedStrings)
 		{
 			string name = (p.ParameterName ?? "").StartsWith("@") ? p.ParameterName.Substring(1) : p.ParameterName;
 			var np = new NpgsqlParameter { ParameterName = name, Direction = p.Direction };
@@ -151,10 +158,10 @@ namespace SqlServerStandIn
 			if (v == null || v is DBNull)
 			{
 				np.Value = DBNull.Value;
-				if (p.IsDbTypeSet && p.DbType != DbType.String && p.DbType != DbType.AnsiString)
-					np.DbType = p.DbType;
-				else
+				if (p.DbType == DbType.String || p.DbType == DbType.AnsiString || p.DbType == DbType.Guid)
 					np.NpgsqlDbType = NpgsqlDbType.Unknown;
+				else
+					np.DbType = p.DbType;
 				return np;
 			}
 			if (v is Enum)
@@ -198,7 +205,7 @@ namespace SqlServerStandIn
 					break;
 				case DateTime d:
 					np.Value = d;
-					np.NpgsqlDbType = p.IsDbTypeSet && p.DbType == DbType.Date ? NpgsqlDbType.Date : NpgsqlDbType.Timestamp;
+					np.NpgsqlDbType = p.DbType == DbType.Date ? NpgsqlDbType.Date : NpgsqlDbType.Timestamp;
 					break;
 				case DateTimeOffset dto:
 					np.Value = dto.UtcDateTime;

@@ -23,6 +23,9 @@ namespace SqlServerStandIn
 
 		public NpgsqlConnection Inner => _inner;
 
+		/// <summary>The statement_timeout (seconds) set on the session, null when not known.</summary>
+		internal int? StatementTimeout { get; set; }
+
 		public override string ConnectionString
 		{
 			get => _inner.ConnectionString;
@@ -46,16 +49,19 @@ namespace SqlServerStandIn
 
 		public override void Open()
 		{
+			StatementTimeout = null;
 			_inner.Open();
 		}
 
 		public override Task OpenAsync(CancellationToken cancellationToken)
 		{
+			StatementTimeout = null;
 			return _inner.OpenAsync(cancellationToken);
 		}
 
 		public override void Close()
 		{
+			StatementTimeout = null;
 			_inner.Close();
 		}
 

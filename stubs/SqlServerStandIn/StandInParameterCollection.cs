@@ -1,16 +1,18 @@
-// Stands in for SQL Server's parameter collection (SqlParameterCollection); names match with or without '@'.
+// Stands in for SQL Server's parameter collection (SqlParameterCollection): holds SQL Server's own parameters
+// (SqlParameter, which the data layer's command formatter reads); names match with or without '@'.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
+using Microsoft.Data.SqlClient;
 
 namespace SqlServerStandIn
 {
 	public sealed class StandInParameterCollection : DbParameterCollection
 	{
-		private readonly List<StandInParameter> _items = new List<StandInParameter>();
+		private readonly List<SqlParameter> _items = new List<SqlParameter>();
 
-		internal IEnumerable<StandInParameter> Items => _items;
+		internal IEnumerable<SqlParameter> Items => _items;
 
 		public override int Count => _items.Count;
 
@@ -23,13 +25,13 @@ namespace SqlServerStandIn
 
 		public override int Add(object value)
 		{
-			_items.Add((StandInParameter)value);
+			_items.Add((SqlParameter)value);
 			return _items.Count - 1;
 		}
 
-		public StandInParameter AddWithValue(string name, object value)
+		public SqlParameter AddWithValue(string name, object value)
 		{
-			var p = new StandInParameter(name, value);
+			var p = new SqlParameter(name, value ?? DBNull.Value);
 			_items.Add(p);
 			return p;
 		}
@@ -47,7 +49,7 @@ namespace SqlServerStandIn
 
 		public override bool Contains(object value)
 		{
-			return _items.Contains(value as StandInParameter);
+			return _items.Contains(value as SqlParameter);
 		}
 
 		public override bool Contains(string value)
@@ -67,7 +69,7 @@ namespace SqlServerStandIn
 
 		public override int IndexOf(object value)
 		{
-			return _items.IndexOf(value as StandInParameter);
+			return _items.IndexOf(value as SqlParameter);
 		}
 
 		public override int IndexOf(string parameterName)
@@ -78,12 +80,12 @@ namespace SqlServerStandIn
 
 		public override void Insert(int index, object value)
 		{
-			_items.Insert(index, (StandInParameter)value);
+			_items.Insert(index, (SqlParameter)value);
 		}
 
 		public override void Remove(object value)
 		{
-			_items.Remove(value as StandInParameter);
+			_items.Remove(value as SqlParameter);
 		}
 
 		public override void RemoveAt(int index)
@@ -113,16 +115,16 @@ namespace SqlServerStandIn
 
 		protected override void SetParameter(int index, DbParameter value)
 		{
-			_items[index] = (StandInParameter)value;
+			_items[index] = (SqlParameter)value;
 		}
 
 		protected override void SetParameter(string parameterName, DbParameter value)
 		{
 			int i = IndexOf(parameterName);
 			if (i < 0)
-				_items.Add((StandInParameter)value);
+				_items.Add((SqlParameter)value);
 			else
-				_items[i] = (StandInParameter)value;
+				_items[i] = (SqlParameter)value;
 		}
 	}
 }

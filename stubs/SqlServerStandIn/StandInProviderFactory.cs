@@ -1,6 +1,7 @@
 // Stands in for SQL Server's ADO.NET provider factory (SqlClientFactory): connections to the tenant database in
 // PostgreSQL through Npgsql, whose commands translate the data layer's T-SQL at execute time.
 using System.Data.Common;
+using Microsoft.Data.SqlClient;
 
 namespace SqlServerStandIn
 {
@@ -26,7 +27,7 @@ namespace SqlServerStandIn
 
 		public override DbParameter CreateParameter()
 		{
-			return new StandInParameter();
+			return new SqlParameter();
 		}
 
 		public override DbDataAdapter CreateDataAdapter()

@@ -32,6 +32,7 @@ namespace SqlServerStandIn
 
 		public override void Rollback()
 		{
+			_connection.StatementTimeout = null;
 			_inner.Rollback();
 			_completed = true;
 		}
@@ -40,6 +41,8 @@ namespace SqlServerStandIn
 		{
 			if (disposing)
 			{
+				if (!_completed)
+					_connection.StatementTimeout = null;
 				_inner.Dispose();
 				_completed = true;
 			}

@@ -275,7 +275,10 @@ namespace SqlServerStandIn
 
 		private static List<TSqlToken> Slice(List<TSqlToken> tokens, int start, int end)
 		{
-			return tokens.GetRange(start, end - start).Select(t => new TSqlToken(t.Kind, t.Text, t.SpaceBefore)).ToList();
+			var slice = tokens.GetRange(start, end - start).Select(t => new TSqlToken(t.Kind, t.Text, t.SpaceBefore)).ToList();
+			if (slice.Count > 0)
+				slice[0].SpaceBefore = true;
+			return slice;
 		}
 
 		/// <summary>The searched text of a CONTAINS column list: (a, b) → concat_ws(' ', a, b), x.* → CAST(x AS text).</summary>
@@ -410,7 +413,7 @@ namespace SqlServerStandIn
 			if (end <= start || tokens[start].Kind != TSqlTokenKind.Word)
 				return;
 			string size = end > start + 1 ? string.Concat(tokens.GetRange(start + 1, end - start - 1).Select(t => t.Text)) : null;
-			var type = Word(MapType(tokens[start].Text, size), tokens[start].SpaceBefore);
+			var type = Word(MapType(tokens[start].Text, size));
 			tokens.RemoveRange(start, end - start);
 			tokens.Insert(start, type);
 		}

@@ -186,3 +186,7 @@ BEGIN
   RETURN match_all;
 END
 $$;
+
+-- sys.messages: the data layer looks up the text and severity of an error number there (Command.GetSqlServerError)
+CREATE SCHEMA IF NOT EXISTS sys;
+CREATE TABLE IF NOT EXISTS sys.messages (message_id integer, language_id smallint, severity smallint, text citext);

@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition;
+using Xunit;
+
+namespace SaaS.Tests.DataLayer
+{
+	/// <summary>
+	/// The data layer's own queries and commands (T-SQL) run on PostgreSQL through the SQL Server stand-in: paging,
+	/// TOP, bracketed aliases, ISNULL, string '+', bit compared with 0/1, table hints, and SQL Server's error numbers.
+	/// </summary>
+	public class StandInProviderTests : IClassFixture<StandInDatabase>
+	{
+		private readonly StandInDatabase _db;
+
+		public StandInProviderTests(StandInDatabase db)
+		{
+			_db = db;
+			_db.Run("DELETE FROM standin_test_item");
+			using (var connection = _db.Open())
+			{
+				for (int i = 1; i <= 5; i++)
+				{
+					using (var insert = new Insert("standin_test_item") { Connection = connection })
+					{
+						insert.SetValue("RecId", "R" + i);
+						insert.SetValue("Subject", i == 3 ? null : "Printer " + i);
+						insert.SetValue("Status", i % 2 == 0 ? "Closed" : "Active");
+						insert.SetValue("IsActive", i % 2 == 1);
+						insert.SetValue("CreatedDateTime", new System.DateTime(2024, 1, i, 10, 0, 0));
+						insert.Execute();
+					}
+				}
+			}
+		}
+
+		[Fact]
+		public void PagingQueryReadsOnePageWithTotalAndSubstitutesNulls()
+		{
+			using (var connection = _db.Open())
+			{
+				var query = new Query { Connection = connection };
+				query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				query.AddFields("E0.RecId");
+				query.AddSubstitutionField("E0.Subject", "E0.Status", true, avoidNulls: true);
+				query.AddOrderBy(r => r.tf["E0.CreatedDateTime"], OrderByDirection.Descending);
+
+				using (var page = new PagingQuery(query, 1, 2) { Connection = connection })
+				{
+					Assert.Equal(5, page.SearchCount);
+					var rows = page.Select(r => r.tf["E0.RecId"].GetString() + "|" + r.tf["E0.Subject"].GetString()).ToList();
+
+					Assert.Equal(new[] { "R4|Printer 4", "R3|Active" }, rows);
+				}
+			}
+		}
+
+		[Fact]
+		public void TopQueryWithHintConcatenationAndBitCondition()
+		{
+			using (var connection = _db.Open())
+			using (var query = new Query { Connection = connection, Top = 1, Lock = QuerySyntax.LockType.NoLock })
+			{
+				query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				query.AddField("Label", r => r.tf["E0.Status"] + " / " + r.tf["E0.RecId"]);
+				query.AddWhere(r => r.tf["E0.IsActive"] == true && r.tf["E0.Status"] == "ACTIVE");
+				query.AddOrderBy(r => r.tf["E0.RecId"], OrderByDirection.Descending);
+
+				var labels = new List<string>();
+				foreach (var r in query)
+					labels.Add(r.tf["Label"].GetString());
+
+				Assert.Equal(new[] { "Active / R5" }, labels);
+			}
+		}
+
+		[Fact]
+		public void DuplicatePrimaryKeyIsAConstraintViolationAndTheTransactionGoesOn()
+		{
+			using (var connection = _db.Open())
+			{
+				var transaction = connection.StartTransaction();
+				var duplicate = new Insert("standin_test_item") { Connection = connection, IsCallerHandlingSqlConstraintExceptions = true };
+				duplicate.SetValue("RecId", "r1");
+
+				Assert.Throws<ConstraintViolationException>(() => duplicate.Execute());
+
+				var insert = new Insert("standin_test_item") { Connection = connection };
+				insert.SetValue("RecId", "R9");
+				insert.SetValue("Subject", "Printer 9");
+				insert.Execute();
+				transaction.Commit();
+			}
+			using (var connection = _db.Open())
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("standin_test_item");
+				query.AddFields("Subject");
+				query.AddWhere(r => r.tf["RecId"] == "r9");
+				Assert.Equal("Printer 9", query.FirstOrDefault(r => r.tf["Subject"].GetString()));
+			}
+		}
+
+		[Fact]
+		public void StatementTimeoutIsTheDataLayersTimeout()
+		{
+			using (var connection = _db.Open())
+			using (var command = new SimpleCommand("SELECT pg_sleep(3)") { Connection = connection, Timeout = 1 })
+			{
+				Assert.Throws<DbTimeoutException>(() => command.Execute());
+			}
+		}
+	}
+}
