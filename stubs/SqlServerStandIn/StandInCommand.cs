@@ -107,24 +107,27 @@ namespace SqlServerStandIn
 						cmd.Transaction = _transaction.Inner;
 					foreach (var p in _parameters.Items)
 						cmd.Parameters.Add(ToNpgsql(p, translated, untypedStrings));
-					if (_connection.StatementTimeout != CommandTimeout)
-					{
-						Simple("SET statement_timeout = " + (CommandTimeout * 1000).ToString(CultureInfo.InvariantCulture));
-						_connection.StatementTimeout = CommandTimeout;
-					}
-					bool useSavepoint = savepoint && inTransaction;
-					if (useSavepoint)
-						Simple("SAVEPOINT tsql_statement");
+					bool savepointSet = false;
 					try
 					{
+						if (_connection.StatementTimeout != CommandTimeout)
+						{
+							Simple("SET statement_timeout = " + (CommandTimeout * 1000).ToString(CultureInfo.InvariantCulture));
+							_connection.StatementTimeout = CommandTimeout;
+						}
+						if (savepoint && inTransaction)
+						{
+							Simple("SAVEPOINT tsql_statement");
+							savepointSet = true;
+						}
 						T result = execute(cmd);
-						if (useSavepoint)
+						if (savepointSet)
 							Simple("RELEASE SAVEPOINT tsql_statement");
 						return result;
 					}
 					catch (PostgresException pex)
 					{
-						if (useSavepoint)
+						if (savepointSet)
 							Simple("ROLLBACK TO SAVEPOINT tsql_statement");
 						// a string parameter whose type PostgreSQL can't infer from its place (SELECT @p0 ...): send it as text
 						if (pex.SqlState == "42P18" && untypedStrings && !inTransaction)

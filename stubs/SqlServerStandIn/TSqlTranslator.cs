@@ -4,7 +4,8 @@
 // TRANSACTION ISOLATION LEVEL statements are dropped; TOP n / TOP (n) becomes LIMIT at the end of its SELECT;
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
-// match (tsql_fulltext_match in 01-compat.sql). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
+// column names. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -38,6 +39,14 @@ namespace SqlServerStandIn
 			"DEADLOCK_PRIORITY", "LOCK_TIMEOUT", "DATEFIRST", "DATEFORMAT", "LANGUAGE"
 		};
 
+		// words that PostgreSQL reserves and T-SQL doesn't: as column names they are quoted ("limit")
+		private static readonly HashSet<string> _postgresReserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"LIMIT", "WINDOW", "ANALYSE", "ANALYZE", "ARRAY", "ASYMMETRIC", "BOTH", "LATERAL", "LEADING", "PLACING", "RETURNING",
+			"SYMMETRIC", "TRAILING", "VARIADIC", "VERBOSE", "FREEZE", "ILIKE", "NOTNULL", "SIMILAR", "TABLESAMPLE",
+			"CONCURRENTLY", "OVERLAPS", "COLLATION", "LOCALTIME", "LOCALTIMESTAMP", "DO"
+		};
+
 		private static readonly HashSet<string> _datePartFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
 			"DATEADD", "DATEDIFF", "DATEDIFF_BIG", "DATEPART", "DATENAME"
@@ -55,6 +64,7 @@ namespace SqlServerStandIn
 			DropHints(tokens);
 			RewriteFullText(tokens);
 			RewriteFunctions(tokens);
+			QuoteReservedWords(tokens);
 			RewriteTop(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
 			var result = new TranslatedSql(Render(tokens), likeParameters);
@@ -478,6 +488,18 @@ namespace SqlServerStandIn
 					tokens.Insert(i + 1, Symbol("(", false));
 					t.SpaceBefore = false;
 					i += 2;
+				}
+			}
+		}
+
+		private static void QuoteReservedWords(List<TSqlToken> tokens)
+		{
+			foreach (var t in tokens)
+			{
+				if (t.Kind == TSqlTokenKind.Word && _postgresReserved.Contains(t.Text))
+				{
+					t.Kind = TSqlTokenKind.QuotedIdentifier;
+					t.Text = "\"" + t.Text.ToLowerInvariant() + "\"";
 				}
 			}
 		}

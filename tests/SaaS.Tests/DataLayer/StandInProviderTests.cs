@@ -103,6 +103,29 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void BulkInsertWritesItsRowsOverTheStandInsConnection()
+		{
+			ODB.AttachDatabase("standin-test", new ConnectionParams(SqlServerStandIn.StandInProviderFactory.ProviderName, _db.ConnectionString, false, "standin-test"), false);
+			using (var bulk = new BulkInsert("standin-test", "standin_test_item"))
+			{
+				var row = bulk.CreateNewRow();
+				row.SetValue("RecId", "B1");
+				row.SetValue("Subject", "Bulk");
+				row.SetValue("IsActive", true);
+				bulk.InsertRowIntoCache(row);
+				bulk.Insert();
+			}
+			using (var connection = _db.Open())
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("standin_test_item");
+				query.AddFields("Subject", "IsActive");
+				query.AddWhere(r => r.tf["RecId"] == "b1");
+				Assert.Equal("Bulk:True", query.FirstOrDefault(r => r.tf["Subject"].GetString() + ":" + r.tf["IsActive"].FetchBool()));
+			}
+		}
+
+		[Fact]
 		public void StatementTimeoutIsTheDataLayersTimeout()
 		{
 			using (var connection = _db.Open())
