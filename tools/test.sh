@@ -2,7 +2,7 @@
 # Starts the tenant database (tools/db/db.sh), builds the web application and the tests, runs the tests under Mono
 # and ends with "N passed, N failed".
 cd "$(dirname "$0")/.."
-tools/db/db.sh start || { echo "0 passed, 1 failed"; exit 1; }
+tools/db/db.sh start "${TENANT_DB_PORT:-55433}" || { echo "0 passed, 1 failed"; exit 1; }
 if ! dotnet build tests/SaaS.Tests/SaaS.Tests.csproj -nologo -v q -clp:NoSummary; then
   echo "0 passed, 1 failed"; exit 1
 fi
