@@ -1,0 +1,34 @@
+using CentralConfig.Contract;
+using CentralConfig.StandIn;
+using DataLayer;
+using DataLayer.Security;
+using Xunit;
+
+namespace SaaS.Tests.Session
+{
+	// the farm's sign-in (the configuration stand-in of App.config) over the seeded tenant database that tools/test.sh starts
+	public class SignInTests
+	{
+		[Fact]
+		public void GoodPasswordOpensASessionInTheTenantDatabase()
+		{
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
+
+			Assert.Equal(AuthenticationStatus.Success, auth.AuthenticationStatus);
+			Assert.Equal("localhost#" + auth.SessionId + "#1", auth.SessionKey);
+			var row = SessionInfo.Select(auth.TenantId, auth.SessionId, new ConnectionParams(auth.ProviderName, auth.ConnectionString, auth.UseServerTimeZone, auth.TenantId));
+			Assert.Equal("Admin", row.LoginId);
+			Assert.True(row.IsHashValid());
+		}
+
+		[Fact]
+		public void WrongPasswordIsRefusedWithoutASession()
+		{
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#12345", "localhost", "0", null);
+
+			Assert.Equal(AuthenticationStatus.AccessDenied, auth.AuthenticationStatus);
+			Assert.Null(auth.SessionId);
+			Assert.Equal("Access denied.", new ValidateSessionException(auth.AuthenticationStatus).Message);
+		}
+	}
+}
