@@ -1146,7 +1146,14 @@ namespace SaaS.WebUI.Services
                 return new ValidateSessionException(AuthenticationStatus.AntiForge,
                     CsrfMessage(string.Format("Authentication token '{0}' value '{1}' does not match session CSRF token '{2}'", SessionCsrfTokenName, jsonCsrfString, originalCsrfToken), context.Request));
             }
-            request.ServerVariables["JsonCsrfTokenValidated"] = "yes";
+            try
+            {
+                request.ServerVariables["JsonCsrfTokenValidated"] = "yes";
+            }
+            catch (NotSupportedException)
+            {
+                // Mono's System.Web keeps the server variables read-only
+            }
             return null;
         }
 
