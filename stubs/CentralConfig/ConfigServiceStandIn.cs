@@ -85,9 +85,13 @@ namespace CentralConfig.StandIn
 
 		#region Settings
 
+		// read once: the web configuration system that Mono switches on with the first request may not see App.config
+		private static readonly System.Collections.Specialized.NameValueCollection AppSettings =
+			new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings);
+
 		private static string Setting(string key)
 		{
-			var value = ConfigurationManager.AppSettings[key];
+			var value = AppSettings[key];
 			return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 		}
 
