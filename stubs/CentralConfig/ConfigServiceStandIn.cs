@@ -146,6 +146,7 @@ namespace CentralConfig.StandIn
 							CorsUrls = new string[0],
 							MetaReadOnlyExclusionList = new List<string>(),
 							AttachmentSaveType = "Database",
+							PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
 							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout
 						};
 					}
