@@ -17,6 +17,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public Permissions? Permissions { get; set; }
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
+		public string CreatedBy { get; set; }
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
 
