@@ -256,7 +256,7 @@ CREATE TABLE IF NOT EXISTS frs_def_translations (
     createdby citext,
     createddatetime timestamp,
     modifiedby citext,
-    lastmodified timestamp
+    lastmodifieddatetime timestamp
 );
 CREATE OR REPLACE VIEW bradalin_def_translations AS SELECT * FROM frs_def_translations;
 
