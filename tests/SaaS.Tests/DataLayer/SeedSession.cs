@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using DataLayer;
+using SqlServerStandIn;
 
 namespace SaaS.Tests.DataLayer
 {
@@ -15,14 +18,33 @@ namespace SaaS.Tests.DataLayer
 		private readonly string _role;
 		private readonly string _sessionId = Guid.NewGuid().ToString("N");
 
+		private static readonly string Port = Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433";
+		private static readonly string ConnectionString = $"Host=127.0.0.1;Port={Port};Database=tenant;Username=postgres;Pooling=true";
+
+		static SeedSession()
+		{
+			try
+			{
+				using (var c = new StandInConnection(ConnectionString))
+					c.Open();
+			}
+			catch (Exception)
+			{
+				// not running: start it as tools/test.sh does
+				var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+				while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tools", "db", "db.sh")))
+					dir = dir.Parent;
+				if (dir != null)
+					using (var p = Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(dir.FullName, "tools", "db", "db.sh")}\" start {Port}") { UseShellExecute = false }))
+						p.WaitForExit();
+			}
+		}
+
 		public SeedSession(string loginId, string role)
 		{
 			_loginId = loginId;
 			_role = role;
-			new StandInDatabase();   // starts the database when it isn't running
-			string port = Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433";
-			ODB.AttachDatabase(Tenant, _sessionId, new ConnectionParams("SqlServerStandIn",
-				$"Host=127.0.0.1;Port={port};Database=tenant;Username=postgres;Pooling=true", false, Tenant), false);
+			ODB.AttachDatabase(Tenant, _sessionId, new ConnectionParams(StandInProviderFactory.ProviderName, ConnectionString, false, Tenant), false);
 		}
 
 		public string LoginID() => _loginId;
