@@ -19,11 +19,12 @@ CREATE TABLE IF NOT EXISTS frs_def_tables (
 CREATE OR REPLACE VIEW bradalin_def_tables AS SELECT * FROM frs_def_tables;
 
 CREATE TABLE IF NOT EXISTS frs_def_relationships (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     mastertableref citext NOT NULL,
     childtableref citext NOT NULL,
     nameinmaster citext,
     nameinchild citext,
+    designername citext,
     definition citext NOT NULL,
     lastmodified timestamp NOT NULL DEFAULT now(),
     modifiedby citext,
@@ -45,6 +46,7 @@ CREATE OR REPLACE VIEW bradalin_def_rules AS SELECT * FROM frs_def_rules;
 CREATE TABLE IF NOT EXISTS frs_def_rulesoverride (
     tableref citext NOT NULL,
     overridekey citext NOT NULL,
+    isactive boolean NOT NULL DEFAULT true,
     definition citext NOT NULL,
     lastmodified timestamp NOT NULL DEFAULT now(),
     modifiedby citext,
@@ -55,7 +57,7 @@ CREATE TABLE IF NOT EXISTS frs_def_rulesoverride (
 CREATE OR REPLACE VIEW bradalin_def_rulesoverride AS SELECT * FROM frs_def_rulesoverride;
 
 CREATE TABLE IF NOT EXISTS frs_def_businessrules (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     name citext NOT NULL,
     tableref citext,
     othertableref citext,
@@ -63,6 +65,8 @@ CREATE TABLE IF NOT EXISTS frs_def_businessrules (
     expirationdate timestamp,
     disable boolean NOT NULL DEFAULT false,
     isvisible boolean NOT NULL DEFAULT true,
+    objectid citext,
+    subscriptionid citext,
     definition citext NOT NULL,
     lastmodified timestamp NOT NULL DEFAULT now(),
     modifiedby citext,
@@ -170,6 +174,8 @@ CREATE TABLE IF NOT EXISTS frs_def_quick_actions (
     objecttype citext,
     execconfirmmsg citext,
     isdisabled boolean NOT NULL DEFAULT false,
+    isinternal boolean NOT NULL DEFAULT false,
+    hidefromui boolean NOT NULL DEFAULT false,
     definition citext NOT NULL,
     lastmodified timestamp NOT NULL DEFAULT now(),
     modifiedby citext,
@@ -190,7 +196,7 @@ CREATE OR REPLACE VIEW bradalin_def_counters AS SELECT * FROM frs_def_counters;
 
 -- roles, workspaces, branding, policies ----------------------------------------
 CREATE TABLE IF NOT EXISTS frs_def_role (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     roleid citext NOT NULL UNIQUE,
     displayname citext,
     description citext,
@@ -204,7 +210,7 @@ CREATE TABLE IF NOT EXISTS frs_def_role (
 CREATE OR REPLACE VIEW bradalin_def_role AS SELECT * FROM frs_def_role;
 
 CREATE TABLE IF NOT EXISTS frs_def_role_assignment (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     sourceid citext NOT NULL,
     targetid citext NOT NULL,
     createddatetime timestamp,
@@ -246,7 +252,7 @@ CREATE OR REPLACE VIEW bradalin_def_branding AS SELECT * FROM frs_def_branding;
 
 -- translations, global constants (counter values: fusioncounters, 02-system.sql) --
 CREATE TABLE IF NOT EXISTS frs_def_translations (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     objecttype citext NOT NULL,
     objectname citext NOT NULL,
     propertyname citext NOT NULL,
@@ -261,7 +267,7 @@ CREATE TABLE IF NOT EXISTS frs_def_translations (
 CREATE OR REPLACE VIEW bradalin_def_translations AS SELECT * FROM frs_def_translations;
 
 CREATE TABLE IF NOT EXISTS frs_def_global_constants (
-    recid citext PRIMARY KEY,
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     name citext NOT NULL UNIQUE,
     type citext,
     description citext,
