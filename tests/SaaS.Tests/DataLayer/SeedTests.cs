@@ -56,6 +56,7 @@ namespace SaaS.Tests.DataLayer
 			Assert.True(Authorization.HasObjectRight(user, "Incident#", SecurityRight.View | SecurityRight.Create));
 			Assert.False(Authorization.HasObjectRight(user, "Incident#", SecurityRight.Delete));
 			Assert.False(Authorization.HasObjectRight(user, "Change#", SecurityRight.View));
+			Assert.Equal(SecurityRight.None, Meta.Readonly.Get<IRolePolicyMetaData>("SelfService", user).Policy.DefaultBusinessObjectRights);
 		}
 	}
 }

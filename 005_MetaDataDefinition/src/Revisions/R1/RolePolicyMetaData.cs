@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_role_policy", "RoleID")]
 	public class RolePolicyMetaData : IMetaData, IRolePolicyMetaData
 	{
 		public string Id { get; set; }
