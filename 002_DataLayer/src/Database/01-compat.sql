@@ -153,6 +153,9 @@ CREATE FUNCTION object_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$
 SELECT to_regclass(lower(replace(replace(regexp_replace(name, '^(\[?dbo\]?\.)', '', 'i'), '[', ''), ']', '')))::oid::integer
 $$;
 CREATE FUNCTION object_id(name text, kind text) RETURNS integer LANGUAGE sql STABLE AS 'SELECT object_id(name)';
+-- SCHEMA_NAME() and DB_NAME(): the schema that holds the tables, and the database
+CREATE FUNCTION schema_name() RETURNS text LANGUAGE sql STABLE AS 'SELECT current_schema()::text';
+CREATE FUNCTION db_name() RETURNS text LANGUAGE sql STABLE AS 'SELECT current_database()::text';
 
 -- full text: CONTAINS/CONTAINSTABLE (every term) and FREETEXT/FREETEXTTABLE (any term) as a case-insensitive substring
 -- match of the terms of the search condition ("word*", FORMSOF(INFLECTIONAL, "word"), plain words)
