@@ -182,6 +182,12 @@ namespace SqlServerStandIn
 				{
 					Remove(tokens, i, 2);
 				}
+				else if ((t.IsWord("INFORMATION_SCHEMA") || (t.Kind == TSqlTokenKind.QuotedIdentifier && t.Text == "\"information_schema\""))
+					&& tokens[i + 1].IsSymbol("."))
+				{
+					// SQL Server compares catalog names without case: the compat schema's views hold them as citext
+					tokens[i] = new TSqlToken(TSqlTokenKind.Word, "tsql_information_schema", t.SpaceBefore);
+				}
 			}
 		}
 

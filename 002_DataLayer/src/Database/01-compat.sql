@@ -193,3 +193,28 @@ $$;
 -- sys.messages: the data layer looks up the text and severity of an error number there (Command.GetSqlServerError)
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS sys.messages (message_id integer, language_id smallint, severity smallint, text citext);
+
+-- INFORMATION_SCHEMA (the translator reads it from here): the catalog views with their names as citext, so that
+-- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table
+CREATE SCHEMA tsql_information_schema;
+CREATE VIEW tsql_information_schema.tables AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
+    table_name::citext AS table_name, (CASE table_type WHEN 'VIEW' THEN 'VIEW' ELSE 'BASE TABLE' END)::citext AS table_type
+FROM information_schema.tables WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
+    table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
+    column_default::citext AS column_default, is_nullable::citext AS is_nullable, data_type::citext AS data_type,
+    character_maximum_length::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
+    numeric_scale::int AS numeric_scale
+FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,
+    constraint_schema::citext AS constraint_schema, constraint_name::citext AS constraint_name, table_schema::citext AS table_schema,
+    table_name::citext AS table_name, constraint_type::citext AS constraint_type
+FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.key_column_usage AS SELECT constraint_schema::citext AS constraint_schema,
+    constraint_name::citext AS constraint_name, table_schema::citext AS table_schema, table_name::citext AS table_name,
+    column_name::citext AS column_name, ordinal_position::int AS ordinal_position
+FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint_schema::citext AS constraint_schema,
+    constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
+    unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule
+FROM information_schema.referential_constraints;
