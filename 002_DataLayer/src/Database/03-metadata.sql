@@ -266,6 +266,18 @@ CREATE TABLE IF NOT EXISTS frs_def_translations (
 );
 CREATE OR REPLACE VIEW bradalin_def_translations AS SELECT * FROM frs_def_translations;
 
+-- the tenant's languages (LocalizationUtils, LocalizationFilter)
+CREATE TABLE IF NOT EXISTS frs_def_languages (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    culture citext NOT NULL,
+    displayname citext,
+    languagepack citext,
+    disabled boolean DEFAULT false,
+    selfserviceonly boolean DEFAULT false
+);
+CREATE OR REPLACE VIEW bradalin_def_languages AS SELECT * FROM frs_def_languages;
+INSERT INTO frs_def_languages (culture, displayname, languagepack) VALUES ('en-US', 'English (United States)', 'en-US');
+
 CREATE TABLE IF NOT EXISTS frs_def_global_constants (
     recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     name citext NOT NULL UNIQUE,
