@@ -48,8 +48,6 @@ namespace CentralConfig.StandIn
 		public const string TenantCertificateKey = "StandIn.TenantCertificate";
 		public const string TenantCertificatePasswordKey = "StandIn.TenantCertificatePassword";
 
-		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
-
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
 		private readonly ConcurrentDictionary<string, TenantFeatureState> _tenantFeatures = new ConcurrentDictionary<string, TenantFeatureState>(StringComparer.OrdinalIgnoreCase);
@@ -1146,7 +1144,8 @@ namespace CentralConfig.StandIn
 
 		public LicenseResult VerifyAndTakeLicense(string tenantId, string sessionId, string loginId, string role, string bundleName, string[] addOns, bool isNamedUser, string namedLicenseBundle)
 		{
-			return new LicenseResult { Success = false, ErrorMessage = LicenceRefusal };
+			// no licence server answers: the caller tells the user in its own words
+			return new LicenseResult { Success = false };
 		}
 
 		public void ReleaseLicense(string tenantId, string sessionId)

@@ -13,7 +13,8 @@ namespace SaaS.Tests.Session
 		[Fact]
 		public void ActiveKeyOpensOneSessionForItsUserAndRoleAndAnUnknownKeyIsRefused()
 		{
-			AddKey();
+			TenantData.Replace("Bradalin_data_api_key", Key, ("Description", "tests"), ("UserRecId", "9E0E23752DDDD4A29C087F402AB51E48"),
+				("RoleRecId", "D149B850534BFFD441FCD63F40BD66F5"), ("GroupName", "Tests"), ("Activated", true));
 
 			var first = ConfigServiceStandIn.Instance.AuthenticateWithTenantAPIKey(Key, "127.0.0.1", "tests", "localhost");
 			var again = ConfigServiceStandIn.Instance.AuthenticateWithTenantAPIKey(Key, "127.0.0.1", "tests", "localhost");
@@ -22,37 +23,8 @@ namespace SaaS.Tests.Session
 			Assert.Equal(AuthenticationStatus.Success, first.AuthenticationStatus);
 			Assert.Equal("Admin", first.LoginId);
 			Assert.Equal(first.SessionId, again.SessionId);
-			Assert.Equal("Admin", SessionInfo.Select("localhost", first.SessionId, Tenant()).KeyInfo.Role);
+			Assert.Equal("Admin", SessionInfo.Select("localhost", first.SessionId, TenantData.Tenant()).KeyInfo.Role);
 			Assert.Equal(AuthenticationStatus.AccessDenied, unknown.AuthenticationStatus);
-		}
-
-		private static void AddKey()
-		{
-			using (var connection = new Connection(Tenant()))
-			{
-				using (var delete = new Delete("Bradalin_data_api_key") { Connection = connection })
-				{
-					delete.AddWhere(r => r.tf["RecId"] == Key);
-					delete.Execute();
-				}
-
-				using (var insert = new Insert("Bradalin_data_api_key") { Connection = connection })
-				{
-					insert.SetValue("RecId", Key);
-					insert.SetValue("Description", "tests");
-					insert.SetValue("UserRecId", "9E0E23752DDDD4A29C087F402AB51E48");
-					insert.SetValue("RoleRecId", "D149B850534BFFD441FCD63F40BD66F5");
-					insert.SetValue("GroupName", "Tests");
-					insert.SetValue("Activated", true);
-					insert.Execute();
-				}
-			}
-		}
-
-		internal static ConnectionParams Tenant()
-		{
-			var tenant = ConfigServiceStandIn.Instance.GetTenantRecord("localhost");
-			return new ConnectionParams(tenant.ProviderName, tenant.DBConnectionString, false, "localhost");
 		}
 	}
 }

@@ -15,9 +15,9 @@ namespace SaaS.Tests.Session
 		[Fact]
 		public void PolicyRefusesAWeakPasswordAndAGoodOneReplacesTheStoredHash()
 		{
-			AddUser("Start#1234");
+			TenantData.AddUser("5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E", Login, "Start#1234");
 			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion(Login, "Start#1234", "localhost", "0", null);
-			var session = SessionInfo.Get(auth.TenantId, auth.SessionId, ApiKeySignInTests.Tenant(), false);
+			var session = SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false);
 			var context = new SaaS.WebUI.SessionContext(session, new DefaultHttpContext());
 
 			var weak = Assert.Throws<PasswordPolicyException>(() => Authentication.ChangePassword("Start#1234", "short", "short", PasswordHashAlgorithm.SHA512, context, null));
@@ -28,32 +28,9 @@ namespace SaaS.Tests.Session
 			Assert.True(PasswordField.CompareSaltedPassword(StoredHash(), "Better#5678"));
 		}
 
-		private static void AddUser(string password)
-		{
-			using (var connection = new Connection(ApiKeySignInTests.Tenant()))
-			{
-				using (var delete = new Delete("Profile") { Connection = connection })
-				{
-					delete.AddWhere(r => r.tf["LoginID"] == Login);
-					delete.Execute();
-				}
-
-				using (var insert = new Insert("Profile") { Connection = connection })
-				{
-					insert.SetValue("RecId", "5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E");
-					insert.SetValue("LoginID", Login);
-					insert.SetValue("IsInternalAuth", true);
-					insert.SetValue("InternalAuthPasswd", PasswordField.CreateSaltedPassword(PasswordHashAlgorithm.SHA512, password));
-					insert.SetValue("Disabled", false);
-					insert.SetValue("Status_Valid", "1CE29BA6EB3A4D860170D7E7D5344294");
-					insert.Execute();
-				}
-			}
-		}
-
 		private static string StoredHash()
 		{
-			using (var connection = new Connection(ApiKeySignInTests.Tenant()))
+			using (var connection = new Connection(TenantData.Tenant()))
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Profile");

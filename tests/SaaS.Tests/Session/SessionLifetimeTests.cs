@@ -13,8 +13,8 @@ namespace SaaS.Tests.Session
 		public void RenewalMovesTheExpiryOfALiveSessionOn()
 		{
 			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
-			var before = SessionInfo.Select("localhost", auth.SessionId, ApiKeySignInTests.Tenant());
-			using (var connection = new Connection(ApiKeySignInTests.Tenant()))
+			var before = SessionInfo.Select("localhost", auth.SessionId, TenantData.Tenant());
+			using (var connection = new Connection(TenantData.Tenant()))
 			using (var update = new Update("Frs_ops_session_secondary_key") { Connection = connection })
 			{
 				update.SetValue("RenewStart", DateTime.UtcNow.AddMinutes(-1).Ticks);
@@ -25,7 +25,7 @@ namespace SaaS.Tests.Session
 
 			var renewed = ConfigServiceStandIn.Instance.GetCredentialsWithBuildVersion(auth.SessionKey, "0");
 
-			var after = SessionInfo.Select("localhost", auth.SessionId, ApiKeySignInTests.Tenant());
+			var after = SessionInfo.Select("localhost", auth.SessionId, TenantData.Tenant());
 			Assert.Equal(AuthenticationStatus.Success, renewed.AuthenticationStatus);
 			Assert.True(after.KeyInfo.Expiration > DateTime.UtcNow.AddMinutes(10));
 			Assert.False(after.NeedRenew);
