@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using DataLayer.BusinessRules;
+using DataLayer.Exceptions;
+using DataLayer.QuickAction;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.ComponentConfigDefinition;
 
@@ -25,12 +29,16 @@ namespace DataLayer
 
         protected virtual List<BusinessRuleDef> LoadObjectTypeRules(ISessionContext sessionContext, ITableMetaData table, IConnection outerConnection)
         {
-            throw new NotImplementedException();
+            // Type rules are the rules of the object type (or its group/contracts) that no single record owns.
+            return BusinessRuleMetaDataHelper.GetBusinessRulesForObject(table, null, sessionContext, outerConnection)
+                .Where(r => string.IsNullOrEmpty(r.ObjectId)).ToList();
         }
 
         public virtual List<BusinessRuleDef> GetObjectInstanceRules(ISessionContext sessionContext, string objectId, IConnection outerConnection = null)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(objectId) || DataModel.IsNewRecordId(objectId))
+                return new List<BusinessRuleDef>();
+            return BusinessRuleMetaDataHelper.GetBusinessRulesForInstance(objectId, sessionContext, outerConnection);
         }
 
         public SystemActionDef Prepare(ObjectTransaction transaction, string objectId, string actionId)
@@ -40,22 +48,33 @@ namespace DataLayer
 
         public virtual SystemActionDef Prepare(ObjectTransaction transaction, string objectId, string actionId, FormActionParams actionParams)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(actionId))
+                throw new ActionException(S._E("No quick action given."));
+
+            var meta = QuickActionsController.GetActionDefinition(actionId, transaction.SessionContext, transaction.GetConnection());
+            if (meta == null)
+                throw new ActionException(S._E("Quick action {0} does not exist.", actionId));
+
+            return Prepare(transaction, objectId, SystemActionDef.GetRuntimeInstance(meta), actionParams);
         }
 
         public virtual SystemActionDef Prepare(ObjectTransaction transaction, string objectId, SystemActionDef actionDef, FormActionParams actionParams)
         {
-            throw new NotImplementedException();
+            if (actionDef == null)
+                throw new ArgumentNullException(nameof(actionDef));
+
+            actionDef.Prepare(transaction, objectId, actionParams);
+            return actionDef;
         }
 
         public virtual void Finalize(ObjectTransaction transaction, bool gridCtx, string objectId, SystemActionDef actionDef, SaveResponseErrors errors, List<object[]> postActions)
         {
-            throw new NotImplementedException();
+            actionDef?.Finalize(transaction, gridCtx, objectId, errors, postActions);
         }
 
         public virtual void PostAction(SystemActionDef actionDef, SaveResponseErrors errors, List<object[]> postActions, ISessionContext sessioncontext, bool objTransactionCtx)
         {
-            throw new NotImplementedException();
+            actionDef?.PostAction(errors, postActions, sessioncontext, objTransactionCtx);
         }
     }
 }

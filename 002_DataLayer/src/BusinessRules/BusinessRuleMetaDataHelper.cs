@@ -57,5 +57,30 @@ namespace DataLayer.BusinessRules
                     cn.Dispose();
             }
         }
+
+        /// <summary>Rules that one record owns (its ObjectId), such as subscription rules; expired and disabled ones left out.</summary>
+        public static List<SaaS.ComponentConfigDefinition.BusinessRuleDef> GetBusinessRulesForInstance(string objectId, ISessionContext context, IConnection outerConnection = null)
+        {
+            IConnection cn = outerConnection ?? new Connection(context);
+            try
+            {
+                using (Query query = new Query(null) { Connection = cn })
+                {
+                    query.AddTable("Frs_def_businessrules");
+                    query.AddFields("Name", "Definition");
+
+                    string now = DateTime.UtcNow.ToString("s");
+                    query.AddWhere(r => r.tf["ObjectId"] == objectId && r.tf["Disable"] == 0);
+                    query.AddWhere(r => r.tf["ExpirationDate"] == null || r.tf["ExpirationDate"] >= now);
+
+                    return query.Select(r => JsonObject.JsonToObject<SaaS.ComponentConfigDefinition.BusinessRuleDef>((string)r.tf["Definition"])).Where(d => d != null).ToList();
+                }
+            }
+            finally
+            {
+                if (outerConnection == null)
+                    cn.Dispose();
+            }
+        }
     }
 }
