@@ -101,17 +101,99 @@ namespace SaaS.WebUI.Handlers
 
         public ObjectQuery GetObjectQuery()
         {
-            throw new NotImplementedException();
+            IGridMetaData grid = GetGrid();
+            var query = new ObjectQuery(_sessionContext);
+            ObjectTable table = query.AddTable(grid.TableRef);
+            _gridParams.OnBeforeQuery?.Invoke(query, table);
+
+            Columns.Clear();
+            GridQueryFields.Clear();
+            DataIndexMap.Clear();
+            SortFields.Clear();
+
+            foreach (IGridColumnMetaData column in grid.Columns ?? new List<IGridColumnMetaData>())
+            {
+                if (string.IsNullOrEmpty(column.FieldRef))
+                    continue;
+                ObjectField field = query.FindOrAddField(column.FieldRef);
+                Columns.Add(new ColumnDef
+                {
+                    Field = field,
+                    FieldRef = column.FieldRef,
+                    Header = column.Header ?? column.Name,
+                    Width = column.Width,
+                    GroupedBy = !column.NotGroupedBy && !_gridParams.ForceNoGroup,
+                    Sortable = !column.NotSortable,
+                    WordWrap = column.WordWrap,
+                    ColumnRenderer = column.ColumnRenderer,
+                    StyleExpression = column.StyleExpression
+                });
+                AddGridField(field, column.FieldRef);
+            }
+
+            // The record id always travels with the row, so that a row opens its record.
+            AddGridField(query.FindOrAddField(table.Table.PrimaryKeyFieldRef), table.Table.PrimaryKeyFieldRef);
+            foreach (string fieldRef in _gridParams.AddFields ?? new List<string>())
+                AddGridField(query.FindOrAddField(fieldRef), fieldRef);
+
+            query.AddWhere(grid.Condition);
+
+            if (!string.IsNullOrEmpty(_gridParams.SavedSearchId))
+            {
+                var search = Meta.Readonly.Get<ISearchMetaData>(_gridParams.SavedSearchId, _sessionContext);
+                if (search != null)
+                    AddSearchInfoToQuery(_sessionContext, query, table, new GridSearchInfo { ObjectName = grid.TableRef, Query = search.SearchConditions });
+            }
+            AddSearchInfoToQuery(_sessionContext, query, table, _gridParams.SearchInfo);
+
+            if (_gridParams.ExcludeObjectIds != null && _gridParams.ExcludeObjectIds.Count > 0)
+            {
+                string[] excluded = _gridParams.ExcludeObjectIds.ToArray();
+                string keyRef = table.Table.PrimaryKeyFieldRef;
+                query.AddWhere(r => !SQLFunctions.In(r.of[table, keyRef], excluded));
+            }
+
+            AddSorting(query, grid);
+            RaiseQueryCreated(query);
+            RaiseBeforeColumnMetaDataAdded(query);
+            return query;
         }
 
         public string GetRows()
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(_sessionContext))
+            using (PagingQuery query = BuildPagingQuery(connection))
+            {
+                if (query == null)
+                    return GetEmptyPagingQueryResponse();
+
+                SyncExternalDataIfNeeded(_sessionContext, connection);
+                var rows = new List<Dictionary<string, object>>();
+                foreach (Record record in query)
+                {
+                    if (!RaiseBeforeRowAdded(record))
+                        continue;
+                    var row = new Dictionary<string, object>();
+                    for (int i = 0; i < GridQueryFields.Count; i++)
+                    {
+                        QueryField field = GridQueryFields[i];
+                        row[GetJsFieldName(field, i)] = record.of[field].GetValue();
+                    }
+                    rows.Add(row);
+                }
+
+                var fields = GridQueryFields.Select((f, i) => new { name = GetJsFieldName(f, i), mapping = DataIndexMap[f.GetQueryName()] }).ToList();
+                return JsonConvert.SerializeObject(new { total = query.TotalRows, fields, rows });
+            }
         }
 
         public int GetCount()
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(_sessionContext))
+            using (PagingQuery query = BuildPagingQuery(connection))
+            {
+                return query == null ? 0 : (int)query.TotalRows;
+            }
         }
 
         public string GetEmptyPagingQueryResponse()
@@ -138,7 +220,11 @@ namespace SaaS.WebUI.Handlers
 
         public PagingQuery BuildPagingQuery(IConnection connection)
         {
-            throw new NotImplementedException();
+            ObjectQuery objectQuery = GetObjectQuery();
+            int pageSize = _gridParams.PageSize > 0 ? _gridParams.PageSize : GetDefaultPageSize(GetGrid());
+            PagingQuery query = objectQuery.BuildPagingQuery(Math.Max(0, _gridParams.StartRow), pageSize);
+            query.Connection = connection;
+            return query;
         }
 
         public void SyncExternalDataIfNeeded(ISessionContext sessionContext, IConnection connection)
@@ -187,7 +273,74 @@ namespace SaaS.WebUI.Handlers
 
         public IFieldMetaData GetField(ColumnDef column, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            var objectField = column?.Field as ObjectField;
+            if (objectField == null)
+                throw new ArgumentException(S._E("Grid column {0} is not a field of a business object.", column?.FieldRef).ToString());
+            return objectField.Field;
+        }
+
+        private IGridMetaData _grid;
+
+        private IGridMetaData GetGrid()
+        {
+            if (_grid != null)
+                return _grid;
+            _grid = _gridParams.InMemoryGrid;
+            if (_grid == null && !string.IsNullOrEmpty(_gridParams.GridDefName))
+                _grid = Meta.Readonly.Get<IGridMetaData>(_gridParams.GridDefName, _sessionContext);
+            if (_grid == null)
+                throw new ArgumentException(S._E("Grid {0} does not exist.", _gridParams.GridDefName).ToString());
+            return _grid;
+        }
+
+        private static int GetDefaultPageSize(IGridMetaData grid)
+        {
+            int size = grid.DefaultPageSize?.Workspace ?? 0;
+            if (size <= 0)
+                size = grid.MaxRows;
+            return size > 0 ? size : 50;
+        }
+
+        private void AddGridField(ObjectField field, string fieldRef)
+        {
+            string queryName = field.GetQueryName();
+            if (DataIndexMap.ContainsKey(queryName))
+                return;
+            DataIndexMap[queryName] = fieldRef;
+            GridQueryFields.Add(field);
+        }
+
+        private void AddSorting(ObjectQuery query, IGridMetaData grid)
+        {
+            if (_gridParams.DoNotSort)
+                return;
+
+            var sorts = new List<SortField>();
+            if (_gridParams.SortFields != null && _gridParams.SortFields.Count > 0)
+                sorts.AddRange(_gridParams.SortFields);
+            else if (!string.IsNullOrEmpty(_gridParams.SortField))
+                sorts.Add(new SortField { Field = _gridParams.SortField, Direction = _gridParams.SortDirection });
+            else if (grid.DefaultSortFields != null && grid.DefaultSortFields.Count > 0)
+                sorts.AddRange(grid.DefaultSortFields.Where(f => f.Field != null).Select(f => new SortField
+                {
+                    Field = f.Field.FieldRef,
+                    Direction = f.Direction.ToString().StartsWith("Desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC"
+                }));
+            else if (!string.IsNullOrEmpty(grid.DefaultSortField))
+                sorts.Add(new SortField { Field = grid.DefaultSortField, Direction = grid.DefaultSortDir });
+
+            foreach (SortField sort in sorts)
+            {
+                // The client names a column by its model name (the grid's field reference).
+                string fieldRef = DataIndexMap.Where(kv => string.Equals(kv.Value, sort.Field, StringComparison.OrdinalIgnoreCase))
+                    .Select(kv => kv.Value).FirstOrDefault() ?? sort.Field;
+                ObjectField field = query.FindOrAddField(fieldRef);
+                var direction = string.Equals(sort.Direction, "DESC", StringComparison.OrdinalIgnoreCase)
+                    ? MetaDataDefinition.OrderByDirection.Descending
+                    : MetaDataDefinition.OrderByDirection.Ascending;
+                query.AddFieldOrder(field, direction);
+                SortFields.Add(new SortField { Field = fieldRef, Direction = direction == MetaDataDefinition.OrderByDirection.Descending ? "DESC" : "ASC" });
+            }
         }
 
         protected void RaiseQueryCreated(ObjectQuery query)
