@@ -52,7 +52,22 @@ namespace SaaS.WebUI.Services
 
 		private void CreateAuditEntryforCIItem(string ciObjectRecId)
 		{
-			throw new NotImplementedException();
+			// The audit workspace keeps a line for each deleted CI, with its name, written before the record is gone.
+			using (var connection = new Connection(SessionContext))
+			using (var query = new ObjectQuery(SessionContext) { Connection = connection })
+			{
+				ObjectTable table = query.AddTable("CI#");
+				string keyRef = table.Table.PrimaryKeyFieldRef;
+				bool hasName = table.Table.Fields.ContainsKey("Name");
+				if (hasName)
+				{
+					query.AddField(table.TableKey, "Name");
+				}
+				query.AddWhere(r => r.of[table, keyRef] == ciObjectRecId);
+				string name = hasName ? query.FirstOrDefault(r => r.of[table, "Name"].GetString()) : null;
+
+				GlobalAuditLog.InsertGlobalAuditLogRecord(connection, SessionContext, GALEventType.Delete, table.Table.TableRef, ciObjectRecId, name, GALSubObjectClass.None, null);
+			}
 		}
 
 		private static string ToTableRef(string objectType)
