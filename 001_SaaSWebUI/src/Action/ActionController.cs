@@ -22,7 +22,36 @@ namespace SaaS.WebUI.Action
 
         public static List<ActionListItem> GetActionsList(string tableRef, string appUser, ISessionContext sessionContext, bool includeDisabled = false, bool includeAll = false)
         {
-            throw new NotImplementedException();
+            // includeAll: every action of the object, whatever role it is published to; otherwise only the current role's.
+            string role = sessionContext.CurrentRole();
+            return GetTableActions(tableRef, sessionContext)
+                .Where(a => includeDisabled || !a.IsDisabled)
+                .Where(a => includeAll || a.RoleScopes == null || a.RoleScopes.Count == 0
+                    || a.RoleScopes.Contains(role, StringComparer.OrdinalIgnoreCase))
+                .OrderBy(a => a.GroupName).ThenBy(a => a.Name)
+                .Select(a => new ActionListItem
+                {
+                    ActionId = Guid.TryParse(a.Id, out Guid id) ? id : (Guid?)null,
+                    Name = a.Name,
+                    Description = a.Description,
+                    OwnerId = a.OwnerId,
+                    ObjectId = a.TableRef,
+                    ActionType = a.ActionType,
+                    DisabledExpression = a.DisabledExpression as ExpressionMetaData,
+                    HiddenExpression = a.HiddenExpression as ExpressionMetaData,
+                    IsDisabled = a.IsDisabled,
+                    CanUpdate = CheckActionModifyPermissions(a.OwnerId, sessionContext, SecurityRight.Modify),
+                    CanDelete = CheckActionModifyPermissions(a.OwnerId, sessionContext, SecurityRight.Delete)
+                })
+                .ToList();
+        }
+
+        private static IEnumerable<IQuickActionMetaData> GetTableActions(string tableRef, ISessionContext sessionContext)
+        {
+            var table = string.IsNullOrEmpty(tableRef) ? null : Meta.Readonly.Get<ITableMetaData>(tableRef, sessionContext);
+            var tableRefs = new HashSet<string>(table == null ? new[] { tableRef } : table.AllTableRefs(), StringComparer.OrdinalIgnoreCase);
+            return Meta.Readonly.GetAll<IQuickActionMetaData>(sessionContext)
+                .Where(a => !a.IsInternal && a.TableRef != null && tableRefs.Contains(a.TableRef));
         }
 
         public static List<ActionListItem> GetActionsListByType(string tableRef, string appUser, string actionType, ISessionContext sessionContext)
@@ -48,7 +77,12 @@ namespace SaaS.WebUI.Action
 
         public static List<ExpressionMetaData> GetToolbarExpressions(string tableRef, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            // The disabled/hidden conditions of the object's toolbar actions; their fields are read with the record.
+            return GetTableActions(tableRef, sessionContext)
+                .Where(a => !a.IsDisabled)
+                .SelectMany(a => new[] { a.DisabledExpression, a.HiddenExpression })
+                .OfType<ExpressionMetaData>()
+                .ToList();
         }
 
         public static List<ToolbarItem> GetToolbarItems(string tableRef, string appUser, string scope, ISessionContext sessionContext)
