@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DataLayer;
+using MetaDataDefinition.Revisions.R1;
 using SaaS.ComponentConfigDefinition;
 
 namespace SaaS.WebUI.Action
@@ -9,7 +10,75 @@ namespace SaaS.WebUI.Action
     {
         protected override void Execute(ObjectTransaction transaction, bool gridCtx, string recId, SaveAndActionResponse response, List<object[]> postActions, RelatedObjectContext relatedObject, string compositeActionRecId = null)
         {
-            throw new NotImplementedException();
+            var meta = (UpdateObjectActionMetaData)ActionDef;
+            var targets = new List<ActionObjectRef>();
+            if (string.IsNullOrEmpty(meta.RelationshipPath))
+            {
+                targets.Add(new ActionObjectRef { RecId = recId, TableRef = ActionDef.TableRef });
+            }
+            else
+            {
+                // The action updates the records at the end of the relationship path instead of the record itself.
+                string topRef = null, parentRef = null;
+                foreach (var child in GetChildRecords(transaction, recId, meta.RelationshipPath, ref topRef, ref parentRef))
+                {
+                    if (child.PrecedingObjectRef != null)
+                    {
+                        transaction.AddObjectOp(child.TableRef, child.RecId);
+                        targets.Add(child);
+                    }
+                }
+            }
+
+            foreach (var target in targets)
+            {
+                SetFieldValues(transaction, target.RecId, meta.FieldValues, response, relatedObject, compositeActionRecId);
+            }
+        }
+
+        internal void SetFieldValues(ObjectTransaction transaction, string recId, List<FieldValue> fieldValues, SaveAndActionResponse response, RelatedObjectContext relatedObject, string compositeActionRecId)
+        {
+            if (fieldValues == null)
+            {
+                return;
+            }
+
+            var op = transaction.Ops[recId];
+            foreach (FieldValue fieldValue in fieldValues)
+            {
+                // Only the fields that the action sets (Overwrite) change.
+                if (!fieldValue.Overwrite || string.IsNullOrEmpty(fieldValue.FieldName))
+                {
+                    continue;
+                }
+
+                FieldValue actual = fieldValue;
+                if (actual.Expression == null && !string.IsNullOrEmpty(actual.ExpressionText))
+                {
+                    actual = (FieldValue)fieldValue.Clone();
+                    actual.Expression = ParseExpressionText(actual.ExpressionText, actual.FieldType ?? "string", op.Table.TableRef,
+                        relatedObject?.TableRef, false, transaction.SessionContext);
+                }
+                if (relatedObject != null)
+                {
+                    actual = PreProcessRelatedFieldReferences(transaction, op, actual, relatedObject);
+                }
+
+                object value = null;
+                try
+                {
+                    value = actual.Expression == null ? null : transaction.EvalExpression(recId, actual.Expression,
+                        relatedObject?.Data ?? NullFieldResolver.Instance, ActionDef.Id, op.Table.TableRef,
+                        compositeActionRecId: compositeActionRecId);
+                }
+                catch (PromptException ex)
+                {
+                    HandlePromptException(transaction, recId, response, ex);
+                    continue;
+                }
+
+                SetFieldValue(transaction, recId, fieldValue.FieldName, value, response.errors);
+            }
         }
     }
 }
