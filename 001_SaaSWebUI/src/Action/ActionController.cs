@@ -102,7 +102,18 @@ namespace SaaS.WebUI.Action
 
         public static List<Scope> GetActionScopes(string permissionName, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            // Every role, enabled where the current role's publish rights (permissionName) reach it ("all" reaches every role).
+            var permissionData = Services.ObjectPermissionsHelper.GetRolePermissionData(sessionContext.CurrentRole(), sessionContext);
+            IModuleRightsMetaData publishRights = null;
+            permissionData.policy.PublishRights?.TryGetValue(permissionName, out publishRights);
+            var rights = publishRights?.ItemRights;
+
+            return Authorization.GetAllRoleNames(sessionContext, "").Select(r => new Scope
+            {
+                id = r.Name,
+                role = r.DisplayName,
+                enabled = rights != null && (rights.ContainsKey("all") || rights.ContainsKey(r.Name))
+            }).ToList();
         }
 
         public static List<Scope> GetSearchScopes(ISessionContext sessionContext)
