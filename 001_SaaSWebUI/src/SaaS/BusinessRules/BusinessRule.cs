@@ -205,8 +205,8 @@ namespace SaaS.BusinessRules
             command.SetValue("ObjectId", rule.ObjectId);
             command.SetValue("Disable", rule.Disable);
             command.SetValue("Definition", JsonObject.ObjectToJson(rule));
-            command.SetValue("LastModDateTime", DateTime.UtcNow);
-            command.SetValue("LastModBy", sessionContext?.LoginID());
+            command.SetValue("LastModified", DateTime.UtcNow);
+            command.SetValue("ModifiedBy", sessionContext?.LoginID());
         }
     }
 }
