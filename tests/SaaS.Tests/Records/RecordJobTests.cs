@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DataLayer;
+using SaaS.Shared;
+using SaaS.WebUI.Services;
+using Xunit;
+
+namespace SaaS.Tests.Records
+{
+	public class RecordJobTests
+	{
+		private const string SeededIncident = "50B079B08A39BD7FF7F964E9E32FAFF3";
+
+		[Fact]
+		public void GetFormDataAnswersTheSeededIncidentsFieldValues()
+		{
+			var session = RecordSession.Admin();
+
+			// FormService.GetFormData's body: the form's definition and the record's data
+			var result = (FormServiceResult)typeof(FormService).GetMethod("GetFormDefinitionAndData", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { "Incident.Form", SeededIncident, null, session });
+
+			var values = result.Data.Objects[SeededIncident].Values;
+			Assert.Equal("Printer on floor 2 does not print", values["Subject"]);
+			Assert.Equal(10001, System.Convert.ToInt32(values["IncidentNumber"]));
+		}
+
+		[Fact]
+		public void SaveDataExecuteActionInsertsAnIncidentRow()
+		{
+			var session = RecordSession.Admin();
+			string subject = "Keyboard missing keys " + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			var data = new SerializableDictionary<string, SaveDataItem>
+			{
+				["(new1)"] = new SaveDataItem
+				{
+					op = "insert", objectId = "(new1)", objectType = "Incident#",
+					values = new SerializableDictionary<string, object> { ["Subject"] = subject, ["Status"] = "Logged" }
+				}
+			};
+
+			// what Save.SaveDataExecuteAction hands the save to
+			SaveAndActionResponse response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+
+			Assert.Equal("OK", response.status);
+			string recId = response.newObjectIds["(new1)"];
+			using (var connection = RecordSession.Open(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("Subject", "IncidentNumber");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Number = r.tf["IncidentNumber"].FetchInt() }).Single();
+				Assert.Equal(subject, row.Subject);
+				Assert.True(row.Number > 0);
+			}
+		}
+	}
+}
