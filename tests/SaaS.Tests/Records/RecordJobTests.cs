@@ -43,7 +43,7 @@ namespace SaaS.Tests.Records
 			// what Save.SaveDataExecuteAction hands the save to
 			SaveAndActionResponse response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
 
-			Assert.Equal("OK", response.status);
+			Assert.True(response.status == "OK", response.errors?.GetMessageText());
 			string recId = response.newObjectIds["(new1)"];
 			using (var connection = RecordSession.Open(session))
 			using (var query = new Query { Connection = connection })

@@ -29,5 +29,10 @@ namespace MetaDataDefinition.Revisions.R1
 		IReadOnlyDictionary<string, object> IBrandingOptions.UiOptions => UiOptions;
 		IReadOnlyList<ExternalLink> IBrandingOptions.TopLinks => TopLinks;
 		IReadOnlyList<ExternalLink> IBrandingOptions.BottomLinks => BottomLinks;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

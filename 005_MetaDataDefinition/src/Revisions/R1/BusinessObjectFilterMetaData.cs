@@ -19,5 +19,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public int TenantMetaRevision { get; set; }
 
 		IReadOnlyList<IFilterElement> IBusinessObjectFilterMetaData.FilterElements => FilterElements;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

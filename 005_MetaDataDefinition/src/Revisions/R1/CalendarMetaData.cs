@@ -28,5 +28,10 @@ namespace MetaDataDefinition.Revisions.R1
 
 		IReadOnlyList<IExpressionMetaData> ICalendarMetaData.Expressions => Expressions;
 		IReadOnlyList<string> ICalendarMetaData.FilterFieldRefs => FilterFieldRefs;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public partial class ExpressionMetaData : IExpressionMetaData
+	public partial class ExpressionMetaData : IExpressionMetaData, System.ICloneable
 	{
 		public ExpressionNode Tree { get; set; }
 		public List<string> FieldRefs { get; set; }

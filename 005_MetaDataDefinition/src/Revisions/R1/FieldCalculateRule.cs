@@ -2,7 +2,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class FieldCalculateRule : IFieldCalculateRule
+	public class FieldCalculateRule : IFieldCalculateRule, System.ICloneable
 	{
 		public string Name { get; set; }
 		public string Description { get; set; }
@@ -11,5 +11,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public ExpressionMetaData CalculatedExpression { get; set; }
 
 		IExpressionMetaData IFieldCalculateRule.CalculatedExpression => CalculatedExpression;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

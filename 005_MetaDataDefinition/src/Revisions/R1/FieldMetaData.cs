@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class FieldMetaData : IFieldMetaData, IPermission
+	public class FieldMetaData : IFieldMetaData, IPermission, System.ICloneable
 	{
 		public string FieldName { get; set; }
 		string IFieldMetaData.Name => FieldName;

@@ -49,5 +49,10 @@ namespace MetaDataDefinition.Revisions.R1
 
 		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.TaskExpressions => TaskExpressions;
 		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.MilestoneExpressions => MilestoneExpressions;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

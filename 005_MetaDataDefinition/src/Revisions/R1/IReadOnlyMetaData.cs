@@ -2,7 +2,7 @@ using System;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public interface IReadOnlyMetaData
+	public interface IReadOnlyMetaData : ICloneable
 	{
 		string Id { get; }
 		DateTime LastModified { get; set; }

@@ -42,5 +42,10 @@ namespace MetaDataDefinition.Revisions.R1
 		{
 			return (Views ?? new List<ViewMetaData>()).Where(v => v.Toolbar != null && v.Toolbar.Count > 0).Select(v => v.Name);
 		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

@@ -59,5 +59,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public Permissions DashboardParts { get; set; }
 		public Permissions Fields { get; set; }
 		public Permissions Relationships { get; set; }
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

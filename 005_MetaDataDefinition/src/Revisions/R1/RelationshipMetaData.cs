@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class RelationshipMetaData : IRelationshipMetaData, IPermission
+	public class RelationshipMetaData : IRelationshipMetaData, IPermission, System.ICloneable
 	{
 		public string Tag { get; set; }
 		public string DesignerName { get; set; }

@@ -14,5 +14,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public string Id { get; set; }
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

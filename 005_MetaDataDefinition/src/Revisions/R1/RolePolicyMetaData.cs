@@ -14,5 +14,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public AccessPolicyDefinition Policy { get; set; }
 
 		IAccessPolicyDefinition IRolePolicyMetaData.Policy => Policy;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

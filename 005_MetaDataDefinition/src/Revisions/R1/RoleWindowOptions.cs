@@ -24,5 +24,10 @@ namespace MetaDataDefinition.Revisions.R1
 		IReadOnlyList<IWorkspaceConfig> IRoleWindowOptions.Workspaces => Workspaces;
 		IReadOnlyList<IWorkspaceConfig> IRoleWindowOptions.MobileWorkspaces => MobileWorkspaces;
 		IReadOnlyList<IHelpLink> IRoleWindowOptions.HelpLinks => HelpLinks;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

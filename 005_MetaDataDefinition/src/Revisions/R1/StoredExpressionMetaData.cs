@@ -19,5 +19,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public int TenantMetaRevision { get; set; }
 
 		IExpressionMetaData IStoredExpressionMetaData.Expression => Expression;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

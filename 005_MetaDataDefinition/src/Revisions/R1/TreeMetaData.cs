@@ -16,5 +16,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public int TenantMetaRevision { get; set; }
 
 		IReadOnlyList<TreeNode> ITreeMetaData.Roots => Roots;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

@@ -34,5 +34,10 @@ namespace MetaDataDefinition.Revisions.R1
 		IGridColumnMetaData IValidationListDefinition.StoreValue => StoreValue;
 		IGridColumnMetaData IValidationListDefinition.SortField => SortField;
 		IReadOnlyList<ISearchCondition> IValidationListDefinition.Query => Query;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

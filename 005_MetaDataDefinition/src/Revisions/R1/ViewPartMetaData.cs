@@ -18,5 +18,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public Dictionary<string, ViewMapping> Mappings { get; set; }
 
 		IReadOnlyDictionary<string, ViewMapping> IViewPartMetaData.Mappings => Mappings;
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }

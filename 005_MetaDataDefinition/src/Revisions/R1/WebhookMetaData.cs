@@ -16,5 +16,10 @@ namespace MetaDataDefinition.Revisions.R1
 		public string ModifiedBy { get; set; }
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
 	}
 }
