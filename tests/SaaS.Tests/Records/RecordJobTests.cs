@@ -23,7 +23,7 @@ namespace SaaS.Tests.Records
 
 			var values = result.Data.Objects[SeededIncident].Values;
 			Assert.Equal("Printer on floor 2 does not print", values["Subject"]);
-			Assert.Equal(10001, System.Convert.ToInt32(values["IncidentNumber"]));
+			Assert.Equal("Active", values["Status"]);
 		}
 
 		[Fact]

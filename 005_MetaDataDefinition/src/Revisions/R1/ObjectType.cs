@@ -14,7 +14,6 @@ namespace MetaDataDefinition.Revisions.R1
 		CompositeBaseTable,
 		CompositeContract,
 		CompositeInstance,
-		CompositeObject,
 		CompositeType,
 		CompositeView,
 		Contract,
@@ -49,7 +48,6 @@ namespace MetaDataDefinition.Revisions.R1
 		RecordContract,
 		ReportView,
 		RootTable,
-		Simple,
 		StandardBO,
 		SubTable,
 		SubTypeGroup,
@@ -74,7 +72,8 @@ namespace MetaDataDefinition.Revisions.R1
 
 		// one kind of business object under the names that the loader (MetaDataRepository.ProcessTableMetadata) sets
 		// and the names that the rest of the code tests
-		Standard = Simple,
+		Simple = Table,
+		Standard = Table,
 		Group = GroupBase,
 		SubType = GroupSubType,
 		Subtype = GroupSubType,
@@ -82,6 +81,7 @@ namespace MetaDataDefinition.Revisions.R1
 		list = GroupSubType,
 		CompositeBaseType = Contract,
 		Composite = Contract,
-		composite = Contract
+		composite = Contract,
+		CompositeObject = Contract
 	}
 }
