@@ -24,7 +24,9 @@ namespace JsonReadWrite
 				FloatParseHandling = FloatParseHandling.Decimal,
 				MissingMemberHandling = MissingMemberHandling.Ignore,
 				ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-				ObjectCreationHandling = ObjectCreationHandling.Replace
+				ObjectCreationHandling = ObjectCreationHandling.Replace,
+				// the metadata whose class its JSON names by a member: quick actions by ActionType, form controls by Category
+				Converters = { new Converters.QuickActionMetaDataJsonConverter(), new Converters.FormControlMetaDataJsonConverter() }
 			};
 		}
 
