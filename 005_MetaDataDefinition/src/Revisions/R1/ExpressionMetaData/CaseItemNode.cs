@@ -7,7 +7,7 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public class CaseItemNode : ExpressionNode, ICaseItemNode
 		{
-			public List<ExpressionNode> PatternsOrValues { get; set; }
+			public List<ExpressionNode> PatternsOrValues { get; set; } = new List<ExpressionNode>();
 			public ExpressionNode WhenAction { get; set; }
 
 			IReadOnlyList<IExpressionNode> ICaseItemNode.PatternsOrValues => PatternsOrValues;

@@ -8,7 +8,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public class CaseNode : ExpressionNode, ICaseNode
 		{
 			public ExpressionNode CaseValue { get; set; }
-			public List<CaseItemNode> WhenItems { get; set; }
+			public List<CaseItemNode> WhenItems { get; set; } = new List<CaseItemNode>();
 			public ExpressionNode ElseAction { get; set; }
 
 			IExpressionNode ICaseNode.CaseValue => CaseValue;

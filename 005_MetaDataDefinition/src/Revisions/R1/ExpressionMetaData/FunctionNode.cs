@@ -8,7 +8,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public class FunctionNode : ExpressionNode, IFunctionNode
 		{
 			public string FunctionName { get; set; }
-			public List<ExpressionNode> Arguments { get; set; }
+			public List<ExpressionNode> Arguments { get; set; } = new List<ExpressionNode>();
 			public bool IsMethod { get; set; }
 
 			IReadOnlyList<IExpressionNode> IFunctionNode.Arguments => Arguments;

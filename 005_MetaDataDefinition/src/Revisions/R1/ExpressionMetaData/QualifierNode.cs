@@ -8,7 +8,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public class QualifierNode : ExpressionNode, IQualifierNode
 		{
 			public string QualifierName { get; set; }
-			public List<ExpressionNode> Arguments { get; set; }
+			public List<ExpressionNode> Arguments { get; set; } = new List<ExpressionNode>();
 
 			IReadOnlyList<IExpressionNode> IQualifierNode.Arguments => Arguments;
 

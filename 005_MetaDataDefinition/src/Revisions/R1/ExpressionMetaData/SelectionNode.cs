@@ -10,7 +10,7 @@ namespace MetaDataDefinition.Revisions.R1
 			public ExpressionNode Container { get; set; }
 			public string Selector { get; set; }
 			public string SubSelector { get; set; }
-			public List<QualifierNode> Qualifiers { get; set; }
+			public List<QualifierNode> Qualifiers { get; set; } = new List<QualifierNode>();
 			public bool IsObjectSelector { get; set; }
 
 			IExpressionNode ISelectionNode.Container => Container;

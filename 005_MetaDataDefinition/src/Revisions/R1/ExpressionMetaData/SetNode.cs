@@ -7,7 +7,7 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public class SetNode : ExpressionNode, ISetNode
 		{
-			public List<ExpressionNode> SetValues { get; set; }
+			public List<ExpressionNode> SetValues { get; set; } = new List<ExpressionNode>();
 
 			IReadOnlyList<IExpressionNode> ISetNode.SetValues => SetValues;
 

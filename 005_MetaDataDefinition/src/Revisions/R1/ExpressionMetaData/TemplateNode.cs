@@ -7,7 +7,7 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public class TemplateNode : ExpressionNode, ITemplateNode
 		{
-			public List<ExpressionNode> TemplateItems { get; set; }
+			public List<ExpressionNode> TemplateItems { get; set; } = new List<ExpressionNode>();
 
 			IReadOnlyList<IExpressionNode> ITemplateNode.TemplateItems => TemplateItems;
 
