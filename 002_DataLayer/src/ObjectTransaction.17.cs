@@ -84,7 +84,9 @@ namespace DataLayer
                 var validationQueryResult = validationQuery.Select(r => new ValidationRecord {
                                                                         Index = r.RecordIndex,
                                                                         Id = r.of[idField],
-                                                                        Value = r.of[valueField],
+                                                                        Value = r.of[valueField].GetValue(),
+                                                                        NeutralValue = r.original_of[valueField].GetValue(),
+                                                                        ValidationDefId = fieldValidationTable.ValidationDefId,
                                                                         Display = r.of[displayField]
                                                                     });
 
