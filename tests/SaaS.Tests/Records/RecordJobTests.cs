@@ -49,11 +49,11 @@ namespace SaaS.Tests.Records
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Incident");
-				query.AddFields("Subject", "IncidentNumber");
+				query.AddFields("Subject", "Status");
 				query.AddWhere(r => r.tf["RecId"] == recId);
-				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Number = r.tf["IncidentNumber"].FetchInt() }).Single();
+				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Status = r.tf["Status"].GetString() }).Single();
 				Assert.Equal(subject, row.Subject);
-				Assert.True(row.Number > 0);
+				Assert.Equal("Logged", row.Status);
 			}
 		}
 	}
