@@ -29,7 +29,8 @@ namespace CentralConfig.StandIn
 	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
 	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
-	/// Sessions, OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
+	/// Sign-in and sessions answer from the tenant database through the data layer (Authentication, SessionInfo,
+	/// APIKeysManagement); OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
 	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
@@ -50,13 +51,13 @@ namespace CentralConfig.StandIn
 		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
 
 		private readonly object _sync = new object();
-		private readonly ConcurrentDictionary<string, StandInSession> _sessions = new ConcurrentDictionary<string, StandInSession>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
 		private readonly ConcurrentDictionary<string, TenantFeatureState> _tenantFeatures = new ConcurrentDictionary<string, TenantFeatureState>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentDictionary<string, bool> _userFeatures = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentQueue<SecurityEvent> _securityEvents = new ConcurrentQueue<SecurityEvent>();
 		private readonly ConcurrentQueue<PatchLog> _patchLogs = new ConcurrentQueue<PatchLog>();
 		private TenantConfig _tenant;
+		private readonly Lazy<string> _processKey = new Lazy<string>(() => Guid.NewGuid().ToString("N"));
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
 		private X509Certificate2 _tenantCertificate;
@@ -371,61 +372,110 @@ namespace CentralConfig.StandIn
 
 		#region Authentication and sessions
 
-		/// <summary>Records a session created elsewhere, so that the session calls of the contract can answer for it.</summary>
-		public void RegisterSession(string tenantId, string loginId, string sessionId)
-		{
-			var session = new StandInSession { TenantId = tenantId, LoginId = loginId, SessionId = sessionId, LastSeenUtc = DateTime.UtcNow };
-			_sessions[SessionMapKey(tenantId, sessionId)] = session;
-		}
-
+		/// <summary>Signs in a user that needs no password (internal services, or a user named by a trusted caller).</summary>
 		public TenantDbAuth AuthenticateAPI(string loginId, string tenantId)
 		{
-			throw new NotImplementedException();
+			return AuthenticateAPIWithBuildVersion(loginId, tenantId, SessionInfo.NO_BUILD_VERSION);
 		}
 
 		public TenantDbAuth AuthenticateAPIWithBuildVersion(string loginId, string tenantId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => SecurityAdministration.IsInternalLoginId(loginId)
+				? new AuthResult { LoginID = loginId }
+				: Authentication.FindUserByName(context, loginId, cps));
 		}
 
 		public TenantDbAuth AuthenticateAnonymousUserWithBuildVersion(string tenantUrl, string loginId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantUrl, buildVersion, (cps, context) => Authentication.FindUserByName(context, loginId, cps), isAnonymous: true);
 		}
 
 		public TenantDbAuth AuthenticateDomainUserWithBuildVersion(string tenantId, string userName, string buildVersion)
 		{
-			throw new NotImplementedException();
+#pragma warning disable 0618
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateDomainUser(context, userName, SecondaryKeyParams(tenantId), cps));
+#pragma warning restore 0618
 		}
 
+		/// <summary>
+		/// Checks the password through the data layer (Authentication.AuthenticateUser). A wrong password or an unknown
+		/// user answers AccessDenied; a user who signs in elsewhere gets the list of external logins to try.
+		/// </summary>
 		public TenantDbAuth AuthenticateUserWithBuildVersion(string userName, string password, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateUser(context, userName, password, SecondaryKeyParams(tenantId), cps,
+				null, _externalLoginFirst, false, accountLockingTenantData ?? new AccountLockingTenantData { Configuration = AccountLockingConfiguration.Empty }));
 		}
 
 		public TenantDbAuth AuthenticateBioMetricUserWithBuildVersion(string deviceId, string userName, string bioMetricToken, string tenantId, string buildVersion, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.AuthenticateBioMetricUser(context, tenantId, deviceId, userName, bioMetricToken, SecondaryKeyParams(tenantId), cps,
+				null, _externalLoginFirst, false, accountLockingTenantData ?? new AccountLockingTenantData { Configuration = AccountLockingConfiguration.Empty }));
 		}
 
+		/// <summary>The user was authenticated by an external provider (SAML, OpenID, LDAP): only the tenant's user is looked up.</summary>
 		public TenantDbAuth AuthenticateUserExternal(string userName, string tenantId, string buildVersion, string userIpAddress, AccountLockingTenantData accountLockingTenantData)
 		{
-			throw new NotImplementedException();
+			return SignIn(tenantId, buildVersion, (cps, context) => Authentication.FindUserByName(context, userName, cps));
 		}
 
+		/// <summary>Client authentication keys belong to the farm's remote-control agents; this installation has none.</summary>
 		public TenantDbAuth AuthenticateByClientAuthenticationKeyAPI(string userName, string clientAuthenticationKey)
 		{
-			throw new NotImplementedException();
+			return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, LoginId = userName };
 		}
 
+		/// <summary>
+		/// Signs in with an API key of the tenant (Bradalin_data_api_key): the key must be active and, when it names computers,
+		/// be used from one of them. The key's user and role are used unless the caller names others; a live session already
+		/// attached to the key is handed out again.
+		/// </summary>
 		public TenantDbAuth AuthenticateWithAPIKeyAndUser(string apiKey, string userHostAddress, string userAgent, string tenantId, string loginId = null, string role = null)
 		{
-			throw new NotImplementedException();
+			if (!IsTenant(tenantId))
+			{
+				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
+			}
+
+			var cps = TenantConnectionParams();
+			using (var connection = new Connection(cps, Connection.State.Open))
+			{
+				string keyLoginId = null;
+				string keyRoleId = null;
+				var key = string.IsNullOrEmpty(apiKey) ? null : DataLayer.Security.APIKeys.APIKeysManagement.GetAPIKey(apiKey, Tenant.TenantUrl, connection, true, out keyLoginId, out keyRoleId);
+				if (key == null || !key.Activated
+					|| (key.Computers.Count > 0 && !key.Computers.Any(c => string.Equals(c.IPAddress, userHostAddress, StringComparison.OrdinalIgnoreCase))))
+				{
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+				}
+
+				var sessionLoginId = string.IsNullOrEmpty(loginId) ? keyLoginId : loginId;
+				var sessionRole = string.IsNullOrEmpty(role) ? keyRoleId : role;
+				if (string.IsNullOrEmpty(sessionLoginId))
+				{
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+				}
+
+				var existing = key.SessionInfo;
+				if (existing != null && !existing.IsExpired && string.Equals(existing.LoginId, sessionLoginId, StringComparison.OrdinalIgnoreCase)
+					&& string.Equals(existing.KeyInfo.Role ?? string.Empty, sessionRole ?? string.Empty, StringComparison.OrdinalIgnoreCase))
+				{
+					return SuccessAuth(existing, cps);
+				}
+
+				var si = NewSession(sessionLoginId, SessionInfo.NO_BUILD_VERSION, sessionRole, false, false, cps);
+				if (string.IsNullOrEmpty(loginId) && string.IsNullOrEmpty(role))
+				{
+					DataLayer.Security.APIKeys.APIKeysManagement.AttachSession(key, si, connection);
+				}
+
+				return SuccessAuth(si, cps);
+			}
 		}
 
 		public TenantDbAuth AuthenticateWithTenantAPIKey(string apiKey, string userHostAddress, string userAgent, string tenantId)
 		{
-			throw new NotImplementedException();
+			return AuthenticateWithAPIKeyAndUser(apiKey, userHostAddress, userAgent, tenantId);
 		}
 
 		public SAPIdentityData AuthenticateSAPUser(string userId, string password)
@@ -456,31 +506,59 @@ namespace CentralConfig.StandIn
 				return auth;
 			}
 
-			StandInSession session;
-			if (!_sessions.TryGetValue(SessionMapKey(parts[0], parts[1]), out session))
+			// the session row is the record of the session: it is renewed there, as the farm's server does
+			var cps = TenantConnectionParams();
+			var si = SessionInfo.Select(Tenant.TenantUrl, parts[1], cps);
+			if (si == null)
 			{
 				auth.AuthenticationStatus = AuthenticationStatus.SessionNotFound;
 				return auth;
 			}
 
-			session.LastSeenUtc = DateTime.UtcNow;
-			auth.AuthenticationStatus = AuthenticationStatus.Success;
-			auth.TenantId = Tenant.TenantUrl;
-			auth.LoginId = session.LoginId;
-			auth.ProviderName = Setting(ProviderNameKey) ?? "System.Data.SqlClient";
-			auth.ConnectionString = Setting(ConnectionStringKey);
-			auth.UseServerTimeZone = UseServerTimeZone;
+			if (si.IsExpired)
+			{
+				auth.AuthenticationStatus = AuthenticationStatus.SessionExpired;
+				return auth;
+			}
+
+			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			si.Renew(TimeSpan.FromTicks(keyParams.ExpirationTimeOut), keyParams.RenewTimeOut, cps);
+			auth = SuccessAuth(si, cps);
+			auth.SessionKey = sessionKey;
 			return auth;
 		}
 
 		public string GetLoginId(string deviceId, string tenantId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			return Authentication.GetLoginId(deviceId, tenantId, TenantConnectionParams());
 		}
 
+		/// <summary>
+		/// Changes the password of a user who cannot sign in because it expired: the data layer's ChangePassword runs in a
+		/// session of that user that ends with the call (it checks the old password, the policy and the history).
+		/// </summary>
 		public ChangePasswordResult ChangeExpiredPassword(string userName, string oldPassword, string newPassword, string confirmPassword, string tenantId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			var cps = TenantConnectionParams();
+			var user = Authentication.FindUserByName(CallerContext(), userName, cps);
+			if (user == null)
+			{
+				return ChangePasswordResult.Unknown;
+			}
+
+			var si = NewSession(user.LoginID, SessionInfo.NO_BUILD_VERSION, null, false, false, cps);
+			try
+			{
+				var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(si.TenantId, si.SessionId, cps, false), CallerHttpContext());
+				var algorithm = MetaDataDefinition.TenantUtility.GetPasswordHashAlgorithm(si.TenantId, "Frs_CompositeContract_Identity");
+				return Authentication.ChangePassword(oldPassword, newPassword, confirmPassword, algorithm, context, null);
+			}
+			finally
+			{
+				RemoveSession(si.TenantId, si.SessionId);
+			}
 		}
 
 		public bool IsForgotPasswordAllowed(string tenantId)
@@ -488,36 +566,47 @@ namespace CentralConfig.StandIn
 			return false;
 		}
 
+		/// <summary>The live sessions of a user, from the session rows of the tenant.</summary>
 		public List<string> GetUserSessions(string tenantId, string loginId)
 		{
-			return _sessions.Values
-				.Where(s => string.Equals(s.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && string.Equals(s.LoginId, loginId, StringComparison.OrdinalIgnoreCase))
-				.Select(s => s.SessionId)
-				.ToList();
+			if (!IsTenant(tenantId))
+			{
+				return new List<string>();
+			}
+
+			var now = DateTime.UtcNow.Ticks;
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_ops_session_secondary_key");
+				query.AddField("SessionId");
+				query.AddWhere(r => r.tf["LoginId"] == loginId && r.tf["Expiration"] > now);
+				return query.Select(r => r.tf["SessionId"].GetString()).ToList();
+			}
 		}
 
+		/// <summary>Ends a live session: its row goes (SessionInfo.TerminateSession); false when there was none.</summary>
 		public bool TerminateSession(string tenantId, string sessionId)
 		{
-			StandInSession removed;
-			return _sessions.TryRemove(SessionMapKey(tenantId, sessionId), out removed);
+			return IsTenant(tenantId) && SessionInfo.TerminateSession(Tenant.TenantUrl, sessionId, TenantConnectionParams());
 		}
 
 		public void RemoveSession(string tenantId, string sessionId)
 		{
-			TerminateSession(tenantId, sessionId);
+			if (IsTenant(tenantId))
+			{
+				SessionInfo.CleanUpSessionRecord(Tenant.TenantUrl, sessionId, TenantConnectionParams());
+			}
 		}
 
 		public void RemoveAllExpiredSessions(string tenantId)
 		{
-			var limit = DateTime.UtcNow.AddMinutes(-GetTenantTimeout(tenantId));
-			foreach (var pair in _sessions.ToArray())
+			if (!IsTenant(tenantId))
 			{
-				if (string.Equals(pair.Value.TenantId, tenantId, StringComparison.OrdinalIgnoreCase) && pair.Value.LastSeenUtc < limit)
-				{
-					StandInSession removed;
-					_sessions.TryRemove(pair.Key, out removed);
-				}
+				return;
 			}
+
+			SessionInfo.CleanUpExpiredRecords(Tenant.TenantUrl, TenantConnectionParams());
 		}
 
 		public int GetTenantTimeout(string tenantId)
@@ -606,17 +695,109 @@ namespace CentralConfig.StandIn
 			return Setting(SurveyUrlKey);
 		}
 
-		private static string SessionMapKey(string tenantId, string sessionId)
+		private ConnectionParams TenantConnectionParams()
 		{
-			return (tenantId ?? string.Empty) + "#" + (sessionId ?? string.Empty);
+			return new ConnectionParams(Setting(ProviderNameKey) ?? "System.Data.SqlClient", Setting(ConnectionStringKey), UseServerTimeZone, Tenant.TenantUrl);
 		}
 
-		private sealed class StandInSession
+		/// <summary>The session key parameters of the tenant: its encryption key (or one made for this process) and its timeout.</summary>
+		private TenantSecondaryKeyParams SecondaryKeyParams(string tenantId)
 		{
-			public string TenantId;
-			public string LoginId;
-			public string SessionId;
-			public DateTime LastSeenUtc;
+			var timeout = TimeSpan.FromMinutes(GetTenantTimeout(tenantId));
+			return new TenantSecondaryKeyParams
+			{
+				PrimaryEncryptionKey = Setting(EncryptionKeyKey) ?? _processKey.Value,
+				ExpirationTimeOut = timeout.Ticks,
+				RenewTimeOut = TimeSpan.FromTicks(timeout.Ticks / 2)
+			};
+		}
+
+		private static Microsoft.AspNetCore.Http.HttpContext CallerHttpContext()
+		{
+			return SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current);
+		}
+
+		private static ISessionContext CallerContext()
+		{
+			return new SaaS.WebUI.SessionContext(CallerHttpContext());
+		}
+
+		/// <summary>Writes the session row (Frs_ops_session_secondary_key) of a new session and keeps the session in memory.</summary>
+		private SessionInfo NewSession(string loginId, string buildVersion, string role, bool isAnonymous, bool isTempPassword, ConnectionParams cps)
+		{
+			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			var sessionId = SessionInfo.GenerateId(keyParams.PrimaryEncryptionKey, loginId);
+			var si = SessionInfo.GenerateNew(Tenant.TenantUrl, loginId, sessionId, keyParams, buildVersion ?? SessionInfo.NO_BUILD_VERSION, role, isAnonymous, isTempPassword, 1);
+			si.Insert(cps);
+			return si;
+		}
+
+		private TenantDbAuth SuccessAuth(SessionInfo si, ConnectionParams cps)
+		{
+			return new TenantDbAuth
+			{
+				AuthenticationStatus = AuthenticationStatus.Success,
+				TenantId = si.TenantId,
+				LoginId = si.LoginId,
+				SessionId = si.SessionId,
+				SessionKey = si.GetSessionKey().ToString(),
+				ProviderName = cps.Provider,
+				ConnectionString = cps.ConnectionString,
+				UseServerTimeZone = cps.UseServerTimeZone
+			};
+		}
+
+		/// <summary>
+		/// Runs a data-layer check and opens a session for the user it answers. No user: AccessDenied; a user who signs
+		/// in with an external provider: AccessDenied with the logins to try; too many sessions: MaximumConcurrentSessionReached.
+		/// </summary>
+		private TenantDbAuth SignIn(string tenantId, string buildVersion, Func<ConnectionParams, ISessionContext, AuthResult> check, bool isAnonymous = false)
+		{
+			if (!IsTenant(tenantId))
+			{
+				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
+			}
+
+			var cps = TenantConnectionParams();
+			var auth = new TenantDbAuth
+			{
+				AuthenticationStatus = AuthenticationStatus.AccessDenied,
+				TenantId = Tenant.TenantUrl,
+				ProviderName = cps.Provider,
+				ConnectionString = cps.ConnectionString,
+				UseServerTimeZone = cps.UseServerTimeZone
+			};
+			var result = check(cps, CallerContext());
+			if (result == null)
+			{
+				return auth;
+			}
+
+			if (string.IsNullOrEmpty(result.LoginID))
+			{
+				auth.SsoLoginList = (result.SsoAuthInfo ?? new HEAT.Legacy.Authentication.Sso.SsoLogin[0])
+					.Select(l => new ExternalLoginInfo { LoginId = l.LoginId, ProviderName = l.ProviderName }).ToArray();
+				return auth;
+			}
+
+			using (var connection = new Connection(cps, Connection.State.Open))
+			{
+				if (!Authentication.IsFurtherConcurrentSessionPossible(result.LoginID, connection, result.IsAuthenticatingUserNamed, null))
+				{
+					auth.AuthenticationStatus = AuthenticationStatus.MaximumConcurrentSessionReached;
+					auth.LoginId = result.LoginID;
+					return auth;
+				}
+			}
+
+			var session = SuccessAuth(NewSession(result.LoginID, buildVersion, null, isAnonymous, result.TempPassword, cps), cps);
+			if (Tenant.IsInMaintenanceMode)
+			{
+				// the caller lets only the maintenance users through
+				session.AuthenticationStatus = AuthenticationStatus.TenantMaintenance;
+			}
+
+			return session;
 		}
 
 		#endregion
@@ -986,9 +1167,23 @@ namespace CentralConfig.StandIn
 			return null;
 		}
 
+		/// <summary>The named fields of the user's identity record (Profile, or the identity store where it exists), as text.</summary>
 		public SerializablePairOfStringString<string, string>[] GetUserClaims(string tenantId, string userName, string[] fieldList)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(IdentityStore.GetIdentityStoreTableName(connection));
+				query.AddFields(fieldList);
+				query.AddWhere(r => r.tf["LoginID"] == userName);
+				foreach (Record record in query)
+				{
+					return fieldList.Select(f => new SerializablePairOfStringString<string, string>(f, record.tf[f].IsNull() ? null : record.tf[f].GetString())).ToArray();
+				}
+			}
+
+			return new SerializablePairOfStringString<string, string>[0];
 		}
 
 		public OpenIDToken GetOpenIDToken(string key)
