@@ -1240,7 +1240,7 @@ namespace SaaS.WebUI.Services
          return GetTablesContentFilteredBySavedSearch(parentTableRef, parentRecId, tablesWithFields, relationTag, fieldsLengthRestrictions, relationShips, null);
       }
 
-      [WebMethod(Description = "")]
+      [WebMethod(Description = "", MessageName = "GetTablesContentFilteredBySavedSearch")]
       public List<Dictionary<string, object>> GetTablesContent(string parentTableRef, string parentRecId, Dictionary<string, List<string>> tablesWithFields, string relationTag, Dictionary<string, Dictionary<string, int>> fieldsLengthRestrictions, Dictionary<string, List<string>> relationShips, Dictionary<string, string> SavedSearches)
       {
          return GetTablesContentFilteredBySavedSearch(parentTableRef, parentRecId, tablesWithFields, relationTag, fieldsLengthRestrictions, relationShips, SavedSearches);
@@ -1591,7 +1591,7 @@ namespace SaaS.WebUI.Services
          return GetValidationRecLocalizedValues(tableRef, validatedFieldRef, objectId, SessionContext);
       }
 
-      [WebMethod]
+      [WebMethod(MessageName = "UpdateValidationListValueWithTable")]
       public void UpdateValidationListValue(string TableRef, string validatorRefId, string fieldValue, List<AdminAPI.UpdateLocalizedField> values, string objectId)
       {
          base.SessionAssert();
