@@ -111,10 +111,24 @@ namespace SaaS.WebUI.MetadataServices
             if (state.ToLog && !string.IsNullOrEmpty(objectType))
             {
                 state.Bo = new DataAccess(sessionContext).GetBusinessObjectDefinition(objectType);
-                state.ToLog = state.Bo != null;
+                state.ToLog = state.Bo != null && IsConfigurationData(sessionContext, objectType);
             }
 
             return state;
+        }
+
+        // The records whose changes the change log carries into metadata packages, as GetMasterBusinessObjectDefinitions
+        // picks them for data: validation-list tables and tables that have no business-object metadata.
+        private static bool IsConfigurationData(ISessionContext sessionContext, string objectType)
+        {
+            var table = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(objectType, sessionContext);
+            if (table == null)
+            {
+                return true;
+            }
+
+            return !ExcludeChangeLogObjects.Contains(table.TableRef)
+                && (table.PureValidationObject || System.Linq.Enumerable.Contains(Staging.DefinitionsUpdateManager.PureValidationTableRefs(sessionContext), table.TableRef, StringComparer.OrdinalIgnoreCase));
         }
 
         public static ChangeLogState IsChangeLogRequired(ISessionContext sessionContext, string tableReference)
