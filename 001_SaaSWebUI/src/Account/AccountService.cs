@@ -84,7 +84,8 @@ namespace SaaS.WebUI.Account
         {
             if (sessionContext != null && !string.IsNullOrEmpty(sessionContext.SessionId()))
             {
-                SessionInfo.CleanUpSessionRecord(sessionContext.ApplicationID(), sessionContext.SessionId());
+                // logon history, the farm's session record and the cached session go
+                Services.Session.Logout(sessionContext, true);
             }
 
             if (cookies != null)
