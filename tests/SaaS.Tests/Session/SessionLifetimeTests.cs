@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using CentralConfig.StandIn;
 using DataLayer;
 using DataLayer.Security;
+using Microsoft.AspNetCore.Http;
+using SaaS.WebUI.Account;
+using HttpCookie = DataLayer.HttpCookie;
 using Xunit;
 
 namespace SaaS.Tests.Session
@@ -36,9 +40,12 @@ namespace SaaS.Tests.Session
 		public void LogoutRemovesTheSessionSoItsKeyNoLongerAnswers()
 		{
 			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
+			var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false), new DefaultHttpContext());
 			Assert.Contains(auth.SessionId, ConfigServiceStandIn.Instance.GetUserSessions("localhost", "Admin"));
 
-			ConfigServiceStandIn.Instance.RemoveSession("localhost", auth.SessionId);
+			var next = new AccountService().Logout(context, new List<HttpCookie>(), "/", true);
+
+			Assert.Equal("/", next);
 
 			Assert.DoesNotContain(auth.SessionId, ConfigServiceStandIn.Instance.GetUserSessions("localhost", "Admin"));
 			Assert.Equal(AuthenticationStatus.SessionNotFound, ConfigServiceStandIn.Instance.GetCredentialsWithBuildVersion(auth.SessionKey, "0").AuthenticationStatus);
