@@ -59,6 +59,7 @@ namespace CentralConfig.StandIn
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
 		private X509Certificate2 _tenantCertificate;
+		private SAPIdentityData _sapIdentity;
 
 		private static readonly Lazy<ConfigServiceStandIn> SharedInstance = new Lazy<ConfigServiceStandIn>(() => new ConfigServiceStandIn());
 
@@ -332,9 +333,10 @@ namespace CentralConfig.StandIn
 			return string.Empty;
 		}
 
+		/// <summary>An administrator accepted the licence agreement for the tenant: it is no longer asked for.</summary>
 		public void AcceptEulaForTenant(string tenantRecordId, string loginId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantRecordId).RequireEulaAcceptance = false;
 		}
 
 		#endregion
@@ -481,9 +483,13 @@ namespace CentralConfig.StandIn
 			return AuthenticateWithAPIKeyAndUser(apiKey, userHostAddress, userAgent, tenantId);
 		}
 
+		/// <summary>The SAP identity whose user and password match (SetSAPIdentityData); an empty one when none does.</summary>
 		public SAPIdentityData AuthenticateSAPUser(string userId, string password)
 		{
-			throw new NotImplementedException();
+			var data = _sapIdentity;
+			return data != null && string.Equals(data.UserId, userId, StringComparison.OrdinalIgnoreCase) && data.Password == password
+				? data
+				: new SAPIdentityData();
 		}
 
 		public TenantDbAuth GetCredentials(string sessionKey)
@@ -1331,12 +1337,17 @@ namespace CentralConfig.StandIn
 
 		public SAPIdentityData GetSAPIdentityDataForTenant(string tenantId)
 		{
-			return null;
+			return IsTenant(tenantId) ? _sapIdentity : null;
 		}
 
 		public void SetSAPIdentityData(SAPIdentityData data)
 		{
-			throw new NotImplementedException();
+			if (data != null)
+			{
+				RequireTenant(data.TenantUrl ?? TenantId);
+			}
+
+			_sapIdentity = data;
 		}
 
 		public BRADALINNotificationItem[] GetBRADALINNotifications()

@@ -65,9 +65,20 @@ namespace SaaS.WebUI.Account
             return sessionInfo == null ? null : new SessionContext(sessionInfo, httpContext.Convert());
         }
 
+        /// <summary>
+        /// The licence agreement is asked of users who can run the administration tool, where the tenant requires it
+        /// and no DocuSign service takes it instead.
+        /// </summary>
         public static bool IsEulaAcceptanceRequired(string tenantId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            if (!string.IsNullOrEmpty(System.Web.Configuration.WebConfigurationManager.AppSettings["DocuSignServiceURL"])
+                || !DataLayer.Security.Authorization.CanRunAdminTool(sessionContext))
+            {
+                return false;
+            }
+
+            var tenantConfig = ManagementInstance.GetApplicationConfigurationById(tenantId);
+            return tenantConfig != null && tenantConfig.RequireEulaAcceptance;
         }
 
         public static string Logout(IDictionary contextItems, List<DataLayer.HttpCookie> cookies, string appPath, bool keepRole)
