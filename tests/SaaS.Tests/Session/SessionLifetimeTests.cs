@@ -46,7 +46,6 @@ namespace SaaS.Tests.Session
 			var next = new AccountService().Logout(context, new List<HttpCookie>(), "/", true);
 
 			Assert.Equal("/", next);
-
 			Assert.DoesNotContain(auth.SessionId, ConfigServiceStandIn.Instance.GetUserSessions("localhost", "Admin"));
 			Assert.Equal(AuthenticationStatus.SessionNotFound, ConfigServiceStandIn.Instance.GetCredentialsWithBuildVersion(auth.SessionKey, "0").AuthenticationStatus);
 		}
