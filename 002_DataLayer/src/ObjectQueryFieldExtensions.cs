@@ -18,7 +18,15 @@ namespace DataLayer
                 fieldName = fieldRef.Substring(dot + 1);
             }
 
-            return query.FindField(tableKey, fieldName) ?? query.AddField(tableKey, fieldName);
+            try
+            {
+                return query.FindField(tableKey, fieldName) ?? query.AddField(tableKey, fieldName);
+            }
+            catch (ObjectQueryFieldNotFoundException)
+            {
+                // not yet in the query's result set
+                return query.AddField(tableKey, fieldName);
+            }
         }
 
         public static void AddFieldOrder(this ObjectQuery query, ObjectField field, OrderByDirection direction = OrderByDirection.Ascending)

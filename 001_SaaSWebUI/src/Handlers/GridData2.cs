@@ -75,8 +75,15 @@ namespace SaaS.WebUI.Handlers
 
         public static Task<string> GetRowsAsync(HttpContext httpContext, ISessionContext sessionContext)
         {
-            var gridParams = new GridParams(httpContext.Request.Form, sessionContext);
-            return Task.Run(() => GetRows(gridParams, sessionContext));
+            // the grid's parameters come posted as a form; the rows are the request's answer
+            System.Web.HttpContext webContext = SaaS.WebUI.Context.ContextConverter.Convert(httpContext);
+            var gridParams = new GridParams(webContext.Request.Form, sessionContext);
+            return Task.Run(() =>
+            {
+                string rows = GetRows(gridParams, sessionContext);
+                webContext.Response.Write(rows);
+                return rows;
+            });
         }
 
         public static void AddSearchInfoToQuery(ISessionContext sessionContext, ObjectQuery query, ObjectTable table, GridSearchInfo searchInfo)
@@ -168,6 +175,8 @@ namespace SaaS.WebUI.Handlers
                     return GetEmptyPagingQueryResponse();
 
                 SyncExternalDataIfNeeded(_sessionContext, connection);
+                // the total is read before the rows, as the paging query's reader ends with them
+                long total = query.TotalRows;
                 var rows = new List<Dictionary<string, object>>();
                 foreach (Record record in query)
                 {
@@ -183,7 +192,7 @@ namespace SaaS.WebUI.Handlers
                 }
 
                 var fields = GridQueryFields.Select((f, i) => new { name = GetJsFieldName(f, i), mapping = DataIndexMap[f.GetQueryName()] }).ToList();
-                return JsonConvert.SerializeObject(new { total = query.TotalRows, fields, rows });
+                return JsonConvert.SerializeObject(new { total, fields, rows });
             }
         }
 
