@@ -72,8 +72,8 @@ namespace MetaDataDefinition.Revisions.R1
 
 		// one kind of business object under the names that the loader (MetaDataRepository.ProcessTableMetadata) sets
 		// and the names that the rest of the code tests
-		Simple = Table,
-		Standard = Table,
+		Simple = PhysicalTable,
+		Standard = PhysicalTable,
 		Group = GroupBase,
 		SubType = GroupSubType,
 		Subtype = GroupSubType,
