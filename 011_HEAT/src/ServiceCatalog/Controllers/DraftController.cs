@@ -35,14 +35,42 @@ namespace HEAT.ServiceCatalog.Controllers
             return subscription;
         }
 
+        /// <summary>
+        /// The current user's drafts (those put in the cart when <paramref name="inCart"/>), newest first.
+        /// </summary>
         public static List<scServiceReqRequest> GetServiceRequestDrafts(ISessionContext sessionContext, bool inCart = false)
         {
-            throw new NotImplementedException(DraftsInTenantDatabase);
+            var userId = SelfService.Controllers.UserInfoController.RetrieveUserId(sessionContext);
+            using (var connection = new Connection(sessionContext))
+            {
+                List<string> ids;
+                using (var query = new DataLayer.Query() { Connection = connection })
+                {
+                    query.AddFields("RecId");
+                    query.AddTable(ServiceReqController.RequestTable);
+                    query.AddWhere(r => r.tf["ProfileLink_RecID"] == userId && r.tf["Status"] == ServiceReqController.StatusDraft);
+                    if (inCart)
+                        query.AddWhere(r => r.tf["IsInCart"] == true);
+                    query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.OrderByDesc);
+                    ids = query.Select(r => r.tf["RecId"].FetchString()).ToList();
+                }
+                return ids.Select(id => ServiceReqController.GetServiceRequest(id, connection, sessionContext)).Where(d => d != null).ToList();
+            }
         }
 
         public static string GetDraftIdByTemplateId(string templateId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(DraftsInTenantDatabase);
+            var userId = SelfService.Controllers.UserInfoController.RetrieveUserId(sessionContext);
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId");
+                query.AddTable(ServiceReqController.RequestTable);
+                query.AddWhere(r => r.tf["ProfileLink_RecID"] == userId && r.tf["Status"] == ServiceReqController.StatusDraft
+                    && r.tf["ServiceReqTemplateLink_RecID"] == templateId);
+                query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.OrderByDesc);
+                return query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
+            }
         }
 
         public static scServiceReqDraft GetPublicationDraft(ISessionContext sessionContext, HttpContext httpContext, string originalRecId,

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
+using HEAT.ServiceCatalog.Models;
 using HEAT.ObjectMatching.Localization;
 using HEAT.ServiceCatalog.Models.ServiceReq;
 using HEAT.ServiceCatalog.Models.ServiceReqLayoutDefinition;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplate;
+using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
@@ -15,17 +19,109 @@ namespace HEAT.ServiceCatalog.Controllers
     {
         public const string TemplateTableRef = "ServiceReqTemplate#";
 
-        private const string TemplatesInTenantDatabase = "Request offerings are stored in the tenant database (ServiceReqTemplate).";
+        public const string PublishedStatus = "Published";
+        public const string AllCategories = "_All_";
+        public const string TopCategory = "_Top_";
 
+        private const string TemplateTable = "ServiceReqTemplate";
+        private const string TemplateParamTable = "ServiceReqTemplateParam";
+        private const string TemplateCategoryTable = "ServiceReqTemplateCategory";
+        private const string SubscriptionTable = "ServiceReqSubscription";
+        private const string DefaultParamCategory = "General";
+
+        /// <summary>
+        /// Published offerings the given org unit (or everyone, when it is null) is subscribed to, filtered by category ("_All_", "_Top_" or a category
+        /// with its subcategories) and by a text in the name or description; "_Top_" orders by usage, otherwise by name.
+        /// </summary>
         public static List<ServiceReqTemplateListItem> GetSubscriptionsList(string categoryId, string searchText, int top, ISessionContext sessionContext,
             string orgUnitId = null, string userRecId = null, List<string> userLocations = null, bool sortByAlphabet = false, List<SearchCondition> searchConditions = null)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            List<string> categoryIds = null;
+            if (!string.IsNullOrEmpty(categoryId) && categoryId != AllCategories && categoryId != TopCategory)
+                categoryIds = ServiceReqCategoryController.GetAllChildsIds(ServiceReqCategoryController.GetSubTreeCategories(categoryId, sessionContext));
+            var orgUnits = string.IsNullOrEmpty(userRecId)
+                ? (string.IsNullOrEmpty(orgUnitId) ? new List<string>() : new List<string> { orgUnitId })
+                : SelfService.Controllers.OrganizationalUnitController.GetOrgUnitsIdsByUserId(userRecId, true, sessionContext);
+
+            var result = new List<ServiceReqTemplateListItem>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddTable(new QuerySyntax.Table(TemplateTable, "t"));
+                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.Inner, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.DeliveryCommitment", "t.BusinessObjectLayoutName",
+                    "t.Price", "t.IsFormOffering", "t.AllowAnonymousSubmit", "s.RecId", "s.OrgUnitLink_RecID");
+                query.AddWhere(r => r.tf["t.Status"] == PublishedStatus && r.tf["s.Status"] == SubscriptionActiveStatus);
+                if (!string.IsNullOrWhiteSpace(searchText))
+                {
+                    var pattern = "%" + searchText.Trim() + "%";
+                    query.AddWhere(r => SQLFunctions.Like(r.tf["t.Name"], pattern) || SQLFunctions.Like(r.tf["t.Description"], pattern));
+                }
+                if (categoryIds != null)
+                {
+                    if (categoryIds.Count == 0)
+                        return result;
+                    query.AddJoin("t", new QuerySyntax.Table(TemplateCategoryTable, "tc"), QueryJoinKind.Inner, r => r.tf["tc.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                    query.AddWhere(r => SQLFunctions.In(r.tf["tc.ServiceReqCategoryLink_RecID"], categoryIds));
+                }
+                if (categoryId == TopCategory && !sortByAlphabet)
+                    query.AddOrderBy(r => r.tf["t.UsageCount"], OrderByDirection.OrderByDesc);
+                query.AddOrderBy(r => r.tf["t.Name"]);
+
+                foreach (Record r in query)
+                {
+                    var subscriptionOrgUnit = r.tf["s.OrgUnitLink_RecID"].FetchString();
+                    if (!string.IsNullOrEmpty(subscriptionOrgUnit) && !orgUnits.Contains(subscriptionOrgUnit, StringComparer.OrdinalIgnoreCase))
+                        continue;
+                    var recId = r.tf["t.RecId"].FetchString();
+                    if (!seen.Add(recId))
+                        continue;
+                    result.Add(new ServiceReqTemplateListItem
+                    {
+                        strRecId = recId,
+                        strName = r.tf["t.Name"].FetchString(),
+                        strDescription = r.tf["t.Description"].FetchString(),
+                        strIcon = r.tf["t.Icon"].FetchString(),
+                        strServiceId = r.tf["t.ServiceLink_RecID"].FetchString(),
+                        strEstimation = (r.tf["t.DeliveryCommitment"].FetchInt() ?? 0).ToString(),
+                        strLayoutName = r.tf["t.BusinessObjectLayoutName"].FetchString(),
+                        strSubscriptionId = r.tf["s.RecId"].FetchString(),
+                        price = r.tf["t.Price"].FetchDecimal(),
+                        bIsFormOffering = r.tf["t.IsFormOffering"].FetchBool() ?? false,
+                        bIsAllowAnonymousSubmit = r.tf["t.AllowAnonymousSubmit"].FetchBool() ?? false
+                    });
+                    if (top > 0 && result.Count >= top)
+                        break;
+                }
+            }
+            return result;
         }
+
+        public const string SubscriptionActiveStatus = "Active";
 
         public static ServiceReqTemplateListItem GetSubscriptionByTemplateId(string templateId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            if (string.IsNullOrEmpty(templateId))
+                return null;
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddTable(new QuerySyntax.Table(TemplateTable, "t"));
+                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.Inner, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.Price", "s.RecId");
+                query.AddWhere(r => r.tf["t.RecId"] == templateId && r.tf["s.Status"] == SubscriptionActiveStatus);
+                return query.Select(r => new ServiceReqTemplateListItem
+                {
+                    strRecId = r.tf["t.RecId"].FetchString(),
+                    strName = r.tf["t.Name"].FetchString(),
+                    strDescription = r.tf["t.Description"].FetchString(),
+                    strIcon = r.tf["t.Icon"].FetchString(),
+                    strServiceId = r.tf["t.ServiceLink_RecID"].FetchString(),
+                    price = r.tf["t.Price"].FetchDecimal(),
+                    strSubscriptionId = r.tf["s.RecId"].FetchString()
+                }).FirstOrDefault();
+            }
         }
 
         public static string GetSubscriptionIdForTemplate(string templateId, ISessionContext sessionContext)
@@ -35,12 +131,88 @@ namespace HEAT.ServiceCatalog.Controllers
 
         public static List<scServiceReqTemplateParamCategory> GetTemplateParamCategoriesByTemplateId(string templateId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            {
+                return GetTemplateParamCategories(templateId, connection);
+            }
         }
 
+        /// <summary>
+        /// The offering's parameters in sequence order, grouped by their category (parameters without one go to "General").
+        /// </summary>
+        public static List<scServiceReqTemplateParamCategory> GetTemplateParamCategories(string templateId, IConnection connection)
+        {
+            var result = new List<scServiceReqTemplateParamCategory>();
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId", "Name", "DisplayName", "DisplayType", "DefaultValue", "Description", "SequenceNum", "IsHidden", "IsRequired",
+                    "ValidationList_RecID", "CategoryName");
+                query.AddTable(TemplateParamTable);
+                query.AddWhere(r => r.tf["ParentLink_RecID"] == templateId);
+                query.AddOrderBy(r => r.tf["SequenceNum"]);
+                foreach (Record r in query)
+                {
+                    var categoryName = r.tf["CategoryName"].FetchString();
+                    if (string.IsNullOrEmpty(categoryName))
+                        categoryName = DefaultParamCategory;
+                    var category = result.FirstOrDefault(c => string.Equals(c.strName, categoryName, StringComparison.OrdinalIgnoreCase));
+                    if (category == null)
+                    {
+                        category = new scServiceReqTemplateParamCategory { strRecId = templateId + ":" + categoryName, strName = categoryName, strDisplayName = categoryName };
+                        result.Add(category);
+                    }
+                    var required = r.tf["IsRequired"].FetchBool() ?? false;
+                    var defaultValue = r.tf["DefaultValue"].FetchString();
+                    category.lstParameters.Add(new scServiceReqTemplateParam
+                    {
+                        strRecId = r.tf["RecId"].FetchString(),
+                        strName = r.tf["Name"].FetchString(),
+                        strLabel = r.tf["DisplayName"].FetchString(),
+                        strType = r.tf["DisplayType"].FetchString(),
+                        strDefaultValue = defaultValue,
+                        strDefaultDisplayValue = defaultValue,
+                        strDefaultPureDisplayValue = defaultValue,
+                        strDescription = r.tf["Description"].FetchString(),
+                        nSequenceNum = r.tf["SequenceNum"].FetchInt() ?? 0,
+                        bIsHidden = r.tf["IsHidden"].FetchBool() ?? false,
+                        bAllowSelectByUser = true,
+                        strRequiredExpression = required ? "true" : null,
+                        strValidationListRecId = r.tf["ValidationList_RecID"].FetchString(),
+                        bDBValidated = !string.IsNullOrEmpty(r.tf["ValidationList_RecID"].FetchString())
+                    });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The offerings of a service level package, with the price and delivery commitment the package sets over the offering's own.
+        /// </summary>
         public static List<ServiceReqTemplateExt> GetRequestTemplatesWithOverridesByPackageId(string packageId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddTable(new QuerySyntax.Table("ServiceLevelPackageTemplate", "p"));
+                query.AddJoin("p", new QuerySyntax.Table(TemplateTable, "t"), QueryJoinKind.Inner, r => r.tf["t.RecId"] == r.tf["p.ServiceReqTemplateLink_RecID"]);
+                query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.Price", "t.DeliveryCommitment", "t.IsFormOffering",
+                    "t.AllowAnonymousSubmit", "p.Price", "p.DeliveryCommitment");
+                query.AddWhere(r => r.tf["p.ServiceLevelPackageLink_RecID"] == packageId);
+                query.AddOrderBy(r => r.tf["t.Name"]);
+                return query.Select(r => new ServiceReqTemplateExt
+                {
+                    strRecId = r.tf["t.RecId"].FetchString(),
+                    strName = r.tf["t.Name"].FetchString(),
+                    strItem = r.tf["t.Name"].FetchString(),
+                    strDescription = r.tf["t.Description"].FetchString(),
+                    strIcon = r.tf["t.Icon"].FetchString(),
+                    strServiceId = r.tf["t.ServiceLink_RecID"].FetchString(),
+                    fPrice = r.tf["p.Price"].FetchDecimal() ?? r.tf["t.Price"].FetchDecimal() ?? 0m,
+                    nDeliveryCommitment = r.tf["p.DeliveryCommitment"].FetchInt() ?? r.tf["t.DeliveryCommitment"].FetchInt() ?? 0,
+                    bIsFormOffering = r.tf["t.IsFormOffering"].FetchBool() ?? false,
+                    bIsAllowAnonymousSubmit = r.tf["t.AllowAnonymousSubmit"].FetchBool() ?? false
+                }).ToList();
+            }
         }
 
         public static int GetNameFieldSize(ISessionContext sessionContext)
@@ -55,30 +227,122 @@ namespace HEAT.ServiceCatalog.Controllers
         public static ServiceReqTemplateData GetRequestTemplate(string recId, string originalRecId, IConnection connection, ServiceReqTemplateType templateType,
             ISessionContext sessionContext, ILocalizationController localization)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            var id = string.IsNullOrEmpty(recId) ? originalRecId : recId;
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId", "Name", "Description", "Icon", "Status");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == id);
+                var data = query.Select(r => new ServiceReqTemplateData
+                {
+                    strRecId = r.tf["RecId"].FetchString(),
+                    strName = r.tf["Name"].FetchString(),
+                    strDescription = r.tf["Description"].FetchString(),
+                    strIcon = r.tf["Icon"].FetchString(),
+                    strStatus = r.tf["Status"].FetchString()
+                }).FirstOrDefault();
+                if (data == null)
+                    throw new ArgumentException("Request offering " + id + " does not exist.", nameof(recId));
+                data.FulfillmentAction = FulfillmentController.GetFulfillmentByTemplateId(data.strRecId, connection, sessionContext);
+                return data;
+            }
         }
 
         public static ServiceReqTemplateExt GetRequestTemplateExt(string templateId, IConnection connection, ServiceReqTemplateType templateType, ISessionContext sessionContext,
             string host, string currencySymbol, Func<ISessionContext, string, string, string, byte[]> getAttachmentContent)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            ServiceReqTemplateExt template;
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId", "Name", "Description", "Icon", "ServiceLink_RecID", "Price", "DeliveryCommitment", "IsFormOffering", "AllowAnonymousSubmit");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == templateId);
+                template = query.Select(r => new ServiceReqTemplateExt
+                {
+                    strRecId = r.tf["RecId"].FetchString(),
+                    strName = r.tf["Name"].FetchString(),
+                    strItem = r.tf["Name"].FetchString(),
+                    strDescription = r.tf["Description"].FetchString(),
+                    strIcon = r.tf["Icon"].FetchString(),
+                    strServiceId = r.tf["ServiceLink_RecID"].FetchString(),
+                    fPrice = r.tf["Price"].FetchDecimal() ?? 0m,
+                    nDeliveryCommitment = r.tf["DeliveryCommitment"].FetchInt() ?? 0,
+                    bIsFormOffering = r.tf["IsFormOffering"].FetchBool() ?? false,
+                    bIsAllowAnonymousSubmit = r.tf["AllowAnonymousSubmit"].FetchBool() ?? false,
+                    CurrencySymbol = currencySymbol
+                }).FirstOrDefault();
+            }
+            if (template == null)
+                throw new ArgumentException("Request offering " + templateId + " does not exist.", nameof(templateId));
+            FillRequestTemplateWithImage(template, host, sessionContext, getAttachmentContent);
+            return template;
         }
 
+        /// <summary>
+        /// An offering icon that names an attachment is sent inline (base64); otherwise it is the URL of the catalog's image of that name.
+        /// </summary>
         public static void FillRequestTemplateWithImage(ServiceReqTemplateExt template, string host, ISessionContext sessionContext,
             Func<ISessionContext, string, string, string, byte[]> getAttachmentContent)
         {
-            throw new NotImplementedException("Offering images are read from the tenant's attachments.");
+            if (template == null || string.IsNullOrEmpty(template.strIcon))
+                return;
+            var content = getAttachmentContent?.Invoke(sessionContext, template.strIcon, template.strName, "image/png");
+            template.Icon = content != null && content.Length > 0
+                ? (object)Convert.ToBase64String(content)
+                : (host ?? string.Empty).TrimEnd('/') + "/ServiceCatalog/images/" + template.strIcon;
         }
 
         public static ServiceReqTemplateSubscriptionData GetServiceReqTemplateData(string offeringId, IConnection connection, string userId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            var item = GetSubscriptionByTemplateId(offeringId, sessionContext);
+            if (item == null)
+                throw new ArgumentException("Request offering " + offeringId + " is not published or has no subscription.", nameof(offeringId));
+            return new ServiceReqTemplateSubscriptionData { strRecId = item.strRecId, strName = item.strName, strSubscriptionRecId = item.strSubscriptionId };
         }
 
         public static ServiceReqTemplateData GetExistingTemplateById(string recId, IConnection connection, string loginId, out string notifyAssignTeam, out string notifyAssignOwner,
             List<string[]> parameters, List<string> categories, string languagePack)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            notifyAssignTeam = null;
+            notifyAssignOwner = null;
+            ServiceReqTemplateData data = null;
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId", "Name", "Description", "Icon", "Status", "NotifyAssignTeam", "NotifyAssignOwner");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == recId);
+                foreach (Record r in query)
+                {
+                    data = new ServiceReqTemplateData
+                    {
+                        strRecId = r.tf["RecId"].FetchString(),
+                        strName = r.tf["Name"].FetchString(),
+                        strDescription = r.tf["Description"].FetchString(),
+                        strIcon = r.tf["Icon"].FetchString(),
+                        strStatus = r.tf["Status"].FetchString()
+                    };
+                    notifyAssignTeam = r.tf["NotifyAssignTeam"].FetchString();
+                    notifyAssignOwner = r.tf["NotifyAssignOwner"].FetchString();
+                }
+            }
+            if (data == null)
+                return null;
+            if (parameters != null)
+            {
+                parameters.AddRange(GetTemplateParamCategories(recId, connection).SelectMany(c => c.lstParameters)
+                    .Select(p => new[] { p.strRecId, p.strName, p.strLabel, p.strType, p.strDefaultValue }));
+            }
+            if (categories != null)
+            {
+                using (var query = new DataLayer.Query() { Connection = connection })
+                {
+                    query.AddFields("ServiceReqCategoryLink_RecID");
+                    query.AddTable(TemplateCategoryTable);
+                    query.AddWhere(r => r.tf["ServiceReqTemplateLink_RecID"] == recId);
+                    categories.AddRange(query.Select(r => r.tf["ServiceReqCategoryLink_RecID"].FetchString()));
+                }
+            }
+            return data;
         }
 
         public static ServiceReqLayoutDefiniton GetDefaultLayoutDef(ISessionContext sessionContext)
@@ -86,26 +350,83 @@ namespace HEAT.ServiceCatalog.Controllers
             return new ServiceReqLayoutDefiniton();
         }
 
+        /// <summary>
+        /// Removes an offering that no request was made from, with its parameters, category links, subscriptions and fulfilment plan.
+        /// </summary>
         public static bool RemoveDesignReqTemplate(string recId, string loginId, ISessionContext sessionContext, HttpContext httpContext, IConnection connection,
             ILocalizationController localization)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId");
+                query.AddTable(ServiceReqController.RequestTable);
+                query.AddWhere(r => r.tf["ServiceReqTemplateLink_RecID"] == recId);
+                if (query.Select(r => r.tf["RecId"].FetchString()).Any())
+                    return false;
+            }
+            using (var transaction = connection.StartTransaction())
+            {
+                var removed = 0;
+                foreach (var table in new[] { TemplateParamTable, TemplateCategoryTable, SubscriptionTable, "ServiceReqFulfillmentPlan", TemplateTable })
+                {
+                    var column = table == TemplateParamTable ? "ParentLink_RecID" : table == TemplateTable ? "RecId" : "ServiceReqTemplateLink_RecID";
+                    using (var delete = new Delete(table) { Connection = connection })
+                    {
+                        delete.AddWhere(r => r.tf[column] == recId);
+                        removed = delete.Execute();
+                    }
+                }
+                transaction.Commit();
+                return removed > 0;
+            }
         }
 
+        /// <summary>
+        /// Per offering: (view, edit, delete, publish, subscribe). Everyone may view; a user with the object-level right over all offerings, or the offering's
+        /// creator, may also change, delete, publish and subscribe it.
+        /// </summary>
         public static Dictionary<string, Tuple<bool, bool, bool, bool, bool>> GetAccessRightsNew(ISessionContext sessionContext, IConnection connection, string templateId,
             string userId, string loginId, bool hasObjectLevelRightForAllOfferings)
         {
-            throw new NotImplementedException("Offering access rights are read from the tenant database (Frs_ServiceCatalog_Access).");
+            var result = new Dictionary<string, Tuple<bool, bool, bool, bool, bool>>(StringComparer.OrdinalIgnoreCase);
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId", "CreatedBy");
+                query.AddTable(TemplateTable);
+                if (!string.IsNullOrEmpty(templateId))
+                    query.AddWhere(r => r.tf["RecId"] == templateId);
+                foreach (Record r in query)
+                {
+                    var owner = hasObjectLevelRightForAllOfferings || string.Equals(r.tf["CreatedBy"].FetchString(), loginId, StringComparison.OrdinalIgnoreCase);
+                    result[r.tf["RecId"].FetchString()] = Tuple.Create(true, owner, owner, owner, owner);
+                }
+            }
+            return result;
         }
 
         public static string GetEnglishNameByTemplateId(string templateId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("Name");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == templateId);
+                return query.Select(r => r.tf["Name"].FetchString()).FirstOrDefault();
+            }
         }
 
         public static bool IsTemplateNameUnique(string name, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(TemplatesInTenantDatabase);
+            var trimmed = (name ?? string.Empty).Trim();
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("RecId");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["Name"] == trimmed);
+                return !query.Select(r => r.tf["RecId"].FetchString()).Any();
+            }
         }
     }
 }
