@@ -9,21 +9,61 @@ namespace HEAT.SelfService.Controllers
     public static class LocationController
     {
         private const string LocationTable = "Location";
-        private const string UserLocationNotAvailable = "The user's location link and the location service switch are tenant settings not known here.";
+        private const string EmployeeTable = "Employee";
 
+        /// <summary>
+        /// Locations take part in offering access once the tenant has any location records.
+        /// </summary>
         public static bool IsLocationServiceEnabled(IConnection connection, ISessionContext context)
         {
-            throw new NotImplementedException(UserLocationNotAvailable);
+            using (var query = new DataLayer.Query() { Connection = connection, Top = 1 })
+            {
+                query.AddFields("RecId");
+                query.AddTable(LocationTable);
+                return query.Select(r => r.tf["RecId"].FetchString()).Any();
+            }
         }
 
         public static string GetLocationIdCurrentUserBelongsTo(ISessionContext context)
         {
-            throw new NotImplementedException(UserLocationNotAvailable);
+            using (var connection = new Connection(context))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("LocationLink_RecID");
+                query.AddTable(EmployeeTable);
+                query.AddWhere(r => r.tf["LoginID"] == context.LoginID());
+                return query.Select(r => r.tf["LocationLink_RecID"].FetchString()).FirstOrDefault();
+            }
         }
 
+        /// <summary>
+        /// The employee's location, and with <paramref name="includeParents"/> the locations above it.
+        /// </summary>
         public static List<string> GetLocationIdsByUserId(string userId, bool includeParents, ISessionContext context)
         {
-            throw new NotImplementedException(UserLocationNotAvailable);
+            var result = new List<string>();
+            string locationId;
+            using (var connection = new Connection(context))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("LocationLink_RecID");
+                query.AddTable(EmployeeTable);
+                query.AddWhere(r => r.tf["RecId"] == userId);
+                locationId = query.Select(r => r.tf["LocationLink_RecID"].FetchString()).FirstOrDefault();
+            }
+            if (string.IsNullOrEmpty(locationId))
+                return result;
+            result.Add(locationId);
+            if (!includeParents)
+                return result;
+            var byId = LoadLocations(context).ToDictionary(l => l.RecId, StringComparer.OrdinalIgnoreCase);
+            Location current;
+            while (byId.TryGetValue(locationId, out current) && !string.IsNullOrEmpty(current.ParentId) && !result.Contains(current.ParentId))
+            {
+                locationId = current.ParentId;
+                result.Add(locationId);
+            }
+            return result;
         }
 
         public static Location GetLocationById(string locationId, ISessionContext context)
