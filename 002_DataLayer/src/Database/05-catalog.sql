@@ -122,6 +122,14 @@ CREATE TABLE IF NOT EXISTS serviceagreement (
     lastmoddatetime timestamp
 );
 
+CREATE TABLE IF NOT EXISTS servicecatalogfavorite (
+    recid citext PRIMARY KEY,
+    loginid citext NOT NULL,
+    favoriteid citext NOT NULL,
+    favoritetype citext NOT NULL,
+    createddatetime timestamp
+);
+
 CREATE TABLE IF NOT EXISTS servicereqstatus (
     recid citext PRIMARY KEY,
     status citext NOT NULL,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
 
 namespace ServiceManager.ServiceCatalog.Helpers
@@ -12,6 +13,7 @@ namespace ServiceManager.ServiceCatalog.Helpers
         public const string ServiceRequestFavoriteType = "ServiceReqTemplate";
 
         private const string FavoritesEnabledConstant = "EnableServiceCatalogFavorites";
+        private const string FavoritesTable = "ServiceCatalogFavorite";
 
         public static bool IsFavoritesEnabled(ISessionContext sessionContext)
         {
@@ -21,7 +23,15 @@ namespace ServiceManager.ServiceCatalog.Helpers
 
         public static List<string> GetCurrentUserFavorites(ISessionContext sessionContext, string favoriteType)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(sessionContext))
+            using (var query = new global::DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("FavoriteId");
+                query.AddTable(FavoritesTable);
+                query.AddWhere(r => r.tf["LoginId"] == sessionContext.LoginID() && r.tf["FavoriteType"] == favoriteType);
+                query.AddOrderBy(r => r.tf["CreatedDateTime"]);
+                return query.Select(r => r.tf["FavoriteId"].FetchString()).ToList();
+            }
         }
 
         public static int GetCurrentUserFavoriteCount(ISessionContext sessionContext, string favoriteType)
@@ -29,14 +39,33 @@ namespace ServiceManager.ServiceCatalog.Helpers
             return GetCurrentUserFavorites(sessionContext, favoriteType).Count;
         }
 
+        /// <summary>
+        /// Marks the item as the user's favorite; false when it already is one.
+        /// </summary>
         public static bool AddCurrentUserFavorites(ISessionContext sessionContext, string favoriteId, string favoriteType)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(favoriteId) || GetCurrentUserFavorites(sessionContext, favoriteType).Contains(favoriteId, StringComparer.OrdinalIgnoreCase))
+                return false;
+            using (var connection = new Connection(sessionContext))
+            using (var insert = new Insert(FavoritesTable) { Connection = connection })
+            {
+                insert.SetValue("RecId", ODB.NewGuid());
+                insert.SetValue("LoginId", sessionContext.LoginID());
+                insert.SetValue("FavoriteId", favoriteId);
+                insert.SetValue("FavoriteType", favoriteType);
+                insert.SetValue("CreatedDateTime", DateTime.UtcNow);
+                return insert.Execute() > 0;
+            }
         }
 
         public static bool RemoveCurrentUserFavorites(ISessionContext sessionContext, string favoriteId, string favoriteType)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(sessionContext))
+            using (var delete = new Delete(FavoritesTable) { Connection = connection })
+            {
+                delete.AddWhere(r => r.tf["LoginId"] == sessionContext.LoginID() && r.tf["FavoriteId"] == favoriteId && r.tf["FavoriteType"] == favoriteType);
+                return delete.Execute() > 0;
+            }
         }
     }
 }

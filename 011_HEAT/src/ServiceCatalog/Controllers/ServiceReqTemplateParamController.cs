@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
 
@@ -9,7 +10,7 @@ namespace HEAT.ServiceCatalog.Controllers
     {
         public static List<scServiceReqTemplateParam> GetScServiceReqTemplateParam(string templateId, IConnection connection, ISessionContext sessionContext)
         {
-            throw new NotImplementedException("Offering parameters are stored in the tenant database (ServiceReqTemplateParam).");
+            return ServiceReqTemplateController.GetTemplateParamCategories(templateId, connection).SelectMany(c => c.lstParameters).OrderBy(p => p.nSequenceNum).ToList();
         }
     }
 }
