@@ -38,6 +38,7 @@ CREATE TABLE IF NOT EXISTS servicereqtemplate (
     allowanonymoussubmit boolean NOT NULL DEFAULT false,
     notifyassignteam citext,
     notifyassignowner citext,
+    originalrecid citext,
     createdby citext,
     createddatetime timestamp,
     lastmodby citext,
@@ -128,6 +129,18 @@ CREATE TABLE IF NOT EXISTS servicecatalogfavorite (
     favoriteid citext NOT NULL,
     favoritetype citext NOT NULL,
     createddatetime timestamp
+);
+
+CREATE TABLE IF NOT EXISTS servicereqparamtemplate (
+    recid citext PRIMARY KEY,
+    name citext NOT NULL,
+    description citext,
+    definition citext,
+    isprivate boolean NOT NULL DEFAULT false,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp
 );
 
 CREATE TABLE IF NOT EXISTS servicereqstatus (

@@ -13,7 +13,7 @@ namespace HEAT.ServiceCatalog.Controllers
 {
     public static class DraftController
     {
-        private const string DraftsInTenantDatabase = "Drafts are stored in the tenant database.";
+        private const string TemplateTable = "ServiceReqTemplate";
 
         public static scServiceReqSubscription ApplyDraftData(scServiceReqRequest draft, scServiceReqSubscription subscription)
         {
@@ -73,15 +73,62 @@ namespace HEAT.ServiceCatalog.Controllers
             }
         }
 
+        /// <summary>
+        /// The user's draft of a published offering for editing: the one they already have, or a new draft copy of it.
+        /// </summary>
         public static scServiceReqDraft GetPublicationDraft(ISessionContext sessionContext, HttpContext httpContext, string originalRecId,
             ILocalizationController localization, Func<IExecuteAction> createAction)
         {
-            throw new NotImplementedException(DraftsInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            {
+                string draftId;
+                using (var query = new DataLayer.Query() { Connection = connection })
+                {
+                    query.AddFields("RecId");
+                    query.AddTable(TemplateTable);
+                    query.AddWhere(r => r.tf["OriginalRecId"] == originalRecId && r.tf["Status"] == ServicePublicationController.DraftStatus
+                        && r.tf["CreatedBy"] == sessionContext.LoginID());
+                    draftId = query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
+                }
+                if (draftId == null)
+                {
+                    var name = ServiceReqTemplateController.GetEnglishNameByTemplateId(originalRecId, sessionContext);
+                    if (name == null)
+                        throw new ArgumentException("Request offering " + originalRecId + " does not exist.", nameof(originalRecId));
+                    draftId = ServicePublicationController.CopyOffering(originalRecId, name, originalRecId, connection, sessionContext);
+                }
+                var data = ServiceReqTemplateController.GetRequestTemplate(draftId, originalRecId, connection, ServiceReqTemplateType.Publication, sessionContext, localization);
+                return new scServiceReqDraft
+                {
+                    strRecId = data.strRecId,
+                    strName = data.strName,
+                    strDescription = data.strDescription,
+                    strIcon = data.strIcon,
+                    strStatus = data.strStatus,
+                    FulfillmentAction = data.FulfillmentAction,
+                    lstParameters = ServiceReqTemplateController.GetTemplateParamCategories(draftId, connection).SelectMany(c => c.lstParameters).ToList(),
+                    strOrigRecId = originalRecId
+                };
+            }
         }
 
+        /// <summary>
+        /// Removes a draft offering that the user made (any draft for an administrator).
+        /// </summary>
         public static bool RemoveDraftReqTemplate(string recId, string loginId, ServiceReqTemplateType templateType, ISessionContext sessionContext, IConnection connection, bool isAdmin)
         {
-            throw new NotImplementedException(DraftsInTenantDatabase);
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("Status", "CreatedBy");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == recId);
+                var row = query.Select(r => (Status: r.tf["Status"].FetchString(), CreatedBy: r.tf["CreatedBy"].FetchString())).FirstOrDefault();
+                if (row.Status != ServicePublicationController.DraftStatus)
+                    return false;
+                if (!isAdmin && !string.Equals(row.CreatedBy, loginId, StringComparison.OrdinalIgnoreCase))
+                    return false;
+            }
+            return ServiceReqTemplateController.RemoveDesignReqTemplate(recId, loginId, sessionContext, null, connection, null);
         }
     }
 }

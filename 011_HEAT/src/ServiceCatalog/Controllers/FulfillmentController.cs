@@ -62,10 +62,60 @@ namespace HEAT.ServiceCatalog.Controllers
             }
         }
 
+        /// <summary>
+        /// Writes the fulfilment plan of the designed offering (the publication's record) when it differs from the stored one.
+        /// </summary>
         public static void CreateUpdateFulfillment(ServiceReqTemplateData data, ServiceReqTemplateData existingData, PublicationBrief publication, scObjectTransaction transaction,
             IConnection connection, AttachmentsConfiguration attachmentsConfiguration, ChangeLogHelper changeLogHelper, List<ChangeLoggerRecord> changeLogRecords)
         {
-            throw new NotImplementedException(FulfillmentInTenantDatabase);
+            var templateId = publication?.strRecId ?? data?.strRecId;
+            var plan = data?.FulfillmentAction;
+            if (string.IsNullOrEmpty(templateId) || plan == null)
+                return;
+            var existing = existingData?.FulfillmentAction;
+            if (existing != null && SamePlan(existing, plan))
+                return;
+            WritePlan(templateId, plan, connection);
+        }
+
+        /// <summary>
+        /// Replaces the offering's fulfilment plan and notes its type on the offering.
+        /// </summary>
+        internal static void WritePlan(string templateId, FulfillmentDefinition plan, IConnection connection)
+        {
+            using (var delete = new Delete(PlanTable) { Connection = connection })
+            {
+                delete.AddWhere(r => r.tf["ServiceReqTemplateLink_RecID"] == templateId);
+                delete.Execute();
+            }
+            using (var insert = new Insert(PlanTable) { Connection = connection })
+            {
+                insert.SetValue("RecId", ODB.NewGuid());
+                insert.SetValue("ServiceReqTemplateLink_RecID", templateId);
+                insert.SetValue("FulfillmentPlanType", plan.FulfillmentPlanType);
+                insert.SetValue("WorkflowId", (plan as FulfillmentWorkflowPlan)?.strWorkflowId);
+                insert.SetValue("QuickActionId", (plan as FulfillmentQuickActionPlan)?.strQuickActionId);
+                insert.SetValue("EmailTo", (plan as FulfillmentEmailPlan)?.strTo);
+                insert.SetValue("EmailSubject", (plan as FulfillmentEmailPlan)?.strSubject);
+                insert.SetValue("EmailBody", (plan as FulfillmentEmailPlan)?.strBody);
+                insert.Execute();
+            }
+            using (var update = new Update("ServiceReqTemplate") { Connection = connection })
+            {
+                update.SetValue("FulfillmentPlanType", plan.FulfillmentPlanType);
+                update.AddWhere(r => r.tf["RecId"] == templateId);
+                update.Execute();
+            }
+        }
+
+        private static bool SamePlan(FulfillmentDefinition a, FulfillmentDefinition b)
+        {
+            return a.FulfillmentPlanType == b.FulfillmentPlanType
+                && (a as FulfillmentWorkflowPlan)?.strWorkflowId == (b as FulfillmentWorkflowPlan)?.strWorkflowId
+                && (a as FulfillmentQuickActionPlan)?.strQuickActionId == (b as FulfillmentQuickActionPlan)?.strQuickActionId
+                && (a as FulfillmentEmailPlan)?.strTo == (b as FulfillmentEmailPlan)?.strTo
+                && (a as FulfillmentEmailPlan)?.strSubject == (b as FulfillmentEmailPlan)?.strSubject
+                && (a as FulfillmentEmailPlan)?.strBody == (b as FulfillmentEmailPlan)?.strBody;
         }
 
         public static void Fulfill(string requestId, ISessionContext sessionContext, Func<IExecuteAction> createAction, Func<string, SmtpConfig> getSmtpConfig,

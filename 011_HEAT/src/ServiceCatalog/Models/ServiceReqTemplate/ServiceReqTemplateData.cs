@@ -12,5 +12,7 @@ namespace HEAT.ServiceCatalog.Models.ServiceReqTemplate
         public string strIcon;
         public string strStatus;
         public Fulfillment.FulfillmentDefinition FulfillmentAction;
+        public List<global::HEAT.ServiceCatalog.Models.ServiceReqTemplateParam.scServiceReqTemplateParam> lstParameters = new List<global::HEAT.ServiceCatalog.Models.ServiceReqTemplateParam.scServiceReqTemplateParam>();
+        public List<string> lstCategories = new List<string>();
     }
 }
