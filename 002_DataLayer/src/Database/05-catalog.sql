@@ -143,6 +143,24 @@ CREATE TABLE IF NOT EXISTS servicereqparamtemplate (
     lastmoddatetime timestamp
 );
 
+-- who may view, request, copy, change, delete and publish an offering (by org unit or location)
+CREATE TABLE IF NOT EXISTS frs_servicecatalog_access (
+    recid citext PRIMARY KEY,
+    servicereqtemplatelink_recid citext NOT NULL,
+    orgunitlink_recid citext,
+    locationlink_recid citext,
+    canview boolean NOT NULL DEFAULT false,
+    cansubscribe boolean NOT NULL DEFAULT false,
+    cancopy boolean NOT NULL DEFAULT false,
+    canedit boolean NOT NULL DEFAULT false,
+    candelete boolean NOT NULL DEFAULT false,
+    canpublish boolean NOT NULL DEFAULT false,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp
+);
+
 CREATE TABLE IF NOT EXISTS servicereqstatus (
     recid citext PRIMARY KEY,
     status citext NOT NULL,
