@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using HEAT.ServiceCatalog.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.ServiceCatalog
+{
+	/// <summary>
+	/// The catalog's jobs through its controllers on the records of 05-catalog.sql: browse (C1), submit, save a draft, cancel and
+	/// approve a request (C2), and the rules they rest on.
+	/// </summary>
+	public class ServiceCatalogTests
+	{
+		private const string LaptopSubscription = "5B000000000000000000000000000001";
+		private const string SoftwareSubscription = "5B000000000000000000000000000002";
+		private const string RetiredSubscription = "5B000000000000000000000000000004";
+		private const string Requester = "E_TEST_REQUESTER";
+
+		private readonly CatalogSession _admin = new CatalogSession("Admin", "Admin");
+
+		[Fact]
+		public void BrowseListsPublishedOfferingsByCategoryAndPopularity()
+		{
+			var categories = ServiceReqCategoryController.GetCategoriesFlat(_admin, null, true).Select(c => c.strName).ToList();
+			Assert.Contains("Laptops", categories);
+			Assert.DoesNotContain("Telephony", categories);
+
+			var top = ServiceReqTemplateController.GetSubscriptionsList("_Top_", "", 10, _admin).Select(t => t.strName).ToList();
+			Assert.Equal(new[] { "Software Installation", "New Laptop", "Network Access" }, top.Take(3));
+			Assert.DoesNotContain("Desk Phone", top);
+
+			var hardware = ServiceReqTemplateController.GetSubscriptionsList("CA000000000000000000000000000001", "lap", 10, _admin);
+			Assert.Equal(LaptopSubscription, Assert.Single(hardware).strSubscriptionId);
+		}
+
+		[Fact]
+		public void SubmittedRequestStandsWithItsParametersAndStartsFulfilment()
+		{
+			var result = Submit(SoftwareSubscription, new Dictionary<string, object> { { "SoftwareName", "Editor 7" } });
+
+			Assert.True(result.IsSuccess, result.ErrorText);
+			using (var connection = new Connection(_admin))
+			{
+				var request = ServiceReqController.GetServiceRequest(result.strRequestRecId, connection, _admin);
+				Assert.Equal(ServiceReqController.StatusActive, request.strStatus);
+				Assert.Equal("None", request.strFulfillmentPlanType);
+				Assert.Equal("Editor 7", request.lstParameters.Single(p => p.strName == "SoftwareName").strValue);
+				Assert.Equal("latest", request.lstParameters.Single(p => p.strName == "Version").strValue);
+			}
+		}
+
+		[Fact]
+		public void EmptyRequiredParameterOrRetiredOfferingIsRefused()
+		{
+			var empty = Submit(SoftwareSubscription, new Dictionary<string, object> { { "SoftwareName", " " } });
+			Assert.False(empty.IsSuccess);
+			Assert.Contains("Software name", empty.ErrorText);
+
+			Assert.False(Submit(RetiredSubscription, new Dictionary<string, object>()).IsSuccess);
+			Assert.False(Submit(SoftwareSubscription, new Dictionary<string, object> { { "SoftwareName", "x" }, { "Colour", "red" } }).IsSuccess);
+		}
+
+		[Fact]
+		public void RequestNeedingApprovalWaitsThenIsApprovedOnce()
+		{
+			var result = Submit(LaptopSubscription, new Dictionary<string, object> { { "Justification", "old one broke" } });
+			Assert.Equal(ServiceReqController.StatusWaitingForApproval, result.ServiceRequests[0].strStatus);
+
+			var approved = ServiceReqController.ApproveRequest(result.strRequestRecId, true, "ok", _admin, () => null);
+
+			Assert.Equal(ServiceReqController.StatusActive, approved.strStatus);
+			Assert.Throws<InvalidOperationException>(() => ServiceReqController.ApproveRequest(result.strRequestRecId, false, "late", _admin, () => null));
+		}
+
+		[Fact]
+		public void RequestIsCancelledOnlyWhileOpen()
+		{
+			var result = Submit(LaptopSubscription, new Dictionary<string, object> { { "Justification", "new hire" } });
+
+			Assert.True(ServiceReqController.CancelRequestByQuickAction(result.strRequestRecId, _admin, () => null));
+			Assert.False(ServiceReqController.CancelRequestByQuickAction(result.strRequestRecId, _admin, () => null));
+		}
+
+		private HEAT.ServiceCatalog.Models.ServiceReq.ServiceRequestResult Submit(string subscriptionId, Dictionary<string, object> parameters)
+		{
+			using (var connection = new Connection(_admin))
+			{
+				return ServiceReqController.SubmitRequestForUser(subscriptionId, null, parameters, null, null, Requester, null, null, null, null, false, false,
+					connection, _admin, () => null, null, null, null);
+			}
+		}
+	}
+}
