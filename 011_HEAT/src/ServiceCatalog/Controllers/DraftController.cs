@@ -51,7 +51,7 @@ namespace HEAT.ServiceCatalog.Controllers
                     query.AddWhere(r => r.tf["ProfileLink_RecID"] == userId && r.tf["Status"] == ServiceReqController.StatusDraft);
                     if (inCart)
                         query.AddWhere(r => r.tf["IsInCart"] == true);
-                    query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.OrderByDesc);
+                    query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.Descending);
                     ids = query.Select(r => r.tf["RecId"].FetchString()).ToList();
                 }
                 return ids.Select(id => ServiceReqController.GetServiceRequest(id, connection, sessionContext)).Where(d => d != null).ToList();
@@ -68,7 +68,7 @@ namespace HEAT.ServiceCatalog.Controllers
                 query.AddTable(ServiceReqController.RequestTable);
                 query.AddWhere(r => r.tf["ProfileLink_RecID"] == userId && r.tf["Status"] == ServiceReqController.StatusDraft
                     && r.tf["ServiceReqTemplateLink_RecID"] == templateId);
-                query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.OrderByDesc);
+                query.AddOrderBy(r => r.tf["LastModDateTime"], MetaDataDefinition.OrderByDirection.Descending);
                 return query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
             }
         }

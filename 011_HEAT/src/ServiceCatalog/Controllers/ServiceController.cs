@@ -31,7 +31,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table("ServiceReqTemplateCategory", "tc"));
-                query.AddJoin("tc", new QuerySyntax.Table("ServiceReqTemplate", "t"), MetaDataDefinition.QueryJoinKind.Inner,
+                query.AddJoin("tc", new QuerySyntax.Table("ServiceReqTemplate", "t"), MetaDataDefinition.QueryJoinKind.InnerJoin,
                     r => r.tf["t.RecId"] == r.tf["tc.ServiceReqTemplateLink_RecID"]);
                 query.AddFields("t.ServiceLink_RecID");
                 query.AddWhere(r => SQLFunctions.In(r.tf["tc.ServiceReqCategoryLink_RecID"], categoryIds));

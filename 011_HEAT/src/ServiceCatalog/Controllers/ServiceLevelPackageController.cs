@@ -89,7 +89,7 @@ namespace HEAT.ServiceCatalog.Controllers
                 using (var query = new DataLayer.Query() { Connection = connection })
                 {
                     query.AddTable(new QuerySyntax.Table(PackageTable, "p"));
-                    query.AddJoin("p", new QuerySyntax.Table("CI", "s"), QueryJoinKind.LeftOuter, r => r.tf["s.RecId"] == r.tf["p.ServiceLink_RecID"]);
+                    query.AddJoin("p", new QuerySyntax.Table("CI", "s"), QueryJoinKind.LeftOuterJoin, r => r.tf["s.RecId"] == r.tf["p.ServiceLink_RecID"]);
                     query.AddFields("p.RecId", "p.Name", "p.ServiceLink_RecID", "s.Name");
                     query.AddWhere(r => r.tf["p.RecId"] == packageId);
                     info = query.Select(r => new PackageInfo

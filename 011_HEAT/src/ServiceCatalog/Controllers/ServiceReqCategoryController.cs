@@ -101,7 +101,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table(TemplateCategoryTable, "tc"));
-                query.AddJoin("tc", new QuerySyntax.Table(ServiceReqTemplateController.TemplateTableRef.TrimEnd('#'), "t"), QueryJoinKind.Inner,
+                query.AddJoin("tc", new QuerySyntax.Table(ServiceReqTemplateController.TemplateTableRef.TrimEnd('#'), "t"), QueryJoinKind.InnerJoin,
                     r => r.tf["t.RecId"] == r.tf["tc.ServiceReqTemplateLink_RecID"]);
                 query.AddFields("tc.ServiceReqCategoryLink_RecID");
                 query.AddWhere(r => r.tf["t.Status"] == ServiceReqTemplateController.PublishedStatus);

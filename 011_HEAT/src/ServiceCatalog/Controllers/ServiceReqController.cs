@@ -61,7 +61,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table(RequestTable, "r"));
-                query.AddJoin("r", new QuerySyntax.Table("ServiceReqTemplate", "t"), QueryJoinKind.LeftOuter, r => r.tf["t.RecId"] == r.tf["r.ServiceReqTemplateLink_RecID"]);
+                query.AddJoin("r", new QuerySyntax.Table("ServiceReqTemplate", "t"), QueryJoinKind.LeftOuterJoin, r => r.tf["t.RecId"] == r.tf["r.ServiceReqTemplateLink_RecID"]);
                 query.AddFields("r.RecId", "r.ServiceReqNumber", "r.Subject", "r.Symptom", "r.Status", "r.Urgency", "r.ProfileLink_RecID", "r.CreatedBy", "r.LastModBy",
                     "r.CreatedDateTime", "r.LastModDateTime", "r.SubscriptionLink_RecID", "r.CustomerLocation", "r.Price", "r.FulfillmentPlanType", "t.Name",
                     "t.DeliveryCommitment");
@@ -392,11 +392,13 @@ namespace HEAT.ServiceCatalog.Controllers
                     command.Connection = connection;
                     if (isNew)
                     {
-                        using (var max = new DataLayer.Query() { Connection = connection })
+                        using (var last = new DataLayer.Query() { Connection = connection, Top = 1 })
                         {
-                            max.AddField("Number", r => SQLFunctions.Max(r.tf["ServiceReqNumber"]));
-                            max.AddTable(RequestTable);
-                            number = (max.Select(r => r.tf["Number"].FetchInt()).FirstOrDefault() ?? 0) + 1;
+                            last.AddFields("ServiceReqNumber");
+                            last.AddTable(RequestTable);
+                            last.AddWhere(r => r.tf["ServiceReqNumber"] != null);
+                            last.AddOrderBy(r => r.tf["ServiceReqNumber"], OrderByDirection.Descending);
+                            number = (last.Select(r => r.tf["ServiceReqNumber"].FetchInt()).FirstOrDefault() ?? 0) + 1;
                         }
                         command.SetValue("RecId", recId);
                         command.SetValue("ServiceReqNumber", number);

@@ -45,7 +45,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table(SubscriptionTable, "s"));
-                query.AddJoin("s", new QuerySyntax.Table(TemplateTable, "t"), QueryJoinKind.Inner, r => r.tf["t.RecId"] == r.tf["s.ServiceReqTemplateLink_RecID"]);
+                query.AddJoin("s", new QuerySyntax.Table(TemplateTable, "t"), QueryJoinKind.InnerJoin, r => r.tf["t.RecId"] == r.tf["s.ServiceReqTemplateLink_RecID"]);
                 query.AddFields("s.RecId", "s.OrgUnitLink_RecID", "s.DateSubscribed", "t.RecId", "t.Name", "t.Description", "t.BusinessObjectLayoutName", "t.ServiceLink_RecID");
                 query.AddWhere(r => r.tf["s.RecId"] == subscriptionId && r.tf["s.Status"] == ServiceReqTemplateController.SubscriptionActiveStatus
                     && r.tf["t.Status"] == ServiceReqTemplateController.PublishedStatus);

@@ -49,7 +49,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table(TemplateTable, "t"));
-                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.Inner, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.InnerJoin, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
                 query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.DeliveryCommitment", "t.BusinessObjectLayoutName",
                     "t.Price", "t.IsFormOffering", "t.AllowAnonymousSubmit", "s.RecId", "s.OrgUnitLink_RecID");
                 query.AddWhere(r => r.tf["t.Status"] == PublishedStatus && r.tf["s.Status"] == SubscriptionActiveStatus);
@@ -62,11 +62,11 @@ namespace HEAT.ServiceCatalog.Controllers
                 {
                     if (categoryIds.Count == 0)
                         return result;
-                    query.AddJoin("t", new QuerySyntax.Table(TemplateCategoryTable, "tc"), QueryJoinKind.Inner, r => r.tf["tc.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                    query.AddJoin("t", new QuerySyntax.Table(TemplateCategoryTable, "tc"), QueryJoinKind.InnerJoin, r => r.tf["tc.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
                     query.AddWhere(r => SQLFunctions.In(r.tf["tc.ServiceReqCategoryLink_RecID"], categoryIds));
                 }
                 if (categoryId == TopCategory && !sortByAlphabet)
-                    query.AddOrderBy(r => r.tf["t.UsageCount"], OrderByDirection.OrderByDesc);
+                    query.AddOrderBy(r => r.tf["t.UsageCount"], OrderByDirection.Descending);
                 query.AddOrderBy(r => r.tf["t.Name"]);
 
                 foreach (Record r in query)
@@ -108,7 +108,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table(TemplateTable, "t"));
-                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.Inner, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
+                query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.InnerJoin, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
                 query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.Price", "s.RecId");
                 query.AddWhere(r => r.tf["t.RecId"] == templateId && r.tf["s.Status"] == SubscriptionActiveStatus);
                 return query.Select(r => new ServiceReqTemplateListItem
@@ -194,7 +194,7 @@ namespace HEAT.ServiceCatalog.Controllers
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddTable(new QuerySyntax.Table("ServiceLevelPackageTemplate", "p"));
-                query.AddJoin("p", new QuerySyntax.Table(TemplateTable, "t"), QueryJoinKind.Inner, r => r.tf["t.RecId"] == r.tf["p.ServiceReqTemplateLink_RecID"]);
+                query.AddJoin("p", new QuerySyntax.Table(TemplateTable, "t"), QueryJoinKind.InnerJoin, r => r.tf["t.RecId"] == r.tf["p.ServiceReqTemplateLink_RecID"]);
                 query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.Price", "t.DeliveryCommitment", "t.IsFormOffering",
                     "t.AllowAnonymousSubmit", "p.Price", "p.DeliveryCommitment");
                 query.AddWhere(r => r.tf["p.ServiceLevelPackageLink_RecID"] == packageId);

@@ -120,7 +120,7 @@ namespace HEAT.ServiceHelpers.SocialIT
                 if (store.IdentityStoreTableName != contactTableName)
                 {
                     contactTable = new Table(contactTableName, "c");
-                    cq.AddJoin("u", contactTable, QueryJoinKind.Inner, r => r.tf["u.RecId"] == r.tf["c.RecId"]);
+                    cq.AddJoin("u", contactTable, QueryJoinKind.InnerJoin, r => r.tf["u.RecId"] == r.tf["c.RecId"]);
                 }
                 string alias = contactTable.Alias;
                 cq.AddFields("u.LoginId", alias + ".DisplayName", alias + ".RecId", alias + ".EmployeePhotoRevision");
