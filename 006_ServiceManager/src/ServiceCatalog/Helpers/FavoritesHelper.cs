@@ -23,12 +23,13 @@ namespace ServiceManager.ServiceCatalog.Helpers
 
         public static List<string> GetCurrentUserFavorites(ISessionContext sessionContext, string favoriteType)
         {
+            var loginId = sessionContext.LoginID();
             using (var connection = new Connection(sessionContext))
             using (var query = new global::DataLayer.Query() { Connection = connection })
             {
                 query.AddFields("FavoriteId");
                 query.AddTable(FavoritesTable);
-                query.AddWhere(r => r.tf["LoginId"] == sessionContext.LoginID() && r.tf["FavoriteType"] == favoriteType);
+                query.AddWhere(r => r.tf["LoginId"] == loginId && r.tf["FavoriteType"] == favoriteType);
                 query.AddOrderBy(r => r.tf["CreatedDateTime"]);
                 return query.Select(r => r.tf["FavoriteId"].FetchString()).ToList();
             }
@@ -60,10 +61,11 @@ namespace ServiceManager.ServiceCatalog.Helpers
 
         public static bool RemoveCurrentUserFavorites(ISessionContext sessionContext, string favoriteId, string favoriteType)
         {
+            var loginId = sessionContext.LoginID();
             using (var connection = new Connection(sessionContext))
             using (var delete = new Delete(FavoritesTable) { Connection = connection })
             {
-                delete.AddWhere(r => r.tf["LoginId"] == sessionContext.LoginID() && r.tf["FavoriteId"] == favoriteId && r.tf["FavoriteType"] == favoriteType);
+                delete.AddWhere(r => r.tf["LoginId"] == loginId && r.tf["FavoriteId"] == favoriteId && r.tf["FavoriteType"] == favoriteType);
                 return delete.Execute() > 0;
             }
         }

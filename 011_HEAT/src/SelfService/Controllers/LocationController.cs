@@ -26,12 +26,13 @@ namespace HEAT.SelfService.Controllers
 
         public static string GetLocationIdCurrentUserBelongsTo(ISessionContext context)
         {
+            var loginId = context.LoginID();
             using (var connection = new Connection(context))
             using (var query = new DataLayer.Query() { Connection = connection })
             {
                 query.AddFields("LocationLink_RecID");
                 query.AddTable(EmployeeTable);
-                query.AddWhere(r => r.tf["LoginID"] == context.LoginID());
+                query.AddWhere(r => r.tf["LoginID"] == loginId);
                 return query.Select(r => r.tf["LocationLink_RecID"].FetchString()).FirstOrDefault();
             }
         }

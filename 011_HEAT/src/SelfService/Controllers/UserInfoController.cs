@@ -12,7 +12,8 @@ namespace HEAT.SelfService.Controllers
         {
             using (var connection = new Connection(context))
             {
-                return FindEmployee(connection, r => r.tf["LoginID"] == context.LoginID());
+                var loginId = context.LoginID();
+                return FindEmployee(connection, r => r.tf["LoginID"] == loginId);
             }
         }
 

@@ -79,6 +79,7 @@ namespace HEAT.ServiceCatalog.Controllers
         public static scServiceReqDraft GetPublicationDraft(ISessionContext sessionContext, HttpContext httpContext, string originalRecId,
             ILocalizationController localization, Func<IExecuteAction> createAction)
         {
+            var loginId = sessionContext.LoginID();
             using (var connection = new Connection(sessionContext))
             {
                 string draftId;
@@ -87,7 +88,7 @@ namespace HEAT.ServiceCatalog.Controllers
                     query.AddFields("RecId");
                     query.AddTable(TemplateTable);
                     query.AddWhere(r => r.tf["OriginalRecId"] == originalRecId && r.tf["Status"] == ServicePublicationController.DraftStatus
-                        && r.tf["CreatedBy"] == sessionContext.LoginID());
+                        && r.tf["CreatedBy"] == loginId);
                     draftId = query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
                 }
                 if (draftId == null)
