@@ -21,7 +21,7 @@ namespace SaaS.WebUI.ServiceCatalog.handlers
 
             XDocument xmlDocument = XDocument.Load(HostingEnvironment.MapPath("~/ServiceCatalog/data/TopServices.xquery"));
 
-            List<Dictionary<string, object>> result = Helper.Select(xmlDocument.Root, SessionContext);
+            List<Dictionary<string, object>> result = Helper.Select(xmlDocument.Root, new Dictionary<string, object>(), SessionContext);
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             Context.Response.Write(serializer.Serialize(result));
         }
