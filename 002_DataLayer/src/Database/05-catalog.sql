@@ -219,8 +219,8 @@ CREATE TABLE IF NOT EXISTS location (
 );
 DO $$
 BEGIN
-    IF to_regclass('employee') IS NOT NULL THEN
-        ALTER TABLE employee ADD COLUMN IF NOT EXISTS locationlink_recid citext;
+    IF to_regclass('profile') IS NOT NULL THEN
+        ALTER TABLE profile ADD COLUMN IF NOT EXISTS locationlink_recid citext;
     END IF;
 END $$;
 

@@ -9,7 +9,7 @@ namespace HEAT.SelfService.Controllers
     public static class LocationController
     {
         private const string LocationTable = "Location";
-        private const string EmployeeTable = "Employee";
+        private const string EmployeeTable = "Profile";
 
         /// <summary>
         /// Locations take part in offering access once the tenant has any location records.

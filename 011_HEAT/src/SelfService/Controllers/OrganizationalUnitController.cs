@@ -9,7 +9,7 @@ namespace HEAT.SelfService.Controllers
     public static class OrganizationalUnitController
     {
         private const string OrgUnitTable = "OrganizationalUnit";
-        private const string EmployeeTable = "Employee";
+        private const string EmployeeTable = "Profile";
 
         public static string GetOrgUnitIdUserBelongsTo(string employeeFieldName, string value, ISessionContext context)
         {

@@ -6,7 +6,7 @@ namespace HEAT.SelfService.Controllers
 {
     public static class UserInfoController
     {
-        private const string EmployeeTable = "Employee";
+        private const string EmployeeTable = "Profile";
 
         public static UserInfo RetrieveUserInfoEx(ISessionContext context)
         {
