@@ -83,6 +83,21 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.False(ServiceReqController.CancelRequestByQuickAction(result.strRequestRecId, _admin, () => null));
 		}
 
+		[Fact]
+		public void SavedDraftIsListedForItsUserAndSubmittedWithTheBundle()
+		{
+			var user = new CatalogSession("User1", "SelfService");
+			var draft = ServiceReqController.SaveRequest(null, SoftwareSubscription, new Dictionary<string, object> { { "SoftwareName", "Viewer" } }, null, null, true, user,
+				null, () => null);
+
+			Assert.Contains(draft.strRequestRecId, DraftController.GetServiceRequestDrafts(user, true).Select(d => d.strRecId));
+			Assert.DoesNotContain(draft.strRequestRecId, DraftController.GetServiceRequestDrafts(_admin).Select(d => d.strRecId));
+
+			var bundle = ServiceReqController.SubmitBundleRequest(new List<string> { draft.strRequestRecId }, user, () => null, null, null, null);
+			Assert.Equal(ServiceReqController.StatusActive, Assert.Single(bundle.ServiceRequests).strStatus);
+			Assert.DoesNotContain(draft.strRequestRecId, DraftController.GetServiceRequestDrafts(user).Select(d => d.strRecId));
+		}
+
 		private HEAT.ServiceCatalog.Models.ServiceReq.ServiceRequestResult Submit(string subscriptionId, Dictionary<string, object> parameters)
 		{
 			using (var connection = new Connection(_admin))
