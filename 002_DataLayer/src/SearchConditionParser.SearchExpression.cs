@@ -60,8 +60,10 @@ namespace DataLayer
                     throw new SearchConditionException(S._E("The search condition operator '{0}' is not supported.", op));
             }
 
-            DataValue right = c.FieldValue as DataValue ?? (DataValue)ValueToString(c.FieldValue);
-            return Expression.MakeBinary(type, dataValue, Expression.Constant(right, typeof(DataValue)));
+            Expression right = c.FieldValue is DataValue value
+                ? (Expression)Expression.Constant(value, typeof(DataValue))
+                : Expression.Convert(Expression.Constant(ValueToString(c.FieldValue), typeof(string)), typeof(DataValue));
+            return Expression.MakeBinary(type, dataValue, right);
         }
 
         private static string ValueToString(object value)
