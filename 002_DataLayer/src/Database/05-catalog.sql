@@ -28,7 +28,7 @@ CREATE TABLE IF NOT EXISTS servicereqtemplate (
     servicelink_recid citext,
     businessobjectlayoutname citext,
     deliverycommitment integer,
-    price numeric(19,4),
+    price numeric(19,4) NOT NULL DEFAULT 0,
     recurprice numeric(19,4),
     recurperiod integer,
     usagecount integer NOT NULL DEFAULT 0,

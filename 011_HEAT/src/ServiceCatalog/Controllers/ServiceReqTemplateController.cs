@@ -87,7 +87,7 @@ namespace HEAT.ServiceCatalog.Controllers
                         strEstimation = (r.tf["t.DeliveryCommitment"].FetchInt() ?? 0).ToString(),
                         strLayoutName = r.tf["t.BusinessObjectLayoutName"].FetchString(),
                         strSubscriptionId = r.tf["s.RecId"].FetchString(),
-                        price = r.tf["t.Price"].FetchDecimal(),
+                        price = r.tf["t.Price"].FetchDecimal() ?? 0m,
                         bIsFormOffering = r.tf["t.IsFormOffering"].FetchBool() ?? false,
                         bIsAllowAnonymousSubmit = r.tf["t.AllowAnonymousSubmit"].FetchBool() ?? false
                     });
@@ -118,7 +118,7 @@ namespace HEAT.ServiceCatalog.Controllers
                     strDescription = r.tf["t.Description"].FetchString(),
                     strIcon = r.tf["t.Icon"].FetchString(),
                     strServiceId = r.tf["t.ServiceLink_RecID"].FetchString(),
-                    price = r.tf["t.Price"].FetchDecimal(),
+                    price = r.tf["t.Price"].FetchDecimal() ?? 0m,
                     strSubscriptionId = r.tf["s.RecId"].FetchString()
                 }).FirstOrDefault();
             }
