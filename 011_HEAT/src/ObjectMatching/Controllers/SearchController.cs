@@ -18,10 +18,26 @@ namespace HEAT.ObjectMatching.Controllers
 
         public static List<SearchDefinition> GetSavedSearchesList(string objectType, string loginId, ISessionContext sessionContext)
         {
-            return GetSearchMetaData(objectType, sessionContext, null)
+            var searches = GetSearchMetaData(objectType, sessionContext, null)
                 .Select(s => (SearchDefinition)s)
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
+            if (searches.Count == 0)
+                return searches;
+            using (var connection = new Connection(sessionContext))
+            {
+                var roleDefaults = GetOptions(connection, UserOptionController.DefaultLogin, RoleDefaultOption + objectType + ".");
+                var favorites = string.IsNullOrEmpty(loginId) ? new Dictionary<string, string>() : GetOptions(connection, loginId, FavoriteOption);
+                var myDefault = string.IsNullOrEmpty(loginId) ? null : UserOptionController.GetOption(connection, MyDefaultOption + objectType, loginId);
+                foreach (var search in searches)
+                {
+                    var id = search.Id.ToString();
+                    search.RolesDefault = roleDefaults.Where(r => string.Equals(r.Value, id, StringComparison.OrdinalIgnoreCase)).Select(r => r.Key).ToList();
+                    search.isFavorite = favorites.ContainsKey(id);
+                    search.isDefaultMy = string.Equals(myDefault, id, StringComparison.OrdinalIgnoreCase);
+                }
+            }
+            return searches;
         }
 
         private static IEnumerable<SearchMetaData> GetSearchMetaData(string objectType, ISessionContext sessionContext, IConnection connection)
