@@ -16,7 +16,7 @@ namespace HEAT.ObjectMatching.Controllers
     {
         public const string ObjectMatchingObjectType = "Frs_def_object_matching";
 
-        private const string StoredInTenantDatabase = "Object matching definitions are stored in the tenant database (Bradalin_def_object_matching).";
+        private const string KnowledgeTablePrefix = "Frs_Knowledge#";
 
         public class SearchObjectsResult
         {
@@ -111,18 +111,84 @@ namespace HEAT.ObjectMatching.Controllers
 
         public static void AddObjectMatchings(MetaDataReverseIndexContext context)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            context.ResetRefs();
+            foreach (var objectMatching in ReadObjectMatchings(null, context.Connection))
+            {
+                context.RefType = "ObjectMatching";
+                context.RefId = objectMatching.Name;
+                for (var i = 0; i < objectMatching.SearchSources.Count; i++)
+                {
+                    var source = objectMatching.SearchSources[i];
+                    AddSourceRefs(source, string.Format("SearchSources[{0}]", i), context);
+                    for (var j = 0; source.ChildObjectsSources != null && j < source.ChildObjectsSources.Count; j++)
+                        AddSourceRefs(source.ChildObjectsSources[j], string.Format("SearchSources[{0}].ChildObjectsSources[{1}]", i, j), context);
+                }
+            }
+            MetaDataReverseIndex.BulkInsertRefs(context);
+        }
+
+        private static void AddSourceRefs(SearchSource source, string refPoint, MetaDataReverseIndexContext context)
+        {
+            var config = source.SourceConfig;
+            if (config == null || string.IsNullOrEmpty(config.TableRef))
+                return;
+            foreach (var field in new[] { "TitleField", "PreviewField" })
+            {
+                var value = field == "TitleField" ? config.TitleField : config.PreviewField;
+                if (string.IsNullOrEmpty(value))
+                    continue;
+                context.RefPoint = refPoint + ".SourceConfig." + field;
+                MetaDataReverseIndex.AddFieldRefs(config.TableRef, value, null, null, null, context);
+            }
         }
 
         public static Models.ObjectMatching GetUniversalSearch(ISessionContext sessionContext, bool isKnowledgeLicensed, string tabTitle = null, string role = null)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            List<Models.ObjectMatching> universal;
+            using (var connection = new Connection(sessionContext))
+            {
+                universal = ReadObjectMatchings(null, connection).Where(o => o.IsUniversalSearch).ToList();
+            }
+            var objectMatching = universal.FirstOrDefault(o => !string.IsNullOrEmpty(tabTitle) && string.Equals(o.Name, tabTitle, StringComparison.OrdinalIgnoreCase))
+                ?? universal.FirstOrDefault();
+            if (objectMatching == null)
+                return null;
+            if (!isKnowledgeLicensed)
+                objectMatching.SearchSources.RemoveAll(s => s.SourceConfig?.TableRef != null && s.SourceConfig.TableRef.StartsWith(KnowledgeTablePrefix, StringComparison.OrdinalIgnoreCase));
+            LocalizeSearchSources(objectMatching, sessionContext);
+            return objectMatching;
         }
 
         public static Models.ObjectMatching GetObjectMatchingByName(string name, ISessionContext sessionContext,
             Func<ISessionContext, IConnection, string, ChangeLogState> changeLog, ILocalizationController localization)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            if (string.IsNullOrEmpty(name))
+                return null;
+            using (var connection = new Connection(sessionContext))
+            {
+                return ReadObjectMatchings(name, connection).FirstOrDefault();
+            }
+        }
+
+        private static List<Models.ObjectMatching> ReadObjectMatchings(string name, IConnection connection)
+        {
+            var result = new List<Models.ObjectMatching>();
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddTable(ObjectMatchingObjectType);
+                query.AddFields("Name", "Definition");
+                if (name != null)
+                    query.AddWhere(r => r.tf["Name"] == (DataValue)name);
+                foreach (var r in query)
+                {
+                    var objectMatching = JsonReadWrite.JsonObject.JsonToObject<Models.ObjectMatching>(r.tf["Definition"].GetString());
+                    if (objectMatching == null)
+                        continue;
+                    objectMatching.Name = r.tf["Name"].GetString();
+                    result.Add(objectMatching);
+                }
+            }
+            return result.OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public static Models.ObjectMatching GetObjectMatchingByNameForEdit(string name, ISessionContext sessionContext,
@@ -134,29 +200,83 @@ namespace HEAT.ObjectMatching.Controllers
         public static List<Models.ObjectMatching> GetAllObjectMatchings(ISessionContext sessionContext,
             Func<ISessionContext, IConnection, string, ChangeLogState> changeLog, ILocalizationController localization, HttpRequest request)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            {
+                return ReadObjectMatchings(null, connection);
+            }
         }
 
         public static ObjectMatchingResponse InsertObjectMatching(Models.ObjectMatching objectMatching, ISessionContext sessionContext,
             Func<ISessionContext, IConnection, string, ChangeLogState> changeLog)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            var message = Validate(objectMatching);
+            if (message == null && !IsNameUnique(objectMatching.Name, sessionContext))
+                message = "Object matching with the same name already exists.";
+            if (message != null)
+                return new ObjectMatchingResponse { Success = false, Message = message, ObjectMatching = objectMatching };
+            objectMatching.LastModified = DateTime.UtcNow;
+            using (var connection = new Connection(sessionContext))
+            using (var insert = new Insert(ObjectMatchingObjectType) { Connection = connection })
+            {
+                insert.SetValue("Name", objectMatching.Name);
+                insert.SetValue("Definition", JsonReadWrite.JsonObject.ObjectToJson(objectMatching));
+                insert.Execute();
+                changeLog?.Invoke(sessionContext, connection, objectMatching.Name);
+            }
+            return new ObjectMatchingResponse { Success = true, ObjectMatching = objectMatching };
         }
 
         public static ObjectMatchingResponse UpdateObjectMatching(Models.ObjectMatching objectMatching, ISessionContext sessionContext,
             Func<ISessionContext, IConnection, string, ChangeLogState> changeLog, ILocalizationController localization)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            var message = Validate(objectMatching);
+            if (message != null)
+                return new ObjectMatchingResponse { Success = false, Message = message, ObjectMatching = objectMatching };
+            objectMatching.LastModified = DateTime.UtcNow;
+            int updated;
+            using (var connection = new Connection(sessionContext))
+            {
+                changeLog?.Invoke(sessionContext, connection, objectMatching.Name);
+                using (var update = new Update(ObjectMatchingObjectType) { Connection = connection })
+                {
+                    update.SetValue("Definition", JsonReadWrite.JsonObject.ObjectToJson(objectMatching));
+                    update.AddWhere(r => r.tf["Name"] == (DataValue)objectMatching.Name);
+                    updated = update.Execute();
+                }
+            }
+            return updated == 0
+                ? new ObjectMatchingResponse { Success = false, Message = "Object matching does not exist.", ObjectMatching = objectMatching }
+                : new ObjectMatchingResponse { Success = true, ObjectMatching = objectMatching };
         }
 
         public static void DeleteObjectMatching(string name, ISessionContext sessionContext, Func<ISessionContext, IConnection, string, ChangeLogState> changeLog)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            {
+                changeLog?.Invoke(sessionContext, connection, name);
+                using (var delete = new Delete(ObjectMatchingObjectType) { Connection = connection })
+                {
+                    delete.AddWhere(r => r.tf["Name"] == (DataValue)name);
+                    delete.Execute();
+                }
+            }
         }
 
         public static bool IsNameUnique(string name, ISessionContext sessionContext)
         {
-            throw new NotImplementedException(StoredInTenantDatabase);
+            using (var connection = new Connection(sessionContext))
+            {
+                return ReadObjectMatchings(name ?? string.Empty, connection).Count == 0;
+            }
+        }
+
+        private static string Validate(Models.ObjectMatching objectMatching)
+        {
+            if (objectMatching == null || string.IsNullOrWhiteSpace(objectMatching.Name))
+                return "Object matching name is required.";
+            if (objectMatching.SearchSources == null || objectMatching.SearchSources.Any(s => string.IsNullOrEmpty(s.SourceConfig?.TableRef) && (s.ChildObjectsSources == null || s.ChildObjectsSources.Count == 0)))
+                return "Every search source needs a business object.";
+            return null;
         }
 
         public static Dictionary<string, SearchSource> GetChildSourcesByGroupObject(string tableRef, ISessionContext sessionContext)
@@ -200,13 +320,77 @@ namespace HEAT.ObjectMatching.Controllers
 
         public static bool HasRelationship(string objectType, string matchedObjectType, ISessionContext sessionContext)
         {
-            throw new NotImplementedException("Relationship targets are resolved from the tenant's relationship definitions.");
+            var table = Meta.Readonly.Get<ITableMetaData>(objectType, sessionContext);
+            var matchedTable = Meta.Readonly.Get<ITableMetaData>(matchedObjectType, sessionContext);
+            return table != null && matchedTable != null && matchedTable.FindRelationship(sessionContext, table) != null;
         }
 
         public static ObjectMatchingResult SearchObjectMatchings(SourceConfig config, List<ObjectMatchingFilter> filters, string searchText, int pageSize, int pageNumber,
             string objectRecId, string objectType, DataModel objectData, ISessionContext sessionContext)
         {
-            throw new NotImplementedException("Object matching searches run a full-text query on the tenant database.");
+            if (config == null || string.IsNullOrEmpty(config.TableRef))
+                throw new ArgumentException("The search source has no business object.", nameof(config));
+            int total;
+            var items = SearchSource(config, searchText, null, query =>
+            {
+                foreach (var filter in filters ?? new List<ObjectMatchingFilter>())
+                    query.AddWhere(filter.ExpressionValue?.Expression);
+                if (!string.IsNullOrEmpty(objectRecId) && string.Equals(objectType, config.TableRef, StringComparison.OrdinalIgnoreCase))
+                    query.AddWhere(r => r.of[query.FirstTable.TableKey, "RecId"] != (DataValue)objectRecId);
+            }, pageSize * pageNumber, pageSize, sessionContext, out total);
+            return new ObjectMatchingResult { items = items, totalCount = total, stopWordsRemoved = string.Empty };
+        }
+
+        private static List<ObjectMatchingSearchResultItem> SearchSource(SourceConfig config, string searchText, List<SearchCondition> conditions, Action<ObjectQuery> addWhere,
+            int skip, int take, ISessionContext sessionContext, out int total)
+        {
+            var items = new List<ObjectMatchingSearchResultItem>();
+            total = 0;
+            var titleField = string.IsNullOrEmpty(config.TitleField) ? "RecId" : config.TitleField;
+            var previewField = string.IsNullOrEmpty(config.PreviewField) ? titleField : config.PreviewField;
+            var words = (searchText ?? string.Empty).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            using (var connection = new Connection(sessionContext))
+            {
+                var query = new ObjectQuery(sessionContext) { Connection = connection };
+                var table = query.AddTable(config.TableRef);
+                var key = table.TableKey;
+                query.AddField(key, "RecId");
+                query.AddField(key, titleField);
+                if (previewField != titleField)
+                    query.AddField(key, previewField);
+                if (conditions != null && conditions.Count > 0)
+                    DataLayer.MetaData.ObjectQueryHelper.AddSearchInfoToQuery(sessionContext, query, table, conditions, config.TableRef, null);
+                var index = table.Table.FullTextSearchIndex;
+                if (words.Length > 0 && index != null && index.Fields != null && index.Fields.Count > 0)
+                    query.AddFullTextWhere(key, string.Join(" AND ", words.Select(w => "\"" + w.Replace("\"", string.Empty) + "*\"")));
+                else
+                {
+                    foreach (var word in words)
+                    {
+                        var pattern = "%" + word + "%";
+                        query.AddWhere(r => SQLFunctions.Like(r.of[key, titleField], (DataValue)pattern) || SQLFunctions.Like(r.of[key, previewField], (DataValue)pattern));
+                    }
+                }
+                addWhere?.Invoke(query);
+                query.AddOrderBy(r => r.of[key, titleField]);
+                query.Pagination = new PaginationStruct { PaginationRowBegin = skip + 1, PaginationNumberOfRows = take > 0 ? take : 50 };
+                foreach (var r in query)
+                {
+                    total = query.GetRowCount > int.MaxValue ? int.MaxValue : (int)query.GetRowCount;
+                    var title = r.of[key, titleField].IsNull() ? string.Empty : r.of[key, titleField].GetString();
+                    var preview = r.of[key, previewField].IsNull() ? string.Empty : r.of[key, previewField].GetString();
+                    items.Add(new ObjectMatchingSearchResultItem
+                    {
+                        recId = r.of[key, "RecId"].GetString(),
+                        objectType = config.TableRef,
+                        title = title,
+                        preview = preview,
+                        score = words.Count(w => title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) * 2
+                            + words.Count(w => preview.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
+                    });
+                }
+            }
+            return items;
         }
 
         public static ObjectMatchingResult SearchGroupObjectMatchings(List<SearchSource> sources, string searchText, int pageSize, int pageNumber,
@@ -230,7 +414,25 @@ namespace HEAT.ObjectMatching.Controllers
 
         public static SearchObjectsResult SearchObjects(List<SearchSource> sources, List<SearchCondition> searchQuery, int rowBegin, int numberOfRows, ISessionContext sessionContext)
         {
-            throw new NotImplementedException("Object searches run a full-text query on the tenant database.");
+            var result = new SearchObjectsResult();
+            var conditions = searchQuery ?? new List<SearchCondition>();
+            var text = string.Join(" ", conditions.Where(IsTextCondition).Select(c => c.FieldValue).Where(v => !string.IsNullOrWhiteSpace(v)));
+            var fieldConditions = conditions.Where(c => !IsTextCondition(c)).ToList();
+            var found = new List<ObjectMatchingSearchResultItem>();
+            foreach (var source in (sources ?? new List<SearchSource>()).Where(s => !string.IsNullOrEmpty(s.SourceConfig?.TableRef)))
+            {
+                int count;
+                found.AddRange(SearchSource(source.SourceConfig, text, fieldConditions, null, 0, rowBegin + numberOfRows, sessionContext, out count));
+                result.countsBySource[source.SourceName ?? source.SourceConfig.TableRef] = count;
+                result.totalCount += count;
+            }
+            result.items = found.OrderByDescending(i => i.score).Skip(rowBegin).Take(numberOfRows).ToList();
+            return result;
+        }
+
+        private static bool IsTextCondition(SearchCondition condition)
+        {
+            return condition.ConditionType == SearchConditionType.MatchedText || condition.ConditionType == SearchConditionType.FullText;
         }
 
         public static SaveAndActionResponse ExecuteUpdateButtonAction(ObjectMatchingUpdateField[] updateFields, string mainTableRef, string mainObjId,
