@@ -238,14 +238,14 @@ namespace HEAT.KnowledgeBase.Controllers
             ISessionContext sessionContext, Func<string, AttachmentsConfiguration> getAttachmentsConfiguration, Func<IExecuteAction> createAction, bool insertOnly)
         {
             var response = new SaveAndActionResponse();
-            if (string.IsNullOrEmpty(articleId) || GetArticleById(articleId, false, sessionContext) == null)
-            {
-                response.errors.AddError("The knowledge article does not exist.");
-                return response;
-            }
             if (rating.HasValue && (rating.Value < 1 || rating.Value > 5))
             {
                 response.errors.AddError("The rating must be between 1 and 5.");
+                return response;
+            }
+            if (string.IsNullOrEmpty(articleId) || GetArticleById(articleId, false, sessionContext) == null)
+            {
+                response.errors.AddError("The knowledge article does not exist.");
                 return response;
             }
             var userId = sessionContext.LoginID();
