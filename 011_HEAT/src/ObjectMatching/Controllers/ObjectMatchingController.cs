@@ -446,14 +446,60 @@ namespace HEAT.ObjectMatching.Controllers
             string matchedTableRef, string matchedObjId, DataModel mainData, DataModel matchedData, string layoutName, string formViewName, ISessionContext sessionContext,
             Func<string, string, string, string, string, List<IFormMetaData>> getFormMetadataList)
         {
-            throw new NotImplementedException("Update buttons evaluate their expressions against the tenant's records.");
+            var response = new SaveAndActionResponse();
+            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedObjId, mainData, matchedData, sessionContext, response.errors);
+            if (!response.errors.HasResponseErrors())
+            {
+                var objectValues = new SaaS.Shared.SerializableDictionary<string, object>();
+                foreach (var value in values)
+                    objectValues[value.Key] = value.Value;
+                response.objectValues[mainObjId] = objectValues;
+            }
+            return response;
+        }
+
+        private static Dictionary<string, object> EvaluateUpdateFields(ObjectMatchingUpdateField[] updateFields, string mainTableRef, string mainObjId, string matchedObjId,
+            DataModel mainData, DataModel matchedData, ISessionContext sessionContext, SaveResponseErrors errors)
+        {
+            var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var table = Meta.Readonly.Get<ITableMetaData>(mainTableRef, sessionContext);
+            if (table == null)
+            {
+                errors.AddError(string.Format("Business object {0} does not exist.", mainTableRef));
+                return values;
+            }
+            var mainRecord = new ObjectFieldResolver(mainData ?? new DataModel(), mainObjId);
+            var matchedRecord = new ObjectFieldResolver(matchedData ?? new DataModel(), matchedObjId);
+            foreach (var field in updateFields ?? new ObjectMatchingUpdateField[0])
+            {
+                if (string.IsNullOrEmpty(field.FieldName) || !table.Fields.ContainsKey(field.FieldName))
+                {
+                    errors.AddError(string.Format("Field {0} does not exist in {1}.", field.FieldName, mainTableRef));
+                    continue;
+                }
+                var expression = field.Expression ?? ExpressionParser2.ParseExpression(field.ExpressionText ?? string.Empty, new ExpressionStatus.Status(sessionContext, mainTableRef));
+                values[field.FieldName] = expression.GetValueOrPrompt(mainRecord, matchedRecord, sessionContext);
+            }
+            return values;
         }
 
         public static SaveAndActionResponse CommitUpdateButtonAction(ObjectMatchingUpdateField[] updateFields, string mainTableRef, string mainObjId,
             string matchedTableRef, string matchedObjId, DataModel mainData, DataModel matchedData, ISessionContext sessionContext, Func<object> createAction,
             Func<string, string, string, string, string, List<IFormMetaData>> getFormMetadataList)
         {
-            throw new NotImplementedException("Update buttons save into the tenant's records.");
+            var response = new SaveAndActionResponse();
+            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedObjId, mainData, matchedData, sessionContext, response.errors);
+            if (response.errors.HasResponseErrors())
+                return response;
+            using (var transaction = new ObjectTransaction(sessionContext))
+            {
+                transaction.AddUpdate(mainTableRef, mainObjId, values, response.errors);
+                transaction.Execute(response.errors, (IExecuteAction)createAction(), response);
+                if (response.errors.HasResponseErrors())
+                    return response;
+                transaction.Commit();
+            }
+            return response;
         }
     }
 }
