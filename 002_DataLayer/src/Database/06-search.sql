@@ -1,0 +1,33 @@
+-- Search and knowledge tables of the tenant database, loaded by tools/db/db.sh after 03-metadata.sql and 04-business.sql:
+-- the object matching definitions (011_HEAT/src/ObjectMatching: Name and the JSON Definition of the ObjectMatching model),
+-- with the universal search over incidents and knowledge, and the feedback that users give on knowledge articles
+-- (011_HEAT/src/KnowledgeBase/Controllers/KnowledgeController.cs). Strings are citext, bit is boolean, datetime is timestamp.
+
+CREATE TABLE IF NOT EXISTS frs_def_object_matching (
+    name citext PRIMARY KEY,
+    definition citext,
+    lastmodified timestamp,
+    modifiedby citext
+);
+CREATE OR REPLACE VIEW bradalin_def_object_matching AS SELECT * FROM frs_def_object_matching;
+
+INSERT INTO frs_def_object_matching (name, definition, lastmodified, modifiedby)
+VALUES ('Universal Search',
+        '{"Name":"Universal Search","IsUniversalSearch":true,"MatchesPerSearchArea":10,"SearchSources":['
+        || '{"SourceName":"Incident","DisplayName":"Incident","SourceConfig":{"TableRef":"Incident#","TitleField":"Subject","PreviewField":"Symptom","Buttons":[]},"FilterConfig":[],"ChildObjectsSources":[]},'
+        || '{"SourceName":"FRS_Knowledge","DisplayName":"Knowledge","SourceConfig":{"TableRef":"FRS_Knowledge#","TitleField":"Title","PreviewField":"Details","Buttons":[]},"FilterConfig":[],"ChildObjectsSources":[]}]}',
+        timestamp '2026-01-01', 'Admin')
+ON CONFLICT (name) DO NOTHING;
+
+-- one row per user and article (KnowledgeController.SaveFeedback)
+CREATE TABLE IF NOT EXISTS frs_knowledgefeedback (
+    recid citext PRIMARY KEY,
+    articlelink_recid citext NOT NULL,
+    userid citext NOT NULL,
+    rating integer,
+    isarticleuseful boolean NOT NULL DEFAULT false,
+    comments citext,
+    createddatetime timestamp,
+    lastmoddatetime timestamp
+);
+CREATE INDEX IF NOT EXISTS frs_knowledgefeedback_article ON frs_knowledgefeedback (articlelink_recid, userid);
