@@ -31,3 +31,16 @@ CREATE TABLE IF NOT EXISTS frs_knowledgefeedback (
     lastmoddatetime timestamp
 );
 CREATE INDEX IF NOT EXISTS frs_knowledgefeedback_article ON frs_knowledgefeedback (articlelink_recid, userid);
+
+-- saving a saved search logs the metadata change with the database revision (DL/MetaDataChangeLogger.cs ReportChange)
+ALTER TABLE frs_ops_metadata_history ADD COLUMN IF NOT EXISTS dbrevision citext;
+CREATE OR REPLACE VIEW bradalin_ops_metadata_history AS SELECT * FROM frs_ops_metadata_history;
+
+-- the schema queries that the search paths reach (DL/DdlInternal.cs ColumnExists) compare with SCHEMA_NAME()
+DO $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_proc WHERE proname = 'schema_name') THEN
+        CREATE FUNCTION schema_name() RETURNS citext LANGUAGE sql STABLE AS 'SELECT current_schema()::citext';
+    END IF;
+END
+$$;

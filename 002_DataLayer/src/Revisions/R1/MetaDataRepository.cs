@@ -1570,7 +1570,8 @@ namespace DataLayer.Revisions.R1
                 out string definition)
             {
                 definition = JsonObject.ObjectToJson(meta);
-                meta.GetType().GetProperty("Revision", BindingFlags.Instance | BindingFlags.Public).SetValue(meta, MetadataUtils.ComputeRevision(definition), null);
+                var revision = meta.GetType().GetProperty("Revision", BindingFlags.Instance | BindingFlags.Public);
+                revision.SetValue(meta, revision.PropertyType == typeof(int) ? (object)Convert.ToInt32(MetadataUtils.ComputeRevision(definition).Substring(0, 7), 16) : MetadataUtils.ComputeRevision(definition), null);
                 command.SetValue("Definition", definition);
                 command.SetValue(lastModifiedFieldName, newLastModified);
                 command.SetValue(modifiedByFieldName, modifiedBy);
@@ -1586,7 +1587,8 @@ namespace DataLayer.Revisions.R1
                 out string definition)
             {
                 definition = JsonObject.ObjectToJson(meta);
-                meta.GetType().GetProperty("Revision", BindingFlags.Instance | BindingFlags.Public).SetValue(meta, MetadataUtils.ComputeRevision(definition), null);
+                var revision = meta.GetType().GetProperty("Revision", BindingFlags.Instance | BindingFlags.Public);
+                revision.SetValue(meta, revision.PropertyType == typeof(int) ? (object)Convert.ToInt32(MetadataUtils.ComputeRevision(definition).Substring(0, 7), 16) : MetadataUtils.ComputeRevision(definition), null);
                 command.SetValue("Definition", definition);
                 command.SetValue(lastModifiedFieldName, lastModified);
                 command.SetValue(modifiedByFieldName, modifiedBy);

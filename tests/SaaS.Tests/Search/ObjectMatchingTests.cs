@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.Linq;
+using HEAT.ObjectMatching.Controllers;
+using HEAT.ObjectMatching.Models;
+using MetaDataDefinition.Revisions.R1;
+using Xunit;
+
+namespace SaaS.Tests.Search
+{
+	/// <summary>Object matching definitions (Frs_def_object_matching) and their searches over the seeded tenant's records.</summary>
+	public class ObjectMatchingTests
+	{
+		private static readonly SearchSession Admin = new SearchSession("Admin", "Admin");
+
+		[Fact]
+		public void UniversalSearchFindsIncidentsAndKnowledgeByTheirWords()
+		{
+			var session = Admin;
+			var universal = ObjectMatchingController.GetUniversalSearch(session, true);
+			Assert.Equal(new[] { "Incident#", "FRS_Knowledge#" }, universal.SearchSources.Select(s => s.SourceConfig.TableRef));
+
+			var found = ObjectMatchingController.SearchObjects(universal.SearchSources,
+				new List<SearchCondition> { new SearchCondition { ConditionType = SearchConditionType.MatchedText, FieldValue = "vpn" } }, 0, 10, session);
+			Assert.Contains(found.items, i => i.objectType == "FRS_Knowledge#" && i.title == "How to connect to the VPN");
+			Assert.All(found.items, i => Assert.Contains("vpn", (i.title + " " + i.preview).ToLowerInvariant()));
+			Assert.Equal(found.countsBySource.Values.Sum(), found.totalCount);
+		}
+
+		[Fact]
+		public void ObjectMatchingIsSavedOnceByName()
+		{
+			var session = Admin;
+			var matching = new ObjectMatching
+			{
+				Name = "Similar incidents",
+				TableRef = "Incident#",
+				MatchesPerSearchArea = 5,
+				SearchSources = new List<SearchSource> { new SearchSource { SourceName = "Incident", SourceConfig = new SourceConfig { TableRef = "Incident#", TitleField = "Subject" } } }
+			};
+			ObjectMatchingController.DeleteObjectMatching(matching.Name, session, null);
+			Assert.True(ObjectMatchingController.InsertObjectMatching(matching, session, null).Success);
+			Assert.False(ObjectMatchingController.InsertObjectMatching(matching, session, null).Success);
+			Assert.Equal("Subject", ObjectMatchingController.GetObjectMatchingByName(matching.Name, session, null, null).SearchSources.Single().SourceConfig.TitleField);
+
+			ObjectMatchingController.DeleteObjectMatching(matching.Name, session, null);
+			Assert.True(ObjectMatchingController.IsNameUnique(matching.Name, session));
+		}
+	}
+}

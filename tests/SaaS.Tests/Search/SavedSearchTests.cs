@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HEAT.ObjectMatching.Controllers;
+using HEAT.ObjectMatching.Models;
+using MetaDataDefinition.Revisions.R1;
+using Xunit;
+
+namespace SaaS.Tests.Search
+{
+	/// <summary>Saved searches (metadata in Frs_def_searches) run on the seeded tenant's records, and are saved, made default and deleted.</summary>
+	public class SavedSearchTests
+	{
+		private const string AllKnowledge = "8014903D979FF7B91F1B8B13D50AF4EA";
+
+		private static readonly SearchSession Admin = new SearchSession("Admin", "Admin");
+
+		private static readonly SearchSession SelfService = new SearchSession("User1", "SelfService");
+
+		[Fact]
+		public void SavedSearchRunsOnTheTenantsRecords()
+		{
+			var session = Admin;
+			Assert.Contains(SearchController.GetSavedSearchesList("FRS_Knowledge#Document", "Admin", session), s => s.Name == "All Knowledge Records");
+
+			var list = SaaS.WebUI.Dashboard.CommandListController.RunSavedSearch(session, null, AllKnowledge, new List<string> { "Title" }, "Title", "Ascending", 0, 10);
+			var titles = list.Select(item => (string)((IDictionary<string, object>)item.data)["Title"]).ToList();
+			Assert.Equal(titles.OrderBy(t => t, StringComparer.OrdinalIgnoreCase), titles);
+			Assert.Contains("How to connect to the VPN", titles);
+		}
+
+		[Fact]
+		public void SavedSearchIsSavedMadeMyDefaultAndDeleted()
+		{
+			var session = Admin;
+			var search = new SearchDefinition
+			{
+				Name = "Printer incidents " + Guid.NewGuid().ToString("N").Substring(0, 6),
+				ObjectId = "Incident#",
+				Conditions = new List<SearchCondition> { new SearchCondition { FieldName = "Subject", Condition = "=", FieldValue = "Printer", ConditionType = SearchConditionType.Field } },
+				LastModified = DateTime.UtcNow
+			};
+			SearchController.SaveSearch(search, "Admin", session, true);
+			Assert.Equal(search.Id, SearchController.GetSearchId("Incident#", search.Name, session));
+
+			SearchController.SetSearchMyDefault(search.Id.ToString(), "Incident#", true, "Admin", session);
+			var myDefault = SearchController.GetDefaultSearchDefinition("Incident#", session);
+			Assert.Equal(search.Name, myDefault.Name);
+			Assert.Equal("Printer", new ExtJs.JavaScriptSerializer().Deserialize<List<SearchCondition>>(myDefault.Query).Single().FieldValue);
+
+			SearchController.DeleteSearch(search.Id, session);
+			Assert.Equal(Guid.Empty, SearchController.GetSearchId("Incident#", search.Name, session));
+			Assert.Null(SearchController.GetDefaultSearchDefinition("Incident#", session));
+		}
+
+		[Fact]
+		public void DefaultSearchIsKeptPerUserUntilReset()
+		{
+			var session = Admin;
+			SearchController.SaveDefaultSearch("Workspace", "Incident#", "Grid", "[{\"FieldName\":\"Status\",\"FieldValue\":\"Active\"}]", "Admin", session);
+			Assert.Contains("Active", SearchController.LoadDefaultSearch("Workspace", "Incident#", "Grid", session));
+			Assert.Null(SearchController.LoadDefaultSearch("Workspace", "Incident#", "Grid", SelfService));
+
+			SearchController.ResetDefaultSearch("Workspace", "Incident#", "Grid", session);
+			Assert.Null(SearchController.LoadDefaultSearch("Workspace", "Incident#", "Grid", session));
+		}
+	}
+}
