@@ -44,3 +44,17 @@ BEGIN
     END IF;
 END
 $$;
+
+-- the record count of a table (DL/CommandUtility.cs GetRecordCount: SUM(row_count) ... WHERE object_id=OBJECT_ID(@name)),
+-- which saving a saved search reads for the metadata reverse index; row_count is integer so that SUM gives bigint
+DO $$
+BEGIN
+    IF to_regclass('sys.dm_db_partition_stats') IS NULL THEN
+        CREATE VIEW sys.dm_db_partition_stats AS
+        SELECT c.oid::integer AS object_id, 1 AS index_id,
+               (xpath('/row/n/text()', query_to_xml(format('SELECT count(*) AS n FROM %I.%I', ns.nspname, c.relname), false, true, '')))[1]::text::integer AS row_count
+        FROM pg_class c JOIN pg_namespace ns ON ns.oid = c.relnamespace
+        WHERE c.relkind IN ('r', 'v') AND ns.nspname NOT IN ('pg_catalog', 'information_schema');
+    END IF;
+END
+$$;
