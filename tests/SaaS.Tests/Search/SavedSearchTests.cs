@@ -37,11 +37,13 @@ namespace SaaS.Tests.Search
 			{
 				Name = "Printer incidents " + Guid.NewGuid().ToString("N").Substring(0, 6),
 				ObjectId = "Incident#",
+				CategoryName = "Hardware",
 				Conditions = new List<SearchCondition> { new SearchCondition { FieldName = "Subject", Condition = "=", FieldValue = "Printer", ConditionType = SearchConditionType.Field } },
 				LastModified = DateTime.UtcNow
 			};
 			SearchController.SaveSearch(search, "Admin", session, true);
 			Assert.Equal(search.Id, SearchController.GetSearchId("Incident#", search.Name, session));
+			Assert.Contains(SearchController.GetCategoriesList("Incident#", "Admin", session), c => c.original == "Hardware");
 
 			SearchController.SetSearchMyDefault(search.Id.ToString(), "Incident#", true, "Admin", session);
 			var myDefault = SearchController.GetDefaultSearchDefinition("Incident#", session);

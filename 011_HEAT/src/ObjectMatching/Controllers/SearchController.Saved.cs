@@ -121,6 +121,7 @@ namespace HEAT.ObjectMatching.Controllers
 
         private static void SaveUserSettings(SearchDefinition search, string loginId, ISessionContext sessionContext)
         {
+            WriteSearchColumns(search, sessionContext);
             if (string.IsNullOrEmpty(loginId))
                 return;
             using (var connection = new Connection(sessionContext))
