@@ -274,6 +274,7 @@ namespace HEAT.KnowledgeBase.Controllers
                     }
                 }
             }
+            response.saved = true;
             return response;
         }
 
