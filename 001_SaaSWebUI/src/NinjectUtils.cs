@@ -23,6 +23,8 @@ namespace SaaS.WebUI
                 var moduleList = (modules ?? Enumerable.Empty<INinjectModule>()).ToArray();
                 Kernel = new StandardKernel(moduleList);
                 Kernel.Bind<HEAT.WebUI.IAccountService>().To<SaaS.WebUI.Account.AccountService>();
+                Kernel.Bind<HEAT.WebUI.ISimpleSessionService>().To<SaaS.WebUI.Account.SimpleSessionService>();
+                Kernel.Bind<HEAT.ObjectMatching.IObjectMatchingProvider>().To<ObjectMatchingProvider>();
 
                 var application = new ApplicationConnector();
                 foreach (var moduleType in FindPlatformModuleTypes())
