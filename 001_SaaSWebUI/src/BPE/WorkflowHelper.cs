@@ -1,4 +1,4 @@
-using System;
+using System.Linq;
 using DataLayer;
 
 namespace SaaS.WebUI.BPE
@@ -7,7 +7,14 @@ namespace SaaS.WebUI.BPE
 	{
 		public static string GetTaskTypeNameByTaskCatalog(string catalogId, ISessionContext context)
 		{
-			throw new NotImplementedException();
+			using (var conn = new Connection(context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(WorkflowController.TaskCatalogTable, "t", null, null, null));
+				q.AddFields("t.TaskType");
+				q.AddWhere(r => r.tf["t.RecId"] == catalogId);
+				return q.Select(r => r.tf["t.TaskType"].FetchString()).FirstOrDefault() ?? string.Empty;
+			}
 		}
 	}
 }

@@ -14,7 +14,40 @@ namespace SaaS.WebUI.Services
         public static string updateWorkflowVersion(string id, string xmlConfig, string xmlTriggerConfig, string triggerScheduleRecId,
             string xmlExceptionHandling, ISessionContext context, IConnection conn, bool createNewVersion)
         {
-            throw new NotImplementedException();
+            var current = getWorkflowDefinition(id, null, context, conn);
+            if (current == null)
+            {
+                throw new ApplicationException(S._S("Workflow definition {0} was not found.", id));
+            }
+
+            current.strDetails = xmlConfig ?? current.strDetails;
+            current.triggerDetails = xmlTriggerConfig ?? current.triggerDetails;
+            current.exceptionHandling = xmlExceptionHandling ?? current.exceptionHandling;
+            if (createNewVersion || current.IsPublished)
+            {
+                // a published version is never changed: the change becomes the type's next version
+                id = insertWorkflowDefinition(current, current.strTypeRecId, context, conn);
+            }
+            else
+            {
+                var update = new Update("Frs_def_workflow_definition") { Connection = conn };
+                update.SetValue("Details", current.strDetails ?? string.Empty);
+                update.SetValue("TriggerDetails", current.triggerDetails ?? string.Empty);
+                update.SetValue("ExceptionHandling", string.IsNullOrWhiteSpace(current.exceptionHandling) ? null : current.exceptionHandling);
+                update.SetValue("LastModBy", context.LoginID());
+                update.SetValue("LastModDateTime", DateTime.UtcNow);
+                update.AddWhere(r => r.tf["RecId"] == (DataValue)id);
+                update.Execute();
+            }
+
+            if (!string.IsNullOrEmpty(triggerScheduleRecId))
+            {
+                var schedule = new Update("Frs_def_workflow_definition") { Connection = conn };
+                schedule.SetValue("TriggerScheduleLink_RecID", triggerScheduleRecId);
+                schedule.AddWhere(r => r.tf["RecId"] == (DataValue)id);
+                schedule.Execute();
+            }
+            return id;
         }
 
         public static int getWorkflowNameRevision(string workflowName, ISessionContext context, IConnection connection)
