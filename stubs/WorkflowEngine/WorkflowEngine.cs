@@ -1,0 +1,287 @@
+// Stands in for the workflow engine service of the farm (the escalation/workflow service that the program addresses as
+// esc_service_id 2), which is not part of this program. Like that service it takes the workflow events that the program
+// writes to ops_workflow_event (Workflow.asmx ExecuteWorkflow, a submitted service request), raises such events itself
+// for published, active workflows whose condition trigger matches a record created or updated since its last pass, runs
+// each event's workflow from its start block on the event's record (quick-action blocks through the program's own
+// quick-action runner, the work of the engine's callback WorkflowService.asmx ExecuteQuickActionById) and writes the
+// workflow instance and its block history. Reads and writes go through the data layer.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+
+namespace WorkflowEngineStandIn
+{
+	public static class WorkflowEngine
+	{
+		public const string EventTable = "Bradalin_ops_workflow_event";
+		public const int WorkflowServiceId = 2;
+		public const int CreatedEvent = 1;
+		public const int UpdatedEvent = 2;
+
+		/// <summary>Runs the workflows of the pending events of the session's tenant; answers how many ran.</summary>
+		public static int ProcessEvents(ISessionContext context)
+		{
+			var events = new List<Dictionary<string, object>>();
+			using (var conn = new Connection(context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(EventTable, "e", null, null, null));
+				q.AddFields("e.id", "e.subscription_id", "e.bo_type", "e.bo_recid", "e.event_type");
+				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == context.ApplicationID());
+				q.AddOrderBy(r => r.tf["e.id"]);
+				foreach (Record r in q)
+				{
+					events.Add(new Dictionary<string, object>
+					{
+						{ "id", r.tf["e.id"].GetValue() }, { "definition", r.tf["e.subscription_id"].GetString() },
+						{ "type", r.tf["e.bo_type"].GetString() }, { "recid", r.tf["e.bo_recid"].GetString() }
+					});
+				}
+
+				foreach (var e in events)
+				{
+					var delete = new Delete(EventTable) { Connection = conn };
+					delete.AddWhere(r => r.tf["id"] == (DataValue)e["id"]);
+					delete.Execute();
+				}
+			}
+
+			foreach (var e in events)
+			{
+				Run((string)e["definition"], ToTableRef((string)e["type"]), (string)e["recid"], context);
+			}
+			return events.Count;
+		}
+
+		/// <summary>Writes an event for each record that a published, active workflow's condition trigger matches among
+		/// the records created or updated after <paramref name="sinceUtc"/>; answers how many.</summary>
+		public static int RaiseTriggerEvents(ISessionContext context, DateTime sinceUtc)
+		{
+			var raised = 0;
+			foreach (var definition in SaaS.WebUI.BPE.WorkflowController.GetScenarios(null, true, context).Where(d => d.isPublished))
+			{
+				var trigger = Parse(definition.Trigger);
+				if (trigger == null || !string.Equals(Param(trigger, "starttype_block", "starttype"), "Condition", StringComparison.OrdinalIgnoreCase))
+				{
+					continue;
+				}
+
+				var tableRef = ToTableRef(ContextObject(definition.Details));
+				var table = string.IsNullOrEmpty(tableRef) ? null : Meta.Readonly.Get<ITableMetaData>(tableRef, context);
+				if (table == null)
+				{
+					continue;
+				}
+
+				var onCreate = Param(trigger, "contextblock", "created") == "yes";
+				var onUpdate = Param(trigger, "contextblock", "updated") == "yes";
+				var conditions = Groups(trigger, "trigger").Where(g => !g.ContainsKey("childObjectName") && g.ContainsKey("field")).ToList();
+				var any = string.Equals(Param(trigger, "logical", "cond"), "OR", StringComparison.OrdinalIgnoreCase);
+
+				using (var conn = new Connection(context))
+				{
+					var q = new ObjectQuery(context, false) { Connection = conn };
+					var t = q.AddTable(table.TableRef);
+					var fields = new[] { table.PrimaryKeyFieldRef, "CreatedDateTime", "LastModDateTime" }
+						.Concat(conditions.Select(c => c["field"])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+					foreach (var field in fields)
+					{
+						q.AddField(t.TableKey, field);
+					}
+					q.AddWhere(r => r.of[t, "LastModDateTime"] > (DataValue)sinceUtc, false);
+
+					var matches = new List<Tuple<string, int>>();
+					foreach (Record r in q)
+					{
+						var created = r.of[t, "CreatedDateTime"].FetchDateTime() > sinceUtc;
+						if (!(created ? onCreate : onUpdate))
+						{
+							continue;
+						}
+
+						var results = conditions.Select(c => Matches(r.of[t, c["field"]], Value(c, "operator"), Value(c, "value"))).ToList();
+						if (results.Count == 0 || (any ? results.Any(x => x) : results.All(x => x)))
+						{
+							matches.Add(Tuple.Create(r.of[t, table.PrimaryKeyFieldRef].GetString(), created ? CreatedEvent : UpdatedEvent));
+						}
+					}
+
+					foreach (var match in matches)
+					{
+						var insert = new Insert(EventTable) { Connection = conn };
+						insert.SetValue("subscription_id", definition.RecId);
+						insert.SetValue("bo_type", table.TableRef.TrimEnd('#').Replace('#', '.'));
+						insert.SetValue("bo_recid", match.Item1);
+						insert.SetValue("bo_tenant_id", context.ApplicationID());
+						insert.SetValue("event_type", match.Item2);
+						insert.SetValue("bo_lastmoddatetime", DateTime.UtcNow);
+						insert.SetValue("esc_service_id", WorkflowServiceId);
+						insert.Execute();
+						raised++;
+					}
+				}
+			}
+			return raised;
+		}
+
+		/// <summary>Runs one workflow definition on one record: from the start block along the first exit of each block,
+		/// writing the instance and a history row per block; answers the instance id.</summary>
+		public static string Run(string definitionId, string tableRef, string recId, ISessionContext context)
+		{
+			var definition = SaaS.WebUI.BPE.WorkflowController.GetScenarioById(definitionId, context);
+			var scenario = definition == null ? null : Parse(definition.Details);
+			var instanceId = ODB.NewGuid(context.ApplicationID());
+			using (var conn = new Connection(context))
+			{
+				var insert = new Insert(SaaS.WebUI.BPE.WorkflowController.WorkflowInstanceTable) { Connection = conn };
+				insert.SetValue("RecId", instanceId);
+				insert.SetValue("WorkflowDefinitionLink_RecID", definitionId);
+				insert.SetValue("ReferenceLink_RecID", recId);
+				insert.SetValue("ReferenceLink_Category", tableRef.TrimEnd('#').Replace('#', '.'));
+				insert.SetValue("Status", "Running");
+				insert.SetValue("CreatedDateTime", DateTime.UtcNow);
+				insert.SetValue("LastModDateTime", DateTime.UtcNow);
+				insert.Execute();
+
+				string error = scenario == null ? "Workflow definition " + definitionId + " was not found." : null;
+				var blocks = scenario == null ? new List<XElement>() : scenario.Descendants().Where(e => e.Name.LocalName == "block").ToList();
+				var block = blocks.FirstOrDefault(b => Child(b, "type") == "start");
+				var visited = new HashSet<string>();
+				while (error == null && block != null && visited.Add(Child(block, "id")))
+				{
+					var type = Child(block, "type");
+					string blockError = null;
+					var qaId = Param(block, "QuickAction", "QAID");
+					if (!string.IsNullOrEmpty(qaId))
+					{
+						try
+						{
+							var response = RunAction.Run(qaId, recId, context, new ExecuteAction());
+							if (response == null || (response.errors != null && response.errors.HasErrors()))
+							{
+								blockError = response == null ? "The quick action gave no answer." : response.errors.GetMessageText();
+							}
+						}
+						catch (Exception ex)
+						{
+							blockError = ex.Message;
+						}
+					}
+
+					var exit = block.Descendants().FirstOrDefault(e => e.Name.LocalName == "exit");
+					WriteHistory(conn, instanceId, block, type, exit == null ? null : Child(exit, "title"), blockError);
+					error = blockError;
+					var next = exit == null ? null : exit.Descendants().Where(e => e.Name.LocalName == "blockId").Select(e => e.Value).FirstOrDefault();
+					block = next == null ? null : blocks.FirstOrDefault(b => Child(b, "id") == next);
+				}
+
+				var update = new Update(SaaS.WebUI.BPE.WorkflowController.WorkflowInstanceTable) { Connection = conn };
+				update.SetValue("Status", error == null ? "Completed" : "Failed");
+				update.SetValue("ExceptionMessage", error);
+				update.SetValue("CompletedDateTime", DateTime.UtcNow);
+				update.SetValue("LastModDateTime", DateTime.UtcNow);
+				update.AddWhere(r => r.tf["RecId"] == (DataValue)instanceId);
+				update.Execute();
+			}
+			return instanceId;
+		}
+
+		/// <summary>The trigger's comparison of one field value, by the designer's operator names.</summary>
+		public static bool Matches(DataValue value, string op, string expected)
+		{
+			var text = value == null || value.IsNull() ? string.Empty : Convert.ToString(value.GetValue(), CultureInfo.InvariantCulture);
+			decimal a, b;
+			var numeric = decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out a)
+				& decimal.TryParse(expected, NumberStyles.Any, CultureInfo.InvariantCulture, out b);
+			var compare = numeric ? a.CompareTo(b) : string.Compare(text, expected ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+			switch (op)
+			{
+				case "Equal to": return compare == 0;
+				case "Not equal to": return compare != 0;
+				case "Greater than": return compare > 0;
+				case "Greater or Equal": return compare >= 0;
+				case "Less than": return compare < 0;
+				case "Less or Equal": return compare <= 0;
+				case "Contains": return text.IndexOf(expected ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
+				case "Does not contain": return text.IndexOf(expected ?? string.Empty, StringComparison.OrdinalIgnoreCase) < 0;
+				case "Begins with": return text.StartsWith(expected ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+				case "Is Empty": return text.Length == 0;
+				case "Is not empty": return text.Length > 0;
+				default: throw new ArgumentException("Unknown trigger operator '" + op + "'.");
+			}
+		}
+
+		private static void WriteHistory(IConnection conn, string instanceId, XElement block, string type, string exitName, string error)
+		{
+			var insert = new Insert(SaaS.WebUI.BPE.WorkflowController.WorkflowHistoryTable) { Connection = conn };
+			insert.SetValue("RecId", ODB.NewGuid());
+			insert.SetValue("WorkflowInstanceLink_RecID", instanceId);
+			insert.SetValue("BlockId", Child(block, "id"));
+			insert.SetValue("BlockName", type);
+			insert.SetValue("BlockTitle", Child(block, "title"));
+			insert.SetValue("ExitName", error == null ? exitName : null);
+			insert.SetValue("IsExecuting", false);
+			insert.SetValue("BlockException", error);
+			insert.SetValue("CreatedDateTime", DateTime.UtcNow);
+			insert.SetValue("LastModDateTime", DateTime.UtcNow);
+			insert.Execute();
+		}
+
+		private static XElement Parse(string xml)
+		{
+			if (string.IsNullOrWhiteSpace(xml))
+			{
+				return null;
+			}
+			var start = xml.IndexOf("?>", StringComparison.Ordinal);
+			return XElement.Parse(xml.StartsWith("<?xml", StringComparison.Ordinal) && start > 0 ? xml.Substring(start + 2) : xml);
+		}
+
+		private static string ContextObject(string details)
+		{
+			var scenario = Parse(details);
+			var context = scenario == null ? null : scenario.Elements().FirstOrDefault(e => e.Name.LocalName == "context");
+			return context == null ? null : Child(context, "value");
+		}
+
+		private static string ToTableRef(string type)
+		{
+			if (string.IsNullOrEmpty(type) || type.Contains("#"))
+			{
+				return type;
+			}
+			return type.Contains(".") ? type.Replace('.', '#') : type + "#";
+		}
+
+		private static string Child(XElement element, string name)
+		{
+			var child = element.Elements().FirstOrDefault(e => e.Name.LocalName == name);
+			return child == null ? null : child.Value;
+		}
+
+		private static string Value(Dictionary<string, string> group, string name)
+		{
+			string value;
+			return group.TryGetValue(name, out value) ? value : null;
+		}
+
+		private static List<Dictionary<string, string>> Groups(XElement element, string property)
+		{
+			return element.Descendants().Where(e => e.Name.LocalName == "property" && Child(e, "name") == property)
+				.SelectMany(p => p.Descendants().Where(e => e.Name.LocalName == "group"))
+				.Select(g => g.Elements().Where(e => e.Name.LocalName == "param")
+					.GroupBy(p => Child(p, "name") ?? string.Empty)
+					.ToDictionary(p => p.Key, p => Child(p.First(), "value")))
+				.ToList();
+		}
+
+		private static string Param(XElement element, string property, string name)
+		{
+			return Groups(element, property).Select(g => Value(g, name)).FirstOrDefault(v => v != null);
+		}
+	}
+}
