@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_webhooks", "Id")]
 	public class WebhookMetaData : IMetaData, IWebhookMetaData
 	{
 		public string Id { get; set; }
