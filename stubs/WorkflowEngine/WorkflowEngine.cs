@@ -26,12 +26,13 @@ namespace WorkflowEngineStandIn
 		public static int ProcessEvents(ISessionContext context)
 		{
 			var events = new List<Dictionary<string, object>>();
+			var tenant = context.ApplicationID();
 			using (var conn = new Connection(context))
 			{
 				var q = new Query(null) { Connection = conn };
 				q.AddTable(new QuerySyntax.Table(EventTable, "e", null, null, null));
 				q.AddFields("e.id", "e.subscription_id", "e.bo_type", "e.bo_recid", "e.event_type");
-				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == context.ApplicationID());
+				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == tenant);
 				q.AddOrderBy(r => r.tf["e.id"]);
 				foreach (Record r in q)
 				{
@@ -44,8 +45,9 @@ namespace WorkflowEngineStandIn
 
 				foreach (var e in events)
 				{
+					var id = Convert.ToInt32(e["id"]);
 					var delete = new Delete(EventTable) { Connection = conn };
-					delete.AddWhere(r => r.tf["id"] == (DataValue)e["id"]);
+					delete.AddWhere(r => r.tf["id"] == id);
 					delete.Execute();
 				}
 			}

@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using DataLayer;
+using SaaS.Tests.DataLayer;
+using SqlServerStandIn;
+using WorkflowEngineStandIn;
+using Xunit;
+using BpeController = SaaS.WebUI.BPE.WorkflowController;
+
+namespace SaaS.Tests.Workflow
+{
+	public class WorkflowRunTests : IClassFixture<StandInDatabase>
+	{
+		private const string Tenant = "TenantWF";
+		private readonly ISessionContext _context;
+
+		public WorkflowRunTests(StandInDatabase db)
+		{
+			ODB.AttachDatabase(Tenant, "wf-session", new ConnectionParams(StandInProviderFactory.ProviderName, db.ConnectionString, false, Tenant), false);
+			_context = new SaaS.WebUI.SessionContext(new SessionInfo(Tenant, "wf-session", "Admin", new MetaDataDefinition.SecondaryKeyInfo()));
+		}
+
+		private static string Scenario(string middleBlock)
+		{
+			return "<?xml version='1.0' encoding='utf-16le' ?><scenario xmlns='http://bridera.com/saas/workflow/Bpe_workflow.xsd'><id>S1</id><title>t</title>"
+				+ "<context><category>businessObjectType</category><value>Incident#</value></context><blocks>"
+				+ "<block><id>B1</id><type>start</type><title>Start</title><blockProperties/><exits><exit><title>ok</title><id>E1</id><links><link><blockId>B2</blockId><id>L1</id></link></links></exit></exits></block>"
+				+ middleBlock
+				+ "<block><id>B3</id><type>stop</type><title>Stop</title><blockProperties/><exits/></block></blocks></scenario>";
+		}
+
+		private static string Block(string type, string properties)
+		{
+			return "<block><id>B2</id><type>" + type + "</type><title>Step</title><blockProperties>" + properties + "</blockProperties>"
+				+ "<exits><exit><title>ok</title><id>E2</id><links><link><blockId>B3</blockId><id>L2</id></link></links></exit></exits></block>";
+		}
+
+		// a published, active version of a new workflow type, and the event that Workflow.asmx ExecuteWorkflow writes for a record
+		private string PublishAndQueue(string details, string recId)
+		{
+			var typeId = ODB.NewGuid();
+			var definitionId = ODB.NewGuid();
+			using (var conn = new Connection(_context))
+			{
+				var type = new Insert(BpeController.WorkflowTypeTable) { Connection = conn };
+				type.SetValue("RecId", typeId);
+				type.SetValue("Name", "Run test " + typeId);
+				type.SetValue("ObjectType", "Incident");
+				type.Execute();
+				var definition = new Insert(BpeController.WorkflowDefinitionTable) { Connection = conn };
+				definition.SetValue("RecId", definitionId);
+				definition.SetValue("WorkflowTypeLink_RecID", typeId);
+				definition.SetValue("DefVersion", 1);
+				definition.SetValue("Details", details);
+				definition.SetValue("IsActive", true);
+				definition.SetValue("IsPublished", true);
+				definition.SetValue("IsDeleted", false);
+				definition.SetValue("LastModDateTime", DateTime.UtcNow);
+				definition.Execute();
+				var e = new Insert(WorkflowEngine.EventTable) { Connection = conn };
+				e.SetValue("subscription_id", BpeController.getActiveWorkflowDefinitionId(typeId, _context));
+				e.SetValue("bo_type", "Incident");
+				e.SetValue("bo_recid", recId);
+				e.SetValue("bo_tenant_id", Tenant);
+				e.SetValue("event_type", 8192);
+				e.SetValue("bo_lastmoddatetime", DateTime.UtcNow);
+				e.SetValue("esc_service_id", 2);
+				e.Execute();
+			}
+			return definitionId;
+		}
+
+		[Fact]
+		public void PublishedWorkflowRunsItsBlocksOnTheRecordOfItsEvent()
+		{
+			var recId = ODB.NewGuid();
+			var definitionId = PublishAndQueue(Scenario(Block("wait", "")), recId);
+
+			Assert.True(WorkflowEngine.ProcessEvents(_context) >= 1);
+
+			var run = BpeController.GetDefInstances("Incident#", recId, null, _context).Single();
+			Assert.Equal(definitionId, run.RecId);
+			var instance = run.Instances.Single();
+			Assert.Equal("Completed", instance.Status);
+			Assert.Equal(new[] { "start", "wait", "stop" }, instance.blocks.Select(b => b.BlockName).ToArray());
+			Assert.Equal(0, WorkflowEngine.ProcessEvents(_context));
+		}
+
+		[Fact]
+		public void StepWhoseQuickActionFailsStopsTheInstanceWithItsError()
+		{
+			var recId = ODB.NewGuid();
+			PublishAndQueue(Scenario(Block("quickaction",
+				"<property><name>QuickAction</name><groups><group><param><value>NoSuchAction</value><name>QAID</name></param></group></groups></property>")), recId);
+
+			WorkflowEngine.ProcessEvents(_context);
+
+			var instance = BpeController.GetDefInstances("Incident#", recId, null, _context).Single().Instances.Single();
+			Assert.Equal("Failed", instance.Status);
+			Assert.Contains("NoSuchAction", instance.Exception);
+			Assert.Equal(new[] { "start", "quickaction" }, instance.blocks.Select(b => b.BlockName).ToArray());
+		}
+	}
+}
