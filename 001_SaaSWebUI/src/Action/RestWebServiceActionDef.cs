@@ -80,7 +80,10 @@ namespace SaaS.WebUI.Action
             {
                 var expression = p.Expression ?? ParseExpressionText(p.ExpressionText, string.IsNullOrEmpty(p.DataType) ? "Text" : p.DataType,
                     ActionDef.TableRef, null, false, transaction.SessionContext);
-                var value = expression == null ? null : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: ActionDef.Id, actionObjectType: ActionDef.TableRef);
+                var value = expression == null ? null
+                    : string.IsNullOrEmpty(recId)
+                        ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, transaction.SessionContext, transaction.GetConnection())
+                        : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: ActionDef.Id, actionObjectType: ActionDef.TableRef);
                 result.Add(new KeyValuePair<string, string>(p.Name, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty));
             }
             return result;
