@@ -4,22 +4,15 @@ using System.Net;
 using System.Threading.Tasks;
 using DataLayer;
 using SaaS.Tests.DataLayer;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SaaS.Tests.Workflow
 {
 	// the work of WorkflowService.asmx ExecuteQuickActionById: the seeded quick action "Notify incident listener" run on a seeded incident
-	public class QuickActionRunTests : IClassFixture<StandInDatabase>
+	public class QuickActionRunTests
 	{
 		private const string NotifyListener = "0e6a2c1f-5b3d-4e7a-9c8b-1d2e3f4a5b6c";
-		private readonly ISessionContext _context;
-
-		public QuickActionRunTests(StandInDatabase db)
-		{
-			ODB.AttachDatabase("localhost", "qa-session", new ConnectionParams(StandInProviderFactory.ProviderName, db.ConnectionString, false, "localhost"), false);
-			_context = new SaaS.WebUI.SessionContext(new SessionInfo("localhost", "qa-session", "Admin", new MetaDataDefinition.SecondaryKeyInfo()));
-		}
+		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 
 		[Fact]
 		public void QuickActionCallsTheListenerWithTheRecordsValues()

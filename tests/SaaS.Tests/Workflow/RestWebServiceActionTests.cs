@@ -8,21 +8,13 @@ using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.ComponentConfigDefinition;
 using SaaS.Tests.DataLayer;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SaaS.Tests.Workflow
 {
-	public class RestWebServiceActionTests : IClassFixture<StandInDatabase>
+	public class RestWebServiceActionTests
 	{
-		private const string Tenant = "TenantRWS";
-		private readonly ISessionContext _context;
-
-		public RestWebServiceActionTests(StandInDatabase db)
-		{
-			ODB.AttachDatabase(Tenant, "rws-session", new ConnectionParams(StandInProviderFactory.ProviderName, db.ConnectionString, false, Tenant), false);
-			_context = new SaaS.WebUI.SessionContext(new SessionInfo(Tenant, "rws-session", "Admin", new MetaDataDefinition.SecondaryKeyInfo()));
-		}
+		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 
 		private static int FreePort()
 		{

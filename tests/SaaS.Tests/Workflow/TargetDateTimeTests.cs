@@ -3,21 +3,13 @@ using System.Collections.Generic;
 using DataLayer;
 using SaaS.Tests.DataLayer;
 using SaaS.WebUI.HoursOfOperation.Controllers;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SaaS.Tests.Workflow
 {
-	public class TargetDateTimeTests : IClassFixture<StandInDatabase>
+	public class TargetDateTimeTests
 	{
-		private const string Tenant = "TenantHOP";
-		private readonly ISessionContext _context;
-
-		public TargetDateTimeTests(StandInDatabase db)
-		{
-			ODB.AttachDatabase(Tenant, "hop-session", new ConnectionParams(StandInProviderFactory.ProviderName, db.ConnectionString, false, Tenant), false);
-			_context = new SaaS.WebUI.SessionContext(new SessionInfo(Tenant, "hop-session", "Admin", new MetaDataDefinition.SecondaryKeyInfo()));
-		}
+		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 
 		[Fact]
 		public void TargetTimesComeFromTheStoredHoursOfOperation()

@@ -2,23 +2,15 @@ using System;
 using System.Linq;
 using DataLayer;
 using SaaS.Tests.DataLayer;
-using SqlServerStandIn;
 using WorkflowEngineStandIn;
 using Xunit;
 using BpeController = SaaS.WebUI.BPE.WorkflowController;
 
 namespace SaaS.Tests.Workflow
 {
-	public class WorkflowRunTests : IClassFixture<StandInDatabase>
+	public class WorkflowRunTests
 	{
-		private const string Tenant = "TenantWF";
-		private readonly ISessionContext _context;
-
-		public WorkflowRunTests(StandInDatabase db)
-		{
-			ODB.AttachDatabase(Tenant, "wf-session", new ConnectionParams(StandInProviderFactory.ProviderName, db.ConnectionString, false, Tenant), false);
-			_context = new SaaS.WebUI.SessionContext(new SessionInfo(Tenant, "wf-session", "Admin", new MetaDataDefinition.SecondaryKeyInfo()));
-		}
+		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 
 		private static string Scenario(string middleBlock)
 		{
@@ -61,7 +53,7 @@ namespace SaaS.Tests.Workflow
 				e.SetValue("subscription_id", BpeController.getActiveWorkflowDefinitionId(typeId, _context));
 				e.SetValue("bo_type", "Incident");
 				e.SetValue("bo_recid", recId);
-				e.SetValue("bo_tenant_id", Tenant);
+				e.SetValue("bo_tenant_id", _context.ApplicationID());
 				e.SetValue("event_type", 8192);
 				e.SetValue("bo_lastmoddatetime", DateTime.UtcNow);
 				e.SetValue("esc_service_id", 2);
