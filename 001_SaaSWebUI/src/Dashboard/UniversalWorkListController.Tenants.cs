@@ -40,9 +40,29 @@ namespace SaaS.WebUI.Dashboard
             return result;
         }
 
+        // The work list signs in to each listed tenant: with the user name and password that the entry names, else as the
+        // signed-in user's own login on that tenant.
         private static SessionKey AuthenticateTenant(ISessionContext sessionContext, string tenantId, Dictionary<string, string> config)
         {
-            throw new NotImplementedException();
+            string userName;
+            string password;
+            if (!config.TryGetValue("UserName", out userName) && !config.TryGetValue("LoginId", out userName))
+            {
+                userName = sessionContext.LoginID();
+            }
+
+            SessionInfo session;
+            if (config.TryGetValue("Password", out password) && !string.IsNullOrEmpty(password))
+            {
+                HEAT.Legacy.Authentication.Sso.SsoLogin ssoLogin;
+                session = Management.ManagementInstance.AuthenticateUser(tenantId, userName, password, sessionContext, out ssoLogin);
+            }
+            else
+            {
+                session = Management.ManagementInstance.AuthenticateUserById(tenantId, userName, true, sessionContext);
+            }
+
+            return session.GetSessionKey();
         }
     }
 }

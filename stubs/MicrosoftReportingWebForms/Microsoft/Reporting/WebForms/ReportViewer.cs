@@ -35,7 +35,7 @@ namespace Microsoft.Reporting.WebForms
 
 		protected override void RenderContents(HtmlTextWriter writer)
 		{
-			writer.Write(HttpUtility.HtmlEncode("The report viewer (SQL Server Reporting Services) is not available in this build."));
+			writer.Write(ReportServerStandIn.ReportServer.RenderHtml(ServerReport.ReportPath, ServerReport.CurrentParameters));
 		}
 	}
 }

@@ -41,7 +41,7 @@ namespace Microsoft.Reporting.WebForms
 
 		public ReportParameterInfoCollection GetParameters()
 		{
-			throw new NotImplementedException("SQL Server Reporting Services are not available in this build.");
+			return ReportServerStandIn.ReportServer.GetViewerParameters(ReportPath, _parameters);
 		}
 
 		private void SetParameter(ReportParameter parameter)
