@@ -4,6 +4,7 @@ using System.Linq;
 using DataLayer;
 using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.src.CostItem;
 using SaaS.WebUI.src.CostItem.model;
 
 namespace SaaS.WebUI.ObjectWorkspace
@@ -45,9 +46,28 @@ namespace SaaS.WebUI.ObjectWorkspace
             throw new NotImplementedException();
         }
 
+        // Rolls the costs of supporting services up into the services that consume them, by allocation percent;
+        // a cycle of subscriptions is logged and nothing is rolled up.
         public static bool CalculateServiceRollup(ISessionContext context)
         {
-            throw new NotImplementedException();
+            using (IConnection connection = new Connection(context))
+            {
+                List<ServiceNode> nodes = ServiceGraphBuilder.BuildGraph(context, connection);
+                var cycles = new StronglyConnectedComponentFinder().DetectCycle(nodes).Cycles().ToList();
+                if (cycles.Any())
+                {
+                    CostItemRollupWriter.Log("EXCEPTION: Services subscribe to each other: " + string.Join("; ", cycles.Select(c => string.Join(", ", c.Cast<ServiceNode>().Select(n => n.Name)))), null, context, connection);
+                    return false;
+                }
+
+                List<ServiceNode> roots = nodes.Where(n => !n.GetConsumers().Any()).ToList();
+                foreach (ServiceNode root in roots)
+                {
+                    CostItemRollupProcessor.CalculateRollup(root);
+                }
+
+                return CostItemRollupWriter.SaveRollup(roots, context, connection);
+            }
         }
 
         public static List<ItfmBudgetCostItem> GetBudgetCostItems(BudgetItemCostDef def, IDictionary<string, object> gridState, IDictionary<string, object> filterState, ISessionContext context)

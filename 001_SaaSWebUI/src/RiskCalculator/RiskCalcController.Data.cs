@@ -13,7 +13,12 @@ namespace SaaS.WebUI.RiskCalculator
                 return;
             }
 
-            throw new NotImplementedException();
+            // the text typed in another language pack goes to that pack's column of the record (Field_<pack>)
+            var update = new ObjectUpdate(context) { Connection = connection };
+            ObjectTable table = update.AddTable(tableRef);
+            update.SetValue(DataLayer.Localization.LocalizationUtils.GetLocalizedColumnName(fieldName, context.LanguagePack()), value);
+            update.AddWhere(r => r.of[table, "RecId"] == recId);
+            update.Execute();
         }
 
         private static List<RiskAnswers> getQuestionAnswers(string questionRecId, ISessionContext context)
