@@ -7,6 +7,7 @@ using SaaS.WebUI;
 
 namespace ServiceManager.SSRS.RptProvisioning.ReportServices
 {
+    [System.Web.Services.WebServiceBinding(Name = "ReportingService2005Soap", Namespace = "http://schemas.microsoft.com/sqlserver/2005/06/30/reporting/reportingservices")]
     public class ReportingService2005 : SoapHttpClientProtocol
     {
         private string _logonUser;

@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Web.Services.Protocols;
+using ServiceManager.SSRS.RptProvisioning.ReportServices;
+using Xunit;
+
+namespace SaaS.Tests.Reports
+{
+	public class ReportPublishingTests
+	{
+		private const string Rdl =
+			"<Report xmlns=\"http://schemas.microsoft.com/sqlserver/reporting/2008/01/reportdefinition\">" +
+			"<Description>Open incidents by owner</Description>" +
+			"<DataSources><DataSource Name=\"DataSource\"><DataSourceReference>DataSource</DataSourceReference></DataSource></DataSources>" +
+			"<ReportParameters><ReportParameter Name=\"Owner\"><DataType>String</DataType><Prompt>Owner</Prompt></ReportParameter>" +
+			"<ReportParameter Name=\"Status\"><DataType>String</DataType><Prompt>Status</Prompt><DefaultValue><Values><Value>Active</Value></Values></DefaultValue>" +
+			"<ValidValues><ParameterValues><ParameterValue><Value>Active</Value></ParameterValue><ParameterValue><Value>Closed</Value></ParameterValue></ParameterValues></ValidValues></ReportParameter></ReportParameters>" +
+			"<DataSets><DataSet Name=\"Incidents\"><Query><DataSourceName>DataSource</DataSourceName><CommandText>SELECT IncidentNumber FROM Incident WHERE Owner = @Owner</CommandText>" +
+			"<QueryParameters><QueryParameter Name=\"@Owner\"><Value>=Parameters!Owner.Value</Value></QueryParameter></QueryParameters></Query>" +
+			"<Fields><Field Name=\"Number\"><DataField>IncidentNumber</DataField></Field></Fields></DataSet></DataSets></Report>";
+
+		private static ProvisionReport ProvisionTenant()
+		{
+			var provision = new ProvisionReport("tenant" + Guid.NewGuid().ToString("N"), new ReportingService2005());
+			provision.ProvisionFolders(false);
+			provision.CreateConnection("127.0.0.1", "tenant", "reports", "pw", false);
+			return provision;
+		}
+
+		[Fact]
+		public void PublishedReportIsListedAndItsDefinitionComesBack()
+		{
+			var provision = ProvisionTenant();
+			provision.PublishReport(Encoding.UTF8.GetBytes(Rdl), "Open Incidents", false);
+			provision.PublishReport(Encoding.UTF8.GetBytes(Rdl.Replace("Open incidents by owner", "Second")), "Second", false);
+
+			var reports = provision.ListReports();
+			Assert.Equal(new[] { "Open Incidents", "Second" }, reports.Select(r => r.Name).OrderBy(n => n).ToArray());
+			Assert.Equal("Open incidents by owner", reports.Single(r => r.Name == "Open Incidents").Description);
+			Assert.Equal(Rdl, Encoding.UTF8.GetString(provision.GetReportdefinition("Open Incidents")));
+		}
+
+		[Fact]
+		public void PublishingOverAnExistingReportWithoutOverwriteIsRefused()
+		{
+			var provision = ProvisionTenant();
+			provision.PublishReport(Encoding.UTF8.GetBytes(Rdl), "Twice", false);
+
+			var error = Assert.Throws<SoapException>(() => provision.PublishReport(Encoding.UTF8.GetBytes(Rdl), "Twice", false));
+			Assert.Equal("rsItemAlreadyExists", error.Detail["ErrorCode"].InnerText);
+		}
+
+		[Fact]
+		public void ADefinitionThatIsNotAReportIsRefused()
+		{
+			var provision = ProvisionTenant();
+
+			var error = Assert.Throws<SoapException>(() => provision.PublishReport(Encoding.UTF8.GetBytes("<Report><Body/>"), "Broken", false));
+			Assert.Equal("rsInvalidReportDefinition", error.Detail["ErrorCode"].InnerText);
+			Assert.Empty(provision.ListReports());
+		}
+
+		[Fact]
+		public void AReportInAFolderThatWasNeverProvisionedIsNotFound()
+		{
+			var service = new ReportingService2005();
+
+			var error = Assert.Throws<SoapException>(() => service.ListChildren("/never" + Guid.NewGuid().ToString("N") + "/Reports", false));
+			Assert.Contains("cannot be found", error.Detail["Message"].InnerText);
+		}
+
+		[Fact]
+		public void AParameterWithoutValueOrDefaultIsMissingAndAValueOutsideItsListIsRefused()
+		{
+			var provision = ProvisionTenant();
+			provision.PublishReport(Encoding.UTF8.GetBytes(Rdl), "Params", false);
+			string path = provision.TenantFolder + "/Params";
+
+			var parameters = new ReportingService2005().GetReportParameters(path, null, false, new[] { new ParameterValue { Name = "Status", Value = "Pending" } }, null);
+
+			Assert.Equal(ParameterStateEnum.MissingValidValue, parameters.Single(p => p.Name == "Owner").State);
+			Assert.Equal(ParameterStateEnum.MissingValidValue, parameters.Single(p => p.Name == "Status").State);
+			Assert.Equal(new[] { "Active", "Closed" }, parameters.Single(p => p.Name == "Status").ValidValues.Select(v => v.Value).ToArray());
+		}
+	}
+}
