@@ -19,7 +19,7 @@ namespace SaaS.WebUI.src.CostItem
 
             var nodes = new List<ServiceNode>();
             var query = new ObjectQuery(sessionContext) { Connection = connection };
-            ObjectTable s = query.AddTable(MakeTableRef("Bradalin_ITFM_Recurring_Service_Subscription"));
+            ObjectTable s = query.AddTable(SubscriptionTable);
             query.AddFields(s.TableKey, "ServiceLink_RecID", "ServiceName", "SupportingServiceName", "RollupAllocation", "CostDriverLink_RecID");
             ExpressionField supporting = query.AddExpressionField(SupportingServiceFieldExpression(s, hasCILinkField), "SupportingService");
             query.AddWhere(SupportingServiceFieldWhereClause(s, hasCILinkField));
