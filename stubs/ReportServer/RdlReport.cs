@@ -1,7 +1,7 @@
 // Stands in for the report server (SQL Server Reporting Services) behind 006_ServiceManager/src/SSRS: reads a
 // report definition (RDL, any schema version): its parameters, data sets (command text, query parameters, fields),
 // and runs a data set's command text on the tenant database through the program's data layer (Connection and the
-// configured provider), with the report parameters' values as command parameters.
+// configured provider), with the report parameters' values as command parameters, and shows the rows as an HTML table.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -173,18 +173,6 @@ namespace ReportServerStandIn
 			return html.Append("</table><p>").Append(table.Rows.Count.ToString(CultureInfo.InvariantCulture)).Append(" rows</p></div>").ToString();
 		}
 
-		public static string ToCsv(DataTable table)
-		{
-			var csv = new StringBuilder();
-			csv.AppendLine(string.Join(",", table.Columns.Cast<DataColumn>().Select(c => CsvField(c.ColumnName))));
-			foreach (DataRow row in table.Rows)
-			{
-				csv.AppendLine(string.Join(",", table.Columns.Cast<DataColumn>().Select(c => CsvField(Format(row[c])))));
-			}
-
-			return csv.ToString();
-		}
-
 		private static string Format(object value)
 		{
 			if (value == null || value == DBNull.Value)
@@ -193,11 +181,6 @@ namespace ReportServerStandIn
 			}
 
 			return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
-		}
-
-		private static string CsvField(string value)
-		{
-			return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
 		}
 
 		// "=Parameters!Name.Value" takes the parameter's (first) value; any other text is a constant.

@@ -1,7 +1,7 @@
 // Stands in for the report server (SQL Server Reporting Services, ReportService2005.asmx) that
 // 006_ServiceManager/src/SSRS/RptProvisioning/ReportServices/ReportingService2005 calls: the catalog operations
 // (folders, reports, data sources, properties, subscriptions) over ReportCatalog, report parameters read from the
-// RDL, and rendering a report's data set from the tenant database as HTML or CSV.
+// RDL, and rendering a report's data set from the tenant database as an HTML table for the report viewer.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -273,7 +273,14 @@ namespace ReportServerStandIn
 
 		public static string RenderHtml(string reportPath, IEnumerable<Microsoft.Reporting.WebForms.ReportParameter> current)
 		{
-			return RdlReport.ToHtml(Run(reportPath, ToParameterValues(current), CurrentSession()), reportPath.Substring(reportPath.LastIndexOf('/') + 1));
+			try
+			{
+				return RdlReport.ToHtml(Run(reportPath, ToParameterValues(current), CurrentSession()), reportPath.Substring(reportPath.LastIndexOf('/') + 1));
+			}
+			catch (System.Web.Services.Protocols.SoapException e)
+			{
+				return "<div class=\"report-error\">" + System.Web.HttpUtility.HtmlEncode(e.Message) + "</div>";
+			}
 		}
 
 		private static ParameterValue[] ToParameterValues(IEnumerable<Microsoft.Reporting.WebForms.ReportParameter> parameters)
