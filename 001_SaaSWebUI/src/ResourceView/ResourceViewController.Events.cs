@@ -148,6 +148,11 @@ namespace SaaS.WebUI.ResourceView
             var result = new List<JSObject>();
             var query = new ObjectQuery(context);
             ObjectTable ci = query.AddTable(CITable);
+            if (ci.Table.Rel2 == null || !ci.Table.Rel2.ContainsKey(CIChangeRelationship))
+            {
+                return result;
+            }
+
             ObjectTable change = query.AddRel2Table(null, CIChangeRelationship, ci, QueryJoinKind.Inner);
             query.AddFields(ci.TableKey, "RecId", "Name", "CIType");
             query.AddWhere(r => r.of[change, "RecId"] == changeRecId, false);
