@@ -69,8 +69,7 @@ namespace SaaS.WebUI.Report
 
         public static List<RptParameterValue> GetQAParameters(string name, ISessionContext sessionContext)
         {
-            var reportName = HeatReportHelper.GetReportFolder(sessionContext) + "/" + name;
-            return GetReportParametersFromSSRS(reportName, sessionContext)
+            return GetReportParametersFromSSRS(name, sessionContext)
                 .Select(p => new RptParameterValue { Parameter = p.Name, ParameterType = p.Type.ToString() })
                 .ToList();
         }
