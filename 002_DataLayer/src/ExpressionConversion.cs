@@ -233,6 +233,15 @@ namespace DataLayer
         {
             Type argumentType = expression.GetType();
 
+            // r[table, "Field"]: the record's own indexer, as r.of[table, "Field"]
+            if (expression.Object.NodeType == ExpressionType.Parameter && expression.Arguments.Count == 2)
+            {
+                VerifyLambdaParameter(rowName, (ParameterExpression)expression.Object);
+                object[] values = GetArgumentExpressionValues(expression.Arguments);
+                string tableKey = values[0] is ObjectTable ? ((ObjectTable)values[0]).TableKey : (string)values[0];
+                return new NestedExpressionResult(new SQLExpression.FieldSQLNode((string)values[1], tableKey));
+            }
+
             if (expression.Object.NodeType == ExpressionType.MemberAccess && ((MemberExpression)expression.Object).Expression.NodeType == ExpressionType.Parameter)
             {
                 MemberExpression meth_me = ((MemberExpression)expression.Object);
