@@ -728,7 +728,7 @@ namespace DataLayer
         /// </summary>
         public static IReadOnlyDictionary<string, MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData> GetAllTableRelationships(MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData tableMeta, ISessionContext sessionContext, IConnection connection = null)
         {
-            if (tableMeta.ObjectType is MetaDataDefinition.Revisions.R1.ObjectType.Table or MetaDataDefinition.Revisions.R1.ObjectType.View or MetaDataDefinition.Revisions.R1.ObjectType.PhysicalTable or MetaDataDefinition.Revisions.R1.ObjectType.Standard)
+            if (tableMeta.ObjectType is MetaDataDefinition.Revisions.R1.ObjectType.Table or MetaDataDefinition.Revisions.R1.ObjectType.View or MetaDataDefinition.Revisions.R1.ObjectType.PhysicalTable)
                 return tableMeta.Relationships;
 
             var result = new Dictionary<string, MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData>(); //key -> to distinct relationships

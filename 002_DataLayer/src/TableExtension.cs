@@ -724,6 +724,10 @@ namespace DataLayer
 
         public static ITableMetaData GetCompositeViewTableMetaByCompositeRecId(this ITableMetaData contractMeta, string recId, ISessionContext sessionContext)
         {
+            // a table without the CompositeType column is no composite contract: its records have no composite view
+            if (!contractMeta.Fields.ContainsKey("CompositeType"))
+                return null;
+
             using (var conn = new Connection(sessionContext))
             using (var query = new Query { Connection = conn })
             {
