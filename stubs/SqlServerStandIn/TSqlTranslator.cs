@@ -5,7 +5,7 @@
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
-// column names. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// column names; @@IDENTITY is lastval(). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -439,6 +439,9 @@ namespace SqlServerStandIn
 			for (int i = 0; i < tokens.Count; i++)
 			{
 				var t = tokens[i];
+				// @@IDENTITY: the last identity value this session made
+				if (t.Kind == TSqlTokenKind.Parameter && string.Equals(t.Text, "@@IDENTITY", StringComparison.OrdinalIgnoreCase))
+					tokens[i] = new TSqlToken(TSqlTokenKind.Word, "lastval()", t.SpaceBefore);
 				if (t.Kind != TSqlTokenKind.Word || i + 1 >= tokens.Count || !tokens[i + 1].IsSymbol("(") || (i > 0 && tokens[i - 1].IsSymbol(".")))
 					continue;
 				int close = FindClose(tokens, i + 1);
