@@ -6,13 +6,14 @@ namespace HEAT.SelfService.Controllers
 {
     public static class UserInfoController
     {
-        private const string EmployeeTable = "Employee";
+        private const string EmployeeTable = "Profile";
 
         public static UserInfo RetrieveUserInfoEx(ISessionContext context)
         {
             using (var connection = new Connection(context))
             {
-                return FindEmployee(connection, r => r.tf["LoginID"] == context.LoginID());
+                var loginId = context.LoginID();
+                return FindEmployee(connection, r => r.tf["LoginID"] == loginId);
             }
         }
 
