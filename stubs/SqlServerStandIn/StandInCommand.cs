@@ -77,7 +77,7 @@ namespace SqlServerStandIn
 
 		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 		{
-			return Run(cmd => new StandInDataReader(cmd.ExecuteReader(behavior)), false);
+			return Run(cmd => _connection.ActiveReader = new StandInDataReader(cmd.ExecuteReader(behavior)), false);
 		}
 
 		private bool IsWrite()
@@ -96,6 +96,7 @@ namespace SqlServerStandIn
 				? new TranslatedSql(CommandText, new string[0])
 				: TSqlTranslator.Translate(CommandText);
 			bool inTransaction = _transaction != null && _transaction.Connection != null;
+			_connection.BufferActiveReader();
 			bool untypedStrings = true;
 			while (true)
 			{

@@ -26,6 +26,21 @@ namespace SqlServerStandIn
 		/// <summary>The statement_timeout (seconds) set on the session, null when not known.</summary>
 		internal int? StatementTimeout { get; set; }
 
+		/// <summary>The last reader opened on this connection.</summary>
+		internal StandInDataReader ActiveReader { get; set; }
+
+		/// <summary>
+		/// SQL Server runs a command while a reader of the same connection is open (MARS), which the data layer does;
+		/// a PostgreSQL connection runs one at a time, so the open reader reads its remaining rows into memory first.
+		/// </summary>
+		internal void BufferActiveReader()
+		{
+			var reader = ActiveReader;
+			ActiveReader = null;
+			if (reader != null && !reader.IsClosed)
+				reader.Buffer();
+		}
+
 		public override string ConnectionString
 		{
 			get => _inner.ConnectionString;
@@ -67,6 +82,7 @@ namespace SqlServerStandIn
 
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
 		{
+			BufferActiveReader();
 			// SQL Server's READ UNCOMMITTED reads are READ COMMITTED in PostgreSQL
 			return new StandInTransaction(this, _inner.BeginTransaction(isolationLevel == IsolationLevel.Unspecified
 				|| isolationLevel == IsolationLevel.ReadUncommitted || isolationLevel == IsolationLevel.Chaos

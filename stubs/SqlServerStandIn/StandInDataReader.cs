@@ -1,8 +1,10 @@
 // Stands in for SQL Server's data reader (SqlDataReader) over Npgsql's: the typed getters read as the data layer
 // calls them on SQL Server's types (GetBoolean on boolean and on 0/1 numbers, GetGuid on uuid or string, GetInt32 on
-// any integer, GetString on citext and other values), and errors while reading become SqlExceptions.
+// any integer, GetString on citext and other values), and errors while reading become SqlExceptions. When another
+// command runs on its connection, it reads its remaining rows into memory and goes on from there (Buffer).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
@@ -13,21 +15,90 @@ namespace SqlServerStandIn
 	public sealed class StandInDataReader : DbDataReader
 	{
 		private readonly NpgsqlDataReader _inner;
+		private bool _onRow;
+		private List<ResultSet> _sets;
+		private int _set;
+		private int _row;
+		private bool _closed;
+		private int _recordsAffected;
+
+		private sealed class ResultSet
+		{
+			public string[] Names;
+			public Type[] Types;
+			public string[] TypeNames;
+			public DataTable Schema;
+			public readonly List<object[]> Rows = new List<object[]>();
+		}
 
 		internal StandInDataReader(NpgsqlDataReader inner)
 		{
 			_inner = inner;
 		}
 
-		public override int Depth => _inner.Depth;
+		/// <summary>Reads the rest of the results (the current row first) into memory and closes the PostgreSQL reader.</summary>
+		internal void Buffer()
+		{
+			if (_sets != null)
+				return;
+			var sets = new List<ResultSet>();
+			bool first = true;
+			do
+			{
+				var set = new ResultSet
+				{
+					Names = new string[_inner.FieldCount], Types = new Type[_inner.FieldCount], TypeNames = new string[_inner.FieldCount],
+					Schema = _inner.FieldCount > 0 ? _inner.GetSchemaTable() : null
+				};
+				for (int i = 0; i < _inner.FieldCount; i++)
+				{
+					set.Names[i] = _inner.GetName(i);
+					set.Types[i] = _inner.GetFieldType(i);
+					set.TypeNames[i] = _inner.GetDataTypeName(i);
+				}
+				if (first && _onRow)
+					set.Rows.Add(CurrentValues());
+				while (_inner.Read())
+					set.Rows.Add(CurrentValues());
+				sets.Add(set);
+				first = false;
+			}
+			while (_inner.NextResult());
+			_recordsAffected = _inner.RecordsAffected;
+			_inner.Close();
+			_sets = sets;
+			_set = 0;
+			_row = _onRow ? 0 : -1;
+		}
 
-		public override int FieldCount => _inner.FieldCount;
+		private object[] CurrentValues()
+		{
+			var values = new object[_inner.FieldCount];
+			for (int i = 0; i < values.Length; i++)
+				values[i] = _inner.GetValue(i);
+			return values;
+		}
 
-		public override bool HasRows => _inner.HasRows;
+		private ResultSet Set => _sets[_set];
 
-		public override bool IsClosed => _inner.IsClosed;
+		private object Raw(int ordinal)
+		{
+			if (_sets == null)
+				return _inner.GetValue(ordinal);
+			if (_row < 0 || _row >= Set.Rows.Count)
+				throw new InvalidOperationException("No data exists for the row/column.");
+			return Set.Rows[_row][ordinal];
+		}
 
-		public override int RecordsAffected => _inner.RecordsAffected;
+		public override int Depth => _sets == null ? _inner.Depth : 0;
+
+		public override int FieldCount => _sets == null ? _inner.FieldCount : Set.Names.Length;
+
+		public override bool HasRows => _sets == null ? _inner.HasRows : Set.Rows.Count > 0;
+
+		public override bool IsClosed => _sets == null ? _inner.IsClosed : _closed;
+
+		public override int RecordsAffected => _sets == null ? _inner.RecordsAffected : _recordsAffected;
 
 		public override object this[int ordinal] => GetValue(ordinal);
 
@@ -35,9 +106,11 @@ namespace SqlServerStandIn
 
 		public override bool Read()
 		{
+			if (_sets != null)
+				return ++_row < Set.Rows.Count;
 			try
 			{
-				return _inner.Read();
+				return _onRow = _inner.Read();
 			}
 			catch (NpgsqlException ex)
 			{
@@ -47,6 +120,15 @@ namespace SqlServerStandIn
 
 		public override bool NextResult()
 		{
+			if (_sets != null)
+			{
+				_row = -1;
+				if (_set + 1 >= _sets.Count)
+					return false;
+				_set++;
+				return true;
+			}
+			_onRow = false;
 			try
 			{
 				return _inner.NextResult();
@@ -59,6 +141,7 @@ namespace SqlServerStandIn
 
 		public override void Close()
 		{
+			_closed = true;
 			_inner.Close();
 		}
 
@@ -71,37 +154,42 @@ namespace SqlServerStandIn
 
 		public override DataTable GetSchemaTable()
 		{
-			return _inner.GetSchemaTable();
+			return _sets == null ? _inner.GetSchemaTable() : Set.Schema;
 		}
 
 		public override string GetName(int ordinal)
 		{
-			return _inner.GetName(ordinal);
+			return _sets == null ? _inner.GetName(ordinal) : Set.Names[ordinal];
 		}
 
 		public override int GetOrdinal(string name)
 		{
-			return _inner.GetOrdinal(name);
+			if (_sets == null)
+				return _inner.GetOrdinal(name);
+			int index = Array.FindIndex(Set.Names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+			if (index < 0)
+				throw new IndexOutOfRangeException(name);
+			return index;
 		}
 
 		public override string GetDataTypeName(int ordinal)
 		{
-			return _inner.GetDataTypeName(ordinal);
+			return _sets == null ? _inner.GetDataTypeName(ordinal) : Set.TypeNames[ordinal];
 		}
 
 		public override Type GetFieldType(int ordinal)
 		{
-			return _inner.GetFieldType(ordinal);
+			return _sets == null ? _inner.GetFieldType(ordinal) : Set.Types[ordinal];
 		}
 
 		public override bool IsDBNull(int ordinal)
 		{
-			return _inner.IsDBNull(ordinal);
+			return _sets == null ? _inner.IsDBNull(ordinal) : Raw(ordinal) is DBNull;
 		}
 
 		public override object GetValue(int ordinal)
 		{
-			return _inner.GetValue(ordinal);
+			return Raw(ordinal);
 		}
 
 		public override int GetValues(object[] values)
@@ -114,7 +202,7 @@ namespace SqlServerStandIn
 
 		private object Value(int ordinal)
 		{
-			object v = _inner.GetValue(ordinal);
+			object v = Raw(ordinal);
 			if (v is DBNull)
 				throw new InvalidCastException("Data is Null. This method or property cannot be called on Null values.");
 			return v;
@@ -199,7 +287,14 @@ namespace SqlServerStandIn
 
 		public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length)
 		{
-			return _inner.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+			if (_sets == null)
+				return _inner.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+			var bytes = (byte[])Value(ordinal);
+			if (buffer == null)
+				return bytes.Length;
+			int count = (int)Math.Max(0, Math.Min(length, bytes.Length - dataOffset));
+			Array.Copy(bytes, dataOffset, buffer, bufferOffset, count);
+			return count;
 		}
 
 		public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length)
@@ -214,7 +309,7 @@ namespace SqlServerStandIn
 
 		public override T GetFieldValue<T>(int ordinal)
 		{
-			object v = _inner.GetValue(ordinal);
+			object v = Raw(ordinal);
 			if (v is T t)
 				return t;
 			var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);

@@ -204,7 +204,7 @@ CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS t
     table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
     column_default::citext AS column_default, is_nullable::citext AS is_nullable, data_type::citext AS data_type,
     character_maximum_length::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
-    numeric_scale::int AS numeric_scale
+    numeric_scale::int AS numeric_scale, collation_name::citext AS collation_name
 FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
 CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,
     constraint_schema::citext AS constraint_schema, constraint_name::citext AS constraint_name, table_schema::citext AS table_schema,

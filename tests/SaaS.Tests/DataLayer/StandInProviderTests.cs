@@ -76,6 +76,33 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void QueryRunsWhileAnotherReaderOfTheConnectionIsOpen()
+		{
+			using (var connection = _db.Open())
+			using (var outer = new Query { Connection = connection })
+			{
+				outer.AddTable("standin_test_item");
+				outer.AddField("RecId");
+				outer.AddOrderBy(r => r.tf["RecId"], OrderByDirection.Ascending);
+
+				var pairs = new List<string>();
+				foreach (var r in outer)
+				{
+					string recId = r.tf["RecId"].GetString();
+					using (var inner = new Query { Connection = connection })
+					{
+						inner.AddTable("standin_test_item");
+						inner.AddField("Status");
+						inner.AddWhere(x => x.tf["RecId"] == recId);
+						pairs.Add(recId + "=" + inner.Select(x => x.tf["Status"].GetString()).Single());
+					}
+				}
+
+				Assert.Equal(new[] { "R1=Active", "R2=Closed", "R3=Active", "R4=Closed", "R5=Active" }, pairs);
+			}
+		}
+
+		[Fact]
 		public void DuplicatePrimaryKeyIsAConstraintViolationAndTheTransactionGoesOn()
 		{
 			using (var connection = _db.Open())
