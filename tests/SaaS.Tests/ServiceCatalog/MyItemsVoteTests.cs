@@ -1,0 +1,30 @@
+using System;
+using HEAT.MyItems.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.ServiceCatalog
+{
+	/// <summary>
+	/// My Items (C3): an approver's vote on a request through MyItemsController, on the votes of 05-catalog.sql.
+	/// </summary>
+	public class MyItemsVoteTests
+	{
+		private readonly CatalogSession _admin = new CatalogSession("Admin", "Admin");
+
+		[Fact]
+		public void VoteIsStoredWithItsStatusAndReason()
+		{
+			var vote = MyItemsController.SubmitVote("A7000000000000000000000000000002", true, "fine", _admin, () => new global::DataLayer.ExecuteAction());
+
+			Assert.Equal("Approved", vote.Status_En);
+			Assert.Equal("", vote.Error);
+			Assert.NotNull(vote.VotedDateTime);
+		}
+
+		[Fact]
+		public void VoteOnAnUnknownApprovalIsRefused()
+		{
+			Assert.Throws<InvalidOperationException>(() => MyItemsController.SubmitVote("A70000000000000000000000000000FF", false, "no", _admin, () => null));
+		}
+	}
+}
