@@ -224,24 +224,6 @@ BEGIN
     END IF;
 END $$;
 
--- the workflow events that a workflow fulfilment plan queues (RestAPI ServiceRequestController names the columns)
-DO $$
-BEGIN
-    IF to_regclass('bradalin_ops_workflow_event') IS NULL AND to_regclass('frs_ops_workflow_event') IS NULL THEN
-        CREATE TABLE frs_ops_workflow_event (
-            recid bigserial PRIMARY KEY,
-            subscription_id citext,
-            bo_type citext,
-            bo_recid citext,
-            bo_tenant_id citext,
-            event_type integer,
-            bo_lastmoddatetime timestamp,
-            esc_service_id integer
-        );
-        CREATE VIEW bradalin_ops_workflow_event AS SELECT * FROM frs_ops_workflow_event;
-    END IF;
-END $$;
-
 -- records
 INSERT INTO servicereqstatus (recid, status, sortorder) VALUES
     ('D0000000000000000000000000000001', 'Draft', 1),
