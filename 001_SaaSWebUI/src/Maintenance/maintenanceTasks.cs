@@ -95,6 +95,7 @@ namespace SaaS.WebUI.Maintenance
             }
             connectionParams = ODB.GetConnectionParams(sessionInfo.TenantId, sessionInfo.SessionId);
             connectionParams.TenantId = sessionInfo.TenantId;
+            context = new SaaS.WebUI.SessionContext(sessionInfo);
 
         }
 

@@ -6,6 +6,6 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public string ChangeTracking { get; set; }
 		public string StopList { get; set; }
-		public Dictionary<string, FullTextSearchIndexField> Fields { get; set; }
+		public Dictionary<string, FullTextSearchIndexField> Fields { get; set; } = new Dictionary<string, FullTextSearchIndexField>();
 	}
 }
