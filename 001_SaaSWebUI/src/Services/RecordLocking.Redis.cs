@@ -11,7 +11,7 @@ namespace SaaS.WebUI.Services
             {
                 return null;
             }
-            throw new NotImplementedException();
+            return new RedisCache(new HEAT.Cache.SyncStrategy.RedisPublisher(), new HEAT.Cache.SyncStrategy.RedisSubscriber());
         }
     }
 }
