@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using JsonReadWrite;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.Handlers;
+using Xunit;
+
+namespace SaaS.Tests.Records
+{
+	public class RecordRuleTests
+	{
+		[Fact]
+		public void FormControlsAndLayoutViewsAreReadAsTheClassTheirJsonNames()
+		{
+			var form = JsonObject.JsonToObject<FormMetaData>(
+				"{\"Name\":\"F\",\"Controls\":{\"c1\":{\"Name\":\"c1\",\"Category\":\"text\",\"FieldRef\":\"Subject\"},\"c2\":{\"Name\":\"c2\",\"Category\":\"combo\",\"FieldRef\":\"Status\"}}}");
+			var layout = JsonObject.JsonToObject<LayoutMetaData>(
+				"{\"Name\":\"L\",\"Views\":[{\"Name\":\"List\",\"Type\":\"List\",\"GridName\":\"G\"},{\"Name\":\"Form\",\"Type\":\"Form\",\"MainFormName\":\"F\"}]}");
+
+			var fields = new List<string>();
+			foreach (var control in form.Controls.Values)
+				control.DisplayFields(fields);
+			Assert.Equal(new[] { "Subject", "Status" }, fields);
+			Assert.IsType<FormLinkFieldControlMetaData>(form.Controls["c2"]);
+			Assert.Equal("G", Assert.IsAssignableFrom<IListViewMetaData>(layout.Views[0]).GridName);
+			Assert.IsAssignableFrom<IFormViewMetaData>(layout.Views[1]);
+		}
+
+		[Fact]
+		public void AStandardTableNamesOnlyItselfAndASubtypeItsGroupToo()
+		{
+			// the kinds the metadata loader sets are the kinds the rest of the data layer switches on
+			var standard = new TableMetaData { TableRef = "Incident#", ObjectType = ObjectType.Standard };
+
+			Assert.Equal(new[] { "Incident#" }, standard.AllTableRefs());
+			Assert.False(standard.IsBaseType());
+			Assert.True(new TableMetaData { TableRef = "Profile#", ObjectType = ObjectType.Group }.IsGroupBase());
+		}
+
+		[Fact]
+		public void TypeRulesLeaveOutDisabledRulesAndRulesThatOneRecordOwns()
+		{
+			var session = RecordSession.Admin();
+			using (var connection = RecordSession.Open(session))
+			{
+				var table = Meta.Readonly.Get<ITableMetaData>("Incident#", session);
+				connection.StartTransaction();
+				InsertRule(connection, "RecordsTypeRule", null, false);
+				InsertRule(connection, "RecordsDisabledRule", null, true);
+				InsertRule(connection, "RecordsInstanceRule", "50B079B08A39BD7FF7F964E9E32FAFF3", false);
+
+				var action = new ExecuteAction();
+				var typeRules = action.GetObjectTypeRules(session, new Dictionary<string, List<SaaS.ComponentConfigDefinition.BusinessRuleDef>>(), table, connection).Select(r => r.Name).ToList();
+				var instanceRules = action.GetObjectInstanceRules(session, "50B079B08A39BD7FF7F964E9E32FAFF3", connection).Select(r => r.Name).ToList();
+
+				Assert.Contains("RecordsTypeRule", typeRules);
+				Assert.DoesNotContain("RecordsDisabledRule", typeRules);
+				Assert.DoesNotContain("RecordsInstanceRule", typeRules);
+				Assert.Equal(new[] { "RecordsInstanceRule" }, instanceRules);
+			}
+		}
+
+		[Fact]
+		public void GridRowsComeSortedAndPagedFromTheGridsColumns()
+		{
+			var session = RecordSession.Admin();
+			var grid = new GridData2(new GridParams { GridDefName = "Incident.Grid", StartRow = 0, PageSize = 2, SortField = "IncidentNumber", SortDirection = "ASC" }, session);
+
+			var answer = Newtonsoft.Json.Linq.JObject.Parse(grid.GetRows());
+
+			Assert.True((int)answer["total"] >= 3);
+			var numbers = answer["rows"].Select(r => (int?)r["f0"]).ToList();
+			Assert.Equal(new int?[] { 10001, 10002 }, numbers.Where(n => n != null).Take(2));
+			Assert.Equal("IncidentNumber", (string)answer["fields"][0]["mapping"]);
+		}
+
+		private static void InsertRule(Connection connection, string name, string objectId, bool disable)
+		{
+			var rule = new SaaS.ComponentConfigDefinition.BusinessRuleDef
+			{
+				Name = name, TableRef = "Incident#", ActionType = "UpdateObject", ObjectId = objectId, Disable = disable,
+				TriggerEvent = SaaS.ComponentConfigDefinition.BusinessRuleDef.Event.Update,
+				ActionDefinition = new UpdateObjectActionMetaData { ActionType = "UpdateObject", TableRef = "Incident#", FieldValues = new List<FieldValue>() }
+			};
+			using (var insert = new Insert("Frs_def_businessrules") { Connection = connection })
+			{
+				insert.SetValue("RecId", ODB.NewGuid());
+				insert.SetValue("Name", name);
+				insert.SetValue("TableRef", "Incident#");
+				insert.SetValue("ActionType", "UpdateObject");
+				insert.SetValue("ObjectId", objectId);
+				insert.SetValue("Disable", disable);
+				insert.SetValue("Definition", JsonObject.ObjectToJson(rule));
+				insert.Execute();
+			}
+		}
+	}
+}
