@@ -184,7 +184,6 @@ namespace MetaDataDefinition
 		Html,
 		HtmlText,
 		IMAGE,
-		INT,
 		ITcsGuid,
 		ITcsGuidVarChar,
 		ITcsGuidVarCharArrayToString,
@@ -200,7 +199,6 @@ namespace MetaDataDefinition
 		Int32,
 		Int64,
 		Int8,
-		Integer,
 		IntegerDecimal,
 		Integral,
 		Json,
@@ -355,6 +353,10 @@ namespace MetaDataDefinition
 		uniqueidentifier,
 		vString,
 		varchar,
-		varchar_max
+		varchar_max,
+
+		// one integer type under the names the field metadata and the code use
+		INT = Int,
+		Integer = Int
 	}
 }
