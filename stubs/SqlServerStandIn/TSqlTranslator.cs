@@ -440,7 +440,8 @@ namespace SqlServerStandIn
 			{
 				var t = tokens[i];
 				// @@IDENTITY: the last identity value this session made
-				if (t.Kind == TSqlTokenKind.Parameter && string.Equals(t.Text, "@@IDENTITY", StringComparison.OrdinalIgnoreCase))
+				if ((t.Kind == TSqlTokenKind.Parameter && string.Equals(t.Text, "@@IDENTITY", StringComparison.OrdinalIgnoreCase))
+					|| (t.Kind == TSqlTokenKind.QuotedIdentifier && t.Text == "\"@@identity\""))
 					tokens[i] = new TSqlToken(TSqlTokenKind.Word, "lastval()", t.SpaceBefore);
 				if (t.Kind != TSqlTokenKind.Word || i + 1 >= tokens.Count || !tokens[i + 1].IsSymbol("(") || (i > 0 && tokens[i - 1].IsSymbol(".")))
 					continue;

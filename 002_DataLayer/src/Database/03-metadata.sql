@@ -276,6 +276,18 @@ CREATE TABLE IF NOT EXISTS frs_def_languages (
     selfserviceonly boolean DEFAULT false
 );
 CREATE OR REPLACE VIEW bradalin_def_languages AS SELECT * FROM frs_def_languages;
+
+-- style settings of roles and org units (BrandingSettingsController, AppDesignRoleController)
+CREATE TABLE IF NOT EXISTS frs_def_styling (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    definition citext,
+    applicationid citext,
+    roleid citext,
+    orgunitid citext,
+    lastmodified timestamp,
+    modifiedby citext
+);
+CREATE OR REPLACE VIEW bradalin_def_styling AS SELECT * FROM frs_def_styling;
 INSERT INTO frs_def_languages (culture, displayname, languagepack) VALUES ('en-US', 'English (United States)', 'en-US');
 
 CREATE TABLE IF NOT EXISTS frs_def_global_constants (
