@@ -6,7 +6,7 @@ namespace MetaDataDefinition.Extensions
 	{
 		public static bool IsUpdatable(this Permissions permissions)
 		{
-			return (permissions & (Permissions.Edit | Permissions.Modify)) != 0;
+			return (permissions & (Permissions.Edit | Permissions.Modify | Permissions.Editable)) != 0;
 		}
 
 		public static bool IsUpdatable(this Permissions? permissions)
@@ -16,7 +16,7 @@ namespace MetaDataDefinition.Extensions
 
 		public static bool IsDeletable(this Permissions permissions)
 		{
-			return (permissions & Permissions.Delete) == Permissions.Delete;
+			return (permissions & (Permissions.Delete | Permissions.Editable)) != 0;
 		}
 
 		public static bool IsDeletable(this Permissions? permissions)

@@ -35,24 +35,24 @@ namespace SaaS.Tests.Search
 			var session = Admin;
 			var search = new SearchDefinition
 			{
-				Name = "Printer incidents " + Guid.NewGuid().ToString("N").Substring(0, 6),
-				ObjectId = "Incident#",
+				Name = "Printer problems " + Guid.NewGuid().ToString("N").Substring(0, 6),
+				ObjectId = "Problem#",
 				CategoryName = "Hardware",
 				Conditions = new List<SearchCondition> { new SearchCondition { FieldName = "Subject", Condition = "=", FieldValue = "Printer", ConditionType = SearchConditionType.Field } },
 				LastModified = DateTime.UtcNow
 			};
 			SearchController.SaveSearch(search, "Admin", session, true);
-			Assert.Equal(search.Id, SearchController.GetSearchId("Incident#", search.Name, session));
-			Assert.Contains(SearchController.GetCategoriesList("Incident#", "Admin", session), c => c.original == "Hardware");
+			Assert.Equal(search.Id, SearchController.GetSearchId("Problem#", search.Name, session));
+			Assert.Contains(SearchController.GetCategoriesList("Problem#", "Admin", session), c => c.original == "Hardware");
 
-			SearchController.SetSearchMyDefault(search.Id.ToString(), "Incident#", true, "Admin", session);
-			var myDefault = SearchController.GetDefaultSearchDefinition("Incident#", session);
+			SearchController.SetSearchMyDefault(search.Id.ToString(), "Problem#", true, "Admin", session);
+			var myDefault = SearchController.GetDefaultSearchDefinition("Problem#", session);
 			Assert.Equal(search.Name, myDefault.Name);
 			Assert.Equal("Printer", new ExtJs.JavaScriptSerializer().Deserialize<List<SearchCondition>>(myDefault.Query).Single().FieldValue);
 
 			SearchController.DeleteSearch(search.Id, session);
-			Assert.Equal(Guid.Empty, SearchController.GetSearchId("Incident#", search.Name, session));
-			Assert.Null(SearchController.GetDefaultSearchDefinition("Incident#", session));
+			Assert.Equal(Guid.Empty, SearchController.GetSearchId("Problem#", search.Name, session));
+			Assert.Null(SearchController.GetDefaultSearchDefinition("Problem#", session));
 		}
 
 		[Fact]

@@ -54,6 +54,15 @@ namespace SaaS.Tests.Search
 		}
 
 		[Fact]
+		public void SearchSavedForEveryoneAsEditableCanBeChangedAndDeleted()
+		{
+			Permissions? saved = Permissions.EveryOne | Permissions.Editable;
+			Assert.True(MetaDataDefinition.Extensions.PermissionsUpdateExtensions.IsUpdatable(saved));
+			Assert.True(MetaDataDefinition.Extensions.PermissionsUpdateExtensions.IsDeletable(saved));
+			Assert.False(MetaDataDefinition.Extensions.PermissionsUpdateExtensions.IsDeletable((Permissions?)(Permissions.EveryOne | Permissions.View)));
+		}
+
+		[Fact]
 		public void FeedbackRatingOutsideOneToFiveIsAnError()
 		{
 			var answer = KnowledgeController.SaveFeedback("0123456789ABCDEF0123456789ABCDEF", 9, true, "great", null, null, null, null, true);
