@@ -447,7 +447,7 @@ namespace HEAT.ObjectMatching.Controllers
             Func<string, string, string, string, string, List<IFormMetaData>> getFormMetadataList)
         {
             var response = new SaveAndActionResponse();
-            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedObjId, mainData, matchedData, sessionContext, response.errors);
+            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedTableRef, matchedObjId, mainData, matchedData, sessionContext, response.errors);
             if (!response.errors.HasResponseErrors())
             {
                 var objectValues = new SaaS.Shared.SerializableDictionary<string, object>();
@@ -458,7 +458,7 @@ namespace HEAT.ObjectMatching.Controllers
             return response;
         }
 
-        private static Dictionary<string, object> EvaluateUpdateFields(ObjectMatchingUpdateField[] updateFields, string mainTableRef, string mainObjId, string matchedObjId,
+        private static Dictionary<string, object> EvaluateUpdateFields(ObjectMatchingUpdateField[] updateFields, string mainTableRef, string mainObjId, string matchedTableRef, string matchedObjId,
             DataModel mainData, DataModel matchedData, ISessionContext sessionContext, SaveResponseErrors errors)
         {
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -477,7 +477,13 @@ namespace HEAT.ObjectMatching.Controllers
                     errors.AddError(string.Format("Field {0} does not exist in {1}.", field.FieldName, mainTableRef));
                     continue;
                 }
-                var expression = field.Expression ?? ExpressionParser2.ParseExpression(field.ExpressionText ?? string.Empty, new ExpressionStatus.Status(sessionContext, mainTableRef));
+                var status = new ExpressionStatus.Status(sessionContext, mainTableRef, matchedTableRef);
+                var expression = field.Expression ?? ExpressionParser2.ParseExpression(field.ExpressionText ?? string.Empty, status);
+                if (expression.Tree == null || status.Errors.Any())
+                {
+                    errors.AddErrors(status.Errors.DefaultIfEmpty(string.Format("The expression of field {0} is not valid.", field.FieldName)));
+                    continue;
+                }
                 values[field.FieldName] = expression.GetValueOrPrompt(mainRecord, matchedRecord, sessionContext);
             }
             return values;
@@ -488,7 +494,7 @@ namespace HEAT.ObjectMatching.Controllers
             Func<string, string, string, string, string, List<IFormMetaData>> getFormMetadataList)
         {
             var response = new SaveAndActionResponse();
-            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedObjId, mainData, matchedData, sessionContext, response.errors);
+            var values = EvaluateUpdateFields(updateFields, mainTableRef, mainObjId, matchedTableRef, matchedObjId, mainData, matchedData, sessionContext, response.errors);
             if (response.errors.HasResponseErrors())
                 return response;
             using (var transaction = new ObjectTransaction(sessionContext))
@@ -499,6 +505,7 @@ namespace HEAT.ObjectMatching.Controllers
                     return response;
                 transaction.Commit();
             }
+            response.saved = true;
             return response;
         }
     }
