@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using HEAT.Cache.Configuration;
 using HEAT.Cache.Contract;
@@ -15,6 +16,9 @@ namespace HEAT.Cache.Redis
     /// </summary>
     public class RedisCache : ICache
     {
+        // read with the type, before a System.Web request can hide the application's appSettings from later reads
+        private static readonly string _setting = ConfigurationManager.AppSettings[RedisConnection.SettingName];
+
         private readonly RedisPublisher _publisher;
         private readonly RedisSubscriber _subscriber;
 
@@ -30,9 +34,9 @@ namespace HEAT.Cache.Redis
             if (key == null)
                 throw new ArgumentNullException(nameof(key));
             var expiry = Expiry(configuration);
-            RedisConnection.Database.StringSet(key, JsonConvert.SerializeObject(value), expiry);
+            RedisConnection.Database(_setting).StringSet(key, JsonConvert.SerializeObject(value), expiry);
             if (configuration != null && configuration.SlidingExpiration && expiry.HasValue)
-                RedisConnection.Database.StringSet(SlidingKey(key), (long)expiry.Value.TotalMilliseconds, expiry);
+                RedisConnection.Database(_setting).StringSet(SlidingKey(key), (long)expiry.Value.TotalMilliseconds, expiry);
         }
 
         public T GetValue<T>(string key)
@@ -57,16 +61,16 @@ namespace HEAT.Cache.Redis
             if (key == null)
                 return false;
 
-            var stored = RedisConnection.Database.StringGet(key);
+            var stored = RedisConnection.Database(_setting).StringGet(key);
             if (stored.IsNull)
                 return false;
 
-            var sliding = RedisConnection.Database.StringGet(SlidingKey(key));
+            var sliding = RedisConnection.Database(_setting).StringGet(SlidingKey(key));
             if (!sliding.IsNull)
             {
                 var expiry = TimeSpan.FromMilliseconds((long)sliding);
-                RedisConnection.Database.KeyExpire(key, expiry);
-                RedisConnection.Database.KeyExpire(SlidingKey(key), expiry);
+                RedisConnection.Database(_setting).KeyExpire(key, expiry);
+                RedisConnection.Database(_setting).KeyExpire(SlidingKey(key), expiry);
             }
 
             try
@@ -80,7 +84,7 @@ namespace HEAT.Cache.Redis
             }
         }
 
-        public bool Contains(string key) => key != null && RedisConnection.Database.KeyExists(key);
+        public bool Contains(string key) => key != null && RedisConnection.Database(_setting).KeyExists(key);
 
         public void Delete(string key)
         {
@@ -92,7 +96,7 @@ namespace HEAT.Cache.Redis
 
         public IEnumerable<string> GetAllKeys()
         {
-            return RedisConnection.Server.Keys(RedisConnection.DatabaseNumber).Select(k => (string)k).Where(k => !IsSlidingKey(k)).ToList();
+            return RedisConnection.Server(_setting).Keys(RedisConnection.DatabaseNumber).Select(k => (string)k).Where(k => !IsSlidingKey(k)).ToList();
         }
 
         public IEnumerable<string> GetKeysByRule(HeatCacheResetRule rule)
@@ -105,7 +109,7 @@ namespace HEAT.Cache.Redis
             var result = new Dictionary<string, object>(StringComparer.Ordinal);
             foreach (var key in GetKeysByRule(rule))
             {
-                var stored = RedisConnection.Database.StringGet(key);
+                var stored = RedisConnection.Database(_setting).StringGet(key);
                 if (!stored.IsNull)
                     result[key] = JToken.Parse(stored).ToObject<object>();
             }
@@ -132,7 +136,7 @@ namespace HEAT.Cache.Redis
         {
             var list = (keys ?? Enumerable.Empty<string>()).Where(k => k != null).ToList();
             if (list.Count != 0)
-                RedisConnection.Database.KeyDelete(list.SelectMany(k => new RedisKey[] { k, SlidingKey(k) }).ToArray());
+                RedisConnection.Database(_setting).KeyDelete(list.SelectMany(k => new RedisKey[] { k, SlidingKey(k) }).ToArray());
         }
 
         private static TimeSpan? Expiry(ICacheConfiguration configuration)

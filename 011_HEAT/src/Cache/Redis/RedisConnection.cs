@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Configuration;
 using System.Linq;
 using StackExchange.Redis;
@@ -11,23 +12,31 @@ namespace HEAT.Cache.Redis
     /// </summary>
     internal static class RedisConnection
     {
-        private const string SettingName = "IdentityRedisCache";
+        public const string SettingName = "IdentityRedisCache";
 
-        private static readonly Lazy<ConnectionMultiplexer> _multiplexer = new Lazy<ConnectionMultiplexer>(Connect);
+        private static readonly ConcurrentDictionary<string, Lazy<ConnectionMultiplexer>> _multiplexers = new ConcurrentDictionary<string, Lazy<ConnectionMultiplexer>>();
 
         private static int _database;
 
-        public static IDatabase Database => _multiplexer.Value.GetDatabase(_database);
+        public static IDatabase Database(string setting) => Multiplexer(setting).GetDatabase(_database);
 
-        public static IServer Server => _multiplexer.Value.GetServer(_multiplexer.Value.GetEndPoints().First());
+        public static IServer Server(string setting)
+        {
+            var multiplexer = Multiplexer(setting);
+            return multiplexer.GetServer(multiplexer.GetEndPoints().First());
+        }
 
         public static int DatabaseNumber => _database;
 
-        private static ConnectionMultiplexer Connect()
+        private static ConnectionMultiplexer Multiplexer(string setting)
         {
-            var setting = ConfigurationManager.AppSettings[SettingName];
             if (string.IsNullOrEmpty(setting))
                 throw new ConfigurationErrorsException(SettingName + " names no Redis server.");
+            return _multiplexers.GetOrAdd(setting, s => new Lazy<ConnectionMultiplexer>(() => Connect(s))).Value;
+        }
+
+        private static ConnectionMultiplexer Connect(string setting)
+        {
 
             var parts = setting.Split(';');
             var options = ConfigurationOptions.Parse(parts[0]);
