@@ -25,6 +25,7 @@ namespace SaaS.WebUI
                 Kernel.Bind<HEAT.WebUI.IAccountService>().To<SaaS.WebUI.Account.AccountService>();
                 Kernel.Bind<HEAT.WebUI.ISimpleSessionService>().To<SaaS.WebUI.Account.SimpleSessionService>();
                 Kernel.Bind<HEAT.ObjectMatching.IObjectMatchingProvider>().To<ObjectMatchingProvider>();
+                Kernel.Bind<SaaS.WebUI.LogHelper.ILogAccess>().To<SaaS.WebUI.LogHelper.LogAccessWrapper>();
 
                 var application = new ApplicationConnector();
                 foreach (var moduleType in FindPlatformModuleTypes())

@@ -6,6 +6,12 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_webhooks", "Id")]
 	public class WebhookMetaData : IMetaData, IWebhookMetaData
 	{
+		// a new webhook (Webhooks.asmx Add) has its own id, as a new quick action has
+		public WebhookMetaData()
+		{
+			Id = Guid.NewGuid().ToString();
+		}
+
 		public string Id { get; set; }
 		public string Name { get; set; }
 		public string Description { get; set; }
