@@ -46,6 +46,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
         {
             Initialize();
             var fullPath = Request.RequestUri.PathAndQuery;
+            var clientAddress = HttpContext.Current?.Request.UserHostAddress; // Mono does not keep HttpContext.Current after the await
             var body = await Request.Content.ReadAsStringAsync();
 
             try
@@ -69,7 +70,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             catch (ExecuteWebhookException e)
             {
                 _logAccess.LogError(ErrorCode.BAD_REQUEST.ToString(), SubSystemID.WEBHOOK,
-                    LoggingContext.FromSessionContext(_sessionContext), e, $"WebhooksController - Execute - 400 Exception ({fullPath})", HttpContext.Current.Request.UserHostAddress);
+                    LoggingContext.FromSessionContext(_sessionContext), e, $"WebhooksController - Execute - 400 Exception ({fullPath})", clientAddress);
                 return BadRequest(e.Message);
             }
 
