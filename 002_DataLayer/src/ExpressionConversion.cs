@@ -626,6 +626,23 @@ namespace DataLayer
                         SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring");
                         return FunctionExpressionToSQLNode(rowName, sqlFunction, expression, conversionContext, false);
                     }
+                case "dateadd":
+                case "datepart":
+                    {
+                        // SQLFunctions.DateAdd(date, part, number) / DatePart(date, part) (or their record forms): the part is a
+                        // constant that names T-SQL's date part; DATEADD(part, number, date), DATEPART(part, date)
+                        var part = expression.Arguments.First(a => a.Type == typeof(DatePart));
+                        var partName = Expression.Lambda(part).Compile().DynamicInvoke().ToString().ToLowerInvariant();
+                        var values = expression.Arguments.Where(a => a != part && a.NodeType != ExpressionType.Parameter).ToList();
+                        if (expression.Arguments[0].NodeType != ExpressionType.Parameter)
+                        {
+                            values.Add(values[0]);
+                            values.RemoveAt(0);
+                        }
+                        var arguments = values.Select(a => NestedExpressionToSQLNode(rowName, a, conversionContext).Expr).ToList();
+                        var pattern = methodName.ToUpperInvariant() + "(" + partName + string.Concat(arguments.Select((a, i) => ",@" + i)) + ")";
+                        return new NestedExpressionResult(new SQLExpression.FunctionSQLNode(new SQLFunction(SQLFunction.CallWithPattern(pattern), arguments.Count, -1), arguments));
+                    }
                 default:
                     {
                         SQLFunction sqlFunction;
