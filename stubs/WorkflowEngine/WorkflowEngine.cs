@@ -31,14 +31,14 @@ namespace WorkflowEngineStandIn
 			{
 				var q = new Query(null) { Connection = conn };
 				q.AddTable(new QuerySyntax.Table(EventTable, "e", null, null, null));
-				q.AddFields("e.id", "e.subscription_id", "e.bo_type", "e.bo_recid", "e.event_type");
+				q.AddFields("e.recid", "e.subscription_id", "e.bo_type", "e.bo_recid", "e.event_type");
 				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == tenant);
-				q.AddOrderBy(r => r.tf["e.id"]);
+				q.AddOrderBy(r => r.tf["e.recid"]);
 				foreach (Record r in q)
 				{
 					events.Add(new Dictionary<string, object>
 					{
-						{ "id", r.tf["e.id"].GetValue() }, { "definition", r.tf["e.subscription_id"].GetString() },
+						{ "id", r.tf["e.recid"].GetValue() }, { "definition", r.tf["e.subscription_id"].GetString() },
 						{ "type", r.tf["e.bo_type"].GetString() }, { "recid", r.tf["e.bo_recid"].GetString() }
 					});
 				}
@@ -47,7 +47,7 @@ namespace WorkflowEngineStandIn
 				{
 					var id = Convert.ToInt32(e["id"]);
 					var delete = new Delete(EventTable) { Connection = conn };
-					delete.AddWhere(r => r.tf["id"] == id);
+					delete.AddWhere(r => r.tf["recid"] == id);
 					delete.Execute();
 				}
 			}

@@ -39,10 +39,14 @@ ALTER TABLE frs_def_workflow_definition
     ADD COLUMN IF NOT EXISTS createddatetime timestamp,
     ADD COLUMN IF NOT EXISTS lastmodby citext,
     ADD COLUMN IF NOT EXISTS lastmoddatetime timestamp;
+-- the designer sends a version's LastModDateTime back as the JSON date it read (milliseconds) and the code compares it
+-- for equality, as SQL Server's datetime (about 3 ms) lets it: the stamps are kept to the millisecond
+ALTER TABLE frs_def_workflow_type ALTER COLUMN lastmoddatetime TYPE timestamp(3);
+ALTER TABLE frs_def_workflow_definition ALTER COLUMN lastmoddatetime TYPE timestamp(3);
 
 -- the workflow engine's event queue (BPE/Workflow.asmx ExecuteWorkflow, RestAPI ServiceRequestController)
 CREATE TABLE IF NOT EXISTS frs_ops_workflow_event (
-    id bigserial PRIMARY KEY,
+    recid bigserial PRIMARY KEY,
     subscription_id citext,
     bo_type citext,
     bo_recid citext,
