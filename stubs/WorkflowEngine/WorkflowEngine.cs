@@ -195,7 +195,7 @@ namespace WorkflowEngineStandIn
 		/// <summary>The trigger's comparison of one field value, by the designer's operator names.</summary>
 		public static bool Matches(DataValue value, string op, string expected)
 		{
-			var text = value == null || value.IsNull() ? string.Empty : Convert.ToString(value.GetValue(), CultureInfo.InvariantCulture);
+			var text = ReferenceEquals(value, null) || value.IsNull() ? string.Empty : Convert.ToString(value.GetValue(), CultureInfo.InvariantCulture);
 			decimal a, b;
 			var numeric = decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out a)
 				& decimal.TryParse(expected, NumberStyles.Any, CultureInfo.InvariantCulture, out b);
