@@ -128,7 +128,7 @@ namespace SaaS.WebUI.Context
 
         public static ServiceManager.HttpContextCore.IHttpSessionCore Convert(ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            return new SessionContextHttpSession(sessionContext);
         }
 
         public static ISessionContext Convert(ISession session)

@@ -83,6 +83,11 @@ namespace SaaS.WebUI.Dashboard
 
         public static DashboardDefinition UpdateDashboard(DashboardDefinition def, string appUser, ISessionContext context)
         {
+            if (string.IsNullOrWhiteSpace(def.Name))
+            {
+                throw new ArgumentException(S._S("The dashboard needs a name."));
+            }
+
             DateTime now = DateTime.UtcNow;
             using (var connection = new Connection(context))
             {

@@ -29,6 +29,14 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void ADashboardWithoutANameIsRefused()
+		{
+			var session = new SeedSession("Admin", "Admin");
+
+			Assert.Throws<ArgumentException>(() => DashboardController.UpdateDashboard(new DashboardDefinition { Name = " " }, "Admin", session));
+		}
+
+		[Fact]
 		public void AnUnknownListActionIsRefused()
 		{
 			var session = new SeedSession("Admin", "Admin");
