@@ -197,22 +197,6 @@ DO $$ BEGIN IF to_regclass('frs_def_tables') IS NOT NULL THEN
     INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby) VALUES ('Frs_ITFM_CostDriver#', '{"Id":"Frs_ITFM_CostDriver#","TableRef":"Frs_ITFM_CostDriver#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin') ON CONFLICT DO NOTHING;
 END IF; END $$;
 
--- the Report Manager role (Report/ReportHelper.cs ReportTemplateAdminAssert: report templates are published in it), with
--- the administrator's rights, held by the administrator's login
-DO $$ BEGIN IF to_regclass('frs_def_role') IS NOT NULL THEN
-    INSERT INTO frs_def_role (recid, roleid, displayname, description, desktopname, createddatetime, createdby, lastmoddatetime, lastmodby)
-    VALUES ('5B1C0E4F2A7D4E0C9A3B6D8E1F2A3B4C', 'ReportManager', 'Report Manager', 'Publishes report templates and configures reporting', 'Admin',
-            '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00', 'Admin')
-    ON CONFLICT DO NOTHING;
-    INSERT INTO frs_def_role_policy (roleid, definition, lastmodified, modifiedby)
-    SELECT 'ReportManager', replace(definition, '"Admin"', '"ReportManager"'), lastmodified, modifiedby FROM frs_def_role_policy WHERE roleid = 'Admin'
-    ON CONFLICT DO NOTHING;
-    INSERT INTO frs_def_role_assignment (recid, sourceid, targetid, createddatetime, createdby, lastmoddatetime, lastmodby)
-    SELECT '6C2D1F5A3B8E4F1DAB4C7E9F2A3B4C5D', a.sourceid, '5B1C0E4F2A7D4E0C9A3B6D8E1F2A3B4C', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00', 'Admin'
-    FROM frs_def_role_assignment a JOIN frs_def_role r ON r.recid = a.targetid WHERE r.roleid = 'Admin'
-    LIMIT 1
-    ON CONFLICT DO NOTHING;
-END IF; END $$;
 
 -- the change risk calculator (001_SaaSWebUI/src/RiskCalculator): questions, answers and their weights, the answers a change
 -- gave, and the risk levels by points (three levels to start with).
