@@ -236,7 +236,7 @@ namespace ReportServerStandIn
 
 		public static DataTable Run(string report, ParameterValue[] values, ISessionContext context)
 		{
-			var parameters = GetReportParameters(report, false, values, context);
+			var parameters = GetReportParameters(report, true, values, context);
 			var missing = parameters.FirstOrDefault(p => p.State != ParameterStateEnum.HasValidValue);
 			if (missing != null)
 			{
