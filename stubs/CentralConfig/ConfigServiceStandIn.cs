@@ -48,8 +48,6 @@ namespace CentralConfig.StandIn
 		public const string TenantCertificateKey = "StandIn.TenantCertificate";
 		public const string TenantCertificatePasswordKey = "StandIn.TenantCertificatePassword";
 
-		private const string LicenceRefusal = "No licence server is available to this installation; the licence was not granted.";
-
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
 		private readonly ConcurrentDictionary<string, TenantFeatureState> _tenantFeatures = new ConcurrentDictionary<string, TenantFeatureState>(StringComparer.OrdinalIgnoreCase);
@@ -61,6 +59,7 @@ namespace CentralConfig.StandIn
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
 		private X509Certificate2 _tenantCertificate;
+		private SAPIdentityData _sapIdentity;
 
 		private static readonly Lazy<ConfigServiceStandIn> SharedInstance = new Lazy<ConfigServiceStandIn>(() => new ConfigServiceStandIn());
 
@@ -85,9 +84,13 @@ namespace CentralConfig.StandIn
 
 		#region Settings
 
+		// read once: the web configuration system that Mono switches on with the first request may not see App.config
+		private static readonly System.Collections.Specialized.NameValueCollection AppSettings =
+			new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings);
+
 		private static string Setting(string key)
 		{
-			var value = ConfigurationManager.AppSettings[key];
+			var value = AppSettings[key];
 			return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 		}
 
@@ -142,6 +145,7 @@ namespace CentralConfig.StandIn
 							CorsUrls = new string[0],
 							MetaReadOnlyExclusionList = new List<string>(),
 							AttachmentSaveType = "Database",
+							PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
 							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout
 						};
 					}
@@ -329,9 +333,10 @@ namespace CentralConfig.StandIn
 			return string.Empty;
 		}
 
+		/// <summary>An administrator accepted the licence agreement for the tenant: it is no longer asked for.</summary>
 		public void AcceptEulaForTenant(string tenantRecordId, string loginId)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantRecordId).RequireEulaAcceptance = false;
 		}
 
 		#endregion
@@ -478,9 +483,13 @@ namespace CentralConfig.StandIn
 			return AuthenticateWithAPIKeyAndUser(apiKey, userHostAddress, userAgent, tenantId);
 		}
 
+		/// <summary>The SAP identity whose user and password match (SetSAPIdentityData); an empty one when none does.</summary>
 		public SAPIdentityData AuthenticateSAPUser(string userId, string password)
 		{
-			throw new NotImplementedException();
+			var data = _sapIdentity;
+			return data != null && string.Equals(data.UserId, userId, StringComparison.OrdinalIgnoreCase) && data.Password == password
+				? data
+				: new SAPIdentityData();
 		}
 
 		public TenantDbAuth GetCredentials(string sessionKey)
@@ -1141,7 +1150,8 @@ namespace CentralConfig.StandIn
 
 		public LicenseResult VerifyAndTakeLicense(string tenantId, string sessionId, string loginId, string role, string bundleName, string[] addOns, bool isNamedUser, string namedLicenseBundle)
 		{
-			return new LicenseResult { Success = false, ErrorMessage = LicenceRefusal };
+			// no licence server answers: the caller tells the user in its own words
+			return new LicenseResult { Success = false };
 		}
 
 		public void ReleaseLicense(string tenantId, string sessionId)
@@ -1327,12 +1337,17 @@ namespace CentralConfig.StandIn
 
 		public SAPIdentityData GetSAPIdentityDataForTenant(string tenantId)
 		{
-			return null;
+			return IsTenant(tenantId) ? _sapIdentity : null;
 		}
 
 		public void SetSAPIdentityData(SAPIdentityData data)
 		{
-			throw new NotImplementedException();
+			if (data != null)
+			{
+				RequireTenant(data.TenantUrl ?? TenantId);
+			}
+
+			_sapIdentity = data;
 		}
 
 		public BRADALINNotificationItem[] GetBRADALINNotifications()

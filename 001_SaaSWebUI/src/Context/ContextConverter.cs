@@ -128,7 +128,7 @@ namespace SaaS.WebUI.Context
 
         public static ServiceManager.HttpContextCore.IHttpSessionCore Convert(ISessionContext sessionContext)
         {
-            return new SessionContextHttpSession(sessionContext);
+            return sessionContext == null ? null : new SessionContextHttpSession(sessionContext);
         }
 
         public static ISessionContext Convert(ISession session)

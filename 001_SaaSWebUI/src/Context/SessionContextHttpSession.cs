@@ -8,22 +8,23 @@ using ServiceManager.HttpContextCore;
 namespace SaaS.WebUI.Context
 {
     /// <summary>
-    /// The program's session (ISessionContext) as the session of a request, for the callers that log or keep values by it:
-    /// its id is the session id; values live as long as this object.
+    /// The signed-in session of a session context as an HTTP session (its id is the session's id), for the code that
+    /// logs or keeps values per session.
     /// </summary>
-    public class SessionContextHttpSession : IHttpSessionCore
+    public sealed class SessionContextHttpSession : IHttpSessionCore
     {
-        private readonly ISessionContext _sessionContext;
-        private readonly Dictionary<string, byte[]> _values = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, byte[]> _values = new Dictionary<string, byte[]>(StringComparer.Ordinal);
 
         public SessionContextHttpSession(ISessionContext sessionContext)
         {
-            _sessionContext = sessionContext;
+            SessionContext = sessionContext ?? throw new ArgumentNullException(nameof(sessionContext));
         }
 
-        public bool IsAvailable => _sessionContext != null;
+        public ISessionContext SessionContext { get; }
 
-        public string Id => _sessionContext?.SessionId();
+        public bool IsAvailable => !string.IsNullOrEmpty(Id);
+
+        public string Id => SessionContext.SessionId();
 
         public IEnumerable<string> Keys => _values.Keys;
 

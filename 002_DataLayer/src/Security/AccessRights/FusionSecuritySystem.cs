@@ -3,17 +3,17 @@ using MetaDataDefinition.Revisions.R1;
 namespace DataLayer.Security.AccessRights
 {
     /// <summary>
-    /// Registry key is "Fusion.Security.System" (AccessPolicy.GetModuleRights(SystemModule.System)): the right to run the
-    /// administration tools (AccessPolicy.CanRunAdminTool), off unless the role's policy grants it.
+    /// Registry key is "Fusion.Security.System", the system module of AccessPolicy: RunAdmin lets a role run the
+    /// administration tool (CanRunAdminTool); it stays denied until a role's policy grants it.
     /// </summary>
-    [ModuleSecurityDefinition("5E0C1B7A3D2F4E8B9A6C0D1E2F3A4B5C", "Fusion.Security.System", "Security for the system.", "System")]
+    [ModuleSecurityDefinition("5D1C0E7A3B9F4C2E8A6D4F1B2C3E5A7D", "Fusion.Security.System", "Security for the system.", "System")]
     public class FusionSecuritySystem : ModuleSecurityDefinition
     {
         [ModuleRightDefinition(
-            "7B1D2C3E4F5A4B6C8D9E0F1A2B3C4D5E",
+            "9B2E4C6A8D0F4E1A3C5B7D9F1E3A5C7B",
             "RunAdmin",
-            "Allows or restricts the right to run the administration tools.",
-            "Run administration tools")]
+            "Allows or restricts the right to run the administration tool.",
+            "Run Administration Tool")]
         [BooleanRightSetting(false)]
         public BooleanRightSetting RunAdmin;
     }
