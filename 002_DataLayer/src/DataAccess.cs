@@ -43,8 +43,9 @@ namespace DataLayer
 				foreach (KeyValuePair<string, object> key in keyValues)
 				{
 					string column = key.Key;
-					DataValue value = ToDataValue(key.Value);
-					query.AddWhere(r => r.tf[column] == value);
+					// the value goes into the expression as a cast, which the query turns into a parameter
+					string value = key.Value == null || key.Value == DbNull ? null : Convert.ToString(key.Value, CultureInfo.InvariantCulture);
+					query.AddWhere(r => r.tf[column] == (DataValue)value);
 				}
 
 				foreach (Record record in query)
@@ -79,35 +80,6 @@ namespace DataLayer
 				element.Add(new XElement(field, value.IsNull() ? null : Format(value.GetValue())));
 			}
 			return element;
-		}
-
-		private static DataValue ToDataValue(object value)
-		{
-			if (value == null || value == DbNull)
-			{
-				return (DataValue)(string)null;
-			}
-			if (value is int)
-			{
-				return (int)value;
-			}
-			if (value is long)
-			{
-				return (long)value;
-			}
-			if (value is decimal)
-			{
-				return (decimal)value;
-			}
-			if (value is bool)
-			{
-				return (bool)value;
-			}
-			if (value is DateTime)
-			{
-				return (DateTime)value;
-			}
-			return (DataValue)Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
 		private static string Format(object value)

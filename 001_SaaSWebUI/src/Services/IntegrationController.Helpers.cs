@@ -52,20 +52,20 @@ namespace SaaS.WebUI.Services
 
         private static bool useGlobalConstant(string serviceId, ISessionContext context)
         {
-            return ReadField(commonConnectionSettingTable, "RecId", serviceId, "UseGlobal", context).FetchBool() == true;
+            return ReadField(commonConnectionSettingTable, "RecId", serviceId, "UseGlobal", context) as bool? == true;
         }
 
         private static string getConnectionId(string connectionType, ISessionContext context)
         {
-            return ReadField(connectionTable, "Type", connectionType, "RecId", context).GetString();
+            return Convert.ToString(ReadField(connectionTable, "Type", connectionType, "RecId", context));
         }
 
         private static string getConnectionType(string connectionId, ISessionContext context)
         {
-            return ReadField(connectionTable, "RecId", connectionId, "Type", context).GetString();
+            return Convert.ToString(ReadField(connectionTable, "RecId", connectionId, "Type", context));
         }
 
-        private static DataValue ReadField(string tableName, string keyField, string keyValue, string field, ISessionContext context)
+        private static object ReadField(string tableName, string keyField, string keyValue, string field, ISessionContext context)
         {
             using (var connection = new Connection(context))
             {
@@ -76,11 +76,12 @@ namespace SaaS.WebUI.Services
                 q.Top = 1;
                 foreach (Record r in q)
                 {
-                    return r.tf["t." + field];
+                    // read while the reader is open
+                    return r.tf["t." + field].IsNull() ? string.Empty : r.tf["t." + field].GetValue();
                 }
             }
 
-            return (DataValue)string.Empty;
+            return string.Empty;
         }
 
         public static string createConnection(string connectionName, string connectionType, string serverName, string DBName, string login, string password, bool SSL, string settings, int version, string xslt, string commonId, ISessionContext context)
@@ -311,7 +312,7 @@ namespace SaaS.WebUI.Services
 
             if (!string.IsNullOrEmpty(oldServiceName) && !string.Equals(oldServiceName, serviceInfo.Name, StringComparison.Ordinal))
             {
-                string commonId = ReadField(commonConnectionSettingTable, "RecId", serviceId, "ParentLink_RecID", context).GetString();
+                string commonId = Convert.ToString(ReadField(commonConnectionSettingTable, "RecId", serviceId, "ParentLink_RecID", context));
                 if (!string.IsNullOrEmpty(commonId))
                 {
                     return updateConnectionFromCommonService(commonId, oldServiceName, serviceInfo.Name, context);
@@ -377,13 +378,13 @@ namespace SaaS.WebUI.Services
 
         private static void updateConnectionIntegration(string integrationId, ISessionContext context, bool flag)
         {
-            string connectionId = ReadField(integrationTable, "RecId", integrationId, "ConnectionLink_RecID", context).GetString();
+            string connectionId = Convert.ToString(ReadField(integrationTable, "RecId", integrationId, "ConnectionLink_RecID", context));
             if (string.IsNullOrEmpty(connectionId))
             {
                 return;
             }
 
-            string commonId = ReadField(connectionTable, "RecId", connectionId, "CommonLink_RecID", context).GetString();
+            string commonId = Convert.ToString(ReadField(connectionTable, "RecId", connectionId, "CommonLink_RecID", context));
             if (!string.IsNullOrEmpty(commonId))
             {
                 updateCommonConnection(commonId, string.Empty, string.Empty, string.Empty, flag, context);

@@ -207,12 +207,32 @@ namespace SaaS.WebUI.Services
 
         public static void DeleteUploadFile(string connectionId, ISessionContext context)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(context))
+            {
+                var update = new Update(connectionTable) { Connection = connection };
+                update.SetValue("UploadFile", (byte[])null);
+                update.SetValue("UploadLocked", false);
+                update.AddWhere(r => r.tf["RecId"] == (DataValue)connectionId);
+                update.Execute();
+            }
         }
 
         public static bool IsFileUploaded(string connectionId, ISessionContext context)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(context))
+            {
+                var q = new Query { Connection = connection };
+                q.AddTable(new QuerySyntax.Table(connectionTable, "t"));
+                q.AddFields("t.UploadFile");
+                q.AddWhere(r => r.tf["t.RecId"] == (DataValue)connectionId);
+                foreach (Record r in q)
+                {
+                    var file = r.tf["t.UploadFile"].GetValue() as byte[];
+                    return file != null && file.Length > 0;
+                }
+            }
+
+            return false;
         }
 
         private static IntegrationResponse RunDelete(ISessionContext context, Action<IConnection> delete)

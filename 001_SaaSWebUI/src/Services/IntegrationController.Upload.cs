@@ -7,12 +7,35 @@ namespace SaaS.WebUI.Services
     {
         public static void LockUploadFile(string connectionId, ISessionContext context)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(context))
+            {
+                var update = new Update(connectionTable) { Connection = connection };
+                update.SetValue("UploadLocked", true);
+                update.SetValue("LastModBy", context.LoginID());
+                update.SetValue("LastModDateTime", DateTime.UtcNow);
+                update.AddWhere(r => r.tf["RecId"] == (DataValue)connectionId);
+                if (update.Execute() != 1)
+                {
+                    throw new ArgumentException(S._S("Connection {0} was not found.", connectionId), "connectionId");
+                }
+            }
         }
 
         public static void SaveUploadFile(string connectionId, byte[] fileBytes, ISessionContext context, bool unlock)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(context))
+            {
+                var update = new Update(connectionTable) { Connection = connection };
+                update.SetValue("UploadFile", fileBytes);
+                if (unlock)
+                {
+                    update.SetValue("UploadLocked", false);
+                }
+                update.SetValue("LastModBy", context.LoginID());
+                update.SetValue("LastModDateTime", DateTime.UtcNow);
+                update.AddWhere(r => r.tf["RecId"] == (DataValue)connectionId);
+                update.Execute();
+            }
         }
     }
 }

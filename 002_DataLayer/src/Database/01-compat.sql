@@ -193,6 +193,39 @@ $$;
 -- sys.messages: the data layer looks up the text and severity of an error number there (Command.GetSqlServerError)
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS sys.messages (message_id integer, language_id smallint, severity smallint, text citext);
+-- sys.objects: the schema reader asks whether a name is a table (U) or a view (V) of the current schema (SchemaQuery)
+CREATE FUNCTION schema_id() RETURNS integer LANGUAGE sql STABLE AS 'SELECT current_schema()::regnamespace::oid::int';
+CREATE VIEW sys.objects AS SELECT c.relname::citext AS name, c.oid::int AS object_id, c.relnamespace::int AS schema_id,
+    (CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END)::citext AS type, 0 AS parent_object_id
+FROM pg_class c WHERE c.relkind IN ('r', 'v', 'p');
+CREATE VIEW sys.all_objects AS SELECT * FROM sys.objects;
+CREATE VIEW sys.tables AS SELECT * FROM sys.objects WHERE type = 'U';
+-- the tenant's tables have no T-SQL triggers
+CREATE VIEW sys.triggers AS SELECT name, object_id, parent_object_id FROM sys.objects WHERE false;
+CREATE FUNCTION object_definition(integer) RETURNS citext LANGUAGE sql STABLE AS 'SELECT NULL::citext';
+-- OBJECTPROPERTY: CnstIsClustKey (a primary key is the clustered key, as SQL Server makes it by default)
+CREATE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
+SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN (SELECT x.indisprimary::int FROM pg_index x WHERE x.indexrelid = id) END
+$$;
+-- sys.columns, sys.indexes, sys.index_columns: the schema reader's columns and indexes of a table (SchemaQuery)
+CREATE VIEW sys.columns AS SELECT a.attrelid::int AS object_id, a.attnum::int AS column_id, a.attname::citext AS name
+FROM pg_attribute a WHERE a.attnum > 0 AND NOT a.attisdropped;
+CREATE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
+    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key
+FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
+CREATE VIEW sys.index_columns AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, k.attnum::int AS column_id,
+    k.ord::int AS key_ordinal, false AS is_descending_key, (k.ord > x.indnkeyatts) AS is_included_column
+FROM pg_index x CROSS JOIN LATERAL unnest(x.indkey::int2[]) WITH ORDINALITY AS k(attnum, ord);
+CREATE VIEW sys.all_columns AS SELECT * FROM sys.columns;
+CREATE VIEW sys.default_constraints AS SELECT ('DF_' || c.relname || '_' || a.attname)::citext AS name, d.adrelid::int AS parent_object_id,
+    d.adnum::int AS parent_column_id, ('(' || pg_get_expr(d.adbin, d.adrelid) || ')')::citext AS definition
+FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
+CREATE VIEW sys.types AS SELECT t.typname::citext AS name, t.typnamespace::int AS schema_id FROM pg_type t;
+-- full-text indexes: none (CONTAINS/FREETEXT above search without them)
+CREATE VIEW sys.fulltext_indexes AS SELECT 0 AS object_id, 0 AS unique_index_id WHERE false;
+CREATE VIEW sys.fulltext_index_columns AS SELECT 0 AS object_id, 0 AS column_id, 0 AS type_column_id WHERE false;
 
 -- INFORMATION_SCHEMA (the translator reads it from here): the catalog views with their names as citext, so that
 -- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table
@@ -202,18 +235,38 @@ CREATE VIEW tsql_information_schema.tables AS SELECT table_catalog::citext AS ta
 FROM information_schema.tables WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
 CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
-    column_default::citext AS column_default, is_nullable::citext AS is_nullable, data_type::citext AS data_type,
-    character_maximum_length::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
-    numeric_scale::int AS numeric_scale
+    column_default::citext AS column_default, is_nullable::citext AS is_nullable,
+    (CASE WHEN udt_name IN ('citext', 'text', 'varchar') THEN 'nvarchar' WHEN udt_name = 'bool' THEN 'bit'
+          WHEN udt_name = 'int4' THEN 'int' WHEN udt_name = 'int2' THEN 'smallint' WHEN udt_name = 'int8' THEN 'bigint'
+          WHEN udt_name IN ('timestamp', 'timestamptz', 'date') THEN 'datetime' WHEN udt_name = 'bytea' THEN 'varbinary'
+          WHEN udt_name = 'uuid' THEN 'uniqueidentifier' WHEN udt_name IN ('float4', 'float8') THEN 'decimal'
+          ELSE data_type END)::citext AS data_type,
+    (CASE WHEN udt_name IN ('citext', 'text', 'bytea') THEN -1 WHEN udt_name = 'varchar' THEN coalesce(character_maximum_length, -1)
+          ELSE character_maximum_length END)::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
+    numeric_scale::int AS numeric_scale, collation_name::citext AS collation_name
 FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.single_table_views AS SELECT v.view_schema, v.view_name, min(v.table_schema) AS table_schema,
+    min(v.table_name) AS table_name
+FROM information_schema.view_table_usage v WHERE v.view_schema NOT IN ('pg_catalog', 'information_schema')
+GROUP BY v.view_schema, v.view_name HAVING count(*) = 1;
 CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,
     constraint_schema::citext AS constraint_schema, constraint_name::citext AS constraint_name, table_schema::citext AS table_schema,
     table_name::citext AS table_name, constraint_type::citext AS constraint_type
-FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
+-- a plain view over one table (bradalin_x over frs_x) keeps that table's primary key, as the table of that name has
+UNION ALL SELECT tc.constraint_catalog::citext, tc.constraint_schema::citext, (v.view_name || '_' || tc.constraint_name)::citext,
+    v.view_schema::citext, v.view_name::citext, tc.constraint_type::citext
+FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
+    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY';
 CREATE VIEW tsql_information_schema.key_column_usage AS SELECT constraint_schema::citext AS constraint_schema,
     constraint_name::citext AS constraint_name, table_schema::citext AS table_schema, table_name::citext AS table_name,
     column_name::citext AS column_name, ordinal_position::int AS ordinal_position
-FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
+UNION ALL SELECT k.constraint_schema::citext, (v.view_name || '_' || k.constraint_name)::citext, v.view_schema::citext,
+    v.view_name::citext, k.column_name::citext, k.ordinal_position::int
+FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
+    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY'
+JOIN information_schema.key_column_usage k ON k.constraint_schema = tc.constraint_schema AND k.constraint_name = tc.constraint_name;
 CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint_schema::citext AS constraint_schema,
     constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
     unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule

@@ -1,0 +1,227 @@
+// Stands in for the farm's integration service, the server that takes the queued runs of integrations
+// (Bradalin_ops_integration_queue, written by IntegrationController.ScheduleNow) and imports their source into the
+// tenant's business objects. This stand-in runs file imports: the CSV file uploaded on the integration's connection
+// (DataImportUpload), its columns mapped by the integration's mapping (a DataMappingDef: TargetField <- the source
+// column named by SourceValueDef.Value) into the business object named by the integration's "TargetObject" setting.
+// Each row is saved through the data layer's save (SaveBatch), so the business object's rules and validation apply.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using BrideRa.Integration.Adapter.Configuration;
+using DataLayer;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SaaS.Shared;
+
+namespace IntegrationHostStandIn
+{
+    public static class IntegrationServiceStandIn
+    {
+        /// <summary>Runs every queued integration of the session's tenant; answers how many runs it made.</summary>
+        public static int RunQueued(ISessionContext context)
+        {
+            var queued = new List<Tuple<string, string>>();
+            using (var connection = new Connection(context))
+            {
+                var q = new Query { Connection = connection };
+                q.AddTable(new QuerySyntax.Table("Bradalin_ops_integration_queue", "q"));
+                q.AddFields("q.RecId", "q.IntegrationObjectRecID");
+                q.AddWhere(r => r.tf["q.Status"] == (DataValue)"Queued");
+                foreach (Record r in q)
+                {
+                    queued.Add(Tuple.Create(r.tf["q.RecId"].GetString(), r.tf["q.IntegrationObjectRecID"].GetString()));
+                }
+            }
+
+            foreach (var item in queued)
+            {
+                string status = "Completed";
+                string comments;
+                int imported = 0, failed = 0;
+                try
+                {
+                    var errors = new List<string>();
+                    Import(item.Item2, context, ref imported, ref failed, errors);
+                    comments = string.Format("{0} record(s) imported, {1} failed", imported, failed) + (errors.Count > 0 ? ": " + string.Join("; ", errors) : string.Empty);
+                    if (imported == 0 && failed > 0)
+                    {
+                        status = "Failed";
+                    }
+                }
+                catch (Exception ex)
+                {
+                    status = "Failed";
+                    comments = ex.Message;
+                }
+
+                using (var connection = new Connection(context))
+                {
+                    var update = new Update("Bradalin_ops_integration_queue") { Connection = connection };
+                    update.SetValue("Status", status);
+                    update.SetValue("Comments", comments);
+                    update.SetValue("LastModDateTime", DateTime.UtcNow);
+                    update.AddWhere(r => r.tf["RecId"] == (DataValue)item.Item1);
+                    update.Execute();
+
+                    var history = new Update("Bradalin_data_integration_history") { Connection = connection };
+                    history.SetValue("QueueStatus", status);
+                    history.SetValue("RecordsProcessed", imported);
+                    history.SetValue("RecordsFailed", failed);
+                    history.SetValue("LastModDateTime", DateTime.UtcNow);
+                    history.AddWhere(r => r.tf["QueueLink_RecID"] == (DataValue)item.Item1);
+                    history.Execute();
+                }
+            }
+
+            return queued.Count;
+        }
+
+        private static void Import(string integrationId, ISessionContext context, ref int imported, ref int failed, List<string> errors)
+        {
+            string connectionId = null, settings = null, mapping = null;
+            byte[] file = null;
+            using (var connection = new Connection(context))
+            {
+                var q = new Query { Connection = connection };
+                q.AddTable(new QuerySyntax.Table("Bradalin_def_integration", "i"));
+                q.AddFields("i.ConnectionLink_RecID", "i.Settings");
+                q.AddWhere(r => r.tf["i.RecId"] == (DataValue)integrationId);
+                foreach (Record r in q)
+                {
+                    connectionId = r.tf["i.ConnectionLink_RecID"].GetString();
+                    settings = r.tf["i.Settings"].GetString();
+                }
+
+                var m = new Query { Connection = connection };
+                m.AddTable(new QuerySyntax.Table("Bradalin_def_integration_mapping", "m"));
+                m.AddFields("m.MappingDefinition");
+                m.AddWhere(r => r.tf["m.IntegrationLink_RecID"] == (DataValue)integrationId);
+                foreach (Record r in m)
+                {
+                    mapping = r.tf["m.MappingDefinition"].GetString();
+                }
+
+                var c = new Query { Connection = connection };
+                c.AddTable(new QuerySyntax.Table("Bradalin_def_integration_connection", "c"));
+                c.AddFields("c.UploadFile");
+                c.AddWhere(r => r.tf["c.RecId"] == (DataValue)connectionId);
+                foreach (Record r in c)
+                {
+                    file = r.tf["c.UploadFile"].GetValue() as byte[];
+                }
+            }
+
+            if (connectionId == null)
+            {
+                throw new InvalidOperationException("The integration " + integrationId + " was not found.");
+            }
+            if (file == null || file.Length == 0)
+            {
+                throw new InvalidOperationException("No file is uploaded on the integration's connection.");
+            }
+            string target = ReadSetting(settings, "TargetObject");
+            if (string.IsNullOrEmpty(target))
+            {
+                throw new InvalidOperationException("The integration names no target business object (TargetObject).");
+            }
+            var mappingDef = string.IsNullOrEmpty(mapping) ? null : JsonConvert.DeserializeObject<DataMappingDef>(mapping);
+            if (mappingDef == null || mappingDef.FieldMapDefs.Count == 0)
+            {
+                throw new InvalidOperationException("The integration maps no fields.");
+            }
+
+            var rows = ReadCsv(Encoding.UTF8.GetString(file).TrimStart('\uFEFF'));
+            if (rows.Count == 0)
+            {
+                throw new InvalidOperationException("The uploaded file has no header row.");
+            }
+            var header = rows[0].Select(h => h.Trim()).ToList();
+            foreach (var map in mappingDef.FieldMapDefs)
+            {
+                if (header.FindIndex(h => string.Equals(h, map.SourceValueDef?.Value, StringComparison.OrdinalIgnoreCase)) < 0)
+                {
+                    throw new InvalidOperationException("The uploaded file has no column " + map.SourceValueDef?.Value + ".");
+                }
+            }
+
+            for (int i = 1; i < rows.Count; i++)
+            {
+                if (rows[i].All(string.IsNullOrWhiteSpace))
+                {
+                    continue;
+                }
+                var values = new SerializableDictionary<string, object>();
+                foreach (var map in mappingDef.FieldMapDefs)
+                {
+                    int col = header.FindIndex(h => string.Equals(h, map.SourceValueDef.Value, StringComparison.OrdinalIgnoreCase));
+                    values[map.TargetField] = col < rows[i].Count ? rows[i][col] : string.Empty;
+                }
+
+                var data = new Dictionary<string, SaveDataItem>
+                {
+                    ["(new1)"] = new SaveDataItem { op = "insert", objectId = "(new1)", objectType = target.EndsWith("#") ? target : target + "#", values = values }
+                };
+                var response = SaveBatch.SaveDataExecuteAction(context, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+                if (response.status == "OK")
+                {
+                    imported++;
+                }
+                else
+                {
+                    failed++;
+                    errors.Add(string.Format("row {0}: {1}", i + 1, response.errors?.GetMessageText()));
+                }
+            }
+        }
+
+        private static string ReadSetting(string settings, string key)
+        {
+            if (string.IsNullOrEmpty(settings))
+            {
+                return null;
+            }
+            var token = JToken.Parse(settings);
+            if (token is JArray)
+            {
+                var pair = token.FirstOrDefault(t => string.Equals((string)t["Key"], key, StringComparison.OrdinalIgnoreCase));
+                return pair == null ? null : (string)pair["Value"];
+            }
+            return (string)token[key];
+        }
+
+        /// <summary>Rows of a CSV text (RFC 4180: commas, double-quoted fields with doubled quotes, CRLF or LF).</summary>
+        public static List<List<string>> ReadCsv(string text)
+        {
+            var rows = new List<List<string>>();
+            var row = new List<string>();
+            var field = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char ch = text[i];
+                if (quoted)
+                {
+                    if (ch == '"' && i + 1 < text.Length && text[i + 1] == '"') { field.Append('"'); i++; }
+                    else if (ch == '"') { quoted = false; }
+                    else { field.Append(ch); }
+                }
+                else if (ch == '"') { quoted = true; }
+                else if (ch == ',') { row.Add(field.ToString()); field.Clear(); }
+                else if (ch == '\n' || ch == '\r')
+                {
+                    if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') { i++; }
+                    row.Add(field.ToString()); field.Clear();
+                    rows.Add(row); row = new List<string>();
+                }
+                else { field.Append(ch); }
+            }
+            if (field.Length > 0 || row.Count > 0)
+            {
+                row.Add(field.ToString());
+                rows.Add(row);
+            }
+            return rows;
+        }
+    }
+}
