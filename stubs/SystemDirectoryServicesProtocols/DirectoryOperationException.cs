@@ -1,0 +1,14 @@
+// Stands in for .NET Framework's System.DirectoryServices.Protocols (LDAP v3 client), which Mono 6.8 ships unimplemented
+// (every call throws NotImplementedException): simple bind and search over LDAP/LDAPS (BER-encoded, RFC 4511).
+namespace System.DirectoryServices.Protocols
+{
+	public class DirectoryOperationException : DirectoryException
+	{
+		public DirectoryOperationException(DirectoryResponse response, string message) : base(message)
+		{
+			Response = response;
+		}
+
+		public DirectoryResponse Response { get; }
+	}
+}

@@ -1,0 +1,18 @@
+// Stands in for .NET Framework's System.DirectoryServices.Protocols (LDAP v3 client), which Mono 6.8 ships unimplemented
+// (every call throws NotImplementedException): simple bind and search over LDAP/LDAPS (BER-encoded, RFC 4511).
+namespace System.DirectoryServices.Protocols
+{
+	public class PageResultResponseControl : DirectoryControl
+	{
+		internal PageResultResponseControl(bool isCritical, byte[] value) : base("1.2.840.113556.1.4.319", value, isCritical, true)
+		{
+			object[] decoded = value == null || value.Length == 0 ? new object[] { 0, new byte[0] } : BerConverter.Decode("{iO}", value);
+			TotalCount = (int)decoded[0];
+			Cookie = (byte[])decoded[1] ?? new byte[0];
+		}
+
+		public byte[] Cookie { get; }
+
+		public int TotalCount { get; }
+	}
+}
