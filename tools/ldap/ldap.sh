@@ -4,6 +4,7 @@
 # its configuration and database under tools/ldap/out/PORT, seeded from tools/ldap/users.ldif the first time:
 # base dc=example,dc=test, admin cn=admin,dc=example,dc=test / Admin#1234, people under ou=People (Ldap#1234).
 # Installs nothing. start: runs it (already running is fine); reset: drops it and makes it again.
+# tenant PGPORT: adds the LDAP provider and its user mchen (tools/ldap/tenant.sql) to the tenant database on PGPORT.
 here=$(cd "$(dirname "$0")" && pwd)
 PORT=${2:-3891}; BASE="$here/out/$PORT"; SLAPD=/usr/sbin/slapd
 BASEDN="dc=example,dc=test"; ADMIN="cn=admin,$BASEDN"; ADMINPW='Admin#1234'
@@ -53,5 +54,7 @@ case "$1" in
 start) start ;;
 stop) stop ;;
 reset) stop; rm -rf "${BASE:?}"; start ;;
-*) echo "usage: $0 start|stop|reset [port]"; exit 2 ;;
+tenant) /usr/lib/postgresql/15/bin/psql -X -q -h 127.0.0.1 -p "${2:-55433}" -U postgres -d tenant -v ON_ERROR_STOP=1 -f "$here/tenant.sql" &&
+  echo "tenant database on ${2:-55433}: LDAP provider 'Example LDAP' and user mchen" ;;
+*) echo "usage: $0 start|stop|reset [port] | tenant [pgport]"; exit 2 ;;
 esac

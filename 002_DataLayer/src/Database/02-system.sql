@@ -327,6 +327,9 @@ CREATE TABLE frs_authenticationprovider (
     showloginlinkonlogoutpage boolean,
     usessl boolean,
     ldapbasicauth boolean,
+    renewalurl citext, samlloginbinding citext, samlrenewalbinding citext, samllogoutbinding citext, samldontsendrequestparameters boolean,
+    samlforceauth boolean, samlusesha256 boolean, oidcclientid citext, oidcclientsecret citext, oidctokenurl citext, oidcprofileurl citext,
+    oidcrealm citext, oidchosteddomain citext, oidccertificateurl citext, oidccertificateissuer citext,
     orgunitlink_category citext,
     orgunitlink_recid citext
 );
