@@ -4,6 +4,8 @@
 // (DataImportUpload), its columns mapped by the integration's mapping (a DataMappingDef: TargetField <- the source
 // column named by SourceValueDef.Value) into the business object named by the integration's "TargetObject" setting.
 // Each row is saved through the data layer's save (SaveBatch), so the business object's rules and validation apply.
+// A file uploaded for a connection is handed to the service (Watch), which then runs the connection's queued
+// integrations as the service's schedule would, for as long as the file waits there.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,8 +20,44 @@ namespace IntegrationHostStandIn
 {
     public static class IntegrationServiceStandIn
     {
-        /// <summary>Runs every queued integration of the session's tenant; answers how many runs it made.</summary>
-        public static int RunQueued(ISessionContext context)
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> Watched = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+
+        /// <summary>Takes the file uploaded for a connection: runs the queued integrations of the connection every two seconds
+        /// while the file is there (at most ten minutes), with the uploader's session.</summary>
+        public static void Watch(string connectionId, SaaS.WebUI.SessionContext context)
+        {
+            if (!Watched.TryAdd(connectionId, true))
+            {
+                return;
+            }
+            var session = new SaaS.WebUI.SessionContext(context.GetSessionInfo());
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 300; i++)
+                    {
+                        System.Threading.Thread.Sleep(2000);
+                        if (RunQueued(session, connectionId) > 0)
+                        {
+                            break;
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // the session ended or the database went away: the file waits for the next upload
+                }
+                finally
+                {
+                    bool removed;
+                    Watched.TryRemove(connectionId, out removed);
+                }
+            });
+        }
+
+        /// <summary>Runs every queued integration of the session's tenant (or of one connection); answers how many runs it made.</summary>
+        public static int RunQueued(ISessionContext context, string connectionId = null)
         {
             var queued = new List<Tuple<string, string>>();
             using (var connection = new Connection(context))
@@ -28,14 +66,33 @@ namespace IntegrationHostStandIn
                 q.AddTable(new QuerySyntax.Table("Bradalin_ops_integration_queue", "q"));
                 q.AddFields("q.RecId", "q.IntegrationObjectRecID");
                 q.AddWhere(r => r.tf["q.Status"] == (DataValue)"Queued");
+                if (connectionId != null)
+                {
+                    q.AddJoin("q", new QuerySyntax.Table("Bradalin_def_integration", "i"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["i.RecId"] == r.tf["q.IntegrationObjectRecID"]);
+                    q.AddWhere(r => r.tf["i.ConnectionLink_RecID"] == (DataValue)connectionId);
+                }
                 foreach (Record r in q)
                 {
                     queued.Add(Tuple.Create(r.tf["q.RecId"].GetString(), r.tf["q.IntegrationObjectRecID"].GetString()));
                 }
             }
 
+            int runs = 0;
             foreach (var item in queued)
             {
+                // take the run (another poll may have taken it meanwhile)
+                using (var connection = new Connection(context))
+                {
+                    var claim = new Update("Bradalin_ops_integration_queue") { Connection = connection };
+                    claim.SetValue("Status", "Running");
+                    claim.AddWhere(r => r.tf["RecId"] == (DataValue)item.Item1 && r.tf["Status"] == (DataValue)"Queued");
+                    if (claim.Execute() != 1)
+                    {
+                        continue;
+                    }
+                }
+                runs++;
+
                 string status = "Completed";
                 string comments;
                 int imported = 0, failed = 0;
@@ -74,7 +131,7 @@ namespace IntegrationHostStandIn
                 }
             }
 
-            return queued.Count;
+            return runs;
         }
 
         private static void Import(string integrationId, ISessionContext context, ref int imported, ref int failed, List<string> errors)

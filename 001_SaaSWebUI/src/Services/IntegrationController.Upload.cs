@@ -36,6 +36,12 @@ namespace SaaS.WebUI.Services
                 update.AddWhere(r => r.tf["RecId"] == (DataValue)connectionId);
                 update.Execute();
             }
+
+            // the file goes to the integration service, which runs the connection's integrations when they are scheduled
+            if (fileBytes != null && fileBytes.Length > 0 && context is SessionContext)
+            {
+                IntegrationHostStandIn.IntegrationServiceStandIn.Watch(connectionId, (SessionContext)context);
+            }
         }
     }
 }
