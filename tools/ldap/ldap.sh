@@ -8,7 +8,7 @@
 here=$(cd "$(dirname "$0")" && pwd)
 PORT=${2:-3891}; BASE="$here/out/$PORT"; SLAPD=/usr/sbin/slapd
 BASEDN="dc=example,dc=test"; ADMIN="cn=admin,$BASEDN"; ADMINPW='Admin#1234'
-running() { [ -f "$BASE/slapd.pid" ] && kill -0 "$(cat "$BASE/slapd.pid")" 2>/dev/null; }
+running() { [ -f "$BASE/slapd.pid" ] && kill -0 "$(cat "$BASE/slapd.pid" 2>/dev/null)" 2>/dev/null; }
 start() {
   [ -x "$SLAPD" ] || { echo "slapd is not installed (apt-get install slapd ldap-utils)"; return 1; }
   if [ ! -f "$BASE/slapd.conf" ]; then

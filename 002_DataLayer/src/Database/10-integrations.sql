@@ -95,3 +95,20 @@ CREATE TABLE frs_data_integration_log (
     createddatetime timestamp
 );
 CREATE VIEW bradalin_data_integration_log AS SELECT * FROM frs_data_integration_log;
+
+-- LDAP directory configurations (Services/LdapService.cs, LDAP/LDAPPasswordHelper, the workflow editor's LDAP list):
+-- Data holds the configuration wizard's JSON (server, baseDn, userName, password, filters, mapping, ...)
+CREATE TABLE frs_ops_ldap_configuration (
+    recid citext PRIMARY KEY,
+    name citext,
+    configurationtype citext,
+    data citext,
+    isenabled boolean DEFAULT false,
+    lastsyncdatetime timestamp,
+    lastsyncstatus citext,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp
+);
+CREATE VIEW bradalin_ops_ldap_configuration AS SELECT * FROM frs_ops_ldap_configuration;
