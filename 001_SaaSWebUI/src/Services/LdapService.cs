@@ -184,8 +184,10 @@ namespace SaaS.WebUI.Services
                 }
                 values[mappingInfo.BusinessObjectIdField] = id;
 
-                string recId = FindRecord(tableName, mappingInfo.BusinessObjectIdField, id, sessionContext);
-                var item = new SaveDataItem { op = recId == null ? "insert" : "update", objectId = recId ?? "(new1)", objectType = objectType, values = values };
+                // an update names the values it read, as the save checks them against the record's (data conflict)
+                var original = new SerializableDictionary<string, object>();
+                string recId = FindRecord(tableName, mappingInfo.BusinessObjectIdField, id, values.Keys, original, sessionContext);
+                var item = new SaveDataItem { op = recId == null ? "insert" : "update", objectId = recId ?? "(new1)", objectType = objectType, values = values, originalValues = original };
                 var response = SaveBatch.SaveDataExecuteAction(sessionContext, true, new Dictionary<string, SaveDataItem> { [item.objectId] = item }, null, new ExecuteAction(), null, new List<PromptData>());
                 if (response.status != "OK")
                 {
@@ -284,16 +286,20 @@ namespace SaaS.WebUI.Services
             return (string)entry.Attributes[attribute].GetValues(typeof(string))[0];
         }
 
-        private static string FindRecord(string tableName, string idField, string id, ISessionContext sessionContext)
+        private static string FindRecord(string tableName, string idField, string id, ICollection<string> fields, IDictionary<string, object> values, ISessionContext sessionContext)
         {
             using (var connection = new Connection(sessionContext))
             {
                 var query = new Query { Connection = connection };
                 query.AddTable(tableName);
-                query.AddFields("RecId");
+                query.AddFields(new[] { "RecId" }.Concat(fields).ToArray());
                 query.AddWhere(r => r.tf[idField] == (DataValue)id);
                 foreach (Record record in query)
                 {
+                    foreach (var field in fields)
+                    {
+                        values[field] = record.tf[field].IsNull() ? null : record.tf[field].GetValue();
+                    }
                     return record.tf["RecId"].GetString();
                 }
             }
