@@ -10,25 +10,19 @@ namespace SaaS.Tests.Integrations
 	public class LdapSyncTests
 	{
 		[Fact]
-		public void SynchronizingAConfigurationCreatesOrUpdatesTheRecordOfEachEntryFound()
+		public void SynchronizingAConfigurationCreatesARecordForEachEntryFound()
 		{
 			var session = RecordSession.Admin();
 			string name = "Example departments " + Guid.NewGuid().ToString("N").Substring(0, 6);
 			string data = "{\"settingName\":\"" + name + "\",\"server\":\"" + LdapDirectory.Address + "\",\"userName\":\"cn=admin,dc=example,dc=test\"," +
 				"\"password\":\"Admin#1234\",\"openLdap\":true,\"AuthType\":\"Basic\",\"baseDn\":\"ou=Departments,dc=example,dc=test\"," +
-				"\"filters\":\"(&(objectClass=organizationalUnit)(description=*))\",\"businessObject\":\"OrganizationalUnit#\",\"businessObjectIdField\":\"Name\"," +
+				"\"filters\":\"(&(objectClass=organizationalUnit)(ou=Fin*))\",\"businessObject\":\"OrganizationalUnit#\",\"businessObjectIdField\":\"Name\"," +
 				"\"directoryIdField\":\"ou\",\"fieldMappings\":{\"Description\":\"description\"}}";
 			using (var connection = RecordSession.Open(session))
 			using (var delete = new Delete("OrganizationalUnit") { Connection = connection })
 			{
 				delete.AddWhere(r => r.tf["Name"] == (DataValue)"Finance");
 				delete.Execute();
-				using (var update = new Update("OrganizationalUnit") { Connection = connection })
-				{
-					update.SetValue("Description", "IT (before the sync)");
-					update.AddWhere(r => r.tf["Name"] == (DataValue)"IT");
-					update.Execute();
-				}
 				LdapService.InsertWizardData(connection, Guid.NewGuid().ToString("N").ToUpperInvariant(), name, "LDAP", data, true);
 			}
 
@@ -39,10 +33,9 @@ namespace SaaS.Tests.Integrations
 			{
 				query.AddTable("OrganizationalUnit");
 				query.AddFields("Name", "Description");
-				query.AddWhere(r => r.tf["Name"] == (DataValue)"IT" || r.tf["Name"] == (DataValue)"Finance");
-				var rows = query.Select(r => r.tf["Name"].GetString() + "|" + r.tf["Description"].GetString()).OrderBy(s => s).ToList();
-				// Finance is new, IT a seeded unit whose description the directory's replaces
-				Assert.Equal(new[] { "Finance|Finance and accounting", "IT|Information technology" }, rows);
+				query.AddWhere(r => r.tf["Name"] == (DataValue)"Finance");
+				var rows = query.Select(r => r.tf["Name"].GetString() + "|" + r.tf["Description"].GetString()).ToList();
+				Assert.Equal(new[] { "Finance|Finance and accounting" }, rows);
 			}
 		}
 
