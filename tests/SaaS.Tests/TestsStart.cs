@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class ModuleInitializerAttribute : Attribute
+	{
+	}
+}
+
+namespace SaaS.Tests
+{
+	internal static class TestsStart
+	{
+		// before any test: the SSO settings and the configuration stand-in's are read from App.config while it is still
+		// the configuration, since the first System.Web request of any test hides it (see SystemWebContext)
+		[ModuleInitializer]
+		internal static void Start()
+		{
+			RuntimeHelpers.RunClassConstructor(typeof(DataLayer.Security.Sso.SsoAuthenticationConfiguration).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(CentralConfig.StandIn.ConfigServiceStandIn).TypeHandle);
+		}
+	}
+}
