@@ -17,7 +17,7 @@ namespace SaaS.Tests
 		[ModuleInitializer]
 		internal static void Start()
 		{
-			RuntimeHelpers.RunClassConstructor(typeof(DataLayer.Security.Sso.SsoAuthenticationConfiguration).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(global::DataLayer.Security.Sso.SsoAuthenticationConfiguration).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(CentralConfig.StandIn.ConfigServiceStandIn).TypeHandle);
 		}
 	}
