@@ -13,7 +13,6 @@ namespace SaaS.Tests
 		{
 			RuntimeHelpers.RunClassConstructor(typeof(SsoAuthenticationConfiguration).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(CentralConfig.StandIn.ConfigServiceStandIn).TypeHandle);
-			RuntimeHelpers.RunClassConstructor(typeof(HEAT.Cache.Redis.RedisCache).TypeHandle);
 			return new HttpContext(new HttpRequest("", url, query), new HttpResponse(output));
 		}
 	}
