@@ -572,7 +572,7 @@ namespace CentralConfig.StandIn
 
 		public bool IsForgotPasswordAllowed(string tenantId)
 		{
-			return false;
+			return IsTenant(tenantId);
 		}
 
 		/// <summary>The live sessions of a user, from the session rows of the tenant.</summary>

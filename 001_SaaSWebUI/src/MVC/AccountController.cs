@@ -906,13 +906,15 @@ namespace SaaS.WebUI.MVC
                 return RedirectToAction("Login", new { returnUrl });
             }
 
-            if (!SecurityController.isAccessTokenValid(accessToken, accountService.ResolveTenantId(this.HttpContext.Items, ContextConverter.Convert(System.Web.HttpContext.Current)), null))
+            string tenantId = accountService.ResolveTenantId(this.HttpContext.Items, ContextConverter.Convert(System.Web.HttpContext.Current));
+            if (!SecurityController.isAccessTokenValid(accessToken, tenantId, null))
             {
                 return RedirectToAction("Login", new { returnUrl });
             }
 
             var resetPasswordModel = new ResetPasswordViewModel()
             {
+                UserId = DataLayer.Security.Password.PasswordPolicy.GetAccessTokenLoginId(accessToken, null, SecurityController.TenantConnectionParams(tenantId)),
                 ReturnUrl = returnUrl,
                 AccessToken = accessToken
             };

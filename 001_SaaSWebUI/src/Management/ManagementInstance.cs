@@ -68,7 +68,7 @@ namespace SaaS.WebUI.Management
 
         public static SmtpConfig GetSmtpConfig(string applicationId)
         {
-            throw new NotImplementedException();
+            return Impl.SmtpConfigStorage.Get(applicationId);
         }
 
         public static SessionInfo AuthenticateUser(string appId, string userName, string password, ISessionContext context, out SsoLogin ssoLogin)

@@ -1,6 +1,7 @@
 namespace SaaS.WebUI.Services
 {
     using DataLayer.Security;
+    using static DataLayer.QuerySyntax;
     using HttpContext = System.Web.HttpContext;
 
     public partial class SecurityController
@@ -30,7 +31,38 @@ namespace SaaS.WebUI.Services
                 return ChangePasswordAndClearTempOneResult.InvalidAccessToken;
             }
 
-            throw new System.NotImplementedException();
+            var pc = TenantConnectionParams(tenantId);
+            using (var connection = new DataLayer.Connection(pc, DataLayer.Connection.State.Open))
+            {
+                var policy = DataLayer.Security.Password.PasswordPolicy.ReadFromDB(connection);
+                if (!policy.DoesPasswordMeetRequirements(newPassword))
+                {
+                    return ChangePasswordAndClearTempOneResult.BadComplexity;
+                }
+                var history = new UserPasswordHistory(userId, policy.HistoryDepth);
+                if (!history.IsPasswordUniqueToPasswordHistory(connection, newPassword))
+                {
+                    return ChangePasswordAndClearTempOneResult.PasswordHistoryRepeated;
+                }
+                var tenantConfig = Management.ManagementInstance.GetApplicationConfigurationById(tenantId);
+                string salted = DataLayer.PasswordField.CreateSaltedPassword(DataLayer.PasswordField.GetPasswordHashAlgorithm(tenantConfig?.PasswordHashAlgorithm), newPassword);
+                using (var update = new DataLayer.Update("Profile") { Connection = connection })
+                {
+                    // the access token is the temporary password: setting the password ends it
+                    update.SetValue("InternalAuthPasswd", salted);
+                    update.SetValue("InternalPwdDateTime", System.DateTime.Now.Date);
+                    update.SetValue("TempInternalAuthPassword", null);
+                    update.SetValue("TempPwdDatetime", null);
+                    update.AddWhere(r => r.tf["LoginID"] == userId);
+                    update.Execute();
+                }
+                if (policy.HistoryDepth > 0)
+                {
+                    history.AddCurrentPasswordToHistory(connection, salted);
+                    history.CleanupPasswordHistory(connection);
+                }
+            }
+            return ChangePasswordAndClearTempOneResult.Success;
         }
 
         /// <summary>

@@ -1173,7 +1173,7 @@ namespace SaaS.WebUI.Services
             }
             
             var pc = sessionContext != null ? ODB.GetConnectionParams(sessionContext)
-                : ODB.GetConnectionParams(tenantId);
+                : TenantConnectionParams(tenantId);
             return DataLayer.Security.Password.PasswordPolicy.isAccessTokenValid(accessToken, userId, pc);
         }
 
@@ -1186,8 +1186,25 @@ namespace SaaS.WebUI.Services
             }
 
             var pc = sessionContext != null ? ODB.GetConnectionParams(sessionContext)
-                : ODB.GetConnectionParams(tenantId);
+                : TenantConnectionParams(tenantId);
             return DataLayer.Security.Password.PasswordPolicy.isAccessTokenValid(accessToken, pc);  
+        }
+
+        /// <summary>The tenant database before sign-in: the attached one, else the tenant record's (as OneTimePasswordRequest), attached.</summary>
+        internal static ConnectionParams TenantConnectionParams(string tenantId)
+        {
+            var tenantInfo = ODB.GetConnectionParams(tenantId) == null && !string.IsNullOrEmpty(tenantId) ? _configurationService.GetTenant(tenantId) : null;
+            if (tenantInfo != null)
+            {
+                ODB.AttachDatabase(tenantId, new ConnectionParams()
+                {
+                    ConnectionString = tenantInfo.TenantRecord.DBConnectionString,
+                    Provider = tenantInfo.TenantRecord.ProviderName,
+                    UseServerTimeZone = tenantInfo.TenantRecord.UseServerTimeZone,
+                    TenantId = tenantInfo.TenantRecord.TenantId
+                }, false);
+            }
+            return ODB.GetConnectionParams(tenantId);
         }
 
         public static OneTimePasswordRequestStatus OneTimePasswordRequest(

@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net.Configuration;
+using System.Net.Mail;
 using System.Security.Cryptography;
+using static DataLayer.QuerySyntax;
 
 namespace DataLayer.Security.Password
 {
@@ -15,6 +20,8 @@ namespace DataLayer.Security.Password
 		private const string SpecialChars = "!@#$%^&*()-_=+[]{};:,.?";
 
 		private const string SettingsCategory = "PasswordPolicy";
+
+		private const int AccessTokenDays = 3;
 
 		public static bool skipCheck;
 
@@ -42,20 +49,154 @@ namespace DataLayer.Security.Password
 
 		public int MaximumPasswordAge { get; set; }
 
+		/// <summary>A reset link's access token is kept salted as the user's temporary password, valid three days (as a temporary password at sign-in).</summary>
 		public static bool isAccessTokenValid(string accessToken, string userId, ConnectionParams connectionParams)
 		{
-			throw new NotImplementedException();
+			return GetAccessTokenLoginId(accessToken, userId, connectionParams) != null;
 		}
 
 		public static bool isAccessTokenValid(string accessToken, ConnectionParams connectionParams)
 		{
-			throw new NotImplementedException();
+			return GetAccessTokenLoginId(accessToken, null, connectionParams) != null;
 		}
 
+		/// <summary>The login ID of the user (of all users when userId is null) whose unexpired reset access token this is; null when none.</summary>
+		public static string GetAccessTokenLoginId(string accessToken, string userId, ConnectionParams connectionParams)
+		{
+			if (string.IsNullOrEmpty(accessToken) || connectionParams == null)
+			{
+				return null;
+			}
+
+			using (var connection = new Connection(connectionParams, Connection.State.Open))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(new Table("Profile"));
+				if (userId != null)
+				{
+					query.AddWhere(r => r.tf["LoginID"] == userId);
+				}
+				query.AddFields("LoginID", "TempInternalAuthPassword", "TempPwdDatetime");
+				foreach (Record r in query)
+				{
+					var token = (string)r.tf["TempInternalAuthPassword"];
+					var issued = r.tf["TempPwdDatetime"].FetchDateTime();
+					if (!string.IsNullOrEmpty(token) && issued.HasValue && issued.Value.AddDays(AccessTokenDays) > DateTime.Now
+						&& PasswordField.CompareSaltedPassword(token, accessToken))
+					{
+						return (string)r.tf["LoginID"];
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Forgot password: finds the one user with this login ID and/or primary email, keeps a new access token as the
+		/// user's temporary password and mails the user a link to Account/ResetPassword with it.
+		/// </summary>
 		public static OneTimePasswordRequestStatus OneTimePasswordRequest(ISessionContext sessionContext, string userName, string email, string tenantId,
 			PasswordHashAlgorithm hashAlgorithm, ConnectionParams connectionParams)
 		{
-			throw new NotImplementedException();
+			if (string.IsNullOrEmpty(userName) && string.IsNullOrEmpty(email))
+			{
+				return OneTimePasswordRequestStatus.UserWasNotFound;
+			}
+
+			using (var connection = new Connection(connectionParams, Connection.State.Open))
+			{
+				var users = new List<Tuple<string, string, bool, bool>>();
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable(new Table("Profile"));
+					if (!string.IsNullOrEmpty(userName))
+					{
+						query.AddWhere(r => r.tf["LoginID"] == userName);
+					}
+					if (!string.IsNullOrEmpty(email))
+					{
+						query.AddWhere(r => r.tf["PrimaryEmail"] == email);
+					}
+					query.AddFields("LoginID", "PrimaryEmail", "Disabled", "IsInternalAuth");
+					foreach (Record r in query)
+					{
+						users.Add(Tuple.Create((string)r.tf["LoginID"], (string)r.tf["PrimaryEmail"],
+							r.tf["Disabled"].FetchBool() ?? false, r.tf["IsInternalAuth"].FetchBool() ?? false));
+					}
+				}
+
+				if (users.Count == 0)
+				{
+					return OneTimePasswordRequestStatus.UserWasNotFound;
+				}
+				if (users.Count > 1)
+				{
+					return OneTimePasswordRequestStatus.MultipleUsers;
+				}
+				var user = users[0];
+				if (user.Item3)
+				{
+					return OneTimePasswordRequestStatus.UserInactive;
+				}
+				if (!user.Item4)
+				{
+					return OneTimePasswordRequestStatus.NoPassword;
+				}
+				if (string.IsNullOrEmpty(user.Item2))
+				{
+					return OneTimePasswordRequestStatus.PasswordLinkGenerationFailed;
+				}
+
+				var tokenBytes = new byte[20];
+				using (var random = RandomNumberGenerator.Create())
+				{
+					random.GetBytes(tokenBytes);
+				}
+				string accessToken = BitConverter.ToString(tokenBytes).Replace("-", string.Empty);
+
+				using (var update = new Update("Profile") { Connection = connection })
+				{
+					update.SetValue("TempInternalAuthPassword", PasswordField.CreateSaltedPassword(hashAlgorithm, accessToken));
+					update.SetValue("TempPwdDatetime", DateTime.Now);
+					update.AddWhere(r => r.tf["LoginID"] == user.Item1);
+					if (update.Execute() != 1)
+					{
+						return OneTimePasswordRequestStatus.PasswordLinkGenerationFailed;
+					}
+				}
+
+				using (var message = new MailMessage())
+				using (var client = new SmtpClient())
+				{
+					// web.config's mail settings (Mono's SmtpClient reads only the server of them)
+					var settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+					if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+					{
+						client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+						client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
+						Directory.CreateDirectory(client.PickupDirectoryLocation);
+					}
+					if (!string.IsNullOrEmpty(settings?.From))
+					{
+						message.From = new MailAddress(settings.From);
+					}
+					message.To.Add(user.Item2);
+					message.Subject = "Password reset";
+					message.Body = "A password reset was requested for " + user.Item1 + " (" + tenantId + "). Set a new password within "
+						+ AccessTokenDays + " days at " + ResetPasswordUrl(accessToken);
+					client.Send(message);
+				}
+			}
+			return OneTimePasswordRequestStatus.Success;
+		}
+
+		private static string ResetPasswordUrl(string accessToken)
+		{
+			var context = System.Web.HttpContext.Current;
+			string root = context != null
+				? context.Request.Url.GetLeftPart(UriPartial.Authority) + context.Request.ApplicationPath.TrimEnd('/')
+				: string.Empty;
+			return root + "/Account/ResetPassword?accessToken=" + accessToken;
 		}
 
 		/// <summary>The tenant's policy: the settings of category PasswordPolicy (one per property), defaults for the others.</summary>
@@ -87,9 +228,17 @@ namespace DataLayer.Security.Password
 			return ReadFromDB(connection);
 		}
 
+		/// <summary>The password complexity types of the tenant (Frs_def_password_complexities): id and name.</summary>
 		public static IEnumerable<string[]> GetPasswordComplexityTypes(ISessionContext sessionContext)
 		{
-			throw new NotImplementedException();
+			using (var connection = new Connection(sessionContext))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(new Table("Frs_def_password_complexities"));
+				query.AddFields("Id", "Name");
+				query.AddOrderBy(r => r.tf["Id"], MetaDataDefinition.OrderByDirection.Ascending);
+				return query.Select(r => new[] { r.tf["Id"].GetString(), r.tf["Name"].GetString() }).ToList();
+			}
 		}
 
 		public void SaveToDB(ISessionContext sessionContext, ChangeLogState complexityChangeLogState, ChangeLogState policyChangeLogState)
