@@ -679,14 +679,34 @@ namespace CentralConfig.StandIn
 			return new ExternalLoginInfo[0];
 		}
 
+		/// <summary>The SaaS login of an external login (Bradalin_ExternalLogin of the tenant): login ID, external login ID, provider name; null when none.</summary>
 		public string[] GetSaaSLoginFromExternalLogin(string tenantId, string externalLoginId, ExternalAuthenticationType providerType, string emailForExistingProfile, string providerName)
 		{
-			return null;
+			if (!IsTenant(tenantId))
+			{
+				return null;
+			}
+
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			{
+				var login = Authentication.GetSaaSAndExternalLogin(CallerContext(), externalLoginId, providerType, emailForExistingProfile, providerName, connection);
+				return login.Key == null ? null : new[] { login.Key, login.Value.LoginId, login.Value.ProviderName };
+			}
 		}
 
+		/// <summary>The enabled single sign-on providers of the tenant (Bradalin_AuthenticationProvider) with their default flag.</summary>
 		public SerializablePairOfStringBoolean<string, bool>[] GetIdentityInitiatedProviderNames(string tenantId)
 		{
-			return new SerializablePairOfStringBoolean<string, bool>[0];
+			if (!IsTenant(tenantId))
+			{
+				return new SerializablePairOfStringBoolean<string, bool>[0];
+			}
+
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			{
+				return Authentication.GetIdentityInitiatedProviderNames(connection, tenantId)
+					.Select(p => new SerializablePairOfStringBoolean<string, bool>(p.Key, p.Value)).ToArray();
+			}
 		}
 
 		public SerializablePairOfStringBoolean<string, bool>[] GetIdentityInitiatedProviderNamesForMSP(string host, string tenantId)
@@ -694,9 +714,45 @@ namespace CentralConfig.StandIn
 			return new SerializablePairOfStringBoolean<string, bool>[0];
 		}
 
+		/// <summary>
+		/// The settings of one authentication provider of the tenant (its Bradalin_AuthenticationProvider row) as strings:
+		/// the certificate in base 64; none when the tenant has no such provider.
+		/// </summary>
 		public SerializablePairOfStringString<string, string>[] GetAuthenticationProviderInfo(string providerName, string tenantId)
 		{
-			return new SerializablePairOfStringString<string, string>[0];
+			if (!IsTenant(tenantId))
+			{
+				return new SerializablePairOfStringString<string, string>[0];
+			}
+
+			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			{
+				IDictionary<string, object> props;
+				try
+				{
+					props = new DatabaseProviderSource(connection).GetSsoProviderProps(providerName);
+				}
+				catch (InvalidOperationException)
+				{
+					return new SerializablePairOfStringString<string, string>[0];
+				}
+
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Bradalin_AuthenticationProvider");
+					query.AddFields("RecId", "Certificate");
+					query.AddWhere(r => r.tf["Name"] == providerName);
+					foreach (Record record in query)
+					{
+						props["RecId"] = record.tf["RecId"].GetString();
+						var certificate = record.tf["Certificate"].IsNull() ? null : record.tf["Certificate"].FetchByteArray();
+						props["Certificate"] = certificate == null ? null : Convert.ToBase64String(certificate);
+					}
+				}
+
+				return props.Where(p => p.Value != null)
+					.Select(p => new SerializablePairOfStringString<string, string>(p.Key, Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture))).ToArray();
+			}
 		}
 
 		public string GetSurveyURL()

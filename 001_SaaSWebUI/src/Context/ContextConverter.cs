@@ -54,6 +54,18 @@ namespace SaaS.WebUI.Context
                 {
                     core.Request.Headers[name] = new StringValues(request.Headers.GetValues(name));
                 }
+                if (request.HttpMethod == "POST" && (request.ContentType ?? string.Empty).StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
+                {
+                    var form = new Dictionary<string, StringValues>();
+                    foreach (string name in request.Form.AllKeys)
+                    {
+                        if (name != null)
+                        {
+                            form[name] = new StringValues(request.Form.GetValues(name));
+                        }
+                    }
+                    core.Request.Form = new FormCollection(form);
+                }
 
                 IPAddress remoteAddress;
                 if (IPAddress.TryParse(request.UserHostAddress, out remoteAddress))

@@ -7,3 +7,39 @@ CREATE TABLE frs_def_password_complexities (
     name citext
 );
 INSERT INTO frs_def_password_complexities (id, name) VALUES (0, 'Default'), (1, 'Custom');
+
+-- the columns of the provider records (HEAT.Legacy.Authentication.Sso.*ProviderRecord) that DatabaseProviderSource
+-- reads from Bradalin_AuthenticationProvider, beyond those of 02-system.sql
+ALTER TABLE frs_authenticationprovider
+    ADD COLUMN renewalurl citext,
+    ADD COLUMN samlloginbinding citext,
+    ADD COLUMN samlrenewalbinding citext,
+    ADD COLUMN samllogoutbinding citext,
+    ADD COLUMN samldontsendrequestparameters boolean,
+    ADD COLUMN samlforceauth boolean,
+    ADD COLUMN samlusesha256 boolean,
+    ADD COLUMN attribute_upn citext,
+    ADD COLUMN attribute_email citext,
+    ADD COLUMN attribute_firstname citext,
+    ADD COLUMN attribute_lastname citext,
+    ADD COLUMN oidcclientid citext,
+    ADD COLUMN oidcclientsecret citext,
+    ADD COLUMN oidctokenurl citext,
+    ADD COLUMN oidcprofileurl citext,
+    ADD COLUMN oidcrealm citext,
+    ADD COLUMN oidchosteddomain citext,
+    ADD COLUMN oidccertificateurl citext,
+    ADD COLUMN oidccertificateissuer citext;
+CREATE OR REPLACE VIEW bradalin_authenticationprovider AS SELECT * FROM frs_authenticationprovider;
+
+-- the tenant's SAML identity provider: its signing certificate is the public part of tests/SaaS.Tests/Sso/idp-test.pfx;
+-- User1 signs in there as user1@idp.test
+INSERT INTO frs_authenticationprovider (recid, name, providertype, isdefault, disabled, sortorder, url, logouturl, certificate,
+    forcelogin, showloginlinkonlogoutpage, samlloginbinding, samllogoutbinding, samlusesha256)
+VALUES ('5A3E1D0C9B8A7F6E5D4C3B2A19080706', 'TestIdp', 'SAML', true, false, 1, 'https://idp.test/sso', 'https://idp.test/slo',
+    decode('30820309308201f1a00302010202142c7051fedd6c8b0576a77b79f0c5627e93d5abf1300d06092a864886f70d01010b050030133111300f06035504030c086964702e746573743020170d3236313231383134313132325a180f32313236313132343134313132325a30133111300f06035504030c086964702e7465737430820122300d06092a864886f70d01010105000382010f003082010a0282010100e011b92fee4db38d1a0f6b75c4b5ea303582b8daa823a1ac3e856726438032a04e1d87ec38143adc3e56f5e3a2b44c7d91f11262073319df71b51595605a18913eee735e97aefb33b05c75ac323f9dcabc33d50598c91ed2f378d339fd5dfccff0739201d69508ea2be70f49101bc60dc22896a884ce387ea7df25871c7df80fb3030691fbe0d6f9d789f4f186c9798224751bc8e76fda3321045992481c12a19129cd97407864c96317dcb61d58506ae73bc2a558e55e9d20d3cb73190dc3baa21e1138e55c5611dc19b3f7d6a2b57548819a55bd72caf9f636824c2dcfcda45172943d75ac37ff4ebab7daec8172f7c9efc961b8d85aa9df4ab744f5ec58010203010001a3533051301d0603551d0e0416041423cc9cd238cac95c9cf1326b50f05755a0fcc3ea301f0603551d2304183016801423cc9cd238cac95c9cf1326b50f05755a0fcc3ea300f0603551d130101ff040530030101ff300d06092a864886f70d01010b0500038201010018a18e345a164e1c306909fdd0d351d904e73265adf1c5c0a56281a21d36b98875aefd34523bec9e72cd505211c7f2e41a9a229efce962827d9cb8a637f049e58033369c5eccc5cbacfdba4a87be050d645c494cfb65954df58e82ce04305724477f4b3430df457020fe98b48728fe6679c1302dabeee45b296515f7722b42cc29a80ab8f693efc84c2cf300ba88c595051d091b914a0f832b9b83fd5f99fdcbfaf9d454b152493d02b7b1c743d4b8cf9c8e90124665cef0e111d026dc97a745807cad23735b7c9447a869452c386a2539d19cd3c1fe0193cd45a3d7c021c928f54bea2bf16b45e58d30a118cf7baf76b03cd8cd440cc067eab3f24fcad509fe', 'hex'), false, true, 'HttpPost', 'HttpPost', true);
+INSERT INTO frs_externallogin (recid, login, ownerid, authprovider_recid, authprovider_category, createdby, createddatetime)
+VALUES ('5A3E1D0C9B8A7F6E5D4C3B2A19080707', 'user1@idp.test', '6079D45FF0700CEDB2729BB1B3CD26D9',
+    '5A3E1D0C9B8A7F6E5D4C3B2A19080706', 'AuthenticationProvider', 'Admin', timestamp '2026-01-01');
+-- external logins count for users who may sign in externally (Profile.IsExternalAuth); User1 keeps the password too
+UPDATE profile SET isexternalauth = true WHERE loginid = 'User1';
