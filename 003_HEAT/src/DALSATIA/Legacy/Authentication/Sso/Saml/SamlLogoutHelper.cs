@@ -59,9 +59,58 @@ namespace HEAT.Legacy.Authentication.Sso.Saml
             form.Write(context, true);
         }
 
+        /// <summary>The identity provider's LogoutRequest, posted (HTTP POST binding) or in the query (HTTP redirect binding).</summary>
         private static LogoutRequest ReceiveLogoutRequest(HttpContext context)
         {
-            throw new NotSupportedException("SingleLogoutService.ReceiveLogoutRequestByHTTPPost is not supported");
+            var root = ReceiveMessage(context, "SAMLRequest", "LogoutRequest");
+            var request = new LogoutRequest { ID = root.GetAttribute("ID"), Destination = root.GetAttribute("Destination") };
+            var nameId = root.GetElementsByTagName("NameID", SamlAssertionNamespace);
+            if (nameId.Count > 0)
+            {
+                request.NameID = new NameID(nameId[0].InnerText);
+            }
+            foreach (System.Xml.XmlNode index in root.GetElementsByTagName("SessionIndex", SamlProtocolNamespace))
+            {
+                request.SessionIndexes.Add(new SessionIndex(index.InnerText));
+            }
+            return request;
+        }
+
+        private const string SamlProtocolNamespace = "urn:oasis:names:tc:SAML:2.0:protocol";
+        private const string SamlAssertionNamespace = "urn:oasis:names:tc:SAML:2.0:assertion";
+
+        private static System.Xml.XmlElement ReceiveMessage(HttpContext context, string parameterName, string elementName)
+        {
+            string encoded = context.Request.HasFormContentType ? (string)context.Request.Form[parameterName] : null;
+            byte[] xml;
+            if (!string.IsNullOrEmpty(encoded))
+            {
+                xml = Convert.FromBase64String(encoded);
+            }
+            else
+            {
+                encoded = context.Request.Query[parameterName];
+                if (string.IsNullOrEmpty(encoded))
+                {
+                    throw new InvalidOperationException($"No {parameterName} in the {elementName} message.");
+                }
+                // HTTP redirect binding: deflated, then base 64
+                using (var deflated = new System.IO.Compression.DeflateStream(new System.IO.MemoryStream(Convert.FromBase64String(encoded)), System.IO.Compression.CompressionMode.Decompress))
+                using (var inflated = new System.IO.MemoryStream())
+                {
+                    deflated.CopyTo(inflated);
+                    xml = inflated.ToArray();
+                }
+            }
+
+            var document = new System.Xml.XmlDocument { XmlResolver = null };
+            document.LoadXml(System.Text.Encoding.UTF8.GetString(xml));
+            var root = document.DocumentElement;
+            if (root == null || root.LocalName != elementName || root.NamespaceURI != SamlProtocolNamespace)
+            {
+                throw new InvalidOperationException($"The {parameterName} message is no {elementName}.");
+            }
+            return root;
         }
 
         [NotNull]
@@ -106,9 +155,18 @@ namespace HEAT.Legacy.Authentication.Sso.Saml
             return statusResponse;
         }
 
+        /// <summary>The identity provider's LogoutResponse to the logout this service asked for, posted or in the query.</summary>
         private static LogoutResponse ReceiveLogoutResponse(HttpContext context)
         {
-            throw new NotSupportedException("SingleLogoutService.ReceiveLogoutRequestByHTTPPost is not supported");
+            var root = ReceiveMessage(context, "SAMLResponse", "LogoutResponse");
+            var response = new LogoutResponse { ID = root.GetAttribute("ID"), InResponseTo = root.GetAttribute("InResponseTo") };
+            var statusCode = root.GetElementsByTagName("StatusCode", SamlProtocolNamespace);
+            if (statusCode.Count > 0)
+            {
+                var code = ((System.Xml.XmlElement)statusCode[0]).GetAttribute("Value");
+                response.Status = new Status(code, code);
+            }
+            return response;
         }
     }
 }
