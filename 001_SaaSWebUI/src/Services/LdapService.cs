@@ -57,9 +57,16 @@ namespace SaaS.WebUI.Services
             throw new NotImplementedException();
         }
 
+        /// <summary>Keeps the signing certificate of a provider (the first argument is the provider's RecId) with the provider.</summary>
         public static void InsertCertificateAttachment(string providerName, string certificateName, X509Certificate certificate, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(sessionContext))
+            using (var update = new Update("Frs_AuthenticationProvider") { Connection = connection })
+            {
+                update.SetValue("Certificate", certificate.GetRawCertData());
+                update.AddWhere(r => r.tf["RecId"] == providerName);
+                update.Execute();
+            }
         }
     }
 }
