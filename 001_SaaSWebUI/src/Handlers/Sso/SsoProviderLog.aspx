@@ -5,4 +5,8 @@
 		<asp:HiddenField ID="isResponseMode" runat="server" />
 		<asp:Button ID="RedirectButton" runat="server" OnClick="RedirectButton_Click" />
 	</form>
+	<script type="text/javascript">
+		var requestLog = <%= RequestLogJsonArr %>;
+		var responseLog = <%= ResponseLogJsonArr %>;
+	</script>
 </asp:Content>
