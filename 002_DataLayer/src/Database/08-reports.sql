@@ -44,6 +44,8 @@ CREATE TABLE IF NOT EXISTS frs_def_dbpartobjgrid (recid citext PRIMARY KEY);
 ALTER TABLE frs_def_dbpartobjgrid
     ADD COLUMN IF NOT EXISTS dbpartid citext,
     ADD COLUMN IF NOT EXISTS griddef citext,
+    ADD COLUMN IF NOT EXISTS searchid citext,
+    ADD COLUMN IF NOT EXISTS openinparentobject boolean,
     ADD COLUMN IF NOT EXISTS sortorder integer;
 DO $$ BEGIN IF to_regclass('bradalin_def_dbpartobjgrid') IS NULL THEN CREATE VIEW bradalin_def_dbpartobjgrid AS SELECT * FROM frs_def_dbpartobjgrid; END IF; END $$;
 
@@ -195,22 +197,6 @@ DO $$ BEGIN IF to_regclass('frs_def_tables') IS NOT NULL THEN
     INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby) VALUES ('Frs_ITFM_CostDriver#', '{"Id":"Frs_ITFM_CostDriver#","TableRef":"Frs_ITFM_CostDriver#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin') ON CONFLICT DO NOTHING;
 END IF; END $$;
 
--- the Report Manager role (Report/ReportHelper.cs ReportTemplateAdminAssert: report templates are published in it), with
--- the administrator's rights, held by the administrator's login
-DO $$ BEGIN IF to_regclass('frs_def_role') IS NOT NULL THEN
-    INSERT INTO frs_def_role (recid, roleid, displayname, description, desktopname, createddatetime, createdby, lastmoddatetime, lastmodby)
-    VALUES ('5B1C0E4F2A7D4E0C9A3B6D8E1F2A3B4C', 'ReportManager', 'Report Manager', 'Publishes report templates and configures reporting', 'Admin',
-            '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00', 'Admin')
-    ON CONFLICT DO NOTHING;
-    INSERT INTO frs_def_role_policy (roleid, definition, lastmodified, modifiedby)
-    SELECT 'ReportManager', replace(definition, '"Admin"', '"ReportManager"'), lastmodified, modifiedby FROM frs_def_role_policy WHERE roleid = 'Admin'
-    ON CONFLICT DO NOTHING;
-    INSERT INTO frs_def_role_assignment (recid, sourceid, targetid, createddatetime, createdby, lastmoddatetime, lastmodby)
-    SELECT '6C2D1F5A3B8E4F1DAB4C7E9F2A3B4C5D', a.sourceid, '5B1C0E4F2A7D4E0C9A3B6D8E1F2A3B4C', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00', 'Admin'
-    FROM frs_def_role_assignment a JOIN frs_def_role r ON r.recid = a.targetid WHERE r.roleid = 'Admin'
-    LIMIT 1
-    ON CONFLICT DO NOTHING;
-END IF; END $$;
 
 -- the change risk calculator (001_SaaSWebUI/src/RiskCalculator): questions, answers and their weights, the answers a change
 -- gave, and the risk levels by points (three levels to start with).
@@ -281,4 +267,33 @@ ON CONFLICT DO NOTHING;
 -- it numbers a change of dashboards, parts and reports
 DO $$ BEGIN IF to_regclass('frs_def_tables') IS NOT NULL THEN
     INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby) VALUES ('Bradalin_ops_change_log_txid#', 'Bradalin_ops_change_log_txid', 'Bradalin_ops_change_log_txid', 'Change Log Transaction', '{"TableRef":"Bradalin_ops_change_log_txid#","TableName":"Bradalin_ops_change_log_txid","DesignerName":"Bradalin_ops_change_log_txid","DisplayName":"Change Log Transaction","Description":"Metadata change transactions","Fields":{"RecId":{"FieldName":"RecId","DataType":"Integer","Length":0,"Scale":0,"Nullable":false,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"RecId","Unique":false,"DesignerName":"RecId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"CreatedDateTime":{"FieldName":"CreatedDateTime","DataType":"DateTime","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"CreatedDateTime","Unique":false,"DesignerName":"CreatedDateTime","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"UserId":{"FieldName":"UserId","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"UserId","Unique":false,"DesignerName":"UserId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"SessionId":{"FieldName":"SessionId","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"SessionId","Unique":false,"DesignerName":"SessionId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"DbRevision":{"FieldName":"DbRevision","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"DbRevision","Unique":false,"DesignerName":"DbRevision","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"Source":{"FieldName":"Source","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Source","Unique":false,"DesignerName":"Source","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"SourceChangeId":{"FieldName":"SourceChangeId","DataType":"Integer","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"SourceChangeId","Unique":false,"DesignerName":"SourceChangeId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"TxId":{"FieldName":"TxId","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"TxId","Unique":false,"DesignerName":"TxId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ProjectLink_RecID":{"FieldName":"ProjectLink_RecID","DataType":"Text","Length":32,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"ProjectLink_RecID","Unique":false,"DesignerName":"ProjectLink_RecID","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ProjectLink_Category":{"FieldName":"ProjectLink_Category","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"ProjectLink_Category","Unique":false,"DesignerName":"ProjectLink_Category","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"nrn_PackageName":{"FieldName":"nrn_PackageName","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"nrn_PackageName","Unique":false,"DesignerName":"nrn_PackageName","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false}},"PrimaryKeyFieldRef":"RecId","ValidatedFields":{},"Relationships":{},"Rel2":{},"ObjectType":"Abstract","CompositeContracts":[],"CalculatedRules":{},"DisplayFieldRef":"RecId","Indexes":{},"AuditedFieldsAndRelationships":[],"IsExternalData":false,"Annotations":{},"FieldsEncryption":{},"SearchDefaultFields":[],"SearchPreviewFields":[],"AuditObjectChanges":false,"AuditObjectView":false,"PureValidationObject":false,"System":true,"IsBradalinOwned":true,"IsFrsOwned":false,"IsInChangeControl":false,"IsRecordLockingEnabled":false,"ClusteredPrimaryKey":false,"CommonlyUsed":false,"LastModified":"0001-01-01T00:00:00Z","Revision":0,"TenantMetaRevision":0,"Id":"Bradalin_ops_change_log_txid#"}', '2026-01-01 00:00:00', 'Admin') ON CONFLICT (tableref) DO NOTHING;
+END IF; END $$;
+
+-- metadata permissions of business objects (Services/MetaDataPermissionsController.cs ValidateBOPermissions, read before a
+-- dashboard part, rule or form of a business object is made): none stored means every operation is allowed
+CREATE TABLE IF NOT EXISTS frs_def_permissions (
+    tableref citext PRIMARY KEY,
+    definition citext NOT NULL,
+    lastmodified timestamp NOT NULL DEFAULT now(),
+    modifiedby citext,
+    revision citext,
+    createdby citext
+);
+DO $$ BEGIN IF to_regclass('bradalin_def_permissions') IS NULL THEN CREATE VIEW bradalin_def_permissions AS SELECT * FROM frs_def_permissions; END IF; END $$;
+
+-- a change's risk (RiskCalculator/RiskCalcController.cs GetObjectRiskSumandLevel, UpdateObjectRisk): the sum of its answers'
+-- weights, its total score and its risk level, added to the Change business object of 03/04
+DO $$ BEGIN IF to_regclass('change') IS NOT NULL AND to_regclass('frs_def_tables') IS NOT NULL THEN
+    ALTER TABLE change ADD COLUMN IF NOT EXISTS risksum numeric(19,4), ADD COLUMN IF NOT EXISTS risklevel citext,
+        ADD COLUMN IF NOT EXISTS risklevel_valid citext, ADD COLUMN IF NOT EXISTS risktotalscore integer;
+    UPDATE frs_def_tables SET definition = jsonb_set(definition::jsonb, '{Fields}', (definition::jsonb -> 'Fields') || '{"RiskSum":{"FieldName":"RiskSum","DataType":"Decimal","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"RiskSum","Unique":false,"DesignerName":"RiskSum","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"RiskLevel":{"FieldName":"RiskLevel","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"RiskLevel","Unique":false,"DesignerName":"RiskLevel","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"RiskLevel_Valid":{"FieldName":"RiskLevel_Valid","DataType":"Text","Length":32,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"RiskLevel_Valid","Unique":false,"DesignerName":"RiskLevel_Valid","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"RiskTotalScore":{"FieldName":"RiskTotalScore","DataType":"Integer","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"RiskTotalScore","Unique":false,"DesignerName":"RiskTotalScore","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false}}'::jsonb)::text
+    WHERE tableref = 'Change#';
+END IF; END $$;
+
+-- changes and the CIs they touch (ResourceView, CIMap GetCIAssociatedChanges): a relationship of CI and Change through
+-- FusionLink (a change is the link's source, the CI its target)
+DO $$ BEGIN IF to_regclass('frs_def_relationships') IS NOT NULL THEN
+    INSERT INTO frs_def_relationships (recid, mastertableref, childtableref, nameinmaster, nameinchild, designername, definition, lastmodified, modifiedby)
+    SELECT '3D5F7A9C1E2B4D6F8A0C2E4B6D8F0A1C', 'Change#', 'CI#', 'ChangeAssociatedCI', 'GroupAssociatedChange', 'CIAssociatedChange', '{"HereName":"GroupAssociatedChange","ThereName":"ChangeAssociatedCI","DesignerName":"CIAssociatedChange","TableRefThere":"Change#","MasterHere":false,"System":false,"Binding":"ByReference","LinkTable":{"LinkTableName":""}}', '2026-01-01 00:00:00', 'Admin'
+    WHERE NOT EXISTS (SELECT 1 FROM frs_def_relationships WHERE childtableref = 'CI#' AND nameinchild = 'GroupAssociatedChange');
 END IF; END $$;
