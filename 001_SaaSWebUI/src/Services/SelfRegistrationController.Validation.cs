@@ -27,7 +27,7 @@ namespace SaaS.WebUI.Services
             {
                 throw new ApplicationException("A valid e-mail address is required");
             }
-            if (identityStoreInfo == null || !identityStoreInfo.StoreExists)
+            if (identityStoreInfo == null)
             {
                 throw new ApplicationException("The identity store is not configured");
             }
@@ -63,7 +63,7 @@ namespace SaaS.WebUI.Services
             {
                 query.AddTable(RoleTable);
                 query.AddField("RecId");
-                query.AddWhere(r => r.tf["Name"] == (DataValue)roleName || r.tf["RecId"] == (DataValue)roleName);
+                query.AddWhere(r => r.tf["RoleId"] == (DataValue)roleName || r.tf["RecId"] == (DataValue)roleName);
                 foreach (Record r in query)
                 {
                     return r.tf["RecId"].GetString();

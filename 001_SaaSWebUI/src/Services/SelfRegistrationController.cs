@@ -28,8 +28,8 @@ public static partial class SelfRegistrationController
 
     private static void GetAPIKey(string tenantId, out string key)
     {
-        var config = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
-        var configCredentialsSection = (SelfRegistrationCredentials)config.GetSection("SelfRegistrationCredentials");
+        // the section as the application reads it (opening web.config as a file restarts the application under Mono)
+        var configCredentialsSection = (SelfRegistrationCredentials)System.Web.Configuration.WebConfigurationManager.GetSection("SelfRegistrationCredentials");
 
         key = null;
         if (configCredentialsSection != null)

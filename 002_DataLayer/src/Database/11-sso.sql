@@ -50,3 +50,25 @@ VALUES ('Frs_AuthenticationProvider#', 'Frs_AuthenticationProvider', 'Frs_Authen
 ON CONFLICT (tableref) DO NOTHING;
 
 INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby) VALUES ('Frs_AuthenticationProvider#', '{"Id":"Frs_AuthenticationProvider#","TableRef":"Frs_AuthenticationProvider#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin');
+
+-- guest self-registration (Services/SelfRegistrationController.cs): the settings that the administrator saves, and
+-- the tenant API key (web.config SelfRegistrationCredentials) whose Admin session registers the guest
+CREATE TABLE tenantselfregistrationconfig (
+    recid citext PRIMARY KEY,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp,
+    defaultteam citext,
+    defaultteam_valid citext,
+    defaultstatus citext,
+    defaultstatus_valid citext,
+    assignroles citext,
+    adminsendemailqaid citext,
+    adminsendemailqaname citext,
+    usersendemailqaid citext,
+    usersendemailqaname citext
+);
+INSERT INTO frs_data_api_key (recid, description, userrecid, rolerecid, groupname, activated)
+VALUES ('5E1F0E6A7B0C4D3E9A8B7C6D5E4F3A21', 'guest self-registration', '9E0E23752DDDD4A29C087F402AB51E48',
+    'D149B850534BFFD441FCD63F40BD66F5', 'SelfRegistration', true);

@@ -169,10 +169,11 @@ namespace DataLayer.Security.Password
 				using (var client = new SmtpClient())
 				{
 					// web.config's mail settings (Mono's SmtpClient reads only the server of them)
-					var settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+					var settings = MailSettings();
 					if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
 					{
 						client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+						client.Host = string.IsNullOrEmpty(client.Host) ? settings.Network.Host : client.Host;
 						client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
 						Directory.CreateDirectory(client.PickupDirectoryLocation);
 					}
@@ -188,6 +189,29 @@ namespace DataLayer.Security.Password
 				}
 			}
 			return OneTimePasswordRequestStatus.Success;
+		}
+
+		/// <summary>The mail settings of the application's configuration file (also where System.Web has taken over the configuration system).</summary>
+		private static SmtpSection MailSettings()
+		{
+			const string section = "system.net/mailSettings/smtp";
+			var settings = ConfigurationManager.GetSection(section) as SmtpSection;
+			string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			if ((settings == null || string.IsNullOrEmpty(settings.From)) && File.Exists(file))
+			{
+				// Mono's System.Web, once loaded outside a web host, answers the defaults instead of the file's section: it is read as XML
+				var smtp = new System.Xml.XmlDocument();
+				smtp.Load(file);
+				var element = smtp.SelectSingleNode("/configuration/system.net/mailSettings/smtp") as System.Xml.XmlElement;
+				if (element != null)
+				{
+					settings = new SmtpSection { From = element.GetAttribute("from") };
+					settings.DeliveryMethod = element.GetAttribute("deliveryMethod") == "SpecifiedPickupDirectory" ? SmtpDeliveryMethod.SpecifiedPickupDirectory : SmtpDeliveryMethod.Network;
+					settings.SpecifiedPickupDirectory.PickupDirectoryLocation = (element.SelectSingleNode("specifiedPickupDirectory/@pickupDirectoryLocation") as System.Xml.XmlAttribute)?.Value;
+					settings.Network.Host = (element.SelectSingleNode("network/@host") as System.Xml.XmlAttribute)?.Value;
+				}
+			}
+			return settings;
 		}
 
 		private static string ResetPasswordUrl(string accessToken)
