@@ -72,3 +72,18 @@ CREATE TABLE tenantselfregistrationconfig (
 INSERT INTO frs_data_api_key (recid, description, userrecid, rolerecid, groupname, activated)
 VALUES ('5E1F0E6A7B0C4D3E9A8B7C6D5E4F3A21', 'guest self-registration', '9E0E23752DDDD4A29C087F402AB51E48',
     'D149B850534BFFD441FCD63F40BD66F5', 'SelfRegistration', true);
+
+-- mobile devices registered for push notifications and biometric sign-in (RestAPI MobileDeviceController,
+-- DL/Security/SaaS/AuthenticationSaaS*.cs): the device ID (encrypted by the tenant), the employee and the biometric token
+CREATE TABLE dallelix_mobiledeviceregistration (
+    recid citext PRIMARY KEY,
+    createddatetime timestamp,
+    createdby citext,
+    lastmoddatetime timestamp,
+    lastmodby citext,
+    dallelix_deviceid citext,
+    dallelix_biometrictoken citext,
+    dallelix_empid citext,
+    dallelix_emplink citext
+);
+CREATE INDEX ON dallelix_mobiledeviceregistration (dallelix_deviceid);
