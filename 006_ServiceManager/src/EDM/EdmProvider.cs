@@ -49,7 +49,7 @@ namespace ServiceManager.EDM
 
             model.AddElement(entityType);
             var container = new EdmEntityContainer(EdmNamespace, "Container");
-            container.AddEntitySet(businessObjectName, entityType);
+            container.AddEntitySet(businessObjectName + "s", entityType);
             model.AddElement(container);
             return model;
         }

@@ -17,7 +17,8 @@ namespace ServiceManager.EDM.Helper
                 ? businessObjectName.Substring(0, businessObjectName.Length - 1)
                 : businessObjectName;
             return global::DataLayer.Meta.Readonly.Get<ITableMetaData>(tableRef, sessionContext)
-                ?? global::DataLayer.Meta.Readonly.Get<ITableMetaData>(businessObjectName, sessionContext);
+                ?? global::DataLayer.Meta.Readonly.Get<ITableMetaData>(businessObjectName, sessionContext)
+                ?? (businessObjectName.Contains("#") ? null : global::DataLayer.Meta.Readonly.Get<ITableMetaData>(businessObjectName.Replace("__", "#") + (businessObjectName.Contains("__") ? "" : "#"), sessionContext));
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace HEAT.ObjectMatching.Controllers
 {
-    [Serializable]
     public class AutocompleteResultData
     {
         public string searchText { get; set; }

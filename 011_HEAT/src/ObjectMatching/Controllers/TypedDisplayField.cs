@@ -2,7 +2,6 @@ using System;
 
 namespace HEAT.ObjectMatching.Controllers
 {
-    [Serializable]
     public class TypedDisplayField
     {
         public string FieldRef { get; set; }
