@@ -8,3 +8,19 @@ CREATE TABLE IF NOT EXISTS sys.fulltext_system_stopwords (stopword citext, langu
 INSERT INTO sys.fulltext_system_stopwords (stopword, language_id)
 SELECT w, 1033 FROM unnest(ARRAY['a', 'an', 'and', 'are', 'as', 'at', 'be', 'by', 'for', 'from', 'in', 'is', 'it', 'of',
                                  'on', 'or', 'that', 'the', 'this', 'to', 'was', 'with']) AS w;
+
+-- The bot's knowledge base (ConfigController.GetBotKnowledgeBaseAndFAQ): an object matching over the knowledge documents,
+-- and the article view form by which it reads a found article (named <TableRef with '.' for '#'>.ArticleView), here the
+-- knowledge form's controls under that name
+INSERT INTO frs_def_object_matching (name, definition, lastmodified, modifiedby)
+VALUES ('Bot Knowledge Base',
+        '{"Name":"Bot Knowledge Base","IsUniversalSearch":false,"MatchesPerSearchArea":10,"SearchSources":['
+        || '{"SourceName":"FRS_Knowledge","DisplayName":"Knowledge","SourceConfig":{"TableRef":"FRS_Knowledge#Document","TitleField":"Title","PreviewField":"Details","Buttons":[]},"FilterConfig":[],"ChildObjectsSources":[]}]}',
+        timestamp '2026-01-01', 'Admin')
+ON CONFLICT (name) DO NOTHING;
+INSERT INTO frs_def_forms (name, tableref, definition, lastmodified, modifiedby, revision, createdby)
+SELECT 'FRS_Knowledge.Document.ArticleView', tableref,
+       replace(replace(definition::text, '"FRS_Knowledge.Form"', '"FRS_Knowledge.Document.ArticleView"'), '"Knowledge Form"', '"Knowledge Article"'),
+       lastmodified, modifiedby, revision, createdby
+  FROM frs_def_forms WHERE name = 'FRS_Knowledge.Form'
+ON CONFLICT DO NOTHING;

@@ -11,5 +11,14 @@ namespace ServiceManager.ObjectMatching
         public string preview { get; set; }
 
         public double score { get; set; }
+
+        // the names by which the bot's knowledge answer (ConfigController.GetBotKnowledgeBaseAndFAQ) reads a found item
+        public string Id => recId;
+
+        public string TableRef => objectType;
+
+        public string Title => title;
+
+        public string Preview => preview;
     }
 }
