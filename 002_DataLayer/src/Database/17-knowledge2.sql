@@ -24,3 +24,21 @@ SELECT 'FRS_Knowledge.Document.ArticleView', tableref,
        lastmodified, modifiedby, revision, createdby
   FROM frs_def_forms WHERE name = 'FRS_Knowledge.Form'
 ON CONFLICT DO NOTHING;
+
+-- Incident correlation (002_DataLayer/src/CorrelationMapping, IncidentCorrelationMapping.asmx): the table of the
+-- mapping of incident fields that the correlation store copies (one row, its JSON in IncidentCorrelationMapping), the
+-- link of an incident to its master incident that related incidents show, and the global constant that, with the user
+-- feature of that name (FormService UpdateUserFeatureSetting), copies saved incidents to the store (ObjectTransaction)
+CREATE TABLE IF NOT EXISTS aiitsmcorrelationmapping (
+    recid citext PRIMARY KEY,
+    incidentcorrelationmapping citext,
+    createddatetime timestamp,
+    lastmoddatetime timestamp,
+    createdby citext,
+    lastmodby citext
+);
+ALTER TABLE incident ADD COLUMN IF NOT EXISTS masterincidentlink_recid citext;
+INSERT INTO frs_def_global_constants (recid, name, type, description, value, issystem, createdby, createddatetime, lastmodby, lastmoddatetime)
+VALUES ('4E1C0F7A2B9D4C3E8F5A6B7C8D9E0F12', 'EnableIncidentCorrelation', 'Boolean', 'Incident correlation copies saved incidents to the correlation store',
+        'True', true, 'Admin', timestamp '2026-01-01', 'Admin', timestamp '2026-01-01')
+ON CONFLICT DO NOTHING;

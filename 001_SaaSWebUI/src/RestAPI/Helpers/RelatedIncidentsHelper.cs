@@ -9,6 +9,7 @@ using ServiceManager.Logging;
 
 namespace SaaS.WebUI.RestAPI.Helpers
 {
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IRelatedIncidentsHelper))]
     public class RelatedIncidentsHelper : IRelatedIncidentsHelper
     {
         private readonly DataLayerCorrelationMapping.IRelatedIncidentsRepo _relatedIncidentsRepo;

@@ -12,6 +12,7 @@ namespace DataLayer.CorrelationMapping.Repository
     /// <summary>
     /// this class is used to get correlation mapping configuration of incident
     /// </summary>
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IIncidentCorrMappingRepo))]
     public class IncidentCorrMappingRepo:IIncidentCorrMappingRepo
     {
         private const string CorMappingTableRef = "AIITSMCorrelationMapping#";

@@ -18,6 +18,7 @@ namespace DataLayer.CorrelationMapping.Repository
     /// <summary>
     /// this class is used to get incidents which are related with using correlation mapping configuration of incident
     /// </summary>
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IRelatedIncidentsRepo))]
     public class RelatedIncidentsRepo : IRelatedIncidentsRepo
     {
         private readonly IMLClusterRepo _mLClusterRepo;

@@ -15,6 +15,7 @@ using SaaS.Shared.Extensions;
 
 namespace DataLayer.Mongo.Repository
 {
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IISMIncidentRepo))]
     public class ISMIncidentRepo : IISMIncidentRepo
     {
         private readonly IMongoDbContext<ISMIncident, Guid> _mongoDBcontext;

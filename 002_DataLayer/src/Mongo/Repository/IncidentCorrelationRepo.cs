@@ -14,6 +14,7 @@ using DataLayer.Extensions;
 
 namespace DataLayer.Mongo.Repository
 {
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IIncidentCorrelationRepo))]
     public class IncidentCorrelationRepo : IIncidentCorrelationRepo
     {
 

@@ -10,6 +10,7 @@ using SaaS.Shared.Extensions;
 
 namespace DataLayer.Mongo.Repository
 {
+    [ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IMLClusterRepo))]
     public class MLClusterRepo : IMLClusterRepo
     {
         private readonly IMongoDbContext<MLCluster, Guid> _mongoDBcontext;

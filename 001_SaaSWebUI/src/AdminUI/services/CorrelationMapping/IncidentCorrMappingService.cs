@@ -9,6 +9,7 @@ using SaaS.Shared.Extensions;
 
 namespace SaaS.WebUI.AdminUI.services.CorrelationMapping
 {
+	[ServiceManager.Service.Common.DefaultServiceImplementation(typeof(IIncidentCorrMappingService))]
 	public class IncidentCorrMappingService : IIncidentCorrMappingService
 	{
 		private readonly IIncidentCorrMappingRepo _incidentCorrMappingRepo;
