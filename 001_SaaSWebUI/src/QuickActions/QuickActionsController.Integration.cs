@@ -15,7 +15,20 @@ namespace SaaS.WebUI.QuickActions
 
 		public static List<ActionListItem> GetBusinessRuleQuickActionsList(string tableRef, ISessionContext context, DataLayer.Revisions.R1.IMetaDataRegistry registry)
 		{
-			throw new NotImplementedException();
+			// The object's shared actions of the kinds a business rule can run, its internal (rule) actions included.
+			var table = registry.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(tableRef, context);
+			var tableRefs = new HashSet<string>(table == null ? new[] { tableRef } : table.AllTableRefs(), StringComparer.OrdinalIgnoreCase);
+			return registry.GetAll<MetaDataDefinition.Revisions.R1.ReadOnly.IQuickActionMetaData>(context)
+				.Where(a => a.TableRef != null && tableRefs.Contains(a.TableRef) && string.IsNullOrEmpty(a.OwnerId)
+					&& SupportedBusinessRuleActions.Contains(a.ActionType, StringComparer.OrdinalIgnoreCase))
+				.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase)
+				.Select(a =>
+				{
+					var item = CreateActionListItem(a.CloneToWritable(), context);
+					item.ObjectId = a.TableRef;
+					return item;
+				})
+				.ToList();
 		}
 
 		private static FieldTranslatingQuery CreateQuery(string tableRef, ISessionContext context, IConnection connection)
@@ -90,7 +103,12 @@ namespace SaaS.WebUI.QuickActions
 
 		private static string GetTargetConnection(IConnection connection)
 		{
-			throw new NotImplementedException();
+			// A script action's web adapter writes into the tenant database: the integration connection of that type.
+			var query = new Query { Connection = connection };
+			query.AddTable("Frs_def_integration_connection");
+			query.AddFields("RecId", "Type");
+			query.AddWhere(r => r.tf["Type"] == (DataValue)SaaS.WebUI.Services.IntegrationController.getTargetConnectionType("FrontRange.Integration.Adapter.Connection.WebAdapterConnectionDef"));
+			return query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault(id => !string.IsNullOrEmpty(id));
 		}
 
 		private static void UpdateScript(IConnection connection, string integrationConnectionId, string script)

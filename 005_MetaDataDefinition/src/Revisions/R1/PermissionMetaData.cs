@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_metadata_permissions", "TableRef")]
 	public class PermissionMetaData : IMetaData, IPermissionMetaData
 	{
 		public PermissionMetaData()

@@ -7,6 +7,7 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_quick_actions", "Id")]
 	public class QuickActionMetaData : IMetaData, IQuickActionMetaData, IPermission
 	{
+		[MetaDataDefinition.Attributes.Id]
 		public string Id { get; set; }
 		public string Name { get; set; }
 		public string Description { get; set; }

@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using SaaS.ComponentConfigDefinition;
+
+namespace SaaS.WebUI.Action
+{
+    public class TemplateItemActionDef : UpdateObjectActionDef
+    {
+        protected override void Execute(ObjectTransaction transaction, bool gridCtx, string recId, SaveAndActionResponse response, List<object[]> postActions, RelatedObjectContext relatedObject, string compositeActionRecId = null)
+        {
+            // A template fills the record with its field values, then runs its own actions on it.
+            var meta = (TemplateItemActionMetaData)ActionDef;
+            SetFieldValues(transaction, recId, meta.FieldValues, response, relatedObject, compositeActionRecId);
+            if (meta.actions == null || response.errors.HasErrors())
+            {
+                return;
+            }
+
+            foreach (QuickActionMetaData step in meta.actions)
+            {
+                if (step == null || step.IsDisabled)
+                {
+                    continue;
+                }
+
+                SystemActionDef action = GetRuntimeInstance(step);
+                action.CompositeActionRecId = CompositeActionRecId ?? ActionDef.Id;
+                action.Prepare(transaction, recId, ActionParams);
+                transaction.ExecuteQuickAction(gridCtx, recId, action, response, postActions, relatedObject, null, action.CompositeActionRecId);
+                if (response.errors.HasErrors())
+                {
+                    return;
+                }
+            }
+        }
+    }
+}
