@@ -310,7 +310,7 @@ namespace SaaS.WebUI.layout
 
             string localeFileName = null;
 
-            if (!IsBRADALINDeveloperSession() && settings != null && settings.Enable)
+            if (!IsBRADALINDeveloperSession() && settings != null && settings.Enable && !string.IsNullOrEmpty(scriptProfile))
             {
                 if (settings == null)
                 {
@@ -386,7 +386,7 @@ namespace SaaS.WebUI.layout
                     sb.AppendLine("-->");
                 }
             }
-            else
+            else if (!string.IsNullOrEmpty(scriptProfile))
             {
                 var config = ScriptConfiguration.LoadFromFile(Id,
                     HostingEnvironment.MapPath(scriptProfile), e);
@@ -421,6 +421,14 @@ namespace SaaS.WebUI.layout
                     AddScript(sb, pagePath, file, MinBoolValue);
                 }
 
+                foreach (var script in Scripts)
+                {
+                    AddScript(sb, pagePath, script, MinBoolValue);
+                }
+            }
+            else
+            {
+                // a profile without a script profile has only its own scripts
                 foreach (var script in Scripts)
                 {
                     AddScript(sb, pagePath, script, MinBoolValue);
