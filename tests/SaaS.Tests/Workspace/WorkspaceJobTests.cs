@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MetaDataDefinition.Revisions.R1;
+using SaaS.WebUI.Action;
+using SaaS.WebUI.QuickActions;
+using SaaS.WebUI.Services;
+using Xunit;
+
+namespace SaaS.Tests.Workspace
+{
+	public class WorkspaceJobTests
+	{
+		private const string SeededIncident = "50B079B08A39BD7FF7F964E9E32FAFF3";
+
+		private static List<ActionListItem> Items(List<ActionListItem> list) =>
+			list.SelectMany(a => a is ActionGroup g ? g.Items : new List<ActionListItem> { a }).ToList();
+
+		[Fact]
+		public void IncidentQuickActionsAreListedUnderTheirCategory()
+		{
+			var session = WorkspaceSession.Admin();
+
+			// what the workspace's toolbar (ObjectToolbarDef.ReadObjectActions) asks for
+			var list = QuickActionsController.GetQuickActionsList("Incident#", "exceptTemplates", true, "Admin", false, false, session);
+
+			var group = (ActionGroup)list.Single(a => a.Name == "Integration");
+			Assert.Contains(group.Items, a => a.Name == "Notify incident listener" && a.ObjectId == "Incident#");
+			Assert.Contains(group.Items, a => a.Name == "Forward to incident listener");
+		}
+
+		[Fact]
+		public void AnActionPublishedToAnotherRoleIsHiddenUnlessHiddenOnesAreAsked()
+		{
+			var session = WorkspaceSession.Admin();
+			string name = "Self-service only " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			QuickActionsController.CreateQuickAction(new UpdateObjectActionMetaData
+			{
+				Name = name, TableRef = "Incident#", ActionType = QuickActionType.UpdateObject.ToString(),
+				RoleScopes = new List<string> { "SelfService" }, FieldValues = new List<FieldValue>()
+			}, null, session);
+
+			var shown = Items(QuickActionsController.GetQuickActionsList("Incident#", "", true, "Admin", false, false, session));
+			var all = Items(QuickActionsController.GetQuickActionsList("Incident#", "", true, "Admin", true, false, session));
+
+			Assert.DoesNotContain(shown, a => a.Name == name);
+			Assert.Contains(all, a => a.Name == name);
+		}
+
+		[Fact]
+		public void ATemplateMadeFromAnIncidentCarriesItsSubject()
+		{
+			var session = WorkspaceSession.Admin();
+
+			string id = QuickActionsController.CreateTemplateActionFromObject("Incident#", SeededIncident, "Admin", session);
+
+			var template = (TemplateItemActionMetaData)QuickActionsController.GetActionDefinition(id, session);
+			Assert.Equal("Admin", template.OwnerId);
+			Assert.Contains(template.FieldValues, v => v.FieldName == "Subject" && v.ExpressionText == "\"Printer on floor 2 does not print\"");
+			Assert.Contains(Items(QuickActionsController.GetQuickActionsList("Incident#", QuickActionsController.ShowModeOnlyTemplates, true, "Admin", false, false, session)),
+				a => a.ActionId == Guid.Parse(id));
+		}
+
+		[Fact]
+		public void ATemplateOfAMissingRecordIsRefused()
+		{
+			var session = WorkspaceSession.Admin();
+
+			Assert.Throws<ArgumentException>(() => QuickActionsController.CreateTemplateActionFromObject("Incident#", "00000000000000000000000000000000", "Admin", session));
+		}
+
+		[Fact]
+		public void AComponentStateSavedIsLoadedBack()
+		{
+			var session = WorkspaceSession.Admin();
+			string name = "Incident#:gridToolbar:" + Guid.NewGuid().ToString("N");
+
+			StateManager.SaveComponentState(session, name, "{\"order\":[2,1]}");
+
+			Assert.Equal("{\"order\":[2,1]}", StateManager.GetComponentState(session, name)[name]);
+		}
+	}
+}
