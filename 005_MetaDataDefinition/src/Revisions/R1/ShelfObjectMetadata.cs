@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_shelf_objects", "TableRef")]
 	public class ShelfObjectMetadata : IMetaData, IShelfObjectMetadata
 	{
 		public string Id
