@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.WebUI.Action;
+using SaaS.WebUI.MyShelf;
 using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.Services;
 using Xunit;
@@ -78,6 +79,24 @@ namespace SaaS.Tests.Workspace
 			StateManager.SaveComponentState(session, name, "{\"order\":[2,1]}");
 
 			Assert.Equal("{\"order\":[2,1]}", StateManager.GetComponentState(session, name)[name]);
+		}
+	
+		[Fact]
+		public void AnIncidentPutOnTheShelfIsListedOnceAndCanBeRemoved()
+		{
+			var session = WorkspaceSession.Admin();
+			const string incident = "F46F4DCACD45565A33E247E71CA7C932";
+
+			var added = MyShelfController.AddObjectsToShelf(session, "Incident#", new List<string> { incident }, ShelfObjectType.Recent);
+			var again = MyShelfController.AddObjectsToShelf(session, "Incident#", new List<string> { incident }, ShelfObjectType.Recent);
+			var item = MyShelfController.GetMyShelfItems(session, new PagingInfo { PageSize = 50 }, ShelfObjectType.Recent).data
+				.Single(i => i.ShelfObjectId == incident);
+
+			Assert.Equal(new[] { incident }, added);
+			Assert.Empty(again);
+			Assert.Equal("Incident", item.ShelfObjectCategory);
+			Assert.True(MyShelfController.DeleteMyShelfItem(session, item.RecId).Success);
+			Assert.DoesNotContain(MyShelfController.GetMyShelfItems(session, new PagingInfo { PageSize = 50 }, ShelfObjectType.Recent).data, i => i.ShelfObjectId == incident);
 		}
 	}
 }
