@@ -60,3 +60,25 @@ CREATE OR REPLACE VIEW bradalin_def_shelf_objects AS SELECT * FROM frs_def_shelf
 INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby)
 VALUES ('MyShelfItem#', '{"Id":"MyShelfItem#","TableRef":"MyShelfItem#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin')
 ON CONFLICT DO NOTHING;
+
+-- attachments of records (002_DataLayer/src/AttachmentsController.cs, HEAT Attachments): the attachment record belongs
+-- to its object through ParentLink; its content is in fusionattachments (02-system.sql) when the tenant keeps
+-- attachments in the database, else in a file named by its RecId under SaveDirectory; a URL attachment has no content
+CREATE TABLE IF NOT EXISTS attachment (
+    recid citext PRIMARY KEY,
+    createddatetime timestamp,
+    createdby citext,
+    lastmoddatetime timestamp,
+    lastmodby citext,
+    attachname citext,
+    description citext,
+    contenttype citext,
+    contentlength integer,
+    savetype citext,
+    savedirectory citext,
+    url citext,
+    hostname citext,
+    parentlink_recid citext,
+    parentlink_category citext
+);
+CREATE INDEX IF NOT EXISTS attachment_parentlink_recid ON attachment (parentlink_recid);
