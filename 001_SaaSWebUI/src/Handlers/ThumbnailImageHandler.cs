@@ -39,7 +39,8 @@ namespace SaaS.WebUI.Handlers
                 // Check the provided cookie
                 if (cookie != null)
                 {
-                    ManagementInstance.ValidateSession(cookie.Value, true, null);
+                    var sessionInfo = ManagementInstance.ValidateSession(cookie.Value, true, null);
+                    appId = appId ?? sessionInfo?.TenantId;
 
                     var raw = AttachsController.GetContent(new SessionContext(new SessionInfo(appId, string.Empty, "InternalServices", null), context), Id);
 

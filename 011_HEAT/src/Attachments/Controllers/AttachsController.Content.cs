@@ -1,4 +1,3 @@
-using System;
 using DataLayer;
 using HEAT.Attachments.Models;
 
@@ -11,7 +10,22 @@ namespace HEAT.Attachments.Controllers
         /// </summary>
         public static AttachmentContent GetContent(ISessionContext sessionContext, string attachmentId)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(sessionContext))
+            {
+                var attachment = DataLayer.AttachmentsController.GetAttachmentById(connection, attachmentId);
+                if (attachment == null)
+                {
+                    return null;
+                }
+
+                var configuration = new AttachmentsConfiguration { SaveType = attachment.SaveType, SaveDirectory = attachment.SaveDirectory };
+                return new AttachmentContent
+                {
+                    RecId = attachment.ID,
+                    ATTACHNAME = attachment.Name,
+                    Binary = DataLayer.AttachmentsController.ReadAttachmentBody(attachment, configuration, connection)
+                };
+            }
         }
     }
 }
