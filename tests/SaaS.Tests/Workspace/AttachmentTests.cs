@@ -1,0 +1,44 @@
+using System.IO;
+using System.Text;
+using DataLayer;
+using Xunit;
+
+namespace SaaS.Tests.Workspace
+{
+	public class AttachmentTests
+	{
+		private const string SeededIncident = "50B079B08A39BD7FF7F964E9E32FAFF3";
+		private static readonly AttachmentsConfiguration InDatabase = new AttachmentsConfiguration { SaveType = AttachmentsSaveType.Database };
+
+		[Fact]
+		public void AnUploadedFileIsKeptWithItsIncidentAndReadBack()
+		{
+			var session = WorkspaceSession.Admin();
+			var attachment = new AttachmentEntity { SessionContext = session };
+
+			string id = AttachmentsController.InsertAttachment(attachment, InDatabase, null, "notes.txt", "localhost",
+				new MemoryStream(Encoding.UTF8.GetBytes("printer jams on tray 2")), SeededIncident, "Incident#");
+
+			using (var connection = new Connection(session))
+			{
+				var stored = AttachmentsController.GetAttachmentById(connection, id);
+				Assert.Equal("notes.txt", stored.Name);
+				Assert.Equal(22, stored.ContentLength);
+				Assert.Equal("printer jams on tray 2", Encoding.UTF8.GetString(AttachmentsController.ReadAttachmentBody(stored, InDatabase, connection)));
+				Assert.Contains(AttachmentsController.GetAttachments(connection, r => r.tf["ParentLink_RecID"] == SeededIncident), a => a.ID == id);
+
+				AttachmentsController.DeleteAttachment(connection, InDatabase, id);
+				Assert.Null(AttachmentsController.GetAttachmentById(connection, id));
+			}
+		}
+
+		[Fact]
+		public void AFileWithARestrictedExtensionIsRefused()
+		{
+			var session = WorkspaceSession.Admin();
+
+			Assert.Throws<AttachmentUserException>(() => AttachmentsController.InsertAttachment(new AttachmentEntity { SessionContext = session }, InDatabase, null,
+				"setup.exe", "localhost", new MemoryStream(new byte[] { 0x4d, 0x5a }), SeededIncident, "Incident#"));
+		}
+	}
+}
