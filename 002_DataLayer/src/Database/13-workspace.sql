@@ -70,3 +70,12 @@ CREATE TABLE IF NOT EXISTS attachment (
     parentlink_category citext
 );
 CREATE INDEX IF NOT EXISTS attachment_parentlink_recid ON attachment (parentlink_recid);
+
+-- images uploaded for the tenant (HEAT ImageManager, Handlers/ImageUploadHandler, ImageDownloadHandler)
+CREATE TABLE IF NOT EXISTS frs_def_images (
+    recid citext PRIMARY KEY,
+    name citext NOT NULL UNIQUE,
+    imagedata bytea,
+    lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_def_images AS SELECT * FROM frs_def_images;
