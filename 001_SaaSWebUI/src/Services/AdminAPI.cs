@@ -455,7 +455,7 @@ namespace SaaS.WebUI.Services
             return GetForms(tableRef, false);
         }
 
-        [WebMethod(Description = "Return list of forms for object", EnableSession = false)]
+        [WebMethod(Description = "Return list of forms for object", EnableSession = false, MessageName = "GetFormsWithQuery")]
         public List<string> GetForms(string query, string tableRef)
         {
             return GetForms(tableRef, false);
