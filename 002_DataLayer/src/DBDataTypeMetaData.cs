@@ -69,7 +69,38 @@ namespace DataLayer
 			if(DbTypeDictionary.TryGetValue(dbType, out dataTypeInfo))
 				return dataTypeInfo;
 
+			// a business object field's data type (Text, Integer, DateTime, UniqueIdentifier, Flag ...) is stored as the
+			// column type of its kind
+			if(DbTypeDictionary.TryGetValue(FieldColumnType(dbType), out dataTypeInfo))
+				return dataTypeInfo;
+
 			throw new ApplicationException(S._S("DBDataTypeMetaData.GetDataTypeInfo: unexpected data type: {0}", dbType));
+		}
+
+		static private DBDataType FieldColumnType(DBDataType dbType)
+		{
+			if (dbType == DBDataType.Flag)
+				return DBDataType.CLBoolean;
+			if (dbType == DBDataType.Money || dbType == DBDataType.Currency)
+				return DBDataType.CLMoney;
+			switch (DBDataTypeConversion.GetBaseDataType(dbType))
+			{
+				case DBDataType.Decimal:
+					return DBDataType.CLNumber;
+				case DBDataType.Integer:
+					return DBDataType.CLInteger;
+				case DBDataType.Boolean:
+					return DBDataType.CLBoolean;
+				case DBDataType.DateTime:
+				case DBDataType.Date:
+					return DBDataType.CLDateTime;
+				case DBDataType.Guid:
+					return DBDataType.CLGuid;
+				case DBDataType.Binary:
+					return DBDataType.CLLongBlob;
+				default:
+					return DBDataType.CLUnicodeString;
+			}
 		}
 
 		static private DataTypeInfo GetDataTypeInfo(string sqlType)

@@ -5,7 +5,9 @@
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
-// column names; @@IDENTITY is lastval(). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// column names; @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
+// PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
+// CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -62,6 +64,7 @@ namespace SqlServerStandIn
 			DropDboPrefix(tokens);
 			DropSetOptions(tokens);
 			DropHints(tokens);
+			RewriteDdlColumnTypes(tokens);
 			RewriteFullText(tokens);
 			RewriteFunctions(tokens);
 			QuoteReservedWords(tokens);
@@ -432,6 +435,95 @@ namespace SqlServerStandIn
 			var type = Word(MapType(tokens[start].Text, size));
 			tokens.RemoveRange(start, end - start);
 			tokens.Insert(start, type);
+		}
+
+		private static readonly HashSet<string> _tableConstraintWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX"
+		};
+
+		/// <summary>The column types of CREATE TABLE t (c type ..., ...), ALTER TABLE t ADD c type ..., ... and
+		/// ALTER TABLE t ALTER COLUMN c type [NOT] NULL as PostgreSQL's.</summary>
+		private static void RewriteDdlColumnTypes(List<TSqlToken> tokens)
+		{
+			for (int i = 1; i < tokens.Count; i++)
+			{
+				// PRIMARY KEY / UNIQUE [NON]CLUSTERED (c ASC, ..) and CREATE .. [NON]CLUSTERED INDEX: PostgreSQL has neither
+				if ((tokens[i].IsWord("CLUSTERED") || tokens[i].IsWord("NONCLUSTERED"))
+					&& (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") || tokens[i - 1].IsWord("CREATE")))
+				{
+					Remove(tokens, i, 1);
+					if (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") && !(i < tokens.Count && tokens[i].IsWord("INDEX")))
+					{
+						int keyClose = i < tokens.Count && tokens[i].IsSymbol("(") ? FindClose(tokens, i) : -1;
+						for (int k = keyClose - 1; k > i; k--)
+						{
+							if (tokens[k].IsWord("ASC") || tokens[k].IsWord("DESC"))
+								tokens.RemoveAt(k);
+						}
+					}
+					i--;
+					continue;
+				}
+				if (!tokens[i].IsWord("TABLE"))
+					continue;
+				if (tokens[i - 1].IsWord("CREATE"))
+				{
+					int open = i + 1;
+					while (open < tokens.Count && !tokens[open].IsSymbol("(") && !tokens[open].IsSymbol(";"))
+						open++;
+					int close = open < tokens.Count && tokens[open].IsSymbol("(") ? FindClose(tokens, open) : -1;
+					if (close < 0)
+						continue;
+					var columns = SplitArguments(tokens, open, close);
+					for (int c = columns.Count - 1; c >= 0; c--)
+						ReplaceColumnType(tokens, columns[c].Key, columns[c].Value);
+				}
+				else if (tokens[i - 1].IsWord("ALTER"))
+				{
+					int j = i + 1;
+					while (j < tokens.Count && !tokens[j].IsWord("ADD") && !tokens[j].IsWord("ALTER") && !tokens[j].IsSymbol(";"))
+						j++;
+					if (j >= tokens.Count || tokens[j].IsSymbol(";"))
+						continue;
+					int end = j + 1;
+					while (end < tokens.Count && !tokens[end].IsSymbol(";"))
+						end++;
+					if (tokens[j].IsWord("ADD"))
+					{
+						var columns = SplitArguments(tokens, j, end);
+						for (int c = columns.Count - 1; c >= 0; c--)
+							ReplaceColumnType(tokens, columns[c].Key, columns[c].Value);
+					}
+					else if (j + 3 < end && tokens[j + 1].IsWord("COLUMN"))
+					{
+						var column = tokens[j + 2];
+						bool? nullable = tokens[end - 1].IsWord("NULL") ? !tokens[end - 2].IsWord("NOT") : (bool?)null;
+						int typeEnd = nullable == null ? end : nullable.Value ? end - 1 : end - 2;
+						var change = new List<TSqlToken> { Word("TYPE") };
+						change.AddRange(Slice(tokens, j + 3, typeEnd));
+						ReplaceType(change, 1, change.Count);
+						if (nullable != null)
+						{
+							change.AddRange(new[] { Symbol(",", false), Word("ALTER"), Word("COLUMN"), new TSqlToken(column.Kind, column.Text),
+								Word(nullable.Value ? "DROP" : "SET"), Word("NOT"), Word("NULL") });
+						}
+						tokens.RemoveRange(j + 3, end - (j + 3));
+						tokens.InsertRange(j + 3, change);
+					}
+				}
+			}
+		}
+
+		/// <summary>Replaces the type of the column definition [start, end) (name type[(size)] ...).</summary>
+		private static void ReplaceColumnType(List<TSqlToken> tokens, int start, int end)
+		{
+			if (end - start < 2 || _tableConstraintWords.Contains(tokens[start].Text) || tokens[start + 1].Kind != TSqlTokenKind.Word)
+				return;
+			int typeEnd = start + 2;
+			if (typeEnd < end && tokens[typeEnd].IsSymbol("("))
+				typeEnd = FindClose(tokens, typeEnd) + 1;
+			ReplaceType(tokens, start + 1, typeEnd);
 		}
 
 		private static void RewriteFunctions(List<TSqlToken> tokens)

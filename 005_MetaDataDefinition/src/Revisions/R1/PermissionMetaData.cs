@@ -3,6 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_permissions", "TableRef")]
 	public class PermissionMetaData : IMetaData, IPermissionMetaData
 	{
 		public PermissionMetaData()
@@ -40,7 +41,11 @@ namespace MetaDataDefinition.Revisions.R1
 			Relationships = memberPermissions;
 		}
 
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return TableRef; }
+			set { TableRef = value; }
+		}
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
 		public int Revision { get; set; }

@@ -7,7 +7,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_rules", "TableRef")]
 	public class RuleMetaData : IMetaData, IRuleMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return TableRef; }
+			set { TableRef = value; }
+		}
 		public string TableRef { get; set; }
 		public int Revision { get; set; }
 		public DateTime LastModified { get; set; }

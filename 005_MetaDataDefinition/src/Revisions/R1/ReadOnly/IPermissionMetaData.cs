@@ -1,7 +1,9 @@
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1;
 
 namespace MetaDataDefinition.Revisions.R1.ReadOnly
 {
+	[MetaDataInterface]
 	public interface IPermissionMetaData : IReadOnlyMetaData
 	{
 		string TableRef { get; }

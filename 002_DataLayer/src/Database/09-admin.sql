@@ -1,0 +1,29 @@
+-- Admin UI metadata design (issue 20).
+-- The business object list reads a table's IsSystem column (TableMetaData.System): it follows the definition's System
+-- flag for the rows that earlier files inserted without it.
+UPDATE frs_def_tables SET issystem = COALESCE((definition::jsonb ->> 'System')::boolean, false);
+
+-- Settings definitions (Authorization.GetUpgrade reads Definition by Type; Maintenance writes the MspUpgrade row)
+CREATE TABLE IF NOT EXISTS frs_def_settings (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    definitiontype citext,
+    definitionname citext,
+    itemname citext,
+    type citext,
+    definition citext,
+    lastmodified timestamp NOT NULL DEFAULT now(),
+    modifiedby citext
+);
+CREATE OR REPLACE VIEW bradalin_def_settings AS SELECT * FROM frs_def_settings;
+
+-- Metadata permissions of a business object (PermissionMetaData: the designer's permissions, read when a business
+-- object is created or changed)
+CREATE TABLE IF NOT EXISTS frs_def_permissions (
+    tableref citext PRIMARY KEY,
+    definition citext NOT NULL,
+    lastmodified timestamp NOT NULL DEFAULT now(),
+    modifiedby citext,
+    revision citext,
+    createdby citext
+);
+CREATE OR REPLACE VIEW bradalin_def_permissions AS SELECT * FROM frs_def_permissions;
