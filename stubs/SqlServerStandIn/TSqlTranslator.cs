@@ -7,7 +7,8 @@
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
 // column names; @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
 // PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
-// CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped; IF [NOT] EXISTS (query) statement (the schema
+// code's conditional DDL, without parameters); DROP INDEX x ON t is DROP INDEX x runs as DO $$ BEGIN IF [NOT] EXISTS (query) THEN statement; END IF; END $$. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -69,6 +70,7 @@ namespace SqlServerStandIn
 			RewriteFunctions(tokens);
 			QuoteReservedWords(tokens);
 			RewriteTop(tokens);
+			RewriteIfExists(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
 			var result = new TranslatedSql(Render(tokens), likeParameters);
 			if (_cache.Count > CacheLimit)
@@ -448,6 +450,15 @@ namespace SqlServerStandIn
 		{
 			for (int i = 1; i < tokens.Count; i++)
 			{
+				// DROP INDEX x ON t: a PostgreSQL index is named in its schema
+				if (tokens[i].IsWord("INDEX") && tokens[i - 1].IsWord("DROP") && i + 2 < tokens.Count && tokens[i + 2].IsWord("ON"))
+				{
+					int nameEnd = i + 4;
+					while (nameEnd + 1 < tokens.Count && tokens[nameEnd].IsSymbol("."))
+						nameEnd += 2;
+					Remove(tokens, i + 2, Math.Min(nameEnd, tokens.Count) - (i + 2));
+					continue;
+				}
 				// PRIMARY KEY / UNIQUE [NON]CLUSTERED (c ASC, ..) and CREATE .. [NON]CLUSTERED INDEX: PostgreSQL has neither
 				if ((tokens[i].IsWord("CLUSTERED") || tokens[i].IsWord("NONCLUSTERED"))
 					&& (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") || tokens[i - 1].IsWord("CREATE")))
@@ -524,6 +535,31 @@ namespace SqlServerStandIn
 			if (typeEnd < end && tokens[typeEnd].IsSymbol("("))
 				typeEnd = FindClose(tokens, typeEnd) + 1;
 			ReplaceType(tokens, start + 1, typeEnd);
+		}
+
+		/// <summary>IF [NOT] EXISTS (query) statement, a whole statement without parameters, as a DO block.</summary>
+		private static void RewriteIfExists(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				if (!tokens[i].IsWord("IF") || (i > 0 && !tokens[i - 1].IsSymbol(";")))
+					continue;
+				int exists = i + 1 < tokens.Count && tokens[i + 1].IsWord("NOT") ? i + 2 : i + 1;
+				if (exists + 1 >= tokens.Count || !tokens[exists].IsWord("EXISTS") || !tokens[exists + 1].IsSymbol("("))
+					continue;
+				int close = FindClose(tokens, exists + 1);
+				int end = close + 1;
+				while (end < tokens.Count && !tokens[end].IsSymbol(";"))
+					end++;
+				if (close < 0 || close + 1 >= end || tokens.Skip(i).Take(end - i).Any(t => t.Kind == TSqlTokenKind.Parameter))
+					continue;
+				bool space = tokens[i].SpaceBefore;
+				tokens[i].SpaceBefore = true;
+				tokens.InsertRange(end, new[] { Symbol(";", false), Word("END"), Word("IF"), Symbol(";", false), Word("END"), Word("$$") });
+				tokens.Insert(close + 1, Word("THEN"));
+				tokens.InsertRange(i, new[] { Word("DO", space), Word("$$"), Word("BEGIN") });
+				i = end + 9;
+			}
 		}
 
 		private static void RewriteFunctions(List<TSqlToken> tokens)

@@ -218,3 +218,66 @@ CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint
     constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
     unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule
 FROM information_schema.referential_constraints;
+
+-- SCHEMA_ID() and the sys catalog views that the schema code (DdlInternal, SchemaUtility) reads before and after its
+-- DDL: tables (type U) and views (V) with their constraints (PK, UQ, F, C, D), columns, indexes and triggers
+CREATE FUNCTION schema_id() RETURNS integer LANGUAGE sql STABLE AS $$SELECT oid::integer FROM pg_namespace WHERE nspname = current_schema()$$;
+CREATE FUNCTION schema_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$SELECT oid::integer FROM pg_namespace WHERE nspname = lower(name)$$;
+CREATE VIEW sys.all_objects AS
+  SELECT c.oid::integer AS object_id, c.relname::citext AS name, c.relnamespace::integer AS schema_id, 0 AS parent_object_id,
+         (CASE WHEN c.relkind IN ('r', 'p') THEN 'U' ELSE 'V' END)::citext AS type,
+         (CASE WHEN c.relkind IN ('r', 'p') THEN 'USER_TABLE' ELSE 'VIEW' END)::citext AS type_desc
+    FROM pg_class c WHERE c.relkind IN ('r', 'p', 'v', 'm')
+  UNION ALL
+  SELECT k.oid::integer, k.conname::citext, k.connamespace::integer, k.conrelid::integer,
+         (CASE k.contype WHEN 'p' THEN 'PK' WHEN 'u' THEN 'UQ' WHEN 'f' THEN 'F' ELSE 'C' END)::citext,
+         (CASE k.contype WHEN 'p' THEN 'PRIMARY_KEY_CONSTRAINT' WHEN 'u' THEN 'UNIQUE_CONSTRAINT' WHEN 'f' THEN 'FOREIGN_KEY_CONSTRAINT'
+          ELSE 'CHECK_CONSTRAINT' END)::citext
+    FROM pg_constraint k WHERE k.contype IN ('p', 'u', 'f', 'c');
+CREATE VIEW sys.objects AS SELECT * FROM sys.all_objects WHERE schema_id <> (SELECT oid::integer FROM pg_namespace WHERE nspname = 'pg_catalog');
+CREATE VIEW sys.tables AS SELECT * FROM sys.objects WHERE type = 'U';
+CREATE VIEW sys.views AS SELECT * FROM sys.objects WHERE type = 'V';
+CREATE VIEW sys.all_columns AS
+  SELECT a.attrelid::integer AS object_id, a.attname::citext AS name, a.attnum::integer AS column_id, NOT a.attnotnull AS is_nullable,
+         format_type(a.atttypid, a.atttypmod)::citext AS type_name, a.attidentity <> '' AS is_identity
+    FROM pg_attribute a WHERE a.attnum > 0 AND NOT a.attisdropped;
+CREATE VIEW sys.columns AS SELECT * FROM sys.all_columns;
+CREATE VIEW sys.indexes AS
+  SELECT i.indrelid::integer AS object_id, c.relname::citext AS name, i.indexrelid::integer AS index_id,
+         (CASE WHEN i.indisclustered THEN 1 ELSE 2 END) AS type,
+         (CASE WHEN i.indisclustered THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc,
+         i.indisunique AS is_unique, i.indisprimary AS is_primary_key,
+         EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = i.indexrelid AND k.contype = 'u') AS is_unique_constraint,
+         false AS is_disabled, pg_get_expr(i.indpred, i.indrelid)::citext AS filter_definition
+    FROM pg_index i JOIN pg_class c ON c.oid = i.indexrelid;
+CREATE VIEW sys.index_columns AS
+  SELECT i.indrelid::integer AS object_id, i.indexrelid::integer AS index_id, k.attnum::integer AS column_id,
+         k.ord::integer AS key_ordinal, (i.indoption[k.ord - 1] & 1) = 1 AS is_descending_key, k.ord > i.indnkeyatts AS is_included_column
+    FROM pg_index i CROSS JOIN LATERAL unnest(i.indkey::smallint[]) WITH ORDINALITY AS k(attnum, ord);
+CREATE VIEW sys.key_constraints AS SELECT * FROM sys.objects WHERE type IN ('PK', 'UQ');
+CREATE VIEW sys.foreign_keys AS SELECT * FROM sys.objects WHERE type = 'F';
+CREATE VIEW sys.triggers AS
+  SELECT t.oid::integer AS object_id, t.tgname::citext AS name, t.tgrelid::integer AS parent_id, NOT (t.tgenabled = 'D') AS is_enabled
+    FROM pg_trigger t WHERE NOT t.tgisinternal;
+CREATE VIEW sys.default_constraints AS
+  SELECT d.oid::integer AS object_id, ('DF_' || c.relname || '_' || a.attname)::citext AS name, d.adrelid::integer AS parent_object_id,
+         d.adnum::integer AS parent_column_id, ('(' || pg_get_expr(d.adbin, d.adrelid) || ')')::citext AS definition
+    FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
+-- no full-text catalogs: the full-text predicates are substring matches (tsql_fulltext_match)
+CREATE VIEW sys.fulltext_catalogs AS SELECT 0 AS fulltext_catalog_id, ''::citext AS name WHERE false;
+CREATE VIEW sys.fulltext_indexes AS SELECT 0 AS object_id, 0 AS unique_index_id, 0 AS fulltext_catalog_id, true AS is_enabled WHERE false;
+CREATE VIEW sys.fulltext_index_columns AS SELECT 0 AS object_id, 0 AS column_id WHERE false;
+CREATE FUNCTION object_definition(id integer) RETURNS text LANGUAGE sql STABLE AS $$
+SELECT COALESCE((SELECT pg_get_triggerdef(t.oid) FROM pg_trigger t WHERE t.oid = id),
+                (SELECT pg_get_viewdef(c.oid) FROM pg_class c WHERE c.oid = id AND c.relkind IN ('v', 'm')))
+$$;
+-- OBJECTPROPERTY(id, 'CnstIsClustKey'), COL_NAME(table, column): PostgreSQL keys are not clustered
+CREATE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
+SELECT CASE WHEN id IS NULL THEN NULL WHEN lower(property) = 'cnstisclustkey' THEN 0
+            WHEN lower(property) = 'isusertable' THEN (SELECT CASE WHEN relkind IN ('r', 'p') THEN 1 ELSE 0 END FROM pg_class WHERE oid = id)
+            WHEN lower(property) = 'isview' THEN (SELECT CASE WHEN relkind IN ('v', 'm') THEN 1 ELSE 0 END FROM pg_class WHERE oid = id)
+            ELSE NULL END
+$$;
+CREATE FUNCTION col_name(table_id integer, column_id integer) RETURNS citext LANGUAGE sql STABLE AS $$
+SELECT attname::citext FROM pg_attribute WHERE attrelid = table_id AND attnum = column_id
+$$;

@@ -15,15 +15,3 @@ CREATE TABLE IF NOT EXISTS frs_def_settings (
     modifiedby citext
 );
 CREATE OR REPLACE VIEW bradalin_def_settings AS SELECT * FROM frs_def_settings;
-
--- Metadata permissions of a business object (PermissionMetaData: the designer's permissions, read when a business
--- object is created or changed)
-CREATE TABLE IF NOT EXISTS frs_def_permissions (
-    tableref citext PRIMARY KEY,
-    definition citext NOT NULL,
-    lastmodified timestamp NOT NULL DEFAULT now(),
-    modifiedby citext,
-    revision citext,
-    createdby citext
-);
-CREATE OR REPLACE VIEW bradalin_def_permissions AS SELECT * FROM frs_def_permissions;
