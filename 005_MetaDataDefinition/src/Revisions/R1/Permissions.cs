@@ -17,7 +17,8 @@ namespace MetaDataDefinition.Revisions.R1
 		View = 1 << 8,
 		AllOps = Create | Delete | Edit | Editable | EveryOne | Modify | Read | ShowInAdministration | View,
 		R = 1 << 9,
-		Super_Administrator = 1 << 10,
-		Administrator = 1 << 11
+		// the owner marks of a business object made in the designer (BoMetadataController): its maker may do every operation
+		Super_Administrator = AllOps | 1 << 10,
+		Administrator = AllOps | 1 << 11
 	}
 }
