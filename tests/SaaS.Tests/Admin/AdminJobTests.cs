@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using SaaS.WebUI.AdminUI.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.Admin
+{
+	public class AdminJobTests
+	{
+		/// <summary>The designer's new business object: the program's system fields and the given fields.</summary>
+		private static string NewObjectDefinition(string name, ISessionContext session, params string[] fields)
+		{
+			var table = new TableMetaData
+			{
+				TableRef = name + "#", TableName = name, DesignerName = name, DisplayName = name, PrimaryKeyFieldRef = "RecId",
+				DisplayFieldRef = fields[0], Fields = new Dictionary<string, FieldMetaData>(), FieldsEncryption = new Dictionary<string, FieldEncryptionMetaData>(),
+				FieldsPublicEncryption = new Dictionary<string, FieldPublicEncryptionMetaData>(), ValidatedFields = new Dictionary<string, ValidatedFieldMetaData>(),
+				Relationships = new Dictionary<string, RelationshipMetaData>(), Rel2 = new Dictionary<string, Rel2MetaData>(),
+				Indexes = new Dictionary<string, IndexMetaData>(), CalculatedRules = new Dictionary<string, FieldCalculateRule>(),
+				CompositeContracts = new List<string>(), AuditedFieldsAndRelationships = new List<string>(), Annotations = new Dictionary<string, object>(),
+				SearchDefaultFields = new List<DisplayField>(), SearchPreviewFields = new List<DisplayField>()
+			};
+			foreach (var field in CompositeTable.GetDefaultSystemFields(session))
+				table.Fields.Add(field.Key, (FieldMetaData)field.Value);
+			foreach (var field in fields)
+			{
+				table.Fields.Add(field, new FieldMetaData
+				{
+					FieldName = field, DisplayName = field, DesignerName = field, DataType = MetaDataDefinition.DBDataType.Text, Length = 100,
+					Stored = true, Nullable = true
+				});
+			}
+			return JsonReadWrite.JsonObject.ObjectToJson(table);
+		}
+
+		private static bool ColumnExists(ISessionContext session, string table, string column)
+		{
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("INFORMATION_SCHEMA.COLUMNS");
+				query.AddWhere(r => r.tf["TABLE_NAME"] == table && r.tf["COLUMN_NAME"] == column);
+				return query.Any();
+			}
+		}
+
+		[Fact]
+		public void CreateBusinessObjectMakesItsTableAndListsIt()
+		{
+			var session = AdminSession.Admin();
+			string name = "Vendor" + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+			var result = BusinessObjectCtrl.CreateBusinessObject(session, NewObjectDefinition(name, session, "Name", "Phone"), new Dictionary<string, string>(), DateTime.UtcNow);
+
+			Assert.True(result.Ok, string.Join("; ", result.Errors));
+			Assert.True(ColumnExists(session, name, "Phone"));
+			Assert.Contains(AppDesignCtrl.GetAllBusinessObjects(session, name), row => row[0] == name + "#");
+		}
+
+		[Fact]
+		public void SavingABusinessObjectChangedSinceItWasReadIsRefused()
+		{
+			var session = AdminSession.Admin();
+			string name = "Supplier" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, NewObjectDefinition(name, session, "Name"), new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			var read = Meta.Writable.Get<TableMetaData>(name + "#", session);
+			var field = "{\"FieldName\":\"City\",\"DisplayName\":\"City\",\"DataType\":\"Text\",\"Length\":60,\"Stored\":true,\"Nullable\":true}";
+
+			var stale = BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(read), new Dictionary<string, string>(),
+				new Dictionary<string, string>(), new List<string> { field }, read.LastModified.AddSeconds(-5), read.LastModified);
+
+			Assert.False(stale.Ok);
+			Assert.Contains(stale.Errors, e => e.Contains("Data conflict"));
+			Assert.False(ColumnExists(session, name, "City"));
+		}
+	}
+}
