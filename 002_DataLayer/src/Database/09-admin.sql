@@ -15,3 +15,7 @@ CREATE TABLE IF NOT EXISTS frs_def_settings (
     modifiedby citext
 );
 CREATE OR REPLACE VIEW bradalin_def_settings AS SELECT * FROM frs_def_settings;
+
+-- Validation lists: who owns a list (AdminAPI.UpdateValidationList reads IsBradalinOwned from the row)
+ALTER TABLE frs_def_validation_lists ADD COLUMN IF NOT EXISTS isbradalinowned boolean NOT NULL DEFAULT false;
+CREATE OR REPLACE VIEW bradalin_def_validation_lists AS SELECT * FROM frs_def_validation_lists;

@@ -22,7 +22,11 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool SSExtendedRole { get; set; }
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return BrandingID; }
+			set { BrandingID = value; }
+		}
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
 

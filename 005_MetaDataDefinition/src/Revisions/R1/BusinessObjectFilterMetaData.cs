@@ -12,7 +12,11 @@ namespace MetaDataDefinition.Revisions.R1
 		public List<IFilterElement> FilterElements { get; set; }
 		public bool IsBradalinOwned { get; set; }
 		public bool IsInChangeControl { get; set; }
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return TableRef; }
+			set { TableRef = value; }
+		}
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
 		public int Revision { get; set; }

@@ -11,7 +11,11 @@ namespace MetaDataDefinition.Revisions.R1
 		public int Increment { get; set; }
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
 

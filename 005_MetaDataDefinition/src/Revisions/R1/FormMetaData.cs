@@ -7,7 +7,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_forms", "Name")]
 	public class FormMetaData : IMetaData, IFormMetaData, IPermission, IWorkspaceMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
 		public string Name { get; set; }
 		public string TableRef { get; set; }
 		public string DisplayName { get; set; }

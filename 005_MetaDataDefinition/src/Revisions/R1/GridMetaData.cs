@@ -7,7 +7,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_grids", "Name")]
 	public class GridMetaData : IMetaData, IGridMetaData, IPermission, IWorkspaceMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
 		public string Name { get; set; }
 		public string TableRef { get; set; }
 		public string DisplayName { get; set; }

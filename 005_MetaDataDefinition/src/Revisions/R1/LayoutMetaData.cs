@@ -8,7 +8,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_businessobjectlayouts", "Name")]
 	public class LayoutMetaData : IMetaData, ILayoutMetaData, IPermission, IWorkspaceMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
 		public string Name { get; set; }
 		public string TableRef { get; set; }
 		public List<ViewMetaData> Views { get; set; }

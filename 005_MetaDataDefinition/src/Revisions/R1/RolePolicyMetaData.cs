@@ -6,7 +6,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_role_policy", "RoleID")]
 	public class RolePolicyMetaData : IMetaData, IRolePolicyMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return RoleID; }
+			set { RoleID = value; }
+		}
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
 		public int Revision { get; set; }

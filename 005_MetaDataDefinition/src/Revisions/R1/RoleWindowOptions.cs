@@ -7,7 +7,11 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_role_desktops", "RoleID")]
 	public class RoleWindowOptions : IMetaData, IRoleWindowOptions
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return RoleID; }
+			set { RoleID = value; }
+		}
 		public string RoleID { get; set; }
 		public string BrandingID { get; set; }
 		public List<WorkspaceConfig> Workspaces { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
@@ -7,9 +8,16 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_validation_lists", "RecId")]
 	public class ValidationListDefinition : IMetaData, IValidationListDefinition, IPermission
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return RecId; }
+			set { RecId = value; }
+		}
+		[Id, DBField(DataType = DBDataType.NVarChar)]
 		public string RecId { get; set; }
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string Name { get; set; }
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string TableRef { get; set; }
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
@@ -22,6 +30,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool Translated { get; set; }
 		public bool AutoSelectSingleValue { get; set; }
 		public bool SkipConstraintCondition { get; set; }
+		[DBField(DataType = DBDataType.Bool)]
 		public bool IsBradalinOwned { get; set; }
 		public bool IsFrsOwned { get; set; }
 		public Permissions? Permissions { get; set; }
