@@ -42,9 +42,7 @@ namespace DataLayer
 				query.AddFields(bo.FieldNameTypes.Keys.ToArray());
 				foreach (KeyValuePair<string, object> key in keyValues)
 				{
-					string column = key.Key;
-					DataValue value = ToDataValue(key.Value);
-					query.AddWhere(r => r.tf[column] == value);
+					AddKeyWhere(query, key.Key, key.Value);
 				}
 
 				foreach (Record record in query)
@@ -81,33 +79,43 @@ namespace DataLayer
 			return element;
 		}
 
-		private static DataValue ToDataValue(object value)
+		/// <summary>column = value; the value stays in the expression (a DataValue is no run-time value) as its own type</summary>
+		private static void AddKeyWhere(Query query, string column, object value)
 		{
 			if (value == null || value == DbNull)
 			{
-				return (DataValue)(string)null;
+				query.AddWhere(r => r.tf[column] == (DataValue)(string)null);
 			}
-			if (value is int)
+			else if (value is int)
 			{
-				return (int)value;
+				int intValue = (int)value;
+				query.AddWhere(r => r.tf[column] == (DataValue)intValue);
 			}
-			if (value is long)
+			else if (value is long)
 			{
-				return (long)value;
+				long longValue = (long)value;
+				query.AddWhere(r => r.tf[column] == (DataValue)longValue);
 			}
-			if (value is decimal)
+			else if (value is decimal)
 			{
-				return (decimal)value;
+				decimal decimalValue = (decimal)value;
+				query.AddWhere(r => r.tf[column] == (DataValue)decimalValue);
 			}
-			if (value is bool)
+			else if (value is bool)
 			{
-				return (bool)value;
+				bool boolValue = (bool)value;
+				query.AddWhere(r => r.tf[column] == (DataValue)boolValue);
 			}
-			if (value is DateTime)
+			else if (value is DateTime)
 			{
-				return (DateTime)value;
+				DateTime dateValue = (DateTime)value;
+				query.AddWhere(r => r.tf[column] == (DataValue)dateValue);
 			}
-			return (DataValue)Convert.ToString(value, CultureInfo.InvariantCulture);
+			else
+			{
+				string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+				query.AddWhere(r => r.tf[column] == (DataValue)text);
+			}
 		}
 
 		private static string Format(object value)

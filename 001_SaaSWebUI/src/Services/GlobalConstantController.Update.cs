@@ -14,7 +14,8 @@ namespace SaaS.WebUI.Services
 		{
 			if (updateGCList == null || updateGCList.Count == 0)
 			{
-				return false;
+				// nothing to update: no constant was changed elsewhere
+				return true;
 			}
 
 			bool updated = false;

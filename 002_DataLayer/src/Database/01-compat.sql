@@ -195,15 +195,21 @@ CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS sys.messages (message_id integer, language_id smallint, severity smallint, text citext);
 
 -- INFORMATION_SCHEMA (the translator reads it from here): the catalog views with their names as citext, so that
--- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table
+-- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table; COLUMNS names SQL Server's types
+-- (citext is nvarchar(max), boolean bit, timestamp datetime ...), as the schema code maps them
 CREATE SCHEMA tsql_information_schema;
 CREATE VIEW tsql_information_schema.tables AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, (CASE table_type WHEN 'VIEW' THEN 'VIEW' ELSE 'BASE TABLE' END)::citext AS table_type
 FROM information_schema.tables WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
 CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
-    column_default::citext AS column_default, is_nullable::citext AS is_nullable, data_type::citext AS data_type,
-    character_maximum_length::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
+    column_default::citext AS column_default, is_nullable::citext AS is_nullable,
+    (CASE udt_name WHEN 'citext' THEN 'nvarchar' WHEN 'text' THEN 'nvarchar' WHEN 'varchar' THEN 'nvarchar' WHEN 'bool' THEN 'bit'
+      WHEN 'timestamp' THEN 'datetime' WHEN 'int2' THEN 'smallint' WHEN 'int4' THEN 'int' WHEN 'int8' THEN 'bigint'
+      WHEN 'numeric' THEN 'decimal' WHEN 'float8' THEN 'float' WHEN 'bytea' THEN 'varbinary' WHEN 'uuid' THEN 'uniqueidentifier'
+      ELSE data_type END)::citext AS data_type,
+    (CASE WHEN udt_name IN ('citext', 'text') OR udt_name = 'bytea' THEN -1 ELSE character_maximum_length END)::int AS character_maximum_length,
+    numeric_precision::int AS numeric_precision,
     numeric_scale::int AS numeric_scale, collation_name::citext AS collation_name
 FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
 CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,

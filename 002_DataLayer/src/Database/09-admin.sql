@@ -19,3 +19,7 @@ CREATE OR REPLACE VIEW bradalin_def_settings AS SELECT * FROM frs_def_settings;
 -- Validation lists: who owns a list (AdminAPI.UpdateValidationList reads IsBradalinOwned from the row)
 ALTER TABLE frs_def_validation_lists ADD COLUMN IF NOT EXISTS isbradalinowned boolean NOT NULL DEFAULT false;
 CREATE OR REPLACE VIEW bradalin_def_validation_lists AS SELECT * FROM frs_def_validation_lists;
+
+-- Global constants: a constant that the designer adds is enabled (GlobalConstantController.saveGlobalConstants)
+ALTER TABLE frs_def_global_constants ADD COLUMN IF NOT EXISTS enabled boolean NOT NULL DEFAULT true;
+CREATE OR REPLACE VIEW bradalin_def_global_constants AS SELECT * FROM frs_def_global_constants;
