@@ -98,7 +98,7 @@ namespace SaaS.BusinessRules
             var table = Meta.Writable.Get<TableMetaData>(tableRef, sessionContext);
             if (table == null)
                 return null;
-            table.LastModified = DateTime.UtcNow;
+            // the update stamps LastModified; the read value is the one that the stored row is checked against
             return Meta.Writable.Update(table, sessionContext);
         }
 
