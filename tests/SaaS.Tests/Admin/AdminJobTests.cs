@@ -11,7 +11,7 @@ namespace SaaS.Tests.Admin
 	public class AdminJobTests
 	{
 		/// <summary>The designer's new business object: the program's system fields and the given fields.</summary>
-		private static string NewObjectDefinition(string name, ISessionContext session, params string[] fields)
+		internal static string NewObjectDefinition(string name, ISessionContext session, params string[] fields)
 		{
 			var table = new TableMetaData
 			{
