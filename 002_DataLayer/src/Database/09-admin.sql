@@ -23,3 +23,17 @@ CREATE OR REPLACE VIEW bradalin_def_validation_lists AS SELECT * FROM frs_def_va
 -- Global constants: a constant that the designer adds is enabled (GlobalConstantController.saveGlobalConstants)
 ALTER TABLE frs_def_global_constants ADD COLUMN IF NOT EXISTS enabled boolean NOT NULL DEFAULT true;
 CREATE OR REPLACE VIEW bradalin_def_global_constants AS SELECT * FROM frs_def_global_constants;
+
+-- Metadata projects that changes are recorded under (the change log's ProjectLink; MetadataProjectController lists the
+-- open ones, the package import adds closed ones)
+CREATE TABLE IF NOT EXISTS frs_ops_project (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp,
+    name citext,
+    description citext,
+    isopen boolean NOT NULL DEFAULT true
+);
+CREATE OR REPLACE VIEW bradalin_ops_project AS SELECT * FROM frs_ops_project;

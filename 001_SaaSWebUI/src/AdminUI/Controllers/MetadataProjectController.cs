@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
 using Microsoft.AspNetCore.Http;
 
@@ -33,9 +34,25 @@ namespace SaaS.WebUI.AdminUI.Controllers
             };
         }
 
+        /// <summary>
+        /// The open metadata projects (Bradalin_ops_project) that changes can be recorded under, by name.
+        /// </summary>
         public static IEnumerable<MetadataProjectInfo> GetUserProjectList(ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            using (var connection = new Connection(sessionContext))
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddTable("Bradalin_ops_project");
+                query.AddFields("RecId", "Name", "IsOpen");
+                query.AddWhere(r => r.tf["IsOpen"] == (DataValue)true);
+                query.AddOrderBy(r => r.tf["Name"]);
+                return query.Select(r => new MetadataProjectInfo
+                {
+                    Id = r.tf["RecId"].GetString(),
+                    Name = r.tf["Name"].GetString(),
+                    IsOpen = true
+                }).ToList();
+            }
         }
 
         public static void SetActiveProject(string projectId, string providerName, HttpContext httpContext, ISessionContext sessionContext)
