@@ -42,7 +42,10 @@ namespace DataLayer
 				query.AddFields(bo.FieldNameTypes.Keys.ToArray());
 				foreach (KeyValuePair<string, object> key in keyValues)
 				{
-					AddKeyWhere(query, key.Key, key.Value);
+					string column = key.Key;
+					// the value goes into the expression as a cast, which the query turns into a parameter
+					string value = key.Value == null || key.Value == DbNull ? null : Convert.ToString(key.Value, CultureInfo.InvariantCulture);
+					query.AddWhere(r => r.tf[column] == (DataValue)value);
 				}
 
 				foreach (Record record in query)
@@ -77,45 +80,6 @@ namespace DataLayer
 				element.Add(new XElement(field, value.IsNull() ? null : Format(value.GetValue())));
 			}
 			return element;
-		}
-
-		/// <summary>column = value; the value stays in the expression (a DataValue is no run-time value) as its own type</summary>
-		private static void AddKeyWhere(Query query, string column, object value)
-		{
-			if (value == null || value == DbNull)
-			{
-				query.AddWhere(r => r.tf[column] == (DataValue)(string)null);
-			}
-			else if (value is int)
-			{
-				int intValue = (int)value;
-				query.AddWhere(r => r.tf[column] == (DataValue)intValue);
-			}
-			else if (value is long)
-			{
-				long longValue = (long)value;
-				query.AddWhere(r => r.tf[column] == (DataValue)longValue);
-			}
-			else if (value is decimal)
-			{
-				decimal decimalValue = (decimal)value;
-				query.AddWhere(r => r.tf[column] == (DataValue)decimalValue);
-			}
-			else if (value is bool)
-			{
-				bool boolValue = (bool)value;
-				query.AddWhere(r => r.tf[column] == (DataValue)boolValue);
-			}
-			else if (value is DateTime)
-			{
-				DateTime dateValue = (DateTime)value;
-				query.AddWhere(r => r.tf[column] == (DataValue)dateValue);
-			}
-			else
-			{
-				string text = Convert.ToString(value, CultureInfo.InvariantCulture);
-				query.AddWhere(r => r.tf[column] == (DataValue)text);
-			}
 		}
 
 		private static string Format(object value)

@@ -193,10 +193,42 @@ $$;
 -- sys.messages: the data layer looks up the text and severity of an error number there (Command.GetSqlServerError)
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE TABLE IF NOT EXISTS sys.messages (message_id integer, language_id smallint, severity smallint, text citext);
+-- sys.objects: the schema reader asks whether a name is a table (U) or a view (V) of the current schema (SchemaQuery)
+CREATE FUNCTION schema_id() RETURNS integer LANGUAGE sql STABLE AS 'SELECT current_schema()::regnamespace::oid::int';
+CREATE VIEW sys.objects AS SELECT c.relname::citext AS name, c.oid::int AS object_id, c.relnamespace::int AS schema_id,
+    (CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END)::citext AS type, 0 AS parent_object_id
+FROM pg_class c WHERE c.relkind IN ('r', 'v', 'p');
+CREATE VIEW sys.all_objects AS SELECT * FROM sys.objects;
+CREATE VIEW sys.tables AS SELECT * FROM sys.objects WHERE type = 'U';
+-- the tenant's tables have no T-SQL triggers
+CREATE VIEW sys.triggers AS SELECT name, object_id, parent_object_id FROM sys.objects WHERE false;
+CREATE FUNCTION object_definition(integer) RETURNS citext LANGUAGE sql STABLE AS 'SELECT NULL::citext';
+-- OBJECTPROPERTY: CnstIsClustKey (a primary key is the clustered key, as SQL Server makes it by default)
+CREATE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
+SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN (SELECT x.indisprimary::int FROM pg_index x WHERE x.indexrelid = id) END
+$$;
+-- sys.columns, sys.indexes, sys.index_columns: the schema reader's columns and indexes of a table (SchemaQuery)
+CREATE VIEW sys.columns AS SELECT a.attrelid::int AS object_id, a.attnum::int AS column_id, a.attname::citext AS name
+FROM pg_attribute a WHERE a.attnum > 0 AND NOT a.attisdropped;
+CREATE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
+    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key
+FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
+CREATE VIEW sys.index_columns AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, k.attnum::int AS column_id,
+    k.ord::int AS key_ordinal, false AS is_descending_key, (k.ord > x.indnkeyatts) AS is_included_column
+FROM pg_index x CROSS JOIN LATERAL unnest(x.indkey::int2[]) WITH ORDINALITY AS k(attnum, ord);
+CREATE VIEW sys.all_columns AS SELECT * FROM sys.columns;
+CREATE VIEW sys.default_constraints AS SELECT ('DF_' || c.relname || '_' || a.attname)::citext AS name, d.adrelid::int AS parent_object_id,
+    d.adnum::int AS parent_column_id, ('(' || pg_get_expr(d.adbin, d.adrelid) || ')')::citext AS definition
+FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
+CREATE VIEW sys.types AS SELECT t.typname::citext AS name, t.typnamespace::int AS schema_id FROM pg_type t;
+-- full-text indexes: none (CONTAINS/FREETEXT above search without them)
+CREATE VIEW sys.fulltext_indexes AS SELECT 0 AS object_id, 0 AS unique_index_id WHERE false;
+CREATE VIEW sys.fulltext_index_columns AS SELECT 0 AS object_id, 0 AS column_id, 0 AS type_column_id WHERE false;
 
 -- INFORMATION_SCHEMA (the translator reads it from here): the catalog views with their names as citext, so that
--- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table; COLUMNS names SQL Server's types
--- (citext is nvarchar(max), boolean bit, timestamp datetime ...), as the schema code maps them
+-- SQL Server's case-insensitive TABLE_NAME = 'Frs_def_tables' finds the lower-case table
 CREATE SCHEMA tsql_information_schema;
 CREATE VIEW tsql_information_schema.tables AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, (CASE table_type WHEN 'VIEW' THEN 'VIEW' ELSE 'BASE TABLE' END)::citext AS table_type
@@ -204,86 +236,60 @@ FROM information_schema.tables WHERE table_schema NOT IN ('pg_catalog', 'informa
 CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
     column_default::citext AS column_default, is_nullable::citext AS is_nullable,
-    (CASE udt_name WHEN 'citext' THEN 'nvarchar' WHEN 'text' THEN 'nvarchar' WHEN 'varchar' THEN 'nvarchar' WHEN 'bool' THEN 'bit'
-      WHEN 'timestamp' THEN 'datetime' WHEN 'int2' THEN 'smallint' WHEN 'int4' THEN 'int' WHEN 'int8' THEN 'bigint'
-      WHEN 'numeric' THEN 'decimal' WHEN 'float8' THEN 'float' WHEN 'bytea' THEN 'varbinary' WHEN 'uuid' THEN 'uniqueidentifier'
-      ELSE data_type END)::citext AS data_type,
-    (CASE WHEN udt_name IN ('citext', 'text') OR udt_name = 'bytea' THEN -1 ELSE character_maximum_length END)::int AS character_maximum_length,
-    numeric_precision::int AS numeric_precision,
+    (CASE WHEN udt_name IN ('citext', 'text', 'varchar') THEN 'nvarchar' WHEN udt_name = 'bool' THEN 'bit'
+          WHEN udt_name = 'int4' THEN 'int' WHEN udt_name = 'int2' THEN 'smallint' WHEN udt_name = 'int8' THEN 'bigint'
+          WHEN udt_name IN ('timestamp', 'timestamptz', 'date') THEN 'datetime' WHEN udt_name = 'bytea' THEN 'varbinary'
+          WHEN udt_name = 'uuid' THEN 'uniqueidentifier' WHEN udt_name IN ('float4', 'float8') THEN 'decimal'
+          ELSE data_type END)::citext AS data_type,
+    (CASE WHEN udt_name IN ('citext', 'text', 'bytea') THEN -1 WHEN udt_name = 'varchar' THEN coalesce(character_maximum_length, -1)
+          ELSE character_maximum_length END)::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
     numeric_scale::int AS numeric_scale, collation_name::citext AS collation_name
 FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.single_table_views AS SELECT v.view_schema, v.view_name, min(v.table_schema) AS table_schema,
+    min(v.table_name) AS table_name
+FROM information_schema.view_table_usage v WHERE v.view_schema NOT IN ('pg_catalog', 'information_schema')
+GROUP BY v.view_schema, v.view_name HAVING count(*) = 1;
 CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,
     constraint_schema::citext AS constraint_schema, constraint_name::citext AS constraint_name, table_schema::citext AS table_schema,
     table_name::citext AS table_name, constraint_type::citext AS constraint_type
-FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
+-- a plain view over one table (bradalin_x over frs_x) keeps that table's primary key, as the table of that name has
+UNION ALL SELECT tc.constraint_catalog::citext, tc.constraint_schema::citext, (v.view_name || '_' || tc.constraint_name)::citext,
+    v.view_schema::citext, v.view_name::citext, tc.constraint_type::citext
+FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
+    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY';
 CREATE VIEW tsql_information_schema.key_column_usage AS SELECT constraint_schema::citext AS constraint_schema,
     constraint_name::citext AS constraint_name, table_schema::citext AS table_schema, table_name::citext AS table_name,
     column_name::citext AS column_name, ordinal_position::int AS ordinal_position
-FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
+FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
+UNION ALL SELECT k.constraint_schema::citext, (v.view_name || '_' || k.constraint_name)::citext, v.view_schema::citext,
+    v.view_name::citext, k.column_name::citext, k.ordinal_position::int
+FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
+    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY'
+JOIN information_schema.key_column_usage k ON k.constraint_schema = tc.constraint_schema AND k.constraint_name = tc.constraint_name;
 CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint_schema::citext AS constraint_schema,
     constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
     unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule
 FROM information_schema.referential_constraints;
 
--- SCHEMA_ID() and the sys catalog views that the schema code (DdlInternal, SchemaUtility) reads before and after its
--- DDL: tables (type U) and views (V) with their constraints (PK, UQ, F, C, D), columns, indexes and triggers
-CREATE FUNCTION schema_id() RETURNS integer LANGUAGE sql STABLE AS $$SELECT oid::integer FROM pg_namespace WHERE nspname = current_schema()$$;
+-- the designer's DDL (BoMetadataController, DBMaintainOperations): IF EXISTS (SELECT * FROM sys.indexes WHERE
+-- (is_unique_constraint=1 OR is_primary_key=1) ...) around its key changes, SCHEMA_ID(name), COL_NAME, the views and
+-- constraints of the sys catalog
+CREATE OR REPLACE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
+    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key,
+    EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = x.indexrelid AND k.contype = 'u') AS is_unique_constraint
+FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
 CREATE FUNCTION schema_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$SELECT oid::integer FROM pg_namespace WHERE nspname = lower(name)$$;
-CREATE VIEW sys.all_objects AS
-  SELECT c.oid::integer AS object_id, c.relname::citext AS name, c.relnamespace::integer AS schema_id, 0 AS parent_object_id,
-         (CASE WHEN c.relkind IN ('r', 'p') THEN 'U' ELSE 'V' END)::citext AS type,
-         (CASE WHEN c.relkind IN ('r', 'p') THEN 'USER_TABLE' ELSE 'VIEW' END)::citext AS type_desc
-    FROM pg_class c WHERE c.relkind IN ('r', 'p', 'v', 'm')
-  UNION ALL
-  SELECT k.oid::integer, k.conname::citext, k.connamespace::integer, k.conrelid::integer,
-         (CASE k.contype WHEN 'p' THEN 'PK' WHEN 'u' THEN 'UQ' WHEN 'f' THEN 'F' ELSE 'C' END)::citext,
-         (CASE k.contype WHEN 'p' THEN 'PRIMARY_KEY_CONSTRAINT' WHEN 'u' THEN 'UNIQUE_CONSTRAINT' WHEN 'f' THEN 'FOREIGN_KEY_CONSTRAINT'
-          ELSE 'CHECK_CONSTRAINT' END)::citext
-    FROM pg_constraint k WHERE k.contype IN ('p', 'u', 'f', 'c');
-CREATE VIEW sys.objects AS SELECT * FROM sys.all_objects WHERE schema_id <> (SELECT oid::integer FROM pg_namespace WHERE nspname = 'pg_catalog');
-CREATE VIEW sys.tables AS SELECT * FROM sys.objects WHERE type = 'U';
-CREATE VIEW sys.views AS SELECT * FROM sys.objects WHERE type = 'V';
-CREATE VIEW sys.all_columns AS
-  SELECT a.attrelid::integer AS object_id, a.attname::citext AS name, a.attnum::integer AS column_id, NOT a.attnotnull AS is_nullable,
-         format_type(a.atttypid, a.atttypmod)::citext AS type_name, a.attidentity <> '' AS is_identity
-    FROM pg_attribute a WHERE a.attnum > 0 AND NOT a.attisdropped;
-CREATE VIEW sys.columns AS SELECT * FROM sys.all_columns;
-CREATE VIEW sys.indexes AS
-  SELECT i.indrelid::integer AS object_id, c.relname::citext AS name, i.indexrelid::integer AS index_id,
-         (CASE WHEN i.indisclustered THEN 1 ELSE 2 END) AS type,
-         (CASE WHEN i.indisclustered THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc,
-         i.indisunique AS is_unique, i.indisprimary AS is_primary_key,
-         EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = i.indexrelid AND k.contype = 'u') AS is_unique_constraint,
-         false AS is_disabled, pg_get_expr(i.indpred, i.indrelid)::citext AS filter_definition
-    FROM pg_index i JOIN pg_class c ON c.oid = i.indexrelid;
-CREATE VIEW sys.index_columns AS
-  SELECT i.indrelid::integer AS object_id, i.indexrelid::integer AS index_id, k.attnum::integer AS column_id,
-         k.ord::integer AS key_ordinal, (i.indoption[k.ord - 1] & 1) = 1 AS is_descending_key, k.ord > i.indnkeyatts AS is_included_column
-    FROM pg_index i CROSS JOIN LATERAL unnest(i.indkey::smallint[]) WITH ORDINALITY AS k(attnum, ord);
-CREATE VIEW sys.key_constraints AS SELECT * FROM sys.objects WHERE type IN ('PK', 'UQ');
-CREATE VIEW sys.foreign_keys AS SELECT * FROM sys.objects WHERE type = 'F';
-CREATE VIEW sys.triggers AS
-  SELECT t.oid::integer AS object_id, t.tgname::citext AS name, t.tgrelid::integer AS parent_id, NOT (t.tgenabled = 'D') AS is_enabled
-    FROM pg_trigger t WHERE NOT t.tgisinternal;
-CREATE VIEW sys.default_constraints AS
-  SELECT d.oid::integer AS object_id, ('DF_' || c.relname || '_' || a.attname)::citext AS name, d.adrelid::integer AS parent_object_id,
-         d.adnum::integer AS parent_column_id, ('(' || pg_get_expr(d.adbin, d.adrelid) || ')')::citext AS definition
-    FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
--- no full-text catalogs: the full-text predicates are substring matches (tsql_fulltext_match)
-CREATE VIEW sys.fulltext_catalogs AS SELECT 0 AS fulltext_catalog_id, ''::citext AS name WHERE false;
-CREATE VIEW sys.fulltext_indexes AS SELECT 0 AS object_id, 0 AS unique_index_id, 0 AS fulltext_catalog_id, true AS is_enabled WHERE false;
-CREATE VIEW sys.fulltext_index_columns AS SELECT 0 AS object_id, 0 AS column_id WHERE false;
-CREATE FUNCTION object_definition(id integer) RETURNS text LANGUAGE sql STABLE AS $$
-SELECT COALESCE((SELECT pg_get_triggerdef(t.oid) FROM pg_trigger t WHERE t.oid = id),
-                (SELECT pg_get_viewdef(c.oid) FROM pg_class c WHERE c.oid = id AND c.relkind IN ('v', 'm')))
-$$;
--- OBJECTPROPERTY(id, 'CnstIsClustKey'), COL_NAME(table, column): PostgreSQL keys are not clustered
-CREATE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
-SELECT CASE WHEN id IS NULL THEN NULL WHEN lower(property) = 'cnstisclustkey' THEN 0
-            WHEN lower(property) = 'isusertable' THEN (SELECT CASE WHEN relkind IN ('r', 'p') THEN 1 ELSE 0 END FROM pg_class WHERE oid = id)
-            WHEN lower(property) = 'isview' THEN (SELECT CASE WHEN relkind IN ('v', 'm') THEN 1 ELSE 0 END FROM pg_class WHERE oid = id)
-            ELSE NULL END
-$$;
 CREATE FUNCTION col_name(table_id integer, column_id integer) RETURNS citext LANGUAGE sql STABLE AS $$
 SELECT attname::citext FROM pg_attribute WHERE attrelid = table_id AND attnum = column_id
 $$;
+CREATE VIEW sys.views AS SELECT * FROM sys.objects WHERE type = 'V';
+CREATE VIEW sys.key_constraints AS SELECT k.conname::citext AS name, k.oid::int AS object_id, k.conrelid::int AS parent_object_id,
+    (CASE k.contype WHEN 'p' THEN 'PK' ELSE 'UQ' END)::citext AS type, k.conindid::int AS unique_index_id
+FROM pg_constraint k WHERE k.contype IN ('p', 'u');
+CREATE VIEW sys.foreign_keys AS SELECT k.conname::citext AS name, k.oid::int AS object_id, k.conrelid::int AS parent_object_id,
+    k.confrelid::int AS referenced_object_id
+FROM pg_constraint k WHERE k.contype = 'f';
+CREATE VIEW sys.fulltext_catalogs AS SELECT 0 AS fulltext_catalog_id, ''::citext AS name WHERE false;
