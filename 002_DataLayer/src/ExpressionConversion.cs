@@ -621,32 +621,6 @@ namespace DataLayer
                     // Otherwise, change it to '=' operation.
                     return BinaryOperatorToSQLNode(SQLExpression.Operator.Equal, NestedExpressionToSQLNode(rowName, p1Expr, conversionContext), NestedExpressionToSQLNode(rowName, p2Expr, conversionContext), conversionContext);
 
-                case "dateadd":
-                case "datepart":
-                case "datediff":
-                    {
-                        // SQLFunctions.DateAdd/DatePart/DateDiff: the date part is a keyword of the SQL call, the other
-                        // arguments follow in SQL Server's order (DATEADD(part, number, date), DATEDIFF(part, date1, date2))
-                        bool onRecord = expression.Arguments[0].NodeType == ExpressionType.Parameter;
-                        string part = ExpressionConversion.GetExpressionValue(expression.Arguments[1]).ToString().ToLowerInvariant();
-                        var sqlArgs = methodName == "datepart"
-                            ? new[] { expression.Arguments[onRecord ? 2 : 0] }
-                            : methodName == "dateadd"
-                                ? new[] { expression.Arguments[2], expression.Arguments[onRecord ? 3 : 0] }
-                                : new[] { expression.Arguments[onRecord ? 2 : 0], expression.Arguments[onRecord ? 3 : 2] };
-                        var arguments = sqlArgs.Select(a => NestedExpressionToSQLNode(rowName, a, conversionContext).Expr).ToList();
-                        var sqlFunction = new SQLFunction((result, args) =>
-                        {
-                            result.AddText(methodName.ToUpperInvariant() + "(" + part);
-                            foreach (var arg in args)
-                            {
-                                result.AddText(",");
-                                result.AddList(arg);
-                            }
-                            result.AddText(")");
-                        }, arguments.Count, -1);
-                        return new NestedExpressionResult(new SQLExpression.FunctionSQLNode(sqlFunction, arguments));
-                    }
                 case "fetchstring":
                     {
                         SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring");

@@ -37,7 +37,7 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
-		public void InsertedValidationListIsListedWithItsBusinessObject()
+		public void InsertedValidationListKeepsItsNameAndBusinessObjectInItsRow()
 		{
 			var session = AdminSession.Admin();
 			string name = Unique("VendorNames");
@@ -45,9 +45,18 @@ namespace SaaS.Tests.Admin
 
 			Meta.Writable.Insert(list, session);
 
-			var brief = Meta.Readonly.GetAllBrief<IValidationListDefinitionBrief>(session).Single(v => v.Id == list.RecId);
-			Assert.Equal(name, brief.Name);
-			Assert.Equal("OrganizationalUnit#", brief.TableRef);
+			Assert.Equal(name, Meta.Readonly.Get<IValidationListDefinition>(list.RecId, session).Name);
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				// the row's own columns, which the list pickers read without the definition
+				query.AddTable("Frs_def_validation_lists");
+				query.AddFields("Name", "TableRef");
+				query.AddWhere(r => r.tf["RecId"] == list.RecId);
+				var row = query.Select(r => new { Name = r.tf["Name"].GetString(), TableRef = r.tf["TableRef"].GetString() }).Single();
+				Assert.Equal(name, row.Name);
+				Assert.Equal("OrganizationalUnit#", row.TableRef);
+			}
 		}
 
 		[Fact]
