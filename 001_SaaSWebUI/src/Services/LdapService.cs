@@ -265,14 +265,17 @@ namespace SaaS.WebUI.Services
             SyncProfileData(recId, configurationName, credentials, node, filters, excludedObjects, mappingInfo, excludedFilters, sessionContext, results, recId, null);
         }
 
-        /// <summary>Keeps a provider's certificate (the LDAPS validation or SAML signing certificate) on its provider record.</summary>
+        /// <summary>
+        /// Keeps a provider's certificate (the LDAPS validation or SAML signing certificate) on its provider record: the first
+        /// argument names the provider or, from the SAML metadata import, is its RecId.
+        /// </summary>
         public static void InsertCertificateAttachment(string providerName, string certificateName, X509Certificate certificate, ISessionContext sessionContext)
         {
             using (var connection = new Connection(sessionContext))
             {
                 var update = new Update("Bradalin_AuthenticationProvider") { Connection = connection };
                 update.SetValue("Certificate", certificate.GetRawCertData());
-                update.AddWhere(r => r.tf["Name"] == (DataValue)providerName);
+                update.AddWhere(r => r.tf["Name"] == (DataValue)providerName || r.tf["RecId"] == (DataValue)providerName);
                 update.Execute();
             }
         }
