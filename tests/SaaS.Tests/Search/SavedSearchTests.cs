@@ -11,7 +11,7 @@ namespace SaaS.Tests.Search
 	/// <summary>Saved searches (metadata in Frs_def_searches) run on the seeded tenant's records, and are saved, made default and deleted.</summary>
 	public class SavedSearchTests
 	{
-		private const string AllKnowledge = "8014903D979FF7B91F1B8B13D50AF4EA";
+		private const string AllKnowledge = "8014903D-979F-F7B9-1F1B-8B13D50AF4EA";
 
 		private static readonly SearchSession Admin = new SearchSession("Admin", "Admin");
 
