@@ -4,7 +4,7 @@ namespace DataLayer
 {
     public static class ObjectTableMapExtensions
     {
-        public static ObjectTable AddRelatedTable(this ObjectTableMap map, string tableKey, string tableRef, ObjectTable parentTable, string relationshipTag = null, QueryJoinKind joinKind = QueryJoinKind.Default)
+        public static ObjectTable AddRelatedTable(this ObjectTableMap map, string tableKey, string tableRef, ObjectTable parentTable, string relationshipTag = null, QueryJoinKind joinKind = QueryJoinKind.LeftOuter)
         {
             return map.AddRelatedTable(tableKey, tableRef, parentTable, relationshipTag, joinKind);
         }
