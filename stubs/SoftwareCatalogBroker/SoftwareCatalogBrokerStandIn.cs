@@ -49,6 +49,38 @@ namespace SoftwareCatalogBroker
 			return result;
 		}
 
+		/// <summary>The catalog's current copy of an object of the given kind, or null.</summary>
+		public static IGscCatalogObject Find(CatalogObject.Type type, string gscId)
+		{
+			return Catalog.FirstOrDefault(o => TypeOf(o) == type && string.Equals(o.GscId, gscId, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>The catalog object of the given kind whose values equal all the conditions' values (Condition "="), or null.</summary>
+		public static IGscCatalogObject Match(CatalogObject.Type type, GscSearchCondition[] conditions)
+		{
+			if (conditions == null || conditions.Length == 0)
+			{
+				return null;
+			}
+			return Catalog.Where(o => TypeOf(o) == type).FirstOrDefault(o => conditions.All(c =>
+			{
+				var value = o.CmdbValues.FirstOrDefault(v => string.Equals(v.Key, c.FieldName, StringComparison.OrdinalIgnoreCase)).Value;
+				return c.Condition == "=" && value != null && string.Equals(value.ToString(), Convert.ToString(c.FieldValue), StringComparison.OrdinalIgnoreCase);
+			}));
+		}
+
+		public static CatalogObject.Type TypeOf(IGscCatalogObject o)
+		{
+			if (o is Sku) return CatalogObject.Type.Sku;
+			if (o is Publisher) return CatalogObject.Type.Manufacturer;
+			if (o is ProductFamily) return CatalogObject.Type.ProductFamily;
+			if (o is SoftwareProduct) return CatalogObject.Type.SoftwareProduct;
+			if (o is SoftwareRecognitionRule) return CatalogObject.Type.InstRule;
+			if (o is LicenseModel) return CatalogObject.Type.LicenseModel;
+			if (o is SoftwareLanguage) return CatalogObject.Type.SoftwareLanguage;
+			return CatalogObject.Type.None;
+		}
+
 		private static void Set(CatalogSearchResult result, IEnumerable<IGscCatalogObject> objects)
 		{
 			result.Skus = objects.OfType<Sku>().ToList();

@@ -1,5 +1,6 @@
 using System;
 using DataLayer.Catalog;
+using SoftwareCatalogBroker;
 
 namespace DataLayer.CatalogServiceBroker
 {
@@ -7,13 +8,13 @@ namespace DataLayer.CatalogServiceBroker
     {
         public void VerifySearchResultObjectGraph(CatalogSearchResult[] searchResults, string applicationId, string loginId, string role)
         {
-            throw new NotImplementedException();
+            QueuedCatalogActionsStandIn.VerifyObjectGraph(searchResults, applicationId);
         }
 
         public void FindMatchingCatalogObjectAndVerifyObjectGraph(CatalogObject.Type type, string recId, GscSearchCondition[] uniqueSearchConditions,
             string applicationId, string loginId, string role)
         {
-            throw new NotImplementedException();
+            QueuedCatalogActionsStandIn.MatchRecord(type, recId, uniqueSearchConditions, applicationId);
         }
 
         public void ImportPurchaseData(string applicationId, string loginId, string role, string dataImportRecId)
