@@ -47,6 +47,9 @@ namespace CentralConfig.StandIn
 		public const string SurveyUrlKey = "StandIn.SurveyUrl";
 		public const string TenantCertificateKey = "StandIn.TenantCertificate";
 		public const string TenantCertificatePasswordKey = "StandIn.TenantCertificatePassword";
+		public const string InstallerFolderKey = "StandIn.InstallerFolder";
+		public const string ClientAuthenticationKeyKey = "StandIn.ClientAuthenticationKey";
+		public const string ClientRequestBaseAddressKey = "StandIn.ClientRequestBaseAddress";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -1336,24 +1339,49 @@ namespace CentralConfig.StandIn
 			return false;
 		}
 
+		/// <summary>The key the tenant's client agents authenticate with (setting StandIn.ClientAuthenticationKey); none when not set.</summary>
 		public string GetClientAuthenticationKey(string tenantId)
 		{
-			return null;
+			return IsTenant(tenantId) ? Setting(ClientAuthenticationKeyKey) : null;
 		}
 
+		/// <summary>The address the tenant's client agents send their requests to (setting StandIn.ClientRequestBaseAddress).</summary>
 		public string GetClientRequestBaseAddress(string tenantId)
 		{
-			return null;
+			return IsTenant(tenantId) ? Setting(ClientRequestBaseAddressKey) : null;
 		}
 
+		/// <summary>The highest version of the platform's client installer in the installer folder (files
+		/// ClientInstaller_{platform}_{version}.*), or null when the folder holds none.</summary>
 		public string GetClientAgentVersionByPlatform(string tenantId, string platform)
 		{
-			return null;
+			if (!IsTenant(tenantId))
+			{
+				return null;
+			}
+			string prefix = "ClientInstaller_" + platform + "_";
+			return InstallerFiles(prefix + "*")
+				.Select(f => Path.GetFileNameWithoutExtension(f).Substring(prefix.Length))
+				.Select(v => { Version parsed; return Version.TryParse(v, out parsed) ? parsed : null; })
+				.Where(v => v != null).OrderByDescending(v => v).Select(v => v.ToString()).FirstOrDefault();
 		}
 
+		/// <summary>The installer binary {installerType}_{platform}_{version}.* of the installer folder (setting StandIn.InstallerFolder).</summary>
 		public byte[] GetInstallerByInstallerTypePlatformVersion(string version, string platform, string installerType)
 		{
-			return null;
+			var file = InstallerFiles(installerType + "_" + platform + "_" + version + ".*").FirstOrDefault();
+			return file == null ? null : File.ReadAllBytes(file);
+		}
+
+		private static string[] InstallerFiles(string pattern)
+		{
+			var folder = Setting(InstallerFolderKey);
+			if (folder == null)
+			{
+				return new string[0];
+			}
+			folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder.StartsWith("~/") ? folder.Substring(2) : folder));
+			return Directory.Exists(folder) ? Directory.GetFiles(folder, pattern) : new string[0];
 		}
 
 		public TelemetryConfig GetTelemetryConfig()

@@ -138,7 +138,7 @@ namespace SaaS.WebUI.AdminUI.handlers
             {
                 ZipEntry entry =
                     new ZipEntry(file.FullName.Replace(
-                        Path.Combine(basePath, targetFolder) + "\\",
+                        Path.Combine(basePath, targetFolder) + Path.DirectorySeparatorChar,
                         string.Empty))
                     { CompressionMethod = CompressionMethod.Deflated };
                 zipStream.PutNextEntry(entry);
