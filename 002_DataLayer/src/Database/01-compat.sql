@@ -271,3 +271,25 @@ CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint
     constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
     unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule
 FROM information_schema.referential_constraints;
+
+-- the designer's DDL (BoMetadataController, DBMaintainOperations): IF EXISTS (SELECT * FROM sys.indexes WHERE
+-- (is_unique_constraint=1 OR is_primary_key=1) ...) around its key changes, SCHEMA_ID(name), COL_NAME, the views and
+-- constraints of the sys catalog
+CREATE OR REPLACE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
+    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key,
+    EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = x.indexrelid AND k.contype = 'u') AS is_unique_constraint
+FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
+CREATE FUNCTION schema_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$SELECT oid::integer FROM pg_namespace WHERE nspname = lower(name)$$;
+CREATE FUNCTION col_name(table_id integer, column_id integer) RETURNS citext LANGUAGE sql STABLE AS $$
+SELECT attname::citext FROM pg_attribute WHERE attrelid = table_id AND attnum = column_id
+$$;
+CREATE VIEW sys.views AS SELECT * FROM sys.objects WHERE type = 'V';
+CREATE VIEW sys.key_constraints AS SELECT k.conname::citext AS name, k.oid::int AS object_id, k.conrelid::int AS parent_object_id,
+    (CASE k.contype WHEN 'p' THEN 'PK' ELSE 'UQ' END)::citext AS type, k.conindid::int AS unique_index_id
+FROM pg_constraint k WHERE k.contype IN ('p', 'u');
+CREATE VIEW sys.foreign_keys AS SELECT k.conname::citext AS name, k.oid::int AS object_id, k.conrelid::int AS parent_object_id,
+    k.confrelid::int AS referenced_object_id
+FROM pg_constraint k WHERE k.contype = 'f';
+CREATE VIEW sys.fulltext_catalogs AS SELECT 0 AS fulltext_catalog_id, ''::citext AS name WHERE false;
