@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
@@ -7,9 +8,13 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_tables", "TableRef")]
 	public class TableMetaData : IMetaData, ITableMetaData, IObjectDef
 	{
+		[DBField]
 		public string TableRef { get; set; }
+		[DBField]
 		public string TableName { get; set; }
+		[DBField]
 		public string DesignerName { get; set; }
+		[DBField]
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public Dictionary<string, FieldMetaData> Fields { get; set; }
@@ -41,6 +46,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool PureValidationObject { get; set; }
 		public string ModalForm { get; set; }
 		public string IsNeuronsWorkflowExecutedFieldRef { get; set; }
+		[DBField("IsSystem")]
 		public bool System { get; set; }
 		public bool IsBradalinOwned { get; set; }
 		public bool IsFrsOwned { get; set; }
