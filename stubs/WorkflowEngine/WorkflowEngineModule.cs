@@ -1,6 +1,7 @@
 // Stands in for the workflow engine service's own schedule (see WorkflowEngine.cs): after each request that carries a
 // session, the tenant's pending workflow events are run and the condition triggers are checked against the records
-// created or updated since the engine's last pass, once at a time per tenant. Registered in web.config.
+// created or updated since the engine's last pass, and the escalation clocks of those records are brought up to date
+// and checked for breaches (EscalationEngine.cs), once at a time per tenant. Registered in web.config.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -44,6 +45,7 @@ namespace WorkflowEngineStandIn
 				var since = LastPass.GetOrAdd(tenant, t => DateTime.UtcNow);
 				WorkflowEngine.RaiseTriggerEvents(session, since);
 				WorkflowEngine.ProcessEvents(session);
+				EscalationEngine.Pass(session, since, DateTime.UtcNow);
 				LastPass[tenant] = DateTime.UtcNow;
 			}
 			catch (Exception ex)

@@ -114,6 +114,11 @@ INSERT INTO frs_def_escalation_clock_state (recid, state) VALUES
     ('6a1f0c2e4b3d4e5f8a9b0c1d2e3f4a04', 'Obsolete')
 ON CONFLICT (recid) DO NOTHING;
 
+-- a breach action for incident escalations: the incident's priority becomes 1
+INSERT INTO frs_def_quick_actions (id, name, tableref, groupname, actiontype, definition, lastmodified, modifiedby)
+VALUES ('3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f', 'Escalate incident', 'Incident#', 'Escalation', 'UpdateObject', '{"FieldValues":[{"FieldName":"Priority","ExpressionText":"1","Overwrite":true,"FieldType":"Text","FieldLength":10,"IsHtml":false}],"Id":"3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f","Name":"Escalate incident","Description":"Raises a breached incident to priority 1","TableRef":"Incident#","GroupName":"Escalation","ActionType":"UpdateObject","RoleScopes":[],"IsDisabled":false,"IsInternal":false,"ExecConfirm":false,"ShouldSave":true,"LastModified":"0001-01-01T00:00:00Z","Revision":0,"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin')
+ON CONFLICT (id) DO NOTHING;
+
 
 -- the escalation objects as system business objects: the designer and the engine read and write them through
 -- ObjectQuery/ObjectTransaction, under the Frs_ and the Bradalin_ names the code uses; a setting owns its top and

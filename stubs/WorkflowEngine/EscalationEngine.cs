@@ -1,0 +1,269 @@
+// Stands in for the escalation side of the farm's workflow/escalation service (see WorkflowEngine.cs), which is not
+// part of this program. Like that service it keeps one escalation watch (Frs_data_escalation_watch) per record of a
+// business object that an active escalation setting covers: the schedule that the record's field values select
+// (Services/EscalationService.asmx: a top schedule and child schedules by field value), the clock state that the
+// setting's clock control field value gives (Running, Paused, Stopped), the target time computed from the schedule's
+// hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out; and when a running
+// clock passes its target it runs the schedule's breach action on the record through the program's quick-action
+// runner. Reads and writes go through the data layer.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI.Escalation.src.controllers;
+using SaaS.WebUI.Escalation.src.entities;
+
+namespace WorkflowEngineStandIn
+{
+	public static class EscalationEngine
+	{
+		public const string WatchTable = "Bradalin_data_escalation_watch";
+		public const string Running = "Running";
+		public const string Paused = "Paused";
+		public const string Stopped = "Stopped";
+
+		/// <summary>Brings the watches of the records created or updated after <paramref name="sinceUtc"/> up to date,
+		/// then runs the breach action of each running clock past its target; answers how many breaches ran.</summary>
+		public static int Pass(ISessionContext context, DateTime sinceUtc, DateTime nowUtc)
+		{
+			var schedules = new EscalationScheduleController(context);
+			var settings = new EscalationSettingController(context);
+			foreach (var top in schedules.GetTopLevelSchedules().Where(s => s.IsActive))
+			{
+				var setting = settings.GetSettingById(top.SettingId, true, true);
+				var table = string.IsNullOrEmpty(setting.TableRef) ? null : Meta.Readonly.Get<ITableMetaData>(setting.TableRef, context);
+				if (table == null)
+				{
+					continue;
+				}
+
+				var tree = Tree(schedules, top);
+				var fields = new[] { table.PrimaryKeyFieldRef, "CreatedDateTime", setting.ClockControlFieldName }
+					.Concat(tree.Select(s => s.FieldName)).Where(f => !string.IsNullOrEmpty(f) && table.Fields.ContainsKey(f))
+					.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+				var records = new List<Dictionary<string, object>>();
+				using (var conn = new Connection(context))
+				{
+					var q = new ObjectQuery(context, false) { Connection = conn };
+					var t = q.AddTable(table.TableRef);
+					foreach (var field in fields)
+					{
+						q.AddField(t.TableKey, field);
+					}
+					// a record saved without a modification stamp is looked at on every pass
+					q.AddWhere(r => r.of[t, "LastModDateTime"] > (DataValue)sinceUtc || r.of[t, "LastModDateTime"] == null, false);
+					foreach (Record r in q)
+					{
+						records.Add(fields.ToDictionary(f => f, f => r.of[t, f].IsNull() ? null : r.of[t, f].GetValue(), StringComparer.OrdinalIgnoreCase));
+					}
+				}
+
+				foreach (var record in records)
+				{
+					Watch(context, table, setting, tree, top, record, nowUtc);
+				}
+			}
+			return Breach(context, nowUtc);
+		}
+
+		/// <summary>The schedule that a record's field values select: from the top schedule down to the active child
+		/// whose field value the record has, as deep as one matches.</summary>
+		public static EscalationScheduleEntity Select(List<EscalationScheduleEntity> tree, EscalationScheduleEntity top, Func<string, string> valueOf)
+		{
+			var selected = top;
+			while (true)
+			{
+				var child = tree.FirstOrDefault(s => s.ParentId == selected.RecId && s.IsActive
+					&& string.Equals(s.FieldValue, valueOf(s.FieldName), StringComparison.OrdinalIgnoreCase));
+				if (child == null)
+				{
+					return selected;
+				}
+				selected = child;
+			}
+		}
+
+		/// <summary>The breach action of a schedule: its own, or its nearest parent's where it inherits the breach.</summary>
+		public static string BreachActionOf(List<EscalationScheduleEntity> tree, EscalationScheduleEntity schedule)
+		{
+			while (schedule != null && schedule.InheritBreach)
+			{
+				schedule = tree.FirstOrDefault(s => s.RecId == schedule.ParentId);
+			}
+			return schedule == null ? null : schedule.BreachActionId;
+		}
+
+		/// <summary>The clock state that a clock control field value gives; null where no condition names it.</summary>
+		public static string StateOf(EscalationSettingEntity setting, string value)
+		{
+			return setting.ClockControls
+				.Where(c => string.Equals(c.ClockControlFieldValue, value, StringComparison.OrdinalIgnoreCase))
+				.Select(c => c.ClockStateName).FirstOrDefault();
+		}
+
+		/// <summary>The time at which <paramref name="minutes"/> of working time of the hours of operation have passed
+		/// from <paramref name="startUtc"/>; wall-clock time where the schedule names no hours of operation.</summary>
+		public static DateTime Target(string hopId, DateTime startUtc, int minutes, IConnection conn)
+		{
+			var duration = TimeSpan.FromMinutes(Math.Max(minutes, 0));
+			return string.IsNullOrEmpty(hopId) ? startUtc + duration : HoursOfOperation.CalcTargetDate(hopId, startUtc, duration, conn);
+		}
+
+		private static int Worked(string hopId, DateTime fromUtc, DateTime toUtc, IConnection conn)
+		{
+			var span = string.IsNullOrEmpty(hopId) ? toUtc - fromUtc : HoursOfOperation.CalcDuration(hopId, fromUtc, toUtc, conn);
+			return (int)Math.Round(Math.Max(span.TotalMinutes, 0));
+		}
+
+		private static List<EscalationScheduleEntity> Tree(EscalationScheduleController schedules, EscalationScheduleEntity top)
+		{
+			var tree = new List<EscalationScheduleEntity> { top };
+			for (var i = 0; i < tree.Count; i++)
+			{
+				tree.AddRange(schedules.GetSchedulesByParentId(tree[i].RecId).Where(c => tree.All(s => s.RecId != c.RecId)));
+			}
+			return tree;
+		}
+
+		private static void Watch(ISessionContext context, ITableMetaData table, EscalationSettingEntity setting, List<EscalationScheduleEntity> tree,
+			EscalationScheduleEntity top, Dictionary<string, object> record, DateTime nowUtc)
+		{
+			Func<string, string> valueOf = f =>
+			{
+				object v;
+				return f != null && record.TryGetValue(f, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : null;
+			};
+			var recId = valueOf(table.PrimaryKeyFieldRef);
+			var schedule = Select(tree, top, valueOf);
+			var state = StateOf(setting, valueOf(setting.ClockControlFieldName));
+
+			using (var conn = new Connection(context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(WatchTable, "w", null, null, null));
+				q.AddFields("w.RecId", "w.ClockState", "w.EscScheduleLink_RecID", "w.StartDateTime", "w.ElapsedTime", "w.HOPId");
+				q.AddWhere(r => r.tf["w.ObjectId"] == recId && r.tf["w.ObjectType"] == setting.ObjectType);
+				Dictionary<string, object> watch = null;
+				foreach (Record r in q)
+				{
+					watch = new Dictionary<string, object>
+					{
+						{ "RecId", r.tf["w.RecId"].GetString() }, { "ClockState", r.tf["w.ClockState"].GetString() },
+						{ "Schedule", r.tf["w.EscScheduleLink_RecID"].GetString() }, { "Start", r.tf["w.StartDateTime"].FetchDateTime() },
+						{ "Elapsed", r.tf["w.ElapsedTime"].FetchInt() ?? 0 }, { "HOPId", r.tf["w.HOPId"].GetString() }
+					};
+					break;
+				}
+
+				if (watch == null)
+				{
+					state = state ?? Running;
+					var created = record["CreatedDateTime"] is DateTime ? (DateTime)record["CreatedDateTime"] : nowUtc;
+					var insert = new Insert(WatchTable) { Connection = conn };
+					insert.SetValue("RecId", ODB.NewGuid(context.ApplicationID()));
+					insert.SetValue("ObjectType", setting.ObjectType);
+					insert.SetValue("ObjectId", recId);
+					Set(insert, schedule, state, created, 0, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null,
+						BreachActionOf(tree, schedule), nowUtc);
+					insert.SetValue("CreatedDateTime", nowUtc);
+					insert.Execute();
+					WriteBreachField(conn, table, schedule, recId, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null);
+					return;
+				}
+
+				var oldState = (string)watch["ClockState"];
+				state = state ?? oldState;
+				var start = (DateTime?)watch["Start"] ?? nowUtc;
+				var elapsed = (int)watch["Elapsed"];
+				if (string.Equals(oldState, Running, StringComparison.OrdinalIgnoreCase) && !string.Equals(state, Running, StringComparison.OrdinalIgnoreCase))
+				{
+					elapsed += Worked((string)watch["HOPId"], start, nowUtc, conn);
+				}
+				else if (!string.Equals(oldState, Running, StringComparison.OrdinalIgnoreCase) && string.Equals(state, Running, StringComparison.OrdinalIgnoreCase))
+				{
+					start = nowUtc;
+				}
+				else if (string.Equals(oldState, state, StringComparison.OrdinalIgnoreCase) && (string)watch["Schedule"] == schedule.RecId)
+				{
+					return;
+				}
+
+				var target = string.Equals(state, Running, StringComparison.OrdinalIgnoreCase)
+					? Target(schedule.HOPId, start, schedule.TotalTime - elapsed, conn) : (DateTime?)null;
+				var update = new Update(WatchTable) { Connection = conn };
+				Set(update, schedule, state, start, elapsed, target, BreachActionOf(tree, schedule), nowUtc);
+				if (!string.Equals(state, Running, StringComparison.OrdinalIgnoreCase))
+				{
+					update.SetValue("PausedDateTime", nowUtc);
+				}
+				var watchId = (string)watch["RecId"];
+				update.AddWhere(r => r.tf["RecId"] == (DataValue)watchId);
+				update.Execute();
+				WriteBreachField(conn, table, schedule, recId, target);
+			}
+		}
+
+		private static void Set(InsertUpdate command, EscalationScheduleEntity schedule, string state, DateTime start, int elapsed, DateTime? target,
+			string breachActionId, DateTime nowUtc)
+		{
+			command.SetValue("EscScheduleLink_RecID", schedule.RecId);
+			command.SetValue("EscScheduleLink_Category", "Frs_def_escalation_schedule");
+			command.SetValue("ClockState", state);
+			command.SetValue("HOPId", schedule.HOPId);
+			command.SetValue("TotalTime", schedule.TotalTime);
+			command.SetValue("StartDateTime", start);
+			command.SetValue("ElapsedTime", elapsed);
+			command.SetValue("TargetDateTime", target);
+			command.SetValue("BreachActionId", breachActionId);
+			command.SetValue("LastModDateTime", nowUtc);
+		}
+
+		// the schedule's breach date/time field of the record gets the clock's target
+		private static void WriteBreachField(IConnection conn, ITableMetaData table, EscalationScheduleEntity schedule, string recId, DateTime? target)
+		{
+			if (target == null || string.IsNullOrEmpty(schedule.BreachDateTimeFieldName) || !table.Fields.ContainsKey(schedule.BreachDateTimeFieldName))
+			{
+				return;
+			}
+			var update = new Update(table.TableName) { Connection = conn };
+			update.SetValue(schedule.BreachDateTimeFieldName, target.Value);
+			update.AddWhere(r => r.tf[table.PrimaryKeyFieldRef] == (DataValue)recId);
+			update.Execute();
+		}
+
+		private static int Breach(ISessionContext context, DateTime nowUtc)
+		{
+			var due = new List<string[]>();
+			using (var conn = new Connection(context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(WatchTable, "w", null, null, null));
+				q.AddFields("w.RecId", "w.ObjectId", "w.BreachActionId");
+				q.AddWhere(r => r.tf["w.ClockState"] == Running && r.tf["w.TargetDateTime"] <= (DataValue)nowUtc
+					&& r.tf["w.BreachPassed"] == (DataValue)false);
+				foreach (Record r in q)
+				{
+					due.Add(new[] { r.tf["w.RecId"].GetString(), r.tf["w.ObjectId"].GetString(), r.tf["w.BreachActionId"].GetString() });
+				}
+
+				foreach (var watch in due)
+				{
+					var update = new Update(WatchTable) { Connection = conn };
+					update.SetValue("BreachPassed", true);
+					update.SetValue("BreachedDateTime", nowUtc);
+					update.SetValue("LastModDateTime", nowUtc);
+					var watchId = watch[0];
+					update.AddWhere(r => r.tf["RecId"] == (DataValue)watchId);
+					update.Execute();
+				}
+			}
+
+			foreach (var watch in due.Where(w => !string.IsNullOrEmpty(w[2])))
+			{
+				RunAction.Run(watch[2], watch[1], context, new ExecuteAction());
+			}
+			return due.Count;
+		}
+	}
+}
