@@ -41,7 +41,13 @@ namespace MetaDataDefinition.Revisions.R1
 
 		public object Clone()
 		{
-			return MemberwiseClone();
+			// the foreign key is copied too: a reversed clone (ObjectGraphBuilder) rewrites its fields
+			var clone = (RelationshipMetaData)MemberwiseClone();
+			if (ForeignKey != null)
+			{
+				clone.ForeignKey = new ForeignKeyFields { PKField = ForeignKey.PKField, FKField = ForeignKey.FKField, FKCategoryField = ForeignKey.FKCategoryField };
+			}
+			return clone;
 		}
 	}
 }

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using SaaS.Tests.DataLayer;
+using SaaS.WebUI.Escalation.src.controllers;
+using SaaS.WebUI.Escalation.src.entities;
+using WorkflowEngineStandIn;
+using Xunit;
+
+namespace SaaS.Tests.Escalation
+{
+	public class EscalationTests
+	{
+		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
+
+		// an escalation setting on a new business object's designer name, with its clock control conditions
+		private string NewSetting(string objectType, string linkField)
+		{
+			var setting = new EscalationSettingEntity
+			{
+				ObjectType = objectType, Name = objectType + " resolution", ClockControlFieldName = "Status", ObjectLinkFieldName = linkField,
+				ClockControls = new List<EscalationClockControlEntity>
+				{
+					new EscalationClockControlEntity { ClockControlFieldValue = "Active", ClockStateName = "Running" },
+					new EscalationClockControlEntity { ClockControlFieldValue = "Waiting for Customer", ClockStateName = "Paused" }
+				}
+			};
+			new EscalationClockControlController(_context).SetClockControlIdsByNames(setting.ClockControls);
+			return new EscalationSettingController(_context).SaveSettingAndReturnScheduleId(setting);
+		}
+
+		[Fact]
+		public void ASavedSettingHasItsTopScheduleAndClockStates()
+		{
+			var scheduleId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+
+			var schedule = new EscalationScheduleController(_context).GetScheduleById(scheduleId);
+			var setting = new EscalationSettingController(_context).GetSettingById(schedule.SettingId, true, true);
+
+			Assert.True(schedule.IsActive);
+			Assert.Null(schedule.ParentId);
+			Assert.Equal("Incident#", setting.TableRef);
+			Assert.Equal(new[] { "Active:Running", "Waiting for Customer:Paused" },
+				setting.ClockControls.Select(c => c.ClockControlFieldValue + ":" + c.ClockStateName).OrderBy(s => s));
+			Assert.All(setting.ClockControls, c => Assert.False(string.IsNullOrEmpty(c.ClockStateId)));
+		}
+
+		[Fact]
+		public void ChildSchedulesFollowTheFieldValues()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+
+			schedules.AddEscalationSchedules(topId, "Priority", new List<string> { "1", "2" });
+
+			var children = schedules.GetSchedulesByParentId(topId);
+			Assert.Equal(new[] { "1", "2" }, children.Select(c => c.FieldValue).OrderBy(v => v));
+			Assert.All(children, c => Assert.True(c.InheritBreach && c.IsActive));
+			Assert.Equal("Incident resolution - 2 (Priority)", children.Single(c => c.FieldValue == "2").FullName);
+		}
+
+		[Fact]
+		public void InheritingTheBreachClearsTheOwnBreachAction()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			schedules.AddEscalationSchedules(topId, "Priority", new List<string> { "1" });
+			var child = schedules.GetSchedulesByParentId(topId).Single();
+			child.InheritBreach = false;
+			child.BreachActionId = "3f2b7c1d8e4a4b6c9d0e1a2b3c4d5e6f";
+			schedules.UpdateSchedule(child);
+			Assert.Equal("3f2b7c1d8e4a4b6c9d0e1a2b3c4d5e6f", schedules.GetScheduleById(child.RecId).BreachActionId);
+
+			child = schedules.GetScheduleById(child.RecId);
+			child.InheritBreach = true;
+			schedules.UpdateSchedule(child);
+
+			Assert.True(string.IsNullOrEmpty(schedules.GetScheduleById(child.RecId).BreachActionId));
+		}
+
+		[Fact]
+		public void AnIncidentsClockTargetSkipsTheWeekend()
+		{
+			var hopId = Hop();
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var top = schedules.GetScheduleById(topId);
+			top.HOPId = hopId;
+			top.TotalTime = 120;
+			schedules.UpdateSchedule(top);
+			var friday4pm = new DateTime(2026, 12, 18, 16, 0, 0);
+			var incidentId = Incident("Active", friday4pm);
+
+			EscalationEngine.Pass(_context, friday4pm.AddMinutes(-1), friday4pm.AddMinutes(5));
+
+			var watch = Watch(incidentId, top.SettingId);
+			Assert.Equal("Running", watch[0]);
+			Assert.Equal(new DateTime(2026, 12, 21, 10, 0, 0), DateTime.Parse(watch[1]));
+		}
+
+		private string Hop()
+		{
+			var def = new HOPdefinition
+			{
+				Name = "Office " + Guid.NewGuid().ToString("N"), TimeZoneId = "UTC",
+				Schedules = new List<HOPdefinition.Schedule>
+				{
+					new HOPdefinition.Schedule
+					{
+						Name = "Working hours", Open = true,
+						RecurringEvent = new RecurringEvent
+						{
+							DTStart = new DateTime(2026, 1, 5, 9, 0, 0, DateTimeKind.Utc), DTEnd = new DateTime(2026, 1, 5, 17, 0, 0, DateTimeKind.Utc),
+							RRule = new RecurrencePattern
+							{
+								Frequency = FrequencyType.Weekly,
+								ByDay = new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday }
+									.Select(d => new DaySpecifier { DayOfWeek = d }).ToList()
+							}
+						}
+					}
+				}
+			};
+			using (var conn = new Connection(_context))
+			{
+				return HOPdatabase.InsertDef(def, _context, conn);
+			}
+		}
+
+		private string Incident(string status, DateTime created)
+		{
+			var id = ODB.NewGuid();
+			using (var conn = new Connection(_context))
+			{
+				var insert = new Insert("Incident") { Connection = conn };
+				insert.SetValue("RecId", id);
+				insert.SetValue("Subject", "Escalation test");
+				insert.SetValue("Status", status);
+				insert.SetValue("Priority", "3");
+				insert.SetValue("CreatedDateTime", created);
+				insert.SetValue("LastModDateTime", created);
+				insert.Execute();
+			}
+			return id;
+		}
+
+		private string[] Watch(string recId, string settingId)
+		{
+			using (var conn = new Connection(_context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(EscalationEngine.WatchTable, "w", null, null, null));
+				q.AddFields("w.ClockState", "w.TargetDateTime");
+				q.AddWhere(r => r.tf["w.ObjectId"] == recId && r.tf["w.EscSettingLink_RecID"] == settingId);
+				foreach (global::DataLayer.Record r in q)
+				{
+					return new[] { r.tf["w.ClockState"].GetString(), Convert.ToString(r.tf["w.TargetDateTime"].FetchDateTime(), System.Globalization.CultureInfo.InvariantCulture) };
+				}
+			}
+			return null;
+		}
+	}
+}
