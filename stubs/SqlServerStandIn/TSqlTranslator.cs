@@ -5,7 +5,10 @@
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
-// column names; @@IDENTITY is lastval(). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// column names; @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
+// PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
+// CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped; IF [NOT] EXISTS (query) statement (the schema
+// code's conditional DDL, without parameters); DROP INDEX x ON t is DROP INDEX x runs as DO $$ BEGIN IF [NOT] EXISTS (query) THEN statement; END IF; END $$. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -62,10 +65,12 @@ namespace SqlServerStandIn
 			DropDboPrefix(tokens);
 			DropSetOptions(tokens);
 			DropHints(tokens);
+			RewriteDdlColumnTypes(tokens);
 			RewriteFullText(tokens);
 			RewriteFunctions(tokens);
 			QuoteReservedWords(tokens);
 			RewriteTop(tokens);
+			RewriteIfExists(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
 			var result = new TranslatedSql(Render(tokens), likeParameters);
 			if (_cache.Count > CacheLimit)
@@ -432,6 +437,129 @@ namespace SqlServerStandIn
 			var type = Word(MapType(tokens[start].Text, size));
 			tokens.RemoveRange(start, end - start);
 			tokens.Insert(start, type);
+		}
+
+		private static readonly HashSet<string> _tableConstraintWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX"
+		};
+
+		/// <summary>The column types of CREATE TABLE t (c type ..., ...), ALTER TABLE t ADD c type ..., ... and
+		/// ALTER TABLE t ALTER COLUMN c type [NOT] NULL as PostgreSQL's.</summary>
+		private static void RewriteDdlColumnTypes(List<TSqlToken> tokens)
+		{
+			for (int i = 1; i < tokens.Count; i++)
+			{
+				// DROP INDEX x ON t: a PostgreSQL index is named in its schema
+				if (tokens[i].IsWord("INDEX") && tokens[i - 1].IsWord("DROP") && i + 2 < tokens.Count && tokens[i + 2].IsWord("ON"))
+				{
+					int nameEnd = i + 4;
+					while (nameEnd + 1 < tokens.Count && tokens[nameEnd].IsSymbol("."))
+						nameEnd += 2;
+					Remove(tokens, i + 2, Math.Min(nameEnd, tokens.Count) - (i + 2));
+					continue;
+				}
+				// PRIMARY KEY / UNIQUE [NON]CLUSTERED (c ASC, ..) and CREATE .. [NON]CLUSTERED INDEX: PostgreSQL has neither
+				if ((tokens[i].IsWord("CLUSTERED") || tokens[i].IsWord("NONCLUSTERED"))
+					&& (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") || tokens[i - 1].IsWord("CREATE")))
+				{
+					Remove(tokens, i, 1);
+					if (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") && !(i < tokens.Count && tokens[i].IsWord("INDEX")))
+					{
+						int keyClose = i < tokens.Count && tokens[i].IsSymbol("(") ? FindClose(tokens, i) : -1;
+						for (int k = keyClose - 1; k > i; k--)
+						{
+							if (tokens[k].IsWord("ASC") || tokens[k].IsWord("DESC"))
+								tokens.RemoveAt(k);
+						}
+					}
+					i--;
+					continue;
+				}
+				if (!tokens[i].IsWord("TABLE"))
+					continue;
+				if (tokens[i - 1].IsWord("CREATE"))
+				{
+					int open = i + 1;
+					while (open < tokens.Count && !tokens[open].IsSymbol("(") && !tokens[open].IsSymbol(";"))
+						open++;
+					int close = open < tokens.Count && tokens[open].IsSymbol("(") ? FindClose(tokens, open) : -1;
+					if (close < 0)
+						continue;
+					var columns = SplitArguments(tokens, open, close);
+					for (int c = columns.Count - 1; c >= 0; c--)
+						ReplaceColumnType(tokens, columns[c].Key, columns[c].Value);
+				}
+				else if (tokens[i - 1].IsWord("ALTER"))
+				{
+					int j = i + 1;
+					while (j < tokens.Count && !tokens[j].IsWord("ADD") && !tokens[j].IsWord("ALTER") && !tokens[j].IsSymbol(";"))
+						j++;
+					if (j >= tokens.Count || tokens[j].IsSymbol(";"))
+						continue;
+					int end = j + 1;
+					while (end < tokens.Count && !tokens[end].IsSymbol(";"))
+						end++;
+					if (tokens[j].IsWord("ADD"))
+					{
+						var columns = SplitArguments(tokens, j, end);
+						for (int c = columns.Count - 1; c >= 0; c--)
+							ReplaceColumnType(tokens, columns[c].Key, columns[c].Value);
+					}
+					else if (j + 3 < end && tokens[j + 1].IsWord("COLUMN"))
+					{
+						var column = tokens[j + 2];
+						bool? nullable = tokens[end - 1].IsWord("NULL") ? !tokens[end - 2].IsWord("NOT") : (bool?)null;
+						int typeEnd = nullable == null ? end : nullable.Value ? end - 1 : end - 2;
+						var change = new List<TSqlToken> { Word("TYPE") };
+						change.AddRange(Slice(tokens, j + 3, typeEnd));
+						ReplaceType(change, 1, change.Count);
+						if (nullable != null)
+						{
+							change.AddRange(new[] { Symbol(",", false), Word("ALTER"), Word("COLUMN"), new TSqlToken(column.Kind, column.Text),
+								Word(nullable.Value ? "DROP" : "SET"), Word("NOT"), Word("NULL") });
+						}
+						tokens.RemoveRange(j + 3, end - (j + 3));
+						tokens.InsertRange(j + 3, change);
+					}
+				}
+			}
+		}
+
+		/// <summary>Replaces the type of the column definition [start, end) (name type[(size)] ...).</summary>
+		private static void ReplaceColumnType(List<TSqlToken> tokens, int start, int end)
+		{
+			if (end - start < 2 || _tableConstraintWords.Contains(tokens[start].Text) || tokens[start + 1].Kind != TSqlTokenKind.Word)
+				return;
+			int typeEnd = start + 2;
+			if (typeEnd < end && tokens[typeEnd].IsSymbol("("))
+				typeEnd = FindClose(tokens, typeEnd) + 1;
+			ReplaceType(tokens, start + 1, typeEnd);
+		}
+
+		/// <summary>IF [NOT] EXISTS (query) statement, a whole statement without parameters, as a DO block.</summary>
+		private static void RewriteIfExists(List<TSqlToken> tokens)
+		{
+			for (int i = 0; i < tokens.Count; i++)
+			{
+				if (!tokens[i].IsWord("IF") || (i > 0 && !tokens[i - 1].IsSymbol(";")))
+					continue;
+				int exists = i + 1 < tokens.Count && tokens[i + 1].IsWord("NOT") ? i + 2 : i + 1;
+				if (exists + 1 >= tokens.Count || !tokens[exists].IsWord("EXISTS") || !tokens[exists + 1].IsSymbol("("))
+					continue;
+				int close = FindClose(tokens, exists + 1);
+				int end = close + 1;
+				while (end < tokens.Count && !tokens[end].IsSymbol(";"))
+					end++;
+				if (close < 0 || close + 1 >= end || tokens.Skip(i).Take(end - i).Any(t => t.Kind == TSqlTokenKind.Parameter))
+					continue;
+				bool space = tokens[i].SpaceBefore;
+				tokens[i].SpaceBefore = true;
+				tokens.InsertRange(end, new[] { Symbol(";", false), Word("END"), Word("IF"), Symbol(";", false), Word("END"), Word("$$") });
+				tokens.Insert(close + 1, Word("THEN"));
+				tokens.InsertRange(i, new[] { Word("DO", space), Word("$$"), Word("BEGIN") });
+				i = end + 9;
+			}
 		}
 
 		private static void RewriteFunctions(List<TSqlToken> tokens)

@@ -8,13 +8,13 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_tables", "TableRef")]
 	public class TableMetaData : IMetaData, ITableMetaData, IObjectDef
 	{
-		[DBField]
+		[Id, DBField(DataType = DBDataType.NVarChar)]
 		public string TableRef { get; set; }
-		[DBField]
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string TableName { get; set; }
-		[DBField]
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string DesignerName { get; set; }
-		[DBField]
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public Dictionary<string, FieldMetaData> Fields { get; set; }
@@ -46,7 +46,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool PureValidationObject { get; set; }
 		public string ModalForm { get; set; }
 		public string IsNeuronsWorkflowExecutedFieldRef { get; set; }
-		[DBField("IsSystem")]
+		[DBField("IsSystem", DataType = DBDataType.Bool)]
 		public bool System { get; set; }
 		public bool IsBradalinOwned { get; set; }
 		public bool IsFrsOwned { get; set; }
