@@ -5,7 +5,7 @@
 // setting's clock control field value gives (Running, Paused, Stopped), the target time computed from the schedule's
 // hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out; and when a running
 // clock passes its target it runs the schedule's breach action on the record through the program's quick-action
-// runner. Reads and writes go through the data layer.
+// runner. A record has one watch per escalation setting. Reads and writes go through the data layer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -143,7 +143,7 @@ namespace WorkflowEngineStandIn
 				var q = new Query(null) { Connection = conn };
 				q.AddTable(new QuerySyntax.Table(WatchTable, "w", null, null, null));
 				q.AddFields("w.RecId", "w.ClockState", "w.EscScheduleLink_RecID", "w.StartDateTime", "w.ElapsedTime", "w.HOPId");
-				q.AddWhere(r => r.tf["w.ObjectId"] == recId && r.tf["w.ObjectType"] == setting.ObjectType);
+				q.AddWhere(r => r.tf["w.ObjectId"] == recId && r.tf["w.EscSettingLink_RecID"] == setting.RecId);
 				Dictionary<string, object> watch = null;
 				foreach (Record r in q)
 				{
@@ -164,6 +164,7 @@ namespace WorkflowEngineStandIn
 					insert.SetValue("RecId", ODB.NewGuid(context.ApplicationID()));
 					insert.SetValue("ObjectType", setting.ObjectType);
 					insert.SetValue("ObjectId", recId);
+					insert.SetValue("EscSettingLink_RecID", setting.RecId);
 					Set(insert, schedule, state, created, 0, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null,
 						BreachActionOf(tree, schedule), nowUtc);
 					insert.SetValue("CreatedDateTime", nowUtc);
