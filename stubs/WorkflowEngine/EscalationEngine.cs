@@ -13,6 +13,7 @@ using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI.Escalation.src.controllers;
 using SaaS.WebUI.Escalation.src.entities;
+using ServiceManager.Logging;
 
 namespace WorkflowEngineStandIn
 {
@@ -22,6 +23,7 @@ namespace WorkflowEngineStandIn
 		public const string Running = "Running";
 		public const string Paused = "Paused";
 		public const string Stopped = "Stopped";
+		private static readonly LogAccess Logger = new LogAccess();
 
 		/// <summary>Brings the watches of the records created or updated after <paramref name="sinceUtc"/> up to date,
 		/// then runs the breach action of each running clock past its target; answers how many breaches ran.</summary>
@@ -262,7 +264,16 @@ namespace WorkflowEngineStandIn
 
 			foreach (var watch in due.Where(w => !string.IsNullOrEmpty(w[2])))
 			{
-				RunAction.Run(watch[2], watch[1], context, new ExecuteAction());
+				// the schedules keep the action's id without hyphens; quick actions are found by their id as a GUID
+				Guid actionId;
+				try
+				{
+					RunAction.Run(Guid.TryParse(watch[2], out actionId) ? actionId.ToString() : watch[2], watch[1], context, new ExecuteAction());
+				}
+				catch (Exception ex)
+				{
+					Logger.LogError(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()), ex);
+				}
 			}
 			return due.Count;
 		}
