@@ -108,12 +108,16 @@ namespace WorkflowEngineStandIn
 		/// from <paramref name="startUtc"/>; wall-clock time where the schedule names no hours of operation.</summary>
 		public static DateTime Target(string hopId, DateTime startUtc, int minutes, IConnection conn)
 		{
+			// the database keeps UTC times without their kind
+			startUtc = DateTime.SpecifyKind(startUtc, DateTimeKind.Utc);
 			var duration = TimeSpan.FromMinutes(Math.Max(minutes, 0));
 			return string.IsNullOrEmpty(hopId) ? startUtc + duration : HoursOfOperation.CalcTargetDate(hopId, startUtc, duration, conn);
 		}
 
 		private static int Worked(string hopId, DateTime fromUtc, DateTime toUtc, IConnection conn)
 		{
+			fromUtc = DateTime.SpecifyKind(fromUtc, DateTimeKind.Utc);
+			toUtc = DateTime.SpecifyKind(toUtc, DateTimeKind.Utc);
 			var span = string.IsNullOrEmpty(hopId) ? toUtc - fromUtc : HoursOfOperation.CalcDuration(hopId, fromUtc, toUtc, conn);
 			return (int)Math.Round(Math.Max(span.TotalMinutes, 0));
 		}

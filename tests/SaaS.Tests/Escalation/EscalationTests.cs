@@ -96,7 +96,42 @@ namespace SaaS.Tests.Escalation
 
 			var watch = Watch(incidentId, top.SettingId);
 			Assert.Equal("Running", watch[0]);
-			Assert.Equal(new DateTime(2026, 12, 21, 10, 0, 0), DateTime.Parse(watch[1]));
+			Assert.Equal(new DateTime(2026, 12, 21, 10, 0, 0), DateTime.Parse(watch[1], System.Globalization.CultureInfo.InvariantCulture));
+		}
+
+		[Fact]
+		public void PausedTimeIsLeftOutOfTheTarget()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var top = schedules.GetScheduleById(topId);
+			top.HOPId = Hop();
+			top.TotalTime = 120;
+			schedules.UpdateSchedule(top);
+			var monday10 = new DateTime(2026, 12, 14, 10, 0, 0);
+			var incidentId = Incident("Active", monday10);
+			EscalationEngine.Pass(_context, monday10.AddMinutes(-1), monday10);
+
+			SetStatus(incidentId, "Waiting for Customer", monday10.AddMinutes(30));
+			EscalationEngine.Pass(_context, monday10.AddMinutes(29), monday10.AddMinutes(30));
+			Assert.Equal("Paused", Watch(incidentId, top.SettingId)[0]);
+			SetStatus(incidentId, "Active", monday10.AddHours(4));
+			EscalationEngine.Pass(_context, monday10.AddHours(4).AddMinutes(-1), monday10.AddHours(4));
+
+			// 30 minutes ran before the pause, 90 remain from 14:00
+			Assert.Equal(new DateTime(2026, 12, 14, 15, 30, 0), DateTime.Parse(Watch(incidentId, top.SettingId)[1], System.Globalization.CultureInfo.InvariantCulture));
+		}
+
+		private void SetStatus(string incidentId, string status, DateTime at)
+		{
+			using (var conn = new Connection(_context))
+			{
+				var update = new Update("Incident") { Connection = conn };
+				update.SetValue("Status", status);
+				update.SetValue("LastModDateTime", at);
+				update.AddWhere(r => r.tf["RecId"] == (DataValue)incidentId);
+				update.Execute();
+			}
 		}
 
 		private string Hop()
