@@ -896,6 +896,7 @@ namespace DataLayer
 							b.AddString("INNER JOIN");
 							break;
 						case QueryJoinKind.LeftOuterJoin:
+						case QueryJoinKind.Default: // a related table asked for without a join kind keeps the rows that lack it
 							b.AddString("LEFT OUTER JOIN");
 							break;
 						case QueryJoinKind.RightOuterJoin:

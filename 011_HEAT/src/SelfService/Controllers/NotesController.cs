@@ -7,7 +7,8 @@ namespace HEAT.SelfService.Controllers
 {
     public static partial class NotesController
     {
-        private const string NotesTable = "Journal#Notes";
+        private const string NotesTable = "Journal";
+        private const string NotesCategory = "Notes";
 
         public static List<JournalNote> GetNotes(string parentId, string parentTableRef, IConnection connection, ISessionContext context)
         {
@@ -23,6 +24,7 @@ namespace HEAT.SelfService.Controllers
                 query.AddTable(NotesTable);
                 query.AddWhere(r => r.tf["ParentLink_RecID"] == parentId);
                 query.AddWhere(r => r.tf["ParentLink_Category"] == category);
+                query.AddWhere(r => r.tf["Category"] == NotesCategory);
                 query.AddOrderBy(r => r.tf["CreatedDateTime"]);
                 return query.Select(r => new JournalNote
                 {

@@ -11,7 +11,7 @@ namespace HEAT.SelfService.Helpers
                 return defaultValue;
             }
 
-            return record.tf[tableName + "." + fieldName].FetchInt() ?? defaultValue;
+            return record.of[tableName, fieldName].FetchInt() ?? defaultValue;
         }
     }
 }

@@ -1,0 +1,149 @@
+-- 16-catalog2.sql: the self-service "My Items" records (FRS_MyItem, the average delivery time of each offering) with the
+-- metadata and relationships that MyItemsController's queries join: My Item -> Service Request / Incident (ParentLink),
+-- Service Request -> Request Offering, Request Offering -> its delivery average.
+
+-- a table definition as the metadata cache reads it, from (name, data type, length) triples and named relationships
+CREATE OR REPLACE FUNCTION catalog2_tabledef(p_tableref text, p_tablename text, p_display text, p_fields jsonb, p_relationships jsonb)
+RETURNS text LANGUAGE sql AS $$
+SELECT jsonb_build_object(
+    'TableRef', p_tableref, 'TableName', p_tablename, 'DesignerName', p_tablename, 'DisplayName', p_display, 'Description', p_display,
+    'Fields', (SELECT jsonb_object_agg(f->>0, jsonb_build_object('FieldName', f->>0, 'DataType', f->>1, 'Length', (f->>2)::int, 'Scale', 0,
+        'Nullable', f->>0 <> 'RecId', 'Stored', true, 'System', f->>0 IN ('RecId', 'CreatedBy', 'CreatedDateTime', 'LastModBy', 'LastModDateTime'),
+        'IsLocalizable', false, 'DisplayName', f->>0, 'Unique', false, 'DesignerName', f->>0, 'CommonlySearched', false, 'HideFromUI', false,
+        'IsInternal', false, 'IsBradalinOwned', false, 'IsFrsOwned', false, 'FieldType', 0, 'IsContractField', false, 'ComputeHash', false,
+        'IsCommonlyUsed', false)) FROM jsonb_array_elements(p_fields) f),
+    'PrimaryKeyFieldRef', 'RecId', 'ValidatedFields', '{}'::jsonb, 'Relationships', p_relationships, 'Rel2', '{}'::jsonb,
+    'ObjectType', 'Abstract', 'CompositeContracts', '[]'::jsonb, 'CalculatedRules', '{}'::jsonb, 'DisplayFieldRef', 'RecId', 'Indexes', '{}'::jsonb,
+    'AuditedFieldsAndRelationships', '[]'::jsonb, 'IsExternalData', false, 'Annotations', '{}'::jsonb, 'FieldsEncryption', '{}'::jsonb,
+    'SearchDefaultFields', '[]'::jsonb, 'SearchPreviewFields', '[]'::jsonb, 'AuditObjectChanges', false, 'AuditObjectView', false,
+    'PureValidationObject', false, 'System', false, 'IsBradalinOwned', false, 'IsFrsOwned', false, 'IsInChangeControl', false,
+    'IsRecordLockingEnabled', false, 'ClusteredPrimaryKey', false, 'CommonlyUsed', false, 'LastModified', '0001-01-01T00:00:00Z',
+    'Revision', 0, 'TenantMetaRevision', 0, 'Id', p_tableref)::text
+$$;
+
+-- a forward many-to-one relationship by foreign key (p_pk on the other table, p_fk here), keyed "TableRef.Tag" as the query's
+-- relationship lookup reads it
+CREATE OR REPLACE FUNCTION catalog2_rel(p_there text, p_tag text, p_pk text, p_fk text)
+RETURNS jsonb LANGUAGE sql AS $$
+SELECT jsonb_build_object(p_there || '.' || p_tag, jsonb_build_object('Tag', p_tag, 'DesignerName', replace(p_there, '#', '') || p_tag,
+    'DisplayName', replace(p_there, '#', ''), 'ForeignKey', jsonb_build_object('PKField', '(other)' || p_pk, 'FKField', p_fk), 'Implementation', 'ForeignKey',
+    'HereCardinality', 'Many', 'ThereCardinality', 'One', 'HereRequired', false, 'ThereRequired', false, 'HerePreventDelete', false,
+    'Direction', 'Forward', 'Binding', 'ByReference', 'FullTextSearchIndex', false, 'IsASymmetric', false, 'IsCommonlyUsed', false,
+    'IsDeprecated', false))
+$$;
+
+CREATE TABLE IF NOT EXISTS frs_myitem (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp,
+    status citext,
+    displaytext citext,
+    summary citext,
+    owner citext,
+    owner_valid citext,
+    parentcreateddatetime timestamp,
+    parentlink_category citext,
+    parentlink_recid citext,
+    secondparentlink_category citext,
+    secondparentlink_recid citext,
+    parentobjecttype citext,
+    parentid citext,
+    progressbarposition integer,
+    duedatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_myitem AS SELECT * FROM frs_myitem;
+
+-- the journal (notes are its Notes category) and the attachments that My Items counts per item
+CREATE TABLE IF NOT EXISTS journal (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    category citext,
+    subject citext,
+    notesbody citext,
+    createdby citext,
+    createddatetime timestamp,
+    parentlink_recid citext,
+    parentlink_category citext
+);
+CREATE TABLE IF NOT EXISTS attachment (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    attachname citext,
+    parentlink_recid citext,
+    parentlink_category citext,
+    createdby citext,
+    createddatetime timestamp
+);
+INSERT INTO journal (recid, category, subject, notesbody, createdby, createddatetime, parentlink_recid, parentlink_category) VALUES
+    ('B3000000000000000000000000000001', 'Notes', 'Delivery', 'The laptop ships on Monday.', 'Admin', '2026-01-01 10:00:00', '70469DE5946A4945176598BBF209179A', 'ServiceReq'),
+    ('B3000000000000000000000000000002', 'Notes', 'Model', 'A 14-inch model, please.', 'User1', '2026-01-01 11:00:00', '70469DE5946A4945176598BBF209179A', 'ServiceReq')
+ON CONFLICT (recid) DO NOTHING;
+
+ALTER TABLE servicereq ADD COLUMN IF NOT EXISTS readonly boolean NOT NULL DEFAULT false;
+ALTER TABLE incident
+    ADD COLUMN IF NOT EXISTS isworkaround boolean NOT NULL DEFAULT false,
+    ADD COLUMN IF NOT EXISTS typeofincident citext,
+    ADD COLUMN IF NOT EXISTS typeofincident_valid citext;
+
+-- average minutes from a request's creation to its close, per offering (the view's RecId is the offering's)
+CREATE OR REPLACE VIEW servicereqdeliveryavgview AS
+SELECT servicereqtemplatelink_recid AS recid,
+       CAST(avg(extract(epoch FROM (coalesce(closeddatetime, lastmoddatetime) - createddatetime)) / 60) AS integer) AS average
+FROM servicereq
+WHERE isclosed AND servicereqtemplatelink_recid IS NOT NULL AND createddatetime IS NOT NULL
+GROUP BY servicereqtemplatelink_recid;
+
+INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
+SELECT t.ref, t.name, t.name, t.display, catalog2_tabledef(t.ref, t.name, t.display, t.fields, t.rels), '2026-01-01 00:00:00', 'Admin'
+FROM (VALUES
+    ('FRS_MyItem#', 'FRS_MyItem', 'My Item'),
+    ('BRADALIN_MyItem#', 'Bradalin_MyItem', 'My Item')) AS t0(ref, name, display)
+CROSS JOIN LATERAL (SELECT t0.ref, t0.name, t0.display,
+    '[["RecId","Text",32],["CreatedBy","Text",254],["CreatedDateTime","DateTime",0],["LastModBy","Text",254],["LastModDateTime","DateTime",0],
+      ["Status","Text",50],["DisplayText","Text",254],["Summary","Text",0],["Owner","Text",254],["Owner_Valid","Text",32],
+      ["ParentCreatedDateTime","DateTime",0],["ParentLink_Category","Text",50],["ParentLink_RecID","Text",32],
+      ["SecondParentLink_Category","Text",50],["SecondParentLink_RecID","Text",32],["ParentObjectType","Text",50],["ParentID","Text",50],
+      ["ProgressBarPosition","Integer",0],["DueDateTime","DateTime",0]]'::jsonb AS fields,
+    catalog2_rel('ServiceReq#', '', 'RecId', 'ParentLink_RecID') || catalog2_rel('Incident#', '', 'RecId', 'ParentLink_RecID') AS rels) t
+ON CONFLICT (tableref) DO NOTHING;
+
+INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
+VALUES ('ServiceReqDeliveryAvgView#', 'ServiceReqDeliveryAvgView', 'ServiceReqDeliveryAvgView', 'Average Delivery Time',
+    catalog2_tabledef('ServiceReqDeliveryAvgView#', 'ServiceReqDeliveryAvgView', 'Average Delivery Time', '[["RecId","Text",32],["Average","Integer",0]]', '{}'),
+    '2026-01-01 00:00:00', 'Admin')
+ON CONFLICT (tableref) DO NOTHING;
+
+-- the fields and relationships of the request, incident and offering that My Items reads
+UPDATE frs_def_tables SET definition = jsonb_set(jsonb_set(definition::text::jsonb, '{Fields}', (definition::text::jsonb -> 'Fields')
+        || (catalog2_tabledef('x', 'x', 'x', '[["ReadOnly","Boolean",0]]', '{}')::jsonb -> 'Fields')),
+    '{Relationships}', (definition::text::jsonb -> 'Relationships') || catalog2_rel('ServiceReqTemplate#', '', 'RecId', 'ServiceReqTemplateLink_RecID'))::text
+WHERE tableref = 'ServiceReq#';
+UPDATE frs_def_tables SET definition = jsonb_set(definition::text::jsonb, '{Fields}', (definition::text::jsonb -> 'Fields')
+        || (catalog2_tabledef('x', 'x', 'x', '[["IsWorkAround","Boolean",0],["TypeOfIncident","Text",100],["TypeOfIncident_Valid","Text",32]]', '{}')::jsonb -> 'Fields'))::text
+WHERE tableref = 'Incident#';
+UPDATE frs_def_tables SET definition = jsonb_set(definition::text::jsonb, '{Relationships}', (definition::text::jsonb -> 'Relationships')
+        || catalog2_rel('ServiceReqDeliveryAvgView#', 'ServiceReqDeliveryAvgView', 'RecId', 'RecId'))::text
+WHERE tableref = 'ServiceReqTemplate#';
+
+-- the self-service role reads its items and the delivery averages
+UPDATE frs_def_role_policy
+SET definition = jsonb_set(definition::text::jsonb, '{Policy,BusinessObjectRights}',
+    (definition::text::jsonb #> '{Policy,BusinessObjectRights}') || '{"FRS_MyItem#":{"Rights":3,"DefaultFieldRights":5},"BRADALIN_MyItem#":{"Rights":3,"DefaultFieldRights":5},"ServiceReqDeliveryAvgView#":{"Rights":1,"DefaultFieldRights":1}}'::jsonb)::text
+WHERE roleid = 'SelfService';
+
+-- the seeded laptop request is of the New Laptop offering, and an earlier one of that offering was closed two days after it was made
+UPDATE servicereq SET servicereqtemplatelink_recid = '5E000000000000000000000000000001' WHERE servicereqnumber = 20001 AND servicereqtemplatelink_recid IS NULL;
+INSERT INTO servicereq (recid, createddatetime, createdby, lastmoddatetime, lastmodby, closeddatetime, servicereqnumber, subject, status, isclosed,
+    urgency, profilelink_recid, profilelink_category, servicereqtemplatelink_recid)
+VALUES ('B2000000000000000000000000000001', '2025-12-01 09:00:00', 'User1', '2025-12-03 09:00:00', 'Admin', '2025-12-03 09:00:00', 19990,
+    'Laptop for a contractor', 'Closed', true, 'Low', '6079D45FF0700CEDB2729BB1B3CD26D9', 'Employee', '5E000000000000000000000000000001')
+ON CONFLICT (recid) DO NOTHING;
+
+-- User1's items: the two seeded requests
+INSERT INTO frs_myitem (recid, createdby, createddatetime, lastmodby, lastmoddatetime, status, displaytext, owner, owner_valid,
+    parentcreateddatetime, parentlink_category, parentlink_recid, parentobjecttype, parentid)
+SELECT 'B100000000000000000000000000000' || n, 'User1', '2026-01-02 00:00:00'::timestamp + n * interval '1 hour', 'User1',
+    '2026-01-02 00:00:00'::timestamp + n * interval '1 hour', r.status, r.subject, 'User1', '6079D45FF0700CEDB2729BB1B3CD26D9',
+    r.createddatetime, 'ServiceReq', r.recid, 'Service Request', r.servicereqnumber::text
+FROM (SELECT row_number() OVER (ORDER BY servicereqnumber) AS n, * FROM servicereq WHERE servicereqnumber IN (20001, 20002)) r
+ON CONFLICT (recid) DO NOTHING;

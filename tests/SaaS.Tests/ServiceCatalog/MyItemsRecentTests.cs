@@ -1,0 +1,30 @@
+using System.Linq;
+using HEAT.MyItems.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.ServiceCatalog
+{
+	/// <summary>
+	/// My Items (C3): the self-service user's recent items through MyItemsController, joined to their requests, offerings and the
+	/// offerings' delivery averages (16-catalog2.sql).
+	/// </summary>
+	public class MyItemsRecentTests
+	{
+		private readonly CatalogSession _user = new CatalogSession("User1", "SelfService");
+
+		[Fact]
+		public void RecentItemsCarryTheirRequestAndTheOfferingsAverageDelivery()
+		{
+			var items = MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user);
+
+			Assert.Equal(new[] { "Access to the sales share", "New laptop" }, items.Select(i => i.DisplayText).Take(2));
+			var laptop = items.Single(i => i.DisplayText == "New laptop");
+			Assert.True(laptop.IsServiceRequest);
+			Assert.Equal("ServiceReq.Layout", laptop.LayoutName);
+			Assert.Equal(5, laptop.DeliveryCommitment);
+			Assert.Equal(2, laptop.NotesCount);
+			Assert.Equal(2, MyItemsController.GetRecentCount(null, _user));
+			Assert.Equal(48, laptop.AverageDeliveryTime);
+		}
+	}
+}
