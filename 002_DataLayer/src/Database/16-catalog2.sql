@@ -113,6 +113,17 @@ VALUES ('ServiceReqDeliveryAvgView#', 'ServiceReqDeliveryAvgView', 'ServiceReqDe
     '2026-01-01 00:00:00', 'Admin')
 ON CONFLICT (tableref) DO NOTHING;
 
+INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby)
+SELECT ref, '{"Id":"' || ref || '","TableRef":"' || ref || '","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}',
+    '2026-01-01 00:00:00', 'Admin'
+FROM (VALUES ('FRS_MyItem#'), ('BRADALIN_MyItem#')) AS r(ref)
+ON CONFLICT (tableref) DO NOTHING;
+
+-- an incident the self-service user edits in My Items goes back to Draft
+INSERT INTO frs_status (recid, createddatetime, createdby, lastmoddatetime, lastmodby, parenttableref, status, sortorder)
+VALUES ('B4000000000000000000000000000002', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00', 'Admin', 'Incident#', 'Draft', 0)
+ON CONFLICT (recid) DO NOTHING;
+
 -- the fields and relationships of the request, incident and offering that My Items reads
 UPDATE frs_def_tables SET definition = jsonb_set(jsonb_set(definition::text::jsonb, '{Fields}', (definition::text::jsonb -> 'Fields')
         || (catalog2_tabledef('x', 'x', 'x', '[["ReadOnly","Boolean",0]]', '{}')::jsonb -> 'Fields')),
@@ -125,10 +136,10 @@ UPDATE frs_def_tables SET definition = jsonb_set(definition::text::jsonb, '{Rela
         || catalog2_rel('ServiceReqDeliveryAvgView#', 'ServiceReqDeliveryAvgView', 'RecId', 'RecId'))::text
 WHERE tableref = 'ServiceReqTemplate#';
 
--- the self-service role reads its items and the delivery averages
+-- the self-service role reads and adds its items, reads the delivery averages and updates its incidents from My Items
 UPDATE frs_def_role_policy
 SET definition = jsonb_set(definition::text::jsonb, '{Policy,BusinessObjectRights}',
-    (definition::text::jsonb #> '{Policy,BusinessObjectRights}') || '{"FRS_MyItem#":{"Rights":3,"DefaultFieldRights":5},"BRADALIN_MyItem#":{"Rights":3,"DefaultFieldRights":5},"ServiceReqDeliveryAvgView#":{"Rights":1,"DefaultFieldRights":1}}'::jsonb)::text
+    (definition::text::jsonb #> '{Policy,BusinessObjectRights}') || '{"FRS_MyItem#":{"Rights":3,"DefaultFieldRights":5},"BRADALIN_MyItem#":{"Rights":3,"DefaultFieldRights":5},"ServiceReqDeliveryAvgView#":{"Rights":1,"DefaultFieldRights":1},"Incident#":{"Rights":7,"DefaultFieldRights":5}}'::jsonb)::text
 WHERE roleid = 'SelfService';
 
 -- the seeded laptop request is of the New Laptop offering, and an earlier one of that offering was closed two days after it was made
