@@ -55,7 +55,7 @@ CREATE TABLE IF NOT EXISTS frs_myitem (
 );
 CREATE OR REPLACE VIEW bradalin_myitem AS SELECT * FROM frs_myitem;
 
--- the journal (notes are its Notes category) and the attachments that My Items counts per item
+-- the journal (notes are its Notes category) that My Items counts per item (attachments: 13-workspace.sql)
 CREATE TABLE IF NOT EXISTS journal (
     recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
     category citext,
@@ -65,14 +65,6 @@ CREATE TABLE IF NOT EXISTS journal (
     createddatetime timestamp,
     parentlink_recid citext,
     parentlink_category citext
-);
-CREATE TABLE IF NOT EXISTS attachment (
-    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
-    attachname citext,
-    parentlink_recid citext,
-    parentlink_category citext,
-    createdby citext,
-    createddatetime timestamp
 );
 INSERT INTO journal (recid, category, subject, notesbody, createdby, createddatetime, parentlink_recid, parentlink_category) VALUES
     ('B3000000000000000000000000000001', 'Notes', 'Delivery', 'The laptop ships on Monday.', 'Admin', '2026-01-01 10:00:00', '70469DE5946A4945176598BBF209179A', 'ServiceReq'),

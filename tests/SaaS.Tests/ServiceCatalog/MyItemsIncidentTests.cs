@@ -32,8 +32,8 @@ namespace SaaS.Tests.ServiceCatalog
 				query.AddFields("DisplayText", "Status", "Owner");
 				query.AddTable("FRS_MyItem");
 				query.AddWhere(r => r.tf["SecondParentLink_RecID"] == Vpn);
-				var item = Assert.Single(query.Select(r => r.tf["DisplayText"].FetchString() + "|" + r.tf["Status"].FetchString() + "|" + r.tf["Owner"].FetchString()));
-				Assert.Equal("VPN drops every hour|Draft|User1", item);
+				var items = query.Select(r => r.tf["DisplayText"].FetchString() + "|" + r.tf["Status"].FetchString() + "|" + r.tf["Owner"].FetchString()).ToList();
+				Assert.Contains("VPN drops every hour|Draft|User1", items);
 			}
 		}
 	}

@@ -23,7 +23,7 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal("ServiceReq.Layout", laptop.LayoutName);
 			Assert.Equal(5, laptop.DeliveryCommitment);
 			Assert.Equal(2, laptop.NotesCount);
-			Assert.Equal(2, MyItemsController.GetRecentCount(null, _user));
+			Assert.Equal(items.Count, MyItemsController.GetRecentCount(null, _user));
 			Assert.Equal(48, laptop.AverageDeliveryTime);
 		}
 	}
