@@ -150,3 +150,38 @@ SELECT 'B100000000000000000000000000000' || n, 'User1', '2026-01-02 00:00:00'::t
     r.createddatetime, 'ServiceReq', r.recid, 'Service Request', r.servicereqnumber::text
 FROM (SELECT row_number() OVER (ORDER BY servicereqnumber) AS n, * FROM servicereq WHERE servicereqnumber IN (20001, 20002)) r
 ON CONFLICT (recid) DO NOTHING;
+
+-- survey responses (a session per response, sent for a record: ParentLink) and their questions and answers, which
+-- FormService.GetSurveyResults lists for the record
+CREATE TABLE IF NOT EXISTS frs_surveysession (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    createddatetime timestamp,
+    createdby citext,
+    surveyname citext,
+    respondent citext,
+    parentlink_recid citext,
+    parentlink_category citext
+);
+CREATE OR REPLACE VIEW bradalin_surveysession AS SELECT * FROM frs_surveysession;
+CREATE TABLE IF NOT EXISTS frs_surveyresults (
+    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
+    surveysessionlink_recid citext,
+    sequencenum integer,
+    question citext,
+    answer citext
+);
+CREATE OR REPLACE VIEW bradalin_surveyresults AS SELECT * FROM frs_surveyresults;
+INSERT INTO frs_surveysession (recid, createddatetime, createdby, surveyname, respondent, parentlink_recid, parentlink_category) VALUES
+    ('B5000000000000000000000000000001', '2026-01-03 09:00:00', 'User1', 'Request satisfaction', 'User1', '27A8D39B5B9401AFC0FC7A9A87B5254E', 'ServiceReq')
+ON CONFLICT (recid) DO NOTHING;
+INSERT INTO frs_surveyresults (recid, surveysessionlink_recid, sequencenum, question, answer) VALUES
+    ('B6000000000000000000000000000001', 'B5000000000000000000000000000001', 2, 'Would you use the catalog again?', 'Yes'),
+    ('B6000000000000000000000000000002', 'B5000000000000000000000000000001', 1, 'How satisfied are you with the access you got?', '4 of 5')
+ON CONFLICT (recid) DO NOTHING;
+
+-- how often a closed request or incident is followed by a survey (every Nth), which the catalog's setup reads
+INSERT INTO frs_def_global_constants (recid, name, type, description, value, issystem, createdby, createddatetime, lastmodby, lastmoddatetime)
+SELECT v.recid, v.name, 'Integer', v.description, v.value, false, 'Admin', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00'
+FROM (VALUES ('B7000000000000000000000000000001', 'ServiceReqSurveyFrequency', 'Survey every Nth fulfilled service request', '5'),
+             ('B7000000000000000000000000000002', 'IncidentSurveyFrequency', 'Survey every Nth resolved incident', '10')) AS v(recid, name, description, value)
+WHERE NOT EXISTS (SELECT 1 FROM frs_def_global_constants g WHERE g.name = v.name);
