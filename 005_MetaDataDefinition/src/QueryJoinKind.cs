@@ -2,9 +2,9 @@ namespace MetaDataDefinition
 {
 	public enum QueryJoinKind
 	{
+		Default, // default(QueryJoinKind): a join whose kind the caller leaves open
 		CrossJoin,
 		Cross = CrossJoin,
-		Default,
 		InnerJoin,
 		Inner = InnerJoin,
 		InnerMergeJoin,

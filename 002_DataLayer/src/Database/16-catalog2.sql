@@ -185,3 +185,19 @@ SELECT v.recid, v.name, 'Integer', v.description, v.value, false, 'Admin', '2026
 FROM (VALUES ('B7000000000000000000000000000001', 'ServiceReqSurveyFrequency', 'Survey every Nth fulfilled service request', '5'),
              ('B7000000000000000000000000000002', 'IncidentSurveyFrequency', 'Survey every Nth resolved incident', '10')) AS v(recid, name, description, value)
 WHERE NOT EXISTS (SELECT 1 FROM frs_def_global_constants g WHERE g.name = v.name);
+
+-- an offering's categories (many to many through ServiceReqTemplateCategory), which the REST catalog joins per offering
+UPDATE frs_def_tables SET definition = jsonb_set(definition::text::jsonb, '{Relationships}', (definition::text::jsonb -> 'Relationships')
+        || jsonb_build_object('ServiceReqCategory#.', jsonb_build_object('Tag', '', 'DesignerName', 'ServiceReqTemplateCategory',
+            'DisplayName', 'ServiceReqCategory', 'Implementation', 'LinkTable', 'LinkTableName', 'ServiceReqTemplateCategory',
+            'LinkTableFieldMapping', jsonb_build_object('ServiceReqTemplate#', 'ServiceReqTemplateLink_RecID', 'ServiceReqCategory#', 'ServiceReqCategoryLink_RecID'),
+            'HereCardinality', 'Many', 'ThereCardinality', 'Many', 'HereRequired', false, 'ThereRequired', false, 'HerePreventDelete', false,
+            'Direction', 'Forward', 'Binding', 'ByReference', 'FullTextSearchIndex', false, 'IsASymmetric', false, 'IsCommonlyUsed', false,
+            'IsDeprecated', false)))::text
+WHERE tableref = 'ServiceReqTemplate#';
+
+-- the portal marks the offerings a user keeps as favorites
+INSERT INTO frs_def_global_constants (recid, name, type, description, value, issystem, createdby, createddatetime, lastmodby, lastmoddatetime)
+SELECT 'B7000000000000000000000000000003', 'EnableServiceCatalogFavorites', 'Boolean', 'Users keep favorite request offerings', 'True', false,
+    'Admin', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00'
+WHERE NOT EXISTS (SELECT 1 FROM frs_def_global_constants g WHERE g.name = 'EnableServiceCatalogFavorites');

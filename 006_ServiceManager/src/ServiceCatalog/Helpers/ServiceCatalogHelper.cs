@@ -38,7 +38,19 @@ namespace ServiceManager.ServiceCatalog.Helpers
             {
                 return null;
             }
-            var byId = categoryTree.Where(c => c?.strRecId != null).GroupBy(c => c.strRecId).ToDictionary(g => g.Key, g => g.First());
+            // the tree holds the top-level categories with their subcategories nested under them
+            var all = new List<scServiceReqCategory>();
+            var pending = new Stack<scServiceReqCategory>(categoryTree.Where(c => c != null));
+            while (pending.Count > 0)
+            {
+                var category = pending.Pop();
+                all.Add(category);
+                foreach (var sub in (category.lstSubCategories ?? new List<scServiceReqCategory>()).Where(c => c != null))
+                {
+                    pending.Push(sub);
+                }
+            }
+            var byId = all.Where(c => c.strRecId != null).GroupBy(c => c.strRecId).ToDictionary(g => g.Key, g => g.First());
             scServiceReqCategory current;
             if (!byId.TryGetValue(categoryRecId, out current))
             {
