@@ -40,6 +40,8 @@ namespace CentralConfig.StandIn
 		public const string ConnectionStringKey = "StandIn.ConnectionString";
 		public const string ProviderNameKey = "StandIn.ProviderName";
 		public const string DisplayNameKey = "StandIn.DisplayName";
+		/// <summary>appSettings key: the tenant's default currency (ISO code; USD when not set), shown with catalog prices.</summary>
+		public const string DefaultCurrencyKey = "StandIn.DefaultCurrency";
 		public const string UseServerTimeZoneKey = "StandIn.UseServerTimeZone";
 		public const string SessionTimeoutKey = "StandIn.SessionTimeout";
 		public const string EncryptionKeyKey = "StandIn.EncryptionKey";
@@ -146,7 +148,8 @@ namespace CentralConfig.StandIn
 							MetaReadOnlyExclusionList = new List<string>(),
 							AttachmentSaveType = "Database",
 							PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
-							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout
+							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
+							TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
 						};
 					}
 
@@ -160,7 +163,9 @@ namespace CentralConfig.StandIn
 			var tenant = Tenant;
 			return tenant != null && !string.IsNullOrEmpty(tenantId)
 				&& (string.Equals(tenantId, tenant.TenantUrl, StringComparison.OrdinalIgnoreCase)
-					|| string.Equals(tenantId, tenant.TenantRecordID, StringComparison.OrdinalIgnoreCase));
+					|| string.Equals(tenantId, tenant.TenantRecordID, StringComparison.OrdinalIgnoreCase)
+					// the SOAP APIs of the on-premise installation (ServiceAPI: catalog, survey) sign in to its single tenant as "Default"
+					|| string.Equals(tenantId, "Default", StringComparison.OrdinalIgnoreCase));
 		}
 
 		private TenantConfig RequireTenant(string tenantId)

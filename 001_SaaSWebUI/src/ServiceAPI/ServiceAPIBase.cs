@@ -194,7 +194,8 @@ namespace SaaS.WebUI.ServiceAPI
         {
             var httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
 
-            var sessionContext = ContextConverter.Convert(httpContext.Session);
+            // the API's requests carry no ASP.NET session: DefaultHttpContext.Session throws unless a session feature is set
+            var sessionContext = httpContext.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>() != null ? ContextConverter.Convert(httpContext.Session) : null;
 
             var sessionInfo = WebUI.Management.ManagementInstance.AuthenticateUserById("default", userId, true, sessionContext);
             if (sessionInfo == null)
