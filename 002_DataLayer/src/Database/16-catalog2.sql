@@ -201,3 +201,10 @@ INSERT INTO frs_def_global_constants (recid, name, type, description, value, iss
 SELECT 'B7000000000000000000000000000003', 'EnableServiceCatalogFavorites', 'Boolean', 'Users keep favorite request offerings', 'True', false,
     'Admin', '2026-01-01 00:00:00', 'Admin', '2026-01-01 00:00:00'
 WHERE NOT EXISTS (SELECT 1 FROM frs_def_global_constants g WHERE g.name = 'EnableServiceCatalogFavorites');
+
+-- an offering's parameters name their parent's type (ParentLink_Category), as a copied offering's parameters are written
+ALTER TABLE servicereqtemplateparam ADD COLUMN IF NOT EXISTS parentlink_category citext;
+UPDATE servicereqtemplateparam SET parentlink_category = 'ServiceReqTemplate' WHERE parentlink_category IS NULL;
+UPDATE frs_def_tables SET definition = jsonb_set(definition::text::jsonb, '{Fields}', (definition::text::jsonb -> 'Fields')
+        || (catalog2_tabledef('x', 'x', 'x', '[["ParentLink_Category","Text",50]]', '{}')::jsonb -> 'Fields'))::text
+WHERE tableref = 'ServiceReqTemplateParam#';
