@@ -55,21 +55,7 @@ CREATE TABLE IF NOT EXISTS frs_myitem (
 );
 CREATE OR REPLACE VIEW bradalin_myitem AS SELECT * FROM frs_myitem;
 
--- the journal (notes are its Notes category) that My Items counts per item (attachments: 13-workspace.sql)
-CREATE TABLE IF NOT EXISTS journal (
-    recid citext PRIMARY KEY DEFAULT upper(replace(gen_random_uuid()::text, '-', '')),
-    category citext,
-    subject citext,
-    notesbody citext,
-    createdby citext,
-    createddatetime timestamp,
-    parentlink_recid citext,
-    parentlink_category citext
-);
-INSERT INTO journal (recid, category, subject, notesbody, createdby, createddatetime, parentlink_recid, parentlink_category) VALUES
-    ('B3000000000000000000000000000001', 'Notes', 'Delivery', 'The laptop ships on Monday.', 'Admin', '2026-01-01 10:00:00', '70469DE5946A4945176598BBF209179A', 'ServiceReq'),
-    ('B3000000000000000000000000000002', 'Notes', 'Model', 'A 14-inch model, please.', 'User1', '2026-01-01 11:00:00', '70469DE5946A4945176598BBF209179A', 'ServiceReq')
-ON CONFLICT (recid) DO NOTHING;
+-- the notes My Items counts per item are the journal's Notes entries (journal: 18-integrations2.sql); attachments: 13-workspace.sql
 
 ALTER TABLE servicereq ADD COLUMN IF NOT EXISTS readonly boolean NOT NULL DEFAULT false;
 ALTER TABLE incident
