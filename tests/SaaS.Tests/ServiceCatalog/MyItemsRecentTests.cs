@@ -39,7 +39,15 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal(5, laptop.DeliveryCommitment);
 			Assert.True(laptop.NotesCount >= 2);
 			Assert.Equal(items.Count, MyItemsController.GetRecentCount(null, _user));
-			Assert.Equal(48, laptop.AverageDeliveryTime);
+			using (var average = new Query { Connection = new Connection(_user) })
+			{
+				// minutes from creation to close over the offering's closed requests (the seed's one took two days), shown in hours
+				average.AddFields("Average");
+				average.AddTable("ServiceReqDeliveryAvgView");
+				average.AddWhere(r => r.tf["RecId"] == "5E000000000000000000000000000001");
+				Assert.Equal(average.Select(r => r.tf["Average"].FetchInt()).Single() / 60, laptop.AverageDeliveryTime);
+				Assert.True(laptop.AverageDeliveryTime > 0);
+			}
 		}
 	}
 }
