@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using DataLayer;
+using HEAT.MyItems.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.ServiceCatalog
+{
+	/// <summary>
+	/// My Items (C3): the self-service user's recent items through MyItemsController, joined to their requests, offerings and the
+	/// offerings' delivery averages (16-catalog2.sql).
+	/// </summary>
+	public class MyItemsRecentTests
+	{
+		private readonly CatalogSession _user = new CatalogSession("User1", "SelfService");
+
+		[Fact]
+		public void RecentItemsCarryTheirRequestAndTheOfferingsAverageDelivery()
+		{
+			foreach (var body in new[] { "The laptop ships on Monday.", "A 14-inch model, please." })
+			{
+				using (var note = new Insert("Journal") { Connection = new Connection(_user) })
+				{
+					note.SetValue("RecId", Guid.NewGuid().ToString("N").ToUpperInvariant());
+					note.SetValue("Category", "Notes");
+					note.SetValue("NotesBody", body);
+					note.SetValue("ParentLink_RecID", "70469DE5946A4945176598BBF209179A");
+					note.SetValue("ParentLink_Category", "ServiceReq");
+					note.Execute();
+				}
+			}
+
+			var items = MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user);
+
+			Assert.Equal(new[] { "Access to the sales share", "New laptop" }, items.Select(i => i.DisplayText).Take(2));
+			var laptop = items.Single(i => i.DisplayText == "New laptop");
+			Assert.True(laptop.IsServiceRequest);
+			Assert.Equal("ServiceReq.Layout", laptop.LayoutName);
+			Assert.Equal(5, laptop.DeliveryCommitment);
+			Assert.True(laptop.NotesCount >= 2);
+			Assert.Equal(items.Count, MyItemsController.GetRecentCount(null, _user));
+			using (var average = new Query { Connection = new Connection(_user) })
+			{
+				// minutes from creation to close over the offering's closed requests (the seed's one took two days), shown in hours
+				average.AddFields("Average");
+				average.AddTable("ServiceReqDeliveryAvgView");
+				average.AddWhere(r => r.tf["RecId"] == "5E000000000000000000000000000001");
+				Assert.Equal(average.Select(r => r.tf["Average"].FetchInt()).Single() / 60, laptop.AverageDeliveryTime);
+				Assert.True(laptop.AverageDeliveryTime > 0);
+			}
+		}
+	}
+}
