@@ -733,8 +733,8 @@ namespace DataLayer
 
             var result = new Dictionary<string, MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData>(); //key -> to distinct relationships
             AddTableRelationships(tableMeta, result);
-            if (tableMeta.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.Group)
-                AddTableRelationships(tableMeta.GetGroupBaseType(sessionContext, connection), result);
+            if (tableMeta.ObjectType is MetaDataDefinition.Revisions.R1.ObjectType.Group or MetaDataDefinition.Revisions.R1.ObjectType.Subtype)
+                AddTableRelationships(tableMeta.GetGroupBaseType(sessionContext, connection) ?? tableMeta, result);
             else if (tableMeta.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.CompositeObject)
                 foreach(var metaTable in tableMeta.CompositeContracts.Select(
                             c => Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(c, sessionContext, connection)))

@@ -429,6 +429,11 @@ namespace DataLayer
                             }
                         }
                     }
+                    else if (Statement.Values.ContainsKey(fieldName) && !string.IsNullOrEmpty(fieldValidationTable.ValidatedIdFieldRef))
+                    {
+                        // the written value is already the stored one: its validation record's id is written with it
+                        Statement.Values[fieldValidationTable.ValidatedIdFieldRef] = storeId;
+                    }
                 }
 
                 _checkedValidatedFields.Add(fieldName);

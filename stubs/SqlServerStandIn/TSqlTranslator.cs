@@ -5,7 +5,8 @@
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
-// column names; @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
+// column names, as is OFFSET where no count follows it; ORDER BY items get SQL Server's NULL order (NULLS FIRST ascending,
+// NULLS LAST descending); @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
 // PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
 // CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped; IF [NOT] EXISTS (query) statement (the schema
 // code's conditional DDL, without parameters); DROP INDEX x ON t is DROP INDEX x runs as DO $$ BEGIN IF [NOT] EXISTS (query) THEN statement; END IF; END $$. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
@@ -69,6 +70,7 @@ namespace SqlServerStandIn
 			RewriteFullText(tokens);
 			RewriteFunctions(tokens);
 			QuoteReservedWords(tokens);
+			AddNullsOrder(tokens);
 			RewriteTop(tokens);
 			RewriteIfExists(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
@@ -632,12 +634,50 @@ namespace SqlServerStandIn
 
 		private static void QuoteReservedWords(List<TSqlToken> tokens)
 		{
-			foreach (var t in tokens)
+			for (int i = 0; i < tokens.Count; i++)
 			{
-				if (t.Kind == TSqlTokenKind.Word && _postgresReserved.Contains(t.Text))
+				var t = tokens[i];
+				// OFFSET is the paging keyword when a count follows it (OFFSET 10 / @p / (expr) ROWS), else a column name
+				bool offsetColumn = t.IsWord("OFFSET") && !(i + 1 < tokens.Count && (tokens[i + 1].Kind == TSqlTokenKind.Number
+					|| tokens[i + 1].Kind == TSqlTokenKind.Parameter || tokens[i + 1].IsSymbol("(")));
+				if (t.Kind == TSqlTokenKind.Word && (_postgresReserved.Contains(t.Text) || offsetColumn))
 				{
 					t.Kind = TSqlTokenKind.QuotedIdentifier;
 					t.Text = "\"" + t.Text.ToLowerInvariant() + "\"";
+				}
+			}
+		}
+
+		/// <summary>
+		/// SQL Server sorts NULLs first ascending and last descending, PostgreSQL the other way round: each ORDER BY item
+		/// (also in OVER (...) and aggregates) without NULLS FIRST/LAST gets SQL Server's order.
+		/// </summary>
+		private static void AddNullsOrder(List<TSqlToken> tokens)
+		{
+			for (int i = tokens.Count - 2; i >= 0; i--)
+			{
+				if (!tokens[i].IsWord("ORDER") || !tokens[i + 1].IsWord("BY"))
+					continue;
+				var itemEnds = new List<int>();
+				int depth = 0, j = i + 2;
+				for (; j < tokens.Count; j++)
+				{
+					var t = tokens[j];
+					if (t.IsSymbol("(")) depth++;
+					else if (t.IsSymbol(")")) { if (depth-- == 0) break; }
+					else if (depth == 0 && t.IsSymbol(",")) itemEnds.Add(j);
+					else if (depth == 0 && (t.IsSymbol(";") || t.IsWord("OFFSET") || t.IsWord("FETCH") || t.IsWord("LIMIT") || t.IsWord("FOR")
+						|| t.IsWord("UNION") || t.IsWord("EXCEPT") || t.IsWord("INTERSECT") || t.IsWord("ROWS") || t.IsWord("RANGE")
+						|| t.IsWord("OPTION") || t.IsWord("SELECT") || t.IsWord("INSERT") || t.IsWord("UPDATE") || t.IsWord("DELETE")))
+						break;
+				}
+				itemEnds.Add(j);
+				for (int k = itemEnds.Count - 1; k >= 0; k--)
+				{
+					int end = itemEnds[k], start = k == 0 ? i + 2 : itemEnds[k - 1] + 1;
+					if (end <= start || (end - start >= 2 && tokens[end - 2].IsWord("NULLS")))
+						continue;
+					tokens.InsertRange(end, new[] { Word("NULLS"), Word(tokens[end - 1].IsWord("DESC") ? "LAST" : "FIRST") });
 				}
 			}
 		}

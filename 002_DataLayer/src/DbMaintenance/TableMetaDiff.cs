@@ -58,7 +58,7 @@ namespace DataLayer.DbMaintenance
                 tableMetaDiff.NewPrimaryKeyConstraint = DBMaintainOperations.TableMetaData2GetColumnConstraint(newTable);
             else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef == null)
                 tableMetaDiff.DeletedPrimaryKeyConstraintName = DBMaintainOperations.GetPrimaryKeyConstraintName(currentTable);
-            else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef != null && currentTable.PrimaryKeyFieldRef != newTable.PrimaryKeyFieldRef)
+            else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef != null && !string.Equals(currentTable.PrimaryKeyFieldRef, newTable.PrimaryKeyFieldRef, StringComparison.OrdinalIgnoreCase))
                 tableMetaDiff.ChangedPrimaryKeyConstraint = DBMaintainOperations.TableMetaData2GetColumnConstraint(newTable);
             foreach (Index index in tableMetaDiff.ChangedFields.SelectMany<Field, Index>((Func<Field, IEnumerable<Index>>)(f => unChangedIndexes.Where<Index>((Func<Index, bool>)(i => i.Fields.Any<IndexField>((Func<IndexField, bool>)(fi => string.Equals(fi.FieldRef, f.FieldName, StringComparison.OrdinalIgnoreCase))))))))
                 tableMetaDiff.ChangedIndexes.Add(index);

@@ -276,7 +276,7 @@ namespace DataLayer.DbMaintenance
 		/// <returns> List of field names from the current state of a table set. This list contains every unique field from every version of the table. </returns>
 		private static Dictionary<string, FieldMetaData> GetCurrentTableFields(TableSet tableSetSet)
 		{
-			var fields = new Dictionary<string, FieldMetaData>();
+			var fields = new Dictionary<string, FieldMetaData>(StringComparer.OrdinalIgnoreCase); // column names compare as on SQL Server
 			foreach (ITableMetaData tableMeta in tableSetSet._currentTableDictionary.Values)
 			{
 				foreach (FieldMetaData fieldMeta in tableMeta.Fields.Values.Where(f => f.Stored))
@@ -364,7 +364,7 @@ namespace DataLayer.DbMaintenance
 		/// <returns> List of field names for the new version. </returns>
 		private static Dictionary<string, FieldMetaData> GetNewTableFields(TableSet tableSetSet)
 		{
-			var fields = new Dictionary<string, FieldMetaData>();
+			var fields = new Dictionary<string, FieldMetaData>(StringComparer.OrdinalIgnoreCase); // column names compare as on SQL Server
 			foreach (TableMetaData tableMeta in tableSetSet.NewTableDictionary.Values)
 			{
 				foreach (IFieldMetaData fieldMeta in tableMeta.Fields.Values.Where(f => f.Stored))

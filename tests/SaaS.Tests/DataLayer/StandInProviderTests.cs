@@ -57,6 +57,26 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void NullsSortFirstAscendingAndLastDescendingAsOnSqlServer()
+		{
+			using (var connection = _db.Open())
+			{
+				var descending = new Query { Connection = connection };
+				descending.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				descending.AddFields("E0.RecId");
+				descending.AddOrderBy(r => r.tf["E0.Subject"], OrderByDirection.Descending);
+				Assert.Equal(new[] { "R5", "R4", "R2", "R1", "R3" }, descending.Select(r => r.tf["E0.RecId"].GetString()).ToList());
+
+				var ascending = new Query { Connection = connection };
+				ascending.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				ascending.AddFields("E0.RecId");
+				ascending.AddOrderBy(r => r.tf["E0.Subject"]);
+				using (var page = new PagingQuery(ascending, 0, 2) { Connection = connection })
+					Assert.Equal(new[] { "R3", "R1" }, page.Select(r => r.tf["E0.RecId"].GetString()).ToList());
+			}
+		}
+
+		[Fact]
 		public void TopQueryWithHintConcatenationAndBitCondition()
 		{
 			using (var connection = _db.Open())

@@ -49,12 +49,28 @@ namespace SaaS.Tests.Records
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Incident");
-				query.AddFields("Subject", "Status");
+				query.AddFields("Subject", "Status", "Status_Valid");
 				query.AddWhere(r => r.tf["RecId"] == recId);
-				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Status = r.tf["Status"].GetString() }).Single();
+				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Status = r.tf["Status"].GetString(), StatusValid = r.tf["Status_Valid"].GetString() }).Single();
 				Assert.Equal(subject, row.Subject);
 				Assert.Equal("Logged", row.Status);
+				Assert.Equal("B5270D313D8E18C2A5C8DB9D5E809F80", row.StatusValid); // the validation list's Logged row
 			}
+		}
+
+		[Fact]
+		public void CreateNewObjectGivesANewIncidentItsNumberCreatorAndStatusFromTheRules()
+		{
+			var session = RecordSession.Admin();
+			var newData = new ObjectCommandData { ObjectId = "(new1)", ObjectType = "Incident#", Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Subject", Value = "Mouse" } } };
+
+			// what Save.CreateNewObject answers: the rule's default values (counter, login, literal) for the new record
+			var first = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+			var second = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+
+			Assert.Equal("Admin", first["CreatedBy"]);
+			Assert.Equal("Logged", first["Status"]);
+			Assert.Equal(System.Convert.ToInt64(first["IncidentNumber"]) + 1, System.Convert.ToInt64(second["IncidentNumber"]));
 		}
 	}
 }
