@@ -115,7 +115,7 @@ namespace DataLayer
 		
         public virtual bool IsEqual( DBColumn other )
         {
-            if ( other == null || Name != other.Name || Nullable != other.Nullable )
+            if ( other == null || !string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase) || Nullable != other.Nullable )
                 return false;
 
             if ( DataType == other.DataType )
@@ -147,7 +147,7 @@ namespace DataLayer
             }
             else
             {
-                DataType = f.DataType;
+                DataType = DBDataTypeMetaData.ColumnDataType(f.DataType);
             }
 
             Name = f.FieldName;

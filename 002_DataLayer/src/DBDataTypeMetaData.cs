@@ -77,6 +77,9 @@ namespace DataLayer
 			throw new ApplicationException(S._S("DBDataTypeMetaData.GetDataTypeInfo: unexpected data type: {0}", dbType));
 		}
 
+		/// <summary>The column type that a data type is stored as (a field kind's column type; a column type itself).</summary>
+		public static DBDataType ColumnDataType(DBDataType dbType) => DbTypeDictionary.ContainsKey(dbType) ? dbType : FieldColumnType(dbType);
+
 		static private DBDataType FieldColumnType(DBDataType dbType)
 		{
 			if (dbType == DBDataType.Flag)

@@ -106,7 +106,9 @@ namespace DataLayer.DbMaintenance
             {
                 DBColumn currentColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.CurrentField);
                 DBColumn newColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.NewField);
-                if (!currentColumn.IsEqual(newColumn))
+                // an unbounded text column (nvarchar(max); PostgreSQL's citext) already holds a bounded text field's values: not narrowed
+                bool holdsText = currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && newColumn is DBColumnText && currentColumn.Nullable == newColumn.Nullable;
+                if (!currentColumn.IsEqual(newColumn) && !holdsText)
                     tableDiff.ChangedFields.Add(commonFieldsStore.NewField);
                 if (commonFieldsStore.NewField.IsLocalizable != commonFieldsStore.CurrentField.IsLocalizable || forceLocalizedFields && commonFieldsStore.CurrentField.IsLocalizable)
                 {
