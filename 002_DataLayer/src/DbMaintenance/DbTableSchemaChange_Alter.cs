@@ -79,7 +79,7 @@ internal sealed partial class DbTableSchemaChange_Alter : DbTableSchemaChange {
         if (_tableMetaDiff.NewFields.Count == 0 && _tableMetaDiff.ChangedFields.Count == 0 &&
             _tableMetaDiff.DeletedFields.Count == 0 && _tableMetaDiff.NewIndexes.Count == 0 &&
             _tableMetaDiff.ChangedIndexes.Count == 0 && _tableMetaDiff.DeletedIndexes.Count == 0 &&
-            (_currentTable.CompositeContracts.Count == 0 || SchemaQuery.ViewExists(connection, _currentTable.TableName, null))) {
+            (_currentTable.CompositeContracts == null || _currentTable.CompositeContracts.Count == 0 || SchemaQuery.ViewExists(connection, _currentTable.TableName, null))) {
             return;
         }
         DBMaintainOperations.AlterTable(_tableSchema, _tableMetaDiff, _newTable, context, connection);

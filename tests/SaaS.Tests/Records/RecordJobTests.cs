@@ -59,6 +59,37 @@ namespace SaaS.Tests.Records
 		}
 
 		[Fact]
+		public void ANewEmployeeIsLinkedToARoleThroughTheRoleAssignments()
+		{
+			var session = RecordSession.Admin();
+			string login = "guest" + System.Guid.NewGuid().ToString("N").Substring(0, 8), recId = DataModel.GetNewRecordId();
+			var errors = new SaveResponseErrors();
+
+			// what guest self-registration does: insert the employee (a group subtype) and link it to its role
+			using (var transaction = new ObjectTransaction(session))
+			{
+				transaction.AddInsert(true, "Profile#Employee", recId, new Dictionary<string, object> { ["LoginID"] = login, ["LastName"] = "Guest" }, errors);
+				transaction.AddLink(true, "Profile#Employee", recId, "Frs_def_role#", "91474FACB4801736E027F22BFE98C48F", "");
+				transaction.ExecuteAndCommit(errors, new ExecuteAction());
+			}
+
+			Assert.False(errors.HasErrors(), errors.GetMessageText());
+			using (var connection = RecordSession.Open(session))
+			using (var profile = new Query { Connection = connection })
+			using (var query = new Query { Connection = connection })
+			{
+				profile.AddTable("Profile");
+				profile.AddFields("RecId");
+				profile.AddWhere(r => r.tf["LoginID"] == login);
+				string employeeId = profile.Select(r => r.tf["RecId"].GetString()).Single();
+				query.AddTable("Frs_def_role_assignment");
+				query.AddFields("TargetID");
+				query.AddWhere(r => r.tf["SourceID"] == employeeId);
+				Assert.Equal(new[] { "91474FACB4801736E027F22BFE98C48F" }, query.Select(r => r.tf["TargetID"].GetString()).ToList()); // SelfService
+			}
+		}
+
+		[Fact]
 		public void CreateNewObjectGivesANewIncidentItsNumberCreatorAndStatusFromTheRules()
 		{
 			var session = RecordSession.Admin();
