@@ -347,6 +347,9 @@ namespace DataLayer.DbMaintenance
 				}
 				allTables.Add(item);
 				TableMetaData recreatedTable = DBMaintainOperations.CreateTableMetaDataFromSchema(item.TableName, schemaTableInfo, connection);
+				// the sync never drops data: a column that no metadata of the table names is left as it is
+				var namedFields = new HashSet<string>(newTables.Where(t => t.TableName == item.TableName).SelectMany(t => t.Fields.Keys), StringComparer.OrdinalIgnoreCase);
+				recreatedTable.Fields = recreatedTable.Fields.Where(f => namedFields.Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value, StringComparer.OrdinalIgnoreCase);
 				updatedTables.Add(item.TableName, recreatedTable);
 			}
 			Dictionary<string, TableSet> tableSet = TableSet.GetTableSetDictionary(missedTables, allTables, null, sessionContext, connection, updatedTables.Values.ToList());

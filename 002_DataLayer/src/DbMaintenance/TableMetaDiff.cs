@@ -106,9 +106,12 @@ namespace DataLayer.DbMaintenance
             {
                 DBColumn currentColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.CurrentField);
                 DBColumn newColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.NewField);
-                // an unbounded text column (nvarchar(max); PostgreSQL's citext) already holds a bounded text field's values: not narrowed
-                bool holdsText = currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && newColumn is DBColumnText && currentColumn.Nullable == newColumn.Nullable;
-                if (!currentColumn.IsEqual(newColumn) && !holdsText)
+                // a column that already holds the field's values is not narrowed (that would lose data): an unbounded text column
+                // (nvarchar(max); PostgreSQL's citext) for a text field, a number column for a number field without its precision
+                bool holdsValues = (currentColumn.Nullable || !newColumn.Nullable) && (currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && newColumn is DBColumnText
+                    || currentColumn is DBColumnNumber && newColumn is DBColumnNumber && currentColumn.DataType == newColumn.DataType && ((DBColumnNumber)newColumn).Precision == 0
+                    || currentColumn is DBColumnNumber current && current.Scale >= 4 && newColumn.DataType == MetaDataDefinition.DBDataType.CLMoney);
+                if (!currentColumn.IsEqual(newColumn) && !holdsValues)
                     tableDiff.ChangedFields.Add(commonFieldsStore.NewField);
                 if (commonFieldsStore.NewField.IsLocalizable != commonFieldsStore.CurrentField.IsLocalizable || forceLocalizedFields && commonFieldsStore.CurrentField.IsLocalizable)
                 {
