@@ -733,7 +733,7 @@ namespace DataLayer
 
             var result = new Dictionary<string, MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData>(); //key -> to distinct relationships
             AddTableRelationships(tableMeta, result);
-            if (tableMeta.ObjectType is MetaDataDefinition.Revisions.R1.ObjectType.Group or MetaDataDefinition.Revisions.R1.ObjectType.Subtype)
+            if (tableMeta.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.Group || tableMeta.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.SubType)
                 AddTableRelationships(tableMeta.GetGroupBaseType(sessionContext, connection) ?? tableMeta, result);
             else if (tableMeta.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.CompositeObject)
                 foreach(var metaTable in tableMeta.CompositeContracts.Select(
