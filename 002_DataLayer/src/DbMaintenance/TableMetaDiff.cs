@@ -58,7 +58,7 @@ namespace DataLayer.DbMaintenance
                 tableMetaDiff.NewPrimaryKeyConstraint = DBMaintainOperations.TableMetaData2GetColumnConstraint(newTable);
             else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef == null)
                 tableMetaDiff.DeletedPrimaryKeyConstraintName = DBMaintainOperations.GetPrimaryKeyConstraintName(currentTable);
-            else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef != null && currentTable.PrimaryKeyFieldRef != newTable.PrimaryKeyFieldRef)
+            else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef != null && !string.Equals(currentTable.PrimaryKeyFieldRef, newTable.PrimaryKeyFieldRef, StringComparison.OrdinalIgnoreCase))
                 tableMetaDiff.ChangedPrimaryKeyConstraint = DBMaintainOperations.TableMetaData2GetColumnConstraint(newTable);
             foreach (Index index in tableMetaDiff.ChangedFields.SelectMany<Field, Index>((Func<Field, IEnumerable<Index>>)(f => unChangedIndexes.Where<Index>((Func<Index, bool>)(i => i.Fields.Any<IndexField>((Func<IndexField, bool>)(fi => string.Equals(fi.FieldRef, f.FieldName, StringComparison.OrdinalIgnoreCase))))))))
                 tableMetaDiff.ChangedIndexes.Add(index);
@@ -106,7 +106,12 @@ namespace DataLayer.DbMaintenance
             {
                 DBColumn currentColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.CurrentField);
                 DBColumn newColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.NewField);
-                if (!currentColumn.IsEqual(newColumn))
+                // a column that already holds the field's values is not narrowed (that would lose data): an unbounded text column
+                // (nvarchar(max); PostgreSQL's citext) for a text field, a number column for a number field without its precision
+                bool holdsValues = (currentColumn.Nullable || !newColumn.Nullable) && (currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && newColumn is DBColumnText
+                    || currentColumn is DBColumnNumber && newColumn is DBColumnNumber && currentColumn.DataType == newColumn.DataType && ((DBColumnNumber)newColumn).Precision == 0
+                    || currentColumn is DBColumnNumber current && current.Scale >= 4 && newColumn.DataType == MetaDataDefinition.DBDataType.CLMoney);
+                if (!currentColumn.IsEqual(newColumn) && !holdsValues)
                     tableDiff.ChangedFields.Add(commonFieldsStore.NewField);
                 if (commonFieldsStore.NewField.IsLocalizable != commonFieldsStore.CurrentField.IsLocalizable || forceLocalizedFields && commonFieldsStore.CurrentField.IsLocalizable)
                 {

@@ -49,12 +49,59 @@ namespace SaaS.Tests.Records
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Incident");
-				query.AddFields("Subject", "Status");
+				query.AddFields("Subject", "Status", "Status_Valid");
 				query.AddWhere(r => r.tf["RecId"] == recId);
-				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Status = r.tf["Status"].GetString() }).Single();
+				var row = query.Select(r => new { Subject = r.tf["Subject"].GetString(), Status = r.tf["Status"].GetString(), StatusValid = r.tf["Status_Valid"].GetString() }).Single();
 				Assert.Equal(subject, row.Subject);
 				Assert.Equal("Logged", row.Status);
+				Assert.Equal("B5270D313D8E18C2A5C8DB9D5E809F80", row.StatusValid); // the validation list's Logged row
 			}
+		}
+
+		[Fact]
+		public void ANewEmployeeIsLinkedToARoleThroughTheRoleAssignments()
+		{
+			var session = RecordSession.Admin();
+			string login = "guest" + System.Guid.NewGuid().ToString("N").Substring(0, 8), recId = DataModel.GetNewRecordId();
+			var errors = new SaveResponseErrors();
+
+			// what guest self-registration does: insert the employee (a group subtype) and link it to its role
+			using (var transaction = new ObjectTransaction(session))
+			{
+				transaction.AddInsert(true, "Profile#Employee", recId, new Dictionary<string, object> { ["LoginID"] = login, ["LastName"] = "Guest" }, errors);
+				transaction.AddLink(true, "Profile#Employee", recId, "Frs_def_role#", "91474FACB4801736E027F22BFE98C48F", "");
+				transaction.ExecuteAndCommit(errors, new ExecuteAction());
+			}
+
+			Assert.False(errors.HasErrors(), errors.GetMessageText());
+			using (var connection = RecordSession.Open(session))
+			using (var profile = new Query { Connection = connection })
+			using (var query = new Query { Connection = connection })
+			{
+				profile.AddTable("Profile");
+				profile.AddFields("RecId");
+				profile.AddWhere(r => r.tf["LoginID"] == login);
+				string employeeId = profile.Select(r => r.tf["RecId"].GetString()).Single();
+				query.AddTable("Frs_def_role_assignment");
+				query.AddFields("TargetID");
+				query.AddWhere(r => r.tf["SourceID"] == employeeId);
+				Assert.Equal(new[] { "91474FACB4801736E027F22BFE98C48F" }, query.Select(r => r.tf["TargetID"].GetString()).ToList()); // SelfService
+			}
+		}
+
+		[Fact]
+		public void CreateNewObjectGivesANewIncidentItsNumberCreatorAndStatusFromTheRules()
+		{
+			var session = RecordSession.Admin();
+			var newData = new ObjectCommandData { ObjectId = "(new1)", ObjectType = "Incident#", Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Subject", Value = "Mouse" } } };
+
+			// what Save.CreateNewObject answers: the rule's default values (counter, login, literal) for the new record
+			var first = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+			var second = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+
+			Assert.Equal("Admin", first["CreatedBy"]);
+			Assert.Equal("Logged", first["Status"]);
+			Assert.Equal(System.Convert.ToInt64(first["IncidentNumber"]) + 1, System.Convert.ToInt64(second["IncidentNumber"]));
 		}
 	}
 }
