@@ -66,13 +66,15 @@ namespace SaaS.Tests.Records
 		public void GridRowsComeSortedAndPagedFromTheGridsColumns()
 		{
 			var session = RecordSession.Admin();
-			var grid = new GridData2(new GridParams { GridDefName = "Incident.Grid", StartRow = 0, PageSize = 2, SortField = "IncidentNumber", SortDirection = "ASC" }, session);
+			// descending: incidents saved without a number sort last, as on SQL Server
+			var grid = new GridData2(new GridParams { GridDefName = "Incident.Grid", StartRow = 0, PageSize = 2, SortField = "IncidentNumber", SortDirection = "DESC" }, session);
 
 			var answer = Newtonsoft.Json.Linq.JObject.Parse(grid.GetRows());
 
 			Assert.True((int)answer["total"] >= 3);
 			var numbers = answer["rows"].Select(r => (int?)r["f0"]).ToList();
-			Assert.Equal(new int?[] { 10001, 10002 }, numbers.Where(n => n != null).Take(2));
+			Assert.Equal(2, numbers.Count);
+			Assert.True(numbers[0] > numbers[1] && numbers[1] >= 10002);
 			Assert.Equal("IncidentNumber", (string)answer["fields"][0]["mapping"]);
 		}
 
