@@ -2,6 +2,7 @@ namespace MetaDataDefinition.Revisions.R1
 {
 	public enum SearchConditionType
 	{
+		Search,
 		CustomSearchCondition,
 		Equal,
 		Field,
@@ -10,7 +11,6 @@ namespace MetaDataDefinition.Revisions.R1
 		FullText,
 		FullTextSearch,
 		Normal,
-		Search,
 		Single,
 		MatchedText
 	}
