@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using SaaS.Tests.Records;
+using SaaS.WebUI.RestAPI.Helpers;
+using SaaS.WebUI.Services;
+using Xunit;
+
+namespace SaaS.Tests.RestApi
+{
+	public class BusinessObjectApiTests
+	{
+		private const string SeededIncident = "F235FE5CEEBA04C80C3FEE09CF89C53C";
+
+		[Fact]
+		public void GetByKeyAnswersTheIncidentOfThatRecId()
+		{
+			var session = RecordSession.Admin();
+
+			// what the OData GET incidents('RecId') asks for: a rule RecId = key without a condition type
+			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", SeededIncident, null);
+
+			Assert.Equal(SeededIncident, (string)incident.FieldValues.Single(f => f.Name == "RecId").Value);
+			Assert.Equal("Cannot connect to VPN", (string)incident.FieldValues.Single(f => f.Name == "Subject").Value);
+		}
+
+		[Fact]
+		public void DeleteRemovesTheIncident()
+		{
+			var session = RecordSession.Admin();
+			var created = new SaveBusinessObjectHelper().CreateObject(session, new ObjectCommandData
+			{
+				ObjectType = "Incident#",
+				Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Subject", Value = "Delete me" } }
+			});
+			string recId = (string)created.obj.FieldValues.Single(f => f.Name == "RecId").Value;
+
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)System.Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			var deleted = new ArchiveBusinessObjectHelper().DeleteObject(session, "Incident", recId);
+
+			Assert.True(deleted.status == "Success", deleted.exceptionReason);
+			Assert.Null(new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", recId, null));
+		}
+	}
+}
