@@ -41,5 +41,24 @@ namespace SaaS.Tests.RestApi
 			Assert.True(deleted.status == "Success", deleted.exceptionReason);
 			Assert.Null(new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", recId, null));
 		}
+
+		[Fact]
+		public void ExecuteQuickactionRunsTheEscalateActionOnTheIncident()
+		{
+			var session = RecordSession.Admin();
+			var created = new SaveBusinessObjectHelper().CreateObject(session, new ObjectCommandData
+			{
+				ObjectType = "Incident#",
+				Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Subject", Value = "Escalate me" } }
+			});
+			string recId = (string)created.obj.FieldValues.Single(f => f.Name == "RecId").Value;
+
+			// what api/rest/ExecuteQuickaction/{recId}/{quickactionId} runs: the seeded UpdateObject action "Escalate incident"
+			var response = RunAction.Run("3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f", recId, session, new ExecuteAction(), null);
+
+			Assert.False(response.errors?.errorMessages?.Count > 0);
+			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", recId, null);
+			Assert.Equal("1", incident.FieldValues.Single(f => f.Name == "Priority").Value?.ToString());
+		}
 	}
 }
