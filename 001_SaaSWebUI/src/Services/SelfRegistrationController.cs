@@ -50,7 +50,7 @@ public static partial class SelfRegistrationController
     {
         string key = null;
         GetAPIKey(tenantId, out key);
-        SessionInfo sessionInfo = SessionController.AuthorizeAPIKey(key);
+        SessionInfo sessionInfo = SessionController.AuthorizeAPIKey(key, tenantId, null, null);
         var httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
         return new SessionContext(sessionInfo, httpContext);
     }
