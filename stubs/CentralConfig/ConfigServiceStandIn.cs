@@ -886,10 +886,18 @@ namespace CentralConfig.StandIn
 
 			using (var aes = CreateAes(tenantId))
 			{
-				aes.GenerateIV();
+				// the same value gives the same cipher text (the IV is derived from it): callers look records up by encrypted
+				// values, e.g. a mobile device by its encrypted device ID
+				var plain = Encoding.UTF8.GetBytes(value);
+				using (var hmac = new HMACSHA256(aes.Key))
+				{
+					var iv = new byte[aes.BlockSize / 8];
+					Buffer.BlockCopy(hmac.ComputeHash(plain), 0, iv, 0, iv.Length);
+					aes.IV = iv;
+				}
+
 				using (var encryptor = aes.CreateEncryptor())
 				{
-					var plain = Encoding.UTF8.GetBytes(value);
 					var cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
 					var result = new byte[aes.IV.Length + cipher.Length];
 					Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);

@@ -22,3 +22,6 @@ ON CONFLICT (tableref) DO NOTHING;
 INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby)
 SELECT 'ivnt_MobileDeviceRegistration#', '{"Id":"ivnt_MobileDeviceRegistration#","TableRef":"ivnt_MobileDeviceRegistration#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin'
 WHERE NOT EXISTS (SELECT 1 FROM frs_def_rules WHERE tableref = 'ivnt_MobileDeviceRegistration#');
+-- a self-service user registers their own devices (read, add and update them, as their incidents)
+UPDATE frs_def_role_policy SET definition = jsonb_set(definition::jsonb, '{Policy,BusinessObjectRights,ivnt_MobileDeviceRegistration#}', '{"Rights":7,"DefaultFieldRights":5}'::jsonb)::text
+WHERE roleid = 'SelfService';

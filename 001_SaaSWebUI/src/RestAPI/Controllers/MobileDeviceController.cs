@@ -108,7 +108,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     }
                     // Find the Employee login details
                     string loginId = context.LoginID();
-                    OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), "employee", "LoginId", loginId);
+                    OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), new IdentityStore(context).CurrentUserTableRef, "LoginId", loginId);
                     if (response.status == "Success")
                     {
                         if (!string.IsNullOrEmpty(response.obj?.RecID))
@@ -118,6 +118,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                             boData.Fields.Add(new ObjectCommandDataFieldValue() { Name = "ivnt_EmpLink", Value = response.obj?.RecID });
                             ICenternalConfig configHelper = new CentralConfigHelper();
                             string deviceId = configHelper.EncryptData(keyValuePairs["ivnt_DeviceId"].ToString(), context.ApplicationID());
+                            // the registration keeps the device ID encrypted, as it is looked up (here and at biometric sign-in)
+                            boData.Fields.First(f => f.Name == "ivnt_DeviceId").Value = deviceId;
                             OBTATECIntegrationFindBOResponse findDeviceResponse = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), boData.ObjectType, "ivnt_DeviceId", deviceId);
                             ODataPath path = Request.ODataProperties().Path;
                             IEdmModel edmModel = Request.GetModel();
@@ -283,7 +285,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     }
                     // Find the Employee login details
                     string loginId = context.LoginID();
-                    OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), "employee", "LoginId", loginId);
+                    OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), new IdentityStore(context).CurrentUserTableRef, "LoginId", loginId);
                     if (response.status == "Success")
                     {
                         if (!string.IsNullOrEmpty(response.obj?.RecID))
@@ -306,6 +308,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                 boData.Fields.Add(new ObjectCommandDataFieldValue() { Name = "ivnt_BioMetricToken", Value = null});
                             }
                             string deviceId = configHelper.EncryptData(keyValuePairs["ivnt_DeviceId"].ToString(), context.ApplicationID());
+                            // the registration keeps the device ID encrypted, as it is looked up (here and at biometric sign-in)
+                            boData.Fields.First(f => f.Name == "ivnt_DeviceId").Value = deviceId;
                             OBTATECIntegrationFindBOResponse findDeviceResponse = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), boData.ObjectType, "ivnt_DeviceId", deviceId);
                             ODataPath path = Request.ODataProperties().Path;
                             IEdmModel edmModel = Request.GetModel();

@@ -282,6 +282,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
             MetaObject.ObjectQueryDefinition.RuleClass whereObj = new MetaObject.ObjectQueryDefinition.RuleClass
             {
                 Condition = "=",
+                ConditionType = SearchConditionType.Search,
                 Field = "RecId",
                 Value = recId
             };
@@ -346,6 +347,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
             MetaObject.ObjectQueryDefinition.RuleClass whereObj = new MetaObject.ObjectQueryDefinition.RuleClass
             {
                 Condition = "=",
+                ConditionType = SearchConditionType.Search,
                 Field = key,
                 Value = value
             };
