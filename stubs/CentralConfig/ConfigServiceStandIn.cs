@@ -877,6 +877,8 @@ namespace CentralConfig.StandIn
 
 		#region Encryption and certificates
 
+		// the farm encrypts with the tenant's key through the same service as the data layer (EncryptionController), so
+		// values encrypted here and there agree (a mobile device is looked up by its encrypted ID both ways)
 		public string Encrypt(string value, string tenantId)
 		{
 			if (value == null)
@@ -884,27 +886,8 @@ namespace CentralConfig.StandIn
 				return null;
 			}
 
-			using (var aes = CreateAes(tenantId))
-			{
-				// the same value gives the same cipher text (the IV is derived from it): callers look records up by encrypted
-				// values, e.g. a mobile device by its encrypted device ID
-				var plain = Encoding.UTF8.GetBytes(value);
-				using (var hmac = new HMACSHA256(aes.Key))
-				{
-					var iv = new byte[aes.BlockSize / 8];
-					Buffer.BlockCopy(hmac.ComputeHash(plain), 0, iv, 0, iv.Length);
-					aes.IV = iv;
-				}
-
-				using (var encryptor = aes.CreateEncryptor())
-				{
-					var cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
-					var result = new byte[aes.IV.Length + cipher.Length];
-					Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);
-					Buffer.BlockCopy(cipher, 0, result, aes.IV.Length, cipher.Length);
-					return Convert.ToBase64String(result);
-				}
-			}
+			var key = GetEncryptionKey(tenantId);
+			return new ServiceManager.Encryption.EncryptionService().Encrypt(value, key.cKey, key.tkey);
 		}
 
 		public string Decrypt(string value, string tenantId)
@@ -914,40 +897,8 @@ namespace CentralConfig.StandIn
 				return value;
 			}
 
-			var data = Convert.FromBase64String(value);
-			using (var aes = CreateAes(tenantId))
-			{
-				var iv = new byte[aes.BlockSize / 8];
-				if (data.Length <= iv.Length)
-				{
-					throw new CryptographicException("The value is not a stand-in cipher text.");
-				}
-
-				Buffer.BlockCopy(data, 0, iv, 0, iv.Length);
-				aes.IV = iv;
-				using (var decryptor = aes.CreateDecryptor())
-				{
-					var plain = decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length);
-					return Encoding.UTF8.GetString(plain);
-				}
-			}
-		}
-
-		private static Aes CreateAes(string tenantId)
-		{
-			var secret = Setting(EncryptionKeyKey);
-			if (secret == null)
-			{
-				throw new InvalidOperationException(string.Format("No encryption key is configured (appSettings key {0}).", EncryptionKeyKey));
-			}
-
-			var aes = Aes.Create();
-			using (var sha = SHA256.Create())
-			{
-				aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(secret + "|" + (tenantId ?? string.Empty).ToLowerInvariant()));
-			}
-
-			return aes;
+			var key = GetEncryptionKey(tenantId);
+			return new ServiceManager.Encryption.EncryptionService().Decrypt(value, key.cKey, key.tkey);
 		}
 
 		public EncryptionKey GetEncryptionKey(string tenantId)

@@ -299,7 +299,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                             {
                                 // generate new token 
                                 biomtricToken = Guid.NewGuid().ToString() + "$" + loginId + "$" + Convert.ToString((DateTime.Now).AddDays(Convert.ToInt32(ConfigurationManager.AppSettings["BioMetricTokenExpiryDays"])).Ticks);
-                                boData.Fields.Add(new ObjectCommandDataFieldValue() { Name = "ivnt_BioMetricToken", Value = biomtricToken });
+                                // kept and handed out encrypted: biometric sign-in compares the token as stored, then decrypts it for its expiry
+                                boData.Fields.Add(new ObjectCommandDataFieldValue() { Name = "ivnt_BioMetricToken", Value = configHelper.EncryptData(biomtricToken, context.ApplicationID()) });
 
                             }
                             else
