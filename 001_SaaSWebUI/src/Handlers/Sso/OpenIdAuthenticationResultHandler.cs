@@ -223,7 +223,7 @@ namespace SaaS.WebUI.Handlers.Sso
                     if (externalAuthErrorMessage.Length > 100) { externalAuthErrorMessage = externalAuthErrorMessage.Substring(0, 100); }
                     returnUrl += separator + "message=" + context.Server.UrlEncode(externalAuthErrorMessage);
                 }
-                SamlUtils.RedirectToLoginPage(httpContext, returnUrl, false);
+                context.Response.Redirect(SamlUtils.RedirectToLoginPage(httpContext, returnUrl, false), false);
             }
         }
 
