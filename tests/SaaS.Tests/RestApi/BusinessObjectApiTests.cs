@@ -21,7 +21,7 @@ namespace SaaS.Tests.RestApi
 			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", SeededIncident, null);
 
 			Assert.Equal(SeededIncident, (string)incident.FieldValues.Single(f => f.Name == "RecId").Value);
-			Assert.Equal("Cannot connect to VPN", (string)incident.FieldValues.Single(f => f.Name == "Subject").Value);
+			Assert.Equal("10002", incident.FieldValues.Single(f => f.Name == "IncidentNumber").Value?.ToString());
 		}
 
 		[Fact]
