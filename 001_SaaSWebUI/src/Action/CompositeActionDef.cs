@@ -11,13 +11,21 @@ namespace SaaS.WebUI.Action
         protected override void Execute(ObjectTransaction transaction, bool gridCtx, string recId, SaveAndActionResponse response, List<object[]> postActions, RelatedObjectContext relatedObject, string compositeActionRecId = null)
         {
             var meta = (CompositeActionMetaData)ActionDef;
-            if (meta.actions == null)
+            RunActions(this, ActionParams, meta.actions, transaction, gridCtx, recId, response, postActions, relatedObject);
+        }
+
+        /// <summary>
+        /// Runs the actions of a composite (or a template) in their order on the same record, in the same transaction,
+        /// until one of them reports an error.
+        /// </summary>
+        internal static void RunActions(SystemActionDef owner, FormActionParams actionParams, IEnumerable<QuickActionMetaData> steps, ObjectTransaction transaction, bool gridCtx, string recId, SaveAndActionResponse response, List<object[]> postActions, RelatedObjectContext relatedObject)
+        {
+            if (steps == null)
             {
                 return;
             }
 
-            // The actions of the composite run in their order on the same record, in the same transaction.
-            foreach (QuickActionMetaData step in meta.actions)
+            foreach (QuickActionMetaData step in steps)
             {
                 if (step == null || step.IsDisabled)
                 {
@@ -25,8 +33,8 @@ namespace SaaS.WebUI.Action
                 }
 
                 SystemActionDef action = GetRuntimeInstance(step);
-                action.CompositeActionRecId = CompositeActionRecId ?? ActionDef.Id;
-                action.Prepare(transaction, recId, ActionParams);
+                action.CompositeActionRecId = owner.CompositeActionRecId ?? owner.ActionDef.Id;
+                action.Prepare(transaction, recId, actionParams);
                 transaction.ExecuteQuickAction(gridCtx, recId, action, response, postActions, relatedObject, null, action.CompositeActionRecId);
                 if (response.errors.HasErrors())
                 {

@@ -12,26 +12,9 @@ namespace SaaS.WebUI.Action
             // A template fills the record with its field values, then runs its own actions on it.
             var meta = (TemplateItemActionMetaData)ActionDef;
             SetFieldValues(transaction, recId, meta.FieldValues, response, relatedObject, compositeActionRecId);
-            if (meta.actions == null || response.errors.HasErrors())
+            if (!response.errors.HasErrors())
             {
-                return;
-            }
-
-            foreach (QuickActionMetaData step in meta.actions)
-            {
-                if (step == null || step.IsDisabled)
-                {
-                    continue;
-                }
-
-                SystemActionDef action = GetRuntimeInstance(step);
-                action.CompositeActionRecId = CompositeActionRecId ?? ActionDef.Id;
-                action.Prepare(transaction, recId, ActionParams);
-                transaction.ExecuteQuickAction(gridCtx, recId, action, response, postActions, relatedObject, null, action.CompositeActionRecId);
-                if (response.errors.HasErrors())
-                {
-                    return;
-                }
+                CompositeActionDef.RunActions(this, ActionParams, meta.actions, transaction, gridCtx, recId, response, postActions, relatedObject);
             }
         }
     }
