@@ -28,7 +28,9 @@ namespace SaaS.WebUI
                 // id = ID of element, or table name for fetch all.
                 // action - HTTP GET/POST
                 routeTemplate: "api/rest/{controller}/{id}",
-                defaults: new { id = RouteParameter.Optional }
+                defaults: new { id = RouteParameter.Optional },
+                // the OData controllers answer only under api/odata (BusinessObjectRoutingConvention)
+                constraints: new { controller = @"^(?!(BusinessObject|MobileDevice)$).*$" }
             );
 
             configuration.MessageHandlers.Add(new ApiAuthenticationHandler());

@@ -232,7 +232,7 @@ namespace SaaS.WebUI.RestAPI.Odata.Infrastructure
                 return null;
             }
 
-            if (dependentObjects == null)
+            if (dependentObjects == null || dependentObjects.Count == 0)
             {
                 return MapDLDataTypeToODataDataType(new EdmEntityObject(type), type, boInstance);
             }
