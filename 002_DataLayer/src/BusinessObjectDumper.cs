@@ -48,16 +48,22 @@ namespace DataLayer
                 case MetaDataDefinition.DBDataType.Uri:        
                 case MetaDataDefinition.DBDataType.Datetime_with_timezone:        
                 case MetaDataDefinition.DBDataType.Datetime_with_timezone_with_Github_standard:        
+                case MetaDataDefinition.DBDataType.Text:
+                case MetaDataDefinition.DBDataType.Password:
                     return typeof(string);                
                 case MetaDataDefinition.DBDataType.decimal18:
+                case MetaDataDefinition.DBDataType.Decimal:
+                case MetaDataDefinition.DBDataType.Money:
                     return typeof(double);
                 case MetaDataDefinition.DBDataType.flag:
+                case MetaDataDefinition.DBDataType.Boolean:
                     return typeof(bool);
                 case MetaDataDefinition.DBDataType.Int8:
                     return typeof(byte);
                 case MetaDataDefinition.DBDataType.Int16:
                     return typeof(short);
                 case MetaDataDefinition.DBDataType.Int32:
+                case MetaDataDefinition.DBDataType.Integer:
                     return typeof(int);
                 case MetaDataDefinition.DBDataType.Int64:
                     return typeof(Int64);
@@ -65,6 +71,7 @@ namespace DataLayer
                     return typeof(Date);
                 case MetaDataDefinition.DBDataType.date_time_min_sec:
                 case MetaDataDefinition.DBDataType.date_time_sec:
+                case MetaDataDefinition.DBDataType.DateTime:
                     return typeof(DateTime);
                 case MetaDataDefinition.DBDataType.uniqueidentifier:
                     return typeof(Guid);
