@@ -24,6 +24,7 @@ namespace SaaS.WebUI
                 Kernel = new StandardKernel(moduleList);
                 Kernel.Bind<HEAT.WebUI.IAccountService>().To<SaaS.WebUI.Account.AccountService>();
                 Kernel.Bind<HEAT.WebUI.ISimpleSessionService>().To<SaaS.WebUI.Account.SimpleSessionService>();
+                Kernel.Bind<HEAT.WebUI.IValidationListProvider>().To<SaaS.WebUI.ValidationListProvider>();
                 Kernel.Bind<HEAT.ObjectMatching.IObjectMatchingProvider>().To<ObjectMatchingProvider>();
                 Kernel.Bind<SaaS.WebUI.LogHelper.ILogAccess>().To<SaaS.WebUI.LogHelper.LogAccessWrapper>();
                 Kernel.Bind<HEAT.MetricsServer.Cache.Abstract.IMemoryCacheRepository>().To<HEAT.MetricsServer.Cache.MemoryCacheRepository>().InSingletonScope();
