@@ -33,7 +33,52 @@ namespace ServiceManager.EDM
             }
 
             var model = new EdmModel();
-            var entityType = new EdmEntityType(EdmNamespace, tableMetaData.Name ?? businessObjectName);
+            var entityType = AddEntityType(model, tableMetaData, tableMetaData.Name ?? businessObjectName);
+            var container = new EdmEntityContainer(EdmNamespace, "Container");
+            var entitySet = container.AddEntitySet(businessObjectName + "s", entityType);
+
+            // a navigation property per relationship of the table, named by its designer name (BusinessObjectRoutingConvention,
+            // BusinessObjectController.GetNavigation and the *NavigationRef actions); its target is the related table, keyed "TableRef.Tag"
+            if (tableMetaData.Relationships != null)
+            {
+                foreach (var relationship in tableMetaData.Relationships)
+                {
+                    string designerName = relationship.Value?.DesignerName;
+                    int tagStart = relationship.Key.LastIndexOf('.');
+                    string targetRef = tagStart < 0 ? relationship.Key : relationship.Key.Substring(0, tagStart);
+                    ITableMetaData target = string.IsNullOrEmpty(designerName) || entityType.FindProperty(designerName) != null
+                        ? null
+                        : _tableMetaDataProvider.GetTableMetaData(targetRef, sessionContext);
+                    if (target == null)
+                    {
+                        continue;
+                    }
+
+                    // the controller names a business object by its table ("Name" + "#"): a subtype is reached through its table
+                    string targetName = target.TableName ?? target.TableRef.TrimEnd('#');
+                    var targetType = model.FindDeclaredType(EdmNamespace + "." + targetName) as EdmEntityType
+                        ?? AddEntityType(model, target, targetName);
+                    var targetSet = container.FindEntitySet(targetName + "s") as EdmEntitySet ?? container.AddEntitySet(targetName + "s", targetType);
+                    var navigation = entityType.AddUnidirectionalNavigation(new EdmNavigationPropertyInfo
+                    {
+                        Name = designerName,
+                        Target = targetType,
+                        TargetMultiplicity = relationship.Value.ThereCardinality == global::MetaDataDefinition.Revisions.R1.RelationshipCardinality.Many
+                            || relationship.Value.ThereCardinality == global::MetaDataDefinition.Revisions.R1.RelationshipCardinality.ManyToMany
+                            ? EdmMultiplicity.Many
+                            : EdmMultiplicity.ZeroOrOne
+                    });
+                    entitySet.AddNavigationTarget(navigation, targetSet);
+                }
+            }
+
+            model.AddElement(container);
+            return model;
+        }
+
+        private static EdmEntityType AddEntityType(EdmModel model, ITableMetaData tableMetaData, string name)
+        {
+            var entityType = new EdmEntityType(EdmNamespace, name);
             var key = entityType.AddStructuralProperty(KeyPropertyName, EdmPrimitiveTypeKind.String, false);
             entityType.AddKeys(key);
             if (tableMetaData.Fields != null)
@@ -48,10 +93,7 @@ namespace ServiceManager.EDM
             }
 
             model.AddElement(entityType);
-            var container = new EdmEntityContainer(EdmNamespace, "Container");
-            container.AddEntitySet(businessObjectName + "s", entityType);
-            model.AddElement(container);
-            return model;
+            return entityType;
         }
     }
 }
