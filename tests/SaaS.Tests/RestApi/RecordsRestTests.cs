@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Web.Http;
+using DataLayer;
+using Microsoft.OData.Edm;
+using SaaS.Tests.Records;
+using SaaS.WebUI;
+using SaaS.WebUI.RestAPI.Helpers;
+using SaaS.WebUI.RestAPI.Model;
+using SaaS.WebUI.RestAPI.Odata.Infrastructure;
+using ServiceManager.AppServer.Contract;
+using ServiceManager.EDM;
+using Xunit;
+
+namespace SaaS.Tests.RestApi
+{
+	public class RecordsRestTests
+	{
+		private const string SeededIncident = "F235FE5CEEBA04C80C3FEE09CF89C53C";
+
+		[Fact]
+		public void ThePlainRestRouteLeavesTheBusinessObjectControllerToOData()
+		{
+			var configuration = new HttpConfiguration();
+			WebApiConfig.Register(configuration);
+			var route = configuration.Routes["PlainRestApi"];
+
+			Assert.Null(route.GetRouteData("/", new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/rest/BusinessObject/Incident")));
+			Assert.NotNull(route.GetRouteData("/", new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/rest/Attachment/1")));
+		}
+
+		[Fact]
+		public void AnEntityReadWithSelectAndNoExpandKeepsTheModelsEntityType()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
+			var type = (IEdmEntityType)model.FindDeclaredType("ServiceManager.Incident");
+			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", SeededIncident, null);
+
+			// incidents('RecId')?$select=Subject: the selected items name no expanded object, so the list of dependent objects is empty
+			var entity = new EdmObjectMapper().MapBusinessObjectToEdmEntityObject(type, incident, new List<GetDependentObjectsModel>());
+
+			Assert.Same(type, entity.GetEdmType().Definition);
+			Assert.True(entity.TryGetPropertyValue("IncidentNumber", out object number));
+			Assert.Equal("10002", number);
+		}
+
+		[Fact]
+		public void UpsertUpdatesTheIncidentOfThatNumberAndInsertsANewOne()
+		{
+			var session = RecordSession.Admin();
+			var helper = new UpsertBusinessObjectHelper(session);
+			string newNumber = DateTime.UtcNow.Ticks.ToString();
+			helper.Validate("Incident#", "{\"UniqueKeys\":[\"IncidentNumber\"],\"Recordset\":[{\"IncidentNumber\":\"10003\",\"Subject\":\"Upserted\"},{\"IncidentNumber\":\"" + newNumber + "\",\"Subject\":\"Upserted new\"}]}", out UpsertRequestModel request);
+
+			var response = helper.UpsertBusinessObject("Incident#", request);
+
+			Assert.Equal(new[] { "Update", "Insert" }, response.BusinessObjects.Select(b => b.status).ToArray());
+			Assert.Equal("Upserted", response.BusinessObjects[0].obj.FieldValues.Single(f => f.Name == "Subject").Value);
+		}
+
+		[Fact]
+		public void UpsertRefusesAKeyThatIsNotUnique()
+		{
+			var session = RecordSession.Admin();
+
+			var ex = Assert.Throws<Exception>(() => new UpsertBusinessObjectHelper(session).Validate("Incident#", "{\"UniqueKeys\":[\"Subject\"],\"Recordset\":[{\"Subject\":\"x\"}]}", out UpsertRequestModel request));
+
+			Assert.Equal("PayloadValidation", ex.Message);
+			Assert.Equal("Field 'Subject' is not unique", ex.InnerException.Message);
+		}
+
+		[Fact]
+		public void TheIncidentModelNavigatesToItsJournalByTheRelationshipsDesignerName()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
+
+			var navigation = ((IEdmEntityType)model.FindDeclaredType("ServiceManager.Incident")).NavigationProperties().Single(n => n.Name == "IncidentContainsJournal");
+
+			Assert.Equal("Journal", navigation.ToEntityType().Name);
+			Assert.Equal(EdmMultiplicity.Many, navigation.TargetMultiplicity());
+			Assert.NotNull(model.EntityContainer.FindEntitySet("Journals"));
+		}
+
+		[Fact]
+		public void TheEmployeeDumpHoldsTheSeededLogins()
+		{
+			var session = RecordSession.Admin();
+
+			var dump = Encoding.UTF8.GetString(new BusinessObjectDumper("Profile#Employee").CreateDump(session).ToArray());
+
+			Assert.Contains("<LoginID>Admin</LoginID>", dump);
+			Assert.Contains("<LoginID>User1</LoginID>", dump);
+		}
+	}
+}
