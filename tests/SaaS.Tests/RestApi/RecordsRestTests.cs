@@ -54,7 +54,7 @@ namespace SaaS.Tests.RestApi
 		{
 			var session = RecordSession.Admin();
 			var helper = new UpsertBusinessObjectHelper(session);
-			string newNumber = DateTime.UtcNow.Ticks.ToString();
+			string newNumber = (1000000000 + DateTime.UtcNow.Ticks % 1000000000).ToString();
 			helper.Validate("Incident#", "{\"UniqueKeys\":[\"IncidentNumber\"],\"Recordset\":[{\"IncidentNumber\":\"10003\",\"Subject\":\"Upserted\"},{\"IncidentNumber\":\"" + newNumber + "\",\"Subject\":\"Upserted new\"}]}", out UpsertRequestModel request);
 
 			var response = helper.UpsertBusinessObject("Incident#", request);
