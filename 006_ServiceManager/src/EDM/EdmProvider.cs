@@ -58,7 +58,8 @@ namespace ServiceManager.EDM
                     string targetName = target.TableName ?? target.TableRef.TrimEnd('#');
                     var targetType = model.FindDeclaredType(EdmNamespace + "." + targetName) as EdmEntityType
                         ?? AddEntityType(model, target, targetName);
-                    var targetSet = container.FindEntitySet(targetName + "s") as EdmEntitySet ?? container.AddEntitySet(targetName + "s", targetType);
+                    // the target's entity set is named by the relationship too: an $expand finds the relationship by its navigation source (RetrieveDataHelper.GetExpandedValues)
+                    var targetSet = container.AddEntitySet(designerName, targetType);
                     var navigation = entityType.AddUnidirectionalNavigation(new EdmNavigationPropertyInfo
                     {
                         Name = designerName,

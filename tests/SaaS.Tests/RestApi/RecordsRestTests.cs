@@ -84,7 +84,7 @@ namespace SaaS.Tests.RestApi
 
 			Assert.Equal("Journal", navigation.ToEntityType().Name);
 			Assert.Equal(EdmMultiplicity.Many, navigation.TargetMultiplicity());
-			Assert.NotNull(model.EntityContainer.FindEntitySet("Journals"));
+			Assert.Equal("Journal", model.EntityContainer.FindEntitySet("IncidentContainsJournal").EntityType().Name);
 		}
 
 		[Fact]
