@@ -143,7 +143,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                 using (var objectTransaction = new ObjectTransaction(this.SessionContext, connection))
                 {
                     SaveResponseErrors errors = new SaveResponseErrors();
-                    objectTransaction.AddUpdate("Employee#", employee["RecId"] as string, updatedata, errors);
+                    objectTransaction.AddUpdate("Profile#Employee", employee["RecId"] as string, updatedata, errors);
                     
                     IExecuteAction executeAction = new ExecuteAction();
                     var saveAndActionResponse = new SaveAndActionResponse();
@@ -175,7 +175,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                 data.Add("sapBusinessPartnerId", person.PersonId);
                 data.Add("sapPersonIdExt", person.PersonIdExt);
                 
-                objectTransaction.AddInsert(true, "Employee#", recId, data, errors);
+                objectTransaction.AddInsert(true, "Profile#Employee", recId, data, errors);
                 
                 IExecuteAction executeAction = new ExecuteAction();
                 objectTransaction.Execute(saveAndActionResponse.errors, executeAction, saveAndActionResponse);

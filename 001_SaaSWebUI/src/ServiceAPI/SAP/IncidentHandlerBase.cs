@@ -85,7 +85,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                     throw new SAPInternalException(response.errors.GetMessageText());
                 }
 
-                incidentNumber = (decimal)transaction.GetCurrentValue(newIncidentId, "IncidentNumber");
+                incidentNumber = System.Convert.ToDecimal(transaction.GetCurrentValue(newIncidentId, "IncidentNumber"));
                     
                 transaction.Commit();
             }
