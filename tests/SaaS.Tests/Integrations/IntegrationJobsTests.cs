@@ -1,0 +1,137 @@
+using System;
+using System.ServiceModel;
+using System.Threading;
+using DataLayer;
+using SaaS.SAPShared;
+using SaaS.Tests.Records;
+using SaaS.WebUI.ServiceAPI;
+using SaaS.WebUI.ServiceAPI.SAP;
+using Xunit;
+using Record = DataLayer.Record;
+
+namespace SaaS.Tests.Integrations
+{
+	public class IntegrationJobsTests
+	{
+		[Fact]
+		public void ASapIncidentIsReplicatedWithItsRequesterAsANewEmployee()
+		{
+			var session = RecordSession.Admin();
+			string partner = "BP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			// the operation context that SAPAuthenticationMessageInspector fills for a signed-in SAP call
+			var channel = (IContextChannel)new ChannelFactory<ISAPIntegrationService>(new BasicHttpBinding(), "http://127.0.0.1:1/sap.svc").CreateChannel();
+			var context = new OperationContext(channel);
+			typeof(OperationContext).GetField("incoming_message", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+				.SetValue(context, System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.Soap11, "ReplicateIncident"));
+			using (new OperationContextScope(context))
+			{
+				OperationContext.Current.IncomingMessageProperties["SessionContext"] = session;
+				OperationContext.Current.IncomingMessageProperties["SAPConfig"] = new SAPConfiguration { DefaultEmployeeTeam = "Service Desk" };
+				var request = new ReplicateIncidentRequest
+				{
+					IctId = "8000" + partner.Substring(3, 4),
+					IctHead = new IctIncidentHead { IncidentGuid = "GUID-" + partner, Priority = "3", ShortDescription = "Printer jam on floor 2" },
+					IctPersons = new[] { new IctIncidentPerson { PersonId = partner, PersonIdExt = "EXT-1", FirstName = "Ana", LastName = "Lopez", Email = partner + "@example.test" } },
+					RequesterPersonId = partner
+				};
+
+				var answer = new SAPIntegrationService().ReplicateIncident(request).ReplicateIncidentResponse;
+
+				Assert.Empty(answer.Errors);
+				using (var connection = RecordSession.Open(session))
+				{
+					var q = new Query { Connection = connection };
+					q.AddTable(new QuerySyntax.Table("Incident", "i"));
+					q.AddJoin("i", new QuerySyntax.Table("Profile", "p"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["p.RecId"] == r.tf["i.ProfileLink_RecID"]);
+					q.AddFields("i.IncidentNumber", "i.Subject", "p.LastName");
+					q.AddWhere(r => r.tf["p.sapBusinessPartnerId"] == (DataValue)partner);
+					foreach (Record r in q)
+					{
+						Assert.Equal(answer.PrdIctId, System.Convert.ToDecimal(r.tf["i.IncidentNumber"].GetValue()).ToString());
+						Assert.Equal("Printer jam on floor 2", r.tf["i.Subject"].GetString());
+						Assert.Equal("Lopez", r.tf["p.LastName"].GetString());
+						return;
+					}
+				}
+				Assert.True(false, "no incident of the new employee");
+			}
+		}
+
+		[Fact]
+		public void FieldDataConversionDecodesEncodedValuesAndRefusesAnUnknownMethod()
+		{
+			var session = RecordSession.Admin();
+			string recId = null;
+			using (var connection = RecordSession.Open(session))
+			{
+				var q = new Query { Connection = connection };
+				q.AddTable(new QuerySyntax.Table("Incident", "i"));
+				q.AddFields("i.RecId");
+				foreach (Record r in q) { recId = r.tf["i.RecId"].GetString(); break; }
+			}
+			SetSymptom(session, recId, "Plain &lt;b&gt;encoded&lt;/b&gt;");
+
+			var done = WaitFor(Convert("HtmlDecode", session), session);
+			Thread.Sleep(1000); // the finished conversion leaves the list of running ones just after it reports Finished
+			var failed = WaitFor(Convert("7", session), session);
+
+			Assert.True(DataConversionState.Finished == done.State, string.Join("; ", done.Errors ?? new System.Collections.Generic.List<string>()));
+			Assert.Equal("Plain <b>encoded</b>", GetSymptom(session, recId));
+			Assert.Equal(DataConversionState.Failed, failed.State);
+			Assert.Contains("Unexpected convertion method.", failed.Errors);
+		}
+
+		// the controller is internal to the web application: its two entry points, as BusinessObjectAPI calls them
+		private static readonly Type Controller = typeof(DataConversionConfig).Assembly.GetType("SaaS.WebUI.Controllers.DataConversionController");
+
+		private static string Convert(string method, ISessionContext session)
+		{
+			return (string)Controller.GetMethod("ConvertFieldData").Invoke(null, new object[] { "Incident#", "Symptom", method, session });
+		}
+
+		private static DataConversionConfig Check(string conversionId, ISessionContext session)
+		{
+			return (DataConversionConfig)Controller.GetMethod("CheckFieldDataConversion").Invoke(null, new object[] { conversionId, session });
+		}
+
+		private static DataConversionConfig WaitFor(string conversionId, ISessionContext session)
+		{
+			for (int i = 0; i < 100; i++)
+			{
+				var config = Check(conversionId, session);
+				if (config.State == DataConversionState.Finished || config.State == DataConversionState.Failed)
+				{
+					return config;
+				}
+				Thread.Sleep(100);
+			}
+			return Check(conversionId, session);
+		}
+
+		private static void SetSymptom(ISessionContext session, string recId, string value)
+		{
+			using (var connection = new Connection(session))
+			using (var transaction = new ObjectTransaction(session, connection))
+			{
+				var response = new SaveAndActionResponse();
+				transaction.AddUpdate("Incident#", recId, new System.Collections.Generic.Dictionary<string, object> { { "Symptom", value } }, response.errors);
+				transaction.Execute(response.errors, new ExecuteAction(), response);
+				Assert.False(response.errors.HasErrors(), response.errors.GetMessageText());
+				transaction.Commit();
+			}
+		}
+
+		private static string GetSymptom(ISessionContext session, string recId)
+		{
+			using (var connection = new Connection(session))
+			{
+				var q = new Query { Connection = connection };
+				q.AddTable(new QuerySyntax.Table("Incident", "i"));
+				q.AddFields("i.Symptom");
+				q.AddWhere(r => r.tf["i.RecId"] == (DataValue)recId);
+				foreach (Record r in q) { return r.tf["i.Symptom"].GetString(); }
+				return null;
+			}
+		}
+	}
+}
