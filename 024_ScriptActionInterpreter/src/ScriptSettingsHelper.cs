@@ -71,7 +71,40 @@ namespace ScriptActionInterpreter
                 return null;
             }
 
-            throw new NotImplementedException();
+            // A script job is an integration on an external business object's connection: its settings hold the script
+            // ("Script") and the business object it reads into ("TargetObject", else the business object the integration is named after).
+            var query = new Query { Connection = connection };
+            query.AddTable(new QuerySyntax.Table("Bradalin_def_integration", "i"));
+            query.AddFields("i.RecId", "i.Name", "i.Settings");
+            query.AddWhere(r => r.tf["i.RecId"] == (DataValue)scriptId);
+            foreach (Record r in query)
+            {
+                string name = r.tf["i.Name"].GetString();
+                string settings = r.tf["i.Settings"].GetString();
+                return new ScriptJob
+                {
+                    Id = r.tf["i.RecId"].GetString(),
+                    Name = name,
+                    TableRef = ReadSetting(settings, "TargetObject") ?? name + "#",
+                    Script = ReadSetting(settings, "Script")
+                };
+            }
+            return null;
+        }
+
+        private static string ReadSetting(string settings, string key)
+        {
+            if (string.IsNullOrEmpty(settings))
+            {
+                return null;
+            }
+            var token = Newtonsoft.Json.Linq.JToken.Parse(settings);
+            if (token is Newtonsoft.Json.Linq.JArray)
+            {
+                var pair = token.FirstOrDefault(t => string.Equals((string)t["Key"], key, StringComparison.OrdinalIgnoreCase));
+                return pair == null ? null : (string)pair["Value"];
+            }
+            return (string)token[key];
         }
 
         private static Dictionary<string, object> BaseContext(string tenantId, string locale, string serverUrl, string loginId,

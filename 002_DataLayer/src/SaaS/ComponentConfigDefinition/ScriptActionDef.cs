@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace SaaS.ComponentConfigDefinition
 {
@@ -14,7 +17,37 @@ namespace SaaS.ComponentConfigDefinition
             {
                 throw new InvalidOperationException("Script execution is not allowed for this action.");
             }
-            throw new NotImplementedException();
+
+            // The script sees the record's field values as "record"; the values it changes there are set on the record.
+            var tableMeta = Meta.Readonly.Get<ITableMetaData>(ActionDef.TableRef, transaction.SessionContext);
+            if (tableMeta == null)
+            {
+                throw new Exception(S._S("Business object definition is not found: {0}", ActionDef.TableRef));
+            }
+            var record = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var field in tableMeta.Fields.Keys)
+            {
+                record[field] = transaction.GetCurrentValue(recId, field);
+            }
+            var before = new Dictionary<string, object>(record, StringComparer.OrdinalIgnoreCase);
+
+            var interpreter = new ScriptActionInterpreter.SynchronizationScriptInterpreter(null, null, null, ScriptActionInterpreter.Security.ExecutionTrustLevel.FullTrust);
+            interpreter.Run(((ScriptActionMetaData)ActionDef).ExecScript, new Dictionary<string, object> { { "record", record } });
+
+            foreach (var pair in record.Where(p => tableMeta.Fields.ContainsKey(p.Key) && !Equals(Normalize(p.Value), Normalize(before[p.Key]))).ToList())
+            {
+                SetFieldValue(transaction, recId, pair.Key, Normalize(pair.Value), response.errors);
+            }
+        }
+
+        private static object Normalize(object value)
+        {
+            if (value is double)
+            {
+                double d = (double)value;
+                return Math.Floor(d) == d && Math.Abs(d) < int.MaxValue ? (object)(int)d : (decimal)d;
+            }
+            return value is DBNull ? null : value;
         }
     }
 }
