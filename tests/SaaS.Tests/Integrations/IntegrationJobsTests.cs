@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using DataLayer;
@@ -79,6 +80,61 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal("Plain <b>encoded</b>", GetSymptom(session, recId));
 			Assert.Equal(DataConversionState.Failed, failed.State);
 			Assert.Contains("Unexpected convertion method.", failed.Errors);
+		}
+
+		[Fact]
+		public void AScriptQuickActionSetsTheValuesItsScriptChanges()
+		{
+			var session = RecordSession.Admin();
+			string recId = FirstIncident(session);
+			var action = new SaaS.ComponentConfigDefinition.ScriptActionDef
+			{
+				ExecutionIsAllowed = true,
+				ActionDef = new MetaDataDefinition.Revisions.R1.ScriptActionMetaData { TableRef = "Incident#", ExecScript = "record.Symptom = 'Seen: ' + record.Subject;" }
+			};
+
+			var response = SaveBatch.ExecuteSingleQuickAction(session, new ExecuteAction(), action, recId);
+
+			Assert.Equal("OK", response.status);
+			Assert.StartsWith("Seen: ", GetSymptom(session, recId));
+		}
+
+		[Fact]
+		public void AScriptJobReadsRecordsAndSynchronizesThemIntoItsBusinessObject()
+		{
+			var session = RecordSession.Admin();
+			string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+			string script = "(args.Names || '').split(',').map(function (n) { return { Manufacturer: n.trim() + '-' + heatContext.LoginId }; })";
+			string connectionId = SaaS.WebUI.Services.IntegrationController.createConnection("Vendors " + tag, "BrideRa.Integration.Adapter.Connection.ExternalBOWebAdapterConnectionDef", "", "", "", "", false, "{}", 1, "", session);
+			string scriptId = SaaS.WebUI.Services.IntegrationController.createIntegration(connectionId,
+				Newtonsoft.Json.JsonConvert.SerializeObject(new { Script = script, TargetObject = "Manufacturer#" }), "100", "0", "{}", "Manufacturer", 1, session);
+			var args = new System.Collections.Generic.Dictionary<string, object> { { "Names", "Acme " + tag + ", Globex " + tag } };
+
+			var table = ScriptHost.GetExternalData(session, "en-US", scriptId, "Incident", null, args);
+			ScriptHost.SynchronizeData(session, scriptId, args);
+
+			Assert.Equal(new[] { "Acme " + tag + "-Admin", "Globex " + tag + "-Admin" }, table.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["Manufacturer"]));
+			using (var connection = RecordSession.Open(session))
+			{
+				var q = new Query { Connection = connection };
+				q.AddTable(new QuerySyntax.Table("Manufacturer", "m"));
+				q.AddFields("m.Manufacturer");
+				Assert.Equal(2, q.Cast<Record>().Count(r => r.tf["m.Manufacturer"].GetString().Contains(tag)));
+			}
+			var missing = Assert.ThrowsAny<Exception>(() => ScriptHost.SynchronizeData(session, "NoSuchScript", args));
+			Assert.Contains("script not found", missing.InnerException.Message);
+		}
+
+		private static string FirstIncident(ISessionContext session)
+		{
+			using (var connection = new Connection(session))
+			{
+				var q = new Query { Connection = connection };
+				q.AddTable(new QuerySyntax.Table("Incident", "i"));
+				q.AddFields("i.RecId");
+				foreach (Record r in q) { return r.tf["i.RecId"].GetString(); }
+				return null;
+			}
 		}
 
 		// the controller is internal to the web application: its two entry points, as BusinessObjectAPI calls them
