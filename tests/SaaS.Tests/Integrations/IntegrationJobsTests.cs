@@ -31,7 +31,7 @@ namespace SaaS.Tests.Integrations
 				var request = new ReplicateIncidentRequest
 				{
 					IctId = "8000" + partner.Substring(3, 4),
-					IctHead = new IctIncidentHead { IncidentGuid = "GUID-" + partner, Priority = "3", ShortDescription = "Printer jam on floor 2" },
+					IctHead = new IctIncidentHead { IncidentGuid = "GUID-" + partner, Priority = "3", ShortDescription = "Monitor flickers in room 4" },
 					IctPersons = new[] { new IctIncidentPerson { PersonId = partner, PersonIdExt = "EXT-1", FirstName = "Ana", LastName = "Lopez", Email = partner + "@example.test" } },
 					RequesterPersonId = partner
 				};
@@ -49,7 +49,7 @@ namespace SaaS.Tests.Integrations
 					foreach (Record r in q)
 					{
 						Assert.Equal(answer.PrdIctId, System.Convert.ToDecimal(r.tf["i.IncidentNumber"].GetValue()).ToString());
-						Assert.Equal("Printer jam on floor 2", r.tf["i.Subject"].GetString());
+						Assert.Equal("Monitor flickers in room 4", r.tf["i.Subject"].GetString());
 						Assert.Equal("Lopez", r.tf["p.LastName"].GetString());
 						return;
 					}
