@@ -125,6 +125,29 @@ namespace SaaS.Tests.Integrations
 			Assert.Contains("script not found", missing.InnerException.Message);
 		}
 
+		[Fact]
+		public void TheTrustedAgentHubConnectionTogglesAndAnLdapPolicyIsPushedButNotAnEmptyOne()
+		{
+			var session = RecordSession.Admin();
+			TrustedAgentServiceStandIn.TrustedAgentServiceModule.Start();
+			var auth = new SaaS.WebUI.RestAPI.Helpers.TAAuthHelper(TrustedAgentServiceStandIn.TrustedAgentServiceModule.Prefix);
+			var policies = new SaaS.WebUI.RestAPI.Helpers.AgentPolicyIntegrationHelper(TrustedAgentServiceStandIn.TrustedAgentServiceModule.Prefix);
+
+			var toggled = auth.ToggleEngineHubConnection(session, true, 0, 0);
+			var state = auth.LoadAuthResponse(session, TrustedAgentServiceStandIn.TrustedAgentServiceModule.Prefix + "api/TrustedAgentHub/GetEngineAuthConnectionStatus?refId=" + toggled.RefId).Result;
+			var ldap = new SaaS.WebUI.RestAPI.Model.LdapSettingsDto();
+			ldap.Settings["Server"] = "ldap.example.test";
+			var pushed = policies.CreateAgentPolicy(session, ldap);
+			var empty = policies.CreateAgentPolicy(session, new SaaS.WebUI.RestAPI.Model.LdapSettingsDto());
+
+			Assert.Equal(System.Net.HttpStatusCode.OK, toggled.Status);
+			Assert.Equal(5, toggled.HttpPollingCount);
+			Assert.Contains("\"Status\":\"Connected\"", state.content);
+			Assert.Equal(System.Net.HttpStatusCode.OK, pushed.status);
+			Assert.Contains("ldap.example.test", pushed.content);
+			Assert.Equal(System.Net.HttpStatusCode.BadRequest, empty.status);
+		}
+
 		private static string FirstIncident(ISessionContext session)
 		{
 			using (var connection = new Connection(session))

@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace SaaS.WebUI.RestAPI.Model
 {
     public class LdapSettingsDto
     {
+        // The settings are read from the request (Json.NET) and sent on to the trusted-agent service (RestSharp's System.Text.Json) as they came.
         [JsonExtensionData]
-        public IDictionary<string, JToken> Settings { get; set; } = new Dictionary<string, JToken>();
+        [System.Text.Json.Serialization.JsonExtensionData]
+        public IDictionary<string, object> Settings { get; set; } = new Dictionary<string, object>();
     }
 }

@@ -1,0 +1,210 @@
+// Stands in for the trusted-agent service (the appSetting TrustedAgentService_Endpoint), a separate server that keeps the
+// tenants' trusted agents: their connection to the agent hub, the events they report and the LDAP agent policies pushed to
+// them. The program calls it over HTTP with the caller's session key as Authorization (TAAuthHelper,
+// TrustedAgentedIntegrationHelper, AgentPolicyIntegrationHelper). This module, named in web.config, starts an HTTP listener
+// at that address (127.0.0.1:8197) that keeps per tenant the hub connection requests, the events (each toggle and each
+// pushed policy is one) and the policies, in memory, and answers as that service's API does.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace TrustedAgentServiceStandIn
+{
+	public class TrustedAgentServiceModule : IHttpModule
+	{
+		public const string Prefix = "http://127.0.0.1:8197/";
+		private static readonly object Gate = new object();
+		private static HttpListener _listener;
+		private static readonly ConcurrentDictionary<string, Tenant> Tenants = new ConcurrentDictionary<string, Tenant>(StringComparer.OrdinalIgnoreCase);
+
+		private sealed class Tenant
+		{
+			public readonly ConcurrentDictionary<string, bool> Requests = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+			public readonly List<JObject> Events = new List<JObject>();
+			public readonly List<JObject> Policies = new List<JObject>();
+			public bool Connected;
+		}
+
+		public void Init(HttpApplication application)
+		{
+			Start();
+		}
+
+		public void Dispose()
+		{
+		}
+
+		/// <summary>Starts the listener once; when the port is taken, another process's stand-in serves it.</summary>
+		public static void Start()
+		{
+			lock (Gate)
+			{
+				if (_listener != null)
+				{
+					return;
+				}
+				var listener = new HttpListener();
+				listener.Prefixes.Add(Prefix);
+				try
+				{
+					listener.Start();
+				}
+				catch (HttpListenerException)
+				{
+					return;
+				}
+				catch (System.Net.Sockets.SocketException)
+				{
+					return;
+				}
+				_listener = listener;
+				System.Threading.Tasks.Task.Run(() =>
+				{
+					while (listener.IsListening)
+					{
+						HttpListenerContext context;
+						try
+						{
+							context = listener.GetContext();
+						}
+						catch (Exception)
+						{
+							return;
+						}
+						System.Threading.Tasks.Task.Run(() => Answer(context));
+					}
+				});
+			}
+		}
+
+		private static void Answer(HttpListenerContext context)
+		{
+			int status;
+			object body;
+			try
+			{
+				string key = context.Request.Headers["Authorization"];
+				string tenantId = string.IsNullOrEmpty(key) || key.IndexOf('#') <= 0 ? null : key.Substring(0, key.IndexOf('#')).Trim();
+				if (tenantId == null)
+				{
+					status = 401;
+					body = "Authorization (a session key) is required.";
+				}
+				else
+				{
+					string text;
+					using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+					{
+						text = reader.ReadToEnd();
+					}
+					Route(Tenants.GetOrAdd(tenantId, t => new Tenant()), context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant(),
+						context.Request.QueryString, text, out status, out body);
+				}
+			}
+			catch (Exception ex)
+			{
+				status = 500;
+				body = ex.Message;
+			}
+
+			context.Response.StatusCode = status;
+			if (status != 204)
+			{
+				var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
+				context.Response.ContentType = "application/json";
+				context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+			}
+			context.Response.Close();
+		}
+
+		private static void Route(Tenant tenant, string method, string path, System.Collections.Specialized.NameValueCollection query, string text, out int status, out object body)
+		{
+			lock (tenant)
+			{
+				status = 200;
+				switch (method + " " + path)
+				{
+					case "POST /api/trustedagenthub/toggleenginehubconnection":
+						bool connect;
+						if (!bool.TryParse((text ?? string.Empty).Trim().Trim('"'), out connect))
+						{
+							status = 400;
+							body = "The body must be true or false.";
+							return;
+						}
+						string refId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+						tenant.Connected = connect;
+						tenant.Requests[refId] = connect;
+						AddEvent(tenant, connect ? "HubConnected" : "HubDisconnected", "Agent hub connection " + (connect ? "opened" : "closed"));
+						body = refId;
+						return;
+					case "GET /api/trustedagenthub/getengineauthconnectionstatus":
+						bool requested;
+						if (!tenant.Requests.TryGetValue(query["refId"] ?? string.Empty, out requested))
+						{
+							status = 404;
+							body = "Unknown request " + query["refId"];
+							return;
+						}
+						body = new { RefId = query["refId"], Requested = requested, Connected = tenant.Connected, Status = tenant.Connected ? "Connected" : "Disconnected" };
+						return;
+					case "GET /api/trustedagentevent":
+						int page, size;
+						page = int.TryParse(query["pageNumber"], out page) && page > 0 ? page : 1;
+						size = int.TryParse(query["pageSize"], out size) && size > 0 ? size : 10;
+						if (tenant.Events.Count == 0)
+						{
+							status = 204;
+							body = null;
+							return;
+						}
+						body = new { TotalCount = tenant.Events.Count, PageNumber = page, PageSize = size, Events = tenant.Events.AsEnumerable().Reverse().Skip((page - 1) * size).Take(size).ToList() };
+						return;
+					case "POST /api/agentpolicy/pushldapsettings":
+						var settings = string.IsNullOrWhiteSpace(text) ? null : JObject.Parse(text);
+						if (settings == null || !settings.Properties().Any())
+						{
+							status = 400;
+							body = "The LDAP settings of the policy are empty.";
+							return;
+						}
+						var policy = new JObject { ["PolicyId"] = Guid.NewGuid().ToString("N").ToUpperInvariant(), ["Status"] = "Pushed", ["PushedAt"] = DateTime.UtcNow, ["Settings"] = settings };
+						tenant.Policies.Add(policy);
+						AddEvent(tenant, "PolicyPushed", "LDAP agent policy " + policy["PolicyId"] + " pushed");
+						body = policy;
+						return;
+					case "GET /api/agentpolicy/getldappolicystatus":
+						if (tenant.Policies.Count == 0)
+						{
+							status = 204;
+							body = null;
+							return;
+						}
+						body = tenant.Policies;
+						return;
+					case "GET /api/agentpolicy/getpolicybyid":
+						var found = tenant.Policies.FirstOrDefault(p => string.Equals((string)p["PolicyId"], query["policyId"], StringComparison.OrdinalIgnoreCase));
+						status = found == null ? 404 : 200;
+						body = found ?? (object)("Policy " + query["policyId"] + " not found");
+						return;
+					default:
+						status = 404;
+						body = "No such operation: " + method + " " + path;
+						return;
+				}
+			}
+		}
+
+		private static void AddEvent(Tenant tenant, string type, string message)
+		{
+			tenant.Events.Add(new JObject { ["EventId"] = tenant.Events.Count + 1, ["EventType"] = type, ["Message"] = message, ["CreatedAt"] = DateTime.UtcNow });
+		}
+	}
+}
