@@ -172,6 +172,11 @@ namespace SaaS.StandardizedMetadata
             return element?.ToString(SaveOptions.DisableFormatting);
         }
 
+        /// <summary>
+        /// The difference from <paramref name="other"/> (old) to <paramref name="element"/> (new), in the form the
+        /// patch reads: the new element's name with Inserts (items only in the new), Updates (changed items with their
+        /// changed parts) and Deletes (items only in the old); items are told apart by name and Id (or Index).
+        /// </summary>
         public static XElement Compare(this XElement element, XElement other)
         {
             if (XNode.DeepEquals(element, other))
@@ -179,9 +184,51 @@ namespace SaaS.StandardizedMetadata
                 return null;
             }
 
-            return new XElement("Difference",
-                new XElement("Old", other),
-                new XElement("New", element));
+            var result = new XElement(element.Name, element.Attributes());
+            var oldItems = (other?.Elements() ?? Enumerable.Empty<XElement>()).ToLookup(ItemKey);
+            var newItems = element.Elements().ToLookup(ItemKey);
+            var inserts = element.Elements().Where(e => !oldItems.Contains(ItemKey(e))).ToList();
+            var deletes = (other?.Elements() ?? Enumerable.Empty<XElement>()).Where(e => !newItems.Contains(ItemKey(e))).ToList();
+            var updates = element.Elements()
+                .Where(e => oldItems.Contains(ItemKey(e)) && !XNode.DeepEquals(e, oldItems[ItemKey(e)].First()))
+                .Select(e => ChangedParts(e, oldItems[ItemKey(e)].First()))
+                .ToList();
+            if (inserts.Any()) result.Add(new XElement("Inserts", inserts));
+            if (updates.Any()) result.Add(new XElement("Updates", updates));
+            if (deletes.Any()) result.Add(new XElement("Deletes", deletes));
+            return result;
+        }
+
+        private static string ItemKey(XElement element)
+        {
+            return element.Name.LocalName + "|" + (element.Id() ?? element.Index() ?? string.Empty);
+        }
+
+        private static XElement ChangedParts(XElement element, XElement other)
+        {
+            var result = new XElement(element.Name, element.Attributes());
+            var oldParts = other.Elements().ToLookup(ItemKey);
+            var newParts = element.Elements().ToLookup(ItemKey);
+            foreach (var part in element.Elements())
+            {
+                var key = ItemKey(part);
+                if (!oldParts.Contains(key) || !XNode.DeepEquals(part, oldParts[key].First()))
+                {
+                    result.Add(part);
+                }
+            }
+
+            foreach (var part in other.Elements().Where(p => !newParts.Contains(ItemKey(p))))
+            {
+                result.Add(new XElement(part.Name, part.Attributes().Where(a => a.Name == IdAttribute || a.Name == IndexAttribute), new XAttribute(NullAttribute, "true")));
+            }
+
+            if (!element.HasElements && !other.HasElements && element.Value != other.Value)
+            {
+                result.Value = element.Value;
+            }
+
+            return result;
         }
 
         public static object StandardToNative(this XElement element, ISessionContext sessionContext)
@@ -199,9 +246,120 @@ namespace SaaS.StandardizedMetadata
             return MetadataStandardizer.NativeToStandardAnyObject(metadata, rootName, aggType, objectType);
         }
 
+        /// <summary>
+        /// The definition <paramref name="element"/> with an update of <see cref="Compare"/> laid over it: the update's
+        /// attributes and parts replace the definition's (a part marked Null is removed), and parts holding
+        /// Inserts/Updates/Deletes patch the definition's part of that name item by item.
+        /// </summary>
         public static XElement Patch(this XElement element, XElement patch, List<string> warnings)
         {
-            throw new NotImplementedException();
+            var result = new XElement(element);
+            if (patch == null)
+            {
+                return result;
+            }
+
+            if (element.Id() != null && patch.Id() != null && !string.Equals(element.Id(), patch.Id(), StringComparison.OrdinalIgnoreCase))
+            {
+                warnings?.Add(string.Format("The update of {0} is laid over {1}.", patch.Id(), element.Id()));
+            }
+
+            foreach (var attribute in patch.Attributes().Where(a => a.Name != SequenceAttribute && a.Name != ForSequencesAttribute && a.Name != "DbRevision"))
+            {
+                result.SetAttributeValue(attribute.Name, attribute.Value);
+            }
+
+            if (!patch.HasElements)
+            {
+                if (!element.HasElements && patch.Value != string.Empty)
+                {
+                    result.Value = patch.Value;
+                }
+
+                return result;
+            }
+
+            foreach (var part in patch.Elements())
+            {
+                var key = ItemKey(part);
+                var current = result.Elements().FirstOrDefault(e => ItemKey(e) == key);
+                if (IsOperation(part.Name.LocalName))
+                {
+                    PatchItems(result, part, warnings);
+                }
+                else if (part.Elements().Any(e => IsOperation(e.Name.LocalName)))
+                {
+                    if (current == null)
+                    {
+                        current = new XElement(part.Name, part.Attributes());
+                        result.Add(current);
+                    }
+
+                    foreach (var operation in part.Elements().Where(e => IsOperation(e.Name.LocalName)))
+                    {
+                        PatchItems(current, operation, warnings);
+                    }
+                }
+                else if (part.Null() && part.Attribute(ClrTypeAttribute) == null)
+                {
+                    current?.Remove();
+                }
+                else if (current != null)
+                {
+                    current.ReplaceWith(new XElement(part));
+                }
+                else
+                {
+                    result.Add(new XElement(part));
+                }
+            }
+
+            return result;
+        }
+
+        private static bool IsOperation(string name)
+        {
+            return name == "Inserts" || name == "Updates" || name == "Deletes" || name == "Replaces";
+        }
+
+        private static void PatchItems(XElement target, XElement operation, List<string> warnings)
+        {
+            foreach (var item in operation.Elements().ToList())
+            {
+                var key = ItemKey(item);
+                var current = target.Elements().FirstOrDefault(e => ItemKey(e) == key);
+                switch (operation.Name.LocalName)
+                {
+                    case "Deletes":
+                        if (current == null)
+                        {
+                            warnings?.Add(string.Format("{0} {1} to delete does not exist.", item.Name.LocalName, item.Id() ?? item.Index()));
+                        }
+
+                        current?.Remove();
+                        break;
+                    case "Updates":
+                        if (current == null)
+                        {
+                            warnings?.Add(string.Format("{0} {1} to update does not exist.", item.Name.LocalName, item.Id() ?? item.Index()));
+                            break;
+                        }
+
+                        current.ReplaceWith(current.Patch(item, warnings));
+                        break;
+                    default:
+                        if (current != null)
+                        {
+                            current.ReplaceWith(new XElement(item));
+                        }
+                        else
+                        {
+                            target.Add(new XElement(item));
+                        }
+
+                        break;
+                }
+            }
         }
 
         public static JToken StandardToJson(this XElement element, IDictionary<string, Func<XElement, object>> converters)

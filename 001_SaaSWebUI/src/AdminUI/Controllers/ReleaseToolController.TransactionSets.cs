@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
 using MetaDataDefinition;
@@ -7,8 +8,6 @@ namespace SaaS.WebUI.AdminUI.Controllers
 {
     public partial class ReleaseToolController
     {
-        private const string TransactionSetTableRef = "Bradalin_ops_change_log_txid#";
-
         private static string GetRecordIdFromName(string name, string tableName, ISessionContext sessionContext)
         {
             if (string.IsNullOrEmpty(name))
@@ -25,38 +24,70 @@ namespace SaaS.WebUI.AdminUI.Controllers
             }
         }
 
+        /// <summary>
+        /// Links the transaction sets (Bradalin_ops_change_log_txid) of a project (its ProjectLink) or of one change
+        /// (its TxLink) to a package (Bradalin_ops_package_item) or moves them to a project.
+        /// </summary>
         private static void AssignRelatedTransactionSetsToTarget(string sourceId, string sourceTable, string sourceRelationshipTag,
             string targetId, string targetTable, string targetRelationshipTag, ISessionContext sessionContext)
         {
             using (var connection = new Connection(sessionContext))
             {
-                var query = new ObjectQuery(sessionContext) { Connection = connection };
-                var source = query.AddTable(sourceTable + "#");
-                var sets = query.AddRelatedTable("TxSet", TransactionSetTableRef, source, sourceRelationshipTag, QueryJoinKind.Inner);
-                query.AddFields(sets.TableKey, "RecId");
-                query.AddWhere(r => r.of[source, "RecId"] == sourceId);
-                var setIds = query
-                    .Select(r => r.of[sets, "RecId"].FetchString())
-                    .Where(id => !string.IsNullOrEmpty(id))
-                    .Distinct(StringComparer.OrdinalIgnoreCase)
-                    .ToList();
+                List<int> setIds;
+                using (var query = new Query { Connection = connection })
+                {
+                    if (string.Equals(sourceTable, "Bradalin_ops_change_log", StringComparison.OrdinalIgnoreCase))
+                    {
+                        query.AddTable("Bradalin_ops_change_log");
+                        query.AddFields("TxLink_RecId");
+                        query.AddWhere(r => r.tf["RecId"] == int.Parse(sourceId));
+                        setIds = query.Select(r => (int)r.tf["TxLink_RecId"].FetchLong().GetValueOrDefault()).ToList();
+                    }
+                    else
+                    {
+                        query.AddTable("Bradalin_ops_change_log_txid");
+                        query.AddFields("RecId");
+                        query.AddWhere(r => r.tf["ProjectLink_RecID"] == sourceId);
+                        setIds = query.Select(r => (int)r.tf["RecId"].FetchLong().GetValueOrDefault()).ToList();
+                    }
+                }
+                setIds = setIds.Where(id => id > 0).Distinct().ToList();
                 if (setIds.Count == 0)
                 {
                     return;
                 }
 
-                var response = new SaveAndActionResponse { status = "OK" };
-                using (var transaction = new ObjectTransaction(sessionContext, connection))
+                if (string.Equals(targetTable, "Bradalin_ops_project", StringComparison.OrdinalIgnoreCase))
                 {
                     foreach (var setId in setIds)
                     {
-                        transaction.AddLink(true, targetTable + "#", targetId, TransactionSetTableRef, setId, targetRelationshipTag);
+                        using (var update = new Update("Bradalin_ops_change_log_txid") { Connection = connection })
+                        {
+                            update.SetValue("ProjectLink_RecID", targetId);
+                            update.SetValue("ProjectLink_Category", targetTable);
+                            update.AddWhere(u => u.tf["RecId"] == setId);
+                            update.Execute();
+                        }
                     }
-                    transaction.Execute(response.errors, new ExecuteAction(), response);
+                    return;
                 }
-                if (response.errors.HasErrors())
+
+                HashSet<int> assigned;
+                using (var query = new Query { Connection = connection })
                 {
-                    throw new Exception(response.errors.GetMessageText());
+                    query.AddTable("Bradalin_ops_package_item");
+                    query.AddFields("TxId");
+                    query.AddWhere(r => r.tf["PackageId"] == targetId);
+                    assigned = new HashSet<int>(query.Select(r => (int)r.tf["TxId"].FetchLong().GetValueOrDefault()));
+                }
+                foreach (var setId in setIds.Where(id => !assigned.Contains(id)))
+                {
+                    using (var insert = new Insert("Bradalin_ops_package_item") { Connection = connection })
+                    {
+                        insert.SetValue(PackageItem.ColPackageId, targetId);
+                        insert.SetValue(PackageItem.ColTxId, setId);
+                        insert.Execute();
+                    }
                 }
             }
         }
