@@ -645,6 +645,12 @@ namespace SqlServerStandIn
 					t.Kind = TSqlTokenKind.QuotedIdentifier;
 					t.Text = "\"" + t.Text.ToLowerInvariant() + "\"";
 				}
+				// a column alias written as a string (AS 'name') is a quoted identifier in PostgreSQL
+				else if (t.Kind == TSqlTokenKind.String && i > 0 && tokens[i - 1].IsWord("AS") && t.Text.Length > 2 && t.Text.IndexOf('"') < 0)
+				{
+					t.Kind = TSqlTokenKind.QuotedIdentifier;
+					t.Text = "\"" + t.Text.Substring(1, t.Text.Length - 2).ToLowerInvariant() + "\"";
+				}
 			}
 		}
 

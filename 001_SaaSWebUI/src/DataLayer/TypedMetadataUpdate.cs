@@ -113,6 +113,7 @@ namespace DataLayer
                             Meta.Writable.Delete<MetaR1.ValidationListDefinition>(id, sessionContext, connection);
                             break;
                         case MetadataType.Counter:
+                        case MetadataType.SequenceNumber:
                             CounterController.DeleteCounter(sessionContext, id, connection);
                             break;
                         case MetadataType.ViewPart:
@@ -217,6 +218,7 @@ namespace DataLayer
                             break;
 
                         case MetadataType.Counter:
+                        case MetadataType.SequenceNumber:
                             Meta.Writable.PatchUpdate<MetaR1.CounterMetaData>((MetaR1.CounterMetaData)definition, sessionContext, connection);
                             break;
                         case MetadataType.ViewPart:
@@ -337,6 +339,7 @@ namespace DataLayer
                             break;
 
                         case MetadataType.Counter:
+                        case MetadataType.SequenceNumber:
                             CounterController.InsertCounterDefinition(sessionContext, (MetaR1.CounterMetaData)definition, connection);
                             break;
 

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace DataLayer
@@ -9,8 +10,16 @@ namespace DataLayer
 
         public static ulong GetCurrentThreadCycleTime()
         {
-            QueryThreadCycleTime(GetCurrentThread(), out var x);
-            return x;
+            try
+            {
+                QueryThreadCycleTime(GetCurrentThread(), out var x);
+                return x;
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // no Kernel32 (Mono off Windows): the process's processor time in ticks stands for the thread's cycles
+                return (ulong)System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.Ticks;
+            }
         }
 
         [DllImport("Kernel32.dll", SetLastError = true)]

@@ -77,7 +77,12 @@ namespace SaaS.WebUI.MetadataServices
             sessionContextEx?.SetAdditionalData(ChangeLogger.PatchContext, apply ? ChangeLogger.PatchContextApply : ChangeLogger.PatchContextValidate, true);
             if (!apply)
             {
-                sessionContextEx?.SetAdditionalData(ChangeLogger.PatchSqlSchemaObjectState, null, true);
+                // validation changes the tenant's schema in memory only, starting from the schema as it is now
+                using (var connection = new Connection(sessionContext))
+                using (var command = connection.CreateCommand())
+                {
+                    sessionContextEx?.SetAdditionalData(ChangeLogger.PatchSqlSchemaObjectState, global::MSSQLServer.SchemaUtility.GetSchema(command.Connection), true);
+                }
             }
 
             PatchResult result;

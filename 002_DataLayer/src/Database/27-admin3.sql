@@ -59,3 +59,59 @@ ON CONFLICT (recid) DO NOTHING;
 INSERT INTO frs_ops_package (recid, name, isopen, description, type, type_valid, createddatetime, createdby)
 VALUES ('7D2E4F6A8B0C4D1E9F3A5B7C9D1E3F5A', 'Release1', true, 'Package of the spring release', 'incremental', '', '2026-01-01 00:00:00', 'Admin')
 ON CONFLICT (recid) DO NOTHING;
+
+-- the notes that an applied patch leaves (DataLayer/MetadataPatch.cs WriteApplicationUpdateNotes)
+CREATE TABLE IF NOT EXISTS frs_application_update_notes (
+    recid citext PRIMARY KEY,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp,
+    notes citext
+);
+CREATE OR REPLACE VIEW bradalin_application_update_notes AS SELECT * FROM frs_application_update_notes;
+INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
+VALUES ('BRADALIN_Application_Update_Notes#', 'BRADALIN_Application_Update_Notes', 'ApplicationUpdateNotes', 'Application Update Notes', '{"TableRef":"BRADALIN_Application_Update_Notes#","TableName":"BRADALIN_Application_Update_Notes","DesignerName":"ApplicationUpdateNotes","DisplayName":"Application Update Notes","Description":"Notes of the metadata patches applied","Fields":{"RecId":{"FieldName":"RecId","DataType":"Text","Length":32,"Scale":0,"Nullable":false,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"RecId","Unique":false,"DesignerName":"RecId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"CreatedBy":{"FieldName":"CreatedBy","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"CreatedBy","Unique":false,"DesignerName":"CreatedBy","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"CreatedDateTime":{"FieldName":"CreatedDateTime","DataType":"DateTime","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"CreatedDateTime","Unique":false,"DesignerName":"CreatedDateTime","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"LastModBy":{"FieldName":"LastModBy","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"LastModBy","Unique":false,"DesignerName":"LastModBy","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"LastModDateTime":{"FieldName":"LastModDateTime","DataType":"DateTime","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"LastModDateTime","Unique":false,"DesignerName":"LastModDateTime","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"Notes":{"FieldName":"Notes","DataType":"Text","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Notes","Unique":false,"DesignerName":"Notes","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false}},"PrimaryKeyFieldRef":"RecId","ValidatedFields":{},"Relationships":{},"Rel2":{},"ObjectType":"Abstract","CompositeContracts":[],"CalculatedRules":{},"DisplayFieldRef":"CreatedDateTime","Indexes":{},"AuditedFieldsAndRelationships":[],"IsExternalData":false,"Annotations":{},"FieldsEncryption":{},"SearchDefaultFields":[],"SearchPreviewFields":[],"AuditObjectChanges":false,"AuditObjectView":false,"PureValidationObject":false,"System":true,"IsBradalinOwned":true,"IsFrsOwned":false,"IsInChangeControl":false,"IsRecordLockingEnabled":false,"ClusteredPrimaryKey":false,"CommonlyUsed":false,"LastModified":"0001-01-01T00:00:00Z","Revision":0,"TenantMetaRevision":0,"Id":"BRADALIN_Application_Update_Notes#"}', '2026-01-01 00:00:00', 'Admin')
+ON CONFLICT (tableref) DO NOTHING;
+
+-- validating a patch reads the tenant's schema into memory first (DL/MSSQLServer/SchemaUtility.cs GetSchema): the
+-- catalog views get the columns it reads
+CREATE OR REPLACE VIEW sys.objects AS SELECT c.relname::citext AS name, c.oid::int AS object_id, c.relnamespace::int AS schema_id,
+    (CASE c.relkind WHEN 'v' THEN 'V' ELSE 'U' END)::citext AS type, 0 AS parent_object_id,
+    '2026-01-01 00:00:00'::timestamp AS create_date, '2026-01-01 00:00:00'::timestamp AS modify_date
+FROM pg_class c WHERE c.relkind IN ('r', 'v', 'p')
+UNION ALL SELECT k.conname::citext, k.oid::int, k.connamespace::int,
+    (CASE k.contype WHEN 'p' THEN 'PK' WHEN 'u' THEN 'UQ' WHEN 'f' THEN 'F' ELSE 'C' END)::citext, k.conrelid::int,
+    '2026-01-01 00:00:00'::timestamp, '2026-01-01 00:00:00'::timestamp
+FROM pg_constraint k WHERE k.contype IN ('p', 'u', 'f', 'c') AND k.conrelid <> 0
+UNION ALL SELECT ('DF_' || c.relname || '_' || a.attname)::citext, d.oid::int, c.relnamespace::int, 'D'::citext, d.adrelid::int,
+    '2026-01-01 00:00:00'::timestamp, '2026-01-01 00:00:00'::timestamp
+FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
+CREATE OR REPLACE VIEW sys.default_constraints AS SELECT ('DF_' || c.relname || '_' || a.attname)::citext AS name, d.adrelid::int AS parent_object_id,
+    d.adnum::int AS parent_column_id, ('(' || pg_get_expr(d.adbin, d.adrelid) || ')')::citext AS definition, d.oid::int AS object_id, true AS is_system_named
+FROM pg_attrdef d JOIN pg_class c ON c.oid = d.adrelid JOIN pg_attribute a ON a.attrelid = d.adrelid AND a.attnum = d.adnum;
+CREATE OR REPLACE VIEW sys.foreign_keys AS SELECT k.conname::citext AS name, k.oid::int AS object_id, k.conrelid::int AS parent_object_id,
+    k.confrelid::int AS referenced_object_id, (CASE k.confupdtype WHEN 'c' THEN 1 WHEN 'n' THEN 2 WHEN 'd' THEN 3 ELSE 0 END) AS update_referential_action,
+    (CASE k.confdeltype WHEN 'c' THEN 1 WHEN 'n' THEN 2 WHEN 'd' THEN 3 ELSE 0 END) AS delete_referential_action, false AS is_disabled, false AS is_system_named
+FROM pg_constraint k WHERE k.contype = 'f';
+CREATE OR REPLACE VIEW sys.foreign_key_columns AS SELECT k.oid::int AS constraint_object_id, c.ord::int AS constraint_column_id,
+    k.conrelid::int AS parent_object_id, c.parent_column::int AS parent_column_id, k.confrelid::int AS referenced_object_id, c.referenced_column::int AS referenced_column_id
+FROM pg_constraint k CROSS JOIN LATERAL unnest(k.conkey, k.confkey) WITH ORDINALITY AS c(parent_column, referenced_column, ord) WHERE k.contype = 'f';
+CREATE OR REPLACE VIEW sys.index_columns AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, k.attnum::int AS column_id,
+    k.ord::int AS key_ordinal, false AS is_descending_key, (k.ord > x.indnkeyatts) AS is_included_column, k.ord::int AS index_column_id
+FROM pg_index x CROSS JOIN LATERAL unnest(x.indkey::int2[]) WITH ORDINALITY AS k(attnum, ord);
+CREATE OR REPLACE VIEW sys.triggers AS SELECT name, object_id, parent_object_id, false AS is_disabled, false AS is_instead_of_trigger FROM sys.objects WHERE false;
+CREATE OR REPLACE VIEW sys.fulltext_indexes AS SELECT 0 AS object_id, 0 AS unique_index_id, 0 AS fulltext_catalog_id, 0 AS stoplist_id,
+    ''::citext AS change_tracking_state, ''::citext AS crawl_type, false AS is_enabled WHERE false;
+CREATE OR REPLACE VIEW sys.fulltext_stoplists AS SELECT 0 AS stoplist_id, ''::citext AS name WHERE false;
+CREATE OR REPLACE VIEW sys.fulltext_index_columns AS SELECT 0 AS object_id, 0 AS column_id, 0 AS type_column_id, 0 AS language_id WHERE false;
+CREATE OR REPLACE VIEW sys.syslanguages AS SELECT 0 AS lcid, ''::citext AS name WHERE false;
+-- the tenant database's default full-text catalog (SchemaUtility reads the database and schema names with it)
+CREATE OR REPLACE VIEW sys.fulltext_catalogs AS SELECT 1 AS fulltext_catalog_id, 'tenant_catalog'::citext AS name, true AS is_default;
+CREATE OR REPLACE FUNCTION schema_name(schema_id integer) RETURNS citext LANGUAGE sql STABLE AS $$SELECT nspname::citext FROM pg_namespace WHERE oid = schema_id$$;
+-- OBJECTPROPERTY(constraint, 'CnstIsClustKey') of a key constraint (sys.key_constraints object_id), besides that of its index
+CREATE OR REPLACE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
+SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN COALESCE((SELECT x.indisprimary::int FROM pg_index x WHERE x.indexrelid::int = id),
+    (SELECT x.indisprimary::int FROM pg_constraint k JOIN pg_index x ON x.indexrelid = k.conindid WHERE k.oid::int = id)) END
+$$;
+CREATE OR REPLACE FUNCTION object_name(id integer) RETURNS citext LANGUAGE sql STABLE AS $$SELECT name FROM sys.objects WHERE object_id = id LIMIT 1$$;

@@ -24,6 +24,26 @@ namespace SaaS.StandardizedMetadata
             return _providers.Where(p => !(p is ISupportedMetadataTypes) || ((ISupportedMetadataTypes)p).SupportedMetadataTypes().Any());
         }
 
+        // the change log (and so an exported package) names some definitions by the data layer's types, the metadata
+        // providers by their own: the same definitions
+        private static readonly Dictionary<MetadataType, MetadataType> ProviderTypes = new Dictionary<MetadataType, MetadataType>
+        {
+            { MetadataType.Object, MetadataType.BusinessObject },
+            { MetadataType.SequenceNumber, MetadataType.Counter },
+            { MetadataType.Form, MetadataType.TaskForm },
+            { MetadataType.RolePolicy, MetadataType.Permission },
+            { MetadataType.RoleData, MetadataType.Role },
+            { MetadataType.PickListData, MetadataType.PickList }
+        };
+
+        /// <summary>The type a provider knows the definitions of <paramref name="metadataType"/> by.</summary>
+        public MetadataType ProviderType(MetadataType metadataType)
+        {
+            MetadataType providerType;
+            var supported = _providers.Any(p => (p as ISupportedMetadataTypes)?.SupportedMetadataTypes().Contains(metadataType) == true);
+            return !supported && ProviderTypes.TryGetValue(metadataType, out providerType) ? providerType : metadataType;
+        }
+
         public IEnumerable<IMetadataProvider> ProvidersFor(MetadataType metadataType)
         {
             var typed = _providers.Where(p => (p as ISupportedMetadataTypes)?.SupportedMetadataTypes().Contains(metadataType) == true).ToList();
@@ -59,6 +79,7 @@ namespace SaaS.StandardizedMetadata
 
             public Option<XElement> Get(MetadataType metadataType, string id)
             {
+                metadataType = _container.ProviderType(metadataType);
                 foreach (var provider in _container.ProvidersFor(metadataType))
                 {
                     var result = provider.GetAccessor().Get(metadataType, id);
@@ -120,16 +141,19 @@ namespace SaaS.StandardizedMetadata
 
             public IEnumerable<TransactionalResult> Insert(MetadataType metadataType, XElement definition)
             {
+                metadataType = _container.ProviderType(metadataType);
                 return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Insert(metadataType, definition)).ToList();
             }
 
             public IEnumerable<TransactionalResult> Update(MetadataType metadataType, XElement definition)
             {
+                metadataType = _container.ProviderType(metadataType);
                 return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Update(metadataType, definition)).ToList();
             }
 
             public IEnumerable<TransactionalResult> Delete(MetadataType metadataType, string id)
             {
+                metadataType = _container.ProviderType(metadataType);
                 return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Delete(metadataType, id)).ToList();
             }
         }
