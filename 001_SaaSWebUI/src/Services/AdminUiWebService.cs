@@ -11,10 +11,21 @@ namespace SaaS.WebUI.Services
 	{
 		public AdminUiWebService()
 		{
+			ApplyActiveMetadataProject(System.Web.HttpContext.Current == null ? null : SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current));
 		}
 
 		public AdminUiWebService(HttpContext httpContext) : base(httpContext)
 		{
+			ApplyActiveMetadataProject(httpContext);
+		}
+
+		// the metadata changes of the admin UI are recorded under the user's active metadata project (its cookie)
+		private void ApplyActiveMetadataProject(HttpContext httpContext)
+		{
+			if (httpContext != null && SessionContext != null)
+			{
+				MetadataProjectController.ApplyCurrentMetadataProject(httpContext, SessionContext);
+			}
 		}
 	}
 }
