@@ -70,7 +70,7 @@ namespace SaaS.WebUI.MetadataServices
                     new XAttribute("TenantID", sessionContext.ApplicationID()),
                     new XAttribute("Username", userId ?? sessionContext.LoginID()),
                     new XAttribute("RoleName", sessionContext.CurrentRole() ?? string.Empty),
-                    new XAttribute("SystemVersion", Global.ApplicationVersion ?? string.Empty)));
+                    new XAttribute("SystemVersion", (sessionContext as ISessionContextEx)?.BuildVersion() ?? string.Empty)));
             }
 
             var sessionContextEx = sessionContext as ISessionContextEx;
@@ -203,7 +203,7 @@ namespace SaaS.WebUI.MetadataServices
                     new XAttribute("Host", Environment.MachineName),
                     new XAttribute("Username", sessionContext.LoginID() ?? string.Empty),
                     new XAttribute("RoleName", sessionContext.CurrentRole() ?? string.Empty),
-                    new XAttribute("SystemVersion", Global.ApplicationVersion ?? string.Empty)));
+                    new XAttribute("SystemVersion", (sessionContext as ISessionContextEx)?.BuildVersion() ?? string.Empty)));
                 if (!string.IsNullOrEmpty(package.Description))
                 {
                     result.Add(new XElement("Notes", new XAttribute("TimeStamp", now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)), new XAttribute("TimeZone", "UTC"), package.Description));

@@ -38,9 +38,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 {
                     if (string.Equals(sourceTable, "Bradalin_ops_change_log", StringComparison.OrdinalIgnoreCase))
                     {
+                        int changeId = int.Parse(sourceId);
                         query.AddTable("Bradalin_ops_change_log");
                         query.AddFields("TxLink_RecId");
-                        query.AddWhere(r => r.tf["RecId"] == int.Parse(sourceId));
+                        query.AddWhere(r => r.tf["RecId"] == changeId);
                         setIds = query.Select(r => (int)r.tf["TxLink_RecId"].FetchLong().GetValueOrDefault()).ToList();
                     }
                     else

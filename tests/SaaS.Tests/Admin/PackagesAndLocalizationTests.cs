@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.WebUI;
+using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.MetadataServices;
+using Xunit;
+
+namespace SaaS.Tests.Admin
+{
+	/// <summary>Metadata packages (I3) and the other admin jobs of issue 20 that these tests reach without a server.</summary>
+	public class PackagesAndLocalizationTests
+	{
+		private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+		/// <summary>A counter made by the session, its change assigned to a new package; the package's id.</summary>
+		private static string PackageOfNewCounter(SessionContext session, string counter)
+		{
+			ChangeLogger.SetTxIdInSessionContext(session); // the transaction set of the change, as a request of the admin UI has
+			CounterController.InsertCounterDefinition(session, new CounterMetaData { Name = counter, InitialValue = "40", Increment = 4 });
+			string changeId;
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Bradalin_ops_change_log");
+				query.AddFields("RecId");
+				query.AddWhere(r => r.tf["EntityName"] == counter);
+				changeId = query.Select(r => r.tf["RecId"].GetValue().ToString()).Single();
+			}
+
+			var package = new AdminPackage { RecId = ODB.NewGuid(session.ApplicationID()), Name = Unique("Pkg"), IsOpen = true, Type = AdminPackage.TypeIncremental };
+			MetadataManager.InsertPackage(session, package, new List<PackageAspect>(), DateTime.UtcNow);
+			new ReleaseToolController().AssignTxSetsFromTxDetailToPackage(changeId, package.Name, session);
+			return package.RecId;
+		}
+
+		private static PatchResponse Import(SessionContext session, XElement package, bool apply)
+		{
+			var request = new PatchRequest { Patch = package, OpFlag = apply ? "validateNapply" : "validate" };
+			var response = new PatchResponse();
+			new MetadataManager().ApplyPatch(request, session, "Admin", response);
+			if (apply && !response.Errors.Any())
+			{
+				new MetadataManager().ApplyPatch(request, session, "Admin", response, true);
+			}
+
+			return response;
+		}
+
+		[Fact]
+		public void ExportedPackageBringsBackItsDeletedCounter()
+		{
+			var session = AdminSession.Admin();
+			string counter = Unique("PkgCounter");
+			string packageId = PackageOfNewCounter(session, counter);
+
+			var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { packageId, "GetChangeLogPackage" }, false);
+			Assert.Equal(counter, package.Descendants("SequenceNumber").Single().Attribute("Id").Value);
+
+			CounterController.DeleteCounter(session, counter);
+			var response = Import(session, package, true);
+
+			Assert.Empty(response.Errors);
+			Assert.True(response.Applied);
+			Assert.Equal(4, Meta.Readonly.Get<ICounterMetaData>(counter, session).Increment);
+		}
+
+		[Fact]
+		public void ValidatingAPackageOfACounterThatExistsIsRefused()
+		{
+			var session = AdminSession.Admin();
+			string counter = Unique("PkgCounter");
+			var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { PackageOfNewCounter(session, counter) }, false);
+
+			var response = Import(session, package, false);
+
+			Assert.Contains(response.Errors, e => e.Contains(counter) && e.Contains("already exists"));
+			Assert.False(response.Applied);
+		}
+
+		[Fact]
+		public void ExportingAPackageThatDoesNotExistFails()
+		{
+			var session = AdminSession.Admin();
+			var error = Assert.ThrowsAny<Exception>(() => MetadataManager.GetPackageMetadata(session, new HashSet<string> { "0123456789ABCDEF0123456789ABCDEF" }, false));
+			Assert.Contains("does not exist", error.Message);
+		}
+	}
+}
