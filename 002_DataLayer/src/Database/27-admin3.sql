@@ -115,3 +115,21 @@ SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN COALESCE((SELECT x.indi
     (SELECT x.indisprimary::int FROM pg_constraint k JOIN pg_index x ON x.indexrelid = k.conindid WHERE k.oid::int = id)) END
 $$;
 CREATE OR REPLACE FUNCTION object_name(id integer) RETURNS citext LANGUAGE sql STABLE AS $$SELECT name FROM sys.objects WHERE object_id = id LIMIT 1$$;
+
+-- the tenant's single-task locks (SingleTaskController: one metadata validator run at a time)
+CREATE TABLE IF NOT EXISTS frs_singletask (
+    recid citext PRIMARY KEY DEFAULT replace(upper(gen_random_uuid()::text), '-', ''),
+    taskkey citext,
+    hostname citext,
+    lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_singletask AS SELECT * FROM frs_singletask;
+
+-- role details (CheckSettings: every role detail names a role of Frs_def_role)
+CREATE TABLE IF NOT EXISTS frs_def_role_details (
+    recid citext PRIMARY KEY DEFAULT replace(upper(gen_random_uuid()::text), '-', ''),
+    roleid citext,
+    definition citext,
+    lastmodified timestamp,
+    modifiedby citext
+);

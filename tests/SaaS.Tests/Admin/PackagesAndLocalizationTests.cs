@@ -8,6 +8,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI;
 using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.MetadataServices;
+using SaaS.WebUI.MetadataValidation;
 using Xunit;
 
 namespace SaaS.Tests.Admin
@@ -88,6 +89,32 @@ namespace SaaS.Tests.Admin
 			var session = AdminSession.Admin();
 			var error = Assert.ThrowsAny<Exception>(() => MetadataManager.GetPackageMetadata(session, new HashSet<string> { "0123456789ABCDEF0123456789ABCDEF" }, false));
 			Assert.Contains("does not exist", error.Message);
+		}
+			[Fact]
+		public void OrgUnitsThatNoRecordRefersToAreReportedButNotTheirUsedParents()
+		{
+			var session = AdminSession.Admin();
+			string unusedChild = ODB.NewGuid(session.ApplicationID());
+			using (var connection = new Connection(session))
+			using (var insert = new Insert("OrganizationalUnit") { Connection = connection })
+			{
+				insert.SetValue("RecId", unusedChild);
+				insert.SetValue("Name", Unique("Unused"));
+				insert.SetValue("ParentLink_RecID", "207A63E52364A3046D973EE8251FBAC3"); // IT, whose employees refer to it
+				insert.Execute();
+			}
+
+			List<MessageLog> messages;
+			using (var connection = new Connection(session))
+			{
+				var parameters = new ValidatorParams { TableMetaDatas = Meta.Readonly.GetAll<TableMetaData>(session, connection), Cultures = new List<string>(), Schema = string.Empty };
+				messages = new CheckSettings().Validate(parameters, session, connection);
+			}
+
+			var unused = messages.Where(m => m.ExceptionMessageEnum == MessageEnum.UnusedOrganizationalUnit).Select(m => m.TableIdValue).ToList();
+			Assert.Contains(unusedChild, unused);
+			Assert.Contains("A803C1CB37E6FDD1CDCD2C729F041ADE", unused); // HR: no employee, no child
+			Assert.DoesNotContain("207A63E52364A3046D973EE8251FBAC3", unused);
 		}
 	}
 }
