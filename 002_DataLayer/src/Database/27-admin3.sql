@@ -133,3 +133,18 @@ CREATE TABLE IF NOT EXISTS frs_def_role_details (
     lastmodified timestamp,
     modifiedby citext
 );
+
+-- the application setup wizard's state: one row a property of a setup object (ApplicationSetup/StateTableHelper)
+CREATE TABLE IF NOT EXISTS frs_app_setup_state (
+    recid citext PRIMARY KEY DEFAULT replace(upper(gen_random_uuid()::text), '-', ''),
+    objectclass citext,
+    objectid citext,
+    propertyname citext,
+    propertytype citext,
+    booleanvalue boolean,
+    textvalue citext,
+    integervalue integer,
+    decimalvalue numeric(19, 6),
+    datevalue timestamp
+);
+CREATE OR REPLACE VIEW bradalin_app_setup_state AS SELECT * FROM frs_app_setup_state;
