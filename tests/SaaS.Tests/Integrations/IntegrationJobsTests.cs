@@ -148,6 +148,24 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal(System.Net.HttpStatusCode.BadRequest, empty.status);
 		}
 
+		[Fact]
+		public void ANeuronsWorkflowEventIsTakenAndItsRecordsStatusAnswersItButAnEventWithoutRecordIsRefused()
+		{
+			var session = RecordSession.Admin();
+			NeuronsStandIn.NeuronsWorkflowServiceModule.Start();
+			var neurons = new HEAT.WebUI.NeuronWorkflowHelpers.NeuronWorkflowIntegration(NeuronsStandIn.NeuronsWorkflowServiceModule.Prefix);
+			string recId = Guid.NewGuid().ToString("N");
+
+			var created = neurons.CreateNeuronIntegrationEvent(session, new HEAT.WebUI.Models.NeuronIntegraionEventModel { WorkflowId = "WF-Triage", BusinessObjectName = "Incident", RecId = recId, TenantId = "localhost" });
+			var refused = neurons.CreateNeuronIntegrationEvent(session, new HEAT.WebUI.Models.NeuronIntegraionEventModel { WorkflowId = "WF-Triage", BusinessObjectName = "Incident" });
+			var state = neurons.GetNeuronWorkflowStatus(session, "Incident", recId);
+
+			Assert.Equal(System.Net.HttpStatusCode.OK, created.status);
+			Assert.Contains(created.content.Trim('"'), state.content);
+			Assert.Contains("\"Status\":\"Completed\"", state.content);
+			Assert.Equal(System.Net.HttpStatusCode.BadRequest, refused.status);
+		}
+
 		private static string FirstIncident(ISessionContext session)
 		{
 			using (var connection = new Connection(session))
