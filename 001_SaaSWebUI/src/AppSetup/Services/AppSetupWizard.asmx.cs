@@ -45,6 +45,7 @@ namespace SaaS.WebUI.AppSetup.Services
 
         public AppSetupWizardService()
         {
+            _httpContextCore = SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current);
         }
 
         public AppSetupWizardService(Microsoft.AspNetCore.Http.HttpContext httpContext)
@@ -682,6 +683,7 @@ namespace SaaS.WebUI.AppSetup.Services
                     PaginationRowBegin = startRow,
                     PaginationNumberOfRows = noOfRows
                 });
+                var total = pageQuery.TotalRows;
                 var rows = new List<object>();
                 foreach (var r in pageQuery)
                 {
@@ -691,7 +693,7 @@ namespace SaaS.WebUI.AppSetup.Services
                         rows.Add(o);
                     }
                 }
-                return new { total = pageQuery.TotalRows, success = true, data = rows };
+                return new { total, success = true, data = rows };
             }
         }
 

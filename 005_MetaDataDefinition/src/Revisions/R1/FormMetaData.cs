@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
@@ -12,7 +13,9 @@ namespace MetaDataDefinition.Revisions.R1
 			get { return Name; }
 			set { Name = value; }
 		}
+		[Id, DBField(DataType = DBDataType.NVarChar)]
 		public string Name { get; set; }
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string TableRef { get; set; }
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
