@@ -1,3 +1,6 @@
+using CentralConfig.Contract;
+using ServiceManager.Service.Common;
+
 namespace Uno.Authentication.CentralConfigSession
 {
     /// <summary>
@@ -5,5 +8,6 @@ namespace Uno.Authentication.CentralConfigSession
     /// </summary>
     public class OdbConnectionRegistry
     {
+        public IConfigServiceAPI ConfigService => ServiceFactory.GetService<IConfigServiceAPI>();
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using Microsoft.Owin;
+using Microsoft.Owin.Security.Cookies;
 using Owin;
 
 namespace Uno.Authentication.Middleware
@@ -14,7 +16,40 @@ namespace Uno.Authentication.Middleware
         {
             if (app == null) throw new ArgumentNullException(nameof(app));
             if (options == null) throw new ArgumentNullException(nameof(options));
-            throw new NotImplementedException();
+
+            AuthConfig = new HeatOwinAuthConfig(options, new AccessTokenClient(options));
+
+            // calls with a bearer token of the identity server (OAuth flow) are signed in by the token alone
+            app.MapWhen(IsBearerRequest, oauth =>
+            {
+                oauth.Use<BearerSessionMiddleware>(options);
+                options.RegisterForOAuthFlow?.Invoke(oauth);
+            });
+
+            // browser requests (OIDC flow) keep their identity in the session cookie
+            app.MapWhen(c => !IsBearerRequest(c), oidc =>
+            {
+                var cookies = new CookieAuthenticationOptions
+                {
+                    AuthenticationType = options.Client.TopLevelAuth,
+                    Provider = new CookieAuthenticationProvider
+                    {
+                        OnResponseSignIn = c => options.Cookies?.OnIdentityCreated?.Invoke(c.OwinContext, c.Identity)
+                    }
+                };
+                if (options.Cookies?.SessionStore != null)
+                {
+                    cookies.SessionStore = options.Cookies.SessionStore(oidc, options.Cookies);
+                }
+                oidc.UseCookieAuthentication(cookies);
+                options.RegisterForOidcFlow?.Invoke(oidc);
+            });
+        }
+
+        internal static bool IsBearerRequest(IOwinContext context)
+        {
+            string authorization = context.Request.Headers["Authorization"];
+            return authorization != null && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
