@@ -343,7 +343,6 @@ namespace MetaDataDefinition
 		htmlText,
 		integer,
 		office_path,
-		password,
 		secure,
 		securedString,
 		smallint,
@@ -357,6 +356,9 @@ namespace MetaDataDefinition
 
 		// one integer type under the names the field metadata and the code use
 		INT = Int,
-		Integer = Int
+		Integer = Int,
+
+		// the password type under the name the field metadata ("Password") and the insert's hashing use
+		password = Password
 	}
 }

@@ -168,19 +168,7 @@ namespace DataLayer.Security.Password
 				using (var message = new MailMessage())
 				using (var client = new SmtpClient())
 				{
-					// web.config's mail settings (Mono's SmtpClient reads only the server of them)
-					var settings = MailSettings();
-					if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
-					{
-						client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
-						client.Host = string.IsNullOrEmpty(client.Host) ? settings.Network.Host : client.Host;
-						client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
-						Directory.CreateDirectory(client.PickupDirectoryLocation);
-					}
-					if (!string.IsNullOrEmpty(settings?.From))
-					{
-						message.From = new MailAddress(settings.From);
-					}
+					ApplyMailSettings(client, message);
 					message.To.Add(user.Item2);
 					message.Subject = "Password reset";
 					message.Body = "A password reset was requested for " + user.Item1 + " (" + tenantId + "). Set a new password within "
@@ -189,6 +177,23 @@ namespace DataLayer.Security.Password
 				}
 			}
 			return OneTimePasswordRequestStatus.Success;
+		}
+
+		/// <summary>Sends through web.config's mail settings (Mono's SmtpClient reads only the server of them), from its sender.</summary>
+		internal static void ApplyMailSettings(SmtpClient client, MailMessage message)
+		{
+			var settings = MailSettings();
+			if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+			{
+				client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+				client.Host = string.IsNullOrEmpty(client.Host) ? settings.Network.Host : client.Host;
+				client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
+				Directory.CreateDirectory(client.PickupDirectoryLocation);
+			}
+			if (message.From == null && !string.IsNullOrEmpty(settings?.From))
+			{
+				message.From = new MailAddress(settings.From);
+			}
 		}
 
 		/// <summary>The mail settings of the application's configuration file (also where System.Web has taken over the configuration system).</summary>
