@@ -36,9 +36,12 @@ namespace SaaS.WebUI.QuickActions
 					var parsed = SystemActionDef.ParseExpressionText(exprInText, "string", tableRef, otherTableRef, true, sessionContext);
 					if (parsed != null)
 					{
+						// the text keeps the expression's index, $(n), as its readers (calendars, Gantt charts) look it up
+						text = text.Replace(exprInText, "$(" + expressions.Count + ")");
 						expressions.Add(parsed);
 					}
 				}
+				result[pair.Key] = text;
 			}
 			return result;
 		}

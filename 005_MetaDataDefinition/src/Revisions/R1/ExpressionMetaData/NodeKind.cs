@@ -44,7 +44,7 @@ namespace MetaDataDefinition.Revisions.R1
 			Relationship,
 			SYM_LITERAL,
 			Select,
-			Selection,
+			Selection = Select,
 			Sequence,
 			Set,
 			SetPlusRule,
