@@ -6,6 +6,9 @@ using DataLayer.Security;
 using IntegrationConnector.DataContract;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using DataLayer.Expressions;
+using SaaS.ComponentConfigDefinition;
+using SaaS.WebUI.QuickActions;
 
 namespace SaaS.WebUI.Action
 {
@@ -87,17 +90,105 @@ namespace SaaS.WebUI.Action
 
         public static List<ToolbarItem> GetToolbarItems(string tableRef, string appUser, string scope, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // The object's shared and personal actions, grouped by their group names (scope is the list's show mode).
+            return QuickActionsController.GetQuickActionsList(tableRef, scope, appUser, true, true, sessionContext)
+                .OfType<ActionGroup>()
+                .Select(g => new ToolbarItem
+                {
+                    Id = "Group:" + g.pureGroupName,
+                    Name = g.Name,
+                    Type = "Group",
+                    IsGroup = true,
+                    Items = g.Items.Select(a => new ToolbarItem
+                    {
+                        Id = "Action:" + a.ActionId,
+                        Name = a.Name,
+                        Type = a.ActionType,
+                        ActionId = a.ActionId?.ToString()
+                    }).ToList()
+                })
+                .ToList();
         }
 
         public static void UpdateToolbarDefinition(string objectId, string ownerId, string scope, List<ToolbarItem> data, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // The posted tree places each action in a group (or at the top, without a group): actions that moved are saved.
+            var table = Meta.Readonly.Get<ITableMetaData>(objectId, sessionContext);
+            if (table == null)
+            {
+                throw new InvalidOperationException(S._S("Business object not found: {0}", objectId));
+            }
+
+            var tableRefs = new HashSet<string>(table.AllTableRefs(), StringComparer.OrdinalIgnoreCase);
+            var placed = new List<KeyValuePair<string, string>>();
+            foreach (var item in data ?? new List<ToolbarItem>())
+            {
+                if (item.IsGroup)
+                {
+                    placed.AddRange((item.Items ?? new List<ToolbarItem>()).Where(i => !string.IsNullOrEmpty(i.ActionId))
+                        .Select(i => new KeyValuePair<string, string>(i.ActionId, item.Name)));
+                }
+                else if (!string.IsNullOrEmpty(item.ActionId))
+                {
+                    placed.Add(new KeyValuePair<string, string>(item.ActionId, string.Empty));
+                }
+            }
+
+            foreach (var pair in placed)
+            {
+                var action = QuickActionsController.GetActionDefinition(pair.Key, sessionContext);
+                if (action == null || !tableRefs.Contains(action.TableRef ?? string.Empty))
+                {
+                    throw new InvalidOperationException(S._S("Quick action {0} is not an action of {1}", pair.Key, objectId));
+                }
+
+                if (string.Equals(action.GroupName ?? string.Empty, pair.Value ?? string.Empty, StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                if (!string.IsNullOrEmpty(ownerId) && !string.IsNullOrEmpty(action.OwnerId) && !string.Equals(action.OwnerId, ownerId, StringComparison.OrdinalIgnoreCase)
+                    || !CheckActionModifyPermissions(action.OwnerId, sessionContext, SecurityRight.Modify))
+                {
+                    throw new UnauthorizedAccessException(S._S("You are not allowed to perform this operation."));
+                }
+
+                action.GroupName = pair.Value;
+                QuickActionsController.UpdateQuickAction(action, null, sessionContext);
+            }
         }
 
         public static void DeleteGroup(string groupName, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // A group is only a name its actions share: deleting it leaves its actions without a group.
+            if (string.IsNullOrEmpty(groupName))
+            {
+                throw new ArgumentException(S._S("Group name is empty"));
+            }
+
+            var actions = Meta.Readonly.GetAll<IQuickActionMetaData>(sessionContext)
+                .Where(a => string.Equals(a.GroupName, groupName, StringComparison.OrdinalIgnoreCase))
+                .Select(a => a.Id)
+                .ToList();
+            if (actions.Count == 0)
+            {
+                throw new InvalidOperationException(S._S("Group not found: {0}", groupName));
+            }
+
+            foreach (var id in actions)
+            {
+                var action = QuickActionsController.GetActionDefinition(id, sessionContext);
+                if (!CheckActionModifyPermissions(action.OwnerId, sessionContext, SecurityRight.Modify))
+                {
+                    continue;
+                }
+
+                action.GroupName = string.Empty;
+                QuickActionsController.UpdateQuickAction(action, null, sessionContext);
+            }
         }
 
         public static List<Scope> GetActionScopes(string permissionName, ISessionContext sessionContext)
@@ -147,6 +238,23 @@ namespace SaaS.WebUI.Action
             return roleScopes.All(enabled.Contains);
         }
 
+        private static bool IsValidEmail(string email)
+        {
+            if (string.IsNullOrWhiteSpace(email))
+            {
+                return false;
+            }
+
+            try
+            {
+                return new System.Net.Mail.MailAddress(email).Address == email.Trim();
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+        }
+
         public static string GetOtherTableRef(QuickActionMetaData action, string otherTableRef)
         {
             if (!string.IsNullOrEmpty(otherTableRef))
@@ -159,77 +267,201 @@ namespace SaaS.WebUI.Action
 
         public static List<Array> GetChildObjects(string tableRef, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            return QuickActionsController.GetChildObjects(tableRef, false, sessionContext).Cast<Array>().ToList();
         }
 
         public static List<List<object>> GetAllObjects(ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            return QuickActionsController.GetAllObjects(true, sessionContext).Select(r => r.ToList()).ToList();
         }
 
         public static List<Array> GetBusinessObjects(ISessionContext sessionContext, string tableRef = null)
         {
-            throw new NotImplementedException();
+
+            // With an object: the objects related to it; without: the business objects that are not pure validation lists.
+            if (!string.IsNullOrEmpty(tableRef))
+            {
+                return GetChildObjects(tableRef, sessionContext);
+            }
+
+            var validationOnly = new HashSet<string>(Meta.Readonly.GetAllBrief<ITableMetaDataBrief>(sessionContext)
+                .Where(t => t.PureValidationObject).Select(t => t.TableRef), StringComparer.OrdinalIgnoreCase);
+            return QuickActionsController.GetAllObjects(true, sessionContext)
+                .Where(r => !validationOnly.Contains((string)r[0]))
+                .Cast<Array>().ToList();
         }
 
         public static List<Array> GetOLACatalogValues(string catalogId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // The visible parameters of a catalog item (request offering): name, display name and control type.
+            using (var connection = new Connection(sessionContext))
+            {
+                var query = new Query { Connection = connection };
+                query.AddTable("ServiceReqTemplateParam");
+                query.AddFields("Name", "DisplayName", "DisplayType", "SequenceNum", "IsHidden");
+                query.AddWhere(r => r.tf["ParentLink_RecID"] == catalogId);
+                return query.Select(r => new
+                    {
+                        row = (Array)new object[] { r.tf["Name"].GetString(), r.tf["DisplayName"].FetchString() ?? r.tf["Name"].GetString(), r.tf["DisplayType"].FetchString() },
+                        order = r.tf["SequenceNum"].FetchString(),
+                        hidden = string.Equals(r.tf["IsHidden"].FetchString(), "True", StringComparison.OrdinalIgnoreCase)
+                    })
+                    .ToList()
+                    .Where(p => !p.hidden)
+                    .OrderBy(p => int.TryParse(p.order, out int n) ? n : 0)
+                    .Select(p => p.row)
+                    .ToList();
+            }
         }
 
         public static List<Array> GetObjectEditableFields(string tableRef, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            return QuickActionsController.GetObjectEditableFields(tableRef, sessionContext);
         }
 
         public static Dictionary<string, List<WSParameterValue>> ValidateWSParameters(string tableRef, List<WSParameterValue> inputParams, List<WSParameterValue> outputParams, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // Input values are expressions over the record; outputs name the record's fields that take the returned values.
+            var table = Meta.Readonly.Get<ITableMetaData>(tableRef, sessionContext);
+            if (table == null)
+            {
+                throw new ActionException(S._E("Business object not found: {0}", tableRef));
+            }
+
+            foreach (var p in inputParams ?? new List<WSParameterValue>())
+            {
+                p.Expression = SystemActionDef.ParseExpressionText(p.ExpressionText, string.IsNullOrEmpty(p.ParameterType) ? "string" : p.ParameterType, tableRef, null, true, sessionContext);
+            }
+
+            foreach (var p in outputParams ?? new List<WSParameterValue>())
+            {
+                if (!string.IsNullOrEmpty(p.ExpressionText) && !table.Fields.ContainsKey(p.ExpressionText))
+                {
+                    throw new ActionException(S._E("Field {0} of {1} not found for output parameter {2}.", p.ExpressionText, table.DisplayName, p.Parameter));
+                }
+            }
+
+            return new Dictionary<string, List<WSParameterValue>>
+            {
+                { "inputParams", inputParams ?? new List<WSParameterValue>() },
+                { "outputParams", outputParams ?? new List<WSParameterValue>() }
+            };
         }
 
         public static Dictionary<string, object> ParseExpressions(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // The texts stay as they are; the $(...) expressions in them come back parsed, in text order.
+            var expressions = new List<ExpressionMetaData>();
+            var result = QuickActionsHelper.ParseExpressions(tableRef, otherTableRef, values ?? new Dictionary<string, object>(), expressions, sessionContext)
+                .ToDictionary(p => p.Key, p => (object)p.Value);
+            result["Expressions"] = expressions;
+            result["ExpressionsText"] = (values ?? new Dictionary<string, object>()).Values.OfType<string>().SelectMany(ExpressionUtils.ExtractExpressions).ToList();
+            return result;
         }
 
         public static Dictionary<string, object> ParseEmailExpressions(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // A Send Email action's config: the expressions of its subject and body, and its attachments filter, parsed into it.
+            var texts = new Dictionary<string, object>();
+            foreach (var key in new[] { "Subject", "BodyText" })
+            {
+                if (values.TryGetValue(key, out object text))
+                {
+                    texts[key] = text;
+                }
+            }
+
+            var parsed = ParseExpressions(tableRef, otherTableRef, texts, sessionContext);
+            values["Expressions"] = parsed["Expressions"];
+            values["ExpressionsText"] = parsed["ExpressionsText"];
+            values.TryGetValue("AttachmentsFilter", out object filter);
+            values["AttachmentsFilterExpr"] = SystemActionDef.ParseExpressionText(filter as string, "boolean", tableRef, otherTableRef, true, sessionContext);
+            return values;
         }
 
         public static Dictionary<string, object> ParseMobileAddressBookExpression(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // Each value is one whole expression (a user field of the address book): it comes back parsed under its key.
+            var result = new Dictionary<string, object>();
+            foreach (var pair in values ?? new Dictionary<string, object>())
+            {
+                result[pair.Key] = SystemActionDef.ParseExpressionText(pair.Value as string, "string", tableRef, otherTableRef, true, sessionContext);
+            }
+
+            return result;
         }
 
         public static List<Array> GetValidEmails(string fieldValue, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // The users whose e-mail address or name contains the last address being typed, with a valid address.
+            var typed = (fieldValue ?? string.Empty).Split(';', ',').Last().Trim();
+            var userTableRef = new IdentityStore(sessionContext).CurrentUserTableRef;
+            var rows = (List<object>)QuickActionsController.FindAddressBookCustomObject(userTableRef, new[] { "PrimaryEmail", "DisplayName" }, typed, sessionContext);
+            return rows.Cast<Dictionary<string, object>>()
+                .Select(r => new { email = r["PrimaryEmail"] as string, name = r["DisplayName"] as string })
+                .Where(r => IsValidEmail(r.email))
+                .Select(r => (Array)new object[] { r.email, r.name })
+                .ToList();
         }
 
         public static List<Array> ParseWSDL(string wsdl, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            return QuickActionsController.ParseWSDL(wsdl, sessionContext);
         }
 
         public static List<Array> ParseWSDLUseBasicAuth(string wsdl, string name, string password, string domainName, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            return QuickActionsController.ParseWSDLUseBasicAuth(wsdl, name, password, domainName, sessionContext);
         }
 
         public static List<RptParameterValue> ValidateReportParameters(string tableRef, List<RptParameterValue> inputParams, bool canRunForGroup, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            // A report run for a group of records has no single record: its parameter values may not use the record's fields.
+            foreach (var p in inputParams ?? new List<RptParameterValue>())
+            {
+                p.Expression = SystemActionDef.ParseExpressionText(p.ExpressionText, string.IsNullOrEmpty(p.ParameterType) ? "string" : p.ParameterType, tableRef, null, true, sessionContext);
+                if (canRunForGroup && p.Expression != null && p.Expression.FieldRefs != null && p.Expression.FieldRefs.Count > 0)
+                {
+                    throw new ActionException(S._E("Parameter {0} of a report run for a group can not use fields of the record.", p.Parameter));
+                }
+            }
+
+            return inputParams ?? new List<RptParameterValue>();
         }
 
         public static List<BaselineParameter> ValidateBaselineParameters(string tableRef, List<BaselineParameter> inputParams, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            foreach (var p in inputParams ?? new List<BaselineParameter>())
+            {
+                p.Expression = SystemActionDef.ParseExpressionText(p.ExpressionText, string.IsNullOrEmpty(p.ParameterType) ? "string" : p.ParameterType, tableRef, null, true, sessionContext);
+            }
+
+            return inputParams ?? new List<BaselineParameter>();
         }
 
         public static ExportDataDef GetExportDataDef(string quickActionId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+
+            var action = Meta.Readonly.Get<QuickActionMetaData>(quickActionId, sessionContext) as ExportDataActionMetaData;
+            if (action == null)
+            {
+                throw new ActionException(S._E("Quick action {0} is not an export data action.", quickActionId));
+            }
+
+            return new ExportDataDef();
         }
     }
 }

@@ -36,6 +36,23 @@ namespace SaaS.WebUI.Action
             }
         }
 
+        public override void ParseExpressions(string tableRef, string otherTableRef, bool doDetailedValidation, ISessionContext sessionContext)
+        {
+            // The field values are expressions over the updated records: the record itself, or the child records of the path.
+            var meta = (UpdateObjectActionMetaData)ActionDef;
+            var targetTableRef = string.IsNullOrEmpty(meta.RelationshipPath) ? tableRef : meta.ChildTableRef;
+            if (meta.FieldValues == null || string.IsNullOrEmpty(targetTableRef))
+            {
+                return;
+            }
+
+            foreach (FieldValue fieldValue in meta.FieldValues)
+            {
+                fieldValue.Expression = ParseExpressionText(fieldValue.ExpressionText, fieldValue.FieldType ?? "string", targetTableRef,
+                    otherTableRef, doDetailedValidation, sessionContext);
+            }
+        }
+
         internal void SetFieldValues(ObjectTransaction transaction, string recId, List<FieldValue> fieldValues, SaveAndActionResponse response, RelatedObjectContext relatedObject, string compositeActionRecId)
         {
             if (fieldValues == null)
