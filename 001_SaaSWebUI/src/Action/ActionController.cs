@@ -358,7 +358,7 @@ namespace SaaS.WebUI.Action
 
             // The texts stay as they are; the $(...) expressions in them come back parsed, in text order.
             var expressions = new List<ExpressionMetaData>();
-            var result = QuickActionsHelper.ParseExpressions(tableRef, otherTableRef, values ?? new Dictionary<string, object>(), expressions, sessionContext)
+            var result = QuickActionsHelper.ParseExpressions(tableRef, string.IsNullOrEmpty(otherTableRef) ? null : otherTableRef, values ?? new Dictionary<string, object>(), expressions, sessionContext)
                 .ToDictionary(p => p.Key, p => (object)p.Value);
             result["Expressions"] = expressions;
             result["ExpressionsText"] = (values ?? new Dictionary<string, object>()).Values.OfType<string>().SelectMany(ExpressionUtils.ExtractExpressions).ToList();
@@ -382,7 +382,7 @@ namespace SaaS.WebUI.Action
             values["Expressions"] = parsed["Expressions"];
             values["ExpressionsText"] = parsed["ExpressionsText"];
             values.TryGetValue("AttachmentsFilter", out object filter);
-            values["AttachmentsFilterExpr"] = SystemActionDef.ParseExpressionText(filter as string, "boolean", tableRef, otherTableRef, true, sessionContext);
+            values["AttachmentsFilterExpr"] = SystemActionDef.ParseExpressionText(filter as string, "boolean", tableRef, string.IsNullOrEmpty(otherTableRef) ? null : otherTableRef, true, sessionContext);
             return values;
         }
 
@@ -393,7 +393,7 @@ namespace SaaS.WebUI.Action
             var result = new Dictionary<string, object>();
             foreach (var pair in values ?? new Dictionary<string, object>())
             {
-                result[pair.Key] = SystemActionDef.ParseExpressionText(pair.Value as string, "string", tableRef, otherTableRef, true, sessionContext);
+                result[pair.Key] = SystemActionDef.ParseExpressionText(pair.Value as string, "string", tableRef, string.IsNullOrEmpty(otherTableRef) ? null : otherTableRef, true, sessionContext);
             }
 
             return result;

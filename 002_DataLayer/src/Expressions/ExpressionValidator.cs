@@ -169,6 +169,7 @@ namespace DataLayer.Expressions
                     result = CheckRelationship(node, fieldRefs, requiredType, status);
                     break;
                 case NodeKind.Select:
+                case NodeKind.Selection:
                     result = CheckSelection(node, fieldRefs, requiredType, status, false);
                     break;
                 case NodeKind.Condition:
