@@ -13,9 +13,9 @@ namespace MetaDataDefinition.Revisions.R1
 		public int Revision { get; set; }
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
-		public List<FieldOverrideRule> DefaultValues { get; set; }
-		public Dictionary<string, ExpressionMetaData> ReadOnly { get; set; }
-		public Dictionary<string, ExpressionMetaData> Required { get; set; }
+		public List<FieldOverrideRule> DefaultValues { get; set; } = new List<FieldOverrideRule>();
+		public Dictionary<string, ExpressionMetaData> ReadOnly { get; set; } = new Dictionary<string, ExpressionMetaData>();
+		public Dictionary<string, ExpressionMetaData> Required { get; set; } = new Dictionary<string, ExpressionMetaData>();
 		public Dictionary<string, bool> ReadOnlyDisabled { get; set; }
 		public Dictionary<string, bool> RequiredDisabled { get; set; }
 		public Dictionary<string, bool> ReadOnlyStrict { get; set; }
