@@ -4,6 +4,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_treeMeta", "Id")]
 	public class TreeMetaData : IMetaData, ITreeMetaData
 	{
 		public string Id { get; set; }
