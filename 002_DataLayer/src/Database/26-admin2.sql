@@ -9,3 +9,12 @@ CREATE TABLE IF NOT EXISTS frs_def_treemeta (
     createdby citext
 );
 CREATE OR REPLACE VIEW bradalin_def_treemeta AS SELECT * FROM frs_def_treemeta;
+
+-- The first access policy of a role under enhanced object permissions (EnhanceAccessPolicy backup/roll back),
+-- one row a role.
+CREATE TABLE IF NOT EXISTS frs_def_role_policy_rollback (
+    roleid citext PRIMARY KEY,
+    definition citext NOT NULL,
+    lastmodified timestamp NOT NULL DEFAULT now(),
+    modifiedby citext
+);
