@@ -2765,7 +2765,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					throw new UserInterfaceException(S._E("Business object {0} does not exist.", new object[] { tableRef }));
 				}
 
-				if (table.ObjectType != MDR.ObjectType.Base)
+				// a plain object is loaded as Standard (MetaDataRepository computes the type): it may become a group
+				if (table.ObjectType != MDR.ObjectType.Base && table.ObjectType != MDR.ObjectType.Standard)
 				{
 					throw new UserInterfaceException(
 						S._E("Failed to convert business object {0} with object type {1} to Group business object.", new object[] { table.TableName, table.ObjectType }));
