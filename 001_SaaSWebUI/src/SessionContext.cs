@@ -7,7 +7,7 @@ using SaaS.Localization.Infrastructure;
 
 namespace SaaS.WebUI
 {
-    public class SessionContext : ISessionContextEx, SaaS.WebUI.Context.IChangeRoleSessionContext
+    public class SessionContext : ISessionContextEx, SaaS.WebUI.Context.IChangeRoleSessionContext, ICloneable
     {
         private const string LimitedByTagKey = "LimitedByTag";
 
@@ -99,6 +99,11 @@ namespace SaaS.WebUI
         public static SessionContext Clone(ISessionContext source)
         {
             return new SessionContext(source);
+        }
+
+        object ICloneable.Clone()
+        {
+            return new SessionContext(this);
         }
 
         public static void CopyToDictionary(SessionContext sessionContext, IDictionary items)
