@@ -17,9 +17,18 @@ namespace SaaS.WebUI.ThumbnailGenerator
             return string.Format("var thumbMarkup = {0};", new JavaScriptSerializer().Serialize(markup));
         }
 
-        private static byte[] LoadMarkup(string id)
+        private byte[] LoadMarkup(string id)
         {
-            throw new NotImplementedException();
+            // the markup that the thumbnail utility stored with the picture (its areas of the rendered page)
+            using (DataLayer.IConnection connection = new DataLayer.Connection(SessionContext))
+            {
+                byte[] markup = controllers.ThumbnailManager.ReadThumbMarkup(id, connection);
+                if (markup == null)
+                {
+                    throw new Exception(S._S("Thumbnail {0} not found", id));
+                }
+                return markup;
+            }
         }
     }
 }

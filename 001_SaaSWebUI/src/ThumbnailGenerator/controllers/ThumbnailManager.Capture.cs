@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using DataLayer;
 
 namespace SaaS.WebUI.ThumbnailGenerator.controllers
 {
@@ -16,7 +18,38 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
         {
             if (strategy == null)
                 throw new ArgumentNullException(nameof(strategy));
-            throw new NotImplementedException();
+
+            // A thumbnail of the current metadata revision is taken once: the command line utility renders the strategy's
+            // page in a browser and stores the picture (and its markup) in FRS_data_thumbs, where it is read from.
+            string requestInfo = strategy.GetRequestInfo();
+            string revision = strategy.GetCurrentRevision(connection);
+            byte[] thumb = ReadThumb(requestInfo, revision, connection);
+            if (thumb == null)
+            {
+                strategy.Initialize();
+                RequestForThumbnail(strategy, AppId, ctx, connection);
+                thumb = ReadThumb(requestInfo, revision, connection);
+            }
+            return thumb;
+        }
+
+        internal static byte[] ReadThumbMarkup(string id, DataLayer.IConnection connection)
+        {
+            var query = new Query { Connection = connection };
+            query.AddTable(ThumbsTable);
+            query.AddFields("RecId", "Markup");
+            query.AddWhere(r => r.tf["RecId"] == id);
+            return query.Select(r => r.tf["Markup"].GetDBValue() as byte[]).FirstOrDefault();
+        }
+
+        private static byte[] ReadThumb(string requestInfo, string revision, DataLayer.IConnection connection)
+        {
+            var query = new Query { Connection = connection };
+            query.AddTable(ThumbsTable);
+            query.AddFields("RequestInfo", RevisionField, "Thumb");
+            query.AddWhere(r => r.tf["RequestInfo"] == requestInfo);
+            query.AddWhere(r => r.tf[RevisionField] == revision);
+            return query.Select(r => r.tf["Thumb"].GetDBValue() as byte[]).FirstOrDefault(b => b != null && b.Length > 0);
         }
     }
 }
