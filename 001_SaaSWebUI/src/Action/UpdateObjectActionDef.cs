@@ -39,9 +39,10 @@ namespace SaaS.WebUI.Action
         public override void ParseExpressions(string tableRef, string otherTableRef, bool doDetailedValidation, ISessionContext sessionContext)
         {
             // The field values are expressions over the updated records: the record itself, or the child records of the path.
-            var meta = (UpdateObjectActionMetaData)ActionDef;
-            var targetTableRef = string.IsNullOrEmpty(meta.RelationshipPath) ? tableRef : meta.ChildTableRef;
-            if (meta.FieldValues == null || string.IsNullOrEmpty(targetTableRef))
+            // (template items run through this class too: their values are a new record's and are parsed when they run)
+            var meta = ActionDef as UpdateObjectActionMetaData;
+            var targetTableRef = meta == null || string.IsNullOrEmpty(meta.RelationshipPath) ? tableRef : meta.ChildTableRef;
+            if (meta?.FieldValues == null || string.IsNullOrEmpty(targetTableRef))
             {
                 return;
             }
