@@ -246,5 +246,26 @@ namespace SaaS.Tests.Admin
 			var data = AdminUIController.GetFormDesignerData("Incident.Form", AdminSession.Admin());
 			Assert.Equal("Incident#", data.FormDef.TableMeta.TableRef);
 		}
+		[Fact]
+		public void FormDesignerSavesACopyOfAFormOnceUnderItsNewName()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("Problem.Form");
+			var form = Newtonsoft.Json.Linq.JObject.Parse(JsonReadWrite.JsonObject.ObjectToJson(Meta.Readonly.Get<FormMetaData>("Problem.Form", session)));
+			form["Id"] = form["Name"] = name;
+			var changes = new SaaS.WebUI.Services.FormChanges { formDef = new Newtonsoft.Json.Linq.JObject { ["FormMeta"] = form }.ToString() };
+
+			Assert.True(SaaS.WebUI.Services.DesignerController.UpdateFormDef(changes, name, "add", session).ok);
+			Assert.Equal("Problem#", Meta.Readonly.Get<IFormMetaData>(name, session).TableRef);
+			Assert.False(SaaS.WebUI.Services.DesignerController.UpdateFormDef(changes, name, "add", session).ok);
+		}
+
+		[Fact]
+		public void FormEditorOffersTheGridsAndFormsOfTheObject()
+		{
+			var panels = FormDesignerController.GetDirectPanels("Incident#", AdminSession.Admin());
+			Assert.Contains(panels, p => p.IsGrid && p.Name == "Incident.Grid");
+			Assert.Contains(panels, p => !p.IsGrid && p.Name == "Incident.Form");
+		}
 	}
 }
