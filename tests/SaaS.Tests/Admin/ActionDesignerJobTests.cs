@@ -267,5 +267,24 @@ namespace SaaS.Tests.Admin
 			Assert.Contains(panels, p => p.IsGrid && p.Name == "Incident.Grid");
 			Assert.Contains(panels, p => !p.IsGrid && p.Name == "Incident.Form");
 		}
+		[Fact]
+		public void PermissionsDefinitionIsSavedAndAStaleOneRefused()
+		{
+			// Designer.UpdatePermissionsDef lets only an operator session (FrsAdmin/SuperAdmin perks) through to this
+			var session = AdminSession.Admin();
+			var update = typeof(AppDesignCtrl).Assembly.GetType("SaaS.WebUI.Services.MetaDataPermissionsController")
+				.GetMethod("UpdatePermissionsDef", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+			string name = Unique("Vendor");
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, AdminJobTests.NewObjectDefinition(name, session, "Name"),
+				new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			var permissions = new PermissionMetaData(name + "#", Permissions.AllOps) { Forms = Permissions.Read | Permissions.View };
+			permissions.LastModified = Meta.Readonly.Get<IPermissionMetaData>(name + "#", session)?.LastModified ?? default(DateTime);
+
+			update.Invoke(null, new object[] { JsonReadWrite.JsonObject.ObjectToJson(permissions), session });
+
+			Assert.Equal(Permissions.Read | Permissions.View, Meta.Readonly.Get<IPermissionMetaData>(name + "#", session).Forms);
+			permissions.LastModified = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			Assert.ThrowsAny<Exception>(() => update.Invoke(null, new object[] { JsonReadWrite.JsonObject.ObjectToJson(permissions), session }));
+		}
 	}
 }
