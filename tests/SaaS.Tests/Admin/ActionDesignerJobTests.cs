@@ -286,5 +286,15 @@ namespace SaaS.Tests.Admin
 			permissions.LastModified = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			Assert.ThrowsAny<Exception>(() => update.Invoke(null, new object[] { JsonReadWrite.JsonObject.ObjectToJson(permissions), session }));
 		}
+		[Fact]
+		public void SavedActionsNameIsTakenOnItsObject()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("Escalate");
+			NewAction(session, name, "Triage");
+
+			Assert.True(QuickActionsController.CheckActionNameUniqueness(new UpdateObjectActionMetaData { Name = name, TableRef = "Incident#" }, session, null));
+			Assert.False(QuickActionsController.CheckActionNameUniqueness(new UpdateObjectActionMetaData { Name = name, TableRef = "Change#" }, session, null));
+		}
 	}
 }

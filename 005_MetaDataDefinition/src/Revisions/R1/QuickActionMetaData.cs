@@ -9,19 +9,26 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		[MetaDataDefinition.Attributes.Id]
 		public string Id { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.NVarChar)]
 		public string Name { get; set; }
 		public string Description { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.NVarChar)]
 		public string TableRef { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.NVarChar)]
 		public string GroupName { get; set; }
 		public string OwnerId { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.NVarChar)]
 		public string ActionType { get; set; }
 		public List<string> RoleScopes { get; set; }
 		public string DiagramDef { get; set; }
 		public ExpressionMetaData DisabledExpression { get; set; }
 		public ExpressionMetaData HiddenExpression { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.Bool)]
 		public bool IsDisabled { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.Bool)]
 		public bool IsInternal { get; set; }
 		public bool ExecConfirm { get; set; }
+		[MetaDataDefinition.Attributes.DBField(DataType = DBDataType.NVarChar)]
 		public string ExecConfirmMsg { get; set; }
 		public bool ShouldSave { get; set; }
 		public Permissions? Permissions { get; set; }
