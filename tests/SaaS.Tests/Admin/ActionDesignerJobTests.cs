@@ -296,5 +296,27 @@ namespace SaaS.Tests.Admin
 			Assert.True(QuickActionsController.CheckActionNameUniqueness(new UpdateObjectActionMetaData { Name = name, TableRef = "Incident#" }, session, null));
 			Assert.False(QuickActionsController.CheckActionNameUniqueness(new UpdateObjectActionMetaData { Name = name, TableRef = "Change#" }, session, null));
 		}
+		[Fact]
+		public void RoleHandlerAddsListsAndDeletesARole()
+		{
+			var session = AdminSession.Admin();
+			var roles = new SaaS.WebUI.AdminUI.handlers.RoleHandler();
+			string name = Unique("Auditor");
+			var data = new SaveRoleData
+			{
+				RoleID = name, DisplayName = name,
+				WindowOptions = new RoleWindowOptions { RoleID = name, BrandingID = name, Workspaces = new List<WorkspaceConfig>() },
+				BrandingOptions = new BrandingOptions { BrandingID = name }
+			};
+
+			Assert.ThrowsAny<Exception>(() => roles.AddRole(data, session));
+			data.WindowOptions.Workspaces.Add(new WorkspaceConfig { tabTitle = "Incident", workspaceType = "ObjectWorkspace", jsonConfig = "{\"layout\":\"Incident.Layout\",\"objectRef\":\"Incident#\"}", tabVisible = true });
+			roles.AddRole(data, session);
+
+			Assert.Contains(roles.GetRoles(session), r => r.Contains(name));
+			Assert.Equal(name, roles.GetRoleDetails(name, session).RoleID);
+			roles.DeleteRole(name, session);
+			Assert.DoesNotContain(roles.GetRoles(session), r => r.Contains(name));
+		}
 	}
 }
