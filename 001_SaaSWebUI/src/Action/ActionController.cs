@@ -356,7 +356,7 @@ namespace SaaS.WebUI.Action
         public static Dictionary<string, object> ParseExpressions(string tableRef, string otherTableRef, Dictionary<string, object> values, ISessionContext sessionContext)
         {
 
-            // The texts stay as they are; the $(...) expressions in them come back parsed, in text order.
+            // The texts come back with each $(...) expression as its index $(n); the expressions come back parsed, in that order.
             var expressions = new List<ExpressionMetaData>();
             var result = QuickActionsHelper.ParseExpressions(tableRef, string.IsNullOrEmpty(otherTableRef) ? null : otherTableRef, values ?? new Dictionary<string, object>(), expressions, sessionContext)
                 .ToDictionary(p => p.Key, p => (object)p.Value);

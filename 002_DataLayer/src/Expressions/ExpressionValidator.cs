@@ -169,7 +169,6 @@ namespace DataLayer.Expressions
                     result = CheckRelationship(node, fieldRefs, requiredType, status);
                     break;
                 case NodeKind.Select:
-                case NodeKind.Selection:
                     result = CheckSelection(node, fieldRefs, requiredType, status, false);
                     break;
                 case NodeKind.Condition:

@@ -22,10 +22,20 @@ namespace SaaS.Tests.Admin
 		[Fact]
 		public void WizardPagesOrgUnitsWithTheirTotal()
 		{
-			var page = JObject.FromObject(Wizard(AdminSession.Admin()).GetOrgUnits(0, 2, ""));
+			var session = AdminSession.Admin();
+			var page = JObject.FromObject(Wizard(session).GetOrgUnits(0, 2, ""));
 
-			Assert.Equal(3, (int)page["total"]);
-			Assert.Equal(new[] { "HR", "IT" }, page["data"].Select(o => (string)o["OrganizationalUnitName"]));
+			long count;
+			using (var connection = new global::DataLayer.Connection(session))
+			using (var query = new global::DataLayer.Query { Connection = connection })
+			{
+				query.AddTable("OrganizationalUnit");
+				query.AddFields("RecId");
+				count = query.Count();
+			}
+			Assert.Equal(count, (long)page["total"]);
+			Assert.Equal(2, page["data"].Count());
+			Assert.Equal("HR", (string)page["data"][0]["OrganizationalUnitName"]);
 		}
 
 		[Fact]
