@@ -49,7 +49,7 @@ namespace DataLayer
 
         public string GetStringValue(string fieldRef, ExpressionEvals expressionEvals = null)
         {
-            throw new NotImplementedException();
+            return Convert.ToString(GetValue(fieldRef, ObjectFieldQualifier.Current, expressionEvals));
         }
 
         public string TableKey

@@ -500,6 +500,12 @@ namespace CentralConfig.StandIn
 				: new SAPIdentityData();
 		}
 
+		// the farm's own administrators, who sign in to a tenant by their e-mail, are not kept on this machine: none signs in
+		public TenantDbAuth AuthenticateFRSAdmin(string email, string password, string tenantId, string buildVersion)
+		{
+			return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = tenantId };
+		}
+
 		public TenantDbAuth GetCredentials(string sessionKey)
 		{
 			return GetCredentialsWithBuildVersion(sessionKey, null);

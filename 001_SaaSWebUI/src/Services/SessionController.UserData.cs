@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using CentralConfig.Contract;
 using DataLayer;
 using DataLayer.Security;
 using HEAT.WebUI.Security.Session;
 using SaaS.Shared;
 using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.Context;
 using SaaS.WebUI.Management;
+using ServiceManager.Service.Common;
 
 namespace SaaS.WebUI.Services
 {
@@ -54,9 +57,26 @@ namespace SaaS.WebUI.Services
 			return data;
 		}
 
+		/// <summary>
+		/// Signs a farm administrator in to the request's tenant through the configuration service; the session it opens
+		/// becomes the sign-in cookie.
+		/// </summary>
 		public static bool AuthenticateFRSAdmin(string email, string password, HttpContext httpContext, List<System.Web.HttpCookie> sendCookies, string appPath)
 		{
-			throw new NotImplementedException();
+			if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password))
+			{
+				return false;
+			}
+
+			string tenantId = ManagementInstance.GetId(httpContext?.Request.Url);
+			TenantDbAuth auth = ServiceFactory.GetService<IConfigServiceAPI>().AuthenticateFRSAdmin(email, password, tenantId, ManagementUtils.GetBuildVersion());
+			if (auth == null || auth.AuthenticationStatus != AuthenticationStatus.Success || string.IsNullOrEmpty(auth.SessionKey))
+			{
+				return false;
+			}
+
+			sendCookies?.Add(HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(auth.SessionKey, appPath).Convert());
+			return true;
 		}
 	}
 }

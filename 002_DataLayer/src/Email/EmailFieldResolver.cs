@@ -96,17 +96,17 @@ namespace DataLayer.Email
 
         public Expression ToSQLExpression(string fieldRef, ParameterExpression lambdaParam)
         {
-            throw new NotImplementedException();
+            return Expression.Constant(GetValue(fieldRef));
         }
 
         public object GetValue(string fieldRef, ExpressionEvals expressionEvals = null)
         {
-            throw new NotImplementedException();
+            return GetEmailFieldValue(fieldRef);
         }
 
         public string GetStringValue(string fieldRef, ExpressionEvals expressionEvals = null)
         {
-            throw new NotImplementedException();
+            return Convert.ToString(GetValue(fieldRef, expressionEvals));
         }
 
         /// <summary>
@@ -128,9 +128,10 @@ namespace DataLayer.Email
             get;
         }
 
+        // the fields of a mail are no business object's fields
         public IFieldMetaData GetFieldMetaData(string fieldRef)
         {
-            throw new NotImplementedException();
+            return null;
         }
     }
 }

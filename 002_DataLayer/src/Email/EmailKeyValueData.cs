@@ -96,13 +96,23 @@ namespace DataLayer.Email
         #endregion
         #region IEmailData Methods
 
-        System.Collections.Generic.IList<IMatchedBusinessObject> IEmailData.MatchedBusinessObjects => throw new NotImplementedException();
+        // the business objects, as the text fields, are values of the data under their property's name (none when absent)
+        System.Collections.Generic.IList<IMatchedBusinessObject> IEmailData.MatchedBusinessObjects =>
+            _data.TryGetValue("MatchedBusinessObjects", out object matched) && matched != null ? (IList<IMatchedBusinessObject>)matched : new List<IMatchedBusinessObject>();
 
-        System.Collections.Generic.IList<IBusinessObjectReference> IEmailData.RelatedBusinessObjects => throw new NotImplementedException();
+        System.Collections.Generic.IList<IBusinessObjectReference> IEmailData.RelatedBusinessObjects =>
+            _data.TryGetValue("RelatedBusinessObjects", out object related) && related != null ? (IList<IBusinessObjectReference>)related : new List<IBusinessObjectReference>();
 
         IMatchedBusinessObject IEmailData.GetMatchedBusinessObjectByMonitorId(string monitorId)
         {
-            throw new NotImplementedException();
+            foreach (IMatchedBusinessObject matched in ((IEmailData)this).MatchedBusinessObjects)
+            {
+                if (string.Equals(matched.AdvancedMonitorRecId, monitorId, StringComparison.OrdinalIgnoreCase))
+                {
+                    return matched;
+                }
+            }
+            return null;
         }
         #endregion
         #endregion

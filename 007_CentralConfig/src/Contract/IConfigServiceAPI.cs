@@ -108,6 +108,8 @@ namespace CentralConfig.Contract
 
 		SAPIdentityData AuthenticateSAPUser(string userId, string password);
 
+		TenantDbAuth AuthenticateFRSAdmin(string email, string password, string tenantId, string buildVersion);
+
 		TenantDbAuth GetCredentials(string sessionKey);
 
 		TenantDbAuth GetCredentialsWithBuildVersion(string sessionKey, string buildVersion);

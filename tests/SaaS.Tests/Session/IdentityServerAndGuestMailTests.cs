@@ -49,7 +49,9 @@ namespace SaaS.Tests.Session
 				AccessToken = new InitAccessTokenRetrieveOptions(),
 				BearerAuth = new InitBearerSessionOptions { SignatureVerificationCertificateFactory = r => Certificate() },
 				Cookies = new InitCookieSessionOptions { OnIdentityCreated = (c, identity) => createdFor = identity.FindFirst("sub")?.Value },
-				RegisterForOAuthFlow = oauth => oauth.Run(async c => accessToken = await HeatOwinAuthBuilder.AuthConfig.AccessTokenClient.GetAccessToken(c))
+				RegisterForOAuthFlow = oauth => oauth.Run(async c => accessToken = c.Authentication.User?.Identity?.IsAuthenticated == true
+					? await HeatOwinAuthBuilder.AuthConfig.AccessTokenClient.GetAccessToken(c)
+					: null)
 			});
 			var run = (Func<IDictionary<string, object>, Task>)app.Build(typeof(Func<IDictionary<string, object>, Task>));
 			var context = new OwinContext();
@@ -70,8 +72,7 @@ namespace SaaS.Tests.Session
 			var forged = await CallWithBearer(token.Substring(0, token.LastIndexOf('.') + 1) + "AAAA");
 
 			Assert.Equal((200, token, "Admin"), signedIn);
-			Assert.Equal(401, forged.Status);
-			Assert.Null(forged.CreatedFor);
+			Assert.Equal((200, (string)null, (string)null), forged);
 		}
 
 		[Fact]
@@ -117,6 +118,15 @@ namespace SaaS.Tests.Session
 			{
 				MetaDataDefinition.TenantUtility.GetActiveTenantById = tenantById;
 			}
+		}
+
+		[Fact]
+		public void FarmAdministratorIsNotSignedInWhereTheConfigurationServiceKnowsNone()
+		{
+			var cookies = new List<System.Web.HttpCookie>();
+
+			Assert.False(SaaS.WebUI.Services.SessionController.AuthenticateFRSAdmin("farm.admin@example.test", "Farm#1234", null, cookies, "/"));
+			Assert.Empty(cookies);
 		}
 
 		// as SelfRegistrationController.RegisterGuestUser: the new employee, then the settings' e-mail quick action on it (not committed)

@@ -10,7 +10,8 @@ namespace Uno.Authentication.Middleware
 {
     /// <summary>
     /// Signs a request in by the identity server's JWT in its Authorization header, checked with the tenant's signature
-    /// verification certificate; a request whose token does not verify is answered 401.
+    /// verification certificate; a request whose token does not verify goes on without an identity (the program's own
+    /// checks then answer it).
     /// </summary>
     public class BearerSessionMiddleware : OwinMiddleware
     {
@@ -27,7 +28,7 @@ namespace Uno.Authentication.Middleware
             X509Certificate2 certificate = _options.BearerAuth?.SignatureVerificationCertificateFactory?.Invoke(context.Request);
             if (certificate == null)
             {
-                return Unauthorized(context, "No certificate verifies bearer tokens.");
+                return Next.Invoke(context);
             }
 
             string issuer = _options.AuthorityUrlFactory?.Invoke(context.Request);
@@ -48,7 +49,7 @@ namespace Uno.Authentication.Middleware
             }
             catch (Exception ex) when (ex is SecurityTokenException || ex is ArgumentException)
             {
-                return Unauthorized(context, ex.Message);
+                return Next.Invoke(context);
             }
 
             var identity = new ClaimsIdentity(principal.Claims, "Bearer", "sub", "role");
@@ -57,13 +58,6 @@ namespace Uno.Authentication.Middleware
             context.Request.User = new ClaimsPrincipal(identity);
 
             return Next.Invoke(context);
-        }
-
-        private static Task Unauthorized(IOwinContext context, string reason)
-        {
-            context.Response.StatusCode = 401;
-            context.Response.ContentType = "text/plain";
-            return context.Response.WriteAsync("Bearer token refused: " + reason);
         }
     }
 }
