@@ -31,7 +31,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                     Query query = new Query(null);
                     query.Connection = connection;
 
-                    QuerySyntax.Table rcTable = new QuerySyntax.Table("RemoteControl", null);
+                    QuerySyntax.Table rcTable = new QuerySyntax.Table("RemoteControl");
                     query.AddTable(rcTable);
 
                     query.AddField("UserName");
@@ -116,7 +116,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                     Query query = new Query(null);
                     query.Connection = connection;
 
-                    QuerySyntax.Table rcTable = new QuerySyntax.Table("RemoteControl", null);
+                    QuerySyntax.Table rcTable = new QuerySyntax.Table("RemoteControl");
                     query.AddTable(rcTable);
 
                     query.AddField("RemoteControlURL1");
