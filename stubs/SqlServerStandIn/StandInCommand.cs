@@ -1,7 +1,7 @@
 // Stands in for SQL Server's command (SqlCommand): translates its T-SQL to PostgreSQL when it runs (TSqlTranslator),
 // hands the parameters over in the tenant database's types, reads through StandInDataReader and raises PostgreSQL
-// errors as the SqlException that SQL Server would raise. Inside a transaction a failed INSERT/UPDATE/DELETE leaves
-// the transaction usable, as in SQL Server (a savepoint around the statement). The command timeout is the server's
+// errors as the SqlException that SQL Server would raise. Inside a transaction a failed statement leaves the transaction
+// usable, as in SQL Server (a savepoint around the statement; a reader reads its rows within it). The command timeout is the server's
 // statement_timeout, so that a timeout cancels the statement and leaves the connection usable.
 using System;
 using System.Data;
@@ -61,7 +61,7 @@ namespace SqlServerStandIn
 
 		public override int ExecuteNonQuery()
 		{
-			return Run(cmd => cmd.ExecuteNonQuery(), IsWrite());
+			return Run(cmd => cmd.ExecuteNonQuery());
 		}
 
 		public override object ExecuteScalar()
@@ -72,40 +72,56 @@ namespace SqlServerStandIn
 				{
 					return reader.Read() && reader.FieldCount > 0 ? reader.GetValue(0) : null;
 				}
-			}, false);
+			});
 		}
 
 		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 		{
-			return Run(cmd => _connection.ActiveReader = new StandInDataReader(cmd.ExecuteReader(behavior)), false);
+			return Run(cmd =>
+			{
+				var reader = new StandInDataReader(cmd.ExecuteReader(behavior));
+				if (cmd.Transaction != null)
+				{
+					try
+					{
+						reader.Buffer();
+					}
+					catch
+					{
+						reader.Dispose();
+						throw;
+					}
+				}
+				return _connection.ActiveReader = reader;
+			});
 		}
 
-		private bool IsWrite()
-		{
-			string text = (CommandText ?? "").TrimStart();
-			return text.StartsWith("insert", StringComparison.OrdinalIgnoreCase)
-				|| text.StartsWith("update", StringComparison.OrdinalIgnoreCase)
-				|| text.StartsWith("delete", StringComparison.OrdinalIgnoreCase);
-		}
+		private static readonly System.Text.RegularExpressions.Regex AlterTable = new System.Text.RegularExpressions.Regex(@"^\s*alter\s+table\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-		private T Run<T>(Func<NpgsqlCommand, T> execute, bool savepoint)
+		private T Run<T>(Func<NpgsqlCommand, T> execute)
 		{
 			if (_connection == null)
 				throw new InvalidOperationException("The command has no connection.");
 			var translated = CommandType == CommandType.StoredProcedure
 				? new TranslatedSql(CommandText, new string[0])
 				: TSqlTranslator.Translate(CommandText);
-			bool inTransaction = _transaction != null && _transaction.Connection != null;
+			var transaction = _transaction != null && _transaction.Connection != null ? _transaction
+				: _connection.Transaction != null && _connection.Transaction.Connection != null ? _connection.Transaction : null;
+			bool inTransaction = transaction != null;
 			_connection.BufferActiveReader();
 			bool untypedStrings = true;
 			while (true)
 			{
-				using (var cmd = new NpgsqlCommand(translated.Sql, _connection.Inner))
+				// ALTER TABLE of a table that a wrapper view (Bradalin_x over Frs_x) reads: the view is made again over the changed
+				// table (tsql_alter_table of 28-ops2.sql), as a dropped or retyped column would otherwise be refused for the view
+				string sql = CommandType == CommandType.Text && AlterTable.IsMatch(translated.Sql)
+					? "SELECT tsql_alter_table($tsqlddl$" + translated.Sql + "$tsqlddl$)" : translated.Sql;
+				using (var cmd = new NpgsqlCommand(sql, _connection.Inner))
 				{
 					cmd.CommandType = CommandType;
 					cmd.CommandTimeout = CommandTimeout == 0 ? 0 : CommandTimeout + 30;
 					if (inTransaction)
-						cmd.Transaction = _transaction.Inner;
+						cmd.Transaction = transaction.Inner;
 					foreach (var p in _parameters.Items)
 						cmd.Parameters.Add(ToNpgsql(p, translated, untypedStrings));
 					bool savepointSet = false;
@@ -116,7 +132,7 @@ namespace SqlServerStandIn
 							Simple("SET statement_timeout = " + (CommandTimeout * 1000).ToString(CultureInfo.InvariantCulture));
 							_connection.StatementTimeout = CommandTimeout;
 						}
-						if (savepoint && inTransaction)
+						if (inTransaction)
 						{
 							Simple("SAVEPOINT tsql_statement");
 							savepointSet = true;
@@ -131,7 +147,7 @@ namespace SqlServerStandIn
 						if (savepointSet)
 							Simple("ROLLBACK TO SAVEPOINT tsql_statement");
 						// a string parameter whose type PostgreSQL can't infer from its place (SELECT @p0 ...): send it as text
-						if (pex.SqlState == "42P18" && untypedStrings && !inTransaction)
+						if (pex.SqlState == "42P18" && untypedStrings && (!inTransaction || savepointSet))
 						{
 							untypedStrings = false;
 							continue;
@@ -148,7 +164,8 @@ namespace SqlServerStandIn
 
 		private void Simple(string sql)
 		{
-			using (var cmd = new NpgsqlCommand(sql, _connection.Inner, _transaction != null && _transaction.Connection != null ? _transaction.Inner : null))
+			var transaction = _transaction != null && _transaction.Connection != null ? _transaction : _connection.Transaction;
+			using (var cmd = new NpgsqlCommand(sql, _connection.Inner, transaction != null && transaction.Connection != null ? transaction.Inner : null))
 				cmd.ExecuteNonQuery();
 		}
 

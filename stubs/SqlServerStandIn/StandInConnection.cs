@@ -26,6 +26,9 @@ namespace SqlServerStandIn
 		/// <summary>The statement_timeout (seconds) set on the session, null when not known.</summary>
 		internal int? StatementTimeout { get; set; }
 
+		/// <summary>The transaction begun on this connection, in which its commands run whether or not they name it.</summary>
+		internal StandInTransaction Transaction { get; private set; }
+
 		/// <summary>The last reader opened on this connection.</summary>
 		internal StandInDataReader ActiveReader { get; set; }
 
@@ -84,7 +87,7 @@ namespace SqlServerStandIn
 		{
 			BufferActiveReader();
 			// SQL Server's READ UNCOMMITTED reads are READ COMMITTED in PostgreSQL
-			return new StandInTransaction(this, _inner.BeginTransaction(isolationLevel == IsolationLevel.Unspecified
+			return Transaction = new StandInTransaction(this, _inner.BeginTransaction(isolationLevel == IsolationLevel.Unspecified
 				|| isolationLevel == IsolationLevel.ReadUncommitted || isolationLevel == IsolationLevel.Chaos
 				|| isolationLevel == IsolationLevel.Snapshot ? IsolationLevel.ReadCommitted : isolationLevel));
 		}
