@@ -61,6 +61,21 @@ namespace SaaS.Tests.Escalation
 		}
 
 		[Fact]
+		public void DeletingAScheduleDeletesItsSettingWithItsSchedules()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			schedules.AddEscalationSchedules(topId, "Priority", new List<string> { "1" });
+			var settingId = schedules.GetScheduleById(topId).SettingId;
+
+			new EscalationSettingController(_context).DeleteSettingByScheduleId(topId);
+
+			Assert.Null(schedules.GetScheduleById(topId).RecId);
+			Assert.Empty(schedules.GetSchedulesByParentId(topId));
+			Assert.Null(new EscalationSettingController(_context).GetSettingById(settingId, false, false).Name);
+		}
+
+		[Fact]
 		public void InheritingTheBreachClearsTheOwnBreachAction()
 		{
 			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
