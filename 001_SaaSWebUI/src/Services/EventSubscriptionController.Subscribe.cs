@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
 using DataLayer;
 using ReadOnly = MetaDataDefinition.Revisions.R1.ReadOnly;
 
@@ -67,12 +69,70 @@ namespace SaaS.WebUI.Services
 
         public static SubscriptionNotificationsResponse GetNotifications(ISessionContext context, int escServiceId, string subscriptionId, int maxRecords)
         {
-            throw new NotImplementedException();
+            // the events that the subscriptions' notification rules queued for the service, oldest first
+            var response = new SubscriptionNotificationsResponse();
+            var notifications = new List<SubscriptionNotification>();
+            try
+            {
+                using (var connection = new Connection(context))
+                using (var query = new Query { Connection = connection })
+                {
+                    query.AddTable(EventTable);
+                    query.AddFields("RecId", "subscription_id", "bo_type", "bo_recid", "bo_tenant_id", "event_type", "esc_service_id");
+                    query.AddWhere(r => r.tf["esc_service_id"] == (DataValue)escServiceId);
+                    if (!string.IsNullOrEmpty(subscriptionId))
+                    {
+                        query.AddWhere(r => r.tf["subscription_id"] == (DataValue)subscriptionId);
+                    }
+                    query.AddOrderBy(r => r.tf["RecId"]);
+                    foreach (Record r in query)
+                    {
+                        if (maxRecords > 0 && notifications.Count >= maxRecords)
+                        {
+                            break;
+                        }
+                        notifications.Add(new SubscriptionNotification(r.tf["bo_recid"].FetchString(), escServiceId, r.tf["subscription_id"].FetchString(),
+                            Convert.ToInt32(r.tf["event_type"].GetValue()), r.tf["bo_type"].FetchString(), r.tf["bo_tenant_id"].FetchString(),
+                            Convert.ToDecimal(r.tf["RecId"].GetValue())));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                response.ResultCode = SubscriptionResponseCodes.InternalServerError;
+                response.ResultMsg = ex.Message;
+            }
+            response.Notifications = notifications.ToArray();
+            return response;
         }
 
         public static SubscriptionResponse ConfirmNotifications(ISessionContext context, int escServiceId, decimal[] eventIds)
         {
-            throw new NotImplementedException();
+            // the delivered events of the service leave the queue
+            var response = new SubscriptionResponse();
+            if (eventIds == null || eventIds.Length == 0)
+            {
+                return response;
+            }
+            try
+            {
+                var ids = eventIds.Select(id => (int)id).ToList();
+                using (var connection = new Connection(context))
+                using (var delete = new Delete(EventTable) { Connection = connection })
+                {
+                    delete.AddWhere(r => r.tf["esc_service_id"] == (DataValue)escServiceId && SQLFunctions.In(r.tf["RecId"], ids));
+                    delete.Execute();
+                }
+            }
+            catch (Exception ex)
+            {
+                response.ResultCode = SubscriptionResponseCodes.InternalServerError;
+                response.ExtraInfo = ex.Message;
+                response.ResultMsg = ex.Message;
+            }
+            return response;
         }
+
+        private const string EventTable = "Bradalin_ops_workflow_event";
     }
 }
