@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
@@ -25,17 +27,16 @@ namespace SaaS.Tests.Admin
 			var session = AdminSession.Admin();
 			var page = JObject.FromObject(Wizard(session).GetOrgUnits(0, 2, ""));
 
-			long count;
+			List<string> names;
 			using (var connection = new global::DataLayer.Connection(session))
 			using (var query = new global::DataLayer.Query { Connection = connection })
 			{
 				query.AddTable("OrganizationalUnit");
-				query.AddFields("RecId");
-				count = query.Count();
+				query.AddFields("Name");
+				names = query.Select(r => r.tf["Name"].FetchString()).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
 			}
-			Assert.Equal(count, (long)page["total"]);
-			Assert.Equal(2, page["data"].Count());
-			Assert.Equal("HR", (string)page["data"][0]["OrganizationalUnitName"]);
+			Assert.Equal(names.Count, (long)page["total"]);
+			Assert.Equal(names.Take(2), page["data"].Select(o => (string)o["OrganizationalUnitName"]));
 		}
 
 		[Fact]
