@@ -11,7 +11,29 @@ namespace SaaS.WebUI.RestAPI.Controllers
         /// </summary>
         private static List<WorkFlowItem> GetSRWorkFlows(string requestRecId, ISessionContext sessionContext)
         {
-            throw new NotImplementedException();
+            // the active workflow definitions of the service request's workflow types, each with its parsed trigger
+            var serviceReqTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var connection = new Connection(sessionContext))
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddTable(BPE.WorkflowController.WorkflowTypeTable);
+                query.AddFields("RecId");
+                query.AddWhere(r => r.tf["ObjectType"] == "ServiceReq");
+                foreach (Record r in query)
+                {
+                    serviceReqTypes.Add(r.tf["RecId"].GetString());
+                }
+            }
+
+            var workflows = new List<WorkFlowItem>();
+            foreach (var definition in BPE.WorkflowController.GetScenarios(null, true, sessionContext))
+            {
+                if (definition.isPublished && serviceReqTypes.Contains(definition.TypeId ?? string.Empty) && !string.IsNullOrEmpty(definition.Trigger))
+                {
+                    workflows.Add(new WorkFlowItem { name = definition.Name, RecId = definition.RecId, trigger = parseTrigger(definition.Trigger) });
+                }
+            }
+            return workflows;
         }
 
         /// <summary>
