@@ -21,9 +21,8 @@ namespace HEAT.ServiceCatalog.Controllers
 
         private static IList<string> GetRegions(bool onlyDefaultRegion)
         {
-            if (onlyDefaultRegion)
-                throw new NotImplementedException("The tenant's default price region is a tenant setting not known here.");
-            return null;
+            // the prices of the default region only; otherwise no region is named and the data layer reads the default one
+            return onlyDefaultRegion ? new List<string> { DataLayer.Financial.PriceController.Default } : null;
         }
     }
 }
