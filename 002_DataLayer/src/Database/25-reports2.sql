@@ -31,3 +31,23 @@ INSERT INTO remotecontrol (recid, username, password, epmcore, jwttokenurl, remo
 VALUES ('9A3B7C1D5E2F4A6B8C0D1E2F3A4B5C6D', 'rcadmin', 'r/o1xoknUG7MvLScWKwd3g==', 'epm-core-1',
         'http://127.0.0.1:8080/EpmStandIn/jwt', 'https://epm-core-1.example.test/remotecontrol/')
 ON CONFLICT DO NOTHING;
+
+-- Social IT feeds (SocialIT/FeedController, FeedExtensions, 011_HEAT ServiceHelpers/SocialIT/FeedHelper read and write the
+-- table SocialFeeds by name): a message, its poster and time, its visibility, the feed it comments on (ParentRecId) and
+-- the record it is about (ParentLink)
+CREATE TABLE IF NOT EXISTS socialfeeds (
+    recid citext PRIMARY KEY,
+    createddatetime timestamp,
+    createdby citext,
+    lastmoddatetime timestamp,
+    lastmodby citext,
+    message citext,
+    visibility citext,
+    parentrecid citext,
+    postedbyid citext,
+    posteddatetime timestamp,
+    parentlink_recid citext,
+    parentlink_category citext
+);
+-- the revision of an employee's profile photo, which the feeds show with the poster's name
+ALTER TABLE profile ADD COLUMN IF NOT EXISTS employeephotorevision smallint DEFAULT 0;

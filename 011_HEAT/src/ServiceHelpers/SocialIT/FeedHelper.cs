@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DataLayer;
 
 namespace HEAT.ServiceHelpers.SocialIT
@@ -10,7 +11,25 @@ namespace HEAT.ServiceHelpers.SocialIT
         /// </summary>
         public static void OnNewFeedCreatedOutside(ISessionContext sessionContext, string businessObjectId)
         {
-            throw new NotImplementedException();
+            // the newest message about the record goes to the feed's listeners as a new feed
+            string feedRecId;
+            using (var conn = new Connection(sessionContext))
+            using (var query = new Query { Connection = conn })
+            {
+                query.AddTable("SocialFeeds");
+                query.AddFields("RecId");
+                query.AddWhere(r => r.tf["ParentLink_RecID"] == businessObjectId);
+                query.AddOrderBy(r => r.tf["PostedDateTime"], MetaDataDefinition.OrderByDirection.Descending);
+                feedRecId = query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
+            }
+            if (feedRecId == null)
+            {
+                throw new ArgumentException("No feed was found for the business object " + businessObjectId);
+            }
+
+            var feed = GetFeedById(sessionContext, feedRecId);
+            feed.EncodeAll();
+            SaaS.WebUI.SocialIT.FeedController.PushNotification(sessionContext, feed, SaaS.WebUI.SocialIT.NotificationType.Insert, null);
         }
     }
 }
