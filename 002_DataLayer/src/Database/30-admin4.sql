@@ -47,3 +47,11 @@ INSERT INTO addressstate (recid, country, statelong, stateshort) VALUES
     ('6E9D5A1F3C8B4D22B3F2E7C8D9A01B02', 'United States', 'Texas', 'TX'),
     ('6E9D5A1F3C8B4D22B3F2E7C8D9A01B03', 'Germany', 'Bavaria', 'BY')
 ON CONFLICT DO NOTHING;
+
+-- the tenant's languages besides English (LocalizationUtils.GetApplicationLanguages reads bradalin_def_Languages): German
+-- and French, whose language packs the farm offers (web.config AvailableLanguages)
+INSERT INTO frs_def_languages (recid, culture, displayname, languagepack)
+SELECT v.recid, v.culture, v.displayname, v.languagepack
+FROM (VALUES ('4E1A7C3B9D5F4A2C8E6B0D1F3A5C7E01', 'de-DE', 'Deutsch (Deutschland)', 'de-DE'),
+             ('4E1A7C3B9D5F4A2C8E6B0D1F3A5C7E02', 'fr-FR', 'Français (France)', 'fr-FR')) AS v(recid, culture, displayname, languagepack)
+WHERE NOT EXISTS (SELECT 1 FROM frs_def_languages l WHERE l.culture = v.culture);
