@@ -55,3 +55,18 @@ SELECT v.recid, v.culture, v.displayname, v.languagepack
 FROM (VALUES ('4E1A7C3B9D5F4A2C8E6B0D1F3A5C7E01', 'de-DE', 'Deutsch (Deutschland)', 'de-DE'),
              ('4E1A7C3B9D5F4A2C8E6B0D1F3A5C7E02', 'fr-FR', 'Français (France)', 'fr-FR')) AS v(recid, culture, displayname, languagepack)
 WHERE NOT EXISTS (SELECT 1 FROM frs_def_languages l WHERE l.culture = v.culture);
+
+-- dynamic styles of the branding designer (AdminUI/Controllers/DynamicStyleController.cs reads and writes
+-- Bradalin_def_styles by name; css/dynamic/DynamicStyleGenerator.ashx writes them out as CSS)
+CREATE TABLE IF NOT EXISTS frs_def_styles (
+    name citext PRIMARY KEY,
+    description citext,
+    selectorformat citext,
+    definition citext,
+    lastmodified timestamp DEFAULT now(),
+    modifiedby citext,
+    isbradalinowned boolean DEFAULT false,
+    purpose integer DEFAULT 0,
+    mediaquery citext
+);
+CREATE OR REPLACE VIEW bradalin_def_styles AS SELECT * FROM frs_def_styles;
