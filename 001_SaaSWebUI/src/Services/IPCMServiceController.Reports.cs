@@ -6,9 +6,18 @@ namespace SaaS.WebUI.Services
 {
     public partial class IPCMServiceController
     {
+        // Publishes the report definition to the tenant's report folder under the given name, as the report upload does.
         public string AddReport(string sessionKey, string tenantId, string reportId, byte[] report)
         {
-            throw new NotImplementedException();
+            SessionContext context = GetContext(tenantId, sessionKey);
+            SaaS.WebUI.Report.ReportHelper.ReportTemplateAdminAssert(context);
+            if (report == null || report.Length == 0)
+            {
+                throw new SaaSException(S._S("Uploaded Report has no Content!"));
+            }
+
+            SaaS.WebUI.Report.ReportHelper.PublishReportResults(System.Web.HttpContext.Current, context, report, reportId, null);
+            return reportId;
         }
 
         public string UnlockReport(string sessionKey, string tenantId, string reportName, string reportId)
