@@ -88,12 +88,52 @@ namespace DataLayer
 
         private static string[] ApplyFix_Sync_CI_Fields(ISessionContext sessionContext, List<string> args)
         {
-            throw new NotImplementedException();
+            // Sync_CI_Fields ["CI#"]: a field of the group base that a member business object (CI#Computer, ...) lacks is added to the member
+            return UpdateGroupFields(sessionContext, args, (groupBase, members) => members
+                .SelectMany(member => groupBase.Fields.Values.Where(f => !member.Fields.ContainsKey(f.FieldName))
+                    .Select(f => Tuple.Create(member, (FieldMetaData)f.Clone()))));
         }
 
         private static string[] ApplyFix_Promote_CI_Fields(ISessionContext sessionContext, List<string> args)
         {
-            throw new NotImplementedException();
+            // Promote_CI_Fields ["CI#"]: a field that every member business object has, of one data type and length (the match
+            // that ValidateMemberFields checks), and that their parent CI lacks, is added to the parent
+            return UpdateGroupFields(sessionContext, args, (groupBase, members) => members.Count == 0
+                ? Enumerable.Empty<Tuple<TableMetaData, FieldMetaData>>()
+                : members[0].Fields.Values
+                    .Where(f => !groupBase.Fields.ContainsKey(f.FieldName) && members.All(m => m.Fields.TryGetValue(f.FieldName, out var other)
+                        && other.DataType == f.DataType && other.Length == f.Length))
+                    .Select(f => Tuple.Create(groupBase, (FieldMetaData)f.Clone())).ToList());
+        }
+
+        private static string[] UpdateGroupFields(ISessionContext sessionContext, List<string> args, Func<TableMetaData, List<TableMetaData>, IEnumerable<Tuple<TableMetaData, FieldMetaData>>> fieldsToAdd)
+        {
+            var groupRef = args.Count > 0 ? args[0] : "CI#";
+            var messages = new List<string>();
+            using (var connection = new Connection(sessionContext))
+            {
+                var groupBase = Meta.Writable.Get<TableMetaData>(groupRef, sessionContext, connection);
+                if (groupBase == null)
+                    return new[] { "The group base object " + groupRef + " does not exist" };
+                var members = Meta.Readonly.GetAll<ITableMetaData>(sessionContext, connection)
+                    .Where(t => t.TableRef.StartsWith(groupRef, StringComparison.OrdinalIgnoreCase) && t.TableRef.Length > groupRef.Length)
+                    .Select(t => Meta.Writable.Get<TableMetaData>(t.TableRef, sessionContext, connection)).Where(t => t != null).ToList();
+                foreach (var table in fieldsToAdd(groupBase, members).ToList().GroupBy(p => p.Item1, p => p.Item2))
+                {
+                    try
+                    {
+                        foreach (var field in table)
+                            table.Key.Fields[field.FieldName] = field;
+                        Meta.Writable.Update(table.Key, sessionContext, connection);
+                        messages.AddRange(table.Select(f => "Field " + f.FieldName + " added to " + table.Key.TableRef));
+                    }
+                    catch (Exception ex)
+                    {
+                        messages.Add("Unable to add fields to " + table.Key.TableRef + " due to " + ex.Message);
+                    }
+                }
+            }
+            return messages.ToArray();
         }
 
         private static Tuple<List<string>, List<string>> ApplyFix_CorrectCompositeViewIndexes(ISessionContext sessionContext)
