@@ -63,5 +63,53 @@ namespace SaaS.Tests.Operations
 				Meta.Writable.Update(table, session);
 			}
 		}
+
+		[Fact]
+		public void AShippedScriptActionGetsItsIntegrationIdsBack()
+		{
+			var session = AdminSession.Admin();
+			const string integration = "d77427cd9e494f3cb5f20555208ad63d", integrationConnection = "651ddc19675347a3af4ecf7fc9e8fa79", common = "b4348481eae149a686ae16b19cb00927";
+			foreach (var old in Meta.Readonly.GetAll<MetaDataDefinition.Revisions.R1.ReadOnly.IQuickActionMetaData>(session).Where(q => q.Name == "DSM-CreateSingleDSMRequest").ToList())
+				Meta.Writable.Delete<QuickActionMetaData>(old.Id, session);
+			string ids = ODB.NewGuid(session.ApplicationID());
+			var action = new ScriptActionMetaData { Id = ODB.NewGuid(session.ApplicationID()), Name = "DSM-CreateSingleDSMRequest", TableRef = "ServiceReq#", ActionType = "Script", ExecScript = "1" + ids.Substring(1) };
+			Meta.Writable.Insert(action, session);
+			using (var connection = new Connection(session))
+			{
+				foreach (var table in new[] { "Frs_def_integration", "Frs_def_integration_connection", "Frs_def_Common_Connection" })
+					using (var delete = new Delete(table) { Connection = connection })
+					{
+						delete.AddWhere(r => SQLFunctions.In(r.tf["RecId"], new[] { integration, integrationConnection, common }));
+						delete.Execute();
+					}
+				Insert(connection, "Frs_def_Common_Connection", "RecId", "3" + ids.Substring(1), "Name", "OpsScript");
+				Insert(connection, "Frs_def_integration_connection", "RecId", "2" + ids.Substring(1), "CommonLink_RecID", "3" + ids.Substring(1));
+				Insert(connection, "Frs_def_integration", "RecId", "1" + ids.Substring(1), "ConnectionLink_RecID", "2" + ids.Substring(1));
+				Insert(connection, "Frs_def_integration_mapping", "RecId", "4" + ids.Substring(1), "IntegrationLink_RecID", "1" + ids.Substring(1));
+			}
+
+			var result = MetadataPatch.ApplyCommandPatch(new XElement("Command", new XElement("Statements", "SynchronizeQuickActionScriptIntegrationRecIdsFlag")), session, true, out _);
+
+			Assert.Empty(result.Errors);
+			Assert.Equal(integration, ((ScriptActionMetaData)Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IQuickActionMetaData>(action.Id, session).CloneToWritable()).ExecScript);
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_def_integration");
+				query.AddFields("RecId", "ConnectionLink_RecID");
+				query.AddWhere(r => r.tf["RecId"] == integration);
+				Assert.Equal(integrationConnection, query.Select(r => r.tf["ConnectionLink_RecID"].FetchString()).Single());
+			}
+		}
+
+		private static void Insert(Connection connection, string table, params string[] values)
+		{
+			using (var insert = new Insert(table) { Connection = connection })
+			{
+				for (int i = 0; i < values.Length; i += 2)
+					insert.SetValue(values[i], values[i + 1]);
+				insert.Execute();
+			}
+		}
 	}
 }
