@@ -377,19 +377,23 @@ namespace DataLayer
       return rules;
     }
 
+    // an event subscription's rule (EventSubscriptionController.CreateBusinessRule) fires on the after-commit events
     private static bool IsInsert(BusinessRuleDef.Event triggerEvent)
     {
-      return (triggerEvent & BusinessRuleDef.Event.Insert) == BusinessRuleDef.Event.Insert;
+      return (triggerEvent & BusinessRuleDef.Event.Insert) == BusinessRuleDef.Event.Insert
+        || (triggerEvent & BusinessRuleDef.Event.AfterCommitCreatedRecord) == BusinessRuleDef.Event.AfterCommitCreatedRecord;
     }
 
     private static bool IsUpdate(BusinessRuleDef.Event triggerEvent)
     {
-      return (triggerEvent & BusinessRuleDef.Event.Update) == BusinessRuleDef.Event.Update;
+      return (triggerEvent & BusinessRuleDef.Event.Update) == BusinessRuleDef.Event.Update
+        || (triggerEvent & BusinessRuleDef.Event.AfterCommitUpdatedRecord) == BusinessRuleDef.Event.AfterCommitUpdatedRecord;
     }
 
     private static bool IsDelete(BusinessRuleDef.Event triggerEvent)
     {
-      return (triggerEvent & BusinessRuleDef.Event.Delete) == BusinessRuleDef.Event.Delete;
+      return (triggerEvent & BusinessRuleDef.Event.Delete) == BusinessRuleDef.Event.Delete
+        || (triggerEvent & BusinessRuleDef.Event.AfterCommitDeletedRecord) == BusinessRuleDef.Event.AfterCommitDeletedRecord;
     }
 
     private static bool IsUpdateOrInitializeFieldEvent(

@@ -229,12 +229,13 @@ namespace SaaS.WebUI.Services
 
             NotificationActionMetaData action = new NotificationActionMetaData()
             {
+                ActionType = rule.ActionType,
                 Fields = (string.IsNullOrEmpty(fields) ? new List<string>() : GetFieldsArray(fields).ToList()),
                 Filter = fieldsArr.ToList(),
                 OperationType = operationType,
                 SubscriptionId = subscriptionId,
                 ESCServiceId = escServiceId,
-                TableRef = objectId
+                TableRef = boType
             };
 
             rule.ActionDefinition = action;

@@ -1,8 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
+using SaaS.Shared;
 using SaaS.Tests.Admin;
+using SaaS.WebUI.Services;
 using Xunit;
 
 namespace SaaS.Tests.Operations
@@ -100,6 +103,29 @@ namespace SaaS.Tests.Operations
 				query.AddWhere(r => r.tf["RecId"] == integration);
 				Assert.Equal(integrationConnection, query.Select(r => r.tf["ConnectionLink_RecID"].FetchString()).Single());
 			}
+		}
+
+		[Fact]
+		public void ASubscriberIsNotifiedOfTheIncidentsCreatedAfterItSubscribed()
+		{
+			var session = AdminSession.Admin();
+			string subscription = "ops-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			Assert.Equal(SubscriptionResponseCodes.RequestedFieldNotExists,
+				EventSubscriptionController.Subscribe(session, "Incident#", 1, "NoSuchField", "Subject", subscription, 91, null, null).ResultCode);
+			Assert.Equal(SubscriptionResponseCodes.Success,
+				EventSubscriptionController.Subscribe(session, "Incident#", 1, "Status", "Subject,Status", subscription, 91, null, null).ResultCode);
+
+			var data = new SerializableDictionary<string, SaveDataItem>
+			{
+				["(new1)"] = new SaveDataItem { op = "insert", objectId = "(new1)", objectType = "Incident#", values = new SerializableDictionary<string, object> { ["Subject"] = "Subscribed", ["Status"] = "Logged" } }
+			};
+			var response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+			EventSubscriptionController.UnSubscribe(session, subscription);
+
+			Assert.True(response.status == "OK", response.errors?.GetMessageText());
+			var notification = Assert.Single(EventSubscriptionController.GetNotifications(session, 91, subscription, 10).Notifications);
+			Assert.Equal(response.newObjectIds["(new1)"], notification.BORecId);
+			Assert.Equal(1, notification.EventType);
 		}
 
 		private static void Insert(Connection connection, string table, params string[] values)
