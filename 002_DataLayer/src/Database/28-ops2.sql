@@ -74,3 +74,27 @@ BEGIN
     END IF;
     PERFORM tsql_restore_views();
 END $$;
+
+-- Generic bulk upload (GenericBulkUploadController, GbuLogger): the pipelines with their location, mapping and data
+-- processor, and each run's history (rows uploaded, rows refused, details)
+CREATE TABLE IF NOT EXISTS frs_ops_gbu_pipeline (
+    recid citext PRIMARY KEY, name citext, locationtype citext, location citext, timezone citext, username citext,
+    password citext, status citext, workflowid citext, scheduleid citext, enableschedule boolean, scheduletype citext,
+    createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_ops_gbu_pipeline AS SELECT * FROM frs_ops_gbu_pipeline;
+CREATE TABLE IF NOT EXISTS frs_ops_gbu_mapping (
+    recid citext PRIMARY KEY, pipelineid citext, name citext, targetobject citext, configuration citext, configfilename citext,
+    createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_ops_gbu_mapping AS SELECT * FROM frs_ops_gbu_mapping;
+CREATE TABLE IF NOT EXISTS frs_ops_gbu_dataprocessor (
+    recid citext PRIMARY KEY, pipelineid citext, name citext, type citext, configuration citext,
+    createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_ops_gbu_dataprocessor AS SELECT * FROM frs_ops_gbu_dataprocessor;
+CREATE TABLE IF NOT EXISTS frs_ops_gbu_pipeline_history (
+    recid citext PRIMARY KEY, pipelinename citext, success integer, errors integer, eventdate timestamp, details citext,
+    createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
+);
+CREATE OR REPLACE VIEW bradalin_ops_gbu_pipeline_history AS SELECT * FROM frs_ops_gbu_pipeline_history;

@@ -128,6 +128,26 @@ namespace SaaS.Tests.Operations
 			Assert.Equal(1, notification.EventType);
 		}
 
+		[Fact]
+		public void ABulkUploadPipelineIsSavedWithItsMappingAndDataProcessor()
+		{
+			// GenericBulkUpload.asmx SavePipeline (its run, ExecutePipeline, reads the caller's host from the web request)
+			var session = AdminSession.Admin();
+			var controller = new SaaS.WebUI.GenericBulkUpload.GenericBulkUploadController(session);
+			var pipeline = new SaaS.WebUI.GenericBulkUpload.PipelineResult
+			{
+				Name = "Ops upload " + System.Guid.NewGuid().ToString("N").Substring(0, 8), LocationType = "Manual", TimeZone = "UTC", MappingName = "Incidents",
+				MappingTargetObject = "Incident#", MappingConfiguration = "Subject=Subject\nStatus=Status", DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
+			};
+			Assert.Throws<System.ApplicationException>(() => controller.SavePipeline(new SaaS.WebUI.GenericBulkUpload.PipelineResult { LocationType = "Manual" }, false));
+
+			controller.SavePipeline(pipeline, false);
+
+			Assert.Equal("Manual", controller.GetPipelineByName(pipeline.Name).LocationType);
+			Assert.Equal("Subject=Subject\nStatus=Status", Assert.Single(controller.LoadMappings(pipeline.RecId)).MappingConfiguration);
+			Assert.Equal("CsvOdbc", Assert.Single(controller.LoadDataProcessors(pipeline.RecId)).DataProcessorType);
+		}
+
 		private static void Insert(Connection connection, string table, params string[] values)
 		{
 			using (var insert = new Insert(table) { Connection = connection })
