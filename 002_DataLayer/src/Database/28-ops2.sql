@@ -98,3 +98,8 @@ CREATE TABLE IF NOT EXISTS frs_ops_gbu_pipeline_history (
     createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
 );
 CREATE OR REPLACE VIEW bradalin_ops_gbu_pipeline_history AS SELECT * FROM frs_ops_gbu_pipeline_history;
+
+-- The log level of each of the tenant's services (Maintenance/LoggingDiagnostics.aspx reports the AppServer's); INFO as
+-- the application's log4net configuration writes
+CREATE TABLE IF NOT EXISTS loggingconfiguration (servicename citext PRIMARY KEY, loglevel citext);
+INSERT INTO loggingconfiguration (servicename, loglevel) VALUES ('AppServer', 'INFO') ON CONFLICT DO NOTHING;

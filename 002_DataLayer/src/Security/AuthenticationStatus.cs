@@ -58,7 +58,7 @@ namespace DataLayer.Security
 		NonEmployeeIdentifiedUser,
 		NotFoundSessionObject,
 		NotLoggedIn,
-		Ok,
+		Ok = Success,
 		PasswordChangeRequired,
 		PasswordExpired,
 		RequestedLoginIsNotAllowed,
