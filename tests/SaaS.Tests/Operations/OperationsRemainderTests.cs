@@ -103,6 +103,14 @@ namespace SaaS.Tests.Operations
 				query.AddWhere(r => r.tf["RecId"] == integration);
 				Assert.Equal(integrationConnection, query.Select(r => r.tf["ConnectionLink_RecID"].FetchString()).Single());
 			}
+			using (var connection = new Connection(session))
+				foreach (var table in new[] { "Frs_def_integration_mapping", "Frs_def_integration", "Frs_def_integration_connection", "Frs_def_Common_Connection" })
+					using (var delete = new Delete(table) { Connection = connection })
+					{
+						delete.AddWhere(r => SQLFunctions.In(r.tf["RecId"], new[] { integration, integrationConnection, common, "4" + ids.Substring(1) }));
+						delete.Execute();
+					}
+			Meta.Writable.Delete<QuickActionMetaData>(action.Id, session);
 		}
 
 		[Fact]
