@@ -621,6 +621,9 @@ namespace DataLayer
                     // Otherwise, change it to '=' operation.
                     return BinaryOperatorToSQLNode(SQLExpression.Operator.Equal, NestedExpressionToSQLNode(rowName, p1Expr, conversionContext), NestedExpressionToSQLNode(rowName, p2Expr, conversionContext), conversionContext);
 
+                case "isnull":
+                    // r.tf["field"].IsNull(): the column IS NULL
+                    return new NestedExpressionResult(new SQLExpression.UnarySQLNode(SQLExpression.Operator.IsNull, NestedExpressionToSQLNode(rowName, expression.Object, conversionContext).Expr));
                 case "fetchstring":
                     {
                         SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring");

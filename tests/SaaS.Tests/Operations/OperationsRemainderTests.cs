@@ -156,6 +156,28 @@ namespace SaaS.Tests.Operations
 			Assert.Equal("CsvOdbc", Assert.Single(controller.LoadDataProcessors(pipeline.RecId)).DataProcessorType);
 		}
 
+		[Fact]
+		public void AQueryKeepsTheRowsWhoseFieldIsOrIsNotNull()
+		{
+			// the where of Maintenance.asmx RelocateAttachments: !r.tf["ParentLink_Category"].IsNull()
+			using (var connection = new Connection(AdminSession.Admin()))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("RecId", "ClosedDateTime");
+				query.AddWhere(r => r.tf["RecId"] == "50B079B08A39BD7FF7F964E9E32FAFF3" && (r.tf["ClosedDateTime"].IsNull() || !r.tf["RecId"].IsNull()));
+				Assert.Single(query.ToList());
+			}
+			using (var connection = new Connection(AdminSession.Admin()))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("RecId");
+				query.AddWhere(r => r.tf["RecId"].IsNull());
+				Assert.Empty(query.ToList());
+			}
+		}
+
 		private static void Insert(Connection connection, string table, params string[] values)
 		{
 			using (var insert = new Insert(table) { Connection = connection })
