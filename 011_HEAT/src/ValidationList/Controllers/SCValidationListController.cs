@@ -13,6 +13,7 @@ namespace HEAT.ValidationList.Controllers
     public static class SCValidationListController
     {
         private const string ProviderSeparator = ".";
+        private const string ValidationListTable = "Frs_def_validation_lists";
 
         private static readonly Dictionary<string, ISCValidationDataProvider> Providers =
             new Dictionary<string, ISCValidationDataProvider>(StringComparer.OrdinalIgnoreCase);
@@ -179,7 +180,15 @@ namespace HEAT.ValidationList.Controllers
 
         public static SCValidationListDef GetValidationDef(string recId, IConnection connection)
         {
-            throw new NotImplementedException("Validation list definitions are read from the tenant database.");
+            // the list's stored definition row (Frs_def_validation_lists), by its RecId
+            using (var query = new DataLayer.Query { Connection = connection, Top = 1 })
+            {
+                query.AddTable(ValidationListTable);
+                query.AddFields("Definition");
+                query.AddWhere(r => r.tf["RecId"] == recId);
+                var definition = query.Select(r => r.tf["Definition"].GetString()).FirstOrDefault();
+                return string.IsNullOrEmpty(definition) ? null : JsonReadWrite.JsonSerializer.Instance.Deserialize<SCValidationListDef>(definition);
+            }
         }
 
         public static SCValidationListDef GetValidationListDefinition(string recId, string validationRecId, string validationName, ValidationListConfig config, IConnection connection, ISessionContext sessionContext)
@@ -222,7 +231,51 @@ namespace HEAT.ValidationList.Controllers
         public static List<List<object>> QueryValidParameterValues(string recId, string validationRecId, string validationName, string query, string customerLocation,
             ValidationListConfig config, List<ValidationListConstraint> constraints, int maxRecords, List<string> values, ISessionContext sessionContext)
         {
-            throw new NotImplementedException("Validation list values are queried from the tenant database.");
+            // each row: RecId, stored value, display value, price, attachment, the configured additional fields, and the table for object queries
+            var rows = new List<List<object>>();
+            using (var connection = new Connection(sessionContext))
+            {
+                var definition = GetValidationListDefinition(recId, validationRecId, validationName, config, connection, sessionContext);
+                if (definition == null)
+                    return rows;
+                definition.QueryNameValue = constraints;
+                var list = new Models.ValidationList(sessionContext);
+                var listQuery = list.MakeQuery(null, connection, definition, query, sessionContext);
+                var key = listQuery.FirstTable.TableKey;
+                var table = Meta.Readonly.Get<ITableMetaData>(definition.TableRef, sessionContext);
+                var additional = config?.configData?.validationListAdditionalConfig ?? new List<ValidationListAdditionalField>();
+                var additionalFields = additional.Select(f => table != null && table.Fields.ContainsKey(f.fieldName ?? string.Empty) ? f.fieldName : null).ToList();
+                foreach (var field in additionalFields.Where(f => f != null).Distinct(StringComparer.OrdinalIgnoreCase))
+                    listQuery.AddField(key, field);
+                var condition = MetadataUtils.ValidatedFieldMetaData2FieldValidationTable(string.Empty, definition, sessionContext).Condition;
+                if (condition != null)
+                {
+                    // the list's own query, with no form record behind it
+                    var form = new DataModel();
+                    var record = new DataObject(listQuery.FirstTable.Table) { RecordId = recId ?? string.Empty };
+                    form.Objects.Add(record.RecordId, record);
+                    listQuery.AddWhere(ExpressionToSQL.GetSQLExpression<bool>(condition, new ObjectFieldResolver(form, recId), new QueryFieldResolver(null, key), sessionContext));
+                }
+                var displayField = definition.DisplayValue?.FieldRef ?? definition.StoreValue?.FieldRef ?? "RecId";
+                if (!string.IsNullOrEmpty(query))
+                    listQuery.AddWhere(r => SQLFunctions.Like(r.of[key, displayField], query + "%"));
+                if (values != null && values.Count > 0)
+                {
+                    var storeField = definition.StoreValue?.FieldRef ?? "RecId";
+                    listQuery.AddWhere(r => r.of[key, storeField].In(values));
+                }
+                if (maxRecords > 0)
+                    listQuery.Top = maxRecords;
+                foreach (Record record in listQuery)
+                {
+                    var row = new List<object> { record.of[key, "RecId"].GetString(), list.Value(record), list.Display(record), list.Price(record, sessionContext), string.Empty };
+                    row.AddRange(additionalFields.Select(f => f == null ? null : record.of[key, f].GetValue()));
+                    if (definition.Source == ValidationListSource.ObjectQuery)
+                        row.Add(definition.TableRef);
+                    rows.Add(row);
+                }
+            }
+            return rows;
         }
 
         public static List<List<object>> QuerySpecificValidationListValues(string recId, string validationRecId, string validationName, string customerLocation,
