@@ -58,12 +58,26 @@ namespace DataLayer
 
 		public static List<string> GetServiceList(ISessionContext sessionContext)
 		{
-			throw new NotImplementedException();
+			return GetTicketValues("Service", sessionContext);
 		}
 
 		public static List<string> GetCategoryList(ISessionContext sessionContext)
 		{
-			throw new NotImplementedException();
+			return GetTicketValues("Category", sessionContext);
+		}
+
+		// the distinct values that the tickets (incidents) hold in a field, in order: what ticket classification may suggest
+		private static List<string> GetTicketValues(string field, ISessionContext sessionContext)
+		{
+			using (var connection = new Connection(sessionContext))
+			using (var query = new Query { Connection = connection, Distinct = true })
+			{
+				query.AddTable("Incident");
+				query.AddFields(field);
+				query.AddWhere(r => r.tf[field] != null && r.tf[field] != "");
+				query.AddOrderBy(r => r.tf[field]);
+				return query.Select(r => r.tf[field].GetString()).ToList();
+			}
 		}
 
 		public IEnumerable<Option<XElement>> GetDataRows(BusinessObjectDefinition bo, IConnection connection, Dictionary<string, BusinessObjectDefinition> boDefinitions)

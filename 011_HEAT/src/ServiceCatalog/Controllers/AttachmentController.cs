@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using DataLayer;
+using SaaS.WebUI.Extensions;
 
 namespace HEAT.ServiceCatalog.Controllers
 {
@@ -53,7 +54,28 @@ namespace HEAT.ServiceCatalog.Controllers
         public static void DeleteAtachmentFromRequest(string requestRecId, string attachmentId, string attachmentName, ISessionContext sessionContext,
             Func<IExecuteAction> createAction)
         {
-            throw new NotImplementedException("Request attachments are stored in the tenant database.");
+            // the request's own attachment (record and body) goes, and the parameter that named it is emptied
+            using (var connection = new Connection(sessionContext))
+            using (var transaction = connection.StartTransaction())
+            {
+                using (var query = new DataLayer.Query() { Connection = connection })
+                {
+                    query.AddTable("Attachment");
+                    query.AddFields("RecId");
+                    query.AddWhere(r => r.tf["RecId"] == attachmentId && r.tf["ParentLink_RecID"] == requestRecId);
+                    if (!query.Select(r => r.tf["RecId"].FetchString()).Any())
+                        throw new ArgumentException("The request has no attachment " + attachmentName);
+                }
+                AttachmentsController.DeleteAttachment(connection, sessionContext.ApplicationID().GetDLAttachmentsConfiguration(), attachmentId);
+                using (var update = new Update("ServiceReqParam") { Connection = connection })
+                {
+                    update.SetValue("ParameterValue", null);
+                    update.SetValue("DisplayValue", null);
+                    update.AddWhere(r => r.tf["ParentLink_RecID"] == requestRecId && r.tf["ParameterValue"] == attachmentName);
+                    update.Execute();
+                }
+                transaction.Commit();
+            }
         }
     }
 }
