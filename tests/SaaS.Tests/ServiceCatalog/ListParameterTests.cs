@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C2/RA8: a list parameter of an offering (Laptop's Hardware, validation list HardwarePriceItems in 24-catalog3.sql): its values
+	// C2/RA8: a list parameter of an offering (the access offering's Hardware, validation list HardwarePriceItems in 24-catalog3.sql): its values
 	// (api/rest/ServiceRequest/{key}/ValidationList) and the items a REST submit keeps for it (enhanced list data)
 	public class ListParameterTests
 	{
