@@ -58,6 +58,11 @@ namespace SaaS.Tests.Escalation
 			Assert.Equal(new[] { "1", "2" }, children.Select(c => c.FieldValue).OrderBy(v => v));
 			Assert.All(children, c => Assert.True(c.InheritBreach && c.IsActive));
 			Assert.Equal("Incident resolution - 2 (Priority)", children.Single(c => c.FieldValue == "2").FullName);
+
+			// the admin grid tree opens the top schedule with its children below it
+			var tree = new EscalationController(_context).GetSchedulesGridTree(topId);
+			Assert.Equal(3, tree.Count);
+			Assert.True(tree.Single(r => r.Id == topId).HasChildren);
 		}
 
 		[Fact]

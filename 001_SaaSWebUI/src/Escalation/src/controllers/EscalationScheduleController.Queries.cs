@@ -15,7 +15,14 @@ namespace SaaS.WebUI.Escalation.src.controllers
                 return new EscalationScheduleEntity();
             }
 
-            return QuerySchedules(table => r => r.of[table, "RecId"] == scheduleId).FirstOrDefault() ?? new EscalationScheduleEntity();
+            var schedule = QuerySchedules(table => r => r.of[table, "RecId"] == scheduleId).FirstOrDefault();
+            if (schedule == null)
+            {
+                return new EscalationScheduleEntity();
+            }
+
+            schedule.HasChildren = QuerySchedules(table => r => r.of[table, "ParentEscScheduleLin_RecID"] == schedule.RecId).Count > 0;
+            return schedule;
         }
 
         public List<EscalationScheduleEntity> GetSchedulesByParentId(string parentId)
