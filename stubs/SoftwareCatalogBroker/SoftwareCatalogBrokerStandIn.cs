@@ -49,6 +49,16 @@ namespace SoftwareCatalogBroker
 			return result;
 		}
 
+		/// <summary>Opens the catalog for a tenant's session; fails when the catalog holds no manufacturers to answer from. Returns the objects it holds.</summary>
+		public static int Connect()
+		{
+			if (!Catalog.OfType<Publisher>().Any())
+			{
+				throw new InvalidOperationException("The software catalog holds no manufacturers");
+			}
+			return Catalog.Count;
+		}
+
 		/// <summary>The catalog's current copy of an object of the given kind, or null.</summary>
 		public static IGscCatalogObject Find(CatalogObject.Type type, string gscId)
 		{

@@ -27,14 +27,15 @@ namespace SaaS.WebUI.ServiceCatalog
 
         public Microsoft.AspNetCore.Http.HttpContext HttpContext => _httpContext;
 
+        // an offering's definitions (its quick actions, workflow and trigger) are tenant metadata, read and written for the session
         public IMetadataAccess GetAccessor()
         {
-            throw new NotImplementedException();
+            return new MetadataServices.MetadataAccess(_sessionContext);
         }
 
         public IMetadataUpdate GetUpdater()
         {
-            throw new NotImplementedException();
+            return new MetadataServices.MetadataUpdate(_sessionContext);
         }
 
         public IEnumerable<MetadataType> SupportedMetadataTypes()

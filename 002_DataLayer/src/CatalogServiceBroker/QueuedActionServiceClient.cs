@@ -19,7 +19,7 @@ namespace DataLayer.CatalogServiceBroker
 
         public void ImportPurchaseData(string applicationId, string loginId, string role, string dataImportRecId)
         {
-            throw new NotImplementedException();
+            QueuedCatalogActionsStandIn.ImportPurchaseData(applicationId, loginId, dataImportRecId);
         }
 
         public void Dispose()

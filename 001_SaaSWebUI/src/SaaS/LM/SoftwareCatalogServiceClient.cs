@@ -9,7 +9,9 @@ namespace SaaS.LM
 
 		public void Connect()
 		{
-			throw new NotImplementedException();
+			State = CommunicationState.Opening;
+			SoftwareCatalogBroker.SoftwareCatalogBrokerStandIn.Connect();
+			State = CommunicationState.Opened;
 		}
 
 		public void Close()

@@ -1,0 +1,65 @@
+using System;
+using System.Linq;
+using DataLayer;
+using DataLayer.CatalogServiceBroker;
+using SaaS.Tests.Records;
+using SaaS.WebUI;
+using Xunit;
+
+namespace SaaS.Tests.ServiceCatalog
+{
+	public class RequestOfferingMetadataTests
+	{
+		private static string NewImport(SessionContext session, string fileData)
+		{
+			string recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var connection = RecordSession.Open(session))
+			{
+				var insert = new Insert("FRS_LM_PurchaseDataImport") { Connection = connection };
+				insert.SetValue("RecId", recId);
+				insert.SetValue("FileName", recId + ".csv");
+				insert.SetValue("FileData", fileData);
+				insert.Execute();
+			}
+			// what LicenseManagerService.ImportPurchaseData hands the import to
+			using (var broker = new QueuedActionServiceClient())
+			{
+				broker.ImportPurchaseData(RecordSession.TenantId, "Admin", "Admin", recId);
+			}
+			return recId;
+		}
+
+		private static string[] Read(SessionContext session, string table, string keyField, string recId, params string[] fields)
+		{
+			using (var connection = RecordSession.Open(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(table);
+				query.AddFields(fields);
+				query.AddWhere(r => r.tf[keyField] == (DataValue)recId);
+				return query.Select(r => string.Join("|", fields.Select(f => r.tf[f].GetString()))).OrderBy(s => s).ToArray();
+			}
+		}
+
+		[Fact]
+		public void ImportedPurchaseLinesBecomeItemsOfTheirCatalogSku()
+		{
+			var session = RecordSession.Admin();
+			string recId = NewImport(session, "PartNumber,Quantity,UnitPrice\ncw-12-std,25,199.00\nCW-12-STD,5\n");
+
+			Assert.Equal(new[] { "CW-12-STD|25|GSC-SKU-0001", "CW-12-STD|5|GSC-SKU-0001" },
+				Read(session, "FRS_LM_PurchaseItem", "PurchaseDataImportLink_RecID", recId, "PartNumber", "Quantity", "GscId"));
+			Assert.Equal(new[] { "Success|2 purchase items, 30 licences" }, Read(session, "FRS_LM_PurchaseDataImport", "RecId", recId, "ImportStatus", "ImportMessage"));
+		}
+
+		[Fact]
+		public void ALineOfAPartNumberNotInTheCatalogFailsTheWholeImport()
+		{
+			var session = RecordSession.Admin();
+			string recId = NewImport(session, "CW-12-STD,2\nXX-99-PRO,4");
+
+			Assert.Empty(Read(session, "FRS_LM_PurchaseItem", "PurchaseDataImportLink_RecID", recId, "PartNumber"));
+			Assert.Equal(new[] { "Failed|Line 2: part number 'XX-99-PRO' is not in the catalog" }, Read(session, "FRS_LM_PurchaseDataImport", "RecId", recId, "ImportStatus", "ImportMessage"));
+		}
+	}
+}
