@@ -59,6 +59,12 @@ namespace SoftwareCatalogBroker
 			return Catalog.Count;
 		}
 
+		/// <summary>All the catalog's objects of one kind.</summary>
+		public static IEnumerable<IGscCatalogObject> All(CatalogObject.Type type)
+		{
+			return Catalog.Where(o => TypeOf(o) == type).ToList();
+		}
+
 		/// <summary>The catalog's current copy of an object of the given kind, or null.</summary>
 		public static IGscCatalogObject Find(CatalogObject.Type type, string gscId)
 		{

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
 using DataLayer.CatalogServiceBroker;
 using SaaS.Tests.Records;
 using SaaS.WebUI;
+using SaaS.WebUI.Handlers;
+using MetaDataDefinition.Revisions.R1;
 using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
@@ -60,6 +63,31 @@ namespace SaaS.Tests.ServiceCatalog
 
 			Assert.Empty(Read(session, "FRS_LM_PurchaseItem", "PurchaseDataImportLink_RecID", recId, "PartNumber"));
 			Assert.Equal(new[] { "Failed|Line 2: part number 'XX-99-PRO' is not in the catalog" }, Read(session, "FRS_LM_PurchaseDataImport", "RecId", recId, "ImportStatus", "ImportMessage"));
+		}
+	
+
+		[Fact]
+		public void ACatalogSearchListsTheTenantsRecordsThenTheCatalogObjectsItDoesNotHold()
+		{
+			var session = RecordSession.Admin();
+			using (var connection = RecordSession.Open(session))
+			{
+				var insert = new Insert("FRS_LM_SoftwareLanguage") { Connection = connection };
+				insert.SetValue("RecId", Guid.NewGuid().ToString("N").ToUpperInvariant());
+				insert.SetValue("Language", "German");
+				insert.SetValue("GscId", "GSC-LNG-0002");
+				insert.Execute();
+			}
+			var grid = new GridParams { PageSize = 1000, SearchInfo = new GridSearchInfo { ObjectName = "FRS_LM_SoftwareLanguage#" } };
+			grid.SearchInfo.Query.Add(new SearchCondition { ObjectId = "FRS_LM_SoftwareLanguage#", FieldName = "Language", Condition = "{}", FieldValue = "N" });
+			var rows = new List<string>();
+			string error = null;
+
+			new SaaS.LM.GscPagingQuery().GetMergedRows(grid, r => rows.AddRange(r.Select(x => x.tf["Language"].GetString() + "|" + x.tf["RecId"].GetString())), e => error = e, session);
+
+			Assert.Null(error);
+			Assert.Equal("English|", rows.Last());
+			Assert.All(rows.Take(rows.Count - 1), r => Assert.StartsWith("German|", r));
 		}
 	}
 }

@@ -9,7 +9,8 @@ namespace SaaS.LM
 
 		public CatalogPagingQueryResult GetCatalogPagingQueryResult(string tenantId, string userName, string password, CatalogPagingQueryRequest request)
 		{
-			throw new NotImplementedException();
+			State = CommunicationState.Opened;
+			return SoftwareCatalogBroker.EntitlementServiceStandIn.GetCatalogPagingQueryResult(tenantId, userName, request);
 		}
 
 		public void Close()
