@@ -25,14 +25,27 @@ namespace SaaS.WebUI.RemoteControl.Helpers
         {
             if (sessionContext == null)
                 throw new ArgumentNullException(nameof(sessionContext));
-            throw new NotImplementedException();
+            // the gateway accepts the tenant's account when it answers a session lookup (an unknown session is no error)
+            var result = new RemoteControlValidationResult();
+            try
+            {
+                GetNTRClient(sessionContext).GetSession(Guid.Empty.ToString("N"));
+                result.IsValid = true;
+            }
+            catch (Exception ex)
+            {
+                result.ErrorMessage = ex.Message;
+            }
+            return result;
         }
 
         public static NtrClient GetNTRClient(ISessionContext sessionContext)
         {
             if (sessionContext == null)
                 throw new ArgumentNullException(nameof(sessionContext));
-            throw new NotImplementedException();
+            // the remote-control account of the tenant's licence (RemoteControlLicenseUploadHandler)
+            var settings = System.Web.Configuration.WebConfigurationManager.AppSettings;
+            return new NtrClient(settings["RemoteControl.WebServiceUrl"], settings["RemoteControl.AdminUsername"], settings["RemoteControl.AdminPassword"]);
         }
 
         public static string InsertSession(NtrSession session, string contextObjectName, string contextObjectRecId, string password, string subject, bool isAttended,

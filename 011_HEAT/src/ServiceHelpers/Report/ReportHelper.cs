@@ -34,7 +34,9 @@ namespace HEAT.ServiceHelpers.Report
 			var machine = WebConfigurationManager.AppSettings["ReportServerMachine"];
 			if (string.IsNullOrEmpty(machine))
 			{
-				throw new NotImplementedException();
+				// no machine configured here: the farm's configuration service names the tenant's report server
+				machine = ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>()
+					.GetReportProvisionInfo(context.ApplicationID(), context.LoginID(), context.CurrentRole(), context.SessionID(), (context as ISessionContextEx)?.BuildVersion())?.ReportServer;
 			}
 			return machine;
 		}

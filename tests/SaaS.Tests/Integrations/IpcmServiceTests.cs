@@ -1,0 +1,69 @@
+using System;
+using System.Net;
+using System.Threading.Tasks;
+using DataLayer;
+using MetaDataDefinition;
+using RemoteControl;
+using SaaS.Tests.Admin;
+using SaaS.WebUI;
+using SaaS.WebUI.MVC;
+using Xunit;
+
+namespace SaaS.Tests.Integrations
+{
+	/// <summary>The MSP tenant check of the sign-in (AccountController.AuthorizeMSPTenant) and the NTR remote-control gateway client (W9).</summary>
+	public class IpcmServiceTests
+	{
+		private static SessionContext Session(string loginId, string role)
+		{
+			var admin = AdminSession.Admin();
+			return new SessionContext(new global::DataLayer.SessionInfo(AdminSession.TenantId, admin.SessionId(), loginId, new SecondaryKeyInfo { Role = role }));
+		}
+
+		[Fact]
+		public void OnlyAUserOfTheTenantsPrimaryMspUnitMayWorkInIt()
+		{
+			// Admin belongs to the IT unit, the primary MSP unit of localhost (39-ipcm.sql); User1 to Sales
+			AccountController.AuthorizeMSPTenant(AdminSession.Admin(), "localhost");
+			var denied = Assert.Throws<Exception>(() => AccountController.AuthorizeMSPTenant(Session("User1", "SelfService"), "localhost"));
+			Assert.Contains("Access Denied to this Tenant", denied.Message);
+			Assert.Throws<Exception>(() => AccountController.AuthorizeMSPTenant(AdminSession.Admin(), "other.example.test"));
+		}
+
+		[Fact]
+		public void TheGatewayClientReadsASessionWithTheAccountAndKnowsAnUnknownOne()
+		{
+			var listener = new HttpListener();
+			string prefix = "http://127.0.0.1:" + new Random().Next(30000, 40000) + "/Ntr/";
+			listener.Prefixes.Add(prefix);
+			listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+			listener.Start();
+			var server = Task.Run(() =>
+			{
+				for (int i = 0; i < 3; i++)
+				{
+					var context = listener.GetContext();
+					var identity = (HttpListenerBasicIdentity)context.User.Identity;
+					string id = context.Request.QueryString["id"];
+					context.Response.StatusCode = identity.Password != "pw" ? 401 : id == "S1" ? 200 : 404;
+					byte[] answer = System.Text.Encoding.UTF8.GetBytes("{\"SessionId\":\"S1\",\"State\":\"Active\"}");
+					if (context.Response.StatusCode == 200)
+						context.Response.OutputStream.Write(answer, 0, answer.Length);
+					context.Response.Close();
+				}
+			});
+			try
+			{
+				NtrSession session = new NtrClient(prefix, "op", "pw").GetSession("S1");
+				Assert.Equal(NtrSessionState.Active, session.State);
+				Assert.Null(new NtrClient(prefix, "op", "pw").GetSession("S2"));
+				Assert.Throws<WebException>(() => new NtrClient(prefix, "op", "wrong").GetSession("S1"));
+				Assert.True(server.Wait(5000));
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+	}
+}
