@@ -65,5 +65,40 @@ namespace SaaS.Tests.Integrations
 				listener.Stop();
 			}
 		}
+
+		[Fact]
+		public void ClickToTalkAsksTheTelephonyServerWithTheTenantsAccount()
+		{
+			Assert.Null(ServiceManagement.WebUI.Management.IpcmConfigStorage.GetConfig("localhost"));
+
+			var listener = new HttpListener();
+			string prefix = "http://127.0.0.1:" + new Random().Next(40000, 50000) + "/c2t/";
+			listener.Prefixes.Add(prefix);
+			listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+			listener.Start();
+			var server = Task.Run(() =>
+			{
+				var context = listener.GetContext();
+				var identity = (HttpListenerBasicIdentity)context.User.Identity;
+				string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+				string token = identity.Name + ":" + identity.Password + ":" + (body.Contains(">ServiceDesk<") && body.Contains(">555-0100<") ? "call" : "wrong");
+				byte[] answer = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body soap:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><tns:InitC2TRequestResponse xmlns:tns=\"urn:Click2Talk\"><Code xsi:type=\"xsd:int\">0</Code><Token xsi:type=\"xsd:string\">" + token + "</Token></tns:InitC2TRequestResponse></soap:Body></soap:Envelope>");
+				context.Response.ContentType = "text/xml; charset=utf-8";
+				context.Response.OutputStream.Write(answer, 0, answer.Length);
+				context.Response.Close();
+			});
+			try
+			{
+				var click2Talk = SaaS.WebUI.IPCM.IPCMController.GetClick2Talk(new CentralConfig.Contract.TenantIPCMConfig { Url = prefix + "?WSDL", LoginID = "ipcm", Password = "pw" });
+				string token;
+				Assert.Equal(0, click2Talk.InitC2TRequest("ServiceDesk", "9E0E23752DDDD4A29C087F402AB51E48", "555-0100", "Incident", "R1", out token));
+				Assert.Equal("ipcm:pw:call", token);
+				Assert.True(server.Wait(5000));
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
 	}
 }
