@@ -7,3 +7,13 @@ ALTER TABLE organizationalunit
     ADD COLUMN IF NOT EXISTS vanityurl citext;
 UPDATE organizationalunit SET ismsptenant = true, isprimarymsptenant = true, vanityurl = 'localhost'
     WHERE recid = '207A63E52364A3046D973EE8251FBAC3';
+
+-- remote-control sessions (RemoteControl/Helpers/RemoteControlHelper): a Journal#RemoteControlSession record on the record the session was
+-- started from, with the NTR gateway's session id and state (Pending, Active, Inactive), its password, start and end
+ALTER TABLE journal
+    ADD COLUMN IF NOT EXISTS sessionid citext,
+    ADD COLUMN IF NOT EXISTS sessionstate citext,
+    ADD COLUMN IF NOT EXISTS sessionpassword citext,
+    ADD COLUMN IF NOT EXISTS isattended boolean,
+    ADD COLUMN IF NOT EXISTS startdatetime timestamp,
+    ADD COLUMN IF NOT EXISTS enddatetime timestamp;

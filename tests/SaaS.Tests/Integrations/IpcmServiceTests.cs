@@ -100,5 +100,35 @@ namespace SaaS.Tests.Integrations
 				listener.Stop();
 			}
 		}
+
+		[Fact]
+		public void ARemoteControlSessionIsJournaledOnItsRecordAndEnds()
+		{
+			var session = AdminSession.Admin();
+			string sessionId = Guid.NewGuid().ToString("N").Substring(0, 12);
+			using (var connection = new Connection(session))
+			{
+				var response = new SaveAndActionResponse();
+				string recId = SaaS.WebUI.RemoteControl.Helpers.RemoteControlHelper.InsertSession(new NtrSession { SessionId = sessionId, State = NtrSessionState.Pending, StartDateTime = new DateTime(2026, 12, 1, 9, 0, 0) },
+					"Incident", "50B079B08A39BD7FF7F964E9E32FAFF3", "pw", "Printer driver", true, session, connection, response);
+				Assert.Equal(recId, response.insertedId);
+
+				var details = SaaS.WebUI.RemoteControl.Helpers.RemoteControlHelper.GetSessionDetails(sessionId, session, connection);
+				Assert.Equal(recId, details.SessionObjectRecId);
+				Assert.Equal("Printer driver", details.SessionSubject);
+				Assert.Null(SaaS.WebUI.RemoteControl.Helpers.RemoteControlHelper.GetSessionDetails("no-such-session", session, connection));
+
+				SaaS.WebUI.RemoteControl.Helpers.RemoteControlHelper.UpdateSession(recId, "Inactive", details.StartDateTime, new DateTime(2026, 12, 1, 9, 30, 0), true, session, connection, details.SessionSubject);
+				var query = new Query { Connection = connection };
+				query.AddTable("Journal");
+				query.AddFields("SessionState", "EndDateTime", "ParentLink_RecID");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				Assert.Equal("Inactive|2026-12-01 09:30|50B079B08A39BD7FF7F964E9E32FAFF3", System.Linq.Enumerable.Single(System.Linq.Enumerable.Select(query,
+					r => r.tf["SessionState"].FetchString() + "|" + r.tf["EndDateTime"].FetchDateTime()?.ToString("yyyy-MM-dd HH:mm") + "|" + r.tf["ParentLink_RecID"].FetchString())));
+				var delete = new Delete("Journal") { Connection = connection };
+				delete.AddWhere(r => r.tf["RecId"] == recId);
+				delete.Execute();
+			}
+		}
 	}
 }
