@@ -1488,7 +1488,7 @@ namespace SaaS.WebUI.Services
                 if(session == null)
                     ThrowAuthException(tenantId, userName, "SessionKeyIsNull");
 
-                authResponse.authenticationStatus = AuthenticationStatus.Success.ToString();
+                authResponse.authenticationStatus = nameof(AuthenticationStatus.Success);
                 authResponse.authenticationSessionKey = session.GetSessionKey().ToString();
 
                 blockTimer.EndTimingAndWriteLog();
