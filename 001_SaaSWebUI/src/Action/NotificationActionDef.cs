@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.ComponentConfigDefinition;
@@ -15,6 +16,9 @@ namespace SaaS.WebUI.Action
             var meta = (NotificationActionMetaData)ActionDef;
             var op = transaction.Ops[recId];
             short eventType = op.OpKind == ObjectTransaction.ObjectOp.Kind.Create ? (short)1 : op.OpKind == ObjectTransaction.ObjectOp.Kind.Delete ? (short)2 : (short)4;
+            // the subscription's filter: an update counts only when it changed one of the filter's fields
+            if (op.OpKind == ObjectTransaction.ObjectOp.Kind.Update && meta.Filter != null && meta.Filter.Count > 0 && !meta.Filter.Any(op.PreservedModifiedFields.Contains))
+                return;
             using (var insert = new Insert("Bradalin_ops_workflow_event") { Connection = transaction.GetConnection() })
             {
                 insert.SetValue("subscription_id", meta.SubscriptionId);

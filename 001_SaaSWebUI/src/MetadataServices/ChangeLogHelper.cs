@@ -228,7 +228,8 @@ namespace SaaS.WebUI.MetadataServices
 
         public static void SaveChangeLogData(ObjectTransaction transaction, IConnection connection, ChangeLogHelper helper, List<ChangeLoggerRecord> records)
         {
-            throw new NotImplementedException();
+            // the committed transaction's change log states, which the helper collected, go to the change log
+            helper?.Save(connection ?? transaction?.GetConnection());
         }
     }
 }

@@ -42,6 +42,43 @@ namespace SaaS.WebUI.Security
         #region Interface IHTTPModule
         public void Init(HttpApplication application)
         {
+            application.Error += (sender, e) => LogException(((HttpApplication)sender).Context);
+        }
+
+        // an unhandled error of a tenant's request goes to the tenant's exception log, which EventLogService reads
+        public static void LogException(HttpContext context)
+        {
+            var ex = context.Server.GetLastError();
+            var databaseId = context.Items[ContextConst.ApplicationId] as string;
+            var parser = new UrlParser(context.Request.Url.AbsolutePath);
+            if (ex == null || string.IsNullOrEmpty(databaseId) || !ShouldAddToLog(parser))
+            {
+                return;
+            }
+
+            ex = ex is HttpUnhandledException && ex.InnerException != null ? ex.InnerException : ex;
+            try
+            {
+                string methodName;
+                string resourceName = parser.GetResourceInfo(out methodName);
+                using (var connection = new Connection(ODB.GetConnectionParams(databaseId)))
+                using (var insert = new Insert("Frs_ops_exceptions") { Connection = connection })
+                {
+                    insert.SetValue("UserId", (string)context.Items[ContextConst.SessionUser] ?? "unknown");
+                    insert.SetValue("EntryDateTime", DateTime.UtcNow);
+                    insert.SetValue("RequestType", (int)GetLoggedRequestType(parser));
+                    insert.SetValue("ResourceName", resourceName);
+                    insert.SetValue("MethodName", methodName);
+                    insert.SetValue("MessageText", ex.Message);
+                    insert.SetValue("ExceptionType", ex.GetType().FullName);
+                    insert.SetValue("StackTrace", ex.StackTrace);
+                    insert.Execute();
+                }
+            }
+            catch (Exception logEx)
+            {
+                new LogAccess().LogError(SubSystemID.ADMIN_WEBINTERFACE, LoggingContext.FromParameters(databaseId, null, null, null), logEx);
+            }
         }
 
         public static void LogRequest(HttpContext context)
