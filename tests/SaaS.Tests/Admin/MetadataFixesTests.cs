@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DataLayer;
+using HEAT.BrandingSettings.Controllers;
+using HEAT.BrandingSettings.Enums;
 using HEAT.ServiceCatalog.Controllers;
 using HEAT.ServiceCatalog.Models.Access;
 using HEAT.WebUI.ChangeLogger;
+using MetaDataDefinition.Revisions.R1.Draft;
 using SaaS.Shared;
 using SaaS.WebUI;
 using SaaS.WebUI.MetadataServices;
@@ -15,7 +18,8 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// I7 a subscription's filter, O6 the exception log that EventLogService reads, the change log after a saved access item
+	// I7 a subscription's filter, O6 the exception log that EventLogService reads, the change log after a saved access item,
+	// M13 the login branding CSS from a branding definition
 	public class MetadataFixesTests
 	{
 		[Fact]
@@ -84,6 +88,22 @@ namespace SaaS.Tests.Admin
 				var stored = AccessController.GetAccessItems(session, connection, "5E000000000000000000000000000003");
 				Assert.Contains(stored, i => i.CanView && i.CanSubscribe);
 			}
+		}
+
+		[Fact]
+		public void BrandingCssCarriesTheDefinitionsValuesUnderTheMappedNames()
+		{
+			var definition = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(
+				"{\"primaryColor\":\"#0B5CAB\",\"logoHeight\":48,\"title\":\"Welcome\",\"panel\":{\"a\":1}}");
+			string mapping = Path.GetTempFileName();
+			File.WriteAllText(mapping, "{\"primaryColor\":\"login-primary-color\",\"logoHeight\":\"login-logo-height\"}");
+
+			string unmapped = BrandingCssGeneratorController.GetCssFromDefinition(new ApplicationTypeDefinition(ApplicationType.Login, "/no/such/mapping.json", null), definition);
+			string mapped = BrandingCssGeneratorController.GetCssFromDefinition(new ApplicationTypeDefinition(ApplicationType.Login, mapping, null), definition);
+			File.Delete(mapping);
+
+			Assert.Equal(":root {\n  --primaryColor: #0B5CAB;\n  --logoHeight: 48;\n  --title: Welcome;\n}\n", unmapped);
+			Assert.Equal(":root {\n  --login-primary-color: #0B5CAB;\n  --login-logo-height: 48;\n}\n", mapped);
 		}
 
 		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values)
