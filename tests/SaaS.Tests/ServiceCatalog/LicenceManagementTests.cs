@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	public class RequestOfferingMetadataTests
+	public class LicenceManagementTests
 	{
 		private static string NewImport(SessionContext session, string fileData)
 		{
