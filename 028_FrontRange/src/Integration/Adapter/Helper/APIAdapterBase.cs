@@ -28,7 +28,10 @@ namespace FrontRange.Integration.Adapter.Helper
             if (urlParams != null)
             {
                 foreach (var parameter in urlParams)
-                    request.AddParameter(parameter.Key, parameter.Value);
+                {
+                    if (parameter.Value != null)
+                        request.AddParameter(parameter.Key, parameter.Value);
+                }
             }
 
             if (!string.IsNullOrEmpty(body))
