@@ -146,3 +146,21 @@ CREATE TABLE IF NOT EXISTS clientregistration (
 INSERT INTO clientregistration (recid, name, clientid, isonpremise, clientregistrationurl, scope) VALUES
     ('38E0000000000000000000000000E001', 'Neurons', 'ism-onprem', true, 'http://127.0.0.1:8080/NeuronsIdentityStandIn/connect/token', 'eventstore.write')
 ON CONFLICT DO NOTHING;
+
+-- external channel (GitHub) configurations of the tenant (RestAPI ExternalIntegrationHandler, ExternalIntegrationService:
+-- api/rest/externalconfigurations/postgithubconfigurations): the repository a configuration is for, and its whole payload
+CREATE TABLE IF NOT EXISTS dallelix_externalintegrationconfiguration (
+    recid citext PRIMARY KEY,
+    configid citext,
+    name citext,
+    externalchannel citext,
+    subaccount citext,
+    repositoryowner citext,
+    repositoryname citext,
+    configuration citext,
+    tenantpat citext,
+    externalid citext,
+    objectdefinitionid citext,
+    sharedobjectid citext,
+    configuration_applications citext
+);

@@ -26,7 +26,27 @@ namespace ExternalIntegrationManager
                 throw new ArgumentNullException("channelCredentials");
             }
 
-            throw new NotImplementedException();
+            // a repository is connected when the tenant has a configuration for it (kept in the tenant's channel cache)
+            string owner = channelCredentials["repositoryOwner"], name = channelCredentials["repositoryName"];
+            string key = "GitHub/" + owner + "/" + name, configId;
+            if (!_cacheProvider.TryGetValue(key, out configId))
+            {
+                using (var connection = new Connection(_sessionContext))
+                {
+                    var query = new Query { Connection = connection };
+                    query.AddTable(new DataLayer.QuerySyntax.Table("dallelix_ExternalIntegrationConfiguration", "c"));
+                    query.AddFields("c.ConfigId");
+                    query.AddWhere(r => r.tf["c.RepositoryOwner"] == owner && r.tf["c.RepositoryName"] == name);
+                    foreach (var r in query)
+                        configId = r.tf["c.ConfigId"].FetchString();
+                }
+                if (configId != null)
+                    _cacheProvider.SetValue(key, configId);
+            }
+            dynamic result = new System.Dynamic.ExpandoObject();
+            result.connectionStatus = configId == null ? ExternalIntegrationConstants.ConnectionStatus.NotConnected : ExternalIntegrationConstants.ConnectionStatus.Connected;
+            result.configId = configId;
+            return result;
         }
     }
 }

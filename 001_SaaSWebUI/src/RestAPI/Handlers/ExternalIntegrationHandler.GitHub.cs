@@ -38,7 +38,40 @@ namespace SaaS.WebUI.RestAPI.Handlers
         /// </summary>
         public void SaveGitHubConfigurations(ISessionContext context, ExternalIntegrationDTO externalIntegrationDTO)
         {
-            throw new NotImplementedException();
+            // one row a configuration (by ConfigId, a new one gets its id here), the repository it is for and the whole payload
+            if (string.IsNullOrEmpty(externalIntegrationDTO.ConfigId))
+                externalIntegrationDTO.ConfigId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+            string configuration = Newtonsoft.Json.JsonConvert.SerializeObject(externalIntegrationDTO);
+            using (var connection = new Connection(context))
+            {
+                int updated;
+                using (var update = new Update(ExternalConfigBO) { Connection = connection })
+                {
+                    SetGitHubValues(update, externalIntegrationDTO, configuration);
+                    update.AddWhere(r => r.tf["ConfigId"] == externalIntegrationDTO.ConfigId);
+                    updated = update.Execute();
+                }
+                if (updated == 0)
+                {
+                    using (var insert = new Insert(ExternalConfigBO) { Connection = connection })
+                    {
+                        insert.SetValue("RecId", Guid.NewGuid().ToString("N").ToUpperInvariant());
+                        insert.SetValue("ConfigId", externalIntegrationDTO.ConfigId);
+                        SetGitHubValues(insert, externalIntegrationDTO, configuration);
+                        insert.Execute();
+                    }
+                }
+            }
+        }
+
+        private static void SetGitHubValues(InsertUpdate command, ExternalIntegrationDTO dto, string configuration)
+        {
+            command.SetValue("Name", dto.Name ?? dto.GitHubRepository?.Name);
+            command.SetValue("ExternalChannel", dto.ExternalChannel ?? "GitHub");
+            command.SetValue("SubAccount", dto.SubAccount);
+            command.SetValue("RepositoryOwner", dto.GitHubRepository?.Owner);
+            command.SetValue("RepositoryName", dto.GitHubRepository?.Name);
+            command.SetValue("Configuration", configuration);
         }
     }
 }
