@@ -164,3 +164,7 @@ CREATE TABLE IF NOT EXISTS dallelix_externalintegrationconfiguration (
     sharedobjectid citext,
     configuration_applications citext
 );
+
+-- the push notification token of a registered mobile device (ServiceAPI ViewData RegisterForPushNotification,
+-- UnregisterPushNotifications)
+ALTER TABLE dallelix_mobiledeviceregistration ADD COLUMN IF NOT EXISTS dallelix_notificationtoken citext;
