@@ -144,5 +144,20 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal("Connected", (string)data.connectionStatus);
 			Assert.Equal(dto.ConfigId, (string)data.configId);
 		}
+
+		[Fact]
+		public void AWebServiceIsExploredFromItsWsdl()
+		{
+			var reflector = new System.Web.Services.Description.ServiceDescriptionReflector();
+			reflector.Reflect(typeof(SaaS.WebUI.Services.CacheControl), "http://127.0.0.1:1/services/cachecontrol.asmx");
+			var wsdl = new StringWriter();
+			reflector.ServiceDescriptions[0].Write(wsdl);
+			var proxy = BrideRa.Integration.DynamicWebService.ProxyGeneratorFactory.GetProxyGeneratorType("http://127.0.0.1:1/services/cachecontrol.asmx?wsdl", null, wsdl.ToString(),
+				BrideRa.Integration.DynamicWebService.ProxyGeneratorFactory.WebserviceType.ASMX, null, BrideRa.Integration.DynamicWebService.BindingType.Builder);
+			Assert.Equal(new[] { "CacheControl" }, proxy.GetServiceNames());
+			Assert.Contains("ResetRuntimeCacheByKey", System.Linq.Enumerable.Select(proxy.EnumerateServiceMethods("CacheControl"), m => m.Name));
+			Assert.Equal("keys", Assert.Single(proxy.GetMethodParamsInfo(proxy.GetAssemblyInstance("CacheControl"), "ResetRuntimeCacheByKey")).Name);
+			Assert.Throws<ArgumentException>(() => proxy.EnumerateServiceMethods("NoSuchService"));
+		}
 	}
 }
