@@ -231,12 +231,12 @@ namespace SaaS.WebUI.RestAPI.Controllers
             ISessionContext sessionContext = (ISessionContext)this.Request.Properties[ContextConst.SessionContext];
             try
             {
+                _vendorIntegrationHandler.SessionContext = sessionContext;
                 if (_vendorIntegrationHandler.IsFeatureFlagEnabled())
                 {
                     _vendorIntegrationHandler.LogProperties.TryAdd("LogId", Guid.NewGuid().ToString());
 
                     _vendorIntegrationHandler.LogProperties.TryAdd("RequestMethod", "GetTokenFromVendor");
-                    _vendorIntegrationHandler.SessionContext = sessionContext;
                     _vendorIntegrationHandler.LogProperties.TryAdd("TenantId", sessionContext.ApplicationID());
                     VendorTokenRequestDTO vendorTokenRequest = new VendorTokenRequestDTO
                     {
