@@ -637,7 +637,7 @@ namespace DataLayer
                 JoinCondition = new List<SQLText>()
             };
 
-            if (requestedTable.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.Group)
+            if (requestedTable.ObjectType == MetaDataDefinition.Revisions.R1.ObjectType.SubType)
             {
 
                 if (requestedTable.TypeSelectorFieldRef == null)
