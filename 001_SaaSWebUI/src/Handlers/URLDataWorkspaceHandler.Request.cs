@@ -25,22 +25,25 @@ namespace SaaS.WebUI.handlers
                     .FirstOrDefault(w => w.Profile == "UrlWorkspace" && w.ID == workspaceId);
             object isUrl = null;
             object htmlId = null;
+            string html = null;
             if (workspace?.Configuration == null
                 || !workspace.Configuration.TryGetValue("IsUrl", out isUrl) || Convert.ToString(isUrl) != "False"
-                || !workspace.Configuration.TryGetValue("HtmlId", out htmlId) || !WorkspaceDataExists(Convert.ToString(htmlId)))
+                || !workspace.Configuration.TryGetValue("HtmlId", out htmlId) || (html = WorkspaceData(Convert.ToString(htmlId))) == null)
             {
                 ShowNoData(context);
                 return;
             }
 
-            throw new NotImplementedException("The field of " + WorkspaceDataTable + " that holds the workspace content and the way it is written are not known.");
+            context.Response.ContentType = "text/html";
+            context.Response.Write(html);
         }
 
-        private bool WorkspaceDataExists(string recId)
+        // the Html field of the data workspace record, or null when there is none
+        private string WorkspaceData(string recId)
         {
             if (string.IsNullOrEmpty(recId))
             {
-                return false;
+                return null;
             }
 
             using (var connection = new Connection(SessionContext))
@@ -48,9 +51,9 @@ namespace SaaS.WebUI.handlers
             {
                 query.Connection = connection;
                 query.AddTable(WorkspaceDataTable);
-                query.AddField("RecId");
+                query.AddField("Html");
                 query.AddWhere(r => r.tf["RecId"] == recId);
-                return query.Select(r => r.tf["RecId"].GetString()).Any();
+                return query.Select(r => r.tf["Html"].GetString() ?? string.Empty).FirstOrDefault();
             }
         }
     }

@@ -50,13 +50,13 @@ namespace SaaS.WebUI.layout
             var tpl = new TPL(SaaS.WebUI.Global.Localization.Environment);
             var tc = (TplConfiguration)ConfigurationManager.GetSection("Tpl");
             var cache = Global.CacheController[tc.CacheFolder];
-            string templatePath = HostingEnvironment.MapPath($"~\\layout\\definitions\\{id}.tpl");
+            string templatePath = HostingEnvironment.MapPath($"~/layout/definitions/{id}.tpl");
             var tenantId = new CurrentRequest(ContextConverter.Convert(HttpContext.Current).Request).ApplicationId ?? "default";
             string jsonFileName = string.Format("{0}.{1}.json", id, languageId);
 
             if (!string.IsNullOrEmpty(appId))
             {
-                templatePath = HostingEnvironment.MapPath($"~\\{appId}\\layout\\definitions\\{id}.tpl");
+                templatePath = HostingEnvironment.MapPath($"~/{appId}/layout/definitions/{id}.tpl");
                 jsonFileName = string.Format("{0}.{1}.{2}.json", appId, id, languageId);
             }
 

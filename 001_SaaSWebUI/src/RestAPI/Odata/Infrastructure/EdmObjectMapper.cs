@@ -237,19 +237,21 @@ namespace SaaS.WebUI.RestAPI.Odata.Infrastructure
                 return MapDLDataTypeToODataDataType(new EdmEntityObject(type), type, boInstance);
             }
 
-            var newEntityType = new EdmEntityType(type.Namespace, type.Name);
-            var props = type.StructuralProperties();
-
-            if (props != null)
+            // the expanded records are the value of the model's navigation property (named by the relationship), so $select keeps the model's type
+            var entityObject = MapDLDataTypeToODataDataType(new EdmEntityObject(type), type, boInstance);
+            foreach (var dependent in dependentObjects)
             {
-                props.ToList().ForEach(x => newEntityType.AddStructuralProperty(x.Name, x.Type));
+                var navigation = type.NavigationProperties().FirstOrDefault(n => n.Name == dependent.ObjectName);
+                if (navigation == null)
+                    continue;
+                var targetType = navigation.ToEntityType();
+                var records = MapBusinessObjectsListToEdmEntityObjectList(targetType, dependent.objects) ?? new List<IEdmEntityObject>();
+                entityObject.TrySetPropertyValue(navigation.Name, navigation.Type.IsCollection()
+                    ? new EdmEntityObjectCollection(new EdmCollectionTypeReference(new EdmCollectionType(new EdmEntityTypeReference(targetType, true))), records)
+                    : records.FirstOrDefault());
             }
 
-            dependentObjects.ForEach(x => newEntityType.AddStructuralProperty($"{x.ObjectName}{delimitier}", EdmPrimitiveTypeKind.String));
-
-            var entityObject = new EdmEntityObject(newEntityType);
-
-            return MapDLDataTypeToODataDataTypeList(entityObject, newEntityType, boInstance, dependentObjects);
+            return entityObject;
 
         }
 

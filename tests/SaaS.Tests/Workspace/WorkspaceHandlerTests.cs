@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Web;
+using HEAT.WebUI;
+using Microsoft.AspNet.OData;
+using Microsoft.OData.Edm;
+using Newtonsoft.Json.Linq;
+using SaaS.WebUI;
+using SaaS.WebUI.handlers;
+using SaaS.WebUI.RestAPI.Helpers;
+using SaaS.WebUI.RestAPI.Odata.Infrastructure;
+using ScriptBuilder;
+using ServiceManager.AppServer.Contract;
+using ServiceManager.EDM;
+using Xunit;
+
+namespace SaaS.Tests.Workspace
+{
+	public class WorkspaceHandlerTests
+	{
+		// the URL data workspace handler as a signed-in Admin asks for one of the role's URL workspaces (35-workspace2.sql)
+		private static string UrlWorkspacePage(string workspaceId, out string contentType)
+		{
+			// what reads the configuration first does so before the System.Web request hides App.config (SystemWebContext)
+			var session = WorkspaceSession.Admin();
+			global::DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IRoleWindowOptions>("Admin", session);
+			global::DataLayer.Security.Authorization.CanRunAdminTool(session);
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			RuntimeHelpers.RunClassConstructor(typeof(SaaS.WebUI.Layout.Workspaces).TypeHandle);
+			SaaS.WebUI.Licensing.License.Start();
+			// the platform modules as the start registers them (Mono fails to load one scanned OWIN type the first time only)
+			for (int i = 0; NinjectUtils.Application == null && i < 2; i++)
+				try { NinjectUtils.RegisterModules(null); } catch (TypeLoadException) { }
+			var output = new StringWriter();
+			var context = SystemWebContext.Create("http://localhost/Handlers/URLDataWorkspaceHandler.ashx", "workspaceId=" + Uri.EscapeDataString(workspaceId), output);
+			context.Items[ContextConst.SessionToken] = "token";
+			context.Items[ContextConst.SessionRole] = "Admin";
+			context.Items[ContextConst.SessionContext] = session;
+			HttpContext.Current = context;
+			try
+			{
+				new URLDataWorkspaceHandler().ProcessRequest(context);
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+			contentType = context.Response.ContentType;
+			return output.ToString();
+		}
+
+		[Fact]
+		public void ADataWorkspaceShowsTheHtmlOfItsRecord()
+		{
+			Assert.Equal("<h1>Opening hours</h1><p>Monday to Friday, 8:00 to 18:00.</p>", UrlWorkspacePage("UrlWorkspace#Hours", out string contentType));
+			Assert.Equal("text/html", contentType);
+		}
+
+		[Fact]
+		public void AWebAddressWorkspaceOrAnUnknownOneShowsNoData()
+		{
+			Assert.Equal("", UrlWorkspacePage("UrlWorkspace#Intranet", out _));
+			Assert.Equal("", UrlWorkspacePage("UrlWorkspace#Nothing", out _));
+		}
+
+		[Fact]
+		public void AnExpandedRelationshipIsTheModelsNavigationSoSelectKeepsBoth()
+		{
+			var session = WorkspaceSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
+			var type = (IEdmEntityType)model.FindDeclaredType("ServiceManager.Incident");
+			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", "F235FE5CEEBA04C80C3FEE09CF89C53C", null);
+			Func<string, List<WebServiceBusinessObject>> note = subject => new List<WebServiceBusinessObject>
+			{
+				new WebServiceBusinessObject { FieldValues = new List<WebServiceFieldValue> { new WebServiceFieldValue { Name = "Subject", Value = subject } } }
+			};
+
+			var entity = new EdmObjectMapper().MapBusinessObjectToEdmEntityObject(type, incident, new List<GetDependentObjectsModel>
+			{
+				new GetDependentObjectsModel { ObjectName = "IncidentContainsJournal", objects = new List<List<WebServiceBusinessObject>> { note("Called user"), note("Reset token") } }
+			});
+
+			Assert.Same(type, entity.GetEdmType().Definition);
+			Assert.True(entity.TryGetPropertyValue("IncidentContainsJournal", out object journal));
+			Assert.Equal(new[] { "Called user", "Reset token" }, ((EdmEntityObjectCollection)journal).Select(j => { j.TryGetPropertyValue("Subject", out object s); return (string)s; }));
+		}
+
+		[Fact]
+		public void TheShellLayoutTemplateCompilesToJsonForTheTenant()
+		{
+			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(dir.FullName, "001_SaaSWebUI")))
+				dir = dir.Parent;
+			string template = Path.Combine(dir.FullName, "001_SaaSWebUI", "src", "layout", "definitions", "Main.tpl");
+
+			var layout = JObject.Parse(new TPL(new BaseEnvironment()).CompileTpl(template, "localhost", ""));
+
+			Assert.Equal("border", (string)layout["layout"]);
+			Assert.Equal("workspaces", (string)layout["items"][1]["itemId"]);
+			Assert.Throws<FileNotFoundException>(() => new TPL(new BaseEnvironment()).CompileTpl(Path.ChangeExtension(template, ".none"), "localhost", ""));
+		}
+	}
+}
