@@ -189,7 +189,10 @@ namespace SaaS.WebUI.RestAPI.Controllers
                
                 if (boObjectInstanceList != null && boObjectInstanceList.Any())
                 {
-                    var edmObject = edmObjectMapper.MapBusinessObjectsListToEdmEntityObjectList(itemType, boObjectInstanceList);
+                    // each record with the records of the relationships that $expand names, as by key
+                    var selectedItems = oDataQueryOptions.SelectExpand?.SelectExpandClause?.SelectedItems;
+                    IList<IEdmEntityObject> edmObject = boObjectInstanceList.Where(row => row.FirstOrDefault() != null)
+                        .Select(row => edmObjectMapper.MapBusinessObjectToEdmEntityObject(itemType, row[0], retrieveBoHelper.GetExpandedValues(selectedItems, _context, boName, row[0].RecID))).ToList();
                     var edmBoInstance = new EdmEntityObjectCollection(new EdmCollectionTypeReference(entityType), edmObject);
                     apiTelemetry.PushServerEvent(_context, boName, HttpMethod.Get.ToString(), HttpStatusCode.OK, null, false);
                     var retVal = Request.CreateResponse(HttpStatusCode.OK, edmBoInstance);
