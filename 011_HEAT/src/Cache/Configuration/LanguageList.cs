@@ -57,9 +57,8 @@ namespace HEAT.Cache.Configuration
 
 		public string GetLanguagePackByCulture(string cultureId, ISessionContext sessionContext)
 		{
-			return sessionContext == null
-				? LocalizationUtils.GetLanguagePackByCulture(cultureId)
-				: cultureId.GetLanguagePackByCulture(sessionContext);
+			// the pack of the nearest available language (LocalizationUtils' lookup comes back here through the start's handler)
+			return GetNearestLanguageId(new[] { cultureId });
 		}
 	}
 }
