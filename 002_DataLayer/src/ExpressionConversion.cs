@@ -242,6 +242,13 @@ namespace DataLayer
                 return new NestedExpressionResult(new SQLExpression.FieldSQLNode((string)values[1], tableKey));
             }
 
+            // r["Field"]: the record's own indexer, as r.tf["Field"]
+            if (expression.Object.NodeType == ExpressionType.Parameter && expression.Arguments.Count == 1)
+            {
+                VerifyLambdaParameter(rowName, (ParameterExpression)expression.Object);
+                return new NestedExpressionResult(new SQLExpression.FieldSQLNode((string)GetArgumentExpressionValues(expression.Arguments)[0]));
+            }
+
             if (expression.Object.NodeType == ExpressionType.MemberAccess && ((MemberExpression)expression.Object).Expression.NodeType == ExpressionType.Parameter)
             {
                 MemberExpression meth_me = ((MemberExpression)expression.Object);

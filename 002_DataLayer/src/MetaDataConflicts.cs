@@ -35,7 +35,8 @@ namespace DataLayer
         {
             if (accessor.Children.Count == 0)
             {
-                switch (accessor.FieldType)
+                // a field of a value type (string, number, date, enum) is a leaf compared by value, as a value list is
+                switch (AccessorNode.IsLeafNodeType(accessor.ClrType) ? FieldType.ValueList : accessor.FieldType)
                 {
                     case FieldType.ValueList:
                         if (source.GetType() != target.GetType())
@@ -64,8 +65,8 @@ namespace DataLayer
 
                         }
 
-                        if (source.Equals(target))
-                            ;
+                        if (source.Equals(target) || (source is IList && ((IList)source).Count == 0 && ((IList)target).Count == 0))
+                            ; // two empty lists are leaves too, and equal
                         else if (source is string)
                         { // Strings that consist only of whitespace are treated as equal
                             string stringSource = source as string;

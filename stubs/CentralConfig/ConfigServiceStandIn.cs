@@ -52,6 +52,8 @@ namespace CentralConfig.StandIn
 		public const string InstallerFolderKey = "StandIn.InstallerFolder";
 		public const string ClientAuthenticationKeyKey = "StandIn.ClientAuthenticationKey";
 		public const string ClientRequestBaseAddressKey = "StandIn.ClientRequestBaseAddress";
+		/// <summary>appSettings key: the database of the tenant's staging instance on the tenant's server (tools/db/db.sh makes tenant_staging).</summary>
+		public const string StagingDatabaseKey = "StandIn.StagingDatabase";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -351,14 +353,16 @@ namespace CentralConfig.StandIn
 
 		#region Staging
 
+		/// <summary>The tenant of the staging instance: the tenant's name with "_staging", when a staging database is set (StandIn.StagingDatabase).</summary>
 		public string StagingTenantApplicationId(string tenantId)
 		{
-			throw new NotImplementedException();
+			return IsTenant(tenantId) && Setting(StagingDatabaseKey) != null ? Tenant.TenantUrl + "_staging" : null;
 		}
 
+		/// <summary>The database of the staging instance of the tenant whose database is named (setting StandIn.StagingDatabase).</summary>
 		public string StagingTenantId(string databaseName)
 		{
-			throw new NotImplementedException();
+			return Setting(StagingDatabaseKey);
 		}
 
 		public void SetStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)

@@ -37,13 +37,19 @@ namespace SaaS.WebUI.Staging
             Entries.Add(entry);
         }
 
+        // keys are column and table names, which the database compares without regard to case
+        private static bool KeysEqual(TKey a, TKey b)
+        {
+            return a is string ? string.Equals(a as string, b as string, StringComparison.OrdinalIgnoreCase) : object.Equals(a, b);
+        }
+
         private int IndexOfKey(TKey key)
         {
             int i = -1;
             foreach (var kvp in Entries)
             {
                 i++;
-                if (object.Equals(kvp.Key, key))
+                if (KeysEqual(kvp.Key, key))
                     return i;
             }
 
@@ -59,7 +65,7 @@ namespace SaaS.WebUI.Staging
 
         bool IDictionary<TKey, TValue>.ContainsKey(TKey key)
         {
-            return Entries.Where(kvp => object.Equals(kvp.Key, key)).Any();
+            return IndexOfKey(key) != -1;
         }
 
         ICollection<TKey> IDictionary<TKey, TValue>.Keys

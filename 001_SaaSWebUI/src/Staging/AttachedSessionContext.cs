@@ -163,7 +163,7 @@ namespace SaaS.WebUI.Staging
 
         public bool IsDefaultLanguagePack()
         {
-            throw new NotImplementedException();
+            return SessionContext.IsDefaultLanguagePack();
         }
 
         public string Host()

@@ -152,18 +152,18 @@ namespace SaaS.WebUI.Staging
         {
             return new[]
             {
-                "Bradalin_def_quick_actions",            
-                "Bradalin_def_businessobjectlayouts",
-                "Bradalin_def_counters",
-                "Bradalin_def_forms",
-                "Bradalin_def_grids",
-                "Bradalin_def_role_desktops",
-                "Bradalin_def_rules",
-                "Bradalin_def_rulesoverride",
-                "Bradalin_def_tables",
-                "Bradalin_def_validation_lists",
-                "Bradalin_def_workflow_definition",
-                "Bradalin_def_workflow_type"
+                "Frs_def_quick_actions",            
+                "Frs_def_businessobjectlayouts",
+                "Frs_def_counters",
+                "Frs_def_forms",
+                "Frs_def_grids",
+                "Frs_def_role_desktops",
+                "Frs_def_rules",
+                "Frs_def_rulesoverride",
+                "Frs_def_tables",
+                "Frs_def_validation_lists",
+                "Frs_def_workflow_definition",
+                "Frs_def_workflow_type"
             };
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -24,19 +25,25 @@ namespace SaaS.WebUI.Staging
                 Server = dict["server"];
             else if (dict.ContainsKey("data source"))
                 Server = dict["data source"];
+            else if (dict.ContainsKey("host"))
+                Server = dict["host"];
 
-            InitialCatalog = dict["initial catalog"];
+            // the tenant's server may name the database and user in its own words (PostgreSQL: Database, Username)
+            InitialCatalog = dict.ContainsKey("initial catalog") ? dict["initial catalog"] : dict["database"];
 
             if (test.Contains("integrated security=true"))
                 return;
 
-            UserId = dict["user id"];
-            Password = dict["password"];
+            UserId = dict.ContainsKey("user id") ? dict["user id"] : dict["username"];
+            Password = dict.ContainsKey("password") ? dict["password"] : null;
         }
 
+        /// <summary>The connection string, naming the database that InitialCatalog holds now.</summary>
         public override string ToString()
         {
-            return this.ConnectionString;
+            var builder = new DbConnectionStringBuilder { ConnectionString = this.ConnectionString };
+            builder[builder.ContainsKey("initial catalog") ? "initial catalog" : "database"] = InitialCatalog;
+            return builder.ConnectionString;
         }
     }
 }

@@ -363,10 +363,10 @@ namespace SaaS.WebUI.Staging
         private static IDictionary<string, object> GetFilteredRecord(DataRecord record)
         {
             var source = (record.Record ?? Enumerable.Empty<KeyValuePair<string, object>>()).Cast<KeyValuePair<string, object>>()
-                .Where((kvp) => !excludedColumns.Contains(kvp.Key));
+                .Where((kvp) => !excludedColumns.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase));
             if (source.Any())
             {
-                var destination = new Dictionary<string, object>();
+                var destination = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (var kvp in source)
                 {
                     destination.Add(kvp.Key, kvp.Value);
@@ -412,7 +412,7 @@ namespace SaaS.WebUI.Staging
         private static void SetRecordFromFiltered(object definition, DataRecord record)
         {
             var excluded = (from entry in ((IEnumerable<KeyValuePair<string, object>>)record.Record)
-                            where excludedColumns.Contains(entry.Key)
+                            where excludedColumns.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)
                             select new KeyValuePair<string, object>(entry.Key, entry.Value)).ToArray();
 
             var included = from entry in (IDictionary<string, object>)definition

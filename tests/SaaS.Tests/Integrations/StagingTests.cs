@@ -1,0 +1,103 @@
+using System;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition;
+using SaaS.WebUI;
+using SaaS.WebUI.Staging;
+using Xunit;
+
+namespace SaaS.Tests.Integrations
+{
+	/// <summary>
+	/// I4 staging: the tenant's staging instance is the database tenant_staging beside the tenant's (tools/db/db.sh), named by
+	/// the configuration stand-in (StandIn.StagingDatabase); StagingAPI.PushStagingToProduction pushes its definitions to the tenant.
+	/// </summary>
+	public class StagingTests
+	{
+		private const string NewListId = "5E7A61D0C0FFEE000000000000000040";
+		private const string IncidentStatusList = "B813E1BDF4334A2614E999A1809F2247";
+
+		private static string Cs(string database) =>
+			$"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433"};Database={database};Username=postgres;Pooling=true";
+
+		private static ConnectionParams Db(string database) => new ConnectionParams(SqlServerStandIn.StandInProviderFactory.ProviderName, Cs(database), false, "localhost");
+
+		// an Admin session of the tenant with its session row, as the staging code finds the session by it
+		private static SessionContext Admin()
+		{
+			string sessionId = Guid.NewGuid().ToString("N");
+			ODB.AttachDatabase("localhost", sessionId, Db("tenant"), false);
+			var info = new SessionInfo("localhost", sessionId, "Admin", new SecondaryKeyInfo { Role = "Admin", Expiration = DateTime.UtcNow.AddHours(1) });
+			info.Insert(Db("tenant"));
+			return new SessionContext(info);
+		}
+
+		private static string ListName(string database, string recId)
+		{
+			using (var connection = new Connection(Db(database)))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_def_validation_lists");
+				query.AddField("Name");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				return query.Select(r => r.tf["Name"].GetString()).FirstOrDefault();
+			}
+		}
+
+		[Fact]
+		public void AValidationListMadeInStagingIsInTheTenantAfterThePush()
+		{
+			var session = Admin();
+			try
+			{
+				// staging starts as the tenant is now (the copy db.sh made may be older than other tests' changes) ...
+				using (var staging = new AttachedSessionContext(session))
+				{
+					DefinitionsUpdateManager.ApplyDefinitionsToTarget(DefinitionsUpdateManager.GetDefinitions(session), staging, null, null);
+				}
+
+				// ... and gets a new validation list, a copy of the incident status list
+				using (var connection = new Connection(Db("tenant_staging")))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_def_validation_lists");
+					query.AddFields("TableRef", "Definition");
+					query.AddWhere(r => r.tf["RecId"] == IncidentStatusList);
+					var source = query.Select(r => new { TableRef = r.tf["TableRef"].GetString(), Definition = r.tf["Definition"].GetString() }).Single();
+					using (var insert = new Insert("Frs_def_validation_lists") { Connection = connection })
+					{
+						insert.SetValue("RecId", NewListId);
+						insert.SetValue("Name", "StagedStatus");
+						insert.SetValue("TableRef", source.TableRef);
+						insert.SetValue("Definition", source.Definition.Replace(IncidentStatusList, NewListId).Replace("\"Name\":\"IncidentStatus\"", "\"Name\":\"StagedStatus\""));
+						insert.Execute();
+					}
+				}
+				Assert.Null(ListName("tenant", NewListId));
+
+				new StagingWebServices().PushStagingToProduction(session);
+
+				Assert.Equal("StagedStatus", ListName("tenant", NewListId));
+				using (var connection = new Connection(session))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_ops_staging_history");
+					query.AddField("PushToProductionUserId");
+					Assert.Contains("Admin", query.Select(r => r.tf["PushToProductionUserId"].GetString()).ToArray());
+				}
+			}
+			finally
+			{
+				foreach (var database in new[] { "tenant", "tenant_staging" })
+				{
+					using (var connection = new Connection(Db(database)))
+					using (var delete = new Delete("Frs_def_validation_lists") { Connection = connection })
+					{
+						delete.AddWhere(r => r.tf["RecId"] == NewListId);
+						delete.Execute();
+					}
+				}
+			}
+		}
+	}
+}
