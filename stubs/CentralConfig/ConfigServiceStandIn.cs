@@ -300,14 +300,25 @@ namespace CentralConfig.StandIn
 			return Setting(BackupLocationKey);
 		}
 
+		/// <summary>
+		/// Provisions the tenant (or its staging instance) on the report server: its folder, made again when its reports are
+		/// to be overridden, and its data source on the tenant's database.
+		/// </summary>
 		public void ProvisionTenant(string tenantId, bool overrideExistingReports)
 		{
-			throw new NotImplementedException();
+			var connection = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = Setting(ConnectionStringKey) };
+			var database = IsTenant(tenantId) ? (string)connection["Database"]
+				: string.Equals(tenantId, StagingTenantApplicationId(TenantId), StringComparison.OrdinalIgnoreCase) ? Setting(StagingDatabaseKey)
+				: throw new ArgumentException(string.Format("Tenant '{0}' is not configured ({1}).", tenantId, TenantIdKey), "tenantId");
+			var provision = new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005());
+			provision.ProvisionFolders(overrideExistingReports);
+			provision.CreateConnection((string)connection["Host"], database, (string)connection["Username"], null, false);
 		}
 
+		/// <summary>Removes the tenant's folder, with its reports and data source, from the report server.</summary>
 		public void DeProvisionTenant(string tenantId)
 		{
-			throw new NotImplementedException();
+			new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005()).DeprovisionFolder();
 		}
 
 		public void ProvisionTenantReports(string tenantId, bool overrideExistingReports, string[] reportNames)

@@ -99,5 +99,16 @@ namespace SaaS.Tests.Integrations
 				}
 			}
 		}
+
+		[Fact]
+		public void ProvisioningTheStagingTenantMakesItsReportFolderAndAnUnknownTenantIsRefused()
+		{
+			var config = ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>();
+			config.ProvisionTenant("localhost_staging", true);
+
+			var items = new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005().ListChildren("/localhost_staging", false);
+			Assert.Equal(new[] { "DataSource" }, items.Select(i => i.Name).ToArray());
+			Assert.Throws<ArgumentException>(() => config.ProvisionTenant("nosuchtenant", false));
+		}
 	}
 }
