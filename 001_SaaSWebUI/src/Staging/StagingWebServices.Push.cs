@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DataLayer;
 using SaaS.Administration.Manager;
 
@@ -24,13 +25,20 @@ namespace SaaS.WebUI.Staging
             StagingMgr.UpdateStagingStatus(tenantSessionContext, "Applying staging definitions to production", 30);
             DefinitionsUpdateManager.ApplyDefinitionsToTarget(stagingDefinitions, tenantSessionContext, null, null);
 
+            // the push completes the most recent staging instance's history record
             using (IConnection connection = new Connection(tenantSessionContext))
             {
+                Query latest = new Query(null, connection);
+                latest.AddTable(Table.HistoryTable.TableName);
+                latest.AddField(Column.HistoryRecId.FieldName);
+                latest.AddOrderBy(r => r.tf[Column.TimeBackupTaken.FieldName], MetaDataDefinition.OrderByDirection.Desc);
+                string historyRecId = latest.Select(r => r.tf[Column.HistoryRecId.FieldName].GetString()).FirstOrDefault();
+
                 Update history = new Update(Table.HistoryTable.TableName);
                 history.Connection = connection;
                 history.SetValue(Column.TimeRestoreToProductionCompleted.FieldName, DateTime.UtcNow);
                 history.SetValue(Column.PushToProductionUserId.FieldName, tenantSessionContext.LoginID());
-                history.AddWhere(r => r.tf[Column.TimeRestoreToProductionCompleted.FieldName].IsNull());
+                history.AddWhere(r => r.tf[Column.HistoryRecId.FieldName] == historyRecId);
                 history.Execute();
             }
         }

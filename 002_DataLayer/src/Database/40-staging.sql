@@ -24,3 +24,7 @@ ALTER TABLE frs_def_grids ADD COLUMN IF NOT EXISTS recid citext NOT NULL DEFAULT
 ALTER TABLE frs_def_businessobjectlayouts ADD COLUMN IF NOT EXISTS recid citext NOT NULL DEFAULT upper(replace(gen_random_uuid()::text, '-', ''));
 ALTER TABLE frs_def_counters ADD COLUMN IF NOT EXISTS recid citext NOT NULL DEFAULT upper(replace(gen_random_uuid()::text, '-', ''));
 ALTER TABLE frs_def_role_desktops ADD COLUMN IF NOT EXISTS recid citext NOT NULL DEFAULT upper(replace(gen_random_uuid()::text, '-', ''));
+
+-- a quick action names the business object it belongs to as ObjectId, as searches do (TableSpecificFunctions.BusinessObjectReferences)
+ALTER TABLE frs_def_quick_actions ADD COLUMN IF NOT EXISTS objectid citext;
+UPDATE frs_def_quick_actions SET objectid = tableref WHERE objectid IS NULL;

@@ -77,7 +77,8 @@ namespace JsonReadWrite.Converters
 			JObject json = JObject.Load(reader);
 			JToken category;
 			FormControlCategory parsed;
-			Type concreteType = json.TryGetValue(CategoryProperty, StringComparison.OrdinalIgnoreCase, out category) && category.Type == JTokenType.String
+			// the category is named, or numbered as the metadata writer writes enums
+			Type concreteType = json.TryGetValue(CategoryProperty, StringComparison.OrdinalIgnoreCase, out category) && (category.Type == JTokenType.String || category.Type == JTokenType.Integer)
 				&& Enum.TryParse((string)category, false, out parsed)
 				? ResolveType(parsed, json.GetValue("FieldRef", StringComparison.OrdinalIgnoreCase) != null)
 				: objectType;
