@@ -52,6 +52,8 @@ namespace CentralConfig.StandIn
 		public const string InstallerFolderKey = "StandIn.InstallerFolder";
 		public const string ClientAuthenticationKeyKey = "StandIn.ClientAuthenticationKey";
 		public const string ClientRequestBaseAddressKey = "StandIn.ClientRequestBaseAddress";
+		/// <summary>appSettings key: the database of the tenant's staging instance on the tenant's server (tools/db/db.sh makes tenant_staging).</summary>
+		public const string StagingDatabaseKey = "StandIn.StagingDatabase";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -298,14 +300,25 @@ namespace CentralConfig.StandIn
 			return Setting(BackupLocationKey);
 		}
 
+		/// <summary>
+		/// Provisions the tenant (or its staging instance) on the report server: its folder, made again when its reports are
+		/// to be overridden, and its data source on the tenant's database.
+		/// </summary>
 		public void ProvisionTenant(string tenantId, bool overrideExistingReports)
 		{
-			throw new NotImplementedException();
+			var connection = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = Setting(ConnectionStringKey) };
+			var database = IsTenant(tenantId) ? (string)connection["Database"]
+				: string.Equals(tenantId, StagingTenantApplicationId(TenantId), StringComparison.OrdinalIgnoreCase) ? Setting(StagingDatabaseKey)
+				: throw new ArgumentException(string.Format("Tenant '{0}' is not configured ({1}).", tenantId, TenantIdKey), "tenantId");
+			var provision = new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005());
+			provision.ProvisionFolders(overrideExistingReports);
+			provision.CreateConnection((string)connection["Host"], database, (string)connection["Username"], null, false);
 		}
 
+		/// <summary>Removes the tenant's folder, with its reports and data source, from the report server.</summary>
 		public void DeProvisionTenant(string tenantId)
 		{
-			throw new NotImplementedException();
+			new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005()).DeprovisionFolder();
 		}
 
 		public void ProvisionTenantReports(string tenantId, bool overrideExistingReports, string[] reportNames)
@@ -351,14 +364,16 @@ namespace CentralConfig.StandIn
 
 		#region Staging
 
+		/// <summary>The tenant of the staging instance: the tenant's name with "_staging", when a staging database is set (StandIn.StagingDatabase).</summary>
 		public string StagingTenantApplicationId(string tenantId)
 		{
-			throw new NotImplementedException();
+			return IsTenant(tenantId) && Setting(StagingDatabaseKey) != null ? Tenant.TenantUrl + "_staging" : null;
 		}
 
+		/// <summary>The database of the staging instance of the tenant whose database is named (setting StandIn.StagingDatabase).</summary>
 		public string StagingTenantId(string databaseName)
 		{
-			throw new NotImplementedException();
+			return Setting(StagingDatabaseKey);
 		}
 
 		public void SetStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)
