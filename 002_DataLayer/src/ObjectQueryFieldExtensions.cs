@@ -12,7 +12,7 @@ namespace DataLayer
             string tableKey = query.FirstTable.TableKey;
             string fieldName = fieldRef;
             int dot = fieldRef.IndexOf('.');
-            if (dot > 0 && query.FindObjectTable(fieldRef.Substring(0, dot)) != null)
+            if (dot > 0 && fieldRef[0] != '[' && query.FindObjectTable(fieldRef.Substring(0, dot)) != null)
             {
                 tableKey = fieldRef.Substring(0, dot);
                 fieldName = fieldRef.Substring(dot + 1);
@@ -22,9 +22,9 @@ namespace DataLayer
             {
                 return query.FindField(tableKey, fieldName) ?? query.AddField(tableKey, fieldName);
             }
-            catch (ObjectQueryFieldNotFoundException)
+            catch (Exception e) when (e is ObjectQueryFieldNotFoundException || e is ObjectQueryRelatedFieldException)
             {
-                // not yet in the query's result set
+                // not yet in the query's result set (a related field: its join is not yet in the query)
                 return query.AddField(tableKey, fieldName);
             }
         }

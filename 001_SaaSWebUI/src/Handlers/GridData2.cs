@@ -192,7 +192,13 @@ namespace SaaS.WebUI.Handlers
                 }
 
                 var fields = GridQueryFields.Select((f, i) => new { name = GetJsFieldName(f, i), mapping = DataIndexMap[f.GetQueryName()] }).ToList();
-                return JsonConvert.SerializeObject(new { total, fields, rows });
+                // the grid's callers read each field's row key (mapping) by its field reference (name) and the paging from metaData
+                var metaData = new
+                {
+                    fields = fields.Select(f => new { name = f.mapping, mapping = f.name }),
+                    pagingInfo = new { startRow = Math.Max(0, _gridParams.StartRow), pageSize = _gridParams.PageSize, numberRows = rows.Count, totalRows = total, pagingRows = total }
+                };
+                return JsonConvert.SerializeObject(new { total, fields, rows, metaData });
             }
         }
 

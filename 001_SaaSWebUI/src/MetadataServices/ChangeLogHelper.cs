@@ -228,7 +228,8 @@ namespace SaaS.WebUI.MetadataServices
 
         public static void SaveChangeLogData(ObjectTransaction transaction, IConnection connection, ChangeLogHelper helper, List<ChangeLoggerRecord> records)
         {
-            throw new NotImplementedException();
+            // the change log states that the helper gathered for the committed transaction
+            helper?.Save(connection);
         }
     }
 }

@@ -16,6 +16,8 @@ namespace HEAT.ServiceCatalog.Controllers
     public static class ServicePublicationController
     {
         public const string DraftStatus = "Draft";
+        public const string DesignStatus = "Design";
+        public const string PublishedAutomaticStatus = "Published (Automatic)";
 
         private const string TemplateTable = "ServiceReqTemplate";
         private const string TemplateParamTable = "ServiceReqTemplateParam";
@@ -61,13 +63,17 @@ namespace HEAT.ServiceCatalog.Controllers
             }
             var name = data.strName.Trim();
             var recId = isNew || string.IsNullOrEmpty(data.strRecId) ? ODB.NewGuid() : data.strRecId;
-            var others = FindByName(name, sessionContext).Where(id => !string.Equals(id, recId, StringComparison.OrdinalIgnoreCase)).ToList();
+            // a draft of a published offering, when published, is written over that offering and then removed
+            var draftId = isNew || isDraft ? null : recId;
+            recId = isNew || isDraft ? recId : GetOriginalRecId(recId, sessionContext) ?? recId;
+            var others = FindByName(name, sessionContext).Where(id => !string.Equals(id, recId, StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(id, draftId, StringComparison.OrdinalIgnoreCase)).ToList();
             if (others.Count > 0)
             {
                 throwUserException("A request offering named \"" + name + "\" already exists.");
                 return null;
             }
-            var status = isDraft ? DraftStatus : ServiceReqTemplateController.PublishedStatus;
+            var status = isDraft ? DraftStatus : data.strStatus == DesignStatus || data.strStatus == PublishedAutomaticStatus ? data.strStatus : ServiceReqTemplateController.PublishedStatus;
             using (var connection = new Connection(sessionContext))
             {
                 if (!isNew && ServiceReqTemplateController.GetEnglishNameByTemplateId(recId, sessionContext) == null)
@@ -102,6 +108,19 @@ namespace HEAT.ServiceCatalog.Controllers
                     }
                     transaction.Commit();
                 }
+                if (draftId != null && draftId != recId)
+                    ServiceReqTemplateController.RemoveDesignReqTemplate(draftId, sessionContext.LoginID(), sessionContext, httpContext, connection, localization);
+                if (accessItems != null)
+                    using (var access = new SelfService.Models.scObjects.scObjectTransaction(sessionContext))
+                    {
+                        AccessController.UpdateBunchOfAccessItems(sessionContext, accessItems, recId, access, null, null);
+                        var response = new SaveAndActionResponse();
+                        access.Execute(response.errors, createAction(), response);
+                        if (response.errors.HasErrors())
+                            throw new InvalidOperationException(response.errors.GetMessageText());
+                        access.AssignRealIds();
+                        access.Commit();
+                    }
                 if (autoSubscribe && !isDraft && ServiceReqSubscriptionController.GetOrgUnitsTemplateSubscribedTo(recId, Models.Subscription.SubscriptionType.Subscription, connection).Count == 0
                     && ServiceReqTemplateController.GetSubscriptionByTemplateId(recId, sessionContext) == null)
                 {
@@ -207,6 +226,18 @@ namespace HEAT.ServiceCatalog.Controllers
                 lstParameters = ServiceReqTemplateController.GetTemplateParamCategories(recId, connection).SelectMany(c => c.lstParameters)
                     .Select(p => new ServiceReqTemplateParam.PublicationParameterBrief { strRecId = p.strRecId, strName = p.strName, strType = p.strType }).ToList()
             };
+        }
+
+        private static string GetOriginalRecId(string recId, ISessionContext sessionContext)
+        {
+            using (var connection = new Connection(sessionContext))
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("OriginalRecId");
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == recId && r.tf["Status"] == DraftStatus);
+                return query.Select(r => r.tf["OriginalRecId"].FetchString()).FirstOrDefault(id => !string.IsNullOrEmpty(id));
+            }
         }
 
         private static List<string> FindByName(string name, ISessionContext sessionContext)

@@ -244,6 +244,8 @@ namespace HEAT.ServiceCatalog.Controllers
                 if (data == null)
                     throw new ArgumentException("Request offering " + id + " does not exist.", nameof(recId));
                 data.FulfillmentAction = FulfillmentController.GetFulfillmentByTemplateId(data.strRecId, connection, sessionContext);
+                data.lstParameters = GetTemplateParamCategories(data.strRecId, connection).SelectMany(c => c.lstParameters).ToList();
+                GetExistingTemplateById(data.strRecId, connection, null, out _, out _, null, data.lstCategories, null);
                 return data;
             }
         }

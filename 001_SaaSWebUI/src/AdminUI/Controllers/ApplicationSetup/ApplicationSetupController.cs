@@ -1104,6 +1104,11 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
             {
                 HEAT.ServiceCatalog.Models.scServiceReqDraft draft = DraftController.GetPublicationDraft(ctx, httpContext, offeringId, new LocalizationBaseController(), () => new ExecuteAction());
                 draft.strStatus = newStatus;
+                foreach (string orgUnitId in orgUnitIds)
+                    ServiceReqSubscriptionController.CreateSubscription(new HEAT.ServiceCatalog.Models.ServiceReqTemplate.scServiceReqTemplate { strRecId = offeringId }, new Dictionary<string, object> { { "OrgUnitLink_RecID", orgUnitId } },
+                        HEAT.ServiceCatalog.Models.Subscription.SubscriptionType.OrgUnit, ctx, () => new ExecuteAction());
+                ServicePublicationController.UpdatePublication(ctx, httpContext, draft, false, false, null, autoSubscribe, new LocalizationBaseController(), () => new ExecuteAction(),
+                    null, null, message => throw new SaaS.WebUI.Exceptions.UserInterfaceException(message));
             }
         }
         public static void DeactivateRequestOffering(ISessionContext ctx, string offeringId)
