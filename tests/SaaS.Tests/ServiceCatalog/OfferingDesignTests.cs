@@ -4,11 +4,13 @@ using System.Linq;
 using DataLayer;
 using HEAT.ServiceCatalog.Controllers;
 using HEAT.ServiceCatalog.Models.Access;
+using HEAT.ServiceCatalog.Models.Fulfillment;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplate;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
 using HEAT.ServiceCatalog.Models.Subscription;
 using Newtonsoft.Json.Linq;
 using SaaS.WebUI.Handlers;
+using SaaS.WebUI.ServiceCatalog.Fulfillment;
 using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
@@ -93,6 +95,21 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Contains("New Laptop", names);
 			Assert.Contains("Software Installation", names);
 			Assert.Equal(names.Count, (int)answer["metaData"]["pagingInfo"]["numberRows"]);
+		}
+	
+		[Fact]
+		public void PostedFulfilmentPlanIsThePlanItsTypeNames()
+		{
+			// the converter that web.config registers for the script services
+			var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+			serializer.RegisterConverters(new[] { new FulfillmentConverter() });
+			var plan = new FulfillmentEmailPlan { strTo = "laptops@localhost", strSubject = "Laptop requested" };
+
+			var data = serializer.Deserialize<ServiceReqTemplateData>("{\"strName\":\"Laptop\",\"FulfillmentAction\":" + serializer.Serialize(plan) + "}");
+
+			var read = Assert.IsType<FulfillmentEmailPlan>(data.FulfillmentAction);
+			Assert.Equal(("laptops@localhost", "Laptop requested"), (read.strTo, read.strSubject));
+			Assert.Throws<ArgumentException>(() => serializer.Deserialize<ServiceReqTemplateData>("{\"FulfillmentAction\":{\"FulfillmentPlanType\":\"Fax\"}}"));
 		}
 	}
 }

@@ -8,6 +8,7 @@ namespace HEAT.ServiceCatalog.Models.Fulfillment
     {
         public abstract string FulfillmentPlanType { get; }
 
-        public string strServiceReqTemplateId { get; set; }
+        [SerializableField]
+        public string strServiceReqTemplateId;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using DataLayer.Mapping;
 
 namespace HEAT.ServiceCatalog.Models.Fulfillment
 {
@@ -7,12 +8,16 @@ namespace HEAT.ServiceCatalog.Models.Fulfillment
     {
         public const string PlanType = "Email";
 
+        [BOField]
         public override string FulfillmentPlanType => PlanType;
 
-        public string strTo { get; set; }
+        [SerializableField]
+        public string strTo;
 
-        public string strSubject { get; set; }
+        [SerializableField]
+        public string strSubject;
 
-        public string strBody { get; set; }
+        [SerializableField]
+        public string strBody;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using DataLayer.Mapping;
 
 namespace HEAT.ServiceCatalog.Models.Fulfillment
 {
@@ -7,6 +8,7 @@ namespace HEAT.ServiceCatalog.Models.Fulfillment
     {
         public const string PlanType = "None";
 
+        [BOField]
         public override string FulfillmentPlanType => PlanType;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using DataLayer.Mapping;
 
 namespace HEAT.ServiceCatalog.Models.Fulfillment
 {
@@ -7,8 +8,10 @@ namespace HEAT.ServiceCatalog.Models.Fulfillment
     {
         public const string PlanType = "Workflow";
 
+        [BOField]
         public override string FulfillmentPlanType => PlanType;
 
-        public string strWorkflowId { get; set; }
+        [SerializableField]
+        public string strWorkflowId;
     }
 }
