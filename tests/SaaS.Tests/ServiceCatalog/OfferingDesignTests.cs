@@ -8,6 +8,7 @@ using HEAT.ServiceCatalog.Models.Fulfillment;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplate;
 using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
 using HEAT.ServiceCatalog.Models.Subscription;
+using MetaDataDefinition.Revisions.R1;
 using Newtonsoft.Json.Linq;
 using SaaS.WebUI.Handlers;
 using SaaS.WebUI.ServiceCatalog.Fulfillment;
@@ -95,6 +96,24 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Contains("New Laptop", names);
 			Assert.Contains("Software Installation", names);
 			Assert.Equal(names.Count, (int)answer["metaData"]["pagingInfo"]["numberRows"]);
+		}
+
+		[Fact]
+		public void OfferingsSearchMatchesTheTextInTheNameAndLeavesFieldConditionsToTheGrid()
+		{
+			var search = new List<SearchCondition>
+			{
+				new SearchCondition { ConditionType = SearchConditionType.FullText, Condition = "=", FieldValue = "laptop" },
+				new SearchCondition { ConditionType = SearchConditionType.Normal, Condition = "=", FieldName = "Status", FieldValue = "Published" }
+			};
+			var grid = new GridData2(new GridParams { GridDefName = "WebUIServiceReqTemplate", PageSize = 100 }, _admin);
+			// as ServicePublication.GetRequestOfferings searches
+			grid.OnQueryCreated += q => HEAT.KnowledgeBase.Controllers.KnowledgeController.AddFulltextCondition(_admin, q, "ServiceReqTemplate#", search, false, true);
+
+			var rows = JObject.Parse(grid.GetRows())["rows"].Select(r => (string)r["f0"]).ToList();
+
+			Assert.Contains("New Laptop", rows);
+			Assert.DoesNotContain("Software Installation", rows);
 		}
 	
 		[Fact]

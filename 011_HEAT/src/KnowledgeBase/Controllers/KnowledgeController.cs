@@ -187,7 +187,7 @@ namespace HEAT.KnowledgeBase.Controllers
             bool matchAnyWord)
         {
             var words = (searchQuery ?? new List<SearchCondition>())
-                .Where(c => c.Condition != "!=" && !string.IsNullOrWhiteSpace(c.FieldValue))
+                .Where(c => IsTextCondition(c) && c.Condition != "!=" && !string.IsNullOrWhiteSpace(c.FieldValue))
                 .SelectMany(c => c.FieldValue.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -203,7 +203,7 @@ namespace HEAT.KnowledgeBase.Controllers
             }
             var fields = new[] { TitleField, DetailsField }.Where(f => table.Table.Fields.ContainsKey(f)).ToArray();
             if (fields.Length == 0)
-                fields = new[] { "RecId" };
+                fields = new[] { table.Table.DisplayFieldRef ?? "RecId" };
             var title = fields[0];
             var details = fields[fields.Length - 1];
             if (matchAnyWord)
