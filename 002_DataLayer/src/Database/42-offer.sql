@@ -17,9 +17,6 @@ UPDATE frs_def_tables SET definition = jsonb_set(jsonb_set(definition::text::jso
     '{Relationships,ServiceReqTemplateEntityAccess#.EntityAccess}', '{"Tag":"EntityAccess","DesignerName":"ServiceReqTemplateEntityAccess","DisplayName":"EntityAccess","ForeignKey":{"PKField":"RecId","FKField":"(other)ServiceReqTemplateLink_RecID"},"Implementation":"ForeignKey","HereCardinality":"One","ThereCardinality":"Many","HereRequired":false,"ThereRequired":false,"HerePreventDelete":false,"Direction":"Forward","Binding":"ByReference","FullTextSearchIndex":false,"IsASymmetric":false,"IsCommonlyUsed":false,"IsDeprecated":false}')::text
 WHERE tableref = 'ServiceReqTemplate#';
 
--- the (empty) rules of the access rows, which ServicePublication.asmx InsertAccessItems/UpdateAccessItems save through the object layer
-INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby) VALUES ('Frs_ServiceCatalog_Access#', '{"Id":"Frs_ServiceCatalog_Access#","TableRef":"Frs_ServiceCatalog_Access#","Revision":0,"LastModified":"0001-01-01T00:00:00Z","AutoFill":{},"BeforeSaveValues":[],"DefaultValues":[],"ReadOnlyExpressions":{},"RequiredExpressions":{},"RegExValidationRules":{},"ReadOnlyDisabled":{},"RequiredDisabled":{},"ReadOnlyStrict":{},"ValidationOnSave":[],"TenantMetaRevision":0}', '2026-01-01 00:00:00', 'Admin');
-
 -- the self-service role views the offerings' access rows under their list name too, as it views Frs_ServiceCatalog_Access#
 UPDATE frs_def_role_policy
 SET definition = jsonb_set(definition::text::jsonb, '{Policy,BusinessObjectRights}',
