@@ -700,11 +700,11 @@ namespace SaaS.WebUI.Dashboard
                 {
                     XmlQuery xmlQuery = new XmlQuery(sessionContext, query, filter);
                     ObjectQuery objQuery = xmlQuery.GetQuery();
-                    objQuery.ReturnComplexTypes = true;
                     if (xmlQuery.Errors.Count > 0)
                     {
                         throw new Exception(string.Format(S._S("Series '{0}'"), id1) + string.Join("\n", xmlQuery.Errors.ToArray()));
                     }
+                    objQuery.ReturnComplexTypes = true;
                     var queryFields = s.Element("Query").Element("Fields");
                     if (queryFields != null && queryFields.Elements("Field").Count() > 2)
                     {
@@ -807,11 +807,11 @@ namespace SaaS.WebUI.Dashboard
 
                     XmlQuery xmlQuery = new XmlQuery(sessionContext, queryRaw, filter);
                     ObjectQuery objQuery = xmlQuery.GetQuery();
-                    objQuery.ReturnComplexTypes = true;
                     if (xmlQuery.Errors.Count > 0)
                     {
                         throw new Exception(string.Format(S._S("Series '{0}'"), id1) + string.Join("\n", xmlQuery.Errors.ToArray()));
                     }
+                    objQuery.ReturnComplexTypes = true;
 
                     var fields = queryRaw.Element("Fields");
 
