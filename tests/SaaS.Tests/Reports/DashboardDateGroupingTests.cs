@@ -1,7 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Web;
+using DataLayer;
+using DataLayer.MetaData.ReverseIndex;
+using HEAT.ObjectMatching.Controllers;
 using SaaS.Tests.DataLayer;
+using SaaS.WebUI;
+using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.Dashboard;
 using Xunit;
 
@@ -37,6 +44,49 @@ namespace SaaS.Tests.Reports
 		{
 			Assert.Contains("group by date has no unit and name", Assert.ThrowsAny<Exception>(() => Counts(null, "2025-03-01", "2025-04-30")).Message);
 			Assert.Contains("Invalid BetweenDateTime", Assert.ThrowsAny<Exception>(() => Counts("month", "2025-03-01", "not a date")).Message);
+		}
+	}
+
+	/// <summary>
+	/// Deleting a URL data workspace (Save.asmx PreDeleteObject) once the metadata reverse index is built: the data workspaces
+	/// are read for the request's session, and one that a role workspace shows (35-workspace2.sql) is not deleted.
+	/// </summary>
+	public class DataWorkspaceReferenceTests
+	{
+		[Fact]
+		public void ADataWorkspaceThatARoleWorkspaceShowsIsNotDeleted()
+		{
+			var session = new SeedSession("Admin", "Admin");
+			using (var connection = new Connection(session))
+			{
+				var index = new MetaDataReverseIndexContext(session, connection);
+				bool built = !MetaDataReverseIndex.IsPopulated(index);
+				if (built)
+					MetaDataReverseIndex.BuildIndex(index, ObjectMatchingController.AddObjectMatchings);
+				// what reads the configuration does so before the System.Web request hides App.config (SystemWebContext)
+				Command.SetThreadLevelCommandTimeout(60);
+				var request = SystemWebContext.Create("http://localhost/Services/Save.asmx/PreDeleteObject", "", new StringWriter());
+				request.Items[ContextConst.SessionContext] = session;
+				HttpContext.Current = request;
+				try
+				{
+					Func<string, string[]> errors = id =>
+					{
+						var result = new global::DataLayer.DbMaintenance.DBMaintain.SyncResult();
+						new ValidateOnSave2(session, connection, result).CheckMetadataRefs(new Dictionary<string, SaveDataItem> { { id, new SaveDataItem { objectId = id, objectType = "Bradalin_data_workspace#" } } });
+						return result.Errors.ToArray();
+					};
+					Assert.Contains("role 'Admin'", errors("7C1E2A9B3D4F4A6B8C0D1E2F3A4B5C02").Single());
+					Assert.Empty(errors("0123456789ABCDEF0123456789ABCDEF"));
+					Assert.Equal("Opening hours", CachedWorkspaceData.ObjectMap.BuildQuery<CachedWorkspaceData>().Single(w => w.RecId == "7C1E2A9B3D4F4A6B8C0D1E2F3A4B5C02").Name);
+				}
+				finally
+				{
+					HttpContext.Current = null;
+					if (built)
+						MetaDataReverseIndex.ClearIndex(index);
+				}
+			}
 		}
 	}
 }
