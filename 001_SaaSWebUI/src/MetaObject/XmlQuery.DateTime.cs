@@ -56,7 +56,7 @@ namespace SaaS.WebUI.MetaObject
         }
 
         // <BetweenDateTime><Field Name="field"/><Start Value="date"/><End Value="date"/></BetweenDateTime> in Where: the field lies
-        // between the two dates (both included), given in the user's time zone or as value expressions such as $(Today())
+        // between the two dates (both included), given in the user's time zone, or as value expressions as a Rule's value is
         private void AddBetweenDateTimeField(XElement e)
         {
             string name = (string)e.Element("Field")?.Attribute("Name");
