@@ -1,5 +1,5 @@
 // Stands in for SQL Server: translates the T-SQL that the data layer writes into PostgreSQL at execute time.
-// [x] and "x" become lower-case "x"; N'..' becomes '..'; the dbo. prefix, table hints (WITH (NOLOCK), (NOLOCK),
+// [x] and "x" become lower-case "x"; N'..' becomes '..'; the dbo. prefix and an empty schema part (into .t), table hints (WITH (NOLOCK), (NOLOCK),
 // UPDLOCK, ROWLOCK, READPAST ...), join hints (INNER MERGE JOIN), OPTION (...) and SET NOCOUNT/XACT_ABORT/ANSI_*/
 // TRANSACTION ISOLATION LEVEL statements are dropped; TOP n / TOP (n) becomes LIMIT at the end of its SELECT;
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
@@ -188,6 +188,13 @@ namespace SqlServerStandIn
 					&& tokens[i + 1].IsSymbol(".") && (i == 0 || !tokens[i - 1].IsSymbol(".")))
 				{
 					Remove(tokens, i, 2);
+				}
+				else if (t.IsSymbol(".") && i > 0 && tokens[i + 1].Kind != TSqlTokenKind.Symbol
+					&& (tokens[i - 1].IsWord("INTO") || tokens[i - 1].IsWord("FROM") || tokens[i - 1].IsWord("UPDATE") || tokens[i - 1].IsWord("JOIN")))
+				{
+					// a name whose empty schema part SQL Server takes as the default (.table)
+					Remove(tokens, i, 1);
+					tokens[i].SpaceBefore = true;
 				}
 				else if ((t.IsWord("INFORMATION_SCHEMA") || (t.Kind == TSqlTokenKind.QuotedIdentifier && t.Text == "\"information_schema\""))
 					&& tokens[i + 1].IsSymbol("."))

@@ -14,6 +14,20 @@ namespace SaaS.Tests.Operations
 	public class OperationsRemainderTests
 	{
 		[Fact]
+		public void ATenantTaskLockIsTakenOnceUntilItIsReleased()
+		{
+			// the single-task lock (metadata index rebuild, ...) writes its key row into Bradalin_SingleTask of the default schema
+			var session = AdminSession.Admin();
+			string key = "tests-lock-" + System.Guid.NewGuid().ToString("N");
+			var taken = SaaS.WebUI.SingleTaskController.TenantLockKey(key, session);
+
+			Assert.False(string.IsNullOrEmpty(taken.Id));
+			Assert.Null(SaaS.WebUI.SingleTaskController.TenantLockKey(key, session));
+			Assert.True(SaaS.WebUI.SingleTaskController.TenantReleaseKey(taken, session));
+			Assert.NotNull(SaaS.WebUI.SingleTaskController.TenantLockKey(key, session));
+		}
+
+		[Fact]
 		public void AFailedReadInATransactionIsReportedAndTheTransactionReadsOn()
 		{
 			// a read's SQL error looks up its text (sys.messages) in the same transaction, and the transaction goes on, as in SQL Server
