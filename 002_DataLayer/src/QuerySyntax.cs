@@ -897,6 +897,7 @@ namespace DataLayer
 							break;
 						case QueryJoinKind.LeftOuterJoin:
 						case QueryJoinKind.Default: // a related table asked for without a join kind keeps the rows that lack it
+						case QueryJoinKind.Outer: // an optional table (link data, a validation list) keeps the rows that lack it
 							b.AddString("LEFT OUTER JOIN");
 							break;
 						case QueryJoinKind.RightOuterJoin:

@@ -87,7 +87,7 @@ namespace SaaS.Tests.Reports
 			var session = AdminSession.Admin();
 			try
 			{
-				Insert(session, "FusionLink", ("RecId", Id("L")), ("SourceID", EmailService), ("TargetID", MailServer), ("RelationshipName", "CINamedRel"));
+				Insert(session, "CINamedRelLink", ("SourceID", EmailService), ("TargetID", MailServer), ("DataID", "45000000000000000000000000000001"));
 
 				var children = ServiceMapService.GetRelatedItemsSimple(EmailService, session);
 
@@ -97,7 +97,7 @@ namespace SaaS.Tests.Reports
 			}
 			finally
 			{
-				Delete(session, "FusionLink", "RecId", Id("L"));
+				Delete(session, "CINamedRelLink", "SourceID", EmailService);
 			}
 		}
 
