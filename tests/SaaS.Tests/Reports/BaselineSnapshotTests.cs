@@ -8,11 +8,12 @@ using SaaS.Tests.Admin;
 using SaaS.WebUI.ConfigurationManagement;
 using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.ServiceAPI;
+using SaaS.WebUI.Services;
 using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>The Baseline quick action takes a CI's snapshot (R6); CIs are linked by a named, directed CI relationship (W5).</summary>
+	/// <summary>The Baseline quick action takes a CI's snapshot and the Variance action compares the CI with it (R6); CIs are linked by a named, directed CI relationship (W5).</summary>
 	public class BaselineSnapshotTests
 	{
 		private const string DependsOn = "45000000000000000000000000000001";
@@ -52,7 +53,7 @@ namespace SaaS.Tests.Reports
 				new ExecuteAction(), null, new List<PromptData>());
 
 		[Fact]
-		public void TheBaselineActionSnapshotsTheDefinedFieldsOfACIAndItsLinkedServiceAndTheVarianceShowsALaterChange()
+		public void TheBaselineActionSnapshotsTheDefinedFieldsOfACIAndItsLinkedServiceAndTheVarianceShowsLaterChanges()
 		{
 			var session = AdminSession.Admin();
 			try
@@ -94,6 +95,21 @@ namespace SaaS.Tests.Reports
 				var variance = (string[])Assert.Single(CMHelper.GetVariance(b1, Id("PC"), "CI#Computer", session).Data);
 				Assert.Equal(new[] { Id("PC"), "Description", "Laptop", "Laptop, patched" }, variance.Skip(1));
 				Assert.Equal(variance, (string[])Assert.Single(CMController.GetBaselineComparison(b1, b2, Id("PC"), "CI#Computer", session).Data));
+
+				// the Variance action records how the CI differs from its latest baseline, for the variance list and grid
+				using (var connection = new Connection(session))
+				using (var update = new Update("CI") { Connection = connection })
+				{
+					update.SetValue("Description", "Laptop, reimaged");
+					update.AddWhere(r => r.tf["RecId"] == (DataValue)pc);
+					update.Execute();
+				}
+				string varianceAction = QuickActionsController.CreateQuickAction(new QuickActionMetaData { Name = "Variance " + _run, TableRef = "CI#Computer", ActionType = QuickActionType.Variance.ToString() }, null, session);
+				Run(session, varianceAction, Id("PC"));
+				var listed = CMController.GetVaianceList("Name", session).Single(c => c.text == "PC" + _run + " ( Computer )");
+				var grid = (string[])Assert.Single(CMController.GetVarianceDashbaordGrid((string)((JSObject)listed.data)["RecId"], listed.text, Id("PC"), "CI#Computer", session).Data);
+				Assert.Equal(new[] { Id("PC"), "Description", "Laptop, reimaged" }, grid.Skip(1).Take(3));
+				Assert.Contains("has no baseline", Run(session, varianceAction, "8486F85660BC26FD26E1F6DDC07BDF70").errors.GetMessageText());
 			}
 			finally
 			{
@@ -101,6 +117,7 @@ namespace SaaS.Tests.Reports
 				Delete(session, "CI", "RecId", Id("PC"));
 				Delete(session, "CI", "RecId", Id("SVC"));
 				Delete(session, "Frs_Baseline", "ParentLink_RecID", Id("PC"));
+				Delete(session, "Frs_data_Variance", "CILink_RecID", Id("PC"));
 				Delete(session, "FRS_BaseLine_CI", "ObjectId", Id("PC"));
 				Delete(session, "FRS_BaseLine_CI", "ObjectId", Id("SVC"));
 			}
