@@ -80,9 +80,37 @@ namespace DataLayer
 			}
 		}
 
+		// the rows of a business object, one element each; a filtered one (attachments, links) keeps the rows whose filter
+		// field holds one of its values, a subtype the rows of its type
 		public IEnumerable<Option<XElement>> GetDataRows(BusinessObjectDefinition bo, IConnection connection, Dictionary<string, BusinessObjectDefinition> boDefinitions)
 		{
-			throw new NotImplementedException();
+			var rows = new List<Option<XElement>>();
+			List<string> filterValues = bo.HasFilter ? bo.Filters.Value ?? new List<string>() : null;
+			if (bo.FieldNameTypes.Count == 0 || (filterValues != null && filterValues.Count == 0))
+			{
+				return rows;
+			}
+
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable(bo.TableName);
+				query.AddFields(bo.FieldNameTypes.Keys.ToArray());
+				if (filterValues != null)
+				{
+					string filterField = bo.Filters.Key;
+					query.AddWhere(r => SQLFunctions.In(r.tf[filterField], filterValues));
+				}
+				if (bo.SubType && !string.IsNullOrEmpty(bo.TypeSelector))
+				{
+					string typeSelector = bo.TypeSelector, subTypeName = bo.SubTypeName;
+					query.AddWhere(r => r.tf[typeSelector] == subTypeName);
+				}
+				foreach (Record record in query)
+				{
+					rows.Add(new Just<XElement>(ToElement(bo, record)));
+				}
+			}
+			return rows;
 		}
 
 		private XElement ToElement(BusinessObjectDefinition bo, Record record)

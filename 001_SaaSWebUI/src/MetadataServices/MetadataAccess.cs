@@ -192,6 +192,7 @@ namespace SaaS.WebUI.MetadataServices
 					switch (metadataType)
 					{
 						case StandardizedMetadata.MetadataType.Table:
+						case StandardizedMetadata.MetadataType.BusinessObject:
 							definition = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.TableMetaData>(id, SessionContext, connection);
 							break;
 						case StandardizedMetadata.MetadataType.Rule:

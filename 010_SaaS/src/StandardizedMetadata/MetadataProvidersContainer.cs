@@ -94,7 +94,9 @@ namespace SaaS.StandardizedMetadata
 
             public IEnumerable<Option<XElement>> GetAll()
             {
-                return _container.ActiveProviders().SelectMany(p => p.GetAccessor().GetAll() ?? Enumerable.Empty<Option<XElement>>());
+                // the stored value, expression and prompt providers read through an accessor of the metadata provider's type: its definitions once
+                return _container.ActiveProviders().Select(p => p.GetAccessor()).GroupBy(a => a.GetType()).Select(g => g.First())
+                    .SelectMany(a => a.GetAll() ?? Enumerable.Empty<Option<XElement>>());
             }
 
             public string Path(MetadataType metadataType, string id)

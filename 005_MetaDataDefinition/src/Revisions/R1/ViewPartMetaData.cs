@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataType("Frs_def_viewparts", "Name")]
 	public class ViewPartMetaData : IMetaData, IViewPartMetaData
 	{
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return Name; }
+			set { Name = value; }
+		}
 		public DateTime LastModified { get; set; }
 		public string ModifiedBy { get; set; }
 		public int Revision { get; set; }

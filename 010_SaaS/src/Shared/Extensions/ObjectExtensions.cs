@@ -25,7 +25,7 @@ namespace SaaS.Shared.Extensions
 
         public static bool IsNotNull(this global::DataLayer.DataValue value)
         {
-            return value != null && !value.IsNull();
+            return !ReferenceEquals(value, null) && !value.IsNull();
         }
     }
 }

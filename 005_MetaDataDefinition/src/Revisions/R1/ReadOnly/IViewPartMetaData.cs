@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1;
 
 namespace MetaDataDefinition.Revisions.R1.ReadOnly
 {
+	[MetaDataInterface]
 	public interface IViewPartMetaData : IReadOnlyMetaData
 	{
 		string Name { get; }

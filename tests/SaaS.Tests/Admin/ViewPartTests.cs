@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using SaaS.StandardizedMetadata;
+using SaaS.WebUI;
+using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.MetadataServices;
+using Xunit;
+
+namespace SaaS.Tests.Admin
+{
+	// M16 view parts of the materialised view IncidentView# (41-views.sql), M14 translations, M17 metadata validation
+	public class ViewPartTests
+	{
+		private static int Scalar(SessionContext session, string sql)
+		{
+			using (var connection = AdminSession.Open(session))
+			{
+				var command = connection.CreateCommand();
+				command.CommandText = sql;
+				return sql.StartsWith("SELECT") ? Convert.ToInt32(command.ExecuteScalar()) : command.ExecuteNonQuery();
+			}
+		}
+
+		[Fact]
+		public void ViewPartIsBuiltFromTheIncidentsAndSynchronisedWithANewOne()
+		{
+			var session = AdminSession.Admin();
+			string name = "Part" + Guid.NewGuid().ToString("N").Substring(0, 8), recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			MaterializedViewDesignController.SaveViewPart(session, "IncidentView#", null, new ViewPartMetaData
+			{
+				Name = name, ViewRef = "IncidentView#", TableRef = "Incident#", TenantUrl = "",
+				Mappings = new Dictionary<string, ViewMapping>
+				{
+					{ "Subject", new ViewMapping { ViewMappingType = ViewMappingType.FieldMapping, Value = "Subject" } },
+					{ "Status", new ViewMapping { ViewMappingType = ViewMappingType.FieldMapping, Value = "Status" } }
+				}
+			});
+			try
+			{
+				MaterializedViewDesignController.BuildViewPart(session, "IncidentView#", name);
+				// the rows of the incidents created or changed so far (a row without those dates is not taken)
+				int incidents = Scalar(session, "SELECT count(*) FROM incident WHERE createddatetime IS NOT NULL OR lastmoddatetime IS NOT NULL");
+				Assert.Equal(incidents, Scalar(session, $"SELECT count(*) FROM incidentview v JOIN incident i ON i.recid = v.sourcerecid AND i.subject = v.subject WHERE v.viewpart = '{name}'"));
+				Assert.Throws<Exception>(() => MaterializedViewDesignController.BuildViewPart(session, "IncidentView#", name));
+
+				Scalar(session, $"INSERT INTO incident (recid, incidentnumber, subject, status, createddatetime, lastmoddatetime) VALUES ('{recId}', 19999, 'Part test fan', 'Logged', now() AT TIME ZONE 'utc', now() AT TIME ZONE 'utc')");
+				Assert.Equal(string.Empty, MaterializedViewDesignController.SynchronizeViewPart(session, "IncidentView#", name));
+				Assert.Equal(1, Scalar(session, $"SELECT count(*) FROM incidentview WHERE viewpart = '{name}' AND sourcerecid = '{recId}' AND subject = 'Part test fan'"));
+				Assert.Equal("View Part named NoSuchPart is absent", MaterializedViewDesignController.SynchronizeViewPart(session, "IncidentView#", "NoSuchPart"));
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM incident WHERE recid = '{recId}'");
+				MaterializedViewDesignController.DeleteViewPart(session, "IncidentView#", name);
+			}
+		}
+
+		[Fact]
+		public void SavedTranslationsOfTwoStringsAreReadBackAndUpdated()
+		{
+			var session = AdminSession.Admin();
+			Scalar(session, "DELETE FROM frs_def_translations WHERE culture = 'fr-FR' AND objectname IN ('3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f', 'FADC8D01-AA25-C8F1-1250-AC00B203EA33')");
+			LocalizationController.SaveLocalizationStrings(new List<StringsGridRow>
+			{
+				new StringsGridRow { isNew = true, objectType = "Frs_def_quick_actions", targetName = "3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f", propertyName = "Name", english = "Escalate incident", to = "Escalader" },
+				new StringsGridRow { isNew = true, objectType = "Frs_def_searches", targetName = "FADC8D01-AA25-C8F1-1250-AC00B203EA33", propertyName = "Name", english = "All Employee Records", to = "Tous les employés" }
+			}, "fr-FR", "quickactions", session);
+			LocalizationController.SaveLocalizationStrings(new List<StringsGridRow>
+			{
+				new StringsGridRow { isNew = false, objectType = "Frs_def_quick_actions", targetName = "3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f", propertyName = "Name", to = "Escalader l'incident" }
+			}, "fr-FR", "quickactions", session);
+
+			var translated = StringCollector.GetAllStringsGridData("fr-FR", session, false).Where(r => !string.IsNullOrEmpty(r.to))
+				.Select(r => r.targetName + ":" + r.to).OrderBy(s => s).ToArray();
+			Assert.Equal(new[] { "3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f:Escalader l'incident", "FADC8D01-AA25-C8F1-1250-AC00B203EA33:Tous les employés" }, translated);
+		}
+
+		[Fact]
+		public void ValidationOfTheSeededMetadataFindsTheBusinessObjectsItsItemsReferTo()
+		{
+			var session = AdminSession.Admin();
+			var report = ValidationController.ValidateAll("!AuditedFieldsAndRelationships",
+				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
+			var summary = report.Root.Element("Summary");
+			Assert.True(int.Parse(summary.Element("TotalItems").Value) > 0);
+			Assert.DoesNotContain(report.Descendants("Error"), e => e.Value.Contains("missing business object 'Incident#'"));
+		}
+
+		[Fact]
+		public void DataRowsOfAFilteredObjectAreOnlyThoseOfItsFilterValues()
+		{
+			var session = AdminSession.Admin();
+			var bo = new BusinessObjectDefinition
+			{
+				TableName = "Incident", DesignerName = "Incident", HasFilter = true,
+				FieldNameTypes = { { "RecId", MetaDataDefinition.DBDataType.Id }, { "Status", MetaDataDefinition.DBDataType.Text } },
+				Filters = new KeyValuePair<string, List<string>>("Status", new List<string>())
+			};
+			using (var connection = AdminSession.Open(session))
+			{
+				Assert.Empty(new global::DataLayer.DataAccess().GetDataRows(bo, connection, null));
+				bo.Filters.Value.Add("Logged");
+				var rows = new global::DataLayer.DataAccess().GetDataRows(bo, connection, null).Cast<SaaS.Shared.Just<XElement>>().Select(j => j.Value).ToList();
+				Assert.Equal(Scalar(session, "SELECT count(*) FROM incident WHERE status = 'Logged'"), rows.Count);
+				Assert.All(rows, r => Assert.Equal("Logged", r.Element("Status").Value));
+			}
+		}
+	}
+}
