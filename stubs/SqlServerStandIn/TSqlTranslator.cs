@@ -189,6 +189,12 @@ namespace SqlServerStandIn
 				{
 					Remove(tokens, i, 2);
 				}
+				else if ((t.IsWord("INTO") || t.IsWord("FROM") || t.IsWord("UPDATE")) && tokens[i + 1].IsSymbol(".") && !tokens[i + 2].IsSymbol("."))
+				{
+					// an empty schema (DataLayer Insert(table, "", null) writes "into.table"): the default schema
+					Remove(tokens, i + 1, 1);
+					tokens[i + 1] = new TSqlToken(tokens[i + 1].Kind, tokens[i + 1].Text, true);
+				}
 				else if ((t.IsWord("INFORMATION_SCHEMA") || (t.Kind == TSqlTokenKind.QuotedIdentifier && t.Text == "\"information_schema\""))
 					&& tokens[i + 1].IsSymbol("."))
 				{

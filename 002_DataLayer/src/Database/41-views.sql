@@ -37,3 +37,60 @@ ALTER TABLE frs_def_workflow_definition ADD COLUMN IF NOT EXISTS categorylink_re
 INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, issystem, definition, lastmodified, modifiedby)
 VALUES ('Attachment#', 'Attachment', 'Attachment', 'Attachment', true, '{"TableRef":"Attachment#","TableName":"Attachment","DesignerName":"Attachment","DisplayName":"Attachment","Description":"A file attached to a record","Fields":{"RecId":{"FieldName":"RecId","DataType":"Text","Length":32,"Scale":0,"Nullable":false,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Rec ID","Unique":false,"DesignerName":"RecId","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"CreatedDateTime":{"FieldName":"CreatedDateTime","DataType":"DateTime","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Created On","Unique":false,"DesignerName":"CreatedDateTime","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"CreatedBy":{"FieldName":"CreatedBy","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Created By","Unique":false,"DesignerName":"CreatedBy","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"LastModDateTime":{"FieldName":"LastModDateTime","DataType":"DateTime","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Modified On","Unique":false,"DesignerName":"LastModDateTime","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"LastModBy":{"FieldName":"LastModBy","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":true,"IsLocalizable":false,"DisplayName":"Modified By","Unique":false,"DesignerName":"LastModBy","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ATTACHNAME":{"FieldName":"ATTACHNAME","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Name","Unique":false,"DesignerName":"ATTACHNAME","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"Description":{"FieldName":"Description","DataType":"Text","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Description","Unique":false,"DesignerName":"Description","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ContentType":{"FieldName":"ContentType","DataType":"Text","Length":100,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Content Type","Unique":false,"DesignerName":"ContentType","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ContentLength":{"FieldName":"ContentLength","DataType":"Integer","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Content Length","Unique":false,"DesignerName":"ContentLength","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"SaveType":{"FieldName":"SaveType","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Save Type","Unique":false,"DesignerName":"SaveType","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"SaveDirectory":{"FieldName":"SaveDirectory","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Save Directory","Unique":false,"DesignerName":"SaveDirectory","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"Url":{"FieldName":"Url","DataType":"Text","Length":0,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"URL","Unique":false,"DesignerName":"Url","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"HostName":{"FieldName":"HostName","DataType":"Text","Length":254,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Host Name","Unique":false,"DesignerName":"HostName","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ParentLink_RecID":{"FieldName":"ParentLink_RecID","DataType":"Text","Length":32,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Parent Link Rec ID","Unique":false,"DesignerName":"ParentLink_RecID","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false},"ParentLink_Category":{"FieldName":"ParentLink_Category","DataType":"Text","Length":50,"Scale":0,"Nullable":true,"Stored":true,"System":false,"IsLocalizable":false,"DisplayName":"Parent Link Category","Unique":false,"DesignerName":"ParentLink_Category","CommonlySearched":false,"HideFromUI":false,"IsInternal":false,"IsBradalinOwned":false,"IsFrsOwned":false,"FieldType":0,"IsContractField":false,"ComputeHash":false,"IsCommonlyUsed":false}},"PrimaryKeyFieldRef":"RecId","ValidatedFields":{},"Relationships":{},"Rel2":{},"ObjectType":"Abstract","CompositeContracts":[],"CalculatedRules":{},"DisplayFieldRef":"ATTACHNAME","Indexes":{},"AuditedFieldsAndRelationships":[],"IsExternalData":false,"Annotations":{},"FieldsEncryption":{},"SearchDefaultFields":[],"SearchPreviewFields":[],"AuditObjectChanges":false,"AuditObjectView":false,"PureValidationObject":false,"System":true,"IsBradalinOwned":false,"IsFrsOwned":false,"IsInChangeControl":false,"IsRecordLockingEnabled":false,"ClusteredPrimaryKey":false,"CommonlyUsed":false,"LastModified":"0001-01-01T00:00:00Z","Revision":0,"TenantMetaRevision":0,"Id":"Attachment#"}', '2026-01-01 00:00:00', 'Admin')
 ON CONFLICT DO NOTHING;
+
+-- the metadata validator's runs (AdminUI/services/MetadataValidator.asmx BeginCheckAllBusinessObjects, MetadataValidation/Validator):
+-- what a run checks (one row), each run and the messages it logged
+CREATE TABLE IF NOT EXISTS frs_metadatavalidation_config (
+    recid citext PRIMARY KEY,
+    metadata boolean,
+    sqlschema boolean,
+    settings boolean,
+    expressions boolean,
+    isgroup boolean
+);
+INSERT INTO frs_metadatavalidation_config (recid, metadata, sqlschema, settings, expressions, isgroup)
+VALUES ('6D1F0A3C5B7E4D2A9C8B1E0F2A3B4C5D', true, false, false, true, false) ON CONFLICT DO NOTHING;
+CREATE TABLE IF NOT EXISTS frs_metadatavalidation_run (
+    recid citext PRIMARY KEY,
+    batchnumber integer,
+    progress citext,
+    configlink_recid citext,
+    configlink_category citext,
+    metadata boolean,
+    sqlschema boolean,
+    settings boolean,
+    expressions boolean,
+    isgroup boolean,
+    databaseversion citext,
+    status citext,
+    fixstatus citext,
+    fixrundatetime timestamp,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp
+);
+CREATE TABLE IF NOT EXISTS frs_metadatavalidation_run_logs (
+    recid citext PRIMARY KEY,
+    batchlink_recid citext,
+    batchlink_category citext,
+    tableref citext,
+    tablename citext,
+    tableidvalue citext,
+    jsonidvalue citext,
+    batchmodeid integer,
+    batchmodeenum citext,
+    metadatatypeid integer,
+    metadatatypeenum citext,
+    metadatasubtypeid integer,
+    metadatasubtypeenum citext,
+    messagetypeid integer,
+    messagetypeenum citext,
+    messageseverityid integer,
+    messageseverity citext,
+    message citext,
+    createdby citext,
+    createddatetime timestamp,
+    lastmodby citext,
+    lastmoddatetime timestamp
+);
