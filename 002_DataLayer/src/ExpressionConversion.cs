@@ -629,6 +629,18 @@ namespace DataLayer
                         SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring");
                         return FunctionExpressionToSQLNode(rowName, sqlFunction, expression, conversionContext, false);
                     }
+                case "max":
+                case "min":
+                case "sum":
+                case "avg":
+                    if (expression.Method.DeclaringType == typeof(SQLFunctions))
+                    {
+                        // SQLFunctions.Max(value) (or r.Max(value)) and the like: T-SQL's aggregate of the value
+                        var value = NestedExpressionToSQLNode(rowName, expression.Arguments.Last(), conversionContext).Expr;
+                        var aggregate = new SQLFunction(SQLFunction.CallToName(methodName.ToUpperInvariant()), 1, -1, true);
+                        return new NestedExpressionResult(new SQLExpression.FunctionSQLNode(aggregate, new List<SQLExpression.SQLNode> { value }));
+                    }
+                    goto default;
                 case "dateadd":
                 case "datepart":
                     {

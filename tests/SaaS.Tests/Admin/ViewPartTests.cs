@@ -109,5 +109,22 @@ namespace SaaS.Tests.Admin
 				Assert.All(rows, r => Assert.Equal("Logged", r.Element("Status").Value));
 			}
 		}
+
+		[Fact]
+		public void ValidatorRunIsNumberedAndCompletedAndItsAutoFixesAreListedByCategory()
+		{
+			var session = AdminSession.Admin();
+			int last;
+			using (var connection = AdminSession.Open(session))
+			{
+				last = SaaS.WebUI.MetadataValidation.Validator.FindOutLastBatchNumber(connection);
+			}
+			new SaaS.WebUI.MetadataValidation.Validator().RunValidator(session, string.Empty);
+			Assert.Equal(1, Scalar(session, $"SELECT count(*) FROM frs_metadatavalidation_run WHERE batchnumber = {last + 1} AND status = 'Completed'"));
+
+			var fixes = MetadataValidatorController.GetMetadataAutoFixes(session).ToList();
+			Assert.Equal(new[] { "Metadata:RedundantForm,RedundantLayout", "SqlSchema:MissingUniqueFieldIndex" },
+				fixes.Select(c => c.Name + ":" + string.Join(",", c.AutoFixes.Select(a => a.Name))));
+		}
 	}
 }
