@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web;
+using DataLayer;
+using SaaS.Tests.Admin;
+using SaaS.WebUI.GenericBulkUpload;
+using Xunit;
+
+namespace SaaS.Tests.Operations
+{
+	// I2 generic bulk upload: a saved pipeline run on an uploaded CSV (AdminUI/handlers/GenericBulkUpload.asmx calls ExecutePipeline(recId, data))
+	public class BulkUploadPipelineTests
+	{
+		[Fact]
+		public void APipelineRunOnACsvCreatesItsRecordsThenUpdatesThemByTheKeyField()
+		{
+			// the start's farm management (Global.Application_Start) and a signed-in Admin, whose session key the pipeline's record saves validate
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			string key = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", AdminSession.TenantId, "0", null).SessionKey;
+			key = new SaaS.WebUI.Services.IPCMServiceController(AdminSession.Admin()).SetRoleForUserSession(key, AdminSession.TenantId, "Admin");
+			var session = new SaaS.WebUI.SessionContext(SaaS.WebUI.Management.ManagementInstance.ValidateSession(key, true, null));
+			var controller = new GenericBulkUploadController(session);
+			string tag = "GBU " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var pipeline = controller.SavePipeline(new PipelineResult
+			{
+				Name = tag, LocationType = "Manual", TimeZone = "UTC", MappingName = "Incidents", MappingTargetObject = "Incident#",
+				MappingConfiguration = "*Subject=Subject\nStatus=Status", DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
+			}, false);
+
+			Command.SetThreadLevelCommandTimeout(60); // read before the System.Web request hides App.config (SystemWebContext)
+			HttpContext.Current = SystemWebContext.Create("http://localhost/AdminUI/handlers/GenericBulkUpload.asmx", "", new StringWriter());
+			try
+			{
+				// Manual pipelines run only on an uploaded file: "Execute" (fetch from the location) is refused
+				Assert.Contains("Manual download types", Assert.ThrowsAny<Exception>(() => controller.ExecutePipeline(pipeline.RecId)).Message);
+
+				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status\n{tag} one,Logged\n\"{tag}, two\",Active\n"));
+				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status\n{tag} one,Active\n"));
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("Subject", "Status");
+				query.AddWhere(r => r.tf["Subject"].Like(tag + "%"));
+				var rows = query.Select(r => r.tf["Subject"].FetchString() + "|" + r.tf["Status"].FetchString()).ToList().OrderBy(s => s);
+				Assert.Equal(new[] { tag + " one|Active", tag + ", two|Active" }, rows);
+			}
+			object history = controller.LoadPipelineHistory(tag, null, null, null, 0, 10);
+			Assert.Equal(2, history.GetType().GetProperty("total").GetValue(history));
+		}
+	}
+}
