@@ -242,7 +242,8 @@ namespace SaaS.WebUI.ServiceAPI
 		public static void SynchronizeDataAsync(ISessionContext sessionContext, string scriptId, IDictionary<string, object> scriptArgs, int waitforSeconds)
 		{
 			SynchronizeDataCall call = new SynchronizeDataCall(sessionContext, scriptId, scriptArgs, new ManualResetEvent(false));
-			System.Web.Hosting.HostingEnvironment.QueueBackgroundWorkItem(call.Invoke);
+			try { System.Web.Hosting.HostingEnvironment.QueueBackgroundWorkItem(call.Invoke); }
+			catch (InvalidOperationException) { System.Threading.Tasks.Task.Run(() => call.Invoke(CancellationToken.None)); } // a host that queues no work (Mono's xsp, no ASP.NET host): run it on a task
 			if (waitforSeconds > MaximumWaitForSeconds)
 				waitforSeconds = MaximumWaitForSeconds;
 			else if (waitforSeconds < 1)

@@ -57,4 +57,33 @@ namespace SaaS.Tests.Operations
 			Assert.Equal(2, history.GetType().GetProperty("total").GetValue(history));
 		}
 	}
+
+	// I8 the script host API (ScriptActionHostAPI.asmx SynchronizeDataAsync): the script's work is queued with the host, or run on a task
+	// where the host can't queue it (Mono's xsp, a test), and awaited for at most the given seconds
+	public class ScriptHostSynchronizeTests
+	{
+		[Fact]
+		public void AnAsynchronousSynchronizationRunsItsScriptAndReportsAMissingScript()
+		{
+			var session = AdminSession.Admin();
+			string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+			string script = "(args.Names || '').split(',').map(function (n) { return { Manufacturer: n.trim() + '-' + heatContext.LoginId }; })";
+			string connectionId = SaaS.WebUI.Services.IntegrationController.createConnection("Async vendors " + tag, "BrideRa.Integration.Adapter.Connection.ExternalBOWebAdapterConnectionDef", "", "", "", "", false, "{}", 1, "", session);
+			string scriptId = SaaS.WebUI.Services.IntegrationController.createIntegration(connectionId,
+				Newtonsoft.Json.JsonConvert.SerializeObject(new { Script = script, TargetObject = "Manufacturer#" }), "100", "0", "{}", "Manufacturer", 1, session);
+
+			SaaS.WebUI.ServiceAPI.ScriptHost.SynchronizeDataAsync(session, scriptId, new System.Collections.Generic.Dictionary<string, object> { { "Names", "Initech " + tag + ", Hooli " + tag } }, 10);
+
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Manufacturer");
+				query.AddFields("Manufacturer");
+				query.AddWhere(r => r.tf["Manufacturer"].Like("%" + tag + "%"));
+				Assert.Equal(new[] { "Hooli " + tag + "-Admin", "Initech " + tag + "-Admin" }, query.Select(r => r.tf["Manufacturer"].FetchString()).ToList().OrderBy(m => m));
+			}
+			var missing = Assert.ThrowsAny<Exception>(() => SaaS.WebUI.ServiceAPI.ScriptHost.SynchronizeDataAsync(session, "NoSuchScript", null, 10));
+			Assert.Contains("script not found", missing.InnerException.InnerException.Message);
+		}
+	}
 }
