@@ -6,6 +6,8 @@ using System.Web;
 using DataLayer;
 using SaaS.Tests.Admin;
 using SaaS.WebUI.GenericBulkUpload;
+using SaaS.WebUI.ThumbnailGenerator;
+using SaaS.WebUI.ThumbnailGenerator.controllers;
 using Xunit;
 
 namespace SaaS.Tests.Operations
@@ -84,6 +86,53 @@ namespace SaaS.Tests.Operations
 			}
 			var missing = Assert.ThrowsAny<Exception>(() => SaaS.WebUI.ServiceAPI.ScriptHost.SynchronizeDataAsync(session, "NoSuchScript", null, 10));
 			Assert.Contains("script not found", missing.InnerException.InnerException.Message);
+		}
+	}
+
+	// M3 thumbnails (ThumbManager.asmx ProcessThumb, Handlers/Thumbnail.ashx): the renderer utility in bin/ (its stand-in,
+	// stubs/CommandLineThumbTaker) stores the picture of the form for the metadata revision, which is then read, not taken again
+	public class FormThumbnailTests
+	{
+		[Fact]
+		public void AFormsThumbnailIsTakenOnceForItsRevisionAndThenRead()
+		{
+			var session = AdminSession.Admin();
+			using (var connection = new Connection(session))
+				new Delete("FRS_data_thumbs") { Connection = connection }.Execute();
+			// a request of the application in the web root, where the utility is deployed (bin/), as the host makes it;
+			// the configuration is read before the System.Web request hides App.config (SystemWebContext)
+			var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			string webRoot = Path.Combine(root.FullName, "001_SaaSWebUI", "src");
+			Command.SetThreadLevelCommandTimeout(60);
+			SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			AppDomain.CurrentDomain.SetData(".appPath", webRoot);
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("Services/ThumbManager.asmx", "", new StringWriter()));
+			byte[] first, second;
+			try
+			{
+				first = ThumbnailManager.Instance.GetThumbnail(new FormThumbGenerator("Incident#", "Incident.Form"), AdminSession.TenantId, session);
+				second = ThumbnailManager.Instance.GetThumbnail(new FormThumbGenerator("Incident#", "Incident.Form"), AdminSession.TenantId, session);
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			using (var image = System.Drawing.Image.FromStream(new MemoryStream(first)))
+				Assert.Equal(new System.Drawing.Size(1024, 768), image.Size);
+			Assert.Equal(first, second);
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("FRS_data_thumbs");
+				query.AddFields("RequestInfo");
+				Assert.Equal(new[] { "Form:Incident#:Incident.Form" }, query.Select(r => r.tf["RequestInfo"].FetchString()).ToList());
+			}
 		}
 	}
 }

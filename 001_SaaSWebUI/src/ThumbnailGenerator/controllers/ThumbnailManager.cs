@@ -41,7 +41,7 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
             //WAP friendly Way.
             string appPath = HttpContext.Current.Request.ApplicationPath;
             string wapPath = HttpContext.Current.Server.MapPath(appPath);
-            utilityPath = wapPath + @"\bin\CommandLineThumbTaker.exe";
+            utilityPath = Path.Combine(wapPath, "bin", "CommandLineThumbTaker.exe");
         }
 
 
