@@ -84,6 +84,24 @@ namespace SaaS.WebUI.ServiceAPI
         }
 
         /// <summary>
+        /// Set Role Service Operation
+        /// </summary>
+        /// <returns>A Session resource with the session key of the request's session in the given role</returns>
+        [System.ServiceModel.Web.WebGet]
+        public Session SetRole(string roleName)
+        {
+            HttpAuthData authData = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.AuthenticateSessionKey();
+            DataLayer.SessionInfo sessionInfo = null;
+            HttpAuthStatus status = authData.Status != HttpAuthStatus.Ok ? authData.Status : authData.SessionKey.ToString().ValidateSession(roleName, out sessionInfo);
+            if (status != HttpAuthStatus.Ok)
+            {
+                throw new DataServiceException(Convert.ToInt32(HttpStatusCode.Forbidden), status.ToString());
+            }
+
+            return new Session { SessionKey = sessionInfo.GetSessionKey().ToString() };
+        }
+
+        /// <summary>
         /// Authenticates the request and builds or retrieves the tenant's metadata provider.
         /// </summary>
         /// <returns>

@@ -57,7 +57,31 @@ namespace SaaS.WebUI.Services
                 throw new ArgumentNullException(nameof(context));
             }
 
-            throw new NotImplementedException();
+            // the tenant's client registration at the Neurons identity provider (one row, 38-integ.sql)
+            using (var connection = new Connection(context))
+            {
+                var query = new Query { Connection = connection };
+                query.AddTable("ClientRegistration");
+                query.AddFields("RecId", "Name", "ClientId", "ClientSecret", "IsOnPremise", "DeviceCode", "UserCode", "VerificationUrl", "ClientRegistrationUrl",
+                    "Scope", "JWTGrantType", "RefreshTokenGrantType", "RefreshTokenCreationTime", "JWT", "RefreshToken");
+                foreach (var r in query)
+                {
+                    return new ClientRegistration
+                    {
+                        RecId = r.tf["RecId"].FetchString(), Name = r.tf["Name"].FetchString(),
+                        ClientId = r.tf["ClientId"].FetchString(), ClientSecret = r.tf["ClientSecret"].FetchString(),
+                        IsOnPremise = r.tf["IsOnPremise"].FetchBool(), DeviceCode = r.tf["DeviceCode"].FetchString(),
+                        UserCode = r.tf["UserCode"].FetchString(), VerificationUrl = r.tf["VerificationUrl"].FetchString(),
+                        ClientRegistrationUrl = r.tf["ClientRegistrationUrl"].FetchString(), Scope = r.tf["Scope"].FetchString(),
+                        JWTGrantType = r.tf["JWTGrantType"].FetchString(), RefreshTokenGrantType = r.tf["RefreshTokenGrantType"].FetchString(),
+                        RefreshTokenCreationTime = r.tf["RefreshTokenCreationTime"].FetchDateTime(),
+                        JWT = r.tf["JWT"].FetchString(), RefreshToken = r.tf["RefreshToken"].FetchString(),
+                        TenantId = context.ApplicationID()
+                    };
+                }
+            }
+
+            return null;
         }
 
         private void UpdateDeviceRegnData(DataLayer.ISessionContext context, DeviceRegistration deviceRegistration, ClientRegistration clientRegistration)
@@ -67,7 +91,16 @@ namespace SaaS.WebUI.Services
                 throw new ArgumentNullException(nameof(context));
             }
 
-            throw new NotImplementedException();
+            // the device code that GetTokenfromNeurons exchanges, and where the user approves the device
+            using (var connection = new Connection(context))
+            using (var update = new Update("ClientRegistration") { Connection = connection })
+            {
+                update.SetValue("DeviceCode", deviceRegistration.device_code);
+                update.SetValue("UserCode", deviceRegistration.user_code);
+                update.SetValue("VerificationUrl", deviceRegistration.verification_uri_complete ?? deviceRegistration.verification_uri);
+                update.AddWhere(r => r.tf["RecId"] == clientRegistration.RecId);
+                update.Execute();
+            }
         }
     }
 }

@@ -173,7 +173,7 @@ namespace DataLayer.QuerySupport
                         typeof(Enumerable),
                         "Select",
                         new Type[] { typeof(string), scalarElementType },
-                        Expression.Field(Expression.Field(ElementParameter, "tf"), "fieldNames"),
+                        Expression.Property(Expression.Field(ElementParameter, "tf"), "FieldNames"),
                         Expression.Lambda(
                             fieldSelector,
                             FieldNameParameter)),

@@ -73,7 +73,7 @@ namespace DataLayer.QuerySupport
             return Expression.Convert(ObjectQueryModelVisitor.CreateObjectResourceNewExpression(resourceType, Expression.Lambda<Func<Record, IDictionary<string, object>>>(
                 Expression.Call(typeof(Enumerable), "ToDictionary", new [] { typeof(string), typeof(string), typeof(object) }, 
                     Expression.Call(typeof(Enumerable), "Where", new[] { typeof(string) }, 
-                        Expression.Field(Expression.Field(ObjectQueryModelVisitor.ElementParameter, "tf"), "fieldNames"), 
+                        Expression.Property(Expression.Field(ObjectQueryModelVisitor.ElementParameter, "tf"), "FieldNames"), 
                         Expression.Lambda<Func<string, bool>>(
                             Expression.Call(ObjectQueryModelVisitor.FieldNameParameter, "StartsWith", Type.EmptyTypes, Expression.Constant(removePrefix)), 
                             new [] { ObjectQueryModelVisitor.FieldNameParameter })), 
