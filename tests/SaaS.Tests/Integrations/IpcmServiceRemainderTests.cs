@@ -136,7 +136,7 @@ namespace SaaS.Tests.Integrations
 			string key = AdminKey();
 			string mark = Guid.NewGuid().ToString("N").Substring(0, 8);
 			var controller = new IPCMServiceController(AdminSession.Admin());
-			foreach (var subject in new[] { "Printer jam " + mark, "VPN drops " + mark })
+			foreach (var subject in new[] { "Badge reader offline " + mark, "VPN drops " + mark })
 			{
 				controller.CreateObject(key, "localhost", new ObjectCommandData
 				{
@@ -167,7 +167,8 @@ namespace SaaS.Tests.Integrations
 					HEAT.Cache.HeatCacheController.Cache.Delete("localhost");
 				}
 			});
-			Assert.Equal(new[] { "Printer jam " + mark, "VPN drops " + mark }, subjects);
+			Scalar(AdminSession.Admin(), "delete from Incident where Subject like '%" + mark + "'");
+			Assert.Equal(new[] { "Badge reader offline " + mark, "VPN drops " + mark }, subjects);
 		}
 	}
 }
