@@ -50,8 +50,9 @@ namespace JsonReadWrite.Converters
 			JObject json = JObject.Load(reader);
 			JToken type;
 			LayoutViewType parsed;
-			Type concreteType = json.TryGetValue(TypeProperty, StringComparison.OrdinalIgnoreCase, out type) && type.Type == JTokenType.String
-				&& Enum.TryParse((string)type, true, out parsed)
+			// the Type is written by name (the seeded layouts) or by number (the layouts that the designer generates)
+			Type concreteType = json.TryGetValue(TypeProperty, StringComparison.OrdinalIgnoreCase, out type)
+				&& (type.Type == JTokenType.String || type.Type == JTokenType.Integer) && Enum.TryParse(type.ToString(), true, out parsed)
 				? ResolveType(parsed)
 				: objectType;
 

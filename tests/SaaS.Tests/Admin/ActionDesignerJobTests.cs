@@ -238,6 +238,16 @@ namespace SaaS.Tests.Admin
 			Assert.NotNull(Meta.Readonly.Get<IFormMetaData>(name + ".Ui", session));
 			Assert.NotNull(Meta.Readonly.Get<ILayoutMetaData>(name + ".Ui", session));
 			Assert.ThrowsAny<Exception>(() => generator.Invoke(null, new object[] { name + "#", name + ".Ui", false, session }));
+			// the stored layout reads back with its form view, as the metadata index reads it
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_def_businessobjectlayouts");
+				query.AddField("Definition");
+				query.AddWhere(r => r.tf["Name"] == name + ".Ui");
+				var layout = JsonReadWrite.JsonObject.JsonToObject<LayoutMetaData>(query.Select(r => r.tf["Definition"].GetString()).Single());
+				Assert.IsAssignableFrom<IFormViewMetaData>(layout.Views[0]);
+			}
 		}
 
 		[Fact]
