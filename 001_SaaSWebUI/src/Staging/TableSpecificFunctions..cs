@@ -415,8 +415,14 @@ namespace SaaS.WebUI.Staging
                             where excludedColumns.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)
                             select new KeyValuePair<string, object>(entry.Key, entry.Value)).ToArray();
 
-            var included = from entry in (IDictionary<string, object>)definition
-                           select entry;
+            // a definition read as its metadata class (a quick action) gives the values of its database fields
+            var included = definition as IDictionary<string, object>;
+            if (included == null)
+            {
+                var columns = new Dictionary<string, object>();
+                DBFieldAttributeImpl.SetInsertUpdateTableValues(columns, definition);
+                included = columns;
+            }
 
             foreach (var entry in excluded.Concat(included))
             {
