@@ -26,7 +26,12 @@ namespace DataLayer
 
 		public static void GetTreeIdFieldsFromRelTag(ITableMetaData table, string selfRelationshipTag, ISessionContext session, out string idColumnName, out string parentIdColumnName)
 		{
-			throw new NotImplementedException();
+			// the self relationship's foreign key: its FK field (parent id) holds the PK field (id) of the parent record
+			IRelationshipMetaData rel = table.FindRelationship(session, table, selfRelationshipTag);
+			if (rel == null || rel.ForeignKey == null)
+				throw new ObjectQueryRelatedFieldException(S._E("Unable to resolve relationship from {0} to {1} via reference name '{2}'.", table.TableRef, table.TableRef, selfRelationshipTag).SetLocalized());
+			idColumnName = rel.ForeignKey.PKField.ToThisRecord();
+			parentIdColumnName = rel.ForeignKey.FKField.ToThisRecord();
 		}
 	}
 }
