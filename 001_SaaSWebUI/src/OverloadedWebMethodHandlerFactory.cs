@@ -96,7 +96,10 @@ namespace SaaS.WebUI
 						throw new InvalidOperationException("Unknown web service method " + _methodName + ".");
 					}
 
-					var values = method.GetParameters().Select(p => serializer.ConvertToType(args[p.Name], p.ParameterType)).ToArray();
+					// a JSON array for a list parameter is read as the list (Mono's ConvertToType fails to convert an array to a List<T>)
+					var values = method.GetParameters().Select(p => args[p.Name] is object[] && p.ParameterType.IsGenericType
+						? serializer.Deserialize(serializer.Serialize(args[p.Name]), p.ParameterType)
+						: serializer.ConvertToType(args[p.Name], p.ParameterType)).ToArray();
 					var result = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(_type), values);
 					context.Response.Write(serializer.Serialize(new Dictionary<string, object> { { "d", result } }));
 				}
