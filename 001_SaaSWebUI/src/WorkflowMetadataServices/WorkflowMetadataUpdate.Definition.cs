@@ -16,11 +16,8 @@ namespace SaaS.WebUI.WorkflowMetadataServices
         public IEnumerable<TransactionalResult> Delete(MetadataType metadataType, string id)
         {
             var result = new List<TransactionalResult>();
-            if (metadataType != MetadataType.ActionAwarenessTerm)
-            {
-                throw new NotImplementedException();
-            }
-            if (string.IsNullOrEmpty(id))
+            // the provider's WorkflowType and the definitions' ActionAwarenessTerm both name a workflow definition by its RecId
+            if ((metadataType != MetadataType.ActionAwarenessTerm && metadataType != MetadataType.WorkflowType) || string.IsNullOrEmpty(id))
             {
                 return result;
             }
