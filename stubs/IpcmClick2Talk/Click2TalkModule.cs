@@ -3,7 +3,8 @@
 // credentials (appSettings "IpcmStandIn.Accounts", user:password pairs separated by ';'), lists its voice applications (appSetting
 // "IpcmStandIn.Applications", separated by ';'), starts a click-to-talk call of a known application to the user's phone (InitC2TRequest,
 // Code 0 and the call's token; Code 1 for an unknown application or no phone) and cancels a running call by its token (CancelApplication,
-// Result 0; 1 for an unknown token). web.config names this module, which answers the requests under /IpcmStandIn/; calls live in memory.
+// Result 0; 1 for an unknown token) and answers a call's status by its token (GetC2TStatus: Dialing until cancelled, then Cancelled and
+// final; Code 1 for an unknown token). web.config names this module, which answers the requests under /IpcmStandIn/; calls live in memory.
 using System;
 using System.Collections.Concurrent;
 using System.Configuration;
@@ -20,6 +21,7 @@ namespace IpcmClick2TalkStandIn
 		public const string PathPrefix = "/IpcmStandIn/";
 
 		private static readonly ConcurrentDictionary<string, string> Calls = new ConcurrentDictionary<string, string>();
+		private static readonly ConcurrentDictionary<string, string> Cancelled = new ConcurrentDictionary<string, string>();
 
 		public void Init(HttpApplication application)
 		{
@@ -70,7 +72,17 @@ namespace IpcmClick2TalkStandIn
 					break;
 				case "CancelApplication":
 					string removed;
-					result = Value("Result", "int", Calls.TryRemove(arg("Token") ?? string.Empty, out removed) ? "0" : "1");
+					bool running = Calls.TryRemove(arg("Token") ?? string.Empty, out removed);
+					if (running)
+						Cancelled[arg("Token")] = removed;
+					result = Value("Result", "int", running ? "0" : "1");
+					break;
+				case "GetC2TStatus":
+					string token2 = arg("Token") ?? string.Empty;
+					bool dialing = Calls.ContainsKey(token2), cancelled = Cancelled.ContainsKey(token2);
+					result = Value("Code", "int", dialing || cancelled ? "0" : "1") + Value("Status", "string", dialing ? "Dialing" : cancelled ? "Cancelled" : string.Empty)
+						+ Value("StatusId", "int", dialing ? "1" : cancelled ? "2" : "0") + Value("Reason", "string", cancelled ? "Cancelled by the caller" : string.Empty)
+						+ Value("Final", "boolean", cancelled ? "true" : "false");
 					break;
 				case "GetApplicationsList":
 					string[] apps = Setting("IpcmStandIn.Applications");

@@ -10,6 +10,9 @@ namespace SaaS.WebUI.IPCM
    {
       private const string IpcmExtensionField = "IPCM_OverrideDN";
 
+      // milliseconds the call window keeps polling once the call's status is final
+      private const int PollTimeAfterStatusFinal = 3000;
+
       public static CallStatus GetClick2TalkStatus(string token, ISessionContext context)
       {
          if (String.IsNullOrEmpty(token))
@@ -17,7 +20,17 @@ namespace SaaS.WebUI.IPCM
             throw new ArgumentNullException("token");
          }
 
-         throw new NotImplementedException();
+         // the telephony server's state of the call that C2T_Request started
+         SaaS.WebUI.IPCMServiceProxy.Click2Talk webService = GetClick2Talk(ServiceManagement.WebUI.Management.IpcmConfigStorage.GetConfig(context.ApplicationID()));
+         string status, reason;
+         int statusId;
+         bool final;
+         if (webService.GetC2TStatus(token, out status, out statusId, out reason, out final) != 0)
+         {
+            throw new ApplicationException("The telephony server knows no call " + token);
+         }
+
+         return new CallStatus { Id = token, Status = status, StatusId = statusId.ToString(), Reason = reason, CanCancel = !final, CanClose = final, PollTimeAfterStatusFinal = PollTimeAfterStatusFinal };
       }
 
       public static List<UserPhone> GetUserPhones(ISessionContext context)

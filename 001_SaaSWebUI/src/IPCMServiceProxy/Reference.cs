@@ -195,6 +195,19 @@ namespace SaaS.WebUI.IPCMServiceProxy {
         }
         
         /// <remarks/>
+        [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="urn:Click2Talk", ResponseNamespace="urn:Click2Talk")]
+        [return: System.Xml.Serialization.SoapElementAttribute("Code")]
+        public int GetC2TStatus(string Token, out string Status, out int StatusId, out string Reason, out bool Final) {
+            object[] results = this.Invoke("GetC2TStatus", new object[] {
+                        Token});
+            Status = ((string)(results[1]));
+            StatusId = ((int)(results[2]));
+            Reason = ((string)(results[3]));
+            Final = ((bool)(results[4]));
+            return ((int)(results[0]));
+        }
+        
+        /// <remarks/>
         public void CancelApplicationAsync(string Token) {
             this.CancelApplicationAsync(Token, null);
         }

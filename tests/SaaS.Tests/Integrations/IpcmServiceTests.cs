@@ -102,6 +102,47 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void AClickToTalkCallsStatusComesFromTheTelephonyServer()
+		{
+			var listener = new HttpListener();
+			string prefix = "http://127.0.0.1:" + new Random().Next(40000, 50000) + "/c2t/";
+			listener.Prefixes.Add(prefix);
+			listener.Start();
+			var server = Task.Run(() =>
+			{
+				for (int i = 0; i < 2; i++)
+				{
+					var context = listener.GetContext();
+					bool known = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd().Contains(">T1<");
+					byte[] answer = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body soap:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><tns:GetC2TStatusResponse xmlns:tns=\"urn:Click2Talk\"><Code xsi:type=\"xsd:int\">" + (known ? 0 : 1) + "</Code><Status xsi:type=\"xsd:string\">Cancelled</Status><StatusId xsi:type=\"xsd:int\">2</StatusId><Reason xsi:type=\"xsd:string\">By caller</Reason><Final xsi:type=\"xsd:boolean\">true</Final></tns:GetC2TStatusResponse></soap:Body></soap:Envelope>");
+					context.Response.ContentType = "text/xml; charset=utf-8";
+					context.Response.OutputStream.Write(answer, 0, answer.Length);
+					context.Response.Close();
+				}
+			});
+			var session = AdminSession.Admin();
+			SystemWebContext.Create("http://localhost/", "", new System.IO.StringWriter()); // switches on the web configuration system first
+			var settings = System.Configuration.ConfigurationManager.AppSettings;
+			var readOnly = typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			readOnly.SetValue(settings, false);
+			settings.Set("IPCM.Url", prefix);
+			try
+			{
+				var status = SaaS.WebUI.IPCM.IPCMController.GetClick2TalkStatus("T1", session);
+				Assert.Equal(new object[] { "T1", "Cancelled", "2", false, true }, new object[] { status.Id, status.Status, status.StatusId, status.CanCancel, status.CanClose });
+				Assert.Throws<ApplicationException>(() => SaaS.WebUI.IPCM.IPCMController.GetClick2TalkStatus("T2", session));
+				Assert.True(server.Wait(5000));
+			}
+			finally
+			{
+				settings.Remove("IPCM.Url");
+				readOnly.SetValue(settings, true);
+				System.Web.HttpContext.Current = null;
+				listener.Stop();
+			}
+		}
+
+		[Fact]
 		public void ARemoteControlSessionIsJournaledOnItsRecordAndEnds()
 		{
 			var session = AdminSession.Admin();
