@@ -21,9 +21,23 @@ namespace SaaS.WebUI.Services
             return reportId;
         }
 
+        // Takes the lock off the tenant's saved report reportId (named reportName), so that the report designer can change it again.
         public string UnlockReport(string sessionKey, string tenantId, string reportName, string reportId)
         {
-            throw new NotImplementedException();
+            SessionContext context = GetContext(tenantId, sessionKey);
+            SaaS.WebUI.Report.ReportHelper.ReportTemplateAdminAssert(context);
+            using (var connection = new DataLayer.Connection(context))
+            using (var update = new DataLayer.Update("Frs_def_reports") { Connection = connection })
+            {
+                update.SetValue("IsLocked", false);
+                update.AddWhere(r => r.tf["Id"] == reportId && r.tf["Name"] == reportName);
+                if (update.Execute() == 0)
+                {
+                    throw new SaaSException(S._S("Report is not found"));
+                }
+            }
+
+            return reportId;
         }
 
         // The tenant's certificate whose CertificateID is the given name (null when none is).

@@ -80,3 +80,8 @@ INSERT INTO contractlineitem (recid, contractrecid, lineitemtype, purchasedate, 
      3000.00, 'USD', '2026', 'Contoso', '2026-02-01 00:00:00', '2027-12-31 00:00:00', 'Per User', 'Standard seats', 'Subscription',
      'Office', 'Standard', 'IT', 'LCM-4801')
 ON CONFLICT (recid) DO NOTHING;
+
+-- a saved report that the report designer has taken for editing is locked until IPCMService.UnlockReport frees it
+ALTER TABLE frs_def_reports ADD COLUMN IF NOT EXISTS islocked boolean;
+INSERT INTO frs_def_reports (id, name, displayname, islocked) VALUES ('480000000000000000000000000000F1', 'ContractRenewals', 'Contract renewals', true)
+ON CONFLICT (id) DO NOTHING;

@@ -33,6 +33,29 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void OnlyTheReportManagerUnlocksASavedReport()
+		{
+			var controller = SignIn(out string key);
+			const string report = "480000000000000000000000000000F1";
+			Assert.ThrowsAny<System.Exception>(() => controller.UnlockReport(key, "localhost", "ContractRenewals", report));
+
+			// the session takes the Report Manager role as the data layer changes it (the farm gives that role only with a licence, which the stand-in refuses)
+			var info = global::DataLayer.SessionInfo.Get("localhost", key.Split('#')[1]);
+			info.ChangeRole("ReportManager", false);
+			global::DataLayer.SessionInfo.ClearCache("localhost", info.SessionId);
+			key = info.GetSessionKey().ToString();
+			Assert.Equal(report, controller.UnlockReport(key, "localhost", "ContractRenewals", report));
+			using (var connection = new global::DataLayer.Connection(AdminSession.Admin()))
+			using (var command = connection.CreateCommand())
+			{
+				command.CommandText = "SELECT islocked FROM frs_def_reports WHERE id = '" + report + "'";
+				connection.Open();
+				Assert.Equal(false, command.ExecuteScalar());
+			}
+			Assert.ThrowsAny<System.Exception>(() => controller.UnlockReport(key, "localhost", "OtherName", report));
+		}
+
+		[Fact]
 		public void ContractSyncSendsTheContractsAndTheirLineItemsToTheQueue()
 		{
 			var controller = SignIn(out string key);
