@@ -384,8 +384,8 @@ namespace HEAT.ServiceCatalog.Controllers
         }
 
         /// <summary>
-        /// Per offering: (view, edit, delete, publish, subscribe). Everyone may view; a user with the object-level right over all offerings, or the offering's
-        /// creator, may also change, delete, publish and subscribe it.
+        /// Per offering: (copy, edit, delete, publish, view). A user with the object-level right over all offerings, or the offering's creator, has them all;
+        /// others have the rights of the offering's access rows (Frs_ServiceCatalog_Access) whose org unit and location are empty or the user's.
         /// </summary>
         public static Dictionary<string, Tuple<bool, bool, bool, bool, bool>> GetAccessRightsNew(ISessionContext sessionContext, IConnection connection, string templateId,
             string userId, string loginId, bool hasObjectLevelRightForAllOfferings)
@@ -400,7 +400,23 @@ namespace HEAT.ServiceCatalog.Controllers
                 foreach (Record r in query)
                 {
                     var owner = hasObjectLevelRightForAllOfferings || string.Equals(r.tf["CreatedBy"].FetchString(), loginId, StringComparison.OrdinalIgnoreCase);
-                    result[r.tf["RecId"].FetchString()] = Tuple.Create(true, owner, owner, owner, owner);
+                    result[r.tf["RecId"].FetchString()] = Tuple.Create(owner, owner, owner, owner, owner);
+                }
+            }
+            var orgUnits = SelfService.Controllers.OrganizationalUnitController.GetOrgUnitsIdsByUserId(userId, true, sessionContext);
+            var locations = SelfService.Controllers.LocationController.GetLocationIdsByUserId(userId, true, sessionContext);
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("ServiceReqTemplateLink_RecID", "OrgUnitLink_RecID", "LocationLink_RecID", "CanCopy", "CanEdit", "CanDelete", "CanPublish", "CanView");
+                query.AddTable(AccessController.AccessTableRef.TrimEnd('#'));
+                foreach (Record r in query)
+                {
+                    string id = r.tf["ServiceReqTemplateLink_RecID"].FetchString(), orgUnit = r.tf["OrgUnitLink_RecID"].FetchString(), location = r.tf["LocationLink_RecID"].FetchString();
+                    if (!result.TryGetValue(id, out var had) || (!string.IsNullOrEmpty(orgUnit) && !orgUnits.Contains(orgUnit, StringComparer.OrdinalIgnoreCase))
+                        || (!string.IsNullOrEmpty(location) && !locations.Contains(location, StringComparer.OrdinalIgnoreCase)))
+                        continue;
+                    result[id] = Tuple.Create(had.Item1 || (r.tf["CanCopy"].FetchBool() ?? false), had.Item2 || (r.tf["CanEdit"].FetchBool() ?? false),
+                        had.Item3 || (r.tf["CanDelete"].FetchBool() ?? false), had.Item4 || (r.tf["CanPublish"].FetchBool() ?? false), had.Item5 || (r.tf["CanView"].FetchBool() ?? false));
                 }
             }
             return result;

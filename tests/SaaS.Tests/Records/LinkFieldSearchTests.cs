@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using HEAT.ServiceCatalog.Controllers;
+using HEAT.ServiceCatalog.Models.Access;
+using HEAT.ServiceCatalog.Models.ServiceReqTemplate;
+using HEAT.ServiceCatalog.Models.ServiceReqTemplateParam;
+using MetaDataDefinition.Revisions.R1;
+using Newtonsoft.Json.Linq;
+using SaaS.Tests.ServiceCatalog;
+using SaaS.WebUI.Services;
+using Xunit;
+
+namespace SaaS.Tests.Records
+{
+	/// <summary>
+	/// W2: the link-field dialog's search value filters the linked records (a Field condition, "->" = starts with);
+	/// C5: an offering's access rows (Frs_ServiceCatalog_Access) give a user the rights of the rows for his org unit.
+	/// </summary>
+	public class LinkFieldSearchTests
+	{
+		private const string User1Id = "6079D45FF0700CEDB2729BB1B3CD26D9", User1OrgUnit = "47442BF104501475B3AE4932844FD0BB", OtherOrgUnit = "207A63E52364A3046D973EE8251FBAC3";
+		private readonly CatalogSession _admin = new CatalogSession("Admin", "Admin");
+
+		private List<string> Manufacturers(string searchValue)
+		{
+			var data = new LinkFieldController(_admin).GetLinkFieldSelectData(new LinkFieldSelectParams { tableRef = "Manufacturer#", controlFieldName = "Manufacturer", searchValue = searchValue });
+			var grid = JObject.Parse(data.gridData);
+			var mapping = (string)grid["metaData"]["fields"].First(f => (string)f["name"] == "Manufacturer")["mapping"];
+			return grid["rows"].Select(r => (string)r[mapping]).ToList();
+		}
+
+		[Fact]
+		public void SearchValueKeepsTheLinkedRecordsStartingWithIt()
+		{
+			var tag = "Lnk" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (var c = new Connection(_admin))
+				foreach (var name in new[] { tag + "Acme", tag + "Beta" })
+					using (var insert = new Insert("Manufacturer") { Connection = c })
+					{
+						insert.SetValue("RecId", ODB.NewGuid());
+						insert.SetValue("Manufacturer", name);
+						insert.Execute();
+					}
+
+			Assert.Equal(new[] { tag + "Acme" }, Manufacturers(tag + "A"));
+			Assert.Empty(Manufacturers(tag + "Z"));
+			Assert.Contains(tag + "Beta", Manufacturers(""));
+		}
+
+		[Fact]
+		public void AccessRowsOfTheUsersOrgUnitGiveTheirRights()
+		{
+			string Offering(string orgUnit)
+			{
+				var data = new ServiceReqTemplateData
+				{
+					strName = "Access " + Guid.NewGuid().ToString("N").Substring(0, 6),
+					strStatus = ServicePublicationController.DesignStatus,
+					lstParameters = new List<scServiceReqTemplateParam> { new scServiceReqTemplateParam { strName = "Reason" } }
+				};
+				var access = new List<AccessItem> { new AccessItem { CanView = true, CanCopy = true, CanEdit = true, RelatedObjects = { { "OrganizationalUnit#.", orgUnit } } } };
+				return ServicePublicationController.UpdatePublication(_admin, null, data, false, true, access, false, null, () => new ExecuteAction(), null, null,
+					m => throw new Exception(m.ToString())).strRecId;
+			}
+			Tuple<bool, bool, bool, bool, bool> Rights(string id, string loginId)
+			{
+				using (var c = new Connection(_admin))
+					return ServiceReqTemplateController.GetAccessRightsNew(_admin, c, id, User1Id, loginId, false)[id];
+			}
+
+			var mine = Offering(User1OrgUnit);
+			var others = Offering(OtherOrgUnit);
+
+			Assert.Equal(Tuple.Create(true, true, false, false, true), Rights(mine, "User1"));
+			Assert.Equal(Tuple.Create(false, false, false, false, false), Rights(others, "User1"));
+			Assert.Equal(Tuple.Create(true, true, true, true, true), Rights(others, "Admin"));
+		}
+	}
+}
