@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class GanttChartMetaData : IMetaData, IGanttChartMetaData
+	[MetaDataType("Frs_def_ganttchart", "GanttChartName")]
+	public class GanttChartMetaData : IMetaData, IGanttChartMetaData, IGanttChartMetaDataBrief
 	{
+		[Id, DBField(DataType = DBDataType.NVarChar)]
 		public string GanttChartName { get; set; }
+		[DBField(DataType = DBDataType.NVarChar)]
 		public string TableRef { get; set; }
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
@@ -26,7 +30,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public string TaskLabel { get; set; }
 		public string TaskPopupBody { get; set; }
 		public bool IsTaskDependent { get; set; }
-		public List<ExpressionMetaData> TaskExpressions { get; set; }
+		public List<ExpressionMetaData> TaskExpressions { get; set; } = new List<ExpressionMetaData>();
 		public string MilestoneTableRef { get; set; }
 		public string MilestoneRelationship { get; set; }
 		public string MilestoneEditFormName { get; set; }
@@ -39,14 +43,19 @@ namespace MetaDataDefinition.Revisions.R1
 		public string MilestoneLabel { get; set; }
 		public string MilestonePopupBody { get; set; }
 		public bool IsMilestoneDependent { get; set; }
-		public List<ExpressionMetaData> MilestoneExpressions { get; set; }
+		public List<ExpressionMetaData> MilestoneExpressions { get; set; } = new List<ExpressionMetaData>();
 		public string TaskRightLabel { get; set; }
 		public string MilestoneImage { get; set; }
 		public string MilestoneSequenceOrderFieldRef { get; set; }
-		public string Id { get; set; }
+		public string Id
+		{
+			get { return GanttChartName; }
+			set { GanttChartName = value; }
+		}
 		public int Revision { get; set; }
 		public int TenantMetaRevision { get; set; }
 
+		string IGanttChartMetaDataBrief.Name => GanttChartName;
 		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.TaskExpressions => TaskExpressions;
 		IReadOnlyList<ExpressionMetaData> IGanttChartMetaData.MilestoneExpressions => MilestoneExpressions;
 
