@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Tests.Admin;
@@ -36,6 +38,34 @@ namespace SaaS.Tests.Workspace
 			Assert.False(AppDesignCtrl.DeleteGanttChart("Old" + suffix, session).Referenced);
 			Assert.Null(global::DataLayer.Meta.Readonly.Get<IGanttChartMetaData>("Old" + suffix, session));
 			Assert.Throws<UserInterfaceException>(() => AppDesignCtrl.SaveGanttChart(new GanttChartMetaData { GanttChartName = "Plan" + suffix, TableRef = "Change#" }, true, session));
+		}
+	}
+
+	/// <summary>Business object names are localizable metadata (M14): collected for the export and translated on reading.</summary>
+	public class MetadataLocalizationTests
+	{
+		[Fact]
+		public void TableFieldAndGridColumnNamesAreCollectedAndTranslated()
+		{
+			var session = AdminSession.Admin();
+			var table = (TableMetaData)global::DataLayer.Meta.Readonly.Get<ITableMetaData>("Change#", session);
+			var values = MetaDataLocalization.CollectLocalizableValues(table).ToDictionary(v => v.PropertyPath, v => v.Value);
+			Assert.Equal(table.DisplayName, values["DisplayName"]);
+			Assert.Equal(table.Fields["Subject"].DisplayName, values["Fields/Subject/DisplayName"]);
+
+			var german = (TableMetaData)MetaDataLocalization.TranslateLocalizableValues("de-DE", table,
+				new Dictionary<string, string> { { "DisplayName", "Aenderung" }, { "Fields/Subject/DisplayName", "Betreff" } });
+			Assert.Equal("Aenderung", german.DisplayName);
+			Assert.Equal("Betreff", german.Fields["Subject"].DisplayName);
+			Assert.Equal(table.Fields.Count, german.Fields.Count);
+
+			var grid = (GridMetaData)global::DataLayer.Meta.Readonly.Get<IGridMetaData>("CI.Grid", session);
+			var column = grid.Columns.First(c => c.FieldRef == "CIType");
+			var path = $"Columns/CIType#{column.Id}/Header";
+			Assert.Contains(path, MetaDataLocalization.CollectLocalizableValues(grid).Select(v => v.PropertyPath));
+			var germanGrid = (GridMetaData)MetaDataLocalization.TranslateLocalizableValues("de-DE", grid, new Dictionary<string, string> { { path, "CI-Typ" } });
+			Assert.Equal("CI-Typ", germanGrid.Columns.First(c => c.FieldRef == "CIType").Header);
+			Assert.Equal(grid.Columns.Count, germanGrid.Columns.Count);
 		}
 	}
 }

@@ -56,6 +56,7 @@ namespace MetaDataDefinition.Revisions.R1
 			if (value == null || IsPrimitive(value.GetType()))
 			{
 				handler(Op.Primitive, value, info, param);
+				handler(Op.PopContainer, value, info, param);
 				return;
 			}
 			if (!visited.Add(value))
@@ -65,15 +66,13 @@ namespace MetaDataDefinition.Revisions.R1
 			if (value is IDictionary dictionary)
 			{
 				foreach (DictionaryEntry entry in dictionary)
-					Enumerate(entry.Value, new ElementInfo { parent = info, container = value, memberInfo = info?.memberInfo, dictionaryKey = Convert.ToString(entry.Key, CultureInfo.InvariantCulture) }, param, handler, visited);
+					Enumerate(entry.Value, new ElementInfo { parent = info, container = value, dictionaryKey = Convert.ToString(entry.Key, CultureInfo.InvariantCulture) }, param, handler, visited);
 			}
 			else if (value is IEnumerable list)
 			{
-				if (info != null)
-					info.IsList = true;
 				var index = 0;
 				foreach (var item in list)
-					Enumerate(item, new ElementInfo { parent = info, container = value, memberInfo = info?.memberInfo, listIndex = index++ }, param, handler, visited);
+					Enumerate(item, new ElementInfo { parent = info, container = value, listIndex = index++, IsList = true }, param, handler, visited);
 			}
 			else
 			{

@@ -16,6 +16,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool System { get; set; }
 		public bool IsLocalizable { get; set; }
 		public Dictionary<string, object> Annotations { get; set; }
+		[Localizable]
 		public string DisplayName { get; set; }
 		public bool Unique { get; set; }
 		public string Description { get; set; }

@@ -7,6 +7,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public string Id { get; set; }
 		public string Name { get; set; }
 		public string FieldRef { get; set; }
+		[Localizable("FieldRef", "Id")]
 		public string Header { get; set; }
 		public int Width { get; set; }
 		public GridColumnAlignment Alignment { get; set; }

@@ -15,6 +15,7 @@ namespace MetaDataDefinition.Revisions.R1
 		[DBField(DataType = DBDataType.NVarChar)]
 		public string DesignerName { get; set; }
 		[DBField(DataType = DBDataType.NVarChar)]
+		[Localizable]
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public Dictionary<string, FieldMetaData> Fields { get; set; }
