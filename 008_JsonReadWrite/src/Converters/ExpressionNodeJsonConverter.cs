@@ -44,7 +44,6 @@ namespace JsonReadWrite.Converters
 						? typeof(ExpressionMetaData.TemplateNode)
 						: typeof(ExpressionMetaData.LiteralNode);
 				case ExpressionMetaData.NodeKind.PlaceHolder:
-				case ExpressionMetaData.NodeKind.Placeholder:
 					return typeof(ExpressionMetaData.PlaceHolderNode);
 				case ExpressionMetaData.NodeKind.Qualifier:
 					return typeof(ExpressionMetaData.QualifierNode);
@@ -59,7 +58,6 @@ namespace JsonReadWrite.Converters
 				case ExpressionMetaData.NodeKind.StoredExpression:
 					return typeof(ExpressionMetaData.StoredExpressionNode);
 				case ExpressionMetaData.NodeKind.SubExpression:
-				case ExpressionMetaData.NodeKind.Subexpression:
 					return typeof(ExpressionMetaData.SubExpressionNode);
 				case ExpressionMetaData.NodeKind.Unary:
 					return typeof(ExpressionMetaData.UnaryNode);

@@ -1,5 +1,6 @@
 using System.Linq;
 using DataLayer;
+using DataLayer.Expressions;
 using MetaDataDefinition.Revisions.R1;
 using Xunit;
 
@@ -45,6 +46,21 @@ namespace SaaS.Tests.DataLayer
 			Assert.True(status.Ok());
 			Assert.Equal(true, Assert.IsType<ExpressionMetaData.LiteralNode>(parsed.Tree).Value);
 			Assert.False(parsed.IsFullExpression);
+		}
+
+		[Theory]
+		[InlineData("$(\"Before \" + \"lunch\")", "Before lunch")]
+		[InlineData("$(1 + 2 * 3)", "7")]
+		public void ConcatenationAndArithmeticPassValidationAndEvaluate(string source, string expected)
+		{
+			var status = new ExpressionStatus.Status { context = global::SaaS.Tests.Admin.AdminSession.Admin() };
+			var parsed = ExpressionParser2.ParseExpression(source, status);
+
+			var checkedTree = ExpressionValidator.CheckExpression(parsed.Tree, parsed.FieldRefs, HEATExpressionType.Any, status);
+
+			Assert.False(status.HasErrors(), string.Join("; ", status.Errors));
+			var value = ExpressionEval.GetNodeValue(checkedTree, new ExpressionEvalContext(null, null, null, null, null, null));
+			Assert.Equal(expected, System.Convert.ToString(value is DataValue d ? d.GetValue() : value));
 		}
 	}
 }
