@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using SaaS.Shared;
+using Xunit;
+
+namespace SaaS.Tests.Records
+{
+	public class AuditFieldsTests
+	{
+		[Fact]
+		public void ANewIncidentGetsItsCreatedAndModifiedFieldsAndAnUpdateMovesTheModifiedOnes()
+		{
+			var session = RecordSession.Admin();
+
+			// what the new-record form loads (FormService.GetFormDefaultData) and then saves
+			var values = ObjectSave.GetDefaultValues(session, "Incident#", "(new1)", new string[0]).Objects["(new1)"].Values;
+			Assert.Equal("Admin", values["CreatedBy"]);
+			Assert.IsType<DateTime>(values["CreatedDateTime"]);
+			var insert = new SerializableDictionary<string, object> { ["Subject"] = "Audit " + Guid.NewGuid().ToString("N") };
+			foreach (var v in values.Where(v => v.Value != null && v.Key != "Subject")) insert[v.Key] = v.Value;
+			var inserted = Save(session, "insert", "(new1)", insert, null);
+			Assert.True(inserted.status == "OK", inserted.errors?.GetMessageText());
+			string recId = inserted.newObjectIds["(new1)"];
+			var created = Row(session, recId);
+
+			// a stale original value is a data conflict and saves nothing
+			var stale = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Subject"] = "x" },
+				new SerializableDictionary<string, object> { ["Subject"] = "not the stored subject" });
+			Assert.True(stale.errors.HasDataConflictError());
+
+			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Symptom"] = "edited" }, new SerializableDictionary<string, object> { ["Symptom"] = null });
+			Assert.True(edited.status == "OK", edited.errors?.GetMessageText());
+			var updated = Row(session, recId);
+
+			Assert.Equal("Admin", created.CreatedBy);
+			Assert.Equal("Admin", updated.LastModBy);
+			Assert.True(created.LastMod >= created.Created && DateTime.UtcNow - created.Created < TimeSpan.FromMinutes(5));
+			Assert.Equal(created.Created, updated.Created);
+			Assert.True(updated.LastMod > created.LastMod);
+		}
+
+		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values, SerializableDictionary<string, object> originalValues)
+		{
+			var data = new SerializableDictionary<string, SaveDataItem> { [id] = new SaveDataItem { op = op, objectId = id, objectType = "Incident#", values = values, originalValues = originalValues } };
+			var response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+			return response;
+		}
+
+		private static (string CreatedBy, DateTime Created, string LastModBy, DateTime LastMod) Row(ISessionContext session, string recId)
+		{
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("CreatedBy", "CreatedDateTime", "LastModBy", "LastModDateTime");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				return query.Select(r => (r.tf["CreatedBy"].GetString(), r.tf["CreatedDateTime"].FetchDateTime().Value, r.tf["LastModBy"].GetString(), r.tf["LastModDateTime"].FetchDateTime().Value)).Single();
+			}
+		}
+	}
+}
