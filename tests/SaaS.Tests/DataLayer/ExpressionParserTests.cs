@@ -62,5 +62,21 @@ namespace SaaS.Tests.DataLayer
 			var value = ExpressionEval.GetNodeValue(checkedTree, new ExpressionEvalContext(null, null, null, null, null, null));
 			Assert.Equal(expected, System.Convert.ToString(value is DataValue d ? d.GetValue() : value));
 		}
+
+		[Theory]
+		[InlineData("$(\"Active\" in (\"Logged\", \"Active\"))", true)]
+		[InlineData("$(\"Closed\" in (\"Logged\", \"Active\"))", false)]
+		[InlineData("$(\"Closed\" not in (\"Logged\", \"Active\"))", true)]
+		public void MembershipInASetEvaluates(string source, bool expected)
+		{
+			var status = new ExpressionStatus.Status { context = global::SaaS.Tests.Admin.AdminSession.Admin() };
+			var parsed = ExpressionParser2.ParseExpression(source, status);
+
+			var checkedTree = ExpressionValidator.CheckExpression(parsed.Tree, parsed.FieldRefs, HEATExpressionType.Any, status);
+
+			Assert.False(status.HasErrors(), string.Join("; ", status.Errors));
+			var value = ExpressionEval.GetNodeValue(checkedTree, new ExpressionEvalContext(null, null, null, null, null, null));
+			Assert.Equal(expected, value is DataValue d ? d.GetValue() : value);
+		}
 	}
 }
