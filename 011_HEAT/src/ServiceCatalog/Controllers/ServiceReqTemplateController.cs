@@ -30,7 +30,8 @@ namespace HEAT.ServiceCatalog.Controllers
         private const string DefaultParamCategory = "General";
 
         /// <summary>
-        /// Published offerings the given org unit (or everyone, when it is null) is subscribed to, filtered by category ("_All_", "_Top_" or a category
+        /// Published (or published automatically) offerings the given org unit (or everyone, when it is null) is subscribed to and that the
+        /// offering's access rows, if it has any, let the user's org units/locations view; filtered by category ("_All_", "_Top_" or a category
         /// with its subcategories) and by a text in the name or description; "_Top_" orders by usage, otherwise by name.
         /// </summary>
         public static List<ServiceReqTemplateListItem> GetSubscriptionsList(string categoryId, string searchText, int top, ISessionContext sessionContext,
@@ -43,16 +44,22 @@ namespace HEAT.ServiceCatalog.Controllers
                 ? (string.IsNullOrEmpty(orgUnitId) ? new List<string>() : new List<string> { orgUnitId })
                 : SelfService.Controllers.OrganizationalUnitController.GetOrgUnitsIdsByUserId(userRecId, true, sessionContext);
 
+            // access rows are the signed-in user's when the caller names no user or org unit (GetCategoryTemplates)
+            var accessUserId = string.IsNullOrEmpty(userRecId) && string.IsNullOrEmpty(orgUnitId) ? SelfService.Controllers.UserInfoController.RetrieveUserId(sessionContext) : userRecId;
+            var accessOrgUnits = string.IsNullOrEmpty(accessUserId) || accessUserId == userRecId ? orgUnits : SelfService.Controllers.OrganizationalUnitController.GetOrgUnitsIdsByUserId(accessUserId, true, sessionContext);
+            var locations = userLocations ?? (string.IsNullOrEmpty(accessUserId) ? new List<string>() : SelfService.Controllers.LocationController.GetLocationIdsByUserId(accessUserId, true, sessionContext));
+
             var result = new List<ServiceReqTemplateListItem>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (var connection = new Connection(sessionContext))
             using (var query = new DataLayer.Query() { Connection = connection })
             {
+                var hidden = GetOfferingsHiddenByAccess(connection, accessOrgUnits, locations);
                 query.AddTable(new QuerySyntax.Table(TemplateTable, "t"));
                 query.AddJoin("t", new QuerySyntax.Table(SubscriptionTable, "s"), QueryJoinKind.InnerJoin, r => r.tf["s.ServiceReqTemplateLink_RecID"] == r.tf["t.RecId"]);
                 query.AddFields("t.RecId", "t.Name", "t.Description", "t.Icon", "t.ServiceLink_RecID", "t.DeliveryCommitment", "t.BusinessObjectLayoutName",
                     "t.Price", "t.IsFormOffering", "t.AllowAnonymousSubmit", "s.RecId", "s.OrgUnitLink_RecID");
-                query.AddWhere(r => r.tf["t.Status"] == PublishedStatus && r.tf["s.Status"] == SubscriptionActiveStatus);
+                query.AddWhere(r => SQLFunctions.In(r.tf["t.Status"], PublishedStatus, ServicePublicationController.PublishedAutomaticStatus) && r.tf["s.Status"] == SubscriptionActiveStatus);
                 if (!string.IsNullOrWhiteSpace(searchText))
                 {
                     var pattern = "%" + searchText.Trim() + "%";
@@ -75,7 +82,7 @@ namespace HEAT.ServiceCatalog.Controllers
                     if (!string.IsNullOrEmpty(subscriptionOrgUnit) && !orgUnits.Contains(subscriptionOrgUnit, StringComparer.OrdinalIgnoreCase))
                         continue;
                     var recId = r.tf["t.RecId"].FetchString();
-                    if (!seen.Add(recId))
+                    if (hidden.Contains(recId) || !seen.Add(recId))
                         continue;
                     result.Add(new ServiceReqTemplateListItem
                     {
@@ -99,6 +106,28 @@ namespace HEAT.ServiceCatalog.Controllers
         }
 
         public const string SubscriptionActiveStatus = "Active";
+
+        /// <summary>Offerings that have access rows (Frs_ServiceCatalog_Access) of which none whose org unit and location are empty or the user's lets them view it.</summary>
+        private static HashSet<string> GetOfferingsHiddenByAccess(IConnection connection, List<string> orgUnits, List<string> locations)
+        {
+            var hidden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var visible = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields("ServiceReqTemplateLink_RecID", "OrgUnitLink_RecID", "LocationLink_RecID", "CanView");
+                query.AddTable(AccessController.AccessTableRef.TrimEnd('#'));
+                foreach (Record r in query)
+                {
+                    string id = r.tf["ServiceReqTemplateLink_RecID"].FetchString(), orgUnit = r.tf["OrgUnitLink_RecID"].FetchString(), location = r.tf["LocationLink_RecID"].FetchString();
+                    hidden.Add(id);
+                    if ((r.tf["CanView"].FetchBool() ?? false) && (string.IsNullOrEmpty(orgUnit) || orgUnits.Contains(orgUnit, StringComparer.OrdinalIgnoreCase))
+                        && (string.IsNullOrEmpty(location) || locations.Contains(location, StringComparer.OrdinalIgnoreCase)))
+                        visible.Add(id);
+                }
+            }
+            hidden.ExceptWith(visible);
+            return hidden;
+        }
 
         public static ServiceReqTemplateListItem GetSubscriptionByTemplateId(string templateId, ISessionContext sessionContext)
         {
