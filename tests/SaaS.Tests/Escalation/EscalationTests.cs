@@ -166,7 +166,8 @@ namespace SaaS.Tests.Escalation
 						Name = "Working hours", Open = true,
 						RecurringEvent = new RecurringEvent
 						{
-							DTStart = new DateTime(2026, 1, 5, 9, 0, 0, DateTimeKind.Utc), DTEnd = new DateTime(2026, 1, 5, 17, 0, 0, DateTimeKind.Utc),
+							// from before any seeded record, as a pass also watches the seeded records that other tests changed
+							DTStart = new DateTime(2000, 1, 3, 9, 0, 0, DateTimeKind.Utc), DTEnd = new DateTime(2000, 1, 3, 17, 0, 0, DateTimeKind.Utc),
 							RRule = new RecurrencePattern
 							{
 								Frequency = FrequencyType.Weekly,
