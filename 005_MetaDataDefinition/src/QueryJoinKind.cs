@@ -2,11 +2,11 @@ namespace MetaDataDefinition
 {
 	public enum QueryJoinKind
 	{
-		Default, // default(QueryJoinKind): a join whose kind the caller leaves open
+		InnerJoin, // default(QueryJoinKind), as the query builder's switch knows no other default: only rows that have the joined table
+		Inner = InnerJoin,
+		Default, // QueryJoinKind.Default: a join whose kind the caller leaves open
 		CrossJoin,
 		Cross = CrossJoin,
-		InnerJoin,
-		Inner = InnerJoin,
 		InnerMergeJoin,
 		InnerOuter,
 		LeftOuterJoin,

@@ -36,5 +36,21 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.False(laptop.Favorite);
 			Assert.True(offerings.Single(o => o.strName == "Software Installation").Favorite);
 		}
+
+		[Fact]
+		public void AnOfferingWithoutCategoryIsLeftOutOfTheCategorisedList()
+		{
+			var name = "Cable " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+			HEAT.ServiceCatalog.Controllers.ServicePublicationController.UpdatePublication(new CatalogSession("Admin", "Admin"), null,
+				new HEAT.ServiceCatalog.Models.ServiceReqTemplate.ServiceReqTemplateData { strName = name, lstCategories = new List<string>() },
+				false, true, null, true, null, () => null, null, null, m => throw new System.Exception(m.ToString()));
+
+			var controller = new ServiceRequestController { Request = new HttpRequestMessage(), Configuration = new HttpConfiguration() };
+			controller.Request.Properties[ContextConst.SessionContext] = _user;
+			var offerings = Assert.IsType<OkNegotiatedContentResult<List<ServiceReqTemplateListItemWithCategories>>>(controller.GetCategoryTemplate("6079D45FF0700CEDB2729BB1B3CD26D9", "_All_", "")).Content;
+
+			Assert.DoesNotContain(offerings, o => o.strName == name);
+			Assert.Contains(offerings, o => o.strName == "New Laptop");
+		}
 	}
 }
