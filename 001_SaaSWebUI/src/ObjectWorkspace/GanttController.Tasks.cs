@@ -18,11 +18,12 @@ namespace SaaS.WebUI.ObjectWorkspace
             }
 
             var processed = new List<string>();
-            using (var query = new ObjectQuery(sessionContext))
+            using (var connection = new Connection(sessionContext))
+            using (var query = new ObjectQuery(sessionContext) { Connection = connection })
             {
                 ObjectTable parentTable = query.AddTable(ganttChart.TableRef);
-                ObjectTable milestoneTable = query.AddRelatedTable(null, ganttChart.MilestoneTableRef, parentTable, ganttChart.MilestoneRelationship, QueryJoinKind.Inner);
-                ObjectTable taskTable = query.AddRelatedTable(null, ganttChart.TaskTableRef, milestoneTable, ganttChart.TaskRelationship, QueryJoinKind.LeftOuter);
+                ObjectTable milestoneTable = query.AddRelatedTable(null, ganttChart.MilestoneTableRef, parentTable, ganttChart.MilestoneRelationship?.RelationshipTagFromRelationshipKey(), QueryJoinKind.Inner);
+                ObjectTable taskTable = query.AddRelatedTable(null, ganttChart.TaskTableRef, milestoneTable, ganttChart.TaskRelationship?.RelationshipTagFromRelationshipKey(), QueryJoinKind.LeftOuter);
 
                 query.AddFields(milestoneTable.TableKey, new[]
                 {
@@ -30,14 +31,14 @@ namespace SaaS.WebUI.ObjectWorkspace
                     ganttChart.MilestoneStartDateFieldRef,
                     ganttChart.MilestoneEndDateFieldRef,
                     ganttChart.MilestonePercentCompleteFieldRef
-                }.Where(f => !string.IsNullOrEmpty(f)).Distinct());
+                }.Concat(ganttChart.MilestoneExpressions.SelectMany(e => e.FieldRefs)).Where(f => !string.IsNullOrEmpty(f)).Distinct());
                 query.AddFields(taskTable.TableKey, new[]
                 {
                     taskTable.Table.PrimaryKeyFieldRef,
                     ganttChart.TaskStartDateFieldRef,
                     ganttChart.TaskEndDateFieldRef,
                     ganttChart.TaskPercentCompleteFieldRef
-                }.Where(f => !string.IsNullOrEmpty(f)).Distinct());
+                }.Concat(ganttChart.TaskExpressions.SelectMany(e => e.FieldRefs)).Where(f => !string.IsNullOrEmpty(f)).Distinct());
                 query.AddWhere(r => r.of[parentTable, parentTable.Table.PrimaryKeyFieldRef] == objectId);
 
                 foreach (Record r in query)
@@ -82,13 +83,14 @@ namespace SaaS.WebUI.ObjectWorkspace
                 return result;
             }
 
-            using (var query = new ObjectQuery(sessionContext))
+            using (var connection = new Connection(sessionContext))
+            using (var query = new ObjectQuery(sessionContext) { Connection = connection })
             {
                 ObjectTable parentTable = query.AddTable(ganttChart.TableRef);
-                ObjectTable itemTable = query.AddRelatedTable(null, ganttChart.MilestoneTableRef, parentTable, ganttChart.MilestoneRelationship, QueryJoinKind.Inner);
+                ObjectTable itemTable = query.AddRelatedTable(null, ganttChart.MilestoneTableRef, parentTable, ganttChart.MilestoneRelationship?.RelationshipTagFromRelationshipKey(), QueryJoinKind.Inner);
                 if (forTasks)
                 {
-                    itemTable = query.AddRelatedTable(null, ganttChart.TaskTableRef, itemTable, ganttChart.TaskRelationship, QueryJoinKind.Inner);
+                    itemTable = query.AddRelatedTable(null, ganttChart.TaskTableRef, itemTable, ganttChart.TaskRelationship?.RelationshipTagFromRelationshipKey(), QueryJoinKind.Inner);
                 }
                 ObjectTable linkedTable = query.AddRelatedTable(null, itemTableRef, itemTable, linkTag, QueryJoinKind.Inner);
 

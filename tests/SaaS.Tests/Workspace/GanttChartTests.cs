@@ -7,11 +7,12 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Tests.Admin;
 using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.Exceptions;
+using SaaS.WebUI.ObjectWorkspace;
 using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Gantt charts designed by the admin (W5): saved to Frs_def_ganttchart, listed, read and deleted.</summary>
+	/// <summary>Gantt charts designed by the admin (W5): saved to Frs_def_ganttchart, listed, read and deleted; a change's chart shown.</summary>
 	public class GanttChartTests
 	{
 		[Fact]
@@ -38,6 +39,28 @@ namespace SaaS.Tests.Workspace
 			Assert.False(AppDesignCtrl.DeleteGanttChart("Old" + suffix, session).Referenced);
 			Assert.Null(global::DataLayer.Meta.Readonly.Get<IGanttChartMetaData>("Old" + suffix, session));
 			Assert.Throws<UserInterfaceException>(() => AppDesignCtrl.SaveGanttChart(new GanttChartMetaData { GanttChartName = "Plan" + suffix, TableRef = "Change#" }, true, session));
+		}
+
+		[Fact]
+		public void TheSeededChangePlanShowsMilestonesTasksAndTheirOrder()
+		{
+			var session = AdminSession.Admin();
+			const string change = "C34BE4CFA15C5B7C3A350B791A9F86DF";
+			var items = GanttController.GetObjectTasks("Change Plan", change, session);
+			Assert.Equal(new[] { "Prepare", "Back up the mailboxes", "Notify the users", "Upgrade", "Install the cumulative update", "Verify the mail flow" }, items.Select(i => i.Name));
+			var upgrade = items.Single(i => i.Name == "Upgrade");
+			Assert.True(upgrade.IsMilestone);
+			Assert.Equal(40m, upgrade.PercentDone);
+			var install = items.Single(i => i.Name == "Install the cumulative update");
+			Assert.Equal(upgrade.Id, install.ParentId);
+			Assert.Equal("2026-02-01T22:30:00", install.EndDate);
+			Assert.Equal("50.00%", install.RightLabel);
+			Assert.True(items.Single(i => i.Name == "Verify the mail flow").IsEndDateNull);
+
+			var order = GanttController.GetObjectGanttTaskDependencies("Change Plan", change, session);
+			Assert.Equal(3, order.Count);
+			Assert.Contains(order, d => d.From == items[2].Id && d.To == install.Id);
+			Assert.Empty(GanttController.GetObjectTasks("No Such Plan", change, session));
 		}
 	}
 
