@@ -25,7 +25,7 @@ using ServiceManager.Service.Common;
 namespace CentralConfig.StandIn
 {
 	/// <summary>
-	/// A single-tenant, in-process answer to the central configuration service. The tenant is read from the
+	/// A single-tenant (and its staging instance: StandIn.StagingDatabase), in-process answer to the central configuration service. The tenant is read from the
 	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
 	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
@@ -62,6 +62,7 @@ namespace CentralConfig.StandIn
 		private readonly ConcurrentQueue<SecurityEvent> _securityEvents = new ConcurrentQueue<SecurityEvent>();
 		private readonly ConcurrentQueue<PatchLog> _patchLogs = new ConcurrentQueue<PatchLog>();
 		private TenantConfig _tenant;
+		private TenantConfig _stagingTenant;
 		private readonly Lazy<string> _processKey = new Lazy<string>(() => Guid.NewGuid().ToString("N"));
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
@@ -140,37 +141,65 @@ namespace CentralConfig.StandIn
 
 				lock (_sync)
 				{
-					if (_tenant == null)
-					{
-						_tenant = new TenantConfig
-						{
-							TenantRecordID = TenantId,
-							TenantUrl = TenantUrl,
-							DisplayName = Setting(DisplayNameKey) ?? TenantUrl,
-							Status = "Active",
-							AlternateUrls = new string[0],
-							CorsUrls = new string[0],
-							MetaReadOnlyExclusionList = new List<string>(),
-							AttachmentSaveType = "Database",
-							PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
-							SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
-							TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
-						};
-					}
-
-					return _tenant;
+					return _tenant ?? (_tenant = NewTenantConfig(TenantId, TenantUrl, "Active"));
 				}
 			}
 		}
 
+		/// <summary>The tenant's staging instance, a tenant of its own (id and url with "_staging") on the staging database (StandIn.StagingDatabase).</summary>
+		private TenantConfig StagingTenant
+		{
+			get
+			{
+				if (TenantId == null || Setting(StagingDatabaseKey) == null)
+				{
+					return null;
+				}
+
+				lock (_sync)
+				{
+					return _stagingTenant ?? (_stagingTenant = NewTenantConfig(TenantId + "_staging", TenantUrl + "_staging", "Staging"));
+				}
+			}
+		}
+
+		private static TenantConfig NewTenantConfig(string recordId, string url, string status)
+		{
+			return new TenantConfig
+			{
+				TenantRecordID = recordId,
+				TenantUrl = url,
+				DisplayName = Setting(DisplayNameKey) ?? url,
+				Status = status,
+				IsStagingEnvironment = status == "Staging",
+				AlternateUrls = new string[0],
+				CorsUrls = new string[0],
+				MetaReadOnlyExclusionList = new List<string>(),
+				AttachmentSaveType = "Database",
+				PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
+				SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
+				TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
+			};
+		}
+
 		private bool IsTenant(string tenantId)
 		{
+			return TenantFor(tenantId) != null;
+		}
+
+		/// <summary>The tenant or its staging instance that the id names; null for another.</summary>
+		private TenantConfig TenantFor(string tenantId)
+		{
 			var tenant = Tenant;
-			return tenant != null && !string.IsNullOrEmpty(tenantId)
-				&& (string.Equals(tenantId, tenant.TenantUrl, StringComparison.OrdinalIgnoreCase)
+			var staging = StagingTenant;
+			return tenant == null || string.IsNullOrEmpty(tenantId) ? null
+				: string.Equals(tenantId, tenant.TenantUrl, StringComparison.OrdinalIgnoreCase)
 					|| string.Equals(tenantId, tenant.TenantRecordID, StringComparison.OrdinalIgnoreCase)
 					// the SOAP APIs of the on-premise installation (ServiceAPI: catalog, survey) sign in to its single tenant as "Default"
-					|| string.Equals(tenantId, "Default", StringComparison.OrdinalIgnoreCase));
+					|| string.Equals(tenantId, "Default", StringComparison.OrdinalIgnoreCase) ? tenant
+				: staging != null && (string.Equals(tenantId, staging.TenantUrl, StringComparison.OrdinalIgnoreCase)
+					|| string.Equals(tenantId, staging.TenantRecordID, StringComparison.OrdinalIgnoreCase)) ? staging
+				: null;
 		}
 
 		private TenantConfig RequireTenant(string tenantId)
@@ -180,7 +209,7 @@ namespace CentralConfig.StandIn
 				throw new ArgumentException(string.Format("Tenant '{0}' is not configured ({1}).", tenantId, TenantIdKey), "tenantId");
 			}
 
-			return Tenant;
+			return TenantFor(tenantId);
 		}
 
 		#endregion
@@ -195,7 +224,7 @@ namespace CentralConfig.StandIn
 
 		public TenantConfig GetActiveTenantById(string tenantId)
 		{
-			return IsTenant(tenantId) ? Tenant : null;
+			return TenantFor(tenantId);
 		}
 
 		public TenantConfig[] GetActiveTenantsWithSelfRegistration()
@@ -220,7 +249,7 @@ namespace CentralConfig.StandIn
 				return null;
 			}
 
-			var tenant = Tenant;
+			var tenant = TenantFor(tenantId);
 			return new TenantSetting
 			{
 				RecId = tenant.TenantRecordID,
@@ -237,7 +266,7 @@ namespace CentralConfig.StandIn
 			{
 				TenantId = tenant.TenantUrl,
 				ProviderName = Setting(ProviderNameKey) ?? "System.Data.SqlClient",
-				DBConnectionString = Setting(ConnectionStringKey),
+				DBConnectionString = ConnectionString(tenant),
 				UseServerTimeZone = UseServerTimeZone,
 				IsInMaintenanceMode = tenant.IsInMaintenanceMode
 			};
@@ -306,10 +335,8 @@ namespace CentralConfig.StandIn
 		/// </summary>
 		public void ProvisionTenant(string tenantId, bool overrideExistingReports)
 		{
-			var connection = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = Setting(ConnectionStringKey) };
-			var database = IsTenant(tenantId) ? (string)connection["Database"]
-				: string.Equals(tenantId, StagingTenantApplicationId(TenantId), StringComparison.OrdinalIgnoreCase) ? Setting(StagingDatabaseKey)
-				: throw new ArgumentException(string.Format("Tenant '{0}' is not configured ({1}).", tenantId, TenantIdKey), "tenantId");
+			var connection = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = ConnectionString(RequireTenant(tenantId)) };
+			var database = (string)connection["Database"];
 			var provision = new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005());
 			provision.ProvisionFolders(overrideExistingReports);
 			provision.CreateConnection((string)connection["Host"], database, (string)connection["Username"], null, false);
@@ -367,7 +394,7 @@ namespace CentralConfig.StandIn
 		/// <summary>The tenant of the staging instance: the tenant's name with "_staging", when a staging database is set (StandIn.StagingDatabase).</summary>
 		public string StagingTenantApplicationId(string tenantId)
 		{
-			return IsTenant(tenantId) && Setting(StagingDatabaseKey) != null ? Tenant.TenantUrl + "_staging" : null;
+			return TenantFor(tenantId) == Tenant ? StagingTenant?.TenantUrl : null;
 		}
 
 		/// <summary>The database of the staging instance of the tenant whose database is named (setting StandIn.StagingDatabase).</summary>
@@ -465,23 +492,23 @@ namespace CentralConfig.StandIn
 				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
 			}
 
-			var cps = TenantConnectionParams();
+			var cps = TenantConnectionParams(tenantId);
 			using (var connection = new Connection(cps, Connection.State.Open))
 			{
 				string keyLoginId = null;
 				string keyRoleId = null;
-				var key = string.IsNullOrEmpty(apiKey) ? null : DataLayer.Security.APIKeys.APIKeysManagement.GetAPIKey(apiKey, Tenant.TenantUrl, connection, true, out keyLoginId, out keyRoleId);
+				var key = string.IsNullOrEmpty(apiKey) ? null : DataLayer.Security.APIKeys.APIKeysManagement.GetAPIKey(apiKey, cps.TenantId, connection, true, out keyLoginId, out keyRoleId);
 				if (key == null || !key.Activated
 					|| (key.Computers.Count > 0 && !key.Computers.Any(c => string.Equals(c.IPAddress, userHostAddress, StringComparison.OrdinalIgnoreCase))))
 				{
-					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = cps.TenantId };
 				}
 
 				var sessionLoginId = string.IsNullOrEmpty(loginId) ? keyLoginId : loginId;
 				var sessionRole = string.IsNullOrEmpty(role) ? keyRoleId : role;
 				if (string.IsNullOrEmpty(sessionLoginId))
 				{
-					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = Tenant.TenantUrl };
+					return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = cps.TenantId };
 				}
 
 				var existing = key.SessionInfo;
@@ -545,8 +572,8 @@ namespace CentralConfig.StandIn
 			}
 
 			// the session row is the record of the session: it is renewed there, as the farm's server does
-			var cps = TenantConnectionParams();
-			var si = SessionInfo.Select(Tenant.TenantUrl, parts[1], cps);
+			var cps = TenantConnectionParams(parts[0]);
+			var si = SessionInfo.Select(cps.TenantId, parts[1], cps);
 			if (si == null)
 			{
 				auth.AuthenticationStatus = AuthenticationStatus.SessionNotFound;
@@ -559,7 +586,7 @@ namespace CentralConfig.StandIn
 				return auth;
 			}
 
-			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			var keyParams = SecondaryKeyParams(cps.TenantId);
 			si.Renew(TimeSpan.FromTicks(keyParams.ExpirationTimeOut), keyParams.RenewTimeOut, cps);
 			auth = SuccessAuth(si, cps);
 			auth.SessionKey = sessionKey;
@@ -569,7 +596,7 @@ namespace CentralConfig.StandIn
 		public string GetLoginId(string deviceId, string tenantId)
 		{
 			RequireTenant(tenantId);
-			return Authentication.GetLoginId(deviceId, tenantId, TenantConnectionParams());
+			return Authentication.GetLoginId(deviceId, tenantId, TenantConnectionParams(tenantId));
 		}
 
 		/// <summary>
@@ -579,7 +606,7 @@ namespace CentralConfig.StandIn
 		public ChangePasswordResult ChangeExpiredPassword(string userName, string oldPassword, string newPassword, string confirmPassword, string tenantId)
 		{
 			RequireTenant(tenantId);
-			var cps = TenantConnectionParams();
+			var cps = TenantConnectionParams(tenantId);
 			var user = Authentication.FindUserByName(CallerContext(), userName, cps);
 			if (user == null)
 			{
@@ -613,7 +640,7 @@ namespace CentralConfig.StandIn
 			}
 
 			var now = DateTime.UtcNow.Ticks;
-			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Frs_ops_session_secondary_key");
@@ -626,14 +653,14 @@ namespace CentralConfig.StandIn
 		/// <summary>Ends a live session: its row goes (SessionInfo.TerminateSession); false when there was none.</summary>
 		public bool TerminateSession(string tenantId, string sessionId)
 		{
-			return IsTenant(tenantId) && SessionInfo.TerminateSession(Tenant.TenantUrl, sessionId, TenantConnectionParams());
+			return IsTenant(tenantId) && SessionInfo.TerminateSession(TenantFor(tenantId).TenantUrl, sessionId, TenantConnectionParams(tenantId));
 		}
 
 		public void RemoveSession(string tenantId, string sessionId)
 		{
 			if (IsTenant(tenantId))
 			{
-				SessionInfo.CleanUpSessionRecord(Tenant.TenantUrl, sessionId, TenantConnectionParams());
+				SessionInfo.CleanUpSessionRecord(TenantFor(tenantId).TenantUrl, sessionId, TenantConnectionParams(tenantId));
 			}
 		}
 
@@ -644,7 +671,7 @@ namespace CentralConfig.StandIn
 				return;
 			}
 
-			SessionInfo.CleanUpExpiredRecords(Tenant.TenantUrl, TenantConnectionParams());
+			SessionInfo.CleanUpExpiredRecords(TenantFor(tenantId).TenantUrl, TenantConnectionParams(tenantId));
 		}
 
 		public int GetTenantTimeout(string tenantId)
@@ -716,7 +743,7 @@ namespace CentralConfig.StandIn
 				return null;
 			}
 
-			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
 			{
 				var login = Authentication.GetSaaSAndExternalLogin(CallerContext(), externalLoginId, providerType, emailForExistingProfile, providerName, connection);
 				return login.Key == null ? null : new[] { login.Key, login.Value.LoginId, login.Value.ProviderName };
@@ -731,7 +758,7 @@ namespace CentralConfig.StandIn
 				return new SerializablePairOfStringBoolean<string, bool>[0];
 			}
 
-			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
 			{
 				return Authentication.GetIdentityInitiatedProviderNames(connection, tenantId)
 					.Select(p => new SerializablePairOfStringBoolean<string, bool>(p.Key, p.Value)).ToArray();
@@ -754,7 +781,7 @@ namespace CentralConfig.StandIn
 				return new SerializablePairOfStringString<string, string>[0];
 			}
 
-			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
 			{
 				IDictionary<string, object> props;
 				try
@@ -789,9 +816,19 @@ namespace CentralConfig.StandIn
 			return Setting(SurveyUrlKey);
 		}
 
-		private ConnectionParams TenantConnectionParams()
+		private ConnectionParams TenantConnectionParams(string tenantId)
 		{
-			return new ConnectionParams(Setting(ProviderNameKey) ?? "System.Data.SqlClient", Setting(ConnectionStringKey), UseServerTimeZone, Tenant.TenantUrl);
+			var tenant = RequireTenant(tenantId);
+			return new ConnectionParams(Setting(ProviderNameKey) ?? "System.Data.SqlClient", ConnectionString(tenant), UseServerTimeZone, tenant.TenantUrl);
+		}
+
+		/// <summary>The tenant's database (StandIn.ConnectionString); for its staging instance the staging database on the same server.</summary>
+		private static string ConnectionString(TenantConfig tenant)
+		{
+			var connectionString = Setting(ConnectionStringKey);
+			return tenant.IsStagingEnvironment
+				? new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString, ["Database"] = Setting(StagingDatabaseKey) }.ConnectionString
+				: connectionString;
 		}
 
 		/// <summary>The session key parameters of the tenant: its encryption key (or one made for this process) and its timeout.</summary>
@@ -819,9 +856,9 @@ namespace CentralConfig.StandIn
 		/// <summary>Writes the session row (Frs_ops_session_secondary_key) of a new session and keeps the session in memory.</summary>
 		private SessionInfo NewSession(string loginId, string buildVersion, string role, bool isAnonymous, bool isTempPassword, ConnectionParams cps)
 		{
-			var keyParams = SecondaryKeyParams(Tenant.TenantUrl);
+			var keyParams = SecondaryKeyParams(cps.TenantId);
 			var sessionId = SessionInfo.GenerateId(keyParams.PrimaryEncryptionKey, loginId);
-			var si = SessionInfo.GenerateNew(Tenant.TenantUrl, loginId, sessionId, keyParams, buildVersion ?? SessionInfo.NO_BUILD_VERSION, role, isAnonymous, isTempPassword, 1);
+			var si = SessionInfo.GenerateNew(cps.TenantId, loginId, sessionId, keyParams, buildVersion ?? SessionInfo.NO_BUILD_VERSION, role, isAnonymous, isTempPassword, 1);
 			si.Insert(cps);
 			return si;
 		}
@@ -852,11 +889,11 @@ namespace CentralConfig.StandIn
 				return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.TenantNotFound, TenantId = tenantId };
 			}
 
-			var cps = TenantConnectionParams();
+			var cps = TenantConnectionParams(tenantId);
 			var auth = new TenantDbAuth
 			{
 				AuthenticationStatus = AuthenticationStatus.AccessDenied,
-				TenantId = Tenant.TenantUrl,
+				TenantId = cps.TenantId,
 				ProviderName = cps.Provider,
 				ConnectionString = cps.ConnectionString,
 				UseServerTimeZone = cps.UseServerTimeZone
@@ -885,7 +922,7 @@ namespace CentralConfig.StandIn
 			}
 
 			var session = SuccessAuth(NewSession(result.LoginID, buildVersion, null, isAnonymous, result.TempPassword, cps), cps);
-			if (Tenant.IsInMaintenanceMode)
+			if (TenantFor(tenantId).IsInMaintenanceMode)
 			{
 				// the caller lets only the maintenance users through
 				session.AuthenticationStatus = AuthenticationStatus.TenantMaintenance;
@@ -1225,7 +1262,7 @@ namespace CentralConfig.StandIn
 		public SerializablePairOfStringString<string, string>[] GetUserClaims(string tenantId, string userName, string[] fieldList)
 		{
 			RequireTenant(tenantId);
-			using (var connection = new Connection(TenantConnectionParams(), Connection.State.Open))
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable(IdentityStore.GetIdentityStoreTableName(connection));

@@ -110,5 +110,51 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal(new[] { "DataSource" }, items.Select(i => i.Name).ToArray());
 			Assert.Throws<ArgumentException>(() => config.ProvisionTenant("nosuchtenant", false));
 		}
+
+		[Fact]
+		public void AnAdminSignsInToTheStagingTenantAndReadsWhatOnlyStagingHas()
+		{
+			var config = ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>();
+			string stagingId = config.StagingTenantApplicationId("localhost");
+			Assert.True(config.GetActiveTenantById(stagingId).IsStagingEnvironment);
+			Assert.Equal(global::DataLayer.Security.AuthenticationStatus.TenantNotFound,
+				config.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost_stagin", "0", null).AuthenticationStatus);
+
+			// signed in as the farm server does it: the session row and database come from the configuration service's answer
+			var auth = config.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", stagingId, "0", null);
+			Assert.Equal(global::DataLayer.Security.AuthenticationStatus.Success, config.GetCredentials(auth.SessionKey).AuthenticationStatus);
+			var staging = new SessionContext(SessionInfo.Get(auth.TenantId, auth.SessionId, new ConnectionParams(auth.ProviderName, auth.ConnectionString, auth.UseServerTimeZone, auth.TenantId), false));
+			using (var connection = new Connection(Db("tenant_staging")))
+			using (var insert = new Insert("Frs_def_validation_lists") { Connection = connection })
+			{
+				insert.SetValue("RecId", NewListId);
+				insert.SetValue("Name", "StagingOnly");
+				insert.SetValue("TableRef", "FRS_Status#");
+				insert.SetValue("Definition", "{}");
+				insert.Execute();
+			}
+			try
+			{
+				Assert.Equal("localhost_staging", staging.ApplicationID());
+				using (var connection = new Connection(staging))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_def_validation_lists");
+					query.AddField("Name");
+					query.AddWhere(r => r.tf["RecId"] == NewListId);
+					Assert.Equal(new[] { "StagingOnly" }, query.Select(r => r.tf["Name"].GetString()).ToArray());
+				}
+				Assert.Null(ListName("tenant", NewListId));
+			}
+			finally
+			{
+				using (var connection = new Connection(Db("tenant_staging")))
+				using (var delete = new Delete("Frs_def_validation_lists") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["RecId"] == NewListId);
+					delete.Execute();
+				}
+			}
+		}
 	}
 }
