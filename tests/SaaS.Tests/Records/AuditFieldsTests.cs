@@ -41,19 +41,54 @@ namespace SaaS.Tests.Records
 			Assert.True(updated.LastMod > created.LastMod);
 		}
 
-		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values, SerializableDictionary<string, object> originalValues)
+		[Fact]
+		public void ATaskGetsTheDesignersSystemFieldRulesToo()
 		{
-			var data = new SerializableDictionary<string, SaveDataItem> { [id] = new SaveDataItem { op = op, objectId = id, objectType = "Incident#", values = values, originalValues = originalValues } };
+			var session = RecordSession.Admin();
+			var values = ObjectSave.GetDefaultValues(session, "Task#Assignment", "(new1)", new string[0]).Objects["(new1)"].Values;
+			Assert.Equal("Admin", values["CreatedBy"]);
+			var insert = new SerializableDictionary<string, object> { ["Subject"] = "Audit task" };
+			foreach (var v in values.Where(v => v.Value != null && v.Key != "Subject")) insert[v.Key] = v.Value;
+			var inserted = Save(session, "insert", "(new1)", insert, null, "Task#Assignment");
+			Assert.True(inserted.status == "OK", inserted.errors?.GetMessageText());
+			string recId = inserted.newObjectIds["(new1)"];
+			var created = Row(session, recId, "Task");
+			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Subject"] = "Audit task edited" },
+				new SerializableDictionary<string, object> { ["Subject"] = "Audit task" }, "Task#Assignment");
+			Assert.True(edited.status == "OK", edited.errors?.GetMessageText());
+			var updated = Row(session, recId, "Task");
+
+			Assert.Equal(("Admin", "Admin"), (created.CreatedBy, updated.LastModBy));
+			Assert.Equal(created.Created, updated.Created);
+			Assert.True(updated.LastMod > created.LastMod);
+		}
+
+		[Fact]
+		public void AProvisioningProfileListsItsPackagesAndOSSetsWithTheirParameters()
+		{
+			var session = RecordSession.Admin();
+			var software = BradalinDsmSoftwareProfile.getAllDsmSoftwareAndParametersFromProfile("62000000000000000000000000000001", session);
+
+			// the mistyped "SoftwarPackage" row of the profile is neither kind
+			Assert.Equal(new[] { "PDF Reader:SoftwarePackage", "VPN Client:SoftwarePackage", "Windows 11 Base:OSSet" },
+				software.Select(s => s.Name + ":" + s.BOName.Split('#')[1]).OrderBy(n => n).ToArray());
+			Assert.Equal("Edition=Enterprise", string.Join(",", software.Single(s => s.Name == "Windows 11 Base").Parameters.Select(p => p.Name + "=" + p.ParamValue)));
+			Assert.Empty(BradalinDsmSoftwareProfile.getAllDsmSoftwareAndParametersFromProfile("62000000000000000000000000000099", session));
+		}
+
+		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values, SerializableDictionary<string, object> originalValues, string objectType = "Incident#")
+		{
+			var data = new SerializableDictionary<string, SaveDataItem> { [id] = new SaveDataItem { op = op, objectId = id, objectType = objectType, values = values, originalValues = originalValues } };
 			var response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
 			return response;
 		}
 
-		private static (string CreatedBy, DateTime Created, string LastModBy, DateTime LastMod) Row(ISessionContext session, string recId)
+		private static (string CreatedBy, DateTime Created, string LastModBy, DateTime LastMod) Row(ISessionContext session, string recId, string table = "Incident")
 		{
 			using (var connection = new Connection(session))
 			using (var query = new Query { Connection = connection })
 			{
-				query.AddTable("Incident");
+				query.AddTable(table);
 				query.AddFields("CreatedBy", "CreatedDateTime", "LastModBy", "LastModDateTime");
 				query.AddWhere(r => r.tf["RecId"] == recId);
 				return query.Select(r => (r.tf["CreatedBy"].GetString(), r.tf["CreatedDateTime"].FetchDateTime().Value, r.tf["LastModBy"].GetString(), r.tf["LastModDateTime"].FetchDateTime().Value)).Single();
