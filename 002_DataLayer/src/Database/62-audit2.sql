@@ -46,6 +46,53 @@ INSERT INTO frs_def_dsm_inst_params (recid, createdby, createddatetime, name, pa
     ('62000000000000000000000000000012', 'Admin', '2026-01-01 00:00:00', 'Edition', 'Text', 'Enterprise', '62000000000000000000000000000002')
 ON CONFLICT (recid) DO NOTHING;
 
+-- A computer provisioning request saved with an incident (SaveBatch: an IncidentDetail#ComputerProvisioning, a child of the
+-- incident as a journal note is, names a software profile, a hardware profile and a CI): SimpleSoftwareProvisioningReqHandler
+-- makes the DSM task Task#ComputerProvisioning linked to the incident, profile and CI, and software data of the profile's
+-- software sets (BRADALIN_data_dsm_software#, with their installation parameters) linked to the task and, for the packages
+-- in those sets, to the detail.
+CREATE TABLE IF NOT EXISTS incidentdetail (
+    recid citext PRIMARY KEY, createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp,
+    incidentdetailtype citext, parentlink_recid citext, parentlink_category citext, swprofilelink_recid citext,
+    hwprofile citext, hwprofile_valid citext, cilink_recid citext, cilink_category citext, ignoremaintenancetime boolean
+);
+ALTER TABLE task ADD COLUMN IF NOT EXISTS dsmstatus citext, ADD COLUMN IF NOT EXISTS requesttype citext,
+    ADD COLUMN IF NOT EXISTS ignoremaintenancetime boolean, ADD COLUMN IF NOT EXISTS hwprofile citext, ADD COLUMN IF NOT EXISTS hwprofile_valid citext,
+    ADD COLUMN IF NOT EXISTS cilink_recid citext, ADD COLUMN IF NOT EXISTS cilink_category citext, ADD COLUMN IF NOT EXISTS swprofilelink_recid citext;
+INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
+SELECT t.ref, 'IncidentDetail', t.designer, t.designer, (catalog2_tabledef(t.ref, 'IncidentDetail', t.designer,
+        '[["RecId","Text",32],["CreatedBy","Text",254],["CreatedDateTime","DateTime",0],["LastModBy","Text",254],["LastModDateTime","DateTime",0],
+          ["IncidentDetailType","Text",50],["ParentLink_RecID","Text",32],["ParentLink_Category","Text",50],["SWProfileLink_RecID","Text",32],
+          ["HWProfile","Text",254],["HWProfile_Valid","Text",32],["CILink_RecID","Text",32],["CILink_Category","Text",50],["IgnoreMaintenanceTime","Boolean",0]]'::jsonb,
+        (SELECT definition::jsonb -> 'Relationships' FROM frs_def_tables WHERE tableref = 'Journal#Notes'))::jsonb
+        || jsonb_build_object('TypeSelectorFieldRef', 'IncidentDetailType', 'SubtypeName', t.sub, 'DesignerName', t.designer))::text,
+    '2026-01-01 00:00:00', 'Admin'
+FROM (VALUES ('IncidentDetail#', 'IncidentDetail', NULL), ('IncidentDetail#ComputerProvisioning', 'ComputerProvisioning', 'ComputerProvisioning')) AS t(ref, designer, sub)
+ON CONFLICT (tableref) DO NOTHING;
+INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
+SELECT 'Task#ComputerProvisioning', tablename, 'ComputerProvisioning', 'Computer Provisioning', (d || jsonb_build_object('TableRef', 'Task#ComputerProvisioning',
+        'Id', 'Task#ComputerProvisioning', 'DesignerName', 'ComputerProvisioning', 'DisplayName', 'Computer Provisioning', 'SubtypeName', 'ComputerProvisioning',
+        'Fields', (d -> 'Fields') || (catalog2_tabledef('x', 'x', 'x', '[["DSMStatus","Text",50],["RequestType","Text",50],["IgnoreMaintenanceTime","Boolean",0],
+            ["HWProfile","Text",254],["HWProfile_Valid","Text",32],["CILink_RecID","Text",32],["CILink_Category","Text",50],["SWProfileLink_RecID","Text",32]]', '{}')::jsonb -> 'Fields'),
+        'Relationships', catalog2_rel('Incident#', '', 'RecId', 'ParentLink_RecID')
+            || catalog2_rel('BRADALIN_ProvisioningProfileSW#', '', 'RecId', 'SWProfileLink_RecID') || catalog2_rel('CI#', '', 'RecId', 'CILink_RecID')))::text,
+    '2026-01-01 00:00:00', 'Admin'
+FROM (SELECT tablename, definition::jsonb AS d FROM frs_def_tables WHERE tableref = 'Task#Assignment') s
+ON CONFLICT (tableref) DO NOTHING;
+UPDATE frs_def_tables SET definition = jsonb_set(definition::jsonb, '{Relationships}', (definition::jsonb -> 'Relationships')
+        || CASE tableref WHEN 'FRS_data_dsm_inst_params#' THEN catalog2_rel('BRADALIN_data_dsm_software#', '', 'RecId', 'ParentLink_RecID')
+            ELSE catalog2_rel('IncidentDetail#', '', 'RecId', 'ParentLink_RecID') || catalog2_rel('Task#', '', 'RecId', 'ParentLink_RecID') END)::text
+WHERE tableref IN ('BRADALIN_data_dsm_software#', 'FRS_data_dsm_inst_params#');
+UPDATE frs_def_tables SET definition = jsonb_set(definition::jsonb, '{Relationships}', (definition::jsonb -> 'Relationships')
+    || jsonb_build_object('IncidentDetail#.', (definition::jsonb -> 'Relationships' -> 'Journal#Notes.')
+        || '{"DisplayName":"Incident Detail","DesignerName":"IncidentContainsIncidentDetail"}'))::text
+WHERE tableref = 'Incident#';
+-- the profile's office set (47-trees.sql, holding the editor package) with a parameter of its own
+UPDATE frs_def_dsm_software SET provisioningprofileswlink_recid = '62000000000000000000000000000001' WHERE recid = '47000000000000000000000000000001';
+INSERT INTO frs_def_dsm_inst_params (recid, createdby, createddatetime, name, parametertype, textvalue, parentlink_recid) VALUES
+    ('62000000000000000000000000000013', 'Admin', '2026-01-01 00:00:00', 'Language', 'Text', 'en-GB', '47000000000000000000000000000001')
+ON CONFLICT (recid) DO NOTHING;
+
 -- The created/modified system-field rules (as 54-audit.sql, named as CompositeTable.MakeDefaultRuleMetaData
 -- names them) of every other object whose table has CreatedBy/CreatedDateTime/LastModBy/LastModDateTime; objects without
 -- a rule record (as the profile and software kinds above) get the empty one the designer starts from.

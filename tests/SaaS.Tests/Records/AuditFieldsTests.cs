@@ -76,6 +76,26 @@ namespace SaaS.Tests.Records
 			Assert.Empty(BradalinDsmSoftwareProfile.getAllDsmSoftwareAndParametersFromProfile("62000000000000000000000000000099", session));
 		}
 
+		[Fact]
+		public void AComputerProvisioningDetailOfAnIncidentMakesTheDSMTaskAndItsSoftwareData()
+		{
+			var detail = new SerializableDictionary<string, object> { ["SWProfileLink_RecID"] = "62000000000000000000000000000001", ["HWProfile"] = "Laptop HW",
+				["HWProfile_Valid"] = "62000000000000000000000000000021", ["CILink_RecID"] = "5838EDF3565465D2ADDC6484CFEEC458", ["CILink_Category"] = "CI.Computer", ["IgnoreMaintenanceTime"] = false };
+			var data = new SerializableDictionary<string, SaveDataItem> {
+				["(new1)"] = new SaveDataItem { op = "insert", objectId = "(new1)", objectType = "Incident#", values = new SerializableDictionary<string, object> { ["Subject"] = "Provisioning" } },
+				["(new2)"] = new SaveDataItem { op = "insert", objectId = "(new2)", objectType = "IncidentDetail#ComputerProvisioning", masterObjectType = "Incident#", masterObjectId = "(new1)", values = detail } };
+			var response = SaveBatch.SaveDataExecuteAction(RecordSession.Admin(), true, data, null, new ExecuteAction(), null, new List<PromptData>());
+			Assert.True(response.status == "OK", response.errors?.GetMessageText());
+
+			var made = response.newObjectTypes.Where(t => t.Key.StartsWith("(newsrv")).ToList();
+			var task = response.newObjectValues[made.Single(t => t.Value == "Task#ComputerProvisioning").Key];
+			Assert.Equal("Requested|Provision Computer|" + response.newObjectIds["(new1)"], task["DSMStatus"] + "|" + task["RequestType"] + "|" + task["ParentLink_RecID"]);
+			// the profile's office set goes on the task, the set's editor package on the detail, each with its parameter
+			var software = made.Where(t => t.Value == "BRADALIN_data_dsm_software#").Select(t => response.newObjectValues[t.Key]).ToDictionary(v => (string)v["Name"], v => v["ParentLink_RecID"]);
+			Assert.Equal(new[] { task["RecId"], response.newObjectIds["(new2)"] }, new[] { software["Office Set"], software["Text Editor"] });
+			Assert.Equal(2, made.Count(t => t.Value == "FRS_data_dsm_inst_params#"));
+		}
+
 		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values, SerializableDictionary<string, object> originalValues, string objectType = "Incident#")
 		{
 			var data = new SerializableDictionary<string, SaveDataItem> { [id] = new SaveDataItem { op = op, objectId = id, objectType = objectType, values = values, originalValues = originalValues } };
