@@ -54,6 +54,9 @@ namespace CentralConfig.StandIn
 		public const string ClientRequestBaseAddressKey = "StandIn.ClientRequestBaseAddress";
 		/// <summary>appSettings key: the database of the tenant's staging instance on the tenant's server (tools/db/db.sh makes tenant_staging).</summary>
 		public const string StagingDatabaseKey = "StandIn.StagingDatabase";
+		/// <summary>appSettings keys: the API base address of the landscape, and its asset-import endpoints as Type=QueryString pairs separated by ';'.</summary>
+		public const string UnoApiBaseUriKey = "StandIn.UnoApiBaseUri";
+		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -1433,12 +1436,15 @@ namespace CentralConfig.StandIn
 
 		public UnoLandscape[] GetUnoLandscapes()
 		{
-			return new UnoLandscape[0];
+			string api = Setting(UnoApiBaseUriKey);
+			return api == null ? new UnoLandscape[0] : new[] { new UnoLandscape { APIBaseURI = api } };
 		}
 
 		public UnoAssetImportConfiguration[] GetUnoAssetImportConfigurations()
 		{
-			return new UnoAssetImportConfiguration[0];
+			return (Setting(UnoAssetImportKey) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+				.Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2)
+				.Select(p => new UnoAssetImportConfiguration { Type = p[0].Trim(), QueryString = p[1].Trim() }).ToArray();
 		}
 
 		public SAPIdentityData GetSAPIdentityDataForTenant(string tenantId)

@@ -18,7 +18,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	/// <summary>I10: vendor orders (api/rest/VendorIntegrations), the Neurons token manager and GitHub channel configurations.</summary>
+	/// <summary>I10: vendor orders (api/rest/VendorIntegrations), the Neurons token manager, patch deployments and GitHub channel configurations.</summary>
 	public class VendorIntegrationTests
 	{
 		private const string RegistrationId = "38E0000000000000000000000000E001";
@@ -127,6 +127,33 @@ namespace SaaS.Tests.Integrations
 				listener.Stop();
 			}
 			Assert.True(server.IsCompleted);
+		}
+
+		[Fact]
+		public async Task AMachinesPatchDeploymentsAreReadFromTheLandscapesPatchApiWithTheStoredToken()
+		{
+			var session = AdminSession.Admin();
+			PatchManagementStandIn.PatchManagementModule.Start();
+			string machine = "PC-" + Guid.NewGuid().ToString("N").Substring(0, 8), jwt = Jwt("patch");
+			TokenRequestManagerBase.GetInstance(session.ApplicationID()).UpdateTokenDataToEncrypted(new NeuronsAccessTokenResponse { access_token = jwt, refresh_token = "r-p" }, RegistrationId);
+			try
+			{
+				using (var client = new System.Net.Http.HttpClient())
+				{
+					client.DefaultRequestHeaders.Add("Authorization", "Bearer " + jwt);
+					await client.PostAsync(PatchManagementStandIn.PatchManagementModule.Prefix + "patch/machines/" + machine + "/deployments",
+						new System.Net.Http.StringContent("{\"patchId\":\"P-4711\",\"patchName\":\"KB5034441\",\"deploymentStatus\":\"Installed\"}"));
+				}
+				var deployments = await new PatchIntegrationHandler().GetPatchDeployment(machine, session, new System.Threading.CancellationTokenSource());
+				var deployment = Assert.Single(deployments);
+				Assert.Equal("P-4711|KB5034441|Installed|" + machine + "|OK", string.Join("|", deployment.PatchId, deployment.PatchName, deployment.DeploymentStatus, deployment.MachineName, deployment.StatusCode));
+				Assert.Equal(16, deployment.DeploymentId.Length);
+				Assert.Null(Assert.Single(await new PatchIntegrationHandler().GetPatchDeployment(machine + "-none", session, new System.Threading.CancellationTokenSource())).PatchId);
+			}
+			finally
+			{
+				Scalar(session, "update ClientRegistration set JWT = null, RefreshToken = null where RecId = '" + RegistrationId + "'");
+			}
 		}
 
 		[Fact]
