@@ -103,5 +103,36 @@ namespace SaaS.Tests.Records
 			Assert.Equal("Logged", first["Status"]);
 			Assert.Equal(System.Convert.ToInt64(first["IncidentNumber"]) + 1, System.Convert.ToInt64(second["IncidentNumber"]));
 		}
+
+		[Fact]
+		public void LinkObjectsLinksAChangeToAComputerCIThroughFusionLink()
+		{
+			var session = RecordSession.Admin();
+			string change = System.Guid.NewGuid().ToString("N").ToUpperInvariant(), pc = "5838EDF3565465D2ADDC6484CFEEC458"; // PC-0001, a CI#Computer
+			using (var connection = RecordSession.Open(session))
+			using (var insert = new Insert("Change") { Connection = connection })
+			{
+				insert.SetValue("RecId", change);
+				insert.SetValue("Subject", "Replace the PC");
+				insert.Execute();
+			}
+
+			// FormService.LinkObjects' body: the relationship of Change# and CI#Computer is found (on CI#), then the link is saved once
+			Assert.True(HEAT.ObjectMatching.Controllers.ObjectMatchingController.HasRelationship("Change#", "CI#Computer", session));
+			Assert.False(ObjectTransaction.IsLinked("Change#", "CI#Computer", change, pc, "", session));
+			var errors = new SaveResponseErrors();
+			using (var transaction = new ObjectTransaction(session))
+			{
+				transaction.AddLink(false, "Change#", change, "CI#Computer", pc, string.Empty);
+				transaction.Execute(errors, new ExecuteAction(), new SaveAndActionResponse());
+				transaction.Commit();
+			}
+
+			Assert.False(errors.HasErrors(), errors.GetMessageText());
+			Assert.True(ObjectTransaction.IsLinked("Change#", "CI#Computer", change, pc, "", session));
+			// the resource view reads the change's CIs through the named relationship: the change is the link's source
+			Assert.Equal("[{\"id\":\"5838EDF3565465D2ADDC6484CFEEC458\",\"name\":\"PC-0001\",\"type\":\"Computer\"}]",
+				SaaS.WebUI.ResourceView.ResourceViewController.getCIResource(change, session));
+		}
 	}
 }

@@ -23,9 +23,10 @@ namespace MetaDataDefinition.Revisions.R1
 		SourceToTarget,
 		ThisTable,
 		To,
-		SensableToRequested,
-		RequestedToSensable,
 		Forwards,
-		Backwards
+		Backwards,
+		// the link-table direction that the queries test (ObjectQuery) under the names that the link writes test (ObjectTransaction)
+		SensableToRequested = Normal,
+		RequestedToSensable = Reversed
 	}
 }
