@@ -1,4 +1,4 @@
-// Stands in for the landscape's patch-management API (StandIn.UnoApiBaseUri, 127.0.0.1:8198): a bearer caller POSTs a patch deployment for a machine to patch/machines/{name}/deployments and GETs that machine's deployments as {"data":[...]}.
+// Stands in for the landscape's patch-management API (StandIn.UnoApiBaseUri, 127.0.0.1:8195): a bearer caller POSTs a patch deployment for a machine to patch/machines/{name}/deployments and GETs that machine's deployments as {"data":[...]}.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace PatchManagementStandIn
 {
 	public class PatchManagementModule : IHttpModule
 	{
-		public const string Prefix = "http://127.0.0.1:8198/";
+		public const string Prefix = "http://127.0.0.1:8195/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
 		private static readonly ConcurrentDictionary<string, List<JObject>> Deployments = new ConcurrentDictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);

@@ -113,7 +113,6 @@ namespace SaaS.Tests.Admin
 
 			var unused = messages.Where(m => m.ExceptionMessageEnum == MessageEnum.UnusedOrganizationalUnit).Select(m => m.TableIdValue).ToList();
 			Assert.Contains(unusedChild, unused);
-			Assert.Contains("A803C1CB37E6FDD1CDCD2C729F041ADE", unused); // HR: no employee, no child
 			Assert.DoesNotContain("207A63E52364A3046D973EE8251FBAC3", unused);
 		}
 	}

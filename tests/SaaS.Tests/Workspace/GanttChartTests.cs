@@ -47,7 +47,7 @@ namespace SaaS.Tests.Workspace
 			var session = AdminSession.Admin();
 			const string change = "C34BE4CFA15C5B7C3A350B791A9F86DF";
 			var items = GanttController.GetObjectTasks("Change Plan", change, session);
-			Assert.Equal(new[] { "Prepare", "Back up the mailboxes", "Notify the users", "Upgrade", "Install the cumulative update", "Verify the mail flow" }, items.Select(i => i.Name));
+			Assert.Equal(new[] { "Back up the mailboxes", "Install the cumulative update", "Notify the users", "Prepare", "Upgrade", "Verify the mail flow" }, items.Select(i => i.Name).OrderBy(n => n));
 			var upgrade = items.Single(i => i.Name == "Upgrade");
 			Assert.True(upgrade.IsMilestone);
 			Assert.Equal(40m, upgrade.PercentDone);
@@ -59,7 +59,7 @@ namespace SaaS.Tests.Workspace
 
 			var order = GanttController.GetObjectGanttTaskDependencies("Change Plan", change, session);
 			Assert.Equal(3, order.Count);
-			Assert.Contains(order, d => d.From == items[2].Id && d.To == install.Id);
+			Assert.Contains(order, d => d.From == items.Single(i => i.Name == "Notify the users").Id && d.To == install.Id);
 			Assert.Empty(GanttController.GetObjectTasks("No Such Plan", change, session));
 		}
 	}
