@@ -210,7 +210,7 @@ namespace DataLayer
       return formName;
     }
 
-    private static ObjectTable AddDependentWhere(DependentInfo dependentInfo, ObjectQuery q, ISessionContext sessionContext)
+    internal static ObjectTable AddDependentWhere(DependentInfo dependentInfo, ObjectQuery q, ISessionContext sessionContext)
     {
       if ((null == dependentInfo.RelationshipTag) && (null == dependentInfo.DependentRel2Name))
       {

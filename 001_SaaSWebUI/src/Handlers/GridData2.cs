@@ -152,6 +152,8 @@ namespace SaaS.WebUI.Handlers
                     AddSearchInfoToQuery(_sessionContext, query, table, new GridSearchInfo { ObjectName = grid.TableRef, Query = search.SearchConditions });
             }
             AddSearchInfoToQuery(_sessionContext, query, table, _gridParams.SearchInfo);
+            if (_gridParams.DependentInfo != null)
+                FormData.AddDependentWhere(_gridParams.DependentInfo, query, _sessionContext);
 
             if (_gridParams.ExcludeObjectIds != null && _gridParams.ExcludeObjectIds.Count > 0)
             {

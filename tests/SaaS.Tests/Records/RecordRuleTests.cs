@@ -78,6 +78,33 @@ namespace SaaS.Tests.Records
 			Assert.Equal("IncidentNumber", (string)answer["fields"][0]["mapping"]);
 		}
 
+		[Fact]
+		public void ObjectQueryRunsThroughTheKernelAndKeepsToTheMastersRelatedRecords()
+		{
+			var session = RecordSession.Admin();
+			for (int i = 0; SaaS.WebUI.NinjectUtils.Application == null && i < 2; i++)
+				try { SaaS.WebUI.NinjectUtils.RegisterModules(null); } catch (System.TypeLoadException) { }
+			// the controller and its query runner as the kernel makes them for DirectRouter/Index, with the test's session
+			var controller = Ninject.ResolutionExtensions.Get<SaaS.WebUI.MVC.DirectControllers.ObjectQueryController>(SaaS.WebUI.NinjectUtils.Kernel,
+				new Ninject.Parameters.ConstructorArgument("sessionService", new FixedSession { SessionContext = session }, true));
+			// the CIs of change 30001 (one FusionLink CIAssociatedChange to SRV-MAIL), not every CI
+			var query = new HEAT.WebUI.ClientObjectQuery.Query { ObjectName = "CI#", Fields = { "Name" },
+				DependentInfo = new HEAT.WebUI.ClientObjectQuery.QueryDependentInfo { MasterObjectTableRef = "Change#", MasterObjectId = "C34BE4CFA15C5B7C3A350B791A9F86DF", RelationshipTag = "" } };
+
+			var answer = (HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(query, 0, 0, 20).Data;
+
+			Assert.Equal(1, answer.Total);
+			Assert.Equal("SRV-MAIL", answer.Data.Single()["f0"]);
+			query.Fields.Add("NoSuchField");
+			Assert.Contains("NoSuchField", Assert.ThrowsAny<System.Exception>(() => controller.RunQuery(query, 0, 0, 20)).Message);
+		}
+
+		private class FixedSession : HEAT.WebUI.ISimpleSessionService
+		{
+			public ISessionContext SessionContext { get; set; }
+			public bool HasSession => true;
+		}
+
 		private static void InsertRule(Connection connection, string name, string objectId, bool disable)
 		{
 			var rule = new SaaS.ComponentConfigDefinition.BusinessRuleDef
