@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.Web;
+using DataLayer;
+using SaaS.Tests.Session;
+using SaaS.WebUI;
+using SaaS.WebUI.Extensions;
+using SaaS.WebUI.KnowledgeManagement.services;
+using SaaS.WebUI.Management;
+using SaaS.WebUI.ServiceAPI;
+using Xunit;
+
+namespace SaaS.Tests.Hosting
+{
+	/// <summary>
+	/// The .svc services called as Mono's WCF calls them with WcfHttpContextBehavior: the request's HttpContext is
+	/// HttpContext.Current for the call (P4 session management, K3 knowledge import).
+	/// </summary>
+	public class WcfServiceTests
+	{
+		static WcfServiceTests()
+		{
+			// the start's farm management (Global.Application_Start); a first sign-in reads the data layer's settings from
+			// App.config, which a current System.Web context outside a server hides (SystemWebContext)
+			ManagementInstance.SetImpl((IManagement)Activator.CreateInstance(typeof(ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			string key = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null).SessionKey;
+			ManagementInstance.ValidateSession(key, false);
+			Assert.NotNull(SaaS.Localization.Infrastructure.LocalizationInstance.LanguageConfiguration);
+		}
+
+		// a call with a request as WcfHttpContextBehavior makes it current; its path is the application's root, as Mono reads
+		// the settings of a deeper path from the web.config files of the folders above it, which it has none of outside a server
+		private static T Call<T>(Func<T> call)
+		{
+			Command.SetThreadLevelCommandTimeout(60); // else read from App.config at each command, which the System.Web context hides
+			HttpContext.Current = SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			try
+			{
+				return call();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+		}
+
+		[Fact]
+		public void LoginAnswersTheRolesAndASessionKeyTheRoleIsSetOnAndAWrongPasswordHasNoKey()
+		{
+			var service = new SessionManagement();
+			var request = new LoginRequest { Username = "Admin", Password = "Admin#1234", TenantID = "localhost" };
+
+			var login = Call(() => service.LoginWithInvoke(request));
+			var role = Call(() => service.SetRoleWithInvoke(new RoleRequest { SessionCookie = login.SessionCookie, Role = "Admin" }));
+			request.Password = "wrong";
+			var refused = Call(() => service.LoginWithInvoke(request));
+
+			Assert.Equal(HttpAuthStatus.Ok, login.Status);
+			Assert.Equal("Admin", login.Roles.Single().Name);
+			Assert.Equal(HttpAuthStatus.Ok, role.Status);
+			Assert.Equal(SessionKey.Parse(login.SessionCookie).SessionID, SessionKey.Parse(role.SessionCookie).SessionID);
+			Assert.Equal("Admin", ManagementInstance.ValidateSession(role.SessionCookie, false).KeyInfo.Role);
+			Assert.NotEqual(HttpAuthStatus.Ok, refused.Status);
+			Assert.Null(refused.SessionCookie);
+		}
+
+		[Fact]
+		public void KnowledgeImportCreatesAnArticleAddsItsContentAndKnowsTheFileWasImported()
+		{
+			var kb = new KBUpload();
+			string title = "Imported " + Guid.NewGuid().ToString("N");
+			Call(() =>
+			{
+				Assert.Null(kb.AuthenticateUser("Admin", "wrong", "localhost"));
+				string key = kb.SetRoleForUserSession(kb.AuthenticateUser("Admin", "Admin#1234", "localhost"), "localhost", "Admin");
+				string importSession = kb.StartImportSession(key, "tests-host", KnowledgeImportSourceType.NXT);
+
+				string id = kb.CreateObject(key, "localhost", Article(null, importSession, title, ("Title", title), ("Status", "Draft")), KnowledgeImportCreationMode.NotDefined, out bool before);
+				kb.AddArticleContent(key, "localhost", Article(id, importSession, title, ("Details", "Hold the reset button.")), KnowledgeImportCreationMode.NotDefined);
+				string again = kb.CreateObject(key, "localhost", Article(null, importSession, title, ("Title", title)), KnowledgeImportCreationMode.NotDefined, out bool importedBefore);
+
+				Assert.False(before);
+				Assert.True(importedBefore);
+				Assert.Null(again);
+				Assert.Equal("Hold the reset button.", Details(id));
+				return id;
+			});
+		}
+
+		[Fact]
+		public void WebAttributesOfTheServiceClassGiveItsMethodToMonoAndAFailedRestCallIsAPlain500()
+		{
+			var description = new ServiceDescription { ServiceType = typeof(SessionManagement) };
+			description.Endpoints.Add(new ServiceEndpoint(ContractDescription.GetContract(typeof(ISessionManagement), typeof(SessionManagement))));
+			var behavior = new WcfHttpContextBehavior();
+			behavior.Validate(description, null);
+
+			Message rest = null, soap = null;
+			behavior.ProvideFault(new HttpException("user not found"), MessageVersion.None, ref rest);
+			behavior.ProvideFault(new HttpException("user not found"), MessageVersion.Soap11, ref soap);
+
+			Assert.Equal(typeof(SessionManagement), description.Endpoints[0].Contract.Operations.Find("LoginWithInvoke").SyncMethod.DeclaringType);
+			Assert.Equal(HttpStatusCode.InternalServerError, ((HttpResponseMessageProperty)rest.Properties[HttpResponseMessageProperty.Name]).StatusCode);
+			Assert.Equal("user not found", rest.GetBody<string>());
+			Assert.Null(soap);
+		}
+
+		private static ObjectCommandData Article(string id, string importSession, string file, params (string Name, string Value)[] fields)
+		{
+			var source = new[] { ("Host", "tests-host"), ("Path", "/kb"), ("FileName", file + ".docx"), ("SessionID", importSession), ("SourceType", "NXT") };
+			return new ObjectCommandData
+			{
+				ObjectId = id,
+				ObjectType = "FRS_Knowledge#Document",
+				Fields = fields.Concat(source).Select(f => new ObjectCommandDataFieldValue { Name = f.Item1, Value = f.Item2 }).ToList()
+			};
+		}
+
+		private static string Details(string recId)
+		{
+			using (var connection = new Connection(TenantData.Tenant()))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("FRS_Knowledge");
+				query.AddField("Details");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				return query.Select(r => r.tf["Details"].GetString()).Single();
+			}
+		}
+	}
+}
