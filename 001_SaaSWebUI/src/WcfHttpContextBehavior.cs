@@ -18,7 +18,8 @@ namespace SaaS.WebUI
 	/// the request's HttpContext in the RequestContext (HttpRequestContext.Context, an AspNetHttpContextInfo, its Source);
 	/// [WebGet]/[WebInvoke] on the service class: Mono's operation selector reads them, its web formatter only those of the
 	/// contract's method, so the operation's method becomes the class's one;
-	/// a failed REST call answers 500 with the message: Mono writes a SOAP fault on MessageVersion.None, which ends the process.
+	/// a failed REST call answers 500 with the message: Mono writes a SOAP fault on MessageVersion.None, which throws on its
+	/// pool thread and ends the server.
 	/// </summary>
 	public class WcfHttpContextBehavior : BehaviorExtensionElement, IServiceBehavior, ICallContextInitializer, IErrorHandler
 	{
@@ -89,6 +90,7 @@ namespace SaaS.WebUI
 			fault.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError });
 		}
 
+		// Mono calls no AfterInvoke when the operation throws
 		public bool HandleError(Exception error)
 		{
 			HttpContext.Current = null;
