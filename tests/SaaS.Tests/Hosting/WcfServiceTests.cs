@@ -37,7 +37,9 @@ namespace SaaS.Tests.Hosting
 		private static T Call<T>(Func<T> call)
 		{
 			Command.SetThreadLevelCommandTimeout(60); // else read from App.config at each command, which the System.Web context hides
-			HttpContext.Current = SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			var context = SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			Assert.NotNull(System.Configuration.ConfigurationManager.AppSettings); // read once outside the context, as EnhancedSearchTests does
+			HttpContext.Current = context;
 			try
 			{
 				return call();
