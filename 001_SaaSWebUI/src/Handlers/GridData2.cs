@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
@@ -154,6 +155,8 @@ namespace SaaS.WebUI.Handlers
             AddSearchInfoToQuery(_sessionContext, query, table, _gridParams.SearchInfo);
             if (_gridParams.DependentInfo != null)
                 FormData.AddDependentWhere(_gridParams.DependentInfo, query, _sessionContext);
+            foreach (GridBuiltInFilterItem filter in _gridParams.BuiltInFilter?.Filters ?? new List<GridBuiltInFilterItem>())
+                AddBuiltInFilter(query, table, filter);
 
             if (_gridParams.ExcludeObjectIds != null && _gridParams.ExcludeObjectIds.Count > 0)
             {
@@ -325,6 +328,35 @@ namespace SaaS.WebUI.Handlers
                 return;
             DataIndexMap[queryName] = fieldRef;
             GridQueryFields.Add(field);
+        }
+
+        // An Ext JS grid filter item: a string contains its value, "in" takes a comma list, date/time/numeric compare eq/lt/gt ("eq" on a date is that day), boolean eq.
+        private static void AddBuiltInFilter(ObjectQuery query, ObjectTable table, GridBuiltInFilterItem filter)
+        {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            string fieldRef = filter.Field, text = Convert.ToString(filter.Value, culture);
+            if (string.Equals(filter.Comparison, "in", StringComparison.OrdinalIgnoreCase))
+            {
+                string[] list = text.Split(',').Select(v => v.Trim()).ToArray();
+                query.AddWhere(r => SQLFunctions.In(r.of[table, fieldRef], list));
+                return;
+            }
+            if (filter.Type == "string")
+            {
+                query.AddWhere(r => SQLFunctions.Like(r.of[table, fieldRef], (DataValue)("%" + text + "%")));
+                return;
+            }
+            // typed constants turned into DataValues as SearchConditionParser.BuildSimpleFieldEqualExpression does
+            object typed = filter.Type == "numeric" ? Convert.ToDecimal(text, culture) : filter.Type == "date" ? Convert.ToDateTime(text, culture)
+                : filter.Type == "boolean" ? Convert.ToBoolean(text) : (object)text;
+            Func<object, Expression> constant = v => Expression.Convert(Expression.Constant(v), typeof(DataValue));
+            Expression<Func<Record, DataValue>> field = r => r.of[table, fieldRef];
+            Expression where = filter.Comparison == "lt" ? Expression.LessThan(field.Body, constant(typed))
+                : filter.Comparison == "gt" ? Expression.GreaterThan(field.Body, constant(typed))
+                : filter.Type == "date" ? Expression.AndAlso(Expression.GreaterThanOrEqual(field.Body, constant(typed)),
+                    Expression.LessThan(field.Body, constant(((DateTime)typed).AddDays(1))))
+                : Expression.Equal(field.Body, constant(typed));
+            query.AddWhere(Expression.Lambda<Func<Record, bool>>(where, field.Parameters));
         }
 
         private void AddSorting(ObjectQuery query, IGridMetaData grid)
