@@ -37,9 +37,7 @@ namespace SaaS.Tests.Hosting
 		private static T Call<T>(Func<T> call)
 		{
 			Command.SetThreadLevelCommandTimeout(60); // else read from App.config at each command, which the System.Web context hides
-			var context = SystemWebContext.Create("http://localhost/", "", new StringWriter());
-			Assert.NotNull(System.Configuration.ConfigurationManager.AppSettings); // read once outside the context, as EnhancedSearchTests does
-			HttpContext.Current = context;
+			HttpContext.Current = SystemWebContext.Create("http://localhost/KnowledgeManagement/services/KBUpload.svc", "", new StringWriter());
 			try
 			{
 				return call();
@@ -75,12 +73,16 @@ namespace SaaS.Tests.Hosting
 		{
 			var kb = new KBUpload();
 			string title = "Imported " + Guid.NewGuid().ToString("N");
-			Call(() =>
+			string key = Call(() =>
 			{
 				Assert.Null(kb.AuthenticateUser("Admin", "wrong", "localhost"));
-				string key = kb.SetRoleForUserSession(kb.AuthenticateUser("Admin", "Admin#1234", "localhost"), "localhost", "Admin");
-				string importSession = kb.StartImportSession(key, "tests-host", KnowledgeImportSourceType.NXT);
-
+				return kb.SetRoleForUserSession(kb.AuthenticateUser("Admin", "Admin#1234", "localhost"), "localhost", "Admin");
+			});
+			// the first import session makes the import tables, whose DDL reads its timeout from the settings, which a
+			// System.Web context outside a server hides; the session is named by its key
+			string importSession = kb.StartImportSession(key, "tests-host", KnowledgeImportSourceType.NXT);
+			Call(() =>
+			{
 				string id = kb.CreateObject(key, "localhost", Article(null, importSession, title, ("Title", title), ("Status", "Draft")), KnowledgeImportCreationMode.NotDefined, out bool before);
 				kb.AddArticleContent(key, "localhost", Article(id, importSession, title, ("Details", "Hold the reset button.")), KnowledgeImportCreationMode.NotDefined);
 				string again = kb.CreateObject(key, "localhost", Article(null, importSession, title, ("Title", title)), KnowledgeImportCreationMode.NotDefined, out bool importedBefore);
