@@ -25,7 +25,11 @@ namespace SaaS.WebUI.ClientData
             this.queryFactories = queryFactories ?? throw new ArgumentNullException(nameof(queryFactories));
         }
 
-        public static TreeDataProvider Default { get; } = new TreeDataProvider();
+        public static TreeDataProvider Default { get; } = new TreeDataProvider(new Dictionary<Type, Func<ITreeNode, ITreeQuery>>
+        {
+            { typeof(MetaDataDefinition.Revisions.R1.TreeSelectBOContainer), n => new BusinessObjectTreeQuery(n) },
+            { typeof(MetaDataDefinition.Revisions.R1.TreeRelationshipContainer), n => new BusinessObjectTreeQuery(n) }
+        });
 
         public TreeResponse GetChildNodes(TreeNode parent, ITreeContainer container, ISessionContext sessionContext)
         {

@@ -1,7 +1,12 @@
+using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using JsonReadWrite;
 using MetaDataDefinition.Revisions.R1;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI;
+using SaaS.WebUI.ClientData;
+using SaaS.WebUI.MVC.DirectControllers;
 using Xunit;
 
 namespace SaaS.Tests.Workspace
@@ -51,6 +56,30 @@ namespace SaaS.Tests.Workspace
 			q.AddTable("Incident#");
 
 			Assert.Throws<ObjectQueryRelatedFieldException>(() => q.BuildTreeQuery("Parent"));
+		}
+
+		[Fact]
+		public void ATreeContainerAsTheClientSendsItListsTheSelectedRecordsAndThenTheirRelatedRecords()
+		{
+			var session = WorkspaceSession.Admin();
+			var software = new TreeSelectBOContainer
+			{
+				TableRef = "FRS_def_dsm_software#",
+				DisplayName = TreeSampleController.ParseExpression("$(Name)", session),
+				FilterExpression = TreeSampleController.ParseExpression("$(DSMId == 'DSM-101' || DSMId == 'DSM-102')", session),
+				Children = new List<MetaDataDefinition.Revisions.R1.TreeNode> { new TreeRelationshipContainer { TableRef = "FRS_def_dsm_software#", RelationshipKey = "FRS_def_dsm_inst_params#.",
+					DisplayName = TreeSampleController.ParseExpression("$(Name + '=' + TextValue)", session) } }
+			};
+			var root = TreeQueryUtils.AsContainer(new TreeMetaData { Roots = new List<MetaDataDefinition.Revisions.R1.TreeNode> { software } });
+
+			var nodes = TreeDataProvider.Default.GetChildNodes(new HEAT.WebUI.ClientObjectQuery.TreeNode(), (ITreeContainer)JsonObject.JsonToObject(typeof(TreeContainer), root.ObjectToJson()), session).Nodes;
+			var vpn = nodes.Single(n => n.Text == "VPN Client");
+			var parameters = TreeDataProvider.Default.GetChildNodes(vpn, (ITreeContainer)JsonObject.JsonToObject(typeof(TreeContainer), software.ObjectToJson()), session).Nodes;
+
+			Assert.Equal(new[] { "Text Editor", "VPN Client" }, nodes.Select(n => n.Text).OrderBy(t => t));
+			Assert.Equal("47000000000000000000000000000003", vpn.Id);
+			Assert.Equal(new[] { "Gateway=vpn.example.test", "Profile=Staff" }, parameters.Select(n => n.Text).OrderBy(t => t));
+			Assert.All(parameters, p => Assert.True(p.Leaf));
 		}
 	}
 }

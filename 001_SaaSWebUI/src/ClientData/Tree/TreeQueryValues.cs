@@ -14,7 +14,12 @@ namespace SaaS.WebUI.ClientData.Tree
     {
         public static IFieldResolver ParentResolver(HEAT.WebUI.ClientObjectQuery.TreeNode parent)
         {
-            return new DictionaryFieldResolver(parent?.FieldValues ?? new Dictionary<string, object>(), "TreeParent");
+            var values = new Dictionary<string, object>(parent?.FieldValues ?? new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
+            if (parent?.Id != null && !values.ContainsKey("Id"))
+            {
+                values["Id"] = parent.Id;
+            }
+            return new DictionaryFieldResolver(values, "TreeParent");
         }
 
         public static object Evaluate(IExpressionMetaData expression, IFieldResolver record, IFieldResolver parent, ISessionContext sessionContext)

@@ -3,7 +3,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	public class TreeContainer : ITreeContainer
+	public class TreeContainer : TreeNode, ITreeContainer
 	{
 		public List<TreeFetchFieldMapping> FetchFields { get; set; }
 
