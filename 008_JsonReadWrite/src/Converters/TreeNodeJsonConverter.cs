@@ -7,7 +7,7 @@ namespace JsonReadWrite.Converters
 {
 	/// <summary>
 	/// Reads a tree node as the container class its members show: a self relationship (TreeRelationshipTag), a relationship
-	/// (RelationshipKey), a group-by (GroupByField), a selection of business objects (TableRef), else a literal node.
+	/// (RelationshipKey or ParentIdProperty), a group-by (GroupByField), a selection of business objects (TableRef), else a literal node.
 	/// </summary>
 	public class TreeNodeJsonConverter : JsonConverter
 	{
@@ -27,7 +27,7 @@ namespace JsonReadWrite.Converters
 			{
 				return typeof(TreeSelfRelationshipContainer);
 			}
-			if (Has(json, "RelationshipKey"))
+			if (Has(json, "RelationshipKey") || Has(json, "ParentIdProperty"))
 			{
 				return typeof(TreeRelationshipContainer);
 			}

@@ -15,6 +15,7 @@ namespace MetaDataDefinition.Revisions.R1
 		{
 			TargetField = targetField;
 			LiteralValue = literalValue;
+			SourceExpression = new ExpressionMetaData(new ExpressionMetaData.LiteralNode { Value = literalValue });
 		}
 
 		public TreeFetchFieldMapping(string targetField, ExpressionMetaData sourceExpression)

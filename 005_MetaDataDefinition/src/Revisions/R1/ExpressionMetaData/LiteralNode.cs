@@ -14,6 +14,11 @@ namespace MetaDataDefinition.Revisions.R1
 			{
 				Kind = NodeKind.Literal;
 			}
+
+			public override string ToString()
+			{
+				return System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
+			}
 		}
 	}
 }
