@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
 using HEAT.ServiceCatalog.Controllers;
+using WorkflowEngineStandIn;
 using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
@@ -96,6 +97,21 @@ namespace SaaS.Tests.ServiceCatalog
 			var bundle = ServiceReqController.SubmitBundleRequest(new List<string> { draft.strRequestRecId }, user, () => null, null, null, null);
 			Assert.Equal(ServiceReqController.StatusActive, Assert.Single(bundle.ServiceRequests).strStatus);
 			Assert.DoesNotContain(draft.strRequestRecId, DraftController.GetServiceRequestDrafts(user).Select(d => d.strRecId));
+		}
+
+		[Fact]
+		public void WorkflowFulfilmentRunsTheOfferingsWorkflowOnTheRequest()
+		{
+			var result = Submit("5B000000000000000000000000000003", new Dictionary<string, object> { { "System", "CRM" } });
+			Assert.True(WorkflowEngine.ProcessEvents(_admin) >= 1);
+
+			using (var query = new Query { Connection = new Connection(_admin) })
+			{
+				query.AddFields("WorkflowDefinitionLink_RecID", "Status");
+				query.AddTable(SaaS.WebUI.BPE.WorkflowController.WorkflowInstanceTable);
+				query.AddWhere(r => r.tf["ReferenceLink_RecID"] == result.strRequestRecId);
+				Assert.Equal("WF000000000000000000000000000001|Completed", query.Select(r => r.tf["WorkflowDefinitionLink_RecID"].FetchString() + "|" + r.tf["Status"].FetchString()).Single());
+			}
 		}
 
 		private HEAT.ServiceCatalog.Models.ServiceReq.ServiceRequestResult Submit(string subscriptionId, Dictionary<string, object> parameters)
