@@ -12,3 +12,10 @@ VALUES ('WF000000000000000000000000000001', 'WF000000000000000000000000000000', 
         || '<block><id>B2</id><type>stop</type><title>Stop</title><blockProperties/><exits/></block></blocks></scenario>',
         '', '', 'Admin', '2026-01-01 00:00:00')
 ON CONFLICT (recid) DO NOTHING;
+
+-- the self-service role reads the price items that an offering's list parameter offers (validation list HardwarePriceItems
+-- of 24-catalog3.sql, queried by ServiceCatalogService.QueryValidParameterValues while the user fills in the request)
+UPDATE frs_def_role_policy
+SET definition = jsonb_set(definition::text::jsonb, '{Policy,BusinessObjectRights}',
+    (definition::text::jsonb #> '{Policy,BusinessObjectRights}') || '{"FRS_PriceItem#":{"Rights":1,"DefaultFieldRights":1}}')::text
+WHERE roleid = 'SelfService';

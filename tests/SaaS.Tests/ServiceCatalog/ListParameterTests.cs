@@ -31,6 +31,16 @@ namespace SaaS.Tests.ServiceCatalog
 		}
 
 		[Fact]
+		public void ASelfServiceUserReadsTheValuesOfAnOfferingsListParameter()
+		{
+			var user = new CatalogSession("User1", "SelfService");
+
+			var laptops = SCValidationListController.QueryValidParameterValues(null, HardwareList, null, "Lap", null, null, null, 20, null, user);
+
+			Assert.Equal("Laptop 14 inch", Assert.Single(laptops)[2]);
+		}
+
+		[Fact]
 		public void TheRequestKeepsTheChosenItemsOfItsListParameter()
 		{
 			var updateList = typeof(ServiceRequestController).GetMethod("updateList", BindingFlags.NonPublic | BindingFlags.Static);
