@@ -109,14 +109,14 @@ namespace SaaS.Tests.Records
 				new Ninject.Parameters.ConstructorArgument("sessionService", new FixedSession { SessionContext = session }, true));
 			// a string field matches by containment, a date field compares lt/gt and "eq" is that day
 			var query = new HEAT.WebUI.ClientObjectQuery.Query { ObjectName = "Incident#", Fields = { "Subject" }, FieldFilters = new List<HEAT.WebUI.ClientObjectQuery.QueryFieldFilter> {
-				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "Status", Op = "eq", Value = "Resolved" },
-				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "CreatedDateTime", Op = "lt", Value = "2026-01-02" } } };
+				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "Subject", Op = "eq", Value = "read only" },
+				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "CreatedDateTime", Op = "lt", Value = "2025-03-10" } } };
 
-			var resolved = (HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(query, 0, 0, 20).Data;
+			var readOnly = (HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(query, 0, 0, 20).Data;
 			query.FieldFilters = new List<HEAT.WebUI.ClientObjectQuery.QueryFieldFilter> { new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "CreatedDateTime", Op = "eq", Value = "2025-03-03" } };
 			var sameDay = (HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(query, 0, 0, 20).Data;
 
-			Assert.Equal("Request new monitor cable", resolved.Data.Single()["f0"]);
+			Assert.Equal("Shared drive is read only", readOnly.Data.Single()["f0"]);
 			Assert.Equal(new[] { "Mail client crashes on start", "Shared drive is read only" }, sameDay.Data.Select(r => (string)r["f0"]).OrderBy(t => t));
 		}
 
