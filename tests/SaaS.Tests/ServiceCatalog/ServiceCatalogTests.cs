@@ -114,6 +114,22 @@ namespace SaaS.Tests.ServiceCatalog
 			}
 		}
 
+		[Fact]
+		public void MyRequestsListsOnlyTheSignedInUsersRequests()
+		{
+			var user = new CatalogSession("User1", "SelfService");
+			Func<ISessionContext, string> submit = s => ServiceReqController.SubmitRequest(SoftwareSubscription, null, new Dictionary<string, object> { { "SoftwareName", "Mine" } },
+				null, null, s, () => null, null, null, null).strRequestRecId;
+			string mine = submit(user), admins = submit(_admin);
+			// as GetMyRequests lists them: the grid MyServiceRequests, whose condition is ProfileLink_RecID = $(CurrentUserRecId())
+			Func<ISessionContext, List<string>> myRequests = s => Newtonsoft.Json.Linq.JObject.Parse(new SaaS.WebUI.Handlers.GridData2(
+				new SaaS.WebUI.Handlers.GridParams { GridDefName = "MyServiceRequests", PageSize = 500 }, s).GetRows())["rows"].Select(r => (string)r["f4"]).ToList();
+
+			Assert.Contains(mine, myRequests(user));
+			Assert.DoesNotContain(admins, myRequests(user));
+			Assert.Equal(new[] { admins }, myRequests(_admin).Where(id => id == admins || id == mine));
+		}
+
 		private HEAT.ServiceCatalog.Models.ServiceReq.ServiceRequestResult Submit(string subscriptionId, Dictionary<string, object> parameters)
 		{
 			using (var connection = new Connection(_admin))
