@@ -59,7 +59,7 @@ namespace DataLayer.Security
 		NotFoundSessionObject,
 		NotLoggedIn,
 		Ok = Success,
-		PasswordChangeRequired,
+		PasswordChangeRequired = NotLoggedIn + 1,
 		PasswordExpired,
 		RequestedLoginIsNotAllowed,
 		RoleNoLongerAssigned,

@@ -34,10 +34,10 @@ namespace SaaS.Tests.Hosting
 
 		// a call with a request as WcfHttpContextBehavior makes it current; its path is the application's root, as Mono reads
 		// the settings of a deeper path from the web.config files of the folders above it, which it has none of outside a server
-		private static T Call<T>(Func<T> call)
+		private static T Call<T>(Func<T> call, string url = "http://localhost/KnowledgeManagement/services/KBUpload.svc")
 		{
 			Command.SetThreadLevelCommandTimeout(60); // else read from App.config at each command, which the System.Web context hides
-			HttpContext.Current = SystemWebContext.Create("http://localhost/KnowledgeManagement/services/KBUpload.svc", "", new StringWriter());
+			HttpContext.Current = SystemWebContext.Create(url, "", new StringWriter());
 			try
 			{
 				return call();
@@ -66,6 +66,27 @@ namespace SaaS.Tests.Hosting
 			Assert.Equal("Admin", ManagementInstance.ValidateSession(role.SessionCookie, false).KeyInfo.Role);
 			Assert.NotEqual(HttpAuthStatus.Ok, refused.Status);
 			Assert.Null(refused.SessionCookie);
+		}
+
+		// the tenant is the request's host: at a host that is no tenant the configuration service answers TenantNotFound, which is no PasswordExpired
+		[Fact]
+		public void APIKeyLoginAnswersASessionOfTheKeysUserAndRefusesAnUnknownKeyAndAHostThatIsNoTenant()
+		{
+			const string key = "3C2B1A0F9E8D7C6B5A4938271605F4E3";
+			TenantData.Replace("Bradalin_data_api_key", key, ("Description", "tests"), ("UserRecId", "9E0E23752DDDD4A29C087F402AB51E48"),
+				("RoleRecId", "D149B850534BFFD441FCD63F40BD66F5"), ("GroupName", "Tests"), ("Activated", true));
+			var service = new SessionManagement();
+
+			var login = Call(() => service.APIKeyLoginWithInvoke(new APIKeyLoginRequest { APIKey = key }));
+			var unknown = Call(() => service.APIKeyLoginWithInvoke(new APIKeyLoginRequest { APIKey = "FFFFFFFF9E8D7C6B5A4938271605F4E3" }));
+			var otherHost = Call(() => service.APIKeyLoginWithInvoke(new APIKeyLoginRequest { APIKey = key }), "http://127.0.0.1/ServiceAPI/SessionManagement.svc");
+
+			Assert.Equal(HttpAuthStatus.Ok, login.Status);
+			Assert.Equal("Admin", login.Roles.Single().Name);
+			Assert.Equal("Admin", ManagementInstance.ValidateSession(login.SessionCookie, false).LoginId);
+			Assert.Equal(HttpAuthStatus.Unknown, unknown.Status);
+			Assert.Null(unknown.SessionCookie);
+			Assert.Equal(HttpAuthStatus.Unknown, otherHost.Status);
 		}
 
 		[Fact]
