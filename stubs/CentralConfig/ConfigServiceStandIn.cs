@@ -914,6 +914,7 @@ namespace CentralConfig.StandIn
 				return auth;
 			}
 
+			string role = null;
 			using (var connection = new Connection(cps, Connection.State.Open))
 			{
 				if (!Authentication.IsFurtherConcurrentSessionPossible(result.LoginID, connection, result.IsAuthenticatingUserNamed, null))
@@ -922,9 +923,14 @@ namespace CentralConfig.StandIn
 					auth.LoginId = result.LoginID;
 					return auth;
 				}
+				// the internal services login works in the tenant's administrator role (SecurityAdministration.GetAdminRoleName)
+				if (string.Equals(result.LoginID, ODB.InternalServices, StringComparison.OrdinalIgnoreCase))
+				{
+					role = SecurityAdministration.GetAdminRole(connection);
+				}
 			}
 
-			var session = SuccessAuth(NewSession(result.LoginID, buildVersion, null, isAnonymous, result.TempPassword, cps), cps);
+			var session = SuccessAuth(NewSession(result.LoginID, buildVersion, role, isAnonymous, result.TempPassword, cps), cps);
 			if (TenantFor(tenantId).IsInMaintenanceMode)
 			{
 				// the caller lets only the maintenance users through
