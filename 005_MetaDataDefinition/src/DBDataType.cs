@@ -41,7 +41,6 @@ namespace MetaDataDefinition
 		BitFlag,
 		Blob,
 		Bool,
-		Boolean,
 		Byte,
 		ByteA,
 		ByteDecimal,
@@ -129,7 +128,7 @@ namespace MetaDataDefinition
 		DateCS,
 		DateOnly,
 		DateRange,
-		DateTime,
+		GlobalDateTime,
 		DateTime2,
 		DateTimeOffset,
 		DateTimeWithTimeZone,
@@ -167,7 +166,6 @@ namespace MetaDataDefinition
 		GUID,
 		GenSeqNumber,
 		GlobalDate,
-		GlobalDateTime,
 		GlobalDateTimeZone,
 		GlobalTime,
 		Guid,
@@ -194,9 +192,8 @@ namespace MetaDataDefinition
 		ImageData,
 		InplaceText,
 		InplaceUTF8Text,
-		Int,
+		Integer,
 		Int16,
-		Int32,
 		Int64,
 		Int8,
 		IntegerDecimal,
@@ -354,9 +351,13 @@ namespace MetaDataDefinition
 		varchar,
 		varchar_max,
 
-		// one integer type under the names the field metadata and the code use
-		INT = Int,
-		Integer = Int,
+		// one integer type, one flag type and one date-time type under the names the field metadata ("Integer", "Boolean",
+		// "DateTime") and the code use; placed so that ToString gives the metadata's names
+		INT = Integer,
+		Int = Integer,
+		Int32 = Integer,
+		Boolean = Bool,
+		DateTime = GlobalDateTime,
 
 		// the password type under the name the field metadata ("Password") and the insert's hashing use
 		password = Password
