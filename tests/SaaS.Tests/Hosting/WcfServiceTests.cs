@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using System.Web;
 using DataLayer;
 using SaaS.Tests.Session;
 using SaaS.WebUI;
+using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.Extensions;
 using SaaS.WebUI.KnowledgeManagement.services;
 using SaaS.WebUI.Management;
@@ -107,6 +109,63 @@ namespace SaaS.Tests.Hosting
 			Assert.Equal(HttpStatusCode.InternalServerError, ((HttpResponseMessageProperty)rest.Properties[HttpResponseMessageProperty.Name]).StatusCode);
 			Assert.Equal("user not found", rest.GetBody<string>());
 			Assert.Null(soap);
+		}
+
+		[Fact]
+		public void AdministrationsRulesAndFormsPassTheServiceSerializerAndSavedRulesReadBack()
+		{
+			var service = new SaaS.WebUI.ServiceAPI.Administration();
+			string key = AdminKey();
+			string description = "Stamped " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+			var rules = OverTheWire(Call(() => service.GetBusinessRules(key, "localhost", "Problem#")));
+			rules.BeforeSaveValues[0].Description = description;
+			// SaveBusinessRules' body: its write reads the web settings, which a System.Web context outside a server can't open
+			Meta.Writable.Update(MetaDataDefinition.Revisions.R1.DTO.RuleMetaData.FromDTO(rules), SaaS.Tests.Admin.AdminSession.Admin());
+			var read = Call(() => service.GetBusinessRules(key, "localhost", "Problem#"));
+			var form = OverTheWire(Call(() => service.GetForm(key, "localhost", "Problem.Form")));
+
+			Assert.Equal(description, read.BeforeSaveValues[0].Description);
+			Assert.IsType<MetaDataDefinition.Revisions.R1.ExpressionMetaData.FunctionNode>(read.BeforeSaveValues[0].Expression.Tree);
+			Assert.Contains(form.Controls.Values, c => c is MetaDataDefinition.Revisions.R1.FormDataControlMetaData);
+		}
+
+		[Fact]
+		public void ASeededBusinessObjectsFieldLabelSavesAsAdministrationSavesItAndAStaleCopyIsAConflict()
+		{
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			string label = "Subject " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(
+				BusinessObjectCtrl.GetObjectDefinition(session, "Problem#", new DDLResult()).TableDef);
+			table.Fields["Subject"].DisplayName = label;
+			string json = JsonReadWrite.JsonObject.ObjectToJson(table);
+
+			// Administration.SaveGroupBusinessObject's calls (its session comes from the request, which the test has none of)
+			var checks = BusinessObjectCtrl.PreSaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified, new Dictionary<string, string>());
+			var saved = BusinessObjectCtrl.SaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
+			var stale = BusinessObjectCtrl.PreSaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified, new Dictionary<string, string>());
+
+			Assert.True(checks.Ok, string.Join("; ", checks.Errors));
+			Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			Assert.Equal(label, Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>("Problem#", session).Fields["Subject"].DisplayName);
+			Assert.Contains("Data conflict", stale.Errors.Single());
+		}
+
+		// the way WCF's SOAP endpoint passes a value of the contract: written and read by the data contract serializer
+		private static T OverTheWire<T>(T value)
+		{
+			var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(T));
+			var stream = new MemoryStream();
+			serializer.WriteObject(stream, value);
+			stream.Position = 0;
+			return (T)serializer.ReadObject(stream);
+		}
+
+		private static string AdminKey()
+		{
+			var service = new SessionManagement();
+			var login = Call(() => service.LoginWithInvoke(new LoginRequest { Username = "Admin", Password = "Admin#1234", TenantID = "localhost" }));
+			return Call(() => service.SetRoleWithInvoke(new RoleRequest { SessionCookie = login.SessionCookie, Role = "Admin" })).SessionCookie;
 		}
 
 		private static ObjectCommandData Article(string id, string importSession, string file, params (string Name, string Value)[] fields)

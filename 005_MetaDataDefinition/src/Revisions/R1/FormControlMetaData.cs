@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	// the kinds of control a form holds, which the WCF services' serializer writes and reads under this declared type
+	[KnownType(typeof(FormButtonControlMetaData)), KnownType(typeof(FormCommandButtonControlMetaData)), KnownType(typeof(FormCurrencyControlMetaData)), KnownType(typeof(FormDataControlMetaData)), KnownType(typeof(FormExpressionControlMetaData)), KnownType(typeof(FormFlexListControlControlMetaData)), KnownType(typeof(FormFlexUploadListControlMetaData)), KnownType(typeof(FormLabelControlMetaData)), KnownType(typeof(FormLinkFieldControlMetaData)), KnownType(typeof(FormLinkFieldOnConditionControlMetaData)), KnownType(typeof(FormPictureControlMetaData)), KnownType(typeof(FormProgressBarControlMetaData)), KnownType(typeof(FormRadioButtonControlMetaData)), KnownType(typeof(FormURLButtonControlMetaData)), KnownType(typeof(GridControlMetaData)), KnownType(typeof(SPackageSelectorControlMetaData)), KnownType(typeof(SocialShareControlMetaData))]
 	public class FormControlMetaData : IFormControlMetaData
 	{
 		public string Name { get; set; }

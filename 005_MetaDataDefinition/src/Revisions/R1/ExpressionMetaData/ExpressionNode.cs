@@ -2,12 +2,15 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
 	public partial class ExpressionMetaData
 	{
+		// the nodes an expression is made of, which the WCF services' serializer writes and reads under this declared type
+		[KnownType(typeof(BinaryNode)), KnownType(typeof(CaseItemNode)), KnownType(typeof(CaseNode)), KnownType(typeof(ConditionNode)), KnownType(typeof(FieldNode)), KnownType(typeof(FunctionNode)), KnownType(typeof(LiteralNode)), KnownType(typeof(PlaceHolderNode)), KnownType(typeof(QualifierNode)), KnownType(typeof(RegularExpressionNode)), KnownType(typeof(RelationshipNode)), KnownType(typeof(SelectionNode)), KnownType(typeof(SetNode)), KnownType(typeof(StoredExpressionNode)), KnownType(typeof(SubExpressionNode)), KnownType(typeof(TemplateNode)), KnownType(typeof(UnaryNode))]
 		public abstract class ExpressionNode : IExpressionNode, ICloneable
 		{
 			public NodeKind Kind { get; set; }

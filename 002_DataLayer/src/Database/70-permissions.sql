@@ -1,0 +1,23 @@
+-- 70-permissions.sql: the metadata permissions of the seeded business objects (PermissionMetaData, keyed by TableRef), which
+-- saving a business object reads (MetaDataPermissionsController.ValidatePermissionsOnUpdate: "does not exist" without a
+-- row). Each gets every operation, as new PermissionMetaData(tableRef) of the code when none is stored.
+INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
+SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
+    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
+    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
+    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
+FROM frs_def_tables
+ON CONFLICT (tableref) DO NOTHING;
+
+-- what the designer writes in every business object it makes (BoMetadataController.PreparePrimaryKey, the table's
+-- FieldsPublicEncryption), which saving one compares with (BoChange.FindChangedIndexes: a primary key missing from the stored
+-- definition is an index to add; BusinessObjectValidator.CheckAsymmetricKeys reads FieldsPublicEncryption): the seeded objects
+-- stored without them get them
+UPDATE frs_def_tables SET definition = regexp_replace(definition, '^\s*\{', '{"FieldsPublicEncryption":{},')
+WHERE NOT definition::jsonb ? 'FieldsPublicEncryption';
+UPDATE frs_def_tables SET definition = regexp_replace(definition, '"Indexes"\s*:\s*\{\s*\}', '"Indexes":{"PK_' || tablename || '":'
+    || json_build_object('IndexName', 'PK_' || tablename, 'Unique', true, 'System', true, 'IsClustered', false, 'IsDisabled', false,
+    'IsPrimaryKey', true, 'Origin', 'System', 'Fields', json_build_array(json_build_object('FieldRef', definition::jsonb ->> 'PrimaryKeyFieldRef',
+    'Order', 'Ascending', 'Included', false, 'KeyOrdinal', 1, 'Rank', 0)))::text || '}')
+WHERE definition::jsonb -> 'Indexes' = '{}'::jsonb AND definition::jsonb ->> 'ObjectType' IN ('Abstract', 'Simple')
+  AND definition::jsonb ->> 'PrimaryKeyFieldRef' IS NOT NULL AND to_regclass(lower(tablename)) IS NOT NULL;
