@@ -112,7 +112,11 @@ namespace SaaS.WebUI.Handlers
             IGridMetaData grid = GetGrid();
             var query = new ObjectQuery(_sessionContext);
             ObjectTable table = query.AddTable(grid.TableRef);
+            foreach (JoinMetaData join in grid.Joins ?? new List<JoinMetaData>())
+                query.AddJoin(join.RightTableKey, join.RightTableRef, string.IsNullOrEmpty(join.LeftTableKey) ? table : query.FindObjectTable(join.LeftTableKey), join.JoinKind, join.Condition);
             _gridParams.OnBeforeQuery?.Invoke(query, table);
+            // the grid's joins first: the handlers join more tables from them before the columns and added fields are taken
+            RaiseBeforeColumnMetaDataAdded(query);
 
             Columns.Clear();
             GridQueryFields.Clear();
@@ -167,7 +171,6 @@ namespace SaaS.WebUI.Handlers
 
             AddSorting(query, grid);
             RaiseQueryCreated(query);
-            RaiseBeforeColumnMetaDataAdded(query);
             return query;
         }
 
