@@ -63,6 +63,7 @@ namespace DataLayer
                 case MetaDataDefinition.DBDataType.Int16:
                     return typeof(short);
                 case MetaDataDefinition.DBDataType.Int32:
+                case MetaDataDefinition.DBDataType.Integer:
                     return typeof(int);
                 case MetaDataDefinition.DBDataType.Int64:
                     return typeof(Int64);

@@ -41,6 +41,7 @@ namespace MetaDataDefinition
 		BitFlag,
 		Blob,
 		Bool,
+		Boolean,
 		Byte,
 		ByteA,
 		ByteDecimal,
@@ -128,7 +129,7 @@ namespace MetaDataDefinition
 		DateCS,
 		DateOnly,
 		DateRange,
-		GlobalDateTime,
+		DateTime,
 		DateTime2,
 		DateTimeOffset,
 		DateTimeWithTimeZone,
@@ -166,6 +167,7 @@ namespace MetaDataDefinition
 		GUID,
 		GenSeqNumber,
 		GlobalDate,
+		GlobalDateTime,
 		GlobalDateTimeZone,
 		GlobalTime,
 		Guid,
@@ -192,8 +194,9 @@ namespace MetaDataDefinition
 		ImageData,
 		InplaceText,
 		InplaceUTF8Text,
-		Integer,
+		Int,
 		Int16,
+		Int32,
 		Int64,
 		Int8,
 		IntegerDecimal,
@@ -351,13 +354,9 @@ namespace MetaDataDefinition
 		varchar,
 		varchar_max,
 
-		// one integer type, one flag type and one date-time type under the names the field metadata ("Integer", "Boolean",
-		// "DateTime") and the code use; placed so that ToString gives the metadata's names
-		INT = Integer,
-		Int = Integer,
-		Int32 = Integer,
-		Boolean = Bool,
-		DateTime = GlobalDateTime,
+		// one integer type under the names the field metadata and the code use
+		INT = Int,
+		Integer = Int,
 
 		// the password type under the name the field metadata ("Password") and the insert's hashing use
 		password = Password

@@ -222,6 +222,11 @@ namespace SaaS.WebUI.ServiceAPI
                                             fieldType = Type.GetType("System.Nullable`1[System.Int64]");
                                             break;
                                         }
+                                    case MetaDataDefinition.DBDataType.Integer:
+                                        {
+                                            fieldType = Type.GetType("System.Nullable`1[System.Byte]");
+                                            break;
+                                        }
                                     case MetaDataDefinition.DBDataType.Money:
                                         {
                                             fieldType = Type.GetType("System.Nullable`1[System.Decimal]");
