@@ -55,6 +55,10 @@ namespace SaaS.WebUI
 
 		public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
 		{
+			// Mono opens the metadata (httpGet) endpoint on a WSHttpBinding whose TransactionChannelListener.OnOpen leaves a
+			// TransactionScope over a CommittableTransaction on the pool thread that opened the host; every connection later
+			// opened on that thread would enlist in it (a transaction begun at Open, so StartTransaction fails)
+			serviceHostBase.Opened += (sender, e) => System.Transactions.Transaction.Current = null;
 			foreach (ChannelDispatcher channelDispatcher in serviceHostBase.ChannelDispatchers)
 			{
 				channelDispatcher.ErrorHandlers.Add(this);

@@ -134,5 +134,33 @@ namespace SaaS.Tests.Records
 			Assert.Equal("[{\"id\":\"5838EDF3565465D2ADDC6484CFEEC458\",\"name\":\"PC-0001\",\"type\":\"Computer\"}]",
 				SaaS.WebUI.ResourceView.ResourceViewController.getCIResource(change, session));
 		}
+
+		[Fact]
+		public void AServiceHostOpenedOnARequestThreadLeavesNoAmbientTransactionForTheThreadsNextSave()
+		{
+			var session = RecordSession.Admin();
+			var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			// what Mono's SvcHttpHandler does at a .svc's first call on the request's pool thread: open the service's host with
+			// the web root's nameless service behaviour (metadata over httpGet, WcfHttpContextBehavior)
+			var host = new System.ServiceModel.ServiceHost(typeof(SaaS.WebUI.KnowledgeManagement.services.KBUpload), new System.Uri("http://127.0.0.1:" + port + "/kb"));
+			host.AddServiceEndpoint(typeof(SaaS.WebUI.KnowledgeManagement.services.IKBUpload), new System.ServiceModel.BasicHttpBinding(), "");
+			host.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceMetadataBehavior { HttpGetEnabled = true });
+			host.Description.Behaviors.Add(new SaaS.WebUI.WcfHttpContextBehavior());
+			try
+			{
+				host.Open();
+
+				using (var connection = RecordSession.Open(session))
+				using (var transaction = connection.StartTransaction()) // what ObjectTransaction.Execute starts for a save
+					transaction.Commit();
+			}
+			finally
+			{
+				host.Abort();
+			}
+		}
 	}
 }
