@@ -28,20 +28,27 @@ namespace SaaS.WebUI.ClientData
         public static TreeDataProvider Default { get; } = new TreeDataProvider(new Dictionary<Type, Func<ITreeNode, ITreeQuery>>
         {
             { typeof(MetaDataDefinition.Revisions.R1.TreeSelectBOContainer), n => new BusinessObjectTreeQuery(n) },
-            { typeof(MetaDataDefinition.Revisions.R1.TreeRelationshipContainer), n => new BusinessObjectTreeQuery(n) }
+            { typeof(MetaDataDefinition.Revisions.R1.TreeRelationshipContainer), n => new BusinessObjectTreeQuery(n) },
+            { typeof(MetaDataDefinition.Revisions.R1.TreeSelfRelationshipContainer), n => new BusinessObjectTreeQuery(n) },
+            { typeof(MetaDataDefinition.Revisions.R1.TreeGroupByContainer), n => new BusinessObjectTreeQuery(n) }
         });
 
         public TreeResponse GetChildNodes(TreeNode parent, ITreeContainer container, ISessionContext sessionContext)
         {
             var response = new TreeResponse();
             var children = (container as MetaDataDefinition.Revisions.R1.TreeNode)?.Children;
+            var parentValues = TreeQueryValues.ParentResolver(parent);
+            if (container is MetaDataDefinition.Revisions.R1.TreeSelfRelationshipContainer)
+            {
+                response.Nodes.AddRange(new BusinessObjectTreeQuery((ITreeNode)container, true).GetChildNodes(parent, sessionContext));
+            }
             if (children == null)
             {
                 return response;
             }
             foreach (var child in children)
             {
-                if (child == null)
+                if (child == null || child.ShouldApplyContainer != null && !Convert.ToBoolean(TreeQueryValues.Evaluate(child.ShouldApplyContainer, parentValues, parentValues, sessionContext)))
                 {
                     continue;
                 }

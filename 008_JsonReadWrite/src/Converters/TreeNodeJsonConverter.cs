@@ -7,7 +7,8 @@ namespace JsonReadWrite.Converters
 {
 	/// <summary>
 	/// Reads a tree node as the container class its members show: a self relationship (TreeRelationshipTag), a relationship
-	/// (RelationshipKey or ParentIdProperty), a group-by (GroupByField), a selection of business objects (TableRef), else a literal node.
+	/// (RelationshipKey or ParentIdProperty), a group-by (GroupByField), a selection of business objects (TableRef), else a literal node;
+	/// a container read as TreeContainer keeps only its self-relationship kind, so its records' children are again its records.
 	/// </summary>
 	public class TreeNodeJsonConverter : JsonConverter
 	{
@@ -18,7 +19,7 @@ namespace JsonReadWrite.Converters
 
 		public override bool CanConvert(Type objectType)
 		{
-			return objectType == typeof(TreeNode);
+			return objectType == typeof(TreeNode) || objectType == typeof(TreeContainer);
 		}
 
 		public static Type ResolveType(JObject json)
@@ -52,7 +53,7 @@ namespace JsonReadWrite.Converters
 			}
 
 			JObject json = JObject.Load(reader);
-			object result = Activator.CreateInstance(ResolveType(json));
+			object result = Activator.CreateInstance(objectType == typeof(TreeContainer) && !Has(json, "TreeRelationshipTag") ? objectType : ResolveType(json));
 			using (JsonReader objectReader = json.CreateReader())
 			{
 				serializer.Populate(objectReader, result);

@@ -81,5 +81,28 @@ namespace SaaS.Tests.Workspace
 			Assert.Equal(new[] { "Gateway=vpn.example.test", "Profile=Staff" }, parameters.Select(n => n.Text).OrderBy(t => t));
 			Assert.All(parameters, p => Assert.True(p.Leaf));
 		}
+
+		[Fact]
+		public void ASelfRelationshipContainerListsTopLevelRecordsThenTheRecordsUnderOneAndAGroupByContainerItsDistinctValues()
+		{
+			var session = WorkspaceSession.Admin();
+			var name = TreeSampleController.ParseExpression("$(Name)", session);
+			var sets = new TreeSelfRelationshipContainer { TableRef = "FRS_def_dsm_software#", TreeRelationshipTag = "SoftwareSet", DisplayName = name };
+			var kinds = new TreeGroupByContainer { TableRef = "FRS_def_dsm_software#", GroupByField = "DSMSoftwareType", DisplayName = TreeSampleController.ParseExpression("$(DSMSoftwareType)", session),
+				Children = new List<MetaDataDefinition.Revisions.R1.TreeNode> { new TreeSelectBOContainer { TableRef = "FRS_def_dsm_software#", DisplayName = name,
+					FilterExpression = TreeSampleController.ParseExpression("$(DSMSoftwareType == [OtherObject]Id)", session) } } };
+			System.Func<object, ITreeContainer> sent = c => (ITreeContainer)JsonObject.JsonToObject(typeof(TreeContainer), c.ObjectToJson());
+
+			var top = TreeDataProvider.Default.GetChildNodes(new HEAT.WebUI.ClientObjectQuery.TreeNode(),
+				sent(TreeQueryUtils.AsContainer(new TreeMetaData { Roots = new List<MetaDataDefinition.Revisions.R1.TreeNode> { sets, kinds } })), session).Nodes;
+			var inOfficeSet = TreeDataProvider.Default.GetChildNodes(top.Single(n => n.Text == "Office Set"), sent(sets), session).Nodes;
+			var ofKindSet = TreeDataProvider.Default.GetChildNodes(top.Single(n => n.Id == "SoftwareSet"), sent(kinds), session).Nodes;
+
+			Assert.DoesNotContain(top, n => n.Text == "Text Editor");
+			Assert.Equal(new[] { "Text Editor" }, inOfficeSet.Select(n => n.Text));
+			Assert.False(inOfficeSet[0].Leaf);
+			Assert.Equal(1, top.Count(n => n.Text == "SoftwarePackage"));
+			Assert.Equal(new[] { "Office Set" }, ofKindSet.Select(n => n.Text));
+		}
 	}
 }

@@ -11,12 +11,17 @@ namespace SaaS.WebUI.ClientData.Tree
     /// <summary>
     /// The query of a business object container: the records of TableRef (a selection), or the records related to the parent
     /// node's TableRef record through RelationshipKey ("RelatedTableRef.Tag"; the parent record's id is the parent's
-    /// ParentIdProperty value, else the parent node's id), limited by the node's filter expression.
+    /// ParentIdProperty value, else the parent node's id), limited by the node's filter expression; of a self-relationship container,
+    /// the records whose parent-id field (of TreeRelationshipTag) holds the parent record's id, the top-level ones (no parent) when
+    /// not nested in itself and without ParentIdProperty; of a group-by container, the distinct values of GroupByField.
     /// </summary>
     public class BusinessObjectTreeQuery : BaseTreeQuery
     {
-        public BusinessObjectTreeQuery(ITreeNode nodeMeta) : base(nodeMeta)
+        private readonly bool nested;
+
+        public BusinessObjectTreeQuery(ITreeNode nodeMeta, bool nested = false) : base(nodeMeta)
         {
+            this.nested = nested;
         }
 
         protected override DataQuery CreateQuery(ITreeContainer container, ISessionContext sessionContext)
@@ -33,6 +38,15 @@ namespace SaaS.WebUI.ClientData.Tree
                 var parentIdField = q.Query.AddField(q.ParentTable.TableKey, q.ParentTable.Table.PrimaryKeyFieldRef);
                 q.Query.AddWhere(r => r.of[parentIdField] == (DataValue)parentId);
             }
+            var self = nodeMeta as TreeSelfRelationshipContainer;
+            if (self != null)
+            {
+                string idField, parentIdField;
+                TreeQuery.GetTreeIdFieldsFromRelTag(q.Table.Table, self.TreeRelationshipTag, sessionContext, out idField, out parentIdField);
+                var field = q.Query.AddField(q.Table.TableKey, parentIdField);
+                string parentId = nested || self.ParentIdProperty != null ? otherWhereResolver.GetValue(self.ParentIdProperty ?? "Id") as string : null;
+                q.Query.AddWhere(parentId == null ? (System.Linq.Expressions.Expression<System.Func<Record, bool>>)(r => r.of[field].IsNull()) : r => r.of[field] == (DataValue)parentId);
+            }
             if (whereExpr != null)
             {
                 q.Query.AddWhere(ExpressionToSQL.GetSQLExpression<bool>(whereExpr, new QueryFieldResolver(q.Table.TableKey), otherWhereResolver, sessionContext));
@@ -44,6 +58,7 @@ namespace SaaS.WebUI.ClientData.Tree
             public readonly ObjectQuery Query;
             public readonly ObjectTable Table;
             public readonly ObjectTable ParentTable;
+            private readonly string groupByField;
             private readonly ISessionContext sessionContext;
 
             public RecordQuery(ITreeNode nodeMeta, ISessionContext sessionContext)
@@ -53,7 +68,9 @@ namespace SaaS.WebUI.ClientData.Tree
                 var relationship = nodeMeta as TreeRelationshipContainer;
                 if (relationship == null)
                 {
-                    Table = Query.AddTable(((TreeSelectBOContainer)nodeMeta).TableRef);
+                    groupByField = (nodeMeta as TreeGroupByContainer)?.GroupByField;
+                    Query.Distinct = groupByField != null;
+                    Table = Query.AddTable((nodeMeta as TreeSelectBOContainer)?.TableRef ?? (nodeMeta as TreeSelfRelationshipContainer)?.TableRef ?? ((TreeGroupByContainer)nodeMeta).TableRef);
                 }
                 else
                 {
@@ -65,13 +82,13 @@ namespace SaaS.WebUI.ClientData.Tree
 
             public override FieldMapping AddIdField()
             {
-                foreach (var field in Table.Table.Fields.Values.Where(f => f.Stored))
+                foreach (var field in Table.Table.Fields.Values.Where(f => f.Stored && (groupByField == null || f.FieldName == groupByField)))
                 {
                     AddField(field.FieldName);
                 }
                 return new FieldMapping
                 {
-                    Expression = TreeSampleController.ParseExpression("$(" + Table.Table.PrimaryKeyFieldRef + ")", sessionContext, Table.Table.TableRef, false),
+                    Expression = TreeSampleController.ParseExpression("$(" + (groupByField ?? Table.Table.PrimaryKeyFieldRef) + ")", sessionContext, Table.Table.TableRef, false),
                     FieldProperty = TreeNodeFieldProperty.Id
                 };
             }

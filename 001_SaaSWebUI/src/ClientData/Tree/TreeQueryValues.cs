@@ -28,7 +28,8 @@ namespace SaaS.WebUI.ClientData.Tree
         }
 
         /// <summary>
-        /// The parent's field values plus the node's fetch fields (a literal value or the value of the source expression).
+        /// The parent's field values plus the node's fetch fields (a literal value, the value of the source expression, else the
+        /// record's field of the target's name).
         /// </summary>
         public static Dictionary<string, object> FetchFieldValues(ITreeNode nodeMeta, IFieldResolver record, IFieldResolver parent, HEAT.WebUI.ClientObjectQuery.TreeNode parentNode, ISessionContext sessionContext)
         {
@@ -46,7 +47,7 @@ namespace SaaS.WebUI.ClientData.Tree
                 }
                 values[field.TargetField] = field.SourceExpression != null
                     ? Evaluate(field.SourceExpression, record, parent, sessionContext)
-                    : field.LiteralValue;
+                    : field.LiteralValue ?? (record == parent ? null : record.GetValue(field.TargetField));
             }
             return values;
         }
@@ -64,7 +65,7 @@ namespace SaaS.WebUI.ClientData.Tree
         public static bool IsLeaf(ITreeNode nodeMeta)
         {
             var children = (nodeMeta as MetaDataDefinition.Revisions.R1.TreeNode)?.Children;
-            return children == null || children.Count == 0;
+            return !(nodeMeta is TreeSelfRelationshipContainer) && (children == null || children.Count == 0);
         }
     }
 }
