@@ -82,7 +82,33 @@ namespace ServiceManager.ODataQueryMapper
                 return MapComparison(binary, join);
             }
 
+            var call = node as SingleValueFunctionCallNode;
+            if (call != null && (call.Name == "startswith" || call.Name == "contains"))
+            {
+                return MapFunctionCall(call, join);
+            }
+
             throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "The OData filter node '{0}' is not supported.", node.Kind));
+        }
+
+        // the query's "->" condition is LIKE 'value%' with the value's '%' left a wildcard, so contains is "->" of '%value'
+        private static ObjectQueryDefinition.RuleClass MapFunctionCall(SingleValueFunctionCallNode call, string join)
+        {
+            var arguments = call.Parameters.OfType<SingleValueNode>().Select(Unwrap).ToList();
+            var property = arguments[0] as SingleValuePropertyAccessNode;
+            var constant = arguments[1] as ConstantNode;
+            if (property == null || constant == null || constant.Value == null)
+            {
+                throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "Only {0}(property, constant) is supported in $filter.", call.Name));
+            }
+
+            return new ObjectQueryDefinition.RuleClass
+            {
+                Join = join,
+                Field = property.Property.Name,
+                Condition = "->",
+                Value = (call.Name == "contains" ? "%" : "") + ToText(constant.Value)
+            };
         }
 
         private static ObjectQueryDefinition.RuleClass MapComparison(BinaryOperatorNode binary, string join)

@@ -6,6 +6,9 @@ using System.Net.Http;
 using System.Text;
 using System.Web.Http;
 using DataLayer;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Query;
 using Microsoft.OData.Edm;
 using SaaS.Tests.Records;
 using SaaS.WebUI;
@@ -85,6 +88,22 @@ namespace SaaS.Tests.RestApi
 			Assert.Equal("Journal", navigation.ToEntityType().Name);
 			Assert.Equal(EdmMultiplicity.Many, navigation.TargetMultiplicity());
 			Assert.Equal("Journal", model.EntityContainer.FindEntitySet("IncidentContainsJournal").EntityType().Name);
+		}
+
+		[Fact]
+		public void AListFilteredByStartsWithAndContainsReadsTheMatchingIncidents()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
+			var configuration = new HttpConfiguration();
+			configuration.EnableDependencyInjection();
+			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Cannot') and contains(Subject,'VPN')");
+			request.SetConfiguration(configuration);
+			var options = new ODataQueryOptions(new ODataQueryContext(model, model.FindDeclaredType("ServiceManager.Incident"), null), request);
+
+			var list = new RetrieveDataHelper().GetBusinessObjectList(session, "Incident", options, out long count);
+
+			Assert.Equal(new object[] { "Cannot connect to VPN" }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "Subject").Value).ToArray());
 		}
 
 		[Fact]
