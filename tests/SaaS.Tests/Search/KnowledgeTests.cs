@@ -36,5 +36,15 @@ namespace SaaS.Tests.Search
 			Assert.Equal(2, mine.Rating);
 			Assert.Single(KnowledgeController.GetFeedbacksByArticleId(article.RecId, session), f => f.UserId == "User1");
 		}
+	
+
+		[Fact]
+		public void KnowledgeBrowseGridListsTheArticles()
+		{
+			// Knowledge.asmx GetArticles lists the articles through the grid WebUI.KnowledgeBase
+			var rows = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "WebUI.KnowledgeBase", PageSize = 50 }, Admin).GetRows();
+			Assert.Contains("Clearing a stalled print queue", rows);
+			Assert.Contains("How to connect to the VPN", rows);
+		}
 	}
 }

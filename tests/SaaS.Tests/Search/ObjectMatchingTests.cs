@@ -45,5 +45,48 @@ namespace SaaS.Tests.Search
 			ObjectMatchingController.DeleteObjectMatching(matching.Name, session, null);
 			Assert.True(ObjectMatchingController.IsNameUnique(matching.Name, session));
 		}
+	
+
+		[Fact]
+		public void OverloadedServiceReadsAListInsideAnObjectParameter()
+		{
+			// AdminAPI InsertObjectMathcing posts an object matching with its search sources to the overloaded-method handler
+			var json = "{\"objectMatching\":{\"Name\":\"Badges\",\"SearchSources\":[{\"SourceName\":\"Incident\",\"SourceConfig\":{\"TableRef\":\"Incident#\"}}]}}";
+			var methods = typeof(Matchings).GetMethods().Where(m => m.IsDefined(typeof(System.Web.Services.WebMethodAttribute), false)).ToList();
+			var handlerType = typeof(SaaS.WebUI.OverloadedWebMethodHandlerFactory).GetNestedType("OverloadedWebMethodHandler", System.Reflection.BindingFlags.NonPublic);
+			var handler = (System.Web.IHttpHandler)System.Activator.CreateInstance(handlerType, typeof(Matchings), methods, "Insert");
+			var output = new System.IO.StringWriter();
+			var context = new System.Web.HttpContext(new JsonPost(json, output));
+			handler.ProcessRequest(context);
+			context.Response.Flush();
+			Assert.Contains("\"d\":\"Badges: Incident#\"", output.ToString());
+		}
+
+		public class Matchings
+		{
+			[System.Web.Services.WebMethod]
+			public string Insert(ObjectMatching objectMatching) => objectMatching.Name + ": " + objectMatching.SearchSources.Single().SourceConfig.TableRef;
+
+			[System.Web.Services.WebMethod(MessageName = "InsertByName")]
+			public string Insert(string name) => name;
+		}
+
+		private class JsonPost : System.Web.Hosting.SimpleWorkerRequest
+		{
+			private readonly byte[] _body;
+
+			public JsonPost(string json, System.IO.TextWriter output) : base("/", System.IO.Path.GetTempPath(), "Service.asmx", "", output)
+			{
+				_body = System.Text.Encoding.UTF8.GetBytes(json);
+			}
+
+			public override string GetHttpVerbName() => "POST";
+
+			public override byte[] GetPreloadedEntityBody() => _body;
+
+			public override bool IsEntireEntityBodyIsPreloaded() => true;
+
+			public override string GetKnownRequestHeader(int index) => index == HeaderContentLength ? _body.Length.ToString() : index == HeaderContentType ? "application/json" : null;
+		}
 	}
 }
