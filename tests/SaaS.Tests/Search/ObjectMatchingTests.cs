@@ -62,6 +62,28 @@ namespace SaaS.Tests.Search
 			Assert.Contains("\"d\":\"Badges: Incident#\"", output.ToString());
 		}
 
+		[Fact]
+		public void SharePointSourceAnswersTheSiteDocumentsHoldingEveryQueryWord()
+		{
+			// the SharePoint site behind an object matching's SharePoint source: its search.asmx is the stand-in stubs/SharePoint
+			SharePointStandIn.SharePointSearchModule.Start();
+			var site = "http://127.0.0.1:8194/sites/om-" + System.Guid.NewGuid().ToString("N");
+			using (var web = new System.Net.WebClient())
+			{
+				web.UploadString(site + "/_standin/documents", "{\"title\":\"VPN setup\",\"url\":\"" + site + "/vpn.docx\",\"text\":\"Install the client\"}");
+				web.UploadString(site + "/_standin/documents", "{\"title\":\"Printer driver\",\"url\":\"" + site + "/printer.docx\",\"text\":\"The VPN is not needed\"}");
+			}
+			using (var search = new SaaS.WebUI.Services.SharePointSearch())
+			{
+				Assert.True(search.IsServiceAvailable(site, null));
+				var found = search.Query(site, null, "vpn client", new SaaS.WebUI.Services.SharePointSearch.SearchQueryParameters());
+				Assert.Equal("SUCCESS", found.Status);
+				Assert.Equal(new[] { "VPN setup", site + "/vpn.docx" }, found.Documents.Single().Properties.Where(p => p.Name != "RANK").Select(p => p.Value));
+				Assert.Equal("ERROR_NO_RESULTS_FOUND", search.Query(site, null, "scanner", null).Status);
+				Assert.Throws<System.Net.WebException>(() => search.IsServiceAvailable("http://127.0.0.1:8199/sites/kb", null));
+			}
+		}
+
 		public class Matchings
 		{
 			[System.Web.Services.WebMethod]
