@@ -283,6 +283,8 @@ namespace DataLayer
         }
       }
 
+      // the runtime factory reads the action's type; a rule may carry it only on itself (the search-index rules do)
+      businessRuleDef.ActionDefinition.ActionType = businessRuleDef.ActionDefinition.ActionType ?? businessRuleDef.ActionType;
       triggeredActions.Add(new TriggeredAction()
       {
         Name = businessRuleDef.Name,

@@ -87,7 +87,7 @@ namespace SaaS.Tests.Integrations
 		{
 			var session = RecordSession.Admin();
 			string recId = FirstIncident(session);
-			var action = new SaaS.ComponentConfigDefinition.ScriptActionDef
+			var action = new SaaS.WebUI.Action.ScriptActionDef
 			{
 				ExecutionIsAllowed = true,
 				ActionDef = new MetaDataDefinition.Revisions.R1.ScriptActionMetaData { TableRef = "Incident#", ExecScript = "record.Symptom = 'Seen: ' + record.Subject;" }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DataLayer;
 using ServiceManager.ElasticSearch;
 using Xunit;
 
@@ -44,6 +45,40 @@ namespace SaaS.Tests.Search
 		{
 			var answer = SearchAPI.UpdateIndex(new List<ElasticSearchSearchItem> { Item("Incident#", "B1", "VPN down") }, "tenant-q3", "SelfService");
 			Assert.Equal(ElasticSearchOperationResult.Failed, answer.Status);
+		}
+
+		[Fact]
+		public void ASearchIndexRuleTypedOnlyOnTheRuleRunsAsAScriptActionWhenAnIncidentIsSaved()
+		{
+			// as ElasticSearchController.InsertBusinessRule writes it: "Script" on the rule, no type on its action
+			var rule = new SaaS.ComponentConfigDefinition.BusinessRuleDef
+			{
+				Name = "[Incident#]Q3 index rule", TableRef = "Incident#", ActionType = "Script", TriggerEvent = SaaS.ComponentConfigDefinition.BusinessRuleDef.Event.Insert,
+				ActionDefinition = new MetaDataDefinition.Revisions.R1.ScriptActionMetaData { TableRef = "Incident#", ExecScript = "record.Symptom = 'indexed';" }
+			};
+			var session = SaaS.Tests.Records.RecordSession.Admin();
+			var response = new SaveAndActionResponse();
+			System.InvalidOperationException refused;
+			using (var connection = SaaS.Tests.Records.RecordSession.Open(session))
+			{
+				connection.StartTransaction();
+				using (var insert = new Insert("Frs_def_businessrules") { Connection = connection })
+				{
+					insert.SetValue("RecId", ODB.NewGuid());
+					insert.SetValue("Name", rule.Name);
+					insert.SetValue("TableRef", rule.TableRef);
+					insert.SetValue("ActionType", rule.ActionType);
+					insert.SetValue("Disable", false);
+					insert.SetValue("Definition", JsonReadWrite.JsonObject.ObjectToJson(rule));
+					insert.Execute();
+				}
+				var transaction = new ObjectTransaction(session, connection);
+				transaction.AddInsert(true, "Incident#", "(new1)", new Dictionary<string, object> { { "Subject", "Plotter toner smears" } }, response.errors);
+				refused = Assert.Throws<System.InvalidOperationException>(() => transaction.Execute(response.errors, new ExecuteAction(), response));
+			}
+
+			// the script runtime is reached; here, outside the script host, it refuses to run the script
+			Assert.Equal("Script execution is not allowed for this action.", refused.Message);
 		}
 
 		private static ElasticSearchSearchItem Item(string tableRef, string id, string subject)

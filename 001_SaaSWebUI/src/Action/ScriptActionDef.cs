@@ -4,8 +4,9 @@ using System.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using SaaS.ComponentConfigDefinition;
 
-namespace SaaS.ComponentConfigDefinition
+namespace SaaS.WebUI.Action
 {
     public class ScriptActionDef : SystemActionDef
     {
