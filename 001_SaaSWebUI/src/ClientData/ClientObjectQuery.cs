@@ -213,6 +213,7 @@ namespace SaaS.WebUI.ClientData
                 case DBDataType.Byte:
                 case DBDataType.Int16:
                 case DBDataType.Int32:
+                case DBDataType.Integer:
                 case DBDataType.Int64:
                 case DBDataType.UInt32:
                 case DBDataType.Double:
@@ -228,6 +229,7 @@ namespace SaaS.WebUI.ClientData
                 default:
                     return "string";
                 case DBDataType.Bool:
+                case DBDataType.Boolean:
                     return "boolean";
                 case DBDataType.TextBlob:
                 case DBDataType.XmlBlob:

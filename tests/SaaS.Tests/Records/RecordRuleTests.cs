@@ -120,6 +120,28 @@ namespace SaaS.Tests.Records
 			Assert.Equal(new[] { "Mail client crashes on start", "Shared drive is read only" }, sameDay.Data.Select(r => (string)r["f0"]).OrderBy(t => t));
 		}
 
+		[Fact]
+		public void ObjectQueryFiltersFlagAndNumberFieldsByValueAndAnswersTheirValues()
+		{
+			var session = RecordSession.Admin();
+			for (int i = 0; SaaS.WebUI.NinjectUtils.Application == null && i < 2; i++)
+				try { SaaS.WebUI.NinjectUtils.RegisterModules(null); } catch (System.TypeLoadException) { }
+			var controller = Ninject.ResolutionExtensions.Get<SaaS.WebUI.MVC.DirectControllers.ObjectQueryController>(SaaS.WebUI.NinjectUtils.Kernel,
+				new Ninject.Parameters.ConstructorArgument("sessionService", new FixedSession { SessionContext = session }, true));
+			// the metadata's Boolean and Integer fields compare as flag and number (not LIKE); numbers, flags and dates come back
+			var query = new HEAT.WebUI.ClientObjectQuery.Query { ObjectName = "Incident#", Fields = { "Subject", "IncidentNumber", "IsWorkAround", "LastModDateTime" },
+				FieldFilters = new List<HEAT.WebUI.ClientObjectQuery.QueryFieldFilter> {
+				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "IsWorkAround", Op = "eq", Value = "false" },
+				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "IncidentNumber", Op = "gt", Value = "44003" },
+				new HEAT.WebUI.ClientObjectQuery.QueryFieldFilter { FieldName = "IncidentNumber", Op = "lt", Value = "44006" } } };
+
+			var rows = ((HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(query, 0, 0, 20).Data).Data.OrderBy(r => r["f1"]).ToList();
+
+			Assert.Equal(new object[] { 44004, 44005 }, rows.Select(r => r["f1"]));
+			Assert.All(rows, r => Assert.Equal(false, r["f2"]));
+			Assert.Equal(new System.DateTime(2025, 4, 7), ((System.DateTime)rows[0]["f3"]).Date);
+		}
+
 		private class FixedSession : HEAT.WebUI.ISimpleSessionService
 		{
 			public ISessionContext SessionContext { get; set; }

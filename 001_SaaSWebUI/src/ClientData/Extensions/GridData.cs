@@ -234,6 +234,7 @@ namespace SaaS.WebUI.ClientData.Extensions
                     // in this cases, DBDataValue will know the date format, so we just return DateTime instance
                     case DBDataType.GlobalDate:
                     case DBDataType.GlobalDateTime:
+                    case DBDataType.DateTime:
                     case DBDataType.GlobalDateTimeZone:
                     case DBDataType.GlobalTime:
                     case DBDataType.LocalDate:
@@ -241,10 +242,12 @@ namespace SaaS.WebUI.ClientData.Extensions
                         break;
 
                     case DBDataType.Bool:
+                    case DBDataType.Boolean:
                         result = v.FetchBool();
                         break;
 
                     case DBDataType.Int32:
+                    case DBDataType.Integer:
                         result = v.FetchInt();
                         break;
 
