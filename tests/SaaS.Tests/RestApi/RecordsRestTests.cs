@@ -97,13 +97,13 @@ namespace SaaS.Tests.RestApi
 			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
 			var configuration = new HttpConfiguration();
 			configuration.EnableDependencyInjection();
-			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Cannot') and contains(Subject,'VPN')");
+			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Shared') and contains(Subject,'read only')");
 			request.SetConfiguration(configuration);
 			var options = new ODataQueryOptions(new ODataQueryContext(model, model.FindDeclaredType("ServiceManager.Incident"), null), request);
 
 			var list = new RetrieveDataHelper().GetBusinessObjectList(session, "Incident", options, out long count);
 
-			Assert.Equal(new object[] { "Cannot connect to VPN" }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "Subject").Value).ToArray());
+			Assert.Equal(new object[] { "Shared drive is read only" }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "Subject").Value).ToArray());
 		}
 
 		[Fact]
