@@ -35,7 +35,7 @@ namespace SqlServerStandIn
 				{
 					string key = KeyValues(pex.Detail);
 					string constraint = pex.ConstraintName ?? "";
-					if (constraint.EndsWith("_pkey", StringComparison.OrdinalIgnoreCase))
+					if (constraint.EndsWith("_pkey", StringComparison.OrdinalIgnoreCase) || constraint.StartsWith("PK_", StringComparison.OrdinalIgnoreCase))
 						return CreateSqlException(2627, 14, $"Violation of PRIMARY KEY constraint '{constraint}'. Cannot insert duplicate key in object 'dbo.{table}'. The duplicate key value is ({key}).", pex);
 					return CreateSqlException(2601, 14, $"Cannot insert duplicate key row in object 'dbo.{table}' with unique index '{constraint}'. The duplicate key value is ({key}).", pex);
 				}

@@ -203,16 +203,16 @@ CREATE VIEW sys.tables AS SELECT * FROM sys.objects WHERE type = 'U';
 -- the tenant's tables have no T-SQL triggers
 CREATE VIEW sys.triggers AS SELECT name, object_id, parent_object_id FROM sys.objects WHERE false;
 CREATE FUNCTION object_definition(integer) RETURNS citext LANGUAGE sql STABLE AS 'SELECT NULL::citext';
--- OBJECTPROPERTY: CnstIsClustKey (a primary key is the clustered key, as SQL Server makes it by default)
+-- OBJECTPROPERTY: CnstIsClustKey (a key is clustered when its index is: PostgreSQL's CLUSTER; the translator drops [NON]CLUSTERED)
 CREATE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
-SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN (SELECT x.indisprimary::int FROM pg_index x WHERE x.indexrelid = id) END
+SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN (SELECT x.indisclustered::int FROM pg_index x WHERE x.indexrelid = id) END
 $$;
 -- sys.columns, sys.indexes, sys.index_columns: the schema reader's columns and indexes of a table (SchemaQuery)
 CREATE VIEW sys.columns AS SELECT a.attrelid::int AS object_id, a.attnum::int AS column_id, a.attname::citext AS name
 FROM pg_attribute a WHERE a.attnum > 0 AND NOT a.attisdropped;
 CREATE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
-    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
-    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    (CASE WHEN x.indisclustered THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisclustered THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
     pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key
 FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
 CREATE VIEW sys.index_columns AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, k.attnum::int AS column_id,
@@ -276,8 +276,8 @@ FROM information_schema.referential_constraints;
 -- (is_unique_constraint=1 OR is_primary_key=1) ...) around its key changes, SCHEMA_ID(name), COL_NAME, the views and
 -- constraints of the sys catalog
 CREATE OR REPLACE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.indexrelid::int AS index_id, i.relname::citext AS name,
-    (CASE WHEN x.indisprimary THEN 1 ELSE 2 END) AS type,
-    (CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
+    (CASE WHEN x.indisclustered THEN 1 ELSE 2 END) AS type,
+    (CASE WHEN x.indisclustered THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END)::citext AS type_desc, x.indisunique AS is_unique, false AS is_disabled,
     pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key,
     EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = x.indexrelid AND k.contype = 'u') AS is_unique_constraint
 FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;

@@ -111,8 +111,8 @@ CREATE OR REPLACE VIEW sys.fulltext_catalogs AS SELECT 1 AS fulltext_catalog_id,
 CREATE OR REPLACE FUNCTION schema_name(schema_id integer) RETURNS citext LANGUAGE sql STABLE AS $$SELECT nspname::citext FROM pg_namespace WHERE oid = schema_id$$;
 -- OBJECTPROPERTY(constraint, 'CnstIsClustKey') of a key constraint (sys.key_constraints object_id), besides that of its index
 CREATE OR REPLACE FUNCTION objectproperty(id integer, property text) RETURNS integer LANGUAGE sql STABLE AS $$
-SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN COALESCE((SELECT x.indisprimary::int FROM pg_index x WHERE x.indexrelid::int = id),
-    (SELECT x.indisprimary::int FROM pg_constraint k JOIN pg_index x ON x.indexrelid = k.conindid WHERE k.oid::int = id)) END
+SELECT CASE WHEN lower(property) = 'cnstisclustkey' THEN COALESCE((SELECT x.indisclustered::int FROM pg_index x WHERE x.indexrelid::int = id),
+    (SELECT x.indisclustered::int FROM pg_constraint k JOIN pg_index x ON x.indexrelid = k.conindid WHERE k.oid::int = id)) END
 $$;
 CREATE OR REPLACE FUNCTION object_name(id integer) RETURNS citext LANGUAGE sql STABLE AS $$SELECT name FROM sys.objects WHERE object_id = id LIMIT 1$$;
 

@@ -9,7 +9,21 @@ SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps'
 FROM frs_def_tables
 ON CONFLICT (tableref) DO NOTHING;
 
--- what the designer writes in every business object it makes, the table's FieldsPublicEncryption, which saving one reads
--- (BusinessObjectValidator.CheckAsymmetricKeys): the seeded objects stored without it get it
+-- what the designer writes in every business object it makes (BoMetadataController.PreparePrimaryKey, the table's
+-- FieldsPublicEncryption), which saving one compares with (BoChange.FindChangedIndexes: a primary key missing from the stored
+-- definition is an index to add; BusinessObjectValidator.CheckAsymmetricKeys reads FieldsPublicEncryption): the seeded objects
+-- stored without them get them
 UPDATE frs_def_tables SET definition = regexp_replace(definition, '^\s*\{', '{"FieldsPublicEncryption":{},')
 WHERE NOT definition::jsonb ? 'FieldsPublicEncryption';
+UPDATE frs_def_tables SET definition = regexp_replace(definition, '"Indexes"\s*:\s*\{\s*\}', '"Indexes":{"PK_' || tablename || '":'
+    || json_build_object('IndexName', 'PK_' || tablename, 'Unique', true, 'System', true, 'IsClustered', false, 'IsDisabled', false,
+    'IsPrimaryKey', true, 'Origin', 'System', 'Fields', json_build_array(json_build_object('FieldRef', definition::jsonb ->> 'PrimaryKeyFieldRef',
+    'Order', 'Ascending', 'Included', false, 'KeyOrdinal', 1, 'Rank', 0)))::text || '}')
+WHERE definition::jsonb -> 'Indexes' = '{}'::jsonb AND definition::jsonb ->> 'ObjectType' IN ('Abstract', 'Simple')
+  AND definition::jsonb ->> 'PrimaryKeyFieldRef' IS NOT NULL AND (SELECT relkind FROM pg_class WHERE oid = to_regclass(lower(tablename))) = 'r';
+-- and those tables' own keys carry that name, as the designer's tables have theirs: the schema sync (DBMaintain.SyncDbSctructure)
+-- matches the keys it reads from the database with the definition's indexes by name
+DO $$ DECLARE k record; BEGIN
+FOR k IN SELECT DISTINCT ON (c.conrelid) c.conrelid::regclass AS rel, c.conname, 'PK_' || d.tablename AS name FROM frs_def_tables d
+    JOIN pg_constraint c ON c.conrelid = to_regclass(lower(d.tablename)) AND c.contype = 'p' WHERE d.definition::jsonb -> 'Indexes' ? ('PK_' || d.tablename)
+LOOP EXECUTE format('ALTER TABLE %s RENAME CONSTRAINT %I TO %I', k.rel, k.conname, k.name); END LOOP; END $$;

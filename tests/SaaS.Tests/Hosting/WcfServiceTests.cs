@@ -155,6 +155,27 @@ namespace SaaS.Tests.Hosting
 			Assert.Contains(form.Controls.Values, c => c is MetaDataDefinition.Revisions.R1.FormDataControlMetaData);
 		}
 
+		[Fact]
+		public void ASeededBusinessObjectsFieldLabelSavesAsAdministrationSavesItAndAStaleCopyIsAConflict()
+		{
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			string label = "Subject " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(
+				BusinessObjectCtrl.GetObjectDefinition(session, "Problem#", new DDLResult()).TableDef);
+			table.Fields["Subject"].DisplayName = label;
+			string json = JsonReadWrite.JsonObject.ObjectToJson(table);
+
+			// Administration.SaveGroupBusinessObject's calls (its session comes from the request, which the test has none of)
+			var checks = BusinessObjectCtrl.PreSaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified, new Dictionary<string, string>());
+			var saved = BusinessObjectCtrl.SaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
+			var stale = BusinessObjectCtrl.PreSaveBusinessObject(session, json, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified, new Dictionary<string, string>());
+
+			Assert.True(checks.Ok, string.Join("; ", checks.Errors));
+			Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			Assert.Equal(label, Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>("Problem#", session).Fields["Subject"].DisplayName);
+			Assert.Contains("Data conflict", stale.Errors.Single());
+		}
+
 		// the way WCF's SOAP endpoint passes a value of the contract: written and read by the data contract serializer
 		private static T OverTheWire<T>(T value)
 		{
