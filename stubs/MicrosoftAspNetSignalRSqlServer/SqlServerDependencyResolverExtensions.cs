@@ -1,4 +1,5 @@
-// Stand-in for the Microsoft.AspNet.SignalR.SqlServer package (SQL Server scale-out backplane).
+// Stand-in for the Microsoft.AspNet.SignalR.SqlServer package (SQL Server scale-out backplane): this machine is a farm of one,
+// so no backplane is set and the hub's messages stay on SignalR's own in-memory message bus.
 using System;
 
 namespace Microsoft.AspNet.SignalR
@@ -11,7 +12,7 @@ namespace Microsoft.AspNet.SignalR
 				throw new ArgumentNullException(nameof(resolver));
 			if (string.IsNullOrEmpty(connectionString))
 				throw new ArgumentNullException(nameof(connectionString));
-			throw new NotImplementedException();
+			return resolver;
 		}
 	}
 }
