@@ -57,6 +57,7 @@ namespace CentralConfig.StandIn
 		/// <summary>appSettings keys: the API base address of the landscape, and its asset-import endpoints as Type=QueryString pairs separated by ';'.</summary>
 		public const string UnoApiBaseUriKey = "StandIn.UnoApiBaseUri";
 		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
+		public const string NeuronsFieldsUrlKey = "StandIn.NeuronsFieldsURL";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -1425,9 +1426,10 @@ namespace CentralConfig.StandIn
 			return null;
 		}
 
+		/// <summary>The Neurons fields API of ticket classification (setting StandIn.NeuronsFieldsURL).</summary>
 		public TicketClassificationConfiguration GetTicketClassificationConfiguration()
 		{
-			return null;
+			return new TicketClassificationConfiguration { NeuronsFieldsURL = Setting(NeuronsFieldsUrlKey) };
 		}
 
 		public DSMIntegrationConfig GetDSMIntegrationConfig()

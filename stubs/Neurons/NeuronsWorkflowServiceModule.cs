@@ -2,7 +2,8 @@
 // that runs Neurons workflows on the tenant's records. The program calls it over HTTP with the caller's session key as
 // Authorization (HEAT.WebUI.NeuronWorkflowHelpers.NeuronWorkflowIntegration). This module, named in web.config, starts an
 // HTTP listener at that address (127.0.0.1:8196) that takes the workflow events of each tenant, runs each at once (its
-// status becomes Completed), answers a record's events with their status and the tenant's workflows that have events.
+// status becomes Completed), answers a record's events with their status and the tenant's workflows that have events;
+// api/ticketclassification/* is the ticket-classification API (NeuronsTicketClassificationApi).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -81,7 +82,11 @@ namespace NeuronsStandIn
 				string tenantId = string.IsNullOrEmpty(key) || key.IndexOf('#') <= 0 ? null : key.Substring(0, key.IndexOf('#')).Trim();
 				string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
 				string operation = path.Length >= 3 ? path[2].ToLowerInvariant() : string.Empty;
-				if (tenantId == null)
+				if (path.Length >= 2 && path[1].Equals("ticketclassification", StringComparison.OrdinalIgnoreCase))
+				{
+					status = NeuronsTicketClassificationApi.Answer(context.Request, path, out body);
+				}
+				else if (tenantId == null)
 				{
 					status = 401;
 					body = "Authorization (a session key) is required.";

@@ -16,7 +16,11 @@ namespace SaaS.WebUI.ServiceAPI
         /// </summary>
         public string GetJwtToken()
         {
-            throw new System.NotImplementedException();
+            // the access token that the tenant's Neurons client registration holds (renewed when due); "Not Authorized" without one
+            string tenantId = SessionContext?.ApplicationID();
+            var token = string.IsNullOrEmpty(tenantId) ? null : BrideRa.Integration.Adapter.Manager.TokenRequestManagerBase.GetInstance(tenantId)
+                .GetAccessTokenAsync(tenantId, false, false).GetAwaiter().GetResult();
+            return string.IsNullOrEmpty(token?.access_token) || !string.IsNullOrEmpty(token.error) ? "Not Authorized" : token.access_token;
         }
     }
 }
