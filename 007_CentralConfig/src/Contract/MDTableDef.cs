@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace CentralConfig.Contract
 {
@@ -6,5 +7,7 @@ namespace CentralConfig.Contract
 	public class MDTableDef
 	{
 		public string Name { get; set; }
+
+		public List<string> Fields { get; set; } = new List<string>();
 	}
 }

@@ -7,6 +7,8 @@ namespace BrideRa.Integration.Adapter.Configuration
 	{
 		public string LocalFilePath { get; set; }
 
+		public string FilePath { get; set; }
+
 		public string FileName { get; set; }
 
 		public string FileType { get; set; }

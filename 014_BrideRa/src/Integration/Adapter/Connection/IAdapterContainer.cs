@@ -11,5 +11,8 @@ namespace BrideRa.Integration.Adapter.Connection
 		IEnumerable<string> GetMetadataTableNames();
 
 		MDTableDef GetMetadataTable(string tableName);
+
+		/// <summary>The rows of a source table, each by column name.</summary>
+		IEnumerable<IDictionary<string, string>> GetRows(string tableName);
 	}
 }
