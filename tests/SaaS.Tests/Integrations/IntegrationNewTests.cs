@@ -62,6 +62,10 @@ namespace SaaS.Tests.Integrations
 		{
 			var folder = Path.Combine(Path.GetTempPath(), "none-" + Guid.NewGuid().ToString("N"));
 			Assert.Equal("The folder '" + folder + "' does not exist.", HelperBase.TestConnection(HelperBase.CreateAdapterBaseFactory(Folder(folder)).CreateAdapter()));
+
+			// an upload is read from the tenant's local copy, not from FilePath
+			var upload = HelperBase.GetConnectionDef(FileType, JsonConvert.SerializeObject(new { Protocol = "upload", FilePath = Path.GetTempPath(), LocalFilePath = folder, TenantID = "localhost" }));
+			Assert.Equal("The folder '" + Path.Combine(folder, "Input", "localhost") + "' does not exist.", HelperBase.TestConnection(HelperBase.CreateAdapterBaseFactory(upload).CreateAdapter()));
 		}
 
 		[Fact]

@@ -10,7 +10,8 @@ namespace BrideRa.Integration.Adapter.Files
 {
 	/// <summary>
 	/// The connection to the files of a folder on this machine (FilePath): the files named by FileName (a name or a pattern,
-	/// all files of the FileType when empty), each a table whose first line names its columns (CSV).
+	/// all files of the FileType when empty), each a table whose first line names its columns (CSV). An uploaded file
+	/// (Protocol upload) is read from the tenant's local copy folder, LocalFilePath Input/TenantID.
 	/// </summary>
 	public class FileConnection : FileConnectionBase, IAdapter
 	{
@@ -21,7 +22,8 @@ namespace BrideRa.Integration.Adapter.Files
 			_connectionDef = connectionDef;
 		}
 
-		public string Folder => _connectionDef.FilePath;
+		public string Folder => !string.Equals(_connectionDef.Protocol, "upload", StringComparison.OrdinalIgnoreCase) ? _connectionDef.FilePath
+			: string.IsNullOrEmpty(_connectionDef.LocalFilePath) ? null : Path.Combine(_connectionDef.LocalFilePath, "Input", _connectionDef.TenantID ?? string.Empty);
 
 		private string Pattern => string.IsNullOrEmpty(_connectionDef.FileName)
 			? "*." + (string.IsNullOrEmpty(_connectionDef.FileType) ? "csv" : _connectionDef.FileType)
