@@ -57,6 +57,11 @@ namespace CentralConfig.StandIn
 		/// <summary>appSettings keys: the API base address of the landscape, and its asset-import endpoints as Type=QueryString pairs separated by ';'.</summary>
 		public const string UnoApiBaseUriKey = "StandIn.UnoApiBaseUri";
 		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
+		/// <summary>appSettings key: the farm's module catalogue, modules separated by ';', each Name=ItemType:ItemName,... (item types of DataLayer.Modularization.TenantModuleItemType).</summary>
+		public const string ModulesKey = "StandIn.Modules";
+		/// <summary>appSettings keys: the report server's folder that holds the reports tenants are provisioned with, and the report server machine (the database server when not set).</summary>
+		public const string ReportTemplateFolderKey = "StandIn.ReportTemplateFolder";
+		public const string ReportServerKey = "StandIn.ReportServer";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -64,6 +69,10 @@ namespace CentralConfig.StandIn
 		private readonly ConcurrentDictionary<string, bool> _userFeatures = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentQueue<SecurityEvent> _securityEvents = new ConcurrentQueue<SecurityEvent>();
 		private readonly ConcurrentQueue<PatchLog> _patchLogs = new ConcurrentQueue<PatchLog>();
+		private readonly ConcurrentDictionary<string, TenantModuleState> _moduleStates = new ConcurrentDictionary<string, TenantModuleState>(StringComparer.OrdinalIgnoreCase);
+		private readonly ConcurrentDictionary<string, TenantContact> _contacts = new ConcurrentDictionary<string, TenantContact>(StringComparer.OrdinalIgnoreCase);
+		private readonly ConcurrentDictionary<string, TenantRemoteControlData> _remoteControlData = new ConcurrentDictionary<string, TenantRemoteControlData>(StringComparer.OrdinalIgnoreCase);
+		private bool _stagingCleared;
 		private TenantConfig _tenant;
 		private TenantConfig _stagingTenant;
 		private readonly Lazy<string> _processKey = new Lazy<string>(() => Guid.NewGuid().ToString("N"));
@@ -154,7 +163,7 @@ namespace CentralConfig.StandIn
 		{
 			get
 			{
-				if (TenantId == null || Setting(StagingDatabaseKey) == null)
+				if (TenantId == null || Setting(StagingDatabaseKey) == null || _stagingCleared)
 				{
 					return null;
 				}
@@ -303,13 +312,13 @@ namespace CentralConfig.StandIn
 
 		public TenantContact GetTenantContact(string tenantId)
 		{
-			RequireTenant(tenantId);
-			return new TenantContact();
+			TenantContact contact;
+			return _contacts.TryGetValue(RequireTenant(tenantId).TenantRecordID, out contact) ? contact : new TenantContact();
 		}
 
 		public void SaveTenantContact(string tenantId, string loginId, string role, string sessionId, string buildVersion, TenantContact contact)
 		{
-			throw new NotImplementedException();
+			_contacts[RequireTenant(tenantId).TenantRecordID] = contact;
 		}
 
 		public void UpdateTenantAttachmentPath(string tenantId, string attachmentPath)
@@ -317,9 +326,10 @@ namespace CentralConfig.StandIn
 			RequireTenant(tenantId).AttachmentPath = attachmentPath;
 		}
 
+		/// <summary>Keeps the remote-control account of the tenant's licence on the tenant's record.</summary>
 		public void UpdateTenantRemoteControlData(string tenantRecordId, TenantRemoteControlData data)
 		{
-			throw new NotImplementedException();
+			_remoteControlData[RequireTenant(tenantRecordId).TenantRecordID] = data;
 		}
 
 		public void SetMetaRevision(string tenantId, int metaRevision)
@@ -351,9 +361,22 @@ namespace CentralConfig.StandIn
 			new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005()).DeprovisionFolder();
 		}
 
+		/// <summary>
+		/// Publishes the named reports of the report server's template folder (setting StandIn.ReportTemplateFolder) into the
+		/// tenant's folder; a report the tenant already has is replaced only when existing reports are to be overridden.
+		/// </summary>
 		public void ProvisionTenantReports(string tenantId, bool overrideExistingReports, string[] reportNames)
 		{
-			throw new NotImplementedException();
+			RequireTenant(tenantId);
+			var service = new ServiceManager.SSRS.RptProvisioning.ReportServices.ReportingService2005();
+			var provision = new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(tenantId, service);
+			var templates = new ServiceManager.SSRS.RptProvisioning.ReportServices.ProvisionReport(Setting(ReportTemplateFolderKey)
+				?? throw new InvalidOperationException(string.Format("No report template folder is configured (appSettings key {0}).", ReportTemplateFolderKey)), service);
+			var existing = new HashSet<string>(provision.ListReports().Select(r => r.Name), StringComparer.OrdinalIgnoreCase);
+			foreach (var name in (reportNames ?? new string[0]).Where(n => overrideExistingReports || !existing.Contains(n)))
+			{
+				provision.PublishReport(templates.GetReportdefinition(name), name, overrideExistingReports);
+			}
 		}
 
 		public void PatchLog(string tenantId, PatchLog[] logItems)
@@ -406,24 +429,57 @@ namespace CentralConfig.StandIn
 			return Setting(StagingDatabaseKey);
 		}
 
+		/// <summary>The tenant's record names its staging instance again, made afresh on the staging database.</summary>
 		public void SetStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			SetStagingInstance(tenantId, false);
 		}
 
+		/// <summary>The tenant's record no longer names a staging instance: it is no tenant any more.</summary>
 		public void ClearStagingInstanceColumnsInTenantRecord(string tenantId, string loginId, string role, string sessionId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			SetStagingInstance(tenantId, true);
 		}
 
+		private void SetStagingInstance(string tenantId, bool cleared)
+		{
+			RequireTenant(tenantId);
+			lock (_sync)
+			{
+				_stagingCleared = cleared;
+				_stagingTenant = null;
+			}
+		}
+
+		/// <summary>Locks the tenant's staging instance (its sign-ins answer TenantMaintenance) or opens it again.</summary>
 		public void SetStagingIsInMaintenanceMode(string tenantId, string loginId, string role, string sessionId, string buildVersion, bool isInMaintenanceMode)
 		{
-			throw new NotImplementedException();
+			var staging = TenantFor(StagingTenantApplicationId(RequireTenant(tenantId).TenantUrl));
+			if (staging == null)
+			{
+				throw new InvalidOperationException(string.Format("Tenant '{0}' has no staging instance ({1}).", tenantId, StagingDatabaseKey));
+			}
+
+			staging.IsInMaintenanceMode = isInMaintenanceMode;
 		}
 
+		/// <summary>The tenant's database and report server, and the database account reports read with (its connection string).</summary>
 		public TenantReportsDatabase GetReportProvisionInfo(string tenantId, string loginId, string role, string sessionId, string buildVersion)
 		{
-			throw new NotImplementedException();
+			var tenant = RequireTenant(tenantId);
+			var connection = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = ConnectionString(tenant) };
+			Func<string, string> value = key => { object v; return connection.TryGetValue(key, out v) ? (string)v : null; };
+			return new TenantReportsDatabase
+			{
+				TenantId = tenant.TenantUrl,
+				TenantDb = value("Database"),
+				TenantDatabaseServer = value("Host"),
+				ReportServer = Setting(ReportServerKey) ?? value("Host"),
+				ReportsUser = value("Username"),
+				ReportsPassword = value("Password"),
+				ReportsSuperUser = value("Username"),
+				ReportsSuperUserPassword = value("Password")
+			};
 		}
 
 		#endregion
@@ -1198,34 +1254,93 @@ namespace CentralConfig.StandIn
 
 		#region Modules and licences
 
+		/// <summary>The module catalogue (setting StandIn.Modules): each module's name with its items as ItemType:ItemName.</summary>
+		private static Dictionary<string, string[]> Modules
+		{
+			get
+			{
+				return (Setting(ModulesKey) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+					.Select(m => m.Split(new[] { '=' }, 2)).Where(p => p.Length == 2)
+					.ToDictionary(p => p[0].Trim(), p => p[1].Split(',').Select(i => i.Trim()).Where(i => i.Length > 0).ToArray(), StringComparer.OrdinalIgnoreCase);
+			}
+		}
+
+		/// <summary>A module's id: made from its name, so that it stays the same from one start to the next.</summary>
+		private static string ModuleId(string name)
+		{
+			using (var md5 = MD5.Create())
+			{
+				return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(name.ToUpperInvariant()))).ToString("N").ToUpperInvariant();
+			}
+		}
+
+		private IEnumerable<KeyValuePair<string, TenantModuleState>> ModuleStatesOf(TenantConfig tenant)
+		{
+			return tenant == null ? Enumerable.Empty<KeyValuePair<string, TenantModuleState>>()
+				: _moduleStates.Where(p => p.Key.StartsWith(tenant.TenantRecordID + "|", StringComparison.OrdinalIgnoreCase));
+		}
+
 		public TenantModule[] GetTenantModules()
 		{
-			return new TenantModule[0];
+			return Modules.Keys.Select(n => new TenantModule { Id = ModuleId(n), Name = n }).ToArray();
 		}
 
 		public TenantModuleState[] GetTenantModuleStates(string tenantId)
 		{
-			return new TenantModuleState[0];
+			return ModuleStatesOf(TenantFor(tenantId)).Select(p => p.Value).ToArray();
 		}
 
+		/// <summary>Gives the tenant a module of the catalogue, enabled or not; a module the tenant has already is refused.</summary>
 		public void InsertTenantModule(string tenantRecordId, string moduleId, bool enabled)
 		{
-			throw new NotImplementedException();
+			var tenant = RequireTenant(tenantRecordId);
+			var modules = Modules;
+			var name = modules.Keys.FirstOrDefault(n => ModuleId(n) == moduleId);
+			if (name == null)
+			{
+				throw new ArgumentException(string.Format("Module '{0}' is not in the catalogue ({1}).", moduleId, ModulesKey), "moduleId");
+			}
+
+			var state = new TenantModuleState { ModuleStateId = Guid.NewGuid().ToString("N").ToUpperInvariant(), ModuleName = name, ModuleDescription = string.Join(", ", modules[name]), Enabled = enabled };
+			if (!_moduleStates.TryAdd(tenant.TenantRecordID + "|" + name, state))
+			{
+				throw new InvalidOperationException(string.Format("Tenant '{0}' has module '{1}' already.", tenantRecordId, name));
+			}
 		}
 
 		public void UpdateTenantModuleState(string tenantId, string moduleStateId, bool enabled)
 		{
-			throw new NotImplementedException();
+			var state = ModuleStatesOf(RequireTenant(tenantId)).Select(p => p.Value).FirstOrDefault(s => s.ModuleStateId == moduleStateId);
+			if (state == null)
+			{
+				throw new ArgumentException(string.Format("Tenant '{0}' has no module state '{1}'.", tenantId, moduleStateId), "moduleStateId");
+			}
+
+			state.Enabled = enabled;
 		}
 
 		public void RemoveTenantModuleState(string tenantId, string moduleId)
 		{
-			throw new NotImplementedException();
+			TenantModuleState removed;
+			foreach (var state in ModuleStatesOf(RequireTenant(tenantId)).Where(p => ModuleId(p.Value.ModuleName) == moduleId).ToArray())
+			{
+				_moduleStates.TryRemove(state.Key, out removed);
+			}
 		}
 
+		/// <summary>The items of the tenant's disabled modules. No licence server answers here: bundles filter nothing.</summary>
 		public DisabledModuleItem[] GetTenantDisabledModuleItems(string tenantId, AccessPolicyLicenseInfo licenseInfo)
 		{
-			return new DisabledModuleItem[0];
+			var modules = Modules;
+			return ModuleStatesOf(TenantFor(tenantId)).Select(p => p.Value).Where(s => !s.Enabled && modules.ContainsKey(s.ModuleName))
+				.SelectMany(s => modules[s.ModuleName].Select(i => i.Split(new[] { ':' }, 2)).Where(i => i.Length == 2).Select(i => new DisabledModuleItem
+				{
+					ItemType = i[0].Trim(),
+					Name = i[1].Trim(),
+					IncludeSubtypes = i[1].Trim().EndsWith("#"),
+					ModuleName = s.ModuleName,
+					ModuleStateId = s.ModuleStateId
+				})).ToArray();
 		}
 
 		public LicensedModule[] GetLicensedModules()
