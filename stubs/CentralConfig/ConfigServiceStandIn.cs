@@ -30,7 +30,8 @@ namespace CentralConfig.StandIn
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
 	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
 	/// Sign-in and sessions answer from the tenant database through the data layer (Authentication, SessionInfo,
-	/// APIKeysManagement); OpenID tokens, feature states and security events are kept in memory. Licence calls always refuse.
+	/// APIKeysManagement); OpenID tokens, feature states, security events, the tenant's module states (catalogue: StandIn.Modules),
+	/// contact and remote-control data are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
 	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
