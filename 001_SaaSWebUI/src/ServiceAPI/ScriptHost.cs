@@ -318,7 +318,7 @@ namespace SaaS.WebUI.ServiceAPI
 			}
 		}
 
-		private static bool IsLocalHost(string url)
+		internal static bool IsLocalHost(string url)
 		{
 			try
 			{

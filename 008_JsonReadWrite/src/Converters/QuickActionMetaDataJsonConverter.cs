@@ -35,7 +35,7 @@ namespace JsonReadWrite.Converters
 			JToken actionType;
 			Type concreteType = json.TryGetValue(ActionTypeProperty, StringComparison.OrdinalIgnoreCase, out actionType) && actionType.Type == JTokenType.String
 				? ResolveType((string)actionType)
-				: objectType;
+				: existingValue?.GetType() ?? objectType; // no type of its own: the one its container made (BusinessRuleDefJsonConverter, by the rule's type)
 
 			object result = Activator.CreateInstance(concreteType);
 			using (JsonReader objectReader = json.CreateReader())

@@ -50,15 +50,34 @@ namespace SaaS.Tests.Search
 		[Fact]
 		public void ASearchIndexRuleTypedOnlyOnTheRuleRunsAsAScriptActionWhenAnIncidentIsSaved()
 		{
+			var response = new SaveAndActionResponse();
+			object symptom = SaveIncidentUnderIndexRule("record.Symptom = 'indexed';", response);
+
+			// the configured script host is this machine: the script runs here, on the incident being saved
+			Assert.False(response.errors.HasErrors());
+			Assert.Equal("indexed", symptom);
+		}
+
+		[Fact]
+		public void AnIndexRuleWithoutAScriptLetsTheIncidentBeSaved()
+		{
+			// ElasticSearchController takes the rules' scripts from appSettings that this web.config leaves unset
+			var response = new SaveAndActionResponse();
+			object symptom = SaveIncidentUnderIndexRule(null, response);
+
+			Assert.False(response.errors.HasErrors());
+			Assert.Null(symptom);
+		}
+
+		private static object SaveIncidentUnderIndexRule(string script, SaveAndActionResponse response)
+		{
 			// as ElasticSearchController.InsertBusinessRule writes it: "Script" on the rule, no type on its action
 			var rule = new SaaS.ComponentConfigDefinition.BusinessRuleDef
 			{
 				Name = "[Incident#]Q3 index rule", TableRef = "Incident#", ActionType = "Script", TriggerEvent = SaaS.ComponentConfigDefinition.BusinessRuleDef.Event.Insert,
-				ActionDefinition = new MetaDataDefinition.Revisions.R1.ScriptActionMetaData { TableRef = "Incident#", ExecScript = "record.Symptom = 'indexed';" }
+				ActionDefinition = new MetaDataDefinition.Revisions.R1.ScriptActionMetaData { TableRef = "Incident#", ExecScript = script }
 			};
 			var session = SaaS.Tests.Records.RecordSession.Admin();
-			var response = new SaveAndActionResponse();
-			System.InvalidOperationException refused;
 			using (var connection = SaaS.Tests.Records.RecordSession.Open(session))
 			{
 				connection.StartTransaction();
@@ -74,11 +93,9 @@ namespace SaaS.Tests.Search
 				}
 				var transaction = new ObjectTransaction(session, connection);
 				transaction.AddInsert(true, "Incident#", "(new1)", new Dictionary<string, object> { { "Subject", "Plotter toner smears" } }, response.errors);
-				refused = Assert.Throws<System.InvalidOperationException>(() => transaction.Execute(response.errors, new ExecuteAction(), response));
+				transaction.Execute(response.errors, new ExecuteAction(), response);
+				return transaction.GetCurrentValue("(new1)", "Symptom");
 			}
-
-			// the script runtime is reached; here, outside the script host, it refuses to run the script
-			Assert.Equal("Script execution is not allowed for this action.", refused.Message);
 		}
 
 		private static ElasticSearchSearchItem Item(string tableRef, string id, string subject)
