@@ -30,7 +30,7 @@ namespace CentralConfig.StandIn
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
 	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
 	/// Sign-in and sessions answer from the tenant database through the data layer (Authentication, SessionInfo,
-	/// APIKeysManagement); OpenID tokens, feature states, security events, the tenant's module states (catalogue: StandIn.Modules),
+	/// APIKeysManagement), as do the account locking and concurrent-session settings, the locked accounts and the users' external logins; OpenID tokens, feature states, security events, the tenant's module states (catalogue: StandIn.Modules),
 	/// contact and remote-control data are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
@@ -762,19 +762,30 @@ namespace CentralConfig.StandIn
 			return false;
 		}
 
+		/// <summary>The tenant's account locking settings as the program saved them (system settings "SoftLock" of the tenant database).</summary>
 		public AccountLockingConfiguration GetAccountLockingConfiguration(string tenantId)
 		{
-			return AccountLockingConfiguration.Empty;
+			return IsTenant(tenantId) ? FromTenantDb(tenantId, AccountLockingController.ReadAccountLockingConfigurationFromDb) : AccountLockingConfiguration.Empty;
 		}
 
+		/// <summary>The tenant's soft- and hard-locked accounts (the lock fields of its users).</summary>
 		public AccountLockInfo[] GetLockedUsers(string tenantId)
 		{
-			return new AccountLockInfo[0];
+			return IsTenant(tenantId) ? FromTenantDb(tenantId, c => AccountLockingController.ReadLockedAccountsFromDb(c).ToArray()) : new AccountLockInfo[0];
 		}
 
+		/// <summary>The tenant's concurrent session limits as the program saved them (system settings "ConcurrentSession").</summary>
 		public ConcurrentSessionConfiguration GetConcurrentSessionConfiguration(string tenantId)
 		{
-			return ConcurrentSessionConfiguration.Empty;
+			return IsTenant(tenantId) ? FromTenantDb(tenantId, ConcurrentSessionController.ReadConcurrentSessionConfigurationFromDb) : ConcurrentSessionConfiguration.Empty;
+		}
+
+		private T FromTenantDb<T>(string tenantId, Func<IConnection, T> read)
+		{
+			using (var connection = new Connection(TenantConnectionParams(tenantId), Connection.State.Open))
+			{
+				return read(connection);
+			}
 		}
 
 		public void InsertSecurityEvent(SecurityEvent securityEvent)
@@ -791,9 +802,12 @@ namespace CentralConfig.StandIn
 			}
 		}
 
+		/// <summary>The user's external logins of one provider type (Bradalin_ExternalLogin of the tenant).</summary>
 		public ExternalLoginInfo[] GetUserExternalLogins(string tenantId, string userName, ExternalAuthenticationType providerType)
 		{
-			return new ExternalLoginInfo[0];
+			return IsTenant(tenantId)
+				? FromTenantDb(tenantId, c => Authentication.GetUserExternalLogins(userName, providerType, c).Select(l => new ExternalLoginInfo { LoginId = l.LoginId, ProviderName = l.ProviderName }).ToArray())
+				: new ExternalLoginInfo[0];
 		}
 
 		/// <summary>The SaaS login of an external login (Bradalin_ExternalLogin of the tenant): login ID, external login ID, provider name; null when none.</summary>
