@@ -48,7 +48,7 @@ namespace SaaS.WebUI
       var config = GetConfiguration();
       var databaseAuth = ConfigService.AuthenticateWithAPIKeyAndUser(config.APIKeyId, userHostAddress, userAgent, TenantId);
 
-      if (config.Enabled && databaseAuth.AuthenticationStatus != AuthenticationStatus.Success)
+      if (config.Enabled && databaseAuth.AuthenticationStatus != AuthenticationStatus.Successful)
       {
         throw new Exception("Account locking configuration API key is not configured.");
       }

@@ -588,8 +588,8 @@ namespace SaaS.WebUI.Management
                 var sessionContext = accountLockingProvider.GetSessionContext(userIpAddress, context.Request.UserAgent);
                 var accountLockInfo = AccountLockingController.GetAccountLockInfoById(userName, sessionContext, accountLockingProvider);
                 var accountStatus = AccountLockingController.PreAuthenticate(accountLockInfo);
-                if (accountStatus != AuthenticationStatus.Success)
-                    throw new ValidateSessionException(accountStatus);
+                if (accountStatus == AuthenticationStatus.UserLocked)
+                    throw new ValidateSessionException(AuthenticationStatus.UserLocked);
             }
 
             auth = isInternalAuthentication
@@ -730,8 +730,8 @@ namespace SaaS.WebUI.Management
                 var sessionContext = accountLockingProvider.GetSessionContext(userIpAddress, context.Request.UserAgent);
                 var accountLockInfo = AccountLockingController.GetAccountLockInfoById(userName, sessionContext, accountLockingProvider);
                 var accountStatus = AccountLockingController.PreAuthenticate(accountLockInfo);
-                if (accountStatus != AuthenticationStatus.Success)
-                    throw new ValidateSessionException(accountStatus);
+                if (accountStatus == AuthenticationStatus.UserLocked)
+                    throw new ValidateSessionException(AuthenticationStatus.UserLocked);
             }
 
             auth = AuthenticationUtilities.AuthenticateBioMetricUserInternal(deviceId, userName, bioMetricToken, appId, buildVersion, userIpAddress);

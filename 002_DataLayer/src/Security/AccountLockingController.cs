@@ -542,7 +542,7 @@ namespace DataLayer.Security
                 // Account is soft locked, watch for error message that is logged in security events.
                 if (accountLockInfo.IsAccountSoftLocked(accountLockingConfiguration))
                 {
-                    resultAuthStatus = AuthenticationStatus.AccountTemporarilyLocked;
+                    resultAuthStatus = AuthenticationStatus.AccountSoftLocked;
                 }
                 else
                 {
@@ -575,7 +575,7 @@ namespace DataLayer.Security
 
             if (accountLockInfo.LockType != LockType.None)
             {
-                resultAuthStatus = accountLockInfo.LockType == LockType.Soft ? AuthenticationStatus.AccountTemporarilyLocked : AuthenticationStatus.AccountPermanentlyLocked;
+                resultAuthStatus = accountLockInfo.LockType == LockType.Soft ? AuthenticationStatus.AccountSoftLocked : AuthenticationStatus.AccountHardLocked;
             }
 
             return resultAuthStatus;
@@ -585,14 +585,14 @@ namespace DataLayer.Security
         /// PreAuthenticate
         /// </summary>
         /// <param name="accountLockInfo">AccountLockInfo</param>
-        /// <returns>AuthenticationStatus.AccountPermanentlyLocked or AuthenticationStatus.Success</returns>
+        /// <returns>AuthenticationStatus.AccountHardLocked or AuthenticationStatus.Success</returns>
         public static AuthenticationStatus PreAuthenticate(AccountLockInfo accountLockInfo)
         {
             if (accountLockInfo == null)
             {
                 throw new ArgumentNullException(nameof(accountLockInfo), "Account lock info is required.");
             }
-            return accountLockInfo.IsAccountHardLocked() ? AuthenticationStatus.AccountPermanentlyLocked : AuthenticationStatus.Success;
+            return accountLockInfo.IsAccountHardLocked() ? AuthenticationStatus.AccountHardLocked : AuthenticationStatus.Success;
         }
         #endregion 
         private static readonly ICacheConfiguration _cacheConfig = new DefaultCacheConfiguration() { Expiration = TimeSpan.FromMinutes(5) };

@@ -21,9 +21,7 @@ namespace DataLayer.Security
 		AccountPermanentlyLocked,
 		MaximumConcurrentSessionReached,
 		AccountClosed,
-		AccountHardLocked,
 		AccountLocked,
-		AccountSoftLocked,
 		AlreadyLoggedIn,
 		AntiForge,
 		AppNotAvailable,
@@ -67,7 +65,6 @@ namespace DataLayer.Security
 		SSOLogin,
 		SsoFallbackLoginRequired,
 		SsoHijackAttack,
-		Successful,
 		TenantInMaintenance,
 		TenantMaintenance,
 		TokenNotFound,
@@ -77,7 +74,12 @@ namespace DataLayer.Security
 		UserAccountLocked,
 		UserAlreadyAssociatedWithOpenID,
 		UserAlreadyLoggedIn,
-		UserLocked,
-		UserNotActive
+		UserNotActive,
+		// names of one status that the callers read under another: the lock statuses whose messages Authentication gives,
+		// the pre-check's hard lock that the farm's sign-in refuses, and the API key sign-in's success
+		AccountSoftLocked = AccountTemporarilyLocked,
+		AccountHardLocked = AccountPermanentlyLocked,
+		UserLocked = AccountPermanentlyLocked,
+		Successful = Success
 	}
 }
