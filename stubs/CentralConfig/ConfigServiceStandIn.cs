@@ -34,7 +34,7 @@ namespace CentralConfig.StandIn
 	/// contact and remote-control data are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
-	public class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
+	public partial class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
 	{
 		public const string TenantIdKey = "StandIn.TenantId";
 		public const string TenantUrlKey = "StandIn.TenantUrl";
@@ -603,10 +603,10 @@ namespace CentralConfig.StandIn
 				: new SAPIdentityData();
 		}
 
-		// the farm's own administrators, who sign in to a tenant by their e-mail, are not kept on this machine: none signs in
+		// the farm's own administrators, who sign in to a tenant by their e-mail: StandIn.FarmAdmins (ConfigServiceStandIn.FarmAdmin.cs)
 		public TenantDbAuth AuthenticateFRSAdmin(string email, string password, string tenantId, string buildVersion)
 		{
-			return new TenantDbAuth { AuthenticationStatus = AuthenticationStatus.AccessDenied, TenantId = tenantId };
+			return FarmAdminSignIn(email, password, tenantId, buildVersion);
 		}
 
 		public TenantDbAuth GetCredentials(string sessionKey)

@@ -75,7 +75,12 @@ namespace SaaS.WebUI.Services
 				return false;
 			}
 
-			sendCookies?.Add(HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(auth.SessionKey, appPath).Convert());
+			if (sendCookies != null)
+			{
+				// in place of the empty sign-in cookie that the request's start put there
+				AddHttpCookies(sendCookies, new List<DataLayer.HttpCookie> { HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(auth.SessionKey, appPath) });
+			}
+
 			return true;
 		}
 	}
