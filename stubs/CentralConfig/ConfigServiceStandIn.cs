@@ -28,10 +28,10 @@ namespace CentralConfig.StandIn
 	/// A single-tenant (and its staging instance: StandIn.StagingDatabase), in-process answer to the central configuration service. The tenant is read from the
 	/// appSettings keys StandIn.TenantId, StandIn.TenantUrl, StandIn.ConnectionString and StandIn.ProviderName
 	/// (optional: StandIn.DisplayName, StandIn.UseServerTimeZone, StandIn.SessionTimeout, StandIn.EncryptionKey,
-	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword).
+	/// StandIn.BackupLocation, StandIn.SurveyUrl, StandIn.TenantCertificate with StandIn.TenantCertificatePassword, StandIn.EulaFile).
 	/// Sign-in and sessions answer from the tenant database through the data layer (Authentication, SessionInfo,
 	/// APIKeysManagement), as do the account locking and concurrent-session settings, the locked accounts and the users' external logins; OpenID tokens, feature states, security events, the tenant's module states (catalogue: StandIn.Modules),
-	/// contact and remote-control data are kept in memory. Licence calls always refuse.
+	/// contact and remote-control data and the licence agreement's acceptance are kept in memory. Licence calls always refuse.
 	/// </summary>
 	[DefaultServiceImplementation(typeof(IConfigServiceAPI))]
 	public partial class ConfigServiceStandIn : IConfigServiceAPI, ServiceManager.CentralConfig.Contract.IConfigServiceAPI
@@ -64,6 +64,8 @@ namespace CentralConfig.StandIn
 		/// <summary>appSettings keys: the report server's folder that holds the reports tenants are provisioned with, and the report server machine (the database server when not set).</summary>
 		public const string ReportTemplateFolderKey = "StandIn.ReportTemplateFolder";
 		public const string ReportServerKey = "StandIn.ReportServer";
+		/// <summary>appSettings key: the farm's active licence agreement (an HTML file, relative to the web root); while one is set, the tenant asks its administrators to accept it until one does.</summary>
+		public const string EulaFileKey = "StandIn.EulaFile";
 
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, OpenIDToken> _tokens = new ConcurrentDictionary<string, OpenIDToken>(StringComparer.Ordinal);
@@ -192,6 +194,7 @@ namespace CentralConfig.StandIn
 				AttachmentSaveType = "Database",
 				PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
 				SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
+				RequireEulaAcceptance = Setting(EulaFileKey) != null,
 				TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
 			};
 		}
@@ -404,9 +407,19 @@ namespace CentralConfig.StandIn
 			return new string[0];
 		}
 
+		/// <summary>The farm's active licence agreement (HTML): the file of setting StandIn.EulaFile (relative to the web root), in its language version
+		/// Name.{language}.ext where there is one; empty when none is set.</summary>
 		public string GetActiveEula(string language)
 		{
-			return string.Empty;
+			var path = Setting(EulaFileKey);
+			if (path == null)
+			{
+				return string.Empty;
+			}
+
+			path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.StartsWith("~/") ? path.Substring(2) : path));
+			var localized = string.IsNullOrEmpty(language) ? path : Path.ChangeExtension(path, language + Path.GetExtension(path));
+			return File.ReadAllText(File.Exists(localized) ? localized : path);
 		}
 
 		/// <summary>An administrator accepted the licence agreement for the tenant: it is no longer asked for.</summary>

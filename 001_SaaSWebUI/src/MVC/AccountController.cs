@@ -82,7 +82,7 @@ namespace SaaS.WebUI.MVC
 
         private const string SEND_COOKIES = "_SEND_COOKIES_";
 
-        private const string EULA_VIEW = "~\\MVC\\Views\\Account\\EULA.cshtml";
+        private const string EULA_VIEW = "~/MVC/Views/Account/EULA.cshtml";
 
         private bool IsAccountServiceInitialized { get; set; }
 
