@@ -48,8 +48,7 @@ namespace MetaDataDefinition.Revisions.R1
 		RecordContract,
 		ReportView,
 		RootTable,
-		StandardBO,
-		SubTable,
+		SubTable = 47,
 		SubTypeGroup,
 		SuperType,
 		Table,
@@ -65,14 +64,16 @@ namespace MetaDataDefinition.Revisions.R1
 		ExtensionTable,
 		GroupBaseTable,
 		GroupMemberTable,
-		Unknown,
-		Business,
+		Business = 64,
 		CompositeSubObject,
 
 		// one kind of business object under the names that the loader (MetaDataRepository.ProcessTableMetadata) sets
 		// and the names that the rest of the code tests
 		Simple = PhysicalTable,
 		Standard = PhysicalTable,
+		// what the designer sets on a plain object it saves (BoMetadataController.PrepareObjectType) and tests it for (BoChange)
+		StandardBO = PhysicalTable,
+		Unknown = PhysicalTable,
 		Group = GroupBase,
 		SubType = GroupSubType,
 		Subtype = GroupSubType,
