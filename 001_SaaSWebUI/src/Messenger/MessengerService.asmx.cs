@@ -26,6 +26,8 @@ namespace SaaS.WebUI.Messenger
     [System.Web.Script.Services.ScriptService]
     public class MessengerService : AppWebService
     {
+        public MessengerService() { }
+
         public MessengerService(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext) { }
 
         [WebMethod(Description = "Post message")]
