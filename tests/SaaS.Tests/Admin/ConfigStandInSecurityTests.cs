@@ -58,7 +58,7 @@ namespace SaaS.Tests.Admin
 			var session = AdminSession.Admin();
 			try
 			{
-				AccountLockingController.SetAccountLockingConfiguration(session, new ChangeLogState(), Locking("00000000000000000000000000000000"));
+				AccountLockingController.SetAccountLockingConfiguration(session, new ChangeLogState(), Locking("FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF") /* the DSM integration's own key is all zeros */);
 				var config = Config.GetAccountLockingConfiguration(Tenant);
 				Assert.False(config.Enabled);
 				Assert.Equal(2, config.SoftLockAttempts);
