@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using SaaS.Tests.DataLayer;
+using SaaS.WebUI.BusinessValueDashboard;
+using Xunit;
+
+namespace SaaS.Tests.Reports
+{
+	public class BusinessValueStoredTests
+	{
+		private const string Metric = "67000000000000000000000000000001";
+		private const string Expression = "67000000000000000000000000000002";
+
+		private static BVDParameterItemWithSampleValues Parameter(string name, string calcTypeRecId, string config, decimal baseline = 0m) =>
+			new BVDParameterItemWithSampleValues { ParameterName = name, SortOrder = 1, ShowInResult = true, IsCalculated = true, CalculationTypeRecId = calcTypeRecId, CalculationConfig = config, BaselineValue = baseline };
+
+		[Fact]
+		public void AStoredReportIsListedReadBackAndItsMonthlyResultsAreSavedFromIncidents()
+		{
+			var session = new SeedSession("Admin", "Admin");
+			string name = "BVD " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			string reportId = BVDController.SaveConfiguration(null, name, "{}", new List<BVDParameterItemWithSampleValues>
+			{
+				Parameter("Logged", Metric, "{\"Object\":\"Incident\",\"DateRangeField\":\"CreatedDateTime\",\"AggregateBy\":\"count\"}"),
+				Parameter("Saved", Expression, "$(Logged * Baseline.Saved)", 1.5m)
+			}, session);
+			try
+			{
+				Assert.Contains(BVDController.GetReports(session), r => r.RecId == reportId && r.Name == name);
+				var config = BVDController.GetConfiguration(reportId, session);
+				Assert.Equal(new[] { "Metric", "Expression" }, config.Select(p => p.CalculationType).ToArray());
+				Assert.Equal(1.5m, config.Single(p => p.ParameterName == "Saved").BaselineValue);
+
+				BVDController.Async_Call(reportId, new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), config, session, false);
+
+				int logged;
+				using (var c = new Connection(session))
+				using (var q = new Query { Connection = c })
+				{
+					q.AddTable("Incident");
+					q.AddFields("CreatedDateTime");
+					logged = q.Select(r => r.tf["CreatedDateTime"].FetchDateTime()).Count(d => d >= new DateTime(2025, 3, 1) && d < new DateTime(2025, 4, 1));
+				}
+				using (var c = new Connection(session))
+				using (var q = new Query { Connection = c })
+				{
+					q.AddTable("Bradalin_BV_Result");
+					q.AddFields("ParamName", "ParamValue");
+					q.AddWhere(r => r.tf["ReportLink_RecID"] == reportId);
+					var results = q.Select(r => Tuple.Create(r.tf["ParamName"].GetString(), r.tf["ParamValue"].FetchDecimal() ?? 0m)).ToDictionary(t => t.Item1, t => t.Item2);
+					Assert.NotEqual(0, logged);
+					Assert.Equal(logged, results["Logged"]);
+					Assert.Equal(logged * 1.5m, results["Saved"]);
+				}
+			}
+			finally
+			{
+				Assert.True(BVDController.DeleteConfiguration(reportId, session));
+			}
+			Assert.Empty(BVDController.GetConfiguration(reportId, session));
+			Assert.DoesNotContain(BVDController.GetReports(session), r => r.RecId == reportId);
+		}
+
+		[Fact]
+		public void DeletingAReportWithoutAnIdIsRefused()
+		{
+			Assert.False(BVDController.DeleteConfiguration("", new SeedSession("Admin", "Admin")));
+		}
+	}
+}
