@@ -186,6 +186,21 @@ namespace SaaS.WebUI.ObjectWorkspace
 
         public static void CreateCostLineItems(string objectRef, string objectId, string relationship, ISessionContext context)
         {
+            if (objectId == null)
+            {
+                // CostService.RunCostHistory names no record: the history of every record of objectRef that has cost items
+                var query = new ObjectQuery(context);
+                ObjectTable table = query.AddTable(CostTableRef);
+                query.AddField(table.TableKey, "ParentLink_RecID");
+                query.AddWhere(r => r.of[table, "ParentLink_Category"] == (DataValue)objectRef);
+                List<string> ids;
+                using (query.Connection = new Connection(context))
+                {
+                    ids = query.Select(r => Text(r.of[table, "ParentLink_RecID"])).Distinct().ToList();
+                }
+                ids.ForEach(id => CreateCostLineItems(objectRef, id, relationship, context));
+                return;
+            }
             string tableName = TableName(CostLineTableRef, context);
             List<CostLine> lines = GetCostItems(objectId, context)
                 .Select(item => new CostLine

@@ -39,17 +39,18 @@ SELECT jsonb_build_object(p_there || '.' || p_tag, (catalog2_rel(p_there, p_tag,
 $$;
 
 INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
-SELECT t.ref, t.name, t.name, t.display, jsonb_set(catalog2_tabledef(t.ref, t.name, t.display, t.fields::jsonb, t.rels)::jsonb, '{DisplayFieldRef}', '"Subject"')::text,
+SELECT t.ref, t.name, t.name, t.display, jsonb_set(jsonb_set(catalog2_tabledef(t.ref, t.name, t.display, t.fields::jsonb, t.rels)::jsonb, '{DisplayFieldRef}', '"Subject"'),
+    '{Fields,PercentComplete,Scale}', '2')::text,
     '2026-01-01 00:00:00', 'Admin'
 FROM (VALUES
     ('ChangeMilestone#', 'ChangeMilestone', 'Change Milestone',
      '[["RecId","Text",32],["CreatedBy","Text",254],["CreatedDateTime","DateTime",0],["LastModBy","Text",254],["LastModDateTime","DateTime",0],
-       ["Subject","Text",254],["StartDate","DateTime",0],["EndDate","DateTime",0],["PercentComplete","Percent",0],
+       ["Subject","Text",254],["StartDate","DateTime",0],["EndDate","DateTime",0],["PercentComplete","Decimal",0],
        ["ParentLink_RecID","Text",32],["ParentLink_Category","Text",50]]',
      catalog2_rel('Change#', 'Milestones', 'RecId', 'ParentLink_RecID') || gantt_rel_children('MilestoneTask#', 'Tasks', 'ChangeMilestoneContainsTask')),
     ('MilestoneTask#', 'MilestoneTask', 'Milestone Task',
      '[["RecId","Text",32],["CreatedBy","Text",254],["CreatedDateTime","DateTime",0],["LastModBy","Text",254],["LastModDateTime","DateTime",0],
-       ["Subject","Text",254],["StartDate","DateTime",0],["EndDate","DateTime",0],["PercentComplete","Percent",0],
+       ["Subject","Text",254],["StartDate","DateTime",0],["EndDate","DateTime",0],["PercentComplete","Decimal",0],
        ["ParentLink_RecID","Text",32],["ParentLink_Category","Text",50],["PredecessorLink_RecID","Text",32]]',
      catalog2_rel('ChangeMilestone#', 'Tasks', 'RecId', 'ParentLink_RecID') || catalog2_rel('MilestoneTask#', 'Predecessor', 'RecId', 'PredecessorLink_RecID'))
 ) AS t(ref, name, display, fields, rels)
