@@ -1613,9 +1613,24 @@ namespace CentralConfig.StandIn
 			_sapIdentity = data;
 		}
 
+		/// <summary>appSettings key: the farm's published maintenance and release notifications, which the farm's operator writes (the program
+		/// only reads them): an XML file (relative to the web root) of BRADALINNotificationItem elements under ArrayOfBRADALINNotificationItem.</summary>
+		public const string NotificationsFileKey = "StandIn.NotificationsFile";
+
+		/// <summary>The farm's notifications of the file StandIn.NotificationsFile; none while it is not set or missing.</summary>
 		public BRADALINNotificationItem[] GetBRADALINNotifications()
 		{
-			return new BRADALINNotificationItem[0];
+			var path = Setting(NotificationsFileKey);
+			path = path == null ? null : Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.StartsWith("~/") ? path.Substring(2) : path));
+			if (path == null || !File.Exists(path))
+			{
+				return new BRADALINNotificationItem[0];
+			}
+
+			using (var stream = File.OpenRead(path))
+			{
+				return (BRADALINNotificationItem[])new System.Xml.Serialization.XmlSerializer(typeof(BRADALINNotificationItem[])).Deserialize(stream);
+			}
 		}
 
 		#endregion
