@@ -1,12 +1,20 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using DataLayer;
 using HEAT.ServiceHelpers.SocialIT;
+using MetaDataDefinition;
 using SaaS.Tests.Admin;
+using SaaS.WebUI;
 using SaaS.WebUI.SocialIT;
 using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	// W8: Social IT feeds and their comments (FeedsService AddFeed, GetComments)
+	// W8: Social IT feeds and their comments (FeedsService AddFeed, GetComments, GetAllParentFeeds), profile photos
 	public class SocialFeedTests
 	{
 		[Fact]
@@ -23,6 +31,75 @@ namespace SaaS.Tests.Reports
 			Assert.Equal(new[] { "Which hours exactly?" }, comments.Select(c => c.Message));
 			Assert.Empty(FeedHelper.GetChildFeedsByParentId(session, 10, null, null, "NoSuchFeed", false));
 			Assert.Throws<System.ArgumentException>(() => FeedHelper.OnNewFeedCreatedOutside(session, "NoSuchRecord"));
+		}
+
+		[Fact]
+		public void ConversationsListNewestActivityFirstAndFilterBySearchPosterAndTeam()
+		{
+			var session = AdminSession.Admin();
+			string tag = "w8" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			// Admin is in the team Service Desk (04-business.sql); the comment makes the first conversation the newest
+			var first = FeedController.InsertFeed(session, "Printer jammed " + tag, null, "c1", "[\"Virtual:Team:Service Desk\"]");
+			System.Threading.Thread.Sleep(20);
+			var second = FeedController.InsertFeed(session, "VPN slow " + tag, null, "c1", "");
+			System.Threading.Thread.Sleep(20);
+			FeedController.InsertFeed(session, "Cleared the tray " + tag, first.RecId, "c1", null);
+
+			var newest = FeedController.GetParentFeedsByFilter(session, 2, null, null, new FeedFilter());
+			Assert.Equal(new[] { first.RecId, second.RecId }, newest.data.Select(f => f.RecId));
+			Assert.Equal(new[] { 1, 0 }, newest.data.Select(f => f.CommentsCount));
+			var page = FeedController.GetParentFeedsByFilter(session, 1, null, null, new FeedFilter { FullTextIndexSearch = tag });
+			Assert.Equal(first.RecId, page.data.Single().RecId);
+			Assert.True(page.moreDataExist);
+			Assert.Equal(first.RecId, FeedController.GetParentFeedsByFilter(session, 10, null, null, new FeedFilter { FullTextIndexSearch = "tray " + tag }).data.Single().RecId);
+			Assert.Equal(first.RecId, FeedController.GetParentFeedsByFilter(session, 10, null, null, new FeedFilter { FullTextIndexSearch = tag, ByMyTeams = true }).data.Single().RecId);
+			Assert.Empty(FeedController.GetParentFeedsByFilter(session, 10, null, null, new FeedFilter { FullTextIndexSearch = tag, ByLoginID = "User1" }).data);
+		}
+
+		[Fact]
+		public void AnUploadedPictureBecomesTheEmployeePhotoThatASelfServiceUserMayNotChange()
+		{
+			var session = AdminSession.Admin();
+			byte[] png;
+			using (var bitmap = new Bitmap(8, 8))
+			using (var stream = new MemoryStream())
+			{
+				using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.FromArgb(20, 60, 210));
+				bitmap.Save(stream, ImageFormat.Png);
+				png = stream.ToArray();
+			}
+			string storageId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var conn = new Connection(session))
+			{
+				var insert = new Insert("Frs_ops_session_blob_storage") { Connection = conn };
+				insert.SetValue("Id", storageId);
+				insert.SetValue("SessionId", session.SessionId());
+				insert.SetValue("Type", "image/png");
+				insert.SetValue("Data", png);
+				insert.Execute();
+			}
+			var profile = FeedController.GetProfileForSocial(session);
+
+			string revision = FeedController.UpdateUserPicture(session, storageId);
+
+			Assert.Equal(((profile.EmployeePhotoRevision + 1) % 100).ToString(), revision);
+			Assert.Equal(revision, FeedController.GetProfileForSocial(session).EmployeePhotoRevision.ToString());
+			// as DownloadProfilePhotoHandler.ashx?id=... reads it for a feed: scaled to 45 x 45
+			var context = SystemWebContext.Create("http://localhost/SocialIT/DownloadProfilePhotoHandler.ashx", "", TextWriter.Null);
+			context.Items[ContextConst.SessionContext] = session;
+			var args = new object[] { context, profile.RecID, new Size(45, 45), short.Parse(revision), null, null };
+			typeof(DownloadProfilePhotoHandler).GetMethod("GetProfilePhoto", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new DownloadProfilePhotoHandler(), args);
+			Assert.Equal("image/png", args[5]);
+			using (var photo = new Bitmap(new MemoryStream((byte[])args[4])))
+			{
+				Assert.Equal(45, photo.Width);
+				Assert.Equal(Color.FromArgb(20, 60, 210).ToArgb(), photo.GetPixel(22, 22).ToArgb());
+			}
+
+			// the SelfService role reads employees but updates no field of them (03-metadata.sql)
+			var selfService = new SessionContext(new SessionInfo(AdminSession.TenantId, session.SessionId(), "User1", new SecondaryKeyInfo { Role = "SelfService" }));
+			var refused = Assert.Throws<Exception>(() => FeedController.UpdateUserPicture(selfService, storageId));
+			Assert.Equal("You are not allowed to change the picture.", refused.Message);
 		}
 	}
 }
