@@ -75,6 +75,8 @@ namespace DataLayer
                     return typeof(DateTime);
                 case MetaDataDefinition.DBDataType.uniqueidentifier:
                     return typeof(Guid);
+                case MetaDataDefinition.DBDataType.Blob:
+                    return typeof(byte[]);
                 default:
                     throw new ApplicationException(String.Format("Type {0} isn't supported for dump", dbtype));
             }
