@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using MetaDataDefinition.Revisions.R1;
+using SaaS.WebUI.AdminUI.Controllers;
+using Xunit;
+
+namespace SaaS.Tests.Admin
+{
+	// what the designer's jobs need seeded (80-design.sql)
+	public class DesignerSeedTests
+	{
+		// M1: an object with currency fields (the price list's FRS_PriceItem#) saves through the designer once the currency
+		// validation list CurrencyCodeTypeValidation exists; the same list orders the tenant's currencies
+		[Fact]
+		public void AnObjectWithCurrencyFieldsSavesAndTheCurrenciesFollowTheList()
+		{
+			var session = AdminSession.Admin();
+			string label = "Vendor " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var table = JsonReadWrite.JsonObject.JsonToObject<TableMetaData>(
+				BusinessObjectCtrl.GetObjectDefinition(session, "FRS_PriceItem#", new DDLResult()).TableDef);
+			table.Fields["Vendor"].DisplayName = label;
+
+			var saved = BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(table), new Dictionary<string, string>(),
+				new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
+
+			Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			Assert.Equal(label, Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>("FRS_PriceItem#", session).Fields["Vendor"].DisplayName);
+			Assert.Equal(new[] { "EUR", "USD" }, CurrencyController.GetCurrencyList(session).Select(c => c.CurrencyCode).ToArray());
+		}
+
+		// M7: stored prompts and stored values are kept in their tables and read back
+		[Fact]
+		public void StoredPromptsAndValuesAreKeptAndReadBack()
+		{
+			var session = AdminSession.Admin();
+			string name = "Ask" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var prompts = new global::DataLayer.StoredPrompts.StoredPromptRepository(session);
+			var values = new global::DataLayer.StoredValues.StoredValuesRepository(session);
+
+			prompts.InsertStoredPrompt(new global::DataLayer.StoredPrompts.Requests.CreateStoredPromptRequest { PromptName = name, PromptDetails = "Which city?", PromptType = "Text", DefaultValue = "Berlin" });
+			values.InsertStoredValue(new global::DataLayer.StoredValues.Requests.CreateStoredValueRequest { Name = name, Value = "+49 30 1234", Type = "Text" });
+
+			Assert.Equal("Berlin", prompts.GetStoredPromptByPromptName(name).DefaultValue);
+			Assert.Equal("+49 30 1234", values.GetStoredValueByName(name).Value);
+			Assert.Contains(prompts.GetAllStoredPrompts(), p => p.PromptName == name);
+		}
+	}
+}
