@@ -34,6 +34,7 @@ namespace HEAT.SelfService.Models.scObjects
         {
             var recId = ODB.NewGuid();
             AddInsert(true, tableRef, recId, values, errors);
+            SetUpdateField(false, recId, Ops[recId].Table.PrimaryKeyFieldRef, recId, errors);
             Associate(recId, tableRef);
             return recId;
         }

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.AdminUI.Controllers.ApplicationSetup;
+using Xunit;
+
+namespace SaaS.Tests.Admin
+{
+	// the setup wizard's services provided list (ApplicationSetup.asmx SaveServiceProvided / LoadServicesProvided)
+	public class ServiceProvidedTests
+	{
+		[Fact]
+		public void ASavedServiceKeepsTheIdItWasGivenSoSavingItAgainUpdatesIt()
+		{
+			var session = AdminSession.Admin();
+			var controller = typeof(AppDesignCtrl).Assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController");
+			var save = controller.GetMethods().Single(m => m.Name == "SaveListItem").MakeGenericMethod(typeof(ServiceProvided));
+			var load = controller.GetMethods().Single(m => m.Name == "GetListItems" && m.GetParameters().Length == 1).MakeGenericMethod(typeof(ServiceProvided));
+			string title = "Scanning " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+			var saved = (ServiceProvided)save.Invoke(null, new object[] { session, new ServiceProvided { title = title, description = "scan jobs" } });
+			save.Invoke(null, new object[] { session, new ServiceProvided { id = saved.id, title = title + " Colour", description = "colour scans" } });
+
+			var listed = ((List<ServiceProvided>)load.Invoke(null, new object[] { session })).Where(s => s.title.StartsWith(title)).ToList();
+			Assert.Equal(new[] { saved.id + "|" + title + " Colour" }, listed.Select(s => s.id + "|" + s.title));
+		}
+	}
+}
