@@ -138,7 +138,7 @@ namespace SqlServerStandIn
 
 		private static TSqlToken Quoted(string name)
 		{
-			return new TSqlToken(TSqlTokenKind.QuotedIdentifier, "\"" + name.ToLowerInvariant().Replace("\"", "\"\"") + "\"");
+			return new TSqlToken(TSqlTokenKind.QuotedIdentifier, "\"" + name.ToLowerInvariant().Replace("\"", "\"\"") + "\"") { Name = name };
 		}
 	}
 }

@@ -6,6 +6,7 @@ namespace SqlServerStandIn
 		public TSqlTokenKind Kind;
 		public string Text;
 		public bool SpaceBefore;
+		public string Name; // a quoted identifier as written, before it was lower-cased
 
 		public TSqlToken(TSqlTokenKind kind, string text, bool spaceBefore = true)
 		{

@@ -9,7 +9,8 @@
 // NULLS LAST descending); @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
 // PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
 // CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped; IF [NOT] EXISTS (query) statement (the schema
-// code's conditional DDL, without parameters); DROP INDEX x ON t is DROP INDEX x runs as DO $$ BEGIN IF [NOT] EXISTS (query) THEN statement; END IF; END $$. ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
+// code's conditional DDL, without parameters) runs as DO $$ BEGIN IF [NOT] EXISTS (query) THEN statement; END IF; END $$; constraint and
+// index names keep their case as written (ADD CONSTRAINT x, CREATE INDEX x) and are dropped without case (KeepNameCase). ISNULL, GETUTCDATE, LEN, CHARINDEX, string '+', bit = 0/1 and the
 // OFFSET .. FETCH NEXT and ROW_NUMBER() OVER (ORDER BY (SELECT 1)) paging forms run as they are (PostgreSQL and
 // 01-compat.sql accept them).
 using System;
@@ -72,6 +73,7 @@ namespace SqlServerStandIn
 			QuoteReservedWords(tokens);
 			AddNullsOrder(tokens);
 			RewriteTop(tokens);
+			KeepNameCase(tokens);
 			RewriteIfExists(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
 			var result = new TranslatedSql(Render(tokens), likeParameters);
@@ -459,15 +461,6 @@ namespace SqlServerStandIn
 		{
 			for (int i = 1; i < tokens.Count; i++)
 			{
-				// DROP INDEX x ON t: a PostgreSQL index is named in its schema
-				if (tokens[i].IsWord("INDEX") && tokens[i - 1].IsWord("DROP") && i + 2 < tokens.Count && tokens[i + 2].IsWord("ON"))
-				{
-					int nameEnd = i + 4;
-					while (nameEnd + 1 < tokens.Count && tokens[nameEnd].IsSymbol("."))
-						nameEnd += 2;
-					Remove(tokens, i + 2, Math.Min(nameEnd, tokens.Count) - (i + 2));
-					continue;
-				}
 				// PRIMARY KEY / UNIQUE [NON]CLUSTERED (c ASC, ..) and CREATE .. [NON]CLUSTERED INDEX: PostgreSQL has neither
 				if ((tokens[i].IsWord("CLUSTERED") || tokens[i].IsWord("NONCLUSTERED"))
 					&& (tokens[i - 1].IsWord("KEY") || tokens[i - 1].IsWord("UNIQUE") || tokens[i - 1].IsWord("CREATE")))
@@ -544,6 +537,65 @@ namespace SqlServerStandIn
 			if (typeEnd < end && tokens[typeEnd].IsSymbol("("))
 				typeEnd = FindClose(tokens, typeEnd) + 1;
 			ReplaceType(tokens, start + 1, typeEnd);
+		}
+
+		/// <summary>
+		/// SQL Server keeps the case of a constraint's or index's name and finds it without case: ADD CONSTRAINT name and
+		/// CREATE [UNIQUE] INDEX name get the name quoted as written; ALTER TABLE t DROP CONSTRAINT name and DROP INDEX name ON t
+		/// drop the table's one whose name equals it without case (the one written so first, as a name made unquoted before is
+		/// lower case).
+		/// </summary>
+		private static void KeepNameCase(List<TSqlToken> tokens)
+		{
+			for (int i = 1; i + 1 < tokens.Count; i++)
+			{
+				var name = tokens[i + 1];
+				if (name.Kind != TSqlTokenKind.Word && name.Kind != TSqlTokenKind.QuotedIdentifier)
+					continue;
+				string written = name.Name ?? name.Text.Trim('"');
+				if ((tokens[i].IsWord("CONSTRAINT") && tokens[i - 1].IsWord("ADD"))
+					|| (tokens[i].IsWord("INDEX") && (tokens[i - 1].IsWord("CREATE") || tokens[i - 1].IsWord("UNIQUE")) && !name.IsWord("ON")))
+				{
+					tokens[i + 1] = new TSqlToken(TSqlTokenKind.QuotedIdentifier, "\"" + written.Replace("\"", "\"\"") + "\"", name.SpaceBefore);
+					continue;
+				}
+				int start, end, tableStart, tableEnd;
+				string drop;
+				if (tokens[i].IsWord("CONSTRAINT") && tokens[i - 1].IsWord("DROP"))
+				{
+					start = i - 2;
+					while (start > 0 && !tokens[start].IsWord("TABLE"))
+						start--;
+					if (start < 1 || !tokens[start - 1].IsWord("ALTER"))
+						continue;
+					tableStart = start + 1;
+					tableEnd = i - 1;
+					start--;
+					end = i + 2;
+					drop = "PERFORM tsql_alter_table(format('ALTER TABLE %s DROP CONSTRAINT %I', '{0}', coalesce((SELECT conname FROM pg_constraint"
+						+ " WHERE conrelid = to_regclass('{0}') AND lower(conname) = lower('{1}') ORDER BY conname = '{1}' DESC LIMIT 1), '{1}')))";
+				}
+				else if (tokens[i].IsWord("INDEX") && tokens[i - 1].IsWord("DROP") && i + 3 < tokens.Count && tokens[i + 2].IsWord("ON"))
+				{
+					start = i - 1;
+					tableStart = i + 3;
+					tableEnd = tableStart + 1;
+					while (tableEnd + 1 < tokens.Count && tokens[tableEnd].IsSymbol("."))
+						tableEnd += 2;
+					end = tableEnd;
+					drop = "EXECUTE format('DROP INDEX %I', coalesce((SELECT i.relname FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid"
+						+ " WHERE x.indrelid = to_regclass('{0}') AND lower(i.relname) = lower('{1}') ORDER BY i.relname = '{1}' DESC LIMIT 1), '{1}'))";
+				}
+				else
+				{
+					continue;
+				}
+				string table = Render(tokens.GetRange(tableStart, tableEnd - tableStart)).Trim().Replace("'", "''");
+				var block = Word("DO $tsqlname$ BEGIN " + string.Format(drop, table, written.Replace("'", "''")) + "; END $tsqlname$", tokens[start].SpaceBefore);
+				tokens.RemoveRange(start, end - start);
+				tokens.Insert(start, block);
+				i = start;
+			}
 		}
 
 		/// <summary>IF [NOT] EXISTS (query) statement, a whole statement without parameters, as a DO block.</summary>

@@ -16,7 +16,7 @@ namespace SaaS.Tests.Admin
 		[Fact]
 		public void KeysLoseClusteringAndColumnOrder()
 		{
-			Assert.Equal("alter table Vendor add constraint PK_Vendor primary key (RecId)",
+			Assert.Equal("alter table Vendor add constraint \"PK_Vendor\" primary key (RecId)",
 				TSqlTranslator.Translate("alter table Vendor add constraint PK_Vendor primary key nonclustered (RecId ASC)").Sql);
 		}
 
@@ -30,7 +30,9 @@ namespace SaaS.Tests.Admin
 		[Fact]
 		public void ConditionalDdlRunsAsABlock()
 		{
-			Assert.Equal("DO $$ BEGIN IF EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_A') THEN DROP INDEX IX_A; END IF; END $$",
+			Assert.Equal("DO $$ BEGIN IF EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_A') THEN DO $tsqlname$ BEGIN EXECUTE format('DROP INDEX %I', coalesce((SELECT i.relname"
+				+ " FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid WHERE x.indrelid = to_regclass('Vendor') AND lower(i.relname) = lower('IX_A')"
+				+ " ORDER BY i.relname = 'IX_A' DESC LIMIT 1), 'IX_A')); END $tsqlname$; END IF; END $$",
 				TSqlTranslator.Translate("IF EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_A') DROP INDEX IX_A ON Vendor").Sql);
 		}
 	}

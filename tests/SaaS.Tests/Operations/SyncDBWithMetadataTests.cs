@@ -1,8 +1,13 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using DataLayer;
+using DataLayer.DbMaintenance;
+using SaaS.Tests.Admin;
 using SaaS.Tests.Session;
+using SaaS.WebUI.AdminUI.Controllers;
 using SaaS.WebUI.Maintenance;
 using Xunit;
 
@@ -35,6 +40,38 @@ namespace SaaS.Tests.Operations
 				query.AddFields("RecId");
 				Assert.NotNull(query.ToList());
 			}
+		}
+
+		// D5/M1: the key of a designed object keeps its name's case, so the sync finds it and leaves it, however often it runs
+		[Fact]
+		public void ADesignedObjectKeepsItsKeyThroughTwoSyncs()
+		{
+			var session = AdminSession.Admin();
+			string name = "Depot" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, AdminJobTests.NewObjectDefinition(name, session, "Name"),
+				new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			Assert.Empty(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
+			// a name is dropped without case, as in SQL Server: also one made before in lower case
+			using (var connection = new Connection(session))
+			{
+				DDL.CreateIndex(connection, (QuerySyntax.Table)name, "ix_" + name.ToLowerInvariant(), false, new[] { new IndexColumn { name = "Name" } });
+				Assert.Single(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
+				DDL.DropIndex(connection, name, "IX_" + name);
+			}
+			Assert.Empty(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
+
+			for (int run = 0; run < 2; run++)
+			{
+				SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+				var service = new MaintenanceService();
+				string taskId = SystemMaintenance.SyncDBWithMetadata("localhost");
+				TaskStatus status = service.CheckProgress(taskId);
+				for (var watch = Stopwatch.StartNew(); status.Status == "Running" && watch.Elapsed.TotalSeconds < 300; status = service.CheckProgress(taskId))
+					Thread.Sleep(500);
+				Assert.True(status.Status == "Ok", status.ErrorMessage);
+			}
+			Assert.Empty(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
+			Assert.True(Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(name + "#", session).GetIndexesFromDatabaseSchema(session)["PK_" + name].IsPrimaryKey);
 		}
 	}
 }
