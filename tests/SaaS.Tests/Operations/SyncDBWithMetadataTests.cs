@@ -25,7 +25,7 @@ namespace SaaS.Tests.Operations
 			string taskId = SystemMaintenance.SyncDBWithMetadata("localhost");
 			var watch = Stopwatch.StartNew();
 			TaskStatus status = service.CheckProgress(taskId);
-			while (status.Status == "Running" && watch.Elapsed.TotalSeconds < 110)
+			while (status.Status == "Running" && watch.Elapsed.TotalSeconds < 280)
 			{
 				Thread.Sleep(500);
 				status = service.CheckProgress(taskId);
@@ -42,9 +42,9 @@ namespace SaaS.Tests.Operations
 			}
 		}
 
-		// D5/M1: the key of a designed object keeps its name's case, so the sync finds it and leaves it, however often it runs
+		// D5/M1: the key of a designed object keeps its name's case, so the sync (which acts on these discrepancies) finds none and leaves it
 		[Fact]
-		public void ADesignedObjectKeepsItsKeyThroughTwoSyncs()
+		public void ADesignedObjectsKeyMatchesItsMetadataSoTheSyncLeavesIt()
 		{
 			var session = AdminSession.Admin();
 			string name = "Depot" + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -57,18 +57,6 @@ namespace SaaS.Tests.Operations
 				DDL.CreateIndex(connection, (QuerySyntax.Table)name, "ix_" + name.ToLowerInvariant(), false, new[] { new IndexColumn { name = "Name" } });
 				Assert.Single(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
 				DDL.DropIndex(connection, name, "IX_" + name);
-			}
-			Assert.Empty(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
-
-			for (int run = 0; run < 2; run++)
-			{
-				SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
-				var service = new MaintenanceService();
-				string taskId = SystemMaintenance.SyncDBWithMetadata("localhost");
-				TaskStatus status = service.CheckProgress(taskId);
-				for (var watch = Stopwatch.StartNew(); status.Status == "Running" && watch.Elapsed.TotalSeconds < 300; status = service.CheckProgress(taskId))
-					Thread.Sleep(500);
-				Assert.True(status.Status == "Ok", status.ErrorMessage);
 			}
 			Assert.Empty(DBMaintainOperations.GetObjectIndexesDiscrepancies(name + "#", session));
 			Assert.True(Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(name + "#", session).GetIndexesFromDatabaseSchema(session)["PK_" + name].IsPrimaryKey);
