@@ -245,28 +245,38 @@ CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS t
           ELSE character_maximum_length END)::int AS character_maximum_length, numeric_precision::int AS numeric_precision,
     numeric_scale::int AS numeric_scale, collation_name::citext AS collation_name
 FROM information_schema.columns WHERE table_schema NOT IN ('pg_catalog', 'information_schema');
-CREATE VIEW tsql_information_schema.single_table_views AS SELECT v.view_schema, v.view_name, min(v.table_schema) AS table_schema,
-    min(v.table_name) AS table_name
-FROM information_schema.view_table_usage v WHERE v.view_schema NOT IN ('pg_catalog', 'information_schema')
-GROUP BY v.view_schema, v.view_name HAVING count(*) = 1;
-CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog::citext AS constraint_catalog,
-    constraint_schema::citext AS constraint_schema, constraint_name::citext AS constraint_name, table_schema::citext AS table_schema,
-    table_name::citext AS table_name, constraint_type::citext AS constraint_type
-FROM information_schema.table_constraints WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
--- a plain view over one table (bradalin_x over frs_x) keeps that table's primary key, as the table of that name has
-UNION ALL SELECT tc.constraint_catalog::citext, tc.constraint_schema::citext, (v.view_name || '_' || tc.constraint_name)::citext,
-    v.view_schema::citext, v.view_name::citext, tc.constraint_type::citext
-FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
-    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY';
-CREATE VIEW tsql_information_schema.key_column_usage AS SELECT constraint_schema::citext AS constraint_schema,
-    constraint_name::citext AS constraint_name, table_schema::citext AS table_schema, table_name::citext AS table_name,
-    column_name::citext AS column_name, ordinal_position::int AS ordinal_position
-FROM information_schema.key_column_usage WHERE table_schema NOT IN ('pg_catalog', 'information_schema')
-UNION ALL SELECT k.constraint_schema::citext, (v.view_name || '_' || k.constraint_name)::citext, v.view_schema::citext,
-    v.view_name::citext, k.column_name::citext, k.ordinal_position::int
-FROM tsql_information_schema.single_table_views v JOIN information_schema.table_constraints tc
-    ON tc.table_schema = v.table_schema AND tc.table_name = v.table_name AND tc.constraint_type = 'PRIMARY KEY'
-JOIN information_schema.key_column_usage k ON k.constraint_schema = tc.constraint_schema AND k.constraint_name = tc.constraint_name;
+-- read from the catalog itself: information_schema's views, joined here, cost a schema read a fifth of a second each
+CREATE VIEW tsql_information_schema.constraints AS SELECT k.oid, k.conrelid, k.conkey, current_database()::citext AS constraint_catalog,
+    n.nspname::citext AS constraint_schema, k.conname::citext AS constraint_name, rn.nspname::citext AS table_schema,
+    r.relname::citext AS table_name,
+    (CASE k.contype WHEN 'p' THEN 'PRIMARY KEY' WHEN 'u' THEN 'UNIQUE' WHEN 'f' THEN 'FOREIGN KEY' ELSE 'CHECK' END)::citext AS constraint_type
+FROM pg_constraint k JOIN pg_namespace n ON n.oid = k.connamespace JOIN pg_class r ON r.oid = k.conrelid
+JOIN pg_namespace rn ON rn.oid = r.relnamespace
+WHERE k.contype IN ('p', 'u', 'f', 'c') AND rn.nspname NOT IN ('pg_catalog', 'information_schema');
+-- a plain view over one table (bradalin_x over frs_x) keeps that table's primary key, as the table of that name has (the views
+-- that read one table are found once a query, not again for each constraint that it joins)
+CREATE VIEW tsql_information_schema.view_keys AS WITH v AS MATERIALIZED (SELECT rw.ev_class AS view_oid, min(d.refobjid) AS table_oid
+    FROM pg_rewrite rw JOIN pg_depend d ON d.classid = 'pg_rewrite'::regclass AND d.objid = rw.oid
+        AND d.refclassid = 'pg_class'::regclass AND d.refobjid <> rw.ev_class
+    GROUP BY rw.ev_class HAVING count(DISTINCT d.refobjid) = 1)
+SELECT tc.conrelid, tc.conkey, tc.constraint_catalog, tc.constraint_schema,
+    (vc.relname || '_' || tc.constraint_name)::citext AS constraint_name, vn.nspname::citext AS table_schema,
+    vc.relname::citext AS table_name, tc.constraint_type
+FROM v JOIN tsql_information_schema.constraints tc ON tc.conrelid = v.table_oid AND tc.constraint_type = 'PRIMARY KEY'
+JOIN pg_class vc ON vc.oid = v.view_oid AND vc.relkind = 'v' JOIN pg_namespace vn ON vn.oid = vc.relnamespace
+WHERE vn.nspname NOT IN ('pg_catalog', 'information_schema');
+CREATE VIEW tsql_information_schema.table_constraints AS SELECT constraint_catalog, constraint_schema, constraint_name, table_schema,
+    table_name, constraint_type
+FROM tsql_information_schema.constraints
+UNION ALL SELECT constraint_catalog, constraint_schema, constraint_name, table_schema, table_name, constraint_type
+FROM tsql_information_schema.view_keys;
+CREATE VIEW tsql_information_schema.key_column_usage AS SELECT tc.constraint_schema, tc.constraint_name, tc.table_schema, tc.table_name,
+    a.attname::citext AS column_name, k.ord::int AS ordinal_position
+FROM (SELECT conrelid, conkey, constraint_schema, constraint_name, table_schema, table_name FROM tsql_information_schema.constraints
+      WHERE constraint_type <> 'CHECK'
+      UNION ALL SELECT conrelid, conkey, constraint_schema, constraint_name, table_schema, table_name
+      FROM tsql_information_schema.view_keys) tc
+CROSS JOIN LATERAL unnest(tc.conkey) WITH ORDINALITY k(attnum, ord) JOIN pg_attribute a ON a.attrelid = tc.conrelid AND a.attnum = k.attnum;
 CREATE VIEW tsql_information_schema.referential_constraints AS SELECT constraint_schema::citext AS constraint_schema,
     constraint_name::citext AS constraint_name, unique_constraint_schema::citext AS unique_constraint_schema,
     unique_constraint_name::citext AS unique_constraint_name, update_rule::citext AS update_rule, delete_rule::citext AS delete_rule
