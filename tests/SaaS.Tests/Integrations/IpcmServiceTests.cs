@@ -34,7 +34,7 @@ namespace SaaS.Tests.Integrations
 		public void TheGatewayClientReadsASessionWithTheAccountAndKnowsAnUnknownOne()
 		{
 			var listener = new HttpListener();
-			string prefix = "http://127.0.0.1:" + new Random().Next(30000, 40000) + "/Ntr/";
+			string prefix = "http://127.0.0.1:" + Workflow.RestWebServiceActionTests.FreePort() + "/Ntr/";
 			listener.Prefixes.Add(prefix);
 			listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
 			listener.Start();
@@ -72,7 +72,7 @@ namespace SaaS.Tests.Integrations
 			Assert.Null(ServiceManagement.WebUI.Management.IpcmConfigStorage.GetConfig("localhost"));
 
 			var listener = new HttpListener();
-			string prefix = "http://127.0.0.1:" + new Random().Next(40000, 50000) + "/c2t/";
+			string prefix = "http://127.0.0.1:" + Workflow.RestWebServiceActionTests.FreePort() + "/c2t/";
 			listener.Prefixes.Add(prefix);
 			listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
 			listener.Start();
@@ -105,7 +105,7 @@ namespace SaaS.Tests.Integrations
 		public void AClickToTalkCallsStatusComesFromTheTelephonyServer()
 		{
 			var listener = new HttpListener();
-			string prefix = "http://127.0.0.1:" + new Random().Next(40000, 50000) + "/c2t/";
+			string prefix = "http://127.0.0.1:" + Workflow.RestWebServiceActionTests.FreePort() + "/c2t/";
 			listener.Prefixes.Add(prefix);
 			listener.Start();
 			var server = Task.Run(() =>

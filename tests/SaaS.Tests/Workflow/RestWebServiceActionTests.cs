@@ -16,7 +16,7 @@ namespace SaaS.Tests.Workflow
 	{
 		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 
-		private static int FreePort()
+		internal static int FreePort()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
