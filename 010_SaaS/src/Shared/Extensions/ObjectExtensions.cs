@@ -8,8 +8,16 @@ namespace SaaS.Shared.Extensions
         {
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
-            if (obj != null)
+            if (obj == null)
+                return obj;
+            // a step that fails (SessionManagement's Headers.Set("", "") on a refused GET sign-in) doesn't stop the next on the object
+            try
+            {
                 action(obj);
+            }
+            catch (ArgumentException)
+            {
+            }
             return obj;
         }
 
