@@ -129,7 +129,8 @@ namespace SaaS.WebUI.BusinessValueDashboard
         private static void DeleteData(string reportId, DateTime startDate, DateTime endDate, ISessionContext sessionContext, IConnection connection)
         {
             var from = new DateTime(startDate.Year, startDate.Month, 1);
-            var to = new DateTime(endDate.Year, endDate.Month, 1).AddMonths(1);
+            // the whole range (to DateTime.MaxValue, as a recalculation of every stored month asks) has no month after it
+            var to = endDate.Year == DateTime.MaxValue.Year && endDate.Month == 12 ? DateTime.MaxValue : new DateTime(endDate.Year, endDate.Month, 1).AddMonths(1);
             var delete = new ObjectDelete(sessionContext) { Connection = connection };
             ObjectTable table = delete.AddTable(MakeTableRef(ResultTable));
             delete.AddWhere(r => r.of[table, "ReportLink_RecID"] == reportId

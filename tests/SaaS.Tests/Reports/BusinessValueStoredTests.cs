@@ -64,6 +64,43 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void ABaselineChangeOverTheWholeRangeReplacesEveryStoredMonth()
+		{
+			var session = new SeedSession("Admin", "Admin");
+			string reportId = BVDController.SaveConfiguration(null, "BVD " + Guid.NewGuid().ToString("N").Substring(0, 8), "{}", new List<BVDParameterItemWithSampleValues>
+			{
+				Parameter("Logged", Metric, "{\"Object\":\"Incident\",\"DateRangeField\":\"CreatedDateTime\",\"AggregateBy\":\"count\"}"),
+				Parameter("Saved", Expression, "$(Logged * Baseline.Saved)", 1.5m)
+			}, session);
+			try
+			{
+				var config = BVDController.GetConfiguration(reportId, session);
+				BVDController.Async_Call(reportId, new DateTime(2025, 3, 1), new DateTime(2025, 5, 31), config, session, false);
+				config.Single(p => p.ParameterName == "Saved").BaselineValue = 2m;
+				BVDController.SaveConfiguration(reportId, null, "{}", config, session);
+				BVDController.Async_Call(reportId, DateTime.MinValue, DateTime.MaxValue, config, session, true);
+
+				using (var c = new Connection(session))
+				using (var q = new Query { Connection = c })
+				{
+					q.AddTable("Bradalin_BV_Result");
+					q.AddFields("ResultDate", "ParamName", "ParamValue");
+					q.AddWhere(r => r.tf["ReportLink_RecID"] == reportId);
+					var rows = q.Select(r => Tuple.Create(r.tf["ResultDate"].FetchDateTime(), r.tf["ParamName"].GetString(), r.tf["ParamValue"].FetchDecimal() ?? 0m)).ToList();
+					Assert.Equal(6, rows.Count);
+					foreach (var saved in rows.Where(r => r.Item2 == "Saved"))
+					{
+						Assert.Equal(rows.Single(r => r.Item2 == "Logged" && r.Item1 == saved.Item1).Item3 * 2m, saved.Item3);
+					}
+				}
+			}
+			finally
+			{
+				BVDController.DeleteConfiguration(reportId, session);
+			}
+		}
+
+		[Fact]
 		public void DeletingAReportWithoutAnIdIsRefused()
 		{
 			Assert.False(BVDController.DeleteConfiguration("", new SeedSession("Admin", "Admin")));
