@@ -91,6 +91,19 @@ namespace SaaS.Tests.Hosting
 			Assert.Equal(HttpAuthStatus.Unknown, otherHost.Status);
 		}
 
+		// SessionManagement's role sign-ins (Logon, SessionKey, SetRole, SessionKeyForRole) make the SidCookie without a key and
+		// set the role session's key on it, which the client is to keep; a sign-out drops its cookie by a past expiry
+		// (the System.Web cookie they convert it to reads the web settings, which a System.Web context outside a server can't open)
+		[Fact]
+		public void ASidCookieMadeForTheRolesKeyIsKeptAndASignOutsIsDropped()
+		{
+			var forRole = HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(null, "/");
+			var signOut = HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(null, "/", DateTime.Now.AddDays(-2));
+
+			Assert.Equal(DateTime.MinValue, forRole.Expires);
+			Assert.True(signOut.Expires < DateTime.Now);
+		}
+
 		[Fact]
 		public void KnowledgeImportCreatesAnArticleAddsItsContentAndKnowsTheFileWasImported()
 		{

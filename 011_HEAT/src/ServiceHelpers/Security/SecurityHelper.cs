@@ -24,10 +24,6 @@ namespace HEAT.ServiceHelpers.Security
 		{
 			var cookie = CookieController.CreateCookie(ContextConst.SidCookie, sessionKey ?? string.Empty, appPath, expires);
 			cookie.HttpOnly = true;
-			if (string.IsNullOrEmpty(sessionKey) && !expires.HasValue)
-			{
-				cookie.Expires = DateTime.Now.AddDays(-1);
-			}
 
 			return cookie;
 		}
