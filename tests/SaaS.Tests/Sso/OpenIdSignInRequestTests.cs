@@ -24,5 +24,23 @@ namespace SaaS.Tests.Sso
 			Assert.Contains("openid.claimed_id=" + Uri.EscapeDataString("http://op.test/id/user1"), url);
 			Assert.Contains("openid.return_to=" + Uri.EscapeDataString("http://localhost/Handlers/Sso/OpenIdAuthenticationResultHandler.ashx?appId=localhost"), url);
 		}
+
+		[Fact]
+		public void RefusedOpenIdSignInReturnsToTheLocalPageOnlyAndRefusesAForeignOne()
+		{
+			foreach (var returnUrl in new[] { "/SelfService/Default.aspx", "//evil.test/x" })
+			{
+				string query = "appId=localhost&providerName=TestOpenId&openid.mode=id_res&returnUrl=" + Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(returnUrl)));
+				var context = SystemWebContext.Create("http://localhost/Handlers/Sso/OpenIdAuthenticationResultHandler.ashx", query, new System.IO.StringWriter());
+				var core = new DefaultHttpContext();
+				core.Request.Scheme = "http";
+				core.Request.Host = new HostString("localhost");
+				core.Request.QueryString = new QueryString("?" + query);
+				context.Items["__SaaS.CoreHttpContext"] = core; // the request as ContextConverter gives it to the handler
+				new SaaS.WebUI.Handlers.Sso.OpenIdAuthenticationResultHandler().ProcessRequest(context);
+
+				Assert.StartsWith((returnUrl.StartsWith("//") ? "/Login.aspx" : returnUrl) + "?message=", context.Response.RedirectLocation);
+			}
+		}
 	}
 }

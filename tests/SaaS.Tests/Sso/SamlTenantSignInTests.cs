@@ -27,9 +27,26 @@ namespace SaaS.Tests.Sso
 		public void ResponseSignedByTheTenantsIdpSignsInTheMappedUser()
 		{
 			var actions = new TenantServerActions();
-			new SamlAssertionHandler(actions).ProcessAuthResponse(Post(SignedResponse("user1@idp.test", IdpKey())));
+			string url = new SamlAssertionHandler(actions).ProcessAuthResponse(Post(SignedResponse("user1@idp.test", IdpKey())));
 
 			Assert.Equal("User1", actions.SessionLoginId);
+			Assert.Equal("/Login.aspx?NoDefaultProvider=True", url); // site-relative, not file:///Login.aspx as Mono parses "/Login.aspx"
+		}
+
+		[Fact]
+		public void FailedSignInRequestReturnsToTheLocalPageOnlyAndRefusesAForeignOne()
+		{
+			foreach (var returnUrl in new[] { "/SelfService/Default.aspx", "//evil.test/x" })
+			{
+				var context = SystemWebContext.Create("http://localhost/handlers/sso/SsoLoginHandler.ashx", "", new StringWriter());
+				var core = new DefaultHttpContext();
+				core.Request.Scheme = "http";
+				core.Request.Host = new HostString("localhost");
+				var p = new SsoLoginParameters("localhost", 0, "UTC", "/", null, new SsoLogin(null, "NoSuchIdp"), returnUrl, false, null, false, false);
+				SsoLoginHandler.RedirectToProviderPage(p, new HEAT.Legacy.Authentication.Sso.Logging.DebugErrorLogImpl(), new System.Web.HttpContextWrapper(context), core);
+
+				Assert.Equal((returnUrl.StartsWith("//") ? "/Login.aspx" : returnUrl) + "?message=Authentication+failed", context.Response.RedirectLocation);
+			}
 		}
 
 		[Fact]

@@ -246,7 +246,7 @@ namespace SaaS.WebUI.Handlers.Sso
         private static bool IsLocalUrl(string url, Uri requestUrl)
         {
             if (string.IsNullOrEmpty(url)) { return true; }
-            if (Uri.TryCreate(url, UriKind.Absolute, out Uri absolute))
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri absolute) && !url.StartsWith("/"))
             {
                 return (absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps)
                     && string.Equals(absolute.Host, requestUrl.Host, StringComparison.OrdinalIgnoreCase);

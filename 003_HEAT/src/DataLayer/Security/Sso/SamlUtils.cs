@@ -562,7 +562,7 @@ namespace DataLayer.Security.Sso
             string loginUrlPath, loginUrlQuery;
             
             Uri uri;
-            if (Uri.TryCreate(url, UriKind.Absolute, out uri))
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && !url.StartsWith("/"))
             {
                 loginUrlPath = uri.GetLeftPart(UriPartial.Path);
                 loginUrlQuery = uri.Query;
