@@ -61,11 +61,30 @@ namespace SaaS.Tests.Sso
 		[Fact]
 		public void LogoutResponseOfTheIdpEndsOnTheLoginPageAndAnotherMessageIsRefused()
 		{
-			var ok = SamlLogoutHelper.ProcessLogoutResponse(Post("SAMLResponse", LogoutResponse("Success")));
-
-			Assert.StartsWith("~/Login.aspx", ok);
-			Assert.DoesNotContain("message=", ok);
+			Assert.Equal("/Login.aspx?NoDefaultProvider=True", LogoutRedirect("Success"));
+			Assert.Equal("/Login.aspx?message=Single+Logout+failed.&NoDefaultProvider=True", LogoutRedirect("Responder"));
 			Assert.Throws<InvalidOperationException>(() => SamlLogoutHelper.ProcessLogoutResponse(Post("SAMLResponse", LogoutResponse("Success").Replace("LogoutResponse", "ArtifactResponse"))));
+		}
+
+		// where the logout handler's response sends the browser after the IdP posted its LogoutResponse
+		private static string LogoutRedirect(string status)
+		{
+			var context = SystemWebContext.Create("http://localhost/Handlers/Sso/SamlLogoutHandler.ashx", "message=LogoutResponse", new StringWriter());
+			var posted = Post("SAMLResponse", LogoutResponse(status)).Request;
+			var core = SaaS.WebUI.Context.ContextConverter.Convert(context);
+			core.Request.Method = posted.Method;
+			core.Request.ContentType = posted.ContentType;
+			core.Request.Form = posted.Form;
+			AppDomain.CurrentDomain.SetData(".appVPath", "/"); // the site's root, where System.Web resolves "~/"
+			try
+			{
+				new SamlLogoutHandler().ProcessRequest(context);
+			}
+			finally
+			{
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+			return context.Response.RedirectLocation;
 		}
 
 		private static string LogoutResponse(string status)

@@ -537,15 +537,19 @@ namespace DataLayer.Security.Sso
 
         /// <summary>
         /// Adds provider defaultByLogin call parameter to the login URL unless it is
-        /// already there or the provider is not the default.
+        /// already there or the provider is not the default, and redirects there.
         /// </summary>
         /// <param name="context">context.</param>
         /// <param name="url">url to redirect to (url-escaped, may be changed here)</param>
-        /// <param name="endResponse">End the response.</param>
+        /// <param name="endResponse">Redirect the request's own response and end it; false only returns the url.</param>
         /// <returns>The url to redirect to.</returns>
         public static string RedirectToLoginPage(HttpContext context, string url, bool endResponse = true)
         {
             url = AddNoDefaultProviderOptionToLoginUrl(url);
+            if (endResponse)
+            {
+                global::SaaS.WebUI.Context.ContextConverter.Convert(context)?.Response.Redirect(url, true);
+            }
 
             return url;
         }
