@@ -22,7 +22,7 @@
 			<asp:Label ID="primaryEmailLabel" runat="server" />
 			<asp:TextBox ID="primaryEmailTxt" runat="server" />
 			<asp:RequiredFieldValidator ID="RequiredEmailValidator1" runat="server" ControlToValidate="primaryEmailTxt" />
-			<asp:RegularExpressionValidator ID="RegularExpressionValidator1" runat="server" ControlToValidate="primaryEmailTxt" />
+			<asp:RegularExpressionValidator ID="RegularExpressionValidator1" runat="server" ControlToValidate="primaryEmailTxt" ValidationExpression="\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*" />
 			<asp:Label ID="primaryPhoneLabel" runat="server" />
 			<asp:TextBox ID="primaryPhoneTxt" runat="server" />
 			<asp:Label ID="addressLabel" runat="server" />

@@ -770,9 +770,10 @@ namespace CentralConfig.StandIn
 			_externalLoginFirst = externalLoginFirst;
 		}
 
+		/// <summary>Whether the tenant lets its pages be framed, as SecurityAndSession.asmx saves it (system setting Browser/EnableFraming).</summary>
 		public bool GetFramingConfiguration(string tenantId)
 		{
-			return false;
+			return IsTenant(tenantId) && SecurityAdministration.ReadFramingConfiguration(TenantConnectionParams(tenantId));
 		}
 
 		/// <summary>The tenant's account locking settings as the program saved them (system settings "SoftLock" of the tenant database).</summary>
@@ -1564,9 +1565,12 @@ namespace CentralConfig.StandIn
 			return new TelemetryConfig { EnableApplicationInsights = false };
 		}
 
+		/// <summary>The farm's push (Firebase) client configuration of a mobile platform: the file of setting StandIn.FcmClientConfig.{platform}
+		/// (relative to the web root); none when it is not set.</summary>
 		public string GetFCMClientConfig(string platform)
 		{
-			return null;
+			var path = Setting("StandIn.FcmClientConfig." + platform);
+			return path == null ? null : File.ReadAllText(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path)));
 		}
 
 		/// <summary>The Neurons fields API of ticket classification (setting StandIn.NeuronsFieldsURL).</summary>

@@ -99,5 +99,40 @@ namespace SaaS.Tests.Admin
 			Assert.Equal("user1@idp.test TestIdp", string.Join(";", logins.Select(l => l.LoginId + " " + l.ProviderName)));
 			Assert.Empty(Config.GetUserExternalLogins(Tenant, "User1", ExternalAuthenticationType.OpenID));
 		}
+
+		[Fact]
+		public void TenantTimeoutAndLogoutOnExpiryAreKeptInTheTenantSettings()
+		{
+			var session = AdminSession.Admin();
+			try
+			{
+				AccountLockingController.SetSessionTimeout(45, session, true);
+				Assert.True(AccountLockingController.LogoutOnSessionExpiry(session));
+				AccountLockingController.SetSessionTimeout(30, session, false);
+				Assert.False(AccountLockingController.LogoutOnSessionExpiry(session));
+			}
+			finally
+			{
+				AccountLockingController.SetSessionTimeout(30, session, false);
+			}
+		}
+
+		[Fact]
+		public void SavedFramingIsWhatTheConfigurationServiceAnswers()
+		{
+			var session = AdminSession.Admin();
+			try
+			{
+				SecurityAdministration.SetFramingConfiguration(session, new ChangeLogState(), true);
+				Assert.True(Config.GetFramingConfiguration(Tenant));
+				SecurityAdministration.SetFramingConfiguration(session, new ChangeLogState(), false);
+				Assert.False(Config.GetFramingConfiguration(Tenant));
+				Assert.False(Config.GetFramingConfiguration("no-such-tenant"));
+			}
+			finally
+			{
+				SecurityAdministration.SetFramingConfiguration(session, new ChangeLogState(), false);
+			}
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using CentralConfig.StandIn;
+using DataLayer;
 using DataLayer.Security;
 using Xunit;
 
@@ -24,6 +25,16 @@ namespace SaaS.Tests.Session
 			Assert.Equal(AuthenticationStatus.Success, signedIn.AuthenticationStatus);
 			Assert.Equal("BioUser", signedIn.LoginId);
 			Assert.Equal(AuthenticationStatus.AccessDenied, refused.AuthenticationStatus);
+		}
+
+		[Fact]
+		public void ASelfServiceUserMayRegisterAMobileDevice()
+		{
+			var admin = SaaS.Tests.Admin.AdminSession.Admin();
+			var selfService = new SaaS.WebUI.SessionContext(new SessionInfo("localhost", admin.SessionId(), "User2", new MetaDataDefinition.SecondaryKeyInfo { Role = "SelfService" }));
+
+			Assert.True(Authorization.HasObjectRight(selfService, "ivnt_MobileDeviceRegistration#", SecurityRight.View | SecurityRight.Create | SecurityRight.Update));
+			Assert.False(Authorization.HasObjectRight(selfService, "ivnt_MobileDeviceRegistration#", SecurityRight.Delete));
 		}
 	}
 }
