@@ -72,7 +72,7 @@ namespace SaaS.WebUI
                     try
                     {
                         bool queuedFullSync;
-                        SessionController.AuthorizeForUI(userName, "", appId, timeOffsetMinutes, tzName, context, (List<DataLayer.HttpCookie>)context.Items["_SEND_COOKIES_"], (string)context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(httpContext.Request, "~/"), out queuedFullSync);
+                        SessionController.AuthorizeForUI(userName, "", appId, timeOffsetMinutes, tzName, context, ContextConverter.Convert((List<System.Web.HttpCookie>)context.Items["_SEND_COOKIES_"]), (string)context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(httpContext.Request, "~/"), out queuedFullSync);
                     }
                     catch (HEAT.Legacy.Authentication.Sso.SsoAuthRequiredException authReqEx)
                     {

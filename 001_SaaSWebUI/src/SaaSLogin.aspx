@@ -15,6 +15,7 @@
 			<asp:HiddenField ID="HiddenUserSuppliedFromUrl" runat="server" />
 			<asp:HiddenField ID="hdnSessionKey" runat="server" />
 			<asp:Panel ID="wrapperPanel" runat="server" />
+			<div id="errorMessage"><%: ErrorMessage %></div>
 			<span id="userNameLbl" runat="server"></span>
 			<asp:TextBox ID="userNameTxt" runat="server" />
 			<span id="orLbl" runat="server"></span>

@@ -611,7 +611,7 @@ namespace SaaS.WebUI
                         Convert.ToInt32(tzOffSet),
                         timezoneName,
                         Context,
-                        (List<DataLayer.HttpCookie>)Context.Items["_SEND_COOKIES_"],
+                        ContextConverter.Convert((List<System.Web.HttpCookie>)Context.Items["_SEND_COOKIES_"]),
                         (string)Context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(ContextConverter.Convert(System.Web.HttpContext.Current).Request, "~/"),
                         out passwordHasExpired
                     );
