@@ -72,7 +72,9 @@ namespace SaaS.WebUI
                     try
                     {
                         bool queuedFullSync;
-                        SessionController.AuthorizeForUI(userName, "", appId, timeOffsetMinutes, tzName, context, ContextConverter.Convert((List<System.Web.HttpCookie>)context.Items["_SEND_COOKIES_"]), (string)context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(httpContext.Request, "~/"), out queuedFullSync);
+                        var sendCookies = ContextConverter.Convert((List<System.Web.HttpCookie>)context.Items["_SEND_COOKIES_"]);
+                        SessionController.AuthorizeForUI(userName, "", appId, timeOffsetMinutes, tzName, context, sendCookies, (string)context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(httpContext.Request, "~/"), out queuedFullSync);
+                        ((List<System.Web.HttpCookie>)context.Items["_SEND_COOKIES_"]).AddRange(ContextConverter.Convert(sendCookies));
                     }
                     catch (HEAT.Legacy.Authentication.Sso.SsoAuthRequiredException authReqEx)
                     {

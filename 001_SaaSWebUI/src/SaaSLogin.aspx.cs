@@ -604,6 +604,7 @@ namespace SaaS.WebUI
                 try
                 {
                     bool passwordHasExpired;
+                    var sendCookies = ContextConverter.Convert((List<System.Web.HttpCookie>)Context.Items["_SEND_COOKIES_"]);
                     var authStatus = SessionController.AuthorizeForUI(
                         username,
                         password,
@@ -611,10 +612,11 @@ namespace SaaS.WebUI
                         Convert.ToInt32(tzOffSet),
                         timezoneName,
                         Context,
-                        ContextConverter.Convert((List<System.Web.HttpCookie>)Context.Items["_SEND_COOKIES_"]),
+                        sendCookies,
                         (string)Context.Items[ContextConst.ApplicationPath] ?? UrlResolver.ResolveUrl(ContextConverter.Convert(System.Web.HttpContext.Current).Request, "~/"),
                         out passwordHasExpired
                     );
+                    ((List<System.Web.HttpCookie>)Context.Items["_SEND_COOKIES_"]).AddRange(ContextConverter.Convert(sendCookies));
 
                     UpdateUserSettingsCookie(ContextConst.AppId, hideAppList ? null : appId);
 
