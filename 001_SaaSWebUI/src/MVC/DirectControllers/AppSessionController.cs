@@ -84,7 +84,9 @@ namespace SaaS.WebUI.MVC.DirectControllers
 
         public DirectResult Authenticate(string user, string password)
         {
-            return new DirectResult();
+            var request = new CurrentRequest(ContextConverter.Convert(System.Web.HttpContext.Current).Request);
+            var result = Services.SessionController.Authorize(user, password, request.ApplicationId, 0, HttpContext.Items[ContextConst.SessionTimezoneName] as string, GetHttpContextFromHttpContextBase(), request.SendCookies, request.AppPath);
+            return Json(result);
         }
 
         [ExtDirectAuthorize]

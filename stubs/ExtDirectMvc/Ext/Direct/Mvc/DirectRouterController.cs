@@ -75,7 +75,7 @@ namespace Ext.Direct.Mvc
 				object result;
 				try
 				{
-					result = method.Invoke(controller, arguments);
+					result = new FilterRunner().Authorize(controller.ControllerContext, method) ?? method.Invoke(controller, arguments);
 				}
 				finally
 				{
@@ -121,6 +121,12 @@ namespace Ext.Direct.Mvc
 			if (json != null)
 			{
 				return json.Data == null ? JValue.CreateNull() : JToken.FromObject(json.Data);
+			}
+
+			var status = result as HttpStatusCodeResult;
+			if (status != null)
+			{
+				throw new DirectException(string.Format("{0} {1}", status.StatusCode, status.StatusDescription ?? System.Web.HttpWorkerRequest.GetStatusDescription(status.StatusCode)));
 			}
 
 			var content = result as ContentResult;
@@ -182,7 +188,7 @@ namespace Ext.Direct.Mvc
 			{
 				var candidates = AppDomain.CurrentDomain.GetAssemblies()
 					.SelectMany(SafeTypes)
-					.Where(t => typeof(DirectController).IsAssignableFrom(t) && !t.IsAbstract)
+					.Where(IsDirectController)
 					.ToList();
 				var type = candidates.FirstOrDefault(t => string.Equals(t.Name, name + "Controller", StringComparison.OrdinalIgnoreCase))
 					?? candidates.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase))
@@ -196,10 +202,32 @@ namespace Ext.Direct.Mvc
 			});
 		}
 
+		// the MVC pipeline's own step before an action: the authorization filters (global, controller and method attributes)
+		private sealed class FilterRunner : ControllerActionInvoker
+		{
+			public ActionResult Authorize(ControllerContext context, MethodInfo method)
+			{
+				var action = new ReflectedActionDescriptor(method, method.Name, new ReflectedControllerDescriptor(context.Controller.GetType()));
+				return InvokeAuthorizationFilters(context, GetFilters(context, action).AuthorizationFilters, action).Result;
+			}
+		}
+
 		private static string ApiName(Type type)
 		{
 			var attribute = type.GetCustomAttributes(typeof(DirectApiAttribute), true).OfType<DirectApiAttribute>().FirstOrDefault();
 			return attribute == null ? null : attribute.Name;
+		}
+
+		private static bool IsDirectController(Type type)
+		{
+			try
+			{
+				return typeof(DirectController).IsAssignableFrom(type) && !type.IsAbstract;
+			}
+			catch (TypeLoadException)
+			{
+				return false; // Mono: a type whose field types are missing (e.g. Owin's DpapiDataProtector) can't be cast-checked
+			}
 		}
 
 		private static IEnumerable<Type> SafeTypes(Assembly assembly)
