@@ -40,6 +40,11 @@ namespace SaaS.WebUI
                 }
             }
 
+            if (_sessionInfo == null)
+            {
+                Services.SecurityController.TenantConnectionParams(ApplicationID()); // before sign-in: the request's tenant database
+            }
+
             _languageId = httpContext?.Items[ContextConst.SessionLanguageId] as string;
             _languagePack = httpContext?.Items[ContextConst.SessionLanguagePack] as string;
         }
@@ -159,7 +164,7 @@ namespace SaaS.WebUI
 
         public string ApplicationID()
         {
-            return _sessionInfo?.TenantId;
+            return _sessionInfo?.TenantId ?? _httpContext?.Items[ContextConst.ApplicationId] as string;
         }
 
         public string CurrentRole()
