@@ -68,7 +68,7 @@ namespace SqlServerStandIn
 		{
 			return Run(cmd =>
 			{
-				using (var reader = new StandInDataReader(cmd.ExecuteReader()))
+				using (var reader = new StandInDataReader(cmd.ExecuteReader(), cmd.Connection))
 				{
 					return reader.Read() && reader.FieldCount > 0 ? reader.GetValue(0) : null;
 				}
@@ -79,7 +79,7 @@ namespace SqlServerStandIn
 		{
 			return Run(cmd =>
 			{
-				var reader = new StandInDataReader(cmd.ExecuteReader(behavior));
+				var reader = new StandInDataReader(cmd.ExecuteReader(behavior), cmd.Connection);
 				if (cmd.Transaction != null)
 				{
 					try
@@ -98,6 +98,8 @@ namespace SqlServerStandIn
 
 		private static readonly System.Text.RegularExpressions.Regex AlterTable = new System.Text.RegularExpressions.Regex(@"^\s*alter\s+table\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
+		private static readonly System.Text.RegularExpressions.Regex Ddl = new System.Text.RegularExpressions.Regex(@"\b(create|alter|drop)\s+(\w+\s+){0,2}(table|view|domain)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
 		private T Run<T>(Func<NpgsqlCommand, T> execute)
 		{
 			if (_connection == null)
@@ -109,6 +111,9 @@ namespace SqlServerStandIn
 				: _connection.Transaction != null && _connection.Transaction.Connection != null ? _connection.Transaction : null;
 			bool inTransaction = transaction != null;
 			_connection.BufferActiveReader();
+			bool ddl = CommandType == CommandType.Text && Ddl.IsMatch(translated.Sql);
+			if (!ddl)
+				StandInDataReader.ReadTinyintColumns(_connection.Inner, inTransaction ? transaction.Inner : null);
 			bool untypedStrings = true;
 			while (true)
 			{
@@ -138,6 +143,8 @@ namespace SqlServerStandIn
 							savepointSet = true;
 						}
 						T result = execute(cmd);
+						if (ddl)
+							StandInDataReader.ForgetTinyintColumns(_connection.Inner);
 						if (savepointSet)
 							Simple("RELEASE SAVEPOINT tsql_statement");
 						return result;

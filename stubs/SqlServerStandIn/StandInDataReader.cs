@@ -1,14 +1,18 @@
 // Stands in for SQL Server's data reader (SqlDataReader) over Npgsql's: the typed getters read as the data layer
 // calls them on SQL Server's types (GetBoolean on boolean and on 0/1 numbers, GetGuid on uuid or string, GetInt32 on
 // any integer, GetString on citext and other values), and errors while reading become SqlExceptions. When another
-// command runs on its connection, it reads its remaining rows into memory and goes on from there (Buffer).
+// command runs on its connection, it reads its remaining rows into memory and goes on from there (Buffer). A column of
+// the tinyint domain (01-compat.sql; PostgreSQL sends its base type, smallint) is read as System.Byte, as SQL Server's tinyint.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Reflection;
 using Npgsql;
+using Npgsql.BackendMessages;
 
 namespace SqlServerStandIn
 {
@@ -21,6 +25,17 @@ namespace SqlServerStandIn
 		private int _row;
 		private bool _closed;
 		private int _recordsAffected;
+		private readonly HashSet<long> _tinyintColumns;
+		private bool[] _tinyint;
+
+		// the tinyint columns (table OID * 65536 + attribute number) of each database, read again after the stand-in ran DDL
+		private static readonly ConcurrentDictionary<string, HashSet<long>> TinyintColumns = new ConcurrentDictionary<string, HashSet<long>>();
+		// the fields of the result's RowDescription (table OID and attribute number of each column), which Npgsql keeps internal
+		private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+		private static readonly FieldInfo RowDescriptionField = typeof(NpgsqlDataReader).GetField("RowDescription", Members);
+		private static readonly PropertyInfo FieldsProperty = RowDescriptionField.FieldType.GetProperty("Fields", Members);
+		private static readonly PropertyInfo TableOidProperty = typeof(FieldDescription).GetProperty("TableOID", Members);
+		private static readonly PropertyInfo AttnumProperty = typeof(FieldDescription).GetProperty("ColumnAttributeNumber", Members);
 
 		private sealed class ResultSet
 		{
@@ -31,9 +46,60 @@ namespace SqlServerStandIn
 			public readonly List<object[]> Rows = new List<object[]>();
 		}
 
-		internal StandInDataReader(NpgsqlDataReader inner)
+		internal StandInDataReader(NpgsqlDataReader inner, NpgsqlConnection connection)
 		{
 			_inner = inner;
+			TinyintColumns.TryGetValue(DatabaseKey(connection), out _tinyintColumns);
+			_tinyint = TinyintFields();
+		}
+
+		private static string DatabaseKey(NpgsqlConnection connection)
+		{
+			return connection.Host + ":" + connection.Port + "/" + connection.Database;
+		}
+
+		/// <summary>Reads the database's tinyint columns, unless known.</summary>
+		internal static void ReadTinyintColumns(NpgsqlConnection connection, NpgsqlTransaction transaction)
+		{
+			string key = DatabaseKey(connection);
+			if (TinyintColumns.ContainsKey(key))
+				return;
+			var columns = new HashSet<long>();
+			using (var cmd = new NpgsqlCommand("SELECT attrelid::bigint * 65536 + attnum FROM pg_attribute WHERE atttypid = to_regtype('tinyint') AND NOT attisdropped", connection, transaction))
+			using (var reader = cmd.ExecuteReader())
+				while (reader.Read())
+					columns.Add(reader.GetInt64(0));
+			TinyintColumns[key] = columns;
+		}
+
+		/// <summary>Forgets the database's tinyint columns (after DDL), to be read again.</summary>
+		internal static void ForgetTinyintColumns(NpgsqlConnection connection)
+		{
+			TinyintColumns.TryRemove(DatabaseKey(connection), out _);
+		}
+
+		/// <summary>Which columns of the current result are of the tinyint domain (null: none).</summary>
+		private bool[] TinyintFields()
+		{
+			if (_tinyintColumns == null || _tinyintColumns.Count == 0)
+				return null;
+			bool[] result = null;
+			List<FieldDescription> fields = null;
+			for (int i = 0; i < _inner.FieldCount; i++)
+			{
+				if (_inner.GetDataTypeOID(i) != 21)
+					continue;
+				fields = fields ?? (List<FieldDescription>)FieldsProperty.GetValue(RowDescriptionField.GetValue(_inner));
+				if (_tinyintColumns.Contains((uint)TableOidProperty.GetValue(fields[i]) * 65536L + (short)AttnumProperty.GetValue(fields[i])))
+					(result = result ?? new bool[_inner.FieldCount])[i] = true;
+			}
+			return result;
+		}
+
+		private object InnerValue(int ordinal)
+		{
+			object v = _inner.GetValue(ordinal);
+			return _tinyint != null && _tinyint[ordinal] && v is short s ? (object)(byte)s : v;
 		}
 
 		/// <summary>Reads the rest of the results (the current row first) into memory and closes the PostgreSQL reader.</summary>
@@ -45,6 +111,8 @@ namespace SqlServerStandIn
 			bool first = true;
 			do
 			{
+				if (!first)
+					_tinyint = TinyintFields();
 				var set = new ResultSet
 				{
 					Names = new string[_inner.FieldCount], Types = new Type[_inner.FieldCount], TypeNames = new string[_inner.FieldCount],
@@ -53,7 +121,7 @@ namespace SqlServerStandIn
 				for (int i = 0; i < _inner.FieldCount; i++)
 				{
 					set.Names[i] = _inner.GetName(i);
-					set.Types[i] = _inner.GetFieldType(i);
+					set.Types[i] = _tinyint != null && _tinyint[i] ? typeof(byte) : _inner.GetFieldType(i);
 					set.TypeNames[i] = _inner.GetDataTypeName(i);
 				}
 				if (first && _onRow)
@@ -75,7 +143,7 @@ namespace SqlServerStandIn
 		{
 			var values = new object[_inner.FieldCount];
 			for (int i = 0; i < values.Length; i++)
-				values[i] = _inner.GetValue(i);
+				values[i] = InnerValue(i);
 			return values;
 		}
 
@@ -84,7 +152,7 @@ namespace SqlServerStandIn
 		private object Raw(int ordinal)
 		{
 			if (_sets == null)
-				return _inner.GetValue(ordinal);
+				return InnerValue(ordinal);
 			if (_row < 0 || _row >= Set.Rows.Count)
 				throw new InvalidOperationException("No data exists for the row/column.");
 			return Set.Rows[_row][ordinal];
@@ -131,7 +199,9 @@ namespace SqlServerStandIn
 			_onRow = false;
 			try
 			{
-				return _inner.NextResult();
+				bool next = _inner.NextResult();
+				_tinyint = next ? TinyintFields() : null;
+				return next;
 			}
 			catch (NpgsqlException ex)
 			{
@@ -179,7 +249,7 @@ namespace SqlServerStandIn
 
 		public override Type GetFieldType(int ordinal)
 		{
-			return _sets == null ? _inner.GetFieldType(ordinal) : Set.Types[ordinal];
+			return _sets != null ? Set.Types[ordinal] : _tinyint != null && _tinyint[ordinal] ? typeof(byte) : _inner.GetFieldType(ordinal);
 		}
 
 		public override bool IsDBNull(int ordinal)

@@ -423,7 +423,7 @@ namespace SqlServerStandIn
 				case "smallmoney":
 					return "numeric(19,4)";
 				case "tinyint":
-					return "smallint";
+					return "tinyint";
 				case "float":
 					return "double precision";
 				case "varbinary":

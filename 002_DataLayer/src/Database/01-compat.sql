@@ -23,6 +23,10 @@ CREATE OPERATOR <> (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = tsql_bool_
 CREATE OPERATOR = (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql_int_eq_bool, COMMUTATOR = =, NEGATOR = <>);
 CREATE OPERATOR <> (LEFTARG = integer, RIGHTARG = boolean, FUNCTION = tsql_int_ne_bool, COMMUTATOR = <>, NEGATOR = =);
 
+-- tinyint: PostgreSQL has no one-byte integer; the translator maps T-SQL tinyint to this domain, and the stand-in's reader
+-- gives its columns as System.Byte, as SQL Server does (RowDescription names the base type, smallint)
+CREATE DOMAIN tinyint AS smallint CHECK (VALUE BETWEEN 0 AND 255);
+
 -- string concatenation with '+' (NULL + 'x' is NULL, as with CONCAT_NULL_YIELDS_NULL)
 CREATE FUNCTION tsql_concat(text, text) RETURNS text LANGUAGE sql IMMUTABLE AS 'SELECT $1 || $2';
 CREATE FUNCTION tsql_concat(citext, citext) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1::text || $2::text)::citext';
@@ -236,7 +240,7 @@ FROM information_schema.tables WHERE table_schema NOT IN ('pg_catalog', 'informa
 CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS table_catalog, table_schema::citext AS table_schema,
     table_name::citext AS table_name, column_name::citext AS column_name, ordinal_position::int AS ordinal_position,
     column_default::citext AS column_default, is_nullable::citext AS is_nullable,
-    (CASE WHEN udt_name IN ('citext', 'text', 'varchar') THEN 'nvarchar' WHEN udt_name = 'bool' THEN 'bit'
+    (CASE WHEN domain_name = 'tinyint' THEN 'tinyint' WHEN udt_name IN ('citext', 'text', 'varchar') THEN 'nvarchar' WHEN udt_name = 'bool' THEN 'bit'
           WHEN udt_name = 'int4' THEN 'int' WHEN udt_name = 'int2' THEN 'smallint' WHEN udt_name = 'int8' THEN 'bigint'
           WHEN udt_name IN ('timestamp', 'timestamptz', 'date') THEN 'datetime' WHEN udt_name = 'bytea' THEN 'varbinary'
           WHEN udt_name = 'uuid' THEN 'uniqueidentifier' WHEN udt_name IN ('float4', 'float8') THEN 'decimal'
