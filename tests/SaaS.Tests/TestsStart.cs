@@ -12,7 +12,7 @@ namespace SaaS.Tests
 {
 	internal static class TestsStart
 	{
-		// before any test: the SSO settings, the configuration stand-in's and the Redis cache's are read from App.config while it is still
+		// before any test: the SSO settings, the configuration stand-in's, the Redis cache's and the feature flags' are read from App.config while it is still
 		// the configuration, since the first System.Web request of any test hides it (see SystemWebContext)
 		[ModuleInitializer]
 		internal static void Start()
@@ -20,6 +20,7 @@ namespace SaaS.Tests
 			RuntimeHelpers.RunClassConstructor(typeof(global::DataLayer.Security.Sso.SsoAuthenticationConfiguration).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(CentralConfig.StandIn.ConfigServiceStandIn).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(HEAT.Cache.Redis.RedisCache).TypeHandle);
+			global::System.GC.KeepAlive(global::DataLayer.Features.FeatureFactory.Instance);
 		}
 	}
 }
