@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -19,7 +20,8 @@ namespace SaaS.WebUI
 	/// [WebGet]/[WebInvoke] on the service class: Mono's operation selector reads them, its web formatter only those of the
 	/// contract's method, so the operation's method becomes the class's one;
 	/// a failed REST call answers 500 with the message: Mono writes a SOAP fault on MessageVersion.None, which throws on its
-	/// pool thread and ends the server.
+	/// pool thread and ends the server;
+	/// query variables bound as .NET binds them: Mono's UriTemplate.Match cuts a value with '=' or '&amp;' (WcfQueryFormatter).
 	/// </summary>
 	public class WcfHttpContextBehavior : BehaviorExtensionElement, IServiceBehavior, ICallContextInitializer, IErrorHandler
 	{
@@ -62,6 +64,17 @@ namespace SaaS.WebUI
 			foreach (ChannelDispatcher channelDispatcher in serviceHostBase.ChannelDispatchers)
 			{
 				channelDispatcher.ErrorHandlers.Add(this);
+				// the query variables bound as .NET binds them (WcfQueryFormatter); the web formatters are set once all behaviours ran
+				channelDispatcher.Opening += (sender, e) =>
+				{
+					foreach (var endpointDispatcher in ((ChannelDispatcher)sender).Endpoints)
+						foreach (var operation in endpointDispatcher.DispatchRuntime.Operations)
+						{
+							var method = serviceDescription.Endpoints.FirstOrDefault(x => x.Contract.Name == endpointDispatcher.ContractName)?.Contract.Operations.Find(operation.Name)?.SyncMethod;
+							if (method != null && operation.Formatter != null)
+								operation.Formatter = new WcfQueryFormatter(operation.Formatter, method.GetParameters());
+						}
+				};
 				foreach (var endpointDispatcher in channelDispatcher.Endpoints)
 				{
 					foreach (var operation in endpointDispatcher.DispatchRuntime.Operations)

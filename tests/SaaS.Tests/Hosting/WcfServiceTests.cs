@@ -149,6 +149,31 @@ namespace SaaS.Tests.Hosting
 			Assert.Null(soap);
 		}
 
+		// a webHttp host joined by WcfHttpContextBehavior as web.config joins it: the base64 key's padding ('=' raw or %3D) is kept
+		[Fact]
+		public void ABase64SessionKeyInTheQueryIsBoundWholeWithItsPadding()
+		{
+			var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+			listener.Stop();
+			var host = new System.ServiceModel.Web.WebServiceHost(typeof(SessionManagement), new Uri(url));
+			host.AddServiceEndpoint(typeof(ISessionManagement), new System.ServiceModel.WebHttpBinding(), "");
+			host.Description.Behaviors.Add(new WcfHttpContextBehavior());
+			host.Open();
+			try
+			{
+				string key = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(AdminKey()));
+				Assert.EndsWith("=", key);
+				Assert.Contains("<Name>Admin</Name>", new WebClient().DownloadString(url + "Roles?sessionKey=" + Uri.EscapeDataString(key)));
+				Assert.Contains("<Name>Admin</Name>", new WebClient().DownloadString(url + "Roles?sessionKey=" + key.Replace("+", "%2B").Replace("/", "%2F")));
+			}
+			finally
+			{
+				host.Close();
+			}
+		}
+
 		[Fact]
 		public void AdministrationsRulesAndFormsPassTheServiceSerializerAndSavedRulesReadBack()
 		{
