@@ -68,12 +68,18 @@ namespace SaaS.WebUI
 				channelDispatcher.Opening += (sender, e) =>
 				{
 					foreach (var endpointDispatcher in ((ChannelDispatcher)sender).Endpoints)
+					{
+						// an operation chosen as .NET chooses it (WcfOperationSelector); the web selector too is set once all behaviours ran
+						var contract = serviceDescription.Endpoints.FirstOrDefault(x => x.Contract.Name == endpointDispatcher.ContractName)?.Contract;
+						if (contract != null && endpointDispatcher.DispatchRuntime.OperationSelector != null)
+							endpointDispatcher.DispatchRuntime.OperationSelector = new WcfOperationSelector(endpointDispatcher.DispatchRuntime.OperationSelector, contract.Operations);
 						foreach (var operation in endpointDispatcher.DispatchRuntime.Operations)
 						{
-							var method = serviceDescription.Endpoints.FirstOrDefault(x => x.Contract.Name == endpointDispatcher.ContractName)?.Contract.Operations.Find(operation.Name)?.SyncMethod;
+							var method = contract?.Operations.Find(operation.Name)?.SyncMethod;
 							if (method != null && operation.Formatter != null)
 								operation.Formatter = new WcfQueryFormatter(operation.Formatter, method.GetParameters());
 						}
+					}
 				};
 				foreach (var endpointDispatcher in channelDispatcher.Endpoints)
 				{

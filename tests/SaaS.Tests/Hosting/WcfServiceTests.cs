@@ -174,6 +174,33 @@ namespace SaaS.Tests.Hosting
 			}
 		}
 
+		// GET Roles without the query's sessionKey is GetRolesWithGet (the key in a Basic header), not the first-declared GetRoles
+		[Fact]
+		public void AGetOfRolesWithoutTheQueryKeyReadsTheBasicHeader()
+		{
+			var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+			listener.Stop();
+			var host = new System.ServiceModel.Web.WebServiceHost(typeof(SessionManagement), new Uri(url));
+			host.AddServiceEndpoint(typeof(ISessionManagement), new System.ServiceModel.WebHttpBinding(), "");
+			host.Description.Behaviors.Add(new WcfHttpContextBehavior());
+			host.Open();
+			try
+			{
+				var client = new WebClient();
+				client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("x:" + AdminKey()));
+				string answer = client.DownloadString(url + "Roles");
+
+				Assert.Contains("<RolesResponse", answer);
+				Assert.Contains("<Status>Ok</Status>", answer);
+			}
+			finally
+			{
+				host.Close();
+			}
+		}
+
 		[Fact]
 		public void AdministrationsRulesAndFormsPassTheServiceSerializerAndSavedRulesReadBack()
 		{
