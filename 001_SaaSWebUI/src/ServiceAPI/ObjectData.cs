@@ -183,6 +183,7 @@ namespace SaaS.WebUI.ServiceAPI
                                     case MetaDataDefinition.DBDataType.String:
                                     case MetaDataDefinition.DBDataType.StringFixedLength:
                                     case MetaDataDefinition.DBDataType.Text:
+                                    case MetaDataDefinition.DBDataType.Password:
                                     case MetaDataDefinition.DBDataType.VarChar:
                                         {
                                             fieldType = Type.GetType("System.String");
@@ -228,6 +229,8 @@ namespace SaaS.WebUI.ServiceAPI
                                             break;
                                         }
                                     case MetaDataDefinition.DBDataType.Money:
+                                    case MetaDataDefinition.DBDataType.Currency:
+                                    case MetaDataDefinition.DBDataType.Decimal:
                                         {
                                             fieldType = Type.GetType("System.Nullable`1[System.Decimal]");
                                             break;
