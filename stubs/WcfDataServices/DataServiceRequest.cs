@@ -26,6 +26,7 @@ namespace System.Data.Services
 		{
 			var response = WebOperationContext.Current.OutgoingResponse;
 			var configuration = Configuration(service.GetType());
+			response.StatusCode = HttpStatusCode.OK;
 			try
 			{
 				return Answer(Handle((IServiceProvider)service, dataSource, body, configuration));
