@@ -65,8 +65,8 @@ namespace System.Data.Services
 				response.StatusCode = HttpStatusCode.NoContent;
 				return null;
 			}
-			string text = answer as string;
-			response.ContentType = text != null ? "text/plain;charset=utf-8" : "application/json;odata=verbose;charset=utf-8";
+			string text = answer as string ?? (answer as Xml.Linq.XDocument)?.ToString();
+			response.ContentType = answer is string ? "text/plain;charset=utf-8" : text != null ? "application/xml;charset=utf-8" : "application/json;odata=verbose;charset=utf-8";
 			return new MemoryStream(Encoding.UTF8.GetBytes(text ?? json.Serialize(answer)));
 		}
 
@@ -87,7 +87,7 @@ namespace System.Data.Services
 			if (segments.Length == 0)
 				return new Dictionary<string, object> { ["d"] = new Dictionary<string, object> { ["EntitySets"] = metadata.ResourceSets.Select(s => s.Name).ToArray() } };
 			if (segments[0] == "$metadata")
-				throw new DataServiceException(501, "$metadata is not served by the WCF Data Services stand-in.");
+				return ServiceMetadata.Of(metadata);
 
 			string name = segments[0], key = null;
 			int open = name.IndexOf('(');
