@@ -19,8 +19,8 @@ namespace SaaS.WebUI
 	/// the request's HttpContext in the RequestContext (HttpRequestContext.Context, an AspNetHttpContextInfo, its Source);
 	/// [WebGet]/[WebInvoke] on the service class: Mono's operation selector reads them, its web formatter only those of the
 	/// contract's method, so the operation's method becomes the class's one;
-	/// a failed REST call answers 500 with the message: Mono writes a SOAP fault on MessageVersion.None, which throws on its
-	/// pool thread and ends the server;
+	/// a failed REST call answers 500 with the message (a WebFaultException its status, empty): Mono writes a SOAP fault on
+	/// MessageVersion.None, which throws on its pool thread and ends the server;
 	/// query variables bound as .NET binds them: Mono's UriTemplate.Match cuts a value with '=' or '&amp;' (WcfQueryFormatter).
 	/// </summary>
 	public class WcfHttpContextBehavior : BehaviorExtensionElement, IServiceBehavior, ICallContextInitializer, IErrorHandler
@@ -109,8 +109,10 @@ namespace SaaS.WebUI
 		{
 			if (fault != null || (version != null && version.Envelope != EnvelopeVersion.None))
 				return;
+			// a WebFaultException answers its status with an empty body, as .NET's WebHttpBehavior answers it
+			var webFault = error as WebFaultException;
 			fault = Message.CreateMessage(MessageVersion.None, "", (object)error.Message);
-			fault.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError });
+			fault.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = webFault?.StatusCode ?? HttpStatusCode.InternalServerError, SuppressEntityBody = webFault != null });
 		}
 
 		// Mono calls no AfterInvoke when the operation throws

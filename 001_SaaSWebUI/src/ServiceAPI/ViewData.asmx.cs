@@ -2061,7 +2061,7 @@ namespace SaaS.WebUI.ServiceAPI
 
 		private static string EditOperatorToString(EditOperator editOperator)
 		{
-			return editOperator.ToString().ToLower();
+			return editOperator == EditOperator.Create ? "insert" : editOperator.ToString().ToLower(); // SaveBatch's op of a new object
 		}
 
 		/// <summary>

@@ -93,7 +93,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
             if (formViewMetaData == null)
                 throw new MobileMetaDataNotFoundException("Form view for layout", currentLayoutName);
 
-            var listMetaData = (IListViewMetaData)layoutMeta.Views.FirstOrDefault(v => v.Type == LayoutViewType.ListView);
+            var listMetaData = (IListViewMetaData)layoutMeta.Views.FirstOrDefault(v => v.Type == LayoutViewType.List);
             if (listMetaData == null)
                 throw new MobileMetaDataNotFoundException("List view for layout", currentLayoutName);
 

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.ServiceModel.Channels;
+using System.Web;
+using DataLayer;
+using SaaS.Mobile.Model.ServiceProxies;
+using SaaS.Tests.Session;
+using SaaS.WebUI;
+using SaaS.WebUI.ServiceAPI;
+using Xunit;
+
+namespace SaaS.Tests.Hosting
+{
+	/// <summary>
+	/// The mobile data API ViewData.svc (P5) as Mono's WCF calls it with WcfHttpContextBehavior: the request's HttpContext is
+	/// HttpContext.Current for the call.
+	/// </summary>
+	public class ViewDataServiceTests
+	{
+		static ViewDataServiceTests()
+		{
+			RuntimeHelpers.RunClassConstructor(typeof(WcfServiceTests).TypeHandle); // the start's farm management and a first sign-in
+		}
+
+		// a call with a request as WcfHttpContextBehavior makes it current; a mobile app without the cookie names its session in the body
+		private static T Call<T>(Func<T> call)
+		{
+			Command.SetThreadLevelCommandTimeout(60);
+			HttpContext.Current = SystemWebContext.Create("http://localhost/ServiceAPI/ViewData.svc", "", new StringWriter());
+			try
+			{
+				return call();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+		}
+
+		[Fact]
+		public void AMobileDeviceRegistersItsPushTokenOnTheSignedInEmployeeAndUnregistersIt()
+		{
+			var service = new SessionManagement();
+			var login = Call(() => service.LoginWithInvoke(new LoginRequest { Username = "Admin", Password = "Admin#1234", TenantID = "localhost" }));
+			string key = Call(() => service.SetRoleWithInvoke(new RoleRequest { SessionCookie = login.SessionCookie, Role = "Admin" })).SessionCookie;
+			string device = "device-" + Guid.NewGuid().ToString("N"), token = "token-" + device;
+			var viewData = new ViewData();
+
+			Call(() => viewData.RegisterForPushNotification(new MobileDeviceInformation { DeviceId = device, DeviceNotificationToken = token, SessionToken = key }));
+			var registered = Registrations();
+			Call(() => viewData.UnregisterPushNotificationsJson(new MobileDeviceUnregister { DeviceId = device, SessionToken = key }));
+
+			Assert.Contains(("9E0E23752DDDD4A29C087F402AB51E48", token), registered); // the seeded Admin employee
+			Assert.DoesNotContain(Registrations(), r => r.Token == token);
+		}
+
+		// .NET's WebFaultException, which Mono lacks (stubs/SystemServiceModelWeb), answers its status with an empty body
+		[Fact]
+		public void ACallWithoutASessionCookieAnswersTheSessionExpiredStatusWithAnEmptyBody()
+		{
+			var fault = Assert.ThrowsAny<System.ServiceModel.FaultException>(() => Call(() => new ViewData().GetWorkspaces("Admin")));
+			Message message = null;
+			new WcfHttpContextBehavior().ProvideFault(fault, MessageVersion.None, ref message);
+
+			var response = (HttpResponseMessageProperty)message.Properties[HttpResponseMessageProperty.Name];
+			Assert.Equal((HttpStatusCode)551, response.StatusCode);
+			Assert.True(response.SuppressEntityBody);
+		}
+
+		private static List<(string Employee, string Token)> Registrations()
+		{
+			using (var connection = new Connection(TenantData.Tenant()))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("dallelix_MobileDeviceRegistration");
+				query.AddFields("dallelix_EmpLink", "dallelix_NotificationToken");
+				return query.Select(r => (r.tf["dallelix_EmpLink"].GetString(), r.tf["dallelix_NotificationToken"].IsNull() ? null : r.tf["dallelix_NotificationToken"].GetString())).ToList();
+			}
+		}
+	}
+}
