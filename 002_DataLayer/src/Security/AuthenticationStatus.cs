@@ -33,7 +33,6 @@ namespace DataLayer.Security
 		Canceled,
 		ExceedsFailureAttempt,
 		Expired,
-		ExpiredSession,
 		ExportOrTransferInProgress,
 		Failed,
 		IdentityServerInactiveSessionTimeout,
@@ -67,7 +66,6 @@ namespace DataLayer.Security
 		SsoHijackAttack,
 		TenantInMaintenance,
 		TenantMaintenance,
-		TokenNotFound,
 		UnLicensedUser,
 		Unknown,
 		UnknownError,
@@ -80,6 +78,9 @@ namespace DataLayer.Security
 		AccountSoftLocked = AccountTemporarilyLocked,
 		AccountHardLocked = AccountPermanentlyLocked,
 		UserLocked = AccountPermanentlyLocked,
-		Successful = Success
+		Successful = Success,
+		// the session statuses that the farm's session check gives and the mobile data API (ViewData) reads as expired
+		ExpiredSession = Expired,
+		TokenNotFound = NotFoundSessionObject
 	}
 }

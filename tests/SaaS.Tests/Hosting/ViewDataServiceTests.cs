@@ -58,17 +58,25 @@ namespace SaaS.Tests.Hosting
 			Assert.DoesNotContain(Registrations(), r => r.Token == token);
 		}
 
-		// .NET's WebFaultException, which Mono lacks (stubs/SystemServiceModelWeb), answers its status with an empty body
+		// .NET's WebFaultException, which Mono lacks (stubs/SystemServiceModelWeb), answers its status with an empty body;
+		// without a session cookie, or with a session the farm doesn't know (TokenNotFound), the session has expired
 		[Fact]
-		public void ACallWithoutASessionCookieAnswersTheSessionExpiredStatusWithAnEmptyBody()
+		public void ACallWithoutASessionOrWithAnUnknownOneAnswersTheSessionExpiredStatusWithAnEmptyBody()
 		{
-			var fault = Assert.ThrowsAny<System.ServiceModel.FaultException>(() => Call(() => new ViewData().GetWorkspaces("Admin")));
+			var noCookie = Answer(() => new ViewData().GetWorkspaces("Admin"));
+			var unknown = Answer(() => new ViewData().Logout("localhost#AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA#3"));
+
+			Assert.Equal((HttpStatusCode)551, noCookie.StatusCode);
+			Assert.True(noCookie.SuppressEntityBody);
+			Assert.Equal((HttpStatusCode)551, unknown.StatusCode);
+		}
+
+		private static HttpResponseMessageProperty Answer(Func<object> call)
+		{
+			var fault = Assert.ThrowsAny<System.ServiceModel.FaultException>(() => Call(call));
 			Message message = null;
 			new WcfHttpContextBehavior().ProvideFault(fault, MessageVersion.None, ref message);
-
-			var response = (HttpResponseMessageProperty)message.Properties[HttpResponseMessageProperty.Name];
-			Assert.Equal((HttpStatusCode)551, response.StatusCode);
-			Assert.True(response.SuppressEntityBody);
+			return (HttpResponseMessageProperty)message.Properties[HttpResponseMessageProperty.Name];
 		}
 
 		private static List<(string Employee, string Token)> Registrations()
