@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
@@ -11,6 +14,8 @@ namespace SaaS.WebUI
 	/// A webHttp operation's formatter that binds the query variables of its UriTemplate as .NET's does (each name=value pair
 	/// split at its first '=', then unescaped): Mono's UriTemplate.Match unescapes the whole query before it splits it, so a
 	/// value with '=' or '&amp;' (a base64 session key's padding) was cut (WcfHttpContextBehavior).
+	/// A wrapped JSON body of more than one body parameter is read as .NET reads it, one member per parameter matched by its
+	/// name: Mono's formatter reads only one and throws.
 	/// </summary>
 	public class WcfQueryFormatter : IDispatchMessageFormatter
 	{
@@ -25,7 +30,35 @@ namespace SaaS.WebUI
 
 		public void DeserializeRequest(Message message, object[] parameters)
 		{
-			formatter.DeserializeRequest(message, parameters);
+			var invoke = (this.parameters.FirstOrDefault()?.Member as MethodInfo)?.GetCustomAttribute<WebInvokeAttribute>();
+			var body = this.parameters.Where(p => invoke?.UriTemplate?.IndexOf("{" + p.Name + "}", StringComparison.OrdinalIgnoreCase) < 0).ToArray();
+			if (body.Length > 1 && (invoke.BodyStyle == WebMessageBodyStyle.Wrapped || invoke.BodyStyle == WebMessageBodyStyle.WrappedRequest)
+				&& (message.Properties[WebBodyFormatMessageProperty.Name] as WebBodyFormatMessageProperty)?.Format == WebContentFormat.Json)
+			{
+				// bound as Mono's formatter binds them
+				var match = WebOperationContext.Current.IncomingRequest.UriTemplateMatch = new UriTemplate(invoke.UriTemplate).Match(OperationContext.Current.EndpointDispatcher.EndpointAddress.Uri, message.Headers.To);
+				foreach (string name in match.BoundVariables.AllKeys)
+				{
+					int i = Array.FindIndex(this.parameters, p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+					if (i >= 0)
+						parameters[i] = new QueryStringConverter().ConvertStringToValue(match.BoundVariables[name], this.parameters[i].ParameterType);
+				}
+				var reader = message.IsEmpty ? null : message.GetReaderAtBodyContents();
+				if (reader != null && !reader.IsEmptyElement)
+				{
+					reader.ReadStartElement();
+					while (reader.IsStartElement())
+					{
+						var p = body.FirstOrDefault(x => (x.GetCustomAttribute<MessageParameterAttribute>()?.Name ?? x.Name) == reader.LocalName);
+						if (p == null)
+							reader.Skip();
+						else
+							parameters[p.Position] = new DataContractJsonSerializer(p.ParameterType, reader.LocalName).ReadObject(reader);
+					}
+				}
+			}
+			else
+				formatter.DeserializeRequest(message, parameters);
 			string template = WebOperationContext.Current?.IncomingRequest.UriTemplateMatch?.Template.ToString() ?? "";
 			var query = HttpUtility.ParseQueryString(message.Headers.To?.Query ?? "");
 			foreach (string pair in template.IndexOf('?') < 0 ? new string[0] : template.Substring(template.IndexOf('?') + 1).Split('&'))

@@ -201,6 +201,52 @@ namespace SaaS.Tests.Hosting
 			}
 		}
 
+		[System.ServiceModel.ServiceContract]
+		public interface IWrappedBody
+		{
+			[System.ServiceModel.OperationContract]
+			[System.ServiceModel.Web.WebInvoke(UriTemplate = "/Pair?name={name}", BodyStyle = System.ServiceModel.Web.WebMessageBodyStyle.WrappedRequest, ResponseFormat = System.ServiceModel.Web.WebMessageFormat.Json)]
+			string Pair(string name, List<SaaS.Mobile.Model.Metadata.QuickActionPromptValue> otherValues, SaaS.Mobile.Model.Models.BusinessObject businessObject);
+		}
+
+		public class WrappedBody : IWrappedBody
+		{
+			public string Pair(string name, List<SaaS.Mobile.Model.Metadata.QuickActionPromptValue> otherValues, SaaS.Mobile.Model.Models.BusinessObject businessObject)
+			{
+				return name + "|" + string.Join(",", otherValues?.Select(v => v.FieldName + "=" + v.Value) ?? new[] { "null" }) + "|" + (businessObject?.RecId ?? "null") + "|" + businessObject?.GetValue("Status");
+			}
+		}
+
+		// a wrapped JSON body of two parameters (ViewData's GetPromptFieldValueList2): one member each, matched by name, a missing one stays null
+		[Fact]
+		public void AWrappedJsonBodyBindsEachMemberToItsParameterByName()
+		{
+			var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+			listener.Stop();
+			var host = new System.ServiceModel.Web.WebServiceHost(typeof(WrappedBody), new Uri(url));
+			host.AddServiceEndpoint(typeof(IWrappedBody), new System.ServiceModel.WebHttpBinding(), "");
+			host.Description.Behaviors.Add(new WcfHttpContextBehavior());
+			host.Open();
+			try
+			{
+				Func<string, string> post = body =>
+				{
+					var client = new WebClient();
+					client.Headers[HttpRequestHeader.ContentType] = "application/json";
+					return client.UploadString(url + "Pair?name=a%3Db", body);
+				};
+
+				Assert.Equal("\"a=b|Priority=2|F235|Active\"", post("{\"businessObject\":{\"RecId\":\"F235\",\"Fields\":[{\"Name\":\"Status\",\"Value\":\"Active\"}]},\"otherValues\":[{\"FieldName\":\"Priority\",\"Value\":\"2\"}]}"));
+				Assert.Equal("\"a=b||null|\"", post("{\"otherValues\":[]}"));
+			}
+			finally
+			{
+				host.Close();
+			}
+		}
+
 		[Fact]
 		public void AdministrationsRulesAndFormsPassTheServiceSerializerAndSavedRulesReadBack()
 		{
