@@ -27,6 +27,7 @@ namespace SaaS.WebUI
                 Kernel.Bind<HEAT.WebUI.IValidationListProvider>().To<SaaS.WebUI.ValidationListProvider>();
                 Kernel.Bind<HEAT.WebUI.ClientObjectQuery.IClientObjectQuery>().To<SaaS.WebUI.ClientData.ClientObjectQuery>();
                 Kernel.Bind<HEAT.WebUI.IClientObjectTreeQuery>().To<SaaS.WebUI.ClientData.ClientObjectTreeQuery>();
+                Kernel.Bind<HEAT.WebUI.IClientData>().To<SaaS.WebUI.ClientData.ClientData>();
                 Kernel.Bind<HEAT.ObjectMatching.IObjectMatchingProvider>().To<ObjectMatchingProvider>();
                 Kernel.Bind<SaaS.WebUI.LogHelper.ILogAccess>().To<SaaS.WebUI.LogHelper.LogAccessWrapper>();
                 Kernel.Bind<HEAT.MetricsServer.Cache.Abstract.IMemoryCacheRepository>().To<HEAT.MetricsServer.Cache.MemoryCacheRepository>().InSingletonScope();

@@ -34,15 +34,14 @@ namespace SaaS.WebUI.Handlers
       var query = new ObjectQuery(sessionContext);
       ObjectTable objectTable = query.AddTable(tableRef);
       query.AddField(objectTable.TableKey, fieldName);
-      DataModel data = ODB.FindAllById(recId, query);
-      DataObject record = data?.Objects.Values.FirstOrDefault();
-      if (record == null)
+      // the stored bytes (the object value of a binary field is their hash, as a form's data model carries it)
+      object value = null;
+      DataModel data = ODB.FindAllById(recId, query, r => value = ((DataValue)r.of[objectTable.TableKey, fieldName]).GetValue(), false);
+      if (data?.Objects.Values.FirstOrDefault() == null)
       {
         return null;
       }
 
-      object value;
-      record.Values.TryGetValue(fieldName, out value);
       if (value == null || value is System.DBNull)
       {
         return new byte[0];

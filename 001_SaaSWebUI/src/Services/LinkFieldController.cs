@@ -72,7 +72,8 @@ namespace SaaS.WebUI.Services
                 throw new ArgumentNullException(nameof(linkObjectRef));
             }
 
-            return new FullTextSearchHelper().GetAutocompleteResultData(_sessionContext, linkObjectRef, searchText, maxResult, true, useLikeSearch, linkSearchField, doNotSort, condition);
+            // the helper takes the REST name of the object (Profile__Employee), not its table ref (Profile#Employee)
+            return new FullTextSearchHelper().GetAutocompleteResultData(_sessionContext, linkObjectRef.Replace("#", "__"), searchText, maxResult, true, useLikeSearch, linkSearchField, doNotSort, condition);
         }
 
         private ILinkMetaData GetLink(string tableRef, string fieldName)

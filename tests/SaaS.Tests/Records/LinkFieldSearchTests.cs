@@ -32,6 +32,17 @@ namespace SaaS.Tests.Records
 		}
 
 		[Fact]
+		public void ALinkFieldsPromptsAreTheLinkedRecordsContainingTheText()
+		{
+			// a link field's type-ahead (FormService.GetLinkFieldPrompts, QuickActionsService.GetLinkFieldValuesList) names the linked object by its table ref
+			Func<string, List<string>> prompts = text => new LinkFieldController(_admin).GetLinkFieldPrompts("Incident#", "Profile#Employee", text, 10, true, "DisplayName", false, "RecId", null)
+				.data.Select(r => (string)r["DisplayName"]).OrderBy(n => n).ToList();
+
+			Assert.Equal(new[] { "User One", "User Two" }, prompts("User"));
+			Assert.Empty(prompts("Nobody"));
+		}
+
+		[Fact]
 		public void SearchValueKeepsTheLinkedRecordsStartingWithIt()
 		{
 			var tag = "Lnk" + Guid.NewGuid().ToString("N").Substring(0, 8);

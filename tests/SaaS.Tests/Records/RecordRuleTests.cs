@@ -12,6 +12,27 @@ namespace SaaS.Tests.Records
 	public class RecordRuleTests
 	{
 		[Fact]
+		public void AnActionShownToTheClientRunsAfterwardsAsDefined()
+		{
+			var session = RecordSession.Admin();
+			const string escalate = "3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f"; // Update Object: Priority = 1 (15-escalation.sql)
+			// what Action.asmx/GetActionDefinition and ClientData.TakeAction read first: the definition printed for the client
+			SaaS.WebUI.QuickActions.QuickActionsController.GetActionDefinition(escalate, session, null);
+			using (var connection = new Connection(session))
+			using (var update = new Update("Incident") { Connection = connection })
+			{
+				update.SetValue("Priority", "3");
+				update.AddWhere(r => r.tf["RecId"] == "F46F4DCACD45565A33E247E71CA7C932");
+				update.Execute();
+			}
+
+			var ap = new ActionParams { FormParams = new FormActionParams { actionId = escalate, objectId = "F46F4DCACD45565A33E247E71CA7C932", actualObjectType = "Incident#" } };
+			var response = SaveBatch.SaveDataExecuteAction(session, true, new Dictionary<string, SaveDataItem>(), ap, new ExecuteAction(), null, new List<PromptData>());
+
+			Assert.Equal("1", response.newObjectValues["F46F4DCACD45565A33E247E71CA7C932"]["Priority"]);
+		}
+
+		[Fact]
 		public void FormControlsAndLayoutViewsAreReadAsTheClassTheirJsonNames()
 		{
 			var form = JsonObject.JsonToObject<FormMetaData>(

@@ -53,6 +53,37 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void TheKernelMakesTheClientDataThatExtDirectsClientDataControllerTakes()
+		{
+			for (int i = 0; NinjectUtils.Application == null && i < 2; i++)
+				try { NinjectUtils.RegisterModules(null); } catch (TypeLoadException) { }
+			// DirectRouter/Index actions ClientData.GetFormData/Save/TakeAction: the controller takes an IClientData (its ClientData signs the request in)
+			var request = NinjectUtils.Kernel.CreateRequest(typeof(HEAT.WebUI.IClientData), null, new Ninject.Parameters.IParameter[0], false, true);
+
+			Assert.True(NinjectUtils.Kernel.CanResolve(request));
+		}
+
+		[Fact]
+		public void TheBinaryFieldOfARecordIsReadAsItIsStored()
+		{
+			var session = WorkspaceSession.Admin();
+			byte[] photo = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0x16 };
+			using (var connection = new global::DataLayer.Connection(session))
+			using (var update = new global::DataLayer.Update("Profile") { Connection = connection })
+			{
+				update.SetValue("EmployeePhoto", photo);
+				update.AddWhere(r => r.tf["LoginID"] == "User2");
+				update.Execute();
+			}
+			// what BinaryFieldDownloader.ashx and BusinessObjectImageHandler.ashx answer for o=TableRef#RecId, f=field
+			var read = typeof(SaaS.WebUI.Handlers.BinaryFieldDownloader).GetMethod("GetByteArrayData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			Func<string, string, byte[]> data = (o, f) => (byte[])read.Invoke(null, new object[] { o, f, null, session });
+
+			Assert.Equal(photo, data("Profile#Employee#58A0000000000000000000000000A001", "EmployeePhoto"));
+			Assert.Null(data("Profile#Employee#58A0000000000000000000000000A001", "NoSuchField"));
+		}
+
+		[Fact]
 		public void ADataWorkspaceShowsTheHtmlOfItsRecord()
 		{
 			Assert.Equal("<h1>Opening hours</h1><p>Monday to Friday, 8:00 to 18:00.</p>", UrlWorkspacePage("UrlWorkspace#Hours", out string contentType));

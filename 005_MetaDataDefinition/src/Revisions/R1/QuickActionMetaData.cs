@@ -52,10 +52,8 @@ namespace MetaDataDefinition.Revisions.R1
 
 		public QuickActionMetaData CloneToWritable()
 		{
-			var clone = (QuickActionMetaData)MemberwiseClone();
-			if (RoleScopes != null)
-				clone.RoleScopes = new List<string>(RoleScopes);
-			return clone;
+			// a deep copy: what shows or runs an action sets its parts (field values, parameters), which the cached definition would share
+			return (QuickActionMetaData)JsonReadWrite.JsonObject.JsonToObject(GetType(), JsonReadWrite.JsonObject.ObjectToJson(this));
 		}
 
 		public virtual void Validate()
