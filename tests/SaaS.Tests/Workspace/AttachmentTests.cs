@@ -33,6 +33,20 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void AnAllowedExtensionIsKeptOnceWithoutItsDotAndRemovedAgain()
+		{
+			// AdminAPI.asmx Add/Remove/LoadAllowedAttachExtensions
+			var session = WorkspaceSession.Admin();
+			var admin = new SaaS.WebUI.src.AttachExtensionsController(session);
+			admin.AddAllowedAttachExtensions(".V16Z", session);
+			admin.AddAllowedAttachExtensions("v16z", session);
+
+			Assert.Single(admin.LoadAllowedAttachExtensions(), e => e == "v16z");
+			admin.RemoveAllowedAttachExtensions("V16Z", session);
+			Assert.DoesNotContain("v16z", admin.LoadAllowedAttachExtensions());
+		}
+
+		[Fact]
 		public void AFileWithARestrictedExtensionIsRefused()
 		{
 			var session = WorkspaceSession.Admin();
