@@ -73,6 +73,7 @@ namespace DataLayer
 					{
 					    transaction.SetUpdateField(true, id, field, null, errors);
 					}
+					transaction.Execute(errors, new ExecuteAction(), response);
 					transaction.Commit();
 					if (!errors.HasErrors())
 					{

@@ -12,6 +12,34 @@ namespace SaaS.Tests.Records
 	public class RecordRuleTests
 	{
 		[Fact]
+		public void CreateNewObjectWritesTheRecordItAnswers()
+		{
+			// Save.asmx/CreateNewObject
+			var session = RecordSession.Admin();
+			var command = new ObjectCommandData { ObjectId = "(new1)", ObjectType = "Incident#", Fields = new List<ObjectCommandDataFieldValue>
+				{ new ObjectCommandDataFieldValue { Name = "Subject", Value = "Docking station hums" }, new ObjectCommandDataFieldValue { Name = "Status", Value = "Logged" } } };
+
+			var response = SaveBatch.CreateNewObject(session, command);
+
+			Assert.Equal("OK", response.status);
+			string recId = response.newObjectIds["(new1)"];
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddField("Subject");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				Assert.Equal("Docking station hums", query.Select(r => r.tf["Subject"].FetchString()).Single());
+			}
+			using (var connection = new Connection(session))
+			using (var delete = new Delete("Incident") { Connection = connection })
+			{
+				delete.AddWhere(r => r.tf["RecId"] == recId);
+				delete.Execute();
+			}
+		}
+
+		[Fact]
 		public void AnActionShownToTheClientRunsAfterwardsAsDefined()
 		{
 			var session = RecordSession.Admin();
