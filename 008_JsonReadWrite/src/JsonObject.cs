@@ -25,8 +25,8 @@ namespace JsonReadWrite
 				MissingMemberHandling = MissingMemberHandling.Ignore,
 				ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
 				ObjectCreationHandling = ObjectCreationHandling.Replace,
-				// the metadata whose class its JSON names by a member: quick actions by ActionType, form controls by Category, layout views by Type, expression nodes by Kind, tree nodes by their members
-				Converters = { new Converters.QuickActionMetaDataJsonConverter(), new Converters.FormControlMetaDataJsonConverter(), new Converters.ViewMetaDataJsonConverter(), new Converters.ExpressionNodeJsonConverter(), new Converters.TreeNodeJsonConverter() }
+				// the metadata whose class its JSON names by a member: quick actions by ActionType, form controls by Category, layout views by Type, expression nodes and row conditions by Kind, tree nodes by their members
+				Converters = { new Converters.QuickActionMetaDataJsonConverter(), new Converters.FormControlMetaDataJsonConverter(), new Converters.ViewMetaDataJsonConverter(), new Converters.ExpressionNodeJsonConverter(), new Converters.TreeNodeJsonConverter(), new Converters.RowConditionJsonConverter() }
 			};
 		}
 

@@ -108,5 +108,66 @@ namespace SaaS.Tests.Admin
 			Assert.True(touched.LastModified > before);
 			Assert.Equal(touched.LastModified, Meta.Writable.Get<TableMetaData>(vendor, session).LastModified);
 		}
+
+		[Fact]
+		public void AStoredExpressionPostedWithItsTreeIsKeptUnderItsNameAndObject()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("SubjectLabel");
+			// the designer's JSON as the script services read it (web.config registers the expression node converter)
+			var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+			serializer.RegisterConverters(new[] { new SaaS.WebUI.JavaScriptConverters.ExpressionNodeJavaScriptConverter() });
+			var posted = serializer.Deserialize<StoredExpressionMetaData>("{\"Name\":\"" + name + "\",\"TableRef\":\"Incident#\",\"DataType\":\"String\","
+				+ "\"ExpressionPrettyText\":\"$(\\\"P \\\" + Subject)\",\"Expression\":{\"Tree\":{\"Left\":{\"Value\":\"P \",\"Kind\":23},\"Op\":3,"
+				+ "\"Right\":{\"FieldIndex\":0,\"Details\":{\"Selector\":\"Subject\",\"Qualifiers\":[],\"Kind\":39},\"Kind\":17},\"Kind\":3},"
+				+ "\"FieldRefs\":[\"Subject\"],\"Source\":\"$(\\\"P \\\" + Subject)\",\"IsFullExpression\":true}}");
+			using (var conn = new Connection(session))
+			{
+				var controller = new SaaS.WebUI.AdminUI.StoredExpressions.StoredExpressionsController(session, Meta.Readonly, Meta.Writable,
+					new SaaS.WebUI.AdminUI.StoredExpressions.StoredExpressionsValidator(Meta.Readonly, new ValidateOnSave2(session, conn), session, conn),
+					conn, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+
+				var saved = controller.AddExpression(posted);
+
+				Assert.True(saved.ok, saved.message);
+				Assert.Equal(name + "|Incident#", saved.recId);
+				Assert.Equal(new[] { "Subject" }, Meta.Readonly.Get<IStoredExpressionMetaData>(name + "|Incident#", session).Expression.FieldRefs);
+				Assert.Equal("Associated Expression already exists.", controller.AddExpression(posted).message);
+			}
+		}
+
+		[Fact]
+		public void RoleRowConditionsAreReadAsTheConditionsOfTheirKind()
+		{
+			var session = AdminSession.Admin();
+			string group = "[{\"Kind\":\"Group\",\"Operator\":\"Disjunction\",\"Conditions\":[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(Status == \\\"Logged\\\")\"},"
+				+ "{\"Kind\":1,\"ExpressionString\":\"$(Priority == \\\"1\\\")\"}]}]";
+			// as the signed-in Admin's role editor calls AdminAPI.asmx UpdateRowConditionsExpression
+			var context = SystemWebContext.Create("http://localhost/services/AdminAPI.asmx/UpdateRowConditionsExpression", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				var parsed = Assert.IsType<GroupRowCondition>(new AdminAPI().UpdateRowConditionsExpression("Incident#", group));
+
+				Assert.Equal(new[] { "Status", "Priority" }, parsed.Conditions.Cast<ExpressionRowCondition>().Select(c => c.Expression.FieldRefs.Single()));
+				Assert.ThrowsAny<Exception>(() => new AdminAPI().UpdateRowConditionsExpression("Incident#", "[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(NoSuchField83 == 1)\"}]"));
+			}
+			finally { System.Web.HttpContext.Current = null; }
+		}
+
+		[Fact]
+		public void ASeededNumberConstantIsSavedAgainAsTheDesignerReadsIt()
+		{
+			var session = AdminSession.Admin();
+			var age = GlobalConstantController.getAllGlobalConstants(session).Single(c => c.Name == "SearchIndexAge");
+
+			var saved = GlobalConstantController.saveGlobalConstants(new List<GlobalConstant> { age }, new List<GlobalConstant>(), session);
+
+			Assert.True(saved.ok, saved.message);
+			Assert.Equal("Number", age.Type);
+			age.Type = "Integer";
+			Assert.False(GlobalConstantController.saveGlobalConstants(new List<GlobalConstant> { age }, new List<GlobalConstant>(), session).ok);
+		}
 	}
 }

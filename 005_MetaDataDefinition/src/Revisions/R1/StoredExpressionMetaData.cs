@@ -6,7 +6,9 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_stored_expressions", "Name", "TableRef")]
 	public class StoredExpressionMetaData : IMetaData, IStoredExpressionMetaData
 	{
-		public string Id { get; set; }
+		private string _id;
+		// the key of its row: Name|TableRef, as the repository reads it back (AddExpression posts the parts only)
+		public string Id { get { return _id ?? RuleOverrideMetaData.CreateId(Name, TableRef); } set { _id = value; } }
 		public string Name { get; set; }
 		public string TableRef { get; set; }
 		public string Description { get; set; }
