@@ -179,11 +179,13 @@ namespace SaaS.WebUI.ServiceAPI
                                     case MetaDataDefinition.DBDataType.Char:
                                     case MetaDataDefinition.DBDataType.Guid:
                                     case MetaDataDefinition.DBDataType.RecId:
+                                    case MetaDataDefinition.DBDataType.UniqueIdentifier:
                                     case MetaDataDefinition.DBDataType.Stream:
                                     case MetaDataDefinition.DBDataType.String:
                                     case MetaDataDefinition.DBDataType.StringFixedLength:
                                     case MetaDataDefinition.DBDataType.Text:
                                     case MetaDataDefinition.DBDataType.Password:
+                                    case MetaDataDefinition.DBDataType.NVarChar:
                                     case MetaDataDefinition.DBDataType.VarChar:
                                         {
                                             fieldType = Type.GetType("System.String");
@@ -204,6 +206,7 @@ namespace SaaS.WebUI.ServiceAPI
                                             break;
                                         }
                                     case MetaDataDefinition.DBDataType.Boolean:
+                                    case MetaDataDefinition.DBDataType.Flag:
                                         {
                                             fieldType = Type.GetType("System.Nullable`1[System.Boolean]");
                                             break;
@@ -231,6 +234,7 @@ namespace SaaS.WebUI.ServiceAPI
                                     case MetaDataDefinition.DBDataType.Money:
                                     case MetaDataDefinition.DBDataType.Currency:
                                     case MetaDataDefinition.DBDataType.Decimal:
+                                    case MetaDataDefinition.DBDataType.Number:
                                         {
                                             fieldType = Type.GetType("System.Nullable`1[System.Decimal]");
                                             break;
