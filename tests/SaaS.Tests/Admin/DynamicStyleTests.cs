@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
 using SaaS.WebUI.AdminUI.Controllers;
 using Xunit;
 
@@ -24,6 +27,40 @@ namespace SaaS.Tests.Admin
 			Assert.True(media >= 0);
 			Assert.True(css.IndexOf(".row-" + name.ToLowerInvariant() + "{color:#c00 !important; }", StringComparison.Ordinal) > media);
 			Assert.Throws<SaaS.WebUI.Exceptions.UserInterfaceException>(() => new DynamicStyleDefinition { Name = "x", SelectorFormat = ".fixed" }.GetCssSelector());
+		}
+	
+
+		[Fact]
+		public void TheItsmPreviewIsTheDefaultSkinsLessWithThePostedColours()
+		{
+			var session = AdminSession.Admin();
+			// ITSMStylesGenerator.asmx GenerateCssFromDefinition reads ~/css/sass/mapping-itsmAppTemplate.json and ~/skins/light/style.less
+			var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("Services/ITSMStylesGenerator.asmx", "", new StringWriter()));
+			HttpContext.Current.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			string posted, defaults;
+			try
+			{
+				posted = SaaS.WebUI.Services.Controllers.StylesGeneratorController.GetPreviewStyleForITSM(
+					new Dictionary<string, object> { { "theme-color", "#336699" }, { "theme-link-color", "#f0f0f0" } }, "");
+				defaults = SaaS.WebUI.Services.Controllers.StylesGeneratorController.GetPreviewStyleForITSM(new Dictionary<string, object>(), "");
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			Assert.Contains("body { color: rgba(255,51,102,0.6); background-color: #E5E5E5; }", posted);
+			Assert.Contains("a, a:visited { color: rgba(255,240,240,0.94); }", posted);
+			Assert.Contains("body { color: #262626; background-color: #E5E5E5; }", defaults);
+			Assert.DoesNotContain("@theme", defaults);
 		}
 	}
 }

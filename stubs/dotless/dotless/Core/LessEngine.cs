@@ -18,6 +18,8 @@ namespace dotless.Core
 		public LessEngine()
 		{
 			Variables = new Dictionary<string, string>(StringComparer.Ordinal);
+			// no transformation has failed yet (the caller asks after an optional second file it may not have transformed)
+			LastTransformationSuccessful = true;
 		}
 
 		public IDictionary<string, string> Variables { get; private set; }
