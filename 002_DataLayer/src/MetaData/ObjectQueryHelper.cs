@@ -18,7 +18,7 @@ namespace DataLayer.MetaData
             //Html decode the search conditions as search qualifiers are parsed as html when saving dataview
             searchConditions = SearchConditionParser.HtmlDecodeSearchConditions(searchConditions).ToList();
 
-            var regularConditions = searchConditions.Where(c => c.ConditionType == SearchConditionType.Normal || c.ConditionType == SearchConditionType.Field || c.ConditionType == SearchConditionType.Equal)
+            var regularConditions = searchConditions.Where(c => c.ConditionType == SearchConditionType.Normal)
                                             .ToList();
 
             var fullTextConditions = searchConditions.Where(c => c.ConditionType == SearchConditionType.FullText).ToList();

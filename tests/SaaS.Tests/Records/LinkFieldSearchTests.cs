@@ -60,6 +60,76 @@ namespace SaaS.Tests.Records
 			Assert.Contains(tag + "Beta", Manufacturers(""));
 		}
 
+		private List<string> GridSubjects(HEAT.WebUI.ClientObjectQuery.Query query) =>
+			new SaaS.WebUI.ClientData.ClientObjectQuery(new FixedSession { SessionContext = _admin }).Run(query, 0, 50).Data.Select(r => (string)r["f0"]).ToList();
+
+		private void WithIncidents(Action<string> test, params string[] subjects)
+		{
+			var tag = "Kw" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var ids = subjects.Select(x => ODB.NewGuid()).ToList();
+			using (var c = new Connection(_admin))
+				foreach (var subject in subjects)
+					using (var insert = new Insert("Incident") { Connection = c })
+					{
+						insert.SetValue("RecId", ids[Array.IndexOf(subjects, subject)]);
+						insert.SetValue("Subject", string.Format(subject, tag));
+						insert.Execute();
+					}
+			try { test(tag); }
+			finally
+			{
+				using (var c = new Connection(_admin))
+				using (var delete = new Delete("Incident") { Connection = c })
+				{
+					delete.AddWhere(r => SQLFunctions.In(r.tf["RecId"], ids));
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
+		public void GridKeywordKeepsTheIncidentsContainingIt()
+		{
+			// ClientObjectQuery makes the keyword a Single condition, searched as full text
+			Func<string, List<string>> search = keyword => GridSubjects(new HEAT.WebUI.ClientObjectQuery.Query
+				{ ObjectName = "Incident#", Fields = { "Subject" }, FullTextQuery = new HEAT.WebUI.ClientObjectQuery.FullTextQuery { SearchKeyword = keyword } });
+			WithIncidents(tag =>
+			{
+				Assert.Equal(new[] { tag + " reader offline", "Toner " + tag + " jam" }, search(tag).OrderBy(s => s));
+				Assert.Empty(search(tag + "x"));
+			}, "{0} reader offline", "Toner {0} jam", "Scanner feed error");
+		}
+
+		[Fact]
+		public void SavedSearchWithoutConditionTypeFilters()
+		{
+			// the search builder sends conditions without a type: the default (Search) is a field rule as Normal
+			WithIncidents(tag =>
+			{
+				var search = new HEAT.ObjectMatching.Models.SearchDefinition { Name = tag, ObjectId = "Incident#", LastModified = DateTime.UtcNow,
+					Conditions = new List<SearchCondition> { new SearchCondition { FieldName = "Subject", Condition = "=", FieldValue = tag + " two", JoinRule = "and" } } };
+				HEAT.ObjectMatching.Controllers.SearchController.SaveSearch(search, "Admin", _admin, true);
+				Assert.Equal(new[] { tag + " two" }, GridSubjects(new HEAT.WebUI.ClientObjectQuery.Query { ObjectName = "Incident#", Fields = { "Subject" }, SearchId = search.Id.ToString() }));
+				HEAT.ObjectMatching.Controllers.SearchController.DeleteSearch(search.Id, _admin);
+			}, "{0} one", "{0} two");
+		}
+
+		[Fact]
+		public void PickListConditionsOfTheDesignerAreScriptCompatible()
+		{
+			// a seeded pick list's constraint (ConditionType "Field") and the designer's untyped one are the Fixed conditions the check wants
+			var list = Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IValidationListDefinition>("B813E1BDF4334A2614E999A1809F2247", _admin);
+			Assert.True(ValidationListDataController.IsScriptCompatibleConstraint(list.Query));
+			Assert.True(ValidationListDataController.IsScriptCompatibleConstraint(new List<SearchCondition> { new SearchCondition { FieldName = "Status", Condition = "=", FieldValue = "Active" } }));
+			Assert.False(ValidationListDataController.IsScriptCompatibleConstraint(new List<SearchCondition> { new SearchCondition { ConditionType = SearchConditionType.FullText, FieldValue = "printer" } }));
+		}
+
+		private class FixedSession : HEAT.WebUI.ISimpleSessionService
+		{
+			public ISessionContext SessionContext { get; set; }
+			public bool HasSession => true;
+		}
+
 		[Fact]
 		public void AccessRowsOfTheUsersOrgUnitGiveTheirRights()
 		{

@@ -3,15 +3,16 @@ namespace MetaDataDefinition.Revisions.R1
 	public enum SearchConditionType
 	{
 		Search,
-		CustomSearchCondition,
-		Equal,
-		Field,
-		Filter,
-		Fixed,
-		FullText,
+		Filter = 4,
+		FullText = 6,
 		FullTextSearch,
-		Normal,
-		Single,
-		MatchedText
+		MatchedText = 10,
+		// one thing under its callers' names: a field rule (the default), or full-text words
+		Normal = Search,
+		Equal = Search,
+		Field = Search,
+		Fixed = Search,
+		Single = FullText,
+		CustomSearchCondition = FullText
 	}
 }
