@@ -36,7 +36,10 @@ namespace SaaS.WebUI.Services
                 StartRow = 0
             };
 
-            if (!string.IsNullOrEmpty(p.searchValue) && p.linkFieldSelectMode != LinkFieldSelectMode.AdvancedSearch)
+            // the advanced search (the mobile API's link-field data) posts its text as a LinkFieldAdvancedSearchValue
+            var searchText = p.linkFieldSelectMode != LinkFieldSelectMode.AdvancedSearch || string.IsNullOrEmpty(p.searchValue) ? p.searchValue
+                : JsonReadWrite.JsonObject.JsonToObject<LinkFieldAdvancedSearchValue>(p.searchValue).fullTextSearch;
+            if (!string.IsNullOrEmpty(searchText))
             {
                 gridParams.SearchInfo = new GridSearchInfo
                 {
@@ -50,7 +53,7 @@ namespace SaaS.WebUI.Services
                             Condition = "->",
                             ConditionType = SearchConditionType.Field,
                             FieldName = p.controlFieldName,
-                            FieldValue = p.searchValue
+                            FieldValue = searchText
                         }
                     }
                 };

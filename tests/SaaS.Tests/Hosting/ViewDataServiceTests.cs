@@ -71,6 +71,49 @@ namespace SaaS.Tests.Hosting
 			Assert.Equal((HttpStatusCode)551, unknown.StatusCode);
 		}
 
+		// a link field as the designer saves it (OwnerLink to Profile#Employee); the typed text picks the employees whose name starts with it
+		[Fact]
+		public void ALinkFieldsDataAreTheLinkedEmployeesStartingWithTheTypedText()
+		{
+			var admin = SaaS.Tests.Admin.AdminSession.Admin();
+			string name = "Lnk" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(SaaS.Tests.Admin.AdminJobTests.NewObjectDefinition(name, admin, "Name", "OwnerLink", "OwnerLink_RecID"));
+			table.Fields["OwnerLink"].Link = new MetaDataDefinition.Revisions.R1.LinkMetaData { LinkTableRef = "Profile#Employee", LinkIdFieldRef = "OwnerLink_RecID" };
+			Assert.True(SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.CreateBusinessObject(admin, JsonReadWrite.JsonObject.ObjectToJson(table), new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			using (var transaction = new ObjectTransaction(admin))
+			{
+				var errors = new SaveResponseErrors();
+				foreach (string last in new[] { "Berg", "Moss" })
+					transaction.AddInsert(true, "Profile#Employee", DataModel.GetNewRecordId(), new Dictionary<string, object> { ["LoginID"] = name + last, ["DisplayName"] = name + " " + last }, errors);
+				transaction.ExecuteAndCommit(errors, new ExecuteAction());
+			}
+			var login = Call(() => new SessionManagement().LoginWithInvoke(new LoginRequest { Username = "Admin", Password = "Admin#1234", TenantID = "localhost" }));
+			string key = Call(() => new SessionManagement().SetRoleWithInvoke(new RoleRequest { SessionCookie = login.SessionCookie, Role = "Admin" })).SessionCookie;
+			Func<string, string, List<string>> names = (field, text) => Call(() =>
+			{
+				SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current).Request.Headers["Cookie"] = "SidCookie=" + key; // the request's session cookie
+				var rows = new ViewData().GetLinkFieldData(name + "#", "(newcli1)", field, text, "DisplayName", "Profile.Grid", 0).Data.Tables;
+				return rows == null ? new List<string>() : rows.Single().Data.Select(r => (string)r[1]).ToList();
+			});
+			var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(root.FullName, "001_SaaSWebUI", "src")); // web.config's cookie settings
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			try
+			{
+				Assert.Equal(new[] { name + " Berg", name + " Moss" }, names("OwnerLink", name));
+				Assert.Equal(new[] { name + " Moss" }, names("OwnerLink", name + " M"));
+				Assert.Empty(names("OwnerLink", "Zz" + name));
+				Assert.Contains("'Name' is not a link field", Assert.ThrowsAny<ArgumentException>(() => names("Name", "")).Message);
+			}
+			finally
+			{
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
+
 		private static HttpResponseMessageProperty Answer(Func<object> call)
 		{
 			var fault = Assert.ThrowsAny<System.ServiceModel.FaultException>(() => Call(call));
