@@ -96,6 +96,40 @@ namespace SaaS.Tests.Records
 			Assert.Equal(2, made.Count(t => t.Value == "FRS_data_dsm_inst_params#"));
 		}
 
+		[Fact]
+		public void AuditingTurnedOnInTheDesignerKeepsWhoChangedWhatFromWhichValueAndTheAuditGridShowsIt()
+		{
+			var session = RecordSession.Admin();
+			// as the designer does (BusinessObjectAPI.SaveBusinessObject): the change log and the audited fields of Incident
+			var table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(
+				SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.GetObjectDefinition(session, "Incident#", new SaaS.WebUI.AdminUI.Controllers.DDLResult()).TableDef);
+			if (!table.AuditObjectChanges)
+			{
+				table.AuditObjectChanges = true;
+				table.AuditedFieldsAndRelationships = new List<string> { "Subject", "Status" };
+				var saved = SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(table), new Dictionary<string, string>(),
+					new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
+				Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			}
+			string subject = "Audited " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var inserted = Save(session, "insert", "(new1)", new SerializableDictionary<string, object> { ["Subject"] = subject, ["Status"] = "Logged" }, null);
+			string recId = inserted.newObjectIds["(new1)"];
+			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Subject"] = subject + " again" }, new SerializableDictionary<string, object> { ["Subject"] = subject });
+			Assert.True(edited.status == "OK", edited.errors?.GetMessageText());
+
+			// the record's audit history tab: the designer's grid over the audit table, kept to the record
+			var request = SystemWebContext.Create("http://localhost/Handlers/GridDataHandler2.ashx", "", new System.IO.StringWriter());
+			request.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			var grid = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "AuditHistory_Incident", PageSize = 20,
+				DependentInfo = new DependentInfo { MasterObjectTableRef = "Incident#", MasterObjectId = recId, RelationshipTag = "" } },
+				new SaaS.WebUI.SessionContext(SaaS.WebUI.Context.ContextConverter.Convert(request)));
+			var rows = Newtonsoft.Json.Linq.JObject.Parse(grid.GetRows())["rows"].Select(r => r.ToString(Newtonsoft.Json.Formatting.None)).ToList();
+
+			Assert.Equal(2, rows.Count);
+			Assert.Contains(rows, r => r.Contains("Admin") && r.Contains("Update") && r.Contains("from <B>[" + subject + "]</B> to <B>[" + subject + " again]</B>"));
+			Assert.Contains(rows, r => r.Contains("Insert") && r.Contains("[Status]</B> set up to <B>[Logged]</B>"));
+		}
+
 		private static SaveAndActionResponse Save(ISessionContext session, string op, string id, SerializableDictionary<string, object> values, SerializableDictionary<string, object> originalValues, string objectType = "Incident#")
 		{
 			var data = new SerializableDictionary<string, SaveDataItem> { [id] = new SaveDataItem { op = op, objectId = id, objectType = objectType, values = values, originalValues = originalValues } };

@@ -17,7 +17,6 @@ namespace MetaDataDefinition.Revisions.R1
 			{
 				case IndexConditionOperation.IsNotNull:
 				case IndexConditionOperation.IsNull:
-				case IndexConditionOperation.NotNull:
 					if (Value != null)
 						throw new System.ArgumentException(string.Format("Index condition {0} {1} does not take a value.", FieldRef, Operation));
 					break;

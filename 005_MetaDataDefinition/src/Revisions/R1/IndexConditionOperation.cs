@@ -8,7 +8,7 @@ namespace MetaDataDefinition.Revisions.R1
 		IsNull,
 		NotEqual,
 		StringCompareEquals,
-		NotNull,
-		EqualValue
+		NotNull = IsNotNull, // the designer's names (BoMetadataController) of what the index writer (DBMaintainOperations) reads
+		EqualValue = Equal
 	}
 }

@@ -15,8 +15,8 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool IsDisabled { get; set; }
 		public bool IsPrimaryKey { get; set; }
 		public IndexOrigin Origin { get; set; }
-		public List<IndexField> Fields { get; set; }
-		public List<IndexCondition> Conditions { get; set; }
+		public List<IndexField> Fields { get; set; } = new List<IndexField>();
+		public List<IndexCondition> Conditions { get; set; } = new List<IndexCondition>();
 
 		public bool HasConditions()
 		{

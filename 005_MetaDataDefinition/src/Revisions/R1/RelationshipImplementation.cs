@@ -14,8 +14,8 @@ namespace MetaDataDefinition.Revisions.R1
 		ManyToManyVirtual,
 		None,
 		RelatedTable,
-		SubGrid,
-		UsesForeignKey,
+		SubGrid = ForeignKey, // the audit history's relationship (AuditHistoryMetadata), keyed by its foreign key like ForeignKey
+		UsesForeignKey = 13,
 		Within,
 		Tag,
 		OneToMany,

@@ -20,7 +20,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public string Description { get; set; }
 		public Dictionary<string, FieldMetaData> Fields { get; set; }
 		public string PrimaryKeyFieldRef { get; set; }
-		public Dictionary<string, ValidatedFieldMetaData> ValidatedFields { get; set; }
+		public Dictionary<string, ValidatedFieldMetaData> ValidatedFields { get; set; } = new Dictionary<string, ValidatedFieldMetaData>();
 		public Dictionary<string, RelationshipMetaData> Relationships { get; set; }
 		public Dictionary<string, Rel2MetaData> Rel2 { get; set; }
 		public ObjectType ObjectType { get; set; }
@@ -31,7 +31,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public string DisplayFieldRef { get; set; }
 		public string StateFieldRef { get; set; }
 		public string SubtypeName { get; set; }
-		public Dictionary<string, IndexMetaData> Indexes { get; set; }
+		public Dictionary<string, IndexMetaData> Indexes { get; set; } = new Dictionary<string, IndexMetaData>();
 		public List<string> AuditedFieldsAndRelationships { get; set; }
 		public string CompositeBase { get; set; }
 		public string CompositeType { get; set; }

@@ -45,8 +45,8 @@ namespace MetaDataDefinition.Revisions.R1
 			SYM_LITERAL,
 			Select,
 			Selection = Select,
-			Sequence = 40,
-			Set,
+			Sequence = Binary, // the audit history grid's join (AuditHistoryMetadata), a BinaryNode
+			Set = 41,
 			SetPlusRule,
 			StoredExpression,
 			SubExpression,
