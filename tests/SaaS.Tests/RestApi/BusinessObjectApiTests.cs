@@ -60,5 +60,23 @@ namespace SaaS.Tests.RestApi
 			var incident = new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", recId, null);
 			Assert.Equal("1", incident.FieldValues.Single(f => f.Name == "Priority").Value?.ToString());
 		}
+
+		[Fact]
+		public void NavigatingALinkTableRelationshipReadsItsFusionLinksFromEitherSide()
+		{
+			var session = RecordSession.Admin();
+			// what GET changes('<id>')/CIAssociatedChange and cis('<id>')/CIAssociatedChange decide (BusinessObjectController.GetNavigation):
+			// no foreign key for the link-table relationship, so its FusionLink rows, read from the side it is asked from
+			Assert.Empty(UpdateBusinessObjectHelper.GetLinkFeildNameByRelationId("CIAssociatedChange", "Change", session));
+			bool fromCi = UpdateBusinessObjectHelper.isRelationShipReverse("CIAssociatedChange", "CI", session);
+
+			var cis = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "C34BE4CFA15C5B7C3A350B791A9F86DF",
+				UpdateBusinessObjectHelper.isRelationShipReverse("CIAssociatedChange", "Change", session));
+			var changes = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "8486F85660BC26FD26E1F6DDC07BDF70", fromCi);
+
+			Assert.True(fromCi);
+			Assert.Equal(new[] { "8486F85660BC26FD26E1F6DDC07BDF70" }, cis); // change 30001 -> SRV-MAIL (34-cm.sql)
+			Assert.Contains("C34BE4CFA15C5B7C3A350B791A9F86DF", changes);
+		}
 	}
 }

@@ -17,8 +17,8 @@ namespace MetaDataDefinition.Revisions.R1
 		Outbound,
 		Primary,
 		Regular,
-		Reverse,
-		Reversed,
+		Reverse = Reversed, // a link relationship read from its target's side (UpdateBusinessObjectHelper), as its link rows are written (ObjectTransaction)
+		Reversed = 16,
 		Same,
 		SourceToTarget,
 		ThisTable,

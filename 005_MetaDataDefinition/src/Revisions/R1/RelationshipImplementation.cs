@@ -18,8 +18,8 @@ namespace MetaDataDefinition.Revisions.R1
 		UsesForeignKey = 13,
 		Within,
 		Tag,
-		OneToMany,
-		Stored,
+		OneToMany = LinkTable, // a FusionLink relationship as the OData navigation reads it (UpdateBusinessObjectHelper)
+		Stored = 17,
 		Embedded
 	}
 }
