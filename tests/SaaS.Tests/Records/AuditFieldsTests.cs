@@ -100,9 +100,10 @@ namespace SaaS.Tests.Records
 		public void AuditingTurnedOnInTheDesignerKeepsWhoChangedWhatFromWhichValueAndTheAuditGridShowsIt()
 		{
 			var session = RecordSession.Admin();
-			// as the designer does (BusinessObjectAPI.SaveBusinessObject): the change log and the audited fields of Incident
+			// as the designer does (BusinessObjectAPI.SaveBusinessObject): the change log and the audited fields of Change (no unique field,
+			// so no index to add and no schema-change limit on its records)
 			var table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(
-				SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.GetObjectDefinition(session, "Incident#", new SaaS.WebUI.AdminUI.Controllers.DDLResult()).TableDef);
+				SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.GetObjectDefinition(session, "Change#", new SaaS.WebUI.AdminUI.Controllers.DDLResult()).TableDef);
 			if (!table.AuditObjectChanges)
 			{
 				table.AuditObjectChanges = true;
@@ -112,16 +113,16 @@ namespace SaaS.Tests.Records
 				Assert.True(saved.Ok, string.Join("; ", saved.Errors));
 			}
 			string subject = "Audited " + Guid.NewGuid().ToString("N").Substring(0, 6);
-			var inserted = Save(session, "insert", "(new1)", new SerializableDictionary<string, object> { ["Subject"] = subject, ["Status"] = "Logged" }, null);
+			var inserted = Save(session, "insert", "(new1)", new SerializableDictionary<string, object> { ["Subject"] = subject, ["Status"] = "Logged" }, null, "Change#");
 			string recId = inserted.newObjectIds["(new1)"];
-			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Subject"] = subject + " again" }, new SerializableDictionary<string, object> { ["Subject"] = subject });
+			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Subject"] = subject + " again" }, new SerializableDictionary<string, object> { ["Subject"] = subject }, "Change#");
 			Assert.True(edited.status == "OK", edited.errors?.GetMessageText());
 
 			// the record's audit history tab: the designer's grid over the audit table, kept to the record
 			var request = SystemWebContext.Create("http://localhost/Handlers/GridDataHandler2.ashx", "", new System.IO.StringWriter());
 			request.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
-			var grid = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "AuditHistory_Incident", PageSize = 20,
-				DependentInfo = new DependentInfo { MasterObjectTableRef = "Incident#", MasterObjectId = recId, RelationshipTag = "" } },
+			var grid = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "AuditHistory_Change", PageSize = 20,
+				DependentInfo = new DependentInfo { MasterObjectTableRef = "Change#", MasterObjectId = recId, RelationshipTag = "" } },
 				new SaaS.WebUI.SessionContext(SaaS.WebUI.Context.ContextConverter.Convert(request)));
 			var rows = Newtonsoft.Json.Linq.JObject.Parse(grid.GetRows())["rows"].Select(r => r.ToString(Newtonsoft.Json.Formatting.None)).ToList();
 
