@@ -14,12 +14,12 @@ namespace MetaDataDefinition.Revisions.R1
 		ManyToManyVirtual,
 		None,
 		RelatedTable,
-		SubGrid,
-		UsesForeignKey,
+		SubGrid = ForeignKey, // the audit history's relationship (AuditHistoryMetadata), keyed by its foreign key like ForeignKey
+		UsesForeignKey = 13,
 		Within,
 		Tag,
-		OneToMany,
-		Stored,
+		OneToMany = LinkTable, // a FusionLink relationship as the OData navigation reads it (UpdateBusinessObjectHelper)
+		Stored = 17,
 		Embedded
 	}
 }
