@@ -126,6 +126,14 @@ namespace SaaS.Tests.Records
 				new SaaS.WebUI.SessionContext(SaaS.WebUI.Context.ContextConverter.Convert(request)));
 			var rows = Newtonsoft.Json.Linq.JObject.Parse(grid.GetRows())["rows"].Select(r => r.ToString(Newtonsoft.Json.Formatting.None)).ToList();
 
+			// auditing off again, as the other tests find Change
+			table = JsonReadWrite.JsonObject.JsonToObject<MetaDataDefinition.Revisions.R1.TableMetaData>(
+				SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.GetObjectDefinition(session, "Change#", new SaaS.WebUI.AdminUI.Controllers.DDLResult()).TableDef);
+			table.AuditObjectChanges = false;
+			table.AuditedFieldsAndRelationships = new List<string>();
+			SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(table), new Dictionary<string, string>(),
+				new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
+
 			Assert.Equal(2, rows.Count);
 			Assert.Contains(rows, r => r.Contains("Admin") && r.Contains("Update") && r.Contains("from <B>[" + subject + "]</B> to <B>[" + subject + " again]</B>"));
 			Assert.Contains(rows, r => r.Contains("Insert") && r.Contains("[Status]</B> set up to <B>[Logged]</B>"));
