@@ -180,6 +180,7 @@ namespace SaaS.WebUI.ServiceAPI
                                     case MetaDataDefinition.DBDataType.Guid:
                                     case MetaDataDefinition.DBDataType.RecId:
                                     case MetaDataDefinition.DBDataType.UniqueIdentifier:
+                                    case MetaDataDefinition.DBDataType.AutoGUID:
                                     case MetaDataDefinition.DBDataType.Stream:
                                     case MetaDataDefinition.DBDataType.String:
                                     case MetaDataDefinition.DBDataType.StringFixedLength:
