@@ -1,8 +1,9 @@
-// Stands in for WCF Data Services' $filter parser: comparisons, and/or/not and substringof/startswith/endswith as a LINQ predicate.
+// Stands in for WCF Data Services' $filter parser: comparisons, and/or/not and substringof/startswith/endswith (as LIKE) as a LINQ predicate.
 using System.Collections.Generic;
 using System.Data.Services.Providers;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace System.Data.Services
 {
@@ -126,6 +127,19 @@ namespace System.Data.Services
 			}
 		}
 
+		// a string test as the query provider's SQL writer knows it: a method Like of the value (as object, the form the record
+		// visitor maps a property to) and a T-SQL LIKE pattern of the literal
+		private static Expression Pattern(Expression value, string before, Expression text, string after)
+		{
+			if (!(text is ConstantExpression literal))
+				throw new DataServiceException(400, "The text a string function looks for must be a literal in '" + text + "'.");
+			string pattern = before + Regex.Replace((string)literal.Value, @"[%_\[]", "[$0]") + after;
+			return Expression.Call(typeof(Filter).GetMethod(nameof(Like), BindingFlags.NonPublic | BindingFlags.Static), Expression.Convert(value, typeof(object)), Expression.Constant(pattern));
+		}
+
+		private static bool Like(object value, string pattern)
+			=> value is string text && Regex.IsMatch(text, "^" + Regex.Replace(pattern, @"\[(.)\]|%|_|[^%_\[]+", m => m.Groups[1].Success ? Regex.Escape(m.Groups[1].Value) : m.Value == "%" ? ".*" : m.Value == "_" ? "." : Regex.Escape(m.Value)) + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
 		private static bool gt(string left, string right) => string.CompareOrdinal(left, right) > 0;
 		private static bool ge(string left, string right) => string.CompareOrdinal(left, right) >= 0;
 		private static bool lt(string left, string right) => string.CompareOrdinal(left, right) < 0;
@@ -156,9 +170,9 @@ namespace System.Data.Services
 				Next();
 				switch (token + "/" + arguments.Count)
 				{
-					case "substringof/2": return Expression.Call(arguments[1], "Contains", null, arguments[0]);
-					case "startswith/2": return Expression.Call(arguments[0], "StartsWith", null, arguments[1]);
-					case "endswith/2": return Expression.Call(arguments[0], "EndsWith", null, arguments[1]);
+					case "substringof/2": return Pattern(arguments[1], "%", arguments[0], "%");
+					case "startswith/2": return Pattern(arguments[0], "", arguments[1], "%");
+					case "endswith/2": return Pattern(arguments[0], "%", arguments[1], "");
 					case "tolower/1": return Expression.Call(arguments[0], "ToLower", null);
 					case "toupper/1": return Expression.Call(arguments[0], "ToUpper", null);
 					default: throw new DataServiceException(400, "Unknown function '" + token + "' with " + arguments.Count + " arguments.");

@@ -236,7 +236,7 @@ namespace SaaS.WebUI.ServiceAPI
                         case PendingChangeType.UpdateResource:
                         case PendingChangeType.ResetResource:
                             modifedResource
-                                .Where(resourceProperty => resourceProperty.Value != null)
+                                .Where(resourceProperty => resourceProperty.Value != null && resourceProperty.Key != keyName)
                                 .ForEach(resourceProperty => objectTransaction.SetUpdateField(true, objectId, resourceProperty.Key, resourceProperty.Value, result.errors));
                             break;
                     }
@@ -244,6 +244,13 @@ namespace SaaS.WebUI.ServiceAPI
 
                 // Dispatch the SQL to the DBMS for Execution
                 ObjectSave.ExecuteAndCommit(objectTransaction, result.errors, new ExecuteAction());
+
+                // a created resource answers the record id its insert got (its key was the transaction's temporary object id)
+                foreach (PendingChange created in this.pendingChanges.Where(pendingChange => pendingChange.Type == PendingChangeType.CreateResource))
+                {
+                    string createdKey = created.Resource.ResourceType.KeyProperties.First().Name;
+                    created.Resource.SetValue(createdKey, objectTransaction.GetObjectOpRealId((string)created.Resource.GetValue(createdKey)));
+                }
             }
             finally
             {

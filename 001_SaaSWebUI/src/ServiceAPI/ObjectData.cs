@@ -229,7 +229,7 @@ namespace SaaS.WebUI.ServiceAPI
                                         }
                                     case MetaDataDefinition.DBDataType.Integer:
                                         {
-                                            fieldType = Type.GetType("System.Nullable`1[System.Byte]");
+                                            fieldType = Type.GetType("System.Nullable`1[System.Int32]");
                                             break;
                                         }
                                     case MetaDataDefinition.DBDataType.Money:

@@ -29,16 +29,16 @@ namespace SaaS.Tests.Hosting
 			void Get();
 		}
 
-		// a GET of ObjectData.svc/<path> with Basic SessionKey:<key>, as the host's one operation receives it in the web application
-		// (whose configuration is here App.config; a request outside the host would read web.config's of no application)
-		private static (int Status, Dictionary<string, object> Answer) Get(string path, string key)
+		// a GET (or another method with a JSON body) of ObjectData.svc/<path> with Basic SessionKey:<key>, as the host's one operation
+		// receives it in the web application (whose configuration is here App.config; a request outside the host would read web.config's of no application)
+		private static (int Status, Dictionary<string, object> Answer) Get(string path, string key, string method = "GET", string json = "")
 		{
 			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
 			var application = (IInternalConfigSystem)Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
 			HttpContext.Current = SystemWebContext.Create("http://localhost/ServiceAPI/ObjectData.svc", "", new StringWriter());
-			var message = Message.CreateMessage(MessageVersion.None, "GET");
+			var message = Message.CreateMessage(MessageVersion.None, method);
 			message.Headers.To = new Uri("http://localhost/ServiceAPI/ObjectData.svc/" + path);
-			var request = new HttpRequestMessageProperty { Method = "GET" };
+			var request = new HttpRequestMessageProperty { Method = method };
 			request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("SessionKey:" + key));
 			message.Properties[HttpRequestMessageProperty.Name] = request;
 			var operation = new OperationContext((IContextChannel)new ChannelFactory<IHost>(new CustomBinding(new HttpTransportBindingElement()), new EndpointAddress("http://127.0.0.1:1/")).CreateChannel());
@@ -49,7 +49,7 @@ namespace SaaS.Tests.Hosting
 			try
 			{
 				// the host's operation (IRequestHandler.ProcessRequestForMessage) answers the body as a stream
-				var body = (Stream)typeof(ObjectData).GetMethod("ProcessRequestForMessage").Invoke(new ObjectData(), new object[] { new MemoryStream() });
+				var body = (Stream)typeof(ObjectData).GetMethod("ProcessRequestForMessage").Invoke(new ObjectData(), new object[] { new MemoryStream(Encoding.UTF8.GetBytes(json)) });
 				return ((int)WebOperationContext.Current.OutgoingResponse.StatusCode, (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(new StreamReader(body).ReadToEnd()));
 			}
 			finally
@@ -103,6 +103,61 @@ namespace SaaS.Tests.Hosting
 					connection.Open();
 					command.ExecuteNonQuery();
 				}
+			}
+		}
+
+		private static void DeleteIncidents(string mark)
+		{
+			using (var connection = new Connection(AdminSession.Admin()))
+			using (var command = connection.CreateCommand())
+			{
+				command.CommandText = "delete from Incident where Subject like '%" + mark + "'";
+				connection.Open();
+				command.ExecuteNonQuery();
+			}
+		}
+
+		[Fact]
+		public void APostToTheIncidentSetCreatesTheIncidentUnderTheRecordIdTheDataLayerGaveIt()
+		{
+			string mark = Guid.NewGuid().ToString("N").Substring(0, 8);
+			string key = (string)D(Get("SetRole?roleName='Admin'", SignIn()).Answer)["SessionKey"];
+			try
+			{
+				var created = Get("Incident__", key, "POST", "{\"Subject\":\"Toner empty " + mark + "\",\"Status\":\"Logged\"}");
+				string recId = (string)D(created.Answer)["RecId"];
+				var read = Get("Incident__('" + recId + "')", key);
+
+				Assert.Equal(201, created.Status);
+				Assert.DoesNotContain("(new", recId);
+				Assert.Equal("Toner empty " + mark, (string)D(read.Answer)["Subject"]);
+				Assert.Equal("Logged", (string)D(read.Answer)["Status"]);
+			}
+			finally
+			{
+				DeleteIncidents(mark);
+			}
+		}
+
+		[Fact]
+		public void StringFunctionsAndAnIncidentNumberFilterTheIncidents()
+		{
+			string mark = Guid.NewGuid().ToString("N").Substring(0, 8);
+			string key = (string)D(Get("SetRole?roleName='Admin'", SignIn()).Answer)["SessionKey"];
+			try
+			{
+				var numbers = new[] { "Scanner offline " + mark, "Screen flickers " + mark, "Mouse lost " + mark }
+					.Select(subject => Convert.ToInt32(D(Get("Incident__('" + D(Get("Incident__", key, "POST", "{\"Subject\":\"" + subject + "\",\"Status\":\"Logged\"}").Answer)["RecId"] + "')", key).Answer)["IncidentNumber"])).ToArray();
+				var read = Get("Incident__?$filter=substringof('" + mark + "',Subject) and startswith(Subject,'Sc') and IncidentNumber gt " + numbers[0] + "&$orderby=Subject", key);
+				var ends = Get("Incident__?$filter=endswith(Subject,'lost " + mark + "')", key);
+
+				Assert.Equal(200, read.Status);
+				Assert.Equal(new[] { "Screen flickers " + mark }, ((object[])D(read.Answer)["results"]).Cast<Dictionary<string, object>>().Select(r => (string)r["Subject"]).ToArray());
+				Assert.Equal(new[] { "Mouse lost " + mark }, ((object[])D(ends.Answer)["results"]).Cast<Dictionary<string, object>>().Select(r => (string)r["Subject"]).ToArray());
+			}
+			finally
+			{
+				DeleteIncidents(mark);
 			}
 		}
 
