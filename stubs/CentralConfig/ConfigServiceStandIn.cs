@@ -195,6 +195,7 @@ namespace CentralConfig.StandIn
 				PasswordHashAlgorithm = PasswordHashAlgorithm.SHA512.ToString(),
 				SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
 				RequireEulaAcceptance = Setting(EulaFileKey) != null,
+				EnhancedSearchIndexButton = Setting("StandIn.EnhancedSearchIndexButton") == "true",
 				TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
 			};
 		}

@@ -9,7 +9,7 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public string Name { get; set; }
 		public string TableRef { get; set; }
-		public List<IFilterElement> FilterElements { get; set; }
+		public List<FilterElement> FilterElements { get; set; } = new List<FilterElement>();
 		public bool IsBradalinOwned { get; set; }
 		public bool IsInChangeControl { get; set; }
 		public string Id

@@ -15,7 +15,11 @@ namespace HEAT.ObjectMatching.Controllers
         {
             if (string.IsNullOrEmpty(searchId))
                 return null;
-            return (SearchDefinition)Meta.Readonly.Get<SearchMetaData>(searchId, sessionContext, connection);
+            var search = (SearchDefinition)Meta.Readonly.Get<SearchMetaData>(searchId, sessionContext, connection);
+            if (search != null)
+                using (var own = connection == null ? new Connection(sessionContext) : null)
+                    ReadSearchColumns(new List<SearchDefinition> { search }, search.ObjectId, connection ?? own);
+            return search;
         }
 
         public static List<SearchDefinition> GetSavedSearchesList(string objectType, string loginId, ISessionContext sessionContext)
