@@ -51,6 +51,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool System { get; set; }
 		public bool IsBradalinOwned { get; set; }
 		public bool IsFrsOwned { get; set; }
+		[DBField(DataType = DBDataType.Bool)]
 		public bool IsInChangeControl { get; set; }
 		public bool IsRecordLockingEnabled { get; set; }
 		public bool ClusteredPrimaryKey { get; set; }
