@@ -862,7 +862,7 @@ namespace DataLayer
             SQLExpression sqlExpression = ExpressionConversion.ExpressionToSQLNode(expression);
             SQLText text = ObjectExpressionToSQLText(sqlExpression, false, localizeFieldNames, 0, !m_hasGroupBy);
 
-            if (dir == MetaDataDefinition.OrderByDirection.Descending)
+            if (dir == MetaDataDefinition.OrderByDirection.Descending || dir == MetaDataDefinition.OrderByDirection.Desc || dir == MetaDataDefinition.OrderByDirection.desc || dir == MetaDataDefinition.OrderByDirection.OrderByDesc)
             {
                 text.AddText("DESC");
             }

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.Tests.Admin;
+using SaaS.WebUI.Dashboard;
+using SaaS.WebUI.Services;
 using SaaS.WebUI.ConfigurationManagement;
 using Xunit;
 
@@ -43,6 +46,20 @@ namespace SaaS.Tests.Reports
 			{
 				SetChangeControl("CI#Service", false, session);
 			}
+		}
+
+		[Fact]
+		public void ASavedSearchInACommandListSortsDescendingWhenTheClientAsksDESC()
+		{
+			var session = AdminSession.Admin();
+			// the seeded "All Incident Records" search, as CommandList.asmx RunSavedSearch gets the client's sort order
+			string[] Subjects(string order) => CommandListController.RunSavedSearch(session, null, "eae1583a-9cd4-5a7a-e9d1-da5431067c2e",
+				new List<string> { "Subject" }, "Subject", order, 0, 100).Select(i => (string)((JSObject)i.data)["Subject"]).ToArray();
+
+			string[] ascending = Subjects("ASC");
+			Assert.True(ascending.Length > 1);
+			Assert.NotEqual(ascending.First(), ascending.Last());
+			Assert.Equal(ascending.Reverse(), Subjects("DESC"));
 		}
 	}
 }
