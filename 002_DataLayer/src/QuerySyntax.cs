@@ -749,7 +749,7 @@ namespace DataLayer
 		{
 			VerifyChangeSQL();
 			SQLText sql = ExpressionConversion.ExpressionToSQLNode(e, null).ToSQLText(false);
-			if (dir == OrderByDirection.Descending)
+			if (dir == OrderByDirection.Descending || dir == OrderByDirection.Desc || dir == OrderByDirection.desc || dir == OrderByDirection.OrderByDesc)
 				sql.AddText("DESC");
 			m_orderBys.Add(sql);
 		}

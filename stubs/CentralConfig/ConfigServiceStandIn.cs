@@ -342,9 +342,11 @@ namespace CentralConfig.StandIn
 			RequireTenant(tenantId).MetaRevision = metaRevision;
 		}
 
+		/// <summary>The folder of the tenant's database backups (setting StandIn.BackupLocation, relative to the web root).</summary>
 		public string ActiveTenantBackupLocation(string tenantId)
 		{
-			return Setting(BackupLocationKey);
+			var path = Setting(BackupLocationKey);
+			return path == null ? null : Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
 		}
 
 		/// <summary>

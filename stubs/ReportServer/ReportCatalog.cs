@@ -35,7 +35,7 @@ namespace ReportServerStandIn
 			if (string.IsNullOrEmpty(root))
 			{
 				root = HostingEnvironment.IsHosted
-					? HostingEnvironment.MapPath("~/App_Data/ReportServer")
+					? Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "App_Data", "ReportServer") // MapPath is null off a request under Mono
 					: Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "ReportServer");
 			}
 

@@ -24,6 +24,8 @@ start() {
   fi
   running || as_pg "$BIN/pg_ctl" -D "$DATA" -l "$LOG" -w -t 60 start >/dev/null || { tail -20 "$LOG"; return 1; }
   if [ ! -f "$BASE/loaded" ]; then   # first start, or a load that failed: load again
+    # SQL Server's bit (the data layer writes bools as 0/1) is the server's: every database made here takes it from template1
+    psql_ -d template1 -c "UPDATE pg_cast SET castcontext = 'a' WHERE (castsource, casttarget) IN (('integer'::regtype, 'boolean'::regtype), ('boolean'::regtype, 'integer'::regtype))" >/dev/null || return 1
     psql_ -d postgres -c "DROP DATABASE IF EXISTS tenant" -c "CREATE DATABASE tenant" || return 1
     for f in "$SQL"/*.sql; do
       [ -f "$f" ] || continue

@@ -26,7 +26,7 @@ namespace SaaS.WebUI.Staging
             else if (dict.ContainsKey("data source"))
                 Server = dict["data source"];
             else if (dict.ContainsKey("host"))
-                Server = dict["host"];
+                Server = dict["host"] + (dict.ContainsKey("port") ? "," + dict["port"] : ""); // "host,port" as SQL Server names a port
 
             // the tenant's server may name the database and user in its own words (PostgreSQL: Database, Username)
             InitialCatalog = dict.ContainsKey("initial catalog") ? dict["initial catalog"] : dict["database"];

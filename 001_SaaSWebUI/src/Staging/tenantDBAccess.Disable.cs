@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
@@ -29,7 +31,7 @@ namespace SaaS.WebUI.Staging
                 Update update = new Update(mailboxTableMetaData.TableName);
                 update.Connection = conn;
                 update.SetValue("EnableEmailListener", false);
-                update.AddWhere(r => r.tf["RecId"].In(recIds));
+                update.AddWhere(ExpressionConversion.ExpressionToSQLNode((Expression<Func<Record, bool>>)(r => r.tf["RecId"].In(recIds))).ToSQLText(true)); // a condition, as a query's where
                 update.Execute();
             }
         }
@@ -50,7 +52,7 @@ namespace SaaS.WebUI.Staging
                 Update update = new Update(currentUserTableName);
                 update.Connection = conn;
                 update.SetValue("Disabled", true);
-                update.AddWhere(r => r.tf["RecId"].In(recIds));
+                update.AddWhere(ExpressionConversion.ExpressionToSQLNode((Expression<Func<Record, bool>>)(r => r.tf["RecId"].In(recIds))).ToSQLText(true)); // a condition, as a query's where
                 update.Execute();
             }
         }
