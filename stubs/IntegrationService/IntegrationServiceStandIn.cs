@@ -208,7 +208,11 @@ namespace IntegrationHostStandIn
                 {
                     continue;
                 }
+                // the new record's default values first (its counters, e.g. the incident number), as a new record of the form has them
+                string objectType = target.EndsWith("#") ? target : target + "#";
                 var values = new SerializableDictionary<string, object>();
+                foreach (var d in ObjectSave.GetDefaultValues(context, objectType, "(new1)", Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(objectType, context).Fields.Keys).Objects.Values.First().Values)
+                    values[d.Key] = d.Value;
                 foreach (var map in mappingDef.FieldMapDefs)
                 {
                     int col = header.FindIndex(h => string.Equals(h, map.SourceValueDef.Value, StringComparison.OrdinalIgnoreCase));
@@ -217,7 +221,7 @@ namespace IntegrationHostStandIn
 
                 var data = new Dictionary<string, SaveDataItem>
                 {
-                    ["(new1)"] = new SaveDataItem { op = "insert", objectId = "(new1)", objectType = target.EndsWith("#") ? target : target + "#", values = values }
+                    ["(new1)"] = new SaveDataItem { op = "insert", objectId = "(new1)", objectType = objectType, values = values }
                 };
                 var response = SaveBatch.SaveDataExecuteAction(context, true, data, null, new ExecuteAction(), null, new List<PromptData>());
                 if (response.status == "OK")

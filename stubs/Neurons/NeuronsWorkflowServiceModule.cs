@@ -19,7 +19,7 @@ namespace NeuronsStandIn
 {
 	public class NeuronsWorkflowServiceModule : IHttpModule
 	{
-		public const string Prefix = "http://127.0.0.1:8196/";
+		public static readonly string Prefix = (System.Configuration.ConfigurationManager.AppSettings["NeuronService_Endpoint"] ?? "http://127.0.0.1:8196").TrimEnd('/') + "/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
 		private static readonly ConcurrentDictionary<string, List<JObject>> Events = new ConcurrentDictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);

@@ -15,7 +15,7 @@ namespace PatchManagementStandIn
 {
 	public class PatchManagementModule : IHttpModule
 	{
-		public const string Prefix = "http://127.0.0.1:8195/";
+		public static readonly string Prefix = (System.Configuration.ConfigurationManager.AppSettings["StandIn.UnoApiBaseUri"] ?? "http://127.0.0.1:8195").TrimEnd('/') + "/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
 		private static readonly ConcurrentDictionary<string, List<JObject>> Deployments = new ConcurrentDictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);

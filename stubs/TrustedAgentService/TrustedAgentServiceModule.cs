@@ -19,7 +19,7 @@ namespace TrustedAgentServiceStandIn
 {
 	public class TrustedAgentServiceModule : IHttpModule
 	{
-		public const string Prefix = "http://127.0.0.1:8197/";
+		public static readonly string Prefix = (System.Configuration.ConfigurationManager.AppSettings["TrustedAgentService_Endpoint"] ?? "http://127.0.0.1:8197").TrimEnd('/') + "/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
 		private static readonly ConcurrentDictionary<string, Tenant> Tenants = new ConcurrentDictionary<string, Tenant>(StringComparer.OrdinalIgnoreCase);
@@ -193,6 +193,29 @@ namespace TrustedAgentServiceStandIn
 						var found = tenant.Policies.FirstOrDefault(p => string.Equals((string)p["PolicyId"], query["policyId"], StringComparison.OrdinalIgnoreCase));
 						status = found == null ? 404 : 200;
 						body = found ?? (object)("Policy " + query["policyId"] + " not found");
+						return;
+					case "GET /api/ldap/testconnection":
+						// the agent binds to the directory of the pushed policy (messageId) with the policy's server, user and password
+						var tested = tenant.Policies.FirstOrDefault(p => string.Equals((string)p["PolicyId"], query["messageId"], StringComparison.OrdinalIgnoreCase));
+						if (tested == null)
+						{
+							status = 404;
+							body = "Policy " + query["messageId"] + " not found";
+							return;
+						}
+						Func<string, string> setting = n => (string)((JObject)tested["Settings"]).GetValue(n, StringComparison.OrdinalIgnoreCase);
+						try
+						{
+							using (var ldap = new System.DirectoryServices.Protocols.LdapConnection(setting("server")) { AuthType = System.DirectoryServices.Protocols.AuthType.Basic })
+							{
+								ldap.Bind(new NetworkCredential(setting("userName"), setting("password")));
+							}
+							body = new { MessageId = query["messageId"], Success = true, Message = "Connected to " + setting("server") };
+						}
+						catch (Exception ex)
+						{
+							body = new { MessageId = query["messageId"], Success = false, Message = ex.Message };
+						}
 						return;
 					default:
 						status = 404;

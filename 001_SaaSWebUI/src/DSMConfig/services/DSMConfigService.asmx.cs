@@ -23,7 +23,7 @@ namespace SaaS.WebUI.DSMConfig.services
     {
         private HttpContext httpContextCore;
         private string[] _DsmCiTypes;
-        public DSMConfigService() : base() { }
+        public DSMConfigService() : base() { this.httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current); }
         public DSMConfigService(HttpContext httpContext) : base(httpContext)
         {
             this.httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current);

@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Text;
+using DataLayer;
+using SaaS.WebUI.Services;
+using SaaS.WebUI;
+using SaaS.WebUI.DSMConfig.services;
+using SaaS.WebUI.ServiceAPI.SAP;
+using Xunit;
+
+namespace SaaS.Tests.Integration
+{
+	/// <summary>Issue 22 re-tried over HTTP: what failed there, through the program's own code.</summary>
+	public class Verify22Tests
+	{
+		[Fact]
+		public void TheAsmxHostsDsmConfigServiceAnswersAValidationListOfTheSignedInTenant()
+		{
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			// as the signed-in Admin calls DSMConfig/services/DSMConfigService.asmx/GetValidationData: the host makes it with its parameterless constructor
+			var context = SystemWebContext.Create("http://localhost/DSMConfig/services/DSMConfigService.asmx/GetValidationData", "", System.IO.TextWriter.Null);
+			context.Items[ContextConst.SessionToken] = "token";
+			context.Items[ContextConst.SessionRole] = "Admin";
+			context.Items[ContextConst.SessionUser] = "Admin";
+			context.Items[ContextConst.SessionContext] = session;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				var service = (DSMConfigService)Activator.CreateInstance(typeof(DSMConfigService));
+				var list = (global::DataLayer.ValidationListClientDataContainer)service.GetValidationData("Incident#", "Status").Single();
+				Assert.Contains(list.Data.Cast<object[]>(), row => (string)row[0] == "Logged");
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
+
+		[Fact]
+		public void TheSapSettingsOfferTheIncidentStatusesForTheirThreeStatusFields()
+		{
+			var config = SAPConfigController.GetSAPIntegrationConfig(SaaS.Tests.Admin.AdminSession.Admin());
+
+			foreach (var list in new[] { config.VerifySolutionStatusList, config.RejectSolutionStatusList, config.ClosedIncidentStatusList })
+			{
+				Assert.Contains(list, s => s[0] == "Logged");
+				Assert.Contains(list, s => s[0] == "Closed");
+			}
+		}
+
+		[Fact]
+		public void ImportedIncidentsGetTheirIncidentNumbersFromTheCounter()
+		{
+			var session = SaaS.Tests.Records.RecordSession.Admin();
+			string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+			string connectionId = IntegrationController.createConnection("CSV " + tag, typeof(BrideRa.Integration.Adapter.Configuration.FileAdapterConnectionDef).FullName, null, null, null, null, false,
+				"{\"Protocol\":\"upload\",\"FileType\":\"csv\"}", 1, null, session);
+			IntegrationController.LockUploadFile(connectionId, session);
+			IntegrationController.SaveUploadFile(connectionId, Encoding.UTF8.GetBytes("Title\r\nToner low " + tag + "\r\nFan loud " + tag + "\r\n"), session, false);
+			string integrationId = IntegrationController.createIntegration(connectionId, "[{\"Key\":\"TargetObject\",\"Value\":\"Incident\"}]", "100", "0",
+				"{\"SourceObjects\":[\"incidents.csv\"],\"FieldMapDefs\":[{\"TargetField\":\"Subject\",\"SourceValueDef\":{\"Value\":\"Title\"}}]}", "CSV " + tag, 1, session);
+			IntegrationController.ScheduleNow(integrationId, session, "incidents.csv", "CSV " + tag, false);
+
+			IntegrationHostStandIn.IntegrationServiceStandIn.RunQueued(session);
+
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("IncidentNumber");
+				query.AddWhere(r => r.tf["Subject"].Like("%" + tag));
+				var numbers = query.Select(r => r.tf["IncidentNumber"].GetValue()).ToList();
+				Assert.Equal(2, numbers.Count);
+				Assert.All(numbers, n => Assert.True(n != null && System.Convert.ToDecimal(n) > 0));
+				Assert.NotEqual(numbers[0], numbers[1]);
+			}
+		}
+	}
+}
