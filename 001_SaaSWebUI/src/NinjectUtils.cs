@@ -31,6 +31,7 @@ namespace SaaS.WebUI
                 Kernel.Bind<HEAT.ObjectMatching.IObjectMatchingProvider>().To<ObjectMatchingProvider>();
                 Kernel.Bind<SaaS.WebUI.LogHelper.ILogAccess>().To<SaaS.WebUI.LogHelper.LogAccessWrapper>();
                 Kernel.Bind<HEAT.MetricsServer.Cache.Abstract.IMemoryCacheRepository>().To<HEAT.MetricsServer.Cache.MemoryCacheRepository>().InSingletonScope();
+                Kernel.Bind<SaaS.WebUI.RestAPI.Interfaces.INeuronsBotsService>().To<SaaS.WebUI.RestAPI.Handlers.NeuronsBotsService>();
 
                 var application = new ApplicationConnector();
                 foreach (var moduleType in FindPlatformModuleTypes())

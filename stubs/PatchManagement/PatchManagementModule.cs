@@ -1,4 +1,4 @@
-// Stands in for the landscape's patch-management API (StandIn.UnoApiBaseUri, 127.0.0.1:8195): a bearer caller POSTs a patch deployment for a machine to patch/machines/{name}/deployments and GETs that machine's deployments as {"data":[...]}.
+// Stands in for the landscape's patch-management API (StandIn.UnoApiBaseUri, 127.0.0.1:8195): a bearer caller POSTs a patch deployment for a machine to patch/machines/{name}/deployments and GETs that machine's deployments as {"data":[...]}; and its Neurons bots API: a bearer caller POSTs a bot {"Name":...,"Inputs":[{"Name":...},...]} to bots, GETs bots (id and name of each) and bots/{id}/inputs.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,6 +18,7 @@ namespace PatchManagementStandIn
 		public static readonly string Prefix = (System.Configuration.ConfigurationManager.AppSettings["StandIn.UnoApiBaseUri"] ?? "http://127.0.0.1:8195").TrimEnd('/') + "/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
+		private static readonly List<JObject> Bots = new List<JObject>();
 		private static readonly ConcurrentDictionary<string, List<JObject>> Deployments = new ConcurrentDictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);
 
 		public void Init(HttpApplication application)
@@ -76,6 +77,29 @@ namespace PatchManagementStandIn
 			{
 				status = 401;
 				body = new { error = "a bearer token is required" };
+			}
+			else if (path[0] == "bots")
+			{
+				lock (Bots)
+				{
+					var bot = path.Length == 3 && path[2] == "inputs" ? Bots.FirstOrDefault(b => (string)b["Id"] == path[1]) : null;
+					if (path.Length == 1 && context.Request.HttpMethod == "POST")
+					{
+						var posted = JObject.Parse(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+						posted["Id"] = "bot-" + (Bots.Count + 1);
+						Bots.Add(posted);
+						body = posted;
+					}
+					else if (path.Length == 1)
+						body = Bots.Select(b => new { Id = (string)b["Id"], Name = (string)b["Name"] }).ToList();
+					else if (bot != null)
+						body = bot["Inputs"] ?? new JArray();
+					else
+					{
+						status = 404;
+						body = new { error = "no such bot: " + (path.Length > 1 ? path[1] : "") };
+					}
+				}
 			}
 			else if (path.Length != 4 || path[0] != "patch" || path[1] != "machines" || path[3] != "deployments" || path[2].Trim().Length == 0)
 			{

@@ -20,6 +20,9 @@ namespace SaaS.Tests
 			RuntimeHelpers.RunClassConstructor(typeof(global::DataLayer.Security.Sso.SsoAuthenticationConfiguration).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(CentralConfig.StandIn.ConfigServiceStandIn).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(HEAT.Cache.Redis.RedisCache).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(PatchManagementStandIn.PatchManagementModule).TypeHandle); // the stand-ins' addresses too
+			RuntimeHelpers.RunClassConstructor(typeof(TrustedAgentServiceStandIn.TrustedAgentServiceModule).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(NeuronsStandIn.NeuronsWorkflowServiceModule).TypeHandle);
 			global::System.GC.KeepAlive(global::DataLayer.Features.FeatureFactory.Instance);
 		}
 	}

@@ -83,5 +83,42 @@ namespace SaaS.Tests.Integration
 				Assert.NotEqual(numbers[0], numbers[1]);
 			}
 		}
+
+		[Fact]
+		public async System.Threading.Tasks.Task TheLandscapesNeuronsBotsAndABotsInputsAreReadWithTheStoredNeuronsToken()
+		{
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			PatchManagementStandIn.PatchManagementModule.Start();
+			string name = "Reset password " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			string botId;
+			using (var client = new System.Net.Http.HttpClient())
+			{
+				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "landscape");
+				var posted = await client.PostAsync(PatchManagementStandIn.PatchManagementModule.Prefix + "bots",
+					new System.Net.Http.StringContent("{\"Name\":\"" + name + "\",\"Inputs\":[{\"Name\":\"LoginId\"},{\"Name\":\"Mailbox\"}]}"));
+				botId = (string)Newtonsoft.Json.Linq.JObject.Parse(await posted.Content.ReadAsStringAsync())["Id"];
+			}
+			string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"bots\",\"exp\":" + DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() + "}")).TrimEnd('=');
+			BrideRa.Integration.Adapter.Manager.TokenRequestManagerBase.GetInstance(session.ApplicationID()).UpdateTokenDataToEncrypted(
+				new BrideRa.Integration.Adapter.UnoServiceAccessToken.NeuronsAccessTokenResponse { access_token = "eyJhbGciOiJub25lIn0." + payload + ".sig", refresh_token = "r-bots" }, "38E0000000000000000000000000E001");
+			try
+			{
+				var service = new SaaS.WebUI.RestAPI.Handlers.NeuronsBotsService();
+				Assert.Contains(await service.GetBotsAsync(session), b => b.Id == botId && b.Name == name);
+				Assert.Equal(new[] { "LoginId", "Mailbox" }, (await service.GetInputsAsync(session, botId)).Select(i => i.Name));
+				var unknown = await Assert.ThrowsAsync<SaaS.WebUI.RestAPI.Exceptions.NeuronsBotsConfigurationException>(() => service.GetInputsAsync(session, "no-such-bot"));
+				Assert.Contains("404", unknown.Message);
+			}
+			finally
+			{
+				using (var connection = new Connection(session))
+				using (var command = connection.CreateCommand())
+				{
+					command.CommandText = "update ClientRegistration set JWT = null, RefreshToken = null where RecId = '38E0000000000000000000000000E001'";
+					connection.Open();
+					command.ExecuteNonQuery();
+				}
+			}
+		}
 	}
 }
