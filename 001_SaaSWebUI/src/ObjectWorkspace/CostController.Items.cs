@@ -273,8 +273,9 @@ namespace SaaS.WebUI.ObjectWorkspace
         {
             var result = new List<string[]>();
             var query = new ObjectQuery(context);
-            ObjectTable main = query.AddTable(objectRef);
-            ObjectTable parent = query.AddRelatedTable("parent", objectRef, main, relationship, QueryJoinKind.Inner);
+            // the records whose children (by the relationship the callers name, CINamedRelChild) hold this one
+            ObjectTable parent = query.AddTable(objectRef);
+            ObjectTable main = query.AddRelatedTable("child", objectRef, parent, relationship, QueryJoinKind.Inner);
             query.AddFields(parent.TableKey, "RecId", "Name");
             query.AddWhere(r => r.of[main, "RecId"] == (DataValue)objectId);
             using (IConnection connection = new Connection(context))

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataLayer;
+using SaaS.Shared;
+using SaaS.Tests.Records;
+using SaaS.WebUI.ObjectWorkspace;
+using SaaS.WebUI.ServiceAPI;
+using Xunit;
+
+namespace SaaS.Tests.Workspace
+{
+	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory)
+	/// and a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") (W8, 93-announcerules.sql).</summary>
+	public class Verify19WTests
+	{
+		private readonly string _run = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+
+		private string Id(string name) => (name + _run).PadRight(32, '0');
+
+		private static void Delete(ISessionContext session, string table, string field, string value)
+		{
+			using (var connection = new Connection(session))
+			using (var delete = new Delete(table) { Connection = connection })
+			{
+				delete.AddWhere(r => r.tf[field] == (DataValue)value);
+				delete.Execute();
+			}
+		}
+
+		[Fact]
+		public void TheCostHistoryRollsAChildsCostItemsUpIntoItsParentByItsPercent()
+		{
+			var session = RecordSession.Admin();
+			string cost = null;
+			try
+			{
+				foreach (var ci in new[] { ("SVC", "Service"), ("PC", "Computer") })
+				{
+					using (var connection = new Connection(session))
+					using (var insert = new Insert("CI") { Connection = connection })
+					{
+						insert.SetValue("RecId", Id(ci.Item1));
+						insert.SetValue("Name", ci.Item1 + _run);
+						insert.SetValue("CIType", ci.Item2);
+						insert.Execute();
+					}
+				}
+				// the PC depends on the service: the service's child (CINamedRelChild), a quarter of whose cost it bears
+				ServiceMapService.SaveNamedRelationshipSimple(session, Id("PC"), Id("SVC"), "45000000000000000000000000000001");
+				cost = CostController.AddCostItem(Id("PC"), "CI#", session);
+				CostController.UpdateCostItem(cost, "Name", "Lease", session);
+				CostController.UpdateCostItem(cost, "Cost", "80", session);
+				CostController.UpdateRollUpPercent("CI#", Id("PC"), Id("SVC"), "25", session);
+
+				// CostService.RunCostHistory("CI", true)
+				CostController.CreateCostLineItems("CI#", null, "CINamedRelChild", session);
+
+				Assert.Equal(new[] { "Lease:80.0000:0.0000:Direct" }, CostController.GetCostHistoryItems("CI#", Id("PC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
+				Assert.Equal(new[] { "Lease:0.0000:20.0000:RolledUp" }, CostController.GetCostHistoryItems("CI#", Id("SVC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
+			}
+			finally
+			{
+				if (cost != null)
+				{
+					CostController.DeleteCostItem(cost, session);
+				}
+				Delete(session, "Bradalin_data_expense_line", "CostItemRecId", cost ?? "");
+				Delete(session, "CINamedRelLink", "SourceID", Id("SVC"));
+				Delete(session, "CINamedRelLink", "SourceID", Id("PC"));
+				Delete(session, "CI", "RecId", Id("SVC"));
+				Delete(session, "CI", "RecId", Id("PC"));
+			}
+		}
+
+		[Fact]
+		public void ANewAnnouncementIsSaved()
+		{
+			var session = RecordSession.Admin();
+			var data = new SerializableDictionary<string, SaveDataItem>
+			{
+				["(new1)"] = new SaveDataItem
+				{
+					op = "insert", objectId = "(new1)", objectType = "Announcement#",
+					values = new SerializableDictionary<string, object> { ["Subject"] = "Badge readers " + _run, ["Body"] = "New badges from Monday.", ["ExpirationDate"] = "2020-01-31T00:00:00" }
+				}
+			};
+			SaveAndActionResponse response = SaveBatch.SaveDataExecuteAction(session, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+			Assert.True(response.errors == null || !response.errors.HasErrors(), response.errors?.GetMessageText());
+			string recId = response.newObjectIds["(new1)"];
+			try
+			{
+				using (var connection = new Connection(session))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Announcement");
+					query.AddField("Subject");
+					query.AddWhere(r => r.tf["RecId"] == recId);
+					Assert.Equal("Badge readers " + _run, query.Select(r => r.tf["Subject"].FetchString()).Single());
+				}
+			}
+			finally
+			{
+				Delete(session, "Announcement", "RecId", recId);
+			}
+		}
+	}
+}
