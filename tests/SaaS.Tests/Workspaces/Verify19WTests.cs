@@ -4,6 +4,7 @@ using System.Linq;
 using DataLayer;
 using SaaS.Shared;
 using SaaS.Tests.Records;
+using SaaS.WebUI.IPCM;
 using SaaS.WebUI.ObjectWorkspace;
 using SaaS.WebUI.ServiceAPI;
 using Xunit;
@@ -11,7 +12,7 @@ using Xunit;
 namespace SaaS.Tests.Workspace
 {
 	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory)
-	/// and a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") (W8, 93-announcerules.sql).</summary>
+	/// and a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") (W8) and the tenant's IPCM configuration (W9), 93-announceipcm.sql.</summary>
 	public class Verify19WTests
 	{
 		private readonly string _run = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
@@ -102,6 +103,27 @@ namespace SaaS.Tests.Workspace
 			finally
 			{
 				Delete(session, "Announcement", "RecId", recId);
+			}
+		}
+
+		[Fact]
+		public void TheSavedIpcmConfigurationIsReadBackWithoutItsPasswords()
+		{
+			var session = RecordSession.Admin();
+			IPCMConfiguration before = IPCMController.GetIPCMConfiguration(session);
+			try
+			{
+				// as AdminAPI.asmx SaveIPCMConfiguration, then IPCMIntegration.asmx GetIPCMConfigurationWithoutPassword
+				IPCMController.SaveIPCMConfiguration(session, new IPCMConfiguration { AdministratorName = "Tel " + _run, SIPConnect2IP = true, Port = 5060,
+					Password = "S3cret!", ResetPwdPassword = "pw2", ServerHost = "ipcm.example.test", ServerPort = 8443 });
+				IPCMConfiguration read = IPCMController.GetIPCMConfigurationWithoutPassword(session);
+				Assert.Equal(("Tel " + _run, true, 5060, "ipcm.example.test", 8443, "", ""),
+					(read.AdministratorName, read.SIPConnect2IP, read.Port, read.ServerHost, read.ServerPort, read.Password, read.ResetPwdPassword));
+				Assert.Equal("S3cret!", IPCMController.GetIPCMConfiguration(session).Password);
+			}
+			finally
+			{
+				IPCMController.SaveIPCMConfiguration(session, before);
 			}
 		}
 	}
