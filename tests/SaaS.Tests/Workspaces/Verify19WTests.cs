@@ -7,12 +7,14 @@ using SaaS.Tests.Records;
 using SaaS.WebUI.IPCM;
 using SaaS.WebUI.ObjectWorkspace;
 using SaaS.WebUI.ServiceAPI;
+using SaaS.WebUI.SocialIT;
 using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory)
-	/// and a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") (W8) and the tenant's IPCM configuration (W9), 93-announceipcm.sql.</summary>
+	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory),
+	/// a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") and Social IT groups (W8),
+	/// the tenant's IPCM configuration (W9); 93-collab.sql.</summary>
 	public class Verify19WTests
 	{
 		private readonly string _run = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
@@ -124,6 +126,28 @@ namespace SaaS.Tests.Workspace
 			finally
 			{
 				IPCMController.SaveIPCMConfiguration(session, before);
+			}
+		}
+
+		[Fact]
+		public void ASocialGroupListsItsMembersAsTheyJoinAndLeave()
+		{
+			const string admin = "9E0E23752DDDD4A29C087F402AB51E48", user1 = "6079D45FF0700CEDB2729BB1B3CD26D9";
+			var session = RecordSession.Admin();
+			// as FeedsService.asmx CreateGroup, JoinGroup, GetGroups, GetGroupMemberships and LeaveGroup call it
+			Group group = GroupController.InsertGroup(session, "Network team " + _run, "Switch and wifi", admin, false);
+			try
+			{
+				Assert.True(GroupController.JoinGroup(session, group.RecId, user1).IsMember);
+				Assert.Equal(group.RecId, GroupController.GetGroups(session, new GroupFilter { ByName = _run, ByMemberId = user1, OnlyMine = true }).Single().RecId);
+				Assert.Equal(new[] { "Admin", "User One" }, GroupController.GetMemberships(session, group.RecId).Select(p => p.DisplayName));
+				Assert.Equal(new[] { admin }, GroupController.LeaveGroup(session, group.RecId, user1).MemberIds);
+				Assert.Throws<ArgumentException>(() => GroupController.InsertGroup(session, " ", "no name", admin, false));
+			}
+			finally
+			{
+				Delete(session, "SocialGroupMembers", "GroupId", group.RecId);
+				Delete(session, "SocialGroups", "RecId", group.RecId);
 			}
 		}
 	}

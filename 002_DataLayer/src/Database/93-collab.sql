@@ -1,4 +1,4 @@
--- 93-announceipcm.sql: the rule record of the self-service announcements (74-ssannounce.sql), which comes after 62-audit2.sql gave
+-- 93-collab.sql: the rule record of the self-service announcements (74-ssannounce.sql), which comes after 62-audit2.sql gave
 -- the other objects theirs: without it the web client's save and the REST API refuse a new announcement ("Rule definition for
 -- business object Announcement# was not found."). It holds the created/modified system-field rules as 62-audit2.sql writes them.
 WITH r(k, j) AS (
@@ -45,3 +45,12 @@ SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps'
 FROM frs_def_tables WHERE tableref = 'FRS_IPCM_Integration#'
 ON CONFLICT (tableref) DO NOTHING;
 INSERT INTO frs_ipcm_integration (recid) VALUES ('93000000000000000000000000000001') ON CONFLICT DO NOTHING;
+-- Social IT groups and their members (SocialIT/GroupController: FeedsService.asmx CreateGroup, JoinGroup, LeaveGroup, GetGroups,
+-- GetGroupMemberships), which no file made ("relation socialgroups does not exist").
+CREATE TABLE IF NOT EXISTS socialgroups (
+    recid citext PRIMARY KEY, name citext, description citext, ownerid citext, issystem boolean,
+    createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
+);
+CREATE TABLE IF NOT EXISTS socialgroupmembers (
+    recid citext PRIMARY KEY, groupid citext, memberid citext, createdby citext, createddatetime timestamp
+);
