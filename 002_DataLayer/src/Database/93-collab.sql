@@ -46,7 +46,8 @@ FROM frs_def_tables WHERE tableref = 'FRS_IPCM_Integration#'
 ON CONFLICT (tableref) DO NOTHING;
 INSERT INTO frs_ipcm_integration (recid) VALUES ('93000000000000000000000000000001') ON CONFLICT DO NOTHING;
 -- Social IT groups and their members (SocialIT/GroupController: FeedsService.asmx CreateGroup, JoinGroup, LeaveGroup, GetGroups,
--- GetGroupMemberships), which no file made ("relation socialgroups does not exist").
+-- GetGroupMemberships) and the tenant's Social IT settings (FeedController.GetSystemSettings: FeedsService.asmx GetWorkspaceData),
+-- which no file made ("relation socialgroups does not exist").
 CREATE TABLE IF NOT EXISTS socialgroups (
     recid citext PRIMARY KEY, name citext, description citext, ownerid citext, issystem boolean,
     createdby citext, createddatetime timestamp, lastmodby citext, lastmoddatetime timestamp
@@ -54,3 +55,4 @@ CREATE TABLE IF NOT EXISTS socialgroups (
 CREATE TABLE IF NOT EXISTS socialgroupmembers (
     recid citext PRIMARY KEY, groupid citext, memberid citext, createdby citext, createddatetime timestamp
 );
+CREATE TABLE IF NOT EXISTS tenantsocialconfiguration (settingname citext PRIMARY KEY, value citext);

@@ -13,7 +13,7 @@ using Xunit;
 namespace SaaS.Tests.Workspace
 {
 	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory),
-	/// a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") and Social IT groups (W8),
+	/// a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") and Social IT groups and workspace data (W8),
 	/// the tenant's IPCM configuration (W9); 93-collab.sql.</summary>
 	public class Verify19WTests
 	{
@@ -139,6 +139,8 @@ namespace SaaS.Tests.Workspace
 			try
 			{
 				Assert.True(GroupController.JoinGroup(session, group.RecId, user1).IsMember);
+				// FeedsService.asmx GetWorkspaceData: the tenant's settings and every group
+				Assert.Contains((IEnumerable<Group>)FeedController.GetWorkspaceData(session)["allGroups"], g => g.RecId == group.RecId);
 				Assert.Equal(group.RecId, GroupController.GetGroups(session, new GroupFilter { ByName = _run, ByMemberId = user1, OnlyMine = true }).Single().RecId);
 				Assert.Equal(new[] { "Admin", "User One" }, GroupController.GetMemberships(session, group.RecId).Select(p => p.DisplayName));
 				Assert.Equal(new[] { admin }, GroupController.LeaveGroup(session, group.RecId, user1).MemberIds);
