@@ -98,6 +98,8 @@ namespace SaaS.WebUI.ServiceAPI
             ObjectField linkIdField = hasLinkData ? q.AddField(mainTable.TableKey, rel2Name + ":LinkID") : null;
             ObjectField linkNameField = hasLinkData ? q.AddField(mainTable.TableKey, rel2Name + ":LinkName") : null;
             List<ObjectField> additionalFields = (addFields ?? new List<string>()).Select(f => q.AddField(relatedTable.TableKey, f)).ToList();
+            // then the related record's display name, which the CI map reads after the asked fields (CIEditor.buildMapLevel)
+            additionalFields.Add(q.AddField(relatedTable.TableKey, relatedTable.Table.DisplayFieldRef));
 
             using (q.Connection = new Connection(context))
             {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Issue 19's W jobs re-tried: a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory),
+	/// <summary>Issue 19's W jobs re-tried: the CI map's blocks (W5, CIMap.asmx GetCIMap), a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory),
 	/// a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") and Social IT groups and workspace data (W8),
 	/// the tenant's IPCM configuration (W9); 93-collab.sql.</summary>
 	public class Verify19WTests
@@ -38,19 +38,8 @@ namespace SaaS.Tests.Workspace
 			string cost = null;
 			try
 			{
-				foreach (var ci in new[] { ("SVC", "Service"), ("PC", "Computer") })
-				{
-					using (var connection = new Connection(session))
-					using (var insert = new Insert("CI") { Connection = connection })
-					{
-						insert.SetValue("RecId", Id(ci.Item1));
-						insert.SetValue("Name", ci.Item1 + _run);
-						insert.SetValue("CIType", ci.Item2);
-						insert.Execute();
-					}
-				}
-				// the PC depends on the service: the service's child (CINamedRelChild), a quarter of whose cost it bears
-				ServiceMapService.SaveNamedRelationshipSimple(session, Id("PC"), Id("SVC"), "45000000000000000000000000000001");
+				AddServiceWithPC(session);
+				// a quarter of the PC's cost is the service's
 				cost = CostController.AddCostItem(Id("PC"), "CI#", session);
 				CostController.UpdateCostItem(cost, "Name", "Lease", session);
 				CostController.UpdateCostItem(cost, "Cost", "80", session);
@@ -69,10 +58,48 @@ namespace SaaS.Tests.Workspace
 					CostController.DeleteCostItem(cost, session);
 				}
 				Delete(session, "Bradalin_data_expense_line", "CostItemRecId", cost ?? "");
-				Delete(session, "CINamedRelLink", "SourceID", Id("SVC"));
-				Delete(session, "CINamedRelLink", "SourceID", Id("PC"));
-				Delete(session, "CI", "RecId", Id("SVC"));
-				Delete(session, "CI", "RecId", Id("PC"));
+				RemoveServiceWithPC(session);
+			}
+		}
+
+		// the PC depends on the service: the service's child (CINamedRelChild)
+		private void AddServiceWithPC(ISessionContext session)
+		{
+			foreach (var ci in new[] { ("SVC", "Service"), ("PC", "Computer") })
+			{
+				using (var connection = new Connection(session))
+				using (var insert = new Insert("CI") { Connection = connection })
+				{
+					insert.SetValue("RecId", Id(ci.Item1));
+					insert.SetValue("Name", ci.Item1 + _run);
+					insert.SetValue("CIType", ci.Item2);
+					insert.Execute();
+				}
+			}
+			ServiceMapService.SaveNamedRelationshipSimple(session, Id("PC"), Id("SVC"), "45000000000000000000000000000001");
+		}
+
+		private void RemoveServiceWithPC(ISessionContext session)
+		{
+			Delete(session, "CINamedRelLink", "SourceID", Id("SVC"));
+			Delete(session, "CI", "RecId", Id("SVC"));
+			Delete(session, "CI", "RecId", Id("PC"));
+		}
+
+		[Fact]
+		public void TheCIMapReadsARelatedCIsDisplayNameAfterItsFields()
+		{
+			var session = RecordSession.Admin();
+			try
+			{
+				AddServiceWithPC(session);
+				// CIMap.asmx GetCIMap (CIEditor.buildMapLevel): type, name, description, subtype, then the display name
+				var child = ServiceMapService.GetRelatedItemsSimple(Id("SVC"), session).Single();
+				Assert.Equal(new object[] { "Computer", "PC" + _run, null, null, "PC" + _run }, child.AdditionalFields);
+			}
+			finally
+			{
+				RemoveServiceWithPC(session);
 			}
 		}
 
