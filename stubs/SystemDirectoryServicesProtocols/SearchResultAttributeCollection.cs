@@ -36,5 +36,10 @@ namespace System.DirectoryServices.Protocols
 		{
 			InnerHashtable[attribute.Name.ToLowerInvariant()] = attribute;
 		}
+
+		internal void Add(string name, DirectoryAttribute attribute)
+		{
+			InnerHashtable[name.ToLowerInvariant()] = attribute;
+		}
 	}
 }

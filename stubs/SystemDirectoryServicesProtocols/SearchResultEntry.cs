@@ -10,6 +10,10 @@ namespace System.DirectoryServices.Protocols
 			Attributes = attributes;
 		}
 
+		internal SearchResultEntry(string distinguishedName) : this(distinguishedName, new SearchResultAttributeCollection())
+		{
+		}
+
 		public string DistinguishedName { get; }
 
 		public SearchResultAttributeCollection Attributes { get; }

@@ -3,7 +3,8 @@
 // them. The program calls it over HTTP with the caller's session key as Authorization (TAAuthHelper,
 // TrustedAgentedIntegrationHelper, AgentPolicyIntegrationHelper). This module, named in web.config, starts an HTTP listener
 // at that address (127.0.0.1:8197) that keeps per tenant the hub connection requests, the events (each toggle and each
-// pushed policy is one) and the policies, in memory, and answers as that service's API does.
+// pushed policy is one) and the policies, in memory, and answers as that service's API does. Its LDAP calls bind to the
+// directory of the policy named (messageId / RecId); a sync posts the entries found to the tenant (StandIn.TenantBaseUrl).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -104,7 +105,7 @@ namespace TrustedAgentServiceStandIn
 					{
 						text = reader.ReadToEnd();
 					}
-					Route(Tenants.GetOrAdd(tenantId, t => new Tenant()), context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant(),
+					Route(Tenants.GetOrAdd(tenantId, t => new Tenant()), key, context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant(),
 						context.Request.QueryString, text, out status, out body);
 				}
 			}
@@ -124,7 +125,7 @@ namespace TrustedAgentServiceStandIn
 			context.Response.Close();
 		}
 
-		private static void Route(Tenant tenant, string method, string path, System.Collections.Specialized.NameValueCollection query, string text, out int status, out object body)
+		private static void Route(Tenant tenant, string key, string method, string path, System.Collections.Specialized.NameValueCollection query, string text, out int status, out object body)
 		{
 			lock (tenant)
 			{
@@ -217,12 +218,126 @@ namespace TrustedAgentServiceStandIn
 							body = new { MessageId = query["messageId"], Success = false, Message = ex.Message };
 						}
 						return;
+					case "GET /api/ldap/supportedcontrols":
+					case "GET /api/ldap/entries":
+					case "GET /api/ldap/entryproperties":
+					case "GET /api/ldap/directoryobjects":
+					case "GET /api/ldap/previewdata":
+					case "POST /api/ldap/recordproperties":
+					case "POST /api/ldap/sync":
+						// the agent works on the directory of the pushed policy named by messageId (RecordProperties: MessageId, Sync: RecId)
+						var request = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
+						string policyId = query["messageId"] ?? (string)request.GetValue("MessageId", StringComparison.OrdinalIgnoreCase) ?? (string)request.GetValue("RecId", StringComparison.OrdinalIgnoreCase);
+						var named = tenant.Policies.FirstOrDefault(p => string.Equals((string)p["PolicyId"], policyId, StringComparison.OrdinalIgnoreCase));
+						if (named == null)
+						{
+							status = 404;
+							body = "Policy " + policyId + " not found";
+							return;
+						}
+						try
+						{
+							body = Directory(key, path.Substring("/api/ldap/".Length), policyId, (JObject)named["Settings"], request);
+						}
+						catch (System.DirectoryServices.Protocols.DirectoryException ex)
+						{
+							body = new { MessageId = policyId, Success = false, Message = ex.Message };
+						}
+						return;
 					default:
 						status = 404;
 						body = "No such operation: " + method + " " + path;
 						return;
 				}
 			}
+		}
+
+		private static readonly string AgentId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+
+		/// <summary>Binds with the policy's server, user and password and does the operation; a sync posts its entries back to the tenant.</summary>
+		private static object Directory(string key, string operation, string policyId, JObject settings, JObject request)
+		{
+			Func<string, string> setting = n => (string)settings.GetValue(n, StringComparison.OrdinalIgnoreCase);
+			Func<JObject, string, JToken> field = (o, n) => o == null ? null : o.GetValue(n, StringComparison.OrdinalIgnoreCase); // RestSharp sends camelCase
+			using (var ldap = new System.DirectoryServices.Protocols.LdapConnection(setting("server")) { AuthType = System.DirectoryServices.Protocols.AuthType.Basic })
+			{
+				ldap.Bind(new NetworkCredential(setting("userName"), setting("password")));
+				Func<string, string, System.DirectoryServices.Protocols.SearchScope, string[], List<System.DirectoryServices.Protocols.SearchResultEntry>> search = (dn, filter, scope, attributes) =>
+					((System.DirectoryServices.Protocols.SearchResponse)ldap.SendRequest(new System.DirectoryServices.Protocols.SearchRequest(dn, filter, scope, attributes)))
+						.Entries.Cast<System.DirectoryServices.Protocols.SearchResultEntry>().ToList();
+				var subtree = System.DirectoryServices.Protocols.SearchScope.Subtree;
+				string baseDn = setting("baseDn") ?? string.Empty, filters = setting("filters") ?? "(objectClass=person)";
+				switch (operation)
+				{
+					case "supportedcontrols":
+						var root = search(string.Empty, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Base, new[] { "supportedControl" }).Single();
+						return new { MessageId = policyId, Success = true, SupportedControls = Entry(root).Attributes.Values.SelectMany(v => v).ToList() };
+					case "entries":
+						return new { MessageId = policyId, Success = true, Entries = search(baseDn, filters, subtree, new string[0]).Select(Entry).ToList() };
+					case "entryproperties":
+						return new { MessageId = policyId, Success = true, Properties = search(baseDn, filters, subtree, new string[0]).SelectMany(e => Entry(e).Attributes.Keys).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n).ToList() };
+					case "directoryobjects":
+						return new { MessageId = policyId, Success = true, DirectoryObjects = search(baseDn, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.OneLevel, new[] { "objectClass" }).Select(Entry).ToList() };
+					case "previewdata":
+						// the first entries the sync would take, one row each: the DN and every attribute (values joined by ';')
+						return new
+						{
+							MessageId = policyId, Success = true,
+							Rows = search(baseDn, filters, subtree, new string[0]).Take(10).Select(Entry).Select(e => new Dictionary<string, string>(e.Attributes.ToDictionary(a => a.Key, a => string.Join(";", a.Value))) { ["DistinguishedName"] = e.DistinguishedName }).ToList()
+						};
+					case "recordproperties":
+						var properties = field(request, "Properties") == null ? new string[0] : field(request, "Properties").ToObject<string[]>();
+						return new { MessageId = policyId, Success = true, Entry = Entry(search((string)field(request, "DistinguishedName"), "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Base, properties).Single()) };
+					default:
+						// sync: the node and filter of the request (its Ldapfilter, else the configuration's JSON), else the policy's
+						var json = JObject.Parse((string)field(request, "RequestJson") ?? "{}");
+						Func<string, string, string> pick = (name, fallback) => new[] { (string)field(field(request, "Ldapfilter") as JObject, name), (string)json[name == "Node" ? "baseDn" : "filters"], fallback }.FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? string.Empty;
+						string node = pick("Node", baseDn), filter = pick("Filters", filters);
+						if (!string.IsNullOrEmpty((string)json["excludedFilters"]))
+						{
+							filter = "(&" + filter + "(!" + (string)json["excludedFilters"] + "))";
+						}
+						var found = search(node, filter, subtree, new string[0]);
+						// the directory settings the tenant keeps only in the policy (api/rest/ldapsettings/save blanks them), without the password
+						foreach (var name in new[] { "server", "userName", "AuthType", "EncryptionMethod", "openLdap" })
+						{
+							if (string.IsNullOrEmpty((string)json[name]) && setting(name) != null)
+							{
+								json[name] = setting(name);
+							}
+						}
+						json["baseDn"] = node;
+						var result = new
+						{
+							RefId = (string)field(request, "RecId"), TrustedAgentId = AgentId, RequestJson = json.ToString(Formatting.None),
+							SyncResult = JsonConvert.SerializeObject(new Dictionary<string, object> { [node] = found.Select(Entry).ToList() })
+						};
+						string tenantUrl = (System.Configuration.ConfigurationManager.AppSettings["StandIn.TenantBaseUrl"] ?? "http://127.0.0.1:8080/").TrimEnd('/') + "/api/rest/ldap/syncresponse";
+						using (var client = new System.Net.Http.HttpClient())
+						using (var message = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, tenantUrl) { Content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(result), Encoding.UTF8, "application/json") })
+						{
+							message.Headers.TryAddWithoutValidation("Authorization", key);
+							var answer = client.SendAsync(message).Result;
+							return new { MessageId = policyId, Success = answer.IsSuccessStatusCode, Count = found.Count, Message = "The tenant answered " + (int)answer.StatusCode + " " + answer.Content.ReadAsStringAsync().Result };
+						}
+				}
+			}
+		}
+
+		private sealed class DirectoryEntry
+		{
+			public string DistinguishedName;
+			public Dictionary<string, List<string>> Attributes;
+		}
+
+		private static DirectoryEntry Entry(System.DirectoryServices.Protocols.SearchResultEntry entry)
+		{
+			return new DirectoryEntry
+			{
+				DistinguishedName = entry.DistinguishedName,
+				Attributes = entry.Attributes.Values.Cast<System.DirectoryServices.Protocols.DirectoryAttribute>().Where(a => !a.Name.Equals("userPassword", StringComparison.OrdinalIgnoreCase))
+					.ToDictionary(a => a.Name, a => a.GetValues(typeof(string)).Cast<string>().ToList(), StringComparer.OrdinalIgnoreCase)
+			};
 		}
 
 		private static void AddEvent(Tenant tenant, string type, string message)
