@@ -162,7 +162,7 @@ namespace DataLayer.Email
 
                 query.Top = 1;
 
-                mailboxName = query.Select(r => r.tf["MonitorName"].FetchString()).Single();
+                mailboxName = query.Select(r => r.tf["Name"].FetchString()).Single();
             });
 
             return mailboxName;
@@ -178,6 +178,7 @@ namespace DataLayer.Email
                 update.SetValue("Version", version + 1);
                 update.SetValue("XSLT", xslt);
                 update.AddWhere(r => r.tf["CommonLink_RecID"] == mailboxId);
+                update.Execute();
             });
         }
 
@@ -239,7 +240,7 @@ namespace DataLayer.Email
             object[] @params = null;
             if (typeof(TCommand) == typeof(DataLayer.Query))
             {
-                @params = new object[] { 1 };
+                @params = new object[] { null };
             }
 
             var instance = (TCommand)Activator.CreateInstance(typeof(TCommand), args: @params);
@@ -265,6 +266,7 @@ namespace DataLayer.Email
                 update.SetTable("TenantEmailMailbox");
                 update.SetValue("IntegrationName", integrationName);
                 update.AddWhere(r => r.tf["RecID"] == mailboxId);
+                update.Execute();
             });
         }
 
