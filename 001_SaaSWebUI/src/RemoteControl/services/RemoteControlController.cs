@@ -45,7 +45,7 @@ namespace SaaS.WebUI.RemoteControl.services
                 using (var _cnn = new Connection(sessionContext))
                 {
                     string password = RemoteControlHelper.GetNTRClient(sessionContext).GetUnattendedOperatorUrl("129864",false);
-                    retValue.SessionObjectRecId = RemoteControlHelper.InsertSession(new NtrSession { SessionId = (DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Millisecond).ToString(), State = NtrSessionState.Pending, StartDateTime = DateTime.Now }, contextobjectName, contextobjectRecId, password, string.Empty, false, sessionContext, _cnn, response);
+                    retValue.SessionObjectRecId = RemoteControlHelper.InsertSession(new NtrSession { SessionId = retValue.SessionId = (DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Millisecond).ToString(), State = NtrSessionState.Pending, StartDateTime = DateTime.Now }, contextobjectName, contextobjectRecId, password, string.Empty, false, sessionContext, _cnn, response);
                     retValue = RemoteControlHelper.GetSessionDetails(retValue.SessionId, sessionContext, _cnn);
                     retValue.SessionCreated = true;
                 }
