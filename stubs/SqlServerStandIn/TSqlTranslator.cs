@@ -556,6 +556,12 @@ namespace SqlServerStandIn
 				if ((tokens[i].IsWord("CONSTRAINT") && tokens[i - 1].IsWord("ADD"))
 					|| (tokens[i].IsWord("INDEX") && (tokens[i - 1].IsWord("CREATE") || tokens[i - 1].IsWord("UNIQUE")) && !name.IsWord("ON")))
 				{
+					// an index name is its table's own in SQL Server, the schema's in PostgreSQL: the index is stored as name$table (sys.indexes reads name)
+					int t = i + 3;
+					while (t + 2 < tokens.Count && tokens[t + 1].IsSymbol("."))
+						t += 2;
+					if (tokens[i].IsWord("INDEX") && t < tokens.Count && tokens[i + 2].IsWord("ON"))
+						written += "$" + (tokens[t].Name ?? tokens[t].Text.Trim('"'));
 					tokens[i + 1] = new TSqlToken(TSqlTokenKind.QuotedIdentifier, "\"" + written.Replace("\"", "\"\"") + "\"", name.SpaceBefore);
 					continue;
 				}
@@ -584,7 +590,7 @@ namespace SqlServerStandIn
 						tableEnd += 2;
 					end = tableEnd;
 					drop = "EXECUTE format('DROP INDEX %I', coalesce((SELECT i.relname FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid"
-						+ " WHERE x.indrelid = to_regclass('{0}') AND lower(i.relname) = lower('{1}') ORDER BY i.relname = '{1}' DESC LIMIT 1), '{1}'))";
+						+ " WHERE x.indrelid = to_regclass('{0}') AND lower(split_part(i.relname, '$', 1)) = lower('{1}') ORDER BY split_part(i.relname, '$', 1) = '{1}' DESC LIMIT 1), '{1}'))";
 				}
 				else
 				{

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using MetaDataDefinition.Revisions.R1;
+
 namespace DataLayer.DbMaintenance;
 
 internal sealed partial class DbTableSchemaChange_Alter
@@ -13,6 +17,9 @@ internal sealed partial class DbTableSchemaChange_Alter
         _tableSchema = SchemaQuery.GetTableSchema(connection, _currentTable.TableName);
         if (_tableMetaDiff == null)
         {
+            // column names compare without case, as on SQL Server: the schema answers them in PostgreSQL's lower case (SyncSystemMetadata's audit tables)
+            _currentTable.Fields = new Dictionary<string, FieldMetaData>(_currentTable.Fields, StringComparer.OrdinalIgnoreCase);
+            _newTable.Fields = new Dictionary<string, FieldMetaData>(_newTable.Fields, StringComparer.OrdinalIgnoreCase);
             _tableMetaDiff = TableMetaDiff.GetTableMetaDiff(_currentTable, _newTable, connection, context, ForceLocalizedFields);
         }
     }

@@ -107,8 +107,8 @@ namespace DataLayer.DbMaintenance
                 DBColumn currentColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.CurrentField);
                 DBColumn newColumn = DBDataTypeMetaData.FieldMetaDataToDBColumn(commonFieldsStore.NewField);
                 // a column that already holds the field's values is not narrowed (that would lose data): an unbounded text column
-                // (nvarchar(max); PostgreSQL's citext) for a text field, a number column for a number field without its precision
-                bool holdsValues = (currentColumn.Nullable || !newColumn.Nullable) && (currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && newColumn is DBColumnText
+                // (nvarchar(max); PostgreSQL's citext, also what the stand-in makes of uniqueidentifier) for a text or guid field, a number column for a number field without its precision
+                bool holdsValues = (currentColumn.Nullable || !newColumn.Nullable) && (currentColumn.DataType == MetaDataDefinition.DBDataType.CLUnicodeText && (newColumn is DBColumnText || newColumn.DataType == MetaDataDefinition.DBDataType.CLGuid)
                     || currentColumn is DBColumnNumber && newColumn is DBColumnNumber && currentColumn.DataType == newColumn.DataType && ((DBColumnNumber)newColumn).Precision == 0
                     || currentColumn is DBColumnNumber current && current.Scale >= 4 && newColumn.DataType == MetaDataDefinition.DBDataType.CLMoney);
                 if (!currentColumn.IsEqual(newColumn) && !holdsValues)

@@ -31,8 +31,8 @@ namespace SaaS.Tests.Admin
 		public void ConditionalDdlRunsAsABlock()
 		{
 			Assert.Equal("DO $$ BEGIN IF EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_A') THEN DO $tsqlname$ BEGIN EXECUTE format('DROP INDEX %I', coalesce((SELECT i.relname"
-				+ " FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid WHERE x.indrelid = to_regclass('Vendor') AND lower(i.relname) = lower('IX_A')"
-				+ " ORDER BY i.relname = 'IX_A' DESC LIMIT 1), 'IX_A')); END $tsqlname$; END IF; END $$",
+				+ " FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid WHERE x.indrelid = to_regclass('Vendor') AND lower(split_part(i.relname, '$', 1)) = lower('IX_A')"
+				+ " ORDER BY split_part(i.relname, '$', 1) = 'IX_A' DESC LIMIT 1), 'IX_A')); END $tsqlname$; END IF; END $$",
 				TSqlTranslator.Translate("IF EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_A') DROP INDEX IX_A ON Vendor").Sql);
 		}
 	}

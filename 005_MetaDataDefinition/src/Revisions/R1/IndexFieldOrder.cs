@@ -2,9 +2,9 @@ namespace MetaDataDefinition.Revisions.R1
 {
 	public enum IndexFieldOrder
 	{
-		Asc,
-		Ascending,
+		Ascending = 1,
 		Descending,
-		Undef
+		Undef,
+		Asc = Ascending // the audit table's index (AuditHistoryTableMetadata) in the name the index writer (DBMaintainOperations) reads
 	}
 }
