@@ -6,3 +6,8 @@ CREATE OR REPLACE VIEW sys.indexes AS SELECT x.indrelid::int AS object_id, x.ind
     pg_get_expr(x.indpred, x.indrelid)::citext AS filter_definition, x.indisprimary AS is_primary_key,
     EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = x.indexrelid AND k.contype = 'u') AS is_unique_constraint
 FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid;
+-- every object's permissions row (the designer writes one with each object it makes; the maintenance fix-up
+-- SynchronizeMetadataPermissionsWithIsBradalinOwnedFlag reads it for each system object): these seeded ones had none, all operations
+INSERT INTO frs_def_permissions (tableref, definition) SELECT t, replace(p.definition, '"Change#"', '"' || t || '"')
+FROM frs_def_permissions p, unnest(ARRAY['AuditHistoryEventTypes#', 'FRS_SurveySession#', 'ServiceAgreement#', 'ServiceLevelPackage#']) t
+WHERE p.tableref = 'Change#' ON CONFLICT DO NOTHING;

@@ -36,7 +36,9 @@ namespace SaaS.Tests.Admin
 
 			// the start's farm management (Global.Application_Start), as the sync test sets it
 			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
-			var logs = new[] { Sync(), Sync() };
+			var logs = new[] { Run(SystemMaintenance.SyncDBWithMetadata), Run(SystemMaintenance.SyncDBWithMetadata) };
+			// the metadata check (CheckAppMetadata) reads the audit table's metadata, which has no encrypted fields
+			string check = Run(SystemMaintenance.CheckAppMetadata);
 			var request = SystemWebContext.Create("http://localhost/Handlers/GridDataHandler2.ashx", "", new System.IO.StringWriter());
 			request.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
 			var grid = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "AuditHistory_" + name, PageSize = 20,
@@ -47,6 +49,7 @@ namespace SaaS.Tests.Admin
 			SaveAudit(session, other, false);
 
 			Assert.All(logs, log => Assert.Contains("DB synced with metadata", log));
+			Assert.Contains("Check Audit_" + name + " business object.................................... OK", check);
 			Assert.Equal(2, rows.Count);
 			Assert.Contains(rows, r => r.Contains("Update") && r.Contains("from <B>[Copier lease]</B> to <B>[Copier lease 2027]</B>"));
 		}
@@ -60,10 +63,10 @@ namespace SaaS.Tests.Admin
 				new Dictionary<string, string>(), new List<string>(), table.LastModified, table.LastModified);
 		}
 
-		private static string Sync()
+		private static string Run(Func<string, string> start)
 		{
 			var service = new MaintenanceService();
-			string taskId = SystemMaintenance.SyncDBWithMetadata("localhost");
+			string taskId = start("localhost");
 			var watch = Stopwatch.StartNew();
 			var status = service.CheckProgress(taskId);
 			string log = status.Log + status.ErrorMessage;

@@ -38,8 +38,11 @@ namespace MetaDataDefinition.Revisions.R1
 		public bool IsExternalData { get; set; }
 		public ExternalDataMetaData ExternalData { get; set; }
 		public Dictionary<string, object> Annotations { get; set; }
-		public Dictionary<string, FieldEncryptionMetaData> FieldsEncryption { get; set; }
-		public Dictionary<string, FieldPublicEncryptionMetaData> FieldsPublicEncryption { get; set; }
+		// none (a stored null, the audit tables the data layer makes) is an empty set: the designer's key checks read them as such
+		public Dictionary<string, FieldEncryptionMetaData> FieldsEncryption { get => _fieldsEncryption ??= new Dictionary<string, FieldEncryptionMetaData>(); set => _fieldsEncryption = value; }
+		public Dictionary<string, FieldPublicEncryptionMetaData> FieldsPublicEncryption { get => _fieldsPublicEncryption ??= new Dictionary<string, FieldPublicEncryptionMetaData>(); set => _fieldsPublicEncryption = value; }
+		private Dictionary<string, FieldEncryptionMetaData> _fieldsEncryption;
+		private Dictionary<string, FieldPublicEncryptionMetaData> _fieldsPublicEncryption;
 		public List<DisplayField> SearchDefaultFields { get; set; }
 		public List<DisplayField> SearchPreviewFields { get; set; }
 		public bool AuditObjectChanges { get; set; }
