@@ -58,6 +58,8 @@ namespace SaaS.Tests.Admin
 			Assert.True(result.Ok, string.Join("; ", result.Errors));
 			Assert.True(ColumnExists(session, name, "Phone"));
 			Assert.Contains(AppDesignCtrl.GetAllBusinessObjects(session, name), row => row[0] == name + "#");
+			// its new-record form's defaults: the designer's RecId rule $(NewGuid())
+			Assert.Matches("^[0-9A-F]{32}$", (string)ObjectSave.GetDefaultValues(session, name + "#", "(new1)", new string[0]).Objects["(new1)"].Values["RecId"]);
 		}
 
 		[Fact]
