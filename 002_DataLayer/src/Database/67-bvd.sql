@@ -67,7 +67,7 @@ CREATE TABLE IF NOT EXISTS bradalin_bv_parameterdisplayformat (
 );
 
 INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)
-SELECT t.ref, t.name, t.name, t.display, jsonb_set(catalog2_tabledef(t.ref, t.name, t.display, t.fields, '{}')::jsonb, '{DisplayFieldRef}', '"Name"')::text,
+SELECT t.ref, t.name, t.name, t.display, jsonb_set(catalog2_tabledef(t.ref, t.name, t.display, t.fields, '{}')::jsonb, '{DisplayFieldRef}', to_jsonb(CASE t.ref WHEN 'Bradalin_BV_Result#' THEN 'ParamName' ELSE 'Name' END))::text,
     '2026-01-01 00:00:00', 'Admin'
 FROM (VALUES
     ('Bradalin_BV_Report#', 'Bradalin_BV_Report', 'Business Value Report',
