@@ -122,7 +122,7 @@ namespace SaaS.WebUI
             items[ContextConst.ApplicationId] = sessionContext.ApplicationID();
             items[ContextConst.SessionUser] = sessionContext.LoginID();
             items[ContextConst.SessionRole] = sessionContext.CurrentRole();
-            items[ContextConst.SessionToken] = sessionContext.SessionKey();
+            items[ContextConst.SessionToken] = sessionContext.SessionId();
             items[ContextConst.SessionPerks] = sessionContext.SessionPerks();
             items[ContextConst.SessionTimezoneName] = sessionContext.TimezoneName();
             items[ContextConst.SessionTZOffset] = sessionContext.SessionTZOffset();

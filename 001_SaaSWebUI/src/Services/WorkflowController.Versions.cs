@@ -44,7 +44,7 @@ namespace SaaS.WebUI.Services
             {
                 return objectType;
             }
-            return objectType.Contains(".") ? objectType.Replace('.', '#') : objectType + "#";
+            return objectType.Contains("#") ? objectType : objectType.Contains(".") ? objectType.Replace('.', '#') : objectType + "#";
         }
 
         public static string getWorkflowTypeId(string wfDefRecId, ISessionContext context, IConnection connection)
