@@ -48,7 +48,7 @@ namespace SaaS.WebUI.Context
                 core.Request.Host = new HostString(request.Url.Host, request.Url.Port);
                 core.Request.PathBase = new PathString(request.ApplicationPath == "/" ? string.Empty : request.ApplicationPath);
                 var path = request.AppRelativeCurrentExecutionFilePath;
-                core.Request.Path = new PathString(string.IsNullOrEmpty(path) ? "/" : path.TrimStart('~'));
+                core.Request.Path = new PathString(string.IsNullOrEmpty(path) ? "/" : path.TrimStart('~') + request.PathInfo);
                 core.Request.QueryString = new Microsoft.AspNetCore.Http.QueryString(request.Url.Query);
                 foreach (string name in request.Headers.AllKeys)
                 {

@@ -9,9 +9,9 @@ using ServicesWorkflow = SaaS.WebUI.Services.WorkflowController;
 
 namespace SaaS.Tests.Ops
 {
-	// M12: BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#"); CreateWorkflowDefinition then finds that object.
+	// M12: BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#", here Manufacturer#, whose definition no other test changes); CreateWorkflowDefinition then finds that object.
 	// O2: the implicit-logout timer (Global.WriteImplicitLogoutInfo) finds the session of a request by the request's session token.
-	// M11: AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-schedules.sql) and updates it by its RecId.
+	// M11: AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-workflowops.sql) and updates it by its RecId.
 	public class Verify21Tests
 	{
 		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
@@ -34,8 +34,8 @@ namespace SaaS.Tests.Ops
 		}
 
 		[Theory]
-		[InlineData("Incident#")]
-		[InlineData("Incident")]
+		[InlineData("Manufacturer#")]
+		[InlineData("Manufacturer")]
 		public void AWorkflowTypeOfATableRefGetsItsFirstVersion(string boType)
 		{
 			var type = ServicesWorkflow.createWorkflowType("V21 " + Guid.NewGuid().ToString("N").Substring(0, 8), "V21", "verify21", boType, false, _context);
@@ -47,7 +47,7 @@ namespace SaaS.Tests.Ops
 			Assert.Equal(1, definition.data.Single().version);
 			using (var connection = new Connection(_context))
 			{
-				Assert.Equal("Incident#", ServicesWorkflow.GetWorkflowObjectType(type.strTypeRecId, connection));
+				Assert.Equal("Manufacturer#", ServicesWorkflow.GetWorkflowObjectType(type.strTypeRecId, connection));
 			}
 		}
 
