@@ -55,6 +55,8 @@ namespace CentralConfig.StandIn
 		public const string ClientRequestBaseAddressKey = "StandIn.ClientRequestBaseAddress";
 		/// <summary>appSettings key: the database of the tenant's staging instance on the tenant's server (tools/db/db.sh makes tenant_staging).</summary>
 		public const string StagingDatabaseKey = "StandIn.StagingDatabase";
+		/// <summary>appSettings key: the database of the farm's configuration tenant (ConfigDB, IsConfigDB) on the tenant's server (tools/db/db.sh makes tenant_config).</summary>
+		public const string ConfigDatabaseKey = "StandIn.ConfigDatabase";
 		/// <summary>appSettings keys: the API base address of the landscape, and its asset-import endpoints as Type=QueryString pairs separated by ';'.</summary>
 		public const string UnoApiBaseUriKey = "StandIn.UnoApiBaseUri";
 		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
@@ -79,6 +81,7 @@ namespace CentralConfig.StandIn
 		private bool _stagingCleared;
 		private TenantConfig _tenant;
 		private TenantConfig _stagingTenant;
+		private TenantConfig _configTenant;
 		private readonly Lazy<string> _processKey = new Lazy<string>(() => Guid.NewGuid().ToString("N"));
 		private bool _externalLoginFirst;
 		private bool _selfRegistration;
@@ -179,7 +182,24 @@ namespace CentralConfig.StandIn
 			}
 		}
 
-		private static TenantConfig NewTenantConfig(string recordId, string url, string status)
+		/// <summary>The farm's configuration tenant (Platform.Consts.CommonConst.ConfigDBName), a tenant of its own on StandIn.ConfigDatabase.</summary>
+		private TenantConfig ConfigTenant
+		{
+			get
+			{
+				if (TenantId == null || Setting(ConfigDatabaseKey) == null)
+				{
+					return null;
+				}
+
+				lock (_sync)
+				{
+					return _configTenant ?? (_configTenant = NewTenantConfig(Platform.Consts.CommonConst.ConfigDBName, Platform.Consts.CommonConst.ConfigDBName, "Active", true));
+				}
+			}
+		}
+
+		private static TenantConfig NewTenantConfig(string recordId, string url, string status, bool isConfigDB = false)
 		{
 			return new TenantConfig
 			{
@@ -188,6 +208,7 @@ namespace CentralConfig.StandIn
 				DisplayName = Setting(DisplayNameKey) ?? url,
 				Status = status,
 				IsStagingEnvironment = status == "Staging",
+				IsConfigDB = isConfigDB,
 				AlternateUrls = new string[0],
 				CorsUrls = new string[0],
 				MetaReadOnlyExclusionList = new List<string>(),
@@ -205,11 +226,12 @@ namespace CentralConfig.StandIn
 			return TenantFor(tenantId) != null;
 		}
 
-		/// <summary>The tenant or its staging instance that the id names; null for another.</summary>
+		/// <summary>The tenant, its staging instance or the farm's configuration tenant that the id names; null for another.</summary>
 		private TenantConfig TenantFor(string tenantId)
 		{
 			var tenant = Tenant;
 			var staging = StagingTenant;
+			var config = ConfigTenant;
 			return tenant == null || string.IsNullOrEmpty(tenantId) ? null
 				: string.Equals(tenantId, tenant.TenantUrl, StringComparison.OrdinalIgnoreCase)
 					|| string.Equals(tenantId, tenant.TenantRecordID, StringComparison.OrdinalIgnoreCase)
@@ -217,6 +239,7 @@ namespace CentralConfig.StandIn
 					|| string.Equals(tenantId, "Default", StringComparison.OrdinalIgnoreCase) ? tenant
 				: staging != null && (string.Equals(tenantId, staging.TenantUrl, StringComparison.OrdinalIgnoreCase)
 					|| string.Equals(tenantId, staging.TenantRecordID, StringComparison.OrdinalIgnoreCase)) ? staging
+				: config != null && string.Equals(tenantId, config.TenantUrl, StringComparison.OrdinalIgnoreCase) ? config
 				: null;
 		}
 
@@ -914,12 +937,12 @@ namespace CentralConfig.StandIn
 			return new ConnectionParams(Setting(ProviderNameKey) ?? "System.Data.SqlClient", ConnectionString(tenant), UseServerTimeZone, tenant.TenantUrl);
 		}
 
-		/// <summary>The tenant's database (StandIn.ConnectionString); for its staging instance the staging database on the same server.</summary>
+		/// <summary>The tenant's database (StandIn.ConnectionString); for its staging instance and the configuration tenant their databases on the same server.</summary>
 		private static string ConnectionString(TenantConfig tenant)
 		{
 			var connectionString = Setting(ConnectionStringKey);
-			return tenant.IsStagingEnvironment
-				? new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString, ["Database"] = Setting(StagingDatabaseKey) }.ConnectionString
+			return tenant.IsStagingEnvironment || tenant.IsConfigDB
+				? new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString, ["Database"] = Setting(tenant.IsConfigDB ? ConfigDatabaseKey : StagingDatabaseKey) }.ConnectionString
 				: connectionString;
 		}
 

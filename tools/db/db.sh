@@ -2,7 +2,8 @@
 # usage: tools/db/db.sh start|stop|reset [port]
 # The tenant database: a private PostgreSQL 15 cluster under tools/db/out/PORT (default 55433), listening on
 # 127.0.0.1 only, trust authentication for user postgres, database "tenant" loaded from
-# 002_DataLayer/src/Database/*.sql in name order, and "tenant_staging", its copy (the tenant's staging instance).
+# 002_DataLayer/src/Database/*.sql in name order, "tenant_staging", its copy (the tenant's staging instance), and "tenant_config",
+# another copy (the farm's configuration tenant).
 # start: runs the cluster (makes and loads it the first time;
 # already running is fine). reset: stops it, drops it and makes and loads it again. As root it runs as user postgres.
 here=$(cd "$(dirname "$0")" && pwd)
@@ -33,9 +34,11 @@ start() {
     done
     # the tenant's staging instance: a copy of the loaded database on the same server (StandIn.StagingDatabase)
     psql_ -d postgres -c "DROP DATABASE IF EXISTS tenant_staging" -c "CREATE DATABASE tenant_staging TEMPLATE tenant" || return 1
+    # the farm's configuration tenant ConfigDB: a copy as well (StandIn.ConfigDatabase)
+    psql_ -d postgres -c "DROP DATABASE IF EXISTS tenant_config" -c "CREATE DATABASE tenant_config TEMPLATE tenant" || return 1
     touch "$BASE/loaded"
   fi
-  echo "PostgreSQL runs on 127.0.0.1:$PORT (databases tenant, tenant_staging)"
+  echo "PostgreSQL runs on 127.0.0.1:$PORT (databases tenant, tenant_staging, tenant_config)"
 }
 stop() { if running; then as_pg "$BIN/pg_ctl" -D "$DATA" -m fast -w stop >/dev/null && echo "PostgreSQL stopped"; fi; return 0; }
 case "$1" in
