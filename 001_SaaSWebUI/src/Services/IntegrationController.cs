@@ -786,7 +786,7 @@ namespace SaaS.WebUI.Services
             Query q = new Query();
             q.Connection = conn;
 
-            q.AddTable(new QuerySyntax.Table(ScheduleTable));
+            q.AddTable(new QuerySyntax.Table(ScheduleTable, "t"));
             q.AddFields("t.RecId", "t.Name");
 
             q.AddOrderBy(r => r.tf["Name"]);

@@ -76,7 +76,7 @@ namespace SaaS.WebUI.Services
         {
             return GetObject(connection, ScheduleObjectType, new[] { RecIdFieldName, ScheduleEntryTypeFieldName }, (query) =>
             {
-                query.AddOrderBy<Record, DataValue>(record => record.of[MonthNameObjectType, MonthNumberFieldName], OrderByDirection.Descending, true);
+                query.AddWhere(record => record.of[ScheduleObjectType, ParentlinkRecIdFieldName] == (DataValue)parentObjectRecId);
             },
             (name2value, record) =>
             {
@@ -90,7 +90,7 @@ namespace SaaS.WebUI.Services
         {
             var scheduleObjectType = ScheduleObjectType + scheduleType;
 
-            return GetObject(connection, scheduleObjectType, new string[] { }, (query) => { },
+            return GetObject(connection, scheduleObjectType, new string[] { }, (query) => query.AddWhere(record => record.of[scheduleObjectType, RecIdFieldName] == (DataValue)scheduleObjectRecId),
                             (name2value, record) =>
                             {
                                 DataModel model = new DataModel(record);
