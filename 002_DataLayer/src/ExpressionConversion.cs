@@ -648,6 +648,12 @@ namespace DataLayer
                         return new NestedExpressionResult(new SQLExpression.FunctionSQLNode(aggregate, new List<SQLExpression.SQLNode> { value }));
                     }
                     goto default;
+                case "substring":
+                    {
+                        // SQLFunctions.Substring(value, start, length) (or its record form): T-SQL's SUBSTRING(value, start, length)
+                        var arguments = expression.Arguments.Where(a => a.NodeType != ExpressionType.Parameter).Select(a => NestedExpressionToSQLNode(rowName, a, conversionContext).Expr).ToList();
+                        return new NestedExpressionResult(new SQLExpression.FunctionSQLNode(new SQLFunction(SQLFunction.CallToName("SUBSTRING"), arguments.Count, -1), arguments));
+                    }
                 case "dateadd":
                 case "datepart":
                     {

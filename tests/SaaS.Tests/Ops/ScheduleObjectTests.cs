@@ -40,6 +40,17 @@ namespace SaaS.Tests.Ops
 			Assert.Equal("Object was not found. Object type 'ScheduleEntry#'.", unknown.Message);
 		}
 
+		// a validated field whose list shows another column than it stores (WeekNumber: WeekDisplay) is checked against that column's
+		// first characters (SQLFunctions.Substring in ObjectTransaction)
+		[Fact]
+		public void AMonthlyEntryTakesAWeekNumberOfItsList()
+		{
+			var created = SaveBatch.CreateNewObject(AdminSession.Admin(), new ObjectCommandData { ObjectId = "n1", ObjectType = "ScheduleEntry#MonthlySchedule",
+				Fields = new List<ObjectCommandDataFieldValue> { Field("Name", "Month end"), Field("WeekNumber", "2"), Field("WeekDay", "3") } });
+
+			Assert.True(created.status == "OK", created.errors?.GetMessageText());
+		}
+
 		// SchedulingService.asmx GetValidationData reads each validated field of the member object's metadata as below (in a test the
 		// list's row limit cannot be read from the configuration inside a System.Web request, so the lists are read outside one)
 		[Fact]
