@@ -23,6 +23,7 @@ namespace SaaS.Tests
 			RuntimeHelpers.RunClassConstructor(typeof(PatchManagementStandIn.PatchManagementModule).TypeHandle); // the stand-ins' addresses too
 			RuntimeHelpers.RunClassConstructor(typeof(TrustedAgentServiceStandIn.TrustedAgentServiceModule).TypeHandle);
 			RuntimeHelpers.RunClassConstructor(typeof(NeuronsStandIn.NeuronsWorkflowServiceModule).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(Integration.LdapAgentTests).TypeHandle);
 			global::System.GC.KeepAlive(global::DataLayer.Features.FeatureFactory.Instance);
 		}
 	}

@@ -76,9 +76,14 @@ namespace SaaS.Tests.Integration
 			}
 		}
 
+		// made before any test (TestsStart): the controller reads its settings from App.config, which the first System.Web request hides
+		private static readonly System.Collections.Generic.Queue<TALdapController> Made = new System.Collections.Generic.Queue<TALdapController>(System.Linq.Enumerable.Range(0, 5).Select(i => new TALdapController()));
+
 		private static TALdapController Controller(ISessionContext session)
 		{
-			var controller = new TALdapController { Request = new HttpRequestMessage(), Configuration = new HttpConfiguration() };
+			var controller = Made.Dequeue();
+			controller.Request = new HttpRequestMessage();
+			controller.Configuration = new HttpConfiguration();
 			controller.Request.Properties[ContextConst.SessionContext] = session;
 			return controller;
 		}

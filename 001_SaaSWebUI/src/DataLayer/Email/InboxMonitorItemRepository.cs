@@ -198,10 +198,10 @@ namespace DataLayer.Email
                     query.AddWhere(r => SQLFunctions.In(r.tf["Name"], databaseName));
                     query.Top = 1;
 
-                    var result = query.FirstOrDefault();
+                    var result = query.Select(r => r.tf["RecId"].FetchString()).FirstOrDefault();
                     if (result != null)
                     {
-                        targetId = result.tf["RecId"].FetchString();
+                        targetId = result;
                     }
                 });
             }
