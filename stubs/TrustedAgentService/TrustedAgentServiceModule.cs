@@ -21,6 +21,7 @@ namespace TrustedAgentServiceStandIn
 	public class TrustedAgentServiceModule : IHttpModule
 	{
 		public static readonly string Prefix = (System.Configuration.ConfigurationManager.AppSettings["TrustedAgentService_Endpoint"] ?? "http://127.0.0.1:8197").TrimEnd('/') + "/";
+		public static readonly string TenantBaseUrl = System.Configuration.ConfigurationManager.AppSettings["StandIn.TenantBaseUrl"] ?? "http://127.0.0.1:8080/";
 		private static readonly object Gate = new object();
 		private static HttpListener _listener;
 		private static readonly ConcurrentDictionary<string, Tenant> Tenants = new ConcurrentDictionary<string, Tenant>(StringComparer.OrdinalIgnoreCase);
@@ -312,7 +313,7 @@ namespace TrustedAgentServiceStandIn
 							RefId = (string)field(request, "RecId"), TrustedAgentId = AgentId, RequestJson = json.ToString(Formatting.None),
 							SyncResult = JsonConvert.SerializeObject(new Dictionary<string, object> { [node] = found.Select(Entry).ToList() })
 						};
-						string tenantUrl = (System.Configuration.ConfigurationManager.AppSettings["StandIn.TenantBaseUrl"] ?? "http://127.0.0.1:8080/").TrimEnd('/') + "/api/rest/ldap/syncresponse";
+						string tenantUrl = TenantBaseUrl.TrimEnd('/') + "/api/rest/ldap/syncresponse";
 						using (var client = new System.Net.Http.HttpClient())
 						using (var message = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, tenantUrl) { Content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(result), Encoding.UTF8, "application/json") })
 						{

@@ -40,7 +40,7 @@ namespace SaaS.Tests.Integration
 
 			// this test hosts the tenant's api/rest/ldap/syncresponse, where the agent posts its results
 			var listener = new HttpListener();
-			listener.Prefixes.Add(ConfigurationManager.AppSettings["StandIn.TenantBaseUrl"]);
+			listener.Prefixes.Add(TrustedAgentServiceStandIn.TrustedAgentServiceModule.TenantBaseUrl);
 			listener.Start();
 			var host = Task.Run(() =>
 			{
