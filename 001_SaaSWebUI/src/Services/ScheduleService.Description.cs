@@ -33,9 +33,32 @@ namespace SaaS.WebUI.Services
                     }
                     break;
                 }
+
+                // the names of the week, weekday and month that an entry stores by number alone (SchedulingService saves no *Display)
+                FillDisplayValue(context, connection, values, WeekNumberObjectType, WeekNumberFieldName, WeekDisplayFieldName, "WeekNumberDisplay");
+                FillDisplayValue(context, connection, values, WeekDaysObjectType, WeekDayFieldName, WeekDayDisplayFieldName, WeekDayDisplayFieldName);
+                FillDisplayValue(context, connection, values, MonthNameObjectType, MonthNumberFieldName, MonthNameFieldName, "MonthNumberDisplay");
             }
 
             return DescribeSchedule(scheduleType, values);
+        }
+
+        private static void FillDisplayValue(ISessionContext context, IConnection connection, IDictionary<string, string> values, string listType, string numberFieldName, string nameFieldName, string displayFieldName)
+        {
+            int number;
+            if (!string.IsNullOrEmpty(Value(values, displayFieldName)) || !int.TryParse(Value(values, numberFieldName), out number))
+            {
+                return;
+            }
+
+            var query = new ObjectQuery(context) { Connection = connection };
+            query.AddFields(listType, nameFieldName);
+            query.AddWhere(r => r.of[listType, numberFieldName] == (DataValue)number);
+            foreach (var record in query)
+            {
+                values[displayFieldName] = record.of[listType, nameFieldName].GetString();
+                break;
+            }
         }
 
         private static string DescribeSchedule(string scheduleType, IDictionary<string, string> values)
@@ -49,14 +72,15 @@ namespace SaaS.WebUI.Services
             if (type.StartsWith("Weekly", StringComparison.OrdinalIgnoreCase))
             {
                 var days = WeekDayFieldNames.Where(d => IsSet(values, d)).ToList();
-                return days.Count == 0 ? "Every week" : "Every week on " + string.Join(", ", days);
+                string every = Every(values, "week");
+                return days.Count == 0 ? every : every + " on " + string.Join(", ", days);
             }
 
             if (type.StartsWith("Monthly", StringComparison.OrdinalIgnoreCase))
             {
                 return IsSet(values, "UseMethod1")
-                    ? string.Format("Day {0} of every month", Value(values, "DayNumber"))
-                    : string.Format("The {0} {1} of every month", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"));
+                    ? string.Format("Day {0} of {1}", Value(values, "DayNumber"), Every(values, "month").ToLowerInvariant())
+                    : string.Format("The {0} {1} of {2}", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"), Every(values, "month").ToLowerInvariant());
             }
 
             if (type.StartsWith("Yearly", StringComparison.OrdinalIgnoreCase))
@@ -65,6 +89,14 @@ namespace SaaS.WebUI.Services
             }
 
             return type;
+        }
+
+        private static string Every(IDictionary<string, string> values, string unit)
+        {
+            int recurEvery;
+            return int.TryParse(Value(values, "RecurEvery"), out recurEvery) && recurEvery > 1
+                ? string.Format("Every {0} {1}s", recurEvery, unit)
+                : "Every " + unit;
         }
 
         private static string Value(IDictionary<string, string> values, string fieldName)

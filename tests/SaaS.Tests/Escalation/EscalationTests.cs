@@ -51,6 +51,9 @@ namespace SaaS.Tests.Escalation
 		{
 			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
 			var schedules = new EscalationScheduleController(_context);
+			// the values that the escalation setup (EscalationSchedule.asmx GetInitialEscalationData) offers for its default field Priority
+			var priorities = ValidationListDataController.GetValidationListDataWithoutCondition("Incident#", "Priority", "%", string.Empty, _context);
+			Assert.Equal(new[] { "1", "2", "3", "4", "5" }, priorities.Data.Select(row => row[0].ToString()));
 
 			schedules.AddEscalationSchedules(topId, "Priority", new List<string> { "1", "2" });
 

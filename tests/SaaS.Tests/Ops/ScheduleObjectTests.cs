@@ -45,10 +45,14 @@ namespace SaaS.Tests.Ops
 		[Fact]
 		public void AMonthlyEntryTakesAWeekNumberOfItsList()
 		{
-			var created = SaveBatch.CreateNewObject(AdminSession.Admin(), new ObjectCommandData { ObjectId = "n1", ObjectType = "ScheduleEntry#MonthlySchedule",
-				Fields = new List<ObjectCommandDataFieldValue> { Field("Name", "Month end"), Field("WeekNumber", "2"), Field("WeekDay", "3") } });
+			var session = AdminSession.Admin();
+			var created = SaveBatch.CreateNewObject(session, new ObjectCommandData { ObjectId = "n1", ObjectType = "ScheduleEntry#MonthlySchedule",
+				Fields = new List<ObjectCommandDataFieldValue> { Field("Name", "Month end"), Field("StartDate", "2027-01-04"), Field("StartTime", "2027-01-04 22:00"), Field("RecurEvery", "3"),
+					Field("WeekNumber", "2"), Field("WeekDay", "3") } });
 
 			Assert.True(created.status == "OK", created.errors?.GetMessageText());
+			// the grid names the week and weekday that the entry stores by number, and its recurrence
+			Assert.Equal("The Second Tuesday of every 3 months", IntegrationController.GetScheduleGrid(session, created.newObjectIds["n1"]).Single().Description);
 		}
 
 		// SchedulingService.asmx GetValidationData reads each validated field of the member object's metadata as below (in a test the
