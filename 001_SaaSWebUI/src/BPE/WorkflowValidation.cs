@@ -704,6 +704,8 @@ namespace SaaS.WebUI.BPE
         {
             List<ValidationResult> scenarioErrors = new List<ValidationResult>();
 
+            // the designer's scenario carries its namespace, which the scenario class is read without
+            scenarioXML = scenarioXML.Replace("xmlns", "_");
             StringReader stringReader = new StringReader(scenarioXML);
             XmlSerializer serializer = new XmlSerializer(typeof(scenario));
             XmlTextReader reader = new XmlTextReader(stringReader);

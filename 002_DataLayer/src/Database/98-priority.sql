@@ -34,9 +34,15 @@ SELECT id, 'IncidentPriority', 'Priority#', '2026-01-01 00:00:00', 'Admin', json
     '2026-01-01 00:00:00', 'Admin'
 FROM (VALUES ('98000000000000000000000000000001')) l(id)
 ON CONFLICT (recid) DO NOTHING;
-UPDATE frs_def_tables SET definition = jsonb_set(definition::jsonb, '{ValidatedFields,Priority}',
-    '{"ValidatorRef":"98000000000000000000000000000001","IsStateTransition":false}')::text
+-- as Status with Status_Valid, the priority record's RecId is kept in Priority_Valid (written when an incident is saved)
+ALTER TABLE incident ADD COLUMN IF NOT EXISTS priority_valid citext;
+UPDATE frs_def_tables SET definition = jsonb_set(jsonb_set(definition::jsonb, '{ValidatedFields,Priority}',
+    '{"ValidatorRef":"98000000000000000000000000000001","IsStateTransition":false,"ValidatedIdFieldRef":"Priority_Valid"}'),
+    '{Fields,Priority_Valid}', definition::jsonb->'Fields'->'Status_Valid' || '{"FieldName":"Priority_Valid","DisplayName":"Priority Valid","DesignerName":"Priority_Valid"}')::text
 WHERE tableref = 'Incident#' AND NOT definition::jsonb->'ValidatedFields' ? 'Priority';
+-- as the status list FRS_Status#, the self-service role reads the priorities that its new incidents are validated by
+UPDATE frs_def_role_policy SET definition = jsonb_set(definition::jsonb, '{Policy,BusinessObjectRights,Priority#}', '{"Rights":1,"DefaultFieldRights":1}'::jsonb)::text
+WHERE roleid = 'SelfService';
 INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby)
 SELECT 'Priority#', jsonb_build_object('Id', 'Priority#', 'TableRef', 'Priority#', 'Revision', 0, 'LastModified', '0001-01-01T00:00:00Z',
     'AutoFill', '{}'::jsonb, 'BeforeSaveValues', '[]'::jsonb, 'DefaultValues', '[]'::jsonb, 'ReadOnlyExpressions', '{}'::jsonb,

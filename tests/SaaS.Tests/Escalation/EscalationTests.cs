@@ -69,6 +69,35 @@ namespace SaaS.Tests.Escalation
 		}
 
 		[Fact]
+		public void AnExceptionAddedOnTheSetupPageIsLinkedToItsSetting()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var settingId = schedules.GetScheduleById(topId).SettingId;
+			// AppSetup/Services/EscalationSchedule.asmx UpdateEscalationData with an added exception, in the request's session
+			var request = SystemWebContext.Create("http://localhost/AppSetup/Services/EscalationSchedule.asmx/UpdateEscalationData", "", System.IO.TextWriter.Null);
+			request.Items[SaaS.WebUI.ContextConst.SessionContext] = SaaS.Tests.Admin.AdminSession.Admin();
+			System.Web.HttpContext.Current = request;
+			try
+			{
+				SaaS.WebUI.AppSetup.EscalationScheduleReaderWriter.SaveEscalations(new[]
+				{
+					new SaaS.WebUI.AppSetup.EscalationDetails
+					{
+						FieldName = "Priority", FieldValue = "3", TotalTime = 60, ParentEscScheduleLink = topId, EscSettingRecId = settingId,
+						EscSettingName = "Incident resolution", L1Percentage = 0, L2Percentage = 0, L3Percentage = 0, IsActive = true, OriginalIsActive = true
+					}
+				});
+			}
+			finally { System.Web.HttpContext.Current = null; }
+
+			var child = Assert.Single(schedules.GetSchedulesByParentId(topId));
+			Assert.Equal("3", child.FieldValue);
+			Assert.Equal(60, child.TotalTime);
+			Assert.Equal(settingId, child.SettingId);
+		}
+
+		[Fact]
 		public void DeletingAScheduleDeletesItsSettingWithItsSchedules()
 		{
 			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));

@@ -171,6 +171,57 @@ namespace SaaS.Tests.Operations
 		}
 
 		[Fact]
+		public void AScheduledPipelinesWorkflowVersionIsTriggeredByItsSchedule()
+		{
+			// GenericBulkUpload.asmx SavePipeline with a schedule, for a pipeline whose workflow has a version
+			var session = AdminSession.Admin();
+			var controller = new SaaS.WebUI.GenericBulkUpload.GenericBulkUploadController(session);
+			var pipeline = new SaaS.WebUI.GenericBulkUpload.PipelineResult
+			{
+				Name = "Ops scheduled " + System.Guid.NewGuid().ToString("N").Substring(0, 8), LocationType = "Web", Location = "http://127.0.0.1/x.csv", TimeZone = "UTC",
+				MappingName = "Incidents", MappingTargetObject = "Incident#", MappingConfiguration = "Subject=Subject", DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
+			};
+			controller.SavePipeline(pipeline, false);
+			Assert.True(WorkflowController.createWorkflowDefinition(null, pipeline.WorkflowId, new System.DateTime(), session).ok);
+			pipeline.EnableSchedule = true;
+			pipeline.ScheduleType = "Weekly";
+
+			controller.SavePipeline(pipeline, true);
+
+			using (var conn = new Connection(session))
+			{
+				var version = WorkflowController.getWorkFlowDefinitionIds(pipeline.WorkflowId, session, conn).Single();
+				var definition = WorkflowController.getWorkflowDefinition(version, pipeline.WorkflowId, session, conn);
+				Assert.Contains("<value>" + pipeline.ScheduleId + "</value><name>scheduleentryid</name>", definition.triggerDetails);
+				Assert.True(definition.IsPublished);
+			}
+		}
+
+		[Theory]
+		[InlineData("Incident#")]
+		[InlineData("Bradalin_def_integration_sap_config#")]
+		[InlineData("ScheduleEntry#YearlySchedule")]
+		public void TheMetadataCheckPassesAnObjectWhoseValidatedFieldsKeepTheirListRecord(string tableRef)
+		{
+			// Maintenance/MaintenceService.asmx CheckAppMetadata validates each object's stored definition so
+			var session = AdminSession.Admin();
+			using (var conn = new Connection(session))
+			{
+				var definition = new Query(null) { Connection = conn };
+				definition.AddTable("Frs_def_tables");
+				definition.AddFields("Definition");
+				definition.AddWhere(r => r.tf["TableRef"] == tableRef);
+				string json = null;
+				foreach (global::DataLayer.Record r in definition)
+				{
+					json = (string)r.tf["Definition"];
+				}
+				var md = JsonReadWrite.JsonObject.JsonToObject<TableMetaData>(json);
+				Assert.Null(Xunit.Record.Exception(() => SaaS.WebUI.AdminUI.Controllers.BusinessObjectValidator.Validate(md, session, conn)));
+			}
+		}
+
+		[Fact]
 		public void AQueryKeepsTheRowsWhoseFieldIsOrIsNotNull()
 		{
 			// the where of Maintenance.asmx RelocateAttachments: !r.tf["ParentLink_Category"].IsNull()

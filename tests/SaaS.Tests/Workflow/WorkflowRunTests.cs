@@ -92,5 +92,17 @@ namespace SaaS.Tests.Workflow
 			Assert.Contains("NoSuchAction", instance.Exception);
 			Assert.Equal(new[] { "start", "quickaction" }, instance.blocks.Select(b => b.BlockName).ToArray());
 		}
+
+		[Fact]
+		public void TheDesignersScenarioIsValidatedInItsNamespace()
+		{
+			// Workflow.asmx ValidateScenario; a scenario without blocks is answered before the designer's block folder is read
+			var empty = "<?xml version='1.0' encoding='utf-16le' ?><scenario xmlns='http://bridera.com/saas/workflow/Bpe_workflow.xsd'><id>S1</id><title>t</title>"
+				+ "<context><category>businessObjectType</category><value>Incident#</value></context><blocks/></scenario>";
+			using (var conn = new Connection(_context))
+			{
+				Assert.Equal("Scenario is empty", Assert.Single(SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(empty, conn)).Message);
+			}
+		}
 	}
 }
