@@ -90,8 +90,8 @@ namespace DataLayer
 			ManagerPortal,
 			TestForValidationList,
 			Real,
-			All,
 			PATH_ENV,
+			All = Any,
 		}
 
 		[Flags]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using DataLayer.MetaData;
+using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace SaaS.WebUI.BusinessValueDashboard
 {
@@ -48,10 +50,18 @@ namespace SaaS.WebUI.BusinessValueDashboard
             ObjectTable table = query.AddTable(BVDController.MakeTableRef(searchConfig.Object));
             ObjectField dateField = query.AddField(table.TableKey, searchConfig.DateRangeField);
             ObjectField valueField = string.IsNullOrEmpty(searchConfig.AggregateField) ? null : query.AddField(table.TableKey, searchConfig.AggregateField);
+            ObjectField groupField = string.IsNullOrEmpty(searchConfig.GroupBy) ? null : query.AddField(table.TableKey, searchConfig.GroupBy);
             string dateFieldName = searchConfig.DateRangeField;
             query.AddWhere(r => r.of[table, dateFieldName] >= startDate && r.of[table, dateFieldName] <= endDate);
+            if (!string.IsNullOrEmpty(searchConfig.SearchId))
+            {
+                var search = Meta.Readonly.Get<ISearchMetaData>(searchConfig.SearchId, sessionContext, connection);
+                ObjectQueryHelper.AddSearchInfoToQuery(sessionContext, query, table, search.SearchConditions, search.ObjectId, null);
+            }
 
+            // with GroupBy, each group of a month (its records' summed AggregateField, else their number) is one value
             var values = new Dictionary<DateTime, List<decimal>>();
+            var groups = new Dictionary<DateTime, Dictionary<string, decimal>>();
             foreach (Record r in query)
             {
                 if (r.of[dateField].IsNull())
@@ -66,9 +76,25 @@ namespace SaaS.WebUI.BusinessValueDashboard
                 {
                     monthValues = new List<decimal>();
                     values.Add(month, monthValues);
+                    groups.Add(month, new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase));
                 }
 
-                monthValues.Add(valueField == null || r.of[valueField].IsNull() ? 0m : Convert.ToDecimal(r.of[valueField].GetValue()));
+                decimal value = valueField == null || r.of[valueField].IsNull() ? 0m : Convert.ToDecimal(r.of[valueField].GetValue());
+                if (groupField == null)
+                {
+                    monthValues.Add(value);
+                    continue;
+                }
+
+                string group = r.of[groupField].IsNull() ? string.Empty : Convert.ToString(r.of[groupField].GetValue());
+                decimal total;
+                groups[month].TryGetValue(group, out total);
+                groups[month][group] = total + (valueField == null ? 1m : value);
+            }
+
+            if (groupField != null)
+            {
+                values = groups.ToDictionary(g => g.Key, g => g.Value.Values.ToList());
             }
 
             var firstMonth = new DateTime(startDate.Year, startDate.Month, 1);

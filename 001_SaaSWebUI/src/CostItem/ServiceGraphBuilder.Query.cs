@@ -55,7 +55,8 @@ namespace SaaS.WebUI.src.CostItem
             foreach (Record r in transactions)
             {
                 var node = nodes.FirstOrDefault(n => string.Equals(n.ID, r.of[t, CostItemFields.ServiceLinkRecID].FetchString(), StringComparison.OrdinalIgnoreCase));
-                if (node == null)
+                // as GenerateServiceNode, a transaction without a creation time is left out of the roll-up
+                if (node == null || r.of[t, CostItemFields.CreatedDateTime].IsNull())
                 {
                     continue;
                 }

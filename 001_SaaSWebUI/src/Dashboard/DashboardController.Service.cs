@@ -14,6 +14,7 @@ namespace SaaS.WebUI.Dashboard
         private const string FavoritesOption = "Dashboard.Favorites";
         private const string DefaultOption = "Dashboard.Default";
         private const string PersonalizationOptionPrefix = "Dashboard.Personalization.";
+        private const string DashboardPartLinkTable = "Frs_def_DBDashboardPart";
         private const string Yes = "Yes";
         private const string No = "No";
 
@@ -59,6 +60,10 @@ namespace SaaS.WebUI.Dashboard
                 {
                     definition.ItemsXML = record.GetString("Definition");
                     definition.Items = new List<DashboardPart>();
+                    definition.ChartDB = new List<ChartDBPart>();
+                    definition.ObjQuery = new List<GridDBPart>();
+                    definition.OtherDB = new List<OtherDBPart>();
+                    ReadDashboardParts(definition, connection, context);
                 }
 
                 if (Full)
@@ -119,9 +124,67 @@ namespace SaaS.WebUI.Dashboard
                 }
 
                 UpdateRoleDefaults(def.Id, def.RoleDefault, connection);
+                if (def.Items != null)
+                {
+                    UpdateDashboardPartLinks(def.Id, def.Items, connection, context);
+                }
             }
 
             return def;
+        }
+
+        private static void ReadDashboardParts(DashboardDefinition definition, IConnection connection, ISessionContext context)
+        {
+            string id = definition.Id;
+            var query = new Query { Connection = connection };
+            query.AddTable(new QuerySyntax.Table(DashboardPartLinkTable, "link", null));
+            query.AddJoin("link", new QuerySyntax.Table("Frs_def_DashboardPart", "dp", null), QueryJoinKind.Inner, r => r.tf["dp.RecId"] == r.tf["link.DashboardPartId"]);
+            query.AddJoin("dp", new QuerySyntax.Table("Frs_def_DBPartObjGrid", "obj", null), QueryJoinKind.LeftOuter, r => r.tf["obj.DBPartId"] == r.tf["dp.RecId"]);
+            query.AddJoin("obj", new QuerySyntax.Table("Frs_def_searches", "sd", null), QueryJoinKind.LeftOuter, r => r.tf["sd.Id"] == r.tf["obj.SearchId"]);
+            query.AddFields("dp.RecId", "dp.Name", "dp.Type", "dp.Config", "dp.CreatedBy", "obj.GridDef", "obj.OpenInParentObject", "sd.Id", "sd.ObjectId");
+            query.AddWhere(r => r.tf["link.DashboardId"] == id);
+            query.AddOrderBy(r => r.tf["dp.Name"]);
+
+            foreach (Record r in query)
+            {
+                string type = r.tf["dp.Type"].FetchString();
+                definition.Items.Add(new DashboardPart(r.tf["dp.RecId"].GetString(), r.tf["dp.Name"].FetchString(), type, r.tf["dp.Config"].FetchString())
+                {
+                    DBPartSecurity = SystemPermissionController.GetObjectSecurityRight(SystemModule.Dashboard, context, r.tf["dp.CreatedBy"].FetchString())
+                });
+                if (type == DashboardPartType.dashboardchartpanel.ToString())
+                {
+                    definition.ChartDB.Add(DashboardPartController.GetChartDBParts(r, null, context));
+                }
+                else if (type == DashboardPartType.dashboardobjectgrid.ToString())
+                {
+                    definition.ObjQuery.Add(DashboardPartController.GetGridDBPart(r, null, context));
+                }
+                else
+                {
+                    definition.OtherDB.Add(DashboardPartController.GetOtherDBParts(r, null, context));
+                }
+            }
+        }
+
+        private static void UpdateDashboardPartLinks(string dashboardId, List<DashboardPart> parts, IConnection connection, ISessionContext context)
+        {
+            using (var delete = new Delete(DashboardPartLinkTable) { Connection = connection })
+            {
+                delete.AddWhere(r => r.tf["DashboardId"] == dashboardId);
+                delete.Execute();
+            }
+
+            foreach (string partId in parts.Where(p => p != null && !string.IsNullOrEmpty(p.RecId)).Select(p => p.RecId).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                using (var insert = new Insert(DashboardPartLinkTable) { Connection = connection })
+                {
+                    insert.SetValue("RecId", ODB.NewGuid(context.ApplicationID()));
+                    insert.SetValue("DashboardId", dashboardId);
+                    insert.SetValue("DashboardPartId", partId);
+                    insert.Execute();
+                }
+            }
         }
 
         public static void UpdateDashboardList(string Action, string Ids, ISessionContext context)

@@ -34,7 +34,14 @@ namespace SaaS.WebUI.Dashboard
                     continue;
                 }
 
-                result.Success[url] = AuthenticateTenant(sessionContext, tenant.RecId, config);
+                try
+                {
+                    result.Success[url] = AuthenticateTenant(sessionContext, tenant.RecId, config);
+                }
+                catch (Exception x)
+                {
+                    result.Failure[url] = x.Message;
+                }
             }
 
             return result;

@@ -240,7 +240,13 @@ namespace SaaS.WebUI.ObjectWorkspace
             {
                 using (var delete = new Delete(tableName) { Connection = connection })
                 {
-                    delete.AddWhere(r => r.tf["SourceRecId"] == (DataValue)objectId || r.tf["CostItemRecId"] == (DataValue)objectId);
+                    // the record's own lines and those its cost items rolled up into its parents, not those its children rolled up into it
+                    var items = new Query { Connection = connection };
+                    items.AddTable(TableName(CostTableRef, context));
+                    items.AddFields("RecId");
+                    items.AddWhere(r => r.tf["ParentLink_RecID"] == (DataValue)objectId);
+                    delete.AddWhere(r => (r.tf["SourceRecId"] == (DataValue)objectId && r.tf["Type"] == (DataValue)"Direct")
+                        || (r.tf["Type"] == (DataValue)"RolledUp" && SQLFunctions.In(r.tf["CostItemRecId"], items)));
                     delete.Execute();
                 }
                 foreach (CostLine line in lines)

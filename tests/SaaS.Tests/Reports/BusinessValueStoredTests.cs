@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using HEAT.ObjectMatching.Controllers;
+using HEAT.ObjectMatching.Models;
+using MetaDataDefinition.Revisions.R1;
 using SaaS.Tests.DataLayer;
 using SaaS.WebUI.BusinessValueDashboard;
 using Xunit;
@@ -98,6 +101,51 @@ namespace SaaS.Tests.Reports
 			{
 				BVDController.DeleteConfiguration(reportId, session);
 			}
+		}
+
+		[Fact]
+		public void AMetricKeepsToItsSavedSearchAndCountsGroupsAndTheExpressionFunctionsAreOffered()
+		{
+			var session = new SeedSession("Admin", "Admin");
+			var search = new SearchDefinition
+			{
+				Name = "BVD priority 3 " + Guid.NewGuid().ToString("N").Substring(0, 6),
+				ObjectId = "Incident#",
+				Conditions = new List<SearchCondition> { new SearchCondition { ObjectId = "Incident#", FieldName = "Priority", FieldType = "Text", Condition = "=", FieldValue = "3", JoinRule = "and" } },
+				LastModified = DateTime.UtcNow
+			};
+			SearchController.SaveSearch(search, "Admin", session, true);
+			try
+			{
+				// as the dashboard's editor sends them, with their calculation type by name
+				var items = new List<BVDParameterItemWithSampleValues>
+				{
+					Parameter("Priority3", Metric, "{\"Object\":\"Incident\",\"SearchId\":\"" + search.Id + "\",\"DateRangeField\":\"CreatedDateTime\",\"AggregateBy\":\"count\"}"),
+					Parameter("Priorities", Metric, "{\"Object\":\"Incident\",\"DateRangeField\":\"CreatedDateTime\",\"AggregateBy\":\"count\",\"GroupBy\":\"Priority\"}")
+				};
+				items.ForEach(p => p.CalculationType = "Metric");
+				var data = BVDController.CalculateAndGetData(null, new DateTime(2025, 3, 1), new DateTime(2025, 5, 31), items, session);
+
+				List<string> priorities;
+				using (var c = new Connection(session))
+				using (var q = new Query { Connection = c })
+				{
+					q.AddTable("Incident");
+					q.AddFields("CreatedDateTime", "Priority");
+					priorities = q.Select(r => Tuple.Create(r.tf["CreatedDateTime"].FetchDateTime(), r.tf["Priority"].FetchString()))
+						.Where(t => t.Item1 >= new DateTime(2025, 3, 1) && t.Item1 < new DateTime(2025, 4, 1)).Select(t => t.Item2).ToList();
+				}
+				string march = data.DataPeriodItems[0].MonthYear;
+				Assert.NotEqual(priorities.Count, priorities.Count(pr => pr == "3"));
+				Assert.Equal(priorities.Count(pr => pr == "3"), Convert.ToInt32(data.ParameterValues.Single(p => (string)p["ParameterName"] == "Priority3")[march]));
+				Assert.Equal(priorities.Distinct().Count(), Convert.ToInt32(data.ParameterValues.Single(p => (string)p["ParameterName"] == "Priorities")[march]));
+			}
+			finally
+			{
+				SearchController.DeleteSearch(search.Id, session);
+			}
+
+			Assert.Contains(BVDController.GetAvailableFunctions(session), f => f[0] == "CurrentDateTime" && f[1] == "System Functions");
 		}
 
 		[Fact]

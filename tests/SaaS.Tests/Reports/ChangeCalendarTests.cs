@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.Tests.Admin;
@@ -29,6 +30,21 @@ namespace SaaS.Tests.Reports
 			Assert.Equal("$(2)", calendar.TitleText);
 			Assert.Equal(new[] { "Status", "ChangeNumber", "Subject" }, new[] { calendar.Expressions[0].FieldRefs[0], calendar.Expressions[1].FieldRefs[0], calendar.Expressions[2].FieldRefs[0] });
 			Assert.Throws<UserInterfaceException>(() => AppDesignCtrl.SaveCalendar(new CalendarMetaData { CalendarName = name, TableRef = "Change#" }, true, session));
+		}
+
+		[Fact]
+		public void TheCalendarsInitialLoadFindsItsBriefAndTheStatusColorsOfItsObject()
+		{
+			var session = AdminSession.Admin();
+			string name = "Changes" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			AppDesignCtrl.SaveCalendar(new CalendarMetaData { CalendarName = name, TableRef = "Change#", StartDateFieldRef = "ScheduledStartDate", EndDateFieldRef = "ScheduledEndDate", MainFieldRef = "Status" }, true, session);
+
+			Assert.Equal("Change#", global::DataLayer.Meta.Readonly.Get<ICalendarMetaDataBrief>(name, session).TableRef);
+			var changeStatuses = AppDesignCtrl.GetValidationListValueWithColors(session, "Change#", "Status").Select(c => c[0]).ToList();
+			Assert.Contains("Scheduled", changeStatuses);
+			Assert.DoesNotContain("Active", changeStatuses);
+			Assert.Contains("Active", AppDesignCtrl.GetValidationListValueWithColors(session, "Incident#", "Status").Select(c => c[0]));
+			Assert.Empty(AppDesignCtrl.GetValidationListValueWithColors(session, "Change#", "Subject"));
 		}
 	}
 }

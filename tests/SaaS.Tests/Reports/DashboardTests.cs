@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using SaaS.Tests.DataLayer;
 using SaaS.WebUI.Dashboard;
@@ -26,6 +27,31 @@ namespace SaaS.Tests.Reports
 			Assert.Equal("<parts/>", loaded.ItemsXML);
 			Assert.True(loaded.Favorite);
 			Assert.Equal("{\"collapsed\":[\"p1\"]}", loaded.DashBrdPersonalization.Single().OptionData);
+		}
+
+		[Fact]
+		public void ADashboardSavedWithTwoPartsComesBackWithThem()
+		{
+			var session = new SeedSession("Admin", "Admin");
+			string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+			string chart = DashboardPartController.SaveChart("Chart " + suffix, "<Dashboard/>", "[]", "Incident#", session);
+			var grid = new ObjGridPart { Name = "Grid " + suffix, GridDef = "Incident.Grid", ObjectId = "Incident#", SearchId = "EAE1583A-9CD4-5A7A-E9D1-DA5431067C2E", Config = "{}" };
+			DashboardPartController.SaveGridDbPart(grid, null, DashboardPartType.dashboardobjectgrid.ToString(), session);
+			string pivot = DashboardPartController.savePivotGridData("Pivot " + suffix, "[]", "Incident#", session);
+
+			var board = DashboardController.UpdateDashboard(new DashboardDefinition { Name = "Board " + suffix, Items = new List<DashboardPart> { new DashboardPart { RecId = chart }, new DashboardPart { RecId = grid.RecId } } }, "Admin", session);
+			var loaded = DashboardController.getDashboard(board.Id, false, true, false, session);
+			Assert.Equal(new[] { "Chart " + suffix, "Grid " + suffix }, loaded.Items.Select(i => i.Name).ToArray());
+			Assert.Equal(chart, loaded.ChartDB.Single().RecId);
+			Assert.Equal("Incident.Grid", loaded.ObjQuery.Single().GridInfo.Single().GridName);
+
+			// saved again with the pivot in place of the chart
+			board.Items = new List<DashboardPart> { new DashboardPart { RecId = pivot }, new DashboardPart { RecId = grid.RecId } };
+			DashboardController.UpdateDashboard(board, "Admin", session);
+			loaded = DashboardController.getDashboard(board.Id, false, true, false, session);
+			Assert.Equal(new[] { "Grid " + suffix, "Pivot " + suffix }, loaded.Items.Select(i => i.Name).ToArray());
+			Assert.Empty(loaded.ChartDB);
+			Assert.Equal("Pivot " + suffix, loaded.OtherDB.Single().Title);
 		}
 
 		[Fact]

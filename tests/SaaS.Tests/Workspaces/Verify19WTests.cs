@@ -50,6 +50,9 @@ namespace SaaS.Tests.Workspace
 
 				Assert.Equal(new[] { "Lease:80.0000:0.0000:Direct" }, CostController.GetCostHistoryItems("CI#", Id("PC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
 				Assert.Equal(new[] { "Lease:0.0000:20.0000:RolledUp" }, CostController.GetCostHistoryItems("CI#", Id("SVC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
+				// the service's own history again keeps what its child rolled up into it
+				CostController.CreateCostLineItems("CI#", Id("SVC"), "CINamedRelChild", session);
+				Assert.Equal(new[] { "Lease:0.0000:20.0000:RolledUp" }, CostController.GetCostHistoryItems("CI#", Id("SVC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
 			}
 			finally
 			{

@@ -145,24 +145,25 @@ namespace SaaS.WebUI.AdminUI.Controllers
             var displayField = list.DisplayValue != null ? list.DisplayValue.FieldRef : storeField;
             var hasColor = listTable != null && listTable.Fields.ContainsKey("Color");
 
+            // the list's own rows: its object (by table ref) under the list's conditions
             using (var connection = new Connection(context))
-            using (var query = new Query())
             {
-                query.Connection = connection;
-                query.AddTable(new Table(list.TableRef, "v"));
-                query.AddFields("v." + storeField, "v." + displayField);
+                var query = new ObjectQuery(context) { Connection = connection };
+                ObjectTable v = query.AddTable(list.TableRef);
+                query.AddFields(v.TableKey, storeField, displayField);
                 if (hasColor)
                 {
-                    query.AddFields("v.Color");
+                    query.AddField(v.TableKey, "Color");
                 }
-                query.AddOrderBy(r => r.tf["v." + displayField]);
+                DataLayer.MetaData.ObjectQueryHelper.AddSearchInfoToQuery(context, query, v, list.Query?.Cast<SearchCondition>().ToList() ?? new List<SearchCondition>(), list.TableRef, null);
+                query.AddOrderBy(r => r.of[v.TableKey, displayField]);
                 foreach (var record in query)
                 {
                     result.Add(new[]
                     {
-                        (string)record.tf["v." + storeField],
-                        (string)record.tf["v." + displayField],
-                        hasColor ? (string)record.tf["v.Color"] : string.Empty
+                        record.of[v.TableKey, storeField].FetchString(),
+                        record.of[v.TableKey, displayField].FetchString(),
+                        hasColor ? record.of[v.TableKey, "Color"].FetchString() : string.Empty
                     });
                 }
             }

@@ -4,6 +4,7 @@
 <head id="Head1" runat="server"></head>
 <body>
 <form id="RptForm" runat="server">
+<asp:ScriptManager ID="RptScriptManager" runat="server" />
 <rsweb:ReportViewer ID="SaaSRptViewer" runat="server" />
 </form>
 </body>

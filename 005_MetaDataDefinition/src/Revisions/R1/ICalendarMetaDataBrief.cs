@@ -1,7 +1,9 @@
+using MetaDataDefinition.Attributes;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
+	[MetaDataInterface]
 	public interface ICalendarMetaDataBrief : IReadOnlyMetaDataBrief, IReadOnlyMetaData
 	{
 		string CalendarName { get; }
