@@ -2,7 +2,8 @@
 // hands the parameters over in the tenant database's types, reads through StandInDataReader and raises PostgreSQL
 // errors as the SqlException that SQL Server would raise. Inside a transaction a failed statement leaves the transaction
 // usable, as in SQL Server (a savepoint around the statement; a reader reads its rows within it). The command timeout is the server's
-// statement_timeout, so that a timeout cancels the statement and leaves the connection usable.
+// statement_timeout, so that a timeout cancels the statement and leaves the connection usable. CREATE, ALTER and DROP FULLTEXT
+// INDEX keep the database's full-text indexes in its catalog table (tsql_fulltext_index).
 using System;
 using System.Data;
 using System.Data.Common;
@@ -97,6 +98,7 @@ namespace SqlServerStandIn
 		}
 
 		private static readonly System.Text.RegularExpressions.Regex AlterTable = new System.Text.RegularExpressions.Regex(@"^\s*alter\s+table\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+		private static readonly System.Text.RegularExpressions.Regex FullTextIndex = new System.Text.RegularExpressions.Regex(@"^\s*(create|alter|drop)\s+fulltext\s+index\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
 		private static readonly System.Text.RegularExpressions.Regex Ddl = new System.Text.RegularExpressions.Regex(@"\b(create|alter|drop)\s+(\w+\s+){0,2}(table|view|domain)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
@@ -119,8 +121,11 @@ namespace SqlServerStandIn
 			{
 				// ALTER TABLE of a table that a wrapper view (Bradalin_x over Frs_x) reads: the view is made again over the changed
 				// table (tsql_alter_table of 28-ops2.sql), as a dropped or retyped column would otherwise be refused for the view
+				// CREATE, ALTER and DROP FULLTEXT INDEX: the database's full-text index catalog (tsql_fulltext_index of 99c-catalog4.sql)
 				string sql = CommandType == CommandType.Text && AlterTable.IsMatch(translated.Sql)
-					? "SELECT tsql_alter_table($tsqlddl$" + translated.Sql + "$tsqlddl$)" : translated.Sql;
+					? "SELECT tsql_alter_table($tsqlddl$" + translated.Sql + "$tsqlddl$)"
+					: CommandType == CommandType.Text && FullTextIndex.IsMatch(CommandText)
+					? "SELECT tsql_fulltext_index($tsqlddl$" + CommandText + "$tsqlddl$)" : translated.Sql;
 				using (var cmd = new NpgsqlCommand(sql, _connection.Inner))
 				{
 					cmd.CommandType = CommandType;

@@ -197,7 +197,10 @@ namespace SaaS.WebUI.ServiceAPI
             // the API's requests carry no ASP.NET session: DefaultHttpContext.Session throws unless a session feature is set
             var sessionContext = httpContext.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>() != null ? ContextConverter.Convert(httpContext.Session) : null;
 
-            var sessionInfo = WebUI.Management.ManagementInstance.AuthenticateUserById("default", userId, true, sessionContext);
+            // an empty user is the user of the request's session (its sid cookie), as GetLoggingContext takes it
+            var cookie = string.IsNullOrEmpty(userId) ? HEAT.ServiceHelpers.Security.SecurityHelper.GetSidCookie(httpContext) : null;
+            var sessionInfo = cookie != null ? WebUI.Management.ManagementInstance.ValidateSession(cookie.Value, true)
+                : WebUI.Management.ManagementInstance.AuthenticateUserById("default", userId, true, sessionContext);
             if (sessionInfo == null)
                 return null;
 

@@ -406,7 +406,7 @@ namespace SaaS.WebUI.ServiceCatalog
                             {
                                 query.AddWhere(
                                     (ExpressionMetaData)(
-                                        ExpressionMetaData.Parse("ServiceReq", "IsClosed = 0")));
+                                        ExpressionMetaData.Parse("ServiceReq#", "IsClosed = 0")));
                             };
 
                         break;
@@ -418,7 +418,7 @@ namespace SaaS.WebUI.ServiceCatalog
                             {
                                 query.AddWhere(
                                     (ExpressionMetaData)(
-                                        ExpressionMetaData.Parse("ServiceReq", "IsClosed = 1")));
+                                        ExpressionMetaData.Parse("ServiceReq#", "IsClosed = 1")));
                             };
 
                         break;
@@ -478,13 +478,13 @@ namespace SaaS.WebUI.ServiceCatalog
             {
                 GridSearchInfo si = new GridSearchInfo
                 {
-                    ObjectName = "ServiceReq",
+                    ObjectName = "ServiceReq#",
                     Query = new List<SearchCondition>()
                 };
 
                 SearchCondition sc = new SearchCondition()
                 {
-                    ObjectId = "ServiceReq",
+                    ObjectId = "ServiceReq#",
                     Condition = "=",
                     FieldName = "[join:Sub]RecId",
                     FieldValue = strSubscriptionId

@@ -6,7 +6,7 @@ namespace DataLayer.Financial
     {
         public static List<PriceListItem> GetPriceListItems(ISessionContext context)
         {
-            return GetPriceListItems(context, null, null, null, null, null, null, null, 0, false);
+            return GetPriceListItems(context, null, null, null, null, null, null, null, int.MaxValue, false);
         }
     }
 }

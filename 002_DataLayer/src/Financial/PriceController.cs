@@ -136,7 +136,7 @@ namespace DataLayer.Financial
             using (var conn = new Connection(context))
             {
                 var q = new ObjectQuery(context) { Connection = conn };
-                var t = q.AddTable("BRADALIN_PriceItem#");
+                var t = q.AddTable("FRS_PriceItem#");
 
                 q.AddField(t.TableKey, "IsEnabled");
                 q.AddField(t.TableKey, "Type");
@@ -161,7 +161,7 @@ namespace DataLayer.Financial
             {
                 string typeFieldName = "Type";
                 var q = new ObjectQuery(context) { Connection = conn };
-                var t = q.AddTable("BRADALIN_PriceItem#");
+                var t = q.AddTable("FRS_PriceItem#");
 
                 q.AddFields(t.TableKey, "IsEnabled", typeFieldName);
                 if (!includeDisabled)

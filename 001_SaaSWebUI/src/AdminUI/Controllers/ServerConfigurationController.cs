@@ -132,15 +132,15 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     IEnumerable<string> localizedFields = fields.Where(f => f.IsLocalizable).SelectMany(f => LocalizationUtils.GetLocalizedColumnNames(f.FieldName, languagePacks).Concat(new[] { f.FieldName }));
 
                     result.AddRange(
-                        existedIndexes.Where(fti => fti.ObjectName == tableMeta.TableName).SelectMany(fti => fti.Columns, (fti, c) => new FullTextIndex
+                        existedIndexes.Where(fti => string.Equals(fti.ObjectName, tableMeta.TableName, StringComparison.OrdinalIgnoreCase)).SelectMany(fti => fti.Columns, (fti, c) => new FullTextIndex
                                                                                                                                      {
                                                                                                                                          TableRef = tableMeta.TableRef,
                                                                                                                                          TableName = fti.ObjectName,
                                                                                                                                          ColumnName = c.Name,
-                                                                                                                                         IsLocalized = localizedFields.Any(f => f == c.Name),
+                                                                                                                                         IsLocalized = localizedFields.Any(f => string.Equals(f, c.Name, StringComparison.OrdinalIgnoreCase)),
                                                                                                                                          Language = int.Parse(c.Language)
                                                                                                                                      })
-                        .Where(ftc => fields.Any(f => f.FieldName == ftc.ColumnName) || localizedFields.Any(f => f == ftc.ColumnName)));
+                        .Where(ftc => fields.Any(f => string.Equals(f.FieldName, ftc.ColumnName, StringComparison.OrdinalIgnoreCase)) || localizedFields.Any(f => string.Equals(f, ftc.ColumnName, StringComparison.OrdinalIgnoreCase))));
                 }
 
                 return result;
@@ -160,7 +160,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             try
             {
                 fullTextIndexes = fullTextIndexes ?? SchemaUtility.GetFulltextIndexes(connection.CreateCommand().Connection);
-                return Meta.Readonly.GetAll<ITableMetaData>(SessionContext, connection).Where(t => fullTextIndexes.Any(fti => fti.ObjectName == t.TableName)).Cast<TableMetaData>().ToList().Clone();
+                return Meta.Readonly.GetAll<ITableMetaData>(SessionContext, connection).Where(t => fullTextIndexes.Any(fti => string.Equals(fti.ObjectName, t.TableName, StringComparison.OrdinalIgnoreCase))).Cast<TableMetaData>().ToList().Clone();
             }
             finally
             {

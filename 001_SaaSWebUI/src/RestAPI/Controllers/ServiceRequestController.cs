@@ -388,7 +388,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             var context = (ISessionContext)Request.Properties[ContextConst.SessionContext];
             try
             {
-                return Ok(Request);
+                return Ok(UserInfoController.RetrieveUserInfoEx(context));
             }
             catch (Exception e)
             {

@@ -35,9 +35,13 @@ namespace MetaDataDefinition.Revisions.R1
 			return clone;
 		}
 
+		// an expression of the table's fields (IsClosed = 0), which the parser reads in its $( ) form (anything else as a literal)
+		// with the table's metadata of the request's session
 		public static ExpressionMetaData Parse(string tableRef, string expression)
 		{
-			return DataLayer.ExpressionParser2.ParseExpression(expression, new DataLayer.ExpressionStatus.Status(null, tableRef));
+			expression = expression.TrimStart().StartsWith("$(") ? expression : "$(" + expression + ")";
+			var session = System.Web.HttpContext.Current?.Items[SaaS.WebUI.ContextConst.SessionContext] as DataLayer.ISessionContext;
+			return DataLayer.ExpressionParser2.ParseExpression(expression, new DataLayer.ExpressionStatus.Status(session, tableRef));
 		}
 
 		public bool ExpressionEquals(IExpressionMetaData other)

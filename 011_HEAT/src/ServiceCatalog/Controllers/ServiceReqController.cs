@@ -304,8 +304,13 @@ namespace HEAT.ServiceCatalog.Controllers
             if (!string.IsNullOrEmpty(draftId))
             {
                 var status = ReadStatus(draftId, connection);
+                // a request already submitted (the REST call hands it back once its attachments are uploaded to it) stays as it is
                 if (status != null && !string.Equals(status, StatusDraft, StringComparison.OrdinalIgnoreCase) && !saveRequestState)
-                    return Failure("Service request " + draftId + " was already submitted.");
+                {
+                    var submitted = GetServiceRequest(draftId, connection, sessionContext);
+                    return new ServiceRequestResult { bSuccess = true, IsSuccess = true, strRequestRecId = draftId, strMessage = submitted.strStatus,
+                        ServiceRequests = new List<scServiceReqRequest> { submitted } };
+                }
             }
             var result = Store(subscriptionId, draftId, parameters, userId, orgUnitId, customerLocation, serviceReqData, saveRequestState ? StatusDraft : StatusSubmitted,
                 false, !saveRequestState, connection, sessionContext, createAction, delayedFulfill);
@@ -382,6 +387,12 @@ namespace HEAT.ServiceCatalog.Controllers
             if (status == StatusSubmitted && template.RequiresApproval)
                 status = StatusWaitingForApproval;
 
+            // a list parameter's choice (its stored value): the row of the parameter's validation list, with its display and price
+            var choices = templateParams.Where(p => !string.IsNullOrEmpty(p.strValidationListRecId) && values.ContainsKey(p.strName))
+                .Select(p => (p.strName, row: HEAT.ValidationList.Controllers.SCValidationListController.QuerySpecificValidationListValues(offering.strRecId,
+                    p.strValidationListRecId, null, customerLocation, null, null, new List<string> { Convert.ToString(values[p.strName]) }, sessionContext).FirstOrDefault()))
+                .Where(c => c.row != null).ToDictionary(c => c.strName, c => c.row, StringComparer.OrdinalIgnoreCase);
+
             var isNew = string.IsNullOrEmpty(requestId) || ReadStatus(requestId, connection) == null;
             var recId = string.IsNullOrEmpty(requestId) ? ODB.NewGuid() : requestId;
             var number = 0;
@@ -414,7 +425,7 @@ namespace HEAT.ServiceCatalog.Controllers
                     command.SetValue("ServiceReqTemplateLink_RecID", offering.strRecId);
                     command.SetValue("SubscriptionLink_RecID", subscriptionId);
                     command.SetValue("CustomerLocation", customerLocation);
-                    command.SetValue("Price", template.Price);
+                    command.SetValue("Price", choices.Count == 0 ? template.Price : (template.Price ?? 0) + choices.Values.Sum(c => Convert.ToDecimal(c[3] ?? 0m)));
                     object urgency;
                     if (serviceReqData != null && serviceReqData.TryGetValue("Urgency", out urgency))
                         command.SetValue("Urgency", Convert.ToString(urgency));
@@ -436,7 +447,8 @@ namespace HEAT.ServiceCatalog.Controllers
                         insert.SetValue("ParentLink_Category", RequestTable);
                         insert.SetValue("ParameterName", parameter.strName);
                         insert.SetValue("ParameterValue", value);
-                        insert.SetValue("DisplayValue", value);
+                        insert.SetValue("DisplayValue", choices.ContainsKey(parameter.strName) ? Convert.ToString(choices[parameter.strName][2]) : value);
+                        insert.SetValue("Price", choices.ContainsKey(parameter.strName) ? choices[parameter.strName][3] : null);
                         insert.SetValue("DisplayType", parameter.strType);
                         insert.SetValue("SequenceNum", parameter.nSequenceNum);
                         insert.Execute();

@@ -17,6 +17,11 @@ namespace HEAT.ServiceCatalog.Models.Offering
         private const string ParentLinkField = "ParentLink_RecID";
         private const string ParentCategoryField = "ParentLink_Category";
         private const string NameField = "Name";
+        private const string TemplateLinkField = "ServiceReqTemplateLink_RecID";
+        private const string CategoryTable = "ServiceReqTemplateCategory";
+        private const string PlanTable = "ServiceReqFulfillmentPlan";
+        private static readonly string[] CategoryFields = { "ServiceReqCategoryLink_RecID" };
+        private static readonly string[] PlanFields = { "FulfillmentPlanType", "WorkflowId", "QuickActionId", "EmailTo", "EmailSubject", "EmailBody" };
 
         private static readonly HashSet<string> SystemFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -106,6 +111,8 @@ namespace HEAT.ServiceCatalog.Models.Offering
                     parameterInsert.Execute();
                 }
 
+                WriteLinkedRows(CategoryTable, data.Categories, newId, connection);
+                WriteLinkedRows(PlanTable, data.FulfillmentPlans, newId, connection);
                 return newId;
             }
         }
@@ -138,7 +145,38 @@ namespace HEAT.ServiceCatalog.Models.Offering
             result.TemplateData.Name = templates[0].TryGetValue(NameField, out name) ? name : null;
             result.TemplateData.LocalizedName = result.TemplateData.Name;
             result.Parameters = ReadRecords(ParameterTableRef, ParentLinkField, offeringId, sessionContext, connection);
+            result.Categories = ReadLinkedRows(CategoryTable, CategoryFields, offeringId, connection);
+            result.FulfillmentPlans = ReadLinkedRows(PlanTable, PlanFields, offeringId, connection);
             return result;
+        }
+
+        // the offering's rows of a table without business-object metadata (its categories, its fulfilment plan)
+        private static List<Dictionary<string, string>> ReadLinkedRows(string table, string[] fields, string offeringId, IConnection connection)
+        {
+            using (var query = new Query { Connection = connection })
+            {
+                query.AddFields(fields);
+                query.AddTable(table);
+                query.AddWhere(r => r.tf[TemplateLinkField] == offeringId);
+                return query.Select(r => fields.ToDictionary(f => f, f => r.tf[f].FetchString(), StringComparer.OrdinalIgnoreCase)).ToList();
+            }
+        }
+
+        private static void WriteLinkedRows(string table, List<Dictionary<string, string>> rows, string offeringId, IConnection connection)
+        {
+            foreach (Dictionary<string, string> row in rows)
+            {
+                using (var insert = new Insert(table) { Connection = connection })
+                {
+                    insert.SetValue("RecId", ODB.NewGuid());
+                    foreach (KeyValuePair<string, string> field in row)
+                    {
+                        insert.SetValue(field.Key, field.Value);
+                    }
+                    insert.SetValue(TemplateLinkField, offeringId);
+                    insert.Execute();
+                }
+            }
         }
 
         private static List<Dictionary<string, string>> ReadRecords(string tableRef, string keyField, string keyValue, ISessionContext sessionContext, IConnection connection)

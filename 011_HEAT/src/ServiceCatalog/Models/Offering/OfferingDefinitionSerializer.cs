@@ -17,6 +17,10 @@ namespace HEAT.ServiceCatalog.Models.Offering
         private const string ParametersElement = "Parameters";
         private const string ParameterElement = "Parameter";
         private const string WorkflowElement = "Workflow";
+        private const string CategoriesElement = "Categories";
+        private const string CategoryElement = "Category";
+        private const string FulfillmentPlansElement = "FulfillmentPlans";
+        private const string FulfillmentPlanElement = "FulfillmentPlan";
 
         public static void SerializeToXml(XmlWriter writer, OfferingDefinitionZipData data)
         {
@@ -51,6 +55,8 @@ namespace HEAT.ServiceCatalog.Models.Offering
                 writer.WriteEndElement();
             }
             writer.WriteEndElement();
+            WriteRecords(writer, CategoriesElement, CategoryElement, data.Categories);
+            WriteRecords(writer, FulfillmentPlansElement, FulfillmentPlanElement, data.FulfillmentPlans);
 
             if (data.WorkflowDefinition != null)
             {
@@ -99,11 +105,26 @@ namespace HEAT.ServiceCatalog.Models.Offering
                     data.Parameters = parameters.Elements(ParameterElement).Select(ReadFields).ToList();
                 }
 
+                data.Categories = offering.Element(CategoriesElement)?.Elements(CategoryElement).Select(ReadFields).ToList() ?? data.Categories;
+                data.FulfillmentPlans = offering.Element(FulfillmentPlansElement)?.Elements(FulfillmentPlanElement).Select(ReadFields).ToList() ?? data.FulfillmentPlans;
+
                 XElement workflow = offering.Element(WorkflowElement);
                 data.WorkflowDefinition = workflow == null ? null : workflow.Value;
                 result.Add(data);
             }
             return result.ToArray();
+        }
+
+        private static void WriteRecords(XmlWriter writer, string listElement, string recordElement, List<Dictionary<string, string>> records)
+        {
+            writer.WriteStartElement(listElement);
+            foreach (Dictionary<string, string> record in records)
+            {
+                writer.WriteStartElement(recordElement);
+                WriteFields(writer, record);
+                writer.WriteEndElement();
+            }
+            writer.WriteEndElement();
         }
 
         private static void WriteFields(XmlWriter writer, Dictionary<string, string> fields)
