@@ -633,7 +633,8 @@ namespace DataLayer
                     return new NestedExpressionResult(new SQLExpression.UnarySQLNode(SQLExpression.Operator.IsNull, NestedExpressionToSQLNode(rowName, expression.Object, conversionContext).Expr));
                 case "fetchstring":
                     {
-                        SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring");
+                        // the value as text (no expression function of that name carries its SQL): T-SQL's CONVERT to nvarchar
+                        SQLFunction sqlFunction = SQLFunction.GetSQLFunction("tostring") ?? new SQLFunction(SQLFunction.CallWithPattern("CONVERT(nvarchar(max),@0)"), 1, 0);
                         return FunctionExpressionToSQLNode(rowName, sqlFunction, expression, conversionContext, false);
                     }
                 case "max":

@@ -161,8 +161,7 @@ namespace MetaDataDefinition
 		FixedCharWithCulture,
 		FixedString,
 		FixedText,
-		Flag,
-		Float,
+		Float = 160, // after Flag, which is Boolean (below)
 		FriendlyName,
 		GUID,
 		GenSeqNumber,
@@ -306,8 +305,7 @@ namespace MetaDataDefinition
 		UnicodeMemo,
 		UnicodeRichText,
 		UnicodeText,
-		UniqueIdentifier,
-		UniqueRef,
+		UniqueRef = 305, // after UniqueIdentifier, which is Guid (below)
 		Uri,
 		Url,
 		UserName,
@@ -359,6 +357,10 @@ namespace MetaDataDefinition
 		Integer = Int,
 
 		// the password type under the name the field metadata ("Password") and the insert's hashing use
-		password = Password
+		password = Password,
+
+		// one flag type and one record-id type under the names the designer's system fields (ReadOnly, RecId) and the code use
+		Flag = Boolean,
+		UniqueIdentifier = Guid
 	}
 }

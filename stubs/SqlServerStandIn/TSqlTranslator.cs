@@ -5,7 +5,7 @@
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
 // match (tsql_fulltext_match in 01-compat.sql); words that only PostgreSQL reserves (LIMIT, WINDOW ...) are quoted as
-// column names, as is OFFSET where no count follows it; ORDER BY items get SQL Server's NULL order (NULLS FIRST ascending,
+// column names, as is OFFSET where no count follows it, and a name with # after its first letter; ORDER BY items get SQL Server's NULL order (NULLS FIRST ascending,
 // NULLS LAST descending); @@IDENTITY is lastval(). In CREATE TABLE and ALTER TABLE .. ADD / ALTER COLUMN the column types become
 // PostgreSQL's (MapType) and ALTER COLUMN c type [NOT] NULL becomes ALTER COLUMN c TYPE type, ALTER COLUMN c SET/DROP NOT NULL;
 // CLUSTERED / NONCLUSTERED and the ASC/DESC of a key's columns are dropped; IF [NOT] EXISTS (query) statement (the schema
@@ -705,7 +705,8 @@ namespace SqlServerStandIn
 				// OFFSET is the paging keyword when a count follows it (OFFSET 10 / @p / (expr) ROWS), else a column name
 				bool offsetColumn = t.IsWord("OFFSET") && !(i + 1 < tokens.Count && (tokens[i + 1].Kind == TSqlTokenKind.Number
 					|| tokens[i + 1].Kind == TSqlTokenKind.Parameter || tokens[i + 1].IsSymbol("(")));
-				if (t.Kind == TSqlTokenKind.Word && (_postgresReserved.Contains(t.Text) || offsetColumn))
+				// a name with # after its first letter (T-SQL's regular identifiers allow it, such as a table named by its table ref) is quoted
+				if (t.Kind == TSqlTokenKind.Word && (_postgresReserved.Contains(t.Text) || offsetColumn || t.Text.IndexOf('#') > 0))
 				{
 					t.Kind = TSqlTokenKind.QuotedIdentifier;
 					t.Text = "\"" + t.Text.ToLowerInvariant() + "\"";

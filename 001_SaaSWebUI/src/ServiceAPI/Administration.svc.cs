@@ -298,7 +298,8 @@ namespace SaaS.WebUI.ServiceAPI
         {
             SaaS.WebUI.SessionContext context = CreateContext(sessionKeyStr);
             ChangeLogger.SetTxIdInSessionContext(context);
-            string inDefJson = JsonObject.ObjectToJson(definition);
+            // UpdateFormDef reads the designer's form definition: the form and the time it was read at
+            string inDefJson = JsonObject.ObjectToJson(new AdminUI.Controllers.DesignerFormDef { FormMeta = FormMetaData.FromDTO(definition), LastModified = definition.LastModified });
             SaaS.WebUI.Services.FormChanges formChanges = new SaaS.WebUI.Services.FormChanges();
             formChanges.formDef = inDefJson;
 

@@ -179,7 +179,6 @@ namespace SaaS.WebUI.ServiceAPI
                                     case MetaDataDefinition.DBDataType.Char:
                                     case MetaDataDefinition.DBDataType.Guid:
                                     case MetaDataDefinition.DBDataType.RecId:
-                                    case MetaDataDefinition.DBDataType.UniqueIdentifier:
                                     case MetaDataDefinition.DBDataType.AutoGUID:
                                     case MetaDataDefinition.DBDataType.Stream:
                                     case MetaDataDefinition.DBDataType.String:
@@ -207,7 +206,6 @@ namespace SaaS.WebUI.ServiceAPI
                                             break;
                                         }
                                     case MetaDataDefinition.DBDataType.Boolean:
-                                    case MetaDataDefinition.DBDataType.Flag:
                                         {
                                             fieldType = Type.GetType("System.Nullable`1[System.Boolean]");
                                             break;

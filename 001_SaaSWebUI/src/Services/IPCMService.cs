@@ -687,7 +687,7 @@ namespace SaaS.WebUI.Services
         {
             try
             {
-                IdentityStore store = new IdentityStore(SessionContext);
+                IdentityStore store = new IdentityStore(GetSessionContext(sessionKey));
                 List<Int32> resp = new IPCMServiceController(this.SessionContext).SetRoleAssignments(sessionKey, tenantId, store.CurrentUserTableRef, userRecId, roleRecIds, clearExistingAssignments);
                 return resp;
             }

@@ -1,5 +1,6 @@
 <%@ Page Language="C#" Inherits="SaaS.WebUI.ThumbnailGenerator.FormRenderer" %>
 <html>
 <body>
+<script type="text/javascript"><%= IncludeDefinitions() %></script>
 </body>
 </html>

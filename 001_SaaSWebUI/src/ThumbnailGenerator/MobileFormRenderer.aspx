@@ -2,5 +2,6 @@
 <html>
 <head id="Head1" runat="server"></head>
 <body>
+<script type="text/javascript"><%= IncludeDefinitions() %></script>
 </body>
 </html>

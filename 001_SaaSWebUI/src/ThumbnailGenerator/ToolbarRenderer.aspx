@@ -1,5 +1,6 @@
 <%@ Page Language="C#" Inherits="SaaS.WebUI.ThumbnailGenerator.ToolbarRenderer" %>
 <html>
 <body>
+<script type="text/javascript"><%= IncludeDefinitions() %></script>
 </body>
 </html>

@@ -6,7 +6,8 @@ namespace MetaDataDefinition.Extensions
 	{
 		public static bool IsUpdatable(this Permissions permissions)
 		{
-			return (permissions & (Permissions.Edit | Permissions.Modify | Permissions.Editable)) != 0;
+			// R: what a user makes without naming its permissions (quick actions, business rules), which its maker may change and delete
+			return (permissions & (Permissions.Edit | Permissions.Modify | Permissions.Editable | Permissions.R)) != 0;
 		}
 
 		public static bool IsUpdatable(this Permissions? permissions)
@@ -16,7 +17,7 @@ namespace MetaDataDefinition.Extensions
 
 		public static bool IsDeletable(this Permissions permissions)
 		{
-			return (permissions & (Permissions.Delete | Permissions.Editable)) != 0;
+			return (permissions & (Permissions.Delete | Permissions.Editable | Permissions.R)) != 0;
 		}
 
 		public static bool IsDeletable(this Permissions? permissions)

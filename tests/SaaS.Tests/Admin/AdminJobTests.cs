@@ -63,6 +63,31 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ADesignerMadeObjectOpensInTheFieldTreeAndKeepsItsNamedRelationship()
+		{
+			var session = AdminSession.Admin();
+			string suffix = Guid.NewGuid().ToString("N").Substring(0, 6), depot = "Depot" + suffix, carrier = "Carrier" + suffix;
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, NewObjectDefinition(depot, session, "Name"), new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, NewObjectDefinition(carrier, session, "Name"), new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+
+			// the designer's system fields RecId (UniqueIdentifier) and ReadOnly (Flag) are the field tree's record id and flag
+			var tree = new TableOrRef();
+			FillFieldTreeData.FillFieldTree(depot + "#", tree, session);
+			Assert.Equal("UniqueIdentifier", tree.Fields.Single(f => f.MetaData.FieldName == "RecId").DataType);
+			Assert.Equal("Boolean", tree.Fields.Single(f => f.MetaData.FieldName == "ReadOnly").DataType);
+
+			// a named relationship saved with the object is read back on both sides
+			var read = Meta.Writable.Get<TableMetaData>(depot + "#", session);
+			read.Rel2["ShipsWith"] = new Rel2MetaData { HereName = "ShipsWith", ThereName = "ShipsFor", DesignerName = "DepotCarrier", TableRefThere = carrier + "#",
+				MasterHere = true, LinkTable = new Rel2LinkTable { LinkTableName = "" } };
+			var saved = BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(read), new Dictionary<string, string>(),
+				new Dictionary<string, string>(), new List<string>(), read.LastModified, read.LastModified);
+			Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			Assert.Equal(carrier + "#", Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(depot + "#", session).Rel2["ShipsWith"].TableRefThere);
+			Assert.False(Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(carrier + "#", session).Rel2["ShipsFor"].MasterHere);
+		}
+
+		[Fact]
 		public void SavingABusinessObjectChangedSinceItWasReadIsRefused()
 		{
 			var session = AdminSession.Admin();

@@ -311,7 +311,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 {
                     continue;
                 }
-                var roles = JsonReadWrite.JsonObject.JsonToObject<List<string>>(dashboard.Value) ?? new List<string>();
+                // a role scope is a JSON list of roles or a plain role name (as the dashboard editor stores it; CheckSettings reads both)
+                var roles = dashboard.Value.Replace("[", "").Replace("]", "").Replace("\"", "").Split(',').Select(r => r.Trim()).Where(r => r.Length > 0).ToList();
                 if (!roles.Contains(fromRole, StringComparer.OrdinalIgnoreCase) || roles.Contains(toRole, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;

@@ -1659,6 +1659,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				newFieldMds.ForEach(f => { tableMeta.Fields.Add(f.FieldName, f); });
 				using (var conn = new DataLayer.Connection(context))
 				{
+					if (newRel2Conds != null && !new CompositeTable(context, conn).ApplyRel2Conditions(tableMeta, newRel2Conds, result))
+						return result;
 					var boMetadataController = new BoMetadataController(context, conn, false);
 					var td = boMetadataController.UpdateBoChanges(tableMeta, newConds, lastModified, baseModified, new Dictionary<string, string>(), result, indexMethod);
 					if (td != null)

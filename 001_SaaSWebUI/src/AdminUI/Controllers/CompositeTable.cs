@@ -1645,7 +1645,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 			return true;
 		}
 
-		private bool ApplyRel2Conditions(TableMetaData cliTable, Dictionary<string, string> newRel2Conds, SyncResult result)
+		internal bool ApplyRel2Conditions(TableMetaData cliTable, Dictionary<string, string> newRel2Conds, SyncResult result)
 		{
 			foreach (var newCond in newRel2Conds)
 			{

@@ -18,6 +18,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
         public static void InsertDynamicStyle(ISessionContext context, DynamicStyleDefinition definition)
         {
+            definition.GetCssSelector(); // the selector format must place the name
             using (var connection = new Connection(context))
             using (var insert = new Insert(StylesTable) { Connection = connection })
             {
@@ -29,6 +30,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
         public static void UpdateDynamicStyle(ISessionContext context, string oldName, DynamicStyleDefinition definition)
         {
+            definition.GetCssSelector();
             using (var connection = new Connection(context))
             using (var update = new Update(StylesTable) { Connection = connection })
             {

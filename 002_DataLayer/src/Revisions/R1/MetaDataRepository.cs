@@ -1354,10 +1354,11 @@ namespace DataLayer.Revisions.R1
                             throw new MetadataRepositoryException(
                                 $"{recordsAffected} records were deleted from table '{typeInfo.Table}', where only one record deletion was expected for type '{typeInfo.Type}' and id '{id}'.");
                         }
-                        // delete relationships if this is a table
-                        if (table.Equals("Bradalin_def_tables", StringComparison.OrdinalIgnoreCase))
+                        // delete relationships if this is a table (kept under either name of the tables' table)
+                        if (table.Equals("Bradalin_def_tables", StringComparison.OrdinalIgnoreCase) || table.Equals("Frs_def_tables", StringComparison.OrdinalIgnoreCase))
                         {
                             MetaDataRelationshipSave.DeleteRel2(id, session, localConnection);
+                            ResetRelatedTables(id, oldMetadata as ITableMetaData, session, localConnection);
                         }
 
                         if (typeInfo.ToLogChangeLog())
@@ -1404,6 +1405,7 @@ namespace DataLayer.Revisions.R1
                         var logChanges = typeInfo.ToLogChangeLog();
                         if (insertQuery.Execute() != 1)
                             throw new MetadataRepositoryException("Failed to insert a record.");
+                        SaveNamedRelationships(metadata as TableMetaData, null, session, localConnection);
 
                         CommonChangeLogger.Instance.LogInsert(metadata, parentEntity, session, definition, localConnection, logChanges);
                         MetaDataReverseIndex.Insert(metadata, typeInfo, session, localConnection);
@@ -1502,6 +1504,7 @@ namespace DataLayer.Revisions.R1
 
                         if (updateQuery.Execute() != 1)
                             throw new MetadataRepositoryException($"Metadata {typeInfo.Type} update failed for id '{string.Join(", ", Meta.GetId(meta.Id))}'. The record may have been deleted or changed in another session.");
+                        SaveNamedRelationships(meta as TableMetaData, oldMetadata as ITableMetaData, session, localConnection);
 
                         CommonChangeLogger.Instance.LogUpdate(typeInfo, meta, oldMetadata, definition, session, localConnection);
                         MetaDataReverseIndex.Update(meta, typeInfo, session, localConnection);
@@ -1737,6 +1740,26 @@ namespace DataLayer.Revisions.R1
             private static string GetModifiedByFieldName(string table)
             {
                 return NonStandardLastModifiedTypes.Contains(table) ? "LastModBy" : "ModifiedBy";
+            }
+
+            // a table's own named relationships (Rel2) are kept in Bradalin_def_relationships, whence LoadNamedRelationships reads
+            // them back (for this table and the tables at their other ends) and Delete removes them with the table
+            private static void SaveNamedRelationships(TableMetaData tableMeta, ITableMetaData oldTableMeta, ISessionContext session, IConnection connection)
+            {
+                if (tableMeta?.Rel2 == null)
+                    return;
+                var own = MetadataUtils.GetLocalRelationships(tableMeta, session);
+                if (own.Count == 0)
+                    MetaDataRelationshipSave.DeleteRel2(tableMeta.TableRef, session, connection);
+                else
+                    MetaDataRelationshipSave.PatchInsertRel2(new TableMetaData { TableRef = tableMeta.TableRef, Rel2 = own }, session, connection);
+                ResetRelatedTables(tableMeta.TableRef, oldTableMeta, session, connection, own.Values.Select(r => r.TableRefThere));
+            }
+
+            private static void ResetRelatedTables(string tableRef, ITableMetaData oldTableMeta, ISessionContext session, IConnection connection, IEnumerable<string> others = null)
+            {
+                others = (others ?? Enumerable.Empty<string>()).Concat(oldTableMeta?.Rel2?.Values.Select(r => r.TableRefThere) ?? Enumerable.Empty<string>());
+                Meta.Readonly.ResetCacheItems(typeof(TableMetaData), session, others.Where(t => t != tableRef).Distinct().ToArray(), connection);
             }
 
             private const long SqlServerBaseDateTicks = 552877920000000000L;

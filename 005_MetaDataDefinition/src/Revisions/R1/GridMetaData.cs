@@ -17,7 +17,7 @@ namespace MetaDataDefinition.Revisions.R1
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public string TemplateName { get; set; }
-		public List<GridColumnMetaData> Columns { get; set; }
+		public List<GridColumnMetaData> Columns { get; set; } = new List<GridColumnMetaData>();
 		public string DefaultSortField { get; set; }
 		public string DefaultSortDir { get; set; }
 		public List<SortField> DefaultSortFields { get; set; }
