@@ -24,6 +24,9 @@ namespace DataLayer
     {
         private ConcurrentDictionary<Int16, ConcurrentDictionary<Int32, SqlServerError>> s_SqlServerError
             = new ConcurrentDictionary<Int16, ConcurrentDictionary<int, SqlServerError>>();
+        // set while this thread reads sys.messages: a failure of that query is not looked up there again
+        [ThreadStatic]
+        private static bool s_readingSqlServerError;
         private class SqlServerError
         {
             public Int32 Severity;
@@ -673,13 +676,14 @@ namespace DataLayer
             }
 
             SqlServerError sqlerr = null;
-            if (cache.TryGetValue(errorId, out sqlerr))
+            if (cache.TryGetValue(errorId, out sqlerr) || s_readingSqlServerError)
             {
                 return sqlerr;
             }
 
             try
             {
+                s_readingSqlServerError = true;
                 Query q = new Query();
                 q.Connection = m_connection;
                 using (q)
@@ -707,6 +711,10 @@ namespace DataLayer
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                s_readingSqlServerError = false;
             }
 
             if (sqlerr != null)

@@ -26,7 +26,7 @@ namespace SaaS.WebUI.LicenseManager
                     {
                         fileName = name;
                     }
-                    else if (string.Equals(r.of[table, "ImportStatus"].GetString(), "Success", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(r.of[table, "ImportStatus"].GetString(), "Success", StringComparison.OrdinalIgnoreCase))
                     {
                         imported.Add(Tuple.Create(recId, name));
                     }

@@ -93,6 +93,13 @@ namespace SaaS.WebUI.MetadataServices
             }
             finally
             {
+                if (!apply)
+                {
+                    // the validation's metadata in memory goes with it (the patch has ended its validation context): the next
+                    // run starts from the tenant's metadata as it is now
+                    (Meta.Writable as DataLayer.Revisions.R1.MetaDataRepository)?.VirtualCachingStrategy.Clear(sessionContext.ApplicationID(), HEAT.Cache.HeatCacheItemType.None, HEAT.Cache.CacheUpdateKind.Deleted);
+                }
+
                 sessionContextEx?.AdditionalData()?.Remove(ChangeLogger.PatchContext);
                 sessionContextEx?.AdditionalData()?.Remove(ChangeLogger.PatchSqlSchemaObjectState);
             }

@@ -259,7 +259,8 @@ namespace SaaS.WebUI.ServiceAPI
             MetaDataDefinition.Revisions.R1.ValidationListDefinition validationListDef = null;
             if (!string.IsNullOrEmpty(validationRecId))
             {
-                validationListDef = DataLayer.Meta.Readonly.Get<MetaData.IValidationListDefinition>(validationRecId, GetContext(sessionKeyStr)) as MetaDataDefinition.Revisions.R1.ValidationListDefinition;
+                validationListDef = MetaDataDefinition.Revisions.R1.DTO.DTOMetaDataMapper.Instance.Map<MetaData.IValidationListDefinition, MetaDataDefinition.Revisions.R1.ValidationListDefinition>(
+                    DataLayer.Meta.Readonly.Get<MetaData.IValidationListDefinition>(validationRecId, GetContext(sessionKeyStr)));
             }
             return validationListDef;
 

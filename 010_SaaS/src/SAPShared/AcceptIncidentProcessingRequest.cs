@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class AcceptIncidentProcessingRequest
     {
         public string IctId { get; set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class AddInfoResponse1
     {
         public AddInfoResponse AddInfoResponse { get; set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class IctError
     {
         public string ErrorCode { get; set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class IctIncidentHead
     {
         public string IncidentGuid { get; set; }

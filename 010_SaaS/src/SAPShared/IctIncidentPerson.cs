@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class IctIncidentPerson
     {
         public string PersonId { get; set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class RejectIncidentSolutionResponse
     {
         public IctError[] Errors { get; set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public abstract class SAPRequestBase
     {
         public string IctId { get; set; }

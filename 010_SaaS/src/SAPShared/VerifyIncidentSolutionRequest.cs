@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class VerifyIncidentSolutionRequest : SAPRequestBase
     {
         public IctIncidentStatement[] IctStatements { get; set; }

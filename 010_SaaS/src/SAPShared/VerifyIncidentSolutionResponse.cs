@@ -2,7 +2,6 @@ using System;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public class VerifyIncidentSolutionResponse
     {
         public IctError[] Errors { get; set; }

@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace SaaS.SAPShared
 {
-    [Serializable]
     public abstract class WebServiceInsertIncidentRequestBase : SAPRequestBase
     {
         public IctIncidentPerson[] IctPersons { get; set; }

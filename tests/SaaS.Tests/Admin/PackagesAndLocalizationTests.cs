@@ -71,6 +71,23 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ValidatingAPackageLeavesNothingBehindForTheNextImport()
+		{
+			var session = AdminSession.Admin();
+			string counter = Unique("PkgCounter");
+			var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { PackageOfNewCounter(session, counter) }, false);
+			CounterController.DeleteCounter(session, counter);
+
+			var validated = Import(session, package, false);
+			var applied = Import(session, package, true);
+
+			Assert.Empty(validated.Errors);
+			Assert.Empty(applied.Errors);
+			Assert.True(applied.Applied);
+			Assert.Equal(4, Meta.Readonly.Get<ICounterMetaData>(counter, session).Increment);
+		}
+
+		[Fact]
 		public void ValidatingAPackageOfACounterThatExistsIsRefused()
 		{
 			var session = AdminSession.Admin();

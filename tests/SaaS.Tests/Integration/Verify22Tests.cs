@@ -14,7 +14,7 @@ namespace SaaS.Tests.Integration
 	public class Verify22Tests
 	{
 		[Fact]
-		public void TheAsmxHostsDsmConfigServiceAnswersAValidationListOfTheSignedInTenant()
+		public void TheAsmxHostsDsmConfigServiceAnswersAValidationListAndTheDsmComputersOfTheSignedInTenant()
 		{
 			var session = SaaS.Tests.Admin.AdminSession.Admin();
 			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
@@ -35,6 +35,10 @@ namespace SaaS.Tests.Integration
 				var service = (DSMConfigService)Activator.CreateInstance(typeof(DSMConfigService));
 				var list = (global::DataLayer.ValidationListClientDataContainer)service.GetValidationData("Incident#", "Status").Single();
 				Assert.Contains(list.Data.Cast<object[]>(), row => (string)row[0] == "Logged");
+				// QueryCIComputer keeps to the CI types that DSM manages (Frs_def_dsm_citypes#: CI#Computer)
+				var computers = service.QueryCIComputer(null, 1, 50, "").data.Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
+				Assert.Contains(computers, c => (string)c["Name"] == "PC-0001");
+				Assert.All(computers, c => Assert.Equal("Computer", c["CIType"]));
 			}
 			finally
 			{

@@ -15,6 +15,21 @@ namespace SaaS.Tests.Integrations
 	public class IntegrationJobsTests
 	{
 		[Fact]
+		public void SapRequestsAreReadUnderTheirPropertyNames()
+		{
+			// as the SOAP endpoint of SAPIntegrationService.svc reads a request of SAP Solution Manager
+			const string xml = "<ReplicateIncidentRequest xmlns=\"http://schemas.datacontract.org/2004/07/SaaS.SAPShared\"><IctHead><IncidentGuid>GUID-7</IncidentGuid>"
+				+ "<Priority>2</Priority></IctHead><IctId>8107</IctId><RequesterPersonId>BP-7</RequesterPersonId></ReplicateIncidentRequest>";
+			var request = (ReplicateIncidentRequest)new System.Runtime.Serialization.DataContractSerializer(typeof(ReplicateIncidentRequest))
+				.ReadObject(System.Xml.XmlReader.Create(new System.IO.StringReader(xml)));
+
+			Assert.Equal("GUID-7", request.IctHead.IncidentGuid);
+			Assert.Equal("2", request.IctHead.Priority);
+			Assert.Equal("8107", request.IctId);
+			Assert.Equal("BP-7", request.RequesterPersonId);
+		}
+
+		[Fact]
 		public void ASapIncidentIsReplicatedWithItsRequesterAsANewEmployee()
 		{
 			var session = RecordSession.Admin();

@@ -48,6 +48,14 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void ConvertDefOnADatabaseWithoutTheCatalogViewsAnswersTheDatabasesError()
+		{
+			// the server's own database "postgres" lacks the stand-in's catalog and sys.messages, which the error's lookup reads
+			var error = Assert.Throws<SaaSDbException>(() => new MetaDataConversionService().ConvertDef(AdminSession.Admin(), "BusinessObject", "ItsmProblem", Itsm.Replace("tenant_staging", "postgres")));
+			Assert.Contains("INFORMATION_SCHEMA.COLUMNS", error.Message);
+		}
+
+		[Fact]
 		public void ConvertDefOfATableTheItsmDatabaseLacksIsRefused()
 		{
 			var error = Assert.Throws<ArgumentException>(() => new MetaDataConversionService().ConvertDef(AdminSession.Admin(), "BusinessObject", "NoSuchItsmObject", Itsm));

@@ -56,6 +56,18 @@ namespace SaaS.Tests.ServiceCatalog
 		}
 
 		[Fact]
+		public void AnImportThatSucceededIsAlreadyImportedAndAFailedOneIsNot()
+		{
+			var session = RecordSession.Admin();
+			string imported = NewImport(session, "CW-12-STD,2\n");
+			string failed = NewImport(session, "XX-99-PRO,4");
+
+			// LicenseManagerService.ImportPurchaseData refuses the first again and imports the second again
+			Assert.True(SaaS.WebUI.LicenseManager.ImportPurchaseDataHelper.PurchaseDataImportFileExists(imported, session));
+			Assert.False(SaaS.WebUI.LicenseManager.ImportPurchaseDataHelper.PurchaseDataImportFileExists(failed, session));
+		}
+
+		[Fact]
 		public void ALineOfAPartNumberNotInTheCatalogFailsTheWholeImport()
 		{
 			var session = RecordSession.Admin();

@@ -35,10 +35,10 @@ namespace SaaS.WebUI.DSMConfig.services
             {
                 if (_DsmCiTypes == null || _DsmCiTypes.Length == 0)
                 {
-                    var types = this.DoQuery(TableDefine.DSMCITypes,
+                    var types = this.DoQuery(TableDefine.T_DSMCITypes,
                         new string[] { DSMConst.RecId, DSMConst.DSMCITypesField },
                         query => { },
-                        r => r.of[TableDefine.DSMCITypes, DSMConst.DSMCITypesField].FetchString(),
+                        r => r.tf[GetQFN(DSMConst.DSMCITypesField)].FetchString(),
                         0, 1000, null, null, null, "").data
                         .Select(r => r.ToString().Replace(TableDefine.CI, ""));
                     _DsmCiTypes = types.ToArray();
@@ -297,6 +297,8 @@ namespace SaaS.WebUI.DSMConfig.services
                         GetQFN(strPlatfomTable, DSMConst.NameField),GetQFN(strOrganizationalUnit, DSMConst.NameField) };
                 DataLayer.PagingQuery pagingQuery = new DataLayer.PagingQuery(BuildQuery(strCI, fields, q =>
                 {
+                    q.AddJoin(strCI, new DataLayer.QuerySyntax.Table(strPlatfomTable, strPlatfomTable), MetaDataDefinition.QueryJoinKind.Left, r => r.tf[GetQFN(strCI, DSMConst.DSMPlatformLink_RecIDField)] == r.tf[GetQFN(strPlatfomTable, DSMConst.RecId)]);
+                    q.AddJoin(strCI, new DataLayer.QuerySyntax.Table(strOrganizationalUnit, strOrganizationalUnit), MetaDataDefinition.QueryJoinKind.Left, r => r.tf[GetQFN(strCI, DSMConst.OrgUnitLink_RecIDField)] == r.tf[GetQFN(strOrganizationalUnit, DSMConst.RecId)]);
                     if (selectedTypes != null)
                     {
                         q.AddWhere(GetQFN(strCI, DSMConst.CIType) + " in (" + String.Join(",", selectedTypes.Select(t => DataLayer.Command.CreateQueryParameter(t))) + ")");
