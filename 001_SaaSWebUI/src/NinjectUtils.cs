@@ -25,6 +25,8 @@ namespace SaaS.WebUI
                 Kernel.Bind<HEAT.WebUI.IAccountService>().To<SaaS.WebUI.Account.AccountService>();
                 Kernel.Bind<HEAT.WebUI.ISimpleSessionService>().To<SaaS.WebUI.Account.SimpleSessionService>();
                 Kernel.Bind<HEAT.WebUI.IValidationListProvider>().To<SaaS.WebUI.ValidationListProvider>();
+                Kernel.Bind<HEAT.WebUI.Metadata.IMetadataProvider>().To<SaaS.WebUI.MetadataProvider>();
+                Kernel.Bind<HEAT.WebUI.CustomStore.ICustomStoreProvider>().To<SaaS.WebUI.CustomStoreProvider>();
                 Kernel.Bind<HEAT.WebUI.ClientObjectQuery.IClientObjectQuery>().To<SaaS.WebUI.ClientData.ClientObjectQuery>();
                 Kernel.Bind<HEAT.WebUI.IClientObjectTreeQuery>().To<SaaS.WebUI.ClientData.ClientObjectTreeQuery>();
                 Kernel.Bind<HEAT.WebUI.IClientData>().To<SaaS.WebUI.ClientData.ClientData>();

@@ -96,9 +96,9 @@ namespace SaaS.WebUI
 						throw new InvalidOperationException("Unknown web service method " + _methodName + ".");
 					}
 
-					// a JSON array for a list parameter, or an object holding one, is read from its text (Mono's ConvertToType fails to
-					// convert an array to a List<T>)
-					var values = method.GetParameters().Select(p => args[p.Name] is object[] && p.ParameterType.IsGenericType || args[p.Name] is IDictionary<string, object>
+					// a JSON array for a list or array parameter, or an object holding one, is read from its text (Mono's ConvertToType
+					// fails to convert an array to a List<T> or a T[])
+					var values = method.GetParameters().Select(p => args[p.Name] is object[] && (p.ParameterType.IsGenericType || p.ParameterType.IsArray) || args[p.Name] is IDictionary<string, object>
 						? serializer.Deserialize(serializer.Serialize(args[p.Name]), p.ParameterType)
 						: serializer.ConvertToType(args[p.Name], p.ParameterType)).ToArray();
 					var result = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(_type), values);

@@ -24,7 +24,13 @@ namespace DataLayer
 				return false;
 			}
 			string extension = Path.GetExtension(fileName.Trim());
-			return !string.IsNullOrEmpty(extension) && !BlockedExtensions.Contains(extension);
+			if (string.IsNullOrEmpty(extension))
+			{
+				return false;
+			}
+			// the extensions that the tenant's administrator allows (AdminAPI.AddAllowedAttachExtensions); while he has named none, all but the blocked ones
+			var allowed = Attachments.AttachExtensionsController.LoadAllowedAttachExtensions(sessionContext).ToList();
+			return allowed.Count > 0 ? allowed.Contains(extension.TrimStart('.'), StringComparer.OrdinalIgnoreCase) : !BlockedExtensions.Contains(extension);
 		}
 
 		public static byte[] ReadToEnd(Stream stream)
@@ -98,9 +104,9 @@ namespace DataLayer
 			string name = string.IsNullOrEmpty(attachment.Name) ? Path.GetFileName(fileName) : attachment.Name;
 			if (string.IsNullOrEmpty(attachment.URL) && !ValidateAttachmentType(name, attachment.SessionContext))
 			{
-				throw new AttachmentUserException(S._E("{0} has a restricted file extension. Please contact your System Administrator for a list of allowed file extensions for upload.", null, name));
+				throw new AttachmentUserException(S._E("{0} has a restricted file extension. Please contact your System Administrator for a list of allowed file extensions for upload.", name));
 			}
-			if (string.IsNullOrEmpty(objectId) || string.IsNullOrEmpty(objectType))
+			if (string.IsNullOrEmpty(objectId))
 			{
 				throw new AttachmentUserException(S._E("The object that the attachment belongs to is not given."));
 			}
@@ -158,7 +164,7 @@ namespace DataLayer
 		{
 			if (!ValidateAttachmentType(fileName, sessionContext))
 			{
-				throw new AttachmentUserException(S._E("{0} has a restricted file extension. Please contact your System Administrator for a list of allowed file extensions for upload.", null, fileName));
+				throw new AttachmentUserException(S._E("{0} has a restricted file extension. Please contact your System Administrator for a list of allowed file extensions for upload.", fileName));
 			}
 			using (var connection = new Connection(sessionContext))
 			{

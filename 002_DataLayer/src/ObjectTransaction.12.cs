@@ -27,13 +27,13 @@ namespace DataLayer
                                          ITableMetaData parentTable, IRelationshipMetaData rel)
     {
       // Try deleting the link relationship in one direction first, and if it doesn't exist, then try the other
-      if (!DeleteLinkRecordImpl(connection, id, parentId, rel.Direction == RelationshipDirection.Reversed,
+      if (!DeleteLinkRecordImpl(connection, id, parentId, rel.Direction == RelationshipDirection.Normal,
             rel.LinkTableName, rel.DesignerName, null, rel.LinkTableFieldMapping, table, parentTable))
       {
         if (string.Equals(table.TableRef, parentTable.TableRef, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(GetTableReference(table.TableRef), GetTableReference(parentTable.TableRef), StringComparison.OrdinalIgnoreCase))
         {
-          DeleteLinkRecordImpl(connection, parentId, id, rel.Direction == RelationshipDirection.Reversed, rel.LinkTableName,
+          DeleteLinkRecordImpl(connection, parentId, id, rel.Direction == RelationshipDirection.Normal, rel.LinkTableName,
                 rel.DesignerName, null, rel.LinkTableFieldMapping, table, parentTable);
         }
       }

@@ -105,10 +105,10 @@ namespace SaaS.WebUI.MetadataServices
                 OpType = opType,
                 ObjectId = objectId,
                 ObjectType = objectType,
-                ToLog = sessionContext != null && !ChangeLogger.IsValidationContext(sessionContext)
+                ToLog = sessionContext != null && !ChangeLogger.IsValidationContext(sessionContext) && !string.IsNullOrEmpty(objectType)
             };
 
-            if (state.ToLog && !string.IsNullOrEmpty(objectType))
+            if (state.ToLog)
             {
                 state.Bo = new DataAccess(sessionContext).GetBusinessObjectDefinition(objectType);
                 state.ToLog = state.Bo != null && IsConfigurationData(sessionContext, objectType);

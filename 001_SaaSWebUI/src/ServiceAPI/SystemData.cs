@@ -70,6 +70,9 @@ namespace SaaS.WebUI.ServiceAPI
 			cmdData.ObjectType = "Attachment#";
 			cmdData.ObjectId = attachmentInfo.ObjectRecId;
 			int fileSize = Convert.ToInt32(current.Request.InputStream.Length);
+			cmdData.fileData = new byte[fileSize];
+			// WCF has read the body already, which leaves the request's stream at its end: the file is read from its start
+			current.Request.InputStream.Position = 0;
 
 			current.Request.InputStream.Read(cmdData.fileData, 0, fileSize);
 

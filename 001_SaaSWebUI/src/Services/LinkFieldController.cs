@@ -26,7 +26,10 @@ namespace SaaS.WebUI.Services
             var linkTableRef = link != null ? link.LinkTableRef : p.tableRef;
             if (string.IsNullOrEmpty(gridName))
             {
-                gridName = linkTableRef;
+                var grid = MetadataUtils.FindByTableRef<IGridMetaData>(linkTableRef, _sessionContext);
+                if (grid == null)
+                    throw new Exception(string.Format(S._S("List is not found for table '{0}'."), linkTableRef));
+                gridName = grid.Name;
             }
 
             var gridParams = new GridParams

@@ -60,6 +60,16 @@ namespace SaaS.Tests.Records
 			Assert.Contains(tag + "Beta", Manufacturers(""));
 		}
 
+		[Fact]
+		public void WithoutAGridNameTheLinkedObjectsOwnListIsShown()
+		{
+			// FormService.GetLinkFieldSelectData, and GetLinkFieldSelectDataWithGridName for an abstract object's grid
+			Func<string, string> grid = tableRef => new LinkFieldController(_admin).GetLinkFieldSelectData(new LinkFieldSelectParams { tableRef = tableRef, controlFieldName = "RecId" }).gridName;
+			Assert.Equal("Incident.Grid", grid("Incident#"));
+			Assert.Equal("Profile.Grid", grid("Profile#Employee"));
+			Assert.Equal("List is not found for table 'Nope#'.", Assert.ThrowsAny<Exception>(() => grid("Nope#")).Message);
+		}
+
 		private List<string> GridSubjects(HEAT.WebUI.ClientObjectQuery.Query query) =>
 			new SaaS.WebUI.ClientData.ClientObjectQuery(new FixedSession { SessionContext = _admin }).Run(query, 0, 50).Data.Select(r => (string)r["f0"]).ToList();
 

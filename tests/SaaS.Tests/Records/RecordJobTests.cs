@@ -133,6 +133,16 @@ namespace SaaS.Tests.Records
 			// the resource view reads the change's CIs through the named relationship: the change is the link's source
 			Assert.Equal("[{\"id\":\"5838EDF3565465D2ADDC6484CFEEC458\",\"name\":\"PC-0001\",\"type\":\"Computer\"}]",
 				SaaS.WebUI.ResourceView.ResourceViewController.getCIResource(change, session));
+
+			// Save's op unlink (the CI under its change) removes that link row again
+			using (var transaction = new ObjectTransaction(session))
+			{
+				transaction.AddUnlink(true, "CI#Computer", pc, "Change#", change, string.Empty);
+				transaction.Execute(errors, new ExecuteAction(), new SaveAndActionResponse());
+				transaction.Commit();
+			}
+			Assert.False(errors.HasErrors(), errors.GetMessageText());
+			Assert.False(ObjectTransaction.IsLinked("Change#", "CI#Computer", change, pc, "", session));
 		}
 
 		[Fact]

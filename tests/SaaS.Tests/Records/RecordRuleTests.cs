@@ -58,6 +58,24 @@ namespace SaaS.Tests.Records
 			var response = SaveBatch.SaveDataExecuteAction(session, true, new Dictionary<string, SaveDataItem>(), ap, new ExecuteAction(), null, new List<PromptData>());
 
 			Assert.Equal("1", response.newObjectValues["F46F4DCACD45565A33E247E71CA7C932"]["Priority"]);
+
+			// Save.asmx without actualObjectType (ClientData.TakeAction): the change-log states come first, the type from the action
+			ap.FormParams.actualObjectType = null;
+			Dictionary<string, ChangeLogState> changeLog = null;
+			using (var connection = new Connection(session))
+			using (var update = new Update("Incident") { Connection = connection })
+			{
+				update.SetValue("Priority", "3");
+				update.AddWhere(r => r.tf["RecId"] == "F46F4DCACD45565A33E247E71CA7C932");
+				update.Execute();
+			}
+			SaaS.WebUI.MetadataServices.ChangeLogHelper.IsChangeLogRequired(session, ap.FormParams, ref changeLog);
+			response = SaveBatch.SaveDataExecuteAction(session, true, new Dictionary<string, SaveDataItem>(), ap, new ExecuteAction(), null, new List<PromptData>(), changeLog);
+			Assert.Null(response.errors);
+			Assert.Equal("1", response.newObjectValues["F46F4DCACD45565A33E247E71CA7C932"]["Priority"]);
+
+			// Workspace.asmx/EvalExpression: a function of the session
+			Assert.Equal("Admin", ExpressionFunction.EvalFunctionExpression("$(CurrentLoginId())", session));
 		}
 
 		[Fact]

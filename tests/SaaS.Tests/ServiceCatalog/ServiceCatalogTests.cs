@@ -50,6 +50,14 @@ namespace SaaS.Tests.ServiceCatalog
 				Assert.Equal("Editor 7", request.lstParameters.Single(p => p.strName == "SoftwareName").strValue);
 				Assert.Equal("latest", request.lstParameters.Single(p => p.strName == "Version").strValue);
 			}
+
+			// a form (OBTATECIntegration.SubmitRequest) names each parameter par-<its RecId>, a validated one's value record par-<RecId>-recId
+			var byRecId = Submit(SoftwareSubscription, new Dictionary<string, object> { { "par-9A000000000000000000000000000004", "Editor 8" },
+				{ "par-9A000000000000000000000000000004-recId", "" }, { "par-9A000000000000000000000000000005", "8.1" } });
+			Assert.True(byRecId.IsSuccess, byRecId.ErrorText);
+			var stored = byRecId.ServiceRequests[0].lstParameters;
+			Assert.Equal("Editor 8", stored.Single(p => p.strName == "SoftwareName").strValue);
+			Assert.Equal("8.1", stored.Single(p => p.strName == "Version").strValue);
 		}
 
 		[Fact]

@@ -54,5 +54,36 @@ namespace SaaS.Tests.Workspace
 			Assert.Throws<AttachmentUserException>(() => AttachmentsController.InsertAttachment(new AttachmentEntity { SessionContext = session }, InDatabase, null,
 				"setup.exe", "localhost", new MemoryStream(new byte[] { 0x4d, 0x5a }), SeededIncident, "Incident#"));
 		}
+
+		[Fact]
+		public void TheExtensionsAnAdministratorAllowsAreTheOnlyOnesStored()
+		{
+			var session = WorkspaceSession.Admin();
+			var admin = new SaaS.WebUI.src.AttachExtensionsController(session);
+			admin.AddAllowedAttachExtensions("v16z", session);
+			admin.AddAllowedAttachExtensions("exe", session);
+			try
+			{
+				Assert.True(AttachmentsController.ValidateAttachmentType("settings.V16Z", session));
+				Assert.True(AttachmentsController.ValidateAttachmentType("setup.exe", session));
+				Assert.Equal("notes.txt has a restricted file extension. Please contact your System Administrator for a list of allowed file extensions for upload.",
+					Assert.Throws<AttachmentUserException>(() => AttachmentsController.InsertAttachment(new AttachmentEntity { SessionContext = session }, InDatabase, null,
+						"notes.txt", "localhost", new MemoryStream(new byte[] { 0x41 }), SeededIncident, "Incident#")).Message);
+			}
+			finally
+			{
+				admin.RemoveAllowedAttachExtensions("v16z", session);
+				admin.RemoveAllowedAttachExtensions("exe", session);
+			}
+
+			// the admin UI's image upload names its object by id only (UploadAttachmentHandlers)
+			string id = AttachmentsController.InsertAttachment(new AttachmentEntity { SessionContext = session }, InDatabase, null, "logo.png", "localhost",
+				new MemoryStream(new byte[] { 0x89, 0x50 }), SeededIncident, string.Empty);
+			using (var connection = new Connection(session))
+			{
+				Assert.Equal("logo.png", AttachmentsController.GetAttachmentById(connection, id).Name);
+				AttachmentsController.DeleteAttachment(connection, InDatabase, id);
+			}
+		}
 	}
 }

@@ -18,6 +18,7 @@ namespace MetaDataDefinition.Revisions.R1
 
 		public ExpressionMetaData()
 		{
+			FieldRefs = new List<string>();
 		}
 
 		public ExpressionMetaData(ExpressionNode tree)

@@ -364,8 +364,18 @@ namespace HEAT.ServiceCatalog.Controllers
             if (offering == null)
                 return Failure("Subscription " + subscriptionId + " does not exist or is not active.");
 
-            var values = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
             var templateParams = offering.lstParamCategories.SelectMany(c => c.lstParameters).ToList();
+            var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in parameters ?? new Dictionary<string, object>())
+            {
+                // a form names a parameter par-<its RecId>, and the record id of a validated parameter's value par-<RecId>-recId (which no column keeps)
+                var byRecId = templateParams.FirstOrDefault(p => string.Equals(pair.Key, "par-" + p.strRecId, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(pair.Key, "par-" + p.strRecId + "-recId", StringComparison.OrdinalIgnoreCase));
+                if (byRecId == null)
+                    values[pair.Key] = pair.Value;
+                else if (!pair.Key.EndsWith("-recId", StringComparison.OrdinalIgnoreCase))
+                    values[byRecId.strName] = pair.Value;
+            }
             var unknown = values.Keys.Where(k => !templateParams.Any(p => string.Equals(p.strName, k, StringComparison.OrdinalIgnoreCase))).ToList();
             if (unknown.Count > 0)
                 return Failure("Unknown parameter(s) of " + offering.strName + ": " + string.Join(", ", unknown));
