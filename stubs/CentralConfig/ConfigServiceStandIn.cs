@@ -59,6 +59,12 @@ namespace CentralConfig.StandIn
 		public const string ConfigDatabaseKey = "StandIn.ConfigDatabase";
 		/// <summary>appSettings keys: the API base address of the landscape, and its asset-import endpoints as Type=QueryString pairs separated by ';'.</summary>
 		public const string UnoApiBaseUriKey = "StandIn.UnoApiBaseUri";
+		/// <summary>appSettings key: the landscape's hub web application; while it is set, the tenant belongs to the landscape (TenantConfig.UnoLandscape).</summary>
+		public const string UnoHubWebAppUriKey = "StandIn.UnoHubWebAppUri";
+		/// <summary>appSettings key prefix: a farm certificate by its id (GetFRSCertificateByID), "path;password", the PFX relative to the web root.</summary>
+		public const string FRSCertificateKeyPrefix = "StandIn.FRSCertificate.";
+		/// <summary>appSettings key: the OpenID clients of the tenant at the farm's embedded sign-in server, "id:secret:flow" separated by ';'.</summary>
+		public const string OpenIDClientsKey = "StandIn.OpenIDClients";
 		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
 		public const string NeuronsFieldsUrlKey = "StandIn.NeuronsFieldsURL";
 		/// <summary>appSettings key: the farm's module catalogue, modules separated by ';', each Name=ItemType:ItemName,... (item types of DataLayer.Modularization.TenantModuleItemType).</summary>
@@ -217,7 +223,15 @@ namespace CentralConfig.StandIn
 				SecondaryKeyExpirationTimeoutMinutes = ConfiguredSessionTimeout,
 				RequireEulaAcceptance = Setting(EulaFileKey) != null,
 				EnhancedSearchIndexButton = Setting("StandIn.EnhancedSearchIndexButton") == "true",
-				TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" }
+				TenantDbConfiguration = new TenantDbConfiguration { DefaultCurrency = Setting(DefaultCurrencyKey) ?? "USD" },
+				UnoLandscape = Setting(UnoHubWebAppUriKey) == null ? null : new UnoLandscape
+				{
+					HubWebAppURI = Setting(UnoHubWebAppUriKey),
+					APIBaseURI = Setting(UnoApiBaseUriKey),
+					// the landscape verifies the tokens of the farm's sign-in server, signed with the OIDC token signing certificate
+					JWTSignatureVerificationCertificate = FRSCertificateOf("OIDCTokenSigningCertificate") is FRSCertificate signing
+						? Convert.ToBase64String(new X509Certificate2(signing.Certificate, signing.CertificatePassword).RawData) : null
+				}
 			};
 		}
 
@@ -1097,7 +1111,21 @@ namespace CentralConfig.StandIn
 
 		public FRSCertificate GetFRSCertificateByID(string certificateId)
 		{
-			return null;
+			return FRSCertificateOf(certificateId);
+		}
+
+		/// <summary>The farm certificate of StandIn.FRSCertificate.&lt;id&gt; ("path;password"); null when none is set.</summary>
+		private static FRSCertificate FRSCertificateOf(string certificateId)
+		{
+			var setting = Setting(FRSCertificateKeyPrefix + certificateId);
+			if (setting == null)
+			{
+				return null;
+			}
+
+			var parts = setting.Split(new[] { ';' }, 2);
+			var path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, parts[0].StartsWith("~/") ? parts[0].Substring(2) : parts[0]));
+			return new FRSCertificate { Certificate = File.ReadAllBytes(path), CertificatePassword = parts.Length > 1 ? parts[1] : null };
 		}
 
 		public byte[] GetTenantPublicCertificate(string tenantId)
@@ -1423,19 +1451,28 @@ namespace CentralConfig.StandIn
 
 		#region OpenID Connect
 
+		/// <summary>An OpenID client of the tenant (StandIn.OpenIDClients): enabled, its secret and flow, all scopes, JWT access tokens.</summary>
 		public OpenIDClient GetOpenIDClient(string clientId)
 		{
-			return null;
+			return (Setting(OpenIDClientsKey) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+				.Select(c => c.Trim().Split(new[] { ':' }, 3)).Where(c => c.Length == 3 && c[0] == clientId)
+				.Select(c => new OpenIDClient
+				{
+					ClientId = c[0], ClientName = c[0], ISMTenantId = TenantId, Enabled = true, Flow = c[2], AllowAccessToAllScopes = true,
+					AccessTokenType = "Jwt", ClientSecrets = new[] { new OpenIDSecret { Value = c[1] } }
+				}).FirstOrDefault();
 		}
 
 		public string[] GetOpenIDClientsForISMTenant(string tenantId)
 		{
-			return new string[0];
+			return IsTenant(tenantId)
+				? (Setting(OpenIDClientsKey) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim().Split(':')[0]).ToArray()
+				: new string[0];
 		}
 
 		public string GetISMTenantForOpenIDClient(string clientId)
 		{
-			return null;
+			return GetOpenIDClient(clientId) == null ? null : TenantId;
 		}
 
 		/// <summary>The named fields of the user's identity record (Profile, or the identity store where it exists), as text.</summary>

@@ -36,9 +36,10 @@ namespace SaaS.WebUI.Management
             return requestUri == null ? null : GetIdByHostName(requestUri.DnsSafeHost);
         }
 
+        /// <summary>The tenant of a host name; a port that the request's Host carries names none.</summary>
         public static string GetIdByHostName(string hostName)
         {
-            return string.IsNullOrEmpty(hostName) ? null : hostName.ToLowerInvariant();
+            return string.IsNullOrEmpty(hostName) ? null : hostName.Split(':')[0].ToLowerInvariant();
         }
 
         public static List<string> GetAllApplicationIds()

@@ -97,7 +97,8 @@ namespace SaaS.Tests.Admin
 			var logins = Config.GetUserExternalLogins(Tenant, "User1", ExternalAuthenticationType.SAML);
 
 			Assert.Equal("user1@idp.test TestIdp", string.Join(";", logins.Select(l => l.LoginId + " " + l.ProviderName)));
-			Assert.Empty(Config.GetUserExternalLogins(Tenant, "User1", ExternalAuthenticationType.OpenID));
+			Assert.Equal("http://127.0.0.1:8198/openid/user1 TestOpenId",
+				string.Join(";", Config.GetUserExternalLogins(Tenant, "User1", ExternalAuthenticationType.OpenID).Select(l => l.LoginId + " " + l.ProviderName)));
 		}
 
 		[Fact]

@@ -64,6 +64,35 @@ namespace SaaS.Tests.Session
 		}
 
 		[Fact]
+		public async Task BearerAndBrowserRequestsGoOnToWhatTheApplicationMapsAfterTheSignIn()
+		{
+			var reached = new List<string>();
+			var app = new AppBuilder();
+			app.Properties["security.DataProtectionProvider"] = (Func<string[], Tuple<Func<byte[], byte[]>, Func<byte[], byte[]>>>)(
+				purposes => Tuple.Create<Func<byte[], byte[]>, Func<byte[], byte[]>>(b => b, b => b));
+			HeatOwinAuthBuilder.Register(app, new HeatOwinOptions
+			{
+				AuthorityUrlFactory = r => Authority,
+				BearerAuth = new InitBearerSessionOptions { SignatureVerificationCertificateFactory = r => Certificate() },
+				Cookies = new InitCookieSessionOptions()
+			});
+			app.Map("/OIDC", oidc => oidc.Run(c => { reached.Add(c.Request.User?.Identity?.Name ?? "browser"); return Task.FromResult(0); }));
+			var run = (Func<IDictionary<string, object>, Task>)app.Build(typeof(Func<IDictionary<string, object>, Task>));
+			foreach (var authorization in new[] { "Bearer " + Token(Certificate()), null })
+			{
+				var context = new OwinContext();
+				context.Request.Method = "GET";
+				context.Request.Path = new Microsoft.Owin.PathString("/OIDC/ForgotPassword");
+				context.Request.Headers["Authorization"] = authorization;
+				context.Environment["server.OnSendingHeaders"] = (Action<Action<object>, object>)((callback, state) => { }); // as the host gives the cookie middleware
+				context.Response.Body = new MemoryStream();
+				await run(context.Environment);
+			}
+
+			Assert.Equal(new[] { "Admin", "browser" }, reached);
+		}
+
+		[Fact]
 		public async Task BearerTokenOfTheIdentityServerSignsInAndIsTheAccessToken()
 		{
 			string token = Token(Certificate());

@@ -23,6 +23,12 @@ namespace SaaS.Tests.Sso
 			Assert.Contains("openid.mode=checkid_setup", url);
 			Assert.Contains("openid.claimed_id=" + Uri.EscapeDataString("http://op.test/id/user1"), url);
 			Assert.Contains("openid.return_to=" + Uri.EscapeDataString("http://localhost/Handlers/Sso/OpenIdAuthenticationResultHandler.ashx?appId=localhost"), url);
+
+			// without the user's identifier the user chooses the identity at the provider
+			var anonymous = new SsoLoginParameters("localhost", 0, "Etc/UTC", "/", null, new SsoLogin(null, "TestOpenId"), "/Login.aspx", false, null, false, false);
+			url = OpenIdProvider.Instance.RedirectToProviderPage(new OpenIdProviderRecord { Name = "TestOpenId", Url = "http://op.test/openid" }, anonymous, "s2",
+				new HEAT.Legacy.Authentication.Sso.Logging.DebugErrorLogImpl(), context);
+			Assert.Contains("openid.claimed_id=" + Uri.EscapeDataString("http://specs.openid.net/auth/2.0/identifier_select"), url);
 		}
 
 		[Fact]

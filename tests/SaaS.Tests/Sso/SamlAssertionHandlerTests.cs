@@ -31,12 +31,13 @@ namespace SaaS.Tests.Sso
 		}
 
 		[Fact]
-		public void TamperedOrExpiredAssertionIsRefused()
+		public void TamperedExpiredOrFailedAssertionIsRefused()
 		{
 			var tampered = SignedResponse("jdoe@idp.test", DateTime.UtcNow).Replace("SessionIndex=\"s1\"", "SessionIndex=\"s2\"");
 			var expired = SignedResponse("jdoe@idp.test", DateTime.UtcNow.AddHours(-2));
+			var failedAtIdp = SignedResponse("jdoe@idp.test", DateTime.UtcNow, "Responder");
 
-			foreach (var response in new[] { tampered, expired })
+			foreach (var response in new[] { tampered, expired, failedAtIdp })
 			{
 				var actions = new IdpServerActions();
 				new SamlAssertionHandler(actions).ProcessAuthResponse(Post(response));
@@ -56,13 +57,13 @@ namespace SaaS.Tests.Sso
 			return context;
 		}
 
-		private static string SignedResponse(string nameId, DateTime issued)
+		private static string SignedResponse(string nameId, DateTime issued, string status = "Success")
 		{
 			var doc = new XmlDocument { PreserveWhitespace = true };
 			doc.LoadXml(
 				"<samlp:Response xmlns:samlp=\"urn:oasis:names:tc:SAML:2.0:protocol\" xmlns:saml=\"urn:oasis:names:tc:SAML:2.0:assertion\" ID=\"_r1\" Version=\"2.0\">" +
 				"<saml:Issuer>https://idp.test/</saml:Issuer>" +
-				"<samlp:Status><samlp:StatusCode Value=\"urn:oasis:names:tc:SAML:2.0:status:Success\"/></samlp:Status>" +
+				"<samlp:Status><samlp:StatusCode Value=\"urn:oasis:names:tc:SAML:2.0:status:" + status + "\"/></samlp:Status>" +
 				"<saml:Assertion ID=\"_a1\" Version=\"2.0\"><saml:Issuer>https://idp.test/</saml:Issuer>" +
 				"<saml:Subject><saml:NameID>" + nameId + "</saml:NameID></saml:Subject>" +
 				"<saml:Conditions NotBefore=\"" + XmlConvert.ToString(issued.AddMinutes(-1), XmlDateTimeSerializationMode.Utc) +

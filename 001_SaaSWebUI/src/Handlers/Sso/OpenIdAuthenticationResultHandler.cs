@@ -107,8 +107,7 @@ namespace SaaS.WebUI.Handlers.Sso
                                     {
                                         // No profile is linked yet; create one unless a profile
                                         // with this email address already exists.
-                                        Management.ManagementInstance.AuthenticateAPI(appId, true);
-                                        SessionContext userContext = new SessionContext(httpContext);
+                                        SessionContext userContext = new SessionContext(Management.ManagementInstance.AuthenticateAPI(appId, true), httpContext);
                                         if (new IdentityStore(userContext).Exists && ExternalEmailFromOpenId(userContext, email))
                                         {
                                             var mess = "OpenId authentication failed for username {0} (ignored); reason is email address already exists.";

@@ -47,7 +47,7 @@ namespace DALSATIA.Owin.Saml
             var statusCode = (root.SelectSingleNode("samlp:Status/samlp:StatusCode", ns) as XmlElement)?.GetAttribute("Value");
             if (!string.IsNullOrEmpty(statusCode) && statusCode != SuccessStatus)
             {
-                logger?.LogDebug("Parsing response", "Identity provider returned status {0}", statusCode);
+                throw new InvalidOperationException(string.Format("Identity provider returned status {0}", statusCode));
             }
 
             bool encrypted = false;

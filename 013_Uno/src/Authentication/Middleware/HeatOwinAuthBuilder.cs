@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using Microsoft.Owin;
 using Microsoft.Owin.Security.Cookies;
 using Owin;
@@ -20,14 +22,14 @@ namespace Uno.Authentication.Middleware
             AuthConfig = new HeatOwinAuthConfig(options, new AccessTokenClient(options));
 
             // calls with a bearer token of the identity server (OAuth flow) are signed in by the token alone
-            app.MapWhen(IsBearerRequest, oauth =>
+            UseWhen(app, IsBearerRequest, oauth =>
             {
                 oauth.Use<BearerSessionMiddleware>(options);
                 options.RegisterForOAuthFlow?.Invoke(oauth);
             });
 
             // browser requests (OIDC flow) keep their identity in the session cookie
-            app.MapWhen(c => !IsBearerRequest(c), oidc =>
+            UseWhen(app, c => !IsBearerRequest(c), oidc =>
             {
                 var cookies = new CookieAuthenticationOptions
                 {
@@ -43,6 +45,26 @@ namespace Uno.Authentication.Middleware
                 }
                 oidc.UseCookieAuthentication(cookies);
                 options.RegisterForOidcFlow?.Invoke(oidc);
+            });
+        }
+
+        /// <summary>
+        /// Runs the branch for the requests that the predicate picks and then goes on with the rest of the application's
+        /// pipeline (such as the sign-in server mapped after it), as every other request does.
+        /// </summary>
+        private static void UseWhen(IAppBuilder app, Func<IOwinContext, bool> predicate, Action<IAppBuilder> configuration)
+        {
+            const string NextKey = "heat.owin.UseWhen.next";
+            var branch = app.New();
+            configuration(branch);
+            branch.Run(c => ((Func<Task>)c.Environment[NextKey])());
+            var branchApp = (Func<IDictionary<string, object>, Task>)branch.Build(typeof(Func<IDictionary<string, object>, Task>));
+            app.Use((context, next) =>
+            {
+                if (!predicate(context))
+                    return next();
+                context.Environment[NextKey] = next;
+                return branchApp(context.Environment);
             });
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using IdentityServer3.Core.Configuration;
+using IdentityServer3.Core.Extensions;
 using IdentityServer3.Core.Models;
 
 namespace IdentityServer3.Core.Services.Default
@@ -30,7 +31,7 @@ namespace IdentityServer3.Core.Services.Default
 
 		public virtual async Task<Token> CreateIdentityTokenAsync(TokenCreationRequest request)
 		{
-			var token = new Token("id_token") { Client = request.Client, Lifetime = request.Client == null ? 300 : request.Client.IdentityTokenLifetime };
+			var token = new Token("id_token") { Client = request.Client, Lifetime = request.Client == null ? 300 : request.Client.IdentityTokenLifetime, Issuer = IssuerUri };
 			token.Audience = request.Client == null ? null : request.Client.ClientId;
 			token.Claims.AddRange(await GetClaimsAsync(request, true));
 			return token;
@@ -38,7 +39,8 @@ namespace IdentityServer3.Core.Services.Default
 
 		public virtual async Task<Token> CreateAccessTokenAsync(TokenCreationRequest request)
 		{
-			var token = new Token("access_token") { Client = request.Client, Lifetime = request.Client == null ? 3600 : request.Client.AccessTokenLifetime };
+			var token = new Token("access_token") { Client = request.Client, Lifetime = request.Client == null ? 3600 : request.Client.AccessTokenLifetime, Issuer = IssuerUri };
+			token.Audience = token.Issuer == null ? null : token.Issuer + "/resources";
 			token.Claims.AddRange(await GetClaimsAsync(request, false));
 			return token;
 		}
@@ -63,6 +65,16 @@ namespace IdentityServer3.Core.Services.Default
 			}
 
 			return await _signingService.SignTokenAsync(token);
+		}
+
+		/// <summary>The issuer: the options' IssuerUri, else the base address of the request's identity server.</summary>
+		private string IssuerUri
+		{
+			get
+			{
+				return _options != null && _options.IssuerUri != null ? _options.IssuerUri
+					: _owinEnvironmentService == null ? null : _owinEnvironmentService.Environment.GetIdentityServerBaseUrl().TrimEnd('/');
+			}
 		}
 
 		private async Task<IEnumerable<Claim>> GetClaimsAsync(TokenCreationRequest request, bool identity)

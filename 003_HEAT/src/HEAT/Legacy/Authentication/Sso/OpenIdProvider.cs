@@ -19,7 +19,9 @@ namespace HEAT.Legacy.Authentication.Sso
         public string RedirectToProviderPage(SsoProviderRecord providerInfo,
             SsoLoginParameters p, string relayState, ISsoLogger logger, HttpContext context)
         {
-            var loginId = p.IdpInitiatedLogin ? providerInfo.Url : p.AuthInfo.LoginId;
+            // without the user's own identifier the provider's URL is the identifier (an OP identifier): the user chooses the identity there
+            var loginId = p.IdpInitiatedLogin || string.IsNullOrEmpty(p.AuthInfo.LoginId) ? providerInfo.Url : p.AuthInfo.LoginId;
+            string identity = loginId == providerInfo.Url ? "http://specs.openid.net/auth/2.0/identifier_select" : loginId;
 
             var fullReturnUrl = p.ReturnUrl;
             if (!string.IsNullOrEmpty(fullReturnUrl))
@@ -33,8 +35,8 @@ namespace HEAT.Legacy.Authentication.Sso
             string realm = UrlResolver.ResolveServerUrl(context.Request, "~/");
             string queryString = "openid.ns=" + Uri.EscapeDataString("http://specs.openid.net/auth/2.0")
                 + "&openid.mode=checkid_setup"
-                + "&openid.claimed_id=" + Uri.EscapeDataString(loginId)
-                + "&openid.identity=" + Uri.EscapeDataString(loginId)
+                + "&openid.claimed_id=" + Uri.EscapeDataString(identity)
+                + "&openid.identity=" + Uri.EscapeDataString(identity)
                 + "&openid.return_to=" + Uri.EscapeDataString(returnTo)
                 + "&openid.realm=" + Uri.EscapeDataString(realm)
                 + "&openid.ns.ax=" + Uri.EscapeDataString("http://openid.net/srv/ax/1.0")
