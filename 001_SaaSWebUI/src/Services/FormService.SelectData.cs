@@ -15,7 +15,7 @@ namespace SaaS.WebUI.Services
       {
          var gridParams = new GridParams
          {
-            GridDefName = !string.IsNullOrEmpty(gridName) ? gridName : (!string.IsNullOrEmpty(p.gridName) ? p.gridName : p.tableRef),
+            GridDefName = !string.IsNullOrEmpty(gridName) ? gridName : (!string.IsNullOrEmpty(p.gridName) ? p.gridName : GridNameOf(p.tableRef, sessionContext)),
             PageSize = pageSize > 0 ? pageSize : DefaultSelectPageSize,
             StartRow = 0
          };
@@ -31,7 +31,7 @@ namespace SaaS.WebUI.Services
          HEAT.Form.FormServiceController.ValidationDisplayValueFields displayValueFields, ISessionContext sessionContext, List<SearchCondition> condition)
       {
          if (string.IsNullOrEmpty(gridName))
-            gridName = linkTableRef;
+            gridName = GridNameOf(linkTableRef, sessionContext);
 
          var query = condition != null ? new List<SearchCondition>(condition) : new List<SearchCondition>();
          if (!string.IsNullOrEmpty(p.searchValue) && p.linkFieldSelectMode != LinkFieldSelectMode.AdvancedSearch && displayValueFields != null)
@@ -65,6 +65,13 @@ namespace SaaS.WebUI.Services
             gridData = new GridData2(gridParams, sessionContext).GetRows(),
             validationDisplayValueFields = displayValueFields
          };
+      }
+
+      // the object's own list, as the select dialogs find it when they name none
+      private static string GridNameOf(string tableRef, ISessionContext sessionContext)
+      {
+         var grid = MetadataUtils.FindByTableRef<IGridMetaData>(tableRef, sessionContext);
+         return grid != null ? grid.Name : tableRef;
       }
 
       private static object GetValidationRecLocalizedValues(string tableRef, string validatedFieldRef, string objectId, ISessionContext sessionContext)
