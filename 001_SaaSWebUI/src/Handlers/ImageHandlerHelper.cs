@@ -11,6 +11,10 @@ namespace SaaS.WebUI.handlers
 {
     public static class ImageHandlerHelper
     {
+        // Mono's System.Drawing (libgdiplus) lays text out with Pango, which is not thread-safe: two requests drawing text
+        // at once end the process (SIGSEGV in libpangocairo), so text is drawn by one thread at a time
+        public static readonly object TextLock = new object();
+
         public static byte[] TransformImage(byte[] data, Size reqSize)
         {
             var maxWidth  = reqSize.Width;
@@ -281,7 +285,7 @@ namespace SaaS.WebUI.handlers
             using (var gfx = Graphics.FromImage(bitmap))
             {
                 gfx.Clear(Color.White);
-                PlaceText(S._S("No image"), gfx, width, height);
+                lock (TextLock) PlaceText(S._S("No image"), gfx, width, height);
                 var ms = new MemoryStream();
                 bitmap.Save(ms, ImageFormat.Png);
                 ms.Close();

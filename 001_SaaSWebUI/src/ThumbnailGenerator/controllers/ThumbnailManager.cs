@@ -180,7 +180,7 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
                         sfmt.LineAlignment = StringAlignment.Center;
                         Font font = new Font("Arial",12, FontStyle.Regular);
                         Brush brush = new SolidBrush(Color.FromArgb((0x99),(0x99),(0x99)));
-                        g.DrawString(Message, font, brush, new RectangleF(20, 0, 160, 200), sfmt);
+                        lock (SaaS.WebUI.handlers.ImageHandlerHelper.TextLock) g.DrawString(Message, font, brush, new RectangleF(20, 0, 160, 200), sfmt);
                         brush.Dispose();
                         font.Dispose();
                     }
