@@ -11,6 +11,9 @@ mcs -nologo -target:library -out:"$out/XspTlsShim.dll" "$here/XspTlsShim.cs"
 mcs -nologo -r:"$CECIL" -out:"$out/PatchXsp.exe" "$here/PatchXsp.cs"
 MONO_PATH=$(dirname "$CECIL") mono "$out/PatchXsp.exe" /usr/lib/mono/4.5/xsp4.exe "$out/xsp4.exe"
 rm -f "$out/PatchXsp.exe"
+# An exception that Mono's WCF throws on its own listener thread (a REST .svc POST without a Content-Type or body) would
+# end the process, which, unlike IIS, nothing starts again: keep serving, as .NET 1.x's policy did.
+printf '<?xml version="1.0" encoding="utf-8"?>\n<configuration>\n  <runtime>\n    <legacyUnhandledExceptionPolicy enabled="true" />\n  </runtime>\n</configuration>\n' > "$out/xsp4.exe.config"
 cat > "$out/xsp4" <<'EOS'
 #!/bin/sh
 # MONO_PATH is searched before the GAC, so the patched xsp4.exe is also what xsp loads into the app's AppDomain.

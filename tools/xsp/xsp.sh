@@ -11,7 +11,7 @@ OUT="$here/out"; PIDF="$OUT/xsp-$PORT.pid"; LOG="$OUT/xsp-$PORT.log"
 case "$1" in
 start)
   "$here/../db/db.sh" start "$(sed -n 's/.*"StandIn.ConnectionString".*Port=\([0-9]*\).*/\1/p' "$ROOT/web.config")" || exit 1
-  [ -x "$OUT/xsp4" ] || "$here/make-xsp4.sh" "$OUT" || exit 1
+  { [ -x "$OUT/xsp4" ] && [ -f "$OUT/xsp4.exe.config" ]; } || "$here/make-xsp4.sh" "$OUT" || exit 1
   mkdir -p "$ROOT/App_Data"
   # --applications with an absolute path (else "/" is the current directory); --nonstop (no terminal)
   MONO_IOMAP=all nohup "$OUT/xsp4" --port "$PORT" --address 127.0.0.1 --root "$ROOT" --applications "/:$ROOT" \

@@ -78,6 +78,12 @@ namespace SaaS.Tests.Escalation
 			var request = SystemWebContext.Create("http://localhost/AppSetup/Services/EscalationSchedule.asmx/UpdateEscalationData", "", System.IO.TextWriter.Null);
 			request.Items[SaaS.WebUI.ContextConst.SessionContext] = SaaS.Tests.Admin.AdminSession.Admin();
 			System.Web.HttpContext.Current = request;
+			// the web configuration system that an earlier System.Web test installed reads the request's web root
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
 			try
 			{
 				SaaS.WebUI.AppSetup.EscalationScheduleReaderWriter.SaveEscalations(new[]
@@ -89,7 +95,12 @@ namespace SaaS.Tests.Escalation
 					}
 				});
 			}
-			finally { System.Web.HttpContext.Current = null; }
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
 
 			var child = Assert.Single(schedules.GetSchedulesByParentId(topId));
 			Assert.Equal("3", child.FieldValue);

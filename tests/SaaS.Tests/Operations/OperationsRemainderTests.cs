@@ -79,6 +79,15 @@ namespace SaaS.Tests.Operations
 				Assert.True(table.Fields.Remove("OpsRack"));
 				Meta.Writable.Update(table, session);
 			}
+			// the CI tables' named relationships (the CI map's, a change's CIs) outlive the updates of tables that carry no Rel2
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_def_relationships");
+				query.AddFields("DesignerName");
+				query.AddWhere(r => r.tf["DesignerName"] == "CINamedRel" || r.tf["DesignerName"] == "CIAssociatedChange");
+				Assert.Equal(2, query.ToList().Count);
+			}
 		}
 
 		[Fact]

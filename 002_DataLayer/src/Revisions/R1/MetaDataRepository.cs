@@ -1743,10 +1743,11 @@ namespace DataLayer.Revisions.R1
             }
 
             // a table's own named relationships (Rel2) are kept in Bradalin_def_relationships, whence LoadNamedRelationships reads
-            // them back (for this table and the tables at their other ends) and Delete removes them with the table
+            // them back (for this table and the tables at their other ends) and Delete removes them with the table; a table that
+            // carries no Rel2 (a writable Get reads none) keeps the ones stored
             private static void SaveNamedRelationships(TableMetaData tableMeta, ITableMetaData oldTableMeta, ISessionContext session, IConnection connection)
             {
-                if (tableMeta?.Rel2 == null)
+                if (tableMeta?.Rel2 == null || tableMeta.Rel2.Count == 0)
                     return;
                 var own = MetadataUtils.GetLocalRelationships(tableMeta, session);
                 if (own.Count == 0)
