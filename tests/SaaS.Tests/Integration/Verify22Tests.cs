@@ -39,6 +39,11 @@ namespace SaaS.Tests.Integration
 				var computers = service.QueryCIComputer(null, 1, 50, "").data.Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
 				Assert.Contains(computers, c => (string)c["Name"] == "PC-0001");
 				Assert.All(computers, c => Assert.Equal("Computer", c["CIType"]));
+				// the DSM client's array conditions, as Mono's JSON hands them to the web method (ArrayList)
+				var owned = new System.Collections.Generic.Dictionary<string, object> { ["Owners"] = new System.Collections.ArrayList { "User1" } };
+				var usersComputers = service.QueryCIComputer(owned, 1, 50, "").data.Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
+				Assert.Contains(usersComputers, c => (string)c["Name"] == "PC-0001");
+				Assert.All(usersComputers, c => Assert.Equal("User1", c["Owner"]));
 			}
 			finally
 			{

@@ -221,7 +221,7 @@ namespace SaaS.WebUI.DSMConfig.services
                             {
                                 continue;
                             }
-                            object[] types = dic[key] as object[];
+                            object[] types = dic[key] as object[] ?? (dic[key] as System.Collections.ArrayList)?.ToArray(); // Mono's JSON reads an array as ArrayList
                             selectedTypes = new string[types.Length];
                             for (int i = 0; i < types.Length; i++)
                             {
@@ -238,7 +238,7 @@ namespace SaaS.WebUI.DSMConfig.services
                             {
                                 continue;
                             }
-                            object[] owners = dic[key] as object[];
+                            object[] owners = dic[key] as object[] ?? (dic[key] as System.Collections.ArrayList)?.ToArray();
                             for (int i = 0; i < owners.Length; i++)
                             {
                                 var c = owners[i];
@@ -250,7 +250,7 @@ namespace SaaS.WebUI.DSMConfig.services
                             {
                                 continue;
                             }
-                            object[] units = dic[key] as object[];
+                            object[] units = dic[key] as object[] ?? (dic[key] as System.Collections.ArrayList)?.ToArray();
                             for (int i = 0; i < units.Length; i++)
                             {
                                 var c = units[i];
@@ -275,7 +275,7 @@ namespace SaaS.WebUI.DSMConfig.services
                             {
                                 continue;
                             }
-                            object[] recIds = dic[key] as object[];
+                            object[] recIds = dic[key] as object[] ?? (dic[key] as System.Collections.ArrayList)?.ToArray();
                             for (int i = 0; i < recIds.Length; i++)
                             {
                                 var c = recIds[i];
