@@ -1,4 +1,4 @@
-// Stands in for the tenant's OpenID Connect sign-in server (provider TestOidc, appSetting OidcStandIn.Url, 127.0.0.1:8198): authorize asks only a user name (no password check), token turns the code into an RS256 id_token for the clients of OidcStandIn.Clients, jwks publishes the key made at start, logout redirects back.
+// Stands in for the tenant's OpenID Connect sign-in server (provider TestOidc, appSetting OidcStandIn.Url, 127.0.0.1:8198): authorize asks only a user name (no password check), token turns the code into an RS256 id_token and an access token for the clients of OidcStandIn.Clients, userinfo answers the user of an access token, jwks publishes the key made at start, logout redirects back.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
@@ -24,6 +24,8 @@ namespace OidcProviderStandIn
 		private static readonly string KeyId = Guid.NewGuid().ToString("N").Substring(0, 16);
 		// code -> the authorize request's client_id, redirect_uri, nonce and the user named
 		private static readonly ConcurrentDictionary<string, NameValueCollection> Codes = new ConcurrentDictionary<string, NameValueCollection>();
+		// access token -> the user it was issued for
+		private static readonly ConcurrentDictionary<string, string> AccessTokens = new ConcurrentDictionary<string, string>();
 
 		public void Init(HttpApplication application)
 		{
@@ -129,7 +131,23 @@ namespace OidcProviderStandIn
 					var handler = new JwtSecurityTokenHandler { SetDefaultTimesOnTokenCreation = false };
 					string idToken = handler.WriteToken(handler.CreateJwtSecurityToken(ConfigurationManager.AppSettings["OidcStandIn.Issuer"] ?? "https://oidc.test/", grant["client_id"],
 						claims, now, now.AddMinutes(10), now, new SigningCredentials(new RsaSecurityKey(Key) { KeyId = KeyId }, SecurityAlgorithms.RsaSha256)));
-					body = JsonConvert.SerializeObject(new { access_token = Guid.NewGuid().ToString("N"), token_type = "Bearer", expires_in = 600, id_token = idToken });
+					string accessToken = Guid.NewGuid().ToString("N");
+					AccessTokens[accessToken] = grant["user"];
+					body = JsonConvert.SerializeObject(new { access_token = accessToken, token_type = "Bearer", expires_in = 600, id_token = idToken });
+				}
+			}
+			else if (path == "/userinfo")
+			{
+				string token = (request.Headers["Authorization"] ?? string.Empty).StartsWith("Bearer ", StringComparison.Ordinal) ? request.Headers["Authorization"].Substring(7) : query["access_token"];
+				string user;
+				if (token == null || !AccessTokens.TryGetValue(token, out user))
+				{
+					status = 401;
+					body = "{\"error\":\"invalid_token\"}";
+				}
+				else
+				{
+					body = JsonConvert.SerializeObject(new { sub = user, email = user });
 				}
 			}
 			else if (path == "/jwks")

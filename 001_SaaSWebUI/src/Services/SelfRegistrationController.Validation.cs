@@ -56,7 +56,7 @@ namespace SaaS.WebUI.Services
             }
         }
 
-        private static string GetRoleId(IConnection connection, string role)
+        internal static string GetRoleId(IConnection connection, string role)
         {
             string roleName = (role ?? string.Empty).Trim();
             using (var query = new Query { Connection = connection })

@@ -157,7 +157,7 @@ public static partial class SelfRegistrationController
         return wasUserCreated;
     }
 
-    private static SelfRegistrationSettings GetSelfRegistrationSettings(IConnection connection)
+    internal static SelfRegistrationSettings GetSelfRegistrationSettings(IConnection connection)
     {
         Query myQuery = new Query();
         myQuery.Connection = connection;

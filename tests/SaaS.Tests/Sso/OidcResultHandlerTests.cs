@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Oidc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.IdentityModel.Tokens;
@@ -174,6 +175,9 @@ namespace SaaS.Tests.Sso
 			};
 
 			public string[] GetIdentityInitiatedProviderNames(string tenantId) => new[] { "oidc" };
+
+			public HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger)
+				=> new HeatUserLookupResult { Provider = providerInfo };
 		}
 	}
 }

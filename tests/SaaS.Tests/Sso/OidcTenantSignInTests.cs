@@ -10,6 +10,7 @@ using System.Threading;
 using CentralConfig.Contract;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Oidc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.IdentityModel.Tokens;
@@ -100,6 +101,9 @@ namespace SaaS.Tests.Sso
 			public SsoProviderRecord GetAuthProviderByName(string tenantId, string providerName) => program.GetAuthProviderByName(tenantId, providerName);
 
 			public string[] GetIdentityInitiatedProviderNames(string tenantId) => program.GetIdentityInitiatedProviderNames(tenantId);
+
+			public HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger)
+				=> program.AutoProvisionUser(tenantId, externalLoginId, provisioningInfo, providerInfo, logger);
 		}
 	}
 }

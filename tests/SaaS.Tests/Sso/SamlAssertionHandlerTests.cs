@@ -8,6 +8,7 @@ using System.Xml;
 using CentralConfig.Contract;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Saml;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
@@ -103,6 +104,9 @@ namespace SaaS.Tests.Sso
 				=> new SamlProviderRecord { Name = "idp", ProviderType = ExternalAuthenticationType.Saml2, Url = "https://idp.test/", Certificate = IdpCertificate.RawData };
 
 			public string[] GetIdentityInitiatedProviderNames(string tenantId) => new[] { "idp" };
+
+			public HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger)
+				=> new HeatUserLookupResult { Provider = providerInfo };
 
 			public SignedString DecryptXmlSymmetricKey(string appId, string keyAlgorithm, byte[] cipherValue) => throw new NotSupportedException();
 

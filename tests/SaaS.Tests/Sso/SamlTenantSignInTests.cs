@@ -9,6 +9,7 @@ using System.Xml;
 using CentralConfig.Contract;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Saml;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
@@ -31,6 +32,22 @@ namespace SaaS.Tests.Sso
 
 			Assert.Equal("User1", actions.SessionLoginId);
 			Assert.Equal("/Login.aspx?NoDefaultProvider=True", url); // site-relative, not file:///Login.aspx as Mono parses "/Login.aspx"
+		}
+
+		[Fact]
+		public void ResponseOfAnUnknownUserWithEmailAndNamesProvisionsTheUser()
+		{
+			string email = "new" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@idp.test";
+			string claims = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/";
+			var actions = new TenantServerActions();
+			// the start's farm management (Global.Application_Start), through which the program's server actions reach the tenant
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			new SamlAssertionHandler(actions).ProcessAuthResponse(Post(SignedResponse(email, IdpKey(),
+				"<saml:AttributeStatement><saml:Attribute Name=\"" + claims + "emailaddress\"><saml:AttributeValue>" + email + "</saml:AttributeValue></saml:Attribute>" +
+				"<saml:Attribute Name=\"" + claims + "givenname\"><saml:AttributeValue>New</saml:AttributeValue></saml:Attribute>" +
+				"<saml:Attribute Name=\"" + claims + "surname\"><saml:AttributeValue>User</saml:AttributeValue></saml:Attribute></saml:AttributeStatement>")));
+
+			Assert.Equal(email, actions.SessionLoginId);
 		}
 
 		[Fact]
@@ -113,7 +130,7 @@ namespace SaaS.Tests.Sso
 			return new X509Certificate2(Path.Combine(Folder, "idp-test.pfx"), "test", X509KeyStorageFlags.Exportable).PrivateKey;
 		}
 
-		private static string SignedResponse(string nameId, AsymmetricAlgorithm key)
+		private static string SignedResponse(string nameId, AsymmetricAlgorithm key, string attributeStatement = "")
 		{
 			var now = DateTime.UtcNow;
 			var doc = new XmlDocument { PreserveWhitespace = true };
@@ -125,7 +142,7 @@ namespace SaaS.Tests.Sso
 				"<saml:Subject><saml:NameID>" + nameId + "</saml:NameID></saml:Subject>" +
 				"<saml:Conditions NotBefore=\"" + XmlConvert.ToString(now.AddMinutes(-1), XmlDateTimeSerializationMode.Utc) +
 				"\" NotOnOrAfter=\"" + XmlConvert.ToString(now.AddMinutes(10), XmlDateTimeSerializationMode.Utc) + "\"/>" +
-				"<saml:AuthnStatement SessionIndex=\"s1\"/></saml:Assertion></samlp:Response>");
+				"<saml:AuthnStatement SessionIndex=\"s1\"/>" + attributeStatement + "</saml:Assertion></samlp:Response>");
 
 			var assertion = (XmlElement)doc.GetElementsByTagName("Assertion", "urn:oasis:names:tc:SAML:2.0:assertion")[0];
 			var signedXml = new SignedXml(assertion) { SigningKey = key };
@@ -166,6 +183,9 @@ namespace SaaS.Tests.Sso
 			public SsoProviderRecord GetAuthProviderByName(string tenantId, string providerName) => program.GetAuthProviderByName(tenantId, providerName);
 
 			public string[] GetIdentityInitiatedProviderNames(string tenantId) => program.GetIdentityInitiatedProviderNames(tenantId);
+
+			public HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger)
+				=> program.AutoProvisionUser(tenantId, externalLoginId, provisioningInfo, providerInfo, logger);
 
 			public SignedString DecryptXmlSymmetricKey(string appId, string keyAlgorithm, byte[] cipherValue) => throw new NotSupportedException();
 

@@ -1,6 +1,7 @@
 using System;
 using DataLayer;
 using DotNetOpenAuth.OpenId.Extensions.AttributeExchange;
+using SaaS.WebUI.Services;
 
 namespace SaaS.WebUI.Handlers.Sso
 {
@@ -35,10 +36,17 @@ namespace SaaS.WebUI.Handlers.Sso
         /// </summary>
         private static void CreateUserFromOpenIdResponse(FetchResponse fetchResponse, string appId, string providerName, string loginId)
         {
-            string email = GetAttributeValue(fetchResponse, "http://axschema.org/contact/email");
-            string firstName = GetAttributeValue(fetchResponse, "http://axschema.org/namePerson/first");
-            string lastName = GetAttributeValue(fetchResponse, "http://axschema.org/namePerson/last");
-            using (var connection = new Connection(appId))
+            CreateExternalUser(appId, providerName, loginId, GetAttributeValue(fetchResponse, "http://axschema.org/contact/email"),
+                GetAttributeValue(fetchResponse, "http://axschema.org/namePerson/first"), GetAttributeValue(fetchResponse, "http://axschema.org/namePerson/last"));
+        }
+
+        /// <summary>
+        /// Creates the employee profile and external login of a user whom an external provider signed in for the first time
+        /// (OpenID, SAML and OIDC auto-provisioning), with the status and roles that the self-registration settings give new users.
+        /// </summary>
+        internal static void CreateExternalUser(string appId, string providerName, string loginId, string email, string firstName, string lastName)
+        {
+            using (var connection = new Connection(new SessionContext(Management.ManagementInstance.AuthenticateAPI(appId, true))))
             {
                 string authProviderRecId = null;
                 using (var query = new Query { Connection = connection })
@@ -57,6 +65,7 @@ namespace SaaS.WebUI.Handlers.Sso
                     ThrowInternalError(S._S("Access denied"), S._S("No OpenID provider '{0}'", providerName));
                 }
 
+                var settings = SelfRegistrationController.GetSelfRegistrationSettings(connection) ?? new SelfRegistrationSettings();
                 var now = DateTime.UtcNow;
                 string profileRecId = ODB.NewGuid(appId);
                 using (var insert = new Insert(IdentityStore.GetIdentityStoreTableName(connection)) { Connection = connection })
@@ -70,6 +79,12 @@ namespace SaaS.WebUI.Handlers.Sso
                     insert.SetValue("IsInternalAuth", false);
                     insert.SetValue("IsExternalAuth", true);
                     insert.SetValue("ExternalAuthLoginId", loginId);
+                    insert.SetValue("ProfileType", "Employee");
+                    if (!string.IsNullOrEmpty(settings.DefaultStatus) && !string.IsNullOrEmpty(settings.DefaultStatus_Valid))
+                    {
+                        insert.SetValue("Status", settings.DefaultStatus);
+                        insert.SetValue("Status_Valid", settings.DefaultStatus_Valid);
+                    }
                     insert.SetValue("CreatedBy", "System");
                     insert.SetValue("LastModBy", "System");
                     insert.SetValue("CreatedDateTime", now);
@@ -88,6 +103,20 @@ namespace SaaS.WebUI.Handlers.Sso
                     insert.SetValue("CreatedDateTime", now);
                     insert.SetValue("LastModDateTime", now);
                     insert.Execute();
+                }
+                foreach (var role in string.IsNullOrEmpty(settings.AssignRoles) ? new string[0] : settings.AssignRoles.Split(','))
+                {
+                    using (var insert = new Insert("Frs_def_role_assignment") { Connection = connection })
+                    {
+                        insert.SetValue("RecId", ODB.NewGuid(appId));
+                        insert.SetValue("SourceId", profileRecId);
+                        insert.SetValue("TargetId", SelfRegistrationController.GetRoleId(connection, role));
+                        insert.SetValue("CreatedBy", "System");
+                        insert.SetValue("LastModBy", "System");
+                        insert.SetValue("CreatedDateTime", now);
+                        insert.SetValue("LastModDateTime", now);
+                        insert.Execute();
+                    }
                 }
             }
         }

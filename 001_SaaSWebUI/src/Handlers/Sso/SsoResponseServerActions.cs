@@ -8,6 +8,7 @@ using ServiceManager.Logging;
 using CentralConfig.Contract;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Saml;
 using ServiceManager.Service.Common;
 using SaaS.WebUI.Context;
@@ -63,6 +64,12 @@ namespace SaaS.WebUI.Handlers.Sso
         {
             var providerNames = ServiceFactory.GetService<IConfigServiceAPI>().GetIdentityInitiatedProviderNames(tenantId);
             return providerNames.Select(kvp => kvp.Key).ToArray();
+        }
+
+        public HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger)
+        {
+            OpenIdAuthenticationResultHandler.CreateExternalUser(tenantId, providerInfo.Name, externalLoginId, provisioningInfo.Email, provisioningInfo.FirstName, provisioningInfo.LastName);
+            return new HeatUserLookupResult { HeatLoginId = GetSaaSLoginFromExternalLogin(tenantId, externalLoginId, providerInfo.ProviderType, null, null).Key, Provider = providerInfo };
         }
 
         #endregion

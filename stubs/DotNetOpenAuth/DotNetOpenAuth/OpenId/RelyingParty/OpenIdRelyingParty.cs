@@ -18,7 +18,7 @@ namespace DotNetOpenAuth.OpenId.RelyingParty
 	/// Verifies the OpenID 2.0 assertion that a request carries: a positive assertion (id_res) whose return_to is this
 	/// request, whose nonce is fresh and new, whose provider the claimed identifier's discovery names and whose signature
 	/// the provider confirms (direct verification, check_authentication) is authenticated, with its signed attribute
-	/// exchange answer; any other is failed. A request without an OpenID response has none.
+	/// exchange answer; a cancel is canceled, any other is failed. A request without an OpenID response has none.
 	/// </summary>
 	public class OpenIdRelyingParty : IDisposable
 	{
@@ -52,6 +52,11 @@ namespace DotNetOpenAuth.OpenId.RelyingParty
 			if (string.IsNullOrEmpty(mode))
 			{
 				return null;
+			}
+
+			if (mode == "cancel")
+			{
+				return new NegativeAuthenticationResponse();
 			}
 
 			try

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using HEAT.Legacy.Authentication.Sso.Logging;
 using Microsoft.AspNetCore.Http;
 
 namespace HEAT.Legacy.Authentication.Sso.Base
@@ -16,5 +17,7 @@ namespace HEAT.Legacy.Authentication.Sso.Base
         SsoProviderRecord GetAuthProviderByName(string tenantId, string providerName);
 
         string[] GetIdentityInitiatedProviderNames(string tenantId);
+
+        HeatUserLookupResult AutoProvisionUser(string tenantId, string externalLoginId, AutoProvisioningInfo provisioningInfo, SsoProviderRecord providerInfo, ISsoLogger logger);
     }
 }
