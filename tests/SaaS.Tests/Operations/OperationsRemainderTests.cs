@@ -210,6 +210,8 @@ namespace SaaS.Tests.Operations
 		[InlineData("Incident#")]
 		[InlineData("Bradalin_def_integration_sap_config#")]
 		[InlineData("ScheduleEntry#YearlySchedule")]
+		[InlineData("dallelix_MicrosoftTeamsIncidentQuestionLibrary#")]
+		[InlineData("FRS_data_dsm_sync_request#")]
 		public void TheMetadataCheckPassesAnObjectWhoseValidatedFieldsKeepTheirListRecord(string tableRef)
 		{
 			// Maintenance/MaintenceService.asmx CheckAppMetadata validates each object's stored definition so

@@ -104,5 +104,36 @@ namespace SaaS.Tests.Workflow
 				Assert.Equal("Scenario is empty", Assert.Single(SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(empty, conn)).Message);
 			}
 		}
+
+		[Fact]
+		public void TheDesignersBlocksAreValidatedAgainstTheBlockLibraryOfTheWebRoot()
+		{
+			// Workflow.asmx ValidateScenario reads each block's configuration from ~/BPE/blocks/<type>/<version>/<type>.xml
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", new System.IO.StringWriter());
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("BPE/Workflow.asmx", "", new System.IO.StringWriter()));
+			try
+			{
+				using (var conn = new Connection(_context))
+				{
+					// the seeded quick action 'Escalate incident'
+					Assert.Empty(SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(Scenario(Block("quickaction",
+						"<property><name>QuickAction</name><groups><group><param><value>3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f</value><name>QAID</name></param></group></groups></property>")), conn));
+					var missing = SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(Scenario(Block("invokeworkflow",
+						"<property><name>workflow_prop</name><groups><group><param><value>no</value><name>waitforcompletion</name></param></group></groups></property>")), conn);
+					Assert.Equal("Block property 'workflow_prop' does not contain parameter 'workflow'", Assert.Single(missing).Message);
+				}
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
 	}
 }
