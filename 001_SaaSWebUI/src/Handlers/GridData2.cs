@@ -110,7 +110,8 @@ namespace SaaS.WebUI.Handlers
         public ObjectQuery GetObjectQuery()
         {
             IGridMetaData grid = GetGrid();
-            var query = new ObjectQuery(_sessionContext);
+            // the session's connection, not opened: who runs the query gives it an open one; the thumbnail's sample records read its time zone
+            var query = new ObjectQuery(_sessionContext, new Connection(_sessionContext, Connection.State.Closed));
             ObjectTable table = query.AddTable(grid.TableRef);
             foreach (JoinMetaData join in grid.Joins ?? new List<JoinMetaData>())
                 query.AddJoin(join.RightTableKey, join.RightTableRef, string.IsNullOrEmpty(join.LeftTableKey) ? table : query.FindObjectTable(join.LeftTableKey), join.JoinKind, join.Condition);
@@ -227,13 +228,13 @@ namespace SaaS.WebUI.Handlers
         public void WriteResponse(IPagingQueryResponse response, System.IO.TextWriter writer)
         {
             var rows = new List<Dictionary<string, object>>();
-            int fieldCount = response.GetFieldCount();
             foreach (Record record in response)
             {
                 var row = new Dictionary<string, object>();
-                for (int i = 0; i < fieldCount; i++)
+                for (int i = 0; i < record.GetFieldCount(); i++)
                 {
-                    row[GetStandardFieldMappingName(i)] = record[response.GetQueryFieldName(i)].GetValue();
+                    DataValue value = record[record.GetQueryFieldName(i)];
+                    row[GetStandardFieldMappingName(i)] = value.IsNull() ? null : value.GetValue();
                 }
                 rows.Add(row);
             }
@@ -244,6 +245,7 @@ namespace SaaS.WebUI.Handlers
         public PagingQuery BuildPagingQuery(IConnection connection)
         {
             ObjectQuery objectQuery = GetObjectQuery();
+            objectQuery.Connection = connection;
             int pageSize = _gridParams.PageSize > 0 ? _gridParams.PageSize : GetDefaultPageSize(GetGrid());
             PagingQuery query = objectQuery.BuildPagingQuery(Math.Max(0, _gridParams.StartRow), pageSize);
             query.Connection = connection;

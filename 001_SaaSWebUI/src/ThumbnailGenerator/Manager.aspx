@@ -1,5 +1,6 @@
 <%@ Page Language="C#" Inherits="SaaS.WebUI.ThumbnailGenerator.Manager" %>
 <html>
 <body>
+<p id="version"><%: Version() %></p>
 </body>
 </html>

@@ -134,5 +134,23 @@ namespace SaaS.Tests.Operations
 				Assert.Equal(new[] { "Form:Incident#:Incident.Form" }, query.Select(r => r.tf["RequestInfo"].FetchString()).ToList());
 			}
 		}
+
+		// the grid renderer's definition (GridRenderer.aspx): sample rows of the grid's fields, a validated field's values from its list
+		[Fact]
+		public void AGridsThumbnailHoldsSampleRowsOfItsFields()
+		{
+			var session = AdminSession.Admin();
+			var definition = Newtonsoft.Json.Linq.JObject.Parse(GridThumbGenerator.GetGridDefinition(session, "Incident.Grid", 3));
+
+			Assert.Equal(3, (int)definition["total"]);
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_status");
+				query.AddFields("Status");
+				var statuses = query.Select(r => r.tf["Status"].FetchString()).ToList();
+				Assert.All(definition["rows"], row => Assert.Contains(((Newtonsoft.Json.Linq.JObject)row).PropertyValues().Select(v => (string)v), v => statuses.Contains(v)));
+			}
+		}
 	}
 }

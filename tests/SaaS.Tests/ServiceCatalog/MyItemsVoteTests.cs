@@ -5,7 +5,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// My Items (C3): an approver's vote on a request through MyItemsController, on the votes of 05-catalog.sql.
+	/// My Items (C3): an approver's vote on a request through MyItemsController, on the votes of 05-catalog.sql and 99j-votes.sql.
 	/// </summary>
 	public class MyItemsVoteTests
 	{
@@ -19,6 +19,16 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal("Approved", vote.Status_En);
 			Assert.Equal("", vote.Error);
 			Assert.NotNull(vote.VotedDateTime);
+		}
+
+		// a self-service user votes on an approval of which he is the approver (99j-votes.sql)
+		[Fact]
+		public void ASelfServiceApproverDeniesWithAReason()
+		{
+			var vote = MyItemsController.SubmitVote("A7000000000000000000000000038002", false, "not needed", new CatalogSession("User1", "SelfService"), () => new global::DataLayer.ExecuteAction());
+
+			Assert.Equal("Denied", vote.Status_En);
+			Assert.Equal("", vote.Error);
 		}
 
 		[Fact]
