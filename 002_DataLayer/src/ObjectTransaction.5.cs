@@ -380,7 +380,7 @@ namespace DataLayer
                                                 repo.CreateAndUpdateDocument(opType, SessionContext);
                                                 break;
                                             case ObjectOp.Kind.Delete:
-                                                Dictionary<string, object> docToDelete = _incidentCorrelationRepo.GetDocumentToBeDeleted(opType, SessionContext);
+                                                Dictionary<string, object> docToDelete = repo.GetDocumentToBeDeleted(opType, SessionContext);
                                                 repo.DeleteDocument(opType, docToDelete, SessionContext);
                                                 break;
                                         }

@@ -67,6 +67,8 @@ namespace CentralConfig.StandIn
 		public const string OpenIDClientsKey = "StandIn.OpenIDClients";
 		public const string UnoAssetImportKey = "StandIn.UnoAssetImportConfigurations";
 		public const string NeuronsFieldsUrlKey = "StandIn.NeuronsFieldsURL";
+		/// <summary>appSettings key: the farm's DSM integration web service, which DSMConfigService.asmx CheckDSMIntegrationWebService verifies.</summary>
+		public const string DSMIntegrationUrlKey = "StandIn.DSMIntegrationURL";
 		/// <summary>appSettings key: the farm's module catalogue, modules separated by ';', each Name=ItemType:ItemName,... (item types of DataLayer.Modularization.TenantModuleItemType).</summary>
 		public const string ModulesKey = "StandIn.Modules";
 		/// <summary>appSettings keys: the report server's folder that holds the reports tenants are provisioned with, and the report server machine (the database server when not set).</summary>
@@ -1642,9 +1644,11 @@ namespace CentralConfig.StandIn
 			return new TicketClassificationConfiguration { NeuronsFieldsURL = Setting(NeuronsFieldsUrlKey) };
 		}
 
+		/// <summary>The farm's DSM integration web service (setting StandIn.DSMIntegrationURL); none when it is not set.</summary>
 		public DSMIntegrationConfig GetDSMIntegrationConfig()
 		{
-			return null;
+			var url = Setting(DSMIntegrationUrlKey);
+			return url == null ? null : new DSMIntegrationConfig { Url = url };
 		}
 
 		public SerializablePairOfStringString<string, string>[] GetSCWStates()

@@ -1,7 +1,8 @@
 // Stands in for the incident clustering (machine-learning inference) server and the MongoDB collection of clusters that
 // it writes and MLClusterRepo reads; neither can be had here. Like that server it puts the tenant's correlated incidents
 // (the ISMIncident collection of the same database, see ISMIncidentStore) into clusters: the incidents of one category
-// form one cluster; an incident without a category is alone in its own.
+// form one cluster; an incident without a category is alone in its own; an incident whose record status is Closed (deleted
+// or closed in the tenant) is in none.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +31,8 @@ namespace MongoDBStandIn
 		{
 			var incidents = InMemoryMongoDbContext<ISMIncident>.Documents(databaseName, IncidentCollection)
 				.Where(i => i.TenantId == databaseName)
-				.GroupBy(i => i.IncidentId).Select(g => g.Last());
+				.GroupBy(i => i.IncidentId).Select(g => g.Last())
+				.Where(i => i.RecordStatus != "Closed");
 			return incidents
 				.GroupBy(i => string.IsNullOrWhiteSpace(i.IncidentDetails?.Category) ? "#" + i.IncidentId : i.IncidentDetails.Category.Trim().ToLowerInvariant())
 				.Select(g => new MLCluster

@@ -2,7 +2,6 @@ using System;
 
 namespace CentralConfig.Contract
 {
-	[Serializable]
 	public class TelemetryConfig
 	{
 		public bool EnableApplicationInsights { get; set; }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using DataLayer;
 using DataLayer.CorrelationMapping.Models;
 using DataLayer.CorrelationMapping.Repository;
 using DataLayer.Mongo.Repository;
@@ -36,6 +37,50 @@ namespace SaaS.Tests.Search
 
 			var related = new RelatedIncidentsRepo().GetRelatedIncidentsList("50B079B08A39BD7FF7F964E9E32FAFF3", session);
 			Assert.Equal(new[] { "10002" }, related.Select(r => (string)((object[])r["IncidentId"])[1]));
+		}
+
+		[Fact]
+		public void AnIncidentDeletedWhileCorrelationIsOnLeavesTheRelatedIncidents()
+		{
+			var session = new SearchSession("Admin", "Admin");
+			new IncidentCorrMappingRepo().SaveMappingDefinition(Mapping, session);
+			// what FormService.asmx/UpdateUserFeatureSetting switches on (the global constant EnableIncidentCorrelation is seeded True)
+			SwitchCorrelation(session, true);
+			string category = "corr-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			try
+			{
+				var ids = new[] { "Projector dark", "Projector loud" }.Select(subject => ObjectSave.InsertObject(session, "Incident#",
+					new Dictionary<string, object> { ["Subject"] = subject, ["Symptom"] = subject, ["Category"] = category }, new ExecuteAction()).insertedId).ToList();
+				var repo = new RelatedIncidentsRepo();
+				Assert.True(SpinWait.SpinUntil(() => repo.GetRelatedIncidentsList(ids[0], session).Count == 1, 5000));
+
+				var errors = new SaveResponseErrors();
+				using (var transaction = new ObjectTransaction(session))
+				{
+					transaction.AddDelete("Incident#", ids[1]);
+					transaction.ExecuteAndCommit(errors, new ExecuteAction());
+				}
+
+				Assert.False(errors.HasErrors(), errors.GetMessageText());
+				Assert.True(SpinWait.SpinUntil(() => repo.GetRelatedIncidentsList(ids[0], session).Count == 0, 5000));
+			}
+			finally
+			{
+				SwitchCorrelation(session, false);
+				using (var connection = new Connection(session))
+				{
+					var delete = new Delete("Incident") { Connection = connection };
+					delete.AddWhere(r => r.tf["Category"] == category);
+					delete.Execute();
+				}
+			}
+		}
+
+		private static void SwitchCorrelation(SearchSession session, bool on)
+		{
+			ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>()
+				.SetFeatureUserSetting(session.ApplicationID(), session.LoginID(), "EnableIncidentCorrelation", on);
+			HEAT.Cache.HeatCacheController.Cache.Delete(session.ApplicationID() + "_EnableIncidentCorrelation");
 		}
 
 		[Fact]

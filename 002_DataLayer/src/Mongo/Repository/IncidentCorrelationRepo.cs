@@ -226,6 +226,7 @@ namespace DataLayer.Mongo.Repository
             documentToBeDeleted.Add("tenantId", tenantId);
             documentToBeDeleted.Add("RecordStatus", "Closed");
             documentToBeDeleted.Add("TextUpdate", false);
+            documentToBeDeleted.Add("CategoryOld", "No Change");
             return documentToBeDeleted;
         }
 
