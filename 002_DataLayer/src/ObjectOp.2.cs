@@ -433,7 +433,7 @@ namespace DataLayer
             {
                 try
                 {
-                    if (ValuesQuery == null || this.Id.IsNullRecordId() || this.Id.IsNewRecordId() || this.OpKind == Kind.Delete)
+                    if (ValuesQuery == null || this.Id.IsNullRecordId() || this.Id.IsNewRecordId() || this.OpKind == Kind.Delete || this.OpKind == Kind.Insert)
                     {
                         return;
                     }

@@ -25,5 +25,28 @@ namespace SaaS.Tests.Admin
 			var listed = ((List<ServiceProvided>)load.Invoke(null, new object[] { session })).Where(s => s.title.StartsWith(title)).ToList();
 			Assert.Equal(new[] { saved.id + "|" + title + " Colour" }, listed.Select(s => s.id + "|" + s.title));
 		}
+
+		[Fact]
+		public void AServiceTheWizardMadeIsRemovedAfterItsDeactivationAndASeededOneIsNot()
+		{
+			var session = AdminSession.Admin();
+			var assembly = typeof(AppDesignCtrl).Assembly;
+			var controller = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController");
+			var save = controller.GetMethods().Single(m => m.Name == "SaveListItem").MakeGenericMethod(typeof(ServiceProvided));
+			var load = controller.GetMethods().Single(m => m.Name == "GetListItems" && m.GetParameters().Length == 1).MakeGenericMethod(typeof(ServiceProvided));
+			var remove = controller.GetMethods().Single(m => m.Name == "RemoveListItem").MakeGenericMethod(typeof(ServiceProvided));
+			var deactivate = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupController").GetMethod("DeactivateServiceProvided");
+			string title = "Printing " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+			// as ApplicationSetup.asmx SaveServiceProvided, DeactivateServiceProvided and RemoveServiceProvided
+			var saved = (ServiceProvided)save.Invoke(null, new object[] { session, new ServiceProvided { title = title, description = "print jobs" } });
+			var deactivated = (ServiceProvided)deactivate.Invoke(null, new object[] { saved.id, session });
+			remove.Invoke(null, new object[] { session, saved.id });
+			var refused = Assert.Throws<System.Reflection.TargetInvocationException>(() => remove.Invoke(null, new object[] { session, "0205823FE2628ACCFB9B283CDA6B132F" }));
+
+			Assert.Equal((false, false), (deactivated.standard, deactivated.selected));
+			Assert.DoesNotContain((List<ServiceProvided>)load.Invoke(null, new object[] { session }), s => s.title == title);
+			Assert.Equal("You may not remove predefined object.", refused.InnerException.Message); // the seeded service Email
+		}
 	}
 }

@@ -68,7 +68,7 @@ namespace SaaS.Tests.Records
 			// what guest self-registration does: insert the employee (a group subtype) and link it to its role
 			using (var transaction = new ObjectTransaction(session))
 			{
-				transaction.AddInsert(true, "Profile#Employee", recId, new Dictionary<string, object> { ["LoginID"] = login, ["LastName"] = "Guest" }, errors);
+				transaction.AddInsert(true, "Profile#Employee", recId, new Dictionary<string, object> { ["LoginID"] = login, ["FirstName"] = "Vera", ["LastName"] = "Guest" }, errors);
 				transaction.AddLink(true, "Profile#Employee", recId, "Frs_def_role#", "91474FACB4801736E027F22BFE98C48F", "");
 				transaction.ExecuteAndCommit(errors, new ExecuteAction());
 			}
@@ -79,9 +79,11 @@ namespace SaaS.Tests.Records
 			using (var query = new Query { Connection = connection })
 			{
 				profile.AddTable("Profile");
-				profile.AddFields("RecId");
+				profile.AddFields("RecId", "DisplayName");
 				profile.AddWhere(r => r.tf["LoginID"] == login);
-				string employeeId = profile.Select(r => r.tf["RecId"].GetString()).Single();
+				var employee = profile.Select(r => new { Id = r.tf["RecId"].GetString(), Name = r.tf["DisplayName"].GetString() }).Single();
+				string employeeId = employee.Id;
+				Assert.Equal("Vera Guest", employee.Name); // the employee's before-save rule (99h-displayname.sql)
 				query.AddTable("Frs_def_role_assignment");
 				query.AddFields("TargetID");
 				query.AddWhere(r => r.tf["SourceID"] == employeeId);

@@ -157,7 +157,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
             bool isOOTB = true;
             using (var conn = new DataLayer.Connection(sessionContext))
             {
-                StateObject existinItem = StateTableHelper.GetObject(conn, typeof(ServiceCategory).FullName, recId);
+                StateObject existinItem = StateTableHelper.GetObject(conn, typeof(ServiceProvided).FullName, recId);
                 if (existinItem != null)
                 {
                     isOOTB = existinItem.IsOutOfBox;

@@ -77,6 +77,26 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 			return LoadObjectFromDb<T>(conn, ctx, recId, null);
 		}
 
+		// the record of an item that the wizard made, which RemoveListItem removes with the item's state
+		private static void DeleteListItemFromDB<T>(IConnection conn, ISessionContext ctx, string id) where T : SetupListItem, new()
+		{
+			var attr = GetSetupClassAttr<T>();
+			if (string.IsNullOrEmpty(attr.TableRef) || LoadObjectFromDb<T>(conn, ctx, id) == null)
+			{
+				return;
+			}
+			var response = new SaveAndActionResponse { status = "OK" };
+			using (var transaction = new ObjectTransaction(ctx, conn))
+			{
+				transaction.AddDelete(attr.TableRef, id);
+				transaction.Execute(response.errors, new ExecuteAction(), response);
+				if (response.errors.HasErrors())
+				{
+					throw new ApplicationException(response.errors.GetMessageText());
+				}
+			}
+		}
+
 		public static List<T> GetListItems<T>(IConnection conn, ISessionContext ctx, bool addEmptyItem, bool bExistingOnly = false) where T : SetupListItem, new()
 		{
 			var items = GetListItems<T>(conn, ctx, bExistingOnly);
@@ -132,9 +152,11 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 							FireListItemEvent(item, "BeforeInsert", conn, ctx, transaction, values);
 							GetListItemValues(item, values);
 							item.id = transaction.Insert(attr.TableRef, values, response.errors);
+							item.standard = false;
 						}
 						else
 						{
+							item.standard = existing.standard;
 							FireListItemEvent(item, "BeforeUpdate", conn, ctx, transaction, values);
 							GetListItemValues(item, values);
 							values.Remove(attr.RecId);

@@ -227,12 +227,13 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 			{
 				ITransaction tr = conn.StartTransaction();
 
-				T handler = StateTableHelper.LoadListItemFromState<T>(conn, id);
+				T handler = StateTableHelper.LoadListItemFromState<T>(conn, id) ?? LoadObjectFromDb<T>(conn, ctx, id);
 
 				if (handler.standard == true)
 					throw new ApplicationException("You may not remove predefined object.");
 
 
+				DeleteListItemFromDB<T>(conn, ctx, id);
 				StateTableHelper.DeleteObject(conn, typeof(T).FullName, id);
 
 				tr.Commit();
