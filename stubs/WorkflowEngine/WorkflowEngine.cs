@@ -2,9 +2,11 @@
 // esc_service_id 2), which is not part of this program. Like that service it takes the workflow events that the program
 // writes to ops_workflow_event (Workflow.asmx ExecuteWorkflow, a submitted service request), raises such events itself
 // for published, active workflows whose condition trigger matches a record created or updated since its last pass, runs
-// each event's workflow from its start block on the event's record (quick-action blocks through the program's own
-// quick-action runner, the work of the engine's callback WorkflowService.asmx ExecuteQuickActionById) and writes the
-// workflow instance and its block history. Reads and writes go through the data layer.
+// each event's workflow from its start block on the event's record (quick-action blocks, and the web service blocks that
+// call a web service quick action, through the program's own quick-action runner, the work of the engine's callback
+// WorkflowService.asmx ExecuteQuickActionById) and writes the workflow instance and its block history. A published, active
+// workflow whose trigger names a schedule entry (a scheduled bulk-upload pipeline's) runs on that entry when the entry
+// comes due. Reads and writes go through the data layer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +14,7 @@ using System.Linq;
 using System.Xml.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
+using ServiceManager.Logging;
 
 namespace WorkflowEngineStandIn
 {
@@ -21,6 +24,10 @@ namespace WorkflowEngineStandIn
 		public const int WorkflowServiceId = 2;
 		public const int CreatedEvent = 1;
 		public const int UpdatedEvent = 2;
+		public const string ScheduleTable = "ScheduleEntry";
+		private static readonly string[] ScheduleFields = { "ScheduleEntryType", "StartDate", "StartTime", "EndDate", "NoEndDate", "RecurEvery",
+			"Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "DayNumber", "WeekNumber", "MonthNumber", "WeekDay", "UseMethod1" };
+		private static readonly LogAccess Logger = new LogAccess();
 
 		/// <summary>Runs the workflows of the pending events of the session's tenant; answers how many ran.</summary>
 		public static int ProcessEvents(ISessionContext context)
@@ -130,6 +137,79 @@ namespace WorkflowEngineStandIn
 			return raised;
 		}
 
+		/// <summary>Runs each published, active workflow whose trigger names a schedule entry (scheduleblock, scheduleentryid)
+		/// that comes due after <paramref name="sinceUtc"/> and by <paramref name="nowUtc"/>, on that entry; answers how many ran.</summary>
+		public static int RunScheduled(ISessionContext context, DateTime sinceUtc, DateTime nowUtc)
+		{
+			var ran = 0;
+			foreach (var definition in SaaS.WebUI.BPE.WorkflowController.GetScenarios(null, true, context).Where(d => d.isPublished))
+			{
+				var trigger = Parse(definition.Trigger);
+				var scheduleId = trigger == null ? null : Param(trigger, "scheduleblock", "scheduleentryid");
+				if (string.IsNullOrEmpty(scheduleId))
+				{
+					continue;
+				}
+
+				Dictionary<string, object> entry = null;
+				using (var conn = new Connection(context))
+				{
+					var q = new Query(null) { Connection = conn };
+					q.AddTable(new QuerySyntax.Table(ScheduleTable, "s", null, null, null));
+					q.AddFields(ScheduleFields.Select(f => "s." + f).ToArray());
+					q.AddWhere(r => r.tf["s.RecId"] == scheduleId);
+					foreach (Record r in q)
+					{
+						entry = ScheduleFields.ToDictionary(f => f, f => r.tf["s." + f].IsNull() ? null : r.tf["s." + f].GetValue());
+					}
+				}
+
+				if (entry != null && ComesDue(entry, sinceUtc, nowUtc))
+				{
+					var instanceId = Run(definition.RecId, ScheduleTable + "#", scheduleId, context);
+					Logger.LogInfo(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()),
+						string.Format("Scheduled workflow {0} ran on schedule entry {1}: instance {2}.", definition.RecId, scheduleId, instanceId));
+					ran++;
+				}
+			}
+			return ran;
+		}
+
+		/// <summary>Whether a schedule entry, as the scheduling service and a scheduled pipeline write it, has a run after
+		/// <paramref name="sinceUtc"/> and by <paramref name="nowUtc"/>: at the time of day of StartTime, on the days from StartDate
+		/// (to EndDate unless NoEndDate) of every RecurEvery days (Daily), of the checked weekdays of every RecurEvery weeks
+		/// (Weekly), of every RecurEvery months (Monthly) or years in MonthNumber (Yearly) the day DayNumber (UseMethod1) or else
+		/// the WeekNumber-th (5: the last) WeekDay (1: Sunday).</summary>
+		public static bool ComesDue(IDictionary<string, object> entry, DateTime sinceUtc, DateTime nowUtc)
+		{
+			if (!(entry["StartDate"] is DateTime))
+			{
+				return false;
+			}
+			var start = ((DateTime)entry["StartDate"]).Date;
+			var time = entry["StartTime"] is DateTime ? ((DateTime)entry["StartTime"]).TimeOfDay : TimeSpan.Zero;
+			var end = Flag(entry, "NoEndDate") || !(entry["EndDate"] is DateTime) ? DateTime.MaxValue : ((DateTime)entry["EndDate"]).Date;
+			var every = Math.Max(Number(entry, "RecurEvery") ?? 1, 1);
+			var type = Convert.ToString(entry["ScheduleEntryType"]) ?? string.Empty;
+			for (var day = sinceUtc.Date; day <= nowUtc.Date; day = day.AddDays(1))
+			{
+				if (day + time <= sinceUtc || day + time > nowUtc || day < start || day > end)
+				{
+					continue;
+				}
+
+				var months = (day.Year - start.Year) * 12 + day.Month - start.Month;
+				if (type.StartsWith("Daily", StringComparison.OrdinalIgnoreCase) ? (day - start).Days % every == 0
+					: type.StartsWith("Weekly", StringComparison.OrdinalIgnoreCase) ? Flag(entry, day.DayOfWeek.ToString()) && (day - start.AddDays(-(int)start.DayOfWeek)).Days / 7 % every == 0
+					: type.StartsWith("Monthly", StringComparison.OrdinalIgnoreCase) ? months % every == 0 && OnDay(entry, day)
+					: type.StartsWith("Yearly", StringComparison.OrdinalIgnoreCase) && day.Month == Number(entry, "MonthNumber") && months / 12 % every == 0 && OnDay(entry, day))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
 		/// <summary>Runs one workflow definition on one record: from the start block along the first exit of each block,
 		/// writing the instance and a history row per block; answers the instance id.</summary>
 		public static string Run(string definitionId, string tableRef, string recId, ISessionContext context)
@@ -174,6 +254,12 @@ namespace WorkflowEngineStandIn
 						}
 					}
 
+					if (blockError != null)
+					{
+						Logger.LogError(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()), string.Format(
+							"Workflow {0}, block '{1}' ({2}) on {3} failed: {4}", definitionId, Child(block, "title"), type, recId, blockError));
+					}
+
 					var exit = block.Descendants().FirstOrDefault(e => e.Name.LocalName == "exit");
 					WriteHistory(conn, instanceId, block, type, exit == null ? null : Child(exit, "title"), blockError);
 					error = blockError;
@@ -215,6 +301,26 @@ namespace WorkflowEngineStandIn
 				case "Is not empty": return text.Length > 0;
 				default: throw new ArgumentException("Unknown trigger operator '" + op + "'.");
 			}
+		}
+
+		private static bool OnDay(IDictionary<string, object> entry, DateTime day)
+		{
+			if (Flag(entry, "UseMethod1"))
+			{
+				return day.Day == Number(entry, "DayNumber");
+			}
+			var week = Number(entry, "WeekNumber") ?? 1;
+			return (int)day.DayOfWeek + 1 == Number(entry, "WeekDay") && (week == 5 ? day.AddDays(7).Month != day.Month : (day.Day - 1) / 7 + 1 == week);
+		}
+
+		private static bool Flag(IDictionary<string, object> entry, string name)
+		{
+			return entry[name] is bool && (bool)entry[name];
+		}
+
+		private static int? Number(IDictionary<string, object> entry, string name)
+		{
+			return entry[name] == null ? (int?)null : Convert.ToInt32(entry[name], CultureInfo.InvariantCulture);
 		}
 
 		private static void WriteHistory(IConnection conn, string instanceId, XElement block, string type, string exitName, string error)

@@ -1,9 +1,10 @@
 // Stands in for the workflow engine service's own schedule (see WorkflowEngine.cs): after each request that carries a
 // session, the tenant's pending workflow events are run and the condition triggers are checked against the records
 // created or updated since the engine's last pass, and the escalation clocks of those records are brought up to date
-// and checked for breaches (EscalationEngine.cs), once at a time per tenant. Like the farm's service, the passes run for the
-// tenant as its internal login (InternalServices, the tenant's administrator role), not as the user of the request that
-// just ended. Registered in web.config.
+// and checked for breaches (EscalationEngine.cs), once at a time per tenant. On its own clock, every half minute from the
+// tenant's first such request, it runs the workflows whose schedule entry came due since its last tick. Like the farm's
+// service, the passes run for the tenant as its internal login (InternalServices, the tenant's administrator role), not as
+// the user of the request that just ended. Registered in web.config.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -18,6 +19,9 @@ namespace WorkflowEngineStandIn
 		private static readonly ConcurrentDictionary<string, DateTime> LastPass = new ConcurrentDictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
 		private static readonly ConcurrentDictionary<string, object> Locks = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 		private static readonly ConcurrentDictionary<string, SessionInfo> Sessions = new ConcurrentDictionary<string, SessionInfo>(StringComparer.OrdinalIgnoreCase);
+		private static readonly ConcurrentDictionary<string, DateTime> LastTick = new ConcurrentDictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+		private static readonly ConcurrentDictionary<string, Timer> Clocks = new ConcurrentDictionary<string, Timer>(StringComparer.OrdinalIgnoreCase);
+		private static readonly TimeSpan Tick = TimeSpan.FromSeconds(30);
 		private static readonly LogAccess Logger = new LogAccess();
 
 		public void Init(HttpApplication context)
@@ -45,12 +49,12 @@ namespace WorkflowEngineStandIn
 			}
 			try
 			{
-				SessionInfo info;
-				if (!Sessions.TryGetValue(tenant, out info) || info.NeedRenew)
+				if (!Clocks.ContainsKey(tenant))
 				{
-					Sessions[tenant] = info = SaaS.WebUI.Management.ManagementInstance.AuthenticateAPI(tenant, false);
+					LastTick[tenant] = DateTime.UtcNow;
+					Clocks[tenant] = new Timer(t => Scheduled((string)t), tenant, Tick, Tick);
 				}
-				var session = new SaaS.WebUI.SessionContext(info, request as SaaS.WebUI.SessionContext);
+				var session = new SaaS.WebUI.SessionContext(Internal(tenant), request as SaaS.WebUI.SessionContext);
 				var since = LastPass.GetOrAdd(tenant, t => DateTime.UtcNow);
 				WorkflowEngine.RaiseTriggerEvents(session, since);
 				WorkflowEngine.ProcessEvents(session);
@@ -65,6 +69,39 @@ namespace WorkflowEngineStandIn
 			{
 				Monitor.Exit(gate);
 			}
+		}
+
+		private static void Scheduled(string tenant)
+		{
+			var gate = Locks.GetOrAdd(tenant, t => new object());
+			if (!Monitor.TryEnter(gate))
+			{
+				return;
+			}
+			try
+			{
+				var now = DateTime.UtcNow;
+				WorkflowEngine.RunScheduled(new SaaS.WebUI.SessionContext(Internal(tenant)), LastTick[tenant], now);
+				LastTick[tenant] = now;
+			}
+			catch (Exception ex)
+			{
+				Logger.LogError(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(tenant), ex);
+			}
+			finally
+			{
+				Monitor.Exit(gate);
+			}
+		}
+
+		private static SessionInfo Internal(string tenant)
+		{
+			SessionInfo info;
+			if (!Sessions.TryGetValue(tenant, out info) || info.NeedRenew)
+			{
+				Sessions[tenant] = info = SaaS.WebUI.Management.ManagementInstance.AuthenticateAPI(tenant, false);
+			}
+			return info;
 		}
 	}
 }

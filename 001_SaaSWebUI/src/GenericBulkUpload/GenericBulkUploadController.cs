@@ -414,7 +414,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 			if (!string.IsNullOrEmpty(id))
 			{
 				((DataLayer.ISessionContextEx)this.sessionContext).SetAdditionalData(DataLayer.ChangeLogger.ToPublish, false, true);
-				this.AddWorkflowDefinition(pipeline, id);
+				this.AddWorkflowDefinition(pipeline, id, connection);
 				((DataLayer.ISessionContextEx)this.sessionContext).SetAdditionalData(DataLayer.ChangeLogger.ToPublish, true, true);
 			}
 		}
@@ -466,7 +466,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 			}
 		}
 
-		private void AddWorkflowDefinition(PipelineResult pipeline, string scheduleId)
+		private void AddWorkflowDefinition(PipelineResult pipeline, string scheduleId, DataLayer.IConnection pipelineConnection)
 		{
 			using (var defconnection = new DataLayer.Connection(this.sessionContext))
 			{
@@ -501,7 +501,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 					var xmlWorkflow = reader.ReadToEnd()
 						.Replace("{pipelineId}", pipeline.RecId)
 						.Replace("{scheduleId}", scheduleId)
-						.Replace("{key}", this.GetGBUApiKey(this.sessionContext))
+						.Replace("{key}", this.GetGBUApiKey(pipelineConnection))
 						.Replace("{gbuServiceUrl}", string.Format("{0}{1}{2}",
 						clientRequestURL.GetLeftPart(System.UriPartial.Authority),
 						HttpContext.Current.Request.ApplicationPath,

@@ -206,6 +206,56 @@ namespace SaaS.Tests.Operations
 			}
 		}
 
+		[Fact]
+		public void ANewPipelineSavedWithAScheduleGetsTheTemplatesWorkflowThatCallsThePipelineService()
+		{
+			// GenericBulkUpload.asmx SavePipeline of a new pipeline with a schedule: its workflow comes from GBUWorkflowTemplate.xml
+			var session = AdminSession.Admin();
+			var controller = new SaaS.WebUI.GenericBulkUpload.GenericBulkUploadController(session);
+			var pipeline = new SaaS.WebUI.GenericBulkUpload.PipelineResult
+			{
+				Name = "Ops new scheduled " + System.Guid.NewGuid().ToString("N").Substring(0, 8), LocationType = "Web", Location = "http://127.0.0.1/x.csv", TimeZone = "UTC",
+				MappingName = "Incidents", MappingTargetObject = "Incident#", MappingConfiguration = "Subject=Subject", DataProcessorName = "csv", DataProcessorType = "CsvOdbc",
+				EnableSchedule = true, ScheduleType = "Weekly"
+			};
+			// the pipeline service's address is the request's (http://127.0.0.1/, the web root)
+			SystemWebContext.Create("http://localhost/", "", System.IO.TextWriter.Null);
+			System.AppDomain.CurrentDomain.SetData(".appPath", System.AppDomain.CurrentDomain.BaseDirectory);
+			System.AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("AdminUI/services/GenericBulkUpload.asmx", "", System.IO.TextWriter.Null));
+			try
+			{
+				controller.SavePipeline(pipeline, true);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				System.AppDomain.CurrentDomain.SetData(".appPath", null);
+				System.AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			using (var conn = new Connection(session))
+			{
+				var version = WorkflowController.getWorkFlowDefinitionIds(pipeline.WorkflowId, session, conn).Single();
+				var definition = WorkflowController.getWorkflowDefinition(version, pipeline.WorkflowId, session, conn);
+				Assert.True(definition.IsPublished);
+				Assert.Contains("<value>" + pipeline.ScheduleId + "</value><name>scheduleentryid</name>", definition.triggerDetails);
+				Assert.Contains("<type>wscall</type>", definition.strDetails);
+				var action = new Query { Connection = conn };
+				action.AddTable("Frs_def_quick_actions");
+				action.AddFields("ActionType", "Definition");
+				var actionId = WorkflowController.getQuickActionsUsed(definition.strDetails, null).Single();
+				action.AddWhere(r => r.tf["Id"] == actionId);
+				var row = action.Select(r => new[] { (string)r.tf["ActionType"], (string)r.tf["Definition"] }).Single();
+				Assert.Equal("WebService", row[0]);
+				var json = Newtonsoft.Json.Linq.JObject.Parse(row[1]);
+				Assert.Equal("http://127.0.0.1/AdminUI/services/GenericBulkUpload.asmx?wsdl", (string)json["Url"]);
+				Assert.Equal("ExecutePipelineWithAuth", (string)json["MethodName"]);
+				Assert.Equal(pipeline.RecId, (string)json["InputParameters"][0]["ExpressionText"]);
+				Assert.Equal(controller.GetGBUApiKey(session), (string)json["InputParameters"][1]["ExpressionText"]);
+			}
+		}
+
 		[Theory]
 		[InlineData("Incident#")]
 		[InlineData("Bradalin_def_integration_sap_config#")]
