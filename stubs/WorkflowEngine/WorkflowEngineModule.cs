@@ -36,7 +36,7 @@ namespace WorkflowEngineStandIn
 		private static void Pass(HttpContext httpContext)
 		{
 			var request = httpContext == null ? null : httpContext.Items[SaaS.WebUI.ContextConst.SessionContext] as ISessionContext;
-			var tenant = request == null ? null : request.ApplicationID();
+			var tenant = request == null || string.IsNullOrEmpty(request.SessionId()) ? null : request.ApplicationID();
 			if (string.IsNullOrEmpty(tenant))
 			{
 				return;
