@@ -44,8 +44,8 @@ namespace SaaS.Tests.Sso
 			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
 			new SamlAssertionHandler(actions).ProcessAuthResponse(Post(SignedResponse(email, IdpKey(),
 				"<saml:AttributeStatement><saml:Attribute Name=\"" + claims + "emailaddress\"><saml:AttributeValue>" + email + "</saml:AttributeValue></saml:Attribute>" +
-				"<saml:Attribute Name=\"" + claims + "givenname\"><saml:AttributeValue>New</saml:AttributeValue></saml:Attribute>" +
-				"<saml:Attribute Name=\"" + claims + "surname\"><saml:AttributeValue>User</saml:AttributeValue></saml:Attribute></saml:AttributeStatement>")));
+				"<saml:Attribute Name=\"" + claims + "givenname\"><saml:AttributeValue>Nora</saml:AttributeValue></saml:Attribute>" +
+				"<saml:Attribute Name=\"" + claims + "surname\"><saml:AttributeValue>Samlson</saml:AttributeValue></saml:Attribute></saml:AttributeStatement>")));
 
 			Assert.Equal(email, actions.SessionLoginId);
 		}
