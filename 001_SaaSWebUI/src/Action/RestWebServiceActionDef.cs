@@ -78,15 +78,21 @@ namespace SaaS.WebUI.Action
             var result = new List<KeyValuePair<string, string>>();
             foreach (var p in parameters ?? new List<RWSParameterValue>())
             {
-                var expression = p.Expression ?? ParseExpressionText(p.ExpressionText, string.IsNullOrEmpty(p.DataType) ? "Text" : p.DataType,
-                    ActionDef.TableRef, null, false, transaction.SessionContext);
-                var value = expression == null ? null
-                    : string.IsNullOrEmpty(recId)
-                        ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, transaction.SessionContext, transaction.GetConnection())
-                        : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: ActionDef.Id, actionObjectType: ActionDef.TableRef);
-                result.Add(new KeyValuePair<string, string>(p.Name, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty));
+                result.Add(new KeyValuePair<string, string>(p.Name, ParameterValue(this, transaction, recId, p.Expression, p.ExpressionText, p.DataType)));
             }
             return result;
+        }
+
+        /// <summary>A web service parameter's value: its expression (or expression text) evaluated on the action's record.</summary>
+        internal static string ParameterValue(SystemActionDef action, ObjectTransaction transaction, string recId, ExpressionMetaData expression, string expressionText, string dataType)
+        {
+            expression = expression ?? ParseExpressionText(expressionText, string.IsNullOrEmpty(dataType) ? "Text" : dataType,
+                action.ActionDef.TableRef, null, false, transaction.SessionContext);
+            var value = expression == null ? null
+                : string.IsNullOrEmpty(recId)
+                    ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, transaction.SessionContext, transaction.GetConnection())
+                    : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: action.ActionDef.Id, actionObjectType: action.ActionDef.TableRef);
+            return Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
         }
     }
 }

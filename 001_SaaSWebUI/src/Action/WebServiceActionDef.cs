@@ -83,12 +83,7 @@ namespace SaaS.WebUI.Action
             var result = new List<KeyValuePair<string, string>>();
             foreach (var p in parameters ?? new List<WSParameterValue>())
             {
-                var expression = p.Expression ?? ParseExpressionText(p.ExpressionText, "Text", ActionDef.TableRef, null, false, transaction.SessionContext);
-                var value = expression == null ? null
-                    : string.IsNullOrEmpty(recId)
-                        ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, transaction.SessionContext, transaction.GetConnection())
-                        : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: ActionDef.Id, actionObjectType: ActionDef.TableRef);
-                result.Add(new KeyValuePair<string, string>(p.Parameter, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty));
+                result.Add(new KeyValuePair<string, string>(p.Parameter, RestWebServiceActionDef.ParameterValue(this, transaction, recId, p.Expression, p.ExpressionText, null)));
             }
             return result;
         }
