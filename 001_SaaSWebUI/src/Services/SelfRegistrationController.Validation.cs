@@ -32,11 +32,19 @@ namespace SaaS.WebUI.Services
                 throw new ApplicationException("The identity store is not configured");
             }
 
+            CheckLoginIdIsFree(connection, identityStoreInfo.IdentityStoreTableName, userdata.LoginId);
+        }
+
+        /// <summary>
+        /// Refuses a login id that a profile of the identity store already has (self-registration and SSO auto-provisioning).
+        /// </summary>
+        internal static void CheckLoginIdIsFree(IConnection connection, string identityStoreTableName, string loginId)
+        {
             using (var query = new Query { Connection = connection })
             {
-                query.AddTable(identityStoreInfo.IdentityStoreTableName);
+                query.AddTable(identityStoreTableName);
                 query.AddField("LoginID");
-                query.AddWhere(r => r.tf["LoginID"] == (DataValue)userdata.LoginId);
+                query.AddWhere(r => r.tf["LoginID"] == (DataValue)loginId);
                 foreach (Record r in query)
                 {
                     throw new ApplicationException("The Login ID is already in use");

@@ -51,6 +51,23 @@ namespace SaaS.Tests.Sso
 		}
 
 		[Fact]
+		public void ResponseOfAnUnknownUserWhoseEmailIsAnotherProfilesLoginIdProvisionsNoProfile()
+		{
+			string nameId = "clash" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@idp.test";
+			string claims = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/";
+			var actions = new TenantServerActions();
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			// the e-mail attribute is the login id of the seeded User2
+			new SamlAssertionHandler(actions).ProcessAuthResponse(Post(SignedResponse(nameId, IdpKey(),
+				"<saml:AttributeStatement><saml:Attribute Name=\"" + claims + "emailaddress\"><saml:AttributeValue>User2</saml:AttributeValue></saml:Attribute>" +
+				"<saml:Attribute Name=\"" + claims + "givenname\"><saml:AttributeValue>Clara</saml:AttributeValue></saml:Attribute>" +
+				"<saml:Attribute Name=\"" + claims + "surname\"><saml:AttributeValue>Clash</saml:AttributeValue></saml:Attribute></saml:AttributeStatement>")));
+
+			Assert.Null(actions.SessionLoginId);
+			Assert.Null(actions.GetSaaSLoginFromExternalLogin("localhost", nameId, ExternalAuthenticationType.SAML).Key);
+		}
+
+		[Fact]
 		public void FailedSignInRequestReturnsToTheLocalPageOnlyAndRefusesAForeignOne()
 		{
 			foreach (var returnUrl in new[] { "/SelfService/Default.aspx", "//evil.test/x" })

@@ -42,7 +42,8 @@ namespace SaaS.WebUI.Handlers.Sso
 
         /// <summary>
         /// Creates the employee profile and external login of a user whom an external provider signed in for the first time
-        /// (OpenID, SAML and OIDC auto-provisioning), with the status and roles that the self-registration settings give new users.
+        /// (OpenID, SAML and OIDC auto-provisioning), with the status and roles that the self-registration settings give new users;
+        /// a login id that a profile already has is refused, as self-registration refuses it.
         /// </summary>
         internal static void CreateExternalUser(string appId, string providerName, string loginId, string email, string firstName, string lastName)
         {
@@ -65,13 +66,16 @@ namespace SaaS.WebUI.Handlers.Sso
                     ThrowInternalError(S._S("Access denied"), S._S("No OpenID provider '{0}'", providerName));
                 }
 
+                string profileLoginId = string.IsNullOrEmpty(email) ? loginId : email;
+                SelfRegistrationController.CheckLoginIdIsFree(connection, IdentityStore.GetIdentityStoreTableName(connection), profileLoginId);
+
                 var settings = SelfRegistrationController.GetSelfRegistrationSettings(connection) ?? new SelfRegistrationSettings();
                 var now = DateTime.UtcNow;
                 string profileRecId = ODB.NewGuid(appId);
                 using (var insert = new Insert(IdentityStore.GetIdentityStoreTableName(connection)) { Connection = connection })
                 {
                     insert.SetValue(IdentityStore.RecIdFieldName, profileRecId);
-                    insert.SetValue(IdentityStore.LoginIDFieldName, string.IsNullOrEmpty(email) ? loginId : email);
+                    insert.SetValue(IdentityStore.LoginIDFieldName, profileLoginId);
                     insert.SetValue(IdentityStore.PrimaryEmailFieldName, email);
                     insert.SetValue("FirstName", firstName);
                     insert.SetValue("LastName", lastName);
