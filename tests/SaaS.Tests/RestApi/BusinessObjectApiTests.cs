@@ -1,7 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Web.Http;
 using DataLayer;
 using SaaS.Tests.Records;
+using SaaS.WebUI.RestAPI.Controllers;
 using SaaS.WebUI.RestAPI.Helpers;
 using SaaS.WebUI.Services;
 using Xunit;
@@ -11,6 +16,8 @@ namespace SaaS.Tests.RestApi
 	public class BusinessObjectApiTests
 	{
 		private const string SeededIncident = "F235FE5CEEBA04C80C3FEE09CF89C53C";
+		private const string User1 = "6079D45FF0700CEDB2729BB1B3CD26D9";
+		private const string AdminEmployee = "9E0E23752DDDD4A29C087F402AB51E48";
 
 		[Fact]
 		public void GetByKeyAnswersTheIncidentOfThatRecId()
@@ -40,6 +47,34 @@ namespace SaaS.Tests.RestApi
 
 			Assert.True(deleted.status == "Success", deleted.exceptionReason);
 			Assert.Null(new RetrieveDataHelper().GetBusinessObjectInstance(session, "Incident", recId, null));
+		}
+
+		[Fact]
+		public void DeleteUserNotificationsClearsTheSignedInUsersNotificationsOnly()
+		{
+			var admin = RecordSession.Admin();
+			string NewNotification(string employeeRecId) => (string)new SaveBusinessObjectHelper().CreateObject(admin, new ObjectCommandData
+			{
+				ObjectType = "dallelix_PushNotificationCorner#",
+				Fields = new List<ObjectCommandDataFieldValue>
+				{
+					new ObjectCommandDataFieldValue { Name = "dallelix_Message", Value = "Incident 10002 was resolved" },
+					new ObjectCommandDataFieldValue { Name = "dallelix_EmpLink", Value = employeeRecId }
+				}
+			}).obj.FieldValues.Single(f => f.Name == "RecId").Value;
+			string[] user1s = { NewNotification(User1), NewNotification(User1) };
+			string admins = NewNotification(AdminEmployee);
+			var user1 = new SaaS.WebUI.SessionContext(new SessionInfo("localhost", admin.SessionId(), "User1", new MetaDataDefinition.SecondaryKeyInfo { Role = "SelfService" }));
+
+			// DELETE api/odata/mobiledevice/dallelix_PushNotificationCorners/DeleteNotification as User1
+			var controller = new MobileDeviceController { Request = new HttpRequestMessage(HttpMethod.Delete, "http://localhost/api/odata/mobiledevice/dallelix_PushNotificationCorners/DeleteNotification"), Configuration = new HttpConfiguration() };
+			controller.Request.Properties["ODataDataSource"] = "dallelix_PushNotificationCorner";
+			controller.Request.Properties[SaaS.WebUI.ContextConst.SessionContext] = user1;
+			var response = controller.DeleteUserNotifications().ExecuteAsync(CancellationToken.None).Result;
+
+			Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+			Assert.All(user1s, recId => Assert.Null(new RetrieveDataHelper().GetBusinessObjectInstance(admin, "dallelix_PushNotificationCorner", recId, null)));
+			Assert.NotNull(new RetrieveDataHelper().GetBusinessObjectInstance(admin, "dallelix_PushNotificationCorner", admins, null));
 		}
 
 		[Fact]

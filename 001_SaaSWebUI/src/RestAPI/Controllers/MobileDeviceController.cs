@@ -193,7 +193,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
                 string loginUser = context.LoginID();
 
-                OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), "employee", "LoginId", loginUser);
+                OBTATECIntegrationFindBOResponse response = _datatransaction.FindBusinessObject(context, context.SessionKey(), context.ApplicationID(), new IdentityStore(context).CurrentUserTableRef, "LoginId", loginUser);
                 if (response.status == "Success")
                 {
                     if (!string.IsNullOrEmpty(response.obj?.RecID))
