@@ -31,6 +31,13 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal("", vote.Error);
 		}
 
+		// the approval of another approver (Admin, 05-catalog.sql) is not among a self-service user's votes (99t-rowconds.sql)
+		[Fact]
+		public void ASelfServiceUserCannotVoteOnAnotherApproversApproval()
+		{
+			Assert.Throws<InvalidOperationException>(() => MyItemsController.SubmitVote("A7000000000000000000000000000001", true, "", new CatalogSession("User1", "SelfService"), () => new global::DataLayer.ExecuteAction()));
+		}
+
 		[Fact]
 		public void VoteOnAnUnknownApprovalIsRefused()
 		{
