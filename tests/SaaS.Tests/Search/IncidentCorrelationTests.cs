@@ -76,6 +76,39 @@ namespace SaaS.Tests.Search
 			}
 		}
 
+		[Fact]
+		public void AnIncidentSavedWithoutEveryMappedFieldReachesTheRelatedIncidents()
+		{
+			var session = new SearchSession("Admin", "Admin");
+			new IncidentCorrMappingRepo().SaveMappingDefinition(Mapping, session);
+			SwitchCorrelation(session, true);
+			string category = "corr-" + System.Guid.NewGuid().ToString("N").Substring(0, 8), moved = category + "-moved";
+			try
+			{
+				// inserted without a Symptom, then moved by an update that sets the Category only
+				var ids = new[] { "Scanner jams", "Scanner dark" }.Select(subject => ObjectSave.InsertObject(session, "Incident#",
+					new Dictionary<string, object> { ["Subject"] = subject, ["Category"] = category }, new ExecuteAction()).insertedId).ToList();
+				var repo = new RelatedIncidentsRepo();
+				Assert.True(SpinWait.SpinUntil(() => repo.GetRelatedIncidentsList(ids[0], session).Count == 1, 5000));
+
+				ObjectSave.UpdateObject(session, "Incident#", ids[1], new Dictionary<string, object> { ["Category"] = moved }, new ExecuteAction());
+				Assert.True(SpinWait.SpinUntil(() => repo.GetRelatedIncidentsList(ids[0], session).Count == 0, 5000));
+			}
+			finally
+			{
+				SwitchCorrelation(session, false);
+				using (var connection = new Connection(session))
+				{
+					foreach (var name in new[] { category, moved })
+					{
+						var delete = new Delete("Incident") { Connection = connection };
+						delete.AddWhere(r => r.tf["Category"] == name);
+						delete.Execute();
+					}
+				}
+			}
+		}
+
 		private static void SwitchCorrelation(SearchSession session, bool on)
 		{
 			ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>()

@@ -5,7 +5,6 @@ using System.Linq;
 using DataLayer.CorrelationMapping.Models;
 using DataLayer.CorrelationMapping.Repository;
 using DataLayer.Mongo.DataBaseModels;
-using System.Reflection;
 using ServiceManager.Service.Common;
 using SaaS.Shared.Extensions;
 using DataLayer.Seedwork;
@@ -50,7 +49,7 @@ namespace DataLayer.Mongo.Repository
                 {
                     if (op.Values is not null && op.Values.Any())
                     {
-                        Dictionary<string, object> documentToInsert = CreateDocumenttoInsert(op.Values, tenantId, mapping);
+                        Dictionary<string, object> documentToInsert = CreateDocumenttoInsert(op, tenantId, mapping);
                         if (documentToInsert.IsNotNull() && documentToInsert.Any())
                         {
                             _incidentRepo.AddIncident(documentToInsert, mapping, int.Parse(documentToInsert[mapping.IncidentId].ToString()));
@@ -83,8 +82,8 @@ namespace DataLayer.Mongo.Repository
                 IncidentCorMappingConfig mapping = _incidentCorrMappingRepo.GetMappingDefinition(sessionContext);
                 if (op.Values is not null && op.Values.Any())
                 {
-                    if (op.Values[mapping.Subject].Current.Equals(op.Values[mapping.Subject].Database) && op.Values[mapping.Description].Current.Equals(op.Values[mapping.Description].Database) &&
-                        op.Values[mapping.Category].Current.Equals(op.Values[mapping.Category].Database) && (op.Values[mapping.IncidentStatus].Current.Equals(op.Values[mapping.IncidentStatus].Database) ||
+                    if (!Changed(op, mapping.Subject) && !Changed(op, mapping.Description) &&
+                        !Changed(op, mapping.Category) && (!Changed(op, mapping.IncidentStatus) ||
                         op.Values[mapping.IncidentStatus].Current.Equals("Closed")))
                     { return; }
 
@@ -176,32 +175,22 @@ namespace DataLayer.Mongo.Repository
             }
         }
 
-        private Dictionary<string, object> CreateDocumenttoInsert(Dictionary<string, ObjectTransaction.ObjectOp.FieldValue> values, string tenantId, IncidentCorMappingConfig mappingConfig)
+        private Dictionary<string, object> CreateDocumenttoInsert(ObjectTransaction.ObjectOp op, string tenantId, IncidentCorMappingConfig mappingConfig)
         {
-            Dictionary<string, object> documentToInsert = new(){{ "tenantId", tenantId},
-                                                                                { "RecordStatus", "New"},
-                                                                                {"TextUpdate", false },
-                                                                                { "CategoryOld", "No Change"} };
-            foreach (PropertyInfo prop in typeof(IncidentCorMappingConfig).GetProperties())
-            {
-                if (values.ContainsKey(prop.GetValue(mappingConfig).ToString()))
-                {
-                    documentToInsert.Add(prop.GetValue(mappingConfig).ToString(), values[prop.GetValue(mappingConfig).ToString()].Current);
-                }
-            }
+            Dictionary<string, object> documentToInsert = ExecuteQueryCommand(op, mappingConfig);
+            documentToInsert.Add("tenantId", tenantId);
+            documentToInsert.Add("RecordStatus", "New");
+            documentToInsert.Add("TextUpdate", false);
+            documentToInsert.Add("CategoryOld", "No Change");
             return documentToInsert;
         }
 
         private Dictionary<string, object> CreatDocumentToUpdate(ObjectTransaction.ObjectOp op, IncidentCorMappingConfig mappingConfig, string tenantId)
         {
-            Dictionary<string, object> documentToUpdate = new Dictionary<string, object>(){{ mappingConfig.IncidentId, op.Values[mappingConfig.IncidentId].Current},
-                                                                                     { mappingConfig.Subject, op.Values[mappingConfig.Subject].Current },
-                                                                                     {mappingConfig.Description, op.Values[mappingConfig.Description].Current },
-                                                                                     { mappingConfig.LastUpdatedDateTime,  op.Values[mappingConfig.LastUpdatedDateTime].Current},
-                                                                                     {mappingConfig.Category,op.Values[mappingConfig.Category].Current },
-                                                                                     { "CategoryOld",  op.Values[mappingConfig.Category]?.Database},
-                                                                                    {"tenantId" , tenantId } };
-            if (op.Values[mappingConfig.IncidentStatus].Current.ToString().IsNotNullOrEmpty() && op.Values[mappingConfig.IncidentStatus].Current.Equals("Closed"))
+            Dictionary<string, object> documentToUpdate = ExecuteQueryCommand(op, mappingConfig);
+            documentToUpdate.Add("CategoryOld", op.Values.TryGetValue(mappingConfig.Category, out ObjectTransaction.ObjectOp.FieldValue category) ? category.Database : documentToUpdate[mappingConfig.Category]);
+            documentToUpdate.Add("tenantId", tenantId);
+            if (documentToUpdate.ContainsKey(mappingConfig.IncidentStatus))
             {
                 documentToUpdate.Add("RecordStatus", "Closed");
             }
@@ -209,8 +198,7 @@ namespace DataLayer.Mongo.Repository
             {
                 documentToUpdate.Add("RecordStatus", "Updated");
             }
-            if (!op.Values[mappingConfig.Subject].Current.Equals(op.Values[mappingConfig.Subject].Database) || 
-                !op.Values[mappingConfig.Description].Current.Equals(op.Values[mappingConfig.Description].Database))
+            if (Changed(op, mappingConfig.Subject) || Changed(op, mappingConfig.Description))
             {
                 documentToUpdate.Add("TextUpdate", true);
             }
@@ -221,6 +209,12 @@ namespace DataLayer.Mongo.Repository
 
             return documentToUpdate;
         }
+
+        private static bool Changed(ObjectTransaction.ObjectOp op, string field)
+        {
+            return op.HasCurrentValue(field) && !Equals(op.Values[field].Current, op.Values[field].Database);
+        }
+
         private Dictionary<string, object> CreatePayloadToDelete(Dictionary<string, object> documentToBeDeleted, IncidentCorMappingConfig mappingConfig, string tenantId)
         {
             documentToBeDeleted.Add("tenantId", tenantId);
@@ -248,16 +242,24 @@ namespace DataLayer.Mongo.Repository
                     q.AddField(mappingConfig.LastUpdatedDateTime);
                     q.AddField(mappingConfig.CreatedDateTime);
                     q.AddWhere(r => r.tf["RecId"] == op.Id);
-                    documentToUpdate.Add(mappingConfig.IncidentId, int.Parse(q.FirstOrDefault()?[mappingConfig.IncidentId].ToString()));
-                    documentToUpdate.Add(mappingConfig.Subject, q.FirstOrDefault()?[mappingConfig.Subject].ToString());
-                    documentToUpdate.Add(mappingConfig.Description, q.FirstOrDefault()?[mappingConfig.Description].ToString());
-                    documentToUpdate.Add(mappingConfig.Category, q.FirstOrDefault()?[mappingConfig.Category].ToString());
-                    documentToUpdate.Add(mappingConfig.LastUpdatedDateTime, q.FirstOrDefault()?[mappingConfig.LastUpdatedDateTime].ToString());
+                    documentToUpdate.Add(mappingConfig.IncidentId, q.FirstOrDefault()?[mappingConfig.IncidentId]);
+                    documentToUpdate.Add(mappingConfig.Subject, q.FirstOrDefault()?[mappingConfig.Subject]?.ToString());
+                    documentToUpdate.Add(mappingConfig.Description, q.FirstOrDefault()?[mappingConfig.Description]?.ToString());
+                    documentToUpdate.Add(mappingConfig.Category, q.FirstOrDefault()?[mappingConfig.Category]?.ToString());
+                    documentToUpdate.Add(mappingConfig.LastUpdatedDateTime, q.FirstOrDefault()?[mappingConfig.LastUpdatedDateTime]?.ToString());
                     if ((op.Values.Keys).Contains(mappingConfig.IncidentStatus) && op.Values[mappingConfig.IncidentStatus].Current.Equals("Closed"))
                     {
-                        documentToUpdate.Add(mappingConfig.IncidentStatus, q.FirstOrDefault()?[mappingConfig.IncidentStatus].ToString());
+                        documentToUpdate.Add(mappingConfig.IncidentStatus, q.FirstOrDefault()?[mappingConfig.IncidentStatus]?.ToString());
                     }
                 });
+                // the query reads the record as committed: what this save set (an insert's every value) is laid over it
+                foreach (string field in documentToUpdate.Keys.ToList())
+                {
+                    if (op.TryGetCurrentValue(field, out object value))
+                    {
+                        documentToUpdate[field] = value;
+                    }
+                }
             }
             else
             {
