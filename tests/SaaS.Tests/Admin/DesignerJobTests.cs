@@ -157,6 +157,40 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AFormsFirstRequiredAndReadOnlyOverridesAreSavedAndReadBack()
+		{
+			var session = AdminSession.Admin();
+			string vendor = NewObject(session, Unique("Vendor")), form = vendor.TrimEnd('#');
+			string always = "{\"Tree\":{\"Value\":true,\"Kind\":23},\"FieldRefs\":[],\"Source\":\"$(true)\",\"IsFullExpression\":true}";
+			// as the signed-in Admin's rule designer calls RuleDesignerService.asmx for a form that has no override yet
+			var context = SystemWebContext.Create("http://localhost/services/RuleDesignerService.asmx/SaveRequiredOverrideRule", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionUser] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				Assert.True(new RuleDesignerService().SaveRequiredOverrideRule(vendor, form, "", "Name", always, false, "", "", true).ok);
+				Assert.True(new RuleDesignerService().SaveReadOnlyOverrideRule(vendor, form, "", "Name", always, false, "", "", false, true).ok);
+
+				Assert.True(new RuleDesignerService().GetRequiredOverrideRules(vendor, form, 300).Single(r => r.FieldName == "Name").CompleteOverride);
+				Assert.Contains(new RuleDesignerService().GetReadOnlyOverrideRules(vendor, form, 300), r => r.FieldName == "Name");
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
+
+		[Fact]
 		public void ASeededNumberConstantIsSavedAgainAsTheDesignerReadsIt()
 		{
 			var session = AdminSession.Admin();

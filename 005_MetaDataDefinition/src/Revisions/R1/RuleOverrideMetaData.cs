@@ -7,7 +7,9 @@ namespace MetaDataDefinition.Revisions.R1
 	[MetaDataType("Frs_def_rulesoverride", "TableRef", "OverrideKey")]
 	public class RuleOverrideMetaData : IMetaData, IRuleOverrideMetaData
 	{
-		public string Id { get; set; }
+		private string _id;
+		// the key of its row: TableRef|OverrideKey, as the repository reads it back (a new override is made from the parts only)
+		public string Id { get { return _id ?? CreateId(TableRef, OverrideKey); } set { _id = value; } }
 		public string TableRef { get; set; }
 		public string OverrideKey { get; set; }
 		public int Revision { get; set; }
@@ -19,8 +21,8 @@ namespace MetaDataDefinition.Revisions.R1
 		public Dictionary<string, bool> ReadOnlyDisabled { get; set; }
 		public Dictionary<string, bool> RequiredDisabled { get; set; }
 		public Dictionary<string, bool> ReadOnlyStrict { get; set; }
-		public List<string> ReadOnlyCompleteOverride { get; set; }
-		public List<string> RequiredCompleteOverride { get; set; }
+		public List<string> ReadOnlyCompleteOverride { get; set; } = new List<string>();
+		public List<string> RequiredCompleteOverride { get; set; } = new List<string>();
 		public Dictionary<string, RegExValidationRule> RegExValidationRules { get; set; }
 		public int TenantMetaRevision { get; set; }
 
