@@ -18,7 +18,7 @@ namespace SaaS.WebUI.BPE
 
             var query = new Query { Connection = conn };
             query.AddTable("Frs_def_quick_actions");
-            query.AddFields("Id", "ActionType", "ObjectType");
+            query.AddFields("Id", "ActionType", "TableRef");
             query.AddWhere(r => r.tf["Id"] == quickActionId);
 
             var found = false;
@@ -29,6 +29,12 @@ namespace SaaS.WebUI.BPE
                 if (expectedActionType != AnyQuickActionType && !string.Equals(actionType, expectedActionType, System.StringComparison.OrdinalIgnoreCase))
                 {
                     errors.Add(new ValidationResult { errorCode = 0, errorType = "Error", property = "QuickAction", param = "QAID", Message = "Quick action has an unexpected type '" + actionType + "'." });
+                }
+
+                var objectType = Services.WorkflowController.QuickActionObjectType(record.tf["TableRef"].FetchString());
+                if (!objectType.Equals(Services.WorkflowController.QuickActionObjectType(BOType)))
+                {
+                    errors.Add(new ValidationResult { errorCode = 0, errorType = "Error", property = "QuickAction", param = "QAID", Message = string.Format("{0} - [{1}]", S._S("Invalid Object Type in QuickAction"), objectType) });
                 }
             }
 

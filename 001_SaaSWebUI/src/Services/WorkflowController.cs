@@ -109,7 +109,7 @@ namespace SaaS.WebUI.Services
             {
                 var action = QuickAction.GetActionDefinition(qaId, context, connection);
                 if (action == null) continue;
-                var boTableRef = action.TableRef.EndsWith("#") ? action.TableRef.Replace("#", "") : action.TableRef.Replace("#", ".");
+                var boTableRef = QuickActionObjectType(action.TableRef);
                 if (!boTableRef.Equals(boType))
                 {
                     return boTableRef;
@@ -117,6 +117,11 @@ namespace SaaS.WebUI.Services
             }
 
             return string.Empty;
+        }
+
+        public static string QuickActionObjectType(string tableRef)
+        {
+            return tableRef.EndsWith("#") ? tableRef.Replace("#", "") : tableRef.Replace("#", ".");
         }
 
         private static string isSubWorkflowValid(string boType, String wfDetails, ISessionContext context,

@@ -11,6 +11,7 @@ namespace SaaS.StandardizedMetadata
     public static class MetadataExtensions
     {
         private const string IdAttribute = "Id";
+        private const string WorkflowIdAttribute = "BRADALIN_ID";
         private const string IndexAttribute = "Index";
         private const string ClrTypeAttribute = "ClrType";
         private const string ClrNameAttribute = "ClrName";
@@ -59,7 +60,7 @@ namespace SaaS.StandardizedMetadata
 
         public static string Id(this XElement element)
         {
-            return element.AttributeValue(IdAttribute);
+            return element.AttributeValue(IdAttribute) ?? element.AttributeValue(WorkflowIdAttribute);
         }
 
         public static XElement Id(this XElement element, string id)

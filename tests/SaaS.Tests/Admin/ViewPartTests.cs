@@ -91,6 +91,15 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ValidationOfTheSeededWorkflowsReadsTheirIds()
+		{
+			var session = AdminSession.Admin();
+			var report = ValidationController.ValidateAll("Identity",
+				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
+			Assert.DoesNotContain(report.Root.Elements("Item"), i => (string)i.Attribute("Type") == "Workflow");
+		}
+
+		[Fact]
 		public void DataRowsOfAFilteredObjectAreOnlyThoseOfItsFilterValues()
 		{
 			var session = AdminSession.Admin();

@@ -126,6 +126,10 @@ namespace SaaS.Tests.Workflow
 					var missing = SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(Scenario(Block("invokeworkflow",
 						"<property><name>workflow_prop</name><groups><group><param><value>no</value><name>waitforcompletion</name></param></group></groups></property>")), conn);
 					Assert.Equal("Block property 'workflow_prop' does not contain parameter 'workflow'", Assert.Single(missing).Message);
+					// the seeded quick action 'Welcome guest' is of Profile#Employee, not of the scenario's Incident#
+					var other = SaaS.WebUI.BPE.WorkflowValidation.ValidateScenario(Scenario(Block("notification",
+						"<property><name>QuickAction</name><groups><group><param><value>5b8e2d4c-1a7f-4c3e-9b6d-2e4f6a8c0d1e</value><name>QAID</name></param></group></groups></property>")), conn);
+					Assert.Equal("Invalid Object Type in QuickAction - [Profile.Employee]", Assert.Single(other).Message);
 				}
 			}
 			finally
