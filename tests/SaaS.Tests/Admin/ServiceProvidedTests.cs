@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// the setup wizard's services provided list (ApplicationSetup.asmx SaveServiceProvided / LoadServicesProvided)
+	// the setup wizard's services provided list (ApplicationSetup.asmx SaveServiceProvided / LoadServicesProvided) and its teams (SaveTeam)
 	public class ServiceProvidedTests
 	{
 		[Fact]
@@ -47,6 +47,27 @@ namespace SaaS.Tests.Admin
 			Assert.Equal((false, false), (deactivated.standard, deactivated.selected));
 			Assert.DoesNotContain((List<ServiceProvided>)load.Invoke(null, new object[] { session }), s => s.title == title);
 			Assert.Equal("You may not remove predefined object.", refused.InnerException.Message); // the seeded service Email
+		}
+
+		[Fact]
+		public void ATeamTheWizardMakesHasTheSignedInUserForItsManager()
+		{
+			var session = AdminSession.Admin();
+			var controller = typeof(AppDesignCtrl).Assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController");
+			var save = controller.GetMethods().Single(m => m.Name == "SaveListItem").MakeGenericMethod(typeof(Team));
+
+			// as ApplicationSetup.asmx SaveTeam; Team.BeforeInsert names the manager
+			var saved = (Team)save.Invoke(null, new object[] { session, new Team { title = "Field team " + Guid.NewGuid().ToString("N").Substring(0, 6), email = "field@example.test" } });
+
+			using (var connection = AdminSession.Open(session))
+			using (var query = new global::DataLayer.Query { Connection = connection })
+			{
+				query.AddTable("StandardUserTeam");
+				query.AddFields("TeamManager", "TeamManagerEmail");
+				query.AddWhere(r => r.tf["RecId"] == saved.id);
+				var manager = query.Select(r => r.tf["TeamManager"].FetchString() + "|" + r.tf["TeamManagerEmail"].FetchString()).Single();
+				Assert.Equal("Admin|admin@localhost", manager);
+			}
 		}
 	}
 }

@@ -30,5 +30,18 @@ namespace SaaS.Tests.Session
 			Assert.Null(auth.SessionId);
 			Assert.Equal("Access denied.", new ValidateSessionException(auth.AuthenticationStatus).Message);
 		}
+
+		[Fact]
+		public void ASignedInUsersCacheEntryHoldsTheIdsOfTheEmployeesValidatedFields()
+		{
+			string login = "CacheUser" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			TenantData.AddUser("7C7C7C7C7C7C7C7C7C7C7C7C7C7C7C7C", login, "Cache#1234");
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion(login, "Cache#1234", "localhost", "0", null);
+			var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false), new Microsoft.AspNetCore.Http.DefaultHttpContext());
+
+			// what the click-to-call plug-in's configuration asks (IpcmConfigStorage.IsUserIPCMEnabled)
+			Assert.Equal(TenantData.ActiveStatus, Authorization.GetCurrentUserAdditionalValue(context, "Status"));
+			Assert.Null(Authorization.GetCurrentUserAdditionalValue(context, "IPCMLoginID"));
+		}
 	}
 }

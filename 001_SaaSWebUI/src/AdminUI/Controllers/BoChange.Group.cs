@@ -95,6 +95,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
         public void SynchronizeChangesInBaseToMember(ISessionContext context, IConnection connection,
             HashSet<string> newTableRefSet, HashSet<string> updateTableRefSet, DBMaintain.SyncIndexMethod syncIndexMethod)
         {
+            FindChangedValidatedFieldsToApplyMember();
             var members = MetadataUtils.FindTableSubtypes(NewTable.TableRef, context, connection)
                 .Where(m => m != null && m.TableRef != NewTable.TableRef)
                 .Select(m => m.TableRef)

@@ -560,8 +560,7 @@ namespace DataLayer.Security.SaaS
                         foreach (var link in tableMetaData.ValidatedFields)
                             aQuery.AddField(link.Value.ValidatedIdFieldRef);
 
-                        var records = aQuery.ToList();
-                        foreach (var record in records)
+                        foreach (var record in aQuery)
                         {
                             retVal.AdditionalValues = GetAdditionalValues(record, linkFields, tableMetaData.ValidatedFields);
                         }
