@@ -67,7 +67,8 @@ namespace WorkflowEngineStandIn
 		}
 
 		/// <summary>Writes an event for each record that a published, active workflow's condition trigger matches among
-		/// the records created or updated after <paramref name="sinceUtc"/>; answers how many.</summary>
+		/// the records created or updated after <paramref name="sinceUtc"/> that it has not run on since their last save;
+		/// answers how many.</summary>
 		public static int RaiseTriggerEvents(ISessionContext context, DateTime sinceUtc)
 		{
 			var raised = 0;
@@ -103,7 +104,7 @@ namespace WorkflowEngineStandIn
 					}
 					q.AddWhere(r => r.of[t, "LastModDateTime"] > (DataValue)sinceUtc, false);
 
-					var matches = new List<Tuple<string, int>>();
+					var matches = new List<Tuple<string, int, DateTime?>>();
 					foreach (Record r in q)
 					{
 						var created = r.of[t, "CreatedDateTime"].FetchDateTime() > sinceUtc;
@@ -115,12 +116,23 @@ namespace WorkflowEngineStandIn
 						var results = conditions.Select(c => Matches(r.of[t, c["field"]], Value(c, "operator"), Value(c, "value"))).ToList();
 						if (results.Count == 0 || (any ? results.Any(x => x) : results.All(x => x)))
 						{
-							matches.Add(Tuple.Create(r.of[t, table.PrimaryKeyFieldRef].GetString(), created ? CreatedEvent : UpdatedEvent));
+							matches.Add(Tuple.Create(r.of[t, table.PrimaryKeyFieldRef].GetString(), created ? CreatedEvent : UpdatedEvent, r.of[t, "LastModDateTime"].FetchDateTime()));
 						}
 					}
 
 					foreach (var match in matches)
 					{
+						// a record that this workflow ran on after its last save raises no second event: a pass also reads the
+						// records saved while the one before it ran, and the workflow's own blocks save the record
+						var ran = new Query(null) { Connection = conn };
+						ran.AddTable(new QuerySyntax.Table(SaaS.WebUI.BPE.WorkflowController.WorkflowInstanceTable, "i", null, null, null));
+						ran.AddFields("i.RecId");
+						ran.AddWhere(r => r.tf["i.WorkflowDefinitionLink_RecID"] == definition.RecId && r.tf["i.ReferenceLink_RecID"] == match.Item1
+							&& r.tf["i.LastModDateTime"] >= (DataValue)match.Item3);
+						if (ran.Any())
+						{
+							continue;
+						}
 						var insert = new Insert(EventTable) { Connection = conn };
 						insert.SetValue("subscription_id", definition.RecId);
 						insert.SetValue("bo_type", table.TableRef.TrimEnd('#').Replace('#', '.'));

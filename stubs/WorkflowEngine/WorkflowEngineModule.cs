@@ -1,6 +1,6 @@
 // Stands in for the workflow engine service's own schedule (see WorkflowEngine.cs): after each request that carries a
 // session, the tenant's pending workflow events are run and the condition triggers are checked against the records
-// created or updated since the engine's last pass, and the escalation clocks of those records are brought up to date
+// created or updated since the engine's last pass began reading, and the escalation clocks of those records are updated
 // and checked for breaches (EscalationEngine.cs), once at a time per tenant. On its own clock, every half minute from the
 // tenant's first such request, it runs the workflows whose schedule entry came due since its last tick. Like the farm's
 // service, the passes run for the tenant as its internal login (InternalServices, the tenant's administrator role), not as
@@ -42,6 +42,9 @@ namespace WorkflowEngineStandIn
 				return;
 			}
 
+			// a request's saves are stamped before they commit: the next pass reads from the start of each request that ended
+			var begun = httpContext.Timestamp.ToUniversalTime();
+			LastPass.AddOrUpdate(tenant, begun, (t, s) => s < begun ? s : begun);
 			var gate = Locks.GetOrAdd(tenant, t => new object());
 			if (!Monitor.TryEnter(gate))
 			{
@@ -55,11 +58,16 @@ namespace WorkflowEngineStandIn
 					Clocks[tenant] = new Timer(t => Scheduled((string)t), tenant, Tick, Tick);
 				}
 				var session = new SaaS.WebUI.SessionContext(Internal(tenant), request as SaaS.WebUI.SessionContext);
-				var since = LastPass.GetOrAdd(tenant, t => DateTime.UtcNow);
+				// the next pass reads from the time this one starts reading, so that a record committed while it runs is seen then
+				var start = DateTime.UtcNow;
+				var since = LastPass[tenant];
+				while (!LastPass.TryUpdate(tenant, start, since))
+				{
+					since = LastPass[tenant];
+				}
 				WorkflowEngine.RaiseTriggerEvents(session, since);
 				WorkflowEngine.ProcessEvents(session);
 				EscalationEngine.Pass(session, since, DateTime.UtcNow);
-				LastPass[tenant] = DateTime.UtcNow;
 			}
 			catch (Exception ex)
 			{
