@@ -152,6 +152,7 @@ namespace DataLayer
                             break;
 
                         case MetaDataDefinition.DBDataType.Currency:
+                        case MetaDataDefinition.DBDataType.Money:
                             dataType = "Currency";
                             dataWidth = field.Length;
                             break;

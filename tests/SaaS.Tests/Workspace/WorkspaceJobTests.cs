@@ -4,6 +4,7 @@ using System.Linq;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.WebUI.Action;
 using SaaS.WebUI.MyShelf;
+using SaaS.WebUI.ObjectWorkspace;
 using SaaS.WebUI.QuickActions;
 using SaaS.WebUI.Services;
 using Xunit;
@@ -97,6 +98,18 @@ namespace SaaS.Tests.Workspace
 			Assert.Equal("Incident", item.ShelfObjectCategory);
 			Assert.True(MyShelfController.DeleteMyShelfItem(session, item.RecId).Success);
 			Assert.DoesNotContain(MyShelfController.GetMyShelfItems(session, new PagingInfo { PageSize = 50 }, ShelfObjectType.Recent).data, i => i.ShelfObjectId == incident);
+		}
+
+		[Fact]
+		public void TheServiceRequestWorkspaceListsItsPriceAsACurrencyField()
+		{
+			var session = WorkspaceSession.Admin();
+
+			// the search data of Workspace.GetWorkspaceData: its field tree takes the request's Price, a Money field
+			var search = WorkspaceDef.GetWorkspaceSearchData("ServiceReq#", "ServiceReq.Grid", session);
+
+			Assert.Equal("ServiceReq#", search.fieldsTreeData.TableDef.TableRef);
+			Assert.Equal("Currency", search.fieldsTreeData.TableDef.Fields.Single(f => f.MetaData.FieldName == "Price").DataType);
 		}
 	}
 }
