@@ -107,6 +107,24 @@ namespace SaaS.Tests.RestApi
 		}
 
 		[Fact]
+		public void ASelfServiceUserReadsIncidentsByTheLowerCaseEntitySet()
+		{
+			// User1 (SelfService) at api/odata/businessobject/incidents: the role's right is kept under Incident#
+			var admin = RecordSession.Admin();
+			var session = new SessionContext(new SessionInfo(RecordSession.TenantId, admin.SessionId(), "User1", new MetaDataDefinition.SecondaryKeyInfo { Role = "SelfService" }));
+			var model = new EdmProvider().GetEdmModelFromSessionContext("incident", session);
+			var configuration = new HttpConfiguration();
+			configuration.EnableDependencyInjection();
+			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Shared') and contains(Subject,'read only')");
+			request.SetConfiguration(configuration);
+			var options = new ODataQueryOptions(new ODataQueryContext(model, model.SchemaElements.OfType<IEdmEntityType>().Single(t => t.Name.Equals("incident", StringComparison.OrdinalIgnoreCase)), null), request);
+
+			var list = new RetrieveDataHelper().GetBusinessObjectList(session, "incident", options, out long count);
+
+			Assert.Equal(new object[] { "Shared drive is read only" }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "Subject").Value).ToArray());
+		}
+
+		[Fact]
 		public void TheEmployeeDumpHoldsTheSeededLogins()
 		{
 			var session = RecordSession.Admin();

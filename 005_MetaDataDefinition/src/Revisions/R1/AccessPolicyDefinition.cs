@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
@@ -8,8 +9,12 @@ namespace MetaDataDefinition.Revisions.R1
 	{
 		public string BundleName { get; set; }
 		public Dictionary<string, ModuleRightsMetaData> ModuleRights { get; set; }
-		public Dictionary<string, BusinessObjectRightsMetaData> BusinessObjectRights { get; set; }
-		public Dictionary<string, RowConditionDefinition> BusinessObjectRowConditions { get; set; }
+		// table refs are matched regardless of case, as everywhere else: a dictionary of them set here, by code or when the
+		// policy is read from its JSON, is kept with a case-insensitive comparer
+		Dictionary<string, BusinessObjectRightsMetaData> _businessObjectRights;
+		Dictionary<string, RowConditionDefinition> _businessObjectRowConditions;
+		public Dictionary<string, BusinessObjectRightsMetaData> BusinessObjectRights { get { return _businessObjectRights; } set { _businessObjectRights = IgnoringCase(value); } }
+		public Dictionary<string, RowConditionDefinition> BusinessObjectRowConditions { get { return _businessObjectRowConditions; } set { _businessObjectRowConditions = IgnoringCase(value); } }
 		public SecurityRight? DefaultBusinessObjectRights { get; set; }
 		public SecurityRight? DefaultBusinessObjectFieldRights { get; set; }
 		public List<string> GrantAllowRoles { get; set; }
@@ -32,6 +37,11 @@ namespace MetaDataDefinition.Revisions.R1
 			if (tableRef != null && BusinessObjectRights != null && BusinessObjectRights.TryGetValue(tableRef, out rights))
 				return rights;
 			return null;
+		}
+
+		static Dictionary<string, T> IgnoringCase<T>(Dictionary<string, T> value)
+		{
+			return value == null || value.Comparer == StringComparer.OrdinalIgnoreCase ? value : new Dictionary<string, T>(value, StringComparer.OrdinalIgnoreCase);
 		}
 	}
 }
