@@ -34,15 +34,8 @@ namespace SaaS.Tests.Integrations
 		{
 			var session = RecordSession.Admin();
 			string partner = "BP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			// the operation context that SAPAuthenticationMessageInspector fills for a signed-in SAP call
-			var channel = (IContextChannel)new ChannelFactory<ISAPIntegrationService>(new BasicHttpBinding(), "http://127.0.0.1:1/sap.svc").CreateChannel();
-			var context = new OperationContext(channel);
-			typeof(OperationContext).GetField("incoming_message", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-				.SetValue(context, System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.Soap11, "ReplicateIncident"));
-			using (new OperationContextScope(context))
+			using (SapCall(session, "ReplicateIncident"))
 			{
-				OperationContext.Current.IncomingMessageProperties["SessionContext"] = session;
-				OperationContext.Current.IncomingMessageProperties["SAPConfig"] = new SAPConfiguration { DefaultEmployeeTeam = "Service Desk" };
 				var request = new ReplicateIncidentRequest
 				{
 					IctId = "8000" + partner.Substring(3, 4),
@@ -71,6 +64,52 @@ namespace SaaS.Tests.Integrations
 				}
 				Assert.True(false, "no incident of the new employee");
 			}
+		}
+
+		[Fact]
+		public void AddInfoWithAChangedShortDescriptionAndPriorityUpdatesTheIncidentAndJournalsBoth()
+		{
+			var session = RecordSession.Admin();
+			string partner = "BP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (SapCall(session, "AddInfo"))
+			{
+				var service = new SAPIntegrationService();
+				Assert.Empty(service.ReplicateIncident(new ReplicateIncidentRequest
+				{
+					IctId = "8100" + partner.Substring(3, 4),
+					IctHead = new IctIncidentHead { IncidentGuid = "GUID-" + partner, Priority = "3", ShortDescription = "Scanner jams on A3" },
+					IctPersons = new[] { new IctIncidentPerson { PersonId = partner, PersonIdExt = "EXT-2", FirstName = "Ines", LastName = "Varga", Email = partner + "@example.test" } },
+					RequesterPersonId = partner
+				}).ReplicateIncidentResponse.Errors);
+
+				// SAP's AddInfo carrying the incident head with a new short description and priority
+				var answer = service.AddInfo(new AddInfoRequest { AddInfo = new AddInfo { IctHead = new IctIncidentHead { IncidentGuid = "GUID-" + partner, Priority = "1", ShortDescription = "Scanner jams on A3 and A4" } } }).AddInfoResponse;
+
+				Assert.Empty(answer.Errors);
+				using (var connection = RecordSession.Open(session))
+				{
+					var q = new Query { Connection = connection };
+					q.AddTable(new QuerySyntax.Table("Incident", "i"));
+					q.AddJoin("i", new QuerySyntax.Table("Journal", "j"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["j.ParentLink_RecID"] == r.tf["i.RecId"]);
+					q.AddFields("i.Subject", "i.sapPriority", "j.Subject");
+					q.AddWhere(r => r.tf["i.sapIncidentGuid"] == (DataValue)("GUID-" + partner));
+					var rows = q.Cast<Record>().Select(r => r.tf["i.Subject"].GetString() + "|" + r.tf["i.sapPriority"].GetString() + "|" + r.tf["j.Subject"].GetString()).OrderBy(r => r).ToArray();
+					Assert.Equal(new[] { "Scanner jams on A3 and A4|1|Priority (Changed from SAP)", "Scanner jams on A3 and A4|1|Short Description (Changed from SAP)" }, rows);
+				}
+			}
+		}
+
+		// the operation context that SAPAuthenticationMessageInspector fills for a signed-in SAP call
+		private static OperationContextScope SapCall(SaaS.WebUI.SessionContext session, string action)
+		{
+			var channel = (IContextChannel)new ChannelFactory<ISAPIntegrationService>(new BasicHttpBinding(), "http://127.0.0.1:1/sap.svc").CreateChannel();
+			var context = new OperationContext(channel);
+			typeof(OperationContext).GetField("incoming_message", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+				.SetValue(context, System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.Soap11, action));
+			var scope = new OperationContextScope(context);
+			OperationContext.Current.IncomingMessageProperties["SessionContext"] = session;
+			OperationContext.Current.IncomingMessageProperties["SAPConfig"] = new SAPConfiguration { DefaultEmployeeTeam = "Service Desk" };
+			return scope;
 		}
 
 		[Fact]

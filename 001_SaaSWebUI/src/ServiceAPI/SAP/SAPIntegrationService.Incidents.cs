@@ -6,7 +6,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
 {
     public partial class SAPIntegrationService
     {
-        private static readonly string[] IncidentInfoFields = { "RecId", "IncidentNumber", "Status", "sapIncidentGuid" };
+        private static readonly string[] IncidentInfoFields = { "RecId", "IncidentNumber", "Status", "sapIncidentGuid", "Subject", "sapPriority" };
 
         internal bool TryGetIncidentInfo(string sapIncidentGuid, out IDictionary<string, object> incidentInfo)
         {
