@@ -10,7 +10,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// C4: a copy of an offering (ServicePublication.asmx CopyTemplate, TemplateExport.ashx) keeps its categories and fulfilment plan;
+	/// C4: a copy of an offering (ServicePublication.asmx CopyTemplate, SaveAsPublication, TemplateExport.ashx) keeps its categories, fulfilment plan, approval and price;
 	/// C2/D6: a list parameter's choice prices the request, and the price list's categories are those of FRS_PriceItem#.
 	/// </summary>
 	public class OfferingCopyAndPriceTests
@@ -37,6 +37,25 @@ namespace SaaS.Tests.ServiceCatalog
 			}
 			Assert.Equal("CA000000000000000000000000000004", Assert.Single(imported.Categories)["ServiceReqCategoryLink_RecID"]);
 			Assert.Equal("Workflow", Assert.Single(imported.FulfillmentPlans)["FulfillmentPlanType"]);
+		}
+
+		// ServicePublication.asmx SaveAsPublication of New Laptop (approval, price 1200), the copy published as the designer publishes it
+		[Fact]
+		public void ARequestOnASavedAsCopyAsksForTheOriginalsApprovalAndPrice()
+		{
+			var copy = ServicePublicationController.SaveAsPublication(_admin, null, "5E000000000000000000000000000001", "Laptop copy " + ODB.NewGuid(), null, () => null, null,
+				m => throw new System.Exception(m.ToString()));
+			using (var connection = new Connection(_admin))
+			{
+				var data = ServiceReqTemplateController.GetRequestTemplate(copy.strRecId, null, connection, HEAT.ServiceCatalog.Models.ServiceReqTemplate.ServiceReqTemplateType.Publication, _admin, null);
+				ServicePublicationController.UpdatePublication(_admin, null, data, false, false, null, true, null, () => null, null, null, m => throw new System.Exception(m.ToString()));
+				var result = ServiceReqController.SubmitRequestForUser(ServiceReqTemplateController.GetSubscriptionByTemplateId(copy.strRecId, _admin).strSubscriptionId, null,
+					new Dictionary<string, object> { { "Justification", "intern" } }, null, null, "E_TEST_REQUESTER", null, null, null, null, false, false, connection, _admin, () => null, null, null, null);
+
+				var request = ServiceReqController.GetServiceRequest(result.strRequestRecId, connection, _admin);
+				Assert.Equal(ServiceReqController.StatusWaitingForApproval, request.strStatus);
+				Assert.Equal(1200m, request.fTotalPrice);
+			}
 		}
 
 		[Fact]

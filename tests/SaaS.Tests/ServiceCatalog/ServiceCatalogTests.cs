@@ -83,6 +83,22 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Throws<InvalidOperationException>(() => ServiceReqController.ApproveRequest(result.strRequestRecId, false, "late", _admin, () => null));
 		}
 
+		// OBTATECIntegration.SubmitRequest submits with a delayed fulfilment, then fulfils the request at once
+		[Fact]
+		public void FulfillingARequestThatWaitsForApprovalLeavesItToItsApproval()
+		{
+			HEAT.ServiceCatalog.Models.ServiceReq.ServiceRequestResult result;
+			using (var connection = new Connection(_admin))
+				result = ServiceReqController.SubmitRequestForUser(LaptopSubscription, null, new Dictionary<string, object> { { "Justification", "via SOAP" } }, null, null,
+					Requester, null, null, null, null, true, false, connection, _admin, () => null, null, null, null);
+
+			FulfillmentController.Fulfill(result.strRequestRecId, _admin, () => null, null, null, false);
+
+			using (var connection = new Connection(_admin))
+				Assert.Equal(ServiceReqController.StatusWaitingForApproval, ServiceReqController.GetServiceRequest(result.strRequestRecId, connection, _admin).strStatus);
+			Assert.Equal(ServiceReqController.StatusActive, ServiceReqController.ApproveRequest(result.strRequestRecId, true, "ok", _admin, () => null).strStatus);
+		}
+
 		[Fact]
 		public void RequestIsCancelledOnlyWhileOpen()
 		{

@@ -140,7 +140,8 @@ namespace HEAT.ServiceCatalog.Controllers
 
         /// <summary>
         /// Starts the fulfilment of a submitted or approved request by its offering's plan: the request becomes Active with the plan's type, and a workflow plan
-        /// queues the "request is submitted" workflow event for the request.
+        /// queues the "request is submitted" workflow event for the request. A request that waits for approval is left as it is: its approval
+        /// (ServiceReqController.ApproveRequest) starts its fulfilment.
         /// </summary>
         public static void Fulfill(string requestId, IConnection connection, string userId, string customerId, ISessionContext sessionContext, Func<IExecuteAction> createAction,
             Func<string, SmtpConfig> getSmtpConfig, Func<ISessionContext, string, string, string, byte[]> getAttachmentContent)
@@ -159,6 +160,8 @@ namespace HEAT.ServiceCatalog.Controllers
             }
             if (status == null)
                 throw new ArgumentException("Service request " + requestId + " does not exist.", nameof(requestId));
+            if (string.Equals(status, ServiceReqController.StatusWaitingForApproval, StringComparison.OrdinalIgnoreCase))
+                return;
             if (status != ServiceReqController.StatusSubmitted && status != ServiceReqController.StatusApproved)
                 throw new InvalidOperationException("Service request " + requestId + " is " + status + "; only a submitted or approved request is fulfilled.");
 

@@ -23,6 +23,9 @@ namespace HEAT.ServiceCatalog.Controllers
         private const string TemplateParamTable = "ServiceReqTemplateParam";
         private const string TemplateCategoryTable = "ServiceReqTemplateCategory";
         private const string ParameterTemplateTable = "ServiceReqParamTemplate";
+        // what a copy of an offering keeps of it beside its name, description, icon, fulfilment plan and team/owner
+        private static readonly string[] CopiedFields = { "IconName", "ServiceLink_RecID", "BusinessObjectLayoutName", "DeliveryCommitment", "Price", "RecurPrice",
+            "RecurPeriod", "RequiresApproval", "IsFormOffering", "AllowAnonymousSubmit", "IsExternal" };
 
         /// <summary>
         /// Copies an offering (parameters, categories, fulfilment plan) under a new, unique name as a draft.
@@ -172,7 +175,7 @@ namespace HEAT.ServiceCatalog.Controllers
         }
 
         /// <summary>
-        /// Copies the offering <paramref name="originalRecId"/> with its parameters, categories and fulfilment plan as a draft; <paramref name="draftOf"/>
+        /// Copies the offering <paramref name="originalRecId"/> with its approval, price, delivery time, service, parameters, categories and fulfilment plan as a draft; <paramref name="draftOf"/>
         /// names the published offering the copy is a draft of.
         /// </summary>
         internal static string CopyOffering(string originalRecId, string name, string draftOf, IConnection connection, ISessionContext sessionContext)
@@ -183,6 +186,14 @@ namespace HEAT.ServiceCatalog.Controllers
             var categories = new List<string>();
             string team, owner;
             ServiceReqTemplateController.GetExistingTemplateById(originalRecId, connection, sessionContext.LoginID(), out team, out owner, null, categories, null);
+            Dictionary<string, object> copied;
+            using (var query = new DataLayer.Query() { Connection = connection })
+            {
+                query.AddFields(CopiedFields);
+                query.AddTable(TemplateTable);
+                query.AddWhere(r => r.tf["RecId"] == originalRecId);
+                copied = query.Select(r => CopiedFields.ToDictionary(f => f, f => r.tf[f].GetValue())).First();
+            }
             var recId = ODB.NewGuid();
             using (var transaction = connection.StartTransaction())
             {
@@ -197,6 +208,8 @@ namespace HEAT.ServiceCatalog.Controllers
                     insert.SetValue("FulfillmentPlanType", original.FulfillmentAction?.FulfillmentPlanType);
                     insert.SetValue("NotifyAssignTeam", team);
                     insert.SetValue("NotifyAssignOwner", owner);
+                    foreach (var field in copied)
+                        insert.SetValue(field.Key, field.Value);
                     ServiceReqCategoryController.SetModified(insert, sessionContext, true);
                     insert.Execute();
                 }
