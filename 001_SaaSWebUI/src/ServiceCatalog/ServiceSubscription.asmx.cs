@@ -314,7 +314,7 @@ namespace SaaS.WebUI.ServiceCatalog
                          AddFields = fieldsToAdd,
                      }, SessionContext);
 
-            var login = SessionContext.LoginID();
+            var login = ExpressionFunction.GetCurrentUserRecId(SessionContext);
 
             gd.OnQueryCreated += delegate (ObjectQuery query)
             {

@@ -99,5 +99,33 @@ namespace SaaS.Tests.Integrations
 			}
 			Assert.Equal(before, RolesOf("User2"));
 		}
+
+		// the Admin policy grants the Report Manager role (99x-grantroles.sql): the user then takes it; a self-service caller assigns no role
+		[Fact]
+		public void AnAdminAssignsTheReportManagerRoleWhichTheUserTakesAndASelfServiceCallerAssignsNone()
+		{
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)System.Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			var controller = new IPCMServiceController(AdminSession.Admin());
+			System.Func<string, string, string, string> signIn = (login, password, role) => controller.SetRoleForUserSession(
+				CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion(login, password, "localhost", "0", null).SessionKey, "localhost", role);
+			string user = RecIdOf("Profile", "LoginID", "User2"), manager = RecIdOf("Frs_def_role", "RoleID", "ReportManager");
+			var before = RolesOf("User2");
+			string key = signIn("Admin", "Admin#1234", "Admin");
+			try
+			{
+				Assert.Equal("1", controller.SetSingleRoleAssignment(key, "localhost", "Profile#Employee", user, manager));
+				Assert.Equal(new List<string> { "ReportManager" }, RolesOf("User2"));
+				Assert.NotEmpty(signIn("User2", "User#1234", "ReportManager"));
+				string selfService = signIn("User1", "User#1234", "SelfService");
+				Assert.ThrowsAny<System.Exception>(() => controller.SetSingleRoleAssignment(selfService, "localhost", "Profile#Employee", RecIdOf("Profile", "LoginID", "User1"), manager));
+				Assert.Equal(new List<string> { "SelfService" }, RolesOf("User1"));
+			}
+			finally
+			{
+				controller.SetRoleAssignments(key, "localhost", "Profile#Employee", user,
+					System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(before, r => RecIdOf("Frs_def_role", "RoleID", r))), true);
+			}
+			Assert.Equal(before, RolesOf("User2"));
+		}
 	}
 }

@@ -61,5 +61,57 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.DoesNotContain(hrOnly, listed);
 			Assert.Contains(salesView, listed);
 		}
+
+		// as the signed-in user calls ServiceCatalog/ServiceSubscription.asmx/GetMySubscriptions: the offerings of the rows
+		private static List<string> MySubscriptions(string loginId)
+		{
+			string port = Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433", sessionId = Guid.NewGuid().ToString("N");
+			ODB.AttachDatabase("localhost", sessionId, new ConnectionParams("SqlServerStandIn", $"Host=127.0.0.1;Port={port};Database=tenant;Username=postgres;Pooling=true", false, "localhost"), false);
+			var session = new SaaS.WebUI.SessionContext(new SessionInfo("localhost", sessionId, loginId, new MetaDataDefinition.SecondaryKeyInfo { Role = "SelfService" }));
+			// the cache, the commands and the metadata read their settings before the System.Web request hides App.config
+			_ = HEAT.Cache.HeatCacheController.Cache;
+			Command.SetThreadLevelCommandTimeout(60);
+			Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IGridMetaData>("WebUI.Subscriptions", session);
+			var context = SystemWebContext.Create("http://localhost/ServiceCatalog/ServiceSubscription.asmx/GetMySubscriptions", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "SelfService";
+			context.Items[SaaS.WebUI.ContextConst.SessionUser] = loginId;
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				return Newtonsoft.Json.Linq.JObject.Parse(new SaaS.WebUI.ServiceCatalog.ServiceSubscription().GetMySubscriptions())["rows"].Select(r => (string)r["f4"]).ToList();
+			}
+			finally { System.Web.HttpContext.Current = null; }
+		}
+
+		// C5: my subscriptions are those the signed-in user has requested through (the grid's join Soffr, 99x-mysubs.sql), not another user's
+		[Fact]
+		public void MySubscriptionsAreThoseTheSignedInUserRequestedThrough()
+		{
+			var user1 = new CatalogSession("User1", "SelfService");
+			var data = new ServiceReqTemplateData
+			{
+				strName = "Projector " + Guid.NewGuid().ToString("N").Substring(0, 6),
+				strStatus = ServiceReqTemplateController.PublishedStatus,
+				lstParameters = new List<scServiceReqTemplateParam> { new scServiceReqTemplateParam { strName = "Reason" } }
+			};
+			string offering = ServicePublicationController.UpdatePublication(_admin, null, data, false, true, null, true, null, () => null, null, null,
+				m => throw new Exception(m.ToString())).strRecId;
+			string subscription;
+			using (var query = new Query { Connection = new Connection(_admin) })
+			{
+				query.AddTable("ServiceReqSubscription");
+				query.AddFields("RecId");
+				query.AddWhere(r => r.tf["ServiceReqTemplateLink_RecID"] == offering);
+				subscription = query.Select(r => r.tf["RecId"].FetchString()).Single();
+			}
+
+			var result = ServiceReqController.SubmitRequest(subscription, null, new Dictionary<string, object> { { "Reason", "Room 4 beamer" } }, null, null, user1, () => null, null, null, null);
+			Assert.True(result.bSuccess, result.strMessage);
+
+			Assert.Contains(offering, MySubscriptions("User1"));
+			Assert.DoesNotContain(offering, MySubscriptions("User2"));
+		}
 	}
 }

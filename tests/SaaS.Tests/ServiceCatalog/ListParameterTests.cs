@@ -61,5 +61,41 @@ namespace SaaS.Tests.ServiceCatalog
 				Assert.Equal(new[] { "Hardware", "DeskPhone,Laptop14", "Old desk phone,Laptop 14 inch" }, row);
 			}
 		}
+
+		// I10: a delivery address given as parameter records of REQ-38002 (38-integ.sql: none), saved as Save.asmx saves them (the rule
+		// record of ServiceReqParam#, 99x-reqparams.sql): the request reads them and the lines of its vendor order take them
+		[Fact]
+		public void ParameterRecordsSavedOnARequestAreReadOnItAndByItsVendorOrder()
+		{
+			const string request = "38A0000000000000000000000000A002";
+			var data = new SaaS.Shared.SerializableDictionary<string, SaveDataItem>();
+			foreach (var p in new[] { "AddressLine1=3 Mill Lane", "AddressCity=Leeds", "State=WY", "AddressPostalCode=LS1 4AB", "AddressCountry=UK" })
+				data["(new" + data.Count + ")"] = new SaveDataItem
+				{
+					op = "insert", objectId = "(new" + data.Count + ")", objectType = "ServiceReqParam#",
+					values = new SaaS.Shared.SerializableDictionary<string, object> { ["ParentLink_RecID"] = request, ["ParentLink_Category"] = "ServiceReq",
+						["ParameterName"] = p.Split('=')[0], ["ParameterValue"] = p.Split('=')[1], ["SequenceNum"] = 10 + data.Count }
+				};
+			try
+			{
+				var response = SaveBatch.SaveDataExecuteAction(_context, true, data, null, new ExecuteAction(), null, new List<PromptData>());
+				Assert.True(response.status == "OK", response.errors?.GetMessageText());
+
+				using (var connection = new Connection(_context))
+					Assert.Contains("AddressCity=Leeds", HEAT.ServiceCatalog.Controllers.ServiceReqController.GetServiceRequest(request, connection, _context).lstParameters.Select(p => p.strName + "=" + p.strValue));
+				var vendor = new SaaS.WebUI.RestAPI.Handlers.VendorIntegrationHandler { SessionContext = _context };
+				var line = vendor.GetVendorOrderDBModels(vendor.GetPODetails("REQ-38002")).First();
+				Assert.Equal("3 Mill Lane|Leeds|WY|LS1 4AB", string.Join("|", line.AddressLine1, line.City, line.State, line.PostalCode));
+			}
+			finally
+			{
+				using (var connection = new Connection(_context))
+				using (var delete = new Delete("ServiceReqParam") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["ParentLink_RecID"] == request && r.tf["SequenceNum"] >= 10);
+					delete.Execute();
+				}
+			}
+		}
 	}
 }
