@@ -203,5 +203,36 @@ namespace SaaS.Tests.Admin
 			age.Type = "Integer";
 			Assert.False(GlobalConstantController.saveGlobalConstants(new List<GlobalConstant> { age }, new List<GlobalConstant>(), session).ok);
 		}
+
+		[Fact]
+		public void AGroupsMembersAreMadeAndSavedWithFieldsOfTheirOwnAndTheBaseHoldsTheirUnion()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("Bin"), group = NewObject(session, name);
+			BusinessObjectCtrl.ConvertToGroupObject(group, session);
+			Func<string, string> field = f => "{\"FieldName\":\"" + f + "\",\"DisplayName\":\"" + f + "\",\"DataType\":\"Text\",\"Length\":40,\"Stored\":true,\"Nullable\":true}";
+
+			// the designer's new member: the base's definition under the member's name, with a field of its own
+			foreach (var member in new[] { "Crate:Depth", "Sack:Weight" }.Select(m => m.Split(':')))
+			{
+				var def = Meta.Writable.Get<TableMetaData>(group, session);
+				def.TableRef = group + member[0]; def.SubtypeName = member[0]; def.DesignerName = name + member[0]; def.DisplayName = member[0];
+				def.Indexes = new Dictionary<string, IndexMetaData>();
+				def.Fields[member[1]] = JsonReadWrite.JsonObject.JsonToObject<FieldMetaData>(field(member[1]));
+				var made = BusinessObjectCtrl.CreateBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(def), new Dictionary<string, string>(),
+					Meta.Readonly.Get<ITableMetaData>(group, session).LastModified);
+				Assert.True(made.Ok, string.Join("; ", made.Errors));
+			}
+			var crate = Meta.Writable.Get<TableMetaData>(group + "Crate", session);
+			var saved = BusinessObjectCtrl.SaveBusinessObject(session, JsonReadWrite.JsonObject.ObjectToJson(crate), new Dictionary<string, string>(),
+				new Dictionary<string, string>(), new List<string> { field("Lid") }, crate.LastModified, Meta.Readonly.Get<ITableMetaData>(group, session).LastModified);
+
+			Assert.True(saved.Ok, string.Join("; ", saved.Errors));
+			Assert.Contains("Weight", Meta.Readonly.Get<ITableMetaData>(group + "Sack", session).Fields.Keys);
+			Assert.Subset(new HashSet<string>(Meta.Readonly.Get<ITableMetaData>(group, session).Fields.Keys), new HashSet<string> { "Depth", "Weight", "Lid" });
+			Assert.Contains("Lid", Meta.Readonly.Get<ITableMetaData>(group + "Crate", session).Fields.Keys);
+			using (var connection = new Connection(session))
+				Assert.True(SchemaQuery.ColumnExists(connection, name, "Lid"));
+		}
 	}
 }

@@ -161,26 +161,28 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 .Where(m => m != null)
                 .ToList();
 
-            var baseChange = new BoChange(originBase, newBase, Result, _sourceInfo);
+            // the base and its members share one database table: the member's own change alters its columns, the base takes the
+            // union of the members' fields in its definition only
+            var changed = false;
             foreach (var f in FieldsToAdd.Where(f => !newBase.Fields.ContainsKey(f)))
             {
                 newBase.Fields.Add(f, (FieldMetaData)NewTable.Fields[f].Clone());
-                baseChange.FieldsToAdd.Add(f);
+                changed = true;
             }
             foreach (var f in FieldsToUpdate.Where(f => newBase.Fields.ContainsKey(f)))
             {
                 newBase.Fields[f] = (FieldMetaData)NewTable.Fields[f].Clone();
-                baseChange.FieldsToUpdate.Add(f);
+                changed = true;
             }
             foreach (var f in FieldsToDelete.Where(f => newBase.Fields.ContainsKey(f) && !otherMembers.Any(m => m.Fields.ContainsKey(f))))
             {
                 newBase.Fields.Remove(f);
-                baseChange.FieldsToDelete.Add(f);
+                changed = true;
             }
 
-            if (baseChange.FieldsToAdd.Any() || baseChange.FieldsToUpdate.Any() || baseChange.FieldsToDelete.Any())
+            if (changed)
             {
-                RelatedBoChanges.Add(baseRef, baseChange);
+                RelatedBoChanges.Add(baseRef, new BoChange(originBase, newBase, Result, _sourceInfo));
             }
         }
     }
