@@ -40,6 +40,27 @@ namespace SaaS.Tests.Records
 		}
 
 		[Fact]
+		public void ARequiredRuleOfADesignerMadeObjectRefusesASaveWithoutItsField()
+		{
+			// a new object's rules row carries no validation-on-save list; its required rule is checked all the same
+			var session = RecordSession.Admin();
+			string name = "Shelf" + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+			Assert.True(SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.CreateBusinessObject(session, SaaS.Tests.Admin.AdminJobTests.NewObjectDefinition(name, session, "Name", "Bin"),
+				new Dictionary<string, string>(), System.DateTime.UtcNow).Ok);
+			var rules = Meta.Writable.Get<RuleMetaData>(name + "#", session);
+			rules.RequiredExpressions.Add("Bin", SaaS.WebUI.MVC.DirectControllers.TreeSampleController.ParseExpression("$(true)", session, name + "#"));
+			Meta.Writable.Update(rules, session);
+
+			var withoutBin = SaveBatch.CreateNewObject(session, new ObjectCommandData { ObjectId = "(new1)", ObjectType = name + "#", Fields = new List<ObjectCommandDataFieldValue>
+				{ new ObjectCommandDataFieldValue { Name = "Name", Value = "Top shelf" } } });
+			var withBin = SaveBatch.CreateNewObject(session, new ObjectCommandData { ObjectId = "(new1)", ObjectType = name + "#", Fields = new List<ObjectCommandDataFieldValue>
+				{ new ObjectCommandDataFieldValue { Name = "Name", Value = "Low shelf" }, new ObjectCommandDataFieldValue { Name = "Bin", Value = "B7" } } });
+
+			Assert.NotEqual("OK", withoutBin.status);
+			Assert.Equal("OK", withBin.status);
+		}
+
+		[Fact]
 		public void AnActionShownToTheClientRunsAfterwardsAsDefined()
 		{
 			var session = RecordSession.Admin();

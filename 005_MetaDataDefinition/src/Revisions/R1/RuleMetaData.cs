@@ -59,6 +59,8 @@ namespace MetaDataDefinition.Revisions.R1
 				RequiredExpressions = new Dictionary<string, ExpressionMetaData>();
 			if (RegExValidationRules == null)
 				RegExValidationRules = new Dictionary<string, RegExValidationRule>();
+			if (ValidationOnSave == null)
+				ValidationOnSave = new List<ValidationOnSaveRule>();
 		}
 	}
 }
