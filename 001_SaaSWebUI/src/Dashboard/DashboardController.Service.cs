@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using DataLayer;
 using HEAT.Permissions.Controllers;
 using MetaDataDefinition;
+using SaaS.StandardizedMetadata;
 using SaaS.WebUI.Services;
 using static DataLayer.Security.Authorization;
 
@@ -20,8 +22,8 @@ namespace SaaS.WebUI.Dashboard
 
         private static readonly string[] DashboardFields =
         {
-            "Id", "Name", "Description", "OwnerId", "GroupName", "RoleScope", "RoleDefault", "Layout", "Render", "Definition",
-            "CreatedBy", "LastModBy", "LastModDateTime"
+            "Id", "Name", "Description", "OwnerId", "GroupName", "RoleScope", "RoleDefault", "Layout", "Render", "Items",
+            "RefreshOnSelect", "JsonDashboard", "AutoRefresh", "CreatedBy", "LastModBy", "LastModDateTime"
         };
 
         public static DashboardDefinition getDashboard(string Id, bool Full, bool WithParts, bool WithList, ISessionContext context)
@@ -50,6 +52,9 @@ namespace SaaS.WebUI.Dashboard
                     RoleDefault = record.GetString("RoleDefault"),
                     Layout = record.IsNull("Layout") ? 0 : Convert.ToInt32(record.GetValue("Layout")),
                     Render = record.IsNull("Render") ? 0 : Convert.ToInt32(record.GetValue("Render")),
+                    RefreshOnSelect = !record.IsNull("RefreshOnSelect") && Convert.ToBoolean(record.GetValue("RefreshOnSelect")),
+                    JsonDashboard = !record.IsNull("JsonDashboard") && Convert.ToBoolean(record.GetValue("JsonDashboard")),
+                    AutoRefresh = record.IsNull("AutoRefresh") ? 0 : Convert.ToInt32(record.GetValue("AutoRefresh")),
                     Favorite = favorites.Contains(Id),
                     Default = string.Equals(defaultId, Id, StringComparison.OrdinalIgnoreCase),
                     Personal = !string.IsNullOrEmpty(record.GetString("OwnerId")),
@@ -58,7 +63,7 @@ namespace SaaS.WebUI.Dashboard
 
                 if (WithParts || Full)
                 {
-                    definition.ItemsXML = record.GetString("Definition");
+                    definition.ItemsXML = record.GetString("Items");
                     definition.Items = new List<DashboardPart>();
                     definition.ChartDB = new List<ChartDBPart>();
                     definition.ObjQuery = new List<GridDBPart>();
@@ -97,6 +102,7 @@ namespace SaaS.WebUI.Dashboard
             using (var connection = new Connection(context))
             {
                 bool isNew = string.IsNullOrEmpty(def.Id) || !ReadDashboards(connection, r => r.tf["Id"] == def.Id).Any();
+                XElement oldXml = isNew ? null : ReadDashboardMetadata(def.Id, connection, context);
                 if (isNew)
                 {
                     if (string.IsNullOrEmpty(def.Id))
@@ -128,6 +134,9 @@ namespace SaaS.WebUI.Dashboard
                 {
                     UpdateDashboardPartLinks(def.Id, def.Items, connection, context);
                 }
+
+                XElement newXml = ReadDashboardMetadata(def.Id, connection, context);
+                ChangeLogger.LogChangeLog(context, connection, new ChangeLogState { ToLog = true, OpType = isNew ? "C" : "U", ObjectId = $"{def.Name.Trim()} ({def.Id})", ObjectType = MetadataType.PortalPages.ToString(), OldXml = oldXml, NewXml = newXml, OnBusinessObject = newXml.ReadBusinessObjectB4Pluralized() });
             }
 
             return def;
@@ -266,10 +275,16 @@ namespace SaaS.WebUI.Dashboard
         {
             using (var connection = new Connection(context))
             {
+                XElement oldXml = ReadDashboardMetadata(Id, connection, context);
                 using (var delete = new Delete(DashboardDefinitionTable) { Connection = connection })
                 {
                     delete.AddWhere(r => r.tf["Id"] == Id);
                     delete.Execute();
+                }
+
+                if (oldXml != null)
+                {
+                    ChangeLogger.LogChangeLog(context, connection, new ChangeLogState { ToLog = true, OpType = "D", ObjectId = "(" + Id + ")", ObjectType = MetadataType.PortalPages.ToString(), OldXml = oldXml, NewXml = null, OnBusinessObject = oldXml.ReadBusinessObjectB4Pluralized() });
                 }
 
                 string loginId = context.LoginID();
@@ -373,9 +388,19 @@ namespace SaaS.WebUI.Dashboard
             command.SetValue("RoleDefault", def.RoleDefault);
             command.SetValue("Layout", def.Layout);
             command.SetValue("Render", def.Render);
-            command.SetValue("Definition", def.ItemsXML);
+            command.SetValue("Items", def.ItemsXML);
+            command.SetValue("RefreshOnSelect", def.RefreshOnSelect);
+            command.SetValue("JsonDashboard", def.JsonDashboard);
+            command.SetValue("AutoRefresh", def.AutoRefresh);
             command.SetValue("LastModBy", appUser);
             command.SetValue("LastModDateTime", now);
+        }
+
+        // The dashboard as the metadata services read it (MetadataServices/Dashboard), for the change log that metadata packages carry
+        private static XElement ReadDashboardMetadata(string id, IConnection connection, ISessionContext context)
+        {
+            var dashboard = SaaS.WebUI.MetadataServices.Dashboard.Get(connection, DashboardLocalizationController.GetTranslationsByType("Frs_def_DashboardPart", id, context, connection), id);
+            return dashboard == null ? null : MetadataStandardizer.NativeToStandard(dashboard);
         }
 
         private static List<string> GetIdList(string ids)

@@ -124,7 +124,7 @@ namespace SaaS.StandardizedMetadata
             }
         }
 
-        private sealed class ContainerUpdate : IMetadataUpdate
+        private sealed class ContainerUpdate : ITransactionalMetadataUpdate
         {
             private readonly MetadataProvidersContainer _container;
 
@@ -157,6 +157,20 @@ namespace SaaS.StandardizedMetadata
             {
                 metadataType = _container.ProviderType(metadataType);
                 return _container.ProvidersFor(metadataType).SelectMany(p => p.GetUpdater().Delete(metadataType, id)).ToList();
+            }
+
+            // the providers whose updaters hold their changes until the patch commits them (dashboards and their parts, ...)
+            public IEnumerable<TransactionalResult> Commit()
+            {
+                var results = new List<TransactionalResult>();
+                foreach (var updater in _container.ActiveProviders().Select(p => p.GetUpdater()).OfType<ITransactionalMetadataUpdate>().Distinct())
+                {
+                    updater.ValidatorSqlSchemaState = ValidatorSqlSchemaState;
+                    results.AddRange(updater.Commit());
+                    ValidatorSqlSchemaState = updater.ValidatorSqlSchemaState;
+                }
+
+                return results;
             }
         }
     }

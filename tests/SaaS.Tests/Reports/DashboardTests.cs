@@ -55,6 +55,39 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void ADashboardDeletedAfterItsSaveComesBackFromTheExportedPackage()
+		{
+			// the metadata package jobs: the save's change log entry in a package, exported, the dashboard deleted, the package imported
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			string name = "Desk " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			global::DataLayer.ChangeLogger.SetTxIdInSessionContext(session);
+			var board = DashboardController.UpdateDashboard(new DashboardDefinition { Name = name, ItemsXML = "<parts/>", RefreshOnSelect = true, AutoRefresh = 5 }, "Admin", session);
+			string changeId;
+			using (var connection = new global::DataLayer.Connection(session))
+			using (var query = new global::DataLayer.Query { Connection = connection })
+			{
+				query.AddTable("Bradalin_ops_change_log");
+				query.AddFields("RecId");
+				query.AddWhere(r => r.tf["EntityName"] == name + " (" + board.Id + ")");
+				changeId = query.Select(r => r.tf["RecId"].GetValue().ToString()).Single();
+			}
+			var package = new global::DataLayer.AdminPackage { RecId = global::DataLayer.ODB.NewGuid(session.ApplicationID()), Name = "Pkg " + name, IsOpen = true, Type = global::DataLayer.AdminPackage.TypeIncremental };
+			SaaS.WebUI.MetadataServices.MetadataManager.InsertPackage(session, package, new List<global::DataLayer.PackageAspect>(), DateTime.UtcNow);
+			new SaaS.WebUI.AdminUI.Controllers.ReleaseToolController().AssignTxSetsFromTxDetailToPackage(changeId, package.Name, session);
+			var exported = SaaS.WebUI.MetadataServices.MetadataManager.GetPackageMetadata(session, new HashSet<string> { package.RecId, "GetChangeLogPackage" }, false);
+
+			DashboardController.DeleteDashboard(board.Id, session);
+			var request = new SaaS.WebUI.MetadataServices.PatchRequest { Patch = exported, OpFlag = "validateNapply" };
+			var response = new SaaS.WebUI.MetadataServices.PatchResponse();
+			new SaaS.WebUI.MetadataServices.MetadataManager().ApplyPatch(request, session, "Admin", response);
+			new SaaS.WebUI.MetadataServices.MetadataManager().ApplyPatch(request, session, "Admin", response, true);
+
+			Assert.Empty(response.Errors);
+			var loaded = DashboardController.getDashboard(board.Id, false, true, false, session);
+			Assert.Equal(new object[] { name, "<parts/>", true, 5 }, new object[] { loaded.Name, loaded.ItemsXML, loaded.RefreshOnSelect, loaded.AutoRefresh });
+		}
+
+		[Fact]
 		public void ADashboardWithoutANameIsRefused()
 		{
 			var session = new SeedSession("Admin", "Admin");
