@@ -4,8 +4,9 @@
 // (DataImportUpload), its columns mapped by the integration's mapping (a DataMappingDef: TargetField <- the source
 // column named by SourceValueDef.Value) into the business object named by the integration's "TargetObject" setting.
 // Each row is saved through the data layer's save (SaveBatch), so the business object's rules and validation apply.
-// A file uploaded for a connection is handed to the service (Watch), which then runs the connection's queued
-// integrations as the service's schedule would, for as long as the file waits there.
+// A file uploaded for a connection is handed to the service (Watch), which runs the connection's first queued run soon
+// after; the service's own clock (IntegrationServiceModule) takes the tenant's later queued runs and queues a run of each
+// integration whose mapped schedule entry comes due (QueueScheduled), as the service's schedule would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -134,6 +135,36 @@ namespace IntegrationHostStandIn
             return runs;
         }
 
+        /// <summary>Queues a run of each integration one of whose mapped schedule entries (IntegrationMapSchedules) comes due after
+        /// <paramref name="sinceUtc"/> and by <paramref name="nowUtc"/>, into the integration's queue and history as ScheduleNow does;
+        /// answers how many it queued.</summary>
+        public static int QueueScheduled(ISessionContext context, DateTime sinceUtc, DateTime nowUtc)
+        {
+            var integrations = new List<string>();
+            using (var connection = new Connection(context))
+            {
+                var q = new Query { Connection = connection };
+                q.AddTable(new QuerySyntax.Table("Bradalin_def_integration", "i"));
+                q.AddFields("i.RecId");
+                foreach (Record r in q)
+                {
+                    integrations.Add(r.tf["i.RecId"].GetString());
+                }
+            }
+
+            int queued = 0;
+            foreach (var integrationId in integrations)
+            {
+                if (ActionShared.Helpers.Integration.IntegrationHelper.GetMappedSchedules(integrationId, context)
+                    .Any(scheduleId => WorkflowEngineStandIn.WorkflowEngine.ComesDue(scheduleId, context, sinceUtc, nowUtc)))
+                {
+                    SaaS.WebUI.Services.IntegrationController.ScheduleNow(integrationId, context, string.Empty, string.Empty, false);
+                    queued++;
+                }
+            }
+            return queued;
+        }
+
         private static void Import(string integrationId, ISessionContext context, ref int imported, ref int failed, List<string> errors)
         {
             string connectionId = null, settings = null, mapping = null;
@@ -209,7 +240,7 @@ namespace IntegrationHostStandIn
                     continue;
                 }
                 // the new record's default values first (its counters, e.g. the incident number), as a new record of the form has them
-                string objectType = target.EndsWith("#") ? target : target + "#";
+                string objectType = target.Contains("#") ? target : target + "#";
                 var values = new SerializableDictionary<string, object>();
                 foreach (var d in ObjectSave.GetDefaultValues(context, objectType, "(new1)", Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(objectType, context).Fields.Keys).Objects.Values.First().Values)
                     values[d.Key] = d.Value;

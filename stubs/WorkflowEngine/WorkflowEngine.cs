@@ -163,20 +163,7 @@ namespace WorkflowEngineStandIn
 					continue;
 				}
 
-				Dictionary<string, object> entry = null;
-				using (var conn = new Connection(context))
-				{
-					var q = new Query(null) { Connection = conn };
-					q.AddTable(new QuerySyntax.Table(ScheduleTable, "s", null, null, null));
-					q.AddFields(ScheduleFields.Select(f => "s." + f).ToArray());
-					q.AddWhere(r => r.tf["s.RecId"] == scheduleId);
-					foreach (Record r in q)
-					{
-						entry = ScheduleFields.ToDictionary(f => f, f => r.tf["s." + f].IsNull() ? null : r.tf["s." + f].GetValue());
-					}
-				}
-
-				if (entry != null && ComesDue(entry, sinceUtc, nowUtc))
+				if (ComesDue(scheduleId, context, sinceUtc, nowUtc))
 				{
 					var instanceId = Run(definition.RecId, ScheduleTable + "#", scheduleId, context);
 					Logger.LogInfo(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()),
@@ -185,6 +172,25 @@ namespace WorkflowEngineStandIn
 				}
 			}
 			return ran;
+		}
+
+		/// <summary>Whether the schedule entry of <paramref name="scheduleId"/> has a run after <paramref name="sinceUtc"/> and by
+		/// <paramref name="nowUtc"/> (a schedule entry that is not there has none).</summary>
+		public static bool ComesDue(string scheduleId, ISessionContext context, DateTime sinceUtc, DateTime nowUtc)
+		{
+			Dictionary<string, object> entry = null;
+			using (var conn = new Connection(context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table(ScheduleTable, "s", null, null, null));
+				q.AddFields(ScheduleFields.Select(f => "s." + f).ToArray());
+				q.AddWhere(r => r.tf["s.RecId"] == scheduleId);
+				foreach (Record r in q)
+				{
+					entry = ScheduleFields.ToDictionary(f => f, f => r.tf["s." + f].IsNull() ? null : r.tf["s." + f].GetValue());
+				}
+			}
+			return entry != null && ComesDue(entry, sinceUtc, nowUtc);
 		}
 
 		/// <summary>Whether a schedule entry, as the scheduling service and a scheduled pipeline write it, has a run after

@@ -102,7 +102,7 @@ namespace WorkflowEngineStandIn
 			}
 		}
 
-		private static SessionInfo Internal(string tenant)
+		internal static SessionInfo Internal(string tenant)
 		{
 			SessionInfo info;
 			if (!Sessions.TryGetValue(tenant, out info) || info.NeedRenew)
