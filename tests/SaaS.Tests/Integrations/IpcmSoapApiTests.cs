@@ -124,6 +124,8 @@ namespace SaaS.Tests.Integrations
 			{
 				controller.SetRoleAssignments(key, "localhost", "Profile#Employee", user,
 					System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(before, r => RecIdOf("Frs_def_role", "RoleID", r))), true);
+				foreach (var sessionId in CentralConfig.StandIn.ConfigServiceStandIn.Instance.GetUserSessions("localhost", "User2"))
+					CentralConfig.StandIn.ConfigServiceStandIn.Instance.RemoveSession("localhost", sessionId);
 			}
 			Assert.Equal(before, RolesOf("User2"));
 		}
