@@ -33,7 +33,8 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.DoesNotContain("Desk Phone", top);
 
 			var hardware = ServiceReqTemplateController.GetSubscriptionsList("CA000000000000000000000000000001", "lap", 10, _admin);
-			Assert.Equal(LaptopSubscription, Assert.Single(hardware).strSubscriptionId);
+			Assert.Contains(LaptopSubscription, hardware.Select(t => t.strSubscriptionId));   // with the copies other tests save as
+			Assert.All(hardware, t => Assert.Contains("lap", t.strName, StringComparison.OrdinalIgnoreCase));
 		}
 
 		[Fact]
