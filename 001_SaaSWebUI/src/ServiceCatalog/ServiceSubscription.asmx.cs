@@ -316,6 +316,12 @@ namespace SaaS.WebUI.ServiceCatalog
 
             var login = ExpressionFunction.GetCurrentUserRecId(SessionContext);
 
+            // the requests made through the subscription, joined here only: the other lists of the grid keep every subscription
+            gd.OnBeforeColumnMetaDataAdded += delegate (ObjectQuery query)
+            {
+                query.AddJoin("Soffr", "ServiceReq#", query.FindObjectTable("Sub"), QueryJoinKind.Inner, (Record r) => r.tf["Soffr.SubscriptionLink_RecID"] == r.tf["Sub.RecId"]);
+            };
+
             gd.OnQueryCreated += delegate (ObjectQuery query)
             {
                 // Need to filter on related record!!!

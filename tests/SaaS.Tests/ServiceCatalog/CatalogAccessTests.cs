@@ -62,8 +62,8 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Contains(salesView, listed);
 		}
 
-		// as the signed-in user calls ServiceCatalog/ServiceSubscription.asmx/GetMySubscriptions: the offerings of the rows
-		private static List<string> MySubscriptions(string loginId)
+		// as the signed-in user calls ServiceCatalog/ServiceSubscription.asmx/GetMySubscriptions (or another list): the offerings of the rows
+		private static List<string> MySubscriptions(string loginId, Func<SaaS.WebUI.ServiceCatalog.ServiceSubscription, string> list = null)
 		{
 			string port = Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433", sessionId = Guid.NewGuid().ToString("N");
 			ODB.AttachDatabase("localhost", sessionId, new ConnectionParams("SqlServerStandIn", $"Host=127.0.0.1;Port={port};Database=tenant;Username=postgres;Pooling=true", false, "localhost"), false);
@@ -80,12 +80,12 @@ namespace SaaS.Tests.ServiceCatalog
 			System.Web.HttpContext.Current = context;
 			try
 			{
-				return Newtonsoft.Json.Linq.JObject.Parse(new SaaS.WebUI.ServiceCatalog.ServiceSubscription().GetMySubscriptions())["rows"].Select(r => (string)r["f4"]).ToList();
+				return Newtonsoft.Json.Linq.JObject.Parse((list ?? (s => s.GetMySubscriptions()))(new SaaS.WebUI.ServiceCatalog.ServiceSubscription()))["rows"].Select(r => (string)r["f4"]).ToList();
 			}
 			finally { System.Web.HttpContext.Current = null; }
 		}
 
-		// C5: my subscriptions are those the signed-in user has requested through (the grid's join Soffr, 99x-mysubs.sql), not another user's
+		// C5: my subscriptions are those the signed-in user has requested through (the requests joined as Soffr), not another user's
 		[Fact]
 		public void MySubscriptionsAreThoseTheSignedInUserRequestedThrough()
 		{
@@ -112,6 +112,15 @@ namespace SaaS.Tests.ServiceCatalog
 
 			Assert.Contains(offering, MySubscriptions("User1"));
 			Assert.DoesNotContain(offering, MySubscriptions("User2"));
+		}
+
+		// C5: the subscription list keeps the subscriptions that nobody has requested through
+		[Fact]
+		public void SubscriptionsNobodyRequestedThroughAreListed()
+		{
+			string offering = NewOfferingSubscribedBySales("Badge");
+			SaaS.WebUI.Licensing.License.Start(); // as the application starts it: the list asks the licence for the service catalog
+			Assert.Contains(offering, MySubscriptions("User1", s => s.GetSubscriptions(0, null, null, null, new GridParams { PageSize = 5000 })));
 		}
 	}
 }
