@@ -164,6 +164,22 @@ namespace SqlServerStandIn
 							untypedStrings = false;
 							continue;
 						}
+						// a NULL string parameter used in places of different types (values (@p5, @p5) for an int and a citext column),
+						// which SQL Server takes: the NULL parameters go in as NULL literals, each taking the type of its place
+						if (pex.SqlState == "42P08" && CommandType == CommandType.Text && (!inTransaction || savepointSet))
+						{
+							var nulls = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+							foreach (var p in _parameters.Items)
+								if ((p.Value == null || p.Value is DBNull) && p.Direction == ParameterDirection.Input
+									&& (p.DbType == DbType.String || p.DbType == DbType.AnsiString || p.DbType == DbType.Guid))
+									nulls.Add((p.ParameterName ?? "").StartsWith("@") ? p.ParameterName : "@" + p.ParameterName);
+							var inlined = TSqlTranslator.Translate(CommandText, nulls);
+							if (inlined.Sql != translated.Sql)
+							{
+								translated = inlined;
+								continue;
+							}
+						}
 						throw StandInErrors.Translate(pex);
 					}
 					catch (NpgsqlException nex)

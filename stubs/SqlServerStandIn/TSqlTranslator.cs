@@ -57,11 +57,12 @@ namespace SqlServerStandIn
 			"DATEADD", "DATEDIFF", "DATEDIFF_BIG", "DATEPART", "DATENAME"
 		};
 
-		public static TranslatedSql Translate(string sql)
+		/// <summary>The statement in PostgreSQL; the parameters named in nullParameters (NULL values) become NULL literals.</summary>
+		public static TranslatedSql Translate(string sql, ISet<string> nullParameters = null)
 		{
 			if (string.IsNullOrEmpty(sql))
 				return new TranslatedSql(sql, new string[0]);
-			if (_cache.TryGetValue(sql, out var cached))
+			if (nullParameters == null && _cache.TryGetValue(sql, out var cached))
 				return cached;
 			var tokens = TSqlLexer.Tokenize(sql);
 			DropDboPrefix(tokens);
@@ -76,7 +77,12 @@ namespace SqlServerStandIn
 			KeepNameCase(tokens);
 			RewriteIfExists(tokens);
 			var likeParameters = RewriteLikePatterns(tokens);
+			foreach (var t in tokens)
+				if (nullParameters != null && t.Kind == TSqlTokenKind.Parameter && nullParameters.Contains(t.Text))
+					t.Text = "NULL";
 			var result = new TranslatedSql(Render(tokens), likeParameters);
+			if (nullParameters != null)
+				return result;
 			if (_cache.Count > CacheLimit)
 				_cache.Clear();
 			_cache[sql] = result;

@@ -60,6 +60,30 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ViewPartIsBuiltOverAnIncidentWithoutNumberAndStatus()
+		{
+			var session = AdminSession.Admin();
+			string name = "Part" + Guid.NewGuid().ToString("N").Substring(0, 8), recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			Scalar(session, $"INSERT INTO incident (recid, subject, createddatetime) VALUES ('{recId}', 'Part test kiosk', now() AT TIME ZONE 'utc')");
+			MaterializedViewDesignController.SaveViewPart(session, "IncidentView#", null, new ViewPartMetaData
+			{
+				Name = name, ViewRef = "IncidentView#", TableRef = "Incident#", TenantUrl = "",
+				Mappings = new[] { "IncidentNumber", "Subject", "Status" }.ToDictionary(f => f, f => new ViewMapping { ViewMappingType = ViewMappingType.FieldMapping, Value = f })
+			});
+			try
+			{
+				// the empty number (int) and status (citext) go into the part's insert as one NULL parameter
+				MaterializedViewDesignController.BuildViewPart(session, "IncidentView#", name);
+				Assert.Equal(1, Scalar(session, $"SELECT count(*) FROM incidentview WHERE viewpart = '{name}' AND sourcerecid = '{recId}' AND incidentnumber IS NULL AND status IS NULL"));
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM incident WHERE recid = '{recId}'");
+				MaterializedViewDesignController.DeleteViewPart(session, "IncidentView#", name);
+			}
+		}
+
+		[Fact]
 		public void SavedTranslationsOfTwoStringsAreReadBackAndUpdated()
 		{
 			var session = AdminSession.Admin();
