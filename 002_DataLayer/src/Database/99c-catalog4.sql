@@ -1,7 +1,8 @@
 -- 99c-catalog4.sql: search publishing, the database's full-text indexes, catalog grids
--- The Admin role's publish rights: it may publish a saved search to every role (Publish.Search, ActionController.GetActionScopes)
+-- The Admin role's publish rights: it may publish a saved search to every role (Publish.Search, ActionController.GetActionScopes),
+-- a report and a dashboard too (Publish.Report, ReportHelper.GetReportScope; Publish.Dashboard, DashboardController.GetDashboardScope)
 UPDATE frs_def_role_policy
-SET definition = jsonb_set(definition::jsonb, '{Policy,PublishRights}', '{"Publish.Search":{"ItemRights":{"all":2}}}'::jsonb)::text
+SET definition = jsonb_set(definition::jsonb, '{Policy,PublishRights}', '{"Publish.Search":{"ItemRights":{"all":2}},"Publish.Report":{"ItemRights":{"all":2}},"Publish.Dashboard":{"ItemRights":{"all":2}}}'::jsonb)::text
 WHERE roleid = 'Admin';
 
 -- The full-text indexes that the database holds, one row a column: CREATE, ALTER and DROP FULLTEXT INDEX, which the

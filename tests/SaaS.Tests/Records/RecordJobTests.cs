@@ -106,6 +106,21 @@ namespace SaaS.Tests.Records
 			Assert.Equal(System.Convert.ToInt64(first["IncidentNumber"]) + 1, System.Convert.ToInt64(second["IncidentNumber"]));
 		}
 
+		[Theory]
+		[InlineData("ServiceReq#", "ServiceReqNumber", "Submitted")]
+		[InlineData("Task#Assignment", "AssignmentID", "Logged")]
+		public void CreateNewObjectGivesANewRequestOrAssignmentItsNumberAndFirstStatusFromTheRules(string type, string number, string status)
+		{
+			var session = RecordSession.Admin();
+			var newData = new ObjectCommandData { ObjectId = "(new1)", ObjectType = type, Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Subject", Value = "Headset" } } };
+
+			var first = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+			var second = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+
+			Assert.Equal(status, first["Status"]);
+			Assert.Equal(System.Convert.ToInt64(first[number]) + 1, System.Convert.ToInt64(second[number]));
+		}
+
 		[Fact]
 		public void LinkObjectsLinksAChangeToAComputerCIThroughFusionLink()
 		{

@@ -88,6 +88,16 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void TheAdminMayPublishADashboardToEveryRoleAndASelfServiceUserToNone()
+		{
+			var roles = DashboardController.GetDashboardScope("Publish.Dashboard", false, new SeedSession("Admin", "Admin")).Select(r => r[0]).ToList();
+
+			Assert.Contains("Admin", roles);
+			Assert.Contains("SelfService", roles);
+			Assert.Empty(DashboardController.GetDashboardScope("Publish.Dashboard", false, new SeedSession("User1", "SelfService")));
+		}
+
+		[Fact]
 		public void ADashboardWithoutANameIsRefused()
 		{
 			var session = new SeedSession("Admin", "Admin");
