@@ -214,33 +214,15 @@ namespace SaaS.WebUI.ObjectWorkspace
                 })
                 .ToList();
 
-            foreach (string[] parent in GetDistributionData(objectRef, objectId, relationship, context))
-            {
-                decimal percent;
-                if (!decimal.TryParse(parent[2], NumberStyles.Number, CultureInfo.InvariantCulture, out percent))
-                {
-                    percent = 100;
-                }
-                foreach (CostLine line in lines.Where(l => l.type == "Direct").ToList())
-                {
-                    lines.Add(new CostLine
-                    {
-                        name = line.name,
-                        cost = 0,
-                        rolledUpExpense = line.cost * percent / 100,
-                        sourceRecId = parent[0],
-                        sourceCategory = objectRef,
-                        type = "RolledUp",
-                        costItemRecId = line.costItemRecId
-                    });
-                }
-            }
+            var stackTrace = new Stack<string>();
+            stackTrace.Push(objectId);
+            RollUpCostLines(objectRef, objectId, relationship, lines.ToList(), decimal.One, stackTrace, lines, context);
 
             using (IConnection connection = new Connection(context))
             {
                 using (var delete = new Delete(tableName) { Connection = connection })
                 {
-                    // the record's own lines and those its cost items rolled up into its parents, not those its children rolled up into it
+                    // the record's own lines and those its cost items rolled up into the records above it, not those its children rolled up into it
                     var items = new Query { Connection = connection };
                     items.AddTable(TableName(CostTableRef, context));
                     items.AddFields("RecId");
@@ -266,6 +248,39 @@ namespace SaaS.WebUI.ObjectWorkspace
                         insert.Execute();
                     }
                 }
+            }
+        }
+
+        // the record's direct lines into every record they reach over the roll-up links, the percents multiplied as CalculateRollUpCosts does
+        private static void RollUpCostLines(string objectRef, string objectId, string relationship, List<CostLine> direct, decimal runningAllocation, Stack<string> stackTrace, List<CostLine> lines, ISessionContext context)
+        {
+            foreach (string[] parent in GetDistributionData(objectRef, objectId, relationship, context))
+            {
+                if (stackTrace.Contains(parent[0]))
+                {
+                    continue;
+                }
+                decimal percent;
+                if (!decimal.TryParse(parent[2], NumberStyles.Number, CultureInfo.InvariantCulture, out percent))
+                {
+                    percent = 100;
+                }
+                decimal allocation = runningAllocation * percent / 100;
+                foreach (CostLine line in direct)
+                {
+                    lines.Add(new CostLine
+                    {
+                        name = line.name,
+                        cost = 0,
+                        rolledUpExpense = line.cost * allocation,
+                        sourceRecId = parent[0],
+                        sourceCategory = objectRef,
+                        type = "RolledUp",
+                        costItemRecId = line.costItemRecId
+                    });
+                }
+                stackTrace.Push(parent[0]);
+                RollUpCostLines(objectRef, parent[0], relationship, direct, allocation, stackTrace, lines, context);
             }
         }
 

@@ -65,6 +65,46 @@ namespace SaaS.Tests.Workspace
 			}
 		}
 
+		[Fact]
+		public void TheCostHistoryRollsAGrandchildsCostItemsUpOverEveryLevel()
+		{
+			var session = RecordSession.Admin();
+			string cost = null;
+			try
+			{
+				AddServiceWithPC(session);
+				// a disk the PC depends on: half the disk's cost is the PC's, all the PC's the service's
+				using (var connection = new Connection(session))
+				using (var insert = new Insert("CI") { Connection = connection })
+				{
+					insert.SetValue("RecId", Id("DISK"));
+					insert.SetValue("Name", "DISK" + _run);
+					insert.SetValue("CIType", "Computer");
+					insert.Execute();
+				}
+				ServiceMapService.SaveNamedRelationshipSimple(session, Id("DISK"), Id("PC"), "45000000000000000000000000000001");
+				cost = CostController.AddCostItem(Id("DISK"), "CI#", session);
+				CostController.UpdateCostItem(cost, "Name", "Disk", session);
+				CostController.UpdateCostItem(cost, "Cost", "900", session);
+				CostController.UpdateRollUpPercent("CI#", Id("DISK"), Id("PC"), "50", session);
+				CostController.UpdateRollUpPercent("CI#", Id("PC"), Id("SVC"), "100", session);
+
+				CostController.CreateCostLineItems("CI#", Id("DISK"), "CINamedRelChild", session);
+				Assert.Equal(new[] { "Disk:0.0000:450.0000:RolledUp" }, CostController.GetCostHistoryItems("CI#", Id("SVC"), session).Select(h => h[1] + ":" + h[2] + ":" + h[3] + ":" + h[4]));
+			}
+			finally
+			{
+				if (cost != null)
+				{
+					CostController.DeleteCostItem(cost, session);
+				}
+				Delete(session, "Bradalin_data_expense_line", "CostItemRecId", cost ?? "");
+				Delete(session, "CINamedRelLink", "SourceID", Id("PC"));
+				Delete(session, "CI", "RecId", Id("DISK"));
+				RemoveServiceWithPC(session);
+			}
+		}
+
 		// the PC depends on the service: the service's child (CINamedRelChild)
 		private void AddServiceWithPC(ISessionContext session)
 		{
