@@ -8,6 +8,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DataLayer;
 
@@ -112,10 +113,22 @@ namespace ReportServerStandIn
 				command.CommandText = commandText;
 				foreach (XElement queryParameter in Elements(dataSet, "Query", "QueryParameters", "QueryParameter"))
 				{
-					var parameter = command.CreateParameter();
-					parameter.ParameterName = "@" + ((string)queryParameter.Attribute("Name")).TrimStart('@');
-					parameter.Value = (object)ParameterValue(Value(queryParameter, "Value"), values) ?? DBNull.Value;
-					command.Parameters.Add(parameter);
+					string name = "@" + ((string)queryParameter.Attribute("Name")).TrimStart('@');
+					string[] value = ParameterValue(Value(queryParameter, "Value"), values) ?? new string[] { null };
+					// a multi-value parameter (IN (@Name)) becomes one command parameter per value, @Name in the text their list
+					var names = value.Length == 1 ? new[] { name } : value.Select((v, i) => name + "_" + i.ToString(CultureInfo.InvariantCulture)).ToArray();
+					if (value.Length > 1)
+					{
+						command.CommandText = Regex.Replace(command.CommandText, Regex.Escape(name) + @"\b", string.Join(", ", names), RegexOptions.IgnoreCase);
+					}
+
+					for (int i = 0; i < names.Length; i++)
+					{
+						var parameter = command.CreateParameter();
+						parameter.ParameterName = names[i];
+						parameter.Value = (object)value[i] ?? DBNull.Value;
+						command.Parameters.Add(parameter);
+					}
 				}
 
 				using (var reader = command.ExecuteReader())
@@ -183,8 +196,8 @@ namespace ReportServerStandIn
 			return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
-		// "=Parameters!Name.Value" takes the parameter's (first) value; any other text is a constant.
-		private static string ParameterValue(string expression, IDictionary<string, string[]> values)
+		// "=Parameters!Name.Value" takes the parameter's values (a parameter that is not multi-value its first); any other text is a constant.
+		private string[] ParameterValue(string expression, IDictionary<string, string[]> values)
 		{
 			if (expression == null)
 			{
@@ -194,14 +207,15 @@ namespace ReportServerStandIn
 			const string prefix = "=Parameters!";
 			if (!expression.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 			{
-				return expression;
+				return new[] { expression };
 			}
 
 			string name = expression.Substring(prefix.Length);
 			int dot = name.IndexOf('.');
 			name = dot < 0 ? name : name.Substring(0, dot);
 			string[] value;
-			return values != null && values.TryGetValue(name, out value) && value != null && value.Length > 0 ? value[0] : null;
+			bool multiValue = Parameters.Any(p => string.Equals((string)p.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase) && Value(p, "MultiValue") == "true");
+			return values != null && values.TryGetValue(name, out value) && value != null && value.Length > 0 ? (multiValue ? value : new[] { value[0] }) : null;
 		}
 	}
 }

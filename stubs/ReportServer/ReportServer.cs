@@ -217,7 +217,7 @@ namespace ReportServerStandIn
 				{
 					parameter.State = ParameterStateEnum.MissingValidValue;
 				}
-				else if (parameter.ValidValues != null && value != null && value.Any(v => parameter.ValidValues.All(vv => !string.Equals(vv.Value, v, StringComparison.OrdinalIgnoreCase))))
+				else if (value != null && value.Any(v => !IsOfType(v, parameter.Type) || parameter.ValidValues != null && parameter.ValidValues.All(vv => !string.Equals(vv.Value, v, StringComparison.OrdinalIgnoreCase))))
 				{
 					parameter.State = ParameterStateEnum.MissingValidValue;
 					parameter.ErrorMessage = string.Format("The value provided for the report parameter '{0}' is not valid for its type.", name);
@@ -430,6 +430,24 @@ namespace ReportServerStandIn
 		{
 			ParameterTypeEnum type;
 			return Enum.TryParse(dataType, true, out type) ? type : ParameterTypeEnum.String;
+		}
+
+		private static bool IsOfType(string value, ParameterTypeEnum type)
+		{
+			var culture = System.Globalization.CultureInfo.InvariantCulture;
+			switch (type)
+			{
+				case ParameterTypeEnum.Boolean:
+					return bool.TryParse(value, out _);
+				case ParameterTypeEnum.DateTime:
+					return DateTime.TryParse(value, culture, System.Globalization.DateTimeStyles.None, out _);
+				case ParameterTypeEnum.Integer:
+					return int.TryParse(value, System.Globalization.NumberStyles.Integer, culture, out _);
+				case ParameterTypeEnum.Float:
+					return double.TryParse(value, System.Globalization.NumberStyles.Float, culture, out _);
+				default:
+					return true;
+			}
 		}
 
 		private static CatalogItem ToCatalogItem(Dictionary<string, object> item)

@@ -83,5 +83,43 @@ namespace SaaS.Tests.Reports
 			Assert.Equal(ParameterStateEnum.MissingValidValue, parameters.Single(p => p.Name == "Status").State);
 			Assert.Equal(new[] { "Active", "Closed" }, parameters.Single(p => p.Name == "Status").ValidValues.Select(v => v.Value).ToArray());
 		}
+
+		[Fact]
+		public void TheViewerShowsTheRowsOfEveryChosenValueAndADateThatIsNotADateAsAParameterError()
+		{
+			var provision = ProvisionTenant();
+			provision.PublishReport(Encoding.UTF8.GetBytes("<Report xmlns=\"http://schemas.microsoft.com/sqlserver/reporting/2016/01/reportdefinition\">" +
+				"<DataSources><DataSource Name=\"DataSource\"><DataSourceReference>DataSource</DataSourceReference></DataSource></DataSources>" +
+				"<ReportParameters><ReportParameter Name=\"Prio\"><DataType>String</DataType><MultiValue>true</MultiValue><Prompt>Priorities</Prompt></ReportParameter>" +
+				"<ReportParameter Name=\"Since\"><DataType>DateTime</DataType><Prompt>Since</Prompt></ReportParameter></ReportParameters>" +
+				"<DataSets><DataSet Name=\"Priorities\"><Query><CommandText>SELECT p FROM (SELECT 'p1' AS p UNION SELECT 'p2' UNION SELECT 'p3') x WHERE p IN (@Prio) ORDER BY p</CommandText>" +
+				"<QueryParameters><QueryParameter Name=\"@Prio\"><Value>=Parameters!Prio.Value</Value></QueryParameter></QueryParameters></Query></DataSet></DataSets></Report>"), "Priorities", false);
+			// what reads the configuration does so before the System.Web request hides App.config (SystemWebContext)
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			Func<string, string> view = since =>
+			{
+				// as ReportViewer.aspx shows it: the viewer control with the chosen values, rendered in the signed-in Admin's request
+				var viewer = new Microsoft.Reporting.WebForms.ReportViewer();
+				viewer.ServerReport.ReportPath = provision.TenantFolder + "/Priorities";
+				viewer.ServerReport.SetParameters(new[] { new Microsoft.Reporting.WebForms.ReportParameter("Prio", new[] { "p1", "p3" }), new Microsoft.Reporting.WebForms.ReportParameter("Since", since) });
+				var html = new System.IO.StringWriter();
+				System.Web.HttpContext.Current = SystemWebContext.Create("http://localhost/Report/handlers/ReportViewer.aspx", "", System.IO.TextWriter.Null);
+				System.Web.HttpContext.Current.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+				AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+				AppDomain.CurrentDomain.SetData(".appVPath", "/");
+				try { viewer.RenderControl(new System.Web.UI.HtmlTextWriter(html)); }
+				finally
+				{
+					System.Web.HttpContext.Current = null;
+					AppDomain.CurrentDomain.SetData(".appPath", null);
+					AppDomain.CurrentDomain.SetData(".appVPath", null);
+				}
+				return html.ToString();
+			};
+
+			Assert.Contains("<td>p1</td></tr><tr><td>p3</td></tr></table><p>2 rows</p>", view("2025-06-01"));
+			Assert.Contains("The value provided for the report parameter &#39;Since&#39; is not valid for its type.", view("next tuesday"));
+		}
 	}
 }
