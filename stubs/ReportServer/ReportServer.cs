@@ -217,7 +217,7 @@ namespace ReportServerStandIn
 				{
 					parameter.State = ParameterStateEnum.MissingValidValue;
 				}
-				else if (value != null && value.Any(v => !IsOfType(v, parameter.Type) || parameter.ValidValues != null && parameter.ValidValues.All(vv => !string.Equals(vv.Value, v, StringComparison.OrdinalIgnoreCase))))
+				else if (value != null && value.Any(v => v != null && !IsOfType(v, parameter.Type) || parameter.ValidValues != null && parameter.ValidValues.All(vv => !string.Equals(vv.Value, v, StringComparison.OrdinalIgnoreCase))))
 				{
 					parameter.State = ParameterStateEnum.MissingValidValue;
 					parameter.ErrorMessage = string.Format("The value provided for the report parameter '{0}' is not valid for its type.", name);
