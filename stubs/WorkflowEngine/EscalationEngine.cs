@@ -3,9 +3,11 @@
 // business object that an active escalation setting covers: the schedule that the record's field values select
 // (Services/EscalationService.asmx: a top schedule and child schedules by field value), the clock state that the
 // setting's clock control field value gives (Running, Paused, Stopped), the target time computed from the schedule's
-// hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out; and when a running
-// clock passes its target it runs the schedule's breach action on the record through the program's quick-action
-// runner. A record has one watch per escalation setting. Reads and writes go through the data layer.
+// hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out, and the times of the
+// levels that are on at their percentages of the total time (the parent's levels where the schedule inherits them); when
+// a running clock passes a level's time it runs the level's action once, and when it passes its target the schedule's
+// breach action, on the record through the program's quick-action runner. A record has one watch per escalation setting.
+// Reads and writes go through the data layer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +28,7 @@ namespace WorkflowEngineStandIn
 		private static readonly LogAccess Logger = new LogAccess();
 
 		/// <summary>Brings the watches of the records created or updated after <paramref name="sinceUtc"/> up to date,
-		/// then runs the breach action of each running clock past its target; answers how many breaches ran.</summary>
+		/// then runs the level actions and the breach action of each running clock past their times; answers how many breaches ran.</summary>
 		public static int Pass(ISessionContext context, DateTime sinceUtc, DateTime nowUtc)
 		{
 			var schedules = new EscalationScheduleController(context);
@@ -66,6 +68,7 @@ namespace WorkflowEngineStandIn
 					Watch(context, table, setting, tree, top, record, nowUtc);
 				}
 			}
+			Levels(context, nowUtc);
 			return Breach(context, nowUtc);
 		}
 
@@ -106,7 +109,7 @@ namespace WorkflowEngineStandIn
 
 		/// <summary>The time at which <paramref name="minutes"/> of working time of the hours of operation have passed
 		/// from <paramref name="startUtc"/>; wall-clock time where the schedule names no hours of operation.</summary>
-		public static DateTime Target(string hopId, DateTime startUtc, int minutes, IConnection conn)
+		public static DateTime Target(string hopId, DateTime startUtc, double minutes, IConnection conn)
 		{
 			// the database keeps UTC times without their kind
 			startUtc = DateTime.SpecifyKind(startUtc, DateTimeKind.Utc);
@@ -172,7 +175,7 @@ namespace WorkflowEngineStandIn
 					insert.SetValue("ObjectId", recId);
 					insert.SetValue("EscSettingLink_RecID", setting.RecId);
 					Set(insert, schedule, state, created, 0, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null,
-						BreachActionOf(tree, schedule), nowUtc);
+						BreachActionOf(tree, schedule), nowUtc, new EscalationScheduleController(context).GetParentSchedule(schedule), conn);
 					insert.SetValue("CreatedDateTime", nowUtc);
 					insert.Execute();
 					WriteBreachField(conn, table, schedule, recId, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null);
@@ -199,7 +202,8 @@ namespace WorkflowEngineStandIn
 				var target = string.Equals(state, Running, StringComparison.OrdinalIgnoreCase)
 					? Target(schedule.HOPId, start, schedule.TotalTime - elapsed, conn) : (DateTime?)null;
 				var update = new Update(WatchTable) { Connection = conn };
-				Set(update, schedule, state, start, elapsed, target, BreachActionOf(tree, schedule), nowUtc);
+				Set(update, schedule, state, start, elapsed, target, BreachActionOf(tree, schedule), nowUtc,
+					new EscalationScheduleController(context).GetParentSchedule(schedule), conn);
 				if (!string.Equals(state, Running, StringComparison.OrdinalIgnoreCase))
 				{
 					update.SetValue("PausedDateTime", nowUtc);
@@ -212,8 +216,16 @@ namespace WorkflowEngineStandIn
 		}
 
 		private static void Set(InsertUpdate command, EscalationScheduleEntity schedule, string state, DateTime start, int elapsed, DateTime? target,
-			string breachActionId, DateTime nowUtc)
+			string breachActionId, DateTime nowUtc, EscalationScheduleEntity levels, IConnection conn)
 		{
+			// a level's time is its percentage of the total time, on the clock as the target is
+			var on = new[] { levels.L1On, levels.L2On, levels.L3On };
+			var percentages = new[] { levels.L1Percentage, levels.L2Percentage, levels.L3Percentage };
+			for (var n = 0; n < 3; n++)
+			{
+				command.SetValue("L" + (n + 1) + "DateTime", target != null && on[n]
+					? Target(schedule.HOPId, start, schedule.TotalTime * percentages[n] / 100.0 - elapsed, conn) : (DateTime?)null);
+			}
 			command.SetValue("EscScheduleLink_RecID", schedule.RecId);
 			command.SetValue("EscScheduleLink_Category", "Frs_def_escalation_schedule");
 			command.SetValue("ClockState", state);
@@ -237,6 +249,47 @@ namespace WorkflowEngineStandIn
 			update.SetValue(schedule.BreachDateTimeFieldName, target.Value);
 			update.AddWhere(r => r.tf[table.PrimaryKeyFieldRef] == (DataValue)recId);
 			update.Execute();
+		}
+
+		// each level of a running clock past the level's time runs its action once, level 1 before level 2 before level 3
+		private static void Levels(ISessionContext context, DateTime nowUtc)
+		{
+			var schedules = new EscalationScheduleController(context);
+			for (var n = 1; n <= 3; n++)
+			{
+				var level = "L" + n;
+				var dateField = "w." + level + "DateTime";
+				var passedField = "w." + level + "Passed";
+				var due = new List<string[]>();
+				using (var conn = new Connection(context))
+				{
+					var q = new Query(null) { Connection = conn };
+					q.AddTable(new QuerySyntax.Table(WatchTable, "w", null, null, null));
+					q.AddFields("w.RecId", "w.ObjectId", "w.EscScheduleLink_RecID");
+					q.AddWhere(r => r.tf["w.ClockState"] == Running && r.tf[dateField] <= (DataValue)nowUtc
+						&& r.tf[passedField] == (DataValue)false);
+					foreach (Record r in q)
+					{
+						due.Add(new[] { r.tf["w.RecId"].GetString(), r.tf["w.ObjectId"].GetString(), r.tf["w.EscScheduleLink_RecID"].GetString() });
+					}
+
+					foreach (var watch in due)
+					{
+						var update = new Update(WatchTable) { Connection = conn };
+						update.SetValue(level + "Passed", true);
+						update.SetValue("LastModDateTime", nowUtc);
+						var watchId = watch[0];
+						update.AddWhere(r => r.tf["RecId"] == (DataValue)watchId);
+						update.Execute();
+					}
+				}
+
+				foreach (var watch in due)
+				{
+					var levels = schedules.GetParentSchedule(schedules.GetScheduleById(watch[2]));
+					Run(context, n == 1 ? levels.L1ActionId : n == 2 ? levels.L2ActionId : levels.L3ActionId, watch[1]);
+				}
+			}
 		}
 
 		private static int Breach(ISessionContext context, DateTime nowUtc)
@@ -266,20 +319,29 @@ namespace WorkflowEngineStandIn
 				}
 			}
 
-			foreach (var watch in due.Where(w => !string.IsNullOrEmpty(w[2])))
+			foreach (var watch in due)
 			{
-				// the schedules keep the action's id without hyphens; quick actions are found by their id as a GUID
-				Guid actionId;
-				try
-				{
-					RunAction.Run(Guid.TryParse(watch[2], out actionId) ? actionId.ToString() : watch[2], watch[1], context, new ExecuteAction());
-				}
-				catch (Exception ex)
-				{
-					Logger.LogError(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()), ex);
-				}
+				Run(context, watch[2], watch[1]);
 			}
 			return due.Count;
+		}
+
+		private static void Run(ISessionContext context, string action, string objectId)
+		{
+			if (string.IsNullOrEmpty(action))
+			{
+				return;
+			}
+			// the schedules keep the action's id without hyphens; quick actions are found by their id as a GUID
+			Guid actionId;
+			try
+			{
+				RunAction.Run(Guid.TryParse(action, out actionId) ? actionId.ToString() : action, objectId, context, new ExecuteAction());
+			}
+			catch (Exception ex)
+			{
+				Logger.LogError(SubSystemID.WORKFLOW_MANAGEMENT, new LoggingContext(context.ApplicationID()), ex);
+			}
 		}
 	}
 }

@@ -185,6 +185,45 @@ namespace SaaS.Tests.Escalation
 			Assert.Equal(new DateTime(2026, 12, 14, 15, 30, 0), DateTime.Parse(Watch(incidentId, top.SettingId)[1], System.Globalization.CultureInfo.InvariantCulture));
 		}
 
+		[Fact]
+		public void ALevelRunsItsActionOnceAtItsShareOfTheTime()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var top = schedules.GetScheduleById(topId);
+			top.TotalTime = 120;
+			top.L1On = true;
+			top.L1Percentage = 50;
+			// the seeded quick action "Escalate incident" sets the priority to 1
+			top.L1ActionId = "3f2b7c1d8e4a4b6c9d0e1a2b3c4d5e6f";
+			schedules.UpdateSchedule(top);
+			var monday10 = new DateTime(2026, 12, 14, 10, 0, 0);
+			var incidentId = Incident("Active", monday10);
+			EscalationEngine.Pass(_context, monday10.AddMinutes(-1), monday10.AddMinutes(59));
+			Assert.Equal("3", Priority(incidentId));
+
+			EscalationEngine.Pass(_context, monday10.AddMinutes(59), monday10.AddMinutes(61));
+
+			Assert.Equal("1", Priority(incidentId));
+			Assert.Equal("Running", Watch(incidentId, top.SettingId)[0]);
+		}
+
+		private string Priority(string incidentId)
+		{
+			using (var conn = new Connection(_context))
+			{
+				var q = new Query(null) { Connection = conn };
+				q.AddTable(new QuerySyntax.Table("Incident", "i", null, null, null));
+				q.AddFields("i.Priority");
+				q.AddWhere(r => r.tf["i.RecId"] == incidentId);
+				foreach (global::DataLayer.Record r in q)
+				{
+					return r.tf["i.Priority"].GetString();
+				}
+			}
+			return null;
+		}
+
 		private void SetStatus(string incidentId, string status, DateTime at)
 		{
 			using (var conn = new Connection(_context))
