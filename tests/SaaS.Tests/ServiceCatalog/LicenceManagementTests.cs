@@ -101,5 +101,28 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal("English|", rows.Last());
 			Assert.All(rows.Take(rows.Count - 1), r => Assert.StartsWith("German|", r));
 		}
+
+		[Fact]
+		public void ResolvingDeviceLocationsOpensAndClosesTheClientOfTheQueuedActionHandlerThatWebConfigNames()
+		{
+			// InventoryManagerService.asmx IMActionResolveDeviceLocations under the program's web.config (this process's configuration
+			// hides its sections once a test has made a System.Web request, see SystemWebContext)
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			var domain = AppDomain.CreateDomain("web.config", null, new AppDomainSetup
+			{
+				ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+				ConfigurationFile = System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src", "web.config")
+			});
+			try
+			{
+				domain.DoCallBack(() => new SaaS.WebUI.Services.InventoryManagerService().IMActionResolveDeviceLocations("10.4.0.1", "10.4.0.9", "t7i-subnet"));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
 	}
 }
