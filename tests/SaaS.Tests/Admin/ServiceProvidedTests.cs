@@ -69,5 +69,23 @@ namespace SaaS.Tests.Admin
 				Assert.Equal("Admin|admin@localhost", manager);
 			}
 		}
+
+		[Fact]
+		public void AChangeTypeIsSavedWithItsDescriptionAndRiskAndListedAsDeactivated()
+		{
+			var session = AdminSession.Admin();
+			var assembly = typeof(AppDesignCtrl).Assembly;
+			var setup = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupController");
+			var load = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController").GetMethods()
+				.Single(m => m.Name == "GetListItems" && m.GetParameters().Length == 1).MakeGenericMethod(typeof(ChangeType));
+			string title = "Relocation " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+			// as ApplicationSetup.asmx SaveChangeType, DeactivateChangeType and LoadChangeClassification
+			var saved = (ChangeType)setup.GetMethod("SaveChangeType").Invoke(null, new object[] { new ChangeType { title = title, description = "moving a rack", riskAssessmentType = 2, sortOrder = 7 }, session });
+			setup.GetMethod("DeactivateChangeType").Invoke(null, new object[] { saved.id, session });
+
+			var listed = ((List<ChangeType>)load.Invoke(null, new object[] { session })).Single(c => c.id == saved.id);
+			Assert.Equal((title, "moving a rack", 2, 7, false), (listed.title, listed.description, listed.riskAssessmentType, listed.sortOrder, listed.selected));
+		}
 	}
 }
