@@ -27,6 +27,19 @@ namespace SaaS.Tests.Search
 		}
 
 		[Fact]
+		public void FieldConditionNarrowsOnlyTheSourceOfItsObject()
+		{
+			var found = ObjectMatchingController.SearchObjects(ObjectMatchingController.GetUniversalSearch(Admin, true).SearchSources, new List<SearchCondition>
+			{
+				new SearchCondition { ConditionType = SearchConditionType.MatchedText, FieldValue = "vpn" },
+				new SearchCondition { ObjectId = "Incident#", FieldName = "Subject", Condition = "->", FieldValue = "Cannot", JoinRule = "and" }
+			}, 0, 10, Admin);
+			Assert.Contains(found.items, i => i.objectType == "FRS_Knowledge#" && i.title == "How to connect to the VPN");
+			Assert.Contains(found.items, i => i.objectType == "Incident#" && i.title == "Cannot connect to VPN");
+			Assert.All(found.items.Where(i => i.objectType == "Incident#"), i => Assert.StartsWith("Cannot", i.title));
+		}
+
+		[Fact]
 		public void ObjectMatchingIsSavedOnceByName()
 		{
 			var session = Admin;

@@ -422,7 +422,8 @@ namespace HEAT.ObjectMatching.Controllers
             foreach (var source in (sources ?? new List<SearchSource>()).Where(s => !string.IsNullOrEmpty(s.SourceConfig?.TableRef)))
             {
                 int count;
-                found.AddRange(SearchSource(source.SourceConfig, text, fieldConditions, null, 0, rowBegin + numberOfRows, sessionContext, out count));
+                found.AddRange(SearchSource(source.SourceConfig, text, fieldConditions.Where(c => string.IsNullOrEmpty(c.ObjectId) || string.Equals(c.ObjectId, source.SourceConfig.TableRef, StringComparison.OrdinalIgnoreCase)).ToList(),
+                    null, 0, rowBegin + numberOfRows, sessionContext, out count));
                 result.countsBySource[source.SourceName ?? source.SourceConfig.TableRef] = count;
                 result.totalCount += count;
             }
