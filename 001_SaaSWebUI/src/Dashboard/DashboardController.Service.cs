@@ -243,11 +243,14 @@ namespace SaaS.WebUI.Dashboard
                 string loginId = context.LoginID();
                 var favorites = GetIdList(UserOptionController.GetOption(connection, FavoritesOption, loginId));
                 string defaultId = UserOptionController.GetOption(connection, DefaultOption, loginId);
+                string currentRole = context.CurrentRole();
 
                 foreach (DashboardRow r in ReadDashboards(connection, null))
                 {
+                    // a user's own dashboard is its owner's; one published to roles (a JSON list or names, as CheckSettings reads it) is theirs
                     string ownerId = r.GetString("OwnerId");
-                    if (!string.IsNullOrEmpty(ownerId) && !string.Equals(ownerId, user, StringComparison.OrdinalIgnoreCase))
+                    var roles = GetIdList((r.GetString("RoleScope") ?? string.Empty).Replace("[", "").Replace("]", "").Replace("\"", ""));
+                    if (!string.IsNullOrEmpty(ownerId) ? !string.Equals(ownerId, user, StringComparison.OrdinalIgnoreCase) : roles.Count > 0 && !roles.Contains(currentRole, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }

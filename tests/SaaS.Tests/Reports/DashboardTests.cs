@@ -98,6 +98,20 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void ADashboardPublishedToARoleIsListedToThatRoleOnly()
+		{
+			var admin = new SeedSession("Admin", "Admin");
+			string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+			DashboardController.UpdateDashboard(new DashboardDefinition { Name = "Managers " + suffix, RoleScope = "[\"ReportManager\",\"SelfService\"]" }, "Admin", admin);
+			DashboardController.UpdateDashboard(new DashboardDefinition { Name = "Everyone " + suffix }, "Admin", admin);
+			Func<string, string, List<string>> listed = (user, role) => DashboardController.getDashboardList(user, new SeedSession(user, role)).DBListItem.Select(d => d.Name).Where(n => n.EndsWith(suffix)).ToList();
+
+			Assert.Equal(new[] { "Everyone " + suffix }, listed("Admin", "Admin"));
+			Assert.Equal(new[] { "Everyone " + suffix, "Managers " + suffix }, listed("RptMgr", "ReportManager"));
+			Assert.Equal(new[] { "Everyone " + suffix, "Managers " + suffix }, listed("User1", "SelfService"));
+		}
+
+		[Fact]
 		public void ADashboardWithoutANameIsRefused()
 		{
 			var session = new SeedSession("Admin", "Admin");
