@@ -114,7 +114,8 @@ namespace ReportServerStandIn
 				foreach (XElement queryParameter in Elements(dataSet, "Query", "QueryParameters", "QueryParameter"))
 				{
 					string name = "@" + ((string)queryParameter.Attribute("Name")).TrimStart('@');
-					string[] value = ParameterValue(Value(queryParameter, "Value"), values) ?? new string[] { null };
+					string dataType;
+					string[] value = ParameterValue(Value(queryParameter, "Value"), values, out dataType) ?? new string[] { null };
 					// a multi-value parameter (IN (@Name)) becomes one command parameter per value, @Name in the text their list
 					var names = value.Length == 1 ? new[] { name } : value.Select((v, i) => name + "_" + i.ToString(CultureInfo.InvariantCulture)).ToArray();
 					if (value.Length > 1)
@@ -127,6 +128,16 @@ namespace ReportServerStandIn
 						var parameter = command.CreateParameter();
 						parameter.ParameterName = names[i];
 						parameter.Value = (object)value[i] ?? DBNull.Value;
+						// a DateTime or Boolean value goes in its type, as a report server passes it, so that a first use that gives it
+						// none (@Until IS NULL OR ...) runs; numbers stay text, taking the type of their place (Priority is a text column)
+						DateTime date;
+						bool flag;
+						if (dataType == "DateTime" || dataType == "Boolean")
+						{
+							parameter.DbType = dataType == "DateTime" ? DbType.DateTime : DbType.Boolean;
+							parameter.Value = dataType == "DateTime" && DateTime.TryParse(value[i], CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? date
+								: dataType == "Boolean" && bool.TryParse(value[i], out flag) ? flag : parameter.Value;
+						}
 						command.Parameters.Add(parameter);
 					}
 				}
@@ -197,8 +208,9 @@ namespace ReportServerStandIn
 		}
 
 		// "=Parameters!Name.Value" takes the parameter's values (a parameter that is not multi-value its first); any other text is a constant.
-		private string[] ParameterValue(string expression, IDictionary<string, string[]> values)
+		private string[] ParameterValue(string expression, IDictionary<string, string[]> values, out string dataType)
 		{
+			dataType = null;
 			if (expression == null)
 			{
 				return null;
@@ -214,7 +226,9 @@ namespace ReportServerStandIn
 			int dot = name.IndexOf('.');
 			name = dot < 0 ? name : name.Substring(0, dot);
 			string[] value;
-			bool multiValue = Parameters.Any(p => string.Equals((string)p.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase) && Value(p, "MultiValue") == "true");
+			var reportParameter = Parameters.FirstOrDefault(p => string.Equals((string)p.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase));
+			bool multiValue = reportParameter != null && Value(reportParameter, "MultiValue") == "true";
+			dataType = reportParameter == null ? null : Value(reportParameter, "DataType");
 			return values != null && values.TryGetValue(name, out value) && value != null && value.Length > 0 ? (multiValue ? value : new[] { value[0] }) : null;
 		}
 	}

@@ -277,7 +277,7 @@ namespace ReportServerStandIn
 			{
 				return RdlReport.ToHtml(Run(reportPath, ToParameterValues(current), CurrentSession()), reportPath.Substring(reportPath.LastIndexOf('/') + 1));
 			}
-			catch (System.Web.Services.Protocols.SoapException e)
+			catch (Exception e) when (e is System.Web.Services.Protocols.SoapException || e is System.Data.Common.DbException)
 			{
 				return "<div class=\"report-error\">" + System.Web.HttpUtility.HtmlEncode(e.Message) + "</div>";
 			}
