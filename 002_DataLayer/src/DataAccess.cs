@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using SaaS.Shared;
+using SaaS.StandardizedMetadata;
 
 namespace DataLayer
 {
@@ -121,7 +122,8 @@ namespace DataLayer
 				DataValue value = record.tf[field];
 				element.Add(new XElement(field, value.IsNull() ? null : Format(value.GetValue())));
 			}
-			return element;
+			// the row's Id is its key (the values of a composite key joined as the data updater splits them)
+			return bo.PrimaryKey.Count == 0 ? element : element.Id(string.Join(" / ", bo.PrimaryKey.Select(k => Format(record.tf[k.Key].GetValue()))));
 		}
 
 		private static string Format(object value)

@@ -29,10 +29,16 @@ namespace SaaS.StandardizedMetadata
             return metadataType.ToString();
         }
 
+        // the change log (and so an exported package) holds the rows of some definition tables under the table's name
+        private static readonly Dictionary<string, MetadataType> TableTypes = new Dictionary<string, MetadataType>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Frs_def_stored_values", StandardizedMetadata.MetadataType.StoredValue }
+        };
+
         public static MetadataType MetadataType(this XElement element)
         {
             MetadataType result;
-            return element != null && Enum.TryParse(element.Name.LocalName, true, out result) ? result : StandardizedMetadata.MetadataType.Unknown;
+            return element != null && (Enum.TryParse(element.Name.LocalName, true, out result) || TableTypes.TryGetValue(element.Name.LocalName, out result)) ? result : StandardizedMetadata.MetadataType.Unknown;
         }
 
         public static string AttributeValue(this XElement element, string name)

@@ -33,7 +33,9 @@ namespace SaaS.StandardizedMetadata
             { MetadataType.Form, MetadataType.TaskForm },
             { MetadataType.RolePolicy, MetadataType.Permission },
             { MetadataType.RoleData, MetadataType.Role },
-            { MetadataType.PickListData, MetadataType.PickList }
+            { MetadataType.PickListData, MetadataType.PickList },
+            { MetadataType.ValidationList, MetadataType.TaskPickList },
+            { MetadataType.Workflow, MetadataType.WorkflowType }
         };
 
         /// <summary>The type a provider knows the definitions of <paramref name="metadataType"/> by.</summary>

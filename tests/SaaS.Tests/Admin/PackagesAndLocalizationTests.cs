@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using DataLayer;
+using DataLayer.StoredValues;
+using DataLayer.StoredValues.Requests;
 using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI;
 using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.AdminUI.StoredValues;
 using SaaS.WebUI.MetadataServices;
 using SaaS.WebUI.MetadataValidation;
 using Xunit;
@@ -23,19 +26,26 @@ namespace SaaS.Tests.Admin
 		{
 			ChangeLogger.SetTxIdInSessionContext(session); // the transaction set of the change, as a request of the admin UI has
 			CounterController.InsertCounterDefinition(session, new CounterMetaData { Name = counter, InitialValue = "40", Increment = 4 });
-			string changeId;
+			return PackageOf(session, counter);
+		}
+
+		/// <summary>The changes of the named entities assigned to a new package; the package's id.</summary>
+		private static string PackageOf(SessionContext session, params string[] entityNames)
+		{
+			List<string> changeIds;
 			using (var connection = new Connection(session))
 			using (var query = new Query { Connection = connection })
 			{
 				query.AddTable("Bradalin_ops_change_log");
 				query.AddFields("RecId");
-				query.AddWhere(r => r.tf["EntityName"] == counter);
-				changeId = query.Select(r => r.tf["RecId"].GetValue().ToString()).Single();
+				query.AddWhere(r => SQLFunctions.In(r.tf["EntityName"], entityNames.ToList()));
+				changeIds = query.Select(r => r.tf["RecId"].GetValue().ToString()).ToList();
 			}
 
+			Assert.Equal(entityNames.Length, changeIds.Count);
 			var package = new AdminPackage { RecId = ODB.NewGuid(session.ApplicationID()), Name = Unique("Pkg"), IsOpen = true, Type = AdminPackage.TypeIncremental };
 			MetadataManager.InsertPackage(session, package, new List<PackageAspect>(), DateTime.UtcNow);
-			new ReleaseToolController().AssignTxSetsFromTxDetailToPackage(changeId, package.Name, session);
+			changeIds.ForEach(changeId => new ReleaseToolController().AssignTxSetsFromTxDetailToPackage(changeId, package.Name, session));
 			return package.RecId;
 		}
 
@@ -68,6 +78,38 @@ namespace SaaS.Tests.Admin
 			Assert.Empty(response.Errors);
 			Assert.True(response.Applied);
 			Assert.Equal(4, Meta.Readonly.Get<ICounterMetaData>(counter, session).Increment);
+		}
+
+		[Fact]
+		public void ExportedPackageBringsBackItsDeletedValidationListAndStoredValueOnce()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("PkgList");
+			ChangeLogger.SetTxIdInSessionContext(session);
+			var list = new ValidationListDefinition { RecId = ODB.NewGuid(session.ApplicationID()), Name = name, TableRef = "FRS_Status#", Sort = "DESC", Permissions = Permissions.AllOps,
+				DisplayValue = new GridColumnMetaData { Name = "Status", FieldRef = "Status" }, StoreValue = new GridColumnMetaData { Name = "Status", FieldRef = "Status" } };
+			Meta.Writable.Insert(list, session);
+			using (var connection = new Connection(session))
+			{
+				var values = new StoredValuesRepository(session);
+				var controller = new StoredValuesController(values, new StoredValuesValidator(values),
+					new ValidateOnSave2(session, connection), session, connection, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+				string valueId = controller.SaveStoredValues(new List<CreateStoredValueRequest>
+					{ new CreateStoredValueRequest { Name = name, Value = "42", Type = "Number" } }, null).StoredValuesIds.Single();
+				var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { PackageOf(session, list.Id, name) }, false);
+				Assert.True(controller.DeleteStoredValue(new DeleteStoredValueRequest { RecId = valueId }).Ok);
+				HEAT.ValidationList.Controllers.SCValidationListController.Delete(list.Id, session, message => throw new Exception(message.InternalMessage));
+
+				var applied = Import(session, package, true);
+				var again = Import(session, package, true);
+
+				Assert.Empty(applied.Errors);
+				Assert.Equal("DESC", Meta.Readonly.Get<IValidationListDefinition>(list.Id, session).Sort);
+				Assert.Equal("42", values.GetStoredValueByRecId(valueId).Value);
+				Assert.Empty(again.Errors);
+				Assert.Contains(again.Warnings, w => w.Contains("StoredValue") && w.Contains("already applied"));
+				Assert.Contains(again.Warnings, w => w.Contains("ValidationList") && w.Contains("already applied"));
+			}
 		}
 
 		[Fact]

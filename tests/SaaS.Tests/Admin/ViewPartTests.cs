@@ -124,6 +124,16 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ValidationOfAWorkflowByItsTypeNameFindsItAndNotAnUnknownOne()
+		{
+			var session = AdminSession.Admin();
+			Func<string, XDocument> validate = id => ValidationController.Validate(MetadataType.Workflow, id, "",
+				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
+			Assert.Empty(validate("49000000000000000000000000000102").Descendants("Error"));
+			Assert.Equal("Workflow 'NoSuchWorkflow' was not found.", validate("NoSuchWorkflow").Descendants("Error").Single().Value);
+		}
+
+		[Fact]
 		public void DataRowsOfAFilteredObjectAreOnlyThoseOfItsFilterValues()
 		{
 			var session = AdminSession.Admin();
