@@ -76,8 +76,8 @@ namespace SaaS.Tests.Admin
 			var session = AdminSession.Admin();
 			var assembly = typeof(AppDesignCtrl).Assembly;
 			var setup = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupController");
-			var load = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController").GetMethods()
-				.Single(m => m.Name == "GetListItems" && m.GetParameters().Length == 1).MakeGenericMethod(typeof(ChangeType));
+			var generic = assembly.GetType("SaaS.WebUI.AdminUI.Controllers.ApplicationSetup.ApplicationSetupGenericController");
+			var load = generic.GetMethods().Single(m => m.Name == "GetListItems" && m.GetParameters().Length == 1).MakeGenericMethod(typeof(ChangeType));
 			string title = "Relocation " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
 			// as ApplicationSetup.asmx SaveChangeType, DeactivateChangeType and LoadChangeClassification
@@ -85,6 +85,8 @@ namespace SaaS.Tests.Admin
 			setup.GetMethod("DeactivateChangeType").Invoke(null, new object[] { saved.id, session });
 
 			var listed = ((List<ChangeType>)load.Invoke(null, new object[] { session })).Single(c => c.id == saved.id);
+			// the change calendar lists every change type: the one made here goes again
+			generic.GetMethod("RemoveListItem").MakeGenericMethod(typeof(ChangeType)).Invoke(null, new object[] { session, saved.id });
 			Assert.Equal((title, "moving a rack", 2, 7, false), (listed.title, listed.description, listed.riskAssessmentType, listed.sortOrder, listed.selected));
 		}
 	}

@@ -31,12 +31,12 @@ namespace SaaS.Tests.Search
 		{
 			var found = ObjectMatchingController.SearchObjects(ObjectMatchingController.GetUniversalSearch(Admin, true).SearchSources, new List<SearchCondition>
 			{
-				new SearchCondition { ConditionType = SearchConditionType.MatchedText, FieldValue = "vpn" },
-				new SearchCondition { ObjectId = "Incident#", FieldName = "Subject", Condition = "->", FieldValue = "Cannot", JoinRule = "and" }
-			}, 0, 10, Admin);
-			Assert.Contains(found.items, i => i.objectType == "FRS_Knowledge#" && i.title == "How to connect to the VPN");
-			Assert.Contains(found.items, i => i.objectType == "Incident#" && i.title == "Cannot connect to VPN");
-			Assert.All(found.items.Where(i => i.objectType == "Incident#"), i => Assert.StartsWith("Cannot", i.title));
+				new SearchCondition { ConditionType = SearchConditionType.MatchedText, FieldValue = "print" },
+				new SearchCondition { ObjectId = "Incident#", FieldName = "Subject", Condition = "->", FieldValue = "Printer on floor", JoinRule = "and" }
+			}, 0, 100, Admin);
+			Assert.Contains(found.items, i => i.objectType == "FRS_Knowledge#" && i.title == "Clearing a stalled print queue");
+			Assert.Contains(found.items, i => i.objectType == "Incident#" && i.title == "Printer on floor 2 does not print");
+			Assert.All(found.items.Where(i => i.objectType == "Incident#"), i => Assert.StartsWith("Printer on floor", i.title));
 		}
 
 		[Fact]
