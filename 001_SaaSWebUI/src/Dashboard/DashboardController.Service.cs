@@ -228,7 +228,7 @@ namespace SaaS.WebUI.Dashboard
             }
         }
 
-        public static DashboardLists getDashboardList(string user, ISessionContext context)
+        public static DashboardLists getDashboardList(string user, ISessionContext context, bool everyRole = false)
         {
             var rights = SystemPermissionController.GetObjectSecurityRight(SystemModule.Dashboard, context);
             var result = new DashboardLists
@@ -250,7 +250,7 @@ namespace SaaS.WebUI.Dashboard
                     // a user's own dashboard is its owner's; one published to roles (a JSON list or names, as CheckSettings reads it) is theirs
                     string ownerId = r.GetString("OwnerId");
                     var roles = GetIdList((r.GetString("RoleScope") ?? string.Empty).Replace("[", "").Replace("]", "").Replace("\"", ""));
-                    if (!string.IsNullOrEmpty(ownerId) ? !string.Equals(ownerId, user, StringComparison.OrdinalIgnoreCase) : roles.Count > 0 && !roles.Contains(currentRole, StringComparer.OrdinalIgnoreCase))
+                    if (!string.IsNullOrEmpty(ownerId) ? !string.Equals(ownerId, user, StringComparison.OrdinalIgnoreCase) : !everyRole && roles.Count > 0 && !roles.Contains(currentRole, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }

@@ -71,7 +71,8 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 
         public static object GetSelfServiceDashboards(ISessionContext ctx)
         {
-            var lists = DashboardController.getDashboardList(ctx.LoginID(), ctx);
+            // the self-service default is picked among the dashboards published to any role, not to the administrator's only
+            var lists = DashboardController.getDashboardList(ctx.LoginID(), ctx, true);
             string defaultId;
             using (var conn = new Connection(ctx))
             {
