@@ -128,15 +128,19 @@ namespace ReportServerStandIn
 						var parameter = command.CreateParameter();
 						parameter.ParameterName = names[i];
 						parameter.Value = (object)value[i] ?? DBNull.Value;
-						// a DateTime or Boolean value goes in its type, as a report server passes it, so that a first use that gives it
-						// none (@Until IS NULL OR ...) runs; numbers stay text, taking the type of their place (Priority is a text column)
+						// a DateTime, Boolean, Integer or Float value goes in its type, as a report server passes it, so that a first use that
+						// gives it none (@Until IS NULL OR ...) runs; a number meets a text column (Priority) as on SQL Server (99zn-numtext.sql)
 						DateTime date;
 						bool flag;
-						if (dataType == "DateTime" || dataType == "Boolean")
+						int number;
+						double real;
+						if (dataType == "DateTime" || dataType == "Boolean" || dataType == "Integer" || dataType == "Float")
 						{
-							parameter.DbType = dataType == "DateTime" ? DbType.DateTime : DbType.Boolean;
+							parameter.DbType = dataType == "DateTime" ? DbType.DateTime : dataType == "Boolean" ? DbType.Boolean : dataType == "Integer" ? DbType.Int32 : DbType.Double;
 							parameter.Value = dataType == "DateTime" && DateTime.TryParse(value[i], CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? date
-								: dataType == "Boolean" && bool.TryParse(value[i], out flag) ? flag : parameter.Value;
+								: dataType == "Boolean" && bool.TryParse(value[i], out flag) ? flag
+								: dataType == "Integer" && int.TryParse(value[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? number
+								: dataType == "Float" && double.TryParse(value[i], NumberStyles.Float, CultureInfo.InvariantCulture, out real) ? real : parameter.Value;
 						}
 						command.Parameters.Add(parameter);
 					}

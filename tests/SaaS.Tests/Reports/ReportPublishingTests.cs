@@ -91,20 +91,20 @@ namespace SaaS.Tests.Reports
 			string rdl = "<Report xmlns=\"http://schemas.microsoft.com/sqlserver/reporting/2016/01/reportdefinition\">" +
 				"<DataSources><DataSource Name=\"DataSource\"><DataSourceReference>DataSource</DataSourceReference></DataSource></DataSources>" +
 				"<ReportParameters><ReportParameter Name=\"Prio\"><DataType>String</DataType><MultiValue>true</MultiValue><Prompt>Priorities</Prompt></ReportParameter>" +
-				"<ReportParameter Name=\"Since\"><DataType>DateTime</DataType><Prompt>Since</Prompt></ReportParameter></ReportParameters>" +
-				"<DataSets><DataSet Name=\"Priorities\"><Query><CommandText>SELECT p FROM (SELECT 'p1' AS p UNION SELECT 'p2' UNION SELECT 'p3') x WHERE p IN (@Prio) AND (@Since IS NULL OR @Since &gt;= '2025-01-01') ORDER BY p</CommandText>" +
-				"<QueryParameters><QueryParameter Name=\"@Prio\"><Value>=Parameters!Prio.Value</Value></QueryParameter><QueryParameter Name=\"@Since\"><Value>=Parameters!Since.Value</Value></QueryParameter></QueryParameters></Query></DataSet></DataSets></Report>";
+				"<ReportParameter Name=\"Since\"><DataType>DateTime</DataType><Prompt>Since</Prompt></ReportParameter><ReportParameter Name=\"Rank\"><DataType>Integer</DataType><Nullable>true</Nullable><Prompt>Rank</Prompt></ReportParameter></ReportParameters>" +
+				"<DataSets><DataSet Name=\"Priorities\"><Query><CommandText>SELECT p FROM (SELECT 'p1' AS p UNION SELECT 'p2' UNION SELECT 'p3') x WHERE p IN (@Prio) AND (@Since IS NULL OR @Since &gt;= '2025-01-01') AND (@Rank IS NULL OR CAST(RIGHT(p, 1) AS nvarchar(1)) &lt;= @Rank) ORDER BY p</CommandText>" +
+				"<QueryParameters><QueryParameter Name=\"@Prio\"><Value>=Parameters!Prio.Value</Value></QueryParameter><QueryParameter Name=\"@Since\"><Value>=Parameters!Since.Value</Value></QueryParameter><QueryParameter Name=\"@Rank\"><Value>=Parameters!Rank.Value</Value></QueryParameter></QueryParameters></Query></DataSet></DataSets></Report>";
 			provision.PublishReport(Encoding.UTF8.GetBytes(rdl), "Priorities", false);
 			provision.PublishReport(Encoding.UTF8.GetBytes(rdl.Replace("SELECT p FROM", "SELECT q FROM")), "Refused", false);
 			// what reads the configuration does so before the System.Web request hides App.config (SystemWebContext)
 			var session = SaaS.Tests.Admin.AdminSession.Admin();
 			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
-			Func<string, string, string> view = (report, since) =>
+			Func<string, string, string, string> view = (report, since, rank) =>
 			{
 				// as ReportViewer.aspx shows it: the viewer control with the chosen values, rendered in the signed-in Admin's request
 				var viewer = new Microsoft.Reporting.WebForms.ReportViewer();
 				viewer.ServerReport.ReportPath = provision.TenantFolder + "/" + report;
-				viewer.ServerReport.SetParameters(new[] { new Microsoft.Reporting.WebForms.ReportParameter("Prio", new[] { "p1", "p3" }), new Microsoft.Reporting.WebForms.ReportParameter("Since", since) });
+				viewer.ServerReport.SetParameters(new[] { new Microsoft.Reporting.WebForms.ReportParameter("Prio", new[] { "p1", "p3" }), new Microsoft.Reporting.WebForms.ReportParameter("Since", since), new Microsoft.Reporting.WebForms.ReportParameter("Rank", rank) });
 				var html = new System.IO.StringWriter();
 				System.Web.HttpContext.Current = SystemWebContext.Create("http://localhost/Report/handlers/ReportViewer.aspx", "", System.IO.TextWriter.Null);
 				System.Web.HttpContext.Current.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
@@ -120,10 +120,11 @@ namespace SaaS.Tests.Reports
 				return html.ToString();
 			};
 
-			Assert.Contains("<td>p1</td></tr><tr><td>p3</td></tr></table><p>2 rows</p>", view("Priorities", "2025-06-01"));
-			Assert.Contains("</tr></table><p>0 rows</p>", view("Priorities", "2024-06-01"));
-			Assert.Contains("The value provided for the report parameter &#39;Since&#39; is not valid for its type.", view("Priorities", "next tuesday"));
-			Assert.Contains("<div class=\"report-error\">", view("Refused", "2025-06-01"));
+			Assert.Contains("<td>p1</td></tr><tr><td>p3</td></tr></table><p>2 rows</p>", view("Priorities", "2025-06-01", null));
+			Assert.Contains("<td>p1</td></tr></table><p>1 rows</p>", view("Priorities", "2025-06-01", "2"));
+			Assert.Contains("</tr></table><p>0 rows</p>", view("Priorities", "2024-06-01", null));
+			Assert.Contains("The value provided for the report parameter &#39;Since&#39; is not valid for its type.", view("Priorities", "next tuesday", null));
+			Assert.Contains("<div class=\"report-error\">", view("Refused", "2025-06-01", null));
 		}
 	}
 }
