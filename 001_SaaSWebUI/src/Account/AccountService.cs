@@ -93,10 +93,12 @@ namespace SaaS.WebUI.Account
 
         private static string LogoutInternal(ISessionContext sessionContext, List<DataLayer.HttpCookie> cookies, string appPath, bool keepRole)
         {
+            string externalLogoutUrl = null;
             if (sessionContext != null && !string.IsNullOrEmpty(sessionContext.SessionId()))
             {
-                // logon history, the farm's session record and the cached session go
-                Services.Session.Logout(sessionContext, true);
+                // logon history, the farm's session record and the cached session go; after an SSO sign-in the
+                // answer is the identity provider's logout URL, which the client is sent to
+                externalLogoutUrl = Services.Session.Logout(sessionContext, true);
             }
 
             if (cookies != null)
@@ -106,6 +108,11 @@ namespace SaaS.WebUI.Account
                 {
                     UpdateUserSettings(ContextConst.RoleName, string.Empty, cookies, null, appPath);
                 }
+            }
+
+            if (!string.IsNullOrEmpty(externalLogoutUrl))
+            {
+                return externalLogoutUrl;
             }
 
             return string.IsNullOrEmpty(appPath) ? "/" : appPath;

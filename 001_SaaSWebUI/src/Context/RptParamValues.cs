@@ -15,7 +15,8 @@ namespace SaaS.WebUI.Context
         {
             if (string.IsNullOrEmpty(parameterValues))
             {
-                return new RptParamValues();
+                // a report saved without values has none: its callers test for null
+                return null;
             }
 
             var result = JsonConvert.DeserializeObject<RptParamValues>(parameterValues) ?? new RptParamValues();

@@ -126,5 +126,42 @@ namespace SaaS.Tests.Reports
 			Assert.Contains("The value provided for the report parameter &#39;Since&#39; is not valid for its type.", view("Priorities", "next tuesday", null));
 			Assert.Contains("<div class=\"report-error\">", view("Refused", "2025-06-01", null));
 		}
+
+		[Fact]
+		public void TheParametersOfAReportSavedWithoutValuesAreListed()
+		{
+			// a template uploaded to the tenant's report folder, a report of it saved without parameter values (frs_def_reports)
+			var name = "NoValues" + Guid.NewGuid().ToString("N");
+			var service = new ReportingService2005();
+			new ProvisionReport("localhost", service).ProvisionFolders(false);
+			if (!service.ListChildren("/localhost", false).Any(i => i.Name == "Reports"))
+			{
+				service.CreateFolder("Reports", "/localhost", null);
+			}
+			service.CreateReport(name, "/localhost/Reports", false, Encoding.UTF8.GetBytes(Rdl), null);
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			var id = SaaS.WebUI.Report.ReportHelper.SaveReport(new SaaS.WebUI.Report.ReportItem { Name = name, DisplayName = name }, null, session);
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			// in the signed-in Admin's request, as ReportService.asmx asks the report server
+			System.Web.HttpContext.Current = SystemWebContext.Create("http://localhost/Report/ReportService.asmx/GetReportParameterInfo", "", System.IO.TextWriter.Null);
+			System.Web.HttpContext.Current.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			try
+			{
+				var parameters = SaaS.WebUI.Report.ReportHelper.GetReportParameterInfo(name, id, null, session, false);
+
+				Assert.Equal(new[] { "Owner", "Status" }, parameters.Select(p => p.Name).ToArray());
+				Assert.Equal(new[] { "Active" }, parameters.Single(p => p.Name == "Status").DefaultValues);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+				SaaS.WebUI.Report.ReportHelper.DeleteReport(id, session);
+				service.DeleteItem("/localhost/Reports/" + name);
+			}
+		}
 	}
 }

@@ -49,5 +49,26 @@ namespace SaaS.Tests.Session
 			Assert.DoesNotContain(auth.SessionId, ConfigServiceStandIn.Instance.GetUserSessions("localhost", "Admin"));
 			Assert.Equal(AuthenticationStatus.SessionNotFound, ConfigServiceStandIn.Instance.GetCredentialsWithBuildVersion(auth.SessionKey, "0").AuthenticationStatus);
 		}
+
+		[Fact]
+		public void LogoutOfASamlSessionAnswersTheIdpsSingleLogoutOfThatSession()
+		{
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
+			// as the SAML sign-in records the IdP's login and session index on the session
+			SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false).Update("UTC", 0, false, "admin@idp.test", "TestIdp", "idx-1");
+			var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false), new DefaultHttpContext());
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60); // App.config is hidden once the System.Web request is made
+			System.Web.HttpContext.Current = SaaS.Tests.SystemWebContext.Create("http://localhost/services/Session.asmx/LogoutWithProvider", "", System.IO.TextWriter.Null);
+			try
+			{
+				var next = new AccountService().Logout(context, new List<HttpCookie>(), "/", true);
+
+				Assert.Equal("/handlers/sso/SamlHttpPostLogoutHelper.ashx?appId=localhost&providerName=TestIdp&ssoLoginId=admin%40idp.test&sessionIndex=idx-1&mode=request", next);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+			}
+		}
 	}
 }

@@ -45,5 +45,25 @@ namespace SaaS.Tests.Sso
 				update.Execute();
 			}
 		}
+
+		[Fact]
+		public void MinimumPasswordAgeLetsAUserWhoNeverChangedThePasswordAskForAReset()
+		{
+			TenantData.AddUser("6A6A6A6A6A6A6A6A6A6A6A6A6A6A6A6C", "ResetNeverChanged", "Start#1234");
+			using (var connection = new Connection(TenantData.Tenant()))
+			{
+				var before = PasswordPolicy.ReadFromDB(connection).MinimumPasswordAge;
+				SystemSettingsController.Update(connection, "PasswordPolicy", "MinimumPasswordAge", 1);
+				try
+				{
+					// as the forgot-password page asks before it mails the link: no password history and no stored password date
+					Assert.True(Authentication.CheckForMinimumPasswordAgeCondition("ResetNeverChanged", TenantData.Tenant()));
+				}
+				finally
+				{
+					SystemSettingsController.Update(connection, "PasswordPolicy", "MinimumPasswordAge", before);
+				}
+			}
+		}
 	}
 }
