@@ -105,13 +105,38 @@ namespace SaaS.Tests.RestApi
 			Assert.Empty(UpdateBusinessObjectHelper.GetLinkFeildNameByRelationId("CIAssociatedChange", "Change", session));
 			bool fromCi = UpdateBusinessObjectHelper.isRelationShipReverse("CIAssociatedChange", "CI", session);
 
-			var cis = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "C34BE4CFA15C5B7C3A350B791A9F86DF",
+			var cis = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "Change", "C34BE4CFA15C5B7C3A350B791A9F86DF",
 				UpdateBusinessObjectHelper.isRelationShipReverse("CIAssociatedChange", "Change", session));
-			var changes = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "8486F85660BC26FD26E1F6DDC07BDF70", fromCi);
+			var changes = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CIAssociatedChange", "CI", "8486F85660BC26FD26E1F6DDC07BDF70", fromCi);
 
 			Assert.True(fromCi);
 			Assert.Equal(new[] { "8486F85660BC26FD26E1F6DDC07BDF70" }, cis); // change 30001 -> SRV-MAIL (34-cm.sql)
 			Assert.Contains("C34BE4CFA15C5B7C3A350B791A9F86DF", changes);
+		}
+
+		[Fact]
+		public void NavigatingANamedRelationshipReadsItsOwnLinkTableFromBothEnds()
+		{
+			var session = RecordSession.Admin();
+			string NewComputer(string name) => (string)new SaveBusinessObjectHelper().CreateObject(session, new ObjectCommandData
+			{
+				ObjectType = "CI#Computer",
+				Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Name", Value = name } }
+			}).obj.FieldValues.Single(f => f.Name == "RecId").Value;
+			string hub = NewComputer("Navigation hub"), printer = NewComputer("Navigation printer");
+
+			// what POST cis('<hub>')/CINamedRel('<printer>')/$ref writes (a row of CINamedRelLink), then GET cis('<id>')/CINamedRel reads from either end
+			var linked = new UpdateBusinessObjectHelper().UpdateBusinessObject(session, session.SessionKey(), session.ApplicationID(), new ObjectCommandData
+			{
+				ObjectId = hub,
+				ObjectType = "CI#",
+				LinkToExistent = new List<LinkEntry> { new LinkEntry { Action = "link", RelationshipName = "CINamedRel", RelatedObjectId = printer } }
+			}, "link");
+			bool isReverse = UpdateBusinessObjectHelper.isRelationShipReverse("CINamedRel", "CI", session);
+
+			Assert.Equal("Success", linked.status);
+			Assert.Equal(new[] { printer }, UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CINamedRel", "CI", hub, isReverse));
+			Assert.Equal(new[] { hub }, UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CINamedRel", "CI", printer, isReverse));
 		}
 	}
 }

@@ -782,7 +782,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 else
                 {
-                    List<string> getFusionLinkQuery = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(context, navigation, key, UpdateBusinessObjectHelper.isRelationShipReverse(navigation, parentBoName, context));
+                    List<string> getFusionLinkQuery = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(context, navigation, parentBoName, key, UpdateBusinessObjectHelper.isRelationShipReverse(navigation, parentBoName, context));
                     boObjectInstanceList = odataTransactionHelper.GetBusinessObjectInstanceListWithFusionLink(context, childBoNameString, getFusionLinkQuery, oDataQueryOptions, queryString, requiredFields);
                 }
                 HttpResponseMessage retVal = null;
@@ -1901,7 +1901,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 else
                 {
-                    var TargetBOis = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(context, navigation, key, UpdateBusinessObjectHelper.isRelationShipReverse(navigation, parentBoName, context));
+                    var TargetBOis = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(context, navigation, parentBoName, key, UpdateBusinessObjectHelper.isRelationShipReverse(navigation, parentBoName, context));
                     linkExists = TargetBOis.Any(r => r == RelatedKey);
                 }
                 if (edmModel != null && linkExists)
