@@ -189,5 +189,17 @@ namespace SaaS.Tests.Records
 				host.Abort();
 			}
 		}
+
+		[Fact]
+		public void CreateNewObjectGivesANewKnowledgeArticleItsNumberFromTheCounter()
+		{
+			var session = RecordSession.Admin();
+			var newData = new ObjectCommandData { ObjectId = "(new1)", ObjectType = "FRS_Knowledge#Document", Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Title", Value = "Pair a headset" } } };
+
+			var first = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+			var second = SaveBatch.CreateNewObject(session, newData).newObjectValues["(new1)"];
+
+			Assert.Equal(System.Convert.ToInt64(first["KnowledgeNumber"]) + 1, System.Convert.ToInt64(second["KnowledgeNumber"]));
+		}
 	}
 }

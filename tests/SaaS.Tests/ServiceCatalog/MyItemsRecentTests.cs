@@ -49,5 +49,16 @@ namespace SaaS.Tests.ServiceCatalog
 				Assert.True(laptop.AverageDeliveryTime > 0);
 			}
 		}
+
+		[Fact]
+		public void ANoteTheUserAddsToItsRequestIsCountedOnTheItem()
+		{
+			var before = MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user).Single(i => i.DisplayText == "Access to the sales share").NotesCount;
+
+			var result = HEAT.SelfService.Controllers.NotesController.InsertNote("27A8D39B5B9401AFC0FC7A9A87B5254E", "ServiceReq#", "Read access is enough.", _user, () => new ExecuteAction());
+
+			Assert.True(result.OK());
+			Assert.Equal(before + 1, MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user).Single(i => i.DisplayText == "Access to the sales share").NotesCount);
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace HEAT.SelfService.Controllers
                     { "ParentLink_RecID", parentId },
                     { "ParentLink_Category", (parentTableRef ?? string.Empty).TrimEnd('#') }
                 };
-                transaction.Insert(NotesTable, values, response.errors);
+                transaction.Insert(NotesTable + "#" + NotesCategory, values, response.errors);
                 transaction.Execute(response, createExecuteAction);
                 if (!response.errors.HasErrors())
                 {
