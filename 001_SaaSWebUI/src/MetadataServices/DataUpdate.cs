@@ -305,6 +305,9 @@ namespace SaaS.WebUI.MetadataServices
             var values = new Dictionary<string, object>();
             var inserts = definition.Element("Inserts");
             var updates = definition.Element("Updates");
+            // a row that MetadataPatch.ApplyUpdate patched whole holds its fields themselves, as an inserted row does
+            if (inserts == null && updates == null)
+                inserts = definition;
             if (inserts != null)
             {
                 foreach (var fieldElement in inserts.Elements())

@@ -220,6 +220,7 @@ namespace SaaS.WebUI.MetadataServices
 							definition = BusinessRules.BusinessRule.GetBusinessRule(SessionContext, id, connection);
 							break;
 						case StandardizedMetadata.MetadataType.ValidationList:
+						case StandardizedMetadata.MetadataType.TaskPickList:
 							definition = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ValidationListDefinition>(id, SessionContext, connection);
 							break;
 						case StandardizedMetadata.MetadataType.NumberSequence:
@@ -237,6 +238,10 @@ namespace SaaS.WebUI.MetadataServices
 						case StandardizedMetadata.MetadataType.Permission:
 							definition = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.PermissionMetaData>(id, SessionContext, connection);
 							break;
+						case StandardizedMetadata.MetadataType.StoredValue:
+							// a stored value is a row of its table, read as the change log (and so a package) holds it
+							definition = new DataLayer.DataAccess().Get(connection, new DataAccess(SessionContext).GetBusinessObjectDefinition("Frs_def_stored_values#"), id);
+							break;
 						default:
 							break;
 					}
@@ -246,7 +251,7 @@ namespace SaaS.WebUI.MetadataServices
 						ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection);
 					}
 
-					return definition == null ? new Nothing<XElement>() : Standardize(definition);
+					return definition == null ? new Nothing<XElement>() : definition is XElement row ? row.ToOption() : Standardize(definition);
 				}
 				catch (Exception x)
 				{

@@ -52,16 +52,17 @@ namespace SaaS.StandardizedMetadata
             return element;
         }
 
-        public static IEnumerable<XElement> TrimElements(this XElement element, params string[] names)
+        // the element itself, without the named children: the change loggers compare it as the item of its collection (with its Id)
+        public static XElement TrimElements(this XElement element, params string[] names)
         {
             if (element == null)
             {
-                return Enumerable.Empty<XElement>();
+                return null;
             }
 
             var set = new HashSet<string>(names ?? new string[0], StringComparer.OrdinalIgnoreCase);
             element.Elements().Where(e => set.Contains(e.Name.LocalName)).Remove();
-            return element.Elements().ToList();
+            return element;
         }
 
         public static string Id(this XElement element)

@@ -174,5 +174,42 @@ namespace SaaS.Tests.Admin
 			Assert.Contains(unusedChild, unused);
 			Assert.DoesNotContain("207A63E52364A3046D973EE8251FBAC3", unused);
 		}
+
+		[Fact]
+		public void ExportedPackageAppliesTheUpdatesOfItsValidationListAndStoredValueOnce()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("PkgUpd");
+			ChangeLogger.SetTxIdInSessionContext(session);
+			var list = new ValidationListDefinition { RecId = ODB.NewGuid(session.ApplicationID()), Name = name, TableRef = "FRS_Status#", DisplayName = "Before", Sort = "ASC", Permissions = Permissions.AllOps,
+				DisplayValue = new GridColumnMetaData { Name = "Status", FieldRef = "Status" }, StoreValue = new GridColumnMetaData { Name = "Status", FieldRef = "Status" } };
+			Meta.Writable.Insert(list, session);
+			list.DisplayName = "After";
+			list.Sort = "DESC";
+			Meta.Writable.Update(list, session);
+			using (var connection = new Connection(session))
+			{
+				var values = new StoredValuesRepository(session);
+				var controller = new StoredValuesController(values, new StoredValuesValidator(values),
+					new ValidateOnSave2(session, connection), session, connection, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+				string valueId = controller.SaveStoredValues(new List<CreateStoredValueRequest>
+					{ new CreateStoredValueRequest { Name = name, Value = "42", Type = "Number" } }, null).StoredValuesIds.Single();
+				controller.SaveStoredValues(null, new List<UpdateStoredValueRequest> { new UpdateStoredValueRequest { RecId = valueId, Name = name, Value = "43", Type = "Number" } });
+				// each made and then changed: two changes of each
+				var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { PackageOf(session, list.Id, list.Id, name, name) }, false);
+				Assert.True(controller.DeleteStoredValue(new DeleteStoredValueRequest { RecId = valueId }).Ok);
+				HEAT.ValidationList.Controllers.SCValidationListController.Delete(list.Id, session, message => throw new Exception(message.InternalMessage));
+
+				var applied = Import(session, package, true);
+				var again = Import(session, package, true);
+
+				Assert.Empty(applied.Errors);
+				Assert.Equal("After", Meta.Readonly.Get<IValidationListDefinition>(list.Id, session).DisplayName);
+				Assert.Equal("DESC", Meta.Readonly.Get<IValidationListDefinition>(list.Id, session).Sort);
+				Assert.Equal("43", values.GetStoredValueByRecId(valueId).Value);
+				Assert.Contains(again.Warnings, w => w.Contains("update operation for StoredValue") && w.Contains("already applied"));
+				Assert.Contains(again.Warnings, w => w.Contains("update operation for ValidationList") && w.Contains("already applied"));
+			}
+		}
 	}
 }
