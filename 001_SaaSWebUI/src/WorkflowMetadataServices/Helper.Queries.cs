@@ -33,7 +33,7 @@ namespace SaaS.WebUI.WorkflowMetadataServices
 
         public static Query CreateWorkflowQueryById(IConnection connection, string defRecId)
         {
-            Query query = CreateJoinedQuery(connection);
+            Query query = CreateJoinedQuery(connection, QueryJoinKind.Left); // a definition made without a type (BPE NewScenario) too
             query.AddWhere(r => r.tf[DefAlias + "." + WorkFlowMetaData.RECID] == defRecId);
             return query;
         }
@@ -108,10 +108,10 @@ namespace SaaS.WebUI.WorkflowMetadataServices
             return query;
         }
 
-        private static Query CreateJoinedQuery(IConnection connection)
+        private static Query CreateJoinedQuery(IConnection connection, QueryJoinKind joinKind = QueryJoinKind.Inner)
         {
             Query query = CreateDefinitionQuery(connection);
-            query.AddJoin(DefAlias, new Query.Table(Vocabulary.WORKFLOWTYPE, TypeAlias), QueryJoinKind.Inner,
+            query.AddJoin(DefAlias, new Query.Table(Vocabulary.WORKFLOWTYPE, TypeAlias), joinKind,
                 r => r.tf[DefAlias + "." + TYPELINKRECID] == r.tf[TypeAlias + "." + WorkFlowMetaData.RECID]);
             query.AddFields(TypeFields.Select(f => TypeAlias + "." + f).ToArray());
             return query;

@@ -93,6 +93,8 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                     // Get Definition
                     Query query = !InMemoryValidator ? Helper.CreateWorkflowQueryById(connection, id) :
                         Helper.CreateWorkflowQueryDefinitionById(connection, id);
+                    // a deleted version is none (deleteWorkFlowVersion keeps its row), as the designer's version list skips it
+                    query.AddWhere(r => r.tf["def." + Helper.ISDELETED] == (DataValue)false || r.tf["def." + Helper.ISDELETED] == null);
 
                     if (query.Any())
                     {

@@ -169,5 +169,31 @@ namespace SaaS.Tests.Admin
 			Assert.Equal(new[] { "Metadata:RedundantForm,RedundantLayout", "SqlSchema:MissingUniqueFieldIndex" },
 				fixes.Select(c => c.Name + ":" + string.Join(",", c.AutoFixes.Select(a => a.Name))));
 		}
+
+		[Fact]
+		public void ValidationOfAWorkflowFindsOneWithoutATypeAndNotADeletedVersion()
+		{
+			var session = AdminSession.Admin();
+			Func<string, XDocument> validate = id => ValidationController.Validate(MetadataType.Workflow, id, "",
+				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
+			string scenario = "VpScenario" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var type = SaaS.WebUI.Services.WorkflowController.createWorkflowType("VP " + scenario, "VP", "validation", "Manufacturer#", false, session);
+			string version = SaaS.WebUI.Services.WorkflowController.createWorkflowDefinition(null, type.strTypeRecId, new DateTime(), session).data.Single().strId;
+			using (var connection = new Connection(session))
+			{
+				SaaS.WebUI.BPE.WorkflowController.NewScenario(scenario, "scenario", "<Workflow/>", session, connection);
+				var current = SaaS.WebUI.Services.WorkflowController.getWorkflowDefinition(version, type.strTypeRecId, session, connection);
+				Assert.True(SaaS.WebUI.Services.WorkflowController.deleteWorkFlowVersion(version, type.strTypeRecId, current.lastModifiedDateTime, session).ok);
+			}
+			try
+			{
+				Assert.Empty(validate(scenario).Descendants("Error"));
+				Assert.Equal("Workflow '" + version + "' was not found.", validate(version).Descendants("Error").Single().Value);
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM frs_def_workflow_definition WHERE recid = '{scenario}'");
+			}
+		}
 	}
 }
