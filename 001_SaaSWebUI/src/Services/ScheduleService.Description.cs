@@ -66,7 +66,7 @@ namespace SaaS.WebUI.Services
             string type = scheduleType ?? string.Empty;
             if (type.StartsWith("Daily", StringComparison.OrdinalIgnoreCase))
             {
-                return "Every day";
+                return Every(values, "day");
             }
 
             if (type.StartsWith("Weekly", StringComparison.OrdinalIgnoreCase))

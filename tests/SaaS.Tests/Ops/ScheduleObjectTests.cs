@@ -89,5 +89,16 @@ namespace SaaS.Tests.Ops
 		}
 
 		private static ObjectCommandDataFieldValue Field(string name, string value) => new ObjectCommandDataFieldValue { Name = name, Value = value };
+
+		[Fact]
+		public void ADailyEntryEveryTwoDaysIsDescribedSo()
+		{
+			var session = AdminSession.Admin();
+			var created = SaveBatch.CreateNewObject(session, new ObjectCommandData { ObjectId = "n1", ObjectType = "ScheduleEntry#DailySchedule",
+				Fields = new List<ObjectCommandDataFieldValue> { Field("Name", "Backup"), Field("StartDate", "2027-01-04"), Field("StartTime", "2027-01-04 02:00"), Field("RecurEvery", "2") } });
+
+			Assert.True(created.status == "OK", created.errors?.GetMessageText());
+			Assert.Equal("Every 2 days", IntegrationController.GetScheduleGrid(session, created.newObjectIds["n1"]).Single().Description);
+		}
 	}
 }
