@@ -243,7 +243,7 @@ CREATE VIEW tsql_information_schema.columns AS SELECT table_catalog::citext AS t
     (CASE WHEN domain_name = 'tinyint' THEN 'tinyint' WHEN udt_name IN ('citext', 'text', 'varchar') THEN 'nvarchar' WHEN udt_name = 'bool' THEN 'bit'
           WHEN udt_name = 'int4' THEN 'int' WHEN udt_name = 'int2' THEN 'smallint' WHEN udt_name = 'int8' THEN 'bigint'
           WHEN udt_name IN ('timestamp', 'timestamptz', 'date') THEN 'datetime' WHEN udt_name = 'bytea' THEN 'varbinary'
-          WHEN udt_name = 'uuid' THEN 'uniqueidentifier' WHEN udt_name IN ('float4', 'float8') THEN 'decimal'
+          WHEN udt_name = 'uuid' THEN 'uniqueidentifier' WHEN udt_name IN ('float4', 'float8') THEN 'decimal' WHEN udt_name = 'bpchar' THEN 'nchar'
           ELSE data_type END)::citext AS data_type,
     (CASE WHEN udt_name IN ('citext', 'text', 'bytea') THEN -1 WHEN udt_name = 'varchar' THEN coalesce(character_maximum_length, -1)
           ELSE character_maximum_length END)::int AS character_maximum_length, numeric_precision::int AS numeric_precision,

@@ -61,5 +61,23 @@ namespace SaaS.Tests.Integrations
 			var error = Assert.Throws<ArgumentException>(() => new MetaDataConversionService().ConvertDef(AdminSession.Admin(), "BusinessObject", "NoSuchItsmObject", Itsm));
 			Assert.Equal("boName", error.ParamName);
 		}
+
+		[Fact]
+		public void ConvertDefAnswersTheLengthOfAFixedLengthTextKey()
+		{
+			Sql("DROP TABLE IF EXISTS itsmcarrier; CREATE TABLE itsmcarrier (code char(3) PRIMARY KEY, name varchar(60))");
+			try
+			{
+				var table = new MetaDataConversionService().ConvertDef(AdminSession.Admin(), "BusinessObject", "ItsmCarrier", Itsm);
+
+				Assert.Equal("code", table.PrimaryKeyFieldRef);
+				Assert.Equal(3, table.Fields["code"].Length);
+				Assert.NotEqual(table.Fields["name"].DataType, table.Fields["code"].DataType);
+			}
+			finally
+			{
+				Sql("DROP TABLE itsmcarrier");
+			}
+		}
 	}
 }
