@@ -3,8 +3,10 @@
 // business object that an active escalation setting covers: the schedule that the record's field values select
 // (Services/EscalationService.asmx: a top schedule and child schedules by field value), the clock state that the
 // setting's clock control field value gives (Running, Paused, Stopped), the target time computed from the schedule's
-// hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out, and the times of the
-// levels that are on at their percentages of the total time (the parent's levels where the schedule inherits them); when
+// hours of operation and total time (minutes, DataLayer.HoursOfOperation), paused time left out, or, where the schedule
+// names a breach date field ("Controlled by" the field), the record's value of that field, followed as it changes and
+// not written, and the times of the levels that are on at their percentages of the total time (the time up to a field's
+// target), the parent's levels where the schedule inherits them; when
 // a running clock passes a level's time it runs the level's action once, and when it passes its target the schedule's
 // breach action, on the record through the program's quick-action runner. A record has one watch per escalation setting.
 // Reads and writes go through the data layer.
@@ -44,7 +46,7 @@ namespace WorkflowEngineStandIn
 
 				var tree = Tree(schedules, top);
 				var fields = new[] { table.PrimaryKeyFieldRef, "CreatedDateTime", setting.ClockControlFieldName }
-					.Concat(tree.Select(s => s.FieldName)).Where(f => !string.IsNullOrEmpty(f) && table.Fields.ContainsKey(f))
+					.Concat(tree.Select(s => s.FieldName)).Concat(tree.Select(s => s.BreachDateTimeFieldName)).Where(f => !string.IsNullOrEmpty(f) && table.Fields.ContainsKey(f))
 					.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 				var records = new List<Dictionary<string, object>>();
 				using (var conn = new Connection(context))
@@ -119,10 +121,15 @@ namespace WorkflowEngineStandIn
 
 		private static int Worked(string hopId, DateTime fromUtc, DateTime toUtc, IConnection conn)
 		{
+			return (int)Math.Round(Minutes(hopId, fromUtc, toUtc, conn));
+		}
+
+		private static double Minutes(string hopId, DateTime fromUtc, DateTime toUtc, IConnection conn)
+		{
 			fromUtc = DateTime.SpecifyKind(fromUtc, DateTimeKind.Utc);
 			toUtc = DateTime.SpecifyKind(toUtc, DateTimeKind.Utc);
-			var span = string.IsNullOrEmpty(hopId) ? toUtc - fromUtc : HoursOfOperation.CalcDuration(hopId, fromUtc, toUtc, conn);
-			return (int)Math.Round(Math.Max(span.TotalMinutes, 0));
+			var span = string.IsNullOrEmpty(hopId) || toUtc <= fromUtc ? toUtc - fromUtc : HoursOfOperation.CalcDuration(hopId, fromUtc, toUtc, conn);
+			return Math.Max(span.TotalMinutes, 0);
 		}
 
 		private static List<EscalationScheduleEntity> Tree(EscalationScheduleController schedules, EscalationScheduleEntity top)
@@ -146,12 +153,17 @@ namespace WorkflowEngineStandIn
 			var recId = valueOf(table.PrimaryKeyFieldRef);
 			var schedule = Select(tree, top, valueOf);
 			var state = StateOf(setting, valueOf(setting.ClockControlFieldName));
+			// a schedule controlled by a breach date field has the record's value of the field as its target (none while it is empty)
+			var controlled = !string.IsNullOrEmpty(schedule.BreachDateTimeFieldName) && table.Fields.ContainsKey(schedule.BreachDateTimeFieldName);
+			object field;
+			var due = controlled && record.TryGetValue(schedule.BreachDateTimeFieldName, out field) && field is DateTime
+				? DateTime.SpecifyKind((DateTime)field, DateTimeKind.Utc) : (DateTime?)null;
 
 			using (var conn = new Connection(context))
 			{
 				var q = new Query(null) { Connection = conn };
 				q.AddTable(new QuerySyntax.Table(WatchTable, "w", null, null, null));
-				q.AddFields("w.RecId", "w.ClockState", "w.EscScheduleLink_RecID", "w.StartDateTime", "w.ElapsedTime", "w.HOPId");
+				q.AddFields("w.RecId", "w.ClockState", "w.EscScheduleLink_RecID", "w.StartDateTime", "w.ElapsedTime", "w.HOPId", "w.TargetDateTime");
 				q.AddWhere(r => r.tf["w.ObjectId"] == recId && r.tf["w.EscSettingLink_RecID"] == setting.RecId);
 				Dictionary<string, object> watch = null;
 				foreach (Record r in q)
@@ -160,7 +172,8 @@ namespace WorkflowEngineStandIn
 					{
 						{ "RecId", r.tf["w.RecId"].GetString() }, { "ClockState", r.tf["w.ClockState"].GetString() },
 						{ "Schedule", r.tf["w.EscScheduleLink_RecID"].GetString() }, { "Start", r.tf["w.StartDateTime"].FetchDateTime() },
-						{ "Elapsed", r.tf["w.ElapsedTime"].FetchInt() ?? 0 }, { "HOPId", r.tf["w.HOPId"].GetString() }
+						{ "Elapsed", r.tf["w.ElapsedTime"].FetchInt() ?? 0 }, { "HOPId", r.tf["w.HOPId"].GetString() },
+						{ "Target", r.tf["w.TargetDateTime"].FetchDateTime() }
 					};
 					break;
 				}
@@ -174,11 +187,11 @@ namespace WorkflowEngineStandIn
 					insert.SetValue("ObjectType", setting.ObjectType);
 					insert.SetValue("ObjectId", recId);
 					insert.SetValue("EscSettingLink_RecID", setting.RecId);
-					Set(insert, schedule, state, created, 0, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null,
+					Set(insert, schedule, state, created, 0, state != Running ? (DateTime?)null : controlled ? due : Target(schedule.HOPId, created, schedule.TotalTime, conn),
+						controlled ? (due == null ? 0 : Minutes(schedule.HOPId, created, due.Value, conn)) : schedule.TotalTime,
 						BreachActionOf(tree, schedule), nowUtc, new EscalationScheduleController(context).GetParentSchedule(schedule), conn);
 					insert.SetValue("CreatedDateTime", nowUtc);
 					insert.Execute();
-					WriteBreachField(conn, table, schedule, recId, state == Running ? Target(schedule.HOPId, created, schedule.TotalTime, conn) : (DateTime?)null);
 					return;
 				}
 
@@ -194,15 +207,18 @@ namespace WorkflowEngineStandIn
 				{
 					start = nowUtc;
 				}
-				else if (string.Equals(oldState, state, StringComparison.OrdinalIgnoreCase) && (string)watch["Schedule"] == schedule.RecId)
+				else if (string.Equals(oldState, state, StringComparison.OrdinalIgnoreCase) && (string)watch["Schedule"] == schedule.RecId
+					&& (!controlled || !string.Equals(state, Running, StringComparison.OrdinalIgnoreCase) || Equals(watch["Target"], due)))
 				{
 					return;
 				}
 
-				var target = string.Equals(state, Running, StringComparison.OrdinalIgnoreCase)
-					? Target(schedule.HOPId, start, schedule.TotalTime - elapsed, conn) : (DateTime?)null;
+				var target = !string.Equals(state, Running, StringComparison.OrdinalIgnoreCase) ? (DateTime?)null
+					: controlled ? due : Target(schedule.HOPId, start, schedule.TotalTime - elapsed, conn);
 				var update = new Update(WatchTable) { Connection = conn };
-				Set(update, schedule, state, start, elapsed, target, BreachActionOf(tree, schedule), nowUtc,
+				Set(update, schedule, state, start, elapsed, target,
+					controlled ? elapsed + (due == null ? 0 : Minutes(schedule.HOPId, start, due.Value, conn)) : schedule.TotalTime,
+					BreachActionOf(tree, schedule), nowUtc,
 					new EscalationScheduleController(context).GetParentSchedule(schedule), conn);
 				if (!string.Equals(state, Running, StringComparison.OrdinalIgnoreCase))
 				{
@@ -211,12 +227,11 @@ namespace WorkflowEngineStandIn
 				var watchId = (string)watch["RecId"];
 				update.AddWhere(r => r.tf["RecId"] == (DataValue)watchId);
 				update.Execute();
-				WriteBreachField(conn, table, schedule, recId, target);
 			}
 		}
 
 		private static void Set(InsertUpdate command, EscalationScheduleEntity schedule, string state, DateTime start, int elapsed, DateTime? target,
-			string breachActionId, DateTime nowUtc, EscalationScheduleEntity levels, IConnection conn)
+			double total, string breachActionId, DateTime nowUtc, EscalationScheduleEntity levels, IConnection conn)
 		{
 			// a level's time is its percentage of the total time, on the clock as the target is
 			var on = new[] { levels.L1On, levels.L2On, levels.L3On };
@@ -224,31 +239,18 @@ namespace WorkflowEngineStandIn
 			for (var n = 0; n < 3; n++)
 			{
 				command.SetValue("L" + (n + 1) + "DateTime", target != null && on[n]
-					? Target(schedule.HOPId, start, schedule.TotalTime * percentages[n] / 100.0 - elapsed, conn) : (DateTime?)null);
+					? Target(schedule.HOPId, start, total * percentages[n] / 100.0 - elapsed, conn) : (DateTime?)null);
 			}
 			command.SetValue("EscScheduleLink_RecID", schedule.RecId);
 			command.SetValue("EscScheduleLink_Category", "Frs_def_escalation_schedule");
 			command.SetValue("ClockState", state);
 			command.SetValue("HOPId", schedule.HOPId);
-			command.SetValue("TotalTime", schedule.TotalTime);
+			command.SetValue("TotalTime", (int)Math.Round(total));
 			command.SetValue("StartDateTime", start);
 			command.SetValue("ElapsedTime", elapsed);
 			command.SetValue("TargetDateTime", target);
 			command.SetValue("BreachActionId", breachActionId);
 			command.SetValue("LastModDateTime", nowUtc);
-		}
-
-		// the schedule's breach date/time field of the record gets the clock's target
-		private static void WriteBreachField(IConnection conn, ITableMetaData table, EscalationScheduleEntity schedule, string recId, DateTime? target)
-		{
-			if (target == null || string.IsNullOrEmpty(schedule.BreachDateTimeFieldName) || !table.Fields.ContainsKey(schedule.BreachDateTimeFieldName))
-			{
-				return;
-			}
-			var update = new Update(table.TableName) { Connection = conn };
-			update.SetValue(schedule.BreachDateTimeFieldName, target.Value);
-			update.AddWhere(r => r.tf[table.PrimaryKeyFieldRef] == (DataValue)recId);
-			update.Execute();
 		}
 
 		// each level of a running clock past the level's time runs its action once, level 1 before level 2 before level 3

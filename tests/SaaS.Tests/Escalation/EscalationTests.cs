@@ -208,6 +208,27 @@ namespace SaaS.Tests.Escalation
 			Assert.Equal("Running", Watch(incidentId, top.SettingId)[0]);
 		}
 
+		[Fact]
+		public void AScheduleControlledByABreachDateFieldTakesTheRecordsValueAsItsTarget()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var top = schedules.GetScheduleById(topId);
+			top.TotalTime = 30;
+			top.BreachDateTimeFieldName = "ClosedDateTime";
+			schedules.UpdateSchedule(top);
+			var monday10 = new DateTime(2026, 12, 14, 10, 0, 0);
+			var incidentId = Incident("Active", monday10);
+			SetField(incidentId, "ClosedDateTime", monday10.AddHours(2), monday10);
+			EscalationEngine.Pass(_context, monday10.AddMinutes(-1), monday10);
+			Assert.Equal(new DateTime(2026, 12, 14, 12, 0, 0), DateTime.Parse(Watch(incidentId, top.SettingId)[1], System.Globalization.CultureInfo.InvariantCulture));
+
+			SetField(incidentId, "ClosedDateTime", monday10.AddHours(5), monday10.AddMinutes(10));
+			EscalationEngine.Pass(_context, monday10.AddMinutes(9), monday10.AddMinutes(10));
+
+			Assert.Equal(new DateTime(2026, 12, 14, 15, 0, 0), DateTime.Parse(Watch(incidentId, top.SettingId)[1], System.Globalization.CultureInfo.InvariantCulture));
+		}
+
 		private string Priority(string incidentId)
 		{
 			using (var conn = new Connection(_context))
@@ -222,6 +243,18 @@ namespace SaaS.Tests.Escalation
 				}
 			}
 			return null;
+		}
+
+		private void SetField(string incidentId, string field, DateTime value, DateTime at)
+		{
+			using (var conn = new Connection(_context))
+			{
+				var update = new Update("Incident") { Connection = conn };
+				update.SetValue(field, value);
+				update.SetValue("LastModDateTime", at);
+				update.AddWhere(r => r.tf["RecId"] == (DataValue)incidentId);
+				update.Execute();
+			}
 		}
 
 		private void SetStatus(string incidentId, string status, DateTime at)
