@@ -14,6 +14,15 @@ namespace SaaS.WebUI.Action
             RunActions(this, ActionParams, meta.actions, transaction, gridCtx, recId, response, postActions, relatedObject);
         }
 
+        public override void ParseExpressions(string tableRef, string otherTableRef, bool doDetailedValidation, ISessionContext sessionContext)
+        {
+            // The steps' expressions are parsed by their own runtimes, on the composite's record.
+            foreach (QuickActionMetaData step in ((CompositeActionMetaData)ActionDef).actions ?? new List<QuickActionMetaData>())
+            {
+                GetRuntimeInstance(step).ParseExpressions(tableRef, otherTableRef, doDetailedValidation, sessionContext);
+            }
+        }
+
         /// <summary>
         /// Runs the actions of a composite (or a template) in their order on the same record, in the same transaction,
         /// until one of them reports an error.

@@ -29,12 +29,12 @@ namespace SaaS.WebUI.Action
 
             var method = string.IsNullOrEmpty(definition.Method) ? "GET" : definition.Method.ToUpperInvariant();
             var url = definition.Url;
-            foreach (var p in Values(transaction, recId, definition.EndPointParameters))
+            foreach (var p in Values(transaction, recId, definition.EndPointParameters, compositeActionRecId))
             {
                 url = url.Replace("{" + p.Key + "}", Uri.EscapeDataString(p.Value));
             }
 
-            var standard = Values(transaction, recId, definition.StandardParameters);
+            var standard = Values(transaction, recId, definition.StandardParameters, compositeActionRecId);
             var hasBody = method == "POST" || method == "PUT" || method == "PATCH";
             if (!hasBody && standard.Count > 0)
             {
@@ -43,7 +43,7 @@ namespace SaaS.WebUI.Action
 
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
-            foreach (var p in Values(transaction, recId, definition.HeaderParameters))
+            foreach (var p in Values(transaction, recId, definition.HeaderParameters, compositeActionRecId))
             {
                 request.Headers[p.Key] = p.Value;
             }
@@ -73,25 +73,25 @@ namespace SaaS.WebUI.Action
             }
         }
 
-        private List<KeyValuePair<string, string>> Values(ObjectTransaction transaction, string recId, List<RWSParameterValue> parameters)
+        private List<KeyValuePair<string, string>> Values(ObjectTransaction transaction, string recId, List<RWSParameterValue> parameters, string compositeActionRecId)
         {
             var result = new List<KeyValuePair<string, string>>();
             foreach (var p in parameters ?? new List<RWSParameterValue>())
             {
-                result.Add(new KeyValuePair<string, string>(p.Name, ParameterValue(this, transaction, recId, p.Expression, p.ExpressionText, p.DataType)));
+                result.Add(new KeyValuePair<string, string>(p.Name, ParameterValue(this, transaction, recId, p.Expression, p.ExpressionText, p.DataType, compositeActionRecId)));
             }
             return result;
         }
 
-        /// <summary>A web service parameter's value: its expression (or expression text) evaluated on the action's record.</summary>
-        internal static string ParameterValue(SystemActionDef action, ObjectTransaction transaction, string recId, ExpressionMetaData expression, string expressionText, string dataType)
+        /// <summary>A web service parameter's value: its expression (or expression text) evaluated on the action's record (and the variables of its composite).</summary>
+        internal static string ParameterValue(SystemActionDef action, ObjectTransaction transaction, string recId, ExpressionMetaData expression, string expressionText, string dataType, string compositeActionRecId = null)
         {
             expression = expression ?? ParseExpressionText(expressionText, string.IsNullOrEmpty(dataType) ? "Text" : dataType,
                 action.ActionDef.TableRef, null, false, transaction.SessionContext);
             var value = expression == null ? null
                 : string.IsNullOrEmpty(recId)
-                    ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, transaction.SessionContext, transaction.GetConnection())
-                    : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: action.ActionDef.Id, actionObjectType: action.ActionDef.TableRef);
+                    ? ExpressionEvalContext.GetValue(expression, NullFieldResolver.Instance, null, (IFieldResolver)null, transaction.SessionContext, transaction.GetConnection(), compositeActionId: compositeActionRecId)
+                    : transaction.EvalExpression(recId, expression, (IFieldResolver)null, actionId: action.ActionDef.Id, actionObjectType: action.ActionDef.TableRef, compositeActionRecId: compositeActionRecId);
             return Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
         }
     }

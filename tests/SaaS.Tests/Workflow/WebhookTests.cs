@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -69,6 +70,48 @@ namespace SaaS.Tests.Workflow
 		{
 			var ex = Assert.Throws<JalleVan.WebUI.Webhooks.Exceptions.ExecuteWebhookException>(() => Execute("nosuchhook"));
 			Assert.Contains("doesn't exist", ex.Message);
+		}
+
+		[Fact]
+		public void WebhookOnACompositeActionPassesItsBodyThroughTheVariableToTheRestStep()
+		{
+			var extension = "hook" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			// saved as the designer saves it: the variable's expression as text only
+			var quickActionId = SaaS.WebUI.QuickActions.QuickActionsController.CreateQuickAction(new CompositeActionMetaData
+			{
+				Name = "Composite " + extension, TableRef = "Incident#", GroupName = "Integration", ActionType = "Composite", OwnerId = "Admin",
+				Permissions = Permissions.AllOps, RoleScopes = new List<string>(),
+				actions = new List<QuickActionMetaData>
+				{
+					new VariablesActionMetaData { Name = "Body " + extension, TableRef = "Incident#", ActionType = "Variables",
+						ParameterValues = new List<VariablesParameterValue> { new VariablesParameterValue { Name = "WebhookBody", DataType = "Text", Type = VariableType.StoredValue, ExpressionText = "none" } } },
+					new RestWebServiceActionMetaData { Name = "Forward " + extension, TableRef = "Incident#", ActionType = "RestWebService", Url = "http://127.0.0.1:8099/webhooks/composite", Method = "POST",
+						StandardParameters = new List<RWSParameterValue> { new RWSParameterValue { Name = "Got", DataType = "Text", ExpressionText = "$(Variable(\"WebhookBody\"))" } } }
+				}
+			}, null, _context);
+			using (var connection = new Connection(_context))
+			{
+				Meta.Writable.Insert(new WebhookMetaData { Name = "Composite hook", EndpointExtension = extension, QuickAction_Valid = quickActionId }, _context, connection);
+			}
+			using (var listener = new HttpListener())
+			{
+				listener.Prefixes.Add("http://127.0.0.1:8099/webhooks/");
+				listener.Start();
+				var received = Task.Run(() =>
+				{
+					var call = listener.GetContext();
+					string body;
+					using (var reader = new StreamReader(call.Request.InputStream))
+						body = reader.ReadToEnd();
+					call.Response.Close();
+					return call.Request.Url.AbsolutePath + " " + body;
+				});
+
+				Execute(extension);
+
+				Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
+				Assert.Equal("/webhooks/composite {\"Got\":\"{\\\"note\\\":\\\"printer down\\\"}\"}", received.Result);
+			}
 		}
 	}
 }
