@@ -16,7 +16,6 @@ namespace SaaS.WebUI.Services
             { CatalogObject.Type.ProductFamily, "Name" },
             { CatalogObject.Type.SoftwareProduct, "Name" },
             { CatalogObject.Type.RecognitionRule, "Name" },
-            { CatalogObject.Type.InstRule, "Name" },
             { CatalogObject.Type.LicenseModel, "Name" },
             { CatalogObject.Type.SoftwareLanguage, "Language" }
         };

@@ -17,7 +17,7 @@ public static class CatalogObject
         LicenseModelParameter,
         Manufacturer,
         RecognitionRule,
-        InstRule,
+        InstRule = RecognitionRule,
         SoftwareLanguage
     }
 
@@ -30,7 +30,6 @@ public static class CatalogObject
         { Type.LicenseModelParameter, "FRS_LM_LicenseModelParameter#" },
         { Type.Manufacturer, "Manufacturer#" },
         { Type.RecognitionRule, "FRS_LM_RecognitionRule#" },
-        { Type.InstRule, "FRS_LM_InstRule#" },
         { Type.SoftwareLanguage, "FRS_LM_SoftwareLanguage#" }
     };
 

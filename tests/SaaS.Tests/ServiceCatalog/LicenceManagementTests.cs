@@ -124,5 +124,37 @@ namespace SaaS.Tests.ServiceCatalog
 				AppDomain.Unload(domain);
 			}
 		}
+
+		[Fact]
+		public void ACatalogRecognitionRuleIsImportedLinkedToItsManufacturer()
+		{
+			var session = RecordSession.Admin();
+			using (var connection = RecordSession.Open(session))
+			{
+				var insert = new Insert("Manufacturer") { Connection = connection };
+				insert.SetValue("RecId", Guid.NewGuid().ToString("N").ToUpperInvariant());
+				insert.SetValue("Manufacturer", "Contoso Software");
+				insert.SetValue("GscId", "GSC-MFR-0001");
+				insert.Execute();
+			}
+			// the cache, the commands and the metadata read their settings before the System.Web request hides App.config
+			_ = HEAT.Cache.HeatCacheController.Cache;
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			global::DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IGridMetaData>("Manufacturer#", session);
+			// as the signed-in Admin calls LicenseManagerService.asmx ImportCatalogObject
+			var context = SystemWebContext.Create("http://localhost/services/LicenseManagerService.asmx/ImportCatalogObject", "", System.IO.TextWriter.Null);
+			context.Items[ContextConst.SessionContext] = session;
+			System.Web.HttpContext.Current = context;
+			string rule;
+			try
+			{
+				rule = new SaaS.WebUI.Services.LicenseManagerService().ImportCatalogObject("GSC-RUL-0001", "FRS_LM_RecognitionRule#");
+			}
+			finally { System.Web.HttpContext.Current = null; }
+
+			string[] imported = Read(session, "FRS_LM_RecognitionRule", "RecId", rule, "Name", "Version", "ManufacturerLink_RecID").Single().Split('|');
+			Assert.Equal("Contoso Writer 12.x|12.*", imported[0] + "|" + imported[1]);
+			Assert.Equal(new[] { "GSC-MFR-0001" }, Read(session, "Manufacturer", "RecId", imported[2], "GscId"));
+		}
 	}
 }
