@@ -179,6 +179,12 @@ namespace SqlServerStandIn
 								translated = inlined;
 								continue;
 							}
+							// a string with a value tested for NULL first (@Words IS NULL OR Subject LIKE @Words): send it as text
+							if (untypedStrings)
+							{
+								untypedStrings = false;
+								continue;
+							}
 						}
 						throw StandInErrors.Translate(pex);
 					}

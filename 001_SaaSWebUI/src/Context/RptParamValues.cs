@@ -19,13 +19,8 @@ namespace SaaS.WebUI.Context
                 return null;
             }
 
-            var result = JsonConvert.DeserializeObject<RptParamValues>(parameterValues) ?? new RptParamValues();
-            if (!includeHidden && result.ParamValues != null)
-            {
-                result.ParamValues = result.ParamValues.Where(p => !p.IsHidden).ToList();
-            }
-
-            return result;
+            // hidden values stay: the callers skip a parameter by its value's IsHidden (ConvertParamToClient leaves them out for the client)
+            return JsonConvert.DeserializeObject<RptParamValues>(parameterValues) ?? new RptParamValues();
         }
 
         public static string ConvertParamToClient(string parameterValues, ISessionContext sessionContext)

@@ -128,7 +128,7 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
-		public void TheParametersOfAReportSavedWithoutValuesAreListed()
+		public void TheParametersOfAReportSavedWithoutValuesAreListedAndAHiddenOneIsLeftOut()
 		{
 			// a template uploaded to the tenant's report folder, a report of it saved without parameter values (frs_def_reports)
 			var name = "NoValues" + Guid.NewGuid().ToString("N");
@@ -141,6 +141,8 @@ namespace SaaS.Tests.Reports
 			service.CreateReport(name, "/localhost/Reports", false, Encoding.UTF8.GetBytes(Rdl), null);
 			var session = SaaS.Tests.Admin.AdminSession.Admin();
 			var id = SaaS.WebUI.Report.ReportHelper.SaveReport(new SaaS.WebUI.Report.ReportItem { Name = name, DisplayName = name }, null, session);
+			var hidden = new SaaS.WebUI.Context.RptParamValues { ParamValues = { new SaaS.WebUI.Context.RptParamValue { Name = "Owner", Value = "Admin", IsHidden = true }, new SaaS.WebUI.Context.RptParamValue { Name = "Status", Value = "Active" } } };
+			var hiddenId = SaaS.WebUI.Report.ReportHelper.SaveReport(new SaaS.WebUI.Report.ReportItem { Name = name, DisplayName = name + " hidden" }, hidden, session);
 			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
 			// in the signed-in Admin's request, as ReportService.asmx asks the report server
 			System.Web.HttpContext.Current = SystemWebContext.Create("http://localhost/Report/ReportService.asmx/GetReportParameterInfo", "", System.IO.TextWriter.Null);
@@ -153,6 +155,7 @@ namespace SaaS.Tests.Reports
 
 				Assert.Equal(new[] { "Owner", "Status" }, parameters.Select(p => p.Name).ToArray());
 				Assert.Equal(new[] { "Active" }, parameters.Single(p => p.Name == "Status").DefaultValues);
+				Assert.Equal(new[] { "Status" }, SaaS.WebUI.Report.ReportHelper.GetReportParameterInfo(name, hiddenId, null, session, false).Select(p => p.Name).ToArray());
 			}
 			finally
 			{
@@ -160,6 +163,7 @@ namespace SaaS.Tests.Reports
 				AppDomain.CurrentDomain.SetData(".appPath", null);
 				AppDomain.CurrentDomain.SetData(".appVPath", null);
 				SaaS.WebUI.Report.ReportHelper.DeleteReport(id, session);
+				SaaS.WebUI.Report.ReportHelper.DeleteReport(hiddenId, session);
 				service.DeleteItem("/localhost/Reports/" + name);
 			}
 		}
