@@ -177,7 +177,7 @@ namespace SaaS.Tests.Admin
 			Func<string, XDocument> validate = id => ValidationController.Validate(MetadataType.Workflow, id, "",
 				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
 			string scenario = "VpScenario" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			var type = SaaS.WebUI.Services.WorkflowController.createWorkflowType("VP " + scenario, "VP", "validation", "Manufacturer#", false, session);
+			var type = SaaS.WebUI.Services.WorkflowController.createWorkflowType("VP " + scenario, "VP", "validation", "FRS_LM_SoftwareFamily#", false, session);
 			string version = SaaS.WebUI.Services.WorkflowController.createWorkflowDefinition(null, type.strTypeRecId, new DateTime(), session).data.Single().strId;
 			using (var connection = new Connection(session))
 			{
