@@ -25,6 +25,14 @@ namespace SaaS.WebUI.RestAPI.Helpers
             bool isSelf = relationshipKey != null && tableMetaData.Is(relationshipKey.TableRefFromRelationshipKey());
             string ownField = isReverse ? "TargetID" : "SourceID";
             string otherField = isReverse ? "SourceID" : "TargetID";
+            // a link table that names a column for each end (LinkTableFieldMapping), as InsertLinkTableImpl writes it
+            string mappedOwn, mappedOther;
+            if (linkTable != FusionLinkTable && !isSelf && MetadataUtils.IsCustomLinkRelationship(tableMetaData,
+                    DataLayer.Meta.Readonly.Get<ITableMetaData>(relationshipKey.TableRefFromRelationshipKey(), sessionContext), relationship.LinkTableFieldMapping, out mappedOwn, out mappedOther))
+            {
+                ownField = mappedOwn;
+                otherField = mappedOther;
+            }
             using (var connection = new Connection(sessionContext))
             using (var query = new Query() { Connection = connection })
             {
