@@ -59,7 +59,7 @@ namespace SaaS.Tests.Operations
 			var model = service.Fields["Model"];
 			service.Fields.Remove("Model");
 			Meta.Writable.Update(service, session);
-			foreach (var member in new[] { "CI#Computer", "CI#Service" })
+			foreach (var member in new[] { "CI#Computer", "CI#Contract", "CI#Service" })
 			{
 				var table = Meta.Writable.Get<TableMetaData>(member, session);
 				var rack = (FieldMetaData)model.Clone();
@@ -73,7 +73,7 @@ namespace SaaS.Tests.Operations
 			Assert.Empty(result.Errors);
 			Assert.Equal(new[] { "Field Model added to CI#Service", "Field OpsRack added to CI#" }, result.Warnings.ToArray());
 			Assert.True(Meta.Writable.Get<TableMetaData>("CI#Service", session).Fields.ContainsKey("Model"));
-			foreach (var tableRef in new[] { "CI#", "CI#Computer", "CI#Service" })
+			foreach (var tableRef in new[] { "CI#", "CI#Computer", "CI#Contract", "CI#Service" })
 			{
 				var table = Meta.Writable.Get<TableMetaData>(tableRef, session);
 				Assert.True(table.Fields.Remove("OpsRack"));

@@ -32,6 +32,18 @@ namespace SaaS.Tests.RestApi
 		}
 
 		[Fact]
+		public void TheContractCIAnswersByItsKeyAsAContract()
+		{
+			var session = RecordSession.Admin();
+
+			// GET cis('<the contract of 48-ipcm2.sql>'): the group's record names its member by its CIType
+			var contract = new RetrieveDataHelper().GetBusinessObjectInstance(session, "CI", "480000000000000000000000000000D1", null);
+
+			Assert.Equal("CI#Contract", contract.TableRef);
+			Assert.Equal("Office suite agreement", contract.FieldValues.Single(f => f.Name == "Name").Value);
+		}
+
+		[Fact]
 		public void DeleteRemovesTheIncident()
 		{
 			var session = RecordSession.Admin();
