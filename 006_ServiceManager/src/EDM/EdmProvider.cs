@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using DataLayer;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Microsoft.OData.Edm;
@@ -37,11 +39,12 @@ namespace ServiceManager.EDM
             var container = new EdmEntityContainer(EdmNamespace, "Container");
             var entitySet = container.AddEntitySet(businessObjectName + "s", entityType);
 
-            // a navigation property per relationship of the table, named by its designer name (BusinessObjectRoutingConvention,
+            // a navigation property per relationship of the table and of its base types (a member type has its group's, as
+            // FindRelationshipByDesignerName finds them), named by its designer name (BusinessObjectRoutingConvention,
             // BusinessObjectController.GetNavigation and the *NavigationRef actions); its target is the related table, keyed "TableRef.Tag"
             if (tableMetaData.Relationships != null)
             {
-                foreach (var relationship in tableMetaData.Relationships)
+                foreach (var relationship in tableMetaData.Relationships.Concat(tableMetaData.GetBaseTypes(sessionContext)?.SelectMany(b => b.Relationships) ?? Enumerable.Empty<KeyValuePair<string, IRelationshipMetaData>>()))
                 {
                     string designerName = relationship.Value?.DesignerName;
                     int tagStart = relationship.Key.LastIndexOf('.');

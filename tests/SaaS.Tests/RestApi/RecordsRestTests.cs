@@ -91,6 +91,19 @@ namespace SaaS.Tests.RestApi
 		}
 
 		[Fact]
+		public void AMemberTypesSetNavigatesTheRelationshipsOfItsGroup()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("ci__computer", session);
+
+			// ci__computers('<id>')/CIAssociatedChange and /CINamedRel: CI#Computer has no relationship of its own, its group CI# has them
+			var navigations = model.EntityContainer.FindEntitySet("ci__computers").EntityType().NavigationProperties().ToDictionary(n => n.Name, n => n.ToEntityType().Name);
+
+			Assert.Equal("Change", navigations["CIAssociatedChange"]);
+			Assert.Equal("CI", navigations["CINamedRel"]);
+		}
+
+		[Fact]
 		public void AListFilteredByStartsWithAndContainsReadsTheMatchingIncidents()
 		{
 			var session = RecordSession.Admin();
