@@ -138,5 +138,32 @@ namespace SaaS.Tests.RestApi
 			Assert.Equal(new[] { printer }, UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CINamedRel", "CI", hub, isReverse));
 			Assert.Equal(new[] { hub }, UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "CINamedRel", "CI", printer, isReverse));
 		}
+
+		[Fact]
+		public void LinkingAnOfferingToACategoryWritesTheMappedLinkTableAndUnlinkingRemovesIt()
+		{
+			var session = RecordSession.Admin();
+			const string newLaptop = "5E000000000000000000000000000001";
+			var category = (string)new SaveBusinessObjectHelper().CreateObject(session, new ObjectCommandData
+			{
+				ObjectType = "ServiceReqCategory#",
+				Fields = new List<ObjectCommandDataFieldValue> { new ObjectCommandDataFieldValue { Name = "Name", Value = "Link test category " + ODB.NewGuid() } }
+			}).obj.FieldValues.Single(f => f.Name == "RecId").Value;
+			// what POST and DELETE servicereqtemplates('<offering>')/ServiceReqTemplateCategory('<category>')/$ref hand the helper
+			ObjectCommandData Link(string action) => new ObjectCommandData
+			{
+				ObjectId = newLaptop,
+				ObjectType = "ServiceReqTemplate#",
+				LinkToExistent = new List<LinkEntry> { new LinkEntry { Action = action, RelationshipName = "ServiceReqTemplateCategory", RelatedObjectId = category } }
+			};
+
+			var linked = new UpdateBusinessObjectHelper().UpdateBusinessObject(session, session.SessionKey(), session.ApplicationID(), Link("link"), "link");
+			var categories = UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "ServiceReqTemplateCategory", "ServiceReqTemplate", newLaptop, false);
+			new UpdateBusinessObjectHelper().UpdateBusinessObject(session, session.SessionKey(), session.ApplicationID(), Link("unlink"), "link");
+
+			Assert.Equal("Success", linked.status);
+			Assert.Contains(category, categories);
+			Assert.DoesNotContain(category, UpdateBusinessObjectHelper.GetFusionLinkObjectQuery(session, "ServiceReqTemplateCategory", "ServiceReqTemplate", newLaptop, false));
+		}
 	}
 }
