@@ -58,6 +58,7 @@ namespace SaaS.Tests.ServiceCatalog
 			var result = HEAT.SelfService.Controllers.NotesController.InsertNote("27A8D39B5B9401AFC0FC7A9A87B5254E", "ServiceReq#", "Read access is enough.", _user, () => new ExecuteAction());
 
 			Assert.True(result.OK());
+			Assert.True(result.saved && result.newObjectIds?.Count == 1);
 			Assert.Equal(before + 1, MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user).Single(i => i.DisplayText == "Access to the sales share").NotesCount);
 		}
 	}

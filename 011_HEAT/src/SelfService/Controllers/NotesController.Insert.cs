@@ -15,19 +15,28 @@ namespace HEAT.SelfService.Controllers
             var response = new SaveAndActionResponse();
             using (var transaction = new scObjectTransaction(context))
             {
-                var values = new Dictionary<string, object>
+                try
                 {
-                    { "Subject", note != null && note.Length > 100 ? note.Substring(0, 100) : note },
-                    { "NotesBody", note },
-                    { "ParentLink_RecID", parentId },
-                    { "ParentLink_Category", (parentTableRef ?? string.Empty).TrimEnd('#') }
-                };
-                transaction.Insert(NotesTable + "#" + NotesCategory, values, response.errors);
-                transaction.Execute(response, createExecuteAction);
-                if (!response.errors.HasErrors())
+                    var values = new Dictionary<string, object>
+                    {
+                        { "Subject", note != null && note.Length > 100 ? note.Substring(0, 100) : note },
+                        { "NotesBody", note },
+                        { "ParentLink_RecID", parentId },
+                        { "ParentLink_Category", (parentTableRef ?? string.Empty).TrimEnd('#') }
+                    };
+                    transaction.Insert(NotesTable + "#" + NotesCategory, values, response.errors);
+                    transaction.Execute(response, createExecuteAction);
+                    if (!response.errors.HasErrors())
+                    {
+                        SaveBatch.BuildResponse(transaction, new Dictionary<string, SaveDataItem>(), response);
+                        transaction.AssignRealIds();
+                        transaction.Commit();
+                        response.saved = true;
+                    }
+                }
+                catch (Exception e)
                 {
-                    transaction.AssignRealIds();
-                    transaction.Commit();
+                    response.errors.AddError(e.Message);
                 }
             }
             return response;
