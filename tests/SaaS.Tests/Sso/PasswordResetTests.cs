@@ -50,6 +50,8 @@ namespace SaaS.Tests.Sso
 		public void MinimumPasswordAgeLetsAUserWhoNeverChangedThePasswordAskForAReset()
 		{
 			TenantData.AddUser("6A6A6A6A6A6A6A6A6A6A6A6A6A6A6A6C", "ResetNeverChanged", "Start#1234");
+			TenantData.Replace("Profile", "6A6A6A6A6A6A6A6A6A6A6A6A6A6A6A6D", ("LoginID", "ResetChangedToday"), ("ProfileType", "Employee"), ("PrimaryEmail", "changedtoday@test"));
+			TenantData.Replace("Bradalin_data_password_history", "6A6A6A6A6A6A6A6A6A6A6A6A6A6A6A6D", ("LoginID", "ResetChangedToday"), ("CreatedDateTime", DateTime.UtcNow), ("IsActive", true));
 			using (var connection = new Connection(TenantData.Tenant()))
 			{
 				var before = PasswordPolicy.ReadFromDB(connection).MinimumPasswordAge;
@@ -58,6 +60,8 @@ namespace SaaS.Tests.Sso
 				{
 					// as the forgot-password page asks before it mails the link: no password history and no stored password date
 					Assert.True(Authentication.CheckForMinimumPasswordAgeCondition("ResetNeverChanged", TenantData.Tenant()));
+					// asked by e-mail only: the employee with that e-mail changed the password today
+					Assert.False(Authentication.CheckForMinimumPasswordAgeCondition("", TenantData.Tenant(), "changedtoday@test"));
 				}
 				finally
 				{
