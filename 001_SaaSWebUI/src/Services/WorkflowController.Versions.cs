@@ -86,7 +86,7 @@ namespace SaaS.WebUI.Services
                 }
 
                 var type = getWorkflowType(wfTypeRecId, context, connection);
-                var definitions = QueryDefinitions(wfTypeRecId, connection);
+                var definitions = QueryDefinitions(wfTypeRecId, connection, wfDefRecId);
                 var definition = string.IsNullOrEmpty(wfDefRecId)
                     ? definitions.FirstOrDefault(d => d.IsActive)
                     : definitions.FirstOrDefault(d => string.Equals(d.strId, wfDefRecId, StringComparison.OrdinalIgnoreCase));
@@ -199,12 +199,20 @@ namespace SaaS.WebUI.Services
             };
         }
 
-        private static List<WorkflowBrief> QueryDefinitions(string wfTypeRecId, IConnection connection)
+        private static List<WorkflowBrief> QueryDefinitions(string wfTypeRecId, IConnection connection, string wfDefRecId = null)
         {
             var query = new Query { Connection = connection };
             query.AddTable(WorkflowDefinitionTableName);
             query.AddFields(WorkflowDefinitionFields);
-            query.AddWhere(r => r.tf["WorkflowTypeLink_RecID"] == (DataValue)wfTypeRecId);
+            if (string.IsNullOrEmpty(wfTypeRecId))
+            {
+                // a definition made without a type (BPE NewScenario) is found by its id
+                query.AddWhere(r => r.tf["RecId"] == (DataValue)wfDefRecId);
+            }
+            else
+            {
+                query.AddWhere(r => r.tf["WorkflowTypeLink_RecID"] == (DataValue)wfTypeRecId);
+            }
             query.AddWhere(r => r.tf["IsDeleted"] == (DataValue)false || r.tf["IsDeleted"] == null);
             var definitions = new List<WorkflowBrief>();
             foreach (Record record in query)

@@ -106,6 +106,19 @@ namespace SaaS.Tests.Workflow
 		}
 
 		[Fact]
+		public void AScenarioMadeWithoutAWorkflowTypeIsDeletedWithTheLastModifiedItIsReadWith()
+		{
+			// Workflow.asmx NewScenario, GetScenarioById, DeleteWorkflowDefinition with no workflow type
+			var id = "DelScenario" + ODB.NewGuid().Substring(0, 8);
+			using (var conn = new Connection(_context))
+			{
+				BpeController.NewScenario(id, "scenario", "<Workflow/>", _context, conn);
+			}
+			Assert.True(BpeController.deleteWorkFlowVersion(id, "", BpeController.GetScenarioById(id, _context).lastModified, _context).ok);
+			Assert.Null(BpeController.GetScenarioById(id, _context));
+		}
+
+		[Fact]
 		public void TheDesignersBlocksAreValidatedAgainstTheBlockLibraryOfTheWebRoot()
 		{
 			// Workflow.asmx ValidateScenario reads each block's configuration from ~/BPE/blocks/<type>/<version>/<type>.xml
