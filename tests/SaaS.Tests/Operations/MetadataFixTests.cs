@@ -52,6 +52,17 @@ namespace SaaS.Tests.Operations
 			Assert.Equal(new Dictionary<string, int> { { "Owner", 2 }, { "Subject", 0 }, { "Status", 1 } }, fields);
 		}
 
+		[Fact]
+		public void ThePermissionSyncTakesShowInAdministrationFromTheVendorOwnedCatalogObjects()
+		{
+			var session = RecordSession.Admin();
+
+			var result = Apply(session, "SynchronizeMetadataPermissionsWithIsBradalinOwnedFlag");
+
+			Assert.Empty(result.Errors);
+			Assert.Equal(Permissions.AllOps & ~Permissions.ShowInAdministration, Meta.Readonly.Get<PermissionMetaData>("FRS_LM_SKU#", session).Permissions);
+		}
+
 		private static PatchResult Apply(ISessionContext session, string statements)
 		{
 			return MetadataPatch.ApplyCommandPatch(new XElement("Command", new XElement("Statements", statements)), session, true, out _);
