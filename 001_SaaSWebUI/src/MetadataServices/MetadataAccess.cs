@@ -202,6 +202,7 @@ namespace SaaS.WebUI.MetadataServices
 							definition = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.RuleOverrideMetaData>(id, SessionContext, connection);
 							break;
 						case StandardizedMetadata.MetadataType.Form:
+						case StandardizedMetadata.MetadataType.TaskForm:
 							definition = DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.FormMetaData>(id, SessionContext, connection);
 							break;
 						case StandardizedMetadata.MetadataType.Grid:

@@ -8,7 +8,7 @@ namespace SaaS.WebUI.MetadataServices
     {
         private static readonly HashSet<MetadataType> Supported = new HashSet<MetadataType>
         {
-            MetadataType.Object, MetadataType.Table, MetadataType.BusinessObject, MetadataType.Form, MetadataType.Grid,
+            MetadataType.Object, MetadataType.Table, MetadataType.BusinessObject, MetadataType.Form, MetadataType.TaskForm, MetadataType.Grid,
             MetadataType.Layout, MetadataType.QuickAction, MetadataType.ValidationList, MetadataType.Rule, MetadataType.RuleOverride,
             MetadataType.BusinessRule, MetadataType.BusinessRuleOverride, MetadataType.Search, MetadataType.SearchEx,
             MetadataType.ViewPart, MetadataType.GanttChart, MetadataType.Calendar, MetadataType.Role, MetadataType.Branding,

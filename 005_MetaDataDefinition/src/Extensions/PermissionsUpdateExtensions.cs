@@ -17,7 +17,8 @@ namespace MetaDataDefinition.Extensions
 
 		public static bool IsDeletable(this Permissions permissions)
 		{
-			return (permissions & (Permissions.Delete | Permissions.Editable | Permissions.R)) != 0;
+			// Edit: what the designer makes (View | Edit, DesignerController), which its maker may delete
+			return (permissions & (Permissions.Delete | Permissions.Edit | Permissions.Editable | Permissions.R)) != 0;
 		}
 
 		public static bool IsDeletable(this Permissions? permissions)

@@ -29,6 +29,7 @@ namespace SaaS.StandardizedMetadata
         private static readonly Dictionary<MetadataType, MetadataType> ProviderTypes = new Dictionary<MetadataType, MetadataType>
         {
             { MetadataType.Object, MetadataType.BusinessObject },
+            { MetadataType.Table, MetadataType.BusinessObject },
             { MetadataType.SequenceNumber, MetadataType.Counter },
             { MetadataType.Form, MetadataType.TaskForm },
             { MetadataType.RolePolicy, MetadataType.Permission },
