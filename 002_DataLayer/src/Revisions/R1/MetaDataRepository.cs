@@ -114,7 +114,7 @@ namespace DataLayer.Revisions.R1
                                 $"Metadata Type {derivedType.FullName} inherits from another Metadata Type {revType.FullName}.");
 
                         foreach (var derivedInterface in derivedType.GetInterfaces()
-                            .Where(di => di.GetCustomAttributes(typeof(MetaDataInterfaceAttribute), false).Length != 0)
+                            .Where(di => di.GetCustomAttributes(typeof(MetaDataInterfaceAttribute), false).Length != 0 && !di.IsAssignableFrom(revType))
                         )
                         {
                             if (!_metaTypesMapping.ContainsKey(derivedInterface))
