@@ -191,6 +191,41 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AFormTheDesignerMadeWithoutPermissionsIsDeletedByTheAdminButAViewOnlyOneIsNot()
+		{
+			var session = AdminSession.Admin();
+			Func<Permissions?, string> save = permissions =>
+			{
+				var form = Meta.Writable.Get<FormMetaData>("Problem.Form", session);
+				form.Name = Unique("Problem.Form");
+				form.Permissions = permissions;
+				var changes = new FormChanges { formDef = "{\"FormMeta\":" + JsonReadWrite.JsonObject.ObjectToJson(form) + "}" };
+				Assert.True(DesignerController.UpdateFormDef(changes, form.Name, "add", session).ok);
+				return form.Name;
+			};
+			string made = save(null), viewOnly = save(Permissions.View);
+
+			// as the request of AppDesign.asmx DeleteForm in the web root, which ThumbnailManager reads to drop the form's thumbnails
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", System.IO.TextWriter.Null);
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("services/AppDesign.asmx", "", System.IO.TextWriter.Null));
+			try { AppDesignCtrl.DeleteForm(made, session); }
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			Assert.Null(Meta.Readonly.Get<IFormMetaData>(made, session));
+			Assert.Equal("MetaDataPermissionsException", Assert.ThrowsAny<Exception>(() => AppDesignCtrl.DeleteForm(viewOnly, session)).GetType().Name);
+		}
+
+		[Fact]
 		public void ASeededNumberConstantIsSavedAgainAsTheDesignerReadsIt()
 		{
 			var session = AdminSession.Admin();

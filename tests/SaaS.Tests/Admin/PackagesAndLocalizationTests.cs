@@ -211,5 +211,26 @@ namespace SaaS.Tests.Admin
 				Assert.Contains(again.Warnings, w => w.Contains("update operation for ValidationList") && w.Contains("already applied"));
 			}
 		}
+
+		[Fact]
+		public void ExportedPackageAppliesTheUpdateOfItsFormOnce()
+		{
+			var session = AdminSession.Admin();
+			ChangeLogger.SetTxIdInSessionContext(session);
+			var form = Meta.Writable.Get<FormMetaData>("Problem.Form", session);
+			form.Name = Unique("Problem.Form");
+			Meta.Writable.Insert(form, session);
+			form.Controls["Subject"].Label = "Headline";
+			Meta.Writable.Update(form, session);
+			var package = MetadataManager.GetPackageMetadata(session, new HashSet<string> { PackageOf(session, form.Name, form.Name) }, false);
+			Meta.Writable.Delete<FormMetaData>(form.Name, session);
+
+			var applied = Import(session, package, true);
+			var again = Import(session, package, true);
+
+			Assert.Empty(applied.Errors);
+			Assert.Equal("Headline", Meta.Readonly.Get<IFormMetaData>(form.Name, session).Controls["Subject"].Label);
+			Assert.Contains(again.Warnings, w => w.Contains("update operation for Form") && w.Contains("already applied"));
+		}
 	}
 }

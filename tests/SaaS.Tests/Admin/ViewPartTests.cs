@@ -134,6 +134,18 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ValidationOfAFormAndATableByTheirTypeNamesFindsThemAndNotUnknownOnes()
+		{
+			var session = AdminSession.Admin();
+			Func<MetadataType, string, XDocument> validate = (type, id) => ValidationController.Validate(type, id, "",
+				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
+			Assert.Empty(validate(MetadataType.Form, "Incident.Form").Descendants("Error"));
+			Assert.Empty(validate(MetadataType.Table, "Incident#").Descendants("Error"));
+			Assert.Equal("Form 'NoSuchForm' was not found.", validate(MetadataType.Form, "NoSuchForm").Descendants("Error").Single().Value);
+			Assert.Equal("TaskForm 'NoSuchForm' was not found.", validate(MetadataType.TaskForm, "NoSuchForm").Descendants("Error").Single().Value);
+		}
+
+		[Fact]
 		public void DataRowsOfAFilteredObjectAreOnlyThoseOfItsFilterValues()
 		{
 			var session = AdminSession.Admin();
