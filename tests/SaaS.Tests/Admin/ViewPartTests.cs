@@ -134,13 +134,16 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
-		public void ValidationOfAFormAndATableByTheirTypeNamesFindsThemAndNotUnknownOnes()
+		public void ValidationOfAFormAGridAndATableByTheirTypeNamesFindsThemAndNotUnknownOnes()
 		{
 			var session = AdminSession.Admin();
 			Func<MetadataType, string, XDocument> validate = (type, id) => ValidationController.Validate(type, id, "",
 				new StandardizedMetadataCache(MetadataProviderFactory.GetMetadataProvider(session)), MetadataProviderFactory.GetMetdataValidator());
 			Assert.Empty(validate(MetadataType.Form, "Incident.Form").Descendants("Error"));
 			Assert.Empty(validate(MetadataType.Table, "Incident#").Descendants("Error"));
+			// AdminAPI.GetGrids lists the grids (each read as a grid definition) before a grid is validated
+			Assert.Contains(SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.GetObjectGrids("Incident#", false, "", false, session), g => g[0] == "Incident.Grid");
+			Assert.Empty(validate(MetadataType.Grid, "Incident.Grid").Descendants("Error"));
 			Assert.Equal("Form 'NoSuchForm' was not found.", validate(MetadataType.Form, "NoSuchForm").Descendants("Error").Single().Value);
 			Assert.Equal("TaskForm 'NoSuchForm' was not found.", validate(MetadataType.TaskForm, "NoSuchForm").Descendants("Error").Single().Value);
 		}
