@@ -228,6 +228,9 @@ namespace SaaS.Tests.Records
 			Assert.Equal(new object[] { 44004, 44005 }, rows.Select(r => r["f1"]));
 			Assert.All(rows, r => Assert.Equal(false, r["f2"]));
 			Assert.Equal(new System.DateTime(2025, 4, 7), ((System.DateTime)rows[0]["f3"]).Date);
+			// the metadata's Decimal fields (a milestone's PercentComplete) come back too
+			var milestones = ((HEAT.WebUI.ClientObjectQuery.Response)controller.RunQuery(new HEAT.WebUI.ClientObjectQuery.Query { ObjectName = "ChangeMilestone#", Fields = { "Subject", "PercentComplete" } }, 0, 0, 50).Data).Data;
+			Assert.Equal(40.00m, milestones.Single(r => (string)r["f0"] == "Upgrade")["f1"]);
 		}
 
 		private class FixedSession : HEAT.WebUI.ISimpleSessionService

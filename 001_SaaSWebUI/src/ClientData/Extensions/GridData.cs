@@ -258,6 +258,7 @@ namespace SaaS.WebUI.ClientData.Extensions
                     case DBDataType.Double:
                     case DBDataType.Money:
                     case DBDataType.Number:
+                    case DBDataType.Decimal:
                         result = v.FetchDecimal();
                         break;
 
