@@ -30,12 +30,12 @@ CREATE TABLE IF NOT EXISTS milestonetask (
     predecessorlink_recid citext
 );
 
--- a master's children as the Gantt designer lists them (backward, many to one, child's ParentLink_RecID)
+-- a master's children (backward, one master to many children, child's ParentLink_RecID), as Incident# has its journal notes
 CREATE OR REPLACE FUNCTION gantt_rel_children(p_there text, p_tag text, p_name text)
 RETURNS jsonb LANGUAGE sql AS $$
 SELECT jsonb_build_object(p_there || '.' || p_tag, (catalog2_rel(p_there, p_tag, 'RecId', 'RecId') -> (p_there || '.' || p_tag)) || jsonb_build_object(
     'DesignerName', p_name, 'ForeignKey', '{"PKField":"RecId","FKField":"(other)ParentLink_RecID","FKCategoryField":"(other)ParentLink_Category"}'::jsonb,
-    'Direction', 'Backward'))
+    'Direction', 'Backward', 'HereCardinality', 'One', 'ThereCardinality', 'Many'))
 $$;
 
 INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition, lastmodified, modifiedby)

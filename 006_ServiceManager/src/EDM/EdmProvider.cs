@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using MetaDataDefinition;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using Microsoft.OData.Edm;
 using ServiceManager.EDM.Helper;
@@ -91,13 +92,34 @@ namespace ServiceManager.EDM
                 {
                     if (!string.Equals(field.Key, KeyPropertyName, StringComparison.OrdinalIgnoreCase))
                     {
-                        entityType.AddStructuralProperty(field.Key, EdmPrimitiveTypeKind.String, true);
+                        entityType.AddStructuralProperty(field.Key, EdmTypeKind(field.Value.DataType), true);
                     }
                 }
             }
 
             model.AddElement(entityType);
             return entityType;
+        }
+
+        // a field's Edm type from its data type, as the data layer reads its value (DBTypeToCLRType), so that EdmObjectMapper maps
+        // the value and $filter compares it with a literal of that type; a binary field reads as its hash and a Guid as text: strings
+        private static EdmPrimitiveTypeKind EdmTypeKind(DBDataType dataType)
+        {
+            switch (DBDataTypeConversion.GetBaseDataType(dataType))
+            {
+                case DBDataType.Decimal:
+                    return EdmPrimitiveTypeKind.Decimal;
+                case DBDataType.Integer:
+                    return EdmPrimitiveTypeKind.Int32;
+                case DBDataType.Boolean:
+                    return EdmPrimitiveTypeKind.Boolean;
+                case DBDataType.DateTime:
+                    return EdmPrimitiveTypeKind.DateTimeOffset;
+                case DBDataType.Date:
+                    return EdmPrimitiveTypeKind.Date;
+                default:
+                    return EdmPrimitiveTypeKind.String;
+            }
         }
     }
 }

@@ -49,7 +49,7 @@ namespace SaaS.Tests.RestApi
 
 			Assert.Same(type, entity.GetEdmType().Definition);
 			Assert.True(entity.TryGetPropertyValue("IncidentNumber", out object number));
-			Assert.Equal("10002", number);
+			Assert.Equal(10002, number);
 		}
 
 		[Fact]
@@ -91,6 +91,18 @@ namespace SaaS.Tests.RestApi
 		}
 
 		[Fact]
+		public void TheChangeModelNavigatesToAllItsMilestones()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Change", session);
+
+			// changes('<id>')/ChangeContainsMilestone and $expand answer every milestone of the change, not the first
+			var navigation = ((IEdmEntityType)model.FindDeclaredType("ServiceManager.Change")).NavigationProperties().Single(n => n.Name == "ChangeContainsMilestone");
+
+			Assert.Equal(EdmMultiplicity.Many, navigation.TargetMultiplicity());
+		}
+
+		[Fact]
 		public void AMemberTypesSetNavigatesTheRelationshipsOfItsGroup()
 		{
 			var session = RecordSession.Admin();
@@ -117,6 +129,22 @@ namespace SaaS.Tests.RestApi
 			var list = new RetrieveDataHelper().GetBusinessObjectList(session, "Incident", options, out long count);
 
 			Assert.Equal(new object[] { "Shared drive is read only" }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "Subject").Value).ToArray());
+		}
+
+		[Fact]
+		public void AListFilteredByANumberLiteralReadsTheIncidentOfThatNumber()
+		{
+			var session = RecordSession.Admin();
+			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
+			var configuration = new HttpConfiguration();
+			configuration.EnableDependencyInjection();
+			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=IncidentNumber&$filter=IncidentNumber eq 10002");
+			request.SetConfiguration(configuration);
+			var options = new ODataQueryOptions(new ODataQueryContext(model, model.FindDeclaredType("ServiceManager.Incident"), null), request);
+
+			var list = new RetrieveDataHelper().GetBusinessObjectList(session, "Incident", options, out long count);
+
+			Assert.Equal(new object[] { 10002 }, list.SelectMany(l => l).Select(bo => bo.FieldValues.Single(f => f.Name == "IncidentNumber").Value).ToArray());
 		}
 
 		[Fact]
