@@ -1303,13 +1303,34 @@ namespace CentralConfig.StandIn
 
 		#region Features
 
+		/// <summary>A user's features: the tenant's (SetTenantFeatureState) in the tenant's state, the user's own setting (SetFeatureUserSetting) only where the tenant
+		/// runs the feature as a pilot; then the user's own settings of features the tenant has none of.</summary>
 		public FeatureForUser[] GetUserFeatures(string tenantId, string loginId)
 		{
 			var prefix = (tenantId ?? string.Empty) + "|" + (loginId ?? string.Empty) + "|";
-			return _userFeatures
-				.Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-				.Select(p => new FeatureForUser { FeatureName = p.Key.Substring(prefix.Length), state = p.Value ? UserFeatureState.ON : UserFeatureState.OFF })
+			var tenant = GetTenantFeatures(tenantId);
+			return tenant.Select(f => new FeatureForUser { FeatureName = f.FeatureName, state = UserState(f.state, prefix + f.FeatureName) })
+				.Concat(_userFeatures
+				.Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && !tenant.Any(f => string.Equals(prefix + f.FeatureName, p.Key, StringComparison.OrdinalIgnoreCase)))
+				.Select(p => new FeatureForUser { FeatureName = p.Key.Substring(prefix.Length), state = p.Value ? UserFeatureState.ON : UserFeatureState.OFF }))
 				.ToArray();
+		}
+
+		private UserFeatureState UserState(TenantFeatureState state, string userKey)
+		{
+			bool own;
+			switch (state)
+			{
+				case TenantFeatureState.unavailable:
+					return UserFeatureState.NotPurchased;
+				case TenantFeatureState.Off:
+				case TenantFeatureState.Disabled:
+					return UserFeatureState.OFF;
+				case TenantFeatureState.Pilot:
+					return _userFeatures.TryGetValue(userKey, out own) ? (own ? UserFeatureState.ON : UserFeatureState.OFF) : UserFeatureState.Available;
+				default:
+					return UserFeatureState.ON;
+			}
 		}
 
 		public void SetFeatureUserSetting(string tenantId, string loginId, string featureName, bool value)

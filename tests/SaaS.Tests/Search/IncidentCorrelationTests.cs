@@ -44,7 +44,7 @@ namespace SaaS.Tests.Search
 		{
 			var session = new SearchSession("Admin", "Admin");
 			new IncidentCorrMappingRepo().SaveMappingDefinition(Mapping, session);
-			// what FormService.asmx/UpdateUserFeatureSetting switches on (the global constant EnableIncidentCorrelation is seeded True)
+			// what AdminAPI.asmx/UpdateFeatureSettings switches on for the tenant (the global constant EnableIncidentCorrelation is seeded True)
 			SwitchCorrelation(session, true);
 			string category = "corr-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
 			try
@@ -109,10 +109,36 @@ namespace SaaS.Tests.Search
 			}
 		}
 
+		[Fact]
+		public void WithTheTenantsFeatureOnTheFirstSaveOfAUserWithoutASettingOfItsOwnReachesTheRelatedIncidents()
+		{
+			var session = new SearchSession("Admin", "Admin");
+			new IncidentCorrMappingRepo().SaveMappingDefinition(Mapping, session);
+			SwitchCorrelation(session, true);
+			string category = "corr-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			try
+			{
+				// the tenant's flag is read with the first save after the reset: User1's, who set nothing of its own
+				var ids = new[] { new SearchSession("User1", "SelfService"), session }.Select(saver => ObjectSave.InsertObject(saver, "Incident#",
+					new Dictionary<string, object> { ["Subject"] = "Badge reader dead", ["Symptom"] = "no beep", ["Category"] = category }, new ExecuteAction()).insertedId).ToList();
+				Assert.True(SpinWait.SpinUntil(() => new RelatedIncidentsRepo().GetRelatedIncidentsList(ids[0], session).Count == 1, 5000));
+			}
+			finally
+			{
+				SwitchCorrelation(session, false);
+				using (var connection = new Connection(session))
+				{
+					var delete = new Delete("Incident") { Connection = connection };
+					delete.AddWhere(r => r.tf["Category"] == category);
+					delete.Execute();
+				}
+			}
+		}
+
 		private static void SwitchCorrelation(SearchSession session, bool on)
 		{
-			ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>()
-				.SetFeatureUserSetting(session.ApplicationID(), session.LoginID(), "EnableIncidentCorrelation", on);
+			ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>().SetTenantFeatureState(session.ApplicationID(),
+				"EnableIncidentCorrelation", on ? CentralConfig.Contract.TenantFeatureState.Enabled : CentralConfig.Contract.TenantFeatureState.Disabled);
 			HEAT.Cache.HeatCacheController.Cache.Delete(session.ApplicationID() + "_EnableIncidentCorrelation");
 		}
 
