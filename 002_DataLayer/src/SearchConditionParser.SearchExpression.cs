@@ -43,7 +43,7 @@ namespace DataLayer
                         return op == "!()" ? Expression.Not(inExp) : inExp;
                     }
                 case "->":
-                    return BuildLikeExpression(tableKey, leftFieldRef, leftField, EscapeLikeWildcards(ValueToString(c.FieldValue)) + "%");
+                    return BuildLikeExpression(tableKey, leftFieldRef, leftField, "%" + EscapeLikeWildcards(ValueToString(c.FieldValue)) + "%");
             }
 
             ExpressionType type;

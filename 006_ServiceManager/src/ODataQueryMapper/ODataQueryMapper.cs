@@ -91,7 +91,8 @@ namespace ServiceManager.ODataQueryMapper
             throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "The OData filter node '{0}' is not supported.", node.Kind));
         }
 
-        // the query's "->" condition is LIKE 'value%' with the value's '%' left a wildcard, so contains is "->" of '%value'
+        // the query's "->" condition is LIKE '%value%' (contains); it has no begins-with, so startswith is the range from the value
+        // (in lower case: text compares without case) up to the value with its last letter raised by one
         private static ObjectQueryDefinition.RuleClass MapFunctionCall(SingleValueFunctionCallNode call, string join)
         {
             var arguments = call.Parameters.OfType<SingleValueNode>().Select(Unwrap).ToList();
@@ -102,12 +103,27 @@ namespace ServiceManager.ODataQueryMapper
                 throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "Only {0}(property, constant) is supported in $filter.", call.Name));
             }
 
+            string text = ToText(constant.Value);
+            if (call.Name == "startswith" && text.Length > 0)
+            {
+                text = text.ToLowerInvariant();
+                return new ObjectQueryDefinition.RuleClass
+                {
+                    Join = join,
+                    Rules = new List<ObjectQueryDefinition.RuleClass>
+                    {
+                        new ObjectQueryDefinition.RuleClass { Join = "AND", Field = property.Property.Name, Condition = ">=", Value = text },
+                        new ObjectQueryDefinition.RuleClass { Join = "AND", Field = property.Property.Name, Condition = "<", Value = text.Substring(0, text.Length - 1) + (char)(text[text.Length - 1] + 1) }
+                    }
+                };
+            }
+
             return new ObjectQueryDefinition.RuleClass
             {
                 Join = join,
                 Field = property.Property.Name,
                 Condition = "->",
-                Value = (call.Name == "contains" ? "%" : "") + ToText(constant.Value)
+                Value = text
             };
         }
 

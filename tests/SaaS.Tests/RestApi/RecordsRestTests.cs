@@ -110,7 +110,7 @@ namespace SaaS.Tests.RestApi
 			var model = new EdmProvider().GetEdmModelFromSessionContext("Incident", session);
 			var configuration = new HttpConfiguration();
 			configuration.EnableDependencyInjection();
-			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Shared') and contains(Subject,'read only')");
+			var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/odata/businessobject/incidents?$select=Subject&$filter=startswith(Subject,'Shared') and contains(Subject,'read only') or startswith(Subject,'floor')");
 			request.SetConfiguration(configuration);
 			var options = new ODataQueryOptions(new ODataQueryContext(model, model.FindDeclaredType("ServiceManager.Incident"), null), request);
 

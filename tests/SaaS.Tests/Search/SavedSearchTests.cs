@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DataLayer;
 using HEAT.ObjectMatching.Controllers;
 using HEAT.ObjectMatching.Models;
 using MetaDataDefinition.Revisions.R1;
@@ -27,6 +28,42 @@ namespace SaaS.Tests.Search
 			var titles = list.Select(item => (string)((IDictionary<string, object>)item.data)["Title"]).ToList();
 			Assert.Equal(titles.OrderBy(t => t, StringComparer.OrdinalIgnoreCase), titles);
 			Assert.Contains("How to connect to the VPN", titles);
+		}
+
+		[Fact]
+		public void ASubjectContainsConditionFindsTheWordAtTheStartInTheMiddleAndAtTheEnd()
+		{
+			// "->" is LIKE '%word%' (ClientObjectQuery's keyword fallback), as RunSavedSearch runs a saved search
+			var session = Admin;
+			var word = "Q1" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var subjects = new[] { word + " badge reader down", "Badge " + word + " reader down", "Badge reader down " + word };
+			var ids = subjects.Select(x => ODB.NewGuid()).ToList();
+			using (var c = new Connection(session))
+				for (int i = 0; i < subjects.Length; i++)
+					using (var insert = new Insert("Incident") { Connection = c })
+					{
+						insert.SetValue("RecId", ids[i]);
+						insert.SetValue("Subject", subjects[i]);
+						insert.Execute();
+					}
+			var search = new SearchDefinition { Name = word, ObjectId = "Incident#", LastModified = DateTime.UtcNow,
+				Conditions = new List<SearchCondition> { new SearchCondition { FieldName = "Subject", Condition = "->", FieldValue = word, ConditionType = SearchConditionType.Field } } };
+			SearchController.SaveSearch(search, "Admin", session, true);
+			try
+			{
+				var list = SaaS.WebUI.Dashboard.CommandListController.RunSavedSearch(session, null, search.Id.ToString(), new List<string> { "Subject" }, "Subject", "Ascending", 0, 10);
+				Assert.Equal(subjects.OrderBy(x => x), list.Select(item => (string)((IDictionary<string, object>)item.data)["Subject"]).OrderBy(x => x));
+			}
+			finally
+			{
+				SearchController.DeleteSearch(search.Id, session);
+				using (var c = new Connection(session))
+				using (var delete = new Delete("Incident") { Connection = c })
+				{
+					delete.AddWhere(r => SQLFunctions.In(r.tf["RecId"], ids));
+					delete.Execute();
+				}
+			}
 		}
 
 		[Fact]
