@@ -59,13 +59,6 @@ BEGIN
 END
 $$;
 
--- the knowledge tree and categories (KBSearch.asmx GetKBObjectLinkTree, KnowledgeController.GetCategories) group articles
--- by the ids of their category and sub-category values: the seeded articles get theirs
-UPDATE frs_knowledge SET category_valid = upper(md5('Category/' || category))
-WHERE category_valid IS NULL AND category IS NOT NULL;
-UPDATE frs_knowledge SET subcategory_valid = upper(md5('SubCategory/' || category || '/' || subcategory))
-WHERE subcategory_valid IS NULL AND subcategory IS NOT NULL;
-
 -- the metadata permissions of a business object (PermissionMetaData, keyed by TableRef), which saving, changing and
 -- deleting a saved search checks (MetaDataPermissionsController.ValidateMetaPermissions); no row means every operation
 CREATE TABLE IF NOT EXISTS frs_def_permissions (

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using DataLayer;
 using HEAT.KnowledgeBase.Controllers;
 using HEAT.KnowledgeBase.Models;
 using MetaDataDefinition.Revisions.R1;
@@ -45,6 +47,36 @@ namespace SaaS.Tests.Search
 			var rows = new SaaS.WebUI.Handlers.GridData2(new SaaS.WebUI.Handlers.GridParams { GridDefName = "WebUI.KnowledgeBase", PageSize = 50 }, Admin).GetRows();
 			Assert.Contains("Clearing a stalled print queue", rows);
 			Assert.Contains("How to connect to the VPN", rows);
+		}
+
+		[Fact]
+		public void TheKnowledgeTreeShowsSavedArticlesUnderTheirCategoryAndSubCategory()
+		{
+			// articles saved as Save.asmx CreateNewObject saves them; a sub-category of another category is refused
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+			Func<string, string, string, SaveAndActionResponse> save = (title, category, subCategory) => SaveBatch.CreateNewObject(session,
+				new ObjectCommandData { ObjectId = "", ObjectType = "FRS_Knowledge#Document", Fields = new[] { ("Title", title + " " + tag), ("Category", category), ("SubCategory", subCategory) }
+					.Select(f => new ObjectCommandDataFieldValue { Name = f.Item1, Value = f.Item2 }).ToList() });
+			Assert.NotNull(save("Descale the kettle", "Facilities", "Kitchen").newObjectIds);
+			Assert.NotNull(save("Update the dock", "Hardware", "Laptop").newObjectIds);
+			Assert.Null(save("Printer in the kitchen", "Facilities", "Printer").newObjectIds);
+
+			// KnowledgeManagement/KBSearch.asmx GetKBObjectLinkTree as the signed-in Admin calls it; the data layer's commands read
+			// their settings before the System.Web request hides App.config
+			Command.SetThreadLevelCommandTimeout(60);
+			var context = SaaS.Tests.SystemWebContext.Create("http://localhost/KnowledgeManagement/KBSearch.asmx/GetKBObjectLinkTree", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			System.Web.HttpContext.Current = context;
+			SaaS.WebUI.Services.TreeItem root;
+			try { root = (SaaS.WebUI.Services.TreeItem)new SaaS.WebUI.KnowledgeManagement.KBSearch().GetKBObjectLinkTree().Data[0]; }
+			finally { System.Web.HttpContext.Current = null; }
+			// a group takes the names of its first article as typed (the lists match them without case)
+			var paths = root.children.SelectMany(c => c.children.SelectMany(s => s.children.Select(a => c.Name + "/" + s.Name + "/" + a.Name))).ToList();
+			Assert.Contains("Facilities/Kitchen/Descale the kettle " + tag, paths, StringComparer.OrdinalIgnoreCase);
+			Assert.Contains("Hardware/Laptop/Update the dock " + tag, paths, StringComparer.OrdinalIgnoreCase);
 		}
 	}
 }
