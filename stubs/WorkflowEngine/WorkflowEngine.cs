@@ -1,7 +1,9 @@
 // Stands in for the workflow engine service of the farm (the escalation/workflow service that the program addresses as
 // esc_service_id 2), which is not part of this program. Like that service it takes the workflow events that the program
 // writes to ops_workflow_event (Workflow.asmx ExecuteWorkflow, a submitted service request), raises such events itself
-// for published, active workflows whose condition trigger matches a record created or updated since its last pass, runs
+// for published, active workflows whose condition trigger matches a record created or updated since its last pass (the
+// kind of a record's last save as the save notified the engine's subscription to the object's created and updated records,
+// EventSubscriptionService Subscribe with operation types 1 and 4), runs
 // each event's workflow from its start block on the event's record (quick-action blocks, and the web service blocks that
 // call a web service quick action, through the program's own quick-action runner, the work of the engine's callback
 // WorkflowService.asmx ExecuteQuickActionById) and writes the workflow instance and its block history. A published, active
@@ -25,6 +27,7 @@ namespace WorkflowEngineStandIn
 		public const int CreatedEvent = 1;
 		public const int UpdatedEvent = 2;
 		public const string ScheduleTable = "ScheduleEntry";
+		public const string SaveSubscription = "WorkflowEngine saves ";
 		private static readonly string[] ScheduleFields = { "ScheduleEntryType", "StartDate", "StartTime", "EndDate", "NoEndDate", "RecurEvery",
 			"Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "DayNumber", "WeekNumber", "MonthNumber", "WeekDay", "UseMethod1" };
 		private static readonly LogAccess Logger = new LogAccess();
@@ -39,7 +42,8 @@ namespace WorkflowEngineStandIn
 				var q = new Query(null) { Connection = conn };
 				q.AddTable(new QuerySyntax.Table(EventTable, "e", null, null, null));
 				q.AddFields("e.recid", "e.subscription_id", "e.bo_type", "e.bo_recid", "e.event_type");
-				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == tenant);
+				q.AddWhere(r => r.tf["e.esc_service_id"] == WorkflowServiceId && r.tf["e.bo_tenant_id"] == tenant
+					&& SQLFunctions.NotLike(r.tf["e.subscription_id"], SaveSubscription + "%"));
 				q.AddOrderBy(r => r.tf["e.recid"]);
 				foreach (Record r in q)
 				{
@@ -67,7 +71,7 @@ namespace WorkflowEngineStandIn
 		}
 
 		/// <summary>Writes an event for each record that a published, active workflow's condition trigger matches among
-		/// the records created or updated after <paramref name="sinceUtc"/> that it has not run on since their last save;
+		/// the records created or updated after <paramref name="sinceUtc"/> that no workflow has run on since their last save;
 		/// answers how many.</summary>
 		public static int RaiseTriggerEvents(ISessionContext context, DateTime sinceUtc)
 		{
@@ -94,9 +98,43 @@ namespace WorkflowEngineStandIn
 
 				using (var conn = new Connection(context))
 				{
+					// the save notifies the engine's subscription of each record inserted (1) or updated (4, a change of any field), as
+					// it tells the farm's engine; subscribed again once it has expired
+					var subscription = SaveSubscription + table.TableRef;
+					var rule = new Query(null) { Connection = conn };
+					rule.AddTable(new QuerySyntax.Table(SaaS.BusinessRules.BusinessRule.BusinessRulesTable, "s", null, null, null));
+					rule.AddFields("s.Name");
+					rule.AddWhere(r => r.tf["s.SubscriptionId"] == subscription && r.tf["s.ExpirationDate"] > (DataValue)DateTime.UtcNow);
+					if (!rule.Any())
+					{
+						SaaS.WebUI.Services.EventSubscriptionController.Subscribe(context, table.TableRef, 1 | 4, string.Join(",", table.Fields.Keys), table.PrimaryKeyFieldRef,
+							subscription, WorkflowServiceId, null, null);
+					}
+
+					// the kind of the last save of each record read (its last notification); once it is an update, the record's
+					// notifications are dropped (a record without any was updated)
+					var kinds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+					var n = new Query(null) { Connection = conn };
+					n.AddTable(new QuerySyntax.Table(EventTable, "n", null, null, null));
+					n.AddJoin("n", new QuerySyntax.Table(table.TableName, "b", null, null, null), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["b." + table.PrimaryKeyFieldRef] == r.tf["n.bo_recid"]);
+					n.AddFields("n.bo_recid", "n.event_type");
+					n.AddWhere(r => r.tf["n.subscription_id"] == subscription && r.tf["b.LastModDateTime"] > (DataValue)sinceUtc);
+					n.AddOrderBy(r => r.tf["n.recid"]);
+					foreach (Record r in n)
+					{
+						kinds[r.tf["n.bo_recid"].GetString()] = Convert.ToInt32(r.tf["n.event_type"].GetValue());
+					}
+					var updated = kinds.Where(k => k.Value != CreatedEvent).Select(k => k.Key).ToList();
+					if (updated.Count > 0)
+					{
+						var drop = new Delete(EventTable) { Connection = conn };
+						drop.AddWhere(r => r.tf["subscription_id"] == subscription && SQLFunctions.In(r.tf["bo_recid"], updated));
+						drop.Execute();
+					}
+
 					var q = new ObjectQuery(context, false) { Connection = conn };
 					var t = q.AddTable(table.TableRef);
-					var fields = new[] { table.PrimaryKeyFieldRef, "CreatedDateTime", "LastModDateTime" }
+					var fields = new[] { table.PrimaryKeyFieldRef, "LastModDateTime" }
 						.Concat(conditions.Select(c => c["field"])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 					foreach (var field in fields)
 					{
@@ -107,7 +145,9 @@ namespace WorkflowEngineStandIn
 					var matches = new List<Tuple<string, int, DateTime?>>();
 					foreach (Record r in q)
 					{
-						var created = r.of[t, "CreatedDateTime"].FetchDateTime() > sinceUtc;
+						// not by CreatedDateTime: a form gives it the time the form was opened, a save without the form's values none
+						int kind;
+						var created = kinds.TryGetValue(r.of[t, table.PrimaryKeyFieldRef].GetString(), out kind) && kind == CreatedEvent;
 						if (!(created ? onCreate : onUpdate))
 						{
 							continue;
@@ -122,13 +162,12 @@ namespace WorkflowEngineStandIn
 
 					foreach (var match in matches)
 					{
-						// a record that this workflow ran on after its last save raises no second event: a pass also reads the
-						// records saved while the one before it ran, and the workflow's own blocks save the record
+						// a record that a workflow ran on after its last save raises no second event: a pass also reads the
+						// records saved while the one before it ran, and a workflow's own blocks save the record (no update)
 						var ran = new Query(null) { Connection = conn };
 						ran.AddTable(new QuerySyntax.Table(SaaS.WebUI.BPE.WorkflowController.WorkflowInstanceTable, "i", null, null, null));
 						ran.AddFields("i.RecId");
-						ran.AddWhere(r => r.tf["i.WorkflowDefinitionLink_RecID"] == definition.RecId && r.tf["i.ReferenceLink_RecID"] == match.Item1
-							&& r.tf["i.LastModDateTime"] >= (DataValue)match.Item3);
+						ran.AddWhere(r => r.tf["i.ReferenceLink_RecID"] == match.Item1 && r.tf["i.LastModDateTime"] >= (DataValue)match.Item3);
 						if (ran.Any())
 						{
 							continue;

@@ -227,9 +227,11 @@ namespace SaaS.WebUI.Services
             rule.ActionType = @"Notification";
             rule.Disable = false;
 
+            // named as its rule: a save takes actions of one type, name and id for one (TriggeredAction.IsActionEqual)
             NotificationActionMetaData action = new NotificationActionMetaData()
             {
                 ActionType = rule.ActionType,
+                Name = subscriptionId,
                 Fields = (string.IsNullOrEmpty(fields) ? new List<string>() : GetFieldsArray(fields).ToList()),
                 Filter = fieldsArr.ToList(),
                 OperationType = operationType,

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using SaaS.Shared;
 using SaaS.Tests.DataLayer;
 using WorkflowEngineStandIn;
 using Xunit;
@@ -28,7 +30,7 @@ namespace SaaS.Tests.Workflow
 		}
 
 		// a published, active version of a new workflow type, and the event that Workflow.asmx ExecuteWorkflow writes for a record
-		private string PublishAndQueue(string details, string recId)
+		private string PublishAndQueue(string details, string recId, string trigger = null)
 		{
 			var typeId = ODB.NewGuid();
 			var definitionId = ODB.NewGuid();
@@ -44,11 +46,16 @@ namespace SaaS.Tests.Workflow
 				definition.SetValue("WorkflowTypeLink_RecID", typeId);
 				definition.SetValue("DefVersion", 1);
 				definition.SetValue("Details", details);
+				definition.SetValue("TriggerDetails", trigger);
 				definition.SetValue("IsActive", true);
 				definition.SetValue("IsPublished", true);
 				definition.SetValue("IsDeleted", false);
 				definition.SetValue("LastModDateTime", DateTime.UtcNow);
 				definition.Execute();
+				if (recId == null)
+				{
+					return definitionId;
+				}
 				var e = new Insert(WorkflowEngine.EventTable) { Connection = conn };
 				e.SetValue("subscription_id", BpeController.getActiveWorkflowDefinitionId(typeId, _context));
 				e.SetValue("bo_type", "Incident");
@@ -76,6 +83,40 @@ namespace SaaS.Tests.Workflow
 			Assert.Equal("Completed", instance.Status);
 			Assert.Equal(new[] { "start", "wait", "stop" }, instance.blocks.Select(b => b.BlockName).ToArray());
 			Assert.Equal(0, WorkflowEngine.ProcessEvents(_context));
+		}
+
+		[Fact]
+		public void ATriggerOnCreationRunsOnANewRecordSavedWithTheFormsCreatedDateTimeAndATriggerOnUpdateOnItsUpdate()
+		{
+			var word = "NewOrChanged" + ODB.NewGuid().Substring(0, 8);
+			Func<string, string> trigger = box => "<BPETrigger xmlns='http://bridera.com/saas/workflow/Bpe_workflow.xsd'><blockProperties>"
+				+ "<property><name>starttype_block</name><groups><group><param><value>Condition</value><name>starttype</name></param></group></groups></property>"
+				+ "<property><name>contextblock</name><groups><group><param><value>yes</value><name>" + box + "</name></param></group></groups></property>"
+				+ "<property><name>trigger</name><groups><group><param><value>Subject</value><name>field</name></param><param><value>Contains</value><name>operator</name></param>"
+				+ "<param><value>" + word + "</value><name>value</name></param></group></groups></property></blockProperties></BPETrigger>";
+			var onCreate = PublishAndQueue(Scenario(Block("wait", "")), null, trigger("created"));
+			var onUpdate = PublishAndQueue(Scenario(Block("wait", "")), null, trigger("updated"));
+			// the new-record form gives CreatedDateTime the time it was opened (FormService GetDefaultValues), before the engine's pass
+			var opened = DateTime.UtcNow;
+			WorkflowEngine.RaiseTriggerEvents(_context, opened);
+			Func<SaveDataItem, string> saveAndPass = item =>
+			{
+				var since = DateTime.UtcNow;
+				var response = SaveBatch.SaveDataExecuteAction(_context, true, new SerializableDictionary<string, SaveDataItem> { [item.objectId] = item }, null, new ExecuteAction(), null, new List<PromptData>());
+				Assert.True(response.errors == null, response.errors?.GetMessageText());
+				WorkflowEngine.RaiseTriggerEvents(_context, since);
+				WorkflowEngine.ProcessEvents(_context);
+				return response.newObjectIds?["(new1)"] ?? item.objectId;
+			};
+			Func<string, string[]> runs = id => BpeController.GetDefInstances("Incident#", id, null, _context)
+				.SelectMany(d => d.Instances.Select(i => d.RecId)).OrderBy(d => d == onUpdate).ToArray();
+
+			var recId = saveAndPass(new SaveDataItem { op = "insert", objectId = "(new1)", objectType = "Incident#",
+				values = new SerializableDictionary<string, object> { ["Subject"] = word, ["Status"] = "Logged", ["CreatedDateTime"] = opened } });
+			Assert.Equal(new[] { onCreate }, runs(recId));
+			saveAndPass(new SaveDataItem { op = "update", objectId = recId, objectType = "Incident#",
+				values = new SerializableDictionary<string, object> { ["Symptom"] = "changed" }, originalValues = new SerializableDictionary<string, object>() });
+			Assert.Equal(new[] { onCreate, onUpdate }, runs(recId));
 		}
 
 		[Fact]
