@@ -9,7 +9,8 @@ using ServicesWorkflow = SaaS.WebUI.Services.WorkflowController;
 
 namespace SaaS.Tests.Ops
 {
-	// M12: BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#", here Manufacturer#, whose definition no other test changes); CreateWorkflowDefinition then finds that object.
+	// M12: BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#", here Manufacturer#); CreateWorkflowDefinition then finds that object and touches its definition. Other tests change that definition
+	// too (MetadataFixTests corrects its index) as tenant "localhost": the test is that tenant, whose cache those updates clear.
 	// O2: the implicit-logout timer (Global.WriteImplicitLogoutInfo) finds the session of a request by the request's session token.
 	// M11: AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-workflowops.sql) and updates it by its RecId.
 	public class Verify21Tests
@@ -38,14 +39,15 @@ namespace SaaS.Tests.Ops
 		[InlineData("Manufacturer")]
 		public void AWorkflowTypeOfATableRefGetsItsFirstVersion(string boType)
 		{
-			var type = ServicesWorkflow.createWorkflowType("V21 " + Guid.NewGuid().ToString("N").Substring(0, 8), "V21", "verify21", boType, false, _context);
+			var session = SaaS.Tests.Records.RecordSession.Admin();
+			var type = ServicesWorkflow.createWorkflowType("V21 " + Guid.NewGuid().ToString("N").Substring(0, 8), "V21", "verify21", boType, false, session);
 			Assert.True(type.ok);
 
-			var definition = ServicesWorkflow.createWorkflowDefinition(null, type.strTypeRecId, new DateTime(), _context);
+			var definition = ServicesWorkflow.createWorkflowDefinition(null, type.strTypeRecId, new DateTime(), session);
 
 			Assert.True(definition.ok, definition.message);
 			Assert.Equal(1, definition.data.Single().version);
-			using (var connection = new Connection(_context))
+			using (var connection = new Connection(session))
 			{
 				Assert.Equal("Manufacturer#", ServicesWorkflow.GetWorkflowObjectType(type.strTypeRecId, connection));
 			}
