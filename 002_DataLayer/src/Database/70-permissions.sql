@@ -1,13 +1,17 @@
 -- 70-permissions.sql: the metadata permissions of the seeded business objects (PermissionMetaData, keyed by TableRef), which
 -- saving a business object reads (MetaDataPermissionsController.ValidatePermissionsOnUpdate: "does not exist" without a
--- row). Each gets every operation, as new PermissionMetaData(tableRef) of the code when none is stored.
+-- row). Each gets every operation, as new PermissionMetaData(tableRef) of the code when none is stored; the later seed
+-- files call seed_all_ops_permissions for the objects they add.
+CREATE FUNCTION seed_all_ops_permissions(refs text[]) RETURNS void LANGUAGE sql AS $$
 INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
+SELECT ref, json_build_object('TableRef', ref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
     'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
     'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
     'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables
-ON CONFLICT (tableref) DO NOTHING;
+FROM unnest(refs) AS ref
+ON CONFLICT (tableref) DO NOTHING
+$$;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables));
 
 -- what the designer writes in every business object it makes (BoMetadataController.PreparePrimaryKey, the table's
 -- FieldsPublicEncryption), which saving one compares with (BoChange.FindChangedIndexes: a primary key missing from the stored

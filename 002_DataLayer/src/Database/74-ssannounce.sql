@@ -18,13 +18,7 @@ SELECT 'Announcement#', 'Announcement', 'Announcement', 'Announcement', jsonb_se
       ["Subject","Text",254],["Body","Text",0],["ExpirationDate","DateTime",0]]', '{}')::jsonb, '{DisplayFieldRef}', '"Subject"')::text,
     '2026-01-01 00:00:00', 'Admin'
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables WHERE tableref = 'Announcement#'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables WHERE tableref = 'Announcement#'));
 -- a current announcement and one that expired
 INSERT INTO announcement (recid, createdby, createddatetime, lastmodby, lastmoddatetime, subject, body, expirationdate) VALUES
     ('A7000000000000000000000000000001', 'Admin', '2026-01-02 08:00:00', 'Admin', '2026-01-02 08:00:00', 'New VPN client',

@@ -37,13 +37,7 @@ SELECT 'FRS_IPCM_Integration#', 'FRS_IPCM_Integration', 'FRS_IPCM_Integration', 
         'IPCMS2ECInstallerURL', 'IPCMClientInstallerURL']) f), '{}'),
     '2026-01-01 00:00:00', 'Admin'
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables WHERE tableref = 'FRS_IPCM_Integration#'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables WHERE tableref = 'FRS_IPCM_Integration#'));
 INSERT INTO frs_ipcm_integration (recid) VALUES ('93000000000000000000000000000001') ON CONFLICT DO NOTHING;
 -- Social IT groups and their members (SocialIT/GroupController: FeedsService.asmx CreateGroup, JoinGroup, LeaveGroup, GetGroups,
 -- GetGroupMemberships) and the tenant's Social IT settings (FeedController.GetSystemSettings: FeedsService.asmx GetWorkspaceData),

@@ -56,13 +56,7 @@ FROM (VALUES
 ) AS t(ref, name, display, fields)
 ON CONFLICT (tableref) DO NOTHING;
 
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables WHERE tableref IN ('TenantEmailMailbox#', 'TenantEmailMonitorItem#')
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables WHERE tableref IN ('TenantEmailMailbox#', 'TenantEmailMonitorItem#')));
 
 -- their rules: those of Profile# (who made and last changed a record, and when), under their own names
 INSERT INTO frs_def_rules (tableref, definition, lastmodified, modifiedby)

@@ -10,13 +10,7 @@ SELECT t || '#', t, t, d, catalog2_tabledef(t || '#', t, d, jsonb_build_array(js
 FROM (VALUES ('ChangeStatusWorkFlow', 'Change Status Workflow', 'NextStatus', '[["FromStatus", "Text", 254]]'::jsonb),
     ('FRS_CICategory', 'CI Category', 'Category', '[]'::jsonb), ('ChangeTypeOfChange', 'Type of Change', 'TypeOfChange', '[]'::jsonb)) v(t, d, f, g)
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables WHERE tableref IN ('ChangeStatusWorkFlow#', 'FRS_CICategory#', 'ChangeTypeOfChange#')
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables WHERE tableref IN ('ChangeStatusWorkFlow#', 'FRS_CICategory#', 'ChangeTypeOfChange#')));
 INSERT INTO changestatusworkflow VALUES
     ('96000000000000000000000000000001', 'Logged', 'Requested', 1), ('96000000000000000000000000000002', 'Requested', 'Scheduled', 2),
     ('96000000000000000000000000000003', 'Requested', 'Cancelled', 3), ('96000000000000000000000000000004', 'Scheduled', 'Implemented', 4),

@@ -49,9 +49,4 @@ SELECT 'Priority#', jsonb_build_object('Id', 'Priority#', 'TableRef', 'Priority#
     'RequiredExpressions', '{}'::jsonb, 'RegExValidationRules', '{}'::jsonb, 'ReadOnlyDisabled', '{}'::jsonb, 'RequiredDisabled', '{}'::jsonb,
     'ReadOnlyStrict', '{}'::jsonb, 'ValidationOnSave', '[]'::jsonb, 'TenantMetaRevision', 0)::text, '2026-01-01 00:00:00', 'Admin'
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT 'Priority#', json_build_object('TableRef', 'Priority#', 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY['Priority#']);

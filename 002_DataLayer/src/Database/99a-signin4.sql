@@ -37,12 +37,7 @@ SELECT 'StandardUserTeam#', jsonb_build_object('Id', 'StandardUserTeam#', 'Table
     'ReadOnlyDisabled', '{}'::jsonb, 'RequiredDisabled', '{}'::jsonb, 'ReadOnlyStrict', '{}'::jsonb, 'ValidationOnSave', '[]'::jsonb,
     'TenantMetaRevision', 0)::text, '2026-01-01 00:00:00', 'Admin'
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT 'StandardUserTeam#', json_build_object('TableRef', 'StandardUserTeam#', 'Permissions', 'AllOps', 'Forms', 'AllOps',
-    'Lists', 'AllOps', 'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY['StandardUserTeam#']);
 UPDATE frs_def_tables SET definition = jsonb_set(definition::jsonb, '{Relationships,StandardUserTeam#.Rev2}',
     '{"Tag":"Rev2","DesignerName":"TeamMembers","DisplayName":"Team","Implementation":"LinkTable","LinkTableName":"","Direction":"Normal","HereCardinality":"Many","ThereCardinality":"Many","Binding":"ByReference","HereRequired":false,"ThereRequired":false,"HerePreventDelete":false,"IsASymmetric":false,"FullTextSearchIndex":false,"IsCommonlyUsed":false,"IsDeprecated":false}'::jsonb)::text
 WHERE tableref = 'Profile#Employee' AND NOT (definition::jsonb -> 'Relationships') ? 'StandardUserTeam#.Rev2';

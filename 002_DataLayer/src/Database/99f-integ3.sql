@@ -76,13 +76,7 @@ SELECT t.ref, jsonb_build_object('Id', t.ref, 'TableRef', t.ref, 'Revision', 0, 
     'ReadOnlyStrict', '{}'::jsonb, 'ValidationOnSave', '[]'::jsonb, 'TenantMetaRevision', 0)::text, '2026-01-01 00:00:00', 'Admin'
 FROM (VALUES ('SyncRequestType#'), ('FRS_data_dsm_sync_request#'), ('Frs_def_dsm_citypes#')) AS t(ref)
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT t.ref, json_build_object('TableRef', t.ref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM (VALUES ('SyncRequestType#'), ('FRS_data_dsm_sync_request#'), ('Frs_def_dsm_citypes#')) AS t(ref)
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY['SyncRequestType#', 'FRS_data_dsm_sync_request#', 'Frs_def_dsm_citypes#']);
 
 -- the CI's DSM fields that QueryCIComputer reads, and the DSM platforms a CI links to
 ALTER TABLE ci ADD COLUMN IF NOT EXISTS orgunitlink_recid citext, ADD COLUMN IF NOT EXISTS orgunitlink_category citext,

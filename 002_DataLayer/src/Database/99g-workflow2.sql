@@ -18,9 +18,4 @@ SELECT 'Frs_def_workflow_definition#', jsonb_build_object('Id', 'Frs_def_workflo
     'RequiredDisabled', '{}'::jsonb, 'ReadOnlyStrict', '{}'::jsonb, 'ValidationOnSave', '[]'::jsonb, 'TenantMetaRevision', 0)::text,
     '2026-01-01 00:00:00', 'Admin'
 ON CONFLICT (tableref) DO NOTHING;
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT 'Frs_def_workflow_definition#', json_build_object('TableRef', 'Frs_def_workflow_definition#', 'Permissions', 'AllOps', 'Forms', 'AllOps',
-    'Lists', 'AllOps', 'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY['Frs_def_workflow_definition#']);

@@ -27,9 +27,4 @@ VALUES ('dallelix_PushNotificationCorner#', '{"Id":"dallelix_PushNotificationCor
     '2026-01-01 00:00:00', 'Admin')
 ON CONFLICT (tableref) DO NOTHING;
 
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT 'dallelix_PushNotificationCorner#', json_build_object('TableRef', 'dallelix_PushNotificationCorner#', 'Permissions', 'AllOps', 'Forms', 'AllOps',
-    'Lists', 'AllOps', 'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY['dallelix_PushNotificationCorner#']);

@@ -89,10 +89,4 @@ WHERE tableref = 'Manufacturer#';
 -- the four objects' metadata permissions, every operation as 70-permissions.sql gives the objects seeded before it (the designer
 -- writes one with each object it makes; the maintenance fix-up SynchronizeMetadataPermissionsWithIsBradalinOwnedFlag reads it for
 -- each vendor-owned object)
-INSERT INTO frs_def_permissions (tableref, definition, lastmodified, modifiedby)
-SELECT tableref, json_build_object('TableRef', tableref, 'Permissions', 'AllOps', 'Forms', 'AllOps', 'Lists', 'AllOps',
-    'Layouts', 'AllOps', 'TriggeredActions', 'AllOps', 'ValidationLists', 'AllOps', 'QuickActions', 'AllOps',
-    'Searches', 'AllOps', 'Workflows', 'AllOps', 'Rules', 'AllOps', 'DashboardParts', 'AllOps', 'Fields', 'AllOps',
-    'Relationships', 'AllOps')::text, '2026-01-01 00:00:00', 'Admin'
-FROM frs_def_tables WHERE tableref IN ('FRS_LM_SoftwareFamily#', 'FRS_LM_SKU#', 'FRS_LM_LicenseModel#', 'FRS_LM_RecognitionRule#')
-ON CONFLICT (tableref) DO NOTHING;
+SELECT seed_all_ops_permissions(ARRAY(SELECT tableref::text FROM frs_def_tables WHERE tableref IN ('FRS_LM_SoftwareFamily#', 'FRS_LM_SKU#', 'FRS_LM_LicenseModel#', 'FRS_LM_RecognitionRule#')));
