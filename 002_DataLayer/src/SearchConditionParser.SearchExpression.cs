@@ -42,6 +42,10 @@ namespace DataLayer
                         Expression inExp = Expression.Call(inMethod, dataValue, Expression.Constant(values, typeof(IEnumerable<string>)));
                         return op == "!()" ? Expression.Not(inExp) : inExp;
                     }
+                case "0":
+                    return Expression.Equal(dataValue, Expression.Constant(null, typeof(DataValue)));
+                case "!0":
+                    return Expression.NotEqual(dataValue, Expression.Constant(null, typeof(DataValue)));
                 case "->":
                     return BuildLikeExpression(tableKey, leftFieldRef, leftField, "%" + EscapeLikeWildcards(ValueToString(c.FieldValue)) + "%");
             }

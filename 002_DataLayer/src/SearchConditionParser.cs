@@ -304,7 +304,7 @@ namespace DataLayer
         /// </summary>
         public static Expression<Func<Record, DataValue>> BuildFunctionCall(string functionName, ICollection<Expression> args)
         {
-            var pe = Expression.Parameter(typeof(Record), "r");
+            var pe = Expression.Parameter(typeof(Record), "rec");
             return Expression.Lambda<Func<Record, DataValue>>(DataLayer.Expressions.ExpressionUtils.BuildFunctionCallBody(pe, functionName, args), new ParameterExpression[] { pe });
         }
 

@@ -125,11 +125,15 @@ namespace SaaS.WebUI.ObjectWorkspace
             }
 
             PriceListItem price = PriceController.GetPriceListItemById(context, null, priceId, false);
+            // the record's link to its cost items, by the tag given or else by the record's relationship to them
+            string tag = string.IsNullOrEmpty(dependentInfo.RelationshipTag)
+                ? Meta.Readonly.Get<ITableMetaData>(dependentInfo.MasterObjectTableRef, context)?.FindRelationship(context, DataLayer.Financial.Transaction.TransactionBORef)?.Tag ?? string.Empty
+                : dependentInfo.RelationshipTag;
             using (var objectTransaction = new ObjectTransaction(context))
             {
                 var transaction = DataLayer.Financial.Transaction.Create(objectTransaction);
-                transaction.SetMasterParentRecord(dependentInfo.MasterObjectId, dependentInfo.MasterObjectTableRef, dependentInfo.RelationshipTag ?? string.Empty);
-                TransactionRecord item = transaction.AddItem(dependentInfo.MasterObjectId, dependentInfo.MasterObjectTableRef, dependentInfo.RelationshipTag ?? string.Empty);
+                transaction.SetMasterParentRecord(dependentInfo.MasterObjectId, dependentInfo.MasterObjectTableRef, tag);
+                TransactionRecord item = transaction.AddItem(dependentInfo.MasterObjectId, dependentInfo.MasterObjectTableRef, tag);
                 item.DisplayText = price.strDisplayName ?? price.strName;
                 item.Notes = price.strDescription;
                 item.PriceItemLink = new LinkField(price.strRecID, "BRADALIN_PriceItem#", string.Empty);

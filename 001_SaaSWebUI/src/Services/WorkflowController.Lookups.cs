@@ -110,7 +110,7 @@ namespace SaaS.WebUI.Services
             {
                 var query = new Query { Connection = connection };
                 query.AddTable(QuickActionsTable);
-                query.AddFields("Id", "Name", "ActionType", "GroupName", "TableRef", "CreatedBy", "CreatedDateTime", "LastModBy", "LastModDateTime");
+                query.AddFields("Id", "Name", "ActionType", "GroupName", "TableRef", "CreatedBy", "ModifiedBy", "LastModified");
                 query.AddWhere(r => r.tf["TableRef"] == BOType);
                 query.AddWhere(r => r.tf["ActionType"] == actionType);
 
@@ -120,6 +120,8 @@ namespace SaaS.WebUI.Services
                     Guid actionId;
                     Guid.TryParse(record.tf["Id"].GetString(), out actionId);
                     var groupName = record.tf["GroupName"].FetchString();
+                    // the table keeps neither the creation time nor, for an action made through the program, its maker: the definition does
+                    var definition = Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IQuickActionMetaData>(record.tf["Id"].GetString(), context);
                     result.Add(new AllActionListItem
                     {
                         ActionId = actionId,
@@ -128,10 +130,10 @@ namespace SaaS.WebUI.Services
                         Type = record.tf["ActionType"].FetchString(),
                         GroupName = groupName,
                         PureGroupName = groupName,
-                        CreatedBy = record.tf["CreatedBy"].FetchString(),
-                        CreatedDateTime = record.tf["CreatedDateTime"].FetchDateTime(),
-                        ModifiedBy = record.tf["LastModBy"].FetchString(),
-                        ModifiedDateTime = record.tf["LastModDateTime"].FetchDateTime()
+                        CreatedBy = definition?.CreatedBy ?? record.tf["CreatedBy"].FetchString(),
+                        CreatedDateTime = definition?.CreatedDateTime,
+                        ModifiedBy = record.tf["ModifiedBy"].FetchString(),
+                        ModifiedDateTime = record.tf["LastModified"].FetchDateTime()
                     });
                 }
                 return result;

@@ -58,3 +58,15 @@ SELECT ref, '{"Id":"' || ref || '","TableRef":"' || ref || '","Revision":0,"Last
     '2026-01-01 00:00:00', 'Admin'
 FROM (VALUES ('Bradalin_data_cost_items#'), ('Bradalin_data_cost_rollup#'), ('Bradalin_data_expense_line#')) AS r(ref)
 ON CONFLICT (tableref) DO NOTHING;
+
+-- the links of a cost transaction (DataLayer/Financial/Transaction.cs Post, Extensions.LinkObjects), as Workspace.asmx
+-- CreateTransactionFromPrice makes one of a record from a price item: to its master transaction (tag MasterTransaction), its
+-- price item (PriceItem) and the record it belongs to (CostItem, by ParentLink as GetCostItemSummary reads it); each kept on the
+-- linked-to side, by the cost transaction's foreign key
+UPDATE frs_def_tables d SET definition = jsonb_set(d.definition::jsonb, '{Relationships}', (d.definition::jsonb -> 'Relationships') ||
+    jsonb_build_object('Frs_ITFM_Transaction#.' || r.tag, (gantt_rel_children('Frs_ITFM_Transaction#', r.tag, r.name) -> ('Frs_ITFM_Transaction#.' || r.tag)) ||
+        jsonb_build_object('ForeignKey', jsonb_build_object('PKField', 'RecId', 'FKField', '(other)' || r.fk || '_RecID', 'FKCategoryField', '(other)' || r.fk || '_Category'))))::text
+FROM (VALUES ('Frs_ITFM_Transaction#', 'MasterTransaction', 'MasterTransaction', 'TransactionContainsTransaction'),
+             ('FRS_PriceItem#', 'PriceItem', 'PriceItemLink', 'PriceItemContainsTransaction'),
+             ('CI#', 'CostItem', 'ParentLink', 'CIContainsCostItem')) AS r(ref, tag, fk, name)
+WHERE d.tableref = r.ref AND NOT (d.definition::jsonb -> 'Relationships') ? ('Frs_ITFM_Transaction#.' || r.tag);

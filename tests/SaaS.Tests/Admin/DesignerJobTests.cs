@@ -60,6 +60,44 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AValidationListsChangeTimeAndAuthorAreKeptSoThatChangesBuiltOnThemAreSaved()
+		{
+			// AdminAPI getvalidationlist answers the row's LastModDateTime; UpdateValidationList checks the change against it
+			var session = AdminSession.Admin();
+			string name = Unique("VendorRegions");
+			var list = new ValidationListDefinition { RecId = ODB.NewGuid(session.ApplicationID()), Name = name, TableRef = "OrganizationalUnit#", DisplayName = name, Permissions = Permissions.AllOps };
+			Meta.Writable.Insert(list, session);
+			Func<Tuple<DateTime, string, string>> row = () =>
+			{
+				using (var connection = new Connection(session))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_def_validation_lists");
+					query.AddFields("LastModDateTime", "LastModBy", "Definition");
+					query.AddWhere(r => r.tf["RecId"] == list.RecId);
+					return query.Select(r => Tuple.Create(r.tf["LastModDateTime"].FetchDateTime().Value, r.tf["LastModBy"].GetString(), r.tf["Definition"].GetString())).Single();
+				}
+			};
+			var read = row();
+			Assert.Equal("Admin", read.Item2);
+			var stale = read.Item1;
+			for (int i = 1; i <= 3; i++)
+			{
+				System.Threading.Thread.Sleep(1100);
+				list.DisplayName = name + " " + i;
+				list.LastModified = read.Item1;
+				Meta.Writable.Update(list, session);
+				var after = row();
+				Assert.True(after.Item1 > read.Item1);
+				Assert.Contains(name + " " + i, after.Item3);
+				read = after;
+			}
+			list.LastModified = stale;
+			Assert.ThrowsAny<Exception>(() => Meta.Writable.Update(list, session));
+			Meta.Writable.Delete<ValidationListDefinition>(list.RecId, session);
+		}
+
+		[Fact]
 		public void ClonedRoleGetsItsOwnPolicyDesktopAndBranding()
 		{
 			var session = AdminSession.Admin();

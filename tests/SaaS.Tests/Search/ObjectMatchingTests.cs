@@ -40,6 +40,45 @@ namespace SaaS.Tests.Search
 		}
 
 		[Fact]
+		public void QuickSearchPagesAnswerEachRecordOnceInTheOrderOfOneLargePage()
+		{
+			// the word in the title scores more than in the preview only: a page cut from each source's first rows by title
+			// alone answered another order on each page
+			var session = Admin;
+			var word = "Q1" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			var rows = new[] { new[] { "Alarm panel beeps", word + " in the lobby" }, new[] { "Badge " + word + " fails", "door" }, new[] { "Camera " + word + " offline", word + " in the car park" } };
+			var ids = rows.Select(x => global::DataLayer.ODB.NewGuid()).ToList();
+			using (var c = new global::DataLayer.Connection(session))
+				for (int i = 0; i < rows.Length; i++)
+					using (var insert = new global::DataLayer.Insert("Incident") { Connection = c })
+					{
+						insert.SetValue("RecId", ids[i]);
+						insert.SetValue("Subject", rows[i][0]);
+						insert.SetValue("Symptom", rows[i][1]);
+						insert.Execute();
+					}
+			try
+			{
+				var sources = ObjectMatchingController.GetUniversalSearch(session, true).SearchSources;
+				var text = new List<SearchCondition> { new SearchCondition { ConditionType = SearchConditionType.MatchedText, FieldValue = word } };
+				var all = ObjectMatchingController.SearchObjects(sources, text, 0, 20, session);
+				Assert.Equal(new[] { "Camera " + word + " offline", "Badge " + word + " fails", "Alarm panel beeps" }, all.items.Select(i => i.title));
+				var pages = Enumerable.Range(0, 3).Select(row => ObjectMatchingController.SearchObjects(sources, text, row, 1, session)).ToList();
+				Assert.Equal(all.items.Select(i => i.recId), pages.SelectMany(p => p.items).Select(i => i.recId));
+				Assert.All(pages, p => Assert.Equal(3, p.totalCount));
+			}
+			finally
+			{
+				using (var c = new global::DataLayer.Connection(session))
+				using (var delete = new global::DataLayer.Delete("Incident") { Connection = c })
+				{
+					delete.AddWhere(r => global::DataLayer.SQLFunctions.In(r.tf["RecId"], ids));
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void ObjectMatchingIsSavedOnceByName()
 		{
 			var session = Admin;

@@ -39,6 +39,60 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void TransactionsFromPriceItemsAreStoredAndSummedForTheirRecord()
+		{
+			// Workspace.asmx CreateTransactionFromPrice: a transaction numbered by TransactionIDCounter (03-metadata.sql), linked
+			// to the record by its relationship to the cost items (68-costitems.sql) when the request names none
+			var session = RecordSession.Admin();
+			string computer = Guid.NewGuid().ToString("N").ToUpperInvariant(), dock = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var connection = new Connection(session))
+			{
+				using (var insert = new Insert("CI") { Connection = connection })
+				{
+					insert.SetValue("RecId", computer);
+					insert.SetValue("Name", "LT-" + computer.Substring(0, 6));
+					insert.SetValue("CIType", "Computer");
+					insert.Execute();
+				}
+				using (var insert = new Insert("FRS_PriceItem") { Connection = connection })
+				{
+					insert.SetValue("RecId", dock);
+					insert.SetValue("ItemName", "Dock " + dock.Substring(0, 6));
+					insert.SetValue("ItemDisplayName", "Dock");
+					insert.SetValue("Cost", 120.40m);
+					insert.SetValue("Cost_Currency", "USD");
+					insert.SetValue("Price", 189.90m);
+					insert.SetValue("Price_Currency", "USD");
+					insert.SetValue("IsEnabled", true);
+					insert.Execute();
+				}
+			}
+			var record = new DependentInfo { MasterObjectId = computer, MasterObjectTableRef = "CI#Computer", RelationshipTag = "" };
+			try
+			{
+				// the seeded laptop (24-catalog3.sql, cost 900) and my dock; the seeded desk phone is disabled
+				ItfmCostController.CreateTransactionFromPrice(record, "7A1C3E5B9D2F4A6C8E0B1D3F5A7C9E01", session);
+				ItfmCostController.CreateTransactionFromPrice(record, dock, session);
+				Assert.ThrowsAny<Exception>(() => ItfmCostController.CreateTransactionFromPrice(record, "7A1C3E5B9D2F4A6C8E0B1D3F5A7C9E03", session));
+
+				var summary = ItfmCostController.GetCostItemSummary(computer, "CI.Layout", new Dictionary<string, object>(), new Dictionary<string, object>(), false, session);
+				Assert.Equal(1020.40m, summary.Single(i => i.IsHeading).Value);
+				Assert.Equal(new[] { "Dock:120.40", "Laptop 14 inch:900.00" },
+					summary.Where(i => !i.IsHeading && i.Value != 0).Select(i => i.DisplayText + ":" + i.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).OrderBy(x => x));
+			}
+			finally
+			{
+				using (var connection = new Connection(session))
+					foreach (var (table, field, id) in new[] { ("Frs_ITFM_Transaction", "ParentLink_RecID", computer), ("CI", "RecId", computer), ("FRS_PriceItem", "RecId", dock) })
+						using (var delete = new Delete(table) { Connection = connection })
+						{
+							delete.AddWhere(r => r.tf[field] == id);
+							delete.Execute();
+						}
+			}
+		}
+
+		[Fact]
 		public void AGanttTasksPercentCompleteIsSavedAsANumber()
 		{
 			var session = RecordSession.Admin();

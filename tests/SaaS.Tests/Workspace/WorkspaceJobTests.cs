@@ -50,6 +50,30 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void QuickActionsByTypeAreListedWithWhoMadeAndChangedThemAndWhen()
+		{
+			// IPCMService / QuickActionsService GetAllQuickActionsByType
+			var session = WorkspaceSession.Admin();
+			string name = "Reopen " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			string id = QuickActionsController.CreateQuickAction(new UpdateObjectActionMetaData
+			{
+				Name = name, TableRef = "Problem#", ActionType = QuickActionType.UpdateObject.ToString(), FieldValues = new List<FieldValue>()
+			}, null, session);
+			try
+			{
+				var made = QuickActionsController.GetActionDefinition(id, session);
+				var listed = WorkflowController.GetAllQuickActionsByType("Problem#", QuickActionType.UpdateObject.ToString(), session).Single(a => a.Name == name);
+				Assert.Equal(new object[] { "Admin", made.CreatedDateTime, "Admin" }, new object[] { listed.CreatedBy, listed.CreatedDateTime, listed.ModifiedBy });
+				Assert.True(listed.ModifiedDateTime >= made.CreatedDateTime.Value.AddSeconds(-1));
+				Assert.DoesNotContain(WorkflowController.GetAllQuickActionsByType("Problem#", QuickActionType.SendEmail.ToString(), session), a => a.Name == name);
+			}
+			finally
+			{
+				QuickActionsController.DeleteAction(id, session);
+			}
+		}
+
+		[Fact]
 		public void ATemplateMadeFromAnIncidentCarriesItsSubject()
 		{
 			var session = WorkspaceSession.Admin();

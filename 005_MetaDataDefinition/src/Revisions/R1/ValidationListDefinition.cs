@@ -5,7 +5,7 @@ using MetaDataDefinition.Revisions.R1.ReadOnly;
 
 namespace MetaDataDefinition.Revisions.R1
 {
-	[MetaDataType("Frs_def_validation_lists", "RecId")]
+	[MetaDataType("Bradalin_def_validation_lists", "RecId")]
 	public class ValidationListDefinition : IMetaData, IValidationListDefinition, IPermission
 	{
 		public string Id

@@ -423,7 +423,7 @@ namespace HEAT.ObjectMatching.Controllers
             {
                 int count;
                 found.AddRange(SearchSource(source.SourceConfig, text, fieldConditions.Where(c => string.IsNullOrEmpty(c.ObjectId) || string.Equals(c.ObjectId, source.SourceConfig.TableRef, StringComparison.OrdinalIgnoreCase)).ToList(),
-                    null, 0, rowBegin + numberOfRows, sessionContext, out count));
+                    null, 0, int.MaxValue, sessionContext, out count));
                 result.countsBySource[source.SourceName ?? source.SourceConfig.TableRef] = count;
                 result.totalCount += count;
             }
