@@ -61,12 +61,14 @@ ON CONFLICT (tableref) DO NOTHING;
 
 -- the links of a cost transaction (DataLayer/Financial/Transaction.cs Post, Extensions.LinkObjects), as Workspace.asmx
 -- CreateTransactionFromPrice makes one of a record from a price item: to its master transaction (tag MasterTransaction), its
--- price item (PriceItem) and the record it belongs to (CostItem, by ParentLink as GetCostItemSummary reads it); each kept on the
--- linked-to side, by the cost transaction's foreign key
-UPDATE frs_def_tables d SET definition = jsonb_set(d.definition::jsonb, '{Relationships}', (d.definition::jsonb -> 'Relationships') ||
-    jsonb_build_object('Frs_ITFM_Transaction#.' || r.tag, (gantt_rel_children('Frs_ITFM_Transaction#', r.tag, r.name) -> ('Frs_ITFM_Transaction#.' || r.tag)) ||
-        jsonb_build_object('ForeignKey', jsonb_build_object('PKField', 'RecId', 'FKField', '(other)' || r.fk || '_RecID', 'FKCategoryField', '(other)' || r.fk || '_Category'))))::text
-FROM (VALUES ('Frs_ITFM_Transaction#', 'MasterTransaction', 'MasterTransaction', 'TransactionContainsTransaction'),
-             ('FRS_PriceItem#', 'PriceItem', 'PriceItemLink', 'PriceItemContainsTransaction'),
-             ('CI#', 'CostItem', 'ParentLink', 'CIContainsCostItem')) AS r(ref, tag, fk, name)
-WHERE d.tableref = r.ref AND NOT (d.definition::jsonb -> 'Relationships') ? ('Frs_ITFM_Transaction#.' || r.tag);
+-- price item (PriceItem) and the record it belongs to (CostItem, by ParentLink as GetCostItemSummary reads it; a recurring
+-- price item's subscription by RecurrenceSubscription); each kept on the linked-to side, by the foreign key of the cost item
+UPDATE frs_def_tables d SET definition = jsonb_set(d.definition::jsonb, '{Relationships}', (d.definition::jsonb -> 'Relationships') || r.rels)::text
+FROM (SELECT ref, jsonb_object_agg(there || '.' || tag, (gantt_rel_children(there, tag, name) -> (there || '.' || tag)) ||
+          jsonb_build_object('ForeignKey', jsonb_build_object('PKField', 'RecId', 'FKField', '(other)' || fk || '_RecID', 'FKCategoryField', '(other)' || fk || '_Category'))) AS rels
+      FROM (VALUES ('Frs_ITFM_Transaction#', 'Frs_ITFM_Transaction#', 'MasterTransaction', 'MasterTransaction', 'TransactionContainsTransaction'),
+                   ('FRS_PriceItem#', 'Frs_ITFM_Transaction#', 'PriceItem', 'PriceItemLink', 'PriceItemContainsTransaction'),
+                   ('CI#', 'Frs_ITFM_Transaction#', 'CostItem', 'ParentLink', 'CIContainsCostItem'),
+                   ('CI#', 'Frs_ITFM_Recurring_Service_Subscription#', 'RecurrenceSubscription', 'ParentLink', 'CIContainsRecurrenceSubscription')) AS v(ref, there, tag, fk, name)
+      GROUP BY ref) AS r
+WHERE d.tableref = r.ref AND NOT (d.definition::jsonb -> 'Relationships') ?| ARRAY(SELECT jsonb_object_keys(r.rels));

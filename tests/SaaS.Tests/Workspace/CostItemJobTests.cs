@@ -74,6 +74,17 @@ namespace SaaS.Tests.Workspace
 				ItfmCostController.CreateTransactionFromPrice(record, "7A1C3E5B9D2F4A6C8E0B1D3F5A7C9E01", session);
 				ItfmCostController.CreateTransactionFromPrice(record, dock, session);
 				Assert.ThrowsAny<Exception>(() => ItfmCostController.CreateTransactionFromPrice(record, "7A1C3E5B9D2F4A6C8E0B1D3F5A7C9E03", session));
+				// the seeded yearly office suite becomes the record's recurring subscription, not a cost item of the summary
+				ItfmCostController.CreateTransactionFromPrice(record, "7A1C3E5B9D2F4A6C8E0B1D3F5A7C9E02", session);
+				using (var connection = new Connection(session))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_ITFM_Recurring_Service_Subscription");
+					query.AddFields("PriceItemDisplayName", "RecurrenceType", "Cost");
+					query.AddWhere(r => r.tf["ParentLink_RecID"] == computer);
+					Assert.Equal("Office suite licence:Yearly:60.00", query.Select(r => r.tf["PriceItemDisplayName"].GetString() + ":" + r.tf["RecurrenceType"].GetString() + ":"
+						+ r.tf["Cost"].FetchDecimal().Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).Single());
+				}
 
 				var summary = ItfmCostController.GetCostItemSummary(computer, "CI.Layout", new Dictionary<string, object>(), new Dictionary<string, object>(), false, session);
 				Assert.Equal(1020.40m, summary.Single(i => i.IsHeading).Value);
@@ -83,7 +94,7 @@ namespace SaaS.Tests.Workspace
 			finally
 			{
 				using (var connection = new Connection(session))
-					foreach (var (table, field, id) in new[] { ("Frs_ITFM_Transaction", "ParentLink_RecID", computer), ("CI", "RecId", computer), ("FRS_PriceItem", "RecId", dock) })
+					foreach (var (table, field, id) in new[] { ("Frs_ITFM_Transaction", "ParentLink_RecID", computer), ("Frs_ITFM_Recurring_Service_Subscription", "ParentLink_RecID", computer), ("CI", "RecId", computer), ("FRS_PriceItem", "RecId", dock) })
 						using (var delete = new Delete(table) { Connection = connection })
 						{
 							delete.AddWhere(r => r.tf[field] == id);
