@@ -67,7 +67,11 @@ namespace DataLayer
             Expression right = c.FieldValue is DataValue value
                 ? (Expression)Expression.Constant(value, typeof(DataValue))
                 : Expression.Convert(Expression.Constant(ValueToString(c.FieldValue), typeof(string)), typeof(DataValue));
-            return Expression.MakeBinary(type, dataValue, right);
+            Expression comparison = Expression.MakeBinary(type, dataValue, right);
+            // "!=" also takes the records whose field is empty, as a condition's NotEqual does (ValidationListConditionToExpressionMetaData)
+            return type == ExpressionType.NotEqual
+                ? Expression.OrElse(comparison, Expression.Equal(dataValue, Expression.Constant(null, typeof(DataValue))))
+                : comparison;
         }
 
         private static string ValueToString(object value)

@@ -177,9 +177,27 @@ namespace TrustedAgentServiceStandIn
 							body = "The LDAP settings of the policy are empty.";
 							return;
 						}
-						var policy = new JObject { ["PolicyId"] = Guid.NewGuid().ToString("N").ToUpperInvariant(), ["Status"] = "Pushed", ["PushedAt"] = DateTime.UtcNow, ["Settings"] = settings };
-						tenant.Policies.Add(policy);
-						AddEvent(tenant, "PolicyPushed", "LDAP agent policy " + policy["PolicyId"] + " pushed");
+						// settings naming a policy (id or policyId, as the program's update sends them) replace that policy's
+						string updatedId = (string)settings.GetValue("id", StringComparison.OrdinalIgnoreCase) ?? (string)settings.GetValue("policyId", StringComparison.OrdinalIgnoreCase);
+						var policy = updatedId == null ? null : tenant.Policies.FirstOrDefault(p => string.Equals((string)p["PolicyId"], updatedId, StringComparison.OrdinalIgnoreCase));
+						if (updatedId != null && policy == null)
+						{
+							status = 404;
+							body = "Policy " + updatedId + " not found";
+							return;
+						}
+						if (policy == null)
+						{
+							policy = new JObject { ["PolicyId"] = Guid.NewGuid().ToString("N").ToUpperInvariant(), ["Status"] = "Pushed", ["PushedAt"] = DateTime.UtcNow };
+							tenant.Policies.Add(policy);
+						}
+						else
+						{
+							policy["Status"] = "Updated";
+							policy["UpdatedAt"] = DateTime.UtcNow;
+						}
+						policy["Settings"] = settings;
+						AddEvent(tenant, "Policy" + policy["Status"], "LDAP agent policy " + policy["PolicyId"] + " " + ((string)policy["Status"]).ToLowerInvariant());
 						body = policy;
 						return;
 					case "GET /api/agentpolicy/getldappolicystatus":

@@ -76,7 +76,7 @@ namespace SaaS.WebUI.Services
         public static void UpdateLdapConfigurationData(string content, ISessionContext sessionContext)
         {
             var policy = JObject.Parse(content);
-            string recId = ((string)policy["id"] ?? (string)policy["Id"] ?? (string)policy["policyId"] ?? string.Empty).Replace("-", "");
+            string recId = ((string)policy.GetValue("id", StringComparison.OrdinalIgnoreCase) ?? (string)policy.GetValue("policyId", StringComparison.OrdinalIgnoreCase) ?? string.Empty).Replace("-", "");
             string json = LDAPPasswordHelper.LoadWizardJson(recId, sessionContext);
             if (json == null)
             {

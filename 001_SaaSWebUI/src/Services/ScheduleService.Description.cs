@@ -85,7 +85,9 @@ namespace SaaS.WebUI.Services
 
             if (type.StartsWith("Yearly", StringComparison.OrdinalIgnoreCase))
             {
-                return string.Format("Every year on the {0} {1} of {2}", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"), Value(values, "MonthNumberDisplay"));
+                return IsSet(values, "UseMethod1")
+                    ? string.Format("Every year on {0} {1}", Value(values, "MonthNumberDisplay"), Value(values, "DayNumber"))
+                    : string.Format("Every year on the {0} {1} of {2}", Value(values, "WeekNumberDisplay"), Value(values, "WeekDayDisplay"), Value(values, "MonthNumberDisplay"));
             }
 
             return type;

@@ -202,6 +202,32 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal(System.Net.HttpStatusCode.BadRequest, empty.status);
 		}
 
+		// api/rest/agentpolicy/update: the agent's answer to settings naming a policy is kept as that policy's configuration data
+		[Fact]
+		public void AnUpdateNamingAPolicyChangesItAndItsConfigurationButAnUnknownPolicyIsNotFound()
+		{
+			var session = RecordSession.Admin();
+			TrustedAgentServiceStandIn.TrustedAgentServiceModule.Start();
+			var policies = new SaaS.WebUI.RestAPI.Helpers.AgentPolicyIntegrationHelper(TrustedAgentServiceStandIn.TrustedAgentServiceModule.Prefix);
+			var ldap = new SaaS.WebUI.RestAPI.Model.LdapSettingsDto();
+			ldap.Settings["filters"] = "(objectClass=person)";
+			string policyId = (string)Newtonsoft.Json.Linq.JObject.Parse(policies.CreateAgentPolicy(session, ldap).content)["PolicyId"];
+			using (var connection = new Connection(session))
+				SaaS.WebUI.Services.LdapService.InsertWizardData(connection, policyId, "Agent " + policyId, "Trusted Agent Config", "{\"filters\":\"(objectClass=person)\"}", false);
+			ldap.Settings["PolicyId"] = policyId;
+			ldap.Settings["filters"] = "(sn=Doe)";
+
+			var updated = policies.UpdateAgentPolicy(session, ldap);
+			SaaS.WebUI.Services.LdapService.UpdateLdapConfigurationData(updated.content, session);
+			ldap.Settings["PolicyId"] = "NOSUCHPOLICY";
+			var unknown = policies.UpdateAgentPolicy(session, ldap);
+
+			Assert.Contains("\"PolicyId\":\"" + policyId + "\"", updated.content);
+			Assert.Contains("(sn=Doe)", policies.GetPolicyById(session, policyId).content);
+			Assert.Contains("(sn=Doe)", SaaS.WebUI.src.LDAP.LDAPPasswordHelper.LoadWizardJson(policyId, session));
+			Assert.Equal(System.Net.HttpStatusCode.NotFound, unknown.status);
+		}
+
 		[Fact]
 		public void ANeuronsWorkflowEventIsTakenAndItsRecordsStatusAnswersItButAnEventWithoutRecordIsRefused()
 		{

@@ -55,6 +55,18 @@ namespace SaaS.Tests.Ops
 			Assert.Equal("The Second Tuesday of every 3 months", IntegrationController.GetScheduleGrid(session, created.newObjectIds["n1"]).Single().Description);
 		}
 
+		[Fact]
+		public void AYearlyEntryOnADayOfAMonthIsDescribedWithThatDayAndMonth()
+		{
+			var session = AdminSession.Admin();
+			var created = SaveBatch.CreateNewObject(session, new ObjectCommandData { ObjectId = "n1", ObjectType = "ScheduleEntry#YearlySchedule",
+				Fields = new List<ObjectCommandDataFieldValue> { Field("Name", "Audit"), Field("StartDate", "2027-01-04"), Field("StartTime", "2027-01-04 06:00"), Field("RecurEvery", "1"),
+					Field("UseMethod1", "true"), Field("MonthNumber", "7"), Field("DayNumber", "1") } });
+
+			Assert.True(created.status == "OK", created.errors?.GetMessageText());
+			Assert.Equal("Every year on July 1", IntegrationController.GetScheduleGrid(session, created.newObjectIds["n1"]).Single().Description);
+		}
+
 		// SchedulingService.asmx GetValidationData reads each validated field of the member object's metadata as below (in a test the
 		// list's row limit cannot be read from the configuration inside a System.Web request, so the lists are read outside one)
 		[Fact]

@@ -69,10 +69,11 @@ namespace SaaS.Tests.Search
 		[Fact]
 		public void AnEmptyAndANotEmptyConditionFindTheRecordsWithoutAndWithTheFieldsValue()
 		{
-			// "0" is the field IS NULL, "!0" IS NOT NULL (the grammar's IsNull and IsNotNull); OData eq null / ne null map onto them
+			// "0" is the field IS NULL, "!0" IS NOT NULL (the grammar's IsNull and IsNotNull); OData eq null / ne null map onto them;
+			// "!=" takes the records whose field differs or is empty
 			var session = Admin;
 			var word = "W4" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			var symptoms = new[] { "the screen stays dark", null, null };
+			var symptoms = new[] { "the screen stays dark", null, null, "the fan is loud" };
 			var ids = symptoms.Select(x => ODB.NewGuid()).ToList();
 			using (var c = new Connection(session))
 				for (int i = 0; i < symptoms.Length; i++)
@@ -83,13 +84,13 @@ namespace SaaS.Tests.Search
 						insert.SetValue("Symptom", symptoms[i]);
 						insert.Execute();
 					}
-			Func<string, SearchDefinition> search = op => new SearchDefinition { Name = word + op, ObjectId = "Incident#", LastModified = DateTime.UtcNow,
+			Func<string, string, SearchDefinition> search = (op, value) => new SearchDefinition { Name = word + op, ObjectId = "Incident#", LastModified = DateTime.UtcNow,
 				Conditions = new List<SearchCondition>
 				{
 					new SearchCondition { FieldName = "Subject", Condition = "->", FieldValue = word, ConditionType = SearchConditionType.Field },
-					new SearchCondition { FieldName = "Symptom", Condition = op, FieldValue = "", JoinRule = "and", ConditionType = SearchConditionType.Field }
+					new SearchCondition { FieldName = "Symptom", Condition = op, FieldValue = value, JoinRule = "and", ConditionType = SearchConditionType.Field }
 				} };
-			var searches = new[] { search("0"), search("!0") };
+			var searches = new[] { search("0", ""), search("!0", ""), search("!=", symptoms[0]) };
 			foreach (var s in searches)
 				SearchController.SaveSearch(s, "Admin", session, true);
 			try
@@ -97,7 +98,8 @@ namespace SaaS.Tests.Search
 				Func<SearchDefinition, IEnumerable<string>> run = s => SaaS.WebUI.Dashboard.CommandListController.RunSavedSearch(session, null, s.Id.ToString(), new List<string> { "Subject" }, "Subject", "Ascending", 0, 10)
 					.Select(item => (string)((IDictionary<string, object>)item.data)["Subject"]);
 				Assert.Equal(new[] { word + " monitor 1", word + " monitor 2" }, run(searches[0]));
-				Assert.Equal(new[] { word + " monitor 0" }, run(searches[1]));
+				Assert.Equal(new[] { word + " monitor 0", word + " monitor 3" }, run(searches[1]));
+				Assert.Equal(new[] { word + " monitor 1", word + " monitor 2", word + " monitor 3" }, run(searches[2]));
 			}
 			finally
 			{
