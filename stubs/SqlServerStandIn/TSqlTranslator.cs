@@ -1,6 +1,6 @@
 // Stands in for SQL Server: translates the T-SQL that the data layer writes into PostgreSQL at execute time.
 // [x] and "x" become lower-case "x"; N'..' becomes '..'; the dbo. prefix and an empty schema part (into .t), table hints (WITH (NOLOCK), (NOLOCK),
-// UPDLOCK, ROWLOCK, READPAST ...), join hints (INNER MERGE JOIN), OPTION (...) and SET NOCOUNT/XACT_ABORT/ANSI_*/
+// UPDLOCK, ROWLOCK, READPAST ...; a SELECT's UPDLOCK or XLOCK table is locked as SQL Server locks it: FOR UPDATE OF it), join hints (INNER MERGE JOIN), OPTION (...) and SET NOCOUNT/XACT_ABORT/ANSI_*/
 // TRANSACTION ISOLATION LEVEL statements are dropped; TOP n / TOP (n) becomes LIMIT at the end of its SELECT;
 // DATEADD/DATEDIFF/DATEPART/DATENAME get their date part quoted; CONVERT(type, x) and CAST(x AS type) get PostgreSQL
 // types; COUNT(..) is an int as in SQL Server; CONTAINS/FREETEXT and CONTAINSTABLE/FREETEXTTABLE become a substring
@@ -268,6 +268,7 @@ namespace SqlServerStandIn
 
 		private static void DropHints(List<TSqlToken> tokens)
 		{
+			TSqlToken lockOf = null;
 			for (int i = 0; i < tokens.Count; i++)
 			{
 				var t = tokens[i];
@@ -305,9 +306,18 @@ namespace SqlServerStandIn
 				int close = FindClose(tokens, open);
 				if (close > 0 && IsHintList(tokens, open, close))
 				{
+					// UPDLOCK / XLOCK on a SELECT's table: its rows are locked until the transaction ends (FOR UPDATE OF it)
+					if (lockOf == null && start > 0 && tokens[0].IsWord("SELECT")
+						&& tokens.Skip(open + 1).Take(close - open - 1).Any(h => h.IsWord("UPDLOCK") || h.IsWord("XLOCK")))
+						lockOf = new TSqlToken(tokens[start - 1].Kind, tokens[start - 1].Text) { Name = tokens[start - 1].Name };
 					Remove(tokens, start, close - start + 1);
 					i--;
 				}
+			}
+			if (lockOf != null)
+			{
+				int end = tokens.Count > 0 && tokens[tokens.Count - 1].IsSymbol(";") ? tokens.Count - 1 : tokens.Count;
+				tokens.InsertRange(end, new[] { Word("FOR"), Word("UPDATE"), Word("OF"), lockOf });
 			}
 		}
 

@@ -111,8 +111,27 @@ namespace WorkflowEngineStandIn
 							subscription, WorkflowServiceId, null, null);
 					}
 
-					// the kind of the last save of each record read (its last notification); once it is an update, the record's
-					// notifications are dropped (a record without any was updated)
+					var q = new ObjectQuery(context, false) { Connection = conn };
+					var t = q.AddTable(table.TableRef);
+					var fields = new[] { table.PrimaryKeyFieldRef, "LastModDateTime" }
+						.Concat(conditions.Select(c => c["field"])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+					foreach (var field in fields)
+					{
+						q.AddField(t.TableKey, field);
+					}
+					q.AddWhere(r => r.of[t, "LastModDateTime"] > (DataValue)sinceUtc, false);
+
+					var read = new List<Tuple<string, bool, DateTime?>>();
+					foreach (Record r in q)
+					{
+						var results = conditions.Select(c => Matches(r.of[t, c["field"]], Value(c, "operator"), Value(c, "value"))).ToList();
+						read.Add(Tuple.Create(r.of[t, table.PrimaryKeyFieldRef].GetString(), results.Count == 0 || (any ? results.Any(x => x) : results.All(x => x)),
+							r.of[t, "LastModDateTime"].FetchDateTime()));
+					}
+
+					// the kind of the last save of each record read (its last notification, which the save commits with the record:
+					// read after the records, so that a record saved meanwhile is not taken for updated); once it is an update, the
+					// record's notifications are dropped (a record without any was updated)
 					var kinds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 					var n = new Query(null) { Connection = conn };
 					n.AddTable(new QuerySyntax.Table(EventTable, "n", null, null, null));
@@ -132,31 +151,15 @@ namespace WorkflowEngineStandIn
 						drop.Execute();
 					}
 
-					var q = new ObjectQuery(context, false) { Connection = conn };
-					var t = q.AddTable(table.TableRef);
-					var fields = new[] { table.PrimaryKeyFieldRef, "LastModDateTime" }
-						.Concat(conditions.Select(c => c["field"])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-					foreach (var field in fields)
-					{
-						q.AddField(t.TableKey, field);
-					}
-					q.AddWhere(r => r.of[t, "LastModDateTime"] > (DataValue)sinceUtc, false);
-
 					var matches = new List<Tuple<string, int, DateTime?>>();
-					foreach (Record r in q)
+					foreach (var r in read)
 					{
 						// not by CreatedDateTime: a form gives it the time the form was opened, a save without the form's values none
 						int kind;
-						var created = kinds.TryGetValue(r.of[t, table.PrimaryKeyFieldRef].GetString(), out kind) && kind == CreatedEvent;
-						if (!(created ? onCreate : onUpdate))
+						var created = kinds.TryGetValue(r.Item1, out kind) && kind == CreatedEvent;
+						if ((created ? onCreate : onUpdate) && r.Item2)
 						{
-							continue;
-						}
-
-						var results = conditions.Select(c => Matches(r.of[t, c["field"]], Value(c, "operator"), Value(c, "value"))).ToList();
-						if (results.Count == 0 || (any ? results.Any(x => x) : results.All(x => x)))
-						{
-							matches.Add(Tuple.Create(r.of[t, table.PrimaryKeyFieldRef].GetString(), created ? CreatedEvent : UpdatedEvent, r.of[t, "LastModDateTime"].FetchDateTime()));
+							matches.Add(Tuple.Create(r.Item1, created ? CreatedEvent : UpdatedEvent, r.Item3));
 						}
 					}
 

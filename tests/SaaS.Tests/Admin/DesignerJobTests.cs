@@ -37,6 +37,20 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ACounterTakenAtOnceAnswersADifferentNumberEachTimeAndMovesByAllTakes()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("TicketCounter");
+			CounterController.InsertCounterDefinition(session, new CounterMetaData { Name = name, InitialValue = "100", Increment = 2 });
+
+			var taken = Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8)
+				.Select(i => CounterController.IncrementValue(name, session, null)).ToList();
+
+			Assert.Equal(8, taken.Distinct().Count());
+			Assert.Equal("116", CounterController.RetrieveValue(name, session, null));
+		}
+
+		[Fact]
 		public void InsertedValidationListKeepsItsNameAndBusinessObjectInItsRow()
 		{
 			var session = AdminSession.Admin();
