@@ -34,9 +34,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
             {
                 LastModified = DateTime.MinValue.ToUniversalTime(),
                 TableRef = tableRef,
-                Name = "New(" + m_nFormID.ToString(CultureInfo.InvariantCulture) + ")"
+                Name = "New(" + (System.Threading.Interlocked.Increment(ref m_nFormID) - 1).ToString(CultureInfo.InvariantCulture) + ")"
             };
-            m_nFormID++;
 
 
             result.FormDef = new DesignerFormDef(SessionContext, metaData);
@@ -234,26 +233,31 @@ namespace SaaS.WebUI.AdminUI.Controllers
             {
                 case "form":
                     FormMetaData md = ValidateJSONFormDef(data, out response.message);
+                    if (md == null) return response;
                     Meta.Writable.Update(md, context);
 
                     break;
                 case "grid":
                     GridMetaData md1 = ValidateJSONGridDef(data, out response.message);
+                    if (md1 == null) return response;
                     Meta.Writable.Update(md1, context);
                     break;
                 case "object":
                     {
                         Dictionary<string, Rel2MetaData> oldRel2;
                         TableMetaData tableMetaData = ValidateJSONObjectDef(data, out response.message, out oldRel2, context);
+                        if (tableMetaData == null) return response;
                         Meta.Writable.Update(tableMetaData, context);
                         break;
                     }
                 case "rules":
                     RuleMetaData md2 = ValidateJSONRuleDef(data, out response.message);
+                    if (md2 == null) return response;
                     Meta.Writable.Update(md2, context);
                     break;
                 case "bolayout":
                     LayoutMetaData md3 = ValidateJSONBOLayoutDef(data, out response.message);
+                    if (md3 == null) return response;
                     Meta.Writable.Update(md3, context);
                     break;
                 case "accesspolicy":
@@ -262,11 +266,12 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     return UpdateValidationList(data, context);
                 case "window":
                     RoleWindowOptions md4 = ValidateJSONWindowDef(data, out response.message);
+                    if (md4 == null) return response;
                     Meta.Writable.Update(md4, context);
                     break;
                 default:
                     response.message = String.Format(CultureInfo.InvariantCulture, "updating {0}: not implemented", data.Type);
-                    break;
+                    return response;
             }
             response.ok = true;
             return response;
