@@ -563,7 +563,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             foreach (var key in
                 from key in table.Fields.Keys
                 where string.IsNullOrWhiteSpace(name) ||
-                    !table.Fields[key].FieldName.StartsWith(name, StringComparison.OrdinalIgnoreCase)
+                    table.Fields[key].FieldName.StartsWith(name, StringComparison.OrdinalIgnoreCase)
                 orderby table.Fields[key].DisplayName
                 select key)
             {
@@ -667,7 +667,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
             foreach (var form in forms)
             {
-                if (!(name.Contains(form.TableRef)))
+                if (!businessObjectsTableRefs.Contains(form.TableRef))
                 {
                     var table = Meta.Readonly.Get<ITableMetaData>(form.TableRef, context);
 
@@ -2769,7 +2769,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     filter => filter.IsEnabled && filter.FilterRules.Any(
                         rule => (rule.FieldRef == null || table.Fields.ContainsKey(rule.FieldRef)) && 
                                     (rule.SearchConditions == null || rule.SearchConditions.All(
-                                        condition => table.Fields.ContainsKey(condition.FieldName)
+                                        condition => !string.IsNullOrEmpty(condition.FieldName) && table.Fields.ContainsKey(condition.FieldName)
                                         || condition.ObjectId == "RelatedObjectQuery"
                                         || condition.IsClosingBracket))));
         }
@@ -2791,6 +2791,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     {
                         foreach (var filterRule in filterElement.FilterRules)
                         {
+                            if (filterRule.SearchConditions == null)
+                            {
+                                continue;
+                            }
                             var conditions = filterRule.SearchConditions.Select(x => x).ToList();
                             filterRule.SearchConditions = conditions.GetTranslatedQueryDefinitionV2(
                                 sessionContext, connection);
@@ -2806,7 +2810,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                         FilterElementId = filter.Name,
                                         FilterRules = filter.FilterRules.Where(rule => (rule.FieldRef == null || table.Fields.ContainsKey(rule.FieldRef)) &&
                                                                                         (rule.SearchConditions == null || rule.SearchConditions.All(
-                                                                                            condition => !string.IsNullOrEmpty(condition.FieldName)|| table.Fields.ContainsKey(condition.FieldName)
+                                                                                            condition => !string.IsNullOrEmpty(condition.FieldName) && table.Fields.ContainsKey(condition.FieldName)
                                                                                             || condition.ObjectId == "RelatedObjectQuery"
                                                                                             || condition.IsClosingBracket)))
                                     }).Where(filter => filter.FilterRules.Any()).ToList();
