@@ -662,7 +662,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
             try
             {
                 if (RoleExists(role.RoleID, connection))
+                {
                     result.Add(new TransactionalResult(TransactionalResult.TransactionalError, string.Format(S._S("Role {0} already exists."), role.RoleID)));
+                    return result;
+                }
 
                 RoleChangeLogger roleChangeLogger = new RoleChangeLogger(session.LoginID(), session.SessionId(), role.RoleID, role.DisplayName, connection);
 
