@@ -148,10 +148,12 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 				{
 					new LogAccess().LogError(LogSubSystem, LoggingContext.FromSessionContext(ctx), e, null, null);
 				}
+				throw;
 			}
 			catch(Exception ex)
 			{
 				new LogAccess().LogError(LogSubSystem, LoggingContext.FromSessionContext(ctx), ex, null, null);
+				throw;
 			}
 		}
 
