@@ -72,7 +72,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
                     }
                     if (escLinkResp.allow && title == "")
                     {
-                        title = escLinkRes.title;
+                        title = escLinkResp.title;
                     }
                     if (title == "")
                     {
