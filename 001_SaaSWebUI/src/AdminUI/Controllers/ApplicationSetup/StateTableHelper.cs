@@ -119,7 +119,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
 
         public string Title
         {
-            get { return ContainsKey(TitleField) ? this[TitleField].ToString() : null; }
+            get { return ContainsKey(TitleField) && this[TitleField] != null ? this[TitleField].ToString() : null; }
             set { this[TitleField] = value; }
         }
 
