@@ -213,7 +213,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             {
                 return CreateFormCurrencyControl(fieldMeta, controlCategory);
             }
-            else if (controlCategory == FormControlCategory.timeonly)
+            else if (controlCategory == FormControlCategory.timezone)
             {
                 FormDataControlMetaData res = CreateFormDataControl(fieldMeta, controlCategory);
                 res.Width = AUTO_GENERATED_FORM_TIMEZONE_CONTROL_WIDTH;
@@ -529,6 +529,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 case MetaDataDefinition.DBDataType.BIT:
                     return FormControlCategory.checkBox;
                 case MetaDataDefinition.DBDataType.DATETIME:
+                case MetaDataDefinition.DBDataType.SMALLDATETIME:
                     return FormControlCategory.datetime;
                 case MetaDataDefinition.DBDataType.TIMEZONE_OFFSET:
                 case MetaDataDefinition.DBDataType.TIMEZONE_ID:
@@ -536,7 +537,6 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 case MetaDataDefinition.DBDataType.IMAGE:
                     return FormControlCategory.image;
                 case MetaDataDefinition.DBDataType.TEXT:
-                case MetaDataDefinition.DBDataType.SMALLDATETIME:
                     return FormControlCategory.multiline;
                 case MetaDataDefinition.DBDataType.TIME:
                     return FormControlCategory.timeonly;
@@ -622,7 +622,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             }
 
             if (ruleOverrideMeta.ReadOnly.Any())
-                Meta.Writable.Insert(ruleOverrideMeta, sessionContext);
+                Meta.Writable.Insert(ruleOverrideMeta, sessionContext, connection);
         }
     }
 }
