@@ -1159,7 +1159,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             , Dictionary<string, string> convFields, bool isAdminUi, bool preValidate)
         {
 
-            if (NewTable.ObjectType == ObjectType.GroupObject || NewTable.ObjectType == ObjectType.GroupObject)
+            if (NewTable.ObjectType == ObjectType.GroupObject || NewTable.ObjectType == ObjectType.MemberObject)
             {
                 if (string.IsNullOrEmpty(NewTable.TypeSelectorFieldRef))
                 {
