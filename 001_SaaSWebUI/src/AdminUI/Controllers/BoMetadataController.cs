@@ -1982,9 +1982,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         {
                             string tempFieldName = "xt" + newField.FieldName;
                             DataLayer.DDL.RenameColumn(_connection, tableName, newField.FieldName, tempFieldName);
-                            if (newFieldNullSwitch)
+                            if (!column.Nullable)
                             {
                                 // don't need to ensure loss of nullable attribute
+                                newFieldNullSwitch = true;
                                 column.Nullable = true;
                             }
 
