@@ -550,6 +550,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		public static bool AnnotationsAreEqual(MDR.ReadOnly.IFieldMetaData fm1, MDR.ReadOnly.IFieldMetaData fm2)
 		{
 
+			if (fm1.Annotations == null && fm2.Annotations == null)
+				return true;
 			return fm1.Annotations != null && fm2.Annotations != null &&
 					 fm1.Annotations.Keys.All(field => fm2.Annotations.ContainsKey(field))
 					 && fm2.Annotations.Keys.All(field => fm1.Annotations.ContainsKey(field));
@@ -1162,7 +1164,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					{
 						if (isCorrect)
 							fm2.RightValue = fm1.RightValue;
-						diff.Add(new string[] { "UpdateFields RightValue", fm1.RightValue.ToString(), fm2.RightValue.ToString() });
+						diff.Add(new string[] { "UpdateFields RightValue", fm1.RightValue == null ? "null" : fm1.RightValue.ToString(), fm2.RightValue == null ? "null" : fm2.RightValue.ToString() });
 						if (!isCorrect)
 							break;
 					}
@@ -1322,8 +1324,9 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					{
 						ret.bMemberChanged = true;
 						memberDef.Relationships.Add(fw.Key, fw.Value);
-						strings.Add(string.Format("Relationship {0} ({1}) is not found in member object, added", fw.Key, fw.Value.DesignerName));
 					}
+					strings.Add(string.Format(isCorrect ? "Relationship {0} ({1}) is not found in member object, added"
+									: "Relationship {0} ({1}) is not found in member object", fw.Key, fw.Value.DesignerName));
 				}
 			}
 			foreach (var fw in baseDef.CalculatedRules)
@@ -1720,7 +1723,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 			var inheritedObjectNameDict = new Dictionary<string, MDR.ObjectType>();
 			foreach (var refs in def.Relationships.Keys)
 			{
-				if (!def.Relationships.ContainsKey(refs))
+				if (DataLayer.Modularization.ModuleMetaDataFilter.Instance.IsDisabledObject(DataLayer.TableExtension.TableRefFromRelationshipKey(refs), context))
 				{
 					hDict.Add(refs, def.Relationships[refs]);
 				}
@@ -2367,6 +2370,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
 			{
 				var ni = (kv.Value as MDR.IndexMetaData).Clone() as MDR.IndexMetaData;
 				ni.Fields.RemoveAll(f => deprecatedFields.Contains(f.FieldRef));
+				if (ignoreUnique)
+					ni.Unique = false;
 				targetMeta.Indexes.Add(kv.Key, ni);
 			}
 		}
@@ -2685,6 +2690,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					fm.SourceTableRef = null;
 					tgt.Fields[kvp.Key] = fm;
 				}
+				result = SaveBusinessObject(context, tgt, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string>(), lastMod, lastMod, true);
 				if (result.Errors.Any())
 					return result;
 			}
