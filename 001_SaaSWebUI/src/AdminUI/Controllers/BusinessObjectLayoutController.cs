@@ -681,7 +681,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                     string toObjectRef = (chainItem.ContainsKey("ToObjectRef") && chainItem["ToObjectRef"] != null) ?
                                                          chainItem["ToObjectRef"].ToString() : string.Empty;
 
-                                    chainItem["PreviousTableRef"] = t.TableRef;
+                                    chainItem["PreviousTableRef"] = prevTable.TableRef;
                                     chainItem["RelationshipName"] = rel2;
                                     chainItem["id"] = rollupRelIterator.ToString();
                                     string cardinality;
