@@ -131,7 +131,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 		private void CheckValidatedFields(object o, IValidationHandler validationHandler, ISessionContext sessionContext = null)
 		{
 			ITableMetaData md = (ITableMetaData)o;
-			foreach (var item in md.ValidatedFields.Where(w => !w.Value.ValidatedIdFieldRef.EndsWith("_CurrencyValid")))
+			foreach (var item in md.ValidatedFields.Where(w => w.Value.ValidatedIdFieldRef == null || !w.Value.ValidatedIdFieldRef.EndsWith("_CurrencyValid")))
 			{
 				if (!md.Fields.ContainsKey(item.Key))
 				{
@@ -148,7 +148,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					validationHandler.Handle(o, ValidationResultObjectType.ValidatedField, item.Key,
 					S._S("ValidatorRef MUST be present in validated  field {0} definition", item.Key));
 				}
-				if (!md.Fields.ContainsKey(item.Value.ValidatedIdFieldRef))
+				if (!string.IsNullOrEmpty(item.Value.ValidatedIdFieldRef) && !md.Fields.ContainsKey(item.Value.ValidatedIdFieldRef))
 				{
 					validationHandler.Handle(o, ValidationResultObjectType.ValidatedField, item.Key,
 					S._S("Validation  field {0} isn't present in fields list", item.Value.ValidatedIdFieldRef));
@@ -520,7 +520,15 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				RuleDef.CollectExpressionFields(rules.FinalStateRule.Expression, listOfReferencedFields);
 				if (listOfReferencedFields.Any())
 				{
-					rrs.Add("FinalState", new List<RuleReferenceItem> { new RuleReferenceItem { RuleDefType = "FinalState", ReferencedFields = listOfReferencedFields } });
+					var finalStateItem = new RuleReferenceItem { RuleDefType = "FinalState", ReferencedFields = listOfReferencedFields };
+					if (!rrs.ContainsKey("FinalState"))
+					{
+						rrs.Add("FinalState", new List<RuleReferenceItem> { finalStateItem });
+					}
+					else
+					{
+						rrs["FinalState"].Add(finalStateItem);
+					}
 				}
 			}
 
