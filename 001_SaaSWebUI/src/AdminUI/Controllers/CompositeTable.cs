@@ -674,7 +674,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 						var viewTableMetaWithFields = DataLayer.Meta.Readonly.Get<global::MetaDataDefinition.Revisions.R1.TableMetaData>(viewTableRef, _context, _connection);
 						if (viewTableMetaWithFields != null)
 						{
-							compositeObjects[viewTableRef] = viewTableMetaWithFields;
+							compositeObjects[viewTableMetaWithFields.TableName] = viewTableMetaWithFields;
 						}
 					}
 					targetSync.UpdatedBusinessObjectDefinitions.Add(targetTableMeta);
@@ -879,6 +879,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
 							}
 							else if (targetTableMeta.FullTextSearchIndex != null)
 							{
+								if (memberTableMeta.FullTextSearchIndex == null)
+								{
+									memberTableMeta.FullTextSearchIndex = new FullTextSearchIndexMetaData();
+								}
 								foreach (var p in targetTableMeta.FullTextSearchIndex.Fields.Where(p =>
 									!memberTableMeta.FullTextSearchIndex.Fields.ContainsKey(p.Key)))
 								{
@@ -1939,12 +1943,12 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				}
 				other = GetForEdit(tableName);
 
-				var updatingTable = updateTableRefSet.Contains(other.TableRef);
-
 				if (_sourceInfo.Source != ChangeLogger.AdminUi && other == null)
 				{
 					return; // subtype not updated yet, this will happen later
 				}
+
+				var updatingTable = updateTableRefSet.Contains(other.TableRef);
 
 				if (!_ignoreValidation && !ValidateEditedRelationship(cliTable, other, key, result, _context))
 				{
@@ -2587,7 +2591,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 						}
 						if (bothFieldsAreNew)
 						{
-							return;
+							continue;
 						}
 
 						if (DBDataTypeConversion.IsLargeData(fldMeta.DataType))
