@@ -110,6 +110,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             if (_connection == null)
             {
                 ValidationHandler.Handle(o, type, name, S._S("{0} {1}: {2}", type, name, S._S("Wrong usage of validator with db connection needs")));
+                return;
             }
 			try
 			{
@@ -166,7 +167,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
         {
             MemberInfo[] mi = o.GetType().GetMember(propName);
             if (mi.Length == 0)
+            {
                 ValidationHandler.Handle(o, type, propName, S._S("Object does not support '{0}' property", propName));
+                return null;
+            }
             if (mi.Length > 1)
                 ValidationHandler.Handle(o, type, propName, S._S("More than one '{0}' property has been found", propName));
             return mi[0];
