@@ -253,6 +253,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             errors.Add(new ErrorElement(tableMetaData.TableRef, "", ex.Message));
                             _logAccess.LogError(SubSystemID.MetaDataModel, LoggingContext.FromSessionContext(ctx), ex, string.Format("Error refreshing view for '{0}':", tableMetaData.TableRef));
                         }
+                        finally
+                        {
+                            dbCommand.Dispose();
+                        }
                     }
                     i--;
                 }
@@ -325,7 +329,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             try
                             {
                                 tableMetaData = DataLayer.Meta.Writable.Get<TableMetaData>(tableRef, ctx, connection);
-                                FieldMetaData fieldMetaData = tableMetaData.Fields[item.Key];
+                                FieldMetaData fieldMetaData = tableMetaData.Fields.Values.First((FieldMetaData e) => e.FieldName == item.Key);
                                 fieldMetaData.Nullable = item.Value;
                                 string  message =  string.Format("Autofix:Updating Field '{0}' on table '{1}'", fieldMetaData.FieldName, tableMetaData.TableRef);
                                 _logAccess.LogInfo("MetaDataValidator", SubSystemID.MetaDataModel, LoggingContext.FromSessionContext(ctx),  message);
@@ -364,6 +368,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         {
                             errors.Add(new ErrorElement(tableMetaData.TableRef, "", ex.Message));
                             _logAccess.LogError(SubSystemID.MetaDataModel, LoggingContext.FromSessionContext(ctx), ex, string.Format("Error refreshing view for '{0}':", tableMetaData.TableRef));
+                        }
+                        finally
+                        {
+                            dbCommand.Dispose();
                         }
                     }
                     i--;
