@@ -248,6 +248,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
 							errElements.Add(new ErrorElement(table.TableRef, "", ex.Message));
 							_logAccess.LogError(SubSystemID.MetaDataValidator, LoggingContext.FromSessionContext(ctx), ex, $"Error refreshing view for '{table.TableRef}':");
 						}
+						finally
+						{
+							cmd.Dispose();
+						}
 					}
 					i--;
 				}
@@ -549,10 +553,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
 			if(memberField.Length > baseField.Length)
 			{
 				baseField.Length = memberField.Length;
-				if(memberField.Scale > baseField.Scale)
-				{
-					baseField.Scale = memberField.Scale;
-				}
+			}
+			if(memberField.Scale > baseField.Scale)
+			{
+				baseField.Scale = memberField.Scale;
 			}
 		}
 	}
