@@ -176,6 +176,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             var targetSrcFldMetadata = sourceTableMetaDataTest2.Fields[fieldMetaDataTest.SourceFieldName];
 
                             if ((targetSrcFldMetadata.FieldName.Equals("CreatedBy") || targetSrcFldMetadata.FieldName.Equals("LastModBy"))
+                            || (fieldMetaDataTest.FieldName.Equals("CreatedBy") || fieldMetaDataTest.FieldName.Equals("LastModBy"))
                             || loginId)
                             {
                                 targetSrcFldMetadata.DataType = LoginIdType;
@@ -385,8 +386,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         }
                     }
                     else if (string.IsNullOrEmpty(fieldMetaDataTest.SourceTableRef)
-                        && !modifiedParentTableRef.Contains(tableRef)
-                        && !modifiedForSourceTableRef.Contains(tableRef))
+                        && !(processedParentForDataTypeTableRef.ContainsKey(tableRef) && processedParentForDataTypeTableRef[tableRef].ContainsKey(jsonIdValue))
+                        && !(processedSourceTableRef.ContainsKey(tableRef) && processedSourceTableRef[tableRef].ContainsKey(jsonIdValue)))
                     {
                         if ((fieldMetaDataTest.FieldName.Equals("CreatedBy") || fieldMetaDataTest.FieldName.Equals("LastModBy"))
                             || loginId)
@@ -591,6 +592,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             var targetSrcFldMetadata = sourceTableMetaDataTest2.Fields[fieldMetaDataTest.SourceFieldName];
 
                             if ((targetSrcFldMetadata.FieldName.Equals("CreatedBy") || targetSrcFldMetadata.FieldName.Equals("LastModBy"))
+                            || (fieldMetaDataTest.FieldName.Equals("CreatedBy") || fieldMetaDataTest.FieldName.Equals("LastModBy"))
                             || loginId)
                             {
                                 targetSrcFldMetadata.Length = LoginIdLength;
@@ -743,8 +745,8 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         }
                     }
                     else if (string.IsNullOrEmpty(fieldMetaDataTest.SourceTableRef)
-                        && !modifiedParentTableRef.Contains(tableRef)
-                        && !modifiedForSourceTableRef.Contains(tableRef))
+                        && !(processedParentForDataTypeTableRef.ContainsKey(tableRef) && processedParentForDataTypeTableRef[tableRef].ContainsKey(jsonIdValue))
+                        && !(processedSourceTableRef.ContainsKey(tableRef) && processedSourceTableRef[tableRef].ContainsKey(jsonIdValue)))
                     {
                         if ((fieldMetaDataTest.FieldName.Equals("CreatedBy") || fieldMetaDataTest.FieldName.Equals("LastModBy"))
                             || loginId)
