@@ -228,10 +228,12 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                 var updateMessage = string.Format("Autofix:Updating Unique Key column values to NULL from empty string on table '{0}' for tableRef '{1}'", tableMetaData.TableName, tableMetaData.TableRef );
                                 _logAccess.LogInfo("MetaDataValidator", SubSystemID.META_DATA, LoggingContext.FromSessionContext(sessionContext), updateMessage);
 
-                                var dbCommand = connection.CreateCommand();
-                                dbCommand.CommandText = string.Format("UPDATE {0} SET {1} = NULL WHERE {1} = ''",
-                                    tableMetaData.TableName, field.Key);
-                                dbCommand.ExecuteNonQuery();
+                                using (var dbCommand = connection.CreateCommand())
+                                {
+                                    dbCommand.CommandText = string.Format("UPDATE {0} SET {1} = NULL WHERE {1} = ''",
+                                        tableMetaData.TableName, field.Key);
+                                    dbCommand.ExecuteNonQuery();
+                                }
                             }
                         }
 
@@ -263,6 +265,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         catch (Exception ex)
                         {
                             _logAccess.LogError(SubSystemID.META_DATA, LoggingContext.FromSessionContext(sessionContext), ex, string.Format("Error fixing Metadata validations '{0}':", kvp.Key));
+                            errors.Add(new ErrorElement(kvp.Key, "", ex.Message));
                         }
                     }
                 }
@@ -290,7 +293,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         var metaDataReverseIndexContext = new MetaDataReverseIndexContext(sessionContext, connection);
                         List<MetaDataReference> metaDataReferences = MetaDataReverseIndex.FindReferences(MetaDataReverseIndex.BuildFieldDefPoint(tableRef, fieldName, null, metaDataReverseIndexContext), metaDataReverseIndexContext);
 
-                        if (metaDataReferences != null)
+                        if (metaDataReferences != null && metaDataReferences.Any(r => r.IsActive(metaDataReverseIndexContext)))
                         {
                             foreach (var metaDataReference in metaDataReferences)
                             {
@@ -343,7 +346,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     {
                         var metaDataReverseIndexContext = new MetaDataReverseIndexContext(sessionContext, connection);
                         List<MetaDataReference> metaDataReferences = MetaDataReverseIndex.FindReferences(MetaDataReverseIndex.BuildFieldDefPoint(tableRef, fieldName, null, metaDataReverseIndexContext), metaDataReverseIndexContext);
-                        if (metaDataReferences != null)
+                        if (metaDataReferences != null && metaDataReferences.Any(r => r.IsActive(metaDataReverseIndexContext)))
                         {
                             foreach (var metaDataReference in metaDataReferences)
                             {
@@ -387,6 +390,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         catch (Exception ex)
                         {
                             _logAccess.LogError(SubSystemID.META_DATA, LoggingContext.FromSessionContext(sessionContext), ex, string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                            errors.Add(new ErrorElement(tableRef, "", ex.Message));
                             continue;
                         }
                     }
@@ -492,6 +496,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     catch (Exception ex)
                     {
                         _logAccess.LogError(SubSystemID.META_DATA, LoggingContext.FromSessionContext(sessionContext), ex, string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                        errors.Add(new ErrorElement(tableRef, "", ex.Message));
                     }
                 }
 
@@ -516,6 +521,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         catch (Exception ex)
                         {
                             _logAccess.LogError(SubSystemID.META_DATA, LoggingContext.FromSessionContext(sessionContext), ex, string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                            errors.Add(new ErrorElement(tableRef, "", ex.Message));
                         }
                     }
                 }
