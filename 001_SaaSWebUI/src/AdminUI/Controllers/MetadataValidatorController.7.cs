@@ -64,7 +64,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
         private object GetSyncObject(string suffix, ISessionContext session)
         {
             string key = string.Format("Validator.{0}.{1}", suffix, session.ApplicationID());
-            return _tenantSyncObject.GetOrAdd(key, k => new object());
+            return tenantSyncObject.GetOrAdd(key, k => new object());
         }
 
         private static string GetRunningAutofix(ISessionContext sessionContext)
