@@ -191,6 +191,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             _logAccess.LogError(ServiceManager.Logging.SubSystemID.MetaData,
                                 ServiceManager.Logging.LoggingContext.FromSessionContext(sessionContext), e,
                                 string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                            errors.Add(new ErrorElement(tableRef, "", e.Message));
                         }
                     }
                 }
@@ -234,6 +235,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             _logAccess.LogError(ServiceManager.Logging.SubSystemID.MetaData,
                                 ServiceManager.Logging.LoggingContext.FromSessionContext(sessionContext), e,
                                 string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                            errors.Add(new ErrorElement(tableRef, "", e.Message));
                         }
                     }
                 }
@@ -275,6 +277,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 _logAccess.LogError(ServiceManager.Logging.SubSystemID.MetaData,
                                 ServiceManager.Logging.LoggingContext.FromSessionContext(sessionContext), e,
                                 string.Format("Error fixing Metadata while adding missing fields for Grouped Objects '{0}':", e.Message));
+                throw;
             }
         }
 
@@ -756,6 +759,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                             _logAccess.LogError(ServiceManager.Logging.SubSystemID.MetaData,
                                 ServiceManager.Logging.LoggingContext.FromSessionContext(sessionContext), e,
                                 string.Format("Error fixing Metadata validations '{0}':", tableRef));
+                            errors.Add(new ErrorElement(tableRef, "", e.Message));
                         }
                     }
                 }
@@ -782,7 +786,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     //keep in mind that field is hte id field, not the source field.
                     foreach (var indexField in index.Fields)
                     {
-                        if (field.FieldType == FieldType.Link)
+                        if ((field.FieldType & FieldType.Link) == FieldType.Link)
                         {
                             //has to be a LinkId field
                             if (((field.FieldType & FieldType.Character) == FieldType.Character) ||
