@@ -42,6 +42,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
                 //Check if runmetadatavalidator is running
                 SingleTaskLock mvlockAutoFix = null;
+                bool mvlockCheckFailed = false;
                 try
                 {
                     //Do not wait, fail immediately if some other thread is currently busy with the same Key value
@@ -49,6 +50,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 }
                 catch
                 {
+                    mvlockCheckFailed = true;
                     throw new MetadataValidationException(S._E("An error occured while checking metadata validation run status."));
                 }
                 finally
@@ -58,7 +60,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         //Release synclock
                         SingleTaskController.TenantReleaseKey(mvlockAutoFix, sessionContext);
                     }
-                    else
+                    else if (!mvlockCheckFailed)
                     {
                         throw new MetadataValidationException(S._E("The metadata validator is already running."));
                     }
@@ -90,17 +92,30 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
                     new System.Threading.Thread(() =>
                     {
+                        bool fixStarted = false;
                         try
                         {
                             sessionContext.SetAdditionalData(ChangeLogger.Source, ChangeLogger.MetadataValidator, true);
                             Int32 txCount = ChangeLogger.GetNextChangeLogTxId(sessionContext);
                             sessionContext.SetAdditionalData(ChangeLogger.TxId, txCount, true);
 
+                            fixStarted = true;
                             (new MetadataValidatorController()).FixMetadataValidationInternal(batchId.ToString(), messageType, sessionContext, singleTaskLockAutoFix);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            //ignore. We already logged it
+                            if (!fixStarted)
+                            {
+                                try
+                                {
+                                    _logAccess.LogWarn(SubSystemID.CalculatedRuleUpdater, LoggingContext.FromSessionContext(sessionContext), ex, "Error starting Metadata validation fix :" + ex);
+                                    SingleTaskController.TenantReleaseKey(singleTaskLockAutoFix, sessionContext);
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                            //otherwise ignore. We already logged it
                         }
                     }).Start();
                 }
@@ -233,10 +248,16 @@ namespace SaaS.WebUI.AdminUI.Controllers
             }
             finally
             {
-                UpdateMetadataValidatorFixStatus(batchLinkRecId, ValidatorFixStateEnum.NotRunning, sessionContext);
-                UpdateAutoFixLastRunDate(messageType, sessionContext);
-                ClearRunningAutofixCache(sessionContext);
-                SingleTaskController.TenantReleaseKey(singleTaskLock, sessionContext);
+                try
+                {
+                    UpdateMetadataValidatorFixStatus(batchLinkRecId, ValidatorFixStateEnum.NotRunning, sessionContext);
+                    UpdateAutoFixLastRunDate(messageType, sessionContext);
+                    ClearRunningAutofixCache(sessionContext);
+                }
+                finally
+                {
+                    SingleTaskController.TenantReleaseKey(singleTaskLock, sessionContext);
+                }
             }
         }
 
@@ -342,13 +363,13 @@ namespace SaaS.WebUI.AdminUI.Controllers
                     MetaDataTypeEnum metadataType;
                     if (!Enum.TryParse(validatorData.MetadataType, true, out metadataType))
                     {
-                        break;
+                        continue;
                     }
 
                     MetadataSubTypeEnum metadataSubType;
                     if (!Enum.TryParse(validatorData.MetadataSubType, true, out metadataSubType))
                     {
-                        break;
+                        continue;
                     }
 
                     if (metadataType == MetaDataTypeEnum.Rule)
