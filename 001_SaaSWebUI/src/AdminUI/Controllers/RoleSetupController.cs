@@ -185,6 +185,7 @@ namespace SaaS.WebUI.AdminUI.Controllers {
                     ValidateReferencedFields(md, validationHandler, validationFieldKey, fields);
                     return;
                 }
+                base.CheckValidatedFieldDefinition(md, validationHandler, validationFieldKey, validatedFieldMetaData);
             }
             else
             {
