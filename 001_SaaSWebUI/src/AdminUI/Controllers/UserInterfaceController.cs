@@ -267,6 +267,10 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				}
 				newTitle = candidateTitle;
 			}
+			if (workspaceConfig == null)
+			{
+				throw new ApplicationException("Workspace is not found");
+			}
 			workspaceConfig.tabTitle = newTitle;
 			if (workspaceConfig.workspaceType == "ObjectWorkspace")
 			{
@@ -298,7 +302,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 				if (isOrdered)
 				{
 					string titleOfAdding = userInterfaces[orderedIndex].tabTitle;
-					WorkspaceConfig workspaceConfig = workspaces.Single((WorkspaceConfig w) => w.tabTitle == titleOfAdding);
+					WorkspaceConfig workspaceConfig = workspaces.SingleOrDefault((WorkspaceConfig w) => w.tabTitle == titleOfAdding);
 					if (workspaceConfig != null)
 					{
 						orderedWorkspaces.Add(workspaceConfig);
