@@ -131,7 +131,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                         foreach (var removedKey in removedRelationships.Keys)
                         {
                             var pos = removedKey.LastIndexOf(".");
-                            var seg0 = removedKey.Substring(0, pos);
+                            var seg0 = pos >= 0 ? removedKey.Substring(0, pos) : removedKey;
                             var seg1 = pos < removedKey.Length ? removedKey.Substring(pos + 1) : "";
                             if (seg1 == "")
                             {
