@@ -72,7 +72,7 @@ namespace SaaS.WebUI.AdminUI.StoredExpressions
 
       public static bool EnsureValuesMatch(this StoredExpressionMetaData storedExpression, StoredExpressionMetaData otherStoredExpression)
       {
-         string FormatWhitespace(string value) => Regex.Replace(value, @"\s+", " ");
+         string FormatWhitespace(string value) => value == null ? null : Regex.Replace(value, @"\s+", " ");
 
          if (storedExpression == null || otherStoredExpression == null)
             return false;
