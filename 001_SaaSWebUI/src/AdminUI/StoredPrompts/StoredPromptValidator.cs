@@ -80,15 +80,20 @@ namespace SaaS.WebUI.AdminUI.StoredPrompts
                 throw new StoredPromptDataException(S._E("Type provided '" + StoredPromptRequest.PromptType + "' is not valid."));
             }
 
+            if (StoredPromptRequest.PromptType == "Text" && StoredPromptRequest.IsMultiline && StoredPromptRequest.FixedLength > 0)
+            {
+                throw new StoredPromptDataException(S._E("Character Limit is not allowed for multiline text."));
+            }
+
+            if (StoredPromptRequest.PromptType == "Number" && StoredPromptRequest.IsCurrency && StoredPromptRequest.DecimalPrecision > 0)
+            {
+                throw new StoredPromptDataException(S._E("Precision is not allowed for currency value."));
+            }
+
             if (string.IsNullOrEmpty(StoredPromptRequest.DefaultValue))
             {
                 // empty value assignable
                 return;
-            }
-
-            if (StoredPromptRequest.PromptType == "Text" && StoredPromptRequest.IsMultiline && StoredPromptRequest.FixedLength > 0)
-            {
-                throw new StoredPromptDataException(S._E("Character Limit is not allowed for multiline text."));
             }
 
             if (StoredPromptRequest.PromptType == "Date/Time" && !HasValidDateTime(StoredPromptRequest))
@@ -103,11 +108,6 @@ namespace SaaS.WebUI.AdminUI.StoredPrompts
 
             if (StoredPromptRequest.PromptType == "Number")
             {
-                if (StoredPromptRequest.IsCurrency && StoredPromptRequest.DecimalPrecision > 0)
-                {
-                    throw new StoredPromptDataException(S._E("Precision is not allowed for currency value."));
-                }
-
                 if (!decimal.TryParse(StoredPromptRequest.DefaultValue, out decimal parsedDecimalValue))
                 {
                     throw new StoredPromptDataException(S._E("Default value  provided is not valid Number."));
