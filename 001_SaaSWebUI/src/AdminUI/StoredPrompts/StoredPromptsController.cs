@@ -119,6 +119,10 @@ namespace SaaS.WebUI.AdminUI.StoredPrompts
             try
             {
                 var sp = _storedPromptRepository.GetStoredPromptByRecId(deleteStoredPromptsRequest.RecId);
+                if (sp == null)
+                {
+                    return new DeleteStoredPromptResponse { Message = S._S("The stored prompt was not found.") };
+                }
                 var valid = _validator.CheckForStoredPromptReferences(sp.PromptName);
                 if (!valid.Ok)
                 {
@@ -162,7 +166,9 @@ namespace SaaS.WebUI.AdminUI.StoredPrompts
             if (errors.Any(e => e.Contains(mainErrorTarget)))
             {
                 return mainErrorTarget + ":\n" + string.Join("\n", errors.Select(e =>
-                            e.Substring(mainErrorTarget.Length + 1, e.Length - mainErrorTarget.Length - 1)));
+                            e.StartsWith(mainErrorTarget) && e.Length > mainErrorTarget.Length
+                                ? e.Substring(mainErrorTarget.Length + 1, e.Length - mainErrorTarget.Length - 1)
+                                : e));
             }
 
             // level 0 errors not found -> return all errors as-is
