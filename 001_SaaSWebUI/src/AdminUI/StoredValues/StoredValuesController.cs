@@ -132,6 +132,10 @@ namespace SaaS.WebUI.AdminUI.StoredValues
             try
             {
                 var sv = _storedValuesRepository.GetStoredValueByRecId(deleteStoredValuesRequest.RecId);
+                if (sv == null)
+                {
+                    return new DeleteStoredValueResponse { Message = S._S("Stored value not found.") };
+                }
                 var valid = _validator.CheckForStoredValueReferences(sv.Name);
                 if (!valid.Ok)
                 {
@@ -175,7 +179,9 @@ namespace SaaS.WebUI.AdminUI.StoredValues
             if (errors.Any(e => e.Contains(mainErrorTarget)))
             {
                 return mainErrorTarget + ":\n" + string.Join("\n", errors.Select(e =>
-                            e.Substring(mainErrorTarget.Length + 1, e.Length - mainErrorTarget.Length - 1)));
+                            e.StartsWith(mainErrorTarget, StringComparison.Ordinal) && e.Length > mainErrorTarget.Length
+                                ? e.Substring(mainErrorTarget.Length + 1, e.Length - mainErrorTarget.Length - 1)
+                                : e));
             }
 
             // level 0 errors not found -> return all errors as-is
