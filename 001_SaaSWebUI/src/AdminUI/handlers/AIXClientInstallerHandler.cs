@@ -102,6 +102,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 lock (_packageLock)
                 {
                     //Check if one of the other thread has not already created the package.
+                    installationPackageFile.Refresh();
                     if (!installationPackageFile.Exists)
                     {
                         var originalInstallationPackageFile = new FileInfo(Path.Combine(serverBinPath, string.Format("{0}_{1}.zip", PACKAGEFILENAME, agentVersion)));
@@ -123,10 +124,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                         }
 
                         // Copy the original package to a new zip file.
-                        installationPackageFile = originalInstallationPackageFile.CopyTo(installationPackageFile.FullName);
-                        installationPackageFile.IsReadOnly = false;
+                        var tempPackageFile = originalInstallationPackageFile.CopyTo(installationPackageFile.FullName + ".tmp", true);
+                        tempPackageFile.IsReadOnly = false;
 
-                        using (var zipFile = new ZipFile(installationPackageFile.FullName))
+                        using (var zipFile = new ZipFile(tempPackageFile.FullName))
                         {
                             // Delete the saas.ini file if it exists. It contains global information.
                             var existingEntry = zipFile.GetEntry(iniFileInfo.Name);
@@ -142,6 +143,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                             zipFile.Add(iniFileInfo.FullName, iniFileInfo.Name);
                             zipFile.CommitUpdate();
                         }
+
+                        // Publish the completed package under its final name
+                        File.Move(tempPackageFile.FullName, installationPackageFile.FullName);
+                        installationPackageFile.Refresh();
                     }
                 }
 
