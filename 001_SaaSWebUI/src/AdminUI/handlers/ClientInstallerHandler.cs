@@ -79,6 +79,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 				lock (_selfExtractingSetupLock)
 				{
+					file.Refresh();
 					if (!file.Exists)
 					{
 						var installerFileName = string.Format("ClientInstallation_{0}.msi", agentVersion);
