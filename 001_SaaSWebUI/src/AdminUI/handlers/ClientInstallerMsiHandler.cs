@@ -65,6 +65,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 //// at the same time
                 //// Use a lock here since the possible
                 //// delete would be a rare case
+                byte[] zipBytes;
                 lock (MsiFileLock)
                 {
                     //// Check if msi file exists. 
@@ -108,12 +109,13 @@ namespace SaaS.WebUI.AdminUI.handlers
                     }
 
                     ZipFolder(context.Server.MapPath(installerPath), "MSIPackage", tenantZipFile);
+                    zipBytes = File.ReadAllBytes(tenantZipFile.FullName);
                 }
 
                 context.Response.ContentType = "application/octet-stream";
                 context.Response.Headers.Add("Accept-Ranges", "bytes");
                 context.Response.Headers.Add("Content-Disposition", $"attachment; filename={tenantZipFile.Name.Quoted()}");
-                context.Response.WriteFile(tenantZipFile.FullName);
+                context.Response.BinaryWrite(zipBytes);
             }
             catch (Exception ex)
             {
