@@ -92,6 +92,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 lock (_packageLock)
                 {
                     //// Check again, might have been created since the lock was issued
+                    tenantInstallerFi.Refresh();
                     if (!tenantInstallerFi.Exists)
                     {
                         var geenrericInstallerFi = new FileInfo(Path.Combine(installerPath, $"{PACKAGEFILENAME}_{agentVersion}.zip"));
@@ -116,14 +117,14 @@ namespace SaaS.WebUI.AdminUI.handlers
                             this.CreateSaasIniFile(iniFi, clientRequestUrl, clientAuthenticationKey);
                         }
 
-                        //// Copy existing one to client folder
-                        tenantInstallerFi = geenrericInstallerFi.CopyTo(tenantInstallerFi.FullName);
+                        //// Copy existing one to client folder, under a temporary name until it is complete
+                        var tempInstallerFi = geenrericInstallerFi.CopyTo(tenantInstallerFi.FullName + ".tmp", true);
 
                         //// Set it as non readOnly
-                        tenantInstallerFi.IsReadOnly = false;
+                        tempInstallerFi.IsReadOnly = false;
                         //// Update package. SharpZipLib.Zip.ZipEventHandler
                         //// update zip file stream can not be read for write at the same time
-                        using (var zipFile = new ZipFile(tenantInstallerFi.FullName))
+                        using (var zipFile = new ZipFile(tempInstallerFi.FullName))
                         {
                             var clientInfFi = "HEAT Software\\" + iniFi.Name;
                             var entry = zipFile.GetEntry(clientInfFi);
@@ -139,6 +140,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                             zipFile.Add(iniFi.FullName, clientInfFi);
                             zipFile.CommitUpdate();
                         }
+
+                        //// Publish the completed package under its final name
+                        File.Move(tempInstallerFi.FullName, tenantInstallerFi.FullName);
+                        tenantInstallerFi.Refresh();
                     }
                 }
 
