@@ -59,6 +59,11 @@ namespace SaaS.WebUI.AdminUI.handlers
             int cbCertEncoded           // The encoded certificate size
             );
 
+        [DllImport("Crypt32.DLL", SetLastError = true)]
+        private static extern bool CertFreeCertificateContext(
+            IntPtr pCertContext         // The certificate context to be freed
+            );
+
         #endregion WINTRUST.dll P/Invokes
 
         #region Win32 Structures
@@ -206,19 +211,44 @@ namespace SaaS.WebUI.AdminUI.handlers
             {
                 if (pSignerCert != IntPtr.Zero)
                 {
+                    var signerCert = (SIGNER_CERT)Marshal.PtrToStructure(pSignerCert, typeof(SIGNER_CERT));
                     Marshal.DestroyStructure(pSignerCert, typeof(SIGNER_CERT));
+                    if (signerCert.Union1.pCertStoreInfo != IntPtr.Zero)
+                    {
+                        var storeInfo = (SIGNER_CERT_STORE_INFO)Marshal.PtrToStructure(signerCert.Union1.pCertStoreInfo, typeof(SIGNER_CERT_STORE_INFO));
+                        if (storeInfo.pSigningCert != IntPtr.Zero)
+                        {
+                            CertFreeCertificateContext(storeInfo.pSigningCert);
+                        }
+                        Marshal.FreeHGlobal(signerCert.Union1.pCertStoreInfo);
+                    }
+                    Marshal.FreeHGlobal(pSignerCert);
                 }
                 if (pSubjectInfo != IntPtr.Zero)
                 {
+                    var subjectInfo = (SIGNER_SUBJECT_INFO)Marshal.PtrToStructure(pSubjectInfo, typeof(SIGNER_SUBJECT_INFO));
                     Marshal.DestroyStructure(pSubjectInfo, typeof(SIGNER_SUBJECT_INFO));
+                    Marshal.FreeHGlobal(subjectInfo.pdwIndex);
+                    if (subjectInfo.Union1.pSignerFileInfo != IntPtr.Zero)
+                    {
+                        var fileInfo = (SIGNER_FILE_INFO)Marshal.PtrToStructure(subjectInfo.Union1.pSignerFileInfo, typeof(SIGNER_FILE_INFO));
+                        Marshal.FreeHGlobal(fileInfo.pwszFileName);
+                        Marshal.FreeHGlobal(subjectInfo.Union1.pSignerFileInfo);
+                    }
+                    Marshal.FreeHGlobal(pSubjectInfo);
                 }
                 if (pSignatureInfo != IntPtr.Zero)
                 {
                     Marshal.DestroyStructure(pSignatureInfo, typeof(SIGNER_SIGNATURE_INFO));
+                    Marshal.FreeHGlobal(pSignatureInfo);
                 }
                 if (pProviderInfo != IntPtr.Zero)
                 {
+                    var providerInfo = (SIGNER_PROVIDER_INFO)Marshal.PtrToStructure(pProviderInfo, typeof(SIGNER_PROVIDER_INFO));
                     Marshal.DestroyStructure(pProviderInfo, typeof(SIGNER_PROVIDER_INFO));
+                    Marshal.FreeHGlobal(providerInfo.pwszProviderName);
+                    Marshal.FreeHGlobal(providerInfo.Union1.pwszKeyContainer);
+                    Marshal.FreeHGlobal(pProviderInfo);
                 }
             }
         }
