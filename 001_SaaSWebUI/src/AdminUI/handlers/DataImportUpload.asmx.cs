@@ -46,8 +46,8 @@ namespace SaaS.WebUI.AdminUI.handlers
                 if (context.Request.Files.Count > 0 && (!String.IsNullOrEmpty(context.Request.Params["inputFile"])))
                 {
                     filenameActual = context.Request.Params["inputFile"].ToLower();
-                    var ext = filenameActual.Substring(filenameActual.LastIndexOf("."));
-                    if (!ext.Equals(".csv") && !ext.Equals(".xml") && !filenameActual.Contains(".xls"))
+                    var ext = filenameActual.Substring(Math.Max(0, filenameActual.LastIndexOf(".")));
+                    if (!ext.Equals(".csv") && !ext.Equals(".xml") && !ext.StartsWith(".xls"))
                     {
                         throw new Exception(String.Format("File extension ({0}) is not a Valid Data Import File.", ext));
                     }
@@ -76,7 +76,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 else if (context.Request.Files.Count > 0 && (!String.IsNullOrEmpty(context.Request.Params["xsltFile"])))
                 {
                     filenameActual = context.Request.Params["xsltFile"].ToLower();
-                    var ext = filenameActual.Substring(filenameActual.LastIndexOf("."));
+                    var ext = filenameActual.Substring(Math.Max(0, filenameActual.LastIndexOf(".")));
                     if (context.Request.Params["xsltAdd"].Equals("true"))
                     {
                         if (!ext.Equals(".xsl"))
@@ -101,8 +101,8 @@ namespace SaaS.WebUI.AdminUI.handlers
                 else if (context.Request.Files.Count > 0 && (!String.IsNullOrEmpty(context.Request.Params["repositoryFile"])))
                 {
                     filenameActual = context.Request.Params["repositoryFile"].ToLower();
-                    var ext = filenameActual.Substring(filenameActual.LastIndexOf("."));
-                    if (!(".wsdl,.asmx,.svc,.wcf,.wsx,.jws,.js,.txt,.xml,.json,.html,.htm,.xhtml").Contains(ext))
+                    var ext = filenameActual.Substring(Math.Max(0, filenameActual.LastIndexOf(".")));
+                    if (!(".wsdl,.asmx,.svc,.wcf,.wsx,.jws,.js,.txt,.xml,.json,.html,.htm,.xhtml").Split(',').Contains(ext))
                     {
                         throw new Exception(String.Format("File extension ({0}) is not a valid WSDL or script file.", ext));
                     }
@@ -143,7 +143,16 @@ namespace SaaS.WebUI.AdminUI.handlers
                 }
 
                 byte[] buffer = new byte[request.Files[0].InputStream.Length];
-                request.Files[0].InputStream.Read(buffer, 0, buffer.Length);
+                int offset = 0;
+                while (offset < buffer.Length)
+                {
+                    int read = request.Files[0].InputStream.Read(buffer, offset, buffer.Length - offset);
+                    if (read <= 0)
+                    {
+                        throw new Exception("Unexpected end of input stream.");
+                    }
+                    offset += read;
+                }
                 return buffer;
             }
             catch (Exception ex)
