@@ -107,6 +107,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 //// at the same time
                 lock (_selfExtractingSetupLock)
                 {
+                    setUpFileFi.Refresh();
                     if (!setUpFileFi.Exists)
                     {
                         var msiFileName = $"SaaSGatewayDC_{agentVersion}.msi";
