@@ -165,11 +165,11 @@ namespace SaaS.WebUI.AdminUI.handlers
                         }
 
                         // Copy the bare version installer from path: <installerFilePath>\saasclient_hpux_(VERSION).zip to: <installerFilePath>\(AuthenticationKey)\saasclient_hpux_(VERSION).zip
-                        packageFi = rootPackageFi.CopyTo(packageFi.FullName);
-                        packageFi.IsReadOnly = false;
+                        var tempPackageFi = rootPackageFi.CopyTo(packageFi.FullName + ".tmp", true);
+                        tempPackageFi.IsReadOnly = false;
 
                         // Add saas.ini file to the cloned installer zip file
-                        using (var zipFile = new ZipFile(packageFi.FullName))
+                        using (var zipFile = new ZipFile(tempPackageFi.FullName))
                         {
                             var entry = zipFile.GetEntry(saasIniFi.Name);
                             if (entry != null)
@@ -183,6 +183,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                             zipFile.Add(saasIniFi.FullName, saasIniFi.Name);
                             zipFile.CommitUpdate();
                         }
+
+                        // Publish the completed package under its final name
+                        File.Move(tempPackageFi.FullName, packageFi.FullName);
+                        packageFi.Refresh();
                     }
                 }
 
