@@ -54,7 +54,17 @@ namespace SaaS.WebUI.AdminUI.handlers
                 var clientAuthenticationKey = this.GetClientAuthenticationKey(sessionContext);
                 var localInstallerPath = this.GetInstallerPath(PACKAGEDIRECTORY);
                 var agentVersion = this.GetLatestClientAgentVersion(sessionContext, "Mac");
-                var fileToDownload = this.GetInstallationPackage(clientAuthenticationKey, clientRequestBaseAddress, localInstallerPath, agentVersion, context);
+                string fileToDownload;
+                byte[] fileBytes = null;
+                lock (_packageLock)
+                {
+                    fileToDownload = this.GetInstallationPackage(clientAuthenticationKey, clientRequestBaseAddress, localInstallerPath, agentVersion, context);
+                    if (string.IsNullOrEmpty(_error))
+                    {
+                        // take a copy of the package while no other request can rewrite it.
+                        fileBytes = File.ReadAllBytes(fileToDownload);
+                    }
+                }
 
                 if (!string.IsNullOrEmpty(_error))
                 {
@@ -75,7 +85,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
                 context.Response.Headers.Add("Content-Disposition", "attachment; filename=\"" + PACKAGEFILENAME + "_" + agentVersion + "(" + SAAS_ID + ").zip\"");
 
-                context.Response.WriteFile(fileToDownload);
+                context.Response.BinaryWrite(fileBytes);
             }
             catch (Exception ex)
             {
