@@ -266,7 +266,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                         if (!patchApplied)
                         {
                             patchApplied = (packageImpactLevel.Level == PackageImpactLevel.High);
-                            warningOnly = patchApplied ? !patchApplied : (packageImpactLevel.Level == PackageImpactLevel.Medium);
+                            warningOnly = patchApplied ? !patchApplied : (warningOnly || packageImpactLevel.Level == PackageImpactLevel.Medium);
                         }
                     }
                     catch (Exception ex)
