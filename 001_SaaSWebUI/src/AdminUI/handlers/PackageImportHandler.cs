@@ -46,7 +46,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 			{
 				errorList.Add(string.Format("The selected package file ({0}) is not a valid package.", fileName));
 				jsObj = new Services.JSObject { { "completed", false }, { "applied", false }, { "errors", errorList }, { "warnings", new string[] { } } };
-				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 				return;
 			}
 
@@ -68,7 +68,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 		    {
 				errorList.Add(string.Format("The selected package file ({0}) cannot be read by the server: {1}.", fileName, ex.Message));
                 jsObj = new Services.JSObject { { "completed", false }, { "applied", false }, { "errors", errorList }, { "warnings", new string[] { } } };
-				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 				return;
             }
 		    XDocument xdoc = new XDocument();
@@ -82,14 +82,14 @@ namespace SaaS.WebUI.AdminUI.handlers
 		    {
 				errorList.Add(string.Format("The selected package file ({0}) does not contain a patch content: {1}.", fileName, ex.Message));
                 jsObj = new Services.JSObject { { "completed", false }, { "applied", false }, { "errors", errorList }, { "warnings", new string[] { } } };
-				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 				return;
 		    }
 		    if (xdoc.Root == null || ((xdoc.Root.Name != "Metadata") && (xdoc.Root.Name != "Package")))
 			{
 				errorList.Add(string.Format("The selected package file ({0}) does not contain the required root XML tag - Metadata.", fileName));
                 jsObj = new Services.JSObject { { "completed", false }, { "applied", false }, { "errors", errorList }, { "warnings", new string[] { } } };
-				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 				return;
 			}
 
@@ -101,7 +101,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 				{
                     String backupFileName = fileName;
                     if (fileName.Contains(@"\"))
-                        backupFileName = fileName.Substring(fileName.LastIndexOf(@"\", StringComparison.InvariantCulture));
+                        backupFileName = fileName.Substring(fileName.LastIndexOf(@"\", StringComparison.InvariantCulture) + 1);
                     
                     jsObj = PackageImpactSummaryHandler.GetPackageImpactDetails(new MemoryStream(buffer), sessionContext, showDetail, backupFileName);
                 }
@@ -109,11 +109,11 @@ namespace SaaS.WebUI.AdminUI.handlers
 				{
 					errorList.Add(string.Format("The selected package file ({0}) run inro error - {1}.", fileName, ex.Message));
                     jsObj = new Services.JSObject { { "completed", false }, { "applied", false }, { "errors", errorList }, { "warnings", new string[] { } } };
-					response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+					response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 					return;
 				}
 
-				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj) + @"<body></html>");
+				response.Write(@"<html><body>" + Newtonsoft.Json.JsonConvert.SerializeObject(jsObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + @"<body></html>");
 				return;
 			}
 
@@ -136,7 +136,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 if (apply && !result.Errors.Any())
 			    {
 					ret = (new MetadataServices.MetadataManager()).ApplyPatch(request, sessionContext, userId, result, true, operationFlag == "apply");
-			       applied = true;
+			       applied = ret;
                     Management.ManagementInstance.ValidateSession(sessionContext.SessionKey(), true, sessionContext.LoginID());
 			    }
                 jsObj = new Services.JSObject { { "completed", ret }, { "applied", applied }, { "errors", result.Errors }, { "warnings", result.Warnings } };
@@ -166,7 +166,10 @@ namespace SaaS.WebUI.AdminUI.handlers
 	        {
 	            HttpRequest request = context.Request;
 	            byte[] buff = new byte[request.Files[0].InputStream.Length];
-	            request.Files[0].InputStream.Read(buff, 0, buff.Length);
+	            Stream input = request.Files[0].InputStream;
+	            int offset = 0, read;
+	            while (offset < buff.Length && (read = input.Read(buff, offset, buff.Length - offset)) > 0)
+	                offset += read;
 	            return buff;
 	        }
 	        catch (Exception ex)
