@@ -90,6 +90,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 					return installDirectory.FullName;
 				lock (_packageLock)
 				{
+					installDirectory.Refresh();
 					if (!installDirectory.Exists)
 					{
 						var packageInstallDirectory = new FileInfo(Path.Combine(localPath, string.Format("{0}_{1}.zip", PACKAGEFILENAME, agentVersion)));
@@ -102,9 +103,9 @@ namespace SaaS.WebUI.AdminUI.handlers
 						if (!iniFi.Exists)
 							this.CreateSaasIniFile(iniFi, clientRequestUrl, clientAuthenticationKey);
 						
-						installDirectory = packageInstallDirectory.CopyTo(installDirectory.FullName);
-						installDirectory.IsReadOnly = false;
-						using (var zFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(installDirectory.FullName))
+						var tempInstallFile = packageInstallDirectory.CopyTo(installDirectory.FullName + ".tmp", true);
+						tempInstallFile.IsReadOnly = false;
+						using (var zFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(tempInstallFile.FullName))
 						{
 							var zEntry = zFile.GetEntry(iniFi.Name);
 							if (zEntry != null)
@@ -117,6 +118,8 @@ namespace SaaS.WebUI.AdminUI.handlers
 							zFile.Add(iniFi.FullName, iniFi.Name);
 							zFile.CommitUpdate();
 						}
+						File.Move(tempInstallFile.FullName, installDirectory.FullName);
+						installDirectory.Refresh();
 					}
 				}
 				return installDirectory.FullName;
