@@ -102,6 +102,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                 {
                     lock (_packageLock)
                     {
+                        file.Refresh();
                         if (!file.Exists)
                         {
                             var solarisFile = new FileInfo(Path.Combine(rootPath, string.Format("{0}_{1}.zip", PACKAGEFILENAME, agentVersion)));
@@ -120,9 +121,9 @@ namespace SaaS.WebUI.AdminUI.handlers
                                 CreateSaasIniFile(saasFile, clientRequestUrl, clientAuthenticationKey);
                             }
 
-                            file = solarisFile.CopyTo(file.FullName);
-                            file.IsReadOnly = false;
-                            using (var installer = new ZipFile(file.FullName))
+                            var tempFile = solarisFile.CopyTo(file.FullName + ".tmp", true);
+                            tempFile.IsReadOnly = false;
+                            using (var installer = new ZipFile(tempFile.FullName))
                             {
                                 var entry = installer.GetEntry(saasFile.Name);
                                 if (entry != null)
@@ -135,6 +136,8 @@ namespace SaaS.WebUI.AdminUI.handlers
                                 installer.Add(saasFile.FullName, saasFile.Name);
                                 installer.CommitUpdate();
                             }
+                            File.Move(tempFile.FullName, file.FullName);
+                            file.Refresh();
                         }
                     }
                 }
