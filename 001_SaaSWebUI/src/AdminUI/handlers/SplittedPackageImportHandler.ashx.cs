@@ -95,7 +95,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
             if (inputFile.Contains("\\"))
             {
-                fileName = inputFile.Substring(inputFile.LastIndexOf("\\", StringComparison.InvariantCulture));
+                fileName = inputFile.Substring(inputFile.LastIndexOf("\\", StringComparison.InvariantCulture) + 1);
             }
 
             bool showDetail = false;
@@ -149,17 +149,32 @@ namespace SaaS.WebUI.AdminUI.handlers
                     response.Write("<html><body>" + HttpUtility.HtmlEncode(returnObject?.ToString()) + "<body></html>");
                     return;
                 }
-                if (packagesize > 30)
+                try
                 {
-                    List<XmlDocument> xmlDocuments = new List<XmlDocument>();
-                    xmlDocuments = SplitPackage(context.Request.Files[0].InputStream);
-                    returnObject = ProcessPackages(xmlDocuments, showDetail, fileName, opFlag, sessionContext);
+                    if (packagesize > 30)
+                    {
+                        List<XmlDocument> xmlDocuments = new List<XmlDocument>();
+                        xmlDocuments = SplitPackage(context.Request.Files[0].InputStream);
+                        returnObject = ProcessPackages(xmlDocuments, showDetail, fileName, opFlag, sessionContext);
+                    }
+                    else
+                    {
+                        var xmlDocument = new XmlDocument();
+                        xmlDocument.Load(context.Request.Files[0].InputStream);
+                        returnObject = ProcessPackage(xmlDocument, showDetail, fileName, opFlag, sessionContext);
+                    }
                 }
-                else
+                catch (XmlException xex)
                 {
-                    var xmlDocument = new XmlDocument();
-                    xmlDocument.Load(context.Request.Files[0].InputStream);
-                    returnObject = ProcessPackage(xmlDocument, showDetail, fileName, opFlag, sessionContext);
+                    warnings.Add(string.Format("The selected package file ({0}) does not contain a patch content: {1}.", inputFile, xex.Message));
+
+                    returnObject = new JSObject
+                    {
+                        { LogConstants.completed, false },
+                        { LogConstants.applied, false },
+                        { LogConstants.errors, warnings },
+                        { LogConstants.warnings, new string[]{} }
+                    };
                 }
                 response.Write("<html><body>" + HttpUtility.HtmlEncode(returnObject?.ToString()) + "<body></html>");
             }
@@ -597,7 +612,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                         {
                             completed = new MetadataManager().ApplyPatch(request,
                                 sessionContext, loginName, response, true, opFlag == LogConstants.apply);
-                            applied = true;
+                            applied = completed;
                         }
                         catch (ThreadAbortException)
                         {
