@@ -110,6 +110,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
                 lock (_packageLock)
                 {
+                    installerFi.Refresh();
                     if (!installerFi.Exists)
                     {
                         // we do not have a client desitination installer package, so we copy a default installer.
@@ -138,10 +139,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                         }
 
                         // copy the destination installer to the client key root directory.
-                        installerFi = defaultAgentFi.CopyTo(installerFi.FullName);
-                        installerFi.IsReadOnly = false;
+                        var tempInstallerFi = defaultAgentFi.CopyTo(installerFi.FullName + ".tmp", true);
+                        tempInstallerFi.IsReadOnly = false;
 
-                        using (var zipFile = new ZipFile(installerFi.FullName))
+                        using (var zipFile = new ZipFile(tempInstallerFi.FullName))
                         {
                             // remove any existing saas.ini files.
                             ZipEntry entry = zipFile.GetEntry(iniFi.Name);
@@ -157,6 +158,10 @@ namespace SaaS.WebUI.AdminUI.handlers
                             zipFile.Add(iniFi.FullName, iniFi.Name);
                             zipFile.CommitUpdate();
                         }
+
+                        // publish the completed package under its final name.
+                        File.Move(tempInstallerFi.FullName, installerFi.FullName);
+                        installerFi.Refresh();
                     }
                 }
 
