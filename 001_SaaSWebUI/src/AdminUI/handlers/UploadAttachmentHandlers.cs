@@ -21,6 +21,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 			private object m_asyncState;
 			private AutoResetEvent m_completedEvent;
 			private bool m_completedSynchronously;
+			private int m_completed;
 			private AsyncCallback m_cb;
 
 			private HttpResponse m_response;
@@ -79,10 +80,14 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 			private bool CheckCompleted()
 			{
-				return (m_completedSynchronously || m_completedEvent.WaitOne(0, false));
+				return (m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0);
 			}
 			private void SetCompleted()
 			{
+				if (Interlocked.Exchange(ref m_completed, 1) != 0)
+				{
+					return;
+				}
 				m_completedEvent.Set();
 				m_cb(this);
 			}
@@ -112,7 +117,10 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 					HttpPostedFile file = httpContextExtended.Request.Files[0];
 					if (file.FileName.Length == 0) 
+					{
+						SetCompleted();
 						return; // when file empty there is no need to nothing.
+					}
 
 					if (file.ContentLength == 0)
 					{
@@ -126,7 +134,15 @@ namespace SaaS.WebUI.AdminUI.handlers
 						mimeType = "image/x-png";
 					}
 
-					Stream imageToUpload = AttachsController.ImageToStream(image, mimeType);
+					Stream imageToUpload;
+					try
+					{
+						imageToUpload = AttachsController.ImageToStream(image, mimeType);
+					}
+					finally
+					{
+						image.Dispose();
+					}
 
 					AttachmentsConfiguration attachmentsConfiguration = httpContextExtended.SessionContext.ApplicationID().GetDLAttachmentsConfiguration();
 					if (!string.IsNullOrEmpty(prevAttachmentId))
@@ -150,7 +166,10 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 						if (AttachsController.IsImageHasValidSize(imageSizeLimitKilobytes, file.InputStream))
 						{
-							imageToUpload = AttachsController.ImageToStream(AttachsController.GetThumbnail(imageWidth, imageHeight, file.InputStream), mimeType);
+							using (Image thumbnail = AttachsController.GetThumbnail(imageWidth, imageHeight, file.InputStream))
+							{
+								imageToUpload = AttachsController.ImageToStream(thumbnail, mimeType);
+							}
 						}
 						else
 						{
@@ -196,7 +215,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 					if (m_response != null)
 					{
 						m_response.Clear();
-						m_response.Write(message);
+						m_response.Write(HttpUtility.HtmlEncode(message));
 					}
 				}
 				finally
@@ -215,6 +234,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 		public void EndProcessRequest(IAsyncResult asyncResult)
 		{
+			asyncResult.AsyncWaitHandle.Close();
 		}
 
 		#endregion
@@ -314,6 +334,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 			private object m_asyncState;
 			private AutoResetEvent m_completedEvent;
 			private bool m_completedSynchronously;
+			private int m_completed;
 			private AsyncCallback m_cb;
 
 			private HttpResponse m_response;
@@ -360,7 +381,11 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 					HttpPostedFile file = httpContext.Request.Files[0];
 					if (file.FileName.Length == 0)
+					{
+						m_completedSynchronously = true;
+						SetCompleted();
 						return; // when file empty there is no need to nothing.
+					}
 
 					if (file.ContentLength == 0)
 					{
@@ -470,10 +495,14 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 			private bool CheckCompleted()
 			{
-				return (m_completedSynchronously || m_completedEvent.WaitOne(0, false));
+				return (m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0);
 			}
 			private void SetCompleted()
 			{
+				if (Interlocked.Exchange(ref m_completed, 1) != 0)
+				{
+					return;
+				}
 				m_completedEvent.Set();
 				m_cb(this);
 			}
@@ -502,6 +531,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 		public void EndProcessRequest(IAsyncResult asyncResult)
 		{
+			asyncResult.AsyncWaitHandle.Close();
 		}
 
 		#endregion
