@@ -26,7 +26,7 @@ namespace SaaS.WebUI.AdminUI.services
 	[ScriptService]
 	public class MetadataValidator : AdminUiWebService
 	{
-		private readonly ConcurrentDictionary<string, object> _tenantSyncObject = new ConcurrentDictionary<string, object>();
+		private static readonly ConcurrentDictionary<string, object> _tenantSyncObject = new ConcurrentDictionary<string, object>();
 
 		/// <summary>
 		/// Creates a new instance of the <see cref="T:MetadataValidator" /> class.
@@ -72,14 +72,26 @@ namespace SaaS.WebUI.AdminUI.services
 				new Thread(() =>
 				{
 					var validator = new Validator();
+					bool started = false;
 					try
 					{
 						validator.Cultures = LocalizationController.GetSupportedLanguagePackIds(sessionContext);
+						started = true;
 						validator.RunValidator(sessionContext, string.Empty, taskLock);
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
-
+						new LogAccess().LogError(SubSystemID.METADATA, LoggingContext.FromSessionContext(sessionContext), ex, "Error running metadata validator.");
+						if (!started)
+						{
+							try
+							{
+								SingleTaskController.TenantReleaseKey(taskLock, sessionContext);
+							}
+							catch (Exception)
+							{
+							}
+						}
 					}
 				}).Start();
 			}
