@@ -1071,7 +1071,7 @@ namespace SaaS.WebUI.AppSetup.Services
                 dynamic extraMeta = new ExpandoObject();
                 extraMeta.absolutelyRequired = false;
                 extraMeta.absolutelyReadOnly = false;
-                if (IsFieldAutofilled(rules.AutoFill, fld.FieldName))
+                if (rules != null && IsFieldAutofilled(rules.AutoFill, fld.FieldName))
                 {
                     extraMeta.persist = false;
                     extraMeta.absolutelyReadOnly = true;
@@ -1249,7 +1249,7 @@ namespace SaaS.WebUI.AppSetup.Services
                 throw new Exception("Unable to find Record Id field");
             }
 
-            updateDict.Remove(strRecId);
+            updateDict.Remove(idValueKvp.Key);
 
             var saveDataItem = new DataLayer.SaveDataItem()
             {
@@ -1473,7 +1473,7 @@ namespace SaaS.WebUI.AppSetup.Services
                         Category = fld.System ? MetaDataDefinition.Revisions.R1.FormControlCategory.Param : MetaDataDefinition.Revisions.R1.FormControlCategory.Input,
                         FieldRef = fld.FieldName,
                         Searchable = false,
-                        Editable = fld.System,
+                        Editable = !fld.System,
                         LabelPos = MetaDataDefinition.Revisions.R1.FormControlLabelPos.Top,
                         Label = fld.DisplayName,
                         Name = fld.FieldName,
@@ -1506,6 +1506,7 @@ namespace SaaS.WebUI.AppSetup.Services
             string newFormName = strValidationBoName;
             fmValidationField = null;
             MetaDataDefinition.Revisions.R1.TableMetaData newBoDef = DataLayer.Meta.Writable.Get<MetaDataDefinition.Revisions.R1.TableMetaData>(strBoName, new SessionContext(_httpContextCore));
+            bool bBoExists = newBoDef != null;
 
             if (newBoDef == null)
             {
@@ -1563,6 +1564,10 @@ namespace SaaS.WebUI.AppSetup.Services
                     CommonlySearched = true,
                     System = false
                 };
+                if (bBoExists)
+                {
+                    return BusinessObjectCtrl.SaveBusinessObject(this.SessionContext, newBoDef, new Dictionary<string, string>(), new Dictionary<string, string>(), new List<string> { JsonReadWrite.JsonObject.ObjectToJson(fmValidationField) }, newBoDef.LastModified, newBoDef.LastModified, false);
+                }
                 newBoDef.Fields.Add(strValidationFieldName, fmValidationField);
                 return BusinessObjectCtrl.CreateBusinessObject(this.SessionContext, JsonReadWrite.JsonObject.ObjectToJson(boDef), new Dictionary<string, string>(), DateTime.Now);
             }
@@ -1780,6 +1785,9 @@ namespace SaaS.WebUI.AppSetup.Services
         [WebMethod]
         public DataLayer.SaveAndActionResponse SetCounterNumber(AppSetupWizardCrudRequest requestObj)
         {
+            SessionAssert(500);
+            AdminRightsAssert();
+
             dynamic counter = requestObj.update.ContainsKey("records") ? requestObj.update["records"] : null; 
             if (counter != null && counter.ContainsKey("data") && counter["data"].GetType() == typeof(Dictionary<string, object>))
             {
