@@ -248,6 +248,10 @@ namespace SaaS.WebUI.AppSetup.Services {
                 }
 
             }
+            else
+            {
+                return new { success = false, message = "Fields not found" };
+            }
 
             return new { success = true };
         }
