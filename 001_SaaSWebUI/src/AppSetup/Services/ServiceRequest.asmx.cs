@@ -23,14 +23,17 @@ namespace SaaS.WebUI.AppSetup.Services
     [System.Web.Script.Services.ScriptService]
     public class ServiceRequest : AppWebService
     {
-        private static Microsoft.AspNetCore.Http.HttpContext _httpContextCore;
+        private Microsoft.AspNetCore.Http.HttpContext _httpContextCore;
 
         public ServiceRequest() : base() 
         {
             _httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current);
         }
 
-        public ServiceRequest(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext) { }
+        public ServiceRequest(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext)
+        {
+            _httpContextCore = httpContext;
+        }
 
         [WebMethod]
         public object GetTree()
