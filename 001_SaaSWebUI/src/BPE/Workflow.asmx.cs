@@ -46,6 +46,7 @@ namespace SaaS.WebUI.BPE
         /// <param name="httpContext">Net core Http context</param>
         public Workflow(Microsoft.AspNetCore.Http.HttpContext httpContext): base(httpContext)
         {            
+            _httpContextCore = httpContext;
         }
 
 
@@ -1182,8 +1183,9 @@ namespace SaaS.WebUI.BPE
                     insertWfEvent.Execute();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logAccess.LogError(SubSystemID.WORKFLOW_MANAGEMENT, GetLoggingContext(SessionContext.ApplicationID()), ex);
                 return false;
             }
 
