@@ -13,6 +13,7 @@ namespace SaaS.WebUI.BPE
         public const string editorPath = "/BPE";
         public const string blocksPath = "/BPE/blocks";
         private static Hashtable blockConfig = new Hashtable();
+        private static readonly object blockConfigLock = new object();
 
         public static Hashtable GetBlocks(string BOType)
         {
@@ -82,6 +83,7 @@ namespace SaaS.WebUI.BPE
             {
                 StreamReader xmlReader = File.OpenText(xmlFile);
                 string xml = xmlReader.ReadToEnd();
+                xmlReader.Close();
                 if (xml.Trim().Length < 1)
                 {
                     return null;
@@ -96,6 +98,7 @@ namespace SaaS.WebUI.BPE
                 {
                     lang += temp;
                 }
+                xmlReader.Close();
 
                 //new version support
                 string prevBlockName = string.Empty;
@@ -118,7 +121,7 @@ namespace SaaS.WebUI.BPE
                     string prevLangFile = Path.Combine(prevVersionFolder, blockName + "_language.xml");
                     if (File.Exists(prevXmlFile) && File.Exists(prevLangFile))
                     {
-                        string xml1 = File.OpenText(prevXmlFile).ReadToEnd();
+                        string xml1 = File.ReadAllText(prevXmlFile);
 
                         if (xml1.Trim().Length > 1)
                         {
@@ -268,7 +271,7 @@ namespace SaaS.WebUI.BPE
         {
             XMLBlock currentBlock = getBlockById(scenario, blockId);
 
-            if (!linkedBlocks.Contains(blockId) && !currentBlock.type.Equals("join"))
+            if (currentBlock != null && !linkedBlocks.Contains(blockId) && !currentBlock.type.Equals("join"))
             {
                 linkedBlocks.Add(blockId);
 
@@ -377,7 +380,7 @@ namespace SaaS.WebUI.BPE
             {
                 for (int i = 0; i < block.exits.exit.Length; i++)
                 {
-                    if (block.exits.exit[i].links.link != null && block.exits.exit[i].links.link.Length > 0)
+                    if (block.exits.exit[i].links != null && block.exits.exit[i].links.link != null && block.exits.exit[i].links.link.Length > 0)
                     {
                         for (int j = 0; j < block.exits.exit[i].links.link.Length; j++)
                         {
@@ -715,17 +718,20 @@ namespace SaaS.WebUI.BPE
 
             if (connfiguredScenario.blocks != null && connfiguredScenario.blocks.block != null && connfiguredScenario.blocks.block.Length > 0)
             {
-                blockConfig = WorkflowValidation.GetBlocks(connfiguredScenario.context.value);
-
-                scenarioErrors.AddRange(WorkflowValidation.ValidateStartBlock(connfiguredScenario));
-                scenarioErrors.AddRange(WorkflowValidation.checkedLinkage(connfiguredScenario));
-                scenarioErrors.AddRange(WorkflowValidation.checkJoin(connfiguredScenario));
-                scenarioErrors.AddRange(WorkflowValidation.checkLoops(connfiguredScenario));
-
-                for (int i = 0; i < connfiguredScenario.blocks.block.Length; i++)
+                lock (blockConfigLock)
                 {
-                    scenarioErrors.AddRange(WorkflowValidation.ValidateBlock(connfiguredScenario.blocks.block[i], connfiguredScenario.context.value, conn));
-                    scenarioErrors.AddRange(WorkflowValidation.ValidateBlockExits(connfiguredScenario.blocks.block[i], connfiguredScenario));
+                    blockConfig = WorkflowValidation.GetBlocks(connfiguredScenario.context.value);
+
+                    scenarioErrors.AddRange(WorkflowValidation.ValidateStartBlock(connfiguredScenario));
+                    scenarioErrors.AddRange(WorkflowValidation.checkedLinkage(connfiguredScenario));
+                    scenarioErrors.AddRange(WorkflowValidation.checkJoin(connfiguredScenario));
+                    scenarioErrors.AddRange(WorkflowValidation.checkLoops(connfiguredScenario));
+
+                    for (int i = 0; i < connfiguredScenario.blocks.block.Length; i++)
+                    {
+                        scenarioErrors.AddRange(WorkflowValidation.ValidateBlock(connfiguredScenario.blocks.block[i], connfiguredScenario.context.value, conn));
+                        scenarioErrors.AddRange(WorkflowValidation.ValidateBlockExits(connfiguredScenario.blocks.block[i], connfiguredScenario));
+                    }
                 }
             }
             else
