@@ -326,7 +326,7 @@ namespace SaaS.WebUI.BusinessValueDashboard
             catch (Exception e)
             {
                 errors.AddError(e.Message);
-                return string.Empty;
+                throw;
             }
         }
 
