@@ -173,11 +173,16 @@ namespace SaaS.WebUI.CIMap
         /// </summary>
         [WebMethod(Description = "Get CITree Implementation")]
         public List<TreeNode> GetCITreeImpl(string rootCIId, int LimitLevels, string Direction) {
+            return GetCITreeImpl(rootCIId, LimitLevels, Direction, new HashSet<string>());
+        }
+
+        private List<TreeNode> GetCITreeImpl(string rootCIId, int LimitLevels, string Direction, HashSet<string> ancestors) {
             if (LimitLevels <= 0) {
                 return null;
             }
 
             List<TreeNode> nodeList = new List<TreeNode>();
+            ancestors.Add(rootCIId);
 
             this.SessionAssert(500);
             List<ObjectIDLinkIDName> nextLevelList;
@@ -202,10 +207,11 @@ namespace SaaS.WebUI.CIMap
                         problemCount = item.ProblemCount,
                         subtype = item.AdditionalFields[3] != null ? item.AdditionalFields[3].ToString() : ""
                     },
-                    children = GetCITreeImpl(item.ObjectID, LimitLevels - 1, Direction)
+                    children = ancestors.Contains(item.ObjectID) ? null : GetCITreeImpl(item.ObjectID, LimitLevels - 1, Direction, ancestors)
                 });
             }
 
+            ancestors.Remove(rootCIId);
             return nodeList;
         }
         /// <summary>
