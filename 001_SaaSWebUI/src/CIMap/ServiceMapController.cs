@@ -59,9 +59,10 @@ namespace SaaS.WebUI.CIMap {
             string ret = "";
             if (File.Exists(path)) {
                 string input = "";
-                StreamReader sr = File.OpenText(path);
-                while ((input = sr.ReadLine()) != null) {
-                    ret += input;
+                using (StreamReader sr = File.OpenText(path)) {
+                    while ((input = sr.ReadLine()) != null) {
+                        ret += input;
+                    }
                 }
             }
             return ret;
