@@ -11,6 +11,10 @@ namespace SaaS.WebUI.Cache.Extensions
             {
                 rule.ItemType.Value.ToCacheControlItemType();
             }
+            if (rule.ItemType == null)
+            {
+                return new HeatCacheResetRule(rule.TenantId);
+            }
             return new HeatCacheResetRule(
                 rule.TenantId,
                 rule.ItemType.Value.ToCacheControlItemType());
