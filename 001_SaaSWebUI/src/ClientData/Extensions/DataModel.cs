@@ -28,9 +28,9 @@ namespace SaaS.WebUI.ClientData.Extensions
 
                     foreach (var o in dataObject2.Values)
                     {
-                        if (dataObject.PureValues.ContainsKey(o.Key) == false)
+                        if (dataObject.Values.ContainsKey(o.Key) == false)
                         {
-                            dataObject.PureValues.Add(o.Key, o.Value);
+                            dataObject.Values.Add(o.Key, o.Value);
                         }
                     }
                 }
