@@ -116,7 +116,7 @@ namespace SaaS.WebUI.ClientData.Extensions
                             {
                                 Index = gridData.Columns.FindIndex(delegate(GridData2.ColumnDef def)
                                     {
-                                        return def.Field == field;
+                                        return def == column;
                                     }),
                                 FieldNameRef = fieldMeta.FieldName,
                                 Header = column.Header,
