@@ -67,14 +67,14 @@ namespace SaaS.WebUI.ConfigServices
                 HeatCacheController.Cache.TryGetValue<string>(cacheKey, out tenantState);
                 if (string.IsNullOrEmpty(tenantState))
                 {
-                    tenantState = configServiceAPI.GetTenantFeatureStates(SessionContext.ApplicationID()).FirstOrDefault(x => x.FeatureName == featureName).state.ToString();
+                    tenantState = configServiceAPI.GetTenantFeatureStates(SessionContext.ApplicationID()).FirstOrDefault(x => x.FeatureName == featureName)?.state.ToString() ?? string.Empty;
                     HeatCacheController.Cache.Insert<string>(cacheKey, tenantState, timeSpan);
                 }
                 return tenantState;
             }
 
-            var state = configServiceAPI.GetTenantFeatureStates(SessionContext.ApplicationID()).FirstOrDefault(x => x.FeatureName == featureName).state;
-            return state.ToString();
+            var state = configServiceAPI.GetTenantFeatureStates(SessionContext.ApplicationID()).FirstOrDefault(x => x.FeatureName == featureName)?.state;
+            return state?.ToString() ?? string.Empty;
         }
         #endregion
     }
