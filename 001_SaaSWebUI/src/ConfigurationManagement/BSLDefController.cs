@@ -63,7 +63,7 @@ namespace SaaS.WebUI.ConfigurationManagement
             string emptyValue = S._S("CI Components");
             BSLItemDefs = items.ToList();
             BSLItemDef empty = new BSLItemDef { RecId = "", DisplayName = emptyValue, TableName = "", TableRef = "", BSLFieldsDef = new List<BSLFieldDef>(), BSLRelationsDef = new List<BSLRelationshipDef>() };
-            if(BSLItemDefs.Count > 0)
+            if(BSLItemDefs.Exists(item => item.TableName == "FRS_CIComponent"))
             {
                 BSLItemDefs.Insert(BSLItemDefs.IndexOf(BSLItemDefs.Find(item => item.TableName == "FRS_CIComponent")), empty);
             }
