@@ -260,6 +260,7 @@ namespace SaaS.WebUI.Controllers
 
         private static void BlockConcurrentDataConversionIfAny(string tableRef, ISessionContext sessionContext)
         {
+            lock (_tenantSyncObject.GetOrAdd(sessionContext.ApplicationID(), k => new Object()))
             using (var connection = new Connection(sessionContext))
             {
                 var dataConversionsList = GetDataConversionsList(connection).ToList();
@@ -275,6 +276,7 @@ namespace SaaS.WebUI.Controllers
 
         private static void RemoveBusinessObjectFromDataConversionsList(string tableRef, ISessionContext sessionContext)
         {
+            lock (_tenantSyncObject.GetOrAdd(sessionContext.ApplicationID(), k => new Object()))
             using (var connection = new Connection(sessionContext))
             {
                 var dataConversionsList = GetDataConversionsList(connection).ToList();
