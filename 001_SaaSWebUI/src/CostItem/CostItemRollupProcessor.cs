@@ -79,7 +79,6 @@ namespace SaaS.WebUI.src.CostItem
             {
                 ApplyNodeRollUp(item.Key, visitedNodes, node.CreateRollupTransactions(item.Value)); // Pass copy of holder
                 item.Key.SetRolledupFlagOnTrans(true);
-                item.Key.UpdateCount++;
             }
             visitedNodes.Pop(); // Pop current node from to move sibling
             node.SetRolledupFlagOnTrans(true);
