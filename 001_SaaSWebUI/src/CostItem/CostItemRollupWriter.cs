@@ -64,6 +64,7 @@ namespace SaaS.WebUI.src.CostItem
                 {
                     Log("EXCEPTION: " + ex.Message + Environment.NewLine + ex.StackTrace, null, sessionContext, connection);
                 }
+                return false;
             }
             return true;
         }
