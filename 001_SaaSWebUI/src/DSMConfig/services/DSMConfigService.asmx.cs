@@ -80,6 +80,7 @@ namespace SaaS.WebUI.DSMConfig.services
                         {
                             actionResult.Status = "Failed";
                             actionResult.Message = httpres.StatusDescription + " " + httpres.StatusCode.ToString();
+                            httpres.Close();
                         }
                     }
                     catch (Exception ex)
@@ -706,7 +707,7 @@ namespace SaaS.WebUI.DSMConfig.services
                         Date = (DateTime)(r.tf[GetQFN(DSMConst.LastModDateTime)]),
                         Action = (string)r.tf[GetQFN(DSMConst.RequestTypeField)],
                         Event = r.tf[GetQFN(DSMConst.RequestDetailsField)].GetString(),
-                        Message = "ResponseDetails:" + r.tf[GetQFN(DSMConst.RequestDetailsField)].GetString() + " Exception: " + r.tf[GetQFN(DSMConst.ExceptionMessageField)].GetString(),
+                        Message = "ResponseDetails:" + r.tf[GetQFN(DSMConst.ResponseDetailsField)].GetString() + " Exception: " + r.tf[GetQFN(DSMConst.ExceptionMessageField)].GetString(),
                         Status = r.tf[GetQFN(DSMConst.DSMStatusField)].GetString()
                     };
                     break;
