@@ -186,9 +186,9 @@ namespace SaaS.WebUI.Dashboard
             return xmlDef;
         }
 
-        private static SearchDefinition GetSearchDefinition(string dashboardXml, ISessionContext sessionContext)
+        private static SearchDefinition GetSearchDefinition(string dashboardXml, string itemId, ISessionContext sessionContext)
         {
-            XElement iconConfig = XElement.Parse(dashboardXml).Element("Items").Elements("Item").Single(el => el.Attribute("Id").Value == "S1").Element("advRule");
+            XElement iconConfig = XElement.Parse(dashboardXml).Element("Items").Elements("Item").Single(el => el.Attribute("Id").Value == itemId).Element("advRule");
             if (iconConfig == null)
             {
                 return null;
@@ -429,8 +429,8 @@ namespace SaaS.WebUI.Dashboard
                              {
                                  OrderByField orderFld = new OrderByField()
                                  {
-                                     Name = nameAttr.Value,
-                                     Alias = aliasAttr.Value
+                                     Name = nameAttr?.Value ?? aliasAttr.Value,
+                                     Alias = aliasAttr?.Value ?? nameAttr.Value
                                  };
                                  var directionAttr = f.Attribute("Direction");
                                  if (directionAttr != null)
@@ -661,7 +661,7 @@ namespace SaaS.WebUI.Dashboard
             }
             else if (savedSearchId != null)
             {
-                var search = GetSearchDefinition(dashboardXml, sessionContext);
+                var search = GetSearchDefinition(dashboardXml, itemId, sessionContext);
                 if (search != null)
                 {
                     var serial = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -861,7 +861,7 @@ namespace SaaS.WebUI.Dashboard
                         }
 
                         IOrderedEnumerable<CalculatedResult> orderedCalcResult = null;
-                        if (!queryDataExt.OrderBy[0].Alias.Equals("value", StringComparison.InvariantCultureIgnoreCase))
+                        if (queryDataExt.OrderBy.Count > 0 && !queryDataExt.OrderBy[0].Alias.Equals("value", StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (queryDataExt.OrderBy[0].Direction == "DESC") { orderedCalcResult = calculatedResults.OrderByDescending(k => k.Key1); }
                             else { orderedCalcResult = calculatedResults.OrderBy(k => k.Key1); }
@@ -918,7 +918,7 @@ namespace SaaS.WebUI.Dashboard
                         }
 
                         IOrderedEnumerable<KeyValuePair<string, decimal>> orderedResult = null;
-                        if (queryDataExt.OrderBy[0].Alias.Equals("value", StringComparison.InvariantCultureIgnoreCase))
+                        if (queryDataExt.OrderBy.Count > 0 && queryDataExt.OrderBy[0].Alias.Equals("value", StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (queryDataExt.OrderBy[0].Direction.Equals("desc", StringComparison.InvariantCultureIgnoreCase))
                             {
@@ -938,8 +938,12 @@ namespace SaaS.WebUI.Dashboard
                         {
                             string hvalue = key.Key;
                             string key1 = string.IsNullOrEmpty(hvalue) ? " " : hvalue;
-                            JSObject jchd = new JSObject();
-                            dic.Add(key1, jchd);
+                            JSObject jchd;
+                            if (!dic.TryGetValue(key1, out jchd))
+                            {
+                                jchd = new JSObject();
+                                dic.Add(key1, jchd);
+                            }
                             foreach (string key2 in finalResult[hvalue].Keys)
                             {
                                 jchd[id1 + "_" + key2] = ConvertToString(finalResult[hvalue][key2]);
@@ -970,7 +974,7 @@ namespace SaaS.WebUI.Dashboard
 
         private static string AddFields(object a, ObjectDataValue b)
         {
-            return (Convert.ToInt32(a) + Convert.ToInt32(b.GetValue())).ToString();
+            return ConvertToString(Convert.ToDecimal(a, CultureInfo.InvariantCulture) + Convert.ToDecimal(b.GetValue(), CultureInfo.InvariantCulture));
 
         }
 
@@ -1045,7 +1049,7 @@ namespace SaaS.WebUI.Dashboard
             var title = r.tf["dp.Name"].GetString();
             if (fields != null && fields.Count > 0)
             {
-                var fld = fields.Find(s => s.ObjectName == r.tf["dp.RecId"].GetString());
+                var fld = fields.Find(s => s.ObjectName == r.tf["dp.RecId"].GetString() && s.PropertyName == "Name");
                 if (fld != null && !String.IsNullOrEmpty(fld.ForeignValue))
                 {
                     title = fld.ForeignValue;
@@ -1437,10 +1441,11 @@ namespace SaaS.WebUI.Dashboard
 
                 foreach (var subPropName in subPropNames)
                 {
-                    propNameParts[namePartIndex] = subPropName;
+                    var subPath = (string[])propNameParts.Clone();
+                    subPath[namePartIndex] = subPropName;
                     flagResults.Add(EncodeHtmlInJsonPropertyInternal(
                         rootDict,
-                        propNameParts,
+                        subPath,
                         namePartIndex,
                         usePartiallyNamedJsonProperty));
                 }
