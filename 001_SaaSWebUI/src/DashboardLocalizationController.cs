@@ -242,13 +242,10 @@ namespace SaaS.WebUI
             bool doAdminLocalize = DoAdminLocalize(context);
             if (doAdminLocalize)
             {
-                if (type == DashboardPartType.dashboardobjectgrid.ToString() ||
+                doAdminLocalize = type == DashboardPartType.dashboardobjectgrid.ToString() ||
                      type == DashboardPartType.dashboardmspgridpart.ToString() ||
                      type == DashboardPartType.dashboardcommandlist.ToString() ||
-                     type == "dashboardpanel")
-                {
-                    doAdminLocalize = true;
-                }
+                     type == "dashboardpanel";
             }
             return doAdminLocalize;
         }
