@@ -350,7 +350,7 @@ namespace DataLayer
                 p.Direction = ParameterDirection.Input;
                 p.Value = id;
                 cmd.Parameters.Add(p);
-                var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess);
+                using (var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
                 while (reader.Read())
                 {
                     list.Add(new History(reader.GetInt32(0),
@@ -385,7 +385,7 @@ namespace DataLayer
                 cmd.CommandText = "SELECT TABLE_NAME, TABLE_TYPE " +
                     "FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = 'dbo'";
                 cmd.CommandType = CommandType.Text;
-                var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess);
+                using (var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
                 while (reader.Read())
                 {
                     var name = reader.GetString(0);
@@ -406,7 +406,7 @@ namespace DataLayer
             {
                 cmd.CommandText = "SELECT DesignerName FROM dbo.frs_def_tables";
                 cmd.CommandType = CommandType.Text;
-                var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess);
+                using (var reader = cmd.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
                 while (reader.Read())
                 {
                     _DesignerNames[reader.GetString(0)] = true;
