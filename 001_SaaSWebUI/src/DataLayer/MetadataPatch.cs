@@ -287,7 +287,7 @@ namespace DataLayer
                         break;
 
                     case "RebuildMetaDataIndex":
-                        ApplyFix_RebuildMetaDataIndex(sessionContext, false);
+                        ApplyFix_RebuildMetaDataIndex(sessionContext, ignoreMRIErrors);
                         reportWarningToReleaseTool = false;
                         break;
 
@@ -743,6 +743,11 @@ namespace DataLayer
                         continue;
                     }
                     sqlBuilder.Append(line).Append(" ");
+                }
+                string lastCmd = sqlBuilder.ToString();
+                if (!string.IsNullOrEmpty(lastCmd))
+                {
+                    sqlList.Add(lastCmd);
                 }
             }
             return sqlList;
@@ -1299,7 +1304,8 @@ namespace DataLayer
                 XElement groupEl = updatesEl.Element(name);
                 if (groupEl != null && name == "BusinessObjects")
                 {
-                    SetAdditionalDataToSessionContext((SaaS.WebUI.SessionContext)sessionContext, groupEl, name);
+                    if (isWebUiSessionContext)
+                        SetAdditionalDataToSessionContext((SaaS.WebUI.SessionContext)sessionContext, groupEl, name);
 
                     Tuple<List<XElement>, List<XElement>> groupElements = OrderBusinessObjects(groupEl);
 
@@ -1561,7 +1567,7 @@ namespace DataLayer
                 else
                 {
                     patchMod = DateTime.Now;
-                    patchModTimeZoneInfo = TimeZoneInfo.Utc;
+                    patchModTimeZoneInfo = TimeZoneInfo.Local;
                 }
             }
 
@@ -2127,7 +2133,7 @@ namespace DataLayer
                 updater.ValidatorSqlSchemaState = sqlSchemaObject;
                 if (mdType == MetadataType.QuickActionDefinition)
                 {
-                    updater.Delete(d.MetadataType(), d.Name + "/" + d.Id());
+                    transactionalResult.AddRange(updater.Delete(d.MetadataType(), d.Name + "/" + d.Id()));
                 }
                 else if (mdType == MetadataType.BusinessObjectField)
                 {
