@@ -262,7 +262,7 @@ namespace DataLayer.MetadataPatches
 			try
 			{
 				RelatedFieldReference relatedFieldReference;
-				while (RelatedFieldReference.Parse(otherTableMeta, finalFieldName, out relatedFieldReference, sessionContext))
+				while (RelatedFieldReference.Parse(finalTable, finalFieldName, out relatedFieldReference, sessionContext))
 				{
 					var nextTable = Meta.Readonly.Get<ITableMetaData>(relatedFieldReference.TableRef, sessionContext, connection);
 					if (nextTable == null)
@@ -294,7 +294,7 @@ namespace DataLayer.MetadataPatches
 					{
 						var validationTable = Meta.Readonly.Get<ITableMetaData>(listDefinition.TableRef, sessionContext, connection);
 						IFieldMetaData fm;
-						if (validationTable.Fields.TryGetValue(FieldRefOrigin.ToThisRecord(listDefinition.DisplayValue.FieldRef), out fm))
+						if (validationTable != null && validationTable.Fields.TryGetValue(FieldRefOrigin.ToThisRecord(listDefinition.DisplayValue.FieldRef), out fm))
 						{
 							// If the field is localizable, it doesn't need a :language qualifier,
 							// because during the grid loading source values are replaced with the localized strings.
