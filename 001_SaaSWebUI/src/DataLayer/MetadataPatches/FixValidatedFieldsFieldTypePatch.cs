@@ -48,10 +48,11 @@ namespace DataLayer.MetadataPatches
                                 {
                                     if (baseTableMeta.ValidatedFields.ContainsKey(validatedFieldName))
                                     {
-                                        isBaseMetaUpdated = UpdateFieldType(baseTableMeta, baseFieldMeta);
-                                        if (isBaseMetaUpdated)
+                                        bool isBaseFieldUpdated = UpdateFieldType(baseTableMeta, baseFieldMeta);
+                                        isBaseMetaUpdated |= isBaseFieldUpdated;
+                                        if (isBaseFieldUpdated)
                                         {
-                                            isMetaUpdated = UpdateFieldType(tableMeta, validatedFieldMeta);
+                                            isMetaUpdated |= UpdateFieldType(tableMeta, validatedFieldMeta);
                                         }
                                         else
                                         {
@@ -65,7 +66,7 @@ namespace DataLayer.MetadataPatches
                                 }
                                 else
                                 {
-                                    isMetaUpdated = UpdateFieldType(tableMeta, validatedFieldMeta);
+                                    isMetaUpdated |= UpdateFieldType(tableMeta, validatedFieldMeta);
                                 }
                             }
                         }
