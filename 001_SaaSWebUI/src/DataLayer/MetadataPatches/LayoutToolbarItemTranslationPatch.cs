@@ -144,7 +144,7 @@ namespace DataLayer.MetadataPatches
                     command.CommandType = CommandType.Text;
                     int attempts = 0;
                     string errorCreateCopyTranslationTableMessages = string.Empty;
-                    while (attempts < MAX_CREATE_BACKUPTABLE_ATTEMPTS)
+                    while (applyChanges && attempts < MAX_CREATE_BACKUPTABLE_ATTEMPTS)
                     {
                         try
                         {
@@ -174,12 +174,18 @@ namespace DataLayer.MetadataPatches
                     var cmdDropSP = connection.CreateCommand();
                     cmdDropSP.CommandText = DELETE_TRANSLATIONS_SP;
                     cmdDropSP.CommandType = CommandType.Text;
-                    cmdDropSP.ExecuteNonQuery();
+                    if (applyChanges)
+                    {
+                        cmdDropSP.ExecuteNonQuery();
+                    }
 
                     var cmdCreateSP = connection.CreateCommand();
                     cmdCreateSP.CommandText = string.Format(UPDATE_TRANSLATIONS_SP, languagePacks.Count());
                     cmdCreateSP.CommandType = CommandType.Text;
-                    cmdCreateSP.ExecuteNonQuery();
+                    if (applyChanges)
+                    {
+                        cmdCreateSP.ExecuteNonQuery();
+                    }
 
                     #endregion
 
@@ -216,7 +222,10 @@ namespace DataLayer.MetadataPatches
 
                     #region Drop Stored Procedures
 
-                    cmdDropSP.ExecuteNonQuery();
+                    if (applyChanges)
+                    {
+                        cmdDropSP.ExecuteNonQuery();
+                    }
 
                     #endregion
                 }
