@@ -63,6 +63,7 @@ public static class SchemaSynchronizationHelper
         foreach (var insertedDefinition in insertedDefinitions)
         {
             using var connection = new Connection(sessionContext);
+            var errorCount = ddlResult.Errors.Count();
 
             try
             {
@@ -93,7 +94,7 @@ public static class SchemaSynchronizationHelper
             {
                 if (enabled)
                 {
-                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, !ddlResult.Errors.Any());
+                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, ddlResult.Errors.Count() == errorCount);
                 }
             }
         }
@@ -101,6 +102,7 @@ public static class SchemaSynchronizationHelper
         foreach (var insertedAuditDefinition in insertedAuditDefinitions)
         {
             using var connection = new Connection(sessionContext);
+            var errorCount = ddlResult.Errors.Count();
 
             try
             {
@@ -126,7 +128,7 @@ public static class SchemaSynchronizationHelper
             {
                 if (enabled)
                 {
-                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, !ddlResult.Errors.Any());
+                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, ddlResult.Errors.Count() == errorCount);
                 }
             }
         }
@@ -141,6 +143,7 @@ public static class SchemaSynchronizationHelper
             {
                 DdlController.BeginTracking(connection, patchSqlSchemaObjectState);
             }
+            var errorCount = ddlResult.Errors.Count();
             try
             {
                 SaaS.WebUI.AdminUI.Controllers.BoMetadataController boMetadataController = new(sessionContext, connection, false);
@@ -158,7 +161,7 @@ public static class SchemaSynchronizationHelper
             {
                 if (enabled)
                 {
-                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, !ddlResult.Errors.Any());
+                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, ddlResult.Errors.Count() == errorCount);
                 }
             }
         }
@@ -284,6 +287,7 @@ public static class SchemaSynchronizationHelper
             {
                 DdlController.BeginTracking(connection, patchSqlSchemaObjectState);
             }
+            var errorCount = ddlResult.Errors.Count();
             try
             {
                 //changes for issue DEF518326.
@@ -363,7 +367,7 @@ public static class SchemaSynchronizationHelper
             {
                 if (enabled)
                 {
-                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, !ddlResult.Errors.Any());
+                    patchSqlSchemaObjectState = DdlController.EndTracking(connection, ddlResult.Errors.Count() == errorCount);
                 }
             }
         }
