@@ -183,7 +183,10 @@ namespace DataLayer.Security.Sso
                         parent = uri2;
                         child = uri1;
                     }
-                    return parent.AbsolutePath.ToLowerInvariant().StartsWith(child.AbsolutePath.ToLowerInvariant());
+                    bool hostsRelated = EqualCI(uri1.DnsSafeHost, uri2.DnsSafeHost)
+                        || uri1.DnsSafeHost.EndsWith("." + uri2.DnsSafeHost, StringComparison.OrdinalIgnoreCase)
+                        || uri2.DnsSafeHost.EndsWith("." + uri1.DnsSafeHost, StringComparison.OrdinalIgnoreCase);
+                    return hostsRelated && parent.AbsolutePath.ToLowerInvariant().StartsWith(child.AbsolutePath.ToLowerInvariant());
                 }
                 return result;
             }
