@@ -633,7 +633,8 @@ namespace DataLayer
                 string invalidObject = "Invalid object name";
                 if (errorMessage.StartsWith(invalidObject))
                 {
-                    tableName = errorMessage.Replace(invalidObject, "").Replace("'", "").Replace(".", "").Trim();
+                    tableName = errorMessage.Replace(invalidObject, "").Replace("'", "").Trim().TrimEnd('.');
+                    tableName = tableName.Substring(tableName.LastIndexOf('.') + 1).Trim();
                 }
             }
 
