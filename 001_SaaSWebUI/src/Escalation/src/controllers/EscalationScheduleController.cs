@@ -449,7 +449,7 @@ namespace SaaS.WebUI.Escalation.src.controllers
                     {
                         if (result.InheritLevels == true || result.IsActive == false)
                         {
-                            result = GetParentSchedule(result);
+                            result = GetParentSchedule(new EscalationScheduleEntity() { InheritLevels = true, ParentId = result.ParentId });
                         }
                     }
                 }
