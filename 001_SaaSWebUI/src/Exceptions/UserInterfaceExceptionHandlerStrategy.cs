@@ -88,7 +88,7 @@ namespace SaaS.WebUI.Exceptions
                     saasExData.IsUIReady = true;
                     exData.Message = this.DisplayInternalExceptionMessage() || _httpContext.Request.IsLocal ?
                         // allow detailed display when configured or when it is local request
-                        S._S("Unhandled exception: {0}", saasExData.InternalMessage) :
+                        S._S("Unhandled exception: {0}", HttpUtility.HtmlEncode(saasExData.InternalMessage)) :
                         S._S("Unhandled exception.");
                 }
             }
