@@ -36,8 +36,15 @@ namespace SaaS.WebUI.Extensions
 
         private static HttpAuthRawData ParseBasicAuthHeader(string authValue)
         {
-            authValue = Encoding.UTF8.GetString(System.Convert.FromBase64String(authValue));
-            var splittedAuthValue = authValue.Split(':');
+            try
+            {
+                authValue = Encoding.UTF8.GetString(System.Convert.FromBase64String(authValue));
+            }
+            catch (FormatException)
+            {
+                return new HttpAuthRawData { Status = HttpAuthRawStatus.InvalidAuthHeader };
+            }
+            var splittedAuthValue = authValue.Split(new[] { ':' }, 2);
 
             return new HttpAuthRawData
             {
@@ -89,7 +96,7 @@ namespace SaaS.WebUI.Extensions
             if (loginIsOk)
             {
                 status = SessionKeyStringExtensions.ValidateSession(tenantDbAuth.SessionKey, out roles, out si, out sessionContext);
-                LogLogin(sessionContext, true);
+                LogLogin(sessionContext ?? new SessionContext(SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current)), status == HttpAuthStatus.Ok);
             }
             else
             {
@@ -169,7 +176,10 @@ namespace SaaS.WebUI.Extensions
                         status = HttpAuthStatus.InvalidRole;
                     }
                 }
-                LogLogin(sessionContext, true);
+                if (status != HttpAuthStatus.Ok)
+                {
+                    LogLogin(sessionContext ?? new SessionContext(context), false);
+                }
             }
             else
             {
@@ -287,7 +297,7 @@ namespace SaaS.WebUI.Extensions
             if (status == HttpAuthStatus.Ok)
             {
                 status = SessionKeyStringExtensions.ValidateSession(tenantDbAuth.SessionKey, out roles, out si, out sessionContext);
-                LogLogin(sessionContext, true);
+                LogLogin(sessionContext ?? new SessionContext(context), status == HttpAuthStatus.Ok);
             }
             else
             {
