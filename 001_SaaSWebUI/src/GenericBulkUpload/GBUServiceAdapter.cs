@@ -272,7 +272,7 @@ namespace SaaS.WebUI.GenericBulkUpload
 			{
 				bool allMatched = true;
 				var fieldValues = objects[j][0].FieldValues;
-				foreach( KeyValuePair<string, GBU.UniqueKeyContainer> uk in uniqueKey )
+				foreach( KeyValuePair<string, GBU.UniqueKeyContainer> uk in uniqueKey.Where(k => k.Value.CaseSensitive) )
 				{
 					if( string.Compare(
 						fieldValues
