@@ -198,6 +198,16 @@ namespace SaaS.WebUI.GenericBulkUpload
             }
         }
 
+        private static string CsvEscape(object value)
+        {
+            string s = value == null ? string.Empty : value.ToString();
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
+            {
+                return "\"" + s.Replace("\"", "\"\"") + "\"";
+            }
+            return s;
+        }
+
         private void CreateErrorsAttachment(string recId)
         {
             using (StringWriter sw = new StringWriter())
@@ -215,10 +225,10 @@ namespace SaaS.WebUI.GenericBulkUpload
                         headerWasWriten = true;
                     }
                     sw.Write(Environment.NewLine);
-                    sw.Write(obj.Key); sw.Write(",");
+                    sw.Write(CsvEscape(obj.Key.Message)); sw.Write(",");
                     foreach (var value in obj.Value.Fields.Values)
                     {
-                        sw.Write(value); sw.Write(",");
+                        sw.Write(CsvEscape(value)); sw.Write(",");
                     }
                 }
                 using (MemoryStream ms = new MemoryStream())
