@@ -182,7 +182,7 @@ namespace SaaS.WebUI
 						request.ServerVariables["HTTPS"] = "on";
 					}
 
-					if (request.CurrentExecutionFilePathExtension == ".asmx" && url.Query == "?wsdl" && !request.Path.Contains("MetadataValidator"))
+					if (string.Equals(request.CurrentExecutionFilePathExtension, ".asmx", StringComparison.OrdinalIgnoreCase) && url.Query.TrimStart('?').Split('&').Any(p => p.Split('=')[0].Equals("wsdl", StringComparison.OrdinalIgnoreCase)) && !request.Path.Contains("MetadataValidator"))
 					{
 						// Check is required when external hosted application tries to access non-service endpoint
 						var ipAddress = ServiceAPICommon.GetIpValue(request).Trim();
@@ -477,7 +477,7 @@ namespace SaaS.WebUI
 			var httpMax = long.MaxValue;
 
 			// MaxAllowedContentLengthBytes unsupported on IIS6
-			if (serverSoftware.Equals("Microsoft-IIS/7.0") || serverSoftware.Equals("Microsoft-IIS/7.5"))
+			if (serverSoftware.StartsWith("Microsoft-IIS/") && Version.TryParse(serverSoftware.Substring("Microsoft-IIS/".Length), out var iisVersion) && iisVersion.Major >= 7)
 			{
 				iisMax = GetMaxFromServer();
 			}
@@ -501,6 +501,7 @@ namespace SaaS.WebUI
 			if (Connection.IsCurrentThreadHasOpenTransaction())
 			{
 				_logger.LogError(null, SubSystemID.AppServer_103, LoggingContext.FromParameters(LogAccess.SystemLoggingAppName), new Exception("Cache reset notification called with open database transaction. So returning back"));
+				return;
 			}
 			else if (!keys.Any())
 			{
@@ -549,7 +550,7 @@ namespace SaaS.WebUI
 		/// </summary>
 		public static void ResetRuntimeCacheByRule(IEnumerable<HeatCacheResetRule> rules)
 		{
-			_logger.LogDebug(SubSystemID.AppServer_103, LoggingContext.FromParameters(LogAccess.SystemLoggingAppName), "Notifying " + String.Join(",", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", new string[] { rules.ToString() }) + ".");
+			_logger.LogDebug(SubSystemID.AppServer_103, LoggingContext.FromParameters(LogAccess.SystemLoggingAppName), "Notifying " + String.Join(",", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", rules.Select(r => JsonSerializer.Instance.Serialize(r))) + ".");
 			if (Connection.IsCurrentThreadHasOpenTransaction())
 			{
 				_logger.LogError(null, SubSystemID.AppServer_103, LoggingContext.FromParameters(LogAccess.SystemLoggingAppName), new Exception("Cache reset notification called with open database transaction."));
@@ -563,7 +564,7 @@ namespace SaaS.WebUI
 			var httpContext = ContextConverter.Convert(HttpContext.Current);
 			if (httpContext != null)
 			{
-				_logger.LogDebug(SubSystemID.AppServer_103, LoggingContext.FromHttpContext(httpContext), "Notifying " + String.Join(", ", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", new string[] { rules.ToString() }) + ".");
+				_logger.LogDebug(SubSystemID.AppServer_103, LoggingContext.FromHttpContext(httpContext), "Notifying " + String.Join(", ", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", rules.Select(r => JsonSerializer.Instance.Serialize(r))) + ".");
 				applicationId = httpContext.Items[ContextConst.ApplicationId] as string ?? "";
 			}
 
@@ -594,7 +595,7 @@ namespace SaaS.WebUI
 					EmptyActionDescription = new EmptyActionDescription(),
 					ThrottlingContainer = NotifyCacheResetNotificationOutboundThrottlingContainer.Instance,
 					UseHttpsForAppServerCommunication = UseHttpsForAppServerCommunication,
-					FinalLogMessage = "Notifying " + String.Join(",", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", new string[] { rules.ToString() }) + ".",
+					FinalLogMessage = "Notifying " + String.Join(",", ServersToNotify) + " to reset cache keys by rules with the start patterns " + String.Join(",", rules.Select(r => JsonSerializer.Instance.Serialize(r))) + ".",
 
 					// Business Logic
 					ActionStrategiesFactory = new ResetRuntimeCacheActionStrategiesFactory(NotifyCacheResetNotificationOutboundThrottlingContainer.Instance.ThrottlingConfiguration),
