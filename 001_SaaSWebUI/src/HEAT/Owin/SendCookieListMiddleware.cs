@@ -66,7 +66,7 @@ namespace HEAT.Owin
                     {
                         Path = cookie.Path,
                         Domain = cookie.Domain,
-                        Expires = cookie.Expires,
+                        Expires = cookie.Expires == DateTime.MinValue ? (DateTime?)null : cookie.Expires,
                         HttpOnly = cookie.HttpOnly,
                         Secure = cookie.Secure || SaaS.WebUI.Global.SecureCookies
                     };
@@ -91,7 +91,7 @@ namespace HEAT.Owin
             bool hasValue = options.Expires.HasValue;
             response.Headers.AppendValues("Set-Cookie", new string[]
             {
-                Uri.EscapeDataString(key) + "=" + (value ?? string.Empty) + (!flag ? null : "; domain=") + (!flag ? null : options.Domain) + (!flag2 ? null : "; path=") + (!flag2 ? null : options.Path) + (!hasValue ? null : "; expires=") + (!hasValue ? null : options.Expires.Value.ToString("ddd, dd-MMM-yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + "GMT") + (!options.Secure ? null : "; secure") + (!options.HttpOnly ? null : "; HttpOnly")
+                Uri.EscapeDataString(key) + "=" + (value ?? string.Empty) + (!flag ? null : "; domain=") + (!flag ? null : options.Domain) + (!flag2 ? null : "; path=") + (!flag2 ? null : options.Path) + (!hasValue ? null : "; expires=") + (!hasValue ? null : options.Expires.Value.ToUniversalTime().ToString("ddd, dd-MMM-yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + "GMT") + (!options.Secure ? null : "; secure") + (!options.HttpOnly ? null : "; HttpOnly")
             });
         }
     }
