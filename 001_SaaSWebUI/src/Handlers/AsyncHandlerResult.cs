@@ -43,6 +43,7 @@ namespace SaaS.WebUI.Handlers
         AsyncHandlerResultImpl m_impl;
         object m_asyncState;
         AutoResetEvent m_completedEvent;
+        int m_completed;
         protected bool m_completedSynchronously;
         AsyncCallback m_cb;
         protected HttpResponse m_response;
@@ -92,11 +93,15 @@ namespace SaaS.WebUI.Handlers
 
         private bool CheckCompleted()
         {
-            return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+            return m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0;
         }
 
         public void SetCompleted()
         {
+            if (Interlocked.Exchange(ref m_completed, 1) != 0)
+            {
+                return;
+            }
             m_completedEvent.Set();
             m_cb(this);
         }
