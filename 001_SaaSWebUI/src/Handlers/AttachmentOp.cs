@@ -260,10 +260,12 @@ namespace SaaS.WebUI.Handlers
             string ret = "application/octet-stream";
 
             string key = Path.GetExtension(fileName).ToLower();
-            RegistryKey rk = Registry.ClassesRoot.OpenSubKey(key);
-            if (rk != null && rk.GetValue("Content Type") != null)
+            using (RegistryKey rk = Registry.ClassesRoot.OpenSubKey(key))
             {
-                ret = rk.GetValue("Content Type").ToString();
+                if (rk != null && rk.GetValue("Content Type") != null)
+                {
+                    ret = rk.GetValue("Content Type").ToString();
+                }
             }
 
             return ret;
@@ -272,6 +274,7 @@ namespace SaaS.WebUI.Handlers
 
     public class ReportAttachmentSend : AttachmentSend
     {
+        private static readonly LogAccess _logger = new LogAccess();
         private string m_downloadReport = "false";
         public string FileExtension = "";
 
@@ -301,8 +304,9 @@ namespace SaaS.WebUI.Handlers
                 else
                     AttachmentsController.SendScheduledReport(this, this);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.LogError(SubSystemID.Config, LoggingContext.FromSessionContext(SessionContext), e, e.Message);
                 m_response.StatusCode = 404;
             }
             finally
