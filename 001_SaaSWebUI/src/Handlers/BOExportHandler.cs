@@ -59,6 +59,8 @@ namespace SaaS.WebUI.handlers
                 {
                     LoggingContext logContext = new LoggingContext("SystemLog");
                     _logger.LogError(SubSystemID.MAIN_HANDLER, logContext, ex, " BOExport failed");
+                    response.ClearContent();
+                    response.StatusCode = 500;
                 }
                 SetCompleted();
             }
@@ -73,7 +75,7 @@ namespace SaaS.WebUI.handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
-            return;
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
