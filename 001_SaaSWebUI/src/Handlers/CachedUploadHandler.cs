@@ -20,6 +20,7 @@ namespace SaaS.WebUI.Handlers
 
 		public void EndProcessRequest(IAsyncResult asyncResult)
 		{
+			asyncResult.AsyncWaitHandle.Close();
 		}
 
 		public void ProcessRequest(HttpContext context)
@@ -40,6 +41,7 @@ namespace SaaS.WebUI.Handlers
 			object m_asyncState = null;
 			AutoResetEvent m_completedEvent = null;
 			bool m_completedSynchronously = false;
+			int m_completed = 0;
 			AsyncCallback m_cb = null;
 			HttpResponse m_response = null;
 
@@ -109,11 +111,15 @@ namespace SaaS.WebUI.Handlers
 
 			private bool CheckCompleted()
 			{
-				return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+				return m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0;
 			}
 
 			private void SetCompleted()
 			{
+				if (Interlocked.Exchange(ref m_completed, 1) != 0)
+				{
+					return;
+				}
 				m_completedEvent.Set();
 				m_cb(this);
 			}
@@ -196,10 +202,12 @@ namespace SaaS.WebUI.Handlers
 					writer.PutValue(uploadHash);
 					writer.EndJson();
 				}
-				finally
+				catch (Exception e)
 				{
-					SetCompleted();
+					WriteErrorResponse(e);
+					return;
 				}
+				SetCompleted();
 			}
 		}
 	}
