@@ -130,7 +130,7 @@ namespace SaaS.WebUI.handlers
             }
             catch (ObjectQueryAccessDeniedException aEx)
             {
-                return WrapCallback(string.Format("{{'results':[],'total':'0','success':'true','showMessage':'true', 'errorInfo': '{0}'}}", aEx.Message), callback);
+                return WrapCallback(string.Format("{{'results':[],'total':'0','success':'true','showMessage':'true', 'errorInfo': '{0}'}}", HttpUtility.JavaScriptStringEncode(aEx.Message)), callback);
             }
             catch (PromptException pEx)
             {
@@ -507,7 +507,7 @@ namespace SaaS.WebUI.handlers
 
             obj["userId"] = context.Request["userId"];
             obj["calendarName"] = context.Request[calendarNameParam];
-            obj["tableRef"] = calendar.TableRef;
+            obj["tableRef"] = calendar != null ? calendar.TableRef : null;
             obj["colors"] = GetColors(context);
             obj["favourites"] = GetFavourites(context);
 
@@ -581,7 +581,7 @@ namespace SaaS.WebUI.handlers
             }
             catch (Exception err)
             {
-                return WrapCallback(string.Format("{{'results':[],'total':'0','success':'false','showMessage':'true', 'errorInfo': '{0}'}}", err.Message), callback);
+                return WrapCallback(string.Format("{{'results':[],'total':'0','success':'false','showMessage':'true', 'errorInfo': '{0}'}}", HttpUtility.JavaScriptStringEncode(err.Message)), callback);
             }
 
             body = GetBody(context.Request["id"], calendar, calendarTable, startDate, endDate);
@@ -595,14 +595,15 @@ namespace SaaS.WebUI.handlers
             list.Add(calendarObj);
             result["total"] = 1;
             result["data"] = list;
-            return BackJson(result, false);
+            return BackJson(result, callback);
         }
 
         public static string InitialLoad(HttpContext context)
         {
+            var callback = false;
             try
             {
-                var callback = context.Request["callback"] != null ? bool.Parse(context.Request["callback"].ToString()) : false;
+                callback = context.Request["callback"] != null ? bool.Parse(context.Request["callback"].ToString()) : false;
                 var obj = new JSObject();
                 obj["cs"] = GetSetting(context);
                 obj["owned"] = GetCalendar(context);
@@ -610,10 +611,10 @@ namespace SaaS.WebUI.handlers
                 obj["re"] = new JSObjectList();
                 return WrapCallback(JsonConvert.SerializeObject(obj), callback);
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                return WrapCallback(string.Format("{{'results':[],'total':'0','success':'false','showMessage':'true', 'errorInfo': '{0}'}}", HttpUtility.JavaScriptStringEncode(err.Message)), callback);
             }
-            return "";
         }
 
         private static IEnumerable<string[]> GetColors(HttpContext context)
