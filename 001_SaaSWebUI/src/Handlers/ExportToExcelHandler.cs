@@ -80,6 +80,7 @@ namespace SaaS.WebUI.Handlers
                     var logger = new LogAccess();
                     var context = LoggingContext.FromSessionContext(sessionContext);
                     logger.LogError(SubSystemID.EXPORT_TO_EXCEL, context, ex, ex.Message, null);
+                    throw;
                 }
             });
 
