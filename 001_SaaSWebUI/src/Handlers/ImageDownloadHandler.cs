@@ -51,9 +51,11 @@ namespace SaaS.WebUI.handlers
         {
             string contentType = "application/octet-stream";
             string ext = Path.GetExtension(fileName).ToLower();
-            RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(ext);
-            if (regKey != null && regKey.GetValue("Content Type") != null)
-                contentType = regKey.GetValue("Content Type").ToString();
+            using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(ext))
+            {
+                if (regKey != null && regKey.GetValue("Content Type") != null)
+                    contentType = regKey.GetValue("Content Type").ToString();
+            }
 
             return contentType;
         }
@@ -111,14 +113,16 @@ namespace SaaS.WebUI.handlers
 
         private void SendFile(System.Web.HttpContext context, string fileName)
         {
-            OutputHeaders(context, fileName, null);
+            if (!OutputHeaders(context, fileName, null))
+                return;
             context.Response.TransmitFile(fileName);
             System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
 
         private void SendBlob(System.Web.HttpContext context, string fileName, string contentType, byte[] buffer, DateTime lastMod)
         {
-            OutputHeaders(context, fileName, contentType, lastMod);
+            if (!OutputHeaders(context, fileName, contentType, lastMod))
+                return;
             context.Response.BinaryWrite(buffer);
             System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
