@@ -19,7 +19,8 @@ namespace SaaS.WebUI.handlers
         {
             var maxWidth  = reqSize.Width;
             var maxHeight = reqSize.Height;
-            using (var origBmp = new Bitmap(ByteArrayToImage(data)))
+            using (var origImg = ByteArrayToImage(data))
+            using (var origBmp = new Bitmap(origImg))
             {
                 var height    = maxHeight;
                 var width     = maxWidth;
@@ -109,9 +110,11 @@ namespace SaaS.WebUI.handlers
                 throw new Exception(S._S("Image size has exceeded upload limit {0} kB.", 256000u));
             }
 
-            Image image = Image.FromStream(file.InputStream);
-            mimeType = file.ContentType;
-            return ImageToByteArray(image, GetFormatFromContentType(file.ContentType));
+            using (Image image = Image.FromStream(file.InputStream))
+            {
+                mimeType = file.ContentType;
+                return ImageToByteArray(image, GetFormatFromContentType(file.ContentType));
+            }
         }
 
         public static ImageFormat GetFormatFromContentType(string type)
@@ -188,14 +191,18 @@ namespace SaaS.WebUI.handlers
 
         static bool IsImageHasValidSize(uint maxSize, Stream imgStream)
 		{
-            Image.FromStream(imgStream);
+            Image.FromStream(imgStream).Dispose();
             return (imgStream.Length/1024 <= maxSize);
         }
 
         public static string GetContentTypeByData(byte[] fileData)
         {
             MemoryStream ms = new MemoryStream(fileData);
-            ImageFormat format = Image.FromStream(ms).RawFormat;
+            ImageFormat format;
+            using (Image img = Image.FromStream(ms))
+            {
+                format = img.RawFormat;
+            }
             if(format.Equals(ImageFormat.Bmp))
             {
                 return "image/bmp";
@@ -243,7 +250,7 @@ namespace SaaS.WebUI.handlers
         {
             string fontFamily = "Tahoma";
             float fontSize = 10f;
-            SizeF size = graphics.MeasureString(text, new Font(fontFamily, fontSize));
+            SizeF size = MeasureText(graphics, text, fontFamily, fontSize);
             bool calc = true;
             if ((((size.Height * 2) / height) > (size.Width / width)))
             {
@@ -254,22 +261,33 @@ namespace SaaS.WebUI.handlers
                 fontSize = ((fontSize * height) / (size.Height * 2)) - 0.05f;
             }
             calc = true;
-            size = graphics.MeasureString(text, new Font(fontFamily, fontSize));
+            size = MeasureText(graphics, text, fontFamily, fontSize);
             while (calc)
             {
                 fontSize -= 0.05f;
                 if (size.Height > height / 2 || size.Width > width)
                 {
-                    size = graphics.MeasureString(text, new Font(fontFamily, fontSize));
+                    size = MeasureText(graphics, text, fontFamily, fontSize);
                 }
                 else
                 {
                     calc = false;
                 }
             }
-            size = graphics.MeasureString(text, new Font(fontFamily, fontSize));
+            size = MeasureText(graphics, text, fontFamily, fontSize);
             graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            graphics.DrawString(text, new Font(fontFamily, fontSize - 0.05f), Brushes.Gray, new RectangleF((width - size.Width) / 2, (height - size.Height) / 2, size.Width, size.Height));
+            using (var font = new Font(fontFamily, fontSize - 0.05f))
+            {
+                graphics.DrawString(text, font, Brushes.Gray, new RectangleF((width - size.Width) / 2, (height - size.Height) / 2, size.Width, size.Height));
+            }
+        }
+
+        private static SizeF MeasureText(Graphics graphics, string text, string fontFamily, float fontSize)
+        {
+            using (var font = new Font(fontFamily, fontSize))
+            {
+                return graphics.MeasureString(text, font);
+            }
         }
 
         public static byte[] ShowNoImage(Size? requiredSize)
