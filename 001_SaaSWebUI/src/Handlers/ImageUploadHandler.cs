@@ -47,6 +47,7 @@ namespace SaaS.WebUI.handlers
         /// <param name="asyncResult"></param>
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         /// <summary>
@@ -71,6 +72,7 @@ namespace SaaS.WebUI.handlers
             private readonly AutoResetEvent completedEvent;
             private readonly object asyncState;
             private bool completedSynchronously;
+            private int completed;
 
             public ImageUploadHandlerResult(HttpContext httpContext, AsyncCallback cb, object extraData)
             {
@@ -116,7 +118,7 @@ namespace SaaS.WebUI.handlers
 
             private bool CheckCompleted()
             {
-                return completedSynchronously || completedEvent.WaitOne(0, false);
+                return completedSynchronously || Thread.VolatileRead(ref completed) != 0;
             }
 
             object IAsyncResult.AsyncState
