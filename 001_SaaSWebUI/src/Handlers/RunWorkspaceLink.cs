@@ -55,7 +55,7 @@ namespace SaaS.WebUI.Handlers
                     workspaceLink = string.Format(workspaceLink, WebUtility.UrlEncode(token));
                 }
 
-                if (workspaceLink.Contains(@"../"))
+                if (workspaceLink.StartsWith(@"../", StringComparison.Ordinal))
                 {
                     // workspace folder relative to app root
                     string subdir = urlParams[SubdirectoryParamName];
@@ -114,7 +114,7 @@ namespace SaaS.WebUI.Handlers
             int startFrom = 0;
             int count = 0;
 
-            while ((foundAt = relPath.IndexOf("../", startFrom)) >= 0)
+            while ((foundAt = relPath.IndexOf("../", startFrom, StringComparison.Ordinal)) == startFrom)
             {
                 startFrom = foundAt + ("../").Length;
                 count++;
