@@ -96,7 +96,7 @@ namespace SaaS.WebUI.Handlers.Sso
 
                                 FetchResponse fetchResponse = response.GetExtension<FetchResponse>();
                                 string email = GetAttributeValue(fetchResponse, "http://axschema.org/contact/email");
-                                string saasLoginId = loginParameters.SaaSLoginId;
+                                string saasLoginId = loginParameters?.SaaSLoginId;
                                 SsoLogin ssoLogin = null;
 
                                 // find out the Heat username for this login Identifier.
@@ -140,7 +140,7 @@ namespace SaaS.WebUI.Handlers.Sso
                                     try
                                     {
                                         authStatus = SessionController.AuthorizeExternal(
-                                            saasLoginId, appId, timezoneOffset, timezoneName, new HttpContextWrapper(context), sendCookies,appPath, ssoLogin,null, loginParameters.SaaSRole);
+                                            saasLoginId, appId, timezoneOffset, timezoneName, new HttpContextWrapper(context), sendCookies,appPath, ssoLogin,null, loginParameters?.SaaSRole);
                                     }
                                     catch (DataLayer.Security.ValidateSessionException ex)
                                     {
