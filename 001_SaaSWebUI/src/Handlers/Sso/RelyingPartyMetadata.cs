@@ -40,8 +40,9 @@ namespace SaaS.WebUI.Handlers.Sso
 				}
 			catch (Exception ex)
 				{
+					DataLayer.Security.Sso.SsoErrorLog.Error(null, "Unable to generate metadata.", ex);
 					context.Response.BufferOutput = false;
-					context.Response.Write(ex.ToString());					
+					context.Response.Write("Unable to generate metadata.");
 				}
 		}
 
@@ -69,11 +70,11 @@ namespace SaaS.WebUI.Handlers.Sso
 				{
 					
 				}
-			return string.Format(MetadataTemplateXml, tenantConfig.TenantUrl.TrimEnd(new char[] { '/' }) + "/", tenantConfig.DisplayName,
+			return string.Format(MetadataTemplateXml, tenantConfig.TenantUrl.TrimEnd(new char[] { '/' }) + "/", System.Security.SecurityElement.Escape(tenantConfig.DisplayName),
 					string.IsNullOrEmpty(cert64) ? ""
 					: string.Format(KeyInfoTemplateXml, cert64)
-					, tenantContact.FullName, tenantContact.FullName,
-					tenantContact.PrimaryEmail);
+					, System.Security.SecurityElement.Escape(tenantContact.FullName), System.Security.SecurityElement.Escape(tenantContact.FullName),
+					System.Security.SecurityElement.Escape(tenantContact.PrimaryEmail));
 		}
 
 		public bool IsReusable
