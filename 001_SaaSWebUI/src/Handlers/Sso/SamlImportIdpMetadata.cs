@@ -62,7 +62,7 @@ namespace SaaS.WebUI.Handlers.Sso
 			string searchUrl = string.Format("{0}Default.aspx?Scope=ObjectWorkspace&CommandId=Search&ObjectType=Frs_AuthenticationProvider%23&CommandData={1}|#", UrlResolver.ResolveServerUrl(serverContext.Request, "~/"),
 				searchUrlRelPath);
 			context.Response.ContentType = "text/html";
-			string responseText = string.Format("<html><body><a href='{0}'>{1}</a> Authentication Provider created.</body></html>", searchUrl, providerName);
+			string responseText = string.Format("<html><body><a href='{0}'>{1}</a> Authentication Provider created.</body></html>", searchUrl, System.Web.HttpUtility.HtmlEncode(providerName));
 			context.Response.Write(responseText);
 		}
 		
