@@ -78,8 +78,8 @@ namespace SaaS.WebUI.Handlers.Sso
                 if (!loginParameters.IsDebugMode)
                 {
                     // This is an error whilst redirecting. Redirect back to the original page with error message.
-                    string separator = loginParameters.ReturnUrl.Contains("?") ? "&" : "?";
                     string returnUrl = IsBase64String(loginParameters.ReturnUrl) ? Encoding.UTF8.GetString(Convert.FromBase64String(loginParameters.ReturnUrl)) : loginParameters.ReturnUrl;
+                    string separator = returnUrl.Contains("?") ? "&" : "?";
                     if (!IsLocalUrl(returnUrl, UrlResolver.GetClientRequestUrl(httpContextCore.Request)))
                     {
                         string localPath = UrlResolver.ResolveUrl(httpContextCore.Request, "~/");
