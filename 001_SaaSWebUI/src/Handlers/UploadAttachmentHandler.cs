@@ -22,6 +22,7 @@ namespace SaaS.WebUI.Handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
@@ -34,6 +35,7 @@ namespace SaaS.WebUI.Handlers
             private object m_asyncState;
             private System.Threading.AutoResetEvent m_completedEvent;
             private bool m_completedSynchronously;
+            private int m_completed;
             private AsyncCallback m_cb;
             private HttpResponse m_response;
 
@@ -94,6 +96,7 @@ namespace SaaS.WebUI.Handlers
                     {
                         if (errors.Any())
                         {
+                            m_completedSynchronously = true;
                             WriteResponse(new AttachmentOpsAndErrors { Errors = errors });
 
                         }
@@ -186,11 +189,15 @@ namespace SaaS.WebUI.Handlers
 
             private bool CheckCompleted()
             {
-                return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+                return m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0;
             }
 
             private void SetCompleted()
             {
+                if (Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
