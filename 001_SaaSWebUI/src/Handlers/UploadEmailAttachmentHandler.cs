@@ -20,6 +20,7 @@ namespace SaaS.WebUI.Handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
@@ -40,6 +41,7 @@ namespace SaaS.WebUI.Handlers
             private object m_asyncState;
             private AutoResetEvent m_completedEvent;
             private bool m_completedSynchronously;
+            private int m_completed;
             private AsyncCallback m_cb;
             private SessionContext m_ctx;
             private HttpResponse m_response;
@@ -84,11 +86,15 @@ namespace SaaS.WebUI.Handlers
 
             private bool CheckCompleted()
             {
-                return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+                return m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0;
             }
 
             private void SetCompleted()
             {
+                if (Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
@@ -195,10 +201,12 @@ namespace SaaS.WebUI.Handlers
                     writer.PutValue(blobRecId);
                     writer.EndJson();
                 }
-                finally
+                catch (Exception e)
                 {
-                    SetCompleted();
+                    WriteErrorResponse(e);
+                    return;
                 }
+                SetCompleted();
             }
         }
     }
