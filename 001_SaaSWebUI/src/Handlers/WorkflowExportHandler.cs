@@ -66,6 +66,15 @@ namespace SaaS.WebUI.handlers
                 }
                 catch (Exception ex)
                 {
+                    try
+                    {
+                        response.Clear();
+                        response.StatusCode = 500;
+                    }
+                    catch (Exception)
+                    {
+                        // Output already sent to the client; status can no longer be changed.
+                    }
                     LogAccess logger = new LogAccess();
                     HttpContext httpContext = System.Web.HttpContext.Current;
                     Microsoft.AspNetCore.Http.HttpContext httpCtx = ContextConverter.Convert(httpContext);
@@ -89,7 +98,7 @@ namespace SaaS.WebUI.handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
-            return;
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
