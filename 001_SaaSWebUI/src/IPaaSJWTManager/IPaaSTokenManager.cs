@@ -4,6 +4,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
 using System.IO;
 using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto;
 
 namespace SaaS.WebUI.IPaaSJWTManager
 {
@@ -12,7 +13,9 @@ namespace SaaS.WebUI.IPaaSJWTManager
         public static RSACryptoServiceProvider ImportPrivateKey(string pem)
         {
             var reader = new PemReader(new StringReader(pem));
-            var keyPair = (RsaPrivateCrtKeyParameters)reader.ReadObject();
+            var pemObject = reader.ReadObject();
+            var cipherKeyPair = pemObject as AsymmetricCipherKeyPair;
+            var keyPair = (RsaPrivateCrtKeyParameters)(cipherKeyPair != null ? cipherKeyPair.Private : pemObject);
             var parms = ToRSAParameters(keyPair);
             var csp = new RSACryptoServiceProvider();
             csp.ImportParameters(parms);
