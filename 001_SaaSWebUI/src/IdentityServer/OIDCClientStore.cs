@@ -196,7 +196,12 @@ namespace SaaS.WebUI.IdentityServer
 				// Token lifetimes are capped at the tenant's secondary key timeout, converted from
 				// minutes to seconds. For example, a 30-minute timeout caps every lifetime at 1800
 				// seconds. A zero timeout caps them all at zero.
-				int pwdValidityDurationInSec = ConfigService.GetActiveTenantById(entity.ISMTenantId).SecondaryKeyExpirationTimeoutMinutes * 60;
+				var clientTenant = ConfigService.GetActiveTenantById(entity.ISMTenantId);
+				if (clientTenant == null)
+				{
+					return Task.FromResult<Client>(null);
+				}
+				int pwdValidityDurationInSec = clientTenant.SecondaryKeyExpirationTimeoutMinutes * 60;
 				if (client.AccessTokenLifetime > pwdValidityDurationInSec)
 				{
 					client.AccessTokenLifetime = pwdValidityDurationInSec;
