@@ -392,6 +392,11 @@ namespace SaaS.WebUI.IdentityServer
                     existingSessionInfo = ManagementInstance.ValidateSession(appId + "#" + sidClaim, true, clientId); // true; OIDC Token is sensitive, should not use Cache Sync
                 }
 
+                if (existingSessionInfo == null)
+                {
+                    return null;
+                }
+
                 claimsPrincipal = cp;
 
                 if (string.IsNullOrEmpty(existingSessionInfo.KeyInfo.Role))
