@@ -102,7 +102,7 @@ namespace SaaS.WebUI.IdentityServer
             {
                 string requestId = ctx.Request.Query.Get("signin");
                 string url = Resolver.ResolveUrl(string.Format("~/{0}/ForgotPassword?signin={1}&message={2}", OIDCConfig.OIDC_RootPath,
-                    requestId, S._S("Your password has expired. Please go through the Password Recovery dialog.")));
+                    HttpUtility.UrlEncode(requestId), HttpUtility.UrlEncode(S._S("Your password has expired. Please go through the Password Recovery dialog."))));
                 context.AuthenticateResult = new AuthenticateResult(url, new List<Claim>());
                 return;
             }
@@ -112,7 +112,7 @@ namespace SaaS.WebUI.IdentityServer
                 {
                     string requestId = ctx.Request.Query.Get("signin");
                     string url = Resolver.ResolveUrl(string.Format("~/{0}/ForgotPassword?signin={1}&message={2}", OIDCConfig.OIDC_RootPath,
-                        requestId, S._S("Your password has expired. Please go through the Password Recovery dialog.")));
+                        HttpUtility.UrlEncode(requestId), HttpUtility.UrlEncode(S._S("Your password has expired. Please go through the Password Recovery dialog."))));
                     context.AuthenticateResult = new AuthenticateResult(url, new List<Claim>());
                     return;
                 }
