@@ -78,7 +78,7 @@ namespace JalleVan.WebUI.RestAPI.Odata
                     return true;
 
                 // throw exception if failed
-                throw ThrowException(request, new ApplicationException("Invalid Path"));
+                throw new ApplicationException("Invalid Path");
             }
             catch (Exception ex)
             {
