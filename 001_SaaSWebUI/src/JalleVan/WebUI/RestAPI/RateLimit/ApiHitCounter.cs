@@ -38,10 +38,9 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
 
         internal void Increment(string key)
         {
-            var value = GetCount(key);
             ApiRateCounterDict.AddOrUpdate(key,
-                    value + 1,
-                    (k, v) => value + 1);
+                    1,
+                    (k, v) => v + 1);
         }
 
         internal void ClearAllCountersCallBack()
