@@ -6,7 +6,7 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
     {
         public static bool Decide(string key)
         {
-            return ApiHitCounter.Instance.GetCount(key) < ApiHitCounter.Instance.GetAllowedApiCountPerUser() - 1;
+            return ApiHitCounter.Instance.GetCount(key) < ApiHitCounter.Instance.GetAllowedApiCountPerUser();
         }
     }
 }
