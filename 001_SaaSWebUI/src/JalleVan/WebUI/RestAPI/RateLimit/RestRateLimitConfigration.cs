@@ -19,7 +19,6 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
 
         private readonly IConfigurationManagerWrapper _configurationManager;
 
-        private Int32 parsedResult;
         private Boolean IsparsedResult;
 
         public RestRateLimitConfigration(IConfigurationManagerWrapper configurationManager)
@@ -33,7 +32,7 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
             get
             {
 
-                if (Int32.TryParse(_configurationManager.AppSettings[MaxApiCounterPerSessionKey], out parsedResult)) {
+                if (Int32.TryParse(_configurationManager.AppSettings[MaxApiCounterPerSessionKey], out int parsedResult)) {
                     return parsedResult;
                 }
                 return 0;
@@ -44,7 +43,7 @@ namespace JalleVan.WebUI.RestAPI.RateLimit
         public int ResetAllowedApiCountDuration
         {
             get {
-                if (Int32.TryParse(_configurationManager.AppSettings[ApiCounterTimeoutIntervalKey], out parsedResult))
+                if (Int32.TryParse(_configurationManager.AppSettings[ApiCounterTimeoutIntervalKey], out int parsedResult))
                 {
                     return parsedResult;
                 }
