@@ -592,8 +592,8 @@ namespace SaaS.WebUI.KnowledgeManagement.services
                     {
                         // Create query
                         ObjectQuery query = new ObjectQuery(context);
-                        query.AddTable(link.RelatedObjectType);
-                        var idField = query.AddField(link.RelatedObjectType, query.FirstTable.Table.PrimaryKeyFieldRef);
+                        query.AddTable(referenceObjectType);
+                        var idField = query.AddField(referenceObjectType, query.FirstTable.Table.PrimaryKeyFieldRef);
 
                         foreach (var condition in link.SearchCriteria)
                         {
@@ -608,10 +608,10 @@ namespace SaaS.WebUI.KnowledgeManagement.services
 
                             if (string.IsNullOrEmpty(condition.ObjectId))
                             {
-                                condition.ObjectId = link.RelatedObjectType;
+                                condition.ObjectId = referenceObjectType;
                             }
 
-                            if (condition.ObjectId != link.RelatedObjectType && !condition.FieldName.StartsWith("["))
+                            if (condition.ObjectId != referenceObjectType && !condition.FieldName.StartsWith("["))
                             {
                                 var tableName = SearchConditionParser.ParseTableName(condition.ObjectId);
                                 condition.FieldName = "[" + tableName + ".]" + condition.FieldName;
@@ -627,7 +627,7 @@ namespace SaaS.WebUI.KnowledgeManagement.services
                         // Add the link for every returned record
                         foreach (Record row in query)
                         {
-                            t.AddLink(true, link.RelatedObjectType, row.of[idField].GetValue().ToString(), commandData.ObjectType, id, link.Relation);
+                            t.AddLink(true, referenceObjectType, row.of[idField].GetValue().ToString(), commandData.ObjectType, id, link.Relation);
                         }
                     }
                 }
