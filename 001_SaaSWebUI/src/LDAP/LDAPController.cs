@@ -44,7 +44,7 @@ namespace SaaS.WebUI.LDAP
                 }
                 using (StreamReader sr = new StreamReader(manifestResourceStream))
                 {
-                    var workflowAsString = sr.ReadToEnd().Replace("{ldapname}", ldapname).Replace("{scheduleId}", scheduleId);
+                    var workflowAsString = sr.ReadToEnd().Replace("{ldapname}", System.Security.SecurityElement.Escape(ldapname)).Replace("{scheduleId}", scheduleId);
                     XmlSerializer serializer = new XmlSerializer(typeof(WorkflowVersionInformation));
                     using (StringReader strReader = new StringReader(workflowAsString))
                     using (XmlTextReader xmlReader = new XmlTextReader(strReader))
