@@ -47,8 +47,15 @@ namespace SaaS.WebUI.src.LDAP
                     // For example, 5 minutes is 300000 ms. Cancellation is checked only after each
                     // ping.
                     Thread.Sleep(pingDelay * 60 * 1000);
-                    var pingService = new LdapPing(svcUrl, string.Empty);
-                    pingService.Ping();
+                    try
+                    {
+                        var pingService = new LdapPing(svcUrl, string.Empty);
+                        pingService.Ping();
+                    }
+                    catch (Exception)
+                    {
+                        // A failed ping is retried after the next delay.
+                    }
                 } while (!CancellationTokenSource.IsCancellationRequested);
             }, CancellationTokenSource.Token);
 
