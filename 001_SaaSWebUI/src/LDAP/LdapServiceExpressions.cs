@@ -25,7 +25,7 @@ namespace SaaS.WebUI.src.LDAP
         public const string LdapFunctionParseDN = "ParseDN";
         public const string LdapFunctionDN = "DN";
         public const string LdapFunctionConcatLdapAttributes = "ConcatLdapAttributes";
-        public const string LdapParseDNRegex = @",*([A-Z][A-Z])=";
+        public const string LdapParseDNRegex = @",*([A-Za-z][A-Za-z0-9-]*)=";
 
         public static string[] LdapFunctionNames = { LdapFunctionParseDN, LdapFunctionDN, LdapFunctionConcatLdapAttributes };
 
@@ -41,7 +41,7 @@ namespace SaaS.WebUI.src.LDAP
 
             if (!eStatus.Ok())
             {
-                throw new ArgumentException(S._S("Invalid directory field expression: {0}", ctx));
+                throw new ArgumentException(S._S("Invalid directory field expression: {0}", ctx, directoryExpr));
             }
 
             var fieldResolver = new DirectoryFieldResolver(ldapEntry, fieldDataType, isOpenLdap);
@@ -101,7 +101,7 @@ namespace SaaS.WebUI.src.LDAP
                         {
                             result.Append(delimiter);
                         }
-                        result.AppendFormat(" {0}", v);
+                        result.AppendFormat(result.Length != 0 ? " {0}" : "{0}", v);
                     });
 
                     e.Result = result.ToString();
@@ -113,7 +113,7 @@ namespace SaaS.WebUI.src.LDAP
         {
             int position;
 
-            if (e.Arguments.Length < 2 || !int.TryParse(e.Arguments[1].ToString(), out position))
+            if (e.Arguments.Length < 2 || !int.TryParse(Convert.ToString(e.Arguments[1]), out position))
             {
                 position = -1;
             }
@@ -361,6 +361,14 @@ namespace SaaS.WebUI.src.LDAP
                     catch (IndexOutOfRangeException ioe)
                     {
                         throw new Exception(S._S("Error during processing arguments for custom function: {0}", ctx, fn.FunctionName), ioe);
+                    }
+                    catch (TargetInvocationException tie)
+                    {
+                        if (tie.InnerException is IndexOutOfRangeException)
+                        {
+                            throw new Exception(S._S("Error during processing arguments for custom function: {0}", ctx, fn.FunctionName), tie.InnerException);
+                        }
+                        throw;
                     }
                     if (!fe.Handled)
                     {
