@@ -98,6 +98,7 @@ namespace SaaS.WebUI.layout
                 }
                 catch
                 {
+                    json = tpl.TranslateSingleTpl(languageId, tpl.CompileTpl(templatePath, appId, tc.Minifier), Global.Localization.DefaultTranslationTable);
                 }
             }
             else if (templateFile.Exists && !wasCleared)
