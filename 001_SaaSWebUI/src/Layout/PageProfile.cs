@@ -233,7 +233,7 @@ namespace SaaS.WebUI.layout
 
             if (url.Length > 1 && url[0] == '~')
             {
-                if (url[1] == '/' || url[1] == '\'')
+                if (url[1] == '/' || url[1] == '\\')
                 {
                     url = url.Substring(2);
                 }
@@ -266,7 +266,7 @@ namespace SaaS.WebUI.layout
                 if (File.Exists(fullname))
                 {
                     DateTime dateTime = File.GetLastWriteTimeUtc(fullname);
-                    string version = dateTime.ToString("yyyyMMddhhmmss");
+                    string version = dateTime.ToString("yyyyMMddHHmmss");
                     sb.Append("?t=");
                     sb.Append(version);
                 }
@@ -361,7 +361,7 @@ namespace SaaS.WebUI.layout
                     //localization scripts added here - use language code and country code
                     var languageCodes = currentLangPackCulture.Split('-'); // e.g. en-US
                     var cultureLocalFile = string.Format("~/localization/scripts/locale/ext-lang-{0}.js",
-                        languageCodes[0] + "_" + languageCodes[1]); // e.g. ext-lang-en_US.js
+                        languageCodes.Length > 1 ? languageCodes[0] + "_" + languageCodes[1] : languageCodes[0]); // e.g. ext-lang-en_US.js
 
                     //check if this simple lang code + country code combination exists
                     // e.g. for "fr-BE" and then use that i.e. ext-lang-fr_BE.js
