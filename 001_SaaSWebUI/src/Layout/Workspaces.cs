@@ -160,7 +160,7 @@ namespace SaaS.WebUI.Layout
                         }
                         else if (wt == "CalendarWorkspace")
                         {
-                            ID = config.workspaceType + "#" + configuration["calendarName"]?.ToString();
+                            ID = config.workspaceType + "#" + (configuration.ContainsKey("calendarName") ? configuration["calendarName"]?.ToString() : null);
                         }
                         else
                         {
