@@ -66,7 +66,7 @@ namespace SaaS.WebUI.Layout
             var doc = XDocument.Load(filename);
             if (doc.Root == null)
                 return;
-            var joinrule = doc.Root.Attribute("JoinRule").Value;
+            var joinrule = doc.Root.Attribute("JoinRule") != null ? doc.Root.Attribute("JoinRule").Value : "replace";
             var processEmployee = joinrule.Equals("replace", StringComparison.InvariantCultureIgnoreCase) &&
                                   Meta.Readonly.Get<ITableMetaData>("Employee#", context, null) == null;
             var tenantStatus = ManagementInstance.GetConfiguration(context.ApplicationID()).Status;
@@ -130,8 +130,8 @@ namespace SaaS.WebUI.Layout
 
                 if (workspace.Configuration != null)
                 {
-                    if (workspace.Configuration.ContainsKey("requireTenantStatus") &&
-                        String.Equals(workspace.Configuration["requireTenantStatus"].ToString(), tenantStatus, StringComparison.OrdinalIgnoreCase)
+                    if ((!workspace.Configuration.ContainsKey("requireTenantStatus") ||
+                        String.Equals(workspace.Configuration["requireTenantStatus"].ToString(), tenantStatus, StringComparison.OrdinalIgnoreCase))
                         && IsWorkspaceFeatureEnabled(workspace, context))
                         r.Add(workspace);
                 }
@@ -148,7 +148,7 @@ namespace SaaS.WebUI.Layout
             bool iter = true;
             int iterCount = 0;
             var parents = (from workspace in r
-                           where !String.IsNullOrWhiteSpace(workspace.Parent) && !workspace.Hidden
+                           where !String.IsNullOrWhiteSpace(workspace.Parent)
                            select workspace.Parent).Distinct().ToList();
             var ids = (from workspace in r
                        select workspace.TreeId).Distinct().ToList();
