@@ -12,7 +12,8 @@ namespace SaaS.WebUI.Layout
         public XmlWorkspaceList(string Filename, string tenantStatus)
         {
             var doc = XDocument.Load(Filename);
-            JoinRule = doc.Root.Attribute("JoinRule").Value;
+            if (doc.Root.Attribute("JoinRule") != null)
+                JoinRule = doc.Root.Attribute("JoinRule").Value;
             var tt = doc.Root.Elements("Workspace");
             var workspaces = new List<Workspace>();
             var allWorkspaces = new List<Workspace>();
@@ -48,7 +49,7 @@ namespace SaaS.WebUI.Layout
                 }
                 else
                     allWorkspaces.Add(workspace);
-                if (allWorkspaces.IndexOf(workspace) != -1 && w.Attribute("Visible") != null && w.Attribute("Visible").Value == "true")
+                if (allWorkspaces.IndexOf(workspace) != -1 && workspace.Visible)
                 {
                     if (workspace.Configuration != null && workspace.Configuration.ContainsKey("visibilityRequireTenantStatus"))
                     {
