@@ -218,7 +218,7 @@ namespace SaaS.WebUI
 					}
 					else
 					{
-						cookies.Add(Context.ContextConverter.Convert(CookieController.CreateCookie(cultureCookieName, culture)));
+						cultureCookie.Value = culture;
 					}
 					ChangeLanguage(culture, true, Context.ContextConverter.Convert(cultureCookie));
 				}
@@ -541,6 +541,7 @@ namespace SaaS.WebUI
 			catch (Exception ex)
 			{
                 _logAccess.LogError(SubSystemID.CENTRAL_CONFIG_ADMIN, new LoggingContext(sessionContext.ApplicationID()), ex, S._S("Synchronization of localized fields failed for the {0} table.", tableMeta.TableName));
+				syncRes.AddError(S._S("Synchronization of localized fields failed for the {0} table.", tableMeta.TableName));
 			}
 
 			return syncRes;
@@ -685,12 +686,12 @@ namespace SaaS.WebUI
 
 				var table = Meta.Readonly.Get<ITableMetaData>(tableName, ctx);
 				var localizedColumnName = GetLocalizedColumnName(table.Fields[listDef.DisplayValue.FieldRef].FieldName, languagePackId);
-				if (droppedColumns.Contains(localizedColumnName) ||
+				if (droppedColumns.Contains(table.TableName + "." + localizedColumnName) ||
 					!SchemaQuery.GetTableSchema(connection, table).columns.ContainsKey(localizedColumnName))
 					continue;
 
 				DDL.DropColumn(connection, table.TableName, localizedColumnName);
-				droppedColumns.Add(localizedColumnName);
+				droppedColumns.Add(table.TableName + "." + localizedColumnName);
 			}
 		}
 
@@ -718,6 +719,8 @@ namespace SaaS.WebUI
 				{
 					InitializeAllNamedValidationLists(ctx, conn, languagePackId);
 					InitializeAllMetaDataEntities<TableMetaData>(ctx, conn, languagePackId);
+					if (!IsCultureSupportedLive(cultureName, conn))
+						AddCultureRecord(cultureName, conn, ctx);
 					trans.Commit();
 
 					SyncLocalizedFields(ctx);
@@ -1424,7 +1427,7 @@ namespace SaaS.WebUI
 			IRange cell = sheet.Cells[firstRowIndex++, 0];
 			cell.Formula = toLang;
 			cell.EntireRow.Hidden = true;
-			sheet.Name = toLangDisplay;
+			sheet.Name = sheet.Index == 0 ? toLangDisplay : string.Format("{0}-{1}", toLangDisplay, sheet.Index + 1);
 			sheet.Cells[firstRowIndex, (int) Columns.ObjectType].Formula = "Object Type";
 			sheet.Cells[firstRowIndex, (int) Columns.ObjectName].Formula = "Object Name";
 			sheet.Cells[firstRowIndex, (int) Columns.PropertyName].Formula = "Property Name";
@@ -1950,9 +1953,10 @@ namespace SaaS.WebUI
                     return records;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return records;
+                _logAccess.LogError(SubSystemID.USER_INTERFACE, LoggingContext.FromSessionContext(sessionContext), ex);
+                throw;
             }
         }
         public static List<Records> GetSBOStringsData(string toLanguage,
