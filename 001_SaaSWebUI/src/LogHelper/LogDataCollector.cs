@@ -34,6 +34,8 @@ namespace SaaS.WebUI.LogHelper
             var sb = new StringBuilder();
             sb.AppendLine("Timing dump:");
 
+            if (CallDataCollection == null) InitializeCollection();
+
             foreach (var curEntry in CallDataCollection.Values)
             {
                 var averageCallTime = (double)curEntry.TotalMS / (double)curEntry.TotalCalls;
