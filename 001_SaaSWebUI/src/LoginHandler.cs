@@ -78,7 +78,7 @@ namespace SaaS.WebUI
                     }
                     catch (HEAT.Legacy.Authentication.Sso.SsoAuthRequiredException authReqEx)
                     {
-                        DataLayer.Security.Sso.SsoLoginController.RedirectToProviderPage(appId, timeOffsetMinutes, "Etc/UTC", appPath, userName, LoginLink, authReqEx.AuthInfo, context, new SessionContext(httpContext));
+                        DataLayer.Security.Sso.SsoLoginController.RedirectToProviderPage(appId, timeOffsetMinutes, tzName, appPath, userName, LoginLink, authReqEx.AuthInfo, context, new SessionContext(httpContext));
                     }
                     catch (Exception)
                     {
