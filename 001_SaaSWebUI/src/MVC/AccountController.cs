@@ -649,7 +649,7 @@ namespace SaaS.WebUI.MVC
                 if (ex.Message.Contains("BioMetricToken is expired"))
                 {
                     resultTable.Add("Action", "BioMetricTokenExpired");
-                    return Json(resultTable);
+                    return Json(resultTable, JsonRequestBehavior.AllowGet);
                 }
                 if (ex.Message.Contains("Password is expired"))
                 {
@@ -1041,7 +1041,8 @@ namespace SaaS.WebUI.MVC
             if (string.IsNullOrEmpty(url))
                 return false;
 
-            var absoluteUrl = UrlResolver.ResolveServerUrl(ContextConverter.Convert(System.Web.HttpContext.Current).Request, url);
+            var clientRequest = ContextConverter.Convert(System.Web.HttpContext.Current).Request;
+            var absoluteUrl = UrlResolver.ResolveServerUrl(clientRequest, url);
             string selfServiceUrl = string.Format("{0}://{1}{2}", Request.Url.Scheme, Request.Url.Authority, Url.Content("~"));
 
 
@@ -1050,7 +1051,9 @@ namespace SaaS.WebUI.MVC
                 return true;
             }
             // support AdvSearch
-            else if (url.Contains("modules/selfservice/"))
+            else if (url.Contains("modules/selfservice/")
+                && Uri.TryCreate(absoluteUrl, UriKind.Absolute, out Uri advSearchUri)
+                && string.Compare(advSearchUri.Host, UrlResolver.GetClientRequestUrl(clientRequest).Host, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 return true;
             }
@@ -1071,12 +1074,12 @@ namespace SaaS.WebUI.MVC
         {
             var cookies = (List<HttpCookie>)this.HttpContext.Items[SEND_COOKIES];
             var httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current);
-            var sendCookies = ContextConverter.Convert(cookies);
             if (cookies == null)
             {
                 cookies = new List<HttpCookie>();
                 this.HttpContext.Items[SEND_COOKIES] = cookies;
             }
+            var sendCookies = ContextConverter.Convert(cookies);
 
             if (cookies.All(cookie => cookie.Name != ContextConst.UserSettingsCookie))
             {
@@ -1510,9 +1513,12 @@ namespace SaaS.WebUI.MVC
             {
                 if (!string.IsNullOrEmpty(url) && url.ToLower().Trim().IndexOf("/modules/selfservice/") >= 0)
                 {
-                    if (returnUrl !=null && returnUrl.ToLower().Contains("modules/selfservice/#"))
+                    Uri selfServiceUri;
+                    if (returnUrl !=null && returnUrl.ToLower().Contains("modules/selfservice/#")
+                        && Uri.TryCreate(requestUri, returnUrl, out selfServiceUri)
+                        && string.Compare(selfServiceUri.Host, requestUri.Host, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        urlWithQuery = HttpUtility.HtmlEncode(returnUrl);
+                        urlWithQuery = selfServiceUri.AbsoluteUri;
                     }
                     return Redirect(_GetSelfServiceMobileRedirect(urlWithQuery));
                 }
@@ -1571,6 +1577,10 @@ namespace SaaS.WebUI.MVC
                 foreach (string cmd in param)
                 {
                     string [] keys = cmd.Split('=');
+                    if (keys.Length < 2)
+                    {
+                        continue;
+                    }
                     string getKey = keys[0].ToLower().Trim();
                     string itemValue = keys[1].ToLower().Trim();
                     if (keys[0].ToLower().Trim() == "commandid" && keys[1].ToLower().Trim() == "ssmknowledge")
