@@ -79,8 +79,9 @@ namespace SaaS.WebUI.MVC.DirectControllers
 			{
 				items = items
 					.Where(predicate)
-					.ToList()
-					.OrderBy(predicate2);
+					.ToList();
+				if (predicate2 != null)
+					items = items.OrderBy(predicate2);
 			}
 
 			return items.Select<T, IFieldResolver>(m => {
