@@ -47,7 +47,7 @@ namespace SaaS.WebUI.MVC
             }
             catch (Exception ex)
             {
-                result.Script = "alert('" + ex.Message + "');";
+                result.Script = "alert(" + HttpUtility.JavaScriptStringEncode(ex.Message, true) + ");";
             }
             
             return result;
