@@ -40,7 +40,7 @@ namespace SaaS.WebUI
         // Client scripts passed to the client for page usage
         private readonly Regex _javaScriptNameRegex = new Regex(@"^[$A-Za-z_][0-9A-Za-z_]*$");
         private List<string> _pageScripts;
-        private static bool isDocusignInjected = false;
+        private bool isDocusignInjected = false;
         // Page header
         protected HtmlHead PageHeader;
         protected ContentPlaceHolder Content;
