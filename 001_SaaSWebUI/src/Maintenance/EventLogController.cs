@@ -41,31 +41,35 @@ namespace SaaS.WebUI.Maintenance
                     dir = "ASC";
                 }
 
-                DbCommand dbCommand = connection.CreateCommand();
-                dbCommand.CommandText = string.Format("WITH QE AS (SELECT UserId, EntryDateTime, RequestType, ResourceName, MethodName, MessageText, ExceptionType, StackTrace, ROW_NUMBER() OVER (ORDER BY {0} {1}) AS RowNumber FROM frs_ops_exceptions) SELECT * FROM QE WHERE RowNumber >= @start AND RowNumber < (@start + @limit)", sort, dir);
-                DbParameter dbParameter = dbCommand.CreateParameter();
-                dbParameter.ParameterName = "@start";
-                dbParameter.Value = start;
-                dbParameter.DbType = System.Data.DbType.Int32;
-                dbCommand.Parameters.Add(dbParameter);
-                dbParameter = dbCommand.CreateParameter();
-                dbParameter.ParameterName = "@limit";
-                dbParameter.Value = limit;
-                dbParameter.DbType = System.Data.DbType.Int32;
-                dbCommand.Parameters.Add(dbParameter);
-                DbDataReader dbDataReader = dbCommand.ExecuteReader();
-                while (dbDataReader.Read())
+                using (DbCommand dbCommand = connection.CreateCommand())
                 {
-                    EventLogRecord eventLogRecord = new EventLogRecord();
-                    eventLogRecord.UserId = dbDataReader["UserId"].ToString();
-                    eventLogRecord.EntryDateTime = dbDataReader["EntryDateTime"].ToString();
-                    int.TryParse(dbDataReader["RequestType"].ToString(), out eventLogRecord.RequestType);
-                    eventLogRecord.ResourceName = dbDataReader["ResourceName"].ToString();
-                    eventLogRecord.MethodName = dbDataReader["MethodName"].ToString();
-                    eventLogRecord.MessageText = dbDataReader["MessageText"].ToString();
-                    eventLogRecord.ExceptionType = dbDataReader["ExceptionType"].ToString();
-                    eventLogRecord.StackTrace = dbDataReader["StackTrace"].ToString();
-                    eventLogData.data.Add(eventLogRecord);
+                    dbCommand.CommandText = string.Format("WITH QE AS (SELECT UserId, EntryDateTime, RequestType, ResourceName, MethodName, MessageText, ExceptionType, StackTrace, ROW_NUMBER() OVER (ORDER BY {0} {1}) AS RowNumber FROM frs_ops_exceptions) SELECT * FROM QE WHERE RowNumber >= @start AND RowNumber < (@start + @limit)", sort, dir);
+                    DbParameter dbParameter = dbCommand.CreateParameter();
+                    dbParameter.ParameterName = "@start";
+                    dbParameter.Value = start;
+                    dbParameter.DbType = System.Data.DbType.Int32;
+                    dbCommand.Parameters.Add(dbParameter);
+                    dbParameter = dbCommand.CreateParameter();
+                    dbParameter.ParameterName = "@limit";
+                    dbParameter.Value = limit;
+                    dbParameter.DbType = System.Data.DbType.Int32;
+                    dbCommand.Parameters.Add(dbParameter);
+                    using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+                    {
+                        while (dbDataReader.Read())
+                        {
+                            EventLogRecord eventLogRecord = new EventLogRecord();
+                            eventLogRecord.UserId = dbDataReader["UserId"].ToString();
+                            eventLogRecord.EntryDateTime = dbDataReader["EntryDateTime"].ToString();
+                            int.TryParse(dbDataReader["RequestType"].ToString(), out eventLogRecord.RequestType);
+                            eventLogRecord.ResourceName = dbDataReader["ResourceName"].ToString();
+                            eventLogRecord.MethodName = dbDataReader["MethodName"].ToString();
+                            eventLogRecord.MessageText = dbDataReader["MessageText"].ToString();
+                            eventLogRecord.ExceptionType = dbDataReader["ExceptionType"].ToString();
+                            eventLogRecord.StackTrace = dbDataReader["StackTrace"].ToString();
+                            eventLogData.data.Add(eventLogRecord);
+                        }
+                    }
                 }
 
                 return eventLogData;
