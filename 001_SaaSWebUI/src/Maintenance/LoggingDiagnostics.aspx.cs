@@ -65,7 +65,7 @@ namespace SaaS.WebUI.Maintenance
                 myLog.LogInfo("ASLoggingDiagnostics", SubSystemID.AS, logContext, "Test Log message-INFO","internal");
                 myLog.LogWarn("ASLoggingDiagnostics", SubSystemID.AS, logContext, "Test Log message-WARN","internal");
                 myLog.LogError("ASLoggingDiagnostics", SubSystemID.AS, logContext, "Test Log message-ERROR","internal");
-                myLog.LogDebug("ASLoggingDiagnostics", SubSystemID.AS, logContext, "Test Log message-FATAL","internal");
+                myLog.LogFatal("ASLoggingDiagnostics", SubSystemID.AS, logContext, "Test Log message-FATAL","internal");
                 myString.AppendLine("...Logged one each for debug, error, fatal, info, and warn");
 
                 return myString.ToString();
