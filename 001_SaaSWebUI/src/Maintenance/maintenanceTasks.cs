@@ -103,14 +103,17 @@ namespace SaaS.WebUI.Maintenance
         {
             lock (_MemoryStream)
             {
-                return Encoding.Default.GetString(_MemoryStream.GetBuffer(), 0, (int)_MemoryStream.Position);
+                return Encoding.UTF8.GetString(_MemoryStream.GetBuffer(), 0, (int)_MemoryStream.Position);
             }
         }
 
         public string Run()
         {
             string taskId = ODB.NewGuid(AppId);
-            _Tasks.Add(taskId, this);
+            lock (_Tasks)
+            {
+                _Tasks.Add(taskId, this);
+            }
             Thread thread = new Thread(ThreadProc);
             thread.Start(this);
             return taskId;
@@ -146,7 +149,12 @@ namespace SaaS.WebUI.Maintenance
         {
             MaintenanceTask task;
             TaskStatus status = null;
-            if (_Tasks.TryGetValue(taskId, out task))
+            bool found;
+            lock (_Tasks)
+            {
+                found = _Tasks.TryGetValue(taskId, out task);
+            }
+            if (found)
             {
                 string log = task.AllLog();
                 status = new TaskStatus
