@@ -250,8 +250,10 @@ namespace SaaS.WebUI.Management
             {
                 auth = ConfigServiceApi.AuthenticateAPI(loginId, tenantId);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogWarn(SubSystemID.WEBUI_FARMSERVER,
+                    LoggingContext.FromParameters(tenantId, loginId, string.Empty, string.Empty), ex);
                 return null;
             }
 
