@@ -24,14 +24,17 @@ namespace SaaS.WebUI.MetaObject {
     public class XmlAttributeDictionary : Dictionary<string, string>, System.Xml.Serialization.IXmlSerializable {
         public System.Xml.Schema.XmlSchema GetSchema() { return null; }
         public void ReadXml(System.Xml.XmlReader reader) {
-            if (!reader.HasAttributes)
+            if (!reader.HasAttributes) {
+                reader.Skip();
                 return;
+            }
             if (reader.MoveToFirstAttribute()) {
                 do {
                     Add(reader.Name, reader.Value);
                 } while (reader.MoveToNextAttribute());
             }
-            reader.ReadEndElement();
+            reader.MoveToElement();
+            reader.Skip();
         }
         public void WriteXml(System.Xml.XmlWriter writer) {
             foreach (string key in Keys) {
@@ -143,6 +146,7 @@ namespace SaaS.WebUI.MetaObject {
         public static List<Dictionary<string, object>> Select(string tableRef, WhereList where, ISessionContext context, IConnection conn) {
             List<Dictionary<string, object>> results = new List<Dictionary<string, object>>();
             ObjectQuery objectQuery = new ObjectQuery(context, false, PasswordFieldBehavior.Mask, null);
+            objectQuery.Connection = conn;
             var refInfo = objectQuery.AddTable(tableRef);
             foreach (var iField in refInfo.Table.Fields) {
                 objectQuery.AddFieldIfHasViewAccess(refInfo.TableKey, iField.Value.FieldName);
