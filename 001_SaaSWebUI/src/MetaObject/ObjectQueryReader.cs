@@ -406,7 +406,7 @@ namespace SaaS.WebUI.MetaObject
             var o = (ObjectQueryDefinition.OrderByClass)f;
             var d = string.IsNullOrEmpty(o.Direction)
                 ? MetaDataDefinition.OrderByDirection.Ascending
-                : (o.Direction == "DESC"
+                : (string.Equals(o.Direction, "DESC", StringComparison.OrdinalIgnoreCase)
                     ? MetaDataDefinition.OrderByDirection.Descending
                     : MetaDataDefinition.OrderByDirection.Ascending);
 
