@@ -95,7 +95,7 @@ namespace SaaS.WebUI.MetaObject
             this._definition.Descendants("OrderBy").Elements("Field").ForEach(f => AddOrderBy(f));
 
             List<SearchCondition> searchConditions = new List<SearchCondition>();
-            this._definition.Descendants().Where(e => e.Name == "Where" || e.Name == "Having").ForEach(e => AddSearchConditions(e, searchConditions));
+            this._definition.Descendants().Where(e => e.Name == "Where" || e.Name == "Having").ForEach(e => { searchConditions = new List<SearchCondition>(); AddSearchConditions(e, searchConditions); });
 
             if (this._parameterValues.ContainsKey("SavedSearch"))
                 this.AddSearchConditions();           
@@ -238,7 +238,7 @@ namespace SaaS.WebUI.MetaObject
             if (f.Attribute("ParamValue") != null)
             {
                 object obj;
-                if (this._parameterValues.TryGetValue("List", out obj) && obj != null)
+                if (this._parameterValues.TryGetValue(f.Attribute("ParamValue").Value, out obj) && obj != null)
                     input = obj.ToString();
                 else
                 {
@@ -254,7 +254,7 @@ namespace SaaS.WebUI.MetaObject
             if (input != null && SearchConditionParser.IsValueExpression(input))
                 input = SearchConditionParser.ParseFieldValueFunction(input, this._sessionContext);
             string str;
-            if (input == null || string.IsNullOrWhiteSpace(input) && f.Attribute("Condition").Value != "!0")
+            if ((input == null || string.IsNullOrWhiteSpace(input)) && f.Attribute("Condition").Value != "!0")
                 str = "0";
             else
                 str = f.Attribute("Condition").Value;
@@ -284,11 +284,11 @@ namespace SaaS.WebUI.MetaObject
 
         private void AddOrderBy(XElement f)
         {
-            OrderByDirection direction = f.Attribute("Direction") == null ? OrderByDirection.Ascending : (f.Attribute("Direction").Value == "DESC" ? OrderByDirection.Descending : OrderByDirection.Ascending);
+            OrderByDirection direction = f.Attribute("Direction") == null ? OrderByDirection.Ascending : (string.Equals(f.Attribute("Direction").Value, "DESC", StringComparison.OrdinalIgnoreCase) ? OrderByDirection.Descending : OrderByDirection.Ascending);
             string alias = f.Attribute("As") == null ? (string)null : f.Attribute("As").Value;
             if (alias != null)
             {
-                if (this.FieldAliasMap[alias] == null)
+                if (!this.FieldAliasMap.ContainsKey(alias) || this.FieldAliasMap[alias] == null)
                     return;
                 this._query.AddOrderBy<DataValue>((Expression<Func<Record, DataValue>>)(r => r.of[this.FieldAliasMap[alias]]), direction, true);
             }
