@@ -266,8 +266,8 @@ namespace SaaS.WebUI
             {
                 foreach (var key in tableMetaData.Relationships)
                 {
-                    if (key.Value.HereCardinality != RelationshipCardinality.One &&
-                        key.Value.ThereCardinality != RelationshipCardinality.One && key.Value.ForeignKey != null
+                    if (key.Value.HereCardinality == RelationshipCardinality.One &&
+                        key.Value.ThereCardinality == RelationshipCardinality.One && key.Value.ForeignKey != null
                         && key.Value.ForeignKey.FKField != null)
                     {
                         dependentRequests.Add(new RequestItem()
@@ -329,6 +329,7 @@ namespace SaaS.WebUI
                     {
                         List<string> splitedPath = SplitFieldPath(fields).ToList();
 
+                        ITableMetaData levelTable = tableMetaData;
                         for (int levelIndex = 0; levelIndex < splitedPath.Count() - 1; levelIndex++)
                         {
                             string relationship;
@@ -339,7 +340,7 @@ namespace SaaS.WebUI
                             else
                             {
                                 string globalField = splitedPath[levelIndex].Substring("link:".Length);
-                                relationship = tableMetaData.Fields[globalField].Link.LinkTableRef;
+                                relationship = levelTable.Fields[globalField].Link.LinkTableRef;
                             }
                             var nestedRequestItem = new RequestItem()
                             {
@@ -347,6 +348,7 @@ namespace SaaS.WebUI
                                 Type = MetadataRequestType.GetTableDefinition
                             };
                             dependentRequests.Add(nestedRequestItem);
+                            levelTable = DataLayer.Meta.Readonly.Get<ITableMetaData>(relationship, SessionContext);
 
                             var childDependents = GetBusinessObjectDependencies(nestedRequestItem.EntityName, true, false, false, false);
                             dependentRequests.AddRange(childDependents);
