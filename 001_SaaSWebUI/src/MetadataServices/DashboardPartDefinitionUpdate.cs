@@ -141,6 +141,8 @@ namespace SaaS.WebUI.MetadataServices
                 var current = _dashboardPartDefinitionAccess.Get(metadataType, definition.Id());
                 if (current == null)
                 {
+                    string warning = $"Attempt to update MetadataType: {metadataType}, ID: {definition.Id()}. Item does not exist anymore. ";
+                    transactionalResult.Add(new TransactionalResult(TransactionalResult.TransactionalWarning, warning));
                     return transactionalResult;
                 }
                 var original = ((Just<XElement>)current).Value;
