@@ -78,6 +78,7 @@ namespace SaaS.WebUI.MetadataServices
             HashSet<ITableMetaData> bos4Data = new HashSet<ITableMetaData>();
             HashSet<string> boTableRefs = new HashSet<string>();
 
+            HashSet<string> _dataFlags = new HashSet<string>(this._dataFlags);
             bool forDataOnly = _dataFlags.Contains("DataOnly");
             _dataFlags.Remove("DataOnly");
             _dataFlags.Remove("MasterDataOnly");
