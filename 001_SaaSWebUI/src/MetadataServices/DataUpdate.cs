@@ -262,7 +262,7 @@ namespace SaaS.WebUI.MetadataServices
                         {
                             const string message = "Updating {0} failed due to that value in FRS_ID does not match the number of primary key columns";
                             var warningMessage = string.Format(message, bo.TableName);
-                            transactionalResult.Add(new TransactionalResult(TransactionalResult.TransactionalError, warningMessage));
+                            trResult.Add(new TransactionalResult(TransactionalResult.TransactionalError, warningMessage));
                         }
                         else
                         {
@@ -390,6 +390,7 @@ namespace SaaS.WebUI.MetadataServices
                     const string message = "Updating {0} failed due to that value in FRS_ID does not match the number of primary key columns";
                     var warningMessage = string.Format(message, bo.TableName);
                     results.Add(new TransactionalResult(TransactionalResult.TransactionalError, warningMessage));
+                    return results;
                 }
 
             }
@@ -493,6 +494,7 @@ namespace SaaS.WebUI.MetadataServices
                         const string message = "Deleting {0} failed due to that value in FRS_ID does not match the number of primary key columns";
                         var warningMessage = string.Format(message, bo.TableName);
                         results.Add(new TransactionalResult(TransactionalResult.TransactionalError, warningMessage));
+                        return results;
                     }
 
                 }
