@@ -145,7 +145,8 @@ namespace SaaS.WebUI.MetadataServices
 			// Validation lists are addressed by the ID of their standardized definition
 			if (metadataType == StandardizedMetadata.MetadataType.ValidationList)
 			{
-				id2 = ((GetDefinition(metadataType, id) as Just<XElement>).Value).Id();
+				var found = GetDefinition(metadataType, id) as Just<XElement>;
+				id2 = found != null ? found.Value.Id() : id;
 			}
 
 			return $"/{collection}/{metadataType.Name()}[@FRS_ID=\"{id2}\"]";
