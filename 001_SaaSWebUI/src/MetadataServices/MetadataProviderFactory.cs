@@ -14,13 +14,11 @@ namespace SaaS.WebUI.MetadataServices
     {
         public const string DataOnly = nameof(DataOnly);
         public const string MasterDataOnly = nameof(MasterDataOnly);
-        private static Microsoft.AspNetCore.Http.HttpContext _httpContextCore;
         static MetadataProviderFactory()
         {
             RequestOfferingMetadataProvider.ExportWorkflowDefinition = WorkflowController.ExportWorkflow;
             RequestOfferingMetadataProvider.UpdateWorkflowTrigger = OfferingDefinitionUtils.UpdateWorkflowTrigger;
             RequestOfferingMetadataProvider.UpdateWorkflow = OfferingDefinitionUtils.UpdateWorkflow;
-            _httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current);
         }
 
         public static MetadataProvidersContainer GetMetadataProvider(ISessionContext sessionContext)
@@ -42,7 +40,7 @@ namespace SaaS.WebUI.MetadataServices
                 container.AddProvider(new MetadataProvider(sessionContext));
                 container.AddProvider(new ValidationDataProvider(sessionContext));
                 container.AddProvider(new WorkflowMetadataProvider(sessionContext));
-                container.AddProvider(new RequestOfferingMetadataProvider(sessionContext, _httpContextCore));
+                container.AddProvider(new RequestOfferingMetadataProvider(sessionContext, ContextConverter.Convert(System.Web.HttpContext.Current)));
                 container.AddProvider(new DashboardpartDefinitionProvider(sessionContext));
                 container.AddProvider(new DataProvider(sessionContext, dataFlags));
                 container.AddProvider(new StoredValueProvider(sessionContext));
