@@ -95,7 +95,7 @@ namespace SaaS.WebUI.MetadataServices
 
 		private static void ProcessExpressionStr(MetedataVersionUpgradeParam param, string tableRef, string expType)
 		{
-			var xmls = param.Xml.XPathSelectElements(".//Views//Toolbars//" + expType + "Str");
+			var xmls = param.Xml.XPathSelectElements(".//Views//Toolbars//" + expType + "Str").ToList();
 			foreach (var xml in xmls)
 			{
 				var ancestors = xml.Ancestors();
