@@ -88,6 +88,19 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void TheDesignersFieldListKeepsTheFieldsStartingWithTheTypedName()
+		{
+			var session = AdminSession.Admin();
+			string name = "Courier" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			Assert.True(BusinessObjectCtrl.CreateBusinessObject(session, NewObjectDefinition(name, session, "Name"), new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+
+			// AdminAPI.asmx GetObjectsFields: the date fields whose name starts with the typed "Created"
+			var fields = AppDesignCtrl.GetBusinessObjectFields(session, "Created", name + "#", "dateall").Select(f => f[0]);
+
+			Assert.Equal(new[] { "CreatedDateTime" }, fields);
+		}
+
+		[Fact]
 		public void SavingABusinessObjectChangedSinceItWasReadIsRefused()
 		{
 			var session = AdminSession.Admin();

@@ -74,6 +74,7 @@ namespace SaaS.Tests.Admin
 			info.PrimaryContact.Phone = "+1 555 0100";
 			info.CompanyName = AdminSession.TenantId;
 			info.hop.TZ = "UTC";
+			info.DefaultCurrencyName = "USD";
 
 			controller.GetMethod("SetCompanyInformation").Invoke(null, new object[] { info, "CompanyInformation", session });
 			var saved = (CompanyInformation)controller.GetMethod("GetCompanyInformation").Invoke(null, new object[] { session });
