@@ -189,6 +189,26 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AMultilineTextPromptWithACharacterLimitIsRefusedAlsoWithoutADefaultValue()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("Notes");
+			using (var conn = new Connection(session))
+			{
+				var prompts = new global::DataLayer.StoredPrompts.StoredPromptRepository(session);
+				var controller = new SaaS.WebUI.AdminUI.StoredPrompts.StoredPromptsController(prompts, new SaaS.WebUI.AdminUI.StoredPrompts.StoredPromptValidator(prompts),
+					new ValidateOnSave2(session, conn), session, conn, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+
+				var saved = controller.SaveStoredPrompt(new global::DataLayer.StoredPrompts.Requests.CreateStoredPromptRequest
+					{ PromptName = name, PromptDetails = "Describe it", PromptType = "Text", IsMultiline = true, IsFixedLength = true, FixedLength = 100 }, null);
+
+				Assert.False(saved.Ok);
+				Assert.Equal("Character Limit is not allowed for multiline text.", saved.Message);
+				Assert.DoesNotContain(prompts.GetAllStoredPrompts(), p => p.PromptName == name);
+			}
+		}
+
+		[Fact]
 		public void RoleRowConditionsAreReadAsTheConditionsOfTheirKind()
 		{
 			var session = AdminSession.Admin();
