@@ -82,6 +82,7 @@ namespace SaaS.WebUI.AdminUI.handlers
 
 				lock (_selfExtractingSetupLock)
 				{
+					file.Refresh();
 					if (!file.Exists)
 					{
 						var installerFileName = string.Format("SaaSGateway_{0}.msi", agentVersion);
