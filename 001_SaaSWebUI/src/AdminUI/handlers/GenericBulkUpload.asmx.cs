@@ -50,7 +50,9 @@ namespace SaaS.WebUI.AdminUI.handlers
             try
             {
                 byte[] data = new byte[request.Files[0].InputStream.Length];
-                request.Files[0].InputStream.Read(data, 0, data.Length);
+                int offset = 0, read;
+                while (offset < data.Length && (read = request.Files[0].InputStream.Read(data, offset, data.Length - offset)) > 0)
+                    offset += read;
                 return data;
             }
             catch (Exception ex)
