@@ -74,7 +74,9 @@ namespace SaaS.WebUI.ServiceAPI
 			// WCF has read the body already, which leaves the request's stream at its end: the file is read from its start
 			current.Request.InputStream.Position = 0;
 
-			current.Request.InputStream.Read(cmdData.fileData, 0, fileSize);
+			int offset = 0, read;
+			while (offset < fileSize && (read = current.Request.InputStream.Read(cmdData.fileData, offset, fileSize - offset)) > 0)
+				offset += read;
 
 			var attachmentConfig = Extensions.ConfigServiceAPIExtensions.GetDLAttachmentsConfiguration(sessionContext.ApplicationID());
 
