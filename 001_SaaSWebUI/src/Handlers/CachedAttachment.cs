@@ -71,7 +71,9 @@ namespace SaaS.WebUI.Handlers
 		private byte[] readPostedFile()
 		{
 			byte[] buffer = new byte[uploadedFile.Length];
-			uploadedFile.Read(buffer, 0, buffer.Length);
+			int offset = 0, read;
+			while (offset < buffer.Length && (read = uploadedFile.Read(buffer, offset, buffer.Length - offset)) > 0)
+				offset += read;
 			return buffer;
 		}
 
