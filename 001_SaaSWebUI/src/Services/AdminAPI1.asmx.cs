@@ -88,7 +88,7 @@ namespace SaaS.WebUI.Services {
                         validator.RunValidator(sessionContext, string.Empty);
                     }
                     catch(Exception ex) {
-
+                        new ServiceManager.Logging.LogAccess().LogError(ServiceManager.Logging.SubSystemID.METADATA, ServiceManager.Logging.LoggingContext.FromSessionContext(sessionContext), ex, "Error running metadata validator.");
                     }
                     finally {
                         CheckAllBusinessObjectsState = CheckAllBusinessObjectsStateEnum.NotRunning;
