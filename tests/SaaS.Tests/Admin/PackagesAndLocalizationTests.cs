@@ -1,6 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Configuration.Internal;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 using DataLayer;
 using DataLayer.StoredValues;
@@ -9,9 +16,11 @@ using MetaDataDefinition.Revisions.R1;
 using MetaDataDefinition.Revisions.R1.ReadOnly;
 using SaaS.WebUI;
 using SaaS.WebUI.AdminUI.Controllers;
+using SaaS.WebUI.AdminUI.handlers;
 using SaaS.WebUI.AdminUI.StoredValues;
 using SaaS.WebUI.MetadataServices;
 using SaaS.WebUI.MetadataValidation;
+using SaaS.WebUI.Services;
 using Xunit;
 
 namespace SaaS.Tests.Admin
@@ -140,6 +149,53 @@ namespace SaaS.Tests.Admin
 
 			Assert.Contains(response.Errors, e => e.Contains(counter) && e.Contains("already exists"));
 			Assert.False(response.Applied);
+		}
+
+		[Fact]
+		public void AppliedPackageThatFailsIsNotReportedApplied()
+		{
+			// a package whose counter's increment is no number: its apply fails
+			var package = new XmlDocument();
+			package.LoadXml(MetadataManager.GetPackageMetadata(AdminSession.Admin(), new HashSet<string> { PackageOfNewCounter(AdminSession.Admin(), Unique("PkgCounter")) }, false).ToString()
+				.Replace(">4<", ">four<"));
+
+			// the handler's request of a signed-in Admin, with the start's farm management and the application's configuration (App.config)
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			var auth = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
+			var info = SessionInfo.Get(auth.TenantId, auth.SessionId, SaaS.Tests.Session.TenantData.Tenant(), false);
+			info.ChangeRole("Admin", false);
+			var session = new SessionContext(info);
+			var application = (IInternalConfigSystem)Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
+			var context = SystemWebContext.Create("http://localhost/AdminUI/handlers/SplittedPackageImportHandler.ashx", "", new StringWriter());
+			context.Items[ContextConst.SessionContext] = session;
+			HttpContext.Current = context;
+			var change = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic);
+			object web = change.Invoke(null, new object[] { application });
+			JSObject result;
+			try
+			{
+				result = new SplittedPackageImportHandler().ProcessPackage(package, false, "Counter.metadatapackage", "apply", session);
+			}
+			finally
+			{
+				change.Invoke(null, new[] { web });
+				HttpContext.Current = null;
+			}
+
+			Assert.NotEmpty((string[])result["errors"]);
+			Assert.False((bool)result["applied"]);
+		}
+
+		[Fact]
+		public void PackageWithAMediumImpactPatchBeforeALowImpactOneIsOfMediumImpact()
+		{
+			var session = AdminSession.Admin();
+			string package = "<Package Name=\"Pkg\"><Metadata Name=\"Change\"><Counters><Updates><Counter Id=\"A\" /></Updates></Counters></Metadata>"
+				+ "<Metadata Name=\"Add\"><Counters><Inserts><Counter Id=\"B\" /></Inserts></Counters></Metadata></Package>";
+
+			var impact = PackageImpactSummaryHandler.GetPackageImpactDetails(new MemoryStream(Encoding.UTF8.GetBytes(package)), session, false, "Pkg.metadatapackage");
+
+			Assert.Equal("Medium", (string)impact["impact"], ignoreCase: true);
 		}
 
 		[Fact]
