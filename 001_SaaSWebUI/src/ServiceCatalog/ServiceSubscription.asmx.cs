@@ -63,7 +63,7 @@ namespace SaaS.WebUI.ServiceCatalog
     [System.Web.Script.Services.GenerateScriptType(typeof(MetaDataDefinition.Revisions.R1.Currency))]
     public partial class ServiceSubscription : ServiceCatalogService
     {
-        private static Microsoft.AspNetCore.Http.HttpContext _httpContextCore;
+        private Microsoft.AspNetCore.Http.HttpContext _httpContextCore;
         private decimal _mFParamPrice;
         private decimal _mFRecurParamPrice;
 
@@ -74,7 +74,7 @@ namespace SaaS.WebUI.ServiceCatalog
 
         public ServiceSubscription(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext)
         {
-            
+            _httpContextCore = httpContext;
         }
 
         [WebMethod(EnableSession = false)]
