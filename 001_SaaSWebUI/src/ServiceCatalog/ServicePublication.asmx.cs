@@ -111,7 +111,10 @@ namespace SaaS.WebUI.ServiceCatalog
         {
             _httpContextCore = ContextConverter.Convert(System.Web.HttpContext.Current);
         }
-        public ServicePublication(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext) { }
+        public ServicePublication(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext)
+        {
+            _httpContextCore = httpContext;
+        }
 
 		public const string StatusPublishedAuto = "Published (Automatic)";
 		public const string StatusPublished = "Published";
