@@ -102,6 +102,39 @@ namespace SaaS.Tests.Reports
 		}
 
 		[Fact]
+		public void TheCIMapTreeStopsAtACIThatLinksBackToItsAncestor()
+		{
+			var session = AdminSession.Admin();
+			try
+			{
+				Insert(session, "CINamedRelLink", ("SourceID", EmailService), ("TargetID", MailServer), ("DataID", "45000000000000000000000000000001"));
+				Insert(session, "CINamedRelLink", ("SourceID", MailServer), ("TargetID", EmailService), ("DataID", "45000000000000000000000000000001"));
+				// the commands read their settings before the System.Web request hides App.config
+				global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+				// CIMap.asmx GetCITree of the signed-in Admin, at the default depth
+				var context = SystemWebContext.Create("http://localhost/CIMap/CIMap.asmx/GetCITree", "", System.IO.TextWriter.Null);
+				context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+				context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
+				context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+				System.Web.HttpContext.Current = context;
+				List<SaaS.WebUI.ServiceAPI.TreeNode> tree;
+				try { tree = new SaaS.WebUI.CIMap.CIEditor().GetCITree(EmailService, 0, "down"); }
+				finally { System.Web.HttpContext.Current = null; }
+
+				var mailServer = Assert.Single(tree);
+				var emailService = Assert.Single(mailServer.children);
+
+				Assert.Equal(EmailService, emailService.ci_attributes.objectId);
+				Assert.Null(emailService.children);
+			}
+			finally
+			{
+				Delete(session, "CINamedRelLink", "SourceID", EmailService);
+				Delete(session, "CINamedRelLink", "SourceID", MailServer);
+			}
+		}
+
+		[Fact]
 		public void ABudgetPlanGetsBudgetItemsFromCostItemsAndSumsThem()
 		{
 			var session = AdminSession.Admin();

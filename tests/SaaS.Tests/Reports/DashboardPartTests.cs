@@ -61,5 +61,41 @@ namespace SaaS.Tests.Reports
 				}
 			}
 		}
+
+		[Fact]
+		public void AChartAddsTheDecimalValuesOfRowsWithTheSameLabel()
+		{
+			// without a function or grouping each row is a point, and the points of one label are added up
+			var session = new SeedSession("Admin", "Admin");
+			string run = "R3" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var percents = new[] { 10m, 20.5m };
+			var ids = percents.Select(p => ODB.NewGuid()).ToList();
+			using (var c = new Connection(session))
+				for (int i = 0; i < percents.Length; i++)
+					using (var insert = new Insert("MilestoneTask") { Connection = c })
+					{
+						insert.SetValue("RecId", ids[i]);
+						insert.SetValue("Subject", run);
+						insert.SetValue("PercentComplete", percents[i]);
+						insert.Execute();
+					}
+			try
+			{
+				var points = DashboardPartController.GetChartData("d1", "c1", null, new Dictionary<string, object>(), session,
+					"<Dashboard><Items><Item Id=\"c1\"><View><HAxis Series=\"s1\" LabelField=\"Label\"/></View><Series><Item Id=\"s1\" LabelField=\"Label\" ValueField=\"Value\"><Query>" +
+					"<From Object=\"MilestoneTask\"/><Fields><Field Name=\"Subject\" As=\"Label\"/><Field Name=\"PercentComplete\" As=\"Value\"/></Fields>" +
+					"<Where><Rule Field=\"Subject\" Condition=\"=\" Value=\"" + run + "\"/></Where></Query></Item></Series></Item></Items></Dashboard>");
+				Assert.Equal(30.5m, Convert.ToDecimal(Assert.Single(points)["s1_Value"], System.Globalization.CultureInfo.InvariantCulture));
+			}
+			finally
+			{
+				using (var c = new Connection(session))
+				using (var delete = new Delete("MilestoneTask") { Connection = c })
+				{
+					delete.AddWhere(r => SQLFunctions.In(r.tf["RecId"], ids));
+					delete.Execute();
+				}
+			}
+		}
 	}
 }
