@@ -201,6 +201,16 @@ namespace SaaS.Tests.Hosting
 			}
 		}
 
+		// a Basic header's password may hold a colon: the first colon alone ends the user name
+		[Fact]
+		public void ABasicHeadersPasswordKeepsItsColons()
+		{
+			var raw = ("Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Admin:pass:word"))).ParseAuthHeaderRaw();
+
+			Assert.Equal(SaaS.Shared.HttpAuthRawStatus.Ok, raw.Status);
+			Assert.Equal(new[] { "Admin", "pass:word" }, raw.Credentials);
+		}
+
 		[System.ServiceModel.ServiceContract]
 		public interface IWrappedBody
 		{

@@ -18,11 +18,7 @@ namespace SaaS.Tests.Operations
 		[Fact]
 		public void APipelineRunOnACsvCreatesItsRecordsThenUpdatesThemByTheKeyField()
 		{
-			// the start's farm management (Global.Application_Start) and a signed-in Admin, whose session key the pipeline's record saves validate
-			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
-			string key = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", AdminSession.TenantId, "0", null).SessionKey;
-			key = new SaaS.WebUI.Services.IPCMServiceController(AdminSession.Admin()).SetRoleForUserSession(key, AdminSession.TenantId, "Admin");
-			var session = new SaaS.WebUI.SessionContext(SaaS.WebUI.Management.ManagementInstance.ValidateSession(key, true, null));
+			var session = SignedInAdmin();
 			var controller = new GenericBulkUploadController(session);
 			string tag = "GBU " + Guid.NewGuid().ToString("N").Substring(0, 8);
 			var pipeline = controller.SavePipeline(new PipelineResult
@@ -31,20 +27,14 @@ namespace SaaS.Tests.Operations
 				MappingConfiguration = "*Subject=Subject\nStatus=Status", DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
 			}, false);
 
-			Command.SetThreadLevelCommandTimeout(60); // read before the System.Web request hides App.config (SystemWebContext)
-			HttpContext.Current = SystemWebContext.Create("http://localhost/AdminUI/handlers/GenericBulkUpload.asmx", "", new StringWriter());
-			try
+			InTheUploadRequest(() =>
 			{
 				// Manual pipelines run only on an uploaded file: "Execute" (fetch from the location) is refused
 				Assert.Contains("Manual download types", Assert.ThrowsAny<Exception>(() => controller.ExecutePipeline(pipeline.RecId)).Message);
 
 				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status\n{tag} one,Logged\n\"{tag}, two\",Active\n"));
 				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status\n{tag} one,Active\n"));
-			}
-			finally
-			{
-				HttpContext.Current = null;
-			}
+			});
 
 			using (var connection = new Connection(session))
 			using (var query = new Query { Connection = connection })
@@ -57,6 +47,61 @@ namespace SaaS.Tests.Operations
 			}
 			object history = controller.LoadPipelineHistory(tag, null, null, null, 0, 10);
 			Assert.Equal(2, history.GetType().GetProperty("total").GetValue(history));
+		}
+
+		// a key of a case-sensitive and a case-insensitive field: the second run finds the record by both and updates it
+		[Fact]
+		public void AKeyWithACaseSensitiveAndACaseInsensitiveFieldUpdatesTheRecordItFinds()
+		{
+			var session = SignedInAdmin();
+			var controller = new GenericBulkUploadController(session);
+			string tag = "GBU " + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var pipeline = controller.SavePipeline(new PipelineResult
+			{
+				Name = tag, LocationType = "Manual", TimeZone = "UTC", MappingName = "Incidents", MappingTargetObject = "Incident#",
+				MappingConfiguration = "<Mapping><Field Source=\"Subject\" Target=\"Subject\" Key=\"true\" CaseSensitive=\"true\" />"
+					+ "<Field Source=\"Status\" Target=\"Status\" Key=\"true\" /><Field Source=\"Symptom\" Target=\"Symptom\" /></Mapping>",
+				DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
+			}, false);
+
+			InTheUploadRequest(() =>
+			{
+				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status,Symptom\n{tag},Logged,first\n"));
+				controller.ExecutePipeline(pipeline.RecId, Encoding.UTF8.GetBytes($"Subject,Status,Symptom\n{tag},Logged,second\n"));
+			});
+
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("Symptom");
+				query.AddWhere(r => r.tf["Subject"] == (DataValue)tag);
+				Assert.Equal(new[] { "second" }, query.Select(r => r.tf["Symptom"].FetchString()).ToList());
+			}
+		}
+
+		// the start's farm management (Global.Application_Start) and a signed-in Admin, whose session key the pipeline's record saves validate
+		static SaaS.WebUI.SessionContext SignedInAdmin()
+		{
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			string key = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", AdminSession.TenantId, "0", null).SessionKey;
+			key = new SaaS.WebUI.Services.IPCMServiceController(AdminSession.Admin()).SetRoleForUserSession(key, AdminSession.TenantId, "Admin");
+			return new SaaS.WebUI.SessionContext(SaaS.WebUI.Management.ManagementInstance.ValidateSession(key, true, null));
+		}
+
+		// the pipeline runs within GenericBulkUpload.asmx's request
+		static void InTheUploadRequest(Action run)
+		{
+			Command.SetThreadLevelCommandTimeout(60); // read before the System.Web request hides App.config (SystemWebContext)
+			HttpContext.Current = SystemWebContext.Create("http://localhost/AdminUI/handlers/GenericBulkUpload.asmx", "", new StringWriter());
+			try
+			{
+				run();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
 		}
 	}
 
