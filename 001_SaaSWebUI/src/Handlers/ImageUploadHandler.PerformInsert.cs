@@ -46,6 +46,7 @@ namespace SaaS.WebUI.handlers
                 }
                 finally
                 {
+                    System.Threading.Thread.VolatileWrite(ref completed, 1);
                     completedEvent.Set();
                     callback?.Invoke(this);
                 }
