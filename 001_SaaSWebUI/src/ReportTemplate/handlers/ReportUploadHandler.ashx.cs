@@ -31,7 +31,7 @@ namespace SaaS.WebUI.ReportTemplate.handlers
 
         public void EndProcessRequest(IAsyncResult result)
         {
-
+            result.AsyncWaitHandle.Close();
         }
 
         #endregion
@@ -60,6 +60,7 @@ namespace SaaS.WebUI.ReportTemplate.handlers
             object m_asyncState;
             System.Threading.AutoResetEvent m_completedEvent;
             bool m_completedSynchronously;
+            int m_completed;
             AsyncCallback m_cb;
             HttpResponse m_response;
 
@@ -105,11 +106,15 @@ namespace SaaS.WebUI.ReportTemplate.handlers
 
             private bool CheckCompleted()
             {
-                return (m_completedSynchronously || m_completedEvent.WaitOne(0, false));
+                return (m_completedSynchronously || Thread.VolatileRead(ref m_completed) != 0);
             }
 
             private void SetCompleted()
             {
+                if (Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
