@@ -78,6 +78,7 @@ namespace SaaS.ServiceCatalog.Handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
@@ -101,6 +102,7 @@ namespace SaaS.ServiceCatalog.Handlers
             private object m_asyncState;
             private System.Threading.AutoResetEvent m_completedEvent;
             private bool m_completedSynchronously;
+            private int m_completed;
             private AsyncCallback m_cb;
             private HttpResponse m_response;
             private HttpRequest m_request;
@@ -154,11 +156,15 @@ namespace SaaS.ServiceCatalog.Handlers
 
              private bool CheckCompleted()
             {
-                return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+                return m_completedSynchronously || System.Threading.Thread.VolatileRead(ref m_completed) != 0;
             }
 
             private void SetCompleted()
             {
+                if (System.Threading.Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
