@@ -30,6 +30,7 @@ namespace SaaS.WebUI.SelfService.Handlers
 
         public void EndProcessRequest(IAsyncResult asyncResult)
         {
+            asyncResult.AsyncWaitHandle.Close();
         }
 
         public void ProcessRequest(HttpContext context)
@@ -47,6 +48,7 @@ namespace SaaS.WebUI.SelfService.Handlers
             private object m_asyncState;
             private System.Threading.AutoResetEvent m_completedEvent;
             private bool m_completedSynchronously;
+            private int m_completed;
             private AsyncCallback m_cb;
             private HttpResponse m_response;
 
@@ -154,11 +156,15 @@ namespace SaaS.WebUI.SelfService.Handlers
             
             private bool CheckCompleted()
             {
-                return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+                return m_completedSynchronously || System.Threading.Thread.VolatileRead(ref m_completed) != 0;
             }
 
             private void SetCompleted()
             {
+                if (System.Threading.Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
@@ -283,6 +289,7 @@ namespace SaaS.WebUI.SelfService.Handlers
             private object m_asyncState;
             private System.Threading.AutoResetEvent m_completedEvent;
             private bool m_completedSynchronously;
+            private int m_completed;
             private AsyncCallback m_cb;
             private HttpResponse m_response;
 
@@ -492,11 +499,15 @@ namespace SaaS.WebUI.SelfService.Handlers
 
             private bool CheckCompleted()
             {
-                return m_completedSynchronously || m_completedEvent.WaitOne(0, false);
+                return m_completedSynchronously || System.Threading.Thread.VolatileRead(ref m_completed) != 0;
             }
 
             private void SetCompleted()
             {
+                if (System.Threading.Interlocked.Exchange(ref m_completed, 1) != 0)
+                {
+                    return;
+                }
                 m_completedEvent.Set();
                 m_cb(this);
             }
