@@ -65,12 +65,14 @@ namespace SaaS.WebUI.RestAPI.Helpers
         {
             var contentType = "application/octet-stream";
             var fileExtension = Path.GetExtension(fileName).ToLower();
-            RegistryKey regkey = Registry.ClassesRoot.OpenSubKey(fileExtension);
-            if (regkey != null)
+            using (RegistryKey regkey = Registry.ClassesRoot.OpenSubKey(fileExtension))
             {
-                if (regkey.GetValue("Content Type") != null)
+                if (regkey != null)
                 {
-                    contentType = regkey.GetValue("Content Type").ToString();
+                    if (regkey.GetValue("Content Type") != null)
+                    {
+                        contentType = regkey.GetValue("Content Type").ToString();
+                    }
                 }
             }
             return contentType;
