@@ -62,7 +62,8 @@ namespace SaaS.WebUI.SocialIT
             int width = reqSize.Width;
             int height = reqSize.Height;
 
-            using (var src = new Bitmap(ByteArrayToImage(data)))
+            using (var origImg = ByteArrayToImage(data))
+            using (var src = new Bitmap(origImg))
             {
                 int cropHeight = height;
                 if (src.Width > width)
