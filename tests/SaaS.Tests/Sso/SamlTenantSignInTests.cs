@@ -84,6 +84,21 @@ namespace SaaS.Tests.Sso
 		}
 
 		[Fact]
+		public void FailedSignInRequestReturnsToAnEncodedReturnUrlAfterItsQuery()
+		{
+			var context = SystemWebContext.Create("http://localhost/handlers/sso/SsoLoginHandler.ashx", "", new StringWriter());
+			var core = new DefaultHttpContext();
+			core.Request.Scheme = "http";
+			core.Request.Host = new HostString("localhost");
+			// the return URL base64-encoded, as the OpenID provider leaves it in the parameters
+			string returnUrl = Convert.ToBase64String(Encoding.UTF8.GetBytes("/SelfService/Default.aspx?tab=1"));
+			var p = new SsoLoginParameters("localhost", 0, "UTC", "/", null, new SsoLogin(null, "NoSuchIdp"), returnUrl, false, null, false, false);
+			SsoLoginHandler.RedirectToProviderPage(p, new HEAT.Legacy.Authentication.Sso.Logging.DebugErrorLogImpl(), new System.Web.HttpContextWrapper(context), core);
+
+			Assert.Equal("/SelfService/Default.aspx?tab=1&message=Authentication+failed", context.Response.RedirectLocation);
+		}
+
+		[Fact]
 		public void ResponseSignedByAnotherKeyIsRefused()
 		{
 			var actions = new TenantServerActions();

@@ -30,5 +30,19 @@ namespace SaaS.Tests.Workspace
 
 			Assert.Throws<ArgumentException>(() => ExportToExcel.WriteReport(context, session, "none.csv", ExportType.CSV));
 		}
+
+		[Fact]
+		public void TheHandlersExportOfAGridThatDoesNotExistEndsInItsError()
+		{
+			var session = WorkspaceSession.Admin();
+			var context = SystemWebContext.Create("http://localhost/Handlers/ExportToExcelHandler.ashx", "gridDefName=NoSuch.Grid&OutputType=CSV", new StringWriter());
+			context.Items[ContextConst.SessionContext] = session;
+			var handler = new ExportToExcelHandler();
+
+			IAsyncResult result = handler.BeginProcessRequest(context, null, null);
+			result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60));
+
+			Assert.Throws<ArgumentException>(() => handler.EndProcessRequest(result));
+		}
 	}
 }
