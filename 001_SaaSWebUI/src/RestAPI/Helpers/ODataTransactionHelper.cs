@@ -188,8 +188,8 @@ namespace SaaS.WebUI.RestAPI.Helpers
                     else if (link.SearchCriteria != null && link.SearchCriteria.Count > 0)
                     {
                         ObjectQuery q = new ObjectQuery(context);
-                        q.AddTable(link.RelatedObjectType);
-                        QueryField keyField = q.AddField(link.RelatedObjectType, q.FirstTable.Table.PrimaryKeyFieldRef, null);
+                        q.AddTable(objectType);
+                        QueryField keyField = q.AddField(objectType, q.FirstTable.Table.PrimaryKeyFieldRef, null);
                         foreach (SearchCondition condition in link.SearchCriteria)
                         {
                             //parse value functions if any
@@ -204,10 +204,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
                             if (String.IsNullOrEmpty(condition.ObjectId))
                             {
-                                condition.ObjectId = link.RelatedObjectType;
+                                condition.ObjectId = objectType;
                             }
 
-                            if (condition.ObjectId != link.RelatedObjectType && !condition.FieldName.StartsWith("["))
+                            if (condition.ObjectId != objectType && !condition.FieldName.StartsWith("["))
                             {
                                 string relatedObjectRelationshipName = String.Empty;
                                 string tableName = SearchConditionParser.ParseTableName(condition.ObjectId);
@@ -222,7 +222,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                         }
                         foreach (Record rec in q)
                         {
-                            t.AddLink(true, link.RelatedObjectType, rec.of[keyField].GetValue().ToString(), commandData.ObjectType, id, link.Relation);
+                            t.AddLink(true, objectType, rec.of[keyField].GetValue().ToString(), commandData.ObjectType, id, link.Relation);
                         }
 
                     }
