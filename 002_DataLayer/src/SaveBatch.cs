@@ -1066,7 +1066,7 @@ namespace DataLayer
                 else if (lte.SearchCriteria != null && lte.SearchCriteria.Count > 0)
 				{
 					ObjectQuery searchQuery = new ObjectQuery(sessionContext);
-			        ObjectTable related = searchQuery.AddTable(lte.RelatedObjectType);
+			        ObjectTable related = searchQuery.AddTable(relatedObjectType);
 			        ObjectField idField = searchQuery.AddField(related.TableKey, searchQuery.FirstTable.Table.PrimaryKeyFieldRef, null);
 
 			        foreach (var sc in lte.SearchCriteria)
@@ -1082,10 +1082,10 @@ namespace DataLayer
 
 			            if (string.IsNullOrEmpty(sc.ObjectId))
 			            {
-			                sc.ObjectId = lte.RelatedObjectType;
+			                sc.ObjectId = relatedObjectType;
 			            }
 
-			            if (sc.ObjectId != lte.RelatedObjectType && !sc.FieldName.IsRelatedFieldReference())
+			            if (sc.ObjectId != relatedObjectType && !sc.FieldName.IsRelatedFieldReference())
 			            {
 			                var tableKey = string.Empty;
 			                var tableName = SearchConditionParser.ParseTableName(sc.ObjectId);
@@ -1103,7 +1103,7 @@ namespace DataLayer
 
 			        foreach (var r in searchQuery)
 			        {
-			            transaction.AddLink(true, lte.RelatedObjectType, r.of[idField].GetString(), commandData.ObjectType, recId, lte.Relation);
+			            transaction.AddLink(true, relatedObjectType, r.of[idField].GetString(), commandData.ObjectType, recId, lte.Relation);
 			        }
 				}
 			}
