@@ -1289,8 +1289,8 @@ namespace SaaS.WebUI.Services
                     else if (cle.SearchCriteria != null && cle.SearchCriteria.Count > 0)
                     {
                         DataLayer.ObjectQuery linkedObjectQuery = new DataLayer.ObjectQuery(context);
-                        linkedObjectQuery.AddTable(cle.RelatedObjectType);
-                        DataLayer.QueryField recIdField = linkedObjectQuery.AddField(cle.RelatedObjectType,
+                        linkedObjectQuery.AddTable(linkRelationshipName);
+                        DataLayer.QueryField recIdField = linkedObjectQuery.AddField(linkRelationshipName,
                             linkedObjectQuery.FirstTable.Table.PrimaryKeyFieldRef);
 
                         foreach (MetaDataDefinition.Revisions.R1.SearchCondition searchCondition in cle.SearchCriteria)
@@ -1309,10 +1309,10 @@ namespace SaaS.WebUI.Services
 
                             if (string.IsNullOrEmpty(searchCondition.ObjectId))
                             {
-                                searchCondition.ObjectId = cle.RelatedObjectType;
+                                searchCondition.ObjectId = linkRelationshipName;
                             }
 
-                            if (searchCondition.ObjectId != cle.RelatedObjectType &&
+                            if (searchCondition.ObjectId != linkRelationshipName &&
                                 !searchCondition.FieldName.StartsWith("["))
                             {
                                 string table = "";
