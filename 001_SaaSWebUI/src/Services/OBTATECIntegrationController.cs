@@ -2736,8 +2736,8 @@ namespace SaaS.WebUI.Services
                         {
                             ObjectQuery query = new ObjectQuery(context, connection);
 
-                            query.AddTable(tmpLinkEntry.RelatedObjectType);
-                            QueryField keyField = query.AddField(tmpLinkEntry.RelatedObjectType, query.FirstTable.Table.PrimaryKeyFieldRef, null);
+                            query.AddTable(tmpObjType);
+                            QueryField keyField = query.AddField(tmpObjType, query.FirstTable.Table.PrimaryKeyFieldRef, null);
 
                             foreach (var search in tmpLinkEntry.SearchCriteria)
                             {
@@ -2753,10 +2753,10 @@ namespace SaaS.WebUI.Services
 
                                 if (string.IsNullOrEmpty(search.ObjectId))
                                 {
-                                    search.ObjectId = tmpLinkEntry.RelatedObjectType;
+                                    search.ObjectId = tmpObjType;
                                 }
 
-                                if (search.ObjectId != tmpLinkEntry.RelatedObjectType
+                                if (search.ObjectId != tmpObjType
                                     && !search.FieldName.StartsWith("["))
                                 {
                                     string recId = "";
@@ -2774,7 +2774,7 @@ namespace SaaS.WebUI.Services
 
                             foreach (var r in query)
                             {
-                                t.AddLink(true, tmpLinkEntry.RelatedObjectType, r.of[keyField].GetValue().ToString(), commandData.ObjectType, objId, tmpLinkEntry.Relation);
+                                t.AddLink(true, tmpObjType, r.of[keyField].GetValue().ToString(), commandData.ObjectType, objId, tmpLinkEntry.Relation);
                             }
                         }
                     }
