@@ -41,15 +41,18 @@ namespace SaaS.Tests.Reports
 						insert.SetValue("Price_Currency", "USD");
 						insert.Execute();
 					}
-			Func<string, string[]> chart = function => DashboardPartController.GetChartData("d1", "c1", null, new Dictionary<string, object>(), session,
+			Func<string, string, Dictionary<string, object>, string[]> chart = (function, ruleValue, filter) => DashboardPartController.GetChartData("d1", "c1", null, filter, session,
 				"<Dashboard><Items><Item Id=\"c1\"><View><HAxis Series=\"s1\" LabelField=\"Label\"/></View><Series><Item Id=\"s1\" LabelField=\"Label\" ValueField=\"Value\"><Query>" +
 				"<From Object=\"FRS_PriceItem\"/><Fields><Field Name=\"Type\" As=\"Label\"/><Field Function=\"" + function + "\" As=\"Value\"/></Fields><GroupBy><Field As=\"Label\"/></GroupBy>" +
-				"<OrderBy><Field As=\"Label\"/></OrderBy><Where><Rule Field=\"ItemName\" Condition=\"-&gt;\" Value=\"" + run + "\"/></Where></Query></Item></Series></Item></Items></Dashboard>")
+				"<OrderBy><Field As=\"Label\"/></OrderBy><Where><Rule Field=\"ItemName\" Condition=\"-&gt;\" " + ruleValue + "/></Where></Query></Item></Series></Item></Items></Dashboard>")
 				.Select(p => p["s1_Label"] + "=" + Convert.ToDecimal(p["s1_Value"]).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 			try
 			{
-				Assert.Equal(new[] { "Hardware=30.50", "Software=7.00" }, chart("sum:Price"));
-				Assert.Equal(new[] { "Hardware=15.25", "Software=7.00" }, chart("avg:Price"));
+				var noFilter = new Dictionary<string, object>();
+				Assert.Equal(new[] { "Hardware=30.50", "Software=7.00" }, chart("sum:Price", "Value=\"" + run + "\"", noFilter));
+				Assert.Equal(new[] { "Hardware=15.25", "Software=7.00" }, chart("avg:Price", "Value=\"" + run + "\"", noFilter));
+				// a rule's ParamValue names the value of the chart's filter that it takes
+				Assert.Equal(new[] { "Hardware=30.50", "Software=7.00" }, chart("sum:Price", "ParamValue=\"Run\"", new Dictionary<string, object> { { "Run", run } }));
 			}
 			finally
 			{
