@@ -162,6 +162,7 @@ namespace SaaS.WebUI.MetadataServices
             private readonly List<Action<IConnection, List<TransactionalResult>>> actions = new List<Action<IConnection, List<TransactionalResult>>>();
             private readonly List<Action<IConnection, List<TransactionalResult>>> actionsBrandingInsert = new List<Action<IConnection, List<TransactionalResult>>>();
             private readonly List<Action<IConnection, List<TransactionalResult>>> actionsBrandingDelete = new List<Action<IConnection, List<TransactionalResult>>>();
+            private bool actionFailed;
 
             public RoleDefinitionUpdate(ISessionContext session)
             {
@@ -203,7 +204,9 @@ namespace SaaS.WebUI.MetadataServices
                                 DdlController.BeginTracking(connection, ValidatorSqlSchemaState);
 
                             isSuccess = true;
+                            actionFailed = false;
                             action(connection, transactionalResults);
+                            isSuccess = !actionFailed;
                         }
                         catch (Exception e)
                         {
@@ -230,7 +233,9 @@ namespace SaaS.WebUI.MetadataServices
                                 DdlController.BeginTracking(connection, ValidatorSqlSchemaState);
 
                             isSuccess = true;
+                            actionFailed = false;
                             action(connection, transactionalResults);
+                            isSuccess = !actionFailed;
                         }
                         catch (Exception e)
                         {
@@ -257,7 +262,9 @@ namespace SaaS.WebUI.MetadataServices
                                 DdlController.BeginTracking(connection, ValidatorSqlSchemaState);
 
                             isSuccess = true;
+                            actionFailed = false;
                             action(connection, transactionalResults);
+                            isSuccess = !actionFailed;
                         }
                         catch (Exception e)
                         {
@@ -314,6 +321,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
@@ -341,6 +349,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
@@ -377,6 +386,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
@@ -404,6 +414,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
@@ -438,6 +449,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
@@ -463,6 +475,7 @@ namespace SaaS.WebUI.MetadataServices
                                 }
                                 catch (Exception e)
                                 {
+                                    actionFailed = true;
                                     if (InMemoryValidator)
                                         transactionalResult.Add(e.Message.StartsWith("Warning:")
                                             ? new TransactionalResult(TransactionalResult.TransactionalWarning, e.Message)
