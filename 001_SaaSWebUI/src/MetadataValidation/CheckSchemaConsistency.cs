@@ -214,7 +214,7 @@ namespace SaaS.WebUI.MetadataValidation
                                     }
                                 });
                             }
-                            else
+                            else if (schemaColumn.ContainsKey(recIdField.FieldName))
                             {
                                 messagesResult.AddRange(ValidateFieldDataType(recIdField, tableMetaData, tableType, schemaColumn));
                                 messagesResult.AddRange(ValidateFieldLength(recIdField, tableMetaData, tableType, schemaColumn));
@@ -243,7 +243,7 @@ namespace SaaS.WebUI.MetadataValidation
                                     }
                                 });
                             }
-                            else
+                            else if (schemaColumn.ContainsKey(categoryField.FieldName))
                             {
                                 messagesResult.AddRange(ValidateFieldDataType(categoryField, tableMetaData, tableType, schemaColumn));
                                 messagesResult.AddRange(ValidateFieldLength(categoryField, tableMetaData, tableType, schemaColumn));
@@ -392,13 +392,14 @@ namespace SaaS.WebUI.MetadataValidation
 
 
             //remove identityProviderTable so it doesn't
+            var systemTableNames = new HashSet<String>(_systemTableNames);
             if (_identityStore.Exists)
             {
-                _systemTableNames.Add("Profile");
+                systemTableNames.Add("Profile");
             }
 
 
-            var sortedSchemaAllTables = _schemaAllTable.Where(w => !_systemTableNames.Contains(w.Key));
+            var sortedSchemaAllTables = _schemaAllTable.Where(w => !systemTableNames.Contains(w.Key));
             foreach (var schemaTable in sortedSchemaAllTables)
             {
                 var tableName = schemaTable.Key;
@@ -480,7 +481,7 @@ namespace SaaS.WebUI.MetadataValidation
                                 //Its job is to find the reverse FTS index. Basically if an unload process is run on Metadata, its possibile to lose FTS indexes for changes which ignores the table.
                                 //For Example : if FTI exists in the schema but doesn't exist in WorkspaceAdmin then this will raise issue leading to restore should happen. 
                                 string boRef = "";
-                                foreach (var metadataTable in _simplifyTableMetadata.AllTableMetadata.Where(w => w.Value.TableRef.Equals(tableName + '#', StringComparison.InvariantCultureIgnoreCase) && w.Value.ObjectType == ObjectType.BO))
+                                foreach (var metadataTable in _simplifyTableMetadata.AllTableMetadata.Where(w => w.Value.TableRef.StartsWith(tableName + '#', StringComparison.InvariantCultureIgnoreCase) && w.Value.ObjectType == ObjectType.BO))
                                 {
                                     boRef = metadataTable.Value.TableRef; //could be multiple match, just use the first
                                     break;
@@ -592,7 +593,7 @@ namespace SaaS.WebUI.MetadataValidation
 
             #region system table check
 
-            foreach (var systemtable in _systemTableNames.Where(w => !_schemaAllTable.ContainsKey(w)))
+            foreach (var systemtable in systemTableNames.Where(w => !_schemaAllTable.ContainsKey(w)))
             {
                 messagesResult.Add(new MessageLog
                 {
@@ -852,6 +853,10 @@ namespace SaaS.WebUI.MetadataValidation
         private IEnumerable<MessageLog> ValidateIndexes(TableMetaData tableMetaData, SchemaTableInfo schemaTable, string tableType)
         {
             var messagesResult = new List<MessageLog>();
+            if (tableMetaData.Indexes == null)
+            {
+                return messagesResult;
+            }
             foreach (var index in tableMetaData.Indexes)
             {
                 SchemaIndexInfo schemaIndex;
