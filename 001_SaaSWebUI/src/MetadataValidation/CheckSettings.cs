@@ -77,12 +77,17 @@ namespace SaaS.WebUI.MetadataValidation
                     var roleWindowOptions = JsonReadWrite.JsonSerializer.Instance.Deserialize<RoleWindowOptions>(desktop.Value);
                     foreach (var page in roleWindowOptions.Workspaces)
                     {
-                        loggedMessages.AddRange(ValidatorHelper.VerifyJson<WorkspaceConfig>(page.tabTitle, page.jsonConfig, BatchModeEnum.Deploy, MetaDataTypeEnum.Settings, MetadataSubTypeEnum.Menu, "Frs_def_role_desktops", "Frs_def_role_desktops"));
+                        var pageMessages = ValidatorHelper.VerifyJson<WorkspaceConfig>(page.tabTitle, page.jsonConfig, BatchModeEnum.Deploy, MetaDataTypeEnum.Settings, MetadataSubTypeEnum.Menu, "Frs_def_role_desktops", "Frs_def_role_desktops");
+                        loggedMessages.AddRange(pageMessages);
+                        if (pageMessages.Any())
+                            continue;
 
                         var content = JsonReadWrite.JsonObject.JsonToDictionary(page.jsonConfig);
                         switch (page.workspaceType)
                         {
                             case "ObjectWorkspace":
+                                if (!content.ContainsKey("objectRef") || !content.ContainsKey("layout"))
+                                    break;
                                 var tableRef = content["objectRef"].ToString();
                                 var layout = content["layout"].ToString();
                                 if (layouts.TryGetValue(layout, out var layoutTableRef))
@@ -166,7 +171,12 @@ namespace SaaS.WebUI.MetadataValidation
                     });
                 }
 
-                var policy = JsonReadWrite.JsonObject.JsonToObject<RolePolicyMetaData>(kv.Value).Policy;
+                if (ValidatorHelper.VerifyJson<RolePolicyMetaData>(roleId, kv.Value, BatchModeEnum.Deploy, MetaDataTypeEnum.Settings, MetadataSubTypeEnum.Menu, "Frs_def_role_policy", "Frs_def_role_policy").Any())
+                    continue;
+
+                var policy = JsonReadWrite.JsonObject.JsonToObject<RolePolicyMetaData>(kv.Value)?.Policy;
+                if (policy == null)
+                    continue;
                 if (policy.BusinessObjectRights != null)
                 {
                     foreach (var row in policy.BusinessObjectRights.Where(w => validatorParams.TableMetaDatas.All(a => a.TableRef != w.Key)))
@@ -210,7 +220,11 @@ namespace SaaS.WebUI.MetadataValidation
             loggedMessages.AddRange(ValidatorHelper.VerifyJson<SearchMetaData>(searches, "Name", BatchModeEnum.Deploy, MetaDataTypeEnum.Settings, MetadataSubTypeEnum.Menu, "Frs_def_searches", "Frs_def_searches"));
             foreach (var search in searches)
             {
-                var def = JsonReadWrite.JsonObject.JsonToObject<SearchMetaData>(search.tf["Definition"].FetchString());
+                var definition = search.tf["Definition"].FetchString();
+                if (ValidatorHelper.VerifyJson<SearchMetaData>(search.tf["Name"].GetString(), definition, BatchModeEnum.Deploy, MetaDataTypeEnum.Settings, MetadataSubTypeEnum.Menu, "Frs_def_searches", "Frs_def_searches").Any())
+                    continue;
+
+                var def = JsonReadWrite.JsonObject.JsonToObject<SearchMetaData>(definition);
 
                 if (validatorParams.TableMetaDatas.All(a => a.TableRef != def.ObjectId))
                 {
@@ -255,7 +269,7 @@ namespace SaaS.WebUI.MetadataValidation
                 var dashboardRoleIdString = dashboard.tf["RoleScope"].FetchString();
                 if (dashboardRoleIdString != null)
                 {
-                    var dashboardRolId = dashboardRoleIdString.Replace("[", "").Replace("]", "").Replace("\"", "").Split(',');
+                    var dashboardRolId = dashboardRoleIdString.Replace("[", "").Replace("]", "").Replace("\"", "").Split(',').Select(r => r.Trim()).Where(r => r.Length > 0);
                     foreach (var role in dashboardRolId.Where(w => !roleIds.Contains(w)))
                     {
                         loggedMessages.Add(new MessageLog
@@ -452,6 +466,8 @@ namespace SaaS.WebUI.MetadataValidation
                     }
 
                     FindChildUsage(orgUnits, unusedOrgUnits, child.Key, out hasUsedChild);
+                    if (hasUsedChild)
+                        break;
                 }
             }
         }
