@@ -47,7 +47,7 @@ namespace SaaS.WebUI.MetadataValidation
                     TableName = tableName,
                     TableIdValue = keyName,
                     ExceptionMessageEnum = MessageEnum.CannotDeserialiseJsonDefinition,
-                    ReplacementValues = new MessageParameters { { "name", keyName }, { "table", "Frs_def_role_desktops" } }
+                    ReplacementValues = new MessageParameters { { "name", keyName }, { "table", tableName } }
                 });
             }
             return messageLogs;
