@@ -268,7 +268,7 @@ namespace SaaS.WebUI.MyShelf
 
                 if (ids.Count <= 0 || currentIdentityId == null)
                 {
-                    return ids;
+                    return currentIdentityId == null ? new List<string>() : ids;
                 }
 
                 using (var t = new ObjectTransaction(ctx, conn))
