@@ -44,6 +44,10 @@ namespace SaaS.WebUI
         public Dictionary<string, object> SearchAllObjectMatching(string objectMatchingName, string searchText, List<ObjectMatchingSourceParam> parameters, string objectRecId, string objectType)
         {
             HEAT.ObjectMatching.Models.ObjectMatching om = ObjectMatchingController.GetObjectMatchingByName(objectMatchingName, SessionContext, ObjectMatchingChangeLoggerHelper.UpdateObjectMatching, ObjectMatchingLocalizationHelper.Instance);
+            if (om == null)
+            {
+                return new Dictionary<string, object>();
+            }
             var paramConfigBySource = new Dictionary<string, ObjectMatchingSourceParam>();
             foreach (var param in parameters)
             {
