@@ -156,6 +156,7 @@ namespace SaaS.WebUI
 				IDictionary<string, ObjectToolbarItemDef> dictToUse = origItemDict;
 				foreach (ObjectToolbarItemDef item in origItems)
 				{
+					dictToUse = origItemDict;
 					if (item.ItemId.StartsWith("Filler"))
 					{
 						item.ItemId = "Filler";					
@@ -181,7 +182,8 @@ namespace SaaS.WebUI
 					else
 					{ // a 'frozen' item will appear as an element with no dictionary, thereby remainining where it was
 						// if this is the first frozen element, remember the insertion point
-						idxInsertNewPrivateActions = result.Items.Count;
+						if (idxInsertNewPrivateActions < 0)
+							idxInsertNewPrivateActions = result.Items.Count;
 					}
 					if(origItemDict.ContainsKey(id))
 					{ // For general items, we'll take the item in the order specified
@@ -303,6 +305,7 @@ namespace SaaS.WebUI
 				if (itemDef.Command == ObjectToolbarCommand.New && itemDef.ActionId != null)
 				{
 					// New with an action ref is understood to mean the "new from template" button
+					actionData.EnsureActionData(toolbarParams.TableRef, sessionContext);
 					ActionDef actDef;
 					if(!actionData.actionDefs.TryGetValue(itemDef.ActionId, out actDef))
 					{ // if we don't find it, then it wasn't in the actionTemplateItems list and we should omit it
@@ -372,7 +375,7 @@ namespace SaaS.WebUI
 							{
 								bool hidden = EvaluateHiddenExpression(workspace.HiddenExpression, sessionContext);
 								itemDef.Disabled = hidden;
-								isReportViewerAvailable = true;
+								isReportViewerAvailable = !hidden;
 							}
 						}
 					}
@@ -451,6 +454,8 @@ namespace SaaS.WebUI
 							}
 							if (isReportManagerAvailable)
 							{
+								if (submenuMeta == null)
+									submenuMeta = new List<IObjectToolbarItemMetaData>();
 								submenuMeta.Add(CloneOpenReport(itemMeta,
 										S._S("Report Manager", context),
 										"manage",
@@ -632,7 +637,7 @@ namespace SaaS.WebUI
 				throw new ArgumentNullException("FieldRefs"); // actionMetadata doesn't allow null.
 			result.FieldRefs = new List<string>(left.FieldRefs);
 			foreach (string fieldRef in right.FieldRefs)
-				if (!result.FieldRefs.Exists(s => s.IndexOf(fieldRef, StringComparison.InvariantCultureIgnoreCase) >= 0))
+				if (!result.FieldRefs.Contains(fieldRef))
 					result.FieldRefs.Add(fieldRef);
 			Action<IExpressionNode> changeFieldIndex = GetChangeFieldIndexAction(right.FieldRefs, result.FieldRefs);
 			TraverseExpression(orNode.Right, changeFieldIndex);
