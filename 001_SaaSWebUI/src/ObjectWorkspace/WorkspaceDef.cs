@@ -129,7 +129,7 @@ namespace SaaS.WebUI.ObjectWorkspace
                 string currentUserRoleDisplayName = UserInterfaceController.GetRoleDisplayName(sessionContext.CurrentRole(), sessionContext);
                
                 if (businessObjectLayoutListItem != null &&
-                    !string.IsNullOrEmpty(businessObjectLayoutListItem.Roles) && !businessObjectLayoutListItem.Roles.Contains(currentUserRoleDisplayName))
+                    !string.IsNullOrEmpty(businessObjectLayoutListItem.Roles) && !(", " + businessObjectLayoutListItem.Roles + ", ").Contains(", " + currentUserRoleDisplayName + ", "))
                 {
                     var roleWindowOptions = Meta.Writable.Get<RoleWindowOptions>(sessionContext.CurrentRole(), sessionContext);
                     var roleWindowAccess = false;
