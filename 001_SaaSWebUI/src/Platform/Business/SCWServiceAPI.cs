@@ -77,7 +77,7 @@ namespace Platform.Business
                                 {
                                     valueAttrib.Value = useSSLForReports.ToString().ToLower();
                                 }
-                                if (keyAttrib.Value == KEY_REPORTSERVERPORT)
+                                if (keyAttrib.Value == KEY_REPORTSERVERPORT && reportServerPort != null)
                                 {
                                     valueAttrib.Value = reportServerPort;
                                 }
