@@ -19,7 +19,9 @@ namespace Platform.Common
 
         private WindowsImpersonationContext impersonationContext;
 
-        [DllImport("advapi32.dll", EntryPoint = "LogonUserA")]
+        private WindowsIdentity impersonatedIdentity;
+
+        [DllImport("advapi32.dll", EntryPoint = "LogonUserA", SetLastError = true)]
         public static extern int LogonUserA(string lpszUserName, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
         [DllImport("advapi32.dll", EntryPoint = "DuplicateToken", CharSet = CharSet.Auto, SetLastError = true)]
@@ -124,6 +126,9 @@ namespace Platform.Common
                     {
                         tempWindowsIdentity = new WindowsIdentity(hTokenDuplicate);
                         impersonationContext = tempWindowsIdentity.Impersonate();
+                        if (impersonatedIdentity != null)
+                            impersonatedIdentity.Dispose();
+                        impersonatedIdentity = tempWindowsIdentity;
                         if (impersonationContext != null)
                         {
                             CloseHandle(hToken);
@@ -167,6 +172,11 @@ namespace Platform.Common
             {
                 impersonationContext.Undo();
             }
+            if (impersonatedIdentity != null)
+            {
+                impersonatedIdentity.Dispose();
+                impersonatedIdentity = null;
+            }
         }
 
         public void Dispose()
@@ -192,7 +202,7 @@ namespace Platform.Common
 
         public static string GetLastErrorInformation()
         {
-            int nLastError = GetLastError();
+            int nLastError = Marshal.GetLastWin32Error();
             string sLastError = new Win32Exception(nLastError).Message;
 
             return string.Format("({0}){1}", nLastError, sLastError);
