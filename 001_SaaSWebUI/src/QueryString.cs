@@ -39,7 +39,7 @@ namespace SaaS.WebUI
             var QueryStringvalue = HttpContext.Current.Request.QueryString[name];
             if (QueryStringvalue == null)
             {
-                throw new ArgumentNullException("name");
+                throw new ArgumentNullException(name);
             }
             int length = QueryStringvalue.Length;
             if (length < minlength || length > maxlength)
