@@ -341,7 +341,7 @@ namespace SaaS.WebUI.QuickActions
 				var actionType = meta.IsInternal ? S._S("Workflow") : S._S("Action");
 
 			
-				if (roleIds != null && roleIds.IsNullOrEmpty())
+				if (string.IsNullOrEmpty(roleIds))
 				{
 					roleIds = meta.IsInternal ? S._S("System") : S._S("Personal Use Only");
 				}
@@ -383,7 +383,7 @@ namespace SaaS.WebUI.QuickActions
 					modifiedDateTime = businessRule.LastModified;
 				}
 
-				if (roleIds != null && roleIds.IsNullOrEmpty())
+				if (string.IsNullOrEmpty(roleIds))
 				{
 					roleIds = S._S("System");
 				}
@@ -1673,7 +1673,7 @@ namespace SaaS.WebUI.QuickActions
 						{
 						   wasNotString = true;
 						}
-					  else if (script[i+1] == 's' && " \\;.()-_{}&!/?:".Contains(script.Substring(i+2,1)))
+					  else if (i < script.Length - 2 && script[i+1] == 's' && " \\;.()-_{}&!/?:".Contains(script.Substring(i+2,1)))
 						{
 						   wasNotString = true;
 						}
