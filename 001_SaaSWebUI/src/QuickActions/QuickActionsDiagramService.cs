@@ -72,7 +72,6 @@ namespace SaaS.WebUI.QuickActions
 
 			CreateConnectionAndExecutor();
 
-			using (_connection)
 			{
 				string result = null;
 				var results = _queryExecutor.ExecuteQueryWithResults(q =>
