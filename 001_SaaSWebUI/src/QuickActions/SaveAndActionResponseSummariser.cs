@@ -40,7 +40,7 @@ namespace SaaS.WebUI.QuickActions
 				return "({0} error(s) occurred)".S(GetErrorMessageCount());
 			}
 
-			int? completedRecordCount = _result.newObjectValues?.Count + _result.objectValues?.Count;
+			int? completedRecordCount = (_result.newObjectValues?.Count ?? 0) + (_result.objectValues?.Count ?? 0);
 			return "({0} record(s) saved successfully)".S(completedRecordCount);
 		}
 
