@@ -69,7 +69,7 @@ namespace SaaS.WebUI.Report
             {
                 HeatReportHelper.ISWINDOWSAUTHENABLED = true;
             }
-            if (WebConfigurationManager.AppSettings["ExportReportTimeout"] != "")
+            if (!string.IsNullOrEmpty(WebConfigurationManager.AppSettings["ExportReportTimeout"]))
             {
                 EXPORTREPORTTIMEOUT = WebConfigurationManager.AppSettings["ExportReportTimeout"];
             }
@@ -247,6 +247,10 @@ namespace SaaS.WebUI.Report
             }
 
             // make sure there is at least one data sources 
+            if (oldDSs.Length == 0)
+            {
+                return oldDSs;
+            }
             var reference = new DataSourceReference { Reference = string.IsNullOrEmpty(reportDataSource) ? ReportHelper.GetReportDataSource(session) : ReportHelper.GetReportModelDataSource(session, reportDataSource) };
             var dataSources = new[] { new DataSource { Item = reference, Name = oldDSs[0].Name } };
             return dataSources;
@@ -265,8 +269,8 @@ namespace SaaS.WebUI.Report
                 throw new SaaSException("Please provide User Id and Password for embedded data source!");
             }
 
-            string userID = dsd.ConnectString.Substring(lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("user id")) + 1, lowerCaseConnectString.IndexOf(";", lowerCaseConnectString.IndexOf("user id")) - lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("user id")) - 1);
-            string password = dsd.ConnectString.Substring(lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("password")) + 1, lowerCaseConnectString.IndexOf(";", lowerCaseConnectString.IndexOf("password")) - lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("password")) - 1);
+            string userID = dsd.ConnectString.Substring(lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("user id")) + 1, (lowerCaseConnectString + ";").IndexOf(";", lowerCaseConnectString.IndexOf("user id")) - lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("user id")) - 1);
+            string password = dsd.ConnectString.Substring(lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("password")) + 1, (lowerCaseConnectString + ";").IndexOf(";", lowerCaseConnectString.IndexOf("password")) - lowerCaseConnectString.IndexOf("=", lowerCaseConnectString.IndexOf("password")) - 1);
             if (string.IsNullOrEmpty(userID))
             {
                 throw new SaaSException("Please provide User Id for embedded data source!");
@@ -712,6 +716,15 @@ namespace SaaS.WebUI.Report
                     }
                     if ((parameters == null) && (param.AllowBlank)) continue; // no parameter for this target record and it can be empty
                     var pv = parameters.ParamValues.SingleOrDefault(s => s.Name == param.Name);
+                    if (pv == null)
+                    {
+                        if (!param.AllowBlank)
+                        {
+                            CanRunReport = false;
+                            return true;
+                        }
+                        continue;
+                    }
                     if (pv.IsHidden)
                         HasInternalParam = true;
                     else
@@ -878,8 +891,10 @@ namespace SaaS.WebUI.Report
                 foreach (var val in param.ParamValues)
                 {
                     if (val.IsPrimaryKey)
+                    {
                         cols.Add(val.Values[0]);
-                    val.Values = cols;
+                        val.Values = cols;
+                    }
                 }
             }
             return Params[Params.Length - 1];
@@ -1157,7 +1172,7 @@ namespace SaaS.WebUI.Report
                     Array.Resize(ref defaultValue, i);
                     defaultValue[i - 1] = pv.Value;
                     i++;
-                    break;
+                    continue;
                 }
 
                 Array.Resize(ref defaultValue, 1);
