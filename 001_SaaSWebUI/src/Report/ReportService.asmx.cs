@@ -424,7 +424,7 @@ namespace SaaS.WebUI.Report
                 else
                 {
                     Url =
-                        (Protocol + "://" + ReportHelper.GetReportServerMachine(Context.Items[ContextConst.SessionContext] as ISessionContext) + ":" + ReportServerPort + "/" + ReportServerDir +
+                        (Protocol + "://" + ReportHelper.GetReportServerMachine(string.IsNullOrEmpty(SessionContext.SessionId()) ? IPCMPublishSessionContext : Context.Items[ContextConst.SessionContext] as ISessionContext) + ":" + ReportServerPort + "/" + ReportServerDir +
                          "/reportservice2005.asmx");
                 }
 
@@ -460,7 +460,7 @@ namespace SaaS.WebUI.Report
         protected override WebRequest GetWebRequest(Uri uri)
         {
             var hostname = string.Empty;
-            var httpContext = ContextConverter.Convert(HttpContext.Current);
+            var httpContext = ContextConverter.Convert(Context);
             System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)HttpWebRequest.Create(uri);
             CookieContainer cookies = new CookieContainer();
             webRequest.CookieContainer = cookies;
