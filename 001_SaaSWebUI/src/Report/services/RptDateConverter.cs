@@ -38,7 +38,7 @@ namespace SaaS.WebUI.Report.services
                     sschStdDt = ((dstShift ?? 0) > 0) ? sch.StartDateTime.Subtract(deltatime) : sch.StartDateTime.Add(deltatime);
                     if (sch.StartDateTime.Day != sschStdDt.Day)
                     {
-                        var isFwd = (sch.StartDateTime.Day - sschStdDt.Day) != 1;
+                        var isFwd = sschStdDt.Date > sch.StartDateTime.Date;
                         ConvertSSRSWeekly(sch, isFwd);
                     }
 
@@ -243,7 +243,7 @@ namespace SaaS.WebUI.Report.services
             sch.StartDateTime = ConvertToSSRSLocalTime(sch.StartDateTime, context, timezone);
             if (sch.EndDateSpecified)
             {
-                orgDt = sch.EndDate;
+                sch.EndDate = Convert.ToDateTime(sch.EndDate.ToShortDateString() + " " + orgDt.ToShortTimeString());
                 sch.EndDate = ConvertToSSRSLocalTime(sch.EndDate, context, timezone);
             }
         }
@@ -325,14 +325,14 @@ namespace SaaS.WebUI.Report.services
         {
 
             var utc = isLocal ? ConvertToSSRSLocalTime(dt, context, timezone) : ConvertSSRSToClientTime(dt, context, timezone);
-            return (dt.Day - utc.Day == 1) ? false : true;
+            return (utc.Date < dt.Date) ? false : true;
         }
         private static bool IsSchSSRSDSTDateForward(DateTime dt, DataLayer.ISessionContext context, string timezone, bool dst, bool serverDst)
         {
             int? dstShift = null;
             DateTime utcDate = ConvertSSRSToDST(dt, context, timezone, dst, serverDst, ref dstShift);
 
-            return ((dt.Day - utcDate.Day) == 1) ? false : true;
+            return (utcDate.Date < dt.Date) ? false : true;
         }
 
         private static void ConvertSSRSWeekly(ServiceManager.SSRS.RptProvisioning.ReportServices.ScheduleDefinition sch, DateTime dt, DataLayer.ISessionContext context, string timezone, bool toLocal)
