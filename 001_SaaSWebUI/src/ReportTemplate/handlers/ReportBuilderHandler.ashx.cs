@@ -44,13 +44,13 @@ namespace SaaS.WebUI.ReportTemplate.handlers
 				case ReportHelper.ReportServerVersion.SSRS2014:
 					// server is SQL Server Reporting Services 2014
 					// Build redirect url
-					toRedirectUri = rpsAddress + @"/reportbuilder/ReportBuilder_3_0_0_0.application?" + rpsAddress + rptFolder + @"/" + reportName;
+					toRedirectUri = rpsAddress + @"/reportbuilder/ReportBuilder_3_0_0_0.application?" + rpsAddress + rptFolder + @"/" + Uri.EscapeDataString(reportName);
 					break;
 				case ReportHelper.ReportServerVersion.SSRS2016:
 				case ReportHelper.ReportServerVersion.SSRS2017:
 				case ReportHelper.ReportServerVersion.SSRS2019:
 					// server is SQL Server Reporting Services 2016, 2017 or 2019
-					toRedirectUri = @"reportbuilder:Action=Edit&ItemPath=" + rptFolder + @"/" + reportName + @"&Endpoint=" + rpsAddress;
+					toRedirectUri = @"reportbuilder:Action=Edit&ItemPath=" + rptFolder + @"/" + Uri.EscapeDataString(reportName) + @"&Endpoint=" + rpsAddress;
 					break;
 			    default:
 			        break;
