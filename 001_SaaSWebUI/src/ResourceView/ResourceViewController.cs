@@ -308,7 +308,8 @@ namespace SaaS.WebUI.ResourceView
             {
                 if (DateTime.UtcNow.AddDays(-30) >= es.startDate)
                 {
-                    dayBeginDate = DateTime.UtcNow.AddDays(-30);
+                    int step = es.recurEvery == 0 ? 1 : es.recurEvery;
+                    dayBeginDate = es.startDate.AddDays(((int)(DateTime.UtcNow.AddDays(-30) - es.startDate).TotalDays / step) * step);
                 }
             }
 
@@ -490,7 +491,7 @@ namespace SaaS.WebUI.ResourceView
                 es.endTime = endTime;
             }
             TimeSpan duration = GetEventDuration(es);
-            int scheduledDay = compareDate.Day;
+            int scheduledDay = es.startDate.Day;
             for (int month = 0; month < MAXMONTH; month++)
             {
                 if (es.useMethod1 && es.dayNumber != 0)
@@ -547,14 +548,19 @@ namespace SaaS.WebUI.ResourceView
             if (es.useMethod1)
             {
                 if (es.monthNumber != 0 && es.dayNumber != 0)
-                    compareDate = new DateTime(compareDate.Year, es.monthNumber, es.dayNumber);
+                    compareDate = new DateTime(compareDate.Year, es.monthNumber, Math.Min(es.dayNumber, DateTime.DaysInMonth(compareDate.Year, es.monthNumber)));
             }
             else if (es.useMethod2)
             {
                 if (es.monthNumber != 0)
                     compareDate = new DateTime(compareDate.Year, es.monthNumber, 1);
                 if (es.weekDay != 0 && es.weekNumber != 0)
-                    compareDate = FindTheNthSpecificWeekday(compareDate.Year, compareDate.Month, es.weekNumber, getDayOfWeek(es.weekDay));
+                {
+                    DateTime firstDate = FindTheNthSpecificWeekday(compareDate.Year, compareDate.Month, es.weekNumber, getDayOfWeek(es.weekDay));
+                    if (es.weekNumber == 5 && firstDate.Month != compareDate.Month)
+                        firstDate = FindTheNthSpecificWeekday(compareDate.Year, compareDate.Month, es.weekNumber - 1, getDayOfWeek(es.weekDay));
+                    compareDate = firstDate;
+                }
             }
             if (es.allDayEvent)
             {
@@ -571,11 +577,14 @@ namespace SaaS.WebUI.ResourceView
                 jsObjectList.Add(createEventObject(es, objId++, ref convertTime, ref eDate, objectType));
                 if (es.useMethod1)
                 {
-                    compareDate = new DateTime(compareDate.Year + recurEvery, es.monthNumber, es.dayNumber);
+                    compareDate = new DateTime(compareDate.Year + recurEvery, es.monthNumber, Math.Min(es.dayNumber, DateTime.DaysInMonth(compareDate.Year + recurEvery, es.monthNumber)));
                 }
                 else if (es.useMethod2)
                 {
-                    compareDate = FindTheNthSpecificWeekday(compareDate.Year + recurEvery, compareDate.Month, es.weekNumber, getDayOfWeek(es.weekDay));
+                    DateTime nextDate = FindTheNthSpecificWeekday(compareDate.Year + recurEvery, compareDate.Month, es.weekNumber, getDayOfWeek(es.weekDay));
+                    if (es.weekNumber == 5 && nextDate.Month != compareDate.Month)
+                        nextDate = FindTheNthSpecificWeekday(compareDate.Year + recurEvery, compareDate.Month, es.weekNumber - 1, getDayOfWeek(es.weekDay));
+                    compareDate = nextDate;
                 }
                 if (!es.noEndDate && compareDate > es.endDate)
                 {
