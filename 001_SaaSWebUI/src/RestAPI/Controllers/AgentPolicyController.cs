@@ -137,7 +137,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 if (TrustedAgentResponse.status == HttpStatusCode.NoContent)
                 {
-                    ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
+                    return ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
                 }
                 var responseBody = JsonConvert.DeserializeObject(TrustedAgentResponse.content);
                 if (TrustedAgentResponse.status == HttpStatusCode.OK)
