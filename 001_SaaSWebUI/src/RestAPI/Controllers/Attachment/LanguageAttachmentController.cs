@@ -96,7 +96,7 @@ namespace SaaS.WebUI.RestAPI.Controllers.Attachment
             {
                 string languageCode = dataGridRecordsData.languageCode;
                 string languageDisplayName = dataGridRecordsData.languageDisplayName;
-                DataGridRecordsData dataGridRecords = new DataGridRecordsData();
+                DataGridRecordsData dataGridRecords = dataGridRecordsData;
                 if (!string.IsNullOrEmpty(dataGridRecordsData.businessObjectID))
                 {
                     dataGridRecords = LanguageAttachmentInfo(dataGridRecordsData.businessObjectID);
@@ -135,6 +135,7 @@ namespace SaaS.WebUI.RestAPI.Controllers.Attachment
                 catch (AttachmentUserException ex)
                 {
                     _logAccess.LogError("APP-ODA-05301", SubSystemIDHelper.AppServer, new LoggingContext(sessionContext.ApplicationID()), ex, "AttachmentController - Exception found at Post attachment", null);
+                    return new CustomExceptionHandler("ISM_5000").response;
                 }
                 if (dataGridRecordsData.requestType == "saveandpublish")
                 {
@@ -211,6 +212,11 @@ namespace SaaS.WebUI.RestAPI.Controllers.Attachment
                                 {
                                     docfiles.Add(new UploadResult { FileName = dataGridRecordsData.FileName, IsUploaded = false, Message = "Upload Failed, Invalid attachment type." });
                                 }
+                                UploadResult failedUpload = docfiles.FirstOrDefault(x => !x.IsUploaded);
+                                if (failedUpload != null)
+                                {
+                                    return new CustomExceptionHandler("ISM_4000", failedUpload.Message).response;
+                                }
                             }
                             else
                             {
@@ -249,6 +255,7 @@ namespace SaaS.WebUI.RestAPI.Controllers.Attachment
                     if (attachments == null)
                     {
                         apiTelemetry.PushServerEvent(sessionContext, AttachmentBusinessObject, HttpMethod.Get.ToString(), HttpStatusCode.BadRequest, null, false);
+                        return new DataGridRecordsData();
                     }
                     byte[] array = AttachmentsController.ReadAttachmentBody(attachments, configuration, connection);
                     
