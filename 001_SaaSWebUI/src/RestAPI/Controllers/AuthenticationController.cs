@@ -27,9 +27,9 @@ namespace SaaS.WebUI.RestAPI.Controllers
         [Route("api/rest/authentication/login")]
         public IHttpActionResult Login(AuthReqLoginModel authReqModel)
         {
-            if (string.IsNullOrEmpty(authReqModel.Username) || string.IsNullOrEmpty(authReqModel.Tenant) || string.IsNullOrEmpty(authReqModel.Role))
+            if (authReqModel == null || string.IsNullOrEmpty(authReqModel.Username) || string.IsNullOrEmpty(authReqModel.Tenant) || string.IsNullOrEmpty(authReqModel.Role))
             {
-                return new CustomExceptionHandler("ISM_4000", $"Missing Auth information: Username {authReqModel.Username}, Tenant {authReqModel.Tenant}, Role {authReqModel.Role}").response;
+                return new CustomExceptionHandler("ISM_4000", $"Missing Auth information: Username {authReqModel?.Username}, Tenant {authReqModel?.Tenant}, Role {authReqModel?.Role}").response;
             }
             Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
             string host = System.Web.HttpContext.Current.Request.Url.Host;
@@ -139,7 +139,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
         public IHttpActionResult Logout(AuthReqLogoutModel authLogoutModel)
         {
             var sessionContext = (ISessionContext)Request.Properties[ContextConst.SessionContext];
-            if (!String.IsNullOrWhiteSpace(authLogoutModel.Tenant))
+            if (!String.IsNullOrWhiteSpace(authLogoutModel?.Tenant))
             {
                 string host = System.Web.HttpContext.Current.Request.Url.Host;
                 string issuer = "https://" + host + "/OIDC";
