@@ -161,7 +161,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                     .Where(s => !s.Type.IsNullable && s.PropertyKind == EdmPropertyKind.Structural)
                                     .ToList();
                 Dictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
+                foreach (var pair in Request.GetQueryNameValuePairs()) reqestParams[pair.Key] = pair.Value;
                 string queryString;
                 reqestParams.TryGetValue("$search", out queryString);
 
@@ -247,7 +247,6 @@ namespace SaaS.WebUI.RestAPI.Controllers
             var queryContent = await Request.Content.ReadAsStringAsync();
             ISessionContext _context = (ISessionContext)Request.Properties[ContextConst.SessionContext];
             List<PromptData> promptParams = null;
-            var promptParmAttributeUpdated = updateBusinessObjectHelper.FeatureState(_context.ApplicationID());
             try
             {
                 if (string.IsNullOrEmpty(boName))
@@ -260,6 +259,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     return new CustomExceptionHandler("ISM_4001").response;
 
                 boName = boName.Replace("__", "#");
+                var promptParmAttributeUpdated = updateBusinessObjectHelper.FeatureState(_context.ApplicationID());
 
                 ObjectCommandData objectCommandData = new ObjectCommandData()
                 {
@@ -282,7 +282,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         parsedRequest.Remove("PromptParams");
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { return new CustomExceptionHandler("ISM_4000", "Invalid PromptParams").response; }
 
                 var parsedObject = parsedRequest.OrderBy(pair => pair.Key);
                 objectCommandData.ObjectType = boName.Contains("#") ? boName : boName + "#";
@@ -390,7 +390,6 @@ namespace SaaS.WebUI.RestAPI.Controllers
             ISessionContext _context = (ISessionContext)Request.Properties[ContextConst.SessionContext];
             var boName = (string)Request.Properties["ODataDataSource"];
             var queryContent = await Request.Content.ReadAsStringAsync();
-            var promptParmAttributeUpdated = updateBusinessObjectHelper.FeatureState(_context.ApplicationID());
             List<PromptData> promptParams = null;
             try
             {
@@ -407,6 +406,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     return new CustomExceptionHandler("ISM_4000").response;
 
                 boName = boName.Replace("__", "#");
+                var promptParmAttributeUpdated = updateBusinessObjectHelper.FeatureState(_context.ApplicationID());
 
                 RollupTenantCounter.AddCount(_context.ApplicationID(), TenantCounterObject.OdataUpdateMethod, boName, 1);
             
@@ -426,7 +426,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         parsedRequest.Remove("PromptParams");
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { return new CustomExceptionHandler("ISM_4000", "Invalid PromptParams").response; }
 
                 ObjectCommandData objectCommandData = new ObjectCommandData()
                 {
@@ -436,7 +436,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 objectCommandData.ObjectType = boName.Contains("#") ? boName : boName + "#";
                 if (parsedRequest != null)
                 {
-                    foreach (var item in parsedRequest)
+                    foreach (var item in parsedRequest.OrderBy(pair => pair.Key == "PureValues"))
                     {
                         // Support for DocumentManagement Attachment
                         if (item.Value != null && item.Value.GetType().Name == "Dictionary`2" && ((Dictionary<string, object>)item.Value).Count == 2 && ((Dictionary<string, object>)item.Value).ContainsKey("type") && ((Dictionary<string, object>)item.Value)["type"].ToString() == "file")
@@ -724,7 +724,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 IEdmModel childEdmModel = ((IEdmProvider)new EdmProvider()).GetEdmModelFromSessionContext(childBoName, context);
                 var oDataQueryOptions = new ODataQueryOptions(new ODataQueryContext(childEdmModel, TentityType, path), Request);
                 Dictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
+                foreach (var pair in Request.GetQueryNameValuePairs()) reqestParams[pair.Key] = pair.Value;
                 string queryString;
                 reqestParams.TryGetValue("$search", out queryString);
                 var requiredFields = TentityType.DeclaredProperties
@@ -1350,7 +1350,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
             try
             {
                 
-                IDictionary<string, string> reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
+                IDictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var pair in Request.GetQueryNameValuePairs()) reqestParams[pair.Key] = pair.Value;
                 IDictionary<string, string> reqBody = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 if (reqestParams.Keys?.Count > 0)
@@ -1430,11 +1431,13 @@ namespace SaaS.WebUI.RestAPI.Controllers
         public IHttpActionResult ExecuteSavedSearch(string savedSearchName)
         {
             var boName = (string)Request.Properties["ODataDataSource"];
+            boName = boName.Replace("__", "#");
             var sessionContext = (ISessionContext)Request.Properties[ContextConst.SessionContext];
             RollupTenantCounter.AddCount(sessionContext.ApplicationID(), TenantCounterObject.OdataApiRequest, boName, 1);
             try
             {
-                IDictionary<string, string> reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
+                IDictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var pair in Request.GetQueryNameValuePairs()) reqestParams[pair.Key] = pair.Value;
                 IDictionary<string, string> reqBody = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 if (reqestParams.Keys?.Count > 0)
@@ -1539,7 +1542,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
             RollupTenantCounter.AddCount(sessionContext.ApplicationID(), TenantCounterObject.OdataApiRequest, boName, 1);
             try
             {
-                IDictionary<string, string> reqestParams = Request.GetQueryNameValuePairs().ToDictionary(p => p.Key, p => p.Value);
+                IDictionary<string, string> reqestParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var pair in Request.GetQueryNameValuePairs()) reqestParams[pair.Key] = pair.Value;
                 IDictionary<string, string> reqBody = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 if (reqestParams.Keys?.Count > 0)
@@ -1769,8 +1773,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 _logger.LogError("APP-ODA-04902", SubSystemID.ODATA_API, new LoggingContext(context.ApplicationID()), ex, "BusinessObjectController - Exception found at DeleteSelectedNavigationRef");
                 return new CustomExceptionHandler("ISM_5000").response;
             }
-            apiTelemetry.PushServerEvent(context, parentBoName, HttpMethod.Delete.ToString(), HttpStatusCode.OK, childBoName, false);
-            return new CustomExceptionHandler("ISM_2000", "Sucessfully Created the link").response;
+            apiTelemetry.PushServerEvent(context, parentBoName, HttpMethod.Delete.ToString(), HttpStatusCode.InternalServerError, childBoName, false);
+            return new CustomExceptionHandler("ISM_5000").response;
         }
 
 
@@ -1844,7 +1848,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 _logger.LogError("APP-ODA-04903", SubSystemID.ODATA_API, new LoggingContext(context.ApplicationID()), ex, "BusinessObjectController - Exception found at CreateSingleSelectedNavigation");
                 return new CustomExceptionHandler("ISM_5000").response;
             }
-            return new CustomExceptionHandler("ISM_2000", "Sucessfully Created the link").response;
+            return new CustomExceptionHandler("ISM_5000").response;
 
 
         }
