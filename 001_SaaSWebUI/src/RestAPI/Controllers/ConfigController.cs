@@ -293,8 +293,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                             var values = result.Data.Objects.FirstOrDefault().Value?.Values;
                             if (response.ArticleType == "FAQ")
                             {
-                                response.Question = values.Any(x => x.Key == "Question") ? values.FirstOrDefault(x => x.Key == "Question").Value?.ToString() : string.Empty;
-                                response.Answer = values.Any(x => x.Key == "Answer") ? values.FirstOrDefault(x => x.Key == "Answer").Value?.ToString() : string.Empty;
+                                response.Question = values?.Any(x => x.Key == "Question") == true ? values.FirstOrDefault(x => x.Key == "Question").Value?.ToString() : string.Empty;
+                                response.Answer = values?.Any(x => x.Key == "Answer") == true ? values.FirstOrDefault(x => x.Key == "Answer").Value?.ToString() : string.Empty;
                             }
                             else
                             {
@@ -310,8 +310,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                         }
                                     }
                                 }
-                                response.Details = values.Any(x => x.Key == "Details") ? values.FirstOrDefault(x => x.Key == "Details").Value?.ToString() : string.Empty;
-                                response.Resolution = values.Any(x => x.Key == "Resolution") ? values.FirstOrDefault(x => x.Key == "Resolution").Value?.ToString() : string.Empty;
+                                response.Details = values?.Any(x => x.Key == "Details") == true ? values.FirstOrDefault(x => x.Key == "Details").Value?.ToString() : string.Empty;
+                                response.Resolution = values?.Any(x => x.Key == "Resolution") == true ? values.FirstOrDefault(x => x.Key == "Resolution").Value?.ToString() : string.Empty;
                             }
                         }
                     }
