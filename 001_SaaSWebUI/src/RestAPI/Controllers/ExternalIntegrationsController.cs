@@ -89,13 +89,15 @@ namespace SaaS.WebUI.RestAPI.Controllers
             {
                 ErrorMsgid = ex.ErrorNumber == null ? ISMErrorConstants.InternalSeverError : int.Parse(ex.ErrorNumber);
                 Message = string.IsNullOrEmpty(ex.Message) ? "Unable to Update GitHub Configurations" : ex.Message;
-                _logAccess.LogError(ErrorConstants.ExternalIntegrationsController_UpdateGitHubConfigurations, SubSystemIds.ClientPortalRestapi, GetLoggingContext(sessionContext, gitHubPayload.ConfigId, gitHubPayload.ExternalChannel), ex, "ExternalIntegrationsController - Exception occurred in method UpdateGitHubConfigurations");
+                var loggedPayload = gitHubPayload ?? new ExternalIntegrationDTO();
+                _logAccess.LogError(ErrorConstants.ExternalIntegrationsController_UpdateGitHubConfigurations, SubSystemIds.ClientPortalRestapi, GetLoggingContext(sessionContext, loggedPayload.ConfigId, loggedPayload.ExternalChannel), ex, "ExternalIntegrationsController - Exception occurred in method UpdateGitHubConfigurations");
                 return CreateHttpActionCustomExceptionResult(Message, ErrorMsgid);
             }
             catch (Exception e)
             {
                 ErrorMsgid = ISMErrorConstants.InternalSeverError;
-                _logAccess.LogError(ErrorConstants.ExternalIntegrationsController_UpdateGitHubConfigurations, SubSystemIds.ClientPortalRestapi, GetLoggingContext(sessionContext, gitHubPayload.ConfigId, gitHubPayload.ExternalChannel), e, "ExternalIntegrationsController - Exception occurred in method UpdateGitHubConfigurations");
+                var loggedPayload = gitHubPayload ?? new ExternalIntegrationDTO();
+                _logAccess.LogError(ErrorConstants.ExternalIntegrationsController_UpdateGitHubConfigurations, SubSystemIds.ClientPortalRestapi, GetLoggingContext(sessionContext, loggedPayload.ConfigId, loggedPayload.ExternalChannel), e, "ExternalIntegrationsController - Exception occurred in method UpdateGitHubConfigurations");
                 return CreateHttpActionCustomExceptionResult(Message, ErrorMsgid, HttpStatusCode.InternalServerError);
             }
         }
