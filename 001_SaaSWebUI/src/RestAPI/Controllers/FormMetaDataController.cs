@@ -116,7 +116,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 return new CustomExceptionHandler("ISM_4000", new string[] { "Invalid Payload to fetch form-metadata." }).response;
             }
             var payLoadInfo = JsonConvert.DeserializeObject<Dictionary<string, object>>(payLoad);
-            if (!payLoadInfo.ContainsKey("formname") && !payLoadInfo.ContainsKey("revision"))
+            if (!payLoadInfo.ContainsKey("formname"))
             {
                 return new CustomExceptionHandler("ISM_4000", new string[] { "Invalid Payload to fetch form-metadata." }).response;
             }
