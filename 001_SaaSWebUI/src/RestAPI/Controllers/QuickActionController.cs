@@ -67,7 +67,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 };
 
                 bool shouldSave = payloadDict.ShouldSave;
-                var actionId = payloadDict.ActionParams.FormParams.actionId;
+                var actionId = payloadDict.ActionParams?.FormParams?.actionId;
                 ActionParams actionParams = payloadDict.ActionParams;
                 List<PromptData> promptParams = payloadDict.PromptParams;
 
@@ -201,12 +201,12 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     responseDict["queryError"] = new[] { "Query could not be handled" };
                 }
 
-                apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Get.ToString(), HttpStatusCode.OK, null, false);
-                return Ok(response);
+                apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Post.ToString(), HttpStatusCode.OK, null, false);
+                return Ok(responseDict);
             }
             catch (Exception ex)
             {
-                apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Get.ToString(), HttpStatusCode.InternalServerError, null, false);
+                apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Post.ToString(), HttpStatusCode.InternalServerError, null, false);
                 _logger.LogError("APP-ODA-05401", SubSystemID.OData, new ServiceManager.Logging.LoggingContext(sessionContext.ApplicationID()), ex, "QuickActionController - Exception Occurred in POST Endpoint", null);
                 return new CustomExceptionHandler("ISM_5000").response;
             }
@@ -238,7 +238,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 };
 
                 bool shouldSave = payloadDict.ShouldSave;
-                var actionId = payloadDict.ActionParams.FormParams.actionId;
+                var actionId = payloadDict.ActionParams?.FormParams?.actionId;
                 ActionParams actionParams = payloadDict.ActionParams;
                 List<PromptData> promptParams = payloadDict.PromptParams;
 
@@ -331,7 +331,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
 
                 apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Post.ToString(), HttpStatusCode.Created, null, false);
-                return ResponseMessage(Request.CreateResponse(HttpStatusCode.Created, response));
+                return ResponseMessage(Request.CreateResponse(HttpStatusCode.Created, responseDict));
             }
             catch (Exception ex)
             {
@@ -369,7 +369,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 };
 
                 bool shouldSave = payloadDict.ShouldSave;
-                var actionId = payloadDict.ActionParams.FormParams.actionId;
+                var actionId = payloadDict.ActionParams?.FormParams?.actionId;
                 ActionParams actionParams = payloadDict.ActionParams;
                 List<PromptData> promptParams = payloadDict.PromptParams;
 
@@ -462,7 +462,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
 
                 apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Post.ToString(), HttpStatusCode.NoContent, null, false);
-                return ResponseMessage(Request.CreateResponse(HttpStatusCode.NoContent));
+                return Ok(responseDict);
             }
             catch (Exception ex)
             {
@@ -500,7 +500,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 };
 
                 bool shouldSave = payloadDict.ShouldSave;
-                var actionId = payloadDict.ActionParams.FormParams.actionId;
+                var actionId = payloadDict.ActionParams?.FormParams?.actionId;
                 ActionParams actionParams = payloadDict.ActionParams;
                 List<PromptData> promptParams = payloadDict.PromptParams;
 
@@ -593,7 +593,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
 
                 apiTelemetry.PushServerEvent(sessionContext, odataDataSource, HttpMethod.Post.ToString(), HttpStatusCode.NoContent, null, false);
-                return ResponseMessage(Request.CreateResponse(HttpStatusCode.NoContent));
+                return Ok(responseDict);
             }
             catch (Exception ex)
             {
