@@ -42,6 +42,8 @@ namespace SaaS.WebUI.RestAPI.Controllers
             {
                 LogAccess logAccess = new LogAccess();
                 logAccess.LogError(ErrorCode.APPSERVER, SubSystemID.ACTION_PERFORMER, new LoggingContext("SystemLog"), ex, null, null);
+                resultDTO = resultDTO ?? new RelatedIncidentsReponse();
+                resultDTO.Message = "Error retrieving related incidents";
             }
             return resultDTO;
         }
