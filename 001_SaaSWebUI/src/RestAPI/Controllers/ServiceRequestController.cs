@@ -211,6 +211,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     var res = new List<object>();
                     for (var l = 0; l < count; l++)
                     {
+                        res.Clear();
                         var lstParamCount = jsonClone["lstParamCategories"][l]["lstParameters"].Count();
                         for (var k = 0; k < lstParamCount; k++)
                         {
@@ -408,7 +409,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 {
                     case "edit":
                         {
-                            var cached_key = requestId + "_edit";
+                            var cached_key = requestId + "_edit_" + timeZone;
                             if (CheckCache(cached_key))
                             {
                                 return Ok(GetCache(cached_key));
@@ -447,16 +448,19 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                     newJsonSerializer.TypeNameHandling = TypeNameHandling.None;
                                     JObject jsonClone = JsonReadWrite.JObjectCustomWrapper.Parse(JsonConvert.SerializeObject(form, settings));
 
-                                    var count = jsonClone["lstParamCategories"][0]["lstParameters"].Count();
-
-                                    for (int i = 0; i < count; i++)
+                                    for (int c = 0; c < jsonClone["lstParamCategories"].Count(); c++)
                                     {
-                                        var priceExpressionNode = jsonClone["lstParamCategories"][0]["lstParameters"][i]["priceExpression"];
-                                        if (priceExpressionNode.HasValues && priceExpressionNode["Tree"] != null)
+                                        var count = jsonClone["lstParamCategories"][c]["lstParameters"].Count();
+
+                                        for (int i = 0; i < count; i++)
                                         {
-                                            var tree = priceExpressionNode["Tree"];
-                                            tree = FormatPriceExpression(tree);
-                                            jsonClone["lstParamCategories"][0]["lstParameters"][i]["priceExpression"]["Tree"] = tree;
+                                            var priceExpressionNode = jsonClone["lstParamCategories"][c]["lstParameters"][i]["priceExpression"];
+                                            if (priceExpressionNode.HasValues && priceExpressionNode["Tree"] != null)
+                                            {
+                                                var tree = priceExpressionNode["Tree"];
+                                                tree = FormatPriceExpression(tree);
+                                                jsonClone["lstParamCategories"][c]["lstParameters"][i]["priceExpression"]["Tree"] = tree;
+                                            }
                                         }
                                     }
                                     // Convert local time to UTC time from time and datetime parameters
@@ -675,13 +679,13 @@ namespace SaaS.WebUI.RestAPI.Controllers
                             }
                             string offsetString = date.ToString("yyyy-MM-ddTHH:mm:ss");
 
-                            string hours = offset.Hours.ToString();
+                            string hours = Math.Abs(offset.Hours).ToString();
                             hours = hours.Length == 1 ? "0" + hours : hours;
-                            var minutes = offset.Minutes.ToString();
+                            var minutes = Math.Abs(offset.Minutes).ToString();
                             minutes = minutes.Length == 1 ? "0" + minutes : minutes;
                             var offsetMinutesString = hours + ":" + minutes;
 
-                            parameterList[name] = offsetString + "+" + offsetMinutesString;
+                            parameterList[name] = offsetString + (offset < TimeSpan.Zero ? "-" : "+") + offsetMinutesString;
                         }
                         catch (Exception e)
                         {
@@ -810,9 +814,6 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                 null);
                             }
 
-                            var responseWithWarnings = JObject.FromObject(response);
-                            responseWithWarnings.Add(new JProperty("warnings", warningList));
-                            return Ok(responseWithWarnings);
                         }
 
 
@@ -840,6 +841,13 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         {
                             response.ErrorText += "List Parameters were not saved.";
                             _logger.LogError("APP-RESTSR-05606", SubSystemID.SelfService_ServiceCatalog_RESTAPI, new LoggingContext(sessionContext.ApplicationID()), new Exception("Enhanced List Error"), "ServiceRequestController(U) - List Submit has failed for SR-" + response.ServiceRequests[0].strRequestRecId, null);
+                        }
+
+                        if (attachmentTokens != null)
+                        {
+                            var responseWithWarnings = JObject.FromObject(response);
+                            responseWithWarnings.Add(new JProperty("warnings", warningList));
+                            return Ok(responseWithWarnings);
                         }
 
                     }
@@ -915,7 +923,10 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 var cached_id = requestId;
                 var cached_edit_id = cached_id + "_edit";
                 DeleteCache(cached_id);
-                DeleteCache(cached_edit_id);
+                foreach (var editKey in MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(cached_edit_id, StringComparison.Ordinal)).ToList())
+                {
+                    DeleteCache(editKey);
+                }
 
 
 
@@ -983,13 +994,13 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                 DateTime date = ((DateTime)submitModel.parameters[name]).Add(offset);
                                 string offsetString = date.ToString("yyyy-MM-ddTHH:mm:ss");
 
-                                string hours = offset.Hours.ToString();
+                                string hours = Math.Abs(offset.Hours).ToString();
                                 hours = hours.Length == 1 ? "0" + hours : hours;
-                                string minutes = offset.Minutes.ToString();
+                                string minutes = Math.Abs(offset.Minutes).ToString();
                                 minutes = minutes.Length == 1 ? "0" + minutes : minutes;
                                 string offsetMinutesString = hours + ":" + minutes;
 
-                                parameterList[name] = offsetString + "+" + offsetMinutesString;
+                                parameterList[name] = offsetString + (offset < TimeSpan.Zero ? "-" : "+") + offsetMinutesString;
                             }
                             catch (Exception e)
                             {
@@ -1988,18 +1999,21 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
             private static void Tick(object sender, EventArgs e)
             {
-                foreach (string i in cache.Keys.ToList())
+                lock (cache)
                 {
-                    if (cacheExpiration[i] <= DateTime.Now)
+                    foreach (string i in cache.Keys.ToList())
                     {
+                        if (cacheExpiration[i] <= DateTime.Now)
+                        {
 
-                        if (cache.ContainsKey(i))
-                        {
-                            cache.Remove(i);
-                        }
-                        if (cacheExpiration.ContainsKey(i))
-                        {
-                            cacheExpiration.Remove(i);
+                            if (cache.ContainsKey(i))
+                            {
+                                cache.Remove(i);
+                            }
+                            if (cacheExpiration.ContainsKey(i))
+                            {
+                                cacheExpiration.Remove(i);
+                            }
                         }
                     }
                 }
@@ -2315,8 +2329,11 @@ namespace SaaS.WebUI.RestAPI.Controllers
         {
             try
             {
-                Services.cacheExpiry(token, 180);
-                Services.AppCache.Add(token, attachmentMemory);
+                lock (Services.AppCache)
+                {
+                    Services.cacheExpiry(token, 180);
+                    Services.AppCache.Add(token, attachmentMemory);
+                }
                 return true;
 
             }
@@ -2330,13 +2347,16 @@ namespace SaaS.WebUI.RestAPI.Controllers
         {
             try
             {
-                if (Services.AppCache.ContainsKey(token))
+                lock (Services.AppCache)
                 {
-                    return Services.AppCache[token];
-                }
-                else
-                {
-                    return null;
+                    if (Services.AppCache.ContainsKey(token))
+                    {
+                        return Services.AppCache[token];
+                    }
+                    else
+                    {
+                        return null;
+                    }
                 }
             }
             catch (Exception ex)
@@ -2349,9 +2369,12 @@ namespace SaaS.WebUI.RestAPI.Controllers
         {
             try
             {
-                if (Services.AppCache.ContainsKey(token))
+                lock (Services.AppCache)
                 {
-                    Services.AppCache.Remove(token);
+                    if (Services.AppCache.ContainsKey(token))
+                    {
+                        Services.AppCache.Remove(token);
+                    }
                 }
             }
             catch (Exception e)
@@ -2361,7 +2384,10 @@ namespace SaaS.WebUI.RestAPI.Controllers
 
         public bool ValidateAttachment(string token)
         {
-            return MemoryCache.Default.Contains("atc_" + token);
+            lock (Services.AppCache)
+            {
+                return Services.AppCache.ContainsKey(token);
+            }
         }
 
         private void SetCultureUsingCookie()

@@ -99,8 +99,9 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 var serviceReqDraftIdString = serviceReqDraftId;
                 // clears the non edit cache
                 ServiceRequestController.DeleteCache(serviceReqDraftIdString);
-                // clears the edit cache.
-                ServiceRequestController.DeleteCache(serviceReqDraftIdString + "_edit");
+                // clears the edit cache of each time zone.
+                foreach (var editKey in System.Runtime.Caching.MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(serviceReqDraftIdString + "_edit", StringComparison.Ordinal)).ToList())
+                    ServiceRequestController.DeleteCache(editKey);
             }
 
             //Check validations
