@@ -305,7 +305,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                             if (agentDto.IsAgentInstalled && agentDto.PayloadMetaData.IsNotNull())
                             {
                                 var configuration = LdapService.GetLdapConfigurationByRecId(recId, sessionContext);
-                                if (configuration?.isPolicyUpdated)
+                                if (configuration?.isPolicyUpdated == true)
                                 {
                                     _logAccess.LogError(
                                         "APP-LDAP-014",
