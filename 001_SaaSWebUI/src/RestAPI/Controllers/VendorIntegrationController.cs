@@ -57,11 +57,11 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 else
                 {
                     _vendorIntegrationHandler.LogProperties.TryAdd("Result", Newtonsoft.Json.JsonConvert.SerializeObject(polResponse));
-                    _vendorIntegrationHandler.LogProperties.TryAdd("Success", polResponse.IsSuccess.ToString());
-                    _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", polResponse.message);
+                    _vendorIntegrationHandler.LogProperties.TryAdd("Success", (polResponse?.IsSuccess ?? false).ToString());
+                    _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", polResponse?.message);
                     _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "PlaceOrderRequestwithVendor", _vendorIntegrationHandler.LogProperties, HttpStatusCode.BadRequest);
 
-                    return new CustomExceptionHandler(HttpStatusCode.BadRequest, new VendorOrderResponseDTO { ErrorMessage = polResponse.message },  polResponse.message).response;
+                    return new CustomExceptionHandler(HttpStatusCode.BadRequest, new VendorOrderResponseDTO { ErrorMessage = polResponse?.message },  polResponse?.message).response;
                 }
             }
             catch (Exception ex)
@@ -145,7 +145,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             {
                 string errorMessage = "Request failed while inserting/Updating data to vendor integration configurations for the vendor -" +vendorIntegrationConfigDto.VendorName+ "  - Failure reason " + ex.Message;
                 _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", errorMessage);
-                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "PlaceOrderRequestwithVendor", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
+                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "AddOrUpdateVendorIntegrationConfigurations", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
                 _logAccess.LogError(SubSystemID.VendorIntegration, LoggingContext.FromSessionContext(_vendorIntegrationHandler.SessionContext), ex, errorMessage);
 
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, errorMessage));
@@ -178,7 +178,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             {
                 string errorMessage = "Request failed while getting data to vendor integration configurations for the vendor -  - Failure reason " + ex.Message;
                 _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", errorMessage);
-                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "PlaceOrderRequestwithVendor", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
+                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "GetVendorIntegrationConfigurations", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
                 _logAccess.LogError(SubSystemID.VendorIntegration, LoggingContext.FromSessionContext(_vendorIntegrationHandler.SessionContext), ex, errorMessage);
 
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, errorMessage));
@@ -212,7 +212,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             {
                 string errorMessage = "Request failed while getting data to vendor integration configurations for the vendor -  - Failure reason " + ex.Message;
                 _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", errorMessage);
-                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "PlaceOrderRequestwithVendor", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
+                _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "GetVendorIntegrationConfigOnRecID", _vendorIntegrationHandler.LogProperties, HttpStatusCode.InternalServerError);
                 _logAccess.LogError(SubSystemID.VendorIntegration, LoggingContext.FromSessionContext(_vendorIntegrationHandler.SessionContext), ex, errorMessage);
 
                 return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, errorMessage));
@@ -254,9 +254,9 @@ namespace SaaS.WebUI.RestAPI.Controllers
                     else
                     {
                         _vendorIntegrationHandler.LogProperties.TryAdd("Result", Newtonsoft.Json.JsonConvert.SerializeObject(response));
-                        _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", response.Error);
+                        _vendorIntegrationHandler.LogProperties.TryAdd("ErrorMessage", response?.Error);
                         _apiTelemetry.PushServerEvent(sessionContext, "VendorIntegrationController", "CreateTokenFromVendor", _vendorIntegrationHandler.LogProperties, HttpStatusCode.BadRequest);
-                        return new CustomExceptionHandler(HttpStatusCode.BadRequest, new VendorOrderResponseDTO { ErrorMessage = response.Error }, response.Error).response;
+                        return new CustomExceptionHandler(HttpStatusCode.BadRequest, new VendorOrderResponseDTO { ErrorMessage = response?.Error }, response?.Error).response;
                     }
                     
                 }
