@@ -36,7 +36,8 @@ namespace SaaS.WebUI.RestAPI.Handlers
         {
             if(request.Method == HttpMethod.Options)
             {
-                var origin = request.Headers.GetValues("Origin")?.FirstOrDefault();
+                System.Collections.Generic.IEnumerable<string> originValues;
+                var origin = request.Headers.TryGetValues("Origin", out originValues) ? originValues.FirstOrDefault() : null;
                 if (Services.SecurityController.IsOriginAllowed(request.RequestUri?.Authority, origin))
                 {
                     return new HttpResponseMessage(HttpStatusCode.OK);
