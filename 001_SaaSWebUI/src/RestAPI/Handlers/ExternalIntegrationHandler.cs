@@ -42,7 +42,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
                 catch (System.Exception ex)
                 {
                     logger.LogError(ErrorCodes.DallelixExtConfigError, ex, $"External Ticket Configuration creation failed");
-                    return;
+                    throw;
                 }
             }
             #endregion update External Ticket Configuration
