@@ -72,11 +72,11 @@ namespace SaaS.WebUI.RestAPI.Handlers
                 var clientRegistration = GetClientRegistration(context);
 
                 var tokenResponse = GetJWTfromNeurons(context, clientRegistration);
-                if(tokenResponse.Error == "authorization_pending" || tokenResponse.Error == "slow_down" || tokenResponse.Error == "invalid_client" || tokenResponse.Error == "invalid_grant" || tokenResponse.Error == "expired_token" || tokenResponse.Error == "invalid_scope")
+                if(tokenResponse == null || !string.IsNullOrEmpty(tokenResponse.Error))
                 {
-                    _logger.LogError("APP-RCH-04722", SubSystemID.ServiceCatalog, new LoggingContext(context.ApplicationID()), "GetTokenfromNeurons request failed " + tokenResponse.Error, null);
+                    _logger.LogError("APP-RCH-04722", SubSystemID.ServiceCatalog, new LoggingContext(context.ApplicationID()), "GetTokenfromNeurons request failed " + tokenResponse?.Error, null);
                     
-                    return tokenResponse.Error;
+                    return tokenResponse?.Error ?? "Error while getting the token.";
                 }
                 else if (tokenResponse != null) {
                     UpdateTokenData(context, tokenResponse, clientRegistration);
@@ -98,7 +98,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
             {
                 var clientRegistration = GetClientRegistration(context);
                 var refreshResponse = RefreshToken(context, clientRegistration);
-                if(refreshResponse?.Error == "authorization_pending" || refreshResponse?.Error == "slow_down" || refreshResponse?.Error == "invalid_client" || refreshResponse?.Error == "invalid_grant" || refreshResponse?.Error == "expired_token" || refreshResponse?.Error == "invalid_scope")
+                if(!string.IsNullOrEmpty(refreshResponse?.Error))
                 {
                     _logger.LogError("APP-RCH-04723", SubSystemID.ServiceCatalog, new LoggingContext(context.ApplicationID()), "RefreshToken request failed " + refreshResponse.Error, null);
                 }
@@ -118,22 +118,23 @@ namespace SaaS.WebUI.RestAPI.Handlers
             try
             {
                 var configService = ServiceFactory.GetService<IConfigServiceAPI>();
-                var client = new RestClient(clientRegistration.ClientRegistrationUrl);
-
-                var request = new RestRequest("", Method.Post);
-                request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-                request.AddParameter("client_id", clientRegistration.ClientId);
-                request.AddParameter("scope", string.IsNullOrEmpty(clientRegistration.Scope) ? "eventstore.write" : clientRegistration.Scope);
-                request.AddParameter("grant_type", string.IsNullOrEmpty(clientRegistration.RefreshTokenGrantType) ? "refresh_token" : clientRegistration.RefreshTokenGrantType);
-                request.AddParameter("refresh_token", configService.Decrypt(clientRegistration.RefreshToken, clientRegistration.TenantId));
-
-                var response = client.ExecutePostAsync(request).Result;
-                if (!response.IsSuccessful)
+                using (var client = new RestClient(clientRegistration.ClientRegistrationUrl))
                 {
-                    _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while refreshing JWT in Neurons: " + response.ErrorMessage);
-                }
+                    var request = new RestRequest("", Method.Post);
+                    request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
+                    request.AddParameter("client_id", clientRegistration.ClientId);
+                    request.AddParameter("scope", string.IsNullOrEmpty(clientRegistration.Scope) ? "eventstore.write" : clientRegistration.Scope);
+                    request.AddParameter("grant_type", string.IsNullOrEmpty(clientRegistration.RefreshTokenGrantType) ? "refresh_token" : clientRegistration.RefreshTokenGrantType);
+                    request.AddParameter("refresh_token", configService.Decrypt(clientRegistration.RefreshToken, clientRegistration.TenantId));
 
-                return JsonConvert.DeserializeObject<NeuronsTokenResponseModel>(response.Content);
+                    var response = client.ExecutePostAsync(request).Result;
+                    if (!response.IsSuccessful)
+                    {
+                        _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while refreshing JWT in Neurons: " + response.ErrorMessage);
+                    }
+
+                    return JsonConvert.DeserializeObject<NeuronsTokenResponseModel>(response.Content);
+                }
             }
             catch (Exception ex)
             {
@@ -150,22 +151,23 @@ namespace SaaS.WebUI.RestAPI.Handlers
             try
             {
                 
-                var client = new RestClient(clientRegistration.ClientRegistrationUrl);
-
-                var request = new RestRequest("", Method.Post);
-                request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-                request.AddParameter("client_id", clientRegistration.ClientId);
-                request.AddParameter("device_code", clientRegistration.DeviceCode);
-                request.AddParameter("scope", string.IsNullOrEmpty(clientRegistration.Scope) ? "eventstore.write" : clientRegistration.Scope);
-                request.AddParameter("grant_type", string.IsNullOrEmpty(clientRegistration.JWTGrantType) ? "urn:ietf:params:oauth:grant-type:device_code" : clientRegistration.JWTGrantType);
-
-                var response = client.ExecutePostAsync(request).Result;
-
-                if (!response.IsSuccessful)
+                using (var client = new RestClient(clientRegistration.ClientRegistrationUrl))
                 {
-                    _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while getting JWT in Neurons: " + response.ErrorMessage);
+                    var request = new RestRequest("", Method.Post);
+                    request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
+                    request.AddParameter("client_id", clientRegistration.ClientId);
+                    request.AddParameter("device_code", clientRegistration.DeviceCode);
+                    request.AddParameter("scope", string.IsNullOrEmpty(clientRegistration.Scope) ? "eventstore.write" : clientRegistration.Scope);
+                    request.AddParameter("grant_type", string.IsNullOrEmpty(clientRegistration.JWTGrantType) ? "urn:ietf:params:oauth:grant-type:device_code" : clientRegistration.JWTGrantType);
+
+                    var response = client.ExecutePostAsync(request).Result;
+
+                    if (!response.IsSuccessful)
+                    {
+                        _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while getting JWT in Neurons: " + response.ErrorMessage);
+                    }
+                    return JsonConvert.DeserializeObject<NeuronsTokenResponseModel>(response.Content);
                 }
-                return JsonConvert.DeserializeObject<NeuronsTokenResponseModel>(response.Content);
             }
             catch (Exception ex)
             {
@@ -198,21 +200,22 @@ namespace SaaS.WebUI.RestAPI.Handlers
             try
             {
                 Uri url = new Uri(clientRegistration.ClientRegistrationUrl);
-                var client = new RestClient(url.AbsoluteUri.Replace("/connect/token","") + "/connect/deviceauthorization");
-
-                var request = new RestRequest("", Method.Post);
-                request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-                request.AddParameter("client_id", clientRegistration.ClientId);
-
-                var response = client.ExecutePostAsync(request).Result;
-
-                if (!response.IsSuccessful)
+                using (var client = new RestClient(url.AbsoluteUri.Replace("/connect/token","") + "/connect/deviceauthorization"))
                 {
+                    var request = new RestRequest("", Method.Post);
+                    request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
+                    request.AddParameter("client_id", clientRegistration.ClientId);
 
-                    _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while registering device in Neurons: " + response.ErrorMessage);
+                    var response = client.ExecutePostAsync(request).Result;
+
+                    if (!response.IsSuccessful)
+                    {
+
+                        _logger.LogDebug(SubSystemID.ServiceAdmin, LoggingContext.FromSessionContext(context), "Error occurred while registering device in Neurons: " + response.ErrorMessage);
+                    }
+
+                    return JsonConvert.DeserializeObject<DeviceRegistrationModel>(response.Content);
                 }
-
-                return JsonConvert.DeserializeObject<DeviceRegistrationModel>(response.Content);
             }
             catch (Exception ex)
             {
