@@ -173,7 +173,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
                     finalResponse.Add(additionalResponse);
                 }
 
-                _apiTelemetry.PushServerEvent(this.SessionContext, "PatchIntegrationHandler", "GetPatchDeployment", _logProperties, finalResponse.FirstOrDefault().StatusCode);
+                _apiTelemetry.PushServerEvent(this.SessionContext, "PatchIntegrationHandler", "GetPatchDeployment", _logProperties, finalResponse.FirstOrDefault()?.StatusCode ?? string.Empty);
 
                 return finalResponse;
             }
@@ -284,7 +284,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
                 if (response != null && response.StatusCode == HttpStatusCode.OK)
                 {
                     _logProperties.TryAdd("GetPatchDeployment Response Received", response.StatusCode.ToString());
-                    _logProperties.TryAdd("GetPatchDeploymentResponse", JsonConvert.SerializeObject(response));
+                    _logProperties.TryAdd("GetPatchDeploymentResponse", JsonConvert.SerializeObject(new { response.StatusCode, response.Content, response.ErrorMessage }));
 
                     patchResponseDTOList = GetPatchResponsesDetails(response);
 
@@ -301,7 +301,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
                     patchResponseDTO.ErrorMessage = response.ErrorMessage;
                     patchResponseDTOList.Add(patchResponseDTO);
                     _logProperties.TryAdd("GetPatchDeployment Response Received", response.StatusCode.ToString());
-                    _logProperties.TryAdd("GetPatchDeploymentResponse", JsonConvert.SerializeObject(response));
+                    _logProperties.TryAdd("GetPatchDeploymentResponse", JsonConvert.SerializeObject(new { response.StatusCode, response.Content, response.ErrorMessage }));
                 }
                 else
                 {
