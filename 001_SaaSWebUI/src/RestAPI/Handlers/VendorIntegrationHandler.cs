@@ -178,7 +178,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
                         // A forbidden reply that arrives as an HTML page containing "Access
                         // Denied" is logged with its full body. Any other failure carries the
                         // message of the response's ErrorException.
-                        if (restResponse?.ContentType.ToLower() == "text/html" && restResponse.Content.Contains("Access Denied"))
+                        if (restResponse?.ContentType?.ToLower() == "text/html" && restResponse.Content.Contains("Access Denied"))
                         {
                             result.Error = "Request failed with status code Forbidden for the API 'https://pre-prod-apihub.cdw.com/v2/oauth/ClientCredentialAcessToken', Please check the configuration.";
                             result.StatusCode = restResponse.StatusCode.ToString();
@@ -653,13 +653,14 @@ namespace SaaS.WebUI.RestAPI.Handlers
                     };
 
                     var lineItems = new List<VendorOrderLineItemsDTO>();
+                    var lineNumber = 0;
                     foreach (var currentotem in groupedVendorOrder)
                     {
                         // A Quantity that is not integer text throws FormatException here, which
                         // is logged and rethrown.
                         lineItems.Add(new VendorOrderLineItemsDTO
                         {
-                            LineNumber = "1",
+                            LineNumber = (++lineNumber).ToString(),
                             CDWPartNumber = currentotem.PartNumber,
                             UnitPrice = currentotem.CostPerUnit,
                             Quantity = Convert.ToInt32(currentotem.Quantity)
@@ -961,9 +962,10 @@ namespace SaaS.WebUI.RestAPI.Handlers
                             throw new DtoValidationFailureException(valiadtionMessage);
                         }
 
-                        if (vendorIntegrationConfigDto.ClientSecret == GetRandomString())
+                        var listedConfigs = await GetAllVendorIntegrationConfig();
+                        if (listedConfigs.Any(c => c.RecId == vendorIntegrationConfigDto.RecId && c.ClientSecret == vendorIntegrationConfigDto.ClientSecret))
                         {
-                            encryptedClientSecret = vendorIntegrationConfigDto.ClientSecret;
+                            encryptedClientSecret = (await GetAllVendorIntegrationConfigOnRecId(vendorIntegrationConfigDto.RecId)).ClientSecret;
                         }
 
                         // The row is chosen by RecId. The affected row count is ignored, so an
@@ -1081,13 +1083,14 @@ namespace SaaS.WebUI.RestAPI.Handlers
                                 connection.Close();
                             };
                         }
+                        HeatCacheController.Cache.Delete(SessionContext.ApplicationID() + "-" + "vendorconfig");
                         await GetAllVendorIntegrationConfig();
                         switch (vendorIntegrationConfigDto.VendorName)
                         {
                             case "CDW":
-                                // Only the key "{tenant}-CDW" is removed, and only when VendorName
+                                // Only the token settings key for "CDW" is removed, and only when VendorName
                                 // is exactly "CDW"; the switch is case-sensitive.
-                                HeatCacheController.Cache.Delete("" + SessionContext.ApplicationID() + "-" + "CDW");
+                                HeatCacheController.Cache.Delete(_vendorConfigCacheKey + "-" + SessionContext.ApplicationID() + "-" + "CDW");
                                 break;
                             default:
                                 break;
@@ -1301,13 +1304,13 @@ namespace SaaS.WebUI.RestAPI.Handlers
                         CancellationTokenSource cancellationToken = new CancellationTokenSource();
 
                         var vendorOrders = GetPODetails(requisitionNumber);
-                        if (vendorOrders == null)
+                        if (vendorOrders == null || vendorOrders.Count == 0)
                         {
                             throw new VendorRequestFailureException($"No details found for Requisition number " + requisitionNumber + ". Please check Requisition number and raise order request again.");
                         }
 
-                        // Adds delivery addresses to each line. A lookup failure there returns
-                        // only the lines built before it, and an empty result is reported below as
+                        // Adds delivery addresses to each line. A lookup failure there is
+                        // rethrown, and an empty result is reported below as
                         // missing configuration.
                         var vendorOrderDBModelList = GetVendorOrderDBModels(vendorOrders);
                         if (vendorOrderDBModelList.Count == 0)
@@ -1360,8 +1363,9 @@ namespace SaaS.WebUI.RestAPI.Handlers
 
                         // One request covering all lines is built once, before the loop.
                         VendorOrderCreationRequestDTO vendorRequest = GetVendorRequestData(vendorOrderDBModelList, tokenRequestDTO);
-                        // For each line a token is fetched, usually from cache, and the order is
-                        // placed. status is overwritten on every pass, so the returned status
+                        VendorOrderResponseDTO placedOrderResponse = null;
+                        // For each line a token is fetched, usually from cache; the order is
+                        // placed once and its response reused for later lines. status is overwritten on every pass, so the returned status
                         // reflects the last line processed.
                         foreach (var vendorOrderDTO in vendorOrderDBModelList)
                         {
@@ -1374,12 +1378,12 @@ namespace SaaS.WebUI.RestAPI.Handlers
                             {
                                 status.IsSuccess = false;
                                 status.StatusCode = "";
-                                status.message = bearerToken.Error;
+                                status.message = bearerToken?.Error;
                                 VendorOrderResponseDTO orderResponseDTO = new VendorOrderResponseDTO()
                                 {
-                                    StatusCode = bearerToken.StatusCode,
-                                    ErrorMessage = bearerToken.Error,
-                                    StatusMessage = bearerToken.Error
+                                    StatusCode = bearerToken?.StatusCode,
+                                    ErrorMessage = bearerToken?.Error,
+                                    StatusMessage = bearerToken?.Error
                                 };
                                 UpsertVendorRequest(vendorOrderDTO, orderResponseDTO);
                                 _logProperties.TryAdd("Update VendorOrderRequests ErrorDescription", requisitionNumber + " - Order Failed");
@@ -1392,7 +1396,8 @@ namespace SaaS.WebUI.RestAPI.Handlers
                                 _logProperties.TryAdd("UpdatePurchaseOrderAndServiceRequestLink", JsonConvert.SerializeObject(vendorOrderDTO));
 
                                 DateTime startDate = DateTime.UtcNow;
-                                var orderResponse = await PlaceOrderRequest(vendorOrderDTO, vendorRequest, bearerToken, tokenRequestDTO, cancellationToken.Token, logId);
+                                var orderResponse = placedOrderResponse ?? await PlaceOrderRequest(vendorOrderDTO, vendorRequest, bearerToken, tokenRequestDTO, cancellationToken.Token, logId);
+                                placedOrderResponse = orderResponse;
                                 TimeSpan duration = DateTime.UtcNow - startDate;
 
                                 _apiTelemetry.PushTrackRequest("CDW-PlaceOrderRequest", tenantId, "AppServerCore", startDate, duration, orderResponse?.StatusCode, true);
@@ -1455,8 +1460,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
         public List<VendorOrderDBModel> GetVendorOrderDBModels(List<VendorOrderDBModel> mainVendorOrderList)
         {
             // The try wraps the whole loop: the first failure, such as a missing dictionary key,
-            // stops processing. It is logged and not rethrown, and the lines built so far are
-            // returned.
+            // stops processing. It is logged and rethrown.
             var vendorOrderDBModelList = new List<VendorOrderDBModel>();
             try
             {
@@ -1523,6 +1527,7 @@ namespace SaaS.WebUI.RestAPI.Handlers
             catch (Exception ex)
             {
                 _logAccess.LogError(SubSystemID.BACKGROUND_JOBS, LoggingContext.FromSessionContext(SessionContext), ex, $"Error occur during sql operation while assigning transaction to project Exception is :  {ex.Message}");
+                throw;
             }
             return vendorOrderDBModelList;
 
