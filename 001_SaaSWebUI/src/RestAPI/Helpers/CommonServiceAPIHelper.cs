@@ -71,7 +71,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
             {
                 if (query != null && context != null && where != null)
                 {
-                    return ServiceAPICommon.Select(query, null, context, where, null, skip, true);
+                    return ServiceAPICommon.Select(query, null, context, where, searchQuery, skip, true);
                 }
             }
             catch (Exception ex)
