@@ -20,6 +20,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 Task<BusinessObjectDetail> chatConfigMessage = GetServiceResponse(this.GetBusinessObjectODataEndpoint(request, request.RequestContent[2]), request);
                 Task<BusinessObjectDetail> chatConfigText = GetServiceResponse(this.GetBusinessObjectODataEndpoint(request, request.RequestContent[3]), request);
                 await Task.WhenAll(chatConfig, chatConfigHeader, chatConfigMessage, chatConfigText);
+                if (chatConfig.Result == null || chatConfigHeader.Result == null || chatConfigMessage.Result == null || chatConfigText.Result == null)
+                {
+                    return JsonConvert.SerializeObject(new ChatConfigResponse() { IsCompleted = false });
+                }
                 response = new ChatConfigResponse()
                 {
                     ChatConfigRecId = chatConfig.Result.RecId,
@@ -43,7 +47,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
         }
         private async Task<BusinessObjectDetail> GetServiceResponse(string requestEndpoint, BusinessObjectRequest request)
         {
-            BusinessObjectDetail responseBusinessObject = new BusinessObjectDetail();
+            BusinessObjectDetail responseBusinessObject = null;
             using (HttpClient client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Add("Authorization", request.RequestAuthHeader);
