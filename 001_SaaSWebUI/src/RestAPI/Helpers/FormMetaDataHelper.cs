@@ -436,6 +436,11 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 // fetch validation meta and values for fields
                 var validationvalues = GetValidationListValues(orignalFields.ToList(), data, actual_businessObject_Name, context);
 
+                if (validationvalues == null && orignalFields.Any())
+                {
+                    throw new Exception("Unable to fetch validation list values for businessobject " + actual_businessObject_Name);
+                }
+
                 if (validationvalues != null)
                 {
                     // check the data values against the validation list 
