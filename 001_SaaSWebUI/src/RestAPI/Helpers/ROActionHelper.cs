@@ -157,12 +157,12 @@ namespace SaaS.WebUI.RestAPI.Helpers
                     {
                         var dt = ((DateTime)requestModel.parameters[key]).Add(localOffsetSpan);
                         var dtString = dt.ToString("yyyy-MM-ddTHH:mm:ss");
-                        var offsetHoursString = localOffsetSpan.Hours.ToString();
+                        var offsetHoursString = Math.Abs(localOffsetSpan.Hours).ToString();
                         offsetHoursString = offsetHoursString.Length == 1 ? "0" + offsetHoursString : offsetHoursString;
-                        var offsetMinutesString = localOffsetSpan.Minutes.ToString();
+                        var offsetMinutesString = Math.Abs(localOffsetSpan.Minutes).ToString();
                         offsetMinutesString = offsetMinutesString.Length == 1 ? "0" + offsetMinutesString : offsetMinutesString;
                         var offsetTimespanString = offsetHoursString + ":" + offsetMinutesString;
-                        parameters[key] = dtString + "+" + offsetTimespanString;
+                        parameters[key] = dtString + (localOffsetSpan < TimeSpan.Zero ? "-" : "+") + offsetTimespanString;
                     }
                     catch (Exception)
                     {
