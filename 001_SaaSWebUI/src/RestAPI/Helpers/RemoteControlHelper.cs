@@ -43,6 +43,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
                     foreach (Record record in query)
                     {
+                        if (!string.Equals(record.tf["EPMCore"].FetchString(), epmCore, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
                         username = record.tf["UserName"].FetchString();
                         password = record.tf["Password"].FetchString();
                         encryptionKey = record.tf["RecId"].FetchString();
@@ -63,7 +67,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                         }
                     }
 
-                    if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
+                    if (encryptionKey != null && (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password)))
                     {
                         throw new Exception("UserName or Password is empty. Please save the EPM Remote Control details.");
                     }
@@ -80,19 +84,20 @@ namespace SaaS.WebUI.RestAPI.Helpers
                             Credentials = new NetworkCredential(username, password)
                         };
 
-                        RestClient client = new RestClient(options);
-
-                        RestRequest restRequest = new RestRequest();
-
-                        restRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
-                        restRequest = restRequest.AddParameter("application/xml", $"=##{deviceName}#", ParameterType.RequestBody);
-                        var response = client.ExecutePostAsync(restRequest).Result;
-                        if (!response.IsSuccessful)
+                        using (RestClient client = new RestClient(options))
                         {
-                            _logger.LogInfo(SubSystemID.RSA, new LoggingContext(sessionContext.ApplicationID()), "ErrorMessage from EPM " + response.ErrorMessage);
-                            throw new Exception(response.ErrorMessage, response.ErrorException);
+                            RestRequest restRequest = new RestRequest();
+
+                            restRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
+                            restRequest = restRequest.AddParameter("application/xml", $"=##{deviceName}#", ParameterType.RequestBody);
+                            var response = client.ExecutePostAsync(restRequest).Result;
+                            if (!response.IsSuccessful)
+                            {
+                                _logger.LogInfo(SubSystemID.RSA, new LoggingContext(sessionContext.ApplicationID()), "ErrorMessage from EPM " + response.ErrorMessage);
+                                throw new Exception(response.ErrorMessage, response.ErrorException);
+                            }
+                            return response.Content;
                         }
-                        return response.Content;
                     }
                     _logger.LogInfo(SubSystemID.RSA, new LoggingContext(sessionContext.ApplicationID()), "No record found to send to EPM");
                 }
