@@ -227,6 +227,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                                 case '\'':
                                     continue;
                                 case '(':
+                                    if (temp.Length == 0 && flag) { continue; }
                                     applyKeyName = temp.ToLower();
                                     applyKeyValue[applyKeyName] = new List<string>();
                                     flag = true; temp = string.Empty; continue;
@@ -473,11 +474,11 @@ namespace SaaS.WebUI.RestAPI.Helpers
                             {
                                 WebServiceBusinessObject bo = bo_list[0];
                                 List<WebServiceFieldValue> fieldValues = bo.FieldValues;
-                                int indexOf_SecondParentLinkCategory = fieldValues.FindIndex(webSvcField => webSvcField.Name.Equals("SecondParentLink_Category", StringComparison.InvariantCultureIgnoreCase) && ((string)webSvcField.Value).Equals(itemType, StringComparison.InvariantCultureIgnoreCase));
+                                int indexOf_SecondParentLinkCategory = fieldValues.FindIndex(webSvcField => webSvcField.Name.Equals("SecondParentLink_Category", StringComparison.InvariantCultureIgnoreCase) && string.Equals((string)webSvcField.Value, itemType, StringComparison.InvariantCultureIgnoreCase));
 
                                 if (indexOf_SecondParentLinkCategory != -1)
                                 {
-                                    var indexOf_Owner = fieldValues.FindIndex(webSvcField => webSvcField.Name.Equals("Owner", StringComparison.InvariantCultureIgnoreCase) && ((string)webSvcField.Value).Equals(sessionContext.LoginID(), StringComparison.InvariantCultureIgnoreCase));
+                                    var indexOf_Owner = fieldValues.FindIndex(webSvcField => webSvcField.Name.Equals("Owner", StringComparison.InvariantCultureIgnoreCase) && string.Equals((string)webSvcField.Value, sessionContext.LoginID(), StringComparison.InvariantCultureIgnoreCase));
                                     if (indexOf_Owner != -1)
                                     {
                                         return bo;
