@@ -155,7 +155,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                                 HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                                 {
-                                    using (var streamReader = new StreamReader(httpResponse.GetResponseStream(), new ASCIIEncoding()))
+                                    using (var streamReader = new StreamReader(httpResponse.GetResponseStream(), new UTF8Encoding()))
                                     {
                                         return JsonConvert.DeserializeObject<JArray>(streamReader.ReadToEnd());
                                     }
@@ -164,8 +164,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
                             catch (WebException ex)
                             {
                                 HttpWebResponse webResponse = (HttpWebResponse)ex.Response;
+                                HttpStatusCode? webStatusCode = webResponse?.StatusCode;
+                                webResponse?.Close();
                                 RoleDataNameDisplayPair rolechk = SessionController.EnsureRoleIsAvailable(sessionContext.CurrentRole(), sessionContext);
-                                if (webResponse != null && webResponse.StatusCode == HttpStatusCode.BadRequest && !rolechk.EnableNewUI)
+                                if (webStatusCode == HttpStatusCode.BadRequest && !rolechk.EnableNewUI)
                                 {
                                     _logAccess.LogError("APP-ModelEP-0001", SubSystemID.TicketClassification, new LoggingContext(sessionContext.ApplicationID()), "TicketClassificationHelper - Unable to retrieve recommendations", null);
                                     throw new CustomExceptionHandler("ISM_4000", new[] { "Information entered does not meet the valid input criteria set for this field. Please enter the correct details and try again. Refer Online Help for more information." });
@@ -207,9 +209,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
         public List<JToken> GetTCConfig(string layoutName, string formName, ISessionContext sessionContext)
         {
             string cacheExtensionKey = sessionContext.ApplicationID() + layoutName + "TCConfig";
+            Dictionary<string, List<JToken>> formFieldMapDefs;
             List<JToken> fieldMapDefs;
 
-            if (cacheExtension.TryGetValue<List<JToken>>(cacheExtensionKey, out fieldMapDefs))
+            if (cacheExtension.TryGetValue<Dictionary<string, List<JToken>>>(cacheExtensionKey, out formFieldMapDefs) && formFieldMapDefs != null && formFieldMapDefs.TryGetValue(formName ?? string.Empty, out fieldMapDefs))
             {
                 return fieldMapDefs;
             }
@@ -217,10 +220,9 @@ namespace SaaS.WebUI.RestAPI.Helpers
             {
                 fieldMapDefs = GetTCConfigFromDB(layoutName, formName, sessionContext);
 
-                if (!HeatCacheController.Cache.Contains(cacheExtensionKey))
-                {
-                    cacheExtension.Insert(cacheExtensionKey, fieldMapDefs);
-                }
+                formFieldMapDefs = formFieldMapDefs == null ? new Dictionary<string, List<JToken>>() : new Dictionary<string, List<JToken>>(formFieldMapDefs);
+                formFieldMapDefs[formName ?? string.Empty] = fieldMapDefs;
+                cacheExtension.Insert(cacheExtensionKey, formFieldMapDefs);
                 return fieldMapDefs;
             }
         }
