@@ -43,6 +43,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
         {
             commonServiceAPIHelper = commonServiceAPI;
             dataTransaction = oDataTransaction;
+            this._configService = ServiceManager.Service.Common.ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>();
         }
 
         /// <summary>
