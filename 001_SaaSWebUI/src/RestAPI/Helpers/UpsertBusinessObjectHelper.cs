@@ -64,6 +64,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 throw new Exception("PayloadValidation", new Exception("no unique keys are supplied"));
             }
 
+            var uniqueKeys = upsertRequestModel.UniqueKeys;
             if (Payload["Recordset"]?.HasValues ?? false)
             {
                 foreach (JToken records in Payload["Recordset"])
@@ -88,7 +89,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                         }
                     }
                     //mandatory condition to check if there are any unique fields
-                    if (objectFieldValues.FindAll(x => uniqueFields.Contains(x.Name.ToString())).ToList().Count == 0)
+                    if (objectFieldValues.FindAll(x => uniqueKeys.Contains(x.Name.ToString())).ToList().Count == 0)
                         throw new Exception("PayloadValidation", new Exception("No unique fields found in the recordset"));
 
                     upsertRequestModel.Recordset.Add(objectFieldValues);
@@ -129,7 +130,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                         commandData.Fields = recordset.Select(x => new ObjectCommandDataFieldValue
                         {
                             Name = x.Name,
-                            Value = x.Value.ToString()
+                            Value = x.Value?.ToString()
                         }).ToList();
                         string[] uniqueFieldNames = recordset.FindAll(x => upsertRequestModel.UniqueKeys.Contains(x.Name)).Select(x => x.Name).ToArray();
                         int retries = 0;
