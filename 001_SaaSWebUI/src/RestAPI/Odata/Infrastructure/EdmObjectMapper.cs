@@ -279,7 +279,7 @@ namespace SaaS.WebUI.RestAPI.Odata.Infrastructure
 
                 foreach (var item in dependentObjects)
                 {
-                    var dependentProp = properties.Where(a => a.Name.StartsWith(item.ObjectName))?.FirstOrDefault();
+                    var dependentProp = properties.Where(a => a.Name.Equals($"{item.ObjectName}{delimitier}"))?.FirstOrDefault();
                     List<Dictionary<string,object>> listOfDict = new List<Dictionary<string,object>>();
                     item.objects?.ForEach(i =>
                     {
