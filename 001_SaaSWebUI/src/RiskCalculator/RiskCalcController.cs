@@ -220,6 +220,7 @@ namespace SaaS.WebUI.RiskCalculator
                     q.AddJoin("FRS_RiskAnswer", RISK_ANSWER_TABLE, rqt, MetaDataDefinition.QueryJoinKind.Left, (r) => r[rqt, "RecId"] == r["FRS_RiskAnswer", "Question_Valid"]);
                     q.AddFields("FRS_RiskAnswer", "RecId", "LastModDateTime","AnswerText", "Weight", "IsDefault");
                     q.AddOrderBy((r) => r[rqt, "CreatedDateTime"]);
+                    q.AddOrderBy((r) => r[rqt, "RecId"]);
 
                     List<RiskQuestion> qList = new List<RiskQuestion>();
                     using (IConnection conn = (q.Connection = new DataLayer.Connection(context)))
@@ -277,6 +278,7 @@ namespace SaaS.WebUI.RiskCalculator
                     q1.AddJoin("rq", new Table(name: "FRS_RiskAnswer", alias: "ra"), QueryJoinKind.Left, (r) => r.tf["rq.RecId"] == r.tf["ra.Question_Valid"]);
                     q1.AddFields("ra.RecId", "ra.LastModDateTime", "ra.AnswerText", "ra.Weight", "ra.IsDefault");                    
                     q1.AddOrderBy((r) => r.tf["rq.CreatedDateTime"]);
+                    q1.AddOrderBy((r) => r.tf["rq.RecId"]);
 
                     List<RiskQuestion> qList = new List<RiskQuestion>();
                     using (IConnection conn = (q1.Connection = new DataLayer.Connection(context)))
@@ -514,7 +516,7 @@ namespace SaaS.WebUI.RiskCalculator
                 return new RCResponse
                 {
                     status = false,
-                    message = S._S("Error saving risk: " + e.ToString())
+                    message = S._S("Error saving risk: ") + e.ToString()
                 };
             }
         }
@@ -551,7 +553,7 @@ namespace SaaS.WebUI.RiskCalculator
                 return new RCResponse
                 {
                     status = false,
-                    message = S._S("Error fetching risk" + e.ToString()) 
+                    message = S._S("Error fetching risk") + e.ToString() 
                 };
             }
         }        
