@@ -172,7 +172,7 @@ namespace SaaS.WebUI.RuleDesigner.src
                             FieldName = initRuleOverride.FieldName,
                             DisplayName = GetDisplayName(table, initRuleOverride.FieldName),
                             IsOriginal = false,
-                            Order = result.InitializationRules.Count,
+                            Order = result.InitializationRules.Count == 0 ? 0 : result.InitializationRules.Max(e => e.Order) + 1,
                             IsAdded = true,
                             Disable = initRuleOverride.Disable,
                             Name = initRuleOverride.Name,
@@ -743,6 +743,10 @@ namespace SaaS.WebUI.RuleDesigner.src
                 var status = new DataLayer.ExpressionStatus.Status { tableRef = tableRef, context = context };
 
                 rtu = rules.SingleOrDefault(r => expression.ExpressionEquals(GetExpression(r.ValidationExpression, tableRef, context, status)) || GetExpression(r.ValidationExpression, tableRef, context, status).ExpressionEquals(DataLayer.ExpressionParser2.ParseExpression(oldExpression, status)));
+                if (rtu != null && !GetExpression(rtu.ValidationExpression, tableRef, context, status).ExpressionEquals(DataLayer.ExpressionParser2.ParseExpression(oldExpression, status)))
+                {
+                    rtu = null;
+                }
             }
             catch (System.InvalidOperationException ex)
             {
