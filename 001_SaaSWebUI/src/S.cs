@@ -48,11 +48,14 @@ namespace SaaS.WebUI
         {
             try
             {
-                var currentContext = ContextConverter.Convert(System.Web.HttpContext.Current);
+                var currentContext = context ?? ContextConverter.Convert(System.Web.HttpContext.Current);
                 string fmt = Resources.Strings.ResourceManager.GetString(MakeKey(format), CurrentLanguagePackCulture(currentContext.Request)) ?? format;
                 return string.Format(fmt, args);
             }
             catch (FileNotFoundException)
+            {
+            }
+            catch (NullReferenceException)
             {
             }
             return string.Format(format, args);
@@ -80,10 +83,13 @@ namespace SaaS.WebUI
             string localizedMessage = null;
             try
             {
-                Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
-                localizedMessage = Resources.Strings.ResourceManager.GetString(MakeKey(str), CurrentLanguagePackCulture(httpContext.Request));
+                Microsoft.AspNetCore.Http.HttpRequest httpRequest = request ?? ContextConverter.Convert(System.Web.HttpContext.Current).Request;
+                localizedMessage = Resources.Strings.ResourceManager.GetString(MakeKey(str), CurrentLanguagePackCulture(httpRequest));
             }
             catch (FileNotFoundException)
+            {
+            }
+            catch (NullReferenceException)
             {
             }
             return new ExceptionMessage
@@ -100,7 +106,7 @@ namespace SaaS.WebUI
             try
             {
                 Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
-                localizedMessage = Resources.Strings.ResourceManager.GetString(MakeKey(str), CurrentLanguagePackCulture(httpContext.Request));
+                localizedMessage = Resources.Strings.ResourceManager.GetString(MakeKey(str), CurrentLanguagePackCulture(httpContext?.Request));
             }
             catch (FileNotFoundException)
             {
@@ -118,8 +124,8 @@ namespace SaaS.WebUI
             string localizedFormat = null;
             try
             {
-                Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
-                localizedFormat = Resources.Strings.ResourceManager.GetString(MakeKey(format), CurrentLanguagePackCulture(httpContext.Request));
+                Microsoft.AspNetCore.Http.HttpRequest httpRequest = request ?? ContextConverter.Convert(System.Web.HttpContext.Current)?.Request;
+                localizedFormat = Resources.Strings.ResourceManager.GetString(MakeKey(format), CurrentLanguagePackCulture(httpRequest));
             }
             catch (FileNotFoundException)
             {
@@ -138,7 +144,7 @@ namespace SaaS.WebUI
             try
             {
                 Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
-                localizedFormat = Resources.Strings.ResourceManager.GetString(MakeKey(format), CurrentLanguagePackCulture(httpContext.Request));
+                localizedFormat = Resources.Strings.ResourceManager.GetString(MakeKey(format), CurrentLanguagePackCulture(httpContext?.Request));
             }
             catch (FileNotFoundException)
             {
@@ -180,12 +186,12 @@ namespace SaaS.WebUI
 
         ExceptionMessage IStringLocalizator._E(string str, Microsoft.AspNetCore.Http.HttpRequest request)
         {
-            return _E(str);
+            return _E(str, request);
         }
 
         ExceptionMessage IStringLocalizator._E(string format, Microsoft.AspNetCore.Http.HttpRequest request, string[] args)
         {
-            return _E(format, args);
+            return _E(format, request, args);
         }
 
         ExceptionMessage IStringLocalizator._E(string format, string[] args)
