@@ -150,7 +150,7 @@ namespace SaaS.Mobile.Model.Metadata
                             }
                             foreach (MobilePromptData promptData in action.PromptData)
                             {
-                                if (!String.IsNullOrEmpty(promptData.Value.ValidList))
+                                if (promptData.Value != null && !String.IsNullOrEmpty(promptData.Value.ValidList))
                                 {
                                     validationLists.Add(promptData.Value.ValidList);
                                 }
