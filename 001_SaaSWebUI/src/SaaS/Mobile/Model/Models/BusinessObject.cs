@@ -147,7 +147,7 @@ namespace SaaS.Mobile.Model.Models {
         }
 
         public BusinessObject Clone(bool deep) {
-            IEnumerable<Field> fields = Fields.Select(f => f.Clone());
+            IEnumerable<Field> fields = Fields?.Select(f => f.Clone());
             Relationship[] rels = null;
             if (deep && Relationships != null) {
                 rels = Relationships.Select(r => r.Clone()).ToArray();
@@ -155,7 +155,7 @@ namespace SaaS.Mobile.Model.Models {
             return new BusinessObject {
                 RecId = RecId,
                 TableRef = TableRef,
-                Fields = fields.ToArray(),
+                Fields = fields?.ToArray(),
                 Relationships = rels
             };
         }
