@@ -100,7 +100,7 @@ namespace SaaS.ServiceCatalog.Handlers
         private class UploadAttachmentDataResult : IAsyncResult
         {
             private object m_asyncState;
-            private System.Threading.AutoResetEvent m_completedEvent;
+            private System.Threading.ManualResetEvent m_completedEvent;
             private bool m_completedSynchronously;
             private int m_completed;
             private AsyncCallback m_cb;
@@ -135,7 +135,7 @@ namespace SaaS.ServiceCatalog.Handlers
             public UploadAttachmentDataResult(HttpContext httpContext, AsyncCallback cb, object asyncState)
             {
                 m_asyncState = asyncState;
-                m_completedEvent = new System.Threading.AutoResetEvent(false);
+                m_completedEvent = new System.Threading.ManualResetEvent(false);
                 m_completedSynchronously = false;
                 m_cb = cb;
                 m_response = httpContext.Response;
@@ -187,7 +187,7 @@ namespace SaaS.ServiceCatalog.Handlers
                         HttpPostedFile file = m_request.Files[i];
                         if (file.FileName.Length == 0) 
                         {
-                            return; 
+                            continue; 
                         }
 
                         if (file.ContentLength == 0)
@@ -202,6 +202,7 @@ namespace SaaS.ServiceCatalog.Handlers
                             contentType = "image/x-png"; 
                         }
                         Stream fileStream = HEAT.Attachments.Controllers.AttachsController.ImageToStream(image, contentType);
+                        image.Dispose();
 
                         string draftRecId = DraftController.GetDraftIdByTemplateId(objectId, extended.SessionContext);
                         if (string.IsNullOrEmpty(draftRecId))
@@ -219,8 +220,11 @@ namespace SaaS.ServiceCatalog.Handlers
 
                             if (HEAT.Attachments.Controllers.AttachsController.IsImageHasValidSize(maxSizeImage, file.InputStream))
                             {
-                                fileStream = HEAT.Attachments.Controllers.AttachsController.ImageToStream(
-                                    HEAT.Attachments.Controllers.AttachsController.GetThumbnail(thumbSize, thumbSize, file.InputStream), contentType);
+                                fileStream.Dispose();
+                                using (var thumbnail = HEAT.Attachments.Controllers.AttachsController.GetThumbnail(thumbSize, thumbSize, file.InputStream))
+                                {
+                                    fileStream = HEAT.Attachments.Controllers.AttachsController.ImageToStream(thumbnail, contentType);
+                                }
                             }
                             else
                             {
@@ -229,6 +233,7 @@ namespace SaaS.ServiceCatalog.Handlers
                         }
                         attachmentURIs.Add(UploadServiceReqIcon(extended, objectId,
                             draftRecId , file.FileName, fileStream));
+                        fileStream.Dispose();
                     }
 
                     string jsonAttachments = string.Empty;
@@ -237,7 +242,7 @@ namespace SaaS.ServiceCatalog.Handlers
                         jsonAttachments += String.Format("'{0}',", attachId);
                     }
 
-                    jsonAttachments = jsonAttachments.Remove(jsonAttachments.Length - 1);
+                    jsonAttachments = jsonAttachments.TrimEnd(',');
                     extended.Response.Write("{attachments:[" + jsonAttachments + "]}");
                     SetCompleted();
                 }
