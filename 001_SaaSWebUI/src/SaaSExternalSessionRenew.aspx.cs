@@ -108,14 +108,19 @@ namespace SaaS.WebUI
 
             DataLayer.HttpCookie sidCookie = DataLayer.CookieController.CreateCookie(ContextConst.SessionActiveCookie, "1", applicationPath, null);
             SessionKey key = SessionKey.Parse(this.sessionData.SessionKey);
-            String renewalCsrfToken = SecurityController.GetSessionCsrfTokenString(SessionInfo.Get(key.TenantID, key.SessionID));
-            DataLayer.CookieController.CreateCookie(ContextConst.RenewalCsrfTokenCookie, renewalCsrfToken, applicationPath, null);
+            DataLayer.HttpCookie renewalCsrfCookie = null;
+            if (key != null)
+            {
+                String renewalCsrfToken = SecurityController.GetSessionCsrfTokenString(SessionInfo.Get(key.TenantID, key.SessionID));
+                renewalCsrfCookie = DataLayer.CookieController.CreateCookie(ContextConst.RenewalCsrfTokenCookie, renewalCsrfToken, applicationPath, null);
+            }
 
             System.Web.HttpCookie hiddenSidCookie = sidCookie.Convert();
             System.Web.HttpCookie activeSidCookie = sidCookie.Convert();
 
             Response.Cookies.Add(hiddenSidCookie);
-            Response.Cookies.Add(activeSidCookie);
+            if (renewalCsrfCookie != null)
+                Response.Cookies.Add(renewalCsrfCookie.Convert());
 
             ScriptManager.RegisterClientScriptBlock(this.btnRenew, this.btnRenew.GetType(), "Close", "window.close();", true);
         }
