@@ -10,6 +10,8 @@ namespace SaaS.WebUI.Security
 
         public MemoryStream OriginalBytes { get; private set; } 
 
+        private int _flushedLength;
+
         public ErrorHandlerFilter(Stream responseFilter)
         {
             _responseFilter = responseFilter;
@@ -19,7 +21,8 @@ namespace SaaS.WebUI.Security
         public override void Flush()
         {
             var arr = OriginalBytes.ToArray();
-            _responseFilter.Write(arr, 0, arr.Length);
+            _responseFilter.Write(arr, _flushedLength, arr.Length - _flushedLength);
+            _flushedLength = arr.Length;
             _responseFilter.Flush();
         }
 
