@@ -101,6 +101,11 @@ namespace SaaS.WebUI.ServiceAPI
                         table.Relationships.Add(r.Name, relationshipTable);
                     }
 
+                    if (r.BusinessObjects.Length == 0)
+                    {
+                        continue;
+                    }
+
                     // Add the related records and relationship indexes to the table.
                     List<int> indexes = new List<int>(r.BusinessObjects.Length + 1);
                     indexes.Add(objectIndex);
