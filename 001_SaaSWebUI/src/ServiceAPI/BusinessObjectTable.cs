@@ -108,10 +108,10 @@ namespace SaaS.WebUI.ServiceAPI
             }
             else
             {
-                insert = origCount != Fields.Count;
-                if(insert)
+                insert = true;
+                dest = Data[index];
+                if(dest.Length < Fields.Count)
                 {
-                    dest = Data[index];
                     var t = new object[Fields.Count];
                     Array.Copy(dest, t, dest.Length);
                     dest = t;
