@@ -126,6 +126,11 @@ namespace SaaS.WebUI.ServiceAPI.DSM
             };
 
             using (Connection conn = new Connection(sessionContext)) {
+                // these columns did not exist in old databases
+                if (!SchemaQuery.ColumnExists(conn, DSMConfigTableRef.TrimEnd('#'), "HEATStatusUpdateURL"))
+                    fieldValues.Remove("HEATStatusUpdateURL");
+                if (!SchemaQuery.ColumnExists(conn, DSMConfigTableRef.TrimEnd('#'), "CurrentAPIKey"))
+                    fieldValues.Remove("CurrentAPIKey");
                 using (ObjectTransaction transaction = new ObjectTransaction(sessionContext, conn)) {
                     var errors = new SaveResponseErrors();
                     var response = new SaveAndActionResponse();
