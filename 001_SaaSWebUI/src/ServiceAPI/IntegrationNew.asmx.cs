@@ -233,6 +233,12 @@ namespace SaaS.WebUI.ServiceAPI
         public string GetAssetXML(string sourceConnType, string sourceConnDef, string mappingDef, string rootTableName, string rootTableKey, string batchSize = null, bool bypassDownload = false)
         {
             EnsureSecureInfo(ref sourceConnDef, SessionContext);
+            var (isAccessAllowed, accessError) = EnsureSecurePath(ref sourceConnDef, SessionContext, sourceConnType);
+            if (!isAccessAllowed)
+            {
+                _logger.LogInfo(SubSystemID.INTEGRATION, new LoggingContext(SessionContext.ApplicationID()), accessError);
+                throw new UserInterfaceException(S._E(accessError), S._S("Error"));
+            }
             if (bypassDownload && !rootTableName.Contains("*"))
             {
                     if (sourceConnDef.Contains("\"Protocol\":\"upload\""))
@@ -506,7 +512,7 @@ namespace SaaS.WebUI.ServiceAPI
                         }
                     }
 
-                    if (IsLocalIpAddress(pathValue.ToString(), Convert.ToString(protocol), sessionContext))
+                    if (pathValue != null && IsLocalIpAddress(pathValue.ToString(), Convert.ToString(protocol), sessionContext))
                         return (access,
                             "Accessing Local Server Path or URI is restricted for security reasons. Alternatively you can use SecureFTP.");
                     return (true, "");
@@ -744,7 +750,7 @@ namespace SaaS.WebUI.ServiceAPI
             if (!IsValidDomainName(pathToCheck) && !pathToCheck.Trim().ToLower().StartsWith("ftp") && !pathToCheck.Trim().ToLower().StartsWith("sftp") && !IsIpAddress(pathToCheck.Trim()))
             {
                 fullPath = Path.GetFullPath(pathToCheck);
-                return blacklist.Any(blackListPath =>
+                return blacklist.Any(blackListPath => !string.IsNullOrEmpty(blackListPath) &&
                             fullPath.StartsWith(blackListPath, StringComparison.OrdinalIgnoreCase));
             }
             return false;
@@ -1091,6 +1097,11 @@ namespace SaaS.WebUI.ServiceAPI
         /// <returns>Instance of web service proxy</returns>
         private IWebServiceProxyGenerator GetServiceProxy(string wsdlAddress, string user, string pwd, string wsdlDocument = "", string wsdlDocType = "")
         {
+            if (!string.IsNullOrEmpty(wsdlAddress) && SSRFHelper.IsConfigURL(wsdlAddress))
+            {
+                throw new UserInterfaceException(S._E("Config service url is not accessible."), S._S("Error"));
+            }
+
             NetworkCredential networkAccessInfo = null;
             if (!string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(pwd))
             {
