@@ -443,6 +443,10 @@ namespace SaaS.WebUI.ServiceAPI
             TenantConfigure tenant = new TenantConfigure();
             IConfigServiceAPI configServiceAPI = ServiceFactory.GetService<IConfigServiceAPI>();
             TenantConfig tenantConfig = configServiceAPI.GetActiveTenants().Where(t => t.IsConfigDB == false && t.TenantUrl == tenantId).FirstOrDefault();
+            if (tenantConfig == null)
+            {
+                return null;
+            }
             tenant.TenantUrl = tenantConfig.TenantUrl;
             tenant.AttachmentPath = tenantConfig.AttachmentPath;
             tenant.AttachmentSaveType = tenantConfig.AttachmentSaveType;
