@@ -235,6 +235,8 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
                 string localRelationshipTag = relationshipTag;
                 IFormViewChildPanelMetaData childPanelMetaData = formViewMetaData.ChildPanels
                     .FirstOrDefault(cp => cp.TableRef == localTableRef && cp.RelationshipTag == localRelationshipTag);
+                if (childPanelMetaData == null)
+                    throw new MobileMetaDataNotFoundException("Child panel for relationship", relationshipName);
 
                 string form = null;
                 RelatedTableSpecifier.TryParseIdentifier(ref tableRef, out form);
