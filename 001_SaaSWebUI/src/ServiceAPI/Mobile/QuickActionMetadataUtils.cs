@@ -752,7 +752,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
             }
             else if (fieldType == "float")
             {
-                return double.Parse(strValue);
+                return double.Parse(strValue, CultureInfo.InvariantCulture);
             }
             else if (fieldType == "datetime" || fieldType == "date")
             {
