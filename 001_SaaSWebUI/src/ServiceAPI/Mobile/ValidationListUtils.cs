@@ -85,7 +85,7 @@ namespace SaaS.WebUI.ServiceAPI.Mobile
                     new List<IExpressionNode>(), // Do not use List<BinaryNode> to include BinaryOp.IN
                     (node, parentNodes) =>
                     {
-                        if (node != null && node.Kind == ExpressionMetaData.NodeKind.Field)
+                        if (node != null && expression != null && node.Kind == ExpressionMetaData.NodeKind.Field)
                         {
                             int fieldIndex = ((ExpressionMetaData.FieldNode)node).FieldIndex;
                             string fieldName = expression.FieldRefs[fieldIndex];
