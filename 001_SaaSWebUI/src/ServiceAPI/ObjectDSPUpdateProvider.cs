@@ -34,7 +34,7 @@ namespace SaaS.WebUI.ServiceAPI
                 throw new ArgumentException("The value of the property '" + propertyName + "' does not implement IList<DSPResource>, which is a requirement for resource set reference property.");
             }
 
-            this.pendingChanges.Add(new PendingChange(dspResourceToBeAdded, PendingChangeType.CreateResource));
+            ((IList<IObjectDSPResource>)targetDspResource.GetValue(propertyName)).Add(dspResourceToBeAdded);
         }
 
         public void ClearChanges()
@@ -116,7 +116,7 @@ namespace SaaS.WebUI.ServiceAPI
                 throw new ArgumentException("The value of the property '" + propertyName + "' does not implement IList<DSPResource>, which is a requirement for resource set reference property.");
             }
 
-            this.pendingChanges.Add(new PendingChange(dspResourceToBeRemoved, PendingChangeType.DeleteResource));
+            ((IList<IObjectDSPResource>)this.GetValue(targetDspResource, propertyName)).Remove(dspResourceToBeRemoved);
         }
 
         public object ResetResource(object targetResource)
