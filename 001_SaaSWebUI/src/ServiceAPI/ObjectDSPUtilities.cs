@@ -76,7 +76,7 @@ namespace SaaS.WebUI.ServiceAPI
             int indexOfCloseParentheses = pathInfo.IndexOf(")");
             if((indexOfCloseParentheses - indexOfParentheses) == 35)
             {
-                recId = pathInfo.Substring(indexOfParentheses + 2, (indexOfCloseParentheses - indexOfParentheses) - 2);
+                recId = pathInfo.Substring(indexOfParentheses + 2, (indexOfCloseParentheses - indexOfParentheses) - 3);
             }
 
             return recId;
