@@ -60,7 +60,7 @@ namespace SaaS.WebUI.ServiceAPI
         /// <param name="config">Data service configuration object.</param>
         public static void InitializeService(DataServiceConfiguration config)
         {
-            config.UseVerboseErrors = true;
+            config.UseVerboseErrors = false;
 
             config.SetEntitySetAccessRule("*", EntitySetRights.All);
             config.SetServiceOperationAccessRule("*", ServiceOperationRights.AllRead);
