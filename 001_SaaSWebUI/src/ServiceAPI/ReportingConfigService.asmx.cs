@@ -143,7 +143,20 @@ namespace SaaS.WebUI.ServiceAPI
             {
                 return true;
             }
-            return IsTrustedHost(System.Net.Dns.GetHostByAddress(httpRequest.UserHostAddress).HostName);
+            var hostName = System.Net.Dns.GetHostByAddress(httpRequest.UserHostAddress).HostName;
+            if (!IsTrustedHost(hostName))
+            {
+                return false;
+            }
+            var callerAddress = System.Net.IPAddress.Parse(httpRequest.UserHostAddress);
+            foreach (var address in System.Net.Dns.GetHostAddresses(hostName))
+            {
+                if (address.Equals(callerAddress))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }
