@@ -37,7 +37,7 @@ namespace SaaS.WebUI.ServiceAPI.SAP
                 var errors = new SaveResponseErrors();
                 var response = new SaveAndActionResponse();
                 var statements = request.GetStatements();
-                var shortDescription = string.Empty;
+                var shortDescription = request.GetIctHead().ShortDescription;
                 if (statements != null && statements.Any())
                 {
                     var sapText = statements.GetStatementText("SU99");
