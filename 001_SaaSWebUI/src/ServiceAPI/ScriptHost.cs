@@ -248,7 +248,10 @@ namespace SaaS.WebUI.ServiceAPI
 				waitforSeconds = MaximumWaitForSeconds;
 			else if (waitforSeconds < 1)
 				waitforSeconds = 1;
-			if (call.CompletionNotification.WaitOne(waitforSeconds * 1000))
+			bool completed = call.CompletionNotification.WaitOne(waitforSeconds * 1000);
+			if (Interlocked.Decrement(ref call.ReferenceCount) == 0)
+				call.CompletionNotification.Dispose();
+			if (completed)
 			{
 				if (call.Exception != null)
 					throw new Exception(call.Exception.Message, call.Exception);
@@ -278,6 +281,7 @@ namespace SaaS.WebUI.ServiceAPI
 			public IDictionary<string, object> ScriptArgs;
 			public EventWaitHandle CompletionNotification;
 			public Exception Exception;
+			public int ReferenceCount = 2;
 
 			public void Invoke(System.Threading.CancellationToken cancellationToken)
 			{
@@ -292,7 +296,11 @@ namespace SaaS.WebUI.ServiceAPI
 				finally
 				{
 					if (CompletionNotification != null)
+					{
 						CompletionNotification.Set();
+						if (Interlocked.Decrement(ref ReferenceCount) == 0)
+							CompletionNotification.Dispose();
+					}
 				}
 			}
 		}
