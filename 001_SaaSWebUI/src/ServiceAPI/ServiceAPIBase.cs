@@ -44,9 +44,10 @@ namespace SaaS.WebUI.ServiceAPI
             SessionInfo sessionInfo = null;
             string loginId = null;
             string role = null;
-            if (string.IsNullOrEmpty(tenantId) && sessionKey != null)
+            if (sessionKey != null)
             {
-                tenantId = sessionKey.TenantID ?? "SystemLog";
+                if (string.IsNullOrEmpty(tenantId))
+                    tenantId = sessionKey.TenantID ?? "SystemLog";
                 sessionInfo = SessionInfo.Get(sessionKey.TenantID, sessionKey.SessionID);
             }
             if (sessionInfo != null)
