@@ -190,6 +190,10 @@ namespace SaaS.WebUI.ServiceAPI
 
 			sessionKey = Encoding.ASCII.GetString(Convert.FromBase64String(sessionKey));
 			var parsedSessionKey = SessionKey.Parse(sessionKey);
+			if (parsedSessionKey == null)
+			{
+				throw new HttpException("sessionKey not valid");
+			}
 			return this.CreateSessionKeyWithRole(parsedSessionKey.TenantID, role, context, sessionKey);
 		}
 
@@ -306,7 +310,7 @@ namespace SaaS.WebUI.ServiceAPI
                     AuthenticationUtilities.AuthenticateUser(loginRequest.Username, loginRequest.Password, loginRequest.TenantID, loginRequest.Role, out roles, out sessionInfo, out context, out connectionString);
                 
                 response.Roles = roles;
-                response.ConnectionString = connectionString;
+                response.ConnectionString = string.Empty;
 				if (response.Status == HttpAuthStatus.Success || response.Status == HttpAuthStatus.NoRolesAvailable)
 					response.SessionCookie = sessionInfo.GetSessionKey().ToString();
 			}
@@ -425,11 +429,15 @@ namespace SaaS.WebUI.ServiceAPI
 				{
 					if (clientVersionArray[i] > boundVersionArray[i])
 						return true;
+					if (clientVersionArray[i] < boundVersionArray[i])
+						return false;
 				}
 				else
 				{
 					if (clientVersionArray[i] < boundVersionArray[i])
 						return true;
+					if (clientVersionArray[i] > boundVersionArray[i])
+						return false;
 				}
 			}
 
