@@ -110,6 +110,9 @@ namespace SaaS.WebUI.ServiceAPI
                 SaveAndActionResponse saveAndActionResponse = new SaveAndActionResponse();
                 transaction.Execute(saveAndActionResponse.errors, new ExecuteAction(), saveAndActionResponse);
 
+                if (saveAndActionResponse.errors != null && saveAndActionResponse.errors.HasResponseErrors())
+                    return false;
+
                 transaction.Commit();
             }
 
