@@ -170,7 +170,7 @@ namespace SaaS.WebUI.ServiceAPI
 
 			if (metaCollector.LinkGrids.Count > 0)
 			{
-				foreach (KeyValuePair<string, IGridMetaData> linkGridData in linkFieldGrids)
+				foreach (KeyValuePair<string, IGridMetaData> linkGridData in metaCollector.LinkGrids)
 				{
 					var grid = linkGridData.Value;
 					if (grid.LastModified > metaCollector.LastSyncDate)
@@ -877,14 +877,15 @@ namespace SaaS.WebUI.ServiceAPI
 
 			if (allRules.FinalStateRule != null)
 			{
+				var finalStateFields = new HashSet<string>(controlReferencedFields);
 				if (allRules.FinalStateRule.Exceptions != null)
 				{
 					foreach (var fieldException in allRules.FinalStateRule.Exceptions)
 					{
-						controlReferencedFields.Remove(fieldException);
+						finalStateFields.Remove(fieldException);
 					}
 				}
-				dependencies.Add(new FinalStateFieldDependency(controlReferencedFields.ToList<string>(), allRules.FinalStateRule.Expression));
+				dependencies.Add(new FinalStateFieldDependency(finalStateFields.ToList<string>(), allRules.FinalStateRule.Expression));
 			}
 			return dependencies;
 		}
@@ -1547,7 +1548,7 @@ namespace SaaS.WebUI.ServiceAPI
 						var httpContext = ContextConverter.Convert(HttpContext.Current);
 						foreach (var fieldErrorEntry in conflict.fieldErrors)
 						{
-							string localizedMessage = SaaS.WebUI.S._S("old value {0} new value {1} db value {2}", httpContext, fieldErrorEntry.Value.fieldOldValue.ToString(), fieldErrorEntry.Value.fieldNewValue.ToString(), fieldErrorEntry.Value.fieldCurrentValue.ToString());
+							string localizedMessage = SaaS.WebUI.S._S("old value {0} new value {1} db value {2}", httpContext, fieldErrorEntry.Value.fieldOldValue?.ToString() ?? "", fieldErrorEntry.Value.fieldNewValue?.ToString() ?? "", fieldErrorEntry.Value.fieldCurrentValue?.ToString() ?? "");
 							string conflictData = $"{e.Value.objectType}.{fieldErrorEntry.Value.fieldLabel}:{localizedMessage}({fieldErrorEntry.Value.fieldDataIndex} in {e.Value.objectId})";
 							messages.Add(conflictData);
 						}
