@@ -340,7 +340,7 @@ namespace SaaS.WebUI.ServiceCatalog
                                 // skip last records that are after pageSize
                                 rowsSelected.Skip(pageSize).ToList().ForEach(p => p.Remove());
 
-                                pagingInfo["numberRows"] = pageSize;
+                                pagingInfo["numberRows"] = rowsSelected.Count();
                                 pagingInfo["totalRows"] = skipPackageIds.Count;
                                 pagingInfo["pagingRows"] = skipPackageIds.Count;
                                 return json.ToString();
