@@ -76,7 +76,7 @@ namespace SaaS.WebUI.ServiceCatalog.Integration
 
                 int templatesToRetrieve = nPageSize;
 
-                if (strCategoryId.Equals("_Top_"))
+                if ("_Top_".Equals(strCategoryId))
                 {
                     templatesToRetrieve = 20;
                 }
@@ -142,6 +142,11 @@ namespace SaaS.WebUI.ServiceCatalog.Integration
             if (nPageNumber < 0 || nPageSize < 1)
             {
                 throw new Exception("Paging parameters are invalid.");
+            }
+
+            if (nPageNumber == 0)
+            {
+                nPageNumber = 1;
             }
 
             if (list.Count == 0)
@@ -243,14 +248,14 @@ namespace SaaS.WebUI.ServiceCatalog.Integration
                             }
                         }
 
-                        if (def.Source == ValidationListSource.ObjectQuery)
+                        if (def != null && def.Source == ValidationListSource.ObjectQuery)
                         {
                             qvpvr.tableRef = record[record.Count - 1].ToString(); // set last index
                         }
                         validationListResult.Add(qvpvr);
                     }
 
-                    var dynamicallyReturn = recordCounts * (PageNumber - 1);
+                    var dynamicallyReturn = Math.Min(Math.Max(recordCounts * (PageNumber - 1), 0), validationListResult.Count);
 
                     ret = new ValidationListResult
                     {
