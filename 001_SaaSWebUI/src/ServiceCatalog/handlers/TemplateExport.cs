@@ -228,7 +228,7 @@ namespace SaaS.WebUI.ServiceCatalog.handlers
                                 }
                                 catch (Exception ex)
                                 {
-                                    if (file.InputStream.CanSeek)
+                                    if (file.InputStream.CanSeek && fileExt.Trim().ToLower() != ".rof")
                                     {
                                         file.InputStream.Seek(0, SeekOrigin.Begin);
                                     }
