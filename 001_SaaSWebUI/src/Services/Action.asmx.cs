@@ -51,7 +51,9 @@ namespace SaaS.WebUI.Services
 
                 actConfig.LastModified = DateTime.MinValue;
 
-                if (!ActionController.CheckActionModifyPermissions(actConfig.OwnerId, SessionContext, SecurityRight.Modify))
+                QuickActionMetaData storedAct = QuickActionsController.GetActionDefinition(actConfig.Id.ToString(), SessionContext);
+
+                if (!ActionController.CheckActionModifyPermissions(storedAct.OwnerId, SessionContext, SecurityRight.Modify))
                     return new ErrorResult { Code = -2, Data = new object[0], ErrorMessage = S._S("You are not allowed to perform this operation.") };
 
                 if (!ActionController.CheckActionPublishPermissions(actConfig.RoleScopes, SessionContext))
