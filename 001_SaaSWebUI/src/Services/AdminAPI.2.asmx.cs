@@ -141,7 +141,7 @@ namespace SaaS.WebUI.Services {
                 if (relKey.Key.StartsWith(targetTableRef)) {
                     ret.Add(new RelationshipBrief {
                         relName = relKey.Key, 
-                        relDesignerName = relKey.Key, 
+                        relDesignerName = relKey.Value.DesignerName, 
                         relDisplayName = relKey.Value.DisplayName,
                         tableRef = targetTableRef, 
                         tableDesignerName = target.DesignerName,
