@@ -205,11 +205,11 @@ namespace SaaS.WebUI.Services
                         request.Headers.Add("Authorization", "Bearer " + jwtToken);
                         request.ContentType = "application/json";
                         request.Method = "GET";
-                        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
 
-                            using (var stream = new StreamReader(response.GetResponseStream(), new ASCIIEncoding()))
+                            using (var stream = new StreamReader(response.GetResponseStream(), new UTF8Encoding()))
                             {
                                 var fields = JsonConvert.DeserializeObject(stream.ReadToEnd()) as JObject;
 
@@ -413,6 +413,8 @@ namespace SaaS.WebUI.Services
             // bug 385 - Should perform metadata permissions validation for Insert/Update of validation list
             ValidationListDefinition persisted = DataLayer.Meta.Readonly.Get<ValidationListDefinition>(id, SessionContext);
             MetaDataPermissionsController.ValidateMetaPermissions(def, persisted, def.TableRef, Op.Update, SessionContext);
+            if (def.Name != name)
+                def.Name = name;
 
             if (String.IsNullOrEmpty(def.RecId))
                 def.RecId = id;
