@@ -93,16 +93,16 @@ namespace SaaS.WebUI.Services
 
       DataLayer.ChangeLogger.SetTxIdInSessionContext(SessionContext);
       var dlAttachmentsConfiguration = SessionContext.ApplicationID().GetDLAttachmentsConfiguration();
+      var changeLog = SaaS.WebUI.MetadataServices.ChangeLogHelper.IsChangeLogRequired(SessionContext, "delete", id, "Attachment#");
       using (var conn = new Connection(SessionContext)) {
+        var dataAccess = new DataAccess();
+        if (changeLog.ToLog) {
+          changeLog.OldXml = dataAccess.Get(conn, changeLog.Bo, changeLog.ObjectId);
+        }
         DataLayer.AttachmentsController.DeleteAttachment(conn, dlAttachmentsConfiguration, id);
       }
 
       using (var conn = new Connection(SessionContext)) {
-        var dataAccess = new DataAccess();
-        var changeLog = SaaS.WebUI.MetadataServices.ChangeLogHelper.IsChangeLogRequired(SessionContext, "delete", id, "Attachment#");
-        if (changeLog.ToLog) {
-          changeLog.OldXml = dataAccess.Get(conn, changeLog.Bo, changeLog.ObjectId);
-        }
         DataLayer.ChangeLogger.LogChangeLog(SessionContext, conn, changeLog);
       }
 
@@ -156,6 +156,7 @@ namespace SaaS.WebUI.Services
     [WebMethod]
     public void IntegrationActivateIntegration(string integrationId, bool activateFlag) {
       SessionAssert(500);
+      AdminRightsAssert();
 
       DataLayer.ChangeLogger.SetTxIdInSessionContext(SessionContext);
       IntegrationController.ActivateIntegration(integrationId, activateFlag, SessionContext);
