@@ -148,6 +148,7 @@ namespace SaaS.WebUI.Services
         public KeyValuePair<bool, string> SavePackageAsAttachment(string packageId, string packageName, string description)
         {
             SessionAssert();
+            AdminRightsAssert();
             AdminPackage package = null;
             // information validation
             using (var con = new Connection(SessionContext))
@@ -289,6 +290,8 @@ namespace SaaS.WebUI.Services
         [WebMethod]
         public void SetTenantMetaRevision(string tenantId, int metaRevision)
         {
+            SessionAssert();
+            AdminRightsAssert();
             using (var connection = new Connection(SessionContext))
             using (var update = new Update("Tenants"))
             {
