@@ -126,16 +126,19 @@ namespace SaaS.WebUI.Services {
 					LinkMetaData linkDest = fm2.Link != null ? fm2.Link : new LinkMetaData { LinkCategoryFieldRef = null, LinkIdFieldRef = null, LinkTableRef = null };
 					if ( compareProp("LinkTableRef", linkSrc, linkDest) == false && bApply ) {
 						linkDest.LinkTableRef = linkSrc.LinkTableRef;
+						fm2.Link = linkDest;
 						bRightChanged = true;
 						SetAction(string.Format(CultureInfo.InvariantCulture, "set to {0}", linkSrc.LinkTableRef));
 					}
 					if ( compareProp("LinkIdFieldRef", linkSrc, linkDest) == false && bApply ) {
 						linkDest.LinkIdFieldRef = linkSrc.LinkIdFieldRef;
+						fm2.Link = linkDest;
 						bRightChanged = true;
 						SetAction(string.Format(CultureInfo.InvariantCulture, "set to {0}", linkSrc.LinkIdFieldRef));
 					}
 					if ( compareProp("LinkCategoryFieldRef", linkSrc, linkDest) == false && bApply ) {
 						linkDest.LinkCategoryFieldRef = linkSrc.LinkCategoryFieldRef;
+						fm2.Link = linkDest;
 						bRightChanged = true;
 						SetAction(string.Format(CultureInfo.InvariantCulture, "set to {0}", linkSrc.LinkCategoryFieldRef));
 					}
@@ -511,6 +514,7 @@ namespace SaaS.WebUI.Services {
 					string msgPart = ".";
 					if ( bApply ) {
 						tmd2.Relationships.Add(ref2, mirror);
+						mirror = rmd1;
 						msgPart = ", created";
 						bChange2 = true;
 					}
