@@ -200,6 +200,7 @@ namespace SaaS.WebUI.Services
                         if (r1.FKCategoryField == null && rmd1.Implementation == RelationshipImplementation.ForeignKey && r2.FKCategoryField != null)
                         {
                             r1.FKCategoryField = r2.FKCategoryField;
+                            rmd1.ForeignKey = r1;
                             bChange1 = true;
                             var v = diffs.Last();
                             v.Value.action = string.Format(CultureInfo.InvariantCulture, "set to {0}", nvl(r2.FKCategoryField));
