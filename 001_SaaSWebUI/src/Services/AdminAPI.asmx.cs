@@ -568,7 +568,7 @@ namespace SaaS.WebUI.Services
                         if (String.Compare(updateResult.Status, "Failed", StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             _logAccess.LogError(SubSystemID.ADMIN_UI_ELASTIC_SEARCH,
-                                LoggingContext.FromSessionContext(SessionContext),
+                                LoggingContext.FromSessionContext(sessionContext),
                                 "Failed updating Search Index. \n Error Message: " + updateResult.Message);
                             return false;
                         }
@@ -581,7 +581,7 @@ namespace SaaS.WebUI.Services
             }
             catch (Exception ex)
             {
-                _logAccess.LogError(SubSystemID.ADMIN_UI_ELASTIC_SEARCH, LoggingContext.FromSessionContext(SessionContext), ex,
+                _logAccess.LogError(SubSystemID.ADMIN_UI_ELASTIC_SEARCH, LoggingContext.FromSessionContext(sessionContext), ex,
                     S._S("Failed updating Search Index. \n Error Message: {0} \n StackTrace: {1}", ex.Message?.ToString(), ex.StackTrace?.ToString()));
                 return false;
             }
