@@ -33,6 +33,9 @@ namespace SaaS.WebUI.Services
         [WebMethod(Description = "Build expression for BusinessObjectRowConditions", EnableSession = false)]
         public RowConditionDefinition UpdateRowConditionsExpression(string objRef, string rowConditions)
         {
+            SessionAssert(500);
+            AdminRightsAssert();
+
             AppDesignRoleController obj = new AppDesignRoleController();
 
             List<RowConditionDefinition> rcList = jo.JsonToObject<List<RowConditionDefinition>>(rowConditions);

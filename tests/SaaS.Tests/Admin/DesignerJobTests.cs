@@ -216,7 +216,14 @@ namespace SaaS.Tests.Admin
 				+ "{\"Kind\":1,\"ExpressionString\":\"$(Priority == \\\"1\\\")\"}]}]";
 			// as the signed-in Admin's role editor calls AdminAPI.asmx UpdateRowConditionsExpression
 			var context = SystemWebContext.Create("http://localhost/services/AdminAPI.asmx/UpdateRowConditionsExpression", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
 			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
 			System.Web.HttpContext.Current = context;
 			try
 			{
@@ -225,7 +232,7 @@ namespace SaaS.Tests.Admin
 				Assert.Equal(new[] { "Status", "Priority" }, parsed.Conditions.Cast<ExpressionRowCondition>().Select(c => c.Expression.FieldRefs.Single()));
 				Assert.ThrowsAny<Exception>(() => new AdminAPI().UpdateRowConditionsExpression("Incident#", "[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(NoSuchField83 == 1)\"}]"));
 			}
-			finally { System.Web.HttpContext.Current = null; }
+			finally { System.Web.HttpContext.Current = null; AppDomain.CurrentDomain.SetData(".appPath", null); AppDomain.CurrentDomain.SetData(".appVPath", null); }
 		}
 
 		[Fact]
