@@ -371,7 +371,7 @@ namespace SaaS.WebUI.Services
             if (_globalConstants != null
                 && _globalConstants.Value.Equals("True", StringComparison.OrdinalIgnoreCase) == true)
             {
-                if (moduleRightsMD.ItemRights.ContainsKey("RunAdmin") == false
+                if (moduleRightsMD == null || moduleRightsMD.ItemRights.ContainsKey("RunAdmin") == false
                                 || moduleRightsMD.ItemRights["RunAdmin"] != SecurityRight.Run)
                 {
                     try
@@ -464,6 +464,8 @@ namespace SaaS.WebUI.Services
         [WebMethod(EnableSession = true)]
         public SaveAndActionResponse PreDeleteRole(string strRef)
         {
+            SessionAssert();
+            AdminRightsAssert();
             var res = new SaveAndActionResponse() { status = "OK" };
             var result = new DDLResult();
 
@@ -1124,19 +1126,19 @@ namespace SaaS.WebUI.Services
             foreach (BriefValidationList list in lists)
             {
                 //bo - fi
-                IEnumerable<IGrouping<string[], string[]>> groups = SCValidationListController.GetUsages(list.id, SessionContext)
-                    .GroupBy(s => new[] {s[0], s[1]}, s => s);
+                IEnumerable<IGrouping<Tuple<string, string>, string[]>> groups = SCValidationListController.GetUsages(list.id, SessionContext)
+                    .GroupBy(s => Tuple.Create(s[0], s[1]), s => s);
 
                 List<object> groupStats = new List<object>();
-                foreach (IGrouping<string[], string[]> group in groups)
+                foreach (IGrouping<Tuple<string, string>, string[]> group in groups)
                 {
-                    if (ModuleMetaDataFilter.Instance.IsDisabledObject(group.Key[0], SessionContext))
+                    if (ModuleMetaDataFilter.Instance.IsDisabledObject(group.Key.Item1, SessionContext))
                         continue;
                     
                     groupStats.Add(new
                     {
-                        tableRef = group.Key[0],
-                        tableLabel = group.Key[1],
+                        tableRef = group.Key.Item1,
+                        tableLabel = group.Key.Item2,
                         fields = group.Select(fieldInfo => new
                         {
                             refinementID = fieldInfo[2],
