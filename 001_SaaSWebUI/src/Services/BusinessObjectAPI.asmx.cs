@@ -565,6 +565,8 @@ namespace SaaS.WebUI.Services
 		[WebMethod(EnableSession = false, Description = "Returns all business objects which marked as External.")]
 		public object GetExternalBusinessObjects()
 		{
+			SessionAssert();
+			AdminRightsAssert();
 			return BusinessObjectCtrl.GetExternalBusinessObjects(SessionContext);
 		}
 
