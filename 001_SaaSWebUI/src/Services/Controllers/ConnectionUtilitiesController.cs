@@ -498,13 +498,24 @@ namespace SaaS.WebUI.Services.Controllers
                     {
                         // check incoming
                         // Test incoming IMAP
+                        int imapPort;
+                        try
+                        {
+                            imapPort = Convert.ToInt32(@params.port);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError("IMAP connection failure", SubSystemID.email_services, LoggingContext.FromSessionContext(SessionContext), ex.Message);
+                            return FailWithError("IMAP connection failure", @params, timestamp);
+                        }
+
                         string imapResult = TestImap(
                             (@params.tls),
                             @params.authentication,
                             @params.userName,
                             @params.password,
                             @params.host,
-                            Convert.ToInt32(@params.port),
+                            imapPort,
                             @params.inboxName,
                             @params.archiveboxName);
 
@@ -529,13 +540,24 @@ namespace SaaS.WebUI.Services.Controllers
                     if (!@params.outgoing && @params.componentType.ToLower() != "quiksoft")
                     {
                         // check incoming
+                        int pop3Port;
+                        try
+                        {
+                            pop3Port = Convert.ToInt32(@params.port);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError("POP3 connection failure", SubSystemID.email_services, LoggingContext.FromSessionContext(SessionContext), ex.Message);
+                            return FailWithError("POP3 connection failure", @params, timestamp);
+                        }
+
                         string pop3Result = TestPop3(
                             (@params.tls),
                             @params.authentication,
                             @params.userName,
                             @params.password,
                             @params.host,
-                            Convert.ToInt32(@params.port));
+                            pop3Port);
 
                         if (!string.IsNullOrEmpty(pop3Result))
                         {
@@ -736,7 +758,8 @@ namespace SaaS.WebUI.Services.Controllers
             try
             {
                 Global.LicenseKey = MailBeeLicenseKey;
-                Pop3 pop3 = new Pop3();
+                using (Pop3 pop3 = new Pop3())
+                {
 
                 if (tls)
                 {
@@ -786,6 +809,7 @@ namespace SaaS.WebUI.Services.Controllers
                 }
 
                 pop3.Disconnect();
+                }
             }
             catch (Exception oEx)
             {
@@ -799,7 +823,8 @@ namespace SaaS.WebUI.Services.Controllers
             try
             {
                 Global.LicenseKey = MailBeeLicenseKey;
-                Imap imapClient = new Imap();
+                using (Imap imapClient = new Imap())
+                {
 
                 if (tls)
                 {
@@ -888,6 +913,7 @@ namespace SaaS.WebUI.Services.Controllers
                 {
                     // if there is an archive box specified, and it wasn't found spit an error. 
                     return "Archive folder not found!";
+                }
                 }
             }
             catch (Exception oEx)

@@ -11,7 +11,7 @@ namespace MailBee.ImapMail
 	/// <summary>
 	/// IMAP connection test client: connect (optionally TLS or STARTTLS), LOGIN or AUTHENTICATE PLAIN, LIST folders, LOGOUT.
 	/// </summary>
-	public class Imap
+	public class Imap : IDisposable
 	{
 		private static readonly Regex ListLine = new Regex(@"^\* LIST \(([^)]*)\) (NIL|""(?:[^""\\]|\\.)*"") (.*)$", RegexOptions.IgnoreCase);
 
@@ -120,6 +120,11 @@ namespace MailBee.ImapMail
 				folders.Add(new Folder { Name = Unquote(name), Delimiter = delimiter == "NIL" ? null : Unquote(delimiter) });
 			});
 			return folders;
+		}
+
+		public void Dispose()
+		{
+			Disconnect();
 		}
 
 		public bool Disconnect()

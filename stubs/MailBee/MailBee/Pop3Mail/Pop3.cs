@@ -10,7 +10,7 @@ namespace MailBee.Pop3Mail
 	/// <summary>
 	/// POP3 connection test client: connect (optionally TLS or STLS), log in with USER/PASS, AUTH PLAIN or AUTH LOGIN, quit.
 	/// </summary>
-	public class Pop3
+	public class Pop3 : IDisposable
 	{
 		private MailTextClient _client;
 
@@ -88,6 +88,11 @@ namespace MailBee.Pop3Mail
 			}
 
 			throw new NotSupportedException("Authentication method " + authMethods + " is not supported by this POP3 client.");
+		}
+
+		public void Dispose()
+		{
+			Disconnect();
 		}
 
 		public bool Disconnect()
