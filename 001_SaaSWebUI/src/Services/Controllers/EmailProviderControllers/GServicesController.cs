@@ -44,7 +44,7 @@ namespace SaaS.WebUI.Services.Controllers.EmailProviderControllers
         {
             var labels = (await _gmailService.Value.Users.Labels.List(AuthenticatedUser).ExecuteAsync()).Labels;
 
-            return labels.First(label => label.Name.Equals(targetMailboxIdentifier, StringComparison.OrdinalIgnoreCase)).Id;
+            return labels.FirstOrDefault(label => label.Name.Equals(targetMailboxIdentifier, StringComparison.OrdinalIgnoreCase))?.Id ?? string.Empty;
         }
 
         public void Send(string from, string to, string subject, string body, out bool sent)
