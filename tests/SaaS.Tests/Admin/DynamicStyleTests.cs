@@ -57,8 +57,8 @@ namespace SaaS.Tests.Admin
 				AppDomain.CurrentDomain.SetData(".appVPath", null);
 			}
 
-			Assert.Contains("body { color: rgba(255,51,102,0.6); background-color: #E5E5E5; }", posted);
-			Assert.Contains("a, a:visited { color: rgba(255,240,240,0.94); }", posted);
+			Assert.Contains("body { color: rgba(51,102,153,1); background-color: #E5E5E5; }", posted);
+			Assert.Contains("a, a:visited { color: rgba(240,240,240,1); }", posted);
 			Assert.Contains("body { color: #262626; background-color: #E5E5E5; }", defaults);
 			Assert.DoesNotContain("@theme", defaults);
 		}

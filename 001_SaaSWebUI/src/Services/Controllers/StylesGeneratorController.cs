@@ -70,13 +70,14 @@ namespace SaaS.WebUI.Services.Controllers
 
             var lessFile = HttpContext.Current.Server.MapPath($"~/skins/{AppLoaderConfig.DefaultSkinID}/style.less");
             string result = pDecorator.TransformToCss(File.ReadAllText(lessFile), lessFile);
+            bool mainTransformationSuccessful = pDecorator.LastTransformationSuccessful;
 
             var profileLessFile = HttpContext.Current.Server.MapPath($"~/skins/{AppLoaderConfig.DefaultSkinID}/style-{profileId}.less");
             pDecorator = new ParameterDecorator(new EngineFactory(config).GetEngine(containerFactory), lParam);
             if (File.Exists(profileLessFile))
                 result += pDecorator.TransformToCss(File.ReadAllText(profileLessFile), profileLessFile);
 
-            if (!pDecorator.LastTransformationSuccessful)
+            if (!mainTransformationSuccessful || !pDecorator.LastTransformationSuccessful)
             {
                 var lessEngine = (LessEngine)((ParameterDecorator)pDecorator.Underlying).Underlying;
 
@@ -94,6 +95,9 @@ namespace SaaS.WebUI.Services.Controllers
             if (strData.StartsWith("#"))
             {
                 Color c = ColorTranslator.FromHtml(strData);
+                // #RRGGBBAA is read as AARRGGBB; #RGB and #RRGGBB have no alpha digits
+                if (strData.Length != 9)
+                    c = Color.FromArgb(c.R, c.G, c.B, c.A);
                 string hex_opacity = Convert.ToString(Math.Round((decimal)c.B / new decimal(255), 2)).Replace(",", ".");
                 return string.Format("rgba({0},{1},{2},{3})", c.A, c.R, c.G, hex_opacity);
             }
