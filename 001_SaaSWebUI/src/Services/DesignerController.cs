@@ -121,6 +121,10 @@ namespace SaaS.WebUI.Services
                             def.FormMeta.Permissions = Permissions.View | Permissions.Edit;
                         Meta.Writable.Insert(def.FormMeta, SessionContext, cn);
                     }
+                    else if (existingFormMeta == null)
+                    {
+                        return new UpdateDefResponse { ok = false, message = string.Format(S._S("Form definition '{0}' not found"), newName) };
+                    }
                     else if (existingFormMeta.LastModified == def.LastModified)
                     {
                         if (def.FormMeta.IsBradalinOwned
@@ -298,7 +302,10 @@ namespace SaaS.WebUI.Services
                 regExValidationRules = new Dictionary<string, RegExValidationRule>();
                 foreach (var pair in rulesOverride.RegExValidationRules)
                 {
-                    regExValidationRules.Add(pair.Key, (RegExValidationRule)pair.Value);
+                    if (!fieldsForRemove.Contains(pair.Key))
+                    {
+                        regExValidationRules.Add(pair.Key, (RegExValidationRule)pair.Value);
+                    }
                 }
             }
 
@@ -484,6 +491,7 @@ namespace SaaS.WebUI.Services
                 return new UpdateDefResponse { ok = false, message = exc.Message };
             }
 
+            bool deleteOldGrid = false;
             if (gridMeta.Name != newName || action == AddAction)
             {
                 //new definition will be added or old one will be used for refresh it.
@@ -499,7 +507,7 @@ namespace SaaS.WebUI.Services
                     if (!gridMeta.IsBradalinOwned
                         || SessionContext.SessionPerks().HasFlag(Perks.AdminTool))
                     {
-                        Meta.Writable.Delete<GridMetaData>(gridMeta.Id, SessionContext);
+                        deleteOldGrid = true;
                         action = AddAction;
                     }
                 }
@@ -509,6 +517,11 @@ namespace SaaS.WebUI.Services
             using (var cn = new Connection(SessionContext))
             {
                 tran = cn.StartTransaction();
+
+                if (deleteOldGrid)
+                {
+                    Meta.Writable.Delete<GridMetaData>(gridMeta.Id, SessionContext, cn);
+                }
 
                 if (action == AddAction || gridMeta.Name != newName)
                 {
@@ -657,6 +670,7 @@ namespace SaaS.WebUI.Services
                             var tables = validationListProvider.GetValidationBOString().Split(',');
                             foreach (var table in tables)
                             {
+                                tableRefResult = new TableOrRef();
                                 FillFieldTreeData.FillFieldTree(table, tableRefResult, SessionContext);
                                 if (!string.IsNullOrEmpty(tableRefResult.TableRef))
                                 {
