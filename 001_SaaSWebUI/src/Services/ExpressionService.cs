@@ -139,7 +139,8 @@ namespace SaaS.WebUI.Services
     {
       FieldMetaData md;
 
-      if(!Meta.Writable.Get<TableMetaData>(tableRef, SessionContext).Fields.TryGetValue(fieldName, out md))
+      var tableMetaData = Meta.Writable.Get<TableMetaData>(tableRef, SessionContext);
+      if(tableMetaData == null || !tableMetaData.Fields.TryGetValue(fieldName, out md))
         return null;
       return ExpressionParser2.ToExpressionType(md.DataType);
       
