@@ -125,6 +125,9 @@ namespace SaaS.WebUI.Services
 		[WebMethod]
 		public IEnumerable<RelationshipBrief> GetChildObjectsForFormViewRelationshipsEditor(string parentTableRef, string childTableRef)
 		{
+			this.SessionAssert();
+			this.AdminRightsAssert();
+
 			return FormDesignerController.GetChildObjectsForFormViewRelationshipsEditor(parentTableRef, SessionContext)
 				.Where(x => x.tableRef.Equals(childTableRef) );
 		}
