@@ -186,7 +186,10 @@ namespace SaaS.WebUI.Services
         public object GetPipelineForUI(string pipelineId)
         {
             PipelineResult pipeline = (PipelineResult)GetPipeline(pipelineId);
-            pipeline.Password = "";
+            if (pipeline != null)
+            {
+                pipeline.Password = "";
+            }
             return pipeline;
         }
 
