@@ -64,15 +64,18 @@ namespace SaaS.WebUI.Services
                     });
                 }
 
-                updateGCList.ForEach(gc =>
+                updateGCList?.ForEach(gc =>
                 {
                     UpdateGlobalConstantCache(context, gc);
                 });
 
                 bool isGlobalConstantUpdated;
-                isGlobalConstantUpdated = UpdateGlobalConstant(updateGCList, context);
+                isGlobalConstantUpdated = updateGCList == null || UpdateGlobalConstant(updateGCList, context);
 
-                InsertGlobalConstant(newGCList, context);
+                if (newGCList != null)
+                {
+                    InsertGlobalConstant(newGCList, context);
+                }
 
                 GlobalConstantResponse globalConstantResponse;
                 globalConstantResponse = new GlobalConstantResponse
