@@ -273,7 +273,7 @@ namespace SaaS.WebUI.Services
                         first = false;
                     }
 
-                    result.Add(new DayInfo { day = days.Key.ToString("yyyy/MM/dd"), info = value });
+                    result.Add(new DayInfo { day = days.Key.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), info = value });
                 }
 
                 return result;
