@@ -41,6 +41,7 @@ namespace SaaS.WebUI.Services
     [WebMethod(Description = "Get all images names")]
     public IEnumerable ListImages()
     {
+      var httpContextCore = ContextConverter.Convert(HttpContext.Current);
       var images = new List<string>();
       ListImages(HttpContext.Current.Server.MapPath("~/images/uploaded/common"), images);
       for (var i = 0; i < images.Count; ++i)
