@@ -114,6 +114,7 @@ namespace SaaS.WebUI.Services
             q.AddFields(intTable.TableKey, "RecId", "Published");
 
             q.AddOrderBy(r => r.of[ccTable.TableKey, "Name"], OrderByDirection.Asc, true);
+            q.AddOrderBy(r => r.of[ccTable.TableKey, "RecId"], OrderByDirection.Asc, true);
 
             using (Connection connection = new Connection(context))
             {
@@ -434,6 +435,7 @@ namespace SaaS.WebUI.Services
                     if (insert.Execute() != 1)
                     {
                         transaction.Rollback();
+                        return "";//Let the caller handle unsucessfuly operation
                     }
                     transaction.Commit();
 
@@ -443,6 +445,7 @@ namespace SaaS.WebUI.Services
                 catch (Exception)
                 {
                     transaction.Rollback();
+                    return "";//Let the caller handle unsucessfuly operation
                 }
             }
 
@@ -507,6 +510,7 @@ namespace SaaS.WebUI.Services
                     if (insert.Execute() != 1)
                     {
                         transaction.Rollback();
+                        return "";//Let the caller handle unsucessfuly operation
                     }
                     transaction.Commit();
 
@@ -519,6 +523,7 @@ namespace SaaS.WebUI.Services
                 catch (Exception)
                 {
                     transaction.Rollback();
+                    return "";//Let the caller handle unsucessfuly operation
                 }
             }
 
@@ -559,6 +564,7 @@ namespace SaaS.WebUI.Services
                     if (insert.Execute() != 1)
                     {
                         transaction.Rollback();
+                        return "";//Let the caller handle unsucessfuly operation
                     }
                     transaction.Commit();
 
@@ -674,6 +680,7 @@ namespace SaaS.WebUI.Services
                     if (insert.Execute() != 1)
                     {
                         transaction.Rollback();
+                        return "";//Let the caller handle unsucessfuly operation
                     }
 
                     transaction.Commit();
@@ -689,6 +696,7 @@ namespace SaaS.WebUI.Services
                 catch (Exception)
                 {
                     transaction.Rollback();
+                    return "";//Let the caller handle unsucessfuly operation
                 }
             }
 
