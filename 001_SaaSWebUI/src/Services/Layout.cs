@@ -27,7 +27,7 @@ namespace SaaS.WebUI.Services
             bool log_performanceLogging = false;
 
             if (this.SessionContext != null)
-                Logger.Instance.IsPerformanceLogEnabled(this.SessionContext.ApplicationID(), out log_startTime);
+                log_performanceLogging = Logger.Instance.IsPerformanceLogEnabled(this.SessionContext.ApplicationID(), out log_startTime);
             AppAssert();
 
             LayoutDefinition ret = new LayoutDefinition();
