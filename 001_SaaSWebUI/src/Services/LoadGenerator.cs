@@ -25,7 +25,7 @@ namespace SaaS.WebUI.Services
         }
         public LoadGenerator(Microsoft.AspNetCore.Http.HttpContext httpContext) : base(httpContext)
         {
-            httpContextCore = SaaS.WebUI.Context.ContextConverter.Convert(System.Web.HttpContext.Current);
+            httpContextCore = httpContext;
         }
 
         [WebMethod(Description = "Authenticates user")]
