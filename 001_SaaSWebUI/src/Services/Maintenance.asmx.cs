@@ -116,11 +116,13 @@ namespace SaaS.WebUI.Services
         [WebMethod]
         public void RelocateAttachments()
         {
+            SessionAssert();
+            AdminRightsAssert();
             using (var connection = new Connection(SessionContext))
             {
                 string[] categories = new[] { "ServiceReqTemplate" };
                 List<AttachmentEntity> attachments = AttachmentsController.GetAttachments(connection,
-                    r => SQLFunctions.NotIn(r.tf["ParentLink_Category"], categories) || !r.tf["ParentLink_Category"].IsNull());
+                    r => SQLFunctions.NotIn(r.tf["ParentLink_Category"], categories) || r.tf["ParentLink_Category"].IsNull());
                 AttachmentsConfiguration configuration = ConfigServiceAPIExtensions.GetDLAttachmentsConfiguration(SessionContext.ApplicationID());
                 foreach (AttachmentEntity attachment in attachments)
                 {
@@ -337,7 +339,7 @@ namespace SaaS.WebUI.Services
                             if (ruleDefinition != null)
                             {
                                 UpgradeRuleDefinition(ruleDefinition, BradalinClientFieldName + "_Valid", "OwnerClient");
-                                UpgradeRuleDefinition(ruleDefinition, OrgUnitFieldName, "OwnerOrgUnit");
+                                UpgradeRuleDefinition(ruleDefinition, OrgUnitFieldName + "_RecID", "OwnerOrgUnit");
 
                                 Meta.Writable.Update(ruleDefinition, SessionContext, connection);
                             }
