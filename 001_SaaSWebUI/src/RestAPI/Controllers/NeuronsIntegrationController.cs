@@ -88,7 +88,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 if (neuronResponse.status == HttpStatusCode.NoContent)
                 {
-                    ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
+                    return ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
                 }
                 var responseBody = JsonConvert.DeserializeObject(neuronResponse.content);
                 var response = Request.CreateResponse(neuronResponse.status, responseBody);
@@ -120,7 +120,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 if (neuronResponse.status == HttpStatusCode.NoContent)
                 {
-                    ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
+                    return ResponseMessage(new HttpResponseMessage(HttpStatusCode.NoContent));
                 }
                 if (neuronResponse.status == HttpStatusCode.OK)
                 {
