@@ -167,5 +167,39 @@ namespace SaaS.Tests.Reports
 				service.DeleteItem("/localhost/Reports/" + name);
 			}
 		}
+
+		[Fact]
+		public void AllTheSubscriptionsValuesOfAMultiValueParameterAreItsDefaults()
+		{
+			// a subscription keeps both chosen values of a multi-value parameter; editing it lists the parameter with both
+			var name = "MultiValue" + Guid.NewGuid().ToString("N");
+			var service = new ReportingService2005();
+			new ProvisionReport("localhost", service).ProvisionFolders(false);
+			if (!service.ListChildren("/localhost", false).Any(i => i.Name == "Reports"))
+			{
+				service.CreateFolder("Reports", "/localhost", null);
+			}
+			service.CreateReport(name, "/localhost/Reports", false, Encoding.UTF8.GetBytes(Rdl.Replace("<Prompt>Status</Prompt>", "<MultiValue>true</MultiValue><Prompt>Status</Prompt>")), null);
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			global::DataLayer.Command.SetThreadLevelCommandTimeout(60);
+			System.Web.HttpContext.Current = SystemWebContext.Create("http://localhost/Report/ReportService.asmx/GetSubscriptionInfo", "", System.IO.TextWriter.Null);
+			System.Web.HttpContext.Current.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			try
+			{
+				var values = new[] { new ParameterValue { Name = "Status", Value = "Active" }, new ParameterValue { Name = "Status", Value = "Closed" } };
+				var parameters = SaaS.WebUI.Report.ReportHelper.GetReportParameterInfo(name, null, values, session, true);
+
+				Assert.Equal(new[] { "Active", "Closed" }, parameters.Single(p => p.Name == "Status").DefaultValues);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+				service.DeleteItem("/localhost/Reports/" + name);
+			}
+		}
 	}
 }
