@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -58,6 +59,14 @@ namespace SaaS.Tests.Integrations
 			Assert.Equal(2, lines.Count);
 			Assert.All(lines, l => Assert.Equal("12 Harbour Road|Floor 3|Hamburg|HH|20457|DE|User One", string.Join("|", l.AddressLine1, l.Street, l.City, l.State, l.PostalCode, l.Country, l.FirstName + " " + l.LastName)));
 			Assert.Equal("CDW-7440,CDW-WD19S", lines[0].PartNumber + "," + lines[1].PartNumber);
+		}
+
+		[Fact]
+		public void TheLinesOfTheOrderSentToTheVendorAreNumberedInTurn()
+		{
+			var handler = Vendor(AdminSession.Admin());
+			var order = handler.GetVendorRequestData(handler.GetVendorOrderDBModels(handler.GetPODetails("REQ-38001")), new VendorTokenRequestDTO { CustomerId = "C-38001" });
+			Assert.Equal("1:CDW-7440,2:CDW-WD19S", string.Join(",", order.OrderLines.Select(l => l.LineNumber + ":" + l.CDWPartNumber)));
 		}
 
 		[Fact]
