@@ -52,5 +52,16 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.DoesNotContain(offerings, o => o.strName == name);
 			Assert.Contains(offerings, o => o.strName == "New Laptop");
 		}
+
+		[Fact]
+		public void AFileUploadedForANewRequestIsFoundByItsTokenOnSubmit()
+		{
+			var controller = new ServiceRequestController();
+			var token = System.Guid.NewGuid().ToString("N");
+			Assert.True(controller.StoreAttachment(token, new ServiceRequestController.AttachmentMemory()));
+			Assert.True(controller.ValidateAttachment(token));
+			controller.DeleteAttachment(token);
+			Assert.False(controller.ValidateAttachment(token));
+		}
 	}
 }
