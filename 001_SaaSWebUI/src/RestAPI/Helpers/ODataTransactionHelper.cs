@@ -15,7 +15,6 @@ namespace SaaS.WebUI.RestAPI.Helpers
 {
     public class ODataTransactionHelper : Interfaces.IODataTransaction
     {
-        private static ITableMetaData tableMetaFromDB;
         Interfaces.ICommonServiceAPI commonServiceAPIHelper;
 
         public ODataTransactionHelper()
@@ -160,7 +159,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
                     if (link.RelatedObjectId != null && link.RelatedObjectId.Length > 0)
                     {
-                        tableMetaFromDB = Meta.Readonly.Get<ITableMetaData>(objectType, context);
+                        var tableMetaFromDB = Meta.Readonly.Get<ITableMetaData>(objectType, context);
                         if (tableMetaFromDB == null)
                         {
                             throw new Exception(string.Format("Related business object {0} not found", objectType));
