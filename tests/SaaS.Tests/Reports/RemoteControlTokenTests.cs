@@ -56,5 +56,55 @@ namespace SaaS.Tests.Reports
 			}
 			Assert.True(server.IsCompleted);
 		}
+
+		[Fact]
+		public void EachCoreIsAskedWithItsOwnAccount()
+		{
+			var session = AdminSession.Admin();
+			var listener = new HttpListener();
+			string prefix = "http://127.0.0.1:" + new Random().Next(30000, 40000) + "/EpmTest/";
+			listener.Prefixes.Add(prefix);
+			listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+			listener.Start();
+			var server = Task.Run(() =>
+			{
+				for (int i = 0; i < 2; i++)
+				{
+					var context = listener.GetContext();
+					byte[] answer = Encoding.UTF8.GetBytes("token:" + context.User.Identity.Name + ":" + context.Request.Url.AbsolutePath);
+					context.Response.OutputStream.Write(answer, 0, answer.Length);
+					context.Response.Close();
+				}
+			});
+			string second = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			SetTokenUrl(session, prefix + "jwt");
+			using (var connection = new Connection(session))
+			using (var insert = new Insert("RemoteControl") { Connection = connection })
+			{
+				insert.SetValue("RecId", second);
+				insert.SetValue("UserName", "rcadmin2");
+				insert.SetValue("Password", "r/o1xoknUG7MvLScWKwd3g==");
+				insert.SetValue("EPMCore", "epm-core-2");
+				insert.SetValue("JWTTokenURL", prefix + "jwt2");
+				insert.Execute();
+			}
+			try
+			{
+				// a second core's token is asked with its own account, and the first core's with the first account
+				Assert.Equal("token:rcadmin2:/EpmTest/jwt2", new RemoteControlHelper().GetToken(session, "PC-0001", "epm-core-2"));
+				Assert.Equal("token:rcadmin:/EpmTest/jwt", new RemoteControlHelper().GetToken(session, "PC-0001", "epm-core-1"));
+			}
+			finally
+			{
+				using (var connection = new Connection(session))
+				using (var delete = new Delete("RemoteControl") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["RecId"] == second);
+					delete.Execute();
+				}
+				SetTokenUrl(session, "http://127.0.0.1:8080/EpmStandIn/jwt");
+				listener.Stop();
+			}
+		}
 	}
 }
