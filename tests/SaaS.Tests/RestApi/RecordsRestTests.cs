@@ -67,6 +67,19 @@ namespace SaaS.Tests.RestApi
 		}
 
 		[Fact]
+		public void UpsertSavesARecordThatLeavesAFieldNull()
+		{
+			var session = RecordSession.Admin();
+			var helper = new UpsertBusinessObjectHelper(session);
+			string newNumber = (1000000000 + DateTime.UtcNow.Ticks % 1000000000).ToString();
+			helper.Validate("Incident#", "{\"UniqueKeys\":[\"IncidentNumber\"],\"Recordset\":[{\"IncidentNumber\":\"" + newNumber + "\",\"Subject\":\"Upserted without symptom\",\"Symptom\":null}]}", out UpsertRequestModel request);
+
+			var response = helper.UpsertBusinessObject("Incident#", request);
+
+			Assert.Equal(new[] { "Insert" }, response.BusinessObjects.Select(b => b.status).ToArray());
+		}
+
+		[Fact]
 		public void UpsertRefusesAKeyThatIsNotUnique()
 		{
 			var session = RecordSession.Admin();
