@@ -3,9 +3,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Results;
+using DataLayer;
 using HEAT.ServiceCatalog.Models;
 using SaaS.WebUI;
 using SaaS.WebUI.RestAPI.Controllers;
+using SaaS.WebUI.RestAPI.Helpers;
 using ServiceManager.ServiceCatalog.Helpers;
 using Xunit;
 
@@ -62,6 +64,37 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.True(controller.ValidateAttachment(token));
 			controller.DeleteAttachment(token);
 			Assert.False(controller.ValidateAttachment(token));
+		}
+
+		[Fact]
+		public void ADateOfAUserWestOfUtcIsSavedWithItsNegativeOffset()
+		{
+			// a draft of Software Installation (05-catalog.sql) whose Version holds a date, sent by a browser 5 hours west of UTC
+			var model = new ServiceRequestController.SubmitRequestModel
+			{
+				subscriptionId = "5B000000000000000000000000000002",
+				parameters = new Dictionary<string, object> { { "SoftwareName", "Date pump" }, { "Version", new System.DateTime(2026, 3, 1, 10, 0, 0, System.DateTimeKind.Utc) } },
+				attachmentsToDelete = new List<string[]>(),
+				strUserId = "User1",
+				formName = "ServiceReq.ServicePortalForm",
+				localOffset = 300
+			};
+			var draft = new ROActionHelper().SubmitRequest(_user, model, "draft").strRequestRecId;
+			try
+			{
+				using (var connection = new Connection(_user))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("ServiceReqParam");
+					query.AddFields("ParameterValue");
+					query.AddWhere(r => r.tf["ParentLink_RecID"] == draft && r.tf["ParameterName"] == "Version");
+					Assert.Equal("2026-03-01T05:00:00-05:00", query.Select(r => r.tf["ParameterValue"].FetchString()).Single());
+				}
+			}
+			finally
+			{
+				new ROActionHelper().RemoveRequestById(_user, new ServiceRequestController.SubmitRequestModel { serviceReqDraftId = draft });
+			}
 		}
 	}
 }
