@@ -51,6 +51,7 @@ namespace SaaS.WebUI.SelfService.Handlers
             private int m_completed;
             private AsyncCallback m_cb;
             private HttpResponse m_response;
+            private Microsoft.AspNetCore.Http.HttpContext m_context;
 
             object IAsyncResult.AsyncState
             {
@@ -86,6 +87,7 @@ namespace SaaS.WebUI.SelfService.Handlers
                 try
                 {
                     var context = SaaS.WebUI.Context.ContextConverter.Convert(httpContext);
+                    m_context = context;
 
                     if (httpContext.Request.ContentLength > global::SaaS.WebUI.Global.MaxAllowedContentLengthBytes)
                     {
@@ -173,7 +175,7 @@ namespace SaaS.WebUI.SelfService.Handlers
             {
                 try
                 {
-                    Microsoft.AspNetCore.Http.HttpContext httpContext = SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current);
+                    Microsoft.AspNetCore.Http.HttpContext httpContext = m_context;
                     AttachmentOp attachmentOp = x as AttachmentOp;
                     attachmentOp.Execute();
                     WriteSuccessResponse(attachmentOp.Name, attachmentOp.ID);
@@ -203,7 +205,8 @@ namespace SaaS.WebUI.SelfService.Handlers
                 }
                 catch (Exception exc)
                 {
-                    WriteErrorResponse(exc);
+                    if (System.Threading.Thread.VolatileRead(ref m_completed) == 0)
+                        WriteErrorResponse(exc);
                 }
             }
 
@@ -339,10 +342,13 @@ namespace SaaS.WebUI.SelfService.Handlers
                             AttachmentOps = attachmentOps, Errors = errors
                             });
                     else
+                    {
+                        m_completedSynchronously = true;
                         WriteResponse(new AttachmentOpsAndErrors()
                         {
                             Errors = errors
                         });
+                    }
                 }
                 catch (Exception exc)
                 {
