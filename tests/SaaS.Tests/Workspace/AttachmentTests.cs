@@ -85,5 +85,19 @@ namespace SaaS.Tests.Workspace
 				AttachmentsController.DeleteAttachment(connection, InDatabase, id);
 			}
 		}
+
+		// the service catalog's icon upload (SaaS/ServiceCatalog/Handlers/UploadAttachment.ashx) of an offering without a file answers an empty list
+		[Fact]
+		public void AnOfferingIconUploadWithoutAFileAnswersAnEmptyList()
+		{
+			var output = new StringWriter();
+			var context = SystemWebContext.Create("http://localhost/SaaS/ServiceCatalog/Handlers/UploadAttachment.ashx", "objectId=5E000000000000000000000000000001", output);
+
+			var result = new SaaS.ServiceCatalog.Handlers.UploadAttachment().BeginProcessRequest(context, r => { }, null);
+
+			Assert.True(result.AsyncWaitHandle.WaitOne(30000));
+			context.Response.Flush();
+			Assert.Equal("{attachments:[]}", output.ToString());
+		}
 	}
 }
