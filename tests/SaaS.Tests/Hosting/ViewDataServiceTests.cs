@@ -114,6 +114,23 @@ namespace SaaS.Tests.Hosting
 			}
 		}
 
+		// a workspace's record whose child panel has no related record (MobileDataProvider's empty relationship) is sent as a recordset
+		[Fact]
+		public void ARecordWithAnEmptyRelationshipIsSentAsARecordsetOfThatRecord()
+		{
+			var incident = new SaaS.Mobile.Model.Models.BusinessObject
+			{
+				RecId = "50B079B08A39BD7FF7F964E9E32FAFF3", TableRef = "Incident#",
+				Fields = new[] { new SaaS.Mobile.Model.Models.Field { Name = "Subject", Value = "Printer on floor 2 does not print" } },
+				Relationships = new[] { new SaaS.Mobile.Model.Models.Relationship { Name = "IncidentContainsJournal.Journal#", BusinessObjects = new SaaS.Mobile.Model.Models.BusinessObject[0] } }
+			};
+
+			var sent = BusinessObjectRecordset.Create(new List<SaaS.Mobile.Model.Models.BusinessObject> { incident }).ToBusinessObjects().Single();
+
+			Assert.Equal(incident.RecId, sent.RecId);
+			Assert.Equal("Printer on floor 2 does not print", sent.GetValue("Subject"));
+		}
+
 		private static HttpResponseMessageProperty Answer(Func<object> call)
 		{
 			var fault = Assert.ThrowsAny<System.ServiceModel.FaultException>(() => Call(call));
