@@ -111,7 +111,7 @@ namespace SaaS.WebUI.ServiceCatalog
 
             SessionAssert();
             List<List<object>> output = SCValidationListController.QueryValidParameterValues(strRecId, strValidationRecId, strValidationName, string.Empty, strCustomerLocation, parameterConfig, constraintParams, pageSize * pageNumber, null, SessionContext);
-            int index = pageSize * (pageNumber - 1);
+            int index = Math.Min(pageSize * (pageNumber - 1), output.Count);
             return output.GetRange(index, output.Count - index); ;
         }
 
