@@ -63,6 +63,7 @@ namespace SaaS.Tests.Hosting
 
 			Assert.Equal(HttpAuthStatus.Ok, login.Status);
 			Assert.Equal("Admin", login.Roles.Single().Name);
+			Assert.True(string.IsNullOrEmpty(login.ConnectionString)); // no tenant connection string, nor its credentials
 			Assert.Equal(HttpAuthStatus.Ok, role.Status);
 			Assert.Equal(SessionKey.Parse(login.SessionCookie).SessionID, SessionKey.Parse(role.SessionCookie).SessionID);
 			Assert.Equal("Admin", ManagementInstance.ValidateSession(role.SessionCookie, false).KeyInfo.Role);
