@@ -52,12 +52,13 @@ namespace SaaS.Tests.Integrations
 					var q = new Query { Connection = connection };
 					q.AddTable(new QuerySyntax.Table("Incident", "i"));
 					q.AddJoin("i", new QuerySyntax.Table("Profile", "p"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["p.RecId"] == r.tf["i.ProfileLink_RecID"]);
-					q.AddFields("i.IncidentNumber", "i.Subject", "p.LastName");
+					q.AddFields("i.IncidentNumber", "i.Subject", "i.Symptom", "p.LastName");
 					q.AddWhere(r => r.tf["p.sapBusinessPartnerId"] == (DataValue)partner);
 					foreach (Record r in q)
 					{
 						Assert.Equal(answer.PrdIctId, System.Convert.ToDecimal(r.tf["i.IncidentNumber"].GetValue()).ToString());
 						Assert.Equal("Monitor flickers in room 4", r.tf["i.Subject"].GetString());
+						Assert.Equal("Monitor flickers in room 4", r.tf["i.Symptom"].GetString()); // a request without statements: the short description
 						Assert.Equal("Lopez", r.tf["p.LastName"].GetString());
 						return;
 					}
