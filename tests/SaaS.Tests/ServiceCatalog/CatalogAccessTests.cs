@@ -122,5 +122,17 @@ namespace SaaS.Tests.ServiceCatalog
 			SaaS.WebUI.Licensing.License.Start(); // as the application starts it: the list asks the licence for the service catalog
 			Assert.Contains(offering, MySubscriptions("User1", s => s.GetSubscriptions(0, null, null, null, new GridParams { PageSize = 5000 })));
 		}
+
+		// C2: the pages of an offering's list parameter (HardwarePriceItems, two values) as the request form pages them; a page after its last value is empty
+		[Fact]
+		public void APageOfAListParameterAfterItsLastValueIsEmpty()
+		{
+			SaaS.WebUI.Licensing.License.Start();
+			Func<int, List<string>> page = number => MySubscriptions("User1", s => new Newtonsoft.Json.Linq.JObject { ["rows"] = new Newtonsoft.Json.Linq.JArray(s.GetValidationListValuesPaging(null,
+				"6C7E2A1F0B3D4E5F8A9B0C1D2E3F4A51", null, null, null, null, null, 5, number).Select(r => new Newtonsoft.Json.Linq.JObject { ["f4"] = (string)r[1] })) }.ToString());
+
+			Assert.Equal(new[] { "Laptop14", "DeskPhone" }, page(1));
+			Assert.Empty(page(2));
+		}
 	}
 }
