@@ -607,7 +607,7 @@ namespace SaaS.WebUI.Services
 				}
 				else
 				{
-					SystemPermissionSecurityRights rights = SystemPermissionController.GetObjectSecurityRight(SystemModule.QuickAction, SessionContext, c.OwnerId);
+					SystemPermissionSecurityRights rights = SystemPermissionController.GetObjectSecurityRight(SystemModule.QuickAction, SessionContext, QuickActionsController.GetActionDefinition(c.Id, SessionContext)?.OwnerId);
 					if (!rights.Edit && !rights.GlobalEdit)
 					{
 						throw new Exception(S._S("You are not allowed to perform this operation."));
