@@ -215,7 +215,19 @@ namespace SaaS.Tests.Admin
 			string group = "[{\"Kind\":\"Group\",\"Operator\":\"Disjunction\",\"Conditions\":[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(Status == \\\"Logged\\\")\"},"
 				+ "{\"Kind\":1,\"ExpressionString\":\"$(Priority == \\\"1\\\")\"}]}]";
 			// as the signed-in Admin's role editor calls AdminAPI.asmx UpdateRowConditionsExpression
-			var context = SystemWebContext.Create("http://localhost/services/AdminAPI.asmx/UpdateRowConditionsExpression", "", System.IO.TextWriter.Null);
+			AsAdminApiRequest(session, "UpdateRowConditionsExpression", () =>
+			{
+				var parsed = Assert.IsType<GroupRowCondition>(new AdminAPI().UpdateRowConditionsExpression("Incident#", group));
+
+				Assert.Equal(new[] { "Status", "Priority" }, parsed.Conditions.Cast<ExpressionRowCondition>().Select(c => c.Expression.FieldRefs.Single()));
+				Assert.ThrowsAny<Exception>(() => new AdminAPI().UpdateRowConditionsExpression("Incident#", "[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(NoSuchField83 == 1)\"}]"));
+			});
+		}
+
+		private static void AsAdminApiRequest(ISessionContext session, string method, System.Action call)
+		{
+			// as the signed-in Admin's designer calls AdminAPI.asmx
+			var context = SystemWebContext.Create("http://localhost/services/AdminAPI.asmx/" + method, "", System.IO.TextWriter.Null);
 			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
 			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
 			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
@@ -225,14 +237,42 @@ namespace SaaS.Tests.Admin
 			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
 			AppDomain.CurrentDomain.SetData(".appVPath", "/");
 			System.Web.HttpContext.Current = context;
-			try
-			{
-				var parsed = Assert.IsType<GroupRowCondition>(new AdminAPI().UpdateRowConditionsExpression("Incident#", group));
-
-				Assert.Equal(new[] { "Status", "Priority" }, parsed.Conditions.Cast<ExpressionRowCondition>().Select(c => c.Expression.FieldRefs.Single()));
-				Assert.ThrowsAny<Exception>(() => new AdminAPI().UpdateRowConditionsExpression("Incident#", "[{\"Kind\":\"Expression\",\"ExpressionString\":\"$(NoSuchField83 == 1)\"}]"));
-			}
+			try { call(); }
 			finally { System.Web.HttpContext.Current = null; AppDomain.CurrentDomain.SetData(".appPath", null); AppDomain.CurrentDomain.SetData(".appVPath", null); }
+		}
+
+		[Fact]
+		public void ARelatedRelationshipIsNamedByItsDesignerName()
+		{
+			var session = AdminSession.Admin();
+			AsAdminApiRequest(session, "GetRelatedRelationships", () =>
+			{
+				var notes = new AdminAPI().GetRelatedRelationships("Incident#", "Journal#Notes").Single(r => r.relName == "Journal#Notes.");
+
+				Assert.Equal("IncidentContainsJournal", notes.relDesignerName);
+			});
+		}
+
+		[Fact]
+		public void AValidationListRenamedByItsUpdateIsSavedUnderTheNewName()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("VendorAreas"), renamed = Unique("VendorZones");
+			var list = new ValidationListDefinition { RecId = ODB.NewGuid(session.ApplicationID()), Name = name, TableRef = "OrganizationalUnit#", DisplayName = name, Permissions = Permissions.AllOps };
+			Meta.Writable.Insert(list, session);
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Frs_def_validation_lists");
+				query.AddFields("LastModDateTime");
+				query.AddWhere(r => r.tf["RecId"] == list.RecId);
+				list.LastModified = query.Select(r => r.tf["LastModDateTime"].FetchDateTime().Value).Single();
+			}
+
+			AsAdminApiRequest(session, "UpdateValidationList", () => new AdminAPI().UpdateValidationList(list.RecId, renamed, list));
+
+			Assert.Equal(renamed, Meta.Readonly.Get<IValidationListDefinition>(list.RecId, session).Name);
+			Meta.Writable.Delete<ValidationListDefinition>(list.RecId, session);
 		}
 
 		[Fact]
