@@ -183,18 +183,27 @@ namespace SaaS.WebUI.Services
                     }
                 }
 
+                List<string> originalWhereFields = query.Where?.Select(wfield => wfield.Field).ToList() ?? new List<string>();
+                List<ObjectQueryDefinition.FieldClass> originalSelectFields =
+                    new List<ObjectQueryDefinition.FieldClass>(query.Select.Fields);
+
                 foreach (string tableRef in distinctCompositeTypes)
                 {
                     ReadOnlyMeta.ITableMetaData compositeTableMetaData =
                         DataLayer.Meta.Readonly.Get<ReadOnlyMeta.ITableMetaData>(tableRef + "#", Context, null);
 
                     List<string> fieldNames =
-                        query.Where.Select(wfield => wfield.Field).ToList();
+                        new List<string>(originalWhereFields);
 
                     Dictionary<string, string> compositeFieldList =
                         DataLayer.TableExtension.GetCompositeConcreteTypeMatchedFieldNamesPair(compositeTableMetaData,
                             fieldNames, commonTableMetaData);
-                    query.Where.ForEach(wfield => wfield.Field = compositeFieldList[wfield.Field]);
+                    for (int i = 0; i < originalWhereFields.Count; i++)
+                    {
+                        query.Where[i].Field = compositeFieldList[originalWhereFields[i]];
+                    }
+                    query.Select.Fields.Clear();
+                    query.Select.Fields.AddRange(originalSelectFields);
                     query.Select.Fields.RemoveAll(f => !compositeTableMetaData.Fields.ContainsKey(f.Name));
                     query.From.Object = tableRef;
 
