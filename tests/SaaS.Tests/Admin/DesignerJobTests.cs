@@ -359,6 +359,18 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ANewConstantSavedWithoutAnUpdateListIsStored()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("VendorRegion");
+
+			var saved = GlobalConstantController.saveGlobalConstants(null, new List<GlobalConstant> { new GlobalConstant { Name = name, Type = "Text", Value = "EMEA" } }, session);
+
+			Assert.True(saved.ok, saved.message);
+			Assert.Equal("EMEA", GlobalConstantController.getAllGlobalConstants(session).Single(c => c.Name == name).Value);
+		}
+
+		[Fact]
 		public void AGroupsMembersAreMadeAndSavedWithFieldsOfTheirOwnAndTheBaseHoldsTheirUnion()
 		{
 			var session = AdminSession.Admin();
