@@ -1650,9 +1650,7 @@ namespace SaaS.WebUI.Services
             ////2. Get Neurons Token
             NeuronsTokenResponse getTokenResponse = GetJWTfromNeurons(context, clientRegistration);
 
-            if (getTokenResponse?.error == "authorization_pending" || getTokenResponse?.error == "slow_down" ||
-                getTokenResponse?.error == "invalid_client" ||
-                getTokenResponse?.error == "invalid_grant" || getTokenResponse?.error == "expired_token" || getTokenResponse?.error == "invalid_scope")
+            if (!string.IsNullOrEmpty(getTokenResponse?.error))
             {
                 _logger.LogError(ErrorCode.RegisterDeviceforTokenRequestInitiated.ToString(),
                     SubSystemID.WEB_UI_UNO_RDS_INTEROP,
@@ -1697,9 +1695,7 @@ namespace SaaS.WebUI.Services
             ////2. Get Neurons Token
             NeuronsTokenResponse getTokenResponse = RefreshToken(context, clientRegistration);
 
-            if (getTokenResponse?.error == "authorization_pending" || getTokenResponse?.error == "slow_down" ||
-                getTokenResponse?.error == "invalid_client" ||
-                getTokenResponse?.error == "invalid_grant" || getTokenResponse?.error == "expired_token" || getTokenResponse?.error == "invalid_scope")
+            if (!string.IsNullOrEmpty(getTokenResponse?.error))
             {
                 _logger.LogError(ErrorCode.RegisterDeviceforTokenRequestInitiated.ToString(),
                     SubSystemID.WEB_UI_UNO_RDS_INTEROP,
