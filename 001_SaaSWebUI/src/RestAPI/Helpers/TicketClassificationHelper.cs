@@ -66,10 +66,10 @@ namespace SaaS.WebUI.RestAPI.Helpers
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
 
-            HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
             if (httpResponse.StatusCode == HttpStatusCode.OK)
             {
-                using (var streamReader = new StreamReader(httpResponse.GetResponseStream(), new ASCIIEncoding()))
+                using (var streamReader = new StreamReader(httpResponse.GetResponseStream(), new UTF8Encoding()))
                 {
                     var result = JToken.Parse(streamReader.ReadToEnd());
                     inferenceEP = result["inference_endpoint"].ToString();
@@ -152,7 +152,7 @@ namespace SaaS.WebUI.RestAPI.Helpers
                             }
                             try
                             {
-                                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                                using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                                 {
                                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream(), new UTF8Encoding()))
