@@ -232,6 +232,40 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ADashboardForTwoRolesOrNoneIsNotReportedAsNamingAMissingRole()
+		{
+			var session = AdminSession.Admin();
+			string twoRoles = ODB.NewGuid(session.ApplicationID()), noRole = ODB.NewGuid(session.ApplicationID());
+			List<MessageLog> messages;
+			using (var connection = new Connection(session))
+			{
+				foreach (var dashboard in new[] { new[] { twoRoles, "[\"Admin\", \"SelfService\"]" }, new[] { noRole, "[]" } })
+					using (var insert = new Insert("Frs_def_dashboards") { Connection = connection })
+					{
+						insert.SetValue("Id", dashboard[0]);
+						insert.SetValue("Name", Unique("Board"));
+						insert.SetValue("RoleScope", dashboard[1]);
+						insert.Execute();
+					}
+				try
+				{
+					var parameters = new ValidatorParams { TableMetaDatas = Meta.Readonly.GetAll<TableMetaData>(session, connection), Cultures = new List<string>(), Schema = string.Empty };
+					messages = new CheckSettings().Validate(parameters, session, connection);
+				}
+				finally
+				{
+					using (var delete = new Delete("Frs_def_dashboards") { Connection = connection })
+					{
+						delete.AddWhere(r => SQLFunctions.In(r.tf["Id"], new[] { twoRoles, noRole }));
+						delete.Execute();
+					}
+				}
+			}
+
+			Assert.DoesNotContain(messages, m => m.ExceptionMessageEnum == MessageEnum.RoleRefNotExistError && (m.TableIdValue == twoRoles || m.TableIdValue == noRole));
+		}
+
+		[Fact]
 		public void ExportedPackageAppliesTheUpdatesOfItsValidationListAndStoredValueOnce()
 		{
 			var session = AdminSession.Admin();
