@@ -97,6 +97,20 @@ namespace SaaS.Tests.Search
 			ObjectMatchingController.DeleteObjectMatching(matching.Name, session, null);
 			Assert.True(ObjectMatchingController.IsNameUnique(matching.Name, session));
 		}
+
+		[Fact]
+		public void SearchingAnObjectMatchingThatDoesNotExistFindsNothing()
+		{
+			var provider = new SaaS.WebUI.ObjectMatchingProvider(new FixedSession { SessionContext = Admin });
+
+			Assert.Empty(provider.SearchAllObjectMatching("No such matching", "vpn", new List<HEAT.ObjectMatching.ObjectMatchingSourceParam>(), null, null));
+		}
+
+		private class FixedSession : HEAT.WebUI.ISimpleSessionService
+		{
+			public global::DataLayer.ISessionContext SessionContext { get; set; }
+			public bool HasSession => true;
+		}
 	
 
 		[Fact]
