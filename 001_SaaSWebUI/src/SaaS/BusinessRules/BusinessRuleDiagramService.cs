@@ -54,9 +54,6 @@ namespace SaaS.BusinessRules
         public string GetBusinessRuleDiagram(string businessRuleName)
         {
             ValidateBusinessRuleName(businessRuleName);
-            // Disposes the connection given to the constructor when this method returns, even if
-            // the query throws.
-            using (_connection)
             {
                 var results = _queryExecutor.ExecuteQueryWithResults(
                         query =>
