@@ -619,7 +619,7 @@ namespace SaaS.WebUI.Services
                             string entityName;
                             MetaDataEntityNameMap.TryGetValue(typeof(T).Name, out entityName);
                             entityName = entityName ?? typeof(T).Name;
-                            throw new MetaDataPermissionsException(S._E("{0} {1} cannot be {2}d due to metadata permissions.", entityName, name, permissionsToCheck.ToString().ToLower()));
+                            throw new MetaDataPermissionsException(S._E("{0} {1} cannot be {2}d due to metadata permissions.", entityName, name, permissionsToCheck == Permissions.Edit ? "update" : permissionsToCheck.ToString().ToLower()));
                         }
                     }
                     else if ((metaObj.Permissions.Value & permissionsToCheck) != permissionsToCheck)
@@ -627,7 +627,7 @@ namespace SaaS.WebUI.Services
                         string entityName;
                         MetaDataEntityNameMap.TryGetValue(typeof(T).Name, out entityName);
                         entityName = entityName ?? typeof(T).Name;
-                        throw new MetaDataPermissionsException(S._E("{0} {1} cannot be {2}d due to metadata permissions.", entityName, name, permissionsToCheck.ToString().ToLower()));
+                        throw new MetaDataPermissionsException(S._E("{0} {1} cannot be {2}d due to metadata permissions.", entityName, name, permissionsToCheck == Permissions.Edit ? "update" : permissionsToCheck.ToString().ToLower()));
                     }
                 }
             }
