@@ -195,6 +195,8 @@ namespace SaaS.WebUI.Services
                 var disableAllTrgCmd = conn.CreateCommand();
                 disableAllTrgCmd.CommandText = "sp_msforeachtable \"ALTER TABLE ? DISABLE TRIGGER  all\"";
 
+                try
+                {
                 disableAllpCmd.ExecuteNonQuery();
                 disableAllTrgCmd.ExecuteNonQuery();
 
@@ -210,6 +212,9 @@ namespace SaaS.WebUI.Services
                         throw;
                     }
                 }
+                }
+                finally
+                {
 
                 var enableAllPcmd = conn.CreateCommand();
                 enableAllPcmd.CommandText = "sp_msforeachtable \"ALTER TABLE ? CHECK CONSTRAINT all\"";
@@ -217,6 +222,7 @@ namespace SaaS.WebUI.Services
                 enableAllTrgCmd.CommandText = "sp_msforeachtable \"ALTER TABLE ? ENABLE TRIGGER  all\"";
                 enableAllPcmd.ExecuteNonQuery();
                 enableAllTrgCmd.ExecuteNonQuery();
+                }
             }
             logAccess.LogInfo("ApplyTenantTransactionalData", SubSystemID.Metadata, new LoggingContext("SystemLog"), "-MultiInstanceManager::ApplyTenantTransactionalData");
 
@@ -372,6 +378,7 @@ namespace SaaS.WebUI.Services
         public void ClearTenantConfigurationCache(string tenantId)
         {
             logAccess.LogInfo("ClearTenantConfigurationCache", SubSystemID.Metadata, new LoggingContext("SystemLog"), "+MultiInstanceManager::ClearTenantConfigurationCache");
+            AssertAuthAndClearAllPools();
             var key = SecurityController.GetTenantCofigCacheKey(tenantId);
             HeatCacheController.Cache.Delete(new[] { key });
             Meta.Readonly.ResetCache(tenantId, SessionContext, HeatCacheItemType.None, CacheUpdateKind.Deleted);
