@@ -700,6 +700,10 @@ namespace SaaS.WebUI.Services
 					}
 					else
 					{
+						if (!transHolder.Translations.Any(x => x.Culture == "en-US"))
+							transHolder.Translations.Add(enTrans);
+						if (!transHolder.Translations.Any(x => x.Culture == cultureName))
+							transHolder.Translations.Add(foreignTrans);
 						enTrans = transHolder.Translations.FirstOrDefault(x => x.Culture == "en-US");
 						enTrans.Value = cfg.config.GroupName;
 						foreignTrans = transHolder.Translations.FirstOrDefault(x => x.Culture == cultureName);
@@ -717,6 +721,7 @@ namespace SaaS.WebUI.Services
 							Translations = new List<Translation>()
                         };
 
+						if (enFieldNameTrans != null)
                         foreach (Translation t in enFieldNameTrans.Translations)
 						{
 							newHolder.Translations.Add(new Translation()
@@ -873,7 +878,7 @@ namespace SaaS.WebUI.Services
 				int linksCount = 0;
 				foreach (Dictionary<string, object> row in (List<Dictionary<string, object>>)prompts.data)
 				{
-					if (linksCount > maxResults)
+					if (linksCount >= maxResults)
 						break;
 
 					linksCount++;
