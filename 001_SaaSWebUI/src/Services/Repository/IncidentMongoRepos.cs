@@ -78,12 +78,17 @@ namespace SaaS.WebUI.Services.Repository
                 _sessionContext = sessionContext;
                 var tenantId = "IC_" + _sessionContext.ApplicationID().Split('.')[0];
                 var mappingConfig = _incidentCorrMappingRepo.GetMappingDefinition(sessionContext);
+                if (mappingConfig.IsNull() || mappingConfig.IncidentId.IsNullOrEmpty())
+                {
+                    logger.LogWarn(SubSystemID.AI, LoggingContext.FromSessionContext(sessionContext), @"Incident corerlation mapping definition is null", null);
+                    return;
+                }
 
                 var documentToUpdate = CreatePayloadToUpdate(saveDataItem, mappingConfig, tenantId);
-                var incidentId = int.Parse(documentToUpdate[mappingConfig.IncidentId].ToString());
-                var existingIncident = _incidentRepo.GetIncidentById(incidentId,  tenantId);
-                if (documentToUpdate.Count != 0 && saveDataItem.values.Keys.Intersect(documentToUpdate.Keys).Any())
+                if (documentToUpdate.ContainsKey(mappingConfig.IncidentId) && documentToUpdate.Count != 0 && saveDataItem.values.Keys.Intersect(documentToUpdate.Keys).Any())
                 {
+                    var incidentId = int.Parse(documentToUpdate[mappingConfig.IncidentId].ToString());
+                    var existingIncident = _incidentRepo.GetIncidentById(incidentId,  tenantId);
                     if (existingIncident.IsNotNull() && !existingIncident.IncidentDetails.IsNullOrEmptyValue())
                     {
                         documentToUpdate.Add(@"_id", existingIncident._id);
@@ -180,9 +185,10 @@ namespace SaaS.WebUI.Services.Repository
        
             foreach (var propertyInfo in typeof(IncidentCorMappingConfig).GetProperties())
             {
-                if (recordValues.ContainsKey(propertyInfo.GetValue(mappingConfig).ToString()))
+                var mappedField = propertyInfo.GetValue(mappingConfig)?.ToString();
+                if (mappedField != null && recordValues.ContainsKey(mappedField))
                 {
-                    documentToInsert.Add(propertyInfo.GetValue(mappingConfig).ToString(), recordValues[propertyInfo.GetValue(mappingConfig).ToString()]);
+                    documentToInsert.Add(mappedField, recordValues[mappedField]);
                 }
             }
             return documentToInsert;
