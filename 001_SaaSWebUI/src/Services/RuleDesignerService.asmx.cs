@@ -263,8 +263,8 @@ namespace SaaS.WebUI.Services{
             }
 
             ChangeLogger.SetTxIdInSessionContext(SessionContext);
-            BusinessRule.UpdateBusinessObjectState(SessionContext, tableRef);
             DateTime lastModified = Meta.Writable.Update(allRulesOverride, SessionContext).LastModified;
+            BusinessRule.UpdateBusinessObjectState(SessionContext, tableRef);
             return new ReorderRuleResponse {
                 newPosition = newPosition,
                 lastModified = lastModified
@@ -1251,8 +1251,11 @@ namespace SaaS.WebUI.Services{
                         allRulesOverride.Required.Remove(oldFieldName);
                     }
 
-                    expr.Name = ruleName;
-                    expr.Description = description;
+                    if (expr != null) {
+                        expr.Name = ruleName;
+                        expr.Description = description;
+                    }
+
                     allRulesOverride.Required.Add(newFieldName, expr);
 
                     if (disable) {
@@ -1877,6 +1880,14 @@ namespace SaaS.WebUI.Services{
             RuleOverrideMetaData allRulesOverride = Meta.Get<RuleOverrideMetaData>(Meta.Writable, tableRef, formRef,
                 SessionContext);
             bool newField = false;
+            bool insert = allRulesOverride == null;
+
+            if (insert) {
+                allRulesOverride = new RuleOverrideMetaData {
+                    TableRef = tableRef,
+                    OverrideKey = formRef
+                };
+            }
 
             foreach (FieldOverrideRule cycRule in allRulesOverride.DefaultValues.Where(cycRule =>
                 cycRule.FieldName == fieldName)) {
@@ -1893,7 +1904,12 @@ namespace SaaS.WebUI.Services{
                 });
             }
 
-            Meta.Writable.Update(allRulesOverride, SessionContext);
+            if (insert) {
+                Meta.Writable.Insert(allRulesOverride, SessionContext);
+            }
+            else {
+                Meta.Writable.Update(allRulesOverride, SessionContext);
+            }
             TableMetaData table = BusinessRule.UpdateBusinessObjectState(SessionContext, tableRef);
             return table.LastModified;
         }
@@ -2313,6 +2329,8 @@ namespace SaaS.WebUI.Services{
         [WebMethod (Description = "Save a rappid UI diagram for a specific business rule")]
         public BusinessRuleDef SaveBusinessRuleDiagram (string diagramDef, string businessRuleName) {
             SessionAssert(StatusCodes.Status500InternalServerError);
+            AdminRightsAssert();
+            MetaDataChangeAssert();
             using (DataLayer.Connection conn = new DataLayer.Connection(SessionContext)) {
                 BusinessRuleDiagramService brdService = new BusinessRuleDiagramService(SessionContext, conn);
                 return brdService.SaveBusinessRuleDiagram(diagramDef, businessRuleName);
