@@ -212,6 +212,7 @@ namespace SaaS.WebUI.Services
 				{
 					// writes the data object to a string for logging
 					data.WriteXml(writer);
+					writer.Flush();
 				}
 				catch (Exception e)
 				{
@@ -529,6 +530,14 @@ namespace SaaS.WebUI.Services
 			}
 
 			response = SaveBatch.DeleteMultipleObjects(saveItems, this.SessionContext, new ExecuteAction(), changeLog, attachmentsConfig);
+			if (cacheKeys.Any())
+			{
+				HeatCacheController.Cache.Delete(cacheKeys);
+			}
+			if (cacheResetRules.Any())
+			{
+				HeatCacheController.Cache.ResetCache(cacheResetRules);
+			}
 			return response;
 		}
 
