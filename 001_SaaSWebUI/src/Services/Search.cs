@@ -63,11 +63,14 @@ namespace SaaS.WebUI.Services
         {
             SessionAssert(500);
             GenericResult result = new ErrorResult { Code = -3, Data = new object[] { }, ErrorMessage = S._S("There are no searches to save.") };
+            GenericResult failure = null;
             foreach (SearchDefinition search in searchDefinitions)
             {
                 result = UpdateSearch(search, updateType);
+                if (failure == null && result.Code != (int)ErrorCodes.SUCCESS)
+                    failure = result;
             }
-            return result;
+            return failure ?? result;
         }
 
 
