@@ -134,7 +134,7 @@ namespace SaaS.WebUI.Services
                     s => (context.Request.RawUrl.IndexOf(s, StringComparison.OrdinalIgnoreCase) > -1)
                     );
 
-                if (ignoreBasicAuth && context.Request.Headers["Authenticate"] == null)
+                if (ignoreBasicAuth && context.Request.Headers["Authorization"] == null)
                 {
                     context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"" + ((context.Items[ContextConst.ApplicationId] ?? "SaaS")) + "\"");
                     context.Items[ContextConst.ErrorStatusCode] = 401;
@@ -854,7 +854,7 @@ namespace SaaS.WebUI.Services
                     {
                         string appPath = context.Items[ContextConst.ApplicationPath] as string ?? UrlResolver.ResolveUrl(context.Convert().Request, "~/");
                         var sidCoookie = SecurityHelper.CreateSidCookie(sessionKeyString, appPath);
-                        DateTime? expires = tenantConfig.IsFedRamp || AccountLockingController.LogoutOnSessionExpiry(new SessionContext(context.Convert()))
+                        DateTime? expires = (tenantConfig != null && tenantConfig.IsFedRamp) || AccountLockingController.LogoutOnSessionExpiry(new SessionContext(context.Convert()))
                             ? si.KeyInfo.Expiration
                             : (DateTime?)null;
                         sendCookies.Add(sidCoookie);
@@ -1347,7 +1347,9 @@ namespace SaaS.WebUI.Services
                     {
                         pp1 = PasswordPolicy.ReadFromDB(conn);
                     }
-                    resultMessage = string.Format("Password is invalid: Password cannot be repeated for at least {0} times.", (pp1).HistoryDepth);
+                    resultMessage = (pp1 != null) ?
+                        string.Format("Password is invalid: Password cannot be repeated for at least {0} times.", (pp1).HistoryDepth) :
+                        "Password is invalid: Password cannot be repeated. Unable to read password policy details.";
                     break;
                 default:
                     resultMessage = "Unknown Error";
