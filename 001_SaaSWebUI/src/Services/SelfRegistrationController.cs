@@ -77,7 +77,7 @@ public static partial class SelfRegistrationController
             //
             // Get all other informations about self registration rules.
             //
-            SelfRegistrationSettings SelfRegistrationSettings = GetSelfRegistrationSettings(transaction.GetConnection());
+            SelfRegistrationSettings SelfRegistrationSettings = GetSelfRegistrationSettings(transaction.GetConnection()) ?? new SelfRegistrationSettings();
 
             Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             values.Add("FirstName", userdata.FirstName);
@@ -113,7 +113,7 @@ public static partial class SelfRegistrationController
                 values.Add("Team_Valid", SelfRegistrationSettings.DefaultTeam_Valid);
             }
 
-            var roles = SelfRegistrationSettings.AssignRoles.Split(',');
+            var roles = SelfRegistrationSettings.AssignRoles?.Split(',');
             string newRecordId = DataModel.GetNewRecordId();
             transaction.AddInsert(true, IdentityStoreInfo.CurrentUserTableRef, newRecordId, values, RetObj.errors);
 
