@@ -387,6 +387,10 @@ namespace SaaS.WebUI.Services
         {
             if (query.OrderBy == null || query.OrderBy.Count() == 0)
             {
+                if (query.OrderBy == null)
+                {
+                    query.OrderBy = new List<ObjectQueryDefinition.OrderByClass>();
+                }
                 query.OrderBy.Add(
                     new ObjectQueryDefinition.OrderByClass
                     {
