@@ -596,7 +596,7 @@ namespace SaaS.WebUI.Services
                 var sessionInfo = ManagementInstance.ValidateSession(HEAT.ServiceHelpers.Security.SecurityHelper.GetSidCookie(ContextConverter.Convert(System.Web.HttpContext.Current)).Value, false);
 
                 // corresponding cookie expiration does not have to be in sync with session cookie if neither org. FedRamp tenant, nor details screen session validation feature
-                DateTime? loginActiveCookieExpiration = (GetTenantConfig(SessionContext.ApplicationID()).IsFedRamp || DataLayer.Security.AccountLockingController.LogoutOnSessionExpiry(SessionContext)) ? new DateTime?(sessionInfo.KeyInfo.Expiration) : default(DateTime?);
+                DateTime? loginActiveCookieExpiration = ((GetTenantConfig(SessionContext.ApplicationID())?.IsFedRamp ?? false) || DataLayer.Security.AccountLockingController.LogoutOnSessionExpiry(SessionContext)) ? new DateTime?(sessionInfo.KeyInfo.Expiration) : default(DateTime?);
                 sidCookie.Path = this.AppPath;
                 var cookies = ContextConverter.Convert(this.SendCookies);
                 DataLayer.CookieController.AddCookie(cookies, sidCookie);
