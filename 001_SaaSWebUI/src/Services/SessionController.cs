@@ -425,7 +425,7 @@ namespace SaaS.WebUI.Services
 
                     var tenantConfig = GetTenantConfig(sessionContext.ApplicationID());
                     var cookieExpirationBasedOnSSO = new DateTime?();
-                    if (tenantConfig.IsFedRamp || AccountLockingController.LogoutOnSessionExpiry(sessionContext))
+                    if ((tenantConfig?.IsFedRamp ?? false) || AccountLockingController.LogoutOnSessionExpiry(sessionContext))
                         cookieExpirationBasedOnSSO = session.KeyInfo.Expiration;
 
                     var cookie = ContextConverter.Convert(httpCookie);
@@ -771,8 +771,8 @@ namespace SaaS.WebUI.Services
                     if (ex.Detail.ChildNodes.Count == 2 &&
                         ex.Detail.ChildNodes[0].Name == "Message" && ex.Detail.ChildNodes[1].Name == "Type")
                     {
-                        AppWebService.SendError(403, S._S(ex.Detail.ChildNodes[0].InnerText, ex.Detail.ChildNodes[1].InnerText),
-                            null);
+                        AppWebService.SendError(403, S._S(ex.Detail.ChildNodes[0].InnerText),
+                            ex.Detail.ChildNodes[1].InnerText);
                     }
                     else
                     {
@@ -882,7 +882,7 @@ namespace SaaS.WebUI.Services
 
                 if (string.IsNullOrEmpty(si.KeyInfo.Role))
                 {
-                    List<RoleDataNameDisplayPair> roles = null;
+                    List<RoleDataNameDisplayPair> roles = new List<RoleDataNameDisplayPair>();
 
                     if (tenantConfig.AnonymousAccess && si.LoginId == tenantConfig.AnonymousLoginID)
                     {
@@ -974,7 +974,7 @@ namespace SaaS.WebUI.Services
                 var configClient = ServiceFactory.GetService<IConfigServiceAPI>();
 
                 var cookieExpirationBasedOnSSO = new DateTime?();
-                if (GetTenantConfig(sessionContext.ApplicationID()).IsFedRamp || AccountLockingController.LogoutOnSessionExpiry(sessionContext))
+                if ((GetTenantConfig(sessionContext.ApplicationID())?.IsFedRamp ?? false) || AccountLockingController.LogoutOnSessionExpiry(sessionContext))
                     cookieExpirationBasedOnSSO = si.KeyInfo.Expiration;
 
                 DataLayer.CookieController.AddCookie(sendCookies, HEAT.ServiceHelpers.Security.SecurityHelper.CreateSidCookie(si.GetSessionKey().ToString(), appPath, new DateTime?()));
