@@ -52,7 +52,7 @@ namespace SaaS.WebUI.Services
                     Staging.StagingWebServices staging = new StagingWebServices();
 
                     // Set the TX ID on the new Session Context
-                    ChangeLogger.SetTxIdInSessionContext(SessionContext);
+                    ChangeLogger.SetTxIdInSessionContext(sessionContext);
 
                     staging.CreateNewTenantStagingInstance(sessionContext, userHostAddress);
 
