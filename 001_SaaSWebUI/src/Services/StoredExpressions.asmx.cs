@@ -47,18 +47,24 @@ namespace SaaS.WebUI.Services
         [WebMethod(Description = "Return all unassociated stored expressions", EnableSession = false)]
         public List<IStoredExpressionMetaData> GetUnassociatedStoredExpressions()
         {
+            SessionAssert();
+
             return InvokeController(c => c.GetUnassociatedStoredExpressions());
         }
 
         [WebMethod(Description = "Return all unassociated stored expressions", EnableSession = false)]
         public IStoredExpressionMetaData GetStoredExpressionByTableRefAndName(string tableRef, string expressionName)
         {
+            SessionAssert();
+
             return InvokeController(c => c.GetStoredExpressionByTableRefAndName(tableRef, expressionName));
         }
 
         [WebMethod(Description = "Add stored expression", EnableSession = false)]
         public UpdateExpressionDefResponse AddExpression(StoredExpressionMetaData storedExpression)
         {
+            SessionAssert();
+
             return InvokeController(c => c.AddExpression(storedExpression));
         }
 
