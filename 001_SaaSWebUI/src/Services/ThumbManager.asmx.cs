@@ -134,6 +134,8 @@ namespace SaaS.WebUI.Services
         [System.Web.Services.WebMethod]
         public IEnumerable<String> GetThumbObjectsList(string mode, string TableRef)
         {
+            SessionAssert(500);
+            AdminRightsAssert();
             switch (mode)
             {
                 case "Forms":
@@ -184,6 +186,8 @@ namespace SaaS.WebUI.Services
         [WebMethod]
         public object ProcessThumb(string mode, string TableRef, string objectName)
         {
+            SessionAssert(500);
+            AdminRightsAssert();
             string realMode = mode;
             string realObjectName = objectName;
             if (mode == "All")
