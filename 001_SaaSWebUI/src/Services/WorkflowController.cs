@@ -486,73 +486,80 @@ namespace SaaS.WebUI.Services
             var defVersion =
                 getMaxDefVersion(wfTypeRecId, wfbObj.majorVersion, context, connection);
             var t = connection.StartTransaction();
-
-            if (wfbObj.quickActions != null && wfbObj.quickActions.Count() > 0)
+            try
             {
-                foreach (QuickActionInfo curQA in wfbObj.quickActions)
+                if (wfbObj.quickActions != null && wfbObj.quickActions.Count() > 0)
                 {
-                    var recId = insertQuickAction(curQA, context, connection);
-                    if (recId == null)
+                    foreach (QuickActionInfo curQA in wfbObj.quickActions)
                     {
-                        t.Rollback();
-                        return null;
+                        var recId = insertQuickAction(curQA, context, connection);
+                        if (recId == null)
+                        {
+                            t.Rollback();
+                            return null;
+                        }
+
+                        wfbObj.strDetails = wfbObj.strDetails.Replace(curQA.Id, recId);
+                        wfbObj.exceptionHandling = wfbObj.exceptionHandling?.Replace(curQA.Id, recId);
                     }
-
-                    wfbObj.strDetails = wfbObj.strDetails.Replace(curQA.Id, recId);
-                    wfbObj.exceptionHandling = wfbObj.exceptionHandling.Replace(curQA.Id, recId);
                 }
+
+
+                var cmdWfDef = new Insert("Frs_def_workflow_definition") { Connection = connection };
+                id = string.IsNullOrEmpty(id) ? DataLayer.ODB.NewGuid(context.ApplicationID()) : id;
+                cmdWfDef.SetValue("RecId", id);
+                cmdWfDef.SetValue("WorkflowTypeLink_RecID", wfTypeRecId);
+                cmdWfDef.SetValue("CreatedBy", context.LoginID());
+                cmdWfDef.SetValue("LastModBy", context.LoginID());
+                cmdWfDef.SetValue("IsActive", false);
+                cmdWfDef.SetValue("IsPublished", false);
+                cmdWfDef.SetValue("IsDeleted", false);
+                cmdWfDef.SetValue("DefVersion", defVersion + 1);
+                cmdWfDef.SetValue("MajorDefVersion", wfbObj.majorVersion == 0 ? (short) 1 : wfbObj.majorVersion);
+                cmdWfDef.SetValue("Details", wfbObj.strDetails != null ? wfbObj.strDetails : "");
+                cmdWfDef.SetValue("CreatedDateTime", DateTime.UtcNow);
+                cmdWfDef.SetValue("LastModDateTime", DateTime.UtcNow);
+                cmdWfDef.SetValue("WorkflowTypeLink_Category", "Frs_def_workflow_type");
+                cmdWfDef.SetValue("TriggerDetails", wfbObj.triggerDetails != null ? wfbObj.triggerDetails : "");
+                cmdWfDef.SetValue("ExceptionHandling",
+                    wfbObj.exceptionHandling == null || wfbObj.exceptionHandling.Trim().Equals("")
+                        ? null
+                        : wfbObj.exceptionHandling);
+                var result = cmdWfDef.Execute();
+                if (result != 1)
+                {
+                    throw new InvalidOperationException(string.Format(
+                        "insertWorkflowDefinition : Error: inserted {0} records.", result));
+                }
+
+                var tableName = GetWorkflowObjectType(wfTypeRecId, connection);
+                SetObjectLastModDateTime(tableName, connection, context);
+
+                var metadataAccess = new WorkflowMetadataAccess(context);
+                metadataAccess.InMemoryValidator = DdlController.IsTrackingEnabled(connection);
+
+                var newXml = metadataAccess.GetXmlDefinition(connection, MetadataType.Workflow, id);
+
+                // Log change log
+                var state = new ChangeLogState
+                {
+                    ToLog = true,
+                    OpType = "C",
+                    ObjectId = id,
+                    ObjectType = MetadataType.Workflow.ToString(),
+                    OldXml = null,
+                    NewXml = newXml,
+                    OnBusinessObject = newXml.ReadBusinessObjectB4Pluralized()
+                };
+                ChangeLogger.LogChangeLog(context, connection, new[] { state });
+
+                t.Commit();
             }
-
-
-            var cmdWfDef = new Insert("Frs_def_workflow_definition") { Connection = connection };
-            id = string.IsNullOrEmpty(id) ? DataLayer.ODB.NewGuid(context.ApplicationID()) : id;
-            cmdWfDef.SetValue("RecId", id);
-            cmdWfDef.SetValue("WorkflowTypeLink_RecID", wfTypeRecId);
-            cmdWfDef.SetValue("CreatedBy", context.LoginID());
-            cmdWfDef.SetValue("LastModBy", context.LoginID());
-            cmdWfDef.SetValue("IsActive", false);
-            cmdWfDef.SetValue("IsPublished", false);
-            cmdWfDef.SetValue("IsDeleted", false);
-            cmdWfDef.SetValue("DefVersion", defVersion + 1);
-            cmdWfDef.SetValue("MajorDefVersion", wfbObj.majorVersion == 0 ? (short) 1 : wfbObj.majorVersion);
-            cmdWfDef.SetValue("Details", wfbObj.strDetails != null ? wfbObj.strDetails : "");
-            cmdWfDef.SetValue("CreatedDateTime", DateTime.UtcNow);
-            cmdWfDef.SetValue("LastModDateTime", DateTime.UtcNow);
-            cmdWfDef.SetValue("WorkflowTypeLink_Category", "Frs_def_workflow_type");
-            cmdWfDef.SetValue("TriggerDetails", wfbObj.triggerDetails != null ? wfbObj.triggerDetails : "");
-            cmdWfDef.SetValue("ExceptionHandling",
-                wfbObj.exceptionHandling == null || wfbObj.exceptionHandling.Trim().Equals("")
-                    ? null
-                    : wfbObj.exceptionHandling);
-            var result = cmdWfDef.Execute();
-            if (result != 1)
+            catch
             {
-                throw new InvalidOperationException(string.Format(
-                    "insertWorkflowDefinition : Error: inserted {0} records.", result));
+                t.Rollback();
+                throw;
             }
-
-            var tableName = GetWorkflowObjectType(wfTypeRecId, connection);
-            SetObjectLastModDateTime(tableName, connection, context);
-
-            var metadataAccess = new WorkflowMetadataAccess(context);
-            metadataAccess.InMemoryValidator = DdlController.IsTrackingEnabled(connection);
-
-            var newXml = metadataAccess.GetXmlDefinition(connection, MetadataType.Workflow, id);
-
-            // Log change log
-            var state = new ChangeLogState
-            {
-                ToLog = true,
-                OpType = "C",
-                ObjectId = id,
-                ObjectType = MetadataType.Workflow.ToString(),
-                OldXml = null,
-                NewXml = newXml,
-                OnBusinessObject = newXml.ReadBusinessObjectB4Pluralized()
-            };
-            ChangeLogger.LogChangeLog(context, connection, new[] { state });
-
-            t.Commit();
 
             return id;
         }
