@@ -305,6 +305,7 @@ namespace SaaS.WebUI.Services
             string retStr = string.Empty;
 
             var tableMeta = Meta.Readonly.Get<TableMetaData>(BOType, GetContext(tenantId , sessionKey)); 
+            if (tableMeta == null) { return retStr; }
 
             foreach (KeyValuePair<string, FieldMetaData> fieldKvp in tableMeta.Fields)
             {
