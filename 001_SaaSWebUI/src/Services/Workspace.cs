@@ -461,8 +461,9 @@ namespace SaaS.WebUI.Services
                                           listView, layout.TableRef, this.SessionContext);
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    _logger.LogWarn(SubSystemID.WEBUI_SERVICE_WORKPACE, LoggingContext.FromSessionContext(this.SessionContext), e, S._S("Error retrieving toolbar definition.", ContextConverter.Convert(HttpContext.Current)));
                 }
 
                 res.Add(r);
