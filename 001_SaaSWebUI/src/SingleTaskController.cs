@@ -40,16 +40,18 @@ namespace SaaS.WebUI
             Object sObj = GetSyncObject(taskKey);
 
             SingleTaskLock oldLock;
-            TaskKeyEnum taskKeyStatus = GetKeyStatus(taskKey, connection, out oldLock);
-
-            if (taskKeyStatus == TaskKeyEnum.Exist)
-            {
-                return null;
-            }
+            TaskKeyEnum taskKeyStatus;
 
             SingleTaskLock singleTaskLock;
             lock (sObj)
             {
+                taskKeyStatus = GetKeyStatus(taskKey, connection, out oldLock);
+
+                if (taskKeyStatus == TaskKeyEnum.Exist)
+                {
+                    return null;
+                }
+
                 if (taskKeyStatus == TaskKeyEnum.Orphaned)
                 {
                     DeleteKey(oldLock.Id, oldLock.Key, session, connection);
@@ -60,6 +62,10 @@ namespace SaaS.WebUI
                     Key = key,
                     Id = InsertKey(taskKey, session, connection)
                 };
+                if (string.IsNullOrEmpty(singleTaskLock.Id))
+                {
+                    return null;
+                }
             }
 
             return singleTaskLock;
@@ -117,16 +123,18 @@ namespace SaaS.WebUI
             Object sObj = GetSyncObject(taskKey);
 
             SingleTaskLock oldLock;
-            TaskKeyEnum taskKeyStatus = GetKeyStatus(taskKey, connection, out oldLock);
-
-            if (taskKeyStatus == TaskKeyEnum.Exist)
-            {
-                return null;
-            }
+            TaskKeyEnum taskKeyStatus;
 
             SingleTaskLock singleTaskLock;
             lock (sObj)
             {
+                taskKeyStatus = GetKeyStatus(taskKey, connection, out oldLock);
+
+                if (taskKeyStatus == TaskKeyEnum.Exist)
+                {
+                    return null;
+                }
+
                 if (taskKeyStatus == TaskKeyEnum.Orphaned)
                 {
                     DeleteKey(oldLock.Id, oldLock.Key, session, connection);
@@ -137,6 +145,10 @@ namespace SaaS.WebUI
                     Key = key,
                     Id = InsertKey(taskKey, session, connection)
                 };
+                if (string.IsNullOrEmpty(singleTaskLock.Id))
+                {
+                    return null;
+                }
             }
 
             return singleTaskLock;
