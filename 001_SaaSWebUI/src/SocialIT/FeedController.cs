@@ -413,6 +413,11 @@ namespace SaaS.WebUI.SocialIT
                     f1.LastModDateTime = (DateTime)r.tf["f.LastModDateTime"];
                 }
 
+                if (f1 == null)
+                {
+                    continue;
+                }
+
                 if (!string.IsNullOrEmpty(f1.PostedById) && string.IsNullOrEmpty(f1.PostedByRecId))
                 {
                     f1.PostedBy = S._S("Removed user '{0}'", f1.PostedById);
