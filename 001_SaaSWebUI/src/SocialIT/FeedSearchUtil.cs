@@ -10,7 +10,7 @@ namespace SaaS.WebUI.SocialIT
         {
             var criteriaTokens = criteria.Split(' ');
             var terms = new List<string>();
-            int firstQuotedTokenIndex = 0;
+            int firstQuotedTokenIndex = -1;
 
             for (int i = 0; i < criteriaTokens.Length; i++)
             {
@@ -23,7 +23,7 @@ namespace SaaS.WebUI.SocialIT
                     }
                     else
                     {
-                        if (!token.EndsWith("\"") && firstQuotedTokenIndex == 0)
+                        if (!token.EndsWith("\"") && firstQuotedTokenIndex == -1)
                         {
                             token = Regex.Replace(token, "[*]", string.Empty);
                             terms.Add(token.Trim().Replace("\"", string.Empty));
@@ -33,13 +33,13 @@ namespace SaaS.WebUI.SocialIT
                     if (token.EndsWith("\""))
                     {
                         var searchString = "";
-                        for (int j = firstQuotedTokenIndex; j <= i; ++j)
+                        for (int j = Math.Max(firstQuotedTokenIndex, 0); j <= i; ++j)
                         {
                             searchString = searchString + " " + criteriaTokens[j];
                         }
                         searchString = Regex.Replace(searchString, "[*]", string.Empty);
                         terms.Add(searchString.Trim().Replace("\"",""));
-                        firstQuotedTokenIndex = 0;
+                        firstQuotedTokenIndex = -1;
                     }
                 }
             }
