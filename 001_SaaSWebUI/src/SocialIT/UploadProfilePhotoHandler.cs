@@ -67,17 +67,19 @@ namespace SaaS.WebUI.SocialIT
 
             if (removePhoto == null && photoFile != null && photoFile.ContentLength > 0)
             {
-                var file = Image.FromStream(photoFile.InputStream);
-                var type = photoFile.ContentType;
-                if (photoFile.ContentType.Contains("image"))
+                using (var file = Image.FromStream(photoFile.InputStream))
                 {
-                    if (!IsImageHasValidSize(2000u, photoFile.InputStream))
+                    var type = photoFile.ContentType;
+                    if (photoFile.ContentType.Contains("image"))
                     {
-                        throw new Exception(S._S("Image size has exceeded upload limit {0} kB.", ContextConverter.Convert(HttpContext.Current), 2000u));
-                    }
+                        if (!IsImageHasValidSize(2000u, photoFile.InputStream))
+                        {
+                            throw new Exception(S._S("Image size has exceeded upload limit {0} kB.", ContextConverter.Convert(HttpContext.Current), 2000u));
+                        }
 
-                    photoToSave = ImageToByteArray(file, GetFormatFromContentType(type));
-                    fileName = request.Params["photoName"];
+                        photoToSave = ImageToByteArray(file, GetFormatFromContentType(type));
+                        fileName = request.Params["photoName"];
+                    }
                 }
             }
 
@@ -214,7 +216,7 @@ namespace SaaS.WebUI.SocialIT
         #endregion
         private static bool IsImageHasValidSize(uint maxSize, Stream imgStream)
         {
-            Image.FromStream(imgStream);
+            Image.FromStream(imgStream).Dispose();
             return (imgStream.Length/1024) <= maxSize;
         }
     }
