@@ -137,7 +137,7 @@ namespace SaaS.WebUI.Staging
 
         bool ICollection<KeyValuePair<TKey, TValue>>.Contains(KeyValuePair<TKey, TValue> item)
         {
-            return Entries.Where(kvp => kvp.Key.Equals(item.Key) && kvp.Value.Equals(item.Value)).Any();
+            return Entries.Where(kvp => object.Equals(kvp.Key, item.Key) && object.Equals(kvp.Value, item.Value)).Any();
         }
 
         void ICollection<KeyValuePair<TKey, TValue>>.CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex)
@@ -158,7 +158,7 @@ namespace SaaS.WebUI.Staging
 
         bool ICollection<KeyValuePair<TKey, TValue>>.Remove(KeyValuePair<TKey, TValue> item)
         {
-            var positions = Entries.Select((kvp, i) => new { kvp, i }).Where(x => x.kvp.Key.Equals(item.Key) && x.kvp.Value.Equals(item.Value)).Select(x => x.i);
+            var positions = Entries.Select((kvp, i) => new { kvp, i }).Where(x => object.Equals(x.kvp.Key, item.Key) && object.Equals(x.kvp.Value, item.Value)).Select(x => x.i);
             if (positions.Any())
             {
                 var position = positions.First();
