@@ -182,6 +182,7 @@ namespace SaaS.WebUI.Staging
 
                 SQLRestore.Devices.Add(backDeviceItem);
                 DataTable DataTable = SQLRestore.ReadFileList(targetServer);
+                bool primaryDataFileRelocated = false;
 
                 foreach (DataRow dr in DataTable.Rows)
                 {   //relocate data and log files for target server
@@ -196,7 +197,19 @@ namespace SaaS.WebUI.Staging
                     }
                     else if (backupFileType == "D")
                     {
-                        localPhysicalName = GetNewStagingDBFileName(TargetServer);
+                        if (!primaryDataFileRelocated)
+                        {
+                            localPhysicalName = GetNewStagingDBFileName(TargetServer);
+                            primaryDataFileRelocated = true;
+                        }
+                        else
+                        {
+                            localPhysicalName = backupDirectory + TargetServer.DatabaseName + "_" + backUplogicalName + ".ndf";
+                        }
+                    }
+                    else if (backupFileType == "F" || backupFileType == "S")
+                    {
+                        localPhysicalName = backupDirectory + TargetServer.DatabaseName + "_" + backUplogicalName;
                     }
                     else
                     {
@@ -357,7 +370,7 @@ namespace SaaS.WebUI.Staging
         {
             try
             {
-                ServerConnection SQLConnection = new ServerConnection(SourceServer.ServerName, TargetServer.UserName, TargetServer.Password);
+                ServerConnection SQLConnection = new ServerConnection(TargetServer.ServerName, TargetServer.UserName, TargetServer.Password);
                 SnapshotManagement SQLSnapshot = new SnapshotManagement(SQLConnection);
                 SQLSnapshot.createSnapshot(TargetServer.DatabaseName, backupDirectory, "datetime");
             }
