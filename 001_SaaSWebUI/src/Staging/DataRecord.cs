@@ -128,8 +128,20 @@ namespace SaaS.WebUI.Staging
         {
             var b = new StringBuilder();
             int objectDepth = 0;
+            bool inString = false, escaped = false;
             foreach (var c in jsonArray)
             {
+                if (inString)
+                {
+                    b.Append(c);
+                    if (escaped)
+                        escaped = false;
+                    else if (c == '\\')
+                        escaped = true;
+                    else if (c == '"')
+                        inString = false;
+                    continue;
+                }
                 switch (c)
                 {
                     case '{':
@@ -147,7 +159,11 @@ namespace SaaS.WebUI.Staging
                         break;
                     default:
                         if (objectDepth > 0)
+                        {
                             b.Append(c);
+                            if (c == '"')
+                                inString = true;
+                        }
                         break;
                 }
             }
