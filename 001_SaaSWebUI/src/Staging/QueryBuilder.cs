@@ -97,6 +97,7 @@ namespace SaaS.WebUI.Staging
         public static IEnumerable<string> GetSchemaColumns(string tableName, IConnection connection)
         {
             string[] columns;
+            lock (TableColumns)
             if (!TableColumns.TryGetValue(tableName, out columns))
             {
                 SchemaTableInfo info = SchemaQuery.GetTableSchema(connection, tableName);
