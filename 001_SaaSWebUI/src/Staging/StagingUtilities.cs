@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Web.UI;
 using System.Web;
+using System.Text.RegularExpressions;
 
 using ServiceManager.Shared;
 using DataLayer;
@@ -198,7 +199,7 @@ namespace SaaS.WebUI.Staging {
 
         internal static string turnOnIntegratedSecurity(string integratedEqualsFalse) {
             //remove user and password keywords and values from connection string, change integrated security keyword to true from false and point the initial catalog at ConfigDB
-            string connStringWithIntegratedSecurityTrue = integratedEqualsFalse.Replace("Integrated Security=false", "Integrated Security=true");
+            string connStringWithIntegratedSecurityTrue = Regex.Replace(integratedEqualsFalse, "Integrated Security=false", "Integrated Security=true", RegexOptions.IgnoreCase);
 
             string lowerCasedConnString = connStringWithIntegratedSecurityTrue.ToLower();
             int indexOfInitialCatalog = lowerCasedConnString.IndexOf("initial catalog");
@@ -459,7 +460,7 @@ namespace SaaS.WebUI.Staging {
         internal static string getColumnRequiredForTable(string tableName) {
             string dateColumnRequired = "none";
             try {
-                dateColumnRequiredForTable.TryGetValue(tableName, out dateColumnRequired);
+                if (!dateColumnRequiredForTable.TryGetValue(tableName, out dateColumnRequired)) { dateColumnRequired = "none"; }
             }
             catch (Exception) {
                 throw;
@@ -477,7 +478,7 @@ namespace SaaS.WebUI.Staging {
         internal static string getEntityNameMappingColumnForTable(string tableName) {
             string entityNameColumn = "none";
             try {
-                entityNameMappingColumnForTable.TryGetValue(tableName, out entityNameColumn);
+                if (!entityNameMappingColumnForTable.TryGetValue(tableName, out entityNameColumn)) { entityNameColumn = "none"; }
             }
             catch (Exception) {
                 throw;
@@ -538,6 +539,7 @@ namespace SaaS.WebUI.Staging {
             List<string[]> cachedTableSchemaObject;
 
             // see if it is cached, if not look up the table schema
+            lock (columnSchemaPerTable) {
             if (!columnSchemaPerTable.TryGetValue(tableName, out cachedTableSchemaObject)) {
 
                 cachedTableSchemaObject = new List<string[]>(5);
@@ -547,6 +549,7 @@ namespace SaaS.WebUI.Staging {
                     }
                 }
                 columnSchemaPerTable.Add(tableName, cachedTableSchemaObject);
+            }
             }
 
             return cachedTableSchemaObject;
