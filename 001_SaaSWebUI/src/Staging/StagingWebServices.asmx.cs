@@ -46,6 +46,8 @@ namespace SaaS.WebUI.Staging
                 createInstance.UpdateTenantRecord();
                 createInstance.UpdateStagingHistoryRecord();
                 createInstance.SetLockoutModeTrue();
+                try
+                {
 
                 createInstance.TurnOffInboundEmailForUsers();
                 createInstance.DisableNonAdminUsers();
@@ -60,7 +62,11 @@ namespace SaaS.WebUI.Staging
                         userHostAddress);
                 }
                 
-                createInstance.SetLockoutModeFalse();
+                }
+                finally
+                {
+                    createInstance.SetLockoutModeFalse();
+                }
             }
             catch (Exception exp)
             {
