@@ -44,6 +44,7 @@ namespace SaaS.WebUI.Staging.src
         {
             Server = new Microsoft.SqlServer.Management.Smo.Server(serverCxn);
             ServerConnection = serverCxn;
+            SqlConnection = new SqlConnection(serverCxn.ConnectionString);
         }
 
         public SnapshotManagement(SqlConnection sqlConnection)
@@ -121,7 +122,7 @@ namespace SaaS.WebUI.Staging.src
             {
                 if (d.Name.StartsWith(dbName))
                 {
-                    if (d.IsDatabaseSnapshot)
+                    if (d.IsDatabaseSnapshot && d.DatabaseSnapshotBaseName == dbName)
                     {
                         snapshots.Add(d.Name);
                     }
@@ -201,7 +202,7 @@ namespace SaaS.WebUI.Staging.src
                     foreach (DataFile df in fileGroup.Files)
                     {
                         new_db.FileGroups[fileGroup.Name].Files.Add(new DataFile(new_db.FileGroups[fileGroup.Name],
-                                    df.Name, backupDirectory + "\\" + snapshotName + ".ss"));
+                                    df.Name, backupDirectory + "\\" + snapshotName + "_" + df.Name + ".ss"));
                     }
                 }
 

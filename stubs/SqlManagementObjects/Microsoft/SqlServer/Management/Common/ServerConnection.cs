@@ -27,6 +27,12 @@ namespace Microsoft.SqlServer.Management.Common
 		{
 		}
 
+		/// <summary>The server's connection string, as SQL Server's client takes it.</summary>
+		public string ConnectionString
+		{
+			get { return new Microsoft.Data.SqlClient.SqlConnectionStringBuilder { DataSource = _builder.Host + "," + _builder.Port, UserID = _builder.Username ?? "", Password = _builder.Password ?? "" }.ConnectionString; }
+		}
+
 		/// <summary>Runs a statement on the server's maintenance database; the first column of each row answered.</summary>
 		internal List<object> Execute(string sql, params object[] values)
 		{
