@@ -78,7 +78,7 @@ namespace SaaS.WebUI.Staging
                         teQuery.Connection = conn;
                         foreach (Record teRec in teQuery)
                         {
-                            if ((bool)teRec.tf["TenantEmailMailbox.EnableEmailListener"] == true)
+                            if (!teRec.tf["TenantEmailMailbox.EnableEmailListener"].IsNull() && (bool)teRec.tf["TenantEmailMailbox.EnableEmailListener"] == true)
                             {
                                 returnList.Add((string)teRec.tf["TenantEmailMailbox.RecId"]);
                             }
@@ -88,7 +88,7 @@ namespace SaaS.WebUI.Staging
                 }
                 catch (Exception ex)
                 {
-                    string x = ex.Message;
+                    throw;
                 }
             }
 
@@ -131,7 +131,7 @@ namespace SaaS.WebUI.Staging
             }
             catch (Exception ex)
             {
-                string x = ex.Message;
+                throw;
             }
 
             return returnList;
