@@ -108,6 +108,7 @@ namespace SaaS.WebUI
                     case DbLocation.GridMetaData:
                     case DbLocation.TableMetaData:
                     case DbLocation.LayoutMetaData:
+                    case DbLocation.RoleWindowMetaData:
                     case DbLocation.QuickAction:
                     case DbLocation.SearchDefinition:
                     case DbLocation.BrandingOptions:
