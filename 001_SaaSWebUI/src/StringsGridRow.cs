@@ -74,7 +74,7 @@ namespace SaaS.WebUI
                     objectType = this.ObjectType,
                     targetName = this.ObjectName,
                     propertyName = this.PropertyName,
-                    propertyDisplayName = this.PropertyName,
+                    propertyDisplayName = this.PropertyDisplayName,
                     english = this.English,
                     from = this.From,
                     to = this.To,
