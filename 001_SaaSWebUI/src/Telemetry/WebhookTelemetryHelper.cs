@@ -29,7 +29,7 @@ namespace SaaS.WebUI.Telemetry
 
         public void StartExecuteTimer()
         {
-            _stopwatch.Start();
+            _stopwatch.Restart();
         }
 
         public void StopExecuteTimerAndLog()
