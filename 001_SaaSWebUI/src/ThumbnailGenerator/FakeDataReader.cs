@@ -167,15 +167,15 @@ namespace SaaS.WebUI.ThumbnailGenerator
 
 			private int CompareInts( object x, object y )
 				{
-				int ix = (int)x;
-				int iy = (int)y;
+				long ix = Convert.ToInt64( x );
+				long iy = Convert.ToInt64( y );
 
 				if( _ascending )
 					{
-					return ix - iy;
+					return ix.CompareTo( iy );
 					}
 
-				return iy - ix;
+				return iy.CompareTo( ix );
 				}
 
 			private int CompareDateTimes( object x, object y )
