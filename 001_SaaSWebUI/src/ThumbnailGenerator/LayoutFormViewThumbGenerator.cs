@@ -91,7 +91,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
                     {
                         string childFormName = form.Value;
                         IFormMetaData formDefMeta = Meta.Readonly.Get<IFormMetaData>(childFormName, ctx);
-                        detailFormDef = new FormDef(ctx, this.thumbRequest.FormName, formDefMeta);
+                        detailFormDef = new FormDef(ctx, childFormName, formDefMeta);
                         detailFormData = FormData.GetFormDefaultData(childFormName, detailFormDef.TableMeta.TableRef, "(newcli1)", null, null, null, null, null, ctx).Data;
                     }
                     if (detailFormDef == null)
