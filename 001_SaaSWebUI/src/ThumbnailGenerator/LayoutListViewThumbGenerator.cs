@@ -23,7 +23,7 @@ namespace SaaS.WebUI.ThumbnailGenerator
 
         public LayoutListViewThumbGenerator(string TableRef, string LayoutName, string ListViewName)
         {
-            this.thumbRequest = new ThumbGeneratorRequest() { LayoutName = LayoutName, ListViewName = ListViewName, TableRef = TableRef, type = ThumbGeneratorRequestType.LayoutFormView };
+            this.thumbRequest = new ThumbGeneratorRequest() { LayoutName = LayoutName, ListViewName = ListViewName, TableRef = TableRef, type = ThumbGeneratorRequestType.LayoutListView };
             this.Initialize();
         }
 
