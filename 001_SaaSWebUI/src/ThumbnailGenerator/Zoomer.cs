@@ -106,8 +106,8 @@ namespace SaaS.WebUI.ThumbnailGenerator
 
 		static Image GetZoomedBitmap(Image source, int Zoom)
 		{
-			int iwidth = (int)(Math.Truncate(source.Width * Zoom / 100.0));
-			int iheight = (int)(Math.Truncate(source.Height * Zoom / 100.0));
+			int iwidth = Math.Max(1, (int)(Math.Truncate(source.Width * Zoom / 100.0)));
+			int iheight = Math.Max(1, (int)(Math.Truncate(source.Height * Zoom / 100.0)));
 
 			Image res = new Bitmap(iwidth, iheight);
 			using (Graphics g = Graphics.FromImage(res))
@@ -134,8 +134,10 @@ namespace SaaS.WebUI.ThumbnailGenerator
 				}
 			using (Graphics g = Graphics.FromImage(res))
 			{
-				Brush br = new SolidBrush(bcolor);
-				g.FillRectangle(br, 0, 0, Width, Height);
+				using (Brush br = new SolidBrush(bcolor))
+				{
+					g.FillRectangle(br, 0, 0, Width, Height);
+				}
 
 				int startX = (Width - source.Width) / 2;
 				int startY = (Height - source.Height) / 2;
