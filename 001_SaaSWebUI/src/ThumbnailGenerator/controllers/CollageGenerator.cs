@@ -29,9 +29,13 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
         {
             byte[] resultImage = null;
             List<Image> Images = new List<Image>();
+            List<MemoryStream> sourceStreams = new List<MemoryStream>();
+            try
+            {
             foreach (byte[] rawImage in RawImages)
             {
-                using (MemoryStream ms = new MemoryStream(rawImage))
+                MemoryStream ms = new MemoryStream(rawImage);
+                sourceStreams.Add(ms);
                 {
                     Image img = Image.FromStream(ms);
                     Images.Add(img);
@@ -47,6 +51,18 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
 
                 }
                 resultImage = ms.ToArray();
+            }
+            }
+            finally
+            {
+                foreach (Image image in Images)
+                {
+                    image.Dispose();
+                }
+                foreach (MemoryStream stream in sourceStreams)
+                {
+                    stream.Dispose();
+                }
             }
             return resultImage;
         }
