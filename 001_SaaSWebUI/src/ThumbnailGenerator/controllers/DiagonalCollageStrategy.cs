@@ -15,9 +15,11 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
         {
             Point lt = new Point(0, 0);
             Point rb = new Point(Images[0].Width, Images[0].Height);
+            Size max = new Size(0, 0);
 
             for (int i = 1; i < Images.Count; i++)
             {
+                max = new Size(System.Math.Max(max.Width, rb.X), System.Math.Max(max.Height, rb.Y));
                 Image current = Images[i];
 
                 int offsetH = (rb.X - lt.X) / 5;
@@ -34,7 +36,7 @@ namespace SaaS.WebUI.ThumbnailGenerator.controllers
 
             }
 
-            return new Size(rb.X, rb.Y);
+            return new Size(System.Math.Max(max.Width, rb.X), System.Math.Max(max.Height, rb.Y));
         }
 
         public override Image CreateCollage(List<Image> Images)
