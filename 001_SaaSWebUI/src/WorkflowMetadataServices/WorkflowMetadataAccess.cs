@@ -192,7 +192,9 @@ namespace SaaS.WebUI.WorkflowMetadataServices
         public string Path(MetadataType metadataType, string id)
         {
             var name = global::SaaS.StandardizedMetadata.MetadataExtensions.Name(metadataType).Pluralize();
-            id = (Get(metadataType, id) as Just<XElement>).Value.Id();
+            var found = Get(metadataType, id) as Just<XElement>;
+            if (found != null)
+                id = found.Value.Id();
             return string.Format("/{0}/{1}[@{2}=\"{3}\"/{4}]", name, global::SaaS.StandardizedMetadata.MetadataExtensions.Name(metadataType), "BRADALIN_ID", id, "value");
         }
 
