@@ -43,7 +43,7 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                 try
                 {
                     //Start tracking only on Insert
-                    if (InMemoryValidator)
+                    if (InMemoryValidator && outerConnection == null)
                     {
                         DataLayer.DdlController.BeginTracking(connection, ValidatorSqlSchemaState);
                     }
@@ -57,20 +57,20 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                     {
                        result.AddRange(CreateWorkflowTypeAndDefinition(workflowTypeName, workflowTypeObjectType, defRecId, workflow, connection));
                     }
-                    if (InMemoryValidator)
+                    if (InMemoryValidator && outerConnection == null)
                     {
-                        var hasErrors = result.Any(a => a.TransactionalResultType != TransactionalResult.TransactionalError);
-                        ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, hasErrors);
+                        var hasErrors = result.Any(a => a.TransactionalResultType == TransactionalResult.TransactionalError);
+                        ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, !hasErrors);
                     }               
                 }
                 catch (Exception ex)
                 {
-                    if (InMemoryValidator)
+                    if (InMemoryValidator && outerConnection == null)
                     {
                         ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, false);
-                        var message = string.Format("Could not create workflow definition");  
-                        result.Add(new TransactionalResult(TransactionalResult.TransactionalError, message, ex));
                     }
+                    var message = string.Format("Could not create workflow definition");  
+                    result.Add(new TransactionalResult(TransactionalResult.TransactionalError, message, ex));
                 }    
                 finally
                 {
@@ -108,6 +108,11 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                         if (!WorkflowDefinitionExist(defRecId, connection))
                         {
                             result.AddRange(InsertInternal(metadataType,workflow,connection));       
+                            if (InMemoryValidator)
+                            {
+                                var hasErrors = result.Any(a => a.TransactionalResultType == TransactionalResult.TransactionalError);
+                                ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, !hasErrors);
+                            }
                             return result;
                         }
                         else
@@ -116,8 +121,8 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                         }
                         if (InMemoryValidator)
                         {
-                            var hasErrors = result.Any(a => a.TransactionalResultType != TransactionalResult.TransactionalError);
-                            ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, hasErrors);
+                            var hasErrors = result.Any(a => a.TransactionalResultType == TransactionalResult.TransactionalError);
+                            ValidatorSqlSchemaState = DataLayer.DdlController.EndTracking(connection, !hasErrors);
                         }
                         
                     }                    
@@ -190,6 +195,7 @@ namespace SaaS.WebUI.WorkflowMetadataServices
             }
             catch(Exception e)
             {
+                throw;
             }
             return false;
         }
@@ -241,7 +247,10 @@ namespace SaaS.WebUI.WorkflowMetadataServices
             }
 
             short defVersionValue = 1;
-            short.TryParse(defVersion, out defVersionValue);
+            if (!short.TryParse(defVersion, out defVersionValue))
+            {
+                defVersionValue = 1;
+            }
 
             ITransaction transaction = connection.StartTransaction();
             try
@@ -265,6 +274,8 @@ namespace SaaS.WebUI.WorkflowMetadataServices
                 {
                     var message = string.Format("Could not insert workflow type: Name:{0}, ObjectType:{1}", name, objectType);
                     result.Add(new TransactionalResult(TransactionalResult.TransactionalError, message));
+                    transaction.Rollback();
+                    return result;
                 }
                 // Insert  Workflow Definition          
                 var insWorkflow = new Insert("Bradalin_def_workflow_definition");
