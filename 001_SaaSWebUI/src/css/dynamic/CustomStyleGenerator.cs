@@ -83,12 +83,13 @@ namespace SaaS.WebUI.css.dynamic
             if (render != null && !string.IsNullOrEmpty(render.Definition))
             {
                 render.CssCacheForProfile = render.CssCacheForProfile ?? new Dictionary<string, string>();
-                if (!render.CssCacheForProfile.ContainsKey(profileId))
+                string cacheKey = profileId ?? string.Empty;
+                if (!render.CssCacheForProfile.ContainsKey(cacheKey))
                 {
                     string style = StylesGeneratorController.GetPreviewStyleForITSM(JsonConvert.DeserializeObject<Dictionary<string, object>>(render.Definition), profileId);
-                    render.CssCacheForProfile.Add(profileId, style);
+                    render.CssCacheForProfile.Add(cacheKey, style);
                 }
-                return render.CssCacheForProfile[profileId];
+                return render.CssCacheForProfile[cacheKey];
             }
             return string.Empty;
         }
