@@ -37,9 +37,10 @@ namespace SaaS.WebUI.css.dynamic
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                System.Diagnostics.Trace.TraceError("Dynamic stylesheet generation failed: " + ex);
+                context.Response.StatusCode = 500;
             }
         }
 
