@@ -116,7 +116,7 @@ namespace DataLayer
         
         public static AbstractFieldInfo GetListItemIdentityFieldInfo(IList list)
 		{
-			if (list.Count == 0)
+			if (!list.GetType().IsGenericType)
 				return null;
 
 			Type itemType = (list.GetType()).GetGenericArguments()[0];
@@ -281,7 +281,8 @@ namespace DataLayer
                 {
                     if (childNode.ClrType.GetInterface("IList") != null)
                     {
-                        AbstractFieldInfo listItemFieldInfo = GetIdentityFieldInfo(childNode.ClrType.GetGenericArguments()[0]);
+                        Type listItemType = childNode.ClrType.IsArray ? childNode.ClrType.GetElementType() : childNode.ClrType.GetGenericArguments()[0];
+                        AbstractFieldInfo listItemFieldInfo = GetIdentityFieldInfo(listItemType);
                         childNode.FieldType = listItemFieldInfo == null ? FieldType.ValueList : FieldType.EntityList;
                     }
                 }
