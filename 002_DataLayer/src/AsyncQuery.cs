@@ -227,6 +227,7 @@ namespace DataLayer {
                                     Connection, out rows);
                             if (rows > 0)
                                 break;
+                            DataReader?.Close();
                         }
                     }
                 }
