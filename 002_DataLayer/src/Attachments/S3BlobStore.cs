@@ -202,7 +202,7 @@ namespace DataLayer.Attachments
                 {
                     DeleteObjectResponse deleteObjectResponse = client.DeleteObjectAsync(deleteObjectRequest).Result;
 
-                    return deleteObjectResponse.HttpStatusCode == HttpStatusCode.OK;
+                    return deleteObjectResponse.HttpStatusCode == HttpStatusCode.OK || deleteObjectResponse.HttpStatusCode == HttpStatusCode.NoContent;
                 }
                 catch (Exception ex)
                 {
