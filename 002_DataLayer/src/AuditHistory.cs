@@ -105,7 +105,7 @@ namespace DataLayer
                         {
                             oldValue = val.HasNeutralDatabaseValue ? val.NeutralDatabase :
                                 (val.HasDatabaseValue ? val.Database : null); //just to be sure there will be no warning
-                            if (table.Fields[changedFieldName].DataType == DBDataType.Date)
+                            if (table.Fields.ContainsKey(changedFieldName) && table.Fields[changedFieldName].DataType == DBDataType.Date)
                             {
                                 if (changedValue != null)
                                     changedValue = new Date(((System.DateTime)(object)changedValue!).Day, ((System.DateTime)(object)changedValue!).Month, ((System.DateTime)(object)changedValue!).Year); //do not fix date for comparation
