@@ -195,7 +195,7 @@ namespace DataLayer
                     {
                         Tree = new BinaryNode()
                         {
-                            Kind = NodeKind.Sequence,
+                            Kind = NodeKind.Binary,
                             Op = BinaryOp.Equal,
                             Left = new FieldNode()
                             {
