@@ -263,7 +263,7 @@ namespace DataLayer
         DesignerName = name,
         DisplayName = name,
         Description = "This field stores value of DisplayFieldRef field of the linked record",
-        DataType = DBDataType.AutoGUID,
+        DataType = DBDataType.String,
         Length = 1000,
         Nullable = true,
         Stored = true
