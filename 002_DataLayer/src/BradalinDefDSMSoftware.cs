@@ -7,6 +7,7 @@ namespace DataLayer
     {
         public static Dictionary<string, string> onChangeResultId = new Dictionary<string, string>();
         public static Dictionary<string, string> onChangeDSMDataId = new Dictionary<string, string>();
+        internal static readonly object onChangeLock = new object();
 
         public string Name;
         public string DSMSoftwareType;
@@ -20,6 +21,8 @@ namespace DataLayer
         public static string CreateSoftwareDataObject(ISessionContext sessionContext, ObjectTransaction t, BradalinDefDSMSoftware softwareObject, List<LinkEntry> existingLinks)
         {
             string dsmSoftwareDataObjectId = null;
+            lock (onChangeLock)
+            {
 
             if (!onChangeResultId.ContainsKey(sessionContext.SessionId()) || onChangeResultId[sessionContext.SessionId()] != softwareObject.RecId) //Case were we need to create a new dsm software object data
             {
@@ -46,6 +49,7 @@ namespace DataLayer
                 onChangeDSMDataId.Remove(sessionContext.SessionId());
                 onChangeResultId.Remove(sessionContext.SessionId());
             }
+            }
             return dsmSoftwareDataObjectId;
         }
  
@@ -53,6 +57,8 @@ namespace DataLayer
 
         public static void UpdateSoftwareDataObject(ISessionContext sessionContext, ObjectTransaction t, List<LinkEntry> existingLinks)
         {
+            lock (onChangeLock)
+            {
             if (onChangeDSMDataId.ContainsKey(sessionContext.SessionId()))
             {
                 var dsmDataIDString = onChangeDSMDataId[sessionContext.SessionId()];
@@ -76,6 +82,7 @@ namespace DataLayer
                 }
 
                 onChangeDSMDataId.Remove(sessionContext.SessionId());
+            }
             }
         }
 

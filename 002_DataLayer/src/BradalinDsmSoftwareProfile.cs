@@ -38,11 +38,14 @@ namespace DataLayer
             dsmSoftwareAndParameters.Parameters = softwareParameters;
 
             //Handling change result
+            lock (BradalinDefDSMSoftware.onChangeLock)
+            {
             BradalinDefDSMSoftware.onChangeResultId[sessionContext.SessionId()] = dsmSoftwareAndParameters.RecId;
 
             if(BradalinDefDSMSoftware.onChangeDSMDataId.ContainsKey(sessionContext.SessionId()))
             {
                 BradalinDefDSMSoftware.onChangeDSMDataId.Remove(sessionContext.SessionId());
+            }
             }
             return dsmSoftwareAndParameters;
         }
