@@ -60,11 +60,24 @@ namespace DataLayer
                 return;
 
             m_table = new DataTable(sTable);
+            bool opened = false;
             if (m_connection.State == System.Data.ConnectionState.Closed)
+            {
                 DataLayer.Connection.OpenConnection(m_connection, m_Context);
+                opened = true;
+            }
             DbDataAdapter adapter = DbProviderFactoryUtils.CreateDataAdapter(m_connection, "SELECT * FROM " + QuoteTableName(sTable));
             adapter.SelectCommand.Transaction = m_transaction;
-            adapter.FillSchema(m_table, SchemaType.Source);
+            try
+            {
+                adapter.FillSchema(m_table, SchemaType.Source);
+            }
+            catch
+            {
+                if (opened)
+                    m_connection.Close();
+                throw;
+            }
         }
 
         private static string QuoteTableName(string sTable)
@@ -116,10 +129,16 @@ namespace DataLayer
                 objectBulkCopy = new SqlBulkCopy((SqlConnection)m_connection);
             }
 
-            objectBulkCopy.DestinationTableName = m_table.TableName;
-            objectBulkCopy.BulkCopyTimeout = 0;
-            objectBulkCopy.WriteToServer(m_table);
-            objectBulkCopy.Close();
+            try
+            {
+                objectBulkCopy.DestinationTableName = m_table.TableName;
+                objectBulkCopy.BulkCopyTimeout = 0;
+                objectBulkCopy.WriteToServer(m_table);
+            }
+            finally
+            {
+                objectBulkCopy.Close();
+            }
             m_table.Rows.Clear();
         }
 
