@@ -200,7 +200,7 @@ namespace DataLayer
             if (!AlreadyChecked.Contains(tmd.TableRef))
             {
                 AlreadyChecked.Add(tmd.TableRef);
-                involvedBOs.Add(tmd.TableRef, tmd);
+                involvedBOs[tmd.TableRef] = tmd;
             }
             else
             {
@@ -393,7 +393,7 @@ namespace DataLayer
 
         private Query CreateQueryOnTableMetaData(TableMeta tmd, string RecId)
         {
-            using (Query qr = new Query())
+            Query qr = new Query();
             {
                 qr.AddTable(new QuerySyntax.Table(tmd.TableName));
                 foreach (var field in tmd.Fields)
