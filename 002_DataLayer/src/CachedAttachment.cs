@@ -86,7 +86,12 @@ namespace DataLayer
         private byte[] readPostedFile()
         {
             byte[] fileData = new byte[uploadedFile.Length];
-            uploadedFile.Read(fileData, 0, fileData.Length);
+            int offset = 0;
+            int read;
+            while (offset < fileData.Length && (read = uploadedFile.Read(fileData, offset, fileData.Length - offset)) > 0)
+            {
+                offset += read;
+            }
             return fileData;
         }
         private void Insert(IConnection connection)
