@@ -148,7 +148,7 @@ public class ProductFamily : IGscCatalogObject, ICatalogObjectId, ICatalogPaging
         }
         else
         {
-            throw new InvalidCastException("The argument 'obj' is not a ProductFamily.");
+            return false;
         }
     }
 
@@ -156,7 +156,8 @@ public class ProductFamily : IGscCatalogObject, ICatalogObjectId, ICatalogPaging
     {
         if (this.Name != null)
         {
-            return this.Name.GetHashCode();
+            // Equals may match on GscId or on name alone, so only a constant hash stays consistent with it.
+            return 0;
         }
 
         return 0;
