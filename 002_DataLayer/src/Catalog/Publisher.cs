@@ -150,7 +150,7 @@ public class Publisher : IGscCatalogObject, ICatalogObjectId, ICatalogPagingSear
         }
         else
         {
-            throw new InvalidCastException("The argument 'obj' is not a Publisher.");
+            return false;
         }
     }
 
@@ -158,7 +158,8 @@ public class Publisher : IGscCatalogObject, ICatalogObjectId, ICatalogPagingSear
     {
         if (this.Manufacturer != null)
         {
-            return this.Manufacturer.GetHashCode();
+            // Equals may match on GscId or on name alone, so only a constant hash stays consistent with it.
+            return 0;
         }
 
         return 0;
