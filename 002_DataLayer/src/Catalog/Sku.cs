@@ -143,7 +143,7 @@ public class Sku : IGscCatalogObject, ICatalogObjectId, ICatalogPagingSearchReco
         {
             //regex test for maintenance sku type - return true
             System.Text.RegularExpressions.Regex reg = new("^(Maintenance(?:\\sUpgrade)?)$|^(License\\s\\+\\sMaintenance$)");
-            var result = reg.Match(this.SKUType);
+            var result = reg.Match(this.SKUType ?? string.Empty);
 
             return result.Success;
         }
@@ -172,7 +172,7 @@ public class Sku : IGscCatalogObject, ICatalogObjectId, ICatalogPagingSearchReco
         if (obj is Sku)
             return Equals(obj as IGscCatalogObject);
         else
-            throw new System.InvalidCastException("The argument 'obj' is not a Sku.");
+            return false;
 
     }
 
@@ -180,7 +180,8 @@ public class Sku : IGscCatalogObject, ICatalogObjectId, ICatalogPagingSearchReco
     {
         if (this.PartNumber != null)
         {
-            return this.PartNumber.GetHashCode();
+            // equality may rest on GscId or on PartNumber alone, so every sku shares one hash value
+            return 0;
         }
 
         return 0;
