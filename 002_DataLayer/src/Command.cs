@@ -243,8 +243,8 @@ namespace DataLayer
             string sql = GetSQL();
             foreach (SQLParameter p in Parameters)
             {
-                sql = sql.Replace(p.Name + ",", "'" + p.GetValue().ToString() + "',");
-                sql = sql.Replace(p.Name + ")", "'" + p.GetValue().ToString() + "')");
+                sql = sql.Replace(p.Name + ",", "'" + p.GetValue()?.ToString() + "',");
+                sql = sql.Replace(p.Name + ")", "'" + p.GetValue()?.ToString() + "')");
             }
             return sql;
         }
@@ -342,7 +342,7 @@ namespace DataLayer
         {
             try
             {
-                this.CheckCreateCommandAndParameters();
+                this.CheckCreateCommandAndParameters(true);
                 this.ApplyParameters(this.m_connection.UseServerTimeZone);
 
                 DbCommand.Transaction = this.Connection.Transaction;
