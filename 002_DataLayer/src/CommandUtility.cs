@@ -69,10 +69,11 @@ namespace DataLayer
         public static ConnectionPerformanceCounter GetConnectionPerformanceMetrics(DbConnection connection)
         {
             DbCommand command = connection.CreateCommand();
+            ConnectionPerformanceCounter performanceCounter = null;
+            try
+            {
 
             command.CommandText = "SELECT cpu_time, memory_usage, total_scheduled_time, total_elapsed_time, reads, writes, logical_reads FROM sys.dm_exec_sessions WHERE session_id = @@spid";
-
-            ConnectionPerformanceCounter performanceCounter = null;
 
             using (DbDataReader reader = command.ExecuteReader(CommandBehavior.SequentialAccess | CommandBehavior.SingleResult | CommandBehavior.SingleRow))
             {
@@ -92,7 +93,11 @@ namespace DataLayer
                 }
             }
 
-            command.Dispose();
+            }
+            finally
+            {
+                command.Dispose();
+            }
 
             return performanceCounter;
         }
