@@ -293,7 +293,7 @@ namespace DataLayer.CompositeObjects
                     
                     if (contractTableMeta.Fields.ContainsKey(viewField) && !contractTableMeta.FullTextSearchIndex.Fields.ContainsKey(viewField))
                     {
-                        toDeleteFields.Add(viewField);
+                        toDeleteFields.Add(ftsFieldPair.Key);
                     }
                 }
 
@@ -316,7 +316,7 @@ namespace DataLayer.CompositeObjects
 
                         if (contractTableMeta.Fields.ContainsKey(viewField))
                         {
-                            toDeleteFields.Add(viewField);
+                            toDeleteFields.Add(ftsFieldPair.Key);
                         }
                     }
 
@@ -341,7 +341,7 @@ namespace DataLayer.CompositeObjects
             }
 
             List<string> ids = null;
-            foreach (var obsoleteContract in cliTable.CompositeContracts.Where(r => oldTable.CompositeContracts != null && !oldTable.CompositeContracts.Contains(r)))
+            foreach (var obsoleteContract in cliTable.CompositeContracts.Where(r => oldTable == null || oldTable.CompositeContracts == null || !oldTable.CompositeContracts.Contains(r)))
             {
                 var contractMeta = Meta.Readonly.Get<ITableMetaData>(obsoleteContract, context, connection);
 
@@ -709,11 +709,11 @@ namespace DataLayer.CompositeObjects
 
             if (contractTableMeta.ValidatedFields != null)
             {
-                var contractFieldName = MetadataUtils.IsValidationField(contractTableMeta, fieldName) ? fieldName.Substring(0, fieldName.IndexOf("_Valid", StringComparison.Ordinal)) : fieldName;
+                var contractFieldName = MetadataUtils.IsValidationField(contractTableMeta, contractFieldMeta.FieldName) ? contractFieldMeta.FieldName.Substring(0, contractFieldMeta.FieldName.IndexOf("_Valid", StringComparison.Ordinal)) : contractFieldMeta.FieldName;
                 IValidatedFieldMetaData validatedFieldMetaData;
                 if (contractTableMeta.ValidatedFields.TryGetValue(contractFieldName, out validatedFieldMetaData))
                 {
-                    targetTableMeta.ValidatedFields[contractFieldName] = (ValidatedFieldMetaData)validatedFieldMetaData.Clone();
+                    targetTableMeta.ValidatedFields[fieldName.Substring(0, fieldName.Length - contractFieldMeta.FieldName.Length) + contractFieldName] = (ValidatedFieldMetaData)validatedFieldMetaData.Clone();
                 }
             }
 
