@@ -101,7 +101,19 @@ namespace DataLayer
 
 		public Connection(ISessionContext context, State state) : this(ODB.GetConnectionParams(context), state)
 		{
-			CheckContext(context);
+			_sessionId = context.SessionId();
+			_loginId = context.LoginID();
+			_currentRole = context.CurrentRole();
+
+			try
+			{
+				CheckContext(context);
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
 		}
 
 		public Connection(ISessionContext context) : this(ODB.GetConnectionParams(context))
@@ -111,7 +123,15 @@ namespace DataLayer
 			_loginId = context.LoginID();
 			_currentRole = context.CurrentRole();
 
-			CheckContext(context);
+			try
+			{
+				CheckContext(context);
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
 		}
 
 		public Connection(string appId) : this(ODB.GetConnectionParams(appId))
@@ -502,6 +522,7 @@ namespace DataLayer
 				if (_ThreadConnectionSlot == null)
 				{
 					_ThreadConnectionSlot = Thread.AllocateDataSlot();
+					_ThreadConnectionSlotAsync = new AsyncLocal<object>();
 
 					return true;
 				}
@@ -667,11 +688,11 @@ namespace DataLayer
 					throw new DbConnectionException("Failed to open connection to database. Check credential and privilege details. " + exc.Message);
 				}
 
-				if (_ThreadConnectionSlot != null)
+				if (_ThreadConnectionSlotAsync != null)
 				{
-					List<ConnectionCallContext> context = Thread.GetData(_ThreadConnectionSlot) as List<ConnectionCallContext>;
+					List<ConnectionCallContext> context = _ThreadConnectionSlotAsync.Value as List<ConnectionCallContext>;
 					if (context == null)
-						Thread.SetData(_ThreadConnectionSlot, context = new List<ConnectionCallContext>());
+						_ThreadConnectionSlotAsync.Value = context = new List<ConnectionCallContext>();
 					context.Add(new ConnectionCallContext(this));
 				}
 
