@@ -107,7 +107,7 @@ namespace DataLayer
         public static HttpCookie GetCookie(List<HttpCookie> cookies, string name)
         {
             return string.IsNullOrEmpty(name) || cookies == null ? null :
-                cookies.Where(r => string.Compare(r.Name, name, true) == 0).SingleOrDefault();
+                cookies.Where(r => string.Compare(r.Name, name, true) == 0).LastOrDefault();
         }
 
         public static HttpCookie AddCookie(List<HttpCookie> cookies, HttpCookie cookie)
@@ -134,15 +134,17 @@ namespace DataLayer
             if (string.IsNullOrEmpty(name))
                 throw new ArgumentException();
 
-            var cookie = cookies.Where(r => string.Compare(r.Name, name, true) == 0).SingleOrDefault();
+            var cookie = cookies.Where(r => string.Compare(r.Name, name, true) == 0).LastOrDefault();
             if (cookie == null)
             {
                 cookie = CreateCookie(name, value, appPath, expires);
                 cookies.Add(cookie);
+                EnsureCookieFlags(cookie);
             }
             else
             {
                 cookies.RemoveAll(x => string.Compare(x.Name, cookie.Name, true) == 0); 
+                cookies.Add(cookie);
                 cookie.Value = value;
                 if (appPath != null)
                 {
