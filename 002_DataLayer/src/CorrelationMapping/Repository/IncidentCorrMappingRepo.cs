@@ -141,6 +141,7 @@ namespace DataLayer.CorrelationMapping.Repository
                     q.SetTable(CorMappingTableRef.Trim('#'));
                     q.SetValue(nameof(CorrelationMappingConfig.IncidentCorrelationMapping), jsonString);
                     q.SetValue(nameof(CorrelationMappingConfig.LastModDateTime), DateTime.UtcNow);
+                    q.SetValue(nameof(CorrelationMappingConfig.LastModBy), _sessionContext.LoginID());
                     q.AddWhere(r => r.tf[nameof(CorrelationMappingConfig.RecId)] == (DataValue)existingMappingId);
                     result = q.Execute();
                    
