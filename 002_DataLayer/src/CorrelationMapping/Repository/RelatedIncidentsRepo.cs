@@ -143,7 +143,9 @@ namespace DataLayer.CorrelationMapping.Repository
                     q.AddField(mappingConfig.IncidentId);
                     q.AddWhere(r => r.tf[nameof(CorrelationMappingConfig.RecId)] == (DataValue)incidentRecId);
 
-                    incidentNumber = int.Parse(q.FirstOrDefault()?[mappingConfig.IncidentId].ToString());
+                    var row = q.FirstOrDefault();
+                    if (row != null)
+                        incidentNumber = int.Parse(row[mappingConfig.IncidentId].ToString());
                 });
             return incidentNumber;
         }
