@@ -52,6 +52,10 @@ namespace DataLayer
         public static void ResetCounter(ISessionContext context, string name)
         {
             ICounterMetaData counterDef = (ICounterMetaData)Meta.Readonly.Get<ICounterMetaData>(name, context, null);
+            if (counterDef == null)
+            {
+                throw new DataLayerException(S._E("DBCounter.ResetCounter: Counter def not found: {0}.", name));
+            }
 
             using (Connection connection = new Connection(context))
             using (Update query = new Update { Connection = connection })
