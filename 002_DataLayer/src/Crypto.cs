@@ -56,7 +56,8 @@ namespace DataLayer
 		public static int GetStreamLength(PasswordHashAlgorithm algorithm)
 		{
 			int hashSize = GetHashSize(algorithm, true);
-			return 1 + 2 + 1 + 1 + 1 + SALT_BYTELENGTH + 1 + hashSize;
+			int saltSize = algorithm == PasswordHashAlgorithm.Rfc2898SHA256 ? 32 : SALT_BYTELENGTH;
+			return 1 + 2 + 1 + 1 + 1 + saltSize + 1 + hashSize;
 		}
 
 		public byte[] ToBytes()
@@ -144,7 +145,7 @@ namespace DataLayer
 					malformed = algorithmImplRevision != 0 || cost != 0;
 					break;
 				default:
-					throw new Exception(S._S("Unknown Corrupted password hash."));
+					return false;
 			}
 			if (malformed) 
 				return false;
@@ -222,21 +223,22 @@ namespace DataLayer
 		{
 			if (plainTextPassword == null) return null; // empty string is acceptable (for authentication), null is not, Crypt Services must return null
 			Encoding enc = (algorithm == PasswordHashAlgorithm.SHA1) ? System.Text.Encoding.Unicode : System.Text.Encoding.UTF8;
-			HashAlgorithm ha = GetAlgorithm(algorithm, true);
-
-			if (algorithmImplRevision == 0 && cost == 0)
-			{ // maintain existing implementation
-				byte[] key = enc.GetBytes(plainTextPassword);
-				byte[] saltPassword = new byte[salt.Length + key.Length];
-				key.CopyTo(saltPassword, 0);
-				salt.CopyTo(saltPassword, key.Length);
-				if (algorithm == PasswordHashAlgorithm.Rfc2898SHA256)
-				{
-					var hasher = new Rfc2898DeriveBytes(plainTextPassword, salt, 100000);					
-					return hasher.GetBytes(32);
-				}								
-				ha.Initialize();
-				return ha.ComputeHash(saltPassword);
+			using (HashAlgorithm ha = GetAlgorithm(algorithm, true))
+			{
+				if (algorithmImplRevision == 0 && cost == 0)
+				{ // maintain existing implementation
+					byte[] key = enc.GetBytes(plainTextPassword);
+					byte[] saltPassword = new byte[salt.Length + key.Length];
+					key.CopyTo(saltPassword, 0);
+					salt.CopyTo(saltPassword, key.Length);
+					if (algorithm == PasswordHashAlgorithm.Rfc2898SHA256)
+					{
+						using (var hasher = new Rfc2898DeriveBytes(plainTextPassword, salt, 100000))
+							return hasher.GetBytes(32);
+					}
+					ha.Initialize();
+					return ha.ComputeHash(saltPassword);
+				}
 			}
 			throw new Exception(S._S("Unknown implementation or cost for password hash algorithm {0}.", algorithm));
 		}
@@ -331,8 +333,8 @@ namespace DataLayer
 			byte[] sourceBytes = Encoding.ASCII.GetBytes(adjustingString);
 
 			//pokusíme se najít hodnotu shodnou s některou povolenou velikostí v bitech
-			int dMin = Math.Abs(nearestSize.MinSize - sourceBytes.Length * 8);
-			int dMax = Math.Abs(nearestSize.MaxSize - sourceBytes.Length * 8);
+			int dMin = int.MaxValue;
+			int dMax = int.MaxValue;
 			foreach (KeySizes sizeToTry in AllowedSizes)
 			{
 				if (sourceBytes.Length * 8 <= sizeToTry.MaxSize && sourceBytes.Length * 8 >= sizeToTry.MinSize)
@@ -386,11 +388,15 @@ namespace DataLayer
 				oq.AddWhere(r => ((DataValue)r.of[t, "Name"]) == /*implicit conversion*/EncRule.EncryptionKeyName, false);
 				string InitializationVector = "";
 				string Key = "";
+				bool found = false;
 				foreach (Record r in oq)
 				{
 					InitializationVector = (string)r.of[t, "KeyIV"];
 					Key = (string)r.of[t, "KeyValue"];
+					found = true;
 				}
+				if (!found)
+					throw new Exception(S._S("Encryption key {0} not found.", EncRule.EncryptionKeyName));
 				SymmetricKeyType KeyType = (SymmetricKeyType)EncRule.EncryptionType; ;
 				return new SymmetricKey(Key, InitializationVector, KeyType);
 			}
