@@ -90,7 +90,10 @@ namespace DataLayer
             if (supportedCurrencies == null)
             {
                 var supportedCurrencyList = BuildCurrencyCodeList(sessionContext, outerConnection);
-                HeatCacheController.Cache.Insert(cacheKey, supportedCurrencyList, new DefaultCacheConfiguration());
+                if (!(supportedCurrencyList.Count() == 1 && ReferenceEquals(supportedCurrencyList.First(), FallbackDefaultCurrencyInfo)))
+                {
+                    HeatCacheController.Cache.Insert(cacheKey, supportedCurrencyList, new DefaultCacheConfiguration());
+                }
                 supportedCurrencies = supportedCurrencyList;
             }
 
@@ -164,7 +167,7 @@ namespace DataLayer
 
                 if (!string.IsNullOrEmpty(field))
                 {
-                    ObjectField sortField = q.AddField(null, validationTable.SortFieldRef, validationTable.ValidationTableRef);
+                    ObjectField sortField = q.AddField(null, field, validationTable.ValidationTableRef);
 
                     q.AddOrderBy(record => record.of[sortField], validationTable.SortDirection);
                 }
@@ -393,7 +396,10 @@ namespace DataLayer
                 if (cachedValue==null)
                 {
                     cachedValue = GetDefaultCurrencyInfoInternal(outerConnection, sessionContext);
-                    HeatCacheController.Cache.Insert(cacheKey, cachedValue, new DefaultCacheConfiguration());
+                    if (!ReferenceEquals(cachedValue, FallbackDefaultCurrencyInfo))
+                    {
+                        HeatCacheController.Cache.Insert(cacheKey, cachedValue, new DefaultCacheConfiguration());
+                    }
                 }
                 
                 return cachedValue;
@@ -407,8 +413,8 @@ namespace DataLayer
                     string.Format("Culture code '{0}' is not within supported cultures list.", currencyCode));
             }
 
-            string cacheKey = GetDefaultCurrencyCacheKey(sessionContext);
-            HeatCacheController.Cache.Delete(new[] { cacheKey });
+            var appId = sessionContext.ApplicationID();
+            HeatCacheController.Cache.Delete(LocalizationUtils.GetAllLanguagePacks(sessionContext).Select(lang => GetDefaultCurrencyCacheKey(appId, lang)).ToList());
 
             IConnection connection = outerConnection ?? new Connection(sessionContext);
             try
