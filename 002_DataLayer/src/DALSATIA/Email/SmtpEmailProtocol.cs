@@ -28,7 +28,7 @@ namespace DALSATIA.Email
                 EnableSsl = _smtpConfig.Server.UseSsl,
             };
 
-            if (_smtpConfig.Server.Login != null && _smtpConfig.Server.Login.Account.Length > 0)
+            if (_smtpConfig.Server.Login != null && !string.IsNullOrEmpty(_smtpConfig.Server.Login.Account))
             {
                 smtpClient.UseDefaultCredentials = false;
                 smtpClient.Credentials = new NetworkCredential(_smtpConfig.Server.Login.Account, _smtpConfig.Server.Login.Password, _smtpConfig.Server.Login.Domain);
