@@ -176,6 +176,7 @@ namespace DataLayer
         {
             base.FillClone( clone );
             clone.Length = Length;
+            clone.Default = Default;
         }
 
         protected override String GetPrecisionDefinition()
@@ -201,7 +202,7 @@ namespace DataLayer
 
         public override bool Equals(object obj)
         {
-            if(base.Equals( obj ) == false)
+            if(base.IsEqual( obj as DBColumn ) == false)
             {
                 return false;
             }
@@ -297,7 +298,7 @@ namespace DataLayer
 
         public override bool Equals(object obj)
         {
-            if(base.Equals( obj ) == false)
+            if(base.IsEqual( obj as DBColumn ) == false)
             {
                 return false;
             }
