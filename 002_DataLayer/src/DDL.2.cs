@@ -343,7 +343,7 @@ namespace DataLayer
             var def = _column.GetDefault();
             if (def != null)
             {
-                sql.AddString($"default '{def}'");
+                sql.AddString($" default '{def}'");
             }
         }
     }
@@ -596,7 +596,8 @@ namespace DataLayer
                 if (!string.IsNullOrEmpty(column.LanguageTerm))
                 {
                     b.Append(" LANGUAGE ");
-                    b.Append(column.LanguageTerm);
+                    int languageTerm;
+                    b.Append(int.TryParse(column.LanguageTerm, out languageTerm) ? languageTerm.ToString() : "'" + column.LanguageTerm + "'");
                 }
                 else
                 {
