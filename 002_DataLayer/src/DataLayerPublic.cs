@@ -273,7 +273,16 @@ namespace DataLayer
                 calculatedIncrementDays++;
             }
 
-            var utcResult = TimeZoneInfo.ConvertTimeToUtc(hopDateTime.Add(starteHopTime.TimeOfDay), hopTimeZoneInfo);
+            if (calculatedIncrementDays < Math.Abs(workingDays))
+            {
+                return null;
+            }
+
+            var hopResultTime = hopDateTime.Add(starteHopTime.TimeOfDay);
+            if (hopTimeZoneInfo.IsInvalidTime(hopResultTime))
+                hopResultTime = hopResultTime.AddHours(1);
+
+            var utcResult = TimeZoneInfo.ConvertTimeToUtc(hopResultTime, hopTimeZoneInfo);
 
             var hopDatePeriods = GetAllPeriodsForHopDate(schedulePeriods, hopTimeZoneInfo);
 
