@@ -229,7 +229,7 @@ namespace DataLayer
 
             if (recordId == null)
                 return null;
-            var dObj = Objects[recordId];
+            Objects.TryGetValue(recordId, out DataObject dObj);
 
             if (dObj == null)
                 throw new DataModelException(S._E("Data object not found. Id = {0}.", recordId));
@@ -255,7 +255,7 @@ namespace DataLayer
                 {
                     if (usePureValue && Objects[recordId].PureValues != null)
                         Objects[recordId].PureValues.TryGetValue(fieldRef, out value);
-                    else
+                    if (value == null)
                         Objects[recordId].Values.TryGetValue(fieldRef, out value);
                 }
             }
