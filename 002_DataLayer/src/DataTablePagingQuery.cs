@@ -97,7 +97,7 @@ namespace DataLayer
             {
                 if (!_resultCount.HasValue)
                 {
-                    _resultCount = Math.Min(_pageSize, SearchCount - _startRow + 1);
+                    _resultCount = Math.Max(0, Math.Min(_pageSize, SearchCount - _startRow + 1));
                 }
                 return _resultCount.Value;
             }
@@ -185,7 +185,7 @@ namespace DataLayer
             {
                 _query.LoadTable();
 
-                if (_row >= _query._table.Rows.Count || ++_row == _query._table.Rows.Count)
+                if (_row >= _query.ResultCount || ++_row == _query.ResultCount)
                 {
                     return false;
                 }
@@ -193,7 +193,7 @@ namespace DataLayer
                 _current = new Record(
                     _query._objectQuery.Connection, 
                     _query._fields, 
-                    new TableDataRecord(_query._table.Rows[_row]),
+                    new TableDataRecord(_query._table.Rows[_query._startRow - 1 + _row]),
                     _query._objectQuery, 
                     _query._substituteFields, 
                     _query._useServerTimeZone);
