@@ -140,6 +140,8 @@ namespace DataLayer
         {
             if (IsNull())
                 return null;
+            if (FieldIndex == -1)
+                return (byte[])Value;
             long length = _record.m_dataRecord.GetBytes(FieldIndex, 0, null, 0, 0);
             byte[] ret = new byte[length];
             _record.m_dataRecord.GetBytes(FieldIndex, 0, ret, 0, (int)length);
@@ -380,7 +382,7 @@ namespace DataLayer
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GetValue()?.GetHashCode() ?? 0;
         }
     }
 }
