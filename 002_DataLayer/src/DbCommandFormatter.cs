@@ -25,11 +25,11 @@ namespace DataLayer
 				{
 					case System.Data.DbType.AnsiString:
 					case System.Data.DbType.AnsiStringFixedLength:
-						declarations.Add( string.Format("{0} VARCHAR({1})", parameter.ParameterName, Math.Max(parameter.Size, 1) ) );
+						declarations.Add( string.Format("{0} VARCHAR({1})", parameter.ParameterName, parameter.Size > 0 ? parameter.Size.ToString() : "MAX" ) );
 						break;
 					case System.Data.DbType.String:
 					case System.Data.DbType.StringFixedLength:
-						declarations.Add(string.Format("{0} NVARCHAR({1})", parameter.ParameterName, Math.Max(parameter.Size, 1)));
+						declarations.Add(string.Format("{0} NVARCHAR({1})", parameter.ParameterName, parameter.Size > 0 ? parameter.Size.ToString() : "MAX"));
 						break;
 					case System.Data.DbType.Decimal:
 						// cast value to decimal to get correct SQL type
@@ -50,8 +50,20 @@ namespace DataLayer
 
 			foreach (SqlParameter parameter in command.Parameters)
 			{
+				if (parameter.Value == null || parameter.Value == DBNull.Value)
+				{
+					result.AppendFormat("SET {0}=NULL;", parameter.ParameterName);
+					continue;
+				}
 				switch (parameter.DbType)
 				{
+					case System.Data.DbType.Boolean:
+						result.AppendFormat("SET {0}={1};", parameter.ParameterName, Convert.ToBoolean(parameter.Value) ? 1 : 0);
+						break;
+					case System.Data.DbType.Guid:
+					case System.Data.DbType.DateTime2:
+					case System.Data.DbType.DateTimeOffset:
+					case System.Data.DbType.Time:
 					case System.Data.DbType.AnsiString:
 					case System.Data.DbType.Date:
 					case System.Data.DbType.DateTime:
