@@ -83,7 +83,7 @@ namespace DataLayer.DbMaintenance
 						DbTableSchemaChange_Alter alterSchema = item.TableSchemaChange as DbTableSchemaChange_Alter;
 						if (alterSchema != null)
 						{
-							if (param.Connection.Transaction == null) // FTS cannot work in transaction
+							if (param.Connection?.Transaction == null) // FTS cannot work in transaction
 							{
 								/* This must be separate */
 								alterSchema.SyncFullTextIndicesWithDb_DeletePhase(param.Connection, param.SessionContext);
@@ -99,7 +99,7 @@ namespace DataLayer.DbMaintenance
 
 						if (alterSchema != null)
 						{
-							if (param.Connection.Transaction == null) // FTS cannot work in transaction
+							if (param.Connection?.Transaction == null) // FTS cannot work in transaction
 							{
 								/* This must be separate */
 								alterSchema.SyncFullTextIndicesWithDb_AddPhase(param.Connection, param.SessionContext);
@@ -132,8 +132,14 @@ namespace DataLayer.DbMaintenance
 				if (param.UpdateAuditMetadata || param.UpdateMetadata)
 				{
 					((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, false, true);
-					DBMaintainOperations.UpdateAuditMetaData(tableSet, param.SessionContext, param.Connection, param.UpdatingTableRefSet, param.GridSet);
-					((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, true, true);
+					try
+					{
+						DBMaintainOperations.UpdateAuditMetaData(tableSet, param.SessionContext, param.Connection, param.UpdatingTableRefSet, param.GridSet);
+					}
+					finally
+					{
+						((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, true, true);
+					}
 				}
 			}
 			catch (Exception ex)
@@ -220,8 +226,14 @@ namespace DataLayer.DbMaintenance
 				if (param.UpdateAuditMetadata || param.UpdateMetadata)
 				{
 					((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, false, true);
-					DBMaintainOperations.UpdateAuditMetaData(tableSet, param.SessionContext, param.Connection, param.UpdatingTableRefSet, param.GridSet);
-					((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, true, true);
+					try
+					{
+						DBMaintainOperations.UpdateAuditMetaData(tableSet, param.SessionContext, param.Connection, param.UpdatingTableRefSet, param.GridSet);
+					}
+					finally
+					{
+						((ISessionContextEx)param.SessionContext).SetAdditionalData(ChangeLogger.ToPublish, true, true);
+					}
 				}
 				param.TableSetDictionary = tableSet;
 			}
