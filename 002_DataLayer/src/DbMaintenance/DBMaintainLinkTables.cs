@@ -155,7 +155,8 @@ namespace DataLayer.DbMaintenance
 
                         foreach (var tableChange in OldLinkTables)
                         {
-                            if (tableChange.Value.OldLinkTableDef.MasterGroupTableRef == linkTableDef.MasterGroupTableRef &&
+                            if (tableChange.Value.NewLinkTableDef == null &&
+                                tableChange.Value.OldLinkTableDef.MasterGroupTableRef == linkTableDef.MasterGroupTableRef &&
                                 tableChange.Value.OldLinkTableDef.ChildGroupTableRef == linkTableDef.ChildGroupTableRef)
                             {
                                 if (tableChange.Value.OldLinkTableDef.RelNameInMaster == linkTableDef.RelNameInMaster || 
@@ -372,7 +373,7 @@ namespace DataLayer.DbMaintenance
                         throw new Exception(string.Format("link table {0}: wrong length ({1}) of {2} column", linkTableName, col.length, parentFkName));
                     }
 
-                    if (col.nullable)
+                    if (col.nullable && AllowedRecIdSchemaTypes.Contains(col.sqlType))
                     {
                         alterSource = true;
                     }
@@ -390,7 +391,7 @@ namespace DataLayer.DbMaintenance
                         throw new Exception(string.Format("link table {0}: wrong length ({1}) of {2} column", linkTableName, col.length, relatedFkName));
                     }
 
-                    if (col.nullable)
+                    if (col.nullable && AllowedRecIdSchemaTypes.Contains(col.sqlType))
                     {
                         alterTarget = true;
                     }
@@ -422,13 +423,13 @@ namespace DataLayer.DbMaintenance
 
             if (alterSource)
             {
-                DDL.AlterColumn(connection, linkTableName, new DBColumnText { DataType = DBDataType.vString, Length = ODB.NewGuid(context.ApplicationID()).Length, Name = "SourceID", Nullable = false });
+                DDL.AlterColumn(connection, linkTableName, new DBColumnText { DataType = DBDataType.vString, Length = ODB.NewGuid(context.ApplicationID()).Length, Name = parentFkName, Nullable = false });
             }
 
 
             if (alterTarget)
             {
-                DDL.AlterColumn(connection, linkTableName, new DBColumnText { DataType = DBDataType.vString, Length = ODB.NewGuid(context.ApplicationID()).Length, Name = "TargetID", Nullable = false });
+                DDL.AlterColumn(connection, linkTableName, new DBColumnText { DataType = DBDataType.vString, Length = ODB.NewGuid(context.ApplicationID()).Length, Name = relatedFkName, Nullable = false });
             }
 
             return hasDataCol;
@@ -475,7 +476,7 @@ namespace DataLayer.DbMaintenance
                 r = parentTable.Relationships.FirstOrDefault(kvp => string.Equals(kvp.Value.LinkTableName, linkTableChange.RelNameInMaster, StringComparison.OrdinalIgnoreCase)).Value;
             }
 
-            if (r == null)
+            if (r == null && parentTable.Relationships != null)
             {
                 r = parentTable.Relationships.FirstOrDefault(kvp => string.Equals(kvp.Value.LinkTableName, linkTableChange.LinkTableName, StringComparison.OrdinalIgnoreCase)).Value;
             }
