@@ -1259,7 +1259,7 @@ namespace DataLayer.DbMaintenance
                     castValue = "CAST({0} AS VARBINARY)";
                     break;
                 case DBDataType.ObjectIdentity:
-                    dataValue = Guid.NewGuid().ToString();
+                    dataValue = "'" + Guid.NewGuid().ToString() + "'";
                     castValue = "CAST({0} AS UNIQUEIDENTIFIER)";
                     break;
                 default:
@@ -1358,7 +1358,7 @@ namespace DataLayer.DbMaintenance
                                                         data = value.ToString().Substring(0, field.Length);
                                                         break;
                                                     case DBDataType.BitFlag:
-                                                        data = 1;
+                                                        data = Convert.ToDecimal(value) != 0 ? 1 : 0;
                                                         break;
                                                     case DBDataType.Decimal:
                                                         data = Convert.ToDecimal(value);
@@ -1498,7 +1498,10 @@ namespace DataLayer.DbMaintenance
             }
             else
             {
-                ITransaction transaction = connection.StartTransaction();
+                ITransaction transaction = null;
+                try
+                {
+                transaction = connection.StartTransaction();
 
                 // Drop indexes for the column
                 foreach (var indexEntry in tableSchema.indexes)
@@ -1515,7 +1518,7 @@ namespace DataLayer.DbMaintenance
                     if (shrinking)
                     {
                         string dataValue, castValue;
-                        GenerateValues(schemaDBDataType, field.Length, schemaDBDataType, out dataValue, out castValue);
+                        GenerateValues(field.DataType, field.Length, schemaDBDataType, out dataValue, out castValue);
 
                         var command = new SimpleCommand(string.Format("update {0} set {1}={2} where len({1}) > {3} ", tableName, column.Name, string.Format(castValue, column.Name), field.Length))
                             {
@@ -1568,6 +1571,13 @@ namespace DataLayer.DbMaintenance
                 }
 
                 transaction.Commit();
+                }
+                catch (Exception)
+                {
+                    if (transaction != null)
+                        transaction.Rollback();
+                    throw;
+                }
             }
         }
 
