@@ -65,10 +65,10 @@ internal sealed partial class DbTableSchemaChange_Alter : DbTableSchemaChange {
     }
 
     public override bool NeedDisconnectAllUsers() {
-        return _tableMetaDiff.ChangedFields.Count == 0 &&
-            _tableMetaDiff.DeletedFields.Count == 0 &&
-            _tableMetaDiff.NewIndexes.Count == 0 &&
-            _tableMetaDiff.ChangedIndexes.Count == 0;
+        return _tableMetaDiff.ChangedFields.Count != 0 ||
+            _tableMetaDiff.DeletedFields.Count != 0 ||
+            _tableMetaDiff.NewIndexes.Count != 0 ||
+            _tableMetaDiff.ChangedIndexes.Count != 0;
     }
 
     public override void SyncWithDb(IConnection connection, ISessionContext context) {
