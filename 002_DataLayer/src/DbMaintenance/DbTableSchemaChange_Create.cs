@@ -17,7 +17,7 @@ internal sealed class DbTableSchemaChange_Create : DbTableSchemaChange {
             syncResult.AddError(S._S("Cannot create table '{0}' because this table already exists in the database", _table.TableName));
         }
         if (NewAuditTable != null && SchemaQuery.TableExists(connection, NewAuditTable.TableName, null)) {
-            syncResult.AddError(S._S("Cannot create table '{0}' because this table already exists in the database. The table structure will be updated.", NewAuditTable.TableName));
+            syncResult.AddWarning(S._S("Cannot create table '{0}' because this table already exists in the database. The table structure will be updated.", NewAuditTable.TableName));
         }
     }
 
