@@ -14,7 +14,7 @@ namespace DataLayer.DbMaintenance
 		private string _key;
 		private readonly List<string> _deleteFTSFields = new List<string>();
 		private List<FullTextSearchIndexColumn> _addFTSFields = new List<FullTextSearchIndexColumn>();
-		public bool AlterFTSIndex() => !_createFTSIndex && !_deleteFTSIndex && _deleteFTSFields.Count > 0 && _addFTSFields.Count > 0;
+		public bool AlterFTSIndex() => !_createFTSIndex && !_deleteFTSIndex && (_deleteFTSFields.Count > 0 || _addFTSFields.Count > 0);
 		public bool AnyJob() => _createFTSIndex || _deleteFTSIndex || _deleteFTSFields.Count > 0 || _addFTSFields.Count > 0;
 		public void ApplyDeletePhase(IConnection conn, string tableName)
 		{
@@ -89,6 +89,7 @@ namespace DataLayer.DbMaintenance
 				throw new DatabaseSchemaOperationException(S._E("Primary key is not defined in {0} metadata. Unable to construct full text index.",
 					newTableMeta.TableRef));
 			var supportedLanguagePacks = GetLanguagesSupportedForLocalization(context, connection, true);
+			if (newTableMeta.FullTextSearchIndex != null) _key = DBMaintainOperations.GetPrimaryKeyConstraintName(newTableMeta);
 			if (oldTableMeta.FullTextSearchIndex != null)
 			{
 				_currentFullTextSearchIndex = new FullTextSearchIndex { KeyIndex = oldTableMeta.PrimaryKeyFieldRef };
@@ -200,7 +201,7 @@ namespace DataLayer.DbMaintenance
 				}
 
 				var newFtsCols = new Dictionary<string, FullTextSearchIndexColumn>();
-				foreach (var fld in metaData.FullTextSearchIndex.Fields)
+				foreach (var fld in metaData.FullTextSearchIndex.Fields.Where(f => metaData.Fields.ContainsKey(f.Key)))
 				{
 					var ftsCol = new FullTextSearchIndexColumn(fld.Key)
 					{
