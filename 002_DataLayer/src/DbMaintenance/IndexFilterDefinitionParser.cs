@@ -229,21 +229,21 @@ namespace DataLayer.DbMaintenance
 					if (char.IsNumber(statement[pos]))
 					{
 						int start = pos;
-						while (char.IsNumber(statement[pos]) && pos < statement.Length)
+						while (pos < statement.Length && char.IsNumber(statement[pos]))
 						{
 							pos++;
 						}
-						if (statement[pos] == '.')
+						if (pos < statement.Length && statement[pos] == '.')
 						{
 							pos++;
-							if (!char.IsNumber(statement[pos]) && pos < statement.Length)
+							if (pos >= statement.Length || !char.IsNumber(statement[pos]))
 							{
 								throw new ArgumentException(
 									string.Format(
 									CultureInfo.InvariantCulture, "Number is expected.",
 									statement.Substring(pos, Math.Min(20, statement.Length - pos))));
 							}
-							while (char.IsNumber(statement[pos]))
+							while (pos < statement.Length && char.IsNumber(statement[pos]))
 							{
 								pos++;
 							}
