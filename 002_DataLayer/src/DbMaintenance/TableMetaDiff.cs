@@ -61,7 +61,10 @@ namespace DataLayer.DbMaintenance
             else if (currentTable.PrimaryKeyFieldRef != null && newTable.PrimaryKeyFieldRef != null && !string.Equals(currentTable.PrimaryKeyFieldRef, newTable.PrimaryKeyFieldRef, StringComparison.OrdinalIgnoreCase))
                 tableMetaDiff.ChangedPrimaryKeyConstraint = DBMaintainOperations.TableMetaData2GetColumnConstraint(newTable);
             foreach (Index index in tableMetaDiff.ChangedFields.SelectMany<Field, Index>((Func<Field, IEnumerable<Index>>)(f => unChangedIndexes.Where<Index>((Func<Index, bool>)(i => i.Fields.Any<IndexField>((Func<IndexField, bool>)(fi => string.Equals(fi.FieldRef, f.FieldName, StringComparison.OrdinalIgnoreCase))))))))
-                tableMetaDiff.ChangedIndexes.Add(index);
+            {
+                if (!tableMetaDiff.ChangedIndexes.Any<Index>((Func<Index, bool>)(ci => object.ReferenceEquals(ci, index))))
+                    tableMetaDiff.ChangedIndexes.Add(index);
+            }
             tableMetaDiff.FullTextSearchDelta.BuildDeltaFromMetaData(currentTable, newTable, connection, context);
             return tableMetaDiff;
         }
