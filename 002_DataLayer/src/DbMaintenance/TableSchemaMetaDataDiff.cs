@@ -129,6 +129,12 @@ namespace DataLayer.DbMaintenance
                 list.Add(S._S("Validating old table structure: Primary key constraints for table '{0}' does not correspond with DB", this._tableName));
             else if (this._missingPrimaryKeyConstraintName != null)
                 list.Add(S._S("Validating old table structure: Primary key constraints for table '{0}' is not defined in metadata", this._tableName));
+            if (!this._hasFullTextSearch)
+                list.Add(S._S("Validating old table structure: Full-text index for table '{0}' does not exist", this._tableName));
+            else if (!this._hasMatchingDbFullTextSearch)
+                list.Add(S._S("Validating old table structure: Full-text index for table '{0}' does not correspond with DB", this._tableName));
+            else if (this._hasMissingFullTextSearch)
+                list.Add(S._S("Validating old table structure: Full-text index for table '{0}' is not defined in metadata", this._tableName));
             return list;
         }
 
