@@ -259,7 +259,7 @@ namespace DataLayer.DbMaintenance
 					DataType = f1.DataType,
 					Stored = true,
 				    Length = Math.Max(f1.Length, f2.Length),
-				    Nullable = f1.Nullable && f2.Nullable
+				    Nullable = f1.Nullable || f2.Nullable
 				};
 			}
 			else
