@@ -20,9 +20,12 @@ namespace DataLayer
 				case ExecutionMode.Immediate:
 					return DdlInternal.DDL;
 				case ExecutionMode.Tracking:
-					if (s_DdlTracker.TryGetValue(connection.ApplicationID, out SQLDdlTracker ddl) && ddl != null)
+					lock (s_DdlTracker)
 					{
-						return ddl;
+						if (s_DdlTracker.TryGetValue(connection.ApplicationID, out SQLDdlTracker ddl) && ddl != null)
+						{
+							return ddl;
+						}
 					}
 					break;
 			}
@@ -99,6 +102,11 @@ namespace DataLayer
 				if (s_DdlTracker.TryGetValue(connection.ApplicationID, out SQLDdlTracker ddl))
 				{
 					s_DdlTracker.Remove(connection.ApplicationID);
+				}
+
+				if (ddl == null)
+				{
+					return null;
 				}
 
 				return commit ? ddl.Schema : ddl.BaseSchema;
