@@ -404,12 +404,15 @@ namespace DataLayer
                 ColumnConstraint cConstraint = null;
 
                 foreach (Record r in q) {
+                   var constraintName = (string)r.tf["u.CONSTRAINT_NAME"];
+                   if (cConstraint == null || constraintName != cConstraint.name) {
                    cConstraint = new ColumnConstraint {
-                            name = (string)r.tf["u.CONSTRAINT_NAME"],
+                            name = constraintName,
                             clustered = !r.tf["isclustered"].IsNull() && (int)r.tf["isclustered"] == 1
                         };
-                    cConstraint.columns.Add((string)r.tf["u.COLUMN_NAME"]);
                     result.Add(cConstraint);
+                   }
+                    cConstraint.columns.Add((string)r.tf["u.COLUMN_NAME"]);
                 }
 
                 return result.ToArray();
@@ -746,6 +749,7 @@ namespace DataLayer
                 q.AddWhere(r => r.tf["tr.object_id"] == r.tf["o.object_id"]);
                 q.AddWhere(r => r.tf["o.parent_object_id"] == r.tf["t.object_id"]);
                 q.AddWhere(r => r.tf["t.name"] == (DataValue)tableSchema.name);
+                AddSchemaIdWhere(q, "t", schema);
                 foreach (Record r in q)
                 {
                     var name = (string)r.tf["tr.name"];
@@ -779,7 +783,7 @@ namespace DataLayer
             q.AddWhere(r => SQLFunctions.In(r.tf["i.type"], 1, 2));
             q.AddWhere(r => r.tf["o.name"] == (DataValue)tableName);
             q.AddOrderBy(r => r.tf["i.name"]);
-            AddSchemaIdWhere(q, "o");
+            AddSchemaIdWhere(q, "o", schema);
             return q;
         }
 
@@ -953,6 +957,7 @@ namespace DataLayer
                 q.AddWhere(r => r.tf["o.name"] == (DataValue)data.tableName);
                 q.AddJoin("dc", new QuerySyntax.Table("sys.all_columns ", "c"), QueryJoinKind.Inner, r => r.tf["dc.parent_object_id"] == r.tf["c.object_id"] && r.tf["dc.parent_column_id"] == r.tf["c.column_id"]);
                 q.AddJoin("c", new QuerySyntax.Table("sys.all_objects ", "o" ), QueryJoinKind.Inner, r=>  r.tf["o.object_id"] == r.tf["c.object_id"]);
+                AddSchemaIdWhere(q, "o", schema);
                 foreach (Record r in q)
                 {
                     var name = (string)r.tf["dc.name"];
