@@ -218,6 +218,7 @@ namespace DataLayer {
 				CompareListsEntry ce;
 				if (!entries.TryGetValue(id, out ce)) {
 					ce = new CompareListsEntry() { NewCount = 0, OldCount = 0, OldIndex = -1 };
+					entries.Add(id, ce);
 				}
 				ce.OldIndex = i;
 				if (ce.OldCount > 0) {
