@@ -152,7 +152,7 @@ namespace DataLayer
             }
             else
             {
-                return base.Execute();
+                return await base.ExecuteAsync();
             }
         }
     }
