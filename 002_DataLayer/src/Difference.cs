@@ -50,11 +50,13 @@ namespace DataLayer
 
                 case FieldType.EntityList:
                 case FieldType.EntitySet:
+                    if (value == null) return "null";
                     AbstractFieldInfo idInfo = AccessorNode.GetListItemIdentityFieldInfo((IList)value);
                     return ListToString((value as IList).Cast<object>().Select(v => idInfo.GetValue(v).ToString()));
 
                 case FieldType.ValueList:
                 case FieldType.ValueSet:
+                    if (value == null) return "null";
                     return ListToString((value as IList).Cast<object>().Select(v => v.ToString()));
 
                 default:
