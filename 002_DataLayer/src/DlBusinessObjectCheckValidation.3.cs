@@ -144,7 +144,7 @@ namespace DataLayer
                                     ExceptionMessageEnum = MessageEnum.UnusedForm,
                                     ReplacementValues = new MessageParameters() { { "0", name }, { "1", boRef }, { "2", detailedBOInfo } }
                                 });
-                                return logs;
+                                continue;
                             }
                             else
                             {
@@ -215,7 +215,15 @@ namespace DataLayer
                         string name = record.tf["t.Name"].GetString();
                         string jsonConfig = record.tf["t.Definition"].GetString();
                         errors.AddRange(VerifyJson<GridMetaData>(name, jsonConfig, MetaDataTypeEnum.Grid, MetadataSubTypeEnum.JsonSerialization, "Bradalin_def_grids", "Bradalin_def_grids"));
-                        var gridDefinition = JsonObject.JsonToObject<GridMetaData>(jsonConfig);
+                        GridMetaData gridDefinition;
+                        try
+                        {
+                            gridDefinition = JsonObject.JsonToObject<GridMetaData>(jsonConfig);
+                        }
+                        catch (Exception)
+                        {
+                            continue;
+                        }
                         if (!gridDefinition.IsBradalinOwned && !usedGrids.Contains(name))
                         {
                             errors.Add(new MessageLog
@@ -229,7 +237,7 @@ namespace DataLayer
                                 ExceptionMessageEnum = MessageEnum.UnusedGrid,
                                 ReplacementValues = new MessageParameters() { { "0", name }, { "1", boRef } }
                             });
-                            return errors;
+                            continue;
                         }
 
                         var gridErrorLog = new MessageLog
