@@ -118,7 +118,6 @@ namespace DataLayer
                                         }
                                     }
                                 });
-                                return logs;
                             }                          
                         }
                         catch (Exception e)
