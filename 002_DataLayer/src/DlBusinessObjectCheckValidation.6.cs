@@ -203,8 +203,8 @@ namespace DataLayer
                 }
 
                 //Check that cardinalites are symmetric
-                if (rel.ThereCardinality != downRelationshipStar.HereCardinality &&
-                    rel.HereCardinality != downRelationshipStar.ThereCardinality && 
+                if ((rel.ThereCardinality != downRelationshipStar.HereCardinality ||
+                    rel.HereCardinality != downRelationshipStar.ThereCardinality) && 
                     tableName != tableRefDown)
                 {
                     MessageLog messageLog = new MessageLog
