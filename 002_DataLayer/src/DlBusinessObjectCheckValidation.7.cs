@@ -78,7 +78,7 @@ namespace DataLayer
 										{ "0", (actionDef.ActionDef != null ? actionDef.ActionDef.Name : string.Empty) }
 									}
 								};
-								CheckExpression(tableMetaDataRelated, em, queriesMessageLog, null, _converterContext ?? context);
+								returnValue.AddRange(CheckExpression(tableMetaDataRelated, em, queriesMessageLog, null, _converterContext ?? context));
 							}
 						}
 					}
@@ -113,7 +113,7 @@ namespace DataLayer
 					if (!string.IsNullOrEmpty(message1))
 					{
 						MessageLog message = MessageLog.Clone();
-						message.ReplacementValues = new MessageParameters { { "0", fieldRef }, { "1", "Related table metadata is null" } };
+						message.ReplacementValues = new MessageParameters { { "0", fieldRef }, { "1", message1 } };
 						returnValue.Add(message);
 					}
 				}
@@ -273,7 +273,7 @@ namespace DataLayer
 				tableMetaData = neededTableMetaData;
 				if (relatedTableField.StartsWith("[", StringComparison.OrdinalIgnoreCase))
 				{
-					return CheckTableFieldExists(tableMetaData, relatedTableField, checkCardinality, context, isForeignKey);
+					return CheckTableFieldExists(tableMetaData, relatedTableField, checkCardinality, context, isForeignKey, tableMetaDataOther);
 				}
 				else
 				{
