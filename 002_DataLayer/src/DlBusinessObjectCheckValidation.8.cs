@@ -85,7 +85,7 @@ namespace DataLayer
                                                   relName;
                                     if (!rels.ContainsKey(rKey) &&
                                         !tableMetaData.Relationships.ContainsKey(rKey) &&
-                                        parentMetadata.Any(w => !w.Value.Relationships.ContainsKey(rKey)))
+                                        !parentMetadata.Any(w => w.Value.Relationships.ContainsKey(rKey)))
                                     {
                                         rels.Add(rKey, rel.Value);
                                     }
