@@ -338,7 +338,7 @@ namespace DataLayer
 
                             if (gridError.Length > 0)
                             {
-                                return messages;
+                                continue;
                             }
 
                             string gridName = controlDico["GridName"].ToString();
@@ -349,7 +349,7 @@ namespace DataLayer
                             {
                                 gridError = string.Format("List \"{0}\" was not found.", (object)gridName);
                                 messages.AddRange(DisplayErrorsList(jsonDico, controlDico, gridError, "GridName"));
-                                return messages;
+                                continue;
                             }
 
                             var relatedTable = Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.ITableMetaData>(grid.TableRef, context);
@@ -357,7 +357,7 @@ namespace DataLayer
                             {
                                 gridError = string.Format("Related object \"{0}\" was not found.", (object)grid.TableRef);
                                 messages.AddRange(DisplayErrorsList(jsonDico, controlDico, gridError, ""));
-                                return messages;
+                                continue;
                             }
                             TableMetaData parentTable = Meta.Readonly.Get<TableMetaData>(jsonDico["TableRef"].ToString(), context);
 
@@ -365,7 +365,7 @@ namespace DataLayer
                             {
                                 gridError = $"Unable to find parent table \"{jsonDico["TableRef"]}\" metadata.";
                                 messages.AddRange(DisplayErrorsList(jsonDico, controlDico, gridError, "TableRef"));
-                                return messages;
+                                continue;
                             }
 
                             string tag = controlDico["GridRelationshipTag"].ToString();
@@ -402,7 +402,7 @@ namespace DataLayer
                         { "form", form["Name"].ToString() },
                         { "control", controlDictionary["Name"] },
                         { "grid", controlDictionary.ContainsKey("GridName") ? controlDictionary["GridName"] : null },
-                        { "relation", controlDictionary["GridRelation"] },
+                        { "relation", controlDictionary.ContainsKey("GridRelation") ? controlDictionary["GridRelation"] : null },
                         { "message", gridError }
                     }
                 }
