@@ -183,7 +183,7 @@ namespace DataLayer
                         {
                             string parentTableRef = table.GetBaseTableRefs().FirstOrDefault();
                             var parent = validatorParams.TableMetaDatas.FirstOrDefault(w => w.TableRef == parentTableRef);
-                            if (table.TypeSelectorFieldRef != parent.TypeSelectorFieldRef)
+                            if (parent != null && table.TypeSelectorFieldRef != parent.TypeSelectorFieldRef)
                             {
                                 errors.Add(new MessageLog()
                                 {
@@ -328,7 +328,7 @@ namespace DataLayer
                             auditSchema = cache[auditTableName];
                         }
                     }
-                    if (!auditTable.Fields.ContainsKey(auditField.FieldName) || !auditTable.Fields.ContainsKey(AuditHistoryTableMetadata.GetChangeFieldName(auditField.FieldName)) || !auditTable.Fields.ContainsKey(AuditHistoryTableMetadata.GetOldFieldName(auditField.FieldName))
+                    if (auditTable == null || !auditTable.Fields.ContainsKey(auditField.FieldName) || !auditTable.Fields.ContainsKey(AuditHistoryTableMetadata.GetChangeFieldName(auditField.FieldName)) || !auditTable.Fields.ContainsKey(AuditHistoryTableMetadata.GetOldFieldName(auditField.FieldName))
                         || !auditSchema.columns.ContainsKey(auditField.FieldName) || !auditSchema.columns.ContainsKey(AuditHistoryTableMetadata.GetChangeFieldName(auditField.FieldName)) || !auditSchema.columns.ContainsKey(AuditHistoryTableMetadata.GetOldFieldName(auditField.FieldName)))
                     {
                         messages.Add(new MessageLog()
