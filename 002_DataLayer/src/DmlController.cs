@@ -156,7 +156,7 @@ namespace DataLayer
                     var count = query.Count();
                     if (count == 0)
                     {
-                        return RowExistEnum.NotExist;
+                        continue;
                     }
 
                     if (count > DataCachLimit)
