@@ -127,7 +127,7 @@ namespace DataLayer.Email
                 var msGraphAttachment = new FileAttachment
                 {
                     Name = attachment.Name,
-                    ContentType = attachment.ContentType.Name,
+                    ContentType = attachment.ContentType.MediaType,
                     ContentBytes = GetBytesFromStream(attachment.ContentStream),
                     ContentId = attachment.ContentId,
                     IsInline = attachment.ContentDisposition.Inline
