@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace DataLayer
 {
@@ -18,12 +19,14 @@ namespace DataLayer
 
         public bool ExceedsMaxIterations(string tableKey, string fieldName)
         {
-            EvalState result = _evals.AddOrUpdate(new KeyValuePair<string, string>(tableKey, fieldName), new EvalState(), (k, e) =>
+            var key = new KeyValuePair<string, string>(tableKey, fieldName);
+            EvalState result = new EvalState();
+            if (_evals.TryAdd(key, result))
             {
-                e.Iterations++;
-                return e;
-            });
-            return MAXITERATIONS < result.Iterations;
+                return MAXITERATIONS < result.Iterations;
+            }
+            result = _evals[key];
+            return MAXITERATIONS < Interlocked.Increment(ref result.Iterations);
         }
 
         public bool EQ(string tableKey, string fieldName, object value)
