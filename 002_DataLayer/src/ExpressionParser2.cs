@@ -1288,7 +1288,7 @@ namespace DataLayer
                                             t = ExpressionLexer.Next(reader, ref c, status);
                                         }
 
-                                        if (t.Kind == ExpressionLexer.TokenKind.Arrow)
+                                        if (t.Kind != ExpressionLexer.TokenKind.Arrow)
                                         {
                                             status.AddParseError(S._S("An arrow <i>-></i> is expected at the end of a relationship v2 reference instead of <i>{0}</i>.", t.Image));
                                         }
