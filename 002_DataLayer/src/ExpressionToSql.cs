@@ -336,6 +336,7 @@ namespace DataLayer
                             test = Expression.Equal(caseValue, patternOrVal2);
                         }
 
+                        CoerceTypes(ref whenAction, ref result, true);
                         result = Expression.Condition(test, whenAction, result);
                     }
                 }
