@@ -36,7 +36,7 @@ namespace DataLayer.Expressions
                         {
                             isFindtheNode = true;
                             dynamic child = item.Value;
-                            if ((child as IDictionary<string, Object> ?? new Dictionary<string, object>()).Count == 0)
+                            if (child is List<object>)
                             {
                                 if (((List<object>)child).Count > position)
                                 {
@@ -55,7 +55,7 @@ namespace DataLayer.Expressions
                                 {
                                     if (fieldName.Trim() == jitem.Key.Trim())
                                     {
-                                        result = jitem.Value.ToString();
+                                        result = Convert.ToString(jitem.Value);
                                         result = double.TryParse(result, out number) ? result : JsonConvert.SerializeObject(child);
                                         break;
                                     }
@@ -92,7 +92,11 @@ namespace DataLayer.Expressions
                 {
                     isFindtheNode = true;
                     dynamic child = item.Value;
-                    if (((List<object>)child).Count > 0)
+                    if (child is IDictionary<string, Object>)
+                    {
+                        result = child;
+                    }
+                    else if (child is List<object> && ((List<object>)child).Count > 0)
                     {
                         result = ((List<object>)child)[0];
                         return result;
