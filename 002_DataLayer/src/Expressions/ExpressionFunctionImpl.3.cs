@@ -255,7 +255,10 @@ namespace DataLayer.Expressions
                                 isSubelementPresent = true;
                                 result = subNodeList[0].InnerText;
                             }
-                            isSubelementPresent = false;
+                            else
+                            {
+                                isSubelementPresent = false;
+                            }
 
                         }
                         else
