@@ -309,8 +309,9 @@ namespace DataLayer.Expressions
             else if (childComputation.ToUpper() == "MIN"
                 || childComputation.ToUpper() == "MAX")
             {
-                value = valuesInLocalDB
-                        .Aggregate((a, b) => { return combine(a, b, ecLocal); });
+                value = valuesInLocalDB.Any()
+                        ? valuesInLocalDB.Aggregate((a, b) => { return combine(a, b, ecLocal); })
+                        : value;
             }
             else
             {
@@ -351,11 +352,14 @@ namespace DataLayer.Expressions
                 else if (childComputation.ToUpper() == "MIN"
                  || childComputation.ToUpper() == "MAX")
                 {
-                    var childRecordFoldValue = valuesInTransactions
-                                           .Aggregate((a, b) => { return combine(a, b, ecLocal); });
-                    // Combine the values from the local client database values and
-                    // changes stored in a transaction.
-                    value = combine(value, childRecordFoldValue, ecLocal);
+                    if (valuesInTransactions.Any())
+                    {
+                        var childRecordFoldValue = valuesInTransactions
+                                               .Aggregate((a, b) => { return combine(a, b, ecLocal); });
+                        // Combine the values from the local client database values and
+                        // changes stored in a transaction.
+                        value = count > 0 ? combine(value, childRecordFoldValue, ecLocal) : childRecordFoldValue;
+                    }
                 }
                 else
                 {
@@ -464,7 +468,7 @@ namespace DataLayer.Expressions
 
             // Trim space from left
             int trimmedLength = 0;
-            for (int i = 0; i < textAfterDelimeter.Length; i = i + 2)
+            for (int i = 0; i < textAfterDelimeter.Length; i = i + 1)
             {
                 if (textAfterDelimeter[i] != ' ')
                 {
