@@ -50,7 +50,7 @@ namespace DataLayer.Expressions
          }
 
          // Adjust requested length to be within the string
-         var boundedLength = Math.Min(inputText.Length - boundedStartPosition, length.Value);
+         var boundedLength = Math.Max(0, Math.Min(inputText.Length - boundedStartPosition, length.Value));
 
          return inputText.Substring(boundedStartPosition, boundedLength);
       }
