@@ -149,12 +149,6 @@ namespace DataLayer.Expressions
 
             var resolvers = GetRecordResolvers(q, parentRecId, ctId, ct, relatedTableFieldRef, ec.RecordResolver);
 
-            if (!String.IsNullOrEmpty(orderField))
-            {
-                resolvers = isOrderAscending ? resolvers.OrderBy(c => c.GetValue(null)).ToList() :
-                                                resolvers.OrderByDescending(c => c.GetValue(null)).ToList();
-            }
-
             foreach (var res in resolvers.Select(resolver => resolver.GetValue(null)).Where(res => res != null))
             {
                 lastResult = res.ToString();
