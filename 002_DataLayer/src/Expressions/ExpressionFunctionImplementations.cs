@@ -568,7 +568,7 @@ namespace DataLayer.Expressions
     }
     private static string FloatToString(object numeric, int precision = 2)
     {
-      return Convert.ToDouble(numeric).ToString("N" + precision.ToString());
+      return Convert.ToDouble(numeric).ToString("F" + precision.ToString());
     }
 
     private static string DecimalToString(object numeric, int precision)
@@ -649,7 +649,7 @@ namespace DataLayer.Expressions
     private static DateTime GetEndOfThisYear(ISessionContext context)
     {
       DateTime newStartTime = DateTimeConversions.ToLocal(DateTime.UtcNow, context);
-      return new DateTime(newStartTime.Year, 12, 31, 23, 59, 59, DateTimeKind.Utc);
+      return DateTimeConversions.ToUtc(new DateTime(newStartTime.Year, 12, 31, 23, 59, 59, DateTimeKind.Local), context);
     }
 
     private static DateTime GetStartOfPreviousMonth(ISessionContext context)
@@ -660,14 +660,14 @@ namespace DataLayer.Expressions
     private static DateTime GetStartOfThisMonth(ISessionContext context)
     {
       DateTime localTime = DateTimeConversions.ToLocal(DateTime.UtcNow, context);
-      localTime = new DateTime(localTime.Year, localTime.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+      localTime = new DateTime(localTime.Year, localTime.Month, 1, 0, 0, 0, DateTimeKind.Local);
       return DateTimeConversions.ToUtc(localTime, context);
     }
 
     private static DateTime GetEndOfThisMonth(ISessionContext context)
     {
       DateTime localTime = DateTimeConversions.ToLocal(DateTime.UtcNow, context);
-      localTime = localTime.Month == 12 ? new DateTime(localTime.Year + 1, 1, 1, 0, 0, 0, DateTimeKind.Utc) : new DateTime(localTime.Year, localTime.Month + 1, 1, 0, 0, 0, DateTimeKind.Utc);
+      localTime = localTime.Month == 12 ? new DateTime(localTime.Year + 1, 1, 1, 0, 0, 0, DateTimeKind.Local) : new DateTime(localTime.Year, localTime.Month + 1, 1, 0, 0, 0, DateTimeKind.Local);
 
       DateTime newStartTime = DateTimeConversions.ToUtc(localTime, context);
       return newStartTime.AddTicks(-1);
@@ -676,7 +676,7 @@ namespace DataLayer.Expressions
     private static DateTime GetStartOfNextYear(ISessionContext context)
     {
       DateTime localTime = DateTimeConversions.ToLocal(DateTime.UtcNow, context);
-      return new DateTime(localTime.AddYears(1).Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+      return DateTimeConversions.ToUtc(new DateTime(localTime.AddYears(1).Year, 1, 1, 0, 0, 0, DateTimeKind.Local), context);
     }
 
     private static DateTime GetLastDays(ISessionContext context, int days)
