@@ -421,9 +421,8 @@ namespace DataLayer.Expressions
 						val = long.Parse(num.Substring(startIndex), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
 						if (negate) {
 							if (val == long.MinValue) {
-								status.AddParseError(reader,
-								  S._S("The hexidecimal integer constant <code>{0}</code> is too large for a 64-bit integer.", num));
-								val = long.MaxValue;
+								// a magnitude of 2^63 negated is the smallest 64-bit integer
+								val = long.MinValue;
 							}
 							else
 								val = -val;
