@@ -84,6 +84,12 @@ namespace DataLayer.Expressions
                         return TransformSubExpressionNode(subExpressionNode, context, transformFunctionNodes);
                     }
 
+                    // Drop every step we are back at or above the depth of.
+                    while (hostPath.Any() && depth <= hostPath.Peek().TreeDepth)
+                    {
+                        hostPath.Pop();
+                    }
+
                     var currentStep = GetCurrentStep(hostPath);
                     HostObjectStep? pendingStep = null;
 
