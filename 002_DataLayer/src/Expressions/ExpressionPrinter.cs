@@ -1074,7 +1074,7 @@ namespace DataLayer.Expressions
                 {
                     if (t == typeof(long))
                         return "0#" + ((long)v).ToString("x");
-                    return "0#" + ((int)v).ToString("x");
+                    return "0#" + Convert.ToInt32(v).ToString("x");
                 }
                 return v.ToString();
             }
