@@ -56,7 +56,7 @@ namespace DataLayer.Expressions
             if (second_length - first_length > max)
                 return max + 1;
 
-            if (first_length > _currentRow.Length)
+            if (first_length >= _currentRow.Length)
             {
                 // maximum string length changed - allocate new buffers for OSA 
                 // distance calculation:
@@ -268,7 +268,7 @@ namespace DataLayer.Expressions
 
         public static string ChoicesOrDoYouMean<T>(T value, IEnumerable<T> possibilities, ExpressionStatus.Status status)
         {
-            return DoYouMean<T, T>(value, possibilities, status, v => v, t => t?.ToString(), v => v?.ToString());
+            return ChoicesOrDoYouMean<T, T>(value, possibilities, status, v => v, t => t?.ToString(), v => v?.ToString());
         }
         public static string ChoicesOrDoYouMean<T, V>(T value, IEnumerable<V> possibilities, ExpressionStatus.Status status, Func<V, T> Value, Func<T, string> Image, Func<V, string> Choice)
         {
