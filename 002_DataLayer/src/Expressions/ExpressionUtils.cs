@@ -475,7 +475,7 @@ namespace DataLayer.Expressions
                     skipChar = false;
                     continue;
                 }
-                if (ch == '"' || ch == '\'' || ch == '‘' || ch == '“')
+                if (ch == '"' || ch == '\'' || ch == '‘' || ch == '“' || (inSentenceEndChar != '\0' && (ch == '’' || ch == '”')))
                 {
                     if (exprStart >= 0)
                     {
