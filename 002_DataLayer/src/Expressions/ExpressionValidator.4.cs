@@ -72,9 +72,9 @@ namespace DataLayer.Expressions
 					var tmpBool = false;
 					if (literalValueType == typeof(string) || literalValueType.IsEnum)
 					{
-						if (!ExpressionUtils.TryParseBoolean(((string)lNode.Value).ToLower(), out tmpBool))
+						if (!ExpressionUtils.TryParseBoolean(lNode.Value.ToString().ToLower(), out tmpBool))
 						{
-							if (status.doTransformations && String.IsNullOrEmpty((string)lNode.Value))
+							if (status.doTransformations && String.IsNullOrEmpty(lNode.Value.ToString()))
 							{
 								status.AddSimplificationMessage(node, S._S("The empty string is used where a Boolean value is required.  It has been replaced with <b>false</b>."));
 							}
@@ -138,8 +138,8 @@ namespace DataLayer.Expressions
 						hasErrors = true;
 					}
 
-					result = new TypedValue { Type = TypeDescriptor.Boolean, IsCTE = isCTE, Value = tmpBool ^ not };
-					if (status.doTransformations && result.IsCTE && lNode.Value != result.Value)
+					result = new TypedValue { Type = TypeDescriptor.Boolean, IsCTE = isCTE, HasErrors = hasErrors, Value = tmpBool ^ not };
+					if (status.doTransformations && result.IsCTE && !object.Equals(lNode.Value, result.Value))
 					{
 						lNode.Value = result.Value;
 						status.transformationsApplied = true;
@@ -158,9 +158,9 @@ namespace DataLayer.Expressions
 						bool isValidNumber = true;
 						long tmpLng;
 						double tmpDouble;
-						if (!Int64.TryParse(((string)lNode.Value).ToLower(), out tmpLng))
+						if (!Int64.TryParse(lNode.Value.ToString().ToLower(), out tmpLng))
 						{
-							if (!Double.TryParse((string)lNode.Value, out tmpDouble))
+							if (!Double.TryParse(lNode.Value.ToString(), out tmpDouble))
 							{
 								isValidNumber = false;
 								isCTE = false;
@@ -187,13 +187,13 @@ namespace DataLayer.Expressions
 						}
 						else
 						{
-							if (status.doTransformations && (string)lNode.Value == "")
+							if (status.doTransformations && lNode.Value.ToString() == "")
 							{
 								status.AddSimplificationMessage(S._S("An empty text value is used where a Number value is required.  It has been replaced with <code>0</code>."));
 								lNode.Value = 0;
 								status.transformationsApplied = true;
 							}
-							else if ((string)lNode.Value == "")
+							else if (lNode.Value.ToString() == "")
 							{
 								status.AddWarning(node, S._S("The empty string cannot be converted to a Numeric value.  However, there were a few places in the past where this was allowed.  Please use 0 instead."));
 							}
@@ -201,6 +201,7 @@ namespace DataLayer.Expressions
 							{
 								status.AddError(node, S._S("The text value <code>{0}</code> cannot be converted to a Numeric value.",
 									ExpressionPrinter.DisplayValue(lNode, status)));
+								hasErrors = true;
 							}
 						}
 					}
@@ -261,10 +262,10 @@ namespace DataLayer.Expressions
 					dynamic tmpCur = null;
 					if (literalValueType == typeof(string) || literalValueType.IsEnum)
 					{
-						if (!Currency.TryParse(((string)lNode.Value).ToLower(), out computedCurrency))
+						if (!Currency.TryParse(lNode.Value.ToString().ToLower(), out computedCurrency))
 						{
 							decimal tmpDec;
-							if (!Decimal.TryParse((string)lNode.Value, out tmpDec))
+							if (!Decimal.TryParse(lNode.Value.ToString(), out tmpDec))
 							{
 								status.AddWarning(node, S._S("The text value <code>{0}</code> cannot be converted to a Currency value.", 
 										ExpressionPrinter.DisplayValue(lNode, status)));
