@@ -277,8 +277,14 @@ namespace DataLayer.Expressions
                         break;
                     case RelationshipKind.LinkId:
                         ITableMetaData relContextMetatableMd = relatedContextResult.Type.TableMetaData;
-                        IFieldMetaData relContextLinkField = ExpressionParser2.GetObjectField(relatedContextResult.Type.TableMetaData, null, rdnode.Field, status.context);
-                        if (relContextLinkField == null)
+                        IFieldMetaData relContextLinkField = relContextMetatableMd == null ? null : ExpressionParser2.GetObjectField(relatedContextResult.Type.TableMetaData, null, rdnode.Field, status.context);
+                        if (relContextMetatableMd == null)
+                        {
+                            if (!status.doNotCheckOtherFields)
+                                status.AddError(node, S._S("The related object specifier [<b>link</b>:<code>{0}</code>] cannot be used in this context.", rdnode.Field));
+                            rdnodeResult = TypeDescriptor.Any;
+                        }
+                        else if (relContextLinkField == null)
                         {
                             status.AddError(node, S._S("There is no link field <code>{0}</code> of <code>{1}</code>{2}", rdnode.Field, relContextMetatableMd.TableRef,
                                                         ExpressionSuggestions.DoYouMean(rdnode.Field, relContextMetatableMd.Fields.Where(f => f.Value.IsLinkField()).Select(k => k.Key), status)
