@@ -445,7 +445,7 @@ namespace DataLayer.Expressions
 								{
 								status_cteValues.Add(tv.Value);
 
-								if (claimCtvs != null)
+								if (claimCtvs != null && tv.Value != null)
 									{
 									claimCtvs[tv.Value] = true;
 									}
@@ -546,6 +546,7 @@ namespace DataLayer.Expressions
 					if (tv.ReplacementNode != null)
 						{
 						un.Arg = tv.ReplacementNode;
+						tv.ReplacementNode = null;
 						}
 
 					v = tv;
