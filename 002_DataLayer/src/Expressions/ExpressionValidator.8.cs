@@ -140,7 +140,7 @@ namespace DataLayer.Expressions
                     // a theorem prover so we won't remove statements that can have side affects like <code>x = x</code> by rewriting them to <code>True</code> because x
                     // might not be assigned.
 
-                    if ((left.IsCTE && right.IsCTE && left.Value == right.Value) || binary.Left.ExpressionEquals(binary.Right))
+                    if ((left.IsCTE && right.IsCTE && object.Equals(left.Value, right.Value)) || binary.Left.ExpressionEquals(binary.Right))
                     {
                         bool v = (binary.Op == BinaryOp.EQ);
                         result.ReplacementNode = new LiteralNode() { Kind = NodeKind.CONSTANT, Value = v };
@@ -569,7 +569,7 @@ namespace DataLayer.Expressions
                             break;
                     }
 
-                    if (left.Type != TypeDescriptor.Number)
+                    if (left.Type != TypeDescriptor.Number || right.Type != TypeDescriptor.Number)
                     {
                         status.AddWarning(node, S._S("The operands of the bitwise operator {0} are not numeric expressions.", opInfo.Image));
                     }
