@@ -150,7 +150,7 @@ namespace DataLayer.Expressions
         {
             SetNode sn = (SetNode)node;
 
-            TypeDescriptor setType = requiredType;
+            TypeDescriptor setType = requiredType.ElementType;
 
             for (int i = 0; i < sn.SetValues.Count; i++)
             {
