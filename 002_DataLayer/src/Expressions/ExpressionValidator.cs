@@ -215,6 +215,7 @@ namespace DataLayer.Expressions
                     b = !b;
                     value = b;
                     result.Value = b;
+                    not = false;
                     status.AddSimplificationMessage(node, S._S("A not operator (!) has been eliminated by changing a constant Boolean value from {0}.",
                         b ? "<b>false</b> to <b>true</b>" : "<b>true</b> to <b>false</b>"));
                 }
