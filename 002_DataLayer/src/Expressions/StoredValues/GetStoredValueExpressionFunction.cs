@@ -109,7 +109,7 @@ namespace DataLayer.Expressions.StoredValues
                     }
                     catch
                     {
-                        return false;
+                        return true;
                     }
 
                     return true;    // Default to true if we don't have enough information.
@@ -146,7 +146,7 @@ namespace DataLayer.Expressions.StoredValues
                     
                     if (sv.Type == "Number")
                     {
-                        return int.Parse(sv.Value);
+                        return decimal.Parse(sv.Value);
                     }
                     else if (sv.Type == "Text" || sv.Type == "JSON" || sv.Type == "XML")
                     {
@@ -201,7 +201,7 @@ namespace DataLayer.Expressions.StoredValues
 
                 if (sv.Type == "Number")
                 {
-                    return int.Parse(sv.Value);
+                    return decimal.Parse(sv.Value);
                 }
                 else if (sv.Type == "Text" || sv.Type == "JSON" || sv.Type == "XML")
                 {
