@@ -94,8 +94,8 @@ namespace DataLayer.Expressions.SystemFunctions
                 || exception is System.Security.Cryptography.CryptographicException)
             {
                 // If we can't encrypt or decrypt the data (bad arguments or a failed decryption)
-                // then we will just return the data the same way we got it.
-                return data;
+                // then the failure is passed on to the caller.
+                throw;
             }
         }
     }
