@@ -85,7 +85,7 @@ namespace DataLayer.Expressions.TextFunctions
 				return "";
 			}
 
-			string encodingOption = ExpressionFunctionImpl.GetTextArg(args, 1, Name).ToUpper();
+			string encodingOption = (ExpressionFunctionImpl.GetTextArg(args, 1, Name) ?? "").ToUpper();
 
 			return EncodeOrDecode(text, encodingOption);
 		}
