@@ -60,8 +60,10 @@ namespace DataLayer.Expressions.TextFunctions
                 return null;
             }
 
-            var hashingAlgorithm = GenerateHashingAlgorithm(hashAlgo);
-            return GetHash(hashingAlgorithm, textValue, isBase64Result) ?? textValue;
+            using (var hashingAlgorithm = GenerateHashingAlgorithm(hashAlgo))
+            {
+                return GetHash(hashingAlgorithm, textValue, isBase64Result);
+            }
         }
 
         private static HashAlgorithm GenerateHashingAlgorithm(string hashAlgo)
@@ -90,7 +92,7 @@ namespace DataLayer.Expressions.TextFunctions
             }
             catch
             {
-                return textValue;
+                return null;
             }
 
             if (isBase64Result)
