@@ -58,8 +58,10 @@ namespace DataLayer.Expressions.TextFunctions
                 return null;
             }
 
-            var hashingAlgorithm = GenerateHashingAlgorithm(hashAlgo);
-            return GetHash(hashingAlgorithm, textValue) ?? textValue;
+            using (var hashingAlgorithm = GenerateHashingAlgorithm(hashAlgo))
+            {
+                return GetHash(hashingAlgorithm, textValue);
+            }
         }
 
         private static HashAlgorithm GenerateHashingAlgorithm(string hashAlgo)
@@ -89,7 +91,7 @@ namespace DataLayer.Expressions.TextFunctions
             }
             catch
             {
-                return textValue;
+                return null;
             }
 
             return string.Join("", hashValue.Select(b => b.ToString("x2")));
