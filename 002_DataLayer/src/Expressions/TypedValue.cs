@@ -197,6 +197,7 @@ namespace DataLayer.Expressions
         {
             Type = new TypeDescriptor(tv.Type);
             IsCTE = tv.IsCTE;
+            HasErrors = tv.HasErrors;
             Value = tv.Value;
             ReplacementNode = tv.ReplacementNode;
         }
