@@ -72,9 +72,12 @@ namespace DataLayer.Expressions.Variables
                         IVariablesParameterValue variable;
                         try
                         {
-                            var connection = Connection ?? new Connection(status.context);
-                            var repository = Repository ?? new VariablesExpressionRepository(connection, VariablesCache.Instance);
-                            variable = repository.GetVariableByName(null, (string)arg.Value);
+                            using (var ownedConnection = Connection == null ? new Connection(status.context) : null)
+                            {
+                                var connection = Connection ?? ownedConnection;
+                                var repository = Repository ?? new VariablesExpressionRepository(connection, VariablesCache.Instance);
+                                variable = repository.GetVariableByName(null, (string)arg.Value);
+                            }
                         }
                         catch (Exception)
                         {
@@ -136,8 +139,9 @@ namespace DataLayer.Expressions.Variables
                 }
 
                 IVariablesParameterValue variable = null;
-                using (var connection = Connection ?? new Connection(sessionContext))
+                using (var ownedConnection = Connection == null ? new Connection(sessionContext) : null)
                 {
+                    var connection = Connection ?? ownedConnection;
                     var repository = Repository ?? new VariablesExpressionRepository(connection, VariablesCache.Instance);
                     variable = repository.GetVariableByName(null, nameOfVariable);
                     if (variable == null)
@@ -148,11 +152,15 @@ namespace DataLayer.Expressions.Variables
                     var defaultValue = ExpressionEvalContext.GetValueOrPrompt(variable.Expression, null, null, sessionContext,
                         connection);
 
-                    return GetTypedResult(variable, defaultValue.ToString());
+                    return GetTypedResult(variable, defaultValue?.ToString());
                 }
             }
             catch (Exception e)
             {
+                if (e is PromptException)
+                {
+                    throw;
+                }
                 throw new Exception("Expression throws an exception: " + e.Message);
             }
         }
@@ -169,8 +177,9 @@ namespace DataLayer.Expressions.Variables
 
                 var nameOfVariable = GetTextArg(args, 0);
                 IVariablesParameterValue variable = null;
-                using (var connection = Connection ?? new Connection(ec.SessionContext))
+                using (var ownedConnection = Connection == null ? new Connection(ec.SessionContext) : null)
                 {
+                    var connection = Connection ?? ownedConnection;
                     var repository = Repository ?? new VariablesExpressionRepository(connection, VariablesCache.Instance);
                     variable = repository.GetVariableByName(ec.CompositeActionRecId, nameOfVariable);
                 }
@@ -199,8 +208,9 @@ namespace DataLayer.Expressions.Variables
         private object GetTypedEvaluationResult(IVariablesParameterValue variable, ExpressionEvalContext ec)
         {
             string evaluatedExpressionResult;
-            using (var connection = Connection ?? new Connection(ec.SessionContext))
+            using (var ownedConnection = Connection == null ? new Connection(ec.SessionContext) : null)
             {
+                var connection = Connection ?? ownedConnection;
                 var repository = Repository ?? new VariablesExpressionRepository(connection, VariablesCache.Instance);
                 var variableName = string.IsNullOrEmpty(ec.ParentActionExecutionInstanceId)
                     ? variable.Name
