@@ -139,7 +139,7 @@ namespace DataLayer.Extensions
         public static bool IsBase64String(this string value)
         {
             return (value != null) && (value.Length % 4 == 0)
-                             && Regex.IsMatch(value, @"^[a-zA-Z0-9\+/]*={0,3}$", RegexOptions.None);            
+                             && Regex.IsMatch(value, @"^[a-zA-Z0-9\+/]*={0,2}$", RegexOptions.None);            
         }
         /// <summary>
         /// check if is an object is a number
@@ -287,7 +287,7 @@ namespace DataLayer.Extensions
         {
             //check single object or collection of objects
             var jObject = JToken.Parse(json);
-            if (jObject.Type != JTokenType.Array && !jObject.HasValues) return null;
+            if (jObject.Type != JTokenType.Array) return null;
             return JArray.Parse(json).Children().ToList().ConvertAll(x => x.ToString());            
         }
 
