@@ -53,7 +53,7 @@ namespace DataLayer.Features
             }
             else
             {
-                return (parsedConfigItem[0].Trim().ToLower(), parsedConfigItem[1]);
+                return (parsedConfigItem[0].Trim().ToLower(), parsedConfigItem[1].Trim());
             }
 
             return (null, null);
