@@ -72,7 +72,7 @@ namespace DataLayer
                     if (translation.Culture == sourceTranslation.Culture)
                     {
                         foundCulture = true;
-                        if (translation.Value != sourceTranslation.Value)
+                        if (!object.Equals(translation.Value, sourceTranslation.Value))
                         {
                             return -1;
                         }
