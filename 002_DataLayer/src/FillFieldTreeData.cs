@@ -266,7 +266,7 @@ namespace DataLayer
                                     .ToArray();
 
                                 if (nextLevelRelations.Count() > 0)
-                                    FillFieldTree(tableRel.TableRef, tableRel, getRelationshipsFromBase, includeGroupMembers, nextLevelRelations, sessionContext);
+                                    FillFieldTree(tableRel.TableRef, tableRel, relations.First(r => r.Key == firstRelName).Value.Tag, getRelationshipsFromBase, includeGroupMembers, nextLevelRelations, sessionContext);
 
                                 break;
                             }
