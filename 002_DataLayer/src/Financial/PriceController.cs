@@ -25,7 +25,7 @@ namespace DataLayer.Financial
             var merge = regions != null && regions.Count > 1;
             using (var conn = new Connection(context))
             {
-                var priceList = GetPriceListItemsInternal(context, conn, recIds, parentId, Default, currencies, categories, isRecurring, searchString, nHowMany, includeDisabled);
+                var priceList = GetPriceListItemsInternal(context, conn, recIds, parentId, merge ? Default : null, currencies, categories, isRecurring, searchString, nHowMany, includeDisabled);
                 if (!merge)
                 {
                     return priceList;
@@ -43,6 +43,8 @@ namespace DataLayer.Financial
         {
             ObjectQuery q = new ObjectQuery(context) { Connection = conn };
             ObjectTable t = BusinessObject.FillObjectQuery<PriceItemRecord>(q);
+            if (regionName != null)
+                q.AddWhere(r => r.of[t, "Region"] == regionName || r.of[t, "Region"] == null);
 
             recIds = (recIds ?? new List<string>()).Where(p => !string.IsNullOrEmpty(p)).ToList();
             if (recIds.Count > 0)
@@ -105,6 +107,7 @@ namespace DataLayer.Financial
                     {
                         currencies.Add(string.Empty);
                     }
+                    q.AddWhere(r => SQLFunctions.In(r.of[t, "Price_Currency"], currencies));
                 }
             }
 
@@ -272,7 +275,7 @@ namespace DataLayer.Financial
         public static List<PriceListItem> GetTemplateDeliveryItemsByParentId(string parentId, IList<string> regions, IConnection conn, ISessionContext context)
         {
             var merge = regions != null && regions.Count > 1;
-            var priceList = GetTemplateDeliveryItemsByParentIdInternal(parentId, Default, conn, context);
+            var priceList = GetTemplateDeliveryItemsByParentIdInternal(parentId, merge ? Default : null, conn, context);
             if (!merge)
             {
                 return priceList;
@@ -352,6 +355,8 @@ namespace DataLayer.Financial
             var n = q.AddTable("ServiceReqTemplate#");
             var t = BusinessObject.FillRelatedObjectQuery<PriceItemRecord>(q, null, n, "BRADALIN_PriceItem", QueryJoinKind.InnerJoin, null);
             q.AddWhere(r => r.of[n, n.Table.PrimaryKeyFieldRef] == parentId);
+            if (regionName != null)
+                q.AddWhere(r => r.of[t, "Region"] == regionName || r.of[t, "Region"] == null);
             q.AddWhere(r => r.of[t, "IsEnabled"] == true);
             q.AddOrderBy(r => r.of[t, "ItemDisplayName"]);
             return new List<PriceListItem>(q.Select(r => ExtractPriceListItem(r, context)).Where(r => r != null));
