@@ -82,7 +82,9 @@ namespace DataLayer.Financial
                     RecurrenceRecord recurrenceItem =
                         new RecurrenceRecord(transactionItem, _context)
                         {
-                            Parent = new LinkField(MasterRecord.Parent.RecID, MasterRecord.Parent.Category, "RecurrenceSubscription")
+                            Parent = MasterRecord.Parent != null
+                                ? new LinkField(MasterRecord.Parent.RecID, MasterRecord.Parent.Category, "RecurrenceSubscription")
+                                : null
                         };
 
                     recurrenceItem.SetNew(_context);
@@ -149,7 +151,8 @@ namespace DataLayer.Financial
 
         public static Transaction Create(ObjectTransaction objectTransaction, bool reset = true)
         {
-            return new Transaction(objectTransaction).Reset();
+            Transaction transaction = new Transaction(objectTransaction);
+            return reset ? transaction.Reset() : transaction;
         }
     }
 }
