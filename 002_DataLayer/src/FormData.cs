@@ -165,12 +165,12 @@ namespace DataLayer
       } //only one alternative form is available for the child tab
 
       if (0 == formMap.Count)
-        throw new Exception(S._S("GetDependentFormName: no forms for {0} child tab are specified in the layout definition}", childTableRef));
+        throw new Exception(S._S("GetDependentFormName: no forms for {0} child tab are specified in the layout definition", childTableRef));
 
       //determine the form based on the type selector field, pass the proper form name into the constructor
       ITableMetaData childTable = Meta.Readonly.Get<ITableMetaData>(childTableRef, sessionContext, null);
       if (string.IsNullOrEmpty(childTable.TypeSelectorFieldRef))
-        throw new Exception(S._S("GetDependentFormName: type selector field is empty in {0} business object - impossible to select appropriate form"));
+        throw new Exception(S._S("GetDependentFormName: type selector field is empty in {0} business object - impossible to select appropriate form", childTable.DesignerName));
 
       ObjectQuery q = new ObjectQuery(sessionContext);
       string groupTableRef = childTable.GetGroupTableRef();
