@@ -180,7 +180,7 @@ namespace DataLayer
                                 FieldsNotEditable[editableField] = true;
                             }
 
-                            if (editableField[0] != '[')
+                            if (editableField[0] != '[' && tableMeta.Fields.ContainsKey(editableField))
                             {
                                 FillValidationTableDef(tableMeta, q.FirstTable.Table.DesignerName, editableField, control.Category, context);
                             }
@@ -308,7 +308,7 @@ namespace DataLayer
                             {
                                 IRel2MetaData r;
                                 if (!table.Table.Rel2.TryGetValue(ri.Rel2Name, out r))
-                                    throw new Exception(S._S("FormDef.FormDef: relationship {0} is not found in business object {1}"));
+                                    throw new Exception(S._S("FormDef.FormDef: relationship {0} is not found in business object {1}", ri.Rel2Name, table.Table.TableRef));
                                 if (r.JoinCondition != null)
                                 {
                                     if (!string.IsNullOrEmpty(r.JoinCondition.ForeignKeyField))
