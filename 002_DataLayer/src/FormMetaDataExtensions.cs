@@ -149,7 +149,13 @@ namespace DataLayer
             }
 
             // It's simple expression, so I'm to lazy to create custom XML deserializer (which would be hard). I know it's weird way of doing it.
-            cell.CellStyleExpression = ExpressionPrinter.ExpressionToString(prepare(ParseExpression(cell.CellStyleExpression, tableRef, context)), context);
+            var parsedExpression = ParseExpression(cell.CellStyleExpression, tableRef, context);
+            if(parsedExpression == null)
+            {
+                return cell;
+            }
+
+            cell.CellStyleExpression = ExpressionPrinter.ExpressionToString(prepare(parsedExpression), context);
 
             return cell;
         }
