@@ -164,7 +164,7 @@ namespace DataLayer
 				ParentLink_Category = tableRef,
 				ObjectType = tableMeta.DesignerName,
 				ObjectID = boName,
-				ClientAddress = request == null ? "" : request.Host.Value.ToString(),
+				ClientAddress = request == null ? "" : Convert.ToString(request.HttpContext.Connection.RemoteIpAddress),
 				LoginID = sLogin,
 				Role = sRole,
 				ViewType = subObjectClass.ToString(),
