@@ -181,6 +181,7 @@ namespace DataLayer
                 {
                     sqlSchemaObject = DdlController.EndTracking(connection, false);
                 }
+                throw;
             }
         
             if (hasSchemaExtensions && !flag)
@@ -295,12 +296,14 @@ namespace DataLayer
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 if (hasSchemaExtensions)
                 {
                     sqlSchemaObject = DdlController.EndTracking(connection, false);
                 }
+                if (throwOnError && !(ex is ResourceNotFoundException))
+                    throw;
             }
 
             return null;
