@@ -259,6 +259,7 @@ public static class HOPdatabase
 				upd.Connection = c;
 				upd.AddWhere(r => r.tf["RecId"] == def.Id);
 				upd.SetValue("Name", def.Name);
+				upd.SetValue("nrn_Description", def.Description);
 				upd.SetValue("Definition", JsonReadWrite.JsonObject.ObjectToJson(def));
 				upd.SetValue("LastModDateTime", DateTime.Now);
 				upd.SetValue("LastModBy", context.LoginID());
