@@ -76,7 +76,7 @@ namespace DataLayer
 			}
 			if (Type.GetTypeCode(obj.GetType()) == TypeCode.String) {
 				var culture = Thread.CurrentThread.CurrentCulture;
-				return DateTime.SpecifyKind(DateTime.Parse((string)obj, culture, System.Globalization.DateTimeStyles.AssumeLocal), DateTimeKind.Utc);
+				return DateTime.SpecifyKind(DateTime.Parse((string)obj, culture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal), DateTimeKind.Utc);
 			}
 			throw new NotSupportedException();
 		}
