@@ -81,7 +81,7 @@ public static class HtmlHelper {
 	/// <summary>
 	/// Simple regular expression to detect html wrapping tags.
 	/// </summary>
-	private static readonly Regex HtmlWrappingRegex = new Regex(@"(<html.*?>)|(<body.*?>)|(<head.*?>)|(</body.*?>)|(</head.*?>)|(</html.*?>)",  RegexOptions.IgnoreCase);
+	private static readonly Regex HtmlWrappingRegex = new Regex(@"(<html.*?>)|(<body.*?>)|(<head\b.*?>)|(</body.*?>)|(</head\b.*?>)|(</html.*?>)",  RegexOptions.IgnoreCase);
 
 	/// <summary>
 	/// List of tags which are not permitted in the SPARE CKEditor.
@@ -119,7 +119,7 @@ public static class HtmlHelper {
 	/// </summary>
 	static HtmlHelper() {
 		BlacklistTagsXpath = string.Format("//{0}", string.Join(" | //", BlacklistTags));
-		BlacklistAttributeKeywordsXpath = string.Format("//*[@*[{0}]]", string.Join(" or ", BlacklistAttributeKeywords.Select(k => "contains(.,'" + k + "')")));
+		BlacklistAttributeKeywordsXpath = string.Format("//*[@*[{0}]]", string.Join(" or ", BlacklistAttributeKeywords.Select(k => "contains(translate(.,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'" + k.ToLowerInvariant() + "')")));
 		var defaultBlacklistAttributes = new[] {
 			"onclick", "ondblclick", "onmousedown", "onmousemove", "onmouseout",
 			"onmouseover", "onmouseup", "onkeydown", "onkeypress", "onkeyup",
@@ -411,7 +411,7 @@ public static class HtmlHelper {
 					} catch (Exception) {
 						// SanitizeHtmlIfAny returns the previous value of the attribute,
 						// in the event that the content was not sanitized due to some error
-						return doc;
+						continue;
 					}
 				}
 			}
