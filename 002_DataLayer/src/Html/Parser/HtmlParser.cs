@@ -64,7 +64,7 @@ public sealed class HtmlParser {
 	[SuppressMessage("Microsoft.Usage", "CA2208:InstantiateArgumentExceptionsCorrectly", MessageId = "0")]
 	[SuppressMessage("Microsoft.Naming", "CA1720:IdentifiersShouldNotContainTypeNames", MessageId = "html", Justification = "Self-explanatory")]
 	private IEnumerable<Tag> ParseInternal(string html, bool collectTags = false) {
-		if (html == null) throw new ArgumentNullException(html);
+		if (html == null) throw new ArgumentNullException(nameof(html));
 
 		if (string.IsNullOrEmpty(html)) { return collectTags ? Enumerable.Empty<Tag>() : null; }
 		Reset();
@@ -135,13 +135,14 @@ public sealed class HtmlParser {
 		} else if (currentChar == '/') {
 			if (previousChar != null && previousChar == '<') {
 				currentTag = new Tag { Type = TagType.Closing };
-			} else if (nextChar != null && nextChar == '>') {
+			} else if (nextChar != null && nextChar == '>' && currentTag != null) {
 				currentTag.SelfClosing = true;
 			}
 		} else if (currentChar == '>') {
 			if (currentTag != null && !currentTag.IsEmpty()) {
 				PushCurrentTag(ignoreDepth);
 			}
+			currentTag = null;
 			CurrentElementType = ElementType.Text;
 		} else if ((currentChar >= 'A' && currentChar <= 'Z') || (currentChar >= 'a' && currentChar <= 'z') || (currentChar >= '0' && currentChar <= '9')) {
 			currentTag = currentTag ?? new Tag();
