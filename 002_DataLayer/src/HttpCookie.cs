@@ -19,7 +19,7 @@ namespace DataLayer
         public string Path { get; set; } = "/";
         public DateTime Expires { get; set; } = DateTime.MinValue;
         public string Value { get; set; }
-        public bool HasKeys { get; }
+        public bool HasKeys => Values?.Count > 0;
         public IHeaderDictionary Values { get; set; }
     }
 }
