@@ -62,7 +62,7 @@ namespace DataLayer
                     RelatedTableSpecifier relatedTableSpecification = RelatedTableSpecifier.TryMakeRel2(master, formViewRel2Name, status);
                     if (!status.Ok())
                     {
-                        throw new Exception(S._S("{0} child-tab relationship.V2 '{1}.{2}' was not found in layout {3} of {4}.", formViewDisplayName, childTable.TableRef, formViewRelationshipTag, layoutName, master.TableRef));
+                        throw new Exception(S._S("{0} child-tab relationship.V2 '{1}.{2}' was not found in layout {3} of {4}.", formViewDisplayName, childTable.TableRef, formViewRel2Name, layoutName, master.TableRef));
                     }
                     IRel2MetaData rel2 = master.Rel2[relatedTableSpecification.Rel2Name];
                     if (rel2.ThereCardinality == RelationshipCardinality.Many)
