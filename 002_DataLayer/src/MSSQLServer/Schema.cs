@@ -45,8 +45,9 @@ namespace MSSQLServer
 
         public Schema Clone(Schema baseSchema)
         {
-            var r = new Schema(this.DatabaseName, this.DefaultSchemaName, this.DefaultFulltextCatalogName, (DbObject[])this.Objects.Clone(), (Table[])this.Tables.Clone(), baseSchema ?? this.BaseSchema);
+            var r = new Schema(this.DatabaseName, this.DefaultSchemaName, this.DefaultFulltextCatalogName, (DbObject[])this.Objects.Clone(), this.Tables.Select(t => (Table)t.Clone()).ToArray(), baseSchema ?? this.BaseSchema);
             r.LogId = this.LogId;
+            r._NextObjectId = System.Math.Max(r._NextObjectId, this._NextObjectId);
             r.Dropped = this.Dropped;
             foreach (var item in this.Logs)
             {
@@ -247,8 +248,12 @@ namespace MSSQLServer
             if (table.FulltextSearchIndex != null)
                 throw new SchemaDbException(System.String.Format("Can't create fulltext search index as part of creation for '{0}'.", table.Name));
 
+            var validated = new Table(table.Name, 0, table.SchemaName, table.Type, 0, System.DateTime.UtcNow, new DateTime(0, DateTimeKind.Utc), table.Columns, new Constraint[0], new Index[0], null, null, new List<Row>(), table.IsInDatabase);
             foreach (var item in table.Constraints)
-                ValidateConstraint(table, table.Name, item, table.SchemaName);
+            {
+                ValidateConstraint(validated, table.Name, item, table.SchemaName);
+                validated.Constraints = validated.Constraints.Append(item).ToArray();
+            }
 
             dups = SchemaUtility.GetDuplicateNames(table.Constraints);
             if (dups.Length != 0)
@@ -598,7 +603,7 @@ namespace MSSQLServer
 
 				if (lastLogicalResult)
 				{
-					result.AddRange(ApplyExpressionToList(lastTmpRows, item));
+					result.AddRange(ApplyExpressionToList(lastTmpRows, item).Except(result).ToList());
 				}
 				else
 				{
@@ -648,7 +653,7 @@ namespace MSSQLServer
 				case "notin":
 					return item.FindAll(s => s.Data.TryGetValue(filter.LeftPart, out Object value) && (set == null ? value != null : !set.Contains(value)));
 				case "like":
-					return item.FindAll(s => s.Data.TryGetValue(filter.LeftPart, out Object value) && (set != null ? set.Any(a => a.Contains(value.ToString())) : ((string)filter.RightPart).StartsWith(value.ToString())));
+					return item.FindAll(s => s.Data.TryGetValue(filter.LeftPart, out Object value) && value != null && (set != null ? set.Any(a => a.Contains(value.ToString())) : ((string)filter.RightPart).StartsWith(value.ToString())));
 				default: return new List<Row>();
 			}
 		}
@@ -883,7 +888,7 @@ namespace MSSQLServer
 
         public void DropTrigger(System.String tableName, System.String triggerName, System.String schema = null)
         {
-            var table = ValidateTable(tableName, null);
+            var table = ValidateTable(tableName, schema);
 
             var index = SchemaUtility.IndexOf(table.Triggers, triggerName);
             if (index < 0)
@@ -1047,6 +1052,10 @@ namespace MSSQLServer
 				index.ChangeTrackingState,
 				index.CrawlType,
 				true);
+
+            var tableColumns = ValidateTable(tableName, schema).Columns;
+            if (columns.Count == 0 || columns.Any(c => SchemaUtility.IndexOf(tableColumns, c.Name) < 0 || (!System.String.IsNullOrEmpty(c.TypeColumnName) && SchemaUtility.IndexOf(tableColumns, c.TypeColumnName) < 0)))
+                throw new SchemaDbException(System.String.Format("Fulltext index of table '{0}' has no columns or refers missing columns.", SchemaUtility.GetScopedName(tableName, schema)));
 
             DropFullTextSearchIndex(tableName, schema);
             CreateFullTextSearchIndex(tableName, newFulltextIndex, schema);
