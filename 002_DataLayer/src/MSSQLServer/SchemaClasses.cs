@@ -207,7 +207,7 @@ namespace MSSQLServer
             this.Indexes = (indexes == null) ? new Index[0] : indexes;
             this.FulltextSearchIndex = fulltextIndex;
             this.Triggers = (triggers == null) ? new Trigger[0] : triggers;
-            this.Rows = new List<Row>();
+            this.Rows = (rows == null) ? new List<Row>() : rows;
             this.DeletedRows = new List<Row>();
             this.IsInDatabase = isInDatabase;
 
@@ -224,7 +224,7 @@ namespace MSSQLServer
             this.Indexes = (indexes == null) ? new Index[0] : indexes;
             this.FulltextSearchIndex = fulltextIndex;
             this.Triggers = (triggers == null) ? new Trigger[0] : triggers;
-            this.Rows = new List<Row>();
+            this.Rows = (rows == null) ? new List<Row>() : rows;
             this.DeletedRows = new List<Row>();
             this.IsInDatabase = isInDatabase;
         }
@@ -241,7 +241,7 @@ namespace MSSQLServer
                              this.FulltextSearchIndex == null ? null : this.FulltextSearchIndex.Clone(),
                              (Trigger[])this.Triggers.Clone(),
                              this.Rows.ToList(),
-                             this.IsInDatabase);
+                             this.IsInDatabase) { DeletedRows = this.DeletedRows.ToList() };
         }
         public Table Rename(string newName)
         {
@@ -252,7 +252,7 @@ namespace MSSQLServer
                              this.FulltextSearchIndex != null ? this.FulltextSearchIndex.Clone() : null,
                              (Trigger[])this.Triggers.Clone(),
                              this.Rows.ToList(),
-                             this.IsInDatabase);
+                             this.IsInDatabase) { DeletedRows = this.DeletedRows.ToList() };
         }
         public bool ClusteredIndexExists()
         {
