@@ -141,7 +141,7 @@ namespace MSSQLServer
             {
                 command.CommandType = CommandType.Text;
                 command.CommandText =
-                    "SELECT db_name() AS database_name, schema_name() AS 'schema_name', name AS 'catalog_name' FROM sys.fulltext_catalogs WHERE is_default = 1";
+                    "SELECT db_name() AS database_name, schema_name() AS 'schema_name', (SELECT TOP 1 name FROM sys.fulltext_catalogs WHERE is_default = 1) AS 'catalog_name'";
 
                 DbDataReader reader = command.ExecuteReader(CommandBehavior.SequentialAccess | CommandBehavior.SingleResult);
 
@@ -149,7 +149,7 @@ namespace MSSQLServer
                 {
                     databaseName = reader.GetString(0);
                     schemaName = reader.GetString(1);
-                    fulltextCatalogName = reader.GetString(2);
+                    fulltextCatalogName = reader.IsDBNull(2) ? null : reader.GetString(2);
                 }
                 reader.Close();
             }
@@ -219,13 +219,12 @@ namespace MSSQLServer
                 command.CommandText =
                     @"SELECT TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, IS_NULLABLE, COLLATION_NAME
                                         FROM INFORMATION_SCHEMA.COLUMNS
-                                        ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME";
+                                        ORDER BY TABLE_SCHEMA, TABLE_NAME, ORDINAL_POSITION";
 
                 int i_table_schema = -1, i_table_name = -1, i_column_name = -1, i_data_type = -1, i_length = -1,
                     i_numeric_precision = -1, i_numeric_scale = -1, i_is_nullable = -1, i_collation_name = -1;
                 string curTableName = null, curTableSchema = null;
                 List<Column> tableColumnsList = new List<Column>();
-                List<Row> rowsList = new List<Row>();
 
                 IDataReader reader = command.ExecuteReader(CommandBehavior.SequentialAccess | CommandBehavior.SingleResult);
                 while (reader.Read())
@@ -261,7 +260,7 @@ namespace MSSQLServer
                                                        (from c in indexes where (c.ObjectId == obj.Id) select c).ToArray(),
                                                        (from c in fulltext_indexes where (c.ObjectId == obj.Id) select c).SingleOrDefault(),
                                                        (from c in triggers where (c.ParentId == obj.Id) select c).ToArray(),
-                                                       rowsList, true));
+                                                       new List<Row>(), true));
                             }
                         }
                         curTableName = tableName;
@@ -294,7 +293,7 @@ namespace MSSQLServer
                                                (from c in indexes where (c.ObjectId == obj.Id) select c).ToArray(),
                                                (from c in fulltext_indexes where (c.ObjectId == obj.Id) select c).SingleOrDefault(),
                                                (from c in triggers where (c.ParentId == obj.Id) select c).ToArray(),
-                                               rowsList, true));
+                                               new List<Row>(), true));
                     }
                 }
             }
