@@ -183,7 +183,7 @@ namespace DataLayer.Mapping {
                             v = null;
                     }
                     else {
-                       v = Convert.ChangeType(o_value, f.FieldType);
+                       v = To(o_value, f.FieldType);
                     }
                     f.SetValue(o, v);
                 }
@@ -212,7 +212,8 @@ namespace DataLayer.Mapping {
 
             foreach (MemberInfo p in GetMembers<BOFieldAttribute>(largestSharedType, false))
             {
-                string name = Field.GetFieldName((BOFieldAttribute)p.GetCustomAttributes(typeof(BOFieldAttribute),true)[0], p.Name);
+                BOFieldAttribute fr;
+                string name = GetCorrectedFieldName(p, "RecId", out fr);
 				if (name == "RecId")
 					continue;
                 
