@@ -40,7 +40,7 @@ namespace DataLayer.Mapping
 		public override void AddFields(Dictionary<string, object> res, string defaultName) {
 			string name = GetFieldName (this.GetType(), defaultName);
 			res.Add (name + "_RecID", this.RecID);
-			res.Add (name + "_Category", this.Category.TrimEnd(new char[]{'#'}).Replace('#','.'));
+			res.Add (name + "_Category", this.Category == null ? null : this.Category.TrimEnd(new char[]{'#'}).Replace('#','.'));
 		}
 
 		public static void AddFields(ObjectQuery q, string tableKey, string defaultName) {
