@@ -185,7 +185,7 @@ namespace SaaS.WebUI.Services
             string sessionKey,
             string tenantId)
         {
-           return  GetCategoryTemplates(sessionKey, tenantId, null, "", null);
+           return  GetCategoryTemplates(sessionKey, tenantId, null, "", int.MaxValue);
         }
 
         public OBTATECGetTemplatesResponse GetCategoryTemplates(
@@ -543,7 +543,7 @@ namespace SaaS.WebUI.Services
             var messageValidation = new StringBuilder("");
             foreach (var srtintparam in srtintparams)
             {
-                if ((srtintparam.strName.EndsWith("-recId")) && (srtintparam.strParValue == null))
+                if ((srtintparam.strName.EndsWith("-recId")) && string.IsNullOrEmpty(srtintparam.strParValue))
                 {
                     var param = srtintparams.FirstOrDefault(item => item.strRecId == srtintparam.strRecId);
                     if (param != null && !string.IsNullOrEmpty(param.strParValue))
@@ -684,12 +684,19 @@ namespace SaaS.WebUI.Services
                         50,
                         null,
                         contextResponse.context);
-                    if (queryValidParams.Count == 1)
+                    if (queryValidParams.Count == 0 && !string.IsNullOrEmpty(srtintparam.strParValue))
                     {
-                        srtValidationParam.strParValue = (string)queryValidParams[0][0];
-                        if (srtintparam.strParValue != (string)queryValidParams[0][1])
+                        // a stored value, which the query by display value does not match
+                        queryValidParams = SCValidationListController.QueryValidParameterValues(srtintparam.strRecId, srtintparam.strValidationListRecId, "", null,
+                            null, null, queryConstraints, 50, new List<string> { srtintparam.strParValue }, contextResponse.context);
+                    }
+                    var queryValidParam = queryValidParams.Count == 1 ? queryValidParams[0] : queryValidParams.FirstOrDefault(row => string.Equals((string)row[2], srtintparam.strParValue, StringComparison.OrdinalIgnoreCase));
+                    if (queryValidParam != null)
+                    {
+                        srtValidationParam.strParValue = (string)queryValidParam[0];
+                        if (srtintparam.strParValue != (string)queryValidParam[1])
                         {
-                            srtintparam.strParValue = (string)queryValidParams[0][1];
+                            srtintparam.strParValue = (string)queryValidParam[1];
                         }
                     }
                 }
@@ -1158,7 +1165,7 @@ namespace SaaS.WebUI.Services
                                 List<ValidationListConstraint> queryConstraints = null;
                                 if (depvalItem != null)
                                 {
-                                    if (param.validationConstraints[0].FormFieldName == depvalItem.strParName)
+                                    if (param.validationConstraints != null && param.validationConstraints.Count > 0 && param.validationConstraints[0].FormFieldName == depvalItem.strParName)
                                     {
                                         queryConstraints = new List<ValidationListConstraint>()
                                         {
@@ -2807,6 +2814,7 @@ namespace SaaS.WebUI.Services
                 var orderedFieldsAndOrder = fieldsAndOrder.OrderBy(a => a.fo.Index);
 
                 outFields = orderedFieldsAndOrder.Select(a => a.f).ToList();
+                outFields.AddRange(fields.Where(f => !fieldsOrder.Any(fo => fo.FieldName == f.Name)));
             }
 
             ObjectTransaction.ObjectOp objOp = t.Ops[objectId];
