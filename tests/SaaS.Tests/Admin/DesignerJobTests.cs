@@ -310,6 +310,37 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AnInheritedInitRuleDeletedOnAFormWithoutOverridesIsKeptAsDeletedInTheFormsOverride()
+		{
+			var session = AdminSession.Admin();
+			string vendor = NewObject(session, Unique("Vendor")), form = vendor.TrimEnd('#');
+			// as the signed-in Admin's rule designer calls RuleDesignerService.asmx for a form that has no override yet
+			var context = SystemWebContext.Create("http://localhost/services/RuleDesignerService.asmx/DeleteInitOverrideRule", "", System.IO.TextWriter.Null);
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionUser] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				new RuleDesignerService().DeleteInitOverrideRule(vendor, form, "Name");
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			Assert.Contains(Meta.Get<RuleOverrideMetaData>(Meta.Writable, vendor, form, session).DefaultValues, r => r.FieldName == "Name" && r.IsDeleted);
+		}
+
+		[Fact]
 		public void AFormTheDesignerMadeWithoutPermissionsIsDeletedByTheAdminButAViewOnlyOneIsNot()
 		{
 			var session = AdminSession.Admin();
