@@ -88,6 +88,7 @@ namespace SaaS.WebUI.SocialIT
                         //clip to our region
                         g.SetClip(new Rectangle(0, 0, width, height));
                         g.Transform = t;
+                        t.Dispose();
                         //set the quality settings for the bitmap
                         g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         g.CompositingQuality = CompositingQuality.HighQuality;
