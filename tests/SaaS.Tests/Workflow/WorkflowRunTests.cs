@@ -193,5 +193,41 @@ namespace SaaS.Tests.Workflow
 				AppDomain.CurrentDomain.SetData(".appVPath", null);
 			}
 		}
+
+		[Fact]
+		public void AWorkflowWithAQuickActionAndNoExceptionHandlingIsImported()
+		{
+			// Workflow.asmx ImportWorkflow: the file's quick action is stored anew and the definition names it by its new id
+			// on an object of its own, whose cached definition no other test changes
+			var session = SaaS.Tests.Admin.AdminSession.Admin();
+			string objectName = "Imported" + ODB.NewGuid().Substring(0, 6);
+			Assert.True(SaaS.WebUI.AdminUI.Controllers.BusinessObjectCtrl.CreateBusinessObject(session, SaaS.Tests.Admin.AdminJobTests.NewObjectDefinition(objectName, session, "Name"),
+				new Dictionary<string, string>(), DateTime.UtcNow).Ok);
+			var typeId = BpeController.createWorkflowType("Import test " + ODB.NewGuid(), "Import test", "", objectName, false, _context).strTypeRecId;
+			var xml = "<WorkflowVersionInformation><WorkflowDefinition><Name>Imported</Name><Details>" + System.Security.SecurityElement.Escape(Scenario(Block("quickaction",
+					"<property><name>QuickAction</name><groups><group><param><value>QA-IN-FILE</value><name>QAID</name></param></group></groups></property>")))
+				+ "</Details></WorkflowDefinition><WorkflowType><Name>Imported</Name><ObjectType>" + objectName + "</ObjectType></WorkflowType><QuickActions><QuickAction><Id>QA-IN-FILE</Id>"
+				+ "<ObjectId>" + objectName + "#</ObjectId><Name>Imported action</Name><Definition>{}</Definition><ActionType></ActionType><GroupName>Imported</GroupName></QuickAction></QuickActions></WorkflowVersionInformation>";
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", new System.IO.StringWriter());
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("BPE/Workflow.asmx", "", new System.IO.StringWriter()));
+			try
+			{
+				var id = BpeController.importWorkflowXML(xml, typeId, _context);
+				var details = BpeController.getWorkflowDefinition(id, typeId, _context).strDetails;
+				Assert.DoesNotContain("QA-IN-FILE", details);
+				Assert.Contains("<type>quickaction</type>", details);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
 	}
 }
