@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using DataLayer;
 using MetaDataDefinition;
 using SaaS.WebUI;
@@ -98,6 +99,23 @@ namespace SaaS.Tests.Integrations
 					}
 				}
 			}
+		}
+
+		[Fact]
+		public void APackageRecordWhoseTextHoldsABraceKeepsEachOfItsFields()
+		{
+			// StagingWebServices ApplyCompressedDefinitionsToTarget and GetDifferencesWithCompressedPackage read each record from its compressed JSON array
+			var json = Encoding.UTF8.GetBytes("[{\"Key\":\"Name\",\"Value\":\"Close } when done\"},{\"Key\":\"DisplayName\",\"Value\":\"Done\"},{\"Key\":\"FullDefinition\",\"Value\":\"\"}]");
+			var compressed = new System.IO.MemoryStream();
+			using (var gzip = new System.IO.Compression.GZipStream(compressed, System.IO.Compression.CompressionMode.Compress))
+			{
+				gzip.Write(json, 0, json.Length);
+			}
+
+			var record = new CompressedDataRecord { TableName = "Frs_def_workflow_type", RecordJsonCompressed = compressed.ToArray() }.ToDataRecord();
+
+			Assert.Equal("Close } when done", record.Record["Name"]);
+			Assert.Equal("Done", record.Record["DisplayName"]);
 		}
 
 		[Fact]
