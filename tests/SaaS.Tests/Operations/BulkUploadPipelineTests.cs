@@ -197,5 +197,25 @@ namespace SaaS.Tests.Operations
 				Assert.All(definition["rows"], row => Assert.Contains(((Newtonsoft.Json.Linq.JObject)row).PropertyValues().Select(v => (string)v), v => statuses.Contains(v)));
 			}
 		}
+
+		// Handlers/Thumbnail.ashx fits the picture into the size that the request asks for (ZoomType=FitToMaxSize)
+		[Fact]
+		public void APictureFittedIntoASizeUnderAHundredthOfItsOwnIsStillMade()
+		{
+			byte[] png;
+			using (var bitmap = new System.Drawing.Bitmap(1024, 768))
+			using (var stream = new MemoryStream())
+			{
+				bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+				png = stream.ToArray();
+			}
+			var zoom = new ZoomInfo(SystemWebContext.Create("http://localhost/Handlers/Thumbnail.ashx", "ZoomType=FitToMaxSize&MaxWidth=8&MaxHeight=6", new StringWriter()).Request);
+
+			using (var fitted = System.Drawing.Image.FromStream(new MemoryStream(Zoomer.ApplyZoom(png, zoom))))
+			{
+				Assert.InRange(fitted.Width, 1, 8);
+				Assert.InRange(fitted.Height, 1, 6);
+			}
+		}
 	}
 }
