@@ -41,6 +41,7 @@ namespace SaaS.Tests.Session
 				router.ControllerContext = new ControllerContext(new RequestContext(new HttpContextWrapper(context), new RouteData()), router);
 				var answer = JObject.Parse(((ContentResult)router.Index()).Content);
 				answer["cookies"] = string.Join(",", ((List<HttpCookie>)context.Items["_SEND_COOKIES_"]).ConvertAll(c => c.Name));
+				answer["settings"] = ((List<HttpCookie>)context.Items["_SEND_COOKIES_"]).Find(c => c.Name == SaaS.WebUI.ContextConst.UserSettingsCookie)?.Value;
 				return answer;
 			}
 			finally
@@ -71,6 +72,15 @@ namespace SaaS.Tests.Session
 			Assert.Equal("localhost", (string)signedIn["result"]["AppName"]);
 			Assert.Contains("SidCookie", (string)signedIn["cookies"]);
 			Assert.Equal("Access denied.", (string)denied["message"]);
+		}
+
+		// the sign-in keeps the user's name and role in the user settings cookie it sends (CookieController.UpdateCookie)
+		[Fact]
+		public void SignInSendsTheUserSettingsCookieWithTheUserAndTheRole()
+		{
+			var settings = (string)Call("Authenticate", "Admin", "Admin#1234")["settings"];
+
+			Assert.Equal("UserName=Admin&RoleName=Admin&AppId=localhost", settings);
 		}
 	}
 }
