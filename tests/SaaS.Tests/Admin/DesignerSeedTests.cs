@@ -30,6 +30,56 @@ namespace SaaS.Tests.Admin
 			Assert.Equal(new[] { "EUR", "USD" }, CurrencyController.GetCurrencyList(session).Select(c => c.CurrencyCode).ToArray());
 		}
 
+		// a currency validation list without a sort field orders the tenant's currencies by its display field
+		[Fact]
+		public void ACurrencyListWithoutASortFieldOrdersTheCurrenciesByItsDisplayField()
+		{
+			var session = AdminSession.Admin();
+			string name = "Currencies" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			string recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var connection = new Connection(session))
+			{
+				Newtonsoft.Json.Linq.JObject list;
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("frs_def_validation_lists");
+					query.AddField("definition");
+					query.AddWhere(r => r.tf["name"] == "CurrencyCodeTypeValidation");
+					list = Newtonsoft.Json.Linq.JObject.Parse(query.Select(r => r.tf["definition"].GetString()).Single());
+				}
+				list["Id"] = list["RecId"] = recId;
+				list["Name"] = name;
+				list["Sort"] = "desc";
+				list["SortField"] = new Newtonsoft.Json.Linq.JObject();
+				using (var insert = new Insert("frs_def_validation_lists") { Connection = connection })
+				{
+					insert.SetValue("recid", recId);
+					insert.SetValue("name", name);
+					insert.SetValue("tableref", "CurrencyCode#");
+					insert.SetValue("definition", list.ToString(Newtonsoft.Json.Formatting.None));
+					insert.SetValue("lastmodified", DateTime.UtcNow);
+					insert.Execute();
+				}
+				try
+				{
+					UserOptionController.SaveDefaultOption("$Default$CurrencyPickList", name, connection);
+					CurrencyController.EnsureCurrencyValidationListChange(name, session);
+
+					Assert.Equal(new[] { "USD", "EUR" }, CurrencyController.GetCurrencyList(session).Select(c => c.CurrencyCode).ToArray());
+				}
+				finally
+				{
+					CurrencyController.EnsureCurrencyValidationListChange(name, session);
+					UserOptionController.SaveDefaultOption("$Default$CurrencyPickList", null, connection);
+					using (var delete = new Delete("frs_def_validation_lists") { Connection = connection })
+					{
+						delete.AddWhere(r => r.tf["recid"] == recId);
+						delete.Execute();
+					}
+				}
+			}
+		}
+
 		// M7: stored prompts and stored values are kept in their tables and read back
 		[Fact]
 		public void StoredPromptsAndValuesAreKeptAndReadBack()
