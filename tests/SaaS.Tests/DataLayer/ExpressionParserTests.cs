@@ -78,5 +78,16 @@ namespace SaaS.Tests.DataLayer
 			var value = ExpressionEval.GetNodeValue(checkedTree, new ExpressionEvalContext(null, null, null, null, null, null));
 			Assert.Equal(expected, value is DataValue d ? d.GetValue() : value);
 		}
+
+		[Fact]
+		public void ARelationshipOfTheColonFormEndingInAnArrowParses()
+		{
+			var status = new ExpressionStatus.Status { context = global::SaaS.Tests.Admin.AdminSession.Admin(), tableRef = "Incident#" };
+
+			ExpressionParser2.ParseExpression("$([Incident:->]Subject)", status);
+
+			Assert.DoesNotContain(status.Errors, e => e.Contains("arrow"));
+		}
+
 	}
 }
