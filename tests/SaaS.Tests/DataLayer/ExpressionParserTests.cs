@@ -89,5 +89,13 @@ namespace SaaS.Tests.DataLayer
 			Assert.DoesNotContain(status.Errors, e => e.Contains("arrow"));
 		}
 
+		[Fact]
+		public void ACaseWithoutElseTranslatesToSql()
+		{
+			var session = global::SaaS.Tests.Admin.AdminSession.Admin();
+			var parsed = ExpressionParser2.ParseExpression("$(case 1 when 1 then \"open\")", new ExpressionStatus.Status { context = session });
+
+			Assert.NotNull(ExpressionToSQL.GetSQLExpression<object>(parsed, NullFieldResolver.Instance, null, session));
+		}
 	}
 }
