@@ -210,5 +210,26 @@ namespace SaaS.Tests.Admin
 				Scalar(session, $"DELETE FROM frs_def_workflow_definition WHERE recid = '{scenario}'");
 			}
 		}
+
+		[Fact]
+		public void TheValidatorReportsEveryUnusedPickListNotOnlyTheFirst()
+		{
+			var session = AdminSession.Admin();
+			string name = "ZzUnused" + Guid.NewGuid().ToString("N").Substring(0, 8), recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			// a second list that nothing uses, after the seeded unused CurrencyCodeTypeValidation
+			Scalar(session, $"INSERT INTO bradalin_def_validation_lists (recid, name, tableref, definition) SELECT '{recId}', '{name}', tableref, replace(replace(definition, recid, '{recId}'), name, '{name}') FROM bradalin_def_validation_lists WHERE name = 'CurrencyCodeTypeValidation'");
+			try
+			{
+				using (var connection = new Connection(session))
+				{
+					var logs = new DlBusinessObjectCheckValidation().Validate(new ValidatorParams { TableMetaDatas = Meta.Readonly.GetAll<TableMetaData>(session, connection), Cultures = new List<string> { "en" } }, session, connection);
+					Assert.Contains(logs, l => l.ExceptionMessageEnum == MessageEnum.UnusedPickList && l.TableIdValue == name);
+				}
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM bradalin_def_validation_lists WHERE recid = '{recId}'");
+			}
+		}
 	}
 }
