@@ -76,7 +76,7 @@ namespace DataLayer.Expressions.TextFunctions
             var result = CreateHash(GetBytes(textValue), keyBytes, hashAlgo);
             if (result == null)
             {
-                return textValue;
+                return null;
             }
 
             return returnBase64
