@@ -107,7 +107,7 @@ namespace SaaS.WebUI.Handlers.Sso
         public static bool IsBase64String(string s)
         {
             s = s.Trim();
-            return (s.Length % 4 == 0) && Regex.IsMatch(s, @"^[a-zA-Z0-9\+/]*={0,3}$", RegexOptions.None);
+            return (s.Length % 4 == 0) && Regex.IsMatch(s, @"^[a-zA-Z0-9\+/]*={0,2}$", RegexOptions.None);
         }
 
         public bool IsReusable
