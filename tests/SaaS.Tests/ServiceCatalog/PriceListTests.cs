@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using SaaS.Tests.DataLayer;
 using Xunit;
@@ -21,6 +22,15 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Equal(1200m, enabled[0].Price.Value);
 			Assert.Equal(new[] { "Office suite licence" }, recurring.Select(p => p.strDisplayName));
 			Assert.Equal(new[] { "Laptop 14 inch", "Old desk phone" }, hardware.Select(p => p.strDisplayName));
+		}
+
+		[Fact]
+		public void OnlyTheItemsOfTheGivenCurrencyAreListed()
+		{
+			var session = new SeedSession("Admin", "Admin");
+
+			Assert.Equal(2, PriceController.GetPriceListItems(session, null, new List<string> { "USD" }, null, null, "", 10, false, true).Count);
+			Assert.Empty(PriceController.GetPriceListItems(session, null, new List<string> { "EUR" }, null, null, "", 10, false, true));
 		}
 	}
 }
