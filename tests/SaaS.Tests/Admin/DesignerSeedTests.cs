@@ -96,5 +96,20 @@ namespace SaaS.Tests.Admin
 			Assert.Equal("+49 30 1234", values.GetStoredValueByName(name).Value);
 			Assert.Contains(prompts.GetAllStoredPrompts(), p => p.PromptName == name);
 		}
+
+		// M7: an expression reads a stored Number that has decimals
+		[Fact]
+		public void AnExpressionReadsAStoredNumberWithDecimals()
+		{
+			var session = AdminSession.Admin();
+			string name = "Rate" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			new global::DataLayer.StoredValues.StoredValuesRepository(session).InsertStoredValue(
+				new global::DataLayer.StoredValues.Requests.CreateStoredValueRequest { Name = name, Value = "2.5", Type = "Number" });
+			var parsed = ExpressionParser2.ParseExpression("$(GetStoredValue(\"" + name + "\") * 2)", new ExpressionStatus.Status());
+
+			var value = ExpressionEval.GetNodeValue(parsed.Tree, new ExpressionEvalContext(null, null, null, null, session, null));
+
+			Assert.Equal(5m, Convert.ToDecimal(value is DataValue d ? d.GetValue() : value));
+		}
 	}
 }
