@@ -17,6 +17,15 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void BlanksAroundTheEqualsSignAreNotPartOfTheValue()
+		{
+			var config = FeatureConfiguration.FromConnectionString("provider = Redis; prefix = heat.");
+
+			Assert.Equal("Redis", config.ProviderName);
+			Assert.Equal("heat.", config.FeaturePrefix);
+		}
+
+		[Fact]
 		public void EmptyConnectionKeepsTheCentralConfigProvider()
 		{
 			var config = FeatureConfiguration.FromConnectionString("  ");
