@@ -63,6 +63,14 @@ namespace SaaS.Tests.DataLayer
 			Assert.Equal(expected, System.Convert.ToString(value is DataValue d ? d.GetValue() : value));
 		}
 
+		[Fact]
+		public void AnExpressionInTextEndsAfterATypographicallyQuotedSentence()
+		{
+			var found = ExpressionUtils.ExtractExpressions("Say $(\u201CHello\u201D + \u2018 world\u2019) now");
+
+			Assert.Equal(new[] { "$(\u201CHello\u201D + \u2018 world\u2019)" }, found);
+		}
+
 		[Theory]
 		[InlineData("$(\"Active\" in (\"Logged\", \"Active\"))", true)]
 		[InlineData("$(\"Closed\" in (\"Logged\", \"Active\"))", false)]
