@@ -31,6 +31,14 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void AnEmptyClosingTagLeavesTheNextTagOpening()
+		{
+			var tags = new HtmlParser(10).Parse("<!/></><div>x</div>").ToList();
+
+			Assert.Equal(new[] { "div:Opening", "div:Closing" }, tags.Select(t => t.Name + ":" + t.Type));
+		}
+
+		[Fact]
 		public void SanitizeDropsScriptsAndEmptiesEventHandlersButKeepsMarkup()
 		{
 			var clean = HtmlHelper.Sanitize("<p onclick=\"steal()\">Hello <b>you</b></p><script>alert(1)</script>");
@@ -38,6 +46,12 @@ namespace SaaS.Tests.DataLayer
 			Assert.DoesNotContain("script", clean);
 			Assert.DoesNotContain("steal", clean);
 			Assert.Contains("<p onclick=\"\">Hello <b>you</b></p>", clean);
+		}
+
+		[Fact]
+		public void UnwrapHtmlKeepsHeaderTags()
+		{
+			Assert.Equal("<header>Title</header><p>x</p>", HtmlHelper.UnwrapHtml("<html><head></head><body><header>Title</header><p>x</p></body></html>"));
 		}
 
 		[Fact]
