@@ -200,7 +200,10 @@ namespace SaaS.WebUI.WorkflowMetadataServices
         private WorkflowDefinitionValues ReadDefinitionValues(XElement workflow)
         {
             short defVersionValue = 1;
-            short.TryParse(GetElement(workflow, "DefVersion").Value, out defVersionValue);
+            if (!short.TryParse(GetElement(workflow, "DefVersion").Value, out defVersionValue))
+            {
+                defVersionValue = 1;
+            }
             return new WorkflowDefinitionValues
             {
                 DisplayName = GetElement(workflow, "DisplayName").Value,
