@@ -183,6 +183,7 @@ namespace DataLayer
                             {   
                                 break;
                             }
+                            DataReader?.Close();
                         }
                     }
                 }
