@@ -1499,7 +1499,10 @@ namespace SaaS.WebUI.Services
       public void setOnChangeonChangeDSMDataId(String id)
       {
          base.SessionAssert();
-         BradalinDefDSMSoftware.onChangeDSMDataId[SessionContext.SessionId()] = id; 
+         lock (BradalinDefDSMSoftware.onChangeLock)
+         {
+            BradalinDefDSMSoftware.onChangeDSMDataId[SessionContext.SessionId()] = id; 
+         }
       }
 
       [WebMethod(Description = "")]
