@@ -116,7 +116,7 @@ public class LicenseModel : IGscCatalogObject, ICatalogObjectId, ICatalogPagingS
         if (obj is LicenseModel)
             return Equals(obj as IGscCatalogObject);
         else
-            throw new System.InvalidCastException("The argument 'obj' is not a LicenseModel.");
+            return false;
     }
 
     public override int GetHashCode()
