@@ -172,7 +172,9 @@ namespace SaaS.WebUI.ReportTemplate.handlers
                         int srcReportLength = httpFile.ContentLength;
                         byte[] rptByteArray = new byte[srcReportLength];
 
-                        httpFile.InputStream.Read(rptByteArray, 0, srcReportLength);
+                        int offset = 0, read;
+                        while (offset < srcReportLength && (read = httpFile.InputStream.Read(rptByteArray, offset, srcReportLength - offset)) > 0)
+                            offset += read;
                         HEAT_Report.PublishReport(ctx, rptByteArray, reportName, reportDataSource);
                         WriteSuccessResponse("");
                     }
