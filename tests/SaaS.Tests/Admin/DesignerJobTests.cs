@@ -431,5 +431,25 @@ namespace SaaS.Tests.Admin
 			using (var connection = new Connection(session))
 				Assert.True(SchemaQuery.ColumnExists(connection, name, "Lid"));
 		}
+
+		[Fact]
+		public void TheFormCollageHoldsALargeThumbnailFollowedByASmallOneWhole()
+		{
+			// ThumbFormCollage.ashx lays the forms' thumbnails diagonally, each a little below and right of the one before
+			Func<int, int, byte[]> png = (width, height) =>
+			{
+				using (var bitmap = new System.Drawing.Bitmap(width, height))
+				using (var stream = new System.IO.MemoryStream())
+				{
+					bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+					return stream.ToArray();
+				}
+			};
+			byte[] collage = new SaaS.WebUI.ThumbnailGenerator.controllers.CollageGenerator(SaaS.WebUI.ThumbnailGenerator.CollageLayout.Diagonal)
+				.GetCollageImage(new List<byte[]> { png(200, 150), png(40, 30) });
+
+			using (var image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(collage)))
+				Assert.Equal("200x150", image.Width + "x" + image.Height);
+		}
 	}
 }
