@@ -62,5 +62,35 @@ namespace SaaS.Tests.Admin
 			Assert.Contains("body { color: #262626; background-color: #E5E5E5; }", defaults);
 			Assert.DoesNotContain("@theme", defaults);
 		}
+
+		[Fact]
+		public void TheBrandingStylesheetOfASignedInUserWithoutAProfileIsTheItsmStyle()
+		{
+			// css/dynamic/CustomStyleGenerator.ashx requested with the session cookie and no ?ProfileId
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SaaS.Tests.Hosting.WcfServiceTests).TypeHandle); // the start's farm management
+			string key = CentralConfig.StandIn.ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null).SessionKey;
+			var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", new StringWriter());
+			AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			var css = new StringWriter();
+			HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("css/dynamic/CustomStyleGenerator.ashx", "", css));
+			try
+			{
+				SaaS.WebUI.Context.ContextConverter.Convert(HttpContext.Current).Request.Headers["Cookie"] = "SidCookie=" + key;
+				new SaaS.WebUI.css.dynamic.CustomStyleGenerator().ProcessRequest(HttpContext.Current);
+				HttpContext.Current.Response.Flush();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			Assert.Contains("a, a:visited {", css.ToString());
+		}
 	}
 }
