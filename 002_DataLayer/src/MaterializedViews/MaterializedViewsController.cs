@@ -250,7 +250,7 @@ namespace DataLayer.MaterializedViews
                 foreach (Record row in query)
                 {
                     var syncStatus = (ViewPartSyncStatus?)((row.tf["SyncStatus"].IsNotNull()) ? Enum.Parse(typeof(ViewPartSyncStatus), row.tf["SyncStatus"].FetchString(), true) : default(ViewPartSyncStatus?));
-                    var lastSync = (DateTime?)((row.tf["SyncStatus"].IsNotNull()) ? row.tf["LastSynchronized"].FetchDateTime() : default(DateTime?));
+                    var lastSync = (DateTime?)((row.tf["LastSynchronized"].IsNotNull()) ? row.tf["LastSynchronized"].FetchDateTime() : default(DateTime?));
 
                     return new ViewPartSyncData()
                     {
