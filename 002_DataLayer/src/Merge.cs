@@ -28,7 +28,7 @@ namespace DataLayer
         public Merge(QuerySyntax.Table targetTable)
         {
             if (targetTable == null)
-                throw new ArgumentException(S._S("Target table must be specified", "targetTable"));
+                throw new ArgumentException(S._S("Target table must be specified"), "targetTable");
 
             _targetTable = targetTable;
         }
@@ -157,7 +157,7 @@ namespace DataLayer
         public Merge Using(QuerySyntax.Table source)
         {
             if (source == null)
-                throw new ArgumentException(S._S("Table source must be specified", "source"));
+                throw new ArgumentException(S._S("Table source must be specified"), "source");
 
             VerifyChangeSQL();
             _sourceTable = source;
