@@ -104,8 +104,15 @@ namespace DataLayer
                        {
                            BORef = BORef,
                            MetadataType = MetadataType,
+                           MetadataSubType = MetadataSubType,
+                           MessageLevel = MessageLevel,
+                           BatchMode = BatchMode,
+                           TableType = TableType,
+                           TableName = TableName,
+                           TableIdValue = TableIdValue,
+                           JsonIdValue = JsonIdValue,
                            ExceptionMessageEnum = ExceptionMessageEnum,
-                           ReplacementValues = new MessageParameters(ReplacementValues),
+                           ReplacementValues = ReplacementValues == null ? null : new MessageParameters(ReplacementValues),
                            RecId = RecId
                        };
         }
