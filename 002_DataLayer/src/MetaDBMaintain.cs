@@ -575,7 +575,7 @@ namespace DataLayer
                     var fieldId = field.Id();
                     if (reqFlag)
                     {
-                        var expr = XDocument.Parse(string.Format(ReqExpr, tableRef, fieldId)).Elements().First();
+                        var expr = XDocument.Parse(string.Format(ReqExpr, mappingTable, fieldId)).Elements().First();
                         reqExprs.Add(expr);
                     }
                 }
