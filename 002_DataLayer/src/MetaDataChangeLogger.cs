@@ -220,7 +220,7 @@ namespace DataLayer
         {
             XmlDocument document = new XmlDocument();
             document.PreserveWhitespace = true;
-            document.LoadXml(element.ToString());
+            document.LoadXml(element.ToString(SaveOptions.DisableFormatting));
             string xpath = @"//Indexes/Updates/Index/Updates/Fields";
             var nodes = document.SelectNodes(xpath);
             for (int i = 0; i < nodes.Count; i++)
