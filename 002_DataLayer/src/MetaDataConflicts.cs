@@ -183,7 +183,7 @@ namespace DataLayer
                             {
                                 IList targetSetItems = (IList)diff.Accessor.GetValueFromRoot(target);
 
-                                var resultSet = sourceSetItems.Cast<object>().Union(targetSetItems.Cast<object>());
+                                var resultSet = sourceSetItems.Cast<object>().Union(targetSetItems.Cast<object>()).ToList();
                                 targetSetItems.Clear();
                                 foreach (var item in resultSet)
                                     targetSetItems.Add(item);
@@ -222,7 +222,7 @@ namespace DataLayer
                             }
                             else if (diff.ConflictResolutionStatus == ConflictResolutionStatus.Merge)
                             {
-                                IList targetListItems = (IList)diff.Accessor.GetValueFromRoot(target) ?? new List<object>();
+                                IList targetListItems = (IList)diff.Accessor.GetValueFromRoot(target) ?? (IList)Activator.CreateInstance(sourceListItems.GetType());
 
                                 var identityField = AccessorNode.GetListItemIdentityFieldInfo(sourceListItems);
 
@@ -245,6 +245,7 @@ namespace DataLayer
                                     targetListItems.Clear();
                                     foreach (var item in resultListItems)
                                         targetListItems.Add(item);
+                                    diff.Accessor.SetValueFromRoot(target, targetListItems);
                                 }
                                 catch (ListMergeException lme)
                                 {
