@@ -295,7 +295,8 @@ namespace DataLayer
                     {
                         if (value.GetType().ToString() == "System.Text.RegularExpressions.Regex")
                         {
-                            metaData = new System.Text.RegularExpressions.Regex(value.ToString());
+                            var sourceRegex = (System.Text.RegularExpressions.Regex)value;
+                            metaData = new System.Text.RegularExpressions.Regex(sourceRegex.ToString(), sourceRegex.Options, sourceRegex.MatchTimeout);
                         }
                         else
                         {
@@ -490,7 +491,7 @@ namespace DataLayer
                 else
                     translation = "Y";
 
-                table.Add(item.PropertyPath, translation);
+                table[item.PropertyPath] = translation;
             }
 
             return table;
