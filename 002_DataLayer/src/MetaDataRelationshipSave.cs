@@ -759,7 +759,7 @@ namespace DataLayer
 								Left = MakeFKCondition(oldRel.Condition.FieldRefs.Count),
 								Right = oldRel.Condition.Tree
 							},
-							FieldRefs = oldRel.Condition.FieldRefs
+							FieldRefs = new List<string>(oldRel.Condition.FieldRefs)
 						};
 					}
 					joinCondition.Condition.FieldRefs.Add(oldRel.ForeignKey.FKField);
@@ -1162,7 +1162,7 @@ namespace DataLayer
 				{
 					relName = initialName + string.Format("_{0}", i++);
 				}
-				while (t.Rel2Names.Contains(relName))
+				while (t.FieldNames.Contains(relName) || t.Rel2Names.Contains(relName))
 				{
 					relName = initialName + string.Format("_{0}", i++);
 				}
