@@ -335,8 +335,6 @@ namespace DataLayer
                 update.SkipMemoryValidatorWarnings = true;
                 update.SetValue(InEnglishField, value);
                 update.SetValue(TranslationField, null as Expression<Func<Record, DataValue>>);
-                update.SetValue(CreatedByField, createdBy);
-                update.SetValue(CreatedDateTimeField, modifiedDate);
                 update.SetValue(ModifiedByField, createdBy);
                 update.SetValue(LastModifiedDateTimeField, modifiedDate);
 
@@ -852,10 +850,8 @@ namespace DataLayer
         public static InsertUpdate UpdateQuery(string culture, string objectType, string objectName, string propertyName,
             string original, string translation, ISessionContext context)
         {
-            using (IConnection conn = new Connection(context))
-            {
-                return UpdateQuery(culture, objectType, objectName, propertyName, original, translation, conn.LoginID, conn);
-            }
+            IConnection conn = new Connection(context);
+            return UpdateQuery(culture, objectType, objectName, propertyName, original, translation, conn.LoginID, conn);
         }
 
         public static InsertUpdate UpdateQuery(string culture, string objectType, string objectName, string propertyName,
