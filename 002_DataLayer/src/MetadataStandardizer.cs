@@ -239,7 +239,7 @@ namespace DataLayer
 
                         var identityField = IdentityField.Peek();
                         // ReSharper disable once PossibleNullReferenceException
-                        string id = identityField == null ? null : identityField.GetValue(obj).ToString();
+                        string id = identityField == null || obj == null ? null : identityField.GetValue(obj).ToString();
 
                         element = BuildXElement(node, XElementName.Peek()).Id(id).Index(nodeActual.Index.ToString());
                     }
