@@ -271,7 +271,7 @@ namespace DataLayer
                 return result;
             }
 
-            if (type.BaseType == typeof(object))
+            if (type.BaseType == typeof(object) || type.BaseType == null)
             {
                 var interfaceType = type.GetInterfaces().SingleOrDefault(t => InterfaceTypeRelations.Any(i => i.ClrType == t));
                 if (interfaceType != null)
