@@ -571,7 +571,7 @@ namespace DataLayer.Modularization
                         if (grid != null && !string.IsNullOrEmpty(grid.GridName))
                         {
                             IGridMetaDataBrief gridMeta = metadataRetriever.GetMetadata<MetaDataDefinition.Revisions.R1.ReadOnly.IGridMetaData>(grid.GridName);
-                            if (MetadataFilterUtils.MatchesTableRef(gridMeta.TableRef, moduleItems))
+                            if (gridMeta == null || MetadataFilterUtils.MatchesTableRef(gridMeta.TableRef, moduleItems))
                             {
                                 removeControlKeys.Add(pair.Key);
                             }
