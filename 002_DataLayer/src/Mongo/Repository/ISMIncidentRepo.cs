@@ -40,6 +40,7 @@ namespace DataLayer.Mongo.Repository
             catch (Exception e)
             {
                 new LogAccess().LogError(string.Format("Exception {0} thrown while getting the incident {1} from the mongo Database {2}", e.Message, incidentId, tenantId));
+                throw;
             }
             return incidentDocument;
 
@@ -51,14 +52,14 @@ namespace DataLayer.Mongo.Repository
             {
                 ISMIncident incidentDocument = CreateIncidentPayload(incidentInfo, incCorMapping);
                 if (incidentDocument is null) { new LogAccess().LogError("Payload returned is null"); }
-                incidentDocument._id = ObjectId.GenerateNewId();
                 if (incidentDocument.IsNotNull())
                 {
+                    incidentDocument._id = ObjectId.GenerateNewId();
                     _mongoDBcontext.ChangeDatabase(incidentInfo["tenantId"]?.ToString(), "ISMIncident");
                     Task.Run(() => _mongoDBcontext.AddOneAsync(incidentDocument, cancellationToken)).
                         ContinueWith((Task completedTask) =>
                         {
-                            if (completedTask.IsCompleted)
+                            if (completedTask.Status == TaskStatus.RanToCompletion)
                             {
                                 new LogAccess().LogInfo(string.Format("add new document for incident {0}to the mongoDB\"", incidentId));
                             }
@@ -91,14 +92,14 @@ namespace DataLayer.Mongo.Repository
             try
             {
                 ISMIncident incidentDocument = CreateIncidentPayload(incidentInfo, incCorMapping);
-                incidentDocument._id = ObjectId.Parse(incidentInfo["_id"].ToString());
                 if (incidentDocument.IsNotNull())
                 {
+                    incidentDocument._id = ObjectId.Parse(incidentInfo["_id"].ToString());
                     _mongoDBcontext.ChangeDatabase(incidentInfo["tenantId"]?.ToString(), "ISMIncident");
                     Task.Run(() => _mongoDBcontext.ReplaceAysnc(x => x.IncidentId == incidentId && x.TenantId == tenantId, incidentDocument, false, cancellationToken)).
                         ContinueWith((Task completedTask) =>
                         {
-                            if (completedTask.IsCompleted)
+                            if (completedTask.Status == TaskStatus.RanToCompletion)
                             {
                                 new LogAccess().LogInfo(string.Format("Updated document for incident {0}to the mongoDB", incidentId));
                             }
@@ -132,7 +133,7 @@ namespace DataLayer.Mongo.Repository
                 Task.Run(() => _mongoDBcontext.DeleteOneAsync(x => x.IncidentId == incidentId && x.TenantId == tenantId)).
                     ContinueWith((Task completedTask) =>
                     {
-                        if (completedTask.IsCompleted)
+                        if (completedTask.Status == TaskStatus.RanToCompletion)
                         {
                             new LogAccess().LogInfo(string.Format("Updated document {0}from the mongoDB", incidentId));
                         }
