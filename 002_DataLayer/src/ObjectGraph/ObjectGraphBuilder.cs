@@ -98,7 +98,7 @@ namespace DataLayer.ObjectGraph
             case RelationshipEnd.ManyToMany:
               // master AND slave
               AddRelatedObject(node.Masters, childNode, rel, relatedMeta, false);
-              AddRelatedObject(node.Slaves, childNode, rel, childTableMeta, true);
+              AddRelatedObject(node.Slaves, childNode, rel, relatedMeta, true);
 
               // master AND slave
               AddRelatedObject(childNode.Masters, node, otherRelationship, childTableMeta, false);
@@ -236,7 +236,7 @@ namespace DataLayer.ObjectGraph
         return RelationshipEnd.ManyToMany;
       }
 
-      if (!rel.ForeignKey.PKField.StartsWith("(other"))
+      if (!rel.ForeignKey.PKField.StartsWith("(other", StringComparison.OrdinalIgnoreCase))
       {
         return RelationshipEnd.ForeignKey;
       }
