@@ -11,7 +11,7 @@ namespace DataLayer.ObjectGraph
 {
     public class ObjectNodeGraph
     {
-        private readonly Dictionary<string, ObjectNode> _nodes = new Dictionary<string, ObjectNode>();
+        private readonly Dictionary<string, ObjectNode> _nodes = new Dictionary<string, ObjectNode>(System.StringComparer.OrdinalIgnoreCase);
 
         public ObjectNode CreateNode(string tableRef)
         {
