@@ -37,10 +37,11 @@ namespace DataLayer
                 // We should request the "original" values of all the target fields at once instead of each of them one by one.
                 // Otherwise each of them will be refreshed separately, which is much slower.
                 var targetOp = this;
-                bool needFetchDbValuesOnTargetOp = false;
+                var opsNeedingDbValues = new HashSet<ObjectOp>();
                 FieldValue targetFieldValue;
                 foreach (var pushField in pushFields.Where(u => u.PushValueOnlyWhenTargetEmpty || u.PreserveUserEdits))
                 {
+                    targetOp = this;
                     var targetField = pushField.LeftField;
                     FieldRefOrigin.IfInOtherRecord(targetField, s =>
                     {
@@ -52,12 +53,12 @@ namespace DataLayer
                         && (targetFieldValue.HasOriginalValue || targetFieldValue.HasDatabaseValue)))
                     {
                         targetOp.EnsureReferredValueForField(targetField);
-                        needFetchDbValuesOnTargetOp = true;
+                        opsNeedingDbValues.Add(targetOp);
                     }
                 }
-                if (needFetchDbValuesOnTargetOp)
+                foreach (var opNeedingDbValues in opsNeedingDbValues)
                 {
-                    targetOp.FetchDbValues();
+                    opNeedingDbValues.FetchDbValues();
                 }
 
                 foreach (var pushField in pushFields)
