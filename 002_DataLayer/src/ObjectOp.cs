@@ -38,7 +38,7 @@ namespace DataLayer
                     if (Table.Fields.TryGetValue(field.Key, out IFieldMetaData fieldMeta) && fieldMeta.DataType == MetaDataDefinition.DBDataType.Html &&
                         field.Value.CurrentOrDatabase != null)
                     {
-                        var theValue = System.Web.HttpUtility.HtmlDecode(field.Value.CurrentOrDatabase.ToString());
+                        var theValue = field.Value.CurrentOrDatabase.ToString();
 
                         var htmlDoc = new HtmlAgilityPack.HtmlDocument();
 
@@ -90,7 +90,7 @@ namespace DataLayer
                                 {
                                     imageNode.SetAttributeValue("class", classValue + " img-compressed");
                                 }
-                                else
+                                else if (string.IsNullOrWhiteSpace(classValue))
                                 {
                                     imageNode.SetAttributeValue("class", "img-compressed");
                                 }
