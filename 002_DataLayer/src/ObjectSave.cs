@@ -64,6 +64,10 @@ namespace DataLayer
 
                 t.EnsureReferredObjectsForInsert(objectId, formFields);
                 ApplyOverridings(t, objectId, overridings, errors);
+                if (errors.HasErrors())
+                {
+                    throw new ObjectTransactionException(S._E("An error occurred when assigning default values for {0}: {1}", new object[] { op.ToString(), errors.GetMessageText() }).SetLocalized());
+                }
 
                 t.Commit();
 
@@ -204,7 +208,9 @@ namespace DataLayer
             {
                 var id = DataModel.GetNewRecordId();
                 transaction.AddInsert(true, tableRef, id, values, response.errors);
-                ExecuteAndCommit(transaction, response.errors, executeAction);
+                var actionResponse = ExecuteAndCommit(transaction, response.errors, executeAction);
+                actionResponse.errors = response.errors;
+                response = actionResponse;
 
                 Func<string, IDictionary<string, object>> getReqDic = (opId) => id == opId ? values : null;
                 SaveBatch.BuildResponse(transaction, getReqDic, response);
@@ -226,7 +232,9 @@ namespace DataLayer
             using (var transaction = new ObjectTransaction(context, null, null, null))
             {
                 transaction.AddUpdate(tableRef, recordId, values, response.errors);
-                ExecuteAndCommit(transaction, response.errors, executeAction);
+                var actionResponse = ExecuteAndCommit(transaction, response.errors, executeAction);
+                actionResponse.errors = response.errors;
+                response = actionResponse;
 
                 Func<string, IDictionary<string, object>> getReqDic = (opId) => recordId == opId ? values : null;
                 SaveBatch.BuildResponse(transaction, getReqDic, response);
