@@ -55,7 +55,9 @@ namespace DataLayer
 
         public static bool IsSameDbTable(string tableRefOrName1, string tableRefOrName2)
         {
-            return string.Compare(tableRefOrName1, 0, tableRefOrName2, 0, TableKeyLength(tableRefOrName1)) == 0;
+            int keyLength = TableKeyLength(tableRefOrName1);
+            return keyLength == TableKeyLength(tableRefOrName2) &&
+                   string.Compare(tableRefOrName1, 0, tableRefOrName2, 0, keyLength) == 0;
         }
 
         private static int TableKeyLength(string tableKey)
@@ -93,7 +95,7 @@ namespace DataLayer
 
             public override bool Equals(string tableKey1, string tableKey2)
             {
-                return string.Compare(tableKey1, 0, tableKey2, 0, TableKeyLength(tableKey1)) == 0;
+                return IsSameDbTable(tableKey1, tableKey2);
             }
 
             private DbTableEqualityComparer()
