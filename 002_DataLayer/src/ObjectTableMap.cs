@@ -1372,7 +1372,7 @@ namespace DataLayer
 						foreach (SQLExpression.SQLNode n in arr.Elements)
 						{
 							var status = ResolveObjectExpression(n, ref requestedJoins, ref inaccessibleFields, conditionForJoin, localizeFieldNames, ref containsCalculatedField, visitedCalculationRules, callDepth, calculatedFieldsAllowed);
-							if (status != FindStatus.ok)
+							if (status == FindStatus.noAccess)
 								return status;
 						}
 						break;
