@@ -122,8 +122,8 @@ namespace DataLayer
                                     var adsa11 = (List<object>)concurrentDictRecord["Attachment"];
                                     adsa11.Add(record.ToDictionary());
                                     //since At dictionary, Attachment Table new Primary Key 'a.RecId'
-                                    ((Dictionary<string, object>)adsa11.Where(x => ((Dictionary<string, object>)x).ContainsKey("a.RecId")).Where(dbw => adsa11.Any(dbl => ((Dictionary<string, object>)dbl)["RecId"] == deleteAttachmentRecId)).First())["RecId"] = deleteAttachmentRecId;
-                                    ((Dictionary<string, object>)adsa11.Where(x => ((Dictionary<string, object>)x).ContainsKey("a.RecId")).Where(dbw => adsa11.Any(dbl => ((Dictionary<string, object>)dbl)["RecId"] == deleteAttachmentRecId)).First()).Remove("a.RecId");
+                                    ((Dictionary<string, object>)adsa11.Last())["RecId"] = deleteAttachmentRecId;
+                                    ((Dictionary<string, object>)adsa11.Last()).Remove("a.RecId");
                                     concurrentDictRecord["Attachment"] = adsa11;
                                 }
                                 else
