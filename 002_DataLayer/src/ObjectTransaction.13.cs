@@ -222,8 +222,14 @@ namespace DataLayer
             public void Trace(System.Action trace)
             {
                 _indentation += 3;
-                trace();
-                _indentation -= 3;
+                try
+                {
+                    trace();
+                }
+                finally
+                {
+                    _indentation -= 3;
+                }
             }
         }
         private class LinkTableRecord : DedicatedLinkRecord
