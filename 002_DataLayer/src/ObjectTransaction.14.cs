@@ -73,7 +73,7 @@ namespace DataLayer
                                     {
                                         continue;
                                     }
-                                    var autoFillTriggerField = autoFillExpressionMetaData.IsComplexLinkField() ? autoFillExpressionMetaData.IdFieldName() : autoFillExpressionField;     // If the autofill field is a complex field, we really mean the id field of the expression for our new trigger field.
+                                    var autoFillTriggerField = autoFillExpressionMetaData != null && autoFillExpressionMetaData.IsComplexLinkField() ? autoFillExpressionMetaData.IdFieldName() : autoFillExpressionField;     // If the autofill field is a complex field, we really mean the id field of the expression for our new trigger field.
                                     SortedDictionary<string, AutoFillField> newMap;
                                     if (!map.TryGetValue(autoFillTriggerField, out newMap))
                                     {
