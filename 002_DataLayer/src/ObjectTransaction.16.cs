@@ -582,6 +582,7 @@ namespace DataLayer
                             catch (Exception e)
                             {
                                 _ = _logger.LogError("DAT-LYR-002305", SubSystemID.DATA_LAYER, LoggingContext.FromHttpContext(this._sessionContext.GetHttpContext()), e);
+                                this.FieldErrors.Add(new FieldError { Message = S._S("Validation check failed for '{0}'.", validationRule.Name), Name = null, ValidationRuleName = validationRule.Name });
                             }
                         }
                     }
