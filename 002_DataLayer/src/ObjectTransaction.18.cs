@@ -376,7 +376,14 @@ namespace DataLayer
                     if (linkMeta.TargetType == LinkFieldTargetType.CompositeById)
                     {
                         var linkTableMeta = Meta.Readonly.Get<ITableMetaData>(linkTableRef, _sessionContext);
-                        linkTableRef = linkTableMeta.GetCompositeViewTableMetaByCompositeRecId(linkIdValue, _sessionContext).TableRef;
+                        var compositeViewTableMeta = linkTableMeta.GetCompositeViewTableMetaByCompositeRecId(linkIdValue, _sessionContext);
+                        if (compositeViewTableMeta == null)
+                        {
+                            Errors.Add(S._S("Composite view table meta was not found for contract {0} ({1}).", linkTableMeta.DesignerName, linkIdValue));
+                            return NullFieldResolver.Instance;
+                        }
+
+                        linkTableRef = compositeViewTableMeta.TableRef;
                     }
 
                     // See if we can find the op we need to link to.
