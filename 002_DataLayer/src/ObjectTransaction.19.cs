@@ -207,7 +207,8 @@ namespace DataLayer
           if (x == y) return 0;
           var xIdx = _order.IndexOf(x);
           var yIdx = _order.IndexOf(y);
-          return xIdx >= yIdx ? 1 : -1;
+          if (xIdx == yIdx) return string.CompareOrdinal(x, y);
+          return xIdx > yIdx ? 1 : -1;
         }
       }
 
@@ -225,7 +226,8 @@ namespace DataLayer
           if (x.FieldName == y.FieldName) return 0;
           var xIdx = _order.IndexOf(x.FieldName);
           var yIdx = _order.IndexOf(y.FieldName);
-          return xIdx >= yIdx ? 1 : -1;
+          if (xIdx == yIdx) return string.CompareOrdinal(x.FieldName, y.FieldName);
+          return xIdx > yIdx ? 1 : -1;
         }
       }
 
@@ -437,7 +439,8 @@ namespace DataLayer
             Dictionary<string, bool> requireDisabled = MergeDictionaries(sourceRules.RequiredDisabled, formRules.RequiredDisabled);
 
             // Merge readonly case override
-            List<string> roCompleteOverride = sourceRules.ReadOnlyCompleteOverride;
+            List<string> roCompleteOverride = sourceRules.ReadOnlyCompleteOverride == null ? null : new List<string>(sourceRules.ReadOnlyCompleteOverride);
+            if (formRules.ReadOnly != null)
             foreach (string key in formRules.ReadOnly.Keys)
             {
                 bool isCaseOverride = formRules.ReadOnlyCompleteOverride.Contains(key);
@@ -456,7 +459,8 @@ namespace DataLayer
 
 
             // Merge required case override
-            List<string> requiredCompleteOverride = sourceRules.RequiredCompleteOverride;
+            List<string> requiredCompleteOverride = sourceRules.RequiredCompleteOverride == null ? null : new List<string>(sourceRules.RequiredCompleteOverride);
+            if (formRules.Required != null)
             foreach (string key in formRules.Required.Keys)
             {
                 bool isCaseOverride = formRules.RequiredCompleteOverride.Contains(key);
