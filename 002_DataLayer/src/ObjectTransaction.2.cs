@@ -263,7 +263,7 @@ namespace DataLayer
                 }
             }
 
-            if (otherOp.LinkOps.Any(o => o.OpKind == linkKind && o.TargetId == op.Id && o.Relationship.Tag == relMeta.Tag))
+            if (otherOp.LinkOps.Any(o => o.OpKind == linkKind && o.TargetId == op.Id && o.Relationship != null && o.Relationship.Tag == relMeta.Tag))
             {
                 return false;
             }
