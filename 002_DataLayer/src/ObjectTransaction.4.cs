@@ -72,6 +72,7 @@ namespace DataLayer
                         refOp = this.ResolveFieldReference(op, ref field, instantiateNullObjects: true, logSeverityErrorForRels: true);
                         if(refOp != null && validRelatedField)
                         {
+                            refOp.EnsureReferredValueForField(field);
                             referredOps.Add(tableRef, refOp);
                         }
                     }
@@ -207,7 +208,7 @@ namespace DataLayer
                 dbValue = this.GetDatabaseValue(objectId, fieldName);
                 return true;
             }
-            catch
+            catch (ObjectTransactionException)
             {
                 return false;
             }
