@@ -253,11 +253,12 @@ namespace DataLayer
                 {
                     try
                     {
-                        operationList.Add(op);                     
                         ExecuteOpDataArchival(op, ref deleteQueryList, ref deleteAttachmentQueryList, ref parentBODDataCollection);
+                        operationList.Add(op);
                     }
                     catch (Exception ex)
                     { 
+                        _logger.LogWarn($"Data archival of {op.OpKind} {op} failed: {ex.Message}");
                         if (op.Table.Id == requestedArchivalBO)
                         {
                             problematicRecords.TryAdd(op.Id, ex.Message);
