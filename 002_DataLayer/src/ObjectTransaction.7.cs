@@ -166,7 +166,7 @@ namespace DataLayer
                 foreach (var linkOp in op.LinkOps.Where(linkOp => linkOp.OpRel2 == null))
                 {
                     ObjectTransactionTriggers.CheckRelationshipTriggers(this, BusinessRulesPerType, linkOp.OpKind, Ops[linkOp.TargetId].Table.TableRef, Ops[linkOp.TargetId].Id, op.Table.TableRef, op.Id, linkOp.Relationship, triggeredActions, _triggeredRelationshipActions, executeAction, connection);
-                    ObjectTransactionTriggers.CheckRelationshipTriggersPerInstance(this, BusinessRulesPerInstance, linkOp.OpKind, op.Table.TableRef, op.Id, Ops[linkOp.TargetId].Table.TableRef, Ops[linkOp.TargetId].Id, linkOp.Relationship, triggeredActions, _triggeredRelationshipActions, executeAction, connection);
+                    ObjectTransactionTriggers.CheckRelationshipTriggersPerInstance(this, BusinessRulesPerInstance, linkOp.OpKind, Ops[linkOp.TargetId].Table.TableRef, Ops[linkOp.TargetId].Id, op.Table.TableRef, op.Id, linkOp.Relationship, triggeredActions, _triggeredRelationshipActions, executeAction, connection);
                 }
 
                 op.ModifiedFields.Clear();
