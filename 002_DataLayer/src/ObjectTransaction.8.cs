@@ -193,6 +193,7 @@ namespace DataLayer
                     relMeta.ForeignKey.FKField.IfInThisRecord(fieldName =>
                     {
                         childField = childTable.FieldNamesToRef[fieldName];
+                        containedRecordsToDelete.AddRange(recIds);
                     });
                 }
 
