@@ -193,7 +193,8 @@ namespace DataLayer
                 parentId = tmpId;
             }
 
-            var query = new Query() { Connection = GetConnection() };
+            using (var query = new Query() { Connection = GetConnection() })
+            {
             if (relMeta.Implementation == RelationshipImplementation.LinkTable)
             {
                 var linkTable = relMeta.LinkTableName;
@@ -237,6 +238,7 @@ namespace DataLayer
                 throw new ObjectTransactionException(S._E(
                     "Business object types '{0}' and '{1}' can only be linked once via relationship '{2}', which has 1-to-1 cardinality.",
                     null, parentTableMeta.DesignerName, childTableMeta.DesignerName, relMeta.DesignerName));
+            }
             }
         }
 
