@@ -69,14 +69,20 @@ namespace DataLayer
                         if (!TryGetFieldValue(displayField.FieldName, out val))
                         {
                             var primaryKeyFieldMeta = Table.GetPrimaryKey();
+                            string entityValue;
                             if (primaryKeyFieldMeta == null || !TryGetFieldValue(primaryKeyFieldMeta.FieldName, out val) || !val.HasCurrentOrDatabaseValue)
                             {
-                                string.Format("{0} ({1})", Table.DesignerName, Id);
+                                entityValue = string.Format("{0} ({1})", Table.DesignerName, Id);
                             }
                             else
                             {
-                                string.Format("{0}.{1} '{2}' ({3})", Table.DesignerName, primaryKeyFieldMeta.FieldName, val.CurrentOrDatabase, Id);
+                                entityValue = string.Format("{0}.{1} '{2}' ({3})", Table.DesignerName, primaryKeyFieldMeta.FieldName, val.CurrentOrDatabase, Id);
                             }
+
+                            throw new ObjectTransactionException(S._E(
+                                "Ambiguous result-set when trying to fetch database values for {0} {1} in operation for {2}. " +
+                                "This can be caused by trying to access related object data over one-to-many relationship.",
+                                OpKind, ((ITableMetaDataBrief)Table).DesignerName, entityValue));
                         }
                         else
                         {
@@ -257,7 +263,7 @@ namespace DataLayer
                         // HashSet does not eliminate duplicates correctly if multiple autoFillFields have same properties but are different instances
                         if (_dirtyAutoFillFields.Contains(autoFillField))
                         {
-                            break;
+                            continue;
                         }
 
                         // Extend set of DependentFields if autoFillField does not belong to a dependency loop
