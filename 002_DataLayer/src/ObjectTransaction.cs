@@ -369,7 +369,7 @@ namespace DataLayer
             var op = AddObjectOp(tableRef, objectId, formNames);
             if (op.OpKind != ObjectOp.Kind.Refer)
             {
-                throw new ObjectTransactionException(S._E("Cannot insert new ObjectOp {0} as it has been previously added and modified.", null, null, op));
+                throw new ObjectTransactionException(S._E("Cannot insert new ObjectOp {0} as it has been previously added and modified.", op));
             }
 
             op.OpKind = ObjectOp.Kind.Insert;
