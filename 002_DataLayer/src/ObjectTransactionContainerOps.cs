@@ -257,7 +257,7 @@ namespace DataLayer
                 {
                     var relatedTableRef = p.Key;
                     var relatedId = p.Value;
-                    if (relatedTableRef != relatedTableMeta.TableRef) //need to query the related object type
+                    if (relatedTableMeta == null || relatedTableRef != relatedTableMeta.TableRef) //need to query the related object type
                     {
                         relatedTableMeta = Meta.Readonly.Get<ITableMetaData>(relatedTableRef, containerContext.SessionContext, containerContext.Connection);
                     }
