@@ -607,7 +607,8 @@ namespace DataLayer
             IsInstanceRule = isInstanceRule
           });
         }
-        else if (otherTableMeta.Is(rule.TableRef)
+        else if (otherOp != null
+          && otherTableMeta.Is(rule.TableRef)
           && tableMeta.Is(rule.OtherTableRef))
         {
           AddTriggeredAction(triggeredActions, transaction, otherOp, rule, actualEvent, objectId, tableRef: tableRef, relationshipName: relationship.DesignerName);
