@@ -82,7 +82,7 @@ namespace DataLayer
 		public void      ClearWhere()
 		{
 			((Update)m_statement).ClearWhere();
-			m_isWhereSet = m_recIdWhere==null;
+			m_isWhereSet = m_recIdWhere!=null;
 		}
 
 		private static bool IsEqualDbValue(object value, DataValue dbValue)
