@@ -53,7 +53,7 @@ namespace DataLayer
                     }
                     else
                     {
-                        _resultCount = Math.Min(_pageSize, SearchCount - _startRow + 1);
+                        _resultCount = Math.Max(0, Math.Min(_pageSize, SearchCount - _startRow + 1));
                     }
                 }
                 return _resultCount.Value;
