@@ -86,12 +86,15 @@ namespace DataLayer.QuerySupport
 			Type objectResourceType;
 			string objectResourceTypeName = GetObjectResourceTypeName(objectResourceSpecifier);
 
-			if (!ObjectResourceTypes.TryGetValue(objectResourceTypeName, out objectResourceType))
+			lock (ObjectResourceTypes)
 			{
-				string objectResourceTypeFullName = GetObjectResourceTypeFullName(objectResourceSpecifier);
-				TypeBuilder typebuilder = ObjectResourceTypesModuleBuilder.DefineType(objectResourceTypeFullName);
-				objectResourceType = typebuilder.CreateTypeInfo();
-				ObjectResourceTypes.Add(objectResourceTypeName, objectResourceType);
+				if (!ObjectResourceTypes.TryGetValue(objectResourceTypeName, out objectResourceType))
+				{
+					string objectResourceTypeFullName = GetObjectResourceTypeFullName(objectResourceSpecifier);
+					TypeBuilder typebuilder = ObjectResourceTypesModuleBuilder.DefineType(objectResourceTypeFullName);
+					objectResourceType = typebuilder.CreateTypeInfo();
+					ObjectResourceTypes.Add(objectResourceTypeName, objectResourceType);
+				}
 			}
 
 			return objectResourceType;
