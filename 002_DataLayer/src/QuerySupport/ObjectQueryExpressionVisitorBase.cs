@@ -134,10 +134,10 @@ namespace DataLayer.QuerySupport
 			switch (newArray.NodeType)
 			{
 				case ExpressionType.NewArrayInit:
-					return Expression.NewArrayInit(newArray.Type, expressions);
+					return Expression.NewArrayInit(newArray.Type.GetElementType(), expressions);
 
 				case ExpressionType.NewArrayBounds:
-					return Expression.NewArrayBounds(newArray.Type, expressions);
+					return Expression.NewArrayBounds(newArray.Type.GetElementType(), expressions);
 
 				default:
 					return newArray;
