@@ -580,13 +580,13 @@ namespace DataLayer.QuerySupport
 
                 Type[] typeArguments = resultSelectorParameter == null
                     ? new[] { GetCollectionElementType, expression01.Type }
-                    : new[] { GetCollectionElementType, expression01.Type, resultSelectorParameter.Type };
+                    : new[] { GetCollectionElementType, expression01.Type, resultSelectorParameter.ReturnType };
 
                 Expression[] arguments = resultSelectorParameter == null
                     ? new[] { GetCollection, expression01, funcExpression }
                     : new[] { GetCollection, expression01, funcExpression, resultSelectorParameter };
 
-                BuildSingleExpression(funcExpression.Type, "Aggregate", typeArguments, arguments);
+                BuildSingleExpression(resultSelectorParameter == null ? expression01.Type : resultSelectorParameter.ReturnType, "Aggregate", typeArguments, arguments);
             }
             else if (resultOperator is AggregateResultOperator)
             {
@@ -594,7 +594,7 @@ namespace DataLayer.QuerySupport
 
                 var funcExpression = (LambdaExpression)VisitPredicateExpression(aggregateResult01.Func);
 
-                BuildSingleExpression(funcExpression.Type, "Aggregate", new[] { GetCollectionElementType }, new[] { GetCollection, funcExpression });
+                BuildSingleExpression(GetCollectionElementType, "Aggregate", new[] { GetCollectionElementType }, new[] { GetCollection, funcExpression });
             }
             else if (resultOperator is AllResultOperator)
             {
@@ -627,7 +627,7 @@ namespace DataLayer.QuerySupport
                 }
                 else
                 {
-                    BuildSingleExpression(GetCollectionElementType, "Average", Type.EmptyTypes, GetCollection);
+                    BuildSingleExpression(typeof(Enumerable).GetMethod("Average", new[] { typeof(IEnumerable<>).MakeGenericType(GetCollectionElementType) }).ReturnType, "Average", Type.EmptyTypes, GetCollection);
                 }
             }
             else if (resultOperator is CastResultOperator)
@@ -664,7 +664,7 @@ namespace DataLayer.QuerySupport
                     ? new[] { GetCollection }
                     : new[] { GetCollection, defaultIfEmptyResult.OptionalDefaultValue };
 
-                BuildSingleExpression(GetCollectionElementType, "DefaultIfEmpty", new[] { GetCollectionElementType }, arguments);
+                BuildCollectionExpression("DefaultIfEmpty", new[] { GetCollectionElementType }, arguments);
             }
             else if (resultOperator is DistinctResultOperator)
             {
