@@ -19,7 +19,7 @@ namespace DataLayer.QuerySupport
             var obj = Visit (methodCall.Object);
             var arguments = methodCall.Arguments.Select (Visit);
 
-            if (methodCall.Method.Name == "get_Item" && obj is QuerySourceReferenceExpression)
+            if (methodCall.Method.Name == "get_Item" && methodCall.Object is QuerySourceReferenceExpression)
             {
                 return
                     Expression.Call (
