@@ -51,16 +51,16 @@ namespace DataLayer.QuerySupport
                 return false;
             }
 
-            // Each key of this instance must exist in other with a value equal by object.Equals.
-            return Keys.All(other.ContainsKey) && this.All(keyValuePair => object.Equals(keyValuePair.Value, other[keyValuePair.Key]));
+            // Both hold as many keys, and each key of this instance must exist in other with a value equal by object.Equals.
+            return Count == other.Count && Keys.All(other.ContainsKey) && this.All(keyValuePair => object.Equals(keyValuePair.Value, other[keyValuePair.Key]));
         }
         #endregion
         
         #region IEquatable<IObjectResource> Members
         public bool Equals(IObjectResource other)
         {
-            // null returns false; any other IObjectResource implementation makes the cast throw.
-            return this.Equals((ObjectResource<TObjectType>)other);
+            // null and any other IObjectResource implementation return false.
+            return this.Equals(other as ObjectResource<TObjectType>);
         }
         #endregion
     }
