@@ -93,7 +93,7 @@ namespace DataLayer
 			foreach(var cte in q.m_CTETables ) { m_CTETables.Add(cte); }
 			foreach(var t in q.m_tables   ) { m_tables.Add   (t); }
 			foreach(var f in q.m_fields   ) { m_fields.Add   (f); }
-			foreach(var j in q.Joins      ) { m_joins.Add    (new Join { JoinCondition = new List<SQLText>(j.JoinCondition), JoinKind = j.JoinKind, JoinSourceAlias = j.JoinSourceAlias, JoinTargetIndex = j.JoinTargetIndex }); }
+			foreach(var j in q.Joins      ) { m_joins.Add    (new Join { JoinCondition = new List<SQLText>(j.JoinCondition), JoinKind = j.JoinKind, JoinSourceAlias = j.JoinSourceAlias, JoinSourceIndex = j.JoinSourceIndex, JoinTargetIndex = j.JoinTargetIndex }); }
 			foreach(var w in q.Wheres     ) { m_wheres.Add (w); }
 			foreach(var g in q.GroupBys   ) { m_groupBys.Add (g); }
 			foreach(var h in q.Havings    ) { m_havings.Add (h); }
@@ -950,7 +950,7 @@ namespace DataLayer
 			{
 				bool needComma = false;
 				if (IsDistinctOrderByQuery && 
-					!(OrderBys.First().First().IsCalculatedFieldExpression)) // Cases of <CFldEx/>
+					!(OrderBys.Any() && OrderBys.First().First().IsCalculatedFieldExpression)) // Cases of <CFldEx/>
 				{
 					foreach (var of in m_orderBys.SelectMany(SQLBuilder.GetFields).Where(of => of != null && m_fields.All(f => of != SQLBuilder.GetField(f.SQL))))
 						this.AddField(of);
@@ -969,7 +969,7 @@ namespace DataLayer
 					}
 					needComma = true;
 				}
-				if (IsDistinctOrderByQuery && OrderBys.First().First().IsCalculatedFieldExpression) // Cases of <CFldEx/>
+				if (IsDistinctOrderByQuery && OrderBys.Any() && OrderBys.First().First().IsCalculatedFieldExpression) // Cases of <CFldEx/>
 				{
 					var calcFieldSQL = new SQLText(OrderBys.SelectMany(text => 
 						text.Where(t => !string.Equals(t.Text, "DESC", StringComparison.OrdinalIgnoreCase)).Select(t => t)).ToList());
@@ -1199,7 +1199,7 @@ namespace DataLayer
 			if (Pagination == null)
 				return;
 			m_top = null;
-			b.AddString(BuildCommonTableExpression(b) ? ", " : "WITH ");
+			b.AddString(m_CTETables.Count > 0 ? ", " : "WITH ");
 			b.AddString("_paginglist AS (SELECT *, ROW_NUMBER() OVER (ORDER BY ");
 			var hasOderBy = false;
 			if (m_fullTextOrder.Any())
@@ -1391,6 +1391,13 @@ namespace DataLayer
 			if (IsOrdered)
 			{
 				bool hasFields = false;
+				m_fullTextOrder.ForEach(f =>
+				{
+					if (hasFields)
+						builder.AddString(",");
+					hasFields = true;
+					builder.AddOrderByAlias(f);
+				});
 				m_orderBys.ForEach(s =>
 				{
 					if (hasFields)
