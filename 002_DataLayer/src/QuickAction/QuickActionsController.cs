@@ -111,6 +111,8 @@ namespace DataLayer.QuickAction
 				{
 					RunForChildActionMetaData childRunAction = childAction as RunForChildActionMetaData;
 					QuickActionMetaData childActionMeta = QuickActionsController.GetActionDefinitionNoCache(childRunAction.ChildActionId, context);
+					if (childActionMeta == null)
+						throw new SaaS.WebUI.Exceptions.UserInterfaceException(S._E("Child action not found: {0}", childRunAction.ChildActionId));
 					childRunAction.ExecConfirm = childActionMeta.ExecConfirm;
 					childRunAction.ExecConfirmMsg = childActionMeta.ExecConfirmMsg;
 				}
