@@ -1205,7 +1205,8 @@ namespace DataLayer.Revisions.R1
                                 Definition = definition,
                                 LastModified = rec.tf[lastModifiedFieldName].FetchDateTime(),
                                 ModifiedBy = modifiedBy,
-                                Revision = hasRevision ? rec.tf["t.Revision"].FetchString() : null
+                                Revision = hasRevision ? rec.tf["t.Revision"].FetchString() : null,
+                                CreatedBy = typeInfo.HasCreatedBy ? rec.tf["t.CreatedBy"].FetchString() : null
                             };
 
                             var ids = new string[idFields.Length];
@@ -1238,6 +1239,7 @@ namespace DataLayer.Revisions.R1
                                 LastModified = tableDefinition.LastModified,
                                 ModifiedBy = tableDefinition.ModifiedBy,
                                 Revision = tableDefinition.Revision,
+                                CreatedBy = tableDefinition.CreatedBy,
                                 NamedRelationships = new List<RawNamedRelationshipMetadata>()
                             };
                         }
