@@ -394,7 +394,7 @@ namespace DataLayer
                 tableMeta.ValidatedFields.Values
                     .Where(f => f.ValidatedIdFieldRef == fieldName)
                     .Select(f => Meta.Readonly.Get<IValidationListDefinition>(f.ValidatorRef, sessionContext, connection))
-                    .Any(vlist => TableExtension.IsSameDbTable(relatedTableMeta, vlist.TableRef)))
+                    .Any(vlist => vlist != null && TableExtension.IsSameDbTable(relatedTableMeta, vlist.TableRef)))
             {
                 // No need to explicitly include this field
                 return;
