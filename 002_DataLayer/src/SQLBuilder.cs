@@ -351,8 +351,10 @@ namespace DataLayer
         /// <param name="sql"></param>
         internal void AddOrderByAlias(SQLText sql)
         {
+            var quoted = new SQLText();
             foreach (var token in sql)
             {
+                var output = token;
                 if (token.IsText)
                 {
                     Match match = _rexFieldOrWildcard.Match(token.Text);
@@ -372,11 +374,8 @@ namespace DataLayer
                                 }
                                 return;
                             }
-                            else
-                            {
-                                token.Text = token.Text.Replace(match.Value, "[" + match.Value + "]");
-                            }
                         }
+                        output = new SQLToken() { Text = _rexFieldOrWildcard.Replace(token.Text, m => "[" + m.Value + "]") };
                     }
                     else if ((match = _rexRank.Match(token.Text)).Success)
                     {
@@ -386,10 +385,11 @@ namespace DataLayer
                         return;
                     }
                 }
+                quoted.Add(output);
             }
 
-            // If there are no functions with alias to expand, use the sql directly
-            AddText(sql);
+            // If there are no functions with alias to expand, use the sql with its fields quoted
+            AddText(quoted);
         }
 
         internal void AddOrderByAlias(QuerySyntax.Field f)
