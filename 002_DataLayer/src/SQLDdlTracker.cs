@@ -506,7 +506,7 @@ internal sealed class SQLDdlTracker : IDdl
   {
     if (constraint == null)
       return (MSSQLServer.ForeignKeyConstraint) null;
-    return new MSSQLServer.ForeignKeyConstraint(constraint.ConstraintName, 0, (string) null, MSSQLServer.DbObject.ObjectType.UniqueKey, 0, DateTime.UtcNow, new DateTime(0L, DateTimeKind.Utc), constraint.Columns.ToArray(), constraint.ReferencedTable, (string) null, constraint.ReferencedColumns.ToArray(), SQLDdlTracker.Convert(constraint.OnUpdate), SQLDdlTracker.Convert(constraint.OnDelete), false, true);
+    return new MSSQLServer.ForeignKeyConstraint(constraint.ConstraintName, 0, (string) null, MSSQLServer.DbObject.ObjectType.ForeignKey, 0, DateTime.UtcNow, new DateTime(0L, DateTimeKind.Utc), constraint.Columns.ToArray(), constraint.ReferencedTable, (string) null, constraint.ReferencedColumns.ToArray(), SQLDdlTracker.Convert(constraint.OnUpdate), SQLDdlTracker.Convert(constraint.OnDelete), false, true);
   }
 
   private static SchemaTableInfo Convert(MSSQLServer.Table table, bool includeConstraints)
