@@ -314,7 +314,7 @@ namespace DataLayer {
 				case NodeKind.Field: {
 						var f = (FieldSQLNode)node;
 						if (f.CalculatedField != null) {
-							result.AddList(f.CalculatedField.ToSQLText(needSearchCondition));
+							result.AddList(f.CalculatedField.ToSQLText(callDepth, needSearchCondition));
 						} else {
 							result.AddText(!string.IsNullOrEmpty(f.TableKey)
 								? f.TableKey + "." + f.FieldName
@@ -352,10 +352,10 @@ namespace DataLayer {
 						var cop2 = _opInfo[node.Op];
 						var bin = (BinarySQLNode)node;
 						var bin2search = needSearchCondition && (bin.Op == Operator.And || bin.Op == Operator.Or);
-						var str1 = NodeToSQLText(bin.Left, rank, bin2search, not, callDepth);
-						var str2 = NodeToSQLText(bin.Right, rank, bin2search, not, callDepth);
+						var str1 = NodeToSQLText(bin.Left, rank, bin2search, bin2search && not, callDepth);
+						var str2 = NodeToSQLText(bin.Right, (bin.Op == Operator.Sub || bin.Op == Operator.Div || bin.Op == Operator.Mod) ? rank - 1 : rank, bin2search, bin2search && not, callDepth);
 						if (needSearchCondition && bin.Right.Kind == NodeKind.Literal && bin.Left.Kind == NodeKind.Field && ((FieldSQLNode)bin.Left).CalculatedField != null) {
-							var right = ((LiteralSQLNode)bin.Right).Value.ToString().ToLower();
+							var right = ((LiteralSQLNode)bin.Right).Value?.ToString().ToLower();
 							if (right == "true" || right == "false") {
 								result.AddText("(");
 								if ((right == "true" && node.Op == Operator.NotEqual) || (right == "false" && node.Op == Operator.Equal)) result.AddText("NOT");
@@ -377,7 +377,7 @@ namespace DataLayer {
 						if (inNode.IsNullList()) {
 							var sText = NodeToSQLText(inNode.Arg, rank, false, false, callDepth);
 							result.AddList(sText);
-							result.AddText("IS NULL");
+							result.AddText(not ^ inNode.Not ? "IS NOT NULL" : "IS NULL");
 						} else if (!inNode.IsEmpty()) {
 							var sText = NodeToSQLText(inNode.Arg, rank, false, false, callDepth);
 							result.AddList(sText);
