@@ -218,7 +218,7 @@ namespace SaaS.ComponentConfigDefinition
                 return null;
             }
 
-            if (reader.TokenType == JsonToken.String && reader.Value.Equals("Date"))
+            if (reader.TokenType == JsonToken.Date)
             {
                 objectType = typeof(DateTime);
             }
