@@ -44,7 +44,8 @@ namespace SaaS.ComponentConfigDefinition
         public bool IsComponentAction;
         public string CompositeActionRecId;
 
-        private static bool _isParsingExpressionsForEvaluation = false;
+        [ThreadStatic]
+        private static bool _isParsingExpressionsForEvaluation;
 
         public void SetActionParams(FormActionParams actionParams)
         {
