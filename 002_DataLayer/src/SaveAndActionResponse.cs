@@ -203,6 +203,10 @@ namespace DataLayer
 
         public IEnumerable<string> GetIdsForObjectByType(string objectType)
         {
+            if (actionCreatedObjects == null || newObjectIds == null)
+            {
+                return Enumerable.Empty<string>();
+            }
             IEnumerable<string> dataItemIds = actionCreatedObjects.Values.Where(a => a.objectType == objectType).Select(a => a.objectId);
             return newObjectIds.Where(x => dataItemIds.Contains(x.Key)).Select(n => n.Value);
         }
