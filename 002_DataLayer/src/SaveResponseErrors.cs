@@ -173,7 +173,29 @@ namespace DataLayer
             {
                 foreach (var item in reponseErrors.dataConflictErrors)
                 {
-                    dataConflictErrors.Add(item.Key, item.Value);
+                    DataConflictObjectError existingConflict;
+                    if (!dataConflictErrors.TryGetValue(item.Key, out existingConflict))
+                    {
+                        dataConflictErrors.Add(item.Key, item.Value);
+                        continue;
+                    }
+
+                    if (null != item.Value.objectMessages)
+                    {
+                        foreach (var message in item.Value.objectMessages)
+                        {
+                            AddDataConflictError(item.Key, existingConflict.objectType, message, null, null, null, null, null);
+                        }
+                    }
+
+                    if (null != item.Value.fieldErrors)
+                    {
+                        foreach (var field in item.Value.fieldErrors)
+                        {
+                            AddDataConflictError(item.Key, existingConflict.objectType, null, field.Key, field.Value.fieldLabel,
+                              field.Value.fieldOldValue, field.Value.fieldNewValue, field.Value.fieldCurrentValue);
+                        }
+                    }
                 }
             }
 
@@ -181,7 +203,36 @@ namespace DataLayer
             {
                 foreach (var item in reponseErrors.validationErrors)
                 {
-                    validationErrors.Add(item.Key, item.Value);
+                    ValidationObjectError existingValidation;
+                    if (!validationErrors.TryGetValue(item.Key, out existingValidation))
+                    {
+                        validationErrors.Add(item.Key, item.Value);
+                        continue;
+                    }
+
+                    if (null != item.Value.objectMessages)
+                    {
+                        foreach (var message in item.Value.objectMessages)
+                        {
+                            AddValidationError(item.Key, existingValidation.objectType, message, null, null, existingValidation.objectDisplayName);
+                        }
+                    }
+
+                    if (null != item.Value.fieldErrors)
+                    {
+                        foreach (var field in item.Value.fieldErrors)
+                        {
+                            if (null == field.Value.fieldMessages)
+                            {
+                                continue;
+                            }
+
+                            foreach (var message in field.Value.fieldMessages)
+                            {
+                                AddValidationError(item.Key, existingValidation.objectType, message, field.Key, field.Value.fieldLabel, existingValidation.objectDisplayName);
+                            }
+                        }
+                    }
                 }
             }
 
