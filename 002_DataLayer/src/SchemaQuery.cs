@@ -270,7 +270,7 @@ namespace DataLayer
                 return GetColumnNamesInternal( connection, tableName, schema);
             }
             var cacheKey = new HEAT.Cache.HeatCacheKey(HEAT.Cache.HeatCacheItemType.Global,
-                applicationId, "DbSchema", tableName);
+                applicationId, "DbSchema", String.IsNullOrEmpty(schema) ? tableName : schema + "." + tableName);
 
             HashSet<string> columns = HEAT.Cache.HeatCacheController.Cache.GetValue<HashSet<string>>(cacheKey);
 
@@ -285,7 +285,7 @@ namespace DataLayer
         private static HashSet<string> GetColumnNamesInternal(IConnection connection, string tableName, string schema = null)
         {
             return new HashSet<string>(
-                          SchemaQuery.GetColumnNames(connection, tableName) ?? new string[0],
+                          SchemaQuery.GetColumnNames(connection, tableName, schema) ?? new string[0],
                           StringComparer.InvariantCultureIgnoreCase);
         }
     }
