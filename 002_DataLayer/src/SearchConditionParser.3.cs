@@ -208,7 +208,8 @@ namespace DataLayer
             if ((c.SubQuery != null) && (c.SubQuery.Count > 0))
             {
                 var exp = BuildSearchInfoWhereInternal(c.SubQuery, ot, relPathMap, fieldAliasMap, context, callDepth);
-                res.Add(exp.Body);
+                if (exp != null)
+                    res.Add(exp.Body);
                 return res;
             }
 
