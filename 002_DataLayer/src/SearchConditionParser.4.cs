@@ -101,6 +101,9 @@ namespace DataLayer
                 case DBDataType.integer:
                     int intVal;
                     return int.TryParse(searchStr, out intVal);
+                case DBDataType.bigint:
+                    long bigIntVal;
+                    return long.TryParse(searchStr, out bigIntVal);
                 case DBDataType.varchar:
                     return field.Length >= searchStr.Length;
                 default:
