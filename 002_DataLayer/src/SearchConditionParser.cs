@@ -476,7 +476,8 @@ namespace DataLayer
                     if (nestedConditionList.Any())
                     {
                         var er = RecursiveBuildAdvancedSearchInfoExpressions(nestedConditionList, tableKey, context, bracketLevel + 1);
-                        r = JoinAdvancedSearchInfoExpressions(r, er, nestedLogical);
+                        if (er != null)
+                            r = JoinAdvancedSearchInfoExpressions(r, er, nestedLogical);
                         nestedLogical = null;
                         nestedConditionList.Clear();
                     }
@@ -494,7 +495,8 @@ namespace DataLayer
             if (nestedConditionList.Any())
             {
                 var er = RecursiveBuildAdvancedSearchInfoExpressions(nestedConditionList, tableKey, context, bracketLevel + 1);
-                r = JoinAdvancedSearchInfoExpressions(r, er, nestedLogical);
+                if (er != null)
+                    r = JoinAdvancedSearchInfoExpressions(r, er, nestedLogical);
             }
 
             return r;
