@@ -26,7 +26,7 @@ namespace DataLayer
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
         }
     }
