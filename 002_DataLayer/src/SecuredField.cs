@@ -271,7 +271,7 @@ namespace DataLayer
                         // 1. decrypt
                         // 2. encrypt with new key
                         string encryptedWithNewKey = EncryptString(DecryptString(plainText, oldKey), newKey);
-                        keyValues.Add(plainText, encryptedWithNewKey);
+                        keyValues[plainText] = encryptedWithNewKey;
                     }
 
                     foreach (string key in keyValues.Keys)
