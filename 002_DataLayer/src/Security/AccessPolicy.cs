@@ -191,6 +191,10 @@ namespace DataLayer.Security
                 {
                     mergedFieldRights.Add(fieldRight.Key, CombineRights(fieldRight.Value, parentRights.GetFieldRights(fieldRight.Key)).Value);
                 }
+                else
+                {
+                    mergedFieldRights.Add(fieldRight.Key, fieldRight.Value);
+                }
             }
 
             if (parentRights != null && parentRights.FieldRights != null)
@@ -272,6 +276,11 @@ namespace DataLayer.Security
             string sModuleRightsName = GetModuleRightsName(module);
 
             DefinitionR1.ModuleRightsMetaData moduleRights;
+
+            if (_accessPolicyDefinition.ModuleRights == null)
+            {
+                return null;
+            }
 
             _accessPolicyDefinition.ModuleRights.TryGetValue(sModuleRightsName, out moduleRights);
 
@@ -538,7 +547,7 @@ namespace DataLayer.Security
                         Operator = DefinitionR1.RowConditionOperator.Conjunction
                     };
 
-                    extendedResult.Conditions.Add(usersListOrCondition);
+                    extendedResult.Conditions.Add(disableInheritRightFromParentChildenDomainsCondition);
                     extendedResult.Conditions.Add(result);
                     result = extendedResult;
                 }
@@ -578,7 +587,7 @@ namespace DataLayer.Security
                     if (quickActionRights.ItemRights.TryGetValue("all", out quickActionToAllRights) ||
                         quickActionRights.ItemRights.TryGetValue(role, out quickActionToAllRights))
                     {
-                        return quickActionToAllRights == SecurityRight.Execute;
+                        return (quickActionToAllRights & SecurityRight.Execute) == SecurityRight.Execute;
                     }
                 }
             }
