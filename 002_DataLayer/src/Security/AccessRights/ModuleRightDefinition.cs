@@ -47,6 +47,7 @@ namespace DataLayer.Security.AccessRights
 
 		public ModuleRightDefinition(ModuleRightDefinitionAttribute defaults)
 		{
+			SettingType=GetType().Name;
 			try
 			{
 				Information=defaults;
