@@ -187,15 +187,18 @@ namespace DataLayer.Security
                 throw new ArgumentNullException(nameof(accountLockInfo), "Account lock info is required.");
             }
             var cacheKey = new HeatCacheKey(HeatCacheItemType.AccountLockInfoCache, tenantId);
-            tenantSyncObject.GetOrAdd(tenantId, (k) => new object());
-            var cachedList = HeatCacheController.Cache.GetValue<List<AccountLockInfo>>(cacheKey);
-            if (MergeCache(cachedList, accountLockInfo))
+            lock (tenantSyncObject.GetOrAdd(tenantId, (k) => new object()))
             {
-                if (notifyCacheChange)
+                var cachedList = HeatCacheController.Cache.GetValue<List<AccountLockInfo>>(cacheKey);
+                cachedList = cachedList == null ? null : new List<AccountLockInfo>(cachedList);
+                if (MergeCache(cachedList, accountLockInfo))
                 {
-                    HeatCacheController.Cache.Delete(cacheKey);
+                    if (notifyCacheChange)
+                    {
+                        HeatCacheController.Cache.Delete(cacheKey);
+                    }
+                    HeatCacheController.Cache.Insert(cacheKey, cachedList, _cacheConfig);
                 }
-                HeatCacheController.Cache.Insert(cacheKey, cachedList, _cacheConfig);
             }
         }
         #region Manage Account Lock
@@ -227,7 +230,7 @@ namespace DataLayer.Security
         // Lock Account without saving
         public static void LockAccountNoSave(string loginId, LockType lockType, ISessionContext sessionContext)
         {
-            LockAccount(new AccountLockInfo(loginId), lockType, sessionContext);
+            LockAccountNoSave(new AccountLockInfo(loginId), lockType, sessionContext);
         }
 
         public static void LockAccount(AccountLockInfo accountLockInfo, LockType lockType, ISessionContext sessionContext)
@@ -254,7 +257,7 @@ namespace DataLayer.Security
         // Unlock Account without saving
         public static void UnlockAccountNoSave(string loginId, ISessionContext sessionContext)
         {
-            UnlockAccount(new AccountLockInfo(loginId), sessionContext);
+            UnlockAccountNoSave(new AccountLockInfo(loginId), sessionContext);
         }
 
         // Manually unlocks account
