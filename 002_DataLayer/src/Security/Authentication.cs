@@ -101,6 +101,10 @@ namespace DataLayer.Security
                     return S._S("Session Terminated.");
                 case AuthenticationStatus.MaximumConcurrentSessionReached:
                     return S._S("You have reached the maximum concurrent sessions possible. Please logout from other devices and try again.");
+                case AuthenticationStatus.AccountTemporarilyLocked:
+                    return S._S("Your account has been temporarily locked.");
+                case AuthenticationStatus.AccountPermanentlyLocked:
+                    return S._S("Your account has been permanently locked.");
                 default:
 					return S._S("Unknown authentication status.");
 			}
