@@ -123,6 +123,7 @@ namespace DataLayer.Security
 
 				try
 				{
+					if (string.IsNullOrEmpty(password)) return false;
 					connection.AuthType = useBasicAuth ? System.DirectoryServices.Protocols.AuthType.Basic : System.DirectoryServices.Protocols.AuthType.Ntlm;
 					connection.Bind();
 					return true;
@@ -162,6 +163,7 @@ namespace DataLayer.Security
 
 				try
 				{
+					if (string.IsNullOrEmpty(password)) return false;
 					connection.Bind();
 					return true;
 				}
