@@ -67,7 +67,7 @@ namespace DataLayer.Security
           ISessionContext sessionContext,
           IConnection connection = null)
         {
-            return AuthorizationSaaS.Instance.GetUserTeams(sessionContext.LoginID(), sessionContext, connection);
+            return AuthorizationSaaS.Instance.GetUserTeams(loginId, sessionContext, connection);
         }
 
         public static ITableMetaData GetCurrentUserTable(ISessionContext context) => AuthorizationSaaS.Instance.GetCurrentUserTable(context);
@@ -390,7 +390,7 @@ namespace DataLayer.Security
           object defaultValue = null)
         {
             ITableMetaData userTableByRecId = Authorization.GetUserTableByRecId(userRecId, sessionContext);
-            return !userTableByRecId.Fields.ContainsKey(fieldName) ? defaultValue : Authorization.GetUserObjectField(userTableByRecId, userRecId, fieldName, sessionContext, defaultValue);
+            return userTableByRecId == null || !userTableByRecId.Fields.ContainsKey(fieldName) ? defaultValue : Authorization.GetUserObjectField(userTableByRecId, userRecId, fieldName, sessionContext, defaultValue);
         }
 
         public static object GetCurrentUserObjectField(
@@ -399,7 +399,7 @@ namespace DataLayer.Security
           object defaultValue = null)
         {
             ITableMetaData currentUserTable = Authorization.GetCurrentUserTable(sessionContext);
-            if (!currentUserTable.Fields.ContainsKey(fieldName))
+            if (currentUserTable == null || !currentUserTable.Fields.ContainsKey(fieldName))
                 return defaultValue;
             string userId = Authorization.GetCurrentUserBusinessObjectID(sessionContext);
             return Authorization.GetUserObjectField(currentUserTable, userId, fieldName, sessionContext, defaultValue);
@@ -565,7 +565,7 @@ namespace DataLayer.Security
                             flag = true;
                             obj = record.tf[fieldName].GetValue();
                         }
-                        return obj;
+                        return obj ?? defaultValue;
                     }
                 }
                 else
@@ -586,7 +586,7 @@ namespace DataLayer.Security
                         flag = true;
                         obj = record.of[(QueryField)field].GetValue();
                     }
-                    return obj;
+                    return obj ?? defaultValue;
                 }
             }
         }
@@ -604,13 +604,15 @@ namespace DataLayer.Security
         {
             using (Connection connection = new Connection(context))
             {
-                Query query = new Query((ObjectTableMap)null) { Connection = connection };
-                query.AddTable("Bradalin_def_settings");
-                query.AddField("Definition");
-                query.AddWhere((Expression<Func<Record, bool>>)(r => r.tf["Type"] == (DataValue)"MspUpgrade"));
-                foreach (DataLayer.Record fusionSettings in query)
-                    return JsonConvert.DeserializeObject<MspUpgrade>(fusionSettings.tf["Definition"].FetchString());
-                return new MspUpgrade() { Upgraded = false };
+                using (Query query = new Query((ObjectTableMap)null) { Connection = connection })
+                {
+                    query.AddTable("Bradalin_def_settings");
+                    query.AddField("Definition");
+                    query.AddWhere((Expression<Func<Record, bool>>)(r => r.tf["Type"] == (DataValue)"MspUpgrade"));
+                    foreach (DataLayer.Record fusionSettings in query)
+                        return JsonConvert.DeserializeObject<MspUpgrade>(fusionSettings.tf["Definition"].FetchString());
+                    return new MspUpgrade() { Upgraded = false };
+                }
             }
         }
 
