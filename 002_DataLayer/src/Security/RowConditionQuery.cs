@@ -200,7 +200,7 @@ namespace DataLayer.Security
         {
             string relKey = String.IsNullOrWhiteSpace(associatedRelKey) ? "associatedRelKey" : associatedRelKey;
 
-            HeatCacheKey cacheKey = new HeatCacheKey(HeatCacheItemType.UserAssociatedList, context.ApplicationID(), context.LoginID(), context.CurrentRole() ?? "", relKey, associatedFieldName)
+            HeatCacheKey cacheKey = new HeatCacheKey(HeatCacheItemType.UserAssociatedList, context.ApplicationID(), context.LoginID(), context.CurrentRole() ?? "", relKey, associatedFieldName, getLocalized ? "localized" : "original")
             {
                 LanguagePack = context.LanguagePack()
             };
