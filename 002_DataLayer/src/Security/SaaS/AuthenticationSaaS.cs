@@ -994,7 +994,7 @@ namespace DataLayer.Security.SaaS
 
                                     // Lock columns are only selected when account locking is
                                     // enabled; a blank LockType means no lock.
-                                    if (accountLockingConfiguration != null && accountLockingConfiguration.Enabled)
+                                    if (accountLockingConfiguration != null && accountLockingConfiguration.Enabled && result != null)
                                     {
                                           string lockType = r.tf["LockType"].GetString();
                                           result.LockType = String.IsNullOrEmpty(lockType) ? LockType.None : (LockType)Enum.Parse(typeof(LockType), lockType);
@@ -1108,7 +1108,7 @@ namespace DataLayer.Security.SaaS
 
                 // The device id is encrypted before lookup because the registration table stores
                 // it encrypted.
-                string tokenVal =  GetBioMetricToken(DataLayer.EncryptedConfiguration.EncryptionController.Instance.Encrypt(deviceId, tenantId), connection);
+                string tokenVal =  GetBioMetricTokenForLogin(DataLayer.EncryptedConfiguration.EncryptionController.Instance.Encrypt(deviceId, tenantId), loginId, connection);
 
                 foreach (Record r in query)
                 {
@@ -1199,6 +1199,23 @@ namespace DataLayer.Security.SaaS
                   }
             }
 
+            private static string GetBioMetricTokenForLogin(string deviceId, string loginId, IConnection connection)
+            {
+                  using (var query = new Query() { Connection = connection })
+                  {
+                        query.AddTable("dallelix_MobileDeviceRegistration");
+                        query.AddFields("dallelix_BioMetricToken");
+                        query.AddWhere(r => r.tf["dallelix_DeviceId"] == deviceId && r.tf["dallelix_EmpID"] == loginId);
+
+                        foreach (var r in query)
+                        {
+                              return r.tf["dallelix_BioMetricToken"].FetchString();
+                        }
+
+                        return null;
+                  }
+            }
+
             /// <summary>
             /// The device id is encrypted here before lookup; the employee id of the first matching
             /// registration is returned, or null.
@@ -1211,7 +1228,7 @@ namespace DataLayer.Security.SaaS
                   var confgService = ServiceFactory.GetService<CentralConfig.Contract.IConfigServiceAPI>();
                   var encryptionKey = configurationAPI.GetEncryptionKey(tenantId);
                   deviceId = confgService.Encrypt(deviceId, tenantId);
-                  var connection = new Connection(connParams, Connection.State.Open);
+                  using (var connection = new Connection(connParams, Connection.State.Open))
                   using (var query = new Query() { Connection = connection })
                   {
                         query.AddTable("dallelix_MobileDeviceRegistration");
