@@ -73,12 +73,13 @@ namespace DataLayer.Security.SaaS {
         		query.AddField(colName);
         		query.AddWhere(r => r.tf[loginIdField] == login);
         		string foundLogin = null;
+        		int recordCount = 0;
         		using (Connection IConn = new Connection(context)) {
         			query.Connection = IConn;
         			await using (IAsyncEnumerator<Record> recordEnum = query.GetAsyncEnumerator()) {
         				while (await recordEnum.MoveNextAsync()) {
         					Record r = recordEnum.Current;
-                        		if (result != ChangePasswordResult.Failed) {
+                        		if (recordCount++ > 0) {
                         			throw new PasswordPolicyException(S._E(context.GetHttpContext().Request, "Multiple user records for login ID {0}.", login));
                         		}
                         		PasswordField storedPwdField = new PasswordField((string) r.tf[pwdField]);
