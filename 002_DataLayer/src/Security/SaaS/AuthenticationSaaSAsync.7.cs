@@ -77,7 +77,7 @@ namespace DataLayer.Security.SaaS
             IConfigServiceAPI encryptionService = ServiceFactory.GetService<IConfigServiceAPI>();
             configService.GetEncryptionKey(tenantId);
             deviceId = encryptionService.Encrypt(deviceId, tenantId);
-            Connection connection = await Connection.CreateAsync(connParams);
+            using Connection connection = await Connection.CreateAsync(connParams);
             using (AsyncQuery qry = new AsyncQuery() { Connection = connection })
             {
                 qry.AddTable("dallelix_MobileDeviceRegistration");
