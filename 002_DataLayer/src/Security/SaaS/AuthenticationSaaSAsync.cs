@@ -831,7 +831,7 @@ namespace DataLayer.Security.SaaS
                                 loginInformation.PrimaryEmail = rf.tf[primaryEmailField].GetString();
                             }
 
-                            if (accountLockingConfiguration != null && accountLockingConfiguration.Enabled)
+                            if (accountLockingConfiguration != null && accountLockingConfiguration.Enabled && loginInformation != null)
                             {
                                 // An empty LockType means NoLock. Any other value must be a
                                 // LockType member name, or Enum.Parse throws.
