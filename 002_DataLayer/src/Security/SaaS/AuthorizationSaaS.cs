@@ -47,7 +47,7 @@ namespace DataLayer.Security.SaaS
             public string EmailAddress;
             public string Location;
             public string LocationRecId;
-            public Dictionary<string, string> AdditionalValues;
+            public Dictionary<string, string> AdditionalValues = new Dictionary<string, string>();
         }
 
         private AuthorizationSaaS()
@@ -174,7 +174,8 @@ namespace DataLayer.Security.SaaS
             var identityStoreInfo = IdentityStore.GetIdentitystoreInfo(connection);
             string[] hiddenRolesList = GetHiddenRoles(connection).ToArray();
 
-            var q = new Query();
+            using (var q = new Query())
+            {
             q.AddTable(new Table(identityStoreInfo.IdentityStoreTableName, "u"));
             q.AddJoin("u", new Table("Bradalin_def_role_assignment", "ra"), QueryJoinKind.InnerJoin, r => (r.tf["u.RecID"] == r.tf["ra.SourceID"]));
             q.AddJoin("ra", new Table("Bradalin_def_role", "r"), QueryJoinKind.InnerJoin, r => r.tf["ra.TargetID"] == r.tf["r.RecID"]);
@@ -196,6 +197,7 @@ namespace DataLayer.Security.SaaS
                     r => r.tf["translation.Translation"].FetchString() ?? r.tf["r.DisplayName"].FetchString());
 
             return result;
+            }
         }
 
         public IEnumerable<NameDisplayPair> GetAllDesktopNames(ISessionContext context, string languagePack)
@@ -211,7 +213,7 @@ namespace DataLayer.Security.SaaS
                 string functionName = "GetAllRoleNames";
                 HeatCacheKey key;
                 if (string.IsNullOrEmpty(languagePack))
-                    key = new HeatCacheKey(HeatCacheItemType.FunctionResult, sessionContext.ApplicationID(), functionName);
+                    key = new HeatCacheKey(HeatCacheItemType.FunctionResult, sessionContext.ApplicationID(), functionName, sessionContext.LanguagePack());
                 else
                     key = new HeatCacheKey(HeatCacheItemType.FunctionResult, sessionContext.ApplicationID(), functionName, languagePack);
 
@@ -322,7 +324,7 @@ namespace DataLayer.Security.SaaS
         public ITableMetaData GetUserTable(string loginId, ISessionContext context)
         {
             var userInfo = GetCachedUserInfo(loginId, context);
-            var tableName = string.IsNullOrEmpty(userInfo.TableRef) ? new IdentityStore(context).CurrentUserTableRef : userInfo.TableRef;
+            var tableName = string.IsNullOrEmpty(userInfo?.TableRef) ? new IdentityStore(context).CurrentUserTableRef : userInfo.TableRef;
 
             return DataLayer.Meta.Readonly.Get<ITableMetaData>(tableName, context);
         }
@@ -344,55 +346,55 @@ namespace DataLayer.Security.SaaS
         public string GetUserBusinessObjectType(string loginId, ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(loginId, context);
-            return cachedUserInfo.TableRef;
+            return cachedUserInfo?.TableRef;
         }
 
         public string GetCurrentUserBusinessObjectType(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.TableRef;
+            return cachedUserInfo?.TableRef;
         }
 
         public string GetUserBusinessObjectId(string loginId, ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(loginId, context);
-            return cachedUserInfo.RecId;
+            return cachedUserInfo?.RecId;
         }
 
         public string GetCurrentUserBusinessObjectId(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.RecId;
+            return cachedUserInfo?.RecId;
         }
 
         public string GetCurrentUserEmailAddress(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.EmailAddress;
+            return cachedUserInfo?.EmailAddress;
         }
 
         public string GetCurrentUserOrganizationalUnitId(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.UserOrgUnitId;
+            return cachedUserInfo?.UserOrgUnitId;
         }
 
         public string GetCurrentUserLocation(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.Location;
+            return cachedUserInfo?.Location;
         }
 
         public string GetCurrentUserLocationId(ISessionContext context)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            return cachedUserInfo.LocationRecId;
+            return cachedUserInfo?.LocationRecId;
         }
 
         public string GetCurrentUserAdditionalValue(ISessionContext context, string fieldName)
         {
             var cachedUserInfo = GetCachedUserInfo(context.LoginID(), context);
-            var additionalValues = cachedUserInfo.AdditionalValues;
+            var additionalValues = cachedUserInfo?.AdditionalValues ?? new Dictionary<string, string>();
 
             string val;
             if (!additionalValues.TryGetValue($"{fieldName}_RecID", out val))
@@ -405,7 +407,7 @@ namespace DataLayer.Security.SaaS
         {
             Func<UserInfoCacheEntry> getUserInfo = () => BuildUserCacheEntryByRecId(userId, context);
             var cachedUserInfo = GetCachedUserInfo(userId, getUserInfo, context);
-            var additionalValues = cachedUserInfo.AdditionalValues;
+            var additionalValues = cachedUserInfo?.AdditionalValues ?? new Dictionary<string, string>();
 
             string val;
             if (!additionalValues.TryGetValue($"{fieldName}_RecID", out val))
@@ -696,7 +698,7 @@ namespace DataLayer.Security.SaaS
                         queryParentRole.AddTable(new Table("Bradalin_def_role", "r"));
                         queryParentRole.AddJoin("r", new Table("Bradalin_def_role_policy", "rp"), QueryJoinKind.InnerJoin, r => r.tf["r.RoleID"] == r.tf["rp.RoleID"]);
                         queryParentRole.AddFields("r.ParentRole_RecID", "rp.Definition");
-                        queryParentRole.AddWhere(r => SQLFunctions.In(r.tf["r.RoleID"], ParentRoleIds));
+                        queryParentRole.AddWhere(r => SQLFunctions.In(r.tf["r.RecID"], ParentRoleIds));
 
                         AccessPolicyDefinition parentPolicy = null;
 
@@ -796,6 +798,7 @@ namespace DataLayer.Security.SaaS
         private static IEnumerable<NameDisplayPair> FetchDisplayNames(Query q, IConnection connection, bool localizeValues)
         {
             q.Connection = connection;
+            using (q)
             foreach (var r in q)
             {
                 string value = (string)r.tf[1];
