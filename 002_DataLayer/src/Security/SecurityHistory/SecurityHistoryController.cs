@@ -639,7 +639,7 @@ namespace DataLayer.Security.SecurityHistory
 
             // Include logout time display field only when it is from database.
             // Otherwise, the logout time should not be changed due to modification of the record in the data layer. 
-            if (record.Count < 10)
+            if (record.Count <= 12)
             {
                 values["LogoutTimeDisplay"] = record["LogoutTime"];
             }
