@@ -288,7 +288,7 @@ namespace DataLayer.Security.Sso
             get
             {
 
-                if (configSection == null || configSection.SamlAssertionHandler == null)
+                if (configSection == null || configSection.OidcConnectHandler == null)
                 {
                     throw new InvalidOperationException("SSO configuration not initialized.");
                 }
