@@ -19,7 +19,7 @@ namespace DataLayer.Security.Sso
 
         public static void ErrorFormat(string appId, string errorCode, string format, params object[] args)
         {
-            _logger.LogError("DAT-LYR-001500", SubSystemID.NotAvail, GetLoggingContext(appId),
+            _logger.LogError(errorCode, SubSystemID.NotAvail, GetLoggingContext(appId),
                              args.Length > 0 ? string.Format(format, args) : format, null);
         }
 
