@@ -41,6 +41,7 @@ namespace DataLayer.Security
                 query.AddField("RecId");
 
                 // for each record, check if unique
+                ActivePasswordHistoryRecords.Clear();
                 foreach (Record result in query)
                 {
                     ActivePasswordHistoryRecords.Add((string)result.tf["RecId"]);
