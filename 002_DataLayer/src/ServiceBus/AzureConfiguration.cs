@@ -248,6 +248,7 @@ namespace DataLayer.ServiceBus
         private static HashSet<string> _identitySyncFields;
         private static HashSet<string> _externalLoginSyncFields;
         private static Dictionary<string, SyncObjectType> _objectSyncTypes;
+        private static readonly object _objectSyncTypesLock = new object();
         private static HashSet<string> _searchTypes;
         private static HashSet<string> _referencedTypes;
 
@@ -284,6 +285,8 @@ namespace DataLayer.ServiceBus
         public static Dictionary<string, SyncObjectType> ObjectSyncTypes
         {
             get {
+                lock (_objectSyncTypesLock)
+                {
                 if (_objectSyncTypes == null)
                 {
                     _objectSyncTypes = new Dictionary<string, SyncObjectType>(StringComparer.OrdinalIgnoreCase);
@@ -316,6 +319,13 @@ namespace DataLayer.ServiceBus
                         if (_objectSyncTypes.TryGetValue(objectElement.Type, out syncObject))
                         {
                             syncObject.Fields = fields;
+                        }
+                    }
+                    foreach (var objectElement in _configSection.ObjectSync.Objects.Cast<ObjectElement>())
+                    {
+                        SyncObjectType syncObject;
+                        if (_objectSyncTypes.TryGetValue(objectElement.Type, out syncObject))
+                        {
                             syncObject.ReferencedObjects = new Dictionary<string, SyncObjectType>();
                             foreach (var referencedObjectElement in objectElement.ReferencedObjects.Cast<ReferencedObjectElement>())
                             {
@@ -338,12 +348,13 @@ namespace DataLayer.ServiceBus
                     }
                 }
                 return _objectSyncTypes;
+                }
             }
         }
 
         public static bool IsSearchEnabled
         {
-            get { return _configSection.Search != null; }
+            get { return _configSection.Search != null && _configSection.Search.ElementInformation.IsPresent; }
         }
 
         public static string SearchNameSpace
