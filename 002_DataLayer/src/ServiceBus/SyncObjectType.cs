@@ -74,7 +74,7 @@ namespace DataLayer.ServiceBus
                 var syncType = AzureConfiguration.ObjectSyncTypes[linkTargetOp.Table.TableRef];
                 linkOps.Add(new JObject(
                    new JProperty("Kind", linkOp.OpKind.ToString()),
-                   new JProperty("Id", linkTargetOp.RealId),
+                   new JProperty("Id", linkTargetOp.RealId ?? linkTargetOp.Id),
                    new JProperty("ObjectType", syncType.UnoType)
                 ));
             }
@@ -118,7 +118,7 @@ namespace DataLayer.ServiceBus
                         SyncObjectType refSyncObjectType = objectType.ReferencedObjects[refDesignerName];
                         references.Add(new JObject(
                             new JProperty("ObjectType", refSyncObjectType.UnoType),
-                            new JProperty("Id", refOp.RealId),
+                            new JProperty("Id", refOp.RealId ?? refOp.Id),
                             new JProperty("ReferenceContext", refSyncObjectType.RefContext)));
                     }
                 }
