@@ -193,7 +193,7 @@ namespace DataLayer
                 {
                     HeatCacheController.Cache.Insert(key, cachedSessionInfo, new DefaultCacheConfiguration
                     {
-                        Expiration = TimeSpan.FromTicks(cachedSessionInfo.KeyInfo.Expiration.Ticks)
+                        Expiration = cachedSessionInfo.KeyInfo.Expiration - DateTime.UtcNow
                     });
                 }
             }
@@ -308,10 +308,7 @@ namespace DataLayer
                 }
                 u.Execute();
 
-                if (IsCacheSessionInfoEnabled)
-                {
-                    ClearCache(TenantId, SessionId);
-                }
+                ClearCache(TenantId, SessionId);
 
                 _logger.LogDebug(ErrorCode.GenericInfo.ToString(), SubSystemID.DataLayer,
                                  LoggingContext.FromParameters(conn.ApplicationID, LoginId, null, SessionId),
@@ -515,7 +512,7 @@ namespace DataLayer
                                                      new DefaultCacheConfiguration
                                                      {
                                                          Expiration =
-                                                             TimeSpan.FromTicks(dbSessionInfo.KeyInfo.Expiration.Ticks)
+                                                             dbSessionInfo.KeyInfo.Expiration - DateTime.UtcNow
                                                      });
                     return new SessionInfo(dbSessionInfo);
                 }
@@ -539,7 +536,7 @@ namespace DataLayer
                                                      new DefaultCacheConfiguration
                                                      {
                                                          Expiration =
-                                                             TimeSpan.FromTicks(dbSessionInfo.KeyInfo.Expiration.Ticks)
+                                                             dbSessionInfo.KeyInfo.Expiration - DateTime.UtcNow
                                                      });
                     return new SessionInfo(dbSessionInfo);
                 }
@@ -635,10 +632,7 @@ namespace DataLayer
                             idsToDelete.Clear();
                         }
 
-                        if (IsCacheSessionInfoEnabled)
-                        {
-                            ClearCache(tenantId, id);
-                        }
+                        ClearCache(tenantId, id);
                     }
 
                     if (idsToDelete.Any())
@@ -657,10 +651,7 @@ namespace DataLayer
             if (DeleteSessionRecords(tenantId, r => (DataValue)r.tf[ "SessionId" ] == sessionId,
                                      ODB.GetConnectionParams(tenantId)))
             {
-                if (IsCacheSessionInfoEnabled)
-                {
-                    ClearCache(tenantId, sessionId);
-                }
+                ClearCache(tenantId, sessionId);
                 return true;
             }
             return false;
@@ -670,10 +661,7 @@ namespace DataLayer
         {
             if (DeleteSessionRecords(tenantId, r => (DataValue)r.tf[ "SessionId" ] == sessionId,  cp))
             {
-                if (IsCacheSessionInfoEnabled)
-                {
-                    ClearCache(tenantId, sessionId);
-                }
+                ClearCache(tenantId, sessionId);
                 return true;
             }
             return false;
@@ -688,10 +676,7 @@ namespace DataLayer
                                      && (DataValue)r.tf[ "Expiration" ] >= now,
                                      cp))
             {
-                if (IsCacheSessionInfoEnabled)
-                {
-                    ClearCache(tenantId, sessionId);
-                }
+                ClearCache(tenantId, sessionId);
                 return true;
             }
             return false;
@@ -824,7 +809,7 @@ namespace DataLayer
 
         private static Query CreateSessionQuery(IConnection conn)
         {
-            using (var q = new Query())
+            var q = new Query();
             {
                 q.Connection = conn;
                 q.AddTable("Frs_ops_session_secondary_key WITH(NOLOCK)");
@@ -844,13 +829,13 @@ namespace DataLayer
                 q.AddFields("SessionId", "LoginId", "Expiration");
                 q.AddWhere(r => (DataValue)r.tf[ "Expiration" ] <= utcNowTicks);
                 q.Connection = conn;
-                return from r in q
+                return (from r in q
                        select
                            new SessionInfo(tenantId, r.tf[ "SessionId" ].GetString(), r.tf[ "LoginId" ].GetString(),
                                            new SecondaryKeyInfo
                                            {
                                                Expiration = new DateTime(r.tf[ "Expiration" ].FetchLong().Value, DateTimeKind.Utc)
-                                           });
+                                           })).ToList();
             }
         }
 
@@ -911,7 +896,7 @@ namespace DataLayer
                     var sessionInfo = new SessionInfo(this);
                     HeatCacheController.Cache.Insert(HeatCacheKeyFactory.GetUserSessionKey(TenantId, SessionId).ToString(), sessionInfo, new DefaultCacheConfiguration
                     {
-                        Expiration = TimeSpan.FromTicks(sessionInfo.KeyInfo.Expiration.Ticks)
+                        Expiration = sessionInfo.KeyInfo.Expiration - DateTime.UtcNow
                     });
 
                     _logger.LogInfo(ErrorCode.GenericInfo.ToString(), SubSystemID.DataLayer,
@@ -1142,7 +1127,7 @@ namespace DataLayer
             IsTempPassword = 1U << 10,
             Version = 1U << 11,
             Hash = 1U << 12,
-            SsoSessionIndex = 1U << 12 | 1U << 10 | 1U << 9
+            SsoSessionIndex = 1U << 13
         }
     }
 }
