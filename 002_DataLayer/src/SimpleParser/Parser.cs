@@ -45,6 +45,11 @@ namespace DataLayer.SimpleParser
             StringReader reader = new StringReader(expression);
             int c = -1;
             ITypeValue result = new Parser(reader, resolver, status).ParseInternal(out t, ref c, 0);
+            if (result != null && t != null && t.Kind != TokenKind.End)
+            {
+                status.AddError(S._S("Unexpected input: {0}.", t.Image));
+                result = null;
+            }
             if (result == null && status.Ok())
             {
                 status.AddError(S._S("Empty expression."));
@@ -202,7 +207,7 @@ namespace DataLayer.SimpleParser
                     }
                     break;
             }
-            status.AddError(S._S("Unexpected character '{0}' after end of expression", c));
+            status.AddError(S._S("Unexpected character '{0}'", (char)c));
             return new Token() { Kind = TokenKind.End, Image = "end of expression" };
         }
 
