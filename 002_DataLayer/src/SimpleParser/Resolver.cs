@@ -130,7 +130,7 @@ namespace DataLayer.SimpleParser
             {
                 genericType = typeof(MethodClosure<>).MakeGenericType(returnType);
             }
-            return (ITypeValue)Activator.CreateInstance(genericType, identifier, method, args);
+            return (ITypeValue)Activator.CreateInstance(genericType, identifier, method, args ?? new ITypeValue[0]);
         }
 
         #endregion Implementations for IResolver
