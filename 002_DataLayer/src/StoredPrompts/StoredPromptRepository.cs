@@ -267,6 +267,7 @@ public class StoredPromptRepository : IStoredPromptRepository
 
                 q.SetValue("PromptDetails", updateStoredPromptRequest.PromptDetails);
                 q.SetValue("PromptType", updateStoredPromptRequest.PromptType);
+                q.SetValue("Association", updateStoredPromptRequest.Association);
                 q.SetValue("DefaultValue", updateStoredPromptRequest.DefaultValue);
                 q.SetValue("DefaultValueExpression", updateStoredPromptRequest.DefaultValueExpression);
 
