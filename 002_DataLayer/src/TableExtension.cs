@@ -67,7 +67,7 @@ namespace DataLayer
             else
             {
                 // Search all member types
-                foundInType = tableMeta.GetDerivedTypes(sessionContext).FirstOrDefault(t => t.Fields.TryGetValue(fieldName, out fieldMeta));
+                foundInType = (tableMeta.GetDerivedTypes(sessionContext) ?? Enumerable.Empty<ITableMetaData>()).FirstOrDefault(t => t.Fields.TryGetValue(fieldName, out fieldMeta));
             }
             return foundInType != null;
         }
@@ -1140,7 +1140,8 @@ namespace DataLayer
 
         public static bool IsSameDbTable(this ITableMetaData table, string otherTableRefOrName)
         {
-            return string.Compare(table.TableName, 0, otherTableRefOrName, 0, table.TableName.Length) == 0;
+            return string.Compare(table.TableName, 0, otherTableRefOrName, 0, table.TableName.Length) == 0
+                && (otherTableRefOrName.Length == table.TableName.Length || otherTableRefOrName[table.TableName.Length] == '#');
         }
 
         /// <summary>
