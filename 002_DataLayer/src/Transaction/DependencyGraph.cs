@@ -96,8 +96,12 @@ namespace DataLayer.Transaction
             var visited = new HashSet<DependencyGraphNode<T>>();
 
             var startingNodes = _nodes.Where(n => !n.DependsOn.Any()).ToList();
-            foreach (var startingNode in startingNodes)
-                Visit(startingNode, sortedNodes, visited, new HashSet<DependencyGraphNode<T>>());
+            while (startingNodes.Any())
+            {
+                foreach (var startingNode in startingNodes)
+                    Visit(startingNode, sortedNodes, visited, new HashSet<DependencyGraphNode<T>>());
+                startingNodes = _nodes.Where(n => !n.DependsOn.Any()).ToList();
+            }
 
             if (ThrowExceptionOnCyclicDependency)
             {
