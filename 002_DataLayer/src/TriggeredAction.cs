@@ -46,6 +46,7 @@ namespace DataLayer
                         return false;
                     }
                 }
+                return true;
             }
             return (this.ObjectId == objectId);
         }
