@@ -38,7 +38,7 @@ namespace DataLayer
                 // Get from database
                 validationList = GetValidationList(recId, connection);
 
-                HeatCacheController.Cache.Insert(cacheKey, validationList, new DefaultCacheConfiguration());
+                HeatCacheController.Cache.Insert(cacheKey, validationList, _cacheConfig);
             }
 
             return validationList;
