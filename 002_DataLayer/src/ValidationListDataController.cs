@@ -537,11 +537,11 @@ namespace DataLayer
 		public static bool ContainerHasValidationListItem(ValidationListClientDataContainer container, string value)
 		{
 			var exists = container.Data.Any(r => Equals(r[0], value));
-			if (!exists && container.Data.Count > 1)
-				exists = container.Data.Any(r => Equals(r[1], value));
+			if (!exists)
+				exists = container.Data.Any(r => r.Length > 1 && Equals(r[1], value));
 
-			if (!exists && container.Data.Count > 3)
-				exists = container.Data.Any(r => Equals(r[3], value));
+			if (!exists)
+				exists = container.Data.Any(r => r.Length > 3 && Equals(r[3], value));
 
 			return exists;
 		}
@@ -920,9 +920,9 @@ namespace DataLayer
 			more = vlItems.Count() > maximumRowsForValidationList;
 			vlItems = vlItems.Take(maximumRowsForValidationList).ToList(); // avoid cache data alteration
 
-			if (formValue != null && !vlItems.Any(vl => formValue.Equals(vl.GetLocalizedValue(fieldRef))) && more)
+			if (formValue != null && !vlItems.Any(vl => formValue.Equals(vl.GetLocalizedValue(fieldValidationTable.StoreFieldRef))) && more)
 			{
-				vlItems = vlItems.Union(vlItemsOriginal.Where(vl => formValue.Equals(vl.GetLocalizedValue(fieldRef))))
+				vlItems = vlItems.Union(vlItemsOriginal.Where(vl => formValue.Equals(vl.GetLocalizedValue(fieldValidationTable.StoreFieldRef))))
 					.ToList(); // avoid cache data alteration
 			}
 
@@ -1214,9 +1214,10 @@ namespace DataLayer
 					masterFormValues.Objects.Add(dobj.RecordId, dobj);
 				}
 
+				using var conditionConnection = new Connection(sessionContext);
 				var expressionMetaData = SearchConditionParser
 					.ValidationListConditionToExpressionMetaData(searchCondition, tableName, sessionContext,
-						new Connection(sessionContext));
+						conditionConnection);
 				expressionMetaData = MetadataUtils.TransposeExpressionMetaData(expressionMetaData);
 				query.AddWhere(
 					ExpressionToSQL.GetSQLExpression<bool>(expressionMetaData,
