@@ -55,7 +55,8 @@ namespace DataLayer
             var displayFieldIndex = 4;
             foreach (var item in LocalizedValues) 
             {
-                if (!fieldMap.ContainsKey(item.Key.Replace("(other)", string.Empty)))
+                if (!fieldMap.ContainsKey(item.Key.Replace("(other)", string.Empty)) &&
+                    item.Key != Localization.LocalizationUtils.GetLocalizedColumnName(fieldValidationTable.StoreFieldRef.Replace("(other)", string.Empty), sessionContext.LanguagePack()))
                 {
                     fieldMap.Add(item.Key.Replace("(other)", string.Empty), displayFieldIndex); // localized fields
                     displayFieldIndex++;
