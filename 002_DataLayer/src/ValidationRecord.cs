@@ -34,7 +34,7 @@ namespace DataLayer
         {
             unchecked
             {
-                var hashCode = (ValidationDefId.GetHashCode()*397)^(Id != null ? Id.GetHashCode() : 0);
+                var hashCode = ((ValidationDefId != null ? ValidationDefId.GetHashCode() : 0)*397)^(Id != null ? Id.GetHashCode() : 0);
                 hashCode = (hashCode*397)^(NeutralValue != null ? NeutralValue.GetHashCode() : 0);
                 return hashCode;
             }
