@@ -32,8 +32,8 @@ namespace HEAT.Legacy.Authentication.Sso.Logging
                 var exItem = new ClientSsoLogItem()
                 {
                     Severity = severity,
-                    Action = action,
-                    Details = ex.ToString(),
+                    Action = action.EncodeHtml(),
+                    Details = ex.ToString().EncodeHtml(),
                     DetailType = ClientLogDetailType.Exception,
                     UtcLogTime = DateTime.UtcNow
                 };
