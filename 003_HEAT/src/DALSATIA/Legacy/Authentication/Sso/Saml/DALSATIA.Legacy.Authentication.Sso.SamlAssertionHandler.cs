@@ -117,8 +117,8 @@ namespace HEAT.Legacy.Authentication.Sso.Saml
                         if (providerInfo.ProviderType == ExternalAuthenticationType.WindowsIntegrated)
                         {
                             Log.LogDebug(errorTitle, errorMessageFormat, providerName);
-                            Log.LogDebug(errorTitle, "Public key certificate in provider record is not required for Windows Integrated Security");
-                            return true;
+                            Log.LogDebug(errorTitle, "Public key certificate in provider record is required to verify the SAML response signature");
+                            return false;
                         }
 
                         Log.LogError(null, errorTitle, errorMessageFormat, providerName);
