@@ -38,6 +38,7 @@ namespace HEAT.Legacy.Authentication.Sso.Saml
             if (providerConfig == null)
             {
                 SsoErrorLog.LogDebug(appId, "SAML provider not found or has incorrect type.");
+                throw new Exception($"SAML provider not found or has incorrect type.");
             }
             else
             {
