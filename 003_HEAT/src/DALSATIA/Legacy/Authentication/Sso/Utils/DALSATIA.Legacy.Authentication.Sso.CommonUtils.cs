@@ -93,7 +93,7 @@ namespace HEAT.Legacy.Authentication.Sso.Utils
 
         public static void RemoveOidcAuthStateCookie(HttpContext context, string appPath)
         {
-            context.Response.Cookies.Append(DataLayer.Security.Sso.SsoAuthenticationConfiguration.OIDCAuthStateCookieName, appPath, new CookieOptions() { Expires = DateTime.Now.AddDays(-1) });
+            context.Response.Cookies.Append(DataLayer.Security.Sso.SsoAuthenticationConfiguration.OIDCAuthStateCookieName, string.Empty, new CookieOptions() { Path = appPath, Expires = DateTime.Now.AddDays(-1) });
         }
 
         public static DataLayer.HttpCookie CreateCookie(string cookieName, string cookiePath, string cookieValue)
