@@ -286,6 +286,10 @@ namespace DataLayer.Security.Sso
 
             var signedXml = new SignedXml(xmlDocument)
                 {SigningKey = key, SignedInfo = {CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#"}};
+            if (!string.IsNullOrEmpty(signatureAlgorithm))
+            {
+                signedXml.SignedInfo.SignatureMethod = signatureAlgorithm;
+            }
 
             var dsigReference = new Reference {Uri = ""};
             var env = new XmlDsigEnvelopedSignatureTransform();
@@ -365,8 +369,9 @@ namespace DataLayer.Security.Sso
         /// in <see cref="CreateRelayStateCookie"/></param>
         public static void RemoveRelayStateCookie(HttpContext context, string appPath)
         {
-            context.Response.Cookies.Append(SsoAuthenticationConfiguration.RelayStateCookieName, appPath, new CookieOptions
+            context.Response.Cookies.Append(SsoAuthenticationConfiguration.RelayStateCookieName, string.Empty, new CookieOptions
             {
+                Path = appPath,
                 Expires = DateTime.Now.AddDays(-1)
             });
         }
@@ -568,7 +573,7 @@ namespace DataLayer.Security.Sso
             Uri uri;
             if (Uri.TryCreate(url, UriKind.Absolute, out uri) && !url.StartsWith("/"))
             {
-                loginUrlPath = uri.GetLeftPart(UriPartial.Path);
+                loginUrlPath = uri.GetLeftPart(UriPartial.Path) + uri.Fragment;
                 loginUrlQuery = uri.Query;
             }
             else
