@@ -265,7 +265,7 @@ namespace HEAT.Legacy.Authentication.Sso.Base
                 }
                 catch (ValidateSessionException ex)  //< Expected exception from authenticate and create session process
                 {
-                    if (ex.ExceptionReason == AuthenticationStatus.MaxActiveSessionsReachedLimit && providerInfo.ForceLogin == true)
+                    if (ex.ExceptionReason == AuthenticationStatus.MaxActiveSessionsReachedLimit && ((TSsoProviderInfo)lookupResult.Provider).ForceLogin == true)
                     {
                         var acs = ServiceFactory.GetService<IConfigServiceAPI>();
                         if (acs == null)
@@ -623,7 +623,7 @@ namespace HEAT.Legacy.Authentication.Sso.Base
 
             if (exMessage != null)
             {
-                loginUrl = loginUrl + sep + "message=" + exMessage;
+                loginUrl = loginUrl + sep + "message=" + Uri.EscapeDataString(exMessage);
             }
 
             if (isDebug)
@@ -634,7 +634,7 @@ namespace HEAT.Legacy.Authentication.Sso.Base
             {  // regular redirect to destination
                 if (authStatus != null && authStatus.ActiveRole == null && loginUrl.ToLower().Contains("selfservice")) // redirect only for selfservice login url
                 {
-                    loginUrl = UrlResolver.ResolveUrl(context.Request, "~/") + "Account/SelectRole?returnUrl=" + loginUrl;
+                    loginUrl = UrlResolver.ResolveUrl(context.Request, "~/") + "Account/SelectRole?returnUrl=" + Uri.EscapeDataString(loginUrl);
                 }
                 Log.LogDebug("Redirecting to destination", "Redirecting to: {0}", loginUrl);
                 return SamlUtils.RedirectToLoginPage(context, loginUrl, false); // No redirect to Login page - directly to the destination
