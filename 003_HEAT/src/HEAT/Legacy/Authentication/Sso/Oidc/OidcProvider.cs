@@ -70,17 +70,17 @@ namespace HEAT.Legacy.Authentication.Sso.Oidc
             string url = providerInfo.LogoutUrl ;
             if (String.IsNullOrEmpty(provider.OIDCClientSecret))
             {
-                string applicationPath = _httpContextAccessor.HttpContext.Items[ContextConstApplicationPath] as string ?? UrlResolver.ResolveUrl(context.Request, "~/");
+                string applicationPath = context.Items[ContextConstApplicationPath] as string ?? UrlResolver.ResolveUrl(context.Request, "~/");
                 string serverUrl = UrlResolver.ResolveServerUrl(context.Request, applicationPath);
 
-                OidcAuthState oidcAuthState = CommonUtils.GetOidcAuthStateCookie(_httpContextAccessor.HttpContext, null);
+                OidcAuthState oidcAuthState = CommonUtils.GetOidcAuthStateCookie(context, null);
                 if (oidcAuthState != null)
                 {
                     url = url + "?id_token_hint=" + oidcAuthState.IdToken;
                     url = url + "&post_logout_redirect_uri=" + serverUrl;
                     url = url + "&state=" + oidcAuthState.RelayState;
                     
-                    CommonUtils.RemoveOidcAuthStateCookie(_httpContextAccessor.HttpContext, applicationPath);
+                    CommonUtils.RemoveOidcAuthStateCookie(context, applicationPath);
                 }
             }
 
