@@ -434,7 +434,7 @@ namespace HEAT.Legacy.Authentication.Sso.Oidc
 			X509Certificate2 certificate = CommonUtils.LoadCachedPrimaryCertificate();
 			if (certificate == null)
 			{
-				return null;
+				throw new InvalidOperationException("Failed to retrieve user data: primary certificate could not be loaded.");
 			}
 			JwtHeader header = new JwtHeader(new X509SigningCredentials(certificate));
 			JwtPayload payload = new JwtPayload
@@ -474,7 +474,7 @@ namespace HEAT.Legacy.Authentication.Sso.Oidc
 			}
 			if (!validateCertificate)
 			{
-				ServicePointManager.ServerCertificateValidationCallback = (object _, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) =>
+				request.ServerCertificateValidationCallback = (object _, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) =>
 				{
 					logger.LogDebug("SSL validation", "Remote certificate '{0}' is not trusted", certificate.GetSerialNumberString());
 					return true;
@@ -511,7 +511,7 @@ namespace HEAT.Legacy.Authentication.Sso.Oidc
 			{
 				if (!validateCertificate)
 				{
-					ServicePointManager.ServerCertificateValidationCallback = null;
+					request.ServerCertificateValidationCallback = null;
 				}
 			}
 		}
