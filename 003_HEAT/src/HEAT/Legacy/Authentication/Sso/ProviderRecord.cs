@@ -55,7 +55,8 @@ namespace HEAT.Legacy.Authentication.Sso
             Func<string, SsoProviderRecord> getProvider = (name) => ProviderRecordMapping.GetProviderRecord(name, source);
             if (useCache)
             {
-                var providerListCacheKey = CreateProviderListCacheKey(source.TenantId);
+                var providerListCacheKey = new HeatCacheKey(HeatCacheItemType.AuthenticationProvider, source.TenantId,
+                      new[] { "Bradalin_AuthenticationProvider#", providerName });
                 var cacheResult = HeatCacheController.Cache.GetValue<SsoProviderRecord>(providerListCacheKey);
                 return cacheResult ?? getProvider(providerName);
             }
