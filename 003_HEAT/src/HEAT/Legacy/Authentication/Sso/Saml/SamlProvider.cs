@@ -215,7 +215,7 @@ namespace HEAT.Legacy.Authentication.Sso.Saml
 
             // Url arguments to be passed to logout URL
             return string.Format("{0}?appId={1}&providerName={2}&ssoLoginId={3}&sessionIndex={4}&mode={5}",
-                url, appId, HttpUtility.UrlEncode(providerName), HttpUtility.UrlEncode(ssoLoginId), sessionIndex, mode);
+                url, HttpUtility.UrlEncode(appId), HttpUtility.UrlEncode(providerName), HttpUtility.UrlEncode(ssoLoginId), HttpUtility.UrlEncode(sessionIndex), mode);
         }
 
         #region ISAuthenticationProvider Members
