@@ -749,7 +749,7 @@ namespace HEAT.MyItems.Controllers
             var approvalData = GetApprovalData(approvalId, context);
 
             // check if we can vote
-            if (approvalData.VotedDateTime != null && approvalData.VotedDateTime > DateTime.UtcNow)
+            if (approvalData.DueDateTime != null && approvalData.DueDateTime < DateTime.UtcNow)
             {
                 throw new Exception(S._S("Approval expired. You can`t approve or deny anymore."));
             }
@@ -771,7 +771,10 @@ namespace HEAT.MyItems.Controllers
                             },
                             result.errors);
                     tran.Execute(result, createExecuteAction);
-                    tran.Commit();
+                    if (result.OK())
+                    {
+                        tran.Commit();
+                    }
                 }
             }
 
