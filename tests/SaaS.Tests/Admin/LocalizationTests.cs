@@ -24,6 +24,45 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ChangingTheEnglishNameOfATableKeepsWhoCreatedItsTranslations()
+		{
+			// the languages the program registers at its start (Global.asax.cs), German and French besides English
+			global::DataLayer.Localization.LocalizationCultureRetriever.SetSupportedLanguagePacksHandler(LocalizationController.GetSupportedCultures);
+			var session = AdminSession.Admin();
+			string name = "RevTable" + System.Guid.NewGuid().ToString("N").Substring(0, 8) + "#";
+			var table = new MetaDataDefinition.Revisions.R1.TableMetaData { TableRef = name, DisplayName = "Old name" };
+			using (var connection = AdminSession.Open(session))
+			{
+				try
+				{
+					MetaDataTranslationTable.UpdateObjectTranslationItems(table, session, connection);
+					Exec(connection, "UPDATE frs_def_translations SET createdby = 'Translator', createddatetime = timestamp '2020-01-01' WHERE objectname = @name", name);
+
+					table.DisplayName = "New name";
+					MetaDataTranslationTable.UpdateObjectTranslationItems(table, session, connection);
+
+					Assert.Equal("2", Exec(connection, "SELECT count(*) FROM frs_def_translations WHERE objectname = @name AND propertyname = 'DisplayName' AND inenglish = 'New name' AND createdby = 'Translator' AND createddatetime = timestamp '2020-01-01'", name));
+				}
+				finally
+				{
+					Exec(connection, "DELETE FROM frs_def_translations WHERE objectname = @name", name);
+					global::DataLayer.Localization.LocalizationCultureRetriever.SetSupportedLanguagePacksHandler(null);
+				}
+			}
+		}
+
+		private static string Exec(Connection connection, string sql, string name)
+		{
+			var command = connection.CreateCommand();
+			command.CommandText = sql;
+			var parameter = command.CreateParameter();
+			parameter.ParameterName = "@name";
+			parameter.Value = name;
+			command.Parameters.Add(parameter);
+			return sql.StartsWith("SELECT") ? System.Convert.ToString(command.ExecuteScalar()) : command.ExecuteNonQuery().ToString();
+		}
+
+		[Fact]
 		public void AnExportTooLongForOneSheetNamesEachSheetOnce()
 		{
 			var session = AdminSession.Admin();
