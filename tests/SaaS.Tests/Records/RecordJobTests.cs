@@ -201,5 +201,16 @@ namespace SaaS.Tests.Records
 
 			Assert.Equal(System.Convert.ToInt64(first["KnowledgeNumber"]) + 1, System.Convert.ToInt64(second["KnowledgeNumber"]));
 		}
+
+		[Fact]
+		public void NewRecordDefaultsRefuseAnOverridingValueTheFieldCannotTake()
+		{
+			var session = RecordSession.Admin();
+
+			// the new-record form's defaults with a value handed in for one of its fields (FormData.GetFormDefaultData)
+			var overridings = new Dictionary<string, string> { ["ResolvedDateTime"] = "not a date" };
+
+			Assert.Throws<ObjectTransactionException>(() => ObjectSave.GetDefaultValues(session, "Incident#", "(new1)", new string[0], null, null, overridings));
+		}
 	}
 }
