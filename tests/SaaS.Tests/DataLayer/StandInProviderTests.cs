@@ -57,6 +57,25 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void PagingQueryPastTheLastRowCountsNoRows()
+		{
+			using (var connection = _db.Open())
+			{
+				var query = new Query { Connection = connection };
+				query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				query.AddFields("E0.RecId");
+				query.AddOrderBy(r => r.tf["E0.RecId"]);
+
+				using (var page = new PagingQuery(query, 10, 2) { Connection = connection })
+				{
+					Assert.Equal(0, page.NumberRows);
+					Assert.Equal(0, page.TotalRowsForDisplay);
+					Assert.Empty(page.Select(r => r.tf["E0.RecId"].GetString()).ToList());
+				}
+			}
+		}
+
+		[Fact]
 		public void NullsSortFirstAscendingAndLastDescendingAsOnSqlServer()
 		{
 			using (var connection = _db.Open())
