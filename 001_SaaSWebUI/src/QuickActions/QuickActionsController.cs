@@ -1828,6 +1828,8 @@ namespace SaaS.WebUI.QuickActions
 			if (meta is MetaDataDefinition.Revisions.R1.RunForChildActionMetaData rfc)
 			{
 				var childAction = QuickActionsHelper.GetActionDefinitionNoCache(rfc.ChildActionId, context);
+				if (childAction == null)
+					throw new SaaS.WebUI.Exceptions.UserInterfaceException(S._E("Child action not found: {0}", rfc.ChildActionId));
 				rfc.ExecConfirm = childAction.ExecConfirm;
 				rfc.ExecConfirmMsg = childAction.ExecConfirmMsg;
 			}
