@@ -76,6 +76,25 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void NextPageOfTheSameQueryKeepsItsOrderBy()
+		{
+			var query = new Query();
+			query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+			query.AddFields("E0.RecId");
+			query.AddOrderBy(r => r.tf["E0.RecId"], OrderByDirection.Descending);
+
+			using (var first = new PagingQuery(query, 0, 2) { Connection = _db.Open() })
+				Assert.Equal(new[] { "R5", "R4" }, first.Select(r => r.tf["E0.RecId"].GetString()).ToList());
+			using (var second = new PagingQuery(query, 2, 2) { Connection = _db.Open() })
+				Assert.Equal(new[] { "R3", "R2" }, second.Select(r => r.tf["E0.RecId"].GetString()).ToList());
+			using (var connection = _db.Open())
+			{
+				query.Connection = connection;
+				Assert.Equal("R5", query.Select(r => r.tf["E0.RecId"].GetString()).First());
+			}
+		}
+
+		[Fact]
 		public void NullsSortFirstAscendingAndLastDescendingAsOnSqlServer()
 		{
 			using (var connection = _db.Open())
