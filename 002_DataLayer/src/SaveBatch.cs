@@ -817,10 +817,10 @@ namespace DataLayer
 		    using (var con = new Connection(sessionContext))
 		    {
                 var transaction = new ObjectTransaction(sessionContext, con);
-                actionDefInstance.Prepare(transaction, busObRecId, new FormActionParams());
-		        transaction.ExecuteQuickAction(true, busObRecId, actionDefInstance, new SaveAndActionResponse(), new List<object[]>(), relatedObjectContext);
-                SaveResponseErrors errors = new SaveResponseErrors();
 		        SaveAndActionResponse response = new SaveAndActionResponse();
+                actionDefInstance.Prepare(transaction, busObRecId, new FormActionParams());
+		        transaction.ExecuteQuickAction(true, busObRecId, actionDefInstance, response, response.PostActions, relatedObjectContext);
+                SaveResponseErrors errors = new SaveResponseErrors();
                 transaction.Execute(errors, new ExecuteAction(), response);
                 response.errors = errors;
 		        if (!response.errors.HasErrors())
@@ -896,7 +896,8 @@ namespace DataLayer
             catch (PromptException ex)
             {
                 response.AddPromptRequiredData(ex.PromptData);
-                transaction.TracePromptData(transaction.Ops[objectId], ex.PromptData.FieldName);
+                if (!String.IsNullOrEmpty(objectId))
+                    transaction.TracePromptData(transaction.Ops[objectId], ex.PromptData.FieldName);
             }
             catch (Exception ex)
             {
@@ -942,16 +943,17 @@ namespace DataLayer
 				transaction.AttachmentsConfiguration = attachmentsConfiguration;
 
                 transaction.Execute(errors, executeAction, response);
-				CommonChangeLogger.Instance.LogChangeLog(sessionContext, transaction.GetConnection(), changeLogStates);
+				if (!errors.HasErrors())
+					CommonChangeLogger.Instance.LogChangeLog(sessionContext, transaction.GetConnection(), changeLogStates);
 
 				Dictionary<string, AttachmentEntity> detachedAttachments = new Dictionary<string, AttachmentEntity>();
 				Dictionary<string, string> clonedAttachments = new Dictionary<string, string>();
 
 				PostSaveAttachmentsRoutine(transaction, items, attachmentsConfiguration, response, out detachedAttachments, out clonedAttachments);
 
-				transaction.Commit();
 				if (!errors.HasErrors())
 				{
+					transaction.Commit();
 					BuildResponse(transaction, new Dictionary<string, SaveDataItem>(), response);
 				}
 			}
@@ -1053,7 +1055,7 @@ namespace DataLayer
                     lte.Relation = relationshipMetaData.Tag;
 				    // check relation tables in current objects - maybe it does not exists in DB
 				    ObjectTransaction.ObjectOp relatedObjectOp;
-				    if (transaction.Ops.TryGetValue(lte.RelatedObjectId, out relatedObjectOp))
+				    if (!string.IsNullOrEmpty(lte.RelatedObjectId) && transaction.Ops.TryGetValue(lte.RelatedObjectId, out relatedObjectOp))
 				    {
 				        relatedObjectType = relatedObjectOp.Table.TableRef;
 				    }
@@ -1440,7 +1442,7 @@ namespace DataLayer
 
                     object originalValueFromClient;
 
-                    if (!saveDataItem.originalValues.TryGetValue(fieldName, out originalValueFromClient)) continue;
+                    if (saveDataItem.originalValues == null || !saveDataItem.originalValues.TryGetValue(fieldName, out originalValueFromClient)) continue;
 
                     Func<string> getLocalizedNegativePattern = () => CurrencyController.DefaultCurrencyDelegate(transaction.SessionContext);
                     originalValueFromClient = DBDataTypeConversion.ConvertValueToType(
@@ -1951,7 +1953,8 @@ namespace DataLayer
 
             if (_logger.GetTenantLogLevel(sessionContext.ApplicationID(), SubSystemID.DAL) <= LogLevel.Error)
             {
-                string errMessage = data != null && data.Count > 0 ? $"Following data was being processed: {JsonConvert.SerializeObject(data)}." : null;
+                var processedData = data?.ToDictionary(d => d.Key, d => new { d.Value.op, d.Value.objectType, d.Value.objectId, fields = d.Value.values?.Keys });
+                string errMessage = data != null && data.Count > 0 ? $"Following data was being processed: {JsonConvert.SerializeObject(processedData)}." : null;
                 _logger.LogError("DAT-LYR-001103", SubSystemID.DAL, LoggingContext.FromHttpContext(sessionContext.GetHttpContext()), ex, errMessage);
             }
         }
@@ -1990,6 +1993,8 @@ namespace DataLayer
                         {
                             connection = connection ?? new Connection(context);
                             var imageData = ReadImageBytes(item.uploadedImageIds[fieldName], context.SessionId(), connection);
+                            if (imageData == null)
+                                throw new ArgumentException(S._S("Uploaded image for field {0} was not found.", fieldName));
                             IFieldMetaData fieldMeta;
                             if (tableMeta.Fields.TryGetValue(fieldName, out fieldMeta) && imageData.Length > fieldMeta.Length && fieldMeta.Length != 0)
                                 throw new ArgumentException(S._S("Data size exceeds maximum of {0} bytes for field {1}.", tableMeta.Fields[fieldName].Length, String.IsNullOrEmpty(tableMeta.Fields[fieldName].DisplayName) ? fieldName : tableMeta.Fields[fieldName].DisplayName));
