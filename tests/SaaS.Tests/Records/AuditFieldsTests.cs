@@ -64,6 +64,26 @@ namespace SaaS.Tests.Records
 		}
 
 		[Fact]
+		public void AnUpdateSentWithoutOriginalValuesSavesItsValues()
+		{
+			var session = RecordSession.Admin();
+			var inserted = Save(session, "insert", "(new1)", new SerializableDictionary<string, object> { ["Subject"] = "Without originals" }, null);
+			Assert.True(inserted.status == "OK", inserted.errors?.GetMessageText());
+			string recId = inserted.newObjectIds["(new1)"];
+
+			var edited = Save(session, "update", recId, new SerializableDictionary<string, object> { ["Symptom"] = "edited without originals" }, null);
+			Assert.True(edited.status == "OK", edited.errors?.GetMessageText());
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Incident");
+				query.AddFields("Symptom");
+				query.AddWhere(r => r.tf["RecId"] == recId);
+				Assert.Equal("edited without originals", query.Select(r => r.tf["Symptom"].GetString()).Single());
+			}
+		}
+
+		[Fact]
 		public void AProvisioningProfileListsItsPackagesAndOSSetsWithTheirParameters()
 		{
 			var session = RecordSession.Admin();
