@@ -766,12 +766,13 @@ namespace DataLayer.Security.SaaS
                         q.AddWhere(r => r.tf[loginIdField] == login);
 
                         string oldPasswordResult = null;
+                        int recordCount = 0;
                         using (var connection = new Connection(context))
                         {
                               q.Connection = connection;
                               foreach (Record r in q)
                               {
-                                    if ((int)result != -1)
+                                    if (recordCount++ > 0)
                                           throw new PasswordPolicyException(S._E(context.GetHttpContext().Request, "Multiple user records for login ID {0}.", login));
 
                                     if ((new PasswordField((string)r.tf[internalPasswdField])).IsEqual(oldPassword))
