@@ -1200,7 +1200,7 @@ namespace DataLayer.Security.SaaS
                   }
             }
 
-            private static string GetBioMetricTokenForLogin(string deviceId, string loginId, IConnection connection)
+            internal static string GetBioMetricTokenForLogin(string deviceId, string loginId, IConnection connection)
             {
                   using (var query = new Query() { Connection = connection })
                   {

@@ -60,7 +60,7 @@ namespace DataLayer.Security.SaaS
                     primaryEmailField = PrimaryEmailFieldName;
                 }
 
-                var storedbioMetricToken = await GetBioMetricToken(EncryptionController.Instance.Encrypt(deviceId, tenantId), connection);
+                var storedbioMetricToken = AuthenticationSaaS.GetBioMetricTokenForLogin(EncryptionController.Instance.Encrypt(deviceId, tenantId), loginId, connection);
 
                 await foreach (var r in q)
                 {
