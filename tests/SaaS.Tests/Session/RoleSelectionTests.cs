@@ -28,5 +28,31 @@ namespace SaaS.Tests.Session
 			Assert.Equal(new[] { "Admin", "SelfService" }, roles);
 			Assert.Equal("You don't have License or License Server is not running.", refusal.Message);
 		}
+
+		[Fact]
+		public void AUserWhoseOnlyRoleHasAdminAsParentRoleMayRunTheAdminTool()
+		{
+			TenantData.AddUser("6E6E6E6E6E6E6E6E6E6E6E6E6E6E6E70", "ChildRoleUser", "Roles#1234");
+			TenantData.Replace("Frs_def_role", "6E6E6E6E6E6E6E6E6E6E6E6E6E6E6E71", ("RoleID", "AdminChild"), ("DisplayName", "Admin Child"), ("DesktopName", "AdminChild"),
+				("ParentRole_RecID", "D149B850534BFFD441FCD63F40BD66F5"));
+			TenantData.Replace("Frs_def_role_assignment", "6E6E6E6E6E6E6E6E6E6E6E6E6E6E6E72", ("SourceID", "6E6E6E6E6E6E6E6E6E6E6E6E6E6E6E70"), ("TargetID", "6E6E6E6E6E6E6E6E6E6E6E6E6E6E6E71"));
+			using (var connection = new Connection(TenantData.Tenant()))
+			{
+				using (var delete = new Delete("Frs_def_role_policy") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["RoleID"] == "AdminChild");
+					delete.Execute();
+				}
+				using (var insert = new Insert("Frs_def_role_policy") { Connection = connection })
+				{
+					insert.SetValue("RoleID", "AdminChild");
+					insert.SetValue("Definition", "{\"Id\":\"AdminChild\",\"RoleID\":\"AdminChild\",\"Policy\":{\"ModuleRights\":{},\"BusinessObjectRights\":{},\"BusinessObjectRowConditions\":{},\"PublishRights\":{}}}");
+					insert.Execute();
+				}
+
+				// the role grants nothing itself; RunAdmin comes from its parent role Admin
+				Assert.True(Authorization.CanRunAdminTool("ChildRoleUser", connection));
+			}
+		}
 	}
 }
