@@ -43,6 +43,8 @@ namespace DataLayer.StoredPrompts.Requests
                                 sp.PromptName,
                 PromptType = request.Descendants("PromptType").FirstOrDefault()?.Descendants("Second").FirstOrDefault()?.Value ??
                                 sp.PromptType,
+                Association = request.Descendants("Association").FirstOrDefault()?.Descendants("Second").FirstOrDefault()?.Value ??
+                                sp.Association,
                 DefaultValue = request.Descendants("DefaultValue").FirstOrDefault()?.Descendants("Second").FirstOrDefault()?.Value ??
                                 sp.DefaultValue,
                 PromptDetails = request.Descendants("PromptDetails").FirstOrDefault()?.Descendants("Second").FirstOrDefault()?.Value ??
