@@ -37,6 +37,26 @@ namespace SaaS.Tests.Session
 		}
 
 		[Fact]
+		public void AfterRenewalTheRequestsSessionReadAnswersTheRenewedExpiry()
+		{
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
+			using (var connection = new Connection(TenantData.Tenant()))
+			using (var update = new Update("Frs_ops_session_secondary_key") { Connection = connection })
+			{
+				update.SetValue("RenewStart", DateTime.UtcNow.AddMinutes(-1).Ticks);
+				update.SetValue("Expiration", DateTime.UtcNow.AddMinutes(1).Ticks);
+				update.AddWhere(r => r.tf["SessionId"] == auth.SessionId);
+				update.Execute();
+			}
+			SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false); // as a request reads the session before it is renewed
+
+			ConfigServiceStandIn.Instance.GetCredentialsWithBuildVersion(auth.SessionKey, "0");
+
+			// as SessionContext reads the session of each request
+			Assert.True(SessionInfo.Get(auth.TenantId, auth.SessionId).KeyInfo.Expiration > DateTime.UtcNow.AddMinutes(10));
+		}
+
+		[Fact]
 		public void LogoutRemovesTheSessionSoItsKeyNoLongerAnswers()
 		{
 			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion("Admin", "Admin#1234", "localhost", "0", null);
