@@ -97,6 +97,21 @@ namespace SaaS.Tests.Admin
 			Assert.Contains(prompts.GetAllStoredPrompts(), p => p.PromptName == name);
 		}
 
+		// M7: an edit of a stored prompt keeps the Association it is given
+		[Fact]
+		public void AnEditOfAStoredPromptKeepsItsNewAssociation()
+		{
+			var session = AdminSession.Admin();
+			string name = "Ask" + Guid.NewGuid().ToString("N").Substring(0, 6);
+			var prompts = new global::DataLayer.StoredPrompts.StoredPromptRepository(session);
+			prompts.InsertStoredPrompt(new global::DataLayer.StoredPrompts.Requests.CreateStoredPromptRequest { PromptName = name, PromptDetails = "Which city?", PromptType = "Text", Association = "Incident" });
+			var prompt = prompts.GetStoredPromptByPromptName(name);
+
+			prompts.UpdateStoredPrompt(new global::DataLayer.StoredPrompts.Requests.UpdateStoredPromptRequest { RecId = prompt.RecId, PromptName = name, PromptDetails = "Which city?", PromptType = "Text", Association = "Change" });
+
+			Assert.Equal("Change", prompts.GetStoredPromptByPromptName(name).Association);
+		}
+
 		// M7: an expression reads a stored Number that has decimals
 		[Fact]
 		public void AnExpressionReadsAStoredNumberWithDecimals()
