@@ -231,7 +231,7 @@ CREATE TABLE fusionlink (
 CREATE INDEX ON fusionlink (sourceid);
 CREATE INDEX ON fusionlink (targetid);
 
--- attachment file contents (DL/DerivedTablesController.cs, ObjectTransaction.11.cs) and the upload cache
+-- attachment file contents (DL/DerivedTablesController.cs, ObjectTransaction.ExecuteOpArchival.cs) and the upload cache
 -- (DL/CachedAttachment.cs)
 CREATE TABLE fusionattachments (
     recid citext PRIMARY KEY,
