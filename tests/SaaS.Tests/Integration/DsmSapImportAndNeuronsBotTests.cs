@@ -11,7 +11,7 @@ using Xunit;
 namespace SaaS.Tests.Integration
 {
 	/// <summary>Issue 22 re-tried over HTTP: what failed there, through the program's own code.</summary>
-	public class Verify22Tests
+	public class DsmSapImportAndNeuronsBotTests
 	{
 		[Fact]
 		public void TheAsmxHostsDsmConfigServiceAnswersAValidationListAndTheDsmComputersOfTheSignedInTenant()

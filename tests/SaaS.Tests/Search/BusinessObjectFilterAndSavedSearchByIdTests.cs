@@ -12,7 +12,7 @@ using Xunit;
 namespace SaaS.Tests.Search
 {
 	/// <summary>Grid filters of a business object, and a saved search read by its id, as the designer and the search editor use them.</summary>
-	public class Verify17Tests
+	public class BusinessObjectFilterAndSavedSearchByIdTests
 	{
 		private static readonly SearchSession Admin = new SearchSession("Admin", "Admin");
 

@@ -13,7 +13,7 @@ namespace SaaS.Tests.Ops
 	// too (MetadataFixTests corrects its index) as tenant "localhost": the test is that tenant, whose cache those updates clear.
 	// O2: the implicit-logout timer (Global.WriteImplicitLogoutInfo) finds the session of a request by the request's session token.
 	// M11: AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-workflowops.sql) and updates it by its RecId.
-	public class Verify21Tests
+	public class WorkflowTypeSessionTokenAndScheduleTests
 	{
 		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");
 

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	public class Verify19Tests
+	public class ChangeControlListAndCommandListSortTests
 	{
 		// what ConfigurationManagementService.GetObjectListInChangeControl answers
 		private static string[] ChangeControlList(ISessionContext session)
