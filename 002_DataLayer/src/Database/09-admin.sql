@@ -1,4 +1,4 @@
--- Admin UI metadata design (issue 20).
+-- Admin UI metadata design.
 -- The business object list reads a table's IsSystem column (TableMetaData.System): it follows the definition's System
 -- flag for the rows that earlier files inserted without it.
 UPDATE frs_def_tables SET issystem = COALESCE((definition::jsonb ->> 'System')::boolean, false);

@@ -1,4 +1,4 @@
--- Search and knowledge, second part (issue 17): tables, metadata and rows that the REST full-text search, knowledge from a
+-- Search and knowledge, second part: tables, metadata and rows that the REST full-text search, knowledge from a
 -- record, bulk knowledge import and incident correlation read, loaded by tools/db/db.sh after 06-search.sql.
 -- Strings are citext, bit is boolean, datetime is timestamp.
 

@@ -1,4 +1,4 @@
--- Records, REST and OData (issue 16, second part).
+-- Records, REST and OData, second part.
 -- The incident number is the incident's unique key: the OData upsert (UpsertBusinessObjectHelper.Validate) takes only
 -- fields that the metadata marks Unique as its UniqueKeys.
 UPDATE frs_def_tables

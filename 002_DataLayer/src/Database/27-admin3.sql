@@ -1,4 +1,4 @@
--- metadata release projects and packages (I3): the projects that metadata changes are recorded under
+-- metadata release projects and packages: the projects that metadata changes are recorded under
 -- (DL/ChangeLogger.cs ProjectLink of Bradalin_ops_change_log_txid), the packages that the release tool assigns their
 -- transaction sets to (Bradalin_ops_package_item), which PackageExportHandler exports and SavePackageAsAttachment saves
 -- as a file package with its aspects (MetadataManager.InsertPackage).

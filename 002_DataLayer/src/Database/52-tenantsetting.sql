@@ -1,4 +1,4 @@
--- The tenant's own settings row (issue 15, D4/M10): SecurityAndSession.asmx SetTenantTimeout keeps the session timeout and
+-- The tenant's own settings row: SecurityAndSession.asmx SetTenantTimeout keeps the session timeout and
 -- "log out on session expiry" here (AccountLockingController.SetSessionTimeout/LogoutOnSessionExpiry, which InitializeSession
 -- reads); Save.asmx keeps the tenant's seats here
 CREATE TABLE tenantsetting (

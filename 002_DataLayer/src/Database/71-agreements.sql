@@ -1,4 +1,4 @@
--- Agreements (issue 18, C5): the business objects ServiceAgreement# and ServiceLevelPackage#, the service code the agreements list
+-- Agreements: the business objects ServiceAgreement# and ServiceLevelPackage#, the service code the agreements list
 -- sorts by, and the grid of Agreements.asmx GetAgreements: the agreement with its package joined as Pkg (the list joins the
 -- package's service as Ser itself).
 ALTER TABLE ci ADD COLUMN IF NOT EXISTS servicecode citext;

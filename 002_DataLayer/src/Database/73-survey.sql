@@ -1,4 +1,4 @@
--- 73-survey.sql: surveys (C7) and the workflow instances of a request.
+-- 73-survey.sql: surveys and the workflow instances of a request.
 -- The survey session business object over frs_surveysession (16-catalog2.sql): Survey.asmx AttachResponseTo links a response
 -- (a session) to the request or incident it was sent for (ObjectTransaction.AddLink, no tag), which writes its ParentLink;
 -- FormService.GetSurveyResults reads the responses of a record by that ParentLink.

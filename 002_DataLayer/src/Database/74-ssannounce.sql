@@ -1,4 +1,4 @@
--- Self-service announcements and FAQ, IPCM extension (issue 19, W8/W9). SelfServiceSvc.GetAnnouncements reads the business
+-- Self-service announcements and FAQ, IPCM extension. SelfServiceSvc.GetAnnouncements reads the business
 -- object Announcement# (Subject, Body, newest CreatedDateTime first, only those whose ExpirationDate is empty or still ahead);
 -- the self-service role reads it and the FAQ# of GetTopTopics; IPCMController Get/SetCurrentUserIPCMExtension read and write
 -- the signed-in employee's IPCM_OverrideDN.

@@ -1,4 +1,4 @@
--- 94-inbox.sql: the inbox monitor (issue 22, M18). A tenant's incoming mailboxes (TenantEmailMailbox: ConnectionUtilities reads
+-- 94-inbox.sql: the inbox monitor. A tenant's incoming mailboxes (TenantEmailMailbox: ConnectionUtilities reads
 -- their secrets, the staging copy their UserName/EnableEmailListener) and the monitor items of each mailbox (TenantEmailMonitorItem,
 -- the columns of DataLayer.Email.Definition.InboxMonitorItem), both business objects an administrator edits; the items' actions
 -- (TenantEmailMonitorItemAction) and the e-mail properties a condition may test (EmailProperties, the IEmailData fields) that
