@@ -1192,7 +1192,7 @@ namespace DataLayer
             _query.NoiseWordsRemoved = inner._query.NoiseWordsRemoved;
             _query.ResultsAreRanked = inner._query.ResultsAreRanked;
 
-            // PK field shouldnt have status. Please see TFS Issue #50504
+            // PK field shouldnt have status.
             inner._query.AddField(
                 string.Format("[{0}].[{1}]",
                             innerObjectTable.TableKey,
@@ -1509,7 +1509,7 @@ namespace DataLayer
                 useFreeTextMode: useFreeText
                 );
 
-            // PK field shouldnt have status. Please see TFS Issue #50504
+            // PK field shouldnt have status.
             validationInner._query.AddField(string.Format("[{0}].[{1}]", validationObjectTable.TableKey, validationObjectTable.Table.PrimaryKeyFieldRef), "Key_" + validationObjectTable.Table.PrimaryKeyFieldRef);
             AddOuterWheres(mainWheres, tableKey, validationInner, validationAlias);
 

@@ -47,7 +47,7 @@ namespace DataLayer.Extensions
 		{
 			if (relationshipMeta.ForeignKey == null)   // AssociationDefinition is not a FK relationship, so cannot be a self ref
 				return false;
-			// SAAS-7013: Issue#3 Using the Relationship Key as the primary lookup can return wrong results
+			// Using the Relationship Key as the primary lookup can return wrong results
 			// because the same designer name may appear on multiple tables, including the same table but 
 			// (in Oracle) another schema.
 			var relKey = tableMeta.Relationships.Where(p => p.Value.DesignerName == relationshipMeta.DesignerName).Select(p => p.Key).SingleOrDefault();
