@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// O3 with auditing on: the schema sync finds the audit table (its columns, read back lower case; its guid columns, text in the
+	// with auditing on: the schema sync finds the audit table (its columns, read back lower case; its guid columns, text in the
 	// stand-in; its ascending index) as the metadata makes it, so it leaves the table and its history as they are
 	public class AuditSyncTests
 	{

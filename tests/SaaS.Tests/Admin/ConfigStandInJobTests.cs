@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// what the configuration service keeps for the tenant: its modules (L2), contact, report provisioning and staging record
+	// what the configuration service keeps for the tenant: its modules, contact, report provisioning and staging record
 	public class ConfigStandInJobTests
 	{
 		private const string Rdl =

@@ -11,7 +11,7 @@ namespace SaaS.Tests.Admin
 	// what the designer's jobs need seeded (80-design.sql)
 	public class DesignerSeedTests
 	{
-		// M1: an object with currency fields (the price list's FRS_PriceItem#) saves through the designer once the currency
+		// an object with currency fields (the price list's FRS_PriceItem#) saves through the designer once the currency
 		// validation list CurrencyCodeTypeValidation exists; the same list orders the tenant's currencies
 		[Fact]
 		public void AnObjectWithCurrencyFieldsSavesAndTheCurrenciesFollowTheList()
@@ -80,7 +80,7 @@ namespace SaaS.Tests.Admin
 			}
 		}
 
-		// M7: stored prompts and stored values are kept in their tables and read back
+		// stored prompts and stored values are kept in their tables and read back
 		[Fact]
 		public void StoredPromptsAndValuesAreKeptAndReadBack()
 		{
@@ -97,7 +97,7 @@ namespace SaaS.Tests.Admin
 			Assert.Contains(prompts.GetAllStoredPrompts(), p => p.PromptName == name);
 		}
 
-		// M7: an edit of a stored prompt keeps the Association it is given
+		// an edit of a stored prompt keeps the Association it is given
 		[Fact]
 		public void AnEditOfAStoredPromptKeepsItsNewAssociation()
 		{
@@ -112,7 +112,7 @@ namespace SaaS.Tests.Admin
 			Assert.Equal("Change", prompts.GetStoredPromptByPromptName(name).Association);
 		}
 
-		// M7: an expression reads a stored Number that has decimals
+		// an expression reads a stored Number that has decimals
 		[Fact]
 		public void AnExpressionReadsAStoredNumberWithDecimals()
 		{

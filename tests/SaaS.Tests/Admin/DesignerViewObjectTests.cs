@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// M1: a seeded business object stored on a database view (ServiceReqDeliveryAvgView, an aggregate that no index can be put on)
+	// a seeded business object stored on a database view (ServiceReqDeliveryAvgView, an aggregate that no index can be put on)
 	// saves a field label through the designer's path (BusinessObjectAPI.SaveBusinessObject) without the designer adding a primary key
 	public class DesignerViewObjectTests
 	{

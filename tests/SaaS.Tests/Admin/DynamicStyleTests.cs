@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// M13: dynamic styles designed by the admin (AppDesign.asmx InsertDynamicStyle) written out as the tenant's CSS
+	// dynamic styles designed by the admin (AppDesign.asmx InsertDynamicStyle) written out as the tenant's CSS
 	// (css/dynamic/DynamicStyleGenerator.ashx)
 	public class DynamicStyleTests
 	{

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// M14: the translations of a metadata property in the tenant's languages (LocalizationService.asmx)
+	// the translations of a metadata property in the tenant's languages (LocalizationService.asmx)
 	public class LocalizationTests
 	{
 		[Fact]

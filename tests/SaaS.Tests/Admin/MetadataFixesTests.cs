@@ -18,8 +18,8 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// I7 a subscription's filter, O6 the exception log that EventLogService reads, the change log after a saved access item,
-	// M13 the login branding CSS from a branding definition
+	// a subscription's filter, the exception log that EventLogService reads, the change log after a saved access item,
+	// the login branding CSS from a branding definition
 	public class MetadataFixesTests
 	{
 		[Fact]

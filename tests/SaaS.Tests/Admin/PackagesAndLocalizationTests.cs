@@ -25,7 +25,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	/// <summary>Metadata packages (I3) and the other admin jobs of issue 20 that these tests reach without a server.</summary>
+	/// <summary>Metadata packages and the other admin jobs that these tests reach without a server.</summary>
 	public class PackagesAndLocalizationTests
 	{
 		private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 6);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	/// <summary>The setup wizard's lists (M15) and the REST client configuration (RA7) on the seeded tenant.</summary>
+	/// <summary>The setup wizard's lists and the REST client configuration on the seeded tenant.</summary>
 	public class SetupAndClientConfigTests
 	{
 		private static AppSetupWizardService Wizard(SessionContext session)

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Admin
 {
-	// M16 view parts of the materialised view IncidentView# (41-views.sql), M14 translations, M17 metadata validation
+	// view parts of the materialised view IncidentView# (41-views.sql), translations, metadata validation
 	public class ViewPartTests
 	{
 		private static int Scalar(SessionContext session, string sql)

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace SaaS.Tests.Hosting
 {
-	/// <summary>P7: OData requests of ObjectData.svc as the data-service host hands them to ObjectData and its providers.</summary>
+	/// <summary>OData requests of ObjectData.svc as the data-service host hands them to ObjectData and its providers.</summary>
 	public class ObjectDataServiceTests
 	{
 		[ServiceContract]

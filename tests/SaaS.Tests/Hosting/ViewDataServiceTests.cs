@@ -16,7 +16,7 @@ using Xunit;
 namespace SaaS.Tests.Hosting
 {
 	/// <summary>
-	/// The mobile data API ViewData.svc (P5) as Mono's WCF calls it with WcfHttpContextBehavior: the request's HttpContext is
+	/// The mobile data API ViewData.svc as Mono's WCF calls it with WcfHttpContextBehavior: the request's HttpContext is
 	/// HttpContext.Current for the call.
 	/// </summary>
 	public class ViewDataServiceTests

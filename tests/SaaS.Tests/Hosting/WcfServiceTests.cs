@@ -20,7 +20,7 @@ namespace SaaS.Tests.Hosting
 {
 	/// <summary>
 	/// The .svc services called as Mono's WCF calls them with WcfHttpContextBehavior: the request's HttpContext is
-	/// HttpContext.Current for the call (P4 session management, K3 knowledge import).
+	/// HttpContext.Current for the call (session management, knowledge import).
 	/// </summary>
 	public class WcfServiceTests
 	{

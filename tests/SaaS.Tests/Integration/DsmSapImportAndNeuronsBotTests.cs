@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integration
 {
-	/// <summary>Issue 22 re-tried over HTTP: what failed there, through the program's own code.</summary>
+	/// <summary>The DSM configuration service, the SAP settings' status lists, the incident numbers of a CSV import and the Neurons bots, through the program's own code.</summary>
 	public class DsmSapImportAndNeuronsBotTests
 	{
 		[Fact]

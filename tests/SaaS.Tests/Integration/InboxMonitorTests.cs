@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integration
 {
-	/// <summary>Issue 22 M18: InboxMonitorItemService.asmx/BuildXSLForAssociatedMonitorItems over a mailbox's monitor items.</summary>
+	/// <summary>InboxMonitorItemService.asmx/BuildXSLForAssociatedMonitorItems over a mailbox's monitor items.</summary>
 	public class InboxMonitorTests
 	{
 		[Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	// P2: IPCMService's certificates, WiFi settings and the contract sync to SpendIntelligence's service bus queue (48-ipcm2.sql)
+	// IPCMService's certificates, WiFi settings and the contract sync to SpendIntelligence's service bus queue (48-ipcm2.sql)
 	public class IpcmReportsTests
 	{
 		private static IPCMServiceController SignIn(out string key)

@@ -21,7 +21,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	/// <summary>P2: the Neurons device registration of IPCMService; P7: the OData data service ObjectData behind its WCF host.</summary>
+	/// <summary>The Neurons device registration of IPCMService; the OData data service ObjectData behind its WCF host.</summary>
 	public class IpcmServiceRemainderTests
 	{
 		private const string RegistrationId = "38E0000000000000000000000000E001";

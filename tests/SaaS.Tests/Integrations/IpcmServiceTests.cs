@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	/// <summary>The MSP tenant check of the sign-in (AccountController.AuthorizeMSPTenant) and the NTR remote-control gateway client (W9).</summary>
+	/// <summary>The MSP tenant check of the sign-in (AccountController.AuthorizeMSPTenant) and the NTR remote-control gateway client.</summary>
 	public class IpcmServiceTests
 	{
 		private static SessionContext Session(string loginId, string role)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	// P2: the integration SOAP API (IPCMService.asmx): a signed-in caller takes a role and creates a record
+	// the integration SOAP API (IPCMService.asmx): a signed-in caller takes a role and creates a record
 	public class IpcmSoapApiTests
 	{
 		[Fact]

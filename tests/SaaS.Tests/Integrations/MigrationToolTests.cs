@@ -8,7 +8,7 @@ using Xunit;
 namespace SaaS.Tests.Integrations
 {
 	/// <summary>
-	/// I5 migration tool: MigrationToolService.ConvertDef reads a business object of an ITSM database (here tenant_staging, a second
+	/// Migration tool: MigrationToolService.ConvertDef reads a business object of an ITSM database (here tenant_staging, a second
 	/// database of the server with the stand-in's catalog) through MetaDataConversionService and answers its table definition.
 	/// </summary>
 	public class MigrationToolTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace SaaS.Tests.Integrations
 {
 	/// <summary>
-	/// I4 CreateStaging: the tenant database is backed up and restored as the staging database (tenant_staging) through SMO's
+	/// CreateStaging: the tenant database is backed up and restored as the staging database (tenant_staging) through SMO's
 	/// stand-in (stubs/SqlManagementObjects: pg_dump, pg_restore), then the staging instance's users are disabled.
 	/// </summary>
 	public class StagingCreateTests

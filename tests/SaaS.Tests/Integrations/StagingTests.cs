@@ -10,7 +10,7 @@ using Xunit;
 namespace SaaS.Tests.Integrations
 {
 	/// <summary>
-	/// I4 staging: the tenant's staging instance is the database tenant_staging beside the tenant's (tools/db/db.sh), named by
+	/// Staging: the tenant's staging instance is the database tenant_staging beside the tenant's (tools/db/db.sh), named by
 	/// the configuration stand-in (StandIn.StagingDatabase); StagingAPI.PushStagingToProduction pushes its definitions to the tenant.
 	/// </summary>
 	public class StagingTests

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace SaaS.Tests.Integrations
 {
-	/// <summary>I10: vendor orders (api/rest/VendorIntegrations), the Neurons token manager, patch deployments and GitHub channel configurations.</summary>
+	/// <summary>Vendor orders (api/rest/VendorIntegrations), the Neurons token manager, patch deployments and GitHub channel configurations.</summary>
 	public class VendorIntegrationTests
 	{
 		private const string RegistrationId = "38E0000000000000000000000000E001";

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// I2 generic bulk upload: a saved pipeline run on an uploaded CSV (AdminUI/handlers/GenericBulkUpload.asmx calls ExecutePipeline(recId, data))
+	// generic bulk upload: a saved pipeline run on an uploaded CSV (AdminUI/handlers/GenericBulkUpload.asmx calls ExecutePipeline(recId, data))
 	public class BulkUploadPipelineTests
 	{
 		[Fact]
@@ -105,7 +105,7 @@ namespace SaaS.Tests.Operations
 		}
 	}
 
-	// I8 the script host API (ScriptActionHostAPI.asmx SynchronizeDataAsync): the script's work is queued with the host, or run on a task
+	// the script host API (ScriptActionHostAPI.asmx SynchronizeDataAsync): the script's work is queued with the host, or run on a task
 	// where the host can't queue it (Mono's xsp, a test), and awaited for at most the given seconds
 	public class ScriptHostSynchronizeTests
 	{
@@ -134,7 +134,7 @@ namespace SaaS.Tests.Operations
 		}
 	}
 
-	// M3 thumbnails (ThumbManager.asmx ProcessThumb, Handlers/Thumbnail.ashx): the renderer utility in bin/ (its stand-in,
+	// thumbnails (ThumbManager.asmx ProcessThumb, Handlers/Thumbnail.ashx): the renderer utility in bin/ (its stand-in,
 	// stubs/CommandLineThumbTaker) stores the picture of the form for the metadata revision, which is then read, not taken again
 	public class FormThumbnailTests
 	{

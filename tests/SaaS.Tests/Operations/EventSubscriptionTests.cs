@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// I7: the events queued for a subscriber's service (EventSubscriptionService GetNotifications, ConfirmNotifications)
+	// the events queued for a subscriber's service (EventSubscriptionService GetNotifications, ConfirmNotifications)
 	public class EventSubscriptionTests
 	{
 		private static void Queue(ISessionContext session, string subscriptionId, int service, string recId)

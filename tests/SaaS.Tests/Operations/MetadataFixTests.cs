@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// O4: one-off fix-ups of a command patch (MetadataPatch.ApplyCommandPatch) on the tenant's metadata
+	// one-off fix-ups of a command patch (MetadataPatch.ApplyCommandPatch) on the tenant's metadata
 	public class MetadataFixTests
 	{
 		[Fact]

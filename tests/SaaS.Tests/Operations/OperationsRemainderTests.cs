@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// Jobs of the operations issue that rest on the data layer over the tenant database
+	// Operations that rest on the data layer over the tenant database
 	public class OperationsRemainderTests
 	{
 		[Fact]

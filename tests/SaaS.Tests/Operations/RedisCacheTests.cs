@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// O5 with Redis switched on (App.config IdentityRedisCache: the server of tools/redis/redis.sh on 127.0.0.1:6380)
+	// with Redis switched on (App.config IdentityRedisCache: the server of tools/redis/redis.sh on 127.0.0.1:6380)
 	public class RedisCacheTests
 	{
 		[Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// O2: the work of the expired-sessions timer that Application_Start sets (Global.CleanUpExpiredSessions: the farm's
+	// the work of the expired-sessions timer that Application_Start sets (Global.CleanUpExpiredSessions: the farm's
 	// RemoveAllExpiredSessions, then ODB.GetExpiredSessions); Global's type initializer needs the served web configuration
 	public class StartTimerTests
 	{

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// O3: the database synchronised with the metadata (MaintenceService SyncDBWithMetadata, CheckProgress)
+	// the database synchronised with the metadata (MaintenceService SyncDBWithMetadata, CheckProgress)
 	public class SyncDBWithMetadataTests
 	{
 		[Fact]
@@ -42,7 +42,7 @@ namespace SaaS.Tests.Operations
 			}
 		}
 
-		// D5/M1: the key of a designed object keeps its name's case, so the sync (which acts on these discrepancies) finds none and leaves it
+		// the key of a designed object keeps its name's case, so the sync (which acts on these discrepancies) finds none and leaves it
 		[Fact]
 		public void ADesignedObjectsKeyMatchesItsMetadataSoTheSyncLeavesIt()
 		{

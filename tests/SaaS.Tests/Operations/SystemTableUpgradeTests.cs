@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SaaS.Tests.Operations
 {
-	// O3: the system-table upgrade (MaintenceService UpgradeDB, MetaDataUpgradeService) on the tenant database
+	// the system-table upgrade (MaintenceService UpgradeDB, MetaDataUpgradeService) on the tenant database
 	[Collection("SystemTables")]
 	public class SystemTableUpgradeTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SaaS.Tests.Ops
 {
-	// O6: PerfCounter.asmx answers a session of the farm's configuration tenant (ConfigDB on App.config's StandIn.ConfigDatabase), where the farm administrator signs in; a tenant's session gets null
+	// PerfCounter.asmx answers a session of the farm's configuration tenant (ConfigDB on App.config's StandIn.ConfigDatabase), where the farm administrator signs in; a tenant's session gets null
 	public class ConfigTenantTests
 	{
 		[Fact]

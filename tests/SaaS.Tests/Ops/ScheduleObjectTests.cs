@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SaaS.Tests.Ops
 {
-	// M11: the schedule entry object ScheduleEntry# and its members (97-schedules.sql): Services/ScheduleService.asmx reads the entry of a
+	// the schedule entry object ScheduleEntry# and its members (97-schedules.sql): Services/ScheduleService.asmx reads the entry of a
 	// parent as its member object, AppSetup/Services/SchedulingService.asmx GetValidationData offers the member's validation lists,
 	// IntegrationController lists the entries.
 	public class ScheduleObjectTests

@@ -9,10 +9,10 @@ using ServicesWorkflow = SaaS.WebUI.Services.WorkflowController;
 
 namespace SaaS.Tests.Ops
 {
-	// M12: BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#", here Manufacturer#); CreateWorkflowDefinition then finds that object and touches its definition. Other tests change that definition
+	// BPE/Workflow.asmx CreateWorkflowType takes the designer's table ref ("Incident#", here Manufacturer#); CreateWorkflowDefinition then finds that object and touches its definition. Other tests change that definition
 	// too (MetadataFixTests corrects its index) as tenant "localhost": the test is that tenant, whose cache those updates clear.
-	// O2: the implicit-logout timer (Global.WriteImplicitLogoutInfo) finds the session of a request by the request's session token.
-	// M11: AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-workflowops.sql) and updates it by its RecId.
+	// the implicit-logout timer (Global.WriteImplicitLogoutInfo) finds the session of a request by the request's session token.
+	// AppSetup/Services/SchedulingService.asmx Save writes a schedule entry (90-workflowops.sql) and updates it by its RecId.
 	public class WorkflowTypeSessionTokenAndScheduleTests
 	{
 		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");

@@ -8,7 +8,7 @@ using Xunit;
 namespace SaaS.Tests.Records
 {
 	/// <summary>
-	/// T2 images: the "No image" picture that BusinessObjectImageHandler answers for an image field without an image, drawn
+	/// Images: the "No image" picture that BusinessObjectImageHandler answers for an image field without an image, drawn
 	/// for many requests at once (Mono's System.Drawing lays its text out with Pango, which two threads at once crash).
 	/// </summary>
 	public class ImageHandlerTests

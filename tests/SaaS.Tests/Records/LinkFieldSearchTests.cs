@@ -15,8 +15,8 @@ using Xunit;
 namespace SaaS.Tests.Records
 {
 	/// <summary>
-	/// W2: the link-field dialog's search value filters the linked records (a Field condition, "->" = contains);
-	/// C5: an offering's access rows (Frs_ServiceCatalog_Access) give a user the rights of the rows for his org unit.
+	/// The link-field dialog's search value filters the linked records (a Field condition, "->" = contains);
+	/// an offering's access rows (Frs_ServiceCatalog_Access) give a user the rights of the rows for his org unit.
 	/// </summary>
 	public class LinkFieldSearchTests
 	{

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>The baseline definitions of change-controlled objects (R6; ConfigurationManagementService.SaveBSLConfiguraion).</summary>
+	/// <summary>The baseline definitions of change-controlled objects (ConfigurationManagementService.SaveBSLConfiguraion).</summary>
 	public class BaselineDefinitionTests
 	{
 		[Fact]

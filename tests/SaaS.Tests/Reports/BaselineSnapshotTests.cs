@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>The Baseline quick action takes a CI's snapshot and the Variance action compares the CI with it (R6); CIs are linked by a named, directed CI relationship (W5).</summary>
+	/// <summary>The Baseline quick action takes a CI's snapshot and the Variance action compares the CI with it; CIs are linked by a named, directed CI relationship.</summary>
 	public class BaselineSnapshotTests
 	{
 		private const string DependsOn = "45000000000000000000000000000001";

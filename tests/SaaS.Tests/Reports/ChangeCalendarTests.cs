@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>A calendar of changes designed by the admin (W5; the change calendar handler shows its events).</summary>
+	/// <summary>A calendar of changes designed by the admin (the change calendar handler shows its events).</summary>
 	public class ChangeCalendarTests
 	{
 		[Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>Baselines and variance of CIs (R6), the CI map tree (W5) and budget plans with their items (W6).</summary>
+	/// <summary>Baselines and variance of CIs, the CI map tree and budget plans with their items.</summary>
 	public class ConfigurationBaselineTests
 	{
 		private const string Pc = "5838EDF3565465D2ADDC6484CFEEC458";

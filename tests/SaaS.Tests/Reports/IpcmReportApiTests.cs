@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>P2 AddReport of the integration SOAP API: publishing a report definition is for the Report Manager role.</summary>
+	/// <summary>AddReport of the integration SOAP API: publishing a report definition is for the Report Manager role.</summary>
 	public class IpcmReportApiTests
 	{
 		[Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>The remote-control token of a device from the tenant's EPM core (W9, api/rest/RemoteControl/GetToken).</summary>
+	/// <summary>The remote-control token of a device from the tenant's EPM core (api/rest/RemoteControl/GetToken).</summary>
 	public class RemoteControlTokenTests
 	{
 		private static void SetTokenUrl(ISessionContext session, string url)

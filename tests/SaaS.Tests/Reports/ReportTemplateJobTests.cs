@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>R4 report templates are for the Report Manager role: the seeded RptMgr (56-rptmgr.sql) has only that role.</summary>
+	/// <summary>Report templates are for the Report Manager role: the seeded RptMgr (56-rptmgr.sql) has only that role.</summary>
 	public class ReportTemplateJobTests
 	{
 		// the farm's sign-in, then what SessionController.InitializeAuthData does with a user's only role: it is applied at once

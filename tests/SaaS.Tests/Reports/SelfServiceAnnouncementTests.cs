@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	/// <summary>The self-service portal's announcements and top FAQ topics (W8) and the employee's IPCM extension (W9), 74-ssannounce.sql.</summary>
+	/// <summary>The self-service portal's announcements and top FAQ topics and the employee's IPCM extension, 74-ssannounce.sql.</summary>
 	public class SelfServiceAnnouncementTests
 	{
 		private static SessionContext User1()

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SaaS.Tests.Reports
 {
-	// W8: Social IT feeds and their comments (FeedsService AddFeed, GetComments, GetAllParentFeeds), profile photos
+	// Social IT feeds and their comments (FeedsService AddFeed, GetComments, GetAllParentFeeds), profile photos
 	public class SocialFeedTests
 	{
 		[Fact]

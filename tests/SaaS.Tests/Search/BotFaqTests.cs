@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SaaS.Tests.Search
 {
-	// K2: the FAQ half of the bot's knowledge base (api/rest/Config/GetBotKnowledgeBaseAndFAQ): the FAQ records that match
+	// the FAQ half of the bot's knowledge base (api/rest/Config/GetBotKnowledgeBaseAndFAQ): the FAQ records that match
 	// the text, each read through the form FAQ.WebSelfService
 	public class BotFaqTests
 	{

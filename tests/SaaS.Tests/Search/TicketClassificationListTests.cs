@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SaaS.Tests.Search
 {
-	// M21 ticket classification (no HTTP action in TicketClassificationController): the services and categories that the
+	// ticket classification (no HTTP action in TicketClassificationController): the services and categories that the
 	// tickets hold, which classification may suggest; the token that AdminAPI.GetNeuronsField sends to the Neurons fields API
 	public class TicketClassificationListTests
 	{

@@ -12,7 +12,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// C1/C5: the catalog list a self-service user browses keeps to the offerings' access rows (Frs_ServiceCatalog_Access) for the user's
+	/// The catalog list a self-service user browses keeps to the offerings' access rows (Frs_ServiceCatalog_Access) for the user's
 	/// org unit, and lists offerings published automatically (ApplicationSetup.ActivateRequestOfferingAndSubscribe); User1 is in Sales (04-business.sql).
 	/// </summary>
 	public class CatalogAccessTests
@@ -85,7 +85,7 @@ namespace SaaS.Tests.ServiceCatalog
 			finally { System.Web.HttpContext.Current = null; }
 		}
 
-		// C5: my subscriptions are those the signed-in user has requested through (the requests joined as Soffr), not another user's
+		// my subscriptions are those the signed-in user has requested through (the requests joined as Soffr), not another user's
 		[Fact]
 		public void MySubscriptionsAreThoseTheSignedInUserRequestedThrough()
 		{
@@ -114,7 +114,7 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.DoesNotContain(offering, MySubscriptions("User2"));
 		}
 
-		// C5: the subscription list keeps the subscriptions that nobody has requested through
+		// the subscription list keeps the subscriptions that nobody has requested through
 		[Fact]
 		public void SubscriptionsNobodyRequestedThroughAreListed()
 		{
@@ -123,7 +123,7 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.Contains(offering, MySubscriptions("User1", s => s.GetSubscriptions(0, null, null, null, new GridParams { PageSize = 5000 })));
 		}
 
-		// C2: the pages of an offering's list parameter (HardwarePriceItems, two values) as the request form pages them; a page after its last value is empty
+		// the pages of an offering's list parameter (HardwarePriceItems, two values) as the request form pages them; a page after its last value is empty
 		[Fact]
 		public void APageOfAListParameterAfterItsLastValueIsEmpty()
 		{

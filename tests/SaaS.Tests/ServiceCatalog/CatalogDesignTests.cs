@@ -12,7 +12,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// Designing offerings (C4) and agreements (C5) through the catalog's controllers on the records of 05-catalog.sql.
+	/// Designing offerings and agreements through the catalog's controllers on the records of 05-catalog.sql.
 	/// </summary>
 	public class CatalogDesignTests
 	{

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C2/RA8: a list parameter of an offering (the access offering's Hardware, validation list HardwarePriceItems in 24-catalog3.sql): its values
+	// a list parameter of an offering (the access offering's Hardware, validation list HardwarePriceItems in 24-catalog3.sql): its values
 	// (api/rest/ServiceRequest/{key}/ValidationList) and the items a REST submit keeps for it (enhanced list data)
 	public class ListParameterTests
 	{
@@ -62,7 +62,7 @@ namespace SaaS.Tests.ServiceCatalog
 			}
 		}
 
-		// I10: a delivery address given as parameter records of REQ-38002 (38-integ.sql: none), saved as Save.asmx saves them (the rule
+		// a delivery address given as parameter records of REQ-38002 (38-integ.sql: none), saved as Save.asmx saves them (the rule
 		// record of ServiceReqParam#, 99x-reqparams.sql): the request reads them and the lines of its vendor order take them
 		[Fact]
 		public void ParameterRecordsSavedOnARequestAreReadOnItAndByItsVendorOrder()

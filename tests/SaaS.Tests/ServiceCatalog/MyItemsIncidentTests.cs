@@ -7,7 +7,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// My Items (C3): the self-service user's update of an incident through MyItemsController, which returns the incident to
+	/// My Items: the self-service user's update of an incident through MyItemsController, which returns the incident to
 	/// Draft and lists it among the user's items.
 	/// </summary>
 	public class MyItemsIncidentTests

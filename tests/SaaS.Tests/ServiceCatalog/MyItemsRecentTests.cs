@@ -7,7 +7,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// My Items (C3): the self-service user's recent items through MyItemsController, joined to their requests, offerings and the
+	/// My Items: the self-service user's recent items through MyItemsController, joined to their requests, offerings and the
 	/// offerings' delivery averages (16-catalog2.sql).
 	/// </summary>
 	public class MyItemsRecentTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// My Items (C3): an approver's vote on a request through MyItemsController, on the votes of 05-catalog.sql and 99j-votes.sql.
+	/// My Items: an approver's vote on a request through MyItemsController, on the votes of 05-catalog.sql and 99j-votes.sql.
 	/// </summary>
 	public class MyItemsVoteTests
 	{

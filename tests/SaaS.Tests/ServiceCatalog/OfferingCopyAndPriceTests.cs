@@ -10,8 +10,8 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// C4: a copy of an offering (ServicePublication.asmx CopyTemplate, SaveAsPublication, TemplateExport.ashx) keeps its categories, fulfilment plan, approval and price;
-	/// C2/D6: a list parameter's choice prices the request, and the price list's categories are those of FRS_PriceItem#.
+	/// A copy of an offering (ServicePublication.asmx CopyTemplate, SaveAsPublication, TemplateExport.ashx) keeps its categories, fulfilment plan, approval and price;
+	/// a list parameter's choice prices the request, and the price list's categories are those of FRS_PriceItem#.
 	/// </summary>
 	public class OfferingCopyAndPriceTests
 	{

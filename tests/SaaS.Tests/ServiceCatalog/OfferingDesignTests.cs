@@ -17,7 +17,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// C4: the offerings list (grid WebUIServiceReqTemplate of 42-offer.sql), a published offering's draft published back over it,
+	/// The offerings list (grid WebUIServiceReqTemplate of 42-offer.sql), a published offering's draft published back over it,
 	/// and activation of an offering in design (ApplicationSetup), on the records of 05-catalog.sql.
 	/// </summary>
 	public class OfferingDesignTests

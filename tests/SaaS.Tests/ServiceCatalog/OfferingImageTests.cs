@@ -6,7 +6,7 @@ using CatalogAttachments = HEAT.ServiceCatalog.Controllers.AttachmentController;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C1: an offering's image by its attachment id (Integration ServiceCatalog.asmx GetImageById)
+	// an offering's image by its attachment id (Integration ServiceCatalog.asmx GetImageById)
 	public class OfferingImageTests
 	{
 		private static readonly AttachmentsConfiguration InDatabase = new AttachmentsConfiguration { SaveType = AttachmentsSaveType.Database };

@@ -6,7 +6,7 @@ using PriceController = HEAT.ServiceCatalog.Controllers.PriceController;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C5: the price list of the catalog (ServiceSubscription.asmx GetPriceListItems), of the default region
+	// the price list of the catalog (ServiceSubscription.asmx GetPriceListItems), of the default region
 	public class PriceListTests
 	{
 		[Fact]

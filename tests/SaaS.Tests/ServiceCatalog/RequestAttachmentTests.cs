@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C2: an attachment taken off a request (ServiceSubscription.asmx DeleteAtachmentFromRequest)
+	// an attachment taken off a request (ServiceSubscription.asmx DeleteAtachmentFromRequest)
 	public class RequestAttachmentTests
 	{
 		private readonly ISessionContext _context = SaaS.Tests.Admin.AdminSession.Admin();

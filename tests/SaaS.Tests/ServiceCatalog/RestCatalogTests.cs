@@ -14,7 +14,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// REST catalog for the portal (RA8): the user's offerings with their categories, top-level categories and favorites
+	/// REST catalog for the portal: the user's offerings with their categories, top-level categories and favorites
 	/// through ServiceRequestController, on the records of 05-catalog.sql and 16-catalog2.sql.
 	/// </summary>
 	public class RestCatalogTests

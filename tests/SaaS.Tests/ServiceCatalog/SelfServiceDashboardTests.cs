@@ -6,7 +6,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// Self-service portal setup (C6): dashboards saved for the portal are shown by role, the system one to everyone else.
+	/// Self-service portal setup: dashboards saved for the portal are shown by role, the system one to everyone else.
 	/// </summary>
 	public class SelfServiceDashboardTests
 	{

@@ -9,8 +9,8 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// The catalog's jobs through its controllers on the records of 05-catalog.sql: browse (C1), submit, save a draft, cancel and
-	/// approve a request (C2), and the rules they rest on.
+	/// The catalog's jobs through its controllers on the records of 05-catalog.sql: browse, submit, save a draft, cancel and
+	/// approve a request, and the rules they rest on.
 	/// </summary>
 	public class ServiceCatalogTests
 	{

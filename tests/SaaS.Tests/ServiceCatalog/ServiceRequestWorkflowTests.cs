@@ -10,7 +10,7 @@ using BpeController = SaaS.WebUI.BPE.WorkflowController;
 
 namespace SaaS.Tests.ServiceCatalog
 {
-	// C2: the workflows that a request submitted over REST (api/rest/ServiceRequest/{key}) starts when their trigger holds
+	// the workflows that a request submitted over REST (api/rest/ServiceRequest/{key}) starts when their trigger holds
 	public class ServiceRequestWorkflowTests
 	{
 		private readonly ISessionContext _context = new SeedSession("Admin", "Admin");

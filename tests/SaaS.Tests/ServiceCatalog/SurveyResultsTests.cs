@@ -10,7 +10,7 @@ using Xunit;
 namespace SaaS.Tests.ServiceCatalog
 {
 	/// <summary>
-	/// Surveys (C7): the questions and answers of the survey responses sent for a request (16-catalog2.sql), in question order.
+	/// Surveys: the questions and answers of the survey responses sent for a request (16-catalog2.sql), in question order.
 	/// </summary>
 	public class SurveyResultsTests
 	{

@@ -21,8 +21,8 @@ using Xunit;
 
 namespace SaaS.Tests.Session
 {
-	// A7: the OWIN sign-in against the identity server (bearer tokens, cookie session tickets kept by the configuration
-	// service); A6: the guest's welcome mail of the self-registration settings (22-signin3.sql)
+	// the OWIN sign-in against the identity server (bearer tokens, cookie session tickets kept by the configuration
+	// service); the guest's welcome mail of the self-registration settings (22-signin3.sql)
 	public class IdentityServerAndGuestMailTests
 	{
 		private const string Authority = "http://localhost/OIDC";

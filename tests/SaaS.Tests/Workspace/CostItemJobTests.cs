@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>A record's cost items (W6, Workspace.asmx / CostController.asmx on Bradalin_data_cost_items#, 68-costitems.sql)
+	/// <summary>A record's cost items (Workspace.asmx / CostController.asmx on Bradalin_data_cost_items#, 68-costitems.sql)
 	/// and a Gantt task's percent complete saved as a number (60-gantt.sql).</summary>
 	public class CostItemJobTests
 	{

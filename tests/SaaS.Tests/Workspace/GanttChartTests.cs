@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Gantt charts designed by the admin (W5): saved to Frs_def_ganttchart, listed, read and deleted; a change's chart shown.</summary>
+	/// <summary>Gantt charts designed by the admin: saved to Frs_def_ganttchart, listed, read and deleted; a change's chart shown.</summary>
 	public class GanttChartTests
 	{
 		[Fact]
@@ -64,7 +64,7 @@ namespace SaaS.Tests.Workspace
 		}
 	}
 
-	/// <summary>Business object names are localizable metadata (M14): collected for the export and translated on reading.</summary>
+	/// <summary>Business object names are localizable metadata: collected for the export and translated on reading.</summary>
 	public class MetadataLocalizationTests
 	{
 		[Fact]

@@ -12,9 +12,9 @@ using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Issue 19's W jobs re-tried: the CI map's blocks (W5, CIMap.asmx GetCIMap), a child CI's cost history rolled up into its parent (W6, CostController.asmx RunCostHistory),
-	/// a new self-service announcement saved as the web client saves it (was "Rule definition … was not found") and Social IT groups and workspace data (W8),
-	/// the tenant's IPCM configuration (W9); 93-collab.sql.</summary>
+	/// <summary>The CI map's blocks (CIMap.asmx GetCIMap), a child CI's cost history rolled up into its parent (CostController.asmx RunCostHistory),
+	/// a new self-service announcement saved as the web client saves it, Social IT groups and workspace data,
+	/// the tenant's IPCM configuration; 93-collab.sql.</summary>
 	public class CostHistoryCIMapAndCollaborationTests
 	{
 		private readonly string _run = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();

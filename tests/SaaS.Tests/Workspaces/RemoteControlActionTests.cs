@@ -18,7 +18,7 @@ using Xunit;
 
 namespace SaaS.Tests.Workspace
 {
-	/// <summary>Issue 19: the RemoteControl quick action starts a remote-control session from a record (W9); the change calendar's filter lists (W5, 96-rcaction.sql).</summary>
+	/// <summary>The RemoteControl quick action starts a remote-control session from a record; the change calendar's filter lists (96-rcaction.sql).</summary>
 	public class RemoteControlActionTests
 	{
 		[Fact]
