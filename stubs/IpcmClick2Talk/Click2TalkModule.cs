@@ -78,8 +78,8 @@ namespace IpcmClick2TalkStandIn
 					result = Value("Result", "int", running ? "0" : "1");
 					break;
 				case "GetC2TStatus":
-					string token2 = arg("Token") ?? string.Empty;
-					bool dialing = Calls.ContainsKey(token2), cancelled = Cancelled.ContainsKey(token2);
+					string callToken = arg("Token") ?? string.Empty;
+					bool dialing = Calls.ContainsKey(callToken), cancelled = Cancelled.ContainsKey(callToken);
 					result = Value("Code", "int", dialing || cancelled ? "0" : "1") + Value("Status", "string", dialing ? "Dialing" : cancelled ? "Cancelled" : string.Empty)
 						+ Value("StatusId", "int", dialing ? "1" : cancelled ? "2" : "0") + Value("Reason", "string", cancelled ? "Cancelled by the caller" : string.Empty)
 						+ Value("Final", "boolean", cancelled ? "true" : "false");
