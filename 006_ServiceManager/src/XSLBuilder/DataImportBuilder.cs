@@ -69,7 +69,7 @@ namespace ServiceManager.XSLBuilder
             }
 
             stylesheet.Add(new XElement(Xsl + "template", new XAttribute("match", "/"),
-                new XElement("Transactions", choose.HasElements ? (object)choose : null)));
+                new XElement("Transactions", choose.HasElements ? choose : null)));
             foreach (var template in _templates)
             {
                 stylesheet.Add(template.ToXsl());

@@ -31,7 +31,7 @@ namespace HEAT.Cache.InMemory
         public void Insert<T>(string key, T value, ICacheConfiguration configuration = null)
         {
             CheckKey(key);
-            memoryCache.Set(key, value == null ? NullValue : (object)value, CreatePolicy(configuration));
+            memoryCache.Set(key, value == null ? NullValue : value, CreatePolicy(configuration));
         }
 
         public T GetValue<T>(string key)

@@ -319,7 +319,7 @@ namespace HEAT.ServiceCatalog.Controllers
                 return;
             var content = getAttachmentContent?.Invoke(sessionContext, template.strIcon, template.strName, "image/png");
             template.Icon = content != null && content.Length > 0
-                ? (object)Convert.ToBase64String(content)
+                ? Convert.ToBase64String(content)
                 : (host ?? string.Empty).TrimEnd('/') + "/ServiceCatalog/images/" + template.strIcon;
         }
 
