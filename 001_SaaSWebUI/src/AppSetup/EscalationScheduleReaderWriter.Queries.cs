@@ -43,7 +43,7 @@ namespace SaaS.WebUI.AppSetup
                         settingNames[settingId] = settingName;
                     }
 
-                    var isActive = ((DataValue)r.of[table, Tags.IsActive]).FetchBool() == true;
+                    var isActive = r.of[table, Tags.IsActive].FetchBool() == true;
                     result.Add(new EscalationDetails
                     {
                         RecId = recId,
@@ -53,16 +53,16 @@ namespace SaaS.WebUI.AppSetup
                         FieldName = (string)r.of[table, Tags.FieldName],
                         FieldValue = (string)r.of[table, Tags.FieldValue],
                         HOPId = (string)r.of[table, Tags.HOPId],
-                        TotalTime = ((DataValue)r.of[table, Tags.TotalTime]).FetchInt() ?? 0,
+                        TotalTime = r.of[table, Tags.TotalTime].FetchInt() ?? 0,
                         BreachDateTimeFieldName = (string)r.of[table, Tags.BreachDateTimeFieldName],
-                        InheritLevels = ((DataValue)r.of[table, Tags.InheritLevels]).FetchBool() == true,
-                        InheritBreach = ((DataValue)r.of[table, Tags.InheritBreach]).FetchBool() == true,
-                        L1On = ((DataValue)r.of[table, Tags.L1On]).FetchBool() == true,
-                        L2On = ((DataValue)r.of[table, Tags.L2On]).FetchBool() == true,
-                        L3On = ((DataValue)r.of[table, Tags.L3On]).FetchBool() == true,
-                        L1Percentage = ((DataValue)r.of[table, Tags.L1Percentage]).FetchShort(),
-                        L2Percentage = ((DataValue)r.of[table, Tags.L2Percentage]).FetchShort(),
-                        L3Percentage = ((DataValue)r.of[table, Tags.L3Percentage]).FetchShort(),
+                        InheritLevels = r.of[table, Tags.InheritLevels].FetchBool() == true,
+                        InheritBreach = r.of[table, Tags.InheritBreach].FetchBool() == true,
+                        L1On = r.of[table, Tags.L1On].FetchBool() == true,
+                        L2On = r.of[table, Tags.L2On].FetchBool() == true,
+                        L3On = r.of[table, Tags.L3On].FetchBool() == true,
+                        L1Percentage = r.of[table, Tags.L1Percentage].FetchShort(),
+                        L2Percentage = r.of[table, Tags.L2Percentage].FetchShort(),
+                        L3Percentage = r.of[table, Tags.L3Percentage].FetchShort(),
                         L1ActionId = FormatActionId(r.of[table, Tags.L1ActionId]),
                         L2ActionId = FormatActionId(r.of[table, Tags.L2ActionId]),
                         L3ActionId = FormatActionId(r.of[table, Tags.L3ActionId]),

@@ -16,7 +16,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 q.AddFields(new[] { "configuration_id", "value_in_use" });
                 q.AddWhere(r => r.tf["configuration_id"] == configurationId);
                 var value = q.Select(r => r.tf["value_in_use"].GetValue()).FirstOrDefault();
-                return value is IConvertible ? (object)Convert.ToInt32(value) : value;
+                return value is IConvertible ? Convert.ToInt32(value) : value;
             }
             finally
             {
