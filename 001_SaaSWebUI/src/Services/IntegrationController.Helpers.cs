@@ -185,10 +185,9 @@ namespace SaaS.WebUI.Services
             string script = null;
             if (replaceScript)
             {
-                string serviceName = connectionName;
                 foreach (var service in getCommonServiceList(commonId, context))
                 {
-                    if (string.Equals(service.Name, serviceName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(service.Name, connectionName, StringComparison.OrdinalIgnoreCase))
                     {
                         script = service.Script;
                     }

@@ -48,8 +48,7 @@ namespace SaaS.WebUI.AdminUI.Controllers.ApplicationSetup
                 return result;
             }
 
-            var settingId = setupId;
-            var schedules = LoadEscalationSchedules(conn, settingId);
+            var schedules = LoadEscalationSchedules(conn, setupId);
             var defaultSchedule = schedules.FirstOrDefault(s => string.IsNullOrEmpty(s.ParentScheduleId));
             scheduleId = defaultSchedule == null ? string.Empty : defaultSchedule.RecId;
             if (defaultSchedule == null)
