@@ -69,7 +69,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                     filedata = ReadInputStream(context);
                     Services.IntegrationController.SaveUploadFile(uploadRecId, filedata, sc, false);
                     context.Response.ContentType = "text/html";
-                    var returnResults = new dw<bool, string>(true, "Your file has been uploaded");
+                    var returnResults = new UploadAnswer<bool, string>(true, "Your file has been uploaded");
                     System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                     context.Response.Write("<textarea>" + serializer.Serialize(returnResults) + "</textarea>");
                 }
@@ -94,7 +94,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                     filedata = ReadInputStream(context);
                     var xsltData = System.Text.Encoding.Default.GetString(filedata);
                     context.Response.ContentType = "text/html";
-                    var returnResults = new dx<bool, string, string>(true, "Your XSLT file has been uploaded", xsltData);
+                    var returnResults = new XsltUploadAnswer<bool, string, string>(true, "Your XSLT file has been uploaded", xsltData);
                     System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                     context.Response.Write("<textarea>" + serializer.Serialize(returnResults) + "</textarea>");
                 }
@@ -109,7 +109,7 @@ namespace SaaS.WebUI.AdminUI.handlers
                     filedata = ReadInputStream(context);
                     var repoData = System.Text.Encoding.Default.GetString(filedata);
                     context.Response.ContentType = "text/html";
-                    var returnResults = new dy<bool, string, string>(true, "Your repository file has been uploaded", repoData);
+                    var returnResults = new RepositoryUploadAnswer<bool, string, string>(true, "Your repository file has been uploaded", repoData);
                     System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                     context.Response.Write("<textarea>" + serializer.Serialize(returnResults) + "</textarea>");
                 }

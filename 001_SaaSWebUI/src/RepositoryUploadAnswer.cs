@@ -1,6 +1,6 @@
-public sealed class dy<TSuccess, TMessage, TContent>
+public sealed class RepositoryUploadAnswer<TSuccess, TMessage, TContent>
 {
-	public dy(TSuccess success, TMessage message, TContent content)
+	public RepositoryUploadAnswer(TSuccess success, TMessage message, TContent content)
 	{
 		this.success = success;
 		this.message = message;

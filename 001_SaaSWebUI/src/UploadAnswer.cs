@@ -1,6 +1,6 @@
-public sealed class dw<TSuccess, TMessage>
+public sealed class UploadAnswer<TSuccess, TMessage>
 {
-	public dw(TSuccess success, TMessage message)
+	public UploadAnswer(TSuccess success, TMessage message)
 	{
 		this.success = success;
 		this.message = message;

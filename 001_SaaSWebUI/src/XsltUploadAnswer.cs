@@ -1,6 +1,6 @@
-public sealed class dx<TSuccess, TMessage, TXslt>
+public sealed class XsltUploadAnswer<TSuccess, TMessage, TXslt>
 {
-	public dx(TSuccess success, TMessage message, TXslt xslt)
+	public XsltUploadAnswer(TSuccess success, TMessage message, TXslt xslt)
 	{
 		this.success = success;
 		this.message = message;
