@@ -358,7 +358,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 foreach(var g in Grids.Values) {
                     gr.Add(g);
                 }
-                return new global::gr<string, List<GridDynamicStyleStatistics>>(StyleName, gr);
+                return new global::StyleGrids<string, List<GridDynamicStyleStatistics>>(StyleName, gr);
             }
         }
         public class GridDynamicStyleStatistics {

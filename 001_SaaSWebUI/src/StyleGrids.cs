@@ -1,6 +1,6 @@
-public sealed class gr<TStyleName, TGrids>
+public sealed class StyleGrids<TStyleName, TGrids>
 {
-	public gr(TStyleName styleName, TGrids grids)
+	public StyleGrids(TStyleName styleName, TGrids grids)
 	{
 		StyleName = styleName;
 		Grids = grids;
