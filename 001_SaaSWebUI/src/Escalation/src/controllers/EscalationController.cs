@@ -466,9 +466,9 @@ namespace SaaS.WebUI.Escalation.src.controllers
                 throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Object {0} doesn't exist.", tableRef));
             }
 
-            List<object> dateTimeFields = new List<object> { new eo<object, string>(null, "None") };
+            List<object> dateTimeFields = new List<object> { new KeyValueArray<object, string>(null, "None") };
             dateTimeFields.AddRange(tableMetadata.Fields.Where(f => f.Value.DataType == MetaDataDefinition.DBDataType.DateTime && !f.Value.System)
-                  .Select(f => new eo<string, string>(f.Key, f.Value.DisplayName)).OfType<object>());
+                  .Select(f => new KeyValueArray<string, string>(f.Key, f.Value.DisplayName)).OfType<object>());
             return dateTimeFields.ToArray();
         }
     }

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace SaaS.WebUI.Escalation.src
 {
-    public class eo<TKey, TValue> : IEnumerable<object>
+    public class KeyValueArray<TKey, TValue> : IEnumerable<object>
     {
-        public eo(TKey key, TValue value)
+        public KeyValueArray(TKey key, TValue value)
         {
             Key = key;
             Value = value;
