@@ -137,7 +137,7 @@ namespace SaaS.WebUI.Services
 
         protected void AuthAssert()
         {
-            AuthAssert(403);
+            AuthAssert(StatusCode.NoAccess);
         }
 
         protected void AuthAssert(int errorStatus)
@@ -193,7 +193,7 @@ namespace SaaS.WebUI.Services
                 return;
             }
 
-            SendError(403, S._S("You do not have rights to complete the operation!"));
+            SendError(StatusCode.NoAccess, S._S("You do not have rights to complete the operation!"));
         }
 
         protected void FRSAdminRightsAssert()
@@ -204,7 +204,7 @@ namespace SaaS.WebUI.Services
                 return;
             }
 
-            SendError(403, S._S("You do not have rights to complete the operation!"));
+            SendError(StatusCode.NoAccess, S._S("You do not have rights to complete the operation!"));
         }
 
         protected void QuickActionRightsAssert()
@@ -220,7 +220,7 @@ namespace SaaS.WebUI.Services
                 return;
             }
 
-            SendError(403, S._S("Metadata is read-only. Changes are not allowed."));
+            SendError(StatusCode.NoAccess, S._S("Metadata is read-only. Changes are not allowed."));
         }
 
         protected void MetaDataChangeAssert(string exclusionComponent)
@@ -238,7 +238,7 @@ namespace SaaS.WebUI.Services
                 return;
             }
 
-            SendError(403, S._S("Metadata is read-only. Changes are not allowed."));
+            SendError(StatusCode.NoAccess, S._S("Metadata is read-only. Changes are not allowed."));
         }
 
         protected void OperationPermissionAssert(string operationName)
@@ -251,7 +251,7 @@ namespace SaaS.WebUI.Services
 
             if (string.IsNullOrEmpty(operationName))
             {
-                SendError(403, S._S("You do not have rights to complete the operation!"));
+                SendError(StatusCode.NoAccess, S._S("You do not have rights to complete the operation!"));
             }
         }
 
