@@ -11,7 +11,7 @@ using Xunit;
 namespace SaaS.Tests.Operations
 {
 	// Operations that rest on the data layer over the tenant database
-	public class OperationsRemainderTests
+	public class DataLayerOperationsTests
 	{
 		[Fact]
 		public void ATenantTaskLockIsTakenOnceUntilItIsReleased()

@@ -22,7 +22,7 @@ using Xunit;
 namespace SaaS.Tests.Integrations
 {
 	/// <summary>The Neurons device registration of IPCMService; the OData data service ObjectData behind its WCF host.</summary>
-	public class IpcmServiceRemainderTests
+	public class NeuronsDeviceRegistrationAndObjectDataTests
 	{
 		private const string RegistrationId = "38E0000000000000000000000000E001";
 
