@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using CentralConfig.StandIn;
 using DataLayer;
 using DataLayer.Security;
@@ -26,6 +27,19 @@ namespace SaaS.Tests.Session
 			Assert.Equal("Password must be at least 8 characters long, must contain an upper case letter, must contain a digit.", weak.Message);
 			Assert.Equal(ChangePasswordResult.Ok, changed.Code);
 			Assert.True(PasswordField.CompareSaltedPassword(StoredHash(), "Better#5678"));
+		}
+
+		[Fact]
+		public async Task AnExternalChangeWithAWrongOldPasswordKeepsTheStoredHash()
+		{
+			TenantData.AddUser("5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E5E", Login, "Start#1234");
+			var auth = ConfigServiceStandIn.Instance.AuthenticateUserWithBuildVersion(Login, "Start#1234", "localhost", "0", null);
+			var context = new SaaS.WebUI.SessionContext(SessionInfo.Get(auth.TenantId, auth.SessionId, TenantData.Tenant(), false), new DefaultHttpContext());
+
+			var result = await new AuthenticationSaaSAsync().ExternalChangePasswordAsync(context, "Wrong#0000", "Better#5678", "Better#5678", PasswordHashAlgorithm.SHA512);
+
+			Assert.Equal(ChangePasswordResult.InvalidOldPassword, result.Code);
+			Assert.True(PasswordField.CompareSaltedPassword(StoredHash(), "Start#1234"));
 		}
 
 		private static string StoredHash()

@@ -180,6 +180,30 @@ namespace DataLayer.Security.SaaS
 
 			#endregion // Check if authentication backend needs loading...
 
+			#region Check old password against the stored hash
+
+			string storedHash = null;
+			using (AsyncQuery query = new AsyncQuery())
+			{
+				query.Connection = context.GetConnection();
+				query.AddField(InternalPasswdFieldName);
+				query.AddTable(T._("Profile"));
+				string loginId = context.LoginID();
+				query.AddWhere(_r => _r.tf[LoginIDFieldName] == loginId);
+				await foreach (Record record in query)
+				{
+					storedHash = (string)record.tf[InternalPasswdFieldName];
+				}
+			}
+
+			if (!new PasswordField(storedHash).IsEqual(oldPassword))
+			{
+				result = new ChangePasswordResult(ChangePasswordResult.InvalidOldPassword);
+				return result;
+			}
+
+			#endregion // Check old password against the stored hash
+
 			#region Get new password hash (may depend on algorithm)
 
 			string newHash = PasswordField.CreateSaltedPassword(algorithm, newPassword);
