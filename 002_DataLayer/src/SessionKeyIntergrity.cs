@@ -6,7 +6,7 @@ namespace DataLayer
 
     public static class SessionKeyIntergrity
     {
-        public static string CreateSessionKeyHash(string tenantId, string loginId, string currentRole, string sessionId, int dbRevision, string buildVersion, string encryptionKey, SessionPerks perks)
+        public static string CreateSessionKeyHash(string tenantId, string loginId, string currentRole, string sessionId, int dbRevision, string buildVersion, string encryptionKey, SessionPerks perks, bool tempPassword = false)
         {
             var text = string.Join(
                 "|",
@@ -17,6 +17,10 @@ namespace DataLayer
                 buildVersion,
                 currentRole,
                 ((int)perks).ToString(CultureInfo.InvariantCulture));
+            if (tempPassword)
+            {
+                text += "|" + tempPassword.ToString(CultureInfo.InvariantCulture);
+            }
             var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(encryptionKey));
             var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(text));
             hmac.Dispose();

@@ -79,7 +79,8 @@ namespace DataLayer
         /// The hash is created with:
         /// 
         /// * HMAC-SHA1 keyed with the encryption key,
-        /// * tenantID, loginID, sessionID, db revision, build version, currentRole and perks
+        /// * tenantID, loginID, sessionID, db revision, build version, currentRole and perks,
+        ///   and the temp password flag when it is set,
         ///   joined with "|" into a UTF8 encoded string
         /// </summary>        
         public static SessionKey_ CreateAndCalcHash(
@@ -118,7 +119,7 @@ namespace DataLayer
             bool tempPassword)
         {
             int dbRevision = MetaDBMaintain.ExpectedDBRevision();
-            string hash = SessionKeyIntergrity.CreateSessionKeyHash(tenantID, loginId, currentRole, sessionID, dbRevision, buildVersion, encryptionKey, perks);
+            string hash = SessionKeyIntergrity.CreateSessionKeyHash(tenantID, loginId, currentRole, sessionID, dbRevision, buildVersion, encryptionKey, perks, tempPassword);
             return new SessionKey_(tenantID, loginId, currentRole, sessionID, dbRevision, buildVersion, hash, perks, tempPassword);
         }
 
@@ -170,7 +171,7 @@ namespace DataLayer
 
         public bool IsHashValid(string encryptionKey)
         {
-            string hash = SessionKeyIntergrity.CreateSessionKeyHash(m_tenantID, m_loginID, m_currentRole, m_sessionID, m_dbRevision, m_buildVersion, encryptionKey, m_perks);
+            string hash = SessionKeyIntergrity.CreateSessionKeyHash(m_tenantID, m_loginID, m_currentRole, m_sessionID, m_dbRevision, m_buildVersion, encryptionKey, m_perks, m_TempPassword);
             return m_sessionHash == hash;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DataLayer;
 using Xunit;
 
 namespace SaaS.Tests.Session
@@ -22,6 +23,15 @@ namespace SaaS.Tests.Session
 				Assert.Equal(500, answer.Status);
 				Assert.Equal("", answer.Body);
 			}
+		}
+
+		[Fact]
+		public void ASessionKeyWithItsTempPasswordFlagClearedNoLongerValidates()
+		{
+			var key = SessionKey_.CreateAndCalcHash("localhost", "User1", "Admin", "S1", "0", "Key#1", 0, true).SessionKeyString;
+
+			Assert.True(SessionKey_.Parse(key).IsHashValid("Key#1"));
+			Assert.False(SessionKey_.Parse(key.Replace("#True", "#False")).IsHashValid("Key#1"));
 		}
 
 		private static (int Status, string Body) Check(string query)
