@@ -1335,6 +1335,8 @@ namespace SaaS.WebUI.Services
         [WebMethod(Description = "Convert '$' to 'USD' in $Default$CurrencyName option in UserOptions table")]
         public string ConvertDefaultCurrencySignToCurrencyCode()
         {
+            AdminRightsAssert();
+
             string convertedToCode = ConvertDefaultCurrencySignToCode(SessionContext);
             return string.Format("Completed successfully: {0}",
                                  string.IsNullOrEmpty(convertedToCode)
