@@ -376,7 +376,10 @@ namespace SaaS.WebUI.Services
                 !string.IsNullOrEmpty(pipeline.RecId))
             {
                 PipelineResult old = GetPipelineInternal(pipeline.RecId);
-                pipeline.Password = old.Password;
+                if (old.Location == pipeline.Location)
+                {
+                    pipeline.Password = old.Password;
+                }
             }
         }
     }

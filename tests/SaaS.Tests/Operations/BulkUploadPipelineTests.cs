@@ -80,6 +80,38 @@ namespace SaaS.Tests.Operations
 			}
 		}
 
+		// GenericBulkUpload.asmx ValidateLocation of a saved pipeline with a blank password takes the stored password for its stored location only
+		[Fact]
+		public void AValidationOfAnotherLocationDoesNotTakeTheStoredPassword()
+		{
+			var session = SignedInAdmin();
+			var pipeline = new GenericBulkUploadController(session).SavePipeline(new PipelineResult
+			{
+				Name = "GBU " + Guid.NewGuid().ToString("N").Substring(0, 8), LocationType = "Web", Location = "http://127.0.0.1:1/stored.csv", Username = "gbu", Password = "pw",
+				TimeZone = "UTC", MappingName = "Incidents", MappingTargetObject = "Incident#", MappingConfiguration = "*Subject=Subject", DataProcessorName = "csv", DataProcessorType = "CsvOdbc"
+			}, false);
+			var stored = new PipelineResult { RecId = pipeline.RecId, LocationType = "Web", Location = "http://127.0.0.1:1/stored.csv", Username = "gbu" };
+			var other = new PipelineResult { RecId = pipeline.RecId, LocationType = "Web", Location = "http://127.0.0.1:1/other.csv", Username = "gbu" };
+
+			Command.SetThreadLevelCommandTimeout(60);
+			var context = SystemWebContext.Create("http://localhost/AdminUI/services/GenericBulkUpload.asmx/ValidateLocation", "", new StringWriter());
+			context.Items[SaaS.WebUI.ContextConst.SessionToken] = "token";
+			context.Items[SaaS.WebUI.ContextConst.SessionRole] = "Admin";
+			context.Items[SaaS.WebUI.ContextConst.SessionContext] = session;
+			HttpContext.Current = context;
+			try
+			{
+				Assert.ThrowsAny<Exception>(() => new SaaS.WebUI.Services.GenericBulkUpload().ValidateLocation(stored, false));
+				Assert.ThrowsAny<Exception>(() => new SaaS.WebUI.Services.GenericBulkUpload().ValidateLocation(other, false));
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+			Assert.Equal("pw", stored.Password);
+			Assert.Null(other.Password);
+		}
+
 		// the start's farm management (Global.Application_Start) and a signed-in Admin, whose session key the pipeline's record saves validate
 		static SaaS.WebUI.SessionContext SignedInAdmin()
 		{
