@@ -5,6 +5,7 @@ using DataLayer;
 using SaaS.Tests.Records;
 using SaaS.WebUI.ServiceAPI.DSM;
 using SaaS.WebUI.ServiceAPI.EMSS;
+using SaaS.WebUI.ServiceAPI.EPM;
 using SaaS.WebUI.ServiceAPI.SAP;
 using SaaS.WebUI.Services;
 using Xunit;
@@ -51,6 +52,12 @@ namespace SaaS.Tests.Integrations
 		{
 			Assert.False(DSMConfigController.TestUrlConnection("").success);
 			Assert.Contains("only http and https", DSMConfigController.TestUrlConnection("ftp://127.0.0.1/dsm").message);
+		}
+
+		[Fact]
+		public void AnFtpEpmAddressIsRefusedByTheConnectionTest()
+		{
+			Assert.Contains("only http and https", EPMConfigController.TestUrlConnection("ftp://127.0.0.1/epm").message);
 		}
 
 		[Fact]

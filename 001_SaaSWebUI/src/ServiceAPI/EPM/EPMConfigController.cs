@@ -24,6 +24,12 @@ namespace SaaS.WebUI.ServiceAPI.EPM
             }
 
             string url = System.Uri.UnescapeDataString(webAddress);
+            Uri parsedUrl;
+            if (Uri.TryCreate(url, UriKind.Absolute, out parsedUrl)
+                && parsedUrl.Scheme != Uri.UriSchemeHttp && parsedUrl.Scheme != Uri.UriSchemeHttps)
+            {
+                return new EPMUrlTestResult { success = false, message = "Invalid Url: only http and https are supported" };
+            }
 
             try
             {
