@@ -53,6 +53,12 @@ namespace SaaS.Tests.Sso
 			Assert.Equal(0, insertedCertificates);
 		}
 
+		[Fact]
+		public void MetadataIsReadOnlyFromAnHttpAddress()
+		{
+			Assert.Throws<NotSupportedException>(() => SamlMetadataImporter.ReadXmlFromUrl("ftp://127.0.0.1/metadata.xml"));
+		}
+
 		private static string Metadata(string descriptor) =>
 			"<md:EntityDescriptor xmlns:md=\"urn:oasis:names:tc:SAML:2.0:metadata\" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" entityID=\"https://idp.test/metadata\">" +
 			descriptor + "</md:EntityDescriptor>";

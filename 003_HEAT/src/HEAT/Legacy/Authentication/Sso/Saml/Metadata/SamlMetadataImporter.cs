@@ -15,6 +15,12 @@ namespace HEAT.Legacy.Authentication.Sso.Saml.Metadata
         
 		public static string ReadXmlFromUrl(string idpUrl)
 		{
+			Uri parsedUrl;
+			if (Uri.TryCreate(idpUrl, UriKind.Absolute, out parsedUrl)
+				&& parsedUrl.Scheme != Uri.UriSchemeHttp && parsedUrl.Scheme != Uri.UriSchemeHttps)
+			{
+				throw new NotSupportedException("Invalid Url: only http and https are supported");
+			}
 			var request = WebRequest.Create(idpUrl);
 
 			using (var resp = request.GetResponse())
