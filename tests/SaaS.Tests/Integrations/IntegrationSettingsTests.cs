@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BrideRa.Integration.Adapter.Configuration;
 using DataLayer;
+using DataLayer.Security.APIKeys;
 using SaaS.Tests.Records;
 using SaaS.WebUI.ServiceAPI.DSM;
 using SaaS.WebUI.ServiceAPI.EMSS;
@@ -58,6 +59,15 @@ namespace SaaS.Tests.Integrations
 		public void AnFtpEpmAddressIsRefusedByTheConnectionTest()
 		{
 			Assert.Contains("only http and https", EPMConfigController.TestUrlConnection("ftp://127.0.0.1/epm").message);
+		}
+
+		[Fact]
+		public void TheEpmKeyMadeAfterTheFirstIsDeletedIsANewKey()
+		{
+			var session = RecordSession.Admin();
+			string first = EPMConfigController.GetEPMIntegrationConfig(session).APIKeyList[0][0];
+			APIKeysManagement.DeleteAPIKey(first, session);
+			Assert.NotEqual(first, EPMConfigController.GetEPMIntegrationConfig(session).APIKeyList[0][0]);
 		}
 
 		[Fact]

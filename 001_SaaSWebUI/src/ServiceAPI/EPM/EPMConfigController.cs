@@ -85,7 +85,7 @@ namespace SaaS.WebUI.ServiceAPI.EPM
             }
 
             string description = "EPM Integration API Key";
-            string recid = "0BD72D924983465BBBF80C2CBE02573B";
+            string recid = ODB.NewGuid();
 
             var roleData = SecurityAdministration.GetAdminRoleName(sessionContext, "bradalin.admin");
             if (roleData == null)
