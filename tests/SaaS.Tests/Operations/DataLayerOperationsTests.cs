@@ -283,6 +283,18 @@ namespace SaaS.Tests.Operations
 		}
 
 		[Fact]
+		public void AValidatorReportsToItsOwnHandlerAfterAnotherIsMade()
+		{
+			// BusinessObjectValidator builds a relationship's TextValidator for each validation, with that validation's handler
+			var type = typeof(SaaS.WebUI.AdminUI.Controllers.BusinessObjectValidator).Assembly.GetType("SaaS.WebUI.AdminUI.Controllers.TextValidator");
+			var own = new SaaS.WebUI.AdminUI.Controllers.TableMetaDataValidation.ReportBackValidationHandler();
+			var validator = System.Activator.CreateInstance(type, "Tag", "^A$", "not valid", own);
+			System.Activator.CreateInstance(type, "Tag", "^A$", "not valid", new SaaS.WebUI.AdminUI.Controllers.TableMetaDataValidation.ReportBackValidationHandler());
+			type.GetMethod("Check").Invoke(validator, new object[] { new { Tag = "B" }, SaaS.WebUI.AdminUI.Controllers.ValidationResultObjectType.Relationship, "Rel" });
+			Assert.Single(own.Errors);
+		}
+
+		[Fact]
 		public void AQueryKeepsTheRowsWhoseFieldIsOrIsNotNull()
 		{
 			// the where of Maintenance.asmx RelocateAttachments: !r.tf["ParentLink_Category"].IsNull()

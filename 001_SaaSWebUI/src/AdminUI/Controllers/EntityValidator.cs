@@ -25,7 +25,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
 
 	internal class EntityValidator
 	{
-		protected static IValidationHandler ValidationHandler { get; set; }
+		protected IValidationHandler ValidationHandler { get; set; }
 
 		public EntityValidator(IValidationHandler validationHandler)
 		{
@@ -163,7 +163,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             IsNullable = n;
         }
 
-        protected static MemberInfo GetMember(Object o, ValidationResultObjectType type, String propName)
+        protected MemberInfo GetMember(Object o, ValidationResultObjectType type, String propName)
         {
             MemberInfo[] mi = o.GetType().GetMember(propName);
             if (mi.Length == 0)
@@ -176,7 +176,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
             return mi[0];
         }
 
-        protected static Object GetProperty(Object o, ValidationResultObjectType type, String propName)
+        protected Object GetProperty(Object o, ValidationResultObjectType type, String propName)
         {
             MemberInfo mi = GetMember(o, type, propName);
             if (mi is FieldInfo)
