@@ -186,6 +186,27 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void TheUniqueConstraintFixMakesOneForEachUniqueFieldOfATable()
+		{
+			var session = AdminSession.Admin();
+			string name = "ZzUnique" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			Scalar(session, $"CREATE TABLE {name} (recid varchar(32) PRIMARY KEY, name varchar(100), displayname varchar(254))");
+			// the definition of a small object, its fields flagged unique
+			Scalar(session, $"INSERT INTO frs_def_tables (tableref, tablename, designername, displayname, definition) SELECT '{name}#', '{name}', '{name}', '{name}', replace(replace(definition, 'Frs_MetadataValidation_AutoFixCategory', '{name}'), '\"Unique\":false', '\"Unique\":true') FROM frs_def_tables WHERE tableref = 'Frs_MetadataValidation_AutoFixCategory#'");
+			try
+			{
+				var runLog = new[] { "Name", "DisplayName" }.Select(f => new ValidatorData { TableRef = name + "#", JsonIdValue = f }).ToArray();
+				Assert.Empty(new MetadataValidatorController().CreateUniqueConstraint(runLog, session));
+				Assert.Equal(2, Scalar(session, $"SELECT count(*) FROM information_schema.table_constraints WHERE table_name = '{name.ToLowerInvariant()}' AND constraint_type = 'UNIQUE'"));
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM frs_def_tables WHERE tableref = '{name}#'");
+				Scalar(session, $"DROP TABLE {name}");
+			}
+		}
+
+		[Fact]
 		public void ValidationOfAWorkflowFindsOneWithoutATypeAndNotADeletedVersion()
 		{
 			var session = AdminSession.Admin();

@@ -445,41 +445,41 @@ namespace SaaS.WebUI.AdminUI.Controllers
 					{
 						TableMetaData tbData = Meta.Writable.Get<TableMetaData>(tableRef, ctx, connection);
 						table = tbData;
-						if (tbData == null || !table.Fields.TryGetValue(validatorDatas[i].JsonIdValue, out FieldMetaData field) || !field.Unique || SchemaQuery.ViewExists(connection, table.TableName))
+					}
+					if (table == null || !table.Fields.TryGetValue(validatorDatas[i].JsonIdValue, out FieldMetaData field) || !field.Unique || SchemaQuery.ViewExists(connection, table.TableName))
+					{
+						continue;
+					}
+					string unName = $"UN_{table.TableName}_{field.FieldName}";
+					//Get constraints to see if constraint exists
+					if (!SchemaQuery.ConstraintExists(connection, table.TableName, unName))
+					{
+						if (updatedTables.Contains(unName))
 						{
 							continue;
 						}
-						string unName = $"UN_{table.TableName}";
-						//Get constraints to see if constraint exists
-						if (!SchemaQuery.ConstraintExists(connection, table.TableName, unName))
-						{
-							if (updatedTables.Contains(table.TableRef))
-							{
-								continue;
-							}
 
-							try
+						try
+						{
+							ColumnConstraint columnConstraint = new ColumnConstraint
 							{
-								ColumnConstraint columnConstraint = new ColumnConstraint
+								name = unName,
+								clustered = false,
+								columns = new List<string>
 								{
-									name = unName,
-									clustered = false,
-									columns = new List<string>
-									{
-										field.FieldName
-									}
-								};
-								var msg = $"Autofix:Creating Unique constraint '{unName}' on column '{field.FieldName}' on table '{table.TableName}'";
-								_logAccess.LogInfo("MetaDataValidator", SubSystemID.MetaDataValidator, LoggingContext.FromSessionContext(ctx), msg);
-								DDL.AddUniqueConstraint(connection, table.TableName, columnConstraint);
-							}
-							catch (Exception ex)
-							{
-								errElements.Add(new ErrorElement(table.TableRef, unName, ex.Message));
-								_logAccess.LogError(SubSystemID.MetaDataValidator, LoggingContext.FromSessionContext(ctx), ex, $"Error creating unique key for '{table.TableRef}':");
-							}
-							updatedTables.Add(table.TableRef);
+									field.FieldName
+								}
+							};
+							var msg = $"Autofix:Creating Unique constraint '{unName}' on column '{field.FieldName}' on table '{table.TableName}'";
+							_logAccess.LogInfo("MetaDataValidator", SubSystemID.MetaDataValidator, LoggingContext.FromSessionContext(ctx), msg);
+							DDL.AddUniqueConstraint(connection, table.TableName, columnConstraint);
 						}
+						catch (Exception ex)
+						{
+							errElements.Add(new ErrorElement(table.TableRef, unName, ex.Message));
+							_logAccess.LogError(SubSystemID.MetaDataValidator, LoggingContext.FromSessionContext(ctx), ex, $"Error creating unique key for '{table.TableRef}':");
+						}
+						updatedTables.Add(unName);
 					}
 				}
 			}
