@@ -186,6 +186,23 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void TheMostRecentValidatorRunIsTheLastModifiedOne()
+		{
+			var session = AdminSession.Admin();
+			string older = Guid.NewGuid().ToString("N").ToUpperInvariant(), newer = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			Scalar(session, $"INSERT INTO frs_metadatavalidation_run (recid, status, lastmoddatetime) VALUES ('{older}', 'Completed', now() AT TIME ZONE 'utc' - interval '1 hour'), ('{newer}', 'Completed', now() AT TIME ZONE 'utc')");
+			try
+			{
+				var run = (ValidatorRun)typeof(MetadataValidatorController).GetMethod("GetMostRecentMetadataValidationBatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { session });
+				Assert.Equal(newer, run.BatchId);
+			}
+			finally
+			{
+				Scalar(session, $"DELETE FROM frs_metadatavalidation_run WHERE recid IN ('{older}', '{newer}')");
+			}
+		}
+
+		[Fact]
 		public void TheUniqueConstraintFixMakesOneForEachUniqueFieldOfATable()
 		{
 			var session = AdminSession.Admin();

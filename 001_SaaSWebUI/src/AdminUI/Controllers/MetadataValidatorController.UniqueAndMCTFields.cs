@@ -588,7 +588,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                                 };
                 validatorParams.AddTable("Frs_MetadataValidation_Run");
                 validatorParams.AddFields(new[] { "RecId", "LastModDateTime", "Status", "Progress", "FixStatus", "FixRunDateTime" });
-                validatorParams.AddOrderBy(r => r.tf["LastModDateTime"]);
+                validatorParams.AddOrderBy(r => r.tf["LastModDateTime"], OrderByDirection.Descending);
                 return (from r in validatorParams
                         select new ValidatorRun
                         {
