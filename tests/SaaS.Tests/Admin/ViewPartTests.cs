@@ -203,6 +203,22 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void AnAutoFixMarkedAsRunningIsListedAsRunning()
+		{
+			var session = AdminSession.Admin();
+			var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+			typeof(MetadataValidatorController).GetMethod("SetRunningAutofixCache", flags).Invoke(null, new object[] { "RedundantForm", session });
+			try
+			{
+				Assert.Equal(new[] { "RedundantForm" }, MetadataValidatorController.GetMetadataAutoFixes(session).SelectMany(c => c.AutoFixes).Where(a => a.Running).Select(a => a.Name));
+			}
+			finally
+			{
+				typeof(MetadataValidatorController).GetMethod("ClearRunningAutofixCache", flags).Invoke(null, new object[] { session });
+			}
+		}
+
+		[Fact]
 		public void TheUniqueConstraintFixMakesOneForEachUniqueFieldOfATable()
 		{
 			var session = AdminSession.Admin();

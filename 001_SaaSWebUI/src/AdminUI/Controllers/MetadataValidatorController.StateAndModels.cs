@@ -77,7 +77,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
         {
             string cacheObject = new HeatCacheKey(HeatCacheItemType.SessionItem, sessionContext.ApplicationID(), RUNNING_AUTOFIX).ToString();
             tenantSyncObject.GetOrAdd(sessionContext.ApplicationID(), k => new object());
-            HeatCacheController.Cache.GetValue<string>(cacheObject);
+            HeatCacheController.Cache.Insert(cacheObject, autoFixName);
         }
 
         private static void ClearRunningAutofixCache(ISessionContext sessionContext)
