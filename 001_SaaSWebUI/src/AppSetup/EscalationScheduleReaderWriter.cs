@@ -124,6 +124,23 @@ namespace SaaS.WebUI.AppSetup
             }
         }
 
+        public static void DeleteEscalations(IEnumerable<EscalationDetails> records)
+        {
+            var context = new SessionContext(ContextConverter.Convert(HttpContext.Current));
+            var errors = new SaveResponseErrors();
+            var action = new global::DataLayer.ExecuteAction();
+
+            using (var ot = new ObjectTransaction(context))
+            {
+                foreach (var record in records)
+                {
+                    ot.AddDelete(Tags.EscScheduleTable, record.RecId);
+                }
+
+                ObjectSave.ExecuteAndCommit(ot, errors, action);
+            }
+        }
+
         private static string FormatActionId(ObjectDataValue obj)
         {
             var value = string.Empty;

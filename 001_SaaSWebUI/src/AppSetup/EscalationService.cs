@@ -151,6 +151,11 @@ namespace SaaS.WebUI.AppSetup
             {
                 EscalationScheduleReaderWriter.SaveEscalations(package.Added);
             }
+
+            if (package.Deleted != null && package.Deleted.Any())
+            {
+                EscalationScheduleReaderWriter.DeleteEscalations(package.Deleted);
+            }
         }
 
         public void DeleteAllExceptions(EscalationType escalationType, string parentEscId)

@@ -109,6 +109,32 @@ namespace SaaS.Tests.Escalation
 		}
 
 		[Fact]
+		public void AnExceptionDeletedOnTheSetupPageIsGone()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			schedules.AddEscalationSchedules(topId, "Priority", new List<string> { "1" });
+			var childId = schedules.GetSchedulesByParentId(topId).Single().RecId;
+			// AppSetup/Services/EscalationSchedule.asmx UpdateEscalationData with a deleted exception, in the request's session
+			var request = SystemWebContext.Create("http://localhost/AppSetup/Services/EscalationSchedule.asmx/UpdateEscalationData", "", System.IO.TextWriter.Null);
+			request.Items[SaaS.WebUI.ContextConst.SessionContext] = SaaS.Tests.Admin.AdminSession.Admin();
+			System.Web.HttpContext.Current = request;
+			try
+			{
+				new SaaS.WebUI.AppSetup.EscalationService().UpdateEscalationData(new SaaS.WebUI.AppSetup.UpdatePackage<SaaS.WebUI.AppSetup.EscalationDetails>
+				{
+					Deleted = new[] { new SaaS.WebUI.AppSetup.EscalationDetails { RecId = childId } }
+				});
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+			}
+
+			Assert.Empty(schedules.GetSchedulesByParentId(topId));
+		}
+
+		[Fact]
 		public void DeletingAScheduleDeletesItsSettingWithItsSchedules()
 		{
 			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
