@@ -14,7 +14,7 @@ namespace SaaS.WebUI.Handlers
     /// Handler entry point for Workspaces links.
     /// URL syntax: RunWorkspaceLink.go?rwlWorkspaceId={x}&amp;rwlRole={y}&amp;rwlSubdirectory={s}&amp;otherParam={z}
     ///  rwlWorkspaceId -- ID of workspace to render
-    ///  rwlRole -- optional query string param to simulate session role to check setting in workspace metadata
+    ///  rwlRole -- optional query string param to simulate another of the user's roles to check setting in workspace metadata
     ///  rwlSubdirectory -- optional subdirectory used to resolve relative workspace links
     ///  otherParams -- optional params that are passed to Workspace link
     /// </summary>
@@ -44,6 +44,10 @@ namespace SaaS.WebUI.Handlers
             if (string.IsNullOrEmpty(role))
             {
                 role = sessionContext.CurrentRole();
+            }
+            else
+            {
+                Services.SessionController.EnsureRoleIsAvailable(role, sessionContext);
             }
 
             string workspaceLink = GetWorkspaceLink(workspaceId, role, sessionContext);

@@ -21,10 +21,9 @@ namespace SaaS.Tests.Workspace
 {
 	public class WorkspaceHandlerTests
 	{
-		// the URL data workspace handler as a signed-in Admin asks for one of the role's URL workspaces (35-workspace2.sql)
-		private static string UrlWorkspacePage(string workspaceId, out string contentType)
+		// a signed-in Admin, with what reads the configuration first doing so before the System.Web request hides App.config (SystemWebContext)
+		private static SessionContext AdminBeforeRequest()
 		{
-			// what reads the configuration first does so before the System.Web request hides App.config (SystemWebContext)
 			var session = WorkspaceSession.Admin();
 			global::DataLayer.Meta.Readonly.Get<MetaDataDefinition.Revisions.R1.ReadOnly.IRoleWindowOptions>("Admin", session);
 			global::DataLayer.Security.Authorization.CanRunAdminTool(session);
@@ -34,6 +33,13 @@ namespace SaaS.Tests.Workspace
 			// the platform modules as the start registers them (Mono fails to load one scanned OWIN type the first time only)
 			for (int i = 0; NinjectUtils.Application == null && i < 2; i++)
 				try { NinjectUtils.RegisterModules(null); } catch (TypeLoadException) { }
+			return session;
+		}
+
+		// the URL data workspace handler as a signed-in Admin asks for one of the role's URL workspaces (35-workspace2.sql)
+		private static string UrlWorkspacePage(string workspaceId, out string contentType)
+		{
+			var session = AdminBeforeRequest();
 			var output = new StringWriter();
 			var context = SystemWebContext.Create("http://localhost/Handlers/URLDataWorkspaceHandler.ashx", "workspaceId=" + Uri.EscapeDataString(workspaceId), output);
 			context.Items[ContextConst.SessionToken] = "token";
@@ -95,6 +101,29 @@ namespace SaaS.Tests.Workspace
 		{
 			Assert.Equal("", UrlWorkspacePage("UrlWorkspace#Intranet", out _));
 			Assert.Equal("", UrlWorkspacePage("UrlWorkspace#Nothing", out _));
+		}
+
+		[Fact]
+		public void AWorkspaceLinkOfARoleTheUserLacksIsNotOpened()
+		{
+			// RunWorkspaceLink.go as the Report Manager, whose only role it is (56-rptmgr.sql), names the Admin role's link workspace
+			var admin = AdminBeforeRequest();
+			SaaS.WebUI.Management.ManagementInstance.SetImpl((SaaS.WebUI.Management.IManagement)Activator.CreateInstance(typeof(SaaS.WebUI.Management.ManagementInstance).Assembly.GetType("SaaS.WebUI.Management.FarmServer"), true));
+			var session = new SessionContext(new global::DataLayer.SessionInfo(WorkspaceSession.TenantId, admin.SessionId(), "RptMgr", new MetaDataDefinition.SecondaryKeyInfo { Role = "ReportManager" }));
+			var context = SystemWebContext.Create("http://localhost/RunWorkspaceLink.go", "rwlWorkspaceId=LinkWorkspace%23IncidentLoader&rwlRole=Admin", new StringWriter());
+			context.Items[ContextConst.SessionContext] = session;
+			HttpContext.Current = context;
+			AppDomain.CurrentDomain.SetData(".appVPath", "/"); // the site's root, where System.Web resolves a redirect
+			try
+			{
+				Assert.Contains("not assigned", Assert.ThrowsAny<Exception>(() => new SaaS.WebUI.Handlers.RunWorkspaceLink().ProcessRequest(context)).Message);
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+			Assert.Null(context.Response.RedirectLocation);
 		}
 
 		[Fact]
