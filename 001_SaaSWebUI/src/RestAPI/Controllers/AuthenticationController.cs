@@ -33,7 +33,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
             }
             Microsoft.AspNetCore.Http.HttpContext httpContext = ContextConverter.Convert(System.Web.HttpContext.Current);
             string host = System.Web.HttpContext.Current.Request.Url.Host;
-            string issuer = "https://" + host + "/OIDC";
+            string issuer = "https://" + authReqModel.Tenant + "/OIDC";
             var endSessionEndpoint = $"{issuer}/connect/endsession";
             var tokenEndpoint = $"{issuer}/connect/token";
             ICenternalConfig config = new CentralConfigHelper();
