@@ -96,5 +96,33 @@ namespace SaaS.Tests.ServiceCatalog
 				new ROActionHelper().RemoveRequestById(_user, new ServiceRequestController.SubmitRequestModel { serviceReqDraftId = draft });
 			}
 		}
+
+		[Fact]
+		public void ARequestReadInOneTenantIsNotAnsweredToAnother()
+		{
+			// GET api/rest/ServiceRequest/{id} keeps its answer 30 s: a draft of the tenant, read by its user, then asked for by a
+			// user of the staging tenant, whose database (tenant_staging, tools/db/db.sh) has no such request
+			var draft = new ROActionHelper().SubmitRequest(_user, new ServiceRequestController.SubmitRequestModel { subscriptionId = "5B000000000000000000000000000002",
+				parameters = new Dictionary<string, object> { { "SoftwareName", "Cache pump" } }, attachmentsToDelete = new List<string[]>(), strUserId = "User1", formName = "ServiceReq.ServicePortalForm" }, "draft").strRequestRecId;
+			string sessionId = System.Guid.NewGuid().ToString("N");
+			ODB.AttachDatabase("localhost_staging", sessionId, new ConnectionParams("SqlServerStandIn",
+				$"Host=127.0.0.1;Port={System.Environment.GetEnvironmentVariable("TENANT_DB_PORT") ?? "55433"};Database=tenant_staging;Username=postgres;Pooling=true", false, "localhost_staging"), false);
+			var staging = new SessionContext(new SessionInfo("localhost_staging", sessionId, "User1", new MetaDataDefinition.SecondaryKeyInfo { Role = "SelfService" }));
+			System.Func<ISessionContext, IHttpActionResult> get = session =>
+			{
+				var controller = new ServiceRequestController { Request = new HttpRequestMessage(), Configuration = new HttpConfiguration() };
+				controller.Request.Properties[ContextConst.SessionContext] = session;
+				return controller.GetRequest(draft);
+			};
+			try
+			{
+				Assert.IsType<OkNegotiatedContentResult<Newtonsoft.Json.Linq.JObject>>(get(_user));
+				Assert.IsType<ResponseMessageResult>(get(staging));
+			}
+			finally
+			{
+				new ROActionHelper().RemoveRequestById(_user, new ServiceRequestController.SubmitRequestModel { serviceReqDraftId = draft });
+			}
+		}
 	}
 }

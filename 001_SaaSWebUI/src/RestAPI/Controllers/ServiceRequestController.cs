@@ -409,7 +409,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 {
                     case "edit":
                         {
-                            var cached_key = requestId + "_edit_" + timeZone;
+                            var cached_key = requestId + "_edit_" + timeZone + "_" + context.ApplicationID() + "_" + context.LoginID();
                             if (CheckCache(cached_key))
                             {
                                 return Ok(GetCache(cached_key));
@@ -552,9 +552,10 @@ namespace SaaS.WebUI.RestAPI.Controllers
                         }
                     default:
                         {
-                            if (operation != "flat" && CheckCache(requestId))
+                            var cached_key = requestId + "_" + context.ApplicationID() + "_" + context.LoginID();
+                            if (operation != "flat" && CheckCache(cached_key))
                             {
-                                return Ok(GetCache(requestId));
+                                return Ok(GetCache(cached_key));
                             }
                             else
                             {
@@ -574,7 +575,7 @@ namespace SaaS.WebUI.RestAPI.Controllers
                                         return Ok(flatJson);
                                     }
 
-                                    AddCache(requestId, responseServiceRequestObj);
+                                    AddCache(cached_key, responseServiceRequestObj);
 
                                     return Ok(responseServiceRequestObj);
                                 }
@@ -919,13 +920,11 @@ namespace SaaS.WebUI.RestAPI.Controllers
                 }
                 requestId = key;
 
-                // Clearing cache
-                var cached_id = requestId;
-                var cached_edit_id = cached_id + "_edit";
-                DeleteCache(cached_id);
-                foreach (var editKey in MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(cached_edit_id, StringComparison.Ordinal)).ToList())
+                // Clearing cache of each tenant and user, and the edit cache of each time zone
+                var cached_id = requestId + "_";
+                foreach (var cachedKey in MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(cached_id, StringComparison.Ordinal)).ToList())
                 {
-                    DeleteCache(editKey);
+                    DeleteCache(cachedKey);
                 }
 
 

@@ -97,11 +97,9 @@ namespace SaaS.WebUI.RestAPI.Helpers
             if (serviceReqDraftId != null)
             {
                 var serviceReqDraftIdString = serviceReqDraftId;
-                // clears the non edit cache
-                ServiceRequestController.DeleteCache(serviceReqDraftIdString);
-                // clears the edit cache of each time zone.
-                foreach (var editKey in System.Runtime.Caching.MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(serviceReqDraftIdString + "_edit", StringComparison.Ordinal)).ToList())
-                    ServiceRequestController.DeleteCache(editKey);
+                // clears the cache of each tenant and user, and the edit cache of each time zone.
+                foreach (var cachedKey in System.Runtime.Caching.MemoryCache.Default.Select(c => c.Key).Where(k => k.StartsWith(serviceReqDraftIdString + "_", StringComparison.Ordinal)).ToList())
+                    ServiceRequestController.DeleteCache(cachedKey);
             }
 
             //Check validations
