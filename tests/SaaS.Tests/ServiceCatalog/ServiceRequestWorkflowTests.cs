@@ -60,5 +60,16 @@ namespace SaaS.Tests.ServiceCatalog
 			Assert.True(ServiceRequestController.evalTrigger(workflow.trigger, new Dictionary<string, object> { { "Urgency", "High" } }));
 			Assert.False(ServiceRequestController.evalTrigger(workflow.trigger, new Dictionary<string, object> { { "Urgency", "Low" } }));
 		}
+
+		[Fact]
+		public void TheServiceCatalogTriggerNamesTheScenariosWorkflow()
+		{
+			// the trigger that Workflow.asmx SaveServiceCatalogTrigger stores: its last condition is the fulfilment plan's WorkflowId
+			var trigger = System.Xml.Linq.XDocument.Parse(BpeController.GetServiceCatalogTrigger("WF000000000000000000000000000001"));
+			var ns = trigger.Root.Name.Namespace;
+			var workflowId = trigger.Descendants(ns + "group").Single(g => g.Elements(ns + "param").Any(p => (string)p.Element(ns + "value") == "WorkflowId"));
+
+			Assert.Equal("WF000000000000000000000000000001", (string)workflowId.Elements(ns + "param").Single(p => (string)p.Element(ns + "name") == "value").Element(ns + "value"));
+		}
 	}
 }
