@@ -165,7 +165,7 @@ namespace SaaS.WebUI.Layout
                         else
                         {
                             string title = config.tabTitle;
-                            title.Replace(' ', '-');
+                            title = title.Replace(' ', '-');
                             ID = config.workspaceType + "#" + title;
                         }
 

@@ -104,6 +104,15 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void AWorkspaceIdTakesItsTabTitleWithHyphensForSpaces()
+		{
+			// the self-service role's "My Items" tab (03-metadata.sql), as Workspace.asmx GetWorkspaces lists it
+			var workspaces = SaaS.WebUI.Layout.Workspaces.WorkspaceList("SelfService", AdminBeforeRequest()).AllWorkspaces;
+
+			Assert.Equal("MyItemsSelfService#My-Items", workspaces.Single(w => w.Profile == "MyItemsSelfService").ID);
+		}
+
+		[Fact]
 		public void AWorkspaceLinkOfARoleTheUserLacksIsNotOpened()
 		{
 			// RunWorkspaceLink.go as the Report Manager, whose only role it is (56-rptmgr.sql), names the Admin role's link workspace
