@@ -297,6 +297,7 @@ namespace SaaS.WebUI.Services
             {
                 update.Connection = connection;
                 update.SetValue("MetaRevision", metaRevision);
+                update.AddWhere(r => r.tf["TenantId"] == tenantId);
                 update.Execute();
             }
         }

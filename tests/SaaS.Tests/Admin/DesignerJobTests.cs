@@ -242,6 +242,35 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void SettingATenantsMetaRevisionChangesOnlyThatTenantsRow()
+		{
+			var session = AdminSession.Admin();
+			Func<string, string> exec = sql =>
+			{
+				using (var connection = AdminSession.Open(session))
+				{
+					var command = connection.CreateCommand();
+					command.CommandText = sql;
+					return sql.StartsWith("SELECT") ? Convert.ToString(command.ExecuteScalar()) : command.ExecuteNonQuery().ToString();
+				}
+			};
+			// the tenants' rows that AdminAPI.asmx SetTenantMetaRevision writes: this tenant's and another's
+			exec("CREATE TABLE tenants (tenantid varchar(100) PRIMARY KEY, metarevision int)");
+			try
+			{
+				exec("INSERT INTO tenants (tenantid, metarevision) VALUES ('localhost', 1), ('othertenant', 1)");
+
+				AsAdminApiRequest(session, "SetTenantMetaRevision", () => new AdminAPI().SetTenantMetaRevision("localhost", 7));
+
+				Assert.Equal("localhost:7,othertenant:1", exec("SELECT string_agg(tenantid || ':' || metarevision, ',' ORDER BY tenantid) FROM tenants"));
+			}
+			finally
+			{
+				exec("DROP TABLE tenants");
+			}
+		}
+
+		[Fact]
 		public void ARelatedRelationshipIsNamedByItsDesignerName()
 		{
 			var session = AdminSession.Admin();
