@@ -91,7 +91,7 @@ namespace SaaS.WebUI
         {
             return GetTranslationsByType(objectType, string.Empty, context, null);
         }
-        private static void GetFieldTranslation(Record r, string previousPropertyName, List<FieldTranslation> objectTranslation, FieldTranslation f)
+        private static void GetFieldTranslation(Record r, ref string previousPropertyName, List<FieldTranslation> objectTranslation, ref FieldTranslation f)
         {
             string propertyName = r.tf["PropertyName"].FetchString();
             if (previousPropertyName != propertyName)
@@ -101,6 +101,7 @@ namespace SaaS.WebUI
                     objectTranslation.Add(f);
                 }
                 f = new FieldTranslation { FieldName = propertyName };
+                previousPropertyName = propertyName;
             }
             if (f != null)
             {

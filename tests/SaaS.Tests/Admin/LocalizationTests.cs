@@ -51,6 +51,48 @@ namespace SaaS.Tests.Admin
 			}
 		}
 
+		[Fact]
+		public void TheFieldTranslationOfEachPropertyIsHandedBackWithItsTranslations()
+		{
+			var session = AdminSession.Admin();
+			string name = "LocPart" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			var read = typeof(DashboardLocalizationController).GetMethod("GetFieldTranslation", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			using (var connection = AdminSession.Open(session))
+			{
+				try
+				{
+					Exec(connection, "INSERT INTO bradalin_def_translations (objecttype, objectname, propertyname, culture, translation) VALUES ('DashboardPart', @name, 'Description', 'de-DE', 'Beschreibung'), ('DashboardPart', @name, 'Description', 'en-US', 'Description'), ('DashboardPart', @name, 'Name', 'de-DE', 'Teil')", name);
+					string previous = "";
+					FieldTranslation field = null;
+					var fields = new System.Collections.Generic.List<FieldTranslation>();
+					using (var query = new Query { Connection = connection })
+					{
+						query.AddTable("Bradalin_def_translations");
+						query.AddFields("PropertyName", "Culture", "Translation");
+						query.AddWhere(r => r.tf["ObjectName"] == name);
+						query.AddOrderBy(r => r.tf["PropertyName"]);
+						query.AddOrderBy(r => r.tf["Culture"]);
+						// each record in turn, as a reader of the object's translations hands it the name and field it has so far
+						foreach (global::DataLayer.Record r in query)
+						{
+							var args = new object[] { r, previous, fields, field };
+							read.Invoke(null, args);
+							previous = (string)args[1];
+							field = (FieldTranslation)args[3];
+						}
+					}
+
+					Assert.Equal(new[] { "Description:de-DE=Beschreibung,en-US=Description" }, fields.Select(f => f.FieldName + ":" + string.Join(",", f.Translations.Select(t => t.Culture + "=" + t.Value))));
+					Assert.Equal("Name", previous);
+					Assert.Equal(new[] { "de-DE=Teil" }, field.Translations.Select(t => t.Culture + "=" + t.Value));
+				}
+				finally
+				{
+					Exec(connection, "DELETE FROM bradalin_def_translations WHERE objectname = @name", name);
+				}
+			}
+		}
+
 		private static string Exec(Connection connection, string sql, string name)
 		{
 			var command = connection.CreateCommand();
