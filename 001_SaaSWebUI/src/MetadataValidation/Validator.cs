@@ -224,7 +224,7 @@ namespace SaaS.WebUI.MetadataValidation
                             {
                                 if (Activator.CreateInstance(type) is IValidator validator)
                                 {
-                                    // Send progress call backs. Note this updates the Frs_MetadataValidation_Run with the progress text.
+                                    // Send progress call backs. Note this updates this run's Frs_MetadataValidation_Run record (if any) with the progress text.
                                     validator.UpdateProgress += (batchModeEnum) =>
                                     {
                                         try
@@ -234,6 +234,7 @@ namespace SaaS.WebUI.MetadataValidation
                                             update.SetValue("Progress", $"Validating {batchModeEnum.ToString()}");
                                             update.SetValue("LastModBy", sessionContext.LoginID());
                                             update.SetValue("LastModDateTime", nowDate);
+                                            update.AddWhere(r => r.tf["RecId"] == validatorParameters.BatchLinkRecId);
                                             update.Connection = connection;
                                             update.Execute();
                                         }
