@@ -112,13 +112,24 @@ namespace SaaS.WebUI.Staging
             switch (tableName)
             {
                 case "Frs_def_tables":
-                case "Frs_def_forms":
-                case "Frs_def_grids":
-                case "Frs_def_businessobjectlayouts":
-
                     return (connection, context) =>
                     {
                         Meta.Writable.Delete<R1.TableMetaData>(record.Id, context, connection);
+                    };
+                case "Frs_def_forms":
+                    return (connection, context) =>
+                    {
+                        Meta.Writable.Delete<R1.FormMetaData>(((R1.FormMetaData)record.ClrDefinition).Id, context, connection);
+                    };
+                case "Frs_def_grids":
+                    return (connection, context) =>
+                    {
+                        Meta.Writable.Delete<R1.GridMetaData>(((R1.GridMetaData)record.ClrDefinition).Id, context, connection);
+                    };
+                case "Frs_def_businessobjectlayouts":
+                    return (connection, context) =>
+                    {
+                        Meta.Writable.Delete<R1.LayoutMetaData>(((R1.LayoutMetaData)record.ClrDefinition).Id, context, connection);
                     };
                 case "Frs_def_validation_lists":
                     return (connection, context) =>

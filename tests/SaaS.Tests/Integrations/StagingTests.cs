@@ -102,6 +102,49 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void AFormThatStagingDoesNotHaveIsDeletedFromTheTenantByThePush()
+		{
+			var session = Admin();
+			string name = "Incident.Staged" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			Func<int> formsNamed = () =>
+			{
+				using (var connection = new Connection(Db("tenant")))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_def_forms");
+					query.AddField("Name");
+					query.AddWhere(r => r.tf["Name"] == name);
+					return query.Select(r => r.tf["Name"].GetString()).Count();
+				}
+			};
+			try
+			{
+				// staging starts as the tenant is now, then the tenant gets a form that staging does not have
+				using (var staging = new AttachedSessionContext(session))
+				{
+					DefinitionsUpdateManager.ApplyDefinitionsToTarget(DefinitionsUpdateManager.GetDefinitions(session), staging, null, null);
+				}
+				var form = Meta.Writable.Get<MetaDataDefinition.Revisions.R1.FormMetaData>("Incident.Form", session);
+				form.Name = name;
+				Meta.Writable.Insert(form, session);
+				Assert.Equal(1, formsNamed());
+
+				new StagingWebServices().PushStagingToProduction(session);
+
+				Assert.Equal(0, formsNamed());
+			}
+			finally
+			{
+				using (var connection = new Connection(Db("tenant")))
+				using (var delete = new Delete("Frs_def_forms") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["Name"] == name);
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void APackageRecordWhoseTextHoldsABraceKeepsEachOfItsFields()
 		{
 			// StagingWebServices ApplyCompressedDefinitionsToTarget and GetDifferencesWithCompressedPackage read each record from its compressed JSON array
