@@ -341,7 +341,7 @@ namespace SaaS.WebUI.Staging {
                 singleStagedRowInsert.Values.Add("TableName", tableObjectToInsert.TableName.DbColumnValue);
                 singleStagedRowInsert.Values.Add("TableRef", tableObjectToInsert.TableRef.DbColumnValue);
                 singleStagedRowInsert.Values.Add("DisplayName", tableObjectToInsert.DisplayName.DbColumnValue);
-                singleStagedRowInsert.Values.Add("isSystem", Convert.ToBoolean(tableObjectToInsert.DefinitionKind.DbColumnValue));
+                singleStagedRowInsert.Values.Add("isSystem", Convert.ToBoolean(tableObjectToInsert.IsSystem.DbColumnValue));
                 singleStagedRowInsert.Values.Add("DefinitionKind", tableObjectToInsert.DefinitionKind.DbColumnValue);
                 singleStagedRowInsert.Values.Add("Definition", tableObjectToInsert.Definition.DbColumnValue);
                 singleStagedRowInsert.Values.Add("LastModified", Convert.ToDateTime(tableObjectToInsert.LastModified.DbColumnValue));

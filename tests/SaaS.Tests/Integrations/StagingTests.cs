@@ -145,6 +145,32 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void AChangedTablesRowBecomesAnInsertWithItsSystemFlag()
+		{
+			Func<string, string, string, SaaS.WebUI.Staging.data.TablesForStaging> column = (name, value, type) => new SaaS.WebUI.Staging.data.TablesForStaging(name, value, type, true);
+			var row = new SaaS.WebUI.Staging.data.FrsDefTables
+			{
+				DesignerName = column("DesignerName", "Vendor", "nvarchar100"),
+				TableName = column("TableName", "Vendor", "varchar255"),
+				TableRef = column("TableRef", "Vendor#", "nvarchar100"),
+				DisplayName = column("DisplayName", "Vendor", "nvarchar100"),
+				IsSystem = column("isSystem", "True", "bit"),
+				DefinitionKind = column("DefinitionKind", "Json", "varchar10"),
+				Definition = column("Definition", "{}", "ntext"),
+				LastModified = column("LastModified", "2026-01-01 00:00:00", "datetime"),
+				ModifiedBy = column("ModifiedBy", "Admin", "varchar255"),
+				Revision = column("Revision", "1", "varchar40"),
+				MergedFrom = column("MergedFrom", null, "varchar255")
+			};
+			var convert = typeof(StagingUtilities).GetMethod("convertTablesTableObjectToInsert", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+			var insert = (Insert)convert.Invoke(null, new object[] { new SaaS.WebUI.Staging.data.ChangedMetaDataRow { TableName = "Frs_def_tables", TableObject = row } });
+
+			Assert.Equal(true, insert.Values["isSystem"]);
+			Assert.Equal("Json", insert.Values["DefinitionKind"]);
+		}
+
+		[Fact]
 		public void APackageRecordWhoseTextHoldsABraceKeepsEachOfItsFields()
 		{
 			// StagingWebServices ApplyCompressedDefinitionsToTarget and GetDifferencesWithCompressedPackage read each record from its compressed JSON array
