@@ -322,5 +322,36 @@ namespace SaaS.Tests.Admin
 			Assert.Equal("Headline", Meta.Readonly.Get<IFormMetaData>(form.Name, session).Controls["Subject"].Label);
 			Assert.Contains(again.Warnings, w => w.Contains("update operation for Form") && w.Contains("already applied"));
 		}
+
+		[Fact]
+		public void AStoredValueUpdatedThroughTheRestApiLogsItsOldValueAsOld()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("RestValue");
+			using (var connection = new Connection(session))
+			{
+				var values = new StoredValuesRepository(session);
+				var helper = new SaaS.WebUI.RestAPI.Helpers.StoredValueHelper(new StoredValuesValidator(values), values, session, connection, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+				string valueId = helper.SaveStoredValue(new SaaS.WebUI.RestAPI.Model.StoredValueRequestModel { Name = name, Value = "42", Type = "Number" });
+				helper.SaveStoredValue(new SaaS.WebUI.RestAPI.Model.StoredValueRequestModel { RecId = valueId, Name = name, Value = "43", Type = "Number" });
+			}
+
+			var update = Assert.Single(ChangesOf(session, name), c => c.Item1 == "U");
+			Assert.Contains(">42<", update.Item2);
+			Assert.Contains(">43<", update.Item3);
+		}
+
+		/// <summary>The change log's rows of the named entity: operation type, old and new definition.</summary>
+		private static List<Tuple<string, string, string>> ChangesOf(SessionContext session, string entityName)
+		{
+			using (var connection = new Connection(session))
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Bradalin_ops_change_log");
+				query.AddFields("OperationType", "OldDefinition", "NewDefinition");
+				query.AddWhere(r => r.tf["EntityName"] == entityName);
+				return query.Select(r => Tuple.Create(r.tf["OperationType"].FetchString(), r.tf["OldDefinition"].FetchString(), r.tf["NewDefinition"].FetchString())).ToList();
+			}
+		}
 	}
 }

@@ -97,12 +97,12 @@ namespace SaaS.WebUI.RestAPI.Helpers
                         Value = storedValueRequestModel.Value
                     };
                     _storedValuesValidator.ValidateUpdateStoredValueRequest(updateStoredValueRequest);
-                    recId = _storedValuesRepository.UpdateStoredValue(updateStoredValueRequest);
                     ChangeLogState changeLogState;
                     if (_changeLogger.IsChangeLogRequired(_sessionContext, "update", updateStoredValueRequest.Name, "Frs_def_stored_values#", out changeLogState))
                     {
                         changeLogState.OldXml = _changeLogger.GetXml(_connection, changeLogState.Bo, updateStoredValueRequest.RecId);
                     }
+                    recId = _storedValuesRepository.UpdateStoredValue(updateStoredValueRequest);
                    if (changeLogState != null)
                    {
                         changeLogState.NewXml = _changeLogger.GetXml(_connection, changeLogState.Bo, updateStoredValueRequest.RecId);
