@@ -341,6 +341,22 @@ namespace SaaS.Tests.Admin
 			Assert.Contains(">43<", update.Item3);
 		}
 
+		[Fact]
+		public void AStoredPromptUpdatedThroughTheRestApiLogsItsOldDefaultAsOld()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("RestPrompt");
+			var prompts = new global::DataLayer.StoredPrompts.StoredPromptRepository(session);
+			var helper = new SaaS.WebUI.RestAPI.Helpers.StoredPromptHelper(new SaaS.WebUI.AdminUI.StoredPrompts.StoredPromptValidator(prompts), prompts, session,
+				new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+			string promptId = helper.SaveStoredPrompt(new SaaS.WebUI.RestAPI.Model.StoredPromptRequestModel { PromptName = name, PromptDetails = "Which city?", PromptType = "Text", DefaultValue = "Berlin" });
+			helper.SaveStoredPrompt(new SaaS.WebUI.RestAPI.Model.StoredPromptRequestModel { RecId = promptId, PromptName = name, PromptDetails = "Which city?", PromptType = "Text", DefaultValue = "Paris" });
+
+			var update = Assert.Single(ChangesOf(session, name), c => c.Item1 == "U");
+			Assert.Contains(">Berlin<", update.Item2);
+			Assert.Contains(">Paris<", update.Item3);
+		}
+
 		/// <summary>The change log's rows of the named entity: operation type, old and new definition.</summary>
 		private static List<Tuple<string, string, string>> ChangesOf(SessionContext session, string entityName)
 		{

@@ -93,12 +93,12 @@ namespace SaaS.WebUI.RestAPI.Helpers
 
                         };
                         _storedPromptValidator.ValidateUpdateStoredPromptRequest(updateStoredPromptRequest);
-                        recId = _storedPromptRepository.UpdateStoredPrompt(updateStoredPromptRequest);
                         ChangeLogState changeLogState;
                         if (_changeLogger.IsChangeLogRequired(_sessionContext, "update", updateStoredPromptRequest.PromptName, "Frs_def_stored_prompts#", out changeLogState))
                         {
                             changeLogState.OldXml = _changeLogger.GetXml(connection, changeLogState.Bo, updateStoredPromptRequest.RecId);
                         }
+                        recId = _storedPromptRepository.UpdateStoredPrompt(updateStoredPromptRequest);
                         if (changeLogState != null)
                         {
                             changeLogState.NewXml = _changeLogger.GetXml(connection, changeLogState.Bo, updateStoredPromptRequest.RecId);
