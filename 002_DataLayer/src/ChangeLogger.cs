@@ -653,8 +653,6 @@ namespace DataLayer
 
         public static void ReComputeChangeLog(IConnection connection, IEnumerable<string> recIdList)
         {
-            using Update updtt = new Update("Bradalin_ops_change_log") { Connection = connection };
-
             foreach (var guid in recIdList)
             {
                 using Query dgetQuery = new Query { Connection = connection };
@@ -682,6 +680,7 @@ namespace DataLayer
                         operationType = "D";
                     }
 
+                    using Update updtt = new Update("Bradalin_ops_change_log") { Connection = connection };
                     updtt.SetValue("Diff", newDiff);
                     updtt.SetValue("OperationType", operationType);
                     updtt.AddWhere(u => u.tf["RecId"] == guid);

@@ -63,6 +63,51 @@ namespace SaaS.Tests.Operations
 			Assert.Equal(Permissions.AllOps & ~Permissions.ShowInAdministration, Meta.Readonly.Get<PermissionMetaData>("FRS_LM_SKU#", session).Permissions);
 		}
 
+		[Fact]
+		public void RecomputingTheChangeLogUpdatesTheDiffOfEachGivenChange()
+		{
+			var session = RecordSession.Admin();
+			string name = "Recompute" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+			List<string> changeIds;
+			using (var connection = new Connection(session))
+			{
+				foreach (string value in new[] { "2", "3" })
+				{
+					using (var insert = new Insert("Bradalin_ops_change_log") { Connection = connection })
+					{
+						insert.SetValue("OperationType", "U");
+						insert.SetValue("EntityName", name);
+						insert.SetValue("OldDefinition", "<StoredValue><Value>1</Value></StoredValue>");
+						insert.SetValue("NewDefinition", "<StoredValue><Value>" + value + "</Value></StoredValue>");
+						insert.SetValue("Diff", "");
+						insert.Execute();
+					}
+				}
+				changeIds = Diffs(connection, name).Keys.ToList();
+			}
+
+			var result = Apply(session, "ReComputeChangeLog \"" + changeIds[0] + "\" \"" + changeIds[1] + "\"");
+
+			Assert.Empty(result.Warnings);
+			using (var connection = new Connection(session))
+			{
+				var diffs = Diffs(connection, name);
+				Assert.Contains(">2<", diffs[changeIds[0]]);
+				Assert.Contains(">3<", diffs[changeIds[1]]);
+			}
+		}
+
+		private static Dictionary<string, string> Diffs(Connection connection, string entityName)
+		{
+			using (var query = new Query { Connection = connection })
+			{
+				query.AddTable("Bradalin_ops_change_log");
+				query.AddFields("RecId", "Diff");
+				query.AddWhere(r => r.tf["EntityName"] == entityName);
+				return query.Select(r => new KeyValuePair<string, string>(r.tf["RecId"].GetValue().ToString(), r.tf["Diff"].FetchString())).ToList().ToDictionary(p => p.Key, p => p.Value);
+			}
+		}
+
 		private static PatchResult Apply(ISessionContext session, string statements)
 		{
 			return MetadataPatch.ApplyCommandPatch(new XElement("Command", new XElement("Statements", statements)), session, true, out _);
