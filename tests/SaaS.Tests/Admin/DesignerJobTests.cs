@@ -209,6 +209,35 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void StoredValuesWithARefusedUpdateSaveNoneOfTheNewOnes()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("Limit"), other = Unique("Site");
+			using (var conn = new Connection(session))
+			{
+				var values = new global::DataLayer.StoredValues.StoredValuesRepository(session);
+				var controller = new SaaS.WebUI.AdminUI.StoredValues.StoredValuesController(values, new SaaS.WebUI.AdminUI.StoredValues.StoredValuesValidator(values),
+					new ValidateOnSave2(session, conn), session, conn, new SaaS.WebUI.ChangeLoggerHelper.ChangeLoggerWrapper());
+				string valueId = controller.SaveStoredValues(new List<global::DataLayer.StoredValues.Requests.CreateStoredValueRequest>
+					{ new global::DataLayer.StoredValues.Requests.CreateStoredValueRequest { Name = name, Value = "10", Type = "Number" } }, null).StoredValuesIds.Single();
+
+				var badNumber = controller.SaveStoredValues(new List<global::DataLayer.StoredValues.Requests.CreateStoredValueRequest>
+					{ new global::DataLayer.StoredValues.Requests.CreateStoredValueRequest { Name = other, Value = "Springfield", Type = "Text" } },
+					new List<global::DataLayer.StoredValues.Requests.UpdateStoredValueRequest>
+					{ new global::DataLayer.StoredValues.Requests.UpdateStoredValueRequest { RecId = valueId, Name = name, Value = "ten", Type = "Number" } });
+				var renamedToANewOne = controller.SaveStoredValues(new List<global::DataLayer.StoredValues.Requests.CreateStoredValueRequest>
+					{ new global::DataLayer.StoredValues.Requests.CreateStoredValueRequest { Name = other, Value = "Springfield", Type = "Text" } },
+					new List<global::DataLayer.StoredValues.Requests.UpdateStoredValueRequest>
+					{ new global::DataLayer.StoredValues.Requests.UpdateStoredValueRequest { RecId = valueId, Name = other, Value = "11", Type = "Number" } });
+
+				Assert.False(badNumber.Ok);
+				Assert.False(renamedToANewOne.Ok);
+				Assert.DoesNotContain(values.GetAllStoredValues(), v => v.Name == other);
+				Assert.Equal("10", values.GetStoredValueByRecId(valueId).Value);
+			}
+		}
+
+		[Fact]
 		public void RoleRowConditionsAreReadAsTheConditionsOfTheirKind()
 		{
 			var session = AdminSession.Admin();

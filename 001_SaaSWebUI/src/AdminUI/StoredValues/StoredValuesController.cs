@@ -42,6 +42,11 @@ namespace SaaS.WebUI.AdminUI.StoredValues
             List<string> storedValuesIds = new List<string>();
             try
             {
+                if (updateStoredValueRequests != null)
+                {
+                    _storedValuesValidator.ValidateUniqueNames(updateStoredValueRequests.Select(i => i.Name).Concat(createStoredValueRequests?.Select(i => i.Name) ?? Enumerable.Empty<string>()));
+                    updateStoredValueRequests.ForEach(i => _storedValuesValidator.ValidateUpdateStoredValueRequest(i));
+                }
                 if (createStoredValueRequests != null)
                 {
                     _storedValuesValidator.ValidateUniqueNames(createStoredValueRequests.Select(i => i.Name));
@@ -62,9 +67,6 @@ namespace SaaS.WebUI.AdminUI.StoredValues
                 }
                 if (updateStoredValueRequests != null)
                 {
-                    _storedValuesValidator.ValidateUniqueNames(updateStoredValueRequests.Select(i => i.Name));
-                    updateStoredValueRequests.ForEach(i => _storedValuesValidator.ValidateUpdateStoredValueRequest(i));
-
                     foreach (var storedValue in updateStoredValueRequests)
                     {
                         if (_changeLogger.IsChangeLogRequired(_sessionContext, "update", storedValue.Name,
