@@ -189,7 +189,7 @@ namespace DataLayer.Expressions
             var fetchId = fetchTable.Table.PrimaryKeyFieldRef;
             q.AddWhere(r => r.of[fetchTable, fetchId] == recId);
             q.AddField(fetchTable.TableKey, fieldName);
-            var fieldValue = q.Select(r => r.of[fetchTable, fieldName]).FirstOrDefault();
+            var fieldValue = q.Select(r => (string)r.of[fetchTable, fieldName]).FirstOrDefault();
 
             if (fieldValue == null)
             {
