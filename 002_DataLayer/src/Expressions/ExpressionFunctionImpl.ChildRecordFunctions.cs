@@ -214,7 +214,7 @@ namespace DataLayer.Expressions
             foreach (string fieldRef in expressionMetadata.FieldRefs)
                 q2.AddFields(evalTable.TableKey, fieldRef);
 
-            return q2.Select(r => r.of[evalTable, evalId]).FirstOrDefault();
+            return q2.Select(r => ExpressionEvalContext.GetValue(expressionMetadata, new QueryFieldResolver(r, evalTable.TableKey), null, ec.SessionContext, ec.Connection)).FirstOrDefault();
         }
 
         public static object IsTrueForAllChildren(object[] args, ExpressionEvalContext ec)

@@ -1,4 +1,7 @@
+using System;
 using DataLayer;
+using DataLayer.Expressions;
+using SaaS.Tests.Admin;
 using Xunit;
 
 namespace SaaS.Tests.DataLayer
@@ -14,6 +17,38 @@ namespace SaaS.Tests.DataLayer
 			var value = ExpressionEval.GetNodeValue(parsed.Tree, new ExpressionEvalContext(null, null, null, null, null, null));
 
 			Assert.Equal(7m, System.Convert.ToDecimal(value is DataValue d ? d.GetValue() : value));
+		}
+
+		[Fact]
+		public void EvalFieldEvaluatesTheStoredExpressionOnTheRecord()
+		{
+			var session = AdminSession.Admin();
+			string id = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var connection = AdminSession.Open(session))
+			{
+				Exec(connection, "INSERT INTO Incident (RecId, Subject, Symptom) VALUES (@id, 'Printer jam', '$(Subject)')", id);
+				try
+				{
+					var value = ExpressionFunctionImpl.EvalField(new object[] { "Incident#", id, "Symptom" }, new ExpressionEvalContext(null, null, null, null, session, connection));
+
+					Assert.Equal("Printer jam", Convert.ToString(value is DataValue d ? d.GetValue() : value));
+				}
+				finally
+				{
+					Exec(connection, "DELETE FROM Incident WHERE RecId = @id", id);
+				}
+			}
+		}
+
+		private static void Exec(Connection connection, string sql, string id)
+		{
+			var command = connection.CreateCommand();
+			command.CommandText = sql;
+			var parameter = command.CreateParameter();
+			parameter.ParameterName = "@id";
+			parameter.Value = id;
+			command.Parameters.Add(parameter);
+			command.ExecuteNonQuery();
 		}
 	}
 }
