@@ -149,7 +149,7 @@ namespace DataLayer.Expressions
 
             var resolvers = GetRecordResolvers(q, parentRecId, ctId, ct, relatedTableFieldRef, ec.RecordResolver);
 
-            foreach (var res in resolvers.Select(resolver => resolver.GetValue(null)).Where(res => res != null))
+            foreach (var res in resolvers.Select(resolver => ExpressionEvalContext.GetValue(expressionMeta, resolver, null, ec.SessionContext, ec.Connection)).Where(res => res != null))
             {
                 lastResult = res.ToString();
                 result.Append(res.ToString());
@@ -234,7 +234,7 @@ namespace DataLayer.Expressions
             q.AddFields(ct.TableKey, expressionMetadata.FieldRefs);
             q.AddWhere(r => r.of[pt, ptId] == parentRecId);
 
-            return GetRecordResolvers(q, parentRecId, ctId, ct, relatedTableFieldRef, ec.RecordResolver, true).All(resolver => (bool)resolver.GetValue(null));
+            return GetRecordResolvers(q, parentRecId, ctId, ct, relatedTableFieldRef, ec.RecordResolver, true).All(resolver => (bool)ExpressionEvalContext.GetValue(expressionMetadata, resolver, null, ec.SessionContext, ec.Connection));
         }
     }
 }

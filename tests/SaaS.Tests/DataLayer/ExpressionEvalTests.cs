@@ -40,6 +40,21 @@ namespace SaaS.Tests.DataLayer
 			}
 		}
 
+		[Fact]
+		public void ForEachChildAndIsTrueForAllChildrenEvaluateTheExpressionOnEachChild()
+		{
+			var session = AdminSession.Admin();
+			using (var connection = AdminSession.Open(session))
+			{
+				var ec = new ExpressionEvalContext(null, null, null, null, session, connection);
+				const string change = "C34BE4CFA15C5B7C3A350B791A9F86DF";
+
+				Assert.Equal("Prepare;Upgrade;", ExpressionFunctionImpl.ForEachChild(new object[] { "Change#", change, "ChangeMilestone#.Milestones", "Subject + \";\"", "Subject" }, ec));
+				Assert.Equal(true, ExpressionFunctionImpl.IsTrueForAllChildren(new object[] { "Change#", change, "ChangeMilestone#.Milestones", "PercentComplete > 10" }, ec));
+				Assert.Equal(false, ExpressionFunctionImpl.IsTrueForAllChildren(new object[] { "Change#", change, "ChangeMilestone#.Milestones", "PercentComplete > 50" }, ec));
+			}
+		}
+
 		private static void Exec(Connection connection, string sql, string id)
 		{
 			var command = connection.CreateCommand();
