@@ -39,8 +39,8 @@ namespace DataLayer.Expressions.Variables
 
         private static void InitializeInstance()
         {
-            s_instance = new VariablesCache();
             s_cache = new HeatCacheResolver().Resolve();
+            s_instance = new VariablesCache();
         }
 
         public void Insert(string key, object value)
