@@ -23,8 +23,8 @@ namespace DataLayer.Financial
         public static void SetCost(this TransactionRecord record, decimal value, string currencyId, ISessionContext context)
         {
             var c = CurrencyController.GetCurrencyInfo(currencyId, context, null);
-            record.Price.Value = value;
-            record.Price.Currency = c;
+            record.Cost.Value = value;
+            record.Cost.Currency = c;
         }
 
 

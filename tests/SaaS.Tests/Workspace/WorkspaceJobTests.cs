@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DataLayer.Financial;
+using DataLayer.Mapping;
 using MetaDataDefinition.Revisions.R1;
 using SaaS.WebUI.Action;
 using SaaS.WebUI.MyShelf;
@@ -134,6 +136,20 @@ namespace SaaS.Tests.Workspace
 
 			Assert.Equal("ServiceReq#", search.fieldsTreeData.TableDef.TableRef);
 			Assert.Equal("Currency", search.fieldsTreeData.TableDef.Fields.Single(f => f.MetaData.FieldName == "Price").DataType);
+		}
+
+		[Fact]
+		public void ACostItemsCostIsSetApartFromItsPrice()
+		{
+			var session = WorkspaceSession.Admin();
+			var item = new TransactionRecord { Cost = new CurrencyField(), Price = new CurrencyField(5m, "EUR", session) };
+
+			item.SetCost(12.5m, "USD", session);
+
+			Assert.Equal(12.5m, item.Cost.Value);
+			Assert.Equal("USD", item.Cost.Currency.CurrencyCode);
+			Assert.Equal(5m, item.Price.Value);
+			Assert.Equal("EUR", item.Price.Currency.CurrencyCode);
 		}
 	}
 }
