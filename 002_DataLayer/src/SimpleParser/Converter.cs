@@ -33,7 +33,7 @@ namespace DataLayer.SimpleParser
         /// </summary>
         /// <param name="value"></param>
         /// <param name="convert"></param>
-        private Converter(ITypeValue<F> value, Func<F, T> convert)
+        public Converter(ITypeValue<F> value, Func<F, T> convert)
         {
             if ((value == null) || (convert == null))
             {

@@ -55,6 +55,15 @@ namespace SaaS.Tests.DataLayer
 			}
 		}
 
+		[Fact]
+		public void AConverterGivesTheConvertedValueOfAnotherValueProvider()
+		{
+			var converter = new global::DataLayer.SimpleParser.Converter<int, string>(new global::DataLayer.SimpleParser.ConstantValue<int>(42), i => "#" + i);
+
+			Assert.Equal("#42", converter.GetValue());
+			Assert.Null(new global::DataLayer.SimpleParser.Converter<int, string>(global::DataLayer.SimpleParser.ConstantValue<int>.NullValue, i => "#" + i).GetValue());
+		}
+
 		private static void Exec(Connection connection, string sql, string id)
 		{
 			var command = connection.CreateCommand();
