@@ -15,11 +15,7 @@ namespace HEAT.MyItems.Models.Incident
         public string Summary;
         [BOField]
         public string Subject;
-        public DateTime? DueDate
-        {
-            get { return LastModDateTime; }
-            set { LastModDateTime = value; }
-        }
+        public DateTime? DueDate { get; set; }
         public string Urgency;
         public UserInfo Contact;
         public List<JournalNote> lstAllNotes = new List<JournalNote>();

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using DataLayer;
 using HEAT.MyItems.Controllers;
@@ -35,6 +36,18 @@ namespace SaaS.Tests.ServiceCatalog
 				var items = query.Select(r => r.tf["DisplayText"].FetchString() + "|" + r.tf["Status"].FetchString() + "|" + r.tf["Owner"].FetchString()).ToList();
 				Assert.Contains("VPN drops every hour|Draft|User1", items);
 			}
+		}
+
+		[Fact]
+		public void AnIncidentsDueDateIsKeptApartFromItsLastModifiedTime()
+		{
+			var modified = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc);
+			var due = new DateTime(2026, 3, 5, 17, 0, 0, DateTimeKind.Utc);
+
+			var data = new IncidentData { LastModDateTime = modified, DueDate = due };
+
+			Assert.Equal(due, data.DueDate);
+			Assert.Equal(modified, data.LastModDateTime);
 		}
 	}
 }
