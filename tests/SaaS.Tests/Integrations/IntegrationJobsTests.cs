@@ -68,6 +68,45 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void ASapIncidentOfAKnownEmployeeSentWithoutEmailOrExternalIdIsReplicated()
+		{
+			var session = RecordSession.Admin();
+			string partner = "BP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (SapCall(session, "ReplicateIncident"))
+			{
+				var service = new SAPIntegrationService();
+				Assert.Empty(service.ReplicateIncident(new ReplicateIncidentRequest
+				{
+					IctId = "8200" + partner.Substring(3, 4),
+					IctHead = new IctIncidentHead { IncidentGuid = "GUID-1-" + partner, Priority = "3", ShortDescription = "Docking station not charging" },
+					IctPersons = new[] { new IctIncidentPerson { PersonId = partner, PersonIdExt = "EXT-3", FirstName = "Mia", LastName = "Novak", Email = partner + "@example.test" } },
+					RequesterPersonId = partner
+				}).ReplicateIncidentResponse.Errors);
+
+				// the same business partner again, this time sent with its names only
+				var answer = service.ReplicateIncident(new ReplicateIncidentRequest
+				{
+					IctId = "8201" + partner.Substring(3, 4),
+					IctHead = new IctIncidentHead { IncidentGuid = "GUID-2-" + partner, Priority = "3", ShortDescription = "Docking station fan loud" },
+					IctPersons = new[] { new IctIncidentPerson { PersonId = partner, FirstName = "Mia", LastName = "Novak" } },
+					RequesterPersonId = partner
+				}).ReplicateIncidentResponse;
+
+				Assert.Empty(answer.Errors);
+				using (var connection = RecordSession.Open(session))
+				{
+					var q = new Query { Connection = connection };
+					q.AddTable(new QuerySyntax.Table("Incident", "i"));
+					q.AddJoin("i", new QuerySyntax.Table("Profile", "p"), MetaDataDefinition.QueryJoinKind.Inner, r => r.tf["p.RecId"] == r.tf["i.ProfileLink_RecID"]);
+					q.AddFields("i.Subject", "p.PrimaryEmail", "p.sapPersonIdExt");
+					q.AddWhere(r => r.tf["p.sapBusinessPartnerId"] == (DataValue)partner);
+					var rows = q.Cast<Record>().Select(r => r.tf["i.Subject"].GetString() + "|" + r.tf["p.PrimaryEmail"].GetString() + "|" + r.tf["p.sapPersonIdExt"].GetString()).OrderBy(r => r).ToArray();
+					Assert.Equal(new[] { "Docking station fan loud|" + partner + "@example.test|EXT-3", "Docking station not charging|" + partner + "@example.test|EXT-3" }, rows);
+				}
+			}
+		}
+
+		[Fact]
 		public void AddInfoWithAChangedShortDescriptionAndPriorityUpdatesTheIncidentAndJournalsBoth()
 		{
 			var session = RecordSession.Admin();

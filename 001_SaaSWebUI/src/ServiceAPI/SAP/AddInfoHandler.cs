@@ -128,13 +128,13 @@ namespace SaaS.WebUI.ServiceAPI.SAP
         private void UpdateEmployeeIfNeeded(IctIncidentPerson person, Dictionary<string, object> employee)
         {
             var updatedata = new Dictionary<string, object>();
-            if(!person.PersonId.Equals((string)employee["sapBusinessPartnerId"], StringComparison.InvariantCultureIgnoreCase))
+            if(!String.IsNullOrEmpty(person.PersonId) && !person.PersonId.Equals((string)employee["sapBusinessPartnerId"], StringComparison.InvariantCultureIgnoreCase))
                 updatedata.Add("sapBusinessPartnerId", person.PersonId);
 
-            if (!person.Email.Equals((string) employee["PrimaryEmail"]))
+            if (!String.IsNullOrEmpty(person.Email) && !person.Email.Equals((string) employee["PrimaryEmail"]))
                 updatedata.Add("PrimaryEmail", person.Email);
             
-            if (!person.PersonIdExt.Equals((string)employee["sapPersonIdExt"]))
+            if (!String.IsNullOrEmpty(person.PersonIdExt) && !person.PersonIdExt.Equals((string)employee["sapPersonIdExt"]))
                 updatedata.Add("sapPersonIdExt", person.PersonIdExt);
 
             if (updatedata.Count > 0)
