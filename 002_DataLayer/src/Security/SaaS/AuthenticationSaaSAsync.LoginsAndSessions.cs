@@ -200,7 +200,7 @@ namespace DataLayer.Security.SaaS
             query.AddField(UserLastExternalLoginIdFieldName, tableName);
             query.AddWhere(r => r.tf[tableName + "." + LoginIDFieldName] == r.tf[IdentityStore.GetIdentityStoreTableName(connection) + "." + LoginIDFieldName]);
             query.AddWhere(r => r.tf[IdentityStore.GetIdentityStoreTableName(connection) + ".StoreIsActive"] == true);
-            if (accountLockingConfiguration is {Enabled: true} && identityStoreInfo.StoreExists)
+            if (accountLockingConfiguration is {Enabled: true})
             {
                 query.AddField("LockType", tableName);
                 query.AddField("LockDate", tableName);
