@@ -170,9 +170,14 @@ namespace SaaS.WebUI.Staging
                     commands.Add(QueryBuilder.BuildUpdate(targetRecord.TableName, targetRecord.Record));
                     break;
                 case "Frs_def_quick_actions":
+                    targetRecord.Record["LastModified"] = DateTime.UtcNow;
+                    targetRecord.Record["ModifiedBy"] = "Admin";
+                    commands.Add(QueryBuilder.BuildUpdate(targetRecord.TableName, targetRecord.Record));
+                    break;
                 case "Frs_def_searches":
                     targetRecord.Record["LastModDateTime"] = DateTime.UtcNow;
                     targetRecord.Record["LastModBy"] = "Admin";
+                    commands.Add(QueryBuilder.BuildUpdate(targetRecord.TableName, targetRecord.Record));
                     break;
                 case "Frs_def_workflow_definition":
                     if (sourceRecord.Record["RecId"].Equals(targetRecord.Record["RecId"]))

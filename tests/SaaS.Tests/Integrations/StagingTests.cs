@@ -102,6 +102,52 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void AQuickActionChangedInStagingIsChangedInTheTenantAfterThePush()
+		{
+			const string escalate = "3f2b7c1d-8e4a-4b6c-9d0e-1a2b3c4d5e6f";
+			Func<string, string> definition = database =>
+			{
+				using (var connection = new Connection(Db(database)))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_def_quick_actions");
+					query.AddField("Definition");
+					query.AddWhere(r => r.tf["Id"] == escalate);
+					return query.Select(r => r.tf["Definition"].GetString()).Single();
+				}
+			};
+			Action<string, string> setDefinition = (database, value) =>
+			{
+				using (var connection = new Connection(Db(database)))
+				using (var update = new Update("Frs_def_quick_actions") { Connection = connection })
+				{
+					update.SetValue("Definition", value);
+					update.AddWhere(r => r.tf["Id"] == escalate);
+					update.Execute();
+				}
+			};
+			var session = Admin();
+			string original = definition("tenant");
+			try
+			{
+				using (var staging = new AttachedSessionContext(session))
+				{
+					DefinitionsUpdateManager.ApplyDefinitionsToTarget(DefinitionsUpdateManager.GetDefinitions(session), staging, null, null);
+				}
+				setDefinition("tenant_staging", original.Replace("to priority 1", "to priority 1 at once"));
+
+				new StagingWebServices().PushStagingToProduction(session);
+
+				Assert.Contains("to priority 1 at once", definition("tenant"));
+			}
+			finally
+			{
+				setDefinition("tenant", original);
+				setDefinition("tenant_staging", original);
+			}
+		}
+
+		[Fact]
 		public void AFormThatStagingDoesNotHaveIsDeletedFromTheTenantByThePush()
 		{
 			var session = Admin();
