@@ -134,7 +134,7 @@ namespace SaaS.WebUI.Staging
                 case "Frs_def_validation_lists":
                     return (connection, context) =>
                     {
-                        Meta.Writable.Delete<R1.ValidationListDefinition>(record.Id, context, null);
+                        Meta.Writable.Delete<R1.ValidationListDefinition>(record.Id, context, connection);
                     };
                 default:
                     var deleteCommand = QueryBuilder.BuildDelete(tableName, record.Record);

@@ -191,6 +191,42 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void AValidationListThatThePushDeletesIsDeletedInTheCallersTransaction()
+		{
+			var session = Admin();
+			using (var connection = new Connection(Db("tenant")))
+			using (var insert = new Insert("Frs_def_validation_lists") { Connection = connection })
+			{
+				insert.SetValue("RecId", NewListId);
+				insert.SetValue("Name", "StagedStatus");
+				insert.SetValue("TableRef", "FRS_Status#");
+				insert.SetValue("Definition", "{}");
+				insert.Execute();
+			}
+			try
+			{
+				var delete = TableSpecificFunctions.BuildDeleteAction(new DataRecord("Frs_def_validation_lists", new System.Collections.Generic.Dictionary<string, object> { { "RecId", NewListId } }));
+				using (var connection = new Connection(session))
+				{
+					var transaction = connection.StartTransaction();
+					delete(connection, session);
+					transaction.Rollback();
+				}
+
+				Assert.Equal("StagedStatus", ListName("tenant", NewListId));
+			}
+			finally
+			{
+				using (var connection = new Connection(Db("tenant")))
+				using (var delete = new Delete("Frs_def_validation_lists") { Connection = connection })
+				{
+					delete.AddWhere(r => r.tf["RecId"] == NewListId);
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void AChangedTablesRowBecomesAnInsertWithItsSystemFlag()
 		{
 			Func<string, string, string, SaaS.WebUI.Staging.data.TablesForStaging> column = (name, value, type) => new SaaS.WebUI.Staging.data.TablesForStaging(name, value, type, true);
