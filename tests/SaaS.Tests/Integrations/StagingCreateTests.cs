@@ -63,5 +63,19 @@ namespace SaaS.Tests.Integrations
 				}
 			}
 		}
+
+		[Fact]
+		public void TheStagingCopyTakesTheTenantDatabasesPasswordAsWritten()
+		{
+			string sessionId = Guid.NewGuid().ToString("N");
+			ODB.AttachDatabase("localhost", sessionId, new ConnectionParams(SqlServerStandIn.StandInProviderFactory.ProviderName, Db("tenant").ConnectionString + ";Password=Stag1ng=Pass", false, "localhost"), false);
+			var info = new SessionInfo("localhost", sessionId, "Admin", new SecondaryKeyInfo { Role = "Admin", Expiration = DateTime.UtcNow.AddHours(1) });
+
+			var staging = StagingWebServices.CreateStagingInstance(new SessionContext(info), null, "127.0.0.1");
+			staging.GetServerInfo();
+
+			Assert.Equal("Stag1ng=Pass", staging.SourceServer.Password);
+			Assert.Equal("Stag1ng=Pass", staging.TargetServer.Password);
+		}
 	}
 }
