@@ -31,6 +31,12 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void CheckDepthDoesNotCountLineBreaksAndImagesAsNesting()
+		{
+			Assert.Null(Record.Exception(() => new HtmlParser(2).CheckDepth("<p>one<br>two<br>three<img src='a.png'></p>")));
+		}
+
+		[Fact]
 		public void AnEmptyClosingTagLeavesTheNextTagOpening()
 		{
 			var tags = new HtmlParser(10).Parse("<!/></><div>x</div>").ToList();

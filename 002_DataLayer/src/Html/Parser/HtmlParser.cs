@@ -287,7 +287,7 @@ public sealed class HtmlParser {
 			currentTag.Attributes = currentAttributes.ToList();
 			tags.Add(currentTag);
 		} else if (currentTag.Type == TagType.Opening) {
-			if (!currentTag.SelfClosing) {
+			if (!currentTag.SelfClosing && !HtmlAgilityPack.HtmlNode.IsEmptyElement(currentTag.Name.ToString())) {
 				if (tags.Count == MaxDepthLevel) { throw new HtmlParserException(S._E("HTML string exceeds maximum depth level {0}, parsing failed.", this.MaxDepthLevel)); }
 				currentTag.Attributes = currentAttributes.ToList();
 				tags.Add(currentTag);
