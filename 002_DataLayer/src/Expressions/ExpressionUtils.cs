@@ -160,7 +160,7 @@ namespace DataLayer.Expressions
                 var expr = (ISubExpressionNode)recreatedExpressionNode;
                 var node = new SubExpressionNode()
                 {
-                    Expr = (ExpressionMetaData)expr.Expr,
+                    Expr = (ExpressionMetaData)expr.Expr.Clone(),
                 };
                 node.Expr.Tree = ProcessExpression(node.Expr.Tree, recreateHandler, depth);
                 ret = node;

@@ -71,6 +71,17 @@ namespace SaaS.Tests.DataLayer
 			Assert.Equal(new[] { "$(\u201CHello\u201D + \u2018 world\u2019)" }, found);
 		}
 
+		[Fact]
+		public void ProcessingASubExpressionLeavesTheSourceTreeAsItWas()
+		{
+			var source = new ExpressionMetaData(new ExpressionMetaData.LiteralNode { Value = "old" });
+
+			var copy = new ExpressionMetaData.SubExpressionNode { Expr = source }.ProcessExpression(n => n is ExpressionMetaData.LiteralNode ? new ExpressionMetaData.LiteralNode { Value = "new" } : n);
+
+			Assert.Equal("old", ((ExpressionMetaData.LiteralNode)source.Tree).Value);
+			Assert.Equal("new", ((ExpressionMetaData.LiteralNode)((ExpressionMetaData.SubExpressionNode)copy).Expr.Tree).Value);
+		}
+
 		[Theory]
 		[InlineData("$(\"Active\" in (\"Logged\", \"Active\"))", true)]
 		[InlineData("$(\"Closed\" in (\"Logged\", \"Active\"))", false)]
