@@ -23,7 +23,7 @@ namespace DataLayer.Financial
         public List<TransactionRecord> TransactionItems;
 
         #region Create START
-        private Transaction(ISessionContext context) { _context = context; }
+        private Transaction(ISessionContext context) : this(context, null) { }
         private Transaction(ISessionContext context, IConnection connection)
         {
             _context = context;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
+using DataLayer.Financial;
 using SaaS.Shared;
 using SaaS.Tests.Records;
 using SaaS.WebUI.ObjectWorkspace;
@@ -101,6 +102,15 @@ namespace SaaS.Tests.Workspace
 							delete.Execute();
 						}
 			}
+		}
+
+		[Fact]
+		public void ATransactionCreatedWithOnlyTheSessionPostsItsItems()
+		{
+			var transaction = Transaction.Create(RecordSession.Admin());
+			transaction.AddItem(Guid.NewGuid().ToString("N").ToUpperInvariant(), "CI#Computer", "CostItem").DisplayText = "Dock";
+
+			Assert.False(transaction.Post().HasErrors());
 		}
 
 		[Fact]
