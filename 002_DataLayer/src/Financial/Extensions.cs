@@ -48,13 +48,13 @@ namespace DataLayer.Financial
                         var lf = (LinkField)value;
                         if (lf.Tag != "")
                             continue;
-                        values.Add(fieldName + "_RecID", idMap != null && idMap.ContainsKey(lf.RecID) ? idMap[lf.RecID] : lf.RecID);
+                        values.Add(fieldName + "_RecID", idMap != null && lf.RecID != null && idMap.ContainsKey(lf.RecID) ? idMap[lf.RecID] : lf.RecID);
                         values.Add(fieldName + "_Category", lf.Category.TrimEnd('#').Replace('#', '.'));
                         continue;
                     case "ValidationField":
                         var vf = (ValidationField)value;
                         values.Add(fieldName ?? "", vf.Value);
-                        values.Add(fieldName + "_Valid", (idMap != null && idMap.ContainsKey(vf.Valid)) ? idMap[vf.Valid] : vf.Valid);
+                        values.Add(fieldName + "_Valid", (idMap != null && vf.Valid != null && idMap.ContainsKey(vf.Valid)) ? idMap[vf.Valid] : vf.Valid);
                         break;
                     case "CurrencyField":
                         var cf = (CurrencyField)value;

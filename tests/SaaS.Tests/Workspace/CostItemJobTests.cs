@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DataLayer;
 using DataLayer.Financial;
+using DataLayer.Mapping;
 using SaaS.Shared;
 using SaaS.Tests.Records;
 using SaaS.WebUI.ObjectWorkspace;
@@ -111,6 +112,16 @@ namespace SaaS.Tests.Workspace
 			transaction.AddItem(Guid.NewGuid().ToString("N").ToUpperInvariant(), "CI#Computer", "CostItem").DisplayText = "Dock";
 
 			Assert.False(transaction.Post().HasErrors());
+		}
+
+		[Fact]
+		public void AnIdMapLeavesALinkWithoutARecordIdEmpty()
+		{
+			var values = new Dictionary<string, object>();
+
+			new TransactionRecord { Parent = new LinkField(null, "CI#Computer") }.GetMappedValues(values, new Dictionary<string, string>());
+
+			Assert.Null(values["ParentLink_RecID"]);
 		}
 
 		[Fact]
