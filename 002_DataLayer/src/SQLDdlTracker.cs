@@ -561,7 +561,7 @@ internal sealed class SQLDdlTracker : IDdl
     return new ColumnConstraint()
     {
       name = constraint.Name,
-      columns = new List<string>(),
+      columns = new List<string>() { constraint.Column },
       clustered = false,
       defaultValueDefinition = constraint.DefaultValueDefinition
     };

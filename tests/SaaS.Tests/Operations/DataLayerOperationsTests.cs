@@ -52,6 +52,25 @@ namespace SaaS.Tests.Operations
 		}
 
 		[Fact]
+		public void ATrackedSchemaKeepsTheColumnOfADefaultConstraint()
+		{
+			// a package's validation run reads the tables from the tracked schema (DdlController.BeginTracking)
+			using (var connection = new Connection(AdminSession.Admin()))
+			{
+				DdlController.BeginTracking(connection, null);
+				try
+				{
+					var constraint = SchemaQuery.GetTableSchema(connection, "Bradalin_SystemSetting").defaultValueConstraints.Single();
+					Assert.Equal(new[] { "RecId" }, constraint.columns, System.StringComparer.OrdinalIgnoreCase);
+				}
+				finally
+				{
+					DdlController.EndTracking(connection, false);
+				}
+			}
+		}
+
+		[Fact]
 		public void CiMembersGetTheBaseFieldsTheyLackAndTheirCommonFieldsArePromoted()
 		{
 			var session = AdminSession.Admin();
