@@ -115,9 +115,9 @@ namespace DataLayer
                 throw new ObjectTransactionException(S._E("Unable to find relationship {0} in {1}.", relationshipName, op.Table.DesignerName));
             // If no exact match, check reverse relationship designer name
             var notifiedTableMeta = Meta.Readonly.Get<ITableMetaData>(relInfo.Key, sessionContext, connection);
-            var reversedRelMeta = notifiedTableMeta.FindRelationshipByDesignerName(sessionContext, relationshipName, out _);
+            var notifiedRelMeta = notifiedTableMeta.FindRelationshipByDesignerName(sessionContext, relationshipName, out _);
             // System generated relationships don't need to define reversed relationship so as to avoid circular dependency / infinite loop in Generated classes
-            if (reversedRelMeta == null && !ObjectGraphBuilder.GetReversedRelationship(relMeta, notifiedTableMeta, sessionContext, connection, out reversedRelMeta))
+            if (notifiedRelMeta == null || !ObjectGraphBuilder.GetReversedRelationship(notifiedRelMeta, op.Table, sessionContext, connection, out var reversedRelMeta))
                 throw new ObjectTransactionException(S._E("Cannot create reversed relationship for '{0}' in '{1}'.", relationshipName, notifiedTableMeta.DesignerName));
             return new KeyValuePair<string, IRelationshipMetaData>(notifiedTableMeta.TableRef + "." + reversedRelMeta.Tag, reversedRelMeta);
         }

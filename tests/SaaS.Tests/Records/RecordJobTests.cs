@@ -163,6 +163,22 @@ namespace SaaS.Tests.Records
 		}
 
 		[Fact]
+		public void ASavesContainerCheckTakesTheReverseOfARelationshipOnlyTheOtherObjectDefines()
+		{
+			// a My Item names its incident by its relationship Incident, which Incident# does not define: the incident's side is derived from it
+			var session = RecordSession.Admin();
+			using (var transaction = new ObjectTransaction(session))
+			{
+				var op = new ObjectTransaction.ObjectOp(ObjectTransaction.ObjectOp.Kind.Delete, SeededIncident, "Incident#", transaction);
+				var rel = (KeyValuePair<string, MetaDataDefinition.Revisions.R1.ReadOnly.IRelationshipMetaData>)typeof(ObjectTransaction).Assembly
+					.GetType("DataLayer.ObjectTransactionContainerOps").GetMethod("GetCounterpartRelationship", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { "Incident", op, new KeyValuePair<string, List<global::DataLayer.ObjectGraph.ObjectRelationshipInfo>>("FRS_MyItem#", null), null, session });
+
+				Assert.Equal("(other)ParentLink_RecID", rel.Value.ForeignKey.FKField);
+			}
+		}
+
+		[Fact]
 		public void AServiceHostOpenedOnARequestThreadLeavesNoAmbientTransactionForTheThreadsNextSave()
 		{
 			var session = RecordSession.Admin();
