@@ -90,6 +90,29 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void UpdatingAJournaledSessionsStateAnswersTrue()
+		{
+			var session = AdminSession.Admin();
+			string sessionId = "rc" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (var connection = new Connection(session))
+			{
+				string recId = SaaS.WebUI.RemoteControl.Helpers.RemoteControlHelper.InsertSession(new global::RemoteControl.NtrSession { SessionId = sessionId, State = global::RemoteControl.NtrSessionState.Pending },
+					"Incident", "50B079B08A39BD7FF7F964E9E32FAFF3", "", "", false, session, connection, null);
+				try
+				{
+					Assert.True(SaaS.WebUI.RemoteControl.services.RemoteControlController.UpdateSessionState(sessionId, "Active", session));
+					Assert.False(SaaS.WebUI.RemoteControl.services.RemoteControlController.UpdateSessionState(sessionId + "x", "Active", session));
+				}
+				finally
+				{
+					var delete = new Delete("Journal") { Connection = connection };
+					delete.AddWhere(r => r.tf["RecId"] == recId);
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void TheChangeCalendarFiltersListTheNextStatusesWithTheirStepsAndTheCategoriesAndTypesInOrder()
 		{
 			var output = new StringWriter();

@@ -93,6 +93,7 @@ namespace SaaS.WebUI.RemoteControl.services
                             _EndTime = DateTime.UtcNow;
                         }
                         RemoteControlHelper.UpdateSession(_NtrSessionDetail.SessionObjectRecId, state, _Starttime, _EndTime, false, sessionContext, _cnn,_NtrSessionDetail.SessionSubject);
+                        return true;
                     }
                 }
 
