@@ -83,7 +83,7 @@ namespace SaaS.WebUI.SocialIT
                 }
             }
 
-            var keepOriginalPhoto = removePhoto == null && (photoFile == null || photoFile.ContentLength == 0) && !String.IsNullOrEmpty(currentPhotoName);
+            var keepOriginalPhoto = removePhoto == null && String.IsNullOrEmpty(fileName) && !String.IsNullOrEmpty(currentPhotoName);
             var revision = request.Params["revision"] ?? "0";
             var modifiedFields = new List<string>();
             if (updateFields != null && updateFields.Length > 0)

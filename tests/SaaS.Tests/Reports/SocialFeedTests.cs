@@ -101,5 +101,73 @@ namespace SaaS.Tests.Reports
 			var refused = Assert.Throws<Exception>(() => FeedController.UpdateUserPicture(selfService, storageId));
 			Assert.Equal("You are not allowed to change the picture.", refused.Message);
 		}
+
+		[Fact]
+		public void AnUploadOfAnotherTypeThanAPictureKeepsTheEmployeePhoto()
+		{
+			var session = AdminSession.Admin();
+			byte[] png;
+			using (var bitmap = new Bitmap(8, 8))
+			using (var stream = new MemoryStream())
+			{
+				bitmap.Save(stream, ImageFormat.Png);
+				png = stream.ToArray();
+			}
+			string recId = FeedController.GetProfileForSocial(session).RecID;
+
+			Assert.Equal("{'success':true}", UploadPhoto(session, "recId=" + recId + "&photoName=kept.png&updateFields=photo", "image/png", png));
+			Assert.Equal("{'success':true}", UploadPhoto(session, "recId=" + recId + "&photoName=other.png&currentPhotoName=kept.png&updateFields=photo", "application/octet-stream", png));
+
+			Assert.Equal("kept.png", FeedController.GetProfileForSocial(session).EmployeePhotoName);
+		}
+
+		// as a browser posts the form of UploadProfilePhotoHandler.ashx: its fields and the file "photo"
+		private static string UploadPhoto(SessionContext session, string fields, string contentType, byte[] file)
+		{
+			var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			SystemWebContext.Create("http://localhost/", "", TextWriter.Null);
+			AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			var output = new StringWriter();
+			var context = new System.Web.HttpContext(new PhotoUpload(fields, contentType, file, output));
+			context.Items[ContextConst.SessionContext] = session;
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				new UploadProfilePhotoHandler().ProcessRequest(context);
+				context.Response.Flush();
+				return output.ToString();
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+		}
+
+		private class PhotoUpload : System.Web.Hosting.SimpleWorkerRequest
+		{
+			private const string Boundary = "----upload";
+			private readonly byte[] _body;
+
+			public PhotoUpload(string fields, string contentType, byte[] file, TextWriter output)
+				: base("SocialIT/UploadProfilePhotoHandler.ashx", "", output)
+			{
+				var text = string.Concat(fields.Split('&').Select(f => "--" + Boundary + "\r\nContent-Disposition: form-data; name=\"" + f.Split('=')[0] + "\"\r\n\r\n" + f.Split('=')[1] + "\r\n"));
+				var head = System.Text.Encoding.UTF8.GetBytes(text + "--" + Boundary + "\r\nContent-Disposition: form-data; name=\"photo\"; filename=\"photo.png\"\r\nContent-Type: " + contentType + "\r\n\r\n");
+				_body = head.Concat(file).Concat(System.Text.Encoding.UTF8.GetBytes("\r\n--" + Boundary + "--\r\n")).ToArray();
+			}
+
+			public override string GetHttpVerbName() => "POST";
+
+			public override byte[] GetPreloadedEntityBody() => _body;
+
+			public override bool IsEntireEntityBodyIsPreloaded() => true;
+
+			public override string GetKnownRequestHeader(int index) => index == HeaderContentLength ? _body.Length.ToString() : index == HeaderContentType ? "multipart/form-data; boundary=" + Boundary : null;
+		}
 	}
 }
