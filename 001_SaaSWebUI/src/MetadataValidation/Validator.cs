@@ -75,19 +75,19 @@ namespace SaaS.WebUI.MetadataValidation
 
                 // Get config data for validator
                 var batchLinkRecId = string.Empty;
-                MessageLevels messageLevels;
-                List<BatchModeEnum> batchModeEnums;
-                var configRecId = GetMetadataValidatorConfig(connection, out batchModeEnums, out messageLevels);
-
-                // If tables exist, setup some validation run status.
-                if (SchemaQuery.TableExists(connection, "Frs_MetadataValidation_Run"))
-                {
-                    // insert validation run status
-                    batchLinkRecId = InsertMetadataValidatorRun(configRecId, batchModeEnums, messageLevels, sessionContext, connection);
-                }
-
                 try
                 {
+                    MessageLevels messageLevels;
+                    List<BatchModeEnum> batchModeEnums;
+                    var configRecId = GetMetadataValidatorConfig(connection, out batchModeEnums, out messageLevels);
+
+                    // If tables exist, setup some validation run status.
+                    if (SchemaQuery.TableExists(connection, "Frs_MetadataValidation_Run"))
+                    {
+                        // insert validation run status
+                        batchLinkRecId = InsertMetadataValidatorRun(configRecId, batchModeEnums, messageLevels, sessionContext, connection);
+                    }
+
                     // Read all table metadata
                     var read = Meta.Readonly;
                     var tableMetaDatas = read.GetAll<TableMetaData>(sessionContext, connection);
