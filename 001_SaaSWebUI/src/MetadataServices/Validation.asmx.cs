@@ -158,7 +158,7 @@ namespace SaaS.WebUI.MetadataServices
 
                 q.AddTables("Bradalin_ops_validation_results");
                 q.AddFields("RecId", "ValidationDate", "NumErrors", "NumWarnings");
-                q.AddOrderBy(r => r.tf["ValidationDate"]);
+                q.AddOrderBy(r => r.tf["ValidationDate"], MetaDataDefinition.OrderByDirection.Descending);
                 q.Top = 20;
                 var retVal = new List<object>();
                 foreach (Record rec in q)

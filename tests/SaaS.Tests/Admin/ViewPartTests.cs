@@ -203,6 +203,37 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void TheRecentValidationReportsAreTheNewestTwentyNewestFirst()
+		{
+			var session = AdminSession.Admin();
+			string tag = "V" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+			// 21 reports of 2020 and one of now, as Validation.asmx RunValidation stores them
+			Scalar(session, $"INSERT INTO bradalin_ops_validation_results (recid, validationdate, numerrors, numwarnings) SELECT '{tag}' || g, timestamp '2020-01-01' + g * interval '1 day', 0, 1 FROM generate_series(1, 21) g");
+			Scalar(session, $"INSERT INTO bradalin_ops_validation_results (recid, validationdate, numerrors, numwarnings) VALUES ('{tag}', now() AT TIME ZONE 'utc', 0, 1)");
+			var context = SystemWebContext.Create("http://localhost/MetadataServices/Validation.asmx/GetValidationHistoryRecentItems", "", System.IO.TextWriter.Null);
+			context.Items[ContextConst.SessionContext] = session;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			System.Web.HttpContext.Current = context;
+			try
+			{
+				var ids = ((IEnumerable<object>)new Validation().GetValidationHistoryRecentItems()).Select(i => (string)i.GetType().GetProperty("id").GetValue(i)).ToList();
+				Assert.Equal(20, ids.Count);
+				Assert.Equal(tag, ids[0]);
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+				Scalar(session, $"DELETE FROM bradalin_ops_validation_results WHERE recid LIKE '{tag}%'");
+			}
+		}
+
+		[Fact]
 		public void AnAutoFixMarkedAsRunningIsListedAsRunning()
 		{
 			var session = AdminSession.Admin();
