@@ -39,6 +39,23 @@ namespace SaaS.Tests.ServiceCatalog
 		}
 
 		[Fact]
+		public void AnUpdatedIncidentsItemNamesTheIncidentsLayoutAndObject()
+		{
+			var data = new IncidentData
+			{
+				RecId = Vpn, Subject = "VPN drops at noon", Summary = "The VPN drops at noon.", Urgency = "High",
+				IncidentNumber = 10002, Type = new IncidentType { RecId = "B4000000000000000000000000000001", Name = "Incident" },
+			};
+			Assert.True(MyItemsController.UpdateIncident(_user, data, () => new ExecuteAction()).OK());
+
+			// the item's second parent is the incident (the My Items workspace's Incident entry)
+			var item = MyItemsController.GetRecent(null, 50, "DisplayText", "asc", null, _user).First(i => i.DisplayText == "VPN drops at noon");
+
+			Assert.Equal("Incident.Layout", item.SecondLayoutName);
+			Assert.Equal("Incident#", item.SecondParentTableRef);
+		}
+
+		[Fact]
 		public void AnIncidentsDueDateIsKeptApartFromItsLastModifiedTime()
 		{
 			var modified = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc);

@@ -831,7 +831,7 @@ namespace HEAT.MyItems.Controllers
                 }
 
                 data.SecondLayoutName = myItemsConfig.myItemsConfig[data.SecondParentLink_Category].LayoutName;
-                data.SecondLayoutName = myItemsConfig.myItemsConfig[data.SecondParentLink_Category].TableRef;
+                data.SecondParentTableRef = myItemsConfig.myItemsConfig[data.SecondParentLink_Category].TableRef;
 
                 var childItems = myItemsConfig.myItemsConfig[data.SecondParentLink_Category].SupportedChildTypes;
                 if (childItems != null && childItems.Any())
