@@ -256,6 +256,35 @@ namespace SaaS.Tests.Admin
 			var data = AdminUIController.GetFormDesignerData("Incident.Form", AdminSession.Admin());
 			Assert.Equal("Incident#", data.FormDef.TableMeta.TableRef);
 		}
+
+		[Fact]
+		public void AGroupMembersOwnRelationshipLeftOutOfItsJsonDefinitionIsDeleted()
+		{
+			var session = AdminSession.Admin();
+			string name = Unique("PcChange");
+			Func<Action<Dictionary<string, Rel2MetaData>>, bool> save = change =>
+			{
+				// AdminAPI.asmx getobjectjson, then UpdateJSONDef with the changed definition
+				var data = AdminUIController.GetObjectJson("CI#Computer", session);
+				var table = JsonReadWrite.JsonObject.JsonToObject<TableMetaData>(data.Definition);
+				change(table.Rel2);
+				data.Definition = JsonReadWrite.JsonObject.ObjectToJson(table);
+				return AdminUIController.UpdateJSONDef(data, session).ok;
+			};
+			// a relationship of the member's own beside those it shares with its group CI#
+			Assert.True(save(rel2 =>
+			{
+				var own = JsonReadWrite.JsonObject.JsonToObject<Rel2MetaData>(JsonReadWrite.JsonObject.ObjectToJson(rel2["GroupAssociatedChange"]));
+				own.HereName = own.DesignerName = name;
+				own.ThereName = name + "CI";
+				rel2[name] = own;
+			}));
+			Assert.Contains(name, Meta.Readonly.Get<ITableMetaData>("CI#Computer", session).Rel2.Keys);
+
+			Assert.True(save(rel2 => rel2.Remove(name)));
+
+			Assert.DoesNotContain(name, Meta.Readonly.Get<ITableMetaData>("CI#Computer", session).Rel2.Keys);
+		}
 		[Fact]
 		public void FormDesignerSavesACopyOfAFormOnceUnderItsNewName()
 		{

@@ -360,7 +360,7 @@ namespace SaaS.WebUI.AdminUI.Controllers
                 return null;
             }
 
-            oldRel2 = tableMetaData.Rel2;
+            oldRel2 = tableMetaData.Rel2?.ToDictionary(r => r.Key, r => r.Value);
             if (tableMetaData.IsGroupMember())
             {
 
