@@ -366,9 +366,9 @@ namespace SaaS.WebUI.AppSetup
             schedule.L1On = details.L1On;
             schedule.L2On = details.L2On;
             schedule.L3On = details.L3On;
-            schedule.L1Percentage = details.L1Percentage.Value;
-            schedule.L2Percentage = details.L2Percentage.Value;
-            schedule.L3Percentage = details.L3Percentage.Value;
+            schedule.L1Percentage = details.L1Percentage.GetValueOrDefault();
+            schedule.L2Percentage = details.L2Percentage.GetValueOrDefault();
+            schedule.L3Percentage = details.L3Percentage.GetValueOrDefault();
 
             return schedule;
         }

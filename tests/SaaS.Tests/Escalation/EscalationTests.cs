@@ -109,6 +109,42 @@ namespace SaaS.Tests.Escalation
 		}
 
 		[Fact]
+		public void AnExceptionAddedWithItsLevelPercentagesUnsetKeepsItsTime()
+		{
+			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			var schedules = new EscalationScheduleController(_context);
+			var settingId = schedules.GetScheduleById(topId).SettingId;
+			// as the setup page sends an exception whose levels it leaves unset (GetInitialEscalationData serves them as null)
+			var request = SystemWebContext.Create("http://localhost/AppSetup/Services/EscalationSchedule.asmx/UpdateEscalationData", "", System.IO.TextWriter.Null);
+			request.Items[SaaS.WebUI.ContextConst.SessionContext] = SaaS.Tests.Admin.AdminSession.Admin();
+			System.Web.HttpContext.Current = request;
+			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
+				root = root.Parent;
+			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			try
+			{
+				SaaS.WebUI.AppSetup.EscalationScheduleReaderWriter.SaveEscalations(new[]
+				{
+					new SaaS.WebUI.AppSetup.EscalationDetails
+					{
+						FieldName = "Priority", FieldValue = "4", TotalTime = 45, ParentEscScheduleLink = topId, EscSettingRecId = settingId,
+						EscSettingName = "Incident resolution", IsActive = true, OriginalIsActive = true
+					}
+				});
+			}
+			finally
+			{
+				System.Web.HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appPath", null);
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			Assert.Equal(45, Assert.Single(schedules.GetSchedulesByParentId(topId)).TotalTime);
+		}
+
+		[Fact]
 		public void AnExceptionDeletedOnTheSetupPageIsGone()
 		{
 			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
