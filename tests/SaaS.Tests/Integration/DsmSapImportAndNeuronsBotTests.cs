@@ -39,6 +39,8 @@ namespace SaaS.Tests.Integration
 				var computers = service.QueryCIComputer(null, 1, 50, "").data.Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
 				Assert.Contains(computers, c => (string)c["Name"] == "PC-0001");
 				Assert.All(computers, c => Assert.Equal("Computer", c["CIType"]));
+				// each with its org unit's name beside its own (PC-0001 is in the IT unit)
+				Assert.Equal("IT", computers.Single(c => (string)c["Name"] == "PC-0001")["OrgUnit"]);
 				// the DSM client's array conditions, as Mono's JSON hands them to the web method (ArrayList)
 				var owned = new System.Collections.Generic.Dictionary<string, object> { ["Owners"] = new System.Collections.ArrayList { "User1" } };
 				var usersComputers = service.QueryCIComputer(owned, 1, 50, "").data.Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();

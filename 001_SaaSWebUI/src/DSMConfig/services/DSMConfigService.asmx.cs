@@ -367,11 +367,12 @@ namespace SaaS.WebUI.DSMConfig.services
                     var row = new Dictionary<string, object>();
                     for (var i = 0; i < record.GetFieldCount(); i++)
                     {
-                        //'CI.RecId' -> RecId
+                        //'CI.RecId' -> RecId, the platform's and org unit's Name -> Platform, OrgUnit
                         var queryFieldNameArray = record.GetQueryFieldName(i).Split('.');
-                        if (!row.ContainsKey(queryFieldNameArray[1]))
+                        var key = queryFieldNameArray[0] == strPlatfomTable ? DSMConst.Platform : queryFieldNameArray[0] == strOrganizationalUnit ? DSMConst.OrgUnit : queryFieldNameArray[1];
+                        if (!row.ContainsKey(key))
                         {
-                            row.Add(queryFieldNameArray[1], record.tf[i].GetValue());
+                            row.Add(key, record.tf[i].GetValue());
                         }
                     }
                     if (row != null)
