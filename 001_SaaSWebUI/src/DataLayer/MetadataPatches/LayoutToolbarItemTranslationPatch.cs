@@ -266,8 +266,12 @@ namespace DataLayer.MetadataPatches
 
             if (applyChanges)
             {               
-                var affectedRowsByProperty = UpdateToolbarItemTranslations(oldToNewPaths, pathsToDelete, layoutMeta.Name, nonEnglishLanguagePackCount, connection, sessionContext, logger);
-                affectedRows += affectedRowsByProperty;
+                using (var transaction = connection.StartTransaction())
+                {
+                    var affectedRowsByProperty = UpdateToolbarItemTranslations(oldToNewPaths, pathsToDelete, layoutMeta.Name, nonEnglishLanguagePackCount, connection, sessionContext, logger);
+                    affectedRows += affectedRowsByProperty;
+                    transaction.Commit();
+                }
             }
 
             return affectedRows;
