@@ -56,6 +56,39 @@ namespace SaaS.Tests.ServiceCatalog
 		}
 
 		[Fact]
+		public void AFavoriteBeyondTheFirstTenOfferingsIsOnTheFirstPageOfFavorites()
+		{
+			// eleven offerings in name order, the last a favorite: a page of ten favorites holds it
+			var tag = "Pager " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+			var ids = new List<string>();
+			try
+			{
+				for (int i = 1; i <= 11; i++)
+				{
+					ids.Add(HEAT.ServiceCatalog.Controllers.ServicePublicationController.UpdatePublication(new CatalogSession("Admin", "Admin"), null,
+						new HEAT.ServiceCatalog.Models.ServiceReqTemplate.ServiceReqTemplateData { strName = tag + " " + i.ToString("00"), lstCategories = new List<string> { "CA000000000000000000000000000001" } },
+						false, true, null, true, null, () => null, null, null, m => throw new System.Exception(m.ToString())).strRecId);
+				}
+
+				var helper = typeof(ROActionHelper).Assembly.GetType("SaaS.WebUI.RestAPI.Helpers.ServiceCatalogHelper");
+				var page = (List<ServiceReqTemplateListItemWithCategories>)helper.GetMethod("GetCategoryTemplates").Invoke(null,
+					new object[] { _user, 0, null, null, null, null, null, false, tag, null, null, new HashSet<string> { ids.Last() }, true, 1, 10 });
+
+				Assert.Equal(ids.Last(), Assert.Single(page).strRecId);
+			}
+			finally
+			{
+				using (var connection = new Connection(_user))
+				using (var update = new Update("ServiceReqTemplate") { Connection = connection })
+				{
+					update.SetValue("Status", "Retired");
+					update.AddWhere(r => r.tf["RecId"].In(ids));
+					update.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void AFileUploadedForANewRequestIsFoundByItsTokenOnSubmit()
 		{
 			var controller = new ServiceRequestController();

@@ -79,15 +79,6 @@ namespace SaaS.WebUI.RestAPI.Helpers
             
             var result = ServiceReqTemplateController.GetSubscriptionsList(category, searchText, top, sessionContext, orgUnitId, userRecId, userLocations, sortByAlphabet, searchConditions.Count > 0 ? searchConditions : null);
 
-            if (page != 0)
-            {
-                if (pageSize < 10 || pageSize > 100)
-                {
-                    pageSize = RO_DEFAULT_PAGE_SIZE;
-                }
-                result = result.Skip((page - 1) * pageSize).Take(pageSize).ToList();
-            }
-
             if (favourites != null)
             {
                 if (includeFavourites)
@@ -98,6 +89,15 @@ namespace SaaS.WebUI.RestAPI.Helpers
                 {
                     result = result.Where(item => !favourites.Contains(item.strRecId)).ToList();
                 }
+            }
+
+            if (page != 0)
+            {
+                if (pageSize < 10 || pageSize > 100)
+                {
+                    pageSize = RO_DEFAULT_PAGE_SIZE;
+                }
+                result = result.Skip((page - 1) * pageSize).Take(pageSize).ToList();
             }
 
             // Get top web subscription recIds to mark popular categories
