@@ -124,7 +124,7 @@ namespace DataLayer.Financial
         public Transaction Reset()
         {
             // Reset the transaction id and sequence.
-            TransactionID = long.Parse(CounterController.RetrieveValue(TransactionCounter, _context, _connection));
+            TransactionID = long.Parse(CounterController.IncrementValue(TransactionCounter, _context, _connection));
             TransactionSeq = 0;
 
             // Create a new master transaction using the new transaction id. 

@@ -92,6 +92,15 @@ namespace SaaS.Tests.Workspace
 				Assert.Equal(1020.40m, summary.Single(i => i.IsHeading).Value);
 				Assert.Equal(new[] { "Dock:120.40", "Laptop 14 inch:900.00" },
 					summary.Where(i => !i.IsHeading && i.Value != 0).Select(i => i.DisplayText + ":" + i.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).OrderBy(x => x));
+				// each of the three transactions (laptop, dock, office suite) takes the next value of its counter as its id
+				using (var connection = new Connection(session))
+				using (var query = new Query { Connection = connection })
+				{
+					query.AddTable("Frs_ITFM_Transaction");
+					query.AddField("TransactionID");
+					query.AddWhere(r => r.tf["ParentLink_RecID"] == computer);
+					Assert.Equal(3, query.Select(r => r.tf["TransactionID"].FetchDecimal()).Distinct().Count());
+				}
 			}
 			finally
 			{
