@@ -92,41 +92,8 @@ namespace SaaS.Tests.Escalation
 					{
 						FieldName = "Priority", FieldValue = "3", TotalTime = 60, ParentEscScheduleLink = topId, EscSettingRecId = settingId,
 						EscSettingName = "Incident resolution", L1Percentage = 0, L2Percentage = 0, L3Percentage = 0, IsActive = true, OriginalIsActive = true
-					}
-				});
-			}
-			finally
-			{
-				System.Web.HttpContext.Current = null;
-				AppDomain.CurrentDomain.SetData(".appPath", null);
-				AppDomain.CurrentDomain.SetData(".appVPath", null);
-			}
-
-			var child = Assert.Single(schedules.GetSchedulesByParentId(topId));
-			Assert.Equal("3", child.FieldValue);
-			Assert.Equal(60, child.TotalTime);
-			Assert.Equal(settingId, child.SettingId);
-		}
-
-		[Fact]
-		public void AnExceptionAddedWithItsLevelPercentagesUnsetKeepsItsTime()
-		{
-			var topId = NewSetting("Incident", "Link" + Guid.NewGuid().ToString("N").Substring(0, 8));
-			var schedules = new EscalationScheduleController(_context);
-			var settingId = schedules.GetScheduleById(topId).SettingId;
-			// as the setup page sends an exception whose levels it leaves unset (GetInitialEscalationData serves them as null)
-			var request = SystemWebContext.Create("http://localhost/AppSetup/Services/EscalationSchedule.asmx/UpdateEscalationData", "", System.IO.TextWriter.Null);
-			request.Items[SaaS.WebUI.ContextConst.SessionContext] = SaaS.Tests.Admin.AdminSession.Admin();
-			System.Web.HttpContext.Current = request;
-			var root = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-			while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "001_SaaSWebUI")))
-				root = root.Parent;
-			AppDomain.CurrentDomain.SetData(".appPath", System.IO.Path.Combine(root.FullName, "001_SaaSWebUI", "src"));
-			AppDomain.CurrentDomain.SetData(".appVPath", "/");
-			try
-			{
-				SaaS.WebUI.AppSetup.EscalationScheduleReaderWriter.SaveEscalations(new[]
-				{
+					},
+					// one whose levels the page leaves unset (GetInitialEscalationData serves them as null)
 					new SaaS.WebUI.AppSetup.EscalationDetails
 					{
 						FieldName = "Priority", FieldValue = "4", TotalTime = 45, ParentEscScheduleLink = topId, EscSettingRecId = settingId,
@@ -141,7 +108,11 @@ namespace SaaS.Tests.Escalation
 				AppDomain.CurrentDomain.SetData(".appVPath", null);
 			}
 
-			Assert.Equal(45, Assert.Single(schedules.GetSchedulesByParentId(topId)).TotalTime);
+			var children = schedules.GetSchedulesByParentId(topId);
+			var child = children.Single(c => c.FieldValue == "3");
+			Assert.Equal(60, child.TotalTime);
+			Assert.Equal(settingId, child.SettingId);
+			Assert.Equal(45, children.Single(c => c.FieldValue == "4").TotalTime);
 		}
 
 		[Fact]
