@@ -19,7 +19,7 @@ namespace SaaS.WebUI.Staging
 
             string test = connectionString.ToLower();
 
-            var dict = connectionString.Split(';').Where(p => p.Contains("=")).Select(p => new { s = p, split = p.Split(new[] { '=' }, 2) }).Select(a => a.split).ToDictionary(s => s[0].ToLower(), s => s[1]);
+            var dict = connectionString.Split(';').Where(p => p.Contains("=")).Select(p => new { s = p, split = p.Split(new[] { '=' }, 2) }).Select(a => a.split).ToDictionary(s => s[0].Trim().ToLower(), s => s[1]);
 
             if (dict.ContainsKey("server"))
                 Server = dict["server"];

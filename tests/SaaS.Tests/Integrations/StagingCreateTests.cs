@@ -68,12 +68,13 @@ namespace SaaS.Tests.Integrations
 		public void TheStagingCopyTakesTheTenantDatabasesPasswordAsWritten()
 		{
 			string sessionId = Guid.NewGuid().ToString("N");
-			ODB.AttachDatabase("localhost", sessionId, new ConnectionParams(SqlServerStandIn.StandInProviderFactory.ProviderName, Db("tenant").ConnectionString + ";Password=Stag1ng=Pass", false, "localhost"), false);
+			ODB.AttachDatabase("localhost", sessionId, new ConnectionParams(SqlServerStandIn.StandInProviderFactory.ProviderName, Db("tenant").ConnectionString.Replace(";", "; ") + "; Password=Stag1ng=Pass", false, "localhost"), false);
 			var info = new SessionInfo("localhost", sessionId, "Admin", new SecondaryKeyInfo { Role = "Admin", Expiration = DateTime.UtcNow.AddHours(1) });
 
 			var staging = StagingWebServices.CreateStagingInstance(new SessionContext(info), null, "127.0.0.1");
 			staging.GetServerInfo();
 
+			Assert.Equal("tenant", staging.SourceServer.DatabaseName);
 			Assert.Equal("Stag1ng=Pass", staging.SourceServer.Password);
 			Assert.Equal("Stag1ng=Pass", staging.TargetServer.Password);
 		}
