@@ -2,16 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Claims;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using DataLayer.Security.Sso;
+using HEAT.Cache;
 using HEAT.Legacy.Authentication.Sso;
 using HEAT.Legacy.Authentication.Sso.Base;
 using HEAT.Legacy.Authentication.Sso.Logging;
 using HEAT.Legacy.Authentication.Sso.Oidc;
+using HEAT.Legacy.Authentication.Sso.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
@@ -44,6 +49,32 @@ namespace SaaS.Tests.Sso
 			Assert.Equal("jdoe", actions.SessionLoginId);
 			Assert.Contains("code=c0de", idp.TokenRequest);
 			Assert.Contains("client_id=" + ClientId, idp.TokenRequest);
+		}
+
+		[Fact]
+		public void WithoutAClientSecretTheStateAndIdTokenAreKeptInTheAuthStateCookieForTheLogout()
+		{
+			idp.IdToken = IdToken(idpKey, "k1", ClientId, Issuer, DateTime.UtcNow);
+			var actions = new IdpServerActions(idp.Url, null);
+			// the farm's token-signing certificate, which signs the client assertion, and the cookie as the application's start registers it
+			HeatCacheController.Cache.Insert("OIDCTokenSigningCertificate", new X509Certificate2(
+				Path.Combine(Path.GetDirectoryName(typeof(OidcResultHandlerTests).Assembly.Location), "Sso", "idp-test.pfx"), "test"));
+			global::DataLayer.CookieController.RegisterSecureCookie(SsoAuthenticationConfiguration.OIDCAuthStateCookieName, false);
+			try
+			{
+				var context = Get("?code=c0de&state=s1");
+				new OidcResultHandler(actions).ProcessAuthResponse(context);
+
+				var logout = Get("");
+				logout.Request.Headers["Cookie"] = context.Response.Headers["Set-Cookie"].Single(c => c.StartsWith(SsoAuthenticationConfiguration.OIDCAuthStateCookieName + "=")).Split(';')[0];
+				var state = CommonUtils.GetOidcAuthStateCookie(logout);
+				Assert.Equal("s1", state.RelayState);
+				Assert.Equal(idp.IdToken, state.IdToken);
+			}
+			finally
+			{
+				HeatCacheController.Cache.Delete("OIDCTokenSigningCertificate");
+			}
 		}
 
 		[Fact]
@@ -152,9 +183,14 @@ namespace SaaS.Tests.Sso
 		private class IdpServerActions : ISsoResponseServerActions
 		{
 			private readonly string idpUrl;
+			private readonly string clientSecret;
 			public string SessionLoginId;
 
-			public IdpServerActions(string idpUrl) => this.idpUrl = idpUrl;
+			public IdpServerActions(string idpUrl, string clientSecret = "secret")
+			{
+				this.idpUrl = idpUrl;
+				this.clientSecret = clientSecret;
+			}
 
 			public string GetTenantIdByUrl(Uri url) => "tenant1";
 
@@ -170,7 +206,7 @@ namespace SaaS.Tests.Sso
 
 			public SsoProviderRecord GetAuthProviderByName(string tenantId, string providerName) => new OidcProviderRecord
 			{
-				Name = "oidc", ProviderType = ExternalAuthenticationType.Oidc, Url = idpUrl, OIDCClientId = ClientId, OIDCClientSecret = "secret",
+				Name = "oidc", ProviderType = ExternalAuthenticationType.Oidc, Url = idpUrl, OIDCClientId = ClientId, OIDCClientSecret = clientSecret,
 				OIDCTokenUrl = idpUrl + "token", OidcCertificateUrl = idpUrl + "jwks", OidcCertificateIssuer = Issuer
 			};
 

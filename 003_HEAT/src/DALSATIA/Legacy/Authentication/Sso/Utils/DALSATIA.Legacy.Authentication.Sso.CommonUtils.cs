@@ -70,11 +70,12 @@ namespace HEAT.Legacy.Authentication.Sso.Utils
             return p.AppPath;
         }
 
-        public static void CreateOidcAuthStateCookie(SsoLoginParameters p, string state, string id_token)
+        public static void CreateOidcAuthStateCookie(SsoLoginParameters p, string state, string id_token, HttpContext context)
         {
-            var newCookie = DataLayer.CookieController.CreateCookie(DataLayer.Security.Sso.SsoAuthenticationConfiguration.OIDCAuthStateCookieName, GetAppPath(p), WebUtility.UrlEncode(state + "\n" + id_token));
+            var newCookie = CreateCookie(DataLayer.Security.Sso.SsoAuthenticationConfiguration.OIDCAuthStateCookieName, GetAppPath(p), WebUtility.UrlEncode(state + "\n" + id_token));
 
-            DataLayer.CookieController.AddCookie(new List<DataLayer.HttpCookie>(), newCookie);
+            DataLayer.CookieController.EnsureCookieFlags(newCookie);
+            context.Response.Cookies.Append(newCookie.Name, newCookie.Value, new CookieOptions() { Path = newCookie.Path, HttpOnly = newCookie.HttpOnly, Secure = newCookie.Secure });
         }
 
         public static OidcAuthState GetOidcAuthStateCookie(HttpContext context, ISsoLogger logger = null)

@@ -102,7 +102,7 @@ namespace HEAT.Legacy.Authentication.Sso.Oidc
 			}
 			if (string.IsNullOrEmpty(providerInfo.OIDCClientSecret))
 			{
-				CommonUtils.CreateOidcAuthStateCookie(p, authResponse.RelayState, userInfo.id_token);
+				CommonUtils.CreateOidcAuthStateCookie(p, authResponse.RelayState, userInfo.id_token, context);
 			}
 			return new OidcAssertion
 			{
