@@ -151,7 +151,11 @@ namespace SaaS.WebUI.AdminUI.handlers
 					}
 					if (overwriteSameNameFile)
 					{
-						AttachmentsController.DeleteAttachment(httpContextExtended.SessionContext, attachmentsConfiguration, new AttachmentEntity() { ID = objectId, SessionContext = httpContextExtended.SessionContext });
+						using (var connection = new Connection(httpContextExtended.SessionContext))
+						{
+							string sameName = Path.GetFileName(file.FileName);
+							AttachmentsController.DeleteAttachments(connection, attachmentsConfiguration, AttachmentsController.GetAttachments(connection, r => r.tf["ParentLink_RecID"] == objectId && r.tf["ATTACHNAME"] == sameName));
+						}
 					}
 					if (!overwriteSameNameFile && AttachsController.FileWithSameNameExists(file.FileName, objectId, httpContextExtended.SessionContext))
 					{
