@@ -104,9 +104,9 @@ namespace SaaS.WebUI.Services
             ObjectQuery q = new ObjectQuery(context);
 
             ObjectTable ccTable = q.AddTable(commonConnectionTable + "#");
-            ObjectTable ccsTable = q.AddJoin("info", commonConnectionSettingTable + "#", ccTable, QueryJoinKind.InnerJoin, r => r.tf["info.ParentLink_RecID"] == r.of[ccTable.TableKey, "RecId"]);
-            ObjectTable icTable = q.AddJoin("conn", connectionTable + "#", ccTable, QueryJoinKind.InnerJoin, r => r.tf["conn.CommonLink_RecID"] == r.of[ccTable.TableKey, "RecId"]);
-            ObjectTable intTable = q.AddJoin("int", integrationTable + "#", icTable, QueryJoinKind.InnerJoin, r => r.tf["int.ConnectionLink_RecID"] == r.of[icTable.TableKey, "RecId"]);
+            ObjectTable ccsTable = q.AddJoin("info", commonConnectionSettingTable + "#", ccTable, QueryJoinKind.LeftOuterJoin, r => r.tf["info.ParentLink_RecID"] == r.of[ccTable.TableKey, "RecId"]);
+            ObjectTable icTable = q.AddJoin("conn", connectionTable + "#", ccTable, QueryJoinKind.LeftOuterJoin, r => r.tf["conn.CommonLink_RecID"] == r.of[ccTable.TableKey, "RecId"]);
+            ObjectTable intTable = q.AddJoin("int", integrationTable + "#", icTable, QueryJoinKind.LeftOuterJoin, r => r.tf["int.ConnectionLink_RecID"] == r.of[icTable.TableKey, "RecId"]);
 
             q.AddFields(ccTable.TableKey, "RecId", "Type", "Name", "Description", "Active", "ResponseXml");
             q.AddFields(ccsTable.TableKey, "RecId", "Name", "Address", "Login", "IsInternal", "UseGlobal", "Active", "LastModDateTime", "LatestJsonData");

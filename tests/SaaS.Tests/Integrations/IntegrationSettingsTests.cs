@@ -36,6 +36,22 @@ namespace SaaS.Tests.Integrations
 		}
 
 		[Fact]
+		public void TheCommonConnectionGridShowsARequestWithoutIntegrationAndAConnectionWithoutService()
+		{
+			var session = RecordSession.Admin();
+			string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+			string requestId = IntegrationController.createCommonConnection("Ticket request " + tag, "Ticket request", "Request", null, session);
+			string serviceId = IntegrationController.createCommonService(requestId, new CommonServiceInfo { Name = "Ticket WS", Address = "http://127.0.0.1:1/ticket", IsRequest = true }, session);
+			string emptyId = IntegrationController.createCommonConnection("Asset list " + tag, "Asset list", "ExternalBO", "<r/>", session);
+
+			var grid = IntegrationController.getCommonConnectionGrid(session);
+			var request = grid.Single(c => c.RecId == requestId);
+			Assert.Equal(serviceId, request.ServiceId);
+			Assert.True(request.IsActive);
+			Assert.False(grid.Single(c => c.RecId == emptyId).HasChild);
+		}
+
+		[Fact]
 		public void EmssAndSapSettingsAreSavedInTheTenantDatabase()
 		{
 			var session = RecordSession.Admin();
