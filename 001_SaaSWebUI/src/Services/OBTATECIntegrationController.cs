@@ -732,7 +732,7 @@ namespace SaaS.WebUI.Services
                         var relatedBoType = triggerParam.strValidationListRecId;
 
                         var relatedRecId = srtintparams.FirstOrDefault(
-                            item => item.strName == (triggerField + "-recId")).strParValue;
+                            item => item.strName == (triggerField + "-recId"))?.strParValue;
 
                         if (relatedRecId != null)
                         {
