@@ -1348,7 +1348,8 @@ namespace DataLayer
 			}
 			BuildFromList(builder);
 			AddList(builder, m_wheres, "WHERE", "AND", "(", ")");
-			AddList(builder, m_havings, "HAVING", "AND", "(", ")");
+			if (m_groupBys.Count == 0)
+				AddList(builder, m_havings, "HAVING", "AND", "(", ")");
 			builder.AddString(")");
 			return "_records";
 		}
@@ -1377,6 +1378,14 @@ namespace DataLayer
 				if (hasFields)
 					builder.AddString(",");
 				builder.AddAlias(s);
+				hasFields = true;
+			});
+			hasFields = false;
+			m_havings.ForEach(h =>
+			{
+				builder.AddString(hasFields ? " AND (" : " HAVING (");
+				builder.AddWithQuotedField(h);
+				builder.AddString(")");
 				hasFields = true;
 			});
 			builder.AddString(")");
@@ -1539,7 +1548,8 @@ namespace DataLayer
 				builder.AddString(", 1 AS _unique_is_1 ");
 			BuildFromList(builder);
 			AddList(builder, m_wheres, "WHERE", "AND", "(", ")");
-			AddList(builder, m_havings, "HAVING", "AND", "(", ")");
+			if (m_groupBys.Count == 0)
+				AddList(builder, m_havings, "HAVING", "AND", "(", ")");
 
 			if (IsUnionQuery)
 			{
@@ -1590,6 +1600,14 @@ namespace DataLayer
 					builder.AddGroupByExpression(f.SQL);
 					hasFields = true;
 				}
+			});
+			hasFields = false;
+			m_havings.ForEach(h =>
+			{
+				builder.AddString(hasFields ? " AND (" : " HAVING (");
+				builder.AddWithQuotedField(h);
+				builder.AddString(")");
+				hasFields = true;
 			});
 			builder.AddString(")");
 			return "_groupby";

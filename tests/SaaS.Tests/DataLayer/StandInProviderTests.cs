@@ -115,6 +115,42 @@ namespace SaaS.Tests.DataLayer
 		}
 
 		[Fact]
+		public void PagedGroupedQueryKeepsOnlyTheGroupsThatItsHavingSelects()
+		{
+			using (var connection = _db.Open())
+			{
+				var query = new Query { Connection = connection };
+				query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				query.AddFields("E0.Status");
+				query.AddField("Items", r => r.tf["E0.RecId"].Count());
+				query.AddGroupBy(r => r.tf["E0.Status"]);
+				query.AddHaving(r => r.tf["E0.RecId"].Count() > 2);
+				query.AddOrderBy(r => r.tf["E0.Status"]);
+
+				using (var page = new PagingQuery(query, 0, 10) { Connection = connection })
+					Assert.Equal(new[] { "Active|3" }, page.Select(r => r.tf["E0.Status"].GetString() + "|" + r.tf["Items"].GetString()).ToList());
+			}
+		}
+
+		[Fact]
+		public void DashboardQueryOfAGroupedQueryKeepsOnlyTheGroupsThatItsHavingSelects()
+		{
+			using (var connection = _db.Open())
+			{
+				var query = new Query { Connection = connection, Top = 10 };
+				query.AddTable(new QuerySyntax.Table("standin_test_item", "E0"));
+				query.AddFields("E0.Status");
+				query.AddField("Items", r => r.tf["E0.RecId"].Count());
+				query.AddGroupBy(r => r.tf["E0.Status"]);
+				query.AddHaving(r => r.tf["E0.RecId"].Count() > 2);
+				query.AddOrderBy(r => r.tf["E0.Status"]);
+
+				using (var dashboard = new DashboardQuery(query) { Connection = connection })
+					Assert.Equal(new[] { "Active|3" }, dashboard.Select(r => r.tf["E0.Status"].GetString() + "|" + r.tf["Items"].GetString()).ToList());
+			}
+		}
+
+		[Fact]
 		public void TopQueryWithHintConcatenationAndBitCondition()
 		{
 			using (var connection = _db.Open())
