@@ -84,9 +84,17 @@ namespace SaaS.Tests.Workflow
 				actions = new List<QuickActionMetaData>
 				{
 					new VariablesActionMetaData { Name = "Body " + extension, TableRef = "Incident#", ActionType = "Variables",
-						ParameterValues = new List<VariablesParameterValue> { new VariablesParameterValue { Name = "WebhookBody", DataType = "Text", Type = VariableType.StoredValue, ExpressionText = "none" } } },
+						ParameterValues = new List<VariablesParameterValue>
+						{
+							new VariablesParameterValue { Name = "WebhookBody", DataType = "Text", Type = VariableType.StoredValue, ExpressionText = "none" },
+							new VariablesParameterValue { Name = "Amount", DataType = "Number", Type = VariableType.StoredValue, ExpressionText = "123456789.25" }
+						} },
 					new RestWebServiceActionMetaData { Name = "Forward " + extension, TableRef = "Incident#", ActionType = "RestWebService", Url = "http://127.0.0.1:8099/webhooks/composite", Method = "POST",
-						StandardParameters = new List<RWSParameterValue> { new RWSParameterValue { Name = "Got", DataType = "Text", ExpressionText = "$(Variable(\"WebhookBody\"))" } } }
+						StandardParameters = new List<RWSParameterValue>
+						{
+							new RWSParameterValue { Name = "Got", DataType = "Text", ExpressionText = "$(Variable(\"WebhookBody\"))" },
+							new RWSParameterValue { Name = "Amount", DataType = "Text", ExpressionText = "$(Variable(\"Amount\"))" }
+						} }
 				}
 			}, null, _context);
 			using (var connection = new Connection(_context))
@@ -110,7 +118,7 @@ namespace SaaS.Tests.Workflow
 				Execute(extension);
 
 				Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
-				Assert.Equal("/webhooks/composite {\"Got\":\"{\\\"note\\\":\\\"printer down\\\"}\"}", received.Result);
+				Assert.Equal("/webhooks/composite {\"Got\":\"{\\\"note\\\":\\\"printer down\\\"}\",\"Amount\":\"123456789.25\"}", received.Result);
 			}
 		}
 	}

@@ -230,7 +230,7 @@ namespace DataLayer.Expressions.Variables
             switch (variable.DataType)
             {
                 case VariableDataType.Number:
-                    return float.Parse(evaluatedExpressionResult);
+                    return double.Parse(evaluatedExpressionResult);
                 case VariableDataType.Boolean:
                     return bool.Parse(evaluatedExpressionResult);
                 case VariableDataType.DateTime:
