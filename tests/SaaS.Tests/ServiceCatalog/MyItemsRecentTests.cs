@@ -51,6 +51,48 @@ namespace SaaS.Tests.ServiceCatalog
 		}
 
 		[Fact]
+		public void ARequestsItemIsListedUnderItsIncidentWhenTheWorkspaceHasNoRequestEntry()
+		{
+			// a role like the self-service one, whose My Items workspace shows requests only as children of incidents
+			var admin = SaaS.Tests.Admin.AdminSession.Admin();
+			string role = "IncidentItems" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			var roles = typeof(SaaS.WebUI.AdminUI.Controllers.AppDesignCtrl).Assembly.GetType("SaaS.WebUI.AdminUI.Controllers.AppDesignRoleController");
+			roles.GetMethod("CloneRole").Invoke(Activator.CreateInstance(roles, true), new object[] { "SelfService", role, admin });
+			var desktop = Meta.Writable.Get<MetaDataDefinition.Revisions.R1.RoleWindowOptions>(role, admin);
+			desktop.Workspaces.Single(w => w.workspaceType == "MyItemsSelfService").jsonConfig = "{\"myItemsConfig\":{\"Incident\":{\"TableRef\":\"Incident#\",\"Name\":\"Incident\",\"LayoutName\":\"Incident.Layout\",\"SupportedChildTypes\":[{\"TableRef\":\"ServiceReq#\",\"TableName\":\"ServiceReq\",\"LayoutName\":\"ServiceReq.Layout\"}]}}}";
+			Meta.Writable.Update(desktop, admin);
+			string recId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+			using (var item = new Insert("FRS_MyItem") { Connection = new Connection(_user) })
+			{
+				item.SetValue("RecId", recId);
+				item.SetValue("DisplayText", "Laptop for the VPN incident");
+				item.SetValue("Owner", "User1");
+				item.SetValue("ParentLink_Category", "ServiceReq");
+				item.SetValue("ParentLink_RecID", "70469DE5946A4945176598BBF209179A");
+				item.SetValue("SecondParentLink_Category", "Incident");
+				item.SetValue("SecondParentLink_RecID", "F235FE5CEEBA04C80C3FEE09CF89C53C");
+				item.Execute();
+			}
+
+			try
+			{
+				var laptop = MyItemsController.GetRecent(null, 50, "DisplayText", "asc", null, new CatalogSession("User1", role)).Single(i => i.DisplayText == "Laptop for the VPN incident");
+
+				Assert.True(laptop.IsServiceRequest);
+				Assert.Null(laptop.ShouldShowNotes);
+				Assert.Equal("ServiceReq.Layout", laptop.LayoutName);
+			}
+			finally
+			{
+				using (var delete = new Delete("FRS_MyItem") { Connection = new Connection(_user) })
+				{
+					delete.AddWhere(r => r.tf["RecId"] == recId);
+					delete.Execute();
+				}
+			}
+		}
+
+		[Fact]
 		public void ANoteTheUserAddsToItsRequestIsCountedOnTheItem()
 		{
 			var before = MyItemsController.GetRecent(null, 10, "DisplayText", "asc", null, _user).Single(i => i.DisplayText == "Access to the sales share").NotesCount;

@@ -805,7 +805,7 @@ namespace HEAT.MyItems.Controllers
         {
             data.IsApprovalRequest = string.Equals((string)r.original_of[myItemTable, "ParentObjectType"], "Approval Request");
             data.IsServiceRequest = string.Equals(data.ParentLink_Category, "ServiceReq");
-            if (data?.IsServiceRequest == true)
+            if (data?.IsServiceRequest == true && myItemsConfig?.myItemsConfig.ContainsKey("ServiceReq") == true)
             {
                 data.ShouldShowNotes = myItemsConfig?.myItemsConfig["ServiceReq"]?.serviceRequestView?.showNotes;
                 data.ShouldShowAttachments = myItemsConfig?.myItemsConfig["ServiceReq"]?.serviceRequestView?.showAttachments;
