@@ -9,7 +9,7 @@ namespace SaaS.WebUI.QuickActions
 {
 	public static partial class QuickActionsController
 	{
-		public static List<ActionListItem> GetQuickActionsList(string tableRef, string showMode, bool isWorkspace, string OwnerId, bool showHidden, bool forEdit, ISessionContext context, string actionId = "", string[] keywords = null)
+		public static List<ActionListItem> GetQuickActionsList(string tableRef, string showMode, bool isWorkspace, string OwnerId, bool showHidden, bool forEdit, ISessionContext context, string actionId = "", string[] keywords = null, MetaDataDefinition.Revisions.R1.QuickActionType? actionType = null)
 		{
 			var table = string.IsNullOrEmpty(tableRef) ? null : Meta.Readonly.Get<ITableMetaData>(tableRef, context);
 			var tableRefs = new HashSet<string>(table == null ? new[] { tableRef } : table.AllTableRefs(), StringComparer.OrdinalIgnoreCase);
@@ -26,6 +26,7 @@ namespace SaaS.WebUI.QuickActions
 				.Where(a => forEdit || IsOkToAddCoreOnlyAction(context, a))
 				.Where(a => isWorkspace || !IsComplexAction(a))
 				.Where(a => IsInShowMode(a, showMode, actionId))
+				.Where(a => actionType == null || string.Equals(a.ActionType, actionType.ToString(), StringComparison.OrdinalIgnoreCase))
 				.Where(a => words.All(w => (a.Name ?? string.Empty).IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0
 					|| (a.Description ?? string.Empty).IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0));
 

@@ -156,7 +156,8 @@ namespace SaaS.WebUI.QuickActions
 				context,
 				keywords: (keys ?? string.Empty).Split(
 					new [] { ' ' }, 
-					System.StringSplitOptions.RemoveEmptyEntries));
+					System.StringSplitOptions.RemoveEmptyEntries),
+				actionType: actionType);
 		}
 
 		/// <summary>

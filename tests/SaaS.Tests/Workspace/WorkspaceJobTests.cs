@@ -34,6 +34,18 @@ namespace SaaS.Tests.Workspace
 		}
 
 		[Fact]
+		public void QuickActionsFoundByKeywordsAreOnlyOfTheTypeAskedFor()
+		{
+			var session = WorkspaceSession.Admin();
+
+			// what api/rest/GetQuickActionsByKeywords/Incident/incident/UpdateObject asks for
+			var found = Items(QuickActionsController.GetQuickActionsByKeywords("Incident#", null, "Admin", true, true, "incident", session, QuickActionType.UpdateObject));
+
+			Assert.Contains(found, a => a.Name == "Escalate incident");
+			Assert.All(found, a => Assert.Equal(QuickActionType.UpdateObject.ToString(), a.ActionType));
+		}
+
+		[Fact]
 		public void AnActionPublishedToAnotherRoleIsHiddenUnlessHiddenOnesAreAsked()
 		{
 			var session = WorkspaceSession.Admin();
