@@ -1794,7 +1794,6 @@ namespace SaaS.WebUI
             var recordsList = new List<Records>();
             IWorkbook workbook = Factory.GetWorkbookSet().Workbooks.OpenFromStream(ms);
             IWorksheet sheet = null;
-            var result = new ImportResult();
 
             string languageToBeImported = null;
             string previousLanguage = null;
@@ -1808,11 +1807,11 @@ namespace SaaS.WebUI
                     dataGridRecords.languageCode = languageToBeImported;
                     if (!IsHeaderValid(sheet, rowIdx++) || string.IsNullOrEmpty(languageToBeImported)) //row with language code
                     {
-                        result.ErrorMessage = S._S("Imported file has incorrect format in worksheet {0}.", i + 1);
+                        throw new Exception(S._S("Imported file has incorrect format in worksheet {0}.", i + 1));
                     }
                     if (i != 0 && previousLanguage.ToLower() != languageToBeImported.ToLower())
                     {
-                        result.ErrorMessage = S._S("Imported file has worksheets of different lanaguage.");
+                        throw new Exception(S._S("Imported file has worksheets of different lanaguage."));
                     }
                     var objectType = sheet.Cells[rowIdx, (int)Columns.ObjectType].Formula;
                     while (!string.IsNullOrEmpty(objectType))

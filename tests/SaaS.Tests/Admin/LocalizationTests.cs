@@ -105,6 +105,33 @@ namespace SaaS.Tests.Admin
 		}
 
 		[Fact]
+		public void ASavedTranslationFileWithABadHeaderOrMixedLanguagesIsRefused()
+		{
+			var session = AdminSession.Admin();
+			// a file as the language attachment saves it (LanguageAttachment Post, Put), read back as its grid data (LanguageAttachment Get)
+			var rows = new System.Collections.Generic.List<SaaS.WebUI.RestAPI.Model.Records> { new SaaS.WebUI.RestAPI.Model.Records { objectType = "Form", objectName = "Problem.Form", propertyName = "Label", from = "Label", translation = "Etikett" } };
+			System.Func<SpreadsheetGear.IWorkbook, System.IO.Stream> saved = book =>
+			{
+				var stream = new System.IO.MemoryStream();
+				book.SaveToStream(stream, SpreadsheetGear.FileFormat.Excel8);
+				return new System.IO.MemoryStream(stream.ToArray());
+			};
+			Assert.Equal(new[] { "Etikett" }, LocalizationController.GetJSONDataFromExcel(saved(LocalizationController.ConvertDataToExcelFormat(rows, "de-DE", "German (Germany)", session)), session).updatedLangFileData.Select(r => r.translation));
+
+			var badHeader = LocalizationController.ConvertDataToExcelFormat(rows, "de-DE", "German (Germany)", session);
+			badHeader.Worksheets[0].Cells[1, 0].Formula = "Type";
+			var mixed = LocalizationController.ConvertDataToExcelFormat(rows, "de-DE", "German (Germany)", session);
+			var french = mixed.Worksheets.Add();
+			for (int row = 0; row < 3; row++)
+				for (int column = 0; column < 8; column++)
+					french.Cells[row, column].Formula = mixed.Worksheets[0].Cells[row, column].Formula;
+			french.Cells[0, 0].Formula = "fr-FR";
+
+			Assert.Equal("Imported file has incorrect format in worksheet 1.", Assert.ThrowsAny<System.Exception>(() => LocalizationController.GetJSONDataFromExcel(saved(badHeader), session)).Message);
+			Assert.Equal("Imported file has worksheets of different lanaguage.", Assert.ThrowsAny<System.Exception>(() => LocalizationController.GetJSONDataFromExcel(saved(mixed), session)).Message);
+		}
+
+		[Fact]
 		public void AnExportTooLongForOneSheetNamesEachSheetOnce()
 		{
 			var session = AdminSession.Admin();
